@@ -1,0 +1,34 @@
+using Vintagestory.API.Client;
+
+namespace VsQuest.Gui.Theme
+{
+    /// <summary>Extension methods que añaden el selector de dificultad al composer.</summary>
+    public static class DifficultySelectorComposerHelpers
+    {
+        /// <summary>
+        /// Añade un <see cref="GuiElementDifficultySelector"/> interactivo al composer
+        /// dado. <paramref name="key"/> es la clave bajo la que lo recuperas con
+        /// <c>composer.GetInteractiveElement(key, out var el)</c>.
+        /// </summary>
+        public static GuiComposer AddDifficultySelector(
+            this GuiComposer composer,
+            System.Collections.Generic.List<DifficultyOption> options,
+            int initialIndex,
+            System.Action<string>? onSelect,
+            ElementBounds bounds,
+            string? key = null)
+        {
+            // Elements can only be added before Compose; once the composer is composed the call is
+            // skipped and the same composer is returned, so chained calls still work.
+            if (!composer.Composed)
+            {
+                composer.AddInteractiveElement(
+                    new GuiElementDifficultySelector(composer.Api, bounds, options, initialIndex, onSelect),
+                    key);
+            }
+            // Returning the composer keeps the fluent chain going whether or not an element was
+            // added.
+            return composer;
+        }
+    }
+}

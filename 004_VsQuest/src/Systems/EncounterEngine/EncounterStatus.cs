@@ -1,0 +1,15 @@
+namespace VsQuest.Systems.EncounterEngine
+{
+    /// <summary>
+    /// Idle is 0, the default. Preparing is declared last and has the value 5.
+    /// </summary>
+    public enum EncounterStatus
+    {
+        Idle,
+        Active,
+        Cooldown,
+        Completed,
+        Failed,
+        Preparing
+    }
+}
