@@ -1,0 +1,27 @@
+// Stand-in of the game's type Vintagestory.API.Client.GuiComposer: a dialog's composed elements (drawing by the engine is not done).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Client
+{
+    public class GuiComposer : IDisposable
+    {
+        public string DialogName;
+        public ICoreClientAPI Api;
+        public Dictionary<string, object> Elements = new Dictionary<string, object>();
+        public bool Composed { get; private set; }
+        public GuiComposer(ICoreClientAPI api, string dialogName) { Api = api; DialogName = dialogName; }
+        public GuiComposer Compose(bool focusFirstElement = true) { Composed = true; return this; }
+        public void Dispose() { }
+    }
+}

@@ -1,0 +1,64 @@
+// Stand-in of the game's type Vintagestory.API.Client.GuiDialog: a dialog: the stand-in records that it is open and tells the host.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Client
+{
+    public abstract class GuiDialog : IDisposable
+    {
+        public static event Action<GuiDialog, bool> OpenedOrClosed;
+        protected ICoreClientAPI capi;
+        protected bool opened;
+        public Dictionary<string, GuiComposer> Composers = new Dictionary<string, GuiComposer>();
+        public GuiComposer SingleComposer { get => Composers.TryGetValue("single", out var c) ? c : null; set => Composers["single"] = value; }
+        public abstract string ToggleKeyCombinationCode { get; }
+        public virtual string DebugName => GetType().Name;
+        public virtual bool PrefersUngrabbedMouse => true;
+        public virtual bool DisableMouseGrab => false;
+        public virtual EnumDialogType DialogType => EnumDialogType.Dialog;
+        public virtual double DrawOrder => 0.1;
+        public virtual bool Focused => opened;
+        public virtual bool UnregisterOnClose => false;
+        public event Action OnOpened;
+        public event Action OnClosed;
+        protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
+        public virtual bool IsOpened() => opened;
+        public virtual bool IsOpened(string dialogComposerName) => opened;
+        public virtual bool TryOpen() => TryOpen(true);
+        public virtual bool TryOpen(bool withFocus)
+        {
+            if (opened) return true;
+            opened = true;
+            if (!capi.Gui.OpenedGuis.Contains(this)) capi.Gui.OpenedGuis.Add(this);
+            OnGuiOpened(); OnOpened?.Invoke(); OpenedOrClosed?.Invoke(this, true);
+            return true;
+        }
+        public virtual bool TryClose()
+        {
+            if (!opened) return true;
+            opened = false;
+            capi.Gui.OpenedGuis.Remove(this);
+            OnGuiClosed(); OnClosed?.Invoke(); OpenedOrClosed?.Invoke(this, false);
+            return true;
+        }
+        public virtual void Toggle() { if (IsOpened()) TryClose(); else TryOpen(); }
+        public virtual void OnGuiOpened() { }
+        public virtual void OnGuiClosed() { }
+        public virtual void OnRenderGUI(float deltaTime) { }
+        public virtual void OnKeyDown(KeyEvent args) { }
+        public virtual void OnMouseDown(MouseEvent args) { }
+        public virtual bool OnEscapePressed() => TryClose();
+        public virtual void Focus() { }
+        public virtual void Dispose() { }
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in of the game's type Vintagestory.API.Client.IClientNetworkAPI: the client's network.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Client
+{
+    public interface IClientNetworkAPI : INetworkAPI
+    {
+        new IClientNetworkChannel RegisterChannel(string channelName);
+        new IClientNetworkChannel GetChannel(string channelName);
+        void SendBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null);
+        void SendBlockEntityPacket(int x, int y, int z, int packetId, byte[] data = null) => SendBlockEntityPacket(new BlockPos(x, y, z), packetId, data);
+        void SendBlockEntityPacket<T>(BlockPos pos, int packetId, T data) => SendBlockEntityPacket(pos, packetId, SerializerUtil.Serialize(data));
+        void SendEntityPacket(long entityid, int packetId, byte[] data = null);
+        void SendPacketClient(object packetClient) { }
+    }
+}

@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.API.Client.IClientWorldAccessor: the client's world.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Client
+{
+    public interface IClientWorldAccessor : IWorldAccessor
+    {
+        IClientPlayer Player { get; }
+        Dictionary<long, Entity> LoadedEntitiesClient => LoadedEntities;
+        int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int posX, int posY, int posZ, bool flipRb = true) => color;
+    }
+}

@@ -1,0 +1,43 @@
+// Stand-in of the game's type Vintagestory.API.Client.ICoreClientAPI: the client side's API.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Client
+{
+    public interface ICoreClientAPI : ICoreAPI
+    {
+        new IClientWorldAccessor World { get; }
+        new IClientEventAPI Event { get; }
+        new IClientNetworkAPI Network { get; }
+        IGuiAPI Gui { get; }
+        IInputAPI Input { get; }
+        IRenderAPI Render { get; }
+        ISettings Settings { get; }
+        ITesselatorManager TesselatorManager { get; }
+        ITesselatorAPI Tesselator { get; }
+        IBlockTextureAtlasAPI BlockTextureAtlas { get; }
+        IItemTextureAtlasAPI ItemTextureAtlas { get; }
+        IClientWorldAccessor ClientWorld => World;
+        long ElapsedMilliseconds { get; }
+        bool IsGamePaused { get; }
+        bool IsSinglePlayer { get; }
+        bool PlayerReadyFired { get; }
+        void ShowChatMessage(string message);
+        void TriggerIngameError(object sender, string errorCode, string text);
+        void TriggerIngameDiscovery(object sender, string errorCode, string text) => ShowChatMessage(text);
+        void TriggerChatMessage(string message) => ShowChatMessage(message);
+        void SendChatMessage(string message, int groupId, string data = null);
+        void SendChatMessage(string message, string data = null) => SendChatMessage(message, 0, data);
+        void RegisterEntityRendererClass(string className, Type rendererType) { }
+    }
+}

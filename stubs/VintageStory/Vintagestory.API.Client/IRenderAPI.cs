@@ -1,0 +1,26 @@
+// Stand-in of the game's type Vintagestory.API.Client.IRenderAPI: the renderer (a no-op in the stand-in).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Client
+{
+    public interface IRenderAPI
+    {
+        int FrameWidth => 1920;
+        int FrameHeight => 1080;
+        MeshRef UploadMesh(MeshData data) => new MeshRef();
+        MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new MultiTextureMeshRef();
+        void RenderMesh(MeshRef meshRef) { }
+        void RenderMultiTextureMesh(MultiTextureMeshRef meshRef, string textureSampleName = "tex", int textureNumber = 0) { }
+    }
+}

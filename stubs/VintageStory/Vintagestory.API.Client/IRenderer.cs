@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.API.Client.IRenderer: a renderer (not drawn by the stand-in).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Client
+{
+    public interface IRenderer : IDisposable
+    {
+        double RenderOrder { get; }
+        int RenderRange { get; }
+        void OnRenderFrame(float deltaTime, EnumRenderStage stage);
+    }
+}

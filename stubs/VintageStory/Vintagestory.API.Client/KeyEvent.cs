@@ -1,0 +1,25 @@
+// Stand-in of the game's type Vintagestory.API.Client.KeyEvent: a key press.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Client
+{
+    public class KeyEvent
+    {
+        public int KeyCode;
+        public int KeyCode2;
+        public char KeyChar;
+        public bool CtrlPressed, ShiftPressed, AltPressed, CommandPressed;
+        public bool Handled;
+    }
+}

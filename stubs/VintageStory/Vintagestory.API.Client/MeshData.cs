@@ -1,0 +1,41 @@
+// Stand-in of the game's type Vintagestory.API.Client.MeshData: mesh data: vertices are kept, nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Client
+{
+    public class MeshData
+    {
+        public float[] xyz = Array.Empty<float>();
+        public float[] Uv = Array.Empty<float>();
+        public int[] Indices = Array.Empty<int>();
+        public int VerticesCount;
+        public int IndicesCount;
+        public MeshData() { }
+        public MeshData(bool initialiseArrays) { }
+        public MeshData(int capacityVertices, int capacityIndices, bool withNormals = false, bool withUv = true, bool withRgba = true, bool withFlags = true) { }
+        public MeshData Clone() => (MeshData)MemberwiseClone();
+        public void AddMeshData(MeshData data)
+        {
+            if (data == null) return;
+            xyz = xyz.Concat(data.xyz).ToArray(); Uv = Uv.Concat(data.Uv).ToArray();
+            Indices = Indices.Concat(data.Indices.Select(i => i + VerticesCount)).ToArray();
+            VerticesCount += data.VerticesCount; IndicesCount += data.IndicesCount;
+        }
+        public void AddMeshData(MeshData data, float xOffset, float yOffset, float zOffset) => AddMeshData(data?.Clone().Translate(xOffset, yOffset, zOffset));
+        public MeshData Translate(float x, float y, float z) { var a = (float[])xyz.Clone(); for (int i = 0; i + 2 < a.Length; i += 3) { a[i] += x; a[i + 1] += y; a[i + 2] += z; } xyz = a; return this; }
+        public MeshData Translate(Vec3f v) => Translate(v.X, v.Y, v.Z);
+        public MeshData Rotate(Vec3f origin, float radX, float radY, float radZ) => this;
+        public MeshData Scale(Vec3f origin, float x, float y, float z) => this;
+    }
+}

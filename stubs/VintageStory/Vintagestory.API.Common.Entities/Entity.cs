@@ -1,0 +1,69 @@
+// Stand-in of the game's type Vintagestory.API.Common.Entities.Entity: a world entity.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common.Entities
+{
+    public abstract class Entity
+    {
+        public long EntityId;
+        public IWorldAccessor World;
+        public ICoreAPI Api;
+        public EntityProperties Properties = new EntityProperties();
+        public EntityPos Pos = new EntityPos();
+        public EntityPos ServerPos = new EntityPos();
+        public EntityPos SidedPos => World?.Side == EnumAppSide.Client ? Pos : ServerPos;
+        public SyncedTreeAttribute WatchedAttributes = new SyncedTreeAttribute();
+        public ITreeAttribute Attributes = new TreeAttribute();
+        public EnumEntityState State;
+        public bool Alive = true;
+        public Cuboidf CollisionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
+        public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
+        public AssetLocation Code => Properties?.Code;
+        public List<EntityBehavior> SidedProperties_Behaviors => Behaviors;
+        public List<EntityBehavior> Behaviors = new List<EntityBehavior>();
+        public virtual string GetName() => WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name") ?? Code?.ToShortString();
+        public virtual bool IsInteractable => true;
+        public T GetBehavior<T>() where T : EntityBehavior => Behaviors.OfType<T>().FirstOrDefault();
+        public bool HasBehavior<T>() where T : EntityBehavior => GetBehavior<T>() != null;
+        public virtual void Initialize(EntityProperties properties, ICoreAPI api, long InChunkIndex3d)
+        {
+            Properties = properties ?? Properties; Api = api; World = api.World;
+        }
+        public virtual void OnGameTick(float dt) { foreach (var b in Behaviors.ToArray()) b.OnGameTick(dt); }
+        public virtual void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode)
+        {
+            if (mode == EnumInteractMode.Attack) ReceiveDamage(new DamageSource { Source = EnumDamageSource.Entity, SourceEntity = byEntity, Type = EnumDamageType.BluntAttack }, 1);
+            foreach (var b in Behaviors.ToArray()) { EnumHandling h = EnumHandling.PassThrough; b.OnInteract(byEntity, itemslot, hitPosition, mode, ref h); if (h == EnumHandling.PreventSubsequent) break; }
+        }
+        public virtual bool ReceiveDamage(DamageSource damageSource, float damage)
+        {
+            if (!Alive) return false;
+            foreach (var b in Behaviors.ToArray()) b.OnEntityReceiveDamage(damageSource, ref damage);
+            return damage > 0;
+        }
+        public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null)
+        {
+            if (!Alive) return;
+            Alive = false;
+            foreach (var b in Behaviors.ToArray()) b.OnEntityDeath(damageSourceForDeath);
+            World?.DespawnEntity(this, new EntityDespawnData { Reason = reason, DamageSourceForDeath = damageSourceForDeath });
+        }
+        public virtual void OnEntitySpawn() { foreach (var b in Behaviors.ToArray()) b.OnEntitySpawn(); }
+        public virtual void OnEntityDespawn(EntityDespawnData despawn) { foreach (var b in Behaviors.ToArray()) b.OnEntityDespawn(despawn); }
+        public virtual void TeleportTo(Vec3d position) { Pos.SetPos(position); ServerPos.SetPos(position); }
+        public virtual void TeleportTo(BlockPos position) => TeleportTo(position.ToVec3d());
+        public virtual void TeleportToDouble(double x, double y, double z, Action onTeleported = null) { TeleportTo(new Vec3d(x, y, z)); onTeleported?.Invoke(); }
+        public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer) => Array.Empty<ItemStack>();
+    }
+}

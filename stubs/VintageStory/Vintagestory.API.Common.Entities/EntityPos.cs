@@ -1,0 +1,41 @@
+// Stand-in of the game's type Vintagestory.API.Common.Entities.EntityPos: an entity's position and orientation.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common.Entities
+{
+    public class EntityPos
+    {
+        public double X, Y, Z;
+        public float Yaw, Pitch, Roll, HeadYaw, HeadPitch;
+        public int Dimension;
+        public Vec3d Motion = new Vec3d();
+        public EntityPos() { }
+        public EntityPos(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public Vec3d XYZ => new Vec3d(X, Y, Z);
+        public Vec3f XYZFloat => new Vec3f((float)X, (float)Y, (float)Z);
+        public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z), Dimension);
+        public int XInt => (int)Math.Floor(X); public int YInt => (int)Math.Floor(Y); public int ZInt => (int)Math.Floor(Z);
+        public EntityPos SetPos(double x, double y, double z) { X = x; Y = y; Z = z; return this; }
+        public EntityPos SetPos(Vec3d p) => SetPos(p.X, p.Y, p.Z);
+        public EntityPos SetPos(BlockPos p) => SetPos(p.X, p.Y, p.Z);
+        public EntityPos Copy() { var p = (EntityPos)MemberwiseClone(); p.Motion = Motion.Clone(); return p; }
+        public void SetFrom(EntityPos o) { X = o.X; Y = o.Y; Z = o.Z; Yaw = o.Yaw; Pitch = o.Pitch; Roll = o.Roll; Dimension = o.Dimension; }
+        public double DistanceTo(Vec3d v) => XYZ.DistanceTo(v);
+        public double DistanceTo(EntityPos p) => XYZ.DistanceTo(p.XYZ);
+        public double SquareDistanceTo(Vec3d v) => XYZ.SquareDistanceTo(v);
+        public double SquareDistanceTo(double x, double y, double z) => XYZ.SquareDistanceTo(x, y, z);
+        public bool InRangeOf(Vec3d v, float horRangeSq, float vertRange) => XYZ.HorizontalSquareDistanceTo(v) <= horRangeSq && Math.Abs(Y - v.Y) <= vertRange;
+        public Vec3f GetViewVector() { float cp = (float)Math.Cos(Pitch); return new Vec3f(-cp * (float)Math.Sin(Yaw), (float)Math.Sin(Pitch), -cp * (float)Math.Cos(Yaw)); }
+    }
+}

@@ -1,0 +1,25 @@
+// Stand-in of the game's type Vintagestory.API.Common.Entities.EntityProperties: an entity type.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common.Entities
+{
+    public class EntityProperties
+    {
+        public AssetLocation Code;
+        public string Class;
+        public JsonObject Attributes;
+        public EnumHabitat Habitat;
+        public List<JsonObject> BehaviorsAsJsonObj = new List<JsonObject>();
+    }
+}

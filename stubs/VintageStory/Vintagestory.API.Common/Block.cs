@@ -1,0 +1,108 @@
+// Stand-in of the game's type Vintagestory.API.Common.Block: a block type; its interaction and placement hooks hand on to the world.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public class Block : CollectibleObject
+    {
+        public int BlockId;
+        public override int Id => BlockId;
+        public override EnumItemClass ItemClass => EnumItemClass.Block;
+        public string EntityClass;
+        public CompositeShape Shape = new CompositeShape();
+        public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
+        public Cuboidf[] SelectionBoxes = { Cuboidf.Default() };
+        public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
+        public int Replaceable;
+        public float Resistance = 1;
+        public int LightAbsorption;
+        public byte[] LightHsv = new byte[3];
+        public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
+        public BlockEntityBehaviorType[] BlockEntityBehaviors = Array.Empty<BlockEntityBehaviorType>();
+        public bool IsLiquid() => false;
+        public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
+        {
+            BlockPos target = blockSel.Position;
+            var pos = byPlayer?.Entity?.Pos;
+            double dx = pos == null ? 0 : pos.X - (target.X + blockSel.HitPosition.X);
+            double dz = pos == null ? 1 : pos.Z - (target.Z + blockSel.HitPosition.Z);
+            float angle = (float)Math.Atan2(dx, dz);
+            var hor = BlockFacing.HorizontalFromAngle(angle);
+            var ver = blockSel.Face == BlockFacing.DOWN ? BlockFacing.DOWN : BlockFacing.UP;
+            return new[] { hor, ver };
+        }
+        public T GetBlockEntity<T>(BlockPos pos) where T : BlockEntity => api.World.BlockAccessor.GetBlockEntity(pos) as T;
+        public T GetBehavior<T>() where T : BlockBehavior => BlockBehaviors.OfType<T>().FirstOrDefault();
+        public virtual bool CanPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref string failureCode)
+        {
+            var existing = world.BlockAccessor.GetBlock(blockSel.Position);
+            if (existing.BlockId != 0 && existing.Replaceable < 6000) { failureCode = "notreplaceable"; return false; }
+            return world.Claims.TryAccess(byPlayer, blockSel.Position, EnumBlockAccessFlags.BuildOrBreak) || (failureCode = "claimed") == null;
+        }
+        public virtual bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel, ref string failureCode)
+        {
+            if (!CanPlaceBlock(world, byPlayer, blockSel, ref failureCode)) return false;
+            return DoPlaceBlock(world, byPlayer, blockSel, itemstack);
+        }
+        public virtual bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack)
+        {
+            world.BlockAccessor.SetBlock(BlockId, blockSel.Position, byItemStack);
+            return true;
+        }
+        public virtual void OnBlockPlaced(IWorldAccessor world, BlockPos blockPos, ItemStack byItemStack = null)
+        {
+            if (EntityClass != null) world.BlockAccessor.SpawnBlockEntity(EntityClass, blockPos, byItemStack);
+        }
+        public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
+        {
+            if (world.Side == EnumAppSide.Server && byPlayer?.WorldData.CurrentGameMode != EnumGameMode.Creative)
+                foreach (var drop in GetDrops(world, pos, byPlayer, dropQuantityMultiplier) ?? Array.Empty<ItemStack>())
+                    world.SpawnItemEntity(drop, pos.ToVec3d().Add(0.5, 0.5, 0.5));
+            world.BlockAccessor.SetBlock(0, pos);
+        }
+        public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos)
+        {
+            world.BlockAccessor.GetBlockEntity(pos)?.OnBlockRemoved();
+            world.BlockAccessor.RemoveBlockEntity(pos);
+        }
+        public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => new[] { new ItemStack(this) };
+        public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos) => new ItemStack(this);
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            bool preventDefault = false;
+            foreach (var b in BlockBehaviors)
+            {
+                EnumHandling h = EnumHandling.PassThrough;
+                bool r = b.OnBlockInteractStart(world, byPlayer, blockSel, ref h);
+                if (h != EnumHandling.PassThrough) { preventDefault = true; if (h == EnumHandling.PreventSubsequent) return r; }
+            }
+            return preventDefault;
+        }
+        public virtual bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
+        public virtual void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) { }
+        public virtual bool OnBlockInteractCancel(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, EnumItemUseCancelReason cancelReason) => true;
+        public virtual void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibpos) { }
+        public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
+        public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => SelectionBoxes;
+        public virtual Cuboidf[] GetParticleCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
+        public virtual void PerformSnowLevelUpdate(IBlockAccessor blockAccessor, BlockPos pos, Block newBlock, float snowLevel) { }
+        public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
+        {
+            var sb = new System.Text.StringBuilder();
+            world.BlockAccessor.GetBlockEntity(pos)?.GetBlockInfo(forPlayer, sb);
+            return sb.ToString();
+        }
+        public virtual string GetPlacedBlockName(IWorldAccessor world, BlockPos pos) => GetHeldItemName(new ItemStack(this));
+    }
+}

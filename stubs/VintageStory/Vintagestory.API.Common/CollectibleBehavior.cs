@@ -1,0 +1,26 @@
+// Stand-in of the game's type Vintagestory.API.Common.CollectibleBehavior: a behaviour attached to a block or item.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public abstract class CollectibleBehavior
+    {
+        public CollectibleObject collObj;
+        public string propertiesAtString;
+        protected CollectibleBehavior(CollectibleObject collObj) { this.collObj = collObj; }
+        public virtual void Initialize(JsonObject properties) { }
+        public virtual void OnLoaded(ICoreAPI api) { }
+        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling) { }
+    }
+}

@@ -1,0 +1,77 @@
+// Stand-in of the game's type Vintagestory.API.Common.CollectibleObject: the base of blocks and items.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public abstract class CollectibleObject
+    {
+        public ICoreAPI api;
+        public AssetLocation Code;
+        public string Class;
+        public JsonObject Attributes;
+        public int MaxStackSize = 64;
+        public int Durability;
+        public EnumTool? Tool;
+        public string[] VariantGroups;
+        public OrderedDictionary<string, string> Variant = new OrderedDictionary<string, string>();
+        public CollectibleBehavior[] CollectibleBehaviors = Array.Empty<CollectibleBehavior>();
+        public abstract int Id { get; }
+        public abstract EnumItemClass ItemClass { get; }
+        public bool IsMissing { get; set; }
+        public string FirstCodePart(int partsToSkip = 0) { var p = Code?.Path.Split('-'); return p != null && p.Length > partsToSkip ? p[partsToSkip] : null; }
+        public string LastCodePart(int partsToSkip = 0) { var p = Code?.Path.Split('-'); return p != null && p.Length > partsToSkip ? p[p.Length - 1 - partsToSkip] : null; }
+        public string CodeEndWithoutParts(int partsToRemove) { var p = Code.Path.Split('-'); return string.Join("-", p.Take(Math.Max(0, p.Length - partsToRemove))); }
+        public AssetLocation CodeWithVariant(string type, string value)
+        {
+            var v = new OrderedDictionary<string, string>(Variant); v[type] = value;
+            return new AssetLocation(Code.Domain, FirstCodePart() + "-" + string.Join("-", v.Values));
+        }
+        public AssetLocation CodeWithParts(params string[] parts) { var p = Code.Path.Split('-'); return new AssetLocation(Code.Domain, string.Join("-", p.Take(p.Length - parts.Length).Concat(parts))); }
+        public AssetLocation CodeWithPath(string path) => Code.CopyWithPath(path);
+        public bool WildCardMatch(AssetLocation pattern) => pattern.WildCardMatch(Code);
+        public bool WildCardMatch(string pattern) => new AssetLocation(pattern).WildCardMatch(Code);
+        public T GetCollectibleBehavior<T>(bool withInheritance) where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault(b => withInheritance || b.GetType() == typeof(T));
+        public T GetBehavior<T>() where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
+        public bool HasBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => GetCollectibleBehavior<T>(withInheritance) != null;
+        public virtual void OnLoaded(ICoreAPI api) { this.api = api; foreach (var b in CollectibleBehaviors) b.OnLoaded(api); }
+        public virtual void OnUnloaded(ICoreAPI api) { }
+        public virtual string GetHeldItemName(ItemStack itemStack) => Lang.GetMatching(Code?.Domain + ":" + ItemClass.ToString().ToLowerInvariant() + "-" + Code?.Path);
+        public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
+        public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
+        public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));
+        public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount = 1)
+        {
+            var stack = itemslot.Itemstack; if (stack == null || GetMaxDurability(stack) <= 0) return;
+            int left = GetRemainingDurability(stack) - amount;
+            stack.Attributes.SetInt("durability", Math.Max(0, left));
+            if (left <= 0) itemslot.Itemstack = null;
+            itemslot.MarkDirty();
+        }
+        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
+        {
+            EnumHandHandling bhHandling = EnumHandHandling.NotHandled;
+            foreach (var b in CollectibleBehaviors)
+            {
+                EnumHandling h = EnumHandling.PassThrough;
+                b.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref bhHandling, ref h);
+                if (h == EnumHandling.PreventSubsequent) break;
+            }
+            if (bhHandling != EnumHandHandling.NotHandled) handling = bhHandling;
+        }
+        public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
+        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
+        public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling) { }
+        public override string ToString() => Code?.ToString();
+    }
+}

@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.API.Common.DummySlot: a slot outside any inventory.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public class DummySlot : ItemSlot
+    {
+        public DummySlot() : base(null) { }
+        public DummySlot(ItemStack stack) : base(null) { itemstack = stack; }
+        public DummySlot(ItemStack stack, InventoryBase inv) : base(inv) { itemstack = stack; }
+    }
+}

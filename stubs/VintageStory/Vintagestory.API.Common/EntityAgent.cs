@@ -1,0 +1,27 @@
+// Stand-in of the game's type Vintagestory.API.Common.EntityAgent: an entity that acts: controls and held slots.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public class EntityAgent : Entity
+    {
+        public EntityControls Controls = new EntityControls();
+        public EntityControls ServerControls => Controls;
+        public virtual ItemSlot RightHandItemSlot { get; set; }
+        public virtual ItemSlot LeftHandItemSlot { get; set; }
+        public virtual ItemSlot ActiveHandItemSlot => RightHandItemSlot;
+        public virtual IInventory GearInventory => null;
+        public virtual bool TryGiveItemStack(ItemStack itemstack) => false;
+    }
+}

@@ -1,0 +1,26 @@
+// Stand-in of the game's type Vintagestory.API.Common.EntityPlayer: the entity of a player.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public class EntityPlayer : EntityAgent
+    {
+        public string PlayerUID;
+        public IPlayer Player => World?.PlayerByUid(PlayerUID);
+        public override ItemSlot RightHandItemSlot { get => Player?.InventoryManager.ActiveHotbarSlot; set { } }
+        public override ItemSlot LeftHandItemSlot { get => Player?.InventoryManager.OffhandHotbarSlot; set { } }
+        public override string GetName() => Player?.PlayerName;
+        public override bool TryGiveItemStack(ItemStack itemstack) => Player?.InventoryManager.TryGiveItemstack(itemstack) ?? false;
+    }
+}

@@ -1,0 +1,50 @@
+// Stand-in of the game's type Vintagestory.API.Common.IBlockAccessor: reads and writes the blocks of a world.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public interface IBlockAccessor
+    {
+        int MapSizeX { get; }
+        int MapSizeY { get; }
+        int MapSizeZ { get; }
+        int ChunkSize => 32;
+        Block GetBlock(BlockPos pos);
+        Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
+        Block GetBlock(int x, int y, int z) => GetBlock(new BlockPos(x, y, z));
+        Block GetBlock(int x, int y, int z, int layer) => GetBlock(new BlockPos(x, y, z));
+        Block GetBlock(int blockId);
+        Block GetBlock(AssetLocation code);
+        Block GetMostSolidBlock(BlockPos pos) => GetBlock(pos);
+        int GetBlockId(BlockPos pos) => GetBlock(pos).BlockId;
+        void SetBlock(int blockId, BlockPos pos);
+        void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack);
+        void ExchangeBlock(int blockId, BlockPos pos);
+        void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1);
+        BlockEntity GetBlockEntity(BlockPos pos);
+        T GetBlockEntity<T>(BlockPos pos) where T : BlockEntity => GetBlockEntity(pos) as T;
+        void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null);
+        void RemoveBlockEntity(BlockPos position);
+        void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null);
+        void MarkBlockEntityDirty(BlockPos pos);
+        void MarkBlockModified(BlockPos pos) { }
+        void TriggerNeighbourBlockUpdate(BlockPos pos);
+        bool IsValidPos(BlockPos pos) => pos.Y >= 0 && pos.Y < MapSizeY;
+        void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false)
+        {
+            for (int x = minPos.X; x <= maxPos.X; x++) for (int y = minPos.Y; y <= maxPos.Y; y++) for (int z = minPos.Z; z <= maxPos.Z; z++)
+                onBlock(GetBlock(new BlockPos(x, y, z)), x, y, z);
+        }
+    }
+}

@@ -1,0 +1,30 @@
+// Stand-in of the game's type Vintagestory.API.Common.IGameCalendar: the world's calendar, driven by the host's ticks.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public interface IGameCalendar
+    {
+        double TotalHours { get; }
+        double TotalDays { get; }
+        float HourOfDay { get; }
+        int DayOfYear { get; }
+        int Year { get; }
+        int Month { get; }
+        int DaysPerYear { get; }
+        float HoursPerDay { get; }
+        float SpeedOfTime { get; }
+        EnumSeason GetSeason(BlockPos pos);
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in of the game's type Vintagestory.API.Common.IPlayerInventoryManager: a player's inventories.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public interface IPlayerInventoryManager
+    {
+        ItemSlot ActiveHotbarSlot { get; }
+        int ActiveHotbarSlotNumber { get; set; }
+        ItemSlot OffhandHotbarSlot { get; }
+        Dictionary<string, IInventory> Inventories { get; }
+        IInventory GetOwnInventory(string className);
+        IInventory GetHotbarInventory();
+        bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+    }
+}

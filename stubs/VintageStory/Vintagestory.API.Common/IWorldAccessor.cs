@@ -1,0 +1,71 @@
+// Stand-in of the game's type Vintagestory.API.Common.IWorldAccessor: the world as a side sees it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public interface IWorldAccessor
+    {
+        EnumAppSide Side { get; }
+        ICoreAPI Api { get; }
+        ILogger Logger { get; }
+        IBlockAccessor BlockAccessor { get; }
+        IList<Block> Blocks { get; }
+        IList<Item> Items { get; }
+        List<CollectibleObject> Collectibles { get; }
+        List<EntityProperties> EntityTypes { get; }
+        ITreeAttribute Config { get; }
+        Random Rand { get; }
+        long ElapsedMilliseconds { get; }
+        IGameCalendar Calendar { get; }
+        ILandClaimAPI Claims { get; }
+        IClassRegistryAPI ClassRegistry { get; }
+        IPlayer[] AllOnlinePlayers { get; }
+        IPlayer[] AllPlayers { get; }
+        EntityPos DefaultSpawnPosition { get; }
+        Dictionary<long, Entity> LoadedEntities { get; }
+        IPlayer PlayerByUid(string playerUid);
+        Block GetBlock(int blockId);
+        Block GetBlock(AssetLocation code);
+        Item GetItem(int itemId);
+        Item GetItem(AssetLocation code);
+        CollectibleObject GetCollectible(AssetLocation code) => (CollectibleObject)GetBlock(code) ?? GetItem(code);
+        EntityProperties GetEntityType(AssetLocation code);
+        Block[] SearchBlocks(AssetLocation wildcard);
+        Item[] SearchItems(AssetLocation wildcard);
+        Entity GetEntityById(long entityId);
+        Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+        Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
+            => GetEntitiesAround(position, horRange, vertRange, matches).OrderBy(e => e.Pos.SquareDistanceTo(position)).FirstOrDefault();
+        IPlayer NearestPlayer(double x, double y, double z) => AllOnlinePlayers.Where(p => p.Entity != null).OrderBy(p => p.Entity.Pos.SquareDistanceTo(x, y, z)).FirstOrDefault();
+        void SpawnEntity(Entity entity);
+        Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        Entity SpawnItemEntity(ItemStack itemstack, BlockPos pos, Vec3d velocity = null) => SpawnItemEntity(itemstack, pos.ToVec3d().Add(0.5, 0.5, 0.5), velocity);
+        void DespawnEntity(Entity entity, EntityDespawnData reason);
+        long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
+        long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
+        void UnregisterGameTickListener(long listenerId);
+        void UnregisterCallback(long listenerId);
+        // Sounds and particles are not played by the stand-in.
+        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) { }
+        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer, float pitch, float range = 32, float volume = 1) { }
+        void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) { }
+        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) { }
+        void PlaySoundAt(AssetLocation location, IPlayer atPlayer, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) { }
+        void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1) { }
+        void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null) { }
+        void SpawnParticles(float quantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength, float gravityEffect, float scale = 1, EnumParticleModel model = EnumParticleModel.Quad, IPlayer dualCallByPlayer = null) { }
+        void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null) { }
+        void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null) { }
+    }
+}

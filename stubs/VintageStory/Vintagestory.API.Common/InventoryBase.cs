@@ -1,0 +1,44 @@
+// Stand-in of the game's type Vintagestory.API.Common.InventoryBase: an inventory of slots.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public abstract class InventoryBase : IInventory
+    {
+        public ICoreAPI Api;
+        public string InventoryID { get; set; }
+        public string className;
+        public string instanceID;
+        public event Action<int> SlotModified;
+        protected InventoryBase(string className, string instanceID, ICoreAPI api) { this.className = className; this.instanceID = instanceID; InventoryID = className + "-" + instanceID; Api = api; }
+        protected InventoryBase(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; var i = inventoryID?.IndexOf('-') ?? -1; className = i > 0 ? inventoryID.Substring(0, i) : inventoryID; instanceID = i > 0 ? inventoryID.Substring(i + 1) : null; }
+        public abstract int Count { get; }
+        public abstract ItemSlot this[int slotId] { get; set; }
+        public virtual bool Empty => this.All(s => s.Empty);
+        public virtual void LateInitialize(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; }
+        public int GetSlotId(ItemSlot slot) { for (int i = 0; i < Count; i++) if (this[i] == slot) return i; return -1; }
+        public virtual void DidModifyItemSlot(ItemSlot slot, ItemStack extractedStack = null) { OnItemSlotModified(slot); SlotModified?.Invoke(GetSlotId(slot)); }
+        public virtual void OnItemSlotModified(ItemSlot slot) { }
+        public virtual void MarkSlotDirty(int slotId) => DidModifyItemSlot(this[slotId]);
+        public abstract void FromTreeAttributes(ITreeAttribute tree);
+        public abstract void ToTreeAttributes(ITreeAttribute tree);
+        public virtual void ResolveBlocksOrItems() { foreach (var s in this) if (s.Itemstack != null && !s.Itemstack.ResolveBlockOrItem(Api.World)) s.Itemstack = null; }
+        public virtual void DropAll(Vec3d pos, int maxStackSize = 0)
+        {
+            foreach (var s in this) if (!s.Empty) { Api.World.SpawnItemEntity(s.Itemstack, pos); s.Itemstack = null; s.MarkDirty(); }
+        }
+        public IEnumerator<ItemSlot> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}

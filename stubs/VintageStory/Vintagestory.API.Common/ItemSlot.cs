@@ -1,0 +1,62 @@
+// Stand-in of the game's type Vintagestory.API.Common.ItemSlot: one slot of an inventory.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public class ItemSlot
+    {
+        protected ItemStack itemstack;
+        public InventoryBase Inventory { get; protected set; }
+        public virtual ItemStack Itemstack { get => itemstack; set => itemstack = value; }
+        public int StackSize => itemstack?.StackSize ?? 0;
+        public virtual bool Empty => itemstack == null || itemstack.StackSize <= 0;
+        public virtual int MaxSlotStackSize { get; set; } = 999999;
+        public ItemSlot(InventoryBase inventory) { Inventory = inventory; }
+        public virtual bool CanHold(ItemSlot sourceSlot) => true;
+        public virtual bool CanTake() => true;
+        public virtual bool CanTakeFrom(ItemSlot sourceSlot, EnumMergePriority priority = EnumMergePriority.AutoMerge) => CanHold(sourceSlot);
+        public virtual ItemStack TakeOutWhole() { var s = itemstack; itemstack = null; MarkDirty(); return s; }
+        public virtual ItemStack TakeOut(int quantity)
+        {
+            if (itemstack == null) return null;
+            if (quantity >= itemstack.StackSize) return TakeOutWhole();
+            var split = itemstack.Clone(); split.StackSize = quantity; itemstack.StackSize -= quantity; MarkDirty();
+            return split;
+        }
+        public virtual int TryPutInto(IWorldAccessor world, ItemSlot sinkSlot, int quantity = 1)
+        {
+            var op = new ItemStackMoveOperation(world, EnumMouseButton.Left, 0, EnumMergePriority.AutoMerge, quantity);
+            return TryPutInto(sinkSlot, ref op);
+        }
+        public virtual int TryPutInto(ItemSlot sinkSlot, ref ItemStackMoveOperation op)
+        {
+            if (Empty || !sinkSlot.CanTakeFrom(this)) return 0;
+            int max = sinkSlot.MaxSlotStackSize;
+            if (sinkSlot.Empty)
+            {
+                int n = Math.Min(Math.Min(op.RequestedQuantity, itemstack.StackSize), max);
+                sinkSlot.Itemstack = TakeOut(n); sinkSlot.MarkDirty(); op.MovedQuantity = n; return n;
+            }
+            if (!sinkSlot.Itemstack.Equals(op.World, itemstack)) return 0;
+            int room = Math.Min(max, sinkSlot.Itemstack.Collectible.MaxStackSize) - sinkSlot.StackSize;
+            int moved = Math.Max(0, Math.Min(room, Math.Min(op.RequestedQuantity, itemstack.StackSize)));
+            sinkSlot.Itemstack.StackSize += moved; itemstack.StackSize -= moved;
+            if (itemstack.StackSize <= 0) itemstack = null;
+            MarkDirty(); sinkSlot.MarkDirty(); op.MovedQuantity = moved;
+            return moved;
+        }
+        public virtual void MarkDirty() { Inventory?.DidModifyItemSlot(this); }
+        public override string ToString() => itemstack?.ToString() ?? "empty";
+    }
+}

@@ -1,0 +1,29 @@
+// Stand-in of the game's type Vintagestory.API.Common.Shape: a loaded shape.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public class Shape
+    {
+        public ShapeElement[] Elements = Array.Empty<ShapeElement>();
+        public Dictionary<string, AssetLocation> Textures = new Dictionary<string, AssetLocation>();
+        public int TextureWidth = 16, TextureHeight = 16;
+        public Shape Clone() => (Shape)MemberwiseClone();
+        public static Shape TryGet(ICoreAPI api, AssetLocation shapePath)
+        {
+            var asset = api.Assets.TryGet(shapePath.Clone().WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json"));
+            return asset?.ToObject<Shape>();
+        }
+    }
+}

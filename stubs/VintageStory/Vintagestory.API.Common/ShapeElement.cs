@@ -1,0 +1,25 @@
+// Stand-in of the game's type Vintagestory.API.Common.ShapeElement: one element of a shape.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Common
+{
+    public class ShapeElement
+    {
+        public string Name;
+        public double[] From = new double[3];
+        public double[] To = new double[3];
+        public ShapeElement[] Children;
+        public ShapeElement ParentElement;
+    }
+}

@@ -1,0 +1,39 @@
+// Stand-in of the game's type Vintagestory.API.Config.GlobalConstants: game constants.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Config
+{
+    public static class GlobalConstants
+    {
+        public const string DefaultDomain = "game";
+        public const int ChunkSize = 32;
+        public const float PhysicsFrameTime = 1 / 30f;
+        public const int MaxWorldSizeXZ = 1024000000;
+        public static string CurrentLangCode = "en";
+        public const string playerPrivilegeGroupName = "player";
+        public const int GeneralChatGroup = 0;
+        public const int AllChatGroups = -1;
+        public const int ServerInfoChatGroup = -2;
+        public const int DamageLogChatGroup = -5;
+        public const int InfoLogChatGroup = -6;
+        public const string WorldSaveExtension = ".vcdbs";
+        public const string hotBarInvClassName = "hotbar";
+        public const string backpackInvClassName = "backpack";
+        public const string characterInvClassName = "character";
+        public const string creativeInvClassName = "creative";
+        public const string craftingInvClassName = "craftinggrid";
+        public const string groundInvClassName = "ground";
+        public const string mousecursorInvClassName = "mouse";
+    }
+}

@@ -1,0 +1,22 @@
+// Stand-in of the game's type Vintagestory.API.Datastructures.BoolAttribute: an attribute holding one bool.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Datastructures
+{
+    public class BoolAttribute : ScalarAttribute<bool>
+    {
+        public BoolAttribute() { }
+        public BoolAttribute(bool value) : base(value) { }
+    }
+}

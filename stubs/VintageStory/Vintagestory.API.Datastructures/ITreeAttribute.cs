@@ -1,0 +1,44 @@
+// Stand-in of the game's type Vintagestory.API.Datastructures.ITreeAttribute: a keyed attribute tree.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Datastructures
+{
+    public interface ITreeAttribute : IAttribute, IEnumerable<KeyValuePair<string, IAttribute>>
+    {
+        IAttribute this[string key] { get; set; }
+        int Count { get; }
+        IAttribute[] Values { get; }
+        string[] Keys { get; }
+        bool HasAttribute(string key);
+        bool TryGetAttribute(string key, out IAttribute value);
+        void RemoveAttribute(string key);
+        void SetInt(string key, int value); int GetInt(string key, int defaultValue = 0); int? TryGetInt(string key);
+        void SetLong(string key, long value); long GetLong(string key, long defaultValue = 0); long? TryGetLong(string key);
+        void SetFloat(string key, float value); float GetFloat(string key, float defaultValue = 0); float? TryGetFloat(string key);
+        void SetDouble(string key, double value); double GetDouble(string key, double defaultValue = 0); double? TryGetDouble(string key);
+        void SetBool(string key, bool value); bool GetBool(string key, bool defaultValue = false); bool? TryGetBool(string key);
+        void SetString(string key, string value); string GetString(string key, string defaultValue = null);
+        void SetBytes(string key, byte[] value); byte[] GetBytes(string key, byte[] defaultValue = null);
+        void SetStringArray(string key, string[] value); string[] GetStringArray(string key, string[] defaultValue = null);
+        void SetItemstack(string key, ItemStack stack); ItemStack GetItemstack(string key, ItemStack defaultValue = null);
+        void SetBlockPos(string key, BlockPos pos); BlockPos GetBlockPos(string key, BlockPos defaultValue = null);
+        void SetVec3i(string key, Vec3i v); Vec3i GetVec3i(string key, Vec3i defaultValue = null);
+        ITreeAttribute GetTreeAttribute(string key);
+        ITreeAttribute GetOrAddTreeAttribute(string key);
+        new ITreeAttribute Clone();
+        void MergeTree(ITreeAttribute tree);
+        byte[] ToBytes();
+        string ToJsonToken();
+    }
+}

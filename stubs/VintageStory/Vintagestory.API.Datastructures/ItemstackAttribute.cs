@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.API.Datastructures.ItemstackAttribute: an attribute holding an item stack.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Datastructures
+{
+    public class ItemstackAttribute : ScalarAttribute<ItemStack>
+    {
+        public ItemstackAttribute() { }
+        public ItemstackAttribute(ItemStack value) : base(value) { }
+        public override IAttribute Clone() => new ItemstackAttribute(value?.Clone());
+    }
+}

@@ -1,0 +1,40 @@
+// Stand-in of the game's type Vintagestory.API.Server.IServerEventAPI: the server's events.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Server
+{
+    public interface IServerEventAPI : IEventAPI
+    {
+        event PlayerDelegate PlayerJoin;
+        event PlayerDelegate PlayerNowPlaying;
+        event PlayerDelegate PlayerLeave;
+        event PlayerDelegate PlayerDisconnect;
+        event PlayerDelegate PlayerCreate;
+        event PlayerDelegate PlayerRespawn;
+        event PlayerDeathDelegate PlayerDeath;
+        event Action GameWorldSave;
+        event Action SaveGameLoaded;
+        event Action SaveGameCreated;
+        event EntityDeathDelegate OnEntityDeath;
+        event EntityDelegate OnEntitySpawn;
+        event EntityDespawnDelegate OnEntityDespawn;
+        event BlockPlacedDelegate DidPlaceBlock;
+        event BlockBrokenDelegate DidBreakBlock;
+        event BlockUsedDelegate DidUseBlock;
+        event PlayerChatDelegate PlayerChat;
+        event OnInteractDelegate OnPlayerInteractEntity;
+        void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
+        void Timer(Action handler, double interval);
+    }
+}

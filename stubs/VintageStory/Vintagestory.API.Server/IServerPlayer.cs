@@ -1,0 +1,35 @@
+// Stand-in of the game's type Vintagestory.API.Server.IServerPlayer: a player on the server.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Server
+{
+    public interface IServerPlayer : IPlayer
+    {
+        EnumClientState ConnectionState { get; }
+        string IpAddress { get; }
+        string LanguageCode { get; }
+        int Ping => 0;
+        IServerPlayerData ServerData { get; }
+        void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
+        void SendIngameError(string code, string message = null, params object[] langparams);
+        void SendLocalisedMessage(int groupId, string message, params object[] args) => SendMessage(groupId, Lang.Get(message, args), EnumChatType.Notification);
+        void Disconnect(string message = null);
+        void SetModdata(string key, byte[] data);
+        byte[] GetModdata(string key);
+        void RemoveModdata(string key) => SetModdata(key, null);
+        void SetRole(string roleCode) { }
+        void BroadcastPlayerData(bool sendInventory = false) { }
+        void MarkInventoryDirty() { }
+    }
+}

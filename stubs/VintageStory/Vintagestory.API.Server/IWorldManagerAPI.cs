@@ -1,0 +1,26 @@
+// Stand-in of the game's type Vintagestory.API.Server.IWorldManagerAPI: the server's world manager.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.API.Server
+{
+    public interface IWorldManagerAPI
+    {
+        int MapSizeX { get; }
+        int MapSizeY { get; }
+        int MapSizeZ { get; }
+        int ChunkSize => 32;
+        ISaveGame SaveGame { get; }
+        string CurrentWorldName => SaveGame?.WorldName;
+    }
+}

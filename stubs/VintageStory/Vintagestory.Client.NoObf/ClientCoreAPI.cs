@@ -1,0 +1,63 @@
+// Stand-in of the game's type Vintagestory.Client.NoObf.ClientCoreAPI: the client side's mod API; GUI, input and settings are kept in memory, rendering does nothing.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.Client.NoObf
+{
+    public class ClientCoreAPI : Vintagestory.Common.CoreAPIBase, ICoreClientAPI, IGuiAPI, IInputAPI, ISettings,
+        IRenderAPI, ITesselatorManager, ITesselatorAPI, IBlockTextureAtlasAPI, IItemTextureAtlasAPI
+    {
+        public ClientMain Main;
+        public ClientNetworkAPI NetworkNative;
+        public static event Action<string> OnChatShown;
+        public override EnumAppSide Side => EnumAppSide.Client;
+        public override INetworkAPI Network => NetworkNative;
+        IClientNetworkAPI ICoreClientAPI.Network => NetworkNative;
+        IClientWorldAccessor ICoreClientAPI.World => Main;
+        IClientEventAPI ICoreClientAPI.Event => (ClientEventManager)EventNative;
+        public IGuiAPI Gui => this;
+        public IInputAPI Input => this;
+        public IRenderAPI Render => this;
+        public ISettings Settings => this;
+        public ITesselatorManager TesselatorManager => this;
+        public ITesselatorAPI Tesselator => this;
+        public IBlockTextureAtlasAPI BlockTextureAtlas => this;
+        public IItemTextureAtlasAPI ItemTextureAtlas => this;
+        public long ElapsedMilliseconds => Main.ElapsedMilliseconds;
+        public bool IsGamePaused => false;
+        public bool IsSinglePlayer => true;
+        public bool PlayerReadyFired => true;
+        public void ShowChatMessage(string message) { OnChatShown?.Invoke(message); ((ClientEventManager)EventNative).TriggerChatMessage(0, message, EnumChatType.Notification, null); }
+        public void TriggerIngameError(object sender, string errorCode, string text) => OnChatShown?.Invoke("[error " + errorCode + "] " + text);
+        public void SendChatMessage(string message, int groupId, string data = null) => Main.Connection.SendToServer(() => Main.Connection.Server.ServerApi.Logger.Chat("{0}: {1}", Main.Player.PlayerName, message));
+        // IGuiAPI
+        public List<GuiDialog> OpenedGuis { get; } = new List<GuiDialog>();
+        public List<GuiDialog> LoadedGuis { get; } = new List<GuiDialog>();
+        public void RegisterDialog(params GuiDialog[] dialogs) => LoadedGuis.AddRange(dialogs);
+        // IInputAPI
+        public OrderedDictionary<string, HotKey> HotKeys { get; } = new OrderedDictionary<string, HotKey>();
+        public bool[] KeyboardKeyState { get; } = new bool[512];
+        public void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false)
+        {
+            var map = new KeyCombination { KeyCode = (int)key, Alt = altPressed, Ctrl = ctrlPressed, Shift = shiftPressed };
+            HotKeys[hotkeyCode] = new HotKey { Code = hotkeyCode, Name = name, DefaultMapping = map, CurrentMapping = map.Clone(), KeyCombinationType = type };
+        }
+        public void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler) { if (HotKeys.TryGetValue(hotkeyCode, out var hk)) hk.Handler = handler; }
+        public HotKey GetHotKeyByCode(string toggleKeyCombinationCode) => toggleKeyCombinationCode != null && HotKeys.TryGetValue(toggleKeyCombinationCode, out var hk) ? hk : null;
+        // ISettings
+        public ISettingsClass<bool> Bool { get; } = new ClientSettingsClass<bool>();
+        public ISettingsClass<int> Int { get; } = new ClientSettingsClass<int>();
+        public ISettingsClass<float> Float { get; } = new ClientSettingsClass<float>();
+        public ISettingsClass<string> String { get; } = new ClientSettingsClass<string>();
+    }
+}

@@ -1,0 +1,70 @@
+// Stand-in of the game's type Vintagestory.Client.NoObf.ClientMain: the client's world: it mirrors the server's blocks, block entities and entities, and shows what the player is sent.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.Client.NoObf
+{
+    public class ClientMain : Vintagestory.Common.GameWorld, IClientWorldAccessor
+    {
+        public ClientCoreAPI Api => (ClientCoreAPI)base.Api;
+        public Vintagestory.Common.LocalConnection Connection;
+        public ClientPlayer PlayerNative;
+        public IClientPlayer Player => PlayerNative;
+        public override EnumAppSide Side => EnumAppSide.Client;
+        public override IPlayer[] AllOnlinePlayers => PlayerNative == null ? Array.Empty<IPlayer>() : new IPlayer[] { PlayerNative };
+        public override IPlayer[] AllPlayers => AllOnlinePlayers;
+        public ClientMain(Vintagestory.Common.LocalConnection connection) { Connection = connection; connection.Client = this; }
+
+        public void ReceiveChatLine(int groupId, string message, EnumChatType chatType, string data)
+        {
+            Api.ShowChatMessage(message);
+        }
+        public void ReceiveChannelPacket(string channel, int index, byte[] data)
+        {
+            var ch = Api.NetworkNative.GetChannel(channel) as Vintagestory.Common.NetworkChannel;
+            if (ch == null) { Logger.Warning("Packet on unknown channel {0}", channel); return; }
+            ch.Receive(null, index, data);
+        }
+        public void ReceiveBlock(BlockPos pos, int blockId, string beClass, TreeAttribute tree)
+        {
+            GetBlockEntity(pos)?.OnBlockRemoved();
+            RemoveBlockEntity(pos);
+            if (blockId == 0) BlockIds.Remove(pos); else BlockIds[pos] = blockId;
+            if (beClass != null)
+            {
+                var be = ClassRegistryNative.CreateBlockEntity(beClass);
+                be.Pos = pos.Copy(); be.Block = GetBlock(blockId);
+                be.CreateBehaviors(be.Block, this);
+                BlockEntities[be.Pos] = be;
+                be.FromTreeAttributes(tree, this);
+                be.Initialize(Api);
+            }
+        }
+        public void ReceiveBlockEntityData(BlockPos pos, TreeAttribute tree) => GetBlockEntity(pos)?.FromTreeAttributes(tree, this);
+        public void ReceiveEntity(Entity serverEntity)
+        {
+            if (LoadedEntities.ContainsKey(serverEntity.EntityId)) return;
+            Entity e;
+            if (serverEntity is EntityPlayer sp) e = new EntityPlayer { PlayerUID = sp.PlayerUID };
+            else if (serverEntity is EntityItem si) e = new EntityItem { Itemstack = si.Itemstack?.Clone() };
+            else e = CreateEntity(serverEntity.Properties);
+            e.EntityId = serverEntity.EntityId; e.Properties = serverEntity.Properties;
+            e.Pos.SetFrom(serverEntity.ServerPos); e.ServerPos.SetFrom(serverEntity.ServerPos);
+            e.WatchedAttributes = (SyncedTreeAttribute)CopyTree(serverEntity.WatchedAttributes, new SyncedTreeAttribute());
+            base.SpawnEntity(e);
+            if (e is EntityPlayer ep && ep.PlayerUID == PlayerNative?.PlayerUID) { PlayerNative.Entity = ep; ((ClientEventManager)Api.EventNative).TriggerPlayerEntitySpawn(PlayerNative); }
+        }
+        static TreeAttribute CopyTree(TreeAttribute from, TreeAttribute to) { var c = from.Clone(); to.attributes = c.attributes; return to; }
+        public void ReceiveEntityDespawn(long entityId, EntityDespawnData reason) { if (GetEntityById(entityId) is Entity e) base.DespawnEntity(e, reason); }
+    }
+}

@@ -1,0 +1,38 @@
+// Stand-in of the game's type Vintagestory.Client.NoObf.ClientNetworkAPI: the client's network.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.Client.NoObf
+{
+    public class ClientNetworkAPI : IClientNetworkAPI
+    {
+        readonly Vintagestory.Common.LocalConnection connection;
+        public readonly Dictionary<string, Vintagestory.Common.NetworkChannel> Channels = new Dictionary<string, Vintagestory.Common.NetworkChannel>();
+        public ClientNetworkAPI(Vintagestory.Common.LocalConnection connection) { this.connection = connection; }
+        public IClientNetworkChannel RegisterChannel(string channelName)
+        {
+            if (!Channels.TryGetValue(channelName, out var ch)) Channels[channelName] = ch = new Vintagestory.Common.NetworkChannel(channelName, connection, false);
+            return ch;
+        }
+        public IClientNetworkChannel GetChannel(string channelName) => Channels.TryGetValue(channelName, out var ch) ? ch : null;
+        INetworkChannel INetworkAPI.RegisterChannel(string channelName) => RegisterChannel(channelName);
+        INetworkChannel INetworkAPI.GetChannel(string channelName) => GetChannel(channelName);
+        public void SendBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null)
+        {
+            pos = pos.Copy();
+            string uid = connection.Client.Player.PlayerUID;
+            connection.SendToServer(() => connection.Server.ReceiveBlockEntityPacket(uid, pos, packetId, data));
+        }
+        public void SendEntityPacket(long entityid, int packetId, byte[] data = null) { }
+    }
+}

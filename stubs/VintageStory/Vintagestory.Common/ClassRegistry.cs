@@ -1,0 +1,43 @@
+// Stand-in of the game's type Vintagestory.Common.ClassRegistry: the engine's registry of block, item, block entity, entity and behaviour classes.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.Common
+{
+    public class ClassRegistry : IClassRegistryAPI
+    {
+        public Dictionary<string, Type> BlockClassToTypeMapping { get; } = new Dictionary<string, Type>();
+        public Dictionary<string, Type> ItemClassToTypeMapping { get; } = new Dictionary<string, Type>();
+        public Dictionary<string, Type> BlockEntityClassToTypeMapping { get; } = new Dictionary<string, Type>();
+        public Dictionary<string, Type> BlockBehaviorClassToTypeMapping = new Dictionary<string, Type>();
+        public Dictionary<string, Type> BlockEntityBehaviorClassToTypeMapping = new Dictionary<string, Type>();
+        public Dictionary<string, Type> CollectibleBehaviorClassToTypeMapping = new Dictionary<string, Type>();
+        public Dictionary<string, Type> EntityClassToTypeMapping = new Dictionary<string, Type>();
+        public Dictionary<string, Type> EntityBehaviorClassToTypeMapping = new Dictionary<string, Type>();
+        public ClassRegistry()
+        {
+            BlockClassToTypeMapping["Block"] = typeof(Block);
+            ItemClassToTypeMapping["Item"] = typeof(Item);
+            EntityClassToTypeMapping["EntityAgent"] = typeof(EntityAgent);
+            EntityClassToTypeMapping["EntityPlayer"] = typeof(EntityPlayer);
+            EntityClassToTypeMapping["EntityItem"] = typeof(EntityItem);
+        }
+        public string GetBlockEntityClass(Type type) => BlockEntityClassToTypeMapping.FirstOrDefault(kv => kv.Value == type).Key;
+        public Type GetBlockEntityType(string className) => className != null && BlockEntityClassToTypeMapping.TryGetValue(className, out var t) ? t : null;
+        public BlockEntity CreateBlockEntity(string className) => GetBlockEntityType(className) is Type t ? (BlockEntity)Activator.CreateInstance(t) : null;
+        public Type GetBlockBehaviorClass(string code) => BlockBehaviorClassToTypeMapping.TryGetValue(code, out var t) ? t : null;
+        public Type GetCollectibleBehaviorClass(string code) => CollectibleBehaviorClassToTypeMapping.TryGetValue(code, out var t) ? t : null;
+        public Type GetEntityBehaviorClass(string code) => EntityBehaviorClassToTypeMapping.TryGetValue(code, out var t) ? t : null;
+        public Type GetBlockEntityBehaviorClass(string code) => BlockEntityBehaviorClassToTypeMapping.TryGetValue(code, out var t) ? t : null;
+    }
+}

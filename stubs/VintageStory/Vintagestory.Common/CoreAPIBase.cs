@@ -1,0 +1,64 @@
+// Stand-in of the game's type Vintagestory.Common.CoreAPIBase: the part of the mod API common to both sides.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.Common
+{
+    public abstract class CoreAPIBase : ICoreAPI
+    {
+        public abstract EnumAppSide Side { get; }
+        public GameWorld WorldNative;
+        public IWorldAccessor World => WorldNative;
+        public ILogger Logger { get; set; }
+        public ModLoader ModLoaderNative = new ModLoader();
+        public IModLoader ModLoader => ModLoaderNative;
+        public EventManagerBase EventNative;
+        public IEventAPI Event => EventNative;
+        public abstract INetworkAPI Network { get; }
+        public AssetManager AssetsNative;
+        public IAssetManager Assets => AssetsNative;
+        public ChatCommandApi ChatCommandsNative = new ChatCommandApi();
+        public IChatCommandApi ChatCommands => ChatCommandsNative;
+        public ClassRegistry ClassRegistryNative;
+        public IClassRegistryAPI ClassRegistry => ClassRegistryNative;
+        public string DataBasePath { get; set; }
+        public Dictionary<string, object> ObjectCache { get; } = new Dictionary<string, object>();
+        public void RegisterBlockClass(string blockClassName, Type blockType) => ClassRegistryNative.BlockClassToTypeMapping[blockClassName] = blockType;
+        public void RegisterItemClass(string itemClassName, Type itemType) => ClassRegistryNative.ItemClassToTypeMapping[itemClassName] = itemType;
+        public void RegisterBlockEntityClass(string blockEntityClassName, Type blockentity) => ClassRegistryNative.BlockEntityClassToTypeMapping[blockEntityClassName] = blockentity;
+        public void RegisterBlockBehaviorClass(string blockBehaviorName, Type blockBehaviorType) => ClassRegistryNative.BlockBehaviorClassToTypeMapping[blockBehaviorName] = blockBehaviorType;
+        public void RegisterBlockEntityBehaviorClass(string blockEntityBehaviorName, Type blockEntityBehaviorType) => ClassRegistryNative.BlockEntityBehaviorClassToTypeMapping[blockEntityBehaviorName] = blockEntityBehaviorType;
+        public void RegisterCollectibleBehaviorClass(string behaviorName, Type behaviorType) => ClassRegistryNative.CollectibleBehaviorClassToTypeMapping[behaviorName] = behaviorType;
+        public void RegisterEntity(string className, Type entity) => ClassRegistryNative.EntityClassToTypeMapping[className] = entity;
+        public void RegisterEntityBehaviorClass(string entityBehaviorName, Type entityBehavior) => ClassRegistryNative.EntityBehaviorClassToTypeMapping[entityBehaviorName] = entityBehavior;
+        string ConfigPath(string filename) => Path.Combine(GetOrCreateDataPath("ModConfig"), filename);
+        public T LoadModConfig<T>(string jsonfilename)
+        {
+            var path = ConfigPath(jsonfilename);
+            return File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<T>(File.ReadAllText(path)) : default;
+        }
+        public JsonObject LoadModConfig(string filename)
+        {
+            var path = ConfigPath(filename);
+            return File.Exists(path) ? new JsonObject(Newtonsoft.Json.Linq.JToken.Parse(File.ReadAllText(path))) : null;
+        }
+        public void StoreModConfig<T>(T jsonSerializeableData, string filename) => File.WriteAllText(ConfigPath(filename), Newtonsoft.Json.JsonConvert.SerializeObject(jsonSerializeableData, Newtonsoft.Json.Formatting.Indented));
+        public void StoreModConfig(JsonObject jsonSerializeableData, string filename) => File.WriteAllText(ConfigPath(filename), jsonSerializeableData.Token.ToString());
+        public string GetOrCreateDataPath(string foldername)
+        {
+            var path = Path.Combine(DataBasePath, foldername);
+            Directory.CreateDirectory(path);
+            return path;
+        }
+    }
+}

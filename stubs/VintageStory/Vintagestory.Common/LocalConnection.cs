@@ -1,0 +1,38 @@
+// Stand-in of the game's type Vintagestory.Common.LocalConnection: the link between the server and the client in one process: each packet goes through protobuf-net and waits in a queue until the host pumps it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.Common
+{
+    public class LocalConnection
+    {
+        public Server.ServerMain Server;
+        public Client.NoObf.ClientMain Client;
+        readonly Queue<Action> toClient = new Queue<Action>();
+        readonly Queue<Action> toServer = new Queue<Action>();
+        public void SendToClient(Action deliver) { lock (toClient) toClient.Enqueue(deliver); }
+        public void SendToServer(Action deliver) { lock (toServer) toServer.Enqueue(deliver); }
+        /// <summary>Delivers every waiting packet, both ways, until none is left.</summary>
+        public void Pump()
+        {
+            for (int guard = 0; guard < 1000; guard++)
+            {
+                Action a = null;
+                lock (toServer) if (toServer.Count > 0) a = toServer.Dequeue();
+                if (a == null) lock (toClient) if (toClient.Count > 0) a = toClient.Dequeue();
+                if (a == null) return;
+                try { a(); } catch (Exception e) { (Server?.Logger ?? Client?.Logger)?.Error("Packet handler failed: {0}", e); }
+            }
+        }
+    }
+}

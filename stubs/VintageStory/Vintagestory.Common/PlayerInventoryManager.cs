@@ -1,0 +1,45 @@
+// Stand-in of the game's type Vintagestory.Common.PlayerInventoryManager: a player's hotbar and backpack.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.Common
+{
+    public class PlayerInventoryManager : IPlayerInventoryManager
+    {
+        public readonly InventoryGeneric Hotbar;
+        public readonly InventoryGeneric Backpack;
+        public Dictionary<string, IInventory> Inventories { get; } = new Dictionary<string, IInventory>();
+        public int ActiveHotbarSlotNumber { get; set; }
+        public PlayerInventoryManager(string playerUid, ICoreAPI api)
+        {
+            Hotbar = new InventoryGeneric(11, GlobalConstants.hotBarInvClassName, playerUid, api);
+            Backpack = new InventoryGeneric(16, GlobalConstants.backpackInvClassName, playerUid, api);
+            Inventories[Hotbar.InventoryID] = Hotbar; Inventories[Backpack.InventoryID] = Backpack;
+        }
+        public ItemSlot ActiveHotbarSlot => Hotbar[ActiveHotbarSlotNumber];
+        public ItemSlot OffhandHotbarSlot => Hotbar[10];
+        public IInventory GetOwnInventory(string className) => Inventories.Values.FirstOrDefault(i => i.InventoryID.StartsWith(className + "-"));
+        public IInventory GetHotbarInventory() => Hotbar;
+        public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false)
+        {
+            if (itemstack == null || itemstack.StackSize <= 0) return false;
+            foreach (var slot in Hotbar.Take(10).Concat(Backpack))
+            {
+                if (itemstack.StackSize <= 0) break;
+                var source = new DummySlot(itemstack);
+                source.TryPutInto(Hotbar.Api?.World, slot, itemstack.StackSize);
+            }
+            return itemstack.StackSize <= 0;
+        }
+    }
+}

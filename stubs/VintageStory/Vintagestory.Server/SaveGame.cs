@@ -1,0 +1,33 @@
+// Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, kept in a file of the data folder.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.Server
+{
+    public class SaveGame : ISaveGame
+    {
+        readonly string path;
+        readonly Dictionary<string, byte[]> data;
+        public string WorldName => "Host World";
+        public string SavegameIdentifier => "host-world";
+        public int Seed => 12345;
+        public SaveGame(string path)
+        {
+            this.path = path;
+            data = File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, byte[]>>(File.ReadAllText(path)) : new Dictionary<string, byte[]>();
+        }
+        public void StoreData(string name, byte[] value) { if (value == null) data.Remove(name); else data[name] = value; }
+        public byte[] GetData(string name) => data.TryGetValue(name, out var d) ? d : null;
+        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(data));
+    }
+}

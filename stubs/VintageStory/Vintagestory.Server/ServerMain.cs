@@ -1,0 +1,114 @@
+// Stand-in of the game's type Vintagestory.Server.ServerMain: the server's world; it holds the players and sends block, entity and chat changes to the client.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.Server
+{
+    public class ServerMain : Vintagestory.Common.GameWorld, IServerWorldAccessor
+    {
+        public ServerCoreAPI ServerApi;
+        public Vintagestory.Common.LocalConnection Connection;
+        public readonly List<ServerPlayer> Players = new List<ServerPlayer>();
+        public readonly Dictionary<string, IPlayerRole> Roles = new Dictionary<string, IPlayerRole>();
+        public SaveGame SaveGameNative;
+        public override EnumAppSide Side => EnumAppSide.Server;
+        public override IPlayer[] AllOnlinePlayers => Players.Where(p => p.ConnectionState == EnumClientState.Playing).ToArray<IPlayer>();
+        public override IPlayer[] AllPlayers => Players.ToArray<IPlayer>();
+        ServerEventManager EventManager => (ServerEventManager)ServerApi.EventNative;
+
+        public ServerMain(Vintagestory.Common.LocalConnection connection)
+        {
+            Connection = connection; connection.Server = this;
+            Roles["suplayer"] = new Vintagestory.Common.PlayerRole { Code = "suplayer", Name = "Survival player", PrivilegeLevel = 0, Privileges = { Privilege.chat, Privilege.build, Privilege.useblock, Privilege.attackcreatures, Privilege.attackplayers, Privilege.claimland, Privilege.selfkill } };
+            Roles["admin"] = new Vintagestory.Common.PlayerRole { Code = "admin", Name = "Admin", PrivilegeLevel = 99999, Privileges = Privilege.AllCodes.ToList() };
+        }
+
+        public ServerPlayer JoinPlayer(string uid, string name, string roleCode)
+        {
+            var plr = new ServerPlayer { Server = this, PlayerUID = uid, PlayerName = name, Role = Roles[roleCode] };
+            plr.ServerDataNative = new ServerPlayerData { PlayerUID = uid, LastKnownPlayername = name, RoleCode = roleCode };
+            plr.WorldDataNative.PlayerUID = uid;
+            plr.InventoryManagerNative = new Vintagestory.Common.PlayerInventoryManager(uid, ServerApi);
+            plr.Entity = new EntityPlayer { PlayerUID = uid, Properties = new EntityProperties { Code = new AssetLocation("player") } };
+            plr.Entity.Pos.SetFrom(DefaultSpawnPosition); plr.Entity.ServerPos.SetFrom(DefaultSpawnPosition);
+            Players.Add(plr);
+            SpawnEntity(plr.Entity);
+            EventManager.TriggerPlayerCreate(plr);
+            EventManager.TriggerPlayerJoin(plr);
+            EventManager.TriggerPlayerNowPlaying(plr);
+            return plr;
+        }
+        public void Disconnect(ServerPlayer plr, string message)
+        {
+            plr.ConnectionState = EnumClientState.Offline;
+            EventManager.TriggerPlayerLeave(plr);
+            Players.Remove(plr);
+            if (plr.Entity != null) DespawnEntity(plr.Entity, new EntityDespawnData { Reason = EnumDespawnReason.Disconnect });
+        }
+        public void SendToClient(ServerPlayer plr, int groupId, string message, EnumChatType chatType, string data)
+            => Connection.SendToClient(() => Connection.Client?.ReceiveChatLine(groupId, message, chatType, data));
+        public void SendIngameErrorToClient(ServerPlayer plr, string code, string message)
+            => Connection.SendToClient(() => Connection.Client?.Api.TriggerIngameError(this, code, message));
+
+        public void ReceiveChannelPacket(string playerUid, string channel, int index, byte[] data)
+        {
+            var plr = (IServerPlayer)PlayerByUid(playerUid);
+            var ch = ServerApi.NetworkNative.GetChannel(channel) as Vintagestory.Common.NetworkChannel;
+            if (ch == null) { Logger.Warning("Packet on unknown channel {0}", channel); return; }
+            ch.Receive(plr, index, data);
+        }
+        public void ReceiveBlockEntityPacket(string playerUid, BlockPos pos, int packetId, byte[] data)
+            => GetBlockEntity(pos)?.OnReceivedClientPacket(PlayerByUid(playerUid), packetId, data);
+
+        protected override void OnBlockChanged(BlockPos pos)
+        {
+            int id = BlockIds.TryGetValue(pos, out var v) ? v : 0;
+            var be = GetBlockEntity(pos);
+            TreeAttribute tree = null;
+            string cls = null;
+            if (be != null) { tree = new TreeAttribute(); be.ToTreeAttributes(tree); cls = ClassRegistryNative.GetBlockEntityClass(be.GetType()); }
+            var p = pos.Copy();
+            Connection.SendToClient(() => Connection.Client?.ReceiveBlock(p, id, cls, tree));
+        }
+        public override void MarkBlockEntityDirty(BlockPos pos)
+        {
+            var be = GetBlockEntity(pos);
+            if (be == null) return;
+            var tree = new TreeAttribute(); be.ToTreeAttributes(tree);
+            var p = pos.Copy();
+            Connection.SendToClient(() => Connection.Client?.ReceiveBlockEntityData(p, tree));
+        }
+        public override void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) => MarkBlockEntityDirty(pos);
+        public override void SpawnEntity(Entity entity)
+        {
+            base.SpawnEntity(entity);
+            EventManager.TriggerEntitySpawn(entity);
+            var e = entity;
+            Connection.SendToClient(() => Connection.Client?.ReceiveEntity(e));
+        }
+        public override void DespawnEntity(Entity entity, EntityDespawnData reason)
+        {
+            if (!LoadedEntities.ContainsKey(entity.EntityId)) return;
+            if (reason?.Reason == EnumDespawnReason.Death) EventManager.TriggerEntityDeath(entity, reason.DamageSourceForDeath);
+            base.DespawnEntity(entity, reason);
+            EventManager.TriggerEntityDespawn(entity, reason);
+            long id = entity.EntityId;
+            Connection.SendToClient(() => Connection.Client?.ReceiveEntityDespawn(id, reason));
+        }
+        public void Save()
+        {
+            EventManager.TriggerGameWorldSave();
+            SaveGameNative.Save();
+        }
+    }
+}

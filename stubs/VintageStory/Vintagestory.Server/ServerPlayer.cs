@@ -1,0 +1,32 @@
+// Stand-in of the game's type Vintagestory.Server.ServerPlayer: a player on the server; what it is sent goes to the client.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Vintagestory.Server
+{
+    public class ServerPlayer : Vintagestory.Common.PlayerBase, IServerPlayer
+    {
+        public ServerMain Server;
+        public EnumClientState ConnectionState { get; set; } = EnumClientState.Playing;
+        public string IpAddress => "127.0.0.1";
+        public string LanguageCode => "en";
+        public ServerPlayerData ServerDataNative;
+        public IServerPlayerData ServerData => ServerDataNative;
+        readonly Dictionary<string, byte[]> moddata = new Dictionary<string, byte[]>();
+        public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => Server.SendToClient(this, groupId, message, chatType, data);
+        public void SendIngameError(string code, string message = null, params object[] langparams) => Server.SendIngameErrorToClient(this, code, message ?? Lang.Get("ingameerror-" + code, langparams));
+        public void Disconnect(string message = null) => Server.Disconnect(this, message);
+        public void SetModdata(string key, byte[] data) { if (data == null) moddata.Remove(key); else moddata[key] = data; }
+        public byte[] GetModdata(string key) => moddata.TryGetValue(key, out var d) ? d : null;
+    }
+}
