@@ -19,5 +19,6 @@ namespace Vintagestory.API.Client
         IClientPlayer Player { get; }
         Dictionary<long, Entity> LoadedEntitiesClient => LoadedEntities;
         int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int posX, int posY, int posZ, bool flipRb = true) => color;
+        int ApplyColorMapOnRgba(ColorMap climateMap, ColorMap seasonMap, int color, int posX, int posY, int posZ, bool flipRb = false, bool frompremul = false) => color;
     }
 }

@@ -32,6 +32,9 @@ namespace Vintagestory.API.Common.Entities
         public AssetLocation Code => Properties?.Code;
         public List<EntityBehavior> SidedProperties_Behaviors => Behaviors;
         public List<EntityBehavior> Behaviors = new List<EntityBehavior>();
+        public readonly HashSet<string> ActiveAnimations = new HashSet<string>();
+        public virtual void StartAnimation(string code) => ActiveAnimations.Add(code);
+        public virtual void StopAnimation(string code) => ActiveAnimations.Remove(code);
         public virtual string GetName() => WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name") ?? Code?.ToShortString();
         public virtual bool IsInteractable => true;
         public T GetBehavior<T>() where T : EntityBehavior => Behaviors.OfType<T>().FirstOrDefault();

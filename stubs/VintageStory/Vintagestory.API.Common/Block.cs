@@ -20,6 +20,12 @@ namespace Vintagestory.API.Common
         public override int Id => BlockId;
         public override EnumItemClass ItemClass => EnumItemClass.Block;
         public string EntityClass;
+        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
+        public SmallBoolArray SideSolid = new SmallBoolArray(SmallBoolArray.OnAllSides);
+        public EnumDrawType DrawType = EnumDrawType.Cube;
+        public ColorMap ClimateColorMapResolved;
+        public ColorMap SeasonColorMapResolved;
+        public virtual Block GetSnowCoveredVariant(BlockPos pos, float snowLevel) => this;
         public CompositeShape Shape = new CompositeShape();
         public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
         public Cuboidf[] SelectionBoxes = { Cuboidf.Default() };
@@ -103,6 +109,9 @@ namespace Vintagestory.API.Common
             world.BlockAccessor.GetBlockEntity(pos)?.GetBlockInfo(forPlayer, sb);
             return sb.ToString();
         }
+        public virtual void OnServerGameTick(IWorldAccessor world, BlockPos pos, object extra = null) { }
+        public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
+        public virtual Cuboidf GetParticleBreakBox(IBlockAccessor blockAccess, BlockPos pos, BlockFacing facing) => GetSelectionBoxes(blockAccess, pos)?.FirstOrDefault();
         public virtual string GetPlacedBlockName(IWorldAccessor world, BlockPos pos) => GetHeldItemName(new ItemStack(this));
     }
 }

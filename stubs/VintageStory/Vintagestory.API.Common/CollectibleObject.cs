@@ -14,33 +14,17 @@ using Vintagestory.API.Util;
 
 namespace Vintagestory.API.Common
 {
-    public abstract class CollectibleObject
+    public abstract class CollectibleObject : RegistryObject
     {
         public ICoreAPI api;
-        public AssetLocation Code;
-        public string Class;
         public JsonObject Attributes;
         public int MaxStackSize = 64;
         public int Durability;
         public EnumTool? Tool;
-        public string[] VariantGroups;
-        public OrderedDictionary<string, string> Variant = new OrderedDictionary<string, string>();
         public CollectibleBehavior[] CollectibleBehaviors = Array.Empty<CollectibleBehavior>();
         public abstract int Id { get; }
         public abstract EnumItemClass ItemClass { get; }
         public bool IsMissing { get; set; }
-        public string FirstCodePart(int partsToSkip = 0) { var p = Code?.Path.Split('-'); return p != null && p.Length > partsToSkip ? p[partsToSkip] : null; }
-        public string LastCodePart(int partsToSkip = 0) { var p = Code?.Path.Split('-'); return p != null && p.Length > partsToSkip ? p[p.Length - 1 - partsToSkip] : null; }
-        public string CodeEndWithoutParts(int partsToRemove) { var p = Code.Path.Split('-'); return string.Join("-", p.Take(Math.Max(0, p.Length - partsToRemove))); }
-        public AssetLocation CodeWithVariant(string type, string value)
-        {
-            var v = new OrderedDictionary<string, string>(Variant); v[type] = value;
-            return new AssetLocation(Code.Domain, FirstCodePart() + "-" + string.Join("-", v.Values));
-        }
-        public AssetLocation CodeWithParts(params string[] parts) { var p = Code.Path.Split('-'); return new AssetLocation(Code.Domain, string.Join("-", p.Take(p.Length - parts.Length).Concat(parts))); }
-        public AssetLocation CodeWithPath(string path) => Code.CopyWithPath(path);
-        public bool WildCardMatch(AssetLocation pattern) => pattern.WildCardMatch(Code);
-        public bool WildCardMatch(string pattern) => new AssetLocation(pattern).WildCardMatch(Code);
         public T GetCollectibleBehavior<T>(bool withInheritance) where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault(b => withInheritance || b.GetType() == typeof(T));
         public T GetBehavior<T>() where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
         public bool HasBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => GetCollectibleBehavior<T>(withInheritance) != null;

@@ -17,6 +17,9 @@ namespace Vintagestory.API.Common
     public class CompositeTexture
     {
         public AssetLocation Base;
+        public CompositeTexture[] Alternates;
+        public CompositeTexture[] Tiles;
+        public BakedCompositeTexture Baked;
         public CompositeTexture() { }
         public CompositeTexture(AssetLocation @base) { Base = @base; }
         public CompositeTexture Clone() => (CompositeTexture)MemberwiseClone();

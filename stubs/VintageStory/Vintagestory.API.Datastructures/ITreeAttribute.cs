@@ -34,6 +34,9 @@ namespace Vintagestory.API.Datastructures
         void SetItemstack(string key, ItemStack stack); ItemStack GetItemstack(string key, ItemStack defaultValue = null);
         void SetBlockPos(string key, BlockPos pos); BlockPos GetBlockPos(string key, BlockPos defaultValue = null);
         void SetVec3i(string key, Vec3i v); Vec3i GetVec3i(string key, Vec3i defaultValue = null);
+        string GetAsString(string key, string defaultValue = null) => TryGetAttribute(key, out var a) ? a?.GetValue()?.ToString() : defaultValue;
+        int GetAsInt(string key, int defaultValue = 0) => TryGetAttribute(key, out var a) ? Convert.ToInt32(a.GetValue(), System.Globalization.CultureInfo.InvariantCulture) : defaultValue;
+        bool GetAsBool(string key, bool defaultValue = false) => TryGetAttribute(key, out var a) ? a.GetValue() is bool b ? b : a.GetValue() is string s ? s == "true" : Convert.ToInt32(a.GetValue()) != 0 : defaultValue;
         ITreeAttribute GetTreeAttribute(string key);
         ITreeAttribute GetOrAddTreeAttribute(string key);
         new ITreeAttribute Clone();

@@ -44,7 +44,6 @@ namespace Vintagestory.API.Datastructures
         public bool? TryGetBool(string key) => TryGet<bool>(key);
         public void SetString(string key, string value) => attributes[key] = new StringAttribute(value);
         public string GetString(string key, string defaultValue = null) => Get(key, defaultValue);
-        public string GetAsString(string key, string defaultValue = null) => attributes.TryGetValue(key, out var a) ? a.GetValue()?.ToString() : defaultValue;
         public void SetBytes(string key, byte[] value) => attributes[key] = new ByteArrayAttribute(value);
         public byte[] GetBytes(string key, byte[] defaultValue = null) => Get(key, defaultValue);
         public void SetStringArray(string key, string[] value) => attributes[key] = new StringArrayAttribute(value);

@@ -56,6 +56,7 @@ namespace Vintagestory.API.MathTools
         public BlockPos SouthCopy(int l = 1) => AddCopy(0, 0, l);
         public BlockPos EastCopy(int l = 1) => AddCopy(l, 0, 0);
         public BlockPos WestCopy(int l = 1) => AddCopy(-l, 0, 0);
+        public BlockFacing FacingFrom(BlockPos other) => BlockFacing.FromNormal(new Vec3i(Math.Sign(other.X - X), Math.Sign(other.Y - Y), Math.Sign(other.Z - Z)));
         public Vec3d ToVec3d() => new Vec3d(X, Y, Z);
         public Vec3f ToVec3f() => new Vec3f(X, Y, Z);
         public Vec3i ToVec3i() => new Vec3i(X, Y, Z);

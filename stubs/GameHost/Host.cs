@@ -1,0 +1,431 @@
+// The start: a small console host that plays the game's part. It creates the stand-in server and client
+// in one process, loads every part's ModSystems and assets, joins one player and runs typed commands.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.Client.NoObf;
+using Vintagestory.Common;
+using Vintagestory.Server;
+
+namespace GameHost
+{
+    public class Host
+    {
+        public const int TickMs = 50;
+        public readonly LocalConnection Connection = new LocalConnection();
+        public readonly ServerMain Server;
+        public readonly ClientMain Client;
+        public readonly ServerCoreAPI Sapi;
+        public readonly ClientCoreAPI Capi;
+        public ServerPlayer Player;
+        public ClientPlayer ClientPlayer;
+        public readonly List<string> Output = new List<string>();
+        readonly TextWriter console;
+        readonly List<(ModSystem system, EnumAppSide side)> systems = new List<(ModSystem, EnumAppSide)>();
+
+        static Host()
+        {
+            // Mono.Cairo asks for the Windows name of the cairo library; on Linux it is libcairo.so.2.
+            NativeLibrary.SetDllImportResolver(typeof(Cairo.Context).Assembly, (name, asm, path) =>
+                name == "libcairo-2.dll" ? NativeLibrary.Load("libcairo.so.2") : IntPtr.Zero);
+        }
+
+        public static string RepositoryRoot()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Games.sln"))) dir = dir.Parent;
+            return dir?.FullName ?? Directory.GetCurrentDirectory();
+        }
+
+        /// <summary>Starts the server and the client with every part loaded, and joins one player.</summary>
+        public static Host Start(string dataPath = null, TextWriter console = null, string playerRole = "admin")
+        {
+            var host = new Host(dataPath ?? Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N")), console);
+            host.Boot(playerRole);
+            return host;
+        }
+
+        Host(string dataPath, TextWriter console)
+        {
+            this.console = console;
+            Directory.CreateDirectory(dataPath);
+            LoggerBase.Output = new OutputWriter(this);
+            ClientCoreAPI.OnChatShown += msg => { if (ReferenceEquals(Capi?.Main, Client)) Print("[chat] " + msg); };
+            GuiDialog.OpenedOrClosed += (dlg, open) => Print("[dialog " + (open ? "opened" : "closed") + "] " + dlg.GetType().Name);
+
+            var assets = new AssetManager();
+            foreach (var part in Directory.GetDirectories(RepositoryRoot(), "0*_*").OrderBy(d => d)) assets.AddFolder(Path.Combine(part, "assets"));
+            foreach (var a in assets.AllAssets.Values.Where(a => a.Location.Path == "lang/en.json")) Lang.Load(a.Location.Domain, a.ToText());
+
+            Server = new ServerMain(Connection) { Logger = new LoggerBase("Server") };
+            Sapi = new ServerCoreAPI { Main = Server, WorldNative = Server, Logger = Server.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
+            Sapi.EventNative = new ServerEventManager(() => GameWorld.SharedClock) { Logger = Server.Logger };
+            Sapi.NetworkNative = new ServerNetworkAPI(Connection);
+            Server.ServerApi = Sapi; Server.Api = Sapi; Server.ClassRegistryNative = Sapi.ClassRegistryNative;
+            Server.SaveGameNative = new SaveGame(Path.Combine(dataPath, "savegame.json"));
+
+            Client = new ClientMain(Connection) { Logger = new LoggerBase("Client") };
+            Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
+            Capi.EventNative = new ClientEventManager(() => GameWorld.SharedClock) { Logger = Client.Logger };
+            Capi.NetworkNative = new ClientNetworkAPI(Connection);
+            ((GameWorld)Client).Api = Capi; Client.ClassRegistryNative = Capi.ClassRegistryNative;
+        }
+
+        void Boot(string playerRole)
+        {
+            var types = ModAssemblies().SelectMany(SafeTypes).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
+            foreach (var side in new[] { EnumAppSide.Server, EnumAppSide.Client })
+            {
+                CoreAPIBase api = side == EnumAppSide.Server ? Sapi : Capi;
+                var mods = new Dictionary<Assembly, Mod>();
+                foreach (var t in types)
+                {
+                    if (!mods.TryGetValue(t.Assembly, out var mod))
+                    {
+                        string id = t.Assembly.GetName().Name.ToLowerInvariant();
+                        mods[t.Assembly] = mod = new Mod { Info = new ModInfo { ModID = id, Name = id }, Logger = new LoggerBase(side + " " + id), FileName = t.Assembly.Location };
+                        api.ModLoaderNative.ModList.Add(mod);
+                    }
+                    var sys = (ModSystem)Activator.CreateInstance(t);
+                    sys.Mod = mod;
+                    if (!Try(() => sys.ShouldLoad(api), $"{t.Name}.ShouldLoad", false)) continue;
+                    api.ModLoaderNative.SystemList.Add(sys);
+                }
+                foreach (var mod in api.ModLoaderNative.ModList) mod.Systems = api.ModLoaderNative.SystemList.Where(s => s.Mod == mod).ToArray();
+                var ordered = api.ModLoaderNative.SystemList.OrderBy(s => s.ExecuteOrder()).ToList();
+                foreach (var s in ordered) systems.Add((s, side));
+                foreach (var s in ordered) Try(() => s.StartPre(api), $"{s.GetType().Name}.StartPre");
+                foreach (var s in ordered) Try(() => s.Start(api), $"{s.GetType().Name}.Start");
+                LoadTypes(api);
+                foreach (var s in ordered) Try(() => s.AssetsLoaded(api), $"{s.GetType().Name}.AssetsLoaded");
+                foreach (var s in ordered) Try(() => s.AssetsFinalize(api), $"{s.GetType().Name}.AssetsFinalize");
+                foreach (var c in api.WorldNative.Collectibles) Try(() => c.OnLoaded(api), $"{c.Code}.OnLoaded");
+                if (side == EnumAppSide.Server) foreach (var s in ordered) Try(() => s.StartServerSide(Sapi), $"{s.GetType().Name}.StartServerSide");
+                else foreach (var s in ordered) Try(() => s.StartClientSide(Capi), $"{s.GetType().Name}.StartClientSide");
+            }
+            var events = (ServerEventManager)Sapi.EventNative;
+            Sapi.CurrentRunPhase = EnumServerRunPhase.GameReady;
+            events.TriggerSaveGameLoaded();
+            events.TriggerRunPhase(EnumServerRunPhase.GameReady);
+            events.TriggerRunPhase(EnumServerRunPhase.RunGame);
+            Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;
+            ((ClientEventManager)Capi.EventNative).TriggerLevelFinalize();
+            JoinPlayer("player1uid", "Player1", playerRole);
+            Pump();
+        }
+
+        public void JoinPlayer(string uid, string name, string role)
+        {
+            ClientPlayer = new ClientPlayer { Client = Client, PlayerUID = uid, PlayerName = name, Role = Server.Roles[role] };
+            ClientPlayer.InventoryManagerNative = new PlayerInventoryManager(uid, Capi);
+            ClientPlayer.WorldDataNative.PlayerUID = uid;
+            Client.PlayerNative = ClientPlayer;
+            Player = Server.JoinPlayer(uid, name, role);
+            ((ClientEventManager)Capi.EventNative).TriggerPlayerJoin(uid);
+        }
+
+        static IEnumerable<Assembly> ModAssemblies()
+        {
+            var skip = new[] { "VintagestoryAPI", "GameHost", "ArcanumLib", "CyterexServerMods", "CyterexDbLib" };
+            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
+            {
+                string name = Path.GetFileNameWithoutExtension(file);
+                if (skip.Contains(name) || name.StartsWith("System.") || name.StartsWith("Microsoft.") || name.Contains("xunit") || name.Contains("Test")) continue;
+                Assembly asm;
+                try { asm = Assembly.Load(AssemblyName.GetAssemblyName(file)); } catch { continue; }
+                if (asm.GetReferencedAssemblies().Any(r => r.Name == "VintagestoryAPI")) yield return asm;
+            }
+        }
+        static IEnumerable<Type> SafeTypes(Assembly a) { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } }
+
+        // Block, item and entity types from every part's assets, one set of instances per side.
+        void LoadTypes(CoreAPIBase api)
+        {
+            var world = api.WorldNative; var reg = api.ClassRegistryNative;
+            foreach (var asset in api.AssetsNative.AllAssets.Values.Where(a => a.Location.Path.EndsWith(".json")).OrderBy(a => a.Location.ToString()))
+            {
+                string path = asset.Location.Path, domain = asset.Location.Domain;
+                bool isBlock = path.StartsWith("blocktypes/"), isItem = path.StartsWith("itemtypes/"), isEntity = path.StartsWith("entities/");
+                if (!isBlock && !isItem && !isEntity) continue;
+                JObject json;
+                try { json = JObject.Parse(asset.ToText()); } catch (Exception e) { api.Logger.Error("Bad type file {0}: {1}", asset.Location, e.Message); continue; }
+                if (isEntity)
+                {
+                    world.EntityTypes.Add(new EntityProperties { Code = AssetLocation.Create((string)json["code"], domain), Class = (string)json["class"], Attributes = new JsonObject(json["attributes"]),
+                        BehaviorsAsJsonObj = (json["behaviors"] as JArray)?.Select(b => new JsonObject(b)).ToList() ?? new List<JsonObject>() });
+                    continue;
+                }
+                foreach (var (code, variant) in Variants(AssetLocation.Create((string)json["code"], domain), json["variantgroups"] as JArray))
+                {
+                    string cls = (string)json["class"] ?? (isBlock ? "Block" : "Item");
+                    var map = isBlock ? reg.BlockClassToTypeMapping : reg.ItemClassToTypeMapping;
+                    if (!map.TryGetValue(cls, out var type)) { api.Logger.Warning("{0}: no class {1}, using the default", code, cls); type = isBlock ? typeof(Block) : typeof(Item); }
+                    var obj = (CollectibleObject)Activator.CreateInstance(type);
+                    obj.Code = code; obj.Class = cls; obj.Variant = variant; obj.VariantGroups = variant.Keys.ToArray();
+                    obj.Attributes = new JsonObject(json["attributes"]);
+                    obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
+                    obj.Durability = (int?)json["durability"] ?? 0;
+                    if (json["tool"] != null && Enum.TryParse<EnumTool>((string)json["tool"], true, out var tool)) obj.Tool = tool;
+                    var behaviors = new List<CollectibleBehavior>();
+                    foreach (var b in (json["behaviors"] as JArray) ?? new JArray())
+                    {
+                        string name = (string)b["name"];
+                        Type bt = isBlock ? reg.GetBlockBehaviorClass(name) ?? reg.GetCollectibleBehaviorClass(name) : reg.GetCollectibleBehaviorClass(name);
+                        if (bt == null) { api.Logger.Warning("{0}: no behavior {1}", code, name); continue; }
+                        var beh = (CollectibleBehavior)Activator.CreateInstance(bt, obj);
+                        beh.Initialize(new JsonObject(b["properties"] ?? new JObject()));
+                        behaviors.Add(beh);
+                    }
+                    obj.CollectibleBehaviors = behaviors.ToArray();
+                    if (obj is Block block)
+                    {
+                        block.BlockId = world.Blocks.Count;
+                        block.EntityClass = (string)json["entityClass"] ?? (string)json["entityclass"];
+                        block.BlockBehaviors = behaviors.OfType<BlockBehavior>().ToArray();
+                        block.BlockEntityBehaviors = ((json["entityBehaviors"] as JArray) ?? new JArray()).Select(b => new BlockEntityBehaviorType { Name = (string)b["name"], properties = new JsonObject(b["properties"]) }).ToArray();
+                        if (json["shape"]?["base"] != null) block.Shape = new CompositeShape { Base = AssetLocation.Create((string)json["shape"]["base"], domain) };
+                        block.Replaceable = (int?)json["replaceable"] ?? 0;
+                        if (json["blockmaterial"] != null && Enum.TryParse<EnumBlockMaterial>((string)json["blockmaterial"], true, out var mat)) block.BlockMaterial = mat;
+                        world.Blocks.Add(block);
+                    }
+                    else { ((Item)obj).ItemId = world.Items.Count; world.Items.Add((Item)obj); }
+                }
+            }
+        }
+
+        static IEnumerable<(AssetLocation, OrderedDictionary<string, string>)> Variants(AssetLocation code, JArray groups)
+        {
+            IEnumerable<List<(string group, string state)>> combos = new[] { new List<(string, string)>() };
+            foreach (var g in groups ?? new JArray())
+                combos = combos.SelectMany(c => ((JArray)g["states"]).Select(s => new List<(string, string)>(c) { ((string)g["code"], (string)s) })).ToList();
+            foreach (var c in combos)
+            {
+                var v = new OrderedDictionary<string, string>();
+                foreach (var (group, state) in c) v[group] = state;
+                yield return (new AssetLocation(code.Domain, string.Join("-", new[] { code.Path }.Concat(c.Select(x => x.state)))), v);
+            }
+        }
+
+        bool Try(Action a, string what) => Try(() => { a(); return true; }, what, false);
+        T Try<T>(Func<T> f, string what, T onError)
+        {
+            try { return f(); }
+            catch (Exception e) { Print("[host error] " + what + ": " + e); return onError; }
+        }
+
+        public void Print(string line)
+        {
+            lock (Output) Output.Add(line);
+            console?.WriteLine(line);
+        }
+
+        /// <summary>The lines printed since the given index.</summary>
+        public string OutputSince(int index) { lock (Output) return string.Join("\n", Output.Skip(index)); }
+
+        public void Pump() => Connection.Pump();
+
+        public void Tick(int n = 1)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                GameWorld.SharedClock += TickMs;
+                Server.Tick(TickMs / 1000f); Pump();
+                Client.Tick(TickMs / 1000f); Pump();
+            }
+        }
+
+        /// <summary>Runs one typed line and returns what it printed.</summary>
+        public string Execute(string line)
+        {
+            int start = Output.Count;
+            Try(() => Run(line.Trim()), "command '" + line + "'");
+            SyncInventory();
+            Pump();
+            return OutputSince(start);
+        }
+
+        void Run(string line)
+        {
+            if (line.Length == 0) return;
+            if (line[0] == '/') { RunCommand(Sapi, Player, line.Substring(1), r => Player.SendMessage(0, r, EnumChatType.CommandSuccess)); return; }
+            if (line[0] == '.') { RunCommand(Capi, ClientPlayer, line.Substring(1), r => Capi.ShowChatMessage(r)); return; }
+            var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            int I(int i) => int.Parse(w[i]);
+            switch (w[0])
+            {
+                case "place": Place(w[1], new BlockPos(I(2), I(3), I(4))); break;
+                case "break": Break(new BlockPos(I(1), I(2), I(3))); break;
+                case "use": Use(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? float.Parse(w[4], System.Globalization.CultureInfo.InvariantCulture) : 0); break;
+                case "hold": Hold(w[1], w.Length > 2 ? I(2) : 1); break;
+                case "spawn": Spawn(w[1], new Vec3d(I(2), I(3), I(4))); break;
+                case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact); break;
+                case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Attack); break;
+                case "key": PressKey(w[1]); break;
+                case "tick": Tick(w.Length > 1 ? I(1) : 1); break;
+                default: Print("[host] unknown command: " + w[0]); break;
+            }
+        }
+
+        void RunCommand(CoreAPIBase api, IPlayer player, string text, Action<string> reply)
+        {
+            var args = new TextCommandCallingArgs { Caller = new Caller { Type = EnumCallerType.Player, Player = player, Entity = player.Entity, Pos = player.Entity?.Pos.XYZ, CallerPrivileges = player.Privileges } };
+            api.ChatCommandsNative.ExecuteUnparsed(text, args, r =>
+            {
+                if (r.Status == EnumCommandStatus.NoSuchCommand) reply(r.StatusMessage);
+                else if (!string.IsNullOrEmpty(r.StatusMessage)) reply(r.StatusMessage);
+            });
+        }
+
+        static AssetLocation Code(string code) => new AssetLocation(code);
+
+        BlockSelection Selection(IWorldAccessor world, BlockPos pos) => new BlockSelection(pos.Copy(), BlockFacing.UP, world.BlockAccessor.GetBlock(pos)) { HitPosition = new Vec3d(0.5, 1, 0.5) };
+
+        public void Place(string code, BlockPos pos)
+        {
+            var block = Server.GetBlock(Code(code));
+            if (block == null) { Print("[host] no block " + code); return; }
+            var stack = new ItemStack(block);
+            var sel = Selection(Server, pos);
+            string failure = null;
+            int oldId = Server.GetBlock(pos).BlockId;
+            if (block.TryPlaceBlock(Server, Player, stack, sel, ref failure))
+                ((ServerEventManager)Sapi.EventNative).TriggerDidPlaceBlock(Player, oldId, sel, stack);
+            else Print("[host] cannot place " + code + ": " + failure);
+        }
+
+        public void Break(BlockPos pos)
+        {
+            var block = Server.GetBlock(pos);
+            var sel = Selection(Server, pos);
+            block.OnBlockBroken(Server, pos, Player);
+            ((ServerEventManager)Sapi.EventNative).TriggerDidBreakBlock(Player, block.BlockId, sel);
+        }
+
+        /// <summary>Right-clicks a block: first the block's own interaction, else the held item's; held for the given seconds.</summary>
+        public void Use(BlockPos pos, float seconds)
+        {
+            var csel = Selection(Client, pos); var ssel = Selection(Server, pos);
+            ClientPlayer.CurrentBlockSelection = csel; Player.CurrentBlockSelection = ssel;
+            Block cblock = Client.GetBlock(pos), sblock = Server.GetBlock(pos);
+            bool cHandled = cblock.OnBlockInteractStart(Client, ClientPlayer, csel);
+            bool sHandled = sblock.OnBlockInteractStart(Server, Player, ssel);
+            if (cHandled || sHandled)
+            {
+                ((ServerEventManager)Sapi.EventNative).TriggerDidUseBlock(Player, ssel);
+                Pump();
+                float used = 0;
+                while (used < seconds)
+                {
+                    Tick(); used += TickMs / 1000f;
+                    bool c = cblock.OnBlockInteractStep(used, Client, ClientPlayer, csel);
+                    bool s = sblock.OnBlockInteractStep(used, Server, Player, ssel);
+                    Pump();
+                    if (!c && !s) break;
+                }
+                cblock.OnBlockInteractStop(used, Client, ClientPlayer, csel);
+                sblock.OnBlockInteractStop(used, Server, Player, ssel);
+                return;
+            }
+            UseHeld(csel, ssel, null, null, seconds);
+        }
+
+        void UseHeld(BlockSelection csel, BlockSelection ssel, EntitySelection cesel, EntitySelection sesel, float seconds)
+        {
+            var cslot = ClientPlayer.InventoryManager.ActiveHotbarSlot; var sslot = Player.InventoryManager.ActiveHotbarSlot;
+            if (sslot.Empty) return;
+            EnumHandHandling ch = EnumHandHandling.NotHandled, sh = EnumHandHandling.NotHandled;
+            cslot.Itemstack?.Collectible.OnHeldInteractStart(cslot, ClientPlayer.Entity, csel, cesel, true, ref ch);
+            Pump();
+            sslot.Itemstack?.Collectible.OnHeldInteractStart(sslot, Player.Entity, ssel, sesel, true, ref sh);
+            Pump();
+            if (ch == EnumHandHandling.NotHandled && sh == EnumHandHandling.NotHandled) return;
+            float used = 0;
+            while (used < seconds)
+            {
+                Tick(); used += TickMs / 1000f;
+                bool c = cslot.Itemstack?.Collectible.OnHeldInteractStep(used, cslot, ClientPlayer.Entity, csel, cesel) ?? false;
+                bool s = sslot.Itemstack?.Collectible.OnHeldInteractStep(used, sslot, Player.Entity, ssel, sesel) ?? false;
+                if (!c && !s) break;
+            }
+            cslot.Itemstack?.Collectible.OnHeldInteractStop(used, cslot, ClientPlayer.Entity, csel, cesel);
+            sslot.Itemstack?.Collectible.OnHeldInteractStop(used, sslot, Player.Entity, ssel, sesel);
+        }
+
+        public void Hold(string code, int quantity)
+        {
+            CollectibleObject c = (CollectibleObject)Server.GetItem(Code(code)) ?? Server.GetBlock(Code(code));
+            if (c == null) { Print("[host] no item or block " + code); return; }
+            Player.InventoryManager.ActiveHotbarSlot.Itemstack = new ItemStack(c, quantity);
+            Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
+        }
+
+        public Entity Spawn(string code, Vec3d pos)
+        {
+            var type = Server.GetEntityType(Code(code));
+            if (type == null) { Print("[host] no entity type " + code); return null; }
+            var e = Server.CreateEntity(type);
+            e.Pos.SetPos(pos); e.ServerPos.SetPos(pos);
+            Server.SpawnEntity(e);
+            Print("[host] spawned " + code + " as entity " + e.EntityId);
+            return e;
+        }
+
+        public void InteractEntity(long id, EnumInteractMode mode)
+        {
+            var se = Server.GetEntityById(id); var ce = Client.GetEntityById(id);
+            if (se == null) { Print("[host] no entity " + id); return; }
+            var hit = se.Pos.XYZ;
+            ce?.OnInteract(ClientPlayer.Entity, ClientPlayer.InventoryManager.ActiveHotbarSlot, hit, mode);
+            Pump();
+            se.OnInteract(Player.Entity, Player.InventoryManager.ActiveHotbarSlot, hit, mode);
+        }
+
+        public void PressKey(string code)
+        {
+            var hk = Capi.GetHotKeyByCode(code);
+            if (hk == null) { Print("[host] no hotkey " + code); return; }
+            var map = hk.CurrentMapping;
+            var ev = new KeyEvent { KeyCode = map.KeyCode, CtrlPressed = map.Ctrl, ShiftPressed = map.Shift, AltPressed = map.Alt };
+            ((ClientEventManager)Capi.EventNative).TriggerKeyDown(ev);
+            if (!ev.Handled) hk.Handler?.Invoke(map);
+        }
+
+        // The client's copy of the player's inventories follows the server's.
+        void SyncInventory()
+        {
+            foreach (var (s, c) in new[] { (Player.InventoryManagerNative.Hotbar, ClientPlayer.InventoryManagerNative.Hotbar), (Player.InventoryManagerNative.Backpack, ClientPlayer.InventoryManagerNative.Backpack) })
+                for (int i = 0; i < s.Count; i++)
+                {
+                    var stack = s[i].Itemstack?.Clone();
+                    if (stack != null && (stack.Collectible = stack.Class == EnumItemClass.Block ? (CollectibleObject)Client.GetBlock(stack.Collectible.Code) : Client.GetItem(stack.Collectible.Code)) == null) stack = null;
+                    c[i].Itemstack = stack;
+                }
+        }
+
+        /// <summary>Saves the world and disposes every mod system.</summary>
+        public void Stop()
+        {
+            Try(() => Server.Save(), "save");
+            foreach (var (s, _) in systems) Try(() => s.Dispose(), s.GetType().Name + ".Dispose");
+        }
+
+        class OutputWriter : TextWriter
+        {
+            readonly Host host;
+            public OutputWriter(Host host) { this.host = host; }
+            public override System.Text.Encoding Encoding => System.Text.Encoding.UTF8;
+            public override void WriteLine(string value) => host.Print(value);
+        }
+    }
+}
