@@ -23,7 +23,7 @@ namespace OneRoof
             }
 
             BlockEntity ent = api.World.BlockAccessor.GetBlockEntity<OneRoofEntity>(blockSel.Position);
-            if (ent != null)
+            if (ent != null && api.Side == EnumAppSide.Client)
             {
                 ((OneRoofEntity)(ent)).BuildNextOverride(firstEvent);
             }

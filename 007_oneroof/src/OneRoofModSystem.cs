@@ -54,6 +54,7 @@ namespace OneRoof
             api.RegisterBlockClass("oneroof", typeof(oneroof.src.OneRoofBlock));
             api.RegisterBlockEntityClass("oneroof", typeof(oneroof.src.OneRoofEntity));
             api.RegisterBlockEntityClass("oneroof-fill", typeof(oneroof.src.OneRoofEntityFill));
+            api.RegisterItemClass("oneroof-hatchet", typeof(OneRoofHatchet));
         }
     }
 }

@@ -25,7 +25,9 @@ namespace Vintagestory.API.Common
         public EnumDrawType DrawType = EnumDrawType.Cube;
         public ColorMap ClimateColorMapResolved;
         public ColorMap SeasonColorMapResolved;
-        public virtual Block GetSnowCoveredVariant(BlockPos pos, float snowLevel) => this;
+        // A block with a "cover" variant group has a snow-covered ("snow") and a free ("free") variant.
+        public virtual Block GetSnowCoveredVariant(BlockPos pos, float snowLevel)
+            => Variant.ContainsKey("cover") ? api.World.GetBlock(CodeWithVariant("cover", snowLevel > 0 ? "snow" : "free")) : null;
         public CompositeShape Shape = new CompositeShape();
         public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
         public Cuboidf[] SelectionBoxes = { Cuboidf.Default() };
@@ -102,7 +104,10 @@ namespace Vintagestory.API.Common
         public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
         public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => SelectionBoxes;
         public virtual Cuboidf[] GetParticleCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
-        public virtual void PerformSnowLevelUpdate(IBlockAccessor blockAccessor, BlockPos pos, Block newBlock, float snowLevel) { }
+        public virtual void PerformSnowLevelUpdate(IBlockAccessor blockAccessor, BlockPos pos, Block newBlock, float snowLevel)
+        {
+            if (newBlock != null && newBlock.BlockId != blockAccessor.GetBlock(pos).BlockId) blockAccessor.ExchangeBlock(newBlock.BlockId, pos);
+        }
         public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
         {
             var sb = new System.Text.StringBuilder();

@@ -17,10 +17,10 @@ namespace Vintagestory.API.MathTools
     public class BlockFacing
     {
         public const int indexNORTH = 0, indexEAST = 1, indexSOUTH = 2, indexWEST = 3, indexUP = 4, indexDOWN = 5;
-        public static readonly BlockFacing NORTH = new BlockFacing("north", 0, 2, 0, new Vec3i(0, 0, -1), EnumAxis.Z);
-        public static readonly BlockFacing EAST = new BlockFacing("east", 1, 3, 3, new Vec3i(1, 0, 0), EnumAxis.X);
-        public static readonly BlockFacing SOUTH = new BlockFacing("south", 2, 0, 2, new Vec3i(0, 0, 1), EnumAxis.Z);
-        public static readonly BlockFacing WEST = new BlockFacing("west", 3, 1, 1, new Vec3i(-1, 0, 0), EnumAxis.X);
+        public static readonly BlockFacing NORTH = new BlockFacing("north", 0, 2, 1, new Vec3i(0, 0, -1), EnumAxis.Z);
+        public static readonly BlockFacing EAST = new BlockFacing("east", 1, 3, 0, new Vec3i(1, 0, 0), EnumAxis.X);
+        public static readonly BlockFacing SOUTH = new BlockFacing("south", 2, 0, 3, new Vec3i(0, 0, 1), EnumAxis.Z);
+        public static readonly BlockFacing WEST = new BlockFacing("west", 3, 1, 2, new Vec3i(-1, 0, 0), EnumAxis.X);
         public static readonly BlockFacing UP = new BlockFacing("up", 4, 5, -1, new Vec3i(0, 1, 0), EnumAxis.Y);
         public static readonly BlockFacing DOWN = new BlockFacing("down", 5, 4, -1, new Vec3i(0, -1, 0), EnumAxis.Y);
         public static readonly BlockFacing[] ALLFACES = { NORTH, EAST, SOUTH, WEST, UP, DOWN };
