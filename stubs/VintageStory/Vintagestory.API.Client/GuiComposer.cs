@@ -20,6 +20,8 @@ namespace Vintagestory.API.Client
         public ICoreClientAPI Api;
         public Dictionary<string, object> Elements = new Dictionary<string, object>();
         public bool Composed { get; private set; }
+        internal Dictionary<string, GuiElement> interactiveElements = new Dictionary<string, GuiElement>();
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) { interactiveElements[key ?? "element-" + interactiveElements.Count] = element; return this; }
         public GuiComposer(ICoreClientAPI api, string dialogName) { Api = api; DialogName = dialogName; }
         public GuiComposer Compose(bool focusFirstElement = true) { Composed = true; return this; }
         public void Dispose() { }

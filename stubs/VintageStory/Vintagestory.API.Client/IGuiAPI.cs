@@ -19,5 +19,15 @@ namespace Vintagestory.API.Client
         List<GuiDialog> OpenedGuis { get; }
         List<GuiDialog> LoadedGuis { get; }
         void RegisterDialog(params GuiDialog[] dialogs);
+        /// <summary>Rasterizes the SVG asset with the engine's SvgLoader and paints it onto the surface at the given box.</summary>
+        void DrawSvg(IAsset svgAsset, Cairo.ImageSurface intoSurface, int posx, int posy, int width, int height, int? color)
+        {
+            if (svgAsset == null || width <= 0 || height <= 0) return;
+            byte[] pixels = new Vintagestory.Client.NoObf.SvgLoader(this as ICoreClientAPI).rasterizeSvg(svgAsset, width, height, width, height, color);
+            using var src = new Cairo.ImageSurface(pixels, Cairo.Format.Argb32, width, height, width * 4);
+            using var ctx = new Cairo.Context(intoSurface);
+            ctx.SetSourceSurface(src, posx, posy);
+            ctx.Paint();
+        }
     }
 }

@@ -34,7 +34,8 @@ namespace Vintagestory.Common
         }
         public List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true)
             => AllAssets.Values.Where(a => a.Location.Path.StartsWith(pathBegins.ToLowerInvariant()) && (domain == null || a.Location.Domain == domain)).OrderBy(a => a.Location.ToString()).ToList();
-        public IAsset TryGet(AssetLocation location, bool loadAsset = true) => location != null && AllAssets.TryGetValue(new AssetLocation(location.Domain, location.Path.ToLowerInvariant()), out var a) ? a : null;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public IAsset TryGet(AssetLocation Location, bool loadAsset = true) => Location != null && AllAssets.TryGetValue(new AssetLocation(Location.Domain, Location.Path.ToLowerInvariant()), out var a) ? a : null;
         public IAsset Get(AssetLocation location) => TryGet(location) ?? throw new Exception("Asset " + location + " not found");
         public bool Exists(AssetLocation location) => TryGet(location) != null;
     }

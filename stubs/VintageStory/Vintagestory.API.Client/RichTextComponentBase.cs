@@ -1,0 +1,28 @@
+// Stand-in of the game's type Vintagestory.API.Client.RichTextComponentBase: one piece of a rich text (text, icon...) that lays itself out and draws itself.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Client
+{
+    public abstract class RichTextComponentBase
+    {
+        protected ICoreClientAPI api;
+        public LineRectangled[] BoundsPerLine = Array.Empty<LineRectangled>();
+        public double PaddingLeft;
+        public double PaddingRight;
+        protected RichTextComponentBase(ICoreClientAPI api) { this.api = api; }
+        public abstract EnumCalcBoundsResult CalcBounds(TextFlowPath[] flowPath, double currentLineHeight, double offsetX, double lineY, out double nextOffsetX);
+        public virtual void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface) { }
+    }
+}

@@ -1,0 +1,51 @@
+// Stand-in of the game's type Vintagestory.API.Client.VtmlUtil: turns the game's markup (VTML) into rich text components: <icon path=...> tags become icons, line breaks and text become text runs, other tags are dropped.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Client
+{
+    public static class VtmlUtil
+    {
+        static readonly System.Text.RegularExpressions.Regex Tag = new System.Text.RegularExpressions.Regex("<(/?)(\\w+)([^>]*)>");
+        static readonly System.Text.RegularExpressions.Regex Attr = new System.Text.RegularExpressions.Regex("(\\w+)\\s*=\\s*\"([^\"]*)\"");
+
+        public static RichTextComponentBase[] Richtextify(ICoreClientAPI capi, string vtmlCode, CairoFont baseFont)
+        {
+            var result = new List<RichTextComponentBase>();
+            int last = 0;
+            foreach (System.Text.RegularExpressions.Match m in Tag.Matches(vtmlCode ?? ""))
+            {
+                AddText(capi, vtmlCode.Substring(last, m.Index - last), baseFont, result);
+                last = m.Index + m.Length;
+                if (m.Groups[1].Value == "/") continue;
+                string tag = m.Groups[2].Value.ToLowerInvariant();
+                var attrs = Attr.Matches(m.Groups[3].Value).ToDictionary(a => a.Groups[1].Value.ToLowerInvariant(), a => a.Groups[2].Value);
+                if (tag == "br") result.Add(new RichTextComponent(capi, "\n", baseFont));
+                if (tag == "icon") result.Add(new IconComponent(capi, attrs.GetValueOrDefault("name"), attrs.GetValueOrDefault("path"), baseFont));
+            }
+            AddText(capi, (vtmlCode ?? "").Substring(last), baseFont, result);
+            return result.ToArray();
+        }
+
+        static void AddText(ICoreClientAPI capi, string text, CairoFont font, List<RichTextComponentBase> into)
+        {
+            var lines = text.Split('\n');
+            for (int i = 0; i < lines.Length; i++)
+            {
+                if (i > 0) into.Add(new RichTextComponent(capi, "\n", font));
+                if (lines[i].Length > 0) into.Add(new RichTextComponent(capi, lines[i], font));
+            }
+        }
+    }
+}

@@ -1,0 +1,39 @@
+// Stand-in of the game's type Vintagestory.Client.NoObf.HudDialogChat: the chat window: always open, it adds each chat line the client gets to its rich text.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.Client.NoObf
+{
+    public class HudDialogChat : GuiDialog
+    {
+        readonly GuiElementRichtext chatText;
+        readonly CairoFont font = CairoFont.WhiteSmallText();
+        public List<string> Lines = new List<string>();
+        public override string ToggleKeyCombinationCode => "chatdialog";
+
+        public HudDialogChat(ICoreClientAPI capi) : base(capi)
+        {
+            capi.Event.ChatMessage += OnNewServerToClientChatLine;
+            chatText = new GuiElementRichtext(capi, Array.Empty<RichTextComponentBase>());
+            Composers["chat"] = new GuiComposer(capi, "chat").AddInteractiveElement(chatText, "chathistory").Compose();
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void OnNewServerToClientChatLine(int groupId, string message, EnumChatType chattype, string data)
+        {
+            Lines.Add(message);
+            chatText.SetNewText(string.Join("\n", Lines), font);
+        }
+    }
+}
