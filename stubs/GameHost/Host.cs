@@ -80,6 +80,7 @@ namespace GameHost
             Capi.EventNative = new ClientEventManager(() => GameWorld.SharedClock) { Logger = Client.Logger };
             Capi.NetworkNative = new ClientNetworkAPI(Connection);
             ((GameWorld)Client).Api = Capi; Client.ClassRegistryNative = Capi.ClassRegistryNative;
+            new HudDialogChat(Capi);
         }
 
         void Boot(string playerRole)
@@ -273,6 +274,7 @@ namespace GameHost
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Attack); break;
                 case "key": PressKey(w[1]); break;
                 case "tick": Tick(w.Length > 1 ? I(1) : 1); break;
+                case "say": Say(line.Substring(3).Trim()); break;
                 default: Print("[host] unknown command: " + w[0]); break;
             }
         }
@@ -290,6 +292,14 @@ namespace GameHost
         static AssetLocation Code(string code) => new AssetLocation(code);
 
         BlockSelection Selection(IWorldAccessor world, BlockPos pos) => new BlockSelection(pos.Copy(), BlockFacing.UP, world.BlockAccessor.GetBlock(pos)) { HitPosition = new Vec3d(0.5, 1, 0.5) };
+
+        /// <summary>The player writes a chat line: the server's chat event, then the line to every player unless a handler consumed it.</summary>
+        public void Say(string text)
+        {
+            string message = text, data = null; var consumed = new BoolRef();
+            ((ServerEventManager)Sapi.EventNative).TriggerPlayerChat(Player, GlobalConstants.GeneralChatGroup, ref message, ref data, consumed);
+            if (!consumed.value) Sapi.BroadcastMessageToAllGroups(Player.PlayerName + ": " + message, EnumChatType.OthersMessage, data);
+        }
 
         public void Place(string code, BlockPos pos)
         {

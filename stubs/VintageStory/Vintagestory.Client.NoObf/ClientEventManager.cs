@@ -34,6 +34,11 @@ namespace Vintagestory.Client.NoObf
         public event IsPlayerReadyDelegate IsPlayerReady;
         public event PlayerEventDelegate PlayerEntitySpawn;
         public event PlayerEventDelegate PlayerEntityDespawn;
+        public readonly List<(IRenderer renderer, EnumRenderStage stage)> Renderers = new List<(IRenderer, EnumRenderStage)>();
+        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add((renderer, renderStage));
+        public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.Remove((renderer, renderStage));
+        /// <summary>One frame: each registered renderer's OnRenderFrame, stage by stage (nothing is drawn).</summary>
+        public void TriggerRenderFrame(float dt) { foreach (var (r, stage) in Renderers.OrderBy(r => r.stage).ThenBy(r => r.renderer.RenderOrder).ToList()) { try { r.OnRenderFrame(dt, stage); } catch (Exception e) { Logger?.Error("Exception in a renderer: {0}", e); } } }
         public void TriggerLevelFinalize() { BlockTexturesLoaded?.Invoke(); LevelFinalize?.Invoke(); }
         public void TriggerLeaveWorld() => LeaveWorld?.Invoke();
         public void TriggerPlayerJoin(string uid) => PlayerJoin?.Invoke(uid);

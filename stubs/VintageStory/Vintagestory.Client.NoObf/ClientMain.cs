@@ -24,6 +24,8 @@ namespace Vintagestory.Client.NoObf
         public override IPlayer[] AllOnlinePlayers => PlayerNative == null ? Array.Empty<IPlayer>() : new IPlayer[] { PlayerNative };
         public override IPlayer[] AllPlayers => AllOnlinePlayers;
         public ClientMain(Vintagestory.Common.LocalConnection connection) { Connection = connection; connection.Client = this; }
+        /// <summary>A game tick, then one render frame of the registered renderers.</summary>
+        public override void Tick(float dt) { base.Tick(dt); ((ClientEventManager)Api.EventNative).TriggerRenderFrame(dt); }
 
         public void ReceiveChatLine(int groupId, string message, EnumChatType chatType, string data)
         {

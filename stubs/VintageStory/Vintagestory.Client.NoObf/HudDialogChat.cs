@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Client.NoObf.HudDialogChat: the chat window: always open, it adds each chat line the client gets to its rich text.
+// Stand-in of the game's type Vintagestory.Client.NoObf.HudDialogChat: the chat window: a HUD that is always open; it adds each chat line the client gets to its rich text and to the chat log.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,12 +27,15 @@ namespace Vintagestory.Client.NoObf
             capi.Event.ChatMessage += OnNewServerToClientChatLine;
             chatText = new GuiElementRichtext(capi, Array.Empty<RichTextComponentBase>());
             Composers["chat"] = new GuiComposer(capi, "chat").AddInteractiveElement(chatText, "chathistory").Compose();
+            opened = true;
+            capi.Gui.OpenedGuis.Add(this);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void OnNewServerToClientChatLine(int groupId, string message, EnumChatType chattype, string data)
         {
             Lines.Add(message);
+            capi.Logger.Chat("{0}", message);
             chatText.SetNewText(string.Join("\n", Lines), font);
         }
     }
