@@ -19,5 +19,6 @@ namespace Vintagestory.API.Client
         List<GuiDialog> OpenedGuis { get; }
         List<GuiDialog> LoadedGuis { get; }
         void RegisterDialog(params GuiDialog[] dialogs);
+        GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(this as ICoreClientAPI, dialogName);
     }
 }

@@ -1,0 +1,24 @@
+// Stand-in of the game's type Vintagestory.API.Client.GuiDialogGeneric: a dialog with a title.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Client
+{
+    public abstract class GuiDialogGeneric : GuiDialog
+    {
+        public string DialogTitle;
+        public GuiDialogGeneric(string DialogTitle, ICoreClientAPI capi) : base(capi) { this.DialogTitle = DialogTitle; }
+        public override string ToggleKeyCombinationCode => null;
+    }
+}
