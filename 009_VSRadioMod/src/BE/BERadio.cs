@@ -82,7 +82,7 @@ namespace VSRadioMod.BE
         {
             while (ExceptionsToPrint.Count > 0)
             {
-                (Api as ICoreClientAPI).ShowChatMessage(Lang.Get("Radio-exception:", ExceptionsToPrint.Take()));
+                (Api as ICoreClientAPI).ShowChatMessage(Lang.Get("vsradiomod:Radio-exception", ExceptionsToPrint.Take()));
             }
         }
 
@@ -723,7 +723,7 @@ namespace VSRadioMod.BE
                 if (ForceStereo)
                 {
                     bufferFormat = ALFormat.Stereo16;
-                    audioData = frame;
+                    audioData = decoder.WaveFormat.Channels == 1 ? ConvertMonoToStereo(frame) : frame;
                 }
                 else if (decoder.WaveFormat.Channels == 2)
                 {
@@ -741,7 +741,6 @@ namespace VSRadioMod.BE
                     lock (AlGlobalLock)
                     {
                         AL.SourceStop(SoundSourceId);
-                        AL.DeleteBuffer(bufferId);
                     }
                     CreateSource();
                     lastBufferFormat = bufferFormat;
@@ -783,6 +782,17 @@ namespace VSRadioMod.BE
                 await Task.Delay(1000, ct);
                 stillPlaying = (ALSourceState)sourceState == ALSourceState.Playing && !ct.IsCancellationRequested;
             } while (stillPlaying);
+        }
+
+        public static byte[] ConvertMonoToStereo(byte[] monoBytes)
+        {
+            var stereoBytes = new byte[monoBytes.Length / 2 * 4];
+            for (int i = 0; i + 1 < monoBytes.Length; i += 2)
+            {
+                stereoBytes[2 * i] = stereoBytes[2 * i + 2] = monoBytes[i];
+                stereoBytes[2 * i + 1] = stereoBytes[2 * i + 3] = monoBytes[i + 1];
+            }
+            return stereoBytes;
         }
 
         public static byte[] ConvertStereoToMono(byte[] stereoBytes, int len)
