@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: the base of GUI elements; the GUI scale is 1.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElement: an element of a composed dialog; the mouse handlers are how a click reaches it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +21,10 @@ namespace Vintagestory.API.Client
         protected ICoreClientAPI api;
         protected GuiElement(ICoreClientAPI capi) { api = capi; }
         public static double scaled(double value) => value;
+        public ElementBounds Bounds;
+        public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args) { }
         public virtual void Dispose() { }
     }
 }
