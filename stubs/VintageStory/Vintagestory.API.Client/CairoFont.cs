@@ -25,7 +25,6 @@ namespace Vintagestory.API.Client
         public static CairoFont WhiteSmallText() => new CairoFont(14, "sans-serif");
         public double[] Color = new double[] { 1, 1, 1, 1 };
         public EnumTextOrientation Orientation = EnumTextOrientation.Left;
-        public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 14 };
         public CairoFont WithOrientation(EnumTextOrientation orientation) { Orientation = orientation; return this; }
     }
 }

@@ -26,8 +26,7 @@ namespace Vintagestory.API.Client
         public GuiComposer Compose(bool focusFirstElement = true) { Composed = true; return this; }
         /// <summary>Adds an element under its key; one without a key is kept as "element-N" in the order added.</summary>
         public GuiComposer AddStaticElement(GuiElement element, string key = null) { Elements[key ?? "element-" + Elements.Count] = element; return this; }
-        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) => AddStaticElement(element, key);
-        public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
+        public GuiElement GetElement(string key) => key == null ? null : interactiveElements.TryGetValue(key, out var i) ? i : Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
         public void Dispose() { }
     }
 }
