@@ -1034,10 +1034,10 @@ public partial class GuiDialogClaims : BrassDialog
                  days: Days(), price: priceText),
             rentBounds, ArcanumButtonStyle.Primary, "rent")
          .AddTooltip(rentBounds, T("tip-rent-add"));
-        c.AddArcanumButton(T("btn-extend"), () => Send(ClaimActionKind.ExtendTenant, uid: who?.Uid, claimId: pid, days: Days()),
+        c.AddArcanumButton(T("btn-extend"), () => Send(ClaimActionKind.ExtendLease, uid: who?.Uid, claimId: pid, days: Days()),
             ElementBounds.Fixed(PanelX + bw + 4, y, bw, 28), key: "extend");
         c.AddArcanumButton(Confirming("evict") ? T("confirm-short") : T("btn-evict"),
-            () => Confirm("evict", () => Send(ClaimActionKind.RemoveTenant, uid: who?.Uid, claimId: pid)),
+            () => Confirm("evict", () => Send(ClaimActionKind.Evict, uid: who?.Uid, claimId: pid)),
             ElementBounds.Fixed(PanelX + 2 * (bw + 4), y, bw, 28), ArcanumButtonStyle.Destructive, "evict");
         SetEnabledAfter(c, "rent", tenantName.Length > 0);
         // Extend is enabled only for timed leases; Until 0 means the lease never ends.

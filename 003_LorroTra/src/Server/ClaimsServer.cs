@@ -977,7 +977,7 @@ public class ClaimsServer
 			EnumPlayerAccessResult access = c.TestPlayerAccess(p,
 				EnumBlockAccessFlags.BuildOrBreak | EnumBlockAccessFlags.Use | EnumBlockAccessFlags.Traverse);
 			relation = access is EnumPlayerAccessResult.OkGrantedPlayer or EnumPlayerAccessResult.OkGrantedGroup
-				? ClaimRelation.Member : ClaimRelation.None;
+				? ClaimRelation.Member : ClaimRelation.Foreign;
 		}
 
 		ClaimView view = new()

@@ -20,7 +20,7 @@ public static class Roles
     /// </summary>
     public static readonly ClaimRole[] All = { ClaimRole.Guest, ClaimRole.Resident, ClaimRole.Manager, ClaimRole.CoOwner };
 
-    public static (AccessLevel, ClaimCaps) Of(ClaimRole r) => r switch
+    public static (AccessLevel Access, ClaimCaps Caps) Of(ClaimRole r) => r switch
     {
         ClaimRole.Guest    => (AccessLevel.Use, ClaimCaps.None),
         ClaimRole.Resident => (AccessLevel.All, ClaimCaps.None),

@@ -23,6 +23,7 @@ namespace Vintagestory.API.Client
         Keypad0 = 67, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadDecimal, KeypadEnter,
         A = 83, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         Number0 = 109, Number1, Number2, Number3, Number4, Number5, Number6, Number7, Number8, Number9,
-        Tilde = 119, Minus, Plus, BracketLeft, BracketRight, Semicolon, Quote, Comma, Period, Slash, BackSlash, NonUSBackSlash, LastKey
+        Tilde = 119, Minus, Plus, BracketLeft, BracketRight, Semicolon, Quote, Comma, Period, Slash, BackSlash, NonUSBackSlash, LastKey,
+        KeypadSubtract = KeypadMinus, KeypadAdd = KeypadPlus
     }
 }

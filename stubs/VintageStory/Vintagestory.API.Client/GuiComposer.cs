@@ -20,8 +20,41 @@ namespace Vintagestory.API.Client
         public ICoreClientAPI Api;
         public Dictionary<string, object> Elements = new Dictionary<string, object>();
         public bool Composed { get; private set; }
+        public ElementBounds Bounds;
+        /// <summary>Every element in the order added, keyed or not.</summary>
+        public List<GuiElement> ElementList = new List<GuiElement>();
+        readonly Stack<ElementBounds> childBounds = new Stack<ElementBounds>();
         public GuiComposer(ICoreClientAPI api, string dialogName) { Api = api; DialogName = dialogName; }
-        public GuiComposer Compose(bool focusFirstElement = true) { Composed = true; return this; }
-        public void Dispose() { }
+        /// <summary>Draws every element's static part on a real Cairo surface, as the game does when composing.</summary>
+        public GuiComposer Compose(bool focusFirstElement = true)
+        {
+            double w = 1, h = 1;
+            foreach (var el in ElementList)
+                if (el.Bounds != null) { w = Math.Max(w, el.Bounds.drawX + el.Bounds.OuterWidth); h = Math.Max(h, el.Bounds.drawY + el.Bounds.OuterHeight); }
+            using (var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, (int)Math.Ceiling(w), (int)Math.Ceiling(h)))
+            using (var ctx = new Cairo.Context(surface))
+                foreach (var el in ElementList) el.ComposeElements(ctx, surface);
+            Composed = true;
+            return this;
+        }
+        public GuiComposer AddStaticElement(GuiElement element, string key = null) => AddElement(element, key);
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) => AddElement(element, key);
+        GuiComposer AddElement(GuiElement element, string key)
+        {
+            if (childBounds.Count > 0 && element.Bounds != null && element.Bounds.ParentBounds == null) element.Bounds.ParentBounds = childBounds.Peek();
+            ElementList.Add(element);
+            if (key != null) Elements[key] = element;
+            return this;
+        }
+        public GuiComposer BeginChildElements(ElementBounds bounds) { childBounds.Push(bounds); return this; }
+        public GuiComposer BeginChildElements() => BeginChildElements(Bounds ?? new ElementBounds());
+        public GuiComposer EndChildElements() { if (childBounds.Count > 0) childBounds.Pop(); return this; }
+        public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null)
+            => AddElement(new GuiElementDynamicText(Api, text, font, bounds), key);
+        public GuiComposer AddStaticCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onRender)
+            => AddElement(new GuiElementCustomDraw(Api, bounds, onRender), null);
+        public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
+        public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
+        public void Dispose() { foreach (var el in ElementList) el.Dispose(); }
     }
 }

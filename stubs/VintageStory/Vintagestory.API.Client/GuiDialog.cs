@@ -56,6 +56,7 @@ namespace Vintagestory.API.Client
         public virtual void OnGuiClosed() { }
         public virtual void OnRenderGUI(float deltaTime) { }
         public virtual void OnKeyDown(KeyEvent args) { }
+        public virtual bool CaptureAllInputs() => false;
         public virtual void OnMouseDown(MouseEvent args) { }
         public virtual bool OnEscapePressed() => TryClose();
         public virtual void Focus() { }

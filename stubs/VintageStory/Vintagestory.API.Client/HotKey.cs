@@ -22,5 +22,13 @@ namespace Vintagestory.API.Client
         public KeyCombination CurrentMapping;
         public HotkeyType KeyCombinationType;
         public ActionConsumable<KeyCombination> Handler;
+        /// <summary>Whether this key event is the hotkey's current key with its modifiers.</summary>
+        public bool DidPress(KeyEvent keyEventArgs, IWorldAccessor world, IPlayer player, bool allowCharacterControls)
+        {
+            var m = CurrentMapping;
+            if (m == null || keyEventArgs == null || keyEventArgs.KeyCode != m.KeyCode) return false;
+            if (m.Ctrl != keyEventArgs.CtrlPressed || m.Alt != keyEventArgs.AltPressed || m.Shift != keyEventArgs.ShiftPressed) return false;
+            return allowCharacterControls || KeyCombinationType != HotkeyType.CharacterControls;
+        }
     }
 }

@@ -19,5 +19,13 @@ namespace Vintagestory.API.Client
         List<GuiDialog> OpenedGuis { get; }
         List<GuiDialog> LoadedGuis { get; }
         void RegisterDialog(params GuiDialog[] dialogs);
+        GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(this as ICoreClientAPI, dialogName) { Bounds = bounds };
+        TextTextureUtil TextTexture => new TextTextureUtil(this as ICoreClientAPI);
+        /// <summary>No graphics card: the texture only takes the surface's size.</summary>
+        void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture)
+        {
+            intoTexture ??= new LoadedTexture(this as ICoreClientAPI);
+            intoTexture.Width = surface.Width; intoTexture.Height = surface.Height;
+        }
     }
 }

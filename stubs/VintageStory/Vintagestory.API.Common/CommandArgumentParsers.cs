@@ -27,6 +27,7 @@ namespace Vintagestory.API.Common
         public IntArgParser OptionalIntRange(string argName, int min, int max, int defaultValue = 0) => new IntArgParser(argName, min, max, defaultValue, false);
         public FloatArgParser Float(string argName) => new FloatArgParser(argName, float.MinValue, float.MaxValue, true);
         public FloatArgParser OptionalFloat(string argName, float defaultValue = 0) => new FloatArgParser(argName, float.MinValue, float.MaxValue, false, defaultValue);
+        public PlayersArgParser PlayerUids(string argName) => new PlayersArgParser(argName, true);
         public UnparsedArg All(string argName) => new UnparsedArg(argName, true);
         public UnparsedArg OptionalAll(string argName) => new UnparsedArg(argName, false);
     }

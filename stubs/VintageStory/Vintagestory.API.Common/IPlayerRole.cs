@@ -20,5 +20,6 @@ namespace Vintagestory.API.Common
         string Name { get; }
         int PrivilegeLevel { get; }
         List<string> Privileges { get; }
+        int LandClaimMaxAreas => 3;
     }
 }

@@ -14,5 +14,5 @@ using Vintagestory.API.Util;
 
 namespace Vintagestory.API.Common
 {
-    public delegate EnumWorldAccessResponse TestBlockAccessClaimDelegate(IPlayer player, BlockSelection blockSel, EnumBlockAccessType accessType, ref string claimant, LandClaim claim, EnumWorldAccessResponse response);
+    public delegate EnumWorldAccessResponse TestBlockAccessClaimDelegate(IPlayer player, BlockSelection blockSel, EnumBlockAccessFlags accessType, ref string claimant, LandClaim claim, EnumWorldAccessResponse response);
 }

@@ -36,6 +36,7 @@ namespace Vintagestory.API.Config
         }
         public static string Get(string key, params object[] args) => Format(Lookup(key, out var v) ? v : key, args);
         public static string GetL(string langcode, string key, params object[] args) => Get(key, args);
+        public static string GetMatchingL(string langcode, string key, params object[] args) => Get(key, args);
         public static string GetIfExists(string key, params object[] args) => Lookup(key, out var v) ? Format(v, args) : null;
         public static string GetMatching(string key, params object[] args) => Get(key, args);
         public static string GetMatchingIfExists(string key, params object[] args) => GetIfExists(key, args);

@@ -28,6 +28,7 @@ namespace Vintagestory.API.MathTools
         public BlockPos End => new BlockPos(MaxX, MaxY, MaxZ);
         public bool Contains(BlockPos p) => p.X >= MinX && p.X < MaxX && p.Y >= MinY && p.Y < MaxY && p.Z >= MinZ && p.Z < MaxZ;
         public bool Contains(int x, int y, int z) => x >= MinX && x < MaxX && y >= MinY && y < MaxY && z >= MinZ && z < MaxZ;
+        public bool Contains(int x, int z) => x >= MinX && x < MaxX && z >= MinZ && z < MaxZ;
         public bool Intersects(Cuboidi o) => MaxX > o.MinX && MinX < o.MaxX && MaxY > o.MinY && MinY < o.MaxY && MaxZ > o.MinZ && MinZ < o.MaxZ;
         public Cuboidi Clone() => (Cuboidi)MemberwiseClone();
     }

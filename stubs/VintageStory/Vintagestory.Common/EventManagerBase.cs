@@ -70,7 +70,7 @@ namespace Vintagestory.Common
         }
         void Run(Action a) { try { a(); } catch (Exception e) { Logger?.Error("Exception in a tick handler: {0}", e); } }
 
-        public EnumWorldAccessResponse TriggerTestBlockAccess(IPlayer player, BlockSelection blockSel, EnumBlockAccessType accessType, ref string claimant, LandClaim claim, EnumWorldAccessResponse response)
+        public EnumWorldAccessResponse TriggerTestBlockAccess(IPlayer player, BlockSelection blockSel, EnumBlockAccessFlags accessType, ref string claimant, LandClaim claim, EnumWorldAccessResponse response)
         {
             if (claim != null && OnTestBlockAccessClaim != null)
                 foreach (TestBlockAccessClaimDelegate d in OnTestBlockAccessClaim.GetInvocationList()) response = d(player, blockSel, accessType, ref claimant, claim, response);

@@ -161,7 +161,7 @@ namespace Vintagestory.Common
                 && !(claim.PermittedPlayerUids.TryGetValue(player.PlayerUID, out var f) && (f & accessFlag) != 0)
                 && !(accessFlag == EnumBlockAccessFlags.Use && claim.AllowUseEveryone))
             { resp = EnumWorldAccessResponse.LandClaimed; claimant = claim.LastKnownOwnerName; }
-            return Events.TriggerTestBlockAccess(player, new BlockSelection { Position = pos }, (EnumBlockAccessType)(int)accessFlag, ref claimant, claim, resp);
+            return Events.TriggerTestBlockAccess(player, new BlockSelection { Position = pos }, accessFlag, ref claimant, claim, resp);
         }
         public LandClaim[] Get(BlockPos pos) => All.Where(c => c.PositionInside(pos)).ToArray();
         public void Add(LandClaim claim) => All.Add(claim);

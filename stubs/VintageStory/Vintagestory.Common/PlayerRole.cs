@@ -20,5 +20,6 @@ namespace Vintagestory.Common
         public string Name { get; set; }
         public int PrivilegeLevel { get; set; }
         public List<string> Privileges { get; set; } = new List<string>();
+        public int LandClaimMaxAreas { get; set; } = 3;
     }
 }

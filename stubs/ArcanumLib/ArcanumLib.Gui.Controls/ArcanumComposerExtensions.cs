@@ -1,0 +1,34 @@
+// Stand-in of the maker's library type ArcanumLib.Gui.Controls.ArcanumComposerExtensions: adds the maker's controls to a composer and finds them again by key.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Cairo;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Config;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+
+namespace ArcanumLib.Gui.Controls
+{
+    public static class ArcanumComposerExtensions
+    {
+        public static GuiComposer AddArcanumButton(this GuiComposer composer, string text, Func<bool> onClick, ElementBounds bounds, ArcanumButtonStyle style = ArcanumButtonStyle.Default, string key = null)
+            => composer.AddInteractiveElement(new ArcanumButton(composer.Api, text, onClick, bounds, style), key);
+        public static GuiComposer AddArcanumCheckbox(this GuiComposer composer, string text, bool on, Action<bool> onToggle, ElementBounds bounds, string key = null)
+            => composer.AddInteractiveElement(new ArcanumCheckbox(composer.Api, text, on, onToggle, bounds), key);
+        public static GuiComposer AddArcanumTabStrip(this GuiComposer composer, string[] tabs, int selected, Action<int> onSelect, ElementBounds bounds, string key = null)
+            => composer.AddInteractiveElement(new ArcanumTabStrip(composer.Api, tabs, selected, onSelect, bounds), key);
+        public static GuiComposer AddArcanumDropdown(this GuiComposer composer, string[] values, string[] names, int selectedIndex, Action<string, bool> onSelectionChanged, ElementBounds bounds, CairoFont font = null, string key = null, ArcanumLib.Gui.Theme.GuiThemePalette palette = null)
+            => composer.AddInteractiveElement(new ArcanumDropdown(composer.Api, values, names, selectedIndex, onSelectionChanged, bounds), key);
+        public static GuiComposer AddArcanumList<T>(this GuiComposer composer, List<T> items, ElementBounds bounds, Func<T, string> label, int rowHeight, Action<T, int> onClick, CairoFont font = null, string key = null)
+            => composer.AddInteractiveElement(new ArcanumList<T>(composer.Api, items, bounds, label, rowHeight, onClick), key);
+        public static GuiComposer AddArcanumTextInput(this GuiComposer composer, ElementBounds bounds, Action<string> onChanged, CairoFont font = null, string key = null, int maxLength = 0)
+            => composer.AddInteractiveElement(new ArcanumTextInput(composer.Api, bounds, onChanged, maxLength), key);
+        public static GuiComposer AddTooltip(this GuiComposer composer, ElementBounds bounds, string text)
+            => composer.AddInteractiveElement(new ArcanumTooltip(composer.Api, bounds, text));
+        public static ArcanumList<T> GetArcanumList<T>(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumList<T>;
+        public static ArcanumTextInput GetArcanumTextInput(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumTextInput;
+    }
+}

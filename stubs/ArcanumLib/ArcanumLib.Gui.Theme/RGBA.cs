@@ -1,0 +1,25 @@
+// Stand-in of the maker's library type ArcanumLib.Gui.Theme.RGBA: a colour with red, green, blue and alpha from 0 to 1.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Cairo;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Config;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+
+namespace ArcanumLib.Gui.Theme
+{
+    public struct RGBA
+    {
+        public double R, G, B, A;
+        public RGBA(double r, double g, double b, double a = 1) { R = r; G = g; B = b; A = a; }
+        /// <summary>From 0-255 channels and a 0-1 alpha.</summary>
+        public static RGBA From(int r, int g, int b, double a = 1) => new RGBA(r / 255.0, g / 255.0, b / 255.0, a);
+        public RGBA WithAlpha(double a) => new RGBA(R, G, B, a);
+        public void Apply(Context ctx) => ctx.SetSourceRGBA(R, G, B, A);
+        public double[] ToArray() => new[] { R, G, B, A };
+    }
+}

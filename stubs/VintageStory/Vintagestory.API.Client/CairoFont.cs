@@ -1,0 +1,40 @@
+// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font description for Cairo text.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Client
+{
+    public class CairoFont
+    {
+        public double[] Color = { 1, 1, 1, 1 };
+        public string Fontname = "Sans";
+        public double UnscaledFontsize = 14;
+        public Cairo.FontWeight FontWeight = Cairo.FontWeight.Normal;
+        public Cairo.FontSlant Slant = Cairo.FontSlant.Normal;
+        public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 14 };
+        public static CairoFont WhiteDetailText() => new CairoFont { UnscaledFontsize = 12 };
+        public static CairoFont WhiteSmallishText() => new CairoFont { UnscaledFontsize = 16 };
+        public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
+        public CairoFont WithWeight(Cairo.FontWeight weight) { FontWeight = weight; return this; }
+        public CairoFont WithColor(double[] color) { Color = (double[])color.Clone(); return this; }
+        public CairoFont Clone() { var f = (CairoFont)MemberwiseClone(); f.Color = (double[])Color.Clone(); return f; }
+        /// <summary>Sets this font and colour on a Cairo context.</summary>
+        public void SetupContext(Cairo.Context ctx)
+        {
+            ctx.SelectFontFace(Fontname, Slant, FontWeight);
+            ctx.SetFontSize(GuiElement.scaled(UnscaledFontsize));
+            ctx.SetSourceRGBA(Color[0], Color[1], Color[2], Color.Length > 3 ? Color[3] : 1);
+        }
+    }
+}

@@ -1,0 +1,44 @@
+// Stand-in of the game's type Vintagestory.API.Client.ElementBounds: the place and size of a GUI element; the stand-in's GUI scale is 1.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Client
+{
+    public class ElementBounds
+    {
+        public double fixedX, fixedY, fixedWidth, fixedHeight, fixedPaddingX, fixedPaddingY;
+        public EnumDialogArea Alignment;
+        public ElementBounds ParentBounds;
+        public List<ElementBounds> ChildBounds = new List<ElementBounds>();
+        public double absFixedX => (ParentBounds?.absFixedX ?? 0) + (ParentBounds?.fixedPaddingX ?? 0) + fixedX;
+        public double absFixedY => (ParentBounds?.absFixedY ?? 0) + (ParentBounds?.fixedPaddingY ?? 0) + fixedY;
+        public double drawX => GuiElement.scaled(absFixedX);
+        public double drawY => GuiElement.scaled(absFixedY);
+        public double renderX => drawX;
+        public double renderY => drawY;
+        public double InnerWidth => GuiElement.scaled(fixedWidth);
+        public double InnerHeight => GuiElement.scaled(fixedHeight);
+        public double OuterWidth => GuiElement.scaled(fixedWidth + 2 * fixedPaddingX);
+        public double OuterHeight => GuiElement.scaled(fixedHeight + 2 * fixedPaddingY);
+        public static ElementBounds Fixed(double x, double y, double width, double height) => new ElementBounds { fixedX = x, fixedY = y, fixedWidth = width, fixedHeight = height };
+        public static ElementBounds Fixed(double x, double y) => Fixed(x, y, 0, 0);
+        public static ElementBounds Fill => new ElementBounds();
+        public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
+        public ElementBounds WithFixedPadding(double padding) { fixedPaddingX = fixedPaddingY = padding; return this; }
+        public ElementBounds WithChildren(params ElementBounds[] bounds) { foreach (var b in bounds) { b.ParentBounds = this; ChildBounds.Add(b); } return this; }
+        public ElementBounds WithParent(ElementBounds bounds) { ParentBounds = bounds; return this; }
+        public bool PointInside(double x, double y) => x >= renderX && y >= renderY && x < renderX + InnerWidth && y < renderY + InnerHeight;
+        public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
+    }
+}

@@ -1,0 +1,35 @@
+// Stand-in of the game's type Vintagestory.API.Client.GuiElement: one element of a composed dialog; the composer hands it a real Cairo surface to draw its static part on.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Client
+{
+    public abstract class GuiElement : IDisposable
+    {
+        public static double GuiScale = 1;
+        protected ICoreClientAPI api;
+        public ElementBounds Bounds;
+        public bool HasFocus { get; protected set; }
+        protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        public static double scaled(double value) => value * GuiScale;
+        public static int scaledi(double value) => (int)(value * GuiScale);
+        public virtual void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface) { }
+        public virtual void RenderInteractiveElements(float deltaTime) { }
+        public virtual void OnKeyDown(ICoreClientAPI api, KeyEvent args) { }
+        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void OnFocusGained() { HasFocus = true; }
+        public virtual void OnFocusLost() { HasFocus = false; }
+        public virtual void Dispose() { }
+    }
+}

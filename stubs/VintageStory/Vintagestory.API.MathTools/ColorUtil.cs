@@ -1,0 +1,26 @@
+// Stand-in of the game's type Vintagestory.API.MathTools.ColorUtil: packs and unpacks int colours.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.MathTools
+{
+    public static class ColorUtil
+    {
+        public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (b << 16) | (g << 8) | r;
+        public static int ColorR(int color) => color & 0xff;
+        public static int ColorG(int color) => (color >> 8) & 0xff;
+        public static int ColorB(int color) => (color >> 16) & 0xff;
+        public static int ColorA(int color) => (color >> 24) & 0xff;
+    }
+}

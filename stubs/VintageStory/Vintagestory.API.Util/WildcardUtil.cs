@@ -1,0 +1,28 @@
+// Stand-in of the game's type Vintagestory.API.Util.WildcardUtil: wildcard matching of codes: '*' matches any run, a leading '@' makes the rest a regex.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Util
+{
+    public static class WildcardUtil
+    {
+        public static bool Match(string needle, string haystack)
+        {
+            if (needle == null || haystack == null) return false;
+            string pattern = needle.StartsWith("@") ? needle.Substring(1)
+                : System.Text.RegularExpressions.Regex.Escape(needle).Replace("\\*", ".*");
+            return System.Text.RegularExpressions.Regex.IsMatch(haystack, "^" + pattern + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        }
+    }
+}
