@@ -20,6 +20,14 @@ namespace Vintagestory.API.Common
         public override int Id => BlockId;
         public override EnumItemClass ItemClass => EnumItemClass.Block;
         public string EntityClass;
+        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
+        public SmallBoolArray SideSolid = new SmallBoolArray(SmallBoolArray.OnAllSides);
+        public EnumDrawType DrawType = EnumDrawType.Cube;
+        public ColorMap ClimateColorMapResolved;
+        public ColorMap SeasonColorMapResolved;
+        // A block with a "cover" variant group has a snow-covered ("snow") and a free ("free") variant.
+        public virtual Block GetSnowCoveredVariant(BlockPos pos, float snowLevel)
+            => Variant.ContainsKey("cover") ? api.World.GetBlock(CodeWithVariant("cover", snowLevel > 0 ? "snow" : "free")) : null;
         public CompositeShape Shape = new CompositeShape();
         public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
         public Cuboidf[] SelectionBoxes = { Cuboidf.Default() };
@@ -96,13 +104,19 @@ namespace Vintagestory.API.Common
         public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
         public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => SelectionBoxes;
         public virtual Cuboidf[] GetParticleCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
-        public virtual void PerformSnowLevelUpdate(IBlockAccessor blockAccessor, BlockPos pos, Block newBlock, float snowLevel) { }
+        public virtual void PerformSnowLevelUpdate(IBlockAccessor blockAccessor, BlockPos pos, Block newBlock, float snowLevel)
+        {
+            if (newBlock != null && newBlock.BlockId != blockAccessor.GetBlock(pos).BlockId) blockAccessor.ExchangeBlock(newBlock.BlockId, pos);
+        }
         public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
         {
             var sb = new System.Text.StringBuilder();
             world.BlockAccessor.GetBlockEntity(pos)?.GetBlockInfo(forPlayer, sb);
             return sb.ToString();
         }
+        public virtual void OnServerGameTick(IWorldAccessor world, BlockPos pos, object extra = null) { }
+        public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
+        public virtual Cuboidf GetParticleBreakBox(IBlockAccessor blockAccess, BlockPos pos, BlockFacing facing) => GetSelectionBoxes(blockAccess, pos)?.FirstOrDefault();
         public virtual string GetPlacedBlockName(IWorldAccessor world, BlockPos pos) => GetHeldItemName(new ItemStack(this));
     }
 }
