@@ -75,6 +75,7 @@ namespace GameHost
             Sapi.NetworkNative = new ServerNetworkAPI(Connection);
             Server.ServerApi = Sapi; Server.Api = Sapi; Server.ClassRegistryNative = Sapi.ClassRegistryNative;
             Server.SaveGameNative = new SaveGame(Path.Combine(dataPath, "savegame.json"));
+            new CmdLand(Server);
 
             Client = new ClientMain(Connection) { Logger = new LoggerBase("Client") };
             Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
@@ -85,7 +86,8 @@ namespace GameHost
 
         void Boot(string playerRole)
         {
-            var types = ModAssemblies().SelectMany(SafeTypes).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
+            // The game's own content mod systems (the world map...) load as the game's mods do.
+            var types = ModAssemblies().Prepend(typeof(ServerMain).Assembly).SelectMany(SafeTypes).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
             foreach (var side in new[] { EnumAppSide.Server, EnumAppSide.Client })
             {
                 CoreAPIBase api = side == EnumAppSide.Server ? Sapi : Capi;
