@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElementDynamicText: a text that can be changed after composing.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElementDynamicText: a text element whose text can change after composing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,5 +22,9 @@ namespace Vintagestory.API.Client
         public CairoFont Font;
         public GuiElementDynamicText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : base(capi, bounds) { Text = text; Font = font; }
         public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false, bool async = false) => Text = text;
+        public string Text;
+        public CairoFont Font;
+        public GuiElementDynamicText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : base(capi, bounds) { Text = text; Font = font; }
+        public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false, bool async = false) { Text = text; }
     }
 }
