@@ -46,6 +46,10 @@ namespace Vintagestory.API.Common
         public bool HasBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => GetCollectibleBehavior<T>(withInheritance) != null;
         public virtual void OnLoaded(ICoreAPI api) { this.api = api; foreach (var b in CollectibleBehaviors) b.OnLoaded(api); }
         public virtual void OnUnloaded(ICoreAPI api) { }
+        /// <summary>True when thisStack is the same collectible as otherStack with the same attributes.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual bool Satisfies(ItemStack thisStack, ItemStack otherStack)
+            => thisStack != null && otherStack != null && thisStack.Class == otherStack.Class && thisStack.Id == otherStack.Id && thisStack.Equals(api?.World, otherStack);
         public virtual string GetHeldItemName(ItemStack itemStack) => Lang.GetMatching(Code?.Domain + ":" + ItemClass.ToString().ToLowerInvariant() + "-" + Code?.Path);
         public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
         public virtual int GetMaxDurability(ItemStack itemstack) => Durability;

@@ -34,6 +34,7 @@ namespace Vintagestory.API.Common
         IPlayer[] AllPlayers { get; }
         EntityPos DefaultSpawnPosition { get; }
         Dictionary<long, Entity> LoadedEntities { get; }
+        List<GridRecipe> GridRecipes => null;
         IPlayer PlayerByUid(string playerUid);
         Block GetBlock(int blockId);
         Block GetBlock(AssetLocation code);

@@ -19,6 +19,7 @@ namespace Vintagestory.API.Common
         public ShapeElement[] Elements = Array.Empty<ShapeElement>();
         public Dictionary<string, AssetLocation> Textures = new Dictionary<string, AssetLocation>();
         public int TextureWidth = 16, TextureHeight = 16;
+        public Animation[] Animations;
         public Shape Clone() => (Shape)MemberwiseClone();
         public static Shape TryGet(ICoreAPI api, AssetLocation shapePath)
         {

@@ -21,5 +21,8 @@ namespace Vintagestory.API.Common
         public double[] To = new double[3];
         public ShapeElement[] Children;
         public ShapeElement ParentElement;
+        public double[] RotationOrigin;
+        public double RotationX, RotationY, RotationZ;
+        public double ScaleX = 1, ScaleY = 1, ScaleZ = 1;
     }
 }

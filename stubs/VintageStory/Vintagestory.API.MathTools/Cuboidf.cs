@@ -21,6 +21,7 @@ namespace Vintagestory.API.MathTools
         public Cuboidf(float x1, float y1, float z1, float x2, float y2, float z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
         public Cuboidf(float size) : this(0, 0, 0, size, size, size) { }
         public Cuboidf(Vec3f start, Vec3f end) : this(start.X, start.Y, start.Z, end.X, end.Y, end.Z) { }
+        public Cuboidf(ISize3 size) : this(0, 0, 0, size.Width, size.Height, size.Length) { }
         public static Cuboidf Default() => new Cuboidf(0, 0, 0, 1, 1, 1);
         public float MinX => Math.Min(X1, X2); public float MinY => Math.Min(Y1, Y2); public float MinZ => Math.Min(Z1, Z2);
         public float MaxX => Math.Max(X1, X2); public float MaxY => Math.Max(Y1, Y2); public float MaxZ => Math.Max(Z1, Z2);

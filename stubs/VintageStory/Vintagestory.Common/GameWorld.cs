@@ -28,6 +28,7 @@ namespace Vintagestory.Common
         public List<EntityProperties> EntityTypes { get; } = new List<EntityProperties>();
         public List<CollectibleObject> Collectibles => Blocks.Cast<CollectibleObject>().Concat(Items.Where(i => i != null)).ToList();
         public ITreeAttribute Config { get; } = new TreeAttribute();
+        public List<GridRecipe> GridRecipes { get; } = new List<GridRecipe>();
         public Random Rand { get; } = new Random(1);
         public long ElapsedMilliseconds => SharedClock;
         public IGameCalendar Calendar { get; } = new GameCalendar(() => SharedClock);

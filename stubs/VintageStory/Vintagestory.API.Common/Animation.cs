@@ -1,0 +1,25 @@
+// Stand-in of the game's type Vintagestory.API.Common.Animation: an animation of a shape: its key frames.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public class Animation
+    {
+        public string Name;
+        public string Code;
+        public int QuantityFrames;
+        public AnimationKeyFrame[] KeyFrames = Array.Empty<AnimationKeyFrame>();
+    }
+}

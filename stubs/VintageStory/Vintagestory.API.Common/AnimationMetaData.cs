@@ -1,0 +1,28 @@
+// Stand-in of the game's type Vintagestory.API.Common.AnimationMetaData: how an animation is played.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public class AnimationMetaData
+    {
+        public string Animation;
+        public string Code;
+        public float AnimationSpeed = 1f;
+        public float EaseInSpeed = 10f;
+        public float EaseOutSpeed = 10f;
+        public float Weight = 1f;
+        public EnumAnimationBlendMode BlendMode;
+    }
+}
