@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.GameContent.BlockMicroBlock: the chiselled block.
+// Stand-in of the game's type Vintagestory.GameContent.BlockMicroBlock: a chiselled block.
 using System;
 using System.Collections.Generic;
 using System.IO;
