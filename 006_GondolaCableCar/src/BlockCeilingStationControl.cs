@@ -61,7 +61,7 @@ public sealed class BlockCeilingStationControl : BlockGondolaPower
         manager!.HandleControl((IServerPlayer)byPlayer, new RouteControlMessage
         {
             RouteId = route.RouteId, NodeId = control.NodeId,
-            Command = direction == GondolaGearDirection.Forward ? ControlCommand.Towards : direction == GondolaGearDirection.Reverse ? ControlCommand.Away : ControlCommand.Neutral
+            Command = direction == GondolaGearDirection.Forward ? (int)RouteControlCommand.GearForward : direction == GondolaGearDirection.Reverse ? (int)RouteControlCommand.GearReverse : (int)RouteControlCommand.GearNeutral
         });
         // The lever model is refreshed after the command so it shows the new direction.
         control.RefreshLever(route);

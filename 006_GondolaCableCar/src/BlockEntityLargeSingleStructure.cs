@@ -192,7 +192,7 @@ public class BlockEntityLargeSingleStructure : BlockEntity
         if (node?.Construction is { } record && Owner.Owns(record))
         {
             SetGateMask(node.GateMask);
-            if (node.Kind == LargeSingleNodeKind.Station)
+            if (node.Kind == LargeSingleStructureKind.RoofedStation)
                 SetClosedEnds(LargeStationEnds.ClosedMask(route!, node));
         }
     }

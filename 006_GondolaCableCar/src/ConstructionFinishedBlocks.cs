@@ -40,7 +40,7 @@ internal sealed class ConstructionFinishedBlocks
         if (ConstructionProfiles.All[site.ProfileCode].Small)
         {
             SmallStructureRecord record = ConstructionSiteGeometry.SmallRecord(site);
-            bool station = record.Kind == StructureNodeKind.Station && !record.CeilingMounted;
+            bool station = record.Kind == SmallStructureKind.Station && !record.CeilingMounted;
             CollisionCell control = SmallStationControl.Offset(record.Heading);
             CollisionCell power = SmallStationControl.PowerOffset(record.Heading);
             return ConstructionSiteGeometry.ReservedPositions(api, site, config).Select(pos =>

@@ -107,7 +107,7 @@ internal enum LargeForgeAction : byte { Insert, Take, Interact, Pour }
 /// Byte-backed with implicit values. Append new actions at the end so existing members keep their
 /// numbers.
 /// </summary>
-internal enum LargeAnvilAction : byte { Place, Strike, SelectRecipe, Take, CollectReturn, Inspect, ToolMode, Rotate }
+internal enum LargeAnvilAction : byte { Place, Strike, SelectRecipe, Take, CollectReturn, Inspect, ToolMode, Rotate, BeginDetail }
 /// <summary>
 /// Byte-backed with implicit values, so position is identity. Insert new doors only at the end.
 /// </summary>
@@ -177,10 +177,18 @@ internal enum LargePlacementCellState : byte {
 }
 
 internal enum StructurePlacementMode { Any, Floor, Ceiling }
-internal enum LargeSingleStructureKind { RoofedStation, Entry, Tower, HighTower }
+/// <summary>
+/// The later names are older names of the same four kinds, kept for the files that still use them.
+/// </summary>
+internal enum LargeSingleStructureKind {
+    RoofedStation, Entry, Tower, HighTower,
+    Station = RoofedStation, Platform = RoofedStation, Floor = RoofedStation, Plain = RoofedStation,
+    ServiceStation = RoofedStation, Standard = RoofedStation, StationEntry = Entry, StationExit = Entry,
+    StructureHeavyA = Tower, StructureHeavyB = HighTower
+}
 /// <summary>
 /// None is 0, so a default value reports no failure.
 /// </summary>
 internal enum LargeSinglePathFailure {
-    None, InvalidData, Incomplete, Branch, Loop, Disconnected, StationEntry, Span, Curve, Clearance, WornWheel
+    None, InvalidData, Incomplete, Branch, Loop, Disconnected, StationEntry, Span, Curve, Clearance, WornWheel, StationChoice, StationConnection
 }

@@ -882,7 +882,7 @@ namespace GondolaCableCar
                 {
                     var used = route.Cables.SelectMany(c => new[] { c.NodeAId, c.NodeBId })
                         .ToHashSet(StringComparer.Ordinal);
-                    foreach (var node in route.Nodes.Where(n => n.Kind != LargeSingleNodeKind.Station
+                    foreach (var node in route.Nodes.Where(n => n.Kind != LargeSingleStructureKind.RoofedStation
                         && used.Contains(n.Id)))
                     {
                         var position = LargeWorldCoordinates.Internal(node.Anchor, node.Dimension);

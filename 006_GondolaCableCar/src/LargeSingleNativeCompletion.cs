@@ -34,7 +34,7 @@ internal sealed class LargeSingleNativeCompletion : IConstructionCompletionEffec
         {
             LargeSingleRouteRecord current = world.Store.FindNode(site.StationId);
             LargeSingleNode node = current?.Nodes.SingleOrDefault(n => n.Id == site.StationId);
-            if (node is not { Kind: LargeSingleNodeKind.Node }) return false;
+            if (node is not { Kind: LargeSingleStructureKind.RoofedStation }) return false;
         }
         // Checks run on a copy so beginning completion here never changes the live site.
         candidate = Serializer.DeepClone(site);

@@ -115,7 +115,7 @@ internal static class LargeStationGateState
         var node = record?.Nodes.Single(n => n.Id == station);
         // Only a finished reserved station with no pending refund may toggle, and the caller must
         // name the same completion operation.
-        if (node is not { Kind: LargeSingleNodeKind.StationReservedFuture,
+        if (node is not { Kind: LargeSingleStructureKind.RoofedStation,
                 Construction: { Phase: ConstructionCompletionPhase.Complete, Refund: null } construction }
             || construction.CompletionOperationId != operation || node.GateMask != expectedMask) return false;
         // The revision read before the change is the one the commit checks, so a concurrent commit
