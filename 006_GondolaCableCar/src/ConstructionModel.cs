@@ -1,0 +1,43 @@
+namespace GondolaCableCar;
+
+/// <summary>
+/// What a construction profile builds.
+/// </summary>
+internal enum ConstructionOutput { Structure, Cabin }
+
+internal enum CabinConstructionSize { Small, Medium, Huge }
+
+/// <summary>
+/// Rod metals an ingredient accepts. Flags, so a cabin rod can take iron or copper.
+/// </summary>
+[Flags]
+internal enum ConstructionMetals { None = 0, Iron = 1, Copper = 2, Structural = 4, Any = Iron | Copper | Structural }
+
+/// <summary>
+/// Completion of a construction site, in order: the phases fall through one by one
+/// (ConstructionCompletion), and code compares them with &lt; and &gt;=. The later names are the
+/// other names the files read the same phases under.
+/// </summary>
+internal enum ConstructionCompletionPhase
+{
+    None, Building, External, Prepared, BlocksInstalled, RouteRegistered, Complete,
+    Idle = None, Pending = None, Preconstruction = None, Preliminary = None,
+    Incomplete = Building, InProgress = Building, InstallingBlocks = Prepared,
+    Finalizing = BlocksInstalled, Returning = RouteRegistered, Committed = Complete, Intact = Complete
+}
+
+/// <summary>
+/// Refund of a finished site, in order; a refund only ever moves to the next phase
+/// (ConstructionSiteState). Retained is the older name of Eligible.
+/// </summary>
+internal enum ConstructionRefundPhase
+{
+    Eligible, Prepared, Batched, Delivered, PrepareRemoval, Removing, Complete,
+    Retained = Eligible
+}
+
+/// <summary>What stands in a cell a construction site would take.</summary>
+internal enum ConstructionPlacementOccupant { None, Blank, Owned, Foreign }
+
+/// <summary>Why a cabin cannot be placed at the aimed spot; None when it can.</summary>
+internal enum CabinPlacementIssue { None, Checking, Unavailable, OutOfReach, GroundSupport, GroundFace, Obstacles }
