@@ -19,12 +19,8 @@ namespace Vintagestory.API.Client
 {
     public class CairoFont
     {
-        public double UnscaledFontsize = 14;
-        public string Fontname = "sans-serif";
         public CairoFont() { }
         public CairoFont(double unscaledFontSize, string fontName) { UnscaledFontsize = unscaledFontSize; Fontname = fontName; }
-        public static CairoFont WhiteSmallText() => new CairoFont(14, "sans-serif");
-        public double[] Color = new double[] { 1, 1, 1, 1 };
         public EnumTextOrientation Orientation = EnumTextOrientation.Left;
         public CairoFont WithOrientation(EnumTextOrientation orientation) { Orientation = orientation; return this; }
         public double[] Color = { 1, 1, 1, 1 };

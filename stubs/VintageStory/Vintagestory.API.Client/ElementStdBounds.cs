@@ -17,7 +17,6 @@ namespace Vintagestory.API.Client
 {
     public static class ElementStdBounds
     {
-        public static ElementBounds AutosizedMainDialog => ElementBounds.Fixed(0, 0, 0, 0);
         public static ElementBounds AutosizedMainDialog => new ElementBounds { Alignment = EnumDialogArea.CenterMiddle };
     }
 }

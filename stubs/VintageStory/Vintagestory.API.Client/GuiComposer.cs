@@ -21,13 +21,6 @@ namespace Vintagestory.API.Client
         public Dictionary<string, object> Elements = new Dictionary<string, object>();
         public bool Composed { get; private set; }
         internal Dictionary<string, GuiElement> interactiveElements = new Dictionary<string, GuiElement>();
-        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) { interactiveElements[key ?? "element-" + interactiveElements.Count] = element; return this; }
-        public GuiComposer(ICoreClientAPI api, string dialogName) { Api = api; DialogName = dialogName; }
-        public GuiComposer Compose(bool focusFirstElement = true) { Composed = true; return this; }
-        /// <summary>Adds an element under its key; one without a key is kept as "element-N" in the order added.</summary>
-        public GuiComposer AddStaticElement(GuiElement element, string key = null) { Elements[key ?? "element-" + Elements.Count] = element; return this; }
-        public GuiElement GetElement(string key) => key == null ? null : interactiveElements.TryGetValue(key, out var i) ? i : Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
-        public void Dispose() { }
         public ElementBounds Bounds;
         /// <summary>Every element in the order added, keyed or not.</summary>
         public List<GuiElement> ElementList = new List<GuiElement>();
@@ -46,7 +39,7 @@ namespace Vintagestory.API.Client
             return this;
         }
         public GuiComposer AddStaticElement(GuiElement element, string key = null) => AddElement(element, key);
-        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) => AddElement(element, key);
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) { interactiveElements[key ?? "element-" + interactiveElements.Count] = element; return AddElement(element, key); }
         GuiComposer AddElement(GuiElement element, string key)
         {
             if (childBounds.Count > 0 && element.Bounds != null && element.Bounds.ParentBounds == null) element.Bounds.ParentBounds = childBounds.Peek();

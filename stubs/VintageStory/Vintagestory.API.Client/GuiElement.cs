@@ -21,16 +21,11 @@ namespace Vintagestory.API.Client
     {
         protected ICoreClientAPI api;
         protected GuiElement(ICoreClientAPI capi) { api = capi; }
-        public static double scaled(double value) => value;
-        public ElementBounds Bounds;
-        public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
-        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
         public virtual void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args) { }
         public static double GuiScale = 1;
-        protected ICoreClientAPI api;
         public ElementBounds Bounds;
         public bool HasFocus { get; protected set; }
-        protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
         public static double scaled(double value) => value * GuiScale;
         public static int scaledi(double value) => (int)(value * GuiScale);
         public virtual void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface) { }

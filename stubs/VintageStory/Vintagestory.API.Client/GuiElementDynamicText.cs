@@ -18,10 +18,6 @@ namespace Vintagestory.API.Client
 {
     public class GuiElementDynamicText : GuiElement
     {
-        public string Text { get; private set; }
-        public CairoFont Font;
-        public GuiElementDynamicText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : base(capi, bounds) { Text = text; Font = font; }
-        public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false, bool async = false) => Text = text;
         public string Text;
         public CairoFont Font;
         public GuiElementDynamicText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : base(capi, bounds) { Text = text; Font = font; }

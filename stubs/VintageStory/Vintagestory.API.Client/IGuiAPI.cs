@@ -29,7 +29,6 @@ namespace Vintagestory.API.Client
             ctx.SetSourceSurface(src, posx, posy);
             ctx.Paint();
         }
-        GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(this as ICoreClientAPI, dialogName);
         GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(this as ICoreClientAPI, dialogName) { Bounds = bounds };
         TextTextureUtil TextTexture => new TextTextureUtil(this as ICoreClientAPI);
         /// <summary>No graphics card: the texture only takes the surface's size.</summary>
