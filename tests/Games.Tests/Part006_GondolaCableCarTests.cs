@@ -1,0 +1,92 @@
+using System.Collections.Generic;
+using GondolaCableCar;
+using Xunit;
+
+namespace Games.Tests
+{
+    // Rules of the part's route model (RouteTopology, CabinRouteState). Needs the part's internals
+    // (InternalsVisibleTo Games.Tests) and the route record files in the build.
+    public class Part006_GondolaCableCarTests
+    {
+        private static readonly GondolaCableCarConfig Config = new();
+
+        private static RouteNodeRecord Node(string id, GondolaNodeKind kind, int x, int z = 0) =>
+            new() { NodeId = id, Kind = kind, X = x, Y = 64, Z = z, CableAnchorY = 72 };
+
+        private static RouteEdgeRecord Cable(string a, string b, double length) =>
+            new() { NodeAId = a, NodeBId = b, ApproximateLength = length, HorizontalLength = length };
+
+        private static RouteRecord Line(params RouteNodeRecord[] nodes)
+        {
+            var route = new RouteRecord { RouteId = "r" };
+            route.Nodes.AddRange(nodes);
+            for (int i = 0; i < nodes.Length - 1; i++)
+                route.Edges.Add(Cable(nodes[i].NodeId, nodes[i + 1].NodeId, nodes[i + 1].X - nodes[i].X));
+            return route;
+        }
+
+        [Fact]
+        public void StationToStationLineIsOrderedFromTheFirstIdWithCumulativeDistances()
+        {
+            var route = Line(Node("b", GondolaNodeKind.Station, 0), Node("t", GondolaNodeKind.Tower, 20), Node("a", GondolaNodeKind.Station, 50));
+            Assert.True(RouteTopology.TryBuildOrderedPath(route, Config, out var path, out var validity, out _));
+            Assert.Equal(GondolaRouteValidity.Valid, validity);
+            Assert.Equal(new[] { "a", "t", "b" }, path!.OrderedNodes.ConvertAll(n => n.NodeId));
+            Assert.Equal(new List<double> { 0, 30, 50 }, path.CumulativeNodeDistances);
+            Assert.Equal(50, path.TotalLength);
+        }
+
+        [Fact]
+        public void EndGuidesOfTheirOwnStationAreLeftOffThePath()
+        {
+            var guide = Node("g", GondolaNodeKind.StationGuide, -4);
+            guide.AttachedStationNodeId = "s1";
+            var route = Line(guide, Node("s1", GondolaNodeKind.Station, 0), Node("s2", GondolaNodeKind.Station, 30));
+            Assert.True(RouteTopology.TryBuildOrderedPath(route, Config, out var path, out _, out _));
+            Assert.DoesNotContain(path!.OrderedNodes, n => n.NodeId == "g");
+        }
+
+        [Fact]
+        public void BranchesLoopsGapsAndTowerEndsDoNotRun()
+        {
+            var branch = Line(Node("a", GondolaNodeKind.Station, 0), Node("t", GondolaNodeKind.Tower, 20), Node("b", GondolaNodeKind.Station, 40));
+            branch.Nodes.Add(Node("c", GondolaNodeKind.Station, 20, 20));
+            branch.Edges.Add(Cable("t", "c", 20));
+            Assert.False(RouteTopology.TryBuildOrderedPath(branch, Config, out _, out var v1, out _));
+            Assert.Equal(GondolaRouteValidity.Invalid, v1);
+
+            var gap = Line(Node("a", GondolaNodeKind.Station, 0), Node("b", GondolaNodeKind.Station, 20));
+            gap.Nodes.Add(Node("c", GondolaNodeKind.Station, 60));
+            Assert.False(RouteTopology.TryBuildOrderedPath(gap, Config, out _, out var v2, out _));
+            Assert.Equal(GondolaRouteValidity.Incomplete, v2);
+
+            var towerEnd = Line(Node("a", GondolaNodeKind.Station, 0), Node("t", GondolaNodeKind.Tower, 20));
+            Assert.False(RouteTopology.TryBuildOrderedPath(towerEnd, Config, out _, out var v3, out _));
+            Assert.Equal(GondolaRouteValidity.Incomplete, v3);
+        }
+
+        [Fact]
+        public void PoseIsClampedToThePathAndNearestNodePrefersTheEarlierOnATie()
+        {
+            var route = Line(Node("a", GondolaNodeKind.Station, 0), Node("b", GondolaNodeKind.Station, 20), Node("c", GondolaNodeKind.Station, 40));
+            RouteTopology.TryBuildOrderedPath(route, Config, out var path, out _, out _);
+            Assert.Equal(40.5, RouteTopology.PoseAtDistance(path!, 99).Position.X, 6);
+            Assert.Equal(0.5, RouteTopology.PoseAtDistance(path!, -5).Position.X, 6);
+            Assert.Equal(0, RouteTopology.NearestNodeIndex(path!, 10));
+            Assert.Equal(1, RouteTopology.NearestNodeIndex(path!, 11));
+        }
+
+        [Fact]
+        public void NeutralGearKeepsTheLastDrivenDirectionAndClientCopiesDropMaterials()
+        {
+            var cabin = new CabinRouteState { ConstructionMaterials = new byte[] { 1 } };
+            cabin.Direction = GondolaGearDirection.Reverse;
+            cabin.Direction = GondolaGearDirection.Neutral;
+            Assert.Equal(GondolaGearDirection.Reverse, cabin.LastNonNeutralDirection);
+            Assert.Null(cabin.DeepClone(false).ConstructionMaterials);
+            cabin.RequestedStopNodeIds.Add("s");
+            Assert.Empty(new CabinRouteState().RequestedStopNodeIds);
+            Assert.NotSame(cabin.RequestedStopNodeIds, cabin.DeepClone().RequestedStopNodeIds);
+        }
+    }
+}
