@@ -65,6 +65,7 @@ namespace GameHost
             GuiDialog.OpenedOrClosed += (dlg, open) => Print("[dialog " + (open ? "opened" : "closed") + "] " + dlg.GetType().Name);
 
             var assets = new AssetManager();
+            assets.AddFolder(Path.Combine(RepositoryRoot(), "stubs", "VintageStory", "assets"));
             foreach (var part in Directory.GetDirectories(RepositoryRoot(), "0*_*").OrderBy(d => d)) assets.AddFolder(Path.Combine(part, "assets"));
             foreach (var a in assets.AllAssets.Values.Where(a => a.Location.Path == "lang/en.json")) Lang.Load(a.Location.Domain, a.ToText());
 
@@ -74,17 +75,20 @@ namespace GameHost
             Sapi.NetworkNative = new ServerNetworkAPI(Connection);
             Server.ServerApi = Sapi; Server.Api = Sapi; Server.ClassRegistryNative = Sapi.ClassRegistryNative;
             Server.SaveGameNative = new SaveGame(Path.Combine(dataPath, "savegame.json"));
+            new CmdLand(Server);
 
             Client = new ClientMain(Connection) { Logger = new LoggerBase("Client") };
             Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
             Capi.EventNative = new ClientEventManager(() => GameWorld.SharedClock) { Logger = Client.Logger };
             Capi.NetworkNative = new ClientNetworkAPI(Connection);
             ((GameWorld)Client).Api = Capi; Client.ClassRegistryNative = Capi.ClassRegistryNative;
+            new HudDialogChat(Capi);
         }
 
         void Boot(string playerRole)
         {
-            var types = ModAssemblies().SelectMany(SafeTypes).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
+            // The game's own content mod systems (the world map...) load as the game's mods do.
+            var types = ModAssemblies().Prepend(typeof(ServerMain).Assembly).SelectMany(SafeTypes).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
             foreach (var side in new[] { EnumAppSide.Server, EnumAppSide.Client })
             {
                 CoreAPIBase api = side == EnumAppSide.Server ? Sapi : Capi;
@@ -273,6 +277,7 @@ namespace GameHost
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Attack); break;
                 case "key": PressKey(w[1]); break;
                 case "tick": Tick(w.Length > 1 ? I(1) : 1); break;
+                case "say": Say(line.Substring(3).Trim()); break;
                 default: Print("[host] unknown command: " + w[0]); break;
             }
         }
@@ -290,6 +295,14 @@ namespace GameHost
         static AssetLocation Code(string code) => new AssetLocation(code);
 
         BlockSelection Selection(IWorldAccessor world, BlockPos pos) => new BlockSelection(pos.Copy(), BlockFacing.UP, world.BlockAccessor.GetBlock(pos)) { HitPosition = new Vec3d(0.5, 1, 0.5) };
+
+        /// <summary>The player writes a chat line: the server's chat event, then the line to every player unless a handler consumed it.</summary>
+        public void Say(string text)
+        {
+            string message = text, data = null; var consumed = new BoolRef();
+            ((ServerEventManager)Sapi.EventNative).TriggerPlayerChat(Player, GlobalConstants.GeneralChatGroup, ref message, ref data, consumed);
+            if (!consumed.value) Sapi.BroadcastMessageToAllGroups(Player.PlayerName + ": " + message, EnumChatType.OthersMessage, data);
+        }
 
         public void Place(string code, BlockPos pos)
         {
