@@ -25,6 +25,8 @@ namespace Vintagestory.API.Common
         int DaysPerYear { get; }
         float HoursPerDay { get; }
         float SpeedOfTime { get; }
+        /// <summary>The stand-in's clock already runs at SpeedOfTime, so its extra multiplier is 1.</summary>
+        float CalendarSpeedMul => 1f;
         EnumSeason GetSeason(BlockPos pos);
     }
 }
