@@ -50,6 +50,7 @@ namespace Vintagestory.Client.NoObf
                 be.Initialize(Api);
             }
         }
+        public void ReceiveClaims(List<LandClaim> claims) { All.Clear(); All.AddRange(claims); }
         public void ReceiveBlockEntityData(BlockPos pos, TreeAttribute tree) => GetBlockEntity(pos)?.FromTreeAttributes(tree, this);
         public void ReceiveEntity(Entity serverEntity)
         {

@@ -164,8 +164,8 @@ namespace Vintagestory.Common
             return Events.TriggerTestBlockAccess(player, new BlockSelection { Position = pos }, accessFlag, ref claimant, claim, resp);
         }
         public LandClaim[] Get(BlockPos pos) => All.Where(c => c.PositionInside(pos)).ToArray();
-        public void Add(LandClaim claim) => All.Add(claim);
-        public bool Remove(LandClaim claim) => All.Remove(claim);
+        public virtual void Add(LandClaim claim) => All.Add(claim);
+        public virtual bool Remove(LandClaim claim) => All.Remove(claim);
 
         /// <summary>Runs due listeners and callbacks and the entities' ticks.</summary>
         public virtual void Tick(float dt)

@@ -105,6 +105,14 @@ namespace Vintagestory.Server
             long id = entity.EntityId;
             Connection.SendToClient(() => Connection.Client?.ReceiveEntityDespawn(id, reason));
         }
+        // The clients keep a copy of every claim, sent again whenever a claim is added or removed.
+        public override void Add(LandClaim claim) { base.Add(claim); SendClaims(); }
+        public override bool Remove(LandClaim claim) { bool removed = base.Remove(claim); if (removed) SendClaims(); return removed; }
+        void SendClaims()
+        {
+            var copies = All.Select(c => c.Clone()).ToList();
+            Connection.SendToClient(() => Connection.Client?.ReceiveClaims(copies));
+        }
         public void Save()
         {
             EventManager.TriggerGameWorldSave();
