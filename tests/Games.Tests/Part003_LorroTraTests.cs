@@ -32,7 +32,9 @@ namespace Games.Tests
             a.Chunks.AddRange(chunks);
             return Srv(h).Execute(p, a, out _);
         }
-        static string Id(Host h, string name) => Srv(h).View(h.Player, new ClaimViewRequest { CenterX = C, CenterZ = C, Radius = 8 }).Mine.First(m => m.Name == name).Id;
+        static string Id(Host h, string name) => Srv(h).View(h.Player, new ClaimViewRequest { CenterX = C, CenterZ = C, Radius = 8 }).Claims.First(c => c.Name == name).Id;
+        static IServerPlayer Bob(Host h) => h.Server.JoinPlayer("bobuid", "Bob", "suplayer");
+        static ClaimRegistry Registry(Host h) => (ClaimRegistry)typeof(ClaimsServer).GetField("registry", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Srv(h));
         static LandClaim Claim(Host h, string name) => h.Server.Claims.All.Single(c => c.Description == name);
         static void Click(Host h, string key) { ((ArcanumButton)Window(h).SingleComposer.GetElement(key)).Click(); h.Tick(3); }
 
@@ -51,6 +53,237 @@ namespace Games.Tests
             Assert.Equal(2 * 32 * 32 * 256, Claim(h, "Home").SizeXYZ);
             Assert.Equal("Claimed Home (2 chunks)", Window(h).SingleComposer.GetDynamicText("status").Text);
             Assert.Contains(h.Client.Claims.All, c => c.Description == "Home");
+        }
+    
+        [Fact]
+        public void ClaimsAdminShowsAndChangesBonusChunks()
+        {
+            var h = Hosts.Start();
+            Bob(h);
+            Assert.Contains("Player1: 0 of 100000 chunks used (0 bonus), 0 of 3 claims", h.Execute("/claimsadmin info Player1"));
+            Assert.Contains("Player1: bonus 5 chunks, now 100005 allowed", h.Execute("/claimsadmin addchunks Player1 5"));
+            Assert.Contains("Player1: bonus 2 chunks, now 100002 allowed", h.Execute("/claimsadmin bonus Player1 -3"));
+            Assert.Contains("Player1: bonus 7 chunks", h.Execute("/claimsadmin setchunks Player1 7"));
+            Assert.Contains("(7 bonus)", h.Execute("/claimsadmin info Player1"));
+            // A bonus below the role's allowance floors the total at zero; a zero bonus is not kept.
+            Assert.Contains("Bob: bonus -20 chunks, now 0 allowed", h.Execute("/claimsadmin setchunks Bob -20"));
+            h.Execute("/claimsadmin setchunks Bob 0");
+            Assert.False(Registry(h).Data.BonusChunks.ContainsKey("bobuid"));
+        }
+
+        [Fact]
+        public void ClaimsAdminModeGivesStaffFullRightsOnOthersClaims()
+        {
+            var h = Hosts.Start();
+            var bob = Bob(h);
+            Act(h, bob, ClaimActionKind.Create, text: "Bobs", chunks: K(0, 5));
+            string id = Id(h, "Bobs");
+            Assert.Equal("error-nocap-settings", Act(h, h.Player, ClaimActionKind.Rename, id, "Mine").LangKey);
+            Assert.Contains("Admin mode on", h.Execute("/claimsadmin admin"));
+            Assert.Equal("ok-renamed", Act(h, h.Player, ClaimActionKind.Rename, id, "Mine").LangKey);
+            Assert.Contains("Admin mode off", h.Execute("/claimsadmin admin"));
+            // Only staff may switch it on from the window.
+            var a = new ClaimAction { Kind = ClaimActionKind.AdminMode, Use = true };
+            Assert.Equal("error-owneronly", Srv(h).Execute(bob, a, out _).LangKey);
+        }
+
+        [Fact]
+        public void ClaimsAdminReloadReadsTheConfigAndResendsTheMapPolicy()
+        {
+            var h = Hosts.Start();
+            Assert.Equal("Everyone", ClaimsMapLayer.Find(h.Capi).Policy.PlayerClaims);
+            string file = Path.Combine(h.Sapi.GetOrCreateDataPath("ModConfig"), "lorrotra.json");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\"Players\": \"Everyone\"", "\"Players\": \"Hidden\""));
+            Assert.Contains("ok", h.Execute("/claimsadmin reload"));
+            Assert.Equal("Hidden", ClaimsMapLayer.Find(h.Capi).Policy.PlayerClaims);
+        }
+
+        [Fact]
+        public void PlayersWithoutTheCommandPrivilegeCannotUseClaimsAdmin()
+        {
+            var h = Hosts.Start("suplayer");
+            Assert.DoesNotContain("chunks used", h.Execute("/claimsadmin info Player1"));
+        }
+
+        [Fact]
+        public void NewChunksAreHeldToBudgetDistanceGapsAndClaimCount()
+        {
+            var h = Hosts.Start("suplayer");
+            var bob = Bob(h);
+            Assert.Equal("error-budget", Act(h, h.Player, ClaimActionKind.Create, chunks: Enumerable.Range(0, 11).Select(i => K(i, 0)).ToArray()).LangKey);
+            Assert.Equal("error-toofar", Act(h, h.Player, ClaimActionKind.Create, chunks: K(17, 0)).LangKey);
+            Act(h, bob, ClaimActionKind.Create, text: "Bobs", chunks: K(0, 5));
+            var near = Act(h, h.Player, ClaimActionKind.Create, chunks: K(3, 5));
+            Assert.Equal(("error-tooclose", Id(h, "Bobs")), (near.LangKey, near.BlockerId));
+            Assert.Equal("error-overlap", Act(h, h.Player, ClaimActionKind.Create, chunks: K(0, 5)).LangKey);
+            for (int i = 0; i < 3; i++) Assert.True(Act(h, h.Player, ClaimActionKind.Create, chunks: K(2 * i, -5)).Ok);
+            Assert.Equal("error-maxclaims", Act(h, h.Player, ClaimActionKind.Create, chunks: K(6, -5)).LangKey);
+            Assert.Equal("error-toomanychunks", Act(h, h.Player, ClaimActionKind.AddChunks, chunks: Enumerable.Range(0, 4097).Select(i => K(i % 64, i / 64)).ToArray()).LangKey);
+        }
+
+        [Fact]
+        public void ActionsFasterThanTheThrottleAreRefused()
+        {
+            var h = Hosts.Start("suplayer");
+            var ch = new TypedNetworkChannel(h.Capi, LorroTraMod.Channel);
+            ch.Send(new ClaimAction { Kind = ClaimActionKind.Create, Text = "A", Chunks = { K(0, 0) } });
+            ch.Send(new ClaimAction { Kind = ClaimActionKind.Create, Text = "B", Chunks = { K(2, 0) } });
+            string output = h.Execute("tick 2");
+            Assert.Contains("Claimed A (1 chunks)", output);
+            Assert.Contains("Too fast, try again", output);
+            Assert.Single(h.Server.Claims.All);
+        }
+
+        [Fact]
+        public void AddingMergesRegionsRemovingSplitsThemAndConvertWidensBlockClaims()
+        {
+            var h = Hosts.Start("suplayer");
+            Act(h, h.Player, ClaimActionKind.Create, text: "A", chunks: K(0, 0));
+            Act(h, h.Player, ClaimActionKind.Create, text: "B", chunks: K(2, 0));
+            var merged = Act(h, h.Player, ClaimActionKind.AddChunks, Id(h, "A"), chunks: K(1, 0));
+            Assert.Equal("Added 1 chunks, joining 2 claims", Vintagestory.API.Config.Lang.Get("lorrotra:" + merged.LangKey, merged.Args.ToArray()));
+            Assert.Equal(3, ChunkMath.ChunkCount(Claim(h, "A")));
+            Assert.Equal("ok-removed-split", Act(h, h.Player, ClaimActionKind.RemoveChunks, Id(h, "A"), chunks: K(1, 0)).LangKey);
+            Assert.Equal(2, h.Server.Claims.All.Count);
+            Assert.Equal("ok-deleted", Act(h, h.Player, ClaimActionKind.Delete, Id(h, "A")).LangKey);
+
+            h.Server.Claims.Add(new LandClaim { OwnedByPlayerUid = h.Player.PlayerUID, Description = "Shed", Areas = { new Cuboidi((C + 4) * 32 + 4, 100, C * 32 + 4, (C + 4) * 32 + 20, 110, C * 32 + 20) } });
+            Assert.Equal("ok-converted", Act(h, h.Player, ClaimActionKind.ConvertToChunks, Id(h, "Shed")).LangKey);
+            Assert.True(ChunkMath.IsAligned(Claim(h, "Shed"), 256));
+        }
+
+        [Fact]
+        public void MembersGroupsAndTransferFollowTheHoldersCaps()
+        {
+            var h = Hosts.Start("suplayer");
+            var bob = Bob(h);
+            Act(h, h.Player, ClaimActionKind.Create, text: "Home", chunks: K(0, 0));
+            string id = Id(h, "Home");
+            var add = new ClaimAction { Kind = ClaimActionKind.SetMember, ClaimId = id, Text = "Bob", Access = AccessLevel.Use };
+            Assert.Equal("ok-memberadded", Srv(h).Execute(h.Player, add, out _).LangKey);
+            Assert.Equal(EnumBlockAccessFlags.Use | EnumBlockAccessFlags.Traverse, Claim(h, "Home").PermittedPlayerUids["bobuid"]);
+            Assert.Equal("error-nocap-settings", Act(h, bob, ClaimActionKind.Rename, id, "Bobs").LangKey);
+            var caps = new ClaimAction { Kind = ClaimActionKind.SetMember, ClaimId = id, Uid = "bobuid", Access = AccessLevel.Use, Caps = ClaimCaps.Members };
+            Assert.Equal("ok-memberchanged", Srv(h).Execute(h.Player, caps, out _).LangKey);
+            caps.Caps = ClaimCaps.Members | ClaimCaps.Area;
+            Assert.Equal("error-nocap-delegate", Srv(h).Execute(bob, caps, out _).LangKey);
+
+            h.Sapi.PlayerGroupsById[5] = new PlayerGroup { Uid = 5, Name = "Guild" };
+            var grp = new ClaimAction { Kind = ClaimActionKind.SetGroup, ClaimId = id, Text = "Guild", Access = AccessLevel.Use };
+            Assert.Equal("ok-groupset", Srv(h).Execute(bob, grp, out _).LangKey);
+            grp.Text = "Nobody";
+            Assert.Equal("error-nogroup", Srv(h).Execute(bob, grp, out _).LangKey);
+
+            Assert.Equal("ok-left", Act(h, bob, ClaimActionKind.RemoveMember, id, uid: "bobuid").LangKey);
+            Assert.Equal("ok-transferred", Act(h, h.Player, ClaimActionKind.Transfer, id, "Bob").LangKey);
+            Assert.Equal("bobuid", Claim(h, "Home").OwnedByPlayerUid);
+            Assert.Equal("error-owneronly", Act(h, h.Player, ClaimActionKind.Delete, id).LangKey);
+        }
+
+        [Fact]
+        public void PlotsAreCarvedRentedExtendedEvictedAndDissolved()
+        {
+            var h = Hosts.Start("suplayer");
+            Bob(h);
+            Act(h, h.Player, ClaimActionKind.Create, text: "City", chunks: new[] { K(0, 0), K(1, 0), K(2, 0) });
+            Assert.Equal("ok-plot-created", Act(h, h.Player, ClaimActionKind.CreatePlot, Id(h, "City"), "Shop", chunks: K(2, 0)).LangKey);
+            Assert.Equal(2, ChunkMath.ChunkCount(Claim(h, "City")));
+            string plot = Id(h, "Shop");
+            Assert.Equal("error-notplot", Act(h, h.Player, ClaimActionKind.SetTenant, Id(h, "City"), "Bob", days: 2).LangKey);
+            Assert.Equal("ok-rented", Act(h, h.Player, ClaimActionKind.SetTenant, plot, "Bob", days: 2).LangKey);
+            Assert.True(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));
+            Assert.Equal("ok-extended", Act(h, h.Player, ClaimActionKind.ExtendLease, plot, days: 3).LangKey);
+            Assert.Equal("ok-evicted", Act(h, h.Player, ClaimActionKind.Evict, plot).LangKey);
+            Assert.False(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));
+            Act(h, h.Player, ClaimActionKind.SetTenant, plot, "Bob");
+            Assert.Equal("error-lease-open", Act(h, h.Player, ClaimActionKind.ExtendLease, plot, days: 3).LangKey);
+            Assert.Equal("ok-plot-dissolved", Act(h, h.Player, ClaimActionKind.DissolvePlot, plot).LangKey);
+            Assert.Equal(3, ChunkMath.ChunkCount(Claim(h, "City")));
+        }
+
+        [Fact]
+        public void ExpiredLeasesAreEndedOnTheSlowTick()
+        {
+            var h = Hosts.Start("suplayer");
+            Bob(h);
+            Act(h, h.Player, ClaimActionKind.Create, text: "City", chunks: new[] { K(0, 0), K(1, 0) });
+            Act(h, h.Player, ClaimActionKind.CreatePlot, Id(h, "City"), "Shop", chunks: K(1, 0));
+            Act(h, h.Player, ClaimActionKind.SetTenant, Id(h, "Shop"), "Bob", days: 1);
+            Registry(h).Get(Claim(h, "Shop")).Leases()["bobuid"].Until = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 1;
+            Assert.Contains("Your lease of Shop has ended", h.Execute("tick 600"));
+            Assert.False(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));
+        }
+
+        [Fact]
+        public void MapBordersHotkeyTogglesTheLayerWhichNamesExploredClaims()
+        {
+            var h = Hosts.Start("suplayer");
+            Act(h, h.Player, ClaimActionKind.Create, text: "Home", chunks: K(0, 0));
+            h.Tick(1);
+            var layer = ClaimsMapLayer.Find(h.Capi);
+            Assert.Contains("Claim borders hidden on the map", h.Execute("key lorrotra-mapborders"));
+            Assert.False(layer.Shown);
+            h.Execute("key lorrotra-mapborders");
+            Assert.True(layer.Shown);
+
+            var map = new GuiElementMap(h.Capi, ElementBounds.Fixed(0, 0, 500, 500)) { CurrentBlockViewBounds = new Cuboidd(C * 32 - 100, 0, C * 32 - 100, C * 32 + 400, 256, C * 32 + 400) };
+            string Hover() { var sb = new StringBuilder(); layer.OnMouseMoveClient(new MouseEvent(110, 110), map, sb); return sb.ToString().Trim(); }
+            Assert.Equal("", Hover());
+            h.Capi.ModLoader.GetModSystem<WorldMapManager>().MapLayers.OfType<ChunkMapLayer>().Single().OnChunkExplored(C, C);
+            Assert.Equal("Home – owned by Player1", Hover());
+            layer.Render(map, 0.05f);
+        }
+
+        public class BlockBaseDoor : Block { }
+
+        [Fact]
+        public void EveryoneFlagsOpenDoorsOfAClaimOnBothSides()
+        {
+            var h = Hosts.Start("suplayer");
+            var bob = Bob(h);
+            Act(h, h.Player, ClaimActionKind.Create, text: "Home", chunks: K(0, 0));
+            var door = new BlockPos(C * 32 + 5, 110, C * 32 + 5);
+            foreach (var world in new Vintagestory.Common.GameWorld[] { h.Server, h.Client })
+                world.Blocks.Add(new BlockBaseDoor { BlockId = world.Blocks.Count, Code = new AssetLocation("lorrotra:testdoor") });
+            h.Server.BlockAccessor.SetBlock(h.Server.Blocks.Count - 1, door);
+            h.Tick(1);
+            Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Server.Claims.TestAccess(bob, door, EnumBlockAccessFlags.Use));
+            new TypedNetworkChannel(h.Capi, LorroTraMod.Channel).Send(new ClaimAction { Kind = ClaimActionKind.SetEveryone, ClaimId = Id(h, "Home"), Everyone = EveryoneFlags.Doors });
+            h.Tick(2);
+            Assert.Equal(EnumWorldAccessResponse.Granted, h.Server.Claims.TestAccess(bob, door, EnumBlockAccessFlags.Use));
+            Assert.Equal(EnumWorldAccessResponse.Granted, h.Client.Claims.TestAccess(bob, door, EnumBlockAccessFlags.Use));
+            Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Server.Claims.TestAccess(bob, door, EnumBlockAccessFlags.BuildOrBreak));
+            Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Client.Claims.TestAccess(bob, door.UpCopy(), EnumBlockAccessFlags.Use));
+        }
+
+        [Fact]
+        public void LandListShowsChunkClaimsInChunks()
+        {
+            var h = Hosts.Start("suplayer");
+            Act(h, h.Player, ClaimActionKind.Create, text: "Home", chunks: new[] { K(0, 0), K(1, 0) });
+            h.Server.Claims.Add(new LandClaim { OwnedByPlayerUid = h.Player.PlayerUID, Description = "Shed", Areas = { new Cuboidi((C + 5) * 32, 100, C * 32, (C + 5) * 32 + 10, 110, C * 32 + 10) } });
+            string output = h.Execute("/land list");
+            Assert.Contains("Home (2 chunks)", output);
+            Assert.Contains("Shed (1000 m³)", output);
+        }
+
+        [Fact]
+        public void BonusAndClaimRecordsAreSavedWithTheWorldAndOldConfigKeysAreRead()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lorrotra-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "ModConfig"));
+            File.WriteAllText(Path.Combine(dir, "ModConfig", "lorrotra.json"), "{\"MaxChunksByRole\": {\"admin\": 7}}");
+            var h = Host.Start(dir);
+            Assert.Contains("0 of 7 chunks used", h.Execute("/claimsadmin info Player1"));
+            h.Execute("/claimsadmin addchunks Player1 2");
+            Act(h, h.Player, ClaimActionKind.Create, text: "Home", chunks: K(0, 0));
+            h.Stop();
+            Assert.Contains("\"DefaultChunks\"", File.ReadAllText(Path.Combine(dir, "ModConfig", "lorrotra.json")));
+            var saved = Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(h.Server.SaveGameNative.GetData("lorrotra:claims")));
+            Assert.Equal(h.Player.PlayerUID, (string)saved["Data"]["Records"][0]["OwnerUid"]);
+
+            var again = Host.Start(dir);
+            Assert.Contains("0 of 9 chunks used (2 bonus)", again.Execute("/claimsadmin info Player1"));
         }
     }
 }
