@@ -1,4 +1,6 @@
 // Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font for GUI text: size and name (the engine draws no text).
+// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font setting for a GUI text (drawing by the engine is not done).
+// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font description for Cairo text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,5 +24,27 @@ namespace Vintagestory.API.Client
         public CairoFont() { }
         public CairoFont(double unscaledFontSize, string fontName) { UnscaledFontsize = unscaledFontSize; Fontname = fontName; }
         public static CairoFont WhiteSmallText() => new CairoFont(14, "sans-serif");
+        public double[] Color = new double[] { 1, 1, 1, 1 };
+        public EnumTextOrientation Orientation = EnumTextOrientation.Left;
+        public CairoFont WithOrientation(EnumTextOrientation orientation) { Orientation = orientation; return this; }
+        public double[] Color = { 1, 1, 1, 1 };
+        public string Fontname = "Sans";
+        public double UnscaledFontsize = 14;
+        public Cairo.FontWeight FontWeight = Cairo.FontWeight.Normal;
+        public Cairo.FontSlant Slant = Cairo.FontSlant.Normal;
+        public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 14 };
+        public static CairoFont WhiteDetailText() => new CairoFont { UnscaledFontsize = 12 };
+        public static CairoFont WhiteSmallishText() => new CairoFont { UnscaledFontsize = 16 };
+        public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
+        public CairoFont WithWeight(Cairo.FontWeight weight) { FontWeight = weight; return this; }
+        public CairoFont WithColor(double[] color) { Color = (double[])color.Clone(); return this; }
+        public CairoFont Clone() { var f = (CairoFont)MemberwiseClone(); f.Color = (double[])Color.Clone(); return f; }
+        /// <summary>Sets this font and colour on a Cairo context.</summary>
+        public void SetupContext(Cairo.Context ctx)
+        {
+            ctx.SelectFontFace(Fontname, Slant, FontWeight);
+            ctx.SetFontSize(GuiElement.scaled(UnscaledFontsize));
+            ctx.SetSourceRGBA(Color[0], Color[1], Color[2], Color.Length > 3 ? Color[3] : 1);
+        }
     }
 }

@@ -1,4 +1,6 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: the base of GUI elements; the GUI scale is 1.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElement: an element of a composed dialog; the mouse handlers are how a click reaches it.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElement: one element of a composed dialog; the composer hands it a real Cairo surface to draw its static part on.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +22,23 @@ namespace Vintagestory.API.Client
         protected ICoreClientAPI api;
         protected GuiElement(ICoreClientAPI capi) { api = capi; }
         public static double scaled(double value) => value;
+        public ElementBounds Bounds;
+        public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public static double GuiScale = 1;
+        protected ICoreClientAPI api;
+        public ElementBounds Bounds;
+        public bool HasFocus { get; protected set; }
+        protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        public static double scaled(double value) => value * GuiScale;
+        public static int scaledi(double value) => (int)(value * GuiScale);
+        public virtual void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface) { }
+        public virtual void RenderInteractiveElements(float deltaTime) { }
+        public virtual void OnKeyDown(ICoreClientAPI api, KeyEvent args) { }
+        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void OnFocusGained() { HasFocus = true; }
+        public virtual void OnFocusLost() { HasFocus = false; }
         public virtual void Dispose() { }
     }
 }
