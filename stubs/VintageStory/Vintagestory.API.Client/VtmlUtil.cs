@@ -30,7 +30,8 @@ namespace Vintagestory.API.Client
                 last = m.Index + m.Length;
                 if (m.Groups[1].Value == "/") continue;
                 string tag = m.Groups[2].Value.ToLowerInvariant();
-                var attrs = Attr.Matches(m.Groups[3].Value).ToDictionary(a => a.Groups[1].Value.ToLowerInvariant(), a => a.Groups[2].Value);
+                var attrs = new Dictionary<string, string>();
+                foreach (System.Text.RegularExpressions.Match a in Attr.Matches(m.Groups[3].Value)) attrs[a.Groups[1].Value.ToLowerInvariant()] = a.Groups[2].Value;
                 if (tag == "br") result.Add(new RichTextComponent(capi, "\n", baseFont));
                 if (tag == "icon") result.Add(new IconComponent(capi, attrs.GetValueOrDefault("name"), attrs.GetValueOrDefault("path"), baseFont));
             }
