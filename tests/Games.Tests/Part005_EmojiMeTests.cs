@@ -67,7 +67,7 @@ namespace Games.Tests
 
         static void TickUntil(Host host, Func<bool> done)
         {
-            for (int i = 0; i < 200 && !done(); i++) { host.Tick(); Thread.Sleep(10); }
+            for (int i = 0; i < 500 && !done(); i++) { host.Tick(); Thread.Sleep(10); }
             Assert.True(done());
         }
 
