@@ -1,3 +1,5 @@
+// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font for GUI text: size and name (the engine draws no text).
+// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font setting for a GUI text (drawing by the engine is not done).
 // Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font description for Cairo text.
 using System;
 using System.Collections.Generic;
@@ -17,6 +19,10 @@ namespace Vintagestory.API.Client
 {
     public class CairoFont
     {
+        public CairoFont() { }
+        public CairoFont(double unscaledFontSize, string fontName) { UnscaledFontsize = unscaledFontSize; Fontname = fontName; }
+        public EnumTextOrientation Orientation = EnumTextOrientation.Left;
+        public CairoFont WithOrientation(EnumTextOrientation orientation) { Orientation = orientation; return this; }
         public double[] Color = { 1, 1, 1, 1 };
         public string Fontname = "Sans";
         public double UnscaledFontsize = 14;

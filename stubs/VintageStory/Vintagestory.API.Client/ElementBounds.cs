@@ -1,3 +1,4 @@
+// Stand-in of the game's type Vintagestory.API.Client.ElementBounds: an element's place and size in a dialog.
 // Stand-in of the game's type Vintagestory.API.Client.ElementBounds: the place and size of a GUI element; the stand-in's GUI scale is 1.
 using System;
 using System.Collections.Generic;
@@ -17,6 +18,10 @@ namespace Vintagestory.API.Client
 {
     public class ElementBounds
     {
+        /// <summary>A copy of the same size just right of this one, moved by dx and dy.</summary>
+        public ElementBounds RightCopy(double dx = 0, double dy = 0)
+            => Fixed(fixedX + fixedWidth + dx, fixedY + dy, fixedWidth, fixedHeight);
+        public ElementBounds WithFixedWidth(double width) { fixedWidth = width; return this; }
         public double fixedX, fixedY, fixedWidth, fixedHeight, fixedPaddingX, fixedPaddingY;
         public EnumDialogArea Alignment;
         public ElementBounds ParentBounds;

@@ -20,6 +20,7 @@ namespace Vintagestory.API.Client
         public ICoreClientAPI Api;
         public Dictionary<string, object> Elements = new Dictionary<string, object>();
         public bool Composed { get; private set; }
+        internal Dictionary<string, GuiElement> interactiveElements = new Dictionary<string, GuiElement>();
         public ElementBounds Bounds;
         /// <summary>Every element in the order added, keyed or not.</summary>
         public List<GuiElement> ElementList = new List<GuiElement>();
@@ -38,7 +39,7 @@ namespace Vintagestory.API.Client
             return this;
         }
         public GuiComposer AddStaticElement(GuiElement element, string key = null) => AddElement(element, key);
-        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) => AddElement(element, key);
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) { interactiveElements[key ?? "element-" + interactiveElements.Count] = element; return AddElement(element, key); }
         GuiComposer AddElement(GuiElement element, string key)
         {
             if (childBounds.Count > 0 && element.Bounds != null && element.Bounds.ParentBounds == null) element.Bounds.ParentBounds = childBounds.Peek();

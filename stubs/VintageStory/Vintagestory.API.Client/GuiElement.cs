@@ -1,3 +1,5 @@
+// Stand-in of the game's type Vintagestory.API.Client.GuiElement: the base of GUI elements; the GUI scale is 1.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElement: an element of a composed dialog; the mouse handlers are how a click reaches it.
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: one element of a composed dialog; the composer hands it a real Cairo surface to draw its static part on.
 using System;
 using System.Collections.Generic;
@@ -17,11 +19,13 @@ namespace Vintagestory.API.Client
 {
     public abstract class GuiElement : IDisposable
     {
-        public static double GuiScale = 1;
         protected ICoreClientAPI api;
+        protected GuiElement(ICoreClientAPI capi) { api = capi; }
+        public virtual void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public static double GuiScale = 1;
         public ElementBounds Bounds;
         public bool HasFocus { get; protected set; }
-        protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
         public static double scaled(double value) => value * GuiScale;
         public static int scaledi(double value) => (int)(value * GuiScale);
         public virtual void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface) { }
