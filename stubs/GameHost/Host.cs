@@ -141,7 +141,7 @@ namespace GameHost
 
         static IEnumerable<Assembly> ModAssemblies()
         {
-            var skip = new[] { "VintagestoryAPI", "GameHost", "ArcanumLib", "CyterexServerMods", "CyterexDbLib" };
+            var skip = new[] { "VintagestoryAPI", "GameHost", "CyterexDbLib" };
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
             {
                 string name = Path.GetFileNameWithoutExtension(file);

@@ -31,6 +31,7 @@ namespace Vintagestory.API.Common.Entities
         public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public AssetLocation Code => Properties?.Code;
         public List<EntityBehavior> SidedProperties_Behaviors => Behaviors;
+        public EntitySidedProperties SidedProperties => new EntitySidedProperties { Behaviors = Behaviors };
         public List<EntityBehavior> Behaviors = new List<EntityBehavior>();
         public readonly HashSet<string> ActiveAnimations = new HashSet<string>();
         public virtual void StartAnimation(string code) => ActiveAnimations.Add(code);

@@ -30,6 +30,8 @@ namespace Vintagestory.API.Common
         IChatCommand RequiresPlayer();
         IChatCommand WithArgs(params ICommandArgumentParser[] args);
         IChatCommand HandleWith(OnCommandDelegate handler);
+        /// <summary>The game checks the built command here; the stand-in has nothing to check.</summary>
+        IChatCommand Validate() => this;
         IChatCommand BeginSubCommand(string name);
         IChatCommand BeginSubCommands(params string[] name);
         IChatCommand EndSubCommand();

@@ -17,6 +17,7 @@ namespace Vintagestory.API.Common
     public interface IInventory : IEnumerable<ItemSlot>
     {
         string InventoryID { get; }
+        string ClassName => InventoryID?.Split('-')[0];
         int Count { get; }
         ItemSlot this[int slotId] { get; set; }
         bool Empty { get; }

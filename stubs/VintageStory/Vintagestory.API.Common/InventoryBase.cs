@@ -18,6 +18,7 @@ namespace Vintagestory.API.Common
     {
         public ICoreAPI Api;
         public string InventoryID { get; set; }
+        public string ClassName => className;
         public string className;
         public string instanceID;
         public event Action<int> SlotModified;

@@ -42,6 +42,7 @@ namespace Vintagestory.API.Datastructures
         new ITreeAttribute Clone();
         void MergeTree(ITreeAttribute tree);
         byte[] ToBytes();
+        void ToBytes(System.IO.BinaryWriter writer) { var b = ToBytes(); writer.Write(b.Length); writer.Write(b); }
         string ToJsonToken();
     }
 }

@@ -1,0 +1,48 @@
+// Stand-in of the maker's type CyterexServerMods.Modules.Chat.PoliticalChat.PoliticalApi: who takes part in political (PvP) play,
+// kept in memory; the political chat group has a fixed id.
+using System.Collections.Generic;
+
+namespace CyterexServerMods.Modules.Chat.PoliticalChat
+{
+    public static class PoliticalApi
+    {
+        private static readonly HashSet<string> participants = new HashSet<string>();
+        private static readonly HashSet<string> political = new HashSet<string>();
+        private static readonly HashSet<string> permanentSet = new HashSet<string>();
+        private static PoliticalChatSystem chatSystem;
+
+        public static bool IsInitialized => chatSystem != null;
+
+        public static void Initialize(PoliticalChatSystem system)
+        {
+            lock (participants) { participants.Clear(); political.Clear(); permanentSet.Clear(); }
+            chatSystem = system;
+        }
+
+        public static PoliticalChatSystem GetChatSystem() => chatSystem;
+        public static int GetPoliticalGroupId() => 1001;
+
+        public static bool IsPoliticalParticipant(string uid) { lock (participants) return participants.Contains(uid); }
+        public static bool IsPoliticalParticipantPermanent(string uid) { lock (participants) return permanentSet.Contains(uid); }
+        public static bool IsPlayerPolitical(string uid) { lock (participants) return political.Contains(uid); }
+        public static void AddParticipant(string uid) { lock (participants) participants.Add(uid); }
+        public static void RemoveParticipant(string uid) { lock (participants) { participants.Remove(uid); permanentSet.Remove(uid); } }
+
+        public static void SetPlayerPolitical(string uid, bool status, bool permanent = false)
+        {
+            lock (participants)
+            {
+                if (status) political.Add(uid); else political.Remove(uid);
+                if (status && permanent) permanentSet.Add(uid); else if (!status) permanentSet.Remove(uid);
+            }
+        }
+
+        public static bool AdminSetOfflinePlayerPoliticalStatus(string uid, string playerName, bool status, bool permanentFlag)
+        {
+            if (string.IsNullOrEmpty(uid)) return false;
+            SetPlayerPolitical(uid, status, permanentFlag);
+            if (status) AddParticipant(uid); else RemoveParticipant(uid);
+            return true;
+        }
+    }
+}

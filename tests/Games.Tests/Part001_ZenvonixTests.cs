@@ -1,0 +1,60 @@
+using System.Linq;
+using CyterexServerMods.Core;
+using CyterexServerMods.Modules.Chat.PoliticalChat;
+using GameHost;
+using HarmonyLib;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.GameContent;
+using Xunit;
+using zenvonix.Core;
+
+namespace Games.Tests
+{
+    public class Part001_ZenvonixTests
+    {
+        /// <summary>
+        /// A host with the zenvonix modules loaded on both sides. ZenvoNix (which runs the module
+        /// loader in Start) waits for the second half of the part, so the loader is run here the
+        /// way ZenvoNix.Start runs it.
+        /// </summary>
+        static Host Start(string role = "admin")
+        {
+            var h = Hosts.Start(role);
+            var harmony = new Harmony("zenvonix");
+            new ModuleLoader().LoadAll(harmony, h.Sapi);
+            new ModuleLoader().LoadAll(harmony, h.Capi);
+            h.Pump();
+            return h;
+        }
+
+        /// <summary>The chat lines the player is sent for one typed line.</summary>
+        static string Run(Host h, string line) => string.Join("\n", h.Execute(line).Split('\n').Where(l => l.StartsWith("[chat] ")).Select(l => l.Substring(7)));
+
+        [Fact]
+        public void PlayerSizeSetsAndReadsTheWatchedSize()
+        {
+            var h = Start();
+            Assert.Equal("Player1's size is 1", Run(h, "/playersize Player1"));
+            Assert.Equal("Player1's size set to 2.5 (no player model mod to show it)", Run(h, "/playersize Player1 2.5"));
+            Assert.Equal(2.5f, h.Player.Entity.WatchedAttributes.GetFloat("entitySize"));
+            Assert.Equal("Size must be between 0.1 and 5", Run(h, "/playersize Player1 5.1"));
+            Assert.Equal("Player Nobody is not online", Run(h, "/playersize Nobody 2"));
+        }
+
+        [Fact]
+        public void CombatJoinsForGoodAndAdminRemoves()
+        {
+            var h = Start();
+            Assert.StartsWith("Joining political combat", Run(h, "/combat"));
+            Assert.Equal("You joined political combat.", Run(h, "/combat yes"));
+            Assert.True(PoliticalApi.IsPoliticalParticipant("player1uid") && PoliticalApi.IsPlayerPolitical("player1uid"));
+            Assert.Equal("You joined for good and cannot leave political combat.", Run(h, "/combat"));
+            Assert.Equal("You already take part in political combat.", Run(h, "/combat yes"));
+            Assert.Equal("Player1 removed from political combat", Run(h, "/combat admin Player1 off"));
+            Assert.Equal("Player1 does not take part in political combat", Run(h, "/combat admin Player1 off"));
+            Assert.Equal("Usage: /combat admin <player> enable|disable|permanent", Run(h, "/combat admin Player1 maybe"));
+        }
+    }
+}
