@@ -56,5 +56,36 @@ namespace Games.Tests
             Assert.Equal("Player1 does not take part in political combat", Run(h, "/combat admin Player1 off"));
             Assert.Equal("Usage: /combat admin <player> enable|disable|permanent", Run(h, "/combat admin Player1 maybe"));
         }
+
+        [Fact]
+        public void StormVoteYesSkipsTheStormEarly()
+        {
+            var h = Start();
+            var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
+            Assert.Equal("There is no storm vote running", Run(h, "/yes"));
+            string started = h.Execute("/stormvote start 15");
+            Assert.Contains("Storm vote started; the storm comes in", started);
+            Assert.True(started.Contains("[dialog opened] TemporalStormVoteHud"), started);
+            double scheduled = stability.StormData.nextStormTotalDays;
+            Assert.Equal("A storm vote is already running", Run(h, "/stormvote start 5"));
+
+            string voted = h.Execute("/yes");
+            Assert.True(voted.Contains("The storm is skipped (1 yes, 0 no)"), voted);
+            Assert.True(stability.StormData.nextStormTotalDays > scheduled + 1);
+            var discord = (CyterexServerMods.Modules.Discord.Bot.DiscordBotService)ModServices.Get<CyterexServerMods.Modules.Discord.Bot.IDiscordService>();
+            Assert.Contains("The temporal storm was skipped (1 yes, 0 no)", discord.Sent);
+        }
+
+        [Fact]
+        public void StormVoteNoKeepsTheStorm()
+        {
+            var h = Start();
+            var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
+            h.Execute("/stormvote start 15");
+            double scheduled = stability.StormData.nextStormTotalDays;
+            Assert.Contains("The storm comes (1 no, 0 yes)", Run(h, "/no"));
+            Assert.Equal(scheduled, stability.StormData.nextStormTotalDays);
+            Assert.Equal("The delay must be above 0 minutes", Run(h, "/stormvote start 0"));
+        }
     }
 }

@@ -16,5 +16,10 @@ namespace ArcanumLib.Gui.Theme
     {
         public RGBA TextPrimary = RGBA.From(240, 228, 205);
         public RGBA TextSecondary = RGBA.From(190, 172, 140);
+        public RGBA SurfaceDeepest = new RGBA(0.08, 0.06, 0.05, 0.95);
+        public RGBA SurfaceBase = new RGBA(0.16, 0.12, 0.09, 0.95);
+        public RGBA BorderShadow = new RGBA(0, 0, 0, 0.6);
+        public RGBA Accent = new RGBA(0.78, 0.6, 0.3);
+        public RGBA AccentBright = new RGBA(0.95, 0.78, 0.42);
     }
 }

@@ -18,6 +18,15 @@ namespace ArcanumLib.Gui.Theme
         public RGBA(double r, double g, double b, double a = 1) { R = r; G = g; B = b; A = a; }
         /// <summary>From 0-255 channels and a 0-1 alpha.</summary>
         public static RGBA From(int r, int g, int b, double a = 1) => new RGBA(r / 255.0, g / 255.0, b / 255.0, a);
+        /// <summary>Reads "#RRGGBB" or "#RRGGBBAA" (the # is optional); null when it is not a colour.</summary>
+        public static RGBA? ParseHexColor(string hex)
+        {
+            hex = hex?.Trim().TrimStart('#');
+            if (hex == null || (hex.Length != 6 && hex.Length != 8)) return null;
+            if (!uint.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out uint v)) return null;
+            if (hex.Length == 6) v = (v << 8) | 0xFF;
+            return new RGBA(((v >> 24) & 0xFF) / 255.0, ((v >> 16) & 0xFF) / 255.0, ((v >> 8) & 0xFF) / 255.0, (v & 0xFF) / 255.0);
+        }
         public RGBA WithAlpha(double a) => new RGBA(R, G, B, a);
         public void Apply(Context ctx) => ctx.SetSourceRGBA(R, G, B, A);
         public double[] ToArray() => new[] { R, G, B, A };

@@ -38,6 +38,7 @@ namespace Vintagestory.API.Client
         public double OuterHeight => GuiElement.scaled(fixedHeight + 2 * fixedPaddingY);
         public static ElementBounds Fixed(double x, double y, double width, double height) => new ElementBounds { fixedX = x, fixedY = y, fixedWidth = width, fixedHeight = height };
         public static ElementBounds Fixed(double x, double y) => Fixed(x, y, 0, 0);
+        public static ElementBounds Fixed(EnumDialogArea alignment, double x, double y, double width, double height) => Fixed(x, y, width, height).WithAlignment(alignment);
         public static ElementBounds Fill => new ElementBounds();
         public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
         public ElementBounds WithFixedPadding(double padding) { fixedPaddingX = fixedPaddingY = padding; return this; }

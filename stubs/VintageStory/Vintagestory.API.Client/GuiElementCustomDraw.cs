@@ -25,5 +25,13 @@ namespace Vintagestory.API.Client
             onDraw(ctx, surface, Bounds);
             ctx.Restore();
         }
+        /// <summary>Draws the element again on a fresh real Cairo surface of its size.</summary>
+        public void Redraw()
+        {
+            int w = Math.Max(1, (int)Math.Ceiling(Bounds?.OuterWidth ?? 1)), h = Math.Max(1, (int)Math.Ceiling(Bounds?.OuterHeight ?? 1));
+            using (var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, w, h))
+            using (var ctx = new Cairo.Context(surface))
+                ComposeElements(ctx, surface);
+        }
     }
 }

@@ -57,7 +57,7 @@ namespace Vintagestory.Common
         {
             var client = connection.Client;
             if (client == null || (exceptPlayers != null && exceptPlayers.Any(p => p?.PlayerUID == client.Player?.PlayerUID))) return;
-            SendPacket(message);
+            SendPacket(message, Array.Empty<IServerPlayer>());
         }
         public void SendPacket<T>(T message)
         {

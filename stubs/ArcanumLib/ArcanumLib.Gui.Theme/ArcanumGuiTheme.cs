@@ -1,0 +1,98 @@
+// Stand-in of ArcanumLib's type ArcanumLib.Gui.Theme.ArcanumGuiTheme: the library's theme: dialog bounds, palette and
+// Cairo drawing helpers.
+using System;
+using Cairo;
+using Vintagestory.API.Client;
+
+namespace ArcanumLib.Gui.Theme
+{
+    public static class ArcanumGuiTheme
+    {
+        public static GuiThemePalette Palette { get; set; } = new GuiThemePalette();
+
+        /// <summary>Bounds of a settings-size dialog (600 x 640, padded by 10).</summary>
+        public static ElementBounds ArcanumConfigDialogBounds() => ElementBounds.Fixed(0, 0, 600, 640).WithFixedPadding(10);
+
+        // Theme colours: those the palette holds follow it, the rest are the library's fixed tones.
+        public static RGBA Accent => Palette.Accent;
+        public static RGBA AccentBright => Palette.AccentBright;
+        public static RGBA TextPrimary => Palette.TextPrimary;
+        public static RGBA TextSecondary => Palette.TextSecondary;
+        public static RGBA TextMuted => RGBA.From(140, 128, 108);
+        public static RGBA SurfaceDeepest => Palette.SurfaceDeepest;
+        public static RGBA SurfaceBase => Palette.SurfaceBase;
+        public static RGBA SurfaceCard => new RGBA(0.21, 0.16, 0.12, 0.95);
+        public static RGBA SurfaceCardHover => new RGBA(0.26, 0.2, 0.15, 0.95);
+        public static RGBA BorderSubtle => new RGBA(0.45, 0.36, 0.24, 0.5);
+        public static RGBA BorderDefault => new RGBA(0.55, 0.44, 0.28, 0.8);
+        public static RGBA BorderStrong => new RGBA(0.7, 0.56, 0.34, 1);
+        public static RGBA BorderSilver => RGBA.From(170, 170, 178);
+        public static RGBA BorderSilverBright => RGBA.From(215, 215, 224);
+        public static RGBA StatusComplete => RGBA.From(159, 203, 110);
+        public static RGBA StatusFailed => RGBA.From(205, 102, 92);
+
+        public static void FillRoundedRectVerticalGradient(Context ctx, double x, double y, double w, double h, double r, RGBA top, RGBA bottom)
+        {
+            RoundedRectPath(ctx, x, y, w, h, r);
+            using (var grad = new LinearGradient(x, y, x, y + h))
+            {
+                grad.AddColorStop(0, new Color(top.R, top.G, top.B, top.A));
+                grad.AddColorStop(1, new Color(bottom.R, bottom.G, bottom.B, bottom.A));
+                ctx.SetSource(grad);
+                ctx.Fill();
+            }
+        }
+
+        /// <summary>A dark shadow around a rectangle: rings out to spread, fading from maxAlpha.</summary>
+        public static void DrawSoftShadow(Context ctx, double x, double y, double w, double h, double radius, double spread, double maxAlpha)
+        {
+            const int steps = 6;
+            for (int i = 1; i <= steps; i++)
+            {
+                double d = spread * i / steps;
+                StrokeRoundedRect(ctx, x - d, y - d, w + 2 * d, h + 2 * d, radius + d, new RGBA(0, 0, 0, maxAlpha * (1 - (i - 1) / (double)steps)), spread / steps + 0.5);
+            }
+        }
+
+        /// <summary>A thin light line along the inside of a rounded rectangle.</summary>
+        public static void DrawInnerHighlight(Context ctx, double x, double y, double w, double h, double radius, double alpha)
+            => StrokeRoundedRect(ctx, x + 1, y + 1, w - 2, h - 2, Math.Max(0, radius - 1), new RGBA(1, 1, 1, alpha), 1);
+
+        public static void RoundedRectPath(Context ctx, double x, double y, double w, double h, double r)
+        {
+            r = Math.Max(0, Math.Min(r, Math.Min(w, h) / 2));
+            ctx.NewPath();
+            ctx.Arc(x + w - r, y + r, r, -Math.PI / 2, 0);
+            ctx.Arc(x + w - r, y + h - r, r, 0, Math.PI / 2);
+            ctx.Arc(x + r, y + h - r, r, Math.PI / 2, Math.PI);
+            ctx.Arc(x + r, y + r, r, Math.PI, 3 * Math.PI / 2);
+            ctx.ClosePath();
+        }
+
+        public static void FillRoundedRect(Context ctx, double x, double y, double w, double h, double r, RGBA color)
+        {
+            RoundedRectPath(ctx, x, y, w, h, r);
+            color.Apply(ctx);
+            ctx.Fill();
+        }
+
+        public static void StrokeRoundedRect(Context ctx, double x, double y, double w, double h, double r, RGBA color, double lineWidth)
+        {
+            RoundedRectPath(ctx, x, y, w, h, r);
+            color.Apply(ctx);
+            ctx.LineWidth = lineWidth;
+            ctx.Stroke();
+        }
+
+        /// <summary>A soft glow around a rectangle: rings growing out to glowSize, fading out.</summary>
+        public static void DrawGlow(Context ctx, double x, double y, double w, double h, double glowSize, double radius, RGBA color)
+        {
+            const int steps = 6;
+            for (int i = 1; i <= steps; i++)
+            {
+                double d = glowSize * i / steps;
+                StrokeRoundedRect(ctx, x - d, y - d, w + 2 * d, h + 2 * d, radius + d, color.WithAlpha(color.A * (1 - (i - 1) / (double)steps)), glowSize / steps + 0.5);
+            }
+        }
+    }
+}
