@@ -87,5 +87,36 @@ namespace Games.Tests
             Assert.Equal(scheduled, stability.StormData.nextStormTotalDays);
             Assert.Equal("The delay must be above 0 minutes", Run(h, "/stormvote start 0"));
         }
+
+        [Fact]
+        public void ModulesLoadOnBothSidesWithoutError()
+        {
+            var h = Hosts.Start();
+            int from = h.Output.Count;
+            var harmony = new Harmony("zenvonix");
+            new ModuleLoader().LoadAll(harmony, h.Sapi);
+            new ModuleLoader().LoadAll(harmony, h.Capi);
+            string log = h.OutputSince(from);
+            Assert.True(!log.Contains("Failed to load module") && !log.Contains("Error"), log);
+            Assert.Contains("[ModuleLoader] Loaded module: TemporalStormVote", log);
+        }
+
+        [Fact]
+        public void StackScanFindsAndClearsADeepAttributeTree()
+        {
+            var h = Start();
+            Assert.Contains("Подозрительных стаков не найдено.", Run(h, "/alstackscan"));
+            h.Execute("hold game:hammer-iron");
+            var stack = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack;
+            ITreeAttribute tree = stack.Attributes;
+            for (int d = 0; d < 30; d++) tree = tree.GetOrAddTreeAttribute("n");
+            tree.SetString("leaf", "x");
+
+            string report = Run(h, "/alstackscan Player1 fix");
+            Assert.Contains("game:hammer-iron", report);
+            Assert.Contains("depth=", report);
+            Assert.Equal(0, stack.Attributes.Count);
+            Assert.Contains("не в сети", Run(h, "/alstackscan Nobody"));
+        }
     }
 }
