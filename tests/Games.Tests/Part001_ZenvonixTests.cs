@@ -118,5 +118,26 @@ namespace Games.Tests
             Assert.Equal(0, stack.Attributes.Count);
             Assert.Contains("не в сети", Run(h, "/alstackscan Nobody"));
         }
+
+        [Fact]
+        public void WarningShowsTheWarnCardsOnTheWarnedPlayersClient()
+        {
+            var h = Start();
+            h.Execute("tick 30");
+            var warn = (CyterexServerMods.Modules.Warn.WarnClientNotifications)ModServices.Get<CyterexServerMods.Modules.Warn.IWarnClientNotifications>();
+            int from = h.Output.Count;
+            warn.Issue(new CyterexServerMods.Modules.Warn.WarningIssuedData { TargetPlayerUid = "nobody", Action = "mute", DurationMinutes = 5 });
+            warn.Issue(new CyterexServerMods.Modules.Warn.WarningIssuedData { TargetPlayerUid = "player1uid", Action = "mute", DurationMinutes = 90, EffectiveHeat = 4, Reason = "spam" });
+            h.Execute("tick 2");
+            string log = h.OutputSince(from);
+            Assert.Contains("[dialog opened] WarnImageOverlay", log);
+            Assert.Single(log.Split('\n'), l => l == "[dialog opened] WarnHudOverlay");
+            var card = (zenvonix.Modules.Warn.WarnHudOverlay)h.Capi.Gui.OpenedGuis.Single(g => g is zenvonix.Modules.Warn.WarnHudOverlay);
+            var packet = (zenvonix.Modules.Warn.WarnHudPacket)typeof(ArcanumLib.Gui.Hud.TransientOverlay<zenvonix.Modules.Warn.WarnHudPacket>).GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(card);
+            Assert.Equal("Muted for 1 h 30 min", packet.Action);
+            Assert.Equal("#FF9F43", packet.AccentColorHex);
+            h.Execute("tick 240");
+            Assert.DoesNotContain(h.Capi.Gui.OpenedGuis, g => g is zenvonix.Modules.Warn.WarnHudOverlay);
+        }
     }
 }

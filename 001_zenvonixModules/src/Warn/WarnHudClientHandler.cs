@@ -1,4 +1,3 @@
-using zenvonix.Modules.WorldBorder;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 

@@ -1,5 +1,4 @@
 using zenvonix.Core;
-using zenvonix.Modules.StartContent;
 using HarmonyLib;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;

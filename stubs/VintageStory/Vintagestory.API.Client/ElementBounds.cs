@@ -41,6 +41,10 @@ namespace Vintagestory.API.Client
         public static ElementBounds Fixed(EnumDialogArea alignment, double x, double y, double width, double height) => Fixed(x, y, width, height).WithAlignment(alignment);
         public static ElementBounds Fill => new ElementBounds();
         public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
+        public double fixedOffsetX, fixedOffsetY;
+        public ElementBounds WithFixedAlignmentOffset(double x, double y) { fixedOffsetX = x; fixedOffsetY = y; return this; }
+        public double absPaddingX => GuiElement.scaled(fixedPaddingX);
+        public double absPaddingY => GuiElement.scaled(fixedPaddingY);
         public ElementBounds WithFixedPadding(double padding) { fixedPaddingX = fixedPaddingY = padding; return this; }
         public ElementBounds WithChildren(params ElementBounds[] bounds) { foreach (var b in bounds) { b.ParentBounds = this; ChildBounds.Add(b); } return this; }
         public ElementBounds WithParent(ElementBounds bounds) { ParentBounds = bounds; return this; }

@@ -29,6 +29,8 @@ namespace Vintagestory.API.Client
             ctx.SetSourceSurface(src, posx, posy);
             ctx.Paint();
         }
+        /// <summary>No sound device: a GUI sound plays nowhere.</summary>
+        void PlaySound(AssetLocation soundname, bool randomizePitch = false, float volume = 1f) { }
         GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(this as ICoreClientAPI, dialogName) { Bounds = bounds };
         TextTextureUtil TextTexture => new TextTextureUtil(this as ICoreClientAPI);
         /// <summary>No graphics card: the texture only takes the surface's size.</summary>

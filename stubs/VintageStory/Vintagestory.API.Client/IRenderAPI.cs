@@ -24,5 +24,8 @@ namespace Vintagestory.API.Client
         void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
         void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50) { }
         void RenderMultiTextureMesh(MultiTextureMeshRef meshRef, string textureSampleName = "tex", int textureNumber = 0) { }
+        Stack<ElementBounds> ScissorStack => new Stack<ElementBounds>();
+        void GlScissorFlag(bool enable) { }
+        void Render2DTexturePremultipliedAlpha(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
     }
 }
