@@ -139,5 +139,20 @@ namespace Games.Tests
             h.Execute("tick 240");
             Assert.DoesNotContain(h.Capi.Gui.OpenedGuis, g => g is zenvonix.Modules.Warn.WarnHudOverlay);
         }
+
+        [Fact]
+        public void SoilTickWithoutGrassIsSkippedInsteadOfFailing()
+        {
+            var h = Start();
+            var soil = new BlockSoil { Code = new AssetLocation("game:soil-medium-none") };
+            var grass = h.Server.GetBlock(new AssetLocation("game:planks-oak-we"));
+            var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
+            int from = h.Output.Count;
+            soil.OnServerGameTick(h.Server, pos, null);
+            soil.OnServerGameTick(h.Server, pos, new GrassTick());
+            Assert.Contains("[SoilTickSafety] Skipped BlockSoil.OnServerGameTick at", h.OutputSince(from));
+            soil.OnServerGameTick(h.Server, pos, new GrassTick { Grass = grass });
+            Assert.Equal(grass.BlockId, h.Server.GetBlock(pos).BlockId);
+        }
     }
 }
