@@ -311,12 +311,12 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     }
 
     /// <summary>Plays a slam: <paramref name="bodyCopies"/> copies of the body sound and <paramref name="snapCopies"/> copies of the snap sound at its own pitch.</summary>
-    public static void PlaySlam(IWorldAccessor world, double x, double y, double z, string body, (string snap, float pitch) snap, float bodyPitch = .7f, int bodyCopies = 2, int snapCopies = 1)
+    public static void PlaySlam(IWorldAccessor world, double x, double y, double z, string body, (string snap, float pitch) snap, float bodyPitch = .7f, int bodyCopies = 2, int snapCopies = 1, float volume = 1f)
     {
         var bodyLoc = new AssetLocation(body);
         var snapLoc = new AssetLocation(snap.snap);
-        for (int i = 0; i < bodyCopies; i++) world.PlaySoundAt(bodyLoc, x, y, z, null, bodyPitch, 48, 1f);
-        for (int i = 0; i < snapCopies; i++) world.PlaySoundAt(snapLoc, x, y, z, null, snap.pitch, 48, 1f);
+        for (int i = 0; i < bodyCopies; i++) world.PlaySoundAt(bodyLoc, x, y, z, null, bodyPitch, 48, volume);
+        for (int i = 0; i < snapCopies; i++) world.PlaySoundAt(snapLoc, x, y, z, null, snap.pitch, 48, volume);
     }
 
     /// <summary>The slam's snap sound and pitch.</summary>

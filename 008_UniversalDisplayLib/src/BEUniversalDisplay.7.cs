@@ -96,7 +96,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         paneFallback[pane] = on;
     }
 
-    private bool HasRoomToOpen(int pane, string animOpen, IPlayer byPlayer)
+    private bool HasRoomToOpen(int pane, string animOpen, IPlayer byPlayer = null)
     {
         var fbg  = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
         var anims = System.Linq.Enumerable.Range(0, fbg.Length).Select(OpenAnimFor).ToArray();

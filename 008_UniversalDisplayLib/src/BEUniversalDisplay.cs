@@ -34,7 +34,7 @@ namespace UniversalDisplayLib
         private volatile Dictionary<(int surfaceIndex, int gen, int slotIndex), Cuboidf[]> _itemCells = new();
         private HashSet<(int surfaceIndex, int gen, int slotIndex)> _itemCellsSynced = new();
 
-        private (int gen, float extend, HashSet<(int, int, int)> cells) ownCells;
+        private (int type, float angle, HashSet<(int, int, int)> cells) ownCells;
         /// <summary>
         /// This is per thread, so a nested regeneration on one thread does not count toward another
         /// thread's depth.

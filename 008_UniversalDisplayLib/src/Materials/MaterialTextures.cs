@@ -48,7 +48,7 @@ public static class MaterialTextures
     // True only for a key already known to be unresolvable.
     public static bool IsMissing(
         string texture,
-        IReadOnlyCollection<string> overlays
+        IReadOnlyCollection<string> overlays = null
     )
     {
         return !string.IsNullOrEmpty(texture) && Missing.ContainsKey(KeyOf(texture, overlays));

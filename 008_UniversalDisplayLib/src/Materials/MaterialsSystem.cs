@@ -51,7 +51,7 @@ public sealed class MaterialDefinition
 public sealed class ShowRule
 {
     public string Vanilla = "all", Modded = "none";
-    public static ShowRule Parse(JsonObject json, ShowRule? fallback)
+    public static ShowRule Parse(JsonObject json, ShowRule? fallback = null)
     {
         fallback ??= new ShowRule();
         if (json == null || !json.Exists) return fallback;

@@ -17,6 +17,7 @@ namespace Vintagestory.API.Client
     public interface IClientWorldAccessor : IWorldAccessor
     {
         IClientPlayer Player { get; }
+        ILoadedSound LoadSound(SoundParams param) => new LoadedSound(param);
         Dictionary<long, Entity> LoadedEntitiesClient => LoadedEntities;
         int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int posX, int posY, int posZ, bool flipRb = true) => color;
     }

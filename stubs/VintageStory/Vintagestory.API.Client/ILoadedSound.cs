@@ -19,6 +19,7 @@ namespace Vintagestory.API.Client
     {
         bool IsPlaying => false;
         bool IsDisposed => false;
+        float PlaybackPosition { get => 0; set { } }
         void Start() { }
         void Stop() { }
         void FadeOutAndStop(float seconds) { }

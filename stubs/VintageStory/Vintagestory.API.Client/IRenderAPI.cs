@@ -21,6 +21,12 @@ namespace Vintagestory.API.Client
         MeshRef UploadMesh(MeshData data) => new MeshRef();
         MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new MultiTextureMeshRef();
         void RenderMesh(MeshRef meshRef) { }
+        float[] CameraMatrixOriginf => Mat4fIdentity;
+        float[] CurrentProjectionMatrix => Mat4fIdentity;
+        private static float[] Mat4fIdentity => new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+        IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => new StandardShaderProgram();
+        void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, bool shading = true, bool rotate = false, bool showStackSize = true) { }
+        void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null) { }
         void RenderMultiTextureMesh(MultiTextureMeshRef meshRef, string textureSampleName = "tex", int textureNumber = 0) { }
     }
 }

@@ -21,6 +21,7 @@ namespace Vintagestory.API.Client
         void TesselateShape(CollectibleObject collectible, Shape shape, out MeshData modeldata, Vec3f meshRotationDeg = null, int? quantityElements = null, string[] selectiveElements = null, string[] selectionElements = null)
             => modeldata = new MeshData();
         void TesselateBlock(Block block, out MeshData modeldata) => modeldata = new MeshData();
+        void TesselateShape(TesselationMetaData meta, Shape shapeBase, out MeshData modeldata) => modeldata = new MeshData();
         void TesselateItem(Item item, out MeshData modeldata) => modeldata = new MeshData();
         void TesselateItem(Item item, out MeshData modeldata, ITexPositionSource texSource) => modeldata = new MeshData();
         ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false) => null;

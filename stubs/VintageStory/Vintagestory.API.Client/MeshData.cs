@@ -21,6 +21,42 @@ namespace Vintagestory.API.Client
         public int[] Indices = Array.Empty<int>();
         public int VerticesCount;
         public int IndicesCount;
+        public int[] TextureIds;
+        public byte[] TextureIndices;
+        public int[] Flags;
+        public int FlagsCount;
+        public short[] RenderPassesAndExtraBits = Array.Empty<short>();
+        public void AddVertexSkipTex(float x, float y, float z, int color = -1)
+        {
+            xyz = xyz.Concat(new[] { x, y, z }).ToArray();
+            VerticesCount++;
+        }
+        /// <summary>Applies a model transform (scale and rotation about the origin, then translation) to the vertices.</summary>
+        public MeshData ModelTransform(ModelTransform transform)
+        {
+            transform.EnsureDefaultValues();
+            var o = transform.Origin;
+            var m = new Matrixf().Translate(o.X, o.Y, o.Z)
+                .Translate(transform.Translation.X, transform.Translation.Y, transform.Translation.Z)
+                .RotateXDeg(transform.Rotation.X).RotateYDeg(transform.Rotation.Y).RotateZDeg(transform.Rotation.Z)
+                .Scale(transform.ScaleXYZ.X, transform.ScaleXYZ.Y, transform.ScaleXYZ.Z)
+                .Translate(-o.X, -o.Y, -o.Z);
+            return MatrixTransform(m.Values);
+        }
+        public MeshData MatrixTransform(float[] matrix)
+        {
+            var a = (float[])xyz.Clone();
+            var m = new Matrixf(matrix);
+            for (int i = 0; i + 2 < a.Length; i += 3)
+            {
+                var v = m.TransformVector(new Vec4f(a[i], a[i + 1], a[i + 2], 1));
+                a[i] = v.X; a[i + 1] = v.Y; a[i + 2] = v.Z;
+            }
+            xyz = a;
+            return this;
+        }
+        public MeshData Rotate(float radX, float radY, float radZ) => Rotate(new Vec3f(0.5f, 0.5f, 0.5f), radX, radY, radZ);
+        public MeshData Scale(float x, float y, float z) => Scale(new Vec3f(0.5f, 0.5f, 0.5f), x, y, z);
         public MeshData() { }
         public MeshData(bool initialiseArrays) { }
         public MeshData(int capacityVertices, int capacityIndices, bool withNormals = false, bool withUv = true, bool withRgba = true, bool withFlags = true) { }

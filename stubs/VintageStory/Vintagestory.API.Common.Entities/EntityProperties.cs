@@ -21,5 +21,6 @@ namespace Vintagestory.API.Common.Entities
         public JsonObject Attributes;
         public EnumHabitat Habitat;
         public List<JsonObject> BehaviorsAsJsonObj = new List<JsonObject>();
+        public EntityClientProperties Client;
     }
 }

@@ -76,8 +76,53 @@ namespace Vintagestory.API.Common
             world.BlockAccessor.GetBlockEntity(pos)?.OnBlockRemoved();
             world.BlockAccessor.RemoveBlockEntity(pos);
         }
-        public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => new[] { new ItemStack(this) };
-        public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos) => new ItemStack(this);
+        public BlockSounds Sounds;
+        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
+        public CompositeShape ShapeInventory;
+        public BlockDropItemStack[] Drops;
+        public AdvancedParticleProperties[] ParticleProperties;
+        public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
+        {
+            bool preventDefault = false;
+            List<ItemStack> drops = new List<ItemStack>();
+            foreach (var b in BlockBehaviors)
+            {
+                EnumHandling h = EnumHandling.PassThrough;
+                var bdrops = b.GetDrops(world, pos, byPlayer, ref dropQuantityMultiplier, ref h);
+                if (bdrops != null) drops.AddRange(bdrops);
+                if (h == EnumHandling.PreventSubsequent) return bdrops;
+                if (h == EnumHandling.PreventDefault) preventDefault = true;
+            }
+            if (!preventDefault) drops.Add(new ItemStack(this));
+            return drops.ToArray();
+        }
+        public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos)
+        {
+            ItemStack stack = null;
+            bool preventDefault = false;
+            foreach (var b in BlockBehaviors)
+            {
+                EnumHandling h = EnumHandling.PassThrough;
+                var bstack = b.OnPickBlock(world, pos, ref h);
+                if (h != EnumHandling.PassThrough) { stack = bstack; preventDefault = true; }
+                if (h == EnumHandling.PreventSubsequent) return stack;
+            }
+            return preventDefault ? stack : new ItemStack(this);
+        }
+        public virtual BlockDropItemStack[] GetDropsForHandbook(ItemStack handbookStack, IPlayer forPlayer) => new[] { new BlockDropItemStack(handbookStack.Clone()) };
+        public virtual BlockSounds GetSounds(IBlockAccessor blockAccessor, BlockSelection blockSel, ItemStack stack = null) => Sounds;
+        public override byte[] GetLightHsv(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => LightHsv;
+        public virtual bool DoPartialSelection(IWorldAccessor world, BlockPos pos) => false;
+        public virtual int GetRetention(BlockPos pos, BlockFacing facing, EnumRetentionType type) => 0;
+        public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => true;
+        public virtual WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer) => Array.Empty<WorldInteraction>();
+        public virtual int GetColor(ICoreClientAPI capi, BlockPos pos) => 0;
+        public virtual int GetSelectionColor(ICoreClientAPI capi, BlockPos pos) => unchecked((int)0x80000000);
+        public override void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
+        {
+            base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
+            foreach (var b in BlockBehaviors) b.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
+        }
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
         {
             bool preventDefault = false;

@@ -21,8 +21,11 @@ namespace Vintagestory.API.Common
         public AssetLocation Code;
         public ItemStack ResolvedItemstack;
         public string DropModbyStat;
+        public bool LastDrop;
+        /// <summary>The stack this drop gives (the stand-in drops its whole resolved stack).</summary>
+        public ItemStack GetNextItemStack(float dropQuantityMultiplier = 1f) => ResolvedItemstack?.Clone();
         public BlockDropItemStack() { }
         public BlockDropItemStack(ItemStack stack) { Type = stack.Class; Code = stack.Collectible?.Code; ResolvedItemstack = stack; }
-        public BlockDropItemStack Clone() => new BlockDropItemStack { Type = Type, Code = Code?.Clone(), ResolvedItemstack = ResolvedItemstack?.Clone(), DropModbyStat = DropModbyStat };
+        public BlockDropItemStack Clone() => new BlockDropItemStack { Type = Type, Code = Code?.Clone(), ResolvedItemstack = ResolvedItemstack?.Clone(), DropModbyStat = DropModbyStat, LastDrop = LastDrop };
     }
 }

@@ -42,7 +42,7 @@ namespace Vintagestory.API.Common
             CallbackHandlers.Add(id); return id;
         }
         public virtual void UnregisterDelayedCallback(long listenerId) { Api.Event.UnregisterCallback(listenerId); CallbackHandlers.Remove(listenerId); }
-        public virtual void OnBlockPlaced(ItemStack byItemStack = null) { }
+        public virtual void OnBlockPlaced(ItemStack byItemStack = null) { foreach (var b in Behaviors) b.OnBlockPlaced(byItemStack); }
         public virtual void OnBlockRemoved() { foreach (var id in TickHandlers.ToArray()) UnregisterGameTickListener(id); foreach (var id in CallbackHandlers.ToArray()) UnregisterDelayedCallback(id); }
         public virtual void OnBlockBroken(IPlayer byPlayer = null) { }
         public virtual void OnBlockUnloaded() { }
@@ -61,7 +61,12 @@ namespace Vintagestory.API.Common
         public virtual void MarkDirty(bool redrawOnClient = false, IPlayer skipPlayer = null) { Api?.World.BlockAccessor.MarkBlockEntityDirty(Pos); if (redrawOnClient) Api?.World.BlockAccessor.MarkBlockDirty(Pos); }
         public virtual void OnReceivedClientPacket(IPlayer fromPlayer, int packetid, byte[] data) { foreach (var b in Behaviors) b.OnReceivedClientPacket(fromPlayer, packetid, data); }
         public virtual void OnReceivedServerPacket(int packetid, byte[] data) { foreach (var b in Behaviors) b.OnReceivedServerPacket(packetid, data); }
-        public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator) => false;
+        public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator)
+        {
+            bool skip = false;
+            foreach (var b in Behaviors) skip |= b.OnTesselation(mesher, tessThreadTesselator);
+            return skip;
+        }
         public virtual void GetBlockInfo(IPlayer forPlayer, System.Text.StringBuilder dsc) { foreach (var b in Behaviors) b.GetBlockInfo(forPlayer, dsc); }
         public virtual void OnLoadCollectibleMappings(IWorldAccessor worldForNewMappings, Dictionary<int, AssetLocation> oldBlockIdMapping, Dictionary<int, AssetLocation> oldItemIdMapping, int schematicSeed, bool resolveImports) { }
         public virtual void OnStoreCollectibleMappings(Dictionary<int, AssetLocation> blockIdMapping, Dictionary<int, AssetLocation> itemIdMapping) { }

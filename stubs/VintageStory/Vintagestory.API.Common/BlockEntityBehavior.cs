@@ -23,6 +23,10 @@ namespace Vintagestory.API.Common
         public Block Block => Blockentity.Block;
         protected BlockEntityBehavior(BlockEntity blockentity) { Blockentity = blockentity; }
         public virtual void Initialize(ICoreAPI api, JsonObject properties) { Api = api; this.properties = properties ?? this.properties; }
+        public virtual void OnBlockPlaced(ItemStack byItemStack = null) { }
+        public virtual void OnBlockRemoved() { }
+        public virtual void OnBlockUnloaded() { }
+        public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator) => false;
         public virtual void ToTreeAttributes(ITreeAttribute tree) { }
         public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
         public virtual void OnReceivedClientPacket(IPlayer fromPlayer, int packetid, byte[] data) { }

@@ -20,11 +20,12 @@ namespace Vintagestory.API.Common
         public BlockFacing Face = BlockFacing.UP;
         public Vec3d HitPosition = new Vec3d(0.5, 0.5, 0.5);
         public int SelectionBoxIndex;
+        public string SelectionBoxId;
         public bool DidOffset;
         public Block Block;
         public BlockSelection() { }
         public BlockSelection(BlockPos pos, BlockFacing face, Block block) { Position = pos; Face = face; Block = block; }
-        public BlockSelection Clone() => new BlockSelection { Position = Position?.Copy(), Face = Face, HitPosition = HitPosition?.Clone(), SelectionBoxIndex = SelectionBoxIndex, DidOffset = DidOffset, Block = Block };
+        public BlockSelection Clone() => new BlockSelection { Position = Position?.Copy(), Face = Face, HitPosition = HitPosition?.Clone(), SelectionBoxIndex = SelectionBoxIndex, SelectionBoxId = SelectionBoxId, DidOffset = DidOffset, Block = Block };
         public Vec3d FullPosition => new Vec3d(Position.X + HitPosition.X, Position.Y + HitPosition.Y, Position.Z + HitPosition.Z);
     }
 }

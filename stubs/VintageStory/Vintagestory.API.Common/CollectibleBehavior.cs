@@ -21,6 +21,10 @@ namespace Vintagestory.API.Common
         protected CollectibleBehavior(CollectibleObject collObj) { this.collObj = collObj; }
         public virtual void Initialize(JsonObject properties) { }
         public virtual void OnLoaded(ICoreAPI api) { }
+        public virtual void OnUnloaded(ICoreAPI api) { }
+        public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
+        public virtual void GetHeldItemName(System.Text.StringBuilder sb, ItemStack itemStack) { }
+        public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling) { }
     }
 }

@@ -26,6 +26,17 @@ namespace Vintagestory.API.Common
         public string[] VariantGroups;
         public OrderedDictionary<string, string> Variant = new OrderedDictionary<string, string>();
         public CollectibleBehavior[] CollectibleBehaviors = Array.Empty<CollectibleBehavior>();
+        public CreativeTabAndStackList[] CreativeInventoryStacks;
+        public TransitionableProperties[] TransitionableProps;
+        /// <summary>The variant values of the code, by variant group (only the groups the collectible names).</summary>
+        public OrderedDictionary<string, string> VariantStrict => Variant;
+        public virtual TransitionableProperties[] GetTransitionableProperties(IWorldAccessor world, ItemStack itemstack, Entity forEntity) => TransitionableProps;
+        public virtual EnumTool? GetTool(ItemSlot slot) => Tool;
+        public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack)
+        {
+            var t = itemstack?.Attributes?.GetTreeAttribute("temperature");
+            return t == null ? 20f : (float)t.GetDouble("temperature", 20);
+        }
         public abstract int Id { get; }
         public abstract EnumItemClass ItemClass { get; }
         public bool IsMissing { get; set; }
@@ -50,8 +61,23 @@ namespace Vintagestory.API.Common
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual bool Satisfies(ItemStack thisStack, ItemStack otherStack)
             => thisStack != null && otherStack != null && thisStack.Class == otherStack.Class && thisStack.Id == otherStack.Id && thisStack.Equals(api?.World, otherStack);
-        public virtual string GetHeldItemName(ItemStack itemStack) => Lang.GetMatching(Code?.Domain + ":" + ItemClass.ToString().ToLowerInvariant() + "-" + Code?.Path);
-        public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
+        public virtual string GetHeldItemName(ItemStack itemStack)
+        {
+            var sb = new System.Text.StringBuilder(Lang.GetMatching(Code?.Domain + ":" + ItemClass.ToString().ToLowerInvariant() + "-" + Code?.Path));
+            foreach (var b in CollectibleBehaviors) b.GetHeldItemName(sb, itemStack);
+            return sb.ToString();
+        }
+        /// <summary>The collectible itself, or the first of its behaviors, that implements T.</summary>
+        public T GetCollectibleInterface<T>() where T : class => this as T ?? CollectibleBehaviors.OfType<T>().FirstOrDefault();
+        public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo)
+        {
+            foreach (var b in CollectibleBehaviors) b.OnBeforeRender(capi, itemstack, target, ref renderinfo);
+        }
+        public virtual byte[] GetLightHsv(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => null;
+        public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
+        {
+            if (this is not Block) foreach (var b in CollectibleBehaviors) b.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
+        }
         public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
         public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));
         public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount = 1)

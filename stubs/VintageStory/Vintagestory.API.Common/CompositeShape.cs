@@ -19,6 +19,10 @@ namespace Vintagestory.API.Common
         public AssetLocation Base;
         public float rotateX, rotateY, rotateZ;
         public CompositeShape[] Overlays;
+        public string[] IgnoreElements;
+        public float Scale = 1f;
+        public float offsetX, offsetY, offsetZ;
+        public bool VoxelizeTexture;
         public Vec3f RotateXYZCopy => new Vec3f(rotateX, rotateY, rotateZ);
         public CompositeShape Clone() => (CompositeShape)MemberwiseClone();
     }

@@ -17,6 +17,8 @@ namespace Vintagestory.API.Common
     public class CompositeTexture
     {
         public AssetLocation Base;
+        public BlendedOverlayTexture[] BlendedOverlays;
+        public BakedCompositeTexture Baked;
         public CompositeTexture() { }
         public CompositeTexture(AssetLocation @base) { Base = @base; }
         public CompositeTexture Clone() => (CompositeTexture)MemberwiseClone();

@@ -20,6 +20,9 @@ namespace Vintagestory.API.Common
         public EnumItemClass Type;
         public AssetLocation Code;
         public string Name;
+        /// <summary>The letter of the pattern this ingredient fills.</summary>
+        public string Id;
+        public EnumRecipeMatchType MatchingType => IsWildCard ? EnumRecipeMatchType.Wildcard : EnumRecipeMatchType.Exact;
         public int Quantity = 1;
         public JsonObject Attributes;
         public bool IsTool;
@@ -53,7 +56,7 @@ namespace Vintagestory.API.Common
         public CraftingRecipeIngredient Clone() => CloneTo<CraftingRecipeIngredient>();
         public T CloneTo<T>() where T : CraftingRecipeIngredient, new() => new T
         {
-            Type = Type, Code = Code?.Clone(), Name = Name, Quantity = Quantity, Attributes = Attributes?.Clone(), IsTool = IsTool,
+            Type = Type, Code = Code?.Clone(), Name = Name, Id = Id, Quantity = Quantity, Attributes = Attributes?.Clone(), IsTool = IsTool,
             AllowedVariants = (string[])AllowedVariants?.Clone(), ResolvedItemStack = ResolvedItemStack?.Clone()
         };
     }

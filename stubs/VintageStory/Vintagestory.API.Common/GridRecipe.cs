@@ -38,6 +38,7 @@ namespace Vintagestory.API.Common
                 if (!Ingredients.TryGetValue(letter, out var ing)) continue;
                 var gi = ing.CloneTo<GridRecipeIngredient>();
                 gi.PatternCode = letter;
+                gi.Id = letter;
                 gi.Resolve(world, "grid recipe " + Name);
                 resolvedIngredients[i] = gi;
             }

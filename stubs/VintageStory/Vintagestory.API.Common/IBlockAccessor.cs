@@ -39,6 +39,9 @@ namespace Vintagestory.API.Common
         void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null);
         void MarkBlockEntityDirty(BlockPos pos);
         void MarkBlockModified(BlockPos pos) { }
+        /// <summary>The chunk holding the position: the stand-in world keeps every chunk loaded.</summary>
+        object GetChunkAtBlockPos(BlockPos pos) => IsValidPos(pos) ? this : null;
+        void RemoveBlockLight(byte[] oldLightHsv, BlockPos pos) { }
         void TriggerNeighbourBlockUpdate(BlockPos pos);
         bool IsValidPos(BlockPos pos) => pos.Y >= 0 && pos.Y < MapSizeY;
         void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false)

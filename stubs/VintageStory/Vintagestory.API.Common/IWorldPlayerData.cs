@@ -19,5 +19,6 @@ namespace Vintagestory.API.Common
         string PlayerUID { get; }
         EnumGameMode CurrentGameMode { get; set; }
         int Deaths { get; }
+        EntityControls EntityControls => new EntityControls();
     }
 }

@@ -19,5 +19,7 @@ namespace Vintagestory.API.Common
         public int ItemId;
         public override int Id => ItemId;
         public override EnumItemClass ItemClass => EnumItemClass.Item;
+        public CompositeShape Shape;
+        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
     }
 }

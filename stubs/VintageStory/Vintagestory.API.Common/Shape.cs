@@ -20,6 +20,10 @@ namespace Vintagestory.API.Common
         public Dictionary<string, AssetLocation> Textures = new Dictionary<string, AssetLocation>();
         public int TextureWidth = 16, TextureHeight = 16;
         public Animation[] Animations;
+        public Dictionary<uint, Animation> AnimationsByCrc32 = new Dictionary<uint, Animation>();
+        public Dictionary<int, AnimationJoint> JointsById = new Dictionary<int, AnimationJoint>();
+        public ShapeElement[] CloneElements() => Elements?.Select(e => e.Clone()).ToArray();
+        public Animation[] CloneAnimations() => (Animation[])Animations?.Clone();
         public Shape Clone() => (Shape)MemberwiseClone();
         public static Shape TryGet(ICoreAPI api, AssetLocation shapePath)
         {

@@ -21,6 +21,17 @@ namespace Vintagestory.API.Common
         public double[] To = new double[3];
         public ShapeElement[] Children;
         public ShapeElement ParentElement;
+        public string StepParentName;
+        public Dictionary<string, ShapeElementFace> Faces;
+        public ShapeElementFace[] FacesResolved;
+        public ShapeElement Clone()
+        {
+            var e = (ShapeElement)MemberwiseClone();
+            e.From = (double[])From?.Clone(); e.To = (double[])To?.Clone(); e.RotationOrigin = (double[])RotationOrigin?.Clone();
+            e.FacesResolved = (ShapeElementFace[])FacesResolved?.Clone();
+            e.Children = Children?.Select(c => { var cc = c.Clone(); cc.ParentElement = e; return cc; }).ToArray();
+            return e;
+        }
         public double[] RotationOrigin;
         public double RotationX, RotationY, RotationZ;
         public double ScaleX = 1, ScaleY = 1, ScaleZ = 1;

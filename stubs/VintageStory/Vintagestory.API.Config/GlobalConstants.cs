@@ -17,6 +17,7 @@ namespace Vintagestory.API.Config
     public static class GlobalConstants
     {
         public const string DefaultDomain = "game";
+        public static AssetLocation DefaultBuildSound => new AssetLocation("sounds/block/build");
         public const int ChunkSize = 32;
         public const float PhysicsFrameTime = 1 / 30f;
         public const int MaxWorldSizeXZ = 1024000000;

@@ -18,5 +18,6 @@ namespace Vintagestory.API.Datastructures
     {
         object GetValue();
         IAttribute Clone();
+        string ToJsonToken() => Newtonsoft.Json.JsonConvert.SerializeObject(GetValue());
     }
 }

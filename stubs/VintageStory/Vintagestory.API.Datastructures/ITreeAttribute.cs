@@ -40,5 +40,18 @@ namespace Vintagestory.API.Datastructures
         void MergeTree(ITreeAttribute tree);
         byte[] ToBytes();
         string ToJsonToken();
+        /// <summary>True when every attribute of this tree is in the other tree with the same value.</summary>
+        bool IsSubSetOf(IWorldAccessor worldForResolve, IAttribute other)
+        {
+            if (other is not ITreeAttribute o) return false;
+            foreach (var kv in this)
+            {
+                var ov = o[kv.Key];
+                if (ov == null) return false;
+                if (kv.Value is ITreeAttribute t) { if (!t.IsSubSetOf(worldForResolve, ov)) return false; }
+                else if (kv.Value.ToJsonToken() != ov.ToJsonToken()) return false;
+            }
+            return true;
+        }
     }
 }

@@ -33,6 +33,7 @@ namespace Vintagestory.API.Datastructures
         public bool AsBool(bool defaultValue = false) => As(defaultValue);
         public string[] AsArray(string[] defaultValue) => As(defaultValue);
         public T AsObject<T>(T defaultValue = default) => As(defaultValue);
+        public T[] AsArray<T>(T[] defaultValue = null, string defaultDomain = null) => As(defaultValue);
         public T AsObject<T>(T defaultValue, string domain) => As(defaultValue);
         public JsonObject Clone() => new JsonObject(token?.DeepClone());
         public ITreeAttribute ToAttribute() => FromJson(token) as ITreeAttribute ?? new TreeAttribute();

@@ -61,6 +61,7 @@ namespace Vintagestory.API.MathTools
         public Vec3i ToVec3i() => new Vec3i(X, Y, Z);
         public int ManhattenDistance(BlockPos p) => Math.Abs(X - p.X) + Math.Abs(Y - p.Y) + Math.Abs(Z - p.Z);
         public int ManhattenDistance(int x, int y, int z) => Math.Abs(X - x) + Math.Abs(Y - y) + Math.Abs(Z - z);
+        public float DistanceTo(Vec3d p) => (float)Math.Sqrt((X - p.X) * (X - p.X) + (Y - p.Y) * (Y - p.Y) + (Z - p.Z) * (Z - p.Z));
         public float DistanceTo(BlockPos p) => (float)Math.Sqrt(DistanceSqTo(p.X, p.Y, p.Z));
         public double DistanceSqTo(double x, double y, double z) { double dx = X - x, dy = Y - y, dz = Z - z; return dx * dx + dy * dy + dz * dz; }
         public bool Equals(BlockPos p) => p is not null && p.X == X && p.Y == Y && p.Z == Z && p.dimension == dimension;

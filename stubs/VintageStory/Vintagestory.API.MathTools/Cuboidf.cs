@@ -36,6 +36,21 @@ namespace Vintagestory.API.MathTools
         public Cuboidf Translate(float dx, float dy, float dz) { X1 += dx; Y1 += dy; Z1 += dz; X2 += dx; Y2 += dy; Z2 += dz; return this; }
         public Cuboidf Expand(float d) { X1 -= d; Y1 -= d; Z1 -= d; X2 += d; Y2 += d; Z2 += d; return this; }
         public bool Contains(double x, double y, double z) => x >= MinX && x <= MaxX && y >= MinY && y <= MaxY && z >= MinZ && z <= MaxZ;
+        public bool Intersects(Cuboidf other, float offsetx, float offsety, float offsetz) => Intersects(other.OffsetCopy(offsetx, offsety, offsetz));
+        /// <summary>A copy turned about origin by the given angles in radians (only Y turns move the box; the result is axis-aligned).</summary>
+        public Cuboidf RotatedCopyRad(float radX, float radY, float radZ, Vec3d origin)
+        {
+            float ox = (float)origin.X, oz = (float)origin.Z;
+            float c = (float)Math.Cos(radY), s = (float)Math.Sin(radY);
+            float minx = float.MaxValue, minz = float.MaxValue, maxx = float.MinValue, maxz = float.MinValue;
+            foreach (var (x, z) in new[] { (X1, Z1), (X1, Z2), (X2, Z1), (X2, Z2) })
+            {
+                float dx = x - ox, dz = z - oz;
+                float rx = (float)Math.Round(dx * c + dz * s, 5) + ox, rz = (float)Math.Round(-dx * s + dz * c, 5) + oz;
+                minx = Math.Min(minx, rx); maxx = Math.Max(maxx, rx); minz = Math.Min(minz, rz); maxz = Math.Max(maxz, rz);
+            }
+            return new Cuboidf(minx, Y1, minz, maxx, Y2, maxz);
+        }
         public bool Intersects(Cuboidf o) => MaxX > o.MinX && MinX < o.MaxX && MaxY > o.MinY && MinY < o.MaxY && MaxZ > o.MinZ && MinZ < o.MaxZ;
         public Cuboidd ToDouble() => new Cuboidd(X1, Y1, Z1, X2, Y2, Z2);
         public Cuboidf RotatedCopy(float degX, float degY, float degZ, Vec3d origin)

@@ -31,7 +31,8 @@ namespace Vintagestory.Common
         public IChatCommandApi ChatCommands => ChatCommandsNative;
         public ClassRegistry ClassRegistryNative;
         public IClassRegistryAPI ClassRegistry => ClassRegistryNative;
-        public string DataBasePath { get; set; }
+        private string dataBasePath;
+        public string DataBasePath { get => dataBasePath; set { dataBasePath = value; if (value != null) GamePaths.DataPath = value; } }
         public Dictionary<string, object> ObjectCache { get; } = new Dictionary<string, object>();
         public void RegisterBlockClass(string blockClassName, Type blockType) => ClassRegistryNative.BlockClassToTypeMapping[blockClassName] = blockType;
         public void RegisterItemClass(string itemClassName, Type itemType) => ClassRegistryNative.ItemClassToTypeMapping[itemClassName] = itemType;

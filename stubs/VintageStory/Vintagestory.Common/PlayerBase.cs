@@ -20,7 +20,7 @@ namespace Vintagestory.Common
         public string PlayerName { get; set; }
         public EntityPlayer Entity { get; set; }
         public PlayerWorldData WorldDataNative = new PlayerWorldData();
-        public IWorldPlayerData WorldData => WorldDataNative;
+        public IWorldPlayerData WorldData { get { WorldDataNative.ControlsOf ??= () => Entity?.Controls; return WorldDataNative; } }
         public PlayerInventoryManager InventoryManagerNative;
         public IPlayerInventoryManager InventoryManager => InventoryManagerNative;
         public IPlayerRole Role { get; set; }

@@ -19,5 +19,8 @@ namespace Vintagestory.Common
         public string PlayerUID { get; set; }
         public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
         public int Deaths { get; set; }
+        /// <summary>The controls of the player's entity, once the player has one.</summary>
+        public Func<EntityControls> ControlsOf;
+        public EntityControls EntityControls => ControlsOf?.Invoke() ?? new EntityControls();
     }
 }

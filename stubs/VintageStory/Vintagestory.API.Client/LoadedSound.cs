@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.GridRecipeAndUnnamedIngredients: one row of a recipe slideshow: a recipe and its unnamed ingredients.
+// Stand-in of the game's type Vintagestory.API.Client.LoadedSound: a loaded sound that plays nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,11 +13,11 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 
-namespace Vintagestory.GameContent
+namespace Vintagestory.API.Client
 {
-    public class GridRecipeAndUnnamedIngredients
+    public class LoadedSound : ILoadedSound
     {
-        public GridRecipe Recipe;
-        public Dictionary<int, ItemStack[]> unnamedIngredients;
+        public SoundParams Params;
+        public LoadedSound(SoundParams p) { Params = p; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.SlideshowGridRecipeTextComponent: the handbook component that cycles through grid recipes.
+// Stand-in of the game's type Vintagestory.API.Client.SlideshowGridRecipeTextComponent: the handbook component that cycles through grid recipes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,7 +13,7 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 
-namespace Vintagestory.GameContent
+namespace Vintagestory.API.Client
 {
     public class SlideshowGridRecipeTextComponent
     {

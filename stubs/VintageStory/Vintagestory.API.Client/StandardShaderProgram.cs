@@ -1,0 +1,24 @@
+// Stand-in of the game's type Vintagestory.API.Client.StandardShaderProgram: a standard shader that keeps its matrices and draws nothing.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Client
+{
+    public class StandardShaderProgram : IStandardShaderProgram
+    {
+        public float[] ModelMatrix { get; set; }
+        public float[] ViewMatrix { get; set; }
+        public float[] ProjectionMatrix { get; set; }
+    }
+}

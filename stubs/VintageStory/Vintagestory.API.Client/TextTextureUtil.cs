@@ -1,0 +1,24 @@
+// Stand-in of the game's type Vintagestory.API.Client.TextTextureUtil: makes textures of text (empty textures in the stand-in).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Client
+{
+    public class TextTextureUtil
+    {
+        private readonly ICoreClientAPI capi;
+        public TextTextureUtil(ICoreClientAPI capi) { this.capi = capi; }
+        public LoadedTexture GenTextTexture(string text, CairoFont font) => new LoadedTexture(capi);
+    }
+}

@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.GameContent.IContainedCustomName: a collectible that names itself while in a container.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public interface IContainedCustomName
+    {
+        string GetContainedName(ItemSlot inSlot, int quantity);
+        string GetContainedInfo(ItemSlot inSlot);
+    }
+}
