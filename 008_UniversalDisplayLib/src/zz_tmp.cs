@@ -1,3 +1,0 @@
-namespace Vintagestory.ServerMods { class ZzTmp {} }
-namespace Vintagestory.ServerMods.NoObf { class ZzTmp {} }
-namespace Vintagestory.API { class ZzTmp {} }
