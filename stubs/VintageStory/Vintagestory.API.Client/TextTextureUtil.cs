@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.TextTextureUtil: makes textures of text (empty textures in the stand-in).
+// Stand-in of the game's type Vintagestory.API.Client.TextTextureUtil: makes textures of text (no graphics card in the stand-in: the texture is empty).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,5 +21,8 @@ namespace Vintagestory.API.Client
         private readonly ICoreClientAPI capi;
         public TextTextureUtil(ICoreClientAPI capi) { this.capi = capi; }
         public LoadedTexture GenTextTexture(string text, CairoFont font) => new LoadedTexture(capi);
+        readonly ICoreClientAPI capi;
+        public TextTextureUtil(ICoreClientAPI capi) { this.capi = capi; }
+        public LoadedTexture GenTextTexture(string text, CairoFont font, TextBackground background = null) => new LoadedTexture(capi);
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Common.BakedCompositeTexture: a composite texture placed in an atlas.
+// Stand-in of the game's type Vintagestory.API.Common.BakedCompositeTexture: a texture after loading.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,5 +20,6 @@ namespace Vintagestory.API.Common
     {
         public int TextureSubId;
         public AssetLocation BakedName;
+        public BakedCompositeTexture[] BakedVariants;
     }
 }

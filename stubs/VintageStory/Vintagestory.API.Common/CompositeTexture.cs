@@ -18,6 +18,8 @@ namespace Vintagestory.API.Common
     {
         public AssetLocation Base;
         public BlendedOverlayTexture[] BlendedOverlays;
+        public CompositeTexture[] Alternates;
+        public CompositeTexture[] Tiles;
         public BakedCompositeTexture Baked;
         public CompositeTexture() { }
         public CompositeTexture(AssetLocation @base) { Base = @base; }

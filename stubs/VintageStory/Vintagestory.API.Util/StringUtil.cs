@@ -26,5 +26,8 @@ namespace Vintagestory.API.Util
             foreach (char c in norm) if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark) sb.Append(c);
             return sb.ToString().Normalize(System.Text.NormalizationForm.FormC).ToLowerInvariant();
         }
+        public static int ToInt(this string text, int defaultValue = 0) => int.TryParse(text, out int v) ? v : defaultValue;
+        public static float ToFloat(this string text, float defaultValue = 0) => float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : defaultValue;
+        public static string UcFirst(this string text) => string.IsNullOrEmpty(text) ? text : char.ToUpperInvariant(text[0]) + text.Substring(1);
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Util.WildcardUtil: matching of codes with * wildcards.
+// Stand-in of the game's type Vintagestory.API.Util.WildcardUtil: wildcard matching of codes: '*' matches any run, a leading '@' makes the rest a regex.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,5 +29,12 @@ namespace Vintagestory.API.Util
         }
         public static bool Match(AssetLocation pattern, AssetLocation code, string[] allowedVariants = null)
             => pattern != null && code != null && pattern.Domain == code.Domain && Match(pattern.Path, code.Path, allowedVariants);
+        public static bool Match(string needle, string haystack)
+        {
+            if (needle == null || haystack == null) return false;
+            string pattern = needle.StartsWith("@") ? needle.Substring(1)
+                : System.Text.RegularExpressions.Regex.Escape(needle).Replace("\\*", ".*");
+            return System.Text.RegularExpressions.Regex.IsMatch(haystack, "^" + pattern + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        }
     }
 }
