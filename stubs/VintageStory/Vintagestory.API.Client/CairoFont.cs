@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font for GUI text.
 // Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font for GUI text: size and name (the engine draws no text).
 // Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font setting for a GUI text (drawing by the engine is not done).
 // Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font description for Cairo text.
@@ -20,10 +19,6 @@ namespace Vintagestory.API.Client
 {
     public class CairoFont
     {
-        public double UnscaledFontsize = 14;
-        public double[] Color = { 1, 1, 1, 1 };
-        public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 14 };
-        public static CairoFont WhiteSmallishText() => new CairoFont { UnscaledFontsize = 16 };
         public CairoFont() { }
         public CairoFont(double unscaledFontSize, string fontName) { UnscaledFontsize = unscaledFontSize; Fontname = fontName; }
         public EnumTextOrientation Orientation = EnumTextOrientation.Left;

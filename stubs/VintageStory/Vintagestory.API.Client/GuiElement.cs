@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Client.GuiElement: the base of GUI elements: scaling by the GUI scale.
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: the base of GUI elements; the GUI scale is 1.
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: an element of a composed dialog; the mouse handlers are how a click reaches it.
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: one element of a composed dialog; the composer hands it a real Cairo surface to draw its static part on.
@@ -18,9 +17,6 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Client
 {
-    public abstract class GuiElement
-    {
-        public static double scaled(double value) => value;
     public abstract class GuiElement : IDisposable
     {
         protected ICoreClientAPI api;

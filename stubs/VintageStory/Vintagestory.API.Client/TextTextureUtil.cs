@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Client.TextTextureUtil: makes textures of text (empty textures in the stand-in).
 // Stand-in of the game's type Vintagestory.API.Client.TextTextureUtil: makes textures of text (no graphics card in the stand-in: the texture is empty).
 using System;
 using System.Collections.Generic;
@@ -18,9 +17,6 @@ namespace Vintagestory.API.Client
 {
     public class TextTextureUtil
     {
-        private readonly ICoreClientAPI capi;
-        public TextTextureUtil(ICoreClientAPI capi) { this.capi = capi; }
-        public LoadedTexture GenTextTexture(string text, CairoFont font) => new LoadedTexture(capi);
         readonly ICoreClientAPI capi;
         public TextTextureUtil(ICoreClientAPI capi) { this.capi = capi; }
         public LoadedTexture GenTextTexture(string text, CairoFont font, TextBackground background = null) => new LoadedTexture(capi);

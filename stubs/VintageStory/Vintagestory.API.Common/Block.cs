@@ -85,7 +85,6 @@ namespace Vintagestory.API.Common
             world.BlockAccessor.RemoveBlockEntity(pos);
         }
         public BlockSounds Sounds;
-        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
         public CompositeShape ShapeInventory;
         public BlockDropItemStack[] Drops;
         public AdvancedParticleProperties[] ParticleProperties;

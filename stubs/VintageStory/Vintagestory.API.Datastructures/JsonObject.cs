@@ -34,7 +34,6 @@ namespace Vintagestory.API.Datastructures
         public string[] AsArray(string[] defaultValue) => As(defaultValue);
         public T[] AsArray<T>(T[] defaultValue = null, string defaultDomain = null) => As(defaultValue);
         public T AsObject<T>(T defaultValue = default) => As(defaultValue);
-        public T[] AsArray<T>(T[] defaultValue = null, string defaultDomain = null) => As(defaultValue);
         public T AsObject<T>(T defaultValue, string domain) => As(defaultValue);
         public JsonObject Clone() => new JsonObject(token?.DeepClone());
         public ITreeAttribute ToAttribute() => FromJson(token) as ITreeAttribute ?? new TreeAttribute();
