@@ -1,0 +1,207 @@
+using System.IO;
+using GameHost;
+using UniversalDisplayLib;
+using UniversalDisplayLib.Materials;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Xunit;
+
+namespace Games.Tests
+{
+    public class Part008_UniversalDisplayLibTests
+    {
+        const string Case = "universaldisplaylib:displaycase";
+        const string Window = "universaldisplaylib:windowdisplay-closed";
+        static readonly BlockPos At = new BlockPos(10, 110, 10);
+
+        static BEUniversalDisplay Server(Host h) => (BEUniversalDisplay)h.Server.GetBlockEntity(At);
+        static BEUniversalDisplay Client(Host h) => (BEUniversalDisplay)h.Client.GetBlockEntity(At);
+
+        /// <summary>Right-clicks the display at the aimed box (a cell id such as "0-8-8", "pane0"...), on both sides.</summary>
+        static bool Click(Host h, string boxId)
+        {
+            var c = new BlockSelection(At.Copy(), BlockFacing.UP, h.Client.GetBlock(At)) { SelectionBoxId = boxId };
+            var s = new BlockSelection(At.Copy(), BlockFacing.UP, h.Server.GetBlock(At)) { SelectionBoxId = boxId };
+            h.ClientPlayer.CurrentBlockSelection = c; h.Player.CurrentBlockSelection = s;
+            h.Client.GetBlock(At).OnBlockInteractStart(h.Client, h.ClientPlayer, c);
+            bool done = h.Server.GetBlock(At).OnBlockInteractStart(h.Server, h.Player, s);
+            h.Pump();
+            return done;
+        }
+
+        static Host WithCase(string block = Case, string held = "universaldisplaylib:trinket", int n = 2)
+        {
+            var h = Hosts.Start();
+            h.Execute($"place {block} {At.X} {At.Y} {At.Z}");
+            h.Player.Entity.Pos.SetPos(At.X, At.Y, At.Z + 2);
+            if (held != null) h.Execute($"hold {held} {n}");
+            return h;
+        }
+
+        [Fact]
+        public void PutsAnItemOnASurfaceAndTakesItBack()
+        {
+            var h = WithCase();
+            Assert.True(Click(h, "0-8-8"));
+            Assert.Equal("trinket", Server(h).SlotById("0-8-8")?.Itemstack.Collectible.Code.Path);
+            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+
+            h.Player.InventoryManager.ActiveHotbarSlot.TakeOutWhole();
+            Click(h, "p-0-8-8");
+            Assert.Null(Server(h).SlotById("0-8-8"));
+            Assert.Equal("trinket", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.Path);
+        }
+
+        [Fact]
+        public void PlacementRefusesCellsOutsideTheSurfaceAndOverlaps()
+        {
+            var h = WithCase(n: 3);
+            Click(h, "0-1-8");                       // a 4-wide item centred at x=1 would hang over the edge
+            Assert.Null(Server(h).SlotById("0-1-8"));
+            Click(h, "0-8-8");
+            Click(h, "0-9-8");                       // overlaps the first one
+            Assert.Null(Server(h).SlotById("0-9-8"));
+            Assert.Equal(2, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+        }
+
+        [Fact]
+        public void StackableItemsStackUpTheColumnUntilTheSurfaceIsFull()
+        {
+            var h = WithCase(held: "universaldisplaylib:crate", n: 4);
+            // The crate is 3 high on an 8 high surface: two fit on the floor cell, a third's base (6) is still inside, a fourth's (9) is not.
+            for (int i = 0; i < 4; i++) Click(h, "0-8-8");
+            Assert.NotNull(Server(h).SlotById("0-8-8"));
+            Assert.Null(Server(h).SlotById("0-8-8-1"));
+        }
+
+        [Fact]
+        public void WindowPaneOpensAndClosesItselfAgain()
+        {
+            var h = WithCase(Window, held: null);
+            Assert.True(Click(h, "pane0"));
+            Assert.True(Server(h).paneStates[0]);
+            Assert.Equal("windowdisplay-open", h.Server.GetBlock(At).Code.Path);   // an open sealing pane opens the room
+            h.Tick(60);                              // auto-close after 2 s
+            Assert.False(Server(h).paneStates[0]);
+            Assert.Equal("windowdisplay-closed", h.Server.GetBlock(At).Code.Path);
+        }
+
+        [Fact]
+        public void WheelTurnsAndRaisesAStoredItemWithinReach()
+        {
+            var h = WithCase();
+            Click(h, "0-8-8");
+            UniversalDisplayLibMod.ClientChannel.SendPacket(new RotateStoredItemPacket { X = At.X, Y = At.Y, Z = At.Z, SlotId = "0-8-8", StepDeg = 15 });
+            UniversalDisplayLibMod.ClientChannel.SendPacket(new AdjustStoredItemHeightPacket { X = At.X, Y = At.Y, Z = At.Z, SlotId = "0-8-8", StepVoxels = 0.5f });
+            h.Pump();
+            Assert.Equal(15f, Server(h).customRotationDegBySlot["0-8-8"]);
+            Assert.Equal(0.5f, Server(h).ChosenHeightVoxels("0-8-8"));
+
+            h.Player.Entity.Pos.SetPos(At.X + 20, At.Y, At.Z);   // out of the 12 block reach: ignored
+            UniversalDisplayLibMod.ClientChannel.SendPacket(new AdjustStoredItemHeightPacket { X = At.X, Y = At.Y, Z = At.Z, SlotId = "0-8-8", StepVoxels = 0.5f });
+            h.Pump();
+            Assert.Equal(0.5f, Server(h).ChosenHeightVoxels("0-8-8"));
+        }
+
+        [Fact]
+        public void PlacementRotationAndHeightFollowThePlayerAndAreKeptInRange()
+        {
+            var h = WithCase();
+            UniversalDisplayLibMod.ClientChannel.SendPacket(new PlacementRotationPacket { Deg = -15 });
+            UniversalDisplayLibMod.ClientChannel.SendPacket(new PlacementHeightPacket { Voxels = 9.5f });
+            h.Pump();
+            Assert.Equal(345, PlacementRotation.For(h.Sapi, h.Player));
+            Assert.Equal(8f, PlacementHeight.For(h.Sapi, h.Player));
+            Click(h, "0-8-8");                      // placing uses them, then resets them
+            Assert.Equal(345f, Server(h).customRotationDegBySlot["0-8-8"]);
+            Assert.Equal(0, PlacementRotation.For(h.Sapi, h.Player));
+        }
+
+        [Fact]
+        public void HotkeyTogglesThePlacementOutline()
+        {
+            var h = Hosts.Start();
+            h.Execute("key windowdisplaybox");
+            Assert.True(BlockBehaviorDisplaySurfaces.ForceFootprintBox);
+            h.Execute("key windowdisplaybox");
+            Assert.False(BlockBehaviorDisplaySurfaces.ForceFootprintBox);
+        }
+
+        [Fact]
+        public void UdeditOpensTheItemTunerForTheHeldItem()
+        {
+            var h = Hosts.Start();
+            Assert.DoesNotContain("[dialog opened] GuiDialogItemTuner", h.Execute(".udedit"));
+            h.Execute("hold universaldisplaylib:trinket 1");
+            string said = h.Execute(".udedit");
+            Assert.Contains("[dialog opened] GuiDialogItemTuner", said);
+            Assert.Contains("4 x 4 x 4 voxels", said);
+        }
+
+        [Fact]
+        public void PlacementGhostFollowsTheAimedCell()
+        {
+            var h = WithCase();
+            Click(h, "0-4-4");
+            h.ClientPlayer.CurrentBlockSelection = new BlockSelection(At.Copy(), BlockFacing.UP, h.Client.GetBlock(At)) { SelectionBoxId = "0-8-8" };
+            var ghost = new PlacementGhostRenderer(h.Capi);
+            ghost.OnRenderFrame(0.05f, EnumRenderStage.Opaque);
+            Assert.Equal("0-8-8", ghost.LastSlotId);
+            Assert.NotNull(ghost.LastMatrix);
+        }
+
+        [Fact]
+        public void ServerRulesReachTheClientOnJoinAndAfterAConfigReload()
+        {
+            var h = Hosts.Start();
+            Assert.Equal(8f, PlacementHeight.ServerLimit);
+            Assert.True(ServerRules.Precise);
+
+            h.Sapi.StoreModConfig(new UniversalDisplayLibConfig { HeightLimitVoxels = 4, PrecisePlacement = false }, UniversalDisplayLibConfig.FileName);
+            h.Sapi.Event.PushEvent("imm.universaldisplaylib", new TreeAttribute());
+            h.Tick(3);
+            Assert.Equal(4f, PlacementHeight.ServerLimit);
+            Assert.False(ServerRules.Precise);
+            Assert.Equal(1f / 16f, ((BlockBehaviorDisplaySurfaces)h.Client.GetBlock(new AssetLocation(Case)).BlockBehaviors[0]).GridBoxes[0].Width, 3);
+        }
+
+        [Fact]
+        public void MeasuredSizeSentByTheClientIsUsedByTheServer()
+        {
+            var h = Hosts.Start();
+            var item = h.Server.GetItem(new AssetLocation("universaldisplaylib:crate"));
+            var slot = new DummySlot(new ItemStack(item));
+            Assert.False(MeasuredItemSizes.Applies(slot, "shelf"));       // a declared size is never measured
+            var pot = new DummySlot(new ItemStack(h.Server.GetItem(new AssetLocation("universaldisplaylib:trinket"))));
+            Assert.True(MeasuredItemSizes.Applies(pot, "display"));
+            UniversalDisplayLibMod.ClientChannel.SendPacket(new MeasuredItemSizePacket { Key = "universaldisplaylib:trinket||display", Width = 3, Height = 5, Length = 2 });
+            UniversalDisplayLibMod.ClientChannel.SendPacket(new MeasuredItemSizePacket { Key = "bad", Width = 100, Height = 5, Length = 2 });
+            h.Pump();
+            Assert.Equal(new Size3f(3, 5, 2), BlockBehaviorDisplaySurfaces.GetItemSize(pot, "display"));
+            Assert.True(MeasuredItemSizes.TryGet(pot, "display", out _));
+        }
+
+        [Fact]
+        public void UdhauntSwitchesTheHauntingOffAndKeepsItInTheWorld()
+        {
+            var h = WithCase(Window, held: null);
+            Assert.Contains("The Halloween haunting is off on this world.", h.Execute("/udhaunt off"));
+            Assert.Contains("\"Off\": true", File.ReadAllText(Path.Combine(h.Sapi.GetOrCreateDataPath("ModConfig"), "universaldisplaylib-halloween.json")));
+            Assert.Contains("The Halloween haunting is on again.", h.Execute("/udhaunt on"));
+            Assert.Contains("Boo.", h.Execute("/udhaunt"));
+        }
+
+        [Fact]
+        public void MaterialsKitReadsItsKindsAndKnowsTheirItems()
+        {
+            var h = Hosts.Start();
+            var kit = MaterialsSystem.Instance;
+            Assert.Contains("wood", kit.Kinds);
+            Assert.True(kit.TryMaterialOfItem(new AssetLocation("game:plank-oak"), out string kind, out string code));
+            Assert.Equal(("wood", "oak"), (kind, code));
+            Assert.False(kit.TryMaterialOfItem(new AssetLocation("game:plank-birch"), out _, out _));
+        }
+    }
+}
