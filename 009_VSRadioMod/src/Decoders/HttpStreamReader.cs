@@ -5,11 +5,22 @@ using System.Net.Http;
 namespace VSRadioMod.Decoders;
 
 /// <summary>
-/// Opens a station's address over HTTP. Only the response headers are awaited; the body is read as it arrives.
+/// The body of a station's address, read forward as it arrives. Position counts the bytes read so
+/// far (decoders such as NLayer ask for it even on a stream that can't seek).
 /// </summary>
-public class HttpStreamReader
+public class HttpStreamReader : Stream
 {
     static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+    private readonly HttpResponseMessage response;
+    private readonly Stream body;
+    private long position;
+
+    public HttpStreamReader(string url)
+    {
+        response = Get(url);
+        body = response.Content.ReadAsStream();
+    }
 
     static HttpResponseMessage Get(string url)
     {
@@ -25,10 +36,30 @@ public class HttpStreamReader
         return response.Content.Headers.ContentType?.MediaType ?? string.Empty;
     }
 
-    /// <summary>The body of the address as a stream; disposing it closes the connection.</summary>
-    public static Stream Open(string url)
+    public override int Read(byte[] buffer, int offset, int count)
     {
-        var response = Get(url);
-        return response.Content.ReadAsStream();
+        var read = body.Read(buffer, offset, count);
+        position += read;
+        return read;
+    }
+
+    public override bool CanRead => true;
+    public override bool CanSeek => false;
+    public override bool CanWrite => false;
+    public override long Length => throw new NotSupportedException();
+    public override long Position { get => position; set => throw new NotSupportedException(); }
+    public override void Flush() { }
+    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+    public override void SetLength(long value) => throw new NotSupportedException();
+    public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            body.Dispose();
+            response.Dispose();
+        }
+        base.Dispose(disposing);
     }
 }

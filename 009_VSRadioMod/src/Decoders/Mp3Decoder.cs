@@ -24,7 +24,7 @@ public class Mp3Decoder : IDecoder
 
     public bool Init(string url)
     {
-        stream = HttpStreamReader.Open(url);
+        stream = new HttpStreamReader(url);
         mpeg = new MpegFile(stream);
         if (mpeg.SampleRate <= 0 || mpeg.Channels <= 0) return false;
 

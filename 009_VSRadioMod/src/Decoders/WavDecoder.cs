@@ -25,7 +25,7 @@ public class WavDecoder : IDecoder
 
     public bool Init(string url)
     {
-        stream = HttpStreamReader.Open(url);
+        stream = new HttpStreamReader(url);
         reader = new BinaryReader(stream);
 
         if (ChunkId() != "RIFF") return false;

@@ -1,0 +1,408 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using GameHost;
+using OpenTK.Audio.OpenAL;
+using VSRadioMod.BE;
+using VSRadioMod.Decoders;
+using VSRadioMod.Gui;
+using VSRadioMod.Utils;
+using Vintagestory.API.Client;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Xunit;
+using RadioMod = VSRadioMod.VSRadioMod;
+
+namespace Games.Tests
+{
+    public class Part009_VSRadioModTests
+    {
+        // The player joins at 512000 110 512000: the radio stands three blocks away.
+        const string At = "512000 110 512003";
+        static readonly BlockPos RadioPos = new BlockPos(512000, 110, 512003);
+
+        static readonly byte[] Mp3 = File.ReadAllBytes(Path.Combine(Host.RepositoryRoot(), "tests/Games.Tests/Data/part009_tone.mp3"));
+
+        /// <summary>Half a second of a mono 16-bit WAV at 8000 Hz, in its RIFF form.</summary>
+        static byte[] MonoWav()
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            var samples = Enumerable.Range(0, 4000).Select(i => (short)(8000 * Math.Sin(i / 5.0))).ToArray();
+            w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + samples.Length * 2); w.Write(Encoding.ASCII.GetBytes("WAVE"));
+            w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+            w.Write(Encoding.ASCII.GetBytes("data")); w.Write(samples.Length * 2);
+            foreach (var s in samples) w.Write(s);
+            return ms.ToArray();
+        }
+
+        /// <summary>A station on 127.0.0.1: each path gives its content type and body; /slow sends the MP3 in pieces over about a second.</summary>
+        sealed class Station : IDisposable
+        {
+            readonly HttpListener listener = new HttpListener();
+            public readonly string Url;
+            public readonly List<string> Requests = new List<string>();
+            readonly Dictionary<string, (string type, byte[] body)> files = new Dictionary<string, (string, byte[])>
+            {
+                ["/tone.mp3"] = ("audio/mpeg", Mp3),
+                ["/slow"] = ("audio/mpeg", Mp3),
+                ["/live"] = ("audio/mpeg", Mp3),
+                ["/mono"] = ("audio/wav", MonoWav()),
+                ["/page"] = ("text/html", Encoding.UTF8.GetBytes("<html></html>")),
+            };
+
+            public Station()
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                Url = $"http://127.0.0.1:{port}";
+                listener.Prefixes.Add(Url + "/");
+                listener.Start();
+                Task.Run(Serve);
+            }
+
+            async Task Serve()
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext ctx;
+                    try { ctx = await listener.GetContextAsync(); } catch { return; }
+                    string path = ctx.Request.Url.AbsolutePath;
+                    lock (Requests) Requests.Add(path);
+                    _ = Task.Run(async () =>
+                    {
+                        try
+                        {
+                            if (!files.TryGetValue(path, out var file)) { ctx.Response.StatusCode = 404; ctx.Response.Close(); return; }
+                            ctx.Response.ContentType = file.type;
+                            int piece = path == "/slow" ? 400 : file.body.Length;
+                            for (int i = 0; i < file.body.Length; i += piece)
+                            {
+                                await ctx.Response.OutputStream.WriteAsync(file.body.AsMemory(i, Math.Min(piece, file.body.Length - i)));
+                                await ctx.Response.OutputStream.FlushAsync();
+                                if (piece < file.body.Length) await Task.Delay(100);
+                            }
+                            ctx.Response.Close();
+                        }
+                        catch { }
+                    });
+                }
+            }
+
+            public int Count(string path) { lock (Requests) return Requests.Count(p => p == path); }
+            public void Dispose() => listener.Close();
+        }
+
+        static (Host host, GuiDialogRadio dialog) OpenRadio()
+        {
+            var host = Hosts.Start();
+            host.Execute("place vsradiomod:radio " + At);
+            host.Execute("use " + At);
+            return (host, host.Capi.Gui.OpenedGuis.OfType<GuiDialogRadio>().Single());
+        }
+
+        static BERadio Radio(Host host, bool client = true) => (BERadio)(client ? (Vintagestory.Common.GameWorld)host.Client : host.Server).GetBlockEntity(RadioPos);
+        static T Get<T>(BERadio radio, string field) => (T)typeof(BERadio).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(radio);
+        static int Source(Host host) => Get<int>(Radio(host), "SoundSourceId");
+
+        static string Shown(GuiDialog dialog, string key) => dialog.SingleComposer.GetDynamicText(key).Text;
+
+        /// <summary>Clicks the button with this text in the row of the named value text.</summary>
+        static void Click(Host host, GuiDialog dialog, string row, string button)
+        {
+            double y = dialog.SingleComposer.GetDynamicText(row).Bounds.fixedY;
+            dialog.SingleComposer.Elements.Values.OfType<GuiElementTextButton>().Single(b => b.Text == button && b.Bounds.fixedY == y)
+                .OnMouseUpOnElement(host.Capi, new MouseEvent(0, 0));
+            host.Pump();
+        }
+
+        static void Click(Host host, GuiDialog dialog, string button)
+        {
+            dialog.SingleComposer.Elements.Values.OfType<GuiElementTextButton>().Single(b => b.Text == button).OnMouseUpOnElement(host.Capi, new MouseEvent(0, 0));
+            host.Pump();
+        }
+
+        static void Toggle(Host host, GuiDialog dialog, string key)
+        {
+            dialog.SingleComposer.GetSwitch(key).OnMouseDownOnElement(host.Capi, new MouseEvent(0, 0));
+            host.Pump();
+        }
+
+        static void Tune(Host host, GuiDialogRadio dialog, string url)
+        {
+            dialog.SingleComposer.GetTextInput("urlInput").SetValue(url);
+            host.Pump();
+        }
+
+        static void SendPacket(Host host, int id, byte[] data)
+        {
+            ((ICoreClientAPI)host.Capi).Network.SendBlockEntityPacket(RadioPos, id, data);
+            host.Pump();
+        }
+
+        /// <summary>Runs the game until the condition holds, for at most the given seconds.</summary>
+        static bool WaitFor(Host host, Func<bool> condition, int seconds = 10)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < end)
+            {
+                host.Tick();
+                if (condition()) return true;
+                Thread.Sleep(50);
+            }
+            return condition();
+        }
+
+        static int Queued(int source) { AL.GetSource(source, ALGetSourcei.BuffersQueued, out int n); return n; }
+        static int Processed(int source) { AL.GetSource(source, ALGetSourcei.BuffersProcessed, out int n); return n; }
+        static float Gain(int source) { AL.GetSource(source, ALSourcef.Gain, out float g); return g; }
+
+        // Jobs
+
+        [Fact]
+        public void UsingTheRadioOpensItsDialogWithItsSettings()
+        {
+            var (host, dialog) = OpenRadio();
+            Assert.Contains("[dialog opened] GuiDialogRadio", host.Output);
+            Assert.Equal(new[] { "10", "100", "3", "64" }, new[] { "volumeText", "rolloffFactorText", "referenceDistanceText", "maxDistanceText" }.Select(k => Shown(dialog, k)));
+            Assert.Equal("Server: stopped", Shown(dialog, "serverStatusText"));
+        }
+
+        [Fact]
+        public void EachDialogSettingReachesTheServerAndIsSentBackToTheClient()
+        {
+            var (host, dialog) = OpenRadio();
+            using var station = new Station();
+            Click(host, dialog, "volumeText", "+++");
+            Click(host, dialog, "rolloffFactorText", "---");
+            Click(host, dialog, "referenceDistanceText", "+");
+            Click(host, dialog, "maxDistanceText", "--");
+            Toggle(host, dialog, "forceStereoSwitch");
+            Toggle(host, dialog, "autoReconnectSwitch");
+            Tune(host, dialog, station.Url + "/tone.mp3");
+            Click(host, dialog, "Play");
+
+            var tree = new TreeAttribute();
+            Radio(host, client: false).ToTreeAttributes(tree);
+            Assert.Equal((20, 90, 4, 59), (tree.GetInt("Volume"), tree.GetInt("RolloffFactor"), tree.GetInt("ReferenceDistance"), tree.GetInt("MaxDistance")));
+            Assert.True(tree.GetBool("ForceStereo") && tree.GetBool("AutoReconnect") && tree.GetBool("IsPlaying"));
+            Assert.Equal(station.Url + "/tone.mp3", tree.GetString("StationUrl"));
+
+            Assert.Equal(new[] { "20", "90", "4", "59" }, new[] { "volumeText", "rolloffFactorText", "referenceDistanceText", "maxDistanceText" }.Select(k => Shown(dialog, k)));
+            Assert.Equal("Server: playing", Shown(dialog, "serverStatusText"));
+            Assert.Equal(station.Url + "/tone.mp3", Get<string>(Radio(host), "StationUrl"));
+            AL.GetSource(Source(host), ALSourcef.RolloffFactor, out float rolloff);
+            Assert.Equal(0.9f, rolloff, 3);
+
+            Click(host, dialog, "Pause");
+            Assert.Equal("Server: stopped", Shown(dialog, "serverStatusText"));
+            Assert.Equal(-100, Source(host));
+        }
+
+        [Fact]
+        public void PlayStreamsTheStationIntoASoundSourceToItsEnd()
+        {
+            var (host, dialog) = OpenRadio();
+            using var station = new Station();
+            Tune(host, dialog, station.Url + "/tone.mp3");
+            Click(host, dialog, "Play");
+
+            int source = Source(host);
+            Assert.True(WaitFor(host, () => Queued(source) > 0));
+            Assert.True(WaitFor(host, () => Get<Task>(Radio(host), "StreamerTask").IsCompleted));
+            Assert.False(Get<Task>(Radio(host), "StreamerTask").IsFaulted);
+            Assert.Equal(Queued(source), Processed(source));
+            Assert.Equal(1, station.Count("/tone.mp3"));
+            Assert.Equal("Client: ok", Shown(dialog, "clientStatusText"));
+            Click(host, dialog, "Pause");
+        }
+
+        [Fact]
+        public void TheRadioPlaysAtItsVolumeTimesTheClientVolumeAndIsSilentBeyondItsMaxDistance()
+        {
+            var (host, dialog) = OpenRadio();
+            using var station = new Station();
+            Tune(host, dialog, station.Url + "/tone.mp3");
+            Click(host, dialog, "Play");
+            int source = Source(host);
+
+            host.Tick(5);
+            Assert.Equal(0.10f, Gain(source), 3);
+            RadioMod.Config.Volume = 50;
+            host.Tick(5);
+            Assert.Equal(0.05f, Gain(source), 3);
+            Click(host, dialog, "volumeText", "+++");
+            Click(host, dialog, "volumeText", "+++");
+            Click(host, dialog, "volumeText", "+++");
+            Assert.Equal(0.20f, Gain(source), 3);
+
+            host.ClientPlayer.Entity.Pos.Z += 70;
+            host.Tick(5);
+            Assert.Equal(0f, Gain(source));
+            Click(host, dialog, "Pause");
+        }
+
+        [Fact]
+        public void TheConfigHotkeyOpensTheClientSettingsAndSavesEachChange()
+        {
+            var host = Hosts.Start();
+            host.Execute("key VSRadioModConfigGui");
+            var dialog = host.Capi.Gui.OpenedGuis.OfType<GuiDialogRadioModConfig>().Single();
+            Click(host, dialog, "volumeText", "---");
+            Toggle(host, dialog, "showExceptionsSwitch");
+
+            Assert.Equal("90", Shown(dialog, "volumeText"));
+            var saved = host.Capi.LoadModConfig<global::VSRadioMod.ConfigPOCO>("VSRadioMod.json");
+            Assert.Equal((90, true), (saved.Volume, saved.ShowExceptions));
+
+            host.Execute("key VSRadioModConfigGui");
+            Assert.Single(host.Output, l => l == "[dialog opened] GuiDialogRadioModConfig");
+        }
+
+        [Fact]
+        public void ARadioSavedAsPlayingKeepsItsSettingsAndPlaysWhenLoaded()
+        {
+            var (host, dialog) = OpenRadio();
+            using var station = new Station();
+            Click(host, dialog, "volumeText", "+");
+            Tune(host, dialog, station.Url + "/tone.mp3");
+            Click(host, dialog, "Play");
+            Assert.True(WaitFor(host, () => Queued(Source(host)) > 0));
+
+            var tree = new TreeAttribute();
+            Radio(host, client: false).ToTreeAttributes(tree);
+            host.Client.ReceiveBlock(RadioPos, host.Client.GetBlock(RadioPos).BlockId, "vsradiomod.BERadio", tree);
+
+            var loaded = Radio(host);
+            Assert.Equal((11, station.Url + "/tone.mp3", true), (Get<int>(loaded, "Volume"), Get<string>(loaded, "StationUrl"), Get<bool>(loaded, "IsPlaying")));
+            Assert.True(WaitFor(host, () => station.Count("/tone.mp3") == 2));
+            loaded.OnBlockUnloaded();
+        }
+
+        // Rules and error paths
+
+        [Fact]
+        public void TheServerClampsEachValueAndKeepsTheReferenceDistanceWithinTheMaxDistance()
+        {
+            var (host, dialog) = OpenRadio();
+            SendPacket(host, RadioModPacketsIds.ClientSetValume, BitConverter.GetBytes(150));
+            SendPacket(host, RadioModPacketsIds.ClientSetRolloffFactor, BitConverter.GetBytes(-3));
+            SendPacket(host, RadioModPacketsIds.ClientSetReferenceDistance, BitConverter.GetBytes(100));
+            Assert.Equal(new[] { "100", "0", "64" }, new[] { "volumeText", "rolloffFactorText", "referenceDistanceText" }.Select(k => Shown(dialog, k)));
+
+            SendPacket(host, RadioModPacketsIds.ClientSetMaxDistance, BitConverter.GetBytes(500));
+            Assert.Equal("128", Shown(dialog, "maxDistanceText"));
+            SendPacket(host, RadioModPacketsIds.ClientSetMaxDistance, BitConverter.GetBytes(10));
+            Assert.Equal(("10", "10"), (Shown(dialog, "maxDistanceText"), Shown(dialog, "referenceDistanceText")));
+            Assert.Equal(10, Get<int>(Radio(host, client: false), "ReferenceDistance"));
+        }
+
+        [Fact]
+        public void PlayIsRefusedWithoutAStationUrl()
+        {
+            var (host, dialog) = OpenRadio();
+            Tune(host, dialog, " ");
+            Click(host, dialog, "Play");
+            Assert.False(Get<bool>(Radio(host, client: false), "IsPlaying"));
+            Assert.Equal("Server: stopped", Shown(dialog, "serverStatusText"));
+        }
+
+        [Fact]
+        public void AStationWithoutExtensionIsDecodedByItsContentType()
+        {
+            using var station = new Station();
+            foreach (var path in new[] { "/live", "/mono" })
+            {
+                var (host, dialog) = OpenRadio();
+                Tune(host, dialog, station.Url + path);
+                Click(host, dialog, "Play");
+                Assert.True(WaitFor(host, () => Get<Task>(Radio(host), "StreamerTask").IsCompleted), path);
+                Assert.False(Get<Task>(Radio(host), "StreamerTask").IsFaulted, path);
+                Assert.True(Queued(Source(host)) > 0, path);
+                Click(host, dialog, "Pause");
+            }
+        }
+
+        [Fact]
+        public void AStationNoDecoderFitsIsTriedThreeTimesThenReported()
+        {
+            var (host, dialog) = OpenRadio();
+            using var station = new Station();
+            RadioMod.Config.ShowExceptions = true;
+            Tune(host, dialog, station.Url + "/page");
+            Click(host, dialog, "Play");
+
+            Assert.True(WaitFor(host, () => host.Output.Contains($"[chat] Radio exception: [Decoder] No suitable decoder found for: {station.Url}/page")));
+            Assert.Equal(3, station.Count("/page"));
+            Assert.True(WaitFor(host, () => Shown(dialog, "clientStatusText") == "Client: error"));
+            Click(host, dialog, "Pause");
+        }
+
+        [Fact]
+        public void AutoReconnectStartsTheStationAgainAfterItEnds()
+        {
+            var (host, dialog) = OpenRadio();
+            using var station = new Station();
+            Tune(host, dialog, station.Url + "/tone.mp3");
+            Toggle(host, dialog, "autoReconnectSwitch");
+            Click(host, dialog, "Play");
+            Assert.True(WaitFor(host, () => station.Count("/tone.mp3") >= 2));
+            Click(host, dialog, "Pause");
+        }
+
+        [Fact]
+        public void SwitchingToStereoWhileStreamingQueuesOnANewSourceWithoutErrors()
+        {
+            var (host, dialog) = OpenRadio();
+            using var station = new Station();
+            Tune(host, dialog, station.Url + "/slow");
+            Click(host, dialog, "Play");
+            int mono = Source(host);
+            Assert.True(WaitFor(host, () => Queued(mono) > 0));
+
+            AL.GetError();
+            Toggle(host, dialog, "forceStereoSwitch");
+            Assert.True(WaitFor(host, () => Source(host) != mono && Queued(Source(host)) > 0));
+            Assert.True(WaitFor(host, () => Get<Task>(Radio(host), "StreamerTask").IsCompleted));
+            Assert.Equal(ALError.NoError, AL.GetError());
+            Click(host, dialog, "Pause");
+        }
+
+        [Fact]
+        public void DecodersGivePcmInTheStreamsFormat()
+        {
+            using var station = new Station();
+            using var mp3 = new Mp3Decoder();
+            Assert.True(mp3.CheckFormat(station.Url + "/tone.MP3?x=1") && mp3.Init(station.Url + "/tone.mp3"));
+            Assert.Equal(2, mp3.WaveFormat.Channels);
+            long bytes = 0;
+            while (!mp3.StreamEnded) bytes += mp3.ReadFrame().Length;
+            Assert.InRange(bytes / 4.0 / mp3.WaveFormat.SampleRate, 0.9, 1.2);
+
+            using var wav = new WavDecoder();
+            Assert.True(wav.Init(station.Url + "/mono"));
+            Assert.Equal((1, 8000), (wav.WaveFormat.Channels, wav.WaveFormat.SampleRate));
+            Assert.Equal(2304, wav.ReadFrame().Length);
+
+            using var wrong = new WavDecoder();
+            Assert.False(wrong.Init(station.Url + "/tone.mp3"));
+        }
+
+        [Fact]
+        public void ChannelConversionsDuplicateOrAverageTheSamples()
+        {
+            var mono = new byte[] { 0x10, 0x00, 0xF0, 0xFF };
+            Assert.Equal(new byte[] { 0x10, 0x00, 0x10, 0x00, 0xF0, 0xFF, 0xF0, 0xFF }, BERadio.ConvertMonoToStereo(mono));
+            Assert.Equal(new byte[] { 0x08, 0x00 }, BERadio.ConvertStereoToMono(new byte[] { 0x10, 0x00, 0x00, 0x00 }, 4));
+        }
+    }
+}
