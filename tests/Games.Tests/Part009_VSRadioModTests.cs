@@ -120,14 +120,14 @@ namespace Games.Tests
         static void Click(Host host, GuiDialog dialog, string row, string button)
         {
             double y = dialog.SingleComposer.GetDynamicText(row).Bounds.fixedY;
-            dialog.SingleComposer.Elements.Values.OfType<GuiElementTextButton>().Single(b => b.Text == button && b.Bounds.fixedY == y)
+            dialog.SingleComposer.ElementList.OfType<GuiElementTextButton>().Single(b => b.Text == button && b.Bounds.fixedY == y)
                 .OnMouseUpOnElement(host.Capi, new MouseEvent(0, 0));
             host.Pump();
         }
 
         static void Click(Host host, GuiDialog dialog, string button)
         {
-            dialog.SingleComposer.Elements.Values.OfType<GuiElementTextButton>().Single(b => b.Text == button).OnMouseUpOnElement(host.Capi, new MouseEvent(0, 0));
+            dialog.SingleComposer.ElementList.OfType<GuiElementTextButton>().Single(b => b.Text == button).OnMouseUpOnElement(host.Capi, new MouseEvent(0, 0));
             host.Pump();
         }
 
