@@ -19,7 +19,7 @@ public static class QuestEvents
     /// </summary>
     private static EventBusService Bus =>
         ArcanumServices.Get<EventBusService>()
-        ?? _fallback ??= new EventBusService();
+        ?? (_fallback ??= new EventBusService());
 
     public static int Publish<T>(string tag, T payload) where T : IEvent
         => Bus.Publish<T>(tag, payload);

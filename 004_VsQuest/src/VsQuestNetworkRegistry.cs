@@ -1,0 +1,81 @@
+using Vintagestory.API.Client;
+using Vintagestory.API.Server;
+
+namespace VsQuest
+{
+    /// <summary>
+    /// Registers the framework's network channels and their message types: "brinevan" (quests and
+    /// the dialogs quest actions open), "brinevan-reroll", "brinevan:combat" and the ambient music
+    /// channel. The same message types are registered in the same order on both sides.
+    /// </summary>
+    public static class VsQuestNetworkRegistry
+    {
+        public const string QuestChannel = "brinevan";
+        public const string RerollChannel = "brinevan-reroll";
+        public const string CombatChannel = "brinevan:combat";
+        public const string AmbientMusicChannel = "brinevan:ambientmusic";
+
+        private static T RegisterQuestTypes<T>(T channel) where T : Vintagestory.API.Common.INetworkChannel
+        {
+            channel.RegisterMessageType(typeof(QuestAcceptedMessage));
+            channel.RegisterMessageType(typeof(QuestCompletedMessage));
+            channel.RegisterMessageType(typeof(QuestInfoMessage));
+            channel.RegisterMessageType(typeof(ShowDiscoveryMessage));
+            channel.RegisterMessageType(typeof(ShowNotificationMessage));
+            channel.RegisterMessageType(typeof(ShowPromoCodeGuiMessage));
+            channel.RegisterMessageType(typeof(ShowQuestDialogMessage));
+            channel.RegisterMessageType(typeof(ShowRerollDialogMessage));
+            channel.RegisterMessageType(typeof(ShowServerInfoMessage));
+            channel.RegisterMessageType(typeof(QuestGiverIconRequestMessage));
+            channel.RegisterMessageType(typeof(QuestGiverIconStateMessage));
+            channel.RegisterMessageType(typeof(SubmitQuizAnswerMessage));
+            channel.RegisterMessageType(typeof(OpenPrivateShopMessage));
+            channel.RegisterMessageType(typeof(RedeemPromoCodeMessage));
+            channel.RegisterMessageType(typeof(VanillaBlockInteractMessage));
+            channel.RegisterMessageType(typeof(ShowRuneAwakeningGuiMessage));
+            return channel;
+        }
+
+        public static void RegisterQuestServer(ICoreServerAPI sapi, QuestSystem questSystem)
+        {
+            RegisterQuestTypes(sapi.Network.RegisterChannel(QuestChannel))
+                .SetMessageHandler<QuestAcceptedMessage>((player, message) => questSystem.OnQuestAccepted(player, message, sapi))
+                .SetMessageHandler<QuestCompletedMessage>((player, message) => questSystem.OnQuestCompleted(player, message, sapi));
+        }
+
+        public static void RegisterQuestClient(ICoreClientAPI capi, QuestSystem questSystem)
+        {
+            RegisterQuestTypes(capi.Network.RegisterChannel(QuestChannel))
+                .SetMessageHandler<QuestInfoMessage>(message => questSystem.OnQuestInfoMessage(message, capi));
+        }
+
+        public static void RegisterRerollServer(ICoreServerAPI sapi, QuestSystem questSystem)
+        {
+            sapi.Network.RegisterChannel(RerollChannel)
+                .RegisterMessageType(typeof(OpenRerollGuiMessage))
+                .RegisterMessageType(typeof(OpenRerollGuiPacket))
+                .RegisterMessageType(typeof(RerollCloseMessage))
+                .RegisterMessageType(typeof(RerollResultMessage));
+        }
+
+        public static void RegisterRerollClient(ICoreClientAPI capi, QuestSystem questSystem)
+        {
+            capi.Network.RegisterChannel(RerollChannel)
+                .RegisterMessageType(typeof(OpenRerollGuiMessage))
+                .RegisterMessageType(typeof(OpenRerollGuiPacket))
+                .RegisterMessageType(typeof(RerollCloseMessage))
+                .RegisterMessageType(typeof(RerollResultMessage));
+        }
+
+        public static void RegisterCombatServer(ICoreServerAPI sapi)
+        {
+            sapi.Network.RegisterChannel(CombatChannel)
+                .RegisterMessageType(typeof(ScreenShakePacket));
+        }
+
+        public static void RegisterAmbientMusicServer(ICoreServerAPI sapi)
+        {
+            sapi.Network.RegisterChannel(AmbientMusicChannel);
+        }
+    }
+}

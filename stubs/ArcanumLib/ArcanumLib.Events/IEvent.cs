@@ -1,0 +1,7 @@
+// Stand-in of the maker's type ArcanumLib.Events.IEvent: marker of a payload sent on the event bus.
+namespace ArcanumLib.Events
+{
+    public interface IEvent
+    {
+    }
+}
