@@ -21,7 +21,38 @@ namespace Vintagestory.API.Client
         public Dictionary<string, object> Elements = new Dictionary<string, object>();
         public bool Composed { get; private set; }
         public GuiComposer(ICoreClientAPI api, string dialogName) { Api = api; DialogName = dialogName; }
-        public GuiComposer Compose(bool focusFirstElement = true) { Composed = true; return this; }
-        public void Dispose() { }
+        public ElementBounds Bounds;
+        private readonly Stack<ElementBounds> parentBounds = new Stack<ElementBounds>();
+        private readonly List<GuiElement> composeOrder = new List<GuiElement>();
+        private int autoKey;
+        public GuiComposer BeginChildElements(ElementBounds bounds) { parentBounds.Push(bounds); return this; }
+        public GuiComposer EndChildElements() { if (parentBounds.Count > 0) parentBounds.Pop(); return this; }
+        public GuiComposer AddStaticElement(GuiElement element, string key = null) => AddElement(element, key);
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) => AddElement(element, key);
+        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
+            => AddElement(new GuiElementStaticText(Api, text, font.Orientation, bounds, font), key);
+        public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
+        public IEnumerable<GuiElement> AllElements => composeOrder;
+        private GuiComposer AddElement(GuiElement element, string key)
+        {
+            // Elements added between BeginChildElements and EndChildElements sit inside those bounds.
+            if (element.Bounds != null && element.Bounds.ParentBounds == null && element.Bounds != Bounds)
+                element.Bounds.ParentBounds = parentBounds.Count > 0 ? parentBounds.Peek() : Bounds;
+            Elements[key ?? "element-" + autoKey++] = element;
+            composeOrder.Add(element);
+            return this;
+        }
+        // Composing draws every element's static look onto one Cairo surface the size of the dialog.
+        public GuiComposer Compose(bool focusFirstElement = true)
+        {
+            Bounds?.CalcWorldBounds();
+            int w = Math.Max(1, (int)Math.Ceiling(Bounds?.OuterWidth ?? 1)), h = Math.Max(1, (int)Math.Ceiling(Bounds?.OuterHeight ?? 1));
+            using (var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, w, h))
+            using (var ctx = new Cairo.Context(surface))
+                foreach (var e in composeOrder) e.ComposeElements(ctx, surface);
+            Composed = true;
+            return this;
+        }
+        public void Dispose() { foreach (var e in composeOrder) e.Dispose(); }
     }
 }

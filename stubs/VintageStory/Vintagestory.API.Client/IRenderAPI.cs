@@ -21,6 +21,8 @@ namespace Vintagestory.API.Client
         MeshRef UploadMesh(MeshData data) => new MeshRef();
         MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new MultiTextureMeshRef();
         void RenderMesh(MeshRef meshRef) { }
+        void RenderRectangle(float posX, float posY, float posZ, float width, float height, int color) { }
+        void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, float dt, bool shading = true, bool origRotate = false, bool showStackSize = true) { }
         void RenderMultiTextureMesh(MultiTextureMeshRef meshRef, string textureSampleName = "tex", int textureNumber = 0) { }
     }
 }

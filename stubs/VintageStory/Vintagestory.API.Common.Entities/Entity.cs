@@ -39,6 +39,15 @@ namespace Vintagestory.API.Common.Entities
         public virtual void Initialize(EntityProperties properties, ICoreAPI api, long InChunkIndex3d)
         {
             Properties = properties ?? Properties; Api = api; World = api.World;
+            // Behaviours named in the entity type are created once, from the registered behaviour classes.
+            if (Behaviors.Count == 0)
+                foreach (var bj in Properties.BehaviorsAsJsonObj)
+                    if (api.ClassRegistry.GetEntityBehaviorClass(bj["code"].AsString()) is Type bt)
+                    {
+                        var b = (EntityBehavior)Activator.CreateInstance(bt, this);
+                        b.Initialize(Properties, bj);
+                        Behaviors.Add(b);
+                    }
         }
         public virtual void OnGameTick(float dt) { foreach (var b in Behaviors.ToArray()) b.OnGameTick(dt); }
         public virtual void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode)

@@ -47,6 +47,8 @@ namespace Vintagestory.API.Common
         public virtual void OnLoaded(ICoreAPI api) { this.api = api; foreach (var b in CollectibleBehaviors) b.OnLoaded(api); }
         public virtual void OnUnloaded(ICoreAPI api) { }
         public virtual string GetHeldItemName(ItemStack itemStack) => Lang.GetMatching(Code?.Domain + ":" + ItemClass.ToString().ToLowerInvariant() + "-" + Code?.Path);
+        public ModelTransform GuiTransform;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
         public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
         public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));

@@ -17,7 +17,7 @@ namespace Vintagestory.API.Common
     public interface IAssetManager
     {
         List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true);
-        List<T> GetMany<T>(ILogger logger, string pathBegins, string domain = null) where T : class => GetMany(pathBegins, domain).Select(a => a.ToObject<T>()).ToList();
+        Dictionary<AssetLocation, T> GetMany<T>(ILogger logger, string pathBegins, string domain = null) => GetMany(pathBegins, domain).ToDictionary(a => a.Location, a => a.ToObject<T>());
         Dictionary<AssetLocation, T> GetMany<T>(ILogger logger, string pathBegins, string domain, bool unused) => GetMany(pathBegins, domain).ToDictionary(a => a.Location, a => a.ToObject<T>());
         IAsset TryGet(AssetLocation location, bool loadAsset = true);
         IAsset TryGet(string location, bool loadAsset = true) => TryGet(new AssetLocation(location), loadAsset);

@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
 {
     public interface IBlockAccessor
     {
+        int GetTerrainMapheightAt(BlockPos pos) => 0;
         int MapSizeX { get; }
         int MapSizeY { get; }
         int MapSizeZ { get; }

@@ -33,6 +33,8 @@ namespace Vintagestory.API.Common
         IChatCommand BeginSubCommand(string name);
         IChatCommand BeginSubCommands(params string[] name);
         IChatCommand EndSubCommand();
+        // Checks the command tree once it is built; the stand-in's builder already keeps it whole.
+        IChatCommand Validate() => this;
         IChatCommand WithAlias(params string[] name);
         IChatCommand WithRootAlias(string name);
         IChatCommand IgnoreAdditionalArgs();

@@ -26,5 +26,6 @@ namespace Vintagestory.API.Common
         Type GetCollectibleBehaviorClass(string code);
         Type GetEntityBehaviorClass(string code);
         Type GetBlockEntityBehaviorClass(string code);
+        Entity CreateEntity(EntityProperties entityType);
     }
 }

@@ -23,5 +23,9 @@ namespace Vintagestory.API.Common
         IInventory GetOwnInventory(string className);
         IInventory GetHotbarInventory();
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        // An opened inventory joins the player's inventories until it is closed; the stand-in sends no packet.
+        object OpenInventory(IInventory inventory) { Inventories[inventory.InventoryID] = inventory; return null; }
+        object CloseInventory(IInventory inventory) { Inventories.Remove(inventory.InventoryID); return null; }
+        void CloseInventoryAndSync(IInventory inventory) => CloseInventory(inventory);
     }
 }

@@ -21,12 +21,14 @@ namespace Vintagestory.API.Common
         public string className;
         public string instanceID;
         public event Action<int> SlotModified;
-        protected InventoryBase(string className, string instanceID, ICoreAPI api) { this.className = className; this.instanceID = instanceID; InventoryID = className + "-" + instanceID; Api = api; }
-        protected InventoryBase(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; var i = inventoryID?.IndexOf('-') ?? -1; className = i > 0 ? inventoryID.Substring(0, i) : inventoryID; instanceID = i > 0 ? inventoryID.Substring(i + 1) : null; }
+        public string ClassName => className;
+        public IInventoryNetworkUtil InvNetworkUtil { get; set; }
+        protected InventoryBase(string className, string instanceID, ICoreAPI api) { this.className = className; this.instanceID = instanceID; InventoryID = className + "-" + instanceID; Api = api; if (api != null) InvNetworkUtil = new Vintagestory.Common.InventoryNetworkUtil(this); }
+        protected InventoryBase(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; var i = inventoryID?.IndexOf('-') ?? -1; className = i > 0 ? inventoryID.Substring(0, i) : inventoryID; instanceID = i > 0 ? inventoryID.Substring(i + 1) : null; if (api != null) InvNetworkUtil = new Vintagestory.Common.InventoryNetworkUtil(this); }
         public abstract int Count { get; }
         public abstract ItemSlot this[int slotId] { get; set; }
         public virtual bool Empty => this.All(s => s.Empty);
-        public virtual void LateInitialize(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; }
+        public virtual void LateInitialize(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; InvNetworkUtil ??= new Vintagestory.Common.InventoryNetworkUtil(this); }
         public int GetSlotId(ItemSlot slot) { for (int i = 0; i < Count; i++) if (this[i] == slot) return i; return -1; }
         public virtual void DidModifyItemSlot(ItemSlot slot, ItemStack extractedStack = null) { OnItemSlotModified(slot); SlotModified?.Invoke(GetSlotId(slot)); }
         public virtual void OnItemSlotModified(ItemSlot slot) { }

@@ -19,7 +19,14 @@ namespace Vintagestory.API.Common
         public EnumItemClass Class;
         public int Id;
         public int StackSize = 1;
-        public CollectibleObject Collectible;
+        // The game keeps the collectible in the private fields item and block (a patch may set them).
+        private Item item;
+        private Block block;
+        public CollectibleObject Collectible
+        {
+            get => Class == EnumItemClass.Block ? block : item;
+            set { item = value as Item; block = value as Block; if (value != null) Class = value.ItemClass; }
+        }
         public ITreeAttribute Attributes = new TreeAttribute();
         public ITreeAttribute TempAttributes = new TreeAttribute();
         public Block Block => Collectible as Block;
@@ -34,6 +41,7 @@ namespace Vintagestory.API.Common
         public ItemStack(Item item, int stacksize = 1) : this((CollectibleObject)item, stacksize) { }
         public int ItemAttributesHash => Attributes.ToJsonToken().GetHashCode();
         public string GetName() => Collectible?.GetHeldItemName(this);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual bool ResolveBlockOrItem(IWorldAccessor resolver)
         {
             CollectibleObject c = CodeForResolve != null

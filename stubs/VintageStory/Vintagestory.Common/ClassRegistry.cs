@@ -31,10 +31,19 @@ namespace Vintagestory.Common
             EntityClassToTypeMapping["EntityAgent"] = typeof(EntityAgent);
             EntityClassToTypeMapping["EntityPlayer"] = typeof(EntityPlayer);
             EntityClassToTypeMapping["EntityItem"] = typeof(EntityItem);
+            EntityBehaviorClassToTypeMapping["nametag"] = typeof(Vintagestory.GameContent.EntityBehaviorNameTag);
+            EntityBehaviorClassToTypeMapping["seraphinventory"] = typeof(Vintagestory.GameContent.EntityBehaviorSeraphInventory);
         }
         public string GetBlockEntityClass(Type type) => BlockEntityClassToTypeMapping.FirstOrDefault(kv => kv.Value == type).Key;
         public Type GetBlockEntityType(string className) => className != null && BlockEntityClassToTypeMapping.TryGetValue(className, out var t) ? t : null;
         public BlockEntity CreateBlockEntity(string className) => GetBlockEntityType(className) is Type t ? (BlockEntity)Activator.CreateInstance(t) : null;
+        public Entity CreateEntity(EntityProperties entityType)
+        {
+            Type t = entityType?.Class != null && EntityClassToTypeMapping.TryGetValue(entityType.Class, out var c) ? c : typeof(EntityAgent);
+            var e = (Entity)Activator.CreateInstance(t);
+            e.Properties = entityType;
+            return e;
+        }
         public Type GetBlockBehaviorClass(string code) => BlockBehaviorClassToTypeMapping.TryGetValue(code, out var t) ? t : null;
         public Type GetCollectibleBehaviorClass(string code) => CollectibleBehaviorClassToTypeMapping.TryGetValue(code, out var t) ? t : null;
         public Type GetEntityBehaviorClass(string code) => EntityBehaviorClassToTypeMapping.TryGetValue(code, out var t) ? t : null;

@@ -94,6 +94,8 @@ namespace Vintagestory.Common
         }
 
         // Blocks
+        // Height of the topmost solid block in the column (0 where the column is empty).
+        public int GetTerrainMapheightAt(BlockPos pos) => BlockIds.Keys.Where(p => p.X == pos.X && p.Z == pos.Z && p.dimension == pos.dimension).Select(p => p.Y).DefaultIfEmpty(0).Max();
         public Block GetBlock(BlockPos pos) => GetBlock(BlockIds.TryGetValue(pos, out int id) ? id : 0);
         public void SetBlock(int blockId, BlockPos pos) => SetBlock(blockId, pos, null);
         public virtual void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack)

@@ -25,6 +25,8 @@ namespace Vintagestory.Common
             Hotbar = new InventoryGeneric(11, GlobalConstants.hotBarInvClassName, playerUid, api);
             Backpack = new InventoryGeneric(16, GlobalConstants.backpackInvClassName, playerUid, api);
             Inventories[Hotbar.InventoryID] = Hotbar; Inventories[Backpack.InventoryID] = Backpack;
+            var character = new InventoryCharacter(GlobalConstants.characterInvClassName, playerUid, api);
+            Inventories[character.InventoryID] = character;
         }
         public ItemSlot ActiveHotbarSlot => Hotbar[ActiveHotbarSlotNumber];
         public ItemSlot OffhandHotbarSlot => Hotbar[10];

@@ -1,0 +1,36 @@
+// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font setting for Cairo text.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Client
+{
+    public class CairoFont
+    {
+        public string Fontname = "sans-serif";
+        public double UnscaledFontsize = 14;
+        public double[] Color = { 1, 1, 1, 1 };
+        public Cairo.FontWeight FontWeight = Cairo.FontWeight.Normal;
+        public EnumTextOrientation Orientation = EnumTextOrientation.Left;
+        public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 16 };
+        public static CairoFont WhiteDetailText() => new CairoFont { UnscaledFontsize = 14 };
+        public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
+        public CairoFont WithOrientation(EnumTextOrientation orientation) { Orientation = orientation; return this; }
+        public void SetupContext(Cairo.Context ctx)
+        {
+            ctx.SelectFontFace(Fontname, Cairo.FontSlant.Normal, FontWeight);
+            ctx.SetFontSize(GuiElement.scaled(UnscaledFontsize));
+            ctx.SetSourceRGBA(Color[0], Color[1], Color[2], Color.Length > 3 ? Color[3] : 1);
+        }
+    }
+}

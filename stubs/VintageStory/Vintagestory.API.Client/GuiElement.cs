@@ -1,0 +1,34 @@
+// Stand-in of the game's type Vintagestory.API.Client.GuiElement: one element of a dialog; it draws its static look with Cairo when the composer composes.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Client
+{
+    public class GuiElement : IDisposable
+    {
+        public static double GuiScale = 1;
+        protected ICoreClientAPI api;
+        public ElementBounds Bounds;
+        public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        public static double scaled(double value) => value * GuiScale;
+        public virtual void ComposeElements(Cairo.Context ctxStatic, Cairo.ImageSurface surface) { }
+        public virtual void RenderInteractiveElements(float deltaTime) { }
+        public virtual bool IsPositionInside(int posX, int posY) => Bounds.PointInside(posX, posY);
+        public virtual void OnMouseMove(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void OnMouseDown(ICoreClientAPI api, MouseEvent mouse) { if (IsPositionInside(mouse.X, mouse.Y)) OnMouseDownOnElement(api, mouse); }
+        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void OnMouseUp(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void Dispose() { }
+    }
+}

@@ -1,0 +1,46 @@
+// Stand-in of the game's type Vintagestory.API.Common.JsonItemStack: an item stack as written in JSON (type, code, quantity), resolved against the world.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public class JsonItemStack
+    {
+        public EnumItemClass Type;
+        public AssetLocation Code;
+        public int Quantity = 1;
+        public JsonObject Attributes;
+        [Newtonsoft.Json.JsonIgnore] public ItemStack ResolvedItemStack;
+        public bool Resolve(IWorldAccessor resolver, string sourceForErrorLogging, bool printWarningOnError = true)
+        {
+            CollectibleObject coll = Code == null ? null : Type == EnumItemClass.Block ? resolver.GetBlock(Code) : resolver.GetItem(Code);
+            if (coll == null)
+            {
+                if (printWarningOnError) resolver.Logger?.Warning("Failed resolving a {0} with code {1} in {2}", Type.ToString().ToLowerInvariant(), Code, sourceForErrorLogging);
+                ResolvedItemStack = null;
+                return false;
+            }
+            ResolvedItemStack = new ItemStack(coll, Quantity);
+            if (Attributes?.Exists == true) ResolvedItemStack.Attributes = Attributes.ToAttribute();
+            return true;
+        }
+        // A stack matches when it is of the same class and its code equals (or fits the wildcard of) this code.
+        public bool Matches(IWorldAccessor world, ItemStack stack)
+        {
+            var code = stack?.Collectible?.Code;
+            if (code == null || Code == null || stack.Class != Type) return false;
+            return Code.IsWildCard ? Code.WildCardMatch(code) : Code.Equals(code);
+        }
+    }
+}

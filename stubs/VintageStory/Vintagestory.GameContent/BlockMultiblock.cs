@@ -1,0 +1,38 @@
+// Stand-in of the game's type Vintagestory.GameContent.BlockMultiblock: a part of a multiblock; its variants dx/dy/dz give the offset to the main block, and breaking is forwarded to a main block that is IMultiBlockBlockBreaking.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public class BlockMultiblock : Block
+    {
+        public Vec3i OffsetInv;
+        public override void OnLoaded(ICoreAPI api)
+        {
+            base.OnLoaded(api);
+            int V(string k) => Variant.TryGetValue(k, out var s) ? int.Parse(s.Replace("n", "-")) : 0;
+            OffsetInv = new Vec3i(-V("dx"), -V("dy"), -V("dz"));
+        }
+        public override float OnGettingBroken(IPlayer player, BlockSelection blockSel, ItemSlot itemslot, float remainingResistance, float dt, int counter)
+            => api.World.BlockAccessor.GetBlock(blockSel.Position.AddCopy(OffsetInv)) is IMultiBlockBlockBreaking main
+                ? main.MBOnGettingBroken(player, blockSel, itemslot, remainingResistance, dt, counter, OffsetInv)
+                : base.OnGettingBroken(player, blockSel, itemslot, remainingResistance, dt, counter);
+        public override void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
+        {
+            if (world.BlockAccessor.GetBlock(pos.AddCopy(OffsetInv)) is IMultiBlockBlockBreaking main)
+                main.MBOnBlockBroken(world, pos, OffsetInv, byPlayer, dropQuantityMultiplier);
+            else base.OnBlockBroken(world, pos, byPlayer, dropQuantityMultiplier);
+        }
+    }
+}
