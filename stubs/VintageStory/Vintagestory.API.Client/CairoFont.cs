@@ -1,4 +1,6 @@
 // Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font setting for Cairo text.
+// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font for GUI text: size and name (the engine draws no text).
+// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font setting for a GUI text (drawing by the engine is not done).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,5 +34,14 @@ namespace Vintagestory.API.Client
             ctx.SetFontSize(GuiElement.scaled(UnscaledFontsize));
             ctx.SetSourceRGBA(Color[0], Color[1], Color[2], Color.Length > 3 ? Color[3] : 1);
         }
+        public double UnscaledFontsize = 14;
+        public string Fontname = "sans-serif";
+        public CairoFont() { }
+        public CairoFont(double unscaledFontSize, string fontName) { UnscaledFontsize = unscaledFontSize; Fontname = fontName; }
+        public static CairoFont WhiteSmallText() => new CairoFont(14, "sans-serif");
+        public double[] Color = new double[] { 1, 1, 1, 1 };
+        public EnumTextOrientation Orientation = EnumTextOrientation.Left;
+        public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 14 };
+        public CairoFont WithOrientation(EnumTextOrientation orientation) { Orientation = orientation; return this; }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.ElementBounds: the placement of a GUI element: fixed position and size, relative to its parent (GUI scale 1).
+// Stand-in of the game's type Vintagestory.API.Client.ElementBounds: an element's place and size in a dialog.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -44,5 +45,12 @@ namespace Vintagestory.API.Client
         }
         public bool PointInside(double x, double y) => x >= absX && x < absX + OuterWidth && y >= absY && y < absY + OuterHeight;
         public bool PointInside(int x, int y) => PointInside((double)x, (double)y);
+        public double fixedX, fixedY, fixedWidth, fixedHeight;
+        public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight)
+            => new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
+        /// <summary>A copy of the same size just right of this one, moved by dx and dy.</summary>
+        public ElementBounds RightCopy(double dx = 0, double dy = 0)
+            => Fixed(fixedX + fixedWidth + dx, fixedY + dy, fixedWidth, fixedHeight);
+        public ElementBounds WithFixedWidth(double width) { fixedWidth = width; return this; }
     }
 }

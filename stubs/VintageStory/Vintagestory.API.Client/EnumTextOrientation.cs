@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.EnumTextOrientation: the alignment of a line of text.
+// Stand-in of the game's type Vintagestory.API.Client.EnumTextOrientation: how a text lies in its box.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,5 +22,6 @@ namespace Vintagestory.API.Client
         Right,
         Center,
         Justify,
+        Justify
     }
 }

@@ -20,6 +20,8 @@ namespace Vintagestory.API.Client
         public ICoreClientAPI Api;
         public Dictionary<string, object> Elements = new Dictionary<string, object>();
         public bool Composed { get; private set; }
+        internal Dictionary<string, GuiElement> interactiveElements = new Dictionary<string, GuiElement>();
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) { interactiveElements[key ?? "element-" + interactiveElements.Count] = element; return this; }
         public GuiComposer(ICoreClientAPI api, string dialogName) { Api = api; DialogName = dialogName; }
         public ElementBounds Bounds;
         private readonly Stack<ElementBounds> parentBounds = new Stack<ElementBounds>();
@@ -54,5 +56,11 @@ namespace Vintagestory.API.Client
             return this;
         }
         public void Dispose() { foreach (var e in composeOrder) e.Dispose(); }
+        public GuiComposer Compose(bool focusFirstElement = true) { Composed = true; return this; }
+        /// <summary>Adds an element under its key; one without a key is kept as "element-N" in the order added.</summary>
+        public GuiComposer AddStaticElement(GuiElement element, string key = null) { Elements[key ?? "element-" + Elements.Count] = element; return this; }
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) => AddStaticElement(element, key);
+        public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
+        public void Dispose() { }
     }
 }

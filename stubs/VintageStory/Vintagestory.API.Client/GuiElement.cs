@@ -1,4 +1,6 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: one element of a dialog; it draws its static look with Cairo when the composer composes.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElement: the base of GUI elements; the GUI scale is 1.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElement: an element of a composed dialog; the mouse handlers are how a click reaches it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,6 +31,15 @@ namespace Vintagestory.API.Client
         public virtual void OnMouseDown(ICoreClientAPI api, MouseEvent mouse) { if (IsPositionInside(mouse.X, mouse.Y)) OnMouseDownOnElement(api, mouse); }
         public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
         public virtual void OnMouseUp(ICoreClientAPI api, MouseEvent args) { }
+    public abstract class GuiElement : IDisposable
+    {
+        protected ICoreClientAPI api;
+        protected GuiElement(ICoreClientAPI capi) { api = capi; }
+        public static double scaled(double value) => value;
+        public ElementBounds Bounds;
+        public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args) { }
         public virtual void Dispose() { }
     }
 }

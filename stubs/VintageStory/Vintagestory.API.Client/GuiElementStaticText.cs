@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElementStaticText: a line of static text (drawing text is the engine's, not done; the text is kept).
+// Stand-in of the game's type Vintagestory.API.Client.GuiElementStaticText: a fixed text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +24,9 @@ namespace Vintagestory.API.Client
         public GuiElementStaticText(ICoreClientAPI capi, string text, EnumTextOrientation orientation, ElementBounds bounds, CairoFont font) : base(capi, bounds)
         {
             Text = text; Orientation = orientation; Font = font;
+        public GuiElementStaticText(ICoreClientAPI capi, string text, EnumTextOrientation orientation, ElementBounds bounds, CairoFont font) : base(capi, bounds)
+        {
+            Text = text; Font = font;
         }
     }
 }
