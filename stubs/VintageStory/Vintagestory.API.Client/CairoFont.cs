@@ -19,13 +19,15 @@ namespace Vintagestory.API.Client
 {
     public class CairoFont
     {
-        public string Fontname = "sans-serif";
         public double UnscaledFontsize = 14;
-        public double[] Color = { 1, 1, 1, 1 };
+        public string Fontname = "sans-serif";
+        public double[] Color = new double[] { 1, 1, 1, 1 };
         public Cairo.FontWeight FontWeight = Cairo.FontWeight.Normal;
         public EnumTextOrientation Orientation = EnumTextOrientation.Left;
-        public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 16 };
-        public static CairoFont WhiteDetailText() => new CairoFont { UnscaledFontsize = 14 };
+        public CairoFont() { }
+        public CairoFont(double unscaledFontSize, string fontName) { UnscaledFontsize = unscaledFontSize; Fontname = fontName; }
+        public static CairoFont WhiteSmallText() => new CairoFont(14, "sans-serif");
+        public static CairoFont WhiteDetailText() => new CairoFont(12, "sans-serif");
         public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
         public CairoFont WithOrientation(EnumTextOrientation orientation) { Orientation = orientation; return this; }
         public void SetupContext(Cairo.Context ctx)
@@ -34,14 +36,5 @@ namespace Vintagestory.API.Client
             ctx.SetFontSize(GuiElement.scaled(UnscaledFontsize));
             ctx.SetSourceRGBA(Color[0], Color[1], Color[2], Color.Length > 3 ? Color[3] : 1);
         }
-        public double UnscaledFontsize = 14;
-        public string Fontname = "sans-serif";
-        public CairoFont() { }
-        public CairoFont(double unscaledFontSize, string fontName) { UnscaledFontsize = unscaledFontSize; Fontname = fontName; }
-        public static CairoFont WhiteSmallText() => new CairoFont(14, "sans-serif");
-        public double[] Color = new double[] { 1, 1, 1, 1 };
-        public EnumTextOrientation Orientation = EnumTextOrientation.Left;
-        public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 14 };
-        public CairoFont WithOrientation(EnumTextOrientation orientation) { Orientation = orientation; return this; }
     }
 }

@@ -45,9 +45,6 @@ namespace Vintagestory.API.Client
         }
         public bool PointInside(double x, double y) => x >= absX && x < absX + OuterWidth && y >= absY && y < absY + OuterHeight;
         public bool PointInside(int x, int y) => PointInside((double)x, (double)y);
-        public double fixedX, fixedY, fixedWidth, fixedHeight;
-        public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight)
-            => new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
         /// <summary>A copy of the same size just right of this one, moved by dx and dy.</summary>
         public ElementBounds RightCopy(double dx = 0, double dy = 0)
             => Fixed(fixedX + fixedWidth + dx, fixedY + dy, fixedWidth, fixedHeight);

@@ -21,7 +21,6 @@ namespace Vintagestory.API.Client
         Left,
         Right,
         Center,
-        Justify,
         Justify
     }
 }

@@ -18,32 +18,35 @@ namespace Vintagestory.API.Client
     {
         public string DialogName;
         public ICoreClientAPI Api;
+        public ElementBounds Bounds;
         public Dictionary<string, object> Elements = new Dictionary<string, object>();
         public bool Composed { get; private set; }
         internal Dictionary<string, GuiElement> interactiveElements = new Dictionary<string, GuiElement>();
-        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) { interactiveElements[key ?? "element-" + interactiveElements.Count] = element; return this; }
-        public GuiComposer(ICoreClientAPI api, string dialogName) { Api = api; DialogName = dialogName; }
-        public ElementBounds Bounds;
         private readonly Stack<ElementBounds> parentBounds = new Stack<ElementBounds>();
         private readonly List<GuiElement> composeOrder = new List<GuiElement>();
-        private int autoKey;
+        public GuiComposer(ICoreClientAPI api, string dialogName) { Api = api; DialogName = dialogName; }
         public GuiComposer BeginChildElements(ElementBounds bounds) { parentBounds.Push(bounds); return this; }
         public GuiComposer EndChildElements() { if (parentBounds.Count > 0) parentBounds.Pop(); return this; }
-        public GuiComposer AddStaticElement(GuiElement element, string key = null) => AddElement(element, key);
-        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) => AddElement(element, key);
-        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
-            => AddElement(new GuiElementStaticText(Api, text, font.Orientation, bounds, font), key);
-        public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
-        public IEnumerable<GuiElement> AllElements => composeOrder;
-        private GuiComposer AddElement(GuiElement element, string key)
+        /// <summary>Adds an element under its key; one without a key is kept as "element-N" in the order added.
+        /// Elements added between BeginChildElements and EndChildElements sit inside those bounds.</summary>
+        public GuiComposer AddStaticElement(GuiElement element, string key = null)
         {
-            // Elements added between BeginChildElements and EndChildElements sit inside those bounds.
             if (element.Bounds != null && element.Bounds.ParentBounds == null && element.Bounds != Bounds)
                 element.Bounds.ParentBounds = parentBounds.Count > 0 ? parentBounds.Peek() : Bounds;
-            Elements[key ?? "element-" + autoKey++] = element;
+            Elements[key ?? "element-" + Elements.Count] = element;
             composeOrder.Add(element);
             return this;
         }
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null)
+        {
+            key ??= "element-" + Elements.Count;
+            interactiveElements[key] = element;
+            return AddStaticElement(element, key);
+        }
+        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
+            => AddStaticElement(new GuiElementStaticText(Api, text, font.Orientation, bounds, font), key);
+        public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
+        public IEnumerable<GuiElement> AllElements => composeOrder;
         // Composing draws every element's static look onto one Cairo surface the size of the dialog.
         public GuiComposer Compose(bool focusFirstElement = true)
         {
@@ -56,11 +59,5 @@ namespace Vintagestory.API.Client
             return this;
         }
         public void Dispose() { foreach (var e in composeOrder) e.Dispose(); }
-        public GuiComposer Compose(bool focusFirstElement = true) { Composed = true; return this; }
-        /// <summary>Adds an element under its key; one without a key is kept as "element-N" in the order added.</summary>
-        public GuiComposer AddStaticElement(GuiElement element, string key = null) { Elements[key ?? "element-" + Elements.Count] = element; return this; }
-        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) => AddStaticElement(element, key);
-        public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
-        public void Dispose() { }
     }
 }

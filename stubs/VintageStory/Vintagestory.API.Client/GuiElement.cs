@@ -17,11 +17,12 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Client
 {
-    public class GuiElement : IDisposable
+    public abstract class GuiElement : IDisposable
     {
         public static double GuiScale = 1;
         protected ICoreClientAPI api;
         public ElementBounds Bounds;
+        protected GuiElement(ICoreClientAPI capi) { api = capi; }
         public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
         public static double scaled(double value) => value * GuiScale;
         public virtual void ComposeElements(Cairo.Context ctxStatic, Cairo.ImageSurface surface) { }
@@ -31,14 +32,6 @@ namespace Vintagestory.API.Client
         public virtual void OnMouseDown(ICoreClientAPI api, MouseEvent mouse) { if (IsPositionInside(mouse.X, mouse.Y)) OnMouseDownOnElement(api, mouse); }
         public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
         public virtual void OnMouseUp(ICoreClientAPI api, MouseEvent args) { }
-    public abstract class GuiElement : IDisposable
-    {
-        protected ICoreClientAPI api;
-        protected GuiElement(ICoreClientAPI capi) { api = capi; }
-        public static double scaled(double value) => value;
-        public ElementBounds Bounds;
-        public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
-        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
         public virtual void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args) { }
         public virtual void Dispose() { }
     }

@@ -24,9 +24,6 @@ namespace Vintagestory.API.Client
         public GuiElementStaticText(ICoreClientAPI capi, string text, EnumTextOrientation orientation, ElementBounds bounds, CairoFont font) : base(capi, bounds)
         {
             Text = text; Orientation = orientation; Font = font;
-        public GuiElementStaticText(ICoreClientAPI capi, string text, EnumTextOrientation orientation, ElementBounds bounds, CairoFont font) : base(capi, bounds)
-        {
-            Text = text; Font = font;
         }
     }
 }

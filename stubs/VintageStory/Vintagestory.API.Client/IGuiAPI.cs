@@ -31,6 +31,5 @@ namespace Vintagestory.API.Client
             ctx.SetSourceSurface(src, posx, posy);
             ctx.Paint();
         }
-        GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(this as ICoreClientAPI, dialogName);
     }
 }

@@ -120,7 +120,6 @@ namespace Vintagestory.API.Common
             return sb.ToString();
         }
         public virtual void OnServerGameTick(IWorldAccessor world, BlockPos pos, object extra = null) { }
-        public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
         public virtual Cuboidf GetParticleBreakBox(IBlockAccessor blockAccess, BlockPos pos, BlockFacing facing) => GetSelectionBoxes(blockAccess, pos)?.FirstOrDefault();
         public virtual string GetPlacedBlockName(IWorldAccessor world, BlockPos pos) => GetHeldItemName(new ItemStack(this));
     }
