@@ -31,6 +31,7 @@ namespace Vintagestory.Common
             EntityClassToTypeMapping["EntityAgent"] = typeof(EntityAgent);
             EntityClassToTypeMapping["EntityPlayer"] = typeof(EntityPlayer);
             EntityClassToTypeMapping["EntityItem"] = typeof(EntityItem);
+            CollectibleBehaviorClassToTypeMapping["wearable"] = typeof(Vintagestory.GameContent.CollectibleBehaviorWearable);
             EntityBehaviorClassToTypeMapping["nametag"] = typeof(Vintagestory.GameContent.EntityBehaviorNameTag);
             EntityBehaviorClassToTypeMapping["seraphinventory"] = typeof(Vintagestory.GameContent.EntityBehaviorSeraphInventory);
         }
