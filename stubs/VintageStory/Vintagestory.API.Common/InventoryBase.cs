@@ -28,7 +28,7 @@ namespace Vintagestory.API.Common
         public abstract int Count { get; }
         public abstract ItemSlot this[int slotId] { get; set; }
         public virtual bool Empty => this.All(s => s.Empty);
-        public virtual void LateInitialize(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; InvNetworkUtil ??= new Vintagestory.Common.InventoryNetworkUtil(this); }
+        public virtual void LateInitialize(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; InvNetworkUtil ??= new Vintagestory.Common.InventoryNetworkUtil(this); if (api?.World != null) ResolveBlocksOrItems(); }
         public int GetSlotId(ItemSlot slot) { for (int i = 0; i < Count; i++) if (this[i] == slot) return i; return -1; }
         public virtual void DidModifyItemSlot(ItemSlot slot, ItemStack extractedStack = null) { OnItemSlotModified(slot); SlotModified?.Invoke(GetSlotId(slot)); }
         public virtual void OnItemSlotModified(ItemSlot slot) { }
