@@ -40,6 +40,8 @@ namespace Vintagestory.Common
                 if (itemstack.StackSize <= 0) break;
                 var source = new DummySlot(itemstack);
                 source.TryPutInto(Hotbar.Api?.World, slot, itemstack.StackSize);
+                // Moved whole: the stack itself now lies in the slot.
+                if (source.Empty) return true;
             }
             return itemstack.StackSize <= 0;
         }
