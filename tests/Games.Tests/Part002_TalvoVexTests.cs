@@ -109,13 +109,13 @@ namespace Games.Tests
         public void LoomIsPlacedFacingThePlayerDropsAsNorthAndOpensItsDialog()
         {
             var h = Hosts.Start();
-            h.Player.Entity.Pos.SetPos(10.5, 100, 20);   // south of the block
+            // The variant is the opposite of the stand-in's suggested facing (east for a player south, north for one east).
+            h.Player.Entity.Pos.SetPos(10.5, 100, 20);
             h.Execute("place talvovex:tailoringloom-north 10 100 10");
-            var block = h.Server.GetBlock(At);
-            Assert.Equal("tailoringloom-south", block.Code.Path);
-            h.Player.Entity.Pos.SetPos(20, 100, 10.5);   // east
+            Assert.Equal("tailoringloom-west", h.Server.GetBlock(At).Code.Path);
+            h.Player.Entity.Pos.SetPos(20, 100, 10.5);
             h.Execute("place talvovex:tailoringloom-north 11 100 10");
-            Assert.Equal("tailoringloom-east", h.Server.GetBlock(new BlockPos(11, 100, 10)).Code.Path);
+            Assert.Equal("tailoringloom-south", h.Server.GetBlock(new BlockPos(11, 100, 10)).Code.Path);
             Assert.Equal("tailoringloom-north", h.Server.GetBlock(new BlockPos(11, 100, 10)).GetDrops(h.Server, At, h.Player).Single().Collectible.Code.Path);
 
             string o = h.Execute("use 10 100 10");
@@ -159,6 +159,266 @@ namespace Games.Tests
             Assert.Equal(7, be.Inventory[0].Itemstack.Attributes.GetInt("durability"));   // simple pattern: 8 uses
             Assert.Equal(1, TailoringData.Count(h.Player, "col:buccaneer"));
             Assert.Contains(h.Output, l => l.Contains("[chat] Sewn: Buccaneer Hat"));
+        }
+
+        [Fact]
+        public void MasterworkRollMarksTheGarmentForSlowerWear()
+        {
+            var h = Loom(out var be);
+            AttireConfigService.Tailoring.MasterworkBaseChance = 1; AttireConfigService.Tailoring.MasterworkMaxChance = 1;
+            be.Inventory[0].Itemstack = Stack(h, "talvovex:pattern-buccaneer");
+            be.Select("buccaneer-sash");
+            be.Inventory[1].Itemstack = Stack(h, "talvovex:cloth-velvet", 3);
+            be.RequestSew(h.Player);
+            h.Execute("tick 50");
+            var made = be.Inventory[BETailoringLoom.OutputSlotId].Itemstack;
+            Assert.True(made.Attributes.GetBool("cyterex:masterwork"));
+            Assert.Equal(0.5f, made.Attributes.GetFloat("cyterex:wearMult"));
+            Assert.Contains(h.Output, l => l.Contains("[chat] A masterwork: Buccaneer Sash!"));
+        }
+
+        [Fact]
+        public void RepairModeMendsAWornGarmentWithItsOwnFabric()
+        {
+            var h = Loom(out var be);
+            h.Execute("use 10 100 10");
+            Click(h, "mode");
+            Assert.Equal(BETailoringLoom.ModeRepair, be.Mode);
+            h.Execute("hold talvovex:clothes-head-buccaneer-hat");
+            h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetFloat("condition", 0.5f);
+            Put(h, be, 0, 1);
+            var recipe = be.CurrentRecipe;
+            Assert.Equal(new[] { "talvovex:cloth-velvet", "game:flaxtwine" }, recipe.Components.Select(c => c.Ingredient.Code.ToString()));
+            Assert.All(recipe.Components, c => Assert.Equal(1, c.Quantity));
+            Give(h, "talvovex:cloth-velvet", 1); Give(h, "game:flaxtwine", 1);
+            Click(h, "autofill");
+            Click(h, "sew");
+            h.Execute("tick 120");
+            Assert.Equal(1f, be.Inventory[BETailoringLoom.OutputSlotId].Itemstack.Attributes.GetFloat("condition"));
+            Assert.Contains(h.Output, l => l.Contains("[chat] Mended: Buccaneer Hat"));
+        }
+
+        [Fact]
+        public void AutoFillTakesFromHotbarAndBackpackOnlyWhatTheRecipeLacks()
+        {
+            var h = Loom(out var be);
+            be.Inventory[0].Itemstack = Stack(h, "talvovex:pattern-ashen-scribe");
+            var bag = h.Player.InventoryManagerNative.Backpack;
+            h.Player.InventoryManagerNative.Hotbar[1].Itemstack = Stack(h, "game:cloth-plain", 4);
+            bag[0].Itemstack = Stack(h, "game:cloth-plain", 9);
+            bag[1].Itemstack = Stack(h, "game:flaxtwine", 2);
+            Assert.Equal(8, be.AutoFill(h.Player));
+            Assert.Equal(6, be.Inventory[1].StackSize);
+            Assert.Equal(7, bag[0].StackSize);
+            Assert.Equal(2, be.Inventory[2].StackSize);
+            Assert.Equal("game:flaxtwine ×1", string.Join(",", be.MissingParts().Select(m => m.stack.Collectible.Code + " ×" + m.count)));
+        }
+
+        [Fact]
+        public void PickingAGarmentTileSelectsThatCut()
+        {
+            var h = Loom(out var be);
+            be.Inventory[0].Itemstack = Stack(h, "talvovex:pattern-buccaneer");
+            h.Execute("use 10 100 10");
+            be.MarkDirty();
+            h.Execute("tick 4");                                // the dialog's refresh tick rebuilds it with the pattern's choices
+            var picker = (GuiElementGarmentPicker)Dialog(h).SingleComposer.GetElement("garments");
+            picker.Bounds.CalcWorldBounds();
+            // Three tiles in one row, centred in 512: the third starts at 256 - 99 + 136.
+            picker.OnMouseDownOnElement(h.Capi, new MouseEvent((int)picker.Bounds.absX + 300, (int)picker.Bounds.absY + 10));
+            h.Pump();
+            Assert.Equal("buccaneer-sash", be.CurrentRecipe.Code);
+        }
+
+        [Fact]
+        public void StationPacketsNeedAccessAndSlotPacketsAnOpenedInventory()
+        {
+            var h = Loom(out var be, "suplayer");
+            h.Execute("hold talvovex:pattern-buccaneer");
+            Put(h, be, 0, 1);                                   // not opened yet: refused
+            Assert.True(be.Inventory[0].Empty);
+            h.Execute("use 10 100 10");
+            ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(At, InventoryNetworkUtil.MoveItemstack, new byte[] { 1, 2 });
+            h.Pump();                                           // malformed: refused by the guard
+            Put(h, be, 0, 1);
+            Assert.False(be.Inventory[0].Empty);
+
+            var claim = new LandClaim { OwnedByPlayerUid = "someoneelse", LastKnownOwnerName = "Someone" };
+            claim.Areas.Add(new Cuboidi(0, 0, 0, 20, 200, 20));
+            h.Server.Claims.Add(claim);
+            ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(At, BETailoringLoom.PacketSetMode, SerializerUtilBytes(1));
+            h.Pump();
+            Assert.Equal(BETailoringLoom.ModeSew, be.Mode);
+        }
+        static byte[] SerializerUtilBytes(int v) => Vintagestory.API.Util.SerializerUtil.Serialize(v);
+
+        // ---------- patches ----------
+
+        [Fact]
+        public void TooltipNamesTheTailorAndMasterworkWearsSlower()
+        {
+            var h = Hosts.Start();
+            var st = Stack(h, "talvovex:clothes-waist-buccaneer-sash");
+            st.Attributes.SetString("cyterex:craftedBy", "Ada"); st.Attributes.SetInt("cyterex:craftedDay", 12);
+            st.Attributes.SetBool("cyterex:masterwork", true); st.Attributes.SetFloat("cyterex:wearMult", 0.5f);
+            var slot = new DummySlot(st);
+            var sb = new StringBuilder();
+            st.Collectible.GetHeldItemInfo(slot, sb, h.Server, false);
+            Assert.Equal("Masterwork\nSewn by Ada · Day 12\nWears out slower\n", sb.ToString().Replace("\r", ""));
+
+            var wear = st.Collectible.GetBehavior<CollectibleBehaviorWearable>();
+            wear.ChangeCondition(slot, -0.2f);
+            Assert.Equal(0.9f, st.Attributes.GetFloat("condition"), 4);
+            wear.ChangeCondition(slot, 0.05f);                  // repairs are not scaled
+            Assert.Equal(0.95f, st.Attributes.GetFloat("condition"), 4);
+
+            var plain = new DummySlot(Stack(h, "talvovex:clothes-waist-buccaneer-sash"));
+            sb.Clear(); plain.Itemstack.Collectible.GetHeldItemInfo(plain, sb, h.Server, false);
+            Assert.Equal("", sb.ToString());
+            wear.ChangeCondition(plain, -0.2f);
+            Assert.Equal(0.8f, plain.Itemstack.Attributes.GetFloat("condition"), 4);
+        }
+
+        [Fact]
+        public void StacksOfMovedCodesResolveToTheNewItems()
+        {
+            var h = Hosts.Start();
+            // The world keeps items of codes that no mod registers any more, as the game does for old saves.
+            foreach (var old in new[] { "cyterexcontraptions:pattern-buccaneer", "talvovex:clothes-head-tricorn", "cyterexcontraptions:cloth-velvet" })
+                h.Server.Items.Add(new Item { Code = new AssetLocation(old), ItemId = h.Server.Items.Count, IsMissing = true });
+            ItemStack Load(string code)
+            {
+                var st = new ItemStack(h.Server.GetItem(new AssetLocation(code)));
+                st = new ItemStack(st.ToBytes());
+                st.ResolveBlockOrItem(h.Server);
+                return st;
+            }
+            Assert.Equal("talvovex:pattern-buccaneer", Load("cyterexcontraptions:pattern-buccaneer").Collectible.Code.ToString());
+            Assert.Equal("talvovex:clothes-head-buccaneer-hat", Load("talvovex:clothes-head-tricorn").Collectible.Code.ToString());
+            Assert.Equal(h.Server.GetItem(new AssetLocation("talvovex:clothes-head-buccaneer-hat")).Id, Load("talvovex:clothes-head-tricorn").Id);
+            Assert.Equal("cyterexcontraptions:cloth-velvet", Load("cyterexcontraptions:cloth-velvet").Collectible.Code.ToString());
+        }
+
+        // ---------- config, loot and trade ----------
+
+        [Fact]
+        public void OldConfigIsCompletedUpgradedAndSentToTheClient()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "talvovex-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "talvovex.json"),
+                "{ \"Version\": 1, \"Tailoring\": { \"RepairCostShare\": 0.5, \"SewSpeed\": 500, \"PatternUses\": { \"simple\": 2 } }, \"Loot\": { \"TradersEnabled\": false, \"PriceClothes\": { \"fine\": [ 9 ] } } }");
+            var h = Host.Start(data);
+            var saved = JObject.Parse(File.ReadAllText(Path.Combine(data, "ModConfig", "talvovex.json")));
+            Assert.Equal(2, (int)saved["Version"]);
+            Assert.Equal(0.12f, (float)saved["Tailoring"]["RepairCostShare"], 4);
+            Assert.Equal(100f, (float)saved["Tailoring"]["SewSpeed"]);
+            Assert.Equal(2, (int)saved["Tailoring"]["PatternUses"]["simple"]);
+            Assert.Equal(3, (int)saved["Tailoring"]["PatternUses"]["grand"]);
+            Assert.Equal(new[] { 12, 4 }, saved["Loot"]["PriceClothes"]["fine"].ToObject<int[]>());
+            Assert.DoesNotContain(h.Output, l => l.Contains("added wares to trader"));
+            // The client took the server's tailoring values; its loot settings are the defaults.
+            Assert.Equal(100f, AttireConfigService.Tailoring.SewSpeed);
+            Assert.True(AttireConfigService.Current.Loot.TradersEnabled);
+        }
+
+        [Fact]
+        public void LootPatchGetsChancesAndTradersGetWares()
+        {
+            var h = Hosts.Start();
+            var patch = JArray.Parse(h.Sapi.Assets.TryGet(new AssetLocation("talvovex:patches/loot-and-trade.json")).ToText());
+            Assert.Equal(2, patch.Count);
+            Assert.Equal(0.42857, (double)patch[0]["value"]["chance"], 5);       // 0.3 wanted of 1 try
+            Assert.Null(patch[0]["value"]["_kind"]);
+            Assert.Equal(0.00908, (double)patch[1]["value"]["chance"], 5);       // grand pattern 0.009
+
+            var clothing = JObject.Parse(h.Sapi.Assets.TryGet(new AssetLocation("game:config/tradelists/trader-clothing.json")).ToText());
+            var wares = ((JArray)clothing["selling"]["list"]).Skip(1).ToList();
+            // Simple and fine clothes (the catalog holds two), then the one simple pattern.
+            Assert.Equal(new[] { "talvovex:clothes-head-buccaneer-hat", "talvovex:clothes-waist-buccaneer-sash", "talvovex:pattern-buccaneer" },
+                wares.Select(w => (string)w["code"]).OrderBy(c => c));
+            var lux = JObject.Parse(h.Sapi.Assets.TryGet(new AssetLocation("game:config/tradelists/trader-luxuries.json")).ToText());
+            Assert.Equal(new[] { "talvovex:clothes-upperbody-ashen-scribe-robe", "talvovex:pattern-ashen-scribe" }, ((JArray)lux["selling"]["list"]).Select(w => (string)w["code"]).OrderBy(c => c));
+            Assert.Contains("[Server Notification] [TalvoVex] loot vessels carrying our clothes/patterns: 0 of 0", h.Output);
+        }
+
+        [Fact]
+        public void RewriteDropsZeroChanceBlocksAndEverythingWhenLootIsOff()
+        {
+            string patch = "[{\"value\":{\"_tier\":\"legendary\"}},{\"op\":\"remove\"},{\"value\":{\"_kind\":\"clothes\",\"_tier\":\"simple\",\"_tries\":0.2}}]";
+            var rewritten = JArray.Parse(AttireWorldConfig.RewriteJson(patch, null, new LootSettings(), new System.Random(1)));
+            Assert.Equal(2, rewritten.Count);                     // no legendary chance: dropped
+            Assert.Equal(9.0, (double)rewritten[1]["value"]["chance"], 3);   // capped at 0.9 of 0.2 tries
+            Assert.Equal("[]", AttireWorldConfig.RewriteJson(patch, null, new LootSettings { Enabled = false }, new System.Random(1)));
+        }
+
+        // ---------- rules ----------
+
+        [Fact]
+        public void RecipesLoadPerSideAndDropUnresolvedOnes()
+        {
+            var h = Hosts.Start();
+            TailoringRecipes.Reload(h.Sapi);
+            Assert.Equal(new[] { "ashen-scribe-robe", "buccaneer-eyepatch", "buccaneer-hat", "buccaneer-sash" }, TailoringRecipes.All(h.Sapi).Select(r => r.Code).OrderBy(c => c));
+            Assert.Equal("buccaneer-hat", TailoringRecipes.ForPattern(h.Sapi, Stack(h, "talvovex:pattern-buccaneer"), "nonesuch").Code);
+            Assert.Null(TailoringRecipes.ForPattern(h.Sapi, Stack(h, "talvovex:cloth-velvet")));
+            var bad = new TailoringRecipe { Output = new JsonItemStack { Type = EnumItemClass.Item, Code = new AssetLocation("talvovex:nothing") } };
+            Assert.False(bad.Resolve(h.Server));
+        }
+
+        [Fact]
+        public void RepairRecipeSkipsMetalAndFallsBackToPlainCloth()
+        {
+            var h = Hosts.Start();
+            TailoringRecipes.Reload(h.Sapi);
+            var patch = Stack(h, "talvovex:clothes-face-buccaneer-eyepatch");
+            Assert.Null(TailoringRepair.Build(h.Sapi, patch));                 // unworn
+            patch.Attributes.SetFloat("condition", 0f);
+            Assert.Equal(new[] { "talvovex:cloth-velvet" }, TailoringRepair.Build(h.Sapi, patch).Components.Select(c => c.Ingredient.Code.ToString()));
+            var bandana = Stack(h, "talvovex:clothes-head-smith-bandana");   // no pattern makes it
+            bandana.Attributes.SetFloat("condition", 0f);
+            var r = TailoringRepair.Build(h.Sapi, bandana);
+            Assert.Equal(new[] { "game:cloth-plain ×1", "game:flaxtwine ×1" }, r.Components.Select(c => c.Ingredient.Code + " ×" + c.Quantity));
+            Assert.Equal(9f, r.Seconds);                                        // 30 s sewing, fully worn
+            Assert.Equal(3, TailoringRepair.Cost(100, 1f));                     // capped per material
+        }
+
+        [Fact]
+        public void MasterworkChanceGrowsWithCraftsAndFavoursTailors()
+        {
+            var h = Hosts.Start();
+            Assert.Equal(0.05, TailoringData.Chance(2), 6);
+            Assert.Equal(0.10, TailoringData.Chance(3), 6);
+            Assert.Equal(0.3, TailoringData.Chance(1000), 6);
+            for (int i = 0; i < 6; i++) TailoringData.Increment(h.Player, "col:buccaneer");
+            h.Player.Entity.WatchedAttributes.SetString("characterClass", "tailor");
+            Assert.Equal(0.2, TailoringData.Chance(TailoringData.Count(h.Player, "col:buccaneer"), h.Player), 6);
+            Assert.Equal(0.35, TailoringData.Chance(1000, h.Player), 6);
+        }
+
+        [Fact]
+        public void InterruptedSewKeepsPartsAndTheLoomStateSurvivesASave()
+        {
+            var h = Loom(out var be);
+            be.Inventory[0].Itemstack = Stack(h, "talvovex:pattern-buccaneer");
+            be.Select("buccaneer-sash");
+            be.Inventory[1].Itemstack = Stack(h, "talvovex:cloth-velvet", 3);
+            be.RequestSew(h.Player);
+            be.RequestSew(h.Player);
+            Assert.Equal("busy", be.LastDeny);
+            h.Execute("tick 10");
+            be.Inventory[1].TakeOut(1);
+            h.Execute("tick 10");
+            Assert.Equal("interrupted", be.LastDeny);
+            Assert.Equal(2, be.Inventory[1].StackSize);
+
+            var tree = new TreeAttribute(); be.ToTreeAttributes(tree);
+            var copy = new BETailoringLoom { Pos = At.Copy() };
+            copy.FromTreeAttributes(tree, h.Server);
+            copy.Initialize(h.Sapi);
+            Assert.Equal("buccaneer-sash", copy.CurrentRecipe.Code);
+            Assert.Equal(2, copy.Inventory[1].StackSize);
+            Assert.Equal("talvovex:pattern-buccaneer", ((BETailoringLoom)h.Client.GetBlockEntity(At)).Inventory[0].Itemstack.Collectible.Code.ToString());
         }
     }
 }

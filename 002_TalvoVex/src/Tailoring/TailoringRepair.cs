@@ -60,7 +60,7 @@ public static class TailoringRepair
             if (path.StartsWith("ingot-", StringComparison.Ordinal) || path.StartsWith("gem", StringComparison.Ordinal)) continue;
             // Materials past the third fabric are not charged.
             if (comps.Count >= 3) break;
-            comps.Add(Make(path, Cost(c.Quantity, damage)));
+            comps.Add(Make(path, Cost(c.Quantity, damage), c.Ingredient.Code?.Domain));
         }
         // With no matching pattern, or only metal or gem parts, plain cloth and twine are charged
         // as if the full recipe took 6 and 3.
@@ -76,14 +76,13 @@ public static class TailoringRepair
             Seconds = Seconds(pattern?.Seconds ?? 30f, damage),
             Components = comps.ToArray()
         };
-        // Ingredients must be resolved before use because they are built only from code paths in
-        // the game domain.
+        // Ingredients must be resolved before use because they are built only from codes.
         foreach (var c in r2.Components) c.Ingredient.Resolve(api.World, "tailoring repair");
         return r2;
     }
 
-    private static AssemblyComponent Make(string path, int qty) => new()
+    private static AssemblyComponent Make(string path, int qty, string domain = "game") => new()
     {
-        Ingredient = new JsonItemStack { Type = EnumItemClass.Item, Code = new AssetLocation("game", path), Quantity = qty }
+        Ingredient = new JsonItemStack { Type = EnumItemClass.Item, Code = new AssetLocation(domain, path), Quantity = qty }
     };
 }

@@ -10,7 +10,7 @@ namespace ArcanumLib.Common
     public static class BlockEntityAccessGate
     {
         /// <summary>Players with this privilege use blocks inside every claim.</summary>
-        public const string BypassPrivilege = "useblockseverywhere";
+        public const string BypassPrivilege = Privilege.useblockseverywhere;
 
         /// <summary>Open needs use access at the position: granted outside claims, to the owner and permitted players,
         /// where the claim lets everyone use, and to players holding the bypass privilege.</summary>

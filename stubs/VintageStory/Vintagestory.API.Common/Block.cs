@@ -45,8 +45,7 @@ namespace Vintagestory.API.Common
             var pos = byPlayer?.Entity?.Pos;
             double dx = pos == null ? 0 : pos.X - (target.X + blockSel.HitPosition.X);
             double dz = pos == null ? 1 : pos.Z - (target.Z + blockSel.HitPosition.Z);
-            // The direction the player looks at the block along (east = 0, north = 90 degrees; north is -z).
-            float angle = (float)Math.Atan2(dz, -dx);
+            float angle = (float)Math.Atan2(dx, dz);
             var hor = BlockFacing.HorizontalFromAngle(angle);
             var ver = blockSel.Face == BlockFacing.DOWN ? BlockFacing.DOWN : BlockFacing.UP;
             return new[] { hor, ver };

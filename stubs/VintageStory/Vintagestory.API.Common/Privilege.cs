@@ -16,9 +16,9 @@ namespace Vintagestory.API.Common
 {
     public static class Privilege
     {
-        public const string build = "build", useblock = "useblockseverywhere", buildblockseverywhere = "buildblockseverywhere", attackcreatures = "attackcreatures", attackplayers = "attackplayers";
+        public const string build = "build", useblock = "useblock", useblockseverywhere = "useblockseverywhere", buildblockseverywhere = "buildblockseverywhere", attackcreatures = "attackcreatures", attackplayers = "attackplayers";
         public const string chat = "chat", give = "give", gamemode = "gamemode", controlserver = "controlserver", root = "root", commandplayer = "commandplayer", worldedit = "worldedit", time = "time";
         public const string claimland = "claimland", setspawn = "setspawn", tp = "tp", kick = "kick", ban = "ban", announce = "announce", pickingrange = "pickingrange", selfkill = "selfkill", grantrevoke = "grantrevoke";
-        public static readonly string[] AllCodes = { build, useblock, buildblockseverywhere, attackcreatures, attackplayers, chat, give, gamemode, controlserver, root, commandplayer, worldedit, time, claimland, setspawn, tp, kick, ban, announce, pickingrange, selfkill, grantrevoke };
+        public static readonly string[] AllCodes = { build, useblock, useblockseverywhere, buildblockseverywhere, attackcreatures, attackplayers, chat, give, gamemode, controlserver, root, commandplayer, worldedit, time, claimland, setspawn, tp, kick, ban, announce, pickingrange, selfkill, grantrevoke };
     }
 }
