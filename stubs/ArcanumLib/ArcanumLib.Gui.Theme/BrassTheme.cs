@@ -1,5 +1,16 @@
 // Stand-in of ArcanumLib's type ArcanumLib.Gui.Theme.BrassTheme: Cairo drawing of the brass dialog look.
 using Cairo;
+// Stand-in of the maker's library type ArcanumLib.Gui.Theme.BrassTheme: the brass look of the maker's dialogs.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Cairo;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Config;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
 
 namespace ArcanumLib.Gui.Theme
 {
@@ -24,5 +35,6 @@ namespace ArcanumLib.Gui.Theme
             ctx.LineTo(x + w - r, y + h - 0.5);
             ctx.Stroke();
         }
+        public static GuiThemePalette Palette = new GuiThemePalette();
     }
 }

@@ -1,4 +1,16 @@
 // Stand-in of ArcanumLib's type ArcanumLib.Gui.Theme.GuiThemePalette: the named colours of a GUI theme.
+// Stand-in of the maker's library type ArcanumLib.Gui.Theme.GuiThemePalette: the colours of a GUI theme.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Cairo;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Config;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+
 namespace ArcanumLib.Gui.Theme
 {
     public class GuiThemePalette
@@ -9,5 +21,7 @@ namespace ArcanumLib.Gui.Theme
         public RGBA Accent { get; set; } = new RGBA(0.78, 0.6, 0.3);
         public RGBA AccentBright { get; set; } = new RGBA(0.95, 0.78, 0.42);
         public RGBA TextSecondary { get; set; } = new RGBA(0.75, 0.7, 0.62);
+        public RGBA TextPrimary = RGBA.From(240, 228, 205);
+        public RGBA TextSecondary = RGBA.From(190, 172, 140);
     }
 }

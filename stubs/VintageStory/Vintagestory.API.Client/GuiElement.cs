@@ -1,6 +1,7 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: one element of a dialog; it draws its static look with Cairo when the composer composes.
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: the base of GUI elements; the GUI scale is 1.
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: an element of a composed dialog; the mouse handlers are how a click reaches it.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElement: one element of a composed dialog; the composer hands it a real Cairo surface to draw its static part on.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,7 +33,20 @@ namespace Vintagestory.API.Client
         public virtual void OnMouseDown(ICoreClientAPI api, MouseEvent mouse) { if (IsPositionInside(mouse.X, mouse.Y)) OnMouseDownOnElement(api, mouse); }
         public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
         public virtual void OnMouseUp(ICoreClientAPI api, MouseEvent args) { }
+        protected GuiElement(ICoreClientAPI capi) { api = capi; }
         public virtual void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public static double GuiScale = 1;
+        public ElementBounds Bounds;
+        public bool HasFocus { get; protected set; }
+        public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        public static double scaled(double value) => value * GuiScale;
+        public static int scaledi(double value) => (int)(value * GuiScale);
+        public virtual void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface) { }
+        public virtual void RenderInteractiveElements(float deltaTime) { }
+        public virtual void OnKeyDown(ICoreClientAPI api, KeyEvent args) { }
+        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void OnFocusGained() { HasFocus = true; }
+        public virtual void OnFocusLost() { HasFocus = false; }
         public virtual void Dispose() { }
     }
 }

@@ -23,6 +23,8 @@ namespace Vintagestory.API.Client
         void RenderMesh(MeshRef meshRef) { }
         void RenderRectangle(float posX, float posY, float posZ, float width, float height, int color) { }
         void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, float dt, bool shading = true, bool origRotate = false, bool showStackSize = true) { }
+        void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
+        void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50) { }
         void RenderMultiTextureMesh(MultiTextureMeshRef meshRef, string textureSampleName = "tex", int textureNumber = 0) { }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.GameContent.BlockMultiblock: a part of a multiblock; its variants dx/dy/dz give the offset to the main block, and breaking is forwarded to a main block that is IMultiBlockBlockBreaking.
+// Stand-in of the game's type Vintagestory.GameContent.BlockMultiblock: a filler part of a multiblock, pointing back at its core block.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,5 +35,7 @@ namespace Vintagestory.GameContent
                 main.MBOnBlockBroken(world, pos, OffsetInv, byPlayer, dropQuantityMultiplier);
             else base.OnBlockBroken(world, pos, byPlayer, dropQuantityMultiplier);
         }
+        /// <summary>Offset from this part to the core block.</summary>
+        public Vec3i OffsetInv = new Vec3i(0, 0, 0);
     }
 }
