@@ -46,7 +46,7 @@ namespace Games.Tests
                 InventoryNetworkUtil.MoveData(h.Player.InventoryManagerNative.Hotbar.InventoryID, 0, be.Inventory.InventoryID, loomSlot, n));
             h.Pump();
         }
-        static string Texts(Host h) => string.Join("|", Dialog(h).SingleComposer.AllElements.OfType<GuiElementStaticText>().Select(t => t.Text));
+        static string Texts(Host h) => string.Join("|", Dialog(h).SingleComposer.ElementList.OfType<GuiElementStaticText>().Select(t => t.Text));
 
         // ---------- /alcloth ----------
 

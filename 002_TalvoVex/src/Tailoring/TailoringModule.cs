@@ -22,7 +22,7 @@ public static class TailoringModule
     public static void Patch(Harmony harmony)
     {
         // Guard so repeated calls do not stack a second prefix and postfix on the same methods.
-        if (_patched) return;
+        if (_patched && Harmony.HasAnyPatches(harmony.Id)) return;
         _patched = true;
         harmony.Patch(
             AccessTools.Method(typeof(CollectibleObject), nameof(CollectibleObject.GetHeldItemInfo)),

@@ -1,8 +1,3 @@
-// Stand-in of ArcanumLib's type ArcanumLib.Gui.Controls.ArcanumButton: a themed button; a click on it runs its handler.
-using ArcanumLib.Gui.Theme;
-using Cairo;
-using Vintagestory.API.Client;
-using Vintagestory.API.Common;
 // Stand-in of the maker's library type ArcanumLib.Gui.Controls.ArcanumButton: a button; a click runs its handler while it is enabled.
 using System;
 using System.Collections.Generic;
@@ -21,28 +16,6 @@ namespace ArcanumLib.Gui.Controls
     {
         public string Text;
         public ArcanumButtonStyle Style;
-        private readonly ActionConsumable onClick;
-
-        public ArcanumButton(ICoreClientAPI capi, string text, ActionConsumable onClick, ElementBounds bounds, ArcanumButtonStyle style) : base(capi, bounds)
-        {
-            Text = text; this.onClick = onClick; Style = style;
-        }
-
-        public override void ComposeElements(Context ctx, ImageSurface surface)
-        {
-            Bounds.CalcWorldBounds();
-            var p = ArcanumGuiTheme.Palette;
-            ArcanumGuiTheme.FillRoundedRect(ctx, Bounds.bgDrawX, Bounds.bgDrawY, Bounds.OuterWidth, Bounds.OuterHeight, scaled(4), p.SurfaceBase);
-            ArcanumGuiTheme.StrokeRoundedRect(ctx, Bounds.bgDrawX, Bounds.bgDrawY, Bounds.OuterWidth, Bounds.OuterHeight, scaled(4),
-                Style == ArcanumButtonStyle.Sacred ? p.AccentBright : p.Accent, scaled(Style == ArcanumButtonStyle.Sacred ? 2 : 1));
-        }
-
-        public override void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args)
-        {
-            args.Handled = true;
-            api.Gui.PlaySound("menubutton_press");
-            onClick?.Invoke();
-        }
         public bool Enabled = true;
         readonly Func<bool> onClick;
         public ArcanumButton(ICoreClientAPI capi, string text, Func<bool> onClick, ElementBounds bounds, ArcanumButtonStyle style) : base(capi, bounds)

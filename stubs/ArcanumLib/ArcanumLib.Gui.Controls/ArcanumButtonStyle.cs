@@ -1,11 +1,3 @@
-// Stand-in of ArcanumLib's type ArcanumLib.Gui.Controls.ArcanumButtonStyle: the look of an Arcanum button.
-namespace ArcanumLib.Gui.Controls
-{
-    public enum ArcanumButtonStyle
-    {
-        Default,
-        Sacred,
-    }
 // Stand-in of the maker's library type ArcanumLib.Gui.Controls.ArcanumButtonStyle: the look of a button.
 using System;
 using System.Collections.Generic;

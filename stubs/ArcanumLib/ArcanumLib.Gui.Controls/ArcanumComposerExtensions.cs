@@ -1,6 +1,3 @@
-// Stand-in of ArcanumLib's composer extensions (ArcanumLib.Gui.Controls): add the library's controls to a GuiComposer.
-using Vintagestory.API.Client;
-using Vintagestory.API.Common;
 // Stand-in of the maker's library type ArcanumLib.Gui.Controls.ArcanumComposerExtensions: adds the maker's controls to a composer and finds them again by key.
 using System;
 using System.Collections.Generic;
@@ -17,21 +14,6 @@ namespace ArcanumLib.Gui.Controls
 {
     public static class ArcanumComposerExtensions
     {
-        public static GuiComposer AddPlaque(this GuiComposer composer, ElementBounds bounds, string key = null)
-            => composer.AddStaticElement(new GuiElementPlaque(composer.Api, bounds), key);
-
-        public static GuiComposer AddTooltip(this GuiComposer composer, ElementBounds bounds, string text, string key = null)
-            => composer.AddInteractiveElement(new GuiElementArcanumTooltip(composer.Api, bounds.FlatCopy(), text), key);
-
-        public static GuiComposer AddArcanumButton(this GuiComposer composer, string text, ActionConsumable onClick, ElementBounds bounds,
-            ArcanumButtonStyle style = ArcanumButtonStyle.Default, string key = null)
-            => composer.AddInteractiveElement(new ArcanumButton(composer.Api, text, onClick, bounds, style), key);
-
-        public static GuiComposer AddArcanumProgressBar(this GuiComposer composer, ElementBounds bounds, double value, string key = null)
-            => composer.AddInteractiveElement(new ArcanumProgressBar(composer.Api, bounds, value), key);
-
-        public static ArcanumProgressBar GetArcanumProgressBar(this GuiComposer composer, string key)
-            => composer.GetElement(key) as ArcanumProgressBar;
         public static GuiComposer AddArcanumButton(this GuiComposer composer, string text, Func<bool> onClick, ElementBounds bounds, ArcanumButtonStyle style = ArcanumButtonStyle.Default, string key = null)
             => composer.AddInteractiveElement(new ArcanumButton(composer.Api, text, onClick, bounds, style), key);
         public static GuiComposer AddArcanumCheckbox(this GuiComposer composer, string text, bool on, Action<bool> onToggle, ElementBounds bounds, string key = null)
@@ -46,6 +28,11 @@ namespace ArcanumLib.Gui.Controls
             => composer.AddInteractiveElement(new ArcanumTextInput(composer.Api, bounds, onChanged, maxLength), key);
         public static GuiComposer AddTooltip(this GuiComposer composer, ElementBounds bounds, string text)
             => composer.AddInteractiveElement(new ArcanumTooltip(composer.Api, bounds, text));
+        public static GuiComposer AddPlaque(this GuiComposer composer, ElementBounds bounds, string key = null)
+            => composer.AddStaticElement(new GuiElementPlaque(composer.Api, bounds), key);
+        public static GuiComposer AddArcanumProgressBar(this GuiComposer composer, ElementBounds bounds, double value, string key = null)
+            => composer.AddInteractiveElement(new ArcanumProgressBar(composer.Api, bounds, value), key);
+        public static ArcanumProgressBar GetArcanumProgressBar(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumProgressBar;
         public static ArcanumList<T> GetArcanumList<T>(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumList<T>;
         public static ArcanumTextInput GetArcanumTextInput(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumTextInput;
     }

@@ -1,5 +1,3 @@
-// Stand-in of ArcanumLib's type ArcanumLib.Gui.Theme.BrassTheme: Cairo drawing of the brass dialog look.
-using Cairo;
 // Stand-in of the maker's library type ArcanumLib.Gui.Theme.BrassTheme: the brass look of the maker's dialogs.
 using System;
 using System.Collections.Generic;
@@ -16,6 +14,8 @@ namespace ArcanumLib.Gui.Theme
 {
     public static class BrassTheme
     {
+        public static GuiThemePalette Palette = new GuiThemePalette();
+
         /// <summary>A sunken slot well: dark gradient fill, shadow rim at the top and a highlight at the foot.</summary>
         public static void DrawRecessedWell(Context ctx, double x, double y, double w, double h, GuiThemePalette pal)
         {
@@ -35,6 +35,5 @@ namespace ArcanumLib.Gui.Theme
             ctx.LineTo(x + w - r, y + h - 0.5);
             ctx.Stroke();
         }
-        public static GuiThemePalette Palette = new GuiThemePalette();
     }
 }

@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font setting for Cairo text.
 // Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font for GUI text: size and name (the engine draws no text).
 // Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font setting for a GUI text (drawing by the engine is not done).
 // Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font description for Cairo text.
@@ -20,20 +19,6 @@ namespace Vintagestory.API.Client
 {
     public class CairoFont
     {
-        public double UnscaledFontsize = 14;
-        public string Fontname = "sans-serif";
-        public double[] Color = new double[] { 1, 1, 1, 1 };
-        public Cairo.FontWeight FontWeight = Cairo.FontWeight.Normal;
-        public EnumTextOrientation Orientation = EnumTextOrientation.Left;
-        public CairoFont() { }
-        public CairoFont(double unscaledFontSize, string fontName) { UnscaledFontsize = unscaledFontSize; Fontname = fontName; }
-        public static CairoFont WhiteSmallText() => new CairoFont(14, "sans-serif");
-        public static CairoFont WhiteDetailText() => new CairoFont(12, "sans-serif");
-        public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
-        public CairoFont WithOrientation(EnumTextOrientation orientation) { Orientation = orientation; return this; }
-        public void SetupContext(Cairo.Context ctx)
-        {
-            ctx.SelectFontFace(Fontname, Cairo.FontSlant.Normal, FontWeight);
         public CairoFont() { }
         public CairoFont(double unscaledFontSize, string fontName) { UnscaledFontsize = unscaledFontSize; Fontname = fontName; }
         public EnumTextOrientation Orientation = EnumTextOrientation.Left;

@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Client.ElementBounds: the placement of a GUI element: fixed position and size, relative to its parent (GUI scale 1).
 // Stand-in of the game's type Vintagestory.API.Client.ElementBounds: an element's place and size in a dialog.
 // Stand-in of the game's type Vintagestory.API.Client.ElementBounds: the place and size of a GUI element; the stand-in's GUI scale is 1.
 using System;
@@ -19,33 +18,6 @@ namespace Vintagestory.API.Client
 {
     public class ElementBounds
     {
-        public ElementBounds ParentBounds;
-        public double fixedX, fixedY, fixedWidth, fixedHeight, fixedOffsetX, fixedOffsetY, fixedPaddingX, fixedPaddingY;
-        // Computed by CalcWorldBounds: the position on screen and within the dialog's background surface.
-        public double absX, absY, bgDrawX, bgDrawY;
-        public double OuterWidth => GuiElement.scaled(fixedWidth + 2 * fixedPaddingX);
-        public double OuterHeight => GuiElement.scaled(fixedHeight + 2 * fixedPaddingY);
-        public double InnerWidth => GuiElement.scaled(fixedWidth);
-        public double InnerHeight => GuiElement.scaled(fixedHeight);
-
-        public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight)
-            => new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
-        public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
-        public ElementBounds WithFixedOffset(double offx, double offy) { fixedOffsetX += offx; fixedOffsetY += offy; return this; }
-        public ElementBounds WithFixedPadding(double padding) { fixedPaddingX = fixedPaddingY = padding; return this; }
-        public ElementBounds WithParent(ElementBounds bounds) { ParentBounds = bounds; return this; }
-
-        public void CalcWorldBounds()
-        {
-            var p = ParentBounds;
-            p?.CalcWorldBounds();
-            absX = (p == null ? 0 : p.absX + GuiElement.scaled(p.fixedPaddingX)) + GuiElement.scaled(fixedX + fixedOffsetX);
-            absY = (p == null ? 0 : p.absY + GuiElement.scaled(p.fixedPaddingY)) + GuiElement.scaled(fixedY + fixedOffsetY);
-            bgDrawX = p == null ? 0 : p.bgDrawX + GuiElement.scaled(p.fixedPaddingX + fixedX + fixedOffsetX);
-            bgDrawY = p == null ? 0 : p.bgDrawY + GuiElement.scaled(p.fixedPaddingY + fixedY + fixedOffsetY);
-        }
-        public bool PointInside(double x, double y) => x >= absX && x < absX + OuterWidth && y >= absY && y < absY + OuterHeight;
-        public bool PointInside(int x, int y) => PointInside((double)x, (double)y);
         /// <summary>A copy of the same size just right of this one, moved by dx and dy.</summary>
         public ElementBounds RightCopy(double dx = 0, double dy = 0)
             => Fixed(fixedX + fixedWidth + dx, fixedY + dy, fixedWidth, fixedHeight);
@@ -73,5 +45,16 @@ namespace Vintagestory.API.Client
         public ElementBounds WithParent(ElementBounds bounds) { ParentBounds = bounds; return this; }
         public bool PointInside(double x, double y) => x >= renderX && y >= renderY && x < renderX + InnerWidth && y < renderY + InnerHeight;
         public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
+        public double fixedOffsetX, fixedOffsetY;
+        // Computed by CalcWorldBounds: the position on screen, and on the dialog's background surface.
+        public double absX, absY, bgDrawX, bgDrawY;
+        public ElementBounds WithFixedOffset(double offx, double offy) { fixedOffsetX += offx; fixedOffsetY += offy; return this; }
+        public void CalcWorldBounds()
+        {
+            var root = this;
+            while (root.ParentBounds != null) root = root.ParentBounds;
+            absX = drawX + GuiElement.scaled(fixedOffsetX); absY = drawY + GuiElement.scaled(fixedOffsetY);
+            bgDrawX = absX - root.drawX; bgDrawY = absY - root.drawY;
+        }
     }
 }

@@ -18,47 +18,9 @@ namespace Vintagestory.API.Client
     {
         public string DialogName;
         public ICoreClientAPI Api;
-        public ElementBounds Bounds;
         public Dictionary<string, object> Elements = new Dictionary<string, object>();
         public bool Composed { get; private set; }
         internal Dictionary<string, GuiElement> interactiveElements = new Dictionary<string, GuiElement>();
-        private readonly Stack<ElementBounds> parentBounds = new Stack<ElementBounds>();
-        private readonly List<GuiElement> composeOrder = new List<GuiElement>();
-        public GuiComposer(ICoreClientAPI api, string dialogName) { Api = api; DialogName = dialogName; }
-        public GuiComposer BeginChildElements(ElementBounds bounds) { parentBounds.Push(bounds); return this; }
-        public GuiComposer EndChildElements() { if (parentBounds.Count > 0) parentBounds.Pop(); return this; }
-        /// <summary>Adds an element under its key; one without a key is kept as "element-N" in the order added.
-        /// Elements added between BeginChildElements and EndChildElements sit inside those bounds.</summary>
-        public GuiComposer AddStaticElement(GuiElement element, string key = null)
-        {
-            if (element.Bounds != null && element.Bounds.ParentBounds == null && element.Bounds != Bounds)
-                element.Bounds.ParentBounds = parentBounds.Count > 0 ? parentBounds.Peek() : Bounds;
-            Elements[key ?? "element-" + Elements.Count] = element;
-            composeOrder.Add(element);
-            return this;
-        }
-        public GuiComposer AddInteractiveElement(GuiElement element, string key = null)
-        {
-            key ??= "element-" + Elements.Count;
-            interactiveElements[key] = element;
-            return AddStaticElement(element, key);
-        }
-        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
-            => AddStaticElement(new GuiElementStaticText(Api, text, font.Orientation, bounds, font), key);
-        public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
-        public IEnumerable<GuiElement> AllElements => composeOrder;
-        // Composing draws every element's static look onto one Cairo surface the size of the dialog.
-        public GuiComposer Compose(bool focusFirstElement = true)
-        {
-            Bounds?.CalcWorldBounds();
-            int w = Math.Max(1, (int)Math.Ceiling(Bounds?.OuterWidth ?? 1)), h = Math.Max(1, (int)Math.Ceiling(Bounds?.OuterHeight ?? 1));
-            using (var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, w, h))
-            using (var ctx = new Cairo.Context(surface))
-                foreach (var e in composeOrder) e.ComposeElements(ctx, surface);
-            Composed = true;
-            return this;
-        }
-        public void Dispose() { foreach (var e in composeOrder) e.Dispose(); }
         public ElementBounds Bounds;
         /// <summary>Every element in the order added, keyed or not.</summary>
         public List<GuiElement> ElementList = new List<GuiElement>();
@@ -92,6 +54,8 @@ namespace Vintagestory.API.Client
             => AddElement(new GuiElementDynamicText(Api, text, font, bounds), key);
         public GuiComposer AddStaticCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onRender)
             => AddElement(new GuiElementCustomDraw(Api, bounds, onRender), null);
+        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
+            => AddElement(new GuiElementStaticText(Api, text, font.Orientation, bounds, font), key);
         public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
         public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
         public void Dispose() { foreach (var el in ElementList) el.Dispose(); }

@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Client.GuiElement: one element of a dialog; it draws its static look with Cairo when the composer composes.
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: the base of GUI elements; the GUI scale is 1.
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: an element of a composed dialog; the mouse handlers are how a click reaches it.
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: one element of a composed dialog; the composer hands it a real Cairo surface to draw its static part on.
@@ -20,19 +19,7 @@ namespace Vintagestory.API.Client
 {
     public abstract class GuiElement : IDisposable
     {
-        public static double GuiScale = 1;
         protected ICoreClientAPI api;
-        public ElementBounds Bounds;
-        protected GuiElement(ICoreClientAPI capi) { api = capi; }
-        public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
-        public static double scaled(double value) => value * GuiScale;
-        public virtual void ComposeElements(Cairo.Context ctxStatic, Cairo.ImageSurface surface) { }
-        public virtual void RenderInteractiveElements(float deltaTime) { }
-        public virtual bool IsPositionInside(int posX, int posY) => Bounds.PointInside(posX, posY);
-        public virtual void OnMouseMove(ICoreClientAPI api, MouseEvent args) { }
-        public virtual void OnMouseDown(ICoreClientAPI api, MouseEvent mouse) { if (IsPositionInside(mouse.X, mouse.Y)) OnMouseDownOnElement(api, mouse); }
-        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
-        public virtual void OnMouseUp(ICoreClientAPI api, MouseEvent args) { }
         protected GuiElement(ICoreClientAPI capi) { api = capi; }
         public virtual void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args) { }
         public static double GuiScale = 1;
@@ -45,6 +32,10 @@ namespace Vintagestory.API.Client
         public virtual void RenderInteractiveElements(float deltaTime) { }
         public virtual void OnKeyDown(ICoreClientAPI api, KeyEvent args) { }
         public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public virtual bool IsPositionInside(int posX, int posY) => Bounds.PointInside(posX, posY);
+        public virtual void OnMouseMove(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void OnMouseDown(ICoreClientAPI api, MouseEvent mouse) { if (IsPositionInside(mouse.X, mouse.Y)) OnMouseDownOnElement(api, mouse); }
+        public virtual void OnMouseUp(ICoreClientAPI api, MouseEvent args) { }
         public virtual void OnFocusGained() { HasFocus = true; }
         public virtual void OnFocusLost() { HasFocus = false; }
         public virtual void Dispose() { }

@@ -19,7 +19,6 @@ namespace Vintagestory.API.Client
         List<GuiDialog> OpenedGuis { get; }
         List<GuiDialog> LoadedGuis { get; }
         void RegisterDialog(params GuiDialog[] dialogs);
-        GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(this as ICoreClientAPI, dialogName) { Bounds = bounds };
         void PlaySound(string soundname, bool randomizePitch = false, float volume = 1) { }
         /// <summary>Rasterizes the SVG asset with the engine's SvgLoader and paints it onto the surface at the given box.</summary>
         void DrawSvg(IAsset svgAsset, Cairo.ImageSurface intoSurface, int posx, int posy, int width, int height, int? color)

@@ -17,9 +17,9 @@ namespace Vintagestory.API.Common
 {
     public interface IBlockEntityContainer
     {
-        IInventory Inventory { get; }
-        string InventoryClassName { get; }
-        void DropContents(Vec3d atPos);
-        void CheckInventoryClearedMidTick();
+        IInventory Inventory => null;
+        string InventoryClassName => null;
+        void DropContents(Vec3d atPos) { }
+        void CheckInventoryClearedMidTick() { }
     }
 }

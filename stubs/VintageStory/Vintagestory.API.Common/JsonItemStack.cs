@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Common.JsonItemStack: an item stack as written in JSON (type, code, quantity), resolved against the world.
 // Stand-in of the game's type Vintagestory.API.Common.JsonItemStack: an item stack as written in JSON, resolved to an ItemStack.
 using System;
 using System.Collections.Generic;
@@ -20,22 +19,12 @@ namespace Vintagestory.API.Common
     {
         public EnumItemClass Type;
         public AssetLocation Code;
-        public int Quantity = 1;
+        public int StackSize = 1;
         public JsonObject Attributes;
-        [Newtonsoft.Json.JsonIgnore] public ItemStack ResolvedItemStack;
-        public bool Resolve(IWorldAccessor resolver, string sourceForErrorLogging, bool printWarningOnError = true)
-        {
-            CollectibleObject coll = Code == null ? null : Type == EnumItemClass.Block ? resolver.GetBlock(Code) : resolver.GetItem(Code);
-            if (coll == null)
-            {
-                if (printWarningOnError) resolver.Logger?.Warning("Failed resolving a {0} with code {1} in {2}", Type.ToString().ToLowerInvariant(), Code, sourceForErrorLogging);
-                ResolvedItemStack = null;
-                return false;
-            }
-            ResolvedItemStack = new ItemStack(coll, Quantity);
-            if (Attributes?.Exists == true) ResolvedItemStack.Attributes = Attributes.ToAttribute();
-            return true;
-        }
+        public ItemStack ResolvedItemstack;
+        [Newtonsoft.Json.JsonIgnore] public ItemStack ResolvedItemStack { get => ResolvedItemstack; set => ResolvedItemstack = value; }
+        // Recipes may write the size as "quantity".
+        public int Quantity { get => StackSize; set => StackSize = value; }
         // A stack matches when it is of the same class and its code equals (or fits the wildcard of) this code.
         public bool Matches(IWorldAccessor world, ItemStack stack)
         {
@@ -43,9 +32,6 @@ namespace Vintagestory.API.Common
             if (code == null || Code == null || stack.Class != Type) return false;
             return Code.IsWildCard ? Code.WildCardMatch(code) : Code.Equals(code);
         }
-        public int StackSize = 1;
-        public JsonObject Attributes;
-        public ItemStack ResolvedItemstack;
         public bool Resolve(IWorldAccessor resolver, string sourceForErrorLogging = null, bool printWarningOnError = true)
         {
             CollectibleObject c = Type == EnumItemClass.Block ? resolver.GetBlock(Code) : resolver.GetItem(Code);

@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Common.ModelTransform: how an item model is placed in a view (the stand-in draws nothing; only the scale is kept).
 // Stand-in of the game's type Vintagestory.API.Common.ModelTransform: a model's transform (translation, rotation, origin, scale).
 using System;
 using System.Collections.Generic;
@@ -18,7 +17,6 @@ namespace Vintagestory.API.Common
 {
     public class ModelTransform
     {
-        public Vec3f ScaleXYZ = new Vec3f(1, 1, 1);
         public Vec3f Translation;
         public Vec3f Rotation;
         public Vec3f Origin = new Vec3f(0.5f, 0.5f, 0.5f);

@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.MathTools.ColorUtil: colour packing in ints (r in the low byte, a in the high byte).
 // Stand-in of the game's type Vintagestory.API.MathTools.ColorUtil: packs and unpacks int colours.
 using System;
 using System.Collections.Generic;
@@ -19,7 +18,7 @@ namespace Vintagestory.API.MathTools
     public static class ColorUtil
     {
         public const int WhiteArgb = -1;
-        public static int ColorFromRgba(int r, int g, int b, int a) => r | (g << 8) | (b << 16) | (a << 24);
+        public static int ColorFromRgba(int r, int g, int b, int a) => ToRgba(a, r, g, b);
         public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (b << 16) | (g << 8) | r;
         public static int ColorR(int color) => color & 0xff;
         public static int ColorG(int color) => (color >> 8) & 0xff;

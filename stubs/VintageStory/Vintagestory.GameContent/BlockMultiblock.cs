@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockMultiblock: a part of a multiblock; its variants dx/dy/dz give the offset to the main block, and breaking is forwarded to a main block that is IMultiBlockBlockBreaking.
 // Stand-in of the game's type Vintagestory.GameContent.BlockMultiblock: a filler part of a multiblock, pointing back at its core block.
 using System;
 using System.Collections.Generic;
@@ -18,13 +17,16 @@ namespace Vintagestory.GameContent
 {
     public class BlockMultiblock : Block
     {
-        public Vec3i OffsetInv;
+        /// <summary>Offset from this part to the core block.</summary>
+        public Vec3i OffsetInv = new Vec3i(0, 0, 0);
+        // The variants dx/dy/dz (n for minus) give this part's offset from the core block.
         public override void OnLoaded(ICoreAPI api)
         {
             base.OnLoaded(api);
             int V(string k) => Variant.TryGetValue(k, out var s) ? int.Parse(s.Replace("n", "-")) : 0;
-            OffsetInv = new Vec3i(-V("dx"), -V("dy"), -V("dz"));
+            if (Variant.ContainsKey("dx") || Variant.ContainsKey("dy") || Variant.ContainsKey("dz")) OffsetInv = new Vec3i(-V("dx"), -V("dy"), -V("dz"));
         }
+        // Breaking a part is forwarded to a core block that takes multiblock breaking.
         public override float OnGettingBroken(IPlayer player, BlockSelection blockSel, ItemSlot itemslot, float remainingResistance, float dt, int counter)
             => api.World.BlockAccessor.GetBlock(blockSel.Position.AddCopy(OffsetInv)) is IMultiBlockBlockBreaking main
                 ? main.MBOnGettingBroken(player, blockSel, itemslot, remainingResistance, dt, counter, OffsetInv)
@@ -35,7 +37,5 @@ namespace Vintagestory.GameContent
                 main.MBOnBlockBroken(world, pos, OffsetInv, byPlayer, dropQuantityMultiplier);
             else base.OnBlockBroken(world, pos, byPlayer, dropQuantityMultiplier);
         }
-        /// <summary>Offset from this part to the core block.</summary>
-        public Vec3i OffsetInv = new Vec3i(0, 0, 0);
     }
 }
