@@ -28,6 +28,11 @@ namespace ArcanumLib.Gui.Controls
             => composer.AddInteractiveElement(new ArcanumTextInput(composer.Api, bounds, onChanged, maxLength), key);
         public static GuiComposer AddTooltip(this GuiComposer composer, ElementBounds bounds, string text)
             => composer.AddInteractiveElement(new ArcanumTooltip(composer.Api, bounds, text));
+        public static GuiComposer AddPlaque(this GuiComposer composer, ElementBounds bounds, string key = null)
+            => composer.AddStaticElement(new GuiElementPlaque(composer.Api, bounds), key);
+        public static GuiComposer AddArcanumProgressBar(this GuiComposer composer, ElementBounds bounds, double value, string key = null)
+            => composer.AddInteractiveElement(new ArcanumProgressBar(composer.Api, bounds, value), key);
+        public static ArcanumProgressBar GetArcanumProgressBar(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumProgressBar;
         public static ArcanumList<T> GetArcanumList<T>(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumList<T>;
         public static ArcanumTextInput GetArcanumTextInput(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumTextInput;
     }

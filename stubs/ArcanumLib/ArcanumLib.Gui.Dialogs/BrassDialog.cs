@@ -59,6 +59,9 @@ namespace ArcanumLib.Gui.Dialogs
             }, 0);
         }
 
+        /// <summary>The block entity at the position as it is now (null once it is gone).</summary>
+        protected T FreshBe<T>(BlockPos pos) where T : BlockEntity => capi.World.BlockAccessor.GetBlockEntity(pos) as T;
+
         public override void OnGuiClosed()
         {
             if (recomposeCallback != 0) { capi.Event.UnregisterCallback(recomposeCallback); recomposeCallback = 0; }

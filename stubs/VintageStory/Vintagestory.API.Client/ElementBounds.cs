@@ -45,5 +45,16 @@ namespace Vintagestory.API.Client
         public ElementBounds WithParent(ElementBounds bounds) { ParentBounds = bounds; return this; }
         public bool PointInside(double x, double y) => x >= renderX && y >= renderY && x < renderX + InnerWidth && y < renderY + InnerHeight;
         public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
+        public double fixedOffsetX, fixedOffsetY;
+        // Computed by CalcWorldBounds: the position on screen, and on the dialog's background surface.
+        public double absX, absY, bgDrawX, bgDrawY;
+        public ElementBounds WithFixedOffset(double offx, double offy) { fixedOffsetX += offx; fixedOffsetY += offy; return this; }
+        public void CalcWorldBounds()
+        {
+            var root = this;
+            while (root.ParentBounds != null) root = root.ParentBounds;
+            absX = drawX + GuiElement.scaled(fixedOffsetX); absY = drawY + GuiElement.scaled(fixedOffsetY);
+            bgDrawX = absX - root.drawX; bgDrawY = absY - root.drawY;
+        }
     }
 }

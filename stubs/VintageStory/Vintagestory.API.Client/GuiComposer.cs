@@ -54,6 +54,8 @@ namespace Vintagestory.API.Client
             => AddElement(new GuiElementDynamicText(Api, text, font, bounds), key);
         public GuiComposer AddStaticCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onRender)
             => AddElement(new GuiElementCustomDraw(Api, bounds, onRender), null);
+        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
+            => AddElement(new GuiElementStaticText(Api, text, font.Orientation, bounds, font), key);
         public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
         public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
         public void Dispose() { foreach (var el in ElementList) el.Dispose(); }

@@ -1,3 +1,4 @@
+// Stand-in of the game's type Vintagestory.API.Client.GuiElementStaticText: a line of static text (drawing text is the engine's, not done; the text is kept).
 // Stand-in of the game's type Vintagestory.API.Client.GuiElementStaticText: a fixed text.
 using System;
 using System.Collections.Generic;
@@ -19,9 +20,10 @@ namespace Vintagestory.API.Client
     {
         public string Text;
         public CairoFont Font;
+        public EnumTextOrientation Orientation;
         public GuiElementStaticText(ICoreClientAPI capi, string text, EnumTextOrientation orientation, ElementBounds bounds, CairoFont font) : base(capi, bounds)
         {
-            Text = text; Font = font;
+            Text = text; Orientation = orientation; Font = font;
         }
     }
 }

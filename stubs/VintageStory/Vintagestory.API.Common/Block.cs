@@ -130,6 +130,13 @@ namespace Vintagestory.API.Common
             base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
             foreach (var b in BlockBehaviors) b.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
         }
+        public virtual float GetResistance(IBlockAccessor blockAccessor, BlockPos pos) => Resistance;
+        // Breaking progress: the stand-in takes off one resistance unit a second.
+        public virtual float OnGettingBroken(IPlayer player, BlockSelection blockSel, ItemSlot itemslot, float remainingResistance, float dt, int counter) => remainingResistance - dt;
+        public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
+        public virtual int GetColorWithoutTint(ICoreClientAPI capi, BlockPos pos) => 0;
+        public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => new[] { new ItemStack(this) };
+        public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos) => new ItemStack(this);
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
         {
             bool preventDefault = false;
@@ -159,7 +166,6 @@ namespace Vintagestory.API.Common
             return sb.ToString();
         }
         public virtual void OnServerGameTick(IWorldAccessor world, BlockPos pos, object extra = null) { }
-        public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
         public virtual Cuboidf GetParticleBreakBox(IBlockAccessor blockAccess, BlockPos pos, BlockFacing facing) => GetSelectionBoxes(blockAccess, pos)?.FirstOrDefault();
         public virtual string GetPlacedBlockName(IWorldAccessor world, BlockPos pos) => GetHeldItemName(new ItemStack(this));
     }

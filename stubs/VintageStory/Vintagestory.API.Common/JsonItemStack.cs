@@ -22,6 +22,16 @@ namespace Vintagestory.API.Common
         public int StackSize = 1;
         public JsonObject Attributes;
         public ItemStack ResolvedItemstack;
+        [Newtonsoft.Json.JsonIgnore] public ItemStack ResolvedItemStack { get => ResolvedItemstack; set => ResolvedItemstack = value; }
+        // Recipes may write the size as "quantity".
+        public int Quantity { get => StackSize; set => StackSize = value; }
+        // A stack matches when it is of the same class and its code equals (or fits the wildcard of) this code.
+        public bool Matches(IWorldAccessor world, ItemStack stack)
+        {
+            var code = stack?.Collectible?.Code;
+            if (code == null || Code == null || stack.Class != Type) return false;
+            return Code.IsWildCard ? Code.WildCardMatch(code) : Code.Equals(code);
+        }
         public bool Resolve(IWorldAccessor resolver, string sourceForErrorLogging = null, bool printWarningOnError = true)
         {
             CollectibleObject c = Type == EnumItemClass.Block ? resolver.GetBlock(Code) : resolver.GetItem(Code);

@@ -25,6 +25,8 @@ namespace Vintagestory.Common
             Hotbar = new InventoryGeneric(11, GlobalConstants.hotBarInvClassName, playerUid, api);
             Backpack = new InventoryGeneric(16, GlobalConstants.backpackInvClassName, playerUid, api);
             Inventories[Hotbar.InventoryID] = Hotbar; Inventories[Backpack.InventoryID] = Backpack;
+            var character = new InventoryCharacter(GlobalConstants.characterInvClassName, playerUid, api);
+            Inventories[character.InventoryID] = character;
         }
         public ItemSlot ActiveHotbarSlot => Hotbar[ActiveHotbarSlotNumber];
         public ItemSlot OffhandHotbarSlot => Hotbar[10];
@@ -38,6 +40,8 @@ namespace Vintagestory.Common
                 if (itemstack.StackSize <= 0) break;
                 var source = new DummySlot(itemstack);
                 source.TryPutInto(Hotbar.Api?.World, slot, itemstack.StackSize);
+                // Moved whole: the stack itself now lies in the slot.
+                if (source.Empty) return true;
             }
             return itemstack.StackSize <= 0;
         }
