@@ -41,7 +41,7 @@ namespace VSRoofing
         /// </summary>
         private static readonly AutoSlopeInfo?[] EmptyRidgeInfo = new AutoSlopeInfo?[4];
 
-        public (AutoSlopeCornerInfo? info1, AutoSlopeCornerInfo? info2)[] RidgeConnectInfo { get; protected set; } = EmptyRidgeConnectInfo;
+        public (AutoSlopeCornerInfo? cw, AutoSlopeCornerInfo? ccw)[] RidgeConnectInfo { get; protected set; } = EmptyRidgeConnectInfo;
 
         private static readonly (AutoSlopeCornerInfo? info1, AutoSlopeCornerInfo? info2)[] EmptyRidgeConnectInfo = new (AutoSlopeCornerInfo? info1, AutoSlopeCornerInfo? info2)[]
         {
@@ -157,10 +157,10 @@ namespace VSRoofing
             { 0, 0, 1 },
         };
 
-        public static Shape GetOrCreateRoofShape(ICoreClientAPI capi, AutoRoofVariant variant, AutoSlopeInfo info, bool splitSections, int snow)
+        public static Shape GetOrCreateRoofShape(ICoreClientAPI capi, AutoRoofVariant variant, AutoSlopeInfo info, bool attachmentPointOffset, int snow)
         {
             AssetLocation location;
-            if (splitSections)
+            if (attachmentPointOffset)
             {
                 // Snow levels 1 to 3 take the deepest snow model present, judged by MainSnow's
                 // length even for split sections, and fall back to the bare model. Slope is

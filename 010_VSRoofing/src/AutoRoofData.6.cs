@@ -264,7 +264,7 @@ namespace VSRoofing
                             string rotpoint = BlockFacing.FromCode(second.Value.Direction).Opposite.Code;
                             Shape shape = GetOrCreateRoofShape(api, value, (AutoSlopeInfo)second.Value, attachmentPointOffset: true, SnowCovered);
 
-                            MeshData piece = TesselateRoofShape(tesselator, texSource, shape, rotpoint, GenerateRidgeInnerSelectiveElements((AutoSlopeInfo)second.Value, cCW, reversed: true), value, applyShapeTranslation: true);
+                            MeshData piece = TesselateRoofShape(tesselator, texSource, shape, rotpoint, GenerateRidgeInnerSelectiveElements((AutoSlopeInfo)second.Value, cCW, alternate: true), value, applyShapeTranslation: true);
                             AddPiece(ref accumulated, piece);
                         }
                     }

@@ -546,7 +546,7 @@ public partial class AutoRoofData : IRotatable
     }
     
     // Generates SelectiveElements that toggle elements on/off to only render elements affected by chiselling; this is special case for when there are no adjacent walls
-    private string[] GenerateRidgeInnerSelectiveElements(AutoSlopeInfo info, AutoSlopeInfo? secondary, bool alternate)
+    private string[] GenerateRidgeInnerSelectiveElements(AutoSlopeInfo info, AutoSlopeInfo? secondary, bool alternate = false)
     {
         List<string> result = new();
         _ = MaterialsReadOnly.ToList();

@@ -23,7 +23,7 @@ public partial class AutoRoofData : IRotatable
     public EaveVariant[] RidgeRoofInfo;
     public EaveVariant SideEaveVariant;
     public AutoSlopeCornerInfo? CornerInfo { get; protected set; }
-    public (AutoSlopeCornerInfo? cwCorner, AutoSlopeCornerInfo? ccwCorner)? RidgeCornerInfo { get; protected set; }
+    public (AutoSlopeCornerInfo? cw, AutoSlopeCornerInfo? ccw)? RidgeCornerInfo { get; protected set; }
     private ItemStack u;
     public Item Frame => FrameStack?.Item;
     public ItemStack FrameStack
@@ -54,9 +54,6 @@ public partial class AutoRoofData : IRotatable
     // Fraction of a plant's vertical "lean" dimension to shear away per unit of normalized height,
     // so the top of the plant leans the full way while the bottom stays planted.
     private const float VERTICAL_FACE_SHEAR_FRACTION = 0.5f;
-    public List<string> HiddenBeams;
-    // Volatile container for concurrent mutation
-    private volatile List<AutoRoofMaterialCollection> _materials;
     /// <summary>
     /// Returns a copy, so callers cannot change the layers without going through the methods below,
     /// which also refresh the roof variant.
@@ -97,7 +94,6 @@ public partial class AutoRoofData : IRotatable
         _materials = new List<AutoRoofMaterialCollection>(materials);
         UpdateRoofVariant();
     }
-    private int BuildNumber;
     public int LightAbsorption
     {
         get
@@ -144,12 +140,8 @@ public partial class AutoRoofData : IRotatable
             return false;
         }
     }
-    private string _frameVariant;
     public string FrameVariant => _frameVariant;
-    private string _roofVariant;
     public string RoofVariant => _roofVariant;
-    private static readonly AutoSlopeInfo?[] EmptyRidgeInfo = { null, null, null, null };
-    private static readonly (AutoSlopeCornerInfo? cwCorner, AutoSlopeCornerInfo? ccwCorner)[] EmptyRidgeConnectInfo = { (null, null), (null, null), (null, null), (null, null) };
     
     /// <summary>
     /// Sets up state only when placed from an item stack. The tool-mode page and roof type stored

@@ -13,7 +13,7 @@ namespace VSRoofing
         /// <summary>
         /// Resolves the slope for Standard roofs based on matched neighbours.
         /// </summary>
-        public static (AutoSlopeInfo, AutoSlopeCornerType, (AutoSlopeCornerInfo?, AutoSlopeCornerInfo?)) ResolveStandardSlope(RoofContext ctx)
+        public static (AutoSlopeInfo, AutoSlopeCornerType, (AutoSlopeCornerInfo? cw, AutoSlopeCornerInfo? ccw)) ResolveStandardSlope(RoofContext ctx)
         {
             // Default for a panel with no matched neighbours: slope 3, middle placement, used when
             // every branch below leaves it unchanged.

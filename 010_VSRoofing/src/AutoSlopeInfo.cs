@@ -56,7 +56,7 @@ namespace VSRoofing
         /// <summary>
         /// Drops Direction, SideEaveVariant and SourceRoofType, keeping only slope and placement.
         /// </summary>
-        public static explicit operator AutoSlopeInfo(AutoSlopeCornerInfo info) => new AutoSlopeInfo { Slope = info.Slope, Placement = info.Placement };
+        public static implicit operator AutoSlopeInfo(AutoSlopeCornerInfo info) => new AutoSlopeInfo { Slope = info.Slope, Placement = info.Placement };
     }
 
     #endregion

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using ProtoBuf;
 using System.Runtime.Serialization;
 using Vintagestory.API.Client;

@@ -17,6 +17,8 @@ namespace Vintagestory.API.Client
     public interface IClientWorldAccessor : IWorldAccessor
     {
         IClientPlayer Player { get; }
+        ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ) => new ColorMapData(0, 0, 128, 128, false);
+        int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int rain, int temp, bool flipRb = true) => color;
         Dictionary<long, Entity> LoadedEntitiesClient => LoadedEntities;
         int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int posX, int posY, int posZ, bool flipRb = true) => color;
     }

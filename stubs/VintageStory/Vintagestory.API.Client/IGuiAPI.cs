@@ -19,5 +19,7 @@ namespace Vintagestory.API.Client
         List<GuiDialog> OpenedGuis { get; }
         List<GuiDialog> LoadedGuis { get; }
         void RegisterDialog(params GuiDialog[] dialogs);
+        // Icons are not drawn by the stand-in: an SVG load gives an empty texture of the asked size.
+        LoadedTexture LoadSvgWithPadding(AssetLocation loc, int textureWidth, int textureHeight, int padding = 0, int? color = 0) => new LoadedTexture(null, 0, textureWidth + 2 * padding, textureHeight + 2 * padding);
     }
 }

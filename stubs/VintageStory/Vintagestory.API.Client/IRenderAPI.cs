@@ -21,6 +21,10 @@ namespace Vintagestory.API.Client
         MeshRef UploadMesh(MeshData data) => new MeshRef();
         MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new MultiTextureMeshRef();
         void RenderMesh(MeshRef meshRef) { }
+        float[] CameraMatrixOriginf => Mat4f.Create();
+        float[] CurrentProjectionMatrix => Mat4f.Create();
+        void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
+        IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => new Vintagestory.Client.NoObf.StandardShaderProgram();
         void RenderMultiTextureMesh(MultiTextureMeshRef meshRef, string textureSampleName = "tex", int textureNumber = 0) { }
     }
 }

@@ -18,5 +18,6 @@ namespace Vintagestory.API.Client
     {
         void AddMeshData(MeshData data, int lodlevel = 1);
         void AddMeshData(MeshData data, float[] tfMatrix, int lodLevel = 1) => AddMeshData(data, lodLevel);
+        void AddMeshData(MeshData data, ColorMapData colorMapData, int lodlevel = 1) => AddMeshData(data, lodlevel);
     }
 }

@@ -20,7 +20,7 @@ namespace Vintagestory.API.Client
         TextureAtlasPosition UnknownTexturePosition => new TextureAtlasPosition();
         Size2i Size => new Size2i(1024, 1024);
         TextureAtlasPosition[] Positions => Array.Empty<TextureAtlasPosition>();
-        List<LoadedTexture> AtlasTextures => new List<LoadedTexture>();
+        List<LoadedTexture> AtlasTextures => new List<LoadedTexture> { new LoadedTexture(null) };
         int GetRandomColor(int textureSubId, int rndIndex = -1) => 0;
         int GetRandomColor(TextureAtlasPosition texPos, int rndIndex = -1) => 0;
         bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, CreateTextureDelegate onCreate = null, float alphaTest = 0)

@@ -43,6 +43,7 @@ namespace Vintagestory.API.Common
             return System.Text.RegularExpressions.Regex.IsMatch(other.Path, "^" + System.Text.RegularExpressions.Regex.Escape(Path).Replace("\\*", ".*") + "$");
         }
         public bool WildCardMatch(string pattern) => new AssetLocation(pattern).WildCardMatch(this);
+        public bool Match(AssetLocation other) => Vintagestory.API.Util.WildcardUtil.Match(this, other);
         public AssetLocation Clone() => new AssetLocation(Domain, Path);
         public AssetLocation CopyWithPath(string path) => new AssetLocation(Domain, path);
         public AssetLocation WithPathPrefix(string prefix) { Path = prefix + Path; return this; }

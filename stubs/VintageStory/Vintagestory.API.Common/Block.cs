@@ -104,5 +104,43 @@ namespace Vintagestory.API.Common
             return sb.ToString();
         }
         public virtual string GetPlacedBlockName(IWorldAccessor world, BlockPos pos) => GetHeldItemName(new ItemStack(this));
+        public BlockSounds Sounds;
+        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
+        public EnumDrawType DrawType = EnumDrawType.Cube;
+        public bool RainPermeable;
+        public int MaterialDensity = 9999;
+        public bool PlacedPriorityInteract;
+        public virtual JsonObject GetAttributes(IBlockAccessor blockAccessor, BlockPos pos) => Attributes;
+        public virtual bool DisplacesLiquids(IBlockAccessor blockAccess, BlockPos pos) => false;
+        public virtual float GetLiquidBarrierHeightOnSide(BlockFacing face, BlockPos pos) => 0;
+        public virtual bool CanCreatureSpawnOn(IBlockAccessor blockAccessor, BlockPos pos, EntityProperties type, BaseSpawnConditions sc) => true;
+        public virtual bool SideIsSolid(BlockPos pos, int faceIndex) => SideIsSolid(api.World.BlockAccessor, pos, faceIndex);
+        public virtual bool SideIsSolid(IBlockAccessor blockAccessor, BlockPos pos, int faceIndex) => BlockId != 0;
+        public virtual void OnServerGameTick(IWorldAccessor world, BlockPos pos, object extra = null) { }
+        public virtual bool ShouldReceiveServerGameTicks(IWorldAccessor world, BlockPos pos, Random offThreadRandom, out object extra) { extra = null; return false; }
+        public virtual Block GetSnowCoveredVariant(BlockPos pos, float snowLevel) => this;
+        public virtual float GetSnowLevel(BlockPos pos) => 0;
+        public virtual bool AllowSnowCoverage(IWorldAccessor world, BlockPos blockPos) => true;
+        public virtual bool CanAcceptFallOnto(IWorldAccessor world, BlockPos pos, Block fallingBlock, TreeAttribute blockEntityAttributes) => false;
+        public virtual bool OnFallOnto(IWorldAccessor world, BlockPos pos, Block block, TreeAttribute blockEntityAttributes) => false;
+        public virtual WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer) => Array.Empty<WorldInteraction>();
+        public virtual bool DoPartialSelection(IWorldAccessor world, BlockPos pos) => false;
+        public virtual Vec4f GetSelectionColor(ICoreClientAPI capi, BlockPos pos) => new Vec4f(0, 0, 0, 0.5f);
+        public virtual int GetRetention(BlockPos pos, BlockFacing facing, EnumRetentionType type) => 0;
+        public virtual byte[] GetLightHsv(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => LightHsv;
+        public virtual int GetLightAbsorption(IBlockAccessor blockAccessor, BlockPos pos) => LightAbsorption;
+        public virtual int GetLightAbsorption(IWorldChunk chunk, BlockPos pos) => LightAbsorption;
+        public virtual EnumBlockMaterial GetBlockMaterial(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => BlockMaterial;
+        public virtual bool DoEmitSideAo(IGeometryTester caller, BlockFacing facing) => false;
+        public virtual bool DoEmitSideAoByFlag(IGeometryTester caller, Vec3iAndFacingFlags vec, int flags) => false;
+        public virtual AssetLocation GetRotatedBlockCode(int angle) => Code;
+        public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => SideIsSolid(blockAccessor, pos, blockFace.Index);
+        public virtual BlockSounds GetSounds(IBlockAccessor blockAccessor, BlockSelection blockSel, ItemStack stack = null) => Sounds;
+        // Decals, colours and particles belong to the renderer, which the stand-in does not run.
+        public virtual void GetDecal(IWorldAccessor world, BlockPos pos, ITexPositionSource decalTexSource, ref MeshData decalModelData, ref MeshData blockModelData) { }
+        public virtual int GetColorWithoutTint(ICoreClientAPI capi, BlockPos pos) => 0;
+        public virtual int GetColor(ICoreClientAPI capi, BlockPos pos) => GetColorWithoutTint(capi, pos);
+        public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
+        public virtual void SpawnBlockBrokenParticles(BlockPos pos, IPlayer plr = null) { }
     }
 }

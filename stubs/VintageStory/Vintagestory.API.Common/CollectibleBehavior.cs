@@ -22,5 +22,12 @@ namespace Vintagestory.API.Common
         public virtual void Initialize(JsonObject properties) { }
         public virtual void OnLoaded(ICoreAPI api) { }
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling) { }
+        public virtual void OnUnloaded(ICoreAPI api) { }
+        public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handHandling, ref EnumHandling handling) { }
+        public virtual EnumItemStorageFlags GetStorageFlags(ItemStack itemstack, ref EnumHandling handling) { handling = EnumHandling.PassThrough; return 0; }
+        public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot, ref EnumHandling handling) { handling = EnumHandling.PassThrough; return Array.Empty<WorldInteraction>(); }
+        public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel) => null;
+        public virtual int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel) => 0;
+        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel, int toolMode) { }
     }
 }

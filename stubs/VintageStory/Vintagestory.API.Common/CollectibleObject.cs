@@ -24,7 +24,7 @@ namespace Vintagestory.API.Common
         public int Durability;
         public EnumTool? Tool;
         public string[] VariantGroups;
-        public OrderedDictionary<string, string> Variant = new OrderedDictionary<string, string>();
+        public RelaxedReadOnlyDictionary<string, string> Variant = new RelaxedReadOnlyDictionary<string, string>();
         public CollectibleBehavior[] CollectibleBehaviors = Array.Empty<CollectibleBehavior>();
         public abstract int Id { get; }
         public abstract EnumItemClass ItemClass { get; }
@@ -45,7 +45,7 @@ namespace Vintagestory.API.Common
         public T GetBehavior<T>() where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
         public bool HasBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => GetCollectibleBehavior<T>(withInheritance) != null;
         public virtual void OnLoaded(ICoreAPI api) { this.api = api; foreach (var b in CollectibleBehaviors) b.OnLoaded(api); }
-        public virtual void OnUnloaded(ICoreAPI api) { }
+        public virtual void OnUnloaded(ICoreAPI api) { foreach (var b in CollectibleBehaviors) b.OnUnloaded(api); }
         public virtual string GetHeldItemName(ItemStack itemStack) => Lang.GetMatching(Code?.Domain + ":" + ItemClass.ToString().ToLowerInvariant() + "-" + Code?.Path);
         public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
         public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
@@ -58,6 +58,7 @@ namespace Vintagestory.API.Common
             if (left <= 0) itemslot.Itemstack = null;
             itemslot.MarkDirty();
         }
+        public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount, bool destroyOnZeroDurability) => DamageItem(world, byEntity, itemslot, amount);
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
         {
             EnumHandHandling bhHandling = EnumHandHandling.NotHandled;
@@ -71,7 +72,41 @@ namespace Vintagestory.API.Common
         }
         public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
         public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
-        public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling) { }
+        public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling)
+        {
+            foreach (var b in CollectibleBehaviors)
+            {
+                EnumHandling h = EnumHandling.PassThrough;
+                b.OnHeldAttackStart(slot, byEntity, blockSel, entitySel, ref handling, ref h);
+                if (h == EnumHandling.PreventSubsequent) break;
+            }
+        }
+        public EnumItemStorageFlags StorageFlags = EnumItemStorageFlags.General;
+        /// <summary>The first behaviour that handles it answers; otherwise the collectible's own flags.</summary>
+        public virtual EnumItemStorageFlags GetStorageFlags(ItemStack itemstack)
+        {
+            foreach (var b in CollectibleBehaviors)
+            {
+                EnumHandling h = EnumHandling.PassThrough;
+                var flags = b.GetStorageFlags(itemstack, ref h);
+                if (h != EnumHandling.PassThrough) return flags;
+            }
+            return StorageFlags;
+        }
+        public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel)
+        {
+            foreach (var b in CollectibleBehaviors) if (b.GetToolModes(slot, forPlayer, blockSel) is SkillItem[] modes) return modes;
+            return null;
+        }
+        public virtual int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            foreach (var b in CollectibleBehaviors) { int m = b.GetToolMode(slot, byPlayer, blockSel); if (m != 0) return m; }
+            return 0;
+        }
+        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel, int toolMode)
+        {
+            foreach (var b in CollectibleBehaviors) b.SetToolMode(slot, byPlayer, blockSel, toolMode);
+        }
         public override string ToString() => Code?.ToString();
     }
 }

@@ -22,6 +22,12 @@ namespace Vintagestory.API.Common
         public virtual ItemSlot LeftHandItemSlot { get; set; }
         public virtual ItemSlot ActiveHandItemSlot => RightHandItemSlot;
         public virtual IInventory GearInventory => null;
+        /// <summary>Visits the slots of the entity's inventories until the handler returns false.</summary>
+        public virtual void WalkInventory(OnInventorySlot handler)
+        {
+            foreach (var slot in new[] { LeftHandItemSlot, RightHandItemSlot }) if (slot != null && !handler(slot)) return;
+            if (GearInventory != null) foreach (var slot in GearInventory) if (!handler(slot)) return;
+        }
         public virtual bool TryGiveItemStack(ItemStack itemstack) => false;
     }
 }

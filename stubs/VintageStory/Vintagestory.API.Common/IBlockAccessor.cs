@@ -33,6 +33,9 @@ namespace Vintagestory.API.Common
         void ExchangeBlock(int blockId, BlockPos pos);
         void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1);
         BlockEntity GetBlockEntity(BlockPos pos);
+        IWorldChunk GetChunkAtBlockPos(BlockPos pos) => new Vintagestory.Common.WorldChunk(this);
+        IMapChunk GetMapChunkAtBlockPos(BlockPos pos) => null;
+        void MarkAbsorptionChanged(int oldAbsorption, int newAbsorption, BlockPos pos) { }
         T GetBlockEntity<T>(BlockPos pos) where T : BlockEntity => GetBlockEntity(pos) as T;
         void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null);
         void RemoveBlockEntity(BlockPos position);

@@ -19,6 +19,7 @@ namespace Vintagestory.API.Common
         ItemSlot ActiveHotbarSlot { get; }
         int ActiveHotbarSlotNumber { get; set; }
         ItemSlot OffhandHotbarSlot { get; }
+        EnumTool? ActiveTool => ActiveHotbarSlot?.Itemstack?.Collectible?.Tool;
         Dictionary<string, IInventory> Inventories { get; }
         IInventory GetOwnInventory(string className);
         IInventory GetHotbarInventory();

@@ -18,6 +18,7 @@ namespace Vintagestory.API.Common
     {
         public int ItemId;
         public override int Id => ItemId;
+        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
         public override EnumItemClass ItemClass => EnumItemClass.Item;
     }
 }

@@ -80,6 +80,23 @@ namespace Vintagestory.API.Common
             var t = new TreeAttribute(); t.FromBytes(r); Attributes = t;
         }
         public ItemStack(byte[] data) { using var r = new BinaryReader(new MemoryStream(data)); FromBytes(r); }
+        public ItemStack(BinaryReader reader) { FromBytes(reader); }
+        public ItemStack(int id, EnumItemClass itemClass, int stacksize, TreeAttribute stackAttributes, IWorldAccessor resolver)
+        {
+            Id = id; Class = itemClass; StackSize = stacksize;
+            if (stackAttributes != null) Attributes = stackAttributes;
+            Collectible = itemClass == EnumItemClass.Block ? resolver.GetBlock(id) : resolver.GetItem(id);
+        }
+        /// <summary>Maps an id saved under old mappings to the id of the same code in this world; false when the code is unknown here.</summary>
+        public bool FixMapping(Dictionary<int, AssetLocation> oldBlockMapping, Dictionary<int, AssetLocation> oldItemMapping, IWorldAccessor worldForNewMapping)
+        {
+            var map = Class == EnumItemClass.Block ? oldBlockMapping : oldItemMapping;
+            if (map == null || !map.TryGetValue(Id, out var code)) return false;
+            CollectibleObject c = Class == EnumItemClass.Block ? worldForNewMapping.GetBlock(code) : worldForNewMapping.GetItem(code);
+            if (c == null) return false;
+            Collectible = c; Id = c.Id;
+            return true;
+        }
         public override string ToString() => StackSize + "x " + (Collectible?.Code?.ToString() ?? CodeForResolve);
     }
 }

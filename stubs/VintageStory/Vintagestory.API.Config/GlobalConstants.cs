@@ -18,6 +18,8 @@ namespace Vintagestory.API.Config
     {
         public const string DefaultDomain = "game";
         public const int ChunkSize = 32;
+        public const int ChunkSizeMinusOne = ChunkSize - 1;
+        public static string[] IgnoredStackAttributes = new string[] { "temperature" };
         public const float PhysicsFrameTime = 1 / 30f;
         public const int MaxWorldSizeXZ = 1024000000;
         public static string CurrentLangCode = "en";

@@ -50,6 +50,22 @@ namespace Vintagestory.API.Datastructures
                 default: return new StringAttribute(t?.ToString());
             }
         }
+        public bool IsTrue(string attributeKey) => token is Newtonsoft.Json.Linq.JObject o && o[attributeKey] is Newtonsoft.Json.Linq.JToken v && (v.Type == Newtonsoft.Json.Linq.JTokenType.Boolean ? (bool)v : v.Type == Newtonsoft.Json.Linq.JTokenType.String && (string)v == "true");
+        public JsonObject WithoutKeys(string[] keys)
+        {
+            if (token is not Newtonsoft.Json.Linq.JObject o) return new JsonObject(token?.DeepClone());
+            var copy = (Newtonsoft.Json.Linq.JObject)o.DeepClone();
+            foreach (var k in keys) copy.Remove(k);
+            return new JsonObject(copy);
+        }
+        public JsonObject MergeWith(JsonObject other, bool overwrite)
+        {
+            var merged = token is Newtonsoft.Json.Linq.JObject o ? (Newtonsoft.Json.Linq.JObject)o.DeepClone() : new Newtonsoft.Json.Linq.JObject();
+            if (other?.Token is Newtonsoft.Json.Linq.JObject add)
+                foreach (var p in add.Properties())
+                    if (overwrite || merged[p.Name] == null) merged[p.Name] = p.Value.DeepClone();
+            return new JsonObject(merged);
+        }
         public override string ToString() => token?.ToString();
     }
 }

@@ -30,6 +30,8 @@ namespace Vintagestory.API.Datastructures
         public void SetInt(string key, int value) => attributes[key] = new IntAttribute(value);
         public int GetInt(string key, int defaultValue = 0) => attributes.TryGetValue(key, out var a) ? a.GetValue() switch { int i => i, long l => (int)l, float f => (int)f, double d => (int)d, _ => defaultValue } : defaultValue;
         public int? TryGetInt(string key) => HasAttribute(key) ? GetInt(key) : null;
+        /// <summary>Reads any numeric, boolean or numeric-text attribute as an int.</summary>
+        public int GetAsInt(string key, int defaultValue = 0) => attributes.TryGetValue(key, out var a) ? a.GetValue() switch { int i => i, long l => (int)l, float f => (int)f, double d => (int)d, bool b => b ? 1 : 0, string s when int.TryParse(s, out int v) => v, _ => defaultValue } : defaultValue;
         public void SetLong(string key, long value) => attributes[key] = new LongAttribute(value);
         public long GetLong(string key, long defaultValue = 0) => attributes.TryGetValue(key, out var a) ? a.GetValue() switch { long l => l, int i => i, double d => (long)d, _ => defaultValue } : defaultValue;
         public long? TryGetLong(string key) => HasAttribute(key) ? GetLong(key) : null;
@@ -42,6 +44,8 @@ namespace Vintagestory.API.Datastructures
         public void SetBool(string key, bool value) => attributes[key] = new BoolAttribute(value);
         public bool GetBool(string key, bool defaultValue = false) => Get(key, defaultValue);
         public bool? TryGetBool(string key) => TryGet<bool>(key);
+        /// <summary>Reads a boolean, a non-zero number or the text "true" as true.</summary>
+        public bool GetAsBool(string key, bool defaultValue = false) => attributes.TryGetValue(key, out var a) ? a.GetValue() switch { bool b => b, int i => i != 0, long l => l != 0, string s => s == "true" || s == "1", _ => defaultValue } : defaultValue;
         public void SetString(string key, string value) => attributes[key] = new StringAttribute(value);
         public string GetString(string key, string defaultValue = null) => Get(key, defaultValue);
         public string GetAsString(string key, string defaultValue = null) => attributes.TryGetValue(key, out var a) ? a.GetValue()?.ToString() : defaultValue;
@@ -115,6 +119,7 @@ namespace Vintagestory.API.Datastructures
                     nameof(BoolAttribute) => new BoolAttribute((bool)v), nameof(StringAttribute) => new StringAttribute((string)v),
                     nameof(ByteArrayAttribute) => new ByteArrayAttribute(v.Type == Newtonsoft.Json.Linq.JTokenType.Null ? null : Convert.FromBase64String((string)v)),
                     nameof(StringArrayAttribute) => new StringArrayAttribute(v.ToObject<string[]>()),
+                    nameof(IntArrayAttribute) => new IntArrayAttribute(v.ToObject<int[]>()),
                     nameof(ItemstackAttribute) => new ItemstackAttribute(v.Type == Newtonsoft.Json.Linq.JTokenType.Null ? null : ItemStack.FromBytes(Convert.FromBase64String((string)v))),
                     _ => SubTree((Newtonsoft.Json.Linq.JObject)v)
                 };

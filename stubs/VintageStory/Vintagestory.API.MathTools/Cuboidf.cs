@@ -46,6 +46,12 @@ namespace Vintagestory.API.MathTools
             for (int i = 0; i < turns; i++) { (ax, az) = (az, -ax); (bx, bz) = (bz, -bx); }
             return new Cuboidf(Math.Min(ax, bx) + ox, Y1, Math.Min(az, bz) + oz, Math.Max(ax, bx) + ox, Y2, Math.Max(az, bz) + oz);
         }
+        public Cuboidf ClampTo(Vec3f min, Vec3f max)
+        {
+            X1 = Math.Clamp(X1, min.X, max.X); Y1 = Math.Clamp(Y1, min.Y, max.Y); Z1 = Math.Clamp(Z1, min.Z, max.Z);
+            X2 = Math.Clamp(X2, min.X, max.X); Y2 = Math.Clamp(Y2, min.Y, max.Y); Z2 = Math.Clamp(Z2, min.Z, max.Z);
+            return this;
+        }
         public bool Equals(Cuboidf o) => o is not null && X1 == o.X1 && Y1 == o.Y1 && Z1 == o.Z1 && X2 == o.X2 && Y2 == o.Y2 && Z2 == o.Z2;
         public override bool Equals(object obj) => obj is Cuboidf c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(X1, Y1, Z1, X2, Y2, Z2);

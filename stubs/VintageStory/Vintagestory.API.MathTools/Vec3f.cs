@@ -44,6 +44,12 @@ namespace Vintagestory.API.MathTools
         public Vec3d ToVec3d() => new Vec3d(X, Y, Z);
         public float[] ToArray() => new[] { X, Y, Z };
         public float this[int i] { get => i == 0 ? X : i == 1 ? Y : Z; set { if (i == 0) X = value; else if (i == 1) Y = value; else Z = value; } }
+        /// <summary>Turned about the Y axis through the origin; 90 degrees takes +X to -Z.</summary>
+        public Vec3f RotatedCopy(float degY)
+        {
+            double rad = degY * Math.PI / 180.0, c = Math.Cos(rad), s = Math.Sin(rad);
+            return new Vec3f((float)(X * c + Z * s), Y, (float)(-X * s + Z * c));
+        }
         public static Vec3f operator +(Vec3f a, Vec3f b) => new Vec3f(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vec3f operator -(Vec3f a, Vec3f b) => new Vec3f(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vec3f operator -(Vec3f a) => new Vec3f(-a.X, -a.Y, -a.Z);

@@ -1,0 +1,27 @@
+// Stand-in of the game's type Vintagestory.API.Client.WorldInteraction: a help entry shown for a held item or block.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Client
+{
+    public class WorldInteraction
+    {
+        public string ActionLangCode;
+        public string HotKeyCode;
+        public string[] HotKeyCodes;
+        public EnumMouseButton MouseButton;
+        public ItemStack[] Itemstacks;
+        public bool RequireFreeHand;
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in of the game's type Vintagestory.API.Common.EnumDrawType: how a block is drawn.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public enum EnumDrawType { BlockLayer_1, BlockLayer_2, BlockLayer_3, BlockLayer_4, BlockLayer_5, BlockLayer_6, BlockLayer_7, JSONAndWater, JSONAndSnowLayer, CrossAndSnowlayer, CrossAndSnowlayer_2, CrossAndSnowlayer_3, CrossAndSnowlayer_4, JSON, Empty, Cube, Cross, Transparent, Liquid, TopSoil, CrossAndSnowLayer, SurfaceLayer }
+}

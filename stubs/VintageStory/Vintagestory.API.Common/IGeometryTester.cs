@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.API.Common.IGeometryTester: the tesselator's view of neighbouring blocks.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public interface IGeometryTester
+    {
+        BlockEntity GetCurrentBlockEntityOnSide(BlockFacing side);
+        BlockEntity GetCurrentBlockEntityOnSide(Vec3iAndFacingFlags vec);
+    }
+}

@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.API.MathTools.ColorUtil: colour packing helpers.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.MathTools
+{
+    public static class ColorUtil
+    {
+        public const int WhiteArgb = -1;
+        public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (b << 16) | (g << 8) | r;
+    }
+}

@@ -1,0 +1,75 @@
+// Stand-in of the game's type Vintagestory.API.MathTools.Mat4f: 4x4 column-major float matrix operations.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.MathTools
+{
+    public static class Mat4f
+    {
+        public static float[] Create() { var m = new float[16]; Identity(m); return m; }
+        public static float[] Identity(float[] output)
+        {
+            Array.Clear(output, 0, 16);
+            output[0] = output[5] = output[10] = output[15] = 1;
+            return output;
+        }
+        public static float[] Multiply(float[] output, float[] a, float[] b)
+        {
+            var r = new float[16];
+            for (int col = 0; col < 4; col++)
+                for (int row = 0; row < 4; row++)
+                {
+                    float s = 0;
+                    for (int k = 0; k < 4; k++) s += a[k * 4 + row] * b[col * 4 + k];
+                    r[col * 4 + row] = s;
+                }
+            Array.Copy(r, output, 16);
+            return output;
+        }
+        public static float[] Translate(float[] output, float[] input, float x, float y, float z)
+        {
+            var t = Create(); t[12] = x; t[13] = y; t[14] = z;
+            return Multiply(output, input, t);
+        }
+        public static float[] Scale(float[] output, float[] input, float[] v)
+        {
+            var s = Create(); s[0] = v[0]; s[5] = v[1]; s[10] = v[2];
+            return Multiply(output, input, s);
+        }
+        public static float[] RotateX(float[] output, float[] input, float rad)
+        {
+            var r = Create(); float c = (float)Math.Cos(rad), s = (float)Math.Sin(rad);
+            r[5] = c; r[6] = s; r[9] = -s; r[10] = c;
+            return Multiply(output, input, r);
+        }
+        public static float[] RotateY(float[] output, float[] input, float rad)
+        {
+            var r = Create(); float c = (float)Math.Cos(rad), s = (float)Math.Sin(rad);
+            r[0] = c; r[2] = -s; r[8] = s; r[10] = c;
+            return Multiply(output, input, r);
+        }
+        public static float[] RotateZ(float[] output, float[] input, float rad)
+        {
+            var r = Create(); float c = (float)Math.Cos(rad), s = (float)Math.Sin(rad);
+            r[0] = c; r[1] = s; r[4] = -s; r[5] = c;
+            return Multiply(output, input, r);
+        }
+        public static float[] MulWithVec4(float[] m, float[] v)
+        {
+            var r = new float[4];
+            for (int row = 0; row < 4; row++) r[row] = m[row] * v[0] + m[4 + row] * v[1] + m[8 + row] * v[2] + m[12 + row] * v[3];
+            return r;
+        }
+    }
+}

@@ -1,0 +1,37 @@
+// Stand-in of the game's type Vintagestory.API.Util.ArrayExtensions: array helpers.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Util
+{
+    public static class ArrayExtensions
+    {
+        public static T[] Append<T>(this T[] array, T value)
+        {
+            var result = new T[(array?.Length ?? 0) + 1];
+            array?.CopyTo(result, 0);
+            result[result.Length - 1] = value;
+            return result;
+        }
+        public static T[] Append<T>(this T[] array, params T[] values)
+        {
+            if (array == null) return values ?? Array.Empty<T>();
+            if (values == null) return array;
+            var result = new T[array.Length + values.Length];
+            array.CopyTo(result, 0);
+            values.CopyTo(result, array.Length);
+            return result;
+        }
+    }
+}

@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.API.Util.StringUtil: string helpers.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Util
+{
+    public static class StringUtil
+    {
+        public static int ToInt(this string text, int defaultValue = 0) => int.TryParse(text, out int v) ? v : defaultValue;
+        public static bool StartsWithFast(this string text, string value) => text != null && text.StartsWith(value, StringComparison.Ordinal);
+    }
+}

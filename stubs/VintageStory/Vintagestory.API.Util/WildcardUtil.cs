@@ -1,0 +1,34 @@
+// Stand-in of the game's type Vintagestory.API.Util.WildcardUtil: code matching with * wildcards and @regex codes.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Util
+{
+    public static class WildcardUtil
+    {
+        public static bool Match(AssetLocation pattern, AssetLocation code)
+        {
+            if (pattern == null || code == null) return false;
+            if (pattern.Domain != code.Domain) return false;
+            return Match(pattern.Path, code.Path);
+        }
+        public static bool Match(string pattern, string text)
+        {
+            if (pattern == null || text == null) return false;
+            if (pattern.StartsWith("@")) return System.Text.RegularExpressions.Regex.IsMatch(text, "^" + pattern.Substring(1) + "$");
+            if (!pattern.Contains('*')) return string.Equals(pattern, text, StringComparison.InvariantCultureIgnoreCase);
+            return System.Text.RegularExpressions.Regex.IsMatch(text, "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*") + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        }
+    }
+}
