@@ -21,5 +21,6 @@ namespace Vintagestory.API.Client
         int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int rain, int temp, bool flipRb = true) => color;
         Dictionary<long, Entity> LoadedEntitiesClient => LoadedEntities;
         int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int posX, int posY, int posZ, bool flipRb = true) => color;
+        int ApplyColorMapOnRgba(ColorMap climateMap, ColorMap seasonMap, int color, int posX, int posY, int posZ, bool flipRb = false, bool frompremul = false) => color;
     }
 }

@@ -25,6 +25,8 @@ namespace Vintagestory.API.Client
         float[] CurrentProjectionMatrix => Mat4f.Create();
         void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
         IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => new Vintagestory.Client.NoObf.StandardShaderProgram();
+        void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
+        void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50) { }
         void RenderMultiTextureMesh(MultiTextureMeshRef meshRef, string textureSampleName = "tex", int textureNumber = 0) { }
     }
 }

@@ -30,5 +30,7 @@ namespace Vintagestory.API.Common
             if (tool != null && ByTool != null && ByTool.TryGetValue(tool.Value, out var s)) return s;
             return Break.Location == null ? null : Break;
         }
+        public AssetLocation Walk, Inside, Break, Place, Hit, Ambient;
+        public BlockSounds Clone() => (BlockSounds)MemberwiseClone();
     }
 }

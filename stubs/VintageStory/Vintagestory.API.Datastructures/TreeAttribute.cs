@@ -48,7 +48,6 @@ namespace Vintagestory.API.Datastructures
         public bool GetAsBool(string key, bool defaultValue = false) => attributes.TryGetValue(key, out var a) ? a.GetValue() switch { bool b => b, int i => i != 0, long l => l != 0, string s => s == "true" || s == "1", _ => defaultValue } : defaultValue;
         public void SetString(string key, string value) => attributes[key] = new StringAttribute(value);
         public string GetString(string key, string defaultValue = null) => Get(key, defaultValue);
-        public string GetAsString(string key, string defaultValue = null) => attributes.TryGetValue(key, out var a) ? a.GetValue()?.ToString() : defaultValue;
         public void SetBytes(string key, byte[] value) => attributes[key] = new ByteArrayAttribute(value);
         public byte[] GetBytes(string key, byte[] defaultValue = null) => Get(key, defaultValue);
         public void SetStringArray(string key, string[] value) => attributes[key] = new StringArrayAttribute(value);

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.MathTools.Vec4f: a four-component float vector.
+// Stand-in of the game's type Vintagestory.API.MathTools.Vec4f: a 4D float vector (used as a colour tint).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,5 +28,6 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is Vec4f v && v.X == X && v.Y == Y && v.Z == Z && v.W == W;
         public override int GetHashCode() => HashCode.Combine(X, Y, Z, W);
         public override string ToString() => $"x={X}, y={Y}, z={Z}, w={W}";
+        public Vec4f Set(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; return this; }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Util.WildcardUtil: code matching with * wildcards and @regex codes.
+// Stand-in of the game's type Vintagestory.API.Util.WildcardUtil: wildcard matching of codes: '*' matches any run, a leading '@' makes the rest a regex.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,6 +30,12 @@ namespace Vintagestory.API.Util
             if (pattern.StartsWith("@")) return System.Text.RegularExpressions.Regex.IsMatch(text, "^" + pattern.Substring(1) + "$");
             if (!pattern.Contains('*')) return string.Equals(pattern, text, StringComparison.InvariantCultureIgnoreCase);
             return System.Text.RegularExpressions.Regex.IsMatch(text, "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*") + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        public static bool Match(string needle, string haystack)
+        {
+            if (needle == null || haystack == null) return false;
+            string pattern = needle.StartsWith("@") ? needle.Substring(1)
+                : System.Text.RegularExpressions.Regex.Escape(needle).Replace("\\*", ".*");
+            return System.Text.RegularExpressions.Regex.IsMatch(haystack, "^" + pattern + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
     }
 }

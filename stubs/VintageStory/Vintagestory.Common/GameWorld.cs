@@ -28,6 +28,7 @@ namespace Vintagestory.Common
         public List<EntityProperties> EntityTypes { get; } = new List<EntityProperties>();
         public List<CollectibleObject> Collectibles => Blocks.Cast<CollectibleObject>().Concat(Items.Where(i => i != null)).ToList();
         public ITreeAttribute Config { get; } = new TreeAttribute();
+        public List<GridRecipe> GridRecipes { get; } = new List<GridRecipe>();
         public Random Rand { get; } = new Random(1);
         public long ElapsedMilliseconds => SharedClock;
         public IGameCalendar Calendar { get; } = new GameCalendar(() => SharedClock);
@@ -161,7 +162,7 @@ namespace Vintagestory.Common
                 && !(claim.PermittedPlayerUids.TryGetValue(player.PlayerUID, out var f) && (f & accessFlag) != 0)
                 && !(accessFlag == EnumBlockAccessFlags.Use && claim.AllowUseEveryone))
             { resp = EnumWorldAccessResponse.LandClaimed; claimant = claim.LastKnownOwnerName; }
-            return Events.TriggerTestBlockAccess(player, new BlockSelection { Position = pos }, (EnumBlockAccessType)(int)accessFlag, ref claimant, claim, resp);
+            return Events.TriggerTestBlockAccess(player, new BlockSelection { Position = pos }, accessFlag, ref claimant, claim, resp);
         }
         public LandClaim[] Get(BlockPos pos) => All.Where(c => c.PositionInside(pos)).ToArray();
         public void Add(LandClaim claim) => All.Add(claim);
