@@ -272,6 +272,10 @@ namespace GameHost
                 case "break": Break(new BlockPos(I(1), I(2), I(3))); break;
                 case "use": Use(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? float.Parse(w[4], System.Globalization.CultureInfo.InvariantCulture) : 0); break;
                 case "hold": Hold(w[1], w.Length > 2 ? I(2) : 1); break;
+                case "offhand": Offhand(w[1], w.Length > 2 ? I(2) : 1); break;
+                case "keys": Keys(w.Skip(1).ToArray()); break;
+                case "toolmode": ToolMode(w.Length > 1 ? I(1) : -1); break;
+                case "look": Look(new BlockPos(I(1), I(2), I(3))); break;
                 case "spawn": Spawn(w[1], new Vec3d(I(2), I(3), I(4))); break;
                 case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact); break;
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Attack); break;
@@ -381,6 +385,52 @@ namespace GameHost
             if (c == null) { Print("[host] no item or block " + code); return; }
             Player.InventoryManager.ActiveHotbarSlot.Itemstack = new ItemStack(c, quantity);
             Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
+        }
+
+        /// <summary>What the player sees when looking at a block: its code, name and info text as the client shows them.</summary>
+        public void Look(BlockPos pos)
+        {
+            var block = Client.GetBlock(pos);
+            string info = block.GetPlacedBlockInfo(Client, pos, ClientPlayer);
+            Print("[block] " + block.Code + " \"" + block.GetPlacedBlockName(Client, pos) + "\"" + (string.IsNullOrEmpty(info) ? "" : " " + info.Trim()));
+        }
+
+        /// <summary>Puts a stack in the player's off hand.</summary>
+        public void Offhand(string code, int quantity)
+        {
+            CollectibleObject c = (CollectibleObject)Server.GetItem(Code(code)) ?? Server.GetBlock(Code(code));
+            if (c == null) { Print("[host] no item or block " + code); return; }
+            Player.InventoryManager.OffhandHotbarSlot.Itemstack = new ItemStack(c, quantity);
+            Player.InventoryManager.OffhandHotbarSlot.MarkDirty();
+        }
+
+        /// <summary>Holds the named modifier keys (ctrl, shift) down on both sides until the next "keys" line; "keys" alone lets go.</summary>
+        public void Keys(params string[] keys)
+        {
+            foreach (var e in new EntityPlayer[] { Player.Entity, ClientPlayer.Entity })
+            {
+                if (e == null) continue;
+                e.Controls.CtrlKey = keys.Contains("ctrl");
+                e.Controls.ShiftKey = e.Controls.Sneak = keys.Contains("shift");
+            }
+        }
+
+        /// <summary>Lists the held item's tool modes as the client offers them, or picks one (the client's choice, applied on the server).</summary>
+        public void ToolMode(int mode)
+        {
+            SyncInventory();
+            var cslot = ClientPlayer.InventoryManager.ActiveHotbarSlot;
+            var sel = ClientPlayer.CurrentBlockSelection;
+            var modes = cslot.Itemstack?.Collectible.GetToolModes(cslot, ClientPlayer, sel);
+            if (mode < 0)
+            {
+                Print("[toolmodes] " + (modes == null ? "none" : string.Join(" | ", modes.Select((m, i) => i + ":" + m.Name))));
+                return;
+            }
+            var sslot = Player.InventoryManager.ActiveHotbarSlot;
+            sslot.Itemstack?.Collectible.SetToolMode(sslot, Player, Player.CurrentBlockSelection, mode);
+            sslot.MarkDirty();
+            Print("[toolmode] " + (sslot.Itemstack?.Collectible.GetToolMode(sslot, Player, Player.CurrentBlockSelection) ?? 0));
         }
 
         public Entity Spawn(string code, Vec3d pos)

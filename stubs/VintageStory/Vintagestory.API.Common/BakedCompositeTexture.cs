@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Common.BakedCompositeTexture: a composite texture after baking.
 // Stand-in of the game's type Vintagestory.API.Common.BakedCompositeTexture: a texture after loading.
 using System;
 using System.Collections.Generic;

@@ -118,9 +118,7 @@ namespace Vintagestory.API.Common
         public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
         public virtual Cuboidf GetParticleBreakBox(IBlockAccessor blockAccess, BlockPos pos, BlockFacing facing) => GetSelectionBoxes(blockAccess, pos)?.FirstOrDefault();
         public virtual string GetPlacedBlockName(IWorldAccessor world, BlockPos pos) => GetHeldItemName(new ItemStack(this));
-        public BlockSounds Sounds;
-        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
-        public EnumDrawType DrawType = EnumDrawType.Cube;
+        public BlockSounds Sounds = new BlockSounds();
         public bool RainPermeable;
         public int MaterialDensity = 9999;
         public bool PlacedPriorityInteract;
@@ -130,9 +128,7 @@ namespace Vintagestory.API.Common
         public virtual bool CanCreatureSpawnOn(IBlockAccessor blockAccessor, BlockPos pos, EntityProperties type, BaseSpawnConditions sc) => true;
         public virtual bool SideIsSolid(BlockPos pos, int faceIndex) => SideIsSolid(api.World.BlockAccessor, pos, faceIndex);
         public virtual bool SideIsSolid(IBlockAccessor blockAccessor, BlockPos pos, int faceIndex) => BlockId != 0;
-        public virtual void OnServerGameTick(IWorldAccessor world, BlockPos pos, object extra = null) { }
         public virtual bool ShouldReceiveServerGameTicks(IWorldAccessor world, BlockPos pos, Random offThreadRandom, out object extra) { extra = null; return false; }
-        public virtual Block GetSnowCoveredVariant(BlockPos pos, float snowLevel) => this;
         public virtual float GetSnowLevel(BlockPos pos) => 0;
         public virtual bool AllowSnowCoverage(IWorldAccessor world, BlockPos blockPos) => true;
         public virtual bool CanAcceptFallOnto(IWorldAccessor world, BlockPos pos, Block fallingBlock, TreeAttribute blockEntityAttributes) => false;
@@ -154,7 +150,6 @@ namespace Vintagestory.API.Common
         public virtual void GetDecal(IWorldAccessor world, BlockPos pos, ITexPositionSource decalTexSource, ref MeshData decalModelData, ref MeshData blockModelData) { }
         public virtual int GetColorWithoutTint(ICoreClientAPI capi, BlockPos pos) => 0;
         public virtual int GetColor(ICoreClientAPI capi, BlockPos pos) => GetColorWithoutTint(capi, pos);
-        public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
         public virtual void SpawnBlockBrokenParticles(BlockPos pos, IPlayer plr = null) { }
     }
 }

@@ -23,6 +23,7 @@ namespace Vintagestory.API.Common
         public SoundAttributes Place;
         public SoundAttributes Hit;
         public SoundAttributes Ambient;
+        public BlockSounds Clone() => (BlockSounds)MemberwiseClone();
         public Dictionary<EnumTool, SoundAttributes> ByTool;
         public virtual SoundAttributes? GetBreakSound(IPlayer player)
         {
@@ -30,7 +31,5 @@ namespace Vintagestory.API.Common
             if (tool != null && ByTool != null && ByTool.TryGetValue(tool.Value, out var s)) return s;
             return Break.Location == null ? null : Break;
         }
-        public AssetLocation Walk, Inside, Break, Place, Hit, Ambient;
-        public BlockSounds Clone() => (BlockSounds)MemberwiseClone();
     }
 }

@@ -32,7 +32,6 @@ namespace Vintagestory.API.Common
         public bool HasBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => GetCollectibleBehavior<T>(withInheritance) != null;
         public virtual void OnLoaded(ICoreAPI api) { this.api = api; foreach (var b in CollectibleBehaviors) b.OnLoaded(api); }
         public virtual void OnUnloaded(ICoreAPI api) { foreach (var b in CollectibleBehaviors) b.OnUnloaded(api); }
-        public virtual void OnUnloaded(ICoreAPI api) { }
         /// <summary>True when thisStack is the same collectible as otherStack with the same attributes.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual bool Satisfies(ItemStack thisStack, ItemStack otherStack)

@@ -24,9 +24,6 @@ namespace Vintagestory.API.Common
         public CompositeTexture(AssetLocation @base) { Base = @base; }
         public CompositeTexture Clone() => (CompositeTexture)MemberwiseClone();
         public BlendedOverlayTexture[] BlendedOverlays;
-        public CompositeTexture[] Alternates;
-        public CompositeTexture[] Tiles;
-        public BakedCompositeTexture Baked;
         /// <summary>Bakes the texture: its base and each alternate become one baked variant.</summary>
         public void Bake(IAssetManager assets)
         {

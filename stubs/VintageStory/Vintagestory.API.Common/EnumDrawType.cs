@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Common.EnumDrawType: how a block is drawn.
 // Stand-in of the game's type Vintagestory.API.Common.EnumDrawType: a plain stand-in written from the parts' calls.
 using System;
 using System.Collections.Generic;
@@ -16,6 +15,5 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumDrawType { BlockLayer_1, BlockLayer_2, BlockLayer_3, BlockLayer_4, BlockLayer_5, BlockLayer_6, BlockLayer_7, JSONAndWater, JSONAndSnowLayer, CrossAndSnowlayer, CrossAndSnowlayer_2, CrossAndSnowlayer_3, CrossAndSnowlayer_4, JSON, Empty, Cube, Cross, Transparent, Liquid, TopSoil, CrossAndSnowLayer, SurfaceLayer }
     public enum EnumDrawType { BlockLayer_1, BlockLayer_2, BlockLayer_3, BlockLayer_4, BlockLayer_5, BlockLayer_6, BlockLayer_7, JSONAndWater, JSONAndSnowLayer, TopSoil, Crossed, Transparent, Liquid, SurfaceLayer, JSON, Empty, Cube, CrossAndSnowlayer, CrossAndSnowlayer_2, CrossAndSnowlayer_3, CrossAndSnowlayer_4, SurfaceLayer_2 }
 }

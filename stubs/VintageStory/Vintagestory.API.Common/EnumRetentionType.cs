@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Common.EnumRetentionType: kinds of retention (heat, sound).
 // Stand-in of the game's type Vintagestory.API.Common.EnumRetentionType: what a block face retains (heat, sound).
 using System;
 using System.Collections.Generic;

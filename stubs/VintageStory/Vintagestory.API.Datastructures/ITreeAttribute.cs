@@ -23,11 +23,11 @@ namespace Vintagestory.API.Datastructures
         bool HasAttribute(string key);
         bool TryGetAttribute(string key, out IAttribute value);
         void RemoveAttribute(string key);
-        void SetInt(string key, int value); int GetInt(string key, int defaultValue = 0); int GetAsInt(string key, int defaultValue = 0) => this[key]?.GetValue() switch { int i => i, long l => (int)l, float f => (int)f, double d => (int)d, bool b => b ? 1 : 0, string t when int.TryParse(t, out int v) => v, _ => defaultValue }; int? TryGetInt(string key);
+        void SetInt(string key, int value); int GetInt(string key, int defaultValue = 0); int? TryGetInt(string key);
         void SetLong(string key, long value); long GetLong(string key, long defaultValue = 0); long? TryGetLong(string key);
         void SetFloat(string key, float value); float GetFloat(string key, float defaultValue = 0); float? TryGetFloat(string key);
         void SetDouble(string key, double value); double GetDouble(string key, double defaultValue = 0); double? TryGetDouble(string key);
-        void SetBool(string key, bool value); bool GetBool(string key, bool defaultValue = false); bool GetAsBool(string key, bool defaultValue = false) => this[key]?.GetValue() switch { bool b => b, int i => i != 0, long l => l != 0, string t => t == "true" || t == "1", _ => defaultValue }; bool? TryGetBool(string key);
+        void SetBool(string key, bool value); bool GetBool(string key, bool defaultValue = false); bool? TryGetBool(string key);
         void SetString(string key, string value); string GetString(string key, string defaultValue = null);
         void SetBytes(string key, byte[] value); byte[] GetBytes(string key, byte[] defaultValue = null);
         void SetStringArray(string key, string[] value); string[] GetStringArray(string key, string[] defaultValue = null);

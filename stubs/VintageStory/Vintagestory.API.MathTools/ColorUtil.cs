@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.MathTools.ColorUtil: colour packing helpers.
 // Stand-in of the game's type Vintagestory.API.MathTools.ColorUtil: packs and unpacks int colours.
 using System;
 using System.Collections.Generic;
@@ -18,8 +17,6 @@ namespace Vintagestory.API.MathTools
 {
     public static class ColorUtil
     {
-        public const int WhiteArgb = -1;
-        public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (b << 16) | (g << 8) | r;
         public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (b << 16) | (g << 8) | r;
         public static int ColorR(int color) => color & 0xff;
         public static int ColorG(int color) => (color >> 8) & 0xff;

@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Util.WildcardUtil: code matching with * wildcards and @regex codes.
 // Stand-in of the game's type Vintagestory.API.Util.WildcardUtil: wildcard matching of codes: '*' matches any run, a leading '@' makes the rest a regex.
 using System;
 using System.Collections.Generic;
@@ -18,18 +17,13 @@ namespace Vintagestory.API.Util
 {
     public static class WildcardUtil
     {
+        /// <summary>Same domain, and the path matches the pattern's path.</summary>
         public static bool Match(AssetLocation pattern, AssetLocation code)
         {
             if (pattern == null || code == null) return false;
             if (pattern.Domain != code.Domain) return false;
             return Match(pattern.Path, code.Path);
         }
-        public static bool Match(string pattern, string text)
-        {
-            if (pattern == null || text == null) return false;
-            if (pattern.StartsWith("@")) return System.Text.RegularExpressions.Regex.IsMatch(text, "^" + pattern.Substring(1) + "$");
-            if (!pattern.Contains('*')) return string.Equals(pattern, text, StringComparison.InvariantCultureIgnoreCase);
-            return System.Text.RegularExpressions.Regex.IsMatch(text, "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*") + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         public static bool Match(string needle, string haystack)
         {
             if (needle == null || haystack == null) return false;

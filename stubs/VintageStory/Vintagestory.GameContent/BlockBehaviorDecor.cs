@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockBehaviorDecor: the game's decor block behaviour.
 // Stand-in of the game's type Vintagestory.GameContent.BlockBehaviorDecor: the behaviour of a decor block.
 using System;
 using System.Collections.Generic;

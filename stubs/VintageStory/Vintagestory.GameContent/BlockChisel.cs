@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockChisel: the game's chiselled block.
 // Stand-in of the game's type Vintagestory.GameContent.BlockChisel: the chiselled block as placed with a chisel.
 using System;
 using System.Collections.Generic;
@@ -16,7 +15,6 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.GameContent
 {
-    public class BlockChisel : Block
     public class BlockChisel : BlockMicroBlock
     {
     }

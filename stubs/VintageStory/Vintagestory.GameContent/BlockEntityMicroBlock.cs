@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.GameContent.BlockEntityMicroBlock: the game's micro block entity: a 16x16x16 voxel shape of up to 255 materials.
-// Stand-in of the game's type Vintagestory.GameContent.BlockEntityMicroBlock: the entity of a chiselled block: its materials.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -189,8 +188,5 @@ namespace Vintagestory.GameContent
             }
             tree["cuboids"] = new IntArrayAttribute(cuboids);
         }
-    public class BlockEntityMicroBlock : BlockEntity
-    {
-        public int[] BlockIds = Array.Empty<int>();
     }
 }
