@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.ItemFirewood: the game's firewood item.
+// Stand-in of the game's type Vintagestory.GameContent.ItemFirewood: the game's firewood item: sneak-using it on a block stacks a firewood pile next to it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,19 @@ namespace Vintagestory.GameContent
 {
     public class ItemFirewood : Item
     {
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
+        {
+            if (blockSel != null && byEntity?.World != null && byEntity.Controls.ShiftKey && byEntity.World.GetBlock(new AssetLocation("game:firewoodpile")) is Block pile)
+            {
+                var pos = blockSel.Position.AddCopy(blockSel.Face);
+                if (byEntity.World.BlockAccessor.GetBlock(pos).BlockId == 0)
+                {
+                    byEntity.World.BlockAccessor.SetBlock(pile.BlockId, pos);
+                    handling = EnumHandHandling.PreventDefault;
+                    return;
+                }
+            }
+            base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
+        }
     }
 }

@@ -1,0 +1,439 @@
+using System.Linq;
+using System.Reflection;
+using GameHost;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
+using VSRoofing;
+using Xunit;
+
+namespace Games.Tests
+{
+    public class Part010_VSRoofingTests
+    {
+        static readonly BlockPos At = new BlockPos(0, 101, 0);
+
+        static IAutoRoofEntity S(Host h, BlockPos pos = null) => h.Server.GetBlockEntity(pos ?? At) as IAutoRoofEntity;
+        static IAutoRoofEntity C(Host h, BlockPos pos = null) => h.Client.GetBlockEntity(pos ?? At) as IAutoRoofEntity;
+
+        /// <summary>A host with a frame placed on a rock at 0 100 0 (so at 0 101 0), frame item in hand, hammer in the off hand.</summary>
+        static Host WithFrame(params string[] before)
+        {
+            var h = Hosts.Start();
+            h.Execute("place game:rock-granite 0 100 0");
+            h.Execute("hold vsroofing:roofframe-oak 8");
+            h.Execute("offhand game:hammer-iron");
+            foreach (var line in before) h.Execute(line);
+            h.Execute("use 0 100 0");
+            return h;
+        }
+
+        static Host WithThatch()
+        {
+            var h = WithFrame();
+            h.Execute("hold game:drygrass 10");
+            h.Execute("keys shift");
+            h.Execute("use 0 101 0");
+            h.Execute("keys");
+            return h;
+        }
+
+        static Host WithFill(string fill = "game:rock-granite")
+        {
+            var h = WithFrame();
+            h.Execute("hold " + fill + " 4");
+            h.Execute("keys ctrl");
+            h.Execute("use 0 101 0");
+            h.Execute("keys");
+            return h;
+        }
+
+        // ---- one test a job ----
+
+        [Fact]
+        public void FrameToolPlacesAFrameAboveTheClickedBlock()
+        {
+            var h = WithFrame();
+            Assert.IsType<RoofBlock>(h.Server.GetBlock(At));
+            Assert.Equal("wood", S(h).FrameVariant);
+            Assert.Equal("wood", C(h).FrameVariant);
+            Assert.Equal(7, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("\"Wooden Frame\" Standard roof", h.Execute("look 0 101 0"));
+        }
+
+        [Fact]
+        public void ToolModesListAndChooseTheRoofPiece()
+        {
+            var h = Hosts.Start();
+            h.Execute("hold vsroofing:roofframe-oak 8");
+            Assert.Contains("[toolmodes] none", h.Execute("toolmode"));
+            h.Execute("offhand game:hammer-iron");
+            Assert.Contains("5:Eave, left", h.Execute("toolmode"));
+
+            var w = WithFrame("toolmode 5");
+            Assert.Equal(AutoRoofType.Eave, S(w).RoofType);
+            Assert.Equal(EaveVariant.Left, S(w).SideEaveVariant);
+            Assert.Contains("Eave, left", w.Execute("look 0 101 0"));
+        }
+
+        [Fact]
+        public void ShiftWithARoofMaterialAddsALayerAndBreakingTakesItOff()
+        {
+            var h = WithThatch();
+            Assert.Equal("thatch", S(h).RoofVariant);
+            Assert.Equal("thatch", C(h).RoofVariant);
+            Assert.Equal(8, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+
+            h.Execute("break 0 101 0");
+            Assert.Equal("None", S(h).RoofVariant);
+            Assert.IsType<RoofBlock>(h.Server.GetBlock(At));
+            Assert.Contains(h.Server.LoadedEntities.Values.OfType<EntityItem>(), e => e.Itemstack.Collectible.Code.Path == "drygrass" && e.Itemstack.StackSize == 2);
+        }
+
+        [Fact]
+        public void HammerLocksAndUnlocksTheRoof()
+        {
+            var h = WithFrame();
+            h.Execute("hold game:hammer-iron");
+            h.Execute("use 0 101 0");
+            Assert.True(S(h).HardLocked);
+            Assert.Contains("(locked)", h.Execute("look 0 101 0"));
+            h.Execute("use 0 101 0");
+            Assert.False(S(h).HardLocked);
+        }
+
+        [Fact]
+        public void SawHidesTheTargetedBeamAndSneakingBringsThemBack()
+        {
+            var h = WithFrame();
+            h.Execute("hold game:saw-iron");
+            var sel = new BlockSelection { Position = At.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0.5, 0) };
+            Assert.True(h.Server.GetBlock(At).OnBlockInteractStart(h.Server, h.Player, sel));
+            Assert.Single(S(h).HiddenBeams);
+
+            h.Execute("keys shift");
+            h.Execute("use 0 101 0");
+            Assert.Empty(S(h).HiddenBeams);
+        }
+
+        [Fact]
+        public void ShovelClearsSnowFromTheRoof()
+        {
+            var h = WithFrame();
+            var roof = (RoofBlock)h.Server.GetBlock(At);
+            roof.PerformSnowLevelUpdate(h.Server, At, null, 2.5f);
+            Assert.Equal(2, S(h).SnowCovered);
+            Assert.Equal(2f, roof.GetSnowLevel(At));
+
+            h.Execute("hold game:shovel-iron");
+            h.Execute("use 0 101 0");
+            Assert.Equal(0, S(h).SnowCovered);
+        }
+
+        [Fact]
+        public void CtrlWithABlockFillsTheRoofAndCtrlBreakTakesTheFillOut()
+        {
+            var h = WithFill();
+            var chiseled = Assert.IsType<AutoRoofEntityChiseled>(h.Server.GetBlockEntity(At));
+            Assert.NotEmpty(chiseled.VoxelCuboids);
+            Assert.Equal(new[] { h.Server.GetBlock(new AssetLocation("game:rock-granite")).BlockId }, chiseled.BlockIds);
+            Assert.Equal("wood", chiseled.RoofData.FrameVariant);
+            Assert.IsType<AutoRoofEntityChiseled>(h.Client.GetBlockEntity(At));
+
+            h.Execute("keys ctrl");
+            h.Execute("break 0 101 0");
+            Assert.IsType<AutoRoofEntity>(h.Server.GetBlockEntity(At));
+            Assert.Equal("wood", S(h).FrameVariant);
+        }
+
+        [Fact]
+        public void WrenchTurnsTheFillMaterial()
+        {
+            var h = WithFill("game:log-oak-ud");
+            h.Execute("hold game:wrench-iron");
+            h.Execute("use 0 101 0");
+            var chiseled = (AutoRoofEntityChiseled)h.Server.GetBlockEntity(At);
+            Assert.Equal("log-oak-ns", h.Server.GetBlock(chiseled.BlockIds[0]).Code.Path);
+        }
+
+        [Fact]
+        public void CtrlWithAWattleFenceFillsWithWattleAndDaubUpgradesIt()
+        {
+            var h = WithFrame();
+            h.Player.InventoryManagerNative.Backpack[0].Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("game:daubraw-red")), 8);
+            h.Execute("hold game:wattle-empty 2");
+            h.Execute("keys ctrl");
+            h.Execute("use 0 101 0");
+            h.Execute("keys");
+            var chiseled = Assert.IsType<AutoRoofEntityChiseled>(h.Server.GetBlockEntity(At));
+            Assert.Equal("daub-red-wattle", h.Server.GetBlock(chiseled.BlockIds[0]).Code.Path);
+            Assert.Equal(2, h.Player.InventoryManagerNative.Backpack[0].StackSize);
+
+            h.Execute("hold game:daubraw-red 1");
+            h.Execute("use 0 101 0");
+            Assert.Equal("daub-red-cracked", h.Server.GetBlock(chiseled.BlockIds[0]).Code.Path);
+        }
+
+        [Fact]
+        public void PlantGoesOnASodRoofOnly()
+        {
+            var h = WithFrame();
+            h.Execute("hold game:flower-catmint 2");
+            h.Execute("use 0 101 0");
+            Assert.Null(S(h).Plant);
+
+            h.Execute("hold game:soil-medium 2");
+            h.Execute("keys shift");
+            h.Execute("use 0 101 0");
+            h.Execute("keys");
+            Assert.Equal("sod", S(h).RoofVariant);
+            h.Execute("hold game:flower-catmint 2");
+            h.Execute("use 0 101 0");
+            Assert.Equal("flower-catmint", S(h).Plant.Collectible.Code.Path);
+        }
+
+        [Fact]
+        public void ChiselEditSentByTheClientChangesTheServerVoxels()
+        {
+            var h = WithFill();
+            h.Execute("hold game:chisel-iron");
+            var server = (AutoRoofEntityChiseled)h.Server.GetBlockEntity(At);
+            int before = server.VoxelCuboids.Count;
+
+            var chisel = h.Client.GetItem(new AssetLocation("game:chisel-iron")).GetBehavior<CollectibleBehaviorRoofChisel>();
+            var client = (AutoRoofEntityChiseled)h.Client.GetBlockEntity(At);
+            var boxes = client.GetSelectionBoxes(h.Client, At, h.ClientPlayer);
+            var sel = new BlockSelection { Position = At.Copy(), Face = BlockFacing.UP, SelectionBoxIndex = boxes.Length - 1, HitPosition = new Vec3d(0.5, 0.5, 0.5) };
+            EnumHandHandling hh = EnumHandHandling.NotHandled; EnumHandling handling = EnumHandling.PassThrough;
+            chisel.OnBlockInteract(h.Client, h.ClientPlayer, sel, true, ref hh, ref handling);
+            h.Pump();
+
+            Assert.Equal(EnumHandHandling.PreventDefault, hh);
+            Assert.NotEqual(before, server.VoxelCuboids.Count);
+            Assert.Equal(client.VoxelCuboids, server.VoxelCuboids);
+        }
+
+        [Fact]
+        public void OffhandBehaviourAddsTheOffhandStorageFlag()
+        {
+            var h = Hosts.Start();
+            var firewood = h.Server.GetItem(new AssetLocation("game:firewood"));
+            var flags = firewood.GetStorageFlags(new ItemStack(firewood));
+            Assert.Equal(EnumItemStorageFlags.General | EnumItemStorageFlags.Offhand, flags);
+        }
+
+        [Fact]
+        public void SneakingFirewoodOnAFirepitDoesNothingButStacksAPileElsewhere()
+        {
+            var h = Hosts.Start();
+            Assert.IsType<PatchedItemFirewood>(h.Server.GetItem(new AssetLocation("game:firewood")));
+            h.Execute("place game:firepit 5 100 5");
+            h.Execute("place game:rock-granite 8 100 5");
+            h.Execute("hold game:firewood 4");
+            h.Execute("keys shift");
+            h.Execute("use 5 100 5");
+            Assert.Equal(0, h.Server.GetBlock(new BlockPos(5, 101, 5)).BlockId);
+            h.Execute("use 8 100 5");
+            Assert.Equal("firewoodpile", h.Server.GetBlock(new BlockPos(8, 101, 5)).Code.Path);
+        }
+
+        [Fact]
+        public void BeamHighlightFollowsTheBeamUnderTheCursorWhileASawIsHeld()
+        {
+            var h = WithFrame();
+            h.Execute("hold game:saw-iron");
+            var renderer = VSRoofingModSystem.BeamHighlightRenderer;
+            var key = typeof(AutoRoofBeamHighlightRenderer).GetField("activeBeamKey", BindingFlags.NonPublic | BindingFlags.Instance);
+            h.ClientPlayer.CurrentBlockSelection = new BlockSelection { Position = At.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0.5, 0) };
+            renderer.OnRenderFrame(0.05f, EnumRenderStage.Opaque);
+            Assert.Equal(new Beam { Start = new Vec3f(0, 0, 0), End = new Vec3f(1, 1, 0) }.Key(), key.GetValue(renderer));
+
+            h.Execute("hold game:hammer-iron");
+            renderer.OnRenderFrame(0.05f, EnumRenderStage.Opaque);
+            Assert.Null(key.GetValue(renderer));
+        }
+
+        [Fact]
+        public void NeighbouringFramesShapeTheSlope()
+        {
+            var h = WithFrame();
+            Assert.Equal(3, S(h).Info.Slope);
+            h.Execute("place game:rock-granite 1 101 0");
+            h.Execute("use 1 101 0");
+            var lower = S(h); var upper = S(h, new BlockPos(1, 102, 0));
+            Assert.NotNull(upper);
+            Assert.True(lower.Info.Slope != 3 || upper.Info.Slope != 3 || lower.Info.Placement != upper.Info.Placement || lower.RoofType != upper.RoofType,
+                $"{lower.Info} / {upper.Info}");
+        }
+
+        [Fact]
+        public void RoofMaterialSetsInsulationAndLightAbsorption()
+        {
+            var h = WithFrame();
+            var roof = h.Server.GetBlock(At);
+            Assert.Equal(0, roof.GetRetention(At, BlockFacing.DOWN, EnumRetentionType.Heat));
+            var t = WithThatch();
+            var troof = t.Server.GetBlock(At);
+            Assert.Equal(2, troof.GetRetention(At, BlockFacing.DOWN, EnumRetentionType.Heat));
+            Assert.Equal(20, troof.GetRetention(At, BlockFacing.DOWN, EnumRetentionType.Sound));
+            Assert.Equal(24, troof.GetLightAbsorption(t.Server, At));
+        }
+
+        [Fact]
+        public void RoofBlockLoadsFramesRoofsAndFencesFromItsAttributes()
+        {
+            Hosts.Start();
+            Assert.Equal(EnumTool.Hammer, RoofBlock.Frames["wood"].Offhand.Tool);
+            Assert.Equal(new AssetLocation("vsroofing:roofframe-*"), RoofBlock.Frames["wood"].Material.Code[0]);
+            Assert.Equal(new[] { "thatch", "sod" }, RoofBlock.AutoRoofVariants.Keys.ToArray());
+            Assert.Equal(2, RoofBlock.AutoRoofVariants["thatch"].Materials[0].Primary.Quantity);
+            Assert.Equal(0.05f, RoofBlock.Fences["wattle"].offset);
+        }
+
+        [Fact]
+        public void RoofStateSurvivesTheTreeRoundTrip()
+        {
+            var h = WithThatch();
+            h.Execute("hold game:hammer-iron");
+            h.Execute("use 0 101 0");
+            var tree = new TreeAttribute();
+            h.Server.GetBlockEntity(At).ToTreeAttributes(tree);
+            var copy = new AutoRoofEntity { Pos = At.Copy(), Block = h.Server.GetBlock(At) };
+            copy.FromTreeAttributes(TreeAttribute.CreateFromBytes(tree.ToBytes()), h.Server);
+            IAutoRoofEntity c = copy;
+            Assert.Equal("thatch", c.RoofVariant);
+            Assert.True(c.HardLocked);
+            Assert.Equal("drygrass", c.MaterialsReadOnly[0].Primary.Collectible.Code.Path);
+            Assert.Equal(2, c.MaterialsReadOnly[0].Primary.StackSize);
+        }
+
+        // ---- rules and error paths ----
+
+        [Fact]
+        public void FrameNeedsTheOffhandToolAndIsNotPlacedWhileSneaking()
+        {
+            var h = Hosts.Start();
+            h.Execute("place game:rock-granite 0 100 0");
+            h.Execute("hold vsroofing:roofframe-oak 8");
+            h.Execute("use 0 100 0");
+            Assert.Equal(0, h.Server.GetBlock(At).BlockId);
+
+            h.Execute("offhand game:saw-iron");
+            h.Execute("use 0 100 0");
+            Assert.Equal(0, h.Server.GetBlock(At).BlockId);
+
+            h.Execute("offhand game:hammer-iron");
+            h.Execute("keys shift");
+            h.Execute("use 0 100 0");
+            Assert.Equal(0, h.Server.GetBlock(At).BlockId);
+        }
+
+        [Fact]
+        public void AdvancedPagesSetSlopeAndLockAndTheFacingToggles()
+        {
+            var h = WithFrame("toolmode 3", "toolmode 7");
+            Assert.Equal(3, S(h).Info.Slope);
+            Assert.Equal(AutoSlopePlacement.Middle, S(h).Info.Placement);
+            Assert.True(S(h).RoofData.Locked);
+
+            var f = Hosts.Start();
+            f.Execute("hold vsroofing:roofframe-oak 8");
+            f.Execute("offhand game:hammer-iron");
+            f.Execute("toolmode 12");
+            Assert.Equal(2, f.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetInt("vsroofing.orientation", -1));
+            f.Execute("toolmode 12");
+            Assert.False(f.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.HasAttribute("vsroofing.orientation"));
+            f.Execute("toolmode 3");
+            f.Execute("toolmode 15");
+            Assert.Equal((int)ToolModePage.Standard, f.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetInt("vsroofing.page"));
+        }
+
+        [Fact]
+        public void MaterialLayerNeedsEnoughItemsAndAKnownRecipe()
+        {
+            var h = WithFrame();
+            h.Execute("hold game:drygrass 1");
+            h.Execute("keys shift");
+            h.Execute("use 0 101 0");
+            Assert.Equal("None", S(h).RoofVariant);
+            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+
+            h.Execute("hold game:plank-oak 5");
+            h.Execute("use 0 101 0");
+            Assert.Equal("None", S(h).RoofVariant);
+            Assert.Empty(S(h).MaterialsReadOnly);
+        }
+
+        [Fact]
+        public void ShovelWithoutSnowAndWattleWithoutDaubAreRefused()
+        {
+            var h = WithFrame();
+            h.Execute("hold game:shovel-iron");
+            var sel = new BlockSelection { Position = At.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5) };
+            Assert.False(h.Server.GetBlock(At).OnBlockInteractStart(h.Server, h.Player, sel));
+
+            h.Execute("hold game:wattle-empty 2");
+            h.Execute("keys ctrl");
+            string output = h.Execute("use 0 101 0");
+            Assert.IsType<AutoRoofEntity>(h.Server.GetBlockEntity(At));
+            Assert.Equal(2, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+        }
+
+        [Fact]
+        public void ChiselWithoutAHammerInTheOffhandChangesNothing()
+        {
+            var h = WithFill();
+            h.Execute("hold game:chisel-iron");
+            h.Execute("offhand game:saw-iron");
+            var server = (AutoRoofEntityChiseled)h.Server.GetBlockEntity(At);
+            var cuboids = server.VoxelCuboids.ToArray();
+            h.Execute("use 0 101 0");
+            Assert.Equal(cuboids, server.VoxelCuboids);
+        }
+
+        [Fact]
+        public void ChiselPacketWithABadFaceIsIgnored()
+        {
+            var h = WithFill();
+            var server = (AutoRoofEntityChiseled)h.Server.GetBlockEntity(At);
+            var cuboids = server.VoxelCuboids.ToArray();
+            var ms = new System.IO.MemoryStream();
+            using (var w = new System.IO.BinaryWriter(ms)) { w.Write(0); w.Write(0); w.Write(0); w.Write(true); w.Write((short)9); w.Write((byte)0); }
+            server.OnReceivedClientPacket(h.Player, 1010, ms.ToArray());
+            Assert.Equal(cuboids, server.VoxelCuboids);
+        }
+
+        [Fact]
+        public void RoofVariantMatchesOnlyAFullLayerHistory()
+        {
+            Hosts.Start();
+            var thatch = RoofBlock.AutoRoofVariants["thatch"];
+            var drygrass = new Item { Code = new AssetLocation("game:drygrass") };
+            var plank = new Item { Code = new AssetLocation("game:plank-oak") };
+            Assert.True(RoofBlock.MatchesPrimaryAt(thatch, drygrass, 0));
+            Assert.False(RoofBlock.MatchesPrimaryAt(thatch, plank, 0));
+            Assert.False(RoofBlock.MatchesPrimaryAt(thatch, drygrass, 1));
+            var layer = new AutoRoofMaterialCollection { Primary = new ItemStack(drygrass, 2) };
+            Assert.Equal("thatch", RoofBlock.RoofVariant(new[] { layer }));
+            Assert.Equal("None", RoofBlock.RoofVariant(new[] { layer, layer }));
+        }
+
+        [Fact]
+        public void InnerCornerBeamRunsWhereTheTwoSlopesMeet()
+        {
+            var info = new AutoSlopeInfo { Slope = 3, Placement = AutoSlopePlacement.Middle };
+            var corner = new AutoSlopeCornerInfo { Slope = 3, Placement = AutoSlopePlacement.Middle };
+            var (start, end) = Utils.CreateInnerCornerBeam(info, corner, false);
+            Assert.Equal(new Vec3f(0, 0, 0), start);
+            Assert.Equal(new Vec3f(1, 1, 1), end);
+            var (rs, re) = Utils.CreateInnerCornerBeam(info, corner, true);
+            Assert.Equal(new Vec3f(0, 0, 1), rs);
+            Assert.Equal(new Vec3f(1, 1, 0), re);
+            var (ns, ne) = Utils.CreateInnerCornerBeam(info, corner, false, new Cuboidf(0, 0, 0.6f, 0.5f, 1, 1));
+            Assert.Null(ns);
+            Assert.Null(ne);
+        }
+    }
+}
