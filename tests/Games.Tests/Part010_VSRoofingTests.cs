@@ -200,7 +200,7 @@ namespace Games.Tests
             var h = WithFill();
             h.Execute("hold game:chisel-iron");
             var server = (AutoRoofEntityChiseled)h.Server.GetBlockEntity(At);
-            int before = server.VoxelCuboids.Count;
+            var before = server.VoxelCuboids.ToArray();
 
             var chisel = h.Client.GetItem(new AssetLocation("game:chisel-iron")).GetBehavior<CollectibleBehaviorRoofChisel>();
             var client = (AutoRoofEntityChiseled)h.Client.GetBlockEntity(At);
@@ -211,7 +211,7 @@ namespace Games.Tests
             h.Pump();
 
             Assert.Equal(EnumHandHandling.PreventDefault, hh);
-            Assert.NotEqual(before, server.VoxelCuboids.Count);
+            Assert.NotEqual(before, server.VoxelCuboids);
             Assert.Equal(client.VoxelCuboids, server.VoxelCuboids);
         }
 
@@ -246,6 +246,8 @@ namespace Games.Tests
             h.Execute("hold game:saw-iron");
             var renderer = VSRoofingModSystem.BeamHighlightRenderer;
             var key = typeof(AutoRoofBeamHighlightRenderer).GetField("activeBeamKey", BindingFlags.NonPublic | BindingFlags.Instance);
+            // The chunk tesselator draws the roof first, which builds its beam meshes.
+            ((BlockEntity)C(h)).OnTesselation(new Mesher(), h.Capi.Tesselator);
             h.ClientPlayer.CurrentBlockSelection = new BlockSelection { Position = At.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0.5, 0) };
             renderer.OnRenderFrame(0.05f, EnumRenderStage.Opaque);
             Assert.Equal(new Beam { Start = new Vec3f(0, 0, 0), End = new Vec3f(1, 1, 0) }.Key(), key.GetValue(renderer));
@@ -308,6 +310,8 @@ namespace Games.Tests
             Assert.Equal("drygrass", c.MaterialsReadOnly[0].Primary.Collectible.Code.Path);
             Assert.Equal(2, c.MaterialsReadOnly[0].Primary.StackSize);
         }
+
+        class Mesher : ITerrainMeshPool { public void AddMeshData(MeshData data, int lodlevel = 1) { } }
 
         // ---- rules and error paths ----
 

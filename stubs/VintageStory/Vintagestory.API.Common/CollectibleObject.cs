@@ -21,8 +21,6 @@ namespace Vintagestory.API.Common
         public int MaxStackSize = 64;
         public int Durability;
         public EnumTool? Tool;
-        public string[] VariantGroups;
-        public RelaxedReadOnlyDictionary<string, string> Variant = new RelaxedReadOnlyDictionary<string, string>();
         public CollectibleBehavior[] CollectibleBehaviors = Array.Empty<CollectibleBehavior>();
         public abstract int Id { get; }
         public abstract EnumItemClass ItemClass { get; }

@@ -20,13 +20,13 @@ namespace Vintagestory.API.Common
         public AssetLocation Code;
         public string Class;
         public string[] VariantGroups;
-        public OrderedDictionary<string, string> Variant = new OrderedDictionary<string, string>();
+        public RelaxedReadOnlyDictionary<string, string> Variant = new RelaxedReadOnlyDictionary<string, string>();
         public string FirstCodePart(int partsToSkip = 0) { var p = Code?.Path.Split('-'); return p != null && p.Length > partsToSkip ? p[partsToSkip] : null; }
         public string LastCodePart(int partsToSkip = 0) { var p = Code?.Path.Split('-'); return p != null && p.Length > partsToSkip ? p[p.Length - 1 - partsToSkip] : null; }
         public string CodeEndWithoutParts(int partsToRemove) { var p = Code.Path.Split('-'); return string.Join("-", p.Take(Math.Max(0, p.Length - partsToRemove))); }
         public AssetLocation CodeWithVariant(string type, string value)
         {
-            var v = new OrderedDictionary<string, string>(Variant); v[type] = value;
+            var v = new OrderedDictionary<string, string>(); foreach (var kv in Variant) v[kv.Key] = kv.Value; v[type] = value;
             return new AssetLocation(Code.Domain, FirstCodePart() + "-" + string.Join("-", v.Values));
         }
         public AssetLocation CodeWithParts(params string[] parts) { var p = Code.Path.Split('-'); return new AssetLocation(Code.Domain, string.Join("-", p.Take(p.Length - parts.Length).Concat(parts))); }

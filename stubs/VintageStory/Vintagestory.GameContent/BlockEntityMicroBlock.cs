@@ -143,7 +143,7 @@ namespace Vintagestory.GameContent
         {
             base.ToTreeAttributes(tree);
             tree["cuboids"] = new IntArrayAttribute(VoxelCuboids.ToArray());
-            tree["materials"] = new IntArrayAttribute(BlockIds ?? Array.Empty<int>());
+            tree["materials"] = new IntArrayAttribute((int[])(BlockIds ?? Array.Empty<int>()).Clone());
             tree.SetString("blockName", BlockName);
         }
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
@@ -151,7 +151,7 @@ namespace Vintagestory.GameContent
             base.FromTreeAttributes(tree, worldAccessForResolve);
             var cuboids = (tree["cuboids"] as IntArrayAttribute)?.AsUint;
             VoxelCuboids = cuboids == null ? new List<uint>() : new List<uint>(cuboids);
-            BlockIds = (tree["materials"] as IntArrayAttribute)?.value ?? Array.Empty<int>();
+            BlockIds = (int[])((tree["materials"] as IntArrayAttribute)?.value ?? Array.Empty<int>()).Clone();
             BlockName = tree.GetString("blockName", "");
             RebuildCuboidList();
         }
