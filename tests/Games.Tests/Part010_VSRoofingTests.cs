@@ -261,13 +261,12 @@ namespace Games.Tests
         public void NeighbouringFramesShapeTheSlope()
         {
             var h = WithFrame();
-            Assert.Equal(3, S(h).Info.Slope);
-            h.Execute("place game:rock-granite 1 101 0");
-            h.Execute("use 1 101 0");
-            var lower = S(h); var upper = S(h, new BlockPos(1, 102, 0));
-            Assert.NotNull(upper);
-            Assert.True(lower.Info.Slope != 3 || upper.Info.Slope != 3 || lower.Info.Placement != upper.Info.Placement || lower.RoofType != upper.RoofType,
-                $"{lower.Info} / {upper.Info}");
+            Assert.Equal("3-Middle", S(h).Info.ToString());
+            h.Execute("place game:rock-granite 1 100 0");
+            h.Execute("use 1 100 0");
+            h.Execute("tick 2");
+            Assert.Equal("2-Lower / 2-Upper", S(h).Info + " / " + S(h, new BlockPos(1, 101, 0)).Info);
+            Assert.Equal("2-Lower", C(h).Info.ToString());
         }
 
         [Fact]
