@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.IStandardShaderProgram: the standard shader (draws nothing).
+// Stand-in of the game's type Vintagestory.API.Client.IStandardShaderProgram: the standard shader (no-op in the stand-in).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +21,11 @@ namespace Vintagestory.API.Client
         float[] ModelMatrix { get; set; }
         float[] ViewMatrix { get; set; }
         float[] ProjectionMatrix { get; set; }
+        int Tex2D { get => 0; set { } }
+        int ExtraGlow { get => 0; set { } }
+        float[] ModelMatrix { get => null; set { } }
+        float[] ViewMatrix { get => null; set { } }
+        float[] ProjectionMatrix { get => null; set { } }
         void Stop() { }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.WorldInteraction: a help hint for interacting with a block.
+// Stand-in of the game's type Vintagestory.API.Client.WorldInteraction: a help entry shown for a held item or block.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,5 +22,10 @@ namespace Vintagestory.API.Client
         public EnumMouseButton MouseButton;
         public string HotKeyCode;
         public ItemStack[] Itemstacks;
+        public string HotKeyCode;
+        public string[] HotKeyCodes;
+        public EnumMouseButton MouseButton;
+        public ItemStack[] Itemstacks;
+        public bool RequireFreeHand;
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Common.BlendedOverlayTexture: a texture blended over another.
+// Stand-in of the game's type Vintagestory.API.Common.BlendedOverlayTexture: a texture blended over a composite texture.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,6 +20,7 @@ namespace Vintagestory.API.Common
     {
         public AssetLocation Base;
         public EnumColorBlendMode BlendMode;
+        public int BlendMode;
         public BlendedOverlayTexture Clone() => new BlendedOverlayTexture { Base = Base?.Clone(), BlendMode = BlendMode };
     }
 }

@@ -29,6 +29,13 @@ namespace Vintagestory.API.Util
         }
         public static bool Match(AssetLocation pattern, AssetLocation code, string[] allowedVariants = null)
             => pattern != null && code != null && pattern.Domain == code.Domain && Match(pattern.Path, code.Path, allowedVariants);
+        /// <summary>Same domain, and the path matches the pattern's path.</summary>
+        public static bool Match(AssetLocation pattern, AssetLocation code)
+        {
+            if (pattern == null || code == null) return false;
+            if (pattern.Domain != code.Domain) return false;
+            return Match(pattern.Path, code.Path);
+        }
         public static bool Match(string needle, string haystack)
         {
             if (needle == null || haystack == null) return false;
