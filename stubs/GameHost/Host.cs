@@ -151,7 +151,7 @@ namespace GameHost
                 if (asm.GetReferencedAssemblies().Any(r => r.Name == "VintagestoryAPI")) yield return asm;
             }
         }
-        static IEnumerable<Type> SafeTypes(Assembly a) { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } }
+        static IEnumerable<Type> SafeTypes(Assembly a) { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { LoggerBase.Output?.WriteLine("[host error] " + a.GetName().Name + ": " + e.LoaderExceptions.FirstOrDefault()?.Message); return e.Types.Where(t => t != null); } }
 
         // Block, item and entity types from every part's assets, one set of instances per side.
         void LoadTypes(CoreAPIBase api)

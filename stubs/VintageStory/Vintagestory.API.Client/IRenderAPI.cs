@@ -29,10 +29,7 @@ namespace Vintagestory.API.Client
         void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null) { }
         void RenderRectangle(float posX, float posY, float posZ, float width, float height, int color) { }
         void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, float dt, bool shading = true, bool origRotate = false, bool showStackSize = true) { }
-        float[] CameraMatrixOriginf => Mat4f.Create();
-        float[] CurrentProjectionMatrix => Mat4f.Create();
         void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
-        IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => new Vintagestory.Client.NoObf.StandardShaderProgram();
         void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
         void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50) { }
         void RenderMultiTextureMesh(MultiTextureMeshRef meshRef, string textureSampleName = "tex", int textureNumber = 0) { }

@@ -23,9 +23,6 @@ namespace Vintagestory.API.Client
         float[] ProjectionMatrix { get; set; }
         int Tex2D { get => 0; set { } }
         int ExtraGlow { get => 0; set { } }
-        float[] ModelMatrix { get => null; set { } }
-        float[] ViewMatrix { get => null; set { } }
-        float[] ProjectionMatrix { get => null; set { } }
         void Stop() { }
     }
 }

@@ -77,18 +77,6 @@ namespace Vintagestory.API.Client
         public MeshData WithRenderpasses() => this;
         public MeshData WithXyzFaces() => this;
         public MeshData WithColorMaps() => this;
-        public MeshData Rotate(float radX, float radY, float radZ) => Rotate(new Vec3f(0.5f, 0.5f, 0.5f), radX, radY, radZ);
-        public MeshData MatrixTransform(float[] matrix)
-        {
-            var a = (float[])xyz.Clone();
-            for (int i = 0; i + 2 < a.Length; i += 3)
-            {
-                var r = Mat4f.MulWithVec4(matrix, new[] { a[i], a[i + 1], a[i + 2], 1f });
-                a[i] = r[0]; a[i + 1] = r[1]; a[i + 2] = r[2];
-            }
-            xyz = a;
-            return this;
-        }
         public void Dispose() { }
     }
 }

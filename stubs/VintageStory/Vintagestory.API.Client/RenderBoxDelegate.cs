@@ -15,5 +15,5 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Client
 {
-    public delegate void RenderBoxDelegate(Cuboidf box, float lineWidth, int color);
+    public delegate void RenderBoxDelegate(Cuboidf box, float lineWidth, Vec4f color);
 }

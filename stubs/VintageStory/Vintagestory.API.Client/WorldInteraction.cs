@@ -22,10 +22,7 @@ namespace Vintagestory.API.Client
         public EnumMouseButton MouseButton;
         public string HotKeyCode;
         public ItemStack[] Itemstacks;
-        public string HotKeyCode;
         public string[] HotKeyCodes;
-        public EnumMouseButton MouseButton;
-        public ItemStack[] Itemstacks;
         public bool RequireFreeHand;
     }
 }

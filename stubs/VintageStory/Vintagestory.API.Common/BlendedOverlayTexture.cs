@@ -20,7 +20,6 @@ namespace Vintagestory.API.Common
     {
         public AssetLocation Base;
         public EnumColorBlendMode BlendMode;
-        public int BlendMode;
         public BlendedOverlayTexture Clone() => new BlendedOverlayTexture { Base = Base?.Clone(), BlendMode = BlendMode };
     }
 }

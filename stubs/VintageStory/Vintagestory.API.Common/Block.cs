@@ -84,7 +84,7 @@ namespace Vintagestory.API.Common
             world.BlockAccessor.GetBlockEntity(pos)?.OnBlockRemoved();
             world.BlockAccessor.RemoveBlockEntity(pos);
         }
-        public BlockSounds Sounds;
+        public BlockSounds Sounds = new BlockSounds();
         public CompositeShape ShapeInventory;
         public BlockDropItemStack[] Drops;
         public AdvancedParticleProperties[] ParticleProperties;
@@ -124,7 +124,7 @@ namespace Vintagestory.API.Common
         public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => true;
         public virtual WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer) => Array.Empty<WorldInteraction>();
         public virtual int GetColor(ICoreClientAPI capi, BlockPos pos) => 0;
-        public virtual int GetSelectionColor(ICoreClientAPI capi, BlockPos pos) => unchecked((int)0x80000000);
+        public virtual Vec4f GetSelectionColor(ICoreClientAPI capi, BlockPos pos) => new Vec4f(0, 0, 0, 0.5f);
         public override void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
         {
             base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
@@ -166,7 +166,6 @@ namespace Vintagestory.API.Common
         public virtual void OnServerGameTick(IWorldAccessor world, BlockPos pos, object extra = null) { }
         public virtual Cuboidf GetParticleBreakBox(IBlockAccessor blockAccess, BlockPos pos, BlockFacing facing) => GetSelectionBoxes(blockAccess, pos)?.FirstOrDefault();
         public virtual string GetPlacedBlockName(IWorldAccessor world, BlockPos pos) => GetHeldItemName(new ItemStack(this));
-        public BlockSounds Sounds = new BlockSounds();
         public bool RainPermeable;
         public int MaterialDensity = 9999;
         public bool PlacedPriorityInteract;
@@ -181,23 +180,14 @@ namespace Vintagestory.API.Common
         public virtual bool AllowSnowCoverage(IWorldAccessor world, BlockPos blockPos) => true;
         public virtual bool CanAcceptFallOnto(IWorldAccessor world, BlockPos pos, Block fallingBlock, TreeAttribute blockEntityAttributes) => false;
         public virtual bool OnFallOnto(IWorldAccessor world, BlockPos pos, Block block, TreeAttribute blockEntityAttributes) => false;
-        public virtual WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer) => Array.Empty<WorldInteraction>();
-        public virtual bool DoPartialSelection(IWorldAccessor world, BlockPos pos) => false;
-        public virtual Vec4f GetSelectionColor(ICoreClientAPI capi, BlockPos pos) => new Vec4f(0, 0, 0, 0.5f);
-        public virtual int GetRetention(BlockPos pos, BlockFacing facing, EnumRetentionType type) => 0;
-        public virtual byte[] GetLightHsv(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => LightHsv;
         public virtual int GetLightAbsorption(IBlockAccessor blockAccessor, BlockPos pos) => LightAbsorption;
         public virtual int GetLightAbsorption(IWorldChunk chunk, BlockPos pos) => LightAbsorption;
         public virtual EnumBlockMaterial GetBlockMaterial(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => BlockMaterial;
         public virtual bool DoEmitSideAo(IGeometryTester caller, BlockFacing facing) => false;
         public virtual bool DoEmitSideAoByFlag(IGeometryTester caller, Vec3iAndFacingFlags vec, int flags) => false;
         public virtual AssetLocation GetRotatedBlockCode(int angle) => Code;
-        public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => SideIsSolid(blockAccessor, pos, blockFace.Index);
-        public virtual BlockSounds GetSounds(IBlockAccessor blockAccessor, BlockSelection blockSel, ItemStack stack = null) => Sounds;
         // Decals, colours and particles belong to the renderer, which the stand-in does not run.
         public virtual void GetDecal(IWorldAccessor world, BlockPos pos, ITexPositionSource decalTexSource, ref MeshData decalModelData, ref MeshData blockModelData) { }
-        public virtual int GetColorWithoutTint(ICoreClientAPI capi, BlockPos pos) => 0;
-        public virtual int GetColor(ICoreClientAPI capi, BlockPos pos) => GetColorWithoutTint(capi, pos);
         public virtual void SpawnBlockBrokenParticles(BlockPos pos, IPlayer plr = null) { }
     }
 }

@@ -26,7 +26,6 @@ namespace Vintagestory.API.Common
         public virtual void GetHeldItemName(System.Text.StringBuilder sb, ItemStack itemStack) { }
         public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling) { }
-        public virtual void OnUnloaded(ICoreAPI api) { }
         public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handHandling, ref EnumHandling handling) { }
         public virtual EnumItemStorageFlags GetStorageFlags(ItemStack itemstack, ref EnumHandling handling) { handling = EnumHandling.PassThrough; return 0; }
         public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot, ref EnumHandling handling) { handling = EnumHandling.PassThrough; return Array.Empty<WorldInteraction>(); }

@@ -25,7 +25,7 @@ namespace Vintagestory.API.Common
         public CreativeTabAndStackList[] CreativeInventoryStacks;
         public TransitionableProperties[] TransitionableProps;
         /// <summary>The variant values of the code, by variant group (only the groups the collectible names).</summary>
-        public OrderedDictionary<string, string> VariantStrict => Variant;
+        public RelaxedReadOnlyDictionary<string, string> VariantStrict => Variant;
         public virtual TransitionableProperties[] GetTransitionableProperties(IWorldAccessor world, ItemStack itemstack, Entity forEntity) => TransitionableProps;
         public virtual EnumTool? GetTool(ItemSlot slot) => Tool;
         public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack)

@@ -24,7 +24,6 @@ namespace Vintagestory.API.Common
         public CompositeTexture() { }
         public CompositeTexture(AssetLocation @base) { Base = @base; }
         public CompositeTexture Clone() => (CompositeTexture)MemberwiseClone();
-        public BlendedOverlayTexture[] BlendedOverlays;
         /// <summary>Bakes the texture: its base and each alternate become one baked variant.</summary>
         public void Bake(IAssetManager assets)
         {

@@ -22,7 +22,6 @@ namespace Vintagestory.API.Common
         public override ItemSlot RightHandItemSlot { get => Player?.InventoryManager.ActiveHotbarSlot; set { } }
         public override ItemSlot LeftHandItemSlot { get => Player?.InventoryManager.OffhandHotbarSlot; set { } }
         public override string GetName() => Player?.PlayerName;
-        public Vec3d CameraPos => Pos.XYZ.AddCopy(0, 1.6, 0);
         /// <summary>Visits every slot of the player's inventories until the handler returns false.</summary>
         public override void WalkInventory(OnInventorySlot handler)
         {

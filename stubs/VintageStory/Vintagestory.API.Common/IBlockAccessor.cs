@@ -44,7 +44,6 @@ namespace Vintagestory.API.Common
         void MarkBlockEntityDirty(BlockPos pos);
         void MarkBlockModified(BlockPos pos) { }
         /// <summary>The chunk holding the position: the stand-in world keeps every chunk loaded.</summary>
-        object GetChunkAtBlockPos(BlockPos pos) => IsValidPos(pos) ? this : null;
         void RemoveBlockLight(byte[] oldLightHsv, BlockPos pos) { }
         void TriggerNeighbourBlockUpdate(BlockPos pos);
         bool IsValidPos(BlockPos pos) => pos.Y >= 0 && pos.Y < MapSizeY;

@@ -21,6 +21,5 @@ namespace Vintagestory.API.Common
         public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
         public override EnumItemClass ItemClass => EnumItemClass.Item;
         public CompositeShape Shape;
-        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
     }
 }

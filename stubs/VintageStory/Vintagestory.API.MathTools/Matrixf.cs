@@ -58,9 +58,5 @@ namespace Vintagestory.API.MathTools
                 m[2] * v.X + m[6] * v.Y + m[10] * v.Z + m[14] * v.W,
                 m[3] * v.X + m[7] * v.Y + m[11] * v.Z + m[15] * v.W);
         }
-        public float[] Values = Mat4f.Create();
-        public Matrixf Identity() { Mat4f.Identity(Values); return this; }
-        public Matrixf Translate(double x, double y, double z) { Mat4f.Translate(Values, Values, (float)x, (float)y, (float)z); return this; }
-        public Matrixf Translate(float x, float y, float z) { Mat4f.Translate(Values, Values, x, y, z); return this; }
     }
 }

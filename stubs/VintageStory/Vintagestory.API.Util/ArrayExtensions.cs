@@ -22,21 +22,5 @@ namespace Vintagestory.API.Util
         public static T[] Remove<T>(this T[] array, T value) => array.Where(v => !Equals(v, value)).ToArray();
         public static bool Contains<T>(this T[] array, T value) => Array.IndexOf(array, value) >= 0;
         public static void Fill<T>(this T[] array, T value) { for (int i = 0; i < array.Length; i++) array[i] = value; }
-        public static T[] Append<T>(this T[] array, T value)
-        {
-            var result = new T[(array?.Length ?? 0) + 1];
-            array?.CopyTo(result, 0);
-            result[result.Length - 1] = value;
-            return result;
-        }
-        public static T[] Append<T>(this T[] array, params T[] values)
-        {
-            if (array == null) return values ?? Array.Empty<T>();
-            if (values == null) return array;
-            var result = new T[array.Length + values.Length];
-            array.CopyTo(result, 0);
-            values.CopyTo(result, array.Length);
-            return result;
-        }
     }
 }

@@ -37,13 +37,5 @@ namespace Vintagestory.API.Util
             lock (cache) return cache.TryGetValue(key, out var o) && o is T t ? t : default;
         }
         public static void Delete(ICoreAPI api, string key) { var cache = CacheOf(api); lock (cache) cache.Remove(key); }
-        public static T GetOrCreate<T>(ICoreAPI api, string key, Func<T> creator)
-        {
-            if (api.ObjectCache.TryGetValue(key, out var obj) && obj is T t) return t;
-            t = creator();
-            api.ObjectCache[key] = t;
-            return t;
-        }
-        public static void Delete(ICoreAPI api, string key) => api.ObjectCache.Remove(key);
     }
 }
