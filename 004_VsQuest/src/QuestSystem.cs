@@ -53,7 +53,6 @@ namespace VsQuest
         public override void Start(ICoreAPI api)
         {
             this.api = api;
-            QuestSystemCache.Initialize(api);
             questApi = new VsQuestApi(this, api);
             api.RegisterEntityBehaviorClass("questgiver", typeof(EntityBehaviorQuestGiver));
         }
@@ -66,6 +65,8 @@ namespace VsQuest
         public override void StartServerSide(ICoreServerAPI sapi)
         {
             this.sapi = sapi;
+            // Server and client run in one process here: the cache serves the server's quest system.
+            QuestSystemCache.Initialize(sapi);
             if (QuestLogger.Instance == null) QuestLogger.Init(sapi);
             Config = TryLoadConfig<QuestConfig>(sapi, "vsquest-config.json") ?? new QuestConfig();
             CoreConfig = TryLoadConfig<BrineVanConfig>(sapi, "brinevan-config.json") ?? new BrineVanConfig();

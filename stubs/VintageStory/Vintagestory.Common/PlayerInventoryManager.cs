@@ -33,13 +33,14 @@ namespace Vintagestory.Common
         public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false)
         {
             if (itemstack == null || itemstack.StackSize <= 0) return false;
+            // One source slot for the whole loop: once the stack has moved whole into a slot, it is not put anywhere else.
+            var source = new DummySlot(itemstack);
             foreach (var slot in Hotbar.Take(10).Concat(Backpack))
             {
-                if (itemstack.StackSize <= 0) break;
-                var source = new DummySlot(itemstack);
-                source.TryPutInto(Hotbar.Api?.World, slot, itemstack.StackSize);
+                if (source.Empty) break;
+                source.TryPutInto(Hotbar.Api?.World, slot, source.StackSize);
             }
-            return itemstack.StackSize <= 0;
+            return source.Empty;
         }
     }
 }

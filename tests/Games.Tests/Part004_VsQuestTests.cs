@@ -1,0 +1,126 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using GameHost;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using VsQuest;
+using Xunit;
+
+namespace Games.Tests
+{
+    public class Part004_VsQuestTests
+    {
+        const string Quest = "brinevan:wolfhunt";
+
+        static QuestSystem ServerQuests(Host h) => h.Sapi.ModLoader.GetModSystem<QuestSystem>();
+        static QuestSystem ClientQuests(Host h) => h.Capi.ModLoader.GetModSystem<QuestSystem>();
+
+        static long SpawnGiver(Host h) => h.Spawn("brinevan:questgiver", new Vintagestory.API.MathTools.Vec3d(5, 100, 5)).EntityId;
+
+        static void ClientSends<T>(Host h, T message)
+        {
+            ((Vintagestory.API.Client.IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan")).SendPacket(message);
+            h.Pump();
+        }
+
+        static void KillWolf(Host h)
+        {
+            var wolf = h.Spawn("brinevan:wolf", new Vintagestory.API.MathTools.Vec3d(6, 100, 5));
+            wolf.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity });
+            h.Pump();
+        }
+
+        static int Tokens(Host h) => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()
+            .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize);
+
+        [Fact]
+        public void TalkingToTheGiverOffersItsQuest()
+        {
+            var h = Hosts.Start();
+            long giver = SpawnGiver(h);
+            string said = h.Execute("interact " + giver);
+            Assert.Contains("Offered: Wolf hunt (brinevan:wolfhunt)", said);
+            Assert.Equal(new[] { Quest }, ClientQuests(h).ClientState.LastOffer.availableQuestIds);
+        }
+
+        [Fact]
+        public void AcceptingKillingAndTurningInCompletesTheQuestWithItsReward()
+        {
+            var h = Hosts.Start();
+            long giver = SpawnGiver(h);
+            h.Execute("interact " + giver);
+            ClientSends(h, new QuestAcceptedMessage { questId = Quest, questGiverId = giver });
+            Assert.Single(ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID));
+
+            KillWolf(h);
+            Assert.Equal(new List<int> { 1, 2 }, ClientQuests(h).ClientState.ActiveQuests.Single().progress);
+            KillWolf(h);
+            Assert.True(ClientQuests(h).ClientState.ActiveQuests.Single().isCompletable);
+
+            ClientSends(h, new QuestCompletedMessage { questId = Quest, questGiverId = giver });
+            Assert.Empty(ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID));
+            Assert.Equal(3, Tokens(h));
+            Assert.Contains(Quest, ServerQuests(h).GetNormalizedCompletedQuestIds(h.Player));
+        }
+
+        [Fact]
+        public void AvqQuestCommandsAnswer()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("1 quest(s): brinevan:wolfhunt", h.Execute("/avq quest list"));
+            Assert.Contains("/avq quest start <questId> <playerName>", h.Execute("/avq help"));
+            Assert.Contains("Started brinevan:wolfhunt for Player1.", h.Execute("/avq quest start " + Quest));
+            Assert.Contains("Active: brinevan:wolfhunt [0/2]", h.Execute("/avq quest check"));
+            Assert.Contains("Completed brinevan:wolfhunt for Player1.", h.Execute("/avq quest complete " + Quest));
+            Assert.Contains("Completed: brinevan:wolfhunt", h.Execute("/avq quest check"));
+        }
+
+        [Fact]
+        public void ActiveQuestsAreSavedAndLoadedWithTheirProgress()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start " + Quest);
+            KillWolf(h);
+            var qs = ServerQuests(h);
+            var cache = (Dictionary<string, List<ActiveQuest>>)typeof(QuestSystem).GetField("playerQuests", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(qs);
+            cache.Clear();
+            var loaded = qs.GetPlayerQuests(h.Player.PlayerUID).Single();
+            Assert.Equal(Quest, loaded.questId);
+            Assert.Equal(new List<int> { 1 }, loaded.killTrackers);
+        }
+
+        [Fact]
+        public void TurningInBeforeTheObjectivesAreMetIsRefused()
+        {
+            var h = Hosts.Start();
+            long giver = SpawnGiver(h);
+            ClientSends(h, new QuestAcceptedMessage { questId = Quest, questGiverId = giver });
+            KillWolf(h);
+            ClientSends(h, new QuestCompletedMessage { questId = Quest, questGiverId = giver });
+            Assert.Single(ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID));
+            Assert.Equal(0, Tokens(h));
+        }
+
+        [Fact]
+        public void APerPlayerQuestIsOfferedOnceUntilForgiven()
+        {
+            var h = Hosts.Start();
+            long giver = SpawnGiver(h);
+            h.Execute("/avq quest start " + Quest);
+            Assert.Contains("active", h.Execute("/avq quest start " + Quest));
+            h.Execute("/avq quest complete " + Quest);
+            Assert.Contains("Could not start brinevan:wolfhunt for Player1: done.", h.Execute("/avq quest start " + Quest));
+            Assert.Contains("No quests for you here.", h.Execute("interact " + giver));
+            h.Execute("/avq quest forgive notes");
+            Assert.Contains("Offered: Wolf hunt", h.Execute("interact " + giver));
+        }
+
+        [Fact]
+        public void AnUnknownQuestCannotBeStarted()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Could not start brinevan:nosuchquest for Player1: unknown.", h.Execute("/avq quest start brinevan:nosuchquest"));
+        }
+    }
+}
