@@ -1657,23 +1657,23 @@ namespace VsQuest.Achievements
         }
 
         /// <summary>Player-facing name for one reward entry.</summary>
-        private string DescribeClaimedReward(IServerPlayer player, VsQuest.Reward r, string langCode)
+        private string DescribeClaimedReward(IServerPlayer player, Reward r, string langCode)
         {
             if (r == null) return null;
             switch (r.type)
             {
-                case VsQuest.EnumRewardType.Item:
+                case EnumRewardType.Item:
                     var item = ResolveRewardItemName(langCode, r.value);
                     if (string.IsNullOrWhiteSpace(item)) item = ResolvePlayerText(r.label, langCode) ?? r.value;
                     if (string.IsNullOrWhiteSpace(item)) return null;
                     return r.quantity > 1 ? $"{r.quantity}x {item}" : item;
-                case VsQuest.EnumRewardType.Command:
+                case EnumRewardType.Command:
                     return ResolvePlayerText(r.label, langCode) ?? LocalizationUtils.GetL(langCode, "brinevan:achievement:reward_command");
-                case VsQuest.EnumRewardType.Title:
+                case EnumRewardType.Title:
                     return LocalizationUtils.GetL(langCode, "brinevan:achievement:reward_title", ResolveTitleName(r.value, langCode));
-                case VsQuest.EnumRewardType.Experience:
+                case EnumRewardType.Experience:
                     return LocalizationUtils.GetL(langCode, "brinevan:achievement:reward_xp", r.value);
-                case VsQuest.EnumRewardType.RuneCurrency:
+                case EnumRewardType.RuneCurrency:
                     var cur = ResolveRewardCurrencyName(player, r.value, langCode);
                     return r.quantity > 1 ? $"{r.quantity}x {cur}" : cur;
                 default:
@@ -2322,6 +2322,9 @@ namespace VsQuest.Achievements
         }
     }
 
+    // The network messages below repeat those of SyncMsg.cs (the fuller set, with ConditionDto,
+    // TierDto and LeaderboardEntry); that copy is built, this one is kept out.
+#if ACHIEVEMENT_MESSAGES_INLINE
     // --- Network messages ---
 
     [ProtoBuf.ProtoContract]
@@ -2447,4 +2450,5 @@ namespace VsQuest.Achievements
         [ProtoBuf.ProtoMember(11)] public Dictionary<string, int> requiredTiers;
         [ProtoBuf.ProtoMember(12)] public List<CollectionMilestone> milestones;
     }
+#endif
 }

@@ -192,7 +192,7 @@ namespace VsQuest.Systems.Shop
         /// An encounter's next-rank answer overrides the shop config ranks. Returns null when no
         /// ranks exist or the player already meets every rank minimum.
         /// </summary>
-        public (string nextRankKey, int reputationNeeded)? GetNextRankInfo(string playerUid)
+        public (string NextRank, int RequiredKills)? GetNextRankInfo(string playerUid)
         {
             int rep = GetReputation(playerUid);
 

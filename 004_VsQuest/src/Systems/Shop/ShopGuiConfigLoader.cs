@@ -1,5 +1,4 @@
 using System;
-using ArcanumLib.Services;
 using Newtonsoft.Json;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;

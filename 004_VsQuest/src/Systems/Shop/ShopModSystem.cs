@@ -1,11 +1,9 @@
 using System.Runtime.CompilerServices;
 using ArcanumLib.Common;
-using ArcanumLib.Services;
 using Newtonsoft.Json;
 using ProtoBuf;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
-using Vintagestory.API.Configuration;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
