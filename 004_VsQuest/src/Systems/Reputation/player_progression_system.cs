@@ -26,6 +26,7 @@ namespace VsQuest.Systems.Reputation
             // Registered under "reputation" so account transfers merge this system's profile and
             // re-point its leaderboard entries.
             ArcanumLib.PlayerTransfer.PlayerDataTransfer.Register("reputation", TransferPlayer);
+            ProgressionChatCommandSubRegistry.Register(api);
         }
 
         private void TransferPlayer(ArcanumLib.PlayerTransfer.PlayerTransferContext ctx)
