@@ -41,3 +41,28 @@ internal enum ConstructionPlacementOccupant { None, Blank, Owned, Foreign }
 
 /// <summary>Why a cabin cannot be placed at the aimed spot; None when it can.</summary>
 internal enum CabinPlacementIssue { None, Checking, Unavailable, OutOfReach, GroundSupport, GroundFace, Obstacles }
+
+/// <summary>
+/// A material a construction stage asks for. The names are what the players pay with: wood,
+/// stone and building blocks, metal parts, cabin parts and the wheels and gears of the drive.
+/// </summary>
+internal enum ConstructionMaterial
+{
+    Boards, Planks, PlankStairs, Slab, Logs, DebarkedLogs, LogOrStone, CleanStone, Masonry, Mortar,
+    FloorBlock, WallBlock, RoofBlock, WoodenFence, Ladder,
+    Rod, Plate, IronIngot, IronBar, IronRail, Hinges, Lock, Axle,
+    CabinGlass, CabinPlate, CabinRod, CabinCloth, CabinLadder, LuxuryPlate, LuxuryRod,
+    Wheel, WheelPart, HeavyWheel, TurnaroundWheel, TurnaroundWheelPart, BigTurnaroundWheel, SpurGear, LargeGear
+}
+
+/// <summary>
+/// Layout versions of stations and supports: version 1 routes keep the first port layout, 3 is the
+/// current structure layout, 6 the compact underground one (BlockEntityCableNode).
+/// </summary>
+internal static class CableCarStructureConstants
+{
+    internal const int RouteLayoutVersion1 = 1;
+    internal const int RouteLayoutVersion2 = 2;
+    internal const int StructureLayoutVersion3 = 3;
+    internal const int UndergroundStructureLayoutVersion6 = 6;
+}

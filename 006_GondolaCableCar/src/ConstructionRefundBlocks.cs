@@ -1,4 +1,3 @@
-using gondolacablecar.backend.support;
 using System;
 using System.Linq;
 using Vintagestory.API.Common;

@@ -1,4 +1,3 @@
-using Gondola.RadioGui;
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;

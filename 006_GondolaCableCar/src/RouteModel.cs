@@ -64,3 +64,23 @@ internal sealed class OrderedRoutePath
     internal List<LargeSingleGuideSpan?>? LargeGuides { get; init; }
     internal double TotalLength => CumulativeNodeDistances.Count == 0 ? 0 : CumulativeNodeDistances[^1];
 }
+
+/// <summary>Which faces of the cabin shell stopped a standing player's motion (flags).</summary>
+[Flags]
+internal enum GondolaCabinCollisionAxis { None = 0, WallX = 1, WallZ = 2, Ceiling = 4 }
+
+/// <summary>The part of a cabin a selection box stands for.</summary>
+internal enum GondolaCabinSelectionPart
+{
+    Body, Storage, Seat, Lever, LeftDoor, RightDoor, Module, Plaque, SnowGear, SkiPoles, Snowshoes, ToolRack, Tool, Lantern
+}
+
+/// <summary>What the Huge Single runtime asks of the virtual transport session.</summary>
+internal interface ILargeSingleTravel
+{
+    event Action<Guid> HouseThawed;
+    bool EnsureHouseBinding(LargeSingleRouteRecord route, OrderedRoutePath path = null);
+    VirtualTravelMode PrepareHouse(LargeSingleRouteRecord route, OrderedRoutePath path);
+    void RefreshDormantWatch(long entity);
+    void ObserveSleepingCabin(long entity);
+}

@@ -1,0 +1,31 @@
+// Stand-in of the game's type Vintagestory.GameContent.Mechanics.BEBehaviorMPBase: base of the block-entity behaviours of the mechanical power network.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent.Mechanics
+{
+    public abstract class BEBehaviorMPBase : BlockEntityBehavior
+    {
+        protected BEBehaviorMPBase(BlockEntity blockentity) : base(blockentity) { }
+        public MechanicalNetwork Network { get; set; }
+        public BlockPos Position => Blockentity.Pos;
+        public float[] AxisSign = { 0, 0, 1 };
+        public virtual BlockFacing OutFacingForNetworkDiscovery { get; set; }
+        /// <summary>Speed of the network in the turn sense of this block (no network: 0).</summary>
+        public virtual float TrueSpeed => Network == null ? 0 : Math.Abs(Network.Speed);
+        public virtual float AngleRad => Network?.AngleRad ?? 0;
+        public abstract float GetResistance();
+        protected virtual CompositeShape GetShape() => Block?.Shape;
+    }
+}
