@@ -68,5 +68,24 @@ namespace Vintagestory.API.Common.Entities
         public virtual void TeleportTo(BlockPos position) => TeleportTo(position.ToVec3d());
         public virtual void TeleportToDouble(double x, double y, double z, Action onTeleported = null) { TeleportTo(new Vec3d(x, y, z)); onTeleported?.Invoke(); }
         public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer) => Array.Empty<ItemStack>();
+        public virtual bool ApplyGravity => true;
+        public virtual double FrustumSphereRadius => Math.Max(3, Math.Max(SelectionBox.X2 - SelectionBox.X1, SelectionBox.Y2 - SelectionBox.Y1));
+        public virtual void OnTesselation(ref Shape entityShape, string shapePathForLogging) { }
+        public virtual string GetInfoText() => GetName();
+        public virtual void OnReceivedClientPacket(IServerPlayer player, int packetid, byte[] data) { }
+        public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
+        public virtual void ToBytes(BinaryWriter writer, bool forClient) { }
+        public virtual void FromBytes(BinaryReader reader, bool isSync) { }
+        /// <summary>The ray against the selection box around the entity's position.</summary>
+        public virtual bool IntersectsRay(Ray ray, AABBIntersectionTest interesectionTester, out double intersectionDistance, ref int selectionBoxIndex)
+        {
+            intersectionDistance = 0;
+            var box = new Cuboidd(SelectionBox.X1 + Pos.X, SelectionBox.Y1 + Pos.Y, SelectionBox.Z1 + Pos.Z, SelectionBox.X2 + Pos.X, SelectionBox.Y2 + Pos.Y, SelectionBox.Z2 + Pos.Z);
+            interesectionTester.ray = ray;
+            BlockFacing face = null; Vec3d hit = null;
+            if (!interesectionTester.RayIntersectsWithCuboid(box, ref face, ref hit)) return false;
+            intersectionDistance = hit.DistanceTo(ray.origin);
+            return true;
+        }
     }
 }

@@ -23,5 +23,26 @@ namespace Vintagestory.API.Common
         public virtual ItemSlot ActiveHandItemSlot => RightHandItemSlot;
         public virtual IInventory GearInventory => null;
         public virtual bool TryGiveItemStack(ItemStack itemstack) => false;
+        public float BodyYaw;
+        public float BodyYawServer;
+        public IMountableSeat MountedOn { get; protected set; }
+        /// <summary>Sits down on the seat if it takes this entity, leaving any other seat first.</summary>
+        public virtual bool TryMount(IMountableSeat onmount)
+        {
+            if (onmount == null || !onmount.CanMount(this)) return false;
+            if (MountedOn != null && MountedOn != onmount && !TryUnmount()) return false;
+            MountedOn = onmount;
+            onmount.DidMount(this);
+            return true;
+        }
+        public virtual bool TryUnmount()
+        {
+            var seat = MountedOn;
+            if (seat == null) return true;
+            if (!seat.CanUnmount(this)) return false;
+            MountedOn = null;
+            seat.DidUnmount(this);
+            return true;
+        }
     }
 }

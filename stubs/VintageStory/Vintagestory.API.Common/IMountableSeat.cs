@@ -4,17 +4,33 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Vintagestory.API.Client;
-using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Server;
-using Vintagestory.API.Util;
 
 namespace Vintagestory.API.Common
 {
     public interface IMountableSeat
     {
+        string SeatId { get; set; }
+        SeatConfig Config { get; set; }
+        Entity Passenger { get; }
+        long PassengerEntityIdForInit { get; set; }
+        IMountable MountSupplier { get; }
+        Entity Entity { get; }
+        EntityPos SeatPosition { get; }
+        Matrixf RenderTransform { get; }
+        AnimationMetaData SuggestedAnimation { get; }
+        Vec3f LocalEyePos { get; }
+        EnumMountAngleMode AngleMode { get; }
+        float FpHandPitchFollow { get; }
+        bool SkipIdleAnimation { get; }
+        bool CanControl { get; }
+        EntityControls Controls { get; }
+        bool CanMount(EntityAgent entityAgent);
+        bool CanUnmount(EntityAgent entityAgent);
+        void DidMount(EntityAgent entityAgent);
+        void DidUnmount(EntityAgent entityAgent);
+        void MountableToTreeAttributes(TreeAttribute tree);
     }
 }

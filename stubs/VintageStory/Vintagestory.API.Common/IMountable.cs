@@ -1,0 +1,28 @@
+// Stand-in of the game's type Vintagestory.API.Common.IMountable: something entities can mount: its seats and position.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public interface IMountable
+    {
+        IMountableSeat[] Seats { get; }
+        EntityPos Position { get; }
+        double StepPitch { get; }
+        bool AnyMounted();
+        Entity Controller { get; }
+        Entity OnEntity { get; }
+        EntityControls ControllingControls { get; }
+    }
+}
