@@ -18,7 +18,7 @@ internal enum ConstructionMetals { None = 0, Iron = 1, Copper = 2, Structural = 
 /// (ConstructionCompletion), and code compares them with &lt; and &gt;=. The later names are the
 /// other names the files read the same phases under.
 /// </summary>
-internal enum ConstructionCompletionPhase
+public enum ConstructionCompletionPhase
 {
     None, Building, External, Prepared, BlocksInstalled, RouteRegistered, Complete,
     Idle = None, Pending = None, Preconstruction = None, Preliminary = None,
@@ -30,7 +30,7 @@ internal enum ConstructionCompletionPhase
 /// Refund of a finished site, in order; a refund only ever moves to the next phase
 /// (ConstructionSiteState). Retained is the older name of Eligible.
 /// </summary>
-internal enum ConstructionRefundPhase
+public enum ConstructionRefundPhase
 {
     Eligible, Prepared, Batched, Delivered, PrepareRemoval, Removing, Complete,
     Retained = Eligible

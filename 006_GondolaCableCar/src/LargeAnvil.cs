@@ -2,8 +2,6 @@ using System;
 
 namespace GondolaCableCar;
 
-internal enum LargeAnvilAction : byte { Cover, Remove, Copper }
-
 /// <summary>
 /// Coordinates and recipe default to zero for actions that do not use them.
 /// </summary>

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.Mechanics.BlockMPConsumer: a block that consumes mechanical power.
+// Stand-in of the game's type BlockMPConsumer (the part reads it from Vintagestory.GameContent): a block that consumes mechanical power.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,8 +12,9 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
+using Vintagestory.GameContent.Mechanics;
 
-namespace Vintagestory.GameContent.Mechanics
+namespace Vintagestory.GameContent
 {
     public class BlockMPConsumer : BlockMPBase
     {
