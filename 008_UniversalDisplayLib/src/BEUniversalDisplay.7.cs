@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UniversalDisplayLib.Reach;
-using Vintagestory.API;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
@@ -96,7 +95,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         paneFallback[pane] = on;
     }
 
-    private bool HasRoomToOpen(int pane, string animOpen, IPlayer byPlayer)
+    private bool HasRoomToOpen(int pane, string animOpen, IPlayer byPlayer = null)
     {
         var fbg  = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
         var anims = System.Linq.Enumerable.Range(0, fbg.Length).Select(OpenAnimFor).ToArray();

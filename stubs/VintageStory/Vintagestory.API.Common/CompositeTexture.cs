@@ -17,6 +17,7 @@ namespace Vintagestory.API.Common
     public class CompositeTexture
     {
         public AssetLocation Base;
+        public BlendedOverlayTexture[] BlendedOverlays;
         public CompositeTexture[] Alternates;
         public CompositeTexture[] Tiles;
         public BakedCompositeTexture Baked;

@@ -1,3 +1,4 @@
+// Stand-in of the game's type Vintagestory.API.Util.WildcardUtil: matching of codes with * wildcards.
 // Stand-in of the game's type Vintagestory.API.Util.WildcardUtil: wildcard matching of codes: '*' matches any run, a leading '@' makes the rest a regex.
 using System;
 using System.Collections.Generic;
@@ -17,6 +18,17 @@ namespace Vintagestory.API.Util
 {
     public static class WildcardUtil
     {
+        /// <summary>True when the path matches the pattern, where * stands for any text (and, with allowedVariants, for one of those).</summary>
+        public static bool Match(string pattern, string text, string[] allowedVariants = null)
+        {
+            if (pattern == null || text == null) return false;
+            if (!pattern.Contains('*')) return string.Equals(pattern, text, StringComparison.OrdinalIgnoreCase);
+            var m = System.Text.RegularExpressions.Regex.Match(text, "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", "(.*)") + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            if (!m.Success) return false;
+            return allowedVariants == null || m.Groups.Count < 2 || allowedVariants.Contains(m.Groups[1].Value);
+        }
+        public static bool Match(AssetLocation pattern, AssetLocation code, string[] allowedVariants = null)
+            => pattern != null && code != null && pattern.Domain == code.Domain && Match(pattern.Path, code.Path, allowedVariants);
         public static bool Match(string needle, string haystack)
         {
             if (needle == null || haystack == null) return false;
