@@ -32,7 +32,5 @@ namespace Vintagestory.API.Common
         public virtual void OnReceivedClientPacket(IPlayer fromPlayer, int packetid, byte[] data) { }
         public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
         public virtual void GetBlockInfo(IPlayer forPlayer, System.Text.StringBuilder dsc) { }
-        public virtual void OnBlockRemoved() { }
-        public virtual void OnBlockUnloaded() { }
     }
 }
