@@ -1,5 +1,6 @@
 using System;
 using Vintagestory.API.Client;
+using Vintagestory.API.MathTools;
 
 namespace GondolaCableCar;
 
