@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.MathTools.Mat4f: 4x4 column-major float matrix operations.
+// Stand-in of the game's type Vintagestory.API.MathTools.Mat4f: 4x4 float matrix helpers over column-major float[16] arrays.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,6 +26,10 @@ namespace Vintagestory.API.MathTools
             return output;
         }
         public static float[] Multiply(float[] output, float[] a, float[] b)
+        public static float[] Create() { var m = new float[16]; m[0] = m[5] = m[10] = m[15] = 1; return m; }
+
+        /// <summary>output = a * b (column-major); returns output.</summary>
+        public static float[] Mul(float[] output, float[] a, float[] b)
         {
             var r = new float[16];
             for (int col = 0; col < 4; col++)
@@ -33,6 +38,9 @@ namespace Vintagestory.API.MathTools
                     float s = 0;
                     for (int k = 0; k < 4; k++) s += a[k * 4 + row] * b[col * 4 + k];
                     r[col * 4 + row] = s;
+                    float sum = 0;
+                    for (int k = 0; k < 4; k++) sum += a[k * 4 + row] * b[col * 4 + k];
+                    r[col * 4 + row] = sum;
                 }
             Array.Copy(r, output, 16);
             return output;
@@ -70,6 +78,21 @@ namespace Vintagestory.API.MathTools
             var r = new float[4];
             for (int row = 0; row < 4; row++) r[row] = m[row] * v[0] + m[4 + row] * v[1] + m[8 + row] * v[2] + m[12 + row] * v[3];
             return r;
+        }
+
+        public static float[] MulWithVec4(float[] matrix, float[] vec4)
+        {
+            var r = new float[4];
+            for (int row = 0; row < 4; row++)
+                r[row] = matrix[row] * vec4[0] + matrix[4 + row] * vec4[1] + matrix[8 + row] * vec4[2] + matrix[12 + row] * vec4[3];
+            return r;
+        }
+
+        public static float[] MulWithVec4(float[] matrix, float[] vec4, float[] output)
+        {
+            var r = MulWithVec4(matrix, vec4);
+            Array.Copy(r, output, 4);
+            return output;
         }
     }
 }
