@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.MathTools.Mat4f: 4x4 column-major float matrix operations.
 // Stand-in of the game's type Vintagestory.API.MathTools.Mat4f: 4x4 float matrix helpers over column-major float[16] arrays.
 using System;
 using System.Collections.Generic;
@@ -18,14 +17,13 @@ namespace Vintagestory.API.MathTools
 {
     public static class Mat4f
     {
-        public static float[] Create() { var m = new float[16]; Identity(m); return m; }
         public static float[] Identity(float[] output)
         {
             Array.Clear(output, 0, 16);
             output[0] = output[5] = output[10] = output[15] = 1;
             return output;
         }
-        public static float[] Multiply(float[] output, float[] a, float[] b)
+        public static float[] Multiply(float[] output, float[] a, float[] b) => Mul(output, a, b);
         public static float[] Create() { var m = new float[16]; m[0] = m[5] = m[10] = m[15] = 1; return m; }
 
         /// <summary>output = a * b (column-major); returns output.</summary>
@@ -35,9 +33,6 @@ namespace Vintagestory.API.MathTools
             for (int col = 0; col < 4; col++)
                 for (int row = 0; row < 4; row++)
                 {
-                    float s = 0;
-                    for (int k = 0; k < 4; k++) s += a[k * 4 + row] * b[col * 4 + k];
-                    r[col * 4 + row] = s;
                     float sum = 0;
                     for (int k = 0; k < 4; k++) sum += a[k * 4 + row] * b[col * 4 + k];
                     r[col * 4 + row] = sum;
@@ -73,13 +68,6 @@ namespace Vintagestory.API.MathTools
             r[0] = c; r[1] = s; r[4] = -s; r[5] = c;
             return Multiply(output, input, r);
         }
-        public static float[] MulWithVec4(float[] m, float[] v)
-        {
-            var r = new float[4];
-            for (int row = 0; row < 4; row++) r[row] = m[row] * v[0] + m[4 + row] * v[1] + m[8 + row] * v[2] + m[12 + row] * v[3];
-            return r;
-        }
-
         public static float[] MulWithVec4(float[] matrix, float[] vec4)
         {
             var r = new float[4];

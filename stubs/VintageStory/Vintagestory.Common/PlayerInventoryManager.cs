@@ -39,11 +39,6 @@ namespace Vintagestory.Common
             var source = new DummySlot(itemstack);
             foreach (var slot in Hotbar.Take(10).Concat(Backpack))
             {
-                if (itemstack.StackSize <= 0) break;
-                var source = new DummySlot(itemstack);
-                source.TryPutInto(Hotbar.Api?.World, slot, itemstack.StackSize);
-                // Moved whole: the stack itself now lies in the slot.
-                if (source.Empty) return true;
                 if (source.Empty) break;
                 source.TryPutInto(Hotbar.Api?.World, slot, source.StackSize);
             }
