@@ -18,7 +18,7 @@ internal enum ConstructionMetals { None = 0, Iron = 1, Copper = 2, Structural = 
 /// (ConstructionCompletion), and code compares them with &lt; and &gt;=. The later names are the
 /// other names the files read the same phases under.
 /// </summary>
-internal enum ConstructionCompletionPhase
+public enum ConstructionCompletionPhase
 {
     None, Building, External, Prepared, BlocksInstalled, RouteRegistered, Complete,
     Idle = None, Pending = None, Preconstruction = None, Preliminary = None,
@@ -30,7 +30,7 @@ internal enum ConstructionCompletionPhase
 /// Refund of a finished site, in order; a refund only ever moves to the next phase
 /// (ConstructionSiteState). Retained is the older name of Eligible.
 /// </summary>
-internal enum ConstructionRefundPhase
+public enum ConstructionRefundPhase
 {
     Eligible, Prepared, Batched, Delivered, PrepareRemoval, Removing, Complete,
     Retained = Eligible
@@ -41,3 +41,28 @@ internal enum ConstructionPlacementOccupant { None, Blank, Owned, Foreign }
 
 /// <summary>Why a cabin cannot be placed at the aimed spot; None when it can.</summary>
 internal enum CabinPlacementIssue { None, Checking, Unavailable, OutOfReach, GroundSupport, GroundFace, Obstacles }
+
+/// <summary>
+/// A material a construction stage asks for. The names are what the players pay with: wood,
+/// stone and building blocks, metal parts, cabin parts and the wheels and gears of the drive.
+/// </summary>
+internal enum ConstructionMaterial
+{
+    Boards, Planks, PlankStairs, Slab, Logs, DebarkedLogs, LogOrStone, CleanStone, Masonry, Mortar,
+    FloorBlock, WallBlock, RoofBlock, WoodenFence, Ladder,
+    Rod, Plate, IronIngot, IronBar, IronRail, Hinges, Lock, Axle,
+    CabinGlass, CabinPlate, CabinRod, CabinCloth, CabinLadder, LuxuryPlate, LuxuryRod,
+    Wheel, WheelPart, HeavyWheel, TurnaroundWheel, TurnaroundWheelPart, BigTurnaroundWheel, SpurGear, LargeGear
+}
+
+/// <summary>
+/// Layout versions of stations and supports: version 1 routes keep the first port layout, 3 is the
+/// current structure layout, 6 the compact underground one (BlockEntityCableNode).
+/// </summary>
+internal static class CableCarStructureConstants
+{
+    internal const int RouteLayoutVersion1 = 1;
+    internal const int RouteLayoutVersion2 = 2;
+    internal const int StructureLayoutVersion3 = 3;
+    internal const int UndergroundStructureLayoutVersion6 = 6;
+}

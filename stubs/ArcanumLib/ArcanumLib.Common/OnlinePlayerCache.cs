@@ -12,6 +12,8 @@ namespace ArcanumLib.Common
 
         public IServerPlayer[] All => sapi.World.AllOnlinePlayers.OfType<IServerPlayer>().ToArray();
         public int Count => All.Length;
+        /// <summary>True once the server world exists to read players from.</summary>
+        public bool IsLoaded => sapi?.World != null;
         public IServerPlayer GetByUid(string uid) => uid == null ? null : All.FirstOrDefault(p => p.PlayerUID == uid);
     }
 }

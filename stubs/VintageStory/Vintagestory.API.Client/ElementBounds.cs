@@ -41,7 +41,6 @@ namespace Vintagestory.API.Client
         public static ElementBounds Fixed(EnumDialogArea alignment, double x, double y, double width, double height) => Fixed(x, y, width, height).WithAlignment(alignment);
         public static ElementBounds Fill => new ElementBounds();
         public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
-        public double fixedOffsetX, fixedOffsetY;
         public ElementBounds WithFixedAlignmentOffset(double x, double y) { fixedOffsetX = x; fixedOffsetY = y; return this; }
         public double absPaddingX => GuiElement.scaled(fixedPaddingX);
         public double absPaddingY => GuiElement.scaled(fixedPaddingY);
@@ -50,5 +49,16 @@ namespace Vintagestory.API.Client
         public ElementBounds WithParent(ElementBounds bounds) { ParentBounds = bounds; return this; }
         public bool PointInside(double x, double y) => x >= renderX && y >= renderY && x < renderX + InnerWidth && y < renderY + InnerHeight;
         public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
+        public double fixedOffsetX, fixedOffsetY;
+        // Computed by CalcWorldBounds: the position on screen, and on the dialog's background surface.
+        public double absX, absY, bgDrawX, bgDrawY;
+        public ElementBounds WithFixedOffset(double offx, double offy) { fixedOffsetX += offx; fixedOffsetY += offy; return this; }
+        public void CalcWorldBounds()
+        {
+            var root = this;
+            while (root.ParentBounds != null) root = root.ParentBounds;
+            absX = drawX + GuiElement.scaled(fixedOffsetX); absY = drawY + GuiElement.scaled(fixedOffsetY);
+            bgDrawX = absX - root.drawX; bgDrawY = absY - root.drawY;
+        }
     }
 }

@@ -17,6 +17,9 @@ namespace Vintagestory.API.Client
     public interface IClientWorldAccessor : IWorldAccessor
     {
         IClientPlayer Player { get; }
+        ILoadedSound LoadSound(SoundParams param) => new LoadedSound(param);
+        ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ) => new ColorMapData(0, 0, 128, 128, false);
+        int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int rain, int temp, bool flipRb = true) => color;
         Dictionary<long, Entity> LoadedEntitiesClient => LoadedEntities;
         int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int posX, int posY, int posZ, bool flipRb = true) => color;
         int ApplyColorMapOnRgba(ColorMap climateMap, ColorMap seasonMap, int color, int posX, int posY, int posZ, bool flipRb = false, bool frompremul = false) => color;

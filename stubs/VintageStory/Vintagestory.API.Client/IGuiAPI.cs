@@ -19,6 +19,9 @@ namespace Vintagestory.API.Client
         List<GuiDialog> OpenedGuis { get; }
         List<GuiDialog> LoadedGuis { get; }
         void RegisterDialog(params GuiDialog[] dialogs);
+        void PlaySound(string soundname, bool randomizePitch = false, float volume = 1) { }
+        // Icons are not drawn by the stand-in: an SVG load gives an empty texture of the asked size.
+        LoadedTexture LoadSvgWithPadding(AssetLocation loc, int textureWidth, int textureHeight, int padding = 0, int? color = 0) => new LoadedTexture(null, 0, textureWidth + 2 * padding, textureHeight + 2 * padding);
         /// <summary>Rasterizes the SVG asset with the engine's SvgLoader and paints it onto the surface at the given box.</summary>
         void DrawSvg(IAsset svgAsset, Cairo.ImageSurface intoSurface, int posx, int posy, int width, int height, int? color)
         {

@@ -43,6 +43,15 @@ namespace Vintagestory.API.Common.Entities
         public virtual void Initialize(EntityProperties properties, ICoreAPI api, long InChunkIndex3d)
         {
             Properties = properties ?? Properties; Api = api; World = api.World;
+            // Behaviours named in the entity type are created once, from the registered behaviour classes.
+            if (Behaviors.Count == 0)
+                foreach (var bj in Properties.BehaviorsAsJsonObj)
+                    if (api.ClassRegistry.GetEntityBehaviorClass(bj["code"].AsString()) is Type bt)
+                    {
+                        var b = (EntityBehavior)Activator.CreateInstance(bt, this);
+                        b.Initialize(Properties, bj);
+                        Behaviors.Add(b);
+                    }
         }
         public virtual void OnGameTick(float dt) { foreach (var b in Behaviors.ToArray()) b.OnGameTick(dt); }
         public virtual void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode)
@@ -69,5 +78,24 @@ namespace Vintagestory.API.Common.Entities
         public virtual void TeleportTo(BlockPos position) => TeleportTo(position.ToVec3d());
         public virtual void TeleportToDouble(double x, double y, double z, Action onTeleported = null) { TeleportTo(new Vec3d(x, y, z)); onTeleported?.Invoke(); }
         public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer) => Array.Empty<ItemStack>();
+        public virtual bool ApplyGravity => true;
+        public virtual double FrustumSphereRadius => Math.Max(3, Math.Max(SelectionBox.X2 - SelectionBox.X1, SelectionBox.Y2 - SelectionBox.Y1));
+        public virtual void OnTesselation(ref Shape entityShape, string shapePathForLogging) { }
+        public virtual string GetInfoText() => GetName();
+        public virtual void OnReceivedClientPacket(IServerPlayer player, int packetid, byte[] data) { }
+        public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
+        public virtual void ToBytes(BinaryWriter writer, bool forClient) { }
+        public virtual void FromBytes(BinaryReader reader, bool isSync) { }
+        /// <summary>The ray against the selection box around the entity's position.</summary>
+        public virtual bool IntersectsRay(Ray ray, AABBIntersectionTest interesectionTester, out double intersectionDistance, ref int selectionBoxIndex)
+        {
+            intersectionDistance = 0;
+            var box = new Cuboidd(SelectionBox.X1 + Pos.X, SelectionBox.Y1 + Pos.Y, SelectionBox.Z1 + Pos.Z, SelectionBox.X2 + Pos.X, SelectionBox.Y2 + Pos.Y, SelectionBox.Z2 + Pos.Z);
+            interesectionTester.ray = ray;
+            BlockFacing face = null; Vec3d hit = null;
+            if (!interesectionTester.RayIntersectsWithCuboid(box, ref face, ref hit)) return false;
+            intersectionDistance = hit.DistanceTo(ray.origin);
+            return true;
+        }
     }
 }

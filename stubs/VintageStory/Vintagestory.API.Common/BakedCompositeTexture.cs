@@ -1,3 +1,4 @@
+// Stand-in of the game's type Vintagestory.API.Common.BakedCompositeTexture: a composite texture placed in an atlas.
 // Stand-in of the game's type Vintagestory.API.Common.BakedCompositeTexture: a texture after loading.
 using System;
 using System.Collections.Generic;

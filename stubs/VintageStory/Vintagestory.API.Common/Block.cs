@@ -84,8 +84,57 @@ namespace Vintagestory.API.Common
             world.BlockAccessor.GetBlockEntity(pos)?.OnBlockRemoved();
             world.BlockAccessor.RemoveBlockEntity(pos);
         }
-        public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => new[] { new ItemStack(this) };
-        public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos) => new ItemStack(this);
+        public BlockSounds Sounds = new BlockSounds();
+        public CompositeShape ShapeInventory;
+        public BlockDropItemStack[] Drops;
+        public AdvancedParticleProperties[] ParticleProperties;
+        public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
+        {
+            bool preventDefault = false;
+            List<ItemStack> drops = new List<ItemStack>();
+            foreach (var b in BlockBehaviors)
+            {
+                EnumHandling h = EnumHandling.PassThrough;
+                var bdrops = b.GetDrops(world, pos, byPlayer, ref dropQuantityMultiplier, ref h);
+                if (bdrops != null) drops.AddRange(bdrops);
+                if (h == EnumHandling.PreventSubsequent) return bdrops;
+                if (h == EnumHandling.PreventDefault) preventDefault = true;
+            }
+            if (!preventDefault) drops.Add(new ItemStack(this));
+            return drops.ToArray();
+        }
+        public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos)
+        {
+            ItemStack stack = null;
+            bool preventDefault = false;
+            foreach (var b in BlockBehaviors)
+            {
+                EnumHandling h = EnumHandling.PassThrough;
+                var bstack = b.OnPickBlock(world, pos, ref h);
+                if (h != EnumHandling.PassThrough) { stack = bstack; preventDefault = true; }
+                if (h == EnumHandling.PreventSubsequent) return stack;
+            }
+            return preventDefault ? stack : new ItemStack(this);
+        }
+        public virtual BlockDropItemStack[] GetDropsForHandbook(ItemStack handbookStack, IPlayer forPlayer) => new[] { new BlockDropItemStack(handbookStack.Clone()) };
+        public virtual BlockSounds GetSounds(IBlockAccessor blockAccessor, BlockSelection blockSel, ItemStack stack = null) => Sounds;
+        public override byte[] GetLightHsv(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => LightHsv;
+        public virtual bool DoPartialSelection(IWorldAccessor world, BlockPos pos) => false;
+        public virtual int GetRetention(BlockPos pos, BlockFacing facing, EnumRetentionType type) => 0;
+        public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => true;
+        public virtual WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer) => Array.Empty<WorldInteraction>();
+        public virtual int GetColor(ICoreClientAPI capi, BlockPos pos) => 0;
+        public virtual Vec4f GetSelectionColor(ICoreClientAPI capi, BlockPos pos) => new Vec4f(0, 0, 0, 0.5f);
+        public override void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
+        {
+            base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
+            foreach (var b in BlockBehaviors) b.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
+        }
+        public virtual float GetResistance(IBlockAccessor blockAccessor, BlockPos pos) => Resistance;
+        // Breaking progress: the stand-in takes off one resistance unit a second.
+        public virtual float OnGettingBroken(IPlayer player, BlockSelection blockSel, ItemSlot itemslot, float remainingResistance, float dt, int counter) => remainingResistance - dt;
+        public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
+        public virtual int GetColorWithoutTint(ICoreClientAPI capi, BlockPos pos) => 0;
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
         {
             bool preventDefault = false;
@@ -115,8 +164,30 @@ namespace Vintagestory.API.Common
             return sb.ToString();
         }
         public virtual void OnServerGameTick(IWorldAccessor world, BlockPos pos, object extra = null) { }
-        public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
         public virtual Cuboidf GetParticleBreakBox(IBlockAccessor blockAccess, BlockPos pos, BlockFacing facing) => GetSelectionBoxes(blockAccess, pos)?.FirstOrDefault();
         public virtual string GetPlacedBlockName(IWorldAccessor world, BlockPos pos) => GetHeldItemName(new ItemStack(this));
+        public bool RainPermeable;
+        public int MaterialDensity = 9999;
+        public bool PlacedPriorityInteract;
+        public virtual JsonObject GetAttributes(IBlockAccessor blockAccessor, BlockPos pos) => Attributes;
+        public virtual bool DisplacesLiquids(IBlockAccessor blockAccess, BlockPos pos) => false;
+        public virtual float GetLiquidBarrierHeightOnSide(BlockFacing face, BlockPos pos) => 0;
+        public virtual bool CanCreatureSpawnOn(IBlockAccessor blockAccessor, BlockPos pos, EntityProperties type, BaseSpawnConditions sc) => true;
+        public virtual bool SideIsSolid(BlockPos pos, int faceIndex) => SideIsSolid(api.World.BlockAccessor, pos, faceIndex);
+        public virtual bool SideIsSolid(IBlockAccessor blockAccessor, BlockPos pos, int faceIndex) => BlockId != 0;
+        public virtual bool ShouldReceiveServerGameTicks(IWorldAccessor world, BlockPos pos, Random offThreadRandom, out object extra) { extra = null; return false; }
+        public virtual float GetSnowLevel(BlockPos pos) => 0;
+        public virtual bool AllowSnowCoverage(IWorldAccessor world, BlockPos blockPos) => true;
+        public virtual bool CanAcceptFallOnto(IWorldAccessor world, BlockPos pos, Block fallingBlock, TreeAttribute blockEntityAttributes) => false;
+        public virtual bool OnFallOnto(IWorldAccessor world, BlockPos pos, Block block, TreeAttribute blockEntityAttributes) => false;
+        public virtual int GetLightAbsorption(IBlockAccessor blockAccessor, BlockPos pos) => LightAbsorption;
+        public virtual int GetLightAbsorption(IWorldChunk chunk, BlockPos pos) => LightAbsorption;
+        public virtual EnumBlockMaterial GetBlockMaterial(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => BlockMaterial;
+        public virtual bool DoEmitSideAo(IGeometryTester caller, BlockFacing facing) => false;
+        public virtual bool DoEmitSideAoByFlag(IGeometryTester caller, Vec3iAndFacingFlags vec, int flags) => false;
+        public virtual AssetLocation GetRotatedBlockCode(int angle) => Code;
+        // Decals, colours and particles belong to the renderer, which the stand-in does not run.
+        public virtual void GetDecal(IWorldAccessor world, BlockPos pos, ITexPositionSource decalTexSource, ref MeshData decalModelData, ref MeshData blockModelData) { }
+        public virtual void SpawnBlockBrokenParticles(BlockPos pos, IPlayer plr = null) { }
     }
 }

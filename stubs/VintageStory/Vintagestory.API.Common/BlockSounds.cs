@@ -17,7 +17,19 @@ namespace Vintagestory.API.Common
 {
     public class BlockSounds
     {
-        public AssetLocation Walk, Inside, Break, Place, Hit, Ambient;
+        public SoundAttributes Walk;
+        public SoundAttributes Inside;
+        public SoundAttributes Break;
+        public SoundAttributes Place;
+        public SoundAttributes Hit;
+        public SoundAttributes Ambient;
         public BlockSounds Clone() => (BlockSounds)MemberwiseClone();
+        public Dictionary<EnumTool, SoundAttributes> ByTool;
+        public virtual SoundAttributes? GetBreakSound(IPlayer player)
+        {
+            EnumTool? tool = player?.InventoryManager?.ActiveHotbarSlot?.Itemstack?.Collectible?.Tool;
+            if (tool != null && ByTool != null && ByTool.TryGetValue(tool.Value, out var s)) return s;
+            return Break.Location == null ? null : Break;
+        }
     }
 }

@@ -22,6 +22,17 @@ namespace Vintagestory.API.Common
         public int Durability;
         public EnumTool? Tool;
         public CollectibleBehavior[] CollectibleBehaviors = Array.Empty<CollectibleBehavior>();
+        public CreativeTabAndStackList[] CreativeInventoryStacks;
+        public TransitionableProperties[] TransitionableProps;
+        /// <summary>The variant values of the code, by variant group (only the groups the collectible names).</summary>
+        public RelaxedReadOnlyDictionary<string, string> VariantStrict => Variant;
+        public virtual TransitionableProperties[] GetTransitionableProperties(IWorldAccessor world, ItemStack itemstack, Entity forEntity) => TransitionableProps;
+        public virtual EnumTool? GetTool(ItemSlot slot) => Tool;
+        public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack)
+        {
+            var t = itemstack?.Attributes?.GetTreeAttribute("temperature");
+            return t == null ? 20f : (float)t.GetDouble("temperature", 20);
+        }
         public abstract int Id { get; }
         public abstract EnumItemClass ItemClass { get; }
         public bool IsMissing { get; set; }
@@ -29,13 +40,30 @@ namespace Vintagestory.API.Common
         public T GetBehavior<T>() where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
         public bool HasBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => GetCollectibleBehavior<T>(withInheritance) != null;
         public virtual void OnLoaded(ICoreAPI api) { this.api = api; foreach (var b in CollectibleBehaviors) b.OnLoaded(api); }
-        public virtual void OnUnloaded(ICoreAPI api) { }
+        public virtual void OnUnloaded(ICoreAPI api) { foreach (var b in CollectibleBehaviors) b.OnUnloaded(api); }
         /// <summary>True when thisStack is the same collectible as otherStack with the same attributes.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual bool Satisfies(ItemStack thisStack, ItemStack otherStack)
             => thisStack != null && otherStack != null && thisStack.Class == otherStack.Class && thisStack.Id == otherStack.Id && thisStack.Equals(api?.World, otherStack);
-        public virtual string GetHeldItemName(ItemStack itemStack) => Lang.GetMatching(Code?.Domain + ":" + ItemClass.ToString().ToLowerInvariant() + "-" + Code?.Path);
-        public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
+        public virtual string GetHeldItemName(ItemStack itemStack)
+        {
+            var sb = new System.Text.StringBuilder(Lang.GetMatching(Code?.Domain + ":" + ItemClass.ToString().ToLowerInvariant() + "-" + Code?.Path));
+            foreach (var b in CollectibleBehaviors) b.GetHeldItemName(sb, itemStack);
+            return sb.ToString();
+        }
+        /// <summary>The collectible itself, or the first of its behaviors, that implements T.</summary>
+        public T GetCollectibleInterface<T>() where T : class => this as T ?? CollectibleBehaviors.OfType<T>().FirstOrDefault();
+        public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo)
+        {
+            foreach (var b in CollectibleBehaviors) b.OnBeforeRender(capi, itemstack, target, ref renderinfo);
+        }
+        public virtual byte[] GetLightHsv(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => null;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
+        {
+            if (this is not Block) foreach (var b in CollectibleBehaviors) b.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
+        }
+        public ModelTransform GuiTransform;
         public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
         public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));
         public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount = 1)
@@ -46,6 +74,7 @@ namespace Vintagestory.API.Common
             if (left <= 0) itemslot.Itemstack = null;
             itemslot.MarkDirty();
         }
+        public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount, bool destroyOnZeroDurability) => DamageItem(world, byEntity, itemslot, amount);
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
         {
             EnumHandHandling bhHandling = EnumHandHandling.NotHandled;
@@ -59,7 +88,41 @@ namespace Vintagestory.API.Common
         }
         public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
         public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
-        public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling) { }
+        public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling)
+        {
+            foreach (var b in CollectibleBehaviors)
+            {
+                EnumHandling h = EnumHandling.PassThrough;
+                b.OnHeldAttackStart(slot, byEntity, blockSel, entitySel, ref handling, ref h);
+                if (h == EnumHandling.PreventSubsequent) break;
+            }
+        }
+        public EnumItemStorageFlags StorageFlags = EnumItemStorageFlags.General;
+        /// <summary>The first behaviour that handles it answers; otherwise the collectible's own flags.</summary>
+        public virtual EnumItemStorageFlags GetStorageFlags(ItemStack itemstack)
+        {
+            foreach (var b in CollectibleBehaviors)
+            {
+                EnumHandling h = EnumHandling.PassThrough;
+                var flags = b.GetStorageFlags(itemstack, ref h);
+                if (h != EnumHandling.PassThrough) return flags;
+            }
+            return StorageFlags;
+        }
+        public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel)
+        {
+            foreach (var b in CollectibleBehaviors) if (b.GetToolModes(slot, forPlayer, blockSel) is SkillItem[] modes) return modes;
+            return null;
+        }
+        public virtual int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            foreach (var b in CollectibleBehaviors) { int m = b.GetToolMode(slot, byPlayer, blockSel); if (m != 0) return m; }
+            return 0;
+        }
+        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel, int toolMode)
+        {
+            foreach (var b in CollectibleBehaviors) b.SetToolMode(slot, byPlayer, blockSel, toolMode);
+        }
         public override string ToString() => Code?.ToString();
     }
 }

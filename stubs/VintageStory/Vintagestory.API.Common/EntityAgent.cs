@@ -22,6 +22,33 @@ namespace Vintagestory.API.Common
         public virtual ItemSlot LeftHandItemSlot { get; set; }
         public virtual ItemSlot ActiveHandItemSlot => RightHandItemSlot;
         public virtual IInventory GearInventory => null;
+        /// <summary>Visits the slots of the entity's inventories until the handler returns false.</summary>
+        public virtual void WalkInventory(OnInventorySlot handler)
+        {
+            foreach (var slot in new[] { LeftHandItemSlot, RightHandItemSlot }) if (slot != null && !handler(slot)) return;
+            if (GearInventory != null) foreach (var slot in GearInventory) if (!handler(slot)) return;
+        }
         public virtual bool TryGiveItemStack(ItemStack itemstack) => false;
+        public float BodyYaw;
+        public float BodyYawServer;
+        public IMountableSeat MountedOn { get; protected set; }
+        /// <summary>Sits down on the seat if it takes this entity, leaving any other seat first.</summary>
+        public virtual bool TryMount(IMountableSeat onmount)
+        {
+            if (onmount == null || !onmount.CanMount(this)) return false;
+            if (MountedOn != null && MountedOn != onmount && !TryUnmount()) return false;
+            MountedOn = onmount;
+            onmount.DidMount(this);
+            return true;
+        }
+        public virtual bool TryUnmount()
+        {
+            var seat = MountedOn;
+            if (seat == null) return true;
+            if (!seat.CanUnmount(this)) return false;
+            MountedOn = null;
+            seat.DidUnmount(this);
+            return true;
+        }
     }
 }

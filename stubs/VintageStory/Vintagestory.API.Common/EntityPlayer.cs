@@ -17,10 +17,20 @@ namespace Vintagestory.API.Common
     public class EntityPlayer : EntityAgent
     {
         public string PlayerUID;
+        public Vec3d CameraPos => Pos.XYZ.Add(0, 1.6, 0);
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
         public override ItemSlot RightHandItemSlot { get => Player?.InventoryManager.ActiveHotbarSlot; set { } }
         public override ItemSlot LeftHandItemSlot { get => Player?.InventoryManager.OffhandHotbarSlot; set { } }
         public override string GetName() => Player?.PlayerName;
+        /// <summary>Visits every slot of the player's inventories until the handler returns false.</summary>
+        public override void WalkInventory(OnInventorySlot handler)
+        {
+            var inventories = Player?.InventoryManager?.Inventories;
+            if (inventories == null) return;
+            foreach (var inv in inventories.Values)
+                foreach (var slot in inv)
+                    if (slot != null && !handler(slot)) return;
+        }
         public override bool TryGiveItemStack(ItemStack itemstack) => Player?.InventoryManager.TryGiveItemstack(itemstack) ?? false;
     }
 }

@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
 {
     public interface IBlockAccessor
     {
+        int GetTerrainMapheightAt(BlockPos pos) => 0;
         int MapSizeX { get; }
         int MapSizeY { get; }
         int MapSizeZ { get; }
@@ -33,12 +34,17 @@ namespace Vintagestory.API.Common
         void ExchangeBlock(int blockId, BlockPos pos);
         void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1);
         BlockEntity GetBlockEntity(BlockPos pos);
+        IWorldChunk GetChunkAtBlockPos(BlockPos pos) => new Vintagestory.Common.WorldChunk(this);
+        IMapChunk GetMapChunkAtBlockPos(BlockPos pos) => null;
+        void MarkAbsorptionChanged(int oldAbsorption, int newAbsorption, BlockPos pos) { }
         T GetBlockEntity<T>(BlockPos pos) where T : BlockEntity => GetBlockEntity(pos) as T;
         void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null);
         void RemoveBlockEntity(BlockPos position);
         void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null);
         void MarkBlockEntityDirty(BlockPos pos);
         void MarkBlockModified(BlockPos pos) { }
+        /// <summary>The chunk holding the position: the stand-in world keeps every chunk loaded.</summary>
+        void RemoveBlockLight(byte[] oldLightHsv, BlockPos pos) { }
         void TriggerNeighbourBlockUpdate(BlockPos pos);
         bool IsValidPos(BlockPos pos) => pos.Y >= 0 && pos.Y < MapSizeY;
         void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false)

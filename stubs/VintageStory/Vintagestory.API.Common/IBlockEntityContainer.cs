@@ -17,5 +17,9 @@ namespace Vintagestory.API.Common
 {
     public interface IBlockEntityContainer
     {
+        IInventory Inventory => null;
+        string InventoryClassName => null;
+        void DropContents(Vec3d atPos) { }
+        void CheckInventoryClearedMidTick() { }
     }
 }

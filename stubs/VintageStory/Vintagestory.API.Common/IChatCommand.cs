@@ -30,11 +30,11 @@ namespace Vintagestory.API.Common
         IChatCommand RequiresPlayer();
         IChatCommand WithArgs(params ICommandArgumentParser[] args);
         IChatCommand HandleWith(OnCommandDelegate handler);
-        /// <summary>The game checks the built command here; the stand-in has nothing to check.</summary>
-        IChatCommand Validate() => this;
         IChatCommand BeginSubCommand(string name);
         IChatCommand BeginSubCommands(params string[] name);
         IChatCommand EndSubCommand();
+        // Checks the command tree once it is built; the stand-in's builder already keeps it whole.
+        IChatCommand Validate() => this;
         IChatCommand WithAlias(params string[] name);
         IChatCommand WithRootAlias(string name);
         IChatCommand IgnoreAdditionalArgs();

@@ -19,9 +19,14 @@ namespace Vintagestory.API.Common
         ItemSlot ActiveHotbarSlot { get; }
         int ActiveHotbarSlotNumber { get; set; }
         ItemSlot OffhandHotbarSlot { get; }
+        EnumTool? ActiveTool => ActiveHotbarSlot?.Itemstack?.Collectible?.Tool;
         Dictionary<string, IInventory> Inventories { get; }
         IInventory GetOwnInventory(string className);
         IInventory GetHotbarInventory();
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        // An opened inventory joins the player's inventories until it is closed; the stand-in sends no packet.
+        object OpenInventory(IInventory inventory) { Inventories[inventory.InventoryID] = inventory; return null; }
+        object CloseInventory(IInventory inventory) { Inventories.Remove(inventory.InventoryID); return null; }
+        void CloseInventoryAndSync(IInventory inventory) => CloseInventory(inventory);
     }
 }

@@ -19,7 +19,14 @@ namespace Vintagestory.API.Common
         public EnumItemClass Class;
         public int Id;
         public int StackSize = 1;
-        public CollectibleObject Collectible;
+        // The game keeps the collectible in the private fields item and block (a patch may set them).
+        private Item item;
+        private Block block;
+        public CollectibleObject Collectible
+        {
+            get => Class == EnumItemClass.Block ? block : item;
+            set { item = value as Item; block = value as Block; if (value != null) Class = value.ItemClass; }
+        }
         public ITreeAttribute Attributes = new TreeAttribute();
         public ITreeAttribute TempAttributes = new TreeAttribute();
         public Block Block => Collectible as Block;
@@ -34,6 +41,7 @@ namespace Vintagestory.API.Common
         public ItemStack(Item item, int stacksize = 1) : this((CollectibleObject)item, stacksize) { }
         public int ItemAttributesHash => Attributes.ToJsonToken().GetHashCode();
         public string GetName() => Collectible?.GetHeldItemName(this);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual bool ResolveBlockOrItem(IWorldAccessor resolver)
         {
             CollectibleObject c = CodeForResolve != null
@@ -80,6 +88,23 @@ namespace Vintagestory.API.Common
             var t = new TreeAttribute(); t.FromBytes(r); Attributes = t;
         }
         public ItemStack(byte[] data) { using var r = new BinaryReader(new MemoryStream(data)); FromBytes(r); }
+        public ItemStack(BinaryReader reader) { FromBytes(reader); }
+        public ItemStack(int id, EnumItemClass itemClass, int stacksize, TreeAttribute stackAttributes, IWorldAccessor resolver)
+        {
+            Id = id; Class = itemClass; StackSize = stacksize;
+            if (stackAttributes != null) Attributes = stackAttributes;
+            Collectible = itemClass == EnumItemClass.Block ? resolver.GetBlock(id) : resolver.GetItem(id);
+        }
+        /// <summary>Maps an id saved under old mappings to the id of the same code in this world; false when the code is unknown here.</summary>
+        public bool FixMapping(Dictionary<int, AssetLocation> oldBlockMapping, Dictionary<int, AssetLocation> oldItemMapping, IWorldAccessor worldForNewMapping)
+        {
+            var map = Class == EnumItemClass.Block ? oldBlockMapping : oldItemMapping;
+            if (map == null || !map.TryGetValue(Id, out var code)) return false;
+            CollectibleObject c = Class == EnumItemClass.Block ? worldForNewMapping.GetBlock(code) : worldForNewMapping.GetItem(code);
+            if (c == null) return false;
+            Collectible = c; Id = c.Id;
+            return true;
+        }
         public override string ToString() => StackSize + "x " + (Collectible?.Code?.ToString() ?? CodeForResolve);
     }
 }

@@ -17,7 +17,10 @@ namespace Vintagestory.API.Config
     public static class GlobalConstants
     {
         public const string DefaultDomain = "game";
+        public static AssetLocation DefaultBuildSound => new AssetLocation("sounds/block/build");
         public const int ChunkSize = 32;
+        public const int ChunkSizeMinusOne = ChunkSize - 1;
+        public static string[] IgnoredStackAttributes = new string[] { "temperature" };
         public const float PhysicsFrameTime = 1 / 30f;
         public const int MaxWorldSizeXZ = 1024000000;
         public static string CurrentLangCode = "en";

@@ -17,6 +17,8 @@ namespace Vintagestory.API.MathTools
 {
     public static class ColorUtil
     {
+        public const int WhiteArgb = -1;
+        public static int ColorFromRgba(int r, int g, int b, int a) => ToRgba(a, r, g, b);
         public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (b << 16) | (g << 8) | r;
         public static int ColorR(int color) => color & 0xff;
         public static int ColorG(int color) => (color >> 8) & 0xff;

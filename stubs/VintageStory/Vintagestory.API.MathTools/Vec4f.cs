@@ -1,3 +1,4 @@
+// Stand-in of the game's type Vintagestory.API.MathTools.Vec4f: a four-float vector.
 // Stand-in of the game's type Vintagestory.API.MathTools.Vec4f: a 4D float vector (used as a colour tint).
 using System;
 using System.Collections.Generic;
@@ -20,6 +21,7 @@ namespace Vintagestory.API.MathTools
         public float X, Y, Z, W;
         public Vec4f() { }
         public Vec4f(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
+        public Vec3f XYZ => new Vec3f(X, Y, Z);
         public Vec4f Set(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; return this; }
     }
 }

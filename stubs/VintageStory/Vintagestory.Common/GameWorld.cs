@@ -91,10 +91,23 @@ namespace Vintagestory.Common
             Type t = type?.Class != null && ClassRegistryNative.EntityClassToTypeMapping.TryGetValue(type.Class, out var c) ? c : typeof(EntityAgent);
             var e = (Entity)Activator.CreateInstance(t);
             e.Properties = type; e.World = this; e.Api = Api;
+            // Entity behaviors named in the type's JSON ("code"), each initialized with its own JSON object.
+            foreach (var bj in type?.BehaviorsAsJsonObj ?? new List<JsonObject>())
+            {
+                string code = bj["code"].AsString();
+                if (code != null && ClassRegistryNative.GetEntityBehaviorClass(code) is Type bt)
+                {
+                    var b = (EntityBehavior)Activator.CreateInstance(bt, e);
+                    b.Initialize(type, bj);
+                    e.Behaviors.Add(b);
+                }
+            }
             return e;
         }
 
         // Blocks
+        // Height of the topmost solid block in the column (0 where the column is empty).
+        public int GetTerrainMapheightAt(BlockPos pos) => BlockIds.Keys.Where(p => p.X == pos.X && p.Z == pos.Z && p.dimension == pos.dimension).Select(p => p.Y).DefaultIfEmpty(0).Max();
         public Block GetBlock(BlockPos pos) => GetBlock(BlockIds.TryGetValue(pos, out int id) ? id : 0);
         public void SetBlock(int blockId, BlockPos pos) => SetBlock(blockId, pos, null);
         public virtual void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack)

@@ -25,6 +25,8 @@ namespace Vintagestory.Common
             Hotbar = new InventoryGeneric(11, GlobalConstants.hotBarInvClassName, playerUid, api);
             Backpack = new InventoryGeneric(16, GlobalConstants.backpackInvClassName, playerUid, api);
             Inventories[Hotbar.InventoryID] = Hotbar; Inventories[Backpack.InventoryID] = Backpack;
+            var character = new InventoryCharacter(GlobalConstants.characterInvClassName, playerUid, api);
+            Inventories[character.InventoryID] = character;
         }
         public ItemSlot ActiveHotbarSlot => Hotbar[ActiveHotbarSlotNumber];
         public ItemSlot OffhandHotbarSlot => Hotbar[10];
@@ -33,13 +35,14 @@ namespace Vintagestory.Common
         public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false)
         {
             if (itemstack == null || itemstack.StackSize <= 0) return false;
+            // One source slot for the whole loop: once the stack has moved whole into a slot, it is not put anywhere else.
+            var source = new DummySlot(itemstack);
             foreach (var slot in Hotbar.Take(10).Concat(Backpack))
             {
-                if (itemstack.StackSize <= 0) break;
-                var source = new DummySlot(itemstack);
-                source.TryPutInto(Hotbar.Api?.World, slot, itemstack.StackSize);
+                if (source.Empty) break;
+                source.TryPutInto(Hotbar.Api?.World, slot, source.StackSize);
             }
-            return itemstack.StackSize <= 0;
+            return source.Empty;
         }
     }
 }

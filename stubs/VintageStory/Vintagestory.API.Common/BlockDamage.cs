@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.GridRecipeAndUnnamedIngredients: one row of a recipe slideshow: a recipe and its unnamed ingredients.
+// Stand-in of the game's type Vintagestory.API.Common.BlockDamage: damage being done to a block.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,11 +13,14 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 
-namespace Vintagestory.GameContent
+namespace Vintagestory.API.Common
 {
-    public class GridRecipeAndUnnamedIngredients
+    public class BlockDamage
     {
-        public GridRecipe Recipe;
-        public Dictionary<int, ItemStack[]> unnamedIngredients;
+        public BlockPos Position;
+        public BlockFacing Facing;
+        public Block Block;
+        public float RemainingResistance;
+        public IPlayer ByPlayer;
     }
 }
