@@ -18,5 +18,17 @@ namespace Games.Tests
                 Assert.Equal(typeof(oneroof.src.OneRoofEntityFill), api.ClassRegistryNative.BlockEntityClassToTypeMapping["oneroof-fill"]);
             }
         }
+
+        [Fact]
+        public void EveryPartStartsOnBothSidesWithoutErrorOrNameClash()
+        {
+            var host = Hosts.Start();
+            Assert.DoesNotContain(host.Output, l => l.Contains("[host error]") || l.Contains("Error]") || l.Contains("Fatal]") || l.Contains("registered twice"));
+            foreach (var part in new[] { "oneroof", "talvovex", "lorrotra", "emojime", "universaldisplaylib", "vsradiomod", "vsroofing", "vsquest" })
+            {
+                Assert.Contains(host.Sapi.ModLoaderNative.ModList, m => m.Info.ModID == part);
+                Assert.Contains(host.Capi.ModLoaderNative.ModList, m => m.Info.ModID == part);
+            }
+        }
     }
 }

@@ -34,14 +34,21 @@ namespace Vintagestory.Common
         private string dataBasePath;
         public string DataBasePath { get => dataBasePath; set { dataBasePath = value; if (value != null) GamePaths.DataPath = value; } }
         public Dictionary<string, object> ObjectCache { get; } = new Dictionary<string, object>();
-        public void RegisterBlockClass(string blockClassName, Type blockType) => ClassRegistryNative.BlockClassToTypeMapping[blockClassName] = blockType;
-        public void RegisterItemClass(string itemClassName, Type itemType) => ClassRegistryNative.ItemClassToTypeMapping[itemClassName] = itemType;
-        public void RegisterBlockEntityClass(string blockEntityClassName, Type blockentity) => ClassRegistryNative.BlockEntityClassToTypeMapping[blockEntityClassName] = blockentity;
-        public void RegisterBlockBehaviorClass(string blockBehaviorName, Type blockBehaviorType) => ClassRegistryNative.BlockBehaviorClassToTypeMapping[blockBehaviorName] = blockBehaviorType;
-        public void RegisterBlockEntityBehaviorClass(string blockEntityBehaviorName, Type blockEntityBehaviorType) => ClassRegistryNative.BlockEntityBehaviorClassToTypeMapping[blockEntityBehaviorName] = blockEntityBehaviorType;
-        public void RegisterCollectibleBehaviorClass(string behaviorName, Type behaviorType) => ClassRegistryNative.CollectibleBehaviorClassToTypeMapping[behaviorName] = behaviorType;
-        public void RegisterEntity(string className, Type entity) => ClassRegistryNative.EntityClassToTypeMapping[className] = entity;
-        public void RegisterEntityBehaviorClass(string entityBehaviorName, Type entityBehavior) => ClassRegistryNative.EntityBehaviorClassToTypeMapping[entityBehaviorName] = entityBehavior;
+        public void RegisterBlockClass(string blockClassName, Type blockType) => Register(ClassRegistryNative.BlockClassToTypeMapping, blockClassName, blockType);
+        public void RegisterItemClass(string itemClassName, Type itemType) => Register(ClassRegistryNative.ItemClassToTypeMapping, itemClassName, itemType);
+        public void RegisterBlockEntityClass(string blockEntityClassName, Type blockentity) => Register(ClassRegistryNative.BlockEntityClassToTypeMapping, blockEntityClassName, blockentity);
+        public void RegisterBlockBehaviorClass(string blockBehaviorName, Type blockBehaviorType) => Register(ClassRegistryNative.BlockBehaviorClassToTypeMapping, blockBehaviorName, blockBehaviorType);
+        public void RegisterBlockEntityBehaviorClass(string blockEntityBehaviorName, Type blockEntityBehaviorType) => Register(ClassRegistryNative.BlockEntityBehaviorClassToTypeMapping, blockEntityBehaviorName, blockEntityBehaviorType);
+        public void RegisterCollectibleBehaviorClass(string behaviorName, Type behaviorType) => Register(ClassRegistryNative.CollectibleBehaviorClassToTypeMapping, behaviorName, behaviorType);
+        public void RegisterEntity(string className, Type entity) => Register(ClassRegistryNative.EntityClassToTypeMapping, className, entity);
+        public void RegisterEntityBehaviorClass(string entityBehaviorName, Type entityBehavior) => Register(ClassRegistryNative.EntityBehaviorClassToTypeMapping, entityBehaviorName, entityBehavior);
+        // A name that another mod already holds is taken over, and the engine says so; the game's own classes may be replaced.
+        void Register(Dictionary<string, Type> map, string name, Type type)
+        {
+            if (map.TryGetValue(name, out var old) && old != type && old.Assembly != typeof(CoreAPIBase).Assembly)
+                Logger?.Warning("Class name {0} registered twice: {1} and {2}", name, old.FullName, type.FullName);
+            map[name] = type;
+        }
         string ConfigPath(string filename) => Path.Combine(GetOrCreateDataPath("ModConfig"), filename);
         public T LoadModConfig<T>(string jsonfilename)
         {
