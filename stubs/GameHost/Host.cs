@@ -33,6 +33,14 @@ namespace GameHost
         public readonly List<string> Output = new List<string>();
         readonly TextWriter console;
         readonly List<(ModSystem system, EnumAppSide side)> systems = new List<(ModSystem, EnumAppSide)>();
+        readonly SideThread serverThread = new SideThread("Server"), clientThread = new SideThread("Client");
+
+        /// <summary>Runs work on the server's thread and waits for it.</summary>
+        public void OnServer(Action work) => serverThread.Run(work);
+        public T OnServer<T>(Func<T> work) => serverThread.Run(work);
+        /// <summary>Runs work on the client's thread and waits for it.</summary>
+        public void OnClient(Action work) => clientThread.Run(work);
+        public T OnClient<T>(Func<T> work) => clientThread.Run(work);
 
         static Host()
         {
@@ -52,6 +60,8 @@ namespace GameHost
         public static Host Start(string dataPath = null, TextWriter console = null, string playerRole = "admin")
         {
             var host = new Host(dataPath ?? Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N")), console);
+            host.Connection.RunOnServer = host.OnServer;
+            host.Connection.RunOnClient = host.OnClient;
             host.Boot(playerRole);
             return host;
         }
@@ -90,6 +100,23 @@ namespace GameHost
             // The game's own content mod systems (the world map...) load as the game's mods do.
             var types = ModAssemblies().Prepend(typeof(ServerMain).Assembly).SelectMany(SafeTypes).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
             foreach (var side in new[] { EnumAppSide.Server, EnumAppSide.Client })
+                (side == EnumAppSide.Server ? (Action<Action>)OnServer : OnClient)(() => StartSide(side, types));
+            OnServer(() =>
+            {
+                var events = (ServerEventManager)Sapi.EventNative;
+                Sapi.CurrentRunPhase = EnumServerRunPhase.GameReady;
+                events.TriggerSaveGameLoaded();
+                events.TriggerRunPhase(EnumServerRunPhase.GameReady);
+                events.TriggerRunPhase(EnumServerRunPhase.RunGame);
+                Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;
+            });
+            OnClient(() => ((ClientEventManager)Capi.EventNative).TriggerLevelFinalize());
+            JoinPlayer("player1uid", "Player1", playerRole);
+            Pump();
+        }
+
+        void StartSide(EnumAppSide side, List<Type> types)
+        {
             {
                 CoreAPIBase api = side == EnumAppSide.Server ? Sapi : Capi;
                 var mods = new Dictionary<Assembly, Mod>();
@@ -118,15 +145,6 @@ namespace GameHost
                 if (side == EnumAppSide.Server) foreach (var s in ordered) Try(() => s.StartServerSide(Sapi), $"{s.GetType().Name}.StartServerSide");
                 else foreach (var s in ordered) Try(() => s.StartClientSide(Capi), $"{s.GetType().Name}.StartClientSide");
             }
-            var events = (ServerEventManager)Sapi.EventNative;
-            Sapi.CurrentRunPhase = EnumServerRunPhase.GameReady;
-            events.TriggerSaveGameLoaded();
-            events.TriggerRunPhase(EnumServerRunPhase.GameReady);
-            events.TriggerRunPhase(EnumServerRunPhase.RunGame);
-            Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;
-            ((ClientEventManager)Capi.EventNative).TriggerLevelFinalize();
-            JoinPlayer("player1uid", "Player1", playerRole);
-            Pump();
         }
 
         public void JoinPlayer(string uid, string name, string role)
@@ -135,8 +153,8 @@ namespace GameHost
             ClientPlayer.InventoryManagerNative = new PlayerInventoryManager(uid, Capi);
             ClientPlayer.WorldDataNative.PlayerUID = uid;
             Client.PlayerNative = ClientPlayer;
-            Player = Server.JoinPlayer(uid, name, role);
-            ((ClientEventManager)Capi.EventNative).TriggerPlayerJoin(uid);
+            Player = OnServer(() => Server.JoinPlayer(uid, name, role));
+            OnClient(() => ((ClientEventManager)Capi.EventNative).TriggerPlayerJoin(uid));
         }
 
         static IEnumerable<Assembly> ModAssemblies()
@@ -244,8 +262,8 @@ namespace GameHost
             for (int i = 0; i < n; i++)
             {
                 GameWorld.SharedClock += TickMs;
-                Server.Tick(TickMs / 1000f); Pump();
-                Client.Tick(TickMs / 1000f); Pump();
+                OnServer(() => Server.Tick(TickMs / 1000f)); Pump();
+                OnClient(() => Client.Tick(TickMs / 1000f)); Pump();
             }
         }
 
@@ -262,8 +280,8 @@ namespace GameHost
         void Run(string line)
         {
             if (line.Length == 0) return;
-            if (line[0] == '/') { RunCommand(Sapi, Player, line.Substring(1), r => Player.SendMessage(0, r, EnumChatType.CommandSuccess)); return; }
-            if (line[0] == '.') { RunCommand(Capi, ClientPlayer, line.Substring(1), r => Capi.ShowChatMessage(r)); return; }
+            if (line[0] == '/') { OnServer(() => RunCommand(Sapi, Player, line.Substring(1), r => Player.SendMessage(0, r, EnumChatType.CommandSuccess))); return; }
+            if (line[0] == '.') { OnClient(() => RunCommand(Capi, ClientPlayer, line.Substring(1), r => Capi.ShowChatMessage(r))); return; }
             var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             int I(int i) => int.Parse(w[i]);
             switch (w[0])
@@ -301,32 +319,38 @@ namespace GameHost
         BlockSelection Selection(IWorldAccessor world, BlockPos pos) => new BlockSelection(pos.Copy(), BlockFacing.UP, world.BlockAccessor.GetBlock(pos)) { HitPosition = new Vec3d(0.5, 1, 0.5) };
 
         /// <summary>The player writes a chat line: the server's chat event, then the line to every player unless a handler consumed it.</summary>
-        public void Say(string text)
+        public void Say(string text) => OnServer(() =>
         {
             string message = text, data = null; var consumed = new BoolRef();
             ((ServerEventManager)Sapi.EventNative).TriggerPlayerChat(Player, GlobalConstants.GeneralChatGroup, ref message, ref data, consumed);
             if (!consumed.value) Sapi.BroadcastMessageToAllGroups(Player.PlayerName + ": " + message, EnumChatType.OthersMessage, data);
-        }
+        });
 
         public void Place(string code, BlockPos pos)
         {
-            var block = Server.GetBlock(Code(code));
-            if (block == null) { Print("[host] no block " + code); return; }
-            var stack = new ItemStack(block);
-            var sel = Selection(Server, pos);
-            string failure = null;
-            int oldId = Server.GetBlock(pos).BlockId;
-            if (block.TryPlaceBlock(Server, Player, stack, sel, ref failure))
-                ((ServerEventManager)Sapi.EventNative).TriggerDidPlaceBlock(Player, oldId, sel, stack);
-            else Print("[host] cannot place " + code + ": " + failure);
+            OnServer(() =>
+            {
+                var block = Server.GetBlock(Code(code));
+                if (block == null) { Print("[host] no block " + code); return; }
+                var stack = new ItemStack(block);
+                var sel = Selection(Server, pos);
+                string failure = null;
+                int oldId = Server.GetBlock(pos).BlockId;
+                if (block.TryPlaceBlock(Server, Player, stack, sel, ref failure))
+                    ((ServerEventManager)Sapi.EventNative).TriggerDidPlaceBlock(Player, oldId, sel, stack);
+                else Print("[host] cannot place " + code + ": " + failure);
+            });
         }
 
         public void Break(BlockPos pos)
         {
-            var block = Server.GetBlock(pos);
-            var sel = Selection(Server, pos);
-            block.OnBlockBroken(Server, pos, Player);
-            ((ServerEventManager)Sapi.EventNative).TriggerDidBreakBlock(Player, block.BlockId, sel);
+            OnServer(() =>
+            {
+                var block = Server.GetBlock(pos);
+                var sel = Selection(Server, pos);
+                block.OnBlockBroken(Server, pos, Player);
+                ((ServerEventManager)Sapi.EventNative).TriggerDidBreakBlock(Player, block.BlockId, sel);
+            });
         }
 
         /// <summary>Right-clicks a block: first the block's own interaction, else the held item's; held for the given seconds.</summary>
@@ -335,23 +359,23 @@ namespace GameHost
             var csel = Selection(Client, pos); var ssel = Selection(Server, pos);
             ClientPlayer.CurrentBlockSelection = csel; Player.CurrentBlockSelection = ssel;
             Block cblock = Client.GetBlock(pos), sblock = Server.GetBlock(pos);
-            bool cHandled = cblock.OnBlockInteractStart(Client, ClientPlayer, csel);
-            bool sHandled = sblock.OnBlockInteractStart(Server, Player, ssel);
+            bool cHandled = OnClient(() => cblock.OnBlockInteractStart(Client, ClientPlayer, csel));
+            bool sHandled = OnServer(() => sblock.OnBlockInteractStart(Server, Player, ssel));
             if (cHandled || sHandled)
             {
-                ((ServerEventManager)Sapi.EventNative).TriggerDidUseBlock(Player, ssel);
+                OnServer(() => ((ServerEventManager)Sapi.EventNative).TriggerDidUseBlock(Player, ssel));
                 Pump();
                 float used = 0;
                 while (used < seconds)
                 {
                     Tick(); used += TickMs / 1000f;
-                    bool c = cblock.OnBlockInteractStep(used, Client, ClientPlayer, csel);
-                    bool s = sblock.OnBlockInteractStep(used, Server, Player, ssel);
+                    bool c = OnClient(() => cblock.OnBlockInteractStep(used, Client, ClientPlayer, csel));
+                    bool s = OnServer(() => sblock.OnBlockInteractStep(used, Server, Player, ssel));
                     Pump();
                     if (!c && !s) break;
                 }
-                cblock.OnBlockInteractStop(used, Client, ClientPlayer, csel);
-                sblock.OnBlockInteractStop(used, Server, Player, ssel);
+                OnClient(() => cblock.OnBlockInteractStop(used, Client, ClientPlayer, csel));
+                OnServer(() => sblock.OnBlockInteractStop(used, Server, Player, ssel));
                 return;
             }
             UseHeld(csel, ssel, null, null, seconds);
@@ -362,46 +386,52 @@ namespace GameHost
             var cslot = ClientPlayer.InventoryManager.ActiveHotbarSlot; var sslot = Player.InventoryManager.ActiveHotbarSlot;
             if (sslot.Empty) return;
             EnumHandHandling ch = EnumHandHandling.NotHandled, sh = EnumHandHandling.NotHandled;
-            cslot.Itemstack?.Collectible.OnHeldInteractStart(cslot, ClientPlayer.Entity, csel, cesel, true, ref ch);
+            OnClient(() => cslot.Itemstack?.Collectible.OnHeldInteractStart(cslot, ClientPlayer.Entity, csel, cesel, true, ref ch));
             Pump();
-            sslot.Itemstack?.Collectible.OnHeldInteractStart(sslot, Player.Entity, ssel, sesel, true, ref sh);
+            OnServer(() => sslot.Itemstack?.Collectible.OnHeldInteractStart(sslot, Player.Entity, ssel, sesel, true, ref sh));
             Pump();
             if (ch == EnumHandHandling.NotHandled && sh == EnumHandHandling.NotHandled) return;
             float used = 0;
             while (used < seconds)
             {
                 Tick(); used += TickMs / 1000f;
-                bool c = cslot.Itemstack?.Collectible.OnHeldInteractStep(used, cslot, ClientPlayer.Entity, csel, cesel) ?? false;
-                bool s = sslot.Itemstack?.Collectible.OnHeldInteractStep(used, sslot, Player.Entity, ssel, sesel) ?? false;
+                bool c = OnClient(() => cslot.Itemstack?.Collectible.OnHeldInteractStep(used, cslot, ClientPlayer.Entity, csel, cesel) ?? false);
+                bool s = OnServer(() => sslot.Itemstack?.Collectible.OnHeldInteractStep(used, sslot, Player.Entity, ssel, sesel) ?? false);
                 if (!c && !s) break;
             }
-            cslot.Itemstack?.Collectible.OnHeldInteractStop(used, cslot, ClientPlayer.Entity, csel, cesel);
-            sslot.Itemstack?.Collectible.OnHeldInteractStop(used, sslot, Player.Entity, ssel, sesel);
+            OnClient(() => cslot.Itemstack?.Collectible.OnHeldInteractStop(used, cslot, ClientPlayer.Entity, csel, cesel));
+            OnServer(() => sslot.Itemstack?.Collectible.OnHeldInteractStop(used, sslot, Player.Entity, ssel, sesel));
         }
 
         public void Hold(string code, int quantity)
         {
-            CollectibleObject c = (CollectibleObject)Server.GetItem(Code(code)) ?? Server.GetBlock(Code(code));
-            if (c == null) { Print("[host] no item or block " + code); return; }
-            Player.InventoryManager.ActiveHotbarSlot.Itemstack = new ItemStack(c, quantity);
-            Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
+            OnServer(() =>
+            {
+                CollectibleObject c = (CollectibleObject)Server.GetItem(Code(code)) ?? Server.GetBlock(Code(code));
+                if (c == null) { Print("[host] no item or block " + code); return; }
+                Player.InventoryManager.ActiveHotbarSlot.Itemstack = new ItemStack(c, quantity);
+                Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
+            });
         }
 
         /// <summary>What the player sees when looking at a block: its code, name and info text as the client shows them.</summary>
-        public void Look(BlockPos pos)
+        public void Look(BlockPos pos) => OnClient(() =>
         {
             var block = Client.GetBlock(pos);
             string info = block.GetPlacedBlockInfo(Client, pos, ClientPlayer);
             Print("[block] " + block.Code + " \"" + block.GetPlacedBlockName(Client, pos) + "\"" + (string.IsNullOrEmpty(info) ? "" : " " + info.Trim()));
-        }
+        });
 
         /// <summary>Puts a stack in the player's off hand.</summary>
         public void Offhand(string code, int quantity)
         {
-            CollectibleObject c = (CollectibleObject)Server.GetItem(Code(code)) ?? Server.GetBlock(Code(code));
-            if (c == null) { Print("[host] no item or block " + code); return; }
-            Player.InventoryManager.OffhandHotbarSlot.Itemstack = new ItemStack(c, quantity);
-            Player.InventoryManager.OffhandHotbarSlot.MarkDirty();
+            OnServer(() =>
+            {
+                CollectibleObject c = (CollectibleObject)Server.GetItem(Code(code)) ?? Server.GetBlock(Code(code));
+                if (c == null) { Print("[host] no item or block " + code); return; }
+                Player.InventoryManager.OffhandHotbarSlot.Itemstack = new ItemStack(c, quantity);
+                Player.InventoryManager.OffhandHotbarSlot.MarkDirty();
+            });
         }
 
         /// <summary>Holds the named modifier keys (ctrl, shift) down on both sides until the next "keys" line; "keys" alone lets go.</summary>
@@ -421,19 +451,24 @@ namespace GameHost
             SyncInventory();
             var cslot = ClientPlayer.InventoryManager.ActiveHotbarSlot;
             var sel = ClientPlayer.CurrentBlockSelection;
-            var modes = cslot.Itemstack?.Collectible.GetToolModes(cslot, ClientPlayer, sel);
+            var modes = OnClient(() => cslot.Itemstack?.Collectible.GetToolModes(cslot, ClientPlayer, sel));
             if (mode < 0)
             {
                 Print("[toolmodes] " + (modes == null ? "none" : string.Join(" | ", modes.Select((m, i) => i + ":" + m.Name))));
                 return;
             }
             var sslot = Player.InventoryManager.ActiveHotbarSlot;
-            sslot.Itemstack?.Collectible.SetToolMode(sslot, Player, Player.CurrentBlockSelection, mode);
-            sslot.MarkDirty();
-            Print("[toolmode] " + (sslot.Itemstack?.Collectible.GetToolMode(sslot, Player, Player.CurrentBlockSelection) ?? 0));
+            OnServer(() =>
+            {
+                sslot.Itemstack?.Collectible.SetToolMode(sslot, Player, Player.CurrentBlockSelection, mode);
+                sslot.MarkDirty();
+                Print("[toolmode] " + (sslot.Itemstack?.Collectible.GetToolMode(sslot, Player, Player.CurrentBlockSelection) ?? 0));
+            });
         }
 
-        public Entity Spawn(string code, Vec3d pos)
+        public Entity Spawn(string code, Vec3d pos) => OnServer(() => SpawnOnServer(code, pos));
+
+        Entity SpawnOnServer(string code, Vec3d pos)
         {
             var type = Server.GetEntityType(Code(code));
             if (type == null) { Print("[host] no entity type " + code); return null; }
@@ -449,12 +484,12 @@ namespace GameHost
             var se = Server.GetEntityById(id); var ce = Client.GetEntityById(id);
             if (se == null) { Print("[host] no entity " + id); return; }
             var hit = se.Pos.XYZ;
-            ce?.OnInteract(ClientPlayer.Entity, ClientPlayer.InventoryManager.ActiveHotbarSlot, hit, mode);
+            OnClient(() => ce?.OnInteract(ClientPlayer.Entity, ClientPlayer.InventoryManager.ActiveHotbarSlot, hit, mode));
             Pump();
-            se.OnInteract(Player.Entity, Player.InventoryManager.ActiveHotbarSlot, hit, mode);
+            OnServer(() => se.OnInteract(Player.Entity, Player.InventoryManager.ActiveHotbarSlot, hit, mode));
         }
 
-        public void PressKey(string code)
+        public void PressKey(string code) => OnClient(() =>
         {
             var hk = Capi.GetHotKeyByCode(code);
             if (hk == null) { Print("[host] no hotkey " + code); return; }
@@ -462,7 +497,7 @@ namespace GameHost
             var ev = new KeyEvent { KeyCode = map.KeyCode, CtrlPressed = map.Ctrl, ShiftPressed = map.Shift, AltPressed = map.Alt };
             ((ClientEventManager)Capi.EventNative).TriggerKeyDown(ev);
             if (!ev.Handled) hk.Handler?.Invoke(map);
-        }
+        });
 
         // The client's copy of the player's inventories follows the server's.
         void SyncInventory()
@@ -479,8 +514,8 @@ namespace GameHost
         /// <summary>Saves the world and disposes every mod system.</summary>
         public void Stop()
         {
-            Try(() => Server.Save(), "save");
-            foreach (var (s, _) in systems) Try(() => s.Dispose(), s.GetType().Name + ".Dispose");
+            Try(() => OnServer(() => Server.Save()), "save");
+            foreach (var (s, side) in systems) Try(() => (side == EnumAppSide.Server ? (Action<Action>)OnServer : OnClient)(() => s.Dispose()), s.GetType().Name + ".Dispose");
         }
 
         class OutputWriter : TextWriter

@@ -20,14 +20,14 @@ namespace Games.Tests
 
         static void ClientSends<T>(Host h, T message)
         {
-            ((Vintagestory.API.Client.IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan")).SendPacket(message);
+            h.OnClient(() => ((Vintagestory.API.Client.IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan")).SendPacket(message));
             h.Pump();
         }
 
         static void KillWolf(Host h)
         {
             var wolf = h.Spawn("brinevan:wolf", new Vintagestory.API.MathTools.Vec3d(6, 100, 5));
-            wolf.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity });
+            h.OnServer(() => wolf.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
             h.Pump();
         }
 

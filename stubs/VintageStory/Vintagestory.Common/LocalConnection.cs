@@ -18,6 +18,8 @@ namespace Vintagestory.Common
     {
         public Server.ServerMain Server;
         public Client.NoObf.ClientMain Client;
+        /// <summary>Where a delivery to each side runs (the host hands them to the side's thread).</summary>
+        public Action<Action> RunOnServer = a => a(), RunOnClient = a => a();
         readonly Queue<Action> toClient = new Queue<Action>();
         readonly Queue<Action> toServer = new Queue<Action>();
         public void SendToClient(Action deliver) { lock (toClient) toClient.Enqueue(deliver); }
@@ -27,11 +29,11 @@ namespace Vintagestory.Common
         {
             for (int guard = 0; guard < 1000; guard++)
             {
-                Action a = null;
+                Action a = null; Action<Action> run = RunOnServer;
                 lock (toServer) if (toServer.Count > 0) a = toServer.Dequeue();
-                if (a == null) lock (toClient) if (toClient.Count > 0) a = toClient.Dequeue();
+                if (a == null) { run = RunOnClient; lock (toClient) if (toClient.Count > 0) a = toClient.Dequeue(); }
                 if (a == null) return;
-                try { a(); } catch (Exception e) { (Server?.Logger ?? Client?.Logger)?.Error("Packet handler failed: {0}", e); }
+                try { run(a); } catch (Exception e) { (Server?.Logger ?? Client?.Logger)?.Error("Packet handler failed: {0}", e); }
             }
         }
     }
