@@ -21,6 +21,9 @@ namespace Vintagestory.Common
         public readonly InventoryBase Inventory;
         public InventoryNetworkUtil(InventoryBase inventory) { Inventory = inventory; }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static ItemStack ItemStackFromPacket(IWorldAccessor resolver, Packet_ItemStack pItemStack) => StackConverter.FromPacket(pItemStack, resolver);
+
         public static byte[] MoveData(string sourceInvId, int sourceSlot, string targetInvId, int targetSlot, int quantity)
         {
             using var ms = new MemoryStream(); using var w = new BinaryWriter(ms);
