@@ -486,6 +486,8 @@ namespace VsQuest
             foreach (var aq in message.activeQuests) lines.Add(Lang.Get("brinevan:quest-active", Lang.Get(aq.questId + "-title"), aq.progressText));
             if (lines.Count == 0) lines.Add(Lang.Get("brinevan:quest-none-offered"));
             foreach (var line in lines) capi.ShowChatMessage(line);
+            foreach (var open in capi.Gui.OpenedGuis.OfType<QuestSelectGui>().ToList()) open.TryClose();
+            new QuestSelectGui(capi, message).TryOpen();
         }
 
         // ------------------------------------------------------------------ playtime

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using GameHost;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using VsQuest;
@@ -42,6 +43,31 @@ namespace Games.Tests
             string said = h.Execute("interact " + giver);
             Assert.Contains("Offered: Wolf hunt (brinevan:wolfhunt)", said);
             Assert.Equal(new[] { Quest }, ClientQuests(h).ClientState.LastOffer.availableQuestIds);
+        }
+
+        static void Click(Host h, string buttonKey)
+        {
+            var dialog = h.Capi.Gui.OpenedGuis.OfType<QuestSelectGui>().Single();
+            dialog.SingleComposer.GetButton(buttonKey).OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
+            h.Pump();
+        }
+
+        [Fact]
+        public void AcceptingInTheGiversDialogStartsTheQuestAndTurningInThereCompletesIt()
+        {
+            var h = Hosts.Start();
+            long giver = SpawnGiver(h);
+            h.Execute("interact " + giver);
+            Click(h, "accept-" + Quest);
+            Assert.Equal(Quest, ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single().questId);
+            Assert.Empty(h.Capi.Gui.OpenedGuis.OfType<QuestSelectGui>());
+
+            KillWolf(h);
+            KillWolf(h);
+            h.Execute("interact " + giver);
+            Click(h, "complete-" + Quest);
+            Assert.Empty(ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID));
+            Assert.Equal(3, Tokens(h));
         }
 
         [Fact]

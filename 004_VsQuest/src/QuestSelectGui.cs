@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Client;
+
+namespace VsQuest
+{
+    /// <summary>
+    /// The quest giver's dialog: the quests it offers (accept), the player's active quests from this giver
+    /// (turn in once completable), and the quests still locked or on cooldown. Accepting or turning in sends
+    /// QuestAcceptedMessage / QuestCompletedMessage on the "brinevan" channel and closes the dialog.
+    /// </summary>
+    public class QuestSelectGui : GuiDialog
+    {
+        private readonly QuestInfoMessage message;
+
+        public override string ToggleKeyCombinationCode => null;
+
+        public long QuestGiverId => message?.questGiverId ?? 0;
+
+        public QuestSelectGui(ICoreClientAPI capi, QuestInfoMessage message) : base(capi)
+        {
+            this.message = message ?? new QuestInfoMessage();
+            Compose();
+        }
+
+        private static string Title(string questId) => LocalizationUtils.GetSafe(questId + "-title");
+
+        private void Compose()
+        {
+            const double width = 460;
+            double y = 30;
+            var bgBounds = ElementBounds.Fill.WithFixedPadding(10);
+            var composer = capi.Gui.CreateCompo("vsquest-questselect", ElementStdBounds.AutosizedMainDialog)
+                .AddShadedDialogBG(bgBounds)
+                .AddDialogTitleBar(LocalizationUtils.GetSafe("brinevan:quest-select-title"), () => TryClose())
+                .BeginChildElements(bgBounds);
+
+            var active = message.activeQuests?.Where(q => q != null && q.questGiverId == message.questGiverId).ToList() ?? new List<ActiveQuestDto>();
+            var offered = message.availableQuestIds ?? new List<string>();
+
+            if (offered.Count == 0 && active.Count == 0)
+            {
+                composer.AddStaticText(LocalizationUtils.GetSafe("brinevan:quest-none-offered"), CairoFont.WhiteSmallText(), ElementBounds.Fixed(0, y, width, 24), "none");
+                y += 30;
+            }
+
+            foreach (var questId in offered)
+            {
+                string id = questId;
+                composer.AddStaticText(Title(id), CairoFont.WhiteSmallishText(), ElementBounds.Fixed(0, y, width - 110, 24), "title-" + id);
+                composer.AddSmallButton(LocalizationUtils.GetSafe("brinevan:quest-accept"), () => Accept(id), ElementBounds.Fixed(width - 100, y, 100, 24), EnumButtonStyle.Normal, "accept-" + id);
+                y += 26;
+                composer.AddStaticText(LocalizationUtils.GetSafe(id + "-desc"), CairoFont.WhiteDetailText(), ElementBounds.Fixed(0, y, width, 20), "desc-" + id);
+                y += 28;
+            }
+
+            foreach (var aq in active)
+            {
+                string id = aq.questId;
+                composer.AddStaticText(Title(id) + " " + (aq.progressText ?? ""), CairoFont.WhiteSmallishText(), ElementBounds.Fixed(0, y, width - 110, 24), "active-" + id);
+                if (aq.isCompletable)
+                {
+                    composer.AddSmallButton(LocalizationUtils.GetSafe("brinevan:quest-complete"), () => Complete(id), ElementBounds.Fixed(width - 100, y, 100, 24), EnumButtonStyle.Normal, "complete-" + id);
+                }
+                y += 30;
+            }
+
+            foreach (var locked in message.lockedQuests ?? new List<LockedQuestInfo>())
+            {
+                if (locked?.questId == null) continue;
+                composer.AddStaticText(Title(locked.questId), CairoFont.WhiteDetailText(), ElementBounds.Fixed(0, y, width, 20), "locked-" + locked.questId);
+                y += 24;
+            }
+
+            foreach (var cooldown in message.cooldownQuests ?? new List<CooldownQuestInfo>())
+            {
+                if (cooldown?.questId == null) continue;
+                composer.AddStaticText(Title(cooldown.questId), CairoFont.WhiteDetailText(), ElementBounds.Fixed(0, y, width, 20), "cooldown-" + cooldown.questId);
+                y += 24;
+            }
+
+            SingleComposer = composer.EndChildElements().Compose();
+        }
+
+        private IClientNetworkChannel Channel => capi.Network.GetChannel("brinevan") as IClientNetworkChannel;
+
+        private bool Accept(string questId)
+        {
+            Channel?.SendPacket(new QuestAcceptedMessage { questId = questId, questGiverId = message.questGiverId });
+            TryClose();
+            return true;
+        }
+
+        private bool Complete(string questId)
+        {
+            Channel?.SendPacket(new QuestCompletedMessage { questId = questId, questGiverId = message.questGiverId });
+            TryClose();
+            return true;
+        }
+    }
+}
