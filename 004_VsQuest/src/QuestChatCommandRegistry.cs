@@ -55,7 +55,8 @@ namespace VsQuest
                     .BeginSubCommand("complete").WithArgs(parsers.Word("questId"), parsers.OptionalWord("playerName")).HandleWith(HandleComplete).EndSubCommand()
                     .BeginSubCommand("completeactive").WithArgs(parsers.OptionalWord("playerName")).HandleWith(HandleCompleteActive).EndSubCommand()
                     .BeginSubCommand("forgive").WithArgs(parsers.Word("what"), parsers.OptionalWord("playerName")).HandleWith(HandleForgive).EndSubCommand()
-                .EndSubCommand();
+                .EndSubCommand()
+                .BeginSubCommand("actionitems").HandleWith(new QuestActionItemsCommandHandler(sapi.ModLoader.GetModSystem<ItemSystem>()).Handle).EndSubCommand();
 
         }
 

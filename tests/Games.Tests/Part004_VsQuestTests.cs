@@ -143,6 +143,13 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void AvqActionItemsListsTheConfiguredActionItems()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("brinevan:wardentoken - Warden's token", h.Execute("/avq actionitems"));
+        }
+
+        [Fact]
         public void AnUnknownQuestCannotBeStarted()
         {
             var h = Hosts.Start();
