@@ -19,6 +19,8 @@ namespace VsQuest
         public long questGiverId { get; set; }
         public int currentStageIndex { get; set; }
         public long acceptedAtMs { get; set; }
+        /// <summary>Lang key that replaces the quest's description while set (setquestdescription action).</summary>
+        public string customDescriptionLangKey { get; set; }
         public List<int> killTrackers { get; set; } = new();
         public List<int> blockPlaceTrackers { get; set; } = new();
         public List<int> blockBreakTrackers { get; set; } = new();

@@ -14,7 +14,7 @@ namespace VsQuest
         protected string QuestId { get; private set; }
         protected QuestMessage Message { get; private set; }
 
-        public void Execute(ICoreServerAPI sapi, QuestMessage message, IServerPlayer player, string[] args)
+        public virtual void Execute(ICoreServerAPI sapi, QuestMessage message, IServerPlayer player, string[] args)
         {
             args ??= new string[0];
             if (player == null) return;

@@ -31,6 +31,9 @@ namespace VsQuest
         public List<ActionWithArgs> onAcceptedActions { get; set; } = new();
 
         public bool HasStages => stages != null && stages.Count > 0;
+
+        /// <summary>The action objectives in force at that stage (the root list when there are no stages).</summary>
+        public List<ActionWithArgs> GetActionObjectives(int stageIndex) => ActiveQuest.CurrentObjectives(this, stageIndex).actionObjectives;
     }
 
     /// <summary>One action call: the registered action id and its arguments.</summary>

@@ -143,6 +143,14 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void AcceptingRunsTheQuestsOnAcceptedActions()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start " + Quest);
+            Assert.Equal("brinevan:wolfhunt-desc-hunting", ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single().customDescriptionLangKey);
+        }
+
+        [Fact]
         public void AvqActionItemsListsTheConfiguredActionItems()
         {
             var h = Hosts.Start();

@@ -22,5 +22,6 @@ namespace Vintagestory.API.Util
         public static T[] Remove<T>(this T[] array, T value) => array.Where(v => !Equals(v, value)).ToArray();
         public static bool Contains<T>(this T[] array, T value) => Array.IndexOf(array, value) >= 0;
         public static void Fill<T>(this T[] array, T value) { for (int i = 0; i < array.Length; i++) array[i] = value; }
+        public static void Foreach<T>(this T[] array, Action<T> func) { foreach (var v in array) func(v); }
     }
 }
