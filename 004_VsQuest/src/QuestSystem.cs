@@ -55,6 +55,21 @@ namespace VsQuest
             this.api = api;
             questApi = new VsQuestApi(this, api);
             api.RegisterEntityBehaviorClass("questgiver", typeof(EntityBehaviorQuestGiver));
+            ApplyHarmonyPatches(api);
+        }
+
+        public const string HarmonyId = "brinevan.vsquest";
+        private static readonly object harmonyLock = new object();
+
+        /// <summary>The framework's patch classes, applied once per process (server and client share it).</summary>
+        private static void ApplyHarmonyPatches(ICoreAPI api)
+        {
+            lock (harmonyLock)
+            {
+                if (HarmonyLib.Harmony.HasAnyPatches(HarmonyId)) return;
+                try { new HarmonyLib.Harmony(HarmonyId).PatchAll(typeof(QuestSystem).Assembly); }
+                catch (Exception ex) { api.Logger.Error("[vsquest] Harmony patches failed: {0}", ex); }
+            }
         }
 
         public override void StartClientSide(ICoreClientAPI capi)

@@ -151,6 +151,15 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ALoadedMultiblockPartTakesPlacedPriorityThroughThePatch()
+        {
+            var h = Hosts.Start();
+            var part = new Vintagestory.GameContent.BlockMultiblock { Code = new AssetLocation("game:multiblock-monolithic-p1-0-0") };
+            part.OnLoaded(h.Sapi);
+            Assert.True(part.PlacedPriorityInteract);
+        }
+
+        [Fact]
         public void AvqActionItemsListsTheConfiguredActionItems()
         {
             var h = Hosts.Start();

@@ -20,6 +20,7 @@ namespace Vintagestory.GameContent
         /// <summary>Offset from this part to the core block.</summary>
         public Vec3i OffsetInv = new Vec3i(0, 0, 0);
         // The variants dx/dy/dz (n for minus) give this part's offset from the core block.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void OnLoaded(ICoreAPI api)
         {
             base.OnLoaded(api);

@@ -1,0 +1,32 @@
+// Stand-in of the game's type Vintagestory.GameContent.CollectibleBehaviorGroundStorable: the collectible behaviour that lets an item be put down as ground storage; its Interact is the hook the held interaction runs (placing the storage block is not modelled).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public class CollectibleBehaviorGroundStorable : CollectibleBehavior
+    {
+        public CollectibleBehaviorGroundStorable(CollectibleObject collObj) : base(collObj) { }
+
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling)
+        {
+            Interact(slot, byEntity, blockSel, entitySel, firstEvent, ref handHandling, ref handling);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void Interact(ItemSlot itemslot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling)
+        {
+        }
+    }
+}
