@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using GameHost;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using VsQuest;
@@ -42,6 +43,31 @@ namespace Games.Tests
             string said = h.Execute("interact " + giver);
             Assert.Contains("Offered: Wolf hunt (brinevan:wolfhunt)", said);
             Assert.Equal(new[] { Quest }, ClientQuests(h).ClientState.LastOffer.availableQuestIds);
+        }
+
+        static void Click(Host h, string buttonKey)
+        {
+            var dialog = h.Capi.Gui.OpenedGuis.OfType<QuestSelectGui>().Single();
+            dialog.SingleComposer.GetButton(buttonKey).OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
+            h.Pump();
+        }
+
+        [Fact]
+        public void AcceptingInTheGiversDialogStartsTheQuestAndTurningInThereCompletesIt()
+        {
+            var h = Hosts.Start();
+            long giver = SpawnGiver(h);
+            h.Execute("interact " + giver);
+            Click(h, "accept-" + Quest);
+            Assert.Equal(Quest, ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single().questId);
+            Assert.Empty(h.Capi.Gui.OpenedGuis.OfType<QuestSelectGui>());
+
+            KillWolf(h);
+            KillWolf(h);
+            h.Execute("interact " + giver);
+            Click(h, "complete-" + Quest);
+            Assert.Empty(ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID));
+            Assert.Equal(3, Tokens(h));
         }
 
         [Fact]
@@ -114,6 +140,30 @@ namespace Games.Tests
             Assert.Contains("No quests for you here.", h.Execute("interact " + giver));
             h.Execute("/avq quest forgive notes");
             Assert.Contains("Offered: Wolf hunt", h.Execute("interact " + giver));
+        }
+
+        [Fact]
+        public void AcceptingRunsTheQuestsOnAcceptedActions()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start " + Quest);
+            Assert.Equal("brinevan:wolfhunt-desc-hunting", ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single().customDescriptionLangKey);
+        }
+
+        [Fact]
+        public void ALoadedMultiblockPartTakesPlacedPriorityThroughThePatch()
+        {
+            var h = Hosts.Start();
+            var part = new Vintagestory.GameContent.BlockMultiblock { Code = new AssetLocation("game:multiblock-monolithic-p1-0-0") };
+            part.OnLoaded(h.Sapi);
+            Assert.True(part.PlacedPriorityInteract);
+        }
+
+        [Fact]
+        public void AvqActionItemsListsTheConfiguredActionItems()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("brinevan:wardentoken - Warden's token", h.Execute("/avq actionitems"));
         }
 
         [Fact]
