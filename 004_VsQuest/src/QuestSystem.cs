@@ -23,7 +23,7 @@ namespace VsQuest
     /// accept / complete messages from the client, counts kill / block objectives from the game's
     /// events, runs accept, stage and reward actions, and holds the /avq command root.
     /// </summary>
-    public class QuestSystem : ModSystem
+    public partial class QuestSystem : ModSystem
     {
         private const string SaveKeyPrefix = "brinevan:activequests:";
         private const string PlaytimeSaveKey = "brinevan:playtime";
@@ -77,6 +77,7 @@ namespace VsQuest
 
             ChatCommands = new QuestChatCommandRegistry(sapi, this);
             ChatCommands.Register();
+            StartDbSync(sapi);
 
             sapi.Event.SaveGameLoaded += LoadPlaytime;
             sapi.Event.GameWorldSave += SaveAll;
@@ -607,6 +608,7 @@ namespace VsQuest
             QuestSystemCache.Clear();
             foreach (var m in modules.Values.ToList()) m.Stop();
             modules.Clear();
+            dbSyncService?.Dispose();
         }
     }
 }

@@ -57,6 +57,14 @@ namespace VsQuest.Systems.Database
         public void QueueTitleEquip(string playerUid, string titleId)
             => Queue(new { type = "titleequip", playerUid, titleId });
 
+        public void QueuePlaytimeSync(string playerUid, string playerName, long playtimeMs)
+            => Queue(new { type = "playtime", playerUid, playerName, playtimeMs });
+
+        public void QueueEncounterRecord(string playerUid, string playerName, string encounterKey, string difficultyId,
+            string leaderboardKind, double durationSeconds, int wavesCompleted, int deaths, int timeoutSeconds, bool success)
+            => Queue(new { type = "encounter", playerUid, playerName, encounterKey, difficultyId, leaderboardKind,
+                durationSeconds, wavesCompleted, deaths, timeoutSeconds, success });
+
         /// <summary>Sends the queued changes in one POST to /api/sync; a failed send puts them back.</summary>
         public Task<bool> Flush()
         {
@@ -101,6 +109,17 @@ namespace VsQuest.Systems.Database
 
         public Task<DbPlayerData> FetchPlayerDataAsync(string playerUid)
             => GetAsync<DbPlayerData>("/api/players/" + Uri.EscapeDataString(playerUid ?? "") + "/data");
+
+        public Task<DbProfileSnapshot> FetchProfileAsync(string playerUid)
+            => GetAsync<DbProfileSnapshot>("/api/players/" + Uri.EscapeDataString(playerUid ?? "") + "/profile");
+
+        public async Task<List<DbAchievementEntry>> FetchPlayerAchievementsAsync(string playerUid)
+            => await GetAsync<List<DbAchievementEntry>>("/api/players/" + Uri.EscapeDataString(playerUid ?? "") + "/achievements")
+               ?? new List<DbAchievementEntry>();
+
+        public async Task<List<DbTitleEntry>> FetchPlayerTitlesAsync(string playerUid)
+            => await GetAsync<List<DbTitleEntry>>("/api/players/" + Uri.EscapeDataString(playerUid ?? "") + "/titles")
+               ?? new List<DbTitleEntry>();
 
         public async Task<List<DbLeaderboardEntry>> FetchLeaderboardAsync(string category, int limit)
             => await GetAsync<List<DbLeaderboardEntry>>("/api/leaderboard/" + Uri.EscapeDataString(category ?? "") + "?limit=" + limit)

@@ -49,6 +49,7 @@ namespace VsQuest.Systems.Titles
             questSystem = api.ModLoader.GetModSystem<QuestSystem>();
             sapi.Event.PlayerJoin += OnPlayerJoin;
             playtimeTickListenerId = sapi.Event.RegisterGameTickListener(UpdatePlaytimeTitles, 60000);
+            TitleChatCommandSubRegistry.Register(api);
         }
 
         public void SetDbSyncService(VsQuestSyncService syncService) => dbSyncService = syncService;

@@ -1,0 +1,20 @@
+using Vintagestory.API.Server;
+using VsQuest.Systems.Database;
+
+namespace VsQuest
+{
+    public partial class QuestSystem
+    {
+        private VsQuestSyncService dbSyncService;
+
+        /// <summary>The website backend's client (ModConfig "brinevan-db.json"), null on the client side.</summary>
+        public VsQuestSyncService GetDbSyncService() => dbSyncService;
+
+        /// <summary>Creates the website backend's client and hands it to the systems that queue changes for it.</summary>
+        private void StartDbSync(ICoreServerAPI sapi)
+        {
+            var config = TryLoadConfig<BrineVanDbConfig>(sapi, "brinevan-db.json") ?? new BrineVanDbConfig();
+            dbSyncService = new VsQuestSyncService(sapi, config);
+        }
+    }
+}

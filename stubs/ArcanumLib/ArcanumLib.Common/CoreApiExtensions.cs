@@ -1,0 +1,10 @@
+// Stand-in of the maker's type ArcanumLib.Common.CoreApiExtensions: side checks on an API instance.
+using Vintagestory.API.Common;
+
+namespace ArcanumLib.Common
+{
+    public static class CoreApiExtensions
+    {
+        public static bool IsServer(this ICoreAPI api) => api != null && api.Side == EnumAppSide.Server;
+    }
+}
