@@ -1,5 +1,6 @@
 using Vintagestory.API.Server;
 using VsQuest.Systems.Database;
+using VsQuest.Systems.Titles;
 
 namespace VsQuest
 {
@@ -15,6 +16,7 @@ namespace VsQuest
         {
             var config = TryLoadConfig<BrineVanDbConfig>(sapi, "brinevan-db.json") ?? new BrineVanDbConfig();
             dbSyncService = new VsQuestSyncService(sapi, config);
+            sapi.ModLoader.GetModSystem<TitleSystem>()?.SetDbSyncService(dbSyncService);
         }
     }
 }

@@ -1,5 +1,11 @@
+using System;
+using System.IO;
 using ArcanumLib.Progression;
+using BrineVanWeb;
+using GameHost;
+using VsQuest;
 using VsQuest.Systems.Progression;
+using VsQuest.Systems.Titles;
 using Xunit;
 
 namespace Games.Tests
@@ -41,6 +47,45 @@ namespace Games.Tests
             pity.RecordOpen(uid, "test-case-", 3);
             Assert.Equal(0, pity.GetGuaranteedQuality(uid, "test-case-"));
             Assert.Equal(0, pity.GetCounters(uid, "test-case-").opensSinceQuality[3]);
+        }
+
+        [Fact]
+        public void TitleCommandsListUnlockEquipAndRefreshByPlaytime()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("veteran — Veteran [playtime] playtime:10", h.Execute("/avq title list"));
+            Assert.Contains("Playtime titles re-evaluated for Player1. Equipped: (none)", h.Execute("/avq title refresh"));
+            h.Sapi.ModLoader.GetModSystem<QuestSystem>().SetPlaytimeMs(h.Player.PlayerUID, 11L * 3600000);
+            Assert.Contains("Equipped: veteran", h.Execute("/avq title refresh"));
+            ITitleApi titles = h.Sapi.ModLoader.GetModSystem<TitleSystem>();
+            Assert.Equal("Veteran", titles.GetEquippedTitleText(h.Player));
+        }
+
+        [Fact]
+        public void TitleEquipUnlocksFirstAndRefusesAnUnknownTitle()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Title 'veteran' (Veteran) equipped for Player1.", h.Execute("/avq title equip veteran"));
+            Assert.Contains("already unlocked", h.Execute("/avq title unlock veteran"));
+            Assert.Contains("Title 'nope' not found", h.Execute("/avq title equip nope"));
+        }
+
+        [Fact]
+        public void TitleChangesReachTheWebsiteBackendAndAreReadBack()
+        {
+            using var backend = WebBackend.Start();
+            string data = Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "brinevan-db.json"), "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
+            var h = Host.Start(dataPath: data);
+            var sync = h.Sapi.ModLoader.GetModSystem<QuestSystem>().GetDbSyncService();
+
+            h.Execute("/avq title equip veteran");
+            Assert.True(sync.Flush().Result);
+            Assert.Equal("veteran", backend.GetPlayer(h.Player.PlayerUID).EquippedTitleId);
+            var read = sync.FetchPlayerTitlesAsync(h.Player.PlayerUID).Result;
+            Assert.True(Assert.Single(read).Equipped);
+            Assert.Null(sync.FetchPlayerDataAsync("unknown-uid").Result);
         }
     }
 }
