@@ -87,5 +87,21 @@ namespace Games.Tests
             Assert.True(Assert.Single(read).Equipped);
             Assert.Null(sync.FetchPlayerDataAsync("unknown-uid").Result);
         }
+
+        [Fact]
+        public void SeasonalEventRanksItsPointsAndFinishingHandsOutPrizesAndConverts()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("harvestfest: 01-01..12-31 active=True", h.Execute("/avq event list"));
+            Assert.Contains("No points yet.", h.Execute("/avq event top harvestfest"));
+            h.Execute("/avq cur add Player1 festpoints 30");
+            Assert.Contains("1. Player1 — 30", h.Execute("/avq event top harvestfest"));
+            Assert.Contains("'harvestfest' finished", h.Execute("/avq event finish harvestfest"));
+            Assert.Contains("Reputation 'trader' for Player1: 10", h.Execute("/avq rep get Player1 trader"));
+            Assert.Contains("Currency 'gold' for Player1: 15", h.Execute("/avq cur get Player1 gold"));
+            Assert.Contains("Currency 'festpoints' for Player1: 0", h.Execute("/avq cur get Player1 festpoints"));
+            Assert.Contains("Unknown event.", h.Execute("/avq event finish nope"));
+            Assert.Contains("No event NPCs are stashed.", h.Execute("/avq event npcs"));
+        }
     }
 }

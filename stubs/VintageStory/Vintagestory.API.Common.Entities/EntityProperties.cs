@@ -22,5 +22,7 @@ namespace Vintagestory.API.Common.Entities
         public EnumHabitat Habitat;
         public List<JsonObject> BehaviorsAsJsonObj = new List<JsonObject>();
         public EntityClientProperties Client;
+        /// <summary>The server-side properties; its behaviours are the same list as <see cref="BehaviorsAsJsonObj"/>.</summary>
+        public EntityServerProperties Server => new EntityServerProperties { BehaviorsAsJsonObj = BehaviorsAsJsonObj };
     }
 }

@@ -23,7 +23,7 @@ namespace Vintagestory.API.Common
         public string[] CallerPrivileges;
         public string CallerRole;
         public Vec3d Pos;
-        public bool HasPrivilege(string privilege) => Player?.HasPrivilege(privilege) ?? CallerPrivileges?.Contains(privilege) ?? true;
+        public bool HasPrivilege(string privilege) => Player?.HasPrivilege(privilege) ?? (CallerPrivileges == null || CallerPrivileges.Contains(privilege) || CallerPrivileges.Contains("*"));
         public string GetName() => Player?.PlayerName ?? Type.ToString();
     }
 }

@@ -57,6 +57,35 @@ namespace Vintagestory.API.Common
             return moved;
         }
         public virtual void MarkDirty() { Inventory?.DidModifyItemSlot(this); }
+        /// <summary>A click on this slot with <paramref name="sourceSlot"/> (the mouse slot): take out, put in, or swap.</summary>
+        public virtual void ActivateSlot(ItemSlot sourceSlot, ref ItemStackMoveOperation op)
+        {
+            if (Empty && sourceSlot.Empty) return;
+            if (sourceSlot.Empty)
+            {
+                if (!CanTake()) return;
+                op.RequestedQuantity = StackSize;
+                TryPutInto(sourceSlot, ref op);
+                OnItemSlotModified(sourceSlot.Itemstack);
+                return;
+            }
+            if (Empty)
+            {
+                if (!CanHold(sourceSlot)) return;
+                op.RequestedQuantity = sourceSlot.StackSize;
+                sourceSlot.TryPutInto(this, ref op);
+                OnItemSlotModified(null);
+                return;
+            }
+            if (!CanHold(sourceSlot) || !CanTake()) return;
+            var own = itemstack;
+            itemstack = sourceSlot.Itemstack;
+            sourceSlot.Itemstack = own;
+            sourceSlot.MarkDirty();
+            OnItemSlotModified(own);
+        }
+        /// <summary>Called after a click changed this slot; tells the inventory.</summary>
+        public virtual void OnItemSlotModified(ItemStack sinkStack) { Inventory?.DidModifyItemSlot(this, sinkStack); }
         public override string ToString() => itemstack?.ToString() ?? "empty";
     }
 }

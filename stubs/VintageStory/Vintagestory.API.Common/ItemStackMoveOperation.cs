@@ -18,12 +18,12 @@ namespace Vintagestory.API.Common
     {
         public IWorldAccessor World;
         public EnumMouseButton MouseButton;
-        public int Modifiers;
+        public EnumModifierBit Modifiers;
         public EnumMergePriority CurrentPriority;
         public int RequestedQuantity;
         public int MovedQuantity;
         public IPlayer ActingPlayer;
         public ItemStackMoveOperation(IWorldAccessor world, EnumMouseButton mouseButton, int modifiers, EnumMergePriority currentPriority, int requestedQuantity = 0)
-        { World = world; MouseButton = mouseButton; Modifiers = modifiers; CurrentPriority = currentPriority; RequestedQuantity = requestedQuantity; }
+        { World = world; MouseButton = mouseButton; Modifiers = (EnumModifierBit)modifiers; CurrentPriority = currentPriority; RequestedQuantity = requestedQuantity; }
     }
 }

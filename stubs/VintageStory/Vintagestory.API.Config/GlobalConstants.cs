@@ -28,6 +28,7 @@ namespace Vintagestory.API.Config
         public const int GeneralChatGroup = 0;
         public const int AllChatGroups = -1;
         public const int ServerInfoChatGroup = -2;
+        public const int ConsoleGroup = -3;
         public const int DamageLogChatGroup = -5;
         public const int InfoLogChatGroup = -6;
         public const string WorldSaveExtension = ".vcdbs";

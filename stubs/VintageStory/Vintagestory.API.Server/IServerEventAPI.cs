@@ -28,6 +28,7 @@ namespace Vintagestory.API.Server
         event Action SaveGameCreated;
         event EntityDeathDelegate OnEntityDeath;
         event EntityDelegate OnEntitySpawn;
+        event EntityDelegate OnEntityLoaded;
         event EntityDespawnDelegate OnEntityDespawn;
         event BlockPlacedDelegate DidPlaceBlock;
         event BlockBrokenDelegate DidBreakBlock;

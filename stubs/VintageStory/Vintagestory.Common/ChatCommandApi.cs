@@ -37,7 +37,7 @@ namespace Vintagestory.Common
         public void ExecuteUnparsed(string message, TextCommandCallingArgs args, Action<TextCommandResult> onCommandComplete = null)
         {
             var rest = new CmdArgs(message);
-            string name = rest.PopWord();
+            string name = rest.PopWord()?.TrimStart('/', '.'); // the game takes the message with its leading slash
             args.RawArgs = rest;
             Execute(name, args, onCommandComplete);
         }

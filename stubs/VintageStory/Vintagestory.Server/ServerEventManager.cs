@@ -29,6 +29,7 @@ namespace Vintagestory.Server
         public event Action SaveGameCreated;
         public event EntityDeathDelegate OnEntityDeath;
         public event EntityDelegate OnEntitySpawn;
+        public event EntityDelegate OnEntityLoaded;
         public event EntityDespawnDelegate OnEntityDespawn;
         public event BlockPlacedDelegate DidPlaceBlock;
         public event BlockBrokenDelegate DidBreakBlock;
@@ -52,6 +53,7 @@ namespace Vintagestory.Server
         public void TriggerSaveGameLoaded() => SaveGameLoaded?.Invoke();
         public void TriggerEntityDeath(Entity e, DamageSource s) => OnEntityDeath?.Invoke(e, s);
         public void TriggerEntitySpawn(Entity e) => OnEntitySpawn?.Invoke(e);
+        public void TriggerEntityLoaded(Entity e) => OnEntityLoaded?.Invoke(e);
         public void TriggerEntityDespawn(Entity e, EntityDespawnData d) => OnEntityDespawn?.Invoke(e, d);
         public void TriggerDidPlaceBlock(IServerPlayer p, int oldId, BlockSelection sel, ItemStack stack) => DidPlaceBlock?.Invoke(p, oldId, sel, stack);
         public void TriggerDidBreakBlock(IServerPlayer p, int oldId, BlockSelection sel) => DidBreakBlock?.Invoke(p, oldId, sel);

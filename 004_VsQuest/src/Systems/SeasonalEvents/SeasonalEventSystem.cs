@@ -53,6 +53,11 @@ namespace VsQuest.Systems.SeasonalEvents
         public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Server;
         public override double ExecuteOrder() => 0.05;
 
+        public override void Start(ICoreAPI api)
+        {
+            api.RegisterEntityBehaviorClass("seasonalpresence", typeof(EntityBehaviorSeasonalPresence));
+        }
+
         public override void StartServerSide(ICoreServerAPI api)
         {
             sapi = api;

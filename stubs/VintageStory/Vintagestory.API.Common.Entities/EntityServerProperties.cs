@@ -1,0 +1,22 @@
+// Stand-in of the game's type Vintagestory.API.Common.Entities.EntityServerProperties: an entity type's server-side properties.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common.Entities
+{
+    public class EntityServerProperties
+    {
+        public List<JsonObject> BehaviorsAsJsonObj = new List<JsonObject>();
+    }
+}

@@ -1,0 +1,31 @@
+// Stand-in of the game's type Vintagestory.GameContent.EntityShapeRenderer: the renderer that tesselates an entity's shape (no meshes are made in the stand-in).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public class EntityShapeRenderer : EntityRenderer
+    {
+        public EntityShapeRenderer(Entity entity, ICoreClientAPI api) : base(entity, api) { }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void TesselateShape() => TesselateShape(null, null);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void TesselateShape(Action<MeshData> onMeshDataReady, string[] overrideSelectiveElements = null)
+        {
+            onMeshDataReady?.Invoke(new MeshData());
+        }
+    }
+}
