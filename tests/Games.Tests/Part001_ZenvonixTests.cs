@@ -1,0 +1,158 @@
+using System.Linq;
+using CyterexServerMods.Core;
+using CyterexServerMods.Modules.Chat.PoliticalChat;
+using GameHost;
+using HarmonyLib;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.GameContent;
+using Xunit;
+using zenvonix.Core;
+
+namespace Games.Tests
+{
+    public class Part001_ZenvonixTests
+    {
+        /// <summary>
+        /// A host with the zenvonix modules loaded on both sides. ZenvoNix (which runs the module
+        /// loader in Start) waits for the second half of the part, so the loader is run here the
+        /// way ZenvoNix.Start runs it.
+        /// </summary>
+        static Host Start(string role = "admin")
+        {
+            var h = Hosts.Start(role);
+            var harmony = new Harmony("zenvonix");
+            new ModuleLoader().LoadAll(harmony, h.Sapi);
+            new ModuleLoader().LoadAll(harmony, h.Capi);
+            h.Pump();
+            return h;
+        }
+
+        /// <summary>The chat lines the player is sent for one typed line.</summary>
+        static string Run(Host h, string line) => string.Join("\n", h.Execute(line).Split('\n').Where(l => l.StartsWith("[chat] ")).Select(l => l.Substring(7)));
+
+        [Fact]
+        public void PlayerSizeSetsAndReadsTheWatchedSize()
+        {
+            var h = Start();
+            Assert.Equal("Player1's size is 1", Run(h, "/playersize Player1"));
+            Assert.Equal("Player1's size set to 2.5 (no player model mod to show it)", Run(h, "/playersize Player1 2.5"));
+            Assert.Equal(2.5f, h.Player.Entity.WatchedAttributes.GetFloat("entitySize"));
+            Assert.Equal("Size must be between 0.1 and 5", Run(h, "/playersize Player1 5.1"));
+            Assert.Equal("Player Nobody is not online", Run(h, "/playersize Nobody 2"));
+        }
+
+        [Fact]
+        public void CombatJoinsForGoodAndAdminRemoves()
+        {
+            var h = Start();
+            Assert.StartsWith("Joining political combat", Run(h, "/combat"));
+            Assert.Equal("You joined political combat.", Run(h, "/combat yes"));
+            Assert.True(PoliticalApi.IsPoliticalParticipant("player1uid") && PoliticalApi.IsPlayerPolitical("player1uid"));
+            Assert.Equal("You joined for good and cannot leave political combat.", Run(h, "/combat"));
+            Assert.Equal("You already take part in political combat.", Run(h, "/combat yes"));
+            Assert.Equal("Player1 removed from political combat", Run(h, "/combat admin Player1 off"));
+            Assert.Equal("Player1 does not take part in political combat", Run(h, "/combat admin Player1 off"));
+            Assert.Equal("Usage: /combat admin <player> enable|disable|permanent", Run(h, "/combat admin Player1 maybe"));
+        }
+
+        [Fact]
+        public void StormVoteYesSkipsTheStormEarly()
+        {
+            var h = Start();
+            var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
+            Assert.Equal("There is no storm vote running", Run(h, "/yes"));
+            string started = h.Execute("/stormvote start 15");
+            Assert.Contains("Storm vote started; the storm comes in", started);
+            Assert.True(started.Contains("[dialog opened] TemporalStormVoteHud"), started);
+            double scheduled = stability.StormData.nextStormTotalDays;
+            Assert.Equal("A storm vote is already running", Run(h, "/stormvote start 5"));
+
+            string voted = h.Execute("/yes");
+            Assert.True(voted.Contains("The storm is skipped (1 yes, 0 no)"), voted);
+            Assert.True(stability.StormData.nextStormTotalDays > scheduled + 1);
+            var discord = (CyterexServerMods.Modules.Discord.Bot.DiscordBotService)ModServices.Get<CyterexServerMods.Modules.Discord.Bot.IDiscordService>();
+            Assert.Contains("The temporal storm was skipped (1 yes, 0 no)", discord.Sent);
+        }
+
+        [Fact]
+        public void StormVoteNoKeepsTheStorm()
+        {
+            var h = Start();
+            var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
+            h.Execute("/stormvote start 15");
+            double scheduled = stability.StormData.nextStormTotalDays;
+            Assert.Contains("The storm comes (1 no, 0 yes)", Run(h, "/no"));
+            Assert.Equal(scheduled, stability.StormData.nextStormTotalDays);
+            Assert.Equal("The delay must be above 0 minutes", Run(h, "/stormvote start 0"));
+        }
+
+        [Fact]
+        public void ModulesLoadOnBothSidesWithoutError()
+        {
+            var h = Hosts.Start();
+            int from = h.Output.Count;
+            var harmony = new Harmony("zenvonix");
+            new ModuleLoader().LoadAll(harmony, h.Sapi);
+            new ModuleLoader().LoadAll(harmony, h.Capi);
+            string log = h.OutputSince(from);
+            Assert.True(!log.Contains("Failed to load module") && !log.Contains("Error"), log);
+            Assert.Contains("[ModuleLoader] Loaded module: TemporalStormVote", log);
+        }
+
+        [Fact]
+        public void StackScanFindsAndClearsADeepAttributeTree()
+        {
+            var h = Start();
+            Assert.Contains("Подозрительных стаков не найдено.", Run(h, "/alstackscan"));
+            h.Execute("hold game:hammer-iron");
+            var stack = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack;
+            ITreeAttribute tree = stack.Attributes;
+            for (int d = 0; d < 30; d++) tree = tree.GetOrAddTreeAttribute("n");
+            tree.SetString("leaf", "x");
+
+            string report = Run(h, "/alstackscan Player1 fix");
+            Assert.Contains("game:hammer-iron", report);
+            Assert.Contains("depth=", report);
+            Assert.Equal(0, stack.Attributes.Count);
+            Assert.Contains("не в сети", Run(h, "/alstackscan Nobody"));
+        }
+
+        [Fact]
+        public void WarningShowsTheWarnCardsOnTheWarnedPlayersClient()
+        {
+            var h = Start();
+            h.Execute("tick 30");
+            var warn = (CyterexServerMods.Modules.Warn.WarnClientNotifications)ModServices.Get<CyterexServerMods.Modules.Warn.IWarnClientNotifications>();
+            int from = h.Output.Count;
+            warn.Issue(new CyterexServerMods.Modules.Warn.WarningIssuedData { TargetPlayerUid = "nobody", Action = "mute", DurationMinutes = 5 });
+            warn.Issue(new CyterexServerMods.Modules.Warn.WarningIssuedData { TargetPlayerUid = "player1uid", Action = "mute", DurationMinutes = 90, EffectiveHeat = 4, Reason = "spam" });
+            h.Execute("tick 2");
+            string log = h.OutputSince(from);
+            Assert.Contains("[dialog opened] WarnImageOverlay", log);
+            Assert.Single(log.Split('\n'), l => l == "[dialog opened] WarnHudOverlay");
+            var card = (zenvonix.Modules.Warn.WarnHudOverlay)h.Capi.Gui.OpenedGuis.Single(g => g is zenvonix.Modules.Warn.WarnHudOverlay);
+            var packet = (zenvonix.Modules.Warn.WarnHudPacket)typeof(ArcanumLib.Gui.Hud.TransientOverlay<zenvonix.Modules.Warn.WarnHudPacket>).GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(card);
+            Assert.Equal("Muted for 1 h 30 min", packet.Action);
+            Assert.Equal("#FF9F43", packet.AccentColorHex);
+            h.Execute("tick 240");
+            Assert.DoesNotContain(h.Capi.Gui.OpenedGuis, g => g is zenvonix.Modules.Warn.WarnHudOverlay);
+        }
+
+        [Fact]
+        public void SoilTickWithoutGrassIsSkippedInsteadOfFailing()
+        {
+            var h = Start();
+            var soil = new BlockSoil { Code = new AssetLocation("game:soil-medium-none") };
+            var grass = h.Server.GetBlock(new AssetLocation("game:planks-oak-we"));
+            var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
+            int from = h.Output.Count;
+            soil.OnServerGameTick(h.Server, pos, null);
+            soil.OnServerGameTick(h.Server, pos, new GrassTick());
+            Assert.Contains("[SoilTickSafety] Skipped BlockSoil.OnServerGameTick at", h.OutputSince(from));
+            soil.OnServerGameTick(h.Server, pos, new GrassTick { Grass = grass });
+            Assert.Equal(grass.BlockId, h.Server.GetBlock(pos).BlockId);
+        }
+    }
+}
