@@ -27,6 +27,7 @@ namespace Vintagestory.API.Common.Entities
         public ITreeAttribute Attributes = new TreeAttribute();
         public EnumEntityState State;
         public bool Alive = true;
+        public EntityStats Stats = new EntityStats();
         public Cuboidf CollisionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public AssetLocation Code => Properties?.Code;

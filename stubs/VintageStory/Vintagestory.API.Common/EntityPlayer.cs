@@ -17,6 +17,7 @@ namespace Vintagestory.API.Common
     public class EntityPlayer : EntityAgent
     {
         public string PlayerUID;
+        public float walkSpeed = 1f;
         public Vec3d CameraPos => Pos.XYZ.Add(0, 1.6, 0);
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
         public override ItemSlot RightHandItemSlot { get => Player?.InventoryManager.ActiveHotbarSlot; set { } }

@@ -1,0 +1,51 @@
+namespace VsQuest.Systems.BossLifecycle
+{
+    /// <summary>
+    /// Combat state of one boss: spawn, damage, out-of-combat timeout, rebirth and death.
+    /// Times are in game hours.
+    /// </summary>
+    public class BossCombatStateMachine
+    {
+        private double outOfCombatThresholdHours = 0.25;
+        private double lastDamageHours = double.NaN;
+
+        public BossCombatState CurrentState { get; private set; } = BossCombatState.Dormant;
+
+        public void SetOutOfCombatThreshold(double hours)
+        {
+            if (hours > 0) outOfCombatThresholdHours = hours;
+        }
+
+        public void OnSpawn(double nowHours)
+        {
+            CurrentState = BossCombatState.OutOfCombat;
+            lastDamageHours = nowHours;
+        }
+
+        public void OnDespawn() => CurrentState = BossCombatState.Dormant;
+
+        public void OnDamageReceived(double nowHours)
+        {
+            if (CurrentState == BossCombatState.Corpse || CurrentState == BossCombatState.Rebirthing) return;
+            lastDamageHours = nowHours;
+            CurrentState = BossCombatState.InCombat;
+        }
+
+        public void OnDeath() => CurrentState = BossCombatState.Corpse;
+
+        public void OnRebirthComplete(double nowHours)
+        {
+            lastDamageHours = nowHours;
+            CurrentState = BossCombatState.InCombat;
+        }
+
+        /// <summary>True when the boss was in combat and no damage came within the threshold; it then leaves combat.</summary>
+        public bool OnCombatTimeout(double nowHours)
+        {
+            if (CurrentState != BossCombatState.InCombat || double.IsNaN(lastDamageHours)) return false;
+            if (nowHours - lastDamageHours < outOfCombatThresholdHours) return false;
+            CurrentState = BossCombatState.OutOfCombat;
+            return true;
+        }
+    }
+}
