@@ -689,7 +689,7 @@ namespace VsQuest
             return GetCurrencyFromDefinitions(playerUid);
         }
 
-        List<(string EntityCode, string BossKey, string QuestId, bool HasTiers)> ICombatQuestModule.GetBossProfileEntries()
+        List<(string bossKey, string displayName, string difficulty, bool isBeaten)> ICombatQuestModule.GetBossProfileEntries()
         {
             var result = new List<(string, string, string, bool)>();
             foreach (var def in definitions.Values)
@@ -756,8 +756,7 @@ namespace VsQuest
         /// Returns per-tier clear rankings for a player × boss pair.
         /// Each entry carries the player's stats plus the rank-1 entry and their own standing.
         /// </summary>
-        List<(int Tier, int TotalKills, int DeathlessKills, double BestTimeSeconds,
-               int MyRank, string Rank1Name, double Rank1TimeSeconds)>
+        List<(int tier, int successCount, int failCount, double bestHours, int bestMask, string bestBarText, double bestWallClockSeconds)>
             ICombatQuestModule.GetTierClears(string playerUid, string bossKey)
         {
             var result = new List<(int, int, int, double, int, string, double)>();

@@ -31,5 +31,8 @@ namespace Vintagestory.API.Server
         void SetRole(string roleCode) { }
         void BroadcastPlayerData(bool sendInventory = false) { }
         void MarkInventoryDirty() { }
+        /// <summary>Sets the player's own spawn point (kept in the player's world data); Clear drops it.</summary>
+        void SetSpawnPosition(PlayerSpawnPos pos) { if (WorldData is Vintagestory.Common.PlayerWorldData d) d.SpawnPosition = pos; }
+        void ClearSpawnPosition() => SetSpawnPosition(null);
     }
 }

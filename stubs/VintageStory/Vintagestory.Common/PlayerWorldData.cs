@@ -18,6 +18,7 @@ namespace Vintagestory.Common
     {
         public string PlayerUID { get; set; }
         public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
+        public PlayerSpawnPos SpawnPosition { get; set; }
         public int Deaths { get; set; }
         /// <summary>The controls of the player's entity, once the player has one.</summary>
         public Func<EntityControls> ControlsOf;

@@ -31,7 +31,7 @@ namespace VsQuest.Systems.EncounterEngine
         public int GetReputation(string playerUid) => mode?.GetPlayerReputation(playerUid) ?? 0;
         public string GetPlayerRankName(string playerUid) => mode?.GetPlayerRankName(playerUid) ?? "";
 
-        public (string nameKey, int requiredReputation)? GetNextRankInfo(int currentReputation)
+        public (string name, int minReputation)? GetNextRankInfo(int currentReputation)
         {
             // Returns null when no ranks exist or the player already meets every threshold,
             // meaning there is no next rank.
