@@ -1,0 +1,56 @@
+using System.Linq;
+using GameHost;
+using VsQuest;
+using Xunit;
+
+namespace Games.Tests
+{
+    /// <summary>
+    /// Encounters and bosses of 004_VsQuest. The encounter runner itself waits for the quest core's
+    /// HarmonyPatchSwitches/QuestDeferred and the ArcanumLib HUD framework; these tests cover the
+    /// end-of-encounter stores that run from the host now.
+    /// </summary>
+    public class Part004_VsQuestEncounterTests
+    {
+        [Fact]
+        public void EncounterStoresStartFromTheHost()
+        {
+            var h = Hosts.Start();
+            Assert.NotNull(h.Sapi.ModLoader.GetModSystem<EncounterLockoutStore>());
+            Assert.NotNull(h.Sapi.ModLoader.GetModSystem<EncounterLeaderboardStore>());
+            Assert.DoesNotContain(h.Output, l => l.Contains("[host error]") && l.Contains("vsquest"));
+        }
+
+        [Fact]
+        public void LockoutHoldsUntilItsUnlockTimeAndAZeroLockoutKeepsTheOldOne()
+        {
+            var store = Hosts.Start().Sapi.ModLoader.GetModSystem<EncounterLockoutStore>();
+            store.SetLockout("p1", "brinevan:trial", 24, 100);
+            Assert.True(store.IsLocked("p1", "brinevan:trial", 123.9));
+            Assert.Equal(4, store.GetRemainingHours("p1", "brinevan:trial", 120), 3);
+            Assert.False(store.IsLocked("p1", "brinevan:trial", 124));
+            Assert.Equal(0, store.GetRemainingHours("p1", "brinevan:trial", 200));
+
+            store.SetLockout("p1", "brinevan:trial", 0, 110);
+            Assert.True(store.IsLocked("p1", "brinevan:trial", 120));
+            Assert.False(store.IsLocked("p2", "brinevan:trial", 120));
+        }
+
+        [Fact]
+        public void LeaderboardKeepsBestWaveAndFastestTimeAndRanksUntimedRunsLast()
+        {
+            var board = Hosts.Start().Sapi.ModLoader.GetModSystem<EncounterLeaderboardStore>();
+            board.RecordRun("a", "e", 3, 90000);
+            board.RecordRun("a", "e", 5, 0);
+            board.RecordRun("a", "e", 2, 60000);
+            var best = board.GetBest("a", "e");
+            Assert.Equal((5, 60000L, 3), (best.bestWave, best.bestTimeMs, best.totalRuns));
+
+            board.RecordRun("b", "e", 5, 0);
+            board.RecordRun("c", "e", 5, 70000);
+            board.RecordRun("d", "e", 6, 99000);
+            Assert.Equal(new[] { "d", "a", "c", "b" }, board.GetTop("e", 10).Select(x => x.Item1).ToArray());
+            Assert.Null(board.GetBest("a", "other"));
+        }
+    }
+}
