@@ -19,5 +19,7 @@ namespace Vintagestory.API.Config
     {
         /// <summary>The managed id of the thread that runs the game loop (the one that first asks).</summary>
         public static int MainThreadId = Environment.CurrentManagedThreadId;
+        /// <summary>The GUI scale; the same value GuiElement.scaled multiplies by.</summary>
+        public static float GUIScale => (float)Vintagestory.API.Client.GuiElement.GuiScale;
     }
 }
