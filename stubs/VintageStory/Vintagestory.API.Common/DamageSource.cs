@@ -23,6 +23,7 @@ namespace Vintagestory.API.Common
         public Vec3d SourcePos;
         public int DamageTier;
         public float KnockbackStrength = 1;
+        public bool IgnoreInvFrames;
         public Entity GetCauseEntity() => CauseEntity ?? SourceEntity;
     }
 }
