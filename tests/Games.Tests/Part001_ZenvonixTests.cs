@@ -17,14 +17,18 @@ namespace Games.Tests
         /// <summary>
         /// A host with the zenvonix modules loaded on both sides. ZenvoNix (which runs the module
         /// loader in Start) waits for the second half of the part, so the loader is run here the
-        /// way ZenvoNix.Start runs it.
+        /// way ZenvoNix.Start runs it, with its attribute patches applied once.
         /// </summary>
+        static bool attributePatchesApplied;
+
         static Host Start(string role = "admin")
         {
             var h = Hosts.Start(role);
             var harmony = new Harmony("zenvonix");
             new ModuleLoader().LoadAll(harmony, h.Sapi);
             new ModuleLoader().LoadAll(harmony, h.Capi);
+            if (!attributePatchesApplied) harmony.PatchAll(typeof(ModuleLoader).Assembly);
+            attributePatchesApplied = true;
             h.Pump();
             return h;
         }
@@ -153,6 +157,41 @@ namespace Games.Tests
             Assert.Contains("[SoilTickSafety] Skipped BlockSoil.OnServerGameTick at", h.OutputSince(from));
             soil.OnServerGameTick(h.Server, pos, new GrassTick { Grass = grass });
             Assert.Equal(grass.BlockId, h.Server.GetBlock(pos).BlockId);
+        }
+
+        [Fact]
+        public void ServerSetNameKeepsTheNameInTheNametagTree()
+        {
+            var h = Start();
+            var entity = h.Player.Entity;
+            entity.SetName("Renamed");
+            Assert.Single(Harmony.GetPatchInfo(typeof(EntityPlayer).GetMethod("SetName")).Prefixes);
+            Assert.Equal("Renamed", entity.WatchedAttributes.GetTreeAttribute("nametag").GetString("name"));
+        }
+
+        [Fact]
+        public void EyePositionOfADeadPlayerStaysFiniteAndIsRebuiltWhenNot()
+        {
+            var h = Start();
+            var entity = h.Player.Entity;
+            entity.Alive = false;
+            entity.updateLocalEyePos();
+            Assert.Equal(0.1f, (float)typeof(EntityPlayer).GetField("secondsDead", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(entity));
+            entity.LocalEyePos.Set(double.NaN, double.NaN, 0);
+            entity.updateEyeHeight(0.05f);
+            Assert.Equal(new Vintagestory.API.MathTools.Vec3d(0, 1.7, 0), entity.LocalEyePos);
+        }
+
+        [Fact]
+        public void EidolonDropsOfAMissingStageAreEmptyInsteadOfACrash()
+        {
+            var h = Start();
+            var eidolon = new EntityEidolon();
+            eidolon.Initialize(null, h.Sapi, 0);
+            eidolon.WatchedAttributes.SetInt("stage", 2);
+            int from = h.Output.Count;
+            Assert.Empty(eidolon.GetDrops(h.Server, new Vintagestory.API.MathTools.BlockPos(0, 0, 0), null));
+            Assert.Contains("Caught exception in EntityEidolon.GetDrops", h.OutputSince(from));
         }
     }
 }

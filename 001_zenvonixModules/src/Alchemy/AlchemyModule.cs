@@ -13,9 +13,6 @@ namespace zenvonix.Modules.Alchemy
         public void Initialize(Harmony harmony, ICoreAPI api)
         {
             this.harmony = harmony;
-            // Patches every attributed class in the whole assembly, not only the Alchemy patches.
-            harmony.PatchAll(typeof(AlchemyModule).Assembly);
-
             // Apply config overrides immediately (in case mod.StartPre already executed)
             AlchemyConfigPatch.ApplyOverrides(api);
         }

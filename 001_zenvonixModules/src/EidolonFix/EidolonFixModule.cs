@@ -79,9 +79,6 @@ namespace zenvonix.Modules.EidolonFix
 
         public void Initialize(Harmony harmony, ICoreAPI api)
         {
-            // This patches every Harmony-annotated class in the assembly, not just this module's
-            // patch.
-            harmony.PatchAll(typeof(EidolonFixModule).Assembly);
             api.Logger.Notification("[zenvonix] EidolonFix module loaded - GetDrops crash protection active");
         }
 

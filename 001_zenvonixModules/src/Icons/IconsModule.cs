@@ -23,10 +23,6 @@ public class IconsModule : IModule
             return;
         }
 
-        // Applies every Harmony patch attribute in this assembly, not only those belonging to
-        // icons.
-        harmony.PatchAll(typeof(IconsModule).Assembly);
-
         // Try to register custom symbols to emojime
         EmojimeIntegration.TryInitialize(capi);
 

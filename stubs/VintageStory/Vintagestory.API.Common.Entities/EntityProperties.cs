@@ -22,5 +22,6 @@ namespace Vintagestory.API.Common.Entities
         public EnumHabitat Habitat;
         public List<JsonObject> BehaviorsAsJsonObj = new List<JsonObject>();
         public EntityClientProperties Client;
+        public double EyeHeight = 1.7;
     }
 }

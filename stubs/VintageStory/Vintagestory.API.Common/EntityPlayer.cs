@@ -11,6 +11,8 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.API.Util;
+using System.Runtime.CompilerServices;
+using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Common
 {
@@ -32,5 +34,28 @@ namespace Vintagestory.API.Common
                     if (slot != null && !handler(slot)) return;
         }
         public override bool TryGiveItemStack(ItemStack itemstack) => Player?.InventoryManager.TryGiveItemstack(itemstack) ?? false;
+
+        /// <summary>The eye position relative to the entity; the camera sits there.</summary>
+        public Vec3d LocalEyePos = new Vec3d(0, 1.7, 0);
+        private float secondsDead;
+
+        /// <summary>Names the player through its name tag behaviour (absent on an entity without one).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetName(string name) => GetBehavior<EntityBehaviorNameTag>().SetName(name);
+
+        /// <summary>While dead the eye sinks to the ground over the first second; alive it sits at the eye height.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void updateLocalEyePos()
+        {
+            if (Alive) { secondsDead = 0; LocalEyePos.Y = Properties.EyeHeight; return; }
+            LocalEyePos.Y = Properties.EyeHeight * Math.Max(0, 1 - secondsDead);
+        }
+
+        /// <summary>Moves the eye height towards the entity's eye height.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void updateEyeHeight(float dt)
+        {
+            LocalEyePos.Y += (Properties.EyeHeight - LocalEyePos.Y) * Math.Min(1, dt * 10);
+        }
     }
 }
