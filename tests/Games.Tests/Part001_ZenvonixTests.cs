@@ -193,5 +193,37 @@ namespace Games.Tests
             Assert.Empty(eidolon.GetDrops(h.Server, new Vintagestory.API.MathTools.BlockPos(0, 0, 0), null));
             Assert.Contains("Caught exception in EntityEidolon.GetDrops", h.OutputSince(from));
         }
+
+        [Fact]
+        public void TradeArenaAnchorOpensAnAuctionAndTheBrokerWindowTakesABid()
+        {
+            var h = Start();
+            h.Sapi.RegisterBlockEntityClass("zenvonix.Modules.TradeArena.BlockEntityTradeArena", typeof(zenvonix.Modules.TradeArena.BlockEntityTradeArena));
+            h.Sapi.World.Claims.Add(new LandClaim { Areas = { new Vintagestory.API.MathTools.Cuboidi(0, 0, 0, 20, 200, 20) }, Description = "Market", OwnedByPlayerUid = "player1uid" });
+            h.Execute("place tradearena:trade_arena 5 100 5");
+            var market = zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market");
+            Assert.True(market.AuctionActive);
+            Assert.Equal(10, market.StartPriceRustyGears);
+
+            h.Sapi.ModLoader.GetModSystem<TradeArena.TradeArenaNetworkSystem>().OpenFor(h.Player);
+            h.Execute("tick 2");
+            var dialog = h.Capi.Gui.OpenedGuis.OfType<TradeArena.GuiDialogTradeArena>().Single();
+            h.Execute("hold game:gear-rusty 15");
+            var bid = Vintagestory.API.Client.GuiElementTextInputHelper.GetNumberInput(dialog.SingleComposer, "bid");
+            var bidButton = dialog.SingleComposer.ElementList.OfType<Vintagestory.API.Client.GuiElementTextButton>().Single(b => b.Text == "Bid");
+
+            bid.SetValue("9");
+            bidButton.OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
+            Assert.Contains("The bid must be at least 10 rusty gears.", h.Execute("tick 2"));
+            bid.SetValue("12");
+            bidButton.OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
+            Assert.Contains("[error tradearena-ok] Done.", h.Execute("tick 2"));
+            Assert.Equal(12, zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market").TopBidRustyGears);
+            Assert.Equal(3, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+
+            h.Execute("break 5 100 5");
+            Assert.Null(zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market"));
+            h.Stop();
+        }
     }
 }

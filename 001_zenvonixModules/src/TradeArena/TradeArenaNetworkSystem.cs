@@ -63,10 +63,13 @@ namespace TradeArena
                 .RegisterMessageType<TradeArenaActionRequestMessage>()
                 .SetMessageHandler<TradeArenaActionRequestMessage>((player, msg) => OnActionRequest(player, msg))
                 .RegisterMessageType<TradeArenaActionResponseMessage>();
+
+            TradeArenaService.Initialize(sapi);
         }
 
         public override void Dispose()
         {
+            if (serverChannel != null) TradeArenaService.Dispose();
             ClientInstance = null;
             dlg = null;
             clientChannel = null;

@@ -22,6 +22,11 @@ namespace Vintagestory.API.Client
         public ElementBounds RightCopy(double dx = 0, double dy = 0)
             => Fixed(fixedX + fixedWidth + dx, fixedY + dy, fixedWidth, fixedHeight);
         public ElementBounds WithFixedWidth(double width) { fixedWidth = width; return this; }
+        public ElementBounds WithFixedSize(double width, double height) { fixedWidth = width; fixedHeight = height; return this; }
+        /// <summary>A copy of the same size just below this one, moved by dx and dy.</summary>
+        public ElementBounds BelowCopy(double dx = 0, double dy = 0)
+            => Fixed(fixedX + dx, fixedY + fixedHeight + dy, fixedWidth, fixedHeight);
+        public ElementSizing BothSizing;
         public double fixedX, fixedY, fixedWidth, fixedHeight, fixedPaddingX, fixedPaddingY;
         public EnumDialogArea Alignment;
         public ElementBounds ParentBounds;

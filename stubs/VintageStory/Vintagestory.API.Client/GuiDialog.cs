@@ -20,6 +20,7 @@ namespace Vintagestory.API.Client
         protected ICoreClientAPI capi;
         protected bool opened;
         public Dictionary<string, GuiComposer> Composers = new Dictionary<string, GuiComposer>();
+        public void ClearComposers() { foreach (var c in Composers.Values) c?.Dispose(); Composers.Clear(); }
         public GuiComposer SingleComposer { get => Composers.TryGetValue("single", out var c) ? c : null; set => Composers["single"] = value; }
         public abstract string ToggleKeyCombinationCode { get; }
         public virtual string DebugName => GetType().Name;

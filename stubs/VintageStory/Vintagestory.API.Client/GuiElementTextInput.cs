@@ -20,6 +20,7 @@ namespace Vintagestory.API.Client
         string text = "";
         readonly Action<string> onTextChanged;
         public GuiElementTextInput(ICoreClientAPI capi, ElementBounds bounds, Action<string> onTextChanged, CairoFont font) : base(capi, bounds) { this.onTextChanged = onTextChanged; }
+        public bool Enabled = true;
         public string GetText() => text;
         public void SetValue(string text, bool setCaretPosToEnd = true)
         {

@@ -23,6 +23,7 @@ namespace Vintagestory.API.Common
         int Year { get; }
         int Month { get; }
         int DaysPerYear { get; }
+        int DaysPerMonth { get; }
         float HoursPerDay { get; }
         float SpeedOfTime { get; }
         /// <summary>The stand-in's clock already runs at SpeedOfTime, so its extra multiplier is 1.</summary>
