@@ -45,8 +45,6 @@ namespace zenvonix.Modules
                 var method = AccessTools.Method(typeof(EntityBehaviorHealth), "OnEntityReceiveDamage");
                 var prefix = new HarmonyMethod(typeof(PoliticalPvpModule).GetMethod(nameof(OnEntityReceiveDamagePrefix)));
                 
-                // The patch is applied without a Harmony id set; Dispose unpatches by
-                // HarmonyPatchKey, which this patch does not carry.
                 harmony.Patch(method, prefix: prefix);
                 api.Logger.Notification("[PoliticalPvpModule] PvP restrictions patch applied successfully (using centralized PvPControlSystem)");
             }
@@ -60,7 +58,7 @@ namespace zenvonix.Modules
         {
             try
             {
-                harmony.Unpatch(AccessTools.Method(typeof(EntityBehaviorHealth), "OnEntityReceiveDamage"), HarmonyPatchType.Prefix, HarmonyPatchKey);
+                harmony.Unpatch(AccessTools.Method(typeof(EntityBehaviorHealth), "OnEntityReceiveDamage"), HarmonyPatchType.Prefix, harmony.Id);
             }
             catch { }
         }

@@ -121,6 +121,7 @@ namespace GameHost
             var events = (ServerEventManager)Sapi.EventNative;
             Sapi.CurrentRunPhase = EnumServerRunPhase.GameReady;
             events.TriggerSaveGameLoaded();
+            events.TriggerRunPhase(EnumServerRunPhase.WorldReady);
             events.TriggerRunPhase(EnumServerRunPhase.GameReady);
             events.TriggerRunPhase(EnumServerRunPhase.RunGame);
             Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;

@@ -225,5 +225,36 @@ namespace Games.Tests
             Assert.Null(zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market"));
             h.Stop();
         }
+
+        [Fact]
+        public void FgcMigrationRewritesOldHivesExceptInASkippedColumnWestOfZero()
+        {
+            var h = Start();
+            var events = (Vintagestory.Server.ServerEventManager)h.Sapi.EventNative;
+            events.TriggerRunPhase(Vintagestory.API.Server.EnumServerRunPhase.WorldReady);
+            Assert.Contains("Автоперенос ульев выключен", Run(h, "/fgcmigrate off"));
+            h.Execute("place fromgoldencombsfix:hivetop-empty -5 100 5");
+            h.Execute("place fromgoldencombsfix:hivetop-empty 40 100 5");
+            Assert.Equal("Колонна -1,0 в карантине.", Run(h, "/fgcmigrate skip -5 5"));
+
+            Run(h, "/fgcmigrate on");
+            h.Execute("tick 10");
+            Assert.Equal("fromgoldencombsfix:hivetop-empty", h.Server.GetBlock(new Vintagestory.API.MathTools.BlockPos(-5, 100, 5)).Code.ToString());
+            Assert.Equal("fromgoldencombs:hivetop-fire-fired", h.Server.GetBlock(new Vintagestory.API.MathTools.BlockPos(40, 100, 5)).Code.ToString());
+            Assert.Contains("Перенесено: блоков 1", Run(h, "/fgcmigrate status"));
+        }
+
+        [Fact]
+        public void PoliticalPvpModuleRemovesItsDamagePatchOnUnload()
+        {
+            var h = Hosts.Start();
+            var harmony = new Harmony("zenvonix");
+            var loader = new ModuleLoader();
+            loader.LoadAll(harmony, h.Sapi);
+            var method = AccessTools.Method(typeof(EntityBehaviorHealth), "OnEntityReceiveDamage");
+            Assert.Contains(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
+            loader.UnloadAll(harmony);
+            Assert.DoesNotContain(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
+        }
     }
 }

@@ -342,9 +342,7 @@ namespace zenvonix.Modules.FgcMigration
         private TextCommandResult Skip(ICoreServerAPI api, int x, int z)
         {
             int chunkSize = api.WorldManager.ChunkSize;
-            // Integer division truncates toward zero, so negative block coordinates map to the
-            // wrong chunk.
-            var coord = new Vec2i(x / chunkSize, z / chunkSize);
+            var coord = new Vec2i((int)Math.Floor(x / (double)chunkSize), (int)Math.Floor(z / (double)chunkSize));
             quarantined.Add(Key(coord));
             touched.Remove(Key(coord));
             // Dropping the active job stops further chunks of that column from being migrated in

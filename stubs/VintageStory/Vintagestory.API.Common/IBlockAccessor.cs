@@ -36,6 +36,8 @@ namespace Vintagestory.API.Common
         BlockEntity GetBlockEntity(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos) => new Vintagestory.Common.WorldChunk(this);
         IMapChunk GetMapChunkAtBlockPos(BlockPos pos) => null;
+        IMapChunk GetMapChunk(int chunkX, int chunkZ) => null;
+        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => null;
         void MarkAbsorptionChanged(int oldAbsorption, int newAbsorption, BlockPos pos) { }
         T GetBlockEntity<T>(BlockPos pos) where T : BlockEntity => GetBlockEntity(pos) as T;
         void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null);

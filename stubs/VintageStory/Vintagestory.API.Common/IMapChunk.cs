@@ -19,5 +19,7 @@ namespace Vintagestory.API.Common
     {
         ushort[] RainHeightMap { get; }
         void MarkDirty();
+        byte[] GetModdata(string key);
+        void SetModdata(string key, byte[] data);
     }
 }

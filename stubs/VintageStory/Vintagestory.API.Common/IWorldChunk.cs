@@ -18,5 +18,8 @@ namespace Vintagestory.API.Common
     public interface IWorldChunk
     {
         BlockEntity GetLocalBlockEntityAtBlockPos(BlockPos pos);
+        IChunkBlocks Data => null;
+        Dictionary<BlockPos, BlockEntity> BlockEntities => new Dictionary<BlockPos, BlockEntity>();
+        void Unpack() { }
     }
 }

@@ -20,6 +20,7 @@ namespace Vintagestory.API.MathTools
         public int X, Y;
         public Vec2i() { }
         public Vec2i(int x, int y) { X = x; Y = y; }
+        public Vec2i Copy() => new Vec2i(X, Y);
         public bool Equals(Vec2i other) => other != null && other.X == X && other.Y == Y;
         public override bool Equals(object obj) => Equals(obj as Vec2i);
         public override int GetHashCode() => HashCode.Combine(X, Y);

@@ -24,6 +24,7 @@ namespace Vintagestory.API.Server
         event PlayerDelegate PlayerRespawn;
         event PlayerDeathDelegate PlayerDeath;
         event Action GameWorldSave;
+        event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         event Action SaveGameLoaded;
         event Action SaveGameCreated;
         event EntityDeathDelegate OnEntityDeath;

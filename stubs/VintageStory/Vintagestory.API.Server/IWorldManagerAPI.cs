@@ -21,6 +21,8 @@ namespace Vintagestory.API.Server
         int MapSizeZ { get; }
         int ChunkSize => 32;
         ISaveGame SaveGame { get; }
+        Dictionary<long, IMapChunk> AllLoadedMapchunks { get; }
+        IMapChunk GetMapChunk(int chunkX, int chunkZ);
         string CurrentWorldName => SaveGame?.WorldName;
     }
 }

@@ -130,6 +130,25 @@ namespace Vintagestory.Common
         }
         protected virtual void OnBlockChanged(BlockPos pos) { }
         public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => GetBlock(pos).OnBlockBroken(this, pos, byPlayer, dropQuantityMultiplier);
+        // A column of chunks is loaded where it holds a block; its map chunk keeps the mod data.
+        readonly Dictionary<long, IMapChunk> mapChunks = new Dictionary<long, IMapChunk>();
+        long MapChunkIndex(int chunkX, int chunkZ) => (long)chunkZ * (MapSizeX / 32) + chunkX;
+        public Dictionary<long, IMapChunk> AllLoadedMapchunks
+        {
+            get
+            {
+                foreach (var p in BlockIds.Keys.Where(p => p.dimension == 0)) GetMapChunk(p.X >> 5, p.Z >> 5);
+                return mapChunks;
+            }
+        }
+        public IMapChunk GetMapChunk(int chunkX, int chunkZ)
+        {
+            long index = MapChunkIndex(chunkX, chunkZ);
+            if (mapChunks.TryGetValue(index, out var mapChunk)) return mapChunk;
+            if (!BlockIds.Keys.Any(p => p.X >> 5 == chunkX && p.Z >> 5 == chunkZ && p.dimension == 0)) return null;
+            return mapChunks[index] = new MapChunk();
+        }
+        public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => GetMapChunk(chunkX, chunkZ) == null ? null : new WorldChunk(this, chunkX, chunkY, chunkZ);
         public BlockEntity GetBlockEntity(BlockPos pos) => pos != null && BlockEntities.TryGetValue(pos, out var be) ? be : null;
         public void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null)
         {

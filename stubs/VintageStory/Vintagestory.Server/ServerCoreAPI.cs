@@ -49,6 +49,8 @@ namespace Vintagestory.Server
         public Dictionary<int, PlayerGroup> PlayerGroupsById { get; } = new Dictionary<int, PlayerGroup>();
         public PlayerGroup GetPlayerGroupByName(string name) => PlayerGroupsById.Values.FirstOrDefault(g => g.Name == name);
         // IWorldManagerAPI
+        public Dictionary<long, IMapChunk> AllLoadedMapchunks => Main.AllLoadedMapchunks;
+        public IMapChunk GetMapChunk(int chunkX, int chunkZ) => Main.GetMapChunk(chunkX, chunkZ);
         public int MapSizeX => Main.MapSizeX; public int MapSizeY => Main.MapSizeY; public int MapSizeZ => Main.MapSizeZ;
         public ISaveGame SaveGame => Main.SaveGameNative;
     }

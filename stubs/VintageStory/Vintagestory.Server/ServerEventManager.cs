@@ -18,6 +18,7 @@ namespace Vintagestory.Server
     {
         public ServerEventManager(Func<long> clock) : base(clock) { }
         public event PlayerDelegate PlayerJoin;
+        public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         public event PlayerDelegate PlayerNowPlaying;
         public event PlayerDelegate PlayerLeave;
         public event PlayerDelegate PlayerDisconnect;

@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.API.Common.IChunkBlocks: the block ids of one chunk, laid out y, then z, then x.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public interface IChunkBlocks
+    {
+        int this[int index3d] { get; set; }
+        int Length { get; }
+    }
+}
