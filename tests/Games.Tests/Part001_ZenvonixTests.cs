@@ -256,5 +256,25 @@ namespace Games.Tests
             loader.UnloadAll(harmony);
             Assert.DoesNotContain(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
         }
+
+        [Fact]
+        public void AlchemyOverridesApplyOnceTheAlchemyConfigHasLoaded()
+        {
+            var h = Start();
+            Alchemy.AlchemyConfig.Loaded = new Alchemy.AlchemyConfig();
+            zenvonix.Modules.Alchemy.AlchemyConfigPatch.ApplyOverrides(h.Sapi);
+            Assert.Equal(2f, Alchemy.AlchemyConfig.Loaded.MediumPotionMultiplier);
+            Alchemy.AlchemyConfig.Loaded = null;
+        }
+    }
+}
+
+namespace Alchemy
+{
+    /// <summary>The Alchemy mod's config as the zenvonix override reaches it by name; loaded later than zenvonix starts.</summary>
+    public class AlchemyConfig
+    {
+        public static AlchemyConfig Loaded { get; set; }
+        public float MediumPotionMultiplier { get; set; } = 1f;
     }
 }

@@ -9,15 +9,13 @@ namespace zenvonix.Modules.Alchemy
     {
         /// <summary>
         /// Guards against running twice, because both the module's Initialize and the StartPre
-        /// postfix call this. The flag is set before any checks, so a first call that finds no
-        /// config or an unloaded one prevents later attempts.
+        /// postfix call this. The flag is set once the overrides are applied.
         /// </summary>
         private static bool _applied;
 
         public static void ApplyOverrides(ICoreAPI api)
         {
             if (_applied) return;
-            _applied = true;
 
             try
             {
@@ -31,12 +29,12 @@ namespace zenvonix.Modules.Alchemy
                 }
 
                 var loadedProp = configType.GetProperty("Loaded", BindingFlags.Static | BindingFlags.Public);
-                // A missing Loaded property or a null value skips the overrides quietly, but the
-                // applied flag stays set.
+                // A missing Loaded property or a null value skips the overrides quietly.
                 if (loadedProp == null) return;
 
                 var cfg = loadedProp.GetValue(null);
                 if (cfg == null) return;
+                _applied = true;
 
                 api.Logger.Notification("[zenvonix] Applying Alchemy config overrides...");
 

@@ -40,8 +40,6 @@ namespace zenvonix.Modules.Alchemy
         {
             try
             {
-                // A no-op after the first call, yet the log below still reports that overrides
-                // were applied.
                 AlchemyConfigPatch.ApplyOverrides(api);
                 api.Logger.Notification("[zenvonix] Alchemy config overrides applied via Postfix");
             }
