@@ -266,6 +266,26 @@ namespace Games.Tests
             Assert.Equal(2f, Alchemy.AlchemyConfig.Loaded.MediumPotionMultiplier);
             Alchemy.AlchemyConfig.Loaded = null;
         }
+
+        [Fact]
+        public void DungeonGateToggleOpensAndClosesOnBothSides()
+        {
+            var h = Start();
+            foreach (var api in new Vintagestory.API.Common.ICoreAPI[] { h.Sapi, h.Capi })
+                api.RegisterBlockEntityClass("zenvonix.Modules.DungeonGate.BlockEntityDungeonGate", typeof(zenvonix.Modules.DungeonGate.BlockEntityDungeonGate));
+            var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
+            h.Execute("place zenvonix:dungeongate-iron-north 5 100 5");
+            var gate = (zenvonix.Modules.DungeonGate.BlockEntityDungeonGate)h.Server.GetBlockEntity(pos);
+
+            gate.Toggle(h.Player);
+            h.Execute("tick 2");
+            var clientGate = (zenvonix.Modules.DungeonGate.BlockEntityDungeonGate)h.Client.GetBlockEntity(pos);
+            Assert.True(gate.Opened && clientGate.Opened);
+
+            gate.Toggle(h.Player);
+            h.Execute("tick 2");
+            Assert.False(clientGate.Opened);
+        }
     }
 }
 

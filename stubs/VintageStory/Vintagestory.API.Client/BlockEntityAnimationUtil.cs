@@ -26,7 +26,8 @@ namespace Vintagestory.API.Client
             resultingShape = shape;
             return new MeshData();
         }
-        public void InitializeAnimator(string cacheDictKey, MeshData mesh, Shape shape, Vec3f rotation, EnumRenderStage renderStage = EnumRenderStage.Opaque) { }
+        public AnimatorBase animator;
+        public void InitializeAnimator(string cacheDictKey, MeshData mesh, Shape shape, Vec3f rotation, EnumRenderStage renderStage = EnumRenderStage.Opaque) { animator = new AnimatorBase(); }
         public bool StartAnimation(AnimationMetaData meta)
         {
             if (activeAnimationsByAnimCode.ContainsKey(meta.Code)) return false;

@@ -47,6 +47,9 @@ namespace Vintagestory.Client.NoObf
                 var be = ClassRegistryNative.CreateBlockEntity(beClass);
                 be.Pos = pos.Copy(); be.Block = GetBlock(blockId);
                 be.CreateBehaviors(be.Block, this);
+                foreach (var bt in be.Block.BlockEntityBehaviors)
+                    if (ClassRegistryNative.GetBlockEntityBehaviorClass(bt.Name) is Type t)
+                    { var b = (BlockEntityBehavior)Activator.CreateInstance(t, be); b.properties = bt.properties; be.Behaviors.Add(b); }
                 BlockEntities[be.Pos] = be;
                 be.FromTreeAttributes(tree, this);
                 be.Initialize(Api);

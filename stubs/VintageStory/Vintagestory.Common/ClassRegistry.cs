@@ -37,6 +37,7 @@ namespace Vintagestory.Common
             EntityClassToTypeMapping["EntityPlayer"] = typeof(EntityPlayer);
             EntityClassToTypeMapping["EntityItem"] = typeof(EntityItem);
             CollectibleBehaviorClassToTypeMapping["wearable"] = typeof(Vintagestory.GameContent.CollectibleBehaviorWearable);
+            BlockEntityBehaviorClassToTypeMapping["Animatable"] = typeof(Vintagestory.GameContent.BEBehaviorAnimatable);
             EntityBehaviorClassToTypeMapping["nametag"] = typeof(Vintagestory.GameContent.EntityBehaviorNameTag);
             EntityBehaviorClassToTypeMapping["seraphinventory"] = typeof(Vintagestory.GameContent.EntityBehaviorSeraphInventory);
         }
