@@ -17,14 +17,18 @@ namespace Games.Tests
         /// <summary>
         /// A host with the zenvonix modules loaded on both sides. ZenvoNix (which runs the module
         /// loader in Start) waits for the second half of the part, so the loader is run here the
-        /// way ZenvoNix.Start runs it.
+        /// way ZenvoNix.Start runs it, with its attribute patches applied once.
         /// </summary>
+        static bool attributePatchesApplied;
+
         static Host Start(string role = "admin")
         {
             var h = Hosts.Start(role);
             var harmony = new Harmony("zenvonix");
             new ModuleLoader().LoadAll(harmony, h.Sapi);
             new ModuleLoader().LoadAll(harmony, h.Capi);
+            if (!attributePatchesApplied) harmony.PatchAll(typeof(ModuleLoader).Assembly);
+            attributePatchesApplied = true;
             h.Pump();
             return h;
         }
@@ -154,5 +158,143 @@ namespace Games.Tests
             soil.OnServerGameTick(h.Server, pos, new GrassTick { Grass = grass });
             Assert.Equal(grass.BlockId, h.Server.GetBlock(pos).BlockId);
         }
+
+        [Fact]
+        public void ServerSetNameKeepsTheNameInTheNametagTree()
+        {
+            var h = Start();
+            var entity = h.Player.Entity;
+            entity.SetName("Renamed");
+            Assert.Single(Harmony.GetPatchInfo(typeof(EntityPlayer).GetMethod("SetName")).Prefixes);
+            Assert.Equal("Renamed", entity.WatchedAttributes.GetTreeAttribute("nametag").GetString("name"));
+        }
+
+        [Fact]
+        public void EyePositionOfADeadPlayerStaysFiniteAndIsRebuiltWhenNot()
+        {
+            var h = Start();
+            var entity = h.Player.Entity;
+            entity.Alive = false;
+            entity.updateLocalEyePos();
+            Assert.Equal(0.1f, (float)typeof(EntityPlayer).GetField("secondsDead", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(entity));
+            entity.LocalEyePos.Set(double.NaN, double.NaN, 0);
+            entity.updateEyeHeight(0.05f);
+            Assert.Equal(new Vintagestory.API.MathTools.Vec3d(0, 1.7, 0), entity.LocalEyePos);
+        }
+
+        [Fact]
+        public void EidolonDropsOfAMissingStageAreEmptyInsteadOfACrash()
+        {
+            var h = Start();
+            var eidolon = new EntityEidolon();
+            eidolon.Initialize(null, h.Sapi, 0);
+            eidolon.WatchedAttributes.SetInt("stage", 2);
+            int from = h.Output.Count;
+            Assert.Empty(eidolon.GetDrops(h.Server, new Vintagestory.API.MathTools.BlockPos(0, 0, 0), null));
+            Assert.Contains("Caught exception in EntityEidolon.GetDrops", h.OutputSince(from));
+        }
+
+        [Fact]
+        public void TradeArenaAnchorOpensAnAuctionAndTheBrokerWindowTakesABid()
+        {
+            var h = Start();
+            h.Sapi.RegisterBlockEntityClass("zenvonix.Modules.TradeArena.BlockEntityTradeArena", typeof(zenvonix.Modules.TradeArena.BlockEntityTradeArena));
+            h.Sapi.World.Claims.Add(new LandClaim { Areas = { new Vintagestory.API.MathTools.Cuboidi(0, 0, 0, 20, 200, 20) }, Description = "Market", OwnedByPlayerUid = "player1uid" });
+            h.Execute("place tradearena:trade_arena 5 100 5");
+            var market = zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market");
+            Assert.True(market.AuctionActive);
+            Assert.Equal(10, market.StartPriceRustyGears);
+
+            h.Sapi.ModLoader.GetModSystem<TradeArena.TradeArenaNetworkSystem>().OpenFor(h.Player);
+            h.Execute("tick 2");
+            var dialog = h.Capi.Gui.OpenedGuis.OfType<TradeArena.GuiDialogTradeArena>().Single();
+            h.Execute("hold game:gear-rusty 15");
+            var bid = Vintagestory.API.Client.GuiElementTextInputHelper.GetNumberInput(dialog.SingleComposer, "bid");
+            var bidButton = dialog.SingleComposer.ElementList.OfType<Vintagestory.API.Client.GuiElementTextButton>().Single(b => b.Text == "Bid");
+
+            bid.SetValue("9");
+            bidButton.OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
+            Assert.Contains("The bid must be at least 10 rusty gears.", h.Execute("tick 2"));
+            bid.SetValue("12");
+            bidButton.OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
+            Assert.Contains("[error tradearena-ok] Done.", h.Execute("tick 2"));
+            Assert.Equal(12, zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market").TopBidRustyGears);
+            Assert.Equal(3, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+
+            h.Execute("break 5 100 5");
+            Assert.Null(zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market"));
+            h.Stop();
+        }
+
+        [Fact]
+        public void FgcMigrationRewritesOldHivesExceptInASkippedColumnWestOfZero()
+        {
+            var h = Start();
+            var events = (Vintagestory.Server.ServerEventManager)h.Sapi.EventNative;
+            events.TriggerRunPhase(Vintagestory.API.Server.EnumServerRunPhase.WorldReady);
+            Assert.Contains("Автоперенос ульев выключен", Run(h, "/fgcmigrate off"));
+            h.Execute("place fromgoldencombsfix:hivetop-empty -5 100 5");
+            h.Execute("place fromgoldencombsfix:hivetop-empty 40 100 5");
+            Assert.Equal("Колонна -1,0 в карантине.", Run(h, "/fgcmigrate skip -5 5"));
+
+            Run(h, "/fgcmigrate on");
+            h.Execute("tick 10");
+            Assert.Equal("fromgoldencombsfix:hivetop-empty", h.Server.GetBlock(new Vintagestory.API.MathTools.BlockPos(-5, 100, 5)).Code.ToString());
+            Assert.Equal("fromgoldencombs:hivetop-fire-fired", h.Server.GetBlock(new Vintagestory.API.MathTools.BlockPos(40, 100, 5)).Code.ToString());
+            Assert.Contains("Перенесено: блоков 1", Run(h, "/fgcmigrate status"));
+        }
+
+        [Fact]
+        public void PoliticalPvpModuleRemovesItsDamagePatchOnUnload()
+        {
+            var h = Hosts.Start();
+            var harmony = new Harmony("zenvonix");
+            var loader = new ModuleLoader();
+            loader.LoadAll(harmony, h.Sapi);
+            var method = AccessTools.Method(typeof(EntityBehaviorHealth), "OnEntityReceiveDamage");
+            Assert.Contains(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
+            loader.UnloadAll(harmony);
+            Assert.DoesNotContain(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
+        }
+
+        [Fact]
+        public void AlchemyOverridesApplyOnceTheAlchemyConfigHasLoaded()
+        {
+            var h = Start();
+            Alchemy.AlchemyConfig.Loaded = new Alchemy.AlchemyConfig();
+            zenvonix.Modules.Alchemy.AlchemyConfigPatch.ApplyOverrides(h.Sapi);
+            Assert.Equal(2f, Alchemy.AlchemyConfig.Loaded.MediumPotionMultiplier);
+            Alchemy.AlchemyConfig.Loaded = null;
+        }
+
+        [Fact]
+        public void DungeonGateToggleOpensAndClosesOnBothSides()
+        {
+            var h = Start();
+            foreach (var api in new Vintagestory.API.Common.ICoreAPI[] { h.Sapi, h.Capi })
+                api.RegisterBlockEntityClass("zenvonix.Modules.DungeonGate.BlockEntityDungeonGate", typeof(zenvonix.Modules.DungeonGate.BlockEntityDungeonGate));
+            var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
+            h.Execute("place zenvonix:dungeongate-iron-north 5 100 5");
+            var gate = (zenvonix.Modules.DungeonGate.BlockEntityDungeonGate)h.Server.GetBlockEntity(pos);
+
+            gate.Toggle(h.Player);
+            h.Execute("tick 2");
+            var clientGate = (zenvonix.Modules.DungeonGate.BlockEntityDungeonGate)h.Client.GetBlockEntity(pos);
+            Assert.True(gate.Opened && clientGate.Opened);
+
+            gate.Toggle(h.Player);
+            h.Execute("tick 2");
+            Assert.False(clientGate.Opened);
+        }
+    }
+}
+
+namespace Alchemy
+{
+    /// <summary>The Alchemy mod's config as the zenvonix override reaches it by name; loaded later than zenvonix starts.</summary>
+    public class AlchemyConfig
+    {
+        public static AlchemyConfig Loaded { get; set; }
+        public float MediumPotionMultiplier { get; set; } = 1f;
     }
 }
