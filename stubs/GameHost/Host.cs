@@ -106,6 +106,7 @@ namespace GameHost
                 var events = (ServerEventManager)Sapi.EventNative;
                 Sapi.CurrentRunPhase = EnumServerRunPhase.GameReady;
                 events.TriggerSaveGameLoaded();
+                events.TriggerRunPhase(EnumServerRunPhase.WorldReady);
                 events.TriggerRunPhase(EnumServerRunPhase.GameReady);
                 events.TriggerRunPhase(EnumServerRunPhase.RunGame);
                 Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;
@@ -145,16 +146,6 @@ namespace GameHost
                 if (side == EnumAppSide.Server) foreach (var s in ordered) Try(() => s.StartServerSide(Sapi), $"{s.GetType().Name}.StartServerSide");
                 else foreach (var s in ordered) Try(() => s.StartClientSide(Capi), $"{s.GetType().Name}.StartClientSide");
             }
-            var events = (ServerEventManager)Sapi.EventNative;
-            Sapi.CurrentRunPhase = EnumServerRunPhase.GameReady;
-            events.TriggerSaveGameLoaded();
-            events.TriggerRunPhase(EnumServerRunPhase.WorldReady);
-            events.TriggerRunPhase(EnumServerRunPhase.GameReady);
-            events.TriggerRunPhase(EnumServerRunPhase.RunGame);
-            Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;
-            ((ClientEventManager)Capi.EventNative).TriggerLevelFinalize();
-            JoinPlayer("player1uid", "Player1", playerRole);
-            Pump();
         }
 
         public void JoinPlayer(string uid, string name, string role)
