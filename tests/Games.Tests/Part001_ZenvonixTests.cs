@@ -25,8 +25,8 @@ namespace Games.Tests
         {
             var h = Hosts.Start(role);
             var harmony = new Harmony("zenvonix");
-            new ModuleLoader().LoadAll(harmony, h.Sapi);
-            new ModuleLoader().LoadAll(harmony, h.Capi);
+            h.OnServer(() => new ModuleLoader().LoadAll(harmony, h.Sapi));
+            h.OnClient(() => new ModuleLoader().LoadAll(harmony, h.Capi));
             if (!attributePatchesApplied) harmony.PatchAll(typeof(ModuleLoader).Assembly);
             attributePatchesApplied = true;
             h.Pump();
@@ -98,8 +98,8 @@ namespace Games.Tests
             var h = Hosts.Start();
             int from = h.Output.Count;
             var harmony = new Harmony("zenvonix");
-            new ModuleLoader().LoadAll(harmony, h.Sapi);
-            new ModuleLoader().LoadAll(harmony, h.Capi);
+            h.OnServer(() => new ModuleLoader().LoadAll(harmony, h.Sapi));
+            h.OnClient(() => new ModuleLoader().LoadAll(harmony, h.Capi));
             string log = h.OutputSince(from);
             Assert.True(!log.Contains("Failed to load module") && !log.Contains("Error"), log);
             Assert.Contains("[ModuleLoader] Loaded module: TemporalStormVote", log);
@@ -285,6 +285,61 @@ namespace Games.Tests
             gate.Toggle(h.Player);
             h.Execute("tick 2");
             Assert.False(clientGate.Opened);
+        }
+
+        [Fact]
+        public void WatchedAttributeOfAnotherTypeIsRecreatedInsteadOfMisread()
+        {
+            var h = Start();
+            int from = h.Output.Count;
+            h.OnClient(() =>
+            {
+                var tree = new SyncedTreeAttribute();
+                tree.GetOrAddTreeAttribute("stats").SetString("hp", "full");
+                int heard = 0;
+                tree.RegisterModifiedListener("stats/hp", () => heard++);
+                tree.PartialUpdate("stats/hp", new byte[] { 1, 20, 0, 0, 0 });
+                Assert.Equal(20, tree.GetTreeAttribute("stats").GetInt("hp"));
+                Assert.Equal(1, heard);
+                tree.PartialUpdate("stats/mp", new byte[] { 99 });
+                Assert.Null(tree.GetTreeAttribute("stats")["mp"]);
+            });
+            string log = h.OutputSince(from);
+            Assert.Contains("'stats/hp': attribute type mismatch", log);
+            Assert.Contains("'stats/mp': unknown attribute type id 99", log);
+        }
+
+        [Fact]
+        public void MicroblockMaterialIndexesOutsideTheListDoNotMerge()
+        {
+            var h = Start();
+            var materials = new RefList<BlockEntityMicroBlock.VoxelMaterial> { new BlockEntityMicroBlock.VoxelMaterial(), new BlockEntityMicroBlock.VoxelMaterial() };
+            Assert.True(BlockEntityMicroBlock.isMergableMaterial(1, 1, new RefList<BlockEntityMicroBlock.VoxelMaterial>()));
+            Assert.False(BlockEntityMicroBlock.isMergableMaterial(0, 5, materials));
+            Assert.True(BlockEntityMicroBlock.isMergableMaterial(0, 1, materials));
+            var be = new BlockEntityMicroBlock { BlockIds = new[] { 7 } };
+            Assert.Null(h.OnServer(() => be.GenRotatedMaterialIds(h.Server, new System.Collections.Generic.Dictionary<int, AssetLocation>())));
+        }
+
+        [Fact]
+        public void PhysicsGuardsHoldPartialKeyFramesAndNotANumberPositions()
+        {
+            var h = Start();
+            int from = h.Output.Count;
+            h.OnClient(() =>
+            {
+                var pose = new ElementPose();
+                var prev = new AnimationKeyFrameElement { OffsetX = 16, OffsetY = 0, ForElement = new ShapeElement { Name = "tail" } };
+                var next = new AnimationKeyFrameElement { OffsetX = 32, OffsetY = 16, OffsetZ = 0 };
+                new Animation { Code = "wag" }.lerpKeyFrameElement(prev, next, 0, 0.5f, ref pose);
+                Assert.Equal((1.5f, 0.5f, 0f), (pose.translateX, pose.translateY, pose.translateZ));
+
+                var physics = new EntityBehaviorControlledPhysics(h.ClientPlayer.Entity);
+                var pos = new Vintagestory.API.Common.Entities.EntityPos { X = double.NaN, Y = 100, Z = 5 };
+                physics.ApplyTests(pos, new Vintagestory.API.Common.Entities.EntityControls(), 0.05f, false);
+                Assert.Equal(0, pos.X);
+            });
+            Assert.Contains("Animation 'wag' element 'tail' has a partially-written offset channel", h.OutputSince(from));
         }
     }
 }

@@ -18,5 +18,6 @@ namespace Vintagestory.API.Common.Entities
     {
         public bool CtrlKey, ShiftKey, Sneak, Sprint, Jump, Forward, Backward, Left, Right, LeftMouseDown, RightMouseDown, FloorSitting;
         public EnumHandInteract HandUse;
+        public Vec3d WalkVector = new Vec3d();
     }
 }

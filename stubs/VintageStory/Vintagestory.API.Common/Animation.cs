@@ -21,5 +21,17 @@ namespace Vintagestory.API.Common
         public string Code;
         public int QuantityFrames;
         public AnimationKeyFrame[] KeyFrames = Array.Empty<AnimationKeyFrame>();
+
+        /// <summary>Sets the offset (forFlag 0), rotation (1) or stretch (2) of the pose between two key frame elements at t (0..1).</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void lerpKeyFrameElement(AnimationKeyFrameElement prev, AnimationKeyFrameElement next, int forFlag, float t, ref ElementPose transform)
+        {
+            if (prev == null && next == null) return;
+            prev ??= next; next ??= prev;
+            static float L(double? a, double? b, float t) => (float)(a.Value + (b.Value - a.Value) * t);
+            if (forFlag == 0) { transform.translateX = L(prev.OffsetX, next.OffsetX, t) / 16f; transform.translateY = L(prev.OffsetY, next.OffsetY, t) / 16f; transform.translateZ = L(prev.OffsetZ, next.OffsetZ, t) / 16f; }
+            else if (forFlag == 1) { transform.degX = L(prev.RotationX, next.RotationX, t); transform.degY = L(prev.RotationY, next.RotationY, t); transform.degZ = L(prev.RotationZ, next.RotationZ, t); }
+            else { transform.scaleX = L(prev.StretchX, next.StretchX, t); transform.scaleY = L(prev.StretchY, next.StretchY, t); transform.scaleZ = L(prev.StretchZ, next.StretchZ, t); }
+        }
     }
 }

@@ -20,5 +20,6 @@ namespace Vintagestory.API.Common
         public double? OffsetX, OffsetY, OffsetZ;
         public double? RotationX, RotationY, RotationZ;
         public double? StretchX, StretchY, StretchZ;
+        public ShapeElement ForElement;
     }
 }

@@ -17,5 +17,6 @@ namespace Vintagestory.API.Common
 {
     public class AnimatorBase
     {
+        public Entity entityForLogging;
     }
 }

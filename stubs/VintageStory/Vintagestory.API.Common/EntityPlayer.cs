@@ -18,6 +18,7 @@ namespace Vintagestory.API.Common
 {
     public class EntityPlayer : EntityAgent
     {
+        public AngleConstraint BodyYawLimits, HeadYawLimits;
         public string PlayerUID;
         public float walkSpeed = 1f;
         public Vec3d CameraPos => Pos.XYZ.Add(0, 1.6, 0);

@@ -18,6 +18,10 @@ namespace Vintagestory.API.Datastructures
     {
         object GetValue();
         IAttribute Clone();
+        /// <summary>The attribute's type id, the first byte of its byte form (see TreeAttribute.AttributeIdMapping).</summary>
+        int GetAttributeId();
+        /// <summary>Reads the value from its byte form (after the type id).</summary>
+        void FromBytes(BinaryReader reader);
         string ToJsonToken() => Newtonsoft.Json.JsonConvert.SerializeObject(GetValue());
     }
 }

@@ -16,9 +16,28 @@ namespace Vintagestory.API.Datastructures
 {
     public class SyncedTreeAttribute : TreeAttribute
     {
-        public event Action<string> OnModified;
-        public void MarkPathDirty(string path) => OnModified?.Invoke(path);
-        public void MarkAllDirty() => OnModified?.Invoke(null);
-        public void RegisterModifiedListener(string path, Action listener) => OnModified += p => { if (p == null || p == path) listener(); };
+        public List<TreeModifiedListener> OnModified = new List<TreeModifiedListener>();
+        public void MarkPathDirty(string path) { foreach (var l in OnModified.ToArray()) if (path == null || l.path == path) l.listener(); }
+        public void MarkAllDirty() => MarkPathDirty(null);
+        public void RegisterModifiedListener(string path, Action listener) => OnModified.Add(new TreeModifiedListener { path = path, listener = listener });
+
+        /// <summary>
+        /// Applies a change received from the server: data is the attribute's byte form (type id, then
+        /// value) read into the attribute at the path, or null to delete it; then the listeners of the path fire.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void PartialUpdate(string path, byte[] data)
+        {
+            if (data == null) { DeleteAttributeByPath(path); MarkPathDirty(path); return; }
+            var attr = GetAttributeByPath(path);
+            if (attr == null)
+            {
+                attr = (IAttribute)Activator.CreateInstance(AttributeIdMapping[data[0]]);
+                int i = path.LastIndexOf('/');
+                ((ITreeAttribute)(i < 0 ? this : GetAttributeByPath(path.Substring(0, i))))[path.Substring(i + 1)] = attr;
+            }
+            using (var reader = new BinaryReader(new MemoryStream(data, 1, data.Length - 1))) attr.FromBytes(reader);
+            MarkPathDirty(path);
+        }
     }
 }

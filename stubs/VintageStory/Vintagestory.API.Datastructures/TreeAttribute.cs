@@ -17,6 +17,28 @@ namespace Vintagestory.API.Datastructures
     public class TreeAttribute : ITreeAttribute
     {
         public Dictionary<string, IAttribute> attributes = new Dictionary<string, IAttribute>();
+        /// <summary>Attribute type id (first byte of an attribute's byte form) to attribute class.</summary>
+        public static Dictionary<int, Type> AttributeIdMapping = new Dictionary<int, Type>
+        {
+            { 1, typeof(IntAttribute) }, { 2, typeof(LongAttribute) }, { 3, typeof(DoubleAttribute) }, { 4, typeof(FloatAttribute) },
+            { 5, typeof(StringAttribute) }, { 6, typeof(TreeAttribute) }, { 7, typeof(ItemstackAttribute) }, { 8, typeof(ByteArrayAttribute) },
+            { 9, typeof(BoolAttribute) }, { 10, typeof(StringArrayAttribute) }, { 11, typeof(IntArrayAttribute) }
+        };
+        public static int AttributeIdOf(Type type) => AttributeIdMapping.FirstOrDefault(kv => kv.Value == type).Key;
+        public int GetAttributeId() => AttributeIdOf(typeof(TreeAttribute));
+        /// <summary>The attribute at a slash-separated path ("a/b/c"), or null.</summary>
+        public IAttribute GetAttributeByPath(string path)
+        {
+            IAttribute a = this;
+            foreach (var part in path.Split('/')) { if (a is not ITreeAttribute t) return null; a = t[part]; }
+            return a;
+        }
+        public void DeleteAttributeByPath(string path)
+        {
+            int i = path.LastIndexOf('/');
+            var parent = i < 0 ? this : GetAttributeByPath(path.Substring(0, i)) as ITreeAttribute;
+            parent?.RemoveAttribute(path.Substring(i + 1));
+        }
         public IAttribute this[string key] { get => attributes.TryGetValue(key, out var a) ? a : null; set => attributes[key] = value; }
         public int Count => attributes.Count;
         public IAttribute[] Values => attributes.Values.ToArray();

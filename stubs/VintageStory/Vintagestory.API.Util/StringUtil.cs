@@ -28,6 +28,7 @@ namespace Vintagestory.API.Util
         }
         public static int ToInt(this string text, int defaultValue = 0) => int.TryParse(text, out int v) ? v : defaultValue;
         public static bool StartsWithFast(this string text, string value) => text != null && text.StartsWith(value, StringComparison.Ordinal);
+        public static bool StartsWithOrdinal(this string text, string value) => text != null && text.StartsWith(value, StringComparison.Ordinal);
         public static float ToFloat(this string text, float defaultValue = 0) => float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : defaultValue;
         public static string UcFirst(this string text) => string.IsNullOrEmpty(text) ? text : char.ToUpperInvariant(text[0]) + text.Substring(1);
     }

@@ -72,6 +72,14 @@ namespace Vintagestory.GameContent
             return changed;
         }
 
+        /// <summary>A voxel edit sent by a client: the material index must name one of the block's materials.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void SetVoxel(Vec3i voxelPos, bool add, byte materialIndex, int size)
+        {
+            if (add && (BlockIds[materialIndex] == 0 || Api.World.GetBlock(BlockIds[materialIndex]) == null)) throw new ArgumentException("Unknown material " + materialIndex);
+            SetVoxel(voxelPos, add, null, materialIndex, size);
+        }
+
         public void GenerateSelectionVoxelBoxes(IPlayer byPlayer)
         {
             int size = Math.Max(1, GetChiselSize(byPlayer));

@@ -26,6 +26,31 @@ namespace Vintagestory.GameContent
         public float VolumeRel;
         protected Cuboidf[] selectionBoxes = Array.Empty<Cuboidf>();
 
+        /// <summary>One material of the voxels: its block and whether it lets light through.</summary>
+        public struct VoxelMaterial
+        {
+            public Block Block;
+            public bool Transparent;
+        }
+
+        /// <summary>Two materials of neighbouring voxels merge into one face run when they are one material or two opaque materials of one block.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static bool isMergableMaterial(int selfMat, int otherMat, RefList<VoxelMaterial> materials)
+        {
+            if (selfMat == otherMat) return true;
+            var a = materials[selfMat]; var b = materials[otherMat];
+            return !a.Transparent && !b.Transparent && a.Block?.BlockId == b.Block?.BlockId;
+        }
+
+        /// <summary>The material block ids after a schematic turn: each old id is looked up in the schematic's mapping and resolved in this world.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public int[] GenRotatedMaterialIds(IWorldAccessor worldAccessor, Dictionary<int, AssetLocation> oldBlockIdMapping)
+        {
+            var ids = new int[BlockIds.Length];
+            for (int i = 0; i < ids.Length; i++) ids[i] = worldAccessor.GetBlock(oldBlockIdMapping[BlockIds[i]]).BlockId;
+            return ids;
+        }
+
         public static uint ToUint(int minx, int miny, int minz, int maxx, int maxy, int maxz, int material)
         {
             return (uint)((minx & 15) | (miny & 15) << 4 | (minz & 15) << 8 | ((maxx - 1) & 15) << 12 | ((maxy - 1) & 15) << 16 | ((maxz - 1) & 15) << 20 | (material & 255) << 24);
