@@ -341,6 +341,21 @@ namespace Games.Tests
             });
             Assert.Contains("Animation 'wag' element 'tail' has a partially-written offset channel", h.OutputSince(from));
         }
+
+        [Fact]
+        public void CpuProfileReportsTheTickListenersAndPacketsOfItsWindowThenUnpatches()
+        {
+            var h = Start();
+            Assert.StartsWith("Профилирование 5 с запущено.", Run(h, "/cyterexcpu 5"));
+            Assert.Equal("Профилирование уже идёт.", Run(h, "/cyterexcpu 5"));
+            int from = h.Output.Count;
+            h.Execute("/yes");
+            h.Execute("tick 110");
+            string log = h.OutputSince(from);
+            Assert.Contains("[CpuProfile]", log);
+            Assert.Matches(@"Tick listeners \(ms, calls\):\n\s+\d+\s+\S+ x\d+", log);
+            Assert.Null(Harmony.GetPatchInfo(AccessTools.Method(typeof(Vintagestory.Common.GameTickListener), "OnTriggered"))?.Prefixes.FirstOrDefault());
+        }
     }
 }
 

@@ -28,9 +28,15 @@ namespace Vintagestory.Common
         protected EventManagerBase(Func<long> clock) { this.clock = clock; }
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
         {
-            var l = new Listener { Id = nextId++, Handler = onGameTick, Interval = Math.Max(1, millisecondInterval), Next = clock() + millisecondInterval + initialDelayOffsetMs };
+            var gtl = new GameTickListener { ListenerId = nextId++, Handler = onGameTick, Millisecondinterval = millisecondInterval };
+            var l = new Listener { Id = gtl.ListenerId, Handler = gtl.OnTriggered, Interval = Math.Max(1, millisecondInterval), Next = clock() + millisecondInterval + initialDelayOffsetMs };
             lock (listeners) listeners.Add(l);
             return l.Id;
+        }
+        public long RegisterGameTickListener(Action<IWorldAccessor, BlockPos, float> onGameTick, BlockPos pos, int millisecondInterval, int initialDelayOffsetMs = 0)
+        {
+            var gtl = new GameTickListenerBlock { Handler = onGameTick, Pos = pos, Millisecondinterval = millisecondInterval };
+            return RegisterGameTickListener(gtl.OnTriggered, millisecondInterval, initialDelayOffsetMs);
         }
         public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay)
         {
@@ -56,7 +62,16 @@ namespace Vintagestory.Common
         /// <summary>Runs what is due at the current time: main thread tasks, then tick listeners and callbacks.</summary>
         public void Tick()
         {
+            RunMainThreadTasks();
+            TickListeners();
+        }
+        public void RunMainThreadTasks()
+        {
             while (true) { Action a; lock (mainThreadTasks) { if (mainThreadTasks.Count == 0) break; a = mainThreadTasks.Dequeue(); } Run(() => a()); }
+        }
+        /// <summary>Runs the tick listeners and callbacks that are due.</summary>
+        public void TickListeners()
+        {
             long now = clock();
             List<Listener> due;
             lock (listeners) due = listeners.Where(l => l.Next <= now).ToList();

@@ -204,6 +204,10 @@ namespace Vintagestory.Common
         public virtual void Tick(float dt)
         {
             Events.Tick();
+            TickEntities(dt);
+        }
+        protected void TickEntities(float dt)
+        {
             foreach (var e in LoadedEntities.Values.ToArray()) { try { e.OnGameTick(dt); } catch (Exception ex) { Logger?.Error("Entity tick failed: {0}", ex); } }
         }
     }

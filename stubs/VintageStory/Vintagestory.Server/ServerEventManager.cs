@@ -14,7 +14,7 @@ using Vintagestory.API.Util;
 
 namespace Vintagestory.Server
 {
-    public class ServerEventManager : Vintagestory.Common.EventManagerBase, IServerEventAPI
+    public class ServerEventManager : CoreServerEventManager, IServerEventAPI
     {
         public ServerEventManager(Func<long> clock) : base(clock) { }
         public event PlayerDelegate PlayerJoin;

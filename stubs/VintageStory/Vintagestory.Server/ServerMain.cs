@@ -11,6 +11,7 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.API.Util;
+using Vintagestory.Common;
 
 namespace Vintagestory.Server
 {
@@ -25,6 +26,35 @@ namespace Vintagestory.Server
         public override IPlayer[] AllOnlinePlayers => Players.Where(p => p.ConnectionState == EnumClientState.Playing).ToArray<IPlayer>();
         public override IPlayer[] AllPlayers => Players.ToArray<IPlayer>();
         ServerEventManager EventManager => (ServerEventManager)ServerApi.EventNative;
+        /// <summary>The engine's server systems, ticked before the game tick listeners.</summary>
+        public ServerSystem[] Systems = Array.Empty<ServerSystem>();
+        long lastTickMs;
+
+        public override void Tick(float dt) => Process(dt);
+        /// <summary>One server tick: main thread tasks, the systems, the game tick listeners, the entities.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        void Process(float dt)
+        {
+            ProcessMain();
+            foreach (var s in Systems) s.OnServerTick(dt);
+            long now = SharedClock;
+            EventManager.TriggerGameTick(now - lastTickMs, this);
+            lastTickMs = now;
+            TickEntities(dt);
+        }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        void ProcessMain() => EventManager.RunMainThreadTasks();
+
+        /// <summary>Hands a client's packet to its channel handler or block entity.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        void HandleClientPacket_mainthread(ReceivedClientPacket cpk)
+        {
+            var p = cpk.Packet;
+            if (p.Id == Packet_Client.BlockEntityPacket) { GetBlockEntity(p.Pos)?.OnReceivedClientPacket(cpk.client, p.Index, p.Data); return; }
+            var ch = ServerApi.NetworkNative.GetChannel(p.Channel) as Vintagestory.Common.NetworkChannel;
+            if (ch == null) { Logger.Warning("Packet on unknown channel {0}", p.Channel); return; }
+            ch.Receive(cpk.client, p.Index, p.Data);
+        }
 
         public ServerMain(Vintagestory.Common.LocalConnection connection)
         {
@@ -61,14 +91,9 @@ namespace Vintagestory.Server
             => Connection.SendToClient(() => Connection.Client?.Api.TriggerIngameError(this, code, message));
 
         public void ReceiveChannelPacket(string playerUid, string channel, int index, byte[] data)
-        {
-            var plr = (IServerPlayer)PlayerByUid(playerUid);
-            var ch = ServerApi.NetworkNative.GetChannel(channel) as Vintagestory.Common.NetworkChannel;
-            if (ch == null) { Logger.Warning("Packet on unknown channel {0}", channel); return; }
-            ch.Receive(plr, index, data);
-        }
+            => HandleClientPacket_mainthread(new ReceivedClientPacket((ServerPlayer)PlayerByUid(playerUid), new Packet_Client { Id = Packet_Client.ChannelPacket, Channel = channel, Index = index, Data = data }));
         public void ReceiveBlockEntityPacket(string playerUid, BlockPos pos, int packetId, byte[] data)
-            => GetBlockEntity(pos)?.OnReceivedClientPacket(PlayerByUid(playerUid), packetId, data);
+            => HandleClientPacket_mainthread(new ReceivedClientPacket((ServerPlayer)PlayerByUid(playerUid), new Packet_Client { Id = Packet_Client.BlockEntityPacket, Pos = pos, Index = packetId, Data = data }));
 
         protected override void OnBlockChanged(BlockPos pos)
         {
