@@ -356,6 +356,23 @@ namespace Games.Tests
             Assert.Matches(@"Tick listeners \(ms, calls\):\n\s+\d+\s+\S+ x\d+", log);
             Assert.Null(Harmony.GetPatchInfo(AccessTools.Method(typeof(Vintagestory.Common.GameTickListener), "OnTriggered"))?.Prefixes.FirstOrDefault());
         }
+
+        [Fact]
+        public void OpeningABagOnAnEntitySendsItsContentsToThePlayersClient()
+        {
+            var h = Start();
+            h.Execute("hold game:hammer-iron");
+            var workspace = new AttachedContainerWorkspace { WrapperInv = new InventoryGeneric(4, "mountedbaginv", "0-1", h.Sapi) };
+            h.OnServer(() =>
+            {
+                workspace.WrapperInv[1].Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("game:gear-rusty")), 3);
+                workspace.OnInteract(h.Player.InventoryManager.ActiveHotbarSlot, 0, h.Player.Entity, h.Player.Entity, null);
+            });
+            h.Execute("tick 1");
+            var clientBag = h.ClientPlayer.InventoryManager.Inventories["mountedbaginv-0-1"];
+            Assert.Equal(3, clientBag[1].StackSize);
+            Assert.Equal("game:gear-rusty", clientBag[1].Itemstack.Collectible.Code.ToString());
+        }
     }
 }
 

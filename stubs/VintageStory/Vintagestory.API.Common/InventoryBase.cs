@@ -23,6 +23,11 @@ namespace Vintagestory.API.Common
         public event Action<int> SlotModified;
         public string ClassName => className;
         public IInventoryNetworkUtil InvNetworkUtil { get; set; }
+        /// <summary>The players who have this inventory open.</summary>
+        public HashSet<string> openedByPlayerGUIds = new HashSet<string>();
+        public bool HasOpened(IPlayer player) => player != null && openedByPlayerGUIds.Contains(player.PlayerUID);
+        public virtual object Open(IPlayer player) { openedByPlayerGUIds.Add(player.PlayerUID); return null; }
+        public virtual object Close(IPlayer player) { openedByPlayerGUIds.Remove(player.PlayerUID); return null; }
         protected InventoryBase(string className, string instanceID, ICoreAPI api) { this.className = className; this.instanceID = instanceID; InventoryID = className + "-" + instanceID; Api = api; if (api != null) InvNetworkUtil = new Vintagestory.Common.InventoryNetworkUtil(this); }
         protected InventoryBase(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; var i = inventoryID?.IndexOf('-') ?? -1; className = i > 0 ? inventoryID.Substring(0, i) : inventoryID; instanceID = i > 0 ? inventoryID.Substring(i + 1) : null; if (api != null) InvNetworkUtil = new Vintagestory.Common.InventoryNetworkUtil(this); }
         public abstract int Count { get; }

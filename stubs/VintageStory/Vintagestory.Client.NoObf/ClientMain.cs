@@ -31,6 +31,19 @@ namespace Vintagestory.Client.NoObf
         {
             Api.ShowChatMessage(message);
         }
+        /// <summary>A raw engine packet: inventory contents (id 30) fill the player's inventory of that id, which the client makes when it has none.</summary>
+        public void ReceiveServerPacket(Vintagestory.Common.Packet_Server packet)
+        {
+            if (packet.Id != Vintagestory.Common.Packet_Server.InventoryContentsId || PlayerNative == null) return;
+            var c = packet.InventoryContents;
+            var invs = PlayerNative.InventoryManager.Inventories;
+            if (!invs.TryGetValue(c.InventoryId, out var inv))
+            {
+                int dash = c.InventoryId.IndexOf('-');
+                invs[c.InventoryId] = inv = new InventoryGeneric(c.ItemstacksCount, c.InventoryClass, c.InventoryId.Substring(dash + 1), Api);
+            }
+            for (int i = 0; i < c.ItemstacksCount && i < inv.Count; i++) inv[i].Itemstack = Vintagestory.Common.StackConverter.FromPacket(c.ItemStacks[i], this);
+        }
         public void ReceiveChannelPacket(string channel, int index, byte[] data)
         {
             var ch = Api.NetworkNative.GetChannel(channel) as Vintagestory.Common.NetworkChannel;

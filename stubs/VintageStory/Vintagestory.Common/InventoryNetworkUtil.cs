@@ -42,6 +42,13 @@ namespace Vintagestory.Common
             catch (EndOfStreamException) { return false; }
         }
 
+        /// <summary>The inventory's contents as sent to a player.</summary>
+        public Packet_InventoryContents ToPacket(IPlayer player)
+        {
+            var stacks = Enumerable.Range(0, Inventory.Count).Select(i => StackConverter.ToPacket(Inventory[i]?.Itemstack)).ToArray();
+            return new Packet_InventoryContents { InventoryClass = Inventory.ClassName, InventoryId = Inventory.InventoryID, ItemStacks = stacks, ItemstacksCount = stacks.Length };
+        }
+
         public object HandleClientPacket(IPlayer player, int packetId, byte[] data)
         {
             if (packetId != MoveItemstack || !TryReadMove(data, out var si, out int ss, out var ti, out int ts, out int q)) return null;

@@ -17,6 +17,13 @@ namespace Vintagestory.Common
 {
     public static class StackConverter
     {
+        public static Packet_ItemStack ToPacket(ItemStack stack)
+        {
+            if (stack == null) return new Packet_ItemStack { ItemClass = -1 };
+            using var ms = new MemoryStream();
+            using (var writer = new BinaryWriter(ms)) stack.Attributes.ToBytes(writer);
+            return new Packet_ItemStack { ItemClass = (int)stack.Class, ItemId = stack.Id, StackSize = stack.StackSize, Attributes = ms.ToArray() };
+        }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static ItemStack FromPacket(Packet_ItemStack fromPacket, IWorldAccessor resolver)
         {
