@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using VsQuest.Systems.Combat;
 using VsQuest.Systems.BossLifecycle;
 using VsQuest.Systems.Modifiers;
+using VsQuest.Systems.Tracking;
 
 namespace VsQuest.Systems.EncounterEngine.Combat;
 
