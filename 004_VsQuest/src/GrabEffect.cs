@@ -5,8 +5,6 @@ using ArcanumLib.Common;
 using ArcanumLib.Network;
 using ArcanumLib.Particles;
 using VsQuest;
-using VsQuest.Combat;
-using VsQuest.Network;
 using VsQuest.Services;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

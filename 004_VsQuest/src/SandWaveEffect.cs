@@ -7,7 +7,6 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
-using VsQuest.Game;
 using VsQuest.Services;
 
 namespace VsQuest

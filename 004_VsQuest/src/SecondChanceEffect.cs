@@ -1,5 +1,4 @@
 using System;
-using VsQuest.Harmony.Players;
 using ArcanumLib.Sounds;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;

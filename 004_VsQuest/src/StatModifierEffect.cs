@@ -1,4 +1,3 @@
-using ArcanumLib.Math;
 using VsQuest.Services;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

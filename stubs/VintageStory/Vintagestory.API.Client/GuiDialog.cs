@@ -58,6 +58,9 @@ namespace Vintagestory.API.Client
         public virtual void OnRenderGUI(float deltaTime) { }
         public virtual void OnKeyDown(KeyEvent args) { }
         public virtual bool CaptureAllInputs() => false;
+        public virtual bool ShouldReceiveMouseEvents() => true;
+        public virtual bool ShouldReceiveKeyboardEvents() => true;
+        public virtual void OnOwnPlayerDataReceived() { }
         public virtual void OnMouseDown(MouseEvent args) { }
         public virtual bool OnEscapePressed() => TryClose();
         public virtual void Focus() { }

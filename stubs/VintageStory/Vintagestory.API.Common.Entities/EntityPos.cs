@@ -30,6 +30,8 @@ namespace Vintagestory.API.Common.Entities
         public EntityPos SetPos(double x, double y, double z) { X = x; Y = y; Z = z; return this; }
         public EntityPos SetPos(Vec3d p) => SetPos(p.X, p.Y, p.Z);
         public EntityPos SetPos(BlockPos p) => SetPos(p.X, p.Y, p.Z);
+        /// <summary>Sets the position from a Y that carries the dimension (Y + dimension * 32768).</summary>
+        public void SetPosWithDimension(Vec3d pos) { X = pos.X; Dimension = (int)(pos.Y / 32768); Y = pos.Y - Dimension * 32768; Z = pos.Z; }
         public EntityPos Copy() { var p = (EntityPos)MemberwiseClone(); p.Motion = Motion.Clone(); return p; }
         public void SetFrom(EntityPos o) { X = o.X; Y = o.Y; Z = o.Z; Yaw = o.Yaw; Pitch = o.Pitch; Roll = o.Roll; Dimension = o.Dimension; }
         public double DistanceTo(Vec3d v) => XYZ.DistanceTo(v);

@@ -25,6 +25,7 @@ namespace Vintagestory.API.Datastructures
         public bool HasAttribute(string key) => attributes.ContainsKey(key);
         public bool TryGetAttribute(string key, out IAttribute value) => attributes.TryGetValue(key, out value);
         public void RemoveAttribute(string key) => attributes.Remove(key);
+        public void SetAttribute(string key, IAttribute value) => attributes[key] = value;
         T Get<T>(string key, T def) => attributes.TryGetValue(key, out var a) && a.GetValue() is T v ? v : def;
         T? TryGet<T>(string key) where T : struct => attributes.TryGetValue(key, out var a) && a.GetValue() is T v ? v : null;
         public void SetInt(string key, int value) => attributes[key] = new IntAttribute(value);
