@@ -52,5 +52,24 @@ namespace Games.Tests
             Assert.Equal(new[] { "d", "a", "c", "b" }, board.GetTop("e", 10).Select(x => x.Item1).ToArray());
             Assert.Null(board.GetBest("a", "other"));
         }
+
+        [Fact]
+        public void AbilityChargesClampToTheirMaxAndADrainStartsTheRecharge()
+        {
+            var h = Hosts.Start();
+            var (full, drained, rechargeStarted, floor) = h.OnServer(() =>
+            {
+                var state = new AbilityState(h.Player.Entity, "brinevan:dash");
+                state.SetMaxCharges(3);
+                state.SetCharges(9);
+                int f = state.GetCharges();
+                state.AddCharges(-1);
+                int d = state.GetCharges();
+                bool started = state.GetLastChargeRechargeMs() > 0;
+                state.AddCharges(-10);
+                return (f, d, started, state.GetCharges());
+            });
+            Assert.Equal((3, 2, true, 0), (full, drained, rechargeStarted, floor));
+        }
     }
 }
