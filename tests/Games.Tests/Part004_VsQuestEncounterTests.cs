@@ -7,8 +7,8 @@ namespace Games.Tests
 {
     /// <summary>
     /// Encounters and bosses of 004_VsQuest. The encounter runner itself waits for the quest core's
-    /// HarmonyPatchSwitches/QuestDeferred and the ArcanumLib HUD framework; these tests cover the
-    /// end-of-encounter stores that run from the host now.
+    /// AchievementSystem, QuestDeferred and EntityBehaviorQuestTarget; these tests cover the
+    /// end-of-encounter stores and the ability runtime that run from the host now.
     /// </summary>
     public class Part004_VsQuestEncounterTests
     {
