@@ -7,8 +7,8 @@ namespace Games.Tests
 {
     /// <summary>
     /// Encounters and bosses of 004_VsQuest. The encounter runner itself waits for the quest core's
-    /// HarmonyPatchSwitches/QuestDeferred and the ArcanumLib HUD framework; these tests cover the
-    /// end-of-encounter stores that run from the host now.
+    /// AchievementSystem, QuestDeferred and EntityBehaviorQuestTarget; these tests cover the
+    /// end-of-encounter stores and the ability runtime that run from the host now.
     /// </summary>
     public class Part004_VsQuestEncounterTests
     {
@@ -51,6 +51,25 @@ namespace Games.Tests
             board.RecordRun("d", "e", 6, 99000);
             Assert.Equal(new[] { "d", "a", "c", "b" }, board.GetTop("e", 10).Select(x => x.Item1).ToArray());
             Assert.Null(board.GetBest("a", "other"));
+        }
+
+        [Fact]
+        public void AbilityChargesClampToTheirMaxAndADrainStartsTheRecharge()
+        {
+            var h = Hosts.Start();
+            var (full, drained, rechargeStarted, floor) = h.OnServer(() =>
+            {
+                var state = new AbilityState(h.Player.Entity, "brinevan:dash");
+                state.SetMaxCharges(3);
+                state.SetCharges(9);
+                int f = state.GetCharges();
+                state.AddCharges(-1);
+                int d = state.GetCharges();
+                bool started = state.GetLastChargeRechargeMs() > 0;
+                state.AddCharges(-10);
+                return (f, d, started, state.GetCharges());
+            });
+            Assert.Equal((3, 2, true, 0), (full, drained, rechargeStarted, floor));
         }
     }
 }
