@@ -41,6 +41,10 @@ namespace VsQuest
     {
         public string id { get; set; }
         public string[] args { get; set; } = new string[0];
+        /// <summary>Names an action objective within its stage (objectives that fire their own completion).</summary>
+        public string objectiveId { get; set; }
+        /// <summary>';'-separated action string run once when the objective completes (ActionStringExecutor).</summary>
+        public string onCompleteActions { get; set; }
     }
 
     /// <summary>A reputation a player must hold to be offered the quest.</summary>

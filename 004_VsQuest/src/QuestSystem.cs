@@ -101,8 +101,16 @@ namespace VsQuest
             sapi.Event.OnEntityDeath += OnEntityDeath;
             sapi.Event.DidPlaceBlock += (player, oldId, sel, stack) => OnBlockEvent(player, sel, (aq, code) => aq.OnBlockPlaced(code, player));
             sapi.Event.DidBreakBlock += (player, oldId, sel) => OnBlockEvent(player, sel, (aq, code) => aq.OnBlockBroken(code, player), sapi.World.GetBlock(oldId)?.Code?.ToString());
-            sapi.Event.DidUseBlock += (player, sel) => OnBlockEvent(player, sel, (aq, code) => aq.OnBlockUsed(code, player));
-            sapi.Event.RegisterGameTickListener(dt => { foreach (var m in modules.Values.ToList()) m.OnTick(dt); }, 1000);
+            sapi.Event.DidUseBlock += (player, sel) =>
+            {
+                if (sel?.Position != null) QuestInteractAtUtil.MarkInteraction(player, sel.Position.X, sel.Position.Y, sel.Position.Z);
+                OnBlockEvent(player, sel, (aq, code) => aq.OnBlockUsed(code, player));
+            };
+            sapi.Event.RegisterGameTickListener(dt =>
+            {
+                WalkDistanceObjective.Track(sapi, this);
+                foreach (var m in modules.Values.ToList()) m.OnTick(dt);
+            }, 1000);
         }
 
         public override void AssetsLoaded(ICoreAPI api)
@@ -469,6 +477,7 @@ namespace VsQuest
         {
             var killer = (damageSource?.GetCauseEntity() ?? damageSource?.SourceEntity) as EntityPlayer;
             if (killer?.Player is not IServerPlayer player || entity?.Code == null) return;
+            VsQuest.Systems.Management.DeathHandler.HandleEntityDeath(sapi, GetPlayerQuests(player.PlayerUID), killer, entity);
             string code = entity.Code.ToString();
             bool changed = false;
             foreach (var aq in GetPlayerQuests(player.PlayerUID)) changed |= aq.OnEntityKilled(code, player);

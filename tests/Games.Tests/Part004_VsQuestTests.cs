@@ -94,7 +94,7 @@ namespace Games.Tests
         public void AvqQuestCommandsAnswer()
         {
             var h = Hosts.Start();
-            Assert.Contains("1 quest(s): brinevan:wolfhunt", h.Execute("/avq quest list"));
+            Assert.Contains("3 quest(s): brinevan:errand, brinevan:vigil, brinevan:wolfhunt", h.Execute("/avq quest list"));
             Assert.Contains("/avq quest start <questId> <playerName>", h.Execute("/avq help"));
             Assert.Contains("Started brinevan:wolfhunt for Player1.", h.Execute("/avq quest start " + Quest));
             Assert.Contains("Active: brinevan:wolfhunt [0/2]", h.Execute("/avq quest check"));
@@ -171,6 +171,59 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             Assert.Contains("Could not start brinevan:nosuchquest for Player1: unknown.", h.Execute("/avq quest start brinevan:nosuchquest"));
+        }
+
+        // ---- action objectives: walk distance, interact with an NPC, timer
+
+        static List<int> ServerProgress(Host h, string questId) => h.OnServer(() =>
+            ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single(a => a.questId == questId).GetProgress(h.Player));
+
+        static void MarkInteraction(Host h, string questId, string objectiveId)
+        {
+            h.OnServer(() => ServerQuests(h).RunActions(h.Sapi, h.Player, new QuestAcceptedMessage { questId = questId },
+                new[] { new ActionWithArgs { id = "markentityinteraction", args = new[] { questId, "brinevan:questgiver", objectiveId } } }));
+            h.Pump();
+        }
+
+        [Fact]
+        public void WalkingCountsTowardsTheWalkDistanceObjective()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:errand");
+            h.Tick(21);
+            h.OnServer(() => h.Player.Entity.Pos.X += 6);
+            h.Tick(20);
+            h.OnServer(() => h.Player.Entity.Pos.X += 200);
+            h.Tick(20);
+            Assert.Equal(new List<int> { 6, 10 }, ServerProgress(h, "brinevan:errand").Take(2).ToList());
+        }
+
+        [Fact]
+        public void MarkingTheNpcInteractionCompletesTheObjectiveAndRunsItsCompletionOnce()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:errand");
+            MarkInteraction(h, "brinevan:errand", "report");
+            var aq = ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single();
+            Assert.Equal(new List<int> { 1, 1 }, ServerProgress(h, "brinevan:errand").Skip(2).Take(2).ToList());
+            Assert.Equal("brinevan:errand-desc-reported", aq.customDescriptionLangKey);
+            aq.customDescriptionLangKey = null;
+            MarkInteraction(h, "brinevan:errand", "report");
+            Assert.Null(aq.customDescriptionLangKey);
+        }
+
+        [Fact]
+        public void TheTimerRunsOutAndGatesTheStagesOtherObjectivesUntilThen()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:vigil");
+            Assert.Equal(new List<int> { 0, 5 }, ServerProgress(h, "brinevan:vigil").Take(2).ToList());
+            MarkInteraction(h, "brinevan:vigil", "relieved");
+            Assert.Equal(new List<int> { 0, 1 }, ServerProgress(h, "brinevan:vigil").Skip(2).ToList());
+            h.Tick(5 * 20 + 1);
+            Assert.Equal(new List<int> { 5, 5 }, ServerProgress(h, "brinevan:vigil").Take(2).ToList());
+            MarkInteraction(h, "brinevan:vigil", "relieved");
+            Assert.True(h.OnServer(() => ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single().IsCompletable(h.Player)));
         }
     }
 }
