@@ -38,6 +38,7 @@ namespace VsQuest
             }
             ActionItemRegistry = registry;
             StaticActionItemRegistry = registry;
+            ItemQualityService.Load(api);
         }
     }
 }

@@ -1,0 +1,13 @@
+namespace VsQuest
+{
+    /// <summary>One item quality tier (config/itemquality.json, "qualities").</summary>
+    public class ItemQuality
+    {
+        public string id { get; set; }
+        public int tier { get; set; }
+        /// <summary>Multiplier of the item's effect values at this tier.</summary>
+        public float multiplier { get; set; } = 1f;
+        /// <summary>Highest stat bonus, in percent, that an item of this quality can roll.</summary>
+        public float maxBonusPercent { get; set; }
+    }
+}
