@@ -40,6 +40,8 @@ namespace ArcanumLib.Particles
         public ParticleEffectBuilder Life(float seconds) { life = seconds; return this; }
         public ParticleEffectBuilder Gravity(float effect) { gravity = effect; return this; }
         public ParticleEffectBuilder Size(float min, float max) { minSize = min; maxSize = max; return this; }
+        public ParticleEffectBuilder Delay(float seconds) { delay = seconds; return this; }
+        float delay;
         public ParticleEffectBuilder Quad() { model = EnumParticleModel.Quad; return this; }
         public ParticleEffectBuilder Cube() { model = EnumParticleModel.Cube; return this; }
 

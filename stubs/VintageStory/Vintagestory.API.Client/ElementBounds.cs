@@ -45,6 +45,7 @@ namespace Vintagestory.API.Client
         public static ElementBounds Fixed(double x, double y) => Fixed(x, y, 0, 0);
         public static ElementBounds Fixed(EnumDialogArea alignment, double x, double y, double width, double height) => Fixed(x, y, width, height).WithAlignment(alignment);
         public static ElementBounds Fill => new ElementBounds();
+        public static ElementBounds Empty => Fixed(0, 0, 0, 0);
         public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
         public ElementBounds WithFixedAlignmentOffset(double x, double y) { fixedOffsetX = x; fixedOffsetY = y; return this; }
         public double absPaddingX => GuiElement.scaled(fixedPaddingX);

@@ -25,6 +25,8 @@ namespace Vintagestory.API.Client
         bool[] KeyboardKeyState { get; }
         bool[] KeyboardKeyStateRaw => KeyboardKeyState;
         bool IsHotKeyPressed(string hotkeyCode) => false;
+        int MouseX => 0;
+        int MouseY => 0;
         void TriggerOnMouseLeaveSlot(ItemSlot slot) { }
         void TriggerOnMouseEnterSlot(ItemSlot slot) { }
     }

@@ -20,6 +20,7 @@ namespace Vintagestory.API.Common.Entities
         public string Class;
         public JsonObject Attributes;
         public EnumHabitat Habitat;
+        public float KnockbackResistance;
         public List<JsonObject> BehaviorsAsJsonObj = new List<JsonObject>();
         public EntityClientProperties Client;
         /// <summary>The server-side properties; its behaviours are the same list as <see cref="BehaviorsAsJsonObj"/>.</summary>

@@ -18,5 +18,7 @@ namespace Vintagestory.API.Common
     {
         public ItemStack Itemstack;
         public ItemSlot Slot => new DummySlot(Itemstack);
+        /// <summary>True when the entity may pick this item up: it is alive and the item holds a stack.</summary>
+        public virtual bool CanCollect(Entity byEntity) => Alive && Itemstack != null && byEntity != null && byEntity.Alive;
     }
 }

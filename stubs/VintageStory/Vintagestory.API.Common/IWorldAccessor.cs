@@ -20,6 +20,40 @@ namespace Vintagestory.API.Common
         ICoreAPI Api { get; }
         ILogger Logger { get; }
         IBlockAccessor BlockAccessor { get; }
+        CollisionTester CollisionTester => new CollisionTester();
+
+        /// <summary>Steps along the ray from fromPos to toPos and gives the first solid block and the first
+        /// entity whose selection box it enters (each after its filter), whichever comes first.</summary>
+        void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null)
+        {
+            blockSelection = null; entitySelection = null;
+            double len = fromPos.DistanceTo(toPos);
+            if (len <= 0) return;
+            var mid = new Vec3d((fromPos.X + toPos.X) / 2, (fromPos.Y + toPos.Y) / 2, (fromPos.Z + toPos.Z) / 2);
+            var candidates = GetEntitiesAround(mid, (float)len / 2 + 2, (float)len / 2 + 2, e => efilter == null || efilter(e));
+            int steps = (int)Math.Ceiling(len / 0.1);
+            for (int i = 0; i <= steps; i++)
+            {
+                double t = (double)i / steps;
+                var p = new Vec3d(fromPos.X + (toPos.X - fromPos.X) * t, fromPos.Y + (toPos.Y - fromPos.Y) * t, fromPos.Z + (toPos.Z - fromPos.Z) * t);
+                foreach (var e in candidates)
+                {
+                    var b = e.SelectionBox;
+                    if (p.X >= e.Pos.X + b.X1 && p.X <= e.Pos.X + b.X2 && p.Y >= e.Pos.Y + b.Y1 && p.Y <= e.Pos.Y + b.Y2 && p.Z >= e.Pos.Z + b.Z1 && p.Z <= e.Pos.Z + b.Z2)
+                    {
+                        entitySelection = new EntitySelection { Entity = e, Position = p.Clone(), HitPosition = p.Clone() };
+                        return;
+                    }
+                }
+                var pos = new BlockPos((int)Math.Floor(p.X), (int)Math.Floor(p.Y), (int)Math.Floor(p.Z));
+                var block = BlockAccessor.GetBlock(pos);
+                if (block != null && block.Id != 0 && (bfilter == null || bfilter(pos, block)))
+                {
+                    blockSelection = new BlockSelection { Position = pos, HitPosition = new Vec3d(p.X - pos.X, p.Y - pos.Y, p.Z - pos.Z) };
+                    return;
+                }
+            }
+        }
         IList<Block> Blocks { get; }
         IList<Item> Items { get; }
         List<CollectibleObject> Collectibles { get; }

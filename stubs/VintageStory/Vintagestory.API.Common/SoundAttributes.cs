@@ -19,7 +19,9 @@ namespace Vintagestory.API.Common
     {
         public AssetLocation Location;
         public float Range;
-        public float Volume;
+        public NatFloat Volume;
+        public NatFloat Pitch;
+        public EnumSoundType Type;
         public bool RandomizePitch;
         public SoundAttributes(AssetLocation location, bool randomizePitch = true) { Location = location; RandomizePitch = randomizePitch; Range = 32; Volume = 1; }
         public static implicit operator SoundAttributes(AssetLocation location) => new SoundAttributes(location);

@@ -21,6 +21,8 @@ namespace Vintagestory.API.MathTools
         public static int ColorFromRgba(int r, int g, int b, int a) => ToRgba(a, r, g, b);
         public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (b << 16) | (g << 8) | r;
         public static int ColorR(int color) => color & 0xff;
+        /// <summary>Multiplies the three colour channels by the factor (clamped to 0..255), keeping alpha.</summary>
+        public static int ColorMultiply3(int color, float multiplier) => (int)(color & 0xff000000) | (Math.Clamp((int)(ColorB(color) * multiplier), 0, 255) << 16) | (Math.Clamp((int)(ColorG(color) * multiplier), 0, 255) << 8) | Math.Clamp((int)(ColorR(color) * multiplier), 0, 255);
         public static int ColorG(int color) => (color >> 8) & 0xff;
         public static int ColorB(int color) => (color >> 16) & 0xff;
         public static int ColorA(int color) => (color >> 24) & 0xff;

@@ -26,6 +26,7 @@ namespace Vintagestory.API.MathTools
             avg = averagevalue; var = variance; dist = distribution;
         }
 
+        public static implicit operator NatFloat(float value) => new NatFloat(value, 0, EnumDistribution.UNIFORM);
         public static NatFloat create(EnumDistribution distribution, float avg, float var) => new NatFloat(avg, var, distribution);
 
         public float nextFloat(float multiplier = 1f, Random rand = null)

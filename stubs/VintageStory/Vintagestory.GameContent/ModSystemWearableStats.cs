@@ -24,6 +24,27 @@ namespace Vintagestory.GameContent
             return damage;
         }
 
+        static readonly string[] wearableStats = { "walkspeed", "healingeffectivness", "hungerrate", "rangedWeaponsAcc", "rangedWeaponsSpeed" };
+
+        /// <summary>Sums the "statModifiers" attributes of the worn items into the player's "wearablemod" stats.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void updateWearableStats(IInventory inv, IServerPlayer player)
+        {
+            var sums = wearableStats.ToDictionary(s => s, s => 0f);
+            if (inv != null)
+            {
+                foreach (ItemSlot slot in inv)
+                {
+                    var mods = slot?.Itemstack?.Collectible?.Attributes?["statModifiers"];
+                    if (mods == null || !mods.Exists) continue;
+                    foreach (string stat in wearableStats) sums[stat] += mods[stat].AsFloat(0);
+                }
+            }
+            var stats = player?.Entity?.Stats;
+            if (stats == null) return;
+            foreach (var kv in sums) stats.Set(kv.Key, "wearablemod", kv.Value, true);
+        }
+
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public float applyShieldProtection(IPlayer player, float damage, DamageSource dmgSource)
         {
