@@ -29,6 +29,7 @@ namespace Vintagestory.API.Common.Entities
         public bool Alive = true;
         public EntityStats Stats = new EntityStats();
         public bool OnGround;
+        public IAnimationManager AnimManager;
         public Cuboidf CollisionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public Cuboidf OriginSelectionBox => SelectionBox;

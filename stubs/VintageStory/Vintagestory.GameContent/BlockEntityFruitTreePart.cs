@@ -21,5 +21,16 @@ namespace Vintagestory.GameContent
         public EnumTreePartType PartType;
         public EnumFoliageState FoliageState;
         protected bool harvested;
+        public AssetLocation harvestingSound;
+
+        /// <summary>Picks a ripe, not yet harvested part: it turns plain and is marked harvested.</summary>
+        public virtual bool OnBlockInteractStop(float secondsUsed, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            if (FoliageState != EnumFoliageState.Ripe || harvested) return false;
+            harvested = true;
+            FoliageState = EnumFoliageState.Plain;
+            MarkDirty(true);
+            return true;
+        }
     }
 }
