@@ -58,6 +58,14 @@ namespace Vintagestory.API.Client
         public virtual void OnKeyDown(KeyEvent args) { }
         public virtual bool CaptureAllInputs() => false;
         public virtual void OnMouseDown(MouseEvent args) { }
+        public virtual void OnMouseMove(MouseEvent args) { }
+        public virtual void OnMouseUp(MouseEvent args) { }
+        public virtual void OnMouseWheel(MouseWheelEventArgs args) { }
+        public virtual void OnKeyUp(KeyEvent args) { }
+        public virtual void OnFinalizeFrame(float dt) { }
+        public virtual bool Focusable => true;
+        public virtual bool ShouldReceiveMouseEvents() => IsOpened();
+        public virtual bool ShouldReceiveKeyboardEvents() => IsOpened();
         public virtual bool OnEscapePressed() => TryClose();
         public virtual void Focus() { }
         public virtual void Dispose() { }

@@ -26,6 +26,11 @@ namespace Vintagestory.API.Common.Entities
         public virtual void OnEntityReceiveDamage(DamageSource damageSource, ref float damage) { }
         public virtual void OnEntityDeath(DamageSource damageSourceForDeath) { }
         public virtual void OnEntitySpawn() { }
+        public virtual void OnReceivedClientPacket(IServerPlayer player, int packetid, byte[] data, ref EnumHandling handled) { }
+        public virtual void OnReceivedServerPacket(int packetid, byte[] data, ref EnumHandling handled) { }
+        public virtual WorldInteraction[] GetInteractionHelp(IClientWorldAccessor world, EntitySelection es, IClientPlayer player, ref EnumHandling handled) => Array.Empty<WorldInteraction>();
+        public virtual void OnTesselation(ref Shape entityShape, string shapePathForLogging, ref bool shapeIsCloned, ref string[] willDeleteElements) { }
+        public virtual void OnTesselated() { }
         public virtual void OnEntityDespawn(EntityDespawnData despawn) { }
     }
 }

@@ -187,6 +187,8 @@ namespace Vintagestory.API.Common
         public virtual bool DoEmitSideAoByFlag(IGeometryTester caller, Vec3iAndFacingFlags vec, int flags) => false;
         public virtual AssetLocation GetRotatedBlockCode(int angle) => Code;
         // Decals, colours and particles belong to the renderer, which the stand-in does not run.
+        public bool Climbable;
+        public virtual bool IsClimbable(BlockPos pos) => Climbable;
         public virtual void GetDecal(IWorldAccessor world, BlockPos pos, ITexPositionSource decalTexSource, ref MeshData decalModelData, ref MeshData blockModelData) { }
         public virtual void SpawnBlockBrokenParticles(BlockPos pos, IPlayer plr = null) { }
     }

@@ -43,6 +43,8 @@ namespace Vintagestory.API.Common
         public virtual void OnUnloaded(ICoreAPI api) { foreach (var b in CollectibleBehaviors) b.OnUnloaded(api); }
         /// <summary>True when thisStack is the same collectible as otherStack with the same attributes.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual bool Equals(ItemStack thisStack, ItemStack otherStack, params string[] ignoreAttributeSubTrees)
+            => thisStack != null && otherStack != null && thisStack.Class == otherStack.Class && thisStack.Id == otherStack.Id && thisStack.Equals(api?.World, otherStack, ignoreAttributeSubTrees);
         public virtual bool Satisfies(ItemStack thisStack, ItemStack otherStack)
             => thisStack != null && otherStack != null && thisStack.Class == otherStack.Class && thisStack.Id == otherStack.Id && thisStack.Equals(api?.World, otherStack);
         public virtual string GetHeldItemName(ItemStack itemStack)

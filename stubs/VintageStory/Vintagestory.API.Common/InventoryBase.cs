@@ -32,6 +32,8 @@ namespace Vintagestory.API.Common
         public int GetSlotId(ItemSlot slot) { for (int i = 0; i < Count; i++) if (this[i] == slot) return i; return -1; }
         public virtual void DidModifyItemSlot(ItemSlot slot, ItemStack extractedStack = null) { OnItemSlotModified(slot); SlotModified?.Invoke(GetSlotId(slot)); }
         public virtual void OnItemSlotModified(ItemSlot slot) { }
+        public virtual ItemSlot GetAutoPushIntoSlot(BlockFacing atBlockFace, ItemSlot fromSlot) => this.FirstOrDefault(s => s.CanHold(fromSlot));
+        public virtual ItemSlot GetAutoPullFromSlot(BlockFacing atBlockFace) => this.FirstOrDefault(s => !s.Empty);
         public virtual void MarkSlotDirty(int slotId) => DidModifyItemSlot(this[slotId]);
         public abstract void FromTreeAttributes(ITreeAttribute tree);
         public abstract void ToTreeAttributes(ITreeAttribute tree);

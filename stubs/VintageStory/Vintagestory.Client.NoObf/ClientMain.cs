@@ -14,7 +14,7 @@ using Vintagestory.API.Util;
 
 namespace Vintagestory.Client.NoObf
 {
-    public class ClientMain : Vintagestory.Common.GameWorld, IClientWorldAccessor
+    public class ClientMain : Vintagestory.Common.GameMain, IClientWorldAccessor
     {
         public ClientCoreAPI Api => (ClientCoreAPI)base.Api;
         public Vintagestory.Common.LocalConnection Connection;

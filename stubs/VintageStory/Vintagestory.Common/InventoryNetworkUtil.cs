@@ -20,6 +20,10 @@ namespace Vintagestory.Common
         public const int MoveItemstack = 8;
         public readonly InventoryBase Inventory;
         public InventoryNetworkUtil(InventoryBase inventory) { Inventory = inventory; }
+        public InventoryNetworkUtil(InventoryBase inventory, ICoreAPI api) : this(inventory) { }
+        public virtual void UpdateFromPacket(IWorldAccessor world, Packet_InventoryContents packet) { }
+        public virtual void UpdateFromPacket(IWorldAccessor world, Packet_InventoryUpdate packet) { }
+        public virtual void UpdateFromPacket(IWorldAccessor world, Packet_InventoryDoubleUpdate packet) { }
 
         public static byte[] MoveData(string sourceInvId, int sourceSlot, string targetInvId, int targetSlot, int quantity)
         {

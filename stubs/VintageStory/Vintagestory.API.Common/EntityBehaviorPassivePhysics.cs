@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.API.Common.EntityBehaviorPassivePhysics: the physics of passive entities.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public class EntityBehaviorPassivePhysics : EntityBehavior
+    {
+        public EntityBehaviorPassivePhysics(Entity entity) : base(entity) { }
+        public override string PropertyName() => "entitypassivephysics";
+    }
+}

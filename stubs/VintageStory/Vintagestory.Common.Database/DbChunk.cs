@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.Common.Database.DbChunk: one chunk's bytes at its position, as the database stores it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.Common.Database
+{
+    public class DbChunk
+    {
+        public ChunkPos Position;
+        public byte[] Data;
+    }
+}

@@ -1,0 +1,24 @@
+// Stand-in of the game's type Vintagestory.GameContent.BlockEntityOven: the clay oven block entity.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public class BlockEntityOven : BlockEntityContainer
+    {
+        internal InventoryGeneric inventory = new InventoryGeneric(5, "oven-0", null);
+        public override InventoryBase Inventory => inventory;
+        public override string InventoryClassName => "oven";
+    }
+}

@@ -1,0 +1,6 @@
+// Stand-in of the game's network packet type Packet_Client (global namespace).
+using System;
+
+public class Packet_Client
+{
+}
