@@ -27,6 +27,7 @@ namespace Vintagestory.Server
             data = File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, byte[]>>(File.ReadAllText(path)) : new Dictionary<string, byte[]>();
         }
         public void StoreData(string name, byte[] value) { if (value == null) data.Remove(name); else data[name] = value; }
+        public Dictionary<string, byte[]> ModData => data;
         public byte[] GetData(string name) => data.TryGetValue(name, out var d) ? d : null;
         public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(data));
     }
