@@ -1,0 +1,22 @@
+// Stand-in of the game's type Vintagestory.GameContent.EntityShapeRenderer: the shape renderer of an entity; draws nothing.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public class EntityShapeRenderer : EntityRenderer
+    {
+        public EntityShapeRenderer(Entity entity, ICoreClientAPI api) : base(entity, api) { }
+    }
+}
