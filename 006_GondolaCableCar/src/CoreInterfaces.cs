@@ -58,10 +58,15 @@ public enum MediumLoopStructureKind {
     Turnaround,
     CeilingTurnaround,
     SingleTower,
-    SingleCeilingSupport
+    SingleCeilingSupport,
+    // Kinds the files name beyond the first ten.
+    CeilingSupport, CoreStation, EntrySwitch, ExitEndpoint, HighTower, Pillar, PillarCeiling, Station,
+    StationEndpoint, StationTurn, Support, SurfaceStation, Tower, WallTurnaround
 }
 
-public enum SmallStructureKind { Station, Entry, DoubleTower, SingleTower, Turnaround }
+public enum SmallStructureKind { Station, Entry, DoubleTower, SingleTower, Turnaround,
+    // Kinds the files name beyond the first five.
+    Bogie, Cab, CableCar, CeilingCart, CrossLink, DriveUnit, Gate, LongSupport, PlatformControl, Rope, Straight, TrackPlatform }
 internal enum LargeHouseModuleKind {
     Seat,
     Container,
