@@ -16,6 +16,12 @@ namespace Vintagestory.API.Common.Entities
 {
     public abstract class Entity
     {
+        public bool CollidedVertically;
+        public bool CollidedHorizontally;
+        public bool OnGround;
+        public long InChunkIndex3d;
+        public Vec3d PositionBeforeFalling = new Vec3d();
+        public virtual Vec3d LocalEyePos { get; set; } = new Vec3d(0, 1.5, 0);
         public long EntityId;
         public IWorldAccessor World;
         public ICoreAPI Api;

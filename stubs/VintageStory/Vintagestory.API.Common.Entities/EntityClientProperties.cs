@@ -17,6 +17,9 @@ namespace Vintagestory.API.Common.Entities
 {
     public class EntityClientProperties
     {
+        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
+        public EntityRenderer Renderer;
+        public Dictionary<string, AnimationMetaData> AnimationsByMetaCode = new Dictionary<string, AnimationMetaData>();
         public Shape LoadedShape;
         public CompositeShape Shape;
     }

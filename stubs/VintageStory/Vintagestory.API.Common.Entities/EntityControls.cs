@@ -18,5 +18,8 @@ namespace Vintagestory.API.Common.Entities
     {
         public bool CtrlKey, ShiftKey, Sneak, Sprint, Jump, Forward, Backward, Left, Right, LeftMouseDown, RightMouseDown, FloorSitting;
         public EnumHandInteract HandUse;
+        public bool DetachedMode, NoClip, IsFlying, IsClimbing;
+        public Vec3d WalkVector = new Vec3d();
+        public void StopAllMovement() { Forward = Backward = Left = Right = Jump = Sneak = Sprint = false; WalkVector.Set(0, 0, 0); }
     }
 }

@@ -19,6 +19,7 @@ namespace Vintagestory.API.Common.Entities
         public double X, Y, Z;
         public float Yaw, Pitch, Roll, HeadYaw, HeadPitch;
         public int Dimension;
+        public double InternalY => Y + Dimension * 32768.0;
         public Vec3d Motion = new Vec3d();
         public EntityPos() { }
         public EntityPos(double x, double y, double z) { X = x; Y = y; Z = z; }

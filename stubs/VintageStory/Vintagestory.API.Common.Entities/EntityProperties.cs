@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common.Entities
 {
     public class EntityProperties
     {
+        public bool CanClimb;
         public AssetLocation Code;
         public string Class;
         public JsonObject Attributes;

@@ -16,6 +16,15 @@ namespace Vintagestory.API.Common
 {
     public abstract class CollectibleObject : RegistryObject
     {
+        public CombustibleProperties CombustibleProps;
+        public GrindingProperties GrindingProps;
+        public FoodNutritionProperties NutritionProps;
+        public virtual CombustibleProperties GetCombustibleProperties(IWorldAccessor world, ItemStack stack, BlockPos pos) => CombustibleProps;
+        public virtual FoodNutritionProperties GetNutritionProperties(IWorldAccessor world, ItemStack itemstack, Entity forEntity) => NutritionProps;
+        public virtual float GetMeltingPoint(IWorldAccessor world, ISlotProvider cookingSlotsProvider, ItemSlot inputSlot) => CombustibleProps?.MeltingPoint ?? 0;
+        public virtual int GetMergableQuantity(ItemStack sinkStack, ItemStack sourceStack, EnumMergePriority priority) => Equals(sinkStack, sourceStack, "temperature") ? Math.Max(0, MaxStackSize - sinkStack.StackSize) : 0;
+        public virtual void SetTemperature(IWorldAccessor world, ItemStack itemstack, float temperature, bool delayCooldown = true) { var t = itemstack.Attributes.GetOrAddTreeAttribute("temperature"); t.SetFloat("temperature", temperature); t.SetDouble("temperatureLastUpdate", world?.Calendar?.TotalHours ?? 0); t.SetFloat("cooldownSpeed", delayCooldown ? 0 : 1); }
+        public virtual TransitionState[] UpdateAndGetTransitionStates(IWorldAccessor world, ItemSlot inslot) => Array.Empty<TransitionState>();
         public ICoreAPI api;
         public JsonObject Attributes;
         public int MaxStackSize = 64;

@@ -16,6 +16,13 @@ namespace Vintagestory.API.Common
 {
     public class EntityPlayer : EntityAgent
     {
+        public BlockSelection BlockSelection;
+        public EntitySelection EntitySelection;
+        public AngleConstraint BodyYawLimits;
+        public AngleConstraint HeadYawLimits;
+        public Vec3d CameraPosOffset = new Vec3d();
+        public BlockFacing ClimbingOnFace;
+        public BlockFacing ClimbingIntoFace;
         public string PlayerUID;
         public Vec3d CameraPos => Pos.XYZ.Add(0, 1.6, 0);
         public IPlayer Player => World?.PlayerByUid(PlayerUID);

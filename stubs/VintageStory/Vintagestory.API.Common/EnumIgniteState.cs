@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Common.EnumIgniteState: an enum of the game.
+// Stand-in of the game's type Vintagestory.API.Common.EnumIgniteState: whether a thing can be lit now.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,6 @@ namespace Vintagestory.API.Common
 {
     public enum EnumIgniteState
     {
+        NotIgnitable, NotIgnitablePreventDefault, Ignitable, IgniteNow
     }
 }

@@ -24,6 +24,9 @@ namespace Vintagestory.API.Common
         IInventory GetOwnInventory(string className);
         IInventory GetHotbarInventory();
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        IInventory GetInventory(string inventoryId) => inventoryId != null && Inventories.TryGetValue(inventoryId, out var inventory) ? inventory : null;
+        IEnumerable<IInventory> InventoriesOrdered => Inventories.Values;
+        ItemSlot MouseItemSlot => null;
         // An opened inventory joins the player's inventories until it is closed; the stand-in sends no packet.
         object OpenInventory(IInventory inventory) { Inventories[inventory.InventoryID] = inventory; return null; }
         object CloseInventory(IInventory inventory) { Inventories.Remove(inventory.InventoryID); return null; }

@@ -19,6 +19,7 @@ namespace Vintagestory.API.Common
         string PlayerUID { get; }
         EnumGameMode CurrentGameMode { get; set; }
         int Deaths { get; }
+        float PickingRange => 5f;
         EntityControls EntityControls => new EntityControls();
     }
 }

@@ -28,6 +28,12 @@ namespace Vintagestory.API.Common
         public abstract int Count { get; }
         public abstract ItemSlot this[int slotId] { get; set; }
         public virtual bool Empty => this.All(s => s.Empty);
+        public bool TakeLocked;
+        public bool PutLocked;
+        // An inventory is open for a player while it is among the player's inventories.
+        public virtual bool HasOpened(IPlayer player) => player?.InventoryManager?.GetInventory(InventoryID) == this;
+        public virtual void Clear() { foreach (var s in this) s.Itemstack = null; }
+        public virtual void AfterBlocksLoaded(IWorldAccessor world) { var api = Api; if (world != null) foreach (var s in this) if (s.Itemstack != null && !s.Itemstack.ResolveBlockOrItem(world)) s.Itemstack = null; }
         public virtual void LateInitialize(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; InvNetworkUtil ??= new Vintagestory.Common.InventoryNetworkUtil(this); if (api?.World != null) ResolveBlocksOrItems(); }
         public int GetSlotId(ItemSlot slot) { for (int i = 0; i < Count; i++) if (this[i] == slot) return i; return -1; }
         public virtual void DidModifyItemSlot(ItemSlot slot, ItemStack extractedStack = null) { OnItemSlotModified(slot); SlotModified?.Invoke(GetSlotId(slot)); }

@@ -28,6 +28,15 @@ namespace Vintagestory.API.Common
             for (int i = 0; i < quantitySlots; i++) slots[i] = onNewSlot?.Invoke(i, this) ?? NewSlot(i);
         }
         protected virtual ItemSlot NewSlot(int slotId) => new ItemSlot(this);
+        public Dictionary<EnumFoodCategory, float> PerishableFactorByFoodCategory;
+        public Dictionary<EnumTransitionType, float> TransitionableSpeedMulByType;
+        public InventoryGeneric(ICoreAPI api) : base((string)null, api) { slots = Array.Empty<ItemSlot>(); }
+        public void Init(int quantitySlots, string className, string instanceId, NewSlotDelegate onNewSlot = null)
+        {
+            this.className = className; this.instanceID = instanceId; InventoryID = className + "-" + instanceId;
+            slots = new ItemSlot[quantitySlots];
+            for (int i = 0; i < quantitySlots; i++) slots[i] = onNewSlot?.Invoke(i, this) ?? NewSlot(i);
+        }
         public override int Count => slots.Length;
         public override ItemSlot this[int slotId] { get => slotId >= 0 && slotId < slots.Length ? slots[slotId] : null; set => slots[slotId] = value; }
         public override void FromTreeAttributes(ITreeAttribute tree)

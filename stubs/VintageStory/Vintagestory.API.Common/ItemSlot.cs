@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
 {
     public class ItemSlot
     {
+        public virtual int GetRemainingSlotSpace(ItemStack forItemstack) => Empty ? Math.Min(MaxSlotStackSize, forItemstack?.Collectible?.MaxStackSize ?? MaxSlotStackSize) : Math.Max(0, Math.Min(MaxSlotStackSize, Itemstack.Collectible.MaxStackSize) - StackSize);
         protected ItemStack itemstack;
         public InventoryBase Inventory { get; protected set; }
         public virtual ItemStack Itemstack { get => itemstack; set => itemstack = value; }

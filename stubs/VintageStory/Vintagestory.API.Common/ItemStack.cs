@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
 {
     public class ItemStack
     {
+        public JsonObject ItemAttributes => Collectible?.Attributes;
         public EnumItemClass Class;
         public int Id;
         public int StackSize = 1;

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockEntityAnvil: a workshop block entity of the game; the stand-in keeps the state its callers read.
+// Stand-in of the game's type Vintagestory.GameContent.BlockEntityAnvil: the anvil block entity: a work item, its voxels and the selected recipe.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,17 @@ namespace Vintagestory.GameContent
 {
     public class BlockEntityAnvil : BlockEntity
     {
+        public ItemStack WorkItemStack;
+        public int SelectedRecipeId = -1;
+        public SmithingRecipe SelectedRecipe => null;
+        public byte[,,] Voxels = new byte[16, 6, 16];
+        public bool[,,] recipeVoxels => SelectedRecipe?.Voxels;
+        public int OwnMetalTier => 0;
+        public bool CanWorkCurrent => WorkItemStack != null && SelectedRecipe != null;
+        public void OnHit(Vec3i voxelPos) { }
+        public void OnUpset(Vec3i voxelPos, BlockFacing towardsFace) { }
+        public void OnSplit(Vec3i voxelPos) { }
+        public void CheckIfFinished(IPlayer byPlayer) { }
+        public void ditchWorkItemStack(IPlayer byPlayer = null) { WorkItemStack = null; SelectedRecipeId = -1; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockEntityBed: a workshop block entity of the game; the stand-in keeps the state its callers read.
+// Stand-in of the game's type Vintagestory.GameContent.BlockEntityBed: the bed block entity, a seat a player sleeps in.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,13 @@ namespace Vintagestory.GameContent
 {
     public class BlockEntityBed : BlockEntity
     {
+        BlockFacing facing = BlockFacing.NORTH;
+        float y2 = 0.3125f;
+        public EntityPos SeatPosition => new EntityPos(Pos?.X + 0.5 ?? 0, (Pos?.Y ?? 0) + y2, Pos?.Z + 0.5 ?? 0);
+        public AnimationMetaData SuggestedAnimation => null;
+        public Vec3f LocalEyePos => new Vec3f(0, 0.3f, 0);
+        public EnumMountAngleMode AngleMode => EnumMountAngleMode.FixateYaw;
+        public float FpHandPitchFollow => 1;
+        public bool SkipIdleAnimation => false;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockEntityBloomery: a workshop block entity of the game; the stand-in keeps the state its callers read.
+// Stand-in of the game's type Vintagestory.GameContent.BlockEntityBloomery: the bloomery block entity.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,7 @@ namespace Vintagestory.GameContent
 {
     public class BlockEntityBloomery : BlockEntity
     {
+        public bool IsBurning { get; set; }
+        public bool TryIgnite() { if (IsBurning) return false; IsBurning = true; MarkDirty(); return true; }
     }
 }

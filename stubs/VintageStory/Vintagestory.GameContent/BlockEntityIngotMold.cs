@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockEntityIngotMold: a workshop block entity of the game; the stand-in keeps the state its callers read.
+// Stand-in of the game's type Vintagestory.GameContent.BlockEntityIngotMold: the ingot mold block entity: one or two molds with their metal.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,10 @@ namespace Vintagestory.GameContent
 {
     public class BlockEntityIngotMold : BlockEntity
     {
+        public ItemStack MoldLeft, MoldRight;
+        public ItemStack ContentsLeft, ContentsRight;
+        public int FillLevelLeft, FillLevelRight;
+        public bool ShatteredLeft, ShatteredRight;
+        public int QuantityMolds = 1;
     }
 }

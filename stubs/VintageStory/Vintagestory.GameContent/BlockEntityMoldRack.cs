@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockEntityMoldRack: a workshop block entity of the game; the stand-in keeps the state its callers read.
+// Stand-in of the game's type Vintagestory.GameContent.BlockEntityMoldRack: the mold rack block entity.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,6 @@ namespace Vintagestory.GameContent
 {
     public class BlockEntityMoldRack : BlockEntity
     {
+        public InventoryGeneric Inventory { get; } = new InventoryGeneric(5, "moldrack-0", null);
     }
 }

@@ -20,5 +20,12 @@ namespace Vintagestory.GameContent
         internal InventoryGeneric inventory = new InventoryGeneric(5, "oven-0", null);
         public override InventoryBase Inventory => inventory;
         public override string InventoryClassName => "oven";
+        public ItemSlot FuelSlot => inventory[4];
+        public bool IsBurning { get; set; }
+        public bool HasFuel => !FuelSlot.Empty;
+        public bool HasBakeables => inventory.Take(4).Any(s => !s.Empty);
+        public bool TryIgnite() { if (IsBurning || !HasFuel) return false; IsBurning = true; MarkDirty(); return true; }
+        public bool OnInteract(IPlayer byPlayer, BlockSelection bs) => false;
+        public void RenderParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking, AdvancedParticleProperties[] particles) { }
     }
 }

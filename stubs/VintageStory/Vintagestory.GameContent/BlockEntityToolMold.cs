@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockEntityToolMold: a workshop block entity of the game; the stand-in keeps the state its callers read.
+// Stand-in of the game's type Vintagestory.GameContent.BlockEntityToolMold: the tool mold block entity.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,11 @@ namespace Vintagestory.GameContent
 {
     public class BlockEntityToolMold : BlockEntity
     {
+        public ItemStack MetalContent;
+        public int FillLevel;
+        public bool Shattered;
+        public bool BreaksWhenFilled;
+        public bool IsFull => FillLevel >= 100;
+        public bool IsHardened => true;
     }
 }

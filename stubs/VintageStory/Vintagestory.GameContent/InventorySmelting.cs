@@ -15,8 +15,9 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.GameContent
 {
-    public class InventorySmelting : InventoryGeneric
+    public class InventorySmelting : InventoryGeneric, ISlotProvider
     {
         public InventorySmelting(string inventoryID, ICoreAPI api) : base(7, inventoryID, api) { }
+        public ItemSlot[] Slots => slots.Skip(3).ToArray();
     }
 }

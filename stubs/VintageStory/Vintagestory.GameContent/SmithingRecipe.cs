@@ -17,5 +17,8 @@ namespace Vintagestory.GameContent
 {
     public class SmithingRecipe
     {
+        public int RecipeId;
+        public JsonItemStack Output;
+        public bool[,,] Voxels = new bool[16, 6, 16];
     }
 }

@@ -1,0 +1,27 @@
+// Stand-in of the game's type Vintagestory.API.Common.CombustibleProperties: how a collectible burns or melts.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public class CombustibleProperties
+    {
+        public int BurnTemperature;
+        public float BurnDuration;
+        public int MeltingPoint;
+        public float MeltingDuration;
+        public JsonItemStack SmeltedStack;
+        public int SmeltedRatio = 1;
+    }
+}

@@ -1,0 +1,26 @@
+// Stand-in of the game's type Vintagestory.API.Common.IAnimationManager: the animations an entity plays; the stand-in records which are active.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public interface IAnimationManager
+    {
+        IAnimator Animator { get; }
+        bool StartAnimation(string configCode);
+        void StopAnimation(string code);
+        bool IsAnimationActive(params string[] anims);
+        RunningAnimation GetAnimationState(string anim);
+    }
+}
