@@ -6,7 +6,7 @@ namespace GondolaCableCar;
 internal readonly record struct CabinAssemblyPart(
     string Stage,
     bool Paint,
-    bool Glass,
+    bool Glass = false,
     string MaterialStage = null);
 internal sealed record CabinTextureBinding(
     string Code,

@@ -23,7 +23,9 @@ public enum ConstructionCompletionPhase
     None, Building, External, Prepared, BlocksInstalled, RouteRegistered, Complete,
     Idle = None, Pending = None, Preconstruction = None, Preliminary = None,
     Incomplete = Building, InProgress = Building, InstallingBlocks = Prepared,
-    Finalizing = BlocksInstalled, Returning = RouteRegistered, Committed = Complete, Intact = Complete
+    Finalizing = BlocksInstalled, Returning = RouteRegistered, Committed = Complete, Intact = Complete,
+    Ghost = None, Collecting = Building, Candidate = Building, Working = Building, CarrierBlocksCreated = Prepared,
+    Built = BlocksInstalled
 }
 
 /// <summary>
@@ -65,4 +67,13 @@ internal static class CableCarStructureConstants
     internal const int RouteLayoutVersion2 = 2;
     internal const int StructureLayoutVersion3 = 3;
     internal const int UndergroundStructureLayoutVersion6 = 6;
+}
+
+/// <summary>
+/// The cable system a planner selection or construction site belongs to, as stored in the
+/// planner's "system" attribute and returned by ConstructionPlanning.SystemOf.
+/// </summary>
+internal static class PlannerSystem
+{
+    internal const int Route = 0, Small = 1, Medium = 2, Large = 3;
 }

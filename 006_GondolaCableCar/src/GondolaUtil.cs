@@ -104,7 +104,7 @@ internal static class GondolaUtil
     /// <summary>
     /// Rotates around the Y axis, leaving height unchanged; negative turns wrap, so -1 acts as 3.
     /// </summary>
-    internal static BlockPos RotateOffset(BlockPos offset, int quarterTurns, int dimension) =>
+    internal static BlockPos RotateOffset(BlockPos offset, int quarterTurns, int dimension = 0) =>
         GameMath.Mod(quarterTurns, 4) switch
         {
             1 => new(-offset.Z, offset.Y, offset.X, dimension),

@@ -18,6 +18,16 @@ namespace Vintagestory.API.Client
 {
     public class ElementBounds
     {
+        public ElementSizing BothSizing { set { } }
+        public double absMarginX, absMarginY;
+        /// <summary>A parent that wraps this bounds with the given margins.</summary>
+        public ElementBounds ForkBoundingParent(double leftSpacing = 0, double topSpacing = 0, double rightSpacing = 0, double bottomSpacing = 0)
+        {
+            var parent = new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth + leftSpacing + rightSpacing, fixedHeight = fixedHeight + topSpacing + bottomSpacing, Alignment = Alignment };
+            fixedX = leftSpacing; fixedY = topSpacing; ParentBounds = parent; parent.ChildBounds.Add(this);
+            return parent;
+        }
+        public ElementBounds WithFixedAlignmentOffset(double x, double y) { fixedOffsetX = x; fixedOffsetY = y; return this; }
         /// <summary>A copy of the same size just right of this one, moved by dx and dy.</summary>
         public ElementBounds RightCopy(double dx = 0, double dy = 0)
             => Fixed(fixedX + fixedWidth + dx, fixedY + dy, fixedWidth, fixedHeight);

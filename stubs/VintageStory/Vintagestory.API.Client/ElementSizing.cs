@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.ElementSizing: an enum of the game.
+// Stand-in of the game's type Vintagestory.API.Client.ElementSizing: how a GUI element is sized.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,6 @@ namespace Vintagestory.API.Client
 {
     public enum ElementSizing
     {
+        Fixed, Percentual, FitToChildren
     }
 }

@@ -17,6 +17,8 @@ namespace Vintagestory.API.Client
 {
     public static class ElementStdBounds
     {
+        public static ElementBounds DialogBackground() => new ElementBounds { Alignment = EnumDialogArea.None };
+        public static ElementBounds SlotGrid(EnumDialogArea alignment, double x, double y, int cols, int rows) => new ElementBounds { Alignment = alignment, fixedX = x, fixedY = y, fixedWidth = cols * (GuiElementPassiveItemSlot.unscaledSlotSize + GuiElementItemSlotGridBase.unscaledSlotPadding), fixedHeight = rows * (GuiElementPassiveItemSlot.unscaledSlotSize + GuiElementItemSlotGridBase.unscaledSlotPadding) };
         public static ElementBounds AutosizedMainDialog => new ElementBounds { Alignment = EnumDialogArea.CenterMiddle };
     }
 }

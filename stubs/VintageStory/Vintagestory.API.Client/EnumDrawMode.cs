@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.EnumDrawMode: an enum of the game.
+// Stand-in of the game's type Vintagestory.API.Client.EnumDrawMode: how a mesh's indices are drawn.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,6 @@ namespace Vintagestory.API.Client
 {
     public enum EnumDrawMode
     {
+        Triangles, Lines, LineStrip
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.EnumHighlightShape: an enum of the game.
+// Stand-in of the game's type Vintagestory.API.Client.EnumHighlightShape: the shape of a block highlight.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,6 @@ namespace Vintagestory.API.Client
 {
     public enum EnumHighlightShape
     {
+        Arbitrary, Cube, Cylinder, Ball, Cubes
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.EnumShaderProgram: an enum of the game.
+// Stand-in of the game's type Vintagestory.API.Client.EnumShaderProgram: the engine's shader programs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,6 @@ namespace Vintagestory.API.Client
 {
     public enum EnumShaderProgram
     {
+        Standard, Shadowmapentityanimated, Shadowmapgeneric, Shadowmapmodel, Shadowmapshadow, Subtitle
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.FloatyDialogAlign: an enum of the game.
+// Stand-in of the game's type Vintagestory.API.Client.FloatyDialogAlign: how a floating dialog aligns.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,6 @@ namespace Vintagestory.API.Client
 {
     public enum FloatyDialogAlign
     {
+        Positive, Center, Negative
     }
 }

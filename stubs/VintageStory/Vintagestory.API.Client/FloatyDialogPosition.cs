@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.FloatyDialogPosition: an enum of the game.
+// Stand-in of the game's type Vintagestory.API.Client.FloatyDialogPosition: where a floating dialog sits on its block.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,6 @@ namespace Vintagestory.API.Client
 {
     public enum FloatyDialogPosition
     {
+        Top, Center, Bottom
     }
 }

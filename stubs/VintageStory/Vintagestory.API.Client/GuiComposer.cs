@@ -56,6 +56,19 @@ namespace Vintagestory.API.Client
             => AddElement(new GuiElementCustomDraw(Api, bounds, onRender), null);
         public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
             => AddElement(new GuiElementStaticText(Api, text, font.Orientation, bounds, font), key);
+        public bool Enabled = true;
+        public string MouseOverCursor;
+        public void Render(float deltaTime) { }
+        public void PostRender(float deltaTime) { }
+        public GuiComposer AddTranspHoverText(string text, CairoFont font, int width, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementHoverText(Api, text, font, width, bounds), key);
+        public GuiComposer AddSkillItemGrid(List<SkillItem> skillItems, int columns, int rows, Action<int> onSlotClick, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementSkillItemGrid(Api, skillItems, columns, rows, onSlotClick, bounds), key);
+        public GuiComposer AddDynamicCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onDraw, string key = null) => AddInteractiveElement(new GuiElementCustomDraw(Api, bounds, onDraw), key);
+        public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementItemSlotGrid(Api, inventory, sendPacket, columns, null, bounds), key);
+        public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementItemSlotGrid(Api, inventory, sendPacket, columns, selectiveSlots, bounds), key);
+        public GuiElementHoverText GetHoverText(string key) => GetElement(key) as GuiElementHoverText;
+        public GuiElementSkillItemGrid GetSkillItemGrid(string key) => GetElement(key) as GuiElementSkillItemGrid;
+        public GuiElementCustomDraw GetCustomDraw(string key) => GetElement(key) as GuiElementCustomDraw;
+        public GuiElementItemSlotGrid GetSlotGrid(string key) => GetElement(key) as GuiElementItemSlotGrid;
         public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
         public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
         public void Dispose() { foreach (var el in ElementList) el.Dispose(); }

@@ -17,6 +17,7 @@ namespace Vintagestory.API.Client
 {
     public class GuiElementCustomDraw : GuiElement
     {
+        public void Redraw() { }
         readonly DrawDelegateWithBounds onDraw;
         public GuiElementCustomDraw(ICoreClientAPI capi, ElementBounds bounds, DrawDelegateWithBounds onDraw) : base(capi, bounds) { this.onDraw = onDraw; }
         public override void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface)

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.GuiElementHoverText: a hover text element.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElementHoverText: a hover text element; the stand-in keeps its text and visibility.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,15 @@ namespace Vintagestory.API.Client
 {
     public class GuiElementHoverText : GuiElement
     {
-        public GuiElementHoverText(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
+        public string Text;
+        public float ZPosition;
+        public bool fillBounds;
+        public bool Visible;
+        public GuiElementHoverText(ICoreClientAPI capi, string text, CairoFont font, int maxWidth, ElementBounds bounds) : base(capi, bounds) { Text = text; }
+        public void SetNewText(string text) { Text = text; }
+        public void SetVisible(bool on) { Visible = on; }
+        public void SetAutoDisplay(bool on) { }
+        public void SetAutoWidth(bool on) { }
+        public void SetFollowMouse(bool on) { }
     }
 }

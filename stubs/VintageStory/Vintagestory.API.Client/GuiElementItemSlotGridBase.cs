@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.GuiElementItemSlotGridBase: the base of item slot grids.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElementItemSlotGridBase: the base of item slot grids: the inventory and its shown slots.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,14 @@ namespace Vintagestory.API.Client
 {
     public class GuiElementItemSlotGridBase : GuiElement
     {
-        public GuiElementItemSlotGridBase(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
+        public static double unscaledSlotPadding = 3;
+        public IInventory inventory;
+        public Action<object> SendPacketHandler;
+        public int cols;
+        public GuiElementItemSlotGridBase(ICoreClientAPI capi, IInventory inventory, Action<object> sendPacket, int columns, ElementBounds bounds) : base(capi, bounds)
+        {
+            this.inventory = inventory; SendPacketHandler = sendPacket; cols = columns;
+        }
+        public virtual void OnGuiClosed(ICoreClientAPI api) { }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.GuiElementPassiveItemSlot: a passive item slot.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElementPassiveItemSlot: a slot that only shows an item.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,7 @@ namespace Vintagestory.API.Client
 {
     public class GuiElementPassiveItemSlot : GuiElement
     {
+        public static double unscaledSlotSize = 48;
         public GuiElementPassiveItemSlot(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
     }
 }

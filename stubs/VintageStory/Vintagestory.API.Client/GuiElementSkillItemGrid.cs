@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.GuiElementSkillItemGrid: a grid of skill items.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElementSkillItemGrid: a grid of skill items (tool modes) to pick from.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,10 @@ namespace Vintagestory.API.Client
 {
     public class GuiElementSkillItemGrid : GuiElement
     {
-        public GuiElementSkillItemGrid(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
+        public List<SkillItem> skillItems;
+        public int selectedIndex = -1;
+        public Action<int> OnSlotClick;
+        public Action<int> OnSlotOver;
+        public GuiElementSkillItemGrid(ICoreClientAPI capi, List<SkillItem> skillItems, int columns, int rows, Action<int> onSlotClick, ElementBounds bounds) : base(capi, bounds) { this.skillItems = skillItems; OnSlotClick = onSlotClick; }
     }
 }

@@ -15,7 +15,10 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Client
 {
-    public class GuiStyle
+    public static class GuiStyle
     {
+        public static double ElementToDialogPadding = 20;
+        public static double DialogToScreenPadding = 10;
+        public static double[] ErrorTextColor = { 1, 0.5, 0.5, 1 };
     }
 }

@@ -16,5 +16,8 @@ namespace Vintagestory.API.Client
 {
     public interface IBlockTextureAtlasAPI : ITextureAtlasAPI
     {
+        BitmapRef LoadCompositeBitmap(AssetLocationAndSource path) => null;
+        bool InsertTexture(IBitmap bmp, out int textureSubId, out TextureAtlasPosition texPos, float alphaTest = 0) { textureSubId = 0; texPos = new TextureAtlasPosition(); return true; }
+        void FreeTextureSpace(int textureSubId) { }
     }
 }

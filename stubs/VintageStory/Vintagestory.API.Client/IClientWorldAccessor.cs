@@ -16,6 +16,7 @@ namespace Vintagestory.API.Client
 {
     public interface IClientWorldAccessor : IWorldAccessor
     {
+        float[] BlockLightLevels => Enumerable.Range(0, 32).Select(i => i / 31f).ToArray();
         IClientPlayer Player { get; }
         ILoadedSound LoadSound(SoundParams param) => new LoadedSound(param);
         ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ) => new ColorMapData(0, 0, 128, 128, false);

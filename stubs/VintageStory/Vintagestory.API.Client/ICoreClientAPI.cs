@@ -26,6 +26,10 @@ namespace Vintagestory.API.Client
         ITesselatorManager TesselatorManager { get; }
         ITesselatorAPI Tesselator { get; }
         IBlockTextureAtlasAPI BlockTextureAtlas { get; }
+        ITextureAtlasAPI EntityTextureAtlas => BlockTextureAtlas;
+        long InWorldEllapsedMilliseconds => World.ElapsedMilliseconds;
+        IColorPresets ColorPreset => new ColorPresets();
+        bool HideGuis => false;
         IItemTextureAtlasAPI ItemTextureAtlas { get; }
         IClientWorldAccessor ClientWorld => World;
         long ElapsedMilliseconds { get; }

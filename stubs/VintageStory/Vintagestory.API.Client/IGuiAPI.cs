@@ -18,6 +18,7 @@ namespace Vintagestory.API.Client
     {
         List<GuiDialog> OpenedGuis { get; }
         List<GuiDialog> LoadedGuis { get; }
+        IconUtil Icons => new IconUtil();
         void RegisterDialog(params GuiDialog[] dialogs);
         void PlaySound(string soundname, bool randomizePitch = false, float volume = 1) { }
         // Icons are not drawn by the stand-in: an SVG load gives an empty texture of the asked size.

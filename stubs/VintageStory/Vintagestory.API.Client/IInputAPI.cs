@@ -23,6 +23,9 @@ namespace Vintagestory.API.Client
         void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
         HotKey GetHotKeyByCode(string toggleKeyCombinationCode);
         bool[] KeyboardKeyState { get; }
+        MouseButtonState MouseButton => new MouseButtonState();
+        bool MouseGrabbed => false;
+        float MouseYaw { get => 0; set { } }
         bool[] KeyboardKeyStateRaw => KeyboardKeyState;
         bool IsHotKeyPressed(string hotkeyCode) => false;
         void TriggerOnMouseLeaveSlot(ItemSlot slot) { }

@@ -19,6 +19,7 @@ namespace Vintagestory.API.Client
     {
         bool IsPlaying => false;
         bool IsDisposed => false;
+        bool HasStopped => !IsPlaying;
         float PlaybackPosition { get => 0; set { } }
         void Start() { }
         void Stop() { }

@@ -16,6 +16,24 @@ namespace Vintagestory.API.Client
 {
     public interface IRenderAPI
     {
+        float FogMin => 0;
+        float FogDensity => 0;
+        Vec4f FogColor => new Vec4f(1, 1, 1, 1);
+        Vec3f AmbientColor => new Vec3f(1, 1, 1);
+        double[] PerspectiveProjectionMat => new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+        double[] PerspectiveViewMat => new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+        float[] CurrentModelviewMatrix => Mat4fIdentity;
+        IShaderProgram CurrentActiveShader => null;
+        IShaderProgram GetEngineShader(EnumShaderProgram program) => new StandardShaderProgram();
+        int GetOrLoadTexture(AssetLocation name) => 0;
+        void BindTexture2d(int textureid) { }
+        void GLDepthMask(bool on) { }
+        void GLEnableDepthTest() { }
+        void GlEnableCullFace() { }
+        void GlDisableCullFace() { }
+        void AddPointLight(IPointLight pointlight) { }
+        void RemovePointLight(IPointLight pointlight) { }
+        void RenderLine(BlockPos origin, float posX1, float posY1, float posZ1, float posX2, float posY2, float posZ2, int color) { }
         int FrameWidth => 1920;
         int FrameHeight => 1080;
         MeshRef UploadMesh(MeshData data) => new MeshRef();

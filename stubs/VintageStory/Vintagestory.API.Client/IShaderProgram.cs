@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.IShaderProgram: a shader program.
+// Stand-in of the game's type Vintagestory.API.Client.IShaderProgram: a shader program; the stand-in draws nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +15,16 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Client
 {
-    public interface IShaderProgram
+    public interface IShaderProgram : IDisposable
     {
+        void Use() { }
+        void Stop() { }
+        void Uniform(string uniformName, float value) { }
+        void Uniform(string uniformName, int value) { }
+        void Uniform(string uniformName, Vec2f value) { }
+        void Uniform(string uniformName, Vec3f value) { }
+        void Uniform(string uniformName, Vec4f value) { }
+        void UniformMatrix(string uniformName, float[] matrix) { }
+        void IDisposable.Dispose() { }
     }
 }

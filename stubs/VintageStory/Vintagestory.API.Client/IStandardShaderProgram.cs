@@ -16,13 +16,25 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Client
 {
-    public interface IStandardShaderProgram
+    public interface IStandardShaderProgram : IShaderProgram
     {
         float[] ModelMatrix { get; set; }
         float[] ViewMatrix { get; set; }
         float[] ProjectionMatrix { get; set; }
         int Tex2D { get => 0; set { } }
         int ExtraGlow { get => 0; set { } }
-        void Stop() { }
+        float AlphaTest { get => 0; set { } }
+        int NormalShaded { get => 0; set { } }
+        Vec4f RgbaTint { get => null; set { } }
+        float OverlayOpacity { get => 0; set { } }
+        int TempGlowMode { get => 0; set { } }
+        float FogMinIn { get => 0; set { } }
+        float FogDensityIn { get => 0; set { } }
+        Vec4f RgbaFogIn { get => null; set { } }
+        Vec4f RgbaLightIn { get => null; set { } }
+        Vec4f RgbaGlowIn { get => null; set { } }
+        float ExtraGodray { get => 0; set { } }
+        float SsaoAttn { get => 0; set { } }
+        int AddRenderFlags { get => 0; set { } }
     }
 }

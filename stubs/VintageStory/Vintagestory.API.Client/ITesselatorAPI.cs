@@ -16,6 +16,7 @@ namespace Vintagestory.API.Client
 {
     public interface ITesselatorAPI
     {
+        void TesselateShapeWithJointIds(string typeForLogging, Shape shapeBase, ref MeshData modeldata, ITexPositionSource texSource, Vec3f rotation, int? quantityElements = null, string[] selectiveElements = null) { modeldata ??= new MeshData(); modeldata.CustomInts ??= new CustomMeshDataPartInt(); }
         void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vec3f meshRotationDeg = null, int generalGlowLevel = 0, byte climateColorMapId = 0, byte seasonColorMapId = 0, int? quantityElements = null, string[] selectiveElements = null, string[] selectionElements = null)
             => modeldata = new MeshData();
         void TesselateShape(CollectibleObject collectible, Shape shape, out MeshData modeldata, Vec3f meshRotationDeg = null, int? quantityElements = null, string[] selectiveElements = null, string[] selectionElements = null)

@@ -16,6 +16,24 @@ namespace Vintagestory.API.Client
 {
     public class MeshData
     {
+        public int[] Rgba2;
+        public int[] Normals;
+        public int NormalsCount;
+        public CustomMeshDataPartInt CustomInts;
+        public CustomMeshDataPartFloat CustomFloats;
+        public EnumDrawMode mode = EnumDrawMode.Triangles;
+        public byte[] XyzFaces = Array.Empty<byte>();
+        public byte[] ColorMapIds = Array.Empty<byte>();
+        public void SetMode(EnumDrawMode mode) { this.mode = mode; }
+        public void AddVertex(float x, float y, float z, float u, float v, int color) { AddVertexSkipTex(x, y, z, color); Uv = Uv.Concat(new[] { u, v }).ToArray(); }
+        public void AddWithFlagsVertex(float x, float y, float z, float u, float v, int color, int flags) { AddVertex(x, y, z, u, v, color); Flags = (Flags ?? Array.Empty<int>()).Concat(new[] { flags }).ToArray(); FlagsCount++; }
+        public void AddIndex(int index) { Indices = Indices.Concat(new[] { index }).ToArray(); IndicesCount++; }
+        public void AddIndices(params int[] indices) { foreach (var i in indices) AddIndex(i); }
+        public void AddQuadIndices(int offset) => AddIndices(offset, offset + 1, offset + 2, offset, offset + 2, offset + 3);
+        public void AddTextureId(int textureId) { TextureIds = (TextureIds ?? Array.Empty<int>()).Concat(new[] { textureId }).ToArray(); }
+        public void AddXyzFace(byte faceIndex) { XyzFaces = XyzFaces.Concat(new[] { faceIndex }).ToArray(); }
+        public void AddColorMapIndex(byte climateMapIndex, byte seasonMapIndex, bool frostable = false) { ColorMapIds = ColorMapIds.Concat(new[] { climateMapIndex, seasonMapIndex }).ToArray(); }
+        public void AddRenderPass(short renderPass) { RenderPassesAndExtraBits = RenderPassesAndExtraBits.Concat(new[] { renderPass }).ToArray(); }
         public float[] xyz = Array.Empty<float>();
         public float[] Uv = Array.Empty<float>();
         public int[] Indices = Array.Empty<int>();

@@ -20,6 +20,7 @@ namespace Vintagestory.API.Client
         public double[] FillColor = { 0, 0, 0, 0 };
         public double[] BorderColor = { 0, 0, 0, 0 };
         public int Padding;
+        public int HorPadding, VerPadding;
         public double Radius;
         public double BorderWidth;
     }

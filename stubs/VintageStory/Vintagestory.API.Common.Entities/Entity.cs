@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common.Entities
 {
     public abstract class Entity
     {
+        public IAnimationManager AnimManager { get; set; } = new AnimationManager();
         public bool CollidedVertically;
         public bool CollidedHorizontally;
         public bool OnGround;

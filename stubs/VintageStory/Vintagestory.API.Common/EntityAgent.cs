@@ -16,7 +16,6 @@ namespace Vintagestory.API.Common
 {
     public class EntityAgent : Entity
     {
-        public IAnimationManager AnimManager { get; set; } = new AnimationManager();
         public EntityControls Controls = new EntityControls();
         public EntityControls ServerControls => Controls;
         public virtual ItemSlot RightHandItemSlot { get; set; }

@@ -19,6 +19,8 @@ namespace Vintagestory.API.Common
     {
         public AssetLocation Location;
         public bool ShouldLoop;
+        public float LowPassFilter = 1;
+        public float ReferenceDistance = 3;
         public bool DisposeOnFinish = true;
         public Vec3f Position;
         public bool RelativePosition;

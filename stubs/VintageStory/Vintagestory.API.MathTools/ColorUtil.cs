@@ -17,6 +17,29 @@ namespace Vintagestory.API.MathTools
 {
     public static class ColorUtil
     {
+        public static readonly Vec4f WhiteArgbVec = new Vec4f(1, 1, 1, 1);
+        /// <summary>HSV (0..255 each) to an RGBA int with full alpha.</summary>
+        public static int HsvToRgba(int h, int s, int v, int a = 255)
+        {
+            if (s == 0) return ToRgba(a, v, v, v);
+            int region = h / 43, remainder = (h - region * 43) * 6;
+            int p = (v * (255 - s)) >> 8, q = (v * (255 - ((s * remainder) >> 8))) >> 8, t = (v * (255 - ((s * (255 - remainder)) >> 8))) >> 8;
+            return region switch { 0 => ToRgba(a, v, t, p), 1 => ToRgba(a, q, v, p), 2 => ToRgba(a, p, v, t), 3 => ToRgba(a, p, q, v), 4 => ToRgba(a, t, p, v), _ => ToRgba(a, v, p, q) };
+        }
+        /// <summary>The red, green and blue bytes of an RGBA int (red lowest) as 0..1 floats.</summary>
+        public static Vec3f ToRGBVec3f(int color, ref Vec3f outVal)
+        {
+            outVal ??= new Vec3f();
+            outVal.Set((color & 0xff) / 255f, ((color >> 8) & 0xff) / 255f, ((color >> 16) & 0xff) / 255f);
+            return outVal;
+        }
+        /// <summary>The glow color of metal at a temperature (dark below 500 degrees, towards white at 1500).</summary>
+        public static float[] GetIncandescenceColorAsColor4f(int temperature)
+        {
+            if (temperature < 500) return new float[] { 0, 0, 0, 0 };
+            float f = Math.Min(1, (temperature - 500) / 1000f);
+            return new float[] { 1, 0.3f + 0.7f * f * f, 0.1f + 0.9f * f * f * f, Math.Min(1, f * 2) };
+        }
         public const int WhiteArgb = -1;
         public static int ColorFromRgba(int r, int g, int b, int a) => ToRgba(a, r, g, b);
         public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (b << 16) | (g << 8) | r;

@@ -15,7 +15,16 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.MathTools
 {
-    public class MatrixToolsd
+    public static class MatrixToolsd
     {
+        /// <summary>Projects a world position to screen coordinates (x, y in pixels, z the depth).</summary>
+        public static Vec3d Project(Vec3d pos, double[] projection, double[] view, int width, int height)
+        {
+            double[] v = { pos.X, pos.Y, pos.Z, 1 };
+            double[] Mul(double[] m, double[] x) { var r = new double[4]; for (int i = 0; i < 4; i++) for (int k = 0; k < 4; k++) r[i] += m[k * 4 + i] * x[k]; return r; }
+            var clip = Mul(projection, Mul(view, v));
+            if (clip[3] == 0) return new Vec3d(0, 0, -1);
+            return new Vec3d((clip[0] / clip[3] * 0.5 + 0.5) * width, (clip[1] / clip[3] * 0.5 + 0.5) * height, clip[3]);
+        }
     }
 }

@@ -16,6 +16,7 @@ namespace Vintagestory.Client.NoObf
 {
     public class ClientMain : Vintagestory.Common.GameMain, IClientWorldAccessor
     {
+        public ClientWorldMap WorldMap { get; } = new ClientWorldMap();
         public ClientCoreAPI Api => (ClientCoreAPI)base.Api;
         public Vintagestory.Common.LocalConnection Connection;
         public ClientPlayer PlayerNative;

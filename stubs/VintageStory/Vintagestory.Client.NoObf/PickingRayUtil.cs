@@ -17,5 +17,13 @@ namespace Vintagestory.Client.NoObf
 {
     public class PickingRayUtil
     {
+        /// <summary>The ray from the player's eyes along the view direction.</summary>
+        public Ray GetPickingRayByMouseCoordinates(ClientMain game)
+        {
+            var entity = game.Player?.Entity;
+            if (entity == null) return null;
+            var eye = entity.Pos.XYZ.Add(entity.LocalEyePos);
+            return new Ray(eye, entity.Pos.GetViewVector().ToVec3d());
+        }
     }
 }

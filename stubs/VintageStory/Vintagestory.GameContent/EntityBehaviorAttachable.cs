@@ -19,6 +19,15 @@ namespace Vintagestory.GameContent
     {
         public EntityBehaviorAttachable(Entity entity) : base(entity) { }
         public override string PropertyName() => "attachable";
+        protected InventoryGeneric inv;
+        public override InventoryBase Inventory => inv;
+        public bool UseShiftAttach = true;
+        public override void Initialize(EntityProperties properties, JsonObject attributes)
+        {
+            base.Initialize(properties, attributes);
+            int slots = attributes?["wearableSlots"].Exists == true ? attributes["wearableSlots"].AsArray().Length : 0;
+            inv = new InventoryGeneric(slots, "mountedgearinv-" + entity.EntityId, entity.Api);
+        }
         public virtual Shape addGearToShape(Shape entityShape, ItemStack stack, IAttachableToEntity attachable, string slotCode, string shapePathForLogging, ref string[] willDeleteElements, Dictionary<string, StepParentElementTo> overrideStepParent = null) => entityShape;
         protected virtual Shape addGearToShape(Shape entityShape, ItemSlot gearslot, string slotCode, string shapePathForLogging, ref bool shapeIsCloned, ref string[] willDeleteElements, Dictionary<string, StepParentElementTo> overrideStepParent = null) => entityShape;
         public virtual void storeInv() { }

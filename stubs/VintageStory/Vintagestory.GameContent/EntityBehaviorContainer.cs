@@ -18,6 +18,7 @@ namespace Vintagestory.GameContent
     public abstract class EntityBehaviorContainer : EntityBehavior
     {
         protected EntityBehaviorContainer(Entity entity) : base(entity) { }
+        public virtual InventoryBase Inventory => null;
 
         /// <summary>Adds the worn shape of the stack to the entity shape (the stand-in has no gear shapes, so the shape stays as it is).</summary>
         public static Shape addGearToShape(ICoreAPI api, Entity entity, ITextureAtlasAPI targetAtlas, Shape entityShape, ItemStack stack, IAttachableToEntity iatta, string slotCode, string shapePathForLogging, ref string[] willDeleteElements, Dictionary<string, CompositeTexture> intoDict = null)

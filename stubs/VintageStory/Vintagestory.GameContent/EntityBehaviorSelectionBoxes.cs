@@ -19,5 +19,6 @@ namespace Vintagestory.GameContent
     {
         public EntityBehaviorSelectionBoxes(Entity entity) : base(entity) { }
         public override string PropertyName() => "selectionboxes";
+        public AttachmentPointAndPose[] selectionBoxes = Array.Empty<AttachmentPointAndPose>();
     }
 }

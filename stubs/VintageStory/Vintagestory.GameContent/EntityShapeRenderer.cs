@@ -17,6 +17,7 @@ namespace Vintagestory.GameContent
 {
     public class EntityShapeRenderer : EntityRenderer
     {
+        public float xangle, yangle, zangle;
         public EntityShapeRenderer(Entity entity, ICoreClientAPI api) : base(entity, api) { }
     }
 }

@@ -16,6 +16,7 @@ namespace Vintagestory.Server
 {
     public class ServerMain : Vintagestory.Common.GameWorld, IServerWorldAccessor
     {
+        public ServerWorldMap WorldMap { get; } = new ServerWorldMap();
         public ServerCoreAPI ServerApi;
         public Vintagestory.Common.LocalConnection Connection;
         public readonly List<ServerPlayer> Players = new List<ServerPlayer>();
