@@ -19,6 +19,9 @@ namespace Vintagestory.API.Client
 {
     public class CairoFont
     {
+        public double[] StrokeColor;
+        public double StrokeWidth;
+        public CairoFont WithStroke(double[] color, double width) { StrokeColor = color; StrokeWidth = width; return this; }
         /// <summary>The font's extents, measured on a small real Cairo surface.</summary>
         public Cairo.FontExtents GetFontExtents() { using var s = new Cairo.ImageSurface(Cairo.Format.Argb32, 1, 1); using var ctx = new Cairo.Context(s); SetupContext(ctx); return ctx.FontExtents; }
         public Cairo.TextExtents GetTextExtents(string text) { using var s = new Cairo.ImageSurface(Cairo.Format.Argb32, 1, 1); using var ctx = new Cairo.Context(s); SetupContext(ctx); return ctx.TextExtents(text ?? ""); }

@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
 {
     public class Block : CollectibleObject
     {
+        public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000 && block.Replaceable < Replaceable;
         public int BlockId;
         public override int Id => BlockId;
         public override EnumItemClass ItemClass => EnumItemClass.Block;

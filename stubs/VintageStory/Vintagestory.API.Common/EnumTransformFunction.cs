@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Common.EnumTransformFunction: an enum of the game.
+// Stand-in of the game's type Vintagestory.API.Common.EnumTransformFunction: how a value evolves over time.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,6 @@ namespace Vintagestory.API.Common
 {
     public enum EnumTransformFunction
     {
+        IDENTICAL, LINEAR, LINEARNULLIFY, LINEARREDUCE, LINEARINCREASE, QUADRATIC, INVERSELINEAR, ROOT, SINUS, CLAMPEDPOSITIVESINUS, COSINUS, SMOOTHSTEP
     }
 }

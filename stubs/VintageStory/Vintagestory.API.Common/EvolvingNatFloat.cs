@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Common.EvolvingNatFloat: a value that evolves over time.
+// Stand-in of the game's type Vintagestory.API.Common.EvolvingNatFloat: a value that evolves over time by a transform function.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,16 @@ namespace Vintagestory.API.Common
 {
     public class EvolvingNatFloat
     {
+        public EnumTransformFunction Transform;
+        public float Factor;
+        public EvolvingNatFloat() { }
+        public EvolvingNatFloat(EnumTransformFunction transform, float factor) { Transform = transform; Factor = factor; }
+        public static EvolvingNatFloat create(EnumTransformFunction transform, float factor) => new EvolvingNatFloat(transform, factor);
+        public float nextFloat(float firstvalue, float sequence) => Transform switch
+        {
+            EnumTransformFunction.LINEAR => firstvalue + Factor * sequence,
+            EnumTransformFunction.QUADRATIC => firstvalue + Factor * sequence * sequence,
+            _ => firstvalue
+        };
     }
 }

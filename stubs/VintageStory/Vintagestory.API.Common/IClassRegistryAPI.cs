@@ -27,5 +27,8 @@ namespace Vintagestory.API.Common
         Type GetEntityBehaviorClass(string code);
         Type GetBlockEntityBehaviorClass(string code);
         Entity CreateEntity(EntityProperties entityType);
+        Entity CreateEntity(string entityClass);
+        string GetEntityClassName(Type entityType);
+        BlockEntityBehavior CreateBlockEntityBehavior(BlockEntity blockEntity, string blockEntityBehaviorName);
     }
 }

@@ -17,6 +17,10 @@ namespace Vintagestory.API.Common
 {
     public interface IWorldChunk
     {
+        byte[] GetModdata(string key) => null;
+        void SetModdata(string key, byte[] data) { }
+        void RemoveModdata(string key) { }
+        void MarkModified() { }
         BlockEntity GetLocalBlockEntityAtBlockPos(BlockPos pos);
     }
 }

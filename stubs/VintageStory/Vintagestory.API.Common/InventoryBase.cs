@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
 {
     public abstract class InventoryBase : IInventory
     {
+        public ItemSlot FirstNonEmptySlot => this.FirstOrDefault(s => !s.Empty);
         public ICoreAPI Api;
         public string InventoryID { get; set; }
         public string className;

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Common.ItemSlotBagContent: a slot of a bag's contents.
+// Stand-in of the game's type Vintagestory.API.Common.ItemSlotBagContent: a slot of a bag's contents: the bag's index in its inventory and the slot's index in the bag.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,9 @@ namespace Vintagestory.API.Common
 {
     public class ItemSlotBagContent : ItemSlot
     {
+        public int BagIndex;
+        public int SlotIndex;
+        public ItemSlotBagContent(InventoryBase inventory, int BagIndex, int SlotIndex, EnumItemStorageFlags storageType = EnumItemStorageFlags.General) : base(inventory) { this.BagIndex = BagIndex; this.SlotIndex = SlotIndex; }
         public ItemSlotBagContent(InventoryBase inventory) : base(inventory) { }
     }
 }

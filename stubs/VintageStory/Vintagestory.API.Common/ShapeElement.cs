@@ -16,6 +16,18 @@ namespace Vintagestory.API.Common
 {
     public class ShapeElement
     {
+        public int JointId;
+        public short RenderPass = -1;
+        /// <summary>The element's own transform: translate to From, rotate about RotationOrigin (X, Y, Z in degrees), in block units.</summary>
+        public float[] GetLocalTransformMatrix(int animVersion, float[] output = null, ElementPose tf = null)
+        {
+            var o = RotationOrigin ?? new double[3];
+            var m = new Matrixf().Translate((float)(o[0] / 16), (float)(o[1] / 16), (float)(o[2] / 16))
+                .RotateXDeg((float)RotationX).RotateYDeg((float)RotationY).RotateZDeg((float)RotationZ)
+                .Translate((float)((From[0] - o[0]) / 16), (float)((From[1] - o[1]) / 16), (float)((From[2] - o[2]) / 16));
+            if (output != null) { Array.Copy(m.Values, output, 16); return output; }
+            return m.Values;
+        }
         public string Name;
         public double[] From = new double[3];
         public double[] To = new double[3];

@@ -17,6 +17,11 @@ namespace Vintagestory.API.Common
 {
     public class ShapeElementFace
     {
+        public float Rotation;
+        public int Glow;
+        public EnumReflectiveMode ReflectiveMode;
+        public sbyte[] WindMode;
+        public sbyte[] WindData;
         public string Texture;
         public float[] Uv;
         public bool Enabled = true;

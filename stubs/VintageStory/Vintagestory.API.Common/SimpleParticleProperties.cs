@@ -17,6 +17,18 @@ namespace Vintagestory.API.Common
 {
     public class SimpleParticleProperties
     {
-        public SimpleParticleProperties Clone(IWorldAccessor worldAccessor) => (SimpleParticleProperties)MemberwiseClone();
+        public Vec3d MinPos = new Vec3d(), AddPos = new Vec3d();
+        public Vec3f MinVelocity = new Vec3f(), AddVelocity = new Vec3f();
+        public float MinQuantity = 1, AddQuantity;
+        public float LifeLength = 1;
+        public int Color = -1;
+        public int VertexFlags;
+        public EvolvingNatFloat OpacityEvolve, SizeEvolve;
+        public SimpleParticleProperties Clone(IWorldAccessor worldAccessor)
+        {
+            var c = (SimpleParticleProperties)MemberwiseClone();
+            c.MinPos = MinPos.Clone(); c.AddPos = AddPos.Clone(); c.MinVelocity = MinVelocity.Clone(); c.AddVelocity = AddVelocity.Clone();
+            return c;
+        }
     }
 }

@@ -16,6 +16,8 @@ namespace Vintagestory.API.Datastructures
 {
     public class TreeAttribute : ITreeAttribute
     {
+        public void SetAttribute(string key, IAttribute value) => attributes[key] = value;
+        public void Clear() => attributes.Clear();
         public Dictionary<string, IAttribute> attributes = new Dictionary<string, IAttribute>();
         public IAttribute this[string key] { get => attributes.TryGetValue(key, out var a) ? a : null; set => attributes[key] = value; }
         public int Count => attributes.Count;
@@ -119,6 +121,7 @@ namespace Vintagestory.API.Datastructures
                     nameof(ByteArrayAttribute) => new ByteArrayAttribute(v.Type == Newtonsoft.Json.Linq.JTokenType.Null ? null : Convert.FromBase64String((string)v)),
                     nameof(StringArrayAttribute) => new StringArrayAttribute(v.ToObject<string[]>()),
                     nameof(IntArrayAttribute) => new IntArrayAttribute(v.ToObject<int[]>()),
+                    nameof(FloatArrayAttribute) => new FloatArrayAttribute(v.ToObject<float[]>()),
                     nameof(ItemstackAttribute) => new ItemstackAttribute(v.Type == Newtonsoft.Json.Linq.JTokenType.Null ? null : ItemStack.FromBytes(Convert.FromBase64String((string)v))),
                     _ => SubTree((Newtonsoft.Json.Linq.JObject)v)
                 };

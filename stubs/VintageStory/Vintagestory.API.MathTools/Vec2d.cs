@@ -17,6 +17,7 @@ namespace Vintagestory.API.MathTools
 {
     public class Vec2d
     {
+        public double Length() => Math.Sqrt(X * X + Y * Y);
         public double X, Y;
         public Vec2d() { }
         public Vec2d(double x, double y) { X = x; Y = y; }

@@ -17,6 +17,7 @@ namespace Vintagestory.API.MathTools
     [ProtoBuf.ProtoContract]
     public class Vec3d : IEquatable<Vec3d>
     {
+        public double LengthSq() => X * X + Y * Y + Z * Z;
         [ProtoBuf.ProtoMember(1)] public double X;
         [ProtoBuf.ProtoMember(2)] public double Y;
         [ProtoBuf.ProtoMember(3)] public double Z;

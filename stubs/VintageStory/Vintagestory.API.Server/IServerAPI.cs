@@ -16,6 +16,8 @@ namespace Vintagestory.API.Server
 {
     public interface IServerAPI
     {
+        bool PauseThread(string name, int waitTimeoutMs = 5000) => true;
+        void ResumeThread(string name) { }
         ILogger Logger { get; }
         IServerPlayer[] Players { get; }
         bool IsDedicated { get; }

@@ -50,6 +50,10 @@ namespace Vintagestory.Common
             e.Properties = entityType;
             return e;
         }
+        public Entity CreateEntity(string entityClass) => entityClass != null && EntityClassToTypeMapping.TryGetValue(entityClass, out var t) ? (Entity)Activator.CreateInstance(t) : null;
+        public string GetEntityClassName(Type entityType) => EntityClassToTypeMapping.FirstOrDefault(kv => kv.Value == entityType).Key;
+        public BlockEntityBehavior CreateBlockEntityBehavior(BlockEntity blockEntity, string blockEntityBehaviorName)
+            => BlockEntityBehaviorClassToTypeMapping.TryGetValue(blockEntityBehaviorName, out var t) ? (BlockEntityBehavior)Activator.CreateInstance(t, blockEntity) : null;
         public Type GetBlockBehaviorClass(string code) => BlockBehaviorClassToTypeMapping.TryGetValue(code, out var t) ? t : null;
         public Type GetCollectibleBehaviorClass(string code) => CollectibleBehaviorClassToTypeMapping.TryGetValue(code, out var t) ? t : null;
         public Type GetEntityBehaviorClass(string code) => EntityBehaviorClassToTypeMapping.TryGetValue(code, out var t) ? t : null;

@@ -17,5 +17,10 @@ namespace Vintagestory.Common
 {
     public class FastRWLock
     {
+        readonly System.Threading.ReaderWriterLockSlim rw = new System.Threading.ReaderWriterLockSlim(System.Threading.LockRecursionPolicy.SupportsRecursion);
+        public void AcquireReadLock() => rw.EnterReadLock();
+        public void ReleaseReadLock() => rw.ExitReadLock();
+        public void AcquireWriteLock() => rw.EnterWriteLock();
+        public void ReleaseWriteLock() => rw.ExitWriteLock();
     }
 }

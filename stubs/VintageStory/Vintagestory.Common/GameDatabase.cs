@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Common.GameDatabase: the world's save database; the stand-in keeps chunks in memory.
+// Stand-in of the game's type Vintagestory.Common.GameDatabase: the world's save database; the stand-in keeps chunks, player data and the save game in memory.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,17 @@ namespace Vintagestory.Common
 {
     public class GameDatabase
     {
+        readonly Dictionary<(int, int, int, int), byte[]> chunks = new Dictionary<(int, int, int, int), byte[]>();
+        readonly Dictionary<string, byte[]> players = new Dictionary<string, byte[]>();
+        Vintagestory.Server.SaveGame saveGame;
+        public byte[] GetChunk(int x, int y, int z, int dimension) { lock (chunks) return chunks.TryGetValue((x, y, z, dimension), out var data) ? data : null; }
+        public void SetChunks(IEnumerable<Vintagestory.Common.Database.DbChunk> dbchunks)
+        {
+            lock (chunks) foreach (var c in dbchunks) chunks[(c.Position.X, c.Position.Y, c.Position.Z, c.Position.Dimension)] = c.Data;
+        }
+        public byte[] GetPlayerData(string playeruid) { lock (players) return players.TryGetValue(playeruid, out var data) ? data : null; }
+        public void SetPlayerData(string playeruid, byte[] data) { lock (players) { if (data == null) players.Remove(playeruid); else players[playeruid] = data; } }
+        public Vintagestory.Server.SaveGame GetSaveGame() => saveGame;
+        public void StoreSaveGame(Vintagestory.Server.SaveGame savegame) { saveGame = savegame; savegame?.Save(); }
     }
 }

@@ -21,9 +21,55 @@ namespace Vintagestory.Common
         public readonly InventoryBase Inventory;
         public InventoryNetworkUtil(InventoryBase inventory) { Inventory = inventory; }
         public InventoryNetworkUtil(InventoryBase inventory, ICoreAPI api) : this(inventory) { }
-        public virtual void UpdateFromPacket(IWorldAccessor world, Packet_InventoryContents packet) { }
-        public virtual void UpdateFromPacket(IWorldAccessor world, Packet_InventoryUpdate packet) { }
-        public virtual void UpdateFromPacket(IWorldAccessor world, Packet_InventoryDoubleUpdate packet) { }
+        static Packet_ItemStack StackPacket(ItemStack stack) => stack == null ? null : new Packet_ItemStack { ItemClass = (int)stack.Class, ItemId = stack.Id, StackSize = stack.StackSize, Attributes = stack.ToBytes() };
+        static ItemStack PacketStack(IWorldAccessor world, Packet_ItemStack packet)
+        {
+            if (packet?.Attributes == null) return null;
+            var stack = ItemStack.FromBytes(packet.Attributes);
+            if (stack != null && world != null) stack.ResolveBlockOrItem(world);
+            return stack;
+        }
+        /// <summary>Every slot of the inventory as a contents packet.</summary>
+        public virtual Packet_InventoryContents ToPacket(IPlayer player) => new Packet_InventoryContents
+        {
+            InventoryClass = Inventory.ClassName, InventoryId = Inventory.InventoryID,
+            Itemstacks = Inventory.Select(s => StackPacket(s?.Itemstack)).ToArray()
+        };
+        public virtual void UpdateFromPacket(IWorldAccessor world, Packet_InventoryContents packet)
+        {
+            for (int i = 0; i < Math.Min(Inventory.Count, packet.ItemstacksCount); i++) Inventory[i].Itemstack = PacketStack(world, packet.Itemstacks[i]);
+        }
+        public virtual void UpdateFromPacket(IWorldAccessor world, Packet_InventoryUpdate packet)
+        {
+            if (packet.SlotId >= 0 && packet.SlotId < Inventory.Count) Inventory[packet.SlotId].Itemstack = PacketStack(world, packet.ItemStack);
+        }
+        public virtual void UpdateFromPacket(IWorldAccessor world, Packet_InventoryDoubleUpdate packet)
+        {
+            if (packet.InventoryId1 == Inventory.InventoryID && packet.SlotId1 >= 0 && packet.SlotId1 < Inventory.Count) Inventory[packet.SlotId1].Itemstack = PacketStack(world, packet.ItemStack1);
+            if (packet.InventoryId2 == Inventory.InventoryID && packet.SlotId2 >= 0 && packet.SlotId2 < Inventory.Count) Inventory[packet.SlotId2].Itemstack = PacketStack(world, packet.ItemStack2);
+        }
+        /// <summary>Handles a decoded client packet: a move (8) or flip (9) between two of the player's open inventories. The stand-in has no mouse slot, so a slot click (7) changes nothing.</summary>
+        public virtual object HandleClientPacket(IPlayer player, int packetId, Packet_Client packet)
+        {
+            var invs = player.InventoryManager.Inventories;
+            var world = player.Entity?.World ?? Inventory.Api?.World;
+            if (packetId == 8 && packet.MoveItemstack is { } move)
+            {
+                if (!invs.TryGetValue(move.SourceInventoryId, out var src) || !invs.TryGetValue(move.TargetInventoryId, out var dst)) return null;
+                var from = src[move.SourceSlot]; var to = dst[move.TargetSlot];
+                return from == null || to == null ? null : from.TryPutInto(world, to, move.Quantity);
+            }
+            if (packetId == 9 && packet.Flipitemstacks is { } flip)
+            {
+                if (!invs.TryGetValue(flip.SourceInventoryId, out var src) || !invs.TryGetValue(flip.TargetInventoryId, out var dst)) return null;
+                var a = src[flip.SourceSlot]; var b = dst[flip.TargetSlot];
+                if (a == null || b == null) return null;
+                (a.Itemstack, b.Itemstack) = (b.Itemstack, a.Itemstack);
+                a.MarkDirty(); b.MarkDirty();
+                return true;
+            }
+            return null;
+        }
 
         public static byte[] MoveData(string sourceInvId, int sourceSlot, string targetInvId, int targetSlot, int quantity)
         {

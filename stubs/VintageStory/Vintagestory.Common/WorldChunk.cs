@@ -17,6 +17,12 @@ namespace Vintagestory.Common
 {
     public class WorldChunk : IWorldChunk
     {
+        readonly Dictionary<string, byte[]> moddata = new Dictionary<string, byte[]>();
+        public bool Modified;
+        public byte[] GetModdata(string key) => moddata.TryGetValue(key, out var data) ? data : null;
+        public void SetModdata(string key, byte[] data) { if (data == null) moddata.Remove(key); else moddata[key] = data; }
+        public void RemoveModdata(string key) => moddata.Remove(key);
+        public void MarkModified() => Modified = true;
         readonly IBlockAccessor blockAccessor;
         public WorldChunk(IBlockAccessor blockAccessor) { this.blockAccessor = blockAccessor; }
         public BlockEntity GetLocalBlockEntityAtBlockPos(BlockPos pos) => blockAccessor.GetBlockEntity(pos);

@@ -17,6 +17,7 @@ namespace Vintagestory.GameContent.Mechanics
 {
     public class MechanicalNetwork
     {
+        public bool fullyLoaded = true;
         public long networkId;
         public bool Valid = true;
         public float Speed;

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BagInventory: the inventory of the bags in a backpack.
+// Stand-in of the game's type Vintagestory.GameContent.BagInventory: writes changed bag slots back into the bag stack.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,15 @@ namespace Vintagestory.GameContent
 {
     public class BagInventory
     {
+        readonly IHeldBag bag;
+        readonly ItemSlot bagSlot;
+        readonly Action onRequireSave;
+        public BagInventory(IHeldBag bag, ItemSlot bagSlot, Action onRequireSave) { this.bag = bag; this.bagSlot = bagSlot; this.onRequireSave = onRequireSave; }
+        public void SaveSlotIntoBag(ItemSlotBagContent slot)
+        {
+            if (bagSlot?.Itemstack == null) return;
+            bag.Store(bagSlot.Itemstack, slot);
+            onRequireSave?.Invoke();
+        }
     }
 }

@@ -16,6 +16,7 @@ namespace Vintagestory.Server
 {
     public class SaveGame : ISaveGame
     {
+        public long LastEntityId;
         readonly string path;
         readonly Dictionary<string, byte[]> data;
         public string WorldName => "Host World";

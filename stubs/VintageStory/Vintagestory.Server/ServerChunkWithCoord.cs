@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Server.ServerChunkWithCoord: a server chunk with its coordinates.
+// Stand-in of the game's type Vintagestory.Server.ServerChunkWithCoord: a chunk waiting to load, with its chunk coordinates.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,7 @@ namespace Vintagestory.Server
 {
     public class ServerChunkWithCoord
     {
+        public Vec3i pos;
+        public ServerChunk chunk;
     }
 }

@@ -16,6 +16,15 @@ namespace Vintagestory.Server
 {
     public class ServerMain : Vintagestory.Common.GameWorld, IServerWorldAccessor
     {
+        public List<System.Threading.Thread> Serverthreads = new List<System.Threading.Thread>();
+        public Dictionary<string, string> RemappedEntities { get; } = new Dictionary<string, string>();
+        /// <summary>Adds the entity to the chunk at the index and to the world's loaded entities.</summary>
+        public bool LoadEntity(Entity entity, long fromChunkIndex3d)
+        {
+            WorldMap.GetServerChunk(fromChunkIndex3d)?.AddEntity(entity);
+            SpawnEntity(entity);
+            return true;
+        }
         public ServerWorldMap WorldMap { get; } = new ServerWorldMap();
         public ServerCoreAPI ServerApi;
         public Vintagestory.Common.LocalConnection Connection;

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Server.ServerWorldPlayerData: a player's world data on the server.
+// Stand-in of the game's type Vintagestory.Server.ServerWorldPlayerData: a player's world data on the server, with its mod data (protobuf save form).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +15,14 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.Server
 {
+    [ProtoBuf.ProtoContract]
     public class ServerWorldPlayerData
     {
+        [ProtoBuf.ProtoMember(1)] public string PlayerUID;
+        [ProtoBuf.ProtoMember(2)] public Dictionary<string, byte[]> ModData = new Dictionary<string, byte[]>();
+        public byte[] GetModdata(string key) => ModData != null && ModData.TryGetValue(key, out var data) ? data : null;
+        public void SetModdata(string key, byte[] data) { ModData ??= new Dictionary<string, byte[]>(); ModData[key] = data; }
+        public void RemoveModdata(string key) => ModData?.Remove(key);
+        public void BeforeSerialization() { }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.IHeldBag: a collectible that is a bag carried in a backpack slot.
+// Stand-in of the game's type Vintagestory.API.Common.EnumReflectiveMode: how reflective a face is.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,9 +13,10 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 
-namespace Vintagestory.GameContent
+namespace Vintagestory.API.Common
 {
-    public interface IHeldBag
+    public enum EnumReflectiveMode
     {
+        None, Weak, Medium, Strong, Sparkly, Mild
     }
 }

@@ -1,0 +1,13 @@
+// Stand-in of the game's network packet type Packet_MoveItemstack (global namespace): move a quantity between slots.
+using System;
+
+[ProtoBuf.ProtoContract]
+public class Packet_MoveItemstack
+{
+    [ProtoBuf.ProtoMember(1)] public string SourceInventoryId;
+    [ProtoBuf.ProtoMember(2)] public int SourceSlot;
+    [ProtoBuf.ProtoMember(3)] public string TargetInventoryId;
+    [ProtoBuf.ProtoMember(4)] public int TargetSlot;
+    [ProtoBuf.ProtoMember(5)] public int Quantity;
+    [ProtoBuf.ProtoMember(6)] public int TabIndex;
+}
