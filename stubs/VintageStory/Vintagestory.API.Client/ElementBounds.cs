@@ -18,6 +18,7 @@ namespace Vintagestory.API.Client
 {
     public class ElementBounds
     {
+        public ElementBounds FixedGrow(double width, double height) { fixedWidth += width; fixedHeight += height; return this; }
         public ElementSizing BothSizing { set { } }
         public double absMarginX, absMarginY;
         /// <summary>A parent that wraps this bounds with the given margins.</summary>

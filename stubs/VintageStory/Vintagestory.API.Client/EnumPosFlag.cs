@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.EnumPosFlag: where a GUI element is placed on the screen (flags).
+// Stand-in of the game's type Vintagestory.API.Client.EnumPosFlag: the screen spots that floating block dialogs take.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,5 +16,8 @@ using Vintagestory.GameContent;
 namespace Vintagestory.API.Client
 {
     [Flags]
-    public enum EnumPosFlag { }
+    public enum EnumPosFlag
+    {
+        RightMid = 1, RightTop = 2, RightBot = 4, LeftMid = 8, LeftTop = 16, LeftBot = 32
+    }
 }

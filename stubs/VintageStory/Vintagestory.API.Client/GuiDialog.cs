@@ -59,6 +59,20 @@ namespace Vintagestory.API.Client
         public virtual bool CaptureAllInputs() => false;
         public virtual void OnMouseDown(MouseEvent args) { }
         public virtual void OnMouseMove(MouseEvent args) { }
+        public string MouseOverCursor;
+        // Screen spots taken by open block dialogs, per dialog group.
+        static readonly Dictionary<string, EnumPosFlag> occupiedPositions = new Dictionary<string, EnumPosFlag>();
+        protected EnumPosFlag GetFreePos(string code)
+        {
+            occupiedPositions.TryGetValue(code, out var taken);
+            foreach (EnumPosFlag flag in Enum.GetValues(typeof(EnumPosFlag))) if ((taken & flag) == 0) return flag;
+            return EnumPosFlag.RightMid;
+        }
+        protected void OccupyPos(string code, EnumPosFlag pos) { occupiedPositions.TryGetValue(code, out var taken); occupiedPositions[code] = taken | pos; }
+        protected void FreePos(string code, EnumPosFlag pos) { if (occupiedPositions.TryGetValue(code, out var taken)) occupiedPositions[code] = taken & ~pos; }
+        protected bool IsRight(EnumPosFlag flag) => (flag & (EnumPosFlag.RightMid | EnumPosFlag.RightTop | EnumPosFlag.RightBot)) != 0;
+        protected float YOffsetMul(EnumPosFlag flag) => (flag & (EnumPosFlag.RightTop | EnumPosFlag.LeftTop)) != 0 ? -1 : (flag & (EnumPosFlag.RightBot | EnumPosFlag.LeftBot)) != 0 ? 1 : 0;
+        protected float XOffsetMul(EnumPosFlag flag) => IsRight(flag) ? -1 : 1;
         public virtual void OnMouseUp(MouseEvent args) { }
         public virtual void OnMouseWheel(MouseWheelEventArgs args) { }
         public virtual void OnKeyUp(KeyEvent args) { }

@@ -17,6 +17,8 @@ namespace Vintagestory.API.Common
 {
     public class AdvancedParticleProperties : IParticlePropertiesProvider
     {
+        public Vec3f baseVelocity = new Vec3f();
+        public AdvancedParticleProperties Clone() { var c = (AdvancedParticleProperties)MemberwiseClone(); c.basePos = basePos.Clone(); c.baseVelocity = baseVelocity.Clone(); return c; }
         public Vec3d basePos = new Vec3d();
         public float WindAffectednesAtPos;
     }

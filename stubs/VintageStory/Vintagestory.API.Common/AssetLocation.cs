@@ -17,6 +17,7 @@ namespace Vintagestory.API.Common
     [ProtoBuf.ProtoContract]
     public class AssetLocation : IEquatable<AssetLocation>, IComparable<AssetLocation>
     {
+        public AssetLocation CopyWithPathPrefixAndAppendixOnce(string prefix, string appendix) => new AssetLocation(Domain, (Path.StartsWith(prefix) ? Path : prefix + Path) is var p && p.EndsWith(appendix) ? p : p + appendix);
         public const string DefaultDomain = "game";
         [ProtoBuf.ProtoMember(1)] public string Domain { get; set; } = DefaultDomain;
         [ProtoBuf.ProtoMember(2)] public string Path { get; set; }

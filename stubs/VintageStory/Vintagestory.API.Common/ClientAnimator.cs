@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Common.ClientAnimator: the client's shape animator.
+// Stand-in of the game's type Vintagestory.API.Common.ClientAnimator: the client's shape animator: runs the active animations and gives the joint matrices.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +15,27 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Common
 {
-    public class ClientAnimator
+    public class ClientAnimator : IAnimator
     {
+        readonly Func<double> walkSpeedSupplier;
+        readonly Dictionary<string, RunningAnimation> states = new Dictionary<string, RunningAnimation>();
+        public float[] Matrices = new float[16 * 35];
+        public ClientAnimator(Func<double> walkSpeedSupplier, Animation[] animations, ShapeElement[] rootElements, Dictionary<int, AnimationJoint> jointsById, Action<string> onAnimationStoppedListener = null, Action<string, string> onShapeElementMissing = null)
+        {
+            this.walkSpeedSupplier = walkSpeedSupplier;
+            foreach (var a in animations ?? Array.Empty<Animation>()) if (a?.Code != null) states[a.Code] = new RunningAnimation();
+            for (int i = 0; i < Matrices.Length; i += 16) { Matrices[i] = Matrices[i + 5] = Matrices[i + 10] = Matrices[i + 15] = 1; }
+        }
+        public RunningAnimation GetAnimationState(string code) => code != null && states.TryGetValue(code, out var s) ? s : null;
+        /// <summary>Advances every active animation by dt at its speed; inactive ones rest at frame 0.</summary>
+        public void OnFrame(Dictionary<string, AnimationMetaData> activeAnimationsByAnimCode, float dt)
+        {
+            foreach (var pair in states)
+            {
+                bool active = activeAnimationsByAnimCode != null && activeAnimationsByAnimCode.TryGetValue(pair.Key, out var meta) && (pair.Value.meta = meta) != null;
+                pair.Value.Active = active;
+                pair.Value.CurrentFrame = active ? pair.Value.CurrentFrame + dt * 30 * (pair.Value.meta?.AnimationSpeed ?? 1) : 0;
+            }
+        }
     }
 }

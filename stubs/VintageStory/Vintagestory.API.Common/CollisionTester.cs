@@ -17,5 +17,10 @@ namespace Vintagestory.API.Common
 {
     public class CollisionTester
     {
+        /// <summary>Moves the position by the entity's motion; the stand-in world has no terrain boxes, so nothing blocks it.</summary>
+        public void ApplyTerrainCollision(Entity entity, EntityPos entityPos, float dtFactor, ref Vec3d newPosition, float stepHeight = 1, float yExtra = 1)
+        {
+            newPosition.Set(entityPos.X + entityPos.Motion.X * dtFactor, entityPos.Y + entityPos.Motion.Y * dtFactor, entityPos.Z + entityPos.Motion.Z * dtFactor);
+        }
     }
 }

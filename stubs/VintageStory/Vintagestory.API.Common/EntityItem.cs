@@ -16,6 +16,13 @@ namespace Vintagestory.API.Common
 {
     public class EntityItem : Entity
     {
+        public static EntityItem FromItemstack(ItemStack itemstack, Vec3d position, Vec3d velocity, IWorldAccessor world)
+        {
+            var item = new EntityItem { Itemstack = itemstack };
+            item.Pos.SetPos(position); item.ServerPos.SetPos(position);
+            if (velocity != null) { item.Pos.Motion.Set(velocity.X, velocity.Y, velocity.Z); item.ServerPos.Motion.Set(velocity.X, velocity.Y, velocity.Z); }
+            return item;
+        }
         public ItemStack Itemstack;
         public ItemSlot Slot => new DummySlot(Itemstack);
     }

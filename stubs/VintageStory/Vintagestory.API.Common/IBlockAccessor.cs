@@ -16,6 +16,10 @@ namespace Vintagestory.API.Common
 {
     public interface IBlockAccessor
     {
+        Vec3d GetWindSpeedAt(Vec3d pos) => new Vec3d();
+        Vec3d GetWindSpeedAt(BlockPos pos) => new Vec3d();
+        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0) => new ClimateCondition { Temperature = 20 };
+        Vec4f GetLightRGBs(int posX, int posY, int posZ) => new Vec4f(1, 1, 1, 1);
         int GetTerrainMapheightAt(BlockPos pos) => 0;
         int MapSizeX { get; }
         int MapSizeY { get; }

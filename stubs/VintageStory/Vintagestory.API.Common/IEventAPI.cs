@@ -16,6 +16,9 @@ namespace Vintagestory.API.Common
 {
     public interface IEventAPI
     {
+        bool TriggerMatchesRecipe(IPlayer forPlayer, object recipe, ItemSlot[] ingredients) => true;
+        void TriggerEntityMounted(EntityAgent entityAgent, IMountableSeat entityRideableSeat) { }
+        void TriggerEntityUnmounted(EntityAgent entityAgent, IMountableSeat entityRideableSeat) { }
         event TestBlockAccessDelegate OnTestBlockAccess;
         event TestBlockAccessClaimDelegate OnTestBlockAccessClaim;
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);

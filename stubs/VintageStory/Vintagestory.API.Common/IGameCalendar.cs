@@ -16,6 +16,8 @@ namespace Vintagestory.API.Common
 {
     public interface IGameCalendar
     {
+        float CalendarSpeedMul => 0.5f;
+        long ElapsedSeconds => (long)(TotalHours * 3600);
         double TotalHours { get; }
         double TotalDays { get; }
         float HourOfDay { get; }

@@ -16,6 +16,20 @@ namespace Vintagestory.API.Common
 {
     public class Shape
     {
+        public Dictionary<string, int[]> TextureSizes = new Dictionary<string, int[]>();
+        /// <summary>The first element of that name, searched depth first through the children.</summary>
+        public ShapeElement GetElementByName(string name, StringComparison stringComparison = StringComparison.InvariantCultureIgnoreCase)
+        {
+            ShapeElement Find(ShapeElement[] elements)
+            {
+                if (elements == null) return null;
+                foreach (var e in elements) { if (string.Equals(e.Name, name, stringComparison)) return e; var c = Find(e.Children); if (c != null) return c; }
+                return null;
+            }
+            return Find(Elements);
+        }
+        public void ResolveReferences(ILogger errorLogger, string shapeNameForLogging) { }
+        public void InitForAnimations(ILogger logger, string shapeNameForLogging, params string[] requireJointsForElements) { }
         public ShapeElement[] Elements = Array.Empty<ShapeElement>();
         public Dictionary<string, AssetLocation> Textures = new Dictionary<string, AssetLocation>();
         public int TextureWidth = 16, TextureHeight = 16;

@@ -16,6 +16,7 @@ namespace Vintagestory.API.Datastructures
 {
     public class JsonObject
     {
+        public static JsonObject FromJson(string json) => new JsonObject(Newtonsoft.Json.Linq.JToken.Parse(json));
         readonly Newtonsoft.Json.Linq.JToken token;
         public JsonObject(Newtonsoft.Json.Linq.JToken token) { this.token = token; }
         public Newtonsoft.Json.Linq.JToken Token => token;

@@ -16,9 +16,11 @@ namespace Vintagestory.API.Datastructures
 {
     public class SyncedTreeAttribute : TreeAttribute
     {
-        public event Action<string> OnModified;
-        public void MarkPathDirty(string path) => OnModified?.Invoke(path);
-        public void MarkAllDirty() => OnModified?.Invoke(null);
-        public void RegisterModifiedListener(string path, Action listener) => OnModified += p => { if (p == null || p == path) listener(); };
+        public List<TreeModifiedListener> OnModified = new List<TreeModifiedListener>();
+        /// <summary>Calls the listeners of the path (and those of no path).</summary>
+        public void MarkPathDirty(string path) { foreach (var l in OnModified.ToArray()) if (l.path == null || path == null || l.path == path) l.listener?.Invoke(); }
+        public void MarkAllDirty() => MarkPathDirty(null);
+        public void RegisterModifiedListener(string path, Action listener) => OnModified.Add(new TreeModifiedListener { path = path, listener = listener });
+        public void UnregisterListener(Action listener) => OnModified.RemoveAll(l => l.listener == listener);
     }
 }

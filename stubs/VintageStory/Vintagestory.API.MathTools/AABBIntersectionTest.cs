@@ -17,6 +17,10 @@ namespace Vintagestory.API.MathTools
 {
     public class AABBIntersectionTest
     {
+        public BlockFacing hitOnBlockFace;
+        public IWorldIntersectionSupplier blockSelectionTester;
+        public AABBIntersectionTest() { }
+        public AABBIntersectionTest(IWorldIntersectionSupplier blockSelectionTester) { this.blockSelectionTester = blockSelectionTester; }
         public Ray ray = new Ray();
         public Vec3d hitPosition = new Vec3d();
 

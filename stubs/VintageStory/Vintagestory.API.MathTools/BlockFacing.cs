@@ -16,6 +16,15 @@ namespace Vintagestory.API.MathTools
 {
     public class BlockFacing
     {
+        /// <summary>The face this one points to after rotating by the angles (radians) about X, then Y, then Z.</summary>
+        public BlockFacing FaceWhenRotatedBy(float radX, float radY, float radZ)
+        {
+            double x = Normali.X, y = Normali.Y, z = Normali.Z;
+            double cy = Math.Cos(radX), sy = Math.Sin(radX); (y, z) = (y * cy - z * sy, y * sy + z * cy);
+            cy = Math.Cos(radY); sy = Math.Sin(radY); (x, z) = (x * cy + z * sy, -x * sy + z * cy);
+            cy = Math.Cos(radZ); sy = Math.Sin(radZ); (x, y) = (x * cy - y * sy, x * sy + y * cy);
+            return ALLFACES.OrderByDescending(f => f.Normali.X * x + f.Normali.Y * y + f.Normali.Z * z).First();
+        }
         public const int indexNORTH = 0, indexEAST = 1, indexSOUTH = 2, indexWEST = 3, indexUP = 4, indexDOWN = 5;
         public static readonly BlockFacing NORTH = new BlockFacing("north", 0, 2, 1, new Vec3i(0, 0, -1), EnumAxis.Z);
         public static readonly BlockFacing EAST = new BlockFacing("east", 1, 3, 0, new Vec3i(1, 0, 0), EnumAxis.X);

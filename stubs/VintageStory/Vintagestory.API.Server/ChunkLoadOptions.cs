@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Server.ChunkLoadOptions: options of a chunk load request.
+// Stand-in of the game's type Vintagestory.API.Server.ChunkLoadOptions: options of a chunk column load request.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,7 @@ namespace Vintagestory.API.Server
 {
     public class ChunkLoadOptions
     {
+        public bool KeepLoaded;
+        public Action OnLoaded;
     }
 }

@@ -16,6 +16,7 @@ namespace Vintagestory.API.Server
 {
     public interface IServerEventAPI : IEventAPI
     {
+        event ChunkColumnLoadedDelegate ChunkColumnLoaded { add { } remove { } }
         event PlayerDelegate PlayerJoin;
         event PlayerDelegate PlayerNowPlaying;
         event PlayerDelegate PlayerLeave;

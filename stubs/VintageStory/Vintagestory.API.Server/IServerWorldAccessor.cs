@@ -16,6 +16,9 @@ namespace Vintagestory.API.Server
 {
     public interface IServerWorldAccessor : IWorldAccessor
     {
+        Dictionary<string, string> RemappedEntities => new Dictionary<string, string>();
+        void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1f) { }
+        void UpdateEntityChunk(Entity entity, long newChunkIndex3d) { }
         void CreateExplosion(BlockPos pos, EnumBlastType blastType, double destructionRadius, double injureRadius, float blockDropChanceMultiplier = 1, string ignitedByPlayerUid = null) { }
     }
 }

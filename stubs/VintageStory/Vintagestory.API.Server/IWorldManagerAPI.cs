@@ -16,6 +16,8 @@ namespace Vintagestory.API.Server
 {
     public interface IWorldManagerAPI
     {
+        long ChunkIndex3D(int chunkX, int chunkY, int chunkZ) => Vintagestory.Server.ServerWorldMap.Index3D(chunkX, chunkY, chunkZ, 0);
+        void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null) => options?.OnLoaded?.Invoke();
         int MapSizeX { get; }
         int MapSizeY { get; }
         int MapSizeZ { get; }

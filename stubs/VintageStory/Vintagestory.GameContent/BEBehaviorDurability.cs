@@ -17,6 +17,7 @@ namespace Vintagestory.GameContent
 {
     public class BEBehaviorDurability : BlockEntityBehavior
     {
+        public int RemainingDurability = 100;
         public BEBehaviorDurability(BlockEntity blockentity) : base(blockentity) { }
     }
 }

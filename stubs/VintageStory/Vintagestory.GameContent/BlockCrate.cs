@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockCrate: the crate block.
+// Stand-in of the game's type Vintagestory.GameContent.BlockCrate: the crate block: its types' properties from the block attributes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,8 @@ namespace Vintagestory.GameContent
 {
     public class BlockCrate : Block
     {
+        Dictionary<string, CrateProperties> props;
+        public Dictionary<string, CrateProperties> Props => props ??= Attributes?["properties"].AsObject<Dictionary<string, CrateProperties>>() ?? new Dictionary<string, CrateProperties>();
+        public MeshData GenMesh(ICoreClientAPI capi, ItemStack contentStack, string type, string label, string lidState, Shape cshape, Vec3f rotation = null) => new MeshData();
     }
 }

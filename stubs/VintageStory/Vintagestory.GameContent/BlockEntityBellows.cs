@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockEntityBellows: a workshop block entity of the game; the stand-in keeps the state its callers read.
+// Stand-in of the game's type Vintagestory.GameContent.BlockEntityBellows: the bellows block entity: a push animates for a time and blows air.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,14 @@ namespace Vintagestory.GameContent
 {
     public class BlockEntityBellows : BlockEntity
     {
+        protected float animationDuration = 1.2f;
+        protected long interactStartTotalMs;
+        public float PumpingSpeed = 1;
+        public bool Interact(IPlayer byPlayer)
+        {
+            if (Api != null && Api.World.ElapsedMilliseconds - interactStartTotalMs < animationDuration / PumpingSpeed * 1000) return false;
+            interactStartTotalMs = Api?.World.ElapsedMilliseconds ?? 0;
+            return true;
+        }
     }
 }

@@ -17,6 +17,27 @@ namespace Vintagestory.GameContent
 {
     public class BlockEntityCrate : BlockEntityContainer
     {
+        /// <summary>Puts the held stack into the crate when it matches the crate's item (or the crate is empty), else hands one stack out.</summary>
+        public bool OnBlockInteractStart(IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var hand = byPlayer?.InventoryManager?.ActiveHotbarSlot;
+            var world = Api?.World;
+            var first = Inventory.FirstNonEmptySlot?.Itemstack;
+            if (hand != null && !hand.Empty && !Inventory.PutLocked && (first == null || first.Equals(world, hand.Itemstack, GlobalConstants.IgnoredStackAttributes)))
+            {
+                int moved = 0;
+                foreach (var slot in Inventory) { if (hand.Empty) break; moved += hand.TryPutInto(world, slot, hand.StackSize); }
+                if (moved > 0) { hand.MarkDirty(); MarkDirty(); }
+                return moved > 0;
+            }
+            if (Inventory.TakeLocked) return false;
+            var full = Inventory.LastOrDefault(s => !s.Empty);
+            if (full == null) return false;
+            var stack = full.TakeOutWhole();
+            if (!byPlayer.InventoryManager.TryGiveItemstack(stack, true)) world?.SpawnItemEntity(stack, Pos.ToVec3d().Add(0.5, 1, 0.5));
+            full.MarkDirty(); MarkDirty();
+            return true;
+        }
         InventoryGeneric inventory;
         BlockCrate ownBlock;
         string type = "wood-aged";

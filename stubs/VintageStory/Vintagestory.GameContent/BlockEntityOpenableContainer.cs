@@ -17,6 +17,17 @@ namespace Vintagestory.GameContent
 {
     public abstract class BlockEntityOpenableContainer : BlockEntityContainer
     {
+        protected GuiDialogBlockEntity invDialog;
         public virtual bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel) => false;
+        /// <summary>Opens the dialog the factory makes, or closes the open one.</summary>
+        protected void toggleInventoryDialogClient(IPlayer byPlayer, Func<GuiDialogBlockEntity> onCreateDialog)
+        {
+            if (invDialog == null)
+            {
+                invDialog = onCreateDialog();
+                if (!invDialog.TryOpen()) invDialog = null;
+            }
+            else { invDialog.TryClose(); invDialog = null; }
+        }
     }
 }

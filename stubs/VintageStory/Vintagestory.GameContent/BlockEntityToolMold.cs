@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockEntityToolMold: the tool mold block entity.
+// Stand-in of the game's type Vintagestory.GameContent.BlockEntityToolMold: the tool mold block entity: fills with one metal up to its capacity.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,13 +15,27 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.GameContent
 {
-    public class BlockEntityToolMold : BlockEntity
+    public class BlockEntityToolMold : BlockEntity, ILiquidMetalSink
     {
         public ItemStack MetalContent;
         public int FillLevel;
+        public int RequiredUnits = 100;
         public bool Shattered;
         public bool BreaksWhenFilled;
-        public bool IsFull => FillLevel >= 100;
-        public bool IsHardened => true;
+        public float Temperature = 20;
+        public bool IsFull => FillLevel >= RequiredUnits;
+        public bool IsHardened => Temperature < 300;
+        public bool CanReceiveAny => !Shattered && !IsFull;
+        public bool CanReceive(ItemStack metal) => MetalContent == null || MetalContent.Collectible == metal?.Collectible;
+        public void BeginFill(Vec3d hitPosition) { }
+        public void ReceiveLiquidMetal(ItemStack metal, ref int amount, float temperature)
+        {
+            if (!CanReceiveAny || !CanReceive(metal)) return;
+            MetalContent ??= metal.Clone();
+            int take = Math.Min(amount, RequiredUnits - FillLevel);
+            FillLevel += take; amount -= take; Temperature = temperature;
+            MarkDirty();
+        }
+        public void OnPourOver() { }
     }
 }

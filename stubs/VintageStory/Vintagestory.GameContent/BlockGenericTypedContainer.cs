@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockGenericTypedContainer: a block class of the game.
+// Stand-in of the game's type Vintagestory.GameContent.BlockGenericTypedContainer: a chest-like block with types.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,6 @@ namespace Vintagestory.GameContent
 {
     public class BlockGenericTypedContainer : Block
     {
+        public MeshData GenMesh(ICoreClientAPI capi, string type, string shapename, ITesselatorAPI tesselator = null, Vec3f rotation = null, int altTexNumber = 0) => new MeshData();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockLantern: a block class of the game.
+// Stand-in of the game's type Vintagestory.GameContent.BlockLantern: the lantern block.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,6 @@ namespace Vintagestory.GameContent
 {
     public class BlockLantern : Block
     {
+        public MeshData GenMesh(ICoreClientAPI capi, string material, string lining, string glassMaterial, Shape shape = null, ITesselatorAPI tesselator = null) => new MeshData();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BloomeryContentsRenderer: a renderer of the game; draws nothing.
+// Stand-in of the game's type Vintagestory.GameContent.BloomeryContentsRenderer: the renderer of a bloomery's glowing contents; draws nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,12 @@ namespace Vintagestory.GameContent
 {
     public class BloomeryContentsRenderer : IRenderer
     {
+        MeshRef cubeModelRef;
+        int textureId;
+        public float FillLevel;
+        public BlockPos Pos;
+        public BloomeryContentsRenderer(BlockPos pos, ICoreClientAPI api) { Pos = pos; }
+        public void SetFillLevel(float fillLevel) { FillLevel = fillLevel; }
         public double RenderOrder => 0.5;
         public int RenderRange => 24;
         public void OnRenderFrame(float deltaTime, EnumRenderStage stage) { }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.ChestLabelRenderer: a renderer of the game; draws nothing.
+// Stand-in of the game's type Vintagestory.GameContent.ChestLabelRenderer: the renderer of a labeled chest's text; keeps the text, draws nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,9 +17,21 @@ namespace Vintagestory.GameContent
 {
     public class ChestLabelRenderer : IRenderer
     {
+        protected ICoreClientAPI api;
+        protected BlockPos pos;
+        protected LoadedTexture loadedTexture;
+        protected MeshRef quadModelRef;
+        protected float fontSize = 20;
+        public string Text;
+        public int Color;
+        public virtual double QuadWidth => 0.9;
+        public virtual double QuadHeight => 0.21;
+        public ChestLabelRenderer(BlockPos pos, ICoreClientAPI api) { this.pos = pos; this.api = api; }
+        public virtual void SetNewText(string text, int color) { Text = text; Color = color; }
+        public virtual void RenderText() { }
         public double RenderOrder => 0.5;
         public int RenderRange => 24;
-        public void OnRenderFrame(float deltaTime, EnumRenderStage stage) { }
-        public void Dispose() { }
+        public virtual void OnRenderFrame(float deltaTime, EnumRenderStage stage) { }
+        public virtual void Dispose() { }
     }
 }

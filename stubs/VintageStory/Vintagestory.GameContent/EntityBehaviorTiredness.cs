@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.EntityBehaviorTiredness: the player's tiredness.
+// Stand-in of the game's type Vintagestory.GameContent.EntityBehaviorTiredness: the player's tiredness and sleep.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +18,7 @@ namespace Vintagestory.GameContent
     public class EntityBehaviorTiredness : EntityBehavior
     {
         public float Tiredness { get; set; }
+        public bool IsSleeping { get; set; }
         public EntityBehaviorTiredness(Entity entity) : base(entity) { }
         public override string PropertyName() => "tiredness";
     }

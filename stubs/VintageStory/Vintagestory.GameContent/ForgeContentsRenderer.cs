@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.ForgeContentsRenderer: a renderer of the game; draws nothing.
+// Stand-in of the game's type Vintagestory.GameContent.ForgeContentsRenderer: the renderer of a forge's coal and work item; draws nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,12 @@ namespace Vintagestory.GameContent
 {
     public class ForgeContentsRenderer : IRenderer
     {
+        MultiTextureMeshRef workItemMeshRef;
+        public ItemStack Stack;
+        public float FuelLevel;
+        public bool Burning;
+        public ForgeContentsRenderer(Block block, BlockPos pos, ICoreClientAPI capi, object renderSettings = null) { }
+        public void SetContents(ItemStack stack, float fuelLevel, bool burning, bool regen, float glowLevel) { Stack = stack; FuelLevel = fuelLevel; Burning = burning; }
         public double RenderOrder => 0.5;
         public int RenderRange => 24;
         public void OnRenderFrame(float deltaTime, EnumRenderStage stage) { }

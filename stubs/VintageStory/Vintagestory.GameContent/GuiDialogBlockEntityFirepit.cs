@@ -15,8 +15,11 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.GameContent
 {
-    public class GuiDialogBlockEntityFirepit : GuiDialogGeneric
+    public class GuiDialogBlockEntityFirepit : GuiDialogBlockEntity
     {
-        public GuiDialogBlockEntityFirepit(string DialogTitle, ICoreClientAPI capi) : base(DialogTitle, capi) { }
+        EnumPosFlag screenPos;
+        protected SyncedTreeAttribute Attributes;
+        public GuiDialogBlockEntityFirepit(string dialogTitle, InventoryBase inventory, BlockPos blockEntityPos, SyncedTreeAttribute tree, ICoreClientAPI capi) : base(dialogTitle, inventory, blockEntityPos, capi) { Attributes = tree; }
+        void SetupDialog() { }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.GuiDialogBlockEntityQuern: the quern dialog.
+// Stand-in of the game's type Vintagestory.GameContent.GuiDialogBlockEntityQuern: the quern dialog: shows the grind progress.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,8 +15,10 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.GameContent
 {
-    public class GuiDialogBlockEntityQuern : GuiDialogGeneric
+    public class GuiDialogBlockEntityQuern : GuiDialogBlockEntity
     {
-        public GuiDialogBlockEntityQuern(string DialogTitle, ICoreClientAPI capi) : base(DialogTitle, capi) { }
+        public float InputGrindTime, MaxGrindTime;
+        public GuiDialogBlockEntityQuern(string dialogTitle, InventoryBase inventory, BlockPos blockEntityPos, ICoreClientAPI capi) : base(dialogTitle, inventory, blockEntityPos, capi) { }
+        public void Update(float inputGrindTime, float maxGrindTime) { InputGrindTime = inputGrindTime; MaxGrindTime = maxGrindTime; }
     }
 }

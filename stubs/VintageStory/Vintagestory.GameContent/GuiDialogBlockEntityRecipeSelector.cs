@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.GuiDialogBlockEntityRecipeSelector: the recipe selector dialog.
+// Stand-in of the game's type Vintagestory.GameContent.GuiDialogBlockEntityRecipeSelector: the recipe selector dialog: pick one of the offered stacks.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,15 @@ namespace Vintagestory.GameContent
 {
     public class GuiDialogBlockEntityRecipeSelector : GuiDialogGeneric
     {
-        public GuiDialogBlockEntityRecipeSelector(string DialogTitle, ICoreClientAPI capi) : base(DialogTitle, capi) { }
+        protected ItemStack[] recipeOutputs;
+        protected Action<int> onSelectedRecipe;
+        protected Action onCancelSelect;
+        protected BlockPos blockPos;
+        public GuiDialogBlockEntityRecipeSelector(string DialogTitle, ItemStack[] recipeOutputs, Action<int> onSelectedRecipe, Action onCancelSelect, BlockPos blockEntityPos, ICoreClientAPI capi) : base(DialogTitle, capi)
+        {
+            this.recipeOutputs = recipeOutputs; this.onSelectedRecipe = onSelectedRecipe; this.onCancelSelect = onCancelSelect; blockPos = blockEntityPos;
+        }
+        public void SetIngredientCounts(int index, ItemStack[] ingredients) { }
+        public void Select(int index) { onSelectedRecipe?.Invoke(index); TryClose(); }
     }
 }

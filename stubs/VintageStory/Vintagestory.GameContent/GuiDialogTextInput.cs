@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.GuiDialogTextInput: a small dialog with one text input.
+// Stand-in of the game's type Vintagestory.GameContent.GuiDialogTextInput: a small dialog with one text input; OnSave receives the text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,10 @@ namespace Vintagestory.GameContent
 {
     public class GuiDialogTextInput : GuiDialogGeneric
     {
-        public GuiDialogTextInput(string DialogTitle, ICoreClientAPI capi) : base(DialogTitle, capi) { }
+        public string Text;
+        public TextAreaConfig Config;
+        public Action<string> OnSave;
+        public GuiDialogTextInput(string DialogTitle, string text, ICoreClientAPI capi, TextAreaConfig config) : base(DialogTitle, capi) { Text = text; Config = config; }
+        public void Save(string text) { Text = text; OnSave?.Invoke(text); TryClose(); }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.IAnvilWorkable: an interface of the game.
+// Stand-in of the game's type Vintagestory.GameContent.IAnvilWorkable: something that can be worked on an anvil.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,9 @@ namespace Vintagestory.GameContent
 {
     public interface IAnvilWorkable
     {
+        int GetRequiredAnvilTier(ItemStack stack);
+        List<SmithingRecipe> GetMatchingRecipes(ItemStack stack);
+        ItemStack TryPlaceOn(ItemStack stack, BlockEntityAnvil beAnvil);
+        int VoxelCountForHandbook(ItemStack stack);
     }
 }

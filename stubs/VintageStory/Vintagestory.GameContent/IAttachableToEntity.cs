@@ -17,6 +17,8 @@ namespace Vintagestory.GameContent
 {
     public interface IAttachableToEntity
     {
+        int RequiresBehindSlots { get => 0; set { } }
+        void CollectTextures(ItemStack stack, Shape shape, string texturePrefixCode, Dictionary<string, CompositeTexture> intoDict) { }
         string GetCategoryCode(ItemStack stack);
         CompositeShape GetAttachedShape(ItemStack stack, string slotCode);
         string[] GetDisableElements(ItemStack stack) => null;

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.ILiquidMetalSink: an interface of the game.
+// Stand-in of the game's type Vintagestory.GameContent.ILiquidMetalSink: something molten metal can be poured into.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,10 @@ namespace Vintagestory.GameContent
 {
     public interface ILiquidMetalSink
     {
+        bool CanReceiveAny { get; }
+        bool CanReceive(ItemStack key);
+        void BeginFill(Vec3d hitPosition);
+        void ReceiveLiquidMetal(ItemStack key, ref int transferedAmount, float temp);
+        void OnPourOver();
     }
 }

@@ -17,5 +17,7 @@ namespace Vintagestory.GameContent
 {
     public class InFirePitProps
     {
+        public ModelTransform Transform;
+        public EnumFirepitModel UseFirepitModel;
     }
 }

@@ -17,5 +17,6 @@ namespace Vintagestory.GameContent
 {
     public class ItemHammer : Item
     {
+        public string HeldTpHitAnimation => "smithing";
     }
 }

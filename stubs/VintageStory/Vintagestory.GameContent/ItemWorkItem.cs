@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.ItemWorkItem: an item class of the game.
+// Stand-in of the game's type Vintagestory.GameContent.ItemWorkItem: a metal work item on an anvil.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +15,13 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.GameContent
 {
-    public class ItemWorkItem : Item
+    public class ItemWorkItem : Item, IAnvilWorkable
     {
+        public bool isBlisterSteel;
+        public static MeshData GenMesh(ICoreClientAPI capi, ItemStack workitemStack, byte[,,] voxels) => new MeshData();
+        public int GetRequiredAnvilTier(ItemStack stack) => Attributes?["requiresAnvilTier"].AsInt(0) ?? 0;
+        public List<SmithingRecipe> GetMatchingRecipes(ItemStack stack) => api?.GetSmithingRecipes().ToList() ?? new List<SmithingRecipe>();
+        public ItemStack TryPlaceOn(ItemStack stack, BlockEntityAnvil beAnvil) => beAnvil.WorkItemStack == null ? stack.Clone() : null;
+        public int VoxelCountForHandbook(ItemStack stack) => 0;
     }
 }

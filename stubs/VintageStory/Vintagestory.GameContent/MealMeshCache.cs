@@ -17,5 +17,6 @@ namespace Vintagestory.GameContent
 {
     public class MealMeshCache : ModSystem
     {
+        public MultiTextureMeshRef GetOrCreateMealInContainerMeshRef(Block containerBlock, CookingRecipe forRecipe, ItemStack[] contentStacks, Vec3f foodTranslate = null) => null;
     }
 }

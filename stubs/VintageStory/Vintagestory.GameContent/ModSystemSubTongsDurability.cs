@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.ModSystemSubTongsDurability: the tongs durability system.
+// Stand-in of the game's type Vintagestory.GameContent.ModSystemSubTongsDurability: wears tongs when a hot item is picked up; the stand-in has no tongs wear.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,6 @@ namespace Vintagestory.GameContent
 {
     public class ModSystemSubTongsDurability : ModSystem
     {
+        public void OnItemPickedUp(EntityAgent entity, ItemStack stack) { }
     }
 }

@@ -17,5 +17,10 @@ namespace Vintagestory.GameContent
 {
     public class OvenItemData
     {
+        public float BrowningPoint;
+        public float TimeToBake;
+        public float BakedLevel;
+        public float CurHeightMul;
+        public float temp = 20;
     }
 }

@@ -17,5 +17,6 @@ namespace Vintagestory.GameContent
 {
     public class SurvivalCoreSystem : ModSystem
     {
+        public IShaderProgram smithingWorkItemShader;
     }
 }

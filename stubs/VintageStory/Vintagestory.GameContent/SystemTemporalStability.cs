@@ -17,5 +17,6 @@ namespace Vintagestory.GameContent
 {
     public class SystemTemporalStability : ModSystem
     {
+        public float StormStrength;
     }
 }

@@ -17,5 +17,8 @@ namespace Vintagestory.GameContent
 {
     public class TextAreaConfig
     {
+        public int MaxWidth = 160;
+        public int MaxHeight = 165;
+        public float FontSize = 20;
     }
 }

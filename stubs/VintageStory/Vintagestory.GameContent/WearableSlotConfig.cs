@@ -18,5 +18,8 @@ namespace Vintagestory.GameContent
     public class WearableSlotConfig
     {
         public string Code;
+        public string AttachmentPointCode;
+        public string[] ForCategoryCodes;
+        public bool Empty = true;
     }
 }

@@ -17,7 +17,7 @@ namespace Vintagestory.Server
 {
     public class ServerChunkWithCoord
     {
-        public Vec3i pos;
+        public Vintagestory.Common.Database.ChunkPos pos;
         public ServerChunk chunk;
     }
 }

@@ -16,6 +16,8 @@ namespace Vintagestory.Server
 {
     public class ServerPlayer : Vintagestory.Common.PlayerBase, IServerPlayer
     {
+        public ServerPlayer() { }
+        public ServerPlayer(ServerMain server, ServerWorldPlayerData worldData) { Server = server; }
         public ServerMain Server;
         public EnumClientState ConnectionState { get; set; } = EnumClientState.Playing;
         public string IpAddress => "127.0.0.1";

@@ -19,9 +19,11 @@ namespace Vintagestory.Server
     public class ServerWorldMap
     {
         public const int ChunkSize = 32;
-        public int ChunkMapSizeX = 1024 * 1024 / ChunkSize, ChunkMapSizeY = 8, ChunkMapSizeZ = 1024 * 1024 / ChunkSize;
+        public const int ChunkMapSizeX = 1024 * 1024 / ChunkSize, ChunkMapSizeY = 8, ChunkMapSizeZ = 1024 * 1024 / ChunkSize;
+        public static long Index3D(int chunkX, int chunkY, int chunkZ, int dim) => ((long)(chunkY + dim * 1024) * ChunkMapSizeZ + chunkZ) * ChunkMapSizeX + chunkX;
         public readonly Dictionary<long, ServerChunk> LoadedChunks = new Dictionary<long, ServerChunk>();
-        public long ChunkIndex3D(int chunkX, int chunkY, int chunkZ, int dim = 0) => ((long)(chunkY + dim * 1024) * ChunkMapSizeZ + chunkZ) * ChunkMapSizeX + chunkX;
+        public long ChunkIndex3D(int chunkX, int chunkY, int chunkZ, int dim = 0) => Index3D(chunkX, chunkY, chunkZ, dim);
+        public long ChunkIndex3D(EntityPos pos) => Index3D((int)pos.X / ChunkSize, (int)pos.Y / ChunkSize, (int)pos.Z / ChunkSize, pos.Dimension);
         public long MapChunkIndex2D(int chunkX, int chunkZ) => (long)chunkZ * ChunkMapSizeX + chunkX;
         public ChunkPos ChunkPosFromChunkIndex3D(long index3d)
         {
