@@ -23,10 +23,13 @@ internal enum VirtualTransportPhase {
     Dormant,
     Restoring,
     Retired,
-    Returning
+    Returning,
+    // Other names the files read these phases under.
+    NativeLive = Live, ReturnAccepted = Returning, ReturningLive = Retired
 }
 
-internal enum VirtualTravelMode { Paused, Native, Virtual }
+internal enum VirtualTravelMode { Paused, Native, Virtual,
+    None = Paused }
 
 internal interface IVirtualTransportTravel {
     VirtualTravelMode PrepareLarge(RouteRecord route, OrderedRoutePath path, float dt);
@@ -86,7 +89,12 @@ internal enum LargeHouseModuleKind {
     MoldRack,
     ToolMold,
     IngotMold,
-    CableExtruder
+    CableExtruder,
+    // Other names: the parlor seat is a seat; the mold workplaces that take hits and pours are also
+    // read as tongs (rack), hammer and bloomery mold (tool mold) and tuyere (ingot mold); the workplace
+    // range runs from the first module after seats to the last.
+    ParlorSeat = Seat, Tongs = MoldRack, Hammer = ToolMold, Tuyere = IngotMold, BloomeryMold = ToolMold,
+    ForgeFirepitIron = Container, ErdofenBrickLarge = CableExtruder
 }
 /// <summary>
 /// The numbers are fixed explicitly rather than taken from enum order, so adding members elsewhere
@@ -107,7 +115,9 @@ internal static class LargeQuernWire {
 /// Byte-backed with implicit values, so each member's number is its position. Append new actions at
 /// the end, because inserting one renumbers every later member.
 /// </summary>
-internal enum LargeForgeAction : byte { Insert, Take, Interact, Pour }
+internal enum LargeForgeAction : byte { Insert, Take, Interact, Pour,
+    // The actions that carry a hit point: Hit is the interaction, Fix the pour.
+    Hit = Interact, Fix = Pour }
 /// <summary>
 /// Byte-backed with implicit values. Append new actions at the end so existing members keep their
 /// numbers.
@@ -116,9 +126,12 @@ internal enum LargeAnvilAction : byte { Place, Strike, SelectRecipe, Take, Colle
 /// <summary>
 /// Byte-backed with implicit values, so position is identity. Insert new doors only at the end.
 /// </summary>
-internal enum LargeHouseDoor : byte { Left, Right, Captain, Hatch, Balcony, ForeBalcony, ForeHatch, AtticLeftFore, AtticLeftRear, AtticRightFore, AtticRightRear }
+internal enum LargeHouseDoor : byte { Left, Right, Captain, Hatch, Balcony, ForeBalcony, ForeHatch, AtticLeftFore, AtticLeftRear, AtticRightFore, AtticRightRear,
+    // The first and last attic doors under their other names.
+    UpstreamAttic = AtticLeftFore, DownstreamAtticRight = AtticRightRear }
 internal enum LargeBuildMaterial {
-    Stone, Mortar, Floor, Roof, DebarkedLog, Board, WoodenLadder, IronRod, Wheel, IronPlate, WoodenFence, RoofPlanks
+    Stone, Mortar, Floor, Roof, DebarkedLog, Board, WoodenLadder, IronRod, Wheel, IronPlate, WoodenFence, RoofPlanks,
+    EngineeredMetalFitting, EngineeredRoofing, IronFence, WrittenSteelProfile
 }
 internal enum LargeCabinModelPart {
     Body,
@@ -142,7 +155,10 @@ internal enum LargeCabinModelPart {
     AtticRightForeFirst,
     AtticRightForeSecond,
     AtticRightRearFirst,
-    AtticRightRearSecond
+    AtticRightRearSecond,
+    // Other names of the door leaves, the grip and the first attic leaf.
+    DoorLeft0 = LeftDoor, DoorLeft1 = LeftDoorSecond, DoorRight0 = RightDoor, DoorRight1 = RightDoorSecond,
+    GripPad = GripUpright, AtticUpstreamLeft = AtticLeftForeFirst
 }
 internal enum StructurePartKind {
     Space,
@@ -164,11 +180,13 @@ internal enum StructurePartKind {
     DiagonalZNegative,
     RoofLeft,
     RoofRight,
-    Pulley
+    Pulley,
+    RoofCenter, WallCollider
 }
 
 internal enum LargeWorkshopOpenStatus {
-    Opened, Unavailable, Denied, Preparing, UnsupportedState
+    Opened, Unavailable, Denied, Preparing, UnsupportedState,
+    IncompatibleHouse = Unavailable
 }
 
 /// <summary>

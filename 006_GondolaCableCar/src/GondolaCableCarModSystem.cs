@@ -17,6 +17,7 @@ namespace GondolaCableCar
     /// </summary>
     public sealed class GondolaCableCarModSystem : ModSystem
     {
+        internal const string Domain = "gondolacablecar";
         private readonly GondolaNetwork network = new GondolaNetwork();
         private readonly ClientRouteCache clientRoutes = new ClientRouteCache();
         private readonly ClientSmallCircuitCache clientSmallCircuits =

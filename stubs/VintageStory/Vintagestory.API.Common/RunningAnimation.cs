@@ -17,6 +17,8 @@ namespace Vintagestory.API.Common
 {
     public class RunningAnimation
     {
+        public Animation Animation;
+        public float EasingFactor;
         public AnimationMetaData meta;
         public float CurrentFrame;
         public bool Active;

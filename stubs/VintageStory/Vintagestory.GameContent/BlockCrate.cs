@@ -17,8 +17,8 @@ namespace Vintagestory.GameContent
 {
     public class BlockCrate : Block
     {
-        Dictionary<string, CrateProperties> props;
-        public Dictionary<string, CrateProperties> Props => props ??= Attributes?["properties"].AsObject<Dictionary<string, CrateProperties>>() ?? new Dictionary<string, CrateProperties>();
+        CrateProperties props;
+        public CrateProperties Props => props ??= Attributes?.AsObject<CrateProperties>() ?? new CrateProperties();
         public MeshData GenMesh(ICoreClientAPI capi, ItemStack contentStack, string type, string label, string lidState, Shape cshape, Vec3f rotation = null) => new MeshData();
     }
 }

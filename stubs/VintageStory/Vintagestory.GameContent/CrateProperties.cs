@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.CrateProperties: the properties of one crate type.
+// Stand-in of the game's type Vintagestory.GameContent.CrateProperties: the crate types and each type's properties, from the block attributes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,8 +17,9 @@ namespace Vintagestory.GameContent
 {
     public class CrateProperties
     {
-        public int QuantitySlots = 16;
-        public bool RetrieveOnly;
-        public CompositeShape Shape = new CompositeShape();
+        public Dictionary<string, CrateTypeProperties> Properties = new Dictionary<string, CrateTypeProperties>();
+        public string[] Types = Array.Empty<string>();
+        public string DefaultType = "wood-aged";
+        public CrateTypeProperties this[string type] => type != null && Properties.TryGetValue(type, out var p) ? p : null;
     }
 }

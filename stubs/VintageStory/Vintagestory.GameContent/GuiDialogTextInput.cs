@@ -17,6 +17,7 @@ namespace Vintagestory.GameContent
 {
     public class GuiDialogTextInput : GuiDialogGeneric
     {
+        public float FontSize => Config?.FontSize ?? 20;
         public string Text;
         public TextAreaConfig Config;
         public Action<string> OnSave;
