@@ -37,8 +37,10 @@ namespace Vintagestory.API.Client
         public EnumDialogArea Alignment;
         public ElementBounds ParentBounds;
         public List<ElementBounds> ChildBounds = new List<ElementBounds>();
-        public double absFixedX => (ParentBounds?.absFixedX ?? 0) + (ParentBounds?.fixedPaddingX ?? 0) + fixedX;
-        public double absFixedY => (ParentBounds?.absFixedY ?? 0) + (ParentBounds?.fixedPaddingY ?? 0) + fixedY;
+        // A set absolute position overrides the one computed from the parents.
+        double? absFixedXSet, absFixedYSet;
+        public double absFixedX { get => absFixedXSet ?? (ParentBounds?.absFixedX ?? 0) + (ParentBounds?.fixedPaddingX ?? 0) + fixedX; set => absFixedXSet = value; }
+        public double absFixedY { get => absFixedYSet ?? (ParentBounds?.absFixedY ?? 0) + (ParentBounds?.fixedPaddingY ?? 0) + fixedY; set => absFixedYSet = value; }
         public double drawX => GuiElement.scaled(absFixedX);
         public double drawY => GuiElement.scaled(absFixedY);
         public double renderX => drawX;

@@ -20,6 +20,7 @@ namespace Vintagestory.API.Client
         void Use() { }
         void Stop() { }
         void Uniform(string uniformName, float value) { }
+        void Uniform(string uniformName, float x, float y, float z) { }
         void Uniform(string uniformName, int value) { }
         void Uniform(string uniformName, Vec2f value) { }
         void Uniform(string uniformName, Vec3f value) { }

@@ -20,5 +20,6 @@ namespace Vintagestory.API.Client
         readonly ICoreClientAPI capi;
         public TextTextureUtil(ICoreClientAPI capi) { this.capi = capi; }
         public LoadedTexture GenTextTexture(string text, CairoFont font, TextBackground background = null) => new LoadedTexture(capi);
+        public LoadedTexture GenTextTexture(string text, CairoFont font, int width, int height, TextBackground background = null, EnumTextOrientation orientation = EnumTextOrientation.Left, bool demulAlpha = false) => new LoadedTexture(capi, 0, width, height);
     }
 }

@@ -16,6 +16,12 @@ namespace Vintagestory.API.Common.Entities
 {
     public abstract class Entity
     {
+        public EntityBehavior GetBehavior(string name) => Behaviors.FirstOrDefault(b => b.PropertyName() == name);
+        public virtual void FromBytes(BinaryReader reader, bool isSync, Dictionary<string, string> serversideRemaps) => FromBytes(reader, isSync);
+        public byte[] LightHsv;
+        public Cuboidf OriginSelectionBox;
+        public Cuboidf OriginCollisionBox;
+        public virtual void MarkShapeModified() { }
         public IAnimationManager AnimManager { get; set; } = new AnimationManager();
         public bool CollidedVertically;
         public bool CollidedHorizontally;

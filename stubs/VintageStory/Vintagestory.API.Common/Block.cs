@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
 {
     public class Block : CollectibleObject
     {
+        public BlockBehavior GetBehavior(Type type, bool withInheritance) => BlockBehaviors.FirstOrDefault(b => withInheritance ? type.IsInstanceOfType(b) : b.GetType() == type);
         public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000 && block.Replaceable < Replaceable;
         public int BlockId;
         public override int Id => BlockId;

@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
 {
     public abstract class CollectibleObject : RegistryObject
     {
+        public HeldSounds HeldSounds = new HeldSounds();
         public CombustibleProperties CombustibleProps;
         public GrindingProperties GrindingProps;
         public FoodNutritionProperties NutritionProps;

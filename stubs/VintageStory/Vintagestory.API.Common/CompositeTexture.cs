@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
 {
     public class CompositeTexture
     {
+        public static BakedCompositeTexture Bake(IAssetManager assetManager, CompositeTexture ct) { ct.Baked ??= new BakedCompositeTexture { BakedName = ct.Base }; return ct.Baked; }
         public AssetLocation Base;
         public BlendedOverlayTexture[] BlendedOverlays;
         public CompositeTexture[] Alternates;

@@ -25,6 +25,7 @@ namespace Vintagestory.API.Common
         public bool DoTeleportOnUnmount { get; set; } = true;
         public EntityControls controls = new EntityControls();
 
+        protected EntitySeat() { }
         protected EntitySeat(IMountable mountablEntity, string seatId, SeatConfig config)
         {
             mountedEntity = mountablEntity; SeatId = seatId; this.config = config;

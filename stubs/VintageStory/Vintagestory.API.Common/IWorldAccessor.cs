@@ -63,6 +63,8 @@ namespace Vintagestory.API.Common
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer, float pitch, float range = 32, float volume = 1) { }
         void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) { }
         void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) { }
+        void PlaySoundAt(SoundAttributes sound, double x, double y, double z, int dimension = 0, IPlayer ignorePlayerUid = null, float volume = 1) { }
+        void PlaySoundAt(SoundAttributes sound, BlockPos pos, double yOffset, IPlayer ignorePlayerUid = null, float volume = 1) { }
         void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer, float pitch, float range = 32, float volume = 1) { }
         void PlaySoundAt(AssetLocation location, IPlayer atPlayer, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) { }
         void PlaySoundAt(SoundAttributes sound, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null) { }

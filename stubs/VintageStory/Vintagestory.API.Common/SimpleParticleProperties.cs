@@ -15,7 +15,7 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Common
 {
-    public class SimpleParticleProperties
+    public class SimpleParticleProperties : IParticlePropertiesProvider
     {
         public Vec3d MinPos = new Vec3d(), AddPos = new Vec3d();
         public Vec3f MinVelocity = new Vec3f(), AddVelocity = new Vec3f();

@@ -16,6 +16,7 @@ namespace Vintagestory.API.MathTools
 {
     public class BlockFacing
     {
+        public static BlockFacing FromNormal(Vec3f normal) => ALLFACES.OrderByDescending(f => f.Normali.X * normal.X + f.Normali.Y * normal.Y + f.Normali.Z * normal.Z).First();
         /// <summary>The face this one points to after rotating by the angles (radians) about X, then Y, then Z.</summary>
         public BlockFacing FaceWhenRotatedBy(float radX, float radY, float radZ)
         {

@@ -68,6 +68,11 @@ namespace Vintagestory.API.MathTools
             r[0] = c; r[1] = s; r[4] = -s; r[5] = c;
             return Multiply(output, input, r);
         }
+        public static void MulWithVec4(float[] matrix, Vec4f inVal, Vec4f outVal)
+        {
+            var r = MulWithVec4(matrix, new[] { inVal.X, inVal.Y, inVal.Z, inVal.W });
+            outVal.X = r[0]; outVal.Y = r[1]; outVal.Z = r[2]; outVal.W = r[3];
+        }
         public static float[] MulWithVec4(float[] matrix, float[] vec4)
         {
             var r = new float[4];

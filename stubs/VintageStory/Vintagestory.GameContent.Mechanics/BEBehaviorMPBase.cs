@@ -20,7 +20,7 @@ namespace Vintagestory.GameContent.Mechanics
         protected BEBehaviorMPBase(BlockEntity blockentity) : base(blockentity) { }
         public MechanicalNetwork Network { get; set; }
         public BlockPos Position => Blockentity.Pos;
-        public float[] AxisSign = { 0, 0, 1 };
+        public int[] AxisSign = { 0, 0, 1 };
         public virtual BlockFacing OutFacingForNetworkDiscovery { get; set; }
         /// <summary>Speed of the network in the turn sense of this block (no network: 0).</summary>
         public virtual float TrueSpeed => Network == null ? 0 : Math.Abs(Network.Speed);

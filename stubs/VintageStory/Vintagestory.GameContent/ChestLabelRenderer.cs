@@ -24,11 +24,11 @@ namespace Vintagestory.GameContent
         protected float fontSize = 20;
         public string Text;
         public int Color;
-        public virtual double QuadWidth => 0.9;
-        public virtual double QuadHeight => 0.21;
+        public virtual float QuadWidth => 0.9f;
+        public virtual float QuadHeight => 0.21f;
         public ChestLabelRenderer(BlockPos pos, ICoreClientAPI api) { this.pos = pos; this.api = api; }
         public virtual void SetNewText(string text, int color) { Text = text; Color = color; }
-        public virtual void RenderText() { }
+        public virtual LoadedTexture RenderText() => new LoadedTexture(api);
         public double RenderOrder => 0.5;
         public int RenderRange => 24;
         public virtual void OnRenderFrame(float deltaTime, EnumRenderStage stage) { }

@@ -15,9 +15,15 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.GameContent
 {
-    public class EntityBehaviorSeatable : EntityBehavior
+    public class EntityBehaviorSeatable : EntityBehavior, IMountable
     {
-        public IMountableSeat[] Seats = Array.Empty<IMountableSeat>();
+        public IMountableSeat[] Seats { get; set; } = Array.Empty<IMountableSeat>();
+        public EntityPos Position => entity.SidedPos;
+        public double StepPitch => 0;
+        public bool AnyMounted() => Seats.Any(s => s?.Passenger != null);
+        public Entity Controller => Seats.FirstOrDefault(s => s?.Passenger != null)?.Passenger;
+        public Entity OnEntity => entity;
+        public EntityControls ControllingControls => (Controller as EntityAgent)?.Controls;
         public EntityBehaviorSeatable(Entity entity) : base(entity) { }
         public override string PropertyName() => "seatable";
     }

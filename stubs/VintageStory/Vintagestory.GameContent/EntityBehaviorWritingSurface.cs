@@ -17,6 +17,8 @@ namespace Vintagestory.GameContent
 {
     public abstract class EntityBehaviorWritingSurface : EntityBehavior
     {
+        public string Text;
+        public string SurfaceName;
         public EntityBehaviorWritingSurface(Entity entity) : base(entity) { }
     }
 }
