@@ -59,7 +59,7 @@ public sealed class ItemSmallStructureKit : Item
         {
             GondolaCableCarModSystem? system =
                 GondolaCableCarModSystem.For(player.Entity.World);
-            GondolaPlannerSelection plannerSelection =
+            PlannerSelection plannerSelection =
                 GondolaUtil.ReadPlannerSelection(player.Entity);
             if (system?.SmallCircuits?.FindStructure(plannerSelection.NodeId) is null)
             {
