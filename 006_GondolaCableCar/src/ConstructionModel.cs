@@ -25,7 +25,7 @@ public enum ConstructionCompletionPhase
     Incomplete = Building, InProgress = Building, InstallingBlocks = Prepared,
     Finalizing = BlocksInstalled, Returning = RouteRegistered, Committed = Complete, Intact = Complete,
     Ghost = None, Collecting = Building, Candidate = Building, Working = Building, CarrierBlocksCreated = Prepared,
-    Built = BlocksInstalled
+    Built = BlocksInstalled, Phase3 = Prepared, Completed = Complete
 }
 
 /// <summary>
