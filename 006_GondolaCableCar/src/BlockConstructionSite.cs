@@ -17,7 +17,7 @@ public sealed class BlockConstructionSite : BlockGondolaStructure, ICustomSelect
     public void RenderSelectionBoxes(BlockSelection selection, RenderBoxDelegate renderBox)
     {
         if (api is not ICoreClientAPI capi || api.World.BlockAccessor.GetBlockEntity(selection.Position) is not BlockEntityConstructionSite site) return;
-        var boxes = site.Boxes();
+        var boxes = site.Boxes(true);
         var i = selection.SelectionBoxIndex;
         // The selection box index comes from the engine and is range-checked against the boxes the
         // site holds now, which may have changed since the selection was made.

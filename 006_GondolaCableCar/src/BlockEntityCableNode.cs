@@ -653,7 +653,7 @@ public sealed class BlockEntityCableNode : BlockEntity
         if (Api?.Side != EnumAppSide.Server || layoutVersion != 2) return;
         GondolaCableCarConfig config = ModSystem?.Config ?? new();
         IReadOnlyList<StructureCell> cells = StructureDefinition.GetCells(
-            kind, quarterTurns, config, 3, structureStyle, compactLayoutVersion);
+            kind, quarterTurns, config, 3, structureStyle, compactLayoutVersion).ToArray();
         foreach (StructureCell cell in cells)
         {
             BlockPos position = GondolaUtil.AddOffset(StructureOrigin, cell.Offset);

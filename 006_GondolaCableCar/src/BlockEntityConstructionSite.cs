@@ -196,7 +196,7 @@ namespace GondolaCableCar
         // and no multipart coordinate is persisted. An excavation variant owns its synced box; do
         // not silently replace it with the final structure's material bounds merely because the
         // voxel receipts (or a pre-byte-contract BE snapshot) are incomplete.
-        internal Cuboidf[] Boxes(bool selection)
+        internal Cuboidf[] Boxes(bool selection = false)
         {
             var master = Master;
             if (master?.snapshot is null) return Array.Empty<Cuboidf>();

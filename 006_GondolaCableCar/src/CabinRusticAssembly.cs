@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Vintagestory.API.Common;
 namespace GondolaCableCar;
 
-internal readonly record struct CabinAssemblyPart(
+internal record struct CabinAssemblyPart(
     string Stage,
     bool Paint,
     bool Glass = false,

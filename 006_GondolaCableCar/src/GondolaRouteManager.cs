@@ -411,7 +411,7 @@ internal sealed class GondolaRouteManager : IDisposable
     /// A finished construction site becomes a node: it joins the route of its planned neighbour
     /// (or of its station, for a guide) or starts a new route.
     /// </summary>
-    internal bool TryRegisterFinishedConstruction(IServerPlayer player, ConstructionSiteState site, RollerWearState? wear, out string reason)
+    internal bool TryRegisterFinishedConstruction(IPlayer player, ConstructionSiteState site, RollerWearState? wear, out string reason)
     {
         if (GetRouteForNode(string.Empty, site.SiteId) is not null) { reason = string.Empty; return true; }
         RouteNodeRecord node = ConstructionPlanning.MediumNode(site, Config);

@@ -628,7 +628,7 @@ sealed class LargeSingleWorld : IDisposable
         return Store!.TryCommit(route, revision);
     }
 
-    internal bool TryRemoveEmptyStructure(BlockPos position, IPlayer? player)
+    internal bool TryRemoveEmptyStructure(BlockPos position, IPlayer? player = null)
     {
         try { return RemoveEmptyStructure(position, player); }
         catch (Exception ex)

@@ -174,7 +174,7 @@ internal static class StationBoardingPlatform
     }
 
     internal static void RemoveForStation(
-        IWorldAccessor world, BlockEntityCableNode station, IPlayer? byPlayer)
+        IWorldAccessor world, BlockEntityCableNode station, IPlayer? byPlayer = null)
     {
         // Attached controls and construction sites are removed on both sides; only the platform
         // removal below is limited to the server.

@@ -22,6 +22,8 @@ namespace Vintagestory.API.Client
         public virtual AssetLocation OpenSound { get; set; } = new AssetLocation("sounds/block/chestopen");
         public virtual AssetLocation CloseSound { get; set; } = new AssetLocation("sounds/block/chestclose");
         public bool IsDuplicate { get; }
+        public virtual double FloatyDialogPosition => 0.75;
+        public virtual double FloatyDialogAlign => 0.75;
         protected GuiDialogBlockEntity(string dialogTitle, InventoryBase inventory, BlockPos blockEntityPos, ICoreClientAPI capi) : base(dialogTitle, capi)
         {
             Inventory = inventory; BlockEntityPosition = blockEntityPos;

@@ -31,7 +31,7 @@ namespace Vintagestory.API.Common.Entities
         public EntityPos SetPos(Vec3d p) => SetPos(p.X, p.Y, p.Z);
         public EntityPos SetPos(BlockPos p) => SetPos(p.X, p.Y, p.Z);
         public EntityPos Copy() { var p = (EntityPos)MemberwiseClone(); p.Motion = Motion.Clone(); return p; }
-        public void SetFrom(EntityPos o) { X = o.X; Y = o.Y; Z = o.Z; Yaw = o.Yaw; Pitch = o.Pitch; Roll = o.Roll; Dimension = o.Dimension; }
+        public EntityPos SetFrom(EntityPos o) { X = o.X; Y = o.Y; Z = o.Z; Yaw = o.Yaw; Pitch = o.Pitch; Roll = o.Roll; Dimension = o.Dimension; return this; }
         public double DistanceTo(Vec3d v) => XYZ.DistanceTo(v);
         public double DistanceTo(EntityPos p) => XYZ.DistanceTo(p.XYZ);
         public double SquareDistanceTo(Vec3d v) => XYZ.SquareDistanceTo(v);

@@ -17,6 +17,7 @@ namespace Vintagestory.API.Common
 {
     public class AnimationMetaData
     {
+        public AnimationMetaData Init() => this;
         public AnimationMetaData Clone() => (AnimationMetaData)MemberwiseClone();
         public string Animation;
         public string Code;

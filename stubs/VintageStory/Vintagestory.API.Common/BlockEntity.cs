@@ -35,7 +35,7 @@ namespace Vintagestory.API.Common
             long id = Api.Event.RegisterGameTickListener(onGameTick, millisecondInterval, initialDelayOffsetMs);
             TickHandlers.Add(id); return id;
         }
-        public virtual void UnregisterGameTickListener(long listenerId) { Api.Event.UnregisterGameTickListener(listenerId); TickHandlers.Remove(listenerId); }
+        public virtual bool UnregisterGameTickListener(long listenerId) { Api.Event.UnregisterGameTickListener(listenerId); return TickHandlers.Remove(listenerId); }
         public virtual long RegisterDelayedCallback(Action<float> onDelayedCallbackTick, int millisecondInterval)
         {
             long id = Api.Event.RegisterCallback(onDelayedCallbackTick, millisecondInterval);

@@ -16,7 +16,6 @@ namespace Vintagestory.API.Common
 {
     public abstract class CollectibleObject : RegistryObject
     {
-        public HeldSounds HeldSounds = new HeldSounds();
         public CombustibleProperties CombustibleProps;
         public GrindingProperties GrindingProps;
         public FoodNutritionProperties NutritionProps;

@@ -18,6 +18,6 @@ namespace Vintagestory.API.Common
     public class HeldSounds
     {
         public AssetLocation Idle, Equip, Unequip, Attack, InvPickup, InvPlace;
-        public AssetLocation ToolBreak = new AssetLocation("sounds/effect/toolbreak");
+        public static AssetLocation ToolBreak = new AssetLocation("sounds/effect/toolbreak");
     }
 }

@@ -19,6 +19,6 @@ namespace Vintagestory.GameContent
     {
         CrateProperties props;
         public CrateProperties Props => props ??= Attributes?.AsObject<CrateProperties>() ?? new CrateProperties();
-        public MeshData GenMesh(ICoreClientAPI capi, ItemStack contentStack, string type, string label, string lidState, Shape cshape, Vec3f rotation = null) => new MeshData();
+        public MeshData GenMesh(ICoreClientAPI capi, ItemStack contentStack, string type, string label, string lidState, CompositeShape cshape, Vec3f rotation = null) => new MeshData();
     }
 }

@@ -17,6 +17,15 @@ namespace Vintagestory.GameContent
 {
     public class BlockEntityBloomery : BlockEntity
     {
+        public InventoryGeneric inventory = new InventoryGeneric(3, "bloomery-0", null);
+        /// <summary>Moves up to the quantity from the player's held stack into the bloomery's first slot that takes it.</summary>
+        public bool TryAdd(IPlayer byPlayer, int quantity = 1)
+        {
+            var hand = byPlayer?.InventoryManager?.ActiveHotbarSlot;
+            if (hand == null || hand.Empty || IsBurning) return false;
+            foreach (var slot in inventory) if (hand.TryPutInto(Api?.World, slot, quantity) > 0) { MarkDirty(); return true; }
+            return false;
+        }
         public bool IsBurning { get; set; }
         public bool TryIgnite() { if (IsBurning) return false; IsBurning = true; MarkDirty(); return true; }
     }

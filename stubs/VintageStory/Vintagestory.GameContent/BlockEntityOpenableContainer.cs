@@ -19,6 +19,10 @@ namespace Vintagestory.GameContent
     {
         protected GuiDialogBlockEntity invDialog;
         public virtual bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel) => false;
+        /// <summary>Drops the whole inventory at the position.</summary>
+        public virtual void DropContents(Vec3d atPos) => Inventory.DropAll(atPos);
+        /// <summary>Closes the dialog when the inventory was emptied during the tick.</summary>
+        public virtual void CheckInventoryClearedMidTick() { if (Inventory.Empty) { invDialog?.TryClose(); invDialog = null; } }
         /// <summary>Opens the dialog the factory makes, or closes the open one.</summary>
         protected void toggleInventoryDialogClient(IPlayer byPlayer, Func<GuiDialogBlockEntity> onCreateDialog)
         {

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.FloatyDialogPosition: where a floating dialog sits on its block.
+// Stand-in of the game's type Vintagestory.GameContent.EntityBehaviorCollectEntities: the behavior that lets an entity pick up items.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,10 +13,11 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 
-namespace Vintagestory.API.Client
+namespace Vintagestory.GameContent
 {
-    public enum FloatyDialogPosition
+    public class EntityBehaviorCollectEntities : EntityBehavior
     {
-        Top, Center, Bottom
+        public EntityBehaviorCollectEntities(Entity entity) : base(entity) { }
+        public override string PropertyName() => "collectitems";
     }
 }
