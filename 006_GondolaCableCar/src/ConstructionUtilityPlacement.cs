@@ -196,7 +196,7 @@ internal static class ConstructionUtilityPlacement
                     site.Heading / 2,
                     ConstructionUtilities.PlatformWidth(site),
                     ConstructionUtilities.PlatformLength(site))
-                .Select(c => new ConstructionFinishedCell(c.Pos, c.BlockCode))
+                .Select(c => new ConstructionFinishedCell(c.Position, c.Code))
                 .ToArray();
         // Single-block controls face down from the ceiling and always start in the neutral state.
         var side = SmallStationControl.Side(site.Heading);

@@ -668,7 +668,7 @@ public sealed class EntityGondolaCabin : Entity, ISeatInstSupplier, IMountableLi
             longitudinal = cabin is null
                 ? 0
                 : CabinAngleFollower.LocalPitch(
-                    MediumCabinSway.At(circuit!, Api.World.Calendar.TotalHours, speedOfTime).NormalSway,
+                    MediumCabinSway.At(circuit!, Api.World.Calendar.TotalHours, speedOfTime).Angle,
                     cache!.VisualDirection(circuit!),
                     true);
             if (cabin is not null)

@@ -97,7 +97,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
     readonly Dictionary<string,LargeIgnitionGesture> ignitionGestures =new ();
     long publishedLayoutRevision=-1L,publishedVisualRevision=-1L,readLayoutRevision =-1L,readVisualRevision=-1L;
     IReadOnlyList<LargeHouseModulePlacement> clientLayout =Array.Empty<LargeHouseModulePlacement>();
-    readonly Dictionary<string,(IServerPlayer Player,Guid Session,long Deadline)> quernHands=new ();
+    readonly Dictionary<string,(IServerPlayer Player,Guid Module,long Deadline)> quernHands=new ();
     IReadOnlyList<LargeHouseModulePlacement> radioPlacements =Array.Empty<LargeHouseModulePlacement>();
     readonly Dictionary<Guid,LargeFurnitureSeat> houseSeats =new ();
     readonly HashSet<Guid> mountingHouseSeats =new ();

@@ -1057,9 +1057,9 @@ namespace GondolaCableCar
                         mediumAudioPositions[cabin.EntityId] = (path, position);
                         if (supports.Nearest(position) is { } approach)
                         {
-                            float expected = SmoothApproachLoad(Math.Abs(approach.Distance));
-                            bool ahead = Math.Sign(approach.Distance) == (circuit.Direction < 0 ? -1 : 1);
-                            float pitch = Math.Abs(approach.Distance) < .01 ? 1
+                            float expected = SmoothApproachLoad(Math.Abs(approach.Signed));
+                            bool ahead = Math.Sign(approach.Signed) == (circuit.Direction < 0 ? -1 : 1);
+                            float pitch = Math.Abs(approach.Signed) < .01 ? 1
                                 : 1 + (ahead ? 1 : -1) * load * .025f;
                             if (expected > 0.005f)
                                 yield return new(key + ":approach",

@@ -73,7 +73,7 @@ namespace GondolaCableCar {
                 player.Pos.Dimension != cabin.Pos.Dimension ||
                 api.World.ElapsedMilliseconds < next) return;
             next = api.World.ElapsedMilliseconds + 200;
-            var ovens = cabin.DisplayedUtilities.Where(u => u.placement.Kind == LargeHouseModuleKind.Oven && u.state.GetBool("burning")).ToArray();
+            var ovens = cabin.DisplayedUtilities.Where(u => u.Placement.Kind == LargeHouseModuleKind.Oven && u.Body.GetBool("burning")).ToArray();
             var used = ovens.Select(u => u.placement.Id).ToHashSet();
             // Drops emitters whose oven stopped burning or was removed, so a relit oven gets a
             // fresh emitter.

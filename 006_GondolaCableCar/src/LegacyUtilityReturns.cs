@@ -31,7 +31,7 @@ internal static class LegacyUtilityReturns
     internal static ItemStack[] SmallAddons(IWorldAccessor world, SmallStructureRecord station, bool creative) =>
         SmallCeilingAddons.Installed(world, station)
             .Where(a => Legacy(world.BlockAccessor.GetBlockEntity(a.Position)))
-            .SelectMany(a => Prepare(world, a.Profile, creative))
+            .SelectMany(a => Prepare(world, a.Kind, creative))
             .ToArray();
 
     internal static IEnumerable<(BlockEntity Entity, string Profile)> MediumAddons(

@@ -88,16 +88,16 @@ internal static class MediumCableCorridor
                     ref seen,
                     dimension);
                 Add(
-                    center.AddCopy(0, hanger.BottomAboveCable, 0),
-                    hanger.Radius,
-                    hanger.TopAboveCable,
+                    center.AddCopy(0, hanger.MinimumRelative, 0),
+                    hanger.MaximumHorizontal,
+                    hanger.MaximumRelative,
                     ref result,
                     ref seen,
                     dimension);
                 Add(
-                    center.AddCopy(0, cabin.BottomAboveCable, 0),
+                    center.AddCopy(0, cabin.MinimumRelative, 0),
                     1.5 + margin,
-                    cabin.TopAboveCable,
+                    cabin.MaximumRelative,
                     ref result,
                     ref seen,
                     dimension);

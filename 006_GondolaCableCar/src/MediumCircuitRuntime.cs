@@ -55,7 +55,7 @@ internal sealed class MediumCircuitRuntime : IDisposable {
         // The captured state, sway included, replaces the motion from AdvanceMotion, so clients
         // get the swayed state.
         if(motion!=null){store.UpdateSway(id,previous,api.World.Calendar.TotalHours,api.World.Calendar.SpeedOfTime*api.World.Calendar.CalendarSpeedMul);var sway=MediumCircuitMotion.Capture(circuit,store.Generation);motion=sway;}
-        foreach(var item in dormant){var pose=MediumCabinBinding.Pose(path!,circuit.Progress+item.Record.Offset);item.Entity.Pos.SetPos(pose.Position);item.Entity.Pos.Yaw=pose.YawRadians;item.Entity.Pos.Motion.Set(0,0,0);item.Entity.PositionBeforeFalling?.Set(pose.Position);}
+        foreach(var item in dormant){var pose=MediumCabinBinding.Pose(path!,circuit.Progress+item.Record.Offset);item.Entity.Pos.SetPos(pose.Position);item.Entity.Pos.Yaw=pose.Yaw;item.Entity.Pos.Motion.Set(0,0,0);item.Entity.PositionBeforeFalling?.Set(pose.Position);}
         foreach(var cabin in circuit.Cabins)travel.RefreshDormantWatch(cabin.EntityId);
         // A loop counts as stopped when its speed is below 0.00001 and it has either no direction
         // or no power. It is sent once more and then leaves the active set until Wake runs again.

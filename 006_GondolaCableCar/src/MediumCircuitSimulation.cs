@@ -29,6 +29,6 @@ internal static class MediumCircuitSimulation {
             // Progress uses the average of the old and new speed over the slice.
             circuit.Progress=SmallCircuitRules.Wrap(circuit.Progress+(previous+circuit.Speed)*0.5*h,path.Length);}
         // For a reversed segment the distance is measured from the segment's far end.
-        foreach(var cabin in circuit.Cabins){double head=SmallCircuitRules.Wrap(circuit.Progress+cabin.Offset,path.Length);var at=path.At(head);cabin.SegmentId=at.Segment.Id;double distance=head-at.Start;cabin.SegmentDistance=at.Reversed?at.Segment.Length-distance:distance;cabin.StoppedYaw=MediumCabinBinding.Pose(path,head).YawRadians;}
+        foreach(var cabin in circuit.Cabins){double head=SmallCircuitRules.Wrap(circuit.Progress+cabin.Offset,path.Length);var at=path.At(head);cabin.SegmentId=at.Segment.Id;double distance=head-at.Start;cabin.SegmentDistance=at.Reversed?at.Segment.Length-distance:distance;cabin.StoppedYaw=MediumCabinBinding.Pose(path,head).Yaw;}
     }
 }

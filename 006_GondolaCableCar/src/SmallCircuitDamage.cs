@@ -75,7 +75,7 @@ internal static class SmallCircuitDamage {
         plan.SurvivingPositions.Count != survivors.Count ||
         survivors.Keys.Any(id =>
             !plan.SurvivingPositions.TryGetValue(id, out var position) ||
-            string.IsNullOrWhiteSpace(position.SegmentId) ||
+            string.IsNullOrWhiteSpace(position.Structure) ||
             !double.IsFinite(position.Distance) || position.Distance < 0)) {
       throw new InvalidOperationException(
           "Cabin returns are incomplete or a surviving cabin changed.");
@@ -161,7 +161,7 @@ internal static class SmallCircuitDamage {
       // Every remaining cabin must have a saved position. A missing key throws
       // KeyNotFoundException.
       var position = plan.SurvivingPositions[cabin.CabinId];
-      cabin.SegmentId = position.SegmentId;
+      cabin.SegmentId = position.Structure;
       cabin.SegmentDistance = position.Distance;
       if (plan.SurvivingYaws.TryGetValue(cabin.CabinId, out var yaw))
         cabin.StoppedYaw = yaw;

@@ -18,7 +18,7 @@ namespace Vintagestory.Server
     {
         public long LastEntityId;
         readonly string path;
-        System.Collections.Concurrent.ConcurrentDictionary<string, byte[]> data;
+        IDictionary<string, byte[]> data;
         public string WorldName => "Host World";
         public string SavegameIdentifier => "host-world";
         public int Seed => 12345;
@@ -27,9 +27,9 @@ namespace Vintagestory.Server
             this.path = path;
             data = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>(File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, byte[]>>(File.ReadAllText(path)) : new Dictionary<string, byte[]>());
         }
-        public void StoreData(string name, byte[] value) { if (value == null) data.TryRemove(name, out _); else data[name] = value; }
-        public System.Collections.Concurrent.ConcurrentDictionary<string, byte[]> ModData { get => data; set => data = value; }
-        public byte[] GetData(string name) => data.TryGetValue(name, out var d) ? d : null;
+        public void StoreData(string name, byte[] value) { lock (data) { if (value == null) data.Remove(name); else data[name] = value; } }
+        public IDictionary<string, byte[]> ModData { get => data; set => data = value; }
+        public byte[] GetData(string name) { lock (data) return data.TryGetValue(name, out var d) ? d : null; }
         public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(data));
     }
 }
