@@ -1030,8 +1030,8 @@ internal sealed class ConstructionPaymentPersistence
             circuitId);
         var oldShuttle = SerializerUtil.Serialize(beforeShuttle);
         var oldLoops = SerializerUtil.Serialize(beforeLoops);
-        var newShuttle = SerializerUtil.Serialize(result.Shuttle);
-        var newLoops = SerializerUtil.Serialize(result.Loops);
+        var newShuttle = SerializerUtil.Serialize(result.shuttle);
+        var newLoops = SerializerUtil.Serialize(result.loops);
         using var exclusiveDatabase = ConstructionDatabaseAccess.Enter(api);
         lock (savingLock)
         {

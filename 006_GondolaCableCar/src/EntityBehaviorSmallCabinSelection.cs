@@ -46,6 +46,32 @@ public sealed class EntityBehaviorSmallCabinSelection : EntityBehaviorSelectionB
         return boxes is not null && index >= 0 && index < boxes.Length ? boxes[index].AttachPoint?.Code : null;
     }
 
+    /// <summary>
+    /// Points the entity selection at the box of the inventory slot until the handle is disposed,
+    /// so the base accessory handling acts on that slot; null when no box belongs to the slot.
+    /// </summary>
+    internal IDisposable? Remap(EntitySelection? selection, int inventorySlot)
+    {
+        var boxes = allSelectionBoxes ?? selectionBoxes;
+        if (selection is null || boxes is null) return null;
+        int box = Array.FindIndex(boxes, b => SmallCabinModules.InventorySlot(b.AttachPoint?.Code ?? string.Empty) == inventorySlot);
+        if (box < 0) return null;
+        return new SelectionRemap(selection, box + 1);
+    }
+
+    private sealed class SelectionRemap : IDisposable
+    {
+        private readonly EntitySelection selection;
+        private readonly int original;
+        internal SelectionRemap(EntitySelection selection, int index)
+        {
+            this.selection = selection;
+            original = selection.SelectionBoxIndex;
+            selection.SelectionBoxIndex = index;
+        }
+        public void Dispose() => selection.SelectionBoxIndex = original;
+    }
+
     private static AttachmentPointAndPose Inactive(AttachmentPointAndPose original)
     {
         if (original.AttachPoint is not { } point) return original;

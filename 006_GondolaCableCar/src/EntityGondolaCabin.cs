@@ -792,7 +792,7 @@ public sealed class EntityGondolaCabin : Entity, ISeatInstSupplier, IMountableLi
         if (elements is { Length: > 0 })
         {
             entityShape.Elements = OrderElementTreeForTransparency(
-                GondolaCabinModules.FilterWinterHolders(elements, hasRider: false, occupied: false));
+                GondolaCabinModules.FilterWinterHolders(elements, Api.ModLoader.IsModEnabled("skiandsnowboard"), Api.ModLoader.IsModEnabled("snowshoesforked")));
         }
         base.OnTesselation(ref entityShape, shapePathForLogging);
         InvalidateAnimatedPose();

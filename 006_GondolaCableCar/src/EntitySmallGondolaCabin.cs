@@ -115,6 +115,8 @@ public sealed class EntitySmallGondolaCabin : Entity, ISeatInstSupplier, IMounta
     /// them.
     /// </summary>
     internal bool Rustic => Code?.Path == "cabin-small-rustic";
+    /// <summary>How far the left (true) or right door is open, 0 to 1; rustic cabins have no doors.</summary>
+    internal double DoorProgress(bool left) => Rustic || Api is null ? 0 : doors[left ? 0 : 1].Progress(Api.World.ElapsedMilliseconds);
     internal string CabinVariant => Rustic ? "rustic" : "";
 
     public override bool ApplyGravity => false;

@@ -284,7 +284,7 @@ namespace GondolaCableCar
                         // parts.
                         if (controllerEntity.CreativeStandardSlimControl)
                         {
-                            partCode = cell.Offset.Equals(ConstructionControlGeometry.SlimOffset(quarterTurns, creative: true))
+                            partCode = cell.Offset.Equals(ConstructionControlGeometry.SlimOffset(quarterTurns, true))
                                 ? "ceilingstationcontrol-" +
                                     StructureDefinition.GetStationControlLeverSide(quarterTurns, GondolaStructureStyle.Surface) + "-neutral"
                                 : (cell.PartKind is StructurePartKind.PowerPort or StructurePartKind.ControlLever

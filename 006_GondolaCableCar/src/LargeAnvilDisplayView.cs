@@ -22,7 +22,7 @@ internal sealed class LargeAnvilDisplayView
         long value = state?.GetLong("revision", -1) ?? -1;
         // Checked by reference, so a new list or tree with equal contents still triggers a
         // rebuild.
-        if (ReferenceEquals(layout, current) && ReferenceEquals(tree, state) && value == revision) return visuals;
+        if (ReferenceEquals(layout, current) && ReferenceEquals(tree, state) && value == revision) return this.visuals;
         layout = current;
         tree = state;
         revision = value;

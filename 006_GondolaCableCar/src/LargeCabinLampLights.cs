@@ -167,7 +167,7 @@ internal sealed class LargeCabinLampLights : IDisposable
                 0,
                 cabin.Pos.Yaw,
                 placement,
-                LargeHouseWallFixtures.Floor(placement.Cell),
+                (float)LargeHouseWallFixtures.Floor(placement.Cell),
                 cabin);
             Mat4f.MulWithVec4(matrix.Values, centre, transformed);
             light.Pos.Set(

@@ -329,7 +329,7 @@ internal sealed class LargeCabinWorkplaceRenderer : IRenderer
                 (LargeHouseModulePlacement Placement, MultiTextureMeshRef Mesh) headPlacement = (module, bedMeshes[head.Id]);
                 // Placement is copied into the tuple, so setting Cell moves only the head half and
                 // leaves the foot entry and the layout unchanged.
-                headPlacement.Placement.Cell = LargeBedFurniture.FeetCell(module.Cell, module.Rotation);
+                headPlacement.Placement = headPlacement.Placement with { Cell = LargeBedFurniture.FeetCell(module.Cell, module.Rotation) };
                 meshes.Add(headPlacement);
                 continue;
             }

@@ -74,7 +74,7 @@ namespace GondolaCableCar {
                 api.World.ElapsedMilliseconds < next) return;
             next = api.World.ElapsedMilliseconds + 200;
             var ovens = cabin.DisplayedUtilities.Where(u => u.Placement.Kind == LargeHouseModuleKind.Oven && u.Body.GetBool("burning")).ToArray();
-            var used = ovens.Select(u => u.placement.Id).ToHashSet();
+            var used = ovens.Select(u => u.Placement.Id).ToHashSet();
             // Drops emitters whose oven stopped burning or was removed, so a relit oven gets a
             // fresh emitter.
             foreach (Guid id in emitters.Keys.Where(id => !used.Contains(id)).ToArray()) emitters.Remove(id);

@@ -142,7 +142,7 @@ internal sealed class LargeSingleDrive
         if (sameDropouts) return Path is not null;
         PathBuilds++;
         bool ok = LargeSingleTopology.TryPath(route, geometryConfig, out OrderedRoutePath? path,
-            out LargeSinglePathFailure failure, out string reason, includeStationRollerDriveIn: true);
+            out LargeSinglePathFailure failure, out string reason);
         Path = path;
         Failure = failure;
         Reason = reason;
@@ -191,7 +191,7 @@ internal sealed class LargeSingleDrive
         if (route.Cabin.Direction != GondolaGearDirection.Neutral)
             route.Cabin.LastNonNeutralDirection = route.Cabin.Direction;
         var step = GondolaCabinSimulation.Advance(route.Cabin, Path!, driveConfig,
-            LargeSinglePower.Total(route, Path!), seconds, totalHours, includePathDrag: true);
+            LargeSinglePower.Total(route, Path!), seconds, totalHours);
         if (route.Cabin.Speed == 0d && route.Cabin.Direction == GondolaGearDirection.Neutral)
             use?.ConfirmStopped();
         return step;
@@ -322,7 +322,7 @@ internal sealed class LargeSingleInsertionCheckpoint
         var expected = c.After.Copy();
         expected.Revision = c.Before.Revision;
         expected.CabinIdentity = c.Before.CabinIdentity;
-        expected.Cabin = c.Before.Cabin.DeepClone(includeMovementIntent: true);
+        expected.Cabin = c.Before.Cabin.DeepClone();
         expected.HouseFacingReversed = c.Before.HouseFacingReversed;
         expected.CabinSuspensionDatum = c.Before.CabinSuspensionDatum;
         if (!SerializerUtil.Serialize(expected).AsSpan()

@@ -70,8 +70,7 @@ sealed class LargeSingleWorld : IDisposable
         // Reach is measured from the player's eye in the house's local frame. Claim access is
         // needed both at the boarding station and at the house position.
         if (!LargeSingleLiftingRules.WithinReach(
-                LargeHousePicking.ToLocal(playerPosition, house.Pos.XYZ, house.Pos.Yaw,
-                    reduced: false),
+                LargeHousePicking.ToLocal(playerPosition, house.Pos.XYZ, house.Pos.Yaw),
                 player.WorldData.PickingRange)
             || !api.World.Claims.TryAccess(
                 player, station.BlockPosition, EnumBlockAccessFlags.BuildOrBreak)

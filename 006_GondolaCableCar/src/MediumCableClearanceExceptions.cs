@@ -41,9 +41,7 @@ internal sealed class MediumCableClearanceExceptions
                     member.Id,
                     StationBoardingPlatform.GetOccupiedPositions(
                             MediumCeilingUtilities.PlatformBase(member),
-                            member.Heading / 2,
-                            platformLength: 8,
-                            columnHeight: 2
+                            member.Heading / 2
                         )
                         .ToHashSet()
                 );

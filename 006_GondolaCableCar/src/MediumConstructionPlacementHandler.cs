@@ -33,11 +33,11 @@ internal static class MediumConstructionPlacementHandler
         // structure. The seen set stops loops in those links.
         while (previous == null && previousSite != null && seenSelections.Add(previousSite.SiteId))
         {
-            string anchor = string.IsNullOrEmpty(previousSite.StationId)
+            string link = string.IsNullOrEmpty(previousSite.StationId)
                 ? previousSite.PlannedPreviousId : previousSite.StationId;
-            if (string.IsNullOrEmpty(anchor)) break;
-            previous = store.FindStructure(anchor);
-            previousSite = sites.Find(anchor);
+            if (string.IsNullOrEmpty(link)) break;
+            previous = store.FindStructure(link);
+            previousSite = sites.Find(link);
         }
         if (previous is not null && VirtualTransportInteractionLocks.IsRouteLocked(
             player.Entity.World, false, previous.CircuitId))

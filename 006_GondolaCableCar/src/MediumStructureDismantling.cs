@@ -267,16 +267,16 @@ internal sealed class MediumStructureDismantling : IDisposable
                 if (receipt is null)
                 {
                     BlockPos removedPos = new(removed.X, removed.Y, removed.Z, removed.Dimension);
-                    BlockEntityCableNode node = api.World.BlockAccessor.GetBlockEntity(removedPos)
+                    BlockEntityCableNode legacyNode = api.World.BlockAccessor.GetBlockEntity(removedPos)
                         as BlockEntityCableNode;
                     // A legacy structure without a receipt must still have its matching node in
                     // place, with no construction data of its own, before its return can be
                     // prepared.
-                    if (node is null || node.NodeId != removedId || node.Construction.HasData)
+                    if (legacyNode is null || legacyNode.NodeId != removedId || legacyNode.Construction.HasData)
                     {
                         return false;
                     }
-                    receipt = MediumLegacyReturn.Prepare(removed, node.OccupiedPositions.ToArray(),
+                    receipt = MediumLegacyReturn.Prepare(removed, legacyNode.OccupiedPositions.ToArray(),
                         (code, kind) => kind == EnumItemClass.Block
                             ? api.World.GetBlock(code) : api.World.GetItem(code));
                     legacyReturns.Add(receipt);

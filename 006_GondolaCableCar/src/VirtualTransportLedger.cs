@@ -302,7 +302,7 @@ internal sealed class VirtualTransportLedger
             {
                 if (e.Phase is not (VirtualTransportPhase.Returning or VirtualTransportPhase.Retired))
                     throw new InvalidDataException("Return batch outside a retirement transaction.");
-                e.Returns.Validate(e.EntityIds, allowReservedCopies: e.Phase == VirtualTransportPhase.Retired);
+                e.Returns.Validate(e.EntityIds, retired: e.Phase == VirtualTransportPhase.Retired);
                 // Return entities outside the member list must be neither released earlier nor
                 // owned elsewhere.
                 foreach (var id in e.Returns.Entities.Select(r => r.EntityId).Except(e.EntityIds))
