@@ -35,8 +35,8 @@ internal static class CompletedConstructionVisual
                     construction, out Dictionary<string, ConstructionTextureBinding> bindings);
                 Block controllerBlock = api.World.BlockAccessor.GetBlock(controller);
                 lease = new ConstructionMaterialTextures(api, controllerBlock, bindings);
-                return new LargeStructureRenderer(api, origin, controller, shapeName, rotation, shape: prepared,
-                    block: controllerBlock, textureSource: lease);
+                return new LargeStructureRenderer(api, origin, controller, shapeName, rotation, suppliedShape: prepared,
+                    suppliedTextureBlock: controllerBlock, suppliedTextures: lease);
             }
             catch (Exception ex)
             {

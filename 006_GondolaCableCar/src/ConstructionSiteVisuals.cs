@@ -68,7 +68,7 @@ internal sealed class ConstructionSiteVisuals : IDisposable {
       if (built.Elements.Length > 0) {
         built = ConstructionMaterialShape.Prepare(built, state, out Dictionary<string, ConstructionTextureBinding> bindings);
         materialTextures = new ConstructionMaterialTextures(api, source, bindings);
-        renderers.Add(new LargeStructureRenderer(api, origin, controller, "construction-built-" + state.SiteId, rotation, texture: materialTextures, shape: built, block: source, preserveTextures: false));
+        renderers.Add(new LargeStructureRenderer(api, origin, controller, "construction-built-" + state.SiteId, rotation, suppliedTextures: materialTextures, suppliedShape: built, suppliedTextureBlock: source));
       }
       // Runs before the control-stage checks below so their answers reflect the current state.
       ConstructionControlGeometry.Stage(state);
@@ -80,14 +80,14 @@ internal sealed class ConstructionSiteVisuals : IDisposable {
         controlShape = ConstructionMaterialShape.PrepareControl(controlShape, state, out Dictionary<string, ConstructionTextureBinding> controlBindings);
         ConstructionMaterialTextures controlTexture = new(api, controlSource, controlBindings);
         controlTextures.Add(controlTexture);
-        renderers.Add(new LargeStructureRenderer(api, origin, controller, "construction-control-" + state.SiteId, rotation, texture: controlTexture, shape: controlShape, block: controlSource));
+        renderers.Add(new LargeStructureRenderer(api, origin, controller, "construction-control-" + state.SiteId, rotation, suppliedTextures: controlTexture, suppliedShape: controlShape, suppliedTextureBlock: controlSource));
       }
       // Power parts are drawn unrotated (0f), because ConstructionPowerGeometry positions them
       // itself.
       if (state.Built.Any(b => b.StageCode == ConstructionControlGeometry.PowerStage(state))) {
         foreach (ConstructionPowerPart part in ConstructionPowerGeometry.Create(state, config, LoadShape)) {
           renderers.Add(new LargeStructureRenderer(api, origin, controller, "construction-power-" + state.SiteId + "-" + part.Code, 0f,
-            shape: part.Shape, block: api.World.GetBlock(new AssetLocation(GondolaCableCarModSystem.Domain, part.TextureBlock))));
+            suppliedShape: part.Shape, suppliedTextureBlock: api.World.GetBlock(new AssetLocation(GondolaCableCarModSystem.Domain, part.TextureBlock))));
         }
       }
       // Only wheel stages that already have a receipt are drawn; a broken roller is rendered in
@@ -100,11 +100,11 @@ internal sealed class ConstructionSiteVisuals : IDisposable {
         // mount part is drawn separately below once its stage is built.
         if (ConstructionTurnaroundMount.Split(state)) roller = ConstructionTurnaroundMount.Select(roller, false);
         renderers.Add(new LargeStructureRenderer(api, origin, controller, "construction-" + state.SiteId + "-" + stage.Code, rotation,
-          broken: receipt.Roller?.IsBroken == true, shape: roller, block: source));
+          brokenWheel: receipt.Roller?.IsBroken == true, suppliedShape: roller, suppliedTextureBlock: source));
       }
       if (ConstructionTurnaroundMount.Split(state) && state.Built.Any(b => b.StageCode == ConstructionTurnaroundMount.Stage(state)))
         renderers.Add(new LargeStructureRenderer(api, origin, controller, "construction-mount-" + state.SiteId, rotation,
-          shape: ConstructionTurnaroundMount.Select(LoadShape(ConstructionTurnaroundMount.Asset(state)), true), block: source));
+          suppliedShape: ConstructionTurnaroundMount.Select(LoadShape(ConstructionTurnaroundMount.Asset(state)), true), suppliedTextureBlock: source));
       // Reserved-cell markers are shown only until the site is complete. Cells are made relative
       // to the site position, and medium-deck utilities lower them by 4.
       if (state.Phase != ConstructionCompletionPhase.Complete) {
@@ -112,7 +112,7 @@ internal sealed class ConstructionSiteVisuals : IDisposable {
           ConstructionSiteGeometry.ReservedPositions(api, state, config).Select(p => new CollisionCell(p.X - state.X, p.Y - state.Y, p.Z - state.Z)),
           profile.Ceiling, ConstructionUtilityGeometry.OnMediumDeck(state) ? -4 : 0);
         Block station = api.World.GetBlock(new AssetLocation(GondolaCableCarModSystem.Domain, "station-north"));
-        renderers.Add(new LargeStructureRenderer(api, origin, controller, "construction-marker-" + state.SiteId, 0, shape: markers, block: station));
+        renderers.Add(new LargeStructureRenderer(api, origin, controller, "construction-marker-" + state.SiteId, 0, suppliedShape: markers, suppliedTextureBlock: station));
       }
       ConstructionStage? next = state.NextStage();
       if (next is not null) {

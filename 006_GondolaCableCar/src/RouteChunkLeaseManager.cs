@@ -19,7 +19,7 @@ internal sealed class RouteChunkLeaseManager(ICoreServerAPI api) : IDisposable
     internal void SetOwnerChunks(
         string owner,
         IEnumerable<ChunkColumn> desiredChunks,
-        int releaseDelayMs)
+        int releaseDelayMs = 0)
     {
         if (disposed) return;
 
@@ -57,7 +57,7 @@ internal sealed class RouteChunkLeaseManager(ICoreServerAPI api) : IDisposable
         foreach (ChunkColumn chunk in owned) Release(chunk, releaseDelayMs);
     }
 
-    internal void ReleaseOwnersWithPrefix(string prefix, int releaseDelayMs)
+    internal void ReleaseOwnersWithPrefix(string prefix, int releaseDelayMs = 0)
     {
         foreach (string owner in ownerChunks.Keys
                      .Where(key => key.StartsWith(
