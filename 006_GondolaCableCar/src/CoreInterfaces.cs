@@ -126,9 +126,7 @@ internal enum LargeAnvilAction : byte { Place, Strike, SelectRecipe, Take, Colle
 /// <summary>
 /// Byte-backed with implicit values, so position is identity. Insert new doors only at the end.
 /// </summary>
-internal enum LargeHouseDoor : byte { Left, Right, Captain, Hatch, Balcony, ForeBalcony, ForeHatch, AtticLeftFore, AtticLeftRear, AtticRightFore, AtticRightRear,
-    // The first and last attic doors under their other names.
-    UpstreamAttic = AtticLeftFore, DownstreamAtticRight = AtticRightRear }
+internal enum LargeHouseDoor : byte { Left, Right, Captain, Hatch, Balcony, ForeBalcony, ForeHatch, AtticLeftFore, AtticLeftRear, AtticRightFore, AtticRightRear }
 internal enum LargeBuildMaterial {
     Stone, Mortar, Floor, Roof, DebarkedLog, Board, WoodenLadder, IronRod, Wheel, IronPlate, WoodenFence, RoofPlanks,
     EngineeredMetalFitting, EngineeredRoofing, IronFence, WrittenSteelProfile

@@ -572,9 +572,9 @@ public sealed partial class EntityLargeGondolaCabin : Entity
             LargeHouseCell cell = reply.Cell;
             // Each screen receives a callback that reports validity only while the client position
             // stays within 0.25 of the server position.
-            ILargeInventoryClientSession view = opened.Kind is LargeHouseModuleKind.Quern or LargeHouseModuleKind.CableExtruder ? new LargeQuernClientSession(client, opened, static key => Lang.GetIfExists(key), send => SendWorkshop(send), SendClose, () => LargeWorldCoordinates.Cell(cell, Pos), () => client.World.Player.Entity.Pos.DistanceTo(client.World.Player.Entity.ServerPos) < .25)
-                    : opened.Kind == LargeHouseModuleKind.Container ? new LargeContainerClientSession(client, opened, static key => Lang.GetIfExists(key), send => SendWorkshop(send), SendClose, () => LargeWorldCoordinates.Cell(cell, Pos), () => client.World.Player.Entity.Pos.DistanceTo(client.World.Player.Entity.ServerPos) < .25)
-                    : new LargeFirepitClientSession(client, opened, Lang.Get("block-firepit-cold"), static key => Lang.GetIfExists(key), send => SendWorkshop(send), SendClose, () => LargeWorldCoordinates.Cell(cell, Pos), () => client.World.Player.Entity.Pos.DistanceTo(client.World.Player.Entity.ServerPos) < .25);
+            ILargeInventoryClientSession view = opened.Kind is LargeHouseModuleKind.Quern or LargeHouseModuleKind.CableExtruder ? new LargeQuernClientSession(client, opened, key => (client.World.Player.InventoryManager.GetInventory(key) as InventoryBasePlayer)?.Count, send => SendWorkshop(send), SendClose, () => LargeWorldCoordinates.Cell(cell, Pos), () => client.World.Player.Entity.Pos.DistanceTo(client.World.Player.Entity.ServerPos) < .25)
+                    : opened.Kind == LargeHouseModuleKind.Container ? new LargeContainerClientSession(client, opened, key => (client.World.Player.InventoryManager.GetInventory(key) as InventoryBasePlayer)?.Count, send => SendWorkshop(send), SendClose, () => LargeWorldCoordinates.Cell(cell, Pos), () => client.World.Player.Entity.Pos.DistanceTo(client.World.Player.Entity.ServerPos) < .25)
+                    : new LargeFirepitClientSession(client, opened, Lang.Get("block-firepit-cold"), key => (client.World.Player.InventoryManager.GetInventory(key) as InventoryBasePlayer)?.Count, send => SendWorkshop(send), SendClose, () => LargeWorldCoordinates.Cell(cell, Pos), () => client.World.Player.Entity.Pos.DistanceTo(client.World.Player.Entity.ServerPos) < .25);
             clientWorkplaces.Add(opened.Module, view);
             // A screen that fails to open is disposed and removed, so a later request can retry.
             if (!view.TryOpen())
@@ -587,6 +587,11 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         }
 
         base.OnReceivedServerPacket(packetid, data);
+    }
+
+    private void SendWorkshop(LargeWorkshopClientCommand command)
+    {
+        if (Api is ICoreClientAPI client) client.Network.SendEntityPacket(EntityId, 7601, LargeWorkshopWire.EncodeCommand(command));
     }
 
     private void SendClose(LargeWorkshopClientAddress address)

@@ -55,7 +55,7 @@ internal sealed class LargeCabinDoorAnimation
     };
 
     internal static LargeCabinModelPart AtticPart(LargeHouseDoor door, int leaf) =>
-        (LargeCabinModelPart)(14 + ((byte)door - (byte)LargeHouseDoor.UpstreamAttic) * 2 + leaf);
+        (LargeCabinModelPart)(14 + ((byte)door - (byte)LargeHouseDoor.AtticLeftFore) * 2 + leaf);
 
     internal static float[] LocalMatrix(Matrixf matrix, LargeCabinModelPart part, float openness)
     {

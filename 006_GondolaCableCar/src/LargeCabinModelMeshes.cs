@@ -116,12 +116,12 @@ internal sealed class LargeCabinModelMeshes : IDisposable
             // Each attic door has two leaves, and its element index is its offset from
             // UpstreamAttic times two plus the leaf, e.g. the second door's right leaf is element
             // 3.
-            for (var door = (byte)LargeHouseDoor.UpstreamAttic; door <= (byte)LargeHouseDoor.DownstreamAtticRight; door++)
+            for (var door = (byte)LargeHouseDoor.AtticLeftFore; door <= (byte)LargeHouseDoor.AtticRightRear; door++)
                 for (var leaf = 0; leaf < 2; leaf++)
                     AddDoorLeaf(
                         LargeCabinDoorAnimation.AtticPart((LargeHouseDoor)door, leaf),
                         atticDoorShape,
-                        ((byte)door - (byte)LargeHouseDoor.UpstreamAttic) * 2 + leaf);
+                        ((byte)door - (byte)LargeHouseDoor.AtticLeftFore) * 2 + leaf);
             return value;
 
             Shape LoadOne(string name)

@@ -45,6 +45,10 @@ internal static partial class LargeHouseDoorGeometry
     internal static Cuboidd Box(LargeHouseDoor door, LargeHouseCollision.Doors state) =>
         Handles(door, state)[0];
 
+    /// <summary>The handle boxes of a door (one per leaf) in the given open state.</summary>
+    internal static Cuboidd[] Handles(LargeHouseDoor door, LargeHouseCollision.Doors state) =>
+        boxes[(byte)door][(state.Mask & (1 << (byte)door)) != 0 ? 1 : 0];
+
     private static Cuboidd[][][] Build()
     {
         Cuboidd[][][] boxes = new Cuboidd[All.Count][][];

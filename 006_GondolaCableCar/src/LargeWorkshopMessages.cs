@@ -23,6 +23,7 @@ internal interface ILargeInventoryClientSession : IDisposable
 {
     LargeWorkshopClientAddress Address { get; }
     bool Closed { get; }
+    bool TryOpen();
     bool ApplyInventory(LargeWorkshopInventorySnapshot snapshot);
     bool ApplyProgress(LargeWorkshopClientAddress address, long revision, TreeAttribute values);
 }

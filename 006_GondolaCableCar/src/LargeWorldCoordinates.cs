@@ -16,6 +16,14 @@ namespace GondolaCableCar
 
         internal static Vec3d Internal(BlockPos block) { return block.ToVec3d(); }
 
+        /// <summary>The internal position half a block above the floor of a house cell, turned with the cabin.</summary>
+        internal static Vec3d Cell(LargeHouseCell cell, EntityPos cabin)
+        {
+            double floor = LargeHouseWallFixtures.Floor(cell), z = LargeHouseWallFixtures.Z(cell), x = LargeHouseLayout.X(cell);
+            double cos = System.Math.Cos(cabin.Yaw), sin = System.Math.Sin(cabin.Yaw);
+            return new Vec3d(cabin.X + x * cos - z * sin, cabin.InternalY + floor + 0.5, cabin.Z + x * sin + z * cos);
+        }
+
         /// <summary>
         /// Floor rather than truncation keeps negative X and Z on the correct block; -0.5 gives -1,
         /// not 0.
