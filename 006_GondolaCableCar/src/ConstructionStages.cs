@@ -16,6 +16,8 @@ namespace GondolaCableCar {
         internal string? RollerCode { get; }
         internal bool IsPrepaid => Ingredients.Count == 0;
 
+        internal ConstructionStage(string code, ConstructionMaterial main, params ConstructionIngredient[] ingredients)
+            : this(code, main, (IEnumerable<ConstructionIngredient>)ingredients, null) { }
         internal ConstructionStage(string code, ConstructionMaterial main, IEnumerable<ConstructionIngredient> ingredients, string? rollerCode = null) {
             Code = code;
             MainMaterial = main;

@@ -205,7 +205,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         var dialogs = LargeAnvilRecipes.Choices(client, client.World.Player, snapshot);
         if (dialogs.Length == 0) return;
         var view = clientAnvil;
-        int revision = view.Revision;
+        long revision = view.Revision;
         if (clientAnvil is not { } currentView || !ReferenceEquals(currentView, view) || currentView.Revision != revision) return;
         // The recipe callback and the open check both re-verify that the same view object is still
         // current at the captured revision. This makes a selection after a newer snapshot arrives

@@ -49,7 +49,7 @@ public sealed class EntitySmallGondolaCabin : Entity, ISeatInstSupplier, IMounta
         // Only the longitudinal sway component feeds pitch. Roll comes from the path bank below.
         var (longitudinal, _) = circuit is null
             ? (0, 0) : SmallCabinSway.At(circuit, hours, speed);
-        double direction = circuit is null ? 0
+        int direction = circuit is null ? 0
             : GondolaCableCarModSystem.For(Api)!.ClientSmallCircuits.VisualDirection(circuit);
         double rawPitch = circuit is null ? 0
             : CabinAngleFollower.LocalPitch(longitudinal, direction);

@@ -484,6 +484,24 @@ internal static partial class GondolaAttachmentGeometry
     /// Zeroed arrays and six empty faces give an invisible pivot node, which Bounds and Accumulate
     /// skip while still applying its transform.
     /// </summary>
+    /// <summary>
+    /// A group holding the children under an item's model transform: moved by the translation,
+    /// turned about the origin and scaled, all in shape units (1/16 block).
+    /// </summary>
+    private static ShapeElement ApplyModelTransform(string name, ShapeElement[] children, ModelTransform? transform)
+    {
+        var group = Group(name, children);
+        if (transform is null) return group;
+        transform.EnsureDefaultValues();
+        Vec3f t = transform.Translation, r = transform.Rotation, o = transform.Origin, s = transform.ScaleXYZ;
+        group.From = new double[] { t.X * 16, t.Y * 16, t.Z * 16 };
+        group.To = (double[])group.From.Clone();
+        group.RotationOrigin = new double[] { o.X * 16, o.Y * 16, o.Z * 16 };
+        group.RotationX = r.X; group.RotationY = r.Y; group.RotationZ = r.Z;
+        group.ScaleX = s.X; group.ScaleY = s.Y; group.ScaleZ = s.Z;
+        return group;
+    }
+
     private static ShapeElement Group(string name, ShapeElement[] children) => new()
     {
         Name = name, From = new double[3], To = new double[3],

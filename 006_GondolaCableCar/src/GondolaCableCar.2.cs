@@ -153,7 +153,7 @@ internal static class LargeCabinSelection
                 // One intersection test object is created lazily and reused across cabins.
                 hit ??= new(null);
                 int index = 0;
-                if (!cabin.IntersectsRay(ray, hit, ref intersection, ref index) ||
+                if (!cabin.IntersectsRay(ray, hit, out intersection, ref index) ||
                     intersection > length + 1e-7) continue;
                 double distance = ray.origin.SquareDistanceTo(hit.hitPosition);
                 // A cabin must beat the best distance by more than 1e-9 to win, so ties keep the

@@ -457,7 +457,7 @@ internal sealed class CabinAngleFollower
     /// Medium cabins use the opposite pitch sign from small ones, and orientation flips it again
     /// for cabins facing the other way along the rope.
     /// </summary>
-    internal static double LocalPitch(double ropeAngle, int orientation, bool medium)
+    internal static double LocalPitch(double ropeAngle, int orientation, bool medium = false)
         => ropeAngle * orientation * (medium ? -1 : 1);
 
     /// <summary>Low-pass timestep follower. Both reported angle and rate are continuous across a step.</summary>
@@ -501,7 +501,7 @@ internal sealed class CabinAngleFollower
     }
 
     internal static double Bank(
-        SmallCircuitPath? path, double distance, double speed, bool medium)
+        SmallCircuitPath? path, double distance, double speed, bool medium = false)
     {
         // A missing path or a non-finite input means no bank, so NaN never reaches the cabin.
         if (path == null || !double.IsFinite(distance) || !double.IsFinite(speed)) return 0;

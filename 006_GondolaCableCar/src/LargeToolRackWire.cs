@@ -8,7 +8,7 @@ internal readonly record struct LargeToolRackRequest(
     Guid Module,
     long Layout,
     long Revision,
-    int Slot);
+    int Slot = 0);
 
 /// <summary>
 /// Exactly 50 bytes: version; cabin identity; module identity; layout and
