@@ -37,7 +37,7 @@ sealed class ConstructionSiteRegistry
             ? ProtoBuf.Serializer.DeepClone(site)
             : null;
     internal ConstructionSiteState[] Snapshot() =>
-        sites.Values.Select(ProtoBuf.Serializer.DeepClone).ToArray();
+        sites.Values.Select(s => ProtoBuf.Serializer.DeepClone(s)).ToArray();
     internal bool HasReturn(string id) =>
         sites.TryGetValue(id, out ConstructionSiteState? site) && site.Refund != null;
 

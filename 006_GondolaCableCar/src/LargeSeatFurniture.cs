@@ -39,7 +39,7 @@ internal static class LargeSeatFurniture
     internal static CollectibleObject Resolve(ICoreAPI api, string code) =>
         code is not null && ValidCode(code) &&
         (code.StartsWith("game:", StringComparison.Ordinal)
-            ? api.World.GetBlock(new AssetLocation(code)) : api.World.GetItem(new AssetLocation(code))) is { } collectible &&
+            ? (CollectibleObject)api.World.GetBlock(new AssetLocation(code)) : api.World.GetItem(new AssetLocation(code))) is { } collectible &&
         IsSeat(new ItemStack(collectible, 1)) ? collectible : null;
 
     internal static TreeAttribute Descriptor(string code)

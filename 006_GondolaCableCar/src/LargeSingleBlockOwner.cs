@@ -71,7 +71,7 @@ internal sealed class LargeSingleBlockOwner
         OperationId.Length <= 256 &&
         LargeSingleConstructionAssembly.TryKind(Profile, out var kind) &&
         Heading is >= 0 and <= 7 &&
-        PlanRevision is >= 0 and <=
+        PlanRevision >= 0 && PlanRevision <=
             LargeSingleConstructionAssembly.Profiles[kind].PlanRevision &&
         (LargeSingleStructureDesign.For(kind).HeadingCount == 8 ||
          Heading % 2 == 0) &&

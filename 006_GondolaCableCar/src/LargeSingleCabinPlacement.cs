@@ -102,7 +102,7 @@ namespace GondolaCableCar
             if (route.Cabin.Exists || route.Cabin.EntityId != 0)
             { player.SendIngameError("large-cabin", "This Huge route already has its gondola."); return; }
             if (!LargeSingleTopology.TryPath(route, config, out OrderedRoutePath? path,
-                out LargeSinglePathFailure? _, out string pathError, true, station.Id))
+                out LargeSinglePathFailure _, out string pathError, true, station.Id))
             { player.SendIngameError("large-cabin", pathError); return; }
             int index = path!.OrderedNodes.FindIndex(n => n.NodeId == station.Id);
             if (index < 0)
@@ -206,7 +206,7 @@ namespace GondolaCableCar
                     After = after,
                     Creative = player.WorldData.CurrentGameMode == EnumGameMode.Creative,
                     TransportGeneration = travel.ReserveInsertionGeneration(),
-                    NewCabin = VirtualCabinSnapshotCodec.CaptureEntity(cabin)
+                    NewCabin = VirtualCabinSnapshotCodec.CaptureEntity(cabin, "", api.World.ClassRegistry.GetEntityClassName(cabin.GetType()))
                 };
                 // Creative players pay nothing. Removed is set before TakeOut so that a failed
                 // withdrawal still restores the kit.

@@ -94,7 +94,7 @@ sealed class LargeSingleWorld : IDisposable
             // A detach is prepared and finished on a throwaway ledger. The recovery plan then
             // checks that the exported snapshot could be restored dormant before any travel
             // begins. A failure throws into the catch below, with the house untouched.
-            var snapshot = VirtualCabinSnapshotCodec.Capture(house, Guid.NewGuid().ToString("N"));
+            var snapshot = VirtualCabinSnapshotCodec.Capture(house, Guid.NewGuid().ToString("N"), 1);
             var ledger = new VirtualTransportLedger();
             var detach = ledger.PrepareDetach(snapshot, _ => { });
             ledger.FinishDetach(detach, _ => { });

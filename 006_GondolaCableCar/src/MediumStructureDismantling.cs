@@ -525,7 +525,8 @@ internal sealed class MediumStructureDismantling : IDisposable
             }
             // Dematerialisation must not lose the last recoverable cabin if a
             // transient entry disappeared without a saved journal confirmation.
-            if (!travel.PrepareDormantMediumFleet(latest))
+            if (!MediumCircuitTopology.TryBuild(latest, out SmallCircuitPath? latestPath, out _, config) || latestPath == null ||
+                !travel.PrepareDormantMediumFleet(latest, latestPath))
             {
                 return;
             }
