@@ -317,6 +317,20 @@ internal sealed class GondolaRouteManager : IDisposable
 
     internal void BroadcastCabinVisualState(RouteRecord route) => network.BroadcastCabinState(route);
 
+    /// <summary>
+    /// A structure of a route whose cabin travels virtually (held by the transport session) is not
+    /// broken now; the player is told to wait until the cabin is back. True when the break was
+    /// deferred.
+    /// </summary>
+    internal bool DeferVirtualStructureBreak(BlockEntityCableNode node, IPlayer? player, float dropQuantityMultiplier)
+    {
+        RouteRecord? route = GetRouteForNode(node.RouteId, node.NodeId);
+        if (route is null || !route.Cabin.Exists || virtualTravel is not VirtualTransportServerSession session ||
+            !session.HasSavedCabin(route.Cabin.EntityId)) return false;
+        GondolaUtil.Notify(player, "The cabin of this route is travelling through unloaded land; remove the structure once it is back.");
+        return true;
+    }
+
     internal void UseVirtualTravel(IVirtualTransportTravel travel)
     {
         virtualTravel = travel;

@@ -31,8 +31,8 @@ internal sealed class LargeFurnitureSeat(EntityLargeGondolaCabin cabin, LargeHou
     /// <summary>
     /// Seat height above the floor is computed once from the cabin position at construction.
     /// </summary>
-    private readonly double height = LargeHouseWallFixtures.Seat(
-        cabin.Api, placement.ModuleId, cabin.Pos.XYZ).Y;
+    private readonly double height = LargeSeatFurniture.Resolve(cabin.Api, placement.ItemCode ?? placement.BlockCode) is { } seat
+        ? LargeSeatFurniture.Height(seat) : 10d / 16d;
     private AngleConstraint? previousBody;
     private AngleConstraint? previousHead;
 

@@ -185,7 +185,7 @@ internal static class LargeStructureCollision
     }
 
     internal static Dictionary<CollisionCell, Cuboidf[]> BuildShapeCollisionMap(ShapeElement[]? elements,
-        int quarterTurns, float modelYawDegrees = 0f)
+        int quarterTurns = 0, float modelYawDegrees = 0f)
     {
         Dictionary<CollisionCell, List<Cuboidf>> output = new();
         Dictionary<CollisionCell, List<Cuboidf>> holes = new();

@@ -141,7 +141,7 @@ namespace GondolaCableCar
                         if (Module.Kind == LargeHouseModuleKind.ToolMold) { x1 = 16 - cube.X2; x2 = 16 - cube.X1; z1 = 16 - cube.Z2; z2 = 16 - cube.Z1; }
                         // Lateral offsets are in blocks and shape coordinates in sixteenths, hence
                         // the factor 16.
-                        Shape fluid = MetalSurface(metal.Collectible.LastCodePart(), new[] { x1 + lateral * 16, y, z1 }, new[] { x2 + lateral * 16, y + 0.025, z2 }, new[] { cube.X1, cube.Z1, cube.X2, cube.Z2 });
+                        Shape fluid = MetalSurface(metal.Collectible.LastCodePart(), new double[] { x1 + lateral * 16, y, z1 }, new[] { x2 + lateral * 16, y + 0.025, z2 }, new[] { cube.X1, cube.Z1, cube.X2, cube.Z2 });
                         api.Tesselator.TesselateShape("Large native mold metal", fluid, out MeshData fluidMesh, new ShapeTextureSource(api, fluid, "gondolacablecar:large-mold-metal")); Contents.Add(Upload(fluidMesh)); ContentSlots.Add(item);
                     }
                 }

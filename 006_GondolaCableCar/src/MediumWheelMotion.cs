@@ -36,7 +36,7 @@ internal sealed class MediumWheelMotion
         return new(x, (float)MediumLoopGeometry.CableHeight(structure.Kind) - (6f / 16), station ? (index % 3 - 1) * distance : 0);
     }
 
-    internal static int Direction(SmallCircuitPath path, MediumLoopStructureRecord structure, int index)
+    internal static int Direction(SmallCircuitPath path, MediumLoopStructureRecord structure, int index = 0)
     {
         if (MediumLoopGeometry.IsTurnaround(structure.Kind))
         {

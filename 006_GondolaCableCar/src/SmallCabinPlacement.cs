@@ -220,6 +220,107 @@ internal sealed partial class SmallCabinPlacement : IDisposable
     /// Completes a lift or a redistribution; virtual fleets hand off to their own paths, loaded
     /// fleets are edited here directly.
     /// </summary>
+    /// <summary>
+    /// Inserts the kit's cabin: every cabin moves to its new offset, the new cabin is spawned at its
+    /// own with the kit's saved materials, and the circuit is committed against the revision read
+    /// when the job began. Until the commit, every step is undone; the kit is taken last (never in
+    /// Creative).
+    /// </summary>
+    private void Complete(Pending job, SmallCircuitRecord current)
+    {
+        List<(EntitySmallGondolaCabin Cabin, EntityPos Position)> old = [];
+        foreach (SmallCabinRecord record in current.Cabins)
+        {
+            if (api.World.GetEntityById(record.EntityId) is not EntitySmallGondolaCabin cabin || !cabin.Alive ||
+                cabin.CabinId != record.CabinId || cabin.CircuitId != current.CircuitId ||
+                cabin.Pos.Dimension != job.Dimension || Occupied(cabin))
+            {
+                Reject(job, "All cabins must be loaded and free of players before a cabin is added."); return;
+            }
+            old.Add((cabin, cabin.Pos.Copy()));
+        }
+        foreach (double offset in job.Layout.Offsets.Values)
+        {
+            Vec3d position = SmallFleetMotion.Pose(job.Path, current.Progress + offset).Position;
+            if (!api.World.Claims.TryAccess(job.Player,
+                new BlockPos((int)Math.Floor(position.X), (int)Math.Floor(position.Y),
+                    (int)Math.Floor(position.Z), job.Dimension), EnumBlockAccessFlags.BuildOrBreak))
+            { Reject(job, "A cabin destination is outside your build permissions."); return; }
+        }
+        ItemStack? expected = job.Slot.Itemstack;
+        bool creative = job.Player.WorldData.CurrentGameMode == EnumGameMode.Creative;
+        if (job.AssemblyItem is null || expected is null || expected.Collectible is not ItemSmallCabinKit ||
+            !CabinBuildCodec.Same(expected.Attributes, job.AssemblyItem.Attributes))
+        { Reject(job, "The cabin kit changed before the cabin was added."); return; }
+        EntityProperties type = api.World.GetEntityType(new AssetLocation("gondolacablecar", SmallCabinLayout.EntityCodeFor(job.Variant)));
+        if (type is null) { Reject(job, "The small cabin is unavailable."); return; }
+
+        EntitySmallGondolaCabin? added = null;
+        bool committed = false, withdrawn = false;
+        try
+        {
+            added = api.World.ClassRegistry.CreateEntity(type) as EntitySmallGondolaCabin
+                ?? throw new InvalidOperationException("Unexpected small cabin class.");
+            added.CircuitId = current.CircuitId;
+            added.CabinId = job.NewId;
+            CabinBuildCodec.Copy(job.AssemblyItem.Attributes, added.WatchedAttributes, SmallCabinLayout.ItemCodeFor(job.Variant));
+            (Vec3d pose, float yaw) = SmallFleetMotion.Pose(job.Path, current.Progress + job.Layout.Offsets[job.NewId]);
+            added.Pos.SetPos(pose); added.Pos.Yaw = yaw; added.Pos.Dimension = job.Dimension;
+            added.ServerPos.SetFrom(added.Pos);
+            api.World.SpawnEntity(added);
+            if (added.EntityId <= 0 || !added.Alive) throw new InvalidOperationException("The small cabin could not be spawned.");
+
+            SmallCircuitRecord next = SerializerUtil.Deserialize<SmallCircuitRecord>(SerializerUtil.Serialize(current))!;
+            next.Revision++;
+            next.NeedsRedistribution = false;
+            next.Cabins.Add(new SmallCabinRecord
+            {
+                CabinId = job.NewId, EntityId = added.EntityId, Variant = job.Variant,
+                AdditionSequence = current.Cabins.Select(c => c.AdditionSequence).DefaultIfEmpty().Max() + 1
+            });
+            foreach (SmallCabinRecord record in next.Cabins)
+            {
+                record.Offset = job.Layout.Offsets[record.CabinId];
+                double wrappedDistance = SmallCircuitRules.Wrap(next.Progress + record.Offset, job.Path.Length);
+                SmallOrderedSegment placed = job.Path.At(wrappedDistance);
+                record.SegmentId = placed.Segment.Id;
+                record.SegmentDistance = placed.Reversed
+                    ? placed.Segment.Length - (wrappedDistance - placed.Start)
+                    : wrappedDistance - placed.Start;
+            }
+            foreach ((EntitySmallGondolaCabin cabin, EntityPos _) in old)
+            {
+                (Vec3d target, float targetYaw) = SmallFleetMotion.Pose(job.Path, current.Progress + job.Layout.Offsets[cabin.CabinId]);
+                Move(cabin, target, targetYaw);
+            }
+            if (!creative)
+            {
+                withdrawn = true;
+                if (job.Slot.TakeOut(1)?.StackSize != 1) throw new InvalidOperationException("Cabin kit withdrawal failed.");
+            }
+            if (!store.TryCommit(next, job.Revision))
+                throw new InvalidOperationException("Fleet changed during insertion.");
+            committed = true;
+            GondolaCableCarModSystem.For(api)?.SmallRuntime?.Register(added);
+        }
+        finally
+        {
+            List<Exception> errors = [];
+            void Attempt(Action action) { try { action(); } catch (Exception e) { errors.Add(e); } }
+            if (!committed)
+            {
+                if (withdrawn) Attempt(() => job.Slot.Itemstack = expected);
+                if (added is { EntityId: > 0 }) Attempt(() => added.Die(EnumDespawnReason.Removed));
+                foreach ((EntitySmallGondolaCabin Cabin, EntityPos Position) original in old)
+                    Attempt(() => Move(original.Cabin, original.Position.XYZ, original.Position.Yaw));
+            }
+            if (withdrawn) Attempt(() => job.Slot.MarkDirty());
+            Attempt(() => Cancel(job.Circuit));
+            if (errors.Count > 0)
+                throw new AggregateException("Small cabin insertion cleanup failed.", errors);
+        }
+    }
+
     private void CompleteLift(Pending job, SmallCircuitRecord current)
     {
         if (job.Maintenance != null && job.RepairDirection != 0)

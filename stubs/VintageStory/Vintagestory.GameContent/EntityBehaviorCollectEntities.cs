@@ -19,5 +19,14 @@ namespace Vintagestory.GameContent
     {
         public EntityBehaviorCollectEntities(Entity entity) : base(entity) { }
         public override string PropertyName() => "collectitems";
+        /// <summary>Picks up a found item entity into the entity's inventory; true when anything was taken.</summary>
+        public virtual bool OnFoundCollectible(Entity foundEntity)
+        {
+            if (foundEntity is not EntityItem item || item.Itemstack == null || entity is not EntityAgent agent) return false;
+            int before = item.Itemstack.StackSize;
+            if (!agent.TryGiveItemStack(item.Itemstack) && item.Itemstack.StackSize == before) return false;
+            if (item.Itemstack.StackSize <= 0) item.Die(EnumDespawnReason.PickedUp);
+            return true;
+        }
     }
 }
