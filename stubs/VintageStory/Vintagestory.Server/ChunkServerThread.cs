@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Server.ChunkServerThread: the server's chunk loading thread.
+// Stand-in of the game's type Vintagestory.Server.ChunkServerThread: the server's chunk thread: its database, save system and unload system.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,9 @@ namespace Vintagestory.Server
 {
     public class ChunkServerThread
     {
+        internal readonly Vintagestory.Common.GameDatabase gameDatabase = new Vintagestory.Common.GameDatabase();
+        internal readonly ServerSystemLoadAndSaveGame loadsavegame = new ServerSystemLoadAndSaveGame();
+        internal readonly ServerSystemUnloadChunks unloadChunks;
+        public ChunkServerThread() { unloadChunks = new ServerSystemUnloadChunks(this); }
     }
 }

@@ -16,6 +16,9 @@ namespace Vintagestory.Server
 {
     public class ServerMain : Vintagestory.Common.GameWorld, IServerWorldAccessor
     {
+        internal readonly ChunkServerThread chunkThread = new ChunkServerThread();
+        internal readonly Vintagestory.Common.FastRWLock loadedChunksLock = new Vintagestory.Common.FastRWLock();
+        internal Dictionary<long, ServerChunk> loadedChunks => WorldMap.LoadedChunks;
         public List<System.Threading.Thread> Serverthreads = new List<System.Threading.Thread>();
         public Dictionary<string, string> RemappedEntities { get; } = new Dictionary<string, string>();
         /// <summary>Adds the entity to the chunk at the index and to the world's loaded entities.</summary>
