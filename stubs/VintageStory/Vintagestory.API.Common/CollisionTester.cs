@@ -22,5 +22,11 @@ namespace Vintagestory.API.Common
         {
             newPosition.Set(entityPos.X + entityPos.Motion.X * dtFactor, entityPos.Y + entityPos.Motion.Y * dtFactor, entityPos.Z + entityPos.Motion.Z * dtFactor);
         }
+        /// <summary>Whether the box (relative to pos) overlaps a solid block; the stand-in world has no collision boxes, so never.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public bool IsColliding(IBlockAccessor blockAccessor, Cuboidf entityBoxRel, Vec3d pos, bool alsoCheckTouch = true)
+        {
+            return false;
+        }
     }
 }

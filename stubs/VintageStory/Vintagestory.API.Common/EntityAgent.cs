@@ -29,6 +29,13 @@ namespace Vintagestory.API.Common
             if (GearInventory != null) foreach (var slot in GearInventory) if (!handler(slot)) return;
         }
         public virtual bool TryGiveItemStack(ItemStack itemstack) => false;
+        // Declared overrides (as in the game) so EntityAgent's own tick, interaction and damage can be patched.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void OnGameTick(float dt) { base.OnGameTick(dt); }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode) { base.OnInteract(byEntity, itemslot, hitPosition, mode); }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override bool ReceiveDamage(DamageSource damageSource, float damage) => base.ReceiveDamage(damageSource, damage);
         public float BodyYaw;
         public float BodyYawServer;
         public IMountableSeat MountedOn { get; protected set; }

@@ -17,5 +17,11 @@ namespace Vintagestory.GameContent
 {
     public class BlockLiquidContainerBase : Block
     {
+        /// <summary>Declared override so the held interaction can be patched on this type (the game's container pours/picks up here).</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
+        {
+            base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
+        }
     }
 }

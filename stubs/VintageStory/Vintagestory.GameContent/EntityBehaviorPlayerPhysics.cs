@@ -19,5 +19,14 @@ namespace Vintagestory.GameContent
     {
         public EntityBehaviorPlayerPhysics(Entity entity) : base(entity) { }
         public override string PropertyName() => "entityplayerphysics";
+        public readonly CollisionTester collisionTester = new CollisionTester();
+        /// <summary>One physics step for the player: moves pos by its motion through terrain collision.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void SimPhysics(float dt, EntityPos pos)
+        {
+            var next = new Vec3d();
+            collisionTester.ApplyTerrainCollision(entity, pos, dt * 60f, ref next);
+            pos.SetPos(next);
+        }
     }
 }

@@ -20,5 +20,17 @@ namespace Vintagestory.GameContent
         public string Text;
         public string SurfaceName;
         public EntityBehaviorWritingSurface(Entity entity) : base(entity) { }
+        /// <summary>Texture of the written text, made during tesselation on the client (one seven-argument GenTextTexture call, as in the game).</summary>
+        public LoadedTexture TextTexture;
+        public int TextureWidth = 128, TextureHeight = 64;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void OnTesselation(ref Shape entityShape, string shapePathForLogging, ref bool shapeIsCloned, ref string[] willDeleteElements)
+        {
+            if (entity.Api is not ICoreClientAPI capi || string.IsNullOrEmpty(Text)) return;
+            var font = CairoFont.WhiteSmallText();
+            var background = new TextBackground();
+            TextTexture?.Dispose();
+            TextTexture = capi.Gui.TextTexture.GenTextTexture(Text, font, TextureWidth, TextureHeight, background, EnumTextOrientation.Center, false);
+        }
     }
 }

@@ -16,6 +16,8 @@ namespace Vintagestory.Server
 {
     public class ServerMain : Vintagestory.Common.GameWorld, IServerWorldAccessor
     {
+        /// <summary>2D indices of chunk columns the server keeps loaded regardless of players.</summary>
+        internal readonly HashSet<long> forceLoadedChunkColumns = new HashSet<long>();
         internal readonly ChunkServerThread chunkThread = new ChunkServerThread();
         internal readonly Vintagestory.Common.FastRWLock loadedChunksLock = new Vintagestory.Common.FastRWLock();
         internal Dictionary<long, ServerChunk> loadedChunks => WorldMap.LoadedChunks;

@@ -23,5 +23,52 @@ namespace Vintagestory.Server
         public ServerSystemUnloadChunks(ChunkServerThread chunkthread) { this.chunkthread = chunkthread; }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void OnSeparateThreadTick() { lock (dirtyChunksLock) dirtyUnloadedChunks.Clear(); }
+
+        // Each of the three unload steps checks the server's force-loaded column set exactly once
+        // (ldfld forceLoadedChunkColumns + HashSet<long>.Contains), as the game's methods do.
+
+        /// <summary>Column indices (2D) from the given ones that are not force-loaded.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual List<long> FindUnloadableChunkColumnCandidates(ServerMain server, IEnumerable<long> columnIndices)
+        {
+            var result = new List<long>();
+            foreach (long index in columnIndices)
+            {
+                if (!server.forceLoadedChunkColumns.Contains(index)) result.Add(index);
+            }
+            return result;
+        }
+
+        /// <summary>Unloads every loaded chunk of the candidate columns that are not force-loaded; returns the number of chunks unloaded.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual int UnloadChunkColumns(ServerMain server, List<long> candidates)
+        {
+            int unloaded = 0;
+            var map = server.WorldMap;
+            foreach (long column in candidates)
+            {
+                if (server.forceLoadedChunkColumns.Contains(column)) continue;
+                foreach (long index3d in map.LoadedChunks.Keys.ToList())
+                {
+                    var pos = map.ChunkPosFromChunkIndex3D(index3d);
+                    if (map.MapChunkIndex2D(pos.X, pos.Z) != column) continue;
+                    map.LoadedChunks.Remove(index3d);
+                    unloaded++;
+                }
+            }
+            return unloaded;
+        }
+
+        /// <summary>Drops generating columns that are not force-loaded from the list; returns how many were dropped.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual int UnloadGeneratingChunkColumns(ServerMain server, List<long> generatingColumns)
+        {
+            int before = generatingColumns.Count;
+            for (int i = generatingColumns.Count - 1; i >= 0; i--)
+            {
+                if (!server.forceLoadedChunkColumns.Contains(generatingColumns[i])) generatingColumns.RemoveAt(i);
+            }
+            return before - generatingColumns.Count;
+        }
     }
 }
