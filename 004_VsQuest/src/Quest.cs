@@ -31,6 +31,9 @@ namespace VsQuest
         public List<ActionWithArgs> onAcceptedActions { get; set; } = new();
 
         public bool HasStages => stages != null && stages.Count > 0;
+
+        /// <summary>The action objectives in force at that stage (the root list when there are no stages).</summary>
+        public List<ActionWithArgs> GetActionObjectives(int stageIndex) => ActiveQuest.CurrentObjectives(this, stageIndex).actionObjectives;
     }
 
     /// <summary>One action call: the registered action id and its arguments.</summary>
@@ -38,6 +41,10 @@ namespace VsQuest
     {
         public string id { get; set; }
         public string[] args { get; set; } = new string[0];
+        /// <summary>Names an action objective within its stage (objectives that fire their own completion).</summary>
+        public string objectiveId { get; set; }
+        /// <summary>';'-separated action string run once when the objective completes (ActionStringExecutor).</summary>
+        public string onCompleteActions { get; set; }
     }
 
     /// <summary>A reputation a player must hold to be offered the quest.</summary>

@@ -23,7 +23,7 @@ namespace VsQuest
     /// accept / complete messages from the client, counts kill / block objectives from the game's
     /// events, runs accept, stage and reward actions, and holds the /avq command root.
     /// </summary>
-    public class QuestSystem : ModSystem
+    public partial class QuestSystem : ModSystem
     {
         private const string SaveKeyPrefix = "brinevan:activequests:";
         private const string PlaytimeSaveKey = "brinevan:playtime";
@@ -55,6 +55,21 @@ namespace VsQuest
             this.api = api;
             questApi = new VsQuestApi(this, api);
             api.RegisterEntityBehaviorClass("questgiver", typeof(EntityBehaviorQuestGiver));
+            ApplyHarmonyPatches(api);
+        }
+
+        public const string HarmonyId = "brinevan.vsquest";
+        private static readonly object harmonyLock = new object();
+
+        /// <summary>The framework's patch classes, applied once per process (server and client share it).</summary>
+        private static void ApplyHarmonyPatches(ICoreAPI api)
+        {
+            lock (harmonyLock)
+            {
+                if (HarmonyLib.Harmony.HasAnyPatches(HarmonyId)) return;
+                try { new HarmonyLib.Harmony(HarmonyId).PatchAll(typeof(QuestSystem).Assembly); }
+                catch (Exception ex) { api.Logger.Error("[vsquest] Harmony patches failed: {0}", ex); }
+            }
         }
 
         public override void StartClientSide(ICoreClientAPI capi)
@@ -77,6 +92,7 @@ namespace VsQuest
 
             ChatCommands = new QuestChatCommandRegistry(sapi, this);
             ChatCommands.Register();
+            StartDbSync(sapi);
 
             sapi.Event.SaveGameLoaded += LoadPlaytime;
             sapi.Event.GameWorldSave += SaveAll;
@@ -85,8 +101,16 @@ namespace VsQuest
             sapi.Event.OnEntityDeath += OnEntityDeath;
             sapi.Event.DidPlaceBlock += (player, oldId, sel, stack) => OnBlockEvent(player, sel, (aq, code) => aq.OnBlockPlaced(code, player));
             sapi.Event.DidBreakBlock += (player, oldId, sel) => OnBlockEvent(player, sel, (aq, code) => aq.OnBlockBroken(code, player), sapi.World.GetBlock(oldId)?.Code?.ToString());
-            sapi.Event.DidUseBlock += (player, sel) => OnBlockEvent(player, sel, (aq, code) => aq.OnBlockUsed(code, player));
-            sapi.Event.RegisterGameTickListener(dt => { foreach (var m in modules.Values.ToList()) m.OnTick(dt); }, 1000);
+            sapi.Event.DidUseBlock += (player, sel) =>
+            {
+                if (sel?.Position != null) QuestInteractAtUtil.MarkInteraction(player, sel.Position.X, sel.Position.Y, sel.Position.Z);
+                OnBlockEvent(player, sel, (aq, code) => aq.OnBlockUsed(code, player));
+            };
+            sapi.Event.RegisterGameTickListener(dt =>
+            {
+                WalkDistanceObjective.Track(sapi, this);
+                foreach (var m in modules.Values.ToList()) m.OnTick(dt);
+            }, 1000);
         }
 
         public override void AssetsLoaded(ICoreAPI api)
@@ -453,6 +477,7 @@ namespace VsQuest
         {
             var killer = (damageSource?.GetCauseEntity() ?? damageSource?.SourceEntity) as EntityPlayer;
             if (killer?.Player is not IServerPlayer player || entity?.Code == null) return;
+            VsQuest.Systems.Management.DeathHandler.HandleEntityDeath(sapi, GetPlayerQuests(player.PlayerUID), killer, entity);
             string code = entity.Code.ToString();
             bool changed = false;
             foreach (var aq in GetPlayerQuests(player.PlayerUID)) changed |= aq.OnEntityKilled(code, player);
@@ -486,6 +511,8 @@ namespace VsQuest
             foreach (var aq in message.activeQuests) lines.Add(Lang.Get("brinevan:quest-active", Lang.Get(aq.questId + "-title"), aq.progressText));
             if (lines.Count == 0) lines.Add(Lang.Get("brinevan:quest-none-offered"));
             foreach (var line in lines) capi.ShowChatMessage(line);
+            foreach (var open in capi.Gui.OpenedGuis.OfType<QuestSelectGui>().ToList()) open.TryClose();
+            new QuestSelectGui(capi, message).TryOpen();
         }
 
         // ------------------------------------------------------------------ playtime
@@ -607,6 +634,7 @@ namespace VsQuest
             QuestSystemCache.Clear();
             foreach (var m in modules.Values.ToList()) m.Stop();
             modules.Clear();
+            dbSyncService?.Dispose();
         }
     }
 }

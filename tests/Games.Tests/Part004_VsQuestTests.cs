@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using GameHost;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using VsQuest;
@@ -20,14 +21,14 @@ namespace Games.Tests
 
         static void ClientSends<T>(Host h, T message)
         {
-            ((Vintagestory.API.Client.IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan")).SendPacket(message);
+            h.OnClient(() => ((Vintagestory.API.Client.IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan")).SendPacket(message));
             h.Pump();
         }
 
         static void KillWolf(Host h)
         {
             var wolf = h.Spawn("brinevan:wolf", new Vintagestory.API.MathTools.Vec3d(6, 100, 5));
-            wolf.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity });
+            h.OnServer(() => wolf.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
             h.Pump();
         }
 
@@ -42,6 +43,31 @@ namespace Games.Tests
             string said = h.Execute("interact " + giver);
             Assert.Contains("Offered: Wolf hunt (brinevan:wolfhunt)", said);
             Assert.Equal(new[] { Quest }, ClientQuests(h).ClientState.LastOffer.availableQuestIds);
+        }
+
+        static void Click(Host h, string buttonKey)
+        {
+            var dialog = h.Capi.Gui.OpenedGuis.OfType<QuestSelectGui>().Single();
+            dialog.SingleComposer.GetButton(buttonKey).OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
+            h.Pump();
+        }
+
+        [Fact]
+        public void AcceptingInTheGiversDialogStartsTheQuestAndTurningInThereCompletesIt()
+        {
+            var h = Hosts.Start();
+            long giver = SpawnGiver(h);
+            h.Execute("interact " + giver);
+            Click(h, "accept-" + Quest);
+            Assert.Equal(Quest, ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single().questId);
+            Assert.Empty(h.Capi.Gui.OpenedGuis.OfType<QuestSelectGui>());
+
+            KillWolf(h);
+            KillWolf(h);
+            h.Execute("interact " + giver);
+            Click(h, "complete-" + Quest);
+            Assert.Empty(ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID));
+            Assert.Equal(3, Tokens(h));
         }
 
         [Fact]
@@ -68,7 +94,7 @@ namespace Games.Tests
         public void AvqQuestCommandsAnswer()
         {
             var h = Hosts.Start();
-            Assert.Contains("1 quest(s): brinevan:wolfhunt", h.Execute("/avq quest list"));
+            Assert.Contains("3 quest(s): brinevan:errand, brinevan:vigil, brinevan:wolfhunt", h.Execute("/avq quest list"));
             Assert.Contains("/avq quest start <questId> <playerName>", h.Execute("/avq help"));
             Assert.Contains("Started brinevan:wolfhunt for Player1.", h.Execute("/avq quest start " + Quest));
             Assert.Contains("Active: brinevan:wolfhunt [0/2]", h.Execute("/avq quest check"));
@@ -117,10 +143,87 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void AcceptingRunsTheQuestsOnAcceptedActions()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start " + Quest);
+            Assert.Equal("brinevan:wolfhunt-desc-hunting", ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single().customDescriptionLangKey);
+        }
+
+        [Fact]
+        public void ALoadedMultiblockPartTakesPlacedPriorityThroughThePatch()
+        {
+            var h = Hosts.Start();
+            var part = new Vintagestory.GameContent.BlockMultiblock { Code = new AssetLocation("game:multiblock-monolithic-p1-0-0") };
+            part.OnLoaded(h.Sapi);
+            Assert.True(part.PlacedPriorityInteract);
+        }
+
+        [Fact]
+        public void AvqActionItemsListsTheConfiguredActionItems()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("brinevan:wardentoken - Warden's token", h.Execute("/avq actionitems"));
+        }
+
+        [Fact]
         public void AnUnknownQuestCannotBeStarted()
         {
             var h = Hosts.Start();
             Assert.Contains("Could not start brinevan:nosuchquest for Player1: unknown.", h.Execute("/avq quest start brinevan:nosuchquest"));
+        }
+
+        // ---- action objectives: walk distance, interact with an NPC, timer
+
+        static List<int> ServerProgress(Host h, string questId) => h.OnServer(() =>
+            ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single(a => a.questId == questId).GetProgress(h.Player));
+
+        static void MarkInteraction(Host h, string questId, string objectiveId)
+        {
+            h.OnServer(() => ServerQuests(h).RunActions(h.Sapi, h.Player, new QuestAcceptedMessage { questId = questId },
+                new[] { new ActionWithArgs { id = "markentityinteraction", args = new[] { questId, "brinevan:questgiver", objectiveId } } }));
+            h.Pump();
+        }
+
+        [Fact]
+        public void WalkingCountsTowardsTheWalkDistanceObjective()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:errand");
+            h.Tick(21);
+            h.OnServer(() => h.Player.Entity.Pos.X += 6);
+            h.Tick(20);
+            h.OnServer(() => h.Player.Entity.Pos.X += 200);
+            h.Tick(20);
+            Assert.Equal(new List<int> { 6, 10 }, ServerProgress(h, "brinevan:errand").Take(2).ToList());
+        }
+
+        [Fact]
+        public void MarkingTheNpcInteractionCompletesTheObjectiveAndRunsItsCompletionOnce()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:errand");
+            MarkInteraction(h, "brinevan:errand", "report");
+            var aq = ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single();
+            Assert.Equal(new List<int> { 1, 1 }, ServerProgress(h, "brinevan:errand").Skip(2).Take(2).ToList());
+            Assert.Equal("brinevan:errand-desc-reported", aq.customDescriptionLangKey);
+            aq.customDescriptionLangKey = null;
+            MarkInteraction(h, "brinevan:errand", "report");
+            Assert.Null(aq.customDescriptionLangKey);
+        }
+
+        [Fact]
+        public void TheTimerRunsOutAndGatesTheStagesOtherObjectivesUntilThen()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:vigil");
+            Assert.Equal(new List<int> { 0, 5 }, ServerProgress(h, "brinevan:vigil").Take(2).ToList());
+            MarkInteraction(h, "brinevan:vigil", "relieved");
+            Assert.Equal(new List<int> { 0, 1 }, ServerProgress(h, "brinevan:vigil").Skip(2).ToList());
+            h.Tick(5 * 20 + 1);
+            Assert.Equal(new List<int> { 5, 5 }, ServerProgress(h, "brinevan:vigil").Take(2).ToList());
+            MarkInteraction(h, "brinevan:vigil", "relieved");
+            Assert.True(h.OnServer(() => ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single().IsCompletable(h.Player)));
         }
     }
 }

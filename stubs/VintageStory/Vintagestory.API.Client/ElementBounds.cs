@@ -19,7 +19,6 @@ namespace Vintagestory.API.Client
     public class ElementBounds
     {
         public ElementBounds FixedGrow(double width, double height) { fixedWidth += width; fixedHeight += height; return this; }
-        public ElementSizing BothSizing { set { } }
         public double absMarginX, absMarginY;
         /// <summary>A parent that wraps this bounds with the given margins.</summary>
         public ElementBounds ForkBoundingParent(double leftSpacing = 0, double topSpacing = 0, double rightSpacing = 0, double bottomSpacing = 0)
@@ -28,11 +27,15 @@ namespace Vintagestory.API.Client
             fixedX = leftSpacing; fixedY = topSpacing; ParentBounds = parent; parent.ChildBounds.Add(this);
             return parent;
         }
-        public ElementBounds WithFixedAlignmentOffset(double x, double y) { fixedOffsetX = x; fixedOffsetY = y; return this; }
         /// <summary>A copy of the same size just right of this one, moved by dx and dy.</summary>
         public ElementBounds RightCopy(double dx = 0, double dy = 0)
             => Fixed(fixedX + fixedWidth + dx, fixedY + dy, fixedWidth, fixedHeight);
         public ElementBounds WithFixedWidth(double width) { fixedWidth = width; return this; }
+        public ElementBounds WithFixedSize(double width, double height) { fixedWidth = width; fixedHeight = height; return this; }
+        /// <summary>A copy of the same size just below this one, moved by dx and dy.</summary>
+        public ElementBounds BelowCopy(double dx = 0, double dy = 0)
+            => Fixed(fixedX + dx, fixedY + fixedHeight + dy, fixedWidth, fixedHeight);
+        public ElementSizing BothSizing;
         public double fixedX, fixedY, fixedWidth, fixedHeight, fixedPaddingX, fixedPaddingY;
         public EnumDialogArea Alignment;
         public ElementBounds ParentBounds;
@@ -51,8 +54,12 @@ namespace Vintagestory.API.Client
         public double OuterHeight => GuiElement.scaled(fixedHeight + 2 * fixedPaddingY);
         public static ElementBounds Fixed(double x, double y, double width, double height) => new ElementBounds { fixedX = x, fixedY = y, fixedWidth = width, fixedHeight = height };
         public static ElementBounds Fixed(double x, double y) => Fixed(x, y, 0, 0);
+        public static ElementBounds Fixed(EnumDialogArea alignment, double x, double y, double width, double height) => Fixed(x, y, width, height).WithAlignment(alignment);
         public static ElementBounds Fill => new ElementBounds();
         public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
+        public ElementBounds WithFixedAlignmentOffset(double x, double y) { fixedOffsetX = x; fixedOffsetY = y; return this; }
+        public double absPaddingX => GuiElement.scaled(fixedPaddingX);
+        public double absPaddingY => GuiElement.scaled(fixedPaddingY);
         public ElementBounds WithFixedPadding(double padding) { fixedPaddingX = fixedPaddingY = padding; return this; }
         public ElementBounds WithChildren(params ElementBounds[] bounds) { foreach (var b in bounds) { b.ParentBounds = this; ChildBounds.Add(b); } return this; }
         public ElementBounds WithParent(ElementBounds bounds) { ParentBounds = bounds; return this; }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.ElementSizing: how a GUI element is sized.
+// Stand-in of the game's type Vintagestory.API.Client.ElementSizing: how a bounds is sized.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +18,8 @@ namespace Vintagestory.API.Client
 {
     public enum ElementSizing
     {
-        Fixed, Percentual, FitToChildren
+        Fixed,
+        Percentual,
+        FitToChildren
     }
 }

@@ -20,6 +20,7 @@ namespace Vintagestory.API.Client
         protected ICoreClientAPI capi;
         protected bool opened;
         public Dictionary<string, GuiComposer> Composers = new Dictionary<string, GuiComposer>();
+        public void ClearComposers() { foreach (var c in Composers.Values) c?.Dispose(); Composers.Clear(); }
         public GuiComposer SingleComposer { get => Composers.TryGetValue("single", out var c) ? c : null; set => Composers["single"] = value; }
         public abstract string ToggleKeyCombinationCode { get; }
         public virtual string DebugName => GetType().Name;
@@ -57,6 +58,9 @@ namespace Vintagestory.API.Client
         public virtual void OnRenderGUI(float deltaTime) { }
         public virtual void OnKeyDown(KeyEvent args) { }
         public virtual bool CaptureAllInputs() => false;
+        public virtual bool ShouldReceiveMouseEvents() => true;
+        public virtual bool ShouldReceiveKeyboardEvents() => true;
+        public virtual void OnOwnPlayerDataReceived() { }
         public virtual void OnMouseDown(MouseEvent args) { }
         public virtual void OnMouseMove(MouseEvent args) { }
         public string MouseOverCursor;
@@ -78,8 +82,6 @@ namespace Vintagestory.API.Client
         public virtual void OnKeyUp(KeyEvent args) { }
         public virtual void OnFinalizeFrame(float dt) { }
         public virtual bool Focusable => true;
-        public virtual bool ShouldReceiveMouseEvents() => IsOpened();
-        public virtual bool ShouldReceiveKeyboardEvents() => IsOpened();
         public virtual bool OnEscapePressed() => TryClose();
         public virtual void Focus() { }
         public virtual void Dispose() { }

@@ -17,7 +17,6 @@ namespace Vintagestory.API.Client
 {
     public class GuiElementCustomDraw : GuiElement
     {
-        public void Redraw() { }
         readonly DrawDelegateWithBounds onDraw;
         public GuiElementCustomDraw(ICoreClientAPI capi, ElementBounds bounds, DrawDelegateWithBounds onDraw) : base(capi, bounds) { this.onDraw = onDraw; }
         public override void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface)
@@ -25,6 +24,14 @@ namespace Vintagestory.API.Client
             ctx.Save();
             onDraw(ctx, surface, Bounds);
             ctx.Restore();
+        }
+        /// <summary>Draws the element again on a fresh real Cairo surface of its size.</summary>
+        public void Redraw()
+        {
+            int w = Math.Max(1, (int)Math.Ceiling(Bounds?.OuterWidth ?? 1)), h = Math.Max(1, (int)Math.Ceiling(Bounds?.OuterHeight ?? 1));
+            using (var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, w, h))
+            using (var ctx = new Cairo.Context(surface))
+                ComposeElements(ctx, surface);
         }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElementHoverText: a hover text element; the stand-in keeps its text and visibility.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElementHoverText: a tooltip element that shows a text near the mouse; the stand-in keeps the text and flags and draws nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,14 +19,22 @@ namespace Vintagestory.API.Client
     public class GuiElementHoverText : GuiElement
     {
         public string Text;
-        public float ZPosition;
+        public CairoFont Font;
+        public int MaxWidth;
+        public bool AutoDisplay = true, AutoWidth, FollowMouse, Visible;
         public bool fillBounds;
-        public bool Visible;
-        public GuiElementHoverText(ICoreClientAPI capi, string text, CairoFont font, int maxWidth, ElementBounds bounds) : base(capi, bounds) { Text = text; }
-        public void SetNewText(string text) { Text = text; }
-        public void SetVisible(bool on) { Visible = on; }
-        public void SetAutoDisplay(bool on) { }
-        public void SetAutoWidth(bool on) { }
-        public void SetFollowMouse(bool on) { }
+        public bool RenderAsPremultipliedAlpha = true;
+        public float ZPosition;
+
+        public GuiElementHoverText(ICoreClientAPI capi, string text, CairoFont font, int maxWidth, ElementBounds bounds) : base(capi, bounds)
+        {
+            Text = text; Font = font; MaxWidth = maxWidth;
+        }
+
+        public void SetNewText(string text) => Text = text;
+        public void SetAutoDisplay(bool on) => AutoDisplay = on;
+        public void SetAutoWidth(bool on) => AutoWidth = on;
+        public void SetFollowMouse(bool on) => FollowMouse = on;
+        public void SetVisible(bool on) => Visible = on;
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.HudElement: a heads-up display element.
+// Stand-in of the game's type Vintagestory.API.Client.HudElement: a dialog that is part of the HUD: no toggle key.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,7 +18,7 @@ namespace Vintagestory.API.Client
 {
     public abstract class HudElement : GuiDialog
     {
-        public HudElement(ICoreClientAPI capi) : base(capi) { }
+        protected HudElement(ICoreClientAPI capi) : base(capi) { }
         public override string ToggleKeyCombinationCode => null;
         public override EnumDialogType DialogType => EnumDialogType.HUD;
     }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Common.AngleConstraint: a yaw limit: a center and a range.
+// Stand-in of the game's type Vintagestory.API.Common.AngleConstraint: limits of a yaw angle around a centre.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,5 +21,6 @@ namespace Vintagestory.API.Common
         public float CenterRad;
         public float RangeRad;
         public AngleConstraint(float centerRad, float rangeRad) { CenterRad = centerRad; RangeRad = rangeRad; }
+        public float Center, Range;
     }
 }

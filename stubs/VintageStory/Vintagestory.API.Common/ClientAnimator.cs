@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Common.ClientAnimator: the client's shape animator: runs the active animations and gives the joint matrices.
+// Stand-in of the game's type Vintagestory.API.Common.ClientAnimator: the client's animator of an entity's shape.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +16,7 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Common
 {
-    public class ClientAnimator : IAnimator
+    public class ClientAnimator : AnimatorBase, IAnimator
     {
         readonly Func<double> walkSpeedSupplier;
         readonly Dictionary<string, RunningAnimation> states = new Dictionary<string, RunningAnimation>();
@@ -37,5 +38,27 @@ namespace Vintagestory.API.Common
                 pair.Value.CurrentFrame = active ? pair.Value.CurrentFrame + dt * 30 * (pair.Value.meta?.AnimationSpeed ?? 1) : 0;
             }
         }
+        /// <summary>The poses of the shape's elements, filled from the running animation's key frame elements.</summary>
+        public ElementPose[] Poses = Array.Empty<ElementPose>();
+        public Animation CurrentAnimation;
+        public int CurrentFrame;
+
+        public ClientAnimator(Entity entity) { entityForLogging = entity; }
+
+        /// <summary>Poses every element of the current key frame: element i of the frame goes to pose i.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        protected virtual void calculateMatrices(float dt)
+        {
+            if (CurrentAnimation == null) return;
+            var frame = CurrentAnimation.KeyFrames[CurrentFrame];
+            int i = 0;
+            foreach (var kv in frame.Elements)
+            {
+                var pose = Poses[i++];
+                for (int flag = 0; flag < 3; flag++) CurrentAnimation.lerpKeyFrameElement(kv.Value, kv.Value, flag, 0, ref pose);
+            }
+        }
+
+        public void OnFrame(float dt) => calculateMatrices(dt);
     }
 }

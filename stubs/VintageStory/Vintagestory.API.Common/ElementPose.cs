@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Common.ElementPose: the animated pose of a shape element.
+// Stand-in of the game's type Vintagestory.API.Common.ElementPose: the pose of one shape element in an animation frame.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +18,9 @@ namespace Vintagestory.API.Common
 {
     public class ElementPose
     {
+        public ShapeElement ForElement;
+        public float translateX, translateY, translateZ;
+        public float degX, degY, degZ;
+        public float scaleX = 1, scaleY = 1, scaleZ = 1;
     }
 }

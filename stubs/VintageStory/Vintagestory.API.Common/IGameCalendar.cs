@@ -16,7 +16,6 @@ namespace Vintagestory.API.Common
 {
     public interface IGameCalendar
     {
-        float CalendarSpeedMul => 0.5f;
         long ElapsedSeconds => (long)(TotalHours * 3600);
         double TotalHours { get; }
         double TotalDays { get; }
@@ -25,8 +24,11 @@ namespace Vintagestory.API.Common
         int Year { get; }
         int Month { get; }
         int DaysPerYear { get; }
+        int DaysPerMonth { get; }
         float HoursPerDay { get; }
         float SpeedOfTime { get; }
+        /// <summary>The stand-in's clock already runs at SpeedOfTime, so its extra multiplier is 1.</summary>
+        float CalendarSpeedMul => 1f;
         EnumSeason GetSeason(BlockPos pos);
     }
 }

@@ -22,5 +22,8 @@ namespace Vintagestory.API.Common
         void RemoveModdata(string key) { }
         void MarkModified() { }
         BlockEntity GetLocalBlockEntityAtBlockPos(BlockPos pos);
+        IChunkBlocks Data => null;
+        Dictionary<BlockPos, BlockEntity> BlockEntities => new Dictionary<BlockPos, BlockEntity>();
+        void Unpack() { }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Datastructures.TreeModifiedListener: a listener on a path of a synced attribute tree.
+// Stand-in of the game's type Vintagestory.API.Datastructures.TreeModifiedListener: a listener of changes under a path of a synced attribute tree.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +18,7 @@ namespace Vintagestory.API.Datastructures
 {
     public class TreeModifiedListener
     {
+        /// <summary>The path listened to; null hears every change.</summary>
         public string path;
         public Action listener;
     }

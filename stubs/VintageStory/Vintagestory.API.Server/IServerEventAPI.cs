@@ -16,7 +16,6 @@ namespace Vintagestory.API.Server
 {
     public interface IServerEventAPI : IEventAPI
     {
-        event ChunkColumnLoadedDelegate ChunkColumnLoaded { add { } remove { } }
         event PlayerDelegate PlayerJoin;
         event PlayerDelegate PlayerNowPlaying;
         event PlayerDelegate PlayerLeave;
@@ -25,10 +24,12 @@ namespace Vintagestory.API.Server
         event PlayerDelegate PlayerRespawn;
         event PlayerDeathDelegate PlayerDeath;
         event Action GameWorldSave;
+        event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         event Action SaveGameLoaded;
         event Action SaveGameCreated;
         event EntityDeathDelegate OnEntityDeath;
         event EntityDelegate OnEntitySpawn;
+        event EntityDelegate OnEntityLoaded;
         event EntityDespawnDelegate OnEntityDespawn;
         event BlockPlacedDelegate DidPlaceBlock;
         event BlockBrokenDelegate DidBreakBlock;

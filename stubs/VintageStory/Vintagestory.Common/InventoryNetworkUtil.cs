@@ -21,14 +21,9 @@ namespace Vintagestory.Common
         public readonly InventoryBase Inventory;
         public InventoryNetworkUtil(InventoryBase inventory) { Inventory = inventory; }
         public InventoryNetworkUtil(InventoryBase inventory, ICoreAPI api) : this(inventory) { }
-        static Packet_ItemStack StackPacket(ItemStack stack) => stack == null ? null : new Packet_ItemStack { ItemClass = (int)stack.Class, ItemId = stack.Id, StackSize = stack.StackSize, Attributes = stack.ToBytes() };
-        static ItemStack PacketStack(IWorldAccessor world, Packet_ItemStack packet)
-        {
-            if (packet?.Attributes == null) return null;
-            var stack = ItemStack.FromBytes(packet.Attributes);
-            if (stack != null && world != null) stack.ResolveBlockOrItem(world);
-            return stack;
-        }
+        // Stacks go over the wire in the game's form (StackConverter): class, id, size and attribute bytes; an empty slot has class -1.
+        static Packet_ItemStack StackPacket(ItemStack stack) => StackConverter.ToPacket(stack);
+        static ItemStack PacketStack(IWorldAccessor world, Packet_ItemStack packet) => packet == null || world == null ? null : StackConverter.FromPacket(packet, world);
         /// <summary>Every slot of the inventory as a contents packet.</summary>
         public virtual Packet_InventoryContents ToPacket(IPlayer player) => new Packet_InventoryContents
         {
@@ -70,6 +65,9 @@ namespace Vintagestory.Common
             }
             return null;
         }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static ItemStack ItemStackFromPacket(IWorldAccessor resolver, Packet_ItemStack pItemStack) => StackConverter.FromPacket(pItemStack, resolver);
 
         public static byte[] MoveData(string sourceInvId, int sourceSlot, string targetInvId, int targetSlot, int quantity)
         {

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.GameContent.CollectibleBehaviorGroundStorable: the behavior that lets a collectible be stored on the ground.
+// Stand-in of the game's type Vintagestory.GameContent.CollectibleBehaviorGroundStorable: the collectible behaviour that lets an item be put down as ground storage; its Interact is the hook the held interaction runs (placing the storage block is not modelled).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,5 +20,15 @@ namespace Vintagestory.GameContent
     {
         public GroundStorageProperties StorageProps { get; protected set; }
         public CollectibleBehaviorGroundStorable(CollectibleObject collObj) : base(collObj) { }
+
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling)
+        {
+            Interact(slot, byEntity, blockSel, entitySel, firstEvent, ref handHandling, ref handling);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void Interact(ItemSlot itemslot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling)
+        {
+        }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.GameContent.EntityShapeRenderer: the shape renderer of an entity; draws nothing.
+// Stand-in of the game's type Vintagestory.GameContent.EntityShapeRenderer: the renderer that tesselates an entity's shape (no meshes are made in the stand-in).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,5 +20,14 @@ namespace Vintagestory.GameContent
     {
         public float xangle, yangle, zangle;
         public EntityShapeRenderer(Entity entity, ICoreClientAPI api) : base(entity, api) { }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void TesselateShape() => TesselateShape(null, null);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void TesselateShape(Action<MeshData> onMeshDataReady, string[] overrideSelectiveElements = null)
+        {
+            onMeshDataReady?.Invoke(new MeshData());
+        }
     }
 }

@@ -1,0 +1,387 @@
+using System.Linq;
+using CyterexServerMods.Core;
+using CyterexServerMods.Modules.Chat.PoliticalChat;
+using GameHost;
+using HarmonyLib;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.GameContent;
+using Xunit;
+using zenvonix.Core;
+
+namespace Games.Tests
+{
+    public class Part001_ZenvonixTests
+    {
+        /// <summary>
+        /// A host with the zenvonix modules loaded on both sides. ZenvoNix (which runs the module
+        /// loader in Start) waits for the second half of the part, so the loader is run here the
+        /// way ZenvoNix.Start runs it, with its attribute patches applied once.
+        /// </summary>
+        static bool attributePatchesApplied;
+
+        static Host Start(string role = "admin")
+        {
+            var h = Hosts.Start(role);
+            var harmony = new Harmony("zenvonix");
+            h.OnServer(() => new ModuleLoader().LoadAll(harmony, h.Sapi));
+            h.OnClient(() => new ModuleLoader().LoadAll(harmony, h.Capi));
+            if (!attributePatchesApplied) harmony.PatchAll(typeof(ModuleLoader).Assembly);
+            attributePatchesApplied = true;
+            h.Pump();
+            return h;
+        }
+
+        /// <summary>The chat lines the player is sent for one typed line.</summary>
+        static string Run(Host h, string line) => string.Join("\n", h.Execute(line).Split('\n').Where(l => l.StartsWith("[chat] ")).Select(l => l.Substring(7)));
+
+        [Fact]
+        public void PlayerSizeSetsAndReadsTheWatchedSize()
+        {
+            var h = Start();
+            Assert.Equal("Player1's size is 1", Run(h, "/playersize Player1"));
+            Assert.Equal("Player1's size set to 2.5 (no player model mod to show it)", Run(h, "/playersize Player1 2.5"));
+            Assert.Equal(2.5f, h.Player.Entity.WatchedAttributes.GetFloat("entitySize"));
+            Assert.Equal("Size must be between 0.1 and 5", Run(h, "/playersize Player1 5.1"));
+            Assert.Equal("Player Nobody is not online", Run(h, "/playersize Nobody 2"));
+        }
+
+        [Fact]
+        public void CombatJoinsForGoodAndAdminRemoves()
+        {
+            var h = Start();
+            Assert.StartsWith("Joining political combat", Run(h, "/combat"));
+            Assert.Equal("You joined political combat.", Run(h, "/combat yes"));
+            Assert.True(PoliticalApi.IsPoliticalParticipant("player1uid") && PoliticalApi.IsPlayerPolitical("player1uid"));
+            Assert.Equal("You joined for good and cannot leave political combat.", Run(h, "/combat"));
+            Assert.Equal("You already take part in political combat.", Run(h, "/combat yes"));
+            Assert.Equal("Player1 removed from political combat", Run(h, "/combat admin Player1 off"));
+            Assert.Equal("Player1 does not take part in political combat", Run(h, "/combat admin Player1 off"));
+            Assert.Equal("Usage: /combat admin <player> enable|disable|permanent", Run(h, "/combat admin Player1 maybe"));
+        }
+
+        [Fact]
+        public void StormVoteYesSkipsTheStormEarly()
+        {
+            var h = Start();
+            var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
+            Assert.Equal("There is no storm vote running", Run(h, "/yes"));
+            string started = h.Execute("/stormvote start 15");
+            Assert.Contains("Storm vote started; the storm comes in", started);
+            Assert.True(started.Contains("[dialog opened] TemporalStormVoteHud"), started);
+            double scheduled = stability.StormData.nextStormTotalDays;
+            Assert.Equal("A storm vote is already running", Run(h, "/stormvote start 5"));
+
+            string voted = h.Execute("/yes");
+            Assert.True(voted.Contains("The storm is skipped (1 yes, 0 no)"), voted);
+            Assert.True(stability.StormData.nextStormTotalDays > scheduled + 1);
+            var discord = (CyterexServerMods.Modules.Discord.Bot.DiscordBotService)ModServices.Get<CyterexServerMods.Modules.Discord.Bot.IDiscordService>();
+            Assert.Contains("The temporal storm was skipped (1 yes, 0 no)", discord.Sent);
+        }
+
+        [Fact]
+        public void StormVoteNoKeepsTheStorm()
+        {
+            var h = Start();
+            var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
+            h.Execute("/stormvote start 15");
+            double scheduled = stability.StormData.nextStormTotalDays;
+            Assert.Contains("The storm comes (1 no, 0 yes)", Run(h, "/no"));
+            Assert.Equal(scheduled, stability.StormData.nextStormTotalDays);
+            Assert.Equal("The delay must be above 0 minutes", Run(h, "/stormvote start 0"));
+        }
+
+        [Fact]
+        public void ModulesLoadOnBothSidesWithoutError()
+        {
+            var h = Hosts.Start();
+            int from = h.Output.Count;
+            var harmony = new Harmony("zenvonix");
+            h.OnServer(() => new ModuleLoader().LoadAll(harmony, h.Sapi));
+            h.OnClient(() => new ModuleLoader().LoadAll(harmony, h.Capi));
+            string log = h.OutputSince(from);
+            Assert.True(!log.Contains("Failed to load module") && !log.Contains("Error"), log);
+            Assert.Contains("[ModuleLoader] Loaded module: TemporalStormVote", log);
+        }
+
+        [Fact]
+        public void StackScanFindsAndClearsADeepAttributeTree()
+        {
+            var h = Start();
+            Assert.Contains("Подозрительных стаков не найдено.", Run(h, "/alstackscan"));
+            h.Execute("hold game:hammer-iron");
+            var stack = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack;
+            ITreeAttribute tree = stack.Attributes;
+            for (int d = 0; d < 30; d++) tree = tree.GetOrAddTreeAttribute("n");
+            tree.SetString("leaf", "x");
+
+            string report = Run(h, "/alstackscan Player1 fix");
+            Assert.Contains("game:hammer-iron", report);
+            Assert.Contains("depth=", report);
+            Assert.Equal(0, stack.Attributes.Count);
+            Assert.Contains("не в сети", Run(h, "/alstackscan Nobody"));
+        }
+
+        [Fact]
+        public void WarningShowsTheWarnCardsOnTheWarnedPlayersClient()
+        {
+            var h = Start();
+            h.Execute("tick 30");
+            var warn = (CyterexServerMods.Modules.Warn.WarnClientNotifications)ModServices.Get<CyterexServerMods.Modules.Warn.IWarnClientNotifications>();
+            int from = h.Output.Count;
+            warn.Issue(new CyterexServerMods.Modules.Warn.WarningIssuedData { TargetPlayerUid = "nobody", Action = "mute", DurationMinutes = 5 });
+            warn.Issue(new CyterexServerMods.Modules.Warn.WarningIssuedData { TargetPlayerUid = "player1uid", Action = "mute", DurationMinutes = 90, EffectiveHeat = 4, Reason = "spam" });
+            h.Execute("tick 2");
+            string log = h.OutputSince(from);
+            Assert.Contains("[dialog opened] WarnImageOverlay", log);
+            Assert.Single(log.Split('\n'), l => l == "[dialog opened] WarnHudOverlay");
+            var card = (zenvonix.Modules.Warn.WarnHudOverlay)h.Capi.Gui.OpenedGuis.Single(g => g is zenvonix.Modules.Warn.WarnHudOverlay);
+            var packet = (zenvonix.Modules.Warn.WarnHudPacket)typeof(ArcanumLib.Gui.Hud.TransientOverlay<zenvonix.Modules.Warn.WarnHudPacket>).GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(card);
+            Assert.Equal("Muted for 1 h 30 min", packet.Action);
+            Assert.Equal("#FF9F43", packet.AccentColorHex);
+            h.Execute("tick 240");
+            Assert.DoesNotContain(h.Capi.Gui.OpenedGuis, g => g is zenvonix.Modules.Warn.WarnHudOverlay);
+        }
+
+        [Fact]
+        public void SoilTickWithoutGrassIsSkippedInsteadOfFailing()
+        {
+            var h = Start();
+            var soil = new BlockSoil { Code = new AssetLocation("game:soil-medium-none") };
+            var grass = h.Server.GetBlock(new AssetLocation("game:planks-oak-we"));
+            var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
+            int from = h.Output.Count;
+            soil.OnServerGameTick(h.Server, pos, null);
+            soil.OnServerGameTick(h.Server, pos, new GrassTick());
+            Assert.Contains("[SoilTickSafety] Skipped BlockSoil.OnServerGameTick at", h.OutputSince(from));
+            soil.OnServerGameTick(h.Server, pos, new GrassTick { Grass = grass });
+            Assert.Equal(grass.BlockId, h.Server.GetBlock(pos).BlockId);
+        }
+
+        [Fact]
+        public void ServerSetNameKeepsTheNameInTheNametagTree()
+        {
+            var h = Start();
+            var entity = h.Player.Entity;
+            entity.SetName("Renamed");
+            Assert.Single(Harmony.GetPatchInfo(typeof(EntityPlayer).GetMethod("SetName")).Prefixes);
+            Assert.Equal("Renamed", entity.WatchedAttributes.GetTreeAttribute("nametag").GetString("name"));
+        }
+
+        [Fact]
+        public void EyePositionOfADeadPlayerStaysFiniteAndIsRebuiltWhenNot()
+        {
+            var h = Start();
+            var entity = h.Player.Entity;
+            entity.Alive = false;
+            entity.updateLocalEyePos();
+            Assert.Equal(0.1f, (float)typeof(EntityPlayer).GetField("secondsDead", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(entity));
+            entity.LocalEyePos.Set(double.NaN, double.NaN, 0);
+            entity.updateEyeHeight(0.05f);
+            Assert.Equal(new Vintagestory.API.MathTools.Vec3d(0, 1.7, 0), entity.LocalEyePos);
+        }
+
+        [Fact]
+        public void EidolonDropsOfAMissingStageAreEmptyInsteadOfACrash()
+        {
+            var h = Start();
+            var eidolon = new EntityEidolon();
+            eidolon.Initialize(null, h.Sapi, 0);
+            eidolon.WatchedAttributes.SetInt("stage", 2);
+            int from = h.Output.Count;
+            Assert.Empty(eidolon.GetDrops(h.Server, new Vintagestory.API.MathTools.BlockPos(0, 0, 0), null));
+            Assert.Contains("Caught exception in EntityEidolon.GetDrops", h.OutputSince(from));
+        }
+
+        [Fact]
+        public void TradeArenaAnchorOpensAnAuctionAndTheBrokerWindowTakesABid()
+        {
+            var h = Start();
+            h.Sapi.RegisterBlockEntityClass("zenvonix.Modules.TradeArena.BlockEntityTradeArena", typeof(zenvonix.Modules.TradeArena.BlockEntityTradeArena));
+            h.Sapi.World.Claims.Add(new LandClaim { Areas = { new Vintagestory.API.MathTools.Cuboidi(0, 0, 0, 20, 200, 20) }, Description = "Market", OwnedByPlayerUid = "player1uid" });
+            h.Execute("place tradearena:trade_arena 5 100 5");
+            var market = zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market");
+            Assert.True(market.AuctionActive);
+            Assert.Equal(10, market.StartPriceRustyGears);
+
+            h.Sapi.ModLoader.GetModSystem<TradeArena.TradeArenaNetworkSystem>().OpenFor(h.Player);
+            h.Execute("tick 2");
+            var dialog = h.Capi.Gui.OpenedGuis.OfType<TradeArena.GuiDialogTradeArena>().Single();
+            h.Execute("hold game:gear-rusty 15");
+            var bid = Vintagestory.API.Client.GuiElementTextInputHelper.GetNumberInput(dialog.SingleComposer, "bid");
+            var bidButton = dialog.SingleComposer.ElementList.OfType<Vintagestory.API.Client.GuiElementTextButton>().Single(b => b.Text == "Bid");
+
+            bid.SetValue("9");
+            bidButton.OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
+            Assert.Contains("The bid must be at least 10 rusty gears.", h.Execute("tick 2"));
+            bid.SetValue("12");
+            bidButton.OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
+            Assert.Contains("[error tradearena-ok] Done.", h.Execute("tick 2"));
+            Assert.Equal(12, zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market").TopBidRustyGears);
+            Assert.Equal(3, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+
+            h.Execute("break 5 100 5");
+            Assert.Null(zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market"));
+            h.Stop();
+        }
+
+        [Fact]
+        public void FgcMigrationRewritesOldHivesExceptInASkippedColumnWestOfZero()
+        {
+            var h = Start();
+            var events = (Vintagestory.Server.ServerEventManager)h.Sapi.EventNative;
+            events.TriggerRunPhase(Vintagestory.API.Server.EnumServerRunPhase.WorldReady);
+            Assert.Contains("Автоперенос ульев выключен", Run(h, "/fgcmigrate off"));
+            h.Execute("place fromgoldencombsfix:hivetop-empty -5 100 5");
+            h.Execute("place fromgoldencombsfix:hivetop-empty 40 100 5");
+            Assert.Equal("Колонна -1,0 в карантине.", Run(h, "/fgcmigrate skip -5 5"));
+
+            Run(h, "/fgcmigrate on");
+            h.Execute("tick 10");
+            Assert.Equal("fromgoldencombsfix:hivetop-empty", h.Server.GetBlock(new Vintagestory.API.MathTools.BlockPos(-5, 100, 5)).Code.ToString());
+            Assert.Equal("fromgoldencombs:hivetop-fire-fired", h.Server.GetBlock(new Vintagestory.API.MathTools.BlockPos(40, 100, 5)).Code.ToString());
+            Assert.Contains("Перенесено: блоков 1", Run(h, "/fgcmigrate status"));
+        }
+
+        [Fact]
+        public void PoliticalPvpModuleRemovesItsDamagePatchOnUnload()
+        {
+            var h = Hosts.Start();
+            var harmony = new Harmony("zenvonix");
+            var loader = new ModuleLoader();
+            loader.LoadAll(harmony, h.Sapi);
+            var method = AccessTools.Method(typeof(EntityBehaviorHealth), "OnEntityReceiveDamage");
+            Assert.Contains(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
+            loader.UnloadAll(harmony);
+            Assert.DoesNotContain(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
+        }
+
+        [Fact]
+        public void AlchemyOverridesApplyOnceTheAlchemyConfigHasLoaded()
+        {
+            var h = Start();
+            Alchemy.AlchemyConfig.Loaded = new Alchemy.AlchemyConfig();
+            zenvonix.Modules.Alchemy.AlchemyConfigPatch.ApplyOverrides(h.Sapi);
+            Assert.Equal(2f, Alchemy.AlchemyConfig.Loaded.MediumPotionMultiplier);
+            Alchemy.AlchemyConfig.Loaded = null;
+        }
+
+        [Fact]
+        public void DungeonGateToggleOpensAndClosesOnBothSides()
+        {
+            var h = Start();
+            foreach (var api in new Vintagestory.API.Common.ICoreAPI[] { h.Sapi, h.Capi })
+                api.RegisterBlockEntityClass("zenvonix.Modules.DungeonGate.BlockEntityDungeonGate", typeof(zenvonix.Modules.DungeonGate.BlockEntityDungeonGate));
+            var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
+            h.Execute("place zenvonix:dungeongate-iron-north 5 100 5");
+            var gate = (zenvonix.Modules.DungeonGate.BlockEntityDungeonGate)h.Server.GetBlockEntity(pos);
+
+            gate.Toggle(h.Player);
+            h.Execute("tick 2");
+            var clientGate = (zenvonix.Modules.DungeonGate.BlockEntityDungeonGate)h.Client.GetBlockEntity(pos);
+            Assert.True(gate.Opened && clientGate.Opened);
+
+            gate.Toggle(h.Player);
+            h.Execute("tick 2");
+            Assert.False(clientGate.Opened);
+        }
+
+        [Fact]
+        public void WatchedAttributeOfAnotherTypeIsRecreatedInsteadOfMisread()
+        {
+            var h = Start();
+            int from = h.Output.Count;
+            h.OnClient(() =>
+            {
+                var tree = new SyncedTreeAttribute();
+                tree.GetOrAddTreeAttribute("stats").SetString("hp", "full");
+                int heard = 0;
+                tree.RegisterModifiedListener("stats/hp", () => heard++);
+                tree.PartialUpdate("stats/hp", new byte[] { 1, 20, 0, 0, 0 });
+                Assert.Equal(20, tree.GetTreeAttribute("stats").GetInt("hp"));
+                Assert.Equal(1, heard);
+                tree.PartialUpdate("stats/mp", new byte[] { 99 });
+                Assert.Null(tree.GetTreeAttribute("stats")["mp"]);
+            });
+            string log = h.OutputSince(from);
+            Assert.Contains("'stats/hp': attribute type mismatch", log);
+            Assert.Contains("'stats/mp': unknown attribute type id 99", log);
+        }
+
+        [Fact]
+        public void MicroblockMaterialIndexesOutsideTheListDoNotMerge()
+        {
+            var h = Start();
+            var materials = new RefList<BlockEntityMicroBlock.VoxelMaterial> { new BlockEntityMicroBlock.VoxelMaterial(), new BlockEntityMicroBlock.VoxelMaterial() };
+            Assert.True(BlockEntityMicroBlock.isMergableMaterial(1, 1, new RefList<BlockEntityMicroBlock.VoxelMaterial>()));
+            Assert.False(BlockEntityMicroBlock.isMergableMaterial(0, 5, materials));
+            Assert.True(BlockEntityMicroBlock.isMergableMaterial(0, 1, materials));
+            var be = new BlockEntityMicroBlock { BlockIds = new[] { 7 } };
+            Assert.Null(h.OnServer(() => be.GenRotatedMaterialIds(h.Server, new System.Collections.Generic.Dictionary<int, AssetLocation>())));
+        }
+
+        [Fact]
+        public void PhysicsGuardsHoldPartialKeyFramesAndNotANumberPositions()
+        {
+            var h = Start();
+            int from = h.Output.Count;
+            h.OnClient(() =>
+            {
+                var pose = new ElementPose();
+                var prev = new AnimationKeyFrameElement { OffsetX = 16, OffsetY = 0, ForElement = new ShapeElement { Name = "tail" } };
+                var next = new AnimationKeyFrameElement { OffsetX = 32, OffsetY = 16, OffsetZ = 0 };
+                new Animation { Code = "wag" }.lerpKeyFrameElement(prev, next, 0, 0.5f, ref pose);
+                Assert.Equal((1.5f, 0.5f, 0f), (pose.translateX, pose.translateY, pose.translateZ));
+
+                var physics = new EntityBehaviorControlledPhysics(h.ClientPlayer.Entity);
+                var pos = new Vintagestory.API.Common.Entities.EntityPos { X = double.NaN, Y = 100, Z = 5 };
+                physics.ApplyTests(pos, new Vintagestory.API.Common.Entities.EntityControls(), 0.05f, false);
+                Assert.Equal(0, pos.X);
+            });
+            Assert.Contains("Animation 'wag' element 'tail' has a partially-written offset channel", h.OutputSince(from));
+        }
+
+        [Fact]
+        public void CpuProfileReportsTheTickListenersAndPacketsOfItsWindowThenUnpatches()
+        {
+            var h = Start();
+            Assert.StartsWith("Профилирование 5 с запущено.", Run(h, "/cyterexcpu 5"));
+            Assert.Equal("Профилирование уже идёт.", Run(h, "/cyterexcpu 5"));
+            int from = h.Output.Count;
+            h.Execute("/yes");
+            h.Execute("tick 110");
+            string log = h.OutputSince(from);
+            Assert.Contains("[CpuProfile]", log);
+            Assert.Matches(@"Tick listeners \(ms, calls\):\n\s+\d+\s+\S+ x\d+", log);
+            Assert.Null(Harmony.GetPatchInfo(AccessTools.Method(typeof(Vintagestory.Common.GameTickListener), "OnTriggered"))?.Prefixes.FirstOrDefault());
+        }
+
+        [Fact]
+        public void OpeningABagOnAnEntitySendsItsContentsToThePlayersClient()
+        {
+            var h = Start();
+            h.Execute("hold game:hammer-iron");
+            var workspace = new AttachedContainerWorkspace { WrapperInv = new InventoryGeneric(4, "mountedbaginv", "0-1", h.Sapi) };
+            h.OnServer(() =>
+            {
+                workspace.WrapperInv[1].Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("game:gear-rusty")), 3);
+                workspace.OnInteract(h.Player.InventoryManager.ActiveHotbarSlot, 0, h.Player.Entity, h.Player.Entity, null);
+            });
+            h.Execute("tick 1");
+            var clientBag = h.ClientPlayer.InventoryManager.Inventories["mountedbaginv-0-1"];
+            Assert.Equal(3, clientBag[1].StackSize);
+            Assert.Equal("game:gear-rusty", clientBag[1].Itemstack.Collectible.Code.ToString());
+        }
+    }
+}
+
+namespace Alchemy
+{
+    /// <summary>The Alchemy mod's config as the zenvonix override reaches it by name; loaded later than zenvonix starts.</summary>
+    public class AlchemyConfig
+    {
+        public static AlchemyConfig Loaded { get; set; }
+        public float MediumPotionMultiplier { get; set; } = 1f;
+    }
+}
