@@ -73,6 +73,11 @@ namespace Vintagestory.API.Common.Entities
             if (mode == EnumInteractMode.Attack) ReceiveDamage(new DamageSource { Source = EnumDamageSource.Entity, SourceEntity = byEntity, Type = EnumDamageType.BluntAttack }, 1);
             foreach (var b in Behaviors.ToArray()) { EnumHandling h = EnumHandling.PassThrough; b.OnInteract(byEntity, itemslot, hitPosition, mode, ref h); if (h == EnumHandling.PreventSubsequent) break; }
         }
+        /// <summary>Whether byEntity may pick this entity up (only item entities can be collected).</summary>
+        public virtual bool CanCollect(Entity byEntity) => false;
+        /// <summary>The stack byEntity gets on collecting this entity; null when nothing is collected.</summary>
+        public virtual ItemStack OnCollected(Entity byEntity) => null;
+        public virtual bool ShouldReceiveDamage(DamageSource damageSource, float damage) => Alive;
         public virtual bool ReceiveDamage(DamageSource damageSource, float damage)
         {
             if (!Alive) return false;

@@ -19,5 +19,16 @@ namespace Vintagestory.API.Common
     {
         public EntityBehaviorPassivePhysics(Entity entity) : base(entity) { }
         public override string PropertyName() => "entitypassivephysics";
+        readonly CollisionTester collisionTester = new CollisionTester();
+        /// <summary>One physics step: moves the entity by its motion through terrain collision.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void OnPhysicsTick(float dt)
+        {
+            var next = new Vec3d();
+            collisionTester.ApplyTerrainCollision(entity, entity.ServerPos, dt * 60f, ref next);
+            entity.ServerPos.SetPos(next);
+        }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void AfterPhysicsTick(float dt) { entity.Pos.SetFrom(entity.ServerPos); }
     }
 }

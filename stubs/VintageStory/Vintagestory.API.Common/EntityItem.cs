@@ -25,5 +25,16 @@ namespace Vintagestory.API.Common
         }
         public ItemStack Itemstack;
         public ItemSlot Slot => new DummySlot(Itemstack);
+        // Declared overrides (as in the game), so the item entity's own behavior can be patched.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override bool CanCollect(Entity byEntity) => Alive && Itemstack != null;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override ItemStack OnCollected(Entity byEntity) => Itemstack;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override bool ShouldReceiveDamage(DamageSource damageSource, float damage) => base.ShouldReceiveDamage(damageSource, damage);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override bool ReceiveDamage(DamageSource damageSource, float damage) => ShouldReceiveDamage(damageSource, damage) && base.ReceiveDamage(damageSource, damage);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void OnGameTick(float dt) { base.OnGameTick(dt); }
     }
 }

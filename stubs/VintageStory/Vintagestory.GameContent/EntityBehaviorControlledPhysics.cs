@@ -20,12 +20,20 @@ namespace Vintagestory.GameContent
     {
         public EntityBehaviorControlledPhysics(Entity entity) : base(entity) { }
         public override string PropertyName() => "controlledphysics";
+        /// <summary>Vertical speed while climbing (blocks per tick at 60 ticks a second).</summary>
+        protected float climbUpSpeed = 0.07f;
+        protected float climbDownSpeed = 0.035f;
 
         /// <summary>One physics step: the walk vector adds to the motion, the motion moves the position, then the block the entity stands in is looked up.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void ApplyTests(EntityPos pos, EntityControls controls, float dt, bool remote)
         {
             if (controls?.WalkVector != null) pos.Motion.Add(controls.WalkVector.X, controls.WalkVector.Y, controls.WalkVector.Z);
+            // A climbing entity moves up while jumping, down while sneaking, and otherwise holds on.
+            if (controls != null && controls.IsClimbing)
+            {
+                pos.Motion.Y = controls.Jump ? climbUpSpeed : controls.Sneak ? -climbDownSpeed : 0;
+            }
             pos.X += pos.Motion.X * dt * 60; pos.Y += pos.Motion.Y * dt * 60; pos.Z += pos.Motion.Z * dt * 60;
             var blockPos = new BlockPos(checked((int)Math.Floor(pos.X)), checked((int)Math.Floor(pos.Y)), checked((int)Math.Floor(pos.Z)));
             entity?.World?.BlockAccessor.GetBlock(blockPos);

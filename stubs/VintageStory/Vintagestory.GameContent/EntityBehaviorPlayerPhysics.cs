@@ -19,11 +19,23 @@ namespace Vintagestory.GameContent
     {
         public EntityBehaviorPlayerPhysics(Entity entity) : base(entity) { }
         public override string PropertyName() => "entityplayerphysics";
+        /// <summary>Turns the player's controls into motion before the physics step; the stand-in leaves climbing as it is.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void SetPlayerControls(EntityPos pos, EntityControls controls, float dt)
+        {
+            if (controls.NoClip || controls.IsFlying) controls.IsClimbing = false;
+        }
         public readonly CollisionTester collisionTester = new CollisionTester();
         /// <summary>One physics step for the player: moves pos by its motion through terrain collision.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void SimPhysics(float dt, EntityPos pos)
         {
+            if (entity is EntityAgent agent)
+            {
+                SetPlayerControls(pos, agent.Controls, dt);
+                ApplyTests(pos, agent.Controls, dt, false);
+                return;
+            }
             var next = new Vec3d();
             collisionTester.ApplyTerrainCollision(entity, pos, dt * 60f, ref next);
             pos.SetPos(next);

@@ -18,5 +18,8 @@ namespace Vintagestory.Server
     public class ServerSystemLoadAndSaveGame
     {
         internal readonly object savingLock = new object();
+        /// <summary>The save system's tick on the chunk thread; the stand-in has nothing pending to save.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void OnSeparateThreadTick() { lock (savingLock) { } }
     }
 }
