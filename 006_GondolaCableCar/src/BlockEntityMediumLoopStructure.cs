@@ -64,7 +64,7 @@ public class BlockEntityMediumLoopStructure:BlockEntity
     /// completed construction site, that site has reached at least Phase3, and it has a completion
     /// operation id.
     /// </summary>
-    internal static bool Valid(MediumLoopStructureRecord? record)=>record?.Construction is {} site&&CompletedConstructionData.Valid(site)&&MediumLoopConstructionProfiles.TryKind(site.ProfileCode,out MediumLoopStructureKind kind)&&record.Kind==kind&&record.Id==site.SiteId&&record.X==site.X&&record.Y==site.Y&&record.Z==site.Z&&record.Dimension==site.Dimension&&record.Heading==site.Heading&&(int)site.Phase>=(int)ConstructionSitePhase.Phase3&&!string.IsNullOrEmpty(site.CompletionOperationId);
+    internal static bool Valid(MediumLoopStructureRecord? record)=>record?.Construction is {} site&&CompletedConstructionData.Valid(site)&&MediumLoopConstructionProfiles.TryKind(site.ProfileCode,out MediumLoopStructureKind kind)&&record.Kind==kind&&record.Id==site.SiteId&&record.X==site.X&&record.Y==site.Y&&record.Z==site.Z&&record.Dimension==site.Dimension&&record.Heading==site.Heading&&(int)site.Phase>=(int)ConstructionCompletionPhase.Phase3&&!string.IsNullOrEmpty(site.CompletionOperationId);
     /// <summary>
     /// Boxes are looked up by this block's offset from the site origin; a cell without an entry
     /// gets no collision.
@@ -83,7 +83,7 @@ public class BlockEntityMediumLoopStructure:BlockEntity
         // Renderers are built only on the client and only by the master block, for the whole
         // structure.
         if(!IsMaster||Api is not ICoreClientAPI client||Structure?.Construction is not {} site)return;
-        Block sourceBlock=client.World.GetBlock(new("gondolacablecar","medium-loop-structure"))??throw new InvalidOperationException("Missing medium loop texture source.");
+        Block sourceBlock=client.World.GetBlock(new AssetLocation("gondolacablecar","medium-loop-structure"))??throw new InvalidOperationException("Missing medium loop texture source.");
         BlockPos blockPosition=new(site.X,site.Y,site.Z,site.Dimension);
         try
         {
@@ -143,7 +143,7 @@ public class BlockEntityMediumLoopStructure:BlockEntity
         // drawn.
         int direction=clientCircuits?.FindStructure(Structure.Id)?.Direction??0;if(leverDirection==direction&&lever is not null)return;
         Shape shape=MediumLoopControl.LeverShape(direction,name=>Shape.TryGet(client,new("gondolacablecar","shapes/block/"+name+".json"))??throw new InvalidOperationException("Missing standard control shape."));
-        Block texture=client.World.GetBlock(new("gondolacablecar","ceilingstationcontrol-north-neutral"))??throw new InvalidOperationException("Missing standard control textures.");
+        Block texture=client.World.GetBlock(new AssetLocation("gondolacablecar","ceilingstationcontrol-north-neutral"))??throw new InvalidOperationException("Missing standard control textures.");
         lever?.Dispose();lever=new(client,Pos,Pos,"medium-loop-lever-"+Structure.Id,-Structure.Heading*45,null,null,false,shape,texture,null);leverDirection=direction;
     }
     public override void ToTreeAttributes(ITreeAttribute tree){base.ToTreeAttributes(tree);WriteOwnership(tree);}

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using Vintagestory.API.Common;
 namespace GondolaCableCar;
 
-internal readonly record struct CabinAssemblyPart(
+internal record struct CabinAssemblyPart(
     string Stage,
     bool Paint,
-    bool Glass,
+    bool Glass = false,
     string MaterialStage = null);
 internal sealed record CabinTextureBinding(
     string Code,

@@ -23,10 +23,13 @@ internal enum VirtualTransportPhase {
     Dormant,
     Restoring,
     Retired,
-    Returning
+    Returning,
+    // Other names the files read these phases under.
+    NativeLive = Live, ReturnAccepted = Returning, ReturningLive = Retired
 }
 
-internal enum VirtualTravelMode { Paused, Native, Virtual }
+internal enum VirtualTravelMode { Paused, Native, Virtual,
+    None = Paused }
 
 internal interface IVirtualTransportTravel {
     VirtualTravelMode PrepareLarge(RouteRecord route, OrderedRoutePath path, float dt);
@@ -58,10 +61,15 @@ public enum MediumLoopStructureKind {
     Turnaround,
     CeilingTurnaround,
     SingleTower,
-    SingleCeilingSupport
+    SingleCeilingSupport,
+    // Kinds the files name beyond the first ten.
+    CeilingSupport, CoreStation, EntrySwitch, ExitEndpoint, HighTower, Pillar, PillarCeiling, Station,
+    StationEndpoint, StationTurn, Support, SurfaceStation, Tower, WallTurnaround
 }
 
-public enum SmallStructureKind { Station, Entry, DoubleTower, SingleTower, Turnaround }
+public enum SmallStructureKind { Station, Entry, DoubleTower, SingleTower, Turnaround,
+    // Kinds the files name beyond the first five.
+    Bogie, Cab, CableCar, CeilingCart, CrossLink, DriveUnit, Gate, LongSupport, PlatformControl, Rope, Straight, TrackPlatform }
 internal enum LargeHouseModuleKind {
     Seat,
     Container,
@@ -81,7 +89,12 @@ internal enum LargeHouseModuleKind {
     MoldRack,
     ToolMold,
     IngotMold,
-    CableExtruder
+    CableExtruder,
+    // Other names: the parlor seat is a seat; the mold workplaces that take hits and pours are also
+    // read as tongs (rack), hammer and bloomery mold (tool mold) and tuyere (ingot mold); the workplace
+    // range runs from the first module after seats to the last.
+    ParlorSeat = Seat, Tongs = MoldRack, Hammer = ToolMold, Tuyere = IngotMold, BloomeryMold = ToolMold,
+    ForgeFirepitIron = Container, ErdofenBrickLarge = CableExtruder
 }
 /// <summary>
 /// The numbers are fixed explicitly rather than taken from enum order, so adding members elsewhere
@@ -102,7 +115,9 @@ internal static class LargeQuernWire {
 /// Byte-backed with implicit values, so each member's number is its position. Append new actions at
 /// the end, because inserting one renumbers every later member.
 /// </summary>
-internal enum LargeForgeAction : byte { Insert, Take, Interact, Pour }
+internal enum LargeForgeAction : byte { Insert, Take, Interact, Pour,
+    // The actions that carry a hit point: Hit is the interaction, Fix the pour.
+    Hit = Interact, Fix = Pour }
 /// <summary>
 /// Byte-backed with implicit values. Append new actions at the end so existing members keep their
 /// numbers.
@@ -113,7 +128,8 @@ internal enum LargeAnvilAction : byte { Place, Strike, SelectRecipe, Take, Colle
 /// </summary>
 internal enum LargeHouseDoor : byte { Left, Right, Captain, Hatch, Balcony, ForeBalcony, ForeHatch, AtticLeftFore, AtticLeftRear, AtticRightFore, AtticRightRear }
 internal enum LargeBuildMaterial {
-    Stone, Mortar, Floor, Roof, DebarkedLog, Board, WoodenLadder, IronRod, Wheel, IronPlate, WoodenFence, RoofPlanks
+    Stone, Mortar, Floor, Roof, DebarkedLog, Board, WoodenLadder, IronRod, Wheel, IronPlate, WoodenFence, RoofPlanks,
+    EngineeredMetalFitting, EngineeredRoofing, IronFence, WrittenSteelProfile
 }
 internal enum LargeCabinModelPart {
     Body,
@@ -137,7 +153,10 @@ internal enum LargeCabinModelPart {
     AtticRightForeFirst,
     AtticRightForeSecond,
     AtticRightRearFirst,
-    AtticRightRearSecond
+    AtticRightRearSecond,
+    // Other names of the door leaves, the grip and the first attic leaf.
+    DoorLeft0 = LeftDoor, DoorLeft1 = LeftDoorSecond, DoorRight0 = RightDoor, DoorRight1 = RightDoorSecond,
+    GripPad = GripUpright, AtticUpstreamLeft = AtticLeftForeFirst
 }
 internal enum StructurePartKind {
     Space,
@@ -159,11 +178,13 @@ internal enum StructurePartKind {
     DiagonalZNegative,
     RoofLeft,
     RoofRight,
-    Pulley
+    Pulley,
+    RoofCenter, WallCollider
 }
 
 internal enum LargeWorkshopOpenStatus {
-    Opened, Unavailable, Denied, Preparing, UnsupportedState
+    Opened, Unavailable, Denied, Preparing, UnsupportedState,
+    IncompatibleHouse = Unavailable
 }
 
 /// <summary>

@@ -668,7 +668,7 @@ public sealed class EntityGondolaCabin : Entity, ISeatInstSupplier, IMountableLi
             longitudinal = cabin is null
                 ? 0
                 : CabinAngleFollower.LocalPitch(
-                    MediumCabinSway.At(circuit!, Api.World.Calendar.TotalHours, speedOfTime).NormalSway,
+                    MediumCabinSway.At(circuit!, Api.World.Calendar.TotalHours, speedOfTime).Angle,
                     cache!.VisualDirection(circuit!),
                     true);
             if (cabin is not null)
@@ -792,7 +792,7 @@ public sealed class EntityGondolaCabin : Entity, ISeatInstSupplier, IMountableLi
         if (elements is { Length: > 0 })
         {
             entityShape.Elements = OrderElementTreeForTransparency(
-                GondolaCabinModules.FilterWinterHolders(elements, hasRider: false, occupied: false));
+                GondolaCabinModules.FilterWinterHolders(elements, Api.ModLoader.IsModEnabled("skiandsnowboard"), Api.ModLoader.IsModEnabled("snowshoesforked")));
         }
         base.OnTesselation(ref entityShape, shapePathForLogging);
         InvalidateAnimatedPose();

@@ -49,7 +49,7 @@ public sealed class EntitySmallGondolaCabin : Entity, ISeatInstSupplier, IMounta
         // Only the longitudinal sway component feeds pitch. Roll comes from the path bank below.
         var (longitudinal, _) = circuit is null
             ? (0, 0) : SmallCabinSway.At(circuit, hours, speed);
-        double direction = circuit is null ? 0
+        int direction = circuit is null ? 0
             : GondolaCableCarModSystem.For(Api)!.ClientSmallCircuits.VisualDirection(circuit);
         double rawPitch = circuit is null ? 0
             : CabinAngleFollower.LocalPitch(longitudinal, direction);
@@ -115,6 +115,8 @@ public sealed class EntitySmallGondolaCabin : Entity, ISeatInstSupplier, IMounta
     /// them.
     /// </summary>
     internal bool Rustic => Code?.Path == "cabin-small-rustic";
+    /// <summary>How far the left (true) or right door is open, 0 to 1; rustic cabins have no doors.</summary>
+    internal double DoorProgress(bool left) => Rustic || Api is null ? 0 : doors[left ? 0 : 1].Progress(Api.World.ElapsedMilliseconds);
     internal string CabinVariant => Rustic ? "rustic" : "";
 
     public override bool ApplyGravity => false;

@@ -73,8 +73,8 @@ namespace GondolaCableCar {
                 player.Pos.Dimension != cabin.Pos.Dimension ||
                 api.World.ElapsedMilliseconds < next) return;
             next = api.World.ElapsedMilliseconds + 200;
-            var ovens = cabin.DisplayedUtilities.Where(u => u.placement.Kind == LargeHouseModuleKind.Oven && u.state.GetBool("burning")).ToArray();
-            var used = ovens.Select(u => u.placement.Id).ToHashSet();
+            var ovens = cabin.DisplayedUtilities.Where(u => u.Placement.Kind == LargeHouseModuleKind.Oven && u.Body.GetBool("burning")).ToArray();
+            var used = ovens.Select(u => u.Placement.Id).ToHashSet();
             // Drops emitters whose oven stopped burning or was removed, so a relit oven gets a
             // fresh emitter.
             foreach (Guid id in emitters.Keys.Where(id => !used.Contains(id)).ToArray()) emitters.Remove(id);

@@ -70,8 +70,7 @@ sealed class LargeSingleWorld : IDisposable
         // Reach is measured from the player's eye in the house's local frame. Claim access is
         // needed both at the boarding station and at the house position.
         if (!LargeSingleLiftingRules.WithinReach(
-                LargeHousePicking.ToLocal(playerPosition, house.Pos.XYZ, house.Pos.Yaw,
-                    reduced: false),
+                LargeHousePicking.ToLocal(playerPosition, house.Pos.XYZ, house.Pos.Yaw),
                 player.WorldData.PickingRange)
             || !api.World.Claims.TryAccess(
                 player, station.BlockPosition, EnumBlockAccessFlags.BuildOrBreak)
@@ -95,7 +94,7 @@ sealed class LargeSingleWorld : IDisposable
             // A detach is prepared and finished on a throwaway ledger. The recovery plan then
             // checks that the exported snapshot could be restored dormant before any travel
             // begins. A failure throws into the catch below, with the house untouched.
-            var snapshot = VirtualCabinSnapshotCodec.Capture(house, Guid.NewGuid().ToString("N"));
+            var snapshot = VirtualCabinSnapshotCodec.Capture(house, Guid.NewGuid().ToString("N"), 1);
             var ledger = new VirtualTransportLedger();
             var detach = ledger.PrepareDetach(snapshot, _ => { });
             ledger.FinishDetach(detach, _ => { });
@@ -628,7 +627,7 @@ sealed class LargeSingleWorld : IDisposable
         return Store!.TryCommit(route, revision);
     }
 
-    internal bool TryRemoveEmptyStructure(BlockPos position, IPlayer? player)
+    internal bool TryRemoveEmptyStructure(BlockPos position, IPlayer? player = null)
     {
         try { return RemoveEmptyStructure(position, player); }
         catch (Exception ex)

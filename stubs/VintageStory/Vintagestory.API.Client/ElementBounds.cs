@@ -18,6 +18,15 @@ namespace Vintagestory.API.Client
 {
     public class ElementBounds
     {
+        public ElementBounds FixedGrow(double width, double height) { fixedWidth += width; fixedHeight += height; return this; }
+        public double absMarginX, absMarginY;
+        /// <summary>A parent that wraps this bounds with the given margins.</summary>
+        public ElementBounds ForkBoundingParent(double leftSpacing = 0, double topSpacing = 0, double rightSpacing = 0, double bottomSpacing = 0)
+        {
+            var parent = new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth + leftSpacing + rightSpacing, fixedHeight = fixedHeight + topSpacing + bottomSpacing, Alignment = Alignment };
+            fixedX = leftSpacing; fixedY = topSpacing; ParentBounds = parent; parent.ChildBounds.Add(this);
+            return parent;
+        }
         /// <summary>A copy of the same size just right of this one, moved by dx and dy.</summary>
         public ElementBounds RightCopy(double dx = 0, double dy = 0)
             => Fixed(fixedX + fixedWidth + dx, fixedY + dy, fixedWidth, fixedHeight);
@@ -31,8 +40,10 @@ namespace Vintagestory.API.Client
         public EnumDialogArea Alignment;
         public ElementBounds ParentBounds;
         public List<ElementBounds> ChildBounds = new List<ElementBounds>();
-        public double absFixedX => (ParentBounds?.absFixedX ?? 0) + (ParentBounds?.fixedPaddingX ?? 0) + fixedX;
-        public double absFixedY => (ParentBounds?.absFixedY ?? 0) + (ParentBounds?.fixedPaddingY ?? 0) + fixedY;
+        // A set absolute position overrides the one computed from the parents.
+        double? absFixedXSet, absFixedYSet;
+        public double absFixedX { get => absFixedXSet ?? (ParentBounds?.absFixedX ?? 0) + (ParentBounds?.fixedPaddingX ?? 0) + fixedX; set => absFixedXSet = value; }
+        public double absFixedY { get => absFixedYSet ?? (ParentBounds?.absFixedY ?? 0) + (ParentBounds?.fixedPaddingY ?? 0) + fixedY; set => absFixedYSet = value; }
         public double drawX => GuiElement.scaled(absFixedX);
         public double drawY => GuiElement.scaled(absFixedY);
         public double renderX => drawX;

@@ -16,6 +16,19 @@ namespace Vintagestory.API.Common.Entities
 {
     public abstract class Entity
     {
+        public EntityBehavior GetBehavior(string name) => Behaviors.FirstOrDefault(b => b.PropertyName() == name);
+        public virtual void FromBytes(BinaryReader reader, bool isSync, Dictionary<string, string> serversideRemaps) => FromBytes(reader, isSync);
+        public byte[] LightHsv;
+        public Cuboidf OriginSelectionBox;
+        public Cuboidf OriginCollisionBox;
+        public virtual void MarkShapeModified() { }
+        public IAnimationManager AnimManager { get; set; } = new AnimationManager();
+        public bool CollidedVertically;
+        public bool CollidedHorizontally;
+        public bool OnGround;
+        public long InChunkIndex3d;
+        public Vec3d PositionBeforeFalling = new Vec3d();
+        public virtual Vec3d LocalEyePos { get; set; } = new Vec3d(0, 1.5, 0);
         public long EntityId;
         public IWorldAccessor World;
         public ICoreAPI Api;
@@ -63,6 +76,11 @@ namespace Vintagestory.API.Common.Entities
             if (mode == EnumInteractMode.Attack) ReceiveDamage(new DamageSource { Source = EnumDamageSource.Entity, SourceEntity = byEntity, Type = EnumDamageType.BluntAttack }, 1);
             foreach (var b in Behaviors.ToArray()) { EnumHandling h = EnumHandling.PassThrough; b.OnInteract(byEntity, itemslot, hitPosition, mode, ref h); if (h == EnumHandling.PreventSubsequent) break; }
         }
+        /// <summary>Whether byEntity may pick this entity up (only item entities can be collected).</summary>
+        public virtual bool CanCollect(Entity byEntity) => false;
+        /// <summary>The stack byEntity gets on collecting this entity; null when nothing is collected.</summary>
+        public virtual ItemStack OnCollected(Entity byEntity) => null;
+        public virtual bool ShouldReceiveDamage(DamageSource damageSource, float damage) => Alive;
         public virtual bool ReceiveDamage(DamageSource damageSource, float damage)
         {
             if (!Alive) return false;

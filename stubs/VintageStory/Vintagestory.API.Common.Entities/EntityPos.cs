@@ -33,7 +33,7 @@ namespace Vintagestory.API.Common.Entities
         /// <summary>Sets the position from a Y that carries the dimension (Y + dimension * 32768).</summary>
         public void SetPosWithDimension(Vec3d pos) { X = pos.X; Dimension = (int)(pos.Y / 32768); Y = pos.Y - Dimension * 32768; Z = pos.Z; }
         public EntityPos Copy() { var p = (EntityPos)MemberwiseClone(); p.Motion = Motion.Clone(); return p; }
-        public void SetFrom(EntityPos o) { X = o.X; Y = o.Y; Z = o.Z; Yaw = o.Yaw; Pitch = o.Pitch; Roll = o.Roll; Dimension = o.Dimension; }
+        public EntityPos SetFrom(EntityPos o) { X = o.X; Y = o.Y; Z = o.Z; Yaw = o.Yaw; Pitch = o.Pitch; Roll = o.Roll; Dimension = o.Dimension; return this; }
         public double DistanceTo(Vec3d v) => XYZ.DistanceTo(v);
         public double DistanceTo(EntityPos p) => XYZ.DistanceTo(p.XYZ);
         public double SquareDistanceTo(Vec3d v) => XYZ.SquareDistanceTo(v);

@@ -1,3 +1,4 @@
+// Stand-in of the game's type Vintagestory.API.Common.AngleConstraint: a yaw limit: a center and a range.
 // Stand-in of the game's type Vintagestory.API.Common.AngleConstraint: limits of a yaw angle around a centre.
 using System;
 using System.Collections.Generic;
@@ -17,6 +18,9 @@ namespace Vintagestory.API.Common
 {
     public class AngleConstraint
     {
+        public float CenterRad;
+        public float RangeRad;
+        public AngleConstraint(float centerRad, float rangeRad) { CenterRad = centerRad; RangeRad = rangeRad; }
         public float Center, Range;
     }
 }

@@ -18,7 +18,17 @@ namespace Vintagestory.API.Common
     public class BitmapExternal : BitmapRef
     {
         readonly int width, height;
-        readonly int[] pixels;
+        int[] pixels;
+        // Unmanaged copy of the pixels, made on first PixelsPtrAndLock (or at once by the size constructor); it then holds the pixels.
+        IntPtr native;
+
+        /// <summary>An empty bitmap of the given size whose pixels are written through PixelsPtrAndLock.</summary>
+        public BitmapExternal(int width, int height)
+        {
+            this.width = width; this.height = height;
+            native = System.Runtime.InteropServices.Marshal.AllocHGlobal(checked(width * height * 4));
+            System.Runtime.InteropServices.Marshal.Copy(new int[width * height], 0, native, width * height);
+        }
 
         public BitmapExternal(byte[] data, int dataLength, ILogger logger)
         {
@@ -40,7 +50,35 @@ namespace Vintagestory.API.Common
 
         public override int Width => width;
         public override int Height => height;
-        public override int[] Pixels => pixels;
-        public override void Dispose() { }
+        public override int[] Pixels
+        {
+            get
+            {
+                if (native == IntPtr.Zero) return pixels;
+                var copy = new int[width * height];
+                System.Runtime.InteropServices.Marshal.Copy(native, copy, 0, copy.Length);
+                return copy;
+            }
+        }
+        /// <summary>Pointer to the pixels (ARGB ints, row by row), valid until Dispose.</summary>
+        public IntPtr PixelsPtrAndLock
+        {
+            get
+            {
+                if (native == IntPtr.Zero)
+                {
+                    native = System.Runtime.InteropServices.Marshal.AllocHGlobal(checked(width * height * 4));
+                    System.Runtime.InteropServices.Marshal.Copy(pixels, 0, native, pixels.Length);
+                }
+                return native;
+            }
+        }
+        public override void Dispose()
+        {
+            if (native == IntPtr.Zero) return;
+            pixels = Pixels;
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(native);
+            native = IntPtr.Zero;
+        }
     }
 }

@@ -1,3 +1,4 @@
+// Stand-in of the game's type Vintagestory.API.Common.CollisionTester: the terrain collision tester.
 // Stand-in of the game's type Vintagestory.API.Common.CollisionTester: tests a collision box against the solid blocks of the world.
 using System;
 using System.Collections.Generic;
@@ -17,7 +18,13 @@ namespace Vintagestory.API.Common
 {
     public class CollisionTester
     {
+        /// <summary>Moves the position by the entity's motion; the stand-in world has no terrain boxes, so nothing blocks it.</summary>
+        public void ApplyTerrainCollision(Entity entity, EntityPos entityPos, float dtFactor, ref Vec3d newPosition, float stepHeight = 1, float yExtra = 1)
+        {
+            newPosition.Set(entityPos.X + entityPos.Motion.X * dtFactor, entityPos.Y + entityPos.Motion.Y * dtFactor, entityPos.Z + entityPos.Motion.Z * dtFactor);
+        }
         /// <summary>True if the box placed at pos overlaps a block with collision boxes.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool IsColliding(IBlockAccessor blockAccessor, Cuboidf entityBoxRel, Vec3d pos, bool alsoCheckTouch = true)
         {
             var box = new Cuboidd(pos.X + entityBoxRel.X1, pos.Y + entityBoxRel.Y1, pos.Z + entityBoxRel.Z1, pos.X + entityBoxRel.X2, pos.Y + entityBoxRel.Y2, pos.Z + entityBoxRel.Z2);

@@ -16,9 +16,27 @@ namespace Vintagestory.API.Common
 {
     public class EntityItem : Entity
     {
+        public static EntityItem FromItemstack(ItemStack itemstack, Vec3d position, Vec3d velocity, IWorldAccessor world)
+        {
+            var item = new EntityItem { Itemstack = itemstack };
+            item.Pos.SetPos(position); item.ServerPos.SetPos(position);
+            if (velocity != null) { item.Pos.Motion.Set(velocity.X, velocity.Y, velocity.Z); item.ServerPos.Motion.Set(velocity.X, velocity.Y, velocity.Z); }
+            return item;
+        }
         public ItemStack Itemstack;
         public ItemSlot Slot => new DummySlot(Itemstack);
         /// <summary>True when the entity may pick this item up: it is alive and the item holds a stack.</summary>
         public virtual bool CanCollect(Entity byEntity) => Alive && Itemstack != null && byEntity != null && byEntity.Alive;
+        // Declared overrides (as in the game), so the item entity's own behavior can be patched.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override bool CanCollect(Entity byEntity) => Alive && Itemstack != null;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override ItemStack OnCollected(Entity byEntity) => Itemstack;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override bool ShouldReceiveDamage(DamageSource damageSource, float damage) => base.ShouldReceiveDamage(damageSource, damage);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override bool ReceiveDamage(DamageSource damageSource, float damage) => ShouldReceiveDamage(damageSource, damage) && base.ReceiveDamage(damageSource, damage);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void OnGameTick(float dt) { base.OnGameTick(dt); }
     }
 }

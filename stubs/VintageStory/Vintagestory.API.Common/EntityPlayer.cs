@@ -18,6 +18,11 @@ namespace Vintagestory.API.Common
 {
     public class EntityPlayer : EntityAgent
     {
+        public BlockSelection BlockSelection;
+        public EntitySelection EntitySelection;
+        public Vec3d CameraPosOffset = new Vec3d();
+        public BlockFacing ClimbingOnFace;
+        public BlockFacing ClimbingIntoFace;
         public AngleConstraint BodyYawLimits, HeadYawLimits;
         public string PlayerUID;
         public float walkSpeed = 1f;

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Common.IAnimationManager: the animation player of an entity; animations are drawing, a no-op here.
+// Stand-in of the game's type Vintagestory.API.Common.IAnimationManager: the animations an entity plays; the stand-in records which are active.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,5 +20,10 @@ namespace Vintagestory.API.Common
     {
         bool StartAnimation(string configCode) => false;
         void StopAnimation(string code) { }
+        IAnimator Animator { get; }
+        bool StartAnimation(string configCode);
+        void StopAnimation(string code);
+        bool IsAnimationActive(params string[] anims);
+        RunningAnimation GetAnimationState(string anim);
     }
 }

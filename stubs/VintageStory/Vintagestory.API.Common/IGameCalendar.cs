@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
 {
     public interface IGameCalendar
     {
+        long ElapsedSeconds => (long)(TotalHours * 3600);
         double TotalHours { get; }
         double TotalDays { get; }
         float HourOfDay { get; }

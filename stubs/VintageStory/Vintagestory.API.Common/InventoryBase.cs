@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
 {
     public abstract class InventoryBase : IInventory
     {
+        public ItemSlot FirstNonEmptySlot => this.FirstOrDefault(s => !s.Empty);
         public ICoreAPI Api;
         public string InventoryID { get; set; }
         public string className;
@@ -33,10 +34,16 @@ namespace Vintagestory.API.Common
         public abstract int Count { get; }
         public abstract ItemSlot this[int slotId] { get; set; }
         public virtual bool Empty => this.All(s => s.Empty);
+        public bool TakeLocked;
+        public bool PutLocked;
+        public virtual void Clear() { foreach (var s in this) s.Itemstack = null; }
+        public virtual void AfterBlocksLoaded(IWorldAccessor world) { var api = Api; if (world != null) foreach (var s in this) if (s.Itemstack != null && !s.Itemstack.ResolveBlockOrItem(world)) s.Itemstack = null; }
         public virtual void LateInitialize(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; InvNetworkUtil ??= new Vintagestory.Common.InventoryNetworkUtil(this); if (api?.World != null) ResolveBlocksOrItems(); }
         public int GetSlotId(ItemSlot slot) { for (int i = 0; i < Count; i++) if (this[i] == slot) return i; return -1; }
         public virtual void DidModifyItemSlot(ItemSlot slot, ItemStack extractedStack = null) { OnItemSlotModified(slot); SlotModified?.Invoke(GetSlotId(slot)); }
         public virtual void OnItemSlotModified(ItemSlot slot) { }
+        public virtual ItemSlot GetAutoPushIntoSlot(BlockFacing atBlockFace, ItemSlot fromSlot) => this.FirstOrDefault(s => s.CanHold(fromSlot));
+        public virtual ItemSlot GetAutoPullFromSlot(BlockFacing atBlockFace) => this.FirstOrDefault(s => !s.Empty);
         public virtual void MarkSlotDirty(int slotId) => DidModifyItemSlot(this[slotId]);
         public abstract void FromTreeAttributes(ITreeAttribute tree);
         public abstract void ToTreeAttributes(ITreeAttribute tree);

@@ -17,9 +17,11 @@ namespace Vintagestory.API.Datastructures
     public class SyncedTreeAttribute : TreeAttribute
     {
         public List<TreeModifiedListener> OnModified = new List<TreeModifiedListener>();
-        public void MarkPathDirty(string path) { foreach (var l in OnModified.ToArray()) if (path == null || l.path == path) l.listener(); }
+        /// <summary>Calls the listeners of the path (and those of no path).</summary>
+        public void MarkPathDirty(string path) { foreach (var l in OnModified.ToArray()) if (l.path == null || path == null || l.path == path) l.listener?.Invoke(); }
         public void MarkAllDirty() => MarkPathDirty(null);
         public void RegisterModifiedListener(string path, Action listener) => OnModified.Add(new TreeModifiedListener { path = path, listener = listener });
+        public void UnregisterListener(Action listener) => OnModified.RemoveAll(l => l.listener == listener);
 
         /// <summary>
         /// Applies a change received from the server: data is the attribute's byte form (type id, then

@@ -16,6 +16,8 @@ namespace Vintagestory.API.Datastructures
 {
     public class TreeAttribute : ITreeAttribute
     {
+        public void SetAttribute(string key, IAttribute value) => attributes[key] = value;
+        public void Clear() => attributes.Clear();
         public Dictionary<string, IAttribute> attributes = new Dictionary<string, IAttribute>();
         /// <summary>Attribute type id (first byte of an attribute's byte form) to attribute class.</summary>
         public static Dictionary<int, Type> AttributeIdMapping = new Dictionary<int, Type>
@@ -47,7 +49,6 @@ namespace Vintagestory.API.Datastructures
         public bool HasAttribute(string key) => attributes.ContainsKey(key);
         public bool TryGetAttribute(string key, out IAttribute value) => attributes.TryGetValue(key, out value);
         public void RemoveAttribute(string key) => attributes.Remove(key);
-        public void SetAttribute(string key, IAttribute value) => attributes[key] = value;
         T Get<T>(string key, T def) => attributes.TryGetValue(key, out var a) && a.GetValue() is T v ? v : def;
         T? TryGet<T>(string key) where T : struct => attributes.TryGetValue(key, out var a) && a.GetValue() is T v ? v : null;
         public void SetInt(string key, int value) => attributes[key] = new IntAttribute(value);
@@ -142,6 +143,7 @@ namespace Vintagestory.API.Datastructures
                     nameof(ByteArrayAttribute) => new ByteArrayAttribute(v.Type == Newtonsoft.Json.Linq.JTokenType.Null ? null : Convert.FromBase64String((string)v)),
                     nameof(StringArrayAttribute) => new StringArrayAttribute(v.ToObject<string[]>()),
                     nameof(IntArrayAttribute) => new IntArrayAttribute(v.ToObject<int[]>()),
+                    nameof(FloatArrayAttribute) => new FloatArrayAttribute(v.ToObject<float[]>()),
                     nameof(ItemstackAttribute) => new ItemstackAttribute(v.Type == Newtonsoft.Json.Linq.JTokenType.Null ? null : ItemStack.FromBytes(Convert.FromBase64String((string)v))),
                     _ => SubTree((Newtonsoft.Json.Linq.JObject)v)
                 };

@@ -14,8 +14,9 @@ using Vintagestory.API.Util;
 
 namespace Vintagestory.Client.NoObf
 {
-    public class ClientMain : Vintagestory.Common.GameWorld, IClientWorldAccessor
+    public class ClientMain : Vintagestory.Common.GameMain, IClientWorldAccessor
     {
+        public ClientWorldMap WorldMap { get; } = new ClientWorldMap();
         public ClientCoreAPI Api => (ClientCoreAPI)base.Api;
         public Vintagestory.Common.LocalConnection Connection;
         public ClientPlayer PlayerNative;
@@ -42,7 +43,7 @@ namespace Vintagestory.Client.NoObf
                 int dash = c.InventoryId.IndexOf('-');
                 invs[c.InventoryId] = inv = new InventoryGeneric(c.ItemstacksCount, c.InventoryClass, c.InventoryId.Substring(dash + 1), Api);
             }
-            for (int i = 0; i < c.ItemstacksCount && i < inv.Count; i++) inv[i].Itemstack = Vintagestory.Common.StackConverter.FromPacket(c.ItemStacks[i], this);
+            for (int i = 0; i < c.ItemstacksCount && i < inv.Count; i++) inv[i].Itemstack = Vintagestory.Common.StackConverter.FromPacket(c.Itemstacks[i], this);
         }
         public void ReceiveChannelPacket(string channel, int index, byte[] data)
         {

@@ -20,6 +20,51 @@ namespace Vintagestory.Common
         public const int MoveItemstack = 8;
         public readonly InventoryBase Inventory;
         public InventoryNetworkUtil(InventoryBase inventory) { Inventory = inventory; }
+        public InventoryNetworkUtil(InventoryBase inventory, ICoreAPI api) : this(inventory) { }
+        // Stacks go over the wire in the game's form (StackConverter): class, id, size and attribute bytes; an empty slot has class -1.
+        static Packet_ItemStack StackPacket(ItemStack stack) => StackConverter.ToPacket(stack);
+        static ItemStack PacketStack(IWorldAccessor world, Packet_ItemStack packet) => packet == null || world == null ? null : StackConverter.FromPacket(packet, world);
+        /// <summary>Every slot of the inventory as a contents packet.</summary>
+        public virtual Packet_InventoryContents ToPacket(IPlayer player) => new Packet_InventoryContents
+        {
+            InventoryClass = Inventory.ClassName, InventoryId = Inventory.InventoryID,
+            Itemstacks = Inventory.Select(s => StackPacket(s?.Itemstack)).ToArray()
+        };
+        public virtual void UpdateFromPacket(IWorldAccessor world, Packet_InventoryContents packet)
+        {
+            for (int i = 0; i < Math.Min(Inventory.Count, packet.ItemstacksCount); i++) Inventory[i].Itemstack = PacketStack(world, packet.Itemstacks[i]);
+        }
+        public virtual void UpdateFromPacket(IWorldAccessor world, Packet_InventoryUpdate packet)
+        {
+            if (packet.SlotId >= 0 && packet.SlotId < Inventory.Count) Inventory[packet.SlotId].Itemstack = PacketStack(world, packet.ItemStack);
+        }
+        public virtual void UpdateFromPacket(IWorldAccessor world, Packet_InventoryDoubleUpdate packet)
+        {
+            if (packet.InventoryId1 == Inventory.InventoryID && packet.SlotId1 >= 0 && packet.SlotId1 < Inventory.Count) Inventory[packet.SlotId1].Itemstack = PacketStack(world, packet.ItemStack1);
+            if (packet.InventoryId2 == Inventory.InventoryID && packet.SlotId2 >= 0 && packet.SlotId2 < Inventory.Count) Inventory[packet.SlotId2].Itemstack = PacketStack(world, packet.ItemStack2);
+        }
+        /// <summary>Handles a decoded client packet: a move (8) or flip (9) between two of the player's open inventories. The stand-in has no mouse slot, so a slot click (7) changes nothing.</summary>
+        public virtual object HandleClientPacket(IPlayer player, int packetId, Packet_Client packet)
+        {
+            var invs = player.InventoryManager.Inventories;
+            var world = player.Entity?.World ?? Inventory.Api?.World;
+            if (packetId == 8 && packet.MoveItemstack is { } move)
+            {
+                if (!invs.TryGetValue(move.SourceInventoryId, out var src) || !invs.TryGetValue(move.TargetInventoryId, out var dst)) return null;
+                var from = src[move.SourceSlot]; var to = dst[move.TargetSlot];
+                return from == null || to == null ? null : from.TryPutInto(world, to, move.Quantity);
+            }
+            if (packetId == 9 && packet.Flipitemstacks is { } flip)
+            {
+                if (!invs.TryGetValue(flip.SourceInventoryId, out var src) || !invs.TryGetValue(flip.TargetInventoryId, out var dst)) return null;
+                var a = src[flip.SourceSlot]; var b = dst[flip.TargetSlot];
+                if (a == null || b == null) return null;
+                (a.Itemstack, b.Itemstack) = (b.Itemstack, a.Itemstack);
+                a.MarkDirty(); b.MarkDirty();
+                return true;
+            }
+            return null;
+        }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static ItemStack ItemStackFromPacket(IWorldAccessor resolver, Packet_ItemStack pItemStack) => StackConverter.FromPacket(pItemStack, resolver);
@@ -40,13 +85,6 @@ namespace Vintagestory.Common
                 return true;
             }
             catch (EndOfStreamException) { return false; }
-        }
-
-        /// <summary>The inventory's contents as sent to a player.</summary>
-        public Packet_InventoryContents ToPacket(IPlayer player)
-        {
-            var stacks = Enumerable.Range(0, Inventory.Count).Select(i => StackConverter.ToPacket(Inventory[i]?.Itemstack)).ToArray();
-            return new Packet_InventoryContents { InventoryClass = Inventory.ClassName, InventoryId = Inventory.InventoryID, ItemStacks = stacks, ItemstacksCount = stacks.Length };
         }
 
         public object HandleClientPacket(IPlayer player, int packetId, byte[] data)

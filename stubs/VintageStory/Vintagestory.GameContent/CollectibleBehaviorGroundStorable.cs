@@ -1,3 +1,4 @@
+// Stand-in of the game's type Vintagestory.GameContent.CollectibleBehaviorGroundStorable: the behavior that lets a collectible be stored on the ground.
 // Stand-in of the game's type Vintagestory.GameContent.CollectibleBehaviorGroundStorable: the collectible behaviour that lets an item be put down as ground storage; its Interact is the hook the held interaction runs (placing the storage block is not modelled).
 using System;
 using System.Collections.Generic;
@@ -17,6 +18,7 @@ namespace Vintagestory.GameContent
 {
     public class CollectibleBehaviorGroundStorable : CollectibleBehavior
     {
+        public GroundStorageProperties StorageProps { get; protected set; }
         public CollectibleBehaviorGroundStorable(CollectibleObject collObj) : base(collObj) { }
 
         public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling)

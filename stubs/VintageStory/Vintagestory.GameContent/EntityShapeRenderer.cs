@@ -1,3 +1,4 @@
+// Stand-in of the game's type Vintagestory.GameContent.EntityShapeRenderer: the shape renderer of an entity; draws nothing.
 // Stand-in of the game's type Vintagestory.GameContent.EntityShapeRenderer: the renderer that tesselates an entity's shape (no meshes are made in the stand-in).
 using System;
 using System.Collections.Generic;
@@ -17,6 +18,7 @@ namespace Vintagestory.GameContent
 {
     public class EntityShapeRenderer : EntityRenderer
     {
+        public float xangle, yangle, zangle;
         public EntityShapeRenderer(Entity entity, ICoreClientAPI api) : base(entity, api) { }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -16,18 +16,20 @@ namespace Vintagestory.Server
 {
     public class SaveGame : ISaveGame
     {
+        public long LastEntityId;
         readonly string path;
-        readonly Dictionary<string, byte[]> data;
+        IDictionary<string, byte[]> data;
         public string WorldName => "Host World";
         public string SavegameIdentifier => "host-world";
         public int Seed => 12345;
         public SaveGame(string path)
         {
             this.path = path;
-            data = File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, byte[]>>(File.ReadAllText(path)) : new Dictionary<string, byte[]>();
+            data = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>(File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, byte[]>>(File.ReadAllText(path)) : new Dictionary<string, byte[]>());
         }
-        public void StoreData(string name, byte[] value) { if (value == null) data.Remove(name); else data[name] = value; }
-        public byte[] GetData(string name) => data.TryGetValue(name, out var d) ? d : null;
+        public void StoreData(string name, byte[] value) { lock (data) { if (value == null) data.Remove(name); else data[name] = value; } }
+        public IDictionary<string, byte[]> ModData { get => data; set => data = value; }
+        public byte[] GetData(string name) { lock (data) return data.TryGetValue(name, out var d) ? d : null; }
         public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(data));
     }
 }

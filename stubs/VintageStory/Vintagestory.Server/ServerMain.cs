@@ -17,6 +17,21 @@ namespace Vintagestory.Server
 {
     public class ServerMain : Vintagestory.Common.GameWorld, IServerWorldAccessor
     {
+        /// <summary>2D indices of chunk columns the server keeps loaded regardless of players.</summary>
+        internal readonly HashSet<long> forceLoadedChunkColumns = new HashSet<long>();
+        internal readonly ChunkServerThread chunkThread = new ChunkServerThread();
+        internal readonly Vintagestory.Common.FastRWLock loadedChunksLock = new Vintagestory.Common.FastRWLock();
+        internal Dictionary<long, ServerChunk> loadedChunks => WorldMap.LoadedChunks;
+        public List<System.Threading.Thread> Serverthreads = new List<System.Threading.Thread>();
+        public Dictionary<string, string> RemappedEntities { get; } = new Dictionary<string, string>();
+        /// <summary>Adds the entity to the chunk at the index and to the world's loaded entities.</summary>
+        public bool LoadEntity(Entity entity, long fromChunkIndex3d)
+        {
+            WorldMap.GetServerChunk(fromChunkIndex3d)?.AddEntity(entity);
+            SpawnEntity(entity);
+            return true;
+        }
+        public ServerWorldMap WorldMap { get; } = new ServerWorldMap();
         public ServerCoreAPI ServerApi;
         public Vintagestory.Common.LocalConnection Connection;
         public readonly List<ServerPlayer> Players = new List<ServerPlayer>();

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Common.Entities.EnumEntityState: a plain stand-in written from the parts' calls.
+// Stand-in of the game's type Vintagestory.API.Common.FoodNutritionProperties: the nutrition of a food.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,8 +11,14 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.API.Util;
+using Vintagestory.GameContent;
 
-namespace Vintagestory.API.Common.Entities
+namespace Vintagestory.API.Common
 {
-    public enum EnumEntityState { Active, Inactive, Despawned }
+    public class FoodNutritionProperties
+    {
+        public EnumFoodCategory FoodCategory;
+        public float Satiety;
+        public float Health;
+    }
 }

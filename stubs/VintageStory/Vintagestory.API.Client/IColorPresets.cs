@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Common.Packet_ItemStack: the network form of an item stack.
+// Stand-in of the game's type Vintagestory.API.Client.IColorPresets: the client's named color presets.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,13 +13,10 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 
-namespace Vintagestory.Common
+namespace Vintagestory.API.Client
 {
-    public class Packet_ItemStack
+    public interface IColorPresets
     {
-        public int ItemClass;
-        public int ItemId;
-        public int StackSize;
-        public byte[] Attributes;
+        int GetColor(string key) => -1;
     }
 }

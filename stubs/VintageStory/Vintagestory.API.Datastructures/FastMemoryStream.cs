@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Common.Packet_InventoryContents: the network form of an inventory's contents.
+// Stand-in of the game's type Vintagestory.API.Datastructures.FastMemoryStream: a reusable memory stream.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,13 +13,9 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 
-namespace Vintagestory.Common
+namespace Vintagestory.API.Datastructures
 {
-    public class Packet_InventoryContents
+    public class FastMemoryStream : System.IO.MemoryStream
     {
-        public string InventoryClass;
-        public string InventoryId;
-        public Packet_ItemStack[] ItemStacks = Array.Empty<Packet_ItemStack>();
-        public int ItemstacksCount;
     }
 }

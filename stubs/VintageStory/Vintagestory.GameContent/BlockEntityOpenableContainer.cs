@@ -1,0 +1,37 @@
+// Stand-in of the game's type Vintagestory.GameContent.BlockEntityOpenableContainer: a container block entity that a player opens in a dialog.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public abstract class BlockEntityOpenableContainer : BlockEntityContainer
+    {
+        protected GuiDialogBlockEntity invDialog;
+        public virtual bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel) => false;
+        /// <summary>Drops the whole inventory at the position.</summary>
+        public virtual void DropContents(Vec3d atPos) => Inventory.DropAll(atPos);
+        /// <summary>Closes the dialog when the inventory was emptied during the tick.</summary>
+        public virtual void CheckInventoryClearedMidTick() { if (Inventory.Empty) { invDialog?.TryClose(); invDialog = null; } }
+        /// <summary>Opens the dialog the factory makes, or closes the open one.</summary>
+        protected void toggleInventoryDialogClient(IPlayer byPlayer, Func<GuiDialogBlockEntity> onCreateDialog)
+        {
+            if (invDialog == null)
+            {
+                invDialog = onCreateDialog();
+                if (!invDialog.TryOpen()) invDialog = null;
+            }
+            else { invDialog.TryClose(); invDialog = null; }
+        }
+    }
+}

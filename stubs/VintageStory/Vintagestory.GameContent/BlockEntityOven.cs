@@ -1,0 +1,31 @@
+// Stand-in of the game's type Vintagestory.GameContent.BlockEntityOven: the clay oven block entity.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public class BlockEntityOven : BlockEntityContainer
+    {
+        internal InventoryGeneric inventory = new InventoryGeneric(5, "oven-0", null);
+        public override InventoryBase Inventory => inventory;
+        public override string InventoryClassName => "oven";
+        public ItemSlot FuelSlot => inventory[4];
+        public bool IsBurning { get; set; }
+        public bool HasFuel => !FuelSlot.Empty;
+        public bool HasBakeables => inventory.Take(4).Any(s => !s.Empty);
+        public bool TryIgnite() { if (IsBurning || !HasFuel) return false; IsBurning = true; MarkDirty(); return true; }
+        public bool OnInteract(IPlayer byPlayer, BlockSelection bs) => false;
+        public void RenderParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking, AdvancedParticleProperties[] particles) { }
+    }
+}

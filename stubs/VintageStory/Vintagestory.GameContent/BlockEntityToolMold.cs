@@ -1,0 +1,41 @@
+// Stand-in of the game's type Vintagestory.GameContent.BlockEntityToolMold: the tool mold block entity: fills with one metal up to its capacity.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public class BlockEntityToolMold : BlockEntity, ILiquidMetalSink
+    {
+        public ItemStack MetalContent;
+        public int FillLevel;
+        public int RequiredUnits = 100;
+        public bool Shattered;
+        public bool BreaksWhenFilled;
+        public float Temperature = 20;
+        public bool IsFull => FillLevel >= RequiredUnits;
+        public bool IsHardened => Temperature < 300;
+        public bool CanReceiveAny => !Shattered && !IsFull;
+        public bool CanReceive(ItemStack metal) => MetalContent == null || MetalContent.Collectible == metal?.Collectible;
+        public void BeginFill(Vec3d hitPosition) { }
+        public void ReceiveLiquidMetal(ItemStack metal, ref int amount, float temperature)
+        {
+            if (!CanReceiveAny || !CanReceive(metal)) return;
+            MetalContent ??= metal.Clone();
+            int take = Math.Min(amount, RequiredUnits - FillLevel);
+            FillLevel += take; amount -= take; Temperature = temperature;
+            MarkDirty();
+        }
+        public void OnPourOver() { }
+    }
+}

@@ -1,0 +1,22 @@
+// Stand-in of the game's type Vintagestory.GameContent.ModSystemSubTongsDurability: wears tongs when a hot item is picked up; the stand-in has no tongs wear.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public class ModSystemSubTongsDurability : ModSystem
+    {
+        public void OnItemPickedUp(EntityAgent entity, ItemStack stack) { }
+    }
+}

@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.Server.ServerChunkWithCoord: a chunk waiting to load, with its chunk coordinates.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.Server
+{
+    public class ServerChunkWithCoord
+    {
+        public Vintagestory.Common.Database.ChunkPos pos;
+        public ServerChunk chunk;
+    }
+}
