@@ -41,11 +41,8 @@ namespace Vintagestory.API.Common.Entities
         public EnumEntityState State;
         public bool Alive = true;
         public EntityStats Stats = new EntityStats();
-        public bool OnGround;
-        public IAnimationManager AnimManager;
         public Cuboidf CollisionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
-        public Cuboidf OriginSelectionBox => SelectionBox;
         public AssetLocation Code => Properties?.Code;
         public List<EntityBehavior> SidedProperties_Behaviors => Behaviors;
         public EntitySidedProperties SidedProperties => new EntitySidedProperties { Behaviors = Behaviors };

@@ -29,8 +29,6 @@ namespace Vintagestory.API.Common
         public virtual bool CanCollect(Entity byEntity) => Alive && Itemstack != null && byEntity != null && byEntity.Alive;
         // Declared overrides (as in the game), so the item entity's own behavior can be patched.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override bool CanCollect(Entity byEntity) => Alive && Itemstack != null;
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override ItemStack OnCollected(Entity byEntity) => Itemstack;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override bool ShouldReceiveDamage(DamageSource damageSource, float damage) => base.ShouldReceiveDamage(damageSource, damage);

@@ -21,8 +21,6 @@ namespace Vintagestory.API.Common
         bool StartAnimation(string configCode) => false;
         void StopAnimation(string code) { }
         IAnimator Animator { get; }
-        bool StartAnimation(string configCode);
-        void StopAnimation(string code);
         bool IsAnimationActive(params string[] anims);
         RunningAnimation GetAnimationState(string anim);
     }
