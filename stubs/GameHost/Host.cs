@@ -57,11 +57,18 @@ namespace GameHost
         }
 
         /// <summary>Starts the server and the client with every part loaded, and joins one player.</summary>
+        static Host current;
+        bool stopped;
+
+        /// <summary>Starts the server and the client with every part loaded, and joins one player.
+        /// One game runs in a process at a time: a host still running is stopped first, as leaving a world does.</summary>
         public static Host Start(string dataPath = null, TextWriter console = null, string playerRole = "admin")
         {
+            current?.Stop();
             var host = new Host(dataPath ?? Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N")), console);
             host.Connection.RunOnServer = host.OnServer;
             host.Connection.RunOnClient = host.OnClient;
+            current = host;
             host.Boot(playerRole);
             return host;
         }
@@ -515,6 +522,8 @@ namespace GameHost
         /// <summary>Saves the world and disposes every mod system.</summary>
         public void Stop()
         {
+            if (stopped) return;
+            stopped = true;
             Try(() => OnServer(() => Server.Save()), "save");
             foreach (var (s, side) in systems) Try(() => (side == EnumAppSide.Server ? (Action<Action>)OnServer : OnClient)(() => s.Dispose()), s.GetType().Name + ".Dispose");
         }
