@@ -28,6 +28,8 @@ namespace Vintagestory.API.Client
         float MouseYaw { get => 0; set { } }
         bool[] KeyboardKeyStateRaw => KeyboardKeyState;
         bool IsHotKeyPressed(string hotkeyCode) => false;
+        int MouseX => 0;
+        int MouseY => 0;
         void TriggerOnMouseLeaveSlot(ItemSlot slot) { }
         void TriggerOnMouseEnterSlot(ItemSlot slot) { }
     }

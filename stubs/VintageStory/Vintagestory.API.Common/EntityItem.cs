@@ -25,9 +25,9 @@ namespace Vintagestory.API.Common
         }
         public ItemStack Itemstack;
         public ItemSlot Slot => new DummySlot(Itemstack);
+        /// <summary>True when the entity may pick this item up: it is alive and the item holds a stack.</summary>
+        public virtual bool CanCollect(Entity byEntity) => Alive && Itemstack != null && byEntity != null && byEntity.Alive;
         // Declared overrides (as in the game), so the item entity's own behavior can be patched.
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override bool CanCollect(Entity byEntity) => Alive && Itemstack != null;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override ItemStack OnCollected(Entity byEntity) => Itemstack;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -1,3 +1,4 @@
+// Stand-in of the game's type Vintagestory.API.Common.IAnimationManager: the animation player of an entity; animations are drawing, a no-op here.
 // Stand-in of the game's type Vintagestory.API.Common.IAnimationManager: the animations an entity plays; the stand-in records which are active.
 using System;
 using System.Collections.Generic;
@@ -17,9 +18,9 @@ namespace Vintagestory.API.Common
 {
     public interface IAnimationManager
     {
+        bool StartAnimation(string configCode) => false;
+        void StopAnimation(string code) { }
         IAnimator Animator { get; }
-        bool StartAnimation(string configCode);
-        void StopAnimation(string code);
         bool IsAnimationActive(params string[] anims);
         RunningAnimation GetAnimationState(string anim);
     }
