@@ -219,6 +219,7 @@ namespace GameHost
                         block.BlockEntityBehaviors = ((json["entityBehaviors"] as JArray) ?? new JArray()).Select(b => new BlockEntityBehaviorType { Name = (string)b["name"], properties = new JsonObject(b["properties"]) }).ToArray();
                         if (json["shape"]?["base"] != null) block.Shape = new CompositeShape { Base = AssetLocation.Create((string)json["shape"]["base"], domain) };
                         block.Replaceable = (int?)json["replaceable"] ?? 0;
+                        if (json["lightHsv"] is JArray hsv) block.LightHsv = hsv.Select(v => (byte)(int)v).ToArray();
                         if (json["blockmaterial"] != null && Enum.TryParse<EnumBlockMaterial>((string)json["blockmaterial"], true, out var mat)) block.BlockMaterial = mat;
                         world.Blocks.Add(block);
                     }

@@ -203,5 +203,51 @@ namespace Games.Tests
             Assert.Equal(("wood", "oak"), (kind, code));
             Assert.False(kit.TryMaterialOfItem(new AssetLocation("game:plank-birch"), out _, out _));
         }
+
+        [Fact]
+        public void LegacyTallWindowSegmentWithNoWindowBelowIsRemoved()
+        {
+            var h = WithCase(held: null);            // a display below that does not reach up into the segment's cell
+            var up = At.UpCopy();
+            h.Execute($"place universaldisplaylib:windowsegment {up.X} {up.Y} {up.Z}");
+            Assert.Equal("windowsegment", h.OnServer(() => h.Server.GetBlock(up).Code.Path));
+            Assert.Contains("Removed an old tall-window segment", h.Execute("tick 20"));
+            Assert.Equal(0, h.OnServer(() => h.Server.GetBlock(up).Id));
+            Assert.Equal("displaycase", h.OnServer(() => h.Server.GetBlock(At).Code.Path));
+        }
+
+        [Fact]
+        public void HalloweenHauntingOpensANearWindowInSeasonOrWhenForced()
+        {
+            Assert.True(HalloweenWindows.InSeason(new System.DateTime(2026, 10, 25)) && HalloweenWindows.InSeason(new System.DateTime(2026, 11, 1)));
+            Assert.False(HalloweenWindows.InSeason(new System.DateTime(2026, 10, 24)) || HalloweenWindows.InSeason(new System.DateTime(2026, 11, 2)));
+            var h = WithCase(Window, held: null);
+            int opened = 0;
+            System.Action<BEUniversalDisplay, int, bool> seen = (be, pane, open) => { if (open && ReferenceEquals(be.Api, h.Sapi)) opened++; };
+            BEUniversalDisplay.PaneChanged += seen;
+            try
+            {
+                h.Execute("/udhaunt off");           // switched off: the 5 s timer leaves the window alone, whatever the date
+                h.Tick(2600);
+                Assert.Equal(0, opened);
+                Assert.Contains("Halloween windows forced on", h.Execute("/udhaunt season on"));
+                for (int i = 0; i < 2600 && opened == 0; i++) h.Tick();   // a player's first wait is 30 to 120 s
+                Assert.Equal(1, opened);
+                Assert.Contains("Halloween windows follow the calendar", h.Execute("/udhaunt season"));
+            }
+            finally { BEUniversalDisplay.PaneChanged -= seen; }
+        }
+
+        [Fact]
+        public void AStoredLampLightsTheDisplayUntilItIsTakenOff()
+        {
+            var h = WithCase(held: "universaldisplaylib:lamp", n: 1);
+            byte[] Light() => h.OnServer(() => h.Server.GetBlock(At).GetLightHsv(h.Server.BlockAccessor, At));
+            Assert.Equal(new byte[3], Light());
+            Click(h, "0-8-8");
+            Assert.Equal(new byte[] { 7, 7, 14 }, Light());
+            Click(h, "p-0-8-8");
+            Assert.Equal(new byte[3], Light());
+        }
     }
 }
