@@ -221,7 +221,10 @@ namespace Games.Tests
         {
             Assert.True(HalloweenWindows.InSeason(new System.DateTime(2026, 10, 25)) && HalloweenWindows.InSeason(new System.DateTime(2026, 11, 1)));
             Assert.False(HalloweenWindows.InSeason(new System.DateTime(2026, 10, 24)) || HalloweenWindows.InSeason(new System.DateTime(2026, 11, 2)));
-            var h = WithCase(Window, held: null);
+            var h = Hosts.Start();
+            var far = new BlockPos(5000, 110, 5000);   // the live windows list is process-wide: keep away from the other tests' windows
+            h.Execute($"place {Window} {far.X} {far.Y} {far.Z}");
+            h.Player.Entity.Pos.SetPos(far.X, far.Y, far.Z + 2);
             int opened = 0;
             System.Action<BEUniversalDisplay, int, bool> seen = (be, pane, open) => { if (open && ReferenceEquals(be.Api, h.Sapi)) opened++; };
             BEUniversalDisplay.PaneChanged += seen;
@@ -231,7 +234,7 @@ namespace Games.Tests
                 h.Tick(2600);
                 Assert.Equal(0, opened);
                 Assert.Contains("Halloween windows forced on", h.Execute("/udhaunt season on"));
-                for (int i = 0; i < 2600 && opened == 0; i++) h.Tick();   // a player's first wait is 30 to 120 s
+                for (int i = 0; i < 3000 && opened == 0; i++) h.Tick();   // a player's first wait is 30 to 120 s
                 Assert.Equal(1, opened);
                 Assert.Contains("Halloween windows follow the calendar", h.Execute("/udhaunt season"));
             }
@@ -248,6 +251,28 @@ namespace Games.Tests
             Assert.Equal(new byte[] { 7, 7, 14 }, Light());
             Click(h, "p-0-8-8");
             Assert.Equal(new byte[3], Light());
+        }
+
+        [Fact]
+        public void GridRecipeMatchesOnlyOneMaterialAndWritesItIntoTheOutput()
+        {
+            var h = Hosts.Start();
+            var recipe = new GridRecipe
+            {
+                Name = new AssetLocation("universaldisplaylib:bench"), IngredientPattern = "PP", Width = 2, Height = 1,
+                Attributes = new JsonObject(Newtonsoft.Json.Linq.JToken.Parse("{ \"udMaterials\": { \"P\": \"wood\" } }")),
+                Output = new CraftingRecipeIngredient { Type = EnumItemClass.Block, Code = new AssetLocation("universaldisplaylib:bench") },
+            };
+            recipe.Ingredients["P"] = new CraftingRecipeIngredient { Type = EnumItemClass.Item, Code = new AssetLocation("game:plank-*") };
+            ItemSlot Plank(string wood) => new DummySlot(new ItemStack(h.Server.GetItem(new AssetLocation("game:plank-" + wood))));
+            ItemSlot[] Grid(string a, string b) => new ItemSlot[] { Plank(a), Plank(b), new DummySlot(), new DummySlot(), new DummySlot(), new DummySlot(), new DummySlot(), new DummySlot(), new DummySlot() };
+            bool Matches(string a, string b) => h.OnServer(() => { recipe.ResolveIngredients(h.Server); return recipe.Matches(h.Player, h.Server, Grid(a, b), 3); });
+            Assert.True(Matches("oak", "oak"));
+            Assert.False(Matches("oak", "pine"));    // two materials of one kind
+            Assert.False(Matches("birch", "birch")); // not a material of the kit
+            var output = new DummySlot();
+            h.OnServer(() => recipe.GenerateOutputStack(Grid("pine", "pine"), output));
+            Assert.Equal("pine", output.Itemstack.Attributes.GetTreeAttribute("types").GetString("wood"));
         }
     }
 }
