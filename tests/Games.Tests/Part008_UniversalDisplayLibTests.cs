@@ -274,5 +274,24 @@ namespace Games.Tests
             h.OnServer(() => recipe.GenerateOutputStack(Grid("pine", "pine"), output));
             Assert.Equal("pine", output.Itemstack.Attributes.GetTreeAttribute("types").GetString("wood"));
         }
+
+        [Fact]
+        public void HandbookPageOfAMaterialIsCreatedByTheRecipeThatMakesThatMaterial()
+        {
+            var h = Hosts.Start();
+            var bench = h.Client.GetBlock(new AssetLocation("universaldisplaylib:bench"));
+            ItemStack Bench(string wood, bool placed)
+            {
+                var stack = new ItemStack(bench);
+                stack.Attributes.GetOrAddTreeAttribute("types").SetString("wood", wood);
+                if (placed) stack.Attributes.SetInt("placed", 1);   // an attribute the recipe's output does not carry
+                return stack;
+            }
+            h.Client.GridRecipes.Add(new GridRecipe { Name = new AssetLocation("universaldisplaylib:bench"), Output = new CraftingRecipeIngredient { ResolvedItemStack = Bench("oak", false) } });
+            var page = new Vintagestory.GameContent.CollectibleBehaviorHandbookTextAndExtraInfo(bench);
+            System.Collections.Generic.List<string> Info(string wood) => h.OnClient(() => page.GetHandbookInfo(new DummySlot(Bench(wood, true)), h.Capi, new ItemStack[0], null));
+            Assert.Contains("universaldisplaylib:bench", Info("oak"));
+            Assert.DoesNotContain("universaldisplaylib:bench", Info("pine"));
+        }
     }
 }

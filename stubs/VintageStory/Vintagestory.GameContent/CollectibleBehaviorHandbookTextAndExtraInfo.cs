@@ -24,7 +24,7 @@ namespace Vintagestory.GameContent
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         protected bool addCreatedByInfo(ICoreClientAPI capi, ItemStack[] allStacks, ActionConsumable<string> openDetailPageFor, ItemStack stack, List<string> components)
         {
-            var recipes = capi.World.GridRecipes?.Where(r => r?.Output?.ResolvedItemStack != null && stack.Collectible.Satisfies(stack, r.Output.ResolvedItemStack)).ToList();
+            var recipes = capi.World.GridRecipes?.Where(r => r?.Output?.ResolvedItemStack != null && r.Output.ResolvedItemStack.Collectible.Satisfies(r.Output.ResolvedItemStack, stack)).ToList();
             if (recipes == null || recipes.Count == 0) return false;
             foreach (var r in recipes) components?.Add(r.Name?.ToString());
             return true;
