@@ -293,5 +293,21 @@ namespace Games.Tests
             Assert.Contains("universaldisplaylib:bench", Info("oak"));
             Assert.DoesNotContain("universaldisplaylib:bench", Info("pine"));
         }
+
+        [Fact]
+        public void HandbookSlideshowShowsOnlyTheRecipesOfThePagesMaterial()
+        {
+            var h = Hosts.Start();
+            var bench = h.Client.GetBlock(new AssetLocation("universaldisplaylib:bench"));
+            ItemStack Bench(string wood) { var stack = new ItemStack(bench); stack.Attributes.GetOrAddTreeAttribute("types").SetString("wood", wood); return stack; }
+            GridRecipe Makes(string wood) => new GridRecipe { Name = new AssetLocation("universaldisplaylib:bench-" + wood), Output = new CraftingRecipeIngredient { ResolvedItemStack = Bench(wood) } };
+            var shown = h.OnClient(() =>
+            {
+                CreatedByPagePatch.Page = Bench("oak");   // the page being written, as the created-by patch sets it
+                try { return new SlideshowGridRecipeTextComponent(h.Capi, new[] { Makes("pine"), Makes("oak") }, 40, EnumFloat.Inline).GridRecipesAndUnnamedIngredients; }
+                finally { CreatedByPagePatch.Page = null; }
+            });
+            Assert.Equal(new[] { "universaldisplaylib:bench-oak" }, System.Linq.Enumerable.Select(shown, r => r.Recipe.Name.ToString()));
+        }
     }
 }
