@@ -309,5 +309,23 @@ namespace Games.Tests
             });
             Assert.Equal(new[] { "universaldisplaylib:bench-oak" }, System.Linq.Enumerable.Select(shown, r => r.Recipe.Name.ToString()));
         }
+
+        [Fact]
+        public void HandbookGroupsMergeARegisteredBlocksPagesAndOpenTheGroupFromAnOldLink()
+        {
+            var h = Hosts.Start();
+            var bench = h.Client.GetBlock(new AssetLocation("universaldisplaylib:bench"));
+            UniversalDisplayLib.Handbook.HandbookGroups.Register(bench, s => "benches", s => "Benches");
+            var page = h.OnClient(() =>
+            {
+                var handbook = new Vintagestory.GameContent.ModSystemSurvivalHandbook();
+                handbook.StartClientSide(h.Capi);
+                var dialog = handbook.CreateDialog();   // the pages come from onCreatePagesAsync
+                Assert.True(dialog.OpenDetailPageFor("block-universaldisplaylib:bench"));
+                return dialog.CurrentPage;
+            });
+            var group = Assert.IsType<UniversalDisplayLib.Handbook.HandbookGroupPage>(page);
+            Assert.Equal("bench", Assert.Single(group.Variants).Collectible.Code.Path);
+        }
     }
 }
