@@ -203,5 +203,129 @@ namespace Games.Tests
             Assert.Equal(("wood", "oak"), (kind, code));
             Assert.False(kit.TryMaterialOfItem(new AssetLocation("game:plank-birch"), out _, out _));
         }
+
+        [Fact]
+        public void LegacyTallWindowSegmentWithNoWindowBelowIsRemoved()
+        {
+            var h = WithCase(held: null);            // a display below that does not reach up into the segment's cell
+            var up = At.UpCopy();
+            h.Execute($"place universaldisplaylib:windowsegment {up.X} {up.Y} {up.Z}");
+            Assert.Equal("windowsegment", h.OnServer(() => h.Server.GetBlock(up).Code.Path));
+            Assert.Contains("Removed an old tall-window segment", h.Execute("tick 20"));
+            Assert.Equal(0, h.OnServer(() => h.Server.GetBlock(up).Id));
+            Assert.Equal("displaycase", h.OnServer(() => h.Server.GetBlock(At).Code.Path));
+        }
+
+        [Fact]
+        public void HalloweenHauntingOpensANearWindowInSeasonOrWhenForced()
+        {
+            Assert.True(HalloweenWindows.InSeason(new System.DateTime(2026, 10, 25)) && HalloweenWindows.InSeason(new System.DateTime(2026, 11, 1)));
+            Assert.False(HalloweenWindows.InSeason(new System.DateTime(2026, 10, 24)) || HalloweenWindows.InSeason(new System.DateTime(2026, 11, 2)));
+            var h = Hosts.Start();
+            var far = new BlockPos(5000, 110, 5000);   // the live windows list is process-wide: keep away from the other tests' windows
+            h.Execute($"place {Window} {far.X} {far.Y} {far.Z}");
+            h.Player.Entity.Pos.SetPos(far.X, far.Y, far.Z + 2);
+            int opened = 0;
+            System.Action<BEUniversalDisplay, int, bool> seen = (be, pane, open) => { if (open && ReferenceEquals(be.Api, h.Sapi)) opened++; };
+            BEUniversalDisplay.PaneChanged += seen;
+            try
+            {
+                h.Execute("/udhaunt off");           // switched off: the 5 s timer leaves the window alone, whatever the date
+                h.Tick(2600);
+                Assert.Equal(0, opened);
+                Assert.Contains("Halloween windows forced on", h.Execute("/udhaunt season on"));
+                for (int i = 0; i < 3000 && opened == 0; i++) h.Tick();   // a player's first wait is 30 to 120 s
+                Assert.Equal(1, opened);
+                Assert.Contains("Halloween windows follow the calendar", h.Execute("/udhaunt season"));
+            }
+            finally { BEUniversalDisplay.PaneChanged -= seen; }
+        }
+
+        [Fact]
+        public void AStoredLampLightsTheDisplayUntilItIsTakenOff()
+        {
+            var h = WithCase(held: "universaldisplaylib:lamp", n: 1);
+            byte[] Light() => h.OnServer(() => h.Server.GetBlock(At).GetLightHsv(h.Server.BlockAccessor, At));
+            Assert.Equal(new byte[3], Light());
+            Click(h, "0-8-8");
+            Assert.Equal(new byte[] { 7, 7, 14 }, Light());
+            Click(h, "p-0-8-8");
+            Assert.Equal(new byte[3], Light());
+        }
+
+        [Fact]
+        public void GridRecipeMatchesOnlyOneMaterialAndWritesItIntoTheOutput()
+        {
+            var h = Hosts.Start();
+            var recipe = new GridRecipe
+            {
+                Name = new AssetLocation("universaldisplaylib:bench"), IngredientPattern = "PP", Width = 2, Height = 1,
+                Attributes = new JsonObject(Newtonsoft.Json.Linq.JToken.Parse("{ \"udMaterials\": { \"P\": \"wood\" } }")),
+                Output = new CraftingRecipeIngredient { Type = EnumItemClass.Block, Code = new AssetLocation("universaldisplaylib:bench") },
+            };
+            recipe.Ingredients["P"] = new CraftingRecipeIngredient { Type = EnumItemClass.Item, Code = new AssetLocation("game:plank-*") };
+            ItemSlot Plank(string wood) => new DummySlot(new ItemStack(h.Server.GetItem(new AssetLocation("game:plank-" + wood))));
+            ItemSlot[] Grid(string a, string b) => new ItemSlot[] { Plank(a), Plank(b), new DummySlot(), new DummySlot(), new DummySlot(), new DummySlot(), new DummySlot(), new DummySlot(), new DummySlot() };
+            bool Matches(string a, string b) => h.OnServer(() => { recipe.ResolveIngredients(h.Server); return recipe.Matches(h.Player, h.Server, Grid(a, b), 3); });
+            Assert.True(Matches("oak", "oak"));
+            Assert.False(Matches("oak", "pine"));    // two materials of one kind
+            Assert.False(Matches("birch", "birch")); // not a material of the kit
+            var output = new DummySlot();
+            h.OnServer(() => recipe.GenerateOutputStack(Grid("pine", "pine"), output));
+            Assert.Equal("pine", output.Itemstack.Attributes.GetTreeAttribute("types").GetString("wood"));
+        }
+
+        [Fact]
+        public void HandbookPageOfAMaterialIsCreatedByTheRecipeThatMakesThatMaterial()
+        {
+            var h = Hosts.Start();
+            var bench = h.Client.GetBlock(new AssetLocation("universaldisplaylib:bench"));
+            ItemStack Bench(string wood, bool placed)
+            {
+                var stack = new ItemStack(bench);
+                stack.Attributes.GetOrAddTreeAttribute("types").SetString("wood", wood);
+                if (placed) stack.Attributes.SetInt("placed", 1);   // an attribute the recipe's output does not carry
+                return stack;
+            }
+            h.Client.GridRecipes.Add(new GridRecipe { Name = new AssetLocation("universaldisplaylib:bench"), Output = new CraftingRecipeIngredient { ResolvedItemStack = Bench("oak", false) } });
+            var page = new Vintagestory.GameContent.CollectibleBehaviorHandbookTextAndExtraInfo(bench);
+            System.Collections.Generic.List<string> Info(string wood) => h.OnClient(() => page.GetHandbookInfo(new DummySlot(Bench(wood, true)), h.Capi, new ItemStack[0], null));
+            Assert.Contains("universaldisplaylib:bench", Info("oak"));
+            Assert.DoesNotContain("universaldisplaylib:bench", Info("pine"));
+        }
+
+        [Fact]
+        public void HandbookSlideshowShowsOnlyTheRecipesOfThePagesMaterial()
+        {
+            var h = Hosts.Start();
+            var bench = h.Client.GetBlock(new AssetLocation("universaldisplaylib:bench"));
+            ItemStack Bench(string wood) { var stack = new ItemStack(bench); stack.Attributes.GetOrAddTreeAttribute("types").SetString("wood", wood); return stack; }
+            GridRecipe Makes(string wood) => new GridRecipe { Name = new AssetLocation("universaldisplaylib:bench-" + wood), Output = new CraftingRecipeIngredient { ResolvedItemStack = Bench(wood) } };
+            var shown = h.OnClient(() =>
+            {
+                CreatedByPagePatch.Page = Bench("oak");   // the page being written, as the created-by patch sets it
+                try { return new SlideshowGridRecipeTextComponent(h.Capi, new[] { Makes("pine"), Makes("oak") }, 40, EnumFloat.Inline).GridRecipesAndUnnamedIngredients; }
+                finally { CreatedByPagePatch.Page = null; }
+            });
+            Assert.Equal(new[] { "universaldisplaylib:bench-oak" }, System.Linq.Enumerable.Select(shown, r => r.Recipe.Name.ToString()));
+        }
+
+        [Fact]
+        public void HandbookGroupsMergeARegisteredBlocksPagesAndOpenTheGroupFromAnOldLink()
+        {
+            var h = Hosts.Start();
+            var bench = h.Client.GetBlock(new AssetLocation("universaldisplaylib:bench"));
+            UniversalDisplayLib.Handbook.HandbookGroups.Register(bench, s => "benches", s => "Benches");
+            var page = h.OnClient(() =>
+            {
+                var handbook = new Vintagestory.GameContent.ModSystemSurvivalHandbook();
+                handbook.StartClientSide(h.Capi);
+                var dialog = handbook.CreateDialog();   // the pages come from onCreatePagesAsync
+                Assert.True(dialog.OpenDetailPageFor("block-universaldisplaylib:bench"));
+                return dialog.CurrentPage;
+            });
+            var group = Assert.IsType<UniversalDisplayLib.Handbook.HandbookGroupPage>(page);
+            Assert.Equal("bench", Assert.Single(group.Variants).Collectible.Code.Path);
+        }
     }
 }
