@@ -57,6 +57,7 @@ namespace VsQuest
                     .BeginSubCommand("forgive").WithArgs(parsers.Word("what"), parsers.OptionalWord("playerName")).HandleWith(HandleForgive).EndSubCommand()
                 .EndSubCommand()
                 .BeginSubCommand("actionitems").HandleWith(new QuestActionItemsCommandHandler(sapi.ModLoader.GetModSystem<ItemSystem>()).Handle).EndSubCommand();
+            new QuestPlaytimeChatCommandSubRegistry(questSystem).Register(Root, sapi);
 
         }
 

@@ -349,7 +349,10 @@ namespace GameHost
             {
                 var block = Server.GetBlock(pos);
                 var sel = Selection(Server, pos);
-                block.OnBlockBroken(Server, pos, Player);
+                float dropMul = 1f; var handling = EnumHandling.PassThrough;
+                ((ServerEventManager)Sapi.EventNative).TriggerBreakBlock(Player, sel, ref dropMul, ref handling);
+                if (handling == EnumHandling.PreventDefault) return;
+                block.OnBlockBroken(Server, pos, Player, dropMul);
                 ((ServerEventManager)Sapi.EventNative).TriggerDidBreakBlock(Player, block.BlockId, sel);
             });
         }

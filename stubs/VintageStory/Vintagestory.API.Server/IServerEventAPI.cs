@@ -32,6 +32,7 @@ namespace Vintagestory.API.Server
         event EntityDelegate OnEntityLoaded;
         event EntityDespawnDelegate OnEntityDespawn;
         event BlockPlacedDelegate DidPlaceBlock;
+        event BlockBreakDelegate BreakBlock;
         event BlockBrokenDelegate DidBreakBlock;
         event BlockUsedDelegate DidUseBlock;
         event PlayerChatDelegate PlayerChat;

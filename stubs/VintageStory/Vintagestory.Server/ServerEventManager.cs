@@ -33,6 +33,7 @@ namespace Vintagestory.Server
         public event EntityDelegate OnEntityLoaded;
         public event EntityDespawnDelegate OnEntityDespawn;
         public event BlockPlacedDelegate DidPlaceBlock;
+        public event BlockBreakDelegate BreakBlock;
         public event BlockBrokenDelegate DidBreakBlock;
         public event BlockUsedDelegate DidUseBlock;
         public event PlayerChatDelegate PlayerChat;
@@ -57,6 +58,7 @@ namespace Vintagestory.Server
         public void TriggerEntityLoaded(Entity e) => OnEntityLoaded?.Invoke(e);
         public void TriggerEntityDespawn(Entity e, EntityDespawnData d) => OnEntityDespawn?.Invoke(e, d);
         public void TriggerDidPlaceBlock(IServerPlayer p, int oldId, BlockSelection sel, ItemStack stack) => DidPlaceBlock?.Invoke(p, oldId, sel, stack);
+        public void TriggerBreakBlock(IServerPlayer p, BlockSelection sel, ref float dropQuantityMultiplier, ref EnumHandling handling) => BreakBlock?.Invoke(p, sel, ref dropQuantityMultiplier, ref handling);
         public void TriggerDidBreakBlock(IServerPlayer p, int oldId, BlockSelection sel) => DidBreakBlock?.Invoke(p, oldId, sel);
         public void TriggerDidUseBlock(IServerPlayer p, BlockSelection sel) => DidUseBlock?.Invoke(p, sel);
         public void TriggerPlayerChat(IServerPlayer p, int channelId, ref string message, ref string data, BoolRef consumed) => PlayerChat?.Invoke(p, channelId, ref message, ref data, consumed);
