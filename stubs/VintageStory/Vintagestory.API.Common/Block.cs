@@ -100,7 +100,7 @@ namespace Vintagestory.API.Common
                 if (h == EnumHandling.PreventSubsequent) return bdrops;
                 if (h == EnumHandling.PreventDefault) preventDefault = true;
             }
-            if (!preventDefault) drops.Add(new ItemStack(this));
+            if (!preventDefault && dropQuantityMultiplier > 0) drops.Add(new ItemStack(this));
             return drops.ToArray();
         }
         public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos)
