@@ -59,5 +59,36 @@ namespace Games.Tests
             Assert.Equal(before + 1, h.Sapi.World.LoadedEntities.Values.Count(e => e.Code?.ToString() == "brinevan:wolf"));
             Assert.DoesNotContain(h.Sapi.World.LoadedEntities.Values, e => e is Vintagestory.API.Common.EntityItem);
         }
+            [Fact]
+        public void GuidepointsListsTheConfiguredPointsAndTpMovesThePlayerAfterTheCharge()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("hub: Hub", h.Execute("/guidepoints list"));
+            Assert.Contains("Guide points reloaded: 2", h.Execute("/guidepoints reload"));
+            Assert.Contains("No such guide point.", h.Execute("/guidepoints tp nowhere"));
+            h.Execute("/guidepoints tp hub");
+            Assert.True(h.Player.Entity.Pos.XYZ.DistanceTo(new Vec3d(200.5, 101, 200.5)) > 1);
+            h.Execute("tick 80");
+            Assert.True(h.Player.Entity.Pos.XYZ.DistanceTo(new Vec3d(200.5, 101, 200.5)) < 1);
+        }
+
+        [Fact]
+        public void GuidepointsGuiOpensTheGuideMapOnTheClient()
+        {
+            var h = Hosts.Start();
+            h.Execute("/guidepoints gui");
+            Assert.Contains("[dialog opened] GuidePointsGui", h.Execute("tick 2"));
+        }
+
+        [Fact]
+        public void GuidepointsCheckHonoursQuestGatesAndDistanceForPlainPlayers()
+        {
+            var h = Hosts.Start("suplayer");
+            string check = h.Execute("/guidepoints check");
+            Assert.Contains("Hub: available", check);
+            Assert.Contains("Den: needs a quest", check);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(210, 100, 210)));
+            Assert.Contains("Hub: too close", h.Execute("/guidepoints check"));
+        }
     }
 }

@@ -17,7 +17,10 @@ namespace ArcanumLib.Gui.Icons
             lock (missing) missing.Add(assetPath);
         }
 
-        public static bool TryDrawIcon(Context ctx, string assetPath, double cx, double cy, double size, RGBA color, IconFit fit)
+        /// <summary>Binds the cache to the client (the stand-in keeps no textures, so nothing to load).</summary>
+        public static void Init(global::Vintagestory.API.Client.ICoreClientAPI capi) { }
+
+        public static bool TryDrawIcon(Context ctx, string assetPath, double cx, double cy, double size, RGBA color, IconFit fit = IconFit.Contain)
         {
             if (ctx == null || string.IsNullOrWhiteSpace(assetPath)) return false;
             Preload(assetPath);

@@ -21,6 +21,7 @@ namespace ArcanumLib.Gui.Theme
         public static RGBA TextMuted => RGBA.From(140, 128, 108);
         public static RGBA SurfaceDeepest => Palette.SurfaceDeepest;
         public static RGBA SurfaceBase => Palette.SurfaceBase;
+        public static RGBA SurfaceElevated => new RGBA(0.18, 0.14, 0.11, 0.96);
         public static RGBA SurfaceCard => new RGBA(0.21, 0.16, 0.12, 0.95);
         public static RGBA SurfaceCardHover => new RGBA(0.26, 0.2, 0.15, 0.95);
         public static RGBA BorderSubtle => new RGBA(0.45, 0.36, 0.24, 0.5);

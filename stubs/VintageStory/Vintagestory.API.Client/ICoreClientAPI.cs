@@ -22,6 +22,7 @@ namespace Vintagestory.API.Client
         IGuiAPI Gui { get; }
         IInputAPI Input { get; }
         IRenderAPI Render { get; }
+        IAmbientManager Ambient { get; }
         ISettings Settings { get; }
         ITesselatorManager TesselatorManager { get; }
         ITesselatorAPI Tesselator { get; }

@@ -23,6 +23,8 @@ namespace Vintagestory.API.Client
         void Start() { }
         void Stop() { }
         void FadeOutAndStop(float seconds) { }
+        void FadeTo(double newVolume, float duration, Action<ILoadedSound> onFaded) => onFaded?.Invoke(this);
+        void FadeOut(float seconds, Action<ILoadedSound> onFadedOut) => onFadedOut?.Invoke(this);
         void SetVolume(float val) { }
         void SetPitch(float val) { }
         void SetPosition(Vec3f position) { }

@@ -15,8 +15,20 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Common.Entities
 {
-    public class EntityStats
+    public class EntityStats : IEnumerable<KeyValuePair<string, EntityFloatStats>>
     {
+        /// <summary>Each registered or modified stat with a snapshot of its modifiers.</summary>
+        public IEnumerator<KeyValuePair<string, EntityFloatStats>> GetEnumerator()
+        {
+            foreach (var name in bases.Keys.Union(stats.Keys).ToList())
+            {
+                var fs = new EntityFloatStats { BaseValue = bases.TryGetValue(name, out var b) ? b : 1f };
+                if (stats.TryGetValue(name, out var mods)) foreach (var kv in mods) fs.ValuesByKey[kv.Key] = new EntityStat<float> { Value = kv.Value };
+                yield return new KeyValuePair<string, EntityFloatStats>(name, fs);
+            }
+        }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+
         private readonly Dictionary<string, Dictionary<string, float>> stats = new Dictionary<string, Dictionary<string, float>>();
         private readonly Dictionary<string, float> bases = new Dictionary<string, float>();
 

@@ -28,6 +28,7 @@ namespace Vintagestory.Client.NoObf
         public IGuiAPI Gui => this;
         public IInputAPI Input => this;
         public IRenderAPI Render => this;
+        public IAmbientManager Ambient { get; } = new AmbientManager();
         public ISettings Settings => this;
         public ITesselatorManager TesselatorManager => this;
         public ITesselatorAPI Tesselator => this;
