@@ -1,3 +1,4 @@
+using ArcanumLib.Gui.Controls;
 using System.Linq;
 using CyterexServerMods.Core;
 using CyterexServerMods.Modules.Chat.PoliticalChat;
@@ -372,6 +373,75 @@ namespace Games.Tests
             var clientBag = h.ClientPlayer.InventoryManager.Inventories["mountedbaginv-0-1"];
             Assert.Equal(3, clientBag[1].StackSize);
             Assert.Equal("game:gear-rusty", clientBag[1].Itemstack.Collectible.Code.ToString());
+        }
+
+        /// <summary>
+        /// Right-clicks a hologram block on both sides (its block class is registered by ZenvoNix,
+        /// which waits for the second half, so the block is called the way the game calls it).
+        /// </summary>
+        static string UseHologram(Host h, Vintagestory.API.MathTools.BlockPos pos)
+        {
+            int from = h.Output.Count;
+            var block = new zenvonix.Modules.Hologram.BlockHologram();
+            h.OnClient(() => block.OnBlockInteractStart(h.Client, h.ClientPlayer, new BlockSelection { Position = pos }));
+            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
+            h.Execute("tick 2");
+            return h.OutputSince(from);
+        }
+
+        static void RegisterHologramEntities(Host h, params System.Type[] types)
+        {
+            foreach (var api in new ICoreAPI[] { h.Sapi, h.Capi })
+                foreach (var t in types) api.RegisterBlockEntityClass(t.FullName, t);
+        }
+
+        [Fact]
+        public void HologramDialogSavesTheTextOnTheServerForAdminsOnly()
+        {
+            var h = Start();
+            RegisterHologramEntities(h, typeof(zenvonix.Modules.Hologram.BlockEntityHologram));
+            var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
+            h.Execute("place zenvonix:hologram 5 100 5");
+            Assert.Contains("[dialog opened] GuiDialogHologram", UseHologram(h, pos));
+            var dialog = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Gui.GuiDialogHologram>().Single();
+            h.OnClient(() =>
+            {
+                dialog.SingleComposer.GetArcanumTextInput("text").SetValue("Welcome to Ironvale");
+                dialog.SingleComposer.GetArcanumTextInput("color").SetValue("#FF0000");
+                dialog.SingleComposer.GetArcanumTextInput("renderradius").SetValue("0");
+                dialog.SingleComposer.ElementList.OfType<ArcanumLib.Gui.Controls.ArcanumButton>().Single().Click();
+            });
+            h.Execute("tick 2");
+            var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(pos);
+            Assert.Equal("Welcome to Ironvale", be.GetHologramText());
+            Assert.Equal(new double[] { 1, 0, 0, 1 }, be.GetHologramColor());
+            Assert.Equal(64f, be.RenderRadius);
+            Assert.Equal("Welcome to Ironvale", ((zenvonix.Modules.Hologram.BlockEntityHologram)h.Client.GetBlockEntity(pos)).Text);
+
+            var guest = Start("suplayer");
+            RegisterHologramEntities(guest, typeof(zenvonix.Modules.Hologram.BlockEntityHologram));
+            guest.Execute("place zenvonix:hologram 5 100 5");
+            guest.OnClient(() => ((Vintagestory.API.Client.ICoreClientAPI)guest.Capi).Network.SendBlockEntityPacket(pos, 5001, Vintagestory.API.Util.SerializerUtil.Serialize(new zenvonix.Modules.Hologram.HologramConfigData { Text = "hacked" })));
+            Assert.Contains("Only server admins can edit holograms.", UseHologram(guest, pos));
+            Assert.NotEqual("hacked", ((zenvonix.Modules.Hologram.BlockEntityHologram)guest.Server.GetBlockEntity(pos)).Text);
+        }
+
+        [Fact]
+        public void CityLeaderboardsRankCitiesFromTheCitiesTable()
+        {
+            var h = Start();
+            RegisterHologramEntities(h, typeof(zenvonix.Modules.Hologram.BlockEntityPoliticalLeaderboard), typeof(zenvonix.Modules.Hologram.BlockEntityPopulationLeaderboard));
+            var cities = new CyterexDbLib.Modules.CitiesModule();
+            cities.Set("Ashford", new CyterexDbLib.Modules.CityEntry { IsPolitical = true, PoliticalPoints = 40, Players = { "a" } });
+            cities.Set("Brill", new CyterexDbLib.Modules.CityEntry { IsPolitical = false, PoliticalPoints = 90, Players = { "b", "c" } });
+            cities.Set("Corvel", new CyterexDbLib.Modules.CityEntry { IsPolitical = true, PoliticalPoints = 70 });
+            CyterexDbLib.CyterexDbModSystem.RegisterModule(cities);
+            h.Execute("place zenvonix:holopolitical 5 100 5");
+            h.Execute("place zenvonix:holopopulation 7 100 5");
+            h.Execute("tick 2");
+            string Text(int x) => ((zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new Vintagestory.API.MathTools.BlockPos(x, 100, 5))).Text;
+            Assert.Equal("Political power\n1. Corvel — 70\n2. Ashford — 40", Text(5));
+            Assert.Equal("Largest cities\n1. Brill — 2 residents\n2. Ashford — 1 residents", Text(7));
         }
     }
 }

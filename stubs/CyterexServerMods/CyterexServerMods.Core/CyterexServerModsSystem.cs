@@ -21,6 +21,7 @@ namespace CyterexServerMods.Core
             ModServices.Register<IWarnClientNotifications>(new WarnClientNotifications());
             PoliticalApi.Initialize(new PoliticalChatSystem());
             DefaultSpawnOverrideModule.Instance = new DefaultSpawnOverrideModule();
+            ModServices.Register(new Modules.Duel.Services.DuelStatisticsService());
         }
     }
 }

@@ -24,5 +24,6 @@ namespace Vintagestory.API.MathTools
         public static int ColorG(int color) => (color >> 8) & 0xff;
         public static int ColorB(int color) => (color >> 16) & 0xff;
         public static int ColorA(int color) => (color >> 24) & 0xff;
+        public static double[] ToRGBADoubles(int color) => new double[] { ColorR(color) / 255.0, ColorG(color) / 255.0, ColorB(color) / 255.0, ColorA(color) / 255.0 };
     }
 }

@@ -125,6 +125,12 @@ namespace VsQuest.Systems.Database
             => await GetAsync<List<DbLeaderboardEntry>>("/api/leaderboard/" + Uri.EscapeDataString(category ?? "") + "?limit=" + limit)
                ?? new List<DbLeaderboardEntry>();
 
+        /// <summary>Best runs of one encounter and difficulty, by metric ("time" or "waves").</summary>
+        public async Task<List<DbEncounterRecord>> FetchEncounterLeaderboardAsync(string encounterId, string difficultyId, string metric, int limit)
+            => await GetAsync<List<DbEncounterRecord>>("/api/encounters/" + Uri.EscapeDataString(encounterId ?? "") + "/leaderboard?difficulty="
+                   + Uri.EscapeDataString(difficultyId ?? "") + "&metric=" + Uri.EscapeDataString(metric ?? "time") + "&limit=" + limit)
+               ?? new List<DbEncounterRecord>();
+
         public void Dispose()
         {
             if (flushListenerId != 0) sapi?.Event.UnregisterGameTickListener(flushListenerId);
