@@ -389,6 +389,29 @@ namespace Games.Tests
             return h.OutputSince(from);
         }
 
+        [Fact]
+        public void ClockDialogClickSilencesAnHourOnTheServer()
+        {
+            var h = Start();
+            RegisterHologramEntities(h, typeof(zenvonix.Modules.Clock.BlockEntityClock));
+            var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
+            h.Execute("place zenvonix:clock-north 5 100 5");
+            var block = new zenvonix.Modules.Clock.BlockClock();
+            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
+            Assert.Contains("[dialog opened] GuiDialogClock", h.Execute("tick 2"));
+            var dialog = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Clock.GuiDialogClock>().Single();
+
+            // Straight up from the face's centre lies hour 0.
+            var b = dialog.SingleComposer.Bounds;
+            b.CalcWorldBounds();
+            double cx = b.absX + b.InnerWidth / 2, cy = b.absY + 31 + (b.InnerHeight - 31 - 46) / 2;
+            h.OnClient(() => dialog.OnMouseDown(new Vintagestory.API.Client.MouseEvent((int)cx, (int)cy - 80, Vintagestory.API.Common.EnumMouseButton.Left)));
+            h.Execute("tick 2");
+            var tree = new TreeAttribute();
+            h.OnServer(() => h.Server.GetBlockEntity(pos).ToTreeAttributes(tree));
+            Assert.Equal(0xFFFFFE, tree.GetInt("enabledChimeHours"));
+        }
+
         static void RegisterHologramEntities(Host h, params System.Type[] types)
         {
             foreach (var api in new ICoreAPI[] { h.Sapi, h.Capi })

@@ -76,6 +76,23 @@ namespace ArcanumLib.Gui.Theme
             ctx.Fill();
         }
 
+        public static void FillCircle(Context ctx, double cx, double cy, double r, RGBA color)
+        {
+            ctx.NewPath();
+            ctx.Arc(cx, cy, r, 0, 2 * System.Math.PI);
+            color.Apply(ctx);
+            ctx.Fill();
+        }
+
+        public static void StrokeCircle(Context ctx, double cx, double cy, double r, RGBA color, double lineWidth)
+        {
+            ctx.NewPath();
+            ctx.Arc(cx, cy, r, 0, 2 * System.Math.PI);
+            color.Apply(ctx);
+            ctx.LineWidth = lineWidth;
+            ctx.Stroke();
+        }
+
         public static void StrokeRoundedRect(Context ctx, double x, double y, double w, double h, double r, RGBA color, double lineWidth)
         {
             RoundedRectPath(ctx, x, y, w, h, r);

@@ -38,6 +38,8 @@ namespace Vintagestory.API.Client
             Composed = true;
             return this;
         }
+        /// <summary>Draws the composed elements again (after their state changed).</summary>
+        public void ReCompose() => Compose();
         public GuiComposer AddStaticElement(GuiElement element, string key = null) => AddElement(element, key);
         public GuiComposer AddInteractiveElement(GuiElement element, string key = null) { interactiveElements[key ?? "element-" + interactiveElements.Count] = element; return AddElement(element, key); }
         GuiComposer AddElement(GuiElement element, string key)

@@ -62,6 +62,8 @@ namespace Vintagestory.API.Client
         public virtual bool ShouldReceiveKeyboardEvents() => true;
         public virtual void OnOwnPlayerDataReceived() { }
         public virtual void OnMouseDown(MouseEvent args) { }
+        public virtual void OnMouseUp(MouseEvent args) { }
+        public virtual void OnMouseMove(MouseEvent args) { }
         public virtual bool OnEscapePressed() => TryClose();
         public virtual void Focus() { }
         public virtual void Dispose() { }

@@ -51,6 +51,12 @@ namespace Vintagestory.API.Common
             foreach (var b in CollectibleBehaviors) b.GetHeldItemName(sb, itemStack);
             return sb.ToString();
         }
+        /// <summary>The "{domain}:{itemclass}desc-{path}" lang text with a newline, or empty when it has none.</summary>
+        public virtual string GetItemDescText()
+        {
+            string key = Code?.Domain + ":" + ItemClass.ToString().ToLowerInvariant() + "desc-" + Code?.Path;
+            return Lang.HasTranslation(key) ? Lang.Get(key) + "\n" : "";
+        }
         /// <summary>The collectible itself, or the first of its behaviors, that implements T.</summary>
         public T GetCollectibleInterface<T>() where T : class => this as T ?? CollectibleBehaviors.OfType<T>().FirstOrDefault();
         public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo)
