@@ -34,6 +34,7 @@ namespace ArcanumLib.Particles
         public static readonly int Lightning = ColorUtil.ToRgba(255, 200, 220, 255);
         public static readonly int LightningBlue = ColorUtil.ToRgba(255, 90, 150, 255);
         public static readonly int MechaOrange = ColorUtil.ToRgba(255, 255, 140, 40);
+        public static readonly int MechaCore = ColorUtil.ToRgba(255, 255, 90, 20);
         public static readonly int MechaSmoke = ColorUtil.ToRgba(255, 70, 65, 60);
         public static readonly int MechaSpark = ColorUtil.ToRgba(255, 255, 220, 120);
         public static readonly int Miasma = ColorUtil.ToRgba(255, 110, 120, 60);

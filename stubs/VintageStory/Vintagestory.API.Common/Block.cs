@@ -79,6 +79,12 @@ namespace Vintagestory.API.Common
                     world.SpawnItemEntity(drop, pos.ToVec3d().Add(0.5, 0.5, 0.5));
             world.BlockAccessor.SetBlock(0, pos);
         }
+        /// <summary>An explosion reached the block: it is removed.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void OnBlockExploded(IWorldAccessor world, BlockPos pos, BlockPos explosionCenter, EnumBlastType blastType, string ignitedByPlayerUid)
+        {
+            world.BlockAccessor.SetBlock(0, pos);
+        }
         public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos)
         {
             world.BlockAccessor.GetBlockEntity(pos)?.OnBlockRemoved();

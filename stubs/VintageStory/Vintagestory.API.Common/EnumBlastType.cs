@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Server.EnumBlastType: a plain stand-in written from the parts' calls.
+// Stand-in of the game's type Vintagestory.API.Common.EnumBlastType: a plain stand-in written from the parts' calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,7 +12,7 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 
-namespace Vintagestory.API.Server
+namespace Vintagestory.API.Common
 {
     public enum EnumBlastType { OreBlast, RockBlast, EntityBlast }
 }
