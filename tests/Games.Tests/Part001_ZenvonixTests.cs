@@ -412,6 +412,17 @@ namespace Games.Tests
             Assert.Equal(0xFFFFFE, tree.GetInt("enabledChimeHours"));
         }
 
+        [Fact]
+        public void WelcomeBannerOpensOnJoinAndMarksThePlayerAsReturning()
+        {
+            var h = Start();
+            var events = (Vintagestory.Server.ServerEventManager)h.Sapi.EventNative;
+            h.OnServer(() => events.TriggerPlayerNowPlaying(h.Player));
+            string log = h.Execute("tick 20");
+            Assert.Contains("[dialog opened] WelcomeHudOverlay", log);
+            Assert.True(h.Player.Entity.WatchedAttributes.GetBool("zenvonix:welcomed"));
+        }
+
         static void RegisterHologramEntities(Host h, params System.Type[] types)
         {
             foreach (var api in new ICoreAPI[] { h.Sapi, h.Capi })

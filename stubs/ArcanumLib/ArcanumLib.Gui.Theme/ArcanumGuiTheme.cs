@@ -93,6 +93,44 @@ namespace ArcanumLib.Gui.Theme
             ctx.Stroke();
         }
 
+        /// <summary>L-shaped brackets of the given arm length in the four corners of a rectangle.</summary>
+        public static void DrawCornerOrnament(Context ctx, double x, double y, double w, double h, double size, RGBA color)
+        {
+            color.Apply(ctx);
+            ctx.LineWidth = 1.5;
+            foreach (var (cx, cy, dx, dy) in new[] { (x, y, 1, 1), (x + w, y, -1, 1), (x, y + h, 1, -1), (x + w, y + h, -1, -1) })
+            {
+                ctx.MoveTo(cx + dx * size, cy);
+                ctx.LineTo(cx, cy);
+                ctx.LineTo(cx, cy + dy * size);
+                ctx.Stroke();
+            }
+        }
+
+        /// <summary>A thin horizontal rule with a small diamond at its middle.</summary>
+        public static void DrawSilverDivider(Context ctx, double x, double y, double width, RGBA color)
+        {
+            color.Apply(ctx);
+            ctx.LineWidth = 1;
+            ctx.MoveTo(x, y + 0.5);
+            ctx.LineTo(x + width, y + 0.5);
+            ctx.Stroke();
+            double mid = x + width / 2;
+            ctx.MoveTo(mid, y - 3);
+            ctx.LineTo(mid + 3, y + 0.5);
+            ctx.LineTo(mid, y + 4);
+            ctx.LineTo(mid - 3, y + 0.5);
+            ctx.ClosePath();
+            ctx.Fill();
+        }
+
+        /// <summary>A round rivet head with a light spot on its upper left.</summary>
+        public static void DrawRivet(Context ctx, double x, double y, double size, RGBA color)
+        {
+            FillCircle(ctx, x, y, size, color);
+            FillCircle(ctx, x - size * 0.3, y - size * 0.3, size * 0.35, new RGBA(1, 1, 1, 0.35));
+        }
+
         public static void StrokeRoundedRect(Context ctx, double x, double y, double w, double h, double r, RGBA color, double lineWidth)
         {
             RoundedRectPath(ctx, x, y, w, h, r);

@@ -21,5 +21,6 @@ namespace ArcanumLib.Gui.Theme
         public RGBA BorderShadow = new RGBA(0, 0, 0, 0.6);
         public RGBA Accent = new RGBA(0.78, 0.6, 0.3);
         public RGBA AccentBright = new RGBA(0.95, 0.78, 0.42);
+        public RGBA AccentSoft = new RGBA(0.62, 0.5, 0.3, 0.8);
     }
 }
