@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElementPassiveItemSlot: a slot that only shows an item.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElementPassiveItemSlot: a single item slot that shows a stack and takes no clicks (drawn empty by the stand-in).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,5 +20,20 @@ namespace Vintagestory.API.Client
     {
         public static double unscaledSlotSize = 48;
         public GuiElementPassiveItemSlot(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
+        public IInventory Inventory;
+        public ItemSlot Slot;
+        public bool DrawBackground;
+
+        public GuiElementPassiveItemSlot(ICoreClientAPI capi, ElementBounds bounds, IInventory inventory, ItemSlot slot, bool drawBackground = true) : base(capi, bounds)
+        {
+            Inventory = inventory;
+            Slot = slot;
+            DrawBackground = drawBackground;
+        }
+
+        public override void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface)
+        {
+            Bounds.CalcWorldBounds();
+        }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Common.SimpleParticleProperties: simple particle properties; the stand-in spawns nothing.
+// Stand-in of the game's type Vintagestory.API.Common.SimpleParticleProperties: a burst of particles between two corners with a velocity range (not drawn by the stand-in).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,6 +30,32 @@ namespace Vintagestory.API.Common
             var c = (SimpleParticleProperties)MemberwiseClone();
             c.MinPos = MinPos.Clone(); c.AddPos = AddPos.Clone(); c.MinVelocity = MinVelocity.Clone(); c.AddVelocity = AddVelocity.Clone();
             return c;
+        public float MinQuantity, AddQuantity;
+        public int Color;
+        public Vec3d MinPos, AddPos;
+        public Vec3f MinVelocity, AddVelocity;
+        public float LifeLength, GravityEffect, MinSize, MaxSize;
+        public EnumParticleModel ParticleModel;
+        public bool SelfPropelled, ShouldDieInLiquid, WithTerrainCollision = true;
+        public int VertexFlags, LightEmission;
+        public EvolvingNatFloat OpacityEvolve, SizeEvolve, RedEvolve, GreenEvolve, BlueEvolve;
+
+        public SimpleParticleProperties() { }
+
+        public SimpleParticleProperties(float minQuantity, float maxQuantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength = 1, float gravityEffect = 1, float minSize = 1, float maxSize = 1, EnumParticleModel model = EnumParticleModel.Cube)
+        {
+            MinQuantity = minQuantity;
+            AddQuantity = maxQuantity - minQuantity;
+            Color = color;
+            MinPos = minPos;
+            AddPos = maxPos.SubCopy(minPos.X, minPos.Y, minPos.Z);
+            MinVelocity = minVelocity;
+            AddVelocity = maxVelocity - minVelocity;
+            LifeLength = lifeLength;
+            GravityEffect = gravityEffect;
+            MinSize = minSize;
+            MaxSize = maxSize;
+            ParticleModel = model;
         }
     }
 }
