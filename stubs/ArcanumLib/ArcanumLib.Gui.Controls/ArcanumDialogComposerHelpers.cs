@@ -1,4 +1,3 @@
-// Stand-in of the maker's library type ArcanumLib.Gui.Controls.ArcanumDialogComposerHelpers: the maker's dialog background (a shaded game background; the stand-in draws nothing).
 // Stand-in of ArcanumLib's type ArcanumLib.Gui.Controls.ArcanumDialogComposerHelpers: the maker's themed dialog background
 // (dark gradient card with a brass border, a title bar strip, and corner ornaments), drawn on the composer's Cairo surface.
 using ArcanumLib.Gui.Theme;
@@ -8,8 +7,6 @@ namespace ArcanumLib.Gui.Controls
 {
     public static class ArcanumDialogComposerHelpers
     {
-        public static GuiComposer AddArcanumDialogBackground(this GuiComposer composer, ElementBounds bounds, bool withTitleBar = true, bool closeOnOutsideClick = false)
-            => composer.AddShadedDialogBG(bounds, withTitleBar);
         public static GuiComposer AddArcanumDialogBackground(this GuiComposer composer, ElementBounds bounds, bool withTitleBar = true, bool withOrnaments = true)
             => composer.AddStaticCustomDraw(bounds, (ctx, surface, b) =>
             {

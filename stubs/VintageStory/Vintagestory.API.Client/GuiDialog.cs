@@ -82,8 +82,6 @@ namespace Vintagestory.API.Client
         public virtual void OnKeyUp(KeyEvent args) { }
         public virtual void OnFinalizeFrame(float dt) { }
         public virtual bool Focusable => true;
-        public virtual void OnMouseUp(MouseEvent args) { }
-        public virtual void OnMouseMove(MouseEvent args) { }
         public virtual bool OnEscapePressed() => TryClose();
         public virtual void Focus() { }
         public virtual void Dispose() { }

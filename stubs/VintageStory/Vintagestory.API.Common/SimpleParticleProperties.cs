@@ -1,4 +1,3 @@
-// Stand-in of the game's type Vintagestory.API.Common.SimpleParticleProperties: simple particle properties; the stand-in spawns nothing.
 // Stand-in of the game's type Vintagestory.API.Common.SimpleParticleProperties: a burst of particles between two corners with a velocity range (not drawn by the stand-in).
 using System;
 using System.Collections.Generic;
@@ -18,27 +17,22 @@ namespace Vintagestory.API.Common
 {
     public class SimpleParticleProperties : IParticlePropertiesProvider
     {
+        public float MinQuantity = 1, AddQuantity;
+        public int Color = -1;
         public Vec3d MinPos = new Vec3d(), AddPos = new Vec3d();
         public Vec3f MinVelocity = new Vec3f(), AddVelocity = new Vec3f();
-        public float MinQuantity = 1, AddQuantity;
-        public float LifeLength = 1;
-        public int Color = -1;
-        public int VertexFlags;
-        public EvolvingNatFloat OpacityEvolve, SizeEvolve;
+        public float LifeLength = 1, GravityEffect, MinSize, MaxSize;
+        public EnumParticleModel ParticleModel;
+        public bool SelfPropelled, ShouldDieInLiquid, WithTerrainCollision = true;
+        public int VertexFlags, LightEmission;
+        public EvolvingNatFloat OpacityEvolve, SizeEvolve, RedEvolve, GreenEvolve, BlueEvolve;
+
         public SimpleParticleProperties Clone(IWorldAccessor worldAccessor)
         {
             var c = (SimpleParticleProperties)MemberwiseClone();
             c.MinPos = MinPos.Clone(); c.AddPos = AddPos.Clone(); c.MinVelocity = MinVelocity.Clone(); c.AddVelocity = AddVelocity.Clone();
             return c;
-        public float MinQuantity, AddQuantity;
-        public int Color;
-        public Vec3d MinPos, AddPos;
-        public Vec3f MinVelocity, AddVelocity;
-        public float LifeLength, GravityEffect, MinSize, MaxSize;
-        public EnumParticleModel ParticleModel;
-        public bool SelfPropelled, ShouldDieInLiquid, WithTerrainCollision = true;
-        public int VertexFlags, LightEmission;
-        public EvolvingNatFloat OpacityEvolve, SizeEvolve, RedEvolve, GreenEvolve, BlueEvolve;
+        }
 
         public SimpleParticleProperties() { }
 

@@ -36,7 +36,6 @@ namespace Vintagestory.API.Datastructures
         public T[] AsArray<T>(T[] defaultValue = null, string defaultDomain = null) => As(defaultValue);
         public T AsObject<T>(T defaultValue = default) => As(defaultValue);
         public T AsObject<T>(T defaultValue, string domain) => As(defaultValue);
-        public static JsonObject FromJson(string json) => new JsonObject(Newtonsoft.Json.Linq.JToken.Parse(json));
         public JsonObject Clone() => new JsonObject(token?.DeepClone());
         public ITreeAttribute ToAttribute() => FromJson(token) as ITreeAttribute ?? new TreeAttribute();
         static IAttribute FromJson(Newtonsoft.Json.Linq.JToken t)
