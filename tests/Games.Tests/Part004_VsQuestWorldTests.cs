@@ -1,5 +1,7 @@
 using System.Linq;
 using GameHost;
+using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Vintagestory.Server;
 using Xunit;
@@ -89,6 +91,36 @@ namespace Games.Tests
             Assert.Contains("Den: needs a quest", check);
             h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(210, 100, 210)));
             Assert.Contains("Hub: too close", h.Execute("/guidepoints check"));
+        }
+
+        static void WearSunhood(Host h, float temperature) => h.OnServer(() =>
+        {
+            h.Server.Climate.Temperature = temperature;
+            var item = h.Sapi.World.GetItem(new AssetLocation("brinevan:sunhood"));
+            h.Player.InventoryManager.GetOwnInventory(GlobalConstants.characterInvClassName)[0].Itemstack = new ItemStack(item);
+        });
+
+        [Fact]
+        public void HeatGearLowersHungerRateInHotAirOnly()
+        {
+            var h = Hosts.Start();
+            WearSunhood(h, 40);
+            h.Execute("tick 110");
+            Assert.Equal(0.5f, h.Player.Entity.Stats.GetBlended("hungerrate"), 3);
+            h.OnServer(() => h.Server.Climate.Temperature = 20);
+            h.Execute("tick 110");
+            Assert.Equal(1f, h.Player.Entity.Stats.GetBlended("hungerrate"), 3);
+        }
+
+        [Fact]
+        public void HeatGearSlowsPerishingOfThePlayersFood()
+        {
+            var h = Hosts.Start();
+            WearSunhood(h, 32.5f);
+            h.Execute("tick 110");
+            var inv = (InventoryBase)h.Player.InventoryManager.GetOwnInventory(GlobalConstants.hotBarInvClassName);
+            Assert.Equal(0.75f, inv.GetTransitionSpeedMul(EnumTransitionType.Perish, null), 3);
+            Assert.Equal(1f, inv.GetTransitionSpeedMul(EnumTransitionType.Dry, null), 3);
         }
     }
 }

@@ -22,6 +22,8 @@ namespace Vintagestory.API.Common
         public string className;
         public string instanceID;
         public event Action<int> SlotModified;
+        public event CustomGetTransitionSpeedMulDelegate OnAcquireTransitionSpeed;
+        public virtual float GetTransitionSpeedMul(EnumTransitionType transType, ItemStack stack) => OnAcquireTransitionSpeed?.Invoke(transType, stack, 1f) ?? 1f;
         public string ClassName => className;
         public IInventoryNetworkUtil InvNetworkUtil { get; set; }
         /// <summary>The players who have this inventory open.</summary>

@@ -15,11 +15,13 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Common
 {
-    public abstract class InventoryBasePlayer : InventoryBase
+    // The stand-in keeps a player inventory's slots the way InventoryGeneric does, so the player's hotbar, backpack and character inventories are player inventories.
+    public abstract class InventoryBasePlayer : InventoryGeneric
     {
         protected string playerUID;
         public IPlayer Player => Api?.World?.PlayerByUid(playerUID);
-        protected InventoryBasePlayer(string className, string playerUID, ICoreAPI api) : base(className, playerUID, api) { this.playerUID = playerUID; }
-        protected InventoryBasePlayer(string inventoryID, ICoreAPI api) : base(inventoryID, api) { playerUID = instanceID; }
+        protected InventoryBasePlayer(string className, string playerUID, ICoreAPI api) : base(0, className, playerUID, api) { this.playerUID = playerUID; }
+        protected InventoryBasePlayer(string inventoryID, ICoreAPI api) : base(0, inventoryID, api) { playerUID = instanceID; }
+        protected InventoryBasePlayer(int quantitySlots, string className, string playerUID, ICoreAPI api, NewSlotDelegate onNewSlot = null) : base(quantitySlots, className, playerUID, api, onNewSlot) { this.playerUID = playerUID; }
     }
 }

@@ -19,7 +19,6 @@ namespace Vintagestory.API.Common
     {
         public Dictionary<string, ItemSlot> SlotsByslotId = new Dictionary<string, ItemSlot>();
         private readonly Func<string, InventoryBase, ItemSlot> slotFactory;
-        public event CustomGetTransitionSpeedMulDelegate OnAcquireTransitionSpeed;
         public InventoryInfinite(Func<string, InventoryBase, ItemSlot> slotFactory = null) : base("infinite", "0", null) { this.slotFactory = slotFactory; }
         private List<string> Keys => SlotsByslotId.Keys.ToList();
         public override int Count => SlotsByslotId.Count;
@@ -30,7 +29,6 @@ namespace Vintagestory.API.Common
             if (!SlotsByslotId.TryGetValue(slotId, out var s)) SlotsByslotId[slotId] = s = slotFactory?.Invoke(slotId, this) ?? new ItemSlot(this);
             return s;
         }
-        public float GetTransitionSpeedMul(EnumTransitionType transType, ItemStack stack) => OnAcquireTransitionSpeed?.Invoke(transType, stack, 1f) ?? 1f;
         public override void FromTreeAttributes(ITreeAttribute tree)
         {
             var slotsTree = tree.GetTreeAttribute("slots");

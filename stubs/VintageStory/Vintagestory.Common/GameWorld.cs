@@ -23,6 +23,9 @@ namespace Vintagestory.Common
         public ClassRegistry ClassRegistryNative;
         public IClassRegistryAPI ClassRegistry => ClassRegistryNative;
         public IBlockAccessor BlockAccessor => this;
+        /// <summary>The one climate of the stand-in world, the same at every position.</summary>
+        public ClimateCondition Climate = new ClimateCondition { Temperature = 20 };
+        public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0) => new ClimateCondition { Temperature = Climate.Temperature };
         public IList<Block> Blocks { get; } = new List<Block>();
         public IList<Item> Items { get; } = new List<Item>();
         public List<EntityProperties> EntityTypes { get; } = new List<EntityProperties>();

@@ -15,7 +15,7 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.Common
 {
-    public class InventoryCharacter : InventoryGeneric
+    public class InventoryCharacter : InventoryBasePlayer
     {
         public static readonly string[] Categories = { "head", "face", "neck", "shoulder", "upperbody", "upperbodyover", "hand", "waist", "lowerbody", "foot", "arm", "emblem" };
         public InventoryCharacter(string className, string playerUid, ICoreAPI api)

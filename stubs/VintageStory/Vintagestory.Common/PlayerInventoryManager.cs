@@ -22,8 +22,8 @@ namespace Vintagestory.Common
         public int ActiveHotbarSlotNumber { get; set; }
         public PlayerInventoryManager(string playerUid, ICoreAPI api)
         {
-            Hotbar = new InventoryGeneric(11, GlobalConstants.hotBarInvClassName, playerUid, api);
-            Backpack = new InventoryGeneric(16, GlobalConstants.backpackInvClassName, playerUid, api);
+            Hotbar = new InventoryPlayerHotbar(11, GlobalConstants.hotBarInvClassName, playerUid, api);
+            Backpack = new InventoryPlayerBackpacks(16, GlobalConstants.backpackInvClassName, playerUid, api);
             Inventories[Hotbar.InventoryID] = Hotbar; Inventories[Backpack.InventoryID] = Backpack;
             var character = new InventoryCharacter(GlobalConstants.characterInvClassName, playerUid, api);
             Inventories[character.InventoryID] = character;
