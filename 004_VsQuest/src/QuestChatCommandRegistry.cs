@@ -58,6 +58,7 @@ namespace VsQuest
                 .EndSubCommand()
                 .BeginSubCommand("actionitems").HandleWith(new QuestActionItemsCommandHandler(sapi.ModLoader.GetModSystem<ItemSystem>()).Handle).EndSubCommand();
             new QuestPlaytimeChatCommandSubRegistry(questSystem).Register(Root, sapi);
+            new QuestDataTransferChatCommandSubRegistry(questSystem).Register(Root, sapi);
 
         }
 

@@ -635,6 +635,7 @@ namespace VsQuest
             foreach (var m in modules.Values.ToList()) m.Stop();
             modules.Clear();
             dbSyncService?.Dispose();
+            dbClient?.Dispose();
         }
     }
 }

@@ -94,6 +94,20 @@ namespace BrineVanWeb
                 return;
             }
 
+            if (req.HttpMethod == "POST" && parts.Length == 3 && parts[0] == "api" && parts[1] == "players" && parts[2] == "transfer")
+            {
+                string body;
+                using (var reader = new StreamReader(req.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
+                var t = JObject.Parse(body);
+                lock (players)
+                {
+                    if (!players.TryGetValue((string)t["fromUid"] ?? "", out var from)) { Reply(ctx, 404, new { error = "unknown player" }); return; }
+                    Transfer(from, (string)t["toUid"], (string)t["toName"]);
+                }
+                Reply(ctx, 200, new { moved = true });
+                return;
+            }
+
             if (req.HttpMethod == "GET" && parts.Length == 4 && parts[0] == "api" && parts[1] == "players")
             {
                 PlayerRecord p = GetPlayer(parts[2]);
@@ -163,6 +177,25 @@ namespace BrineVanWeb
             PlaytimeMs = p.PlaytimeMs,
             ShowcaseIds = p.Showcase
         };
+
+        /// <summary>Moves a player's record to another uid, merged into the record that uid already has.</summary>
+        private void Transfer(PlayerRecord from, string toUid, string toName)
+        {
+            players.Remove(from.PlayerUid);
+            if (!players.TryGetValue(toUid, out var to))
+            {
+                from.PlayerUid = toUid;
+                from.PlayerName = toName ?? from.PlayerName;
+                players[toUid] = from;
+                return;
+            }
+            foreach (var a in from.Achievements.Values)
+                if (!to.Achievements.TryGetValue(a.AchievementId, out var b) || (!b.Unlocked && (a.Unlocked || a.Progress > b.Progress))) to.Achievements[a.AchievementId] = a;
+            foreach (var title in from.Titles) if (!to.Titles.Contains(title)) to.Titles.Add(title);
+            foreach (var seal in from.Seals) to.Seals[seal.Key] = seal.Value || (to.Seals.TryGetValue(seal.Key, out bool done) && done);
+            to.PlaytimeMs += from.PlaytimeMs;
+            to.Encounters.AddRange(from.Encounters);
+        }
 
         /// <summary>Stores one change; false for a change of a kind the backend does not know or without a player.</summary>
         private bool Apply(JObject c)

@@ -1,4 +1,9 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using BrineVanWeb;
+using VsQuest;
 using GameHost;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
@@ -121,6 +126,57 @@ namespace Games.Tests
             var inv = (InventoryBase)h.Player.InventoryManager.GetOwnInventory(GlobalConstants.hotBarInvClassName);
             Assert.Equal(0.75f, inv.GetTransitionSpeedMul(EnumTransitionType.Perish, null), 3);
             Assert.Equal(1f, inv.GetTransitionSpeedMul(EnumTransitionType.Dry, null), 3);
+        }
+
+        static ServerPlayer JoinSecond(Host h) => h.OnServer(() => h.Server.JoinPlayer("uid-alt", "Alt", "suplayer"));
+
+        [Fact]
+        public void DatatransferMergesProgressIntoTheTargetAndMovesTheWebsiteStats()
+        {
+            using var backend = WebBackend.Start();
+            string data = Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "brinevan-db.json"), "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
+            var h = Host.Start(dataPath: data);
+            var alt = JoinSecond(h);
+            h.OnServer(() =>
+            {
+                h.Player.Entity.WatchedAttributes.SetInt("vsquest:points", 5);
+                alt.Entity.WatchedAttributes.SetInt("vsquest:points", 3);
+                h.Player.ServerData.CustomPlayerData["brinevan:deathcauses"] = "fall=2";
+                alt.ServerData.CustomPlayerData["brinevan:deathcauses"] = "fall=1;drown=1";
+            });
+            var sync = h.Sapi.ModLoader.GetModSystem<QuestSystem>().GetDbSyncService();
+            sync.QueuePlaytimeSync(h.Player.PlayerUID, "Player1", 7000);
+            Assert.True(sync.Flush().Result);
+
+            Assert.Contains("Run: /avq datatransfer Player1 Alt confirm", h.Execute("/avq datatransfer Player1 Alt"));
+            Assert.Equal(5, h.Player.Entity.WatchedAttributes.GetInt("vsquest:points"));
+            Assert.Contains("Transferred Player1 -> Alt", h.Execute("/avq datatransfer Player1 Alt confirm"));
+            Assert.Equal(8, alt.Entity.WatchedAttributes.GetInt("vsquest:points"));
+            Assert.False(h.Player.Entity.WatchedAttributes.HasAttribute("vsquest:points"));
+            Assert.Equal("fall=3;drown=1", alt.ServerData.CustomPlayerData["brinevan:deathcauses"]);
+            string reply = "";
+            for (int i = 0; i < 100 && !reply.Contains("Website DB:"); i++) { Thread.Sleep(20); reply += h.Execute("tick 1"); }
+            Assert.Contains("Website DB: transferred.", reply);
+            Assert.Equal(7000, backend.GetPlayer("uid-alt").PlaytimeMs);
+        }
+
+        [Fact]
+        public void DatatransferRefusesUnknownOrSameAccountsAndWaitsForAnOfflineTarget()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("No transfers are waiting.", h.Execute("/avq datatransfer status"));
+            Assert.Contains("has never joined", h.Execute("/avq datatransfer nobody Player1 confirm"));
+            Assert.Contains("same account", h.Execute("/avq datatransfer Player1 " + h.Player.PlayerUID + " confirm"));
+            var alt = JoinSecond(h);
+            h.OnServer(() => h.Server.Disconnect(alt, "bye"));
+            h.OnServer(() => h.Player.Entity.WatchedAttributes.SetString("brinevan:chatnotify:boss", "off"));
+            h.Execute("/avq datatransfer Player1 Alt confirm");
+            Assert.Contains("Player1 -> Alt: waiting for Alt to join", h.Execute("/avq datatransfer status"));
+            alt = JoinSecond(h);
+            Assert.Equal("off", alt.Entity.WatchedAttributes.GetString("brinevan:chatnotify:boss"));
+            Assert.Contains("No transfers are waiting.", h.Execute("/avq datatransfer status"));
         }
     }
 }

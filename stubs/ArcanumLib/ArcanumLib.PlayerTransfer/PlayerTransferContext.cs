@@ -10,6 +10,10 @@ namespace ArcanumLib.PlayerTransfer
         public string ToUid { get; set; }
         public string ToName { get; set; }
         public List<string> Notes { get; } = new List<string>();
+        /// <summary>What was moved, one line a step (the notes).</summary>
+        public List<string> Report => Notes;
+        /// <summary>The steps that failed.</summary>
+        public List<string> Failures { get; } = new List<string>();
 
         public void Note(string handlerId, string text) => Notes.Add(handlerId + ": " + text);
     }

@@ -39,7 +39,7 @@ namespace Vintagestory.Server
         public int ServerUptimeSeconds => (int)(Main.ElapsedMilliseconds / 1000);
         public EnumServerRunPhase CurrentRunPhase { get; set; } = EnumServerRunPhase.Initialization;
         // IPlayerDataManager
-        public Dictionary<string, IServerPlayerData> PlayerDataByUid => Main.Players.ToDictionary(p => p.PlayerUID, p => (IServerPlayerData)p.ServerDataNative);
+        public Dictionary<string, IServerPlayerData> PlayerDataByUid => Main.KnownPlayerData.ToDictionary(p => p.Key, p => (IServerPlayerData)p.Value);
         public IServerPlayerData GetPlayerDataByUid(string playerUid) => PlayerDataByUid.TryGetValue(playerUid ?? "", out var d) ? d : null;
         public IServerPlayerData GetPlayerDataByLastKnownName(string playerName) => PlayerDataByUid.Values.FirstOrDefault(d => string.Equals(d.LastKnownPlayername, playerName, StringComparison.OrdinalIgnoreCase));
         // IPermissionManager

@@ -35,6 +35,8 @@ namespace Vintagestory.Server
         public ServerCoreAPI ServerApi;
         public Vintagestory.Common.LocalConnection Connection;
         public readonly List<ServerPlayer> Players = new List<ServerPlayer>();
+        /// <summary>The data of every player who has joined, online or not.</summary>
+        public readonly Dictionary<string, ServerPlayerData> KnownPlayerData = new Dictionary<string, ServerPlayerData>();
         public readonly Dictionary<string, IPlayerRole> Roles = new Dictionary<string, IPlayerRole>();
         public SaveGame SaveGameNative;
         public override EnumAppSide Side => EnumAppSide.Server;
@@ -81,7 +83,9 @@ namespace Vintagestory.Server
         public ServerPlayer JoinPlayer(string uid, string name, string roleCode)
         {
             var plr = new ServerPlayer { Server = this, PlayerUID = uid, PlayerName = name, Role = Roles[roleCode] };
-            plr.ServerDataNative = new ServerPlayerData { PlayerUID = uid, LastKnownPlayername = name, RoleCode = roleCode };
+            plr.ServerDataNative = KnownPlayerData.TryGetValue(uid, out var known) ? known : new ServerPlayerData { PlayerUID = uid };
+            plr.ServerDataNative.LastKnownPlayername = name; plr.ServerDataNative.RoleCode = roleCode;
+            KnownPlayerData[uid] = plr.ServerDataNative;
             plr.WorldDataNative.PlayerUID = uid;
             plr.InventoryManagerNative = new Vintagestory.Common.PlayerInventoryManager(uid, ServerApi);
             plr.Entity = new EntityPlayer { PlayerUID = uid, Properties = new EntityProperties { Code = new AssetLocation("player") } };
