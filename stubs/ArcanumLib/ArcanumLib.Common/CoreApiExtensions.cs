@@ -6,5 +6,6 @@ namespace ArcanumLib.Common
     public static class CoreApiExtensions
     {
         public static bool IsServer(this ICoreAPI api) => api != null && api.Side == EnumAppSide.Server;
+        public static bool IsClient(this ICoreAPI api) => api != null && api.Side == EnumAppSide.Client;
     }
 }

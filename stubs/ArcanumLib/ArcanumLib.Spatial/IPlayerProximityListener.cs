@@ -1,21 +1,15 @@
-// Stand-in of the maker's library type ArcanumLib.Spatial.IPlayerProximityListener: declared from its callers (kind, arity and base types they show); members come with the part issues.
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using Vintagestory.API.Client;
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Config;
-using Vintagestory.API.Datastructures;
+// Stand-in of the maker's library type ArcanumLib.Spatial.IPlayerProximityListener: something at a position that wants to know which players come within its radius.
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
 
 namespace ArcanumLib.Spatial
 {
     public interface IPlayerProximityListener
     {
+        BlockPos Position { get; }
+        float Radius { get; }
+        void OnPlayerEntered(IServerPlayer player);
+        void OnPlayerStayed(IServerPlayer player);
+        void OnPlayerExited(IServerPlayer player);
     }
 }
