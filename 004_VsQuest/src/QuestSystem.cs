@@ -55,6 +55,8 @@ namespace VsQuest
             this.api = api;
             questApi = new VsQuestApi(this, api);
             api.RegisterEntityBehaviorClass("questgiver", typeof(EntityBehaviorQuestGiver));
+            api.RegisterItemClass("ItemTallPickaxe", typeof(ItemTallPickaxe));
+            api.RegisterItemClass("ItemOssuaryPickaxe", typeof(ItemOssuaryPickaxe));
             ApplyHarmonyPatches(api);
         }
 

@@ -207,6 +207,9 @@ namespace GameHost
                     obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
                     obj.Durability = (int?)json["durability"] ?? 0;
                     if (json["tool"] != null && Enum.TryParse<EnumTool>((string)json["tool"], true, out var tool)) obj.Tool = tool;
+                    obj.ToolTier = (int?)json["tooltier"] ?? 0;
+                    if (json["miningspeed"] is JObject speeds) obj.MiningSpeed = speeds.Properties().Where(p => Enum.TryParse<EnumBlockMaterial>(p.Name, true, out _)).ToDictionary(p => Enum.Parse<EnumBlockMaterial>(p.Name, true), p => (float)p.Value);
+                    if (json["damagedby"] is JArray damagedBy) obj.DamagedBy = damagedBy.Select(d => Enum.Parse<EnumItemDamageSource>((string)d, true)).ToArray();
                     var behaviors = new List<CollectibleBehavior>();
                     foreach (var b in (json["behaviors"] as JArray) ?? new JArray())
                     {
@@ -226,6 +229,7 @@ namespace GameHost
                         block.BlockEntityBehaviors = ((json["entityBehaviors"] as JArray) ?? new JArray()).Select(b => new BlockEntityBehaviorType { Name = (string)b["name"], properties = new JsonObject(b["properties"]) }).ToArray();
                         if (json["shape"]?["base"] != null) block.Shape = new CompositeShape { Base = AssetLocation.Create((string)json["shape"]["base"], domain) };
                         block.Replaceable = (int?)json["replaceable"] ?? 0;
+                        block.RequiredMiningTier = (int?)json["requiredMiningTier"] ?? 0;
                         if (json["lightHsv"] is JArray hsv) block.LightHsv = hsv.Select(v => (byte)(int)v).ToArray();
                         if (json["blockmaterial"] != null && Enum.TryParse<EnumBlockMaterial>((string)json["blockmaterial"], true, out var mat)) block.BlockMaterial = mat;
                         world.Blocks.Add(block);
@@ -360,7 +364,9 @@ namespace GameHost
                 float dropMul = 1f; var handling = EnumHandling.PassThrough;
                 ((ServerEventManager)Sapi.EventNative).TriggerBreakBlock(Player, sel, ref dropMul, ref handling);
                 if (handling == EnumHandling.PreventDefault) return;
-                block.OnBlockBroken(Server, pos, Player, dropMul);
+                var slot = Player.InventoryManager.ActiveHotbarSlot;
+                if (slot.Itemstack != null) slot.Itemstack.Collectible.OnBlockBrokenWith(Server, Player.Entity, slot, sel, dropMul);
+                else block.OnBlockBroken(Server, pos, Player, dropMul);
                 ((ServerEventManager)Sapi.EventNative).TriggerDidBreakBlock(Player, block.BlockId, sel);
             });
         }

@@ -178,5 +178,63 @@ namespace Games.Tests
             Assert.Equal("off", alt.Entity.WatchedAttributes.GetString("brinevan:chatnotify:boss"));
             Assert.Contains("No transfers are waiting.", h.Execute("/avq datatransfer status"));
         }
+
+        static int Stones(Host h) => h.OnServer(() => Enumerable.Range(0, 5).SelectMany(x => Enumerable.Range(0, 5).Select(z => new BlockPos(8 + x, 100, 8 + z)))
+            .Count(p => h.Server.GetBlock(p).Code?.Path == "duatstone"));
+
+        static void StoneFloor(Host h)
+        {
+            for (int x = 8; x < 13; x++) for (int z = 8; z < 13; z++) h.Execute($"place brinevan:duatstone {x} 100 {z}");
+            h.Execute("hold brinevan:tallpickaxe");
+        }
+
+        [Fact]
+        public void TallPickaxeBreaksASecondBlockAndWearsTwice()
+        {
+            var h = Hosts.Start();
+            StoneFloor(h);
+            h.Execute("break 10 100 10");
+            Assert.Equal(23, Stones(h));
+            var stack = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack;
+            Assert.Equal(98, stack.Collectible.GetRemainingDurability(stack));
+        }
+
+        [Fact]
+        public void TallPickaxeBreaksOneBlockWhileSneaking()
+        {
+            var h = Hosts.Start();
+            StoneFloor(h);
+            h.OnServer(() => h.Player.Entity.Controls.Sneak = true);
+            h.Execute("break 10 100 10");
+            Assert.Equal(24, Stones(h));
+        }
+
+        [Fact]
+        public void OssuaryPickaxeInAreaModeBreaksTheThreeByThreeAroundTheHit()
+        {
+            var h = Hosts.Start();
+            StoneFloor(h);
+            h.Execute("hold brinevan:ossuarypickaxe");
+            h.Execute("toolmode 1");
+            h.Execute("break 10 100 10");
+            Assert.Equal(16, Stones(h));
+        }
+
+        [Fact]
+        public void OssuaryPickaxeDullsInsteadOfBreakingAndStopsTheSweep()
+        {
+            var h = Hosts.Start();
+            StoneFloor(h);
+            h.Execute("hold brinevan:ossuarypickaxe");
+            h.Execute("toolmode 1");
+            h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetInt("durability", 4));
+            h.Execute("break 10 100 10");
+            Assert.Equal(22, Stones(h));
+            var stack = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack;
+            Assert.Equal(1, stack.Collectible.GetRemainingDurability(stack));
+            h.Execute("break 8 100 8");
+            Assert.Equal(21, Stones(h));
+            Assert.NotNull(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack);
+        }
     }
 }

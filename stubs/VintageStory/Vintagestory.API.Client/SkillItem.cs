@@ -25,6 +25,8 @@ namespace Vintagestory.API.Client
         public LoadedTexture Texture;
         public object Data;
         public SkillItem WithIcon(ICoreClientAPI capi, LoadedTexture texture) { Texture = texture; return this; }
+        /// <summary>The icon is the letter drawn on a tile; the stand-in draws nothing and keeps the skill as it is.</summary>
+        public SkillItem WithLetterIcon(ICoreClientAPI capi, string letter) => this;
         public void Dispose() { Texture?.Dispose(); }
     }
 }

@@ -35,6 +35,7 @@ namespace Vintagestory.API.Common
         public Cuboidf[] SelectionBoxes = { Cuboidf.Default() };
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
         public int Replaceable;
+        public int RequiredMiningTier;
         public float Resistance = 1;
         public int LightAbsorption;
         public byte[] LightHsv = new byte[3];

@@ -105,6 +105,24 @@ namespace Vintagestory.API.Common
             if (bhHandling != EnumHandHandling.NotHandled) handling = bhHandling;
         }
         public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
+        public virtual bool OnHeldInteractCancel(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, EnumItemUseCancelReason cancelReason) => true;
+        /// <summary>Called each tick while the item is held and not in use.</summary>
+        public virtual void OnHeldIdle(ItemSlot slot, EntityAgent byEntity) { }
+        public virtual string GetHeldTpUseAnimation(ItemSlot activeHotbarSlot, Entity forEntity) => null;
+        public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot) => Array.Empty<WorldInteraction>();
+        public Dictionary<EnumBlockMaterial, float> MiningSpeed;
+        public int ToolTier;
+        public EnumItemDamageSource[] DamagedBy;
+        public virtual float GetMiningSpeed(IItemStack itemstack, BlockSelection blockSel, Block block, IPlayer forPlayer)
+            => MiningSpeed != null && block != null && MiningSpeed.TryGetValue(block.BlockMaterial, out float speed) ? speed : 1f;
+        /// <summary>The player broke a block with this item: the block breaks (drops times dropQuantityMultiplier) and a tool damaged by breaking loses one durability.</summary>
+        public virtual bool OnBlockBrokenWith(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, BlockSelection blockSel, float dropQuantityMultiplier = 1)
+        {
+            IPlayer byPlayer = (byEntity as EntityPlayer)?.Player;
+            world.BlockAccessor.GetBlock(blockSel.Position).OnBlockBroken(world, blockSel.Position, byPlayer, dropQuantityMultiplier);
+            if (DamagedBy != null && Array.IndexOf(DamagedBy, EnumItemDamageSource.BlockBreaking) >= 0) DamageItem(world, byEntity, itemslot, 1, true);
+            return true;
+        }
         public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
         public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling)
         {

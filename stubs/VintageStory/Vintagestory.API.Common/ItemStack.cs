@@ -14,8 +14,11 @@ using Vintagestory.API.Util;
 
 namespace Vintagestory.API.Common
 {
-    public class ItemStack
+    public class ItemStack : IItemStack
     {
+        CollectibleObject IItemStack.Collectible => Collectible;
+        int IItemStack.StackSize => StackSize;
+        ITreeAttribute IItemStack.Attributes => Attributes;
         public JsonObject ItemAttributes => Collectible?.Attributes;
         public EnumItemClass Class;
         public int Id;
