@@ -5,9 +5,11 @@ using System.Threading;
 using BrineVanWeb;
 using VsQuest;
 using GameHost;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
+using Vintagestory.API.Util;
 using Vintagestory.Server;
 using Xunit;
 
@@ -235,6 +237,32 @@ namespace Games.Tests
             h.Execute("break 8 100 8");
             Assert.Equal(21, Stones(h));
             Assert.NotNull(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack);
+        }
+
+        [Fact]
+        public void RiftProjectorIsSwitchedByAnAdminAndTakesTheRiftConfigFromTheClient()
+        {
+            var h = Hosts.Start();
+            h.Execute("place brinevan:riftprojector 4 100 4");
+            Assert.Contains("Rift projection: off", h.Execute("look 4 100 4"));
+            Assert.Contains("Rift size 1.5, colour #6fd0ff", h.Execute("look 4 100 4"));
+            h.Execute("use 4 100 4");
+            Assert.Contains("Rift projection: on", h.Execute("look 4 100 4"));
+            var config = new TemporalRiftProjectorConfigData { riftSize = 3, riftColor = "#ff0000", riftOffsetY = 4 };
+            h.OnClient(() => ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(new BlockPos(4, 100, 4), BlockEntityTemporalRiftProjector.PacketSaveConfig, SerializerUtil.Serialize(config)));
+            h.Execute("tick 1");
+            Assert.Contains("Rift size 3, colour #ff0000, 4 blocks up", h.Execute("look 4 100 4"));
+        }
+
+        [Fact]
+        public void RiftProjectorIgnoresPlainPlayers()
+        {
+            var h = Hosts.Start("suplayer");
+            h.Execute("place brinevan:riftprojector 4 100 4");
+            h.Execute("use 4 100 4");
+            Assert.Contains("Rift projection: off", h.Execute("look 4 100 4"));
+            h.OnClient(() => ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(new BlockPos(4, 100, 4), BlockEntityTemporalRiftProjector.PacketSaveConfig, SerializerUtil.Serialize(new TemporalRiftProjectorConfigData { riftSize = 3 })));
+            Assert.Contains("Rift size 1.5", h.Execute("look 4 100 4"));
         }
     }
 }

@@ -7,5 +7,7 @@ namespace ArcanumLib.Common
     {
         public static bool IsServer(this ICoreAPI api) => api != null && api.Side == EnumAppSide.Server;
         public static bool IsClient(this ICoreAPI api) => api != null && api.Side == EnumAppSide.Client;
+        public static bool IsServer(this IWorldAccessor world) => world != null && world.Side == EnumAppSide.Server;
+        public static bool IsClient(this IWorldAccessor world) => world != null && world.Side == EnumAppSide.Client;
     }
 }
