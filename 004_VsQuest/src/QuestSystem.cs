@@ -59,6 +59,7 @@ namespace VsQuest
             api.RegisterItemClass("ItemOssuaryPickaxe", typeof(ItemOssuaryPickaxe));
             api.RegisterBlockClass("BlockTemporalRiftProjector", typeof(BlockTemporalRiftProjector));
             api.RegisterBlockEntityClass("BlockEntityTemporalRiftProjector", typeof(BlockEntityTemporalRiftProjector));
+            api.RegisterBlockBehaviorClass("FacePlayer", typeof(BlockBehaviorFacePlayer));
             ApplyHarmonyPatches(api);
         }
 

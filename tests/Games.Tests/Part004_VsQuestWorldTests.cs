@@ -264,5 +264,24 @@ namespace Games.Tests
             h.OnClient(() => ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(new BlockPos(4, 100, 4), BlockEntityTemporalRiftProjector.PacketSaveConfig, SerializerUtil.Serialize(new TemporalRiftProjectorConfigData { riftSize = 3 })));
             Assert.Contains("Rift size 1.5", h.Execute("look 4 100 4"));
         }
+
+        static string PlaceTotemFrom(Host h, double z)
+        {
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(6.5, 100, z)));
+            h.Execute("place brinevan:totem-north 6 100 6");
+            string code = h.OnServer(() => h.Server.GetBlock(new BlockPos(6, 100, 6)).Code.Path);
+            h.OnServer(() => h.Server.SetBlock(0, new BlockPos(6, 100, 6)));
+            return code;
+        }
+
+        [Fact]
+        public void FacePlayerBlockTurnsItsFrontToThePlacingPlayer()
+        {
+            var h = Hosts.Start();
+            var fromSouth = BlockFacing.FromCode(PlaceTotemFrom(h, 12).Substring("totem-".Length));
+            var fromNorth = BlockFacing.FromCode(PlaceTotemFrom(h, 1).Substring("totem-".Length));
+            Assert.Equal(Block.SuggestedHVOrientation(h.Player, new BlockSelection(new BlockPos(6, 100, 6), BlockFacing.UP, null) { HitPosition = new Vec3d(0.5, 1, 0.5) })[0].Opposite, fromNorth);
+            Assert.Equal(fromSouth.Opposite, fromNorth);
+        }
     }
 }

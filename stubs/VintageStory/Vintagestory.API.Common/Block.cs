@@ -63,6 +63,17 @@ namespace Vintagestory.API.Common
         }
         public virtual bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel, ref string failureCode)
         {
+            // A behaviour that handles the placement decides it; otherwise the block places itself.
+            bool handled = false, result = true;
+            foreach (var b in BlockBehaviors)
+            {
+                var handling = EnumHandling.PassThrough;
+                bool placed = b.TryPlaceBlock(world, byPlayer, itemstack, blockSel, ref handling, ref failureCode);
+                if (handling == EnumHandling.PassThrough) continue;
+                handled = true; result &= placed;
+                if (handling == EnumHandling.PreventSubsequent) break;
+            }
+            if (handled) return result;
             if (!CanPlaceBlock(world, byPlayer, blockSel, ref failureCode)) return false;
             return DoPlaceBlock(world, byPlayer, blockSel, itemstack);
         }
