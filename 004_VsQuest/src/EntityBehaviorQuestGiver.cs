@@ -47,6 +47,23 @@ namespace VsQuest
             }
         }
 
+        /// <summary>
+        /// The icon over this giver for a player: a quest of this giver ready to turn in, else quests the
+        /// player may accept here, else quests of this giver still running, else the giver's shop; with the count.
+        /// </summary>
+        public (QuestGiverIconType iconType, int count) GetIconStateForPlayer(ICoreServerAPI sapi, IServerPlayer player)
+        {
+            var qs = QuestSystemCache.Get(sapi);
+            if (qs == null || player == null) return (QuestGiverIconType.None, 0);
+            var mine = qs.GetPlayerQuests(player.PlayerUID).Where(a => a.questGiverId == entity.EntityId).ToList();
+            int ready = mine.Count(a => a.IsCompletable(player));
+            if (ready > 0) return (QuestGiverIconType.QuestReady, ready);
+            int available = QuestGiverMessageBuilder.Build(sapi, qs, player, entity.EntityId, QuestIds, 0).availableQuestIds.Count;
+            if (available > 0) return (QuestGiverIconType.QuestAvailable, available);
+            if (mine.Count > 0) return (QuestGiverIconType.QuestActive, mine.Count);
+            return ShopId != null ? (QuestGiverIconType.ShopAvailable, 0) : (QuestGiverIconType.None, 0);
+        }
+
         public void SendQuestInfoMessageToClient(ICoreServerAPI sapi, EntityPlayer player, bool silentUpdate, int questListId)
         {
             var serverPlayer = player?.Player as IServerPlayer;

@@ -54,6 +54,7 @@ namespace VsQuest
         {
             this.api = api;
             questApi = new VsQuestApi(this, api);
+            CoreConfig = TryLoadConfig<BrineVanConfig>(api, "brinevan-config.json") ?? new BrineVanConfig();
             api.RegisterEntityBehaviorClass("questgiver", typeof(EntityBehaviorQuestGiver));
             api.RegisterItemClass("ItemTallPickaxe", typeof(ItemTallPickaxe));
             api.RegisterItemClass("ItemOssuaryPickaxe", typeof(ItemOssuaryPickaxe));
@@ -89,7 +90,6 @@ namespace VsQuest
             QuestSystemCache.Initialize(sapi);
             if (QuestLogger.Instance == null) QuestLogger.Init(sapi);
             Config = TryLoadConfig<QuestConfig>(sapi, "vsquest-config.json") ?? new QuestConfig();
-            CoreConfig = TryLoadConfig<BrineVanConfig>(sapi, "brinevan-config.json") ?? new BrineVanConfig();
 
             RegisterBuiltInActions();
             RegisterBuiltInObjectives();

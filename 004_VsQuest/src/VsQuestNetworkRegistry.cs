@@ -40,13 +40,15 @@ namespace VsQuest
         {
             RegisterQuestTypes(sapi.Network.RegisterChannel(QuestChannel))
                 .SetMessageHandler<QuestAcceptedMessage>((player, message) => questSystem.OnQuestAccepted(player, message, sapi))
-                .SetMessageHandler<QuestCompletedMessage>((player, message) => questSystem.OnQuestCompleted(player, message, sapi));
+                .SetMessageHandler<QuestCompletedMessage>((player, message) => questSystem.OnQuestCompleted(player, message, sapi))
+                .SetMessageHandler<QuestGiverIconRequestMessage>((player, message) => NpcQuestIconSystem.OnIconRequest(player, message, sapi));
         }
 
         public static void RegisterQuestClient(ICoreClientAPI capi, QuestSystem questSystem)
         {
             RegisterQuestTypes(capi.Network.RegisterChannel(QuestChannel))
-                .SetMessageHandler<QuestInfoMessage>(message => questSystem.OnQuestInfoMessage(message, capi));
+                .SetMessageHandler<QuestInfoMessage>(message => questSystem.OnQuestInfoMessage(message, capi))
+                .SetMessageHandler<QuestGiverIconStateMessage>(message => NpcQuestIconSystem.OnIconStateMessage(message, capi));
         }
 
         public static void RegisterRerollServer(ICoreServerAPI sapi, QuestSystem questSystem)

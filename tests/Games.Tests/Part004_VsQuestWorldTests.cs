@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using BrineVanWeb;
 using VsQuest;
@@ -282,6 +283,42 @@ namespace Games.Tests
             var fromNorth = BlockFacing.FromCode(PlaceTotemFrom(h, 1).Substring("totem-".Length));
             Assert.Equal(Block.SuggestedHVOrientation(h.Player, new BlockSelection(new BlockPos(6, 100, 6), BlockFacing.UP, null) { HitPosition = new Vec3d(0.5, 1, 0.5) })[0].Opposite, fromNorth);
             Assert.Equal(fromSouth.Opposite, fromNorth);
+        }
+
+        /// <summary>The icon the client shows over the entity: (type, count), or null for none.</summary>
+        static (QuestGiverIconType, int)? IconOver(Host h, long entityId) => h.OnClient<(QuestGiverIconType, int)?>(() =>
+        {
+            var states = (System.Collections.IDictionary)typeof(NpcQuestIconSystem).GetField("clientStates", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(h.Capi.ModLoader.GetModSystem<NpcQuestIconSystem>());
+            object state = states.Contains(entityId) ? states[entityId] : null;
+            return state == null ? null : ((QuestGiverIconType, int)?)((QuestGiverIconType)state.GetType().GetField("IconType").GetValue(state), (int)state.GetType().GetField("Count").GetValue(state));
+        });
+
+        [Fact]
+        public void QuestGiverIconShowsAnOfferedQuestThenTheRunningOne()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "brinevan-config.json"), "{ \"Client\": { \"NpcQuestIcons\": { \"Enabled\": true } } }");
+            var h = Host.Start(dataPath: data);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(5, 100, 9)));
+            long giver = h.Spawn("brinevan:questgiver", new Vec3d(5, 100, 5)).EntityId;
+            h.Execute("tick 45");
+            Assert.Equal((QuestGiverIconType.QuestAvailable, 1), IconOver(h, giver));
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan")).SendPacket(new QuestAcceptedMessage { questId = "brinevan:wolfhunt", questGiverId = giver }));
+            Thread.Sleep(1100); // the server answers a player at most once a second of real time
+            h.Execute("tick 45");
+            Assert.Equal((QuestGiverIconType.QuestActive, 1), IconOver(h, giver));
+        }
+
+        [Fact]
+        public void QuestGiverIconsStayOffWithoutTheClientSetting()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(5, 100, 9)));
+            long giver = h.Spawn("brinevan:questgiver", new Vec3d(5, 100, 5)).EntityId;
+            h.Execute("tick 45");
+            Assert.Null(IconOver(h, giver));
         }
     }
 }

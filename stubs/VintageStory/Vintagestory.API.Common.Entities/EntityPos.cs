@@ -38,7 +38,7 @@ namespace Vintagestory.API.Common.Entities
         public double DistanceTo(EntityPos p) => XYZ.DistanceTo(p.XYZ);
         public double SquareDistanceTo(Vec3d v) => XYZ.SquareDistanceTo(v);
         public double SquareDistanceTo(double x, double y, double z) => XYZ.SquareDistanceTo(x, y, z);
-        public double SquareDistanceTo(EntityPos pos) => XYZ.SquareDistanceTo(pos.X, pos.Y, pos.Z);
+        public float SquareDistanceTo(EntityPos pos) => (float)XYZ.SquareDistanceTo(pos.X, pos.Y, pos.Z);
         public bool InRangeOf(Vec3d v, float horRangeSq, float vertRange) => XYZ.HorizontalSquareDistanceTo(v) <= horRangeSq && Math.Abs(Y - v.Y) <= vertRange;
         public Vec3f GetViewVector() { float cp = (float)Math.Cos(Pitch); return new Vec3f(-cp * (float)Math.Sin(Yaw), (float)Math.Sin(Pitch), -cp * (float)Math.Cos(Yaw)); }
     }

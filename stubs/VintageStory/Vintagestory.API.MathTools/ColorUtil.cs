@@ -42,6 +42,13 @@ namespace Vintagestory.API.MathTools
         }
         public const int WhiteArgb = -1;
         public static int ColorFromRgba(int r, int g, int b, int a) => ToRgba(a, r, g, b);
+        /// <summary>"#rrggbb" or "#rrggbbaa" as r, g, b, a from 0 to 1.</summary>
+        public static double[] Hex2Doubles(string hex)
+        {
+            string h = hex.TrimStart('#');
+            int Part(int i) => i + 2 <= h.Length ? Convert.ToInt32(h.Substring(i, 2), 16) : 255;
+            return new[] { Part(0) / 255.0, Part(2) / 255.0, Part(4) / 255.0, Part(6) / 255.0 };
+        }
         public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (b << 16) | (g << 8) | r;
         public static int ColorR(int color) => color & 0xff;
         /// <summary>Multiplies the three colour channels by the factor (clamped to 0..255), keeping alpha.</summary>

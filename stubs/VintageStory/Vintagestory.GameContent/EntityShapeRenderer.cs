@@ -20,6 +20,8 @@ namespace Vintagestory.GameContent
     {
         public float xangle, yangle, zangle;
         public EntityShapeRenderer(Entity entity, ICoreClientAPI api) : base(entity, api) { }
+        /// <summary>The point above the entity's head where its name tag goes.</summary>
+        public Vec3d getAboveHeadPosition(EntityPlayer entityPlayer) => entity.Pos.XYZ.Add(0, (entity.SelectionBox?.Y2 ?? 1.75f) + 0.2, 0);
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void TesselateShape() => TesselateShape(null, null);
