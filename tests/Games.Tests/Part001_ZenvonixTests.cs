@@ -423,6 +423,36 @@ namespace Games.Tests
             Assert.True(h.Player.Entity.WatchedAttributes.GetBool("zenvonix:welcomed"));
         }
 
+        [Fact]
+        public void AshenTeleporterTakesAGearAndCarriesThePlayerToSpawn()
+        {
+            var h = Start();
+            RegisterHologramEntities(h, typeof(zenvonix.Modules.Teleporter.BlockEntityAshenTeleporter));
+            var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
+            var near = new Vintagestory.API.MathTools.Vec3d(6.5, 100, 5.5);
+            h.OnServer(() => h.Player.Entity.TeleportTo(near));
+            h.OnClient(() => h.ClientPlayer.Entity.TeleportTo(near));
+            h.Execute("place zenvonix:ashenteleporter-north 5 100 5");
+            var block = new zenvonix.Modules.Teleporter.BlockAshenTeleporter();
+            ArcanumButton Button() => h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Teleporter.AshenTeleporterGui>().Single().SingleComposer.ElementList.OfType<ArcanumButton>().Single();
+
+            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
+            Assert.Contains("[dialog opened] AshenTeleporterGui", h.Execute("tick 2"));
+            h.OnClient(() => Button().Click());
+            Assert.Contains("[chat] You need a temporal gear to use the teleporter.", h.Execute("tick 2"));
+
+            h.Execute("hold game:gear-temporal 2");
+            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
+            h.Execute("tick 2");
+            h.OnClient(() => Button().Click());
+            h.Execute("tick 10");
+            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Equal(6.5, h.Player.Entity.Pos.X, 1);
+            h.Execute("tick 80");
+            Assert.Equal(512000.5, h.Player.Entity.Pos.X, 1);
+            Assert.Equal(1f, h.Player.Entity.Stats.GetBlended("walkspeed"));
+        }
+
         static void RegisterHologramEntities(Host h, params System.Type[] types)
         {
             foreach (var api in new ICoreAPI[] { h.Sapi, h.Capi })

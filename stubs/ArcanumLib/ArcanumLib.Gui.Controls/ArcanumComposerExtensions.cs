@@ -16,6 +16,10 @@ namespace ArcanumLib.Gui.Controls
     {
         public static GuiComposer AddArcanumButton(this GuiComposer composer, string text, Func<bool> onClick, ElementBounds bounds, ArcanumButtonStyle style = ArcanumButtonStyle.Default, string key = null)
             => composer.AddInteractiveElement(new ArcanumButton(composer.Api, text, onClick, bounds, style), key);
+        public static GuiComposer AddArcanumButton(this GuiComposer composer, string text, Action onClick, ElementBounds bounds, CairoFont font, int backgroundColor, string key = null)
+            => composer.AddInteractiveElement(new ArcanumButton(composer.Api, text, () => { onClick?.Invoke(); return true; }, bounds, ArcanumButtonStyle.Default), key);
+        /// <summary>Composes with focus on the first element when requireFocus is set.</summary>
+        public static GuiComposer Compose(this GuiComposer composer, bool requireFocus) => composer.Compose(focusFirstElement: requireFocus);
         public static GuiComposer AddArcanumCheckbox(this GuiComposer composer, string text, bool on, Action<bool> onToggle, ElementBounds bounds, string key = null)
             => composer.AddInteractiveElement(new ArcanumCheckbox(composer.Api, text, on, onToggle, bounds), key);
         public static GuiComposer AddArcanumTabStrip(this GuiComposer composer, string[] tabs, int selected, Action<int> onSelect, ElementBounds bounds, string key = null)

@@ -20,5 +20,16 @@ namespace ArcanumLib.Gui.Controls
                     foreach (var (cx, cy) in new[] { (x, y), (x + w, y), (x, y + h), (x + w, y + h) })
                         ArcanumGuiTheme.FillCircle(ctx, cx, cy, GuiElement.scaled(3), ArcanumGuiTheme.BorderSilver);
             });
+
+        /// <summary>Rivets in the four corners of the bounds, inset by the given distance; with the border, a thin line joins them.</summary>
+        public static GuiComposer AddRivetFrame(this GuiComposer composer, ElementBounds bounds, double inset, bool withBorder)
+            => composer.AddStaticCustomDraw(bounds, (ctx, surface, b) =>
+            {
+                b.CalcWorldBounds();
+                double i = GuiElement.scaled(inset), x = b.bgDrawX + i, y = b.bgDrawY + i, w = b.OuterWidth - 2 * i, h = b.OuterHeight - 2 * i;
+                if (withBorder) ArcanumGuiTheme.StrokeRoundedRect(ctx, x, y, w, h, 0, ArcanumGuiTheme.BorderSubtle, GuiElement.scaled(1));
+                foreach (var (cx, cy) in new[] { (x, y), (x + w, y), (x, y + h), (x + w, y + h) })
+                    ArcanumGuiTheme.DrawRivet(ctx, cx, cy, GuiElement.scaled(2.5), ArcanumGuiTheme.BorderSilver);
+            });
     }
 }

@@ -28,6 +28,7 @@ namespace Vintagestory.API.Client
         }
         public AnimatorBase animator;
         public void InitializeAnimator(string cacheDictKey, MeshData mesh, Shape shape, Vec3f rotation, EnumRenderStage renderStage = EnumRenderStage.Opaque) { animator = new AnimatorBase(); }
+        public MeshData InitializeAnimator(string cacheDictKey, Shape shape = null, ITexPositionSource texSource = null, Vec3f rotationDeg = null) { animator = new AnimatorBase(); return new MeshData(); }
         public bool StartAnimation(AnimationMetaData meta)
         {
             if (activeAnimationsByAnimCode.ContainsKey(meta.Code)) return false;

@@ -18,6 +18,7 @@ namespace Vintagestory.API.Client
     public static class GuiStyle
     {
         public static double ElementToDialogPadding = 20;
+        public static double TitleBarHeight = 31;
         public static double DialogToScreenPadding = 10;
         public static double[] ErrorTextColor = { 1, 0.5, 0.5, 1 };
     }

@@ -95,6 +95,7 @@ namespace Vintagestory.API.Common.Entities
         public virtual void OnEntityDespawn(EntityDespawnData despawn) { foreach (var b in Behaviors.ToArray()) b.OnEntityDespawn(despawn); }
         public virtual void TeleportTo(Vec3d position) { Pos.SetPos(position); ServerPos.SetPos(position); }
         public virtual void TeleportTo(BlockPos position) => TeleportTo(position.ToVec3d());
+        public virtual void TeleportTo(EntityPos position, Action onTeleported) { TeleportTo(position); onTeleported?.Invoke(); }
         public virtual void TeleportTo(EntityPos position) { TeleportTo(position.XYZ); Pos.Yaw = ServerPos.Yaw = position.Yaw; Pos.Pitch = ServerPos.Pitch = position.Pitch; }
         public virtual void TeleportToDouble(double x, double y, double z, Action onTeleported = null) { TeleportTo(new Vec3d(x, y, z)); onTeleported?.Invoke(); }
         public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer) => Array.Empty<ItemStack>();

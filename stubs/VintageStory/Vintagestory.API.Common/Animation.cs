@@ -21,6 +21,18 @@ namespace Vintagestory.API.Common
         public string Code;
         public int QuantityFrames;
         public AnimationKeyFrame[] KeyFrames = Array.Empty<AnimationKeyFrame>();
+        public uint CodeCrc32;
+        public int Version;
+        /// <summary>Frame lookup built from the key frames; null until built.</summary>
+        public AnimationKeyFrame[][] PrevNextKeyFrameByFrame;
+
+        /// <summary>A copy with its own key frames and element maps (elements themselves shared).</summary>
+        public Animation Clone()
+        {
+            Animation copy = (Animation)MemberwiseClone();
+            copy.KeyFrames = KeyFrames?.Select(k => new AnimationKeyFrame { Frame = k.Frame, Elements = k.Elements == null ? null : new Dictionary<string, AnimationKeyFrameElement>(k.Elements) }).ToArray();
+            return copy;
+        }
 
         /// <summary>Sets the offset (forFlag 0), rotation (1) or stretch (2) of the pose between two key frame elements at t (0..1).</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

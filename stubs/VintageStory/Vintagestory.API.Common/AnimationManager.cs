@@ -25,6 +25,12 @@ namespace Vintagestory.API.Common
             running[configCode] = new RunningAnimation { meta = new AnimationMetaData { Code = configCode }, Active = true };
             return true;
         }
+        public bool StartAnimation(AnimationMetaData animdata)
+        {
+            if (animdata?.Code == null) return false;
+            running[animdata.Code] = new RunningAnimation { meta = animdata, Active = true };
+            return true;
+        }
         public void StopAnimation(string code) { if (code != null) running.Remove(code); }
         public bool IsAnimationActive(params string[] anims) => anims.Any(a => a != null && running.ContainsKey(a));
         public RunningAnimation GetAnimationState(string anim) => anim != null && running.TryGetValue(anim, out var state) ? state : null;

@@ -18,6 +18,8 @@ namespace Vintagestory.API.Server
     {
         long ChunkIndex3D(int chunkX, int chunkY, int chunkZ) => Vintagestory.Server.ServerWorldMap.Index3D(chunkX, chunkY, chunkZ, 0);
         void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null) => options?.OnLoaded?.Invoke();
+        /// <summary>The world's default spawn block as x, y, z.</summary>
+        int[] DefaultSpawnPosition { get; }
         int MapSizeX { get; }
         int MapSizeY { get; }
         int MapSizeZ { get; }

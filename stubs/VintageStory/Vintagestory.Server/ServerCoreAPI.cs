@@ -51,6 +51,7 @@ namespace Vintagestory.Server
         // IWorldManagerAPI
         public Dictionary<long, IMapChunk> AllLoadedMapchunks => Main.AllLoadedMapchunks;
         public IMapChunk GetMapChunk(int chunkX, int chunkZ) => Main.GetMapChunk(chunkX, chunkZ);
+        public int[] DefaultSpawnPosition => new[] { (int)Main.DefaultSpawnPosition.X, (int)Main.DefaultSpawnPosition.Y, (int)Main.DefaultSpawnPosition.Z };
         public int MapSizeX => Main.MapSizeX; public int MapSizeY => Main.MapSizeY; public int MapSizeZ => Main.MapSizeZ;
         public ISaveGame SaveGame => Main.SaveGameNative;
     }
