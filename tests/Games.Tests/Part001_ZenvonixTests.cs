@@ -453,6 +453,64 @@ namespace Games.Tests
             Assert.Equal(1f, h.Player.Entity.Stats.GetBlended("walkspeed"));
         }
 
+        [Fact]
+        public void TerrainStitchBlendsAPastedPlateauAndUndoesIt()
+        {
+            var h = Start();
+            Assert.Equal("No pasted schematic to stitch", Run(h, "/tms paste"));
+            Assert.Equal("Nothing to undo", Run(h, "/tms undo"));
+            var ba = h.Server.BlockAccessor;
+            int rock = h.Server.GetBlock(new Vintagestory.API.Common.AssetLocation("game:rock-granite")).Id;
+            h.OnServer(() => { for (int x = 70; x < 150; x++) for (int z = 70; z < 150; z++) ba.SetBlock(rock, new Vintagestory.API.MathTools.BlockPos(x, 100, z)); });
+            // WorldEdit pastes an 8x8 plateau of rock, six blocks high, standing on the flat ground.
+            var schem = new Vintagestory.API.Common.BlockSchematic { SizeX = 8, SizeY = 6, SizeZ = 8 };
+            schem.BlockCodes[0] = new Vintagestory.API.Common.AssetLocation("game:rock-granite");
+            for (uint x = 0; x < 8; x++) for (uint z = 0; z < 8; z++) for (uint y = 0; y < 6; y++) { schem.Indices.Add(x | z << 10 | y << 20); schem.BlockIds.Add(0); }
+            var tool = new Vintagestory.ServerMods.WorldEdit.ImportTool { ba = ba, workspace = new Vintagestory.ServerMods.WorldEdit.WorldEditWorkspace { PlayerUID = h.Player.PlayerUID, PreviewBlockData = schem, PreviewPos = new Vintagestory.API.MathTools.BlockPos(106, 101, 106) } };
+            h.OnServer(() => tool.Commit());
+            h.Execute("tick 8");
+
+            Assert.Equal("Preview shown (width 8, inner 2)", Run(h, "/tms preview 8 2"));
+            Assert.Equal("Stitching with width 8, inner 2...", Run(h, "/tms paste 8 2"));
+            Assert.Equal("A stitch is still running", Run(h, "/tms undo"));
+            Assert.Contains("[chat] Stitched ", h.Execute("tick 100"));
+            int Top(int x, int z) => h.OnServer(() => ba.GetRainMapHeightAt(x, z));
+            int raised = Top(104, 109);
+            Assert.InRange(raised, 101, 106);
+            Assert.Equal(100, Top(75, 75));
+
+            // The block changes reach the client ahead of the message, so a few ticks pass first.
+            string Tms(string action) => h.Execute("/tms " + action) + h.Execute("tick 8");
+            Assert.Contains("[chat] Stitch undone", Tms("undo"));
+            Assert.Equal(100, Top(104, 109));
+            Assert.Equal(106, Top(109, 109));
+            Assert.Contains("[chat] Nothing to undo", Tms("undo"));
+            Assert.Contains("[chat] Stitch redone", Tms("redo"));
+            Assert.Equal(raised, Top(104, 109));
+            Assert.Contains("[chat] Nothing to redo", Tms("redo"));
+        }
+
+        [Fact]
+        public void TerrainStitcherToolStepsItsWidthAndTurnsAutoStitchOn()
+        {
+            var h = Start();
+            zenvonix.Modules.TerrainStitch.SchematicPasteTracker.Clear();  // no paste of an earlier test counts
+            var item = new zenvonix.Modules.TerrainStitch.ItemTerrainStitcher { Code = new Vintagestory.API.Common.AssetLocation("zenvonix:terrainstitcher") };
+            var slot = h.Player.InventoryManager.ActiveHotbarSlot;
+            slot.Itemstack = new Vintagestory.API.Common.ItemStack(item);
+            string Use(int mode)
+            {
+                item.SetToolMode(slot, h.Player, null, mode);
+                var handling = Vintagestory.API.Common.EnumHandHandling.NotHandled;
+                h.OnServer(() => item.OnHeldInteractStart(slot, h.Player.Entity, null, null, true, ref handling));
+                return h.Execute("tick 1");
+            }
+            Assert.Contains("[chat] Width 20, inner 6", Use(zenvonix.Modules.TerrainStitch.ItemTerrainStitcher.ModeWidthUp));
+            Assert.Contains("[chat] Width 20, inner 4", Use(zenvonix.Modules.TerrainStitch.ItemTerrainStitcher.ModeInnerDown));
+            Assert.Contains("[chat] Auto-stitch on: each paste is stitched with width 20", Use(zenvonix.Modules.TerrainStitch.ItemTerrainStitcher.ModeAuto));
+            Assert.True(zenvonix.Modules.TerrainStitch.TerrainStitchModule.Engine.IsAuto(h.Player.PlayerUID));
+        }
+
         static void RegisterHologramEntities(Host h, params System.Type[] types)
         {
             foreach (var api in new ICoreAPI[] { h.Sapi, h.Capi })
@@ -517,5 +575,37 @@ namespace Alchemy
     {
         public static AlchemyConfig Loaded { get; set; }
         public float MediumPotionMultiplier { get; set; } = 1f;
+    }
+}
+
+namespace Vintagestory.ServerMods.WorldEdit
+{
+    /// <summary>WorldEdit's workspace as the terrain stitcher reads it by name (the WorldEdit mod is not here).</summary>
+    public class WorldEditWorkspace
+    {
+        public string PlayerUID;
+        public Vintagestory.API.Common.BlockSchematic PreviewBlockData { get; set; }
+        public Vintagestory.API.MathTools.BlockPos PreviewPos { get; set; }
+    }
+
+    public abstract class ToolBase
+    {
+        public WorldEditWorkspace workspace;
+        public Vintagestory.API.Common.IBlockAccessor ba;
+    }
+
+    /// <summary>WorldEdit's import tool: Commit places the previewed schematic at the preview position.</summary>
+    public class ImportTool : ToolBase
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void Commit()
+        {
+            var s = workspace.PreviewBlockData;
+            for (int i = 0; i < s.Indices.Count; i++)
+            {
+                uint p = s.Indices[i];
+                ba.SetBlock(ba.GetBlock(s.BlockCodes[s.BlockIds[i]]).Id, workspace.PreviewPos.AddCopy((int)(p & 1023), (int)(p >> 20 & 1023), (int)(p >> 10 & 1023)));
+            }
+        }
     }
 }

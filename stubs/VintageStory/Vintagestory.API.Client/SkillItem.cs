@@ -25,6 +25,8 @@ namespace Vintagestory.API.Client
         public LoadedTexture Texture;
         public object Data;
         public SkillItem WithIcon(ICoreClientAPI capi, LoadedTexture texture) { Texture = texture; return this; }
+        /// <summary>Gives the item an icon showing one letter (drawing is a no-op here).</summary>
+        public SkillItem WithLetterIcon(ICoreClientAPI capi, string letter) { Texture = new LoadedTexture(capi); return this; }
         public void Dispose() { Texture?.Dispose(); }
     }
 }

@@ -35,6 +35,10 @@ namespace Vintagestory.API.Common
         int GetBlockId(BlockPos pos) => GetBlock(pos).BlockId;
         void SetBlock(int blockId, BlockPos pos);
         void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack);
+        /// <summary>Sets the block in one layer; the stand-in world keeps one layer, so this is SetBlock.</summary>
+        void SetBlock(int blockId, BlockPos pos, int layer) => SetBlock(blockId, pos);
+        /// <summary>Height of the topmost block in the column.</summary>
+        int GetRainMapHeightAt(int posX, int posZ) => GetTerrainMapheightAt(new BlockPos(posX, 0, posZ));
         void ExchangeBlock(int blockId, BlockPos pos);
         void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1);
         BlockEntity GetBlockEntity(BlockPos pos);

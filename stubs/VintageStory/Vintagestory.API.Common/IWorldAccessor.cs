@@ -70,6 +70,8 @@ namespace Vintagestory.API.Common
         Dictionary<long, Entity> LoadedEntities { get; }
         List<GridRecipe> GridRecipes => null;
         IBlockAccessor GetBlockAccessor(bool synchronize, bool relight, bool strict, bool debug = false) => BlockAccessor;
+        /// <summary>An accessor that stages writes until Commit and keeps the commits as undo/redo history.</summary>
+        IBlockAccessorRevertable GetBlockAccessorRevertable(bool synchronize, bool relight, bool debug = false) => new Vintagestory.Common.BlockAccessorRevertable(BlockAccessor);
         IPlayer PlayerByUid(string playerUid);
         Block GetBlock(int blockId);
         Block GetBlock(AssetLocation code);

@@ -18,6 +18,9 @@ namespace Vintagestory.API.Server
     {
         Dictionary<string, string> RemappedEntities => new Dictionary<string, string>();
         void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1f) { }
+        void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary) { }
+        /// <summary>The world's seed, from its save game.</summary>
+        int Seed => (this as Vintagestory.Server.ServerMain)?.SaveGameNative?.Seed ?? 0;
         void UpdateEntityChunk(Entity entity, long newChunkIndex3d) { }
         void CreateExplosion(BlockPos pos, EnumBlastType blastType, double destructionRadius, double injureRadius, float blockDropChanceMultiplier = 1, string ignitedByPlayerUid = null) { }
     }

@@ -1,0 +1,24 @@
+// Stand-in of the game's type Vintagestory.API.Common.BlockUpdate: one block change: where, the block before and the block after.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public class BlockUpdate
+    {
+        public BlockPos Pos;
+        public int OldBlockId;
+        public int NewSolidBlockId;
+    }
+}
