@@ -511,6 +511,29 @@ namespace Games.Tests
             Assert.True(zenvonix.Modules.TerrainStitch.TerrainStitchModule.Engine.IsAuto(h.Player.PlayerUID));
         }
 
+        [Fact]
+        public void PlayerListShowsCityTagsAndFakePlayersWhileTabIsHeld()
+        {
+            var h = Start();
+            ModServices.Get<CyterexServerMods.Modules.CityTags.CityTagManager>().SetPlayerTag("player1uid", new CyterexServerMods.Modules.CityTags.PlayerCityTag { CityName = "Ashford", TagColor = "#ff8800" });
+            Assert.Equal("Fake player Bob added", Run(h, "/fp Bob"));
+            Assert.Equal("The count must be from 1 to 100", Run(h, "/fpbulk 101"));
+            h.Execute("tick 2");
+            var hud = (zenvonix.Modules.PlayerListTab.PlayerListTabHud)h.Capi.Gui.OpenedGuis.Single(g => g is zenvonix.Modules.PlayerListTab.PlayerListTabHud);
+            var packet = (zenvonix.Modules.PlayerListTab.PlayerListTabPacket)typeof(zenvonix.Modules.PlayerListTab.PlayerListTabHud).GetField("_lastPacket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(hud);
+            Assert.Equal(new[] { "Player1", "Bob" }, packet.Entries.Select(e => e.Name));
+            Assert.Equal("Ashford", packet.Entries[0].CityTag);
+            Assert.Equal("admin", packet.Entries[0].Role);
+            Assert.Equal("admin", h.Player.Entity.WatchedAttributes.GetTreeAttribute("zenvonix").GetString("rolecode"));
+
+            Assert.False(hud.ShouldReceiveRenderEvents());
+            h.Capi.Input.KeyboardKeyState[(int)Vintagestory.API.Client.GlKeys.Tab] = true;
+            Assert.True(hud.ShouldReceiveRenderEvents());
+            h.OnClient(() => hud.OnRenderGUI(0.5f));
+            h.Capi.Input.KeyboardKeyState[(int)Vintagestory.API.Client.GlKeys.Tab] = false;
+            Assert.Equal("1 fake player removed", Run(h, "/fpclear"));
+        }
+
         static void RegisterHologramEntities(Host h, params System.Type[] types)
         {
             foreach (var api in new ICoreAPI[] { h.Sapi, h.Capi })

@@ -10,8 +10,8 @@ namespace ArcanumLib.Common
         readonly ICoreServerAPI sapi;
         public OnlinePlayerCache(ICoreServerAPI sapi) { this.sapi = sapi; }
 
-        public IServerPlayer[] All => sapi.World.AllOnlinePlayers.OfType<IServerPlayer>().ToArray();
-        public int Count => All.Length;
+        public OnlinePlayerList All => new OnlinePlayerList(sapi.World.AllOnlinePlayers.OfType<IServerPlayer>());
+        public int Count => All.Count;
         /// <summary>True once the server world exists to read players from.</summary>
         public bool IsLoaded => sapi?.World != null;
         public IServerPlayer GetByUid(string uid) => uid == null ? null : All.FirstOrDefault(p => p.PlayerUID == uid);

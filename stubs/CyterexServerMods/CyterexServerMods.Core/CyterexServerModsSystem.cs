@@ -22,6 +22,7 @@ namespace CyterexServerMods.Core
             PoliticalApi.Initialize(new PoliticalChatSystem());
             DefaultSpawnOverrideModule.Instance = new DefaultSpawnOverrideModule();
             ModServices.Register(new Modules.Duel.Services.DuelStatisticsService());
+            ModServices.Register(new Modules.CityTags.CityTagManager());
         }
     }
 }

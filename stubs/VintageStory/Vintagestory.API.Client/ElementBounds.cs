@@ -70,6 +70,8 @@ namespace Vintagestory.API.Client
         // Computed by CalcWorldBounds: the position on screen, and on the dialog's background surface.
         public double absX, absY, bgDrawX, bgDrawY;
         public ElementBounds WithFixedOffset(double offx, double offy) { fixedOffsetX += offx; fixedOffsetY += offy; return this; }
+        /// <summary>Marks the bounds and their children for recalculation; here every CalcWorldBounds recalculates.</summary>
+        public void MarkDirtyRecursive() { }
         public void CalcWorldBounds()
         {
             var root = this;

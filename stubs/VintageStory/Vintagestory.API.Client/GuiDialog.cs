@@ -28,6 +28,10 @@ namespace Vintagestory.API.Client
         public virtual bool DisableMouseGrab => false;
         public virtual EnumDialogType DialogType => EnumDialogType.Dialog;
         public virtual double DrawOrder => 0.1;
+        public virtual double InputOrder => 0.1;
+        public virtual float ZSize => 150f;
+        /// <summary>Whether the dialog is drawn and its render events run this frame (while opened, by default).</summary>
+        public virtual bool ShouldReceiveRenderEvents() => opened;
         public virtual bool Focused => opened;
         public virtual bool UnregisterOnClose => false;
         public event Action OnOpened;

@@ -42,5 +42,6 @@ namespace Vintagestory.API.Config
         public static string GetMatchingIfExists(string key, params object[] args) => GetIfExists(key, args);
         public static bool HasTranslation(string key) => Lookup(key, out _);
         public static bool HasTranslation(string key, bool findWildcarded) => Lookup(key, out _);
+        public static bool HasTranslation(string key, bool findWildcarded, bool logErrors) => Lookup(key, out _);
     }
 }

@@ -19,6 +19,7 @@ namespace Vintagestory.API.Server
         bool PauseThread(string name, int waitTimeoutMs = 5000) => true;
         void ResumeThread(string name) { }
         ILogger Logger { get; }
+        IServerConfig Config => Vintagestory.Server.ServerConfig.Shared;
         IServerPlayer[] Players { get; }
         bool IsDedicated { get; }
         long TotalWorldPlaytime { get; }
