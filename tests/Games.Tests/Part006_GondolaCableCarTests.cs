@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using GameHost;
 using GondolaCableCar;
+using Vintagestory.API.MathTools;
 using Xunit;
 
 namespace Games.Tests
@@ -87,6 +89,29 @@ namespace Games.Tests
             cabin.RequestedStopNodeIds.Add("s");
             Assert.Empty(new CabinRouteState().RequestedStopNodeIds);
             Assert.NotSame(cabin.RequestedStopNodeIds, cabin.DeepClone().RequestedStopNodeIds);
+        }
+
+        // The jobs, through the host, near the player (spawned at 512000 110 512000). A kit click reaches the server as the placement packet the client's draft sends.
+        static string PlaceKit(Host h, string kit, int x, int y, int z)
+        {
+            h.Execute("hold gondolacablecar:" + kit);
+            int start = h.Output.Count;
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
+                { X = 512000 + x, Y = 100 + y, Z = 512000 + z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true }));
+            h.Pump();
+            return h.OutputSince(start);
+        }
+
+        static GondolaRouteManager Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).RouteManager;
+
+        [Fact]
+        public void StationKitStartsARouteAndTheSelectedStationIsExtendedByATower()
+        {
+            var h = Hosts.Start();
+            var output = PlaceKit(h, "kit-station", 0, 0, 0);
+            Assert.Contains("Station placed as a new provisional route component", output);
+            output = PlaceKit(h, "kit-tower", 0, 0, 20);
+            Assert.Contains("Tower placed and added to the selected route", output);
         }
     }
 }
