@@ -16,12 +16,13 @@ internal enum ConstructionMetals { None = 0, Iron = 1, Copper = 2, Structural = 
 /// <summary>
 /// Completion of a construction site, in order: the phases fall through one by one
 /// (ConstructionCompletion), and code compares them with &lt; and &gt;=. The later names are the
-/// other names the files read the same phases under.
+/// other names the files read the same phases under: a site being paid for is in the first phase (None),
+/// which the files also call Building, External and Ghost.
 /// </summary>
 public enum ConstructionCompletionPhase
 {
-    None, Building, External, Prepared, BlocksInstalled, RouteRegistered, Complete,
-    Idle = None, Pending = None, Preconstruction = None, Preliminary = None,
+    None, Prepared, BlocksInstalled, RouteRegistered, Complete,
+    Building = None, External = None, Idle = None, Pending = None, Preconstruction = None, Preliminary = None,
     Incomplete = Building, InProgress = Building, InstallingBlocks = Prepared,
     Finalizing = BlocksInstalled, Returning = RouteRegistered, Committed = Complete, Intact = Complete,
     Ghost = None, Collecting = Building, Candidate = Building, Working = Building, CarrierBlocksCreated = Prepared,
@@ -54,7 +55,8 @@ internal enum ConstructionMaterial
     FloorBlock, WallBlock, RoofBlock, WoodenFence, Ladder,
     Rod, Plate, IronIngot, IronBar, IronRail, Hinges, Lock, Axle,
     CabinGlass, CabinPlate, CabinRod, CabinCloth, CabinLadder, LuxuryPlate, LuxuryRod,
-    Wheel, WheelPart, HeavyWheel, TurnaroundWheel, TurnaroundWheelPart, BigTurnaroundWheel, SpurGear, LargeGear
+    Wheel, WheelPart, HeavyWheel, TurnaroundWheel, TurnaroundWheelPart, BigTurnaroundWheel, SpurGear, LargeGear,
+    EngineeredMetalFitting, EngineeredRoofing, IronFence, WrittenSteelProfile
 }
 
 /// <summary>

@@ -478,7 +478,7 @@ sealed class ConstructionSiteRegistry
                         return false;
         // An operation id is present exactly when the phase is not Building.
         if (site.Phase == ConstructionCompletionPhase.Building
-                == string.IsNullOrEmpty(site.CompletionOperationId))
+                != string.IsNullOrEmpty(site.CompletionOperationId))
             return false;
         HashSet<string> built = new(StringComparer.Ordinal);
         int lastPaid = -1;

@@ -78,6 +78,10 @@ internal static class LargeSingleConstructionAssembly
         LargeBuildMaterial.WoodenFence => ConstructionMaterial.WoodenFence,
         LargeBuildMaterial.RoofPlanks => ConstructionMaterial.Planks,
         LargeBuildMaterial.Wheel => ConstructionMaterial.Wheel,
+        LargeBuildMaterial.EngineeredMetalFitting => ConstructionMaterial.EngineeredMetalFitting,
+        LargeBuildMaterial.EngineeredRoofing => ConstructionMaterial.EngineeredRoofing,
+        LargeBuildMaterial.IronFence => ConstructionMaterial.IronFence,
+        LargeBuildMaterial.WrittenSteelProfile => ConstructionMaterial.WrittenSteelProfile,
         _ => throw new ArgumentOutOfRangeException(nameof(material))
     };
     private static ConstructionStage Step(LargeBuildStep step)

@@ -92,12 +92,15 @@ namespace Games.Tests
         }
 
         // The jobs, through the host, near the player (spawned at 512000 110 512000). A kit click reaches the server as the placement packet the client's draft sends.
-        static string PlaceKit(Host h, string kit, int x, int y, int z)
+        static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "")
         {
             h.Execute("hold gondolacablecar:" + kit);
             int start = h.Output.Count;
+            x += 512000; y += 100; z += 512000;
             h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                { X = 512000 + x, Y = 100 + y, Z = 512000 + z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true }));
+                { X = x, Y = y, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true, ConstructionProfileCode = profile,
+                  HasExpectedTarget = true, ExpectedX = x, ExpectedY = y, ExpectedZ = z,
+                  HasConfirmation = true, ConfirmationX = x, ConfirmationY = y - 1, ConfirmationZ = z, ConfirmationHitX = 0.5, ConfirmationHitY = 1, ConfirmationHitZ = 0.5 }));
             h.Pump();
             return h.OutputSince(start);
         }
@@ -112,6 +115,30 @@ namespace Games.Tests
             Assert.Contains("Station placed as a new provisional route component", output);
             output = PlaceKit(h, "kit-tower", 0, 0, 20);
             Assert.Contains("Tower placed and added to the selected route", output);
+        }
+
+        [Fact]
+        public void RoutePlannerSelectsAStationNodeAndSneakClearsTheSelection()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            h.Execute("hold gondolacablecar:routeplanner");
+            h.Execute("keys shift");
+            Assert.Contains("Route planner selection cleared.", h.Execute("use 512000 100 512000"));
+            Assert.False(GondolaUtil.ReadPlannerSelection(h.Player.Entity).IsSet);
+            h.Execute("keys");
+            Assert.Contains("Selected Station node", h.Execute("use 512000 100 512000"));
+            Assert.Equal(Routes(h).GetRoute(GondolaUtil.ReadPlannerSelection(h.Player.Entity).RouteId).Nodes[0].NodeId, GondolaUtil.ReadPlannerSelection(h.Player.Entity).NodeId);
+        }
+
+        [Fact]
+        public void PlannerPlacesASmallStationConstructionSite()
+        {
+            var h = Hosts.Start();
+            var output = PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
+            System.IO.File.WriteAllText("/tmp/g006.log", output);
+            var site = Assert.Single(GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot());
+            Assert.Equal("small-station", site.ProfileCode);
         }
     }
 }
