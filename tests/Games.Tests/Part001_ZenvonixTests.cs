@@ -448,9 +448,16 @@ namespace Games.Tests
             h.Execute("tick 10");
             Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
             Assert.Equal(6.5, h.Player.Entity.Pos.X, 1);
+            Assert.Equal(0.5f, h.Player.Entity.Stats.GetBlended("walkspeed"), 3);
+            // A second request while charging takes no second gear.
+            h.OnClient(() => ((Vintagestory.API.Client.IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 3101));
+            h.Execute("tick 2");
+            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Equal("zenvonix-teleportcharge", h.Player.Entity.WatchedAttributes.GetTreeAttribute("brinevan:playeranim").GetString("start"));
             h.Execute("tick 80");
             Assert.Equal(512000.5, h.Player.Entity.Pos.X, 1);
             Assert.Equal(1f, h.Player.Entity.Stats.GetBlended("walkspeed"));
+            Assert.Equal("zenvonix-teleportarrive", h.Player.Entity.WatchedAttributes.GetTreeAttribute("brinevan:playeranim").GetString("start"));
         }
 
         [Fact]
