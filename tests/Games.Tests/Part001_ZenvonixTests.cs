@@ -423,6 +423,124 @@ namespace Games.Tests
             Assert.True(h.Player.Entity.WatchedAttributes.GetBool("zenvonix:welcomed"));
         }
 
+        [Fact]
+        public void AshenTeleporterTakesAGearAndCarriesThePlayerToSpawn()
+        {
+            var h = Start();
+            RegisterHologramEntities(h, typeof(zenvonix.Modules.Teleporter.BlockEntityAshenTeleporter));
+            var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
+            var near = new Vintagestory.API.MathTools.Vec3d(6.5, 100, 5.5);
+            h.OnServer(() => h.Player.Entity.TeleportTo(near));
+            h.OnClient(() => h.ClientPlayer.Entity.TeleportTo(near));
+            h.Execute("place zenvonix:ashenteleporter-north 5 100 5");
+            var block = new zenvonix.Modules.Teleporter.BlockAshenTeleporter();
+            ArcanumButton Button() => h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Teleporter.AshenTeleporterGui>().Single().SingleComposer.ElementList.OfType<ArcanumButton>().Single();
+
+            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
+            Assert.Contains("[dialog opened] AshenTeleporterGui", h.Execute("tick 2"));
+            h.OnClient(() => Button().Click());
+            Assert.Contains("[chat] You need a temporal gear to use the teleporter.", h.Execute("tick 2"));
+
+            h.Execute("hold game:gear-temporal 2");
+            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
+            h.Execute("tick 2");
+            h.OnClient(() => Button().Click());
+            h.Execute("tick 10");
+            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Equal(6.5, h.Player.Entity.Pos.X, 1);
+            Assert.Equal(0.5f, h.Player.Entity.Stats.GetBlended("walkspeed"), 3);
+            // A second request while charging takes no second gear.
+            h.OnClient(() => ((Vintagestory.API.Client.IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 3101));
+            h.Execute("tick 2");
+            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Equal("zenvonix-teleportcharge", h.Player.Entity.WatchedAttributes.GetTreeAttribute("brinevan:playeranim").GetString("start"));
+            h.Execute("tick 80");
+            Assert.Equal(512000.5, h.Player.Entity.Pos.X, 1);
+            Assert.Equal(1f, h.Player.Entity.Stats.GetBlended("walkspeed"));
+            Assert.Equal("zenvonix-teleportarrive", h.Player.Entity.WatchedAttributes.GetTreeAttribute("brinevan:playeranim").GetString("start"));
+        }
+
+        [Fact]
+        public void TerrainStitchBlendsAPastedPlateauAndUndoesIt()
+        {
+            var h = Start();
+            Assert.Equal("No pasted schematic to stitch", Run(h, "/tms paste"));
+            Assert.Equal("Nothing to undo", Run(h, "/tms undo"));
+            var ba = h.Server.BlockAccessor;
+            int rock = h.Server.GetBlock(new Vintagestory.API.Common.AssetLocation("game:rock-granite")).Id;
+            h.OnServer(() => { for (int x = 70; x < 150; x++) for (int z = 70; z < 150; z++) ba.SetBlock(rock, new Vintagestory.API.MathTools.BlockPos(x, 100, z)); });
+            // WorldEdit pastes an 8x8 plateau of rock, six blocks high, standing on the flat ground.
+            var schem = new Vintagestory.API.Common.BlockSchematic { SizeX = 8, SizeY = 6, SizeZ = 8 };
+            schem.BlockCodes[0] = new Vintagestory.API.Common.AssetLocation("game:rock-granite");
+            for (uint x = 0; x < 8; x++) for (uint z = 0; z < 8; z++) for (uint y = 0; y < 6; y++) { schem.Indices.Add(x | z << 10 | y << 20); schem.BlockIds.Add(0); }
+            var tool = new Vintagestory.ServerMods.WorldEdit.ImportTool { ba = ba, workspace = new Vintagestory.ServerMods.WorldEdit.WorldEditWorkspace { PlayerUID = h.Player.PlayerUID, PreviewBlockData = schem, PreviewPos = new Vintagestory.API.MathTools.BlockPos(106, 101, 106) } };
+            h.OnServer(() => tool.Commit());
+            h.Execute("tick 8");
+
+            Assert.Equal("Preview shown (width 8, inner 2)", Run(h, "/tms preview 8 2"));
+            Assert.Equal("Stitching with width 8, inner 2...", Run(h, "/tms paste 8 2"));
+            Assert.Equal("A stitch is still running", Run(h, "/tms undo"));
+            Assert.Contains("[chat] Stitched ", h.Execute("tick 100"));
+            int Top(int x, int z) => h.OnServer(() => ba.GetRainMapHeightAt(x, z));
+            int raised = Top(104, 109);
+            Assert.InRange(raised, 101, 106);
+            Assert.Equal(100, Top(75, 75));
+
+            // The block changes reach the client ahead of the message, so a few ticks pass first.
+            string Tms(string action) => h.Execute("/tms " + action) + h.Execute("tick 8");
+            Assert.Contains("[chat] Stitch undone", Tms("undo"));
+            Assert.Equal(100, Top(104, 109));
+            Assert.Equal(106, Top(109, 109));
+            Assert.Contains("[chat] Nothing to undo", Tms("undo"));
+            Assert.Contains("[chat] Stitch redone", Tms("redo"));
+            Assert.Equal(raised, Top(104, 109));
+            Assert.Contains("[chat] Nothing to redo", Tms("redo"));
+        }
+
+        [Fact]
+        public void TerrainStitcherToolStepsItsWidthAndTurnsAutoStitchOn()
+        {
+            var h = Start();
+            zenvonix.Modules.TerrainStitch.SchematicPasteTracker.Clear();  // no paste of an earlier test counts
+            var item = new zenvonix.Modules.TerrainStitch.ItemTerrainStitcher { Code = new Vintagestory.API.Common.AssetLocation("zenvonix:terrainstitcher") };
+            var slot = h.Player.InventoryManager.ActiveHotbarSlot;
+            slot.Itemstack = new Vintagestory.API.Common.ItemStack(item);
+            string Use(int mode)
+            {
+                item.SetToolMode(slot, h.Player, null, mode);
+                var handling = Vintagestory.API.Common.EnumHandHandling.NotHandled;
+                h.OnServer(() => item.OnHeldInteractStart(slot, h.Player.Entity, null, null, true, ref handling));
+                return h.Execute("tick 1");
+            }
+            Assert.Contains("[chat] Width 20, inner 6", Use(zenvonix.Modules.TerrainStitch.ItemTerrainStitcher.ModeWidthUp));
+            Assert.Contains("[chat] Width 20, inner 4", Use(zenvonix.Modules.TerrainStitch.ItemTerrainStitcher.ModeInnerDown));
+            Assert.Contains("[chat] Auto-stitch on: each paste is stitched with width 20", Use(zenvonix.Modules.TerrainStitch.ItemTerrainStitcher.ModeAuto));
+            Assert.True(zenvonix.Modules.TerrainStitch.TerrainStitchModule.Engine.IsAuto(h.Player.PlayerUID));
+        }
+
+        [Fact]
+        public void PlayerListShowsCityTagsAndFakePlayersWhileTabIsHeld()
+        {
+            var h = Start();
+            ModServices.Get<CyterexServerMods.Modules.CityTags.CityTagManager>().SetPlayerTag("player1uid", new CyterexServerMods.Modules.CityTags.PlayerCityTag { CityName = "Ashford", TagColor = "#ff8800" });
+            Assert.Equal("Fake player Bob added", Run(h, "/fp Bob"));
+            Assert.Equal("The count must be from 1 to 100", Run(h, "/fpbulk 101"));
+            h.Execute("tick 2");
+            var hud = (zenvonix.Modules.PlayerListTab.PlayerListTabHud)h.Capi.Gui.OpenedGuis.Single(g => g is zenvonix.Modules.PlayerListTab.PlayerListTabHud);
+            var packet = (zenvonix.Modules.PlayerListTab.PlayerListTabPacket)typeof(zenvonix.Modules.PlayerListTab.PlayerListTabHud).GetField("_lastPacket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(hud);
+            Assert.Equal(new[] { "Player1", "Bob" }, packet.Entries.Select(e => e.Name));
+            Assert.Equal("Ashford", packet.Entries[0].CityTag);
+            Assert.Equal("admin", packet.Entries[0].Role);
+            Assert.Equal("admin", h.Player.Entity.WatchedAttributes.GetTreeAttribute("zenvonix").GetString("rolecode"));
+
+            Assert.False(hud.ShouldReceiveRenderEvents());
+            h.Capi.Input.KeyboardKeyState[(int)Vintagestory.API.Client.GlKeys.Tab] = true;
+            Assert.True(hud.ShouldReceiveRenderEvents());
+            h.OnClient(() => hud.OnRenderGUI(0.5f));
+            h.Capi.Input.KeyboardKeyState[(int)Vintagestory.API.Client.GlKeys.Tab] = false;
+            Assert.Equal("1 fake player removed", Run(h, "/fpclear"));
+        }
+
         static void RegisterHologramEntities(Host h, params System.Type[] types)
         {
             foreach (var api in new ICoreAPI[] { h.Sapi, h.Capi })
@@ -487,5 +605,37 @@ namespace Alchemy
     {
         public static AlchemyConfig Loaded { get; set; }
         public float MediumPotionMultiplier { get; set; } = 1f;
+    }
+}
+
+namespace Vintagestory.ServerMods.WorldEdit
+{
+    /// <summary>WorldEdit's workspace as the terrain stitcher reads it by name (the WorldEdit mod is not here).</summary>
+    public class WorldEditWorkspace
+    {
+        public string PlayerUID;
+        public Vintagestory.API.Common.BlockSchematic PreviewBlockData { get; set; }
+        public Vintagestory.API.MathTools.BlockPos PreviewPos { get; set; }
+    }
+
+    public abstract class ToolBase
+    {
+        public WorldEditWorkspace workspace;
+        public Vintagestory.API.Common.IBlockAccessor ba;
+    }
+
+    /// <summary>WorldEdit's import tool: Commit places the previewed schematic at the preview position.</summary>
+    public class ImportTool : ToolBase
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void Commit()
+        {
+            var s = workspace.PreviewBlockData;
+            for (int i = 0; i < s.Indices.Count; i++)
+            {
+                uint p = s.Indices[i];
+                ba.SetBlock(ba.GetBlock(s.BlockCodes[s.BlockIds[i]]).Id, workspace.PreviewPos.AddCopy((int)(p & 1023), (int)(p >> 20 & 1023), (int)(p >> 10 & 1023)));
+            }
+        }
     }
 }
