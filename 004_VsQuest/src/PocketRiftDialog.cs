@@ -7,16 +7,6 @@ using Vintagestory.API.Datastructures;
 
 namespace VsQuest
 {
-    /// <summary>Server → owning client: open your rift. The inventory id is the same deterministic id the server
-    /// uses, so the GUI can reuse an inventory that is already open. Contents travel as serialized
-    /// TreeAttribute bytes.</summary>
-    public class PocketRiftOpenPacket
-    {
-        public string InventoryId;
-        public int Slots;
-        public byte[] Contents;
-    }
-
     /// <summary>
     /// The rift is a real server inventory; this dialog only mirrors it. Closing the dialog closes the inventory.
     /// </summary>

@@ -58,6 +58,7 @@ namespace VsQuest
             api.RegisterEntityBehaviorClass("questgiver", typeof(EntityBehaviorQuestGiver));
             api.RegisterItemClass("ItemTallPickaxe", typeof(ItemTallPickaxe));
             api.RegisterItemClass("ItemOssuaryPickaxe", typeof(ItemOssuaryPickaxe));
+            api.RegisterItemClass("ItemPocketRift", typeof(ItemPocketRift));
             api.RegisterBlockClass("BlockTemporalRiftProjector", typeof(BlockTemporalRiftProjector));
             api.RegisterBlockEntityClass("BlockEntityTemporalRiftProjector", typeof(BlockEntityTemporalRiftProjector));
             api.RegisterBlockBehaviorClass("FacePlayer", typeof(BlockBehaviorFacePlayer));

@@ -320,5 +320,21 @@ namespace Games.Tests
             h.Execute("tick 45");
             Assert.Null(IconOver(h, giver));
         }
+
+        [Fact]
+        public void PocketRiftOpensItsInventoryOnTheClientAndMovesWithADataTransfer()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => PocketRiftSystem.Server.Open(h.Player, 6));
+            Assert.Contains("[dialog opened] PocketRiftDialog", h.Execute("tick 1"));
+            h.OnServer(() =>
+            {
+                var slot = h.Player.InventoryManager.GetInventory("cyterexpocketrift-" + h.Player.PlayerUID)[0];
+                slot.Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("brinevan:questtoken")), 3);
+                slot.MarkDirty();
+            });
+            JoinSecond(h);
+            Assert.Contains("pocketrift: 1 stacks moved", h.Execute("/avq datatransfer Player1 Alt confirm"));
+        }
     }
 }
