@@ -2494,7 +2494,7 @@ namespace VsQuest
 
             int dim = Pos.dimension;
             var entity = lifecycle.SpawnBoss(adapter, point, dim,
-                onConfigureAttributes: (e) => ConfigureSummonedBossEntity(sapi, e, boss, spawnTier, playerUid, questId, dim));
+                configure: (e) => ConfigureSummonedBossEntity(sapi, e, boss, spawnTier, playerUid, questId, dim));
 
             if (entity == null)
             {
@@ -2518,9 +2518,8 @@ namespace VsQuest
             BossEntityConfigurator.Configure(entity, cfg, boss,
                 sapi.World.Calendar.TotalHours, spawnTier,
                 playerUid, questId, new BlockPos((int)entity.Pos.X, (int)entity.Pos.Y, (int)entity.Pos.Z, dim),
-                leashRangeOverride: 0f, oocLeashRange: 0f,
-                regenGraceMs: regenGrace,
-                registerWithRegistry: true, setYawTowardPlayer: true);
+                leashRange: 0f, outOfCombatLeashRange: 0f,
+                regenGraceMs: regenGrace);
         }
 
         private bool ValidatePlayerQuest(IServerPlayer sp, EncounterModeConfig cfg,

@@ -921,13 +921,13 @@ namespace VsQuest
                 entity.SetAndMarkDirty("brinevan:bossNameLangKey", boss.nameKey);
 
             bool shouldCallback = handler.HandleDeath(
-                deadEntity: entity,
+                entity: entity,
                 damageSource: damageSource,
                 bossKey: boss.bossKey,
-                respawnHoursFromNow: respawnHours,
-                achievementEventSource: "ambient",
+                respawnHours: respawnHours,
+                sourceTag: "ambient",
                 achievementEventType: achievementEventType,
-                achievementId: achievementId,
+                achievementExtra: achievementId,
                 deathEffectEnabled: modeConfig.deathEffectEnabled,
                 deathEffectRadius: modeConfig.deathEffectRadius,
                 deathDespawnDelayMs: modeConfig.deathDespawnDelayMs,
@@ -1187,7 +1187,7 @@ namespace VsQuest
 
                 progressionSystem?.RecordEncounterResult(
                     uid, encounterId, "time", elapsedMinutes, 0, elapsedMinutes,
-                    deathCount: totalDeaths, modifierCount: 0);
+                    deaths: totalDeaths, challengeCount: 0);
 
                 var player = QuestOnlinePlayers.GetByUid(uid);
 
@@ -1581,8 +1581,7 @@ namespace VsQuest
         private Systems.EncounterEngine.EncounterHudSnapshot BuildNoBossSnapshot(IServerPlayer player)
         {
             var snapshot = Systems.EncounterEngine.EncounterHudSnapshotBuilder.BuildSilentSnapshot(
-                EncounterId, definition?.LocalizationPrefix,
-                bossName: null, statusTextKey: null, statusTextCode: null);
+                EncounterId, definition?.LocalizationPrefix);
             MergeChallengeData(snapshot, player);
             return snapshot;
         }
@@ -1613,9 +1612,9 @@ namespace VsQuest
                 genericKey,
                 genericFallback);
             var snapshot = Systems.EncounterEngine.EncounterHudSnapshotBuilder.BuildSilentSnapshot(
-                EncounterId, prefix, bossName: null,
-                statusTextKey: resolvedStatusTextKey,
-                statusTextCode: "brinevan:encounter-hud-preparing");
+                EncounterId, prefix,
+                textKey: resolvedStatusTextKey,
+                fallbackKey: "brinevan:encounter-hud-preparing");
             MergeChallengeData(snapshot, player);
             return snapshot;
         }
@@ -2753,11 +2752,10 @@ namespace VsQuest
                 entity,
                 modeConfig,
                 bossEntry,
-                spawnedAtTotalHours: nowHours,
-                tier: 0,
-                tierPrefix: null,
+                nowHours: nowHours,
+                spawnTier: 0,
                 questId: null,
-                leashCenter: leashCenter,
+                anchorPos: leashCenter,
                 leashRange: leashRange,
                 outOfCombatLeashRange: outOfCombatLeashRange);
         }

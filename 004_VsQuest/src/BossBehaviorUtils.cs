@@ -56,14 +56,14 @@ namespace VsQuest
         }
 
         /// <summary>Adds the knockback to the player's motion, the horizontal part capped at maxHorizontalSpeed.</summary>
-        public static void ApplyPlayerKnockback(Entity target, Vec3d knockback, double maxHorizontalSpeed = 1.0)
+        public static void ApplyPlayerKnockback(Entity target, Vec3d knockback, double maxHorizontalSpeed = 1.0, double verticalScale = 1.0)
         {
             if (target == null || knockback == null) return;
             var m = target.SidedPos.Motion;
             double x = m.X + knockback.X, z = m.Z + knockback.Z;
             double h = Math.Sqrt(x * x + z * z);
             if (h > maxHorizontalSpeed && h > 0) { x *= maxHorizontalSpeed / h; z *= maxHorizontalSpeed / h; }
-            m.Set(x, m.Y + knockback.Y, z);
+            m.Set(x, m.Y + knockback.Y * verticalScale, z);
         }
 
         public static void ClearPlayerKnockback(Entity target)

@@ -7,5 +7,19 @@ namespace VsQuest
         public bool broadcastQuestCompletion { get; set; } = true;
         public string chatPrefix { get; set; } = "[Quests]";
         public ClientCoreConfig Client { get; set; } = new ClientCoreConfig();
+        /// <summary>Announce each achievement unlock to all players.</summary>
+        public bool BroadcastAchievementUnlock { get; set; } = true;
+        public BossCombatCoreConfig BossCombat { get; set; } = new BossCombatCoreConfig();
+    }
+
+    /// <summary>Boss combat settings of the core config.</summary>
+    public class BossCombatCoreConfig
+    {
+        /// <summary>Clear boss debuffs a player still carries when joining.</summary>
+        public bool ClearStuckDebuffsOnJoin { get; set; } = true;
+        /// <summary>Share of the boss kill a single attacker needs for credit; it drops by 0.05 per further attacker.</summary>
+        public double BossKillCreditMinShareCeil { get; set; } = 0.50;
+        /// <summary>The lowest share needed for credit, however many attackers.</summary>
+        public double BossKillCreditMinShareFloor { get; set; } = 0.08;
     }
 }

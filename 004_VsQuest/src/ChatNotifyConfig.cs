@@ -72,6 +72,7 @@ public sealed class ChatNotifyScope {
     }
 
     public ChatNotifyScope With(ICollection<string> uids) { InvolvedUids = uids; return this; }
+    public ChatNotifyScope With(string uid) => With(new[] { uid });
 
     internal ChatNotifyCategoryDef Category {
         get {

@@ -156,11 +156,11 @@ namespace VsQuest
             // HUD is not reopened or closed for it.
             if (_lastSnapshot != null && sameAltar)
             {
-                if (snapshot.passive && !_lastSnapshot.passive && (_lastSnapshot.status == EncounterStatus.Waiting || _lastSnapshot.status == EncounterStatus.Idle))
+                if (snapshot.passive && !_lastSnapshot.passive && (_lastSnapshot.status == (int)EncounterStatus.Waiting || _lastSnapshot.status == (int)EncounterStatus.Idle))
                 {
                     passiveTransition = true;
                 }
-                if (!snapshot.passive && _lastSnapshot.passive && snapshot.status != EncounterStatus.Waiting && snapshot.status != EncounterStatus.Idle)
+                if (!snapshot.passive && _lastSnapshot.passive && snapshot.status != (int)EncounterStatus.Waiting && snapshot.status != (int)EncounterStatus.Idle)
                 {
                     passiveTransition = true;
                 }
@@ -198,9 +198,9 @@ namespace VsQuest
             // The HUD shows for passive snapshots, for Waiting, Idle or Paused, and always for
             // Active. It is hidden only on remove or when the definition disables it.
             bool shouldShow = hudAllowed && !snapshot.remove &&
-                              (!(!snapshot.passive && snapshot.status != EncounterStatus.Waiting &&
-                                 snapshot.status != EncounterStatus.Idle && snapshot.status != EncounterStatus.Paused) ||
-                               snapshot.status == EncounterStatus.Active);
+                              (!(!snapshot.passive && snapshot.status != (int)EncounterStatus.Waiting &&
+                                 snapshot.status != (int)EncounterStatus.Idle && snapshot.status != (int)EncounterStatus.Paused) ||
+                               snapshot.status == (int)EncounterStatus.Active);
 
             if (!shouldShow)
             {

@@ -760,7 +760,7 @@ namespace VsQuest
             ICombatQuestModule.GetTierClears(string playerUid, string bossKey)
         {
             var result = new List<(int, int, int, double, int, string, double)>();
-            var progSys = sapi?.ModLoader?.GetModSystem<PlayerProgressionSystem>(isRequired: true);
+            var progSys = sapi?.ModLoader?.GetModSystem<PlayerProgressionSystem>(true);
             if (progSys == null || string.IsNullOrWhiteSpace(bossKey)) return result;
 
             var seenTiers = new HashSet<int>();
@@ -1149,15 +1149,14 @@ namespace VsQuest
             var sharedCtx = new Systems.EncounterEngine.Combat.EncounterProgressionContext(
                 progressionSystem: playerProgSys,
                 pitySystem:        pitySystem,
-                fragmentStore:     null, // progression-config registration doesn't need a store
-                reportCounter:     null,
-                challengeBridge:   null);
+                progressiveSystem: null,
+                modifierSystem:    null);
             Systems.EncounterEngine.Combat.EncounterProgressionBridge lastBridge = null;
             foreach (var def in definitions.Values)
             {
                 if (def?.mode == null) continue;
                 var bridge = new Systems.EncounterEngine.Combat.EncounterProgressionBridge(
-                    sapi, def.mode, sharedCtx, onEncounterEnded: null);
+                    sapi, def.mode, sharedCtx, getActiveModifierKey: null);
                 bridge.RegisterPityDefinitions();
                 lastBridge = bridge;
             }

@@ -155,7 +155,7 @@ namespace VsQuest
                     TryPlaySound(stage.sound, stage.soundRange, 0, stage.soundVolume);
                     StartLoop(stage);
                     this.TriggerScreenShake(1.6f, 32f, 0);
-                    QuestParticleUtils.SpawnThemedExplosion(Sapi, entity, bossPos, 3.5f, count: 4);
+                    QuestParticleUtils.SpawnThemedExplosion(Sapi, entity, bossPos, 3.5f, 4);
                     ParticleUtils.SpawnShockwave(Sapi, bossPos, radius: 4f, ParticleUtils.Colors.Fire, count: 32, spread: 0.5f);
                     ParticleUtils.SpawnPillar(Sapi, bossPos, height: 5f, radius: 2.5f, ParticleUtils.Colors.Holy, count: 22);
                     ParticleUtils.SpawnSpiral(Sapi, bossPos, radius: 3.5f, height: 3.5f, ParticleUtils.Colors.Holy, count: 18, spread: 0.35f);
@@ -166,7 +166,7 @@ namespace VsQuest
                 TryPlaySound(stage.sound, stage.soundRange, 0, stage.soundVolume);
                 StartLoop(stage);
                 this.TriggerScreenShake(1.6f, 32f, 0);
-                QuestParticleUtils.SpawnThemedExplosion(Sapi, entity, bossPos, 3.5f, count: 4);
+                QuestParticleUtils.SpawnThemedExplosion(Sapi, entity, bossPos, 3.5f, 4);
                 ParticleUtils.SpawnShockwave(Sapi, bossPos, radius: 4f, ParticleUtils.Colors.Fire, count: 32, spread: 0.5f);
                 ParticleUtils.SpawnPillar(Sapi, bossPos, height: 5f, radius: 2.5f, ParticleUtils.Colors.Holy, count: 22);
                 ParticleUtils.SpawnSpiral(Sapi, bossPos, radius: 3.5f, height: 3.5f, ParticleUtils.Colors.Holy, count: 18, spread: 0.35f);

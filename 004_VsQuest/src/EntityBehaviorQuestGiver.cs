@@ -17,6 +17,12 @@ namespace VsQuest
         public List<string> QuestIds { get; private set; } = new List<string>();
         public List<List<string>> QuestLists { get; private set; } = new List<List<string>>();
         public string ShopId { get; private set; }
+        /// <summary>Quests the giver always offers, besides its lists.</summary>
+        public List<string> AlwaysQuestIds { get; private set; } = new List<string>();
+        /// <summary>Encounter whose info tab the giver shows.</summary>
+        public string InfoEncounterId { get; private set; }
+        /// <summary>Reputation NPC key of the giver.</summary>
+        public string ReputationNpcId { get; private set; }
 
         public EntityBehaviorQuestGiver(Entity entity) : base(entity) { }
 
@@ -29,6 +35,9 @@ namespace VsQuest
             var lists = attributes?["questLists"].AsArray();
             if (lists != null) QuestLists = lists.Select(l => (l.AsArray(new string[0]) ?? new string[0]).ToList()).ToList();
             ShopId = attributes?["shopId"].AsString(null);
+            AlwaysQuestIds = (attributes?["alwaysQuests"].AsArray(new string[0]) ?? new string[0]).ToList();
+            InfoEncounterId = attributes?["infoEncounterId"].AsString(null);
+            ReputationNpcId = attributes?["reputationNpcId"].AsString(null);
         }
 
         public IEnumerable<string> QuestsOfList(int questListId)

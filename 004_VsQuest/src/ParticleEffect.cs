@@ -1,6 +1,7 @@
 using System;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
+using static VsQuest.ActiveAbilityEffectBase;
 
 namespace VsQuest
 {

@@ -7,6 +7,7 @@ using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.API.Datastructures;
+using static VsQuest.ActiveAbilityEffectBase;
 
 namespace VsQuest
 {

@@ -29,6 +29,8 @@ namespace VsQuest
         public List<QuestReputationRequirement> reputationRequirements { get; set; } = new();
         public List<QuestStage> stages { get; set; } = new();
         public List<ActionWithArgs> onAcceptedActions { get; set; } = new();
+        /// <summary>Extra JSON objects by name that other systems read (e.g. encounter challenges).</summary>
+        public Dictionary<string, Newtonsoft.Json.Linq.JToken> customData { get; set; }
 
         public bool HasStages => stages != null && stages.Count > 0;
 

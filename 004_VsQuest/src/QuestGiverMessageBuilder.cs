@@ -9,10 +9,18 @@ namespace VsQuest
     /// <summary>Builds the QuestInfoMessage a quest giver sends a player.</summary>
     public static class QuestGiverMessageBuilder
     {
+        private static string challengeConditionNamePrefix;
+
+        /// <summary>Lang key prefix of the challenge condition names shown in the progress text.</summary>
+        public static void ApplyEncounterChallengeConditionNamePrefix(string prefix) => challengeConditionNamePrefix = prefix;
+
+        private static string ChallengeName(string nameKey)
+            => string.IsNullOrEmpty(challengeConditionNamePrefix) ? nameKey : LocalizationUtils.GetSafeMatching(challengeConditionNamePrefix + nameKey, nameKey);
+
         public static void AugmentProgressTextWithChallenges(ActiveQuestDto dto, List<EncounterChallengeConditionStatusEntry> statuses)
         {
             if (dto == null || statuses == null || statuses.Count == 0) return;
-            var lines = statuses.Where(s => s != null).Select(s => $"{s.nameKey}: {s.status}" + (s.bonusShards > 0 ? $" (+{s.bonusShards})" : ""));
+            var lines = statuses.Where(s => s != null).Select(s => $"{ChallengeName(s.nameKey)}: {s.status}" + (s.bonusShards > 0 ? $" (+{s.bonusShards})" : ""));
             dto.progressText = string.IsNullOrEmpty(dto.progressText) ? string.Join("\n", lines) : dto.progressText + "\n" + string.Join("\n", lines);
         }
 

@@ -13,6 +13,12 @@ namespace VsQuest
     /// </summary>
     public static class QuestLog
     {
+        /// <summary>Log category names used by the callers that name them through constants.</summary>
+        public static class Category
+        {
+            public const string EncounterCombat = "encounter/combat";
+        }
+
         /// <summary>
         /// Calls with no extra arguments bind to this overload, so braces in the message are never
         /// parsed.

@@ -373,6 +373,12 @@ namespace VsQuest
         /// <summary>
         /// Dispatches themed death particles based on boss entity type.
         /// </summary>
+        /// <summary>What an ability effect shows: a debuff pulse is light, an area-denial zone heavier.</summary>
+        public enum EffectStyle { Debuff = 1, AreaDenial = 2 }
+
+        public static void SpawnThemedExplosion(ICoreServerAPI sapi, Entity entity, Vec3d center, float radius, EffectStyle style)
+            => SpawnThemedExplosion(sapi, entity, center, radius, (int)style);
+
         public static void SpawnThemedExplosion(ICoreServerAPI sapi, Entity entity, Vec3d center, float radius, int intensity = 1)
         {
             if (sapi == null) return;

@@ -577,6 +577,10 @@ namespace VsQuest
 
         public float GetPlaytimeHours(string playerUid) => playerUid == null ? 0 : CurrentPlaytimeMs(playerUid) / 3600000f;
 
+        private ArcanumLib.Common.PlaytimeCooldownManager cooldownManager;
+        /// <summary>Per-player cooldowns, combat timer and playtime gates (runes use it).</summary>
+        public ArcanumLib.Common.PlaytimeCooldownManager CooldownManager => cooldownManager ??= new ArcanumLib.Common.PlaytimeCooldownManager(GetPlaytimeHours);
+
         public Dictionary<string, float> GetAllPlaytimeHours()
             => playtime.playtimeMs.Keys.Union(sessionStartMs.Keys).ToDictionary(uid => uid, GetPlaytimeHours);
 

@@ -111,7 +111,7 @@ namespace VsQuest
                     // Lift stops once a target is 3.5 blocks above the base, capping how high it
                     // is carried.
                     if (ea.Pos.Y - pos.Y < 3.5) ea.Pos.Motion.Add(0, lift, 0);
-                    StaffFx.Slow(ea, "vsquest:sandtornadoslow", slowMult);
+                    StaffFx.Slow(ea, "vsquest:sandtornadoslow", slowMult, 1f);
                     if (hitTick)
                     {
                         AbilityDamage.Hit(ea, DamageHelper.CreatePlayer(player, EnumDamageType.BluntAttack, true), damage);

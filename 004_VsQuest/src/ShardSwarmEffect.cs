@@ -4,6 +4,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using VsQuest.Services;
+using VsQuest.Combat;
 using ArcanumLib.Particles;
 using ArcanumLib.Common;
 using Vintagestory.API.Datastructures;

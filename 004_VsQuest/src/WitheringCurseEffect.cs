@@ -71,7 +71,7 @@ namespace VsQuest
                     // second.
                     AbilityDamage.Hit(c.Agent, DamageHelper.CreatePlayer(player, EnumDamageType.PiercingAttack, true), damage);
                     healed += damage * healPercent;
-                    StaffFx.Slow(c.Agent, "vsquest:witheringslow", slowMult);
+                    StaffFx.Slow(c.Agent, "vsquest:witheringslow", slowMult, 1f);
                     StaffFx.Puff(sapi, c.Agent.Pos.XYZ, 0.3, 1.2, color, Math.Max(1, (int)(3 * pi)), 0.25f, -0.02f, 0.03f);
                     // Catches agents killed by this tick's hit, so they can spread the curse this
                     // same tick.

@@ -18,3 +18,17 @@ public static class QuestOnlinePlayers
 
     public static IServerPlayer? GetByUid(string uid) => Cache?.GetByUid(uid);
 }
+
+public static class OnlinePlayerListExtensions
+{
+    /// <summary>The players whose entity is loaded and alive, each with that entity.</summary>
+    public static IEnumerable<(IServerPlayer player, Vintagestory.API.Common.EntityPlayer entity)> GetAliveServerEntities(this IReadOnlyList<IServerPlayer> players)
+    {
+        if (players == null) yield break;
+        foreach (var sp in players)
+        {
+            var entity = sp?.Entity;
+            if (entity != null && entity.Alive) yield return (sp, entity);
+        }
+    }
+}

@@ -6,5 +6,8 @@ namespace ArcanumLib.Common
     public static class CoreApiExtensions
     {
         public static bool IsServer(this ICoreAPI api) => api != null && api.Side == EnumAppSide.Server;
+        public static bool IsClient(this ICoreAPI api) => api != null && api.Side == EnumAppSide.Client;
+        public static bool IsServer(this IWorldAccessor world) => world != null && world.Side == EnumAppSide.Server;
+        public static bool IsClient(this IWorldAccessor world) => world != null && world.Side == EnumAppSide.Client;
     }
 }

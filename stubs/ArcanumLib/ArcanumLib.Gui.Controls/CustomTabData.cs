@@ -1,4 +1,4 @@
-// Stand-in of the maker's library type ArcanumLib.Gui.Controls.CustomTabData: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the maker's library type ArcanumLib.Gui.Controls.CustomTabData: the content of a custom tab of an entity dialog: named sections of entries.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +15,11 @@ using Vintagestory.GameContent;
 
 namespace ArcanumLib.Gui.Controls
 {
+    [ProtoBuf.ProtoContract(ImplicitFields = ProtoBuf.ImplicitFields.AllPublic)]
     public class CustomTabData
     {
+        public string tabNameKey;
+        public string decorPrefix;
+        public List<CustomTabSection> sections = new List<CustomTabSection>();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the maker's library type ArcanumLib.Gui.Controls.CustomTabSection: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the maker's library type ArcanumLib.Gui.Controls.CustomTabSection: one titled section of a custom tab.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +15,11 @@ using Vintagestory.GameContent;
 
 namespace ArcanumLib.Gui.Controls
 {
+    [ProtoBuf.ProtoContract(ImplicitFields = ProtoBuf.ImplicitFields.AllPublic)]
     public class CustomTabSection
     {
+        public string titleKey;
+        public string introKey;
+        public List<CustomTabEntry> entries = new List<CustomTabEntry>();
     }
 }

@@ -7,5 +7,14 @@ namespace ArcanumLib.Gui.Hud
     {
         public bool enabled = true;
         public List<TElement> elements = new List<TElement>();
+        public string theme;
+        /// <summary>Older name of theme.</summary>
+        public string style;
+        public double? panelWidth, maxPanelWidth;
+        public bool showPlayerBoard;
+        public string playerBoardPosition;
+
+        /// <summary>The theme to use: theme, else the older style, else null.</summary>
+        public string EffectiveTheme => !string.IsNullOrWhiteSpace(theme) ? theme : (!string.IsNullOrWhiteSpace(style) ? style : null);
     }
 }

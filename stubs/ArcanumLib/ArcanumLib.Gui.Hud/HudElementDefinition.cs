@@ -3,5 +3,16 @@ namespace ArcanumLib.Gui.Hud
 {
     public class HudElementDefinition
     {
+        public string type;
+        public bool enabled = true;
+        public string textKey;
+        public string format;
+        public string icon;
+        public string iconColor;
+        public string color;
+        public string textColor;
+        public float fontScale = 1f;
+        public bool showBar;
+        public string showIf;
     }
 }

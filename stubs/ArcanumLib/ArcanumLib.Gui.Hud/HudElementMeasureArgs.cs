@@ -1,4 +1,4 @@
-// Stand-in of the maker's library type ArcanumLib.Gui.Hud.HudElementMeasureArgs: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the maker's library type ArcanumLib.Gui.Hud.HudElementMeasureArgs: what a HUD element renderer gets to measure one element.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,13 @@ namespace ArcanumLib.Gui.Hud
 {
     public class HudElementMeasureArgs
     {
+        public Cairo.Context Context;
+        public object Snapshot;
+        public HudTheme Theme;
+        public HudThemeLayout Layout;
+        public HudElementDefinition Element;
+        public object Definition;
+        public double IconSize;
+        public double IconGap;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the maker's library type ArcanumLib.Gui.Hud.HudElementRenderArgs: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the maker's library type ArcanumLib.Gui.Hud.HudElementRenderArgs: what a HUD element renderer gets to draw one element at (X, Y) within width W.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,5 +16,16 @@ namespace ArcanumLib.Gui.Hud
 {
     public class HudElementRenderArgs
     {
+        public Cairo.Context Context;
+        public IHudRenderContext RenderContext;
+        public global::Vintagestory.API.Client.ICoreClientAPI ClientApi;
+        public object Snapshot;
+        public HudTheme Theme;
+        public HudThemeLayout Layout;
+        public HudElementDefinition Element;
+        public object Definition;
+        public double X, Y, W, Pad;
+        public double IconSize;
+        public double IconGap;
     }
 }

@@ -3,6 +3,9 @@ namespace ArcanumLib.Gui.Hud
 {
     public class HudTheme
     {
+        public string frame, frameSymbol;
+        public bool? hideCornerSymbols, textShadow;
+        public double? panelWidth, maxPanelWidth, padding;
         public HudThemeColors colors;
         public HudThemeFonts fonts;
         public HudThemeLayout layout;

@@ -1,4 +1,4 @@
-// Stand-in of the maker's library type ArcanumLib.Gui.Hud.IHudElementRenderer: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the maker's library type ArcanumLib.Gui.Hud.IHudElementRenderer: draws and measures HUD elements of its types.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,11 @@ namespace ArcanumLib.Gui.Hud
 {
     public interface IHudElementRenderer
     {
+        /// <summary>Element types this renderer draws.</summary>
+        IReadOnlyList<string> SupportedTypes { get; }
+        /// <summary>Draws the element; returns the height used.</summary>
+        double Draw(HudElementRenderArgs args);
+        double MeasureHeight(HudElementMeasureArgs args);
+        double MeasureMinWidth(HudElementMeasureArgs args);
     }
 }

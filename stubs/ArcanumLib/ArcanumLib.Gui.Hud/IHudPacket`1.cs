@@ -17,5 +17,6 @@ namespace ArcanumLib.Gui.Hud
 {
     public interface IHudPacket<T>
     {
+        T[] Entries { get; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the maker's library type ArcanumLib.Gui.Hud.IHudRenderContext: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the maker's library type ArcanumLib.Gui.Hud.IHudRenderContext: what a HUD element renderer may ask of the panel it draws on.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,15 @@ namespace ArcanumLib.Gui.Hud
 {
     public interface IHudRenderContext
     {
+        ICoreClientAPI Api { get; }
+        long SnapshotReceivedMs { get; }
+        bool TextShadow { get; }
+        ArcanumLib.Gui.Theme.RGBA ThemeRGBA(string key, double alpha = 1.0);
+        double ThemeFont(string key);
+        ArcanumLib.Gui.Theme.RGBA ResolveTextColor(HudElementDefinition el, string themeKey);
+        void DrawText(Cairo.Context ctx, string text, double x, double y, ArcanumLib.Gui.Theme.RGBA color);
+        bool DrawIcon(Cairo.Context ctx, string icon, double cx, double cy, double sz, ArcanumLib.Gui.Theme.RGBA color, ArcanumLib.Gui.Theme.RGBA accent);
+        string ResolveText(string text);
+        long InterpolatedElapsedMs();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the maker's library type ArcanumLib.Gui.Hud.PacketIconHud: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the maker's library type ArcanumLib.Gui.Hud.PacketIconHud: a HUD row of icons redrawn from the last packet the server sent.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +15,48 @@ using Vintagestory.GameContent;
 
 namespace ArcanumLib.Gui.Hud
 {
-    public class PacketIconHud<T1, T2>
+    public abstract class PacketIconHud<T1, T2> : HudElement
     {
+        protected T1 _lastPacket;
+        protected bool _composed;
+        protected bool _userHidden;
+
+        protected PacketIconHud(ICoreClientAPI capi) : base(capi) { }
+
+        protected abstract string HudName { get; }
+
+        /// <summary>Keeps the packet, rebuilds the HUD for it and opens it unless the user hid it.</summary>
+        public virtual void UpdateFromPacket(T1 packet)
+        {
+            _lastPacket = packet;
+            if (packet is IHudPacket<T2> hp && hp.Entries != null)
+            {
+                foreach (var entry in hp.Entries) PreloadIcon(entry);
+            }
+            Recompose();
+        }
+
+        public virtual void SetUserHidden(bool hidden)
+        {
+            _userHidden = hidden;
+            if (hidden) TryClose(); else Recompose();
+        }
+
+        protected void EnsureComposed()
+        {
+            if (!_composed) ComposeHud();
+        }
+
+        public virtual void Recompose()
+        {
+            _composed = false;
+            EnsureComposed();
+            if (!_userHidden && _lastPacket != null) TryOpen();
+        }
+
+        protected abstract (float width, float height) MeasureHudBounds();
+        protected abstract void ComposeHud();
+        protected virtual void PreloadIcon(T2 entry) { }
+        protected abstract void OnDrawHud(Cairo.Context ctx, Cairo.ImageSurface surface, ElementBounds currentBounds);
     }
 }

@@ -17,6 +17,8 @@ namespace ArcanumLib.Gui.Hud
         protected virtual string DrawKey => "overlay";
         protected abstract float DurationSeconds { get; }
         protected virtual bool ShouldRedraw(float elapsed) => true;
+        /// <summary>Sound played when the overlay opens; null plays none.</summary>
+        protected virtual string OpenSound => null;
         protected abstract void OnDrawContent(Context ctx, ImageSurface surface, ElementBounds currentBounds, float elapsed, TPacket data);
 
         protected void OnDrawInternal(Context ctx, ImageSurface surface, ElementBounds currentBounds) => OnDrawContent(ctx, surface, currentBounds, _elapsed, _data);
@@ -34,6 +36,7 @@ namespace ArcanumLib.Gui.Hud
             _data = data;
             _elapsed = 0f;
             Compose();
+            if (!string.IsNullOrEmpty(OpenSound)) capi.Gui.PlaySound(new global::Vintagestory.API.Common.AssetLocation(OpenSound), false, 1f);
             if (!IsOpened()) TryOpen();
         }
 

@@ -5,6 +5,8 @@ namespace ArcanumLib.Gui.Icons
     {
         FitSize,
         FillCover,
-        Contain
+        Contain,
+        /// <summary>Scaled so its width fills the box.</summary>
+        Width
     }
 }

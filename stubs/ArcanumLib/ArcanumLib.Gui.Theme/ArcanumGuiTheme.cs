@@ -12,6 +12,8 @@ namespace ArcanumLib.Gui.Theme
 
         /// <summary>Bounds of a settings-size dialog (600 x 640, padded by 10).</summary>
         public static ElementBounds ArcanumConfigDialogBounds() => ElementBounds.Fixed(0, 0, 600, 640).WithFixedPadding(10);
+        /// <summary>Background bounds of a config dialog: fills its parent, padded.</summary>
+        public static ElementBounds ArcanumConfigBackgroundBounds() => ElementBounds.Fill.WithFixedPadding(10);
 
         // Theme colours: those the palette holds follow it, the rest are the library's fixed tones.
         public static RGBA Accent => Palette.Accent;
@@ -31,6 +33,14 @@ namespace ArcanumLib.Gui.Theme
         public static RGBA BorderSilverBright => RGBA.From(215, 215, 224);
         public static RGBA StatusComplete => RGBA.From(159, 203, 110);
         public static RGBA StatusFailed => RGBA.From(205, 102, 92);
+        public static RGBA StatusLocked => RGBA.From(110, 104, 96);
+        public static RGBA TextDisabled => RGBA.From(110, 102, 90);
+        public static RGBA BorderShadow => new RGBA(0, 0, 0, 0.6);
+        public static RGBA SurfaceCardActive => new RGBA(0.3, 0.23, 0.16, 0.97);
+
+        /// <summary>Card with a vertical gradient from top to bottom colour and a border.</summary>
+        public static void DrawCardBackground(Context ctx, double x, double y, double w, double h, double r, RGBA top, RGBA bottom, RGBA border, double lineWidth)
+            => ArcanumLib.Gui.Primitives.CairoPrimitives.DrawCardBackground(ctx, x, y, w, h, r, top, bottom, border, lineWidth);
 
         public static void FillRoundedRectVerticalGradient(Context ctx, double x, double y, double w, double h, double r, RGBA top, RGBA bottom)
         {

@@ -28,6 +28,12 @@ namespace ArcanumLib.Gui.Theme
             return new RGBA(((v >> 24) & 0xFF) / 255.0, ((v >> 16) & 0xFF) / 255.0, ((v >> 8) & 0xFF) / 255.0, (v & 0xFF) / 255.0);
         }
         public RGBA WithAlpha(double a) => new RGBA(R, G, B, a);
+        /// <summary>The colour t of the way from this one to other (t clamped to 0..1).</summary>
+        public RGBA Lerp(RGBA other, double t)
+        {
+            t = Math.Clamp(t, 0, 1);
+            return new RGBA(R + (other.R - R) * t, G + (other.G - G) * t, B + (other.B - B) * t, A + (other.A - A) * t);
+        }
         public void Apply(Context ctx) => ctx.SetSourceRGBA(R, G, B, A);
         public double[] ToArray() => new[] { R, G, B, A };
     }

@@ -65,14 +65,14 @@ namespace ArcanumLib.Particles
         private static Vec3d Lo(Vec3d c, double r, double y0 = 0) => new Vec3d(c.X - r, c.Y + y0, c.Z - r);
         private static Vec3d Hi(Vec3d c, double r, double y1) => new Vec3d(c.X + r, c.Y + y1, c.Z + r);
 
-        public static void SpawnAuraRing(ICoreAPI api, Vec3d center, float radius, int color, int count = 12, float size = 0.3f)
+        public static void SpawnAuraRing(ICoreAPI api, Vec3d center, float radius, int color, int count = 12, float spread = 0.3f)
         {
             if (center == null) return;
             for (int i = 0; i < count; i++)
             {
                 double a = 2 * Math.PI * i / Math.Max(1, count);
                 var p = new Vec3d(center.X + Math.Cos(a) * radius, center.Y, center.Z + Math.Sin(a) * radius);
-                Burst(api, p, p, color, 1, size);
+                Burst(api, p, p, color, 1, spread);
             }
         }
 
@@ -85,16 +85,16 @@ namespace ArcanumLib.Particles
         public static void SpawnAuraSphereClient(ICoreAPI api, Vec3d center, float radius, int color, float count = 16, float size = 0.3f)
             => SpawnAuraSphere(api, center, radius, color, (int)count, size);
 
-        public static void SpawnLine(ICoreAPI api, Vec3d start, Vec3d end, int color, int perBlock = 4, float size = 0.15f)
+        public static void SpawnLine(ICoreAPI api, Vec3d start, Vec3d end, int color, int count = 4, float spread = 0.15f)
         {
             if (start == null || end == null) return;
             double len = start.DistanceTo(end);
-            int steps = Math.Max(1, (int)(len * perBlock));
+            int steps = Math.Max(1, (int)(len * count));
             for (int i = 0; i <= steps; i++)
             {
                 double t = (double)i / steps;
                 var p = new Vec3d(start.X + (end.X - start.X) * t, start.Y + (end.Y - start.Y) * t, start.Z + (end.Z - start.Z) * t);
-                Burst(api, p, p, color, 1, size);
+                Burst(api, p, p, color, 1, spread);
             }
         }
 
@@ -104,10 +104,10 @@ namespace ArcanumLib.Particles
             Burst(api, Lo(basePos, radius), Hi(basePos, radius, height), color, count, 0.3f, 0.1f, 0.4f);
         }
 
-        public static void SpawnShockwave(ICoreAPI api, Vec3d center, float radius, int color, int count = 24, float size = 0.4f)
-            => SpawnAuraRing(api, center, radius, color, count, size);
+        public static void SpawnShockwave(ICoreAPI api, Vec3d center, float radius, int color, int count = 24, float spread = 0.4f)
+            => SpawnAuraRing(api, center, radius, color, count, spread);
 
-        public static void SpawnSpiral(ICoreAPI api, Vec3d center, float radius, float height, int color, int count = 16, float size = 0.2f)
+        public static void SpawnSpiral(ICoreAPI api, Vec3d center, float radius, float height, int color, int count = 16, float spread = 0.2f)
         {
             if (center == null) return;
             for (int i = 0; i < count; i++)
@@ -115,7 +115,7 @@ namespace ArcanumLib.Particles
                 double t = (double)i / Math.Max(1, count);
                 double a = t * 4 * Math.PI;
                 var p = new Vec3d(center.X + Math.Cos(a) * radius, center.Y + t * height, center.Z + Math.Sin(a) * radius);
-                Burst(api, p, p, color, 1, size);
+                Burst(api, p, p, color, 1, spread);
             }
         }
 

@@ -31,10 +31,18 @@ namespace Vintagestory.API.Client
         public ElementBounds RightCopy(double dx = 0, double dy = 0)
             => Fixed(fixedX + fixedWidth + dx, fixedY + dy, fixedWidth, fixedHeight);
         public ElementBounds WithFixedWidth(double width) { fixedWidth = width; return this; }
+        public ElementBounds WithFixedHeight(double height) { fixedHeight = height; return this; }
         public ElementBounds WithFixedSize(double width, double height) { fixedWidth = width; fixedHeight = height; return this; }
         /// <summary>A copy of the same size just below this one, moved by dx and dy.</summary>
         public ElementBounds BelowCopy(double dx = 0, double dy = 0)
             => Fixed(fixedX + dx, fixedY + fixedHeight + dy, fixedWidth, fixedHeight);
+        /// <summary>A copy just below this one, moved by dx and dy and grown by dw and dh.</summary>
+        public ElementBounds BelowCopy(double dx, double dy, double dw, double dh)
+            => Fixed(fixedX + dx, fixedY + fixedHeight + dy, fixedWidth + dw, fixedHeight + dh);
+        /// <summary>Places this bounds below the other, spacing apart; returns this.</summary>
+        public ElementBounds FixedUnder(ElementBounds other, double spacing = 0) { fixedY = other.fixedY + other.fixedHeight + spacing; return this; }
+        /// <summary>Offset drawn on top of the computed position (slide-in animations).</summary>
+        public double renderOffsetX, renderOffsetY;
         public ElementSizing BothSizing;
         public double fixedX, fixedY, fixedWidth, fixedHeight, fixedPaddingX, fixedPaddingY;
         public EnumDialogArea Alignment;
@@ -55,6 +63,8 @@ namespace Vintagestory.API.Client
         public static ElementBounds Fixed(double x, double y, double width, double height) => new ElementBounds { fixedX = x, fixedY = y, fixedWidth = width, fixedHeight = height };
         public static ElementBounds Fixed(double x, double y) => Fixed(x, y, 0, 0);
         public static ElementBounds Fixed(EnumDialogArea alignment, double x, double y, double width, double height) => Fixed(x, y, width, height).WithAlignment(alignment);
+        public static ElementBounds FixedSize(double width, double height) => Fixed(0, 0, width, height);
+        public static ElementBounds FixedOffseted(EnumDialogArea alignment, double x, double y, double width, double height) => Fixed(alignment, x, y, width, height);
         public static ElementBounds Fill => new ElementBounds();
         public static ElementBounds Empty => Fixed(0, 0, 0, 0);
         public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
@@ -62,6 +72,7 @@ namespace Vintagestory.API.Client
         public double absPaddingX => GuiElement.scaled(fixedPaddingX);
         public double absPaddingY => GuiElement.scaled(fixedPaddingY);
         public ElementBounds WithFixedPadding(double padding) { fixedPaddingX = fixedPaddingY = padding; return this; }
+        public ElementBounds WithFixedPadding(double paddingX, double paddingY) { fixedPaddingX = paddingX; fixedPaddingY = paddingY; return this; }
         public ElementBounds WithChildren(params ElementBounds[] bounds) { foreach (var b in bounds) { b.ParentBounds = this; ChildBounds.Add(b); } return this; }
         public ElementBounds WithParent(ElementBounds bounds) { ParentBounds = bounds; return this; }
         public bool PointInside(double x, double y) => x >= renderX && y >= renderY && x < renderX + InnerWidth && y < renderY + InnerHeight;

@@ -18,6 +18,8 @@ namespace Vintagestory.API.Client
     {
         float[] BlockLightLevels => Enumerable.Range(0, 32).Select(i => i / 31f).ToArray();
         IClientPlayer Player { get; }
+        /// <summary>Shakes the camera with the strength (the engine draws nothing here).</summary>
+        void SetCameraShake(float strength) { }
         ILoadedSound LoadSound(SoundParams param) => new LoadedSound(param);
         ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ) => new ColorMapData(0, 0, 128, 128, false);
         int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int rain, int temp, bool flipRb = true) => color;

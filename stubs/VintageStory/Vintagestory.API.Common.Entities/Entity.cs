@@ -17,8 +17,13 @@ namespace Vintagestory.API.Common.Entities
     public abstract class Entity
     {
         public EntityBehavior GetBehavior(string name) => Behaviors.FirstOrDefault(b => b.PropertyName() == name);
+        public void AddBehavior(EntityBehavior behavior) { if (behavior != null) Behaviors.Add(behavior); }
+        public void RemoveBehavior(EntityBehavior behavior) => Behaviors.Remove(behavior);
+        /// <summary>Set while the entity is moved by a teleport, so the move is not taken as walking.</summary>
+        public bool IsTeleport;
         public virtual void FromBytes(BinaryReader reader, bool isSync, Dictionary<string, string> serversideRemaps) => FromBytes(reader, isSync);
-        public byte[] LightHsv;
+        public virtual byte[] LightHsv { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => lightHsv; set => lightHsv = value; }
+        private byte[] lightHsv;
         public Cuboidf OriginSelectionBox;
         public Cuboidf OriginCollisionBox;
         public virtual void MarkShapeModified() { }
@@ -26,6 +31,10 @@ namespace Vintagestory.API.Common.Entities
         public bool CollidedVertically;
         public bool CollidedHorizontally;
         public bool OnGround;
+        /// <summary>Distance at which other entities count as touching this one.</summary>
+        public double touchDistance;
+        public TagSetFast Tags => Properties?.Tags ?? default;
+        public virtual bool IsCreature => false;
         public long InChunkIndex3d;
         public Vec3d PositionBeforeFalling = new Vec3d();
         public virtual Vec3d LocalEyePos { get; set; } = new Vec3d(0, 1.5, 0);

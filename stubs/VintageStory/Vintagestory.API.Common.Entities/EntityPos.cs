@@ -31,6 +31,7 @@ namespace Vintagestory.API.Common.Entities
         public EntityPos SetPos(Vec3d p) => SetPos(p.X, p.Y, p.Z);
         public EntityPos SetPos(BlockPos p) => SetPos(p.X, p.Y, p.Z);
         /// <summary>Sets the position from a Y that carries the dimension (Y + dimension * 32768).</summary>
+        public double HorDistanceTo(Vec3d pos) { double dx = X - pos.X, dz = Z - pos.Z; return Math.Sqrt(dx * dx + dz * dz); }
         public void SetPosWithDimension(Vec3d pos) { X = pos.X; Dimension = (int)(pos.Y / 32768); Y = pos.Y - Dimension * 32768; Z = pos.Z; }
         public EntityPos Copy() { var p = (EntityPos)MemberwiseClone(); p.Motion = Motion.Clone(); return p; }
         public EntityPos SetFrom(EntityPos o) { X = o.X; Y = o.Y; Z = o.Z; Yaw = o.Yaw; Pitch = o.Pitch; Roll = o.Roll; Dimension = o.Dimension; return this; }

@@ -16,6 +16,8 @@ namespace Vintagestory.API.Common.Entities
 {
     public class EntityProperties
     {
+        /// <summary>The type's tags as registered in the side's EntityTagRegistry.</summary>
+        public TagSetFast Tags;
         public bool CanClimb;
         public AssetLocation Code;
         public string Class;

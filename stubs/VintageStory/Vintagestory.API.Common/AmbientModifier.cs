@@ -21,6 +21,7 @@ namespace Vintagestory.API.Common
         public WeightedFloat FogMin;
         public WeightedFloatArray FogColor;
         public WeightedFloatArray AmbientColor;
+        public WeightedFloat CloudBrightness;
 
         /// <summary>Fills every unset value with a zero-weight one, so callers can set fields directly.</summary>
         public AmbientModifier EnsurePopulated()
@@ -29,6 +30,7 @@ namespace Vintagestory.API.Common
             FogMin ??= new WeightedFloat(0, 0);
             FogColor ??= new WeightedFloatArray(new float[3], 0);
             AmbientColor ??= new WeightedFloatArray(new float[3], 0);
+            CloudBrightness ??= new WeightedFloat(0, 0);
             return this;
         }
     }

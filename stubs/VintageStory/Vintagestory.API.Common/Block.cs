@@ -37,7 +37,7 @@ namespace Vintagestory.API.Common
         public int Replaceable;
         public float Resistance = 1;
         public int LightAbsorption;
-        public byte[] LightHsv = new byte[3];
+        public Block() { LightHsv = new byte[3]; }
         public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
         public BlockEntityBehaviorType[] BlockEntityBehaviors = Array.Empty<BlockEntityBehaviorType>();
         public bool IsLiquid() => false;

@@ -18,5 +18,6 @@ namespace Vintagestory.API.Common
     public class ClimateCondition
     {
         public float Temperature;
+        public float Rainfall;
     }
 }

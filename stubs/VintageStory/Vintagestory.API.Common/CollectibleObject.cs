@@ -16,6 +16,8 @@ namespace Vintagestory.API.Common
 {
     public abstract class CollectibleObject : RegistryObject
     {
+        /// <summary>Light the item gives off when held (hue, saturation, value); null for none.</summary>
+        public byte[] LightHsv;
         public CombustibleProperties CombustibleProps;
         public GrindingProperties GrindingProps;
         public FoodNutritionProperties NutritionProps;

@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
 {
     public class EntityAgent : Entity
     {
+        public override bool IsCreature => true;
         public EntityControls Controls = new EntityControls();
         public EntityControls ServerControls => Controls;
         public virtual ItemSlot RightHandItemSlot { get; set; }

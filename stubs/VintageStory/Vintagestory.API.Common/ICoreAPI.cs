@@ -18,6 +18,9 @@ namespace Vintagestory.API.Common
     {
         EnumAppSide Side { get; }
         IWorldAccessor World { get; }
+        /// <summary>Entity tag names of this side, one registry per API.</summary>
+        EntityTagRegistry EntityTagRegistry => EntityTagRegistries.GetValue(this, _ => new EntityTagRegistry());
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ICoreAPI, EntityTagRegistry> EntityTagRegistries = new System.Runtime.CompilerServices.ConditionalWeakTable<ICoreAPI, EntityTagRegistry>();
         ILogger Logger { get; }
         IModLoader ModLoader { get; }
         IEventAPI Event { get; }

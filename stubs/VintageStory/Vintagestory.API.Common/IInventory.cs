@@ -16,6 +16,8 @@ namespace Vintagestory.API.Common
 {
     public interface IInventory : IEnumerable<ItemSlot>
     {
+        /// <summary>Raised with the slot id when a slot's content changed.</summary>
+        event Action<int> SlotModified;
         string InventoryID { get; }
         string ClassName => InventoryID?.Split('-')[0];
         int Count { get; }

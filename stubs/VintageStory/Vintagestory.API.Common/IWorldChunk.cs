@@ -25,5 +25,6 @@ namespace Vintagestory.API.Common
         IChunkBlocks Data => null;
         Dictionary<BlockPos, BlockEntity> BlockEntities => new Dictionary<BlockPos, BlockEntity>();
         void Unpack() { }
+        bool Disposed => false;
     }
 }

@@ -17,6 +17,8 @@ namespace Vintagestory.API.MathTools
     [ProtoBuf.ProtoContract]
     public class BlockPos : IEquatable<BlockPos>
     {
+        /// <summary>Y offset between dimensions: a position in dimension d has its internal Y raised by d times this.</summary>
+        public const int DimensionBoundary = 32768;
         [ProtoBuf.ProtoMember(1)] public int X;
         [ProtoBuf.ProtoMember(2)] public int Y;
         [ProtoBuf.ProtoMember(3)] public int Z;

@@ -18,6 +18,23 @@ namespace Vintagestory.API.MathTools
     public static class ColorUtil
     {
         public static readonly Vec4f WhiteArgbVec = new Vec4f(1, 1, 1, 1);
+
+        /// <summary>The brighter of two HSV lights: the one with the higher value (third byte) wins, its hue and saturation with it.</summary>
+        public static byte[] MergeLightHSV(byte[] a, byte[] b)
+        {
+            if (a == null) return b;
+            if (b == null) return a;
+            return (b.Length > 2 && a.Length > 2 && b[2] > a[2]) ? b : a;
+        }
+
+        /// <summary>"#RRGGBB" or "#AARRGGBB" to an int (alpha 255 when not given).</summary>
+        public static int Hex2Int(string hex)
+        {
+            hex = (hex ?? "").TrimStart('#');
+            uint v = Convert.ToUInt32(hex, 16);
+            if (hex.Length <= 6) v |= 0xFF000000;
+            return unchecked((int)v);
+        }
         /// <summary>HSV (0..255 each) to an RGBA int with full alpha.</summary>
         public static int HsvToRgba(int h, int s, int v, int a = 255)
         {

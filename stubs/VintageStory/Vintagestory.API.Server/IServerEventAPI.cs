@@ -24,6 +24,8 @@ namespace Vintagestory.API.Server
         event PlayerDelegate PlayerRespawn;
         event PlayerDeathDelegate PlayerDeath;
         event Action GameWorldSave;
+        /// <summary>Asked before a creature spawns; a handler returning false cancels it.</summary>
+        event TrySpawnEntityDelegate OnTrySpawnEntity;
         event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         event Action SaveGameLoaded;
         event Action SaveGameCreated;

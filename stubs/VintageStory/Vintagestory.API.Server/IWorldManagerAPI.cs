@@ -22,6 +22,8 @@ namespace Vintagestory.API.Server
         int MapSizeY { get; }
         int MapSizeZ { get; }
         int ChunkSize => 32;
+        /// <summary>Side length in blocks of a weather/map region.</summary>
+        int RegionSize => 512;
         ISaveGame SaveGame { get; }
         Dictionary<long, IMapChunk> AllLoadedMapchunks { get; }
         IMapChunk GetMapChunk(int chunkX, int chunkZ);

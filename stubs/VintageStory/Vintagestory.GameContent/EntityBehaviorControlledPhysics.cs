@@ -20,6 +20,14 @@ namespace Vintagestory.GameContent
     {
         public EntityBehaviorControlledPhysics(Entity entity) : base(entity) { }
         public override string PropertyName() => "controlledphysics";
+        public Entity Entity => entity;
+
+        /// <summary>Moves the entity by its controls for one physics step.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void MotionAndCollision(EntityPos pos, EntityControls controls, float dt)
+        {
+            ApplyTests(pos, controls, dt, false);
+        }
         /// <summary>Vertical speed while climbing (blocks per tick at 60 ticks a second).</summary>
         protected float climbUpSpeed = 0.07f;
         protected float climbDownSpeed = 0.035f;

@@ -16,5 +16,12 @@ namespace Vintagestory.GameContent
 {
     public class PModuleOnGround
     {
+        /// <summary>Ground movement of one physics step: the walk vector moves the entity while it stands on ground.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void DoApply(float dt, Entity entity, EntityPos pos, EntityControls controls)
+        {
+            if (entity == null || pos == null || controls?.WalkVector == null || !entity.OnGround) return;
+            pos.Motion.Add(controls.WalkVector.X, 0, controls.WalkVector.Z);
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.WeatherSimulationRegion: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the game's type Vintagestory.GameContent.WeatherSimulationRegion: the weather of one map region: its current weather and wind pattern codes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,25 @@ namespace Vintagestory.GameContent
 {
     public class WeatherSimulationRegion
     {
+        public int regionX, regionZ;
+        public WeatherPattern NewWePattern = new WeatherPattern(new WeatherPatternConfig { Code = "clearsky" });
+        public WindPattern CurWindPattern = new WindPattern(new WindPatternConfig { Code = "still" });
+
+        public WeatherSimulationRegion(int regionX, int regionZ) { this.regionX = regionX; this.regionZ = regionZ; }
+
+        /// <summary>Sets the weather pattern; false for an empty code.</summary>
+        public bool SetWeatherPattern(string code, bool updateInstant)
+        {
+            if (string.IsNullOrWhiteSpace(code)) return false;
+            NewWePattern = new WeatherPattern(new WeatherPatternConfig { Code = code });
+            return true;
+        }
+
+        public bool SetWindPattern(string code, bool updateInstant)
+        {
+            if (string.IsNullOrWhiteSpace(code)) return false;
+            CurWindPattern = new WindPattern(new WindPatternConfig { Code = code });
+            return true;
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.WeatherSystemServer: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the game's type Vintagestory.GameContent.WeatherSystemServer: the server's weather: one simulation per region, patterns changing on their own unless turned off.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,15 @@ namespace Vintagestory.GameContent
 {
     public class WeatherSystemServer : global::Vintagestory.API.Common.ModSystem
     {
+        /// <summary>When false, regions keep their weather pattern until it is set.</summary>
+        public bool autoChangePatterns = true;
+        private readonly Dictionary<long, WeatherSimulationRegion> regions = new Dictionary<long, WeatherSimulationRegion>();
+
+        public WeatherSimulationRegion getOrCreateWeatherSimForRegion(int regionX, int regionZ)
+        {
+            long index = ((long)regionZ << 32) | (uint)regionX;
+            if (!regions.TryGetValue(index, out var sim)) regions[index] = sim = new WeatherSimulationRegion(regionX, regionZ);
+            return sim;
+        }
     }
 }

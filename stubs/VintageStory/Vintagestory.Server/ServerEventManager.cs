@@ -16,6 +16,17 @@ namespace Vintagestory.Server
 {
     public class ServerEventManager : CoreServerEventManager, IServerEventAPI
     {
+        public event TrySpawnEntityDelegate OnTrySpawnEntity;
+
+        /// <summary>True when every OnTrySpawnEntity handler lets the entity spawn.</summary>
+        public bool TriggerTrySpawnEntity(IBlockAccessor blockAccessor, ref EntityProperties properties, Vec3d position, long herdId)
+        {
+            if (OnTrySpawnEntity == null) return true;
+            foreach (TrySpawnEntityDelegate handler in OnTrySpawnEntity.GetInvocationList())
+                if (!handler(blockAccessor, ref properties, position, herdId)) return false;
+            return true;
+        }
+
         public ServerEventManager(Func<long> clock) : base(clock) { }
         public event PlayerDelegate PlayerJoin;
         public event ChunkColumnLoadedDelegate ChunkColumnLoaded;

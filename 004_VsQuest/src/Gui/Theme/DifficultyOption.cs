@@ -5,7 +5,6 @@ using VsQuest.Gui.Theme;
 using Vintagestory.API.Client;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
-using VsQuest.Config;
 
 namespace VsQuest.Gui.Theme
 {

@@ -11,6 +11,9 @@ namespace VsQuest.Systems.BossLifecycle
 
         public BossCombatState CurrentState { get; private set; } = BossCombatState.Dormant;
 
+        /// <summary>Game hours of the last damage (or spawn, or rebirth); NaN before the first.</summary>
+        public double LastDamageTimeHours => lastDamageHours;
+
         public void SetOutOfCombatThreshold(double hours)
         {
             if (hours > 0) outOfCombatThresholdHours = hours;
@@ -32,6 +35,9 @@ namespace VsQuest.Systems.BossLifecycle
         }
 
         public void OnDeath() => CurrentState = BossCombatState.Corpse;
+
+        /// <summary>An intermediate stage died; the next stage is being brought back.</summary>
+        public void OnRebirthStart() => CurrentState = BossCombatState.Rebirthing;
 
         public void OnRebirthComplete(double nowHours)
         {

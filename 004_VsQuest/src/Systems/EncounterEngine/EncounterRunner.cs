@@ -1266,12 +1266,11 @@ public class EncounterRunner : IDisposable
                 progSys?.RecordEncounterResult(
                     playerUid: uid,
                     encounterKey: encounterKey,
-                    kind: "waves",
+                    metric: "waves",
                     value: waveScore,
-                    rawWaves: waveScore,
-                    rawMinutes: 0,
-                    deaths: deaths,
-                    timeoutSeconds: 0
+                    waveCount: waveScore,
+                    durationMinutes: 0,
+                    deaths: deaths
                 );
 
                 var sp = QuestOnlinePlayers.GetByUid(uid);
@@ -1303,12 +1302,11 @@ public class EncounterRunner : IDisposable
                 progSys?.RecordEncounterResult(
                     playerUid: uid,
                     encounterKey: encounterKey,
-                    kind: "time",
+                    metric: "time",
                     value: minutes,
-                    rawWaves: score,
-                    rawMinutes: minutes,
-                    deaths: deaths,
-                    timeoutSeconds: 0
+                    waveCount: score,
+                    durationMinutes: minutes,
+                    deaths: deaths
                 );
 
                 var sp = QuestOnlinePlayers.GetByUid(uid);

@@ -1,7 +1,7 @@
 namespace VsQuest.Systems.EncounterEngine
 {
     /// <summary>
-    /// Idle is 0, the default. Preparing is declared last and has the value 5.
+    /// Idle is 0, the default. Preparing has the value 5.
     /// </summary>
     public enum EncounterStatus
     {
@@ -10,6 +10,9 @@ namespace VsQuest.Systems.EncounterEngine
         Cooldown,
         Completed,
         Failed,
-        Preparing
+        Preparing,
+        Waiting,
+        Inactive,
+        Paused
     }
 }

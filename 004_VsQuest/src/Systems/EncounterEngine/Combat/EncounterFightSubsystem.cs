@@ -663,7 +663,7 @@ namespace VsQuest.Systems.EncounterEngine.Combat
                         if (variant <= 0)
                         {
                                 var bossInfo = modeConfig?.FindBossByQuestId(questId);
-                                if (bossInfo.HasValue) variant = bossInfo.Value.variant;
+                                if (bossInfo.HasValue) variant = bossInfo.Value.Tier;
                         }
 
                         // Apply shard multiplier from active modifier

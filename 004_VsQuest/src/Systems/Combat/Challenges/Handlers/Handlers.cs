@@ -65,7 +65,7 @@ namespace VsQuest.Systems.Combat.Challenges.Handlers
         public ChallengeStatus? OnTick(FightSession session, IChallengeParams p, string playerUid)
         {
             var p2 = (Params)p;
-            float elapsed = session.GetElapsedMinutes();
+            float elapsed = (float)session.GetElapsedMinutes();
             // The comparison is strictly greater, so finishing exactly at the limit (e.g. 3.0 of
             // 3.0 min) still passes.
             if (elapsed > p2.ThresholdMinutes)
