@@ -36,10 +36,11 @@ namespace ArcanumLib.Gui.Hud
             Recompose();
         }
 
-        public virtual void SetUserHidden(bool hidden)
+        /// <summary>Shows or hides the HUD by the user's choice; a hidden HUD stays closed on updates.</summary>
+        public virtual void SetVisible(bool visible)
         {
-            _userHidden = hidden;
-            if (hidden) TryClose(); else Recompose();
+            _userHidden = !visible;
+            if (_userHidden) TryClose(); else Recompose();
         }
 
         protected void EnsureComposed()

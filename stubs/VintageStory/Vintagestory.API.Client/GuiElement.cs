@@ -19,6 +19,14 @@ namespace Vintagestory.API.Client
 {
     public abstract class GuiElement : IDisposable
     {
+        /// <summary>Turns the drawn surface into a texture (the engine keeps none here; the texture object is kept or made).</summary>
+        protected void generateTexture(Cairo.ImageSurface surface, ref LoadedTexture intoTexture, bool linearMag = true)
+        {
+            intoTexture ??= new LoadedTexture(api);
+            intoTexture.Width = surface?.Width ?? 0;
+            intoTexture.Height = surface?.Height ?? 0;
+        }
+
         protected ICoreClientAPI api;
         protected GuiElement(ICoreClientAPI capi) { api = capi; }
         public virtual void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args) { }

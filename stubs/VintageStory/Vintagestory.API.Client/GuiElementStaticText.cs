@@ -25,5 +25,6 @@ namespace Vintagestory.API.Client
         {
             Text = text; Orientation = orientation; Font = font;
         }
+        public void SetValue(string text) => Text = text;
     }
 }
