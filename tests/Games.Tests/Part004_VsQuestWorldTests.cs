@@ -1,13 +1,16 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using BrineVanWeb;
 using VsQuest;
 using GameHost;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
+using Vintagestory.API.Util;
 using Vintagestory.Server;
 using Xunit;
 
@@ -177,6 +180,145 @@ namespace Games.Tests
             alt = JoinSecond(h);
             Assert.Equal("off", alt.Entity.WatchedAttributes.GetString("brinevan:chatnotify:boss"));
             Assert.Contains("No transfers are waiting.", h.Execute("/avq datatransfer status"));
+        }
+
+        static int Stones(Host h) => h.OnServer(() => Enumerable.Range(0, 5).SelectMany(x => Enumerable.Range(0, 5).Select(z => new BlockPos(8 + x, 100, 8 + z)))
+            .Count(p => h.Server.GetBlock(p).Code?.Path == "duatstone"));
+
+        static void StoneFloor(Host h)
+        {
+            for (int x = 8; x < 13; x++) for (int z = 8; z < 13; z++) h.Execute($"place brinevan:duatstone {x} 100 {z}");
+            h.Execute("hold brinevan:tallpickaxe");
+        }
+
+        [Fact]
+        public void TallPickaxeBreaksASecondBlockAndWearsTwice()
+        {
+            var h = Hosts.Start();
+            StoneFloor(h);
+            h.Execute("break 10 100 10");
+            Assert.Equal(23, Stones(h));
+            var stack = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack;
+            Assert.Equal(98, stack.Collectible.GetRemainingDurability(stack));
+        }
+
+        [Fact]
+        public void TallPickaxeBreaksOneBlockWhileSneaking()
+        {
+            var h = Hosts.Start();
+            StoneFloor(h);
+            h.OnServer(() => h.Player.Entity.Controls.Sneak = true);
+            h.Execute("break 10 100 10");
+            Assert.Equal(24, Stones(h));
+        }
+
+        [Fact]
+        public void OssuaryPickaxeInAreaModeBreaksTheThreeByThreeAroundTheHit()
+        {
+            var h = Hosts.Start();
+            StoneFloor(h);
+            h.Execute("hold brinevan:ossuarypickaxe");
+            h.Execute("toolmode 1");
+            h.Execute("break 10 100 10");
+            Assert.Equal(16, Stones(h));
+        }
+
+        [Fact]
+        public void OssuaryPickaxeDullsInsteadOfBreakingAndStopsTheSweep()
+        {
+            var h = Hosts.Start();
+            StoneFloor(h);
+            h.Execute("hold brinevan:ossuarypickaxe");
+            h.Execute("toolmode 1");
+            h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetInt("durability", 4));
+            h.Execute("break 10 100 10");
+            Assert.Equal(22, Stones(h));
+            var stack = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack;
+            Assert.Equal(1, stack.Collectible.GetRemainingDurability(stack));
+            h.Execute("break 8 100 8");
+            Assert.Equal(21, Stones(h));
+            Assert.NotNull(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack);
+        }
+
+        [Fact]
+        public void RiftProjectorIsSwitchedByAnAdminAndTakesTheRiftConfigFromTheClient()
+        {
+            var h = Hosts.Start();
+            h.Execute("place brinevan:riftprojector 4 100 4");
+            Assert.Contains("Rift projection: off", h.Execute("look 4 100 4"));
+            Assert.Contains("Rift size 1.5, colour #6fd0ff", h.Execute("look 4 100 4"));
+            h.Execute("use 4 100 4");
+            Assert.Contains("Rift projection: on", h.Execute("look 4 100 4"));
+            var config = new TemporalRiftProjectorConfigData { riftSize = 3, riftColor = "#ff0000", riftOffsetY = 4 };
+            h.OnClient(() => ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(new BlockPos(4, 100, 4), BlockEntityTemporalRiftProjector.PacketSaveConfig, SerializerUtil.Serialize(config)));
+            h.Execute("tick 1");
+            Assert.Contains("Rift size 3, colour #ff0000, 4 blocks up", h.Execute("look 4 100 4"));
+        }
+
+        [Fact]
+        public void RiftProjectorIgnoresPlainPlayers()
+        {
+            var h = Hosts.Start("suplayer");
+            h.Execute("place brinevan:riftprojector 4 100 4");
+            h.Execute("use 4 100 4");
+            Assert.Contains("Rift projection: off", h.Execute("look 4 100 4"));
+            h.OnClient(() => ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(new BlockPos(4, 100, 4), BlockEntityTemporalRiftProjector.PacketSaveConfig, SerializerUtil.Serialize(new TemporalRiftProjectorConfigData { riftSize = 3 })));
+            Assert.Contains("Rift size 1.5", h.Execute("look 4 100 4"));
+        }
+
+        static string PlaceTotemFrom(Host h, double z)
+        {
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(6.5, 100, z)));
+            h.Execute("place brinevan:totem-north 6 100 6");
+            string code = h.OnServer(() => h.Server.GetBlock(new BlockPos(6, 100, 6)).Code.Path);
+            h.OnServer(() => h.Server.SetBlock(0, new BlockPos(6, 100, 6)));
+            return code;
+        }
+
+        [Fact]
+        public void FacePlayerBlockTurnsItsFrontToThePlacingPlayer()
+        {
+            var h = Hosts.Start();
+            var fromSouth = BlockFacing.FromCode(PlaceTotemFrom(h, 12).Substring("totem-".Length));
+            var fromNorth = BlockFacing.FromCode(PlaceTotemFrom(h, 1).Substring("totem-".Length));
+            Assert.Equal(Block.SuggestedHVOrientation(h.Player, new BlockSelection(new BlockPos(6, 100, 6), BlockFacing.UP, null) { HitPosition = new Vec3d(0.5, 1, 0.5) })[0].Opposite, fromNorth);
+            Assert.Equal(fromSouth.Opposite, fromNorth);
+        }
+
+        /// <summary>The icon the client shows over the entity: (type, count), or null for none.</summary>
+        static (QuestGiverIconType, int)? IconOver(Host h, long entityId) => h.OnClient<(QuestGiverIconType, int)?>(() =>
+        {
+            var states = (System.Collections.IDictionary)typeof(NpcQuestIconSystem).GetField("clientStates", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(h.Capi.ModLoader.GetModSystem<NpcQuestIconSystem>());
+            object state = states.Contains(entityId) ? states[entityId] : null;
+            return state == null ? null : ((QuestGiverIconType, int)?)((QuestGiverIconType)state.GetType().GetField("IconType").GetValue(state), (int)state.GetType().GetField("Count").GetValue(state));
+        });
+
+        [Fact]
+        public void QuestGiverIconShowsAnOfferedQuestThenTheRunningOne()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "brinevan-config.json"), "{ \"Client\": { \"NpcQuestIcons\": { \"Enabled\": true } } }");
+            var h = Host.Start(dataPath: data);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(5, 100, 9)));
+            long giver = h.Spawn("brinevan:questgiver", new Vec3d(5, 100, 5)).EntityId;
+            h.Execute("tick 45");
+            Assert.Equal((QuestGiverIconType.QuestAvailable, 1), IconOver(h, giver));
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan")).SendPacket(new QuestAcceptedMessage { questId = "brinevan:wolfhunt", questGiverId = giver }));
+            Thread.Sleep(1100); // the server answers a player at most once a second of real time
+            h.Execute("tick 45");
+            Assert.Equal((QuestGiverIconType.QuestActive, 1), IconOver(h, giver));
+        }
+
+        [Fact]
+        public void QuestGiverIconsStayOffWithoutTheClientSetting()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(5, 100, 9)));
+            long giver = h.Spawn("brinevan:questgiver", new Vec3d(5, 100, 5)).EntityId;
+            h.Execute("tick 45");
+            Assert.Null(IconOver(h, giver));
         }
     }
 }
