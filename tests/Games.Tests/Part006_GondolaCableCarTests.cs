@@ -136,7 +136,6 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var output = PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
-            System.IO.File.WriteAllText("/tmp/g006.log", output);
             var site = Assert.Single(GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot());
             Assert.Equal("small-station", site.ProfileCode);
         }

@@ -1,4 +1,5 @@
-// Stand-in of the game's type Vintagestory.Common.GameDatabase: the world's save database; the stand-in keeps chunks, player data and the save game in memory.
+// Stand-in of the game's type Vintagestory.Common.GameDatabase: the world's save database; the stand-in keeps chunks and player data in memory
+// and reads the save game from its file, a fresh copy each time.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,7 +28,8 @@ namespace Vintagestory.Common
         }
         public byte[] GetPlayerData(string playeruid) { lock (players) return players.TryGetValue(playeruid, out var data) ? data : null; }
         public void SetPlayerData(string playeruid, byte[] data) { lock (players) { if (data == null) players.Remove(playeruid); else players[playeruid] = data; } }
-        public Vintagestory.Server.SaveGame GetSaveGame() => saveGame;
+        public void Open(Vintagestory.Server.SaveGame savegame) => saveGame = savegame;
+        public Vintagestory.Server.SaveGame GetSaveGame() => saveGame == null ? null : new Vintagestory.Server.SaveGame(saveGame.FilePath);
         public void StoreSaveGame(Vintagestory.Server.SaveGame savegame) { saveGame = savegame; savegame?.Save(); }
     }
 }

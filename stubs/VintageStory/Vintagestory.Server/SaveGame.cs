@@ -19,6 +19,7 @@ namespace Vintagestory.Server
         public long LastEntityId;
         readonly string path;
         IDictionary<string, byte[]> data;
+        public string FilePath => path;
         public string WorldName => "Host World";
         public string SavegameIdentifier => "host-world";
         public int Seed => 12345;

@@ -36,7 +36,9 @@ namespace Vintagestory.Server
         public Vintagestory.Common.LocalConnection Connection;
         public readonly List<ServerPlayer> Players = new List<ServerPlayer>();
         public readonly Dictionary<string, IPlayerRole> Roles = new Dictionary<string, IPlayerRole>();
-        public SaveGame SaveGameNative;
+        SaveGame saveGame;
+        /// <summary>The world's save game; setting it opens the world's database on it.</summary>
+        public SaveGame SaveGameNative { get => saveGame; set { saveGame = value; chunkThread.gameDatabase.Open(value); } }
         public override EnumAppSide Side => EnumAppSide.Server;
         public override IPlayer[] AllOnlinePlayers => Players.Where(p => p.ConnectionState == EnumClientState.Playing).ToArray<IPlayer>();
         public override IPlayer[] AllPlayers => Players.ToArray<IPlayer>();
@@ -82,6 +84,7 @@ namespace Vintagestory.Server
         {
             var plr = new ServerPlayer { Server = this, PlayerUID = uid, PlayerName = name, Role = Roles[roleCode] };
             plr.ServerDataNative = new ServerPlayerData { PlayerUID = uid, LastKnownPlayername = name, RoleCode = roleCode };
+            plr.WorldDataNative = new ServerWorldPlayerData { PlayerUID = uid };
             plr.WorldDataNative.PlayerUID = uid;
             plr.InventoryManagerNative = new Vintagestory.Common.PlayerInventoryManager(uid, ServerApi);
             plr.Entity = new EntityPlayer { PlayerUID = uid, Properties = new EntityProperties { Code = new AssetLocation("player") } };

@@ -1,4 +1,5 @@
-// Stand-in of the game's type Vintagestory.Server.ServerWorldPlayerData: a player's world data on the server, with its mod data (protobuf save form).
+// Stand-in of the game's type Vintagestory.Server.ServerWorldPlayerData: a player's world data on the server, with its mod data (protobuf save form);
+// the server player's world data (game mode and the rest come from PlayerWorldData; the saved uid is this field, set with the base's).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,9 +17,9 @@ using Vintagestory.GameContent;
 namespace Vintagestory.Server
 {
     [ProtoBuf.ProtoContract]
-    public class ServerWorldPlayerData
+    public class ServerWorldPlayerData : Vintagestory.Common.PlayerWorldData
     {
-        [ProtoBuf.ProtoMember(1)] public string PlayerUID;
+        [ProtoBuf.ProtoMember(1)] public new string PlayerUID;
         [ProtoBuf.ProtoMember(2)] public Dictionary<string, byte[]> ModData = new Dictionary<string, byte[]>();
         public byte[] GetModdata(string key) => ModData != null && ModData.TryGetValue(key, out var data) ? data : null;
         public void SetModdata(string key, byte[] data) { ModData ??= new Dictionary<string, byte[]>(); ModData[key] = data; }
