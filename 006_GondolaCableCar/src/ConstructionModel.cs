@@ -24,7 +24,7 @@ public enum ConstructionCompletionPhase
     None, Prepared, BlocksInstalled, RouteRegistered, Complete,
     Building = None, External = None, Idle = None, Pending = None, Preconstruction = None, Preliminary = None,
     Incomplete = Building, InProgress = Building, InstallingBlocks = Prepared,
-    Finalizing = BlocksInstalled, Returning = RouteRegistered, Committed = Complete, Intact = Complete,
+    Finalizing = Prepared, Returning = RouteRegistered, Committed = Complete, Intact = Complete,
     Ghost = None, Collecting = Building, Candidate = Building, Working = Building, CarrierBlocksCreated = Prepared,
     Built = BlocksInstalled, Phase3 = Prepared, Completed = Complete
 }
@@ -55,8 +55,10 @@ internal enum ConstructionMaterial
     FloorBlock, WallBlock, RoofBlock, WoodenFence, Ladder,
     Rod, Plate, IronIngot, IronBar, IronRail, Hinges, Lock, Axle,
     CabinGlass, CabinPlate, CabinRod, CabinCloth, CabinLadder, LuxuryPlate, LuxuryRod,
-    Wheel, WheelPart, HeavyWheel, TurnaroundWheel, TurnaroundWheelPart, BigTurnaroundWheel, SpurGear, LargeGear,
-    EngineeredMetalFitting, EngineeredRoofing, IronFence, WrittenSteelProfile
+    Wheel, HeavyWheel, TurnaroundWheel, BigTurnaroundWheel, SpurGear, LargeGear,
+    EngineeredMetalFitting, EngineeredRoofing, IronFence, WrittenSteelProfile,
+    // A roller stage's wheel, under the name the profiles give it.
+    WheelPart = Wheel, TurnaroundWheelPart = TurnaroundWheel
 }
 
 /// <summary>

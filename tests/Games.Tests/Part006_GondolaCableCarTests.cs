@@ -139,5 +139,38 @@ namespace Games.Tests
             var site = Assert.Single(GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot());
             Assert.Equal("small-station", site.ProfileCode);
         }
+
+        static void Give(Host h, int slot, string code, int quantity) => h.OnServer(() =>
+        {
+            var c = (Vintagestory.API.Common.CollectibleObject)h.Server.GetItem(new Vintagestory.API.Common.AssetLocation(code)) ?? h.Server.GetBlock(new Vintagestory.API.Common.AssetLocation(code));
+            h.Player.InventoryManagerNative.Hotbar[slot].Itemstack = new Vintagestory.API.Common.ItemStack(c, quantity);
+        });
+
+        [Fact]
+        public void SmallStationSiteIsPaidStageByStageAndCompleted()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
+            var sites = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
+            Give(h, 1, "game:mortar", 64);
+            h.Execute("hold game:rock-granite 64");
+            var first = Assert.Single(sites.Snapshot()).NextStage();
+            h.Execute("use 512000 108 512003");
+            Assert.NotEqual(first.Code, Assert.Single(sites.Snapshot()).NextStage().Code);
+            Assert.Equal(64 - first.Ingredients[1].Quantity, h.Player.InventoryManagerNative.Hotbar[1].StackSize);
+            string output = "";
+            for (var stage = Assert.Single(sites.Snapshot()).NextStage(); stage != null; stage = Assert.Single(sites.Snapshot()).NextStage())
+            {
+                string held = stage.MainMaterial switch { ConstructionMaterial.Rod => stage.Ingredients[0].Metals == ConstructionMetals.Copper ? "game:rod-copper" : "game:rod-iron", ConstructionMaterial.Axle => "game:woodenaxle-ud", ConstructionMaterial.Planks => "game:planks-oak-ud 64", ConstructionMaterial.WheelPart => "gondolacablecar:metalwheel", _ => "game:rock-granite 64" };
+                h.Execute("hold " + held);
+                string step = h.Execute("use 512000 108 512003");
+                output += step;
+                Assert.True(Assert.Single(sites.Snapshot()).NextStage()?.Code != stage.Code, stage.Code + " " + stage.MainMaterial + " was not paid: " + step);
+            }
+            output = h.Execute("use 512000 108 512003");
+            Assert.Equal(ConstructionCompletionPhase.Complete, Assert.Single(sites.Snapshot()).Phase);
+            Assert.IsType<BlockEntitySmallStructure>(h.Server.BlockAccessor.GetBlockEntity(new BlockPos(512000, 108, 512003)));
+            Assert.NotNull(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.FindStructure(Assert.Single(sites.Snapshot()).SiteId));
+        }
     }
 }
