@@ -38,7 +38,9 @@ namespace Vintagestory.Server
         /// <summary>The data of every player who has joined, online or not.</summary>
         public readonly Dictionary<string, ServerPlayerData> KnownPlayerData = new Dictionary<string, ServerPlayerData>();
         public readonly Dictionary<string, IPlayerRole> Roles = new Dictionary<string, IPlayerRole>();
-        public SaveGame SaveGameNative;
+        SaveGame saveGame;
+        /// <summary>The world's save game; setting it opens the world's database on it.</summary>
+        public SaveGame SaveGameNative { get => saveGame; set { saveGame = value; chunkThread.gameDatabase.Open(value); } }
         public override EnumAppSide Side => EnumAppSide.Server;
         public override IPlayer[] AllOnlinePlayers => Players.Where(p => p.ConnectionState == EnumClientState.Playing).ToArray<IPlayer>();
         public override IPlayer[] AllPlayers => Players.ToArray<IPlayer>();
@@ -86,6 +88,8 @@ namespace Vintagestory.Server
             plr.ServerDataNative = KnownPlayerData.TryGetValue(uid, out var known) ? known : new ServerPlayerData { PlayerUID = uid };
             plr.ServerDataNative.LastKnownPlayername = name; plr.ServerDataNative.RoleCode = roleCode;
             KnownPlayerData[uid] = plr.ServerDataNative;
+            plr.ServerDataNative = new ServerPlayerData { PlayerUID = uid, LastKnownPlayername = name, RoleCode = roleCode };
+            plr.WorldDataNative = new ServerWorldPlayerData { PlayerUID = uid };
             plr.WorldDataNative.PlayerUID = uid;
             plr.InventoryManagerNative = new Vintagestory.Common.PlayerInventoryManager(uid, ServerApi);
             plr.Entity = new EntityPlayer { PlayerUID = uid, Properties = new EntityProperties { Code = new AssetLocation("player") } };
