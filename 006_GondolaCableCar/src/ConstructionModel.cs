@@ -30,13 +30,15 @@ public enum ConstructionCompletionPhase
 }
 
 /// <summary>
-/// Refund of a finished site, in order; a refund only ever moves to the next phase
-/// (ConstructionSiteState). Retained is the older name of Eligible.
+/// Refund of a site, in order; a refund only ever moves to the next phase (ConstructionSiteState,
+/// ConstructionRefund.Resume: Prepared, Delivered, Complete). A new refund still holds its item
+/// batch (Batched); once delivered, the site's blocks are removed (Eligible, Retained,
+/// PrepareRemoval and Removing are the names the files read that phase under).
 /// </summary>
 public enum ConstructionRefundPhase
 {
-    Eligible, Prepared, Batched, Delivered, PrepareRemoval, Removing, Complete,
-    Retained = Eligible
+    Prepared, Delivered, Complete,
+    Batched = Prepared, Eligible = Delivered, Retained = Delivered, PrepareRemoval = Delivered, Removing = Delivered
 }
 
 /// <summary>What stands in a cell a construction site would take.</summary>

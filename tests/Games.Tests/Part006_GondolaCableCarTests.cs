@@ -146,31 +146,62 @@ namespace Games.Tests
             h.Player.InventoryManagerNative.Hotbar[slot].Itemstack = new Vintagestory.API.Common.ItemStack(c, quantity);
         });
 
+        // Pays every stage of the small station site at 512000 108 512003 with the material it asks for.
+        static void PayEveryStage(Host h, ConstructionSiteWorld sites)
+        {
+            for (var stage = Assert.Single(sites.Snapshot()).NextStage(); stage != null; stage = Assert.Single(sites.Snapshot()).NextStage())
+            {
+                string held = stage.MainMaterial switch
+                {
+                    ConstructionMaterial.Rod => stage.Ingredients[0].Metals == ConstructionMetals.Copper ? "game:rod-copper" : "game:rod-iron",
+                    ConstructionMaterial.Axle => "game:woodenaxle-ud", ConstructionMaterial.Planks => "game:planks-oak-ud 64",
+                    ConstructionMaterial.WheelPart => "gondolacablecar:metalwheel", _ => "game:rock-granite 64"
+                };
+                h.Execute("hold " + held);
+                string step = h.Execute("use 512000 108 512003");
+                Assert.True(Assert.Single(sites.Snapshot()).NextStage()?.Code != stage.Code, stage.Code + " was not paid: " + step);
+            }
+        }
+
+        static ConstructionSiteWorld SmallStationSite(Host h)
+        {
+            PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
+            Give(h, 1, "game:mortar", 64);
+            return GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
+        }
+
         [Fact]
         public void SmallStationSiteIsPaidStageByStageAndCompleted()
         {
             var h = Hosts.Start();
-            PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
-            var sites = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
-            Give(h, 1, "game:mortar", 64);
+            var sites = SmallStationSite(h);
             h.Execute("hold game:rock-granite 64");
             var first = Assert.Single(sites.Snapshot()).NextStage();
             h.Execute("use 512000 108 512003");
             Assert.NotEqual(first.Code, Assert.Single(sites.Snapshot()).NextStage().Code);
             Assert.Equal(64 - first.Ingredients[1].Quantity, h.Player.InventoryManagerNative.Hotbar[1].StackSize);
-            string output = "";
-            for (var stage = Assert.Single(sites.Snapshot()).NextStage(); stage != null; stage = Assert.Single(sites.Snapshot()).NextStage())
-            {
-                string held = stage.MainMaterial switch { ConstructionMaterial.Rod => stage.Ingredients[0].Metals == ConstructionMetals.Copper ? "game:rod-copper" : "game:rod-iron", ConstructionMaterial.Axle => "game:woodenaxle-ud", ConstructionMaterial.Planks => "game:planks-oak-ud 64", ConstructionMaterial.WheelPart => "gondolacablecar:metalwheel", _ => "game:rock-granite 64" };
-                h.Execute("hold " + held);
-                string step = h.Execute("use 512000 108 512003");
-                output += step;
-                Assert.True(Assert.Single(sites.Snapshot()).NextStage()?.Code != stage.Code, stage.Code + " " + stage.MainMaterial + " was not paid: " + step);
-            }
-            output = h.Execute("use 512000 108 512003");
+            PayEveryStage(h, sites);
+            h.Execute("use 512000 108 512003");
             Assert.Equal(ConstructionCompletionPhase.Complete, Assert.Single(sites.Snapshot()).Phase);
             Assert.IsType<BlockEntitySmallStructure>(h.Server.BlockAccessor.GetBlockEntity(new BlockPos(512000, 108, 512003)));
             Assert.NotNull(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.FindStructure(Assert.Single(sites.Snapshot()).SiteId));
+        }
+
+        [Fact]
+        public void BrokenSmallStationIsRefunded()
+        {
+            var h = Hosts.Start();
+            var sites = SmallStationSite(h);
+            PayEveryStage(h, sites);
+            h.Execute("use 512000 108 512003");
+            string id = Assert.Single(sites.Snapshot()).SiteId;
+            h.Execute("break 512000 108 512003");
+            h.Tick(5);
+            Assert.Null(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.FindStructure(id));
+            Assert.Equal(0, h.Server.GetBlock(new BlockPos(512000, 108, 512003)).Id);
+            // The returned materials wait as a saved batch (their delivery needs loaded chunks the stand-in does not model).
+            var refund = Assert.Single(sites.Snapshot()).Refund;
+            Assert.Contains(refund.Batch.Entities, e => e.ClassName == "EntityItem");
         }
     }
 }

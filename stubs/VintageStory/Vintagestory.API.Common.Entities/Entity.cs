@@ -104,8 +104,23 @@ namespace Vintagestory.API.Common.Entities
         public virtual string GetInfoText() => GetName();
         public virtual void OnReceivedClientPacket(IServerPlayer player, int packetid, byte[] data) { }
         public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
-        public virtual void ToBytes(BinaryWriter writer, bool forClient) { }
-        public virtual void FromBytes(BinaryReader reader, bool isSync) { }
+        /// <summary>The entity's saved form: id, type code, position and both attribute trees.</summary>
+        public virtual void ToBytes(BinaryWriter writer, bool forClient)
+        {
+            writer.Write(EntityId); writer.Write(Code?.ToString() ?? "");
+            writer.Write(ServerPos.X); writer.Write(ServerPos.Y); writer.Write(ServerPos.Z); writer.Write(ServerPos.Dimension); writer.Write(ServerPos.Yaw);
+            WatchedAttributes.ToBytes(writer);
+            (Attributes as TreeAttribute ?? new TreeAttribute()).ToBytes(writer);
+        }
+        public virtual void FromBytes(BinaryReader reader, bool isSync)
+        {
+            EntityId = reader.ReadInt64(); string code = reader.ReadString();
+            if (Properties.Code == null && code.Length > 0) Properties.Code = new AssetLocation(code);
+            ServerPos.SetPos(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble()); ServerPos.Dimension = reader.ReadInt32(); ServerPos.Yaw = reader.ReadSingle();
+            Pos.SetFrom(ServerPos);
+            WatchedAttributes.FromBytes(reader);
+            var attributes = new TreeAttribute(); attributes.FromBytes(reader); Attributes = attributes;
+        }
         /// <summary>The ray against the selection box around the entity's position.</summary>
         public virtual bool IntersectsRay(Ray ray, AABBIntersectionTest interesectionTester, out double intersectionDistance, ref int selectionBoxIndex)
         {

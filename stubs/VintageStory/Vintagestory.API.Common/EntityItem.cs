@@ -18,12 +18,14 @@ namespace Vintagestory.API.Common
     {
         public static EntityItem FromItemstack(ItemStack itemstack, Vec3d position, Vec3d velocity, IWorldAccessor world)
         {
-            var item = new EntityItem { Itemstack = itemstack };
+            var item = new EntityItem { Itemstack = itemstack, Properties = new EntityProperties { Code = new AssetLocation("item") } };
             item.Pos.SetPos(position); item.ServerPos.SetPos(position);
             if (velocity != null) { item.Pos.Motion.Set(velocity.X, velocity.Y, velocity.Z); item.ServerPos.Motion.Set(velocity.X, velocity.Y, velocity.Z); }
             return item;
         }
         public ItemStack Itemstack;
+        public override void ToBytes(BinaryWriter writer, bool forClient) { base.ToBytes(writer, forClient); writer.Write(Itemstack != null); Itemstack?.ToBytes(writer); }
+        public override void FromBytes(BinaryReader reader, bool isSync) { base.FromBytes(reader, isSync); Itemstack = reader.ReadBoolean() ? new ItemStack(reader) : null; }
         public ItemSlot Slot => new DummySlot(Itemstack);
         /// <summary>True when the entity may pick this item up: it is alive and the item holds a stack.</summary>
         public virtual bool CanCollect(Entity byEntity) => Alive && Itemstack != null && byEntity != null && byEntity.Alive;

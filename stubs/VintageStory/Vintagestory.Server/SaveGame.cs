@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, kept in a file of the data folder.
+// Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data and entity id counter, kept in a file of the data folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,11 +26,15 @@ namespace Vintagestory.Server
         public SaveGame(string path)
         {
             this.path = path;
-            data = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>(File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, byte[]>>(File.ReadAllText(path)) : new Dictionary<string, byte[]>());
+            var saved = File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Saved>(File.ReadAllText(path)) : new Saved();
+            LastEntityId = saved.LastEntityId;
+            data = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>(saved.ModData ?? new Dictionary<string, byte[]>());
         }
         public void StoreData(string name, byte[] value) { lock (data) { if (value == null) data.Remove(name); else data[name] = value; } }
         public IDictionary<string, byte[]> ModData { get => data; set => data = value; }
         public byte[] GetData(string name) { lock (data) return data.TryGetValue(name, out var d) ? d : null; }
-        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(data));
+        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, ModData = new Dictionary<string, byte[]>(data) }));
+        /// <summary>The file's form: the entity id counter and the mod data.</summary>
+        class Saved { public long LastEntityId; public Dictionary<string, byte[]> ModData; }
     }
 }

@@ -134,6 +134,13 @@ namespace Vintagestory.Server
         public override void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) => MarkBlockEntityDirty(pos);
         public override void SpawnEntity(Entity entity)
         {
+            // The server takes new entity ids from the save game's counter, past every id in use.
+            if (saveGame != null)
+            {
+                if (entity.EntityId == 0) entity.EntityId = Math.Max(saveGame.LastEntityId, NextEntityId - 1) + 1;
+                saveGame.LastEntityId = Math.Max(saveGame.LastEntityId, entity.EntityId);
+                NextEntityId = Math.Max(NextEntityId, entity.EntityId + 1);
+            }
             base.SpawnEntity(entity);
             EventManager.TriggerEntitySpawn(entity);
             var e = entity;
