@@ -203,5 +203,38 @@ namespace Games.Tests
             var refund = Assert.Single(sites.Snapshot()).Refund;
             Assert.Contains(refund.Batch.Entities, e => e.ClassName == "EntityItem");
         }
+
+        [Fact]
+        public void RoutesAreSavedUnderTheirKeyAndReloaded()
+        {
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            var h = Host.Start(data);
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            PlaceKit(h, "kit-tower", 0, 0, 20);
+            h.Stop();
+            Assert.NotNull(h.Server.SaveGameNative.GetData("gondolacablecar:routes"));
+            int start = 0;
+            var again = Host.Start(data);
+            Assert.Contains("Loaded 1 cable route(s).", again.OutputSince(start));
+            Assert.Equal(2, Assert.Single(Routes(again).Routes).Nodes.Count);
+        }
+
+        [Fact]
+        public void ServerPreviewsACableBetweenStationAndTower()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            PlaceKit(h, "kit-tower", 0, 0, 20);
+            var route = Assert.Single(Routes(h).Routes);
+            CablePreviewResultMessage preview = null;
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.CablePreviewReceivedClient += m => preview = m);
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendCablePreview(new CablePreviewRequestMessage
+                { FirstRouteId = route.RouteId, FirstNodeId = route.Nodes[0].NodeId, SecondRouteId = route.RouteId, SecondNodeId = route.Nodes[1].NodeId, ExpectedRevision = route.Revision, RequestId = 7 }));
+            h.Pump();
+            h.Tick(1);
+            Assert.Equal(7, preview.RequestId);
+            Assert.True(preview.Status == (int)CablePreviewStatus.Valid, preview.Reason);
+            Assert.True(preview.Sag > 0);
+        }
     }
 }
