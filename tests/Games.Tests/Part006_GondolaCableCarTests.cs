@@ -236,5 +236,23 @@ namespace Games.Tests
             Assert.True(preview.Status == (int)CablePreviewStatus.Valid, preview.Reason);
             Assert.True(preview.Sag > 0);
         }
+
+        [Fact]
+        public void SpoolLinksTwoStationsWithACable()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            PlaceKit(h, "kit-station", 0, 0, 24);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            Assert.Contains("First cable connector selected.", h.Execute("use 512000 100 512000"));
+            // In survival the cable is paid with spools from the player's own inventories.
+            Assert.Contains("cable spool(s); you have", h.Execute("use 512000 100 512024"));
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("use 512000 100 512024");
+            var route = Assert.Single(Routes(h).Routes);
+            Assert.Single(route.Edges);
+            Assert.Equal(GondolaRouteValidity.Valid, route.Validity);
+        }
     }
 }
