@@ -254,5 +254,28 @@ namespace Games.Tests
             Assert.Single(route.Edges);
             Assert.Equal(GondolaRouteValidity.Valid, route.Validity);
         }
+
+        static RouteRecord LinkedStations(Host h)
+        {
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            PlaceKit(h, "kit-station", 0, 0, 24);
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            h.Execute("use 512000 100 512000");
+            h.Execute("use 512000 100 512024");
+            return Assert.Single(Routes(h).Routes);
+        }
+
+        [Fact]
+        public void CabinKitPlacesACabinAtAStation()
+        {
+            var h = Hosts.Start();
+            var route = LinkedStations(h);
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            var output = h.Execute("use 512000 100 512000");
+            Assert.True(route.Cabin.Exists);
+            Assert.IsType<EntityGondolaCabin>(h.Server.GetEntityById(route.Cabin.EntityId));
+        }
     }
 }
