@@ -277,5 +277,23 @@ namespace Games.Tests
             Assert.True(route.Cabin.Exists);
             Assert.IsType<EntityGondolaCabin>(h.Server.GetEntityById(route.Cabin.EntityId));
         }
+
+        [Fact]
+        public void GearControlReachesTheCabinAndTheSimulationHoldsItWithoutDrive()
+        {
+            var h = Hosts.Start();
+            var route = LinkedStations(h);
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            double start = route.Cabin.DistanceAlongRoute;
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendControl(new RouteControlMessage
+                { RouteId = route.RouteId, Command = (int)RouteControlCommand.GearReverse }));
+            h.Pump();
+            Assert.Equal(GondolaGearDirection.Reverse, route.Cabin.Direction);
+            // No mechanical power reaches the station ports, so the target speed stays zero.
+            h.Tick(40);
+            Assert.Equal(0, route.Cabin.Speed);
+            Assert.Equal(start, route.Cabin.DistanceAlongRoute);
+        }
     }
 }
