@@ -295,5 +295,21 @@ namespace Games.Tests
             Assert.Equal(0, route.Cabin.Speed);
             Assert.Equal(start, route.Cabin.DistanceAlongRoute);
         }
+
+        [Fact]
+        public void StationLeverShiftsTheCabinsGear()
+        {
+            var h = Hosts.Start();
+            var route = LinkedStations(h);
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            BlockPos lever = null;
+            for (int x = -8; x <= 8 && lever == null; x++) for (int y = -2; y <= 10 && lever == null; y++) for (int z = -8; z <= 8 && lever == null; z++)
+                if (h.Server.GetBlock(new BlockPos(512000 + x, 100 + y, 512000 + z)).Code?.Path.StartsWith("stationcontrollever-") == true) lever = new BlockPos(512000 + x, 100 + y, 512000 + z);
+            Assert.NotNull(lever);
+            h.Execute("hold game:mortar");
+            h.Execute($"use {lever.X} {lever.Y} {lever.Z}");
+            Assert.NotEqual(GondolaGearDirection.Neutral, route.Cabin.Direction);
+        }
     }
 }
