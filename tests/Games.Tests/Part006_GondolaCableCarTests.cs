@@ -311,5 +311,26 @@ namespace Games.Tests
             h.Execute($"use {lever.X} {lever.Y} {lever.Z}");
             Assert.NotEqual(GondolaGearDirection.Neutral, route.Cabin.Direction);
         }
+
+        [Fact]
+        public void LiftingToolTakesTheCabinOffItsRoute()
+        {
+            var h = Hosts.Start();
+            var route = LinkedStations(h);
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            var cabin = h.Server.GetEntityById(route.Cabin.EntityId);
+            h.Execute("hold gondolacablecar:liftingtool");
+            // A right click on the cabin with the tool in hand (the held item's interaction with the entity selected).
+            h.OnServer(() =>
+            {
+                var slot = h.Player.InventoryManager.ActiveHotbarSlot;
+                var handling = Vintagestory.API.Common.EnumHandHandling.NotHandled;
+                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.Player.Entity, null, new Vintagestory.API.Common.EntitySelection { Entity = cabin, Position = cabin.Pos.XYZ }, true, ref handling);
+            });
+            h.Pump();
+            h.Tick(5);
+            Assert.False(GondolaCableCarModSystem.For(h.Sapi).RouteManager.GetRoute(route.RouteId).Cabin.Exists);
+        }
     }
 }
