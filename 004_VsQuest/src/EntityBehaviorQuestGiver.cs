@@ -17,6 +17,12 @@ namespace VsQuest
         public List<string> QuestIds { get; private set; } = new List<string>();
         public List<List<string>> QuestLists { get; private set; } = new List<List<string>>();
         public string ShopId { get; private set; }
+        /// <summary>Quests the giver always offers, besides its lists.</summary>
+        public List<string> AlwaysQuestIds { get; private set; } = new List<string>();
+        /// <summary>Encounter whose info tab the giver shows.</summary>
+        public string InfoEncounterId { get; private set; }
+        /// <summary>Reputation NPC key of the giver.</summary>
+        public string ReputationNpcId { get; private set; }
 
         public EntityBehaviorQuestGiver(Entity entity) : base(entity) { }
 
@@ -29,6 +35,9 @@ namespace VsQuest
             var lists = attributes?["questLists"].AsArray();
             if (lists != null) QuestLists = lists.Select(l => (l.AsArray(new string[0]) ?? new string[0]).ToList()).ToList();
             ShopId = attributes?["shopId"].AsString(null);
+            AlwaysQuestIds = (attributes?["alwaysQuests"].AsArray(new string[0]) ?? new string[0]).ToList();
+            InfoEncounterId = attributes?["infoEncounterId"].AsString(null);
+            ReputationNpcId = attributes?["reputationNpcId"].AsString(null);
         }
 
         public IEnumerable<string> QuestsOfList(int questListId)
@@ -45,6 +54,23 @@ namespace VsQuest
                 SendQuestInfoMessageToClient(entity.Api as ICoreServerAPI, player, false, 0);
                 handled = EnumHandling.PreventDefault;
             }
+        }
+
+        /// <summary>
+        /// The icon over this giver for a player: a quest of this giver ready to turn in, else quests the
+        /// player may accept here, else quests of this giver still running, else the giver's shop; with the count.
+        /// </summary>
+        public (QuestGiverIconType iconType, int count) GetIconStateForPlayer(ICoreServerAPI sapi, IServerPlayer player)
+        {
+            var qs = QuestSystemCache.Get(sapi);
+            if (qs == null || player == null) return (QuestGiverIconType.None, 0);
+            var mine = qs.GetPlayerQuests(player.PlayerUID).Where(a => a.questGiverId == entity.EntityId).ToList();
+            int ready = mine.Count(a => a.IsCompletable(player));
+            if (ready > 0) return (QuestGiverIconType.QuestReady, ready);
+            int available = QuestGiverMessageBuilder.Build(sapi, qs, player, entity.EntityId, QuestIds, 0).availableQuestIds.Count;
+            if (available > 0) return (QuestGiverIconType.QuestAvailable, available);
+            if (mine.Count > 0) return (QuestGiverIconType.QuestActive, mine.Count);
+            return ShopId != null ? (QuestGiverIconType.ShopAvailable, 0) : (QuestGiverIconType.None, 0);
         }
 
         public void SendQuestInfoMessageToClient(ICoreServerAPI sapi, EntityPlayer player, bool silentUpdate, int questListId)

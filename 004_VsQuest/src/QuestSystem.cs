@@ -54,7 +54,13 @@ namespace VsQuest
         {
             this.api = api;
             questApi = new VsQuestApi(this, api);
+            CoreConfig = TryLoadConfig<BrineVanConfig>(api, "brinevan-config.json") ?? new BrineVanConfig();
             api.RegisterEntityBehaviorClass("questgiver", typeof(EntityBehaviorQuestGiver));
+            api.RegisterItemClass("ItemTallPickaxe", typeof(ItemTallPickaxe));
+            api.RegisterItemClass("ItemOssuaryPickaxe", typeof(ItemOssuaryPickaxe));
+            api.RegisterBlockClass("BlockTemporalRiftProjector", typeof(BlockTemporalRiftProjector));
+            api.RegisterBlockEntityClass("BlockEntityTemporalRiftProjector", typeof(BlockEntityTemporalRiftProjector));
+            api.RegisterBlockBehaviorClass("FacePlayer", typeof(BlockBehaviorFacePlayer));
             ApplyHarmonyPatches(api);
         }
 
@@ -84,7 +90,6 @@ namespace VsQuest
             QuestSystemCache.Initialize(sapi);
             if (QuestLogger.Instance == null) QuestLogger.Init(sapi);
             Config = TryLoadConfig<QuestConfig>(sapi, "vsquest-config.json") ?? new QuestConfig();
-            CoreConfig = TryLoadConfig<BrineVanConfig>(sapi, "brinevan-config.json") ?? new BrineVanConfig();
 
             RegisterBuiltInActions();
             RegisterBuiltInObjectives();
@@ -577,6 +582,10 @@ namespace VsQuest
 
         public float GetPlaytimeHours(string playerUid) => playerUid == null ? 0 : CurrentPlaytimeMs(playerUid) / 3600000f;
 
+        private ArcanumLib.Common.PlaytimeCooldownManager cooldownManager;
+        /// <summary>Per-player cooldowns, combat timer and playtime gates (runes use it).</summary>
+        public ArcanumLib.Common.PlaytimeCooldownManager CooldownManager => cooldownManager ??= new ArcanumLib.Common.PlaytimeCooldownManager(GetPlaytimeHours);
+
         public Dictionary<string, float> GetAllPlaytimeHours()
             => playtime.playtimeMs.Keys.Union(sessionStartMs.Keys).ToDictionary(uid => uid, GetPlaytimeHours);
 
@@ -635,6 +644,7 @@ namespace VsQuest
             foreach (var m in modules.Values.ToList()) m.Stop();
             modules.Clear();
             dbSyncService?.Dispose();
+            dbClient?.Dispose();
         }
     }
 }

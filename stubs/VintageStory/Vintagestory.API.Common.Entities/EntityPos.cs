@@ -31,6 +31,7 @@ namespace Vintagestory.API.Common.Entities
         public EntityPos SetPos(Vec3d p) => SetPos(p.X, p.Y, p.Z);
         public EntityPos SetPos(BlockPos p) => SetPos(p.X, p.Y, p.Z);
         /// <summary>Sets the position from a Y that carries the dimension (Y + dimension * 32768).</summary>
+        public double HorDistanceTo(Vec3d pos) { double dx = X - pos.X, dz = Z - pos.Z; return Math.Sqrt(dx * dx + dz * dz); }
         public void SetPosWithDimension(Vec3d pos) { X = pos.X; Dimension = (int)(pos.Y / 32768); Y = pos.Y - Dimension * 32768; Z = pos.Z; }
         public EntityPos Copy() { var p = (EntityPos)MemberwiseClone(); p.Motion = Motion.Clone(); return p; }
         public EntityPos SetFrom(EntityPos o) { X = o.X; Y = o.Y; Z = o.Z; Yaw = o.Yaw; Pitch = o.Pitch; Roll = o.Roll; Dimension = o.Dimension; return this; }
@@ -38,7 +39,7 @@ namespace Vintagestory.API.Common.Entities
         public double DistanceTo(EntityPos p) => XYZ.DistanceTo(p.XYZ);
         public double SquareDistanceTo(Vec3d v) => XYZ.SquareDistanceTo(v);
         public double SquareDistanceTo(double x, double y, double z) => XYZ.SquareDistanceTo(x, y, z);
-        public double SquareDistanceTo(EntityPos pos) => XYZ.SquareDistanceTo(pos.X, pos.Y, pos.Z);
+        public float SquareDistanceTo(EntityPos pos) => (float)XYZ.SquareDistanceTo(pos.X, pos.Y, pos.Z);
         public bool InRangeOf(Vec3d v, float horRangeSq, float vertRange) => XYZ.HorizontalSquareDistanceTo(v) <= horRangeSq && Math.Abs(Y - v.Y) <= vertRange;
         public Vec3f GetViewVector() { float cp = (float)Math.Cos(Pitch); return new Vec3f(-cp * (float)Math.Sin(Yaw), (float)Math.Sin(Pitch), -cp * (float)Math.Cos(Yaw)); }
     }

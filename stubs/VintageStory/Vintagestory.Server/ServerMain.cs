@@ -35,6 +35,8 @@ namespace Vintagestory.Server
         public ServerCoreAPI ServerApi;
         public Vintagestory.Common.LocalConnection Connection;
         public readonly List<ServerPlayer> Players = new List<ServerPlayer>();
+        /// <summary>The data of every player who has joined, online or not.</summary>
+        public readonly Dictionary<string, ServerPlayerData> KnownPlayerData = new Dictionary<string, ServerPlayerData>();
         public readonly Dictionary<string, IPlayerRole> Roles = new Dictionary<string, IPlayerRole>();
         SaveGame saveGame;
         /// <summary>The world's save game; setting it opens the world's database on it.</summary>
@@ -83,6 +85,9 @@ namespace Vintagestory.Server
         public ServerPlayer JoinPlayer(string uid, string name, string roleCode)
         {
             var plr = new ServerPlayer { Server = this, PlayerUID = uid, PlayerName = name, Role = Roles[roleCode] };
+            plr.ServerDataNative = KnownPlayerData.TryGetValue(uid, out var known) ? known : new ServerPlayerData { PlayerUID = uid };
+            plr.ServerDataNative.LastKnownPlayername = name; plr.ServerDataNative.RoleCode = roleCode;
+            KnownPlayerData[uid] = plr.ServerDataNative;
             plr.ServerDataNative = new ServerPlayerData { PlayerUID = uid, LastKnownPlayername = name, RoleCode = roleCode };
             plr.WorldDataNative = new ServerWorldPlayerData { PlayerUID = uid };
             plr.WorldDataNative.PlayerUID = uid;
