@@ -146,31 +146,191 @@ namespace Games.Tests
             h.Player.InventoryManagerNative.Hotbar[slot].Itemstack = new Vintagestory.API.Common.ItemStack(c, quantity);
         });
 
+        // Pays every stage of the small station site at 512000 108 512003 with the material it asks for.
+        static void PayEveryStage(Host h, ConstructionSiteWorld sites)
+        {
+            for (var stage = Assert.Single(sites.Snapshot()).NextStage(); stage != null; stage = Assert.Single(sites.Snapshot()).NextStage())
+            {
+                string held = stage.MainMaterial switch
+                {
+                    ConstructionMaterial.Rod => stage.Ingredients[0].Metals == ConstructionMetals.Copper ? "game:rod-copper" : "game:rod-iron",
+                    ConstructionMaterial.Axle => "game:woodenaxle-ud", ConstructionMaterial.Planks => "game:planks-oak-ud 64",
+                    ConstructionMaterial.WheelPart => "gondolacablecar:metalwheel", _ => "game:rock-granite 64"
+                };
+                h.Execute("hold " + held);
+                string step = h.Execute("use 512000 108 512003");
+                Assert.True(Assert.Single(sites.Snapshot()).NextStage()?.Code != stage.Code, stage.Code + " was not paid: " + step);
+            }
+        }
+
+        static ConstructionSiteWorld SmallStationSite(Host h)
+        {
+            PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
+            Give(h, 1, "game:mortar", 64);
+            return GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
+        }
+
         [Fact]
         public void SmallStationSiteIsPaidStageByStageAndCompleted()
         {
             var h = Hosts.Start();
-            PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
-            var sites = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
-            Give(h, 1, "game:mortar", 64);
+            var sites = SmallStationSite(h);
             h.Execute("hold game:rock-granite 64");
             var first = Assert.Single(sites.Snapshot()).NextStage();
             h.Execute("use 512000 108 512003");
             Assert.NotEqual(first.Code, Assert.Single(sites.Snapshot()).NextStage().Code);
             Assert.Equal(64 - first.Ingredients[1].Quantity, h.Player.InventoryManagerNative.Hotbar[1].StackSize);
-            string output = "";
-            for (var stage = Assert.Single(sites.Snapshot()).NextStage(); stage != null; stage = Assert.Single(sites.Snapshot()).NextStage())
-            {
-                string held = stage.MainMaterial switch { ConstructionMaterial.Rod => stage.Ingredients[0].Metals == ConstructionMetals.Copper ? "game:rod-copper" : "game:rod-iron", ConstructionMaterial.Axle => "game:woodenaxle-ud", ConstructionMaterial.Planks => "game:planks-oak-ud 64", ConstructionMaterial.WheelPart => "gondolacablecar:metalwheel", _ => "game:rock-granite 64" };
-                h.Execute("hold " + held);
-                string step = h.Execute("use 512000 108 512003");
-                output += step;
-                Assert.True(Assert.Single(sites.Snapshot()).NextStage()?.Code != stage.Code, stage.Code + " " + stage.MainMaterial + " was not paid: " + step);
-            }
-            output = h.Execute("use 512000 108 512003");
+            PayEveryStage(h, sites);
+            h.Execute("use 512000 108 512003");
             Assert.Equal(ConstructionCompletionPhase.Complete, Assert.Single(sites.Snapshot()).Phase);
             Assert.IsType<BlockEntitySmallStructure>(h.Server.BlockAccessor.GetBlockEntity(new BlockPos(512000, 108, 512003)));
             Assert.NotNull(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.FindStructure(Assert.Single(sites.Snapshot()).SiteId));
+        }
+
+        [Fact]
+        public void BrokenSmallStationIsRefunded()
+        {
+            var h = Hosts.Start();
+            var sites = SmallStationSite(h);
+            PayEveryStage(h, sites);
+            h.Execute("use 512000 108 512003");
+            string id = Assert.Single(sites.Snapshot()).SiteId;
+            h.Execute("break 512000 108 512003");
+            h.Tick(5);
+            Assert.Null(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.FindStructure(id));
+            Assert.Equal(0, h.Server.GetBlock(new BlockPos(512000, 108, 512003)).Id);
+            // The returned materials wait as a saved batch (their delivery needs loaded chunks the stand-in does not model).
+            var refund = Assert.Single(sites.Snapshot()).Refund;
+            Assert.Contains(refund.Batch.Entities, e => e.ClassName == "EntityItem");
+        }
+
+        [Fact]
+        public void RoutesAreSavedUnderTheirKeyAndReloaded()
+        {
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            var h = Host.Start(data);
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            PlaceKit(h, "kit-tower", 0, 0, 20);
+            h.Stop();
+            Assert.NotNull(h.Server.SaveGameNative.GetData("gondolacablecar:routes"));
+            int start = 0;
+            var again = Host.Start(data);
+            Assert.Contains("Loaded 1 cable route(s).", again.OutputSince(start));
+            Assert.Equal(2, Assert.Single(Routes(again).Routes).Nodes.Count);
+        }
+
+        [Fact]
+        public void ServerPreviewsACableBetweenStationAndTower()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            PlaceKit(h, "kit-tower", 0, 0, 20);
+            var route = Assert.Single(Routes(h).Routes);
+            CablePreviewResultMessage preview = null;
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.CablePreviewReceivedClient += m => preview = m);
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendCablePreview(new CablePreviewRequestMessage
+                { FirstRouteId = route.RouteId, FirstNodeId = route.Nodes[0].NodeId, SecondRouteId = route.RouteId, SecondNodeId = route.Nodes[1].NodeId, ExpectedRevision = route.Revision, RequestId = 7 }));
+            h.Pump();
+            h.Tick(1);
+            Assert.Equal(7, preview.RequestId);
+            Assert.True(preview.Status == (int)CablePreviewStatus.Valid, preview.Reason);
+            Assert.True(preview.Sag > 0);
+        }
+
+        [Fact]
+        public void SpoolLinksTwoStationsWithACable()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            PlaceKit(h, "kit-station", 0, 0, 24);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            Assert.Contains("First cable connector selected.", h.Execute("use 512000 100 512000"));
+            // In survival the cable is paid with spools from the player's own inventories.
+            Assert.Contains("cable spool(s); you have", h.Execute("use 512000 100 512024"));
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("use 512000 100 512024");
+            var route = Assert.Single(Routes(h).Routes);
+            Assert.Single(route.Edges);
+            Assert.Equal(GondolaRouteValidity.Valid, route.Validity);
+        }
+
+        static RouteRecord LinkedStations(Host h)
+        {
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            PlaceKit(h, "kit-station", 0, 0, 24);
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            h.Execute("use 512000 100 512000");
+            h.Execute("use 512000 100 512024");
+            return Assert.Single(Routes(h).Routes);
+        }
+
+        [Fact]
+        public void CabinKitPlacesACabinAtAStation()
+        {
+            var h = Hosts.Start();
+            var route = LinkedStations(h);
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            var output = h.Execute("use 512000 100 512000");
+            Assert.True(route.Cabin.Exists);
+            Assert.IsType<EntityGondolaCabin>(h.Server.GetEntityById(route.Cabin.EntityId));
+        }
+
+        [Fact]
+        public void GearControlReachesTheCabinAndTheSimulationHoldsItWithoutDrive()
+        {
+            var h = Hosts.Start();
+            var route = LinkedStations(h);
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            double start = route.Cabin.DistanceAlongRoute;
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendControl(new RouteControlMessage
+                { RouteId = route.RouteId, Command = (int)RouteControlCommand.GearReverse }));
+            h.Pump();
+            Assert.Equal(GondolaGearDirection.Reverse, route.Cabin.Direction);
+            // No mechanical power reaches the station ports, so the target speed stays zero.
+            h.Tick(40);
+            Assert.Equal(0, route.Cabin.Speed);
+            Assert.Equal(start, route.Cabin.DistanceAlongRoute);
+        }
+
+        [Fact]
+        public void StationLeverShiftsTheCabinsGear()
+        {
+            var h = Hosts.Start();
+            var route = LinkedStations(h);
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            BlockPos lever = null;
+            for (int x = -8; x <= 8 && lever == null; x++) for (int y = -2; y <= 10 && lever == null; y++) for (int z = -8; z <= 8 && lever == null; z++)
+                if (h.Server.GetBlock(new BlockPos(512000 + x, 100 + y, 512000 + z)).Code?.Path.StartsWith("stationcontrollever-") == true) lever = new BlockPos(512000 + x, 100 + y, 512000 + z);
+            Assert.NotNull(lever);
+            h.Execute("hold game:mortar");
+            h.Execute($"use {lever.X} {lever.Y} {lever.Z}");
+            Assert.NotEqual(GondolaGearDirection.Neutral, route.Cabin.Direction);
+        }
+
+        [Fact]
+        public void LiftingToolTakesTheCabinOffItsRoute()
+        {
+            var h = Hosts.Start();
+            var route = LinkedStations(h);
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            var cabin = h.Server.GetEntityById(route.Cabin.EntityId);
+            h.Execute("hold gondolacablecar:liftingtool");
+            // A right click on the cabin with the tool in hand (the held item's interaction with the entity selected).
+            h.OnServer(() =>
+            {
+                var slot = h.Player.InventoryManager.ActiveHotbarSlot;
+                var handling = Vintagestory.API.Common.EnumHandHandling.NotHandled;
+                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.Player.Entity, null, new Vintagestory.API.Common.EntitySelection { Entity = cabin, Position = cabin.Pos.XYZ }, true, ref handling);
+            });
+            h.Pump();
+            h.Tick(5);
+            Assert.False(GondolaCableCarModSystem.For(h.Sapi).RouteManager.GetRoute(route.RouteId).Cabin.Exists);
         }
     }
 }
