@@ -20,6 +20,10 @@ namespace ArcanumLib.Gui.Icons
         /// <summary>Binds the cache to the client (the stand-in keeps no textures, so nothing to load).</summary>
         public static void Init(global::Vintagestory.API.Client.ICoreClientAPI capi) { }
 
+        /// <summary>As the other form; the tint flag changes nothing here, since no image is drawn.</summary>
+        public static bool TryDrawIcon(Context ctx, string assetPath, double cx, double cy, double size, RGBA color, IconFit fit, bool tint)
+            => TryDrawIcon(ctx, assetPath, cx, cy, size, color, fit);
+
         public static bool TryDrawIcon(Context ctx, string assetPath, double cx, double cy, double size, RGBA color, IconFit fit = IconFit.Contain)
         {
             if (ctx == null || string.IsNullOrWhiteSpace(assetPath)) return false;

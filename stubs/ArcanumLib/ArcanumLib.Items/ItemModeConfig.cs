@@ -1,4 +1,4 @@
-// Stand-in of the maker's library type ArcanumLib.Items.ItemModeConfig: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the maker's library type ArcanumLib.Items.ItemModeConfig: where an item stack keeps its modes and active mode, and how mode names are shown.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,11 @@ namespace ArcanumLib.Items
 {
     public class ItemModeConfig
     {
+        /// <summary>Attribute holding the mode ids (string array, or tree array with "id").</summary>
+        public string ModesAttributeKey = "arcanumlib:modes";
+        /// <summary>Attribute holding the index of the active mode.</summary>
+        public string ModeIndexAttributeKey = "arcanumlib:mode";
+        /// <summary>Display name of a mode name; null shows the name as it is.</summary>
+        public Func<string, string> NameResolver;
     }
 }

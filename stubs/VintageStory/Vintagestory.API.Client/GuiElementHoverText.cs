@@ -26,6 +26,8 @@ namespace Vintagestory.API.Client
         public bool RenderAsPremultipliedAlpha = true;
         public float ZPosition;
 
+        public GuiElementHoverText(ICoreClientAPI capi, string text, CairoFont font, int maxWidth, ElementBounds bounds, TextBackground background) : this(capi, text, font, maxWidth, bounds) { Background = background; }
+        public TextBackground Background;
         public GuiElementHoverText(ICoreClientAPI capi, string text, CairoFont font, int maxWidth, ElementBounds bounds) : base(capi, bounds)
         {
             Text = text; Font = font; MaxWidth = maxWidth;

@@ -21,6 +21,18 @@ namespace Vintagestory.API.Common
         public string Code;
         public int QuantityFrames;
         public AnimationKeyFrame[] KeyFrames = Array.Empty<AnimationKeyFrame>();
+        public int Version;
+        public uint CodeCrc32;
+        /// <summary>Previous and next key frame per frame, built when the animation is resolved; null until then.</summary>
+        public AnimationFrame[][] PrevNextKeyFrameByFrame;
+
+        /// <summary>A copy with copied key frames (their element maps copied too).</summary>
+        public Animation Clone()
+        {
+            var copy = (Animation)MemberwiseClone();
+            copy.KeyFrames = KeyFrames?.Select(kf => new AnimationKeyFrame { Frame = kf.Frame, Elements = new Dictionary<string, AnimationKeyFrameElement>(kf.Elements) }).ToArray();
+            return copy;
+        }
 
         /// <summary>Sets the offset (forFlag 0), rotation (1) or stretch (2) of the pose between two key frame elements at t (0..1).</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

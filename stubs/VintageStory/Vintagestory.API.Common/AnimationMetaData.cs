@@ -18,6 +18,17 @@ namespace Vintagestory.API.Common
     public class AnimationMetaData
     {
         public AnimationMetaData Init() => this;
+        /// <summary>CRC-32 of the lower-case code, the key animations are looked up by.</summary>
+        public static uint GetCrc32(string code)
+        {
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in System.Text.Encoding.UTF8.GetBytes((code ?? "").ToLowerInvariant()))
+            {
+                crc ^= b;
+                for (int i = 0; i < 8; i++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+            }
+            return ~crc;
+        }
         public AnimationMetaData Clone() => (AnimationMetaData)MemberwiseClone();
         public string Animation;
         public string Code;

@@ -19,6 +19,7 @@ namespace Vintagestory.API.Common
     public interface IAnimationManager
     {
         bool StartAnimation(string configCode) => false;
+        bool StartAnimation(AnimationMetaData animdata) => StartAnimation(animdata?.Code);
         void StopAnimation(string code) { }
         IAnimator Animator { get; }
         bool IsAnimationActive(params string[] anims);

@@ -19,5 +19,7 @@ namespace Vintagestory.API.Common
     {
         EnumCharacterDressType GetDressType(ItemSlot slot);
         bool IsArmorType(ItemSlot slot);
+        /// <summary>The armor values of the worn item; null for clothing.</summary>
+        ProtectionModifiers GetProtectionModifiers(ItemSlot slot) => null;
     }
 }
