@@ -31,6 +31,16 @@ namespace Vintagestory.API.Common
         {
             Animation copy = (Animation)MemberwiseClone();
             copy.KeyFrames = KeyFrames?.Select(k => new AnimationKeyFrame { Frame = k.Frame, Elements = k.Elements == null ? null : new Dictionary<string, AnimationKeyFrameElement>(k.Elements) }).ToArray();
+        public int Version;
+        public uint CodeCrc32;
+        /// <summary>Previous and next key frame per frame, built when the animation is resolved; null until then.</summary>
+        public AnimationFrame[][] PrevNextKeyFrameByFrame;
+
+        /// <summary>A copy with copied key frames (their element maps copied too).</summary>
+        public Animation Clone()
+        {
+            var copy = (Animation)MemberwiseClone();
+            copy.KeyFrames = KeyFrames?.Select(kf => new AnimationKeyFrame { Frame = kf.Frame, Elements = new Dictionary<string, AnimationKeyFrameElement>(kf.Elements) }).ToArray();
             return copy;
         }
 
