@@ -21,16 +21,6 @@ namespace Vintagestory.API.Common
         public string Code;
         public int QuantityFrames;
         public AnimationKeyFrame[] KeyFrames = Array.Empty<AnimationKeyFrame>();
-        public uint CodeCrc32;
-        public int Version;
-        /// <summary>Frame lookup built from the key frames; null until built.</summary>
-        public AnimationKeyFrame[][] PrevNextKeyFrameByFrame;
-
-        /// <summary>A copy with its own key frames and element maps (elements themselves shared).</summary>
-        public Animation Clone()
-        {
-            Animation copy = (Animation)MemberwiseClone();
-            copy.KeyFrames = KeyFrames?.Select(k => new AnimationKeyFrame { Frame = k.Frame, Elements = k.Elements == null ? null : new Dictionary<string, AnimationKeyFrameElement>(k.Elements) }).ToArray();
         public int Version;
         public uint CodeCrc32;
         /// <summary>Previous and next key frame per frame, built when the animation is resolved; null until then.</summary>

@@ -39,15 +39,5 @@ namespace Vintagestory.API.Common
         public EnumAnimationBlendMode BlendMode;
 
         /// <summary>CRC-32 of the lower-case animation code.</summary>
-        public static uint GetCrc32(string animcode)
-        {
-            uint crc = 0xFFFFFFFF;
-            foreach (byte b in System.Text.Encoding.UTF8.GetBytes((animcode ?? "").ToLowerInvariant()))
-            {
-                crc ^= b;
-                for (int i = 0; i < 8; i++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
-            }
-            return ~crc;
-        }
     }
 }
