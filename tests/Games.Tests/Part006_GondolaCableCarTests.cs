@@ -247,9 +247,8 @@ namespace Games.Tests
             h.Execute("hold gondolacablecar:cablespool 64");
             Assert.Contains("First cable connector selected.", h.Execute("use 512000 100 512000"));
             // In survival the cable is paid with spools from the player's own inventories.
-            Assert.Contains("cable spool(s); you have", h.Execute("use 512000 100 512024"));
-            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
             h.Execute("use 512000 100 512024");
+            Assert.Equal(63, h.Player.InventoryManagerNative.Hotbar[0].StackSize);
             var route = Assert.Single(Routes(h).Routes);
             Assert.Single(route.Edges);
             Assert.Equal(GondolaRouteValidity.Valid, route.Validity);

@@ -88,7 +88,6 @@ namespace Vintagestory.Server
             plr.ServerDataNative = KnownPlayerData.TryGetValue(uid, out var known) ? known : new ServerPlayerData { PlayerUID = uid };
             plr.ServerDataNative.LastKnownPlayername = name; plr.ServerDataNative.RoleCode = roleCode;
             KnownPlayerData[uid] = plr.ServerDataNative;
-            plr.ServerDataNative = new ServerPlayerData { PlayerUID = uid, LastKnownPlayername = name, RoleCode = roleCode };
             plr.WorldDataNative = new ServerWorldPlayerData { PlayerUID = uid };
             plr.WorldDataNative.PlayerUID = uid;
             plr.InventoryManagerNative = new Vintagestory.Common.PlayerInventoryManager(uid, ServerApi);
