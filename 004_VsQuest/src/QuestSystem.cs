@@ -59,6 +59,7 @@ namespace VsQuest
             api.RegisterItemClass("ItemTallPickaxe", typeof(ItemTallPickaxe));
             api.RegisterItemClass("ItemOssuaryPickaxe", typeof(ItemOssuaryPickaxe));
             api.RegisterItemClass("ItemPocketRift", typeof(ItemPocketRift));
+            api.RegisterItemClass("ItemGearPouch", typeof(ItemGearPouch));
             api.RegisterBlockClass("BlockTemporalRiftProjector", typeof(BlockTemporalRiftProjector));
             api.RegisterBlockEntityClass("BlockEntityTemporalRiftProjector", typeof(BlockEntityTemporalRiftProjector));
             api.RegisterBlockBehaviorClass("FacePlayer", typeof(BlockBehaviorFacePlayer));

@@ -336,5 +336,20 @@ namespace Games.Tests
             JoinSecond(h);
             Assert.Contains("pocketrift: 1 stacks moved", h.Execute("/avq datatransfer Player1 Alt confirm"));
         }
+
+        [Fact]
+        public void GearPouchGivesOnePieceAndEmptiesWithShift()
+        {
+            var h = Hosts.Start();
+            h.Execute("hold brinevan:gearpouch");
+            h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetInt(ItemGearPouch.CountKey, 3));
+            h.Execute("use 20 100 20");
+            Assert.Equal(1, Tokens(h));
+            Assert.Equal(2, ItemGearPouch.GetCount(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack));
+            h.Execute("keys shift");
+            h.Execute("use 20 100 20");
+            Assert.Equal(3, Tokens(h));
+            Assert.Equal(0, ItemGearPouch.GetCount(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack));
+        }
     }
 }

@@ -110,6 +110,16 @@ namespace Vintagestory.API.Common
         public virtual bool OnHeldInteractCancel(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, EnumItemUseCancelReason cancelReason) => true;
         /// <summary>Called each tick while the item is held and not in use.</summary>
         public virtual void OnHeldIdle(ItemSlot slot, EntityAgent byEntity) { }
+        /// <summary>Moves what fits of the source stack onto the sink stack.</summary>
+        public virtual void TryMergeStacks(ItemStackMergeOperation op)
+        {
+            var sink = op.SinkSlot.Itemstack; var source = op.SourceSlot.Itemstack;
+            int moved = Math.Min(GetMergableQuantity(sink, source, op.CurrentPriority), Math.Min(op.RequestedQuantity, source.StackSize));
+            if (moved <= 0) return;
+            sink.StackSize += moved; source.StackSize -= moved;
+            if (source.StackSize <= 0) op.SourceSlot.Itemstack = null;
+            op.MovedQuantity = moved;
+        }
         public virtual string GetHeldTpUseAnimation(ItemSlot activeHotbarSlot, Entity forEntity) => null;
         public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot) => Array.Empty<WorldInteraction>();
         public Dictionary<EnumBlockMaterial, float> MiningSpeed;

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.ContainedTextureSource: the texture source of an item shown inside a container.
+// Stand-in of the game's type Vintagestory.API.Client.ContainedTextureSource: the texture source of an item shown inside a container (the callers name it without Vintagestory.GameContent).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,7 +13,7 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 
-namespace Vintagestory.GameContent
+namespace Vintagestory.API.Client
 {
     public class ContainedTextureSource : ITexPositionSource
     {
