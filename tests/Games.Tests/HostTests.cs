@@ -24,10 +24,15 @@ namespace Games.Tests
         {
             var host = Hosts.Start();
             Assert.DoesNotContain(host.Output, l => l.Contains("[host error]") || l.Contains("Error]") || l.Contains("Fatal]") || l.Contains("registered twice"));
-            foreach (var part in new[] { "oneroof", "talvovex", "lorrotra", "emojime", "universaldisplaylib", "vsradiomod", "vsroofing", "vsquest" })
+            foreach (var part in new[] { "zenvonix", "talvovex", "lorrotra", "vsquest", "emojime", "gondolacablecar", "oneroof", "universaldisplaylib", "vsradiomod", "vsroofing" })
             {
                 Assert.Contains(host.Sapi.ModLoaderNative.ModList, m => m.Info.ModID == part);
                 Assert.Contains(host.Capi.ModLoaderNative.ModList, m => m.Info.ModID == part);
+            }
+            foreach (var system in new[] { "GondolaCableCarModSystem", "GondolaRadioCompatibility" })
+            {
+                Assert.Contains(host.Sapi.ModLoaderNative.SystemList, s => s.GetType().Name == system);
+                Assert.Contains(host.Capi.ModLoaderNative.SystemList, s => s.GetType().Name == system);
             }
         }
     }
