@@ -634,7 +634,7 @@ namespace VsQuest
             // the last value.
             for (int i = 0; i < entry.ParamKeys.Length && i < entry.ParamValues.Length; i++)
                 dict[entry.ParamKeys[i]] = entry.ParamValues[i];
-            return RuneTooltipHelper.FormatAbilityParams(dict, plainKeys: true);
+            return RuneTooltipHelper.FormatAbilityParams(dict);
         }
 
     }

@@ -99,15 +99,13 @@ namespace VsQuest
             var defaultAbyssName = StatusEffectHelper.ResolveDebuffKey(null, "abyssshard", "Abyss Shard");
             StatusEffectHelper.Register(
                 sapi: sapi,
-                playerUID: ctx.Player?.PlayerUID,
-                effectId: "abyssshard",
-                name: defaultAbyssName,
-                iconGlyph: "✦",
+                playerUid: ctx.Player?.PlayerUID,
+                abilityCode: "abyssshard",
+                displayName: defaultAbyssName,
+                iconSymbol: "✦",
                 colorHex: "#8B5CF6",
                 durationSec: durationSec,
-                stacks: newStacks,
-                permanentOnSave: true,
-                icon: null);
+                stackCount: newStacks);
         }
     }
 }

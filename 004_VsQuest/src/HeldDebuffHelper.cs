@@ -174,9 +174,7 @@ namespace VsQuest
                         d.IconSymbol,
                         d.ColorHex,
                         lingerSec,
-                        priority: 0,
-                        showInHud: true,
-                        tooltip: tooltip
+                        description: tooltip
                     );
                 }
             }

@@ -235,14 +235,14 @@ namespace GameHost
             }
         }
 
-        static IEnumerable<(AssetLocation, OrderedDictionary<string, string>)> Variants(AssetLocation code, JArray groups)
+        static IEnumerable<(AssetLocation, System.Collections.Generic.OrderedDictionary<string, string>)> Variants(AssetLocation code, JArray groups)
         {
             IEnumerable<List<(string group, string state)>> combos = new[] { new List<(string, string)>() };
             foreach (var g in groups ?? new JArray())
                 combos = combos.SelectMany(c => ((JArray)g["states"]).Select(s => new List<(string, string)>(c) { ((string)g["code"], (string)s) })).ToList();
             foreach (var c in combos)
             {
-                var v = new OrderedDictionary<string, string>();
+                var v = new System.Collections.Generic.OrderedDictionary<string, string>();
                 foreach (var (group, state) in c) v[group] = state;
                 yield return (new AssetLocation(code.Domain, string.Join("-", new[] { code.Path }.Concat(c.Select(x => x.state)))), v);
             }

@@ -1,4 +1,4 @@
-// Stand-in of the maker's library type ArcanumLib.Items.ItemChargeConfig: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the maker's library type ArcanumLib.Items.ItemChargeConfig: where an item keeps its charge attributes and how charges are shown and gated.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,26 @@ namespace ArcanumLib.Items
 {
     public class ItemChargeConfig
     {
+        /// <summary>Prefix of the charge value attributes ("prefix" + short key).</summary>
+        public string AttributePrefix = "arcanumlib:attr:";
+        public List<string> LegacyAttributePrefixes = new List<string>();
+        /// <summary>Prefix of the charge metadata attributes (max, per unit, materials).</summary>
+        public string MetaPrefix = "arcanumlib:";
+        public List<string> LegacyMetaPrefixes = new List<string>();
+        public float DefaultChargeMax = 100f;
+        public float DefaultChargePerUnit = 8f;
+        /// <summary>Charge at or above which the item works at full strength.</summary>
+        public float FullChargeThreshold = 24f;
+        public float MinActiveMultiplier = 0.4f;
+        public float MaxActiveMultiplier = 1f;
+        /// <summary>Charge below which the item counts as empty.</summary>
+        public float DepletedThreshold = 0.05f;
+        public Func<string, string> DisplayNameResolver;
+        public Func<string, string> UnitResolver;
+        public Func<string, ItemStack, string> MaterialDisplayNameResolver;
+
+        public bool IsTimeChargeAttribute(string shortKey) => shortKey != null && shortKey.EndsWith("chargehours", StringComparison.OrdinalIgnoreCase);
+        public bool IsUseChargeAttribute(string shortKey) => shortKey != null && (shortKey.EndsWith("charges", StringComparison.OrdinalIgnoreCase) || (shortKey.EndsWith("charge", StringComparison.OrdinalIgnoreCase)));
+        public bool IsChargeAttribute(string shortKey) => IsTimeChargeAttribute(shortKey) || IsUseChargeAttribute(shortKey);
     }
 }

@@ -17,6 +17,6 @@ namespace Vintagestory.API.Client
 {
     public interface IAmbientManager
     {
-        System.Collections.Generic.OrderedDictionary<string, AmbientModifier> CurrentModifiers { get; }
+        Vintagestory.API.Datastructures.OrderedDictionary<string, AmbientModifier> CurrentModifiers { get; }
     }
 }

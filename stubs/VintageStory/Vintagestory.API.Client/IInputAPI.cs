@@ -16,7 +16,7 @@ namespace Vintagestory.API.Client
 {
     public interface IInputAPI
     {
-        OrderedDictionary<string, HotKey> HotKeys { get; }
+        System.Collections.Generic.OrderedDictionary<string, HotKey> HotKeys { get; }
         void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
         void RegisterHotKeyFirst(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false)
             => RegisterHotKey(hotkeyCode, name, key, type, altPressed, ctrlPressed, shiftPressed);

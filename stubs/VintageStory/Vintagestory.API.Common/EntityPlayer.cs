@@ -18,6 +18,14 @@ namespace Vintagestory.API.Common
 {
     public class EntityPlayer : EntityAgent
     {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void OnGameTick(float dt) { base.OnGameTick(dt); }
+        public override byte[] LightHsv
+        {
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            get => base.LightHsv;
+            set => base.LightHsv = value;
+        }
         public BlockSelection BlockSelection;
         public EntitySelection EntitySelection;
         public Vec3d CameraPosOffset = new Vec3d();

@@ -26,7 +26,7 @@ namespace Vintagestory.API.Common
         public string CodeEndWithoutParts(int partsToRemove) { var p = Code.Path.Split('-'); return string.Join("-", p.Take(Math.Max(0, p.Length - partsToRemove))); }
         public AssetLocation CodeWithVariant(string type, string value)
         {
-            var v = new OrderedDictionary<string, string>(); foreach (var kv in Variant) v[kv.Key] = kv.Value; v[type] = value;
+            var v = new System.Collections.Generic.OrderedDictionary<string, string>(); foreach (var kv in Variant) v[kv.Key] = kv.Value; v[type] = value;
             return new AssetLocation(Code.Domain, FirstCodePart() + "-" + string.Join("-", v.Values));
         }
         public AssetLocation CodeWithParts(params string[] parts) { var p = Code.Path.Split('-'); return new AssetLocation(Code.Domain, string.Join("-", p.Take(p.Length - parts.Length).Concat(parts))); }

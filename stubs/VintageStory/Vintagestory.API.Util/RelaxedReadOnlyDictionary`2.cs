@@ -17,11 +17,11 @@ namespace Vintagestory.API.Util
 {
     public class RelaxedReadOnlyDictionary<TKey, TValue> : IDictionary<TKey, TValue>, IReadOnlyDictionary<TKey, TValue>
     {
-        readonly OrderedDictionary<TKey, TValue> inner;
-        public RelaxedReadOnlyDictionary() { inner = new OrderedDictionary<TKey, TValue>(); }
-        public RelaxedReadOnlyDictionary(IEnumerable<KeyValuePair<TKey, TValue>> items) { inner = new OrderedDictionary<TKey, TValue>(items); }
-        RelaxedReadOnlyDictionary(OrderedDictionary<TKey, TValue> wrapped, bool wrap) { inner = wrapped; }
-        public static implicit operator RelaxedReadOnlyDictionary<TKey, TValue>(OrderedDictionary<TKey, TValue> d) => d == null ? null : new RelaxedReadOnlyDictionary<TKey, TValue>(d, true);
+        readonly System.Collections.Generic.OrderedDictionary<TKey, TValue> inner;
+        public RelaxedReadOnlyDictionary() { inner = new System.Collections.Generic.OrderedDictionary<TKey, TValue>(); }
+        public RelaxedReadOnlyDictionary(IEnumerable<KeyValuePair<TKey, TValue>> items) { inner = new System.Collections.Generic.OrderedDictionary<TKey, TValue>(items); }
+        RelaxedReadOnlyDictionary(System.Collections.Generic.OrderedDictionary<TKey, TValue> wrapped, bool wrap) { inner = wrapped; }
+        public static implicit operator RelaxedReadOnlyDictionary<TKey, TValue>(System.Collections.Generic.OrderedDictionary<TKey, TValue> d) => d == null ? null : new RelaxedReadOnlyDictionary<TKey, TValue>(d, true);
 
         public TValue this[TKey key]
         {

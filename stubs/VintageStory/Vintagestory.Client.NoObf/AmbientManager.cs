@@ -18,6 +18,6 @@ namespace Vintagestory.Client.NoObf
 {
     public class AmbientManager : IAmbientManager
     {
-        public System.Collections.Generic.OrderedDictionary<string, AmbientModifier> CurrentModifiers { get; } = new System.Collections.Generic.OrderedDictionary<string, AmbientModifier>();
+        public Vintagestory.API.Datastructures.OrderedDictionary<string, AmbientModifier> CurrentModifiers { get; } = new Vintagestory.API.Datastructures.OrderedDictionary<string, AmbientModifier>();
     }
 }

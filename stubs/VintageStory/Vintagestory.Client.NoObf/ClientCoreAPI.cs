@@ -46,7 +46,7 @@ namespace Vintagestory.Client.NoObf
         public List<GuiDialog> LoadedGuis { get; } = new List<GuiDialog>();
         public void RegisterDialog(params GuiDialog[] dialogs) => LoadedGuis.AddRange(dialogs);
         // IInputAPI
-        public OrderedDictionary<string, HotKey> HotKeys { get; } = new OrderedDictionary<string, HotKey>();
+        public System.Collections.Generic.OrderedDictionary<string, HotKey> HotKeys { get; } = new System.Collections.Generic.OrderedDictionary<string, HotKey>();
         public bool[] KeyboardKeyState { get; } = new bool[512];
         public void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false)
         {

@@ -50,6 +50,8 @@ namespace Vintagestory.Common
             map[name] = type;
         }
         string ConfigPath(string filename) => Path.Combine(GetOrCreateDataPath("ModConfig"), filename);
+        /// <summary>Creates the folder of a config file given with sub folders ("mod/settings.json").</summary>
+        static string CreateConfigDir(string path) { Directory.CreateDirectory(Path.GetDirectoryName(path)); return path; }
         public T LoadModConfig<T>(string jsonfilename)
         {
             var path = ConfigPath(jsonfilename);
@@ -60,7 +62,7 @@ namespace Vintagestory.Common
             var path = ConfigPath(filename);
             return File.Exists(path) ? new JsonObject(Newtonsoft.Json.Linq.JToken.Parse(File.ReadAllText(path))) : null;
         }
-        public void StoreModConfig<T>(T jsonSerializeableData, string filename) => File.WriteAllText(ConfigPath(filename), Newtonsoft.Json.JsonConvert.SerializeObject(jsonSerializeableData, Newtonsoft.Json.Formatting.Indented));
+        public void StoreModConfig<T>(T jsonSerializeableData, string filename) => File.WriteAllText(CreateConfigDir(ConfigPath(filename)), Newtonsoft.Json.JsonConvert.SerializeObject(jsonSerializeableData, Newtonsoft.Json.Formatting.Indented));
         public void StoreModConfig(JsonObject jsonSerializeableData, string filename) => File.WriteAllText(ConfigPath(filename), jsonSerializeableData.Token.ToString());
         public string GetOrCreateDataPath(string foldername)
         {

@@ -339,7 +339,7 @@ namespace VsQuest.Gui.Runes
                 double ay = cy + Math.Sin(angle) * orbitRadius;
                 var aspectDef = aspectDefs[i];
                 var aspectColor = RuneCurrencyRenderer.GetRuneColor(aspectDef, aspectDef.Attunement);
-                RuneCurrencyRenderer.DrawIcon(ctx, ax, ay, aspectSize, aspectColor, drawParticles: true);
+                RuneCurrencyRenderer.DrawIcon(ctx, ax, ay, aspectSize, aspectColor);
                 DrawAspectLetter(ctx, ax, ay, aspectSize, aspectDef);
             }
         }
@@ -458,7 +458,7 @@ namespace VsQuest.Gui.Runes
             ctx.SetSourceRGBA(runeColor.R, runeColor.G, runeColor.B, 0.15);
             ctx.Arc(centerX, iconCy, iconMaxSize * 1.3, 0, Math.PI * 2);
             ctx.Fill();
-            RuneCurrencyRenderer.DrawIcon(ctx, centerX, iconCy, iconMaxSize, runeColor, drawParticles: true);
+            RuneCurrencyRenderer.DrawIcon(ctx, centerX, iconCy, iconMaxSize, runeColor);
 
             DrawAspectLetter(ctx, centerX, iconCy, iconMaxSize, rewardDef);
 

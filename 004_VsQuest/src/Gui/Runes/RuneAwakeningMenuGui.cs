@@ -452,7 +452,7 @@ public class RuneAwakeningMenuGui : GuiDialog
             double detailsH = h - GuiElement.scaled(BtnH) - pad * 3;
             // The details panel returns its full content height, which UpdateRightScrollbar uses
             // as the scroll range.
-            rightPanelTotalH = runeDetailsPanel.Draw(ctx, coreDefs[selectedIndex], detailsX, detailsY, detailsW, detailsH, rightScrollY, showIcon: true, interactiveColumn: true);
+            rightPanelTotalH = runeDetailsPanel.Draw(ctx, coreDefs[selectedIndex], detailsX, detailsY, detailsW, detailsH, rightScrollY);
             UpdateRightScrollbar(h);
         }
     }
