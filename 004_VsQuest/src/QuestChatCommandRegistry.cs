@@ -56,7 +56,11 @@ namespace VsQuest
                     .BeginSubCommand("completeactive").WithArgs(parsers.OptionalWord("playerName")).HandleWith(HandleCompleteActive).EndSubCommand()
                     .BeginSubCommand("forgive").WithArgs(parsers.Word("what"), parsers.OptionalWord("playerName")).HandleWith(HandleForgive).EndSubCommand()
                 .EndSubCommand()
-                .BeginSubCommand("actionitems").HandleWith(new QuestActionItemsCommandHandler(sapi.ModLoader.GetModSystem<ItemSystem>()).Handle).EndSubCommand();
+                .BeginSubCommand("actionitems").HandleWith(new QuestActionItemsCommandHandler(sapi.ModLoader.GetModSystem<ItemSystem>()).Handle).EndSubCommand()
+                .BeginSubCommand("rune")
+                    .WithDescription("Rune admin")
+                    .BeginSubCommand("list").HandleWith(new RuneCommandHandler(sapi).HandleList).EndSubCommand()
+                .EndSubCommand();
             new QuestPlaytimeChatCommandSubRegistry(questSystem).Register(Root, sapi);
 
         }

@@ -71,5 +71,14 @@ namespace Games.Tests
             });
             Assert.Equal((3, 2, true, 0), (full, drained, rechargeStarted, floor));
         }
+
+        [Fact]
+        public void RuneListShowsTheLoadedRunesCoresFirst()
+        {
+            var h = Hosts.Start();
+            string output = h.Execute("/avq rune list");
+            Assert.Contains("Runes (2: 1 core, 1 shard):", output);
+            Assert.True(output.IndexOf("[C] ashen-core (fire, rare)") < output.IndexOf("[S] ember-shard (fire, common) → ashen-core"));
+        }
     }
 }
