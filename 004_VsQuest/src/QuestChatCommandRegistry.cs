@@ -62,6 +62,8 @@ namespace VsQuest
                     .BeginSubCommand("list").HandleWith(new RuneCommandHandler(sapi).HandleList).EndSubCommand()
                 .EndSubCommand();
             new QuestPlaytimeChatCommandSubRegistry(questSystem).Register(Root, sapi);
+            var encounterSystem = sapi.ModLoader.GetModSystem<EncounterRunnerSystem>();
+            if (encounterSystem != null) new EncounterChatCommandSubRegistry(encounterSystem).Register(Root, sapi);
 
         }
 

@@ -80,5 +80,16 @@ namespace Games.Tests
             Assert.Contains("Runes (2: 1 core, 1 shard):", output);
             Assert.True(output.IndexOf("[C] ashen-core (fire, rare)") < output.IndexOf("[S] ember-shard (fire, common) → ashen-core"));
         }
-    }
+    
+        [Fact]
+        public void AnEncounterStartsWithItsHudAndStops()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Encounter 'wolftrial' started with difficulty 'normal'.", h.Execute("/avq encounter start wolftrial normal"));
+            var system = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>();
+            Assert.True(system.GetRunner("wolftrial").IsActive);
+            Assert.Contains("Encounter 'wolftrial' stopped.", h.Execute("/avq encounter stop wolftrial"));
+            Assert.False(system.GetRunner("wolftrial")?.IsActive ?? false);
+        }
+}
 }

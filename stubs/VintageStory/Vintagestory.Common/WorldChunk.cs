@@ -32,7 +32,7 @@ namespace Vintagestory.Common
         public WorldChunk(GameWorld world, int cx, int cy, int cz) : this(world) { this.world = world; this.cx = cx; this.cy = cy; this.cz = cz; }
         bool Inside(BlockPos p) => p.X >> 5 == cx && p.Y >> 5 == cy && p.Z >> 5 == cz && p.dimension == 0;
         public IChunkBlocks Data { get; private set; }
-        public Dictionary<BlockPos, BlockEntity> BlockEntities => world.BlockEntities.Where(kv => Inside(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);
+        public Dictionary<BlockPos, BlockEntity> BlockEntities => world == null ? new Dictionary<BlockPos, BlockEntity>() : world.BlockEntities.Where(kv => Inside(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);
         /// <summary>Reads the chunk's block ids into Data.</summary>
         public void Unpack()
         {
