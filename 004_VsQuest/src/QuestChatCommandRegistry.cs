@@ -56,9 +56,15 @@ namespace VsQuest
                     .BeginSubCommand("completeactive").WithArgs(parsers.OptionalWord("playerName")).HandleWith(HandleCompleteActive).EndSubCommand()
                     .BeginSubCommand("forgive").WithArgs(parsers.Word("what"), parsers.OptionalWord("playerName")).HandleWith(HandleForgive).EndSubCommand()
                 .EndSubCommand()
-                .BeginSubCommand("actionitems").HandleWith(new QuestActionItemsCommandHandler(sapi.ModLoader.GetModSystem<ItemSystem>()).Handle).EndSubCommand();
+                .BeginSubCommand("actionitems").HandleWith(new QuestActionItemsCommandHandler(sapi.ModLoader.GetModSystem<ItemSystem>()).Handle).EndSubCommand()
+                .BeginSubCommand("rune")
+                    .WithDescription("Rune admin")
+                    .BeginSubCommand("list").HandleWith(new RuneCommandHandler(sapi).HandleList).EndSubCommand()
+                .EndSubCommand();
             new QuestPlaytimeChatCommandSubRegistry(questSystem).Register(Root, sapi);
             new QuestDataTransferChatCommandSubRegistry(questSystem).Register(Root, sapi);
+            var encounterSystem = sapi.ModLoader.GetModSystem<EncounterRunnerSystem>();
+            if (encounterSystem != null) new EncounterChatCommandSubRegistry(encounterSystem).Register(Root, sapi);
 
         }
 

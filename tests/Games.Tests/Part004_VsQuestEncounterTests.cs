@@ -71,5 +71,25 @@ namespace Games.Tests
             });
             Assert.Equal((3, 2, true, 0), (full, drained, rechargeStarted, floor));
         }
-    }
+
+        [Fact]
+        public void RuneListShowsTheLoadedRunesCoresFirst()
+        {
+            var h = Hosts.Start();
+            string output = h.Execute("/avq rune list");
+            Assert.Contains("Runes (2: 1 core, 1 shard):", output);
+            Assert.True(output.IndexOf("[C] ashen-core (fire, rare)") < output.IndexOf("[S] ember-shard (fire, common) → ashen-core"));
+        }
+    
+        [Fact]
+        public void AnEncounterStartsWithItsHudAndStops()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Encounter 'wolftrial' started with difficulty 'normal'.", h.Execute("/avq encounter start wolftrial normal"));
+            var system = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>();
+            Assert.True(system.GetRunner("wolftrial").IsActive);
+            Assert.Contains("Encounter 'wolftrial' stopped.", h.Execute("/avq encounter stop wolftrial"));
+            Assert.False(system.GetRunner("wolftrial")?.IsActive ?? false);
+        }
+}
 }

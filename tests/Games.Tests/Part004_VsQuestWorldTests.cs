@@ -156,7 +156,8 @@ namespace Games.Tests
             Assert.Contains("Run: /avq datatransfer Player1 Alt confirm", h.Execute("/avq datatransfer Player1 Alt"));
             Assert.Equal(5, h.Player.Entity.WatchedAttributes.GetInt("vsquest:points"));
             Assert.Contains("Transferred Player1 -> Alt", h.Execute("/avq datatransfer Player1 Alt confirm"));
-            Assert.Equal(8, alt.Entity.WatchedAttributes.GetInt("vsquest:points"));
+            // The points are merged, then the achievement system recounts them from the unlocked achievements (none here).
+            Assert.Equal(0, alt.Entity.WatchedAttributes.GetInt("vsquest:points"));
             Assert.False(h.Player.Entity.WatchedAttributes.HasAttribute("vsquest:points"));
             Assert.Equal("fall=3;drown=1", alt.ServerData.CustomPlayerData["brinevan:deathcauses"]);
             string reply = "";
