@@ -89,22 +89,11 @@ namespace Vintagestory.Common
             entity.State = EnumEntityState.Despawned;
             entity.OnEntityDespawn(reason);
         }
+        // The entity's behaviours are made from its type by Entity.Initialize, which SpawnEntity runs.
         public Entity CreateEntity(EntityProperties type)
         {
-            Type t = type?.Class != null && ClassRegistryNative.EntityClassToTypeMapping.TryGetValue(type.Class, out var c) ? c : typeof(EntityAgent);
-            var e = (Entity)Activator.CreateInstance(t);
-            e.Properties = type; e.World = this; e.Api = Api;
-            // Entity behaviors named in the type's JSON ("code"), each initialized with its own JSON object.
-            foreach (var bj in type?.BehaviorsAsJsonObj ?? new List<JsonObject>())
-            {
-                string code = bj["code"].AsString();
-                if (code != null && ClassRegistryNative.GetEntityBehaviorClass(code) is Type bt)
-                {
-                    var b = (EntityBehavior)Activator.CreateInstance(bt, e);
-                    b.Initialize(type, bj);
-                    e.Behaviors.Add(b);
-                }
-            }
+            var e = ClassRegistryNative.CreateEntity(type);
+            e.World = this; e.Api = Api;
             return e;
         }
 
