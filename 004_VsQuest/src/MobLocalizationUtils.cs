@@ -18,16 +18,18 @@ namespace VsQuest
 
         /// <summary>
         /// The translated name of the creature code: "{domain}:item-creature-{path}", then the same
-        /// key under "game"; null when neither is translated.
+        /// key under "game"; null when neither is translated. Without a language code the current one is used.
         /// </summary>
-        public static string GetMobDisplayName(string code)
+        public static string GetMobDisplayName(string code) => GetMobDisplayName(code, null);
+
+        public static string GetMobDisplayName(string code, string languageCode)
         {
             if (string.IsNullOrWhiteSpace(code)) return null;
             var loc = new AssetLocation(code);
             foreach (var key in new[] { loc.Domain + ":item-creature-" + loc.Path, "game:item-creature-" + loc.Path })
             {
-                string value = LocalizationUtils.GetSafeMatching(key, null);
-                if (!string.IsNullOrWhiteSpace(value)) return value;
+                string value = languageCode == null ? LocalizationUtils.GetSafeMatching(key, null) : LocalizationUtils.GetL(languageCode, key);
+                if (!string.IsNullOrWhiteSpace(value) && value != key) return value;
             }
             return null;
         }

@@ -42,6 +42,8 @@ namespace VsQuest
         public QuestConfig Config { get; private set; } = new QuestConfig();
         public BrineVanConfig CoreConfig { get; private set; } = new BrineVanConfig();
         public QuestChatCommandRegistry ChatCommands { get; private set; }
+        public QuestPacketHandler QuestPacketHandler => questPacketHandler ??= new QuestPacketHandler(this);
+        private QuestPacketHandler questPacketHandler;
 
         /// <summary>Client side: the last quest state the server sent.</summary>
         public ClientQuestState ClientState { get; } = new ClientQuestState();

@@ -1,4 +1,4 @@
-// Stand-in of the maker's type ArcanumLib.Text.Pretty: turns codes like "game:drifter-normal" into readable words.
+// Stand-in of the maker's type ArcanumLib.Text.Pretty: turns codes like "game:drifter-normal" into readable words. Extension methods on string, as the callers use them.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -8,7 +8,7 @@ namespace ArcanumLib.Text
     public static class Pretty
     {
         /// <summary>"kill_entity" → "Kill Entity"; null or blank → null.</summary>
-        public static string Readable(string raw)
+        public static string Readable(this string raw)
         {
             if (string.IsNullOrWhiteSpace(raw)) return null;
             var words = raw.Trim().Replace('_', ' ').Replace('-', ' ').Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -16,7 +16,7 @@ namespace ArcanumLib.Text
         }
 
         /// <summary>The part after the last ':' or '/' ("game:creature/wolf" → "wolf").</summary>
-        public static string LastSegment(string code)
+        public static string LastSegment(this string code)
         {
             if (string.IsNullOrWhiteSpace(code)) return code;
             int i = code.LastIndexOfAny(new[] { ':', '/' });
@@ -24,7 +24,7 @@ namespace ArcanumLib.Text
         }
 
         /// <summary>A target code without its domain, made readable ("game:wolf-male" → "Wolf Male"); wildcards are dropped.</summary>
-        public static string TargetCode(string code)
+        public static string TargetCode(this string code)
         {
             if (string.IsNullOrWhiteSpace(code)) return null;
             string path = code.Contains(':') ? code.Substring(code.IndexOf(':') + 1) : code;

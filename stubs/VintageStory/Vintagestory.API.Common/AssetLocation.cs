@@ -31,6 +31,7 @@ namespace Vintagestory.API.Common
         public AssetLocation(string domain, string path) { Domain = string.IsNullOrEmpty(domain) ? DefaultDomain : domain.ToLowerInvariant(); Path = path; }
         public static AssetLocation Create(string domainAndPath, string defaultDomain = DefaultDomain)
             => domainAndPath != null && domainAndPath.Contains(':') ? new AssetLocation(domainAndPath) : new AssetLocation(defaultDomain, domainAndPath);
+        public static AssetLocation CreateOrNull(string domainAndPath) => string.IsNullOrWhiteSpace(domainAndPath) ? null : new AssetLocation(domainAndPath);
         public string FirstCodePart() => Path?.Split('-')[0];
         public string FirstPathPart() => Path?.Split('/')[0];
         public string CodePartsAfterSecond() { var p = Path.Split('-'); return p.Length > 2 ? string.Join("-", p.Skip(2)) : ""; }

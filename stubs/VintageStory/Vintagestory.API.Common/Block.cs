@@ -38,6 +38,7 @@ namespace Vintagestory.API.Common
         public int RequiredMiningTier;
         public float Resistance = 1;
         public int LightAbsorption;
+        public int LiquidLevel;
         public Block() { LightHsv = new byte[3]; }
         public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
         public BlockEntityBehaviorType[] BlockEntityBehaviors = Array.Empty<BlockEntityBehaviorType>();

@@ -15,7 +15,7 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Common
 {
-    public class EntityTagRegistry
+    public class EntityTagRegistry : ITagRegistry<TagSetFast>
     {
         private readonly Dictionary<string, int> indexByTag = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 

@@ -23,6 +23,7 @@ namespace Vintagestory.API.Common
         int DayOfYear { get; }
         int Year { get; }
         int Month { get; }
+        EnumMonth MonthName => (EnumMonth)Month;
         int DaysPerYear { get; }
         int DaysPerMonth { get; }
         float HoursPerDay { get; }

@@ -1,6 +1,5 @@
 using ProtoBuf;
 using System.Collections.Generic;
-using VsQuest.Systems.Bounty;
 
 namespace VsQuest.Systems.ProceduralBounty
 {

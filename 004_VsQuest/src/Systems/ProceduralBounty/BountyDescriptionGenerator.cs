@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Vintagestory.API.Config;
-using VsQuest.Quests.Defs;
 
 namespace VsQuest.Systems.ProceduralBounty
 {

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using Vintagestory.API.Config;
 using Vintagestory.API.Common;
-using VsQuest.Systems.Bounty;
 using VsQuest.Systems.EncounterEngine;
 
 namespace VsQuest.Systems.ProceduralBounty

@@ -161,7 +161,7 @@ namespace VsQuest.Systems.ProceduralBounty
             }
 
             // If the encounter system is not loaded, no encounter target is trackable.
-            var runner = sapi.ModLoader.GetModSystem<Systems.EncounterEngine.EncounterRunnerSystem>();
+            var runner = sapi.ModLoader.GetModSystem<EncounterRunnerSystem>();
             var def = runner?.GetDefinition(raw);
             if (def == null) return false;
 
