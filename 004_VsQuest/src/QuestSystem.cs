@@ -102,6 +102,8 @@ namespace VsQuest
             ChatCommands = new QuestChatCommandRegistry(sapi, this);
             ChatCommands.Register();
             StartDbSync(sapi);
+            // Modules registered before the server side started (in StartPre) are started now.
+            foreach (var m in modules.Values.ToList()) m.Start(sapi);
 
             sapi.Event.SaveGameLoaded += LoadPlaytime;
             sapi.Event.GameWorldSave += SaveAll;
