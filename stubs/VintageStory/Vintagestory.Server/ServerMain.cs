@@ -154,6 +154,8 @@ namespace Vintagestory.Server
         {
             if (!LoadedEntities.ContainsKey(entity.EntityId)) return;
             if (reason?.Reason == EnumDespawnReason.Death) EventManager.TriggerEntityDeath(entity, reason.DamageSourceForDeath);
+            // A player's death is also told as the player's own event.
+            if (reason?.Reason == EnumDespawnReason.Death && entity is EntityPlayer ep && ep.Player is IServerPlayer sp) EventManager.TriggerPlayerDeath(sp, reason.DamageSourceForDeath);
             base.DespawnEntity(entity, reason);
             EventManager.TriggerEntityDespawn(entity, reason);
             long id = entity.EntityId;
