@@ -10,6 +10,10 @@ namespace VsQuest
         /// <summary>Announce each achievement unlock to all players.</summary>
         public bool BroadcastAchievementUnlock { get; set; } = true;
         public BossCombatCoreConfig BossCombat { get; set; } = new BossCombatCoreConfig();
+        /// <summary>Extra log lines of the arena and the world events.</summary>
+        public bool Debug { get; set; }
+        public ChaosArenaCoreConfig ChaosArena { get; set; } = new ChaosArenaCoreConfig();
+        public WorldEventCoreConfig WorldEvents { get; set; } = new WorldEventCoreConfig();
     }
 
     /// <summary>Boss combat settings of the core config.</summary>

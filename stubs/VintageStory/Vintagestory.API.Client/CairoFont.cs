@@ -43,6 +43,14 @@ namespace Vintagestory.API.Client
         public CairoFont WithWeight(Cairo.FontWeight weight) { FontWeight = weight; return this; }
         public CairoFont WithColor(double[] color) { Color = (double[])color.Clone(); return this; }
         public CairoFont Clone() { var f = (CairoFont)MemberwiseClone(); f.Color = (double[])Color.Clone(); return f; }
+        /// <summary>Sizes the font so the text fits the bounds' width (only smaller unless onlyShrink is false).</summary>
+        public void AutoFontSize(string text, ElementBounds bounds, bool onlyShrink = true)
+        {
+            double width = GetTextExtents(text).Width;
+            if (width <= 0 || bounds == null) return;
+            double fitting = UnscaledFontsize * GuiElement.scaled(bounds.fixedWidth) / width;
+            UnscaledFontsize = onlyShrink ? Math.Min(UnscaledFontsize, fitting) : fitting;
+        }
         /// <summary>Sets this font and colour on a Cairo context.</summary>
         public void SetupContext(Cairo.Context ctx)
         {

@@ -57,7 +57,7 @@ namespace Vintagestory.API.Client
         public GuiComposer AddStaticCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onRender)
             => AddElement(new GuiElementCustomDraw(Api, bounds, onRender), null);
         public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
-            => AddElement(new GuiElementStaticText(Api, text, font.Orientation, bounds, font), key);
+            => GuiComposerHelpers.AddStaticText(this, text, font, bounds, key);
         public bool Enabled = true;
         public string MouseOverCursor;
         public void Render(float deltaTime) { }

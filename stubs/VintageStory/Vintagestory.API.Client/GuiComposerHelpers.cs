@@ -27,6 +27,10 @@ namespace Vintagestory.API.Client
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static GuiComposer AddStatbar(this GuiComposer composer, ElementBounds bounds, double[] color, string key = null)
             => composer.AddStaticElement(new GuiElementStatbar(composer.Api, bounds, color), key);
+        /// <summary>The game's static text element; GuiComposer.AddStaticText hands on to it.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static GuiComposer AddStaticText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null)
+            => composer.AddStaticElement(new GuiElementStaticText(composer.Api, text, font.Orientation, bounds, font), key);
         public static GuiElementStatbar GetStatbar(this GuiComposer composer, string key) => composer.GetElement(key) as GuiElementStatbar;
         public static GuiComposer AddHoverText(this GuiComposer composer, string text, CairoFont font, int width, ElementBounds bounds, string key = null)
             => composer.AddInteractiveElement(new GuiElementHoverText(composer.Api, text, font, width, bounds), key);

@@ -100,6 +100,8 @@ namespace Vintagestory.API.Common.Entities
             foreach (var b in Behaviors.ToArray()) b.OnEntityDeath(damageSourceForDeath);
             World?.DespawnEntity(this, new EntityDespawnData { Reason = reason, DamageSourceForDeath = damageSourceForDeath });
         }
+        /// <summary>Brings a dead entity back to life.</summary>
+        public virtual void Revive() { Alive = true; }
         public virtual void OnEntitySpawn() { foreach (var b in Behaviors.ToArray()) b.OnEntitySpawn(); }
         public virtual void OnEntityDespawn(EntityDespawnData despawn) { foreach (var b in Behaviors.ToArray()) b.OnEntityDespawn(despawn); }
         public virtual void TeleportTo(Vec3d position) { Pos.SetPos(position); ServerPos.SetPos(position); }

@@ -14,5 +14,5 @@ using Vintagestory.API.Util;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumChatType { CommandSuccess, CommandError, OthersMessage, OwnMessage, Notification, AllGroups, GroupInvite, JoinLeave }
+    public enum EnumChatType { CommandSuccess, CommandError, OthersMessage, OwnMessage, Notification, AllGroups, GroupInvite, JoinLeave, Broadcast }
 }

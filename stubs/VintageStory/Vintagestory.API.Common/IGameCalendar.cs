@@ -24,6 +24,8 @@ namespace Vintagestory.API.Common
         int Year { get; }
         int Month { get; }
         EnumMonth MonthName => (EnumMonth)Month;
+        /// <summary>The moon goes through its eight phases once a month.</summary>
+        EnumMoonPhase MoonPhase => (EnumMoonPhase)((int)(TotalDays % DaysPerMonth / DaysPerMonth * 8) % 8);
         int DaysPerYear { get; }
         int DaysPerMonth { get; }
         float HoursPerDay { get; }

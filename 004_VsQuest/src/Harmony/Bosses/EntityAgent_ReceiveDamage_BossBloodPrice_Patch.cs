@@ -2,6 +2,7 @@ using System;
 using ArcanumLib.Common;
 using HarmonyLib;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 
 namespace VsQuest.Harmony.Bosses
 {
