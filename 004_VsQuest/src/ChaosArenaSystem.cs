@@ -62,6 +62,12 @@ namespace VsQuest
         /// </summary>
         public override bool ShouldLoad(EnumAppSide forSide) => true;
 
+        public override void Start(ICoreAPI api)
+        {
+            api.RegisterBlockClass("BlockChaosArenaAnchor", typeof(BlockChaosArenaAnchor));
+            api.RegisterBlockEntityClass("BlockEntityChaosArenaAnchor", typeof(BlockEntityChaosArenaAnchor));
+        }
+
         public override void StartServerSide(ICoreServerAPI api)
         {
             sapi = api;

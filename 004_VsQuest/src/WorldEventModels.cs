@@ -7,6 +7,7 @@ namespace VsQuest
     // DEFINITIONS
     // ============================================================================
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class WorldEventDefinition
     {
         public string eventId;
@@ -43,6 +44,7 @@ namespace VsQuest
     }
 
     /// <summary>Declarative scheduling.</summary>
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class EventSchedule
     {
         /// <summary>random | interval | lunarPhase | season</summary>
@@ -67,6 +69,7 @@ namespace VsQuest
     }
 
     /// <summary>Quest hooks tied to WorldEventState lifecycle (not ICoreServerAPI.Event).</summary>
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class EventQuestHooks
     {
         public string onStartQuest;
@@ -81,6 +84,7 @@ namespace VsQuest
         public bool broadcastOnEnd;
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class EventPhase
     {
         public string id;
@@ -95,6 +99,7 @@ namespace VsQuest
         public string announceStyle = "warning";
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class EventPhaseTransition
     {
         public string from;
@@ -103,6 +108,7 @@ namespace VsQuest
         public bool skipOnQuestComplete;
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class EventModifier
     {
         public string type;          // DayNightCycle, Weather, WorldTemperature
@@ -115,6 +121,7 @@ namespace VsQuest
         public string stringValue;    // for Weather weather names
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class EventZone
     {
         public string anchorType;   // playerGraveyard, waypoint, fixedRegion
@@ -126,6 +133,7 @@ namespace VsQuest
         public bool strictBounds;     // only affect players inside zone when true
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PlayerTrigger
     {
         public string type;           // ritualItem, blockInteract, adminCommand
@@ -139,6 +147,7 @@ namespace VsQuest
         public bool announceTrigger = true;
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class EventCascadeLink
     {
         public string targetEventId;
@@ -158,6 +167,7 @@ namespace VsQuest
         public EmergencyQuestConfig emergencyQuest;
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class EmergencyQuestConfig
     {
         public string questId;
@@ -174,6 +184,7 @@ namespace VsQuest
         public bool exclusive;                // only one player can hold it
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class WorldConsequence
     {
         public string type;           // BlockChange, SpawnEntities, Economy, Weather, SpawnItems
@@ -187,6 +198,7 @@ namespace VsQuest
     }
 
     /// <summary>Conditions gating an event (season, flags, quests, etc.)</summary>
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class EventCondition
     {
         public string type; // season, day, flag, quest, hour

@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using System.Linq;
+using GameHost;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.Server;
+using VsQuest;
+using Xunit;
+
+namespace Games.Tests
+{
+    /// <summary>
+    /// 004_VsQuest world events, chaos arena, night spawns and the boss patches (assets: world
+    /// events emberfall and ashfall, the chaos arena anchor block and its "pit" arena config).
+    /// </summary>
+    public class Part004_EncounterTests
+    {
+        /// <summary>A host whose core config (ModConfig/brinevan-config.json) is the given JSON.</summary>
+        static Host StartWithCoreConfig(string json)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "ModConfig"));
+            File.WriteAllText(Path.Combine(dir, "ModConfig", "brinevan-config.json"), json);
+            return Host.Start(dir);
+        }
+
+        // ------------------------------------------------------------------ world events
+
+        [Fact]
+        public void TriggeredEventRunsEndsWithItsConsequenceAndQueuesItsCascade()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("No active event.", h.Execute("/worldevent status"));
+            Assert.Contains("Triggered event: emberfall", h.Execute("/worldevent trigger emberfall"));
+            Assert.Contains("Active Event:</strong></font> emberfall", h.Execute("/worldevent status"));
+            Assert.Contains("[onStart] Quest: brinevan:wolfhunt (event: emberfall)", h.Execute("/worldevent quests"));
+
+            Assert.Contains("Force-stopped event: emberfall", h.Execute("/worldevent stop"));
+            Assert.Contains("set_flag: emberfall_scorched", h.Execute("/worldevent consequences"));
+            Assert.Contains("ashfall — in 2.0h", h.Execute("/worldevent threats"));
+            Assert.Contains("emberfall_scorched = true", h.Execute("/worldevent flags"));
+            Assert.Contains("[OCCURRED]</font> emberfall", h.Execute("/worldevent timeline"));
+            Assert.Contains("Cannot trigger 'emberfall' right now", h.Execute("/worldevent trigger emberfall"));
+        }
+
+        [Fact]
+        public void ForceScheduleAndResetAnswerFromTheDefinitions()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("ashfall — every 7 days", h.Execute("/worldevent schedule"));
+            Assert.Contains("Unknown event: nope. Available: ashfall, emberfall", h.Execute("/worldevent force nope"));
+            Assert.Contains("Event 'ashfall' is not triggerable by players.", h.Execute("/worldevent trigger ashfall"));
+            Assert.Contains("Force-started event: ashfall", h.Execute("/worldevent force ashfall"));
+            Assert.Contains("Force-started event: emberfall", h.Execute("/worldevent force emberfall"));
+            Assert.Contains("[OCCURRED]</font> ashfall", h.Execute("/worldevent timeline"));
+            Assert.Contains("World event state has been reset.", h.Execute("/worldevent reset"));
+            Assert.Contains("No world events have occurred yet.", h.Execute("/worldevent timeline"));
+            Assert.Contains("No active event to stop.", h.Execute("/worldevent stop"));
+        }
+
+        [Fact]
+        public void WorldEventStateIsSavedAndLoadedWithTheWorld()
+        {
+            var h = Hosts.Start();
+            h.Execute("/worldevent force emberfall");
+            h.OnServer(() => ((ServerEventManager)h.Sapi.EventNative).TriggerGameWorldSave());
+            var saved = h.OnServer(() => h.Sapi.WorldManager.SaveGame.GetData("brinevan:worldevents:state"));
+            Assert.NotNull(saved);
+            var state = Vintagestory.API.Util.SerializerUtil.Deserialize<WorldEventState>(saved);
+            Assert.Equal("emberfall", state.ActiveEvent.eventId);
+            Assert.Equal("ashfall", state.ActiveEvent.cascades[0].targetEventId);
+        }
+
+        // ------------------------------------------------------------------ chaos arena
+
+        const string ArenaOn = "{ \"ChaosArena\": { \"Enabled\": true, \"CountdownSeconds\": 1, \"MutatorsEnabled\": false } }";
+
+        [Fact]
+        public void ArenaMatchIsWonByTheLastPlayerStandingAndRanked()
+        {
+            var h = StartWithCoreConfig(ArenaOn);
+            var pos = new BlockPos(5, 1, 5);
+            h.Place("brinevan:chaosarenaanchor", pos);
+            var rival = h.OnServer(() => h.Server.JoinPlayer("rivaluid", "Rival", "admin"));
+
+            string joined = h.Execute("use 5 1 5");
+            Assert.Contains("You joined the arena. Mode: Rounds", joined);
+            h.OnServer(() => h.Server.BlockAccessor.GetBlock(pos).OnBlockInteractStart(h.Server, rival, new BlockSelection { Position = pos }));
+            int start = h.Output.Count;
+            h.Tick(60);
+            Assert.Contains("MATCH STARTED!", h.OutputSince(start));
+            Assert.Contains("[dialog opened] ChaosArenaHud", h.OutputSince(start));
+
+            h.OnServer(() => rival.Entity.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
+            h.Pump();
+            string stats = h.Execute("/chaosarena stats");
+            Assert.Contains("Matches: 1 | Wins: 1 | Losses: 0", stats);
+            Assert.Contains("Kills: 1 | Deaths: 0", stats);
+            string board = h.Execute("/chaosarena leaderboard");
+            Assert.True(board.IndexOf("Player1") < board.IndexOf("Rival"));
+            Assert.Contains("Leaderboard reset.", h.Execute("/chaosarena resetleaderboard"));
+            Assert.Contains("Leaderboard is empty.", h.Execute("/chaosarena leaderboard"));
+        }
+
+        [Fact]
+        public void ArenaModeIsSetOnTheNearestArenaAndLeavingEndsMembership()
+        {
+            var h = StartWithCoreConfig(ArenaOn);
+            Assert.Contains("No arena found nearby.", h.Execute("/chaosarena setmode KingOfTheHill"));
+            h.Place("brinevan:chaosarenaanchor", new BlockPos(5, 1, 5));
+            Assert.Contains("Unknown mode. Available:", h.Execute("/chaosarena setmode chess"));
+            Assert.Contains("Arena mode set to: KingOfTheHill", h.Execute("/chaosarena setmode kingofthehill"));
+            var system = h.Sapi.ModLoader.GetModSystem<ChaosArenaSystem>();
+            Assert.Equal(ChaosArenaMatchMode.KingOfTheHill, system.GetArenaAt(new BlockPos(5, 1, 5)).Mode);
+            Assert.Contains("You joined the arena.", h.Execute("use 5 1 5"));
+            Assert.Contains("You are already in an arena.", h.Execute("use 5 1 5"));
+            Assert.Contains("You left the arena.", h.Execute("/chaosarena leave"));
+            Assert.Contains("No arena stats yet.", h.Execute("/chaosarena stats"));
+        }
+
+        [Fact]
+        public void ArenaIsOffUnlessTheCoreConfigTurnsItOn()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("No such command: chaosarena", h.Execute("/chaosarena stats"));
+        }
+    }
+}
