@@ -74,6 +74,29 @@ namespace Games.Tests
             Assert.Equal("ashfall", state.ActiveEvent.cascades[0].targetEventId);
         }
 
+        // ------------------------------------------------------------------ night spawns
+
+        static int Wolves(Host h) => h.OnServer(() => h.Sapi.World.GetEntitiesAround(h.Player.Entity.Pos.XYZ, 40, 40, e => e.Alive && e.Code?.ToString() == "brinevan:wolf").Length);
+
+        [Fact]
+        public void NightSpawnsSurgeUpToTheDoubledCapOnlyAtNight()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Tick(60);
+            Assert.Equal(0, Wolves(h));   // the host starts at 8 in the morning
+
+            ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 13;
+            int start = h.Output.Count;
+            h.Tick(200);
+            Assert.Contains("The wolves are restless tonight.", h.OutputSince(start));
+            Assert.Equal(4, Wolves(h));
+
+            ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 12;
+            h.Tick(40);
+            Assert.Contains("The wolves settle down.", h.OutputSince(start));
+        }
+
         // ------------------------------------------------------------------ chaos arena
 
         const string ArenaOn = "{ \"ChaosArena\": { \"Enabled\": true, \"CountdownSeconds\": 1, \"MutatorsEnabled\": false } }";
