@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using GameHost;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
@@ -95,6 +96,87 @@ namespace Games.Tests
             ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 12;
             h.Tick(40);
             Assert.Contains("The wolves settle down.", h.OutputSince(start));
+        }
+
+        // ------------------------------------------------------------------ boss patches
+
+        static EntityAgent Wolf(Host h) => (EntityAgent)h.Spawn("brinevan:wolf", new Vec3d(512003, 1, 512003));
+
+        [Fact]
+        public void BossBarShowsTheTranslatedCreatureName()
+        {
+            var h = Hosts.Start();
+            var wolf = Wolf(h);
+            Assert.Equal("Alpha Wolf", h.OnServer(() => new Vintagestory.GameContent.EntityBehaviorBoss(wolf).BossName));
+            Assert.Equal("Alpha Wolf", h.OnServer(() => new Vintagestory.GameContent.EntityBehaviorErelBoss(wolf).BossName));
+            var getter = typeof(Vintagestory.GameContent.EntityBehaviorErelBoss).GetProperty("BossName").GetGetMethod();
+            Assert.Contains(HarmonyLib.Harmony.GetPatchInfo(getter).Postfixes, p => p.PatchMethod.DeclaringType.Name == "ErelBossBarNamePatch");
+        }
+
+        [Fact]
+        public void BossHealthBarMakesRoomForItsNameOnlyInBossBars()
+        {
+            var h = Hosts.Start();
+            var (text, bar, other) = h.OnClient(() =>
+            {
+                var boss = h.Capi.Gui.CreateCompo("bosshealthbar-1", ElementBounds.Fixed(0, 0, 400, 60));
+                var textBounds = ElementBounds.Fixed(0, 0, 200, 20);
+                boss.AddStaticText("Alpha Wolf", CairoFont.WhiteSmallText(), textBounds);
+                var barBounds = ElementBounds.Fixed(0, 18, 200, 14);
+                boss.AddStatbar(barBounds, new double[] { 1, 0, 0 });
+                var plainBounds = ElementBounds.Fixed(0, 18, 200, 14);
+                h.Capi.Gui.CreateCompo("inventory", plainBounds).AddStatbar(plainBounds, new double[] { 1, 0, 0 });
+                return (textBounds, barBounds, plainBounds);
+            });
+            Assert.Equal((850.0, 24.0), (text.fixedWidth, text.fixedHeight));
+            Assert.Equal(26, bar.fixedY);
+            Assert.Equal(18, other.fixedY);
+        }
+
+        [Fact]
+        public void MeleeAttackRangeComesFromThePositiveTaskSetting()
+        {
+            var h = Hosts.Start();
+            var wolf = Wolf(h);
+            float Range(string json) => h.OnServer(() => HarmonyLib.Traverse.Create(new Vintagestory.GameContent.AiTaskMeleeAttack(wolf,
+                new Vintagestory.API.Datastructures.JsonObject(Newtonsoft.Json.Linq.JToken.Parse(json)), null)).Field<float>("attackRange").Value);
+            Assert.Equal(5.5f, Range("{ \"attackRange\": 5.5 }"));
+            Assert.Equal(3f, Range("{ \"attackRange\": -1 }"));
+            Assert.Equal(3f, Range("{ }"));
+        }
+
+        [Fact]
+        public void BossSeesThroughTheBlocksItIgnores()
+        {
+            var h = Hosts.Start();
+            var wolf = Wolf(h);
+            var pos = new BlockPos(512003, 2, 512004);
+            h.Place("brinevan:duatstone", pos);
+            Vintagestory.API.MathTools.Cuboidf[] Boxes() => h.OnServer(() =>
+                new Vintagestory.GameContent.AiTaskMeleeAttack(wolf, new Vintagestory.API.Datastructures.JsonObject(Newtonsoft.Json.Linq.JToken.Parse("{}")), null).GetBlockIntersectionBoxes(pos));
+            Assert.NotEmpty(Boxes());
+            h.OnServer(() =>
+            {
+                var ignore = new EntityBehaviorBossIgnoreBlocks(wolf);
+                ignore.Initialize(wolf.Properties, new Vintagestory.API.Datastructures.JsonObject(Newtonsoft.Json.Linq.JToken.Parse("{ \"ignoredBlockCodes\": [ \"brinevan:duatstone\" ] }")));
+                wolf.AddBehavior(ignore);
+            });
+            Assert.Empty(Boxes());
+        }
+
+        [Fact]
+        public void BloodPriceCountsTheDamageTheBossDealsToPlayers()
+        {
+            var h = Hosts.Start();
+            var wolf = Wolf(h);
+            var price = h.OnServer(() => { var b = new EntityBehaviorBossBloodPrice(wolf); wolf.AddBehavior(b); return b; });
+            void Hit(Entity source, float damage, EnumDamageType type = EnumDamageType.BluntAttack) => h.OnServer(() =>
+                h.Player.Entity.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Entity, SourceEntity = source, Type = type }, damage));
+            Hit(wolf, 4);
+            Hit(wolf, 2, EnumDamageType.Heal);
+            Hit(h.Player.Entity, 3);
+            Hit(wolf, 1.5f);
+            Assert.Equal(5.5f, price.Meter);
         }
 
         // ------------------------------------------------------------------ chaos arena
