@@ -10,6 +10,10 @@ namespace VsQuest
         /// <summary>Announce each achievement unlock to all players.</summary>
         public bool BroadcastAchievementUnlock { get; set; } = true;
         public BossCombatCoreConfig BossCombat { get; set; } = new BossCombatCoreConfig();
+        /// <summary>Entity code of the musician the quest wand places and resets.</summary>
+        public string QuestWandMusicianCode { get; set; } = "melnevio:musician";
+        /// <summary>Mod domain whose musician activity collection the wand writes.</summary>
+        public string QuestWandMusicianDomain { get; set; } = "melnevio";
     }
 
     /// <summary>Boss combat settings of the core config.</summary>

@@ -23,6 +23,8 @@ namespace VsQuest
             return factory(objective);
         }
 
+        public static IEnumerable<string> GetRegisteredTypes() => factories.Keys;
+
         public static void Clear() => factories.Clear();
     }
 }

@@ -501,6 +501,13 @@ namespace VsQuest
             if (changed) AfterProgress(player);
         }
 
+        /// <summary>A block interaction that the block itself reports (e.g. a relightable block lit): marks the spot and counts the interact objectives for that block's code.</summary>
+        public void NotifyBlockUsed(IServerPlayer player, BlockSelection sel, string blockCode)
+        {
+            if (sel?.Position != null) QuestInteractAtUtil.MarkInteraction(player, sel.Position.X, sel.Position.Y, sel.Position.Z);
+            OnBlockEvent(player, sel, (aq, code) => aq.OnBlockUsed(code, player), blockCode);
+        }
+
         private void AfterProgress(IServerPlayer player)
         {
             SavePlayerQuests(player.PlayerUID, GetPlayerQuests(player.PlayerUID));

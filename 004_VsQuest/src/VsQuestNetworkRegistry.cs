@@ -13,7 +13,7 @@ namespace VsQuest
         public const string QuestChannel = "brinevan";
         public const string RerollChannel = "brinevan-reroll";
         public const string CombatChannel = "brinevan:combat";
-        public const string AmbientMusicChannel = "brinevan:ambientmusic";
+        public const string AmbientMusicChannel = "brinevanmusic";
 
         private static T RegisterQuestTypes<T>(T channel) where T : Vintagestory.API.Common.INetworkChannel
         {
@@ -77,7 +77,8 @@ namespace VsQuest
 
         public static void RegisterAmbientMusicServer(ICoreServerAPI sapi)
         {
-            sapi.Network.RegisterChannel(AmbientMusicChannel);
+            sapi.Network.RegisterChannel(AmbientMusicChannel)
+                .RegisterMessageType(typeof(AmbientMusicControlMessage));
         }
     }
 }

@@ -17,5 +17,7 @@ namespace ArcanumLib.Actions
 {
     public class ActionDescriptor
     {
+        public string Id;
+        public string[] Args;
     }
 }

@@ -142,6 +142,14 @@ namespace ArcanumLib.Gui.Theme
             FillCircle(ctx, x - size * 0.3, y - size * 0.3, size * 0.35, new RGBA(1, 1, 1, 0.35));
         }
 
+        /// <summary>A rounded card filling the element's drawn bounds: fill, then border.</summary>
+        public static void DrawCardBounds(Context ctx, ElementBounds b, RGBA fill, RGBA border, double lineWidth)
+        {
+            double r = GuiElement.scaled(8.0);
+            FillRoundedRect(ctx, b.drawX, b.drawY, b.OuterWidth, b.OuterHeight, r, fill);
+            StrokeRoundedRect(ctx, b.drawX + lineWidth / 2, b.drawY + lineWidth / 2, b.OuterWidth - lineWidth, b.OuterHeight - lineWidth, r, border, lineWidth);
+        }
+
         public static void StrokeRoundedRect(Context ctx, double x, double y, double w, double h, double r, RGBA color, double lineWidth)
         {
             RoundedRectPath(ctx, x, y, w, h, r);

@@ -28,6 +28,7 @@ namespace ArcanumLib.Gui.Theme
             return new RGBA(((v >> 24) & 0xFF) / 255.0, ((v >> 16) & 0xFF) / 255.0, ((v >> 8) & 0xFF) / 255.0, (v & 0xFF) / 255.0);
         }
         public RGBA WithAlpha(double a) => new RGBA(R, G, B, a);
+        public static implicit operator RGBA(Cairo.Color c) => new RGBA(c.R, c.G, c.B, c.A);
         /// <summary>The colour t of the way from this one to other (t clamped to 0..1).</summary>
         public RGBA Lerp(RGBA other, double t)
         {

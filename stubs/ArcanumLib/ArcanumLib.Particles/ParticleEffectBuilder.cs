@@ -16,6 +16,8 @@ namespace ArcanumLib.Particles
             public Vec3f MinVelocity, MaxVelocity;
             public float Outward, LifeLength, GravityEffect, MinSize, MaxSize;
             public EnumParticleModel Model;
+            public EvolvingNatFloat OpacityEvolve;
+            public bool SelfPropelled;
         }
 
         private int minCount = 1, maxCount = 1, color = ColorUtil.WhiteArgb;
@@ -45,7 +47,7 @@ namespace ArcanumLib.Particles
         public ParticleEffectBuilder Quad() { model = EnumParticleModel.Quad; return this; }
         public ParticleEffectBuilder Cube() { model = EnumParticleModel.Cube; return this; }
 
-        public IParticlePropertiesProvider Build() => new ParticleEffect
+        public ParticleEffect Build() => new ParticleEffect
         {
             MinCount = minCount, MaxCount = maxCount, Color = color,
             MinPos = minPos.Clone(), MaxPos = maxPos.Clone(), MinVelocity = minVel.Clone(), MaxVelocity = maxVel.Clone(),

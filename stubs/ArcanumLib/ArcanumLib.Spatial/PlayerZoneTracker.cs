@@ -22,6 +22,18 @@ namespace ArcanumLib.Spatial
             zones[zoneId] = shape;
         }
 
+        /// <summary>Registers a zone with its metadata and enter/exit callbacks (the stand-in keeps the zone; callbacks are not run).</summary>
+        public static void Register(string key, SphereZoneShape shape, object metadata, Action<IServerPlayer> onEnter, Action<IServerPlayer> onExit) => Register(key, shape);
+
+        /// <summary>The ids of the zones the online player stands in.</summary>
+        public static IReadOnlyList<string> GetZonesForPlayer(string playerUid)
+        {
+            var player = Api?.World?.PlayerByUid(playerUid);
+            var pos = player?.Entity?.Pos;
+            if (pos == null) return Array.Empty<string>();
+            return zones.Where(z => z.Value.Contains(pos.XYZ, pos.Dimension)).Select(z => z.Key).ToList();
+        }
+
         public static void Unregister(string zoneId)
         {
             if (zoneId != null) zones.Remove(zoneId);

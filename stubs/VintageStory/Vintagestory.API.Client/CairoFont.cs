@@ -27,6 +27,7 @@ namespace Vintagestory.API.Client
         public Cairo.TextExtents GetTextExtents(string text) { using var s = new Cairo.ImageSurface(Cairo.Format.Argb32, 1, 1); using var ctx = new Cairo.Context(s); SetupContext(ctx); return ctx.TextExtents(text ?? ""); }
         public CairoFont() { }
         public CairoFont(double unscaledFontSize, string fontName) { UnscaledFontsize = unscaledFontSize; Fontname = fontName; }
+        public CairoFont(double unscaledFontSize, string fontName, double[] color, double[] strokeColor = null) : this(unscaledFontSize, fontName) { Color = color; StrokeColor = strokeColor; }
         public EnumTextOrientation Orientation = EnumTextOrientation.Left;
         public CairoFont WithOrientation(EnumTextOrientation orientation) { Orientation = orientation; return this; }
         public double[] Color = { 1, 1, 1, 1 };

@@ -52,6 +52,9 @@ namespace Vintagestory.API.Client
         public GuiComposer BeginChildElements(ElementBounds bounds) { childBounds.Push(bounds); return this; }
         public GuiComposer BeginChildElements() => BeginChildElements(Bounds ?? new ElementBounds());
         public GuiComposer EndChildElements() { if (childBounds.Count > 0) childBounds.Pop(); return this; }
+        /// <summary>Elements added until EndClip are drawn only inside the bounds (drawing is the engine's; here it nests them).</summary>
+        public GuiComposer BeginClip(ElementBounds bounds) => BeginChildElements(bounds);
+        public GuiComposer EndClip() => EndChildElements();
         public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null)
             => AddElement(new GuiElementDynamicText(Api, text, font, bounds), key);
         public GuiComposer AddStaticCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onRender)
@@ -71,6 +74,7 @@ namespace Vintagestory.API.Client
         public GuiElementSkillItemGrid GetSkillItemGrid(string key) => GetElement(key) as GuiElementSkillItemGrid;
         public GuiElementCustomDraw GetCustomDraw(string key) => GetElement(key) as GuiElementCustomDraw;
         public GuiElementItemSlotGrid GetSlotGrid(string key) => GetElement(key) as GuiElementItemSlotGrid;
+        public GuiElementRichtext GetRichtext(string key) => GetElement(key) as GuiElementRichtext;
         public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
         public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
         public void Dispose() { foreach (var el in ElementList) el.Dispose(); }

@@ -44,5 +44,11 @@ namespace Vintagestory.API.Client
         void SendChatMessage(string message, int groupId, string data = null);
         void SendChatMessage(string message, string data = null) => SendChatMessage(message, 0, data);
         void RegisterEntityRendererClass(string className, Type rendererType) { }
+        /// <summary>Starts a music track; audio is a no-op, so the loaded callback gets no sound.</summary>
+        MusicTrack StartTrack(AssetLocation soundLocation, float priority, EnumSoundType soundType, Action<ILoadedSound> onLoaded = null)
+        {
+            onLoaded?.Invoke(null);
+            return new MusicTrack { Location = soundLocation };
+        }
     }
 }

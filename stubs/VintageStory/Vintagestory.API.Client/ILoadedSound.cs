@@ -21,6 +21,7 @@ namespace Vintagestory.API.Client
         bool IsDisposed => false;
         bool HasStopped => !IsPlaying;
         float PlaybackPosition { get => 0; set { } }
+        float SoundLengthSeconds => 0;
         void Start() { }
         void Stop() { }
         void FadeOutAndStop(float seconds) { }

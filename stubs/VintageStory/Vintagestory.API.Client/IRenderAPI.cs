@@ -17,6 +17,7 @@ namespace Vintagestory.API.Client
     public interface IRenderAPI
     {
         float FogMin => 0;
+        ShaderUniforms ShaderUniforms => new ShaderUniforms();
         float FogDensity => 0;
         Vec4f FogColor => new Vec4f(1, 1, 1, 1);
         Vec3f AmbientColor => new Vec3f(1, 1, 1);

@@ -33,6 +33,20 @@ namespace Vintagestory.API.Common.Entities
         public bool OnGround;
         /// <summary>Distance at which other entities count as touching this one.</summary>
         public double touchDistance;
+        public double touchDistanceSq;
+        /// <summary>When set, the ray test asks the behaviours first.</summary>
+        public bool trickleDownRayIntersects;
+        /// <summary>Recomputes the collision and selection boxes; the behaviours adjust them after.</summary>
+        public virtual void UpdateColSelBoxes() { foreach (var b in Behaviors.ToArray()) b.UpdateColSelBoxes(); }
+        /// <summary>The touch distance; a behaviour that handles it gives its own.</summary>
+        public virtual double GetTouchDistance()
+        {
+            foreach (var b in Behaviors.ToArray()) { EnumHandling h = EnumHandling.PassThrough; float d = b.GetTouchDistance(ref h); if (h != EnumHandling.PassThrough) return d; }
+            return touchDistance;
+        }
+        /// <summary>The name shown for a creature: its name tag or its code's name.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual string GetPrefixAndCreatureName(string hurtByNameOverride = null) => GetName();
         public TagSetFast Tags => Properties?.Tags ?? default;
         public virtual bool IsCreature => false;
         public long InChunkIndex3d;
@@ -135,6 +149,19 @@ namespace Vintagestory.API.Common.Entities
         public virtual bool IntersectsRay(Ray ray, AABBIntersectionTest interesectionTester, out double intersectionDistance, ref int selectionBoxIndex)
         {
             intersectionDistance = 0;
+            if (trickleDownRayIntersects)
+            {
+                bool hitByBehavior = false;
+                foreach (var b in Behaviors.ToArray())
+                {
+                    EnumHandling handled = EnumHandling.PassThrough;
+                    bool bhit = b.IntersectsRay(ray, interesectionTester, out double dist, ref selectionBoxIndex, ref handled);
+                    if (handled == EnumHandling.PassThrough) continue;
+                    hitByBehavior = bhit; intersectionDistance = dist;
+                    if (handled == EnumHandling.PreventSubsequent) return bhit;
+                }
+                if (hitByBehavior) return true;
+            }
             var box = new Cuboidd(SelectionBox.X1 + Pos.X, SelectionBox.Y1 + Pos.Y, SelectionBox.Z1 + Pos.Z, SelectionBox.X2 + Pos.X, SelectionBox.Y2 + Pos.Y, SelectionBox.Z2 + Pos.Z);
             interesectionTester.ray = ray;
             BlockFacing face = null; Vec3d hit = null;

@@ -32,5 +32,9 @@ namespace Vintagestory.API.Common.Entities
         public virtual void OnTesselation(ref Shape entityShape, string shapePathForLogging, ref bool shapeIsCloned, ref string[] willDeleteElements) { }
         public virtual void OnTesselated() { }
         public virtual void OnEntityDespawn(EntityDespawnData despawn) { }
+        public virtual void UpdateColSelBoxes() { }
+        public virtual float GetTouchDistance(ref EnumHandling handling) => 0f;
+        /// <summary>Asked by the entity's ray test while the entity's trickleDownRayIntersects is set.</summary>
+        public virtual bool IntersectsRay(Ray ray, AABBIntersectionTest intersectionTester, out double intersectionDistance, ref int selectionBoxIndex, ref EnumHandling handled) { intersectionDistance = 0; return false; }
     }
 }

@@ -21,6 +21,9 @@ namespace Vintagestory.API.Common.Entities
         public EntityRenderer Renderer;
         public Dictionary<string, AnimationMetaData> AnimationsByMetaCode = new Dictionary<string, AnimationMetaData>();
         public Shape LoadedShape;
+        /// <summary>The shape as loaded for this one entity (after its own changes).</summary>
+        public Shape LoadedShapeForEntity;
+        public float Size = 1f;
         public CompositeShape Shape;
     }
 }

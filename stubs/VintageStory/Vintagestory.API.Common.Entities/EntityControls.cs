@@ -31,6 +31,8 @@ namespace Vintagestory.API.Common.Entities
         public bool CtrlKey { get => Flags[(int)EnumEntityAction.CtrlKey]; set => Flags[(int)EnumEntityAction.CtrlKey] = value; }
         public bool ShiftKey { get => Flags[(int)EnumEntityAction.ShiftKey]; set => Flags[(int)EnumEntityAction.ShiftKey] = value; }
         public EnumHandInteract HandUse;
+        /// <summary>Told of each control pressed or released (a mounted seat's controls pass the rider's on).</summary>
+        public OnEntityAction OnAction;
         public bool DetachedMode, NoClip, IsFlying, IsClimbing;
         public void StopAllMovement() { Forward = Backward = Left = Right = Jump = Sneak = Sprint = false; WalkVector.Set(0, 0, 0); }
         public Vec3d WalkVector = new Vec3d();

@@ -48,6 +48,16 @@ namespace Vintagestory.API.Common.Entities
             return this;
         }
 
+        /// <summary>A snapshot of one stat: its base and its modifiers by code.</summary>
+        public EntityFloatStats this[string stat]
+        {
+            get
+            {
+                var fs = new EntityFloatStats { BaseValue = stat != null && bases.TryGetValue(stat, out var b) ? b : 1f };
+                if (stat != null && stats.TryGetValue(stat, out var mods)) foreach (var kv in mods) fs.ValuesByKey[kv.Key] = new EntityStat<float> { Value = kv.Value };
+                return fs;
+            }
+        }
         /// <summary>The base (1 unless registered) plus every modifier of the stat.</summary>
         public float GetBlended(string stat)
         {

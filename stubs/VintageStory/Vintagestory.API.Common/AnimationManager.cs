@@ -19,6 +19,7 @@ namespace Vintagestory.API.Common
     {
         readonly Dictionary<string, RunningAnimation> running = new Dictionary<string, RunningAnimation>();
         public IAnimator Animator => this;
+        public IHeadController HeadController { get; set; }
         public bool StartAnimation(string configCode)
         {
             if (configCode == null) return false;

@@ -36,6 +36,8 @@ namespace Vintagestory.API.Common
         public float EaseInSpeed = 10f;
         public float EaseOutSpeed = 10f;
         public float Weight = 1f;
+        /// <summary>Whether a first-person variant of the animation ("code-fp") is used.</summary>
+        public bool WithFpVariant;
         public EnumAnimationBlendMode BlendMode;
 
         /// <summary>CRC-32 of the lower-case animation code.</summary>

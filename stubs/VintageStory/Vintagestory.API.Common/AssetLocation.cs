@@ -29,6 +29,12 @@ namespace Vintagestory.API.Common
             else Path = domainAndPath;
         }
         public AssetLocation(string domain, string path) { Domain = string.IsNullOrEmpty(domain) ? DefaultDomain : domain.ToLowerInvariant(); Path = path; }
+        /// <summary>The location of a "domain:path" text; null for a blank or malformed one.</summary>
+        public static AssetLocation CreateOrNull(string domainAndPath, string defaultDomain = DefaultDomain)
+        {
+            if (string.IsNullOrWhiteSpace(domainAndPath) || domainAndPath.Count(c => c == ':') > 1 || domainAndPath.StartsWith(":") || domainAndPath.EndsWith(":")) return null;
+            return Create(domainAndPath, defaultDomain);
+        }
         public static AssetLocation Create(string domainAndPath, string defaultDomain = DefaultDomain)
             => domainAndPath != null && domainAndPath.Contains(':') ? new AssetLocation(domainAndPath) : new AssetLocation(defaultDomain, domainAndPath);
         public string FirstCodePart() => Path?.Split('-')[0];

@@ -135,7 +135,18 @@ namespace Vintagestory.API.Common
             if (DamagedBy != null && Array.IndexOf(DamagedBy, EnumItemDamageSource.BlockBreaking) >= 0) DamageItem(world, byEntity, itemslot, 1, true);
             return true;
         }
-        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
+        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => tryEatStop(secondsUsed, slot, byEntity);
+        /// <summary>Finishes eating: after about a second an edible item is used up (one of the stack) and its satiety goes to the eater's hunger.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void tryEatStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity)
+        {
+            var nutrition = slot?.Itemstack == null ? null : GetNutritionProperties(byEntity?.World, slot.Itemstack, byEntity);
+            if (nutrition == null || secondsUsed < 0.95f || byEntity?.World?.Side != EnumAppSide.Server) return;
+            var hunger = byEntity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHunger>();
+            if (hunger != null) hunger.Saturation += nutrition.Satiety;
+            slot.TakeOut(1);
+            slot.MarkDirty();
+        }
         public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling)
         {
             foreach (var b in CollectibleBehaviors)

@@ -21,6 +21,8 @@ namespace Vintagestory.API.Common
         public ShapeElement ForElement;
         public float translateX, translateY, translateZ;
         public float degX, degY, degZ;
+        /// <summary>Extra rotation added on top of the animation (head controllers).</summary>
+        public float degOffX, degOffY, degOffZ;
         public float scaleX = 1, scaleY = 1, scaleZ = 1;
     }
 }

@@ -14,5 +14,5 @@ using Vintagestory.API.Util;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumItemUseCancelReason { ReleasedMouse, MovedAway, ChangeSlot, Destroyed, Death, OpenedGui }
+    public enum EnumItemUseCancelReason { ReleasedMouse, MovedAway, ChangeSlot, Destroyed, Death, OpenedGui, Other }
 }

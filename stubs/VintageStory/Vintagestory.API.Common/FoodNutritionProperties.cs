@@ -20,5 +20,6 @@ namespace Vintagestory.API.Common
         public EnumFoodCategory FoodCategory;
         public float Satiety;
         public float Health;
+        public float Intoxication;
     }
 }

@@ -22,6 +22,8 @@ namespace Vintagestory.API.Common
         bool StartAnimation(AnimationMetaData animdata) => StartAnimation(animdata?.Code);
         void StopAnimation(string code) { }
         IAnimator Animator { get; }
+        /// <summary>The controller that turns the head each frame (the client's renderer calls its OnFrame).</summary>
+        IHeadController HeadController { get => null; set { } }
         bool IsAnimationActive(params string[] anims);
         RunningAnimation GetAnimationState(string anim);
     }

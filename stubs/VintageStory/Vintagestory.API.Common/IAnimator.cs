@@ -18,5 +18,7 @@ namespace Vintagestory.API.Common
     public interface IAnimator
     {
         RunningAnimation GetAnimationState(string code);
+        /// <summary>The pose of the shape element of that name; the stand-in loads no shapes, so none.</summary>
+        ElementPose GetPosebyName(string name, StringComparison stringComparison = StringComparison.InvariantCultureIgnoreCase) => null;
     }
 }

@@ -17,6 +17,8 @@ namespace Vintagestory.API.Common
     public interface IPlayerInventoryManager
     {
         ItemSlot ActiveHotbarSlot { get; }
+        /// <summary>Sends the active hotbar slot to the other players (who see it held); the stand-in's client sees the inventory directly.</summary>
+        void BroadcastHotbarSlot() { }
         int ActiveHotbarSlotNumber { get; set; }
         ItemSlot OffhandHotbarSlot { get; }
         EnumTool? ActiveTool => ActiveHotbarSlot?.Itemstack?.Collectible?.Tool;

@@ -67,6 +67,8 @@ namespace Vintagestory.API.Common
         IPlayer[] AllOnlinePlayers { get; }
         IPlayer[] AllPlayers { get; }
         EntityPos DefaultSpawnPosition { get; }
+        /// <summary>The world's sea level: 110 of every 256 blocks of map height, as the game's default.</summary>
+        int SeaLevel => Math.Max(1, BlockAccessor.MapSizeY * 110 / 256);
         Dictionary<long, Entity> LoadedEntities { get; }
         List<GridRecipe> GridRecipes => null;
         IBlockAccessor GetBlockAccessor(bool synchronize, bool relight, bool strict, bool debug = false) => BlockAccessor;

@@ -59,9 +59,11 @@ namespace Vintagestory.API.Common
         }
         public virtual void MarkDirty() { Inventory?.DidModifyItemSlot(this); }
         /// <summary>A click on this slot with <paramref name="sourceSlot"/> (the mouse slot): take out, put in, or swap.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void ActivateSlot(ItemSlot sourceSlot, ref ItemStackMoveOperation op)
         {
             if (Empty && sourceSlot.Empty) return;
+            if (op.MouseButton == EnumMouseButton.Right) { ActivateSlotRightClick(sourceSlot, ref op); return; }
             if (sourceSlot.Empty)
             {
                 if (!CanTake()) return;
@@ -74,6 +76,34 @@ namespace Vintagestory.API.Common
             {
                 if (!CanHold(sourceSlot)) return;
                 op.RequestedQuantity = sourceSlot.StackSize;
+                sourceSlot.TryPutInto(this, ref op);
+                OnItemSlotModified(null);
+                return;
+            }
+            if (!CanHold(sourceSlot) || !CanTake()) return;
+            var own = itemstack;
+            itemstack = sourceSlot.Itemstack;
+            sourceSlot.Itemstack = own;
+            sourceSlot.MarkDirty();
+            OnItemSlotModified(own);
+        }
+        /// <summary>A right click: with an empty hand take half the stack, else put one item in (or swap with a different stack).</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void ActivateSlotRightClick(ItemSlot sourceSlot, ref ItemStackMoveOperation op)
+        {
+            if (Empty && sourceSlot.Empty) return;
+            if (sourceSlot.Empty)
+            {
+                if (!CanTake()) return;
+                op.RequestedQuantity = (int)Math.Ceiling(StackSize / 2f);
+                TryPutInto(sourceSlot, ref op);
+                OnItemSlotModified(sourceSlot.Itemstack);
+                return;
+            }
+            if (Empty || Itemstack.Equals(op.World, sourceSlot.Itemstack))
+            {
+                if (!CanHold(sourceSlot)) return;
+                op.RequestedQuantity = 1;
                 sourceSlot.TryPutInto(this, ref op);
                 OnItemSlotModified(null);
                 return;

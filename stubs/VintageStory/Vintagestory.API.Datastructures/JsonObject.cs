@@ -24,6 +24,12 @@ namespace Vintagestory.API.Datastructures
         public bool Exists => token != null && token.Type != Newtonsoft.Json.Linq.JTokenType.Null && token.Type != Newtonsoft.Json.Linq.JTokenType.Undefined;
         public bool KeyExists(string key) => token is Newtonsoft.Json.Linq.JObject o && o[key] != null;
         public bool IsArray() => token is Newtonsoft.Json.Linq.JArray;
+        /// <summary>The array's items (or an object's property values) as JSON objects.</summary>
+        public IEnumerator<JsonObject> GetEnumerator()
+        {
+            if (token is Newtonsoft.Json.Linq.JArray a) foreach (var t in a) yield return new JsonObject(t);
+            else if (token is Newtonsoft.Json.Linq.JObject o) foreach (var p in o.Properties()) yield return new JsonObject(p.Value);
+        }
         public JsonObject[] AsArray() => token is Newtonsoft.Json.Linq.JArray a ? a.Select(t => new JsonObject(t)).ToArray() : null;
         T As<T>(T def) { try { return Exists ? token.ToObject<T>() : def; } catch { return def; } }
         public string AsString(string defaultValue = null) => As(defaultValue);

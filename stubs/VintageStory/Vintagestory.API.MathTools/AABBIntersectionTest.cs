@@ -24,6 +24,13 @@ namespace Vintagestory.API.MathTools
         public Ray ray = new Ray();
         public Vec3d hitPosition = new Vec3d();
 
+        /// <summary>The ray against a box given relative to a position.</summary>
+        public bool RayIntersectsWithCuboid(Cuboidf selectionBox, double posX, double posY, double posZ)
+        {
+            if (selectionBox == null) return false;
+            BlockFacing face = null; Vec3d hit = null;
+            return RayIntersectsWithCuboid(new Cuboidd(posX + selectionBox.X1, posY + selectionBox.Y1, posZ + selectionBox.Z1, posX + selectionBox.X2, posY + selectionBox.Y2, posZ + selectionBox.Z2), ref face, ref hit);
+        }
         /// <summary>Slab test of the ray against the box; on a hit the hit position is stored.</summary>
         public bool RayIntersectsWithCuboid(Cuboidd box, ref BlockFacing hitOnBlockFace, ref Vec3d hitPosition)
         {

@@ -31,7 +31,7 @@ namespace Vintagestory.API.MathTools
         public static float Sin(float v) => (float)Math.Sin(v);
         public static float Cos(float v) => (float)Math.Cos(v);
         public static float Sqrt(float v) => (float)Math.Sqrt(v);
-        public static double Sqrt(double v) => Math.Sqrt(v);
+        public static float Sqrt(double v) => (float)Math.Sqrt(v);
         public static float Min(params float[] v) => v.Min();
         public static float Max(params float[] v) => v.Max();
         public static int MurmurHash3(int x, int y, int z) { unchecked { int h = x * 73856093 ^ y * 19349663 ^ z * 83492791; h ^= h >> 16; h *= (int)0x85ebca6b; h ^= h >> 13; return h; } }

@@ -39,6 +39,7 @@ namespace Vintagestory.API.MathTools
         public Vec3d Mul(double f) { X *= f; Y *= f; Z *= f; return this; }
         public Vec3d AddCopy(double x, double y, double z) => Clone().Add(x, y, z);
         public Vec3d AddCopy(Vec3d v) => Clone().Add(v);
+        public Vec3d AddCopy(BlockFacing facing) => Clone().Add(facing.Normali.X, facing.Normali.Y, facing.Normali.Z);
         public Vec3d SubCopy(Vec3d v) => Clone().Sub(v);
         public Vec3d SubCopy(double x, double y, double z) => Clone().Sub(x, y, z);
         public Vec3d Normalize() { double l = Length(); if (l > 0) Mul(1 / l); return this; }

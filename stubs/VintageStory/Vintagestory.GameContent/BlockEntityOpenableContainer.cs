@@ -18,6 +18,20 @@ namespace Vintagestory.GameContent
     public abstract class BlockEntityOpenableContainer : BlockEntityContainer
     {
         protected GuiDialogBlockEntity invDialog;
+        /// <summary>The dialog title the server sent with the last open packet.</summary>
+        public string ReceivedDialogTitle;
+        /// <summary>Packet 5000 (open inventory) carries [canTake][dialog title][inventory...]; the title is kept for the dialog.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void OnReceivedServerPacket(int packetid, byte[] data)
+        {
+            if (packetid == 5000 && data != null)
+            {
+                using var reader = new BinaryReader(new MemoryStream(data));
+                reader.ReadString();
+                ReceivedDialogTitle = reader.ReadString();
+            }
+            base.OnReceivedServerPacket(packetid, data);
+        }
         public virtual bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel) => false;
         /// <summary>Drops the whole inventory at the position.</summary>
         public virtual void DropContents(Vec3d atPos) => Inventory.DropAll(atPos);

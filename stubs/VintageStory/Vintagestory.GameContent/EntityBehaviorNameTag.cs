@@ -26,5 +26,16 @@ namespace Vintagestory.GameContent
             tree.SetString("name", playername);
             entity.WatchedAttributes.MarkPathDirty("nametag");
         }
+        /// <summary>Shows the name to that player from now on (kept in the name tag's "revealedFor" list).</summary>
+        public void SetNameRevealedFor(string playeruid)
+        {
+            if (playeruid == null || IsNameRevealedFor(playeruid)) return;
+            var tree = entity.WatchedAttributes.GetOrAddTreeAttribute("nametag");
+            var list = (tree["revealedFor"] as StringArrayAttribute)?.value ?? Array.Empty<string>();
+            tree["revealedFor"] = new StringArrayAttribute(list.Append(playeruid).ToArray());
+            entity.WatchedAttributes.MarkPathDirty("nametag");
+        }
+        public bool IsNameRevealedFor(string playeruid)
+            => ((entity.WatchedAttributes.GetTreeAttribute("nametag")?["revealedFor"] as StringArrayAttribute)?.value ?? Array.Empty<string>()).Contains(playeruid);
     }
 }

@@ -20,6 +20,9 @@ namespace Vintagestory.GameContent
         InventoryBase inv;
         public EntityBehaviorSeraphInventory(Entity entity) : base(entity) { }
         public override string PropertyName() => "seraphinventory";
+        /// <summary>Whether worn clothing is left out of the entity's drawn shape.</summary>
+        public bool hideClothing;
+        public string InventoryClassName => "gear";
         public InventoryBase Inventory => inv ??= new Vintagestory.Common.InventoryCharacter("gear", entity.EntityId.ToString(), entity.Api);
     }
 }

@@ -79,17 +79,18 @@ namespace VsQuest.Altars.System
         /// <summary>
         /// Register an active altar with the effect system.
         /// </summary>
-        public void Register(BlockPos pos, IAltarEffectStrategy strategy, AltarFuelStorage fuel, float radius, string altarId, bool isActive = true)
+        public void Register(BlockPos altarPos, IAltarEffectStrategy strategy, AltarFuelStorage fuelStorage, float radius, string type, bool isActive = true)
         {
+            BlockPos pos = altarPos;
             string key = PosKey(pos);
             var entry = new AltarEntry
             {
                 Pos = pos,
                 Strategy = strategy,
-                Fuel = fuel,
+                Fuel = fuelStorage,
                 Radius = radius,
                 RadiusSquared = radius * radius,
-                AltarId = altarId,
+                AltarId = type,
                 IsActive = isActive,
             };
 

@@ -12,6 +12,7 @@ using VsQuest.Altars.Network;
 using VsQuest.BlockEntities.Altars;
 using ArcanumLib.Gui.Controls;
 using Vec3d = Vintagestory.API.MathTools.Vec3d;
+using Constants = VsQuest.Constants;
 
 namespace MelneVio.Gui.Dialogs
 {

@@ -1,0 +1,22 @@
+// Stand-in of the game's type Vintagestory.API.Common.ItemSlotCreative: a slot of the creative inventory (an endless supply).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public class ItemSlotCreative : ItemSlot
+    {
+        public ItemSlotCreative(InventoryBase inventory) : base(inventory) { }
+    }
+}

@@ -1,0 +1,24 @@
+// Stand-in of the game's type Vintagestory.GameContent.EntityActivity: an NPC activity loaded from an activity collection.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public class EntityActivity : IEntityActivity
+    {
+        public string Code { get; set; }
+        public float Priority = 1f;
+        public IEntityAction[] Actions { get; set; } = Array.Empty<IEntityAction>();
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in of the game's type Vintagestory.GameContent.EnumActivityVariableScope: where an activity variable is kept.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public enum EnumActivityVariableScope { Entity, EntityPersistent, Group, Player, Global }
+}

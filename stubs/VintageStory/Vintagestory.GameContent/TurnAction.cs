@@ -1,0 +1,26 @@
+// Stand-in of the game's type Vintagestory.GameContent.TurnAction: activity action: turn to a yaw.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public class TurnAction : IEntityAction
+    {
+        public string Type => "turn";
+        float yaw;
+        public TurnAction() { }
+        public TurnAction(float yaw) { this.yaw = yaw; }
+        public float Yaw => yaw;
+    }
+}
