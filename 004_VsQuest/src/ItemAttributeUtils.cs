@@ -98,6 +98,31 @@ namespace VsQuest
             return true;
         }
 
+        public const string TransmogBaseKey = "brinevan:transmogBase";
+        public const string RepairItemCodeKey = "brinevan:repairItemCode";
+
+        /// <summary>A stack carrying a transmog base code gets that collectible back (its look is only the transmog attribute); true if changed.</summary>
+        public static bool TryRestoreBaseCollectible(IWorldAccessor world, ItemStack stack)
+        {
+            string baseCode = stack?.Attributes?.GetString(TransmogBaseKey, null);
+            if (world == null || string.IsNullOrWhiteSpace(baseCode) || stack.Collectible?.Code?.ToString() == baseCode) return false;
+            var loc = new AssetLocation(baseCode);
+            CollectibleObject baseObj = (CollectibleObject)world.GetItem(loc) ?? world.GetBlock(loc);
+            if (baseObj == null) return false;
+            stack.Collectible = baseObj;
+            stack.Id = baseObj.Id;
+            return true;
+        }
+
+        /// <summary>Keeps the code of the item the stack is repaired as (its own, the first time), so a changed look does not change it.</summary>
+        public static bool TryPersistRepairItemCode(ItemStack stack)
+        {
+            if (stack?.Attributes == null || stack.Collectible?.Code == null) return false;
+            if (!string.IsNullOrWhiteSpace(stack.Attributes.GetString(RepairItemCodeKey, null))) return false;
+            stack.Attributes.SetString(RepairItemCodeKey, stack.Collectible.Code.ToString());
+            return true;
+        }
+
         public static bool TryResolveCollectible(ICoreAPI api, string code, out CollectibleObject collectible)
         {
             collectible = null;

@@ -9,5 +9,9 @@ namespace VsQuest
         public float multiplier { get; set; } = 1f;
         /// <summary>Highest stat bonus, in percent, that an item of this quality can roll.</summary>
         public float maxBonusPercent { get; set; }
+        /// <summary>Colour of the quality's name (hex), shown on the case result.</summary>
+        public string color { get; set; }
+        /// <summary>Weight of this quality in a plain quality roll.</summary>
+        public float weight { get; set; } = 1f;
     }
 }

@@ -17,6 +17,9 @@ namespace VsQuest
         /// <summary>The registry of the last side that loaded it, for code that has no API at hand.</summary>
         public static Dictionary<string, ActionItem> StaticActionItemRegistry { get; private set; }
 
+        /// <summary>Rolls and applies the quality of action item stacks.</summary>
+        public ItemQualityService QualityService { get; } = new ItemQualityService();
+
         public override void AssetsLoaded(ICoreAPI api)
         {
             var registry = new Dictionary<string, ActionItem>(StringComparer.OrdinalIgnoreCase);

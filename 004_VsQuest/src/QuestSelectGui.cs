@@ -91,6 +91,21 @@ namespace VsQuest
             return true;
         }
 
+        /// <summary>The server opened the disenchant inventory for this giver's shop: show it in the disenchant dialog.</summary>
+        public void OnDisenchantInventoryReady(VsQuest.Systems.Disenchant.OpenDisenchantGuiPacket packet)
+        {
+            VsQuest.Systems.Disenchant.DisenchantGui.ActiveGui?.CloseSupersededByOpen(packet.InventoryId);
+            new VsQuest.Systems.Disenchant.DisenchantGui(capi, null, packet.InventoryId, packet.CurrencyNameKey, packet.CurrencyColor, packet.CurrencyAmount).TryOpen();
+        }
+
+        public void OnDisenchantResult(VsQuest.Systems.Disenchant.DisenchantResultPacket packet)
+        {
+            var gui = VsQuest.Systems.Disenchant.DisenchantGui.ActiveGui;
+            if (gui == null) return;
+            if (packet?.Success == true) gui.ShowSuccess(packet.Amount, packet.CurrencyNameKey);
+            else gui.ShowFailure(packet?.ErrorKey);
+        }
+
         private bool Complete(string questId)
         {
             Channel?.SendPacket(new QuestCompletedMessage { questId = questId, questGiverId = message.questGiverId });

@@ -83,6 +83,7 @@ namespace VsQuest
         public override void StartClientSide(ICoreClientAPI capi)
         {
             new QuestNetworkChannelRegistry(this).RegisterClient(capi);
+            StartEconomyClient(capi);
         }
 
         public override void StartServerSide(ICoreServerAPI sapi)
@@ -99,6 +100,7 @@ namespace VsQuest
 
             ChatCommands = new QuestChatCommandRegistry(sapi, this);
             ChatCommands.Register();
+            StartEconomyServer(sapi);
             StartDbSync(sapi);
 
             sapi.Event.SaveGameLoaded += LoadPlaytime;

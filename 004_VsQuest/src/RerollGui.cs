@@ -15,7 +15,7 @@ namespace VsQuest
     /// </summary>
     public class RerollGui : GuiDialog
     {
-        private const string NetworkChannel = "brinevan:reroll";
+        private const string NetworkChannel = VsQuestNetworkRegistry.RerollChannel;
 
         private InventoryGeneric rerollInv;
         private bool _rerollApplied;

@@ -3,6 +3,7 @@ using VsQuest.Gui.Reroll;
 using ArcanumLib.Inventory;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
+using Vintagestory.API.Client;
 
 namespace VsQuest;
 public class RerollGuiNetworkHandler {
@@ -12,6 +13,48 @@ public class RerollGuiNetworkHandler {
         this.sapi = sapi;
 
         sapi.Event.PlayerLeave += OnPlayerLeave;
+        sapi.Network.GetChannel(VsQuestNetworkRegistry.RerollChannel)
+            .SetMessageHandler<OpenRerollGuiMessage>(OnOpenGuiMessage)
+            .SetMessageHandler<RerollCloseMessage>(OnCloseMessage)
+            .SetMessageHandler<ExecuteRerollMessage>(OnExecuteMessage);
+    }
+
+    /// <summary>Client: opens the reroll dialog on the inventory the server opened.</summary>
+    public static void OpenClientGui(ICoreClientAPI capi, OpenRerollGuiPacket packet) {
+        RerollGui.ActiveGui?.CloseSupersededByOpen(packet?.InventoryId);
+        new RerollGui(capi, null, packet?.InventoryId).TryOpen();
+    }
+
+    /// <summary>
+    /// Takes one item from each slot (both of one reroll group) and gives a random action item
+    /// of that group, another than the source when the group has more than one.
+    /// </summary>
+    public void OnExecuteMessage(IServerPlayer fromPlayer, ExecuteRerollMessage message) {
+        bool ok = false;
+        var inv = fromPlayer?.InventoryManager?.GetInventory(message?.InventoryId ?? "");
+        if (inv != null && string.Equals(message.InventoryId, $"reroll-{fromPlayer.PlayerUID}", StringComparison.Ordinal)) {
+            var source = inv[0]?.Itemstack;
+            var target = inv[1]?.Itemstack;
+            string group = RerollSlotResolver.ResolveGroup(source);
+            if (source != null && target != null && !string.IsNullOrWhiteSpace(group)
+                && string.Equals(group, RerollSlotResolver.ResolveGroup(target), StringComparison.OrdinalIgnoreCase)) {
+                var registry = sapi.ModLoader.GetModSystem<ItemSystem>()?.ActionItemRegistry ?? new Dictionary<string, ActionItem>();
+                var pool = registry.Values.Where(a => a.attributes != null && a.attributes.TryGetValue("rerollGroup", out var g)
+                    && string.Equals(g?.ToString(), group, StringComparison.OrdinalIgnoreCase)).ToList();
+                string sourceId = source.Attributes.GetString(ItemAttributeUtils.ActionItemIdKey);
+                if (pool.Count > 1) pool.RemoveAll(a => string.Equals(a.id, sourceId, StringComparison.OrdinalIgnoreCase));
+                var picked = pool.Count > 0 ? pool[sapi.World.Rand.Next(pool.Count)] : null;
+                if (picked != null && ItemAttributeUtils.TryResolveCollectible(sapi, picked.itemCode, out var collectible)) {
+                    var result = new ItemStack(collectible, 1);
+                    ItemAttributeUtils.ApplyActionItemAttributes(result, picked);
+                    inv[0].TakeOut(1); inv[0].MarkDirty();
+                    inv[1].TakeOut(1); inv[1].MarkDirty();
+                    fromPlayer.TryGiveOrDrop(result);
+                    ok = true;
+                }
+            }
+        }
+        if (fromPlayer != null) sapi.Network.GetChannel(VsQuestNetworkRegistry.RerollChannel).SendPacket(new RerollResultMessage { InventoryId = message?.InventoryId, Success = ok }, fromPlayer);
     }
 
     private void OnPlayerLeave(IServerPlayer player) {

@@ -22,6 +22,13 @@ namespace VsQuest
         [ProtoMember(1)] public string InventoryId { get; set; }
     }
 
+    /// <summary>Client → server: reroll the two items in the player's reroll inventory.</summary>
+    [ProtoContract]
+    public class ExecuteRerollMessage
+    {
+        [ProtoMember(1)] public string InventoryId { get; set; }
+    }
+
     [ProtoContract]
     public class RerollResultMessage
     {

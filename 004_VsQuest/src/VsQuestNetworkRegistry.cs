@@ -57,7 +57,8 @@ namespace VsQuest
                 .RegisterMessageType(typeof(OpenRerollGuiMessage))
                 .RegisterMessageType(typeof(OpenRerollGuiPacket))
                 .RegisterMessageType(typeof(RerollCloseMessage))
-                .RegisterMessageType(typeof(RerollResultMessage));
+                .RegisterMessageType(typeof(RerollResultMessage))
+                .RegisterMessageType(typeof(ExecuteRerollMessage));
         }
 
         public static void RegisterRerollClient(ICoreClientAPI capi, QuestSystem questSystem)
@@ -66,7 +67,8 @@ namespace VsQuest
                 .RegisterMessageType(typeof(OpenRerollGuiMessage))
                 .RegisterMessageType(typeof(OpenRerollGuiPacket))
                 .RegisterMessageType(typeof(RerollCloseMessage))
-                .RegisterMessageType(typeof(RerollResultMessage));
+                .RegisterMessageType(typeof(RerollResultMessage))
+                .RegisterMessageType(typeof(ExecuteRerollMessage));
         }
 
         public static void RegisterCombatServer(ICoreServerAPI sapi)

@@ -7,7 +7,7 @@ namespace ArcanumLib.Gui.Controls
 {
     public static class ArcanumDialogComposerHelpers
     {
-        public static GuiComposer AddArcanumDialogBackground(this GuiComposer composer, ElementBounds bounds, bool withTitleBar = true, bool withOrnaments = true)
+        public static GuiComposer AddArcanumDialogBackground(this GuiComposer composer, ElementBounds bounds, bool withTitleBar = true, bool withOrnaments = true, bool closeOnOutsideClick = false)
             => composer.AddStaticCustomDraw(bounds, (ctx, surface, b) =>
             {
                 b.CalcWorldBounds();

@@ -36,6 +36,9 @@ namespace ArcanumLib.Gui.Controls
             CurrentValue = Math.Clamp(CurrentValue, 0, MaxValue);
         }
 
+        /// <summary>Moves the handle to the offset (clamped) without reporting it.</summary>
+        public void SetScrollbarPosition(float value) => CurrentValue = Math.Clamp(value, 0, MaxValue);
+
         /// <summary>Moves to the offset (clamped) and reports it.</summary>
         public void SetScrollValue(float value)
         {

@@ -1,21 +1,20 @@
-// Stand-in of the maker's library type ArcanumLib.Gui.Controls.ItemListRow: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the maker's library type ArcanumLib.Gui.Controls.ItemListRow: one row of an item list: id, icon item, title, subtitle, status, tooltip.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Config;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Server;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
 
 namespace ArcanumLib.Gui.Controls
 {
     public class ItemListRow
     {
+        public string Id;
+        public string IconItemCode;
+        public string IconUcontents;
+        public string Title;
+        public string Subtitle;
+        public ItemRowStatus Status;
+        public string TooltipText;
     }
 }

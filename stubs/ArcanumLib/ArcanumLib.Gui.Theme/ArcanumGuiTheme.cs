@@ -31,6 +31,7 @@ namespace ArcanumLib.Gui.Theme
         public static RGBA BorderStrong => new RGBA(0.7, 0.56, 0.34, 1);
         public static RGBA BorderSilver => RGBA.From(170, 170, 178);
         public static RGBA BorderSilverBright => RGBA.From(215, 215, 224);
+        public static RGBA StatusActive => RGBA.From(214, 178, 92);
         public static RGBA StatusComplete => RGBA.From(159, 203, 110);
         public static RGBA StatusFailed => RGBA.From(205, 102, 92);
         public static RGBA StatusLocked => RGBA.From(110, 104, 96);

@@ -14,5 +14,15 @@ namespace ArcanumLib.Inventory
             if (stack.StackSize > 0) player.Entity.World.SpawnItemEntity(stack, player.Entity.Pos.XYZ);
             return false;
         }
+
+        /// <summary>As above, but what does not fit is dropped at the given position.</summary>
+        public static bool TryGiveOrDrop(this IPlayer player, ItemStack stack, IWorldAccessor world, global::Vintagestory.API.MathTools.Vec3d dropPos)
+        {
+            if (player?.InventoryManager == null || stack == null || stack.StackSize <= 0) return false;
+            bool given = player.InventoryManager.TryGiveItemstack(stack, true);
+            if (given && stack.StackSize <= 0) return true;
+            if (stack.StackSize > 0) world?.SpawnItemEntity(stack, dropPos ?? player.Entity?.Pos.XYZ);
+            return false;
+        }
     }
 }

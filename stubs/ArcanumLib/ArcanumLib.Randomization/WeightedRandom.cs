@@ -36,6 +36,19 @@ namespace ArcanumLib.Randomization
             return PickOrDefault(list, weight, rand);
         }
 
+        /// <summary>Up to count different items, each drawn by weight from those not drawn yet; items of weight 0 are never drawn.</summary>
+        public static List<T> PickDistinct<T>(IEnumerable<T> items, Func<T, float> weight, Random rand, int count)
+        {
+            var left = (items ?? Enumerable.Empty<T>()).Where(i => weight(i) > 0).ToList();
+            var picked = new List<T>();
+            while (picked.Count < count && left.Count > 0)
+            {
+                var item = Pick(left, i => (double)weight(i), rand);
+                picked.Add(item);
+                left.Remove(item);
+            }
+            return picked;
+        }
         public static T Pick<T>(IEnumerable<T> items, Func<T, int> weight, Random rand) => Pick(items, i => (double)weight(i), rand);
         public static T Pick<T>(IEnumerable<T> items, Func<T, float> weight, Random rand) => Pick(items, i => (double)weight(i), rand);
 

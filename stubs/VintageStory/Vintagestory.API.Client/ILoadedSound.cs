@@ -29,6 +29,7 @@ namespace Vintagestory.API.Client
         void SetVolume(float val) { }
         void SetPitch(float val) { }
         void SetPosition(Vec3f position) { }
+        void SetPosition(float x, float y, float z) { }
         void IDisposable.Dispose() { }
     }
 }

@@ -53,6 +53,11 @@ namespace Vintagestory.API.Client
         void RenderMultiTextureMesh(MultiTextureMeshRef meshRef, string textureSampleName = "tex", int textureNumber = 0) { }
         Stack<ElementBounds> ScissorStack => new Stack<ElementBounds>();
         void GlScissorFlag(bool enable) { }
+        void PushScissor(ElementBounds bounds, bool stacking = false) { }
+        void PopScissor() { }
+        void Render2DTexture(MultiTextureMeshRef quadModel, float x, float y, float width, float height, float z = 50) { }
+        /// <summary>Renders the stack into the atlas; the stand-in draws nothing and never calls back.</summary>
+        void RenderItemStackToAtlas(ItemStack stack, ITextureAtlasAPI atlas, int size, Action<int> onComplete, int color = -1, float sepiaBrightness = 0, float scale = 1) { }
         void Render2DTexturePremultipliedAlpha(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
     }
 }

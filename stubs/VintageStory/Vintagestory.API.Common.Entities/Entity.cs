@@ -49,6 +49,8 @@ namespace Vintagestory.API.Common.Entities
         public ITreeAttribute Attributes = new TreeAttribute();
         public EnumEntityState State;
         public bool Alive = true;
+        /// <summary>Whether the client draws the entity this frame (the stand-in draws nothing, so set by whoever needs it).</summary>
+        public bool IsRendered;
         public EntityStats Stats = new EntityStats();
         public Cuboidf CollisionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);

@@ -322,7 +322,7 @@ public class BlockEntityNearPlayer : BlockEntity, IPlayerProximityListener
         {
             var achievementSys = sapi.ModLoader.GetModSystem<AchievementSystem>(true);
             // Unlock failures are logged and swallowed, so the trigger still counts as used.
-            achievementSys?.AdminUnlock(sp, config.achievementId!, announceToast: false);
+            achievementSys?.AdminUnlock(sp, config.achievementId!, silent: true);
         }
         catch (Exception e) { QuestLog.Warning("quests/quest-events", "[NearPlayer] Failed to unlock achievement: {0}", e); }
     }

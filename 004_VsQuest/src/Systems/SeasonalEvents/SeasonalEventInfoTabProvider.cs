@@ -80,8 +80,8 @@ namespace VsQuest.Systems.SeasonalEvents
                 for (int i = 0; i < board.Count; i++)
                 {
                     // The viewing player's own row is highlighted.
-                    bool mine = string.Equals(board[i].playerUid, player.PlayerUID, StringComparison.OrdinalIgnoreCase);
-                    rows.Add(new CustomTabEntry { nameKey = $"{i + 1}. {board[i].playerName}", descKey = Tr("points", board[i].points), isActive = mine });
+                    bool mine = string.Equals(board[i].uid, player.PlayerUID, StringComparison.OrdinalIgnoreCase);
+                    rows.Add(new CustomTabEntry { nameKey = $"{i + 1}. {board[i].name}", descKey = Tr("points", board[i].points), isActive = mine });
                 }
                 // A placeholder row keeps the section from being empty.
                 if (rows.Count == 0) rows.Add(new CustomTabEntry { descKey = Tr("leaderboard-empty") });
@@ -91,7 +91,7 @@ namespace VsQuest.Systems.SeasonalEvents
                 // The full ranking is searched, not only the top N, so a player below the board
                 // still sees their place. A missing ranking gives -1, which shows the "none" text.
                 int myIndex = ranking?.FindIndex(r => string.Equals(r.playerUid, player.PlayerUID, StringComparison.OrdinalIgnoreCase)) ?? -1;
-                string mine2 = myIndex >= 0 ? Tr("my-place", myIndex + 1, ranking[myIndex].points) : Tr("my-place-none");
+                string mine2 = myIndex >= 0 ? Tr("my-place", myIndex + 1, ranking[myIndex].amount) : Tr("my-place-none");
 
                 sections.Add(new CustomTabSection { titleKey = Tr("leaderboard-title"), introKey = Has("leaderboard-intro") ? Tr("leaderboard-intro") : null, entries = rows });
                 sections.Add(new CustomTabSection { entries = new List<CustomTabEntry> { new CustomTabEntry { descKey = "<font color=\"#86EFAC\">" + mine2 + "</font>" } } });

@@ -217,3 +217,26 @@ public class ClaimCaseRewardMessage
     [ProtoMember(1)]
     public string ClaimToken;
 }
+
+/// <summary>Server → client: play the case opening animation; the result is claimed with <see cref="ClaimCaseRewardMessage"/>.</summary>
+[ProtoContract]
+public class StartCaseOpenAnimationMessage
+{
+    [ProtoMember(1)] public string[] PoolItemIds;
+    [ProtoMember(2)] public string[] PoolItemNames;
+    [ProtoMember(3)] public string[] PoolItemCodes;
+    [ProtoMember(4)] public string ResultItemId;
+    [ProtoMember(5)] public string ResultItemName;
+    [ProtoMember(6)] public string ResultItemCode;
+    [ProtoMember(7)] public string ResultQualityName;
+    [ProtoMember(8)] public string ResultQualityColor;
+    [ProtoMember(9)] public string ClaimToken;
+    [ProtoMember(10)] public int CaseTier;
+    [ProtoMember(11)] public string CaseOpenSound;
+    [ProtoMember(12)] public string CaseTickSound;
+    [ProtoMember(13)] public string CaseResultSound;
+    [ProtoMember(14)] public string CaseTheme;
+    [ProtoMember(15)] public float CaseDuration;
+    [ProtoMember(16)] public int ResultItemQuantity;
+    [ProtoMember(17)] public string[] CurrencyCodes;
+}
