@@ -24,16 +24,18 @@ namespace ArcanumLib.Network
             channel = api.Network.GetChannel(name) ?? api.Network.RegisterChannel(name);
         }
         public TypedNetworkChannel AddMessageType<T>() { channel.RegisterMessageType<T>(); return this; }
-        /// <summary>Handles a message on this side; on the server the sender is not passed on.</summary>
+        /// <summary>Registers the type (in call order, as AddMessageType) and handles it on this side; on the server the sender is not passed on.</summary>
         public TypedNetworkChannel On<T>(Action<T> handler)
         {
+            channel.RegisterMessageType<T>();
             if (channel is IClientNetworkChannel cc && api.Side == EnumAppSide.Client) cc.SetMessageHandler<T>(msg => handler(msg));
             else ((IServerNetworkChannel)channel).SetMessageHandler<T>((_, msg) => handler(msg));
             return this;
         }
-        /// <summary>Handles a message a client sent, with the player who sent it.</summary>
+        /// <summary>Registers the type (in call order) and handles it when a client sends it, with the player who sent it.</summary>
         public TypedNetworkChannel OnServer<T>(Action<IServerPlayer, T> handler)
         {
+            channel.RegisterMessageType<T>();
             ((IServerNetworkChannel)channel).SetMessageHandler<T>((player, msg) => handler(player, msg));
             return this;
         }

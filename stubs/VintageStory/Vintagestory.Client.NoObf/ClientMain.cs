@@ -25,8 +25,16 @@ namespace Vintagestory.Client.NoObf
         public override IPlayer[] AllOnlinePlayers => PlayerNative == null ? Array.Empty<IPlayer>() : new IPlayer[] { PlayerNative };
         public override IPlayer[] AllPlayers => AllOnlinePlayers;
         public ClientMain(Vintagestory.Common.LocalConnection connection) { Connection = connection; connection.Client = this; }
-        /// <summary>A game tick, then one render frame of the registered renderers.</summary>
-        public override void Tick(float dt) { base.Tick(dt); ((ClientEventManager)Api.EventNative).TriggerRenderFrame(dt); }
+        /// <summary>A game tick, then one render frame of the registered renderers and of the opened dialogs (OnRenderGUI).</summary>
+        public override void Tick(float dt)
+        {
+            base.Tick(dt);
+            ((ClientEventManager)Api.EventNative).TriggerRenderFrame(dt);
+            foreach (var dialog in ((ICoreClientAPI)Api).Gui.OpenedGuis.ToList())
+            {
+                try { dialog.OnRenderGUI(dt); } catch (Exception e) { Logger?.Error("Exception in dialog {0}: {1}", dialog.GetType().Name, e); }
+            }
+        }
 
         public void ReceiveChatLine(int groupId, string message, EnumChatType chatType, string data)
         {
