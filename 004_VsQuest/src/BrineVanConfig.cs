@@ -14,6 +14,7 @@ namespace VsQuest
         public string QuestWandMusicianCode { get; set; } = "melnevio:musician";
         /// <summary>Mod domain whose musician activity collection the wand writes.</summary>
         public string QuestWandMusicianDomain { get; set; } = "melnevio";
+        public SeasonPassCoreConfig SeasonPass { get; set; } = new SeasonPassCoreConfig();
     }
 
     /// <summary>Boss combat settings of the core config.</summary>

@@ -85,6 +85,7 @@ namespace VsQuest
         public override void StartClientSide(ICoreClientAPI capi)
         {
             new QuestNetworkChannelRegistry(this).RegisterClient(capi);
+            StartEconomyClient(capi);
         }
 
         public override void StartServerSide(ICoreServerAPI sapi)
@@ -101,6 +102,7 @@ namespace VsQuest
 
             ChatCommands = new QuestChatCommandRegistry(sapi, this);
             ChatCommands.Register();
+            StartEconomyServer(sapi);
             StartDbSync(sapi);
             // Modules registered before the server side started (in StartPre) are started now.
             foreach (var m in modules.Values.ToList()) m.Start(sapi);
