@@ -1,21 +1,17 @@
-// Stand-in of the maker's library type ArcanumLib.Gui.Icons.IconKeyAttribute: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the maker's library type ArcanumLib.Gui.Icons.IconKeyAttribute: marks a vector icon class with the
+// codes it is drawn under; CustomIconRegistry finds such classes by reflection.
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using Vintagestory.API.Client;
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Config;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Server;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
 
 namespace ArcanumLib.Gui.Icons
 {
-    public class IconKeyAttribute : global::System.Attribute
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public class IconKeyAttribute : Attribute
     {
+        public string[] Keys { get; }
+
+        public IconKeyAttribute(params string[] keys)
+        {
+            Keys = keys ?? Array.Empty<string>();
+        }
     }
 }
