@@ -516,6 +516,8 @@ internal sealed class GondolaRouteManager : IDisposable
         foreach (RouteRecord route in routes.Values.ToList())
         {
             if (!route.Cabin.Exists || !TryGetOrderedPath(route, out OrderedRoutePath? path) || path is null) continue;
+            // Under virtual transport a route's cabin is bound (or adopted from saved chunks) before it may move.
+            if (virtualTravel is VirtualTransportServerSession session && !session.EnsureLargeBinding(route, path)) continue;
             VirtualTravelMode mode = virtualTravel?.PrepareLarge(route, path, dt) ?? VirtualTravelMode.Native;
             if (mode == VirtualTravelMode.Paused) continue;
             GondolaCabinSimulation.Tick(api, Config, this, route, Drive(route), dt, mode == VirtualTravelMode.Native);

@@ -1,0 +1,77 @@
+using System.Linq;
+using GameHost;
+using GondolaCableCar;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent.Mechanics;
+using Xunit;
+
+namespace Games.Tests
+{
+    // 006 transport jobs through the host: power ports, the route simulation, virtual transport, leases, audio,
+    // cables of the medium and large systems, the extruder, dismantling, construction undo and refunds.
+    public class Part006_TransportTests
+    {
+        static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "")
+        {
+            h.Execute("hold gondolacablecar:" + kit);
+            int start = h.Output.Count;
+            x += 512000; y += 100; z += 512000;
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
+                { X = x, Y = y, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true, ConstructionProfileCode = profile,
+                  HasExpectedTarget = true, ExpectedX = x, ExpectedY = y, ExpectedZ = z,
+                  HasConfirmation = true, ConfirmationX = x, ConfirmationY = y - 1, ConfirmationZ = z, ConfirmationHitX = 0.5, ConfirmationHitY = 1, ConfirmationHitZ = 0.5 }));
+            h.Pump();
+            return h.OutputSince(start);
+        }
+
+        static GondolaRouteManager Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).RouteManager;
+
+        // Two stations 24 blocks apart, linked by a cable, with a cabin at the first.
+        static RouteRecord RouteWithCabin(Host h)
+        {
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            PlaceKit(h, "kit-station", 0, 0, 24);
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            h.Execute("use 512000 100 512000");
+            h.Execute("use 512000 100 512024");
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            return Assert.Single(Routes(h).Routes);
+        }
+
+        // The station's power ports, turned by a mechanical network (the shaft of a windmill or a treadmill).
+        static void TurnPorts(Host h, float speed) => h.OnServer(() =>
+        {
+            foreach (var port in h.Server.BlockEntities.Values.OfType<BlockEntityStationPowerPort>().ToList())
+                port.GetBehavior<BEBehaviorMPConsumer>().Network = new MechanicalNetwork { networkId = 1, Speed = speed, NetworkTorque = 1 };
+        });
+
+        // Sends the gear that leads away from the cabin's end station (the path's order follows the route's ids).
+        static void GearAway(Host h, RouteRecord route) => Control(h, route, route.Cabin.DistanceAlongRoute < 1 ? RouteControlCommand.GearForward : RouteControlCommand.GearReverse);
+
+        static void Control(Host h, RouteRecord route, RouteControlCommand command)
+        {
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendControl(new RouteControlMessage { RouteId = route.RouteId, Command = (int)command }));
+            h.Pump();
+        }
+
+        [Fact]
+        public void TurnedPowerPortsDriveTheCabinAlongTheRoute()
+        {
+            var h = Hosts.Start();
+            var route = RouteWithCabin(h);
+            double start = route.Cabin.DistanceAlongRoute;
+            var cabin = h.Server.GetEntityById(route.Cabin.EntityId);
+            var before = cabin.Pos.XYZ.Clone();
+            TurnPorts(h, 1);
+            GearAway(h, route);
+            h.Tick(40);
+            route = Routes(h).GetRoute(route.RouteId);
+            Assert.True(route.Cabin.Speed > 0);
+            Assert.True(System.Math.Abs(route.Cabin.DistanceAlongRoute - start) > 1);
+            Assert.True(cabin.Pos.XYZ.DistanceTo(before) > 1);
+        }
+    }
+}
