@@ -73,5 +73,41 @@ namespace Games.Tests
             Assert.True(System.Math.Abs(route.Cabin.DistanceAlongRoute - start) > 1);
             Assert.True(cabin.Pos.XYZ.DistanceTo(before) > 1);
         }
+
+        [Fact]
+        public void TheClientHearsTheLeverTheStartAndTheStopOfARun()
+        {
+            var h = Hosts.Start();
+            var route = RouteWithCabin(h);
+            var heard = new System.Collections.Generic.List<RouteAudioEventType>();
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.AudioEventReceivedClient += m => heard.Add(m.EventType));
+            TurnPorts(h, 1);
+            GearAway(h, route);
+            h.Tick(400);
+            Assert.Equal(RouteAudioEventType.LeverDetent, heard[0]);
+            Assert.Contains(RouteAudioEventType.Start, heard);
+            Assert.Equal(RouteAudioEventType.Stop, heard[^1]);
+            // The run ends at the other terminal, where the gear falls back to neutral.
+            Assert.Equal(GondolaGearDirection.Neutral, Routes(h).GetRoute(route.RouteId).Cabin.Direction);
+        }
+
+        [Fact]
+        public void LeasedChunkColumnsAreKeptLoadedUntilTheDelayedRelease()
+        {
+            var h = Hosts.Start();
+            var leases = Routes(h).SharedChunkLeases;
+            var column = OperationalChunkWindow.AtBlock(512000, 512064);
+            long index = h.Server.WorldMap.MapChunkIndex2D(column.X, column.Z);
+            var unloader = new Vintagestory.Server.ServerSystemUnloadChunks(null);
+            h.OnServer(() => leases.SetOwnerChunks("cable:test", new[] { column }));
+            h.Tick(1);
+            Assert.True(leases.IsOwnerReady("cable:test"));
+            Assert.Empty(unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+            h.OnServer(() => leases.ReleaseOwner("cable:test", 200));
+            Assert.Empty(unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+            h.Tick(6);
+            Assert.Equal(new[] { index }, unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+            Assert.Equal(0, leases.GetReferenceCount(column));
+        }
     }
 }
