@@ -109,5 +109,25 @@ namespace Games.Tests
             Assert.Equal(new[] { index }, unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
             Assert.Equal(0, leases.GetReferenceCount(column));
         }
+
+        [Fact]
+        public void ATurnedExtruderDrawsIronIntoCableSpools()
+        {
+            var h = Hosts.Start();
+            h.Execute("place gondolacablecar:cableextruder-north 512004 100 512004");
+            var extruder = Assert.IsType<BlockEntityCableExtruder>(h.Server.BlockAccessor.GetBlockEntity(new BlockPos(512004, 100, 512004)));
+            Assert.IsType<BlockCableExtruderTop>(h.Server.GetBlock(new BlockPos(512004, 101, 512004)));
+            Assert.Contains("[dialog opened] GuiDialogBlockEntityQuern", h.Execute("use 512004 101 512004"));
+            h.OnServer(() => extruder.Inventory[0].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:ingot-iron")), 3));
+            h.Tick(20);
+            Assert.True(extruder.Inventory[1].Empty);
+            h.OnServer(() => extruder.GetBehavior<BEBehaviorCableExtruderConsumer>().Network = new MechanicalNetwork { networkId = 2, Speed = 10, NetworkTorque = 1 });
+            h.Tick(100);
+            Assert.Equal("gondolacablecar:cablespool", extruder.Inventory[1].Itemstack?.Collectible.Code.ToString());
+            Assert.Equal(1, extruder.Inventory[1].StackSize);
+            // One ingot is left: too few for the next spool, so the extruder waits for input.
+            Assert.Equal(1, extruder.Inventory[0].StackSize);
+            Assert.Equal("extruder-input", extruder.DialogValues().GetString("status"));
+        }
     }
 }
