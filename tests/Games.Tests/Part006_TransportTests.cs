@@ -129,5 +129,38 @@ namespace Games.Tests
             Assert.Equal(1, extruder.Inventory[0].StackSize);
             Assert.Equal("extruder-input", extruder.DialogValues().GetString("status"));
         }
+
+        static ConstructionSiteState Site(Host h) => Assert.Single(GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot());
+
+        [Fact]
+        public void AStageWithoutItsMortarShowsTheMissingMaterialsOnTheClient()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
+            h.Execute("hold game:rock-granite 64");
+            string output = h.Execute("use 512000 108 512003");
+            Assert.Contains("[dialog opened] ConstructionErrorHud", output);
+            Assert.Empty(Site(h).Built);
+        }
+
+        [Fact]
+        public void SneakWithAnEmptyHandUndoesThePaidStageAndGivesItsMaterialsBack()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
+            h.OnServer(() => h.Player.InventoryManagerNative.Hotbar[1].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:mortar")), 64));
+            h.Execute("hold game:rock-granite 64");
+            h.Execute("use 512000 108 512003");
+            Assert.Single(Site(h).Built);
+            int mortar = h.Player.InventoryManagerNative.Hotbar[1].StackSize;
+            int left = h.Player.InventoryManagerNative.Hotbar[0].StackSize;
+            h.OnServer(() => h.Player.InventoryManagerNative.Hotbar[0].Itemstack = null);
+            h.Execute("keys shift");
+            h.Execute("use 512000 108 512003");
+            Assert.Empty(Site(h).Built);
+            // The stones paid come back into the player's (emptied) slots, the mortar joins its stack.
+            Assert.Equal(64 - left, h.OnServer(() => SmallSpoolPayment.PlayerSlots(h.Player).Sum(s => s.Itemstack?.Collectible.Code.Path == "rock-granite" ? s.StackSize : 0)));
+            Assert.True(h.Player.InventoryManagerNative.Hotbar[1].StackSize > mortar);
+        }
     }
 }
