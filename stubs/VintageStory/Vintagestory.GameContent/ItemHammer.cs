@@ -18,5 +18,21 @@ namespace Vintagestory.GameContent
     public class ItemHammer : Item
     {
         public string HeldTpHitAnimation => "smithing";
+        // The hammer's swing and anvil strike (the game's smithing runs on the anvil block entity; here the strike is a no-op).
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual string GetHeldTpHitAnimation(ItemSlot slot, Entity byEntity) => HeldTpHitAnimation;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling)
+            => base.OnHeldAttackStart(slot, byEntity, blockSel, entitySel, ref handling);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void OnHeldActionAnimStart(ItemSlot slot, EntityAgent byEntity, EnumHandInteract type) { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual bool OnHeldAttackStep(float secondsPassed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSelection, EntitySelection entitySel) => false;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void strikeAnvil(EntityAgent byEntity, ItemSlot slot, ItemStack strikingItem) => strikeAnvilSound(byEntity, strikingItem);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void strikeAnvilSound(EntityAgent byEntity, ItemStack strikingItem) { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        protected void startHitAction(ItemSlot slot, EntityAgent byEntity, bool merge) { }
     }
 }
