@@ -33,6 +33,11 @@ namespace Vintagestory.Client.NoObf
             string uid = connection.Client.Player.PlayerUID;
             connection.SendToServer(() => connection.Server.ReceiveBlockEntityPacket(uid, pos, packetId, data));
         }
-        public void SendEntityPacket(long entityid, int packetId, byte[] data = null) { }
+        /// <summary>The packet reaches the server's copy of the entity, from this client's player.</summary>
+        public void SendEntityPacket(long entityid, int packetId, byte[] data = null)
+        {
+            string uid = connection.Client.Player.PlayerUID;
+            connection.SendToServer(() => connection.Server.GetEntityById(entityid)?.OnReceivedClientPacket((IServerPlayer)connection.Server.PlayerByUid(uid), packetId, data));
+        }
     }
 }

@@ -36,6 +36,10 @@ namespace Vintagestory.Server
             pos = pos.Copy();
             connection.SendToClient(() => connection.Client?.GetBlockEntity(pos)?.OnReceivedServerPacket(packetId, data));
         }
+        /// <summary>Entity packets reach the client's copy of the entity (one client: the player's).</summary>
+        public void SendEntityPacket(IServerPlayer player, long entityid, int packetId, byte[] data = null)
+            => connection.SendToClient(() => connection.Client?.GetEntityById(entityid)?.OnReceivedServerPacket(packetId, data));
+        public void BroadcastEntityPacket(long entityid, int packetId, byte[] data = null) => SendEntityPacket(null, entityid, packetId, data);
         public void BroadcastBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null, params IServerPlayer[] skipPlayers)
         {
             if (skipPlayers != null && skipPlayers.Any(p => p?.PlayerUID == connection.Client?.Player?.PlayerUID)) return;
