@@ -73,6 +73,7 @@ namespace Vintagestory.API.Common.Entities
         public readonly HashSet<string> ActiveAnimations = new HashSet<string>();
         public virtual void StartAnimation(string code) => ActiveAnimations.Add(code);
         public virtual void StopAnimation(string code) => ActiveAnimations.Remove(code);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual string GetName() => WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name") ?? Code?.ToShortString();
         public virtual bool IsInteractable => true;
         public T GetBehavior<T>() where T : EntityBehavior => Behaviors.OfType<T>().FirstOrDefault();

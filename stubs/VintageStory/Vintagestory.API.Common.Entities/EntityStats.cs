@@ -59,10 +59,11 @@ namespace Vintagestory.API.Common.Entities
             }
         }
         /// <summary>The base (1 unless registered) plus every modifier of the stat.</summary>
-        public float GetBlended(string stat)
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public float GetBlended(string category)
         {
-            float value = stat != null && bases.TryGetValue(stat, out var b) ? b : 1f;
-            if (stat != null && stats.TryGetValue(stat, out var mods)) foreach (var v in mods.Values) value += v;
+            float value = category != null && bases.TryGetValue(category, out var b) ? b : 1f;
+            if (category != null && stats.TryGetValue(category, out var mods)) foreach (var v in mods.Values) value += v;
             return value;
         }
     }

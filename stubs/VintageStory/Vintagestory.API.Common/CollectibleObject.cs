@@ -58,6 +58,7 @@ namespace Vintagestory.API.Common
             => thisStack != null && otherStack != null && thisStack.Class == otherStack.Class && thisStack.Id == otherStack.Id && thisStack.Equals(api?.World, otherStack, ignoreAttributeSubTrees);
         public virtual bool Satisfies(ItemStack thisStack, ItemStack otherStack)
             => thisStack != null && otherStack != null && thisStack.Class == otherStack.Class && thisStack.Id == otherStack.Id && thisStack.Equals(api?.World, otherStack);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual string GetHeldItemName(ItemStack itemStack)
         {
             var sb = new System.Text.StringBuilder(Lang.GetMatching(Code?.Domain + ":" + ItemClass.ToString().ToLowerInvariant() + "-" + Code?.Path));
@@ -94,7 +95,15 @@ namespace Vintagestory.API.Common
             if (left <= 0) itemslot.Itemstack = null;
             itemslot.MarkDirty();
         }
-        public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount, bool destroyOnZeroDurability) => DamageItem(world, byEntity, itemslot, amount);
+        /// <summary>As the 4-argument form; without destroyOnZeroDurability a worn-out item stays in the slot at zero durability.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemSlot, int amount, bool destroyOnZeroDurability)
+        {
+            if (destroyOnZeroDurability) { DamageItem(world, byEntity, itemSlot, amount); return; }
+            var stack = itemSlot.Itemstack; if (stack == null || GetMaxDurability(stack) <= 0) return;
+            stack.Attributes.SetInt("durability", Math.Max(0, GetRemainingDurability(stack) - amount));
+            itemSlot.MarkDirty();
+        }
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
         {
             EnumHandHandling bhHandling = EnumHandHandling.NotHandled;
@@ -168,19 +177,22 @@ namespace Vintagestory.API.Common
             }
             return StorageFlags;
         }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel)
         {
             foreach (var b in CollectibleBehaviors) if (b.GetToolModes(slot, forPlayer, blockSel) is SkillItem[] modes) return modes;
             return null;
         }
-        public virtual int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel)
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection)
         {
-            foreach (var b in CollectibleBehaviors) { int m = b.GetToolMode(slot, byPlayer, blockSel); if (m != 0) return m; }
+            foreach (var b in CollectibleBehaviors) { int m = b.GetToolMode(slot, byPlayer, blockSelection); if (m != 0) return m; }
             return 0;
         }
-        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel, int toolMode)
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode)
         {
-            foreach (var b in CollectibleBehaviors) b.SetToolMode(slot, byPlayer, blockSel, toolMode);
+            foreach (var b in CollectibleBehaviors) b.SetToolMode(slot, byPlayer, blockSelection, toolMode);
         }
         public override string ToString() => Code?.ToString();
     }

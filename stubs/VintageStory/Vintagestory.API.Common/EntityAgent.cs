@@ -37,6 +37,8 @@ namespace Vintagestory.API.Common
         public override void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode) { base.OnInteract(byEntity, itemslot, hitPosition, mode); }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override bool ReceiveDamage(DamageSource damageSource, float damage) => base.ReceiveDamage(damageSource, damage);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override string GetInfoText() => base.GetInfoText();
         public float BodyYaw;
         public float BodyYawServer;
         public IMountableSeat MountedOn { get; protected set; }

@@ -44,6 +44,7 @@ namespace Vintagestory.API.Common
         public ItemStack(Block block, int stacksize = 1) : this((CollectibleObject)block, stacksize) { }
         public ItemStack(Item item, int stacksize = 1) : this((CollectibleObject)item, stacksize) { }
         public int ItemAttributesHash => Attributes.ToJsonToken().GetHashCode();
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public string GetName() => Collectible?.GetHeldItemName(this);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual bool ResolveBlockOrItem(IWorldAccessor resolver)

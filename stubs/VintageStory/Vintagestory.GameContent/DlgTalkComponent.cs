@@ -36,6 +36,7 @@ namespace Vintagestory.GameContent
         }
 
         /// <summary>The lines whose conditions hold, each translated with Lang.Get: the player's as links (followed by a line break), the NPC's one picked line as text.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         protected RichTextComponentBase[] genText(bool selectRandom)
         {
             var capi = api as ICoreClientAPI;

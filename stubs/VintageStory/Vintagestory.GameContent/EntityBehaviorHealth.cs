@@ -66,6 +66,8 @@ namespace Vintagestory.GameContent
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void OnEntityDeath(DamageSource damageSourceForDeath) => base.OnEntityDeath(damageSourceForDeath);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void OnEntityReceiveDamage(DamageSource damageSource, ref float damage)
         {
             if (onDamaged != null)

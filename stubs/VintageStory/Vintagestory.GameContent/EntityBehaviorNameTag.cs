@@ -19,7 +19,7 @@ namespace Vintagestory.GameContent
     {
         public EntityBehaviorNameTag(Entity entity) : base(entity) { }
         public override string PropertyName() => "nametag";
-        public string DisplayName => entity.WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name");
+        public string DisplayName { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => entity.WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name"); }
         public void SetName(string playername)
         {
             var tree = entity.WatchedAttributes.GetOrAddTreeAttribute("nametag");
