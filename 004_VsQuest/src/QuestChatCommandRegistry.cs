@@ -65,6 +65,7 @@ namespace VsQuest
             new QuestDataTransferChatCommandSubRegistry(questSystem).Register(Root, sapi);
             var encounterSystem = sapi.ModLoader.GetModSystem<EncounterRunnerSystem>();
             if (encounterSystem != null) new EncounterChatCommandSubRegistry(encounterSystem).Register(Root, sapi);
+            Root.BeginSubCommand("reloadquests").WithDescription("Reload quest and encounter assets").HandleWith(new QuestReloadAssetsCommandHandler(sapi, questSystem).Handle).EndSubCommand();
 
         }
 

@@ -85,6 +85,7 @@ namespace VsQuest
         public override void StartClientSide(ICoreClientAPI capi)
         {
             new QuestNetworkChannelRegistry(this).RegisterClient(capi);
+            StartEconomyClient(capi);
         }
 
         public override void StartServerSide(ICoreServerAPI sapi)
@@ -101,6 +102,7 @@ namespace VsQuest
 
             ChatCommands = new QuestChatCommandRegistry(sapi, this);
             ChatCommands.Register();
+            StartEconomyServer(sapi);
             StartDbSync(sapi);
             // Modules registered before the server side started (in StartPre) are started now.
             foreach (var m in modules.Values.ToList()) m.Start(sapi);
@@ -503,6 +505,13 @@ namespace VsQuest
             bool changed = false;
             foreach (var aq in GetPlayerQuests(player.PlayerUID)) changed |= count(aq, code);
             if (changed) AfterProgress(player);
+        }
+
+        /// <summary>A block interaction that the block itself reports (e.g. a relightable block lit): marks the spot and counts the interact objectives for that block's code.</summary>
+        public void NotifyBlockUsed(IServerPlayer player, BlockSelection sel, string blockCode)
+        {
+            if (sel?.Position != null) QuestInteractAtUtil.MarkInteraction(player, sel.Position.X, sel.Position.Y, sel.Position.Z);
+            OnBlockEvent(player, sel, (aq, code) => aq.OnBlockUsed(code, player), blockCode);
         }
 
         private void AfterProgress(IServerPlayer player)

@@ -31,6 +31,7 @@ namespace ArcanumLib.Gui.Theme
         public static RGBA BorderStrong => new RGBA(0.7, 0.56, 0.34, 1);
         public static RGBA BorderSilver => RGBA.From(170, 170, 178);
         public static RGBA BorderSilverBright => RGBA.From(215, 215, 224);
+        public static RGBA StatusActive => RGBA.From(214, 178, 92);
         public static RGBA StatusComplete => RGBA.From(159, 203, 110);
         public static RGBA StatusFailed => RGBA.From(205, 102, 92);
         public static RGBA StatusLocked => RGBA.From(110, 104, 96);
@@ -140,6 +141,14 @@ namespace ArcanumLib.Gui.Theme
         {
             FillCircle(ctx, x, y, size, color);
             FillCircle(ctx, x - size * 0.3, y - size * 0.3, size * 0.35, new RGBA(1, 1, 1, 0.35));
+        }
+
+        /// <summary>A rounded card filling the element's drawn bounds: fill, then border.</summary>
+        public static void DrawCardBounds(Context ctx, ElementBounds b, RGBA fill, RGBA border, double lineWidth)
+        {
+            double r = GuiElement.scaled(8.0);
+            FillRoundedRect(ctx, b.drawX, b.drawY, b.OuterWidth, b.OuterHeight, r, fill);
+            StrokeRoundedRect(ctx, b.drawX + lineWidth / 2, b.drawY + lineWidth / 2, b.OuterWidth - lineWidth, b.OuterHeight - lineWidth, r, border, lineWidth);
         }
 
         public static void StrokeRoundedRect(Context ctx, double x, double y, double w, double h, double r, RGBA color, double lineWidth)
