@@ -7,7 +7,7 @@ namespace VsQuest
 {
     /// <summary>
     /// Concrete <see cref="IChatCommandSubRegistry"/> for the Encounter Engine.
-    /// Registers <c>/avq encounter &lt;start|stop|status|list|resetcooldown&gt;</c>.
+    /// Registers <c>/avq encounter &lt;start|stop|status|list|resetcooldown|backfill&gt;</c>.
     /// </summary>
     public class EncounterChatCommandSubRegistry : IChatCommandSubRegistry
     {
@@ -65,6 +65,15 @@ namespace VsQuest
                     .WithArgs(
                         sapi.ChatCommands.Parsers.OptionalWord("encounterId"))
                     .HandleWith(encounterCmds.HandleResetCooldown)
+                .EndSubCommand()
+
+                .BeginSubCommand("backfill")
+                    .WithDescription("Grant an encounter's completion rewards to players who finished it before tracking. Usage: /avq encounter backfill <encounterId> [playerName|all]")
+                    .RequiresPrivilege(Privilege.give)
+                    .WithArgs(
+                        sapi.ChatCommands.Parsers.Word("encounterId"),
+                        sapi.ChatCommands.Parsers.OptionalWord("playerName"))
+                    .HandleWith(new EncounterBackfillCommandHandler(sapi).Handle)
                 .EndSubCommand()
 
             .EndSubCommand();

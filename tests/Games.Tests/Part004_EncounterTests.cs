@@ -75,6 +75,46 @@ namespace Games.Tests
             Assert.Equal("ashfall", state.ActiveEvent.cascades[0].targetEventId);
         }
 
+        // ------------------------------------------------------------------ encounter admin, abilities
+
+        [Fact]
+        public void EncounterAdminListsStatusAndCooldowns()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("wolftrial [Idle] — 1 difficulty(ies)", h.Execute("/avq encounter list"));
+            Assert.Contains("Encounter 'wolftrial': Idle (no runner).", h.Execute("/avq encounter status wolftrial"));
+            Assert.Contains("Encounter 'wolftrial' is not on cooldown.", h.Execute("/avq encounter resetcooldown wolftrial"));
+            Assert.Contains("Look at an encounter altar block.", h.Execute("/avq encounter resetcooldown"));
+            Assert.Contains("Reloaded", h.Execute("/avq reloadquests"));
+        }
+
+        [Fact]
+        public void BackfillPaysRuneCurrencyForConfirmedKillsOnce()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Backfill granted for 0 online player(s)", h.Execute("/avq encounter backfill wolftrial"));
+            Assert.Contains("has no valid backfill config", h.Execute("/avq encounter backfill nope Player1"));
+
+            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().SetKillCount(h.Player.PlayerUID, "wolftrial-alpha", 2));
+            string granted = h.Execute("/avq encounter backfill wolftrial Player1");
+            Assert.Contains("Backfill: 6 rune currency and 0 bones.", granted);
+            Assert.Contains("already claimed", h.Execute("/avq encounter backfill wolftrial Player1"));
+        }
+
+        [Fact]
+        public void TestAbilityFiresOnceThenWaitsForItsCooldown()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Executed 'emberstack' with trigger OnUse.", h.Execute("/testability emberstack"));
+            var state = h.OnServer(() => h.Sapi.ModLoader.GetModSystem<AbilitySystem>().TryGetState(h.Player.Entity, "emberstack"));
+            Assert.Equal(1, state.GetStacks());
+            string again = h.Execute("/testability emberstack");
+            Assert.Contains("Ready again in 30 s.", again);
+            Assert.Contains("'emberstack' did not execute", again);
+            Assert.Contains("Unknown trigger 'Nope'.", h.Execute("/testability emberstack Nope"));
+            Assert.Contains("Ability 'dash' not found.", h.Execute("/testability dash"));
+        }
+
         // ------------------------------------------------------------------ night spawns
 
         static int Wolves(Host h) => h.OnServer(() => h.Sapi.World.GetEntitiesAround(h.Player.Entity.Pos.XYZ, 40, 40, e => e.Alive && e.Code?.ToString() == "brinevan:wolf").Length);
