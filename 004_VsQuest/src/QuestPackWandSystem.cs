@@ -782,8 +782,7 @@ namespace VsQuest
             string[] candidateRoots = new string[]
             {
                 Path.Combine(sapi.GetOrCreateDataPath(".."), "..", "cyterex quest framework", "quests"),
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "quests"),
-                @"C:\Users\devuser\Desktop\QuestProject\cyterex quest framework\quests"
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "quests")
             };
 
             foreach (string root in candidateRoots)

@@ -63,6 +63,31 @@ namespace VsQuest
             api.RegisterBlockClass("BlockTemporalRiftProjector", typeof(BlockTemporalRiftProjector));
             api.RegisterBlockEntityClass("BlockEntityTemporalRiftProjector", typeof(BlockEntityTemporalRiftProjector));
             api.RegisterBlockBehaviorClass("FacePlayer", typeof(BlockBehaviorFacePlayer));
+            api.RegisterBlockClass("BlockAltarHealing", typeof(MelneVio.Blocks.Altars.BlockAltarHealing));
+            api.RegisterBlockClass("BlockAltarTemporal", typeof(MelneVio.Blocks.Altars.BlockAltarTemporal));
+            api.RegisterBlockEntityClass("BlockEntityAltarHealing", typeof(MelneVio.BlockEntities.Altars.BlockEntityAltarHealing));
+            api.RegisterBlockEntityClass("BlockEntityAltarTemporal", typeof(MelneVio.BlockEntities.Altars.BlockEntityAltarTemporal));
+            api.RegisterBlockClass("BlockPoseSeat", typeof(BlockPoseSeat));
+            api.RegisterBlockEntityClass("BlockEntityPoseSeat", typeof(BlockEntityPoseSeat));
+            api.RegisterBlockClass("BlockRelightable", typeof(BlockRelightable));
+            api.RegisterBlockEntityClass("BlockEntityRelightable", typeof(BlockEntityRelightable));
+            api.RegisterItemClass("ItemAshSling", typeof(ItemAshSling));
+            api.RegisterItemClass("ItemDebugTool", typeof(ItemDebugTool));
+            api.RegisterItemClass("ItemHeldDebuff", typeof(ItemHeldDebuff));
+            api.RegisterItemClass("ItemHeldDebuffBow", typeof(ItemHeldDebuffBow));
+            api.RegisterItemClass("ItemQuestPackWand", typeof(ItemQuestPackWand));
+            api.RegisterEntity("EntityAshBolt", typeof(EntityAshBolt));
+            api.RegisterEntityBehaviorClass("ambientmusicurl", typeof(EntityBehaviorAmbientMusicUrlController));
+            api.RegisterEntityBehaviorClass("catchable", typeof(EntityBehaviorCatchable));
+            api.RegisterEntityBehaviorClass("entitylight", typeof(EntityBehaviorEntityLight));
+            api.RegisterEntityBehaviorClass("lookatplayer", typeof(EntityBehaviorLookAtPlayer));
+            api.RegisterEntityBehaviorClass("nightonly", typeof(EntityBehaviorNightOnly));
+            api.RegisterEntityBehaviorClass("brinevan:npcplayermodel", typeof(EntityBehaviorNpcPlayerModel));
+            api.RegisterEntityBehaviorClass("ridesentity", typeof(EntityBehaviorRidesEntity));
+            api.RegisterEntityBehaviorClass("spawnsrider", typeof(EntityBehaviorSpawnsRider));
+            api.RegisterEntityBehaviorClass("musicplayer", typeof(EntityBehaviorMusicPlayer));
+            api.RegisterEntityBehaviorClass("shapeselectionbox", typeof(EntityBehaviorShapeSelectionBox));
+            api.RegisterEntityBehaviorClass("questboss", typeof(EntityBehaviorQuestBoss));
             ApplyHarmonyPatches(api);
         }
 

@@ -19,7 +19,13 @@ namespace Vintagestory.API.Common
     public class EntityPlayer : EntityAgent
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override void OnGameTick(float dt) { base.OnGameTick(dt); }
+        public override void OnGameTick(float dt)
+        {
+            base.OnGameTick(dt);
+            // The held item is told each tick while the hand is not in use.
+            var slot = Player?.InventoryManager?.ActiveHotbarSlot;
+            if (Controls.HandUse == EnumHandInteract.None && slot?.Itemstack != null) slot.Itemstack.Collectible?.OnHeldIdle(slot, this);
+        }
         public override byte[] LightHsv
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -36,6 +36,8 @@ public sealed class AltarNetworkHandler : ModSystem
     public override void StartClientSide(ICoreClientAPI api)
     {
         _capi = api;
+        // A panel of an earlier game (the statics outlive a world) is not this client's.
+        _activeGui = null;
     api.Network.RegisterChannel(ChannelName)
         .RegisterMessageType<AltarGuiSnapshot>()
         .SetMessageHandler<AltarGuiSnapshot>(OnGuiSnapshot)
