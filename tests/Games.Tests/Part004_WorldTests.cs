@@ -37,6 +37,156 @@ namespace Games.Tests
         static float Health(Host h) => h.OnServer(() => h.Player.Entity.WatchedAttributes.GetTreeAttribute("health").GetFloat("currenthealth"));
 
 
+
+
+        // ------------------------------------------------------------------ blocks
+
+        [Fact]
+        public void PoseSeatSeatsThePlayerAndSneakingGetsThemUp()
+        {
+            var h = Hosts.Start();
+            h.Execute("place brinevan:poseseat " + AtText);
+            h.Execute("use " + AtText);
+            var seat = ServerBe<BlockEntityPoseSeat>(h);
+            Assert.Same(seat, h.OnServer(() => h.Player.Entity.MountedOn));
+            Assert.Equal(new Vec3d(X + 0.5, Y + 0.4, Z + 0.5), h.OnServer(() => seat.SeatPosition.XYZ));
+            // Taken: a second sitter is refused.
+            Assert.False(h.OnServer(() => h.Server.GetBlock(At).OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = At })));
+
+            h.OnServer(() => { EnumHandling handled = EnumHandling.PassThrough; seat.Controls.OnAction(EnumEntityAction.Sneak, true, ref handled); });
+            Assert.Null(h.OnServer(() => h.Player.Entity.MountedOn));
+        }
+
+        [Fact]
+        public void BrazierLightsOnUseAndGoesOutWhenItsHoursHavePassed()
+        {
+            var h = Hosts.Start();
+            h.Execute("place brinevan:brazier-unlit " + AtText);
+            h.Execute("use " + AtText);
+            Assert.Equal("brinevan:brazier-lit", h.OnServer(() => h.Server.GetBlock(At).Code.ToString()));
+            h.Execute("tick 120");
+            Assert.Equal("brinevan:brazier-lit", h.OnServer(() => h.Server.GetBlock(At).Code.ToString()));
+            h.OnServer(() => ((Vintagestory.Common.GameCalendar)h.Server.Calendar).StartTotalHours += 3);
+            h.Execute("tick 120");
+            Assert.Equal("brinevan:brazier-unlit", h.OnServer(() => h.Server.GetBlock(At).Code.ToString()));
+        }
+
+        // ------------------------------------------------------------------ items
+
+        [Fact]
+        public void HeldCursedIdolSlowsThePlayerAndTheSlowLingersBrieflyAfterPuttingItAway()
+        {
+            var h = Hosts.Start();
+            float normal = h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed"));
+            h.Execute("hold brinevan:cursedidol");
+            h.Execute("tick 2");
+            Assert.Equal(normal - 0.3f, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
+            h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack = null);
+            h.Execute("tick 5");
+            Assert.Equal(normal - 0.3f, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
+            h.Execute("tick 30");
+            Assert.Equal(normal, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
+        }
+
+        [Fact]
+        public void DebugToolShowsTheIdOfTheEntityItIsUsedOn()
+        {
+            var h = Hosts.Start();
+            var wolf = h.Spawn("brinevan:wolf", new Vec3d(X, Y, Z));
+            h.Execute("hold brinevan:debugtool");
+            h.Execute("tick 1");
+            int start = h.Output.Count;
+            h.OnClient(() =>
+            {
+                var slot = h.ClientPlayer.InventoryManager.ActiveHotbarSlot;
+                EnumHandHandling handling = EnumHandHandling.NotHandled;
+                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.ClientPlayer.Entity, null, new EntitySelection { Entity = h.Client.GetEntityById(wolf.EntityId) }, true, ref handling);
+            });
+            Assert.Contains("Selected entity id: " + wolf.EntityId, h.OutputSince(start));
+        }
+
+        static void GiveAshstones(Host h, int n) => h.OnServer(() =>
+        {
+            var slot = h.Player.InventoryManager.GetHotbarInventory()[1];
+            slot.Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("brinevan:ashstone")), n);
+            slot.MarkDirty();
+        });
+
+        [Fact]
+        public void AshSlingThrowsABoltThatBurstsOnTheFirstCreatureInItsPath()
+        {
+            var h = Hosts.Start();
+            var target = h.Spawn("brinevan:wolf", new Vec3d(512000, 110, 511995));
+            h.OnServer(() => target.AddBehavior(new EntityBehaviorHealth(target)));
+            GiveAshstones(h, 3);
+            h.Execute("hold brinevan:ashsling");
+            h.Execute("use 512000 112 511990 1");
+            Assert.Equal(1, h.OnServer(() => h.Player.InventoryManager.GetHotbarInventory()[1].StackSize));
+            h.Execute("tick 10");
+            // 2 from the bolt itself, 6 from its burst.
+            Assert.Equal(12, h.OnServer(() => target.GetBehavior<EntityBehaviorHealth>().Health), 3);
+            Assert.DoesNotContain(h.Sapi.World.LoadedEntities.Values, e => e is EntityAshBolt && e.Alive);
+        }
+
+        [Fact]
+        public void AshSlingNeedsAFullChargeAndEnoughStonesInOneStack()
+        {
+            var h = Hosts.Start();
+            GiveAshstones(h, 1);
+            h.Execute("hold brinevan:ashsling");
+            h.Execute("use 512000 112 511990 1");
+            Assert.Equal(1, h.OnServer(() => h.Player.InventoryManager.GetHotbarInventory()[1].StackSize));
+            GiveAshstones(h, 5);
+            h.Execute("use 512000 112 511990 0.2");
+            Assert.Equal(5, h.OnServer(() => h.Player.InventoryManager.GetHotbarInventory()[1].StackSize));
+            Assert.DoesNotContain(h.Sapi.World.LoadedEntities.Values, e => e is EntityAshBolt);
+        }
+
+        // ------------------------------------------------------------------ quest pack wand
+
+        static string WandQuestFile(Host h) => Path.Combine(h.Sapi.GetOrCreateDataPath("questpack-wand-output"), "brinevan", "config", "quests", "wandtest.json");
+
+        [Fact]
+        public void QuestWandCapturesTheMarkedBlocksAndWritesThemIntoTheQuestFileInTheDataFolder()
+        {
+            var h = Hosts.Start();
+            string file = WandQuestFile(h);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "{ \"id\": \"brinevan:wandtest\", \"stages\": [ { \"actionObjectives\": [] } ] }");
+            Assert.Contains("Editing brinevan:wandtest, stage 1", h.Execute("/avq questwand quest brinevan:wandtest"));
+            h.Execute("/avq questwand base shrine");
+            h.Execute("place brinevan:duatstone " + AtText);
+            h.Execute("place brinevan:duatstone 512003 110 512001");
+            h.Execute("hold brinevan:questwand");
+            h.Execute("toolmode 5");
+            h.Execute("use " + AtText);
+            h.Execute("toolmode 6");
+            h.Execute("use 512003 110 512001");
+            h.Execute("toolmode 7");
+            Assert.Contains("Captured 2 blocks into shrine1", h.Execute("use " + AtText));
+            Assert.Contains("Saved " + file, h.Execute("/avq questwand save"));
+
+            var objective = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))["stages"][0]["actionObjectives"][0];
+            Assert.Equal("interactat", (string)objective["id"]);
+            Assert.Equal("shrine1", (string)objective["objectiveId"]);
+            Assert.Equal("512002,110,512000|512003,110,512001", (string)objective["args"][0]);
+            Assert.Contains("Set a quest first", h.Execute("/avq questwand status"));
+        }
+
+        [Fact]
+        public void QuestWandSavesNothingWithoutAQuestMarksOrQuestFile()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Set a quest first", h.Execute("/avq questwand save"));
+            h.Execute("/avq questwand quest brinevan:wandtest");
+            Assert.Contains("Nothing marked to save.", h.Execute("/avq questwand save"));
+            h.Execute("place brinevan:duatstone " + AtText);
+            h.Execute("hold brinevan:questwand");
+            foreach (int mode in new[] { 5, 6, 7 }) { h.Execute("toolmode " + mode); h.Execute("use " + AtText); }
+            Assert.Contains("Quest file not found: " + WandQuestFile(h), h.Execute("/avq questwand save"));
+            Assert.False(File.Exists(WandQuestFile(h)));
+        }
+
         // ------------------------------------------------------------------ ambient music by URL
 
         /// <summary>An MP3 of silent MPEG-1 layer III frames (mono, 128 kbit/s, 44.1 kHz; 417 bytes, about 26 ms each).</summary>
