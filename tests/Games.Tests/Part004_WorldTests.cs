@@ -1,0 +1,341 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using GameHost;
+using MelneVio.BlockEntities.Altars;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
+using VsQuest;
+using VsQuest.Altars.Network;
+using Xunit;
+
+namespace Games.Tests
+{
+    /// <summary>004_VsQuest world features: altars, items, blocks, ambient music by URL and the Harmony patches.</summary>
+    public class Part004_WorldTests
+    {
+        // The player stands at 512000 110 512000; blocks go next to it.
+        const int X = 512002, Y = 110, Z = 512000;
+        static readonly BlockPos At = new BlockPos(X, Y, Z);
+        const string AtText = "512002 110 512000";
+
+        static T ServerBe<T>(Host h) where T : BlockEntity => h.OnServer(() => h.Server.BlockAccessor.GetBlockEntity(At) as T);
+
+        static void SetHealth(Host h, float current, float max = 20) => h.OnServer(() =>
+        {
+            var tree = h.Player.Entity.WatchedAttributes.GetOrAddTreeAttribute("health");
+            tree.SetFloat("currenthealth", current);
+            tree.SetFloat("maxhealth", max);
+        });
+
+        static float Health(Host h) => h.OnServer(() => h.Player.Entity.WatchedAttributes.GetTreeAttribute("health").GetFloat("currenthealth"));
+
+
+
+
+        // ------------------------------------------------------------------ blocks
+
+        [Fact]
+        public void PoseSeatSeatsThePlayerAndSneakingGetsThemUp()
+        {
+            var h = Hosts.Start();
+            h.Execute("place brinevan:poseseat " + AtText);
+            h.Execute("use " + AtText);
+            var seat = ServerBe<BlockEntityPoseSeat>(h);
+            Assert.Same(seat, h.OnServer(() => h.Player.Entity.MountedOn));
+            Assert.Equal(new Vec3d(X + 0.5, Y + 0.4, Z + 0.5), h.OnServer(() => seat.SeatPosition.XYZ));
+            // Taken: a second sitter is refused.
+            Assert.False(h.OnServer(() => h.Server.GetBlock(At).OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = At })));
+
+            h.OnServer(() => { EnumHandling handled = EnumHandling.PassThrough; seat.Controls.OnAction(EnumEntityAction.Sneak, true, ref handled); });
+            Assert.Null(h.OnServer(() => h.Player.Entity.MountedOn));
+        }
+
+        [Fact]
+        public void BrazierLightsOnUseAndGoesOutWhenItsHoursHavePassed()
+        {
+            var h = Hosts.Start();
+            h.Execute("place brinevan:brazier-unlit " + AtText);
+            h.Execute("use " + AtText);
+            Assert.Equal("brinevan:brazier-lit", h.OnServer(() => h.Server.GetBlock(At).Code.ToString()));
+            h.Execute("tick 120");
+            Assert.Equal("brinevan:brazier-lit", h.OnServer(() => h.Server.GetBlock(At).Code.ToString()));
+            h.OnServer(() => ((Vintagestory.Common.GameCalendar)h.Server.Calendar).StartTotalHours += 3);
+            h.Execute("tick 120");
+            Assert.Equal("brinevan:brazier-unlit", h.OnServer(() => h.Server.GetBlock(At).Code.ToString()));
+        }
+
+        // ------------------------------------------------------------------ items
+
+        [Fact]
+        public void HeldCursedIdolSlowsThePlayerAndTheSlowLingersBrieflyAfterPuttingItAway()
+        {
+            var h = Hosts.Start();
+            float normal = h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed"));
+            h.Execute("hold brinevan:cursedidol");
+            h.Execute("tick 2");
+            Assert.Equal(normal - 0.3f, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
+            h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack = null);
+            h.Execute("tick 5");
+            Assert.Equal(normal - 0.3f, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
+            h.Execute("tick 30");
+            Assert.Equal(normal, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
+        }
+
+        [Fact]
+        public void DebugToolShowsTheIdOfTheEntityItIsUsedOn()
+        {
+            var h = Hosts.Start();
+            var wolf = h.Spawn("brinevan:wolf", new Vec3d(X, Y, Z));
+            h.Execute("hold brinevan:debugtool");
+            h.Execute("tick 1");
+            int start = h.Output.Count;
+            h.OnClient(() =>
+            {
+                var slot = h.ClientPlayer.InventoryManager.ActiveHotbarSlot;
+                EnumHandHandling handling = EnumHandHandling.NotHandled;
+                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.ClientPlayer.Entity, null, new EntitySelection { Entity = h.Client.GetEntityById(wolf.EntityId) }, true, ref handling);
+            });
+            Assert.Contains("Selected entity id: " + wolf.EntityId, h.OutputSince(start));
+        }
+
+        static void GiveAshstones(Host h, int n) => h.OnServer(() =>
+        {
+            var slot = h.Player.InventoryManager.GetHotbarInventory()[1];
+            slot.Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("brinevan:ashstone")), n);
+            slot.MarkDirty();
+        });
+
+        [Fact]
+        public void AshSlingThrowsABoltThatBurstsOnTheFirstCreatureInItsPath()
+        {
+            var h = Hosts.Start();
+            var target = h.Spawn("brinevan:wolf", new Vec3d(512000, 110, 511995));
+            h.OnServer(() => target.AddBehavior(new EntityBehaviorHealth(target)));
+            GiveAshstones(h, 3);
+            h.Execute("hold brinevan:ashsling");
+            h.Execute("use 512000 112 511990 1");
+            Assert.Equal(1, h.OnServer(() => h.Player.InventoryManager.GetHotbarInventory()[1].StackSize));
+            h.Execute("tick 10");
+            // 2 from the bolt itself, 6 from its burst.
+            Assert.Equal(12, h.OnServer(() => target.GetBehavior<EntityBehaviorHealth>().Health), 3);
+            Assert.DoesNotContain(h.Sapi.World.LoadedEntities.Values, e => e is EntityAshBolt && e.Alive);
+        }
+
+        [Fact]
+        public void AshSlingNeedsAFullChargeAndEnoughStonesInOneStack()
+        {
+            var h = Hosts.Start();
+            GiveAshstones(h, 1);
+            h.Execute("hold brinevan:ashsling");
+            h.Execute("use 512000 112 511990 1");
+            Assert.Equal(1, h.OnServer(() => h.Player.InventoryManager.GetHotbarInventory()[1].StackSize));
+            GiveAshstones(h, 5);
+            h.Execute("use 512000 112 511990 0.2");
+            Assert.Equal(5, h.OnServer(() => h.Player.InventoryManager.GetHotbarInventory()[1].StackSize));
+            Assert.DoesNotContain(h.Sapi.World.LoadedEntities.Values, e => e is EntityAshBolt);
+        }
+
+        // ------------------------------------------------------------------ quest pack wand
+
+        static string WandQuestFile(Host h) => Path.Combine(h.Sapi.GetOrCreateDataPath("questpack-wand-output"), "brinevan", "config", "quests", "wandtest.json");
+
+        [Fact]
+        public void QuestWandCapturesTheMarkedBlocksAndWritesThemIntoTheQuestFileInTheDataFolder()
+        {
+            var h = Hosts.Start();
+            string file = WandQuestFile(h);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "{ \"id\": \"brinevan:wandtest\", \"stages\": [ { \"actionObjectives\": [] } ] }");
+            Assert.Contains("Editing brinevan:wandtest, stage 1", h.Execute("/avq questwand quest brinevan:wandtest"));
+            h.Execute("/avq questwand base shrine");
+            h.Execute("place brinevan:duatstone " + AtText);
+            h.Execute("place brinevan:duatstone 512003 110 512001");
+            h.Execute("hold brinevan:questwand");
+            h.Execute("toolmode 5");
+            h.Execute("use " + AtText);
+            h.Execute("toolmode 6");
+            h.Execute("use 512003 110 512001");
+            h.Execute("toolmode 7");
+            Assert.Contains("Captured 2 blocks into shrine1", h.Execute("use " + AtText));
+            Assert.Contains("Saved " + file, h.Execute("/avq questwand save"));
+
+            var objective = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))["stages"][0]["actionObjectives"][0];
+            Assert.Equal("interactat", (string)objective["id"]);
+            Assert.Equal("shrine1", (string)objective["objectiveId"]);
+            Assert.Equal("512002,110,512000|512003,110,512001", (string)objective["args"][0]);
+            Assert.Contains("Set a quest first", h.Execute("/avq questwand status"));
+        }
+
+        [Fact]
+        public void QuestWandSavesNothingWithoutAQuestMarksOrQuestFile()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Set a quest first", h.Execute("/avq questwand save"));
+            h.Execute("/avq questwand quest brinevan:wandtest");
+            Assert.Contains("Nothing marked to save.", h.Execute("/avq questwand save"));
+            h.Execute("place brinevan:duatstone " + AtText);
+            h.Execute("hold brinevan:questwand");
+            foreach (int mode in new[] { 5, 6, 7 }) { h.Execute("toolmode " + mode); h.Execute("use " + AtText); }
+            Assert.Contains("Quest file not found: " + WandQuestFile(h), h.Execute("/avq questwand save"));
+            Assert.False(File.Exists(WandQuestFile(h)));
+        }
+
+        // ------------------------------------------------------------------ ambient music by URL
+
+        /// <summary>An MP3 of silent MPEG-1 layer III frames (mono, 128 kbit/s, 44.1 kHz; 417 bytes, about 26 ms each).</summary>
+        static byte[] SilentMp3(int frames)
+        {
+            var data = new byte[frames * 417];
+            for (int i = 0; i < frames; i++) { data[i * 417] = 0xFF; data[i * 417 + 1] = 0xFB; data[i * 417 + 2] = 0x90; data[i * 417 + 3] = 0xC4; }
+            return data;
+        }
+
+        /// <summary>A web server on 127.0.0.1 that serves one file under /track.mp3 and counts the requests.</summary>
+        sealed class TrackServer : IDisposable
+        {
+            readonly HttpListener listener = new HttpListener();
+            public readonly string Url;
+            public int Requests;
+            public TrackServer(byte[] track)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+                Url = "http://127.0.0.1:" + port + "/" + Guid.NewGuid().ToString("N") + "/track.mp3";
+                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                listener.Start();
+                new Thread(() =>
+                {
+                    while (listener.IsListening)
+                    {
+                        HttpListenerContext ctx;
+                        try { ctx = listener.GetContext(); } catch { return; }
+                        Interlocked.Increment(ref Requests);
+                        bool found = ctx.Request.Url.AbsolutePath.EndsWith("/track.mp3");
+                        ctx.Response.StatusCode = found ? 200 : 404;
+                        if (found) ctx.Response.OutputStream.Write(track, 0, track.Length);
+                        ctx.Response.Close();
+                    }
+                }) { IsBackground = true }.Start();
+            }
+            public void Dispose() => listener.Close();
+        }
+
+        static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
+            return condition();
+        }
+
+        [Fact]
+        public void StartAmbientMusicDownloadsTheTrackFromItsUrlAndPlaysItUntilStopped()
+        {
+            using var server = new TrackServer(SilentMp3(200));
+            var h = Hosts.Start();
+            var music = h.OnClient(() => h.Capi.ModLoader.GetModSystem<AmbientMusicUrlSystem>());
+            h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, null, h.Player, "startambientmusic " + server.Url));
+            h.Execute("tick 1");
+            Assert.True(WaitFor(() => music.IsPlaybackActive));
+            Assert.Equal(server.Url, music.CurrentKey);
+            Assert.True(File.Exists(MusicCache.GetCachePathForUrl(server.Url)));
+
+            h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, null, h.Player, "stopambientmusic"));
+            h.Execute("tick 1");
+            Assert.False(music.IsPlaybackActive);
+            Assert.Null(music.CurrentKey);
+
+            // Played again, the track comes from the cache: the server is asked once.
+            h.OnClient(() => music.Start(server.Url));
+            Assert.True(WaitFor(() => music.IsPlaybackActive));
+            Assert.Equal(1, server.Requests);
+        }
+
+        [Fact]
+        public void AmbientMusicThatCannotBeFetchedNeverPlaysAndAMutedPlayerStartsNothing()
+        {
+            using var server = new TrackServer(SilentMp3(10));
+            var h = Hosts.Start();
+            var music = h.OnClient(() => h.Capi.ModLoader.GetModSystem<AmbientMusicUrlSystem>());
+            string missing = server.Url.Replace("track.mp3", "missing.mp3");
+            h.OnClient(() => music.Start(missing));
+            Assert.True(WaitFor(() => music.LastError != null));
+            Assert.False(music.IsPlaybackActive);
+            Assert.False(File.Exists(MusicCache.GetCachePathForUrl(missing)));
+
+            h.OnClient(() => music.SetUserMuted(true));
+            Assert.False(h.OnClient(() => music.Start(server.Url)));
+            Assert.Equal(1, server.Requests);
+        }
+
+        // ------------------------------------------------------------------ altars
+
+        [Fact]
+        public void TemporalAltarOpensItsPanelTakesFuelFromThePanelAndShieldsPlayersInRange()
+        {
+            var h = Hosts.Start();
+            h.Execute("place brinevan:altar-temporal " + AtText);
+            Assert.Contains("[dialog opened] TemporalAltarGui", h.Execute("use " + AtText));
+            h.Execute("hold brinevan:temporalgear 3");
+            h.OnClient(() => AltarNetworkHandler.SendFuelRequest(h.Capi, At, 0));
+            Assert.Contains("Added 3 fuel for 21 days", h.Execute("tick 1"));
+            var snapshot = ServerBe<BlockEntityAltarTemporal>(h).BuildSnapshot();
+            Assert.True(snapshot.IsActive);
+            Assert.Equal(21, snapshot.DaysRemaining, 3);
+            Assert.True(h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Empty));
+            h.Execute("tick 60");
+            Assert.True(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("vsquest:temporalblocker")));
+        }
+
+        [Fact]
+        public void TemporalAltarRefusesToStartEmptyOrFromAfarAndItsShieldLapsesWhenSwitchedOff()
+        {
+            var h = Hosts.Start();
+            h.Execute("place brinevan:altar-temporal " + AtText);
+            h.OnClient(() => AltarNetworkHandler.SendToggle(h.Capi, At, true));
+            Assert.Contains("The altar has no fuel.", h.Execute("tick 1"));
+            h.OnClient(() => AltarNetworkHandler.SendFuelRequest(h.Capi, At, 1));
+            Assert.Contains("You carry no fuel for this altar.", h.Execute("tick 1"));
+
+            h.Execute("hold brinevan:temporalgear 20");
+            h.OnClient(() => AltarNetworkHandler.SendFuelRequest(h.Capi, At, 0));
+            h.Execute("tick 1");
+            // 70 days at most, 7 a gear: ten gears fill it and the rest stay in the hand.
+            Assert.Equal(10, h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.StackSize));
+            h.OnClient(() => AltarNetworkHandler.SendFuelRequest(h.Capi, At, 0));
+            Assert.Contains("The altar is full (70 days).", h.Execute("tick 1"));
+
+            h.Execute("tick 60");
+            Assert.True(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("vsquest:temporalblocker")));
+            h.OnClient(() => AltarNetworkHandler.SendToggle(h.Capi, At, false));
+            Assert.Contains("The altar is now inactive.", h.Execute("tick 60"));
+            Assert.False(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("vsquest:temporalblocker")));
+
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(X + 40, Y, Z)));
+            h.OnClient(() => AltarNetworkHandler.SendToggle(h.Capi, At, true));
+            Assert.Contains("You are too far from the altar.", h.Execute("tick 1"));
+        }
+
+        [Fact]
+        public void HealingAltarHealsAHurtPlayerInRangeUntilFullAndStopsWhenToggledOff()
+        {
+            var h = Hosts.Start();
+            h.Execute("place brinevan:altar-healing " + AtText);
+            SetHealth(h, 10);
+            h.Execute("tick 60");
+            Assert.Equal(12, Health(h));
+            h.Execute("tick 400");
+            Assert.Equal(20, Health(h));
+
+            Assert.Contains("Healing altar: radius 8, heals 2, inactive", h.Execute("use " + AtText));
+            SetHealth(h, 10);
+            h.Execute("tick 120");
+            Assert.Equal(10, Health(h));
+        }
+    }
+}
