@@ -5,6 +5,7 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using VsQuest;
+using VsQuest.Achievements;
 using VsQuest.Systems.PrivateShop;
 using VsQuest.Systems.Progression;
 using VsQuest.Systems.Shop;
@@ -122,6 +123,40 @@ namespace Games.Tests
             PrivateShopSends(h, new BuyPrivateShopItemMessage { ShopkeeperEntityId = keeper, ItemId = "plot", Quantity = 1 });
             Assert.Equal(150, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("landclaimallowance")));
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
+        }
+
+        static bool Unlocked(Host h, string id) => h.OnServer(() => h.Sapi.ModLoader.GetModSystem<AchievementSystem>().IsUnlocked(h.Player, id));
+
+        static void Claim(Host h, string id)
+        {
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("vsquest:ach")).SendPacket(new ClaimRewardMsg { id = id }));
+            h.Pump();
+        }
+
+        [Fact]
+        public void AchievementCommandsListGrantResetAndRegrantAndTheFirstEarnerKeepsTheUniqueRewardUntilFreed()
+        {
+            var h = Hosts.Start();
+            const string Ach = "brinevan:firstwarden";
+            Assert.Contains("Achievements (1): brinevan:firstwarden", h.Execute("/avq ach list"));
+            Assert.Contains("Granted 'brinevan:firstwarden' to Player1.", h.Execute("/avq ach grant " + Ach));
+            Assert.True(Unlocked(h, Ach));
+
+            Claim(h, Ach);
+            Assert.Equal(1, Count(h, "brinevan:sunhood"));
+            Assert.Contains("firstwarden: Player1", h.Execute("/avq ach first"));
+
+            Assert.Contains("Reset 'brinevan:firstwarden' for Player1.", h.Execute("/avq ach reset " + Ach));
+            Assert.False(Unlocked(h, Ach));
+            Assert.Contains("Granted 1 rewarded achievement(s) to Player1, unclaimed: brinevan:firstwarden", h.Execute("/avq ach testrewards"));
+            Claim(h, Ach);
+            Assert.Equal(2, Count(h, "brinevan:sunhood"));
+            Claim(h, Ach);
+            Assert.Equal(2, Count(h, "brinevan:sunhood"));
+
+            Assert.Contains("freed", h.Execute("/avq ach first firstwarden"));
+            Assert.Contains("No first-reward claims yet.", h.Execute("/avq ach first"));
+            Assert.Contains("not found", h.Execute("/avq ach grant nope"));
         }
     }
 }
