@@ -6,6 +6,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using VsQuest;
 using VsQuest.Achievements;
+using VsQuest.Systems.Disenchant;
 using VsQuest.Systems.PrivateShop;
 using VsQuest.Systems.Progression;
 using VsQuest.Systems.Shop;
@@ -157,6 +158,54 @@ namespace Games.Tests
             Assert.Contains("freed", h.Execute("/avq ach first firstwarden"));
             Assert.Contains("No first-reward claims yet.", h.Execute("/avq ach first"));
             Assert.Contains("not found", h.Execute("/avq ach grant nope"));
+        }
+
+        static void Sends<T>(Host h, string channel, T message)
+        {
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel(channel)).SendPacket(message));
+            h.Tick();
+        }
+
+        static void PutIn(Host h, string inventoryId, int slot, string code, int size) => h.OnServer(() =>
+        {
+            var inv = h.Player.InventoryManager.GetInventory(inventoryId);
+            inv[slot].Itemstack = new ItemStack(h.Sapi.World.GetItem(new AssetLocation(code)), size);
+            inv[slot].MarkDirty();
+        });
+
+        [Fact]
+        public void DisenchantingTokensAtTheShopkeeperRefundsShopCurrency()
+        {
+            var h = Hosts.Start();
+            long keeper = SpawnShopkeeper(h);
+            h.Execute("interact " + keeper);
+            Sends(h, "brinevan:disenchant", new OpenDisenchantGuiMessage { ShopId = "brinevan:warden" });
+            Assert.NotNull(Open<DisenchantGui>(h));
+
+            string inv = "disenchant-" + h.Player.PlayerUID;
+            PutIn(h, inv, 0, "brinevan:questtoken", 3);
+            Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = inv });
+            Assert.Contains("Currency 'gold' for Player1: 2", h.Execute("/avq cur get Player1 gold"));
+            Assert.Null(Open<DisenchantGui>(h));
+        }
+
+        [Fact]
+        public void DisenchantRefusesAnItemTheShopDoesNotSellAndClosingHandsTheItemsBack()
+        {
+            var h = Hosts.Start();
+            long keeper = SpawnShopkeeper(h);
+            h.Execute("interact " + keeper);
+            Sends(h, "brinevan:disenchant", new OpenDisenchantGuiMessage { ShopId = "brinevan:warden" });
+            string inv = "disenchant-" + h.Player.PlayerUID;
+            PutIn(h, inv, 0, "brinevan:sunhood", 1);
+            PutIn(h, inv, 1, "brinevan:questtoken", 1);
+            Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = inv });
+            Assert.Contains("Currency 'gold' for Player1: 0", h.Execute("/avq cur get Player1 gold"));
+            Assert.NotNull(Open<DisenchantGui>(h));
+
+            Sends(h, "brinevan:disenchant", new DisenchantCloseMessage { InventoryId = inv });
+            Assert.Equal(1, Count(h, "brinevan:sunhood"));
+            Assert.Equal(1, Count(h, "brinevan:questtoken"));
         }
     }
 }
