@@ -98,7 +98,7 @@ namespace GameHost
             Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
             Capi.EventNative = new ClientEventManager(() => GameWorld.SharedClock) { Logger = Client.Logger };
             Capi.NetworkNative = new ClientNetworkAPI(Connection);
-            ((GameWorld)Client).Api = Capi; Client.ClassRegistryNative = Capi.ClassRegistryNative;
+            ((GameWorld)Client).Api = Capi; Client.api = Capi; Client.ClassRegistryNative = Capi.ClassRegistryNative;
             new HudDialogChat(Capi);
         }
 

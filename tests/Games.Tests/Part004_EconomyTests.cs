@@ -10,6 +10,9 @@ using VsQuest.Systems.Disenchant;
 using VsQuest.Systems.PrivateShop;
 using VsQuest.Systems.Progression;
 using VsQuest.Systems.Shop;
+using VsQuest.Systems.Transmog;
+using Vintagestory.Client.NoObf;
+using Vintagestory.GameContent;
 using Xunit;
 
 namespace Games.Tests
@@ -206,6 +209,98 @@ namespace Games.Tests
             Sends(h, "brinevan:disenchant", new DisenchantCloseMessage { InventoryId = inv });
             Assert.Equal(1, Count(h, "brinevan:sunhood"));
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
+        }
+
+        static void PutActionItem(Host h, string inventoryId, int slot, string actionItemId) => h.OnServer(() =>
+        {
+            var entry = h.Sapi.ModLoader.GetModSystem<ItemSystem>().ActionItemRegistry[actionItemId];
+            var stack = new ItemStack(h.Sapi.World.GetItem(new AssetLocation(entry.itemCode)), 1);
+            ItemAttributeUtils.ApplyActionItemAttributes(stack, entry);
+            var inv = h.Player.InventoryManager.GetInventory(inventoryId);
+            inv[slot].Itemstack = stack;
+            inv[slot].MarkDirty();
+        });
+
+        static string Transmogged(Host h)
+        {
+            h.Execute("/avq quest start brinevan:tailorvisit");
+            h.Tick();
+            string inv = "transmog-" + h.Player.PlayerUID;
+            PutActionItem(h, inv, 0, "brinevan:wardenhelm");
+            PutIn(h, inv, 1, "brinevan:festivehat", 1);
+            Sends(h, "brinevan:transmog", new TransmogApplyMessage { InventoryId = inv });
+            return inv;
+        }
+
+        [Fact]
+        public void TheTailorCopiesTheHatsLookOntoTheWardensHelm()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:tailorvisit");
+            h.Tick();
+            Assert.NotNull(Open<TransmogGui>(h));
+            Transmogged(h);
+            Assert.Equal("brinevan:festivehat", Find(h, "brinevan:wardenhelm").Attributes.GetString("brinevan:transmog"));
+            Assert.Equal(0, Count(h, "brinevan:festivehat"));
+            Assert.Null(Open<TransmogGui>(h));
+        }
+
+        [Fact]
+        public void TransmogRefusesAPlainItemAsSourceAndATargetOfAnotherSlot()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:tailorvisit");
+            h.Tick();
+            string inv = "transmog-" + h.Player.PlayerUID;
+            PutIn(h, inv, 0, "brinevan:festivehat", 1);
+            PutActionItem(h, inv, 1, "brinevan:wardenhelm");
+            Sends(h, "brinevan:transmog", new TransmogApplyMessage { InventoryId = inv });
+            Assert.NotNull(Open<TransmogGui>(h));
+
+            PutActionItem(h, inv, 0, "brinevan:wardenhelm");
+            PutIn(h, inv, 1, "brinevan:questtoken", 1);
+            Sends(h, "brinevan:transmog", new TransmogApplyMessage { InventoryId = inv });
+            Assert.Null(Find(h, "brinevan:wardenhelm")?.Attributes.GetString("brinevan:transmog"));
+            Assert.Equal(0, Count(h, "brinevan:festivehat"));
+            h.OnClient(() => Open<TransmogGui>(h).TryClose());
+            h.Tick();
+            Assert.Equal(1, Count(h, "brinevan:questtoken"));
+        }
+
+        class Skin : EntityBehaviorTexturedClothing
+        {
+            readonly InventoryBase inventory;
+            public Skin(Vintagestory.API.Common.Entities.Entity entity, InventoryBase inventory) : base(entity) { this.inventory = inventory; }
+            public override InventoryBase Inventory => inventory;
+            public override string PropertyName() => "skin";
+        }
+
+        [Fact]
+        public void RenderPatchesShowTheTransmoggedLookInIconsWornShapesAndSkins()
+        {
+            var h = Hosts.Start();
+            Transmogged(h);
+            var helm = Find(h, "brinevan:wardenhelm");
+            string Look(Func<ItemStack> f) => h.OnClient(() => f()?.Collectible?.Code?.ToString());
+
+            var renderer = new InventoryItemRenderer(h.Client);
+            Assert.Equal("brinevan:festivehat", Look(() => { renderer.RenderItemstackToGui(new DummySlot(helm), 0, 0, 0, 32, -1, 0); return renderer.LastRenderedStack; }));
+            Assert.Equal("brinevan:festivehat", Look(() => { InventoryItemRenderer.GetItemStackRenderInfo(h.Client, new DummySlot(helm), EnumItemRenderTarget.Gui, 0); return InventoryItemRenderer.LastRenderInfoStack; }));
+            Assert.Equal("brinevan:festivehat", Look(() =>
+            {
+                var inv = new InventoryGeneric(1, "skin-test", h.Capi);
+                inv[0].Itemstack = helm;
+                var skin = new Skin(h.ClientPlayer.Entity, inv);
+                skin.reloadSkin();
+                return skin.SkinStacks.Single();
+            }));
+
+            h.OnServer(() =>
+            {
+                string[] deleted = null;
+                EntityBehaviorContainer.addGearToShape(h.Sapi, h.Player.Entity, null, new Shape(), helm, null, "head", "", ref deleted, null, null);
+            });
+            Assert.Contains("Transmog worn render: brinevan:wardenhelm (shape of brinevan:festivehat, attachable: True)", h.OutputSince(0));
         }
     }
 }

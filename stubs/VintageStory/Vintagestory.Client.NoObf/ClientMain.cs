@@ -20,6 +20,8 @@ namespace Vintagestory.Client.NoObf
         public ClientCoreAPI Api => (ClientCoreAPI)base.Api;
         public Vintagestory.Common.LocalConnection Connection;
         public ClientPlayer PlayerNative;
+        /// <summary>The client API as the engine's field (read by reflection); the host sets it with Api.</summary>
+        public ClientCoreAPI api;
         public IClientPlayer Player => PlayerNative;
         public override EnumAppSide Side => EnumAppSide.Client;
         public override IPlayer[] AllOnlinePlayers => PlayerNative == null ? Array.Empty<IPlayer>() : new IPlayer[] { PlayerNative };

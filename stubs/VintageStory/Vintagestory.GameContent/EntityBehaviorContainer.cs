@@ -23,5 +23,10 @@ namespace Vintagestory.GameContent
         /// <summary>Adds the worn shape of the stack to the entity shape (the stand-in has no gear shapes, so the shape stays as it is).</summary>
         public static Shape addGearToShape(ICoreAPI api, Entity entity, ITextureAtlasAPI targetAtlas, Shape entityShape, ItemStack stack, IAttachableToEntity iatta, string slotCode, string shapePathForLogging, ref string[] willDeleteElements, Dictionary<string, CompositeTexture> intoDict = null)
             => entityShape;
+
+        /// <summary>The game's fuller form (texture dictionary and step-parenting); the stand-in keeps the shape as it is.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static Shape addGearToShape(ICoreAPI api, Entity entity, ITextureAtlasAPI targetAtlas, Shape entityShape, ItemStack stack, IAttachableToEntity iatta, string slotCode, string shapePathForLogging, ref string[] willDeleteElements, IDictionary<string, CompositeTexture> intoDict, Dictionary<string, StepParentElementTo> stepParentsOut)
+            => entityShape;
     }
 }
