@@ -1,3 +1,4 @@
+using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
@@ -22,8 +23,19 @@ namespace VsQuest
         public DisenchantNetworkHandler DisenchantNetworkHandler { get; private set; }
         public QuizSystem QuizSystem { get; private set; }
 
+        /// <summary>Action items name their reroll group in their "rerollGroup" attribute; the reroll slots look the group up by action item id.</summary>
+        private static void MapRerollGroups(ICoreAPI api)
+        {
+            foreach (var item in api.ModLoader.GetModSystem<ItemSystem>()?.ActionItemRegistry.Values ?? Enumerable.Empty<ActionItem>())
+            {
+                if (item.attributes != null && item.attributes.TryGetValue("rerollGroup", out var group) && !string.IsNullOrWhiteSpace(group?.ToString()))
+                    VsQuest.Gui.Reroll.RerollSlotResolver.ActionItemToGroup[item.id] = group.ToString();
+            }
+        }
+
         private void StartEconomyServer(ICoreServerAPI sapi)
         {
+            MapRerollGroups(sapi);
             PrivateShopSystem = new PrivateShopSystem(sapi);
             PrivateShopSystem.LoadFromAssets();
             PrivateShopNetworkHandler = new PrivateShopNetworkHandler();
@@ -60,6 +72,7 @@ namespace VsQuest
 
         private void StartEconomyClient(ICoreClientAPI capi)
         {
+            MapRerollGroups(capi);
             new PrivateShopNetworkHandler().RegisterClient(capi);
             capi.Network.GetChannel(VsQuestNetworkRegistry.RerollChannel)
                 .SetMessageHandler<OpenRerollGuiPacket>(p => RerollGuiNetworkHandler.OpenClientGui(capi, p))

@@ -302,5 +302,43 @@ namespace Games.Tests
             });
             Assert.Contains("Transmog worn render: brinevan:wardenhelm (shape of brinevan:festivehat, attachable: True)", h.OutputSince(0));
         }
+
+        static string OpenReroll(Host h)
+        {
+            long keeper = SpawnShopkeeper(h);
+            Sends(h, "brinevan", new QuestAcceptedMessage { questId = "brinevan:rerollvisit", questGiverId = keeper });
+            return "reroll-" + h.Player.PlayerUID;
+        }
+
+        [Fact]
+        public void RerollingTwoWardenItemsGivesTheOtherItemOfTheirGroup()
+        {
+            var h = Hosts.Start();
+            string inv = OpenReroll(h);
+            Assert.NotNull(Open<RerollGui>(h));
+            PutActionItem(h, inv, 0, "brinevan:wardenhelm");
+            PutActionItem(h, inv, 1, "brinevan:wardenhelm");
+            Sends(h, VsQuestNetworkRegistry.RerollChannel, new ExecuteRerollMessage { InventoryId = inv });
+            Assert.Equal("brinevan:wardenhood", Find(h, "brinevan:festivehat").Attributes.GetString(ItemAttributeUtils.ActionItemIdKey));
+            Assert.Equal(0, Count(h, "brinevan:wardenhelm"));
+            Assert.Null(Open<RerollGui>(h));
+        }
+
+        [Fact]
+        public void RerollRefusesItemsOfNoGroupAndClosingReturnsThem()
+        {
+            var h = Hosts.Start();
+            string inv = OpenReroll(h);
+            PutActionItem(h, inv, 0, "brinevan:wardenhelm");
+            PutActionItem(h, inv, 1, "brinevan:wardentoken");
+            Sends(h, VsQuestNetworkRegistry.RerollChannel, new ExecuteRerollMessage { InventoryId = inv });
+            Assert.NotNull(Open<RerollGui>(h));
+            Assert.Equal(0, Count(h, "brinevan:festivehat"));
+
+            h.OnClient(() => Open<RerollGui>(h).TryClose());
+            h.Tick();
+            Assert.Equal(1, Count(h, "brinevan:wardenhelm"));
+            Assert.Equal(1, Count(h, "brinevan:questtoken"));
+        }
     }
 }
