@@ -23,6 +23,15 @@ namespace VsQuest
         public DisenchantNetworkHandler DisenchantNetworkHandler { get; private set; }
         public QuizSystem QuizSystem { get; private set; }
 
+        /// <summary>The loot chest and the near-player trigger blocks and their block entities.</summary>
+        private static void RegisterEconomyClasses(ICoreAPI api)
+        {
+            api.RegisterBlockClass("BlockLootChest", typeof(VsQuest.Systems.LootChest.BlockLootChest));
+            api.RegisterBlockEntityClass("BlockEntityLootChest", typeof(VsQuest.Systems.LootChest.BlockEntityLootChest));
+            api.RegisterBlockClass("BlockNearPlayer", typeof(VsQuest.Systems.NearPlayer.BlockNearPlayer));
+            api.RegisterBlockEntityClass("BlockEntityNearPlayer", typeof(VsQuest.Systems.NearPlayer.BlockEntityNearPlayer));
+        }
+
         /// <summary>Action items name their reroll group in their "rerollGroup" attribute; the reroll slots look the group up by action item id.</summary>
         private static void MapRerollGroups(ICoreAPI api)
         {

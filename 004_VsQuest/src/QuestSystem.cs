@@ -63,6 +63,7 @@ namespace VsQuest
             api.RegisterBlockClass("BlockTemporalRiftProjector", typeof(BlockTemporalRiftProjector));
             api.RegisterBlockEntityClass("BlockEntityTemporalRiftProjector", typeof(BlockEntityTemporalRiftProjector));
             api.RegisterBlockBehaviorClass("FacePlayer", typeof(BlockBehaviorFacePlayer));
+            RegisterEconomyClasses(api);
             ApplyHarmonyPatches(api);
         }
 

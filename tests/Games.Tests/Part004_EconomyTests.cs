@@ -7,6 +7,9 @@ using Vintagestory.API.MathTools;
 using VsQuest;
 using VsQuest.Achievements;
 using VsQuest.Systems.Disenchant;
+using VsQuest.Systems.LootChest;
+using VsQuest.Systems.NearPlayer;
+using Vintagestory.API.Util;
 using VsQuest.Systems.PrivateShop;
 using VsQuest.Systems.Progression;
 using VsQuest.Systems.Shop;
@@ -339,6 +342,66 @@ namespace Games.Tests
             h.Tick();
             Assert.Equal(1, Count(h, "brinevan:wardenhelm"));
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
+        }
+
+        static string Near(Host h, int dx)
+        {
+            var p = h.Player.Entity.Pos.AsBlockPos;
+            return $"{p.X + dx} {p.Y} {p.Z}";
+        }
+
+        [Fact]
+        public void TheLootChestGivesItsLootAfterTheOpeningEffectOnlyOnce()
+        {
+            var h = Hosts.Start();
+            string at = Near(h, 2);
+            h.Execute("place brinevan:lootchest " + at);
+            h.Execute("use " + at);
+            Assert.Equal(0, Count(h, "brinevan:questtoken"));
+            h.Tick(30);
+            Assert.Equal(2, Count(h, "brinevan:questtoken"));
+            Assert.Contains("You already opened this chest.", h.Execute("use " + at));
+            h.Tick(30);
+            Assert.Equal(2, Count(h, "brinevan:questtoken"));
+        }
+
+        [Fact]
+        public void AnAdminSneakUseOpensTheLootChestConfigAndASavedConfigChangesTheLoot()
+        {
+            var h = Hosts.Start();
+            string at = Near(h, 2);
+            var pos = h.Player.Entity.Pos.AsBlockPos.Add(2, 0, 0);
+            h.Execute("place brinevan:lootchest " + at);
+            h.Execute("keys shift");
+            h.Execute("use " + at);
+            h.Execute("keys");
+            var dialog = Open<LootChestConfigGui>(h);
+            Assert.Equal("brinevan:questtoken", dialog.Config.entries.Single().itemCode);
+
+            var cfg = dialog.Config;
+            cfg.entries[0].itemCode = "brinevan:sunhood";
+            h.OnClient(() => ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(pos, 2001, SerializerUtil.Serialize(LootChestConfigSerializer.ToData(cfg))));
+            h.Pump();
+            h.Execute("use " + at);
+            h.Tick(30);
+            Assert.Equal(0, Count(h, "brinevan:questtoken"));
+            Assert.Equal(2, Count(h, "brinevan:sunhood"));
+        }
+
+        [Fact]
+        public void WalkingUpToTheNearPlayerBlockUnlocksItsAchievementAndSneakUseOpensItsConfig()
+        {
+            var h = Hosts.Start();
+            string at = Near(h, 2);
+            h.Execute("place brinevan:nearplayer " + at);
+            Assert.False(Unlocked(h, "brinevan:firstwarden"));
+            h.Tick(25);
+            Assert.True(Unlocked(h, "brinevan:firstwarden"));
+
+            h.Execute("keys shift");
+            h.Execute("use " + at);
+            h.Execute("keys");
+            Assert.Equal("brinevan:firstwarden", Open<NearPlayerConfigGui>(h).Config.achievementId);
         }
     }
 }
