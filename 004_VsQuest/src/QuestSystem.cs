@@ -402,6 +402,7 @@ namespace VsQuest
             if (quest.notifyOnComplete && CoreConfig.broadcastQuestCompletion)
                 sapi.SendMessageToGroup(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-completed-broadcast", player.PlayerName, title), EnumChatType.Notification);
             questApi.RunAfterComplete(player, quest);
+            sapi.ModLoader.GetModSystem<SeasonPassSystem>()?.GrantXpFromQuest(player);
             QuestLog.Info("quests/quest-events", "[QuestSystem] {0} completed {1}", player.PlayerName, quest.id);
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
         }

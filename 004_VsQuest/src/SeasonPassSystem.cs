@@ -86,6 +86,10 @@ namespace VsQuest
                 .RegisterMessageType<SeasonPassSyncMessage>()
                 .RegisterMessageType<SeasonPassClaimMessage>()
                 .SetMessageHandler<SeasonPassSyncMessage>(OnClientSync);
+            // The season pass window had no opener: ".seasonpass" opens it.
+            capi.ChatCommands.Create("seasonpass")
+                .WithDescription("Open the season pass")
+                .HandleWith(_ => { new VsQuest.Gui.SeasonPass.SeasonPassGui(capi).TryOpen(); return TextCommandResult.Success(); });
         }
 
         /// <summary>

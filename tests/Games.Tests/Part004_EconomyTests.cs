@@ -403,5 +403,34 @@ namespace Games.Tests
             h.Execute("keys");
             Assert.Equal("brinevan:firstwarden", Open<NearPlayerConfigGui>(h).Config.achievementId);
         }
+
+        static Host StartWithModConfig(string file, string json)
+        {
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(data, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(data, "ModConfig", file), json);
+            return Host.Start(dataPath: data);
+        }
+
+        static void ClaimSeasonReward(Host h, int level, bool premium) => Sends(h, "vsquest:sp", new SeasonPassClaimMessage { Level = level, IsPremium = premium });
+
+        [Fact]
+        public void ACompletedQuestLevelsTheSeasonPassAndItsFreeRewardIsClaimedOnce()
+        {
+            var h = StartWithModConfig("brinevan-config.json", "{ \"SeasonPass\": { \"Enabled\": true } }");
+            h.Execute(".seasonpass");
+            Assert.NotNull(Open<VsQuest.Gui.SeasonPass.SeasonPassGui>(h));
+            ClaimSeasonReward(h, 1, false);
+            Assert.Equal(0, Count(h, "brinevan:questtoken"));
+
+            h.Execute("/avq quest start brinevan:landvisit");
+            h.Execute("/avq quest complete brinevan:landvisit");
+            Assert.Equal(1, h.OnClient(() => h.Capi.ModLoader.GetModSystem<SeasonPassSystem>().ClientState.Level));
+            ClaimSeasonReward(h, 1, false);
+            ClaimSeasonReward(h, 1, false);
+            Assert.Equal(3, Count(h, "brinevan:questtoken"));
+            ClaimSeasonReward(h, 1, true);
+            Assert.Contains("Currency 'gold' for Player1: 0", h.Execute("/avq cur get Player1 gold"));
+        }
     }
 }
