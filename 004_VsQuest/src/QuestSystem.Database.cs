@@ -22,6 +22,7 @@ namespace VsQuest
             dbSyncService = new VsQuestSyncService(sapi, config);
             dbClient = new VsQuestDbClient(config);
             sapi.ModLoader.GetModSystem<TitleSystem>()?.SetDbSyncService(dbSyncService);
+            sapi.ModLoader.GetModSystem<VsQuest.Achievements.AchievementSystem>()?.SetDbSyncService(dbSyncService);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using BrineVanWeb;
 using GameHost;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -431,6 +432,46 @@ namespace Games.Tests
             Assert.Equal(3, Count(h, "brinevan:questtoken"));
             ClaimSeasonReward(h, 1, true);
             Assert.Contains("Currency 'gold' for Player1: 0", h.Execute("/avq cur get Player1 gold"));
+        }
+
+        static string WaitFor(Host h, string text)
+        {
+            int start = h.Output.Count;
+            for (int i = 0; i < 100 && !h.OutputSince(start).Contains(text); i++) { System.Threading.Thread.Sleep(20); h.Tick(); }
+            return h.OutputSince(start);
+        }
+
+        [Fact]
+        public void ImportingTheProfileTakesTheBossKillsTheWebsiteHoldsOnce()
+        {
+            using var backend = WebBackend.Start();
+            var h = StartWithModConfig("brinevan-db.json", "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
+            var sync = h.Sapi.ModLoader.GetModSystem<QuestSystem>().GetDbSyncService();
+            sync.QueueEncounterRecord(h.Player.PlayerUID, "Player1", "wolftrial", "normal", "time", 90, 3, 0, 600, true);
+            sync.QueueEncounterRecord(h.Player.PlayerUID, "Player1", "wolftrial", "normal", "time", 80, 3, 0, 600, true);
+            Assert.True(sync.Flush().Result);
+
+            string said = h.Execute("/avq quest start brinevan:importvisit");
+            Assert.Contains("Profile imported: 1 boss kill record(s), 0 quest(s).", said + WaitFor(h, "Profile imported"));
+            var progression = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>();
+            Assert.Equal(2, h.OnServer(() => progression.GetKillCount(h.Player.PlayerUID, "wolftrial")));
+
+            h.Execute("/avq quest complete brinevan:importvisit");
+            h.Execute("/avq quest forgive brinevan:importvisit");
+            Assert.Contains("Your profile was already imported.", h.Execute("/avq quest start brinevan:importvisit"));
+        }
+
+        [Fact]
+        public void ProfileImportSaysSoWhenTheWebsiteIsNotConnectedOrHoldsNoProfile()
+        {
+            var h = StartWithModConfig("brinevan-db.json", "{ \"enableSync\": false }");
+            Assert.Contains("The website is not connected.", h.Execute("/avq quest start brinevan:importvisit"));
+
+            using var backend = WebBackend.Start();
+            h = StartWithModConfig("brinevan-db.json", "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
+            h.Execute("/avq quest start brinevan:importvisit");
+            Assert.Contains("No profile of yours was found on the website.", WaitFor(h, "No profile"));
+            Assert.Contains("DB import: 0 boss kills", h.Execute("/avq backfill Player1"));
         }
     }
 }
