@@ -10,6 +10,7 @@ namespace VsQuest
         /// <summary>Announce each achievement unlock to all players.</summary>
         public bool BroadcastAchievementUnlock { get; set; } = true;
         public BossCombatCoreConfig BossCombat { get; set; } = new BossCombatCoreConfig();
+        public PlayerProfileCoreConfig PlayerProfile { get; set; } = new PlayerProfileCoreConfig();
     }
 
     /// <summary>Boss combat settings of the core config.</summary>

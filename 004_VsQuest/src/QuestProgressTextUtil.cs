@@ -9,7 +9,7 @@ namespace VsQuest
     /// <summary>Builds the "have/need" lines of an active quest's objectives in force.</summary>
     public static class QuestProgressTextUtil
     {
-        public static string GetActiveQuestText(ICoreServerAPI sapi, IPlayer player, ActiveQuest activeQuest)
+        public static string GetActiveQuestText(ICoreAPI sapi, IPlayer player, ActiveQuest activeQuest)
         {
             if (activeQuest == null) return "";
             var qs = QuestSystemCache.Get(sapi);

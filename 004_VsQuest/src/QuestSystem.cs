@@ -83,6 +83,7 @@ namespace VsQuest
         public override void StartClientSide(ICoreClientAPI capi)
         {
             new QuestNetworkChannelRegistry(this).RegisterClient(capi);
+            StartClientScreens(capi);
         }
 
         public override void StartServerSide(ICoreServerAPI sapi)
@@ -95,6 +96,7 @@ namespace VsQuest
 
             RegisterBuiltInActions();
             RegisterBuiltInObjectives();
+            RegistryService.RegisterAction(QuestGiverConstants.DialogTriggerOpenServerInfo, new OpenServerInfoAction());
             new QuestNetworkChannelRegistry(this).RegisterServer(sapi);
 
             ChatCommands = new QuestChatCommandRegistry(sapi, this);

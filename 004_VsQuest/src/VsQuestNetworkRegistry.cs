@@ -33,6 +33,7 @@ namespace VsQuest
             channel.RegisterMessageType(typeof(RedeemPromoCodeMessage));
             channel.RegisterMessageType(typeof(VanillaBlockInteractMessage));
             channel.RegisterMessageType(typeof(ShowRuneAwakeningGuiMessage));
+            channel.RegisterMessageType(typeof(ShowQuizMessage));
             return channel;
         }
 

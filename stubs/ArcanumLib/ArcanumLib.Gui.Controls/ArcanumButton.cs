@@ -20,6 +20,10 @@ namespace ArcanumLib.Gui.Controls
         readonly Func<bool> onClick;
         public ArcanumButton(ICoreClientAPI capi, string text, Func<bool> onClick, ElementBounds bounds, ArcanumButtonStyle style) : base(capi, bounds)
         { Text = text; this.onClick = onClick; Style = style; }
+        /// <summary>A button with its own font and background colour (ARGB) whose click always counts as handled.</summary>
+        public ArcanumButton(ICoreClientAPI capi, ElementBounds bounds, Action onClick, string text, CairoFont font, int backgroundColor)
+            : this(capi, text, () => { onClick?.Invoke(); return true; }, bounds, ArcanumButtonStyle.Default) { BackgroundColor = backgroundColor; }
+        public int BackgroundColor;
         /// <summary>What a mouse click on the button does.</summary>
         public bool Click() => Enabled && onClick != null && onClick();
         public override void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { args.Handled = true; Click(); }

@@ -19,6 +19,8 @@ namespace ArcanumLib.Gui.RadialMenu
     {
         public string Label;
         public string Description;
+        /// <summary>Name of a built-in icon the style draws (used when no CustomIconDraw is set).</summary>
+        public string Icon;
         /// <summary>Draws the item's icon at (cx, cy) with the size.</summary>
         public Action<Cairo.Context, float, float, float> CustomIconDraw;
         public Action Action;

@@ -37,10 +37,34 @@ namespace ArcanumLib.Gui.Theme
         public static RGBA TextDisabled => RGBA.From(110, 102, 90);
         public static RGBA BorderShadow => new RGBA(0, 0, 0, 0.6);
         public static RGBA SurfaceCardActive => new RGBA(0.3, 0.23, 0.16, 0.97);
+        public static RGBA AccentDim => Palette.Accent.WithAlpha(0.35);
+        public static RGBA Highlight => RGBA.From(232, 220, 196);
+        public static RGBA StatusActive => RGBA.From(222, 178, 92);
+        public static RGBA StatusAvailable => RGBA.From(120, 180, 222);
 
         /// <summary>Card with a vertical gradient from top to bottom colour and a border.</summary>
         public static void DrawCardBackground(Context ctx, double x, double y, double w, double h, double r, RGBA top, RGBA bottom, RGBA border, double lineWidth)
             => ArcanumLib.Gui.Primitives.CairoPrimitives.DrawCardBackground(ctx, x, y, w, h, r, top, bottom, border, lineWidth);
+
+        /// <summary>As the other form, then a second border (when its width is above 0) just inside the first.</summary>
+        public static void DrawCardBackground(Context ctx, double x, double y, double w, double h, double r, RGBA fill, RGBA gradientFill, RGBA stroke, double strokeW, RGBA innerStroke = default, double innerStrokeW = 0)
+        {
+            DrawCardBackground(ctx, x, y, w, h, r, fill, gradientFill, stroke, strokeW);
+            if (innerStrokeW > 0)
+                StrokeRoundedRect(ctx, x + strokeW + innerStrokeW / 2, y + strokeW + innerStrokeW / 2, w - 2 * strokeW - innerStrokeW, h - 2 * strokeW - innerStrokeW, Math.Max(0, r - strokeW), innerStroke, innerStrokeW);
+        }
+
+        public static void FillRoundedRectHorizontalGradient(Context ctx, double x, double y, double w, double h, double r, RGBA left, RGBA right)
+        {
+            RoundedRectPath(ctx, x, y, w, h, r);
+            using (var grad = new LinearGradient(x, y, x + w, y))
+            {
+                grad.AddColorStop(0, new Color(left.R, left.G, left.B, left.A));
+                grad.AddColorStop(1, new Color(right.R, right.G, right.B, right.A));
+                ctx.SetSource(grad);
+                ctx.Fill();
+            }
+        }
 
         public static void FillRoundedRectVerticalGradient(Context ctx, double x, double y, double w, double h, double r, RGBA top, RGBA bottom)
         {
@@ -66,7 +90,7 @@ namespace ArcanumLib.Gui.Theme
         }
 
         /// <summary>A thin light line along the inside of a rounded rectangle.</summary>
-        public static void DrawInnerHighlight(Context ctx, double x, double y, double w, double h, double radius, double alpha)
+        public static void DrawInnerHighlight(Context ctx, double x, double y, double w, double h, double radius, double alpha = 0.08)
             => StrokeRoundedRect(ctx, x + 1, y + 1, w - 2, h - 2, Math.Max(0, radius - 1), new RGBA(1, 1, 1, alpha), 1);
 
         public static void RoundedRectPath(Context ctx, double x, double y, double w, double h, double r)

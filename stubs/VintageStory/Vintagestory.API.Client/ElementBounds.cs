@@ -75,6 +75,8 @@ namespace Vintagestory.API.Client
         public ElementBounds WithFixedPadding(double paddingX, double paddingY) { fixedPaddingX = paddingX; fixedPaddingY = paddingY; return this; }
         public ElementBounds WithChildren(params ElementBounds[] bounds) { foreach (var b in bounds) { b.ParentBounds = this; ChildBounds.Add(b); } return this; }
         public ElementBounds WithParent(ElementBounds bounds) { ParentBounds = bounds; return this; }
+        /// <summary>Gives the bounds an empty parent at the origin.</summary>
+        public ElementBounds WithEmptyParent() { ParentBounds = Empty; return this; }
         public bool PointInside(double x, double y) => x >= renderX && y >= renderY && x < renderX + InnerWidth && y < renderY + InnerHeight;
         public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
         public double fixedOffsetX, fixedOffsetY;

@@ -28,6 +28,12 @@ namespace Vintagestory.API.Client
         public static GuiComposer AddStatbar(this GuiComposer composer, ElementBounds bounds, double[] color, string key = null)
             => composer.AddStaticElement(new GuiElementStatbar(composer.Api, bounds, color), key);
         public static GuiElementStatbar GetStatbar(this GuiComposer composer, string key) => composer.GetElement(key) as GuiElementStatbar;
+        public static GuiComposer AddRichtext(this GuiComposer composer, RichTextComponentBase[] components, ElementBounds bounds, string key = null)
+            => composer.AddStaticElement(new GuiElementRichtext(composer.Api, components) { Bounds = bounds }, key);
+        public static GuiElementRichtext GetRichtext(this GuiComposer composer, string key) => composer.GetElement(key) as GuiElementRichtext;
+        /// <summary>A sunken frame (the engine's look; nothing is drawn here).</summary>
+        public static GuiComposer AddInset(this GuiComposer composer, ElementBounds bounds, int depth = 4, float brightness = 0.85f)
+            => composer.AddStaticElement(new GuiElementCustomDraw(composer.Api, bounds, (ctx, surface, b) => { }));
         public static GuiComposer AddHoverText(this GuiComposer composer, string text, CairoFont font, int width, ElementBounds bounds, string key = null)
             => composer.AddInteractiveElement(new GuiElementHoverText(composer.Api, text, font, width, bounds), key);
     }

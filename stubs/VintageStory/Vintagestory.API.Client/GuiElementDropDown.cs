@@ -30,6 +30,9 @@ namespace Vintagestory.API.Client
             this.onSelectionChanged = onSelectionChanged;
         }
 
+        /// <summary>The list of values the drop-down opens.</summary>
+        public GuiElementListMenu listMenu => new GuiElementListMenu(api, Values, Names, Bounds);
+
         public string SelectedValue => SelectedIndex >= 0 && SelectedIndex < Values.Length ? Values[SelectedIndex] : null;
 
         /// <summary>Selects the first of the values found; calls no handler.</summary>

@@ -21,5 +21,7 @@ namespace Vintagestory.API.Client
         public static double TitleBarHeight = 31;
         public static double DialogToScreenPadding = 10;
         public static double[] ErrorTextColor = { 1, 0.5, 0.5, 1 };
+        public static double[] DialogStrongBgColor = { 0.16, 0.13, 0.1, 0.93 };
+        public static double[] DialogBorderColor = { 0, 0, 0, 0.3 };
     }
 }

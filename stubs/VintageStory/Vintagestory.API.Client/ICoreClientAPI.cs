@@ -20,6 +20,10 @@ namespace Vintagestory.API.Client
         new IClientEventAPI Event { get; }
         new IClientNetworkAPI Network { get; }
         IGuiAPI Gui { get; }
+        /// <summary>Clipboard and window services (default: an in-memory clipboard shared by the process).</summary>
+        IXPlatformInterface Forms => MemoryClipboard.Instance;
+        /// <summary>Registers a converter of a VTML tag (kept in VtmlUtil.TagConverters).</summary>
+        void RegisterVtmlTagConverter(string tagName, Tag2RichTextDelegate converterHandler) => VtmlUtil.TagConverters[tagName?.ToLowerInvariant() ?? ""] = converterHandler;
         IInputAPI Input { get; }
         IRenderAPI Render { get; }
         IAmbientManager Ambient { get; }
@@ -45,4 +49,5 @@ namespace Vintagestory.API.Client
         void SendChatMessage(string message, string data = null) => SendChatMessage(message, 0, data);
         void RegisterEntityRendererClass(string className, Type rendererType) { }
     }
+
 }

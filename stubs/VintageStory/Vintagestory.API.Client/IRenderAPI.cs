@@ -54,5 +54,11 @@ namespace Vintagestory.API.Client
         Stack<ElementBounds> ScissorStack => new Stack<ElementBounds>();
         void GlScissorFlag(bool enable) { }
         void Render2DTexturePremultipliedAlpha(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
+        void Render2DTexture(MultiTextureMeshRef quadModel, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
+        /// <summary>Limits GUI drawing to the bounds (nothing is drawn here).</summary>
+        void PushScissor(ElementBounds bounds, bool stacking = false) { }
+        void PopScissor() { }
+        /// <summary>Renders the stack into the atlas and calls back with its sub-texture id; the stand-in draws nothing, so it never calls back.</summary>
+        bool RenderItemStackToAtlas(ItemStack stack, ITextureAtlasAPI atlas, int size, Action<int> onComplete, int color = -1, float sepiaLevel = 0f, float scale = 1f) => false;
     }
 }

@@ -24,5 +24,6 @@ namespace Vintagestory.API.Client
         protected RichTextComponentBase(ICoreClientAPI api) { this.api = api; }
         public abstract EnumCalcBoundsResult CalcBounds(TextFlowPath[] flowPath, double currentLineHeight, double offsetX, double lineY, out double nextOffsetX);
         public virtual void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface) { }
+        public virtual void RenderInteractiveElements(float deltaTime, double renderX, double renderY, double renderZ) { }
     }
 }

@@ -31,6 +31,12 @@ namespace Vintagestory.API.Common
         public AssetLocation(string domain, string path) { Domain = string.IsNullOrEmpty(domain) ? DefaultDomain : domain.ToLowerInvariant(); Path = path; }
         public static AssetLocation Create(string domainAndPath, string defaultDomain = DefaultDomain)
             => domainAndPath != null && domainAndPath.Contains(':') ? new AssetLocation(domainAndPath) : new AssetLocation(defaultDomain, domainAndPath);
+        /// <summary>The location, or null when the text names none (empty path).</summary>
+        public static AssetLocation CreateOrNull(string domainAndPath)
+        {
+            var loc = string.IsNullOrWhiteSpace(domainAndPath) ? null : Create(domainAndPath.Trim());
+            return loc != null && loc.Valid ? loc : null;
+        }
         public string FirstCodePart() => Path?.Split('-')[0];
         public string FirstPathPart() => Path?.Split('/')[0];
         public string CodePartsAfterSecond() { var p = Path.Split('-'); return p.Length > 2 ? string.Join("-", p.Skip(2)) : ""; }

@@ -7,8 +7,6 @@ using VsQuest.Services;
 using VsQuest.Systems.Combat;
 using VsQuest.Systems.Interfaces;
 using VsQuest.Systems.Reputation;
-using VsQuest.Systems.Rewards;
-using VsQuest.Systems.Runes;
 using VsQuest.Systems.Titles;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -275,10 +273,10 @@ namespace VsQuest.Gui.PlayerProfile
             {
                 // A missing or disabled date is sent as 0 rather than null.
                 packet.FirstJoinMs = (profileConfig?.ShowFirstJoinDate ?? true)
-                    ? (qs.GetFirstJoinMs(uid) ?? 0L)
+                    ? qs.GetFirstJoinMs(uid)
                     : 0L;
                 packet.LastOnlineMs = (profileConfig?.ShowLastOnlineDate ?? true)
-                    ? (qs.GetLastOnlineMs(uid) ?? 0L)
+                    ? qs.GetLastOnlineMs(uid)
                     : 0L;
                 // The login streak has no visibility option and is always sent when the quest
                 // system exists.
@@ -320,16 +318,17 @@ namespace VsQuest.Gui.PlayerProfile
                     // Tier breakdowns exist only for trial bosses. Every other boss gets an empty
                     // list.
                     var tiers = isTrial
+                        // The module's tuple: tier, clears, deathless clears, best seconds, rank, record holder, record seconds.
                         ? combatModuleForProfile.GetTierClears(uid, bossKey).Select(t =>
                             new PlayerProfileBossTierEntry
                             {
-                                Tier             = t.Tier,
-                                Clears           = t.LifetimeClears,
-                                DeathlessClears  = t.DeathlessClears,
-                                BestTimeSeconds  = t.BestTimeSeconds,
-                                ServerRank       = t.ServerRank,
-                                RecordHolder     = t.RecordHolder,
-                                RecordSeconds    = t.RecordSeconds
+                                Tier             = t.Item1,
+                                Clears           = t.Item2,
+                                DeathlessClears  = t.Item3,
+                                BestTimeSeconds  = t.Item4,
+                                ServerRank       = t.Item5,
+                                RecordHolder     = t.Item6,
+                                RecordSeconds    = t.Item7
                             }).ToList()
                         : new List<PlayerProfileBossTierEntry>();
 

@@ -323,7 +323,7 @@ namespace VsQuest.Gui.PlayerProfile
         private double[,] _questFilterButtonBounds = new double[2, 4];
         private List<(double x, double y, double w, double h, int index)> _runeSlotBounds = new();
         private List<(double x, double y, double w, double h, string runeId)> _runeCardBounds = new();
-        private List<(double x, double y, double w, double h, string neighborId, string abilityId, string ownerRuneId, (bool hasOwn, bool hasNeighbor))> _runeAbilityBounds = new();
+        private List<(double x, double y, double w, double h, string abilityId, string abilityType, string nameLangKey, bool locked, bool fromAspects)> _runeAbilityBounds = new();
         private RuneFilterMode _runeFilterMode = RuneFilterMode.All;
         private double[,] _runeFilterButtonBounds = new double[3, 4];
         private readonly Dictionary<string, string> _runeNameCache = new(StringComparer.OrdinalIgnoreCase);

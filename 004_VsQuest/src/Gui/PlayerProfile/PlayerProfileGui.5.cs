@@ -100,9 +100,9 @@ public partial class PlayerProfileGui : GuiDialog
         Composers["profile-bg"] = capi.Gui
             .CreateCompo("profile-bg", dialogBounds)
             .AddArcanumDialogBackground(bodyBg, true, true)
-            .AddDialogTitleBar(LocalizationUtils.GetSafe("brinevan:profile-gui-title"), OnTitleBarClose)
+            .AddDialogTitleBar(LocalizationUtils.GetSafe("brinevan:profile-gui-title"), OnCloseRequested)
             .BeginChildElements(bodyBg)
-                .AddStaticCustomDraw(headerContentBg, DrawHeader)
+                .AddStaticCustomDraw(headerContentBg, OnDrawHeader)
             .EndChildElements()
             .Compose();
 
@@ -111,8 +111,8 @@ public partial class PlayerProfileGui : GuiDialog
         Composers["profile-sidebar"] = capi.Gui
             .CreateCompo("profile-sidebar", dialogBounds)
             .BeginChildElements(bodyBg)
-                .AddStaticCustomDraw(sidebarBounds, DrawSidebar)
-                .AddStaticCustomDraw(headerTitleBg, DrawSidebarHeader)
+                .AddStaticCustomDraw(sidebarBounds, OnDrawSidebar)
+                .AddStaticCustomDraw(headerTitleBg, OnDrawNotifyGear)
             .EndChildElements()
             .Compose();
 
@@ -122,17 +122,17 @@ public partial class PlayerProfileGui : GuiDialog
         SingleComposer = capi.Gui
             .CreateCompo("PlayerProfileDialog-", dialogBounds)
             .BeginChildElements(bodyBg)
-                .AddDynamicCustomDraw(contentBg, DrawContent, ContentDrawKey)
-                .AddDynamicCustomDraw(contentBg, DrawTooltip, "custom-tab-tooltip")
-                .AddDynamicCustomDraw(overviewSubTabRects[0], (ctx, bounds) => DrawSealHover(ctx, bounds, 0), "seal-hover-0")
-                .AddDynamicCustomDraw(overviewSubTabRects[1], (ctx, bounds) => DrawSealHover(ctx, bounds, 1), "seal-hover-1")
-                .AddDynamicCustomDraw(overviewSubTabRects[2], (ctx, bounds) => DrawSealHover(ctx, bounds, 2), "seal-hover-2")
-                .AddDynamicCustomDraw(runesSubTabRects[0],    (ctx, bounds) => DrawRuneHover(ctx, bounds, 0), "overview-hover-0")
-                .AddDynamicCustomDraw(runesSubTabRects[1],    (ctx, bounds) => DrawRuneHover(ctx, bounds, 1), "overview-hover-1")
-                .AddDynamicCustomDraw(runesSubTabRects[2],    (ctx, bounds) => DrawRuneHover(ctx, bounds, 2), "overview-hover-2")
-                .AddDynamicCustomDraw(runesSubTabRects[3],    (ctx, bounds) => DrawRuneHover(ctx, bounds, 3), "overview-hover-3")
-                .AddDynamicCustomDraw(runesSubTabRects[4],    (ctx, bounds) => DrawRuneHover(ctx, bounds, 4), "overview-hover-4")
-                .AddDynamicCustomDraw(runesSubTabRects[5],    (ctx, bounds) => DrawRuneHover(ctx, bounds, 5), "overview-hover-5")
+                .AddDynamicCustomDraw(contentBg, OnDrawContent, ContentDrawKey)
+                .AddDynamicCustomDraw(contentBg, OnDrawCustomTabTooltip, "custom-tab-tooltip")
+                .AddDynamicCustomDraw(overviewSubTabRects[0], OnDrawSealHover0, "seal-hover-0")
+                .AddDynamicCustomDraw(overviewSubTabRects[1], OnDrawSealHover1, "seal-hover-1")
+                .AddDynamicCustomDraw(overviewSubTabRects[2], OnDrawSealHover2, "seal-hover-2")
+                .AddDynamicCustomDraw(runesSubTabRects[0],    OnDrawOverviewHover0, "overview-hover-0")
+                .AddDynamicCustomDraw(runesSubTabRects[1],    OnDrawOverviewHover1, "overview-hover-1")
+                .AddDynamicCustomDraw(runesSubTabRects[2],    OnDrawOverviewHover2, "overview-hover-2")
+                .AddDynamicCustomDraw(runesSubTabRects[3],    OnDrawOverviewHover3, "overview-hover-3")
+                .AddDynamicCustomDraw(runesSubTabRects[4],    OnDrawOverviewHover4, "overview-hover-4")
+                .AddDynamicCustomDraw(runesSubTabRects[5],    OnDrawOverviewHover5, "overview-hover-5")
             .EndChildElements()
             .Compose();
 

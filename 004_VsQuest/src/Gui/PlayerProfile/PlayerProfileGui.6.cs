@@ -7,8 +7,6 @@ using Vintagestory.API.Common;
 using VsQuest;
 using VsQuest.Gui.PlayerProfile;
 using ArcanumLib.Gui.Theme;
-using ArcanumLib.Gui.Animations;
-using ArcanumLib.Gui.Overlays;
 using ArcanumLib.Gui.Icons;
 using VsQuest.Gui.Icons.Glyphs;
 
@@ -54,7 +52,7 @@ namespace VsQuest.Gui.PlayerProfile;
             try { provider.DrawIcon?.DynamicInvoke(ctx, iconX, iconY, iconSize, iconColor); }
             catch (Exception ex)
             {
-                QuestLog.Swallow(ex, modId: "system/errors", scope: "[PlayerProfileGui]", api: capi);
+                QuestLog.Swallow(ex, "system/errors", "[PlayerProfileGui]", capi);
             }
 
             if (!provider.HideSidebarLabel)
@@ -170,7 +168,7 @@ namespace VsQuest.Gui.PlayerProfile;
                 try { replacement.DrawIcon?.DynamicInvoke(ctx, iconX, iconY, iconSize, iconColor); }
                 catch (Exception ex)
                 {
-                    QuestLog.Swallow(ex, modId: "system/errors", scope: "[PlayerProfileGui]", api: capi);
+                    QuestLog.Swallow(ex, "system/errors", "[PlayerProfileGui]", capi);
                 }
             }
             else
@@ -209,7 +207,7 @@ namespace VsQuest.Gui.PlayerProfile;
                 }
                 catch (Exception ex)
                 {
-                    QuestLog.Swallow(ex, modId: "system/errors", scope: "[PlayerProfileGui]", api: capi);
+                    QuestLog.Swallow(ex, "system/errors", "[PlayerProfileGui]", capi);
                 }
             }
 
@@ -547,7 +545,7 @@ namespace VsQuest.Gui.PlayerProfile;
             }, "brinevan-profile-hover-warmup");
         }
 
-        private void OnTabClicked(int id, GuiTab tab)
+        private void OnTabClicked(int id, GuiTab tab = null)
         {
             // Clicking the active tab does nothing, so its scroll and selection state are kept.
             if (curTab == id) return;

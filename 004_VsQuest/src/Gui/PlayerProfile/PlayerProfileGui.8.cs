@@ -5,17 +5,13 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 using VsQuest;
-using VsQuest.Quests;
 using VsQuest.Achievements;
-using VsQuest.Unlock;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Linq;
 using System.Text.RegularExpressions;
 using VsQuest.Gui.Icons.Glyphs;
-using VsQuest.Unlock.Rewards;
-using VsQuest.Core;
 using ArcanumLib.Gui.Theme;
 
 namespace VsQuest.Gui.PlayerProfile
@@ -424,11 +420,11 @@ namespace VsQuest.Gui.PlayerProfile
                             glyph = "stopwatch";
                             break;
                         case "title":
-                            // A title event takes its text from the first title whose BossKey
-                            // matches the payload exactly, case-sensitive. When no title matches,
-                            // the formatted payload is shown instead.
+                            // A title event (payload: the title id) takes its text from the title
+                            // with that Id, case-sensitive. When no title matches, the formatted
+                            // payload is shown instead.
                             var titleEntry = _serverPacket.Titles?.FirstOrDefault(
-                                actual => actual.BossKey == f[2]);
+                                actual => actual.Id == f[2]);
                             string titleName = titleEntry != null
                                 ? LocalizationUtils.GetSafe(titleEntry.TitleText ?? f[2])
                                 : PlayerProfileDrawing.FormatRawBossName(f[2]);

@@ -10,9 +10,6 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.Client.NoObf;
-using VsQuest.Gui.Shared;
-using VsQuest.Gui.State;
-using VsQuest.Systems.Client;
 
 namespace VsQuest.Gui.PlayerProfile
 {
@@ -54,7 +51,12 @@ namespace VsQuest.Gui.PlayerProfile
             }
             else
             {
-                activeQuests = ClientQuestState.GetActiveQuests();
+                // The client's own quest state: the active quests the server last sent it.
+                activeQuests = capi.ModLoader.GetModSystem<QuestSystem>()?.ClientState.ActiveQuests
+                    .Where(d => !string.IsNullOrWhiteSpace(d?.questId))
+                    .Select(d => new ActiveQuest { questId = d.questId, questGiverId = d.questGiverId, currentStageIndex = d.currentStageIndex,
+                        ClientState = new ActiveQuestClientState { ProgressText = d.progressText ?? "", IsCompletableOnClient = d.isCompletable, IsCurrentStageCompleteOnClient = d.isCurrentStageComplete } })
+                    .ToList();
                 activeCount = activeQuests?.Count ?? 0;
             }
 

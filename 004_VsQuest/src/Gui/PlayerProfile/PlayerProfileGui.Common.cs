@@ -2,7 +2,6 @@ using Cairo;
 using System;
 using System.Linq;
 using System.Text;
-using ArcanumLib.Config;
 using ArcanumLib.Gui.Icons;
 using ArcanumLib.Gui.Theme;
 using Vintagestory.API.Client;
@@ -10,8 +9,6 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
 using VsQuest.Achievements;
-using VsQuest.NetworkMessages;
-using VsQuest.Properties;
 
 namespace VsQuest.Gui.PlayerProfile
 {

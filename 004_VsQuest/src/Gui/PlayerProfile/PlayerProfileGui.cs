@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ArcanumLib.Gui.Components;
 using ArcanumLib.Gui.Theme;
 using Cairo;
 using VsQuest.Achievements;
 using VsQuest.Gui.Icons;
 using VsQuest.Gui.Icons.Glyphs;
-using VsQuest.Quests;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -69,10 +67,10 @@ namespace VsQuest.Gui.PlayerProfile
         private const double DialogTopMargin = 12;
         private bool _draggingScrollbar;
         private double _scrollThumbGrabOffset;
-        private (double, double, double, double, double, double, double, string) _scrollBarBounds;
+        private (double barX, double barY, double barW, double barH, double contentSize, double viewSize, double rowH, string contentType) _scrollBarBounds;
         private bool _draggingHorizontalScrollbar;
         private double _hScrollThumbGrabOffset;
-        private (double, double, double, double, double, double, double, string) _horizontalScrollBarBounds;
+        private (double barX, double barY, double barW, double barH, double contentSize, double viewSize, double rowH, string contentType) _horizontalScrollBarBounds;
         private int _sealScrollOffset;
         private int _sealDetailScrollOffset;
         private string _selectedSealId;
@@ -582,7 +580,7 @@ namespace VsQuest.Gui.PlayerProfile
             if (number >= 1) return "I" + ToRoman(number - 1);
             return "";
         }
-        private List<(bool isHeader, ActiveQuest quest, string category)> _questItemsCache;
+        private List<(bool isActive, ActiveQuest active, string completedId)> _questItemsCache;
         private double[] _questCardHeightsCache;
         private double _questTotalHCache;
         private PlayerProfilePacket _questPacketCache;

@@ -313,7 +313,7 @@ namespace VsQuest.Gui.PlayerProfile
             
         public event Action<LeaderboardResponse> LeaderboardReceived;
 
-        public void RequestLeaderboard(string category, bool onlineOnly)
+        public void RequestLeaderboard(string category, bool onlineOnly = false)
         {
             capi?.Network.GetChannel(ChannelName)?.SendPacket(new LeaderboardRequest
             {

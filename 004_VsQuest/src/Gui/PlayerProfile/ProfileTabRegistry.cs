@@ -47,6 +47,10 @@ namespace VsQuest.Gui.PlayerProfile
         public bool ShowSidebarButton { get; set; } = true;
 
         public Delegate GetBadgeCount { get; set; }
+
+        /// <summary>Sidebar order among the custom tabs (lower first).</summary>
+        public int? Priority { get; set; } = 0;
+        public string DisplayName => string.IsNullOrWhiteSpace(FallbackLabel) ? TabId : FallbackLabel;
     }
 
     /// <summary>

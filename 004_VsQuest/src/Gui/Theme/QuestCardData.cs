@@ -1,17 +1,6 @@
 namespace VsQuest.Gui.Theme
 {
-    /// <summary>Estado visual de una card de misión.</summary>
-    public enum QuestCardStatus
-    {
-        /// <summary>
-        /// Available is the default Status for new card data.
-        /// </summary>
-        Available,     // misión disponible, aceptable
-        Active,        // misión aceptada, en progreso
-        Completed,     // misión completada
-        Expired,       // tiempo límite agotado
-        Locked         // bloqueada por misiones previas
-    }
+    // QuestCardStatus (the card states the list draws) is declared in QuestCardStatus.cs.
 
     /// <summary>
     /// Modelo de datos para una QuestCard en la UI.
