@@ -3,6 +3,13 @@ using ArcanumLib.Gui.Icons;
 using ArcanumLib.Gui.Theme;
 using Cairo;
 using GameHost;
+using Vintagestory.API.Common;
+using Vintagestory.API.Server;
+using Vintagestory.GameContent;
+using VsQuest;
+using VsQuest.Gui;
+using VsQuest.Gui.PlayerProfile;
+using VsQuest.Gui.RadialMenu;
 using Xunit;
 
 namespace Games.Tests
@@ -44,6 +51,77 @@ namespace Games.Tests
             var (painted, first) = Draw("vsquest:profile-check", default, presetSource: true);
             Assert.True(painted > 20);
             Assert.Equal(new byte[] { 255, 0, 0, 255 }, first);   // BGRA: blue
+        }
+    
+        static T OpenDialog<T>(Host h) where T : class => h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<T>().FirstOrDefault());
+
+        [Fact]
+        public void ProfileCommandOpensTheProfileFilledFromTheServersPacketWithRegisteredTabs()
+        {
+            var h = Hosts.Start();
+            // A tab another part registers: its server callback adds its data to the packet, the client lists the tab.
+            var tab = new ProfileTabProvider
+            {
+                TabId = "extra", FallbackLabel = "Extra",
+                PopulatePacketData = new System.Action<IServerPlayer, PlayerProfilePacket>((p, packet) => packet.CustomData["extra"] = p.PlayerName)
+            };
+            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<ProfileTabRegistry>().Register(tab));
+            h.OnClient(() => h.Capi.ModLoader.GetModSystem<ProfileTabRegistry>().Register(tab));
+
+            string output = h.Execute("/profile") + h.Execute("tick 2");
+            Assert.Contains("[dialog opened] PlayerProfileGui", output);
+            Assert.Contains("Loading 1 custom tab provider(s): Extra", output);
+            var packet = h.OnClient(() => h.Capi.ModLoader.GetModSystem<PlayerProfileNetworkHandler>().LastPacket);
+            Assert.Equal("Player1", packet.PlayerName);
+            Assert.Equal("Player1", packet.CustomData["extra"]);
+            Assert.False(h.OnClient(() => OpenDialog<PlayerProfileGui>(h).IsViewingOtherProfile));
+        }
+
+        [Fact]
+        public void ProfileOfAnotherPlayerOpensOnThatPlayer()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Server.JoinPlayer("player2uid", "Player2", "suplayer"));
+            h.Execute("/profile player2uid");
+            h.Execute("tick 2");
+            Assert.True(h.OnClient(() => OpenDialog<PlayerProfileGui>(h)?.IsViewingOtherProfile ?? false));
+            Assert.Equal("Player2", h.OnClient(() => h.Capi.ModLoader.GetModSystem<PlayerProfileNetworkHandler>().LastPacket.PlayerName));
+        }
+    
+        static int ItemIndex(AdminRadialMenuGui menu, string icon) => menu.Items.FindIndex(i => i.Icon == icon);
+
+        [Fact]
+        public void AdminRadialHotkeyOpensTheMenuAndItsActionsRunOnTheServer()
+        {
+            var h = Hosts.Start();
+            h.OnClient(() => h.ClientPlayer.WorldData.CurrentGameMode = EnumGameMode.Creative);
+            Assert.Contains("[dialog opened] AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
+            var menu = OpenDialog<AdminRadialMenuGui>(h);
+
+            h.OnClient(() => menu.Select(ItemIndex(menu, "shield")));
+            Assert.Contains("[AdminRadial] God mode enabled", h.Execute("tick 1"));
+            Assert.True(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("brinevan:godmode")));
+
+            h.Execute("key brinevan:adminradial");
+            menu = OpenDialog<AdminRadialMenuGui>(h);
+            h.OnClient(() => menu.Select(ItemIndex(menu, "explosion")));
+            Assert.Contains("Debug damage enabled.", h.Execute("tick 1"));
+            Assert.Contains("player1uid", DebugDamageCommandHandler.EnabledPlayers);
+            DebugDamageCommandHandler.EnabledPlayers.Clear();
+        }
+
+        [Fact]
+        public void AdminRadialStaysShutOutsideCreativeAndTheServerRefusesPlayersWithoutGive()
+        {
+            var h = Hosts.Start("suplayer");
+            Assert.DoesNotContain("AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
+            h.OnClient(() => h.ClientPlayer.WorldData.CurrentGameMode = EnumGameMode.Creative);
+            Assert.DoesNotContain("AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
+
+            // A client may send the action without the menu: the server checks the privilege.
+            h.OnClient(() => ((Vintagestory.API.Client.ICoreClientAPI)h.Capi).Network.GetChannel(AdminRadialMenuNetworkHandler.ChannelName).SendPacket(new AdminRadialActionPacket { Action = "godmode" }));
+            Assert.Contains("[AdminRadial] Access denied.", h.Execute("tick 1"));
+            Assert.False(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("brinevan:godmode")));
         }
     }
 }

@@ -186,7 +186,16 @@ namespace VsQuest.Gui.PlayerProfile
             if (string.IsNullOrWhiteSpace(targetUid))
                 targetUid = player.PlayerUID;
             
-            var packet = BuildProfilePacket(player, targetUid == player.PlayerUID);
+            bool isOwnProfile = string.Equals(targetUid, player.PlayerUID, StringComparison.OrdinalIgnoreCase);
+            // The client opens the profile window (on the target's profile), then the packet fills it.
+            sapi.Network.GetChannel(ChannelName).SendPacket(new OpenProfileGuiPacket { TargetPlayerUID = isOwnProfile ? null : targetUid }, new[] { player });
+            var targetPlayer = isOwnProfile ? player : QuestOnlinePlayers.GetByUid(targetUid);
+            if (targetPlayer == null)
+            {
+                _ = SendOfflineProfileAsync(player, targetUid, isOwnProfile);
+                return TextCommandResult.Success("");
+            }
+            var packet = BuildProfilePacket(targetPlayer, isOwnProfile);
             // Chat command handlers run on the main thread, so this sends directly, without
             // SendPacketMainThread.
             sapi.Network.GetChannel(ChannelName).SendPacket(packet, new[] { player });
@@ -272,6 +281,15 @@ namespace VsQuest.Gui.PlayerProfile
         {
             capi.Event.EnqueueMainThreadTask(() =>
             {
+                // Another player's profile: shown in the open window, filled by that player's packet.
+                var gui = profileGuiManager?.GetGui();
+                if (gui != null && !string.IsNullOrWhiteSpace(packet.TargetPlayerUID) && packet.TargetPlayerUID != capi.World.Player?.PlayerUID)
+                {
+                    gui.ViewPlayer(packet.TargetPlayerUID);
+                    gui.TryOpen();
+                    gui.RequestRecompose();
+                    return;
+                }
                 profileGuiManager?.Open(packet.TabIndex);
             }, "brinevan-open-profile");
         }
