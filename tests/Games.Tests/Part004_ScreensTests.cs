@@ -123,5 +123,62 @@ namespace Games.Tests
             Assert.Contains("[AdminRadial] Access denied.", h.Execute("tick 1"));
             Assert.False(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("brinevan:godmode")));
         }
+    
+        static void RunAction(Host h, string actions) =>
+            h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, new QuestAcceptedMessage { questId = "brinevan:errand" }, h.Player, actions));
+
+        [Fact]
+        public void ShowQuizActionOpensTheQuizAndTheAnswersAreScoredOnTheServer()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "showquiz brinevan:lore");
+            Assert.Contains("[dialog opened] QuizDialogGui", h.Execute("tick 1"));
+            var quiz = OpenDialog<QuizDialogGui>(h);
+            Assert.Equal(new[] { "The Nile", "The Brine", "The Styx" }, quiz.Current.Options);
+
+            h.OnClient(() => quiz.Answer(1));
+            h.Execute("tick 1");
+            Assert.Equal("What guards the wolf den?", quiz.Current.Question);
+            h.OnClient(() => quiz.Answer(0));
+            // One right answer of the two needed: the fail actions run, the score is kept, the dialog closes itself.
+            Assert.Contains("[dialog closed] QuizDialogGui", h.Execute("tick 1"));
+            var attrs = h.Player.Entity.WatchedAttributes;
+            Assert.Equal(1, h.OnServer(() => attrs.GetInt("brinevan:lorescore")));
+            Assert.Equal("1", h.OnServer(() => attrs.GetString("brinevan:lorefailed")));
+            Assert.Null(h.OnServer(() => attrs.GetString("brinevan:lorepassed")));
+        }
+
+        [Fact]
+        public void QuizWithoutVisualCloseShowsTheResultAndARetryStartsOver()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "showquiz brinevan:lore false");
+            h.Execute("tick 1");
+            var quiz = OpenDialog<QuizDialogGui>(h);
+            Assert.False(h.OnClient(() => quiz.Answer(5)));
+            h.OnClient(() => quiz.Answer(1)); h.Execute("tick 1");
+            h.OnClient(() => quiz.Answer(1)); h.Execute("tick 1");
+            Assert.True(quiz.Current.Finished && quiz.Current.Passed);
+            Assert.Equal("1", h.OnServer(() => h.Player.Entity.WatchedAttributes.GetString("brinevan:lorepassed")));
+
+            h.OnClient(() => quiz.Retry()); h.Execute("tick 1");
+            Assert.False(quiz.Current.Finished);
+            Assert.Equal(0, quiz.Current.QuestionIndex);
+
+            Assert.False(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<QuizSystem>().StartQuiz(h.Sapi, h.Player, "brinevan:nosuchquiz", true)));
+        }
+
+        [Fact]
+        public void OpenServerInfoActionOpensTheInfoDialogWithTheConfiguredTabs()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "openserverinfo");
+            Assert.Contains("[dialog opened] ServerInfoGui", h.Execute("tick 1"));
+            var info = OpenDialog<ServerInfoGui>(h);
+            Assert.Equal(new[] { "brinevan:serverinfo-tab-rules", "brinevan:serverinfo-tab-quests" }, ServerInfoGui.Tabs.Select(t => t.TabLangKey));
+            Assert.Equal("brinevan:serverinfo-rules", info.CurrentBodyText);
+            h.OnClient(() => info.SelectTab(7));
+            Assert.Equal("brinevan:serverinfo-quests", info.CurrentBodyText);
+        }
     }
 }
