@@ -10,6 +10,8 @@ using VsQuest;
 using VsQuest.Gui;
 using VsQuest.Gui.PlayerProfile;
 using VsQuest.Gui.RadialMenu;
+using ArcanumLib.Gui.Controls;
+using Vintagestory.API.Client;
 using Xunit;
 
 namespace Games.Tests
@@ -179,6 +181,45 @@ namespace Games.Tests
             Assert.Equal("brinevan:serverinfo-rules", info.CurrentBodyText);
             h.OnClient(() => info.SelectTab(7));
             Assert.Equal("brinevan:serverinfo-quests", info.CurrentBodyText);
+        }
+    
+        [Fact]
+        public void PromoEditorCommandOpensTheEditorAndItsSaveStoresTheCodeOnTheServer()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("[dialog opened] PromoCodeEditorGui", h.Execute("/avq promoeditor") + h.Execute("tick 1"));
+            var editor = OpenDialog<PromoCodeEditorGui>(h);
+            h.OnClient(() =>
+            {
+                var c = editor.SingleComposer;
+                c.GetTextInput("codeInput").SetValue("SPRING");
+                c.GetTextArea("rewards").SetValue("item|brinevan:questtoken|3");
+                GuiDateTimePicker.SetDate(c, "validFrom", "2026-03-01T08:00");
+                c.ElementList.OfType<ArcanumButton>().Single().Click();
+            });
+            h.Execute("tick 1");
+            var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
+            var saved = h.OnServer(() => promo.Config.codes.Single());
+            Assert.Equal(("SPRING", "brinevan:questtoken", 3, "2026-03-01 08:00"), (saved.code, saved.rewards[0].itemCode, saved.rewards[0].amount, saved.conditions.validFrom));
+            // The editor got the new list back: the saved code is selected in its form.
+            Assert.Equal("SPRING", h.OnClient(() => editor.SingleComposer.GetTextInput("codeInput").GetText()));
+        }
+
+        [Fact]
+        public void PromoEditorRefusesANameClashAndDeletesOnlyKnownCodes()
+        {
+            var h = Hosts.Start();
+            var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
+            var (ok, _) = h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { CodeJson = "{\"code\":\"A\"}" }));
+            Assert.True(ok);
+            h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { CodeJson = "{\"code\":\"B\"}" }));
+            // Renaming B to a (case-insensitive by default) is refused; saving B under its own name replaces it.
+            Assert.False(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "B", CodeJson = "{\"code\":\"a\"}" })).ok);
+            Assert.True(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "b", CodeJson = "{\"code\":\"B\",\"maxUses\":5}" })).ok);
+            Assert.Equal(new[] { ("A", 0), ("B", 5) }, promo.Config.codes.Select(c => (c.code, c.maxUses)));
+            Assert.False(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "C", Delete = true })).ok);
+            Assert.True(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "a", Delete = true })).ok);
+            Assert.Equal("B", promo.Config.codes.Single().code);
         }
     }
 }
