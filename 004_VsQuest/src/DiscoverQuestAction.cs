@@ -1,4 +1,3 @@
-using ArcanumLib.Discovery;
 using Vintagestory.API.Server;
 
 namespace VsQuest;

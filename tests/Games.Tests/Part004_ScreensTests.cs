@@ -221,5 +221,21 @@ namespace Games.Tests
             Assert.True(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "a", Delete = true })).ok);
             Assert.Equal("B", promo.Config.codes.Single().code);
         }
+    
+        [Fact]
+        public void DiscoverActionShowsTheDiscoveryLineAndQuestHoverTagsBecomeTooltips()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "discover brinevan:found-den");
+            Assert.Contains("[dialog opened] VsQuestDiscoveryHud", h.Execute("tick 1"));
+            Assert.Equal("brinevan:found-den", h.OnClient(() => h.Capi.ModLoader.GetModSystem<QuestSystem>().DiscoveryHud.Text));
+            Assert.Contains("[dialog closed] VsQuestDiscoveryHud", h.Execute("tick " + (VsQuestDiscoveryHud.ShowMs / Host.TickMs + 2)));
+
+            // The "qhover" tag the achievement broadcast writes: its text becomes the tooltip; without one it stays plain text.
+            var comps = h.OnClient(() => VtmlUtil.Richtextify(h.Capi, "Got <qhover text=\"Kill 5 wolves\">Wolfbane</qhover>! <qhover>Plain</qhover>", CairoFont.WhiteSmallText()));
+            var hover = Assert.Single(comps.OfType<RichTextComponentQuestHover>());
+            Assert.Equal(("Wolfbane", "Kill 5 wolves"), (hover.DisplayText, hover.TooltipText));
+            Assert.Contains(comps.OfType<RichTextComponent>(), c => c.DisplayText == "Plain" && c is not RichTextComponentQuestHover);
+        }
     }
 }
