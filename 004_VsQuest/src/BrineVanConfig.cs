@@ -11,6 +11,11 @@ namespace VsQuest
         public bool BroadcastAchievementUnlock { get; set; } = true;
         public BossCombatCoreConfig BossCombat { get; set; } = new BossCombatCoreConfig();
         public PlayerProfileCoreConfig PlayerProfile { get; set; } = new PlayerProfileCoreConfig();
+        /// <summary>Entity code of the musician the quest wand places and resets.</summary>
+        public string QuestWandMusicianCode { get; set; } = "melnevio:musician";
+        /// <summary>Mod domain whose musician activity collection the wand writes.</summary>
+        public string QuestWandMusicianDomain { get; set; } = "melnevio";
+        public SeasonPassCoreConfig SeasonPass { get; set; } = new SeasonPassCoreConfig();
     }
 
     /// <summary>Boss combat settings of the core config.</summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -7,20 +8,18 @@ using Vintagestory.API.Server;
 namespace VsQuest
 {
     /// <summary>
-    /// Damage debugging: the players (by UID) who get a chat line for every hit they deal, and
-    /// the line itself. The admin radial menu toggles a player in and out; the receive-damage
-    /// patch reports the hits.
+    /// Damage debugging: the players who turned it on (admin radial menu) are told, in chat, of
+    /// each hit they deal.
     /// </summary>
     public static class DebugDamageCommandHandler
     {
-        public static readonly HashSet<string> EnabledPlayers = new HashSet<string>();
+        public static readonly HashSet<string> EnabledPlayers = new HashSet<string>(StringComparer.Ordinal);
 
-        public static void SendDamageMessage(ICoreServerAPI sapi, IServerPlayer player, Entity target, float damage, DamageSource source)
+        public static void SendDamageMessage(ICoreServerAPI sapi, IServerPlayer player, Entity target, float damage, DamageSource damageSource)
         {
-            if (sapi == null || player == null || !EnabledPlayers.Contains(player.PlayerUID)) return;
-            string name = target?.GetName() ?? target?.Code?.ToString() ?? "?";
-            sapi.SendMessage(player, GlobalConstants.GeneralChatGroup,
-                $"[DebugDamage] {name}: {damage:0.##} ({source?.Type})", EnumChatType.Notification);
+            if (player == null || target == null || !EnabledPlayers.Contains(player.PlayerUID)) return;
+            string text = Lang.Get("brinevan:debugdamage-hit", target.GetName() ?? target.Code?.ToShortString(), damage.ToString("0.##"), damageSource?.Type.ToString() ?? "-");
+            player.SendMessage(GlobalConstants.GeneralChatGroup, text, EnumChatType.Notification);
         }
     }
 }

@@ -5,9 +5,6 @@ namespace VsQuest
 {
     public partial class QuestSystem
     {
-        /// <summary>The quiz runner (its own mod system).</summary>
-        public QuizSystem QuizSystem => api?.ModLoader.GetModSystem<QuizSystem>();
-
         private ServerInfoGui serverInfoGui;
 
         /// <summary>

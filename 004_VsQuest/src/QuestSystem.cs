@@ -42,6 +42,8 @@ namespace VsQuest
         public QuestConfig Config { get; private set; } = new QuestConfig();
         public BrineVanConfig CoreConfig { get; private set; } = new BrineVanConfig();
         public QuestChatCommandRegistry ChatCommands { get; private set; }
+        public QuestPacketHandler QuestPacketHandler => questPacketHandler ??= new QuestPacketHandler(this);
+        private QuestPacketHandler questPacketHandler;
 
         /// <summary>Client side: the last quest state the server sent.</summary>
         public ClientQuestState ClientState { get; } = new ClientQuestState();
@@ -84,6 +86,7 @@ namespace VsQuest
         {
             new QuestNetworkChannelRegistry(this).RegisterClient(capi);
             StartClientScreens(capi);
+            StartEconomyClient(capi);
         }
 
         public override void StartServerSide(ICoreServerAPI sapi)
@@ -101,7 +104,10 @@ namespace VsQuest
 
             ChatCommands = new QuestChatCommandRegistry(sapi, this);
             ChatCommands.Register();
+            StartEconomyServer(sapi);
             StartDbSync(sapi);
+            // Modules registered before the server side started (in StartPre) are started now.
+            foreach (var m in modules.Values.ToList()) m.Start(sapi);
 
             sapi.Event.SaveGameLoaded += LoadPlaytime;
             sapi.Event.GameWorldSave += SaveAll;
@@ -501,6 +507,13 @@ namespace VsQuest
             bool changed = false;
             foreach (var aq in GetPlayerQuests(player.PlayerUID)) changed |= count(aq, code);
             if (changed) AfterProgress(player);
+        }
+
+        /// <summary>A block interaction that the block itself reports (e.g. a relightable block lit): marks the spot and counts the interact objectives for that block's code.</summary>
+        public void NotifyBlockUsed(IServerPlayer player, BlockSelection sel, string blockCode)
+        {
+            if (sel?.Position != null) QuestInteractAtUtil.MarkInteraction(player, sel.Position.X, sel.Position.Y, sel.Position.Z);
+            OnBlockEvent(player, sel, (aq, code) => aq.OnBlockUsed(code, player), blockCode);
         }
 
         private void AfterProgress(IServerPlayer player)

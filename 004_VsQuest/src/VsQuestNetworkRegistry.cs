@@ -13,7 +13,7 @@ namespace VsQuest
         public const string QuestChannel = "brinevan";
         public const string RerollChannel = "brinevan-reroll";
         public const string CombatChannel = "brinevan:combat";
-        public const string AmbientMusicChannel = "brinevan:ambientmusic";
+        public const string AmbientMusicChannel = "brinevanmusic";
 
         private static T RegisterQuestTypes<T>(T channel) where T : Vintagestory.API.Common.INetworkChannel
         {
@@ -33,7 +33,6 @@ namespace VsQuest
             channel.RegisterMessageType(typeof(RedeemPromoCodeMessage));
             channel.RegisterMessageType(typeof(VanillaBlockInteractMessage));
             channel.RegisterMessageType(typeof(ShowRuneAwakeningGuiMessage));
-            channel.RegisterMessageType(typeof(ShowQuizMessage));
             return channel;
         }
 
@@ -58,7 +57,8 @@ namespace VsQuest
                 .RegisterMessageType(typeof(OpenRerollGuiMessage))
                 .RegisterMessageType(typeof(OpenRerollGuiPacket))
                 .RegisterMessageType(typeof(RerollCloseMessage))
-                .RegisterMessageType(typeof(RerollResultMessage));
+                .RegisterMessageType(typeof(RerollResultMessage))
+                .RegisterMessageType(typeof(ExecuteRerollMessage));
         }
 
         public static void RegisterRerollClient(ICoreClientAPI capi, QuestSystem questSystem)
@@ -67,7 +67,8 @@ namespace VsQuest
                 .RegisterMessageType(typeof(OpenRerollGuiMessage))
                 .RegisterMessageType(typeof(OpenRerollGuiPacket))
                 .RegisterMessageType(typeof(RerollCloseMessage))
-                .RegisterMessageType(typeof(RerollResultMessage));
+                .RegisterMessageType(typeof(RerollResultMessage))
+                .RegisterMessageType(typeof(ExecuteRerollMessage));
         }
 
         public static void RegisterCombatServer(ICoreServerAPI sapi)
@@ -78,7 +79,8 @@ namespace VsQuest
 
         public static void RegisterAmbientMusicServer(ICoreServerAPI sapi)
         {
-            sapi.Network.RegisterChannel(AmbientMusicChannel);
+            sapi.Network.RegisterChannel(AmbientMusicChannel)
+                .RegisterMessageType(typeof(AmbientMusicControlMessage));
         }
     }
 }

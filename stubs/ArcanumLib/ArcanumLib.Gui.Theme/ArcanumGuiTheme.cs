@@ -31,6 +31,7 @@ namespace ArcanumLib.Gui.Theme
         public static RGBA BorderStrong => new RGBA(0.7, 0.56, 0.34, 1);
         public static RGBA BorderSilver => RGBA.From(170, 170, 178);
         public static RGBA BorderSilverBright => RGBA.From(215, 215, 224);
+        public static RGBA StatusActive => RGBA.From(214, 178, 92);
         public static RGBA StatusComplete => RGBA.From(159, 203, 110);
         public static RGBA StatusFailed => RGBA.From(205, 102, 92);
         public static RGBA StatusLocked => RGBA.From(110, 104, 96);
@@ -39,7 +40,6 @@ namespace ArcanumLib.Gui.Theme
         public static RGBA SurfaceCardActive => new RGBA(0.3, 0.23, 0.16, 0.97);
         public static RGBA AccentDim => Palette.Accent.WithAlpha(0.35);
         public static RGBA Highlight => RGBA.From(232, 220, 196);
-        public static RGBA StatusActive => RGBA.From(222, 178, 92);
         public static RGBA StatusAvailable => RGBA.From(120, 180, 222);
 
         /// <summary>Card with a vertical gradient from top to bottom colour and a border.</summary>
@@ -164,6 +164,14 @@ namespace ArcanumLib.Gui.Theme
         {
             FillCircle(ctx, x, y, size, color);
             FillCircle(ctx, x - size * 0.3, y - size * 0.3, size * 0.35, new RGBA(1, 1, 1, 0.35));
+        }
+
+        /// <summary>A rounded card filling the element's drawn bounds: fill, then border.</summary>
+        public static void DrawCardBounds(Context ctx, ElementBounds b, RGBA fill, RGBA border, double lineWidth)
+        {
+            double r = GuiElement.scaled(8.0);
+            FillRoundedRect(ctx, b.drawX, b.drawY, b.OuterWidth, b.OuterHeight, r, fill);
+            StrokeRoundedRect(ctx, b.drawX + lineWidth / 2, b.drawY + lineWidth / 2, b.OuterWidth - lineWidth, b.OuterHeight - lineWidth, r, border, lineWidth);
         }
 
         public static void StrokeRoundedRect(Context ctx, double x, double y, double w, double h, double r, RGBA color, double lineWidth)

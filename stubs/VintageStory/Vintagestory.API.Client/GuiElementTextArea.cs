@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.GuiElementTextArea: a multi-line text input; holds its text.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElementTextArea: a multi-line text input (holds its text; drawing is a no-op).
 using System;
 using System.Collections.Generic;
 using System.IO;

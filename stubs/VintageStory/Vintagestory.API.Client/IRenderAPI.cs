@@ -17,6 +17,7 @@ namespace Vintagestory.API.Client
     public interface IRenderAPI
     {
         float FogMin => 0;
+        ShaderUniforms ShaderUniforms => new ShaderUniforms();
         float FogDensity => 0;
         Vec4f FogColor => new Vec4f(1, 1, 1, 1);
         Vec3f AmbientColor => new Vec3f(1, 1, 1);
@@ -53,12 +54,11 @@ namespace Vintagestory.API.Client
         void RenderMultiTextureMesh(MultiTextureMeshRef meshRef, string textureSampleName = "tex", int textureNumber = 0) { }
         Stack<ElementBounds> ScissorStack => new Stack<ElementBounds>();
         void GlScissorFlag(bool enable) { }
-        void Render2DTexturePremultipliedAlpha(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
-        void Render2DTexture(MultiTextureMeshRef quadModel, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
-        /// <summary>Limits GUI drawing to the bounds (nothing is drawn here).</summary>
         void PushScissor(ElementBounds bounds, bool stacking = false) { }
         void PopScissor() { }
-        /// <summary>Renders the stack into the atlas and calls back with its sub-texture id; the stand-in draws nothing, so it never calls back.</summary>
-        bool RenderItemStackToAtlas(ItemStack stack, ITextureAtlasAPI atlas, int size, Action<int> onComplete, int color = -1, float sepiaLevel = 0f, float scale = 1f) => false;
+        void Render2DTexture(MultiTextureMeshRef quadModel, float x, float y, float width, float height, float z = 50) { }
+        /// <summary>Renders the stack into the atlas; the stand-in draws nothing and never calls back.</summary>
+        void RenderItemStackToAtlas(ItemStack stack, ITextureAtlasAPI atlas, int size, Action<int> onComplete, int color = -1, float sepiaBrightness = 0, float scale = 1) { }
+        void Render2DTexturePremultipliedAlpha(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
     }
 }

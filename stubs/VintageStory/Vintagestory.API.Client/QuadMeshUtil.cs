@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.QuadMeshUtil: builds the mesh of a flat quad; the stand-in keeps no vertices, only an empty mesh.
+// Stand-in of the game's type Vintagestory.API.Client.QuadMeshUtil: builds quad meshes (the stand-in keeps no geometry).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +18,6 @@ namespace Vintagestory.API.Client
     public static class QuadMeshUtil
     {
         public static MeshData GetCustomQuadModelData(float u, float v, float u2, float v2, float dx, float dy, float dw, float dh, byte r, byte g, byte b, byte a)
-            => new MeshData(4, 6);
+            => new MeshData();
     }
 }

@@ -48,11 +48,22 @@ namespace Vintagestory.API.Common.Entities
             return this;
         }
 
-        /// <summary>The base (1 unless registered) plus every modifier of the stat.</summary>
-        public float GetBlended(string stat)
+        /// <summary>A snapshot of one stat: its base and its modifiers by code.</summary>
+        public EntityFloatStats this[string stat]
         {
-            float value = stat != null && bases.TryGetValue(stat, out var b) ? b : 1f;
-            if (stat != null && stats.TryGetValue(stat, out var mods)) foreach (var v in mods.Values) value += v;
+            get
+            {
+                var fs = new EntityFloatStats { BaseValue = stat != null && bases.TryGetValue(stat, out var b) ? b : 1f };
+                if (stat != null && stats.TryGetValue(stat, out var mods)) foreach (var kv in mods) fs.ValuesByKey[kv.Key] = new EntityStat<float> { Value = kv.Value };
+                return fs;
+            }
+        }
+        /// <summary>The base (1 unless registered) plus every modifier of the stat.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public float GetBlended(string category)
+        {
+            float value = category != null && bases.TryGetValue(category, out var b) ? b : 1f;
+            if (category != null && stats.TryGetValue(category, out var mods)) foreach (var v in mods.Values) value += v;
             return value;
         }
     }
