@@ -111,6 +111,7 @@ namespace VsQuest
         public override void StartClientSide(ICoreClientAPI capi)
         {
             new QuestNetworkChannelRegistry(this).RegisterClient(capi);
+            StartClientScreens(capi);
             StartEconomyClient(capi);
         }
 
@@ -124,6 +125,7 @@ namespace VsQuest
 
             RegisterBuiltInActions();
             RegisterBuiltInObjectives();
+            RegistryService.RegisterAction(QuestGiverConstants.DialogTriggerOpenServerInfo, new OpenServerInfoAction());
             new QuestNetworkChannelRegistry(this).RegisterServer(sapi);
 
             ChatCommands = new QuestChatCommandRegistry(sapi, this);

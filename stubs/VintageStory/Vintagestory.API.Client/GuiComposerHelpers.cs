@@ -32,6 +32,11 @@ namespace Vintagestory.API.Client
         public static GuiComposer AddStaticText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null)
             => composer.AddStaticElement(new GuiElementStaticText(composer.Api, text, font.Orientation, bounds, font), key);
         public static GuiElementStatbar GetStatbar(this GuiComposer composer, string key) => composer.GetElement(key) as GuiElementStatbar;
+        public static GuiComposer AddRichtext(this GuiComposer composer, RichTextComponentBase[] components, ElementBounds bounds, string key = null)
+            => composer.AddStaticElement(new GuiElementRichtext(composer.Api, components) { Bounds = bounds }, key);
+        /// <summary>A sunken frame (the engine's look; nothing is drawn here).</summary>
+        public static GuiComposer AddInset(this GuiComposer composer, ElementBounds bounds, int depth = 4, float brightness = 0.85f)
+            => composer.AddStaticElement(new GuiElementCustomDraw(composer.Api, bounds, (ctx, surface, b) => { }));
         // Called statically by the parts (GuiComposerHelpers.GetNumberInput(composer, key)); the extension forms stay in GuiElementTextInputHelper.
         public static GuiElementNumberInput GetNumberInput(GuiComposer composer, string key) => composer.GetElement(key) as GuiElementNumberInput;
         public static GuiComposer AddNumberInput(GuiComposer composer, ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null)

@@ -18,6 +18,9 @@ namespace Vintagestory.API.Common
 {
     public class EntityPlayer : EntityAgent
     {
+        /// <summary>Another player interacts with this one (a Harmony target: binds slot).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnInteract(EntityAgent byEntity, ItemSlot slot, Vec3d hitPosition, EnumInteractMode mode) { base.OnInteract(byEntity, slot, hitPosition, mode); }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void OnGameTick(float dt)
         {
