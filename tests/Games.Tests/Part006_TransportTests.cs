@@ -162,5 +162,32 @@ namespace Games.Tests
             Assert.Equal(64 - left, h.OnServer(() => SmallSpoolPayment.PlayerSlots(h.Player).Sum(s => s.Itemstack?.Collectible.Code.Path == "rock-granite" ? s.StackSize : 0)));
             Assert.True(h.Player.InventoryManagerNative.Hotbar[1].StackSize > mortar);
         }
+
+        // The native save of returned items runs on the chunk thread's own clock (100 ms between attempts).
+        static void TickUntil(Host h, System.Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++) { h.Tick(1); System.Threading.Thread.Sleep(30); }
+        }
+
+        [Fact]
+        public void ABrokenSmallStationGivesItsMaterialsBackAsItemsInTheWorld()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
+            h.OnServer(() => h.Player.InventoryManagerNative.Hotbar[1].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:mortar")), 64));
+            h.Execute("hold game:rock-granite 64");
+            h.Execute("use 512000 108 512003");
+            h.Execute("hold game:rock-granite 64");
+            h.Execute("use 512000 108 512003");
+            Assert.Equal(2, Site(h).Built.Count);
+            h.Execute("break 512000 108 512003");
+            TickUntil(h, () => Site(h).Refund?.Phase == ConstructionRefundPhase.Complete);
+            Assert.Equal(ConstructionRefundPhase.Complete, Site(h).Refund.Phase);
+            var items = h.Server.LoadedEntities.Values.OfType<Vintagestory.API.Common.EntityItem>().ToList();
+            Assert.Equal(Site(h).Refund.Batch.Entities.Count, items.Count);
+            Assert.Contains(items, i => i.Itemstack.Collectible.Code.Path == "rock-granite");
+            Assert.Contains(items, i => i.Itemstack.Collectible.Code.Path == "mortar");
+            Assert.Equal(0, h.Server.GetBlock(new BlockPos(512000, 108, 512003)).Id);
+        }
     }
 }

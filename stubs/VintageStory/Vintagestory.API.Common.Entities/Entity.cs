@@ -115,16 +115,18 @@ namespace Vintagestory.API.Common.Entities
         public virtual void OnReceivedClientPacket(IServerPlayer player, int packetid, byte[] data) { }
         public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
         /// <summary>The entity's saved form: id, type code, position and both attribute trees.</summary>
+        const string GameVersionWritten = "1.21.0";
         public virtual void ToBytes(BinaryWriter writer, bool forClient)
         {
-            writer.Write(EntityId); writer.Write(Code?.ToString() ?? "");
+            // The record starts with the game version that wrote it, then the entity id.
+            writer.Write(GameVersionWritten); writer.Write(EntityId); writer.Write(Code?.ToString() ?? "");
             writer.Write(ServerPos.X); writer.Write(ServerPos.Y); writer.Write(ServerPos.Z); writer.Write(ServerPos.Dimension); writer.Write(ServerPos.Yaw);
             WatchedAttributes.ToBytes(writer);
             (Attributes as TreeAttribute ?? new TreeAttribute()).ToBytes(writer);
         }
         public virtual void FromBytes(BinaryReader reader, bool isSync)
         {
-            EntityId = reader.ReadInt64(); string code = reader.ReadString();
+            reader.ReadString(); EntityId = reader.ReadInt64(); string code = reader.ReadString();
             if (Properties.Code == null && code.Length > 0) Properties.Code = new AssetLocation(code);
             ServerPos.SetPos(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble()); ServerPos.Dimension = reader.ReadInt32(); ServerPos.Yaw = reader.ReadSingle();
             Pos.SetFrom(ServerPos);

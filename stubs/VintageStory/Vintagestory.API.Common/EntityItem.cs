@@ -26,6 +26,12 @@ namespace Vintagestory.API.Common
         public ItemStack Itemstack;
         public override void ToBytes(BinaryWriter writer, bool forClient) { base.ToBytes(writer, forClient); writer.Write(Itemstack != null); Itemstack?.ToBytes(writer); }
         public override void FromBytes(BinaryReader reader, bool isSync) { base.FromBytes(reader, isSync); Itemstack = reader.ReadBoolean() ? new ItemStack(reader) : null; }
+        /// <summary>A stack read from bytes knows only its code until the world it enters resolves it.</summary>
+        public override void Initialize(EntityProperties properties, ICoreAPI api, long InChunkIndex3d)
+        {
+            base.Initialize(properties, api, InChunkIndex3d);
+            if (Itemstack?.Collectible == null) Itemstack?.ResolveBlockOrItem(api.World);
+        }
         public ItemSlot Slot => new DummySlot(Itemstack);
         /// <summary>True when the entity may pick this item up: it is alive and the item holds a stack.</summary>
         public virtual bool CanCollect(Entity byEntity) => Alive && Itemstack != null && byEntity != null && byEntity.Alive;

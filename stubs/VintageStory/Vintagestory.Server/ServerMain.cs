@@ -21,13 +21,16 @@ namespace Vintagestory.Server
         internal readonly HashSet<long> forceLoadedChunkColumns = new HashSet<long>();
         internal readonly ChunkServerThread chunkThread = new ChunkServerThread();
         internal readonly Vintagestory.Common.FastRWLock loadedChunksLock = new Vintagestory.Common.FastRWLock();
-        internal Dictionary<long, ServerChunk> loadedChunks => WorldMap.LoadedChunks;
+        /// <summary>The loaded chunks by 3D index (the world map's own dictionary).</summary>
+        internal readonly Dictionary<long, ServerChunk> loadedChunks;
         public List<System.Threading.Thread> Serverthreads = new List<System.Threading.Thread>();
         public Dictionary<string, string> RemappedEntities { get; } = new Dictionary<string, string>();
         /// <summary>Adds the entity to the chunk at the index and to the world's loaded entities.</summary>
         public bool LoadEntity(Entity entity, long fromChunkIndex3d)
         {
-            WorldMap.GetServerChunk(fromChunkIndex3d)?.AddEntity(entity);
+            // An entity placed into its chunk before it is loaded stays there once.
+            var chunk = WorldMap.GetServerChunk(fromChunkIndex3d);
+            if (chunk != null && !chunk.Entities.Take(chunk.EntitiesCount).Contains(entity)) chunk.AddEntity(entity);
             SpawnEntity(entity);
             return true;
         }
@@ -50,11 +53,14 @@ namespace Vintagestory.Server
         long lastTickMs;
 
         public override void Tick(float dt) => Process(dt);
-        /// <summary>One server tick: main thread tasks, the systems, the game tick listeners, the entities.</summary>
+        /// <summary>One server tick: main thread tasks, the chunk thread's systems, the systems, the game tick listeners, the entities.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void Process(float dt)
         {
             ProcessMain();
+            // The chunk thread's systems (saving, unloading) take their turn once a tick.
+            chunkThread.loadsavegame.OnSeparateThreadTick();
+            chunkThread.unloadChunks.OnSeparateThreadTick();
             foreach (var s in Systems) s.OnServerTick(dt);
             long now = SharedClock;
             EventManager.TriggerGameTick(now - lastTickMs, this);
@@ -78,6 +84,7 @@ namespace Vintagestory.Server
         public ServerMain(Vintagestory.Common.LocalConnection connection)
         {
             Connection = connection; connection.Server = this;
+            loadedChunks = WorldMap.LoadedChunks;
             Roles["suplayer"] = new Vintagestory.Common.PlayerRole { Code = "suplayer", Name = "Survival player", PrivilegeLevel = 0, Privileges = { Privilege.chat, Privilege.build, Privilege.useblock, Privilege.attackcreatures, Privilege.attackplayers, Privilege.claimland, Privilege.selfkill } };
             Roles["admin"] = new Vintagestory.Common.PlayerRole { Code = "admin", Name = "Admin", PrivilegeLevel = 99999, Privileges = Privilege.AllCodes.ToList() };
         }

@@ -31,6 +31,14 @@ namespace Vintagestory.Server
             long z = rest % ChunkMapSizeZ, y = rest / ChunkMapSizeZ;
             return new ChunkPos { X = (int)x, Y = (int)(y % 1024), Z = (int)z, Dimension = (int)(y / 1024) };
         }
-        public ServerChunk GetServerChunk(long index3d) => LoadedChunks.TryGetValue(index3d, out var chunk) ? chunk : null;
+        /// <summary>2D indices of the columns unloaded from the world; every other column is loaded (its chunks come into being when first asked for).</summary>
+        public readonly HashSet<long> UnloadedColumns = new HashSet<long>();
+        public ServerChunk GetServerChunk(long index3d)
+        {
+            if (LoadedChunks.TryGetValue(index3d, out var chunk)) return chunk;
+            var pos = ChunkPosFromChunkIndex3D(index3d);
+            if (UnloadedColumns.Contains(MapChunkIndex2D(pos.X, pos.Z))) return null;
+            return LoadedChunks[index3d] = new ServerChunk();
+        }
     }
 }
