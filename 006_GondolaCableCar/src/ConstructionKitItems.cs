@@ -96,6 +96,8 @@ internal static class MediumCreativeCompletion
             if (!rebuilt.TryRecordStage(rebuilt.Revision, receipt))
                 throw new InvalidOperationException("Creative medium loop stage could not be recorded: " + stage.Code);
         }
+        // All stages are committed as one change: the site is one revision ahead of the stored one.
+        rebuilt.Revision = site.Revision + 1;
         return rebuilt;
     }
 }

@@ -26,7 +26,7 @@ public enum ConstructionCompletionPhase
     Incomplete = Building, InProgress = Building, InstallingBlocks = Prepared,
     Finalizing = Prepared, Returning = RouteRegistered, Committed = Complete, Intact = Complete,
     Ghost = None, Collecting = Building, Candidate = Building, Working = Building, CarrierBlocksCreated = Prepared,
-    Built = BlocksInstalled, Phase3 = Prepared, Completed = Complete
+    Built = BlocksInstalled, Phase3 = Prepared, Completed = BlocksInstalled
 }
 
 /// <summary>

@@ -25,7 +25,9 @@ namespace Vintagestory.API.Client
         void TesselateShape(TesselationMetaData meta, Shape shapeBase, out MeshData modeldata) => modeldata = new MeshData();
         void TesselateItem(Item item, out MeshData modeldata) => modeldata = new MeshData();
         void TesselateItem(Item item, out MeshData modeldata, ITexPositionSource texSource) => modeldata = new MeshData();
-        ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false) => null;
+        /// <summary>The block's textures: the stand-in draws nothing, so every code gives the atlas's unknown texture.</summary>
+        ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false)
+            => returnNullWhenMissing || this is not ICoreClientAPI capi ? null : new ShapeTextureSource(capi, null, block?.Code?.ToString());
         ITexPositionSource GetTextureSource(Item item, bool returnNullWhenMissing = false) => null;
     }
 }
