@@ -1,0 +1,153 @@
+using System.Linq;
+using GameHost;
+using GondolaCableCar;
+using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Xunit;
+
+namespace Games.Tests
+{
+    // 006's boarding platforms, roller exchange and the large cabin, through the host (the player stands at 512000 110 512000).
+    public class Part006_CabinTests
+    {
+        // A kit click reaches the server as the placement packet the client's draft sends.
+        static void PlaceKit(Host h, string kit, int x, int y, int z, int face)
+        {
+            h.Execute("hold gondolacablecar:" + kit);
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
+                { X = x, Y = y, Z = z, FaceIndex = face, HasPlacementYaw = true, HasExpectedTarget = true, ExpectedX = x, ExpectedY = y, ExpectedZ = z }));
+            h.Pump();
+        }
+
+        // A ceiling station hung under a granite roof at y 107; its boarding position is 6 blocks below, at 512000 100 512000.
+        static void CeilingStation(Host h)
+        {
+            for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) h.Execute($"place game:rock-granite {512000 + x} 107 {512000 + z}");
+            PlaceKit(h, "kit-station-ceiling", 512000, 106, 512000, BlockFacing.DOWN.Index);
+        }
+
+        static string[] PlatformCells(Host h) => Enumerable.Range(-2, 5).SelectMany(x => Enumerable.Range(-1, 3).Select(z => h.Server.GetBlock(new BlockPos(512000 + x, 100, 512000 + z)).Code?.Path ?? "air")).ToArray();
+
+        [Fact]
+        public void BoardingPlatformKitFurnishesTheSelectedCeilingStationAndBreakingAStepRemovesIt()
+        {
+            var h = Hosts.Start();
+            CeilingStation(h);
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("hold gondolacablecar:kit-stationplatform");
+            h.Execute("use 512003 100 512003");
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            var cells = PlatformCells(h);
+            Assert.Equal("stationplatform-master", cells[7]);
+            Assert.Equal(6, cells.Count(c => c.StartsWith("stationplatform-step-")));
+            Assert.Equal(8, cells.Count(c => c == "stationplatform-part"));
+            string o = h.Execute("break 512002 100 512001");
+            Assert.True(PlatformCells(h).All(c => c == "air"), o);
+            // Its materials come back: twelve oak slabs.
+            Assert.Equal(12, h.Server.LoadedEntities.Values.OfType<Vintagestory.API.Common.EntityItem>().Where(e => e.Itemstack.Collectible.Code.Path.StartsWith("plankslab")).Sum(e => e.Itemstack.StackSize));
+        }
+
+        [Fact]
+        public void AStationTakesOnePlatformAndOnlyOnAFreeFloor()
+        {
+            var h = Hosts.Start();
+            CeilingStation(h);
+            h.Execute("place game:rock-granite 512001 100 512001");
+            h.Execute("hold gondolacablecar:kit-stationplatform");
+            Assert.Contains("The boarding platform is blocked at 512001, 100, 512001.", h.Execute("use 512003 100 512003"));
+            h.Execute("break 512001 100 512001");
+            h.Execute("use 512003 100 512003");
+            h.Execute("hold gondolacablecar:kit-stationplatform");
+            Assert.Contains("This station already has a boarding platform.", h.Execute("use 512003 100 512003"));
+        }
+
+        // A station with its middle roller worn to a quarter; returns the block whose top the player clicks to reach that roller.
+        static (BlockEntityCableNode Node, BlockPos Roller) WornStation(Host h)
+        {
+            PlaceKit(h, "kit-station", 512000, 100, 512000, BlockFacing.UP.Index);
+            var node = (BlockEntityCableNode)h.Server.BlockAccessor.GetBlockEntity(new BlockPos(512000, 100, 512000));
+            var middle = GondolaRollerWear.Locations(node)[1].Center;
+            var roller = new BlockPos(512000 + (int)middle.X, 100 + (int)System.Math.Round(middle.Y) - 1, 512000 + (int)middle.Z);
+            Assert.Equal(1, RollerInteraction.Pick(GondolaRollerWear.Locations(node), roller.ToVec3d().Add(0.5, 1, 0.5), GondolaRollerWear.Origin(node), GondolaRollerWear.Heading(node)));
+            h.OnServer(() =>
+            {
+                node.WheelWear.Parts[RollerWearCodec.PartCode(1)].Durability = 0.25f;
+                var tree = new TreeAttribute();
+                GondolaRollerWear.Write(node, tree);
+                GondolaRollerWear.Read(node, tree);
+                h.Player.Entity.Pos.SetPos(roller.X + 0.5, roller.Y - 1, roller.Z + 2.5);
+            });
+            return (node, roller);
+        }
+
+        [Fact]
+        public void AHeldWheelReplacesTheWornRollerAndTheWornWheelIsGivenBack()
+        {
+            var h = Hosts.Start();
+            var (node, roller) = WornStation(h);
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("hold gondolacablecar:metalwheel 2");
+            h.Execute($"use {roller.X} {roller.Y} {roller.Z}");
+            Assert.Equal(1f, node.WheelWear.Parts[RollerWearCodec.PartCode(1)].Durability);
+            Assert.Equal(1, h.Player.InventoryManagerNative.Hotbar[0].StackSize);
+            var returned = h.Player.InventoryManagerNative.Hotbar.Select(s => s.Itemstack).Skip(1).Single(s => s != null);
+            Assert.Equal(0.25f, RollerWearCodec.ReadItem(returned).Durability);
+        }
+
+        [Fact]
+        public void AWheelOfAnotherKindIsRefusedAndACreativeSwapGivesNothingBack()
+        {
+            var h = Hosts.Start();
+            var (node, roller) = WornStation(h);
+            h.Execute("hold gondolacablecar:turnaround-wheel");
+            h.Execute($"use {roller.X} {roller.Y} {roller.Z}");
+            Assert.Equal(0.25f, node.WheelWear.Parts[RollerWearCodec.PartCode(1)].Durability);
+            h.Execute("hold gondolacablecar:metalwheel");
+            h.Execute($"use {roller.X} {roller.Y} {roller.Z}");
+            Assert.Equal(1f, node.WheelWear.Parts[RollerWearCodec.PartCode(1)].Durability);
+            Assert.Equal(1, h.Player.InventoryManagerNative.Hotbar[0].StackSize);
+            Assert.All(h.Player.InventoryManagerNative.Hotbar.Skip(1), s => Assert.True(s.Empty));
+        }
+
+        // A large cabin with the player inside, 1.5 blocks in from the handle of its left door.
+        static (EntityLargeGondolaCabin Server, EntityLargeGondolaCabin Client) LargeCabinAtTheLeftDoor(Host h, double inside = 1.5)
+        {
+            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
+            h.Pump();
+            var handle = LargeHouseDoorGeometry.Handles(LargeHouseDoor.Left, cabin.HouseDoors)[0];
+            var c = new Vec3d((handle.X1 + handle.X2) / 2, (handle.Y1 + handle.Y2) / 2, (handle.Z1 + handle.Z2) / 2);
+            double inward = 1 - inside / System.Math.Sqrt(c.X * c.X + c.Z * c.Z);
+            var eye = LargeHousePicking.ToWorld(new Vec3d(c.X * inward, c.Y, c.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId));
+        }
+
+        [Fact]
+        public void TheLargeCabinsDoorTogglesOnTheClientsRequest()
+        {
+            var h = Hosts.Start();
+            var (cabin, client) = LargeCabinAtTheLeftDoor(h);
+            h.OnClient(() => client.RequestHouseDoor(LargeHouseDoor.Left));
+            h.Pump();
+            Assert.True(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
+            Assert.Equal(1, cabin.WatchedAttributes.GetLong("largeDoorRevision"));
+        }
+
+        [Fact]
+        public void AStaleDoorRevisionOrAHandleOutOfReachChangesNothing()
+        {
+            var h = Hosts.Start();
+            var (cabin, client) = LargeCabinAtTheLeftDoor(h, 6);
+            h.OnClient(() => client.RequestHouseDoor(LargeHouseDoor.Left));
+            h.Pump();
+            Assert.False(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
+            h = Hosts.Start();
+            (cabin, client) = LargeCabinAtTheLeftDoor(h);
+            h.OnServer(() => cabin.WatchedAttributes.SetLong("largeDoorRevision", 3));
+            h.OnClient(() => client.RequestHouseDoor(LargeHouseDoor.Left));
+            h.Pump();
+            Assert.False(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
+        }
+    }
+}
