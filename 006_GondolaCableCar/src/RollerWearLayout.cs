@@ -78,12 +78,12 @@ namespace GondolaCableCar {
             }
             var result = new List<RollerWearLocation>(capacity: 4);
             // A single tower has one column, at x 0 when ceiling mounted and x 2 otherwise; other
-            // kinds have x −2 and 2. Cable cars double each column at z ±1.5, so up to 4
+            // kinds have x −2 and 2. Stations double each column at z ±1.5, so up to 4
             // locations.
             foreach (int x in structure.Kind == SmallStructureKind.SingleTower
                 ? new[] { structure.CeilingMounted ? 0 : 2 }
                 : new[] { -2, 2 }) {
-                foreach (double z in structure.Kind == SmallStructureKind.CableCar
+                foreach (double z in structure.Kind == SmallStructureKind.Station
                     ? new[] { -1.5, 1.5 } : new[] { 0.0 }) {
                     result.Add(new RollerWearLocation(
                         RollerWearCodec.PartCode(result.Count),

@@ -110,6 +110,15 @@ namespace Games.Tests
             Assert.All(h.Player.InventoryManagerNative.Hotbar.Skip(1), s => Assert.True(s.Empty));
         }
 
+        [Fact]
+        public void EveryWheelASmallProfileBuildsHasAWearPart()
+        {
+            foreach (var (profile, kind) in new[] { ("small-station", SmallStructureKind.Station), ("small-entry", SmallStructureKind.Entry),
+                ("small-double-tower", SmallStructureKind.DoubleTower), ("small-single-tower", SmallStructureKind.SingleTower), ("small-turnaround", SmallStructureKind.Turnaround) })
+                Assert.Equal(ConstructionProfiles.All[profile].Stages.Where(s => s.RollerCode != null).Select(s => s.RollerCode),
+                    RollerWearLayout.Small(new SmallStructureRecord { Kind = kind }).Select(l => l.Code));
+        }
+
         // A large cabin with the player inside, 1.5 blocks in from the handle of its left door.
         static (EntityLargeGondolaCabin Server, EntityLargeGondolaCabin Client) LargeCabinAtTheLeftDoor(Host h, double inside = 1.5)
         {
