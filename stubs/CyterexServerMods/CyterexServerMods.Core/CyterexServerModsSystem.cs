@@ -23,6 +23,7 @@ namespace CyterexServerMods.Core
             DefaultSpawnOverrideModule.Instance = new DefaultSpawnOverrideModule();
             ModServices.Register(new Modules.Duel.Services.DuelStatisticsService());
             ModServices.Register(new Modules.CityTags.CityTagManager());
+            ModServices.Register(new Modules.Karma.KarmaManager(sapi));
         }
     }
 }

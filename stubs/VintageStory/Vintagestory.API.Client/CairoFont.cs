@@ -37,6 +37,7 @@ namespace Vintagestory.API.Client
         public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 14 };
         public static CairoFont WhiteDetailText() => new CairoFont { UnscaledFontsize = 12 };
         public static CairoFont WhiteSmallishText() => new CairoFont { UnscaledFontsize = 16 };
+        public static CairoFont WhiteMediumText() => new CairoFont { UnscaledFontsize = 20 };
         public double LineHeightMultiplier = 1;
         public CairoFont WithLineHeightMultiplier(double lineHeightMul) { LineHeightMultiplier = lineHeightMul; return this; }
         public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }

@@ -36,6 +36,17 @@ namespace Vintagestory.API.Client
         public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
         public static double scaled(double value) => value * GuiScale;
         public static int scaledi(double value) => (int)(value * GuiScale);
+        /// <summary>Adds a rounded rectangle path to the context.</summary>
+        public static void RoundRectangle(Cairo.Context ctx, double x, double y, double width, double height, double radius)
+        {
+            double degrees = Math.PI / 180.0;
+            ctx.NewPath();
+            ctx.Arc(x + width - radius, y + radius, radius, -90 * degrees, 0 * degrees);
+            ctx.Arc(x + width - radius, y + height - radius, radius, 0 * degrees, 90 * degrees);
+            ctx.Arc(x + radius, y + height - radius, radius, 90 * degrees, 180 * degrees);
+            ctx.Arc(x + radius, y + radius, radius, 180 * degrees, 270 * degrees);
+            ctx.ClosePath();
+        }
         public virtual void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface) { }
         public virtual void RenderInteractiveElements(float deltaTime) { }
         public virtual void OnKeyDown(ICoreClientAPI api, KeyEvent args) { }

@@ -21,5 +21,8 @@ namespace Vintagestory.API.Client
         public static double TitleBarHeight = 31;
         public static double DialogToScreenPadding = 10;
         public static double[] ErrorTextColor = { 1, 0.5, 0.5, 1 };
+        public static double ElementBGRadius = 1;
+        public static double[] DialogLightBgColor = { 64 / 255.0, 53 / 255.0, 41 / 255.0, 0.75 };
+        public static double[] DialogStrongBgColor = { 64 / 255.0, 53 / 255.0, 41 / 255.0, 1 };
     }
 }

@@ -38,6 +38,8 @@ namespace Vintagestory.API.Client
         GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(this as ICoreClientAPI, dialogName) { Bounds = bounds };
         TextTextureUtil TextTexture => new TextTextureUtil(this as ICoreClientAPI);
         /// <summary>No graphics card: the texture only takes the surface's size.</summary>
+        /// <summary>No graphics card: the texture id is 0.</summary>
+        int LoadCairoTexture(Cairo.ImageSurface surface, bool linearMag) => 0;
         void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture)
         {
             intoTexture ??= new LoadedTexture(this as ICoreClientAPI);

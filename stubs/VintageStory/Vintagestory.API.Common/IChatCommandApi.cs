@@ -20,6 +20,7 @@ namespace Vintagestory.API.Common
         IChatCommand Create(string commandName);
         IChatCommand Create();
         IChatCommand Get(string name);
+        IChatCommand this[string name] => Get(name);
         IChatCommand GetOrCreate(string name) => Get(name) ?? Create(name);
         void Execute(string commandName, TextCommandCallingArgs args, Action<TextCommandResult> onCommandComplete = null);
         void ExecuteUnparsed(string message, TextCommandCallingArgs args, Action<TextCommandResult> onCommandComplete = null);

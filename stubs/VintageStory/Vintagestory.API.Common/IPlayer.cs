@@ -27,5 +27,6 @@ namespace Vintagestory.API.Common
         BlockSelection CurrentBlockSelection { get; }
         EntitySelection CurrentEntitySelection { get; }
         bool HasPrivilege(string privilegeCode);
+        List<Entitlement> Entitlements => null;
     }
 }

@@ -21,5 +21,6 @@ namespace Vintagestory.API.Common
         int PrivilegeLevel { get; }
         List<string> Privileges { get; }
         int LandClaimMaxAreas => 3;
+        System.Drawing.Color Color => System.Drawing.Color.White;
     }
 }

@@ -24,6 +24,7 @@ namespace Vintagestory.API.Config
         public const float PhysicsFrameTime = 1 / 30f;
         public const int MaxWorldSizeXZ = 1024000000;
         public static string CurrentLangCode = "en";
+        public static Dictionary<string, double[]> playerColorByEntitlement = new Dictionary<string, double[]>();
         public const string playerPrivilegeGroupName = "player";
         public const int GeneralChatGroup = 0;
         public const int AllChatGroups = -1;

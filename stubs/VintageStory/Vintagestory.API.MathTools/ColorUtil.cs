@@ -58,6 +58,7 @@ namespace Vintagestory.API.MathTools
             return new float[] { 1, 0.3f + 0.7f * f * f, 0.1f + 0.9f * f * f * f, Math.Min(1, f * 2) };
         }
         public const int WhiteArgb = -1;
+        public static readonly double[] WhiteArgbDouble = new double[] { 1, 1, 1, 1 };
         public static int ColorFromRgba(int r, int g, int b, int a) => ToRgba(a, r, g, b);
         /// <summary>"#rrggbb" or "#rrggbbaa" as r, g, b, a from 0 to 1.</summary>
         public static double[] Hex2Doubles(string hex)

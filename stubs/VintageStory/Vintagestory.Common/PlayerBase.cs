@@ -28,6 +28,7 @@ namespace Vintagestory.Common
         public PlayerGroupMembership[] Groups { get; set; } = Array.Empty<PlayerGroupMembership>();
         public BlockSelection CurrentBlockSelection { get; set; }
         public EntitySelection CurrentEntitySelection { get; set; }
+        public List<Entitlement> Entitlements { get; set; } = new List<Entitlement>();
         public bool HasPrivilege(string privilegeCode) => Role != null && (Role.Privileges.Contains(privilegeCode) || Role.Privileges.Contains(Privilege.root));
     }
 }

@@ -21,5 +21,6 @@ namespace Vintagestory.Common
         public int PrivilegeLevel { get; set; }
         public List<string> Privileges { get; set; } = new List<string>();
         public int LandClaimMaxAreas { get; set; } = 3;
+        public System.Drawing.Color Color { get; set; } = System.Drawing.Color.White;
     }
 }

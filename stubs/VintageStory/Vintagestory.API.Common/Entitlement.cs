@@ -1,0 +1,23 @@
+// Stand-in of the game's type Vintagestory.API.Common.Entitlement: an entitlement of a player account (code and name).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public class Entitlement
+    {
+        public string Code;
+        public string Name;
+    }
+}

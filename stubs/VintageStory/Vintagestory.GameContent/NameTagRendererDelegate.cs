@@ -1,0 +1,19 @@
+// Stand-in of the game's type Vintagestory.GameContent.NameTagRendererDelegate: draws the name tag texture of an entity.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.GameContent
+{
+    public delegate LoadedTexture NameTagRendererDelegate(ICoreClientAPI capi, Entity forEntity);
+}
