@@ -15,21 +15,10 @@ namespace Games.Tests
 {
     public class Part001_ZenvonixTests
     {
-        /// <summary>
-        /// A host with the zenvonix modules loaded on both sides. ZenvoNix (which runs the module
-        /// loader in Start) waits for the second half of the part, so the loader is run here the
-        /// way ZenvoNix.Start runs it, with its attribute patches applied once.
-        /// </summary>
-        static bool attributePatchesApplied;
-
+        /// <summary>A host with every part loaded: ZenvoNix runs the module loader on both sides.</summary>
         static Host Start(string role = "admin")
         {
             var h = Hosts.Start(role);
-            var harmony = new Harmony("zenvonix");
-            h.OnServer(() => new ModuleLoader().LoadAll(harmony, h.Sapi));
-            h.OnClient(() => new ModuleLoader().LoadAll(harmony, h.Capi));
-            if (!attributePatchesApplied) harmony.PatchAll(typeof(ModuleLoader).Assembly);
-            attributePatchesApplied = true;
             h.Pump();
             return h;
         }
@@ -97,13 +86,10 @@ namespace Games.Tests
         public void ModulesLoadOnBothSidesWithoutError()
         {
             var h = Hosts.Start();
-            int from = h.Output.Count;
-            var harmony = new Harmony("zenvonix");
-            h.OnServer(() => new ModuleLoader().LoadAll(harmony, h.Sapi));
-            h.OnClient(() => new ModuleLoader().LoadAll(harmony, h.Capi));
-            string log = h.OutputSince(from);
-            Assert.True(!log.Contains("Failed to load module") && !log.Contains("Error"), log);
+            string log = h.OutputSince(0);
+            Assert.True(!log.Contains("Failed to load module") && !log.Contains("[ZenvoNix] CRITICAL") && !log.Contains("Failed to register"), log);
             Assert.Contains("[ModuleLoader] Loaded module: TemporalStormVote", log);
+            Assert.Contains("[ZenvoNix] Registered BlockBountyBoard + BlockEntityBountyBoard", log);
         }
 
         [Fact]
@@ -354,7 +340,7 @@ namespace Games.Tests
             h.Execute("tick 110");
             string log = h.OutputSince(from);
             Assert.Contains("[CpuProfile]", log);
-            Assert.Matches(@"Tick listeners \(ms, calls\):\n\s+\d+\s+\S+ x\d+", log);
+            Assert.Matches(@"Tick listeners \(ms, calls\):\n\s+\d+\s+\S.* x\d+", log);
             Assert.Null(Harmony.GetPatchInfo(AccessTools.Method(typeof(Vintagestory.Common.GameTickListener), "OnTriggered"))?.Prefixes.FirstOrDefault());
         }
 

@@ -11,7 +11,6 @@ using ArcanumLib.Gui.Theme;
 using Cairo;
 using HarmonyLib;
 using VsQuest;
-using VsQuest.Gui.Data;
 using VsQuest.Gui.Icons.Glyphs;
 using VsQuest.Gui.PlayerProfile;
 using Vintagestory.API.Client;

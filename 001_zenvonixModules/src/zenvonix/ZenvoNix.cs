@@ -23,6 +23,12 @@ namespace zenvonix
         public static PatchesConfig Config { get; private set; }
 
         /// <summary>
+        /// Start runs once per side in the same process, so the attribute patches are applied by
+        /// the first and stay applied until UnpatchAll in Dispose removes them.
+        /// </summary>
+        private static bool attributePatchesApplied;
+
+        /// <summary>
         /// The zero order makes this system start early, before systems with a higher order.
         /// </summary>
         public override double ExecuteOrder() => 0.0;
@@ -85,7 +91,11 @@ namespace zenvonix
             moduleLoader.LoadAll(harmony, api);
 
             // Also apply any attribute-based patches directly with this mod's Harmony instance.
-            harmony.PatchAll(typeof(ZenvoNix).Assembly);
+            if (!attributePatchesApplied)
+            {
+                harmony.PatchAll(typeof(ZenvoNix).Assembly);
+                attributePatchesApplied = true;
+            }
         }
 
         public override void StartClientSide(ICoreClientAPI capi)
@@ -236,6 +246,7 @@ namespace zenvonix
             // so they can remove their own patches first.
             moduleLoader?.UnloadAll(harmony);
             harmony?.UnpatchAll("zenvonix");
+            if (harmony != null) attributePatchesApplied = false;
             harmony = null;
             base.Dispose();
         }

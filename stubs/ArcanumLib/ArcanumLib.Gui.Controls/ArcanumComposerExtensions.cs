@@ -36,6 +36,13 @@ namespace ArcanumLib.Gui.Controls
             => composer.AddStaticElement(new GuiElementPlaque(composer.Api, bounds), key);
         public static GuiComposer AddArcanumProgressBar(this GuiComposer composer, ElementBounds bounds, double value, string key = null)
             => composer.AddInteractiveElement(new ArcanumProgressBar(composer.Api, bounds, value), key);
+        /// <summary>One slot of the inventory the player can put items in and take them from.</summary>
+        public static GuiComposer AddItemSlot(this GuiComposer composer, IInventory inventory, ItemSlot slot, ElementBounds bounds, string key = null)
+        {
+            int index = 0;
+            for (int i = 0; i < inventory.Count; i++) if (inventory[i] == slot) index = i;
+            return composer.AddInteractiveElement(new GuiElementItemSlotGrid(composer.Api, inventory, null, 1, new[] { index }, bounds), key);
+        }
         public static ArcanumProgressBar GetArcanumProgressBar(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumProgressBar;
         public static ArcanumList<T> GetArcanumList<T>(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumList<T>;
         public static ArcanumTextInput GetArcanumTextInput(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumTextInput;

@@ -20,6 +20,8 @@ namespace ArcanumLib.Gui.Controls
         private readonly Action<float> onNewValue;
         public float VisibleHeight = 1, TotalHeight = 1;
         public float CurrentValue;
+        /// <summary>Whether the wheel over the dialog moves this bar (off when the list scrolls itself).</summary>
+        public bool HandleMouseWheel = true;
 
         public ArcanumScrollbar(ICoreClientAPI capi, Action<float> onNewValue, ElementBounds bounds) : base(capi, bounds)
         {
@@ -35,6 +37,9 @@ namespace ArcanumLib.Gui.Controls
             TotalHeight = totalHeight;
             CurrentValue = Math.Clamp(CurrentValue, 0, MaxValue);
         }
+
+        /// <summary>Moves the handle to the offset (clamped) without reporting it.</summary>
+        public void SetScrollbarPosition(float value) => CurrentValue = Math.Clamp(value, 0, MaxValue);
 
         /// <summary>Moves to the offset (clamped) and reports it.</summary>
         public void SetScrollValue(float value)

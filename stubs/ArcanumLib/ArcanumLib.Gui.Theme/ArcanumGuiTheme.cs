@@ -34,6 +34,8 @@ namespace ArcanumLib.Gui.Theme
         public static RGBA StatusComplete => RGBA.From(159, 203, 110);
         public static RGBA StatusFailed => RGBA.From(205, 102, 92);
         public static RGBA StatusLocked => RGBA.From(110, 104, 96);
+        public static RGBA StatusAvailable => RGBA.From(214, 178, 98);
+        public static RGBA StatusActive => RGBA.From(112, 170, 214);
         public static RGBA TextDisabled => RGBA.From(110, 102, 90);
         public static RGBA BorderShadow => new RGBA(0, 0, 0, 0.6);
         public static RGBA SurfaceCardActive => new RGBA(0.3, 0.23, 0.16, 0.97);

@@ -23,6 +23,9 @@ namespace ArcanumLib.Text
             return i >= 0 ? code.Substring(i + 1) : code;
         }
 
+        /// <summary>True when the code matches the pattern, where * stands for any text.</summary>
+        public static bool MatchesPattern(this string code, string pattern) => global::Vintagestory.API.Util.WildcardUtil.Match(pattern, code);
+
         /// <summary>A target code without its domain, made readable ("game:wolf-male" → "Wolf Male"); wildcards are dropped.</summary>
         public static string TargetCode(this string code)
         {

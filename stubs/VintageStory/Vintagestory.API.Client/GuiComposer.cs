@@ -40,6 +40,8 @@ namespace Vintagestory.API.Client
         }
         /// <summary>Draws the composed elements again (after their state changed).</summary>
         public void ReCompose() => Compose();
+        /// <summary>Takes the focus from every element of this dialog.</summary>
+        public void UnfocusOwnElements() { foreach (var el in ElementList) if (el.HasFocus) el.OnFocusLost(); }
         public GuiComposer AddStaticElement(GuiElement element, string key = null) => AddElement(element, key);
         public GuiComposer AddInteractiveElement(GuiElement element, string key = null) { interactiveElements[key ?? "element-" + interactiveElements.Count] = element; return AddElement(element, key); }
         GuiComposer AddElement(GuiElement element, string key)

@@ -30,6 +30,16 @@ namespace Vintagestory.API.Client
             this.onSelectionChanged = onSelectionChanged;
         }
 
+        public int[] SelectedIndices => new[] { SelectedIndex };
+
+        /// <summary>Replaces the choices; the selection goes back to the first.</summary>
+        public void SetList(string[] values, string[] names)
+        {
+            Values = values ?? Array.Empty<string>();
+            Names = names ?? Values;
+            SelectedIndex = 0;
+        }
+
         public string SelectedValue => SelectedIndex >= 0 && SelectedIndex < Values.Length ? Values[SelectedIndex] : null;
 
         /// <summary>Selects the first of the values found; calls no handler.</summary>

@@ -15,17 +15,9 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Client
 {
-    public class GuiElementTextInput : GuiElement
+    public class GuiElementTextInput : GuiElementEditableTextBase
     {
-        string text = "";
-        readonly Action<string> onTextChanged;
-        public GuiElementTextInput(ICoreClientAPI capi, ElementBounds bounds, Action<string> onTextChanged, CairoFont font) : base(capi, bounds) { this.onTextChanged = onTextChanged; }
+        public GuiElementTextInput(ICoreClientAPI capi, ElementBounds bounds, Action<string> onTextChanged, CairoFont font) : base(capi, bounds, onTextChanged) { }
         public bool Enabled = true;
-        public string GetText() => text;
-        public void SetValue(string text, bool setCaretPosToEnd = true)
-        {
-            this.text = text ?? "";
-            onTextChanged?.Invoke(this.text);
-        }
     }
 }

@@ -22,6 +22,7 @@ namespace Vintagestory.API.Client
         public static double DialogToScreenPadding = 10;
         public static double[] ErrorTextColor = { 1, 0.5, 0.5, 1 };
         public static double ElementBGRadius = 1;
+        public static double[] DialogBorderColor = { 0, 0, 0, 0.3 };
         public static double[] DialogLightBgColor = { 64 / 255.0, 53 / 255.0, 41 / 255.0, 0.75 };
         public static double[] DialogStrongBgColor = { 64 / 255.0, 53 / 255.0, 41 / 255.0, 1 };
     }

@@ -20,6 +20,8 @@ namespace Vintagestory.API.Client
         new IClientEventAPI Event { get; }
         new IClientNetworkAPI Network { get; }
         IGuiAPI Gui { get; }
+        Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; }
+        void RegisterLinkProtocol(string protocolname, Action<LinkTextComponent> onLinkClicked);
         IInputAPI Input { get; }
         IRenderAPI Render { get; }
         IAmbientManager Ambient { get; }

@@ -20,6 +20,8 @@ namespace Vintagestory.API.Client
         List<GuiDialog> LoadedGuis { get; }
         IconUtil Icons => new IconUtil();
         void RegisterDialog(params GuiDialog[] dialogs);
+        /// <summary>Opens the link in the player's browser.</summary>
+        void OpenLink(string href);
         void PlaySound(string soundname, bool randomizePitch = false, float volume = 1) { }
         // Icons are not drawn by the stand-in: an SVG load gives an empty texture of the asked size.
         LoadedTexture LoadSvgWithPadding(AssetLocation loc, int textureWidth, int textureHeight, int padding = 0, int? color = 0) => new LoadedTexture(null, 0, textureWidth + 2 * padding, textureHeight + 2 * padding);

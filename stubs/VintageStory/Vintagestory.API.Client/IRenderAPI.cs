@@ -49,6 +49,11 @@ namespace Vintagestory.API.Client
         void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, float dt, bool shading = true, bool origRotate = false, bool showStackSize = true) { }
         void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
         void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
+        void Render2DTexture(MultiTextureMeshRef quadModel, float posX, float posY, float width, float height, float z = 50) { }
+        /// <summary>No graphics card: nothing is baked and the callback never runs.</summary>
+        bool RenderItemStackToAtlas(ItemStack stack, ITextureAtlasAPI atlas, int size, Action<int> onComplete, int color = -1, float sepiaLevel = 0, float scale = 1) => false;
+        void PushScissor(ElementBounds bounds, bool stacking = false) { }
+        void PopScissor() { }
         void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50) { }
         void RenderMultiTextureMesh(MultiTextureMeshRef meshRef, string textureSampleName = "tex", int textureNumber = 0) { }
         Stack<ElementBounds> ScissorStack => new Stack<ElementBounds>();

@@ -23,5 +23,6 @@ namespace Vintagestory.API.Client
         public int HorPadding, VerPadding;
         public double Radius;
         public double BorderWidth;
+        public bool Shade;
     }
 }

@@ -17,6 +17,8 @@ namespace Vintagestory.API.Client
 {
     public static class VtmlUtil
     {
+        public static Dictionary<string, Tag2RichTextDelegate> TagConverters = new Dictionary<string, Tag2RichTextDelegate>();
+
         static readonly System.Text.RegularExpressions.Regex Tag = new System.Text.RegularExpressions.Regex("<(/?)(\\w+)([^>]*)>");
         static readonly System.Text.RegularExpressions.Regex Attr = new System.Text.RegularExpressions.Regex("(\\w+)\\s*=\\s*\"([^\"]*)\"");
 
@@ -32,6 +34,14 @@ namespace Vintagestory.API.Client
                 string tag = m.Groups[2].Value.ToLowerInvariant();
                 var attrs = new Dictionary<string, string>();
                 foreach (System.Text.RegularExpressions.Match a in Attr.Matches(m.Groups[3].Value)) attrs[a.Groups[1].Value.ToLowerInvariant()] = a.Groups[2].Value;
+                if (TagConverters.TryGetValue(tag, out Tag2RichTextDelegate converter))
+                {
+                    var fontStack = new Stack<CairoFont>();
+                    fontStack.Push(baseFont);
+                    var comp = converter(capi, new VtmlTagToken { Name = tag, Attributes = attrs }, fontStack, null);
+                    if (comp != null) result.Add(comp);
+                    continue;
+                }
                 if (tag == "br") result.Add(new RichTextComponent(capi, "\n", baseFont));
                 if (tag == "icon") result.Add(new IconComponent(capi, attrs.GetValueOrDefault("name"), attrs.GetValueOrDefault("path"), baseFont));
             }

@@ -45,6 +45,11 @@ namespace Vintagestory.Client.NoObf
         public List<GuiDialog> OpenedGuis { get; } = new List<GuiDialog>();
         public List<GuiDialog> LoadedGuis { get; } = new List<GuiDialog>();
         public void RegisterDialog(params GuiDialog[] dialogs) => LoadedGuis.AddRange(dialogs);
+        /// <summary>No browser here: the links opened are kept and logged.</summary>
+        public List<string> OpenedLinks { get; } = new List<string>();
+        public void OpenLink(string href) { OpenedLinks.Add(href); Logger?.Notification("Opening link {0}", href); }
+        public Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; } = new Dictionary<string, Action<LinkTextComponent>>();
+        public void RegisterLinkProtocol(string protocolname, Action<LinkTextComponent> onLinkClicked) => LinkProtocols[protocolname] = onLinkClicked;
         // IInputAPI
         public System.Collections.Generic.OrderedDictionary<string, HotKey> HotKeys { get; } = new System.Collections.Generic.OrderedDictionary<string, HotKey>();
         public bool[] KeyboardKeyState { get; } = new bool[512];

@@ -10,6 +10,7 @@ namespace VsQuest.Gui.Theme
         Active,        // misión aceptada, en progreso
         Completed,     // misión completada
         Expired,       // tiempo límite agotado
+        InProgress, ReadyToTurnIn, Cooldown, Reserved, Claimed, Ready,
         Locked         // bloqueada por misiones previas
     }
 

@@ -1,0 +1,35 @@
+// Stand-in of the game's type Vintagestory.API.Client.LinkTextComponent: a clickable text run with a link target.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Client
+{
+    public class LinkTextComponent : RichTextComponent
+    {
+        public string Href;
+        public bool Clickable = true;
+        public CairoFont Font { get => font; set => font = value; }
+        private readonly Action<LinkTextComponent> onLinkClicked;
+
+        public LinkTextComponent(ICoreClientAPI api, string displayText, CairoFont font, Action<LinkTextComponent> onLinkClicked) : base(api, displayText, font)
+        {
+            this.onLinkClicked = onLinkClicked;
+        }
+
+        public LinkTextComponent SetHref(string href) { Href = href; return this; }
+
+        /// <summary>What a click on the link does.</summary>
+        public void Trigger() { if (Clickable) onLinkClicked?.Invoke(this); }
+    }
+}
