@@ -529,12 +529,13 @@ namespace GameHost
                 }
         }
 
-        /// <summary>Saves the world and disposes every mod system.</summary>
+        /// <summary>Saves the world, closes the player's open dialogs (as leaving a world does) and disposes every mod system.</summary>
         public void Stop()
         {
             if (stopped) return;
             stopped = true;
             Try(() => OnServer(() => Server.Save()), "save");
+            Try(() => OnClient(() => { foreach (var dialog in Capi.Gui.OpenedGuis.ToArray()) dialog.TryClose(); }), "close dialogs");
             foreach (var (s, side) in systems) Try(() => (side == EnumAppSide.Server ? (Action<Action>)OnServer : OnClient)(() => s.Dispose()), s.GetType().Name + ".Dispose");
         }
 

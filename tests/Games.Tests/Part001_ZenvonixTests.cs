@@ -185,7 +185,6 @@ namespace Games.Tests
         public void TradeArenaAnchorOpensAnAuctionAndTheBrokerWindowTakesABid()
         {
             var h = Start();
-            h.Sapi.RegisterBlockEntityClass("zenvonix.Modules.TradeArena.BlockEntityTradeArena", typeof(zenvonix.Modules.TradeArena.BlockEntityTradeArena));
             h.Sapi.World.Claims.Add(new LandClaim { Areas = { new Vintagestory.API.MathTools.Cuboidi(0, 0, 0, 20, 200, 20) }, Description = "Market", OwnedByPlayerUid = "player1uid" });
             h.Execute("place tradearena:trade_arena 5 100 5");
             var market = zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market");
@@ -258,8 +257,6 @@ namespace Games.Tests
         public void DungeonGateToggleOpensAndClosesOnBothSides()
         {
             var h = Start();
-            foreach (var api in new Vintagestory.API.Common.ICoreAPI[] { h.Sapi, h.Capi })
-                api.RegisterBlockEntityClass("zenvonix.Modules.DungeonGate.BlockEntityDungeonGate", typeof(zenvonix.Modules.DungeonGate.BlockEntityDungeonGate));
             var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
             h.Execute("place zenvonix:dungeongate-iron-north 5 100 5");
             var gate = (zenvonix.Modules.DungeonGate.BlockEntityDungeonGate)h.Server.GetBlockEntity(pos);
@@ -379,7 +376,6 @@ namespace Games.Tests
         public void ClockDialogClickSilencesAnHourOnTheServer()
         {
             var h = Start();
-            RegisterHologramEntities(h, typeof(zenvonix.Modules.Clock.BlockEntityClock));
             var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
             h.Execute("place zenvonix:clock-north 5 100 5");
             var block = new zenvonix.Modules.Clock.BlockClock();
@@ -413,7 +409,6 @@ namespace Games.Tests
         public void AshenTeleporterTakesAGearAndCarriesThePlayerToSpawn()
         {
             var h = Start();
-            RegisterHologramEntities(h, typeof(zenvonix.Modules.Teleporter.BlockEntityAshenTeleporter));
             var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
             var near = new Vintagestory.API.MathTools.Vec3d(6.5, 100, 5.5);
             h.OnServer(() => h.Player.Entity.TeleportTo(near));
@@ -527,17 +522,10 @@ namespace Games.Tests
             Assert.Equal("1 fake player removed", Run(h, "/fpclear"));
         }
 
-        static void RegisterHologramEntities(Host h, params System.Type[] types)
-        {
-            foreach (var api in new ICoreAPI[] { h.Sapi, h.Capi })
-                foreach (var t in types) api.RegisterBlockEntityClass(t.FullName, t);
-        }
-
         [Fact]
         public void HologramDialogSavesTheTextOnTheServerForAdminsOnly()
         {
             var h = Start();
-            RegisterHologramEntities(h, typeof(zenvonix.Modules.Hologram.BlockEntityHologram));
             var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
             h.Execute("place zenvonix:hologram 5 100 5");
             Assert.Contains("[dialog opened] GuiDialogHologram", UseHologram(h, pos));
@@ -557,7 +545,6 @@ namespace Games.Tests
             Assert.Equal("Welcome to Ironvale", ((zenvonix.Modules.Hologram.BlockEntityHologram)h.Client.GetBlockEntity(pos)).Text);
 
             var guest = Start("suplayer");
-            RegisterHologramEntities(guest, typeof(zenvonix.Modules.Hologram.BlockEntityHologram));
             guest.Execute("place zenvonix:hologram 5 100 5");
             guest.OnClient(() => ((Vintagestory.API.Client.ICoreClientAPI)guest.Capi).Network.SendBlockEntityPacket(pos, 5001, Vintagestory.API.Util.SerializerUtil.Serialize(new zenvonix.Modules.Hologram.HologramConfigData { Text = "hacked" })));
             Assert.Contains("Only server admins can edit holograms.", UseHologram(guest, pos));
@@ -568,7 +555,6 @@ namespace Games.Tests
         public void CityLeaderboardsRankCitiesFromTheCitiesTable()
         {
             var h = Start();
-            RegisterHologramEntities(h, typeof(zenvonix.Modules.Hologram.BlockEntityPoliticalLeaderboard), typeof(zenvonix.Modules.Hologram.BlockEntityPopulationLeaderboard));
             var cities = new CyterexDbLib.Modules.CitiesModule();
             cities.Set("Ashford", new CyterexDbLib.Modules.CityEntry { IsPolitical = true, PoliticalPoints = 40, Players = { "a" } });
             cities.Set("Brill", new CyterexDbLib.Modules.CityEntry { IsPolitical = false, PoliticalPoints = 90, Players = { "b", "c" } });
@@ -580,6 +566,160 @@ namespace Games.Tests
             string Text(int x) => ((zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new Vintagestory.API.MathTools.BlockPos(x, 100, 5))).Text;
             Assert.Equal("Political power\n1. Corvel — 70\n2. Ashford — 40", Text(5));
             Assert.Equal("Largest cities\n1. Brill — 2 residents\n2. Ashford — 1 residents", Text(7));
+        }
+
+        // ------------------------------------------------------------------ second half: the modules that join VsQuest
+
+        [Fact]
+        public void BountyBoardOpensTheServersContractsThenThePostAndFundDialogs()
+        {
+            var h = Start();
+            h.Execute("tick 25");
+            h.Execute("place zenvonix:bountyboard 5 100 5");
+            h.Execute("use 5 100 5");
+            Assert.Contains("[dialog opened] BountyBoardGui", h.Execute("tick 2"));
+            var board = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Bounty.BountyBoardGui>().Single();
+            var cards = (System.Collections.Generic.List<VsQuest.Gui.Theme.QuestCardData>)typeof(zenvonix.Modules.Bounty.BountyBoardGui)
+                .GetField("_currentCards", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(board);
+            var contracts = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.ProceduralBounty.BountySystem>().Lifecycle.State.Contracts;
+            Assert.NotEmpty(cards);
+            Assert.All(cards, c => Assert.Contains(contracts, k => k.Id == c.Id));
+
+            h.OnClient(() => zenvonix.Modules.Bounty.BountyClientNetwork.Send(h.Capi, new VsQuest.Systems.ProceduralBounty.BountyOpenPostGuiMessage()));
+            Assert.Contains("[dialog opened] BountyPostGui", h.Execute("tick 2"));
+            h.OnClient(() => zenvonix.Modules.Bounty.BountyClientNetwork.Send(h.Capi, new VsQuest.Systems.ProceduralBounty.BountyOpenFundGuiMessage()));
+            Assert.Contains("[dialog opened] BountyFundGui", h.Execute("tick 2"));
+            h.OnClient(() => board.TryClose());
+        }
+
+        [Fact]
+        public void PvPBountyTargetsNeedAProfileInTheDatabase()
+        {
+            var h = Start();
+            h.Execute("tick 2");
+            var lookup = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.ProceduralBounty.BountySystem>().PvP.ProfileLookup;
+            Assert.IsType<zenvonix.Modules.Bounty.MelnevioProfileAdapter>(lookup);
+            var profiles = new CyterexDbLib.Modules.ProfileModule();
+            CyterexDbLib.CyterexDbModSystem.RegisterModule(profiles);
+            Assert.Null(lookup.ResolveUidByName("Player1"));
+            profiles.Set(new CyterexDbLib.Modules.PlayerProfileSnapshot { PlayerUid = "player1uid" });
+            Assert.Equal("player1uid", lookup.ResolveUidByName("player1"));
+            Assert.Null(lookup.ResolveUidByName("Nobody"));
+        }
+
+        [Fact]
+        public void StormBalanceSetsTheNextStormsDayAndStrengthFromTheConfig()
+        {
+            var h = Start();
+            var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
+            var prepare = AccessTools.Method(typeof(SystemTemporalStability), "prepareNextStorm");
+            zenvonix.ZenvoNix.Config.TemporalStormBalance = new zenvonix.Modules.TemporalStormBalance.TemporalStormBalanceConfig { FrequencyDays = 20, FrequencyVariance = 0, Difficulty = "heavy" };
+            double now = h.Sapi.World.Calendar.TotalDays;
+            h.OnServer(() => prepare.Invoke(stability, null));
+            Assert.Equal(now + 20, stability.StormData.nextStormTotalDays, 3);
+            Assert.Equal(EnumTempStormStrength.Heavy, stability.StormData.nextStormStrength);
+
+            zenvonix.ZenvoNix.Config.TemporalStormBalance.Difficulty = "light";
+            h.OnServer(() => prepare.Invoke(stability, null));
+            Assert.Equal(EnumTempStormStrength.Light, stability.StormData.nextStormStrength);
+            Assert.Equal(0.0, stability.StormData.nextStormStrDouble);
+
+            zenvonix.ZenvoNix.Config.TemporalStormBalance.Enabled = false;
+            stability.StormData.nextStormStrength = EnumTempStormStrength.Medium;
+            h.OnServer(() => prepare.Invoke(stability, null));
+            Assert.Equal(now + 20, stability.StormData.nextStormTotalDays, 3);
+        }
+
+        [Fact]
+        public void DiscordCommandOpensTheInviteLinkOnTheClient()
+        {
+            var h = Start();
+            zenvonix.ZenvoNix.Config.DiscordInviteUrl = "https://discord.gg/ironvale";
+            h.Execute("/discord");
+            h.Execute("tick 2");
+            Assert.Equal("https://discord.gg/ironvale", h.Capi.OpenedLinks.Last());
+            zenvonix.ZenvoNix.Config.DiscordInviteUrl = "";
+            h.Execute("/discord");
+            h.Execute("tick 2");
+            Assert.Equal("https://invite.example/discord", h.Capi.OpenedLinks.Last());
+        }
+
+        [Fact]
+        public void DiscordImagesCommandSwitchesImagesAndChatShowsThem()
+        {
+            var h = Start();
+            h.Execute(".discordimages off");
+            Assert.False(zenvonix.ZenvoNix.Config.EnableDiscordImages);
+            Assert.Contains("\"EnableDiscordImages\": false", System.IO.File.ReadAllText(System.IO.Path.Combine(h.Capi.GetOrCreateDataPath("ModConfig"), "cyterex-patches.json")));
+            var font = Vintagestory.API.Client.CairoFont.WhiteSmallText();
+            string Shown(string vtml) => h.OnClient(() => string.Join("|", Vintagestory.API.Client.VtmlUtil.Richtextify(h.Capi, vtml, font).Select(c => c.GetType().Name + ":" + (c as Vintagestory.API.Client.RichTextComponent)?.DisplayText)));
+            Assert.Equal("RichTextComponent:[Вложение]", Shown("<img src=\"https://cdn.example/a/cat.png\"/>"));
+            h.Execute(".dimg toggle");
+            Assert.True(zenvonix.ZenvoNix.Config.EnableDiscordImages);
+            Assert.Equal("RichTextComponentImage:[cat.png]", Shown("<img src=\"https://cdn.example/a/cat.png?size=2\"/>"));
+            Assert.StartsWith("LinkTextComponent:", Shown("<img src=\"https://cdn.example/clip.MP4#t=3\"/>"));
+            Assert.Equal("", Shown("<img/>"));
+            h.Execute(".discordimages");
+            Assert.Contains("[dialog opened] GuiDialogDiscordImages", h.Execute("tick 1"));
+        }
+
+        [Fact]
+        public void ImportKarmaAddsTheOldKarmaOnceByUidThenByName()
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "old_karma.json"),
+                "[{\"type\":\"header\"},{\"type\":\"table\",\"data\":[{\"player_uid\":\"player1uid\",\"player_name\":\"Player1\",\"karma\":\"250\"},{\"player_uid\":\"\",\"player_name\":\"Bob\",\"karma\":\"x\"}]}]");
+            var h = Host.Start(dataPath: dir);
+            var karma = ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>();
+            karma.SetPlayerKarmaPoints("player1uid", 100);
+            var action = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().ActionRegistry["cyterex:importkarma"];
+            int from = h.Output.Count;
+            h.OnServer(() => action.Execute(h.Sapi, null, h.Player, new string[0]));
+            Assert.Equal(350, karma.GetPlayerKarmaPoints("player1uid"));
+            h.OnServer(() => action.Execute(h.Sapi, null, h.Player, new string[0]));
+            h.Execute("tick 1");
+            Assert.Equal(350, karma.GetPlayerKarmaPoints("player1uid"));
+            Assert.Equal(350, h.Player.Entity.WatchedAttributes.GetInt("karmaPoints"));
+            string chat = h.OutputSince(from);
+            Assert.True(chat.Contains("karma-import-success") || chat.Contains("350"), chat);
+            Assert.True(h.Player.Entity.WatchedAttributes.GetBool("cyterex:karma-imported"));
+        }
+
+        [Fact]
+        public void DuelActionsTellThePlayerTheirRecordAndTheTopDuelists()
+        {
+            var h = Start();
+            var stats = ModServices.Get<CyterexServerMods.Modules.Duel.Services.DuelStatisticsService>();
+            stats.RecordDuel("player1uid", "Player1", "b", "Bob");
+            stats.RecordDuel("c", "Cid", "player1uid", "Player1");
+            var registry = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().ActionRegistry;
+            int from = h.Output.Count;
+            h.OnServer(() => registry["cyterex:showduelstats"].Execute(h.Sapi, null, h.Player, new string[0]));
+            h.OnServer(() => registry["cyterex:showduelleaderboard"].Execute(h.Sapi, null, h.Player, new string[0]));
+            h.Execute("tick 1");
+            string chat = h.OutputSince(from);
+            Assert.Contains("Duels: 1 won, 1 lost (50% win rate, 1 opponents beaten)", chat);
+            Assert.Contains("Top duelists:\n1. Cid (1 opponents beaten, 1/0)\n2. Player1 (1 opponents beaten, 1/1)", chat);
+        }
+
+        [Fact]
+        public void NameTagShowsTheStaffRoleAboveAnAdminsName()
+        {
+            var h = Start();
+            var registry = new EntityNameTagRendererRegistry();
+            var renderer = h.OnClient(() => registry.GetNameTagRenderer(h.ClientPlayer.Entity ?? h.Player.Entity));
+            Assert.NotSame(EntityNameTagRendererRegistry.DefaultNameTagRenderer, renderer);
+            var entity = h.Player.Entity;
+            entity.AddBehavior(new EntityBehaviorNameTag(entity));
+            entity.WatchedAttributes.GetOrAddTreeAttribute("nametag").SetString("name", "Player1");
+            var tex = h.OnClient(() => renderer(h.Capi, entity));
+            Assert.True(tex.Width > 8 && tex.Height > 40, tex.Width + "x" + tex.Height);
+
+            entity.WatchedAttributes.GetOrAddTreeAttribute("zenvonix").SetString("rolecode", "suplayer");
+            Assert.Equal(0, h.OnClient(() => renderer(h.Capi, entity)).Width);
+            var wolf = h.OnServer(() => h.Sapi.World.ClassRegistry.CreateEntity(new EntityProperties { Code = new AssetLocation("game:wolf") }));
+            Assert.Same(EntityNameTagRendererRegistry.DefaultNameTagRenderer, h.OnClient(() => registry.GetNameTagRenderer(wolf)));
         }
     }
 }

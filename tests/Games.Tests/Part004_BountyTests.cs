@@ -220,6 +220,10 @@ namespace Games.Tests
             var (h, b, client) = Board();
             var rival = h.OnServer(() => h.Server.JoinPlayer("rivaluid", "Rival", "admin"));
             var hunter = h.OnServer(() => h.Server.JoinPlayer("hunteruid", "Hunter", "admin"));
+            // 001's bounty module looks PvP targets up in the CyterexDb profiles: the players have one.
+            var profiles = new CyterexDbLib.Modules.ProfileModule();
+            foreach (var p in new[] { "player1uid", "rivaluid", "hunteruid" }) profiles.Set(new CyterexDbLib.Modules.PlayerProfileSnapshot { PlayerUid = p });
+            CyterexDbLib.CyterexDbModSystem.RegisterModule(profiles);
             client.Send(new BountyOpenPostGuiMessage());
             string inv = client.Last<BountyOpenPostGuiPacket>().InventoryId;
             Assert.Equal("brinevan:bounty-error-pvp-unknown-target", client.Result(new BountySubmitPostMessage { InventoryId = inv, Kind = "kill_player", TargetPlayerName = "Nobody" }));

@@ -113,9 +113,10 @@ namespace zenvonix.Modules.DiscordImages
                 if (!match)
                     continue;
 
-                // The extension must follow a non-word character, so "file.mp4" matches while a
-                // path ending "xmp4" does not reach a match at all.
-                if (start > 0)
+                // An extension must follow a non-word character; the dotted ones carry that
+                // boundary themselves, so "file.mp4" matches while a path ending "xmp4" does not
+                // reach a match at all.
+                if (start > 0 && ext[0] != '.')
                 {
                     char before = span[start - 1];
                     if (char.IsLetterOrDigit(before) || before == '_')

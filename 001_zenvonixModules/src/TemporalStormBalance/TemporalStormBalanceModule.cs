@@ -34,10 +34,6 @@ namespace zenvonix.Modules.TemporalStormBalance
 
         public static TemporalStormBalanceModule? Instance { get; private set; }
 
-        public TemporalStormBalanceModule()
-        {
-            Instance = this;
-        }
 
         public void Initialize(Harmony harmony, ICoreAPI api)
         {
@@ -45,6 +41,7 @@ namespace zenvonix.Modules.TemporalStormBalance
 
             if (api.Side == EnumAppSide.Server)
             {
+                Instance = this;
                 _sapi = (ICoreServerAPI)api;
                 ApplyPatch();
             }
