@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.ElementSizing: how a GUI element is sized.
-// Stand-in of the game's type Vintagestory.API.Client.ElementSizing: how a bounds is sized.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -24,6 +24,8 @@ namespace Vintagestory.API.Client
         IXPlatformInterface Forms => MemoryClipboard.Instance;
         /// <summary>Registers a converter of a VTML tag (kept in VtmlUtil.TagConverters).</summary>
         void RegisterVtmlTagConverter(string tagName, Tag2RichTextDelegate converterHandler) => VtmlUtil.TagConverters[tagName?.ToLowerInvariant() ?? ""] = converterHandler;
+        Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; }
+        void RegisterLinkProtocol(string protocolname, Action<LinkTextComponent> onLinkClicked);
         IInputAPI Input { get; }
         IRenderAPI Render { get; }
         IAmbientManager Ambient { get; }

@@ -21,5 +21,9 @@ namespace Vintagestory.API.Client
         public CairoFont Font { get => font; set => font = value; }
         public LinkTextComponent(ICoreClientAPI api, string displayText, CairoFont font, Action<LinkTextComponent> onLinkClicked) : base(api, displayText, font) { this.onLinkClicked = onLinkClicked; }
         public void Trigger() => onLinkClicked?.Invoke(this);
+        public string Href;
+        public bool Clickable = true;
+
+        public LinkTextComponent SetHref(string href) { Href = href; return this; }
     }
 }

@@ -21,5 +21,6 @@ namespace Vintagestory.API.Client
         public Dictionary<string, string> Attributes = new Dictionary<string, string>();
         /// <summary>The text between the opening and the closing tag, tags inside it stripped.</summary>
         public string ContentText { get; set; } = "";
+        public List<VtmlTagToken> ChildElements = new List<VtmlTagToken>();
     }
 }

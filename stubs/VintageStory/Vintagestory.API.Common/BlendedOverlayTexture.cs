@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Common.BlendedOverlayTexture: a texture blended over another.
-// Stand-in of the game's type Vintagestory.API.Common.BlendedOverlayTexture: a texture blended over a composite texture.
 using System;
 using System.Collections.Generic;
 using System.IO;
