@@ -23,7 +23,7 @@ namespace Vintagestory.API.Server
         void BroadcastBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null, params IServerPlayer[] skipPlayers);
         void BroadcastBlockEntityPacket<T>(BlockPos pos, int packetId, T data = default) => BroadcastBlockEntityPacket(pos, packetId, SerializerUtil.Serialize(data));
         /// <summary>Sends a raw engine packet to the players.</summary>
-        void SendArbitraryPacket(Vintagestory.Common.Packet_Server packet, params IServerPlayer[] players);
+        void SendArbitraryPacket(Packet_Server packet, params IServerPlayer[] players);
         void SendEntityPacket(IServerPlayer player, long entityid, int packetId, byte[] data = null) { }
         void BroadcastEntityPacket(long entityid, int packetId, byte[] data = null) { }
     }

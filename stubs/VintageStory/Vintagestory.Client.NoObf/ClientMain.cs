@@ -16,7 +16,9 @@ namespace Vintagestory.Client.NoObf
 {
     public class ClientMain : Vintagestory.Common.GameMain, IClientWorldAccessor
     {
-        public ClientWorldMap WorldMap { get; } = new ClientWorldMap();
+        public ClientWorldMap WorldMap = new ClientWorldMap();
+        public SystemNetworkProcess NetworkProcess;
+        public SystemUnloadChunks UnloadChunks;
         public ClientCoreAPI Api => (ClientCoreAPI)base.Api;
         public Vintagestory.Common.LocalConnection Connection;
         public ClientPlayer PlayerNative;
@@ -26,7 +28,7 @@ namespace Vintagestory.Client.NoObf
         public override EnumAppSide Side => EnumAppSide.Client;
         public override IPlayer[] AllOnlinePlayers => PlayerNative == null ? Array.Empty<IPlayer>() : new IPlayer[] { PlayerNative };
         public override IPlayer[] AllPlayers => AllOnlinePlayers;
-        public ClientMain(Vintagestory.Common.LocalConnection connection) { Connection = connection; connection.Client = this; }
+        public ClientMain(Vintagestory.Common.LocalConnection connection) { Connection = connection; connection.Client = this; NetworkProcess = new SystemNetworkProcess(this); UnloadChunks = new SystemUnloadChunks(this); }
         /// <summary>A game tick, then one render frame of the registered renderers and of the opened dialogs (OnRenderGUI).</summary>
         public override void Tick(float dt)
         {
@@ -42,10 +44,12 @@ namespace Vintagestory.Client.NoObf
         {
             Api.ShowChatMessage(message);
         }
-        /// <summary>A raw engine packet: inventory contents (id 30) fill the player's inventory of that id, which the client makes when it has none.</summary>
-        public void ReceiveServerPacket(Vintagestory.Common.Packet_Server packet)
+        /// <summary>A raw engine packet, handled by the network system.</summary>
+        public void ReceiveServerPacket(Packet_Server packet) => NetworkProcess.ProcessInBackground(packet);
+        /// <summary>Inventory contents (id 30) fill the player's inventory of that id, which the client makes when it has none.</summary>
+        public void HandleInventoryContents(Packet_Server packet)
         {
-            if (packet.Id != Vintagestory.Common.Packet_Server.InventoryContentsId || PlayerNative == null) return;
+            if (packet.Id != Packet_Server.InventoryContentsId || PlayerNative == null) return;
             var c = packet.InventoryContents;
             var invs = PlayerNative.InventoryManager.Inventories;
             if (!invs.TryGetValue(c.InventoryId, out var inv))

@@ -19,5 +19,8 @@ namespace Vintagestory.Client.NoObf
     {
         public byte[] hueLevels = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
         public byte[] satLevels = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+        /// <summary>The loaded columns' map data by column index.</summary>
+        public Dictionary<long, Vintagestory.Common.MapChunk> MapChunks = new Dictionary<long, Vintagestory.Common.MapChunk>();
+        public static long ColumnIndex(int chunkX, int chunkZ) => ((long)chunkZ << 32) | (uint)chunkX;
     }
 }

@@ -19,7 +19,7 @@ namespace Vintagestory.Server
         readonly Vintagestory.Common.LocalConnection connection;
         public readonly Dictionary<string, Vintagestory.Common.NetworkChannel> Channels = new Dictionary<string, Vintagestory.Common.NetworkChannel>();
         public ServerNetworkAPI(Vintagestory.Common.LocalConnection connection) { this.connection = connection; }
-        public void SendArbitraryPacket(Vintagestory.Common.Packet_Server packet, params IServerPlayer[] players)
+        public void SendArbitraryPacket(Packet_Server packet, params IServerPlayer[] players)
         {
             foreach (var p in players) connection.SendToClient(() => connection.Client?.ReceiveServerPacket(packet));
         }

@@ -1,0 +1,122 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
+using Vintagestory.Client.NoObf;
+using Vintagestory.GameContent.Mechanics;
+using Xunit;
+using zenvonix.Modules.ClientSignature;
+
+namespace Games.Tests
+{
+    public class Part001_SafetyTests
+    {
+        class Device : IMechanicalPowerRenderable
+        {
+            public bool Broken;
+            public float AngleRad => Broken ? throw new NullReferenceException("network gone") : 1.5f;
+        }
+
+        [Fact]
+        public void MechRenderDropsOnlyTheBrokenDeviceAndTheFrameCompletes()
+        {
+            var h = Hosts.Start();
+            h.Pump();
+            var renderer = new MechBlockRenderer();
+            renderer.AddDevice(new BlockPos(1, 2, 3), new Device());
+            renderer.AddDevice(new BlockPos(4, 5, 6), new Device { Broken = true });
+            int from = h.Output.Count;
+            renderer.UpdateCustomFloatBuffer();
+            Assert.Equal(new BlockPos(1, 2, 3), Assert.Single(renderer.renderedDevices).Key);
+            Assert.Equal(1, renderer.quantityBlocks);
+            Assert.Contains("[MechRenderSafety] Removed broken mechanical render device at", h.OutputSince(from));
+        }
+
+        [Fact]
+        public void MapChunkPacketsAndChunkUnloadsWaitForTheMapChunksLockOtherPacketsDoNot()
+        {
+            var h = Hosts.Start();
+            h.Pump();
+            var game = h.Client;
+            var mapChunk = new Packet_Server { Id = Packet_Server.MapChunkId, MapChunk = new Packet_MapChunk { ChunkX = -3, ChunkZ = 7 } };
+            var inventory = new Packet_Server { Id = Packet_Server.InventoryContentsId, InventoryContents = new Packet_InventoryContents { InventoryId = "none-x" } };
+
+            Task process, other, unload;
+            lock (game.WorldMap.MapChunks)
+            {
+                process = Task.Run(() => game.NetworkProcess.ProcessInBackground(mapChunk));
+                other = Task.Run(() => game.NetworkProcess.ProcessInBackground(inventory));
+                Assert.True(other.Wait(2000));
+                Assert.False(process.Wait(300));
+            }
+            Assert.True(process.Wait(2000));
+            Assert.True(game.WorldMap.MapChunks.ContainsKey(ClientWorldMap.ColumnIndex(-3, 7)));
+
+            lock (game.WorldMap.MapChunks)
+            {
+                unload = Task.Run(() => game.UnloadChunks.HandleChunkUnload(-3, 7));
+                Assert.False(unload.Wait(300));
+            }
+            Assert.True(unload.Wait(2000));
+            Assert.Empty(game.WorldMap.MapChunks);
+        }
+    
+        [Fact]
+        public void NameTagHudSwallowsOnlyANullReferenceAndLogsIt()
+        {
+            var h = Hosts.Start();
+            h.Pump();
+            var entity = new EntityAgent { EntityId = 987654 };
+            entity.AddBehavior(new EntityBehaviorNameTag(entity));
+            entity.Properties.Client = null;    // a tagged entity whose client properties never loaded
+            int from = h.Output.Count;
+            h.OnClient(() =>
+            {
+                h.Capi.World.LoadedEntities[entity.EntityId] = entity;
+                try { new Vintagestory.Client.NoObf.HudEntityNameTags(h.Capi).OnRenderGUI(0.05f); }
+                finally { h.Capi.World.LoadedEntities.Remove(entity.EntityId); }
+            });
+            Assert.Contains("[HudSafety] Suppressed NRE in HudEntityNameTags.OnRenderGUI", h.OutputSince(from));
+        }
+
+        [Fact]
+        public void WorldMapComposeSwallowsAStaleTabIndexButNotOtherFaults()
+        {
+            var h = Hosts.Start();
+            h.Pump();
+            h.OnClient(() =>
+            {
+                new GuiDialogWorldMap(h.Capi, new List<string> { "terrain" }) { selectedTab = 2 }.ComposeDialog(EnumDialogType.Dialog);
+                Assert.Throws<NullReferenceException>(() => new GuiDialogWorldMap(h.Capi, null).ComposeDialog(EnumDialogType.Dialog));
+            });
+        }
+    
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static int Menu() => 1;
+        static void MenuPostfix() { }
+
+        [Fact]
+        public void ClientSignatureScanReportsAModMenuHarmonyOwnerToTheServerOnce()
+        {
+            var h = Hosts.Start();
+            h.Pump();
+            var reports = new List<string[]>();
+            h.OnServer(() => ((Vintagestory.API.Server.IServerNetworkChannel)h.Sapi.Network.RegisterChannel("CyterexClientSignature")).RegisterMessageType<ClientSignatureReportPacket>()
+                .SetMessageHandler<ClientSignatureReportPacket>((player, packet) => reports.Add(packet.Findings)));
+            var menu = new HarmonyLib.Harmony("com.sampledev.modmenu");
+            menu.Patch(typeof(Part001_SafetyTests).GetMethod(nameof(Menu)), postfix: new HarmonyLib.HarmonyMethod(typeof(Part001_SafetyTests), nameof(MenuPostfix)));
+            try
+            {
+                h.Tick(300);
+                Assert.Empty(reports);       // the first scan waits 20 s after the world loads
+                h.Tick(200);
+            }
+            finally { menu.UnpatchAll("com.sampledev.modmenu"); }
+            Assert.Equal("harmony:com.sampledev.modmenu x1 on Part001_SafetyTests.Menu", Assert.Single(Assert.Single(reports)));
+        }
+    }
+}
