@@ -1035,6 +1035,38 @@ namespace VsQuest
 
         public override double ExecuteOrder() => 0.55;
 
+        /// <summary>Entity behaviour codes of the bosses and encounter mobs, as their PropertyName gives them.</summary>
+        private static readonly (string code, Type type)[] BossBehaviorClasses =
+        {
+            ("bossascension", typeof(EntityBehaviorBossAscension)), ("bossbloodprice", typeof(EntityBehaviorBossBloodPrice)),
+            ("bossbonespikes", typeof(EntityBehaviorBossBoneSpikes)), ("bosscocoon", typeof(EntityBehaviorBossCocoon)),
+            ("bosscombatmarker", typeof(EntityBehaviorBossCombatMarker)), ("bosscursesong", typeof(EntityBehaviorBossCurseSong)),
+            ("bosscursedtouch", typeof(EntityBehaviorBossCursedTouch)), ("bossdesertwall", typeof(EntityBehaviorBossDesertWall)),
+            ("bossdesertwindgust", typeof(EntityBehaviorBossDesertWindGust)), ("bossdevouringmaw", typeof(EntityBehaviorBossDevouringMaw)),
+            ("bossdunevigil", typeof(EntityBehaviorBossDuneVigil)), ("bossembalmingfog", typeof(EntityBehaviorBossEmbalmingFog)),
+            ("bossenrage", typeof(EntityBehaviorBossEnrage)), ("bossfalsevisage", typeof(EntityBehaviorBossFalseVisage)),
+            ("bosshornofgatherer", typeof(EntityBehaviorBossHornOfGatherer)), ("bosshuntcombatmarker", typeof(EntityBehaviorBossHuntCombatMarker)),
+            ("bossignoreblocks", typeof(EntityBehaviorBossIgnoreBlocks)), ("bosskhetarverdict", typeof(EntityBehaviorBossKhetarVerdict)),
+            ("bossmaatscales", typeof(EntityBehaviorBossMaatScales)), ("bossmummification", typeof(EntityBehaviorBossMummification)),
+            ("bossnekharphalanx", typeof(EntityBehaviorBossNekharPhalanx)), ("bossniletorrent", typeof(EntityBehaviorBossNileTorrent)),
+            ("bossphalanx", typeof(EntityBehaviorBossPhalanx)), ("bosspotionsuppression", typeof(EntityBehaviorBossPotionSuppression)),
+            ("bosspridehunt", typeof(EntityBehaviorBossPrideHunt)), ("bossresurrect", typeof(EntityBehaviorBossResurrect)),
+            ("bosssandtelekinesis", typeof(EntityBehaviorBossSandTelekinesis)), ("bosssandwhirlpool", typeof(EntityBehaviorBossSandWhirlpool)),
+            ("bossandstormveil", typeof(EntityBehaviorBossSandstormVeil)), ("bossscalesbeam", typeof(EntityBehaviorBossScalesBeam)),
+            ("bossscarabbrood", typeof(EntityBehaviorBossScarabBrood)), ("bossscorpionvenomspray", typeof(EntityBehaviorBossScorpionVenomSpray)),
+            ("bosssolarbeam", typeof(EntityBehaviorBossSolarBeam)), ("bosssolarjudgment", typeof(EntityBehaviorBossSolarJudgment)),
+            ("bosssolarprism", typeof(EntityBehaviorBossSolarPrism)), ("bosssolarsweep", typeof(EntityBehaviorBossSolarSweep)),
+            ("bosssoulsiphon", typeof(EntityBehaviorBossSoulSiphon)), ("bosswhirlwind", typeof(EntityBehaviorBossWhirlwind)),
+            ("questboss", typeof(EntityBehaviorQuestBoss)), ("encounterleash", typeof(EntityBehaviorEncounterLeash)),
+            ("scarabhover", typeof(EntityBehaviorScarabHover)), ("scarableap", typeof(EntityBehaviorScarabLeap)),
+            ("erraticdart", typeof(EntityBehaviorErraticDart)), ("nightonly", typeof(EntityBehaviorNightOnly)),
+        };
+
+        public override void Start(ICoreAPI api)
+        {
+            foreach (var (code, type) in BossBehaviorClasses) api.RegisterEntityBehaviorClass(code, type);
+        }
+
         public override void StartServerSide(ICoreServerAPI api)
         {
             sapi = api;

@@ -143,6 +143,20 @@ namespace Games.Tests
         static EntityAgent Wolf(Host h) => (EntityAgent)h.Spawn("brinevan:wolf", new Vec3d(512003, 1, 512003));
 
         [Fact]
+        public void BossWhirlwindSlowsThePlayersInItsRadiusUntilItEnds()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            var boss = h.Spawn("brinevan:sandwraith", new Vec3d(512002.5, 1, 512000.5));
+            float Slow() => h.OnServer(() => h.Player.Entity.Stats["walkspeed"].ValuesByKey.TryGetValue("brinevan:bosswhirlwind:stat", out var s) ? s.Value : 0f);
+            h.Tick(30);
+            Assert.True(boss.WatchedAttributes.GetLong("brinevan:bosswhirlwind:lastMs") > 0);
+            Assert.Equal(-0.3f, Slow());
+            h.Tick(40);
+            Assert.Equal(0f, Slow());
+        }
+
+        [Fact]
         public void BossBarShowsTheTranslatedCreatureName()
         {
             var h = Hosts.Start();
