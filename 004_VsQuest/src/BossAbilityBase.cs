@@ -31,6 +31,7 @@ namespace VsQuest
         private const string AffixDamageMultKey = "brinevan:affix:damageMult";
 
         private long lastCheckMs;
+        private bool ticking;
         private readonly List<long> trackedCallbacks = new List<long>();
 
         protected BossAbilityBase(Entity entity) : base(entity) { }
@@ -89,6 +90,18 @@ namespace VsQuest
                 OnAbilityTick(deltaTime);
                 return;
             }
+            // An ability that does not keep IsAbilityActive itself runs until its tick returns
+            // false, and is then stopped.
+            if (ticking)
+            {
+                if (!OnAbilityTick(deltaTime))
+                {
+                    ticking = false;
+                    try { StopAbility(); }
+                    catch (Exception ex) { QuestLog.Swallow(ex, "bosses/boss-combat", "[" + PropertyName() + "]"); }
+                }
+                return;
+            }
 
             long now = Sapi.World.ElapsedMilliseconds;
             if (now - lastCheckMs < CheckIntervalMs) return;
@@ -123,6 +136,7 @@ namespace VsQuest
 
             PlayCastEffects(stage, stageIndex);
             ActivateAbility(stage, stageIndex, target);
+            ticking = !IsAbilityActive;
         }
 
         private EntityPlayer FindTarget(object stage)
@@ -353,12 +367,13 @@ namespace VsQuest
 
         private void StopAndClear()
         {
-            if (IsAbilityActive)
+            if (IsAbilityActive || ticking)
             {
                 try { StopAbility(); }
                 catch (Exception ex) { QuestLog.Swallow(ex, "bosses/boss-combat", "[" + PropertyName() + "]"); }
             }
             IsAbilityActive = false;
+            ticking = false;
             if (Sapi != null)
             {
                 foreach (var id in trackedCallbacks.ToArray()) Sapi.Event.UnregisterCallback(id);

@@ -157,6 +157,19 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void BossSoulSiphonReleasesItsTargetWhenItsTimeIsUp()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Spawn("brinevan:sandwraith", new Vec3d(512002.5, 1, 512000.5));
+            bool Siphoned() => h.OnServer(() => h.Player.Entity.Stats["walkspeed"].ValuesByKey.ContainsKey("brinevan:bosssoulsiphon"));
+            h.Tick(22);
+            Assert.True(Siphoned());
+            h.Tick(80);
+            Assert.False(Siphoned());
+        }
+
+        [Fact]
         public void BossBarShowsTheTranslatedCreatureName()
         {
             var h = Hosts.Start();
