@@ -131,6 +131,26 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void KillContractTurnsInOnceItsKillsAreCounted()
+        {
+            var (h, b, client) = Board();
+            var c = new BountyContract { Id = "wolves", Source = "server", Kind = "kill_entity", TargetCode = "brinevan:wolf", Demand = 2, State = "open", Rarity = "common" };
+            h.OnServer(() => b.Lifecycle.State.Contracts.Add(c));
+            Assert.Equal("ok:", client.Result(new BountyAcceptMessage { ContractId = "wolves" }));
+            void KillWolf() => h.OnServer(() =>
+            {
+                var wolf = h.Sapi.World.ClassRegistry.CreateEntity(h.Sapi.World.GetEntityType(new AssetLocation("brinevan:wolf")));
+                h.Sapi.World.SpawnEntity(wolf);
+                wolf.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity, CauseEntity = h.Player.Entity });
+            });
+            KillWolf();
+            Assert.Equal("brinevan:bounty-error-not-completable", client.Result(new BountyTurnInMessage { ContractId = "wolves" }));
+            KillWolf();
+            Assert.Equal("ok:", client.Result(new BountyTurnInMessage { ContractId = "wolves" }));
+            Assert.DoesNotContain(c, b.Lifecycle.State.Contracts);
+        }
+
+        [Fact]
         public void AbandonPutsTheContractBackOnTheBoardAndDropsItsQuest()
         {
             var (h, b, client) = Board();
