@@ -74,7 +74,9 @@ namespace VsQuest
         public static void RegisterCombatServer(ICoreServerAPI sapi)
         {
             sapi.Network.RegisterChannel(CombatChannel)
-                .RegisterMessageType(typeof(ScreenShakePacket));
+                .RegisterMessageType(typeof(ScreenShakePacket))
+                .RegisterMessageType(typeof(VsQuest.Systems.Combat.DeathRecapPacket))
+                .RegisterMessageType(typeof(BossDefeatedPacket));
         }
 
         public static void RegisterAmbientMusicServer(ICoreServerAPI sapi)

@@ -170,6 +170,19 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void CombatChannelCarriesTheDeathRecapAndBossDefeatedPackets()
+        {
+            var h = Hosts.Start();
+            var service = new VsQuest.Systems.Combat.CombatPacketService(h.Sapi);
+            int start = h.Output.Count;
+            h.OnServer(() => service.SendDeathRecap(h.Player, new VsQuest.Systems.Combat.DeathRecapPacket()));
+            h.OnServer(() => service.SendBossDefeated(h.Player, new BossDefeatedPacket { BossName = "Sand Wraith", Tier = 2 }));
+            h.Pump();
+            // The client end of the channel is CombatClientSystem's (kept out until the profile GUI lands).
+            Assert.Equal(2, h.OutputSince(start).Split('\n').Count(l => l.Contains("Packet on unknown channel brinevan:combat")));
+        }
+
+        [Fact]
         public void BossBarShowsTheTranslatedCreatureName()
         {
             var h = Hosts.Start();
