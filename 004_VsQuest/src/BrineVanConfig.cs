@@ -14,6 +14,7 @@ namespace VsQuest
         public bool Debug { get; set; }
         public ChaosArenaCoreConfig ChaosArena { get; set; } = new ChaosArenaCoreConfig();
         public WorldEventCoreConfig WorldEvents { get; set; } = new WorldEventCoreConfig();
+        public PlayerProfileCoreConfig PlayerProfile { get; set; } = new PlayerProfileCoreConfig();
         /// <summary>Entity code of the musician the quest wand places and resets.</summary>
         public string QuestWandMusicianCode { get; set; } = "melnevio:musician";
         /// <summary>Mod domain whose musician activity collection the wand writes.</summary>

@@ -1,3 +1,4 @@
+using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
@@ -22,8 +23,28 @@ namespace VsQuest
         public DisenchantNetworkHandler DisenchantNetworkHandler { get; private set; }
         public QuizSystem QuizSystem { get; private set; }
 
+        /// <summary>The loot chest and the near-player trigger blocks and their block entities.</summary>
+        private static void RegisterEconomyClasses(ICoreAPI api)
+        {
+            api.RegisterBlockClass("BlockLootChest", typeof(VsQuest.Systems.LootChest.BlockLootChest));
+            api.RegisterBlockEntityClass("BlockEntityLootChest", typeof(VsQuest.Systems.LootChest.BlockEntityLootChest));
+            api.RegisterBlockClass("BlockNearPlayer", typeof(VsQuest.Systems.NearPlayer.BlockNearPlayer));
+            api.RegisterBlockEntityClass("BlockEntityNearPlayer", typeof(VsQuest.Systems.NearPlayer.BlockEntityNearPlayer));
+        }
+
+        /// <summary>Action items name their reroll group in their "rerollGroup" attribute; the reroll slots look the group up by action item id.</summary>
+        private static void MapRerollGroups(ICoreAPI api)
+        {
+            foreach (var item in api.ModLoader.GetModSystem<ItemSystem>()?.ActionItemRegistry.Values ?? Enumerable.Empty<ActionItem>())
+            {
+                if (item.attributes != null && item.attributes.TryGetValue("rerollGroup", out var group) && !string.IsNullOrWhiteSpace(group?.ToString()))
+                    VsQuest.Gui.Reroll.RerollSlotResolver.ActionItemToGroup[item.id] = group.ToString();
+            }
+        }
+
         private void StartEconomyServer(ICoreServerAPI sapi)
         {
+            MapRerollGroups(sapi);
             PrivateShopSystem = new PrivateShopSystem(sapi);
             PrivateShopSystem.LoadFromAssets();
             PrivateShopNetworkHandler = new PrivateShopNetworkHandler();
@@ -51,6 +72,16 @@ namespace VsQuest
                     .WithArgs(parsers.Word("playerName"), parsers.Word("shopId"), parsers.Word("itemCode"))
                     .HandleWith(new ShopCooldownResetCommandHandler(sapi).HandleReset)
                 .EndSubCommand()
+                .BeginSubCommand("backfill")
+                    .WithDescription("Import a player's profile from the website backend, then backfill achievements: /avq backfill [player|all]")
+                    .WithArgs(parsers.OptionalWord("playerName"))
+                    .HandleWith(new AchievementCommandHandler(sapi).HandleBackfill)
+                .EndSubCommand()
+                .BeginSubCommand("recalc")
+                    .WithDescription("Recalculate achievement points: /avq recalc [player|all]")
+                    .WithArgs(parsers.OptionalWord("playerName"))
+                    .HandleWith(new AchievementCommandHandler(sapi).HandleRecalc)
+                .EndSubCommand()
                 .BeginSubCommand("importcompletions")
                     .WithDescription("Import completed quest ids from ModData/imports/<file> (default quests_import.json)")
                     .WithArgs(parsers.OptionalWord("file"))
@@ -60,6 +91,7 @@ namespace VsQuest
 
         private void StartEconomyClient(ICoreClientAPI capi)
         {
+            MapRerollGroups(capi);
             new PrivateShopNetworkHandler().RegisterClient(capi);
             capi.Network.GetChannel(VsQuestNetworkRegistry.RerollChannel)
                 .SetMessageHandler<OpenRerollGuiPacket>(p => RerollGuiNetworkHandler.OpenClientGui(capi, p))

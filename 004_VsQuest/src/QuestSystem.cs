@@ -65,6 +65,32 @@ namespace VsQuest
             api.RegisterBlockClass("BlockTemporalRiftProjector", typeof(BlockTemporalRiftProjector));
             api.RegisterBlockEntityClass("BlockEntityTemporalRiftProjector", typeof(BlockEntityTemporalRiftProjector));
             api.RegisterBlockBehaviorClass("FacePlayer", typeof(BlockBehaviorFacePlayer));
+            api.RegisterBlockClass("BlockAltarHealing", typeof(MelneVio.Blocks.Altars.BlockAltarHealing));
+            api.RegisterBlockClass("BlockAltarTemporal", typeof(MelneVio.Blocks.Altars.BlockAltarTemporal));
+            api.RegisterBlockEntityClass("BlockEntityAltarHealing", typeof(MelneVio.BlockEntities.Altars.BlockEntityAltarHealing));
+            api.RegisterBlockEntityClass("BlockEntityAltarTemporal", typeof(MelneVio.BlockEntities.Altars.BlockEntityAltarTemporal));
+            api.RegisterBlockClass("BlockPoseSeat", typeof(BlockPoseSeat));
+            api.RegisterBlockEntityClass("BlockEntityPoseSeat", typeof(BlockEntityPoseSeat));
+            api.RegisterBlockClass("BlockRelightable", typeof(BlockRelightable));
+            api.RegisterBlockEntityClass("BlockEntityRelightable", typeof(BlockEntityRelightable));
+            api.RegisterItemClass("ItemAshSling", typeof(ItemAshSling));
+            api.RegisterItemClass("ItemDebugTool", typeof(ItemDebugTool));
+            api.RegisterItemClass("ItemHeldDebuff", typeof(ItemHeldDebuff));
+            api.RegisterItemClass("ItemHeldDebuffBow", typeof(ItemHeldDebuffBow));
+            api.RegisterItemClass("ItemQuestPackWand", typeof(ItemQuestPackWand));
+            api.RegisterEntity("EntityAshBolt", typeof(EntityAshBolt));
+            api.RegisterEntityBehaviorClass("ambientmusicurl", typeof(EntityBehaviorAmbientMusicUrlController));
+            api.RegisterEntityBehaviorClass("catchable", typeof(EntityBehaviorCatchable));
+            api.RegisterEntityBehaviorClass("entitylight", typeof(EntityBehaviorEntityLight));
+            api.RegisterEntityBehaviorClass("lookatplayer", typeof(EntityBehaviorLookAtPlayer));
+            api.RegisterEntityBehaviorClass("nightonly", typeof(EntityBehaviorNightOnly));
+            api.RegisterEntityBehaviorClass("brinevan:npcplayermodel", typeof(EntityBehaviorNpcPlayerModel));
+            api.RegisterEntityBehaviorClass("ridesentity", typeof(EntityBehaviorRidesEntity));
+            api.RegisterEntityBehaviorClass("spawnsrider", typeof(EntityBehaviorSpawnsRider));
+            api.RegisterEntityBehaviorClass("musicplayer", typeof(EntityBehaviorMusicPlayer));
+            api.RegisterEntityBehaviorClass("shapeselectionbox", typeof(EntityBehaviorShapeSelectionBox));
+            api.RegisterEntityBehaviorClass("questboss", typeof(EntityBehaviorQuestBoss));
+            RegisterEconomyClasses(api);
             ApplyHarmonyPatches(api);
         }
 
@@ -85,6 +111,7 @@ namespace VsQuest
         public override void StartClientSide(ICoreClientAPI capi)
         {
             new QuestNetworkChannelRegistry(this).RegisterClient(capi);
+            StartClientScreens(capi);
             StartEconomyClient(capi);
         }
 
@@ -98,6 +125,7 @@ namespace VsQuest
 
             RegisterBuiltInActions();
             RegisterBuiltInObjectives();
+            RegistryService.RegisterAction(QuestGiverConstants.DialogTriggerOpenServerInfo, new OpenServerInfoAction());
             new QuestNetworkChannelRegistry(this).RegisterServer(sapi);
 
             ChatCommands = new QuestChatCommandRegistry(sapi, this);
@@ -405,6 +433,7 @@ namespace VsQuest
             if (quest.notifyOnComplete && CoreConfig.broadcastQuestCompletion)
                 sapi.SendMessageToGroup(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-completed-broadcast", player.PlayerName, title), EnumChatType.Notification);
             questApi.RunAfterComplete(player, quest);
+            sapi.ModLoader.GetModSystem<SeasonPassSystem>()?.GrantXpFromQuest(player);
             QuestLog.Info("quests/quest-events", "[QuestSystem] {0} completed {1}", player.PlayerName, quest.id);
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
         }

@@ -20,6 +20,8 @@ namespace ArcanumLib.Gui.Controls
         private readonly Action<float> onNewValue;
         public float VisibleHeight = 1, TotalHeight = 1;
         public float CurrentValue;
+        /// <summary>Whether the wheel over the dialog moves this bar (off when the list scrolls itself).</summary>
+        public bool HandleMouseWheel = true;
 
         public ArcanumScrollbar(ICoreClientAPI capi, Action<float> onNewValue, ElementBounds bounds) : base(capi, bounds)
         {

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElementDynamicText: a text that can be changed after composing.
-// Stand-in of the game's type Vintagestory.API.Client.GuiElementDynamicText: a text element whose text can change after composing.
 using System;
 using System.Collections.Generic;
 using System.IO;

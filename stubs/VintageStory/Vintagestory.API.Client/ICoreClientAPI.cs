@@ -20,6 +20,12 @@ namespace Vintagestory.API.Client
         new IClientEventAPI Event { get; }
         new IClientNetworkAPI Network { get; }
         IGuiAPI Gui { get; }
+        /// <summary>Clipboard and window services (default: an in-memory clipboard shared by the process).</summary>
+        IXPlatformInterface Forms => MemoryClipboard.Instance;
+        /// <summary>Registers a converter of a VTML tag (kept in VtmlUtil.TagConverters).</summary>
+        void RegisterVtmlTagConverter(string tagName, Tag2RichTextDelegate converterHandler) => VtmlUtil.TagConverters[tagName?.ToLowerInvariant() ?? ""] = converterHandler;
+        Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; }
+        void RegisterLinkProtocol(string protocolname, Action<LinkTextComponent> onLinkClicked);
         IInputAPI Input { get; }
         IRenderAPI Render { get; }
         IAmbientManager Ambient { get; }
@@ -51,4 +57,5 @@ namespace Vintagestory.API.Client
             return new MusicTrack { Location = soundLocation };
         }
     }
+
 }

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.WorldInteraction: a help hint for interacting with a block.
-// Stand-in of the game's type Vintagestory.API.Client.WorldInteraction: a help entry shown for a held item or block.
 using System;
 using System.Collections.Generic;
 using System.IO;

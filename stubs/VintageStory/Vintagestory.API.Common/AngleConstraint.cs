@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Common.AngleConstraint: a yaw limit: a center and a range.
-// Stand-in of the game's type Vintagestory.API.Common.AngleConstraint: limits of a yaw angle around a centre.
 using System;
 using System.Collections.Generic;
 using System.IO;

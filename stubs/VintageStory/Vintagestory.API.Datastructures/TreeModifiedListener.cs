@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Datastructures.TreeModifiedListener: a listener on a path of a synced attribute tree.
-// Stand-in of the game's type Vintagestory.API.Datastructures.TreeModifiedListener: a listener of changes under a path of a synced attribute tree.
 using System;
 using System.Collections.Generic;
 using System.IO;

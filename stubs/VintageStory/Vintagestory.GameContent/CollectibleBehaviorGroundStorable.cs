@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.GameContent.CollectibleBehaviorGroundStorable: the behavior that lets a collectible be stored on the ground.
-// Stand-in of the game's type Vintagestory.GameContent.CollectibleBehaviorGroundStorable: the collectible behaviour that lets an item be put down as ground storage; its Interact is the hook the held interaction runs (placing the storage block is not modelled).
 using System;
 using System.Collections.Generic;
 using System.IO;
