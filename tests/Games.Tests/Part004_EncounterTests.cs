@@ -143,6 +143,46 @@ namespace Games.Tests
         static EntityAgent Wolf(Host h) => (EntityAgent)h.Spawn("brinevan:wolf", new Vec3d(512003, 1, 512003));
 
         [Fact]
+        public void BossWhirlwindSlowsThePlayersInItsRadiusUntilItEnds()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            var boss = h.Spawn("brinevan:sandwraith", new Vec3d(512002.5, 1, 512000.5));
+            float Slow() => h.OnServer(() => h.Player.Entity.Stats["walkspeed"].ValuesByKey.TryGetValue("brinevan:bosswhirlwind:stat", out var s) ? s.Value : 0f);
+            h.Tick(30);
+            Assert.True(boss.WatchedAttributes.GetLong("brinevan:bosswhirlwind:lastMs") > 0);
+            Assert.Equal(-0.3f, Slow());
+            h.Tick(40);
+            Assert.Equal(0f, Slow());
+        }
+
+        [Fact]
+        public void BossSoulSiphonReleasesItsTargetWhenItsTimeIsUp()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Spawn("brinevan:sandwraith", new Vec3d(512002.5, 1, 512000.5));
+            bool Siphoned() => h.OnServer(() => h.Player.Entity.Stats["walkspeed"].ValuesByKey.ContainsKey("brinevan:bosssoulsiphon"));
+            h.Tick(22);
+            Assert.True(Siphoned());
+            h.Tick(80);
+            Assert.False(Siphoned());
+        }
+
+        [Fact]
+        public void CombatChannelCarriesTheDeathRecapAndBossDefeatedPackets()
+        {
+            var h = Hosts.Start();
+            var service = new VsQuest.Systems.Combat.CombatPacketService(h.Sapi);
+            int start = h.Output.Count;
+            h.OnServer(() => service.SendDeathRecap(h.Player, new VsQuest.Systems.Combat.DeathRecapPacket()));
+            h.OnServer(() => service.SendBossDefeated(h.Player, new BossDefeatedPacket { BossName = "Sand Wraith", Tier = 2 }));
+            h.Pump();
+            // The client end of the channel is CombatClientSystem's (kept out until the profile GUI lands).
+            Assert.Equal(2, h.OutputSince(start).Split('\n').Count(l => l.Contains("Packet on unknown channel brinevan:combat")));
+        }
+
+        [Fact]
         public void BossBarShowsTheTranslatedCreatureName()
         {
             var h = Hosts.Start();
