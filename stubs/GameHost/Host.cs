@@ -206,6 +206,7 @@ namespace GameHost
                     obj.Attributes = new JsonObject(json["attributes"]);
                     obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
                     obj.Durability = (int?)json["durability"] ?? 0;
+                    if (json["nutritionProps"] is JObject nutrition) obj.NutritionProps = nutrition.ToObject<FoodNutritionProperties>();
                     if (json["tool"] != null && Enum.TryParse<EnumTool>((string)json["tool"], true, out var tool)) obj.Tool = tool;
                     obj.ToolTier = (int?)json["tooltier"] ?? 0;
                     if (json["miningspeed"] is JObject speeds) obj.MiningSpeed = speeds.Properties().Where(p => Enum.TryParse<EnumBlockMaterial>(p.Name, true, out _)).ToDictionary(p => Enum.Parse<EnumBlockMaterial>(p.Name, true), p => (float)p.Value);

@@ -273,6 +273,105 @@ namespace Games.Tests
             Assert.Equal(1, server.Requests);
         }
 
+
+        // ------------------------------------------------------------------ Harmony patches
+
+        [Fact]
+        public void ItemPatchesBlockQuestItemsFromGearSlotsBoostStatsOfEatenFoodAndDriveToolModesFromAttributes()
+        {
+            var h = Hosts.Start();
+            float normal = h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed"));
+            h.Execute("hold brinevan:sunberry 2");
+            h.Execute("use 512000 112 511990 1.2");
+            Assert.Equal(1, h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.StackSize));
+            Assert.Equal(normal + 0.2f, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
+            h.Execute("tick 50");
+            Assert.Equal(normal, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
+
+            h.OnServer(() =>
+            {
+                var token = new ItemStack(h.Server.GetItem(new AssetLocation("brinevan:questtoken")));
+                token.Attributes.SetString(ItemAttributeUtils.ActionItemIdKey, "relic");
+                var source = new DummySlot(token);
+                var gearSlot = new ItemSlotCharacter("head", null);
+                Assert.True(gearSlot.CanTakeFrom(source) == gearSlot.CanHold(source));
+                token.Attributes.SetBool(ItemAttributeUtils.BlockEquipKey, true);
+                Assert.False(gearSlot.CanHold(source));
+                Assert.False(gearSlot.CanTakeFrom(source));
+
+                var config = CyterexItemModeConfig.Config;
+                token.Attributes[config.ModesAttributeKey] = new StringArrayAttribute(new[] { "heal", "smite", "ward" });
+                var collectible = token.Collectible;
+                collectible.SetToolMode(source, h.Player, null, 7);
+                Assert.Equal(2, collectible.GetToolMode(source, h.Player, null));
+            });
+        }
+
+        [Fact]
+        public void EntityPatchesNameQuestBossesFromTheLangFileAndHideTheirInfoText()
+        {
+            var h = Hosts.Start();
+            var guardian = h.Spawn("brinevan:duatguardian", new Vec3d(X, Y, Z));
+            var wolf = h.Spawn("brinevan:wolf", new Vec3d(X, Y, Z));
+            Assert.Equal("Duat Guardian", h.OnServer(() => guardian.GetName()));
+            Assert.Equal("Duat Guardian", h.OnServer(() => guardian.GetPrefixAndCreatureName()));
+            Assert.Equal("", h.OnServer(() => guardian.GetInfoText()));
+            Assert.NotEqual("", h.OnServer(() => wolf.GetInfoText()));
+        }
+
+        [Fact]
+        public void PlayerDamagePatchReportsHitsOnlyToPlayersWhoTurnedDebuggingOn()
+        {
+            var h = Hosts.Start();
+            var wolf = h.Spawn("brinevan:wolf", new Vec3d(X, Y, Z));
+            void Hit() => h.OnServer(() => wolf.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Player, Type = EnumDamageType.BluntAttack, CauseEntity = h.Player.Entity }, 3));
+            Hit();
+            Assert.DoesNotContain("[damage]", h.Execute("tick 1"));
+            DebugDamageCommandHandler.EnabledPlayers.Add(h.Player.PlayerUID);
+            try
+            {
+                Hit();
+                Assert.Contains("[damage] brinevan:wolf took 3 (BluntAttack)", h.Execute("tick 1"));
+            }
+            finally { DebugDamageCommandHandler.EnabledPlayers.Clear(); }
+        }
+
+        [Fact]
+        public void BlockPatchKeepsMultiblocksWholeInAnExplosion()
+        {
+            var h = Hosts.Start();
+            h.Execute("place brinevan:duatstone " + AtText);
+            h.OnServer(() =>
+            {
+                var part = new Block { Code = new AssetLocation("brinevan:bigstatue") };
+                var behavior = new BlockBehaviorMultiblock(part);
+                part.BlockBehaviors = new BlockBehavior[] { behavior };
+                part.CollectibleBehaviors = new CollectibleBehavior[] { behavior };
+                part.OnBlockExploded(h.Server, At, At, EnumBlastType.RockBlast, null);
+            });
+            Assert.Equal("brinevan:duatstone", h.OnServer(() => h.Server.GetBlock(At).Code.ToString()));
+            h.OnServer(() => h.Server.GetBlock(At).OnBlockExploded(h.Server, At, At, EnumBlastType.RockBlast, null));
+            Assert.Equal(0, h.OnServer(() => h.Server.GetBlock(At).BlockId));
+        }
+
+        [Fact]
+        public void DialoguePatchAnswersQuestAndReputationConditionsFromThePlayersVariables()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() =>
+            {
+                h.Sapi.ModLoader.GetModSystem<VariablesModSystem>().SetPlayerVariable(h.Player.PlayerUID, "questactive_brinevan:wolfhunt", "1");
+                var talk = new DlgTalkComponent { Code = "ask", Owner = "npc" };
+                new DialogueController(h.Sapi, h.Player.Entity, null, new DialogueComponent[] { talk });
+                Assert.True(talk.IsConditionMet("questactive.brinevan:wolfhunt", null, false));
+                Assert.False(talk.IsConditionMet("questcompleted.brinevan:wolfhunt", null, false));
+                Assert.True(talk.IsConditionMet("questcompleted.brinevan:wolfhunt", null, true));
+                Assert.False(talk.IsConditionMet("reputation.npc.ferryman", "10", false));
+                h.Player.Entity.WatchedAttributes.SetInt("brinevan:rep:npc:ferryman", 12);
+                Assert.True(talk.IsConditionMet("reputation.npc.ferryman", "10", false));
+            });
+        }
+
         // ------------------------------------------------------------------ altars
 
         [Fact]

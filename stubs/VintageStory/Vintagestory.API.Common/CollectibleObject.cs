@@ -114,8 +114,12 @@ namespace Vintagestory.API.Common
                 if (h == EnumHandling.PreventSubsequent) break;
             }
             if (bhHandling != EnumHandHandling.NotHandled) handling = bhHandling;
+            // Food is eaten by holding the use button (tryEatStop finishes it).
+            else if (slot?.Itemstack != null && GetNutritionProperties(byEntity?.World, slot.Itemstack, byEntity) != null) handling = EnumHandHandling.PreventDefault;
         }
-        public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
+        /// <summary>Eating goes on for about a second.</summary>
+        public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
+            => slot?.Itemstack != null && GetNutritionProperties(byEntity?.World, slot.Itemstack, byEntity) != null && secondsUsed < 0.95f;
         public virtual bool OnHeldInteractCancel(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, EnumItemUseCancelReason cancelReason) => true;
         /// <summary>Called each tick while the item is held and not in use.</summary>
         public virtual void OnHeldIdle(ItemSlot slot, EntityAgent byEntity) { }
