@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using GameHost;
 using MelneVio.BlockEntities.Altars;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
@@ -370,6 +371,35 @@ namespace Games.Tests
                 h.Player.Entity.WatchedAttributes.SetInt("brinevan:rep:npc:ferryman", 12);
                 Assert.True(talk.IsConditionMet("reputation.npc.ferryman", "10", false));
             });
+        }
+
+        [Fact]
+        public void DialogueAnswersThatHangOnAConditionAreColouredAndMenuJumpsStandOut()
+        {
+            var h = Hosts.Start();
+            var links = h.OnClient(() =>
+            {
+                var answers = new DlgTalkComponent
+                {
+                    Code = "answers", Owner = "player",
+                    Text = new[]
+                    {
+                        new DialogeTextElement { Value = "brinevan:quest-accept", JumpTo = "shop" },
+                        new DialogeTextElement { Value = "brinevan:quest-complete", Conditions = new[] { new ConditionElement { Variable = "player.metguide", IsValue = "1", Invert = true } } },
+                        new DialogeTextElement { Value = "brinevan:quest-select-title" },
+                    }
+                };
+                var shop = new DlgTalkComponent { Code = "shop", Owner = "npc", Trigger = "openshop" };
+                var controller = new DialogueController(h.Capi, h.ClientPlayer.Entity, null, new DialogueComponent[] { answers, shop });
+                RichTextComponentBase[] shown = null;
+                controller.DialogueEmitted += c => shown ??= c;
+                controller.ContinueExecute();
+                return shown.OfType<LinkTextComponent>().ToArray();
+            });
+            Assert.Equal(new[] { "Accept", "Complete", "Quests" }, links.Select(l => l.DisplayText));
+            Assert.Equal(new[] { 1.0, 0.85, 0.2, 1.0 }, links[0].Font.Color);
+            Assert.Equal(new[] { 0.2, 0.7, 1.0, 1.0 }, links[1].Font.Color);
+            Assert.NotEqual(new[] { 0.2, 0.7, 1.0, 1.0 }, links[2].Font.Color);
         }
 
         // ------------------------------------------------------------------ altars

@@ -41,7 +41,6 @@ namespace Vintagestory.GameContent
         {
             var capi = api as ICoreClientAPI;
             var comps = new List<RichTextComponentBase>();
-            var font = CairoFont.WhiteSmallText();
             var lines = (Text ?? Array.Empty<DialogeTextElement>()).Where(t => t != null && conditionsMet(t.Conditions)).ToList();
             if (selectRandom && lines.Count > 0) lines = new List<DialogeTextElement> { lines[0] };
             foreach (var line in lines)
@@ -50,10 +49,10 @@ namespace Vintagestory.GameContent
                 if (Owner == "player")
                 {
                     string jump = line.JumpTo;
-                    comps.Add(new LinkTextComponent(capi, text, font, _ => controller?.JumpTo(jump)));
-                    comps.Add(new RichTextComponent(capi, "\n", font));
+                    comps.Add(new LinkTextComponent(capi, text, CairoFont.WhiteSmallText(), _ => controller?.JumpTo(jump)));
+                    comps.Add(new RichTextComponent(capi, "\n", CairoFont.WhiteSmallText()));
                 }
-                else comps.Add(new RichTextComponent(capi, text + "\n", font));
+                else comps.Add(new RichTextComponent(capi, text + "\n", CairoFont.WhiteSmallText()));
             }
             return comps.ToArray();
         }
