@@ -67,6 +67,7 @@ namespace VsQuest
             Root.BeginSubCommand("validatepack").RequiresPrivilege(Privilege.controlserver).HandleWith(new QuestPackValidateCommandHandler(sapi, questSystem).Handle).EndSubCommand();
             var encounterSystem = sapi.ModLoader.GetModSystem<EncounterRunnerSystem>();
             if (encounterSystem != null) new EncounterChatCommandSubRegistry(encounterSystem).Register(Root, sapi);
+            Root.BeginSubCommand("reloadquests").WithDescription("Reload quest and encounter assets").HandleWith(new QuestReloadAssetsCommandHandler(sapi, questSystem).Handle).EndSubCommand();
 
         }
 

@@ -42,6 +42,8 @@ namespace VsQuest
         public QuestConfig Config { get; private set; } = new QuestConfig();
         public BrineVanConfig CoreConfig { get; private set; } = new BrineVanConfig();
         public QuestChatCommandRegistry ChatCommands { get; private set; }
+        public QuestPacketHandler QuestPacketHandler => questPacketHandler ??= new QuestPacketHandler(this);
+        private QuestPacketHandler questPacketHandler;
 
         /// <summary>Client side: the last quest state the server sent.</summary>
         public ClientQuestState ClientState { get; } = new ClientQuestState();
@@ -88,6 +90,7 @@ namespace VsQuest
             api.RegisterEntityBehaviorClass("musicplayer", typeof(EntityBehaviorMusicPlayer));
             api.RegisterEntityBehaviorClass("shapeselectionbox", typeof(EntityBehaviorShapeSelectionBox));
             api.RegisterEntityBehaviorClass("questboss", typeof(EntityBehaviorQuestBoss));
+            RegisterEconomyClasses(api);
             ApplyHarmonyPatches(api);
         }
 
@@ -108,6 +111,8 @@ namespace VsQuest
         public override void StartClientSide(ICoreClientAPI capi)
         {
             new QuestNetworkChannelRegistry(this).RegisterClient(capi);
+            StartClientScreens(capi);
+            StartEconomyClient(capi);
         }
 
         public override void StartServerSide(ICoreServerAPI sapi)
@@ -120,11 +125,15 @@ namespace VsQuest
 
             RegisterBuiltInActions();
             RegisterBuiltInObjectives();
+            RegistryService.RegisterAction(QuestGiverConstants.DialogTriggerOpenServerInfo, new OpenServerInfoAction());
             new QuestNetworkChannelRegistry(this).RegisterServer(sapi);
 
             ChatCommands = new QuestChatCommandRegistry(sapi, this);
             ChatCommands.Register();
+            StartEconomyServer(sapi);
             StartDbSync(sapi);
+            // Modules registered before the server side started (in StartPre) are started now.
+            foreach (var m in modules.Values.ToList()) m.Start(sapi);
 
             sapi.Event.SaveGameLoaded += LoadPlaytime;
             sapi.Event.GameWorldSave += SaveAll;
@@ -424,6 +433,7 @@ namespace VsQuest
             if (quest.notifyOnComplete && CoreConfig.broadcastQuestCompletion)
                 sapi.SendMessageToGroup(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-completed-broadcast", player.PlayerName, title), EnumChatType.Notification);
             questApi.RunAfterComplete(player, quest);
+            sapi.ModLoader.GetModSystem<SeasonPassSystem>()?.GrantXpFromQuest(player);
             QuestLog.Info("quests/quest-events", "[QuestSystem] {0} completed {1}", player.PlayerName, quest.id);
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
         }

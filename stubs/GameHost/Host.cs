@@ -98,7 +98,7 @@ namespace GameHost
             Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
             Capi.EventNative = new ClientEventManager(() => GameWorld.SharedClock) { Logger = Client.Logger };
             Capi.NetworkNative = new ClientNetworkAPI(Connection);
-            ((GameWorld)Client).Api = Capi; Client.ClassRegistryNative = Capi.ClassRegistryNative;
+            ((GameWorld)Client).Api = Capi; Client.api = Capi; Client.ClassRegistryNative = Capi.ClassRegistryNative;
             new HudDialogChat(Capi);
         }
 
@@ -530,12 +530,13 @@ namespace GameHost
                 }
         }
 
-        /// <summary>Saves the world and disposes every mod system.</summary>
+        /// <summary>Saves the world, closes the player's open dialogs (as leaving a world does) and disposes every mod system.</summary>
         public void Stop()
         {
             if (stopped) return;
             stopped = true;
             Try(() => OnServer(() => Server.Save()), "save");
+            Try(() => OnClient(() => { foreach (var dialog in Capi.Gui.OpenedGuis.ToArray()) dialog.TryClose(); }), "close dialogs");
             foreach (var (s, side) in systems) Try(() => (side == EnumAppSide.Server ? (Action<Action>)OnServer : OnClient)(() => s.Dispose()), s.GetType().Name + ".Dispose");
         }
 

@@ -1,6 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font for GUI text: size and name (the engine draws no text).
-// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font setting for a GUI text (drawing by the engine is not done).
-// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font description for Cairo text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,12 +36,21 @@ namespace Vintagestory.API.Client
         public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 14 };
         public static CairoFont WhiteDetailText() => new CairoFont { UnscaledFontsize = 12 };
         public static CairoFont WhiteSmallishText() => new CairoFont { UnscaledFontsize = 16 };
+        public static CairoFont WhiteMediumText() => new CairoFont { UnscaledFontsize = 20 };
         public double LineHeightMultiplier = 1;
         public CairoFont WithLineHeightMultiplier(double lineHeightMul) { LineHeightMultiplier = lineHeightMul; return this; }
         public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
         public CairoFont WithWeight(Cairo.FontWeight weight) { FontWeight = weight; return this; }
         public CairoFont WithColor(double[] color) { Color = (double[])color.Clone(); return this; }
         public CairoFont Clone() { var f = (CairoFont)MemberwiseClone(); f.Color = (double[])Color.Clone(); return f; }
+        /// <summary>Sizes the font so the text fits the bounds' width (only smaller unless onlyShrink is false).</summary>
+        public void AutoFontSize(string text, ElementBounds bounds, bool onlyShrink = true)
+        {
+            double width = GetTextExtents(text).Width;
+            if (width <= 0 || bounds == null) return;
+            double fitting = UnscaledFontsize * GuiElement.scaled(bounds.fixedWidth) / width;
+            UnscaledFontsize = onlyShrink ? Math.Min(UnscaledFontsize, fitting) : fitting;
+        }
         /// <summary>Sets this font and colour on a Cairo context.</summary>
         public void SetupContext(Cairo.Context ctx)
         {

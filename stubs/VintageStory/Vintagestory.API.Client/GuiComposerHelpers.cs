@@ -25,9 +25,23 @@ namespace Vintagestory.API.Client
         public static GuiComposer AddRichtext(this GuiComposer composer, string vtmlCode, CairoFont baseFont, ElementBounds bounds, string key = null)
             => composer.AddStaticElement(new GuiElementRichtext(composer.Api, VtmlUtil.Richtextify(composer.Api, vtmlCode, baseFont)) { Bounds = bounds }, key);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static GuiElementRichtext GetRichtext(this GuiComposer composer, string key) => composer.GetElement(key) as GuiElementRichtext;
         public static GuiComposer AddStatbar(this GuiComposer composer, ElementBounds bounds, double[] color, string key = null)
             => composer.AddStaticElement(new GuiElementStatbar(composer.Api, bounds, color), key);
+        /// <summary>The game's static text element; GuiComposer.AddStaticText hands on to it.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static GuiComposer AddStaticText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null)
+            => composer.AddStaticElement(new GuiElementStaticText(composer.Api, text, font.Orientation, bounds, font), key);
         public static GuiElementStatbar GetStatbar(this GuiComposer composer, string key) => composer.GetElement(key) as GuiElementStatbar;
+        public static GuiComposer AddRichtext(this GuiComposer composer, RichTextComponentBase[] components, ElementBounds bounds, string key = null)
+            => composer.AddStaticElement(new GuiElementRichtext(composer.Api, components) { Bounds = bounds }, key);
+        /// <summary>A sunken frame (the engine's look; nothing is drawn here).</summary>
+        public static GuiComposer AddInset(this GuiComposer composer, ElementBounds bounds, int depth = 4, float brightness = 0.85f)
+            => composer.AddStaticElement(new GuiElementCustomDraw(composer.Api, bounds, (ctx, surface, b) => { }));
+        // Called statically by the parts (GuiComposerHelpers.GetNumberInput(composer, key)); the extension forms stay in GuiElementTextInputHelper.
+        public static GuiElementNumberInput GetNumberInput(GuiComposer composer, string key) => composer.GetElement(key) as GuiElementNumberInput;
+        public static GuiComposer AddNumberInput(GuiComposer composer, ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null)
+            => composer.AddInteractiveElement(new GuiElementNumberInput(composer.Api, bounds, onTextChanged, font), key);
         public static GuiComposer AddHoverText(this GuiComposer composer, string text, CairoFont font, int width, ElementBounds bounds, string key = null)
             => composer.AddInteractiveElement(new GuiElementHoverText(composer.Api, text, font, width, bounds), key);
     }

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElementPassiveItemSlot: a slot that only shows an item.
-// Stand-in of the game's type Vintagestory.API.Client.GuiElementPassiveItemSlot: a single item slot that shows a stack and takes no clicks (drawn empty by the stand-in).
 using System;
 using System.Collections.Generic;
 using System.IO;

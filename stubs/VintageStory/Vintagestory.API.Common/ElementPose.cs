@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Common.ElementPose: the animated pose of a shape element.
-// Stand-in of the game's type Vintagestory.API.Common.ElementPose: the pose of one shape element in an animation frame.
 using System;
 using System.Collections.Generic;
 using System.IO;

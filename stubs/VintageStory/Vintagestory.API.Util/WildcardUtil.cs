@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Util.WildcardUtil: matching of codes with * wildcards.
-// Stand-in of the game's type Vintagestory.API.Util.WildcardUtil: wildcard matching of codes: '*' matches any run, a leading '@' makes the rest a regex.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -20,13 +20,23 @@ namespace Vintagestory.Client.NoObf
         public ClientCoreAPI Api => (ClientCoreAPI)base.Api;
         public Vintagestory.Common.LocalConnection Connection;
         public ClientPlayer PlayerNative;
+        /// <summary>The client API as the engine's field (read by reflection); the host sets it with Api.</summary>
+        public ClientCoreAPI api;
         public IClientPlayer Player => PlayerNative;
         public override EnumAppSide Side => EnumAppSide.Client;
         public override IPlayer[] AllOnlinePlayers => PlayerNative == null ? Array.Empty<IPlayer>() : new IPlayer[] { PlayerNative };
         public override IPlayer[] AllPlayers => AllOnlinePlayers;
         public ClientMain(Vintagestory.Common.LocalConnection connection) { Connection = connection; connection.Client = this; }
-        /// <summary>A game tick, then one render frame of the registered renderers.</summary>
-        public override void Tick(float dt) { base.Tick(dt); ((ClientEventManager)Api.EventNative).TriggerRenderFrame(dt); }
+        /// <summary>A game tick, then one render frame of the registered renderers and of the opened dialogs (OnRenderGUI).</summary>
+        public override void Tick(float dt)
+        {
+            base.Tick(dt);
+            ((ClientEventManager)Api.EventNative).TriggerRenderFrame(dt);
+            foreach (var dialog in ((ICoreClientAPI)Api).Gui.OpenedGuis.ToList())
+            {
+                try { dialog.OnRenderGUI(dt); } catch (Exception e) { Logger?.Error("Exception in dialog {0}: {1}", dialog.GetType().Name, e); }
+            }
+        }
 
         public void ReceiveChatLine(int groupId, string message, EnumChatType chatType, string data)
         {
