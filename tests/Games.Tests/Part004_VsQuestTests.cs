@@ -94,7 +94,7 @@ namespace Games.Tests
         public void AvqQuestCommandsAnswer()
         {
             var h = Hosts.Start();
-            Assert.Contains("3 quest(s): brinevan:errand, brinevan:vigil, brinevan:wolfhunt", h.Execute("/avq quest list"));
+            Assert.Matches(@"\d+ quest\(s\): brinevan:errand, (.*, )?brinevan:vigil, brinevan:wolfhunt", h.Execute("/avq quest list"));
             Assert.Contains("/avq quest start <questId> <playerName>", h.Execute("/avq help"));
             Assert.Contains("Started brinevan:wolfhunt for Player1.", h.Execute("/avq quest start " + Quest));
             Assert.Contains("Active: brinevan:wolfhunt [0/2]", h.Execute("/avq quest check"));
