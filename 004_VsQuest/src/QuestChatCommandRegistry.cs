@@ -63,8 +63,11 @@ namespace VsQuest
                 .EndSubCommand();
             new QuestPlaytimeChatCommandSubRegistry(questSystem).Register(Root, sapi);
             new QuestDataTransferChatCommandSubRegistry(questSystem).Register(Root, sapi);
+            new QuestPackWandChatCommandSubRegistry().Register(Root, sapi);
+            Root.BeginSubCommand("validatepack").RequiresPrivilege(Privilege.controlserver).HandleWith(new QuestPackValidateCommandHandler(sapi, questSystem).Handle).EndSubCommand();
             var encounterSystem = sapi.ModLoader.GetModSystem<EncounterRunnerSystem>();
             if (encounterSystem != null) new EncounterChatCommandSubRegistry(encounterSystem).Register(Root, sapi);
+            Root.BeginSubCommand("reloadquests").WithDescription("Reload quest and encounter assets").HandleWith(new QuestReloadAssetsCommandHandler(sapi, questSystem).Handle).EndSubCommand();
 
         }
 
