@@ -473,5 +473,32 @@ namespace Games.Tests
             Assert.Contains("No profile of yours was found on the website.", WaitFor(h, "No profile"));
             Assert.Contains("DB import: 0 boss kills", h.Execute("/avq backfill Player1"));
         }
+
+        [Fact]
+        public void AShopItemNeedsItsReputationAndACappedItemSellsOnlyOnce()
+        {
+            var h = Hosts.Start();
+            SpawnShopkeeper(h);
+            h.Execute("/avq cur add Player1 gold 10");
+            BuyPacket(h, "brinevan:sunhood");
+            Assert.Contains("You lack experience.", h.OutputSince(0));
+            Assert.Equal(0, Count(h, "brinevan:sunhood"));
+
+            h.Execute("/avq rep add Player1 warden 5");
+            BuyPacket(h, "brinevan:sunhood");
+            BuyPacket(h, "brinevan:sunhood");
+            Assert.Equal(1, Count(h, "brinevan:sunhood"));
+            Assert.Contains("Currency 'gold' for Player1: 9", h.Execute("/avq cur get Player1 gold"));
+        }
+
+        [Fact]
+        public void AShopBuyIsRefusedAwayFromTheShopkeeper()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq cur add Player1 gold 10");
+            BuyPacket(h, "brinevan:questtoken");
+            Assert.Equal(0, Count(h, "brinevan:questtoken"));
+            Assert.Contains("Currency 'gold' for Player1: 10", h.Execute("/avq cur get Player1 gold"));
+        }
     }
 }

@@ -29,6 +29,7 @@ public class ShopModSystem : ModSystem
     /// </summary>
     public override void StartClientSide(ICoreClientAPI capi)
     {
+        ShopGuiConfigLoader.LoadFromMods(capi);
         var clientNetworkHandler = new ShopNetworkHandler();
         clientNetworkHandler.RegisterClient(capi);
     }
