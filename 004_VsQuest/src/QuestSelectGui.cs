@@ -79,7 +79,20 @@ namespace VsQuest
                 y += 24;
             }
 
+            // A giver with a shop also takes items back for its currency (disenchant).
+            string shopId = capi.World.GetEntityById(message.questGiverId)?.GetBehavior<EntityBehaviorQuestGiver>()?.ShopId;
+            if (!string.IsNullOrWhiteSpace(shopId))
+            {
+                composer.AddSmallButton(LocalizationUtils.GetSafe("brinevan:disenchant-title"), () => OpenDisenchant(shopId), ElementBounds.Fixed(0, y, 200, 24), EnumButtonStyle.Normal, "disenchant");
+            }
+
             SingleComposer = composer.EndChildElements().Compose();
+        }
+
+        private bool OpenDisenchant(string shopId)
+        {
+            capi.Network.GetChannel("brinevan:disenchant").SendPacket(new VsQuest.Systems.Disenchant.OpenDisenchantGuiMessage { ShopId = shopId });
+            return true;
         }
 
         private IClientNetworkChannel Channel => capi.Network.GetChannel("brinevan") as IClientNetworkChannel;

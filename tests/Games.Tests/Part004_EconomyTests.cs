@@ -186,7 +186,8 @@ namespace Games.Tests
             var h = Hosts.Start();
             long keeper = SpawnShopkeeper(h);
             h.Execute("interact " + keeper);
-            Sends(h, "brinevan:disenchant", new OpenDisenchantGuiMessage { ShopId = "brinevan:warden" });
+            h.OnClient(() => Open<QuestSelectGui>(h).SingleComposer.GetButton("disenchant").OnMouseUpOnElement(h.Capi, new MouseEvent(0, 0)));
+            h.Tick();
             Assert.NotNull(Open<DisenchantGui>(h));
 
             string inv = "disenchant-" + h.Player.PlayerUID;
