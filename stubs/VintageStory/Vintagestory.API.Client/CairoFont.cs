@@ -1,6 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font for GUI text: size and name (the engine draws no text).
-// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font setting for a GUI text (drawing by the engine is not done).
-// Stand-in of the game's type Vintagestory.API.Client.CairoFont: a font description for Cairo text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,6 +36,7 @@ namespace Vintagestory.API.Client
         public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 14 };
         public static CairoFont WhiteDetailText() => new CairoFont { UnscaledFontsize = 12 };
         public static CairoFont WhiteSmallishText() => new CairoFont { UnscaledFontsize = 16 };
+        public static CairoFont WhiteMediumText() => new CairoFont { UnscaledFontsize = 20 };
         public double LineHeightMultiplier = 1;
         public CairoFont WithLineHeightMultiplier(double lineHeightMul) { LineHeightMultiplier = lineHeightMul; return this; }
         public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }

@@ -32,6 +32,15 @@ namespace Vintagestory.API.Client
 
         /// <summary>The list of values the drop-down opens.</summary>
         public GuiElementListMenu listMenu => new GuiElementListMenu(api, Values, Names, Bounds);
+        public int[] SelectedIndices => new[] { SelectedIndex };
+
+        /// <summary>Replaces the choices; the selection goes back to the first.</summary>
+        public void SetList(string[] values, string[] names)
+        {
+            Values = values ?? Array.Empty<string>();
+            Names = names ?? Values;
+            SelectedIndex = 0;
+        }
 
         public string SelectedValue => SelectedIndex >= 0 && SelectedIndex < Values.Length ? Values[SelectedIndex] : null;
 

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElementStaticText: a line of static text (drawing text is the engine's, not done; the text is kept).
-// Stand-in of the game's type Vintagestory.API.Client.GuiElementStaticText: a fixed text.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.HudElement: a heads-up display element.
-// Stand-in of the game's type Vintagestory.API.Client.HudElement: a dialog that is part of the HUD: no toggle key.
 using System;
 using System.Collections.Generic;
 using System.IO;

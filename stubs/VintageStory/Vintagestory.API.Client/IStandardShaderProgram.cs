@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.IStandardShaderProgram: the standard shader (draws nothing).
-// Stand-in of the game's type Vintagestory.API.Client.IStandardShaderProgram: the standard shader (no-op in the stand-in).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.GameContent.EntityBehaviorControlledPhysics: the physics behavior of controlled entities.
-// Stand-in of the game's type Vintagestory.GameContent.EntityBehaviorControlledPhysics: the physics of an entity moved by its own controls.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,18 @@
 namespace VsQuest.Gui.Theme
 {
-    // QuestCardStatus (the card states the list draws) is declared in QuestCardStatus.cs.
+    /// <summary>Estado visual de una card de misión.</summary>
+    public enum QuestCardStatus
+    {
+        /// <summary>
+        /// Available is the default Status for new card data.
+        /// </summary>
+        Available,     // misión disponible, aceptable
+        Active,        // misión aceptada, en progreso
+        Completed,     // misión completada
+        Expired,       // tiempo límite agotado
+        InProgress, ReadyToTurnIn, Cooldown, Reserved, Claimed, Ready,
+        Locked         // bloqueada por misiones previas
+    }
 
     /// <summary>
     /// Modelo de datos para una QuestCard en la UI.
