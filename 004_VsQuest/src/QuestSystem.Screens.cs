@@ -8,12 +8,14 @@ namespace VsQuest
         private ServerInfoGui serverInfoGui;
 
         /// <summary>
-        /// The client's quest screens: the info dialog's tabs, the "qhover" tag and the
+        /// The client's quest screens: the info dialog's tabs, the icons of config/customicons.json, the "qhover" tag and the
         /// discovery HUD, and the dialogs the server's quest-channel messages open.
         /// </summary>
         private void StartClientScreens(ICoreClientAPI capi)
         {
             InfoGuiConfigLoader.LoadFromMods(capi);
+            CrystalIconTemplate.Register();
+            CustomIconLoader.Load(capi, capi.Logger);
             DiscoveryHud = QuestClientUiSetup.Initialize(capi);
             capi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)?
                 .SetMessageHandler<ShowServerInfoMessage>(msg => (serverInfoGui ??= new ServerInfoGui(capi)).TryOpen())

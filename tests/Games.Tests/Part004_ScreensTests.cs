@@ -47,6 +47,16 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void CustomIconsConfigBuildsIconsFromTemplatesAndSkipsUnknownTemplates()
+        {
+            var h = Hosts.Start();
+            Assert.Contains(h.Output, l => l.Contains("Registered 'vsquest:crystal-amethyst' (crystal)"));
+            Assert.Contains(h.Output, l => l.Contains("Unknown template 'nosuchtemplate' for icon 'vsquest:broken'"));
+            Assert.False(CustomIconRegistry.TryGet("vsquest:broken", out _));
+            Assert.True(Draw("vsquest:crystal-amethyst", default).painted > 100);
+        }
+
+        [Fact]
         public void DefaultColourDrawsAnIconInTheContextsCurrentColour()
         {
             Hosts.Start();
