@@ -90,6 +90,31 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void EveryProfileTabDrawsOnARealSurface()
+        {
+            var h = Hosts.Start();
+            h.Execute("/profile"); h.Execute("tick 2");
+            var gui = OpenDialog<PlayerProfileGui>(h);
+            for (int tab = 0; tab < 7; tab++)
+            {
+                int t = tab;
+                h.OnClient(() =>
+                {
+                    gui.OpenToTab(t);
+                    foreach (var c in gui.Composers.Values.ToList()) c.ReCompose();
+                    gui.SingleComposer.GetCustomDraw("profile-content").Redraw();
+                });
+                if (tab == 0)
+                {
+                    // The overview's cards lead to the achievements, quests and bosses tabs.
+                    var cardTabs = (System.Collections.Generic.List<int>)typeof(PlayerProfileGui).GetField("_overviewCardTabs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(gui);
+                    Assert.Superset(new System.Collections.Generic.HashSet<int> { 4, 2, 1 }, cardTabs.ToHashSet());
+                }
+            }
+            Assert.DoesNotContain(h.Output, l => l.Contains("Exception") && l.Contains("PlayerProfile"));
+        }
+
+        [Fact]
         public void ProfileOfAnotherPlayerOpensOnThatPlayer()
         {
             var h = Hosts.Start();
