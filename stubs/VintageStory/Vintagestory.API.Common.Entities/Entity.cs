@@ -117,6 +117,8 @@ namespace Vintagestory.API.Common.Entities
             foreach (var b in Behaviors.ToArray()) b.OnEntityDeath(damageSourceForDeath);
             World?.DespawnEntity(this, new EntityDespawnData { Reason = reason, DamageSourceForDeath = damageSourceForDeath });
         }
+        /// <summary>Brings a dead entity back to life.</summary>
+        public virtual void Revive() { Alive = true; }
         public virtual void OnEntitySpawn() { foreach (var b in Behaviors.ToArray()) b.OnEntitySpawn(); }
         public virtual void OnEntityDespawn(EntityDespawnData despawn) { foreach (var b in Behaviors.ToArray()) b.OnEntityDespawn(despawn); }
         public virtual void TeleportTo(Vec3d position) { Pos.SetPos(position); ServerPos.SetPos(position); }
@@ -132,16 +134,18 @@ namespace Vintagestory.API.Common.Entities
         public virtual void OnReceivedClientPacket(IServerPlayer player, int packetid, byte[] data) { }
         public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
         /// <summary>The entity's saved form: id, type code, position and both attribute trees.</summary>
+        const string GameVersionWritten = "1.21.0";
         public virtual void ToBytes(BinaryWriter writer, bool forClient)
         {
-            writer.Write(EntityId); writer.Write(Code?.ToString() ?? "");
+            // The record starts with the game version that wrote it, then the entity id.
+            writer.Write(GameVersionWritten); writer.Write(EntityId); writer.Write(Code?.ToString() ?? "");
             writer.Write(ServerPos.X); writer.Write(ServerPos.Y); writer.Write(ServerPos.Z); writer.Write(ServerPos.Dimension); writer.Write(ServerPos.Yaw);
             WatchedAttributes.ToBytes(writer);
             (Attributes as TreeAttribute ?? new TreeAttribute()).ToBytes(writer);
         }
         public virtual void FromBytes(BinaryReader reader, bool isSync)
         {
-            EntityId = reader.ReadInt64(); string code = reader.ReadString();
+            reader.ReadString(); EntityId = reader.ReadInt64(); string code = reader.ReadString();
             if (Properties.Code == null && code.Length > 0) Properties.Code = new AssetLocation(code);
             ServerPos.SetPos(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble()); ServerPos.Dimension = reader.ReadInt32(); ServerPos.Yaw = reader.ReadSingle();
             Pos.SetFrom(ServerPos);
