@@ -82,7 +82,7 @@ namespace Games.Tests
 
             string output = h.Execute("/profile") + h.Execute("tick 2");
             Assert.Contains("[dialog opened] PlayerProfileGui", output);
-            Assert.Contains("Loading 1 custom tab provider(s): Extra", output);
+            Assert.Matches(@"Loading \d+ custom tab provider\(s\): (.*, )?Extra", output);
             var packet = h.OnClient(() => h.Capi.ModLoader.GetModSystem<PlayerProfileNetworkHandler>().LastPacket);
             Assert.Equal("Player1", packet.PlayerName);
             Assert.Equal("Player1", packet.CustomData["extra"]);

@@ -35,12 +35,12 @@ namespace ArcanumLib.Gui.Theme
         public static RGBA StatusComplete => RGBA.From(159, 203, 110);
         public static RGBA StatusFailed => RGBA.From(205, 102, 92);
         public static RGBA StatusLocked => RGBA.From(110, 104, 96);
+        public static RGBA StatusAvailable => RGBA.From(214, 178, 98);
         public static RGBA TextDisabled => RGBA.From(110, 102, 90);
         public static RGBA BorderShadow => new RGBA(0, 0, 0, 0.6);
         public static RGBA SurfaceCardActive => new RGBA(0.3, 0.23, 0.16, 0.97);
         public static RGBA AccentDim => Palette.Accent.WithAlpha(0.35);
         public static RGBA Highlight => RGBA.From(232, 220, 196);
-        public static RGBA StatusAvailable => RGBA.From(120, 180, 222);
 
         /// <summary>Card with a vertical gradient from top to bottom colour and a border.</summary>
         public static void DrawCardBackground(Context ctx, double x, double y, double w, double h, double r, RGBA top, RGBA bottom, RGBA border, double lineWidth)

@@ -25,6 +25,7 @@ namespace Vintagestory.API.Client
         public static GuiComposer AddRichtext(this GuiComposer composer, string vtmlCode, CairoFont baseFont, ElementBounds bounds, string key = null)
             => composer.AddStaticElement(new GuiElementRichtext(composer.Api, VtmlUtil.Richtextify(composer.Api, vtmlCode, baseFont)) { Bounds = bounds }, key);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static GuiElementRichtext GetRichtext(this GuiComposer composer, string key) => composer.GetElement(key) as GuiElementRichtext;
         public static GuiComposer AddStatbar(this GuiComposer composer, ElementBounds bounds, double[] color, string key = null)
             => composer.AddStaticElement(new GuiElementStatbar(composer.Api, bounds, color), key);
         /// <summary>The game's static text element; GuiComposer.AddStaticText hands on to it.</summary>
@@ -41,10 +42,6 @@ namespace Vintagestory.API.Client
         public static GuiElementNumberInput GetNumberInput(GuiComposer composer, string key) => composer.GetElement(key) as GuiElementNumberInput;
         public static GuiComposer AddNumberInput(GuiComposer composer, ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null)
             => composer.AddInteractiveElement(new GuiElementNumberInput(composer.Api, bounds, onTextChanged, font), key);
-        public static GuiElementRichtext GetRichtext(GuiComposer composer, string key) => composer.GetElement(key) as GuiElementRichtext;
-        public static GuiComposer AddTextArea(this GuiComposer composer, ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null)
-            => composer.AddInteractiveElement(new GuiElementTextArea(composer.Api, bounds, onTextChanged, font), key);
-        public static GuiElementTextArea GetTextArea(this GuiComposer composer, string key) => composer.GetElement(key) as GuiElementTextArea;
         public static GuiComposer AddHoverText(this GuiComposer composer, string text, CairoFont font, int width, ElementBounds bounds, string key = null)
             => composer.AddInteractiveElement(new GuiElementHoverText(composer.Api, text, font, width, bounds), key);
     }

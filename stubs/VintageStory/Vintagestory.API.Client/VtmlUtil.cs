@@ -17,11 +17,11 @@ namespace Vintagestory.API.Client
 {
     public static class VtmlUtil
     {
-        static readonly System.Text.RegularExpressions.Regex Tag = new System.Text.RegularExpressions.Regex("<(/?)(\\w+)([^>]*)>");
-        static readonly System.Text.RegularExpressions.Regex Attr = new System.Text.RegularExpressions.Regex("(\\w+)\\s*=\\s*\"([^\"]*)\"");
-
         /// <summary>Converters of further tags by tag name (lower case); a converted tag's content is handed to its converter.</summary>
         public static Dictionary<string, Tag2RichTextDelegate> TagConverters = new Dictionary<string, Tag2RichTextDelegate>();
+
+        static readonly System.Text.RegularExpressions.Regex Tag = new System.Text.RegularExpressions.Regex("<(/?)(\\w+)([^>]*)>");
+        static readonly System.Text.RegularExpressions.Regex Attr = new System.Text.RegularExpressions.Regex("(\\w+)\\s*=\\s*\"([^\"]*)\"");
 
         public static RichTextComponentBase[] Richtextify(ICoreClientAPI capi, string vtmlCode, CairoFont baseFont)
         {

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Common.IAnimationManager: the animation player of an entity; animations are drawing, a no-op here.
-// Stand-in of the game's type Vintagestory.API.Common.IAnimationManager: the animations an entity plays; the stand-in records which are active.
 using System;
 using System.Collections.Generic;
 using System.IO;

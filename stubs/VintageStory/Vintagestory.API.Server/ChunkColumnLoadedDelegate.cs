@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Server.ChunkColumnLoadedDelegate: a chunk column finished loading.
-// Stand-in of the game's type Vintagestory.API.Server.ChunkColumnLoadedDelegate: the handler of a loaded chunk column.
 using System;
 using System.Collections.Generic;
 using System.IO;
