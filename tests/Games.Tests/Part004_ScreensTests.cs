@@ -47,6 +47,16 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void CustomIconsConfigBuildsIconsFromTemplatesAndSkipsUnknownTemplates()
+        {
+            var h = Hosts.Start();
+            Assert.Contains(h.Output, l => l.Contains("Registered 'vsquest:crystal-amethyst' (crystal)"));
+            Assert.Contains(h.Output, l => l.Contains("Unknown template 'nosuchtemplate' for icon 'vsquest:broken'"));
+            Assert.False(CustomIconRegistry.TryGet("vsquest:broken", out _));
+            Assert.True(Draw("vsquest:crystal-amethyst", default).painted > 100);
+        }
+
+        [Fact]
         public void DefaultColourDrawsAnIconInTheContextsCurrentColour()
         {
             Hosts.Start();
@@ -77,6 +87,31 @@ namespace Games.Tests
             Assert.Equal("Player1", packet.PlayerName);
             Assert.Equal("Player1", packet.CustomData["extra"]);
             Assert.False(h.OnClient(() => OpenDialog<PlayerProfileGui>(h).IsViewingOtherProfile));
+        }
+
+        [Fact]
+        public void EveryProfileTabDrawsOnARealSurface()
+        {
+            var h = Hosts.Start();
+            h.Execute("/profile"); h.Execute("tick 2");
+            var gui = OpenDialog<PlayerProfileGui>(h);
+            for (int tab = 0; tab < 7; tab++)
+            {
+                int t = tab;
+                h.OnClient(() =>
+                {
+                    gui.OpenToTab(t);
+                    foreach (var c in gui.Composers.Values.ToList()) c.ReCompose();
+                    gui.SingleComposer.GetCustomDraw("profile-content").Redraw();
+                });
+                if (tab == 0)
+                {
+                    // The overview's cards lead to the achievements, quests and bosses tabs.
+                    var cardTabs = (System.Collections.Generic.List<int>)typeof(PlayerProfileGui).GetField("_overviewCardTabs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(gui);
+                    Assert.Superset(new System.Collections.Generic.HashSet<int> { 4, 2, 1 }, cardTabs.ToHashSet());
+                }
+            }
+            Assert.DoesNotContain(h.Output, l => l.Contains("Exception") && l.Contains("PlayerProfile"));
         }
 
         [Fact]
