@@ -189,5 +189,61 @@ namespace Games.Tests
             Assert.Contains(items, i => i.Itemstack.Collectible.Code.Path == "mortar");
             Assert.Equal(0, h.Server.GetBlock(new BlockPos(512000, 108, 512003)).Id);
         }
+
+        // Two medium-loop towers 20 blocks apart along their track, built at once from creative kits.
+        static System.Collections.Generic.List<MediumLoopStructureRecord> MediumTowers(Host h)
+        {
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            PlaceKit(h, "kit-medium-loop-tower", 0, 8, 0, "medium-loop-tower");
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512020.5)));
+            PlaceKit(h, "kit-medium-loop-tower", 0, 8, 20, "medium-loop-tower");
+            return GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.SelectMany(c => c.Structures).OrderBy(t => t.Z).ToList();
+        }
+
+        // A spool click on a medium roller: the block of the structure, hit where the roller is, the player standing by it.
+        static string ClickRoller(Host h, MediumLoopStructureRecord tower, string port)
+        {
+            var roller = MediumCableInteraction.RollerCenters(tower, port).First();
+            var pos = new BlockPos(tower.X, tower.Y, tower.Z);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(roller.X, roller.Y - 1.5, roller.Z + 1)));
+            int start = h.Output.Count;
+            h.OnServer(() =>
+            {
+                var slot = h.Player.InventoryManager.ActiveHotbarSlot;
+                var handling = Vintagestory.API.Common.EnumHandHandling.NotHandled;
+                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.Player.Entity,
+                    new Vintagestory.API.Common.BlockSelection { Position = pos, HitPosition = roller.SubCopy(pos.X, pos.Y, pos.Z) }, null, true, ref handling);
+            });
+            h.Pump();
+            return h.OutputSince(start);
+        }
+
+        [Fact]
+        public void ASpoolJoinsTheRollersOfTwoMediumTowersIntoOneLoop()
+        {
+            var h = Hosts.Start();
+            var towers = MediumTowers(h);
+            Assert.Equal(2, towers.Count);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            Assert.Contains("First cable connector selected.", ClickRoller(h, towers[0], "right"));
+            ClickRoller(h, towers[1], "right");
+            TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count == 1);
+            var loop = Assert.Single(GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits);
+            Assert.Equal(2, loop.Structures.Count);
+            var cable = Assert.Single(loop.Cables);
+            Assert.Equal(new[] { "right", "right" }, new[] { cable.PortA, cable.PortB });
+        }
+
+        [Fact]
+        public void AMediumCableAcrossTheTrackIsRefusedAtTheRoller()
+        {
+            var h = Hosts.Start();
+            var towers = MediumTowers(h);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            ClickRoller(h, towers[0], "right");
+            Assert.Contains("The cable does not align with the roller.", ClickRoller(h, towers[1], "left"));
+            Assert.Equal(2, GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count);
+        }
     }
 }
