@@ -92,9 +92,9 @@ internal enum LargeHouseModuleKind {
     CableExtruder,
     // Other names: the parlor seat is a seat; the mold workplaces that take hits and pours are also
     // read as tongs (rack), hammer and bloomery mold (tool mold) and tuyere (ingot mold); the workplace
-    // range runs from the first module after seats to the last.
+    // range runs over every module, seats included (a seat is used and picked up through it).
     ParlorSeat = Seat, Tongs = MoldRack, Hammer = ToolMold, Tuyere = IngotMold, BloomeryMold = ToolMold,
-    ForgeFirepitIron = Container, ErdofenBrickLarge = CableExtruder
+    ForgeFirepitIron = Seat, ErdofenBrickLarge = CableExtruder
 }
 /// <summary>
 /// The numbers are fixed explicitly rather than taken from enum order, so adding members elsewhere

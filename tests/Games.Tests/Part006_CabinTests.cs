@@ -132,6 +132,61 @@ namespace Games.Tests
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId));
         }
 
+        static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
+            (LargeHouseWorkshopRuntime)typeof(EntityLargeGondolaCabin).GetField("house", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cabin);
+
+        // A large cabin with the player standing beside its first furnishable cell, a plain chair in hand.
+        static (EntityLargeGondolaCabin Server, EntityLargeGondolaCabin Client, LargeHouseCell Cell) LargeCabinWithAChairInHand(Host h)
+        {
+            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
+            h.Pump();
+            var cell = LargeHouseLayout.PlacementCells().First();
+            var point = cabin.WorkplacePosition(cell);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("hold game:chair-plain");
+            return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
+        }
+
+        static void SendSeatPacket(Host h, EntityLargeGondolaCabin cabin, System.Guid module) =>
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, EntityLargeGondolaCabin.HouseSeatPacket,
+                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, module, House(cabin).Furnishings.Revision))));
+
+        [Fact]
+        public void AChairPlacedInTheLargeCabinIsASeatThePlayerSitsOn()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = LargeCabinWithAChairInHand(h);
+            h.Execute("keys shift");
+            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
+            h.Pump();
+            var seat = Assert.Single(House(cabin).Furnishings.Placements);
+            Assert.Equal(LargeHouseModuleKind.Seat, seat.Kind);
+            Assert.Equal(cell, seat.Cell);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            h.Execute("keys");
+            // The seat request is the packet the client's click on the seat sends.
+            SendSeatPacket(h, cabin, seat.Id);
+            h.Pump();
+            Assert.IsType<LargeFurnitureSeat>(h.Player.Entity.MountedOn);
+        }
+
+        [Fact]
+        public void FurnitureIsPlacedOnlyWithShiftAndASeatIsNotTakenWithShift()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = LargeCabinWithAChairInHand(h);
+            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
+            h.Pump();
+            Assert.Empty(House(cabin).Furnishings.Placements);
+            h.Execute("keys shift");
+            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
+            h.Pump();
+            SendSeatPacket(h, cabin, House(cabin).Furnishings.Placements.Single().Id);
+            h.Pump();
+            Assert.Null(h.Player.Entity.MountedOn);
+        }
+
         [Fact]
         public void TheLargeCabinsDoorTogglesOnTheClientsRequest()
         {
