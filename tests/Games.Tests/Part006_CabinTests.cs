@@ -148,12 +148,14 @@ namespace Games.Tests
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
         }
 
-        static void SendSeatPacket(Host h, EntityLargeGondolaCabin cabin, System.Guid module) =>
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, EntityLargeGondolaCabin.HouseSeatPacket,
+        // The seat (7654) and pickup (7651) requests are the packets the client's clicks on a module send.
+        static void SendModulePacket(Host h, EntityLargeGondolaCabin cabin, int packet, System.Guid module) =>
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, packet,
                 LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, module, House(cabin).Furnishings.Revision))));
+        static void SendSeatPacket(Host h, EntityLargeGondolaCabin cabin, System.Guid module) => SendModulePacket(h, cabin, EntityLargeGondolaCabin.HouseSeatPacket, module);
 
         [Fact]
-        public void AChairPlacedInTheLargeCabinIsASeatThePlayerSitsOn()
+        public void AChairPlacedInTheLargeCabinIsASeatThePlayerSitsOnAndTakesBack()
         {
             var h = Hosts.Start();
             var (cabin, client, cell) = LargeCabinWithAChairInHand(h);
@@ -165,10 +167,16 @@ namespace Games.Tests
             Assert.Equal(cell, seat.Cell);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             h.Execute("keys");
-            // The seat request is the packet the client's click on the seat sends.
             SendSeatPacket(h, cabin, seat.Id);
             h.Pump();
             Assert.IsType<LargeFurnitureSeat>(h.Player.Entity.MountedOn);
+            h.OnServer(() => h.Player.Entity.TryUnmount());
+            // Shift with an empty hand takes the chair back into the hand.
+            h.Execute("keys shift");
+            SendModulePacket(h, cabin, 7651, seat.Id);
+            h.Pump();
+            Assert.Empty(House(cabin).Furnishings.Placements);
+            Assert.Equal("game:chair-plain", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
         }
 
         [Fact]
