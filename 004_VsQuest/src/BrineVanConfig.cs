@@ -14,6 +14,7 @@ namespace VsQuest
         public bool Debug { get; set; }
         public ChaosArenaCoreConfig ChaosArena { get; set; } = new ChaosArenaCoreConfig();
         public WorldEventCoreConfig WorldEvents { get; set; } = new WorldEventCoreConfig();
+        public PlayerProfileCoreConfig PlayerProfile { get; set; } = new PlayerProfileCoreConfig();
     }
 
     /// <summary>Boss combat settings of the core config.</summary>

@@ -33,6 +33,11 @@ namespace Vintagestory.API.Client
         public static GuiComposer AddStaticText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null)
             => composer.AddStaticElement(new GuiElementStaticText(composer.Api, text, font.Orientation, bounds, font), key);
         public static GuiElementStatbar GetStatbar(this GuiComposer composer, string key) => composer.GetElement(key) as GuiElementStatbar;
+        public static GuiComposer AddRichtext(this GuiComposer composer, RichTextComponentBase[] components, ElementBounds bounds, string key = null)
+            => composer.AddStaticElement(new GuiElementRichtext(composer.Api, components) { Bounds = bounds }, key);
+        /// <summary>A sunken frame (the engine's look; nothing is drawn here).</summary>
+        public static GuiComposer AddInset(this GuiComposer composer, ElementBounds bounds, int depth = 4, float brightness = 0.85f)
+            => composer.AddStaticElement(new GuiElementCustomDraw(composer.Api, bounds, (ctx, surface, b) => { }));
         public static GuiComposer AddHoverText(this GuiComposer composer, string text, CairoFont font, int width, ElementBounds bounds, string key = null)
             => composer.AddInteractiveElement(new GuiElementHoverText(composer.Api, text, font, width, bounds), key);
     }

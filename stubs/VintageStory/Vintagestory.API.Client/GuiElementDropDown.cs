@@ -39,6 +39,8 @@ namespace Vintagestory.API.Client
             Names = names ?? Values;
             SelectedIndex = 0;
         }
+        /// <summary>The list of values the drop-down opens.</summary>
+        public GuiElementListMenu listMenu => new GuiElementListMenu(api, Values, Names, Bounds);
 
         public string SelectedValue => SelectedIndex >= 0 && SelectedIndex < Values.Length ? Values[SelectedIndex] : null;
 

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.GuiElementTextArea: a multi-line text input.
+// Stand-in of the game's type Vintagestory.API.Client.GuiElementTextArea: a multi-line text input; holds its text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,8 +15,8 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Client
 {
-    public class GuiElementTextArea : GuiElementEditableTextBase
+    public class GuiElementTextArea : GuiElementTextInput
     {
-        public GuiElementTextArea(ICoreClientAPI capi, ElementBounds bounds, Action<string> onTextChanged, CairoFont font) : base(capi, bounds, onTextChanged) { }
+        public GuiElementTextArea(ICoreClientAPI capi, ElementBounds bounds, Action<string> onTextChanged, CairoFont font) : base(capi, bounds, onTextChanged, font) { }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.LinkTextComponent: a clickable text run with a link target.
+// Stand-in of the game's type Vintagestory.API.Client.LinkTextComponent: a clickable piece of rich text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,19 +17,12 @@ namespace Vintagestory.API.Client
 {
     public class LinkTextComponent : RichTextComponent
     {
+        public Action<LinkTextComponent> onLinkClicked;
         public string Href;
         public bool Clickable = true;
-        public CairoFont Font { get => font; set => font = value; }
-        private readonly Action<LinkTextComponent> onLinkClicked;
-
-        public LinkTextComponent(ICoreClientAPI api, string displayText, CairoFont font, Action<LinkTextComponent> onLinkClicked) : base(api, displayText, font)
-        {
-            this.onLinkClicked = onLinkClicked;
-        }
-
         public LinkTextComponent SetHref(string href) { Href = href; return this; }
-
-        /// <summary>What a click on the link does.</summary>
+        public CairoFont Font { get => font; set => font = value; }
+        public LinkTextComponent(ICoreClientAPI api, string displayText, CairoFont font, Action<LinkTextComponent> onLinkClicked) : base(api, displayText, font) { this.onLinkClicked = onLinkClicked; }
         public void Trigger() { if (Clickable) onLinkClicked?.Invoke(this); }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.Tag2RichTextDelegate: turns a custom VTML tag into a rich text component.
+// Stand-in of the game's type Vintagestory.API.Client.Tag2RichTextDelegate: turns one VTML tag into a rich text component (a registered tag converter).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.VtmlTagToken: a VTML tag read from the text: its name, attributes and children.
+// Stand-in of the game's type Vintagestory.API.Client.VtmlTagToken: one tag of a VTML text: its name, attributes and the text inside it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,6 +19,7 @@ namespace Vintagestory.API.Client
     {
         public string Name;
         public Dictionary<string, string> Attributes = new Dictionary<string, string>();
-        public List<VtmlTagToken> ChildElements = new List<VtmlTagToken>();
+        /// <summary>The text between the opening and the closing tag, tags inside it stripped.</summary>
+        public string ContentText { get; set; } = "";
     }
 }

@@ -17,10 +17,10 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Common.Entities;
 using VsQuest.Utils;
 using VsQuest.Utils.UI;
+using VsQuest.Utils.Items;
 using VsQuest.Gui.Theme;
 using VsQuest.Gui.Journal;
 using System.Text.Json;
-using VsQuest.Utils.Items;
 
 namespace VsQuest.Gui.Theme {
     /// <summary>

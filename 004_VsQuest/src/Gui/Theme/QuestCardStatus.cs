@@ -20,6 +20,7 @@ namespace VsQuest.Gui.Theme
         Completed,
         Locked,
         Cooldown,
-        Reserved
+        Reserved,
+        Claimed, Ready
     }
 }

@@ -1,0 +1,241 @@
+using System.Linq;
+using ArcanumLib.Gui.Icons;
+using ArcanumLib.Gui.Theme;
+using Cairo;
+using GameHost;
+using Vintagestory.API.Common;
+using Vintagestory.API.Server;
+using Vintagestory.GameContent;
+using VsQuest;
+using VsQuest.Gui;
+using VsQuest.Gui.PlayerProfile;
+using VsQuest.Gui.RadialMenu;
+using ArcanumLib.Gui.Controls;
+using Vintagestory.API.Client;
+using Xunit;
+
+namespace Games.Tests
+{
+    /// <summary>The player's screens of 004_VsQuest: vector icons, profile, journal, radial menu, rune case, promo code, quiz.</summary>
+    public class Part004_ScreensTests
+    {
+        /// <summary>Draws the icon on a 64 px surface; returns the pixels that are not transparent and the first opaque pixel.</summary>
+        static (int painted, byte[] first) Draw(string code, RGBA color, bool presetSource = false)
+        {
+            using var surface = new ImageSurface(Format.Argb32, 64, 64);
+            using (var ctx = new Context(surface))
+            {
+                if (presetSource) ctx.SetSourceRGBA(0, 0, 1, 1);
+                Assert.True(CustomIconRegistry.TryDraw(code, ctx, 32, 32, 48, color));
+            }
+            surface.Flush();
+            var data = surface.Data;
+            var px = Enumerable.Range(0, data.Length / 4).Where(i => data[i * 4 + 3] != 0).ToList();
+            var opaque = px.Where(i => data[i * 4 + 3] == 255).ToList();
+            return (px.Count, opaque.Count == 0 ? null : data.Skip(opaque[0] * 4).Take(4).ToArray());
+        }
+
+        [Fact]
+        public void IconKeyIconsDrawOnARealCairoSurfaceUnderEachOfTheirKeys()
+        {
+            Hosts.Start();
+            var (painted, first) = Draw("vsquest:profile-crown", new RGBA(1, 0, 0, 1));
+            Assert.True(painted > 50);
+            Assert.Equal(new byte[] { 0, 0, 255, 255 }, first);   // BGRA: red
+            Assert.True(Draw("encounter:sand-timer", new RGBA(1, 1, 1, 1)).painted > 50);   // third key of the hourglass
+            Assert.False(CustomIconRegistry.TryDraw("vsquest:no-such-icon", null, 0, 0, 10, default));
+        }
+
+        [Fact]
+        public void DefaultColourDrawsAnIconInTheContextsCurrentColour()
+        {
+            Hosts.Start();
+            var (painted, first) = Draw("vsquest:profile-check", default, presetSource: true);
+            Assert.True(painted > 20);
+            Assert.Equal(new byte[] { 255, 0, 0, 255 }, first);   // BGRA: blue
+        }
+    
+        static T OpenDialog<T>(Host h) where T : class => h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<T>().FirstOrDefault());
+
+        [Fact]
+        public void ProfileCommandOpensTheProfileFilledFromTheServersPacketWithRegisteredTabs()
+        {
+            var h = Hosts.Start();
+            // A tab another part registers: its server callback adds its data to the packet, the client lists the tab.
+            var tab = new ProfileTabProvider
+            {
+                TabId = "extra", FallbackLabel = "Extra",
+                PopulatePacketData = new System.Action<IServerPlayer, PlayerProfilePacket>((p, packet) => packet.CustomData["extra"] = p.PlayerName)
+            };
+            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<ProfileTabRegistry>().Register(tab));
+            h.OnClient(() => h.Capi.ModLoader.GetModSystem<ProfileTabRegistry>().Register(tab));
+
+            string output = h.Execute("/profile") + h.Execute("tick 2");
+            Assert.Contains("[dialog opened] PlayerProfileGui", output);
+            Assert.Matches(@"Loading \d+ custom tab provider\(s\): (.*, )?Extra", output);
+            var packet = h.OnClient(() => h.Capi.ModLoader.GetModSystem<PlayerProfileNetworkHandler>().LastPacket);
+            Assert.Equal("Player1", packet.PlayerName);
+            Assert.Equal("Player1", packet.CustomData["extra"]);
+            Assert.False(h.OnClient(() => OpenDialog<PlayerProfileGui>(h).IsViewingOtherProfile));
+        }
+
+        [Fact]
+        public void ProfileOfAnotherPlayerOpensOnThatPlayer()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Server.JoinPlayer("player2uid", "Player2", "suplayer"));
+            h.Execute("/profile player2uid");
+            h.Execute("tick 2");
+            Assert.True(h.OnClient(() => OpenDialog<PlayerProfileGui>(h)?.IsViewingOtherProfile ?? false));
+            Assert.Equal("Player2", h.OnClient(() => h.Capi.ModLoader.GetModSystem<PlayerProfileNetworkHandler>().LastPacket.PlayerName));
+        }
+    
+        static int ItemIndex(AdminRadialMenuGui menu, string icon) => menu.Items.FindIndex(i => i.Icon == icon);
+
+        [Fact]
+        public void AdminRadialHotkeyOpensTheMenuAndItsActionsRunOnTheServer()
+        {
+            var h = Hosts.Start();
+            h.OnClient(() => h.ClientPlayer.WorldData.CurrentGameMode = EnumGameMode.Creative);
+            Assert.Contains("[dialog opened] AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
+            var menu = OpenDialog<AdminRadialMenuGui>(h);
+
+            h.OnClient(() => menu.Select(ItemIndex(menu, "shield")));
+            Assert.Contains("[AdminRadial] God mode enabled", h.Execute("tick 1"));
+            Assert.True(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("brinevan:godmode")));
+
+            h.Execute("key brinevan:adminradial");
+            menu = OpenDialog<AdminRadialMenuGui>(h);
+            h.OnClient(() => menu.Select(ItemIndex(menu, "explosion")));
+            Assert.Contains("Debug damage enabled.", h.Execute("tick 1"));
+            Assert.Contains("player1uid", DebugDamageCommandHandler.EnabledPlayers);
+            DebugDamageCommandHandler.EnabledPlayers.Clear();
+        }
+
+        [Fact]
+        public void AdminRadialStaysShutOutsideCreativeAndTheServerRefusesPlayersWithoutGive()
+        {
+            var h = Hosts.Start("suplayer");
+            Assert.DoesNotContain("AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
+            h.OnClient(() => h.ClientPlayer.WorldData.CurrentGameMode = EnumGameMode.Creative);
+            Assert.DoesNotContain("AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
+
+            // A client may send the action without the menu: the server checks the privilege.
+            h.OnClient(() => ((Vintagestory.API.Client.ICoreClientAPI)h.Capi).Network.GetChannel(AdminRadialMenuNetworkHandler.ChannelName).SendPacket(new AdminRadialActionPacket { Action = "godmode" }));
+            Assert.Contains("[AdminRadial] Access denied.", h.Execute("tick 1"));
+            Assert.False(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("brinevan:godmode")));
+        }
+    
+        static void RunAction(Host h, string actions) =>
+            h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, new QuestAcceptedMessage { questId = "brinevan:errand" }, h.Player, actions));
+
+        [Fact]
+        public void ShowQuizActionOpensTheQuizAndTheAnswersAreScoredOnTheServer()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "showquiz brinevan:lore");
+            Assert.Contains("[dialog opened] QuizDialogGui", h.Execute("tick 1"));
+            var quiz = OpenDialog<QuizDialogGui>(h);
+            Assert.Equal(new[] { "The Nile", "The Brine", "The Styx" }, quiz.Current.Options);
+
+            h.OnClient(() => quiz.Answer(1));
+            h.Execute("tick 1");
+            Assert.Equal("What guards the wolf den?", quiz.Current.Question);
+            h.OnClient(() => quiz.Answer(0));
+            // One right answer of the two needed: the fail actions run, the score is kept, the dialog closes itself.
+            Assert.Contains("[dialog closed] QuizDialogGui", h.Execute("tick 1"));
+            var attrs = h.Player.Entity.WatchedAttributes;
+            Assert.Equal(1, h.OnServer(() => attrs.GetInt("brinevan:lorescore")));
+            Assert.Equal("1", h.OnServer(() => attrs.GetString("brinevan:lorefailed")));
+            Assert.Null(h.OnServer(() => attrs.GetString("brinevan:lorepassed")));
+        }
+
+        [Fact]
+        public void QuizWithoutVisualCloseShowsTheResultAndARetryStartsOver()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "showquiz brinevan:lore false");
+            h.Execute("tick 1");
+            var quiz = OpenDialog<QuizDialogGui>(h);
+            Assert.False(h.OnClient(() => quiz.Answer(5)));
+            h.OnClient(() => quiz.Answer(1)); h.Execute("tick 1");
+            h.OnClient(() => quiz.Answer(1)); h.Execute("tick 1");
+            Assert.True(quiz.Current.Finished && quiz.Current.Passed);
+            Assert.Equal("1", h.OnServer(() => h.Player.Entity.WatchedAttributes.GetString("brinevan:lorepassed")));
+
+            h.OnClient(() => quiz.Retry()); h.Execute("tick 1");
+            Assert.False(quiz.Current.Finished);
+            Assert.Equal(0, quiz.Current.QuestionIndex);
+
+            Assert.False(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<QuizSystem>().StartQuiz(h.Sapi, h.Player, "brinevan:nosuchquiz", true)));
+        }
+
+        [Fact]
+        public void OpenServerInfoActionOpensTheInfoDialogWithTheConfiguredTabs()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "openserverinfo");
+            Assert.Contains("[dialog opened] ServerInfoGui", h.Execute("tick 1"));
+            var info = OpenDialog<ServerInfoGui>(h);
+            Assert.Equal(new[] { "brinevan:serverinfo-tab-rules", "brinevan:serverinfo-tab-quests" }, ServerInfoGui.Tabs.Select(t => t.TabLangKey));
+            Assert.Equal("brinevan:serverinfo-rules", info.CurrentBodyText);
+            h.OnClient(() => info.SelectTab(7));
+            Assert.Equal("brinevan:serverinfo-quests", info.CurrentBodyText);
+        }
+    
+        [Fact]
+        public void PromoEditorCommandOpensTheEditorAndItsSaveStoresTheCodeOnTheServer()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("[dialog opened] PromoCodeEditorGui", h.Execute("/avq promoeditor") + h.Execute("tick 1"));
+            var editor = OpenDialog<PromoCodeEditorGui>(h);
+            h.OnClient(() =>
+            {
+                var c = editor.SingleComposer;
+                c.GetTextInput("codeInput").SetValue("SPRING");
+                c.GetTextArea("rewards").SetValue("item|brinevan:questtoken|3");
+                GuiDateTimePicker.SetDate(c, "validFrom", "2026-03-01T08:00");
+                c.ElementList.OfType<ArcanumButton>().Single().Click();
+            });
+            h.Execute("tick 1");
+            var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
+            var saved = h.OnServer(() => promo.Config.codes.Single());
+            Assert.Equal(("SPRING", "brinevan:questtoken", 3, "2026-03-01 08:00"), (saved.code, saved.rewards[0].itemCode, saved.rewards[0].amount, saved.conditions.validFrom));
+            // The editor got the new list back: the saved code is selected in its form.
+            Assert.Equal("SPRING", h.OnClient(() => editor.SingleComposer.GetTextInput("codeInput").GetText()));
+        }
+
+        [Fact]
+        public void PromoEditorRefusesANameClashAndDeletesOnlyKnownCodes()
+        {
+            var h = Hosts.Start();
+            var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
+            var (ok, _) = h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { CodeJson = "{\"code\":\"A\"}" }));
+            Assert.True(ok);
+            h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { CodeJson = "{\"code\":\"B\"}" }));
+            // Renaming B to a (case-insensitive by default) is refused; saving B under its own name replaces it.
+            Assert.False(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "B", CodeJson = "{\"code\":\"a\"}" })).ok);
+            Assert.True(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "b", CodeJson = "{\"code\":\"B\",\"maxUses\":5}" })).ok);
+            Assert.Equal(new[] { ("A", 0), ("B", 5) }, promo.Config.codes.Select(c => (c.code, c.maxUses)));
+            Assert.False(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "C", Delete = true })).ok);
+            Assert.True(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "a", Delete = true })).ok);
+            Assert.Equal("B", promo.Config.codes.Single().code);
+        }
+    
+        [Fact]
+        public void DiscoverActionShowsTheDiscoveryLineAndQuestHoverTagsBecomeTooltips()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "discover brinevan:found-den");
+            Assert.Contains("[dialog opened] VsQuestDiscoveryHud", h.Execute("tick 1"));
+            Assert.Equal("brinevan:found-den", h.OnClient(() => h.Capi.ModLoader.GetModSystem<QuestSystem>().DiscoveryHud.Text));
+            Assert.Contains("[dialog closed] VsQuestDiscoveryHud", h.Execute("tick " + (VsQuestDiscoveryHud.ShowMs / Host.TickMs + 2)));
+
+            // The "qhover" tag the achievement broadcast writes: its text becomes the tooltip; without one it stays plain text.
+            var comps = h.OnClient(() => VtmlUtil.Richtextify(h.Capi, "Got <qhover text=\"Kill 5 wolves\">Wolfbane</qhover>! <qhover>Plain</qhover>", CairoFont.WhiteSmallText()));
+            var hover = Assert.Single(comps.OfType<RichTextComponentQuestHover>());
+            Assert.Equal(("Wolfbane", "Kill 5 wolves"), (hover.DisplayText, hover.TooltipText));
+            Assert.Contains(comps.OfType<RichTextComponent>(), c => c.DisplayText == "Plain" && c is not RichTextComponentQuestHover);
+        }
+    }
+}
