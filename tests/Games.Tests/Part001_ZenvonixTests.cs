@@ -721,6 +721,19 @@ namespace Games.Tests
             var wolf = h.OnServer(() => h.Sapi.World.ClassRegistry.CreateEntity(new EntityProperties { Code = new AssetLocation("game:wolf") }));
             Assert.Same(EntityNameTagRendererRegistry.DefaultNameTagRenderer, h.OnClient(() => registry.GetNameTagRenderer(wolf)));
         }
+
+        [Fact]
+        public void RichPresenceShowsThePlayersAchievementsAndPlaytimeFromTheServer()
+        {
+            var h = Start();
+            h.Execute("tick 130");
+            var client = (DiscordRPC.DiscordRpcClient)typeof(zenvonix.Modules.DiscordRichPresence.DiscordRichPresenceClient)
+                .GetField("client", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            var presence = client.CurrentPresence;
+            Assert.Equal("0 achievements | 0.0 h played", presence.Details);
+            Assert.Equal("Exploring the world", presence.State);
+            Assert.Equal(new[] { "Website", "Discord" }, presence.Buttons.Select(b => b.Label));
+        }
     }
 }
 

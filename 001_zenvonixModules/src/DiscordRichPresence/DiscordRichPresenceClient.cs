@@ -6,6 +6,7 @@ using HarmonyLib;
 using ArcanumLib.Gui.Hud;
 using ProtoBuf;
 using VsQuest;
+using EncounterEngine = VsQuest.Systems.EncounterEngine;
 using VsQuest.Systems.EncounterEngine;
 using VsQuest.Systems;
 using zenvonix.Core;

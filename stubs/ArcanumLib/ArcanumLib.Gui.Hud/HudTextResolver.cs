@@ -13,6 +13,10 @@ namespace ArcanumLib.Gui.Hud
         /// and no spaces to the lang resolver. A resolver returning null leaves the text (without
         /// the mob prefix) as it is.
         /// </summary>
+        /// <summary>The same, with the game's lang files as the lang resolver.</summary>
+        public static string Resolve(string text, Func<string, string> mobResolver)
+            => Resolve(text, mobResolver, key => global::Vintagestory.API.Config.Lang.GetIfExists(key));
+
         public static string Resolve(string text, Func<string, string> mobResolver, Func<string, string> langResolver)
         {
             if (string.IsNullOrEmpty(text)) return text ?? "";

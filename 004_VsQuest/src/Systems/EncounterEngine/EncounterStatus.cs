@@ -13,6 +13,6 @@ namespace VsQuest.Systems.EncounterEngine
         Preparing,
         Waiting,
         Inactive,
-        Paused
+        Paused, NotStarted, Starting
     }
 }
