@@ -16,7 +16,7 @@ namespace VsQuest
     {
         public delegate bool DynamicLocalizationResolver(string key, string languageCode, out string value);
 
-        /// <summary>Asked before any lang file; returning true supplies the text.</summary>
+        /// <summary>Asked for a key that no lang file translates, before the nested files; returning true supplies the text.</summary>
         public static DynamicLocalizationResolver DynamicResolver { get; set; }
 
         private static readonly List<string> nestedDomains = new List<string> { "brinevan", "vsquest" };
@@ -115,7 +115,7 @@ namespace VsQuest
             try
             {
                 var resolver = DynamicResolver;
-                if (resolver != null && resolver(key, code, out value) && value != null) return true;
+                if (resolver != null && !Lang.HasTranslation(key) && resolver(key, code, out value) && value != null) return true;
             }
             catch { }
 
