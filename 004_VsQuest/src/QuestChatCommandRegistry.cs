@@ -42,6 +42,7 @@ namespace VsQuest
         {
             var parsers = sapi.ChatCommands.Parsers;
             var help = new QuestCommandHelpHandler();
+            var runes = new RuneCommandHandler(sapi);
             Root = sapi.ChatCommands.GetOrCreate("avq")
                 .WithDescription("Quest framework admin commands")
                 .RequiresPrivilege(Privilege.give)
@@ -59,7 +60,15 @@ namespace VsQuest
                 .BeginSubCommand("actionitems").HandleWith(new QuestActionItemsCommandHandler(sapi.ModLoader.GetModSystem<ItemSystem>()).Handle).EndSubCommand()
                 .BeginSubCommand("rune")
                     .WithDescription("Rune admin")
-                    .BeginSubCommand("list").HandleWith(new RuneCommandHandler(sapi).HandleList).EndSubCommand()
+                    .BeginSubCommand("list").HandleWith(runes.HandleList).EndSubCommand()
+                    .BeginSubCommand("unlock").WithArgs(parsers.Word("runeId"), parsers.OptionalWord("playerName")).HandleWith(runes.HandleUnlock).EndSubCommand()
+                    .BeginSubCommand("unlockall").WithArgs(parsers.OptionalWord("playerName")).HandleWith(runes.HandleUnlockAll).EndSubCommand()
+                    .BeginSubCommand("level").WithArgs(parsers.Word("runeId"), parsers.Int("level"), parsers.OptionalWord("playerName")).HandleWith(runes.HandleLevel).EndSubCommand()
+                    .BeginSubCommand("levelall").WithArgs(parsers.Word("level"), parsers.OptionalWord("playerName")).HandleWith(runes.HandleLevelAll).EndSubCommand()
+                    .BeginSubCommand("levelequipped").WithArgs(parsers.Word("level"), parsers.OptionalWord("playerName")).HandleWith(runes.HandleLevelEquipped).EndSubCommand()
+                    .BeginSubCommand("reset").WithArgs(parsers.OptionalWord("playerName")).HandleWith(runes.HandleReset).EndSubCommand()
+                    .BeginSubCommand("nocd").HandleWith(runes.HandleNoCd).EndSubCommand()
+                    .BeginSubCommand("currency").WithArgs(parsers.Word("runeIdOrKeyword"), parsers.Int("amount"), parsers.OptionalWord("playerName")).HandleWith(runes.HandleCurrency).EndSubCommand()
                 .EndSubCommand();
             new QuestPlaytimeChatCommandSubRegistry(questSystem).Register(Root, sapi);
             new QuestDataTransferChatCommandSubRegistry(questSystem).Register(Root, sapi);

@@ -1,0 +1,81 @@
+using System.Linq;
+using GameHost;
+using VsQuest;
+using Vintagestory.API.Client;
+using Xunit;
+
+namespace Games.Tests
+{
+    /// <summary>004_VsQuest world features and quest core jobs: runes and rune abilities, ...</summary>
+    public class Part004_WorldCoreTests
+    {
+        static T OpenDialog<T>(Host h) where T : GuiDialog
+            => h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<T>().LastOrDefault());
+
+        static RuneState Runes(Host h) => h.OnServer(() => h.Sapi.ModLoader.GetModSystem<RuneSystem>().GetPlayerState(h.Player));
+
+        // ------------------------------------------------------------------ runes
+
+        [Fact]
+        public void RuneCommandsUnlockLevelGiveCurrencyAndReset()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Rune 'ashen-core' unlocked for Player1.", h.Execute("/avq rune unlock ashen-core"));
+            Assert.Contains("already unlocked", h.Execute("/avq rune unlock ashen-core"));
+            Assert.Contains("Rune 'nope' not found.", h.Execute("/avq rune unlock nope"));
+            Assert.Contains("set to level 5", h.Execute("/avq rune level ashen-core 9"));
+            Assert.Contains("is not unlocked", h.Execute("/avq rune level ember-shard 2"));
+            Assert.Contains("Unlocked 1 rune(s) for Player1 (total: 2).", h.Execute("/avq rune unlockall"));
+            Assert.Contains("Set 2 rune(s) to level 3", h.Execute("/avq rune levelall Player1 3"));
+            Assert.Contains("has no equipped runes", h.Execute("/avq rune levelequipped 2"));
+            Assert.Contains("Awarded 4 currency to core 'ashen-core'", h.Execute("/avq rune currency ashen-core 4"));
+            Assert.Contains("is not a core rune", h.Execute("/avq rune currency ember-shard 4"));
+            var state = Runes(h);
+            Assert.Equal((3, 4, 3), (state.GetLevel("ashen-core"), state.Unlocked["ashen-core"].Currency, state.GetLevel("ember-shard")));
+            Assert.Contains("cooldowns DISABLED", h.Execute("/avq rune nocd"));
+            Assert.Contains("cooldowns ENABLED", h.Execute("/avq rune nocd"));
+            Assert.Contains("All runes reset for Player1.", h.Execute("/avq rune reset"));
+            Assert.Empty(Runes(h).Unlocked);
+        }
+
+        [Fact]
+        public void EquipRequestsFromTheClientEquipCoreThenShardAndTheClientGetsTheState()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq rune unlockall");
+            var client = h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>());
+            h.OnClient(() => client.RequestEquipRune("ember-shard", 0));
+            h.Tick(1);
+            Assert.Null(Runes(h).EquippedShards[0]);
+            h.OnClient(() => client.RequestEquipRune("ashen-core", -1));
+            h.OnClient(() => client.RequestEquipRune("ember-shard", 0));
+            h.Tick(1);
+            Assert.Equal(("ashen-core", "ember-shard"), (Runes(h).EquippedCore, Runes(h).EquippedShards[0]));
+            Assert.Equal("ember-shard", h.OnClient(() => client.ClientState.EquippedShards[0]));
+            Assert.Contains("Set 2 equipped rune(s) to level 2", h.Execute("/avq rune levelequipped 2"));
+            h.OnClient(() => client.RequestUnequipRune(-1));
+            h.Tick(1);
+            Assert.Equal((null, null), (Runes(h).EquippedCore, Runes(h).EquippedShards[0]));
+        }
+
+        [Fact]
+        public void OpeningARuneCaseSpendsItsCurrencyAndUnlocksTheReward()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq rune unlock ashen-core");
+            var client = h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>());
+            RuneCaseResult result = null;
+            h.OnClient(() => client.ClientCaseResultReceived += r => result = r);
+            h.OnClient(() => client.RequestOpenCase("ashen-core"));
+            h.Tick(1);
+            Assert.Equal((false, "brinevan:rune-case-error-no-currency"), (result.Success, result.Error));
+
+            h.Execute("/avq rune currency ashen-core 3");
+            h.OnClient(() => client.RequestOpenCase("ashen-core"));
+            h.Tick(1);
+            Assert.Equal((true, "ember-shard"), (result.Success, result.RewardRuneId));
+            Assert.Equal(1, Runes(h).Unlocked["ashen-core"].Currency);
+            Assert.True(Runes(h).Unlocked.IsOwned("ember-shard"));
+        }
+    }
+}
