@@ -16,6 +16,32 @@ namespace Games.Tests
 
         // ------------------------------------------------------------------ runes
 
+        static int Stacks(Host h, string ability) => h.OnServer(() =>
+            h.Sapi.ModLoader.GetModSystem<AbilitySystem>().TryGetState(h.Player.Entity, ability)?.GetStacks() ?? 0);
+
+        [Fact]
+        public void TheAbilityHotkeyCastsTheOnlyAbilityOrOpensTheRadialMenuAndACastTimeShowsTheCastBar()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq rune unlock ashen-core");
+            h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>().RequestEquipRune("ashen-core", -1));
+            h.Tick(1);
+            h.Execute("key runesability");
+            h.Tick(1);
+            Assert.Equal(1, Stacks(h, "emberburst"));
+
+            h.Execute("/avq rune level ashen-core 3");
+            h.Tick(1);
+            Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key runesability"));
+            var menu = OpenDialog<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
+            Assert.Equal(2, menu.Items.Count);
+            h.OnClient(() => menu.Select(1));
+            Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("tick 2"));
+            Assert.Equal(0, Stacks(h, "emberbrand"));
+            h.Tick(30);
+            Assert.Equal(1, Stacks(h, "emberbrand"));
+        }
+
         [Fact]
         public void RuneCommandsUnlockLevelGiveCurrencyAndReset()
         {
