@@ -103,5 +103,30 @@ namespace Games.Tests
             Assert.Equal(1, Runes(h).Unlocked["ashen-core"].Currency);
             Assert.True(Runes(h).Unlocked.IsOwned("ember-shard"));
         }
+
+        // ------------------------------------------------------------------ chat notify preferences
+
+        static int Broadcasts(string output) => output.Split('\n').Count(l => l.StartsWith("[chat]") && l.Contains("ach-broadcast"));
+
+        static Vintagestory.Server.ServerPlayer JoinSecond(Host h) => h.OnServer(() => h.Server.JoinPlayer("uid-alt", "Alt", "suplayer"));
+
+        [Fact]
+        public void AChatNotifyCategorySetOffOnTheClientKeepsOthersAnnouncementsAwayButNotOnesOwn()
+        {
+            var h = Hosts.Start();
+            JoinSecond(h);
+            var prefs = h.OnClient(() => h.Capi.ModLoader.GetModSystem<ChatNotifyPrefs>());
+            h.OnClient(() => prefs.SetMode(ChatNotifyPrefs.Find("achievements"), ChatNotifyMode.Off));
+            h.Tick(1);
+            Assert.Equal((int)ChatNotifyMode.Off, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("brinevan:chatnotify:achievements")));
+            // The host's one client shows the chat of every player, so each delivery is one line.
+            Assert.Equal(1, Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden Alt")));
+            Assert.Equal(2, Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden")));
+
+            h.OnClient(() => prefs.SetMode(ChatNotifyPrefs.Find("achievements"), ChatNotifyMode.All));
+            h.Tick(1);
+            h.Execute("/avq ach reset brinevan:firstwarden Alt");
+            Assert.Equal(2, Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden Alt")));
+        }
     }
 }
