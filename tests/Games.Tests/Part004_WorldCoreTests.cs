@@ -1,7 +1,10 @@
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using GameHost;
 using VsQuest;
 using Vintagestory.API.Client;
+using Vintagestory.API.Server;
 using Xunit;
 
 namespace Games.Tests
@@ -127,6 +130,52 @@ namespace Games.Tests
             h.Tick(1);
             h.Execute("/avq ach reset brinevan:firstwarden Alt");
             Assert.Equal(2, Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden Alt")));
+        }
+
+        // ------------------------------------------------------------------ Discord account pairing
+
+        /// <summary>The link backend a Discord bridge mod hands in through DiscordLinkSystem.Provider.</summary>
+        class LinkBackend : IDiscordLinkProvider
+        {
+            public bool Linked;
+            public Task<(bool linked, string status, string link)> GetStatusAsync(string playerUid)
+                => Task.FromResult((Linked, Linked ? "disco#1" : null, Linked ? "2026-12-13" : null));
+            public (string code, int ttl) NewCode(IServerPlayer player) => ("K7Q2", 60);
+            public Task<bool> UnlinkAsync(string playerUid) { bool was = Linked; Linked = false; return Task.FromResult(was); }
+        }
+
+        [Fact]
+        public void DiscordPairingGivesACodeShowsTheLinkAndUnlinksAndSaysWhenNoBackendIsThere()
+        {
+            var h = Hosts.Start();
+            var link = h.OnClient(() => h.Capi.ModLoader.GetModSystem<DiscordLinkSystem>());
+            DiscordLinkSystem.Provider = null;
+            h.OnClient(() => link.Request("code"));
+            h.Tick(2);
+            Assert.False(link.State.Available);
+
+            var backend = new LinkBackend();
+            DiscordLinkSystem.Provider = backend;
+            try
+            {
+                h.OnClient(() => link.Request("code"));
+                h.Tick(2);
+                Assert.Equal(("K7Q2", false), (link.State.Code, link.Waiting));
+                Assert.Equal(60, h.OnClient(() => link.CodeSecondsLeft));
+
+                backend.Linked = true;
+                h.OnServer(() => DiscordLinkSystem.NotifyLinked(h.Sapi, h.Player.PlayerUID));
+                h.Tick(2);
+                Assert.Equal((true, "disco#1", null), (link.State.Linked, link.State.DiscordName, link.State.Code));
+
+                h.OnClient(() => link.Request("unlink"));
+                for (int i = 0; i < 20 && link.Waiting; i++) { Thread.Sleep(20); h.Tick(1); }
+                Assert.Equal((false, null), (link.State.Linked, link.State.ErrorKey));
+                h.OnClient(() => link.Request("unlink"));
+                for (int i = 0; i < 20 && link.Waiting; i++) { Thread.Sleep(20); h.Tick(1); }
+                Assert.Equal("brinevan:discordlink-error-unlink", link.State.ErrorKey);
+            }
+            finally { DiscordLinkSystem.Provider = null; }
         }
     }
 }
