@@ -177,5 +177,29 @@ namespace Games.Tests
             }
             finally { DiscordLinkSystem.Provider = null; }
         }
+
+        // ------------------------------------------------------------------ player animations
+
+        [Fact]
+        public void ACastPlaysItsLoadedPlayerAnimationsAndALocalAnimationIsRelayedByTheServer()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq rune unlock ashen-core");
+            h.Execute("/avq rune level ashen-core 3");
+            h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>().RequestEquipRune("ashen-core", -1));
+            h.Tick(1);
+            var anims = h.OnClient(() => h.ClientPlayer.Entity.AnimManager);
+            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<RuneAbilitySystem>().CastAbility(h.Player, "emberbrand"));
+            h.Tick(2);
+            Assert.True(h.OnClient(() => anims.IsAnimationActive("emberchannel")));
+            h.Tick(30);
+            Assert.Equal((false, true), h.OnClient(() => (anims.IsAnimationActive("emberchannel"), anims.IsAnimationActive("emberrelease"))));
+
+            var system = h.OnClient(() => h.Capi.ModLoader.GetModSystem<PlayerAnimationSystem>());
+            h.OnClient(() => system.PlayLocal("emberchannel", "emberrelease", "nope"));
+            h.Tick(1);
+            var sync = h.OnServer(() => h.Player.Entity.WatchedAttributes.GetTreeAttribute(PlayerAnimationSystem.SyncAttribute));
+            Assert.Equal(("emberchannel", "emberrelease", false), (sync.GetString("start"), sync.GetString("stop"), sync.GetBool("self")));
+        }
     }
 }
