@@ -1,9 +1,14 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using GameHost;
 using VsQuest;
 using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Xunit;
 
@@ -200,6 +205,41 @@ namespace Games.Tests
             h.Tick(1);
             var sync = h.OnServer(() => h.Player.Entity.WatchedAttributes.GetTreeAttribute(PlayerAnimationSystem.SyncAttribute));
             Assert.Equal(("emberchannel", "emberrelease", false), (sync.GetString("start"), sync.GetString("stop"), sync.GetBool("self")));
+        }
+
+        // ------------------------------------------------------------------ arena bots
+
+        static Host StartWithCoreConfig(string json)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "ModConfig"));
+            File.WriteAllText(Path.Combine(dir, "ModConfig", "brinevan-config.json"), json);
+            return Host.Start(dir);
+        }
+
+        static int Wolves(Host h) => h.OnServer(() => h.Sapi.World.GetEntitiesAround(new Vec3d(5, 1, 5), 20, 20, e => e.Alive && e.Code?.ToString() == "brinevan:wolf").Length);
+
+        [Fact]
+        public void ArenaBotsSpawnWithTheMatchAreToppedUpAndLeaveWhenItEnds()
+        {
+            var h = StartWithCoreConfig("{ \"ChaosArena\": { \"Enabled\": true, \"CountdownSeconds\": 1, \"MutatorsEnabled\": false, \"BotConfig\": { \"EntityCode\": \"brinevan:wolf\", \"Count\": 2 } } }");
+            var pos = new BlockPos(5, 1, 5);
+            h.Place("brinevan:chaosarenaanchor", pos);
+            var rival = h.OnServer(() => h.Server.JoinPlayer("rivaluid", "Rival", "admin"));
+            h.Execute("use 5 1 5");
+            h.OnServer(() => h.Server.BlockAccessor.GetBlock(pos).OnBlockInteractStart(h.Server, rival, new BlockSelection { Position = pos }));
+            Assert.Equal(0, Wolves(h));
+            h.Tick(60);
+            Assert.Equal(2, Wolves(h));
+
+            h.OnServer(() => h.Sapi.World.GetEntitiesAround(new Vec3d(5, 1, 5), 20, 20, e => e.Alive && e.Code?.ToString() == "brinevan:wolf")[0].Die());
+            Assert.Equal(1, Wolves(h));
+            h.Tick(110);
+            Assert.Equal(2, Wolves(h));
+
+            h.OnServer(() => rival.Entity.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
+            h.Tick(2);
+            Assert.Equal(0, Wolves(h));
         }
     }
 }
