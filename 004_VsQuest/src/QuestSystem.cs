@@ -126,6 +126,10 @@ namespace VsQuest
             RegisterBuiltInActions();
             RegisterBuiltInObjectives();
             RegistryService.RegisterAction(QuestGiverConstants.DialogTriggerOpenServerInfo, new OpenServerInfoAction());
+            RegistryService.RegisterAction("showquestfinaldialog", new ShowQuestFinalDialogQuestAction());
+            RegistryService.RegisterAction("unlockaspect", new UnlockAspectQuestAction());
+            RegistryService.RegisterAction("addcorelevel", new AddCoreLevelQuestAction());
+            RegistryService.RegisterAction("addaspectlevel", new AddAspectLevelQuestAction());
             new QuestNetworkChannelRegistry(this).RegisterServer(sapi);
 
             ChatCommands = new QuestChatCommandRegistry(sapi, this);

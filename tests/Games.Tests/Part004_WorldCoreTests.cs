@@ -241,5 +241,27 @@ namespace Games.Tests
             h.Tick(2);
             Assert.Equal(0, Wolves(h));
         }
+
+        // ------------------------------------------------------------------ quest actions
+
+        static void RunAction(Host h, string actions) =>
+            h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, new QuestAcceptedMessage { questId = "brinevan:errand" }, h.Player, actions));
+
+        [Fact]
+        public void ShowQuestFinalDialogActionOpensTheFinalDialog()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "showquestfinaldialog brinevan:final-title brinevan:final-text brinevan:final-yes");
+            Assert.Contains("[dialog opened] QuestFinalDialogGui", h.Execute("tick 1"));
+        }
+
+        [Fact]
+        public void RuneQuestActionsUnlockAndLevelTheNamedRunes()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "unlockaspect ashen-core; addcorelevel ashen-core; addcorelevel ember-shard; addaspectlevel ember-shard");
+            var state = Runes(h);
+            Assert.Equal((2, 1), (state.GetLevel("ashen-core"), state.GetLevel("ember-shard")));
+        }
     }
 }
