@@ -74,7 +74,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             Assert.Contains("hub: Hub", h.Execute("/guidepoints list"));
-            Assert.Contains("Guide points reloaded: 2", h.Execute("/guidepoints reload"));
+            Assert.Contains("Guide points reloaded: 3", h.Execute("/guidepoints reload"));
             Assert.Contains("No such guide point.", h.Execute("/guidepoints tp nowhere"));
             h.Execute("/guidepoints tp hub");
             Assert.True(h.Player.Entity.Pos.XYZ.DistanceTo(new Vec3d(200.5, 101, 200.5)) > 1);

@@ -263,5 +263,32 @@ namespace Games.Tests
             var state = Runes(h);
             Assert.Equal((2, 1), (state.GetLevel("ashen-core"), state.GetLevel("ember-shard")));
         }
+
+        // ------------------------------------------------------------------ guide anchors and fog
+
+        [Fact]
+        public void AnAnchoredGuidePointTakesThePlacedAnchorsPositionUntilItIsBroken()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("That guide point has no position yet.", h.Execute("/guidepoints tp shrine"));
+            h.Place("brinevan:guideanchor", new BlockPos(30, 100, 30));
+            h.Execute("/guidepoints tp shrine");
+            h.Tick(80);
+            Assert.True(h.Player.Entity.Pos.XYZ.DistanceTo(new Vec3d(30.5, 100, 30.5)) < 1.5);
+            h.Execute("break 30 100 30");
+            Assert.Contains("That guide point has no position yet.", h.Execute("/guidepoints tp shrine"));
+        }
+
+        [Fact]
+        public void TheGuideTeleportFogsTheScreenDuringTheChargeAndClearsOnArrival()
+        {
+            var h = Hosts.Start();
+            float Fog() => h.OnClient(() => h.Capi.Ambient.CurrentModifiers.TryGetValue("brinevan:guide-teleport-fog", out var m) ? m.FogDensity.Weight : -1);
+            h.Execute("/guidepoints tp hub");
+            h.Tick(20);
+            Assert.Equal(1f, Fog());
+            h.Tick(80);
+            Assert.Equal(0f, Fog());
+        }
     }
 }
