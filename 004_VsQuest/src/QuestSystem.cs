@@ -71,6 +71,9 @@ namespace VsQuest
             api.RegisterBlockEntityClass("BlockEntityAltarTemporal", typeof(MelneVio.BlockEntities.Altars.BlockEntityAltarTemporal));
             api.RegisterBlockClass("BlockPoseSeat", typeof(BlockPoseSeat));
             api.RegisterBlockEntityClass("BlockEntityPoseSeat", typeof(BlockEntityPoseSeat));
+            api.RegisterBlockClass("BlockAngledDecor", typeof(BlockAngledDecor));
+            api.RegisterBlockEntityClass("BlockEntityAngledDecor", typeof(BlockEntityAngledDecor));
+            api.RegisterBlockClass("BlockCooldownPlaceholder", typeof(BlockCooldownPlaceholder));
             api.RegisterBlockClass("BlockRelightable", typeof(BlockRelightable));
             api.RegisterBlockEntityClass("BlockEntityRelightable", typeof(BlockEntityRelightable));
             api.RegisterItemClass("ItemAshSling", typeof(ItemAshSling));

@@ -290,5 +290,25 @@ namespace Games.Tests
             h.Tick(80);
             Assert.Equal(0f, Fog());
         }
+
+        // ------------------------------------------------------------------ angled decor
+
+        static float PlaceDecorFrom(Host h, double x, double z)
+        {
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(x, 100, z)));
+            h.Execute("place brinevan:angleddecor-south 6 100 6");
+            float angle = h.OnServer(() => ((BlockEntityAngledDecor)h.Server.BlockAccessor.GetBlockEntity(new BlockPos(6, 100, 6))).AngleOffset);
+            h.Execute("break 6 100 6");
+            return angle;
+        }
+
+        [Fact]
+        public void AngledDecorTurnsTowardsThePlacingPlayerInStepsOfAtMostTwo()
+        {
+            var h = Hosts.Start();
+            Assert.Equal(GameMath.PI / 8, PlaceDecorFrom(h, 8.5, 12), 4);
+            Assert.Equal(GameMath.PI / 4, PlaceDecorFrom(h, 20, 6.5), 4);
+            Assert.Equal(0f, PlaceDecorFrom(h, 6.5, 12), 4);
+        }
     }
 }
