@@ -112,6 +112,27 @@ namespace Games.Tests
             Assert.True(Runes(h).Unlocked.IsOwned("ember-shard"));
         }
 
+        [Fact]
+        public void AnEquippedCoresProtectionHalvesIncomingDamageAndItsWalkSpeedAddsUp()
+        {
+            var h = Hosts.Start();
+            float Hit() => h.OnServer(() =>
+            {
+                var health = h.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
+                if (health == null) h.Player.Entity.AddBehavior(health = new Vintagestory.GameContent.EntityBehaviorHealth(h.Player.Entity));
+                health.Health = health.MaxHealth;
+                h.Player.Entity.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Internal, Type = EnumDamageType.BluntAttack }, 8);
+                return health.MaxHealth - health.Health;
+            });
+            float walk = h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed"));
+            Assert.Equal(8f, Hit(), 3);
+            h.Execute("/avq rune unlock ashen-core");
+            h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>().RequestEquipRune("ashen-core", -1));
+            h.Tick(1);
+            Assert.Equal(4f, Hit(), 3);
+            Assert.Equal(walk + 0.1f, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
+        }
+
         // ------------------------------------------------------------------ chat notify preferences
 
         static int Broadcasts(string output) => output.Split('\n').Count(l => l.StartsWith("[chat]") && l.Contains("ach-broadcast"));
