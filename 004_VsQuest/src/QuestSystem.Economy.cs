@@ -86,6 +86,11 @@ namespace VsQuest
                     .WithDescription("Import completed quest ids from ModData/imports/<file> (default quests_import.json)")
                     .WithArgs(parsers.OptionalWord("file"))
                     .HandleWith(new QuestCompletionImportCommandHandler(sapi).HandleImport)
+                .EndSubCommand()
+                .BeginSubCommand("importbosskills")
+                    .WithDescription("Import boss kill counts from ModData/imports/<file> (default bosskills_import.json)")
+                    .WithArgs(parsers.OptionalWord("file"))
+                    .HandleWith(new QuestBossKillImportCommandHandler(sapi).HandleImport)
                 .EndSubCommand();
         }
 

@@ -277,6 +277,14 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void OpenRuneAwakeningActionOpensTheAwakeningMenu()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "openruneawakening");
+            Assert.Contains("[dialog opened] RuneAwakeningMenuGui", h.Execute("tick 1"));
+        }
+
+        [Fact]
         public void RuneQuestActionsUnlockAndLevelTheNamedRunes()
         {
             var h = Hosts.Start();
@@ -330,6 +338,35 @@ namespace Games.Tests
             Assert.Equal(GameMath.PI / 8, PlaceDecorFrom(h, 8.5, 12), 4);
             Assert.Equal(GameMath.PI / 4, PlaceDecorFrom(h, 20, 6.5), 4);
             Assert.Equal(0f, PlaceDecorFrom(h, 6.5, 12), 4);
+        }
+
+        // ------------------------------------------------------------------ imports
+
+        static void WriteImport(Host h, string file, string json)
+        {
+            string dir = Path.Combine(h.Sapi.GetOrCreateDataPath("ModData"), "imports");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, file), json);
+        }
+
+        [Fact]
+        public void ImportPlaytimeTakesHoursByNameAndSaysWhoIsUnknown()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("File not found", h.Execute("/avq importplaytime"));
+            WriteImport(h, "playtime_import.json", "{ \"Player1\": \"12.5\", \"Ghost\": 5, \"player1uid-long-enough\": 0 }");
+            string reply = h.Execute("/avq importplaytime");
+            Assert.Contains("Imported 1 playtime entries. Unresolved names: Ghost. Skipped 1 zero/invalid entries.", reply);
+            Assert.Contains("Playtime for Player1: 12.50 hours.", h.Execute("/avq playtime"));
+        }
+
+        [Fact]
+        public void ImportBossKillsSetsTheKillCountsOfKnownPlayers()
+        {
+            var h = Hosts.Start();
+            WriteImport(h, "kills.json", "[ { \"player_name\": \"Player1\", \"boss_key\": \"sandwraith\", \"kill_count\": 3 }, { \"player_name\": \"Ghost\", \"boss_key\": \"sandwraith\", \"kill_count\": 1 }, { \"player_uid\": \"x\", \"kill_count\": 2 } ]");
+            Assert.Contains("Imported 1 boss kill entries for 1 players. Unresolved names: Ghost. Skipped 1 invalid entries.", h.Execute("/avq importbosskills kills.json"));
+            Assert.Equal(3, h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().GetKillCount(h.Player.PlayerUID, "sandwraith")));
         }
     }
 }
