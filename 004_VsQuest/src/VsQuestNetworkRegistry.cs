@@ -79,6 +79,16 @@ namespace VsQuest
                 .RegisterMessageType(typeof(BossDefeatedPacket));
         }
 
+        public static void RegisterCombatClient(ICoreClientAPI capi, VsQuest.Systems.Combat.CombatClientSystem combatClient)
+        {
+            capi.Network.RegisterChannel(CombatChannel)
+                .RegisterMessageType(typeof(ScreenShakePacket))
+                .RegisterMessageType(typeof(VsQuest.Systems.Combat.DeathRecapPacket))
+                .RegisterMessageType(typeof(BossDefeatedPacket))
+                .SetMessageHandler<VsQuest.Systems.Combat.DeathRecapPacket>(packet => combatClient.OnDeathRecap(packet, capi))
+                .SetMessageHandler<BossDefeatedPacket>(packet => combatClient.OnBossDefeated(packet, capi));
+        }
+
         public static void RegisterAmbientMusicServer(ICoreServerAPI sapi)
         {
             sapi.Network.RegisterChannel(AmbientMusicChannel)

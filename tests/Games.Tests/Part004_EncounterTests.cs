@@ -177,9 +177,22 @@ namespace Games.Tests
             int start = h.Output.Count;
             h.OnServer(() => service.SendDeathRecap(h.Player, new VsQuest.Systems.Combat.DeathRecapPacket()));
             h.OnServer(() => service.SendBossDefeated(h.Player, new BossDefeatedPacket { BossName = "Sand Wraith", Tier = 2 }));
-            h.Pump();
-            // The client end of the channel is CombatClientSystem's (kept out until the profile GUI lands).
-            Assert.Equal(2, h.OutputSince(start).Split('\n').Count(l => l.Contains("Packet on unknown channel brinevan:combat")));
+            h.Tick(2);
+            string shown = h.OutputSince(start);
+            Assert.DoesNotContain("Packet on unknown channel brinevan:combat", shown);
+            Assert.Contains("[dialog opened] DeathRecapGui", shown);
+            Assert.Contains("[dialog opened] BossDefeatedOverlayGui", shown);
+        }
+
+        [Fact]
+        public void FrameworkHudHotkeyTogglesTheProfileSettings()
+        {
+            var h = Hosts.Start();
+            int start = h.Output.Count;
+            h.Execute("key brinevan-toggle-framework-hud");
+            Assert.Contains("[dialog opened] PlayerProfileGui", h.OutputSince(start));
+            h.Execute("key brinevan-toggle-framework-hud");
+            Assert.Contains("[dialog closed] PlayerProfileGui", h.OutputSince(start));
         }
 
         [Fact]
