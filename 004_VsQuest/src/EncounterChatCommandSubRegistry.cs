@@ -77,6 +77,15 @@ namespace VsQuest
                 .EndSubCommand()
 
             .EndSubCommand();
+
+            var ambientCmds = new AmbientEncounterCommandHandler(sapi);
+            avq.BeginSubCommand("ambient")
+                .WithDescription("Ambient encounter rotation. Usage: /avq ambient status|skip|reload <encounterId> [radius]")
+                .RequiresPrivilege(Privilege.give)
+                .BeginSubCommand("status").WithArgs(sapi.ChatCommands.Parsers.Word("encounterId")).HandleWith(ambientCmds.HandleStatus).EndSubCommand()
+                .BeginSubCommand("skip").WithArgs(sapi.ChatCommands.Parsers.Word("encounterId")).HandleWith(ambientCmds.HandleSkip).EndSubCommand()
+                .BeginSubCommand("reload").WithArgs(sapi.ChatCommands.Parsers.Word("encounterId"), sapi.ChatCommands.Parsers.OptionalInt("radius")).HandleWith(ambientCmds.HandleReload).EndSubCommand()
+            .EndSubCommand();
         }
     }
 }

@@ -102,6 +102,17 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void AmbientRotationSkipsToTheNextBoss()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Active boss: wolftrial-alpha", h.Execute("/avq ambient status wolftrial"));
+            Assert.Contains("Ambient 'wolftrial' rotated to 'wolftrial-wraith'", h.Execute("/avq ambient skip wolftrial"));
+            Assert.Contains("Entity: brinevan:sandwraith", h.Execute("/avq ambient status wolftrial"));
+            Assert.Contains("anchors reloaded", h.Execute("/avq ambient reload wolftrial 32"));
+            Assert.Contains("No ambient orchestrator for 'nope'.", h.Execute("/avq ambient status nope"));
+        }
+
+        [Fact]
         public void TestAbilityFiresOnceThenWaitsForItsCooldown()
         {
             var h = Hosts.Start();
