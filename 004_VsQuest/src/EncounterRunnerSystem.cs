@@ -1065,6 +1065,14 @@ namespace VsQuest
         public override void Start(ICoreAPI api)
         {
             foreach (var (code, type) in BossBehaviorClasses) api.RegisterEntityBehaviorClass(code, type);
+            api.RegisterBlockClass("BlockEncounterControl", typeof(BlockEncounterControl));
+            api.RegisterBlockEntityClass("BlockEntityEncounterControl", typeof(BlockEntityEncounterControl));
+            api.RegisterBlockClass("BlockEncounterTrigger", typeof(BlockEncounterTrigger));
+            api.RegisterBlockEntityClass("BlockEntityEncounterTrigger", typeof(BlockEntityEncounterTrigger));
+            api.RegisterBlockClass("BlockEncounterSpawnPoint", typeof(BlockEncounterSpawnPoint));
+            api.RegisterBlockEntityClass("BlockEntityEncounterSpawnPoint", typeof(BlockEntityEncounterSpawnPoint));
+            api.RegisterBlockClass("BlockEncounterArenaAnchor", typeof(BlockEncounterArenaAnchor));
+            api.RegisterBlockEntityClass("BlockEntityEncounterArenaAnchor", typeof(BlockEntityEncounterArenaAnchor));
         }
 
         public override void StartServerSide(ICoreServerAPI api)
