@@ -102,6 +102,24 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void TriggerBlockSpawnsItsPackOnceWhenAPlayerComesNear()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Place("brinevan:wolftrigger", new BlockPos(512020, 1, 512000));
+            h.Tick(40);
+            Assert.Equal(0, Wolves(h));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512017.5, 1, 512000.5)));
+            h.Tick(40);
+            Assert.Equal(2, Wolves(h));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Tick(40);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512017.5, 1, 512000.5)));
+            h.Tick(40);
+            Assert.Equal(2, Wolves(h));
+        }
+
+        [Fact]
         public void EncounterAdminListsStatusAndCooldowns()
         {
             var h = Hosts.Start();
