@@ -64,6 +64,7 @@ namespace VsQuest
             new QuestPlaytimeChatCommandSubRegistry(questSystem).Register(Root, sapi);
             new QuestDataTransferChatCommandSubRegistry(questSystem).Register(Root, sapi);
             new QuestPackWandChatCommandSubRegistry().Register(Root, sapi);
+            Root.BeginSubCommand("reloadquests").RequiresPrivilege(Privilege.controlserver).HandleWith(new QuestReloadAssetsCommandHandler(sapi, questSystem).Handle).EndSubCommand();
             Root.BeginSubCommand("validatepack").RequiresPrivilege(Privilege.controlserver).HandleWith(new QuestPackValidateCommandHandler(sapi, questSystem).Handle).EndSubCommand();
             var encounterSystem = sapi.ModLoader.GetModSystem<EncounterRunnerSystem>();
             if (encounterSystem != null) new EncounterChatCommandSubRegistry(encounterSystem).Register(Root, sapi);

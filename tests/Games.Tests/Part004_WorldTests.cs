@@ -188,6 +188,15 @@ namespace Games.Tests
             Assert.False(File.Exists(WandQuestFile(h)));
         }
 
+        [Fact]
+        public void ValidatepackReportsTheLoadedPackAndReloadquestsReadsTheQuestsAgain()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Pack validation: 0 error(s)", h.Execute("/avq validatepack"));
+            int quests = h.OnServer(() => h.Sapi.ModLoader.GetModSystem<QuestSystem>().QuestRegistry.Count);
+            Assert.Contains("Reloaded " + quests + " quest(s)", h.Execute("/avq reloadquests"));
+        }
+
         // ------------------------------------------------------------------ ambient music by URL
 
         /// <summary>An MP3 of silent MPEG-1 layer III frames (mono, 128 kbit/s, 44.1 kHz; 417 bytes, about 26 ms each).</summary>
