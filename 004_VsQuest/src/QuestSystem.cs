@@ -42,6 +42,8 @@ namespace VsQuest
         public QuestConfig Config { get; private set; } = new QuestConfig();
         public BrineVanConfig CoreConfig { get; private set; } = new BrineVanConfig();
         public QuestChatCommandRegistry ChatCommands { get; private set; }
+        /// <summary>Mirrors accepted and completed quests into the players' dialogue variables.</summary>
+        private QuestDialogueVariables dialogueVariables;
         public QuestPacketHandler QuestPacketHandler => questPacketHandler ??= new QuestPacketHandler(this);
         private QuestPacketHandler questPacketHandler;
 
@@ -128,6 +130,8 @@ namespace VsQuest
             RegistryService.RegisterAction(QuestGiverConstants.DialogTriggerOpenServerInfo, new OpenServerInfoAction());
             new QuestNetworkChannelRegistry(this).RegisterServer(sapi);
 
+            dialogueVariables?.Dispose();
+            dialogueVariables = new QuestDialogueVariables(sapi, this);
             ChatCommands = new QuestChatCommandRegistry(sapi, this);
             ChatCommands.Register();
             StartEconomyServer(sapi);
@@ -360,6 +364,7 @@ namespace VsQuest
 
             RunActions(sapi, player, message, quest.onAcceptedActions);
             questApi.RunAfterAccept(player, quest);
+            Services.QuestEvents.Publish(Events.QuestEventNames.QuestAccepted, new Events.QuestEvent { QuestId = quest.id, PlayerUid = player.PlayerUID, PlayerName = player.PlayerName });
             QuestLog.Info("quests/quest-events", "[QuestSystem] {0} accepted {1}", player.PlayerName, quest.id);
             player.SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-accepted", Lang.Get(quest.id + "-title")), EnumChatType.Notification);
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
@@ -433,6 +438,7 @@ namespace VsQuest
             if (quest.notifyOnComplete && CoreConfig.broadcastQuestCompletion)
                 sapi.SendMessageToGroup(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-completed-broadcast", player.PlayerName, title), EnumChatType.Notification);
             questApi.RunAfterComplete(player, quest);
+            Services.QuestEvents.Publish(Events.QuestEventNames.QuestCompleted, new Events.QuestEvent { QuestId = quest.id, PlayerUid = player.PlayerUID, PlayerName = player.PlayerName });
             sapi.ModLoader.GetModSystem<SeasonPassSystem>()?.GrantXpFromQuest(player);
             QuestLog.Info("quests/quest-events", "[QuestSystem] {0} completed {1}", player.PlayerName, quest.id);
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
@@ -689,6 +695,7 @@ namespace VsQuest
             modules.Clear();
             dbSyncService?.Dispose();
             dbClient?.Dispose();
+            dialogueVariables?.Dispose();
         }
     }
 }

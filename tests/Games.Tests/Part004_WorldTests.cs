@@ -365,12 +365,12 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void DialoguePatchAnswersQuestAndReputationConditionsFromThePlayersVariables()
+        public void DialoguePatchAnswersQuestAndReputationConditionsFromThePlayersQuests()
         {
             var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:wolfhunt");
             h.OnServer(() =>
             {
-                h.Sapi.ModLoader.GetModSystem<VariablesModSystem>().SetPlayerVariable(h.Player.PlayerUID, "questactive_brinevan:wolfhunt", "1");
                 var talk = new DlgTalkComponent { Code = "ask", Owner = "npc" };
                 new DialogueController(h.Sapi, h.Player.Entity, null, new DialogueComponent[] { talk });
                 Assert.True(talk.IsConditionMet("questactive.brinevan:wolfhunt", null, false));

@@ -15,9 +15,10 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.GameContent
 {
-    [ProtoBuf.ProtoContract(ImplicitFields = ProtoBuf.ImplicitFields.AllPublic)]
+    [ProtoBuf.ProtoContract]
     public class EntityVariables
     {
+        [ProtoBuf.ProtoMember(1)]
         public Dictionary<string, string> Variables = new Dictionary<string, string>();
 
         public string this[string key]
