@@ -411,6 +411,23 @@ namespace Games.Tests
             Assert.NotEqual(new[] { 0.2, 0.7, 1.0, 1.0 }, links[2].Font.Color);
         }
 
+        [Fact]
+        public void QuestGiversTalkInTheFrameworksDialogueWindowOtherNpcsInTheGamesOwn()
+        {
+            var h = Hosts.Start();
+            var giver = h.Spawn("brinevan:questgiver", new Vec3d(X, Y, Z));
+            var wolf = h.Spawn("brinevan:wolf", new Vec3d(X, Y, Z + 2));
+            h.Execute("tick 1");
+            GuiElement Scrollbar(Entity npc) => h.OnClient(() =>
+            {
+                var dlg = new GuiDialogueDialog(h.Capi, (EntityAgent)h.Client.GetEntityById(npc.EntityId));
+                dlg.Compose();
+                return dlg.SingleComposer.GetElement("scrollbar");
+            });
+            Assert.IsType<ArcanumLib.Gui.Controls.ArcanumScrollbar>(Scrollbar(giver));
+            Assert.Null(Scrollbar(wolf));
+        }
+
         // ------------------------------------------------------------------ altars
 
         [Fact]
