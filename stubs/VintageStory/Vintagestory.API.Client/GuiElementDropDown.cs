@@ -30,8 +30,6 @@ namespace Vintagestory.API.Client
             this.onSelectionChanged = onSelectionChanged;
         }
 
-        /// <summary>The list of values the drop-down opens.</summary>
-        public GuiElementListMenu listMenu => new GuiElementListMenu(api, Values, Names, Bounds);
         public int[] SelectedIndices => new[] { SelectedIndex };
 
         /// <summary>Replaces the choices; the selection goes back to the first.</summary>
@@ -41,6 +39,8 @@ namespace Vintagestory.API.Client
             Names = names ?? Values;
             SelectedIndex = 0;
         }
+        /// <summary>The list of values the drop-down opens.</summary>
+        public GuiElementListMenu listMenu => new GuiElementListMenu(api, Values, Names, Bounds);
 
         public string SelectedValue => SelectedIndex >= 0 && SelectedIndex < Values.Length ? Values[SelectedIndex] : null;
 

@@ -1,4 +1,5 @@
 // Stand-in of the game's type Vintagestory.API.Client.QuadMeshUtil: builds quad meshes (the stand-in keeps no geometry).
+// Stand-in of the game's type Vintagestory.API.Client.QuadMeshUtil: builds the mesh of a flat quad; the stand-in keeps no vertices, only an empty mesh.
 using System;
 using System.Collections.Generic;
 using System.IO;

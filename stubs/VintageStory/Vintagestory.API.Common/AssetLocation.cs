@@ -38,6 +38,7 @@ namespace Vintagestory.API.Common
         public static AssetLocation Create(string domainAndPath, string defaultDomain = DefaultDomain)
             => domainAndPath != null && domainAndPath.Contains(':') ? new AssetLocation(domainAndPath) : new AssetLocation(defaultDomain, domainAndPath);
         public static AssetLocation CreateOrNull(string domainAndPath) => string.IsNullOrWhiteSpace(domainAndPath) ? null : new AssetLocation(domainAndPath);
+        /// <summary>The location, or null when the text names none (empty path).</summary>
         public string FirstCodePart() => Path?.Split('-')[0];
         public string FirstPathPart() => Path?.Split('/')[0];
         public string CodePartsAfterSecond() { var p = Path.Split('-'); return p.Length > 2 ? string.Join("-", p.Skip(2)) : ""; }
