@@ -85,6 +85,7 @@ public class StatusEffectHudSystem : ModSystem
     private long lastBroadcastMs;
 
     private StatusEffectHud clientHud;
+    private BlindScreenOverlay blindOverlay;
     private StatusEffectPacket _lastServerPacket;
 
     private const string BlindFogKey = "brinevan:bossblindfog";
@@ -160,6 +161,7 @@ public class StatusEffectHudSystem : ModSystem
             .RegisterMessageType<StatusEffectPacket>()
             .SetMessageHandler<StatusEffectPacket>(OnClientPacket);
 
+        blindOverlay = new BlindScreenOverlay(capi);
         // Client-side tick that fades the blind fog in and out toward the blinded flag.
         clientTickId = capi.Event.RegisterGameTickListener(OnClientTick, 200);
     }
@@ -202,6 +204,8 @@ public class StatusEffectHudSystem : ModSystem
 
         var watched = (capi.World.Player.Entity.WatchedAttributes as Vintagestory.API.Datastructures.TreeAttribute);
         bool isBlinded = watched?.GetBool("brinevan:blinded", false) ?? false;
+        // The closed overlay gets no render frames; it opens itself once the flag is set.
+        if (isBlinded && !blindOverlay.IsOpened()) blindOverlay.OnRenderGUI(dt);
         float target = isBlinded ? 1f : 0f;
         // Fades linearly: at 2.5 units per second and a 0.2 s tick, each step moves 0.5, so a full
         // fade in or out takes about 0.4 s.

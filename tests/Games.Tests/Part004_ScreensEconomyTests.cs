@@ -1,0 +1,116 @@
+using System.Linq;
+using ArcanumLib.Gui.Controls;
+using GameHost;
+using Vintagestory.API.Client;
+using VsQuest;
+using VsQuest.Achievements;
+using VsQuest.Gui.Overlays;
+using VsQuest.Gui.PlayerProfile;
+using VsQuest.Gui.Runes;
+using VsQuest.Systems.Progression;
+using VsQuest.Systems.Titles;
+using Xunit;
+
+namespace Games.Tests
+{
+    /// <summary>004_VsQuest screens and economy jobs joined late: rune awakening and its case, status and blind overlays, achievement notifications and admin commands, case counters.</summary>
+    public class Part004_ScreensEconomyTests
+    {
+        static T Open<T>(Host h) where T : GuiDialog => h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<T>().FirstOrDefault());
+
+        static void RunAction(Host h, string actions) =>
+            h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, new QuestAcceptedMessage { questId = "brinevan:errand" }, h.Player, actions));
+
+        [Fact]
+        public void RuneAwakeningOpensFromItsActionAndItsCaseSpendsTheCurrencyForTheReward()
+        {
+            var h = Hosts.Start();
+            var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
+            h.OnServer(() => { runes.UnlockRune(h.Player, "ashen-core"); runes.AddRuneCurrency(h.Player, "ashen-core", 1); });
+            RunAction(h, "openruneawakening");
+            Assert.Contains("[dialog opened] RuneAwakeningMenuGui", h.Execute("tick 1"));
+            var menu = Open<RuneAwakeningMenuGui>(h);
+            h.OnClient(() => menu.SingleComposer.ElementList.OfType<ArcanumButton>().Single().Click());
+            h.Execute("tick 2");
+            Assert.True(h.OnServer(() => runes.GetPlayerState(h.Player).Unlocked.IsOwned("ember-shard")));
+            Assert.Equal(0, h.OnServer(() => runes.GetPlayerState(h.Player).Unlocked.GetCurrency("ashen-core")));
+            Assert.True(h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>().ClientState.Unlocked.IsOwned("ember-shard")));
+        }
+
+        [Fact]
+        public void RuneCaseIsRefusedWithoutCurrency()
+        {
+            var h = Hosts.Start();
+            var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
+            h.OnServer(() => runes.UnlockRune(h.Player, "ashen-core"));
+            var result = h.OnServer(() => runes.OpenCase(h.Player, "ashen-core"));
+            Assert.Equal((false, "brinevan:rune-case-error-no-currency"), (result.Success, result.Error));
+            Assert.False(h.OnServer(() => runes.GetPlayerState(h.Player).Unlocked.IsOwned("ember-shard")));
+        }
+
+        [Fact]
+        public void HeldDebuffShowsInTheStatusEffectHudUntilItLapses()
+        {
+            var h = Hosts.Start();
+            h.Execute("hold brinevan:cursedidol");
+            Assert.Contains("[dialog opened] StatusEffectHud", h.Execute("tick 20"));
+            h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack = null);
+            Assert.Contains("[dialog closed] StatusEffectHud", h.Execute("tick 80"));
+        }
+
+        [Fact]
+        public void BlindedPlayerGetsTheBlindOverlayUntilTheFlagClears()
+        {
+            var h = Hosts.Start();
+            // The flag a boss's blind sets on the server, as the client's copy of the player's watched attributes holds it.
+            void Blind(bool on) => h.OnClient(() => ((IClientWorldAccessor)h.Capi.World).Player.Entity.WatchedAttributes.SetBool("brinevan:blinded", on));
+            Blind(true);
+            Assert.Contains("[dialog opened] BlindScreenOverlay", h.Execute("tick 10"));
+            Blind(false);
+            Assert.Contains("[dialog closed] BlindScreenOverlay", h.Execute("tick 20"));
+        }
+
+        [Fact]
+        public void AnUnlockedAchievementShowsItsNotificationOnTheClient()
+        {
+            var h = Hosts.Start();
+            NotificationOverlay.ResetAllShown();
+            h.Execute("/avq ach unlock brinevan:firstwarden");
+            Assert.Contains("[dialog opened] NotificationOverlay", h.Execute("tick 2"));
+        }
+
+        [Fact]
+        public void AchUnlockAndOpenAndSealCommandsAnswer()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Achievement 'brinevan:firstwarden' unlocked for Player1.", h.Execute("/avq ach unlock brinevan:firstwarden"));
+            Assert.Contains("already unlocked", h.Execute("/avq ach unlock brinevan:firstwarden"));
+            Assert.Contains("Achievement 'nope' not found", h.Execute("/avq ach unlock nope"));
+            Assert.Contains("[dialog opened] PlayerProfileGui", h.Execute("/avq ach open") + h.Execute("tick 2"));
+
+            Assert.Contains("brinevan:wardenseal — Warden seal (1 ach) → veteran", h.Execute("/avq seal list"));
+            Assert.Contains("Seal 'brinevan:wardenseal' completed for Player1.", h.Execute("/avq seal complete brinevan:wardenseal"));
+            Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<TitleSystem>().IsUnlocked(h.Player, "veteran")));
+            Assert.Contains("Seal 'nope' not found", h.Execute("/avq seal complete nope"));
+            Assert.Contains("All seals completed for Player1.", h.Execute("/avq seal completeall"));
+        }
+
+        [Fact]
+        public void EachOpenedShopCaseCountsTowardsItsProgressionBonus()
+        {
+            var h = Hosts.Start();
+            h.Spawn("brinevan:shopkeeper", h.Player.Entity.Pos.XYZ.Add(2, 0, 2));
+            h.Execute("/avq quest start brinevan:shopvisit");
+            h.Execute("/avq cur add Player1 gold 10");
+            h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<VsQuest.Systems.Shop.ShopGui>().Single().Buy("case:warden"));
+            h.Pump();
+            var cps = h.Sapi.ModLoader.GetModSystem<CaseProgressionSystem>();
+            string uid = h.Player.PlayerUID;
+            Assert.Equal(1, h.OnServer(() => cps.GetOpenCount(uid, "brinevan:warden", 1)));
+            var cfg = new CaseProgressionTierConfig { perOpen = new[] { 0f, 10f, 0f }, cap = new[] { 0f, 50f, 0f } };
+            float[] chances = h.OnServer(() => cps.GetEffectiveChances(uid, "brinevan:warden", 1, new[] { 100, 0, 0 }, cfg));
+            Assert.True(chances[1] > 0 && chances[0] < 100);
+            Assert.Equal(new[] { 100f, 0f, 0f }, h.OnServer(() => cps.GetEffectiveChances("other", "brinevan:warden", 1, new[] { 100, 0, 0 }, cfg)));
+        }
+    }
+}
