@@ -41,7 +41,8 @@ namespace VsQuest
             RegisterQuestTypes(sapi.Network.RegisterChannel(QuestChannel))
                 .SetMessageHandler<QuestAcceptedMessage>((player, message) => questSystem.OnQuestAccepted(player, message, sapi))
                 .SetMessageHandler<QuestCompletedMessage>((player, message) => questSystem.OnQuestCompleted(player, message, sapi))
-                .SetMessageHandler<QuestGiverIconRequestMessage>((player, message) => NpcQuestIconSystem.OnIconRequest(player, message, sapi));
+                .SetMessageHandler<QuestGiverIconRequestMessage>((player, message) => NpcQuestIconSystem.OnIconRequest(player, message, sapi))
+                .SetMessageHandler<RedeemPromoCodeMessage>((player, message) => sapi.ModLoader.GetModSystem<PromoCodeSystem>()?.OnRedeem(player, message));
         }
 
         public static void RegisterQuestClient(ICoreClientAPI capi, QuestSystem questSystem)

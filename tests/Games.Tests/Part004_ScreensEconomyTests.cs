@@ -112,5 +112,51 @@ namespace Games.Tests
             Assert.True(chances[1] > 0 && chances[0] < 100);
             Assert.Equal(new[] { 100f, 0f, 0f }, h.OnServer(() => cps.GetEffectiveChances("other", "brinevan:warden", 1, new[] { 100, 0, 0 }, cfg)));
         }
+
+        static string Redeem(Host h, string code)
+        {
+            int mark = h.Output.Count;
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)).SendPacket(new RedeemPromoCodeMessage { Code = code }));
+            h.Pump();
+            h.Execute("tick 1");
+            return h.OutputSince(mark);
+        }
+
+        static PromoCodeSystem Promo(Host h, params PromoCode[] codes)
+        {
+            var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
+            h.OnServer(() => promo.Config.codes.AddRange(codes));
+            return promo;
+        }
+
+        [Fact]
+        public void RedeemingAPromoCodeGivesItsItemAndQuestRewardsOncePerPlayer()
+        {
+            var h = Hosts.Start();
+            Promo(h, new PromoCode
+            {
+                code = "SPRING",
+                rewards = { new PromoCodeReward { type = "item", itemCode = "brinevan:questtoken", amount = 3 }, new PromoCodeReward { type = "quest", questId = "brinevan:errand" } }
+            });
+            Assert.Contains("Code SPRING redeemed.", Redeem(h, "spring"));
+            Assert.Equal(3, h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()
+                .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize)));
+            Assert.Contains("brinevan:errand", h.Execute("/avq quest check"));
+            Assert.Contains("You have already redeemed this code.", Redeem(h, "SPRING"));
+        }
+
+        [Fact]
+        public void PromoCodesHonourTheirConditionsAndWrongCodesLeadToALockout()
+        {
+            var h = Hosts.Start();
+            var promo = Promo(h,
+                new PromoCode { code = "VETERAN", conditions = { requiredQuests = { "brinevan:wolfhunt" } } },
+                new PromoCode { code = "OLD", conditions = { validUntil = "2001-01-01" } });
+            Assert.Contains("This code needs a quest you have not completed.", Redeem(h, "VETERAN"));
+            Assert.Contains("This code has expired.", Redeem(h, "OLD"));
+            h.OnServer(() => promo.Config.settings.lockoutThreshold = 3);
+            Assert.Contains("Unknown promo code.", Redeem(h, "NOPE"));
+            Assert.Contains("Too many wrong codes", Redeem(h, "VETERAN"));
+        }
     }
 }
