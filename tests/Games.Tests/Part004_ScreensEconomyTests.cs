@@ -158,5 +158,17 @@ namespace Games.Tests
             Assert.Contains("Unknown promo code.", Redeem(h, "NOPE"));
             Assert.Contains("Too many wrong codes", Redeem(h, "VETERAN"));
         }
+
+        [Fact]
+        public void AnEquippedCoresAbilityShowsInTheAbilityHudAndItsCastFillsTheCastBar()
+        {
+            var h = Hosts.Start();
+            var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
+            Assert.True(h.OnServer(() => runes.UnlockRune(h.Player, "ashen-core") && runes.EquipRune(h.Player, "ashen-core", -1)));
+            Assert.Contains("[dialog opened] AbilityHud", h.Execute("tick 30"));
+            Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("key runesability") + h.Execute("tick 2"));
+            Assert.Contains("[dialog closed] RuneCastBarHud", h.Execute("tick 30"));
+            Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<AbilitySystem>().GetState(h.Player.Entity, "emberburst", null)?.IsOnCooldown == true));
+        }
     }
 }
