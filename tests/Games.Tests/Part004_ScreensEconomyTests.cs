@@ -4,6 +4,7 @@ using GameHost;
 using Vintagestory.API.Client;
 using VsQuest;
 using VsQuest.Achievements;
+using VsQuest.Gui.Journal;
 using VsQuest.Gui.Overlays;
 using VsQuest.Gui.PlayerProfile;
 using VsQuest.Gui.Runes;
@@ -169,6 +170,48 @@ namespace Games.Tests
             Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("key runesability") + h.Execute("tick 2"));
             Assert.Contains("[dialog closed] RuneCastBarHud", h.Execute("tick 30"));
             Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<AbilitySystem>().GetState(h.Player.Entity, "emberburst", null)?.IsOnCooldown == true));
+        }
+
+        [Fact]
+        public void TheJournalHotkeyOpensTheJournalWithAPagePerActiveQuest()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:errand");
+            h.Execute("interact " + h.Spawn("brinevan:questgiver", new Vintagestory.API.MathTools.Vec3d(5, 100, 5)).EntityId);
+            Assert.Contains("[dialog opened] QuestJournalGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
+            var journal = Open<QuestJournalGui>(h);
+            Assert.Equal(new[] { "active-brinevan:errand" }, h.OnClient(() => journal.List.Elements.Select(p => p.PageCode).ToArray()));
+            h.OnClient(() => journal.List.onLeftClick(0));
+            Assert.Equal("active-brinevan:errand", h.OnClient(() => journal.CurrentPage?.PageCode));
+            h.OnClient(() => journal.SelectTab("achievements"));
+            Assert.Null(h.OnClient(() => journal.List));
+            Assert.Contains("[dialog closed] QuestJournalGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
+        }
+
+        [Fact]
+        public void RadialEntriesOtherModsAddShowBesideTheJournalUnlessTheyHideThemselves()
+        {
+            var h = Hosts.Start();
+            bool summoned = false;
+            System.Func<ArcanumLib.Gui.RadialMenu.RadialMenuItem> hidden = () => null;
+            System.Func<ArcanumLib.Gui.RadialMenu.RadialMenuItem> mount = () => new ArcanumLib.Gui.RadialMenu.RadialMenuItem { Label = "Summon", Icon = "mount", Action = () => summoned = true };
+            QuestJournalHotkeyHandler.ExtraItems.Add(hidden);
+            try
+            {
+                Assert.Contains("[dialog opened] QuestJournalGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
+                h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode);
+                QuestJournalHotkeyHandler.ExtraItems.Add(mount);
+                Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
+                var menu = Open<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
+                Assert.Equal(new[] { "book", "mount" }, menu.Items.Select(i => i.Icon));
+                h.OnClient(() => menu.Select(1));
+                Assert.True(summoned);
+                h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode);
+                menu = Open<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
+                h.OnClient(() => menu.Select(0));
+                Assert.NotNull(Open<QuestJournalGui>(h));
+            }
+            finally { QuestJournalHotkeyHandler.ExtraItems.Clear(); }
         }
     }
 }
