@@ -27,7 +27,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
-            h.OnServer(() => { runes.UnlockRune(h.Player, "ashen-core"); runes.AddRuneCurrency(h.Player, "ashen-core", 1); });
+            h.OnServer(() => { runes.UnlockRune(h.Player, "ashen-core"); runes.AddRuneCurrency(h.Player, "ashen-core", 2); });
             RunAction(h, "openruneawakening");
             Assert.Contains("[dialog opened] RuneAwakeningMenuGui", h.Execute("tick 1"));
             var menu = Open<RuneAwakeningMenuGui>(h);
@@ -161,14 +161,14 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void AnEquippedCoresAbilityShowsInTheAbilityHudAndItsCastFillsTheCastBar()
+        public void AnEquippedCoresAbilityShowsInTheAbilityHudAndGoesOnCooldownWhenCast()
         {
             var h = Hosts.Start();
             var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
             Assert.True(h.OnServer(() => runes.UnlockRune(h.Player, "ashen-core") && runes.EquipRune(h.Player, "ashen-core", -1)));
             Assert.Contains("[dialog opened] AbilityHud", h.Execute("tick 30"));
-            Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("key runesability") + h.Execute("tick 2"));
-            Assert.Contains("[dialog closed] RuneCastBarHud", h.Execute("tick 30"));
+            h.Execute("key runesability");
+            h.Tick(1);
             Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<AbilitySystem>().GetState(h.Player.Entity, "emberburst", null)?.IsOnCooldown == true));
         }
 

@@ -1,0 +1,294 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using GameHost;
+using VsQuest;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Xunit;
+
+namespace Games.Tests
+{
+    /// <summary>004_VsQuest world features and quest core jobs: runes and rune abilities, ...</summary>
+    public class Part004_WorldCoreTests
+    {
+        static T OpenDialog<T>(Host h) where T : GuiDialog
+            => h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<T>().LastOrDefault());
+
+        static RuneState Runes(Host h) => h.OnServer(() => h.Sapi.ModLoader.GetModSystem<RuneSystem>().GetPlayerState(h.Player));
+
+        // ------------------------------------------------------------------ runes
+
+        static int Stacks(Host h, string ability) => h.OnServer(() =>
+            h.Sapi.ModLoader.GetModSystem<AbilitySystem>().TryGetState(h.Player.Entity, ability)?.GetStacks() ?? 0);
+
+        [Fact]
+        public void TheAbilityHotkeyCastsTheOnlyAbilityOrOpensTheRadialMenuAndACastTimeShowsTheCastBar()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq rune unlock ashen-core");
+            h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>().RequestEquipRune("ashen-core", -1));
+            h.Tick(1);
+            h.Execute("key runesability");
+            h.Tick(1);
+            Assert.Equal(1, Stacks(h, "emberburst"));
+
+            h.Execute("/avq rune level ashen-core 3");
+            h.Tick(1);
+            Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key runesability"));
+            var menu = OpenDialog<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
+            Assert.Equal(2, menu.Items.Count);
+            h.OnClient(() => menu.Select(1));
+            Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("tick 2"));
+            Assert.Equal(0, Stacks(h, "emberbrand"));
+            h.Tick(30);
+            Assert.Equal(1, Stacks(h, "emberbrand"));
+        }
+
+        [Fact]
+        public void RuneCommandsUnlockLevelGiveCurrencyAndReset()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Rune 'ashen-core' unlocked for Player1.", h.Execute("/avq rune unlock ashen-core"));
+            Assert.Contains("already unlocked", h.Execute("/avq rune unlock ashen-core"));
+            Assert.Contains("Rune 'nope' not found.", h.Execute("/avq rune unlock nope"));
+            Assert.Contains("set to level 5", h.Execute("/avq rune level ashen-core 9"));
+            Assert.Contains("is not unlocked", h.Execute("/avq rune level ember-shard 2"));
+            Assert.Contains("Unlocked 1 rune(s) for Player1 (total: 2).", h.Execute("/avq rune unlockall"));
+            Assert.Contains("Set 2 rune(s) to level 3", h.Execute("/avq rune levelall Player1 3"));
+            Assert.Contains("has no equipped runes", h.Execute("/avq rune levelequipped 2"));
+            Assert.Contains("Awarded 4 currency to core 'ashen-core'", h.Execute("/avq rune currency ashen-core 4"));
+            Assert.Contains("is not a core rune", h.Execute("/avq rune currency ember-shard 4"));
+            var state = Runes(h);
+            Assert.Equal((3, 4, 3), (state.GetLevel("ashen-core"), state.Unlocked["ashen-core"].Currency, state.GetLevel("ember-shard")));
+            Assert.Contains("cooldowns DISABLED", h.Execute("/avq rune nocd"));
+            Assert.Contains("cooldowns ENABLED", h.Execute("/avq rune nocd"));
+            Assert.Contains("All runes reset for Player1.", h.Execute("/avq rune reset"));
+            Assert.Empty(Runes(h).Unlocked);
+        }
+
+        [Fact]
+        public void EquipRequestsFromTheClientEquipCoreThenShardAndTheClientGetsTheState()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq rune unlockall");
+            var client = h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>());
+            h.OnClient(() => client.RequestEquipRune("ember-shard", 0));
+            h.Tick(1);
+            Assert.Null(Runes(h).EquippedShards[0]);
+            h.OnClient(() => client.RequestEquipRune("ashen-core", -1));
+            h.OnClient(() => client.RequestEquipRune("ember-shard", 0));
+            h.Tick(1);
+            Assert.Equal(("ashen-core", "ember-shard"), (Runes(h).EquippedCore, Runes(h).EquippedShards[0]));
+            Assert.Equal("ember-shard", h.OnClient(() => client.ClientState.EquippedShards[0]));
+            Assert.Contains("Set 2 equipped rune(s) to level 2", h.Execute("/avq rune levelequipped 2"));
+            h.OnClient(() => client.RequestUnequipRune(-1));
+            h.Tick(1);
+            Assert.Equal((null, null), (Runes(h).EquippedCore, Runes(h).EquippedShards[0]));
+        }
+
+        [Fact]
+        public void OpeningARuneCaseSpendsItsCurrencyAndUnlocksTheReward()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq rune unlock ashen-core");
+            var client = h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>());
+            RuneCaseResult result = null;
+            h.OnClient(() => client.ClientCaseResultReceived += r => result = r);
+            h.OnClient(() => client.RequestOpenCase("ashen-core"));
+            h.Tick(1);
+            Assert.Equal((false, "brinevan:rune-case-error-no-currency"), (result.Success, result.Error));
+
+            h.Execute("/avq rune currency ashen-core 3");
+            h.OnClient(() => client.RequestOpenCase("ashen-core"));
+            h.Tick(1);
+            Assert.Equal((true, "ember-shard"), (result.Success, result.RewardRuneId));
+            Assert.Equal(1, Runes(h).Unlocked["ashen-core"].Currency);
+            Assert.True(Runes(h).Unlocked.IsOwned("ember-shard"));
+        }
+
+        // ------------------------------------------------------------------ chat notify preferences
+
+        static int Broadcasts(string output) => output.Split('\n').Count(l => l.StartsWith("[chat]") && l.Contains("ach-broadcast"));
+
+        static Vintagestory.Server.ServerPlayer JoinSecond(Host h) => h.OnServer(() => h.Server.JoinPlayer("uid-alt", "Alt", "suplayer"));
+
+        [Fact]
+        public void AChatNotifyCategorySetOffOnTheClientKeepsOthersAnnouncementsAwayButNotOnesOwn()
+        {
+            var h = Hosts.Start();
+            JoinSecond(h);
+            var prefs = h.OnClient(() => h.Capi.ModLoader.GetModSystem<ChatNotifyPrefs>());
+            h.OnClient(() => prefs.SetMode(ChatNotifyPrefs.Find("achievements"), ChatNotifyMode.Off));
+            h.Tick(1);
+            Assert.Equal((int)ChatNotifyMode.Off, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("brinevan:chatnotify:achievements")));
+            // The host's one client shows the chat of every player, so each delivery is one line.
+            Assert.Equal(1, Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden Alt")));
+            Assert.Equal(2, Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden")));
+
+            h.OnClient(() => prefs.SetMode(ChatNotifyPrefs.Find("achievements"), ChatNotifyMode.All));
+            h.Tick(1);
+            h.Execute("/avq ach reset brinevan:firstwarden Alt");
+            Assert.Equal(2, Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden Alt")));
+        }
+
+        // ------------------------------------------------------------------ Discord account pairing
+
+        /// <summary>The link backend a Discord bridge mod hands in through DiscordLinkSystem.Provider.</summary>
+        class LinkBackend : IDiscordLinkProvider
+        {
+            public bool Linked;
+            public Task<(bool linked, string status, string link)> GetStatusAsync(string playerUid)
+                => Task.FromResult((Linked, Linked ? "disco#1" : null, Linked ? "2026-12-13" : null));
+            public (string code, int ttl) NewCode(IServerPlayer player) => ("K7Q2", 60);
+            public Task<bool> UnlinkAsync(string playerUid) { bool was = Linked; Linked = false; return Task.FromResult(was); }
+        }
+
+        [Fact]
+        public void DiscordPairingGivesACodeShowsTheLinkAndUnlinksAndSaysWhenNoBackendIsThere()
+        {
+            var h = Hosts.Start();
+            var link = h.OnClient(() => h.Capi.ModLoader.GetModSystem<DiscordLinkSystem>());
+            DiscordLinkSystem.Provider = null;
+            h.OnClient(() => link.Request("code"));
+            h.Tick(2);
+            Assert.False(link.State.Available);
+
+            var backend = new LinkBackend();
+            DiscordLinkSystem.Provider = backend;
+            try
+            {
+                h.OnClient(() => link.Request("code"));
+                h.Tick(2);
+                Assert.Equal(("K7Q2", false), (link.State.Code, link.Waiting));
+                Assert.Equal(60, h.OnClient(() => link.CodeSecondsLeft));
+
+                backend.Linked = true;
+                h.OnServer(() => DiscordLinkSystem.NotifyLinked(h.Sapi, h.Player.PlayerUID));
+                h.Tick(2);
+                Assert.Equal((true, "disco#1", null), (link.State.Linked, link.State.DiscordName, link.State.Code));
+
+                h.OnClient(() => link.Request("unlink"));
+                for (int i = 0; i < 20 && link.Waiting; i++) { Thread.Sleep(20); h.Tick(1); }
+                Assert.Equal((false, null), (link.State.Linked, link.State.ErrorKey));
+                h.OnClient(() => link.Request("unlink"));
+                for (int i = 0; i < 20 && link.Waiting; i++) { Thread.Sleep(20); h.Tick(1); }
+                Assert.Equal("brinevan:discordlink-error-unlink", link.State.ErrorKey);
+            }
+            finally { DiscordLinkSystem.Provider = null; }
+        }
+
+        // ------------------------------------------------------------------ player animations
+
+        [Fact]
+        public void ACastPlaysItsLoadedPlayerAnimationsAndALocalAnimationIsRelayedByTheServer()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq rune unlock ashen-core");
+            h.Execute("/avq rune level ashen-core 3");
+            h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>().RequestEquipRune("ashen-core", -1));
+            h.Tick(1);
+            var anims = h.OnClient(() => h.ClientPlayer.Entity.AnimManager);
+            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<RuneAbilitySystem>().CastAbility(h.Player, "emberbrand"));
+            h.Tick(2);
+            Assert.True(h.OnClient(() => anims.IsAnimationActive("emberchannel")));
+            h.Tick(30);
+            Assert.Equal((false, true), h.OnClient(() => (anims.IsAnimationActive("emberchannel"), anims.IsAnimationActive("emberrelease"))));
+
+            var system = h.OnClient(() => h.Capi.ModLoader.GetModSystem<PlayerAnimationSystem>());
+            h.OnClient(() => system.PlayLocal("emberchannel", "emberrelease", "nope"));
+            h.Tick(1);
+            var sync = h.OnServer(() => h.Player.Entity.WatchedAttributes.GetTreeAttribute(PlayerAnimationSystem.SyncAttribute));
+            Assert.Equal(("emberchannel", "emberrelease", false), (sync.GetString("start"), sync.GetString("stop"), sync.GetBool("self")));
+        }
+
+        // ------------------------------------------------------------------ arena bots
+
+        static Host StartWithCoreConfig(string json)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "ModConfig"));
+            File.WriteAllText(Path.Combine(dir, "ModConfig", "brinevan-config.json"), json);
+            return Host.Start(dir);
+        }
+
+        static int Wolves(Host h) => h.OnServer(() => h.Sapi.World.GetEntitiesAround(new Vec3d(5, 1, 5), 20, 20, e => e.Alive && e.Code?.ToString() == "brinevan:wolf").Length);
+
+        [Fact]
+        public void ArenaBotsSpawnWithTheMatchAreToppedUpAndLeaveWhenItEnds()
+        {
+            var h = StartWithCoreConfig("{ \"ChaosArena\": { \"Enabled\": true, \"CountdownSeconds\": 1, \"MutatorsEnabled\": false, \"BotConfig\": { \"EntityCode\": \"brinevan:wolf\", \"Count\": 2 } } }");
+            var pos = new BlockPos(5, 1, 5);
+            h.Place("brinevan:chaosarenaanchor", pos);
+            var rival = h.OnServer(() => h.Server.JoinPlayer("rivaluid", "Rival", "admin"));
+            h.Execute("use 5 1 5");
+            h.OnServer(() => h.Server.BlockAccessor.GetBlock(pos).OnBlockInteractStart(h.Server, rival, new BlockSelection { Position = pos }));
+            Assert.Equal(0, Wolves(h));
+            h.Tick(60);
+            Assert.Equal(2, Wolves(h));
+
+            h.OnServer(() => h.Sapi.World.GetEntitiesAround(new Vec3d(5, 1, 5), 20, 20, e => e.Alive && e.Code?.ToString() == "brinevan:wolf")[0].Die());
+            Assert.Equal(1, Wolves(h));
+            h.Tick(110);
+            Assert.Equal(2, Wolves(h));
+
+            h.OnServer(() => rival.Entity.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
+            h.Tick(2);
+            Assert.Equal(0, Wolves(h));
+        }
+
+        // ------------------------------------------------------------------ quest actions
+
+        static void RunAction(Host h, string actions) =>
+            h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, new QuestAcceptedMessage { questId = "brinevan:errand" }, h.Player, actions));
+
+        [Fact]
+        public void ShowQuestFinalDialogActionOpensTheFinalDialog()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "showquestfinaldialog brinevan:final-title brinevan:final-text brinevan:final-yes");
+            Assert.Contains("[dialog opened] QuestFinalDialogGui", h.Execute("tick 1"));
+        }
+
+        [Fact]
+        public void RuneQuestActionsUnlockAndLevelTheNamedRunes()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "unlockaspect ashen-core; addcorelevel ashen-core; addcorelevel ember-shard; addaspectlevel ember-shard");
+            var state = Runes(h);
+            Assert.Equal((2, 1), (state.GetLevel("ashen-core"), state.GetLevel("ember-shard")));
+        }
+
+        // ------------------------------------------------------------------ guide anchors and fog
+
+        [Fact]
+        public void AnAnchoredGuidePointTakesThePlacedAnchorsPositionUntilItIsBroken()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("That guide point has no position yet.", h.Execute("/guidepoints tp shrine"));
+            h.Place("brinevan:guideanchor", new BlockPos(30, 100, 30));
+            h.Execute("/guidepoints tp shrine");
+            h.Tick(80);
+            Assert.True(h.Player.Entity.Pos.XYZ.DistanceTo(new Vec3d(30.5, 100, 30.5)) < 1.5);
+            h.Execute("break 30 100 30");
+            Assert.Contains("That guide point has no position yet.", h.Execute("/guidepoints tp shrine"));
+        }
+
+        [Fact]
+        public void TheGuideTeleportFogsTheScreenDuringTheChargeAndClearsOnArrival()
+        {
+            var h = Hosts.Start();
+            float Fog() => h.OnClient(() => h.Capi.Ambient.CurrentModifiers.TryGetValue("brinevan:guide-teleport-fog", out var m) ? m.FogDensity.Weight : -1);
+            h.Execute("/guidepoints tp hub");
+            h.Tick(20);
+            Assert.Equal(1f, Fog());
+            h.Tick(80);
+            Assert.Equal(0f, Fog());
+        }
+    }
+}
