@@ -48,9 +48,10 @@ internal sealed class ConstructionReturnAuthority
     internal void Accept(MediumCableReturnCheckpoint checkpoint, Func<long, bool> ownedByTransport) =>
         Accept(checkpoint.Key, checkpoint.Refund, ownedByTransport);
 
-    /// <summary>True when the site's own return operation is confirmed here.</summary>
+    /// <summary>True when the site's own return operation is confirmed here at its current phase.</summary>
     internal bool Confirms(ConstructionSiteState site) =>
-        site.Refund is { } refund && returns.ContainsKey(ConstructionReturnCheckpoint.Prefix + refund.OperationId);
+        site.Refund is { } refund && returns.TryGetValue(ConstructionReturnCheckpoint.Prefix + refund.OperationId, out var stored)
+        && stored.Phase == refund.Phase;
 
     /// <summary>True when this cable return is confirmed here at its current phase.</summary>
     internal bool Confirms(MediumCableReturnCheckpoint checkpoint) =>
@@ -72,7 +73,8 @@ internal sealed class ConstructionReturnAuthority
                 throw new InvalidDataException("Another return or transport already holds this entity.");
         }
         Release(key);
-        returns[key] = refund;
+        // A copy: the confirmed phase stays as it was saved while the live refund moves on.
+        returns[key] = ProtoBuf.Serializer.DeepClone(refund);
         foreach (long id in entities) members[id] = key;
     }
 

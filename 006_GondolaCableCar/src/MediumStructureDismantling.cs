@@ -525,8 +525,9 @@ internal sealed class MediumStructureDismantling : IDisposable
             }
             // Dematerialisation must not lose the last recoverable cabin if a
             // transient entry disappeared without a saved journal confirmation.
-            if (!MediumCircuitTopology.TryBuild(latest, out SmallCircuitPath? latestPath, out _, config) || latestPath == null ||
-                !travel.PrepareDormantMediumFleet(latest, latestPath))
+            // A loop without cabins (one still being built, say) has nothing to dematerialise.
+            if (latest.Cabins.Count > 0 && (!MediumCircuitTopology.TryBuild(latest, out SmallCircuitPath? latestPath, out _, config) || latestPath == null ||
+                !travel.PrepareDormantMediumFleet(latest, latestPath)))
             {
                 return;
             }

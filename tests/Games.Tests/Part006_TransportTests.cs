@@ -245,5 +245,28 @@ namespace Games.Tests
             Assert.Contains("The cable does not align with the roller.", ClickRoller(h, towers[1], "left"));
             Assert.Equal(2, GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count);
         }
+
+        [Fact]
+        public void BreakingACabledMediumTowerDismantlesItAndCutsItsCable()
+        {
+            var h = Hosts.Start();
+            var towers = MediumTowers(h);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            ClickRoller(h, towers[0], "right");
+            ClickRoller(h, towers[1], "right");
+            TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count == 1);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512001.5)));
+            int start = h.Output.Count;
+            h.Execute("break 512000 108 512000");
+            var sites = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
+            TickUntil(h, () => sites.ReturnDurablyComplete(towers[0].Id));
+            for (int i = 0; i < 10; i++) { h.Tick(1); System.Threading.Thread.Sleep(30); }
+            var loop = Assert.Single(GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits);
+            Assert.Equal(towers[1].Id, Assert.Single(loop.Structures).Id);
+            Assert.Empty(loop.Cables);
+            Assert.Equal(0, h.Server.GetBlock(new BlockPos(512000, 108, 512000)).Id);
+            Assert.Equal(ConstructionRefundPhase.Complete, sites.Find(towers[0].Id).Refund.Phase);
+            Assert.DoesNotContain("Error", h.OutputSince(start));
+        }
     }
 }
