@@ -166,7 +166,7 @@ namespace Games.Tests
         // The native save of returned items runs on the chunk thread's own clock (100 ms between attempts).
         static void TickUntil(Host h, System.Func<bool> done)
         {
-            for (int i = 0; i < 100 && !done(); i++) { h.Tick(1); System.Threading.Thread.Sleep(30); }
+            for (int i = 0; i < 400 && !done(); i++) { h.Tick(1); System.Threading.Thread.Sleep(10); }
         }
 
         [Fact]
@@ -267,6 +267,43 @@ namespace Games.Tests
             Assert.Equal(0, h.Server.GetBlock(new BlockPos(512000, 108, 512000)).Id);
             Assert.Equal(ConstructionRefundPhase.Complete, sites.Find(towers[0].Id).Refund.Phase);
             Assert.DoesNotContain("Error", h.OutputSince(start));
+        }
+
+        [Fact]
+        public void ACabinCrossesUnloadedLandVirtuallyAndComesBackWhenItLoads()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512048.5)));
+            PlaceKit(h, "kit-station", 0, 0, 48);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            h.Execute("use 512000 100 512000");
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512048.5)));
+            h.Execute("use 512000 100 512048");
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            var route = Assert.Single(Routes(h).Routes);
+            long cabin = route.Cabin.EntityId;
+            // The chunk column of the far half of the route (z 512032..512063) unloads.
+            h.Server.WorldMap.UnloadedColumns.Add(h.Server.WorldMap.MapChunkIndex2D(16000, 16001));
+            TurnPorts(h, 1);
+            GearAway(h, route);
+            TickUntil(h, () => h.Server.GetEntityById(cabin) == null);
+            double left = Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute;
+            Assert.Null(h.Server.GetEntityById(cabin));
+            // Without its entity the cabin still travels along the route.
+            TickUntil(h, () => System.Math.Abs(Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute - left) > 5);
+            Assert.True(System.Math.Abs(Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute - left) > 5);
+            Assert.Null(h.Server.GetEntityById(cabin));
+            h.OnServer(() => h.Sapi.WorldManager.LoadChunkColumnPriority(16000, 16001));
+            TickUntil(h, () => h.Server.GetEntityById(cabin) != null);
+            Assert.NotNull(h.Server.GetEntityById(cabin));
+            TickUntil(h, () => Routes(h).GetRoute(route.RouteId).Cabin.Direction == GondolaGearDirection.Neutral);
+            Assert.Equal(0, Routes(h).GetRoute(route.RouteId).Cabin.Speed);
         }
     }
 }

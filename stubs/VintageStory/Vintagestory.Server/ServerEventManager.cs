@@ -58,6 +58,7 @@ namespace Vintagestory.Server
         public void Timer(Action handler, double interval) => RegisterGameTickListener(_ => handler(), (int)(interval * 1000));
         public void TriggerRunPhase(EnumServerRunPhase phase) { if (runPhaseHandlers.TryGetValue(phase, out var l)) foreach (var h in l.ToArray()) h(); }
         public void TriggerPlayerCreate(IServerPlayer p) => PlayerCreate?.Invoke(p);
+        public void TriggerChunkColumnLoaded(Vec2i chunkCoord, IWorldChunk[] chunks) => ChunkColumnLoaded?.Invoke(chunkCoord, chunks);
         public void TriggerPlayerJoin(IServerPlayer p) => PlayerJoin?.Invoke(p);
         public void TriggerPlayerNowPlaying(IServerPlayer p) => PlayerNowPlaying?.Invoke(p);
         public void TriggerPlayerLeave(IServerPlayer p) { PlayerLeave?.Invoke(p); PlayerDisconnect?.Invoke(p); }
