@@ -42,6 +42,8 @@ namespace VsQuest
         public QuestConfig Config { get; private set; } = new QuestConfig();
         public BrineVanConfig CoreConfig { get; private set; } = new BrineVanConfig();
         public QuestChatCommandRegistry ChatCommands { get; private set; }
+        public QuestPacketHandler QuestPacketHandler => questPacketHandler ??= new QuestPacketHandler(this);
+        private QuestPacketHandler questPacketHandler;
 
         /// <summary>Client side: the last quest state the server sent.</summary>
         public ClientQuestState ClientState { get; } = new ClientQuestState();
@@ -63,6 +65,32 @@ namespace VsQuest
             api.RegisterBlockClass("BlockTemporalRiftProjector", typeof(BlockTemporalRiftProjector));
             api.RegisterBlockEntityClass("BlockEntityTemporalRiftProjector", typeof(BlockEntityTemporalRiftProjector));
             api.RegisterBlockBehaviorClass("FacePlayer", typeof(BlockBehaviorFacePlayer));
+            api.RegisterBlockClass("BlockAltarHealing", typeof(MelneVio.Blocks.Altars.BlockAltarHealing));
+            api.RegisterBlockClass("BlockAltarTemporal", typeof(MelneVio.Blocks.Altars.BlockAltarTemporal));
+            api.RegisterBlockEntityClass("BlockEntityAltarHealing", typeof(MelneVio.BlockEntities.Altars.BlockEntityAltarHealing));
+            api.RegisterBlockEntityClass("BlockEntityAltarTemporal", typeof(MelneVio.BlockEntities.Altars.BlockEntityAltarTemporal));
+            api.RegisterBlockClass("BlockPoseSeat", typeof(BlockPoseSeat));
+            api.RegisterBlockEntityClass("BlockEntityPoseSeat", typeof(BlockEntityPoseSeat));
+            api.RegisterBlockClass("BlockRelightable", typeof(BlockRelightable));
+            api.RegisterBlockEntityClass("BlockEntityRelightable", typeof(BlockEntityRelightable));
+            api.RegisterItemClass("ItemAshSling", typeof(ItemAshSling));
+            api.RegisterItemClass("ItemDebugTool", typeof(ItemDebugTool));
+            api.RegisterItemClass("ItemHeldDebuff", typeof(ItemHeldDebuff));
+            api.RegisterItemClass("ItemHeldDebuffBow", typeof(ItemHeldDebuffBow));
+            api.RegisterItemClass("ItemQuestPackWand", typeof(ItemQuestPackWand));
+            api.RegisterEntity("EntityAshBolt", typeof(EntityAshBolt));
+            api.RegisterEntityBehaviorClass("ambientmusicurl", typeof(EntityBehaviorAmbientMusicUrlController));
+            api.RegisterEntityBehaviorClass("catchable", typeof(EntityBehaviorCatchable));
+            api.RegisterEntityBehaviorClass("entitylight", typeof(EntityBehaviorEntityLight));
+            api.RegisterEntityBehaviorClass("lookatplayer", typeof(EntityBehaviorLookAtPlayer));
+            api.RegisterEntityBehaviorClass("nightonly", typeof(EntityBehaviorNightOnly));
+            api.RegisterEntityBehaviorClass("brinevan:npcplayermodel", typeof(EntityBehaviorNpcPlayerModel));
+            api.RegisterEntityBehaviorClass("ridesentity", typeof(EntityBehaviorRidesEntity));
+            api.RegisterEntityBehaviorClass("spawnsrider", typeof(EntityBehaviorSpawnsRider));
+            api.RegisterEntityBehaviorClass("musicplayer", typeof(EntityBehaviorMusicPlayer));
+            api.RegisterEntityBehaviorClass("shapeselectionbox", typeof(EntityBehaviorShapeSelectionBox));
+            api.RegisterEntityBehaviorClass("questboss", typeof(EntityBehaviorQuestBoss));
+            RegisterEconomyClasses(api);
             ApplyHarmonyPatches(api);
         }
 
@@ -83,6 +111,8 @@ namespace VsQuest
         public override void StartClientSide(ICoreClientAPI capi)
         {
             new QuestNetworkChannelRegistry(this).RegisterClient(capi);
+            StartClientScreens(capi);
+            StartEconomyClient(capi);
         }
 
         public override void StartServerSide(ICoreServerAPI sapi)
@@ -95,11 +125,15 @@ namespace VsQuest
 
             RegisterBuiltInActions();
             RegisterBuiltInObjectives();
+            RegistryService.RegisterAction(QuestGiverConstants.DialogTriggerOpenServerInfo, new OpenServerInfoAction());
             new QuestNetworkChannelRegistry(this).RegisterServer(sapi);
 
             ChatCommands = new QuestChatCommandRegistry(sapi, this);
             ChatCommands.Register();
+            StartEconomyServer(sapi);
             StartDbSync(sapi);
+            // Modules registered before the server side started (in StartPre) are started now.
+            foreach (var m in modules.Values.ToList()) m.Start(sapi);
 
             sapi.Event.SaveGameLoaded += LoadPlaytime;
             sapi.Event.GameWorldSave += SaveAll;
@@ -399,6 +433,7 @@ namespace VsQuest
             if (quest.notifyOnComplete && CoreConfig.broadcastQuestCompletion)
                 sapi.SendMessageToGroup(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-completed-broadcast", player.PlayerName, title), EnumChatType.Notification);
             questApi.RunAfterComplete(player, quest);
+            sapi.ModLoader.GetModSystem<SeasonPassSystem>()?.GrantXpFromQuest(player);
             QuestLog.Info("quests/quest-events", "[QuestSystem] {0} completed {1}", player.PlayerName, quest.id);
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
         }
@@ -499,6 +534,13 @@ namespace VsQuest
             bool changed = false;
             foreach (var aq in GetPlayerQuests(player.PlayerUID)) changed |= count(aq, code);
             if (changed) AfterProgress(player);
+        }
+
+        /// <summary>A block interaction that the block itself reports (e.g. a relightable block lit): marks the spot and counts the interact objectives for that block's code.</summary>
+        public void NotifyBlockUsed(IServerPlayer player, BlockSelection sel, string blockCode)
+        {
+            if (sel?.Position != null) QuestInteractAtUtil.MarkInteraction(player, sel.Position.X, sel.Position.Y, sel.Position.Z);
+            OnBlockEvent(player, sel, (aq, code) => aq.OnBlockUsed(code, player), blockCode);
         }
 
         private void AfterProgress(IServerPlayer player)

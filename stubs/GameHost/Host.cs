@@ -98,7 +98,7 @@ namespace GameHost
             Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
             Capi.EventNative = new ClientEventManager(() => GameWorld.SharedClock) { Logger = Client.Logger };
             Capi.NetworkNative = new ClientNetworkAPI(Connection);
-            ((GameWorld)Client).Api = Capi; Client.ClassRegistryNative = Capi.ClassRegistryNative;
+            ((GameWorld)Client).Api = Capi; Client.api = Capi; Client.ClassRegistryNative = Capi.ClassRegistryNative;
             new HudDialogChat(Capi);
         }
 
@@ -206,6 +206,7 @@ namespace GameHost
                     obj.Attributes = new JsonObject(json["attributes"]);
                     obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
                     obj.Durability = (int?)json["durability"] ?? 0;
+                    if (json["nutritionProps"] is JObject nutrition) obj.NutritionProps = nutrition.ToObject<FoodNutritionProperties>();
                     if (json["tool"] != null && Enum.TryParse<EnumTool>((string)json["tool"], true, out var tool)) obj.Tool = tool;
                     obj.ToolTier = (int?)json["tooltier"] ?? 0;
                     if (json["miningspeed"] is JObject speeds) obj.MiningSpeed = speeds.Properties().Where(p => Enum.TryParse<EnumBlockMaterial>(p.Name, true, out _)).ToDictionary(p => Enum.Parse<EnumBlockMaterial>(p.Name, true), p => (float)p.Value);
@@ -529,12 +530,13 @@ namespace GameHost
                 }
         }
 
-        /// <summary>Saves the world and disposes every mod system.</summary>
+        /// <summary>Saves the world, closes the player's open dialogs (as leaving a world does) and disposes every mod system.</summary>
         public void Stop()
         {
             if (stopped) return;
             stopped = true;
             Try(() => OnServer(() => Server.Save()), "save");
+            Try(() => OnClient(() => { foreach (var dialog in Capi.Gui.OpenedGuis.ToArray()) dialog.TryClose(); }), "close dialogs");
             foreach (var (s, side) in systems) Try(() => (side == EnumAppSide.Server ? (Action<Action>)OnServer : OnClient)(() => s.Dispose()), s.GetType().Name + ".Dispose");
         }
 

@@ -20,6 +20,12 @@ namespace Vintagestory.API.Client
         new IClientEventAPI Event { get; }
         new IClientNetworkAPI Network { get; }
         IGuiAPI Gui { get; }
+        Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; }
+        void RegisterLinkProtocol(string protocolname, Action<LinkTextComponent> onLinkClicked);
+        /// <summary>Clipboard and window services (default: an in-memory clipboard shared by the process).</summary>
+        IXPlatformInterface Forms => MemoryClipboard.Instance;
+        /// <summary>Registers a converter of a VTML tag (kept in VtmlUtil.TagConverters).</summary>
+        void RegisterVtmlTagConverter(string tagName, Tag2RichTextDelegate converterHandler) => VtmlUtil.TagConverters[tagName?.ToLowerInvariant() ?? ""] = converterHandler;
         IInputAPI Input { get; }
         IRenderAPI Render { get; }
         IAmbientManager Ambient { get; }
@@ -44,5 +50,12 @@ namespace Vintagestory.API.Client
         void SendChatMessage(string message, int groupId, string data = null);
         void SendChatMessage(string message, string data = null) => SendChatMessage(message, 0, data);
         void RegisterEntityRendererClass(string className, Type rendererType) { }
+        /// <summary>Starts a music track; audio is a no-op, so the loaded callback gets no sound.</summary>
+        MusicTrack StartTrack(AssetLocation soundLocation, float priority, EnumSoundType soundType, Action<ILoadedSound> onLoaded = null)
+        {
+            onLoaded?.Invoke(null);
+            return new MusicTrack { Location = soundLocation };
+        }
     }
+
 }

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Common.BlockLayersAccess: which layer of a position a block lookup reads.
-// Stand-in of the game's type Vintagestory.API.Common.BlockLayersAccess: block layer selectors for block lookups.
 using System;
 using System.Collections.Generic;
 using System.IO;

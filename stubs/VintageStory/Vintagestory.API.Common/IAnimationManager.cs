@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Common.IAnimationManager: the animation player of an entity; animations are drawing, a no-op here.
-// Stand-in of the game's type Vintagestory.API.Common.IAnimationManager: the animations an entity plays; the stand-in records which are active.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +21,8 @@ namespace Vintagestory.API.Common
         bool StartAnimation(AnimationMetaData animdata) => StartAnimation(animdata?.Code);
         void StopAnimation(string code) { }
         IAnimator Animator { get; }
+        /// <summary>The controller that turns the head each frame (the client's renderer calls its OnFrame).</summary>
+        IHeadController HeadController { get => null; set { } }
         bool IsAnimationActive(params string[] anims);
         RunningAnimation GetAnimationState(string anim);
     }

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.MathTools.Vec4f: a four-float vector.
-// Stand-in of the game's type Vintagestory.API.MathTools.Vec4f: a 4D float vector (used as a colour tint).
 using System;
 using System.Collections.Generic;
 using System.IO;

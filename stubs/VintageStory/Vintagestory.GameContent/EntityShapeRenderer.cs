@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.GameContent.EntityShapeRenderer: the shape renderer of an entity; draws nothing.
-// Stand-in of the game's type Vintagestory.GameContent.EntityShapeRenderer: the renderer that tesselates an entity's shape (no meshes are made in the stand-in).
 using System;
 using System.Collections.Generic;
 using System.IO;
