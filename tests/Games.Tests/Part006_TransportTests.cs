@@ -305,5 +305,81 @@ namespace Games.Tests
             TickUntil(h, () => Routes(h).GetRoute(route.RouteId).Cabin.Direction == GondolaGearDirection.Neutral);
             Assert.Equal(0, Routes(h).GetRoute(route.RouteId).Cabin.Speed);
         }
+
+        // Rules the transport jobs rest on.
+
+        static OrderedRoutePath TwoStations(double length)
+        {
+            RouteNodeRecord Node(string id, int z) => new() { NodeId = id, Kind = GondolaNodeKind.Station, X = 0, Y = 64, Z = z, CableAnchorY = 72 };
+            var route = new RouteRecord { RouteId = "r" };
+            route.Nodes.Add(Node("a", 0));
+            route.Nodes.Add(Node("b", (int)length));
+            route.Edges.Add(new RouteEdgeRecord { NodeAId = "a", NodeBId = "b", ApproximateLength = length, HorizontalLength = length });
+            Assert.True(RouteTopology.TryBuildOrderedPath(route, new GondolaCableCarConfig(), out var path, out _, out _));
+            return path;
+        }
+
+        [Fact]
+        public void TooLittleDriveOrTheParkingLatchHoldsTheCabinAndATerminalEndsTheRunInNeutral()
+        {
+            var config = new GondolaCableCarConfig();
+            var path = TwoStations(30);
+            var weak = new CabinRouteState { Exists = true, Direction = GondolaGearDirection.Forward };
+            GondolaCabinSimulation.Advance(weak, path, config, config.MinimumDriveContribution / 2, 0.25f, 0);
+            Assert.Equal(0, weak.Speed);
+            var latched = new CabinRouteState { Exists = true, Direction = GondolaGearDirection.Forward, ParkingLatch = true };
+            GondolaCabinSimulation.Advance(latched, path, config, 10, 0.25f, 0);
+            Assert.Equal(0, latched.Speed);
+            var arriving = new CabinRouteState { Exists = true, Direction = GondolaGearDirection.Forward, DistanceAlongRoute = path.TotalLength - 0.01, Speed = 0.2 };
+            var step = GondolaCabinSimulation.Advance(arriving, path, config, 10, 0.25f, 0);
+            Assert.True(step.BroadcastStop);
+            Assert.Equal(path.TotalLength, arriving.DistanceAlongRoute);
+            Assert.Equal(GondolaGearDirection.Neutral, arriving.Direction);
+            Assert.Equal(0, arriving.DwellSecondsRemaining);
+        }
+
+        [Fact]
+        public void AStationDrawsItsStrongestPortAndADrivingSampleOutlastsAnIdleOne()
+        {
+            var power = new StationPowerCache();
+            Assert.True(power.SampleDrivePort("a", true, true, 1, 1, 2, true, 0));
+            Assert.True(power.SampleDrivePort("b", true, true, 2, 1, 5, true, 0));
+            Assert.Equal(5, power.Contribution);
+            Assert.Equal(2, power.MechanicalNetworkId);
+            // An idle reading of the same turning network does not replace the loaded one.
+            Assert.False(power.SampleDrivePort("b", true, true, 2, 1, 0.1f, false, 10));
+            Assert.Equal(5, power.Contribution);
+            // A port on a network still loading gives no reading; a disconnected one draws nothing.
+            Assert.False(power.SampleDrivePort("a", true, false, 1, 1, 9, true, 20));
+            power.SampleDrivePort("b", false, true, 0, 0, 5, true, 30);
+            Assert.Equal(2, power.Contribution);
+        }
+
+        [Fact]
+        public void AColumnTakenAgainBeforeItsDelayedReleaseStaysKept()
+        {
+            var h = Hosts.Start();
+            var leases = Routes(h).SharedChunkLeases;
+            var column = OperationalChunkWindow.AtBlock(512000, 512096);
+            long index = h.Server.WorldMap.MapChunkIndex2D(column.X, column.Z);
+            h.OnServer(() => leases.SetOwnerChunks("scan:a", new[] { column }));
+            h.OnServer(() => leases.ReleaseOwner("scan:a", 100));
+            h.OnServer(() => leases.SetOwnerChunks("scan:b", new[] { column }));
+            h.Tick(6);
+            Assert.Equal(1, leases.GetReferenceCount(column));
+            Assert.True(leases.IsOwnerReady("scan:b"));
+            Assert.Empty(new Vintagestory.Server.ServerSystemUnloadChunks(null).FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+        }
+
+        [Fact]
+        public void AReturnIsConfirmedOnlyAtThePhaseItWasSavedAt()
+        {
+            var site = new ConstructionSiteState { SiteId = "s", Refund = new ConstructionRefundState { OperationId = System.Guid.NewGuid().ToString("N"), Phase = ConstructionRefundPhase.Prepared } };
+            var authority = new ConstructionReturnAuthority();
+            authority.Accept(new ConstructionReturnCheckpoint { WorldId = "host-world", Site = site }, _ => false);
+            Assert.True(authority.Confirms(site));
+            site.Refund.Phase = ConstructionRefundPhase.Delivered;
+            Assert.False(authority.Confirms(site));
+        }
     }
 }
