@@ -306,6 +306,47 @@ namespace Games.Tests
             Assert.Equal(0, Routes(h).GetRoute(route.RouteId).Cabin.Speed);
         }
 
+        [Fact]
+        public void ACabinAskedToStopAtTheMiddleStationWaitsThereOnItsWay()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            foreach (int z in new[] { 24, 48 })
+            {
+                h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + z)));
+                PlaceKit(h, "kit-station", 0, 0, z);
+            }
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            foreach (var (a, b) in new[] { (0, 24), (24, 48) })
+            {
+                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + a)));
+                h.Execute($"use 512000 100 {512000 + a}");
+                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + b)));
+                h.Execute($"use 512000 100 {512000 + b}");
+            }
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            var route = Assert.Single(Routes(h).Routes);
+            Assert.Equal(GondolaRouteValidity.Valid, route.Validity);
+            var middle = route.Nodes.Single(n => n.Z == 512024);
+            TurnPorts(h, 1);
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendControl(new RouteControlMessage { RouteId = route.RouteId, NodeId = middle.NodeId, Command = (int)RouteControlCommand.RequestNextStop }));
+            h.Pump();
+            GearAway(h, route);
+            TickUntil(h, () => Routes(h).GetRoute(route.RouteId).Cabin.LastDockedNodeId == middle.NodeId);
+            var cabin = Routes(h).GetRoute(route.RouteId).Cabin;
+            Assert.Equal(middle.NodeId, cabin.LastDockedNodeId);
+            Assert.True(cabin.DwellSecondsRemaining > 0);
+            Assert.Empty(cabin.RequestedStopNodeIds);
+            // After the stop (15 s) the gear still holds: the cabin goes on to the far terminal.
+            h.Tick(300);
+            TickUntil(h, () => Routes(h).GetRoute(route.RouteId).Cabin.Direction == GondolaGearDirection.Neutral);
+            Assert.NotEqual(middle.NodeId, Routes(h).GetRoute(route.RouteId).Cabin.LastDockedNodeId);
+        }
+
         // Rules the transport jobs rest on.
 
         static OrderedRoutePath TwoStations(double length)
