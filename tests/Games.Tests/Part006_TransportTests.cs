@@ -247,6 +247,27 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ABlockInTheMediumCorridorIsPreviewedAndHoldsTheCableBack()
+        {
+            var h = Hosts.Start();
+            var towers = MediumTowers(h);
+            // A block where the cabins hang below the cable, halfway between the towers.
+            h.Execute("place game:rock-granite 512004 115 512010");
+            SmallCablePreviewMessage preview = null;
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).MediumNetwork.PreviewReceived += m => preview = m);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            ClickRoller(h, towers[0], "right");
+            ClickRoller(h, towers[1], "right");
+            int start = h.Output.Count;
+            TickUntil(h, () => preview?.Status == 3);
+            Assert.Equal(3, preview.Status);
+            var obstacle = Assert.Single(preview.Obstacles);
+            Assert.Equal((512004, 115, 512010), (obstacle.X, obstacle.Y, obstacle.Z));
+            Assert.Contains("Clear the highlighted corridor", h.OutputSince(start));
+            Assert.Equal(2, GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count);
+        }
+
+        [Fact]
         public void BreakingACabledMediumTowerDismantlesItAndCutsItsCable()
         {
             var h = Hosts.Start();
