@@ -368,6 +368,26 @@ namespace Games.Tests
             Assert.NotEqual(middle.NodeId, Routes(h).GetRoute(route.RouteId).Cabin.LastDockedNodeId);
         }
 
+        [Fact]
+        public void ACeilingStationControlIsAPowerPortOfItsStation()
+        {
+            var h = Hosts.Start();
+            for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) h.Execute($"place game:rock-granite {512000 + x} 107 {512000 + z}");
+            h.Execute("hold gondolacablecar:kit-station-ceiling");
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
+                { X = 512000, Y = 106, Z = 512000, FaceIndex = BlockFacing.DOWN.Index, HasPlacementYaw = true, HasExpectedTarget = true, ExpectedX = 512000, ExpectedY = 106, ExpectedZ = 512000 }));
+            h.Pump();
+            var station = Assert.Single(Assert.Single(Routes(h).Routes).Nodes);
+            string output = PlaceKit(h, "kit-stationcontrol", 3, 4, 0);
+            Assert.DoesNotContain("Error", output);
+            var control = Assert.Single(h.Server.BlockEntities.Values.OfType<BlockEntityCeilingStationControl>().ToList());
+            Assert.Equal(station.NodeId, control.NodeId);
+            TurnPorts(h, 1);
+            h.Tick(2);
+            var sample = Assert.Single(Routes(h).GetNode(control.RouteId, station.NodeId).Power.PortSamples, p => p.Key == control.Pos.ToString());
+            Assert.Equal(1, sample.NetworkId);
+        }
+
         // Rules the transport jobs rest on.
 
         static OrderedRoutePath TwoStations(double length)
