@@ -8,7 +8,7 @@ using Xunit;
 namespace Games.Tests
 {
     // 006 transport jobs through the host: power ports, the route simulation, virtual transport, leases, audio,
-    // cables of the medium and large systems, the extruder, dismantling, construction undo and refunds.
+    // medium-loop cables and their dismantling, the extruder, station controls, construction undo and refunds.
     public class Part006_TransportTests
     {
         static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "")
