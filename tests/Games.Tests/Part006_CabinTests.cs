@@ -179,6 +179,58 @@ namespace Games.Tests
             Assert.Equal("game:chair-plain", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
         }
 
+        // A large cabin with the gold tool rack hung on its wall cell, the player 1.5 blocks in front of it.
+        static (EntityLargeGondolaCabin Cabin, System.Guid Rack) LargeCabinWithAToolRack(Host h)
+        {
+            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
+            h.Pump();
+            var client = (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId);
+            var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(LargeHouseWallFixtures.RackCell), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
+            var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.5, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("hold gondolacablecar:toolrack-gold");
+            h.Execute("keys shift");
+            h.OnClient(() => client.RequestWorkplacePlacement(LargeHouseWallFixtures.RackCell, 0));
+            h.Pump();
+            h.Execute("keys");
+            return (cabin, Assert.Single(House(cabin).Furnishings.Placements, p => p.Kind == LargeHouseModuleKind.ToolRack).Id);
+        }
+
+        // The client's click on a rack slot (7657); slot -1 is the first free one.
+        static ItemStack RackTool(Host h, EntityLargeGondolaCabin cabin, System.Guid rack, int slot, int show)
+        {
+            Assert.True(House(cabin).Furnishings.TryGet(rack, out var module));
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, LargeToolRackWire.Transfer,
+                LargeToolRackWire.Encode(new LargeToolRackRequest(cabin.CabinIdentity, rack, House(cabin).Furnishings.Revision, module.StateRevision, slot))));
+            h.Pump();
+            House(cabin).Furnishings.TryGet(rack, out module);
+            return LargeToolRackFurniture.GetTool(module.State, show, h.Server);
+        }
+
+        [Fact]
+        public void TheCabinsToolRackHoldsTheHeldToolAndGivesItBack()
+        {
+            var h = Hosts.Start();
+            var (cabin, rack) = LargeCabinWithAToolRack(h);
+            h.Execute("hold game:hammer-iron");
+            Assert.Equal("game:hammer-iron", RackTool(h, cabin, rack, -1, 0)?.Collectible.Code.ToString());
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            Assert.Null(RackTool(h, cabin, rack, 0, 0));
+            Assert.Equal("game:hammer-iron", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
+        }
+
+        [Fact]
+        public void TheToolRackTakesOnlyTools()
+        {
+            var h = Hosts.Start();
+            var (cabin, rack) = LargeCabinWithAToolRack(h);
+            h.Execute("hold game:plank-oak");
+            Assert.Null(RackTool(h, cabin, rack, -1, 0));
+            Assert.False(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+        }
+
         [Fact]
         public void FurnitureIsPlacedOnlyWithShiftAndASeatIsNotTakenWithShift()
         {
