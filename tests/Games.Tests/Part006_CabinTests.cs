@@ -132,6 +132,63 @@ namespace Games.Tests
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId));
         }
 
+        // Two small stations 20 apart, each with its turnaround behind and its entry in front (complete kits, placed by the
+        // client's placement packet), then with the spool held each entry roller clicked and the facing one (left, right).
+        static SmallCircuitRecord SmallCircuit(Host h, bool cables = true)
+        {
+            void Place(string kit, int z)
+            {
+                h.Execute("hold gondolacablecar:" + kit);
+                h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
+                    { X = 512000, Y = 100, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true }));
+                h.Pump();
+            }
+            Place("kit-small-station", 512000); Place("kit-small-turnaround", 511995); Place("kit-small-entry", 512005);
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            Place("kit-small-station", 512020); Place("kit-small-turnaround", 512025); Place("kit-small-entry", 512015);
+            var store = GondolaCableCarModSystem.For(h.Sapi).SmallCircuits;
+            var entries = store.Records.SelectMany(c => c.Structures).Where(s => s.Kind == SmallStructureKind.Entry).OrderBy(s => s.Z).ToArray();
+            // The block whose top the click hits at the entry's roller.
+            BlockPos Roller(SmallStructureRecord e, string port) =>
+                Enumerable.Range(-3, 7).SelectMany(x => Enumerable.Range(0, 6).Select(y => new BlockPos(e.X + x, e.Y + y, e.Z)))
+                    .First(p => h.Server.BlockAccessor.GetBlockEntity(p) is BlockEntitySmallStructure be && be.Structure?.Id == e.Id && SmallCircuitConnections.PickRoller(e, p.ToVec3d().Add(0.5, 1, 0.5)) == port);
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            foreach (var lane in cables ? new[] { "left", "right" } : new string[0])
+                foreach (var p in new[] { Roller(entries[0], lane), Roller(entries[1], lane) }) { h.Execute($"use {p.X} {p.Y} {p.Z}"); h.Tick(30); }
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(512000.5, 101, 512002.5));
+            return store.FindStructure(entries[0].Id);
+        }
+
+        [Fact]
+        public void ASmallCabinKitPutsItsCabinOnTheCircuitAtTheClickedStation()
+        {
+            var h = Hosts.Start();
+            var circuit = SmallCircuit(h);
+            Assert.Equal(6, circuit.Structures.Count);
+            h.Execute("hold gondolacablecar:gondola-cabin-small");
+            h.Execute("use 512000 100 512000");
+            h.Tick(20);
+            var cabin = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
+            var record = Assert.Single(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.Find(circuit.CircuitId).Cabins);
+            Assert.Equal(cabin.EntityId, record.EntityId);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+        }
+
+        [Fact]
+        public void ASmallCabinNeedsAStationOfAClosedCircuitInReach()
+        {
+            var h = Hosts.Start();
+            SmallCircuit(h, cables: false);
+            h.Execute("hold gondolacablecar:gondola-cabin-small");
+            Assert.Contains("Place the small cabin at a small gondola station.", h.Execute("use 512000 100 512005"));
+            Assert.Contains("[error small-cabin]", h.Execute("use 512000 100 512000"));
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(512000.5, 110, 512012.5));
+            Assert.Contains("The station must be in reach", h.Execute("use 512000 100 512000"));
+            Assert.Empty(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
+        }
+
         static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
             (LargeHouseWorkshopRuntime)typeof(EntityLargeGondolaCabin).GetField("house", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cabin);
 

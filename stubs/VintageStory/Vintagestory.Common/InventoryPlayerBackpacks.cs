@@ -18,5 +18,7 @@ namespace Vintagestory.Common
     public class InventoryPlayerBackpacks : InventoryBasePlayer
     {
         public InventoryPlayerBackpacks(int quantitySlots, string className, string playerUID, ICoreAPI api) : base(quantitySlots, className, playerUID, api) { }
+        /// <summary>The first four slots are the bag slots; the rest hold what the bags carry.</summary>
+        protected override ItemSlot NewSlot(int slotId) => slotId < 4 ? new ItemSlotBackpack(this) : base.NewSlot(slotId);
     }
 }
