@@ -79,7 +79,20 @@ namespace VsQuest
                 y += 24;
             }
 
+            // A giver with a shop also takes items back for its currency (disenchant).
+            string shopId = capi.World.GetEntityById(message.questGiverId)?.GetBehavior<EntityBehaviorQuestGiver>()?.ShopId;
+            if (!string.IsNullOrWhiteSpace(shopId))
+            {
+                composer.AddSmallButton(LocalizationUtils.GetSafe("brinevan:disenchant-title"), () => OpenDisenchant(shopId), ElementBounds.Fixed(0, y, 200, 24), EnumButtonStyle.Normal, "disenchant");
+            }
+
             SingleComposer = composer.EndChildElements().Compose();
+        }
+
+        private bool OpenDisenchant(string shopId)
+        {
+            capi.Network.GetChannel("brinevan:disenchant").SendPacket(new VsQuest.Systems.Disenchant.OpenDisenchantGuiMessage { ShopId = shopId });
+            return true;
         }
 
         private IClientNetworkChannel Channel => capi.Network.GetChannel("brinevan") as IClientNetworkChannel;
@@ -89,6 +102,21 @@ namespace VsQuest
             Channel?.SendPacket(new QuestAcceptedMessage { questId = questId, questGiverId = message.questGiverId });
             TryClose();
             return true;
+        }
+
+        /// <summary>The server opened the disenchant inventory for this giver's shop: show it in the disenchant dialog.</summary>
+        public void OnDisenchantInventoryReady(VsQuest.Systems.Disenchant.OpenDisenchantGuiPacket packet)
+        {
+            VsQuest.Systems.Disenchant.DisenchantGui.ActiveGui?.CloseSupersededByOpen(packet.InventoryId);
+            new VsQuest.Systems.Disenchant.DisenchantGui(capi, null, packet.InventoryId, packet.CurrencyNameKey, packet.CurrencyColor, packet.CurrencyAmount).TryOpen();
+        }
+
+        public void OnDisenchantResult(VsQuest.Systems.Disenchant.DisenchantResultPacket packet)
+        {
+            var gui = VsQuest.Systems.Disenchant.DisenchantGui.ActiveGui;
+            if (gui == null) return;
+            if (packet?.Success == true) gui.ShowSuccess(packet.Amount, packet.CurrencyNameKey);
+            else gui.ShowFailure(packet?.ErrorKey);
         }
 
         private bool Complete(string questId)

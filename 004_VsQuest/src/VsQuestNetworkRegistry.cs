@@ -13,7 +13,7 @@ namespace VsQuest
         public const string QuestChannel = "brinevan";
         public const string RerollChannel = "brinevan-reroll";
         public const string CombatChannel = "brinevan:combat";
-        public const string AmbientMusicChannel = "brinevan:ambientmusic";
+        public const string AmbientMusicChannel = "brinevanmusic";
 
         private static T RegisterQuestTypes<T>(T channel) where T : Vintagestory.API.Common.INetworkChannel
         {
@@ -57,7 +57,8 @@ namespace VsQuest
                 .RegisterMessageType(typeof(OpenRerollGuiMessage))
                 .RegisterMessageType(typeof(OpenRerollGuiPacket))
                 .RegisterMessageType(typeof(RerollCloseMessage))
-                .RegisterMessageType(typeof(RerollResultMessage));
+                .RegisterMessageType(typeof(RerollResultMessage))
+                .RegisterMessageType(typeof(ExecuteRerollMessage));
         }
 
         public static void RegisterRerollClient(ICoreClientAPI capi, QuestSystem questSystem)
@@ -66,18 +67,22 @@ namespace VsQuest
                 .RegisterMessageType(typeof(OpenRerollGuiMessage))
                 .RegisterMessageType(typeof(OpenRerollGuiPacket))
                 .RegisterMessageType(typeof(RerollCloseMessage))
-                .RegisterMessageType(typeof(RerollResultMessage));
+                .RegisterMessageType(typeof(RerollResultMessage))
+                .RegisterMessageType(typeof(ExecuteRerollMessage));
         }
 
         public static void RegisterCombatServer(ICoreServerAPI sapi)
         {
             sapi.Network.RegisterChannel(CombatChannel)
-                .RegisterMessageType(typeof(ScreenShakePacket));
+                .RegisterMessageType(typeof(ScreenShakePacket))
+                .RegisterMessageType(typeof(VsQuest.Systems.Combat.DeathRecapPacket))
+                .RegisterMessageType(typeof(BossDefeatedPacket));
         }
 
         public static void RegisterAmbientMusicServer(ICoreServerAPI sapi)
         {
-            sapi.Network.RegisterChannel(AmbientMusicChannel);
+            sapi.Network.RegisterChannel(AmbientMusicChannel)
+                .RegisterMessageType(typeof(AmbientMusicControlMessage));
         }
     }
 }

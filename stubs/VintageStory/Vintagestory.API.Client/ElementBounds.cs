@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.ElementBounds: an element's place and size in a dialog.
-// Stand-in of the game's type Vintagestory.API.Client.ElementBounds: the place and size of a GUI element; the stand-in's GUI scale is 1.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -75,6 +74,8 @@ namespace Vintagestory.API.Client
         public ElementBounds WithFixedPadding(double paddingX, double paddingY) { fixedPaddingX = paddingX; fixedPaddingY = paddingY; return this; }
         public ElementBounds WithChildren(params ElementBounds[] bounds) { foreach (var b in bounds) { b.ParentBounds = this; ChildBounds.Add(b); } return this; }
         public ElementBounds WithParent(ElementBounds bounds) { ParentBounds = bounds; return this; }
+        /// <summary>Gives the bounds an empty parent at the origin.</summary>
+        public ElementBounds WithEmptyParent() { ParentBounds = Empty; return this; }
         public bool PointInside(double x, double y) => x >= renderX && y >= renderY && x < renderX + InnerWidth && y < renderY + InnerHeight;
         public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
         public double fixedOffsetX, fixedOffsetY;

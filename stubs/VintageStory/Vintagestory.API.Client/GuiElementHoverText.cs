@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElementHoverText: a hover text element; the stand-in keeps its text and visibility.
-// Stand-in of the game's type Vintagestory.API.Client.GuiElementHoverText: a tooltip element that shows a text near the mouse; the stand-in keeps the text and flags and draws nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -33,6 +33,20 @@ namespace Vintagestory.API.Common.Entities
         public bool OnGround;
         /// <summary>Distance at which other entities count as touching this one.</summary>
         public double touchDistance;
+        public double touchDistanceSq;
+        /// <summary>When set, the ray test asks the behaviours first.</summary>
+        public bool trickleDownRayIntersects;
+        /// <summary>Recomputes the collision and selection boxes; the behaviours adjust them after.</summary>
+        public virtual void UpdateColSelBoxes() { foreach (var b in Behaviors.ToArray()) b.UpdateColSelBoxes(); }
+        /// <summary>The touch distance; a behaviour that handles it gives its own.</summary>
+        public virtual double GetTouchDistance()
+        {
+            foreach (var b in Behaviors.ToArray()) { EnumHandling h = EnumHandling.PassThrough; float d = b.GetTouchDistance(ref h); if (h != EnumHandling.PassThrough) return d; }
+            return touchDistance;
+        }
+        /// <summary>The name shown for a creature: its name tag or its code's name.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual string GetPrefixAndCreatureName(string hurtByNameOverride = null) => GetName();
         public TagSetFast Tags => Properties?.Tags ?? default;
         public virtual bool IsCreature => false;
         public long InChunkIndex3d;
@@ -49,6 +63,8 @@ namespace Vintagestory.API.Common.Entities
         public ITreeAttribute Attributes = new TreeAttribute();
         public EnumEntityState State;
         public bool Alive = true;
+        /// <summary>Whether the client draws the entity this frame (the stand-in draws nothing, so set by whoever needs it).</summary>
+        public bool IsRendered;
         public EntityStats Stats = new EntityStats();
         public Cuboidf CollisionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
@@ -59,6 +75,7 @@ namespace Vintagestory.API.Common.Entities
         public readonly HashSet<string> ActiveAnimations = new HashSet<string>();
         public virtual void StartAnimation(string code) => ActiveAnimations.Add(code);
         public virtual void StopAnimation(string code) => ActiveAnimations.Remove(code);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual string GetName() => WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name") ?? Code?.ToShortString();
         public virtual bool IsInteractable => true;
         public T GetBehavior<T>() where T : EntityBehavior => Behaviors.OfType<T>().FirstOrDefault();
@@ -100,6 +117,8 @@ namespace Vintagestory.API.Common.Entities
             foreach (var b in Behaviors.ToArray()) b.OnEntityDeath(damageSourceForDeath);
             World?.DespawnEntity(this, new EntityDespawnData { Reason = reason, DamageSourceForDeath = damageSourceForDeath });
         }
+        /// <summary>Brings a dead entity back to life.</summary>
+        public virtual void Revive() { Alive = true; }
         public virtual void OnEntitySpawn() { foreach (var b in Behaviors.ToArray()) b.OnEntitySpawn(); }
         public virtual void OnEntityDespawn(EntityDespawnData despawn) { foreach (var b in Behaviors.ToArray()) b.OnEntityDespawn(despawn); }
         public virtual void TeleportTo(Vec3d position) { Pos.SetPos(position); ServerPos.SetPos(position); }
@@ -115,16 +134,18 @@ namespace Vintagestory.API.Common.Entities
         public virtual void OnReceivedClientPacket(IServerPlayer player, int packetid, byte[] data) { }
         public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
         /// <summary>The entity's saved form: id, type code, position and both attribute trees.</summary>
+        const string GameVersionWritten = "1.21.0";
         public virtual void ToBytes(BinaryWriter writer, bool forClient)
         {
-            writer.Write(EntityId); writer.Write(Code?.ToString() ?? "");
+            // The record starts with the game version that wrote it, then the entity id.
+            writer.Write(GameVersionWritten); writer.Write(EntityId); writer.Write(Code?.ToString() ?? "");
             writer.Write(ServerPos.X); writer.Write(ServerPos.Y); writer.Write(ServerPos.Z); writer.Write(ServerPos.Dimension); writer.Write(ServerPos.Yaw);
             WatchedAttributes.ToBytes(writer);
             (Attributes as TreeAttribute ?? new TreeAttribute()).ToBytes(writer);
         }
         public virtual void FromBytes(BinaryReader reader, bool isSync)
         {
-            EntityId = reader.ReadInt64(); string code = reader.ReadString();
+            reader.ReadString(); EntityId = reader.ReadInt64(); string code = reader.ReadString();
             if (Properties.Code == null && code.Length > 0) Properties.Code = new AssetLocation(code);
             ServerPos.SetPos(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble()); ServerPos.Dimension = reader.ReadInt32(); ServerPos.Yaw = reader.ReadSingle();
             Pos.SetFrom(ServerPos);
@@ -135,6 +156,19 @@ namespace Vintagestory.API.Common.Entities
         public virtual bool IntersectsRay(Ray ray, AABBIntersectionTest interesectionTester, out double intersectionDistance, ref int selectionBoxIndex)
         {
             intersectionDistance = 0;
+            if (trickleDownRayIntersects)
+            {
+                bool hitByBehavior = false;
+                foreach (var b in Behaviors.ToArray())
+                {
+                    EnumHandling handled = EnumHandling.PassThrough;
+                    bool bhit = b.IntersectsRay(ray, interesectionTester, out double dist, ref selectionBoxIndex, ref handled);
+                    if (handled == EnumHandling.PassThrough) continue;
+                    hitByBehavior = bhit; intersectionDistance = dist;
+                    if (handled == EnumHandling.PreventSubsequent) return bhit;
+                }
+                if (hitByBehavior) return true;
+            }
             var box = new Cuboidd(SelectionBox.X1 + Pos.X, SelectionBox.Y1 + Pos.Y, SelectionBox.Z1 + Pos.Z, SelectionBox.X2 + Pos.X, SelectionBox.Y2 + Pos.Y, SelectionBox.Z2 + Pos.Z);
             interesectionTester.ray = ray;
             BlockFacing face = null; Vec3d hit = null;

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Common.CollisionTester: the terrain collision tester.
-// Stand-in of the game's type Vintagestory.API.Common.CollisionTester: tests a collision box against the solid blocks of the world.
 using System;
 using System.Collections.Generic;
 using System.IO;

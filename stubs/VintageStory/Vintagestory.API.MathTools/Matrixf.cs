@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.MathTools.Matrixf: a 4x4 column-major float matrix with chained transforms.
-// Stand-in of the game's type Vintagestory.API.MathTools.Matrixf: a 4x4 matrix object over Mat4f.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.GameContent.SystemTemporalStability: the temporal stability system.
-// Stand-in of the game's type Vintagestory.GameContent.SystemTemporalStability: the game's temporal stability system; schedules storms from its config and runs the storm tick (no effects on players).
 using System;
 using System.Collections.Generic;
 using System.IO;

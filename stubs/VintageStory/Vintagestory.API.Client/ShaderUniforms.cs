@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Common.Packet_Server: a raw packet of the engine from the server to a client; id 30 carries inventory contents.
+// Stand-in of the game's type Vintagestory.API.Client.ShaderUniforms: the engine's shared shader values.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,12 +13,10 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 
-namespace Vintagestory.Common
+namespace Vintagestory.API.Client
 {
-    public class Packet_Server
+    public class ShaderUniforms
     {
-        public const int InventoryContentsId = 30;
-        public int Id;
-        public Packet_InventoryContents InventoryContents;
+        public float GlitchStrength;
     }
 }
