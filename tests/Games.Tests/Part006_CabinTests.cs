@@ -132,6 +132,63 @@ namespace Games.Tests
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId));
         }
 
+        // Two small stations 20 apart, each with its turnaround behind and its entry in front (complete kits, placed by the
+        // client's placement packet), then with the spool held each entry roller clicked and the facing one (left, right).
+        static SmallCircuitRecord SmallCircuit(Host h, bool cables = true)
+        {
+            void Place(string kit, int z)
+            {
+                h.Execute("hold gondolacablecar:" + kit);
+                h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
+                    { X = 512000, Y = 100, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true }));
+                h.Pump();
+            }
+            Place("kit-small-station", 512000); Place("kit-small-turnaround", 511995); Place("kit-small-entry", 512005);
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            Place("kit-small-station", 512020); Place("kit-small-turnaround", 512025); Place("kit-small-entry", 512015);
+            var store = GondolaCableCarModSystem.For(h.Sapi).SmallCircuits;
+            var entries = store.Records.SelectMany(c => c.Structures).Where(s => s.Kind == SmallStructureKind.Entry).OrderBy(s => s.Z).ToArray();
+            // The block whose top the click hits at the entry's roller.
+            BlockPos Roller(SmallStructureRecord e, string port) =>
+                Enumerable.Range(-3, 7).SelectMany(x => Enumerable.Range(0, 6).Select(y => new BlockPos(e.X + x, e.Y + y, e.Z)))
+                    .First(p => h.Server.BlockAccessor.GetBlockEntity(p) is BlockEntitySmallStructure be && be.Structure?.Id == e.Id && SmallCircuitConnections.PickRoller(e, p.ToVec3d().Add(0.5, 1, 0.5)) == port);
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            foreach (var lane in cables ? new[] { "left", "right" } : new string[0])
+                foreach (var p in new[] { Roller(entries[0], lane), Roller(entries[1], lane) }) { h.Execute($"use {p.X} {p.Y} {p.Z}"); h.Tick(30); }
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(512000.5, 101, 512002.5));
+            return store.FindStructure(entries[0].Id);
+        }
+
+        [Fact]
+        public void ASmallCabinKitPutsItsCabinOnTheCircuitAtTheClickedStation()
+        {
+            var h = Hosts.Start();
+            var circuit = SmallCircuit(h);
+            Assert.Equal(6, circuit.Structures.Count);
+            h.Execute("hold gondolacablecar:gondola-cabin-small");
+            h.Execute("use 512000 100 512000");
+            h.Tick(20);
+            var cabin = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
+            var record = Assert.Single(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.Find(circuit.CircuitId).Cabins);
+            Assert.Equal(cabin.EntityId, record.EntityId);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+        }
+
+        [Fact]
+        public void ASmallCabinNeedsAStationOfAClosedCircuitInReach()
+        {
+            var h = Hosts.Start();
+            SmallCircuit(h, cables: false);
+            h.Execute("hold gondolacablecar:gondola-cabin-small");
+            Assert.Contains("Place the small cabin at a small gondola station.", h.Execute("use 512000 100 512005"));
+            Assert.Contains("[error small-cabin]", h.Execute("use 512000 100 512000"));
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(512000.5, 110, 512012.5));
+            Assert.Contains("The station must be in reach", h.Execute("use 512000 100 512000"));
+            Assert.Empty(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
+        }
+
         static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
             (LargeHouseWorkshopRuntime)typeof(EntityLargeGondolaCabin).GetField("house", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cabin);
 
@@ -177,6 +234,58 @@ namespace Games.Tests
             h.Pump();
             Assert.Empty(House(cabin).Furnishings.Placements);
             Assert.Equal("game:chair-plain", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
+        }
+
+        // A large cabin with the gold tool rack hung on its wall cell, the player 1.5 blocks in front of it.
+        static (EntityLargeGondolaCabin Cabin, System.Guid Rack) LargeCabinWithAToolRack(Host h)
+        {
+            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
+            h.Pump();
+            var client = (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId);
+            var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(LargeHouseWallFixtures.RackCell), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
+            var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.5, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("hold gondolacablecar:toolrack-gold");
+            h.Execute("keys shift");
+            h.OnClient(() => client.RequestWorkplacePlacement(LargeHouseWallFixtures.RackCell, 0));
+            h.Pump();
+            h.Execute("keys");
+            return (cabin, Assert.Single(House(cabin).Furnishings.Placements, p => p.Kind == LargeHouseModuleKind.ToolRack).Id);
+        }
+
+        // The client's click on a rack slot (7657); slot -1 is the first free one.
+        static ItemStack RackTool(Host h, EntityLargeGondolaCabin cabin, System.Guid rack, int slot, int show)
+        {
+            Assert.True(House(cabin).Furnishings.TryGet(rack, out var module));
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, LargeToolRackWire.Transfer,
+                LargeToolRackWire.Encode(new LargeToolRackRequest(cabin.CabinIdentity, rack, House(cabin).Furnishings.Revision, module.StateRevision, slot))));
+            h.Pump();
+            House(cabin).Furnishings.TryGet(rack, out module);
+            return LargeToolRackFurniture.GetTool(module.State, show, h.Server);
+        }
+
+        [Fact]
+        public void TheCabinsToolRackHoldsTheHeldToolAndGivesItBack()
+        {
+            var h = Hosts.Start();
+            var (cabin, rack) = LargeCabinWithAToolRack(h);
+            h.Execute("hold game:hammer-iron");
+            Assert.Equal("game:hammer-iron", RackTool(h, cabin, rack, -1, 0)?.Collectible.Code.ToString());
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            Assert.Null(RackTool(h, cabin, rack, 0, 0));
+            Assert.Equal("game:hammer-iron", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
+        }
+
+        [Fact]
+        public void TheToolRackTakesOnlyTools()
+        {
+            var h = Hosts.Start();
+            var (cabin, rack) = LargeCabinWithAToolRack(h);
+            h.Execute("hold game:plank-oak");
+            Assert.Null(RackTool(h, cabin, rack, -1, 0));
+            Assert.False(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
         }
 
         [Fact]
