@@ -734,6 +734,66 @@ namespace Games.Tests
             Assert.Equal("Exploring the world", presence.State);
             Assert.Equal(new[] { "Website", "Discord" }, presence.Buttons.Select(b => b.Label));
         }
+
+        /// <summary>A small site on 127.0.0.1 answering the site API's paths with the JSON given per path.</summary>
+        static System.Net.HttpListener Site(System.Collections.Generic.Dictionary<string, string> pages, out string baseUrl)
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            baseUrl = "http://127.0.0.1:" + port;
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add(baseUrl + "/");
+            listener.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    System.Net.HttpListenerContext ctx;
+                    try { ctx = listener.GetContext(); } catch { return; }
+                    string body = pages.TryGetValue(ctx.Request.Url.AbsolutePath, out string b) ? b : "{\"ok\":false}";
+                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                    ctx.Response.ContentType = "application/json";
+                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    ctx.Response.Close();
+                }
+            });
+            return listener;
+        }
+
+        [Fact]
+        public void SiteReaderShowsAnArticleFromTheSiteAndSiteContentSwitchesItOff()
+        {
+            var h = Start();
+            var pages = new System.Collections.Generic.Dictionary<string, string>
+            {
+                ["/articles/api/view"] = "{\"ok\":true,\"title\":\"Spring update\",\"contentHtml\":\"<h2>News</h2><p>Boats are <b>faster</b> &amp; safer.</p><p>See <a href=\\\"/wiki?c=rules&amp;p=pvp\\\">PvP rules</a>.</p><table><tr><th>Ship</th><th>Speed</th></tr><tr><td>Cog</td><td>12</td></tr></table>\"}",
+                ["/articles/api/list"] = "{\"ok\":true,\"articles\":[{\"id\":7,\"title\":\"Spring update\"}]}",
+            };
+            using var site = Site(pages, out string baseUrl);
+            zenvonix.ZenvoNix.Config.SiteBaseUrl = baseUrl;
+            h.OnClient(() => zenvonix.Modules.SiteContent.GuiDialogSiteReader.OpenArticle(h.Capi, 7));
+            string Content() => (string)typeof(zenvonix.Modules.SiteContent.GuiDialogSiteReader).GetField("contentVtml", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(zenvonix.Modules.SiteContent.GuiDialogSiteReader.Current);
+            for (int i = 0; i < 100 && Content() == null; i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
+            string vtml = Content();
+            Assert.StartsWith("<font size=\"20\"><strong>News</strong></font>\n\nBoats are <strong>faster</strong> & safer.\n\nSee <a href=\"cyterexwiki://x/pvp\">PvP rules</a>.", vtml);
+            Assert.Contains("<a href=\"cyterexwiki://x/pvp\">PvP rules</a>", vtml);
+            int table = int.Parse(System.Text.RegularExpressions.Regex.Match(vtml, "<sitetable id=\"(\\d+)\"/>").Groups[1].Value);
+            var rows = h.OnClient(() => ((zenvonix.Modules.SiteContent.SiteTableComponent)Vintagestory.API.Client.VtmlUtil.TagConverters["sitetable"](h.Capi, new Vintagestory.API.Client.VtmlTagToken { Attributes = { ["id"] = table.ToString() } }, null, null)).Rows);
+            Assert.Equal(new[] { "Cog", "12" }, rows[1]);
+            Assert.Equal(0, zenvonix.Modules.SiteContent.SiteTabDrawing.GetBadgeCount(null));
+
+            Assert.Equal("SiteContent tab disabled for all players", Run(h, "/sitecontent off"));
+            h.Execute("tick 2");
+            Assert.False(zenvonix.Modules.SiteContent.SiteContentState.Enabled);
+            Assert.Null(zenvonix.Modules.SiteContent.GuiDialogSiteReader.Current);
+            Assert.Equal("SiteContent tab already disabled", Run(h, "/sitecontent off"));
+            Assert.Equal("SiteContent tab enabled for all players", Run(h, "/sitecontent on"));
+            h.Execute("tick 2");
+            Assert.True(zenvonix.Modules.SiteContent.SiteContentState.Enabled);
+        }
     }
 }
 

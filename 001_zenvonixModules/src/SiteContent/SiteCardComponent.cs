@@ -5,6 +5,7 @@ using System.Linq;
 using ArcanumLib.Gui.Theme;
 using Cairo;
 using Vintagestory.API.Client;
+using Vintagestory.API.MathTools;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 

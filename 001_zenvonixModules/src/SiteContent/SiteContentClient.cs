@@ -212,7 +212,7 @@ namespace zenvonix.Modules.SiteContent
         public string Desc = "";
         public List<(string, int)> Attrs = new List<(string, int)>();
         public List<(string, string)> Rows = new List<(string, string)>();
-        public List<(string, string)> Craft = new List<(string, string)>();
+        public List<(string icon, string tip)> Craft = new List<(string icon, string tip)>();
         public string CraftOut = "";
         public string Meta = "";
         public string MetaHref = "";

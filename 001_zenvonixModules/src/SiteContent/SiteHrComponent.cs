@@ -1,5 +1,6 @@
 using Cairo;
 using Vintagestory.API.Client;
+using Vintagestory.API.MathTools;
 using Vintagestory.API.Common;
 
 namespace zenvonix.Modules.SiteContent

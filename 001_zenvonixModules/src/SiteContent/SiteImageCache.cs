@@ -110,7 +110,7 @@ namespace zenvonix.Modules.SiteContent
             // cropped, e.g. a 480x270 image in a 200x200 box scales by 0.74 to 355x200, with about
             // 78px cut off each side.
             var scale = Math.Max(w / img.Width, h / img.Height);
-            var sw = img.Width * scale, sh = img.Height * scale;
+            double sw = img.Width * scale, sh = img.Height * scale;
             ctx.Save();
             ArcanumGuiTheme.RoundedRectPath(ctx, x, y, w, h, r);
             ctx.Clip();

@@ -2,6 +2,7 @@ using Cairo;
 using zenvonix.Modules;
 using System;
 using Vintagestory.API.Client;
+using Vintagestory.API.MathTools;
 using ArcanumLib.Gui.Theme;
 
 namespace zenvonix.Modules.SiteContent
@@ -27,7 +28,7 @@ namespace zenvonix.Modules.SiteContent
 
         public static void Register()
         {
-            Vintagestory.API.Common.VtmlUtil.TagConverters[Tag] = (api, token, fontStack, didClick) =>
+            VtmlUtil.TagConverters[Tag] = (api, token, fontStack, didClick) =>
             {
                 // A missing src gives an empty url, and Get returns null for that, so only the
                 // placeholder is drawn.

@@ -22,5 +22,27 @@ namespace ArcanumLib.Gui.Theme
         public RGBA Accent = new RGBA(0.78, 0.6, 0.3);
         public RGBA AccentBright = new RGBA(0.95, 0.78, 0.42);
         public RGBA AccentSoft = new RGBA(0.62, 0.5, 0.3, 0.8);
+        public RGBA AccentDim = new RGBA(0.78, 0.6, 0.3, 0.35);
+        public RGBA Highlight = ArcanumGuiTheme.Highlight;
+        public RGBA TextMuted = ArcanumGuiTheme.TextMuted;
+        public RGBA TextDisabled = ArcanumGuiTheme.TextDisabled;
+        public RGBA SurfaceElevated = ArcanumGuiTheme.SurfaceElevated;
+        public RGBA SurfaceCard = ArcanumGuiTheme.SurfaceCard;
+        public RGBA SurfaceCardHover = ArcanumGuiTheme.SurfaceCardHover;
+        public RGBA SurfaceCardActive = ArcanumGuiTheme.SurfaceCardActive;
+        public RGBA BorderSubtle = ArcanumGuiTheme.BorderSubtle;
+        public RGBA BorderDefault = ArcanumGuiTheme.BorderDefault;
+        public RGBA BorderStrong = ArcanumGuiTheme.BorderStrong;
+        public RGBA BorderSilver = ArcanumGuiTheme.BorderSilver;
+        public RGBA BorderSilverBright = ArcanumGuiTheme.BorderSilverBright;
+        public RGBA StatusAvailable = ArcanumGuiTheme.StatusAvailable;
+        public RGBA StatusActive = ArcanumGuiTheme.StatusActive;
+        public RGBA StatusComplete = ArcanumGuiTheme.StatusComplete;
+        public RGBA StatusLocked = ArcanumGuiTheme.StatusLocked;
+        public RGBA StatusCooldown = ArcanumGuiTheme.StatusLocked;
+        public RGBA StatusFailed = ArcanumGuiTheme.StatusFailed;
+
+        /// <summary>The library's default colours.</summary>
+        public static GuiThemePalette Vanilla => new GuiThemePalette();
     }
 }

@@ -28,8 +28,8 @@ namespace Vintagestory.API.Client
             return parent;
         }
         /// <summary>A copy of the same size just right of this one, moved by dx and dy.</summary>
-        public ElementBounds RightCopy(double dx = 0, double dy = 0)
-            => Fixed(fixedX + fixedWidth + dx, fixedY + dy, fixedWidth, fixedHeight);
+        public ElementBounds RightCopy(double dx = 0, double dy = 0, double dWidth = 0, double dHeight = 0)
+            => Fixed(fixedX + fixedWidth + dx, fixedY + dy, fixedWidth + dWidth, fixedHeight + dHeight);
         public ElementBounds WithFixedWidth(double width) { fixedWidth = width; return this; }
         public ElementBounds WithFixedHeight(double height) { fixedHeight = height; return this; }
         public ElementBounds WithFixedSize(double width, double height) { fixedWidth = width; fixedHeight = height; return this; }

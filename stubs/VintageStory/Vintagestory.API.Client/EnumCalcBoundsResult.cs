@@ -19,6 +19,7 @@ namespace Vintagestory.API.Client
     {
         Continue,
         Multiline,
-        Nextline
+        Nextline,
+        Split
     }
 }

@@ -36,6 +36,7 @@ namespace Vintagestory.API.Client
             using (var ctx = new Cairo.Context(surface))
                 foreach (var el in ElementList) el.ComposeElements(ctx, surface);
             Composed = true;
+            OnComposed?.Invoke();
             return this;
         }
         /// <summary>Draws the composed elements again (after their state changed).</summary>
@@ -54,6 +55,11 @@ namespace Vintagestory.API.Client
         public GuiComposer BeginChildElements(ElementBounds bounds) { childBounds.Push(bounds); return this; }
         public GuiComposer BeginChildElements() => BeginChildElements(Bounds ?? new ElementBounds());
         public GuiComposer EndChildElements() { if (childBounds.Count > 0) childBounds.Pop(); return this; }
+        /// <summary>Elements added until EndClip are drawn only inside the bounds (the children of it here).</summary>
+        public GuiComposer BeginClip(ElementBounds bounds) => BeginChildElements(bounds);
+        public GuiComposer EndClip() => EndChildElements();
+        /// <summary>Called once each compose has drawn every element.</summary>
+        public event Action OnComposed;
         public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null)
             => AddElement(new GuiElementDynamicText(Api, text, font, bounds), key);
         public GuiComposer AddStaticCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onRender)

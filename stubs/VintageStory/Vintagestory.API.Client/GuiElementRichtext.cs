@@ -18,6 +18,8 @@ namespace Vintagestory.API.Client
     public class GuiElementRichtext : GuiElement
     {
         public RichTextComponentBase[] Components;
+        /// <summary>The tallest the text is laid out (taller text is cut).</summary>
+        public double MaxHeight = 1000;
         public double Width = 600;
         public double TotalHeight;
         public Cairo.ImageSurface Surface;

@@ -21,9 +21,16 @@ namespace Vintagestory.API.Client
         public LineRectangled[] BoundsPerLine = Array.Empty<LineRectangled>();
         public double PaddingLeft;
         public double PaddingRight;
+        /// <summary>The cursor the mouse shows over the component (null: the default).</summary>
+        public virtual string MouseOverCursor { get; protected set; }
         protected RichTextComponentBase(ICoreClientAPI api) { this.api = api; }
         public abstract EnumCalcBoundsResult CalcBounds(TextFlowPath[] flowPath, double currentLineHeight, double offsetX, double lineY, out double nextOffsetX);
         public virtual void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface) { }
         public virtual void RenderInteractiveElements(float deltaTime, double renderX, double renderY, double renderZ) { }
+        public virtual void OnMouseMove(MouseEvent args) { }
+        public virtual void OnMouseDown(MouseEvent args) { }
+        public virtual void OnMouseUp(MouseEvent args) { }
+        /// <summary>Whether the mouse over the component shows the link cursor.</summary>
+        public virtual bool UseMouseOverCursor(ElementBounds richtextBounds) => false;
     }
 }

@@ -23,6 +23,7 @@ namespace Vintagestory.API.MathTools
         public double Height;
         public double LineHeight;
         public LineRectangled() { }
+        public bool PointInside(double x, double y) => x >= X && y >= Y && x < X + Width && y < Y + Height;
         public LineRectangled(double x, double y, double width, double height) { X = x; Y = y; Width = width; Height = height; }
     }
 }
