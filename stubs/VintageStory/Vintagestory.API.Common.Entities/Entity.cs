@@ -111,6 +111,10 @@ namespace Vintagestory.API.Common.Entities
         public virtual void TeleportToDouble(double x, double y, double z, Action onTeleported = null) { TeleportTo(new Vec3d(x, y, z)); onTeleported?.Invoke(); }
         public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer) => Array.Empty<ItemStack>();
         public virtual bool ApplyGravity => true;
+        /// <summary>Whether the entity is saved with its chunk.</summary>
+        public virtual bool StoreWithChunk => true;
+        /// <summary>Plays one of the entity's sounds (no sound device here: nothing is heard).</summary>
+        public virtual void PlayEntitySound(string type, IPlayer dualCallByPlayer = null) { }
         public virtual double FrustumSphereRadius => Math.Max(3, Math.Max(SelectionBox.X2 - SelectionBox.X1, SelectionBox.Y2 - SelectionBox.Y1));
         public virtual void OnTesselation(ref Shape entityShape, string shapePathForLogging) { }
         public virtual string GetInfoText() => GetName();

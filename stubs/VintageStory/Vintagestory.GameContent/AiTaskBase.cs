@@ -22,6 +22,10 @@ namespace Vintagestory.GameContent
         protected JsonObject taskConfig;
         protected JsonObject aiConfig;
         public float Priority;
+        protected Random rand;
+        /// <summary>The animation the task plays (its "animation" config), or null.</summary>
+        protected AnimationMetaData animMeta;
+        protected PathTraverserBase pathTraverser;
 
         public AiTaskBase(EntityAgent entity, JsonObject taskConfig, JsonObject aiConfig)
         {
@@ -30,9 +34,17 @@ namespace Vintagestory.GameContent
             this.taskConfig = taskConfig;
             this.aiConfig = aiConfig;
             Priority = taskConfig?["priority"].AsFloat(0) ?? 0;
+            rand = new Random((int)(entity?.EntityId ?? 0));
+            string anim = taskConfig?["animation"].AsString();
+            if (!string.IsNullOrEmpty(anim)) animMeta = new AnimationMetaData { Code = anim.ToLowerInvariant(), Animation = anim.ToLowerInvariant() };
+            pathTraverser = new PathTraverserBase(entity);
         }
 
         public abstract bool ShouldExecute();
+        /// <summary>The task's own conditions besides its ShouldExecute (none configured here).</summary>
+        protected virtual bool PreconditionsSatisfied() => entity != null && entity.Alive;
+        /// <summary>Whether the world's hour is inside the task's hours (no hours configured: always).</summary>
+        protected virtual bool IsInValidDayTimeHours() => true;
         public virtual void StartExecute() { }
         public virtual bool ContinueExecute(float dt) => true;
         public virtual void FinishExecute(bool cancelled) { }

@@ -32,5 +32,15 @@ namespace Vintagestory.GameContent
         }
 
         public virtual void Stop() { target = null; }
+        /// <summary>True while a path is followed.</summary>
+        public virtual bool Active => target != null;
+        /// <summary>Looks for a path to the current target again.</summary>
+        public virtual void Retarget() { }
+        /// <summary>Walks straight to the target, without searching a path.</summary>
+        public virtual bool WalkTowards(Vec3d target, float movingSpeed, float targetDistance, Action OnGoalReached, Action OnStuck)
+        {
+            this.target = target?.Clone();
+            return this.target != null;
+        }
     }
 }

@@ -101,7 +101,7 @@ namespace zenvonix.Modules.Mounts.Data
         /// Matches by code prefix, so "base-skin" resolves to its mount; returns null for entities
         /// outside the catalog.
         /// </summary>
-        public MountDefinition? ForEntity(Entity e)
+        public MountDefinition? ForEntity(Vintagestory.API.Common.Entities.Entity e)
         {
             string code = e.Code?.ToString() ?? "";
             return byId.Values.FirstOrDefault(d => code.StartsWith(d.EntityBase + "-", StringComparison.Ordinal));

@@ -1,6 +1,7 @@
 using System;
 using zenvonix.Modules.Pets.Data;
 using Vintagestory.API.Common;
+using Vintagestory.GameContent;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 

@@ -1,6 +1,7 @@
 using zenvonix.Modules.Pets.Data;
 using zenvonix.Modules.Pets.Server;
 using Vintagestory.API.Common;
+using Vintagestory.GameContent;
 using Vintagestory.API.Datastructures;
 
 namespace zenvonix.Modules.Pets.Entity

@@ -188,7 +188,7 @@ namespace zenvonix.Modules.Pets.Server
 
         // Move the pending sub-minute accumulation into the persisted per-pet
         // MinutesTogether.
-        private void FlushTogether(IServerPlayer p, Entity pet)
+        private void FlushTogether(IServerPlayer p, Vintagestory.API.Common.Entities.Entity pet)
         {
             // Remove runs before the checks, so if the pet has no species or the entry is missing,
             // the pending seconds are dropped and not retried.
@@ -244,7 +244,7 @@ namespace zenvonix.Modules.Pets.Server
             }
         }
 
-        private void StartSocial(Entity eA, EntityBehaviorCosmeticPet behA, Entity eB, EntityBehaviorCosmeticPet behB)
+        private void StartSocial(Vintagestory.API.Common.Entities.Entity eA, EntityBehaviorCosmeticPet behA, Vintagestory.API.Common.Entities.Entity eB, EntityBehaviorCosmeticPet behB)
         {
             long until = sapi.World.ElapsedMilliseconds + ZenvoNix.Config.Pets.SocialDurationMs;
             behA.SocialTargetId = eB.EntityId;
