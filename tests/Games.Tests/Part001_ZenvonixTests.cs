@@ -794,6 +794,107 @@ namespace Games.Tests
             h.Execute("tick 2");
             Assert.True(zenvonix.Modules.SiteContent.SiteContentState.Enabled);
         }
+
+        [Fact]
+        public void TradeArenaQuestActionOpensTheBrokerWindowAndLeavesOtherActionsToVsQuest()
+        {
+            var h = Start();
+            h.OnServer(() => VsQuest.ActionStringExecutor.Execute(h.Sapi, null, h.Player, "tradearena ui"));
+            Assert.Contains("[dialog opened] GuiDialogTradeArena", h.Execute("tick 2"));
+            string help = h.OnServer(() => { VsQuest.ActionStringExecutor.Execute(h.Sapi, null, h.Player, "tradearena help"); return ""; }) + h.Execute("tick 1");
+            Assert.Contains("[chat] ", help);
+        }
+
+        [Fact]
+        public void BossLeaderboardRanksTheOssuaryHuntersByKills()
+        {
+            var h = Start();
+            var progression = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>();
+            h.OnServer(() =>
+            {
+                progression.SetKillCount("player1uid", "melnevio:bosshunt:ossuarywarden", 2);
+                progression.SetKillCount("player1uid", "melnevio:bosshunt:bonecolossus", 1);
+                progression.SetKillCount("player1uid", "melnevio:trial:void-weaver", 5);
+            });
+            h.Execute("place zenvonix:holoboss-ossuary 5 100 5");
+            h.Execute("tick 2");
+            var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new Vintagestory.API.MathTools.BlockPos(5, 100, 5));
+            Assert.Equal("Ossuary hunters\n1. Player1 — 3 kills", be.Text);
+        }
+
+        [Fact]
+        public void WelcomeBannerCarriesTheEquippedTitle()
+        {
+            var h = Start();
+            var titles = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Titles.TitleSystem>();
+            h.OnServer(() =>
+            {
+                titles.RegisterTitle("ironveteran", "zenvonix:test-title-ironveteran");
+                titles.UnlockTitle(h.Player, "ironveteran");
+                titles.EquipTitle(h.Player, "ironveteran");
+                ((Vintagestory.Server.ServerEventManager)h.Sapi.EventNative).TriggerPlayerNowPlaying(h.Player);
+            });
+            Assert.Contains("[dialog opened] WelcomeHudOverlay", h.Execute("tick 20"));
+            var overlay = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.WelcomeHud.WelcomeHudOverlay>().Single();
+            var data = (zenvonix.Modules.WelcomeHud.WelcomeHudPacket)typeof(ArcanumLib.Gui.Hud.TransientOverlay<zenvonix.Modules.WelcomeHud.WelcomeHudPacket>)
+                .GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(overlay);
+            Assert.Equal(titles.GetTitleText("ironveteran"), data.PlayerTitle);
+            Assert.False(string.IsNullOrEmpty(data.PlayerTitle));
+        }
+
+        [Fact]
+        public void ProfileCarriesTheKarmaOfThePlayerAndTheKarmaTab()
+        {
+            var h = Start();
+            ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>().SetPlayerKarmaPoints("player1uid", 4200);
+            h.Execute("/profile");
+            h.Execute("tick 2");
+            var packet = h.OnClient(() => h.Capi.ModLoader.GetModSystem<VsQuest.Gui.PlayerProfile.PlayerProfileNetworkHandler>().LastPacket);
+            Assert.Equal("4200", packet.CustomData["karmaPoints"]);
+            Assert.Equal(((int)CyterexServerMods.Modules.Karma.Data.KarmaLevel.White).ToString(), packet.CustomData["karmaLevel"]);
+            Assert.Equal("#ffd48a", packet.CustomData["karmaColor"]);
+            Assert.StartsWith("#fff0a8,#ffd48a,", packet.CustomData["karmaColors"]);
+            Assert.Contains(h.OnClient(() => h.Capi.ModLoader.GetModSystem<VsQuest.Gui.PlayerProfile.ProfileTabRegistry>().Providers), p => p.TabId == "karma");
+        }
+
+        [Fact]
+        public void DiscordPinnedLeaderboardsListTheBossHuntersAndDuelists()
+        {
+            var h = Start();
+            var keys = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.Keys;
+            Assert.True(keys.ToList().IndexOf("bosskills:ossuary") < keys.ToList().IndexOf("duels"));
+            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().SetKillCount("player1uid", "melnevio:duat:anubis", 4));
+            ModServices.Get<CyterexServerMods.Modules.Duel.Services.DuelStatisticsService>().RecordDuel("player1uid", "Player1", "b", "Bob");
+            var boards = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.FetchAllAsync().Result;
+            Assert.Equal(new[] { "Player1 — 4" }, boards.Single(b => b.Title == "⚔️ Duat hunters").Rows);
+            Assert.Empty(boards.Single(b => b.Title == "⚔️ Ossuary hunters").Rows);
+            Assert.StartsWith("Player1", boards.Single(b => b.Title == "🤺 Duelists").Rows.First());
+        }
+
+        /// <summary>A player model picker as a mod would open it (its name marks it as a model dialog).</summary>
+        public class GuiDialogPlayerModelPicker : Vintagestory.API.Client.GuiDialog
+        {
+            public GuiDialogPlayerModelPicker(Vintagestory.API.Client.ICoreClientAPI capi) : base(capi) { }
+            public override string ToggleKeyCombinationCode => null;
+        }
+
+        [Fact]
+        public void ModelDialogClosedWithEscapeRestoresThePlayersLookButNotWhenConfirmed()
+        {
+            var h = Start();
+            var entity = ((Vintagestory.API.Client.ICoreClientAPI)h.Capi).World.Player.Entity;
+            entity.WatchedAttributes.SetString("skinModel", "human");
+            var picker = new GuiDialogPlayerModelPicker(h.Capi);
+            h.OnClient(() => picker.TryOpen());
+            entity.WatchedAttributes.SetString("skinModel", "elf");
+            h.OnClient(() => { picker.OnKeyDown(new Vintagestory.API.Client.KeyEvent { KeyCode = (int)Vintagestory.API.Client.GlKeys.Escape }); picker.TryClose(); });
+            Assert.Equal("human", entity.WatchedAttributes.GetString("skinModel"));
+
+            h.OnClient(() => picker.TryOpen());
+            entity.WatchedAttributes.SetString("skinModel", "dwarf");
+            h.OnClient(() => picker.TryClose());
+            Assert.Equal("dwarf", entity.WatchedAttributes.GetString("skinModel"));
+        }
     }
 }
 
