@@ -36,6 +36,7 @@ namespace Vintagestory.API.Client
             using (var ctx = new Cairo.Context(surface))
                 foreach (var el in ElementList) el.ComposeElements(ctx, surface);
             Composed = true;
+            OnComposed?.Invoke();
             return this;
         }
         /// <summary>Draws the composed elements again (after their state changed).</summary>
@@ -57,6 +58,11 @@ namespace Vintagestory.API.Client
         /// <summary>Elements added until EndClip are drawn only inside the bounds (drawing is the engine's; here it nests them).</summary>
         public GuiComposer BeginClip(ElementBounds bounds) => BeginChildElements(bounds);
         public GuiComposer EndClip() => EndChildElements();
+        /// <summary>Elements added until EndClip are drawn only inside the bounds (the children of it here).</summary>
+        public GuiComposer BeginClip(ElementBounds bounds) => BeginChildElements(bounds);
+        public GuiComposer EndClip() => EndChildElements();
+        /// <summary>Called once each compose has drawn every element.</summary>
+        public event Action OnComposed;
         public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null)
             => AddElement(new GuiElementDynamicText(Api, text, font, bounds), key);
         public GuiComposer AddStaticCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onRender)
