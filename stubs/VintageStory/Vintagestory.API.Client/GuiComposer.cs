@@ -58,9 +58,6 @@ namespace Vintagestory.API.Client
         /// <summary>Elements added until EndClip are drawn only inside the bounds (drawing is the engine's; here it nests them).</summary>
         public GuiComposer BeginClip(ElementBounds bounds) => BeginChildElements(bounds);
         public GuiComposer EndClip() => EndChildElements();
-        /// <summary>Elements added until EndClip are drawn only inside the bounds (the children of it here).</summary>
-        public GuiComposer BeginClip(ElementBounds bounds) => BeginChildElements(bounds);
-        public GuiComposer EndClip() => EndChildElements();
         /// <summary>Called once each compose has drawn every element.</summary>
         public event Action OnComposed;
         public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null)
