@@ -78,6 +78,48 @@ namespace Games.Tests
         // ------------------------------------------------------------------ encounter admin, abilities
 
         [Fact]
+        public void AltarOpensItsGuisAndStartsTheChosenEncounter()
+        {
+            var h = Hosts.Start();
+            var pos = new BlockPos(512004, 110, 512004);
+            h.Place("brinevan:encountercontrol", pos);
+            int start = h.Output.Count;
+            h.Execute("use 512004 110 512004");
+            h.Tick(2);
+            Assert.Contains("[dialog opened] EncounterAltarGui", h.OutputSince(start));
+            h.Execute("keys shift");
+            h.Execute("use 512004 110 512004");
+            h.Tick(2);
+            Assert.Contains("[dialog opened] EncounterAltarConfigGui", h.OutputSince(start));
+            h.Execute("keys");
+
+            // The altar GUI's start button sends this packet.
+            h.OnClient(() => ((IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 5001,
+                Vintagestory.API.Util.SerializerUtil.Serialize(new EncounterAltarGuiData { encounterId = "wolftrial", difficultyId = "normal" })));
+            h.Pump();
+            h.Tick(10);
+            Assert.True(h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner("wolftrial")?.IsActive);
+        }
+
+        [Fact]
+        public void TriggerBlockSpawnsItsPackOnceWhenAPlayerComesNear()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Place("brinevan:wolftrigger", new BlockPos(512020, 1, 512000));
+            h.Tick(40);
+            Assert.Equal(0, Wolves(h));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512017.5, 1, 512000.5)));
+            h.Tick(40);
+            Assert.Equal(2, Wolves(h));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Tick(40);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512017.5, 1, 512000.5)));
+            h.Tick(40);
+            Assert.Equal(2, Wolves(h));
+        }
+
+        [Fact]
         public void EncounterAdminListsStatusAndCooldowns()
         {
             var h = Hosts.Start();
@@ -99,6 +141,17 @@ namespace Games.Tests
             string granted = h.Execute("/avq encounter backfill wolftrial Player1");
             Assert.Contains("Backfill: 6 rune currency and 0 bones.", granted);
             Assert.Contains("already claimed", h.Execute("/avq encounter backfill wolftrial Player1"));
+        }
+
+        [Fact]
+        public void AmbientRotationSkipsToTheNextBoss()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Active boss: wolftrial-alpha", h.Execute("/avq ambient status wolftrial"));
+            Assert.Contains("Ambient 'wolftrial' rotated to 'wolftrial-wraith'", h.Execute("/avq ambient skip wolftrial"));
+            Assert.Contains("Entity: brinevan:sandwraith", h.Execute("/avq ambient status wolftrial"));
+            Assert.Contains("anchors reloaded", h.Execute("/avq ambient reload wolftrial 32"));
+            Assert.Contains("No ambient orchestrator for 'nope'.", h.Execute("/avq ambient status nope"));
         }
 
         [Fact]
@@ -177,9 +230,22 @@ namespace Games.Tests
             int start = h.Output.Count;
             h.OnServer(() => service.SendDeathRecap(h.Player, new VsQuest.Systems.Combat.DeathRecapPacket()));
             h.OnServer(() => service.SendBossDefeated(h.Player, new BossDefeatedPacket { BossName = "Sand Wraith", Tier = 2 }));
-            h.Pump();
-            // The client end of the channel is CombatClientSystem's (kept out until the profile GUI lands).
-            Assert.Equal(2, h.OutputSince(start).Split('\n').Count(l => l.Contains("Packet on unknown channel brinevan:combat")));
+            h.Tick(2);
+            string shown = h.OutputSince(start);
+            Assert.DoesNotContain("Packet on unknown channel brinevan:combat", shown);
+            Assert.Contains("[dialog opened] DeathRecapGui", shown);
+            Assert.Contains("[dialog opened] BossDefeatedOverlayGui", shown);
+        }
+
+        [Fact]
+        public void FrameworkHudHotkeyTogglesTheProfileSettings()
+        {
+            var h = Hosts.Start();
+            int start = h.Output.Count;
+            h.Execute("key brinevan-toggle-framework-hud");
+            Assert.Contains("[dialog opened] PlayerProfileGui", h.OutputSince(start));
+            h.Execute("key brinevan-toggle-framework-hud");
+            Assert.Contains("[dialog closed] PlayerProfileGui", h.OutputSince(start));
         }
 
         [Fact]

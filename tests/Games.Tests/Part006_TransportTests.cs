@@ -8,7 +8,7 @@ using Xunit;
 namespace Games.Tests
 {
     // 006 transport jobs through the host: power ports, the route simulation, virtual transport, leases, audio,
-    // cables of the medium and large systems, the extruder, dismantling, construction undo and refunds.
+    // medium-loop cables and their dismantling, the extruder, station controls, construction undo and refunds.
     public class Part006_TransportTests
     {
         static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "")
@@ -166,7 +166,7 @@ namespace Games.Tests
         // The native save of returned items runs on the chunk thread's own clock (100 ms between attempts).
         static void TickUntil(Host h, System.Func<bool> done)
         {
-            for (int i = 0; i < 100 && !done(); i++) { h.Tick(1); System.Threading.Thread.Sleep(30); }
+            for (int i = 0; i < 400 && !done(); i++) { h.Tick(1); System.Threading.Thread.Sleep(10); }
         }
 
         [Fact]
@@ -244,6 +244,224 @@ namespace Games.Tests
             ClickRoller(h, towers[0], "right");
             Assert.Contains("The cable does not align with the roller.", ClickRoller(h, towers[1], "left"));
             Assert.Equal(2, GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count);
+        }
+
+        [Fact]
+        public void ABlockInTheMediumCorridorIsPreviewedAndHoldsTheCableBack()
+        {
+            var h = Hosts.Start();
+            var towers = MediumTowers(h);
+            // A block where the cabins hang below the cable, halfway between the towers.
+            h.Execute("place game:rock-granite 512004 115 512010");
+            SmallCablePreviewMessage preview = null;
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).MediumNetwork.PreviewReceived += m => preview = m);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            ClickRoller(h, towers[0], "right");
+            ClickRoller(h, towers[1], "right");
+            int start = h.Output.Count;
+            TickUntil(h, () => preview?.Status == 3);
+            Assert.Equal(3, preview.Status);
+            var obstacle = Assert.Single(preview.Obstacles);
+            Assert.Equal((512004, 115, 512010), (obstacle.X, obstacle.Y, obstacle.Z));
+            Assert.Contains("Clear the highlighted corridor", h.OutputSince(start));
+            Assert.Equal(2, GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count);
+        }
+
+        [Fact]
+        public void BreakingACabledMediumTowerDismantlesItAndCutsItsCable()
+        {
+            var h = Hosts.Start();
+            var towers = MediumTowers(h);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            ClickRoller(h, towers[0], "right");
+            ClickRoller(h, towers[1], "right");
+            TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count == 1);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512001.5)));
+            int start = h.Output.Count;
+            h.Execute("break 512000 108 512000");
+            var sites = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
+            TickUntil(h, () => sites.ReturnDurablyComplete(towers[0].Id));
+            for (int i = 0; i < 10; i++) { h.Tick(1); System.Threading.Thread.Sleep(30); }
+            var loop = Assert.Single(GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits);
+            Assert.Equal(towers[1].Id, Assert.Single(loop.Structures).Id);
+            Assert.Empty(loop.Cables);
+            Assert.Equal(0, h.Server.GetBlock(new BlockPos(512000, 108, 512000)).Id);
+            Assert.Equal(ConstructionRefundPhase.Complete, sites.Find(towers[0].Id).Refund.Phase);
+            Assert.DoesNotContain("Error", h.OutputSince(start));
+        }
+
+        [Fact]
+        public void ACabinCrossesUnloadedLandVirtuallyAndComesBackWhenItLoads()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512048.5)));
+            PlaceKit(h, "kit-station", 0, 0, 48);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            h.Execute("use 512000 100 512000");
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512048.5)));
+            h.Execute("use 512000 100 512048");
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            var route = Assert.Single(Routes(h).Routes);
+            long cabin = route.Cabin.EntityId;
+            // The chunk column of the far half of the route (z 512032..512063) unloads.
+            h.Server.WorldMap.UnloadedColumns.Add(h.Server.WorldMap.MapChunkIndex2D(16000, 16001));
+            TurnPorts(h, 1);
+            GearAway(h, route);
+            TickUntil(h, () => h.Server.GetEntityById(cabin) == null);
+            double left = Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute;
+            Assert.Null(h.Server.GetEntityById(cabin));
+            // Without its entity the cabin still travels along the route.
+            TickUntil(h, () => System.Math.Abs(Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute - left) > 5);
+            Assert.True(System.Math.Abs(Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute - left) > 5);
+            Assert.Null(h.Server.GetEntityById(cabin));
+            h.OnServer(() => h.Sapi.WorldManager.LoadChunkColumnPriority(16000, 16001));
+            TickUntil(h, () => h.Server.GetEntityById(cabin) != null);
+            Assert.NotNull(h.Server.GetEntityById(cabin));
+            TickUntil(h, () => Routes(h).GetRoute(route.RouteId).Cabin.Direction == GondolaGearDirection.Neutral);
+            Assert.Equal(0, Routes(h).GetRoute(route.RouteId).Cabin.Speed);
+        }
+
+        [Fact]
+        public void ACabinAskedToStopAtTheMiddleStationWaitsThereOnItsWay()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            foreach (int z in new[] { 24, 48 })
+            {
+                h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + z)));
+                PlaceKit(h, "kit-station", 0, 0, z);
+            }
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            foreach (var (a, b) in new[] { (0, 24), (24, 48) })
+            {
+                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + a)));
+                h.Execute($"use 512000 100 {512000 + a}");
+                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + b)));
+                h.Execute($"use 512000 100 {512000 + b}");
+            }
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            var route = Assert.Single(Routes(h).Routes);
+            Assert.Equal(GondolaRouteValidity.Valid, route.Validity);
+            var middle = route.Nodes.Single(n => n.Z == 512024);
+            TurnPorts(h, 1);
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendControl(new RouteControlMessage { RouteId = route.RouteId, NodeId = middle.NodeId, Command = (int)RouteControlCommand.RequestNextStop }));
+            h.Pump();
+            GearAway(h, route);
+            TickUntil(h, () => Routes(h).GetRoute(route.RouteId).Cabin.LastDockedNodeId == middle.NodeId);
+            var cabin = Routes(h).GetRoute(route.RouteId).Cabin;
+            Assert.Equal(middle.NodeId, cabin.LastDockedNodeId);
+            Assert.True(cabin.DwellSecondsRemaining > 0);
+            Assert.Empty(cabin.RequestedStopNodeIds);
+            // After the stop (15 s) the gear still holds: the cabin goes on to the far terminal.
+            h.Tick(300);
+            TickUntil(h, () => Routes(h).GetRoute(route.RouteId).Cabin.Direction == GondolaGearDirection.Neutral);
+            Assert.NotEqual(middle.NodeId, Routes(h).GetRoute(route.RouteId).Cabin.LastDockedNodeId);
+        }
+
+        [Fact]
+        public void ACeilingStationControlIsAPowerPortOfItsStation()
+        {
+            var h = Hosts.Start();
+            for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) h.Execute($"place game:rock-granite {512000 + x} 107 {512000 + z}");
+            h.Execute("hold gondolacablecar:kit-station-ceiling");
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
+                { X = 512000, Y = 106, Z = 512000, FaceIndex = BlockFacing.DOWN.Index, HasPlacementYaw = true, HasExpectedTarget = true, ExpectedX = 512000, ExpectedY = 106, ExpectedZ = 512000 }));
+            h.Pump();
+            var station = Assert.Single(Assert.Single(Routes(h).Routes).Nodes);
+            string output = PlaceKit(h, "kit-stationcontrol", 3, 4, 0);
+            Assert.DoesNotContain("Error", output);
+            var control = Assert.Single(h.Server.BlockEntities.Values.OfType<BlockEntityCeilingStationControl>().ToList());
+            Assert.Equal(station.NodeId, control.NodeId);
+            TurnPorts(h, 1);
+            h.Tick(2);
+            var sample = Assert.Single(Routes(h).GetNode(control.RouteId, station.NodeId).Power.PortSamples, p => p.Key == control.Pos.ToString());
+            Assert.Equal(1, sample.NetworkId);
+        }
+
+        // Rules the transport jobs rest on.
+
+        static OrderedRoutePath TwoStations(double length)
+        {
+            RouteNodeRecord Node(string id, int z) => new() { NodeId = id, Kind = GondolaNodeKind.Station, X = 0, Y = 64, Z = z, CableAnchorY = 72 };
+            var route = new RouteRecord { RouteId = "r" };
+            route.Nodes.Add(Node("a", 0));
+            route.Nodes.Add(Node("b", (int)length));
+            route.Edges.Add(new RouteEdgeRecord { NodeAId = "a", NodeBId = "b", ApproximateLength = length, HorizontalLength = length });
+            Assert.True(RouteTopology.TryBuildOrderedPath(route, new GondolaCableCarConfig(), out var path, out _, out _));
+            return path;
+        }
+
+        [Fact]
+        public void TooLittleDriveOrTheParkingLatchHoldsTheCabinAndATerminalEndsTheRunInNeutral()
+        {
+            var config = new GondolaCableCarConfig();
+            var path = TwoStations(30);
+            var weak = new CabinRouteState { Exists = true, Direction = GondolaGearDirection.Forward };
+            GondolaCabinSimulation.Advance(weak, path, config, config.MinimumDriveContribution / 2, 0.25f, 0);
+            Assert.Equal(0, weak.Speed);
+            var latched = new CabinRouteState { Exists = true, Direction = GondolaGearDirection.Forward, ParkingLatch = true };
+            GondolaCabinSimulation.Advance(latched, path, config, 10, 0.25f, 0);
+            Assert.Equal(0, latched.Speed);
+            var arriving = new CabinRouteState { Exists = true, Direction = GondolaGearDirection.Forward, DistanceAlongRoute = path.TotalLength - 0.01, Speed = 0.2 };
+            var step = GondolaCabinSimulation.Advance(arriving, path, config, 10, 0.25f, 0);
+            Assert.True(step.BroadcastStop);
+            Assert.Equal(path.TotalLength, arriving.DistanceAlongRoute);
+            Assert.Equal(GondolaGearDirection.Neutral, arriving.Direction);
+            Assert.Equal(0, arriving.DwellSecondsRemaining);
+        }
+
+        [Fact]
+        public void AStationDrawsItsStrongestPortAndADrivingSampleOutlastsAnIdleOne()
+        {
+            var power = new StationPowerCache();
+            Assert.True(power.SampleDrivePort("a", true, true, 1, 1, 2, true, 0));
+            Assert.True(power.SampleDrivePort("b", true, true, 2, 1, 5, true, 0));
+            Assert.Equal(5, power.Contribution);
+            Assert.Equal(2, power.MechanicalNetworkId);
+            // An idle reading of the same turning network does not replace the loaded one.
+            Assert.False(power.SampleDrivePort("b", true, true, 2, 1, 0.1f, false, 10));
+            Assert.Equal(5, power.Contribution);
+            // A port on a network still loading gives no reading; a disconnected one draws nothing.
+            Assert.False(power.SampleDrivePort("a", true, false, 1, 1, 9, true, 20));
+            power.SampleDrivePort("b", false, true, 0, 0, 5, true, 30);
+            Assert.Equal(2, power.Contribution);
+        }
+
+        [Fact]
+        public void AColumnTakenAgainBeforeItsDelayedReleaseStaysKept()
+        {
+            var h = Hosts.Start();
+            var leases = Routes(h).SharedChunkLeases;
+            var column = OperationalChunkWindow.AtBlock(512000, 512096);
+            long index = h.Server.WorldMap.MapChunkIndex2D(column.X, column.Z);
+            h.OnServer(() => leases.SetOwnerChunks("scan:a", new[] { column }));
+            h.OnServer(() => leases.ReleaseOwner("scan:a", 100));
+            h.OnServer(() => leases.SetOwnerChunks("scan:b", new[] { column }));
+            h.Tick(6);
+            Assert.Equal(1, leases.GetReferenceCount(column));
+            Assert.True(leases.IsOwnerReady("scan:b"));
+            Assert.Empty(new Vintagestory.Server.ServerSystemUnloadChunks(null).FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+        }
+
+        [Fact]
+        public void AReturnIsConfirmedOnlyAtThePhaseItWasSavedAt()
+        {
+            var site = new ConstructionSiteState { SiteId = "s", Refund = new ConstructionRefundState { OperationId = System.Guid.NewGuid().ToString("N"), Phase = ConstructionRefundPhase.Prepared } };
+            var authority = new ConstructionReturnAuthority();
+            authority.Accept(new ConstructionReturnCheckpoint { WorldId = "host-world", Site = site }, _ => false);
+            Assert.True(authority.Confirms(site));
+            site.Refund.Phase = ConstructionRefundPhase.Delivered;
+            Assert.False(authority.Confirms(site));
         }
     }
 }
