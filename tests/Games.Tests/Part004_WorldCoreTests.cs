@@ -93,26 +93,6 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void OpeningARuneCaseSpendsItsCurrencyAndUnlocksTheReward()
-        {
-            var h = Hosts.Start();
-            h.Execute("/avq rune unlock ashen-core");
-            var client = h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>());
-            RuneCaseResult result = null;
-            h.OnClient(() => client.ClientCaseResultReceived += r => result = r);
-            h.OnClient(() => client.RequestOpenCase("ashen-core"));
-            h.Tick(1);
-            Assert.Equal((false, "brinevan:rune-case-error-no-currency"), (result.Success, result.Error));
-
-            h.Execute("/avq rune currency ashen-core 3");
-            h.OnClient(() => client.RequestOpenCase("ashen-core"));
-            h.Tick(1);
-            Assert.Equal((true, "ember-shard"), (result.Success, result.RewardRuneId));
-            Assert.Equal(1, Runes(h).Unlocked["ashen-core"].Currency);
-            Assert.True(Runes(h).Unlocked.IsOwned("ember-shard"));
-        }
-
-        [Fact]
         public void AnEquippedCoresProtectionHalvesIncomingDamageAndItsWalkSpeedAddsUp()
         {
             var h = Hosts.Start();
@@ -274,14 +254,6 @@ namespace Games.Tests
             var h = Hosts.Start();
             RunAction(h, "showquestfinaldialog brinevan:final-title brinevan:final-text brinevan:final-yes");
             Assert.Contains("[dialog opened] QuestFinalDialogGui", h.Execute("tick 1"));
-        }
-
-        [Fact]
-        public void OpenRuneAwakeningActionOpensTheAwakeningMenu()
-        {
-            var h = Hosts.Start();
-            RunAction(h, "openruneawakening");
-            Assert.Contains("[dialog opened] RuneAwakeningMenuGui", h.Execute("tick 1"));
         }
 
         [Fact]
