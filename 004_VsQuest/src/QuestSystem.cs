@@ -60,6 +60,7 @@ namespace VsQuest
             questApi = new VsQuestApi(this, api);
             CoreConfig = TryLoadConfig<BrineVanConfig>(api, "brinevan-config.json") ?? new BrineVanConfig();
             api.RegisterEntityBehaviorClass("questgiver", typeof(EntityBehaviorQuestGiver));
+            api.RegisterEntityBehaviorClass("questtarget", typeof(EntityBehaviorQuestTarget));
             api.RegisterItemClass("ItemTallPickaxe", typeof(ItemTallPickaxe));
             api.RegisterItemClass("ItemOssuaryPickaxe", typeof(ItemOssuaryPickaxe));
             api.RegisterItemClass("ItemPocketRift", typeof(ItemPocketRift));

@@ -27,6 +27,15 @@ namespace Games.Tests
         static int Stacks(Host h, string ability) => h.OnServer(() =>
             h.Sapi.ModLoader.GetModSystem<AbilitySystem>().TryGetState(h.Player.Entity, ability)?.GetStacks() ?? 0);
 
+        /// <summary>Whether a jump survives the client's ground physics step (the jump patch clears it during a cast).</summary>
+        static bool Jumps(Host h) => h.OnClient(() =>
+        {
+            var controls = new EntityControls();
+            controls.Flags[(int)EnumEntityAction.Jump] = true;
+            new Vintagestory.GameContent.PModuleOnGround().DoApply(0.05f, h.ClientPlayer.Entity, h.ClientPlayer.Entity.Pos, controls);
+            return controls.Flags[(int)EnumEntityAction.Jump];
+        });
+
         [Fact]
         public void TheAbilityHotkeyCastsTheOnlyAbilityOrOpensTheRadialMenuAndACastTimeShowsTheCastBar()
         {
@@ -46,8 +55,10 @@ namespace Games.Tests
             h.OnClient(() => menu.Select(1));
             Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("tick 2"));
             Assert.Equal(0, Stacks(h, "emberbrand"));
+            Assert.False(Jumps(h));
             h.Tick(30);
             Assert.Equal(1, Stacks(h, "emberbrand"));
+            Assert.True(Jumps(h));
         }
 
         [Fact]
