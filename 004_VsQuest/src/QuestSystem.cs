@@ -109,7 +109,13 @@ namespace VsQuest
             lock (harmonyLock)
             {
                 if (HarmonyLib.Harmony.HasAnyPatches(HarmonyId)) return;
-                try { new HarmonyLib.Harmony(HarmonyId).PatchAll(typeof(QuestSystem).Assembly); }
+                try
+                {
+                    var harmony = new HarmonyLib.Harmony(HarmonyId);
+                    harmony.PatchAll(typeof(QuestSystem).Assembly);
+                    VsQuest.Harmony.Transmog.TransmogShapePatches.TryPatchPlayerModelLib(harmony, api.Logger);
+                    VsQuest.Harmony.PlayerModelLib.WearablesTesselatorBotPatch.TryPatch(harmony, api.Logger);
+                }
                 catch (Exception ex) { api.Logger.Error("[vsquest] Harmony patches failed: {0}", ex); }
             }
         }
