@@ -104,7 +104,7 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void AnEquippedCoresProtectionHalvesIncomingDamageAndItsWalkSpeedAddsUp()
+        public void AnEquippedCoresProtectionAndProccedShieldLowerIncomingDamageAndItsWalkSpeedAddsUp()
         {
             var h = Hosts.Start();
             float Hit() => h.OnServer(() =>
@@ -122,6 +122,11 @@ namespace Games.Tests
             h.Tick(1);
             Assert.Equal(4f, Hit(), 3);
             Assert.Equal(walk + 0.1f, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
+            // The first hit procced the core's shield for 3 s; its 30 s cooldown keeps it from coming back.
+            Assert.Equal(2f, Hit(), 3);
+            h.Tick(70);
+            Assert.Equal(4f, Hit(), 3);
+            Assert.Equal(4f, Hit(), 3);
         }
 
         // ------------------------------------------------------------------ chat notify preferences
