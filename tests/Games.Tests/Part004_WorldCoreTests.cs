@@ -129,6 +129,23 @@ namespace Games.Tests
             Assert.Equal(4f, Hit(), 3);
         }
 
+        [Fact]
+        public void AnEquippedShardsDespairAuraSlowsCreaturesNearThePlayerUntilItIsTakenOff()
+        {
+            var h = Hosts.Start();
+            var wolf = h.Spawn("brinevan:wolf", h.OnServer(() => h.Player.Entity.Pos.XYZ.AddCopy(3, 0, 0)));
+            float WolfSpeed() => h.OnServer(() => wolf.Stats.GetBlended("walkspeed"));
+            float speed = WolfSpeed();
+            h.Execute("/avq rune unlockall");
+            var runes = h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>());
+            h.OnClient(() => { runes.RequestEquipRune("ashen-core", -1); runes.RequestEquipRune("ember-shard", 0); });
+            h.Tick(25);
+            Assert.Equal(speed - 0.5f, WolfSpeed(), 3);
+            h.OnClient(() => runes.RequestUnequipRune(0));
+            h.Tick(50);
+            Assert.Equal(speed, WolfSpeed(), 3);
+        }
+
         // ------------------------------------------------------------------ chat notify preferences
 
         static int Broadcasts(string output) => output.Split('\n').Count(l => l.StartsWith("[chat]") && l.Contains("ach-broadcast"));
