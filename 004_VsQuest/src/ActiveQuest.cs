@@ -129,7 +129,18 @@ namespace VsQuest
         public bool OnBlockBroken(string blockCode, IPlayer player)
         {
             EnsureInitialized(player);
-            return OnEvent(CurrentObjectives(Lookup(questId), currentStageIndex).blockBreakObjectives, blockBreakTrackers, blockCode);
+            var stage = CurrentObjectives(Lookup(questId), currentStageIndex);
+            bool changed = false;
+            // "mineblock" action objectives (questId, objectiveId, blockCode, need) count the break themselves.
+            foreach (var action in stage.actionObjectives ?? new())
+            {
+                if (QuestSystemCache.Get()?.ActionObjectiveRegistry?.GetValueOrDefault(action?.id ?? "") is not MineBlockObjective mine) continue;
+                if (!ActionObjectiveBase.TryParseBaseArgs(action.args, out var qid, out var oid, out var code, out int need)) continue;
+                var before = mine.GetProgress(player, action.args)[0];
+                mine.TryIncrement(player, blockCode, qid, oid, code, need);
+                changed |= mine.GetProgress(player, action.args)[0] != before;
+            }
+            return OnEvent(stage.blockBreakObjectives, blockBreakTrackers, blockCode) | changed;
         }
 
         public bool OnBlockUsed(string blockCode, IPlayer player)

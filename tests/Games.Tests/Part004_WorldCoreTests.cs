@@ -373,5 +373,20 @@ namespace Games.Tests
             Assert.Contains("Imported 1 boss kill entries for 1 players. Unresolved names: Ghost. Skipped 1 invalid entries.", h.Execute("/avq importbosskills kills.json"));
             Assert.Equal(3, h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().GetKillCount(h.Player.PlayerUID, "sandwraith")));
         }
+
+        // ------------------------------------------------------------------ mine block objective
+
+        [Fact]
+        public void BreakingMatchingBlocksCountsTowardsTheMineBlockObjective()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:quarry");
+            Assert.Contains("Active: brinevan:quarry [0/2]", h.Execute("/avq quest check"));
+            h.Place("brinevan:guideanchor", new BlockPos(3, 100, 3));
+            h.Execute("break 3 100 3");
+            for (int x = 3; x <= 5; x++) { h.Place("brinevan:duatstone", new BlockPos(x, 100, 5)); h.Execute($"break {x} 100 5"); }
+            Assert.Contains("Active: brinevan:quarry [2/2]", h.Execute("/avq quest check"));
+            Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<QuestSystem>().GetPlayerQuests(h.Player.PlayerUID).Single().IsCompletable(h.Player)));
+        }
     }
 }
