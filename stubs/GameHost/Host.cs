@@ -65,6 +65,7 @@ namespace GameHost
         public static Host Start(string dataPath = null, TextWriter console = null, string playerRole = "admin")
         {
             current?.Stop();
+            GameWorld.SharedClock = 0;   // each game starts on its first morning
             var host = new Host(dataPath ?? Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N")), console);
             host.Connection.RunOnServer = host.OnServer;
             host.Connection.RunOnClient = host.OnClient;
