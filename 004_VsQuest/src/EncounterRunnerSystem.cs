@@ -1349,17 +1349,16 @@ namespace VsQuest
                 participantUids = participantUids.Where(uid => !IsSpectatorPlayer(uid)).ToList();
 
             var runner = new EncounterRunner(sapi, spawnLifecycle, def, anchorPos, dim);
-            // A runner that fails to start is disposed and never registered, so no player mappings
-            // are created for it.
+            // The runner is registered before it starts, so the handlers of its "encounter.started"
+            // event (the storm) and a HUD build for a marked player already find it. A runner that
+            // fails to start is taken out again and disposed, so no player mappings are created for it.
+            activeRunners[encounterId] = runner;
             if (!runner.Start(difficultyId, participantUids))
             {
+                activeRunners.Remove(encounterId);
                 runner.Dispose();
                 return false;
             }
-
-            // The runner is registered before participants are mapped, so a HUD build for a marked
-            // player can already find the runner.
-            activeRunners[encounterId] = runner;
 
             if (participantUids != null)
             {

@@ -120,6 +120,20 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void EncounterStormOverridesTheWeatherUntilTheEncounterEnds()
+        {
+            var h = Hosts.Start();
+            var weather = h.Sapi.ModLoader.GetModSystem<Vintagestory.GameContent.WeatherSystemServer>();
+            int size = h.Sapi.WorldManager.RegionSize;
+            string Pattern() => h.OnServer(() => weather.getOrCreateWeatherSimForRegion(512000 / size, 512000 / size).NewWePattern?.config?.Code);
+            string before = Pattern();
+            h.Execute("/avq encounter start wolftrial normal");
+            Assert.Equal("heavythunderstorm", Pattern());
+            h.Execute("/avq encounter stop wolftrial");
+            Assert.Equal(before, Pattern());
+        }
+
+        [Fact]
         public void EncounterAdminListsStatusAndCooldowns()
         {
             var h = Hosts.Start();
