@@ -1,0 +1,217 @@
+using System.Linq;
+using ArcanumLib.Gui.Controls;
+using GameHost;
+using Vintagestory.API.Client;
+using VsQuest;
+using VsQuest.Achievements;
+using VsQuest.Gui.Journal;
+using VsQuest.Gui.Overlays;
+using VsQuest.Gui.PlayerProfile;
+using VsQuest.Gui.Runes;
+using VsQuest.Systems.Progression;
+using VsQuest.Systems.Titles;
+using Xunit;
+
+namespace Games.Tests
+{
+    /// <summary>004_VsQuest screens and economy jobs joined late: rune awakening and its case, status and blind overlays, achievement notifications and admin commands, case counters.</summary>
+    public class Part004_ScreensEconomyTests
+    {
+        static T Open<T>(Host h) where T : GuiDialog => h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<T>().FirstOrDefault());
+
+        static void RunAction(Host h, string actions) =>
+            h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, new QuestAcceptedMessage { questId = "brinevan:errand" }, h.Player, actions));
+
+        [Fact]
+        public void RuneAwakeningOpensFromItsActionAndItsCaseSpendsTheCurrencyForTheReward()
+        {
+            var h = Hosts.Start();
+            var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
+            h.OnServer(() => { runes.UnlockRune(h.Player, "ashen-core"); runes.AddRuneCurrency(h.Player, "ashen-core", 2); });
+            RunAction(h, "openruneawakening");
+            Assert.Contains("[dialog opened] RuneAwakeningMenuGui", h.Execute("tick 1"));
+            var menu = Open<RuneAwakeningMenuGui>(h);
+            h.OnClient(() => menu.SingleComposer.ElementList.OfType<ArcanumButton>().Single().Click());
+            h.Execute("tick 2");
+            Assert.True(h.OnServer(() => runes.GetPlayerState(h.Player).Unlocked.IsOwned("ember-shard")));
+            Assert.Equal(0, h.OnServer(() => runes.GetPlayerState(h.Player).Unlocked.GetCurrency("ashen-core")));
+            Assert.True(h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>().ClientState.Unlocked.IsOwned("ember-shard")));
+        }
+
+        [Fact]
+        public void RuneCaseIsRefusedWithoutCurrency()
+        {
+            var h = Hosts.Start();
+            var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
+            h.OnServer(() => runes.UnlockRune(h.Player, "ashen-core"));
+            var result = h.OnServer(() => runes.OpenCase(h.Player, "ashen-core"));
+            Assert.Equal((false, "brinevan:rune-case-error-no-currency"), (result.Success, result.Error));
+            Assert.False(h.OnServer(() => runes.GetPlayerState(h.Player).Unlocked.IsOwned("ember-shard")));
+        }
+
+        [Fact]
+        public void HeldDebuffShowsInTheStatusEffectHudUntilItLapses()
+        {
+            var h = Hosts.Start();
+            h.Execute("hold brinevan:cursedidol");
+            Assert.Contains("[dialog opened] StatusEffectHud", h.Execute("tick 20"));
+            h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack = null);
+            Assert.Contains("[dialog closed] StatusEffectHud", h.Execute("tick 80"));
+        }
+
+        [Fact]
+        public void BlindedPlayerGetsTheBlindOverlayUntilTheFlagClears()
+        {
+            var h = Hosts.Start();
+            // The flag a boss's blind sets on the server, as the client's copy of the player's watched attributes holds it.
+            void Blind(bool on) => h.OnClient(() => ((IClientWorldAccessor)h.Capi.World).Player.Entity.WatchedAttributes.SetBool("brinevan:blinded", on));
+            Blind(true);
+            Assert.Contains("[dialog opened] BlindScreenOverlay", h.Execute("tick 10"));
+            Blind(false);
+            Assert.Contains("[dialog closed] BlindScreenOverlay", h.Execute("tick 20"));
+        }
+
+        [Fact]
+        public void AnUnlockedAchievementShowsItsNotificationOnTheClient()
+        {
+            var h = Hosts.Start();
+            NotificationOverlay.ResetAllShown();
+            h.Execute("/avq ach unlock brinevan:firstwarden");
+            Assert.Contains("[dialog opened] NotificationOverlay", h.Execute("tick 2"));
+        }
+
+        [Fact]
+        public void AchUnlockAndOpenAndSealCommandsAnswer()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Achievement 'brinevan:firstwarden' unlocked for Player1.", h.Execute("/avq ach unlock brinevan:firstwarden"));
+            Assert.Contains("already unlocked", h.Execute("/avq ach unlock brinevan:firstwarden"));
+            Assert.Contains("Achievement 'nope' not found", h.Execute("/avq ach unlock nope"));
+            Assert.Contains("[dialog opened] PlayerProfileGui", h.Execute("/avq ach open") + h.Execute("tick 2"));
+
+            Assert.Contains("brinevan:wardenseal — Warden seal (1 ach) → veteran", h.Execute("/avq seal list"));
+            Assert.Contains("Seal 'brinevan:wardenseal' completed for Player1.", h.Execute("/avq seal complete brinevan:wardenseal"));
+            Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<TitleSystem>().IsUnlocked(h.Player, "veteran")));
+            Assert.Contains("Seal 'nope' not found", h.Execute("/avq seal complete nope"));
+            Assert.Contains("All seals completed for Player1.", h.Execute("/avq seal completeall"));
+        }
+
+        [Fact]
+        public void EachOpenedShopCaseCountsTowardsItsProgressionBonus()
+        {
+            var h = Hosts.Start();
+            h.Spawn("brinevan:shopkeeper", h.Player.Entity.Pos.XYZ.Add(2, 0, 2));
+            h.Execute("/avq quest start brinevan:shopvisit");
+            h.Execute("/avq cur add Player1 gold 10");
+            h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<VsQuest.Systems.Shop.ShopGui>().Single().Buy("case:warden"));
+            h.Pump();
+            var cps = h.Sapi.ModLoader.GetModSystem<CaseProgressionSystem>();
+            string uid = h.Player.PlayerUID;
+            Assert.Equal(1, h.OnServer(() => cps.GetOpenCount(uid, "brinevan:warden", 1)));
+            var cfg = new CaseProgressionTierConfig { perOpen = new[] { 0f, 10f, 0f }, cap = new[] { 0f, 50f, 0f } };
+            float[] chances = h.OnServer(() => cps.GetEffectiveChances(uid, "brinevan:warden", 1, new[] { 100, 0, 0 }, cfg));
+            Assert.True(chances[1] > 0 && chances[0] < 100);
+            Assert.Equal(new[] { 100f, 0f, 0f }, h.OnServer(() => cps.GetEffectiveChances("other", "brinevan:warden", 1, new[] { 100, 0, 0 }, cfg)));
+        }
+
+        static string Redeem(Host h, string code)
+        {
+            int mark = h.Output.Count;
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)).SendPacket(new RedeemPromoCodeMessage { Code = code }));
+            h.Pump();
+            h.Execute("tick 1");
+            return h.OutputSince(mark);
+        }
+
+        static PromoCodeSystem Promo(Host h, params PromoCode[] codes)
+        {
+            var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
+            h.OnServer(() => promo.Config.codes.AddRange(codes));
+            return promo;
+        }
+
+        [Fact]
+        public void RedeemingAPromoCodeGivesItsItemAndQuestRewardsOncePerPlayer()
+        {
+            var h = Hosts.Start();
+            Promo(h, new PromoCode
+            {
+                code = "SPRING",
+                rewards = { new PromoCodeReward { type = "item", itemCode = "brinevan:questtoken", amount = 3 }, new PromoCodeReward { type = "quest", questId = "brinevan:errand" } }
+            });
+            Assert.Contains("Code SPRING redeemed.", Redeem(h, "spring"));
+            Assert.Equal(3, h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()
+                .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize)));
+            Assert.Contains("brinevan:errand", h.Execute("/avq quest check"));
+            Assert.Contains("You have already redeemed this code.", Redeem(h, "SPRING"));
+        }
+
+        [Fact]
+        public void PromoCodesHonourTheirConditionsAndWrongCodesLeadToALockout()
+        {
+            var h = Hosts.Start();
+            var promo = Promo(h,
+                new PromoCode { code = "VETERAN", conditions = { requiredQuests = { "brinevan:wolfhunt" } } },
+                new PromoCode { code = "OLD", conditions = { validUntil = "2001-01-01" } });
+            Assert.Contains("This code needs a quest you have not completed.", Redeem(h, "VETERAN"));
+            Assert.Contains("This code has expired.", Redeem(h, "OLD"));
+            h.OnServer(() => promo.Config.settings.lockoutThreshold = 3);
+            Assert.Contains("Unknown promo code.", Redeem(h, "NOPE"));
+            Assert.Contains("Too many wrong codes", Redeem(h, "VETERAN"));
+        }
+
+        [Fact]
+        public void AnEquippedCoresAbilityShowsInTheAbilityHudAndGoesOnCooldownWhenCast()
+        {
+            var h = Hosts.Start();
+            var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
+            Assert.True(h.OnServer(() => runes.UnlockRune(h.Player, "ashen-core") && runes.EquipRune(h.Player, "ashen-core", -1)));
+            Assert.Contains("[dialog opened] AbilityHud", h.Execute("tick 30"));
+            h.Execute("key runesability");
+            h.Tick(1);
+            Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<AbilitySystem>().GetState(h.Player.Entity, "emberburst", null)?.IsOnCooldown == true));
+        }
+
+        [Fact]
+        public void TheJournalHotkeyOpensTheJournalWithAPagePerActiveQuest()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:errand");
+            h.Execute("interact " + h.Spawn("brinevan:questgiver", new Vintagestory.API.MathTools.Vec3d(5, 100, 5)).EntityId);
+            Assert.Contains("[dialog opened] QuestJournalGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
+            var journal = Open<QuestJournalGui>(h);
+            Assert.Equal(new[] { "active-brinevan:errand" }, h.OnClient(() => journal.List.Elements.Select(p => p.PageCode).ToArray()));
+            h.OnClient(() => journal.List.onLeftClick(0));
+            Assert.Equal("active-brinevan:errand", h.OnClient(() => journal.CurrentPage?.PageCode));
+            h.OnClient(() => journal.SelectTab("achievements"));
+            Assert.Null(h.OnClient(() => journal.List));
+            Assert.Contains("[dialog closed] QuestJournalGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
+        }
+
+        [Fact]
+        public void RadialEntriesOtherModsAddShowBesideTheJournalUnlessTheyHideThemselves()
+        {
+            var h = Hosts.Start();
+            bool summoned = false;
+            System.Func<ArcanumLib.Gui.RadialMenu.RadialMenuItem> hidden = () => null;
+            System.Func<ArcanumLib.Gui.RadialMenu.RadialMenuItem> mount = () => new ArcanumLib.Gui.RadialMenu.RadialMenuItem { Label = "Summon", Icon = "mount", Action = () => summoned = true };
+            QuestJournalHotkeyHandler.ExtraItems.Add(hidden);
+            try
+            {
+                Assert.Contains("[dialog opened] QuestJournalGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
+                h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode);
+                QuestJournalHotkeyHandler.ExtraItems.Add(mount);
+                Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
+                var menu = Open<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
+                Assert.Equal(new[] { "book", "mount" }, menu.Items.Select(i => i.Icon));
+                h.OnClient(() => menu.Select(1));
+                Assert.True(summoned);
+                h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode);
+                menu = Open<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
+                h.OnClient(() => menu.Select(0));
+                Assert.NotNull(Open<QuestJournalGui>(h));
+            }
+            finally { QuestJournalHotkeyHandler.ExtraItems.Clear(); }
+        }
+    }
+}
