@@ -213,5 +213,25 @@ namespace Games.Tests
             }
             finally { QuestJournalHotkeyHandler.ExtraItems.Clear(); }
         }
+
+        [Fact]
+        public void RefreshLeadersAwardsTheChampionAchievementToTheFirstOfTwoOrMore()
+        {
+            var h = Hosts.Start();
+            var quests = h.Sapi.ModLoader.GetModSystem<QuestSystem>();
+            var ach = h.Sapi.ModLoader.GetModSystem<AchievementSystem>();
+            // The check asks the website backend (none here) off the main thread first, then ranks on the main thread.
+            bool Champion()
+            {
+                for (int i = 0; i < 40 && !h.OnServer(() => ach.IsUnlocked(h.Player, "brinevan:timekeeper")); i++) { System.Threading.Thread.Sleep(25); h.Execute("tick 1"); }
+                return h.OnServer(() => ach.IsUnlocked(h.Player, "brinevan:timekeeper"));
+            }
+            h.OnServer(() => quests.SetPlaytimeMs(h.Player.PlayerUID, 1200L * 3600000));
+            Assert.Contains("champion check triggered", h.Execute("/avq refreshleaders"));
+            Assert.False(Champion());   // no rival yet
+            h.OnServer(() => quests.SetPlaytimeMs("rivaluid", 1100L * 3600000));
+            h.Execute("/avq refreshleaders");
+            Assert.True(Champion());
+        }
     }
 }
