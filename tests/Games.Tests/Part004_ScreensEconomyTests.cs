@@ -78,6 +78,9 @@ namespace Games.Tests
             NotificationOverlay.ResetAllShown();
             h.Execute("/avq ach unlock brinevan:firstwarden");
             Assert.Contains("[dialog opened] NotificationOverlay", h.Execute("tick 2"));
+            // The client's copy: the catalog sent on join and the unlock with its points.
+            var client = h.Capi.ModLoader.GetModSystem<AchievementSystem>();
+            Assert.True(h.OnClient(() => client.ClientCatalog.ContainsKey("brinevan:timekeeper") && client.ClientUnlocked["brinevan:firstwarden"] && client.ClientPoints > 0));
         }
 
         [Fact]
