@@ -236,5 +236,20 @@ namespace Games.Tests
             h.Execute("/avq refreshleaders");
             Assert.True(Champion());
         }
+
+        [Fact]
+        public void RecalcRebuildsThePointsFromTheUnlockedAchievements()
+        {
+            var h = Hosts.Start();
+            var ach = h.Sapi.ModLoader.GetModSystem<AchievementSystem>();
+            h.Execute("/avq ach unlock brinevan:firstwarden");
+            int points = h.OnServer(() => ach.GetPoints(h.Player));
+            Assert.True(points > 0);
+            h.OnServer(() => ach.AdminReset(h.Player, "brinevan:firstwarden"));
+            // The seal the unlock completed keeps its 50 bonus points.
+            Assert.Contains($"Player1: points {h.OnServer(() => ach.GetPoints(h.Player))} -> 50.", h.Execute("/avq recalc Player1"));
+            Assert.Contains("Recalculated achievement points for 1 online players.", h.Execute("/avq recalc"));
+            Assert.Contains("Player 'Nobody' not found.", h.Execute("/avq recalc Nobody"));
+        }
     }
 }
