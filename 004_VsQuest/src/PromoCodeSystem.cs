@@ -25,6 +25,7 @@ namespace VsQuest
         private ICoreServerAPI sapi;
         private ICoreClientAPI capi;
         private PromoCodeEditorGui editor;
+        private PromoCodeGui redeemGui;
 
         public PromoCodeConfig Config { get; private set; } = new PromoCodeConfig();
 
@@ -68,7 +69,18 @@ namespace VsQuest
                     editor.OnDataReceived(msg.CodesJson);
                 })
                 .SetMessageHandler<PromoCodeEditorResultMessage>(msg => editor?.OnResultReceived(msg.Success, msg.Message, msg.CodesJson))
-                .SetMessageHandler<PromoCodeResultMessage>(msg => capi.ShowChatMessage(msg.Message));
+                .SetMessageHandler<PromoCodeResultMessage>(msg =>
+                {
+                    if (redeemGui?.IsOpened() == true) redeemGui.OnResult(msg.Success, msg.Message);
+                    else capi.ShowChatMessage(msg.Message);
+                });
+        }
+
+        /// <summary>Opens the promo code window (what a ShowPromoCodeGuiMessage asks for).</summary>
+        public void ShowRedeemGui()
+        {
+            redeemGui ??= new PromoCodeGui(capi);
+            redeemGui.TryOpen();
         }
 
         private void OnSave(IServerPlayer player, PromoCodeEditorSaveMessage msg)

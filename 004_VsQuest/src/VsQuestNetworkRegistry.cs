@@ -49,7 +49,8 @@ namespace VsQuest
         {
             RegisterQuestTypes(capi.Network.RegisterChannel(QuestChannel))
                 .SetMessageHandler<QuestInfoMessage>(message => questSystem.OnQuestInfoMessage(message, capi))
-                .SetMessageHandler<QuestGiverIconStateMessage>(message => NpcQuestIconSystem.OnIconStateMessage(message, capi));
+                .SetMessageHandler<QuestGiverIconStateMessage>(message => NpcQuestIconSystem.OnIconStateMessage(message, capi))
+                .SetMessageHandler<ShowPromoCodeGuiMessage>(message => capi.ModLoader.GetModSystem<PromoCodeSystem>()?.ShowRedeemGui());
         }
 
         public static void RegisterRerollServer(ICoreServerAPI sapi, QuestSystem questSystem)

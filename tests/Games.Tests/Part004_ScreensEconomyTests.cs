@@ -142,11 +142,23 @@ namespace Games.Tests
                 code = "SPRING",
                 rewards = { new PromoCodeReward { type = "item", itemCode = "brinevan:questtoken", amount = 3 }, new PromoCodeReward { type = "quest", questId = "brinevan:errand" } }
             });
-            Assert.Contains("Code SPRING redeemed.", Redeem(h, "spring"));
+            // The window the server's ShowPromoCodeGuiMessage opens sends the code.
+            h.OnServer(() => ((Vintagestory.API.Server.IServerNetworkChannel)h.Sapi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)).SendPacket(new ShowPromoCodeGuiMessage(), h.Player));
+            Assert.Contains("[dialog opened] PromoCodeGui", h.Execute("tick 1"));
+            var gui = Open<PromoCodeGui>(h);
+            h.OnClient(() =>
+            {
+                gui.SingleComposer.GetTextInput("code").SetValue("spring");
+                gui.SingleComposer.GetButton("redeem").OnMouseUpOnElement(h.Capi, new MouseEvent(0, 0));
+            });
+            h.Pump();
+            h.Execute("tick 1");
+            Assert.Equal("Code SPRING redeemed.", h.OnClient(() => gui.Status));
             Assert.Equal(3, h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()
                 .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize)));
             Assert.Contains("brinevan:errand", h.Execute("/avq quest check"));
-            Assert.Contains("You have already redeemed this code.", Redeem(h, "SPRING"));
+            Redeem(h, "SPRING");
+            Assert.Equal("You have already redeemed this code.", h.OnClient(() => gui.Status));
         }
 
         [Fact]
