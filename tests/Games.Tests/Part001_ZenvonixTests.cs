@@ -734,6 +734,167 @@ namespace Games.Tests
             Assert.Equal("Exploring the world", presence.State);
             Assert.Equal(new[] { "Website", "Discord" }, presence.Buttons.Select(b => b.Label));
         }
+
+        /// <summary>A small site on 127.0.0.1 answering the site API's paths with the JSON given per path.</summary>
+        static System.Net.HttpListener Site(System.Collections.Generic.Dictionary<string, string> pages, out string baseUrl)
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            baseUrl = "http://127.0.0.1:" + port;
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add(baseUrl + "/");
+            listener.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    System.Net.HttpListenerContext ctx;
+                    try { ctx = listener.GetContext(); } catch { return; }
+                    string body = pages.TryGetValue(ctx.Request.Url.AbsolutePath, out string b) ? b : "{\"ok\":false}";
+                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                    ctx.Response.ContentType = "application/json";
+                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    ctx.Response.Close();
+                }
+            });
+            return listener;
+        }
+
+        [Fact]
+        public void SiteReaderShowsAnArticleFromTheSiteAndSiteContentSwitchesItOff()
+        {
+            var h = Start();
+            var pages = new System.Collections.Generic.Dictionary<string, string>
+            {
+                ["/articles/api/view"] = "{\"ok\":true,\"title\":\"Spring update\",\"contentHtml\":\"<h2>News</h2><p>Boats are <b>faster</b> &amp; safer.</p><p>See <a href=\\\"/wiki?c=rules&amp;p=pvp\\\">PvP rules</a>.</p><table><tr><th>Ship</th><th>Speed</th></tr><tr><td>Cog</td><td>12</td></tr></table>\"}",
+                ["/articles/api/list"] = "{\"ok\":true,\"articles\":[{\"id\":7,\"title\":\"Spring update\"}]}",
+            };
+            using var site = Site(pages, out string baseUrl);
+            zenvonix.ZenvoNix.Config.SiteBaseUrl = baseUrl;
+            h.OnClient(() => zenvonix.Modules.SiteContent.GuiDialogSiteReader.OpenArticle(h.Capi, 7));
+            string Content() => (string)typeof(zenvonix.Modules.SiteContent.GuiDialogSiteReader).GetField("contentVtml", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(zenvonix.Modules.SiteContent.GuiDialogSiteReader.Current);
+            for (int i = 0; i < 100 && Content() == null; i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
+            string vtml = Content();
+            Assert.StartsWith("<font size=\"20\"><strong>News</strong></font>\n\nBoats are <strong>faster</strong> & safer.\n\nSee <a href=\"cyterexwiki://x/pvp\">PvP rules</a>.", vtml);
+            Assert.Contains("<a href=\"cyterexwiki://x/pvp\">PvP rules</a>", vtml);
+            int table = int.Parse(System.Text.RegularExpressions.Regex.Match(vtml, "<sitetable id=\"(\\d+)\"/>").Groups[1].Value);
+            var rows = h.OnClient(() => ((zenvonix.Modules.SiteContent.SiteTableComponent)Vintagestory.API.Client.VtmlUtil.TagConverters["sitetable"](h.Capi, new Vintagestory.API.Client.VtmlTagToken { Attributes = { ["id"] = table.ToString() } }, null, null)).Rows);
+            Assert.Equal(new[] { "Cog", "12" }, rows[1]);
+            Assert.Equal(0, zenvonix.Modules.SiteContent.SiteTabDrawing.GetBadgeCount(null));
+
+            Assert.Equal("SiteContent tab disabled for all players", Run(h, "/sitecontent off"));
+            h.Execute("tick 2");
+            Assert.False(zenvonix.Modules.SiteContent.SiteContentState.Enabled);
+            Assert.Null(zenvonix.Modules.SiteContent.GuiDialogSiteReader.Current);
+            Assert.Equal("SiteContent tab already disabled", Run(h, "/sitecontent off"));
+            Assert.Equal("SiteContent tab enabled for all players", Run(h, "/sitecontent on"));
+            h.Execute("tick 2");
+            Assert.True(zenvonix.Modules.SiteContent.SiteContentState.Enabled);
+        }
+
+        [Fact]
+        public void TradeArenaQuestActionOpensTheBrokerWindowAndLeavesOtherActionsToVsQuest()
+        {
+            var h = Start();
+            h.OnServer(() => VsQuest.ActionStringExecutor.Execute(h.Sapi, null, h.Player, "tradearena ui"));
+            Assert.Contains("[dialog opened] GuiDialogTradeArena", h.Execute("tick 2"));
+            string help = h.OnServer(() => { VsQuest.ActionStringExecutor.Execute(h.Sapi, null, h.Player, "tradearena help"); return ""; }) + h.Execute("tick 1");
+            Assert.Contains("[chat] ", help);
+        }
+
+        [Fact]
+        public void BossLeaderboardRanksTheOssuaryHuntersByKills()
+        {
+            var h = Start();
+            var progression = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>();
+            h.OnServer(() =>
+            {
+                progression.SetKillCount("player1uid", "melnevio:bosshunt:ossuarywarden", 2);
+                progression.SetKillCount("player1uid", "melnevio:bosshunt:bonecolossus", 1);
+                progression.SetKillCount("player1uid", "melnevio:trial:void-weaver", 5);
+            });
+            h.Execute("place zenvonix:holoboss-ossuary 5 100 5");
+            h.Execute("tick 2");
+            var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new Vintagestory.API.MathTools.BlockPos(5, 100, 5));
+            Assert.Equal("Ossuary hunters\n1. Player1 — 3 kills", be.Text);
+        }
+
+        [Fact]
+        public void WelcomeBannerCarriesTheEquippedTitle()
+        {
+            var h = Start();
+            var titles = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Titles.TitleSystem>();
+            h.OnServer(() =>
+            {
+                titles.RegisterTitle("ironveteran", "zenvonix:test-title-ironveteran");
+                titles.UnlockTitle(h.Player, "ironveteran");
+                titles.EquipTitle(h.Player, "ironveteran");
+                ((Vintagestory.Server.ServerEventManager)h.Sapi.EventNative).TriggerPlayerNowPlaying(h.Player);
+            });
+            Assert.Contains("[dialog opened] WelcomeHudOverlay", h.Execute("tick 20"));
+            var overlay = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.WelcomeHud.WelcomeHudOverlay>().Single();
+            var data = (zenvonix.Modules.WelcomeHud.WelcomeHudPacket)typeof(ArcanumLib.Gui.Hud.TransientOverlay<zenvonix.Modules.WelcomeHud.WelcomeHudPacket>)
+                .GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(overlay);
+            Assert.Equal(titles.GetTitleText("ironveteran"), data.PlayerTitle);
+            Assert.False(string.IsNullOrEmpty(data.PlayerTitle));
+        }
+
+        [Fact]
+        public void ProfileCarriesTheKarmaOfThePlayerAndTheKarmaTab()
+        {
+            var h = Start();
+            ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>().SetPlayerKarmaPoints("player1uid", 4200);
+            h.Execute("/profile");
+            h.Execute("tick 2");
+            var packet = h.OnClient(() => h.Capi.ModLoader.GetModSystem<VsQuest.Gui.PlayerProfile.PlayerProfileNetworkHandler>().LastPacket);
+            Assert.Equal("4200", packet.CustomData["karmaPoints"]);
+            Assert.Equal(((int)CyterexServerMods.Modules.Karma.Data.KarmaLevel.White).ToString(), packet.CustomData["karmaLevel"]);
+            Assert.Equal("#ffd48a", packet.CustomData["karmaColor"]);
+            Assert.StartsWith("#fff0a8,#ffd48a,", packet.CustomData["karmaColors"]);
+            Assert.Contains(h.OnClient(() => h.Capi.ModLoader.GetModSystem<VsQuest.Gui.PlayerProfile.ProfileTabRegistry>().Providers), p => p.TabId == "karma");
+        }
+
+        [Fact]
+        public void DiscordPinnedLeaderboardsListTheBossHuntersAndDuelists()
+        {
+            var h = Start();
+            var keys = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.Keys;
+            Assert.True(keys.ToList().IndexOf("bosskills:ossuary") < keys.ToList().IndexOf("duels"));
+            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().SetKillCount("player1uid", "melnevio:duat:anubis", 4));
+            ModServices.Get<CyterexServerMods.Modules.Duel.Services.DuelStatisticsService>().RecordDuel("player1uid", "Player1", "b", "Bob");
+            var boards = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.FetchAllAsync().Result;
+            Assert.Equal(new[] { "Player1 — 4" }, boards.Single(b => b.Title == "⚔️ Duat hunters").Rows);
+            Assert.Empty(boards.Single(b => b.Title == "⚔️ Ossuary hunters").Rows);
+            Assert.StartsWith("Player1", boards.Single(b => b.Title == "🤺 Duelists").Rows.First());
+        }
+
+        /// <summary>A player model picker as a mod would open it (its name marks it as a model dialog).</summary>
+        public class GuiDialogPlayerModelPicker : Vintagestory.API.Client.GuiDialog
+        {
+            public GuiDialogPlayerModelPicker(Vintagestory.API.Client.ICoreClientAPI capi) : base(capi) { }
+            public override string ToggleKeyCombinationCode => null;
+        }
+
+        [Fact]
+        public void ModelDialogClosedWithEscapeRestoresThePlayersLookButNotWhenConfirmed()
+        {
+            var h = Start();
+            var entity = ((Vintagestory.API.Client.ICoreClientAPI)h.Capi).World.Player.Entity;
+            entity.WatchedAttributes.SetString("skinModel", "human");
+            var picker = new GuiDialogPlayerModelPicker(h.Capi);
+            h.OnClient(() => picker.TryOpen());
+            entity.WatchedAttributes.SetString("skinModel", "elf");
+            h.OnClient(() => { picker.OnKeyDown(new Vintagestory.API.Client.KeyEvent { KeyCode = (int)Vintagestory.API.Client.GlKeys.Escape }); picker.TryClose(); });
+            Assert.Equal("human", entity.WatchedAttributes.GetString("skinModel"));
+
+            h.OnClient(() => picker.TryOpen());
+            entity.WatchedAttributes.SetString("skinModel", "dwarf");
+            h.OnClient(() => picker.TryClose());
+            Assert.Equal("dwarf", entity.WatchedAttributes.GetString("skinModel"));
+        }
     }
 }
 
