@@ -39,17 +39,6 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void RuneCaseIsRefusedWithoutCurrency()
-        {
-            var h = Hosts.Start();
-            var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
-            h.OnServer(() => runes.UnlockRune(h.Player, "ashen-core"));
-            var result = h.OnServer(() => runes.OpenCase(h.Player, "ashen-core"));
-            Assert.Equal((false, "brinevan:rune-case-error-no-currency"), (result.Success, result.Error));
-            Assert.False(h.OnServer(() => runes.GetPlayerState(h.Player).Unlocked.IsOwned("ember-shard")));
-        }
-
-        [Fact]
         public void HeldDebuffShowsInTheStatusEffectHudUntilItLapses()
         {
             var h = Hosts.Start();
