@@ -60,6 +60,7 @@ namespace VsQuest
             questApi = new VsQuestApi(this, api);
             CoreConfig = TryLoadConfig<BrineVanConfig>(api, "brinevan-config.json") ?? new BrineVanConfig();
             api.RegisterEntityBehaviorClass("questgiver", typeof(EntityBehaviorQuestGiver));
+            api.RegisterEntityBehaviorClass("questtarget", typeof(EntityBehaviorQuestTarget));
             api.RegisterItemClass("ItemTallPickaxe", typeof(ItemTallPickaxe));
             api.RegisterItemClass("ItemOssuaryPickaxe", typeof(ItemOssuaryPickaxe));
             api.RegisterItemClass("ItemPocketRift", typeof(ItemPocketRift));
@@ -73,6 +74,9 @@ namespace VsQuest
             api.RegisterBlockEntityClass("BlockEntityAltarTemporal", typeof(MelneVio.BlockEntities.Altars.BlockEntityAltarTemporal));
             api.RegisterBlockClass("BlockPoseSeat", typeof(BlockPoseSeat));
             api.RegisterBlockEntityClass("BlockEntityPoseSeat", typeof(BlockEntityPoseSeat));
+            api.RegisterBlockClass("BlockAngledDecor", typeof(BlockAngledDecor));
+            api.RegisterBlockEntityClass("BlockEntityAngledDecor", typeof(BlockEntityAngledDecor));
+            api.RegisterBlockClass("BlockCooldownPlaceholder", typeof(BlockCooldownPlaceholder));
             api.RegisterBlockClass("BlockRelightable", typeof(BlockRelightable));
             api.RegisterBlockEntityClass("BlockEntityRelightable", typeof(BlockEntityRelightable));
             api.RegisterItemClass("ItemAshSling", typeof(ItemAshSling));
@@ -105,7 +109,13 @@ namespace VsQuest
             lock (harmonyLock)
             {
                 if (HarmonyLib.Harmony.HasAnyPatches(HarmonyId)) return;
-                try { new HarmonyLib.Harmony(HarmonyId).PatchAll(typeof(QuestSystem).Assembly); }
+                try
+                {
+                    var harmony = new HarmonyLib.Harmony(HarmonyId);
+                    harmony.PatchAll(typeof(QuestSystem).Assembly);
+                    VsQuest.Harmony.Transmog.TransmogShapePatches.TryPatchPlayerModelLib(harmony, api.Logger);
+                    VsQuest.Harmony.PlayerModelLib.WearablesTesselatorBotPatch.TryPatch(harmony, api.Logger);
+                }
                 catch (Exception ex) { api.Logger.Error("[vsquest] Harmony patches failed: {0}", ex); }
             }
         }
