@@ -189,6 +189,30 @@ namespace Games.Tests
             Assert.Empty(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
         }
 
+        [Fact]
+        public void AQuernPlacedInTheLargeCabinOpensAsAWorkshopSession()
+        {
+            var h = Hosts.Start();
+            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
+            h.Pump();
+            var client = (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId);
+            var cell = LargeHouseLayout.PlacementCells().First();
+            var point = cabin.WorkplacePosition(cell);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            h.Execute("hold game:quern-granite");
+            h.Execute("keys shift");
+            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
+            h.Pump();
+            h.Execute("keys");
+            var quern = Assert.Single(House(cabin).Furnishings.Placements);
+            Assert.Equal(LargeHouseModuleKind.Quern, quern.Kind);
+            // The client's open request (7600) is answered with an open session on the quern's inventory.
+            h.OnClient(() => client.RequestWorkplace(quern.Id));
+            h.Pump();
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
+            Assert.Contains(h.Player.InventoryManager.Inventories.Keys, id => id.StartsWith("gccworkplace-"));
+        }
+
         static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
             (LargeHouseWorkshopRuntime)typeof(EntityLargeGondolaCabin).GetField("house", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cabin);
 

@@ -18,7 +18,12 @@ namespace Vintagestory.API.Common
     {
         public ItemSlot FirstNonEmptySlot => this.FirstOrDefault(s => !s.Empty);
         public ICoreAPI Api;
-        public string InventoryID { get; set; }
+        /// <summary>The class name and instance id joined by '-' (as in the game, it follows both fields).</summary>
+        public string InventoryID
+        {
+            get => instanceID == null ? className : className + "-" + instanceID;
+            set { var i = value?.IndexOf('-') ?? -1; className = i > 0 ? value.Substring(0, i) : value; instanceID = i > 0 ? value.Substring(i + 1) : null; }
+        }
         public string className;
         public string instanceID;
         public event Action<int> SlotModified;
@@ -31,8 +36,8 @@ namespace Vintagestory.API.Common
         public bool HasOpened(IPlayer player) => player != null && openedByPlayerGUIds.Contains(player.PlayerUID);
         public virtual object Open(IPlayer player) { openedByPlayerGUIds.Add(player.PlayerUID); return null; }
         public virtual object Close(IPlayer player) { openedByPlayerGUIds.Remove(player.PlayerUID); return null; }
-        protected InventoryBase(string className, string instanceID, ICoreAPI api) { this.className = className; this.instanceID = instanceID; InventoryID = className + "-" + instanceID; Api = api; if (api != null) InvNetworkUtil = new Vintagestory.Common.InventoryNetworkUtil(this); }
-        protected InventoryBase(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; var i = inventoryID?.IndexOf('-') ?? -1; className = i > 0 ? inventoryID.Substring(0, i) : inventoryID; instanceID = i > 0 ? inventoryID.Substring(i + 1) : null; if (api != null) InvNetworkUtil = new Vintagestory.Common.InventoryNetworkUtil(this); }
+        protected InventoryBase(string className, string instanceID, ICoreAPI api) { this.className = className; this.instanceID = instanceID; Api = api; if (api != null) InvNetworkUtil = new Vintagestory.Common.InventoryNetworkUtil(this); }
+        protected InventoryBase(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; if (api != null) InvNetworkUtil = new Vintagestory.Common.InventoryNetworkUtil(this); }
         public abstract int Count { get; }
         public abstract ItemSlot this[int slotId] { get; set; }
         public virtual bool Empty => this.All(s => s.Empty);

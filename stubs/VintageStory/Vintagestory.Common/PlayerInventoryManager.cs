@@ -20,13 +20,29 @@ namespace Vintagestory.Common
         public readonly InventoryGeneric Backpack;
         public Dictionary<string, IInventory> Inventories { get; } = new Dictionary<string, IInventory>();
         public int ActiveHotbarSlotNumber { get; set; }
+        readonly string playerUid;
+        readonly ICoreAPI api;
         public PlayerInventoryManager(string playerUid, ICoreAPI api)
         {
+            this.playerUid = playerUid; this.api = api;
             Hotbar = new InventoryPlayerHotbar(11, GlobalConstants.hotBarInvClassName, playerUid, api);
             Backpack = new InventoryPlayerBackpacks(16, GlobalConstants.backpackInvClassName, playerUid, api);
             Inventories[Hotbar.InventoryID] = Hotbar; Inventories[Backpack.InventoryID] = Backpack;
             var character = new InventoryCharacter(GlobalConstants.characterInvClassName, playerUid, api);
             Inventories[character.InventoryID] = character;
+        }
+        /// <summary>Opening an inventory lists it among the player's and marks it opened by the player; closing undoes both.</summary>
+        public object OpenInventory(IInventory inventory)
+        {
+            Inventories[inventory.InventoryID] = inventory;
+            var player = api?.World?.PlayerByUid(playerUid);
+            return player == null ? null : (inventory as InventoryBase)?.Open(player);
+        }
+        public object CloseInventory(IInventory inventory)
+        {
+            Inventories.Remove(inventory.InventoryID);
+            var player = api?.World?.PlayerByUid(playerUid);
+            return player == null ? null : (inventory as InventoryBase)?.Close(player);
         }
         public ItemSlot ActiveHotbarSlot => Hotbar[ActiveHotbarSlotNumber];
         public ItemSlot OffhandHotbarSlot => Hotbar[10];

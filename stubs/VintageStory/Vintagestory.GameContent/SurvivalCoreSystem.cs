@@ -18,5 +18,10 @@ namespace Vintagestory.GameContent
     public class SurvivalCoreSystem : ModSystem
     {
         public IShaderProgram smithingWorkItemShader;
+        /// <summary>The survival mod registers its block classes under the names its block types use.</summary>
+        public override void Start(ICoreAPI api)
+        {
+            api.RegisterBlockClass("Quern", typeof(BlockQuern));
+        }
     }
 }
