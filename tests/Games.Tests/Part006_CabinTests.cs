@@ -207,8 +207,12 @@ namespace Games.Tests
             var quern = Assert.Single(House(cabin).Furnishings.Placements);
             Assert.Equal(LargeHouseModuleKind.Quern, quern.Kind);
             // The client's open request (7600) is answered with an open session on the quern's inventory.
+            int st = h.Output.Count;
+            // The player stands still: the client's position agrees with the server's.
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
             h.OnClient(() => client.RequestWorkplace(quern.Id));
             h.Pump();
+            Assert.Contains("[dialog opened] LargeContainerDialog", h.OutputSince(st));
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
             Assert.Contains(h.Player.InventoryManager.Inventories.Keys, id => id.StartsWith("gccworkplace-"));
         }
