@@ -41,7 +41,8 @@ namespace VsQuest
             RegisterQuestTypes(sapi.Network.RegisterChannel(QuestChannel))
                 .SetMessageHandler<QuestAcceptedMessage>((player, message) => questSystem.OnQuestAccepted(player, message, sapi))
                 .SetMessageHandler<QuestCompletedMessage>((player, message) => questSystem.OnQuestCompleted(player, message, sapi))
-                .SetMessageHandler<QuestGiverIconRequestMessage>((player, message) => NpcQuestIconSystem.OnIconRequest(player, message, sapi));
+                .SetMessageHandler<QuestGiverIconRequestMessage>((player, message) => NpcQuestIconSystem.OnIconRequest(player, message, sapi))
+                .SetMessageHandler<RedeemPromoCodeMessage>((player, message) => sapi.ModLoader.GetModSystem<PromoCodeSystem>()?.OnRedeem(player, message));
         }
 
         public static void RegisterQuestClient(ICoreClientAPI capi, QuestSystem questSystem)
@@ -77,6 +78,16 @@ namespace VsQuest
                 .RegisterMessageType(typeof(ScreenShakePacket))
                 .RegisterMessageType(typeof(VsQuest.Systems.Combat.DeathRecapPacket))
                 .RegisterMessageType(typeof(BossDefeatedPacket));
+        }
+
+        public static void RegisterCombatClient(ICoreClientAPI capi, VsQuest.Systems.Combat.CombatClientSystem combatClient)
+        {
+            capi.Network.RegisterChannel(CombatChannel)
+                .RegisterMessageType(typeof(ScreenShakePacket))
+                .RegisterMessageType(typeof(VsQuest.Systems.Combat.DeathRecapPacket))
+                .RegisterMessageType(typeof(BossDefeatedPacket))
+                .SetMessageHandler<VsQuest.Systems.Combat.DeathRecapPacket>(packet => combatClient.OnDeathRecap(packet, capi))
+                .SetMessageHandler<BossDefeatedPacket>(packet => combatClient.OnBossDefeated(packet, capi));
         }
 
         public static void RegisterAmbientMusicServer(ICoreServerAPI sapi)

@@ -188,6 +188,15 @@ namespace Games.Tests
             Assert.False(File.Exists(WandQuestFile(h)));
         }
 
+        [Fact]
+        public void ValidatepackReportsTheLoadedPackAndReloadquestsReadsTheQuestsAgain()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Pack validation: 0 error(s)", h.Execute("/avq validatepack"));
+            int quests = h.OnServer(() => h.Sapi.ModLoader.GetModSystem<QuestSystem>().QuestRegistry.Count);
+            Assert.Contains("Reloaded " + quests + " quest(s)", h.Execute("/avq reloadquests"));
+        }
+
         // ------------------------------------------------------------------ ambient music by URL
 
         /// <summary>An MP3 of silent MPEG-1 layer III frames (mono, 128 kbit/s, 44.1 kHz; 417 bytes, about 26 ms each).</summary>
@@ -356,12 +365,12 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void DialoguePatchAnswersQuestAndReputationConditionsFromThePlayersVariables()
+        public void DialoguePatchAnswersQuestAndReputationConditionsFromThePlayersQuests()
         {
             var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:wolfhunt");
             h.OnServer(() =>
             {
-                h.Sapi.ModLoader.GetModSystem<VariablesModSystem>().SetPlayerVariable(h.Player.PlayerUID, "questactive_brinevan:wolfhunt", "1");
                 var talk = new DlgTalkComponent { Code = "ask", Owner = "npc" };
                 new DialogueController(h.Sapi, h.Player.Entity, null, new DialogueComponent[] { talk });
                 Assert.True(talk.IsConditionMet("questactive.brinevan:wolfhunt", null, false));
@@ -400,6 +409,23 @@ namespace Games.Tests
             Assert.Equal(new[] { 1.0, 0.85, 0.2, 1.0 }, links[0].Font.Color);
             Assert.Equal(new[] { 0.2, 0.7, 1.0, 1.0 }, links[1].Font.Color);
             Assert.NotEqual(new[] { 0.2, 0.7, 1.0, 1.0 }, links[2].Font.Color);
+        }
+
+        [Fact]
+        public void QuestGiversTalkInTheFrameworksDialogueWindowOtherNpcsInTheGamesOwn()
+        {
+            var h = Hosts.Start();
+            var giver = h.Spawn("brinevan:questgiver", new Vec3d(X, Y, Z));
+            var wolf = h.Spawn("brinevan:wolf", new Vec3d(X, Y, Z + 2));
+            h.Execute("tick 1");
+            GuiElement Scrollbar(Entity npc) => h.OnClient(() =>
+            {
+                var dlg = new GuiDialogueDialog(h.Capi, (EntityAgent)h.Client.GetEntityById(npc.EntityId));
+                dlg.Compose();
+                return dlg.SingleComposer.GetElement("scrollbar");
+            });
+            Assert.IsType<ArcanumLib.Gui.Controls.ArcanumScrollbar>(Scrollbar(giver));
+            Assert.Null(Scrollbar(wolf));
         }
 
         // ------------------------------------------------------------------ altars
