@@ -28,8 +28,8 @@ namespace ArcanumLib.Gui.Controls
             => composer.AddInteractiveElement(new ArcanumDropdown(composer.Api, values, names, selectedIndex, onSelectionChanged, bounds), key);
         public static GuiComposer AddArcanumList<T>(this GuiComposer composer, List<T> items, ElementBounds bounds, Func<T, string> label, int rowHeight, Action<T, int> onClick, CairoFont font = null, string key = null)
             => composer.AddInteractiveElement(new ArcanumList<T>(composer.Api, items, bounds, label, rowHeight, onClick), key);
-        public static GuiComposer AddArcanumTextInput(this GuiComposer composer, ElementBounds bounds, Action<string> onChanged, CairoFont font = null, string key = null, int maxLength = 0)
-            => composer.AddInteractiveElement(new ArcanumTextInput(composer.Api, bounds, onChanged, maxLength), key);
+        public static GuiComposer AddArcanumTextInput(this GuiComposer composer, ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null, int maxLength = 0)
+            => composer.AddInteractiveElement(new ArcanumTextInput(composer.Api, bounds, onTextChanged, maxLength), key);
         public static GuiComposer AddTooltip(this GuiComposer composer, ElementBounds bounds, string text)
             => composer.AddInteractiveElement(new ArcanumTooltip(composer.Api, bounds, text));
         public static GuiComposer AddPlaque(this GuiComposer composer, ElementBounds bounds, string key = null)

@@ -18,6 +18,7 @@ namespace ArcanumLib.Gui.Theme
         // Theme colours: those the palette holds follow it, the rest are the library's fixed tones.
         public static RGBA Accent => Palette.Accent;
         public static RGBA AccentBright => Palette.AccentBright;
+        public static RGBA AccentSoft => Palette.AccentSoft;
         public static RGBA TextPrimary => Palette.TextPrimary;
         public static RGBA TextSecondary => Palette.TextSecondary;
         public static RGBA TextMuted => RGBA.From(140, 128, 108);

@@ -113,6 +113,11 @@ namespace Vintagestory.API.Common.Entities
         public virtual bool ApplyGravity => true;
         /// <summary>Whether the entity is saved with its chunk.</summary>
         public virtual bool StoreWithChunk => true;
+        public virtual bool ShouldDespawn => !Alive;
+        /// <summary>Ticks even far from players.</summary>
+        public bool AlwaysActive;
+        /// <summary>The entity, or its first behavior, as the interface (null when neither is).</summary>
+        public T GetInterface<T>() where T : class => this as T ?? Behaviors.OfType<T>().FirstOrDefault();
         /// <summary>Plays one of the entity's sounds (no sound device here: nothing is heard).</summary>
         public virtual void PlayEntitySound(string type, IPlayer dualCallByPlayer = null) { }
         public virtual double FrustumSphereRadius => Math.Max(3, Math.Max(SelectionBox.X2 - SelectionBox.X1, SelectionBox.Y2 - SelectionBox.Y1));

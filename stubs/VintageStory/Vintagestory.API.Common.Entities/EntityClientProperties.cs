@@ -22,5 +22,9 @@ namespace Vintagestory.API.Common.Entities
         public Dictionary<string, AnimationMetaData> AnimationsByMetaCode = new Dictionary<string, AnimationMetaData>();
         public Shape LoadedShape;
         public CompositeShape Shape;
+        public Shape LoadedShapeForEntity => LoadedShape;
+        public AnimationMetaData[] Animations = Array.Empty<AnimationMetaData>();
+        public float Size = 1f;
+        public CompositeTexture FirstTexture => Textures.Values.FirstOrDefault();
     }
 }

@@ -18,6 +18,7 @@ namespace Vintagestory.API.Common.Entities
     {
         /// <summary>One flag per EnumEntityAction; the named properties read and write these.</summary>
         public bool[] Flags = new bool[15];
+        public bool TriesToMove => Forward || Backward || Left || Right;
         public bool Forward { get => Flags[(int)EnumEntityAction.Forward]; set => Flags[(int)EnumEntityAction.Forward] = value; }
         public bool Backward { get => Flags[(int)EnumEntityAction.Backward]; set => Flags[(int)EnumEntityAction.Backward] = value; }
         public bool Left { get => Flags[(int)EnumEntityAction.Left]; set => Flags[(int)EnumEntityAction.Left] = value; }

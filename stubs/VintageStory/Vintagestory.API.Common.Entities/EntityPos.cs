@@ -33,6 +33,10 @@ namespace Vintagestory.API.Common.Entities
         /// <summary>Sets the position from a Y that carries the dimension (Y + dimension * 32768).</summary>
         public double HorDistanceTo(Vec3d pos) { double dx = X - pos.X, dz = Z - pos.Z; return Math.Sqrt(dx * dx + dz * dz); }
         public void SetPosWithDimension(Vec3d pos) { X = pos.X; Dimension = (int)(pos.Y / 32768); Y = pos.Y - Dimension * 32768; Z = pos.Z; }
+        public void SetYaw(float yaw) => Yaw = yaw;
+        public EntityPos Add(double x, double y, double z) { X += x; Y += y; Z += z; return this; }
+        /// <summary>A copy moved by the offset along the yaw on the ground plane.</summary>
+        public EntityPos HorizontalAheadCopy(double offset) { var p = Copy(); p.X += Math.Sin(Yaw) * offset; p.Z += Math.Cos(Yaw) * offset; return p; }
         public EntityPos Copy() { var p = (EntityPos)MemberwiseClone(); p.Motion = Motion.Clone(); return p; }
         public EntityPos SetFrom(EntityPos o) { X = o.X; Y = o.Y; Z = o.Z; Yaw = o.Yaw; Pitch = o.Pitch; Roll = o.Roll; Dimension = o.Dimension; return this; }
         public double DistanceTo(Vec3d v) => XYZ.DistanceTo(v);

@@ -26,6 +26,8 @@ namespace Vintagestory.API.Common.Entities
         public float KnockbackResistance;
         public List<JsonObject> BehaviorsAsJsonObj = new List<JsonObject>();
         public EntityClientProperties Client;
+        /// <summary>The variant values of the entity type's code ("skin" → "brown").</summary>
+        public Dictionary<string, string> Variant = new Dictionary<string, string>();
         /// <summary>The server-side properties; its behaviours are the same list as <see cref="BehaviorsAsJsonObj"/>.</summary>
         public EntityServerProperties Server => new EntityServerProperties { BehaviorsAsJsonObj = BehaviorsAsJsonObj };
         public double EyeHeight = 1.7;

@@ -20,5 +20,10 @@ namespace Vintagestory.API.Common
         public AttachmentPoint AttachPoint;
         public float[] AnimModelMatrix;
         public ElementPose CachedPose;
+        /// <summary>Multiplies the matrix by the point's animated model matrix (uncentered).</summary>
+        public void MulUncentered(Matrixf matrix)
+        {
+            if (AnimModelMatrix != null) matrix.Mul(AnimModelMatrix);
+        }
     }
 }

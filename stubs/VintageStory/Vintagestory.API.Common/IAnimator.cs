@@ -18,5 +18,7 @@ namespace Vintagestory.API.Common
     public interface IAnimator
     {
         RunningAnimation GetAnimationState(string code);
+        /// <summary>The pose of the shape's attachment point (no shapes are animated here: null).</summary>
+        AttachmentPointAndPose GetAttachmentPointPose(string code) => null;
     }
 }

@@ -16,6 +16,8 @@ namespace Vintagestory.API.Common
 {
     public interface IBlockAccessor
     {
+        /// <summary>Whether the block at the position is solid on that side.</summary>
+        bool IsSideSolid(int x, int y, int z, BlockFacing facing) => GetBlock(new BlockPos(x, y, z))?.SideSolid[facing.Index] ?? false;
         Vec3d GetWindSpeedAt(Vec3d pos) => new Vec3d();
         Vec3d GetWindSpeedAt(BlockPos pos) => new Vec3d();
         ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0) => new ClimateCondition { Temperature = 20 };

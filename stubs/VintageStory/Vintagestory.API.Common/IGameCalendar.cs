@@ -19,6 +19,8 @@ namespace Vintagestory.API.Common
         long ElapsedSeconds => (long)(TotalHours * 3600);
         double TotalHours { get; }
         double TotalDays { get; }
+        /// <summary>Days passed since the world's start.</summary>
+        double ElapsedDays => TotalDays;
         float HourOfDay { get; }
         int DayOfYear { get; }
         int Year { get; }

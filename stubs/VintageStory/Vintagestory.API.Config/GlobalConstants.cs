@@ -24,6 +24,8 @@ namespace Vintagestory.API.Config
         public const float PhysicsFrameTime = 1 / 30f;
         public const int MaxWorldSizeXZ = 1024000000;
         public static string CurrentLangCode = "en";
+        /// <summary>The upward push of a jump.</summary>
+        public static float BaseJumpForce = 8.2f;
         public static Dictionary<string, double[]> playerColorByEntitlement = new Dictionary<string, double[]>();
         public const string playerPrivilegeGroupName = "player";
         public const int GeneralChatGroup = 0;

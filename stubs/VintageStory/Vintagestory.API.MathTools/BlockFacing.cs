@@ -27,6 +27,7 @@ namespace Vintagestory.API.MathTools
             return ALLFACES.OrderByDescending(f => f.Normali.X * x + f.Normali.Y * y + f.Normali.Z * z).First();
         }
         public const int indexNORTH = 0, indexEAST = 1, indexSOUTH = 2, indexWEST = 3, indexUP = 4, indexDOWN = 5;
+        public const int NORTHINDEX = 0, EASTINDEX = 1, SOUTHINDEX = 2, WESTINDEX = 3, UPINDEX = 4, DOWNINDEX = 5;
         public static readonly BlockFacing NORTH = new BlockFacing("north", 0, 2, 1, new Vec3i(0, 0, -1), EnumAxis.Z);
         public static readonly BlockFacing EAST = new BlockFacing("east", 1, 3, 0, new Vec3i(1, 0, 0), EnumAxis.X);
         public static readonly BlockFacing SOUTH = new BlockFacing("south", 2, 0, 3, new Vec3i(0, 0, 1), EnumAxis.Z);

@@ -16,7 +16,7 @@ namespace Vintagestory.API.MathTools
 {
     public static class GameMath
     {
-        public const float PI = (float)Math.PI, TWOPI = (float)(Math.PI * 2), PIHALF = (float)(Math.PI / 2);
+        public const float PI = (float)Math.PI, TWOPI = (float)(Math.PI * 2), PIHALF = (float)(Math.PI / 2), PI_HALF = (float)(Math.PI / 2);
         public const float DEG2RAD = (float)(Math.PI / 180), RAD2DEG = (float)(180 / Math.PI);
         public const double DEG2RAD_DOUBLE = Math.PI / 180, RAD2DEG_DOUBLE = 180 / Math.PI;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;

@@ -23,6 +23,8 @@ namespace Vintagestory.GameContent
         protected JsonObject aiConfig;
         public float Priority;
         protected Random rand;
+        /// <summary>The task does not start again before this time (world milliseconds).</summary>
+        protected long cooldownUntilMs;
         /// <summary>The animation the task plays (its "animation" config), or null.</summary>
         protected AnimationMetaData animMeta;
         protected PathTraverserBase pathTraverser;

@@ -26,6 +26,8 @@ namespace Vintagestory.GameContent
         protected float teleportAfterRange = 30f;
         protected float minSeekSeconds = 3f;
         protected Vec3d initialTargetPos;
+        /// <summary>Where next to the target the entity heads for.</summary>
+        protected Vec3d targetOffset = new Vec3d();
 
         public AiTaskStayCloseToEntity(EntityAgent entity, JsonObject taskConfig, JsonObject aiConfig) : base(entity, taskConfig, aiConfig)
         {

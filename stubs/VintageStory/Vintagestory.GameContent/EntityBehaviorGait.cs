@@ -17,7 +17,7 @@ namespace Vintagestory.GameContent
 {
     public class EntityBehaviorGait : EntityBehavior
     {
-        public float MoveSpeedModifier = 1f;
+        public double MoveSpeedModifier = 1;
         public EntityBehaviorGait(Entity entity) : base(entity) { }
         public override string PropertyName() => "gait";
     }

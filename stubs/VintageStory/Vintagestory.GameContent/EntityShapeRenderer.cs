@@ -19,6 +19,7 @@ namespace Vintagestory.GameContent
     public class EntityShapeRenderer : EntityRenderer
     {
         public float xangle, yangle, zangle;
+        public float[] ModelMat = Mat4f.Create();
         public EntityShapeRenderer(Entity entity, ICoreClientAPI api) : base(entity, api) { }
         /// <summary>The point above the entity's head where its name tag goes.</summary>
         public Vec3d getAboveHeadPosition(EntityPlayer entityPlayer) => entity.Pos.XYZ.Add(0, (entity.SelectionBox?.Y2 ?? 1.75f) + 0.2, 0);

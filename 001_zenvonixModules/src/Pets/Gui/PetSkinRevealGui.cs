@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Cairo;
 using Vintagestory.API.Client;
+using ArcanumLib.Gui.Controls;
 
 namespace zenvonix.Modules.Pets.Gui;
 

@@ -11,6 +11,8 @@ using Vintagestory.GameContent;
 
 namespace zenvonix.Modules.Pets.Server
 {
+    using Entity = Vintagestory.API.Common.Entities.Entity;
+
     // Owns the lifecycle of all active cosmetic pets: spawn on login/respawn,
     // despawn on logout/death, the proximity watchdog and pair socializing.
     public class PetManager
