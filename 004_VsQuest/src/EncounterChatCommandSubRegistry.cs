@@ -7,7 +7,7 @@ namespace VsQuest
 {
     /// <summary>
     /// Concrete <see cref="IChatCommandSubRegistry"/> for the Encounter Engine.
-    /// Registers <c>/avq encounter &lt;start|stop|status|list|resetcooldown&gt;</c>.
+    /// Registers <c>/avq encounter &lt;start|stop|status|list|resetcooldown|backfill&gt;</c>.
     /// </summary>
     public class EncounterChatCommandSubRegistry : IChatCommandSubRegistry
     {
@@ -67,6 +67,24 @@ namespace VsQuest
                     .HandleWith(encounterCmds.HandleResetCooldown)
                 .EndSubCommand()
 
+                .BeginSubCommand("backfill")
+                    .WithDescription("Grant an encounter's completion rewards to players who finished it before tracking. Usage: /avq encounter backfill <encounterId> [playerName|all]")
+                    .RequiresPrivilege(Privilege.give)
+                    .WithArgs(
+                        sapi.ChatCommands.Parsers.Word("encounterId"),
+                        sapi.ChatCommands.Parsers.OptionalWord("playerName"))
+                    .HandleWith(new EncounterBackfillCommandHandler(sapi).Handle)
+                .EndSubCommand()
+
+            .EndSubCommand();
+
+            var ambientCmds = new AmbientEncounterCommandHandler(sapi);
+            avq.BeginSubCommand("ambient")
+                .WithDescription("Ambient encounter rotation. Usage: /avq ambient status|skip|reload <encounterId> [radius]")
+                .RequiresPrivilege(Privilege.give)
+                .BeginSubCommand("status").WithArgs(sapi.ChatCommands.Parsers.Word("encounterId")).HandleWith(ambientCmds.HandleStatus).EndSubCommand()
+                .BeginSubCommand("skip").WithArgs(sapi.ChatCommands.Parsers.Word("encounterId")).HandleWith(ambientCmds.HandleSkip).EndSubCommand()
+                .BeginSubCommand("reload").WithArgs(sapi.ChatCommands.Parsers.Word("encounterId"), sapi.ChatCommands.Parsers.OptionalInt("radius")).HandleWith(ambientCmds.HandleReload).EndSubCommand()
             .EndSubCommand();
         }
     }

@@ -42,6 +42,8 @@ namespace VsQuest
         public QuestConfig Config { get; private set; } = new QuestConfig();
         public BrineVanConfig CoreConfig { get; private set; } = new BrineVanConfig();
         public QuestChatCommandRegistry ChatCommands { get; private set; }
+        /// <summary>Mirrors accepted and completed quests into the players' dialogue variables.</summary>
+        private QuestDialogueVariables dialogueVariables;
         public QuestPacketHandler QuestPacketHandler => questPacketHandler ??= new QuestPacketHandler(this);
         private QuestPacketHandler questPacketHandler;
 
@@ -65,6 +67,32 @@ namespace VsQuest
             api.RegisterBlockClass("BlockTemporalRiftProjector", typeof(BlockTemporalRiftProjector));
             api.RegisterBlockEntityClass("BlockEntityTemporalRiftProjector", typeof(BlockEntityTemporalRiftProjector));
             api.RegisterBlockBehaviorClass("FacePlayer", typeof(BlockBehaviorFacePlayer));
+            api.RegisterBlockClass("BlockAltarHealing", typeof(MelneVio.Blocks.Altars.BlockAltarHealing));
+            api.RegisterBlockClass("BlockAltarTemporal", typeof(MelneVio.Blocks.Altars.BlockAltarTemporal));
+            api.RegisterBlockEntityClass("BlockEntityAltarHealing", typeof(MelneVio.BlockEntities.Altars.BlockEntityAltarHealing));
+            api.RegisterBlockEntityClass("BlockEntityAltarTemporal", typeof(MelneVio.BlockEntities.Altars.BlockEntityAltarTemporal));
+            api.RegisterBlockClass("BlockPoseSeat", typeof(BlockPoseSeat));
+            api.RegisterBlockEntityClass("BlockEntityPoseSeat", typeof(BlockEntityPoseSeat));
+            api.RegisterBlockClass("BlockRelightable", typeof(BlockRelightable));
+            api.RegisterBlockEntityClass("BlockEntityRelightable", typeof(BlockEntityRelightable));
+            api.RegisterItemClass("ItemAshSling", typeof(ItemAshSling));
+            api.RegisterItemClass("ItemDebugTool", typeof(ItemDebugTool));
+            api.RegisterItemClass("ItemHeldDebuff", typeof(ItemHeldDebuff));
+            api.RegisterItemClass("ItemHeldDebuffBow", typeof(ItemHeldDebuffBow));
+            api.RegisterItemClass("ItemQuestPackWand", typeof(ItemQuestPackWand));
+            api.RegisterEntity("EntityAshBolt", typeof(EntityAshBolt));
+            api.RegisterEntityBehaviorClass("ambientmusicurl", typeof(EntityBehaviorAmbientMusicUrlController));
+            api.RegisterEntityBehaviorClass("catchable", typeof(EntityBehaviorCatchable));
+            api.RegisterEntityBehaviorClass("entitylight", typeof(EntityBehaviorEntityLight));
+            api.RegisterEntityBehaviorClass("lookatplayer", typeof(EntityBehaviorLookAtPlayer));
+            api.RegisterEntityBehaviorClass("nightonly", typeof(EntityBehaviorNightOnly));
+            api.RegisterEntityBehaviorClass("brinevan:npcplayermodel", typeof(EntityBehaviorNpcPlayerModel));
+            api.RegisterEntityBehaviorClass("ridesentity", typeof(EntityBehaviorRidesEntity));
+            api.RegisterEntityBehaviorClass("spawnsrider", typeof(EntityBehaviorSpawnsRider));
+            api.RegisterEntityBehaviorClass("musicplayer", typeof(EntityBehaviorMusicPlayer));
+            api.RegisterEntityBehaviorClass("shapeselectionbox", typeof(EntityBehaviorShapeSelectionBox));
+            api.RegisterEntityBehaviorClass("questboss", typeof(EntityBehaviorQuestBoss));
+            RegisterEconomyClasses(api);
             ApplyHarmonyPatches(api);
         }
 
@@ -86,6 +114,7 @@ namespace VsQuest
         {
             new QuestNetworkChannelRegistry(this).RegisterClient(capi);
             StartClientScreens(capi);
+            StartEconomyClient(capi);
         }
 
         public override void StartServerSide(ICoreServerAPI sapi)
@@ -99,10 +128,17 @@ namespace VsQuest
             RegisterBuiltInActions();
             RegisterBuiltInObjectives();
             RegistryService.RegisterAction(QuestGiverConstants.DialogTriggerOpenServerInfo, new OpenServerInfoAction());
+            RegistryService.RegisterAction("showquestfinaldialog", new ShowQuestFinalDialogQuestAction());
+            RegistryService.RegisterAction("unlockaspect", new UnlockAspectQuestAction());
+            RegistryService.RegisterAction("addcorelevel", new AddCoreLevelQuestAction());
+            RegistryService.RegisterAction("addaspectlevel", new AddAspectLevelQuestAction());
             new QuestNetworkChannelRegistry(this).RegisterServer(sapi);
 
+            dialogueVariables?.Dispose();
+            dialogueVariables = new QuestDialogueVariables(sapi, this);
             ChatCommands = new QuestChatCommandRegistry(sapi, this);
             ChatCommands.Register();
+            StartEconomyServer(sapi);
             StartDbSync(sapi);
             // Modules registered before the server side started (in StartPre) are started now.
             foreach (var m in modules.Values.ToList()) m.Start(sapi);
@@ -332,6 +368,7 @@ namespace VsQuest
 
             RunActions(sapi, player, message, quest.onAcceptedActions);
             questApi.RunAfterAccept(player, quest);
+            Services.QuestEvents.Publish(Events.QuestEventNames.QuestAccepted, new Events.QuestEvent { QuestId = quest.id, PlayerUid = player.PlayerUID, PlayerName = player.PlayerName });
             QuestLog.Info("quests/quest-events", "[QuestSystem] {0} accepted {1}", player.PlayerName, quest.id);
             player.SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-accepted", Lang.Get(quest.id + "-title")), EnumChatType.Notification);
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
@@ -405,6 +442,8 @@ namespace VsQuest
             if (quest.notifyOnComplete && CoreConfig.broadcastQuestCompletion)
                 sapi.SendMessageToGroup(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-completed-broadcast", player.PlayerName, title), EnumChatType.Notification);
             questApi.RunAfterComplete(player, quest);
+            Services.QuestEvents.Publish(Events.QuestEventNames.QuestCompleted, new Events.QuestEvent { QuestId = quest.id, PlayerUid = player.PlayerUID, PlayerName = player.PlayerName });
+            sapi.ModLoader.GetModSystem<SeasonPassSystem>()?.GrantXpFromQuest(player);
             QuestLog.Info("quests/quest-events", "[QuestSystem] {0} completed {1}", player.PlayerName, quest.id);
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
         }
@@ -505,6 +544,13 @@ namespace VsQuest
             bool changed = false;
             foreach (var aq in GetPlayerQuests(player.PlayerUID)) changed |= count(aq, code);
             if (changed) AfterProgress(player);
+        }
+
+        /// <summary>A block interaction that the block itself reports (e.g. a relightable block lit): marks the spot and counts the interact objectives for that block's code.</summary>
+        public void NotifyBlockUsed(IServerPlayer player, BlockSelection sel, string blockCode)
+        {
+            if (sel?.Position != null) QuestInteractAtUtil.MarkInteraction(player, sel.Position.X, sel.Position.Y, sel.Position.Z);
+            OnBlockEvent(player, sel, (aq, code) => aq.OnBlockUsed(code, player), blockCode);
         }
 
         private void AfterProgress(IServerPlayer player)
@@ -653,6 +699,7 @@ namespace VsQuest
             modules.Clear();
             dbSyncService?.Dispose();
             dbClient?.Dispose();
+            dialogueVariables?.Dispose();
         }
     }
 }

@@ -2,177 +2,221 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using ProtoBuf;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
-using Vintagestory.API.Config;
 using Vintagestory.API.Server;
 
 namespace VsQuest
 {
-    /// <summary>One question of a quiz: its text, the options and the index of the right one.</summary>
+    /// <summary>One quiz of config/quizzes (a file holds one quiz or an array of them).</summary>
+    public class QuizDefinition
+    {
+        public string id;
+        public List<QuizQuestion> questions = new List<QuizQuestion>();
+        /// <summary>Player attribute (watched) that receives the score when the quiz is finished.</summary>
+        public string resultAttribute;
+        /// <summary>Score needed to pass; 0 means every question.</summary>
+        public int passScore;
+    }
+
     public class QuizQuestion
     {
-        public string text { get; set; }
-        public List<string> options { get; set; } = new List<string>();
-        public int correct { get; set; }
+        public string textLangKey;
+        public List<string> options = new List<string>();
+        /// <summary>Index of the right option; -1 (a survey question) counts every answer.</summary>
+        public int correctOption = -1;
+    }
+
+    /// <summary>Server → client: the next question, or (Finished) the result.</summary>
+    [ProtoContract]
+    public class ShowQuizQuestionMessage
+    {
+        [ProtoMember(1)] public string QuizId { get; set; }
+        [ProtoMember(2)] public int QuestionIndex { get; set; }
+        [ProtoMember(3)] public int QuestionCount { get; set; }
+        [ProtoMember(4)] public string TextLangKey { get; set; }
+        [ProtoMember(5)] public string[] OptionLangKeys { get; set; }
+        [ProtoMember(6)] public bool VisualClose { get; set; }
+        [ProtoMember(7)] public bool Finished { get; set; }
+        [ProtoMember(8)] public int Score { get; set; }
+        [ProtoMember(9)] public bool Passed { get; set; }
     }
 
     /// <summary>
-    /// A quiz (config/quizzes/*.json of any domain, one quiz or an array a file). The score (right
-    /// answers) is stored in the player's watched attribute scoreAttribute; reaching passScore
-    /// (default: every question) runs passActions, else failActions (action strings).
+    /// Quizzes and surveys: asks a quiz's questions one at a time on channel "brinevan:quiz",
+    /// counts the answers, and at the end writes the score to the quiz's result attribute and to
+    /// the survey attribute of every private shop that names the quiz (granting its survey bonus
+    /// once passed).
     /// </summary>
-    public class QuizDef
+    public class QuizSystem
     {
-        public string id { get; set; }
-        public string title { get; set; }
-        public List<QuizQuestion> questions { get; set; } = new List<QuizQuestion>();
-        public string scoreAttribute { get; set; }
-        public int passScore { get; set; } = -1;
-        public string passActions { get; set; }
-        public string failActions { get; set; }
+        public const string ChannelName = "brinevan:quiz";
 
-        public int RequiredScore => passScore < 0 ? questions.Count : passScore;
-    }
-
-    /// <summary>
-    /// Runs quizzes: the "showquiz" quest action (and the private shop's survey) start one for a
-    /// player; the server sends each question on the quest channel, takes the chosen option back
-    /// (SubmitQuizAnswerMessage), counts the right answers and at the end stores the score and
-    /// runs the pass or fail actions. The client shows the questions in QuizDialogGui.
-    /// </summary>
-    public class QuizSystem : ModSystem
-    {
-        private class Run
-        {
-            public QuizDef Quiz;
-            public int Index;
-            public int Score;
-            public bool VisualClose;
-        }
-
+        private readonly QuestSystem questSystem;
         private ICoreServerAPI sapi;
-        private ICoreClientAPI capi;
-        private QuizDialogGui dialog;
-        private readonly Dictionary<string, QuizDef> quizzes = new Dictionary<string, QuizDef>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, Run> runs = new Dictionary<string, Run>();
+        private readonly Dictionary<string, QuizDefinition> quizzes = new Dictionary<string, QuizDefinition>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, (string quizId, int index, int score, bool visualClose)> running = new Dictionary<string, (string, int, int, bool)>();
 
-        public IReadOnlyDictionary<string, QuizDef> Quizzes => quizzes;
+        public QuizSystem(QuestSystem questSystem) { this.questSystem = questSystem; }
 
-        public override void StartServerSide(ICoreServerAPI api)
+        public IReadOnlyDictionary<string, QuizDefinition> Quizzes => quizzes;
+
+        private static IClientNetworkChannel RegisterTypes(IClientNetworkChannel ch) => ch.RegisterMessageType<ShowQuizQuestionMessage>().RegisterMessageType<SubmitQuizAnswerMessage>();
+
+        public void StartServer(ICoreServerAPI sapi)
         {
-            sapi = api;
-            LoadQuizzes(api);
-            api.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)?
-                .SetMessageHandler<SubmitQuizAnswerMessage>(OnAnswer);
-            QuestSystemCache.Get(api)?.RegistryService?.RegisterAction("showquiz", new ShowQuizAction());
-            api.Event.PlayerDisconnect += p => runs.Remove(p.PlayerUID);
-        }
-
-        public override void StartClientSide(ICoreClientAPI api)
-        {
-            capi = api;
-            api.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)?
-                .SetMessageHandler<ShowQuizMessage>(OnShowQuiz);
-        }
-
-        private void LoadQuizzes(ICoreAPI api)
-        {
-            foreach (var asset in api.Assets.GetMany("config/quizzes"))
+            this.sapi = sapi;
+            foreach (var asset in sapi.Assets.GetMany("config/quizzes"))
             {
                 try
                 {
                     var token = JToken.Parse(asset.ToText());
                     foreach (var t in token is JArray arr ? arr.ToList() : new List<JToken> { token })
                     {
-                        var quiz = t.ToObject<QuizDef>();
-                        if (!string.IsNullOrWhiteSpace(quiz?.id) && quiz.questions?.Count > 0) quizzes[quiz.id] = quiz;
+                        var quiz = t.ToObject<QuizDefinition>();
+                        if (!string.IsNullOrWhiteSpace(quiz?.id)) quizzes[quiz.id] = quiz;
                     }
                 }
-                catch (Exception ex)
-                {
-                    api.Logger.Error("[vsquest] Quiz file {0} could not be read: {1}", asset.Location, ex.Message);
-                }
+                catch (Exception ex) { sapi.Logger.Error("[vsquest] Quiz file {0} could not be read: {1}", asset.Location, ex.Message); }
             }
+            sapi.Network.RegisterChannel(ChannelName)
+                .RegisterMessageType<ShowQuizQuestionMessage>()
+                .RegisterMessageType<SubmitQuizAnswerMessage>()
+                .SetMessageHandler<SubmitQuizAnswerMessage>(OnAnswer);
         }
 
-        /// <summary>Starts (or restarts) the quiz for the player and sends the first question; false when there is no such quiz.</summary>
-        public bool StartQuiz(ICoreServerAPI api, IServerPlayer player, string quizId, bool visualClose)
+        public void StartClient(ICoreClientAPI capi)
         {
-            if (player == null || string.IsNullOrWhiteSpace(quizId)) return false;
-            if (!quizzes.TryGetValue(quizId, out var quiz))
-            {
-                QuestLog.Warning("quests/quest-events", "[QuizSystem] Unknown quiz '{0}'.", quizId);
-                return false;
-            }
-            var run = new Run { Quiz = quiz, VisualClose = visualClose };
-            runs[player.PlayerUID] = run;
-            Send(player, run);
+            RegisterTypes(capi.Network.RegisterChannel(ChannelName))
+                .SetMessageHandler<ShowQuizQuestionMessage>(msg => QuizDialogGui.Show(capi, msg));
+        }
+
+        /// <summary>Starts (or restarts) the quiz for the player and sends its first question; false for an unknown or empty quiz.</summary>
+        public bool StartQuiz(ICoreServerAPI sapi, IServerPlayer player, string quizId, bool visualClose)
+        {
+            if (player == null || quizId == null || !quizzes.TryGetValue(quizId, out var quiz) || quiz.questions.Count == 0) return false;
+            running[player.PlayerUID] = (quiz.id, 0, 0, visualClose);
+            SendQuestion(player, quiz, 0, visualClose);
             return true;
+        }
+
+        private void SendQuestion(IServerPlayer player, QuizDefinition quiz, int index, bool visualClose)
+        {
+            var q = quiz.questions[index];
+            sapi.Network.GetChannel(ChannelName).SendPacket(new ShowQuizQuestionMessage
+            {
+                QuizId = quiz.id, QuestionIndex = index, QuestionCount = quiz.questions.Count,
+                TextLangKey = q.textLangKey, OptionLangKeys = q.options.ToArray(), VisualClose = visualClose
+            }, player);
         }
 
         private void OnAnswer(IServerPlayer player, SubmitQuizAnswerMessage msg)
         {
-            if (player == null || msg == null) return;
-            if (!runs.TryGetValue(player.PlayerUID, out var run) || !string.Equals(run.Quiz.id, msg.QuizId, StringComparison.OrdinalIgnoreCase))
+            if (player == null || msg == null || !running.TryGetValue(player.PlayerUID, out var state)
+                || !string.Equals(state.quizId, msg.QuizId, StringComparison.OrdinalIgnoreCase)
+                || !quizzes.TryGetValue(state.quizId, out var quiz))
+                return;
+            if (msg.Retry) { StartQuiz(sapi, player, quiz.id, state.visualClose); return; }
+
+            var question = quiz.questions[state.index];
+            if (msg.SelectedOption < 0 || msg.SelectedOption >= question.options.Count) return;
+            int score = state.score + (question.correctOption < 0 || question.correctOption == msg.SelectedOption ? 1 : 0);
+            int next = state.index + 1;
+            if (next < quiz.questions.Count)
             {
-                // A retry after the end starts the quiz again; any other stray answer is ignored.
-                if (msg.Retry) StartQuiz(sapi, player, msg.QuizId, false);
+                running[player.PlayerUID] = (quiz.id, next, score, state.visualClose);
+                SendQuestion(player, quiz, next, state.visualClose);
                 return;
             }
-            if (msg.Retry) { StartQuiz(sapi, player, msg.QuizId, run.VisualClose); return; }
-
-            var question = run.Quiz.questions[run.Index];
-            if (msg.SelectedOption == question.correct) run.Score++;
-            run.Index++;
-            if (run.Index < run.Quiz.questions.Count) { Send(player, run); return; }
-
-            runs.Remove(player.PlayerUID);
-            bool passed = run.Score >= run.Quiz.RequiredScore;
-            var watched = player.Entity?.WatchedAttributes;
-            if (watched != null && !string.IsNullOrWhiteSpace(run.Quiz.scoreAttribute))
-            {
-                watched.SetInt(run.Quiz.scoreAttribute, run.Score);
-                watched.MarkPathDirty(run.Quiz.scoreAttribute);
-            }
-            Send(player, run, finished: true, passed: passed);
-            ActionStringExecutor.Execute(sapi, null, player, passed ? run.Quiz.passActions : run.Quiz.failActions);
+            running.Remove(player.PlayerUID);
+            Finish(player, quiz, score, state.visualClose);
         }
 
-        private void Send(IServerPlayer player, Run run, bool finished = false, bool passed = false)
+        private void Finish(IServerPlayer player, QuizDefinition quiz, int score, bool visualClose)
         {
-            var q = finished ? null : run.Quiz.questions[run.Index];
-            sapi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)?.SendPacket(new ShowQuizMessage
+            int needed = quiz.passScore > 0 ? quiz.passScore : quiz.questions.Count;
+            bool passed = score >= needed;
+            var attrs = player.Entity.WatchedAttributes;
+            var shops = questSystem.PrivateShopSystem?.Shops.Values
+                .Where(s => string.Equals(s.surveyQuizId, quiz.id, StringComparison.OrdinalIgnoreCase)).ToList() ?? new List<VsQuest.Systems.PrivateShop.PrivateShopConfig>();
+            foreach (var key in shops.Select(s => s.surveyAttribute).Append(quiz.resultAttribute).Where(k => !string.IsNullOrWhiteSpace(k)).Distinct())
             {
-                QuizId = run.Quiz.id,
-                Title = run.Quiz.title ?? run.Quiz.id,
-                QuestionIndex = run.Index,
-                QuestionCount = run.Quiz.questions.Count,
-                Question = q?.text,
-                Options = q?.options?.ToArray(),
-                Finished = finished,
-                Score = run.Score,
-                Passed = passed,
-                VisualClose = run.VisualClose
+                attrs.SetInt(key, score);
+                attrs.MarkPathDirty(key);
+            }
+            foreach (var shop in shops)
+            {
+                if (questSystem.PrivateShopSystem.HasPassedSurvey(shop, player))
+                    questSystem.PrivateShopNetworkHandler?.GrantSurveyBonusIfNeeded(player, shop);
+            }
+            sapi.Network.GetChannel(ChannelName).SendPacket(new ShowQuizQuestionMessage
+            {
+                QuizId = quiz.id, QuestionCount = quiz.questions.Count, Finished = true, Score = score, Passed = passed, VisualClose = visualClose
             }, player);
         }
+    }
 
-        private void OnShowQuiz(ShowQuizMessage msg)
+    /// <summary>Client dialog of one quiz question (an answer button per option) or of the quiz's result.</summary>
+    public class QuizDialogGui : GuiDialog
+    {
+        private readonly ShowQuizQuestionMessage message;
+
+        public override string ToggleKeyCombinationCode => null;
+
+        public ShowQuizQuestionMessage Message => message;
+
+        public QuizDialogGui(ICoreClientAPI capi, ShowQuizQuestionMessage message) : base(capi)
         {
-            if (msg == null) return;
-            if (msg.Finished && msg.VisualClose)
-            {
-                dialog?.TryClose();
-                capi.ShowChatMessage(Lang.Get(msg.Passed ? "brinevan:quiz-passed" : "brinevan:quiz-failed", msg.Score, msg.QuestionCount));
-                return;
-            }
-            if (dialog == null) dialog = new QuizDialogGui(capi, SendAnswer);
-            dialog.Show(msg);
+            this.message = message;
+            Compose();
         }
 
-        private void SendAnswer(string quizId, int option, bool retry)
+        public static void Show(ICoreClientAPI capi, ShowQuizQuestionMessage message)
         {
-            capi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)?.SendPacket(new SubmitQuizAnswerMessage { QuizId = quizId, SelectedOption = option, Retry = retry });
+            foreach (var open in capi.Gui.OpenedGuis.OfType<QuizDialogGui>().ToList()) open.TryClose();
+            if (message.Finished && !message.VisualClose) return;
+            new QuizDialogGui(capi, message).TryOpen();
+        }
+
+        private void Compose()
+        {
+            const double width = 440;
+            double y = 30;
+            var bgBounds = ElementBounds.Fill.WithFixedPadding(10);
+            var composer = capi.Gui.CreateCompo("vsquest-quiz", ElementStdBounds.AutosizedMainDialog)
+                .AddShadedDialogBG(bgBounds)
+                .AddDialogTitleBar(LocalizationUtils.GetSafe("brinevan:quiz-title"), () => TryClose())
+                .BeginChildElements(bgBounds);
+            if (message.Finished)
+            {
+                string key = message.Passed ? "brinevan:quiz-passed" : "brinevan:quiz-failed";
+                composer.AddStaticText(LocalizationUtils.GetSafe(key, message.Score, message.QuestionCount), CairoFont.WhiteSmallText(), ElementBounds.Fixed(0, y, width, 24), "result");
+                y += 30;
+                if (!message.Passed)
+                    composer.AddSmallButton(LocalizationUtils.GetSafe("brinevan:quiz-retry"), () => Send(0, true), ElementBounds.Fixed(0, y, 160, 24), EnumButtonStyle.Normal, "retry");
+            }
+            else
+            {
+                composer.AddStaticText($"{message.QuestionIndex + 1}/{message.QuestionCount}  " + LocalizationUtils.GetSafe(message.TextLangKey ?? ""), CairoFont.WhiteSmallText(), ElementBounds.Fixed(0, y, width, 40), "question");
+                y += 46;
+                var options = message.OptionLangKeys ?? new string[0];
+                for (int i = 0; i < options.Length; i++)
+                {
+                    int option = i;
+                    composer.AddSmallButton($"{(char)('A' + i)}. " + LocalizationUtils.GetSafe(options[i]), () => Send(option, false), ElementBounds.Fixed(0, y, width, 24), EnumButtonStyle.Normal, "option-" + i);
+                    y += 28;
+                }
+            }
+            SingleComposer = composer.EndChildElements().Compose();
+        }
+
+        /// <summary>Sends the chosen option (or a retry) and closes; the server answers with the next question or the result.</summary>
+        public bool Send(int option, bool retry)
+        {
+            capi.Network.GetChannel(QuizSystem.ChannelName).SendPacket(new SubmitQuizAnswerMessage { QuizId = message.QuizId, SelectedOption = option, Retry = retry });
+            TryClose();
+            return true;
         }
     }
 }

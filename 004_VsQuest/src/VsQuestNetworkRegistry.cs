@@ -13,7 +13,7 @@ namespace VsQuest
         public const string QuestChannel = "brinevan";
         public const string RerollChannel = "brinevan-reroll";
         public const string CombatChannel = "brinevan:combat";
-        public const string AmbientMusicChannel = "brinevan:ambientmusic";
+        public const string AmbientMusicChannel = "brinevanmusic";
 
         private static T RegisterQuestTypes<T>(T channel) where T : Vintagestory.API.Common.INetworkChannel
         {
@@ -33,7 +33,6 @@ namespace VsQuest
             channel.RegisterMessageType(typeof(RedeemPromoCodeMessage));
             channel.RegisterMessageType(typeof(VanillaBlockInteractMessage));
             channel.RegisterMessageType(typeof(ShowRuneAwakeningGuiMessage));
-            channel.RegisterMessageType(typeof(ShowQuizMessage));
             return channel;
         }
 
@@ -42,7 +41,8 @@ namespace VsQuest
             RegisterQuestTypes(sapi.Network.RegisterChannel(QuestChannel))
                 .SetMessageHandler<QuestAcceptedMessage>((player, message) => questSystem.OnQuestAccepted(player, message, sapi))
                 .SetMessageHandler<QuestCompletedMessage>((player, message) => questSystem.OnQuestCompleted(player, message, sapi))
-                .SetMessageHandler<QuestGiverIconRequestMessage>((player, message) => NpcQuestIconSystem.OnIconRequest(player, message, sapi));
+                .SetMessageHandler<QuestGiverIconRequestMessage>((player, message) => NpcQuestIconSystem.OnIconRequest(player, message, sapi))
+                .SetMessageHandler<RedeemPromoCodeMessage>((player, message) => sapi.ModLoader.GetModSystem<PromoCodeSystem>()?.OnRedeem(player, message));
         }
 
         public static void RegisterQuestClient(ICoreClientAPI capi, QuestSystem questSystem)
@@ -58,7 +58,8 @@ namespace VsQuest
                 .RegisterMessageType(typeof(OpenRerollGuiMessage))
                 .RegisterMessageType(typeof(OpenRerollGuiPacket))
                 .RegisterMessageType(typeof(RerollCloseMessage))
-                .RegisterMessageType(typeof(RerollResultMessage));
+                .RegisterMessageType(typeof(RerollResultMessage))
+                .RegisterMessageType(typeof(ExecuteRerollMessage));
         }
 
         public static void RegisterRerollClient(ICoreClientAPI capi, QuestSystem questSystem)
@@ -67,18 +68,32 @@ namespace VsQuest
                 .RegisterMessageType(typeof(OpenRerollGuiMessage))
                 .RegisterMessageType(typeof(OpenRerollGuiPacket))
                 .RegisterMessageType(typeof(RerollCloseMessage))
-                .RegisterMessageType(typeof(RerollResultMessage));
+                .RegisterMessageType(typeof(RerollResultMessage))
+                .RegisterMessageType(typeof(ExecuteRerollMessage));
         }
 
         public static void RegisterCombatServer(ICoreServerAPI sapi)
         {
             sapi.Network.RegisterChannel(CombatChannel)
-                .RegisterMessageType(typeof(ScreenShakePacket));
+                .RegisterMessageType(typeof(ScreenShakePacket))
+                .RegisterMessageType(typeof(VsQuest.Systems.Combat.DeathRecapPacket))
+                .RegisterMessageType(typeof(BossDefeatedPacket));
+        }
+
+        public static void RegisterCombatClient(ICoreClientAPI capi, VsQuest.Systems.Combat.CombatClientSystem combatClient)
+        {
+            capi.Network.RegisterChannel(CombatChannel)
+                .RegisterMessageType(typeof(ScreenShakePacket))
+                .RegisterMessageType(typeof(VsQuest.Systems.Combat.DeathRecapPacket))
+                .RegisterMessageType(typeof(BossDefeatedPacket))
+                .SetMessageHandler<VsQuest.Systems.Combat.DeathRecapPacket>(packet => combatClient.OnDeathRecap(packet, capi))
+                .SetMessageHandler<BossDefeatedPacket>(packet => combatClient.OnBossDefeated(packet, capi));
         }
 
         public static void RegisterAmbientMusicServer(ICoreServerAPI sapi)
         {
-            sapi.Network.RegisterChannel(AmbientMusicChannel);
+            sapi.Network.RegisterChannel(AmbientMusicChannel)
+                .RegisterMessageType(typeof(AmbientMusicControlMessage));
         }
     }
 }

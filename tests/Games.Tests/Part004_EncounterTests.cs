@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using GameHost;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
@@ -74,6 +75,99 @@ namespace Games.Tests
             Assert.Equal("ashfall", state.ActiveEvent.cascades[0].targetEventId);
         }
 
+        // ------------------------------------------------------------------ encounter admin, abilities
+
+        [Fact]
+        public void AltarOpensItsGuisAndStartsTheChosenEncounter()
+        {
+            var h = Hosts.Start();
+            var pos = new BlockPos(512004, 110, 512004);
+            h.Place("brinevan:encountercontrol", pos);
+            int start = h.Output.Count;
+            h.Execute("use 512004 110 512004");
+            h.Tick(2);
+            Assert.Contains("[dialog opened] EncounterAltarGui", h.OutputSince(start));
+            h.Execute("keys shift");
+            h.Execute("use 512004 110 512004");
+            h.Tick(2);
+            Assert.Contains("[dialog opened] EncounterAltarConfigGui", h.OutputSince(start));
+            h.Execute("keys");
+
+            // The altar GUI's start button sends this packet.
+            h.OnClient(() => ((IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 5001,
+                Vintagestory.API.Util.SerializerUtil.Serialize(new EncounterAltarGuiData { encounterId = "wolftrial", difficultyId = "normal" })));
+            h.Pump();
+            h.Tick(10);
+            Assert.True(h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner("wolftrial")?.IsActive);
+        }
+
+        [Fact]
+        public void TriggerBlockSpawnsItsPackOnceWhenAPlayerComesNear()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Place("brinevan:wolftrigger", new BlockPos(512020, 1, 512000));
+            h.Tick(40);
+            Assert.Equal(0, Wolves(h));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512017.5, 1, 512000.5)));
+            h.Tick(40);
+            Assert.Equal(2, Wolves(h));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Tick(40);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512017.5, 1, 512000.5)));
+            h.Tick(40);
+            Assert.Equal(2, Wolves(h));
+        }
+
+        [Fact]
+        public void EncounterAdminListsStatusAndCooldowns()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("wolftrial [Idle] — 1 difficulty(ies)", h.Execute("/avq encounter list"));
+            Assert.Contains("Encounter 'wolftrial': Idle (no runner).", h.Execute("/avq encounter status wolftrial"));
+            Assert.Contains("Encounter 'wolftrial' is not on cooldown.", h.Execute("/avq encounter resetcooldown wolftrial"));
+            Assert.Contains("Look at an encounter altar block.", h.Execute("/avq encounter resetcooldown"));
+            Assert.Contains("Reloaded", h.Execute("/avq reloadquests"));
+        }
+
+        [Fact]
+        public void BackfillPaysRuneCurrencyForConfirmedKillsOnce()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Backfill granted for 0 online player(s)", h.Execute("/avq encounter backfill wolftrial"));
+            Assert.Contains("has no valid backfill config", h.Execute("/avq encounter backfill nope Player1"));
+
+            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().SetKillCount(h.Player.PlayerUID, "wolftrial-alpha", 2));
+            string granted = h.Execute("/avq encounter backfill wolftrial Player1");
+            Assert.Contains("Backfill: 6 rune currency and 0 bones.", granted);
+            Assert.Contains("already claimed", h.Execute("/avq encounter backfill wolftrial Player1"));
+        }
+
+        [Fact]
+        public void AmbientRotationSkipsToTheNextBoss()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Active boss: wolftrial-alpha", h.Execute("/avq ambient status wolftrial"));
+            Assert.Contains("Ambient 'wolftrial' rotated to 'wolftrial-wraith'", h.Execute("/avq ambient skip wolftrial"));
+            Assert.Contains("Entity: brinevan:sandwraith", h.Execute("/avq ambient status wolftrial"));
+            Assert.Contains("anchors reloaded", h.Execute("/avq ambient reload wolftrial 32"));
+            Assert.Contains("No ambient orchestrator for 'nope'.", h.Execute("/avq ambient status nope"));
+        }
+
+        [Fact]
+        public void TestAbilityFiresOnceThenWaitsForItsCooldown()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("Executed 'emberstack' with trigger OnUse.", h.Execute("/testability emberstack"));
+            var state = h.OnServer(() => h.Sapi.ModLoader.GetModSystem<AbilitySystem>().TryGetState(h.Player.Entity, "emberstack"));
+            Assert.Equal(1, state.GetStacks());
+            string again = h.Execute("/testability emberstack");
+            Assert.Contains("Ready again in 30 s.", again);
+            Assert.Contains("'emberstack' did not execute", again);
+            Assert.Contains("Unknown trigger 'Nope'.", h.Execute("/testability emberstack Nope"));
+            Assert.Contains("Ability 'dash' not found.", h.Execute("/testability dash"));
+        }
+
         // ------------------------------------------------------------------ night spawns
 
         static int Wolves(Host h) => h.OnServer(() => h.Sapi.World.GetEntitiesAround(h.Player.Entity.Pos.XYZ, 40, 40, e => e.Alive && e.Code?.ToString() == "brinevan:wolf").Length);
@@ -95,6 +189,140 @@ namespace Games.Tests
             ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 12;
             h.Tick(40);
             Assert.Contains("The wolves settle down.", h.OutputSince(start));
+        }
+
+        // ------------------------------------------------------------------ boss patches
+
+        static EntityAgent Wolf(Host h) => (EntityAgent)h.Spawn("brinevan:wolf", new Vec3d(512003, 1, 512003));
+
+        [Fact]
+        public void BossWhirlwindSlowsThePlayersInItsRadiusUntilItEnds()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            var boss = h.Spawn("brinevan:sandwraith", new Vec3d(512002.5, 1, 512000.5));
+            float Slow() => h.OnServer(() => h.Player.Entity.Stats["walkspeed"].ValuesByKey.TryGetValue("brinevan:bosswhirlwind:stat", out var s) ? s.Value : 0f);
+            h.Tick(30);
+            Assert.True(boss.WatchedAttributes.GetLong("brinevan:bosswhirlwind:lastMs") > 0);
+            Assert.Equal(-0.3f, Slow());
+            h.Tick(40);
+            Assert.Equal(0f, Slow());
+        }
+
+        [Fact]
+        public void BossSoulSiphonReleasesItsTargetWhenItsTimeIsUp()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Spawn("brinevan:sandwraith", new Vec3d(512002.5, 1, 512000.5));
+            bool Siphoned() => h.OnServer(() => h.Player.Entity.Stats["walkspeed"].ValuesByKey.ContainsKey("brinevan:bosssoulsiphon"));
+            h.Tick(22);
+            Assert.True(Siphoned());
+            h.Tick(80);
+            Assert.False(Siphoned());
+        }
+
+        [Fact]
+        public void CombatChannelCarriesTheDeathRecapAndBossDefeatedPackets()
+        {
+            var h = Hosts.Start();
+            var service = new VsQuest.Systems.Combat.CombatPacketService(h.Sapi);
+            int start = h.Output.Count;
+            h.OnServer(() => service.SendDeathRecap(h.Player, new VsQuest.Systems.Combat.DeathRecapPacket()));
+            h.OnServer(() => service.SendBossDefeated(h.Player, new BossDefeatedPacket { BossName = "Sand Wraith", Tier = 2 }));
+            h.Tick(2);
+            string shown = h.OutputSince(start);
+            Assert.DoesNotContain("Packet on unknown channel brinevan:combat", shown);
+            Assert.Contains("[dialog opened] DeathRecapGui", shown);
+            Assert.Contains("[dialog opened] BossDefeatedOverlayGui", shown);
+        }
+
+        [Fact]
+        public void FrameworkHudHotkeyTogglesTheProfileSettings()
+        {
+            var h = Hosts.Start();
+            int start = h.Output.Count;
+            h.Execute("key brinevan-toggle-framework-hud");
+            Assert.Contains("[dialog opened] PlayerProfileGui", h.OutputSince(start));
+            h.Execute("key brinevan-toggle-framework-hud");
+            Assert.Contains("[dialog closed] PlayerProfileGui", h.OutputSince(start));
+        }
+
+        [Fact]
+        public void BossBarShowsTheTranslatedCreatureName()
+        {
+            var h = Hosts.Start();
+            var wolf = Wolf(h);
+            Assert.Equal("Alpha Wolf", h.OnServer(() => new Vintagestory.GameContent.EntityBehaviorBoss(wolf).BossName));
+            Assert.Equal("Alpha Wolf", h.OnServer(() => new Vintagestory.GameContent.EntityBehaviorErelBoss(wolf).BossName));
+            var getter = typeof(Vintagestory.GameContent.EntityBehaviorErelBoss).GetProperty("BossName").GetGetMethod();
+            Assert.Contains(HarmonyLib.Harmony.GetPatchInfo(getter).Postfixes, p => p.PatchMethod.DeclaringType.Name == "ErelBossBarNamePatch");
+        }
+
+        [Fact]
+        public void BossHealthBarMakesRoomForItsNameOnlyInBossBars()
+        {
+            var h = Hosts.Start();
+            var (text, bar, other) = h.OnClient(() =>
+            {
+                var boss = h.Capi.Gui.CreateCompo("bosshealthbar-1", ElementBounds.Fixed(0, 0, 400, 60));
+                var textBounds = ElementBounds.Fixed(0, 0, 200, 20);
+                boss.AddStaticText("Alpha Wolf", CairoFont.WhiteSmallText(), textBounds);
+                var barBounds = ElementBounds.Fixed(0, 18, 200, 14);
+                boss.AddStatbar(barBounds, new double[] { 1, 0, 0 });
+                var plainBounds = ElementBounds.Fixed(0, 18, 200, 14);
+                h.Capi.Gui.CreateCompo("inventory", plainBounds).AddStatbar(plainBounds, new double[] { 1, 0, 0 });
+                return (textBounds, barBounds, plainBounds);
+            });
+            Assert.Equal((850.0, 24.0), (text.fixedWidth, text.fixedHeight));
+            Assert.Equal(26, bar.fixedY);
+            Assert.Equal(18, other.fixedY);
+        }
+
+        [Fact]
+        public void MeleeAttackRangeComesFromThePositiveTaskSetting()
+        {
+            var h = Hosts.Start();
+            var wolf = Wolf(h);
+            float Range(string json) => h.OnServer(() => HarmonyLib.Traverse.Create(new Vintagestory.GameContent.AiTaskMeleeAttack(wolf,
+                new Vintagestory.API.Datastructures.JsonObject(Newtonsoft.Json.Linq.JToken.Parse(json)), null)).Field<float>("attackRange").Value);
+            Assert.Equal(5.5f, Range("{ \"attackRange\": 5.5 }"));
+            Assert.Equal(3f, Range("{ \"attackRange\": -1 }"));
+            Assert.Equal(3f, Range("{ }"));
+        }
+
+        [Fact]
+        public void BossSeesThroughTheBlocksItIgnores()
+        {
+            var h = Hosts.Start();
+            var wolf = Wolf(h);
+            var pos = new BlockPos(512003, 2, 512004);
+            h.Place("brinevan:duatstone", pos);
+            Vintagestory.API.MathTools.Cuboidf[] Boxes() => h.OnServer(() =>
+                new Vintagestory.GameContent.AiTaskMeleeAttack(wolf, new Vintagestory.API.Datastructures.JsonObject(Newtonsoft.Json.Linq.JToken.Parse("{}")), null).GetBlockIntersectionBoxes(pos));
+            Assert.NotEmpty(Boxes());
+            h.OnServer(() =>
+            {
+                var ignore = new EntityBehaviorBossIgnoreBlocks(wolf);
+                ignore.Initialize(wolf.Properties, new Vintagestory.API.Datastructures.JsonObject(Newtonsoft.Json.Linq.JToken.Parse("{ \"ignoredBlockCodes\": [ \"brinevan:duatstone\" ] }")));
+                wolf.AddBehavior(ignore);
+            });
+            Assert.Empty(Boxes());
+        }
+
+        [Fact]
+        public void BloodPriceCountsTheDamageTheBossDealsToPlayers()
+        {
+            var h = Hosts.Start();
+            var wolf = Wolf(h);
+            var price = h.OnServer(() => { var b = new EntityBehaviorBossBloodPrice(wolf); wolf.AddBehavior(b); return b; });
+            void Hit(Entity source, float damage, EnumDamageType type = EnumDamageType.BluntAttack) => h.OnServer(() =>
+                h.Player.Entity.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Entity, SourceEntity = source, Type = type }, damage));
+            Hit(wolf, 4);
+            Hit(wolf, 2, EnumDamageType.Heal);
+            Hit(h.Player.Entity, 3);
+            Hit(wolf, 1.5f);
+            Assert.Equal(5.5f, price.Meter);
         }
 
         // ------------------------------------------------------------------ chaos arena

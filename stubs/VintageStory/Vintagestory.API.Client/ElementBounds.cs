@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.ElementBounds: an element's place and size in a dialog.
-// Stand-in of the game's type Vintagestory.API.Client.ElementBounds: the place and size of a GUI element; the stand-in's GUI scale is 1.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.EnumTextOrientation: the alignment of a line of text.
-// Stand-in of the game's type Vintagestory.API.Client.EnumTextOrientation: how a text lies in its box.
 using System;
 using System.Collections.Generic;
 using System.IO;

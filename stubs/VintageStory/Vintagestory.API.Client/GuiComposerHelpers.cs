@@ -38,6 +38,10 @@ namespace Vintagestory.API.Client
         /// <summary>A sunken frame (the engine's look; nothing is drawn here).</summary>
         public static GuiComposer AddInset(this GuiComposer composer, ElementBounds bounds, int depth = 4, float brightness = 0.85f)
             => composer.AddStaticElement(new GuiElementCustomDraw(composer.Api, bounds, (ctx, surface, b) => { }));
+        // Called statically by the parts (GuiComposerHelpers.GetNumberInput(composer, key)); the extension forms stay in GuiElementTextInputHelper.
+        public static GuiElementNumberInput GetNumberInput(GuiComposer composer, string key) => composer.GetElement(key) as GuiElementNumberInput;
+        public static GuiComposer AddNumberInput(GuiComposer composer, ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null)
+            => composer.AddInteractiveElement(new GuiElementNumberInput(composer.Api, bounds, onTextChanged, font), key);
         public static GuiComposer AddHoverText(this GuiComposer composer, string text, CairoFont font, int width, ElementBounds bounds, string key = null)
             => composer.AddInteractiveElement(new GuiElementHoverText(composer.Api, text, font, width, bounds), key);
     }

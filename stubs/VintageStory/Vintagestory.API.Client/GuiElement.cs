@@ -1,6 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Client.GuiElement: the base of GUI elements; the GUI scale is 1.
-// Stand-in of the game's type Vintagestory.API.Client.GuiElement: an element of a composed dialog; the mouse handlers are how a click reaches it.
-// Stand-in of the game's type Vintagestory.API.Client.GuiElement: one element of a composed dialog; the composer hands it a real Cairo surface to draw its static part on.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,3 +1,4 @@
+// Stand-in of the game's type Vintagestory.API.Client.GuiElementTextArea: a multi-line text input (holds its text; drawing is a no-op).
 // Stand-in of the game's type Vintagestory.API.Client.GuiElementTextArea: a multi-line text input; holds its text.
 using System;
 using System.Collections.Generic;

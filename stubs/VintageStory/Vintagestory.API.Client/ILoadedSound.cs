@@ -21,6 +21,7 @@ namespace Vintagestory.API.Client
         bool IsDisposed => false;
         bool HasStopped => !IsPlaying;
         float PlaybackPosition { get => 0; set { } }
+        float SoundLengthSeconds => 0;
         void Start() { }
         void Stop() { }
         void FadeOutAndStop(float seconds) { }
@@ -29,6 +30,7 @@ namespace Vintagestory.API.Client
         void SetVolume(float val) { }
         void SetPitch(float val) { }
         void SetPosition(Vec3f position) { }
+        void SetPosition(float x, float y, float z) { }
         void IDisposable.Dispose() { }
     }
 }

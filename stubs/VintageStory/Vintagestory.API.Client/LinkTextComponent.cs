@@ -18,11 +18,12 @@ namespace Vintagestory.API.Client
     public class LinkTextComponent : RichTextComponent
     {
         public Action<LinkTextComponent> onLinkClicked;
-        public string Href;
-        public bool Clickable = true;
-        public LinkTextComponent SetHref(string href) { Href = href; return this; }
         public CairoFont Font { get => font; set => font = value; }
         public LinkTextComponent(ICoreClientAPI api, string displayText, CairoFont font, Action<LinkTextComponent> onLinkClicked) : base(api, displayText, font) { this.onLinkClicked = onLinkClicked; }
-        public void Trigger() { if (Clickable) onLinkClicked?.Invoke(this); }
+        public void Trigger() => onLinkClicked?.Invoke(this);
+        public string Href;
+        public bool Clickable = true;
+
+        public LinkTextComponent SetHref(string href) { Href = href; return this; }
     }
 }

@@ -29,14 +29,16 @@ namespace Vintagestory.API.Common
             else Path = domainAndPath;
         }
         public AssetLocation(string domain, string path) { Domain = string.IsNullOrEmpty(domain) ? DefaultDomain : domain.ToLowerInvariant(); Path = path; }
+        /// <summary>The location of a "domain:path" text; null for a blank or malformed one.</summary>
+        public static AssetLocation CreateOrNull(string domainAndPath, string defaultDomain = DefaultDomain)
+        {
+            if (string.IsNullOrWhiteSpace(domainAndPath) || domainAndPath.Count(c => c == ':') > 1 || domainAndPath.StartsWith(":") || domainAndPath.EndsWith(":")) return null;
+            return Create(domainAndPath, defaultDomain);
+        }
         public static AssetLocation Create(string domainAndPath, string defaultDomain = DefaultDomain)
             => domainAndPath != null && domainAndPath.Contains(':') ? new AssetLocation(domainAndPath) : new AssetLocation(defaultDomain, domainAndPath);
+        public static AssetLocation CreateOrNull(string domainAndPath) => string.IsNullOrWhiteSpace(domainAndPath) ? null : new AssetLocation(domainAndPath);
         /// <summary>The location, or null when the text names none (empty path).</summary>
-        public static AssetLocation CreateOrNull(string domainAndPath)
-        {
-            var loc = string.IsNullOrWhiteSpace(domainAndPath) ? null : Create(domainAndPath.Trim());
-            return loc != null && loc.Valid ? loc : null;
-        }
         public string FirstCodePart() => Path?.Split('-')[0];
         public string FirstPathPart() => Path?.Split('/')[0];
         public string CodePartsAfterSecond() { var p = Path.Split('-'); return p.Length > 2 ? string.Join("-", p.Skip(2)) : ""; }

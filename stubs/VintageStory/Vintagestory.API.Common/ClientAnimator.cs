@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Common.ClientAnimator: the client's shape animator: runs the active animations and gives the joint matrices.
-// Stand-in of the game's type Vintagestory.API.Common.ClientAnimator: the client's animator of an entity's shape.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Common.ElementPose: the animated pose of a shape element.
-// Stand-in of the game's type Vintagestory.API.Common.ElementPose: the pose of one shape element in an animation frame.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +20,8 @@ namespace Vintagestory.API.Common
         public ShapeElement ForElement;
         public float translateX, translateY, translateZ;
         public float degX, degY, degZ;
+        /// <summary>Extra rotation added on top of the animation (head controllers).</summary>
+        public float degOffX, degOffY, degOffZ;
         public float scaleX = 1, scaleY = 1, scaleZ = 1;
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in of the game's type Vintagestory.API.Util.ObjectCacheUtil: a per-API cache of shared objects.
-// Stand-in of the game's type Vintagestory.API.Util.ObjectCacheUtil: a per-api object cache.
 using System;
 using System.Collections.Generic;
 using System.IO;

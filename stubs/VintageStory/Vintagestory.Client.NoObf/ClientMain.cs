@@ -16,26 +16,40 @@ namespace Vintagestory.Client.NoObf
 {
     public class ClientMain : Vintagestory.Common.GameMain, IClientWorldAccessor
     {
-        public ClientWorldMap WorldMap { get; } = new ClientWorldMap();
+        public ClientWorldMap WorldMap = new ClientWorldMap();
+        public SystemNetworkProcess NetworkProcess;
+        public SystemUnloadChunks UnloadChunks;
         public ClientCoreAPI Api => (ClientCoreAPI)base.Api;
         public Vintagestory.Common.LocalConnection Connection;
         public ClientPlayer PlayerNative;
+        /// <summary>The client API as the engine's field (read by reflection); the host sets it with Api.</summary>
+        public ClientCoreAPI api;
         public IClientPlayer Player => PlayerNative;
         public override EnumAppSide Side => EnumAppSide.Client;
         public override IPlayer[] AllOnlinePlayers => PlayerNative == null ? Array.Empty<IPlayer>() : new IPlayer[] { PlayerNative };
         public override IPlayer[] AllPlayers => AllOnlinePlayers;
-        public ClientMain(Vintagestory.Common.LocalConnection connection) { Connection = connection; connection.Client = this; }
-        /// <summary>A game tick, then one render frame of the registered renderers.</summary>
-        public override void Tick(float dt) { base.Tick(dt); ((ClientEventManager)Api.EventNative).TriggerRenderFrame(dt); }
+        public ClientMain(Vintagestory.Common.LocalConnection connection) { Connection = connection; connection.Client = this; NetworkProcess = new SystemNetworkProcess(this); UnloadChunks = new SystemUnloadChunks(this); }
+        /// <summary>A game tick, then one render frame of the registered renderers and of the opened dialogs (OnRenderGUI).</summary>
+        public override void Tick(float dt)
+        {
+            base.Tick(dt);
+            ((ClientEventManager)Api.EventNative).TriggerRenderFrame(dt);
+            foreach (var dialog in ((ICoreClientAPI)Api).Gui.OpenedGuis.ToList())
+            {
+                try { dialog.OnRenderGUI(dt); } catch (Exception e) { Logger?.Error("Exception in dialog {0}: {1}", dialog.GetType().Name, e); }
+            }
+        }
 
         public void ReceiveChatLine(int groupId, string message, EnumChatType chatType, string data)
         {
             Api.ShowChatMessage(message);
         }
-        /// <summary>A raw engine packet: inventory contents (id 30) fill the player's inventory of that id, which the client makes when it has none.</summary>
-        public void ReceiveServerPacket(Vintagestory.Common.Packet_Server packet)
+        /// <summary>A raw engine packet, handled by the network system.</summary>
+        public void ReceiveServerPacket(Packet_Server packet) => NetworkProcess.ProcessInBackground(packet);
+        /// <summary>Inventory contents (id 30) fill the player's inventory of that id, which the client makes when it has none.</summary>
+        public void HandleInventoryContents(Packet_Server packet)
         {
-            if (packet.Id != Vintagestory.Common.Packet_Server.InventoryContentsId || PlayerNative == null) return;
+            if (packet.Id != Packet_Server.InventoryContentsId || PlayerNative == null) return;
             var c = packet.InventoryContents;
             var invs = PlayerNative.InventoryManager.Inventories;
             if (!invs.TryGetValue(c.InventoryId, out var inv))

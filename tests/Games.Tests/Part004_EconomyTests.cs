@@ -1,0 +1,505 @@
+using System;
+using System.Linq;
+using BrineVanWeb;
+using GameHost;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using VsQuest;
+using VsQuest.Achievements;
+using VsQuest.Systems.Disenchant;
+using VsQuest.Systems.LootChest;
+using VsQuest.Systems.NearPlayer;
+using Vintagestory.API.Util;
+using VsQuest.Systems.PrivateShop;
+using VsQuest.Systems.Progression;
+using VsQuest.Systems.Shop;
+using VsQuest.Systems.Transmog;
+using Vintagestory.Client.NoObf;
+using Vintagestory.GameContent;
+using Xunit;
+
+namespace Games.Tests
+{
+    public class Part004_EconomyTests
+    {
+        static long SpawnShopkeeper(Host h) => h.Spawn("brinevan:shopkeeper", h.Player.Entity.Pos.XYZ.Add(2, 0, 2)).EntityId;
+
+        static T Open<T>(Host h) where T : GuiDialog => h.Capi.Gui.OpenedGuis.OfType<T>().SingleOrDefault();
+
+        static int Count(Host h, string code) => h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()
+            .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == code).Sum(s => s.StackSize));
+
+        static ItemStack Find(Host h, string code) => h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i)
+            .FirstOrDefault(s => s?.Itemstack?.Collectible?.Code?.ToString() == code)?.Itemstack);
+
+        static void Buy(Host h, string itemCode)
+        {
+            h.OnClient(() => Open<ShopGui>(h).Buy(itemCode));
+            h.Pump();
+        }
+
+        /// <summary>The buy packet the shop window sends (the window itself closes while a case opens).</summary>
+        static void BuyPacket(Host h, string itemCode)
+        {
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel(ShopNetworkHandler.ChannelName)).SendPacket(new BuyShopItemMessage { ShopId = "brinevan:warden", ItemCode = itemCode }));
+            h.Pump();
+        }
+
+        [Fact]
+        public void TheShopOpensSellsACaseWhoseReelLandsOnTheResultAndClaimingGivesTheQualityItem()
+        {
+            var h = Hosts.Start();
+            SpawnShopkeeper(h);
+            h.Execute("/avq quest start brinevan:shopvisit");
+            var shop = Open<ShopGui>(h);
+            Assert.NotNull(shop);
+            Assert.Equal("brinevan:warden", shop.ShopId);
+
+            h.Execute("/avq cur add Player1 gold 10");
+            Buy(h, "case:warden");
+            var reel = Open<CaseOpenAnimationGui>(h);
+            Assert.NotNull(reel);
+            Assert.Contains("Currency 'gold' for Player1: 5", h.Execute("/avq cur get Player1 gold"));
+
+            h.Tick(12 * 20 + 80);
+            Assert.Null(Open<CaseOpenAnimationGui>(h));
+            var token = Find(h, "brinevan:questtoken");
+            Assert.NotNull(token);
+            Assert.Equal("brinevan:wardentoken", token.Attributes.GetString("brinevan:actionitemid"));
+            Assert.Equal("worn", token.Attributes.GetString("brinevan:qualityId"));
+        }
+
+        [Fact]
+        public void ShopPityGuaranteesTheMasterworkOnTheThirdCaseAndTheCaseCostIsRefusedWithoutGold()
+        {
+            var h = Hosts.Start();
+            SpawnShopkeeper(h);
+            h.Execute("/avq quest start brinevan:shopvisit");
+            Buy(h, "case:warden");
+            Assert.Null(Open<CaseOpenAnimationGui>(h));
+            Assert.Contains("Not enough currency.", h.OutputSince(0));
+
+            h.Execute("/avq cur add Player1 gold 15");
+            for (int i = 0; i < 3; i++)
+            {
+                BuyPacket(h, "case:warden");
+                h.Tick(12 * 20 + 80);
+            }
+            var qualities = h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(inv => inv)
+                .Where(s => s?.Itemstack != null).SelectMany(s => Enumerable.Repeat(s.Itemstack.Attributes.GetString("brinevan:qualityId"), s.StackSize)).Where(q => q != null).ToList());
+            Assert.Equal(new[] { "masterwork", "worn", "worn" }, qualities.OrderBy(q => q));
+        }
+
+        static void PrivateShopSends<T>(Host h, T message)
+        {
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan:privateshop")).SendPacket(message));
+            h.Pump();
+        }
+
+        [Fact]
+        public void PrivateShopCommandsListShowAndReloadTheConfiguredShops()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("[brinevan:landoffice]  items=1  survey=True  currency=brinevan:questtoken", h.Execute("/avq privateshop list"));
+            Assert.Contains("plot", h.Execute("/avq privateshop info brinevan:landoffice"));
+            Assert.Contains("not found", h.Execute("/avq privateshop info nope"));
+            Assert.Contains("1", h.Execute("/avq privateshop reload"));
+        }
+
+        [Fact]
+        public void ThePrivateShopAsksForTheSurveyFirstThenSellsThePlotForTokens()
+        {
+            var h = Hosts.Start();
+            long keeper = SpawnShopkeeper(h);
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan")).SendPacket(new QuestAcceptedMessage { questId = "brinevan:landvisit", questGiverId = keeper }));
+            h.Pump();
+            Assert.NotNull(Open<PrivateShopGui>(h));
+            h.Execute("hold brinevan:questtoken 3");
+
+            PrivateShopSends(h, new BuyPrivateShopItemMessage { ShopkeeperEntityId = keeper, ItemId = "plot", Quantity = 1 });
+            Assert.Contains("Take the survey first.", h.OutputSince(0));
+
+            PrivateShopSends(h, new StartPrivateShopSurveyMessage { ShopkeeperEntityId = keeper });
+            var quiz = Open<QuizDialogGui>(h);
+            Assert.Equal("brinevan:landsurvey", quiz.Message.QuizId);
+            h.OnClient(() => quiz.Send(1, false));
+            h.Pump();
+            Assert.True(Open<QuizDialogGui>(h).Message.Passed);
+            Assert.Equal(50, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("landclaimallowance")));
+
+            PrivateShopSends(h, new BuyPrivateShopItemMessage { ShopkeeperEntityId = keeper, ItemId = "plot", Quantity = 1 });
+            Assert.Equal(150, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("landclaimallowance")));
+            Assert.Equal(1, Count(h, "brinevan:questtoken"));
+        }
+
+        static bool Unlocked(Host h, string id) => h.OnServer(() => h.Sapi.ModLoader.GetModSystem<AchievementSystem>().IsUnlocked(h.Player, id));
+
+        static void Claim(Host h, string id)
+        {
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("vsquest:ach")).SendPacket(new ClaimRewardMsg { id = id }));
+            h.Pump();
+        }
+
+        [Fact]
+        public void AchievementCommandsListGrantResetAndRegrantAndTheFirstEarnerKeepsTheUniqueRewardUntilFreed()
+        {
+            var h = Hosts.Start();
+            const string Ach = "brinevan:firstwarden";
+            Assert.Contains("Achievements (1): brinevan:firstwarden", h.Execute("/avq ach list"));
+            Assert.Contains("Granted 'brinevan:firstwarden' to Player1.", h.Execute("/avq ach grant " + Ach));
+            Assert.True(Unlocked(h, Ach));
+
+            Claim(h, Ach);
+            Assert.Equal(1, Count(h, "brinevan:sunhood"));
+            Assert.Contains("firstwarden: Player1", h.Execute("/avq ach first"));
+
+            Assert.Contains("Reset 'brinevan:firstwarden' for Player1.", h.Execute("/avq ach reset " + Ach));
+            Assert.False(Unlocked(h, Ach));
+            Assert.Contains("Granted 1 rewarded achievement(s) to Player1, unclaimed: brinevan:firstwarden", h.Execute("/avq ach testrewards"));
+            Claim(h, Ach);
+            Assert.Equal(2, Count(h, "brinevan:sunhood"));
+            Claim(h, Ach);
+            Assert.Equal(2, Count(h, "brinevan:sunhood"));
+
+            Assert.Contains("freed", h.Execute("/avq ach first firstwarden"));
+            Assert.Contains("No first-reward claims yet.", h.Execute("/avq ach first"));
+            Assert.Contains("not found", h.Execute("/avq ach grant nope"));
+        }
+
+        static void Sends<T>(Host h, string channel, T message)
+        {
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel(channel)).SendPacket(message));
+            h.Tick();
+        }
+
+        static void PutIn(Host h, string inventoryId, int slot, string code, int size) => h.OnServer(() =>
+        {
+            var inv = h.Player.InventoryManager.GetInventory(inventoryId);
+            inv[slot].Itemstack = new ItemStack(h.Sapi.World.GetItem(new AssetLocation(code)), size);
+            inv[slot].MarkDirty();
+        });
+
+        [Fact]
+        public void DisenchantingTokensAtTheShopkeeperRefundsShopCurrency()
+        {
+            var h = Hosts.Start();
+            long keeper = SpawnShopkeeper(h);
+            h.Execute("interact " + keeper);
+            h.OnClient(() => Open<QuestSelectGui>(h).SingleComposer.GetButton("disenchant").OnMouseUpOnElement(h.Capi, new MouseEvent(0, 0)));
+            h.Tick();
+            Assert.NotNull(Open<DisenchantGui>(h));
+
+            string inv = "disenchant-" + h.Player.PlayerUID;
+            PutIn(h, inv, 0, "brinevan:questtoken", 3);
+            Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = inv });
+            Assert.Contains("Currency 'gold' for Player1: 2", h.Execute("/avq cur get Player1 gold"));
+            Assert.Null(Open<DisenchantGui>(h));
+        }
+
+        [Fact]
+        public void DisenchantRefusesAnItemTheShopDoesNotSellAndClosingHandsTheItemsBack()
+        {
+            var h = Hosts.Start();
+            long keeper = SpawnShopkeeper(h);
+            h.Execute("interact " + keeper);
+            Sends(h, "brinevan:disenchant", new OpenDisenchantGuiMessage { ShopId = "brinevan:warden" });
+            string inv = "disenchant-" + h.Player.PlayerUID;
+            PutIn(h, inv, 0, "brinevan:sunhood", 1);
+            PutIn(h, inv, 1, "brinevan:questtoken", 1);
+            Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = inv });
+            Assert.Contains("Currency 'gold' for Player1: 0", h.Execute("/avq cur get Player1 gold"));
+            Assert.NotNull(Open<DisenchantGui>(h));
+
+            Sends(h, "brinevan:disenchant", new DisenchantCloseMessage { InventoryId = inv });
+            Assert.Equal(1, Count(h, "brinevan:sunhood"));
+            Assert.Equal(1, Count(h, "brinevan:questtoken"));
+        }
+
+        static void PutActionItem(Host h, string inventoryId, int slot, string actionItemId) => h.OnServer(() =>
+        {
+            var entry = h.Sapi.ModLoader.GetModSystem<ItemSystem>().ActionItemRegistry[actionItemId];
+            var stack = new ItemStack(h.Sapi.World.GetItem(new AssetLocation(entry.itemCode)), 1);
+            ItemAttributeUtils.ApplyActionItemAttributes(stack, entry);
+            var inv = h.Player.InventoryManager.GetInventory(inventoryId);
+            inv[slot].Itemstack = stack;
+            inv[slot].MarkDirty();
+        });
+
+        static string Transmogged(Host h)
+        {
+            h.Execute("/avq quest start brinevan:tailorvisit");
+            h.Tick();
+            string inv = "transmog-" + h.Player.PlayerUID;
+            PutActionItem(h, inv, 0, "brinevan:wardenhelm");
+            PutIn(h, inv, 1, "brinevan:festivehat", 1);
+            Sends(h, "brinevan:transmog", new TransmogApplyMessage { InventoryId = inv });
+            return inv;
+        }
+
+        [Fact]
+        public void TheTailorCopiesTheHatsLookOntoTheWardensHelm()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:tailorvisit");
+            h.Tick();
+            Assert.NotNull(Open<TransmogGui>(h));
+            Transmogged(h);
+            Assert.Equal("brinevan:festivehat", Find(h, "brinevan:wardenhelm").Attributes.GetString("brinevan:transmog"));
+            Assert.Equal(0, Count(h, "brinevan:festivehat"));
+            Assert.Null(Open<TransmogGui>(h));
+        }
+
+        [Fact]
+        public void TransmogRefusesAPlainItemAsSourceAndATargetOfAnotherSlot()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:tailorvisit");
+            h.Tick();
+            string inv = "transmog-" + h.Player.PlayerUID;
+            PutIn(h, inv, 0, "brinevan:festivehat", 1);
+            PutActionItem(h, inv, 1, "brinevan:wardenhelm");
+            Sends(h, "brinevan:transmog", new TransmogApplyMessage { InventoryId = inv });
+            Assert.NotNull(Open<TransmogGui>(h));
+
+            PutActionItem(h, inv, 0, "brinevan:wardenhelm");
+            PutIn(h, inv, 1, "brinevan:questtoken", 1);
+            Sends(h, "brinevan:transmog", new TransmogApplyMessage { InventoryId = inv });
+            Assert.Null(Find(h, "brinevan:wardenhelm")?.Attributes.GetString("brinevan:transmog"));
+            Assert.Equal(0, Count(h, "brinevan:festivehat"));
+            h.OnClient(() => Open<TransmogGui>(h).TryClose());
+            h.Tick();
+            Assert.Equal(1, Count(h, "brinevan:questtoken"));
+        }
+
+        class Skin : EntityBehaviorTexturedClothing
+        {
+            readonly InventoryBase inventory;
+            public Skin(Vintagestory.API.Common.Entities.Entity entity, InventoryBase inventory) : base(entity) { this.inventory = inventory; }
+            public override InventoryBase Inventory => inventory;
+            public override string PropertyName() => "skin";
+        }
+
+        [Fact]
+        public void RenderPatchesShowTheTransmoggedLookInIconsWornShapesAndSkins()
+        {
+            var h = Hosts.Start();
+            Transmogged(h);
+            var helm = Find(h, "brinevan:wardenhelm");
+            string Look(Func<ItemStack> f) => h.OnClient(() => f()?.Collectible?.Code?.ToString());
+
+            var renderer = new InventoryItemRenderer(h.Client);
+            Assert.Equal("brinevan:festivehat", Look(() => { renderer.RenderItemstackToGui(new DummySlot(helm), 0, 0, 0, 32, -1, 0); return renderer.LastRenderedStack; }));
+            Assert.Equal("brinevan:festivehat", Look(() => { InventoryItemRenderer.GetItemStackRenderInfo(h.Client, new DummySlot(helm), EnumItemRenderTarget.Gui, 0); return InventoryItemRenderer.LastRenderInfoStack; }));
+            Assert.Equal("brinevan:festivehat", Look(() =>
+            {
+                var inv = new InventoryGeneric(1, "skin-test", h.Capi);
+                inv[0].Itemstack = helm;
+                var skin = new Skin(h.ClientPlayer.Entity, inv);
+                skin.reloadSkin();
+                return skin.SkinStacks.Single();
+            }));
+
+            h.OnServer(() =>
+            {
+                string[] deleted = null;
+                EntityBehaviorContainer.addGearToShape(h.Sapi, h.Player.Entity, null, new Shape(), helm, null, "head", "", ref deleted, null, null);
+            });
+            Assert.Contains("Transmog worn render: brinevan:wardenhelm (shape of brinevan:festivehat, attachable: True)", h.OutputSince(0));
+        }
+
+        static string OpenReroll(Host h)
+        {
+            long keeper = SpawnShopkeeper(h);
+            Sends(h, "brinevan", new QuestAcceptedMessage { questId = "brinevan:rerollvisit", questGiverId = keeper });
+            return "reroll-" + h.Player.PlayerUID;
+        }
+
+        [Fact]
+        public void RerollingTwoWardenItemsGivesTheOtherItemOfTheirGroup()
+        {
+            var h = Hosts.Start();
+            string inv = OpenReroll(h);
+            Assert.NotNull(Open<RerollGui>(h));
+            PutActionItem(h, inv, 0, "brinevan:wardenhelm");
+            PutActionItem(h, inv, 1, "brinevan:wardenhelm");
+            Sends(h, VsQuestNetworkRegistry.RerollChannel, new ExecuteRerollMessage { InventoryId = inv });
+            Assert.Equal("brinevan:wardenhood", Find(h, "brinevan:festivehat").Attributes.GetString(ItemAttributeUtils.ActionItemIdKey));
+            Assert.Equal(0, Count(h, "brinevan:wardenhelm"));
+            Assert.Null(Open<RerollGui>(h));
+        }
+
+        [Fact]
+        public void RerollRefusesItemsOfNoGroupAndClosingReturnsThem()
+        {
+            var h = Hosts.Start();
+            string inv = OpenReroll(h);
+            PutActionItem(h, inv, 0, "brinevan:wardenhelm");
+            PutActionItem(h, inv, 1, "brinevan:wardentoken");
+            Sends(h, VsQuestNetworkRegistry.RerollChannel, new ExecuteRerollMessage { InventoryId = inv });
+            Assert.NotNull(Open<RerollGui>(h));
+            Assert.Equal(0, Count(h, "brinevan:festivehat"));
+
+            h.OnClient(() => Open<RerollGui>(h).TryClose());
+            h.Tick();
+            Assert.Equal(1, Count(h, "brinevan:wardenhelm"));
+            Assert.Equal(1, Count(h, "brinevan:questtoken"));
+        }
+
+        static string Near(Host h, int dx)
+        {
+            var p = h.Player.Entity.Pos.AsBlockPos;
+            return $"{p.X + dx} {p.Y} {p.Z}";
+        }
+
+        [Fact]
+        public void TheLootChestGivesItsLootAfterTheOpeningEffectOnlyOnce()
+        {
+            var h = Hosts.Start();
+            string at = Near(h, 2);
+            h.Execute("place brinevan:lootchest " + at);
+            h.Execute("use " + at);
+            Assert.Equal(0, Count(h, "brinevan:questtoken"));
+            h.Tick(30);
+            Assert.Equal(2, Count(h, "brinevan:questtoken"));
+            Assert.Contains("You already opened this chest.", h.Execute("use " + at));
+            h.Tick(30);
+            Assert.Equal(2, Count(h, "brinevan:questtoken"));
+        }
+
+        [Fact]
+        public void AnAdminSneakUseOpensTheLootChestConfigAndASavedConfigChangesTheLoot()
+        {
+            var h = Hosts.Start();
+            string at = Near(h, 2);
+            var pos = h.Player.Entity.Pos.AsBlockPos.Add(2, 0, 0);
+            h.Execute("place brinevan:lootchest " + at);
+            h.Execute("keys shift");
+            h.Execute("use " + at);
+            h.Execute("keys");
+            var dialog = Open<LootChestConfigGui>(h);
+            Assert.Equal("brinevan:questtoken", dialog.Config.entries.Single().itemCode);
+
+            var cfg = dialog.Config;
+            cfg.entries[0].itemCode = "brinevan:sunhood";
+            h.OnClient(() => ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(pos, 2001, SerializerUtil.Serialize(LootChestConfigSerializer.ToData(cfg))));
+            h.Pump();
+            h.Execute("use " + at);
+            h.Tick(30);
+            Assert.Equal(0, Count(h, "brinevan:questtoken"));
+            Assert.Equal(2, Count(h, "brinevan:sunhood"));
+        }
+
+        [Fact]
+        public void WalkingUpToTheNearPlayerBlockUnlocksItsAchievementAndSneakUseOpensItsConfig()
+        {
+            var h = Hosts.Start();
+            string at = Near(h, 2);
+            h.Execute("place brinevan:nearplayer " + at);
+            Assert.False(Unlocked(h, "brinevan:firstwarden"));
+            h.Tick(25);
+            Assert.True(Unlocked(h, "brinevan:firstwarden"));
+
+            h.Execute("keys shift");
+            h.Execute("use " + at);
+            h.Execute("keys");
+            Assert.Equal("brinevan:firstwarden", Open<NearPlayerConfigGui>(h).Config.achievementId);
+        }
+
+        static Host StartWithModConfig(string file, string json)
+        {
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(data, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(data, "ModConfig", file), json);
+            return Host.Start(dataPath: data);
+        }
+
+        static void ClaimSeasonReward(Host h, int level, bool premium) => Sends(h, "vsquest:sp", new SeasonPassClaimMessage { Level = level, IsPremium = premium });
+
+        [Fact]
+        public void ACompletedQuestLevelsTheSeasonPassAndItsFreeRewardIsClaimedOnce()
+        {
+            var h = StartWithModConfig("brinevan-config.json", "{ \"SeasonPass\": { \"Enabled\": true } }");
+            h.Execute(".seasonpass");
+            Assert.NotNull(Open<VsQuest.Gui.SeasonPass.SeasonPassGui>(h));
+            ClaimSeasonReward(h, 1, false);
+            Assert.Equal(0, Count(h, "brinevan:questtoken"));
+
+            h.Execute("/avq quest start brinevan:landvisit");
+            h.Execute("/avq quest complete brinevan:landvisit");
+            Assert.Equal(1, h.OnClient(() => h.Capi.ModLoader.GetModSystem<SeasonPassSystem>().ClientState.Level));
+            ClaimSeasonReward(h, 1, false);
+            ClaimSeasonReward(h, 1, false);
+            Assert.Equal(3, Count(h, "brinevan:questtoken"));
+            ClaimSeasonReward(h, 1, true);
+            Assert.Contains("Currency 'gold' for Player1: 0", h.Execute("/avq cur get Player1 gold"));
+        }
+
+        static string WaitFor(Host h, string text)
+        {
+            int start = h.Output.Count;
+            for (int i = 0; i < 100 && !h.OutputSince(start).Contains(text); i++) { System.Threading.Thread.Sleep(20); h.Tick(); }
+            return h.OutputSince(start);
+        }
+
+        [Fact]
+        public void ImportingTheProfileTakesTheBossKillsTheWebsiteHoldsOnce()
+        {
+            using var backend = WebBackend.Start();
+            var h = StartWithModConfig("brinevan-db.json", "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
+            var sync = h.Sapi.ModLoader.GetModSystem<QuestSystem>().GetDbSyncService();
+            sync.QueueEncounterRecord(h.Player.PlayerUID, "Player1", "wolftrial", "normal", "time", 90, 3, 0, 600, true);
+            sync.QueueEncounterRecord(h.Player.PlayerUID, "Player1", "wolftrial", "normal", "time", 80, 3, 0, 600, true);
+            Assert.True(sync.Flush().Result);
+
+            string said = h.Execute("/avq quest start brinevan:importvisit");
+            Assert.Contains("Profile imported: 1 boss kill record(s), 0 quest(s).", said + WaitFor(h, "Profile imported"));
+            var progression = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>();
+            Assert.Equal(2, h.OnServer(() => progression.GetKillCount(h.Player.PlayerUID, "wolftrial")));
+
+            h.Execute("/avq quest complete brinevan:importvisit");
+            h.Execute("/avq quest forgive brinevan:importvisit");
+            Assert.Contains("Your profile was already imported.", h.Execute("/avq quest start brinevan:importvisit"));
+        }
+
+        [Fact]
+        public void ProfileImportSaysSoWhenTheWebsiteIsNotConnectedOrHoldsNoProfile()
+        {
+            var h = StartWithModConfig("brinevan-db.json", "{ \"enableSync\": false }");
+            Assert.Contains("The website is not connected.", h.Execute("/avq quest start brinevan:importvisit"));
+
+            using var backend = WebBackend.Start();
+            h = StartWithModConfig("brinevan-db.json", "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
+            h.Execute("/avq quest start brinevan:importvisit");
+            Assert.Contains("No profile of yours was found on the website.", WaitFor(h, "No profile"));
+            Assert.Contains("DB import: 0 boss kills", h.Execute("/avq backfill Player1"));
+        }
+
+        [Fact]
+        public void AShopItemNeedsItsReputationAndACappedItemSellsOnlyOnce()
+        {
+            var h = Hosts.Start();
+            SpawnShopkeeper(h);
+            h.Execute("/avq cur add Player1 gold 10");
+            BuyPacket(h, "brinevan:sunhood");
+            Assert.Contains("You lack experience.", h.OutputSince(0));
+            Assert.Equal(0, Count(h, "brinevan:sunhood"));
+
+            h.Execute("/avq rep add Player1 warden 5");
+            BuyPacket(h, "brinevan:sunhood");
+            BuyPacket(h, "brinevan:sunhood");
+            Assert.Equal(1, Count(h, "brinevan:sunhood"));
+            Assert.Contains("Currency 'gold' for Player1: 9", h.Execute("/avq cur get Player1 gold"));
+        }
+
+        [Fact]
+        public void AShopBuyIsRefusedAwayFromTheShopkeeper()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq cur add Player1 gold 10");
+            BuyPacket(h, "brinevan:questtoken");
+            Assert.Equal(0, Count(h, "brinevan:questtoken"));
+            Assert.Contains("Currency 'gold' for Player1: 10", h.Execute("/avq cur get Player1 gold"));
+        }
+    }
+}

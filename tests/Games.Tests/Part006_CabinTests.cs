@@ -1,0 +1,334 @@
+using System.Linq;
+using GameHost;
+using GondolaCableCar;
+using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Xunit;
+
+namespace Games.Tests
+{
+    // 006's boarding platforms, roller exchange and the large cabin, through the host (the player stands at 512000 110 512000).
+    public class Part006_CabinTests
+    {
+        // A kit click reaches the server as the placement packet the client's draft sends.
+        static void PlaceKit(Host h, string kit, int x, int y, int z, int face)
+        {
+            h.Execute("hold gondolacablecar:" + kit);
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
+                { X = x, Y = y, Z = z, FaceIndex = face, HasPlacementYaw = true, HasExpectedTarget = true, ExpectedX = x, ExpectedY = y, ExpectedZ = z }));
+            h.Pump();
+        }
+
+        // A ceiling station hung under a granite roof at y 107; its boarding position is 6 blocks below, at 512000 100 512000.
+        static void CeilingStation(Host h)
+        {
+            for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) h.Execute($"place game:rock-granite {512000 + x} 107 {512000 + z}");
+            PlaceKit(h, "kit-station-ceiling", 512000, 106, 512000, BlockFacing.DOWN.Index);
+        }
+
+        static string[] PlatformCells(Host h) => Enumerable.Range(-2, 5).SelectMany(x => Enumerable.Range(-1, 3).Select(z => h.Server.GetBlock(new BlockPos(512000 + x, 100, 512000 + z)).Code?.Path ?? "air")).ToArray();
+
+        [Fact]
+        public void BoardingPlatformKitFurnishesTheSelectedCeilingStationAndBreakingAStepRemovesIt()
+        {
+            var h = Hosts.Start();
+            CeilingStation(h);
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("hold gondolacablecar:kit-stationplatform");
+            h.Execute("use 512003 100 512003");
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            var cells = PlatformCells(h);
+            Assert.Equal("stationplatform-master", cells[7]);
+            Assert.Equal(6, cells.Count(c => c.StartsWith("stationplatform-step-")));
+            Assert.Equal(8, cells.Count(c => c == "stationplatform-part"));
+            string o = h.Execute("break 512002 100 512001");
+            Assert.True(PlatformCells(h).All(c => c == "air"), o);
+            // Its materials come back: twelve oak slabs.
+            Assert.Equal(12, h.Server.LoadedEntities.Values.OfType<Vintagestory.API.Common.EntityItem>().Where(e => e.Itemstack.Collectible.Code.Path.StartsWith("plankslab")).Sum(e => e.Itemstack.StackSize));
+        }
+
+        [Fact]
+        public void AStationTakesOnePlatformAndOnlyOnAFreeFloor()
+        {
+            var h = Hosts.Start();
+            CeilingStation(h);
+            h.Execute("place game:rock-granite 512001 100 512001");
+            h.Execute("hold gondolacablecar:kit-stationplatform");
+            Assert.Contains("The boarding platform is blocked at 512001, 100, 512001.", h.Execute("use 512003 100 512003"));
+            h.Execute("break 512001 100 512001");
+            h.Execute("use 512003 100 512003");
+            h.Execute("hold gondolacablecar:kit-stationplatform");
+            Assert.Contains("This station already has a boarding platform.", h.Execute("use 512003 100 512003"));
+        }
+
+        // A station with its middle roller worn to a quarter; returns the block whose top the player clicks to reach that roller.
+        static (BlockEntityCableNode Node, BlockPos Roller) WornStation(Host h)
+        {
+            PlaceKit(h, "kit-station", 512000, 100, 512000, BlockFacing.UP.Index);
+            var node = (BlockEntityCableNode)h.Server.BlockAccessor.GetBlockEntity(new BlockPos(512000, 100, 512000));
+            var middle = GondolaRollerWear.Locations(node)[1].Center;
+            var roller = new BlockPos(512000 + (int)middle.X, 100 + (int)System.Math.Round(middle.Y) - 1, 512000 + (int)middle.Z);
+            Assert.Equal(1, RollerInteraction.Pick(GondolaRollerWear.Locations(node), roller.ToVec3d().Add(0.5, 1, 0.5), GondolaRollerWear.Origin(node), GondolaRollerWear.Heading(node)));
+            h.OnServer(() =>
+            {
+                node.WheelWear.Parts[RollerWearCodec.PartCode(1)].Durability = 0.25f;
+                var tree = new TreeAttribute();
+                GondolaRollerWear.Write(node, tree);
+                GondolaRollerWear.Read(node, tree);
+                h.Player.Entity.Pos.SetPos(roller.X + 0.5, roller.Y - 1, roller.Z + 2.5);
+            });
+            return (node, roller);
+        }
+
+        [Fact]
+        public void AHeldWheelReplacesTheWornRollerAndTheWornWheelIsGivenBack()
+        {
+            var h = Hosts.Start();
+            var (node, roller) = WornStation(h);
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("hold gondolacablecar:metalwheel 2");
+            h.Execute($"use {roller.X} {roller.Y} {roller.Z}");
+            Assert.Equal(1f, node.WheelWear.Parts[RollerWearCodec.PartCode(1)].Durability);
+            Assert.Equal(1, h.Player.InventoryManagerNative.Hotbar[0].StackSize);
+            var returned = h.Player.InventoryManagerNative.Hotbar.Select(s => s.Itemstack).Skip(1).Single(s => s != null);
+            Assert.Equal(0.25f, RollerWearCodec.ReadItem(returned).Durability);
+        }
+
+        [Fact]
+        public void AWheelOfAnotherKindIsRefusedAndACreativeSwapGivesNothingBack()
+        {
+            var h = Hosts.Start();
+            var (node, roller) = WornStation(h);
+            h.Execute("hold gondolacablecar:turnaround-wheel");
+            h.Execute($"use {roller.X} {roller.Y} {roller.Z}");
+            Assert.Equal(0.25f, node.WheelWear.Parts[RollerWearCodec.PartCode(1)].Durability);
+            h.Execute("hold gondolacablecar:metalwheel");
+            h.Execute($"use {roller.X} {roller.Y} {roller.Z}");
+            Assert.Equal(1f, node.WheelWear.Parts[RollerWearCodec.PartCode(1)].Durability);
+            Assert.Equal(1, h.Player.InventoryManagerNative.Hotbar[0].StackSize);
+            Assert.All(h.Player.InventoryManagerNative.Hotbar.Skip(1), s => Assert.True(s.Empty));
+        }
+
+        [Fact]
+        public void EveryWheelASmallProfileBuildsHasAWearPart()
+        {
+            foreach (var (profile, kind) in new[] { ("small-station", SmallStructureKind.Station), ("small-entry", SmallStructureKind.Entry),
+                ("small-double-tower", SmallStructureKind.DoubleTower), ("small-single-tower", SmallStructureKind.SingleTower), ("small-turnaround", SmallStructureKind.Turnaround) })
+                Assert.Equal(ConstructionProfiles.All[profile].Stages.Where(s => s.RollerCode != null).Select(s => s.RollerCode),
+                    RollerWearLayout.Small(new SmallStructureRecord { Kind = kind }).Select(l => l.Code));
+        }
+
+        // A large cabin with the player inside, 1.5 blocks in from the handle of its left door.
+        static (EntityLargeGondolaCabin Server, EntityLargeGondolaCabin Client) LargeCabinAtTheLeftDoor(Host h, double inside = 1.5)
+        {
+            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
+            h.Pump();
+            var handle = LargeHouseDoorGeometry.Handles(LargeHouseDoor.Left, cabin.HouseDoors)[0];
+            var c = new Vec3d((handle.X1 + handle.X2) / 2, (handle.Y1 + handle.Y2) / 2, (handle.Z1 + handle.Z2) / 2);
+            double inward = 1 - inside / System.Math.Sqrt(c.X * c.X + c.Z * c.Z);
+            var eye = LargeHousePicking.ToWorld(new Vec3d(c.X * inward, c.Y, c.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId));
+        }
+
+        // Two small stations 20 apart, each with its turnaround behind and its entry in front (complete kits, placed by the
+        // client's placement packet), then with the spool held each entry roller clicked and the facing one (left, right).
+        static SmallCircuitRecord SmallCircuit(Host h, bool cables = true)
+        {
+            void Place(string kit, int z)
+            {
+                h.Execute("hold gondolacablecar:" + kit);
+                h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
+                    { X = 512000, Y = 100, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true }));
+                h.Pump();
+            }
+            Place("kit-small-station", 512000); Place("kit-small-turnaround", 511995); Place("kit-small-entry", 512005);
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            Place("kit-small-station", 512020); Place("kit-small-turnaround", 512025); Place("kit-small-entry", 512015);
+            var store = GondolaCableCarModSystem.For(h.Sapi).SmallCircuits;
+            var entries = store.Records.SelectMany(c => c.Structures).Where(s => s.Kind == SmallStructureKind.Entry).OrderBy(s => s.Z).ToArray();
+            // The block whose top the click hits at the entry's roller.
+            BlockPos Roller(SmallStructureRecord e, string port) =>
+                Enumerable.Range(-3, 7).SelectMany(x => Enumerable.Range(0, 6).Select(y => new BlockPos(e.X + x, e.Y + y, e.Z)))
+                    .First(p => h.Server.BlockAccessor.GetBlockEntity(p) is BlockEntitySmallStructure be && be.Structure?.Id == e.Id && SmallCircuitConnections.PickRoller(e, p.ToVec3d().Add(0.5, 1, 0.5)) == port);
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            foreach (var lane in cables ? new[] { "left", "right" } : new string[0])
+                foreach (var p in new[] { Roller(entries[0], lane), Roller(entries[1], lane) }) { h.Execute($"use {p.X} {p.Y} {p.Z}"); h.Tick(30); }
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(512000.5, 101, 512002.5));
+            return store.FindStructure(entries[0].Id);
+        }
+
+        [Fact]
+        public void ASmallCabinKitPutsItsCabinOnTheCircuitAtTheClickedStation()
+        {
+            var h = Hosts.Start();
+            var circuit = SmallCircuit(h);
+            Assert.Equal(6, circuit.Structures.Count);
+            h.Execute("hold gondolacablecar:gondola-cabin-small");
+            h.Execute("use 512000 100 512000");
+            h.Tick(20);
+            var cabin = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
+            var record = Assert.Single(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.Find(circuit.CircuitId).Cabins);
+            Assert.Equal(cabin.EntityId, record.EntityId);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+        }
+
+        [Fact]
+        public void ASmallCabinNeedsAStationOfAClosedCircuitInReach()
+        {
+            var h = Hosts.Start();
+            SmallCircuit(h, cables: false);
+            h.Execute("hold gondolacablecar:gondola-cabin-small");
+            Assert.Contains("Place the small cabin at a small gondola station.", h.Execute("use 512000 100 512005"));
+            Assert.Contains("[error small-cabin]", h.Execute("use 512000 100 512000"));
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(512000.5, 110, 512012.5));
+            Assert.Contains("The station must be in reach", h.Execute("use 512000 100 512000"));
+            Assert.Empty(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
+        }
+
+        static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
+            (LargeHouseWorkshopRuntime)typeof(EntityLargeGondolaCabin).GetField("house", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cabin);
+
+        // A large cabin with the player standing beside its first furnishable cell, a plain chair in hand.
+        static (EntityLargeGondolaCabin Server, EntityLargeGondolaCabin Client, LargeHouseCell Cell) LargeCabinWithAChairInHand(Host h)
+        {
+            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
+            h.Pump();
+            var cell = LargeHouseLayout.PlacementCells().First();
+            var point = cabin.WorkplacePosition(cell);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("hold game:chair-plain");
+            return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
+        }
+
+        // The seat (7654) and pickup (7651) requests are the packets the client's clicks on a module send.
+        static void SendModulePacket(Host h, EntityLargeGondolaCabin cabin, int packet, System.Guid module) =>
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, packet,
+                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, module, House(cabin).Furnishings.Revision))));
+        static void SendSeatPacket(Host h, EntityLargeGondolaCabin cabin, System.Guid module) => SendModulePacket(h, cabin, EntityLargeGondolaCabin.HouseSeatPacket, module);
+
+        [Fact]
+        public void AChairPlacedInTheLargeCabinIsASeatThePlayerSitsOnAndTakesBack()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = LargeCabinWithAChairInHand(h);
+            h.Execute("keys shift");
+            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
+            h.Pump();
+            var seat = Assert.Single(House(cabin).Furnishings.Placements);
+            Assert.Equal(LargeHouseModuleKind.Seat, seat.Kind);
+            Assert.Equal(cell, seat.Cell);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            h.Execute("keys");
+            SendSeatPacket(h, cabin, seat.Id);
+            h.Pump();
+            Assert.IsType<LargeFurnitureSeat>(h.Player.Entity.MountedOn);
+            h.OnServer(() => h.Player.Entity.TryUnmount());
+            // Shift with an empty hand takes the chair back into the hand.
+            h.Execute("keys shift");
+            SendModulePacket(h, cabin, 7651, seat.Id);
+            h.Pump();
+            Assert.Empty(House(cabin).Furnishings.Placements);
+            Assert.Equal("game:chair-plain", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
+        }
+
+        // A large cabin with the gold tool rack hung on its wall cell, the player 1.5 blocks in front of it.
+        static (EntityLargeGondolaCabin Cabin, System.Guid Rack) LargeCabinWithAToolRack(Host h)
+        {
+            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
+            h.Pump();
+            var client = (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId);
+            var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(LargeHouseWallFixtures.RackCell), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
+            var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.5, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("hold gondolacablecar:toolrack-gold");
+            h.Execute("keys shift");
+            h.OnClient(() => client.RequestWorkplacePlacement(LargeHouseWallFixtures.RackCell, 0));
+            h.Pump();
+            h.Execute("keys");
+            return (cabin, Assert.Single(House(cabin).Furnishings.Placements, p => p.Kind == LargeHouseModuleKind.ToolRack).Id);
+        }
+
+        // The client's click on a rack slot (7657); slot -1 is the first free one.
+        static ItemStack RackTool(Host h, EntityLargeGondolaCabin cabin, System.Guid rack, int slot, int show)
+        {
+            Assert.True(House(cabin).Furnishings.TryGet(rack, out var module));
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, LargeToolRackWire.Transfer,
+                LargeToolRackWire.Encode(new LargeToolRackRequest(cabin.CabinIdentity, rack, House(cabin).Furnishings.Revision, module.StateRevision, slot))));
+            h.Pump();
+            House(cabin).Furnishings.TryGet(rack, out module);
+            return LargeToolRackFurniture.GetTool(module.State, show, h.Server);
+        }
+
+        [Fact]
+        public void TheCabinsToolRackHoldsTheHeldToolAndGivesItBack()
+        {
+            var h = Hosts.Start();
+            var (cabin, rack) = LargeCabinWithAToolRack(h);
+            h.Execute("hold game:hammer-iron");
+            Assert.Equal("game:hammer-iron", RackTool(h, cabin, rack, -1, 0)?.Collectible.Code.ToString());
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            Assert.Null(RackTool(h, cabin, rack, 0, 0));
+            Assert.Equal("game:hammer-iron", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
+        }
+
+        [Fact]
+        public void TheToolRackTakesOnlyTools()
+        {
+            var h = Hosts.Start();
+            var (cabin, rack) = LargeCabinWithAToolRack(h);
+            h.Execute("hold game:plank-oak");
+            Assert.Null(RackTool(h, cabin, rack, -1, 0));
+            Assert.False(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+        }
+
+        [Fact]
+        public void FurnitureIsPlacedOnlyWithShiftAndASeatIsNotTakenWithShift()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = LargeCabinWithAChairInHand(h);
+            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
+            h.Pump();
+            Assert.Empty(House(cabin).Furnishings.Placements);
+            h.Execute("keys shift");
+            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
+            h.Pump();
+            SendSeatPacket(h, cabin, House(cabin).Furnishings.Placements.Single().Id);
+            h.Pump();
+            Assert.Null(h.Player.Entity.MountedOn);
+        }
+
+        [Fact]
+        public void TheLargeCabinsDoorTogglesOnTheClientsRequest()
+        {
+            var h = Hosts.Start();
+            var (cabin, client) = LargeCabinAtTheLeftDoor(h);
+            h.OnClient(() => client.RequestHouseDoor(LargeHouseDoor.Left));
+            h.Pump();
+            Assert.True(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
+            Assert.Equal(1, cabin.WatchedAttributes.GetLong("largeDoorRevision"));
+        }
+
+        [Fact]
+        public void AStaleDoorRevisionOrAHandleOutOfReachChangesNothing()
+        {
+            var h = Hosts.Start();
+            var (cabin, client) = LargeCabinAtTheLeftDoor(h, 6);
+            h.OnClient(() => client.RequestHouseDoor(LargeHouseDoor.Left));
+            h.Pump();
+            Assert.False(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
+            h = Hosts.Start();
+            (cabin, client) = LargeCabinAtTheLeftDoor(h);
+            h.OnServer(() => cabin.WatchedAttributes.SetLong("largeDoorRevision", 3));
+            h.OnClient(() => client.RequestHouseDoor(LargeHouseDoor.Left));
+            h.Pump();
+            Assert.False(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
+        }
+    }
+}

@@ -1,0 +1,467 @@
+using System.Linq;
+using GameHost;
+using GondolaCableCar;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent.Mechanics;
+using Xunit;
+
+namespace Games.Tests
+{
+    // 006 transport jobs through the host: power ports, the route simulation, virtual transport, leases, audio,
+    // medium-loop cables and their dismantling, the extruder, station controls, construction undo and refunds.
+    public class Part006_TransportTests
+    {
+        static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "")
+        {
+            h.Execute("hold gondolacablecar:" + kit);
+            int start = h.Output.Count;
+            x += 512000; y += 100; z += 512000;
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
+                { X = x, Y = y, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true, ConstructionProfileCode = profile,
+                  HasExpectedTarget = true, ExpectedX = x, ExpectedY = y, ExpectedZ = z,
+                  HasConfirmation = true, ConfirmationX = x, ConfirmationY = y - 1, ConfirmationZ = z, ConfirmationHitX = 0.5, ConfirmationHitY = 1, ConfirmationHitZ = 0.5 }));
+            h.Pump();
+            return h.OutputSince(start);
+        }
+
+        static GondolaRouteManager Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).RouteManager;
+
+        // Two stations 24 blocks apart, linked by a cable, with a cabin at the first.
+        static RouteRecord RouteWithCabin(Host h)
+        {
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            PlaceKit(h, "kit-station", 0, 0, 24);
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            h.Execute("use 512000 100 512000");
+            h.Execute("use 512000 100 512024");
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            return Assert.Single(Routes(h).Routes);
+        }
+
+        // The station's power ports, turned by a mechanical network (the shaft of a windmill or a treadmill).
+        static void TurnPorts(Host h, float speed) => h.OnServer(() =>
+        {
+            foreach (var port in h.Server.BlockEntities.Values.OfType<BlockEntityStationPowerPort>().ToList())
+                port.GetBehavior<BEBehaviorMPConsumer>().Network = new MechanicalNetwork { networkId = 1, Speed = speed, NetworkTorque = 1 };
+        });
+
+        // Sends the gear that leads away from the cabin's end station (the path's order follows the route's ids).
+        static void GearAway(Host h, RouteRecord route) => Control(h, route, route.Cabin.DistanceAlongRoute < 1 ? RouteControlCommand.GearForward : RouteControlCommand.GearReverse);
+
+        static void Control(Host h, RouteRecord route, RouteControlCommand command)
+        {
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendControl(new RouteControlMessage { RouteId = route.RouteId, Command = (int)command }));
+            h.Pump();
+        }
+
+        [Fact]
+        public void TurnedPowerPortsDriveTheCabinAlongTheRoute()
+        {
+            var h = Hosts.Start();
+            var route = RouteWithCabin(h);
+            double start = route.Cabin.DistanceAlongRoute;
+            var cabin = h.Server.GetEntityById(route.Cabin.EntityId);
+            var before = cabin.Pos.XYZ.Clone();
+            TurnPorts(h, 1);
+            GearAway(h, route);
+            h.Tick(40);
+            route = Routes(h).GetRoute(route.RouteId);
+            Assert.True(route.Cabin.Speed > 0);
+            Assert.True(System.Math.Abs(route.Cabin.DistanceAlongRoute - start) > 1);
+            Assert.True(cabin.Pos.XYZ.DistanceTo(before) > 1);
+        }
+
+        [Fact]
+        public void TheClientHearsTheLeverTheStartAndTheStopOfARun()
+        {
+            var h = Hosts.Start();
+            var route = RouteWithCabin(h);
+            var heard = new System.Collections.Generic.List<RouteAudioEventType>();
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.AudioEventReceivedClient += m => heard.Add(m.EventType));
+            TurnPorts(h, 1);
+            GearAway(h, route);
+            h.Tick(400);
+            Assert.Equal(RouteAudioEventType.LeverDetent, heard[0]);
+            Assert.Contains(RouteAudioEventType.Start, heard);
+            Assert.Equal(RouteAudioEventType.Stop, heard[^1]);
+            // The run ends at the other terminal, where the gear falls back to neutral.
+            Assert.Equal(GondolaGearDirection.Neutral, Routes(h).GetRoute(route.RouteId).Cabin.Direction);
+        }
+
+        [Fact]
+        public void LeasedChunkColumnsAreKeptLoadedUntilTheDelayedRelease()
+        {
+            var h = Hosts.Start();
+            var leases = Routes(h).SharedChunkLeases;
+            var column = OperationalChunkWindow.AtBlock(512000, 512064);
+            long index = h.Server.WorldMap.MapChunkIndex2D(column.X, column.Z);
+            var unloader = new Vintagestory.Server.ServerSystemUnloadChunks(null);
+            h.OnServer(() => leases.SetOwnerChunks("cable:test", new[] { column }));
+            h.Tick(1);
+            Assert.True(leases.IsOwnerReady("cable:test"));
+            Assert.Empty(unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+            h.OnServer(() => leases.ReleaseOwner("cable:test", 200));
+            Assert.Empty(unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+            h.Tick(6);
+            Assert.Equal(new[] { index }, unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+            Assert.Equal(0, leases.GetReferenceCount(column));
+        }
+
+        [Fact]
+        public void ATurnedExtruderDrawsIronIntoCableSpools()
+        {
+            var h = Hosts.Start();
+            h.Execute("place gondolacablecar:cableextruder-north 512004 100 512004");
+            var extruder = Assert.IsType<BlockEntityCableExtruder>(h.Server.BlockAccessor.GetBlockEntity(new BlockPos(512004, 100, 512004)));
+            Assert.IsType<BlockCableExtruderTop>(h.Server.GetBlock(new BlockPos(512004, 101, 512004)));
+            Assert.Contains("[dialog opened] GuiDialogBlockEntityQuern", h.Execute("use 512004 101 512004"));
+            h.OnServer(() => extruder.Inventory[0].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:ingot-iron")), 3));
+            h.Tick(20);
+            Assert.True(extruder.Inventory[1].Empty);
+            h.OnServer(() => extruder.GetBehavior<BEBehaviorCableExtruderConsumer>().Network = new MechanicalNetwork { networkId = 2, Speed = 10, NetworkTorque = 1 });
+            h.Tick(100);
+            Assert.Equal("gondolacablecar:cablespool", extruder.Inventory[1].Itemstack?.Collectible.Code.ToString());
+            Assert.Equal(1, extruder.Inventory[1].StackSize);
+            // One ingot is left: too few for the next spool, so the extruder waits for input.
+            Assert.Equal(1, extruder.Inventory[0].StackSize);
+            Assert.Equal("extruder-input", extruder.DialogValues().GetString("status"));
+        }
+
+        static ConstructionSiteState Site(Host h) => Assert.Single(GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot());
+
+        [Fact]
+        public void AStageWithoutItsMortarShowsTheMissingMaterialsOnTheClient()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
+            h.Execute("hold game:rock-granite 64");
+            string output = h.Execute("use 512000 108 512003");
+            Assert.Contains("[dialog opened] ConstructionErrorHud", output);
+            Assert.Empty(Site(h).Built);
+        }
+
+        [Fact]
+        public void SneakWithAnEmptyHandUndoesThePaidStageAndGivesItsMaterialsBack()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
+            h.OnServer(() => h.Player.InventoryManagerNative.Hotbar[1].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:mortar")), 64));
+            h.Execute("hold game:rock-granite 64");
+            h.Execute("use 512000 108 512003");
+            Assert.Single(Site(h).Built);
+            int mortar = h.Player.InventoryManagerNative.Hotbar[1].StackSize;
+            int left = h.Player.InventoryManagerNative.Hotbar[0].StackSize;
+            h.OnServer(() => h.Player.InventoryManagerNative.Hotbar[0].Itemstack = null);
+            h.Execute("keys shift");
+            h.Execute("use 512000 108 512003");
+            Assert.Empty(Site(h).Built);
+            // The stones paid come back into the player's (emptied) slots, the mortar joins its stack.
+            Assert.Equal(64 - left, h.OnServer(() => SmallSpoolPayment.PlayerSlots(h.Player).Sum(s => s.Itemstack?.Collectible.Code.Path == "rock-granite" ? s.StackSize : 0)));
+            Assert.True(h.Player.InventoryManagerNative.Hotbar[1].StackSize > mortar);
+        }
+
+        // The native save of returned items runs on the chunk thread's own clock (100 ms between attempts).
+        static void TickUntil(Host h, System.Func<bool> done)
+        {
+            for (int i = 0; i < 400 && !done(); i++) { h.Tick(1); System.Threading.Thread.Sleep(10); }
+        }
+
+        [Fact]
+        public void ABrokenSmallStationGivesItsMaterialsBackAsItemsInTheWorld()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
+            h.OnServer(() => h.Player.InventoryManagerNative.Hotbar[1].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:mortar")), 64));
+            h.Execute("hold game:rock-granite 64");
+            h.Execute("use 512000 108 512003");
+            h.Execute("hold game:rock-granite 64");
+            h.Execute("use 512000 108 512003");
+            Assert.Equal(2, Site(h).Built.Count);
+            h.Execute("break 512000 108 512003");
+            TickUntil(h, () => Site(h).Refund?.Phase == ConstructionRefundPhase.Complete);
+            Assert.Equal(ConstructionRefundPhase.Complete, Site(h).Refund.Phase);
+            var items = h.Server.LoadedEntities.Values.OfType<Vintagestory.API.Common.EntityItem>().ToList();
+            Assert.Equal(Site(h).Refund.Batch.Entities.Count, items.Count);
+            Assert.Contains(items, i => i.Itemstack.Collectible.Code.Path == "rock-granite");
+            Assert.Contains(items, i => i.Itemstack.Collectible.Code.Path == "mortar");
+            Assert.Equal(0, h.Server.GetBlock(new BlockPos(512000, 108, 512003)).Id);
+        }
+
+        // Two medium-loop towers 20 blocks apart along their track, built at once from creative kits.
+        static System.Collections.Generic.List<MediumLoopStructureRecord> MediumTowers(Host h)
+        {
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            PlaceKit(h, "kit-medium-loop-tower", 0, 8, 0, "medium-loop-tower");
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512020.5)));
+            PlaceKit(h, "kit-medium-loop-tower", 0, 8, 20, "medium-loop-tower");
+            return GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.SelectMany(c => c.Structures).OrderBy(t => t.Z).ToList();
+        }
+
+        // A spool click on a medium roller: the block of the structure, hit where the roller is, the player standing by it.
+        static string ClickRoller(Host h, MediumLoopStructureRecord tower, string port)
+        {
+            var roller = MediumCableInteraction.RollerCenters(tower, port).First();
+            var pos = new BlockPos(tower.X, tower.Y, tower.Z);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(roller.X, roller.Y - 1.5, roller.Z + 1)));
+            int start = h.Output.Count;
+            h.OnServer(() =>
+            {
+                var slot = h.Player.InventoryManager.ActiveHotbarSlot;
+                var handling = Vintagestory.API.Common.EnumHandHandling.NotHandled;
+                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.Player.Entity,
+                    new Vintagestory.API.Common.BlockSelection { Position = pos, HitPosition = roller.SubCopy(pos.X, pos.Y, pos.Z) }, null, true, ref handling);
+            });
+            h.Pump();
+            return h.OutputSince(start);
+        }
+
+        [Fact]
+        public void ASpoolJoinsTheRollersOfTwoMediumTowersIntoOneLoop()
+        {
+            var h = Hosts.Start();
+            var towers = MediumTowers(h);
+            Assert.Equal(2, towers.Count);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            Assert.Contains("First cable connector selected.", ClickRoller(h, towers[0], "right"));
+            ClickRoller(h, towers[1], "right");
+            TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count == 1);
+            var loop = Assert.Single(GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits);
+            Assert.Equal(2, loop.Structures.Count);
+            var cable = Assert.Single(loop.Cables);
+            Assert.Equal(new[] { "right", "right" }, new[] { cable.PortA, cable.PortB });
+        }
+
+        [Fact]
+        public void AMediumCableAcrossTheTrackIsRefusedAtTheRoller()
+        {
+            var h = Hosts.Start();
+            var towers = MediumTowers(h);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            ClickRoller(h, towers[0], "right");
+            Assert.Contains("The cable does not align with the roller.", ClickRoller(h, towers[1], "left"));
+            Assert.Equal(2, GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count);
+        }
+
+        [Fact]
+        public void ABlockInTheMediumCorridorIsPreviewedAndHoldsTheCableBack()
+        {
+            var h = Hosts.Start();
+            var towers = MediumTowers(h);
+            // A block where the cabins hang below the cable, halfway between the towers.
+            h.Execute("place game:rock-granite 512004 115 512010");
+            SmallCablePreviewMessage preview = null;
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).MediumNetwork.PreviewReceived += m => preview = m);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            ClickRoller(h, towers[0], "right");
+            ClickRoller(h, towers[1], "right");
+            int start = h.Output.Count;
+            TickUntil(h, () => preview?.Status == 3);
+            Assert.Equal(3, preview.Status);
+            var obstacle = Assert.Single(preview.Obstacles);
+            Assert.Equal((512004, 115, 512010), (obstacle.X, obstacle.Y, obstacle.Z));
+            Assert.Contains("Clear the highlighted corridor", h.OutputSince(start));
+            Assert.Equal(2, GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count);
+        }
+
+        [Fact]
+        public void BreakingACabledMediumTowerDismantlesItAndCutsItsCable()
+        {
+            var h = Hosts.Start();
+            var towers = MediumTowers(h);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            ClickRoller(h, towers[0], "right");
+            ClickRoller(h, towers[1], "right");
+            TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count == 1);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512001.5)));
+            int start = h.Output.Count;
+            h.Execute("break 512000 108 512000");
+            var sites = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
+            TickUntil(h, () => sites.ReturnDurablyComplete(towers[0].Id));
+            for (int i = 0; i < 10; i++) { h.Tick(1); System.Threading.Thread.Sleep(30); }
+            var loop = Assert.Single(GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits);
+            Assert.Equal(towers[1].Id, Assert.Single(loop.Structures).Id);
+            Assert.Empty(loop.Cables);
+            Assert.Equal(0, h.Server.GetBlock(new BlockPos(512000, 108, 512000)).Id);
+            Assert.Equal(ConstructionRefundPhase.Complete, sites.Find(towers[0].Id).Refund.Phase);
+            Assert.DoesNotContain("Error", h.OutputSince(start));
+        }
+
+        [Fact]
+        public void ACabinCrossesUnloadedLandVirtuallyAndComesBackWhenItLoads()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512048.5)));
+            PlaceKit(h, "kit-station", 0, 0, 48);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            h.Execute("use 512000 100 512000");
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512048.5)));
+            h.Execute("use 512000 100 512048");
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            var route = Assert.Single(Routes(h).Routes);
+            long cabin = route.Cabin.EntityId;
+            // The chunk column of the far half of the route (z 512032..512063) unloads.
+            h.Server.WorldMap.UnloadedColumns.Add(h.Server.WorldMap.MapChunkIndex2D(16000, 16001));
+            TurnPorts(h, 1);
+            GearAway(h, route);
+            TickUntil(h, () => h.Server.GetEntityById(cabin) == null);
+            double left = Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute;
+            Assert.Null(h.Server.GetEntityById(cabin));
+            // Without its entity the cabin still travels along the route.
+            TickUntil(h, () => System.Math.Abs(Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute - left) > 5);
+            Assert.True(System.Math.Abs(Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute - left) > 5);
+            Assert.Null(h.Server.GetEntityById(cabin));
+            h.OnServer(() => h.Sapi.WorldManager.LoadChunkColumnPriority(16000, 16001));
+            TickUntil(h, () => h.Server.GetEntityById(cabin) != null);
+            Assert.NotNull(h.Server.GetEntityById(cabin));
+            TickUntil(h, () => Routes(h).GetRoute(route.RouteId).Cabin.Direction == GondolaGearDirection.Neutral);
+            Assert.Equal(0, Routes(h).GetRoute(route.RouteId).Cabin.Speed);
+        }
+
+        [Fact]
+        public void ACabinAskedToStopAtTheMiddleStationWaitsThereOnItsWay()
+        {
+            var h = Hosts.Start();
+            PlaceKit(h, "kit-station", 0, 0, 0);
+            foreach (int z in new[] { 24, 48 })
+            {
+                h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + z)));
+                PlaceKit(h, "kit-station", 0, 0, z);
+            }
+            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("hold gondolacablecar:cablespool");
+            foreach (var (a, b) in new[] { (0, 24), (24, 48) })
+            {
+                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + a)));
+                h.Execute($"use 512000 100 {512000 + a}");
+                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + b)));
+                h.Execute($"use 512000 100 {512000 + b}");
+            }
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            var route = Assert.Single(Routes(h).Routes);
+            Assert.Equal(GondolaRouteValidity.Valid, route.Validity);
+            var middle = route.Nodes.Single(n => n.Z == 512024);
+            TurnPorts(h, 1);
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendControl(new RouteControlMessage { RouteId = route.RouteId, NodeId = middle.NodeId, Command = (int)RouteControlCommand.RequestNextStop }));
+            h.Pump();
+            GearAway(h, route);
+            TickUntil(h, () => Routes(h).GetRoute(route.RouteId).Cabin.LastDockedNodeId == middle.NodeId);
+            var cabin = Routes(h).GetRoute(route.RouteId).Cabin;
+            Assert.Equal(middle.NodeId, cabin.LastDockedNodeId);
+            Assert.True(cabin.DwellSecondsRemaining > 0);
+            Assert.Empty(cabin.RequestedStopNodeIds);
+            // After the stop (15 s) the gear still holds: the cabin goes on to the far terminal.
+            h.Tick(300);
+            TickUntil(h, () => Routes(h).GetRoute(route.RouteId).Cabin.Direction == GondolaGearDirection.Neutral);
+            Assert.NotEqual(middle.NodeId, Routes(h).GetRoute(route.RouteId).Cabin.LastDockedNodeId);
+        }
+
+        [Fact]
+        public void ACeilingStationControlIsAPowerPortOfItsStation()
+        {
+            var h = Hosts.Start();
+            for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) h.Execute($"place game:rock-granite {512000 + x} 107 {512000 + z}");
+            h.Execute("hold gondolacablecar:kit-station-ceiling");
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
+                { X = 512000, Y = 106, Z = 512000, FaceIndex = BlockFacing.DOWN.Index, HasPlacementYaw = true, HasExpectedTarget = true, ExpectedX = 512000, ExpectedY = 106, ExpectedZ = 512000 }));
+            h.Pump();
+            var station = Assert.Single(Assert.Single(Routes(h).Routes).Nodes);
+            string output = PlaceKit(h, "kit-stationcontrol", 3, 4, 0);
+            Assert.DoesNotContain("Error", output);
+            var control = Assert.Single(h.Server.BlockEntities.Values.OfType<BlockEntityCeilingStationControl>().ToList());
+            Assert.Equal(station.NodeId, control.NodeId);
+            TurnPorts(h, 1);
+            h.Tick(2);
+            var sample = Assert.Single(Routes(h).GetNode(control.RouteId, station.NodeId).Power.PortSamples, p => p.Key == control.Pos.ToString());
+            Assert.Equal(1, sample.NetworkId);
+        }
+
+        // Rules the transport jobs rest on.
+
+        static OrderedRoutePath TwoStations(double length)
+        {
+            RouteNodeRecord Node(string id, int z) => new() { NodeId = id, Kind = GondolaNodeKind.Station, X = 0, Y = 64, Z = z, CableAnchorY = 72 };
+            var route = new RouteRecord { RouteId = "r" };
+            route.Nodes.Add(Node("a", 0));
+            route.Nodes.Add(Node("b", (int)length));
+            route.Edges.Add(new RouteEdgeRecord { NodeAId = "a", NodeBId = "b", ApproximateLength = length, HorizontalLength = length });
+            Assert.True(RouteTopology.TryBuildOrderedPath(route, new GondolaCableCarConfig(), out var path, out _, out _));
+            return path;
+        }
+
+        [Fact]
+        public void TooLittleDriveOrTheParkingLatchHoldsTheCabinAndATerminalEndsTheRunInNeutral()
+        {
+            var config = new GondolaCableCarConfig();
+            var path = TwoStations(30);
+            var weak = new CabinRouteState { Exists = true, Direction = GondolaGearDirection.Forward };
+            GondolaCabinSimulation.Advance(weak, path, config, config.MinimumDriveContribution / 2, 0.25f, 0);
+            Assert.Equal(0, weak.Speed);
+            var latched = new CabinRouteState { Exists = true, Direction = GondolaGearDirection.Forward, ParkingLatch = true };
+            GondolaCabinSimulation.Advance(latched, path, config, 10, 0.25f, 0);
+            Assert.Equal(0, latched.Speed);
+            var arriving = new CabinRouteState { Exists = true, Direction = GondolaGearDirection.Forward, DistanceAlongRoute = path.TotalLength - 0.01, Speed = 0.2 };
+            var step = GondolaCabinSimulation.Advance(arriving, path, config, 10, 0.25f, 0);
+            Assert.True(step.BroadcastStop);
+            Assert.Equal(path.TotalLength, arriving.DistanceAlongRoute);
+            Assert.Equal(GondolaGearDirection.Neutral, arriving.Direction);
+            Assert.Equal(0, arriving.DwellSecondsRemaining);
+        }
+
+        [Fact]
+        public void AStationDrawsItsStrongestPortAndADrivingSampleOutlastsAnIdleOne()
+        {
+            var power = new StationPowerCache();
+            Assert.True(power.SampleDrivePort("a", true, true, 1, 1, 2, true, 0));
+            Assert.True(power.SampleDrivePort("b", true, true, 2, 1, 5, true, 0));
+            Assert.Equal(5, power.Contribution);
+            Assert.Equal(2, power.MechanicalNetworkId);
+            // An idle reading of the same turning network does not replace the loaded one.
+            Assert.False(power.SampleDrivePort("b", true, true, 2, 1, 0.1f, false, 10));
+            Assert.Equal(5, power.Contribution);
+            // A port on a network still loading gives no reading; a disconnected one draws nothing.
+            Assert.False(power.SampleDrivePort("a", true, false, 1, 1, 9, true, 20));
+            power.SampleDrivePort("b", false, true, 0, 0, 5, true, 30);
+            Assert.Equal(2, power.Contribution);
+        }
+
+        [Fact]
+        public void AColumnTakenAgainBeforeItsDelayedReleaseStaysKept()
+        {
+            var h = Hosts.Start();
+            var leases = Routes(h).SharedChunkLeases;
+            var column = OperationalChunkWindow.AtBlock(512000, 512096);
+            long index = h.Server.WorldMap.MapChunkIndex2D(column.X, column.Z);
+            h.OnServer(() => leases.SetOwnerChunks("scan:a", new[] { column }));
+            h.OnServer(() => leases.ReleaseOwner("scan:a", 100));
+            h.OnServer(() => leases.SetOwnerChunks("scan:b", new[] { column }));
+            h.Tick(6);
+            Assert.Equal(1, leases.GetReferenceCount(column));
+            Assert.True(leases.IsOwnerReady("scan:b"));
+            Assert.Empty(new Vintagestory.Server.ServerSystemUnloadChunks(null).FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+        }
+
+        [Fact]
+        public void AReturnIsConfirmedOnlyAtThePhaseItWasSavedAt()
+        {
+            var site = new ConstructionSiteState { SiteId = "s", Refund = new ConstructionRefundState { OperationId = System.Guid.NewGuid().ToString("N"), Phase = ConstructionRefundPhase.Prepared } };
+            var authority = new ConstructionReturnAuthority();
+            authority.Accept(new ConstructionReturnCheckpoint { WorldId = "host-world", Site = site }, _ => false);
+            Assert.True(authority.Confirms(site));
+            site.Refund.Phase = ConstructionRefundPhase.Delivered;
+            Assert.False(authority.Confirms(site));
+        }
+    }
+}
