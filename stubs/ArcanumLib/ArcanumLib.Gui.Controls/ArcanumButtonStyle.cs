@@ -12,6 +12,5 @@ using Vintagestory.API.Server;
 
 namespace ArcanumLib.Gui.Controls
 {
-    public enum ArcanumButtonStyle { Default, Normal, Tab, Confirm, Primary, Secondary, Destructive, Active, Sacred, Danger, Small }
-    public enum ArcanumButtonStyle { Default, Primary, Secondary, Destructive, Active, Sacred, Danger, Small, Ghost, Green, Normal, Tab }
+    public enum ArcanumButtonStyle { Default, Primary, Secondary, Destructive, Active, Sacred, Danger, Small, Ghost, Green, Normal, Tab, Confirm }
 }

@@ -25,9 +25,7 @@ namespace Vintagestory.API.Common.Entities
         public Shape LoadedShapeForEntity;
         public float Size = 1f;
         public CompositeShape Shape;
-        public Shape LoadedShapeForEntity => LoadedShape;
         public AnimationMetaData[] Animations = Array.Empty<AnimationMetaData>();
-        public float Size = 1f;
         public CompositeTexture FirstTexture => Textures.Values.FirstOrDefault();
     }
 }
