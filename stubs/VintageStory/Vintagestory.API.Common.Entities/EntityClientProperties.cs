@@ -25,5 +25,7 @@ namespace Vintagestory.API.Common.Entities
         public Shape LoadedShapeForEntity;
         public float Size = 1f;
         public CompositeShape Shape;
+        public AnimationMetaData[] Animations = Array.Empty<AnimationMetaData>();
+        public CompositeTexture FirstTexture => Textures.Values.FirstOrDefault();
     }
 }
