@@ -227,10 +227,14 @@ namespace Games.Tests
                         HttpListenerContext ctx;
                         try { ctx = listener.GetContext(); } catch { return; }
                         Interlocked.Increment(ref Requests);
-                        bool found = ctx.Request.Url.AbsolutePath.EndsWith("/track.mp3");
-                        ctx.Response.StatusCode = found ? 200 : 404;
-                        if (found) ctx.Response.OutputStream.Write(track, 0, track.Length);
-                        ctx.Response.Close();
+                        try
+                        {
+                            bool found = ctx.Request.Url.AbsolutePath.EndsWith("/track.mp3");
+                            ctx.Response.StatusCode = found ? 200 : 404;
+                            if (found) ctx.Response.OutputStream.Write(track, 0, track.Length);
+                            ctx.Response.Close();
+                        }
+                        catch (Exception) { } // the client went away (a stopped game)
                     }
                 }) { IsBackground = true }.Start();
             }
