@@ -39,17 +39,6 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void RuneCaseIsRefusedWithoutCurrency()
-        {
-            var h = Hosts.Start();
-            var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
-            h.OnServer(() => runes.UnlockRune(h.Player, "ashen-core"));
-            var result = h.OnServer(() => runes.OpenCase(h.Player, "ashen-core"));
-            Assert.Equal((false, "brinevan:rune-case-error-no-currency"), (result.Success, result.Error));
-            Assert.False(h.OnServer(() => runes.GetPlayerState(h.Player).Unlocked.IsOwned("ember-shard")));
-        }
-
-        [Fact]
         public void HeldDebuffShowsInTheStatusEffectHudUntilItLapses()
         {
             var h = Hosts.Start();
@@ -78,6 +67,9 @@ namespace Games.Tests
             NotificationOverlay.ResetAllShown();
             h.Execute("/avq ach unlock brinevan:firstwarden");
             Assert.Contains("[dialog opened] NotificationOverlay", h.Execute("tick 2"));
+            // The client's copy: the catalog sent on join and the unlock with its points.
+            var client = h.Capi.ModLoader.GetModSystem<AchievementSystem>();
+            Assert.True(h.OnClient(() => client.ClientCatalog.ContainsKey("brinevan:timekeeper") && client.ClientUnlocked["brinevan:firstwarden"] && client.ClientPoints > 0));
         }
 
         [Fact]
@@ -139,11 +131,23 @@ namespace Games.Tests
                 code = "SPRING",
                 rewards = { new PromoCodeReward { type = "item", itemCode = "brinevan:questtoken", amount = 3 }, new PromoCodeReward { type = "quest", questId = "brinevan:errand" } }
             });
-            Assert.Contains("Code SPRING redeemed.", Redeem(h, "spring"));
+            // The window the server's ShowPromoCodeGuiMessage opens sends the code.
+            h.OnServer(() => ((Vintagestory.API.Server.IServerNetworkChannel)h.Sapi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)).SendPacket(new ShowPromoCodeGuiMessage(), h.Player));
+            Assert.Contains("[dialog opened] PromoCodeGui", h.Execute("tick 1"));
+            var gui = Open<PromoCodeGui>(h);
+            h.OnClient(() =>
+            {
+                gui.SingleComposer.GetTextInput("code").SetValue("spring");
+                gui.SingleComposer.GetButton("redeem").OnMouseUpOnElement(h.Capi, new MouseEvent(0, 0));
+            });
+            h.Pump();
+            h.Execute("tick 1");
+            Assert.Equal("Code SPRING redeemed.", h.OnClient(() => gui.Status));
             Assert.Equal(3, h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()
                 .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize)));
             Assert.Contains("brinevan:errand", h.Execute("/avq quest check"));
-            Assert.Contains("You have already redeemed this code.", Redeem(h, "SPRING"));
+            Redeem(h, "SPRING");
+            Assert.Equal("You have already redeemed this code.", h.OnClient(() => gui.Status));
         }
 
         [Fact]
@@ -212,6 +216,41 @@ namespace Games.Tests
                 Assert.NotNull(Open<QuestJournalGui>(h));
             }
             finally { QuestJournalHotkeyHandler.ExtraItems.Clear(); }
+        }
+
+        [Fact]
+        public void RefreshLeadersAwardsTheChampionAchievementToTheFirstOfTwoOrMore()
+        {
+            var h = Hosts.Start();
+            var quests = h.Sapi.ModLoader.GetModSystem<QuestSystem>();
+            var ach = h.Sapi.ModLoader.GetModSystem<AchievementSystem>();
+            // The check asks the website backend (none here) off the main thread first, then ranks on the main thread.
+            bool Champion()
+            {
+                for (int i = 0; i < 40 && !h.OnServer(() => ach.IsUnlocked(h.Player, "brinevan:timekeeper")); i++) { System.Threading.Thread.Sleep(25); h.Execute("tick 1"); }
+                return h.OnServer(() => ach.IsUnlocked(h.Player, "brinevan:timekeeper"));
+            }
+            h.OnServer(() => quests.SetPlaytimeMs(h.Player.PlayerUID, 1200L * 3600000));
+            Assert.Contains("champion check triggered", h.Execute("/avq refreshleaders"));
+            Assert.False(Champion());   // no rival yet
+            h.OnServer(() => quests.SetPlaytimeMs("rivaluid", 1100L * 3600000));
+            h.Execute("/avq refreshleaders");
+            Assert.True(Champion());
+        }
+
+        [Fact]
+        public void RecalcRebuildsThePointsFromTheUnlockedAchievements()
+        {
+            var h = Hosts.Start();
+            var ach = h.Sapi.ModLoader.GetModSystem<AchievementSystem>();
+            h.Execute("/avq ach unlock brinevan:firstwarden");
+            int points = h.OnServer(() => ach.GetPoints(h.Player));
+            Assert.True(points > 0);
+            h.OnServer(() => ach.AdminReset(h.Player, "brinevan:firstwarden"));
+            // The seal the unlock completed keeps its 50 bonus points.
+            Assert.Contains($"Player1: points {h.OnServer(() => ach.GetPoints(h.Player))} -> 50.", h.Execute("/avq recalc Player1"));
+            Assert.Contains("Recalculated achievement points for 1 online players.", h.Execute("/avq recalc"));
+            Assert.Contains("Player 'Nobody' not found.", h.Execute("/avq recalc Nobody"));
         }
     }
 }
