@@ -1,9 +1,12 @@
+using System.Linq;
 using Vintagestory.API.Server;
+using Vintagestory.API.Util;
 
 namespace VsQuest;
 
 /// <summary>
-/// Accepts the "addtraits" action name; Execute has no effect.
+/// The "addtraits" action: adds each arg as a trait name to the player's extra traits (the list
+/// "removetraits" takes them from again).
 /// </summary>
 public class AddTraitsAction : PlayerActionBase
 {
@@ -12,5 +15,8 @@ public class AddTraitsAction : PlayerActionBase
 
     protected override void Execute(ICoreServerAPI sapi, IServerPlayer player, string[] args)
     {
+        var traits = player.Entity.WatchedAttributes.GetStringArray("extraTraits", new string[] { }).ToHashSet();
+        args.Foreach(trait => traits.Add(trait));
+        player.Entity.WatchedAttributes.SetStringArray("extraTraits", traits.ToArray());
     }
 }

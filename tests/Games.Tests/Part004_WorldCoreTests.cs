@@ -290,6 +290,14 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void AddTraitsGivesThePlayerTheTraitsThatRemoveTraitsTakesAgain()
+        {
+            var h = Hosts.Start();
+            RunAction(h, "addtraits brawny swift; removetraits swift");
+            Assert.Equal(new[] { "brawny" }, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetStringArray("extraTraits")));
+        }
+
+        [Fact]
         public void RuneQuestActionsUnlockAndLevelTheNamedRunes()
         {
             var h = Hosts.Start();
