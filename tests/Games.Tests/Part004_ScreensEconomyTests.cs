@@ -252,5 +252,23 @@ namespace Games.Tests
             Assert.Contains("Recalculated achievement points for 1 online players.", h.Execute("/avq recalc"));
             Assert.Contains("Player 'Nobody' not found.", h.Execute("/avq recalc Nobody"));
         }
+
+        [Fact]
+        public void AnEquippedTitleRefreshesThePlayersNameTagOnce()
+        {
+            var h = Hosts.Start();
+            var client = h.OnClient(() => ((IClientWorldAccessor)h.Capi.World).Player.Entity);
+            int refreshed = 0;
+            h.OnClient(() => client.WatchedAttributes.RegisterModifiedListener("nametag", () => refreshed++));
+            h.Execute("tick 15");
+            Assert.Equal(0, refreshed);
+            h.Execute("/avq title equip veteran");
+            // The engine's sync of the player's watched attributes to the client.
+            var titles = h.OnServer(() => h.Player.Entity.WatchedAttributes.GetTreeAttribute("brinevan:titles").Clone());
+            h.OnClient(() => client.WatchedAttributes["brinevan:titles"] = titles);
+            h.Execute("tick 15");
+            Assert.Equal(1, refreshed);
+            Assert.Equal("veteran", h.OnClient(() => h.Capi.ModLoader.GetModSystem<TitleSystem>().GetEquippedTitleIdFromEntity(client)));
+        }
     }
 }
