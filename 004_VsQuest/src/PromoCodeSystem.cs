@@ -111,6 +111,7 @@ namespace VsQuest
         public const string UsesKey = "brinevan:promocodes:uses";
 
         /// <summary>Reward handlers by reward type (lower case); add-ons may add their own types.</summary>
+        public void RegisterRewardType(string type, PromoRewardTypeHandler handler) => RewardTypes[type] = handler;
         public static readonly Dictionary<string, PromoRewardTypeHandler> RewardTypes = new Dictionary<string, PromoRewardTypeHandler>(StringComparer.OrdinalIgnoreCase)
         {
             ["item"] = GiveItem,

@@ -53,6 +53,7 @@ namespace VsQuest
         public override double ExecuteOrder() => 0.01;
 
         public VsQuestApi GetApi() => questApi;
+        public PromoCodeSystem PromoCodeSystem => api?.ModLoader.GetModSystem<PromoCodeSystem>();
 
         public override void Start(ICoreAPI api)
         {

@@ -118,8 +118,10 @@ namespace GameHost
                 events.TriggerRunPhase(EnumServerRunPhase.RunGame);
                 Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;
             });
-            OnClient(() => ((ClientEventManager)Capi.EventNative).TriggerLevelFinalize());
             JoinPlayer("player1uid", "Player1", playerRole);
+            Pump();
+            // The level is final once the own player's entity has arrived, as in the game.
+            OnClient(() => ((ClientEventManager)Capi.EventNative).TriggerLevelFinalize());
             Pump();
         }
 

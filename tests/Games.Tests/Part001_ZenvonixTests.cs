@@ -895,6 +895,14 @@ namespace Games.Tests
             h.OnClient(() => picker.TryClose());
             Assert.Equal("dwarf", entity.WatchedAttributes.GetString("skinModel"));
         }
+
+        [Fact]
+        public void PetAndMountCommandsAnswerAPlayerWithoutAny()
+        {
+            var h = Start();
+            Assert.Equal("You have no pets yet.", Run(h, "/pet list"));
+            Assert.Equal("You have no mount in your slot.", Run(h, "/mount summon"));
+        }
     }
 }
 

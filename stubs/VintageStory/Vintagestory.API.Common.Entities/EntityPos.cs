@@ -29,6 +29,7 @@ namespace Vintagestory.API.Common.Entities
         public int XInt => (int)Math.Floor(X); public int YInt => (int)Math.Floor(Y); public int ZInt => (int)Math.Floor(Z);
         public EntityPos SetPos(double x, double y, double z) { X = x; Y = y; Z = z; return this; }
         public EntityPos SetPos(Vec3d p) => SetPos(p.X, p.Y, p.Z);
+        public EntityPos SetPos(EntityPos p) => SetPos(p.X, p.Y, p.Z);
         public EntityPos SetPos(BlockPos p) => SetPos(p.X, p.Y, p.Z);
         /// <summary>Sets the position from a Y that carries the dimension (Y + dimension * 32768).</summary>
         public double HorDistanceTo(Vec3d pos) { double dx = X - pos.X, dz = Z - pos.Z; return Math.Sqrt(dx * dx + dz * dz); }
@@ -42,7 +43,7 @@ namespace Vintagestory.API.Common.Entities
         public double DistanceTo(Vec3d v) => XYZ.DistanceTo(v);
         public double DistanceTo(EntityPos p) => XYZ.DistanceTo(p.XYZ);
         public double SquareDistanceTo(Vec3d v) => XYZ.SquareDistanceTo(v);
-        public double SquareDistanceTo(double x, double y, double z) => XYZ.SquareDistanceTo(x, y, z);
+        public float SquareDistanceTo(double x, double y, double z) => (float)XYZ.SquareDistanceTo(x, y, z);
         public float SquareDistanceTo(EntityPos pos) => (float)XYZ.SquareDistanceTo(pos.X, pos.Y, pos.Z);
         public bool InRangeOf(Vec3d v, float horRangeSq, float vertRange) => XYZ.HorizontalSquareDistanceTo(v) <= horRangeSq && Math.Abs(Y - v.Y) <= vertRange;
         public Vec3f GetViewVector() { float cp = (float)Math.Cos(Pitch); return new Vec3f(-cp * (float)Math.Sin(Yaw), (float)Math.Sin(Pitch), -cp * (float)Math.Cos(Yaw)); }

@@ -377,6 +377,32 @@ public class MountService
     }
 
     /// <summary>Credit a rider's accumulated distance toward distance-based skin unlocks</summary>
+    /// <summary>
+    /// Once a second: a player riding their own mount has the distance since the last tick added
+    /// to the ride (and credited to the mount at once); a player no longer riding has the ride
+    /// flushed.
+    /// </summary>
+    void RideTick()
+    {
+        foreach (IServerPlayer p in sapi.World.AllOnlinePlayers.OfType<IServerPlayer>())
+        {
+            var mount = FindMount(p.PlayerUID);
+            bool rides = mount != null && mount.GetBehavior<EntityBehaviorSeatable>()?.Seats.Any(s => s.Passenger == p.Entity) == true;
+            if (!rides)
+            {
+                if (riding.ContainsKey(p.PlayerUID)) FlushDistance(p);
+                continue;
+            }
+            string mountId = catalog.ForEntity(mount)?.MountId;
+            if (mountId == null) continue;
+            Vec3d now = mount.Pos.XYZ;
+            riding[p.PlayerUID] = riding.TryGetValue(p.PlayerUID, out var rec) && rec.mountId == mountId
+                ? (now, rec.distance + rec.pos.DistanceTo(now), mountId)
+                : (now, 0, mountId);
+            FlushDistance(p, keepRiding: true);
+        }
+    }
+
     void FlushDistance(IServerPlayer p, bool keepRiding = false)
     {
         if (!riding.TryGetValue(p.PlayerUID, out var rec)) return;

@@ -166,7 +166,7 @@ namespace VsQuest.Gui.PlayerProfile
         }
 
         public static void DrawCardBackground(Context ctx, double x, double y, double w, double h, double r,
-                                               RGBA fill, RGBA border, bool hover = false, bool pressed = false)
+                                               RGBA fill, RGBA border, bool hover = false, bool pressed = false, bool borderAccent = false, bool altStyle = false)
         {
             // Hover brightens by 0.04 per channel, capped at 1; pressed then darkens the result by
             // 15%, so both flags combine.
@@ -248,7 +248,7 @@ namespace VsQuest.Gui.PlayerProfile
         /// Draws nothing when the content fits or the track has no height.
         /// </summary>
         public static void DrawVerticalScrollbar(Context ctx, double x, double y, double w, double h,
-                                                  double scrollPx, double contentH, double visibleH, bool hover)
+                                                  double scrollPx, double contentH, double visibleH, bool hover = false, bool altStyle = false)
         {
             if (contentH <= visibleH || h <= 0) return;
             // Thumb length is proportional to visible/content with a 20-unit minimum: h = 200,
