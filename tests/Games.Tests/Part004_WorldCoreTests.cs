@@ -27,6 +27,15 @@ namespace Games.Tests
         static int Stacks(Host h, string ability) => h.OnServer(() =>
             h.Sapi.ModLoader.GetModSystem<AbilitySystem>().TryGetState(h.Player.Entity, ability)?.GetStacks() ?? 0);
 
+        /// <summary>Whether a jump survives the client's ground physics step (the jump patch clears it during a cast).</summary>
+        static bool Jumps(Host h) => h.OnClient(() =>
+        {
+            var controls = new EntityControls();
+            controls.Flags[(int)EnumEntityAction.Jump] = true;
+            new Vintagestory.GameContent.PModuleOnGround().DoApply(0.05f, h.ClientPlayer.Entity, h.ClientPlayer.Entity.Pos, controls);
+            return controls.Flags[(int)EnumEntityAction.Jump];
+        });
+
         [Fact]
         public void TheAbilityHotkeyCastsTheOnlyAbilityOrOpensTheRadialMenuAndACastTimeShowsTheCastBar()
         {
@@ -46,8 +55,10 @@ namespace Games.Tests
             h.OnClient(() => menu.Select(1));
             Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("tick 2"));
             Assert.Equal(0, Stacks(h, "emberbrand"));
+            Assert.False(Jumps(h));
             h.Tick(30);
             Assert.Equal(1, Stacks(h, "emberbrand"));
+            Assert.True(Jumps(h));
         }
 
         [Fact]
@@ -93,23 +104,46 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void OpeningARuneCaseSpendsItsCurrencyAndUnlocksTheReward()
+        public void AnEquippedCoresProtectionAndProccedShieldLowerIncomingDamageAndItsWalkSpeedAddsUp()
         {
             var h = Hosts.Start();
+            float Hit() => h.OnServer(() =>
+            {
+                var health = h.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
+                if (health == null) h.Player.Entity.AddBehavior(health = new Vintagestory.GameContent.EntityBehaviorHealth(h.Player.Entity));
+                health.Health = health.MaxHealth;
+                h.Player.Entity.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Internal, Type = EnumDamageType.BluntAttack }, 8);
+                return health.MaxHealth - health.Health;
+            });
+            float walk = h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed"));
+            Assert.Equal(8f, Hit(), 3);
             h.Execute("/avq rune unlock ashen-core");
-            var client = h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>());
-            RuneCaseResult result = null;
-            h.OnClient(() => client.ClientCaseResultReceived += r => result = r);
-            h.OnClient(() => client.RequestOpenCase("ashen-core"));
+            h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>().RequestEquipRune("ashen-core", -1));
             h.Tick(1);
-            Assert.Equal((false, "brinevan:rune-case-error-no-currency"), (result.Success, result.Error));
+            Assert.Equal(4f, Hit(), 3);
+            Assert.Equal(walk + 0.1f, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
+            // The first hit procced the core's shield for 3 s; its 30 s cooldown keeps it from coming back.
+            Assert.Equal(2f, Hit(), 3);
+            h.Tick(70);
+            Assert.Equal(4f, Hit(), 3);
+            Assert.Equal(4f, Hit(), 3);
+        }
 
-            h.Execute("/avq rune currency ashen-core 3");
-            h.OnClient(() => client.RequestOpenCase("ashen-core"));
-            h.Tick(1);
-            Assert.Equal((true, "ember-shard"), (result.Success, result.RewardRuneId));
-            Assert.Equal(1, Runes(h).Unlocked["ashen-core"].Currency);
-            Assert.True(Runes(h).Unlocked.IsOwned("ember-shard"));
+        [Fact]
+        public void AnEquippedShardsDespairAuraSlowsCreaturesNearThePlayerUntilItIsTakenOff()
+        {
+            var h = Hosts.Start();
+            var wolf = h.Spawn("brinevan:wolf", h.OnServer(() => h.Player.Entity.Pos.XYZ.AddCopy(3, 0, 0)));
+            float WolfSpeed() => h.OnServer(() => wolf.Stats.GetBlended("walkspeed"));
+            float speed = WolfSpeed();
+            h.Execute("/avq rune unlockall");
+            var runes = h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>());
+            h.OnClient(() => { runes.RequestEquipRune("ashen-core", -1); runes.RequestEquipRune("ember-shard", 0); });
+            h.Tick(25);
+            Assert.Equal(speed - 0.5f, WolfSpeed(), 3);
+            h.OnClient(() => runes.RequestUnequipRune(0));
+            h.Tick(50);
+            Assert.Equal(speed, WolfSpeed(), 3);
         }
 
         // ------------------------------------------------------------------ chat notify preferences
@@ -289,6 +323,70 @@ namespace Games.Tests
             Assert.Equal(1f, Fog());
             h.Tick(80);
             Assert.Equal(0f, Fog());
+        }
+
+        // ------------------------------------------------------------------ angled decor
+
+        static float PlaceDecorFrom(Host h, double x, double z)
+        {
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(x, 100, z)));
+            h.Execute("place brinevan:angleddecor-south 6 100 6");
+            float angle = h.OnServer(() => ((BlockEntityAngledDecor)h.Server.BlockAccessor.GetBlockEntity(new BlockPos(6, 100, 6))).AngleOffset);
+            h.Execute("break 6 100 6");
+            return angle;
+        }
+
+        [Fact]
+        public void AngledDecorTurnsTowardsThePlacingPlayerInStepsOfAtMostTwo()
+        {
+            var h = Hosts.Start();
+            Assert.Equal(GameMath.PI / 8, PlaceDecorFrom(h, 8.5, 12), 4);
+            Assert.Equal(GameMath.PI / 4, PlaceDecorFrom(h, 20, 6.5), 4);
+            Assert.Equal(0f, PlaceDecorFrom(h, 6.5, 12), 4);
+        }
+
+        // ------------------------------------------------------------------ imports
+
+        static void WriteImport(Host h, string file, string json)
+        {
+            string dir = Path.Combine(h.Sapi.GetOrCreateDataPath("ModData"), "imports");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, file), json);
+        }
+
+        [Fact]
+        public void ImportPlaytimeTakesHoursByNameAndSaysWhoIsUnknown()
+        {
+            var h = Hosts.Start();
+            Assert.Contains("File not found", h.Execute("/avq importplaytime"));
+            WriteImport(h, "playtime_import.json", "{ \"Player1\": \"12.5\", \"Ghost\": 5, \"player1uid-long-enough\": 0 }");
+            string reply = h.Execute("/avq importplaytime");
+            Assert.Contains("Imported 1 playtime entries. Unresolved names: Ghost. Skipped 1 zero/invalid entries.", reply);
+            Assert.Contains("Playtime for Player1: 12.50 hours.", h.Execute("/avq playtime"));
+        }
+
+        [Fact]
+        public void ImportBossKillsSetsTheKillCountsOfKnownPlayers()
+        {
+            var h = Hosts.Start();
+            WriteImport(h, "kills.json", "[ { \"player_name\": \"Player1\", \"boss_key\": \"sandwraith\", \"kill_count\": 3 }, { \"player_name\": \"Ghost\", \"boss_key\": \"sandwraith\", \"kill_count\": 1 }, { \"player_uid\": \"x\", \"kill_count\": 2 } ]");
+            Assert.Contains("Imported 1 boss kill entries for 1 players. Unresolved names: Ghost. Skipped 1 invalid entries.", h.Execute("/avq importbosskills kills.json"));
+            Assert.Equal(3, h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().GetKillCount(h.Player.PlayerUID, "sandwraith")));
+        }
+
+        // ------------------------------------------------------------------ mine block objective
+
+        [Fact]
+        public void BreakingMatchingBlocksCountsTowardsTheMineBlockObjective()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:quarry");
+            Assert.Contains("Active: brinevan:quarry [0/2]", h.Execute("/avq quest check"));
+            h.Place("brinevan:guideanchor", new BlockPos(3, 100, 3));
+            h.Execute("break 3 100 3");
+            for (int x = 3; x <= 5; x++) { h.Place("brinevan:duatstone", new BlockPos(x, 100, 5)); h.Execute($"break {x} 100 5"); }
+            Assert.Contains("Active: brinevan:quarry [2/2]", h.Execute("/avq quest check"));
+            Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<QuestSystem>().GetPlayerQuests(h.Player.PlayerUID).Single().IsCompletable(h.Player)));
         }
     }
 }

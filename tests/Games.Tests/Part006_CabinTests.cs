@@ -189,6 +189,34 @@ namespace Games.Tests
             Assert.Empty(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
         }
 
+        [Fact]
+        public void AQuernPlacedInTheLargeCabinOpensAsAWorkshopSession()
+        {
+            var h = Hosts.Start();
+            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
+            h.Pump();
+            var client = (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId);
+            var cell = LargeHouseLayout.PlacementCells().First();
+            var point = cabin.WorkplacePosition(cell);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            h.Execute("hold game:quern-granite");
+            h.Execute("keys shift");
+            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
+            h.Pump();
+            h.Execute("keys");
+            var quern = Assert.Single(House(cabin).Furnishings.Placements);
+            Assert.Equal(LargeHouseModuleKind.Quern, quern.Kind);
+            // The client's open request (7600) is answered with an open session on the quern's inventory.
+            int st = h.Output.Count;
+            // The player stands still: the client's position agrees with the server's.
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => client.RequestWorkplace(quern.Id));
+            h.Pump();
+            Assert.Contains("[dialog opened] LargeContainerDialog", h.OutputSince(st));
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
+            Assert.Contains(h.Player.InventoryManager.Inventories.Keys, id => id.StartsWith("gccworkplace-"));
+        }
+
         static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
             (LargeHouseWorkshopRuntime)typeof(EntityLargeGondolaCabin).GetField("house", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cabin);
 
@@ -313,6 +341,22 @@ namespace Games.Tests
             h.Pump();
             Assert.True(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
             Assert.Equal(1, cabin.WatchedAttributes.GetLong("largeDoorRevision"));
+        }
+
+        [Fact]
+        public void TheCaptainsLeverOfACabinOffAnyRouteIsRefusedWithTheReason()
+        {
+            var h = Hosts.Start();
+            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
+            h.Pump();
+            var c = LargeCabinControlGeometry.Centre;
+            double len = System.Math.Sqrt(c.X * c.X + c.Z * c.Z);
+            var eye = LargeHousePicking.ToWorld(new Vec3d(c.X * (1 - 1.2 / len), c.Y + 0.3, c.Z * (1 - 1.2 / len)), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            int st = h.Output.Count;
+            h.OnClient(() => ((EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId)).RequestCabinControl());
+            h.Pump();
+            Assert.Contains("[error large-control] The Huge route owner is unavailable.", h.OutputSince(st));
         }
 
         [Fact]
