@@ -16,6 +16,8 @@ namespace Vintagestory.GameContent
 {
     public class PModuleOnGround
     {
+        /// <summary>When the entity last jumped (world milliseconds); the stand-in makes no jumps of its own.</summary>
+        private long lastJump;
         /// <summary>Ground movement of one physics step: the walk vector moves the entity while it stands on ground.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void DoApply(float dt, Entity entity, EntityPos pos, EntityControls controls)
