@@ -24,6 +24,8 @@ namespace Games.Tests
         {
             var host = Hosts.Start();
             Assert.DoesNotContain(host.Output, l => l.Contains("[host error]") || l.Contains("Error]") || l.Contains("Fatal]") || l.Contains("registered twice"));
+            // Every patch of a game method applies; only the patches of absent mods take their not-found branch.
+            Assert.DoesNotContain(host.Output, l => l.Contains("patch skipped") || l.Contains("Failed to resolve members") || l.Contains("unavailable") || l.Contains("patches failed"));
             foreach (var part in new[] { "zenvonix", "talvovex", "lorrotra", "vsquest", "emojime", "gondolacablecar", "oneroof", "universaldisplaylib", "vsradiomod", "vsroofing" })
             {
                 Assert.Contains(host.Sapi.ModLoaderNative.ModList, m => m.Info.ModID == part);

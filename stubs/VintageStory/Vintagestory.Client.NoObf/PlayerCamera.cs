@@ -1,21 +1,21 @@
-// Stand-in of the game's type Vintagestory.Client.NoObf.PlayerCamera: the player's camera.
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using Vintagestory.API.Client;
+// Stand-in of the game's type Vintagestory.Client.NoObf.PlayerCamera: the player's camera; before each 3D frame its eye follows the player's entity and its camera offset (nothing is drawn).
+using System.Runtime.CompilerServices;
 using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Config;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Server;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
 
 namespace Vintagestory.Client.NoObf
 {
     public class PlayerCamera
     {
+        public EntityPlayer Player;
+        public Vec3d CameraEyePos = new Vec3d();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnBeforeRenderFrame3D(float dt)
+        {
+            var plr = Player;
+            if (plr == null) return;
+            CameraEyePos.Set(plr.Pos.X + plr.CameraPosOffset.X, plr.Pos.Y + plr.LocalEyePos.Y + plr.CameraPosOffset.Y, plr.Pos.Z + plr.CameraPosOffset.Z);
+        }
     }
 }

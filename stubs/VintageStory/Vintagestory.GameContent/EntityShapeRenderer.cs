@@ -20,6 +20,13 @@ namespace Vintagestory.GameContent
         public float xangle, yangle, zangle;
         public float[] ModelMat = Mat4f.Create();
         public EntityShapeRenderer(Entity entity, ICoreClientAPI api) : base(entity, api) { }
+        /// <summary>The model matrix of this frame: the entity's position.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void loadModelMatrix(Entity entity, float dt, bool isShadowPass)
+        {
+            Mat4f.Identity(ModelMat);
+            Mat4f.Translate(ModelMat, ModelMat, (float)entity.Pos.X, (float)entity.Pos.Y, (float)entity.Pos.Z);
+        }
         /// <summary>The point above the entity's head where its name tag goes.</summary>
         public Vec3d getAboveHeadPosition(EntityPlayer entityPlayer) => entity.Pos.XYZ.Add(0, (entity.SelectionBox?.Y2 ?? 1.75f) + 0.2, 0);
 
