@@ -47,6 +47,18 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void EveryIconKeyIconOfThePartsDrawsSomething()
+        {
+            Hosts.Start();
+            var keys = new[] { typeof(VsQuest.QuestSystem).Assembly, typeof(zenvonix.Core.ModuleLoader).Assembly }
+                .SelectMany(a => a.GetTypes())
+                .SelectMany(t => t.GetCustomAttributes(typeof(IconKeyAttribute), false).Cast<IconKeyAttribute>())
+                .Select(k => k.Keys[0]).ToList();
+            Assert.True(keys.Count > 100);
+            Assert.Empty(keys.Where(k => Draw(k, new RGBA(1, 1, 1, 1), presetSource: true).painted == 0));
+        }
+
+        [Fact]
         public void CustomIconsConfigBuildsIconsFromTemplatesAndSkipsUnknownTemplates()
         {
             var h = Hosts.Start();
