@@ -134,7 +134,7 @@ namespace Games.Tests
 
         // Two small stations 20 apart, each with its turnaround behind and its entry in front (complete kits, placed by the
         // client's placement packet), then with the spool held each entry roller clicked and the facing one (left, right).
-        static SmallCircuitRecord SmallCircuit(Host h, bool cables = true)
+        internal static SmallCircuitRecord SmallCircuit(Host h, bool cables = true)
         {
             void Place(string kit, int z)
             {

@@ -27,9 +27,17 @@ namespace Vintagestory.GameContent
             base.Initialize(properties, attributes);
             int slots = attributes?["wearableSlots"].Exists == true ? attributes["wearableSlots"].AsArray().Length : 0;
             inv = new InventoryGeneric(slots, "mountedgearinv-" + entity.EntityId, entity.Api);
+            // The worn gear is kept in the entity's watched attributes ("wearablesInv"): read back if saved, else written.
+            if (entity.WatchedAttributes.GetTreeAttribute("wearablesInv") is ITreeAttribute saved) inv.FromTreeAttributes(saved);
+            else storeInv();
         }
         public virtual Shape addGearToShape(Shape entityShape, ItemStack stack, IAttachableToEntity attachable, string slotCode, string shapePathForLogging, ref string[] willDeleteElements, Dictionary<string, StepParentElementTo> overrideStepParent = null) => entityShape;
         protected virtual Shape addGearToShape(Shape entityShape, ItemSlot gearslot, string slotCode, string shapePathForLogging, ref bool shapeIsCloned, ref string[] willDeleteElements, Dictionary<string, StepParentElementTo> overrideStepParent = null) => entityShape;
-        public virtual void storeInv() { }
+        public virtual void storeInv()
+        {
+            var tree = new TreeAttribute();
+            inv.ToTreeAttributes(tree);
+            entity.WatchedAttributes["wearablesInv"] = tree;
+        }
     }
 }

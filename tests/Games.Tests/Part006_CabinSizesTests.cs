@@ -1,0 +1,47 @@
+using System.Linq;
+using GameHost;
+using GondolaCableCar;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Xunit;
+
+namespace Games.Tests
+{
+    // 006's cabins of each size lifted, picked up and ridden, through the host (the player stands at 512000 110 512000).
+    public class Part006_CabinSizesTests
+    {
+        // A right click on the entity with the held item (the held item's interaction with the entity selected).
+        static void UseHeldOn(Host h, Entity e) => h.OnServer(() =>
+        {
+            var slot = h.Player.InventoryManager.ActiveHotbarSlot;
+            var handling = EnumHandHandling.NotHandled;
+            slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.Player.Entity, null, new EntitySelection { Entity = e, Position = e.Pos.XYZ }, true, ref handling);
+        });
+
+        // The virtual transport's saves run on the chunk thread's own clock (100 ms between attempts, 1 s between retries).
+        static void TickUntil(Host h, System.Func<bool> done)
+        {
+            for (int i = 0; i < 600 && !done(); i++) { h.Tick(1); System.Threading.Thread.Sleep(10); }
+        }
+
+        [Fact]
+        public void TheLiftingToolTakesASmallCabinOffItsCircuitIntoTheInventory()
+        {
+            var h = Hosts.Start();
+            var circuit = Part006_CabinTests.SmallCircuit(h);
+            h.Execute("hold gondolacablecar:gondola-cabin-small");
+            h.Execute("use 512000 100 512000");
+            h.Tick(20);
+            var cabin = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
+            h.Execute("hold gondolacablecar:liftingtool");
+            UseHeldOn(h, cabin);
+            TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.Find(circuit.CircuitId).Cabins.Count == 0);
+            Assert.Empty(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.Find(circuit.CircuitId).Cabins);
+            Assert.Null(h.Server.GetEntityById(cabin.EntityId));
+            // The cabin comes back as its kit beside the player, stamped for pickup into a free backpack slot.
+            var kit = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntityItem>(), e => e.Itemstack.Collectible.Code.Path == "gondola-cabin-small");
+            Assert.Equal(h.Player.PlayerUID, kit.Itemstack.Attributes.GetTreeAttribute(CabinPickupDelivery.Attribute)?.GetString("player"));
+        }
+    }
+}
