@@ -43,5 +43,28 @@ namespace Games.Tests
             var kit = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntityItem>(), e => e.Itemstack.Collectible.Code.Path == "gondola-cabin-small");
             Assert.Equal(h.Player.PlayerUID, kit.Itemstack.Attributes.GetTreeAttribute(CabinPickupDelivery.Attribute)?.GetString("player"));
         }
+
+        [Fact]
+        public void ARiderStandingOnTheRouteCabinsFloorIsCarriedAlongAsItMoves()
+        {
+            var h = Hosts.Start();
+            var route = Part006_TransportTests.RouteWithCabin(h);
+            var cabin = h.Client.GetEntityById(route.Cabin.EntityId);
+            var rider = h.ClientPlayer.Entity;
+            // One step of the client player's physics (the game runs it each frame on the client).
+            var physics = new Vintagestory.GameContent.EntityBehaviorPlayerPhysics(rider);
+            void Step() => h.OnClient(() => physics.SimPhysics(1 / 60f, rider.Pos));
+            h.Tick(3);
+            h.OnClient(() => rider.Pos.SetPos(cabin.Pos.X, cabin.Pos.Y + GondolaStandingPlatformRuntime.FloorHeight, cabin.Pos.Z));
+            Step();
+            var start = cabin.Pos.XYZ;
+            var offset = rider.Pos.XYZ.SubCopy(start);
+            Part006_TransportTests.TurnPorts(h, 1);
+            Part006_TransportTests.GearAway(h, route);
+            for (int i = 0; i < 30; i++) { h.Tick(); Step(); }
+            // The client's cabin follows the server's along the route; the rider keeps his place on its floor.
+            Assert.True(cabin.Pos.XYZ.DistanceTo(start) > 0.3);
+            Assert.True(rider.Pos.XYZ.SubCopy(cabin.Pos.XYZ).DistanceTo(offset) < 0.05);
+        }
     }
 }

@@ -27,7 +27,7 @@ namespace Games.Tests
         static GondolaRouteManager Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).RouteManager;
 
         // Two stations 24 blocks apart, linked by a cable, with a cabin at the first.
-        static RouteRecord RouteWithCabin(Host h)
+        internal static RouteRecord RouteWithCabin(Host h)
         {
             PlaceKit(h, "kit-station", 0, 0, 0);
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
@@ -42,14 +42,14 @@ namespace Games.Tests
         }
 
         // The station's power ports, turned by a mechanical network (the shaft of a windmill or a treadmill).
-        static void TurnPorts(Host h, float speed) => h.OnServer(() =>
+        internal static void TurnPorts(Host h, float speed) => h.OnServer(() =>
         {
             foreach (var port in h.Server.BlockEntities.Values.OfType<BlockEntityStationPowerPort>().ToList())
                 port.GetBehavior<BEBehaviorMPConsumer>().Network = new MechanicalNetwork { networkId = 1, Speed = speed, NetworkTorque = 1 };
         });
 
         // Sends the gear that leads away from the cabin's end station (the path's order follows the route's ids).
-        static void GearAway(Host h, RouteRecord route) => Control(h, route, route.Cabin.DistanceAlongRoute < 1 ? RouteControlCommand.GearForward : RouteControlCommand.GearReverse);
+        internal static void GearAway(Host h, RouteRecord route) => Control(h, route, route.Cabin.DistanceAlongRoute < 1 ? RouteControlCommand.GearForward : RouteControlCommand.GearReverse);
 
         static void Control(Host h, RouteRecord route, RouteControlCommand command)
         {

@@ -99,6 +99,12 @@ namespace Vintagestory.Client.NoObf
             if (e is EntityPlayer ep && ep.PlayerUID == PlayerNative?.PlayerUID) { PlayerNative.Entity = ep; ((ClientEventManager)Api.EventNative).TriggerPlayerEntitySpawn(PlayerNative); }
         }
         static TreeAttribute CopyTree(TreeAttribute from, TreeAttribute to) { var c = from.Clone(); to.attributes = c.attributes; return to; }
+        /// <summary>Moved server entities: the client copy takes the server's position.</summary>
+        public void ReceiveEntityPositions(List<(long Id, EntityPos Pos)> moved)
+        {
+            foreach (var (id, pos) in moved)
+                if (GetEntityById(id) is Entity e) { e.ServerPos.SetFrom(pos); e.Pos.SetFrom(pos); }
+        }
         public void ReceiveEntityDespawn(long entityId, EntityDespawnData reason) { if (GetEntityById(entityId) is Entity e) base.DespawnEntity(e, reason); }
     }
 }

@@ -69,6 +69,25 @@ namespace Vintagestory.Server
             EventManager.TriggerGameTick(now - lastTickMs, this);
             lastTickMs = now;
             TickEntities(dt);
+            SendEntityPositions();
+        }
+        readonly Dictionary<long, EntityPos> sentPositions = new Dictionary<long, EntityPos>();
+        /// <summary>As the game's position packets: each entity (not a player, who moves itself on its client) whose position changed since it was last sent goes to the client.</summary>
+        void SendEntityPositions()
+        {
+            var moved = new List<(long, EntityPos)>();
+            foreach (var e in LoadedEntities.Values.ToArray())
+            {
+                if (e is EntityPlayer) continue;
+                var p = e.Pos;
+                if (sentPositions.TryGetValue(e.EntityId, out var last) && last.X == p.X && last.Y == p.Y && last.Z == p.Z && last.Dimension == p.Dimension
+                    && last.Yaw == p.Yaw && last.Pitch == p.Pitch && last.Roll == p.Roll) continue;
+                var copy = p.Copy();
+                moved.Add((e.EntityId, copy));
+                sentPositions[e.EntityId] = copy;
+            }
+            foreach (var id in sentPositions.Keys.Where(id => !LoadedEntities.ContainsKey(id)).ToArray()) sentPositions.Remove(id);
+            if (moved.Count > 0) Connection.SendToClient(() => Connection.Client?.ReceiveEntityPositions(moved));
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void ProcessMain() => EventManager.RunMainThreadTasks();
