@@ -63,8 +63,11 @@ public enum MediumLoopStructureKind {
     SingleTower,
     SingleCeilingSupport,
     // Kinds the files name beyond the first ten.
-    CeilingSupport, CoreStation, EntrySwitch, ExitEndpoint, HighTower, Pillar, PillarCeiling, Station,
-    StationEndpoint, StationTurn, Support, SurfaceStation, Tower, WallTurnaround
+    EntrySwitch, ExitEndpoint, HighTower, Pillar, PillarCeiling,
+    StationEndpoint, StationTurn, Tower, WallTurnaround,
+    // The roofed station and the station supports under the names the station checks read.
+    CoreStation = RoofedStation, Station = RoofedStation, SurfaceStation = RoofedStation,
+    Support = Entry, CeilingSupport = DoubleCeilingSupport
 }
 
 public enum SmallStructureKind { Station, Entry, DoubleTower, SingleTower, Turnaround,

@@ -66,5 +66,48 @@ namespace Games.Tests
             Assert.True(cabin.Pos.XYZ.DistanceTo(start) > 0.3);
             Assert.True(rider.Pos.XYZ.SubCopy(cabin.Pos.XYZ).DistanceTo(offset) < 0.05);
         }
+
+        static int Cables(Host h) => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Sum(c => c.Cables.Count(k => !k.BuiltIn));
+        // Two medium-loop stations 40 apart along z, each with its turnaround behind and its entry in front (creative kits),
+        // the entries' rollers joined left to left and right to right.
+        static MediumCircuitRecord MediumLoop(Host h)
+        {
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Creative;
+            foreach (var (z, turn, entry) in new[] { (0, -13, 10), (40, 53, 30) })
+            {
+                h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + z)));
+                Part006_TransportTests.PlaceKit(h, "kit-medium-loop-station", 0, 8, z, "medium-loop-station");
+                foreach (var (kit, at) in new[] { ("turnaround", turn), ("entry", entry) })
+                {
+                    h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + at)));
+                    Part006_TransportTests.PlaceKit(h, "kit-medium-loop-" + kit, 0, 8, at, "medium-loop-" + kit);
+                }
+            }
+            var entries = GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.SelectMany(c => c.Structures).Where(s => s.Kind == MediumLoopStructureKind.Entry).OrderBy(s => s.Z).ToArray();
+            Assert.Equal(2, entries.Length);
+            h.Execute("hold gondolacablecar:cablespool");
+            foreach (var lane in new[] { "left", "right" })
+            {
+                int cables = Cables(h);
+                Part006_TransportTests.ClickRoller(h, entries[0], lane);
+                Part006_TransportTests.ClickRoller(h, entries[1], lane);
+                TickUntil(h, () => Cables(h) > cables);
+            }
+            return Assert.Single(GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits);
+        }
+
+        [Fact]
+        public void ACabinKitUsedOnAMediumLoopStationPutsItsCabinOnTheLoop()
+        {
+            var h = Hosts.Start();
+            var loop = MediumLoop(h);
+            var station = loop.Structures.First(s => MediumLoopGeometry.IsStation(s.Kind));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(station.X + 0.5, station.Y + 1, station.Z + 2.5)));
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute($"use {station.X} {station.Y} {station.Z}");
+            TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Find(loop.CircuitId).Cabins.Count > 0);
+            Assert.Single(GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Find(loop.CircuitId).Cabins);
+        }
     }
 }

@@ -11,7 +11,7 @@ namespace Games.Tests
     // medium-loop cables and their dismantling, the extruder, station controls, construction undo and refunds.
     public class Part006_TransportTests
     {
-        static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "")
+        internal static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "")
         {
             h.Execute("hold gondolacablecar:" + kit);
             int start = h.Output.Count;
@@ -202,7 +202,7 @@ namespace Games.Tests
         }
 
         // A spool click on a medium roller: the block of the structure, hit where the roller is, the player standing by it.
-        static string ClickRoller(Host h, MediumLoopStructureRecord tower, string port)
+        internal static string ClickRoller(Host h, MediumLoopStructureRecord tower, string port)
         {
             var roller = MediumCableInteraction.RollerCenters(tower, port).First();
             var pos = new BlockPos(tower.X, tower.Y, tower.Z);
