@@ -1,0 +1,113 @@
+using System.Linq;
+using GameHost;
+using GondolaCableCar;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Xunit;
+
+namespace Games.Tests
+{
+    // 006's cabins of each size lifted, picked up and ridden, through the host (the player stands at 512000 110 512000).
+    public class Part006_CabinSizesTests
+    {
+        // A right click on the entity with the held item (the held item's interaction with the entity selected).
+        static void UseHeldOn(Host h, Entity e) => h.OnServer(() =>
+        {
+            var slot = h.Player.InventoryManager.ActiveHotbarSlot;
+            var handling = EnumHandHandling.NotHandled;
+            slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.Player.Entity, null, new EntitySelection { Entity = e, Position = e.Pos.XYZ }, true, ref handling);
+        });
+
+        // The virtual transport's saves run on the chunk thread's own clock (100 ms between attempts, 1 s between retries).
+        static void TickUntil(Host h, System.Func<bool> done)
+        {
+            for (int i = 0; i < 600 && !done(); i++) { h.Tick(1); System.Threading.Thread.Sleep(10); }
+        }
+
+        [Fact]
+        public void TheLiftingToolTakesASmallCabinOffItsCircuitIntoTheInventory()
+        {
+            var h = Hosts.Start();
+            var circuit = Part006_CabinTests.SmallCircuit(h);
+            h.Execute("hold gondolacablecar:gondola-cabin-small");
+            h.Execute("use 512000 100 512000");
+            h.Tick(20);
+            var cabin = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
+            h.Execute("hold gondolacablecar:liftingtool");
+            UseHeldOn(h, cabin);
+            TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.Find(circuit.CircuitId).Cabins.Count == 0);
+            Assert.Empty(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.Find(circuit.CircuitId).Cabins);
+            Assert.Null(h.Server.GetEntityById(cabin.EntityId));
+            // The cabin comes back as its kit beside the player, stamped for pickup into a free backpack slot.
+            var kit = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntityItem>(), e => e.Itemstack.Collectible.Code.Path == "gondola-cabin-small");
+            Assert.Equal(h.Player.PlayerUID, kit.Itemstack.Attributes.GetTreeAttribute(CabinPickupDelivery.Attribute)?.GetString("player"));
+        }
+
+        [Fact]
+        public void ARiderStandingOnTheRouteCabinsFloorIsCarriedAlongAsItMoves()
+        {
+            var h = Hosts.Start();
+            var route = Part006_TransportTests.RouteWithCabin(h);
+            var cabin = h.Client.GetEntityById(route.Cabin.EntityId);
+            var rider = h.ClientPlayer.Entity;
+            // One step of the client player's physics (the game runs it each frame on the client).
+            var physics = new Vintagestory.GameContent.EntityBehaviorPlayerPhysics(rider);
+            void Step() => h.OnClient(() => physics.SimPhysics(1 / 60f, rider.Pos));
+            h.Tick(3);
+            h.OnClient(() => rider.Pos.SetPos(cabin.Pos.X, cabin.Pos.Y + GondolaStandingPlatformRuntime.FloorHeight, cabin.Pos.Z));
+            Step();
+            var start = cabin.Pos.XYZ;
+            var offset = rider.Pos.XYZ.SubCopy(start);
+            Part006_TransportTests.TurnPorts(h, 1);
+            Part006_TransportTests.GearAway(h, route);
+            for (int i = 0; i < 30; i++) { h.Tick(); Step(); }
+            // The client's cabin follows the server's along the route; the rider keeps his place on its floor.
+            Assert.True(cabin.Pos.XYZ.DistanceTo(start) > 0.3);
+            Assert.True(rider.Pos.XYZ.SubCopy(cabin.Pos.XYZ).DistanceTo(offset) < 0.05);
+        }
+
+        static int Cables(Host h) => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Sum(c => c.Cables.Count(k => !k.BuiltIn));
+        // Two medium-loop stations 40 apart along z, each with its turnaround behind and its entry in front (creative kits),
+        // the entries' rollers joined left to left and right to right.
+        static MediumCircuitRecord MediumLoop(Host h)
+        {
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Creative;
+            foreach (var (z, turn, entry) in new[] { (0, -13, 10), (40, 53, 30) })
+            {
+                h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + z)));
+                Part006_TransportTests.PlaceKit(h, "kit-medium-loop-station", 0, 8, z, "medium-loop-station");
+                foreach (var (kit, at) in new[] { ("turnaround", turn), ("entry", entry) })
+                {
+                    h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + at)));
+                    Part006_TransportTests.PlaceKit(h, "kit-medium-loop-" + kit, 0, 8, at, "medium-loop-" + kit);
+                }
+            }
+            var entries = GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.SelectMany(c => c.Structures).Where(s => s.Kind == MediumLoopStructureKind.Entry).OrderBy(s => s.Z).ToArray();
+            Assert.Equal(2, entries.Length);
+            h.Execute("hold gondolacablecar:cablespool");
+            foreach (var lane in new[] { "left", "right" })
+            {
+                int cables = Cables(h);
+                Part006_TransportTests.ClickRoller(h, entries[0], lane);
+                Part006_TransportTests.ClickRoller(h, entries[1], lane);
+                TickUntil(h, () => Cables(h) > cables);
+            }
+            return Assert.Single(GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits);
+        }
+
+        [Fact]
+        public void ACabinKitUsedOnAMediumLoopStationPutsItsCabinOnTheLoop()
+        {
+            var h = Hosts.Start();
+            var loop = MediumLoop(h);
+            var station = loop.Structures.First(s => MediumLoopGeometry.IsStation(s.Kind));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(station.X + 0.5, station.Y + 1, station.Z + 2.5)));
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute($"use {station.X} {station.Y} {station.Z}");
+            TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Find(loop.CircuitId).Cabins.Count > 0);
+            Assert.Single(GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Find(loop.CircuitId).Cabins);
+        }
+    }
+}
