@@ -29,13 +29,14 @@ namespace Vintagestory.Common
             BlockClassToTypeMapping["Block"] = typeof(Block);
             ItemClassToTypeMapping["Item"] = typeof(Item);
             // The game's own block and item classes that the parts' assets name.
-            foreach (var t in new[] { typeof(Vintagestory.GameContent.BlockFence), typeof(Vintagestory.GameContent.BlockWattleFence), typeof(Vintagestory.GameContent.BlockPlant), typeof(Vintagestory.GameContent.BlockMushroom), typeof(Vintagestory.GameContent.BlockFirepit), typeof(Vintagestory.GameContent.BlockPitkiln), typeof(Vintagestory.GameContent.BlockClayOven) })
+            foreach (var t in new[] { typeof(Vintagestory.GameContent.BlockFence), typeof(Vintagestory.GameContent.BlockWattleFence), typeof(Vintagestory.GameContent.BlockPlant), typeof(Vintagestory.GameContent.BlockMushroom), typeof(Vintagestory.GameContent.BlockFirepit), typeof(Vintagestory.GameContent.BlockPitkiln), typeof(Vintagestory.GameContent.BlockClayOven), typeof(Vintagestory.GameContent.BlockLabeledChest) })
                 BlockClassToTypeMapping[t.Name] = t;
             foreach (var t in new[] { typeof(Vintagestory.GameContent.ItemChisel), typeof(Vintagestory.GameContent.ItemFirewood) })
                 ItemClassToTypeMapping[t.Name] = t;
             EntityClassToTypeMapping["EntityAgent"] = typeof(EntityAgent);
             EntityClassToTypeMapping["EntityPlayer"] = typeof(EntityPlayer);
             EntityClassToTypeMapping["EntityItem"] = typeof(EntityItem);
+            CollectibleBehaviorClassToTypeMapping["HeldBag"] = typeof(Vintagestory.GameContent.CollectibleBehaviorHeldBag);
             CollectibleBehaviorClassToTypeMapping["wearable"] = typeof(Vintagestory.GameContent.CollectibleBehaviorWearable);
             BlockEntityBehaviorClassToTypeMapping["Animatable"] = typeof(Vintagestory.GameContent.BEBehaviorAnimatable);
             EntityBehaviorClassToTypeMapping["nametag"] = typeof(Vintagestory.GameContent.EntityBehaviorNameTag);

@@ -1,0 +1,63 @@
+using System.Linq;
+using GameHost;
+using GondolaCableCar;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Xunit;
+
+namespace Games.Tests
+{
+    // 006's large-cabin workshops, through the host: furniture placed by the client's placement packet (7650) with shift held.
+    public class Part006_WorkshopTests
+    {
+        static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
+            (LargeHouseWorkshopRuntime)typeof(EntityLargeGondolaCabin).GetField("house", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cabin);
+
+        // A large cabin with the player beside its first furnishable cell.
+        static (EntityLargeGondolaCabin Server, EntityLargeGondolaCabin Client, LargeHouseCell Cell) Cabin(Host h)
+        {
+            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
+            h.Pump();
+            var cell = LargeHouseLayout.PlacementCells().First();
+            var point = cabin.WorkplacePosition(cell);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
+        }
+
+        // Holds the item and sends the placement packet for the cell; returns the placed module, or null.
+        static LargeHouseModulePlacement? Place(Host h, EntityLargeGondolaCabin cabin, EntityLargeGondolaCabin client, LargeHouseCell cell, string item, int n = 1)
+        {
+            h.Execute($"hold {item} {n}");
+            h.Execute("keys shift");
+            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
+            h.Pump();
+            h.Execute("keys");
+            var placed = House(cabin).Furnishings.Placements.Where(p => p.Cell == cell).ToArray();
+            return placed.Length == 0 ? null : placed.Last();
+        }
+
+        // The client's open request (7600); returns the output since.
+        static string Open(Host h, EntityLargeGondolaCabin client, System.Guid module)
+        {
+            int st = h.Output.Count;
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => client.RequestWorkplace(module));
+            h.Pump();
+            return h.OutputSince(st);
+        }
+
+        [Fact]
+        public void ALabeledChestPlacedInTheCabinOpensItsInventory()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            var chest = Place(h, cabin, client, cell, "game:labeledchest-east");
+            Assert.NotNull(chest);
+            Assert.Equal(LargeHouseModuleKind.Container, chest.Value.Kind);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            Assert.Contains("[dialog opened]", Open(h, client, chest.Value.Id));
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
+        }
+    }
+}
