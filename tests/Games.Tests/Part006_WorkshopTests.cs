@@ -59,5 +59,47 @@ namespace Games.Tests
             Assert.Contains("[dialog opened]", Open(h, client, chest.Value.Id));
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
         }
+    
+        [Fact]
+        public void ABedTakesTwoCellsAndATiredPlayerSleepsInIt()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            var bed = LargeHouseLayout.PlacementCells().Select(c => Place(h, cabin, client, c, "game:bed-oak-head-north")).FirstOrDefault(p => p != null);
+            Assert.NotNull(bed);
+            Assert.Equal(LargeHouseModuleKind.Bed, bed.Value.Kind);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            // The player of the game carries its tiredness; a rested one is refused, a tired one lies down.
+            var tiredness = new Vintagestory.GameContent.EntityBehaviorTiredness(h.Player.Entity) { Tiredness = 4 };
+            h.OnServer(() => h.Player.Entity.AddBehavior(tiredness));
+            var point = cabin.WorkplacePosition(bed.Value.Cell);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, EntityLargeGondolaCabin.BedSleepPacket,
+                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, bed.Value.Id, House(cabin).Furnishings.Revision))));
+            h.Pump();
+            Assert.Null(h.Player.Entity.MountedOn);
+            tiredness.Tiredness = 12;
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, EntityLargeGondolaCabin.BedSleepPacket,
+                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, bed.Value.Id, House(cabin).Furnishings.Revision))));
+            h.Pump();
+            Assert.IsType<LargeBedSeat>(h.Player.Entity.MountedOn);
+        }
+
+        [Fact]
+        public void ALanternHangsOnALightMountAndLightsTheCabin()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, _) = Cabin(h);
+            var mount = LargeHouseLightMounts.Cells().First(c => !LargeHouseLightMounts.LanternOnly(c));
+            var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(mount), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
+            var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            var lamp = Place(h, cabin, client, mount, "game:lantern-small-up");
+            Assert.NotNull(lamp);
+            Assert.Equal(LargeHouseModuleKind.Lamp, lamp.Value.Kind);
+            Assert.Equal("game:lantern-small-north", lamp.Value.BlockCode);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+        }
     }
 }

@@ -19,6 +19,21 @@ namespace Vintagestory.GameContent
     {
         BlockFacing facing = BlockFacing.NORTH;
         float y2 = 0.3125f;
+        double hoursTotal;
+        float sleepEfficiency = 0.5f;
+        public EntityAgent MountedBy;
+        /// <summary>Rests the sleeper for the hours passed since the last rest: tiredness falls by those hours over the bed's
+        /// sleep efficiency; a rested sleeper gets up.</summary>
+        void RestPlayer(float dt)
+        {
+            double hours = Api.World.Calendar.TotalHours - hoursTotal;
+            if (hours > 0 && MountedBy?.GetBehavior("tiredness") is EntityBehaviorTiredness tiredness)
+            {
+                tiredness.Tiredness = Math.Max(0f, tiredness.Tiredness - (float)hours / sleepEfficiency);
+                if (tiredness.Tiredness <= 0) MountedBy.TryUnmount();
+            }
+            hoursTotal = Api.World.Calendar.TotalHours;
+        }
         public EntityPos SeatPosition => new EntityPos(Pos?.X + 0.5 ?? 0, (Pos?.Y ?? 0) + y2, Pos?.Z + 0.5 ?? 0);
         public AnimationMetaData SuggestedAnimation => null;
         public Vec3f LocalEyePos => new Vec3f(0, 0.3f, 0);
