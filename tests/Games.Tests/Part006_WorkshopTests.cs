@@ -101,5 +101,20 @@ namespace Games.Tests
             Assert.Equal("game:lantern-small-north", lamp.Value.BlockCode);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
         }
+    
+        [Fact]
+        public void FourFirewoodMakeAFirepitWorkshopThatOpens()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            Assert.Null(Place(h, cabin, client, cell, "game:firewood", 3));
+            var pit = Place(h, cabin, client, cell, "game:firewood", 5);
+            Assert.NotNull(pit);
+            Assert.Equal(LargeHouseModuleKind.Firepit, pit.Value.Kind);
+            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            var o = Open(h, client, pit.Value.Id);
+            Assert.Contains("[dialog opened]", o);
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
+        }
     }
 }

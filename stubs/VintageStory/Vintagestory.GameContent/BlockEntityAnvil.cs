@@ -18,6 +18,8 @@ namespace Vintagestory.GameContent
     public class BlockEntityAnvil : BlockEntity
     {
         public ItemStack WorkItemStack;
+        /// <summary>The stack placed on the anvil, given back when the work is cancelled.</summary>
+        ItemStack returnOnCancelStack;
         public int SelectedRecipeId = -1;
         public SmithingRecipe SelectedRecipe => null;
         public byte[,,] Voxels = new byte[16, 6, 16];

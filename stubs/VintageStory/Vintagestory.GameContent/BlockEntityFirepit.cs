@@ -32,6 +32,56 @@ namespace Vintagestory.GameContent
         public float enviromentTemperature() => 20;
         public float maxCookingTime() => inputStack == null ? 30f : inputStack.Collectible.CombustibleProps?.MeltingDuration * inputStack.StackSize ?? 30f;
         public EnumIgniteState GetIgnitableState(float secondsIgniting) => fuelSlot.Empty ? EnumIgniteState.NotIgnitablePreventDefault : secondsIgniting > 3 ? EnumIgniteState.IgniteNow : EnumIgniteState.Ignitable;
+        float fuelBurnTime, maxFuelBurnTime, inputStackCookingTime;
+        float emptyFirepitBurnTimeMulBonus = 4f;
+        int maxTemperature;
+        bool canIgniteFuel;
+        CombustibleProperties FuelProps => fuelSlot.Itemstack?.Collectible.CombustibleProps;
+        bool canSmelt() => FuelProps is { BurnTemperature: > 0, BurnDuration: > 0 };
+        bool canHeatInput() => inputStack != null && inputStack.Collectible.CombustibleProps?.MeltingPoint > 0;
+        bool canHeatOutput() => outputStack != null;
+        bool canSmeltInput() => inputStack?.Collectible.CombustibleProps is { SmeltedStack: not null } props && inputStack.StackSize >= props.SmeltedRatio;
+        /// <summary>One burn turn: lights the next fuel when allowed, burns it down (longer with nothing to heat), moves the furnace,
+        /// input and output temperatures towards their target and smelts the input once it has cooked long enough.</summary>
+        void OnBurnTick(float dt)
+        {
+            if (fuelBurnTime <= 0 && (IsBurning || canIgniteFuel) && canSmelt())
+            {
+                maxFuelBurnTime = fuelBurnTime = FuelProps.BurnDuration; maxTemperature = FuelProps.BurnTemperature;
+                fuelSlot.TakeOut(1); fuelSlot.MarkDirty(); IsBurning = true; canIgniteFuel = false;
+            }
+            if (fuelBurnTime > 0) fuelBurnTime = Math.Max(0, fuelBurnTime - dt / (inputSlot.Empty ? emptyFirepitBurnTimeMulBonus : 1f));
+            else IsBurning = false;
+            float target = IsBurning ? maxTemperature : enviromentTemperature();
+            furnaceTemperature = furnaceTemperature < target ? Math.Min(target, furnaceTemperature + 2 * dt * 10) : Math.Max(target, furnaceTemperature - dt * 10);
+            if (canHeatInput()) InputStackTemp = InputStackTemp < furnaceTemperature ? Math.Min(furnaceTemperature, InputStackTemp + dt * 10) : Math.Max(furnaceTemperature, InputStackTemp - dt * 10);
+            if (canHeatOutput()) OutputStackTemp = OutputStackTemp < furnaceTemperature ? Math.Min(furnaceTemperature, OutputStackTemp + dt * 10) : Math.Max(furnaceTemperature, OutputStackTemp - dt * 10);
+            if (canSmeltInput() && InputStackTemp >= inputStack.Collectible.CombustibleProps.MeltingPoint)
+            {
+                inputStackCookingTime += dt;
+                if (inputStackCookingTime >= maxCookingTime())
+                {
+                    var props = inputStack.Collectible.CombustibleProps;
+                    props.SmeltedStack.Resolve(Api.World, "firepit");
+                    var result = props.SmeltedStack.ResolvedItemstack.Clone(); result.StackSize *= inputStack.StackSize / props.SmeltedRatio;
+                    inputSlot.TakeOut(inputStack.StackSize / props.SmeltedRatio * props.SmeltedRatio);
+                    if (outputSlot.Empty) outputStack = result; else outputStack.StackSize += result.StackSize;
+                    inputStackCookingTime = 0; MarkDirty(true);
+                }
+            }
+            else if (inputStackCookingTime > 0) inputStackCookingTime = 0;
+        }
+        /// <summary>The values the firepit's dialog shows.</summary>
+        void SetDialogValues(ITreeAttribute dialogTree)
+        {
+            dialogTree.SetFloat("furnaceTemperature", furnaceTemperature);
+            dialogTree.SetInt("maxTemperature", maxTemperature);
+            dialogTree.SetFloat("oreCookingTime", inputStackCookingTime);
+            dialogTree.SetFloat("maxOreCookingTime", maxCookingTime());
+            dialogTree.SetFloat("fuelBurnTime", fuelBurnTime);
+            dialogTree.SetFloat("maxFuelBurnTime", maxFuelBurnTime);
+            dialogTree.SetFloat("oreTemperature", InputStackTemp);
+        }
         public static InFirePitProps GetRenderProps(ItemStack contentStack) => contentStack?.ItemAttributes?["inFirePitProps"].AsObject<InFirePitProps>();
     }
 }
