@@ -116,5 +116,22 @@ namespace Games.Tests
             Assert.Contains("[dialog opened]", o);
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
         }
+    
+        [Fact]
+        public void AForgeInTheCabinTakesTheHeldIngotOnShiftClick()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            var forge = Place(h, cabin, client, cell, "game:forge");
+            Assert.NotNull(forge);
+            Assert.Equal(LargeHouseModuleKind.Forge, forge.Value.Kind);
+            h.Execute("hold game:ingot-iron");
+            h.Execute("keys shift");
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => client.RequestForgeClick(forge.Value.Id, LargeForgeAction.Insert, h.ClientPlayer.InventoryManager.ActiveHotbarSlot));
+            h.Pump(); h.Pump();
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+        }
     }
 }

@@ -23,7 +23,31 @@ namespace Vintagestory.GameContent
         public ItemSlot WorkItemSlot => inventory[1];
         public ItemStack WorkItemStack => WorkItemSlot.Itemstack;
         public float FuelLevel { get; set; }
-        public bool IsBurning { get; set; }
+        bool burning;
+        double lastTickTotalHours;
+        float partialFuelConsumed;
+        float extraOxygenRate;
+        public bool IsBurning { get => burning; set => burning = value; }
+        /// <summary>The forge's common turn: burns fuel at its burn rate for the hours since the last turn (an item goes when
+        /// a whole one is used up; no fuel puts the fire out), heats the work item towards the forge's maximum and lets the
+        /// extra air from the bellows die down.</summary>
+        void OnCommonTick200ms(float dt)
+        {
+            double now = Api.World.Calendar.TotalHours, hours = Math.Max(0, now - lastTickTotalHours);
+            if (burning)
+            {
+                partialFuelConsumed += (float)(hours * BurnRate * (1 + extraOxygenRate));
+                while (partialFuelConsumed >= 1 && !FuelSlot.Empty) { FuelSlot.TakeOut(1); partialFuelConsumed -= 1; }
+                if (FuelSlot.Empty) { burning = false; partialFuelConsumed = 0; }
+                if (WorkItemStack is ItemStack item)
+                {
+                    float t = item.Collectible.GetTemperature(Api.World, item);
+                    if (t < MaxTemperature) item.Collectible.SetTemperature(Api.World, item, Math.Min(MaxTemperature, t + dt * 10 * (1 + extraOxygenRate)));
+                }
+            }
+            extraOxygenRate = Math.Max(0, extraOxygenRate - dt / 2f);
+            lastTickTotalHours = now;
+        }
         public bool IsHot => IsBurning;
         public bool CanIgnite => !IsBurning && FuelLevel > 0;
         public float BurnRate => 1f / 90f;
