@@ -133,5 +133,21 @@ namespace Games.Tests
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
         }
+    
+        [Fact]
+        public void AClayOvenPlacedInTheCabinFacesNorthAndOpensAsAWorkshop()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            var oven = Place(h, cabin, client, cell, "game:clayoven-east");
+            Assert.NotNull(oven);
+            Assert.Equal(LargeHouseModuleKind.Oven, oven.Value.Kind);
+            Assert.Equal("game:clayoven-north", oven.Value.BlockCode);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => client.RequestForge(oven.Value.Id));
+            h.Pump();
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
+        }
     }
 }

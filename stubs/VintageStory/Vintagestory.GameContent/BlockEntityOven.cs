@@ -22,6 +22,23 @@ namespace Vintagestory.GameContent
         public override string InventoryClassName => "oven";
         public ItemSlot FuelSlot => inventory[4];
         public bool IsBurning { get; set; }
+        int rotationDeg;
+        float ovenTemperature = 20;
+        float fuelBurnTime;
+        /// <summary>One burn turn: a lit oven burns its fuel (the next piece when one is used up, else it goes out) and heats
+        /// towards 300 degrees; an unlit one cools towards the air around it.</summary>
+        void OnBurnTick(float dt)
+        {
+            if (IsBurning && fuelBurnTime <= 0)
+            {
+                var props = FuelSlot.Itemstack?.Collectible.CombustibleProps;
+                if (props?.BurnDuration > 0) { fuelBurnTime = props.BurnDuration; FuelSlot.TakeOut(1); FuelSlot.MarkDirty(); }
+                else IsBurning = false;
+            }
+            if (IsBurning) fuelBurnTime -= dt;
+            float target = IsBurning ? 300f : Api.World.BlockAccessor.GetClimateAt(Pos, EnumGetClimateMode.NowValues)?.Temperature ?? 20f;
+            ovenTemperature += (target - ovenTemperature) * Math.Min(1f, dt / 10f);
+        }
         public bool HasFuel => !FuelSlot.Empty;
         public bool HasBakeables => inventory.Take(4).Any(s => !s.Empty);
         public bool TryIgnite() { if (IsBurning || !HasFuel) return false; IsBurning = true; MarkDirty(); return true; }
