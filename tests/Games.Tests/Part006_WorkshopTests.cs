@@ -149,5 +149,26 @@ namespace Games.Tests
             h.Pump();
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
         }
+    
+        [Fact]
+        public void AnAnvilStandsInTheCabinAndAnswersTheClientsInspection()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            var anvil = Place(h, cabin, client, cell, "game:anvil-iron");
+            Assert.NotNull(anvil);
+            Assert.Equal(LargeHouseModuleKind.Anvil, anvil.Value.Kind);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            // An empty hand takes nothing from an empty anvil.
+            Assert.True(House(cabin).Furnishings.TryGet(anvil.Value.Id, out var module));
+            bool take = true, inspect = false;
+            h.OnServer(() =>
+            {
+                take = cabin.TryUseAnvil(h.Player, new LargeAnvilRequest(cabin.CabinIdentity, anvil.Value.Id, module.StateRevision, LargeAnvilAction.Take));
+                inspect = cabin.TryUseAnvil(h.Player, new LargeAnvilRequest(cabin.CabinIdentity, anvil.Value.Id, module.StateRevision, LargeAnvilAction.Inspect));
+            });
+            Assert.False(take);
+            Assert.True(inspect);
+        }
     }
 }
