@@ -25,12 +25,15 @@ namespace Games.Tests
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
         }
 
-        // Holds the item and sends the placement packet for the cell; returns the placed module, or null.
-        static LargeHouseModulePlacement? Place(Host h, EntityLargeGondolaCabin cabin, EntityLargeGondolaCabin client, LargeHouseCell cell, string item, int n = 1)
+        // Holds the item and sends the placement packet (7650) for the cell, as RequestWorkplacePlacement does with the layout
+        // revision the client sees (the stand-in copies watched attributes to the client only at spawn, so the test quotes the
+        // server's); returns the placed module, or null.
+        static LargeHouseModulePlacement? Place(Host h, EntityLargeGondolaCabin cabin, LargeHouseCell cell, string item, int n = 1, int rotation = 0)
         {
             h.Execute($"hold {item} {n}");
             h.Execute("keys shift");
-            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, 7650, LargeWorkplacePlacementWire.Encode(
+                new LargeWorkplacePlacementRequest(cabin.CabinIdentity, House(cabin).Furnishings.Revision, cell, rotation))));
             h.Pump();
             h.Execute("keys");
             var placed = House(cabin).Furnishings.Placements.Where(p => p.Cell == cell).ToArray();
@@ -52,7 +55,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (cabin, client, cell) = Cabin(h);
-            var chest = Place(h, cabin, client, cell, "game:labeledchest-east");
+            var chest = Place(h, cabin, cell, "game:labeledchest-east");
             Assert.NotNull(chest);
             Assert.Equal(LargeHouseModuleKind.Container, chest.Value.Kind);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
@@ -65,7 +68,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (cabin, client, cell) = Cabin(h);
-            var bed = LargeHouseLayout.PlacementCells().Select(c => Place(h, cabin, client, c, "game:bed-oak-head-north")).FirstOrDefault(p => p != null);
+            var bed = LargeHouseLayout.PlacementCells().Select(c => Place(h, cabin, c, "game:bed-oak-head-north")).FirstOrDefault(p => p != null);
             Assert.NotNull(bed);
             Assert.Equal(LargeHouseModuleKind.Bed, bed.Value.Kind);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
@@ -95,7 +98,7 @@ namespace Games.Tests
             double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
             var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
-            var lamp = Place(h, cabin, client, mount, "game:lantern-small-up");
+            var lamp = Place(h, cabin, mount, "game:lantern-small-up");
             Assert.NotNull(lamp);
             Assert.Equal(LargeHouseModuleKind.Lamp, lamp.Value.Kind);
             Assert.Equal("game:lantern-small-north", lamp.Value.BlockCode);
@@ -107,8 +110,8 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (cabin, client, cell) = Cabin(h);
-            Assert.Null(Place(h, cabin, client, cell, "game:firewood", 3));
-            var pit = Place(h, cabin, client, cell, "game:firewood", 5);
+            Assert.Null(Place(h, cabin, cell, "game:firewood", 3));
+            var pit = Place(h, cabin, cell, "game:firewood", 5);
             Assert.NotNull(pit);
             Assert.Equal(LargeHouseModuleKind.Firepit, pit.Value.Kind);
             Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
@@ -122,7 +125,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (cabin, client, cell) = Cabin(h);
-            var forge = Place(h, cabin, client, cell, "game:forge");
+            var forge = Place(h, cabin, cell, "game:forge");
             Assert.NotNull(forge);
             Assert.Equal(LargeHouseModuleKind.Forge, forge.Value.Kind);
             h.Execute("hold game:ingot-iron");
@@ -139,7 +142,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (cabin, client, cell) = Cabin(h);
-            var oven = Place(h, cabin, client, cell, "game:clayoven-east");
+            var oven = Place(h, cabin, cell, "game:clayoven-east");
             Assert.NotNull(oven);
             Assert.Equal(LargeHouseModuleKind.Oven, oven.Value.Kind);
             Assert.Equal("game:clayoven-north", oven.Value.BlockCode);
@@ -155,7 +158,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (cabin, client, cell) = Cabin(h);
-            var anvil = Place(h, cabin, client, cell, "game:anvil-iron");
+            var anvil = Place(h, cabin, cell, "game:anvil-iron");
             Assert.NotNull(anvil);
             Assert.Equal(LargeHouseModuleKind.Anvil, anvil.Value.Kind);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
@@ -169,6 +172,37 @@ namespace Games.Tests
             });
             Assert.False(take);
             Assert.True(inspect);
+        }
+    
+        [Fact]
+        public void BellowsBesideAForgeFaceItAndAPumpBlowsIntoThatForge()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, _) = Cabin(h);
+            // A forge (rotation 1) and the free cell one step towards +X from it, on the same deck.
+            var cells = LargeHouseLayout.PlacementCells().Where(LargeHouseLayout.CanFurnish).ToArray();
+            var (forgeCell, bellowsCell) = cells.SelectMany(f => cells.Where(b => b.Deck == f.Deck && System.Math.Abs(LargeHouseLayout.X(b) - LargeHouseLayout.X(f) - 1) < 1e-7
+                && System.Math.Abs(LargeHouseLayout.Z(b) - LargeHouseLayout.Z(f)) < 1e-7).Select(b => (f, b))).First();
+            var point = cabin.WorkplacePosition(forgeCell);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            var forge = Place(h, cabin, forgeCell, "game:forge", rotation: 1);
+            Assert.NotNull(forge);
+            // The player steps 1.2 blocks from the bellows cell towards the cabin's middle.
+            var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(bellowsCell), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            double inward = 1 - 1.2 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
+            var near = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.01, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(near.X, near.Y, near.Z));
+            var bellows = Place(h, cabin, bellowsCell, "game:bellows-small-east");
+            Assert.NotNull(bellows);
+            Assert.Equal(LargeHouseModuleKind.Bellows, bellows.Value.Kind);
+            Assert.Equal(3, bellows.Value.Rotation);
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, 7658,
+                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, bellows.Value.Id, House(cabin).Furnishings.Revision))));
+            h.Pump();
+            Assert.True(House(cabin).Furnishings.TryGet(bellows.Value.Id, out var module));
+            Assert.True(module.State.GetBool("bellowsPending"));
+            Assert.Equal(forge.Value.Id.ToString("N"), module.State.GetString("bellowsReceiver"));
         }
     }
 }

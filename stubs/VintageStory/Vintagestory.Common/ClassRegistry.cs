@@ -29,7 +29,7 @@ namespace Vintagestory.Common
             BlockClassToTypeMapping["Block"] = typeof(Block);
             ItemClassToTypeMapping["Item"] = typeof(Item);
             // The game's own block and item classes that the parts' assets name.
-            foreach (var t in new[] { typeof(Vintagestory.GameContent.BlockFence), typeof(Vintagestory.GameContent.BlockWattleFence), typeof(Vintagestory.GameContent.BlockPlant), typeof(Vintagestory.GameContent.BlockMushroom), typeof(Vintagestory.GameContent.BlockFirepit), typeof(Vintagestory.GameContent.BlockPitkiln), typeof(Vintagestory.GameContent.BlockClayOven), typeof(Vintagestory.GameContent.BlockLabeledChest), typeof(Vintagestory.GameContent.BlockBed), typeof(Vintagestory.GameContent.BlockLantern), typeof(Vintagestory.GameContent.BlockForge), typeof(Vintagestory.GameContent.BlockAnvil) })
+            foreach (var t in new[] { typeof(Vintagestory.GameContent.BlockFence), typeof(Vintagestory.GameContent.BlockWattleFence), typeof(Vintagestory.GameContent.BlockPlant), typeof(Vintagestory.GameContent.BlockMushroom), typeof(Vintagestory.GameContent.BlockFirepit), typeof(Vintagestory.GameContent.BlockPitkiln), typeof(Vintagestory.GameContent.BlockClayOven), typeof(Vintagestory.GameContent.BlockLabeledChest), typeof(Vintagestory.GameContent.BlockBed), typeof(Vintagestory.GameContent.BlockLantern), typeof(Vintagestory.GameContent.BlockForge), typeof(Vintagestory.GameContent.BlockAnvil), typeof(Vintagestory.GameContent.BlockBellows) })
                 BlockClassToTypeMapping[t.Name] = t;
             foreach (var t in new[] { typeof(Vintagestory.GameContent.ItemChisel), typeof(Vintagestory.GameContent.ItemFirewood) })
                 ItemClassToTypeMapping[t.Name] = t;
