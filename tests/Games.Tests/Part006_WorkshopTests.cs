@@ -204,5 +204,25 @@ namespace Games.Tests
             Assert.True(module.State.GetBool("bellowsPending"));
             Assert.Equal(forge.Value.Id.ToString("N"), module.State.GetString("bellowsReceiver"));
         }
+    
+        [Theory]
+        [InlineData("game:toolmold-fired-axe", (int)LargeHouseModuleKind.ToolMold)]
+        [InlineData("game:ingotmold-fired", (int)LargeHouseModuleKind.IngotMold)]
+        [InlineData("game:moldrack-east", (int)LargeHouseModuleKind.MoldRack)]
+        public void FiredMoldsAndTheMoldRackStandInTheCabinAndOpen(string code, int kind)
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            // An unfired mold is no workplace.
+            if (code.Contains("fired")) Assert.Null(Place(h, cabin, cell, code.Replace("fired", "raw")));
+            var mold = Place(h, cabin, cell, code);
+            Assert.NotNull(mold);
+            Assert.Equal(kind, (int)mold.Value.Kind);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => client.RequestForge(mold.Value.Id));
+            h.Pump();
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
+        }
     }
 }

@@ -17,6 +17,8 @@ namespace Vintagestory.GameContent
 {
     public class BlockEntityMoldRack : BlockEntity
     {
+        /// <summary>The rack's own block.</summary>
+        Block block;
         public InventoryGeneric Inventory { get; } = new InventoryGeneric(5, "moldrack-0", null);
     }
 }

@@ -19,9 +19,12 @@ namespace Vintagestory.GameContent
     {
         public ItemStack MetalContent;
         public int FillLevel;
-        public int RequiredUnits = 100;
+        int requiredUnits = 100;
+        float fillHeight = 2;
+        bool breaksWhenFilled;
+        public int RequiredUnits { get => requiredUnits; set => requiredUnits = value; }
         public bool Shattered;
-        public bool BreaksWhenFilled;
+        public bool BreaksWhenFilled { get => breaksWhenFilled; set => breaksWhenFilled = value; }
         public float Temperature = 20;
         public bool IsFull => FillLevel >= RequiredUnits;
         public bool IsHardened => Temperature < 300;
