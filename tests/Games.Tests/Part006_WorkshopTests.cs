@@ -224,5 +224,22 @@ namespace Games.Tests
             h.Pump();
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
         }
+    
+        [Fact]
+        public void ABloomeryStandsInAHighEnoughCellAndOpens()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, _) = Cabin(h);
+            var cell = LargeHouseLayout.PlacementCells().First(c => LargeHouseLayout.CanFurnish(c) && LargeHouseLayout.Clearance(c) >= 1.625);
+            var point = cabin.WorkplacePosition(cell);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            var bloomery = Place(h, cabin, cell, "game:bloomerybase-east");
+            Assert.NotNull(bloomery);
+            Assert.Equal(LargeHouseModuleKind.Bloomery, bloomery.Value.Kind);
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => client.RequestForge(bloomery.Value.Id));
+            h.Pump();
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
+        }
     }
 }
