@@ -61,6 +61,15 @@ namespace Games.Tests
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             Assert.Contains("[dialog opened]", Open(h, client, chest.Value.Id));
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
+            // The label packet (7663) with a pigment in hand writes the label in the pigment's colour.
+            h.Execute("hold game:pigment-ochre 2");
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, LargeChestLabelWire.Edit,
+                LargeChestLabelWire.Encode(new LargeChestLabelCommand(cabin.CabinIdentity, chest.Value.Id, 0, "Tools", 20f))));
+            h.Pump();
+            Assert.True(House(cabin).Furnishings.TryGetPlacement(chest.Value.Id, out var labeled));
+            Assert.Equal("Tools", labeled.LabelText);
+            Assert.Equal(Vintagestory.API.MathTools.ColorUtil.ToRgba(255, 204, 119, 34), labeled.LabelColor);
+            Assert.Equal(1, labeled.LabelRevision);
         }
     
         [Fact]

@@ -20,5 +20,19 @@ namespace Vintagestory.GameContent
         internal InventoryGeneric inventory = new InventoryGeneric(16, "chest-0", null);
         public override InventoryBase Inventory => inventory;
         public override string InventoryClassName => "chest";
+        int tempColor;
+        ItemStack tempStack;
+        /// <summary>With shift held and a pigment in hand, one pigment is taken (kept as the stack that may come back) and its
+        /// colour becomes the colour of the label about to be written.</summary>
+        public override bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var hand = byPlayer?.InventoryManager?.ActiveHotbarSlot;
+            var color = hand?.Itemstack?.ItemAttributes?["pigment"]?["color"];
+            if (byPlayer.Entity?.Controls.ShiftKey != true || color == null || !color.Exists) return false;
+            tempColor = ColorUtil.ToRgba(255, color["red"].AsInt(), color["green"].AsInt(), color["blue"].AsInt());
+            tempStack = hand.TakeOut(1);
+            hand.MarkDirty();
+            return true;
+        }
     }
 }
