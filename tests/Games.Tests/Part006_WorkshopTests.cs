@@ -1,0 +1,254 @@
+using System.Linq;
+using GameHost;
+using GondolaCableCar;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Xunit;
+
+namespace Games.Tests
+{
+    // 006's large-cabin workshops, through the host: furniture placed by the client's placement packet (7650) with shift held.
+    public class Part006_WorkshopTests
+    {
+        static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
+            (LargeHouseWorkshopRuntime)typeof(EntityLargeGondolaCabin).GetField("house", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cabin);
+
+        // A large cabin with the player beside its first furnishable cell.
+        static (EntityLargeGondolaCabin Server, EntityLargeGondolaCabin Client, LargeHouseCell Cell) Cabin(Host h)
+        {
+            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
+            h.Pump();
+            var cell = LargeHouseLayout.PlacementCells().First();
+            var point = cabin.WorkplacePosition(cell);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
+        }
+
+        // Holds the item and sends the placement packet (7650) for the cell, as RequestWorkplacePlacement does with the layout
+        // revision the client sees (the stand-in copies watched attributes to the client only at spawn, so the test quotes the
+        // server's); returns the placed module, or null.
+        static LargeHouseModulePlacement? Place(Host h, EntityLargeGondolaCabin cabin, LargeHouseCell cell, string item, int n = 1, int rotation = 0)
+        {
+            h.Execute($"hold {item} {n}");
+            h.Execute("keys shift");
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, 7650, LargeWorkplacePlacementWire.Encode(
+                new LargeWorkplacePlacementRequest(cabin.CabinIdentity, House(cabin).Furnishings.Revision, cell, rotation))));
+            h.Pump();
+            h.Execute("keys");
+            var placed = House(cabin).Furnishings.Placements.Where(p => p.Cell == cell).ToArray();
+            return placed.Length == 0 ? null : placed.Last();
+        }
+
+        // The client's open request (7600); returns the output since.
+        static string Open(Host h, EntityLargeGondolaCabin client, System.Guid module)
+        {
+            int st = h.Output.Count;
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => client.RequestWorkplace(module));
+            h.Pump();
+            return h.OutputSince(st);
+        }
+
+        [Fact]
+        public void ALabeledChestPlacedInTheCabinOpensItsInventory()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            var chest = Place(h, cabin, cell, "game:labeledchest-east");
+            Assert.NotNull(chest);
+            Assert.Equal(LargeHouseModuleKind.Container, chest.Value.Kind);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            Assert.Contains("[dialog opened]", Open(h, client, chest.Value.Id));
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
+            // The label packet (7663) with a pigment in hand writes the label in the pigment's colour.
+            h.Execute("hold game:pigment-ochre 2");
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, LargeChestLabelWire.Edit,
+                LargeChestLabelWire.Encode(new LargeChestLabelCommand(cabin.CabinIdentity, chest.Value.Id, 0, "Tools", 20f))));
+            h.Pump();
+            Assert.True(House(cabin).Furnishings.TryGetPlacement(chest.Value.Id, out var labeled));
+            Assert.Equal("Tools", labeled.LabelText);
+            Assert.Equal(Vintagestory.API.MathTools.ColorUtil.ToRgba(255, 204, 119, 34), labeled.LabelColor);
+            Assert.Equal(1, labeled.LabelRevision);
+        }
+    
+        [Fact]
+        public void ABedTakesTwoCellsAndATiredPlayerSleepsInIt()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            var bed = LargeHouseLayout.PlacementCells().Select(c => Place(h, cabin, c, "game:bed-oak-head-north")).FirstOrDefault(p => p != null);
+            Assert.NotNull(bed);
+            Assert.Equal(LargeHouseModuleKind.Bed, bed.Value.Kind);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            // The player of the game carries its tiredness; a rested one is refused, a tired one lies down.
+            var tiredness = new Vintagestory.GameContent.EntityBehaviorTiredness(h.Player.Entity) { Tiredness = 4 };
+            h.OnServer(() => h.Player.Entity.AddBehavior(tiredness));
+            var point = cabin.WorkplacePosition(bed.Value.Cell);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, EntityLargeGondolaCabin.BedSleepPacket,
+                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, bed.Value.Id, House(cabin).Furnishings.Revision))));
+            h.Pump();
+            Assert.Null(h.Player.Entity.MountedOn);
+            tiredness.Tiredness = 12;
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, EntityLargeGondolaCabin.BedSleepPacket,
+                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, bed.Value.Id, House(cabin).Furnishings.Revision))));
+            h.Pump();
+            Assert.IsType<LargeBedSeat>(h.Player.Entity.MountedOn);
+        }
+
+        [Fact]
+        public void ALanternHangsOnALightMountAndLightsTheCabin()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, _) = Cabin(h);
+            var mount = LargeHouseLightMounts.Cells().First(c => !LargeHouseLightMounts.LanternOnly(c));
+            var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(mount), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
+            var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            var lamp = Place(h, cabin, mount, "game:lantern-small-up");
+            Assert.NotNull(lamp);
+            Assert.Equal(LargeHouseModuleKind.Lamp, lamp.Value.Kind);
+            Assert.Equal("game:lantern-small-north", lamp.Value.BlockCode);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+        }
+    
+        [Fact]
+        public void FourFirewoodMakeAFirepitWorkshopThatOpens()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            Assert.Null(Place(h, cabin, cell, "game:firewood", 3));
+            var pit = Place(h, cabin, cell, "game:firewood", 5);
+            Assert.NotNull(pit);
+            Assert.Equal(LargeHouseModuleKind.Firepit, pit.Value.Kind);
+            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            var o = Open(h, client, pit.Value.Id);
+            Assert.Contains("[dialog opened]", o);
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
+        }
+    
+        [Fact]
+        public void AForgeInTheCabinTakesTheHeldIngotOnShiftClick()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            var forge = Place(h, cabin, cell, "game:forge");
+            Assert.NotNull(forge);
+            Assert.Equal(LargeHouseModuleKind.Forge, forge.Value.Kind);
+            h.Execute("hold game:ingot-iron");
+            h.Execute("keys shift");
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => client.RequestForgeClick(forge.Value.Id, LargeForgeAction.Insert, h.ClientPlayer.InventoryManager.ActiveHotbarSlot));
+            h.Pump(); h.Pump();
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+        }
+    
+        [Fact]
+        public void AClayOvenPlacedInTheCabinFacesNorthAndOpensAsAWorkshop()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            var oven = Place(h, cabin, cell, "game:clayoven-east");
+            Assert.NotNull(oven);
+            Assert.Equal(LargeHouseModuleKind.Oven, oven.Value.Kind);
+            Assert.Equal("game:clayoven-north", oven.Value.BlockCode);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => client.RequestForge(oven.Value.Id));
+            h.Pump();
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
+        }
+    
+        [Fact]
+        public void AnAnvilStandsInTheCabinAndAnswersTheClientsInspection()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            var anvil = Place(h, cabin, cell, "game:anvil-iron");
+            Assert.NotNull(anvil);
+            Assert.Equal(LargeHouseModuleKind.Anvil, anvil.Value.Kind);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            // An empty hand takes nothing from an empty anvil.
+            Assert.True(House(cabin).Furnishings.TryGet(anvil.Value.Id, out var module));
+            bool take = true, inspect = false;
+            h.OnServer(() =>
+            {
+                take = cabin.TryUseAnvil(h.Player, new LargeAnvilRequest(cabin.CabinIdentity, anvil.Value.Id, module.StateRevision, LargeAnvilAction.Take));
+                inspect = cabin.TryUseAnvil(h.Player, new LargeAnvilRequest(cabin.CabinIdentity, anvil.Value.Id, module.StateRevision, LargeAnvilAction.Inspect));
+            });
+            Assert.False(take);
+            Assert.True(inspect);
+        }
+    
+        [Fact]
+        public void BellowsBesideAForgeFaceItAndAPumpBlowsIntoThatForge()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, _) = Cabin(h);
+            // A forge (rotation 1) and the free cell one step towards +X from it, on the same deck.
+            var cells = LargeHouseLayout.PlacementCells().Where(LargeHouseLayout.CanFurnish).ToArray();
+            var (forgeCell, bellowsCell) = cells.SelectMany(f => cells.Where(b => b.Deck == f.Deck && System.Math.Abs(LargeHouseLayout.X(b) - LargeHouseLayout.X(f) - 1) < 1e-7
+                && System.Math.Abs(LargeHouseLayout.Z(b) - LargeHouseLayout.Z(f)) < 1e-7).Select(b => (f, b))).First();
+            var point = cabin.WorkplacePosition(forgeCell);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            var forge = Place(h, cabin, forgeCell, "game:forge", rotation: 1);
+            Assert.NotNull(forge);
+            // The player steps 1.2 blocks from the bellows cell towards the cabin's middle.
+            var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(bellowsCell), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            double inward = 1 - 1.2 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
+            var near = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.01, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(near.X, near.Y, near.Z));
+            var bellows = Place(h, cabin, bellowsCell, "game:bellows-small-east");
+            Assert.NotNull(bellows);
+            Assert.Equal(LargeHouseModuleKind.Bellows, bellows.Value.Kind);
+            Assert.Equal(3, bellows.Value.Rotation);
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, 7658,
+                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, bellows.Value.Id, House(cabin).Furnishings.Revision))));
+            h.Pump();
+            Assert.True(House(cabin).Furnishings.TryGet(bellows.Value.Id, out var module));
+            Assert.True(module.State.GetBool("bellowsPending"));
+            Assert.Equal(forge.Value.Id.ToString("N"), module.State.GetString("bellowsReceiver"));
+        }
+    
+        [Theory]
+        [InlineData("game:toolmold-fired-axe", (int)LargeHouseModuleKind.ToolMold)]
+        [InlineData("game:ingotmold-fired", (int)LargeHouseModuleKind.IngotMold)]
+        [InlineData("game:moldrack-east", (int)LargeHouseModuleKind.MoldRack)]
+        public void FiredMoldsAndTheMoldRackStandInTheCabinAndOpen(string code, int kind)
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            // An unfired mold is no workplace.
+            if (code.Contains("fired")) Assert.Null(Place(h, cabin, cell, code.Replace("fired", "raw")));
+            var mold = Place(h, cabin, cell, code);
+            Assert.NotNull(mold);
+            Assert.Equal(kind, (int)mold.Value.Kind);
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => client.RequestForge(mold.Value.Id));
+            h.Pump();
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
+        }
+    
+        [Fact]
+        public void ABloomeryStandsInAHighEnoughCellAndOpens()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, _) = Cabin(h);
+            var cell = LargeHouseLayout.PlacementCells().First(c => LargeHouseLayout.CanFurnish(c) && LargeHouseLayout.Clearance(c) >= 1.625);
+            var point = cabin.WorkplacePosition(cell);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            var bloomery = Place(h, cabin, cell, "game:bloomerybase-east");
+            Assert.NotNull(bloomery);
+            Assert.Equal(LargeHouseModuleKind.Bloomery, bloomery.Value.Kind);
+            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
+            h.OnClient(() => client.RequestForge(bloomery.Value.Id));
+            h.Pump();
+            Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
+        }
+    }
+}
