@@ -128,7 +128,7 @@ public static class EmojimeIntegration
         // Update SortedCodepoints to reflect new additions
         try
         {
-            var orderByMethod = knownCodepoints.GetType().GetMethod("OrderByDescending")
+            var orderByMethod = typeof(System.Linq.Enumerable).GetMethods().FirstOrDefault(m => m.Name == "OrderByDescending" && m.GetParameters().Length == 2)
                 ?.MakeGenericMethod(typeof(string), typeof(int));
 
             if (orderByMethod != null)
