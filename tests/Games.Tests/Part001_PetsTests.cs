@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading;
 using GameHost;
+using Vintagestory.GameContent;
 using Xunit;
 
 namespace Games.Tests
@@ -25,6 +26,24 @@ namespace Games.Tests
             h.Tick(45);
             Assert.Contains("[Client Notification] [CyterexIcons] Added 3 custom Unicode codepoints to emojime", h.Output);
             Assert.Contains("Player1: a <icon path=\"emojime:emojis/2605.svg\"></icon>", h.Execute("say a \u2605"));
+        }
+    
+
+        [Fact]
+        public void PetUnlockedIsListedEquippedNamedAndUnequipped()
+        {
+            var h = Start();
+            Assert.Equal("You have no pets yet.", Run(h, "/pet list"));
+            Assert.Equal("You have not unlocked that pet.", Run(h, "/pet equip cat"));
+            Assert.Equal("You unlocked a new pet: Cat\nPlayer1: unlocked cat", Run(h, "/pet unlock Player1 cat"));
+            Assert.Equal("Pet equipped.", Run(h, "/pet equip cat"));
+            var pet = h.Sapi.World.LoadedEntities.Values.Single(e => e.WatchedAttributes.GetString("cyterexpet:owner") == "player1uid");
+            Assert.Equal("Pet renamed.", Run(h, "/pet name cat Tom"));
+            Assert.Equal("Tom", pet.GetBehavior<EntityBehaviorNameTag>().DisplayName);
+            Assert.Equal("*cat \"Tom\" (default) 50", Run(h, "/pet list"));
+            Assert.Equal("Pet sent home.", Run(h, "/pet unequip"));
+            Assert.Equal("cat \"Tom\" (default) 50", Run(h, "/pet list"));
+            Assert.False(pet.Alive);
         }
     }
 }

@@ -10,12 +10,13 @@ namespace zenvonix.Modules.Icons;
 public static class EmojimeIntegration
 {
     private const string ShortcodesAssetPath = "zenvonix:emojime-pack/shortcodes.json";
-    private static bool _initialized;
+    private static ICoreClientAPI? _initializedFor;
 
     public static void TryInitialize(ICoreClientAPI capi)
     {
-        // Guards against scheduling a second delayed registration if called again.
-        if (_initialized) return;
+        // Guards against scheduling a second delayed registration if called again in the same game;
+        // a later game gets a new EmojiMe registry and needs its own.
+        if (_initializedFor == capi) return;
 
         var mod = capi.ModLoader.GetMod("emojime");
         if (mod == null)
@@ -38,7 +39,7 @@ public static class EmojimeIntegration
         }, 2000); // Delay 2 seconds to let emojime initialize
 
         // Set after scheduling rather than after success, so a failed registration is not retried.
-        _initialized = true;
+        _initializedFor = capi;
     }
 
     private static void RegisterCustomSymbols(ICoreClientAPI capi)
