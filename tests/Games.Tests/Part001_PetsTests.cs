@@ -45,5 +45,21 @@ namespace Games.Tests
             Assert.Equal("cat \"Tom\" (default) 50", Run(h, "/pet list"));
             Assert.False(pet.Alive);
         }
+    
+
+        [Fact]
+        public void MountUnlockedIsSummonedAndSentBack()
+        {
+            var h = Start();
+            Assert.Equal("You have no mount in your slot.", Run(h, "/mount summon"));
+            Assert.Equal("You unlocked a new mount: Scorpion\nPlayer1: scorpion unlocked", Run(h, "/mount unlock Player1 scorpion"));
+            h.Tick(40);
+            Assert.Equal("Your mount has arrived.", Run(h, "/mount summon"));
+            var mount = h.Sapi.World.LoadedEntities.Values.Single(e => e.WatchedAttributes.GetString("cyterexmount:owner") == "player1uid");
+            Assert.Equal("zenvonix:mount-scorpion-sand", mount.Code.ToString());
+            h.Tick(40);
+            Assert.Equal("Your mount was sent back.", Run(h, "/mount summon"));
+            Assert.False(mount.Alive);
+        }
     }
 }
