@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading;
 using GameHost;
 using Vintagestory.GameContent;
 using Xunit;
