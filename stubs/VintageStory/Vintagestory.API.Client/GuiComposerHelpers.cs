@@ -39,9 +39,9 @@ namespace Vintagestory.API.Client
         public static GuiComposer AddInset(this GuiComposer composer, ElementBounds bounds, int depth = 4, float brightness = 0.85f)
             => composer.AddStaticElement(new GuiElementCustomDraw(composer.Api, bounds, (ctx, surface, b) => { }));
         // Called statically by the parts (GuiComposerHelpers.GetNumberInput(composer, key)); the extension forms stay in GuiElementTextInputHelper.
-        public static GuiElementNumberInput GetNumberInput(GuiComposer composer, string key) => composer.GetElement(key) as GuiElementNumberInput;
+        public static GuiElementNumberInput GetNumberInput(GuiComposer composer, string key) => GuiElementTextInputHelper.GetNumberInput(composer, key);
         public static GuiComposer AddNumberInput(GuiComposer composer, ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null)
-            => composer.AddInteractiveElement(new GuiElementNumberInput(composer.Api, bounds, onTextChanged, font), key);
+            => GuiElementTextInputHelper.AddNumberInput(composer, bounds, onTextChanged, font, key);
         public static GuiComposer AddHoverText(this GuiComposer composer, string text, CairoFont font, int width, ElementBounds bounds, string key = null)
             => composer.AddInteractiveElement(new GuiElementHoverText(composer.Api, text, font, width, bounds), key);
     }
