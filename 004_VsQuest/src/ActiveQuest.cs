@@ -129,18 +129,30 @@ namespace VsQuest
         public bool OnBlockBroken(string blockCode, IPlayer player)
         {
             EnsureInitialized(player);
-            var stage = CurrentObjectives(Lookup(questId), currentStageIndex);
-            bool changed = false;
             // "mineblock" action objectives (questId, objectiveId, blockCode, need) count the break themselves.
-            foreach (var action in stage.actionObjectives ?? new())
+            bool changed = OnActionObjectiveEvent<MineBlockObjective>(blockCode, 1, player);
+            return OnEvent(CurrentObjectives(Lookup(questId), currentStageIndex).blockBreakObjectives, blockBreakTrackers, blockCode) | changed;
+        }
+
+        /// <summary>
+        /// Counts an event (a block broken, a stack crafted or smelted) against the action objectives of type T
+        /// in force (args: questId, objectiveId, code, need), unless a timer of the stage holds them back; returns true if a count moved.
+        /// </summary>
+        public bool OnActionObjectiveEvent<T>(string code, int amount, IPlayer player) where T : ActionObjectiveBase
+        {
+            var quest = Lookup(questId);
+            var registry = QuestSystemCache.Get()?.ActionObjectiveRegistry;
+            bool changed = false;
+            foreach (var action in CurrentObjectives(quest, currentStageIndex).actionObjectives ?? new())
             {
-                if (QuestSystemCache.Get()?.ActionObjectiveRegistry?.GetValueOrDefault(action?.id ?? "") is not MineBlockObjective mine) continue;
-                if (!ActionObjectiveBase.TryParseBaseArgs(action.args, out var qid, out var oid, out var code, out int need)) continue;
-                var before = mine.GetProgress(player, action.args)[0];
-                mine.TryIncrement(player, blockCode, qid, oid, code, need);
-                changed |= mine.GetProgress(player, action.args)[0] != before;
+                if (registry?.GetValueOrDefault(action?.id ?? "") is not T objective) continue;
+                if (!ActionObjectiveBase.TryParseBaseArgs(action.args, out var qid, out var oid, out var target, out int need)) continue;
+                if (!QuestTimeGateUtil.AllowsActionObjectiveProgress(player, quest, registry, currentStageIndex, action)) continue;
+                var before = objective.GetProgress(player, action.args)[0];
+                objective.TryIncrement(player, code, amount, qid, oid, target, need);
+                changed |= objective.GetProgress(player, action.args)[0] != before;
             }
-            return OnEvent(stage.blockBreakObjectives, blockBreakTrackers, blockCode) | changed;
+            return changed;
         }
 
         public bool OnBlockUsed(string blockCode, IPlayer player)

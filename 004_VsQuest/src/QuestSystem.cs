@@ -161,6 +161,8 @@ namespace VsQuest
             sapi.Event.OnEntityDeath += OnEntityDeath;
             sapi.Event.DidPlaceBlock += (player, oldId, sel, stack) => OnBlockEvent(player, sel, (aq, code) => aq.OnBlockPlaced(code, player));
             sapi.Event.DidBreakBlock += (player, oldId, sel) => OnBlockEvent(player, sel, (aq, code) => aq.OnBlockBroken(code, player), sapi.World.GetBlock(oldId)?.Code?.ToString());
+            sapi.Event.DidCraftItem += (player, stack) => OnItemMade<CraftItemObjective>(player, stack);
+            sapi.Event.DidSmeltItem += (player, stack) => OnItemMade<SmeltItemObjective>(player, stack);
             sapi.Event.DidUseBlock += (player, sel) =>
             {
                 if (sel?.Position != null) QuestInteractAtUtil.MarkInteraction(player, sel.Position.X, sel.Position.Y, sel.Position.Z);
@@ -372,6 +374,7 @@ namespace VsQuest
                 acceptedAtMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
             };
             aq.EnsureInitialized(player);
+            RandomKillQuestUtils.AssignSlots(player, quest.GetActionObjectives(0), sapi.World.Rand);
             var list = GetPlayerQuests(player.PlayerUID);
             list.Add(aq);
             player.Entity.WatchedAttributes.SetDouble(QuestGiverConstants.LastAcceptedKey(quest.id), sapi.World.Calendar.TotalDays);
@@ -426,6 +429,7 @@ namespace VsQuest
             aq.currentStageIndex++;
             aq.ResetTrackers();
             aq.EnsureInitialized(player);
+            RandomKillQuestUtils.AssignSlots(player, quest.GetActionObjectives(aq.currentStageIndex), sapi.World.Rand);
             SavePlayerQuests(player.PlayerUID, GetPlayerQuests(player.PlayerUID));
             player.SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-stage-completed", Lang.Get(quest.id + "-title"), aq.currentStageIndex), EnumChatType.Notification);
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
@@ -557,6 +561,16 @@ namespace VsQuest
             if (changed) AfterProgress(player);
         }
 
+        /// <summary>A crafted or smelted stack counts its size against the craftitem / smeltitem objectives in force.</summary>
+        private void OnItemMade<T>(IServerPlayer player, ItemStack stack) where T : ActionObjectiveBase
+        {
+            string code = stack?.Collectible?.Code?.ToString();
+            if (player == null || code == null) return;
+            bool changed = false;
+            foreach (var aq in GetPlayerQuests(player.PlayerUID)) changed |= aq.OnActionObjectiveEvent<T>(code, stack.StackSize, player);
+            if (changed) AfterProgress(player);
+        }
+
         /// <summary>A block interaction that the block itself reports (e.g. a relightable block lit): marks the spot and counts the interact objectives for that block's code.</summary>
         public void NotifyBlockUsed(IServerPlayer player, BlockSelection sel, string blockCode)
         {
@@ -623,6 +637,8 @@ namespace VsQuest
             string today = DateTime.UtcNow.ToString("yyyy-MM-dd");
             if (!days.Contains(today)) days.Add(today);
             GetPlayerQuests(uid);
+            // The client learns its saved active quests as it joins.
+            QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
         }
 
         private void OnPlayerLeave(IServerPlayer player)

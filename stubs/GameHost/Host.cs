@@ -317,6 +317,8 @@ namespace GameHost
                 case "key": PressKey(w[1]); break;
                 case "tick": Tick(w.Length > 1 ? I(1) : 1); break;
                 case "say": Say(line.Substring(3).Trim()); break;
+                case "craft": Make(w[1], w.Length > 2 ? I(2) : 1, false); break;
+                case "smelt": Make(w[1], w.Length > 2 ? I(2) : 1, true); break;
                 default: Print("[host] unknown command: " + w[0]); break;
             }
         }
@@ -433,6 +435,21 @@ namespace GameHost
                 if (c == null) { Print("[host] no item or block " + code); return; }
                 Player.InventoryManager.ActiveHotbarSlot.Itemstack = new ItemStack(c, quantity);
                 Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
+            });
+        }
+
+        /// <summary>The player crafts (or smelts) a stack: the server's craft (smelt) event fires and the stack goes to the player.</summary>
+        public void Make(string code, int quantity, bool smelt)
+        {
+            OnServer(() =>
+            {
+                CollectibleObject c = (CollectibleObject)Server.GetItem(Code(code)) ?? Server.GetBlock(Code(code));
+                if (c == null) { Print("[host] no item or block " + code); return; }
+                var stack = new ItemStack(c, quantity);
+                var events = (ServerEventManager)Sapi.EventNative;
+                if (smelt) events.TriggerDidSmeltItem(Player, stack.Clone()); else events.TriggerDidCraftItem(Player, stack.Clone());
+                if (!Player.Entity.TryGiveItemStack(stack)) Server.SpawnItemEntity(stack, Player.Entity.Pos.XYZ);
+                Print("[host] " + (smelt ? "smelted " : "crafted ") + quantity + " " + c.Code);
             });
         }
 

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Server.IServerEventAPI: the server's events.
+// Stand-in of the game's type Vintagestory.API.Server.IServerEventAPI: the server's events (with the host's craft and smelt events).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,6 +39,10 @@ namespace Vintagestory.API.Server
         event BlockUsedDelegate DidUseBlock;
         event PlayerChatDelegate PlayerChat;
         event OnInteractDelegate OnPlayerInteractEntity;
+        /// <summary>A player crafted a stack (the host's "craft" line); the quest system counts its craft objectives.</summary>
+        event Action<IServerPlayer, ItemStack> DidCraftItem;
+        /// <summary>A player smelted a stack (the host's "smelt" line); the quest system counts its smelt objectives.</summary>
+        event Action<IServerPlayer, ItemStack> DidSmeltItem;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
         void Timer(Action handler, double interval);
     }

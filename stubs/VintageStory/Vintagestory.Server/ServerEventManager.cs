@@ -49,6 +49,8 @@ namespace Vintagestory.Server
         public event BlockUsedDelegate DidUseBlock;
         public event PlayerChatDelegate PlayerChat;
         public event OnInteractDelegate OnPlayerInteractEntity;
+        public event Action<IServerPlayer, ItemStack> DidCraftItem;
+        public event Action<IServerPlayer, ItemStack> DidSmeltItem;
         readonly Dictionary<EnumServerRunPhase, List<Action>> runPhaseHandlers = new Dictionary<EnumServerRunPhase, List<Action>>();
         public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler)
         {
@@ -74,6 +76,8 @@ namespace Vintagestory.Server
         public void TriggerDidBreakBlock(IServerPlayer p, int oldId, BlockSelection sel) => DidBreakBlock?.Invoke(p, oldId, sel);
         public void TriggerDidUseBlock(IServerPlayer p, BlockSelection sel) => DidUseBlock?.Invoke(p, sel);
         public void TriggerPlayerChat(IServerPlayer p, int channelId, ref string message, ref string data, BoolRef consumed) => PlayerChat?.Invoke(p, channelId, ref message, ref data, consumed);
+        public void TriggerDidCraftItem(IServerPlayer p, ItemStack stack) => DidCraftItem?.Invoke(p, stack);
+        public void TriggerDidSmeltItem(IServerPlayer p, ItemStack stack) => DidSmeltItem?.Invoke(p, stack);
         public void TriggerPlayerInteractEntity(Entity e, IPlayer p, ItemSlot slot, Vec3d hit, int mode, ref EnumHandling handling) => OnPlayerInteractEntity?.Invoke(e, p, slot, hit, mode, ref handling);
     }
 }
