@@ -111,6 +111,22 @@ namespace Games.Tests
             Assert.Equal(new List<int> { 1, 2 }, synced.progress);
         }
 
+        [Fact]
+        public void TheServersRunCommandMessageRunsTheLineAsTheClientsPlayer()
+        {
+            var h = Hosts.Start();
+            string Send(string line)
+            {
+                int from = h.Output.Count;
+                h.OnServer(() => ((Vintagestory.API.Server.IServerNetworkChannel)h.Sapi.Network.GetChannel("brinevan")).SendPacket(new ExecutePlayerCommandMessage { Command = line }, h.Player));
+                h.Pump();
+                return h.OutputSince(from);
+            }
+            Assert.Contains("Started brinevan:wolfhunt for Player1.", Send("/avq quest start brinevan:wolfhunt"));
+            Assert.NotNull(Active(h, "brinevan:wolfhunt"));
+            Assert.Contains("Entities within 60m:", Send(".encdiag"));
+        }
+
         // ---- rules: objective counting, stage gating, cooldowns, requirements
 
         [Fact]

@@ -40,7 +40,19 @@ namespace Vintagestory.Client.NoObf
         public bool PlayerReadyFired => true;
         public void ShowChatMessage(string message) { OnChatShown?.Invoke(message); ((ClientEventManager)EventNative).TriggerChatMessage(0, message, EnumChatType.Notification, null); }
         public void TriggerIngameError(object sender, string errorCode, string text) => OnChatShown?.Invoke("[error " + errorCode + "] " + text);
-        public void SendChatMessage(string message, int groupId, string data = null) => Main.Connection.SendToServer(() => Main.Connection.Server.ServerApi.Logger.Chat("{0}: {1}", Main.Player.PlayerName, message));
+        public void SendChatMessage(string message, int groupId, string data = null)
+        {
+            string uid = Main.Player.PlayerUID;
+            Main.Connection.SendToServer(() => Main.Connection.Server.ReceiveChatMessage(uid, message, groupId, data));
+        }
+        /// <summary>A line as if the player typed it: ".cmd" runs the client command (its result is shown), anything else goes to the server.</summary>
+        public void TriggerChatMessage(string message)
+        {
+            if (message == null || !message.StartsWith(".")) { SendChatMessage(message, 0); return; }
+            var player = Main.Player;
+            var args = new TextCommandCallingArgs { Caller = new Caller { Type = EnumCallerType.Player, Player = player, Entity = player?.Entity, Pos = player?.Entity?.Pos.XYZ } };
+            ChatCommandsNative.ExecuteUnparsed(message.Substring(1), args, r => { if (!string.IsNullOrEmpty(r.StatusMessage)) ShowChatMessage(r.StatusMessage); });
+        }
         // IGuiAPI
         public List<GuiDialog> OpenedGuis { get; } = new List<GuiDialog>();
         public List<GuiDialog> LoadedGuis { get; } = new List<GuiDialog>();

@@ -141,6 +141,14 @@ namespace Vintagestory.Server
         public void SendIngameErrorToClient(ServerPlayer plr, string code, string message)
             => Connection.SendToClient(() => Connection.Client?.Api.TriggerIngameError(this, code, message));
 
+        /// <summary>A chat line from a player's client: "/cmd" runs as that player's server command (its result goes back to the player), anything else is logged as chat.</summary>
+        public void ReceiveChatMessage(string playerUid, string message, int groupId, string data)
+        {
+            var plr = (ServerPlayer)PlayerByUid(playerUid);
+            if (plr == null || message == null || !message.StartsWith("/")) { ServerApi.Logger.Chat("{0}: {1}", plr?.PlayerName, message); return; }
+            var args = new TextCommandCallingArgs { Caller = new Caller { Type = EnumCallerType.Player, Player = plr, Entity = plr.Entity, Pos = plr.Entity?.Pos.XYZ, CallerPrivileges = plr.Privileges } };
+            ServerApi.ChatCommandsNative.ExecuteUnparsed(message.Substring(1), args, r => { if (!string.IsNullOrEmpty(r.StatusMessage)) plr.SendMessage(groupId, r.StatusMessage, EnumChatType.CommandSuccess); });
+        }
         public void ReceiveChannelPacket(string playerUid, string channel, int index, byte[] data)
             => HandleClientPacket_mainthread(new ReceivedClientPacket((ServerPlayer)PlayerByUid(playerUid), new Packet_Client { Id = Packet_Client.ChannelPacket, Channel = channel, Index = index, Data = data }));
         public void ReceiveBlockEntityPacket(string playerUid, BlockPos pos, int packetId, byte[] data)
