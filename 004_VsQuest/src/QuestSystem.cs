@@ -330,7 +330,7 @@ namespace VsQuest
 
         /// <summary>
         /// Null when the player may accept the quest now; else why not: "unknown", "active",
-        /// "predecessor", "done" (a per-player quest done before) or "cooldown:&lt;days left&gt;".
+        /// "predecessor", "reputation" (below a required reputation), "done" (a per-player quest done before) or "cooldown:&lt;days left&gt;".
         /// </summary>
         public string GetAcceptBlocker(IServerPlayer player, Quest quest, ICollection<string> completed = null)
         {
@@ -340,6 +340,13 @@ namespace VsQuest
             var preds = new List<string>(quest.predecessors ?? new List<string>());
             if (!string.IsNullOrWhiteSpace(quest.predecessor)) preds.Add(quest.predecessor);
             if (preds.Any(p => !completed.Contains(NormalizeQuestId(p)))) return "predecessor";
+            var rep = sapi.ModLoader.GetModSystem<ReputationSystem>();
+            foreach (var req in rep == null ? new List<QuestReputationRequirement>() : quest.reputationRequirements ?? new List<QuestReputationRequirement>())
+            {
+                if (req == null || string.IsNullOrWhiteSpace(req.id)) continue;
+                if (!rep.TryParseScope(req.scope ?? "npc", out ReputationScope scope)) scope = ReputationScope.Npc;
+                if (rep.GetReputationValue(player, scope, req.id) < req.minValue) return "reputation";
+            }
             if (quest.perPlayer && completed.Contains(NormalizeQuestId(quest.id))) return "done";
             if (quest.cooldown > 0)
             {

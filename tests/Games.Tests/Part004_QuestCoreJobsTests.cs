@@ -14,7 +14,8 @@ using Xunit;
 namespace Games.Tests
 {
     /// <summary>The quest core's jobs that the other 004 tests leave out: random kills, craft and smelt objectives,
-    /// stages, interact-at, saving across a restart with the client's sync on join; then the accept rules.</summary>
+    /// stages and reward actions, interact-at, saving across a restart with the client's sync on join, the server's
+    /// run-command message; then the rules of counting, stages, cooldowns and requirements.</summary>
     public class Part004_QuestCoreJobsTests
     {
         const string Trophy = "brinevan:trophyhunt", Forge = "brinevan:forge";
@@ -42,10 +43,15 @@ namespace Games.Tests
         static int Tokens(Host h) => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()
             .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize);
 
+        static void SmithReputation(Host h, int value) =>
+            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<ReputationSystem>().SetReputationValue(h.Player, ReputationScope.Npc, "smith", value));
+
+        /// <summary>The forge's requirements met (the wolf hunt done, 5 reputation with the smith), then the forge started.</summary>
         static void StartForge(Host h)
         {
             h.Execute("/avq quest start brinevan:wolfhunt");
             h.Execute("/avq quest complete brinevan:wolfhunt");
+            SmithReputation(h, 5);
             Assert.Contains("Started brinevan:forge", h.Execute("/avq quest start " + Forge));
         }
 
@@ -83,6 +89,7 @@ namespace Games.Tests
             TurnIn(h, Forge);
             Assert.Null(Active(h, Forge));
             Assert.Equal(tokens + 2, Tokens(h));
+            Assert.Equal("true", h.Player.Entity.WatchedAttributes.GetString("brinevan:smith"));
         }
 
         [Fact]
@@ -156,10 +163,16 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void TheForgeIsRefusedUntilItsPredecessorIsDone()
+        public void TheForgeIsRefusedUntilItsPredecessorIsDoneAndTheSmithsReputationReached()
         {
             var h = Hosts.Start();
             Assert.Contains("Could not start brinevan:forge for Player1: predecessor.", h.Execute("/avq quest start " + Forge));
+            h.Execute("/avq quest start brinevan:wolfhunt");
+            h.Execute("/avq quest complete brinevan:wolfhunt");
+            SmithReputation(h, 4);
+            Assert.Contains("Could not start brinevan:forge for Player1: reputation.", h.Execute("/avq quest start " + Forge));
+            SmithReputation(h, 5);
+            Assert.Contains("Started brinevan:forge", h.Execute("/avq quest start " + Forge));
         }
 
         [Fact]
