@@ -33,6 +33,7 @@ namespace VsQuest
             channel.RegisterMessageType(typeof(RedeemPromoCodeMessage));
             channel.RegisterMessageType(typeof(VanillaBlockInteractMessage));
             channel.RegisterMessageType(typeof(ShowRuneAwakeningGuiMessage));
+            channel.RegisterMessageType(typeof(ExecutePlayerCommandMessage));
             return channel;
         }
 
@@ -50,7 +51,8 @@ namespace VsQuest
             RegisterQuestTypes(capi.Network.RegisterChannel(QuestChannel))
                 .SetMessageHandler<QuestInfoMessage>(message => questSystem.OnQuestInfoMessage(message, capi))
                 .SetMessageHandler<QuestGiverIconStateMessage>(message => NpcQuestIconSystem.OnIconStateMessage(message, capi))
-                .SetMessageHandler<ShowPromoCodeGuiMessage>(message => capi.ModLoader.GetModSystem<PromoCodeSystem>()?.ShowRedeemGui());
+                .SetMessageHandler<ShowPromoCodeGuiMessage>(message => capi.ModLoader.GetModSystem<PromoCodeSystem>()?.ShowRedeemGui())
+                .SetMessageHandler<ExecutePlayerCommandMessage>(message => ClientCommandExecutor.Execute(message, capi));
         }
 
         public static void RegisterRerollServer(ICoreServerAPI sapi, QuestSystem questSystem)

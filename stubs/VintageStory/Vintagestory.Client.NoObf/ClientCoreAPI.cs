@@ -40,7 +40,25 @@ namespace Vintagestory.Client.NoObf
         public bool PlayerReadyFired => true;
         public void ShowChatMessage(string message) { OnChatShown?.Invoke(message); ((ClientEventManager)EventNative).TriggerChatMessage(0, message, EnumChatType.Notification, null); }
         public void TriggerIngameError(object sender, string errorCode, string text) => OnChatShown?.Invoke("[error " + errorCode + "] " + text);
-        public void SendChatMessage(string message, int groupId, string data = null) => Main.Connection.SendToServer(() => Main.Connection.Server.ServerApi.Logger.Chat("{0}: {1}", Main.Player.PlayerName, message));
+        /// <summary>A chat line of the player: on the server a "/" line runs as the player's server command, anything else is logged as chat.</summary>
+        public void SendChatMessage(string message, int groupId, string data = null) => Main.Connection.SendToServer(() =>
+        {
+            var server = Main.Connection.Server;
+            if (message.StartsWith("/") && server.PlayerByUid(Main.Player.PlayerUID) is IServerPlayer player)
+                RunCommandAs(server.ServerApi, player, message.Substring(1), reply => player.SendMessage(groupId, reply, EnumChatType.CommandSuccess));
+            else server.ServerApi.Logger.Chat("{0}: {1}", Main.Player.PlayerName, message);
+        });
+        /// <summary>A line as if the player typed it: a "." line runs as a client command (its answer shown in chat), anything else is shown.</summary>
+        public void TriggerChatMessage(string message)
+        {
+            if (message.StartsWith(".")) RunCommandAs(this, Main.Player, message.Substring(1), ShowChatMessage);
+            else ShowChatMessage(message);
+        }
+        static void RunCommandAs(Vintagestory.Common.CoreAPIBase api, IPlayer player, string text, Action<string> reply)
+        {
+            var args = new TextCommandCallingArgs { Caller = new Caller { Type = EnumCallerType.Player, Player = player, Entity = player.Entity, Pos = player.Entity?.Pos.XYZ, CallerPrivileges = player.Privileges } };
+            api.ChatCommandsNative.ExecuteUnparsed(text, args, r => { if (!string.IsNullOrEmpty(r.StatusMessage)) reply(r.StatusMessage); });
+        }
         // IGuiAPI
         public List<GuiDialog> OpenedGuis { get; } = new List<GuiDialog>();
         public List<GuiDialog> LoadedGuis { get; } = new List<GuiDialog>();
@@ -60,6 +78,9 @@ namespace Vintagestory.Client.NoObf
         }
         public void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler) { if (HotKeys.TryGetValue(hotkeyCode, out var hk)) hk.Handler = handler; }
         public HotKey GetHotKeyByCode(string toggleKeyCombinationCode) => toggleKeyCombinationCode != null && HotKeys.TryGetValue(toggleKeyCombinationCode, out var hk) ? hk : null;
+        /// <summary>Where the mouse points on the screen (a test moves it before a click).</summary>
+        public int MouseX { get; set; }
+        public int MouseY { get; set; }
         // ISettings
         public ISettingsClass<bool> Bool { get; } = new ClientSettingsClass<bool>();
         public ISettingsClass<int> Int { get; } = new ClientSettingsClass<int>();

@@ -1,0 +1,120 @@
+using System.Linq;
+using ArcanumLib.Gui.Controls;
+using GameHost;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using VsQuest;
+using VsQuest.Gui.PlayerProfile;
+using VsQuest.Gui.Theme;
+using Xunit;
+
+namespace Games.Tests
+{
+    /// <summary>004_VsQuest screens joined last: the pocket rift's charge HUD, commands the server asks the client to run,
+    /// the altar's mode and difficulty selectors, the quest card list, overview widgets of other parts.</summary>
+    public class Part004_ScreenJobsTests
+    {
+        static T Open<T>(Host h) where T : GuiDialog => h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<T>().FirstOrDefault());
+
+        /// <summary>What the game calls while the player holds right click on the item in the first bag slot, for the given seconds.</summary>
+        static void ChargeFromBagSlot(Host h, float seconds)
+        {
+            var cslot = h.ClientPlayer.InventoryManagerNative.Backpack[0];
+            var sslot = h.Player.InventoryManagerNative.Backpack[0];
+            var handling = EnumHandHandling.NotHandled;
+            h.OnClient(() => cslot.Itemstack.Collectible.OnHeldInteractStart(cslot, h.ClientPlayer.Entity, null, null, true, ref handling));
+            h.OnServer(() => sslot.Itemstack.Collectible.OnHeldInteractStart(sslot, h.Player.Entity, null, null, true, ref handling));
+            float used = 0;
+            while (used < seconds)
+            {
+                h.Tick(); used += Host.TickMs / 1000f;
+                bool c = h.OnClient(() => cslot.Itemstack.Collectible.OnHeldInteractStep(used, cslot, h.ClientPlayer.Entity, null, null));
+                bool s = h.OnServer(() => sslot.Itemstack.Collectible.OnHeldInteractStep(used, sslot, h.Player.Entity, null, null));
+                if (!c && !s) break;
+            }
+            h.OnClient(() => cslot.Itemstack.Collectible.OnHeldInteractStop(used, cslot, h.ClientPlayer.Entity, null, null));
+            h.OnServer(() => sslot.Itemstack.Collectible.OnHeldInteractStop(used, sslot, h.Player.Entity, null, null));
+            h.Pump();
+        }
+
+        [Fact]
+        public void PocketRiftChargedInABagSlotShowsItsChargeHudAndOpensTheRiftWhenFull()
+        {
+            var h = Hosts.Start();
+            // From the hotbar the rift refuses to charge.
+            h.Execute("hold brinevan:pocketrift");
+            string refused = h.Execute("use 20 100 20 1");
+            Assert.Contains("[error pocketrift] brinevan:pocketrift-need-bagslot", refused);
+            Assert.DoesNotContain("PocketRiftHud", refused);
+
+            h.OnServer(() =>
+            {
+                h.Player.InventoryManagerNative.Backpack[0].Itemstack = h.Player.InventoryManager.ActiveHotbarSlot.TakeOutWhole();
+            });
+            int start = h.Output.Count;
+            h.Execute("tick 1");   // the client's copy of the bag follows
+            ChargeFromBagSlot(h, 3);
+            string released = h.OutputSince(start);
+            Assert.Contains("[dialog opened] PocketRiftHud", released);
+            Assert.Contains("[dialog closed] PocketRiftHud", released);
+            Assert.DoesNotContain("PocketRiftDialog", released);
+
+            start = h.Output.Count;
+            ChargeFromBagSlot(h, 10);
+            h.Execute("tick 1");
+            Assert.Contains("[dialog opened] PocketRiftDialog", h.OutputSince(start));
+        }
+
+        [Fact]
+        public void TheServerAsksTheClientToRunAClientCommandOrToSayAServerCommand()
+        {
+            var h = Hosts.Start();
+            void Ask(string command) => h.OnServer(() => ((IServerNetworkChannel)h.Sapi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel))
+                .SendPacket(new ExecutePlayerCommandMessage { Command = command }, h.Player));
+            Ask(".encdiag");
+            Assert.Contains("Entities within 60m", h.Execute("tick 1"));
+            Ask("/avq rep add Player1 trader 5");
+            Assert.Contains("Reputation 'trader' for Player1: 0 -> 5 (+5)", h.Execute("tick 1"));
+        }
+
+        /// <summary>Points the mouse at option <paramref name="index"/> of a selector and presses the button.</summary>
+        static void Pick(Host h, GuiElement selector, int index) => h.OnClient(() =>
+        {
+            var args = new object[5];
+            selector.GetType().GetMethod("GetCardLayout", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(selector, args);
+            double w = (double)args[0], ht = (double)args[1], gap = (double)args[2], x = (double)args[3], y = (double)args[4];
+            h.Capi.MouseX = (int)(selector.Bounds.absX + x + index * (w + gap) + w / 2);
+            h.Capi.MouseY = (int)(selector.Bounds.absY + y + ht / 2);
+            selector.OnMouseDownOnElement(h.Capi, new MouseEvent(h.Capi.MouseX, h.Capi.MouseY));
+        });
+
+        [Fact]
+        public void TheAltarsModeAndDifficultySelectorsChooseWhatItsStartButtonStarts()
+        {
+            var h = Hosts.Start();
+            h.Place("brinevan:encountercontrol-twin", new BlockPos(512004, 110, 512004));
+            h.Execute("use 512004 110 512004");
+            h.Tick(2);
+            var gui = Open<EncounterAltarGui>(h);
+            GuiElement Element(string key) => h.OnClient(() => gui.SingleComposer.GetElement(key));
+
+            Pick(h, Element("modeSelector"), 1);
+            var modes = (GuiElementModeSelector)Element("modeSelector");
+            var difficulties = (GuiElementDifficultySelector)Element("difficultySelector");
+            Assert.Equal("wolfgauntlet", modes.SelectedId);
+            Assert.Equal("normal", difficulties.SelectedId);
+            Pick(h, difficulties, 1);
+            Assert.Equal("hard", difficulties.SelectedId);
+
+            h.OnClient(() => ((ArcanumButton)Element("startBtn")).Click());
+            h.Pump();
+            h.Tick(10);
+            var runner = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner("wolfgauntlet");
+            Assert.True(runner?.IsActive);
+            Assert.Equal("hard", runner.State.difficultyId);
+            Assert.Null(h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner("wolftrial"));
+        }
+    }
+}
