@@ -116,5 +116,49 @@ namespace Games.Tests
             Assert.Equal("hard", runner.State.difficultyId);
             Assert.Null(h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner("wolftrial"));
         }
+
+        [Fact]
+        public void ClickingACardOfTheQuestCardListSelectsItsContractOnTheBountyBoard()
+        {
+            var h = Hosts.Start();
+            h.Execute("tick 25");
+            h.Execute("place zenvonix:bountyboard 5 100 5");
+            h.Execute("use 5 100 5");
+            h.Execute("tick 2");
+            var board = Open<zenvonix.Modules.Bounty.BountyBoardGui>(h);
+            GuiElementQuestCardList List() => h.OnClient(() => (GuiElementQuestCardList)board.SingleComposer.GetElement("cardList"));
+            var list = List();
+            string first = list.SelectedCardId;
+            // The board lists its contracts four a row: a click in the second column picks the second card.
+            h.OnClient(() => list.OnMouseUpOnElement(h.Capi, new MouseEvent((int)(list.Bounds.absX + list.Bounds.InnerWidth * 3 / 8), (int)(list.Bounds.absY + 20))));
+            var cards = (System.Collections.Generic.List<QuestCardData>)typeof(zenvonix.Modules.Bounty.BountyBoardGui)
+                .GetField("_currentCards", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(board);
+            Assert.Equal(cards[0].Id, first);
+            Assert.Equal(cards[1].Id, List().SelectedCardId);
+        }
+
+        [Fact]
+        public void WidgetsOtherPartsRegisterShowOnTheProfileOverviewInPlaceOfTheCardTheyReplace()
+        {
+            var h = Hosts.Start();
+            var registry = h.Capi.ModLoader.GetModSystem<OverviewWidgetRegistry>();
+            h.OnClient(() =>
+            {
+                registry.Register(new OverviewWidgetProvider { WidgetId = "rank", FallbackLabel = "Rank", ReplacesWidgetId = "deaths", TargetTabId = "leaders",
+                    GetValue = new System.Func<PlayerProfilePacket, string>(p => p.PlayerName) });
+                registry.Register(new OverviewWidgetProvider { WidgetId = "hidden", FallbackLabel = "Hidden", IsVisible = new System.Func<PlayerProfilePacket, bool>(p => false) });
+            });
+            h.Execute("/profile");
+            h.Execute("tick 2");
+            var gui = Open<PlayerProfileGui>(h);
+            var cards = h.OnClient(() => ((System.Collections.IEnumerable)typeof(PlayerProfileGui)
+                .GetMethod("BuildOverviewCards", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(gui, null))
+                .Cast<object>().Select(c => ((string)Field(c, "Label"), (string)Field(c, "Value"), (int)Field(c, "TargetTab"))).ToList());
+            Assert.Contains(("Rank", "Player1", 6), cards);
+            Assert.DoesNotContain(cards, c => c.Item1 == "Hidden" || c.Item1 == LocalizationUtils.GetSafe("brinevan:profile-overview-deaths"));
+            Assert.Contains(cards, c => c.Item1 == LocalizationUtils.GetSafe("brinevan:profile-overview-bosses"));
+        }
+
+        static object Field(object o, string name) => o.GetType().GetField(name).GetValue(o);
     }
 }
