@@ -51,8 +51,8 @@ namespace VsQuest
             RegisterQuestTypes(capi.Network.RegisterChannel(QuestChannel))
                 .SetMessageHandler<QuestInfoMessage>(message => questSystem.OnQuestInfoMessage(message, capi))
                 .SetMessageHandler<QuestGiverIconStateMessage>(message => NpcQuestIconSystem.OnIconStateMessage(message, capi))
-                .SetMessageHandler<ExecutePlayerCommandMessage>(message => ClientCommandExecutor.Execute(message, capi))
-                .SetMessageHandler<ShowPromoCodeGuiMessage>(message => capi.ModLoader.GetModSystem<PromoCodeSystem>()?.ShowRedeemGui());
+                .SetMessageHandler<ShowPromoCodeGuiMessage>(message => capi.ModLoader.GetModSystem<PromoCodeSystem>()?.ShowRedeemGui())
+                .SetMessageHandler<ExecutePlayerCommandMessage>(message => ClientCommandExecutor.Execute(message, capi));
         }
 
         public static void RegisterRerollServer(ICoreServerAPI sapi, QuestSystem questSystem)

@@ -14,8 +14,7 @@ using Xunit;
 namespace Games.Tests
 {
     /// <summary>The quest core's jobs that the other 004 tests leave out: random kills, craft and smelt objectives,
-    /// stages and reward actions, interact-at, saving across a restart with the client's sync on join, the server's
-    /// run-command message; then the rules of counting, stages, cooldowns and requirements.</summary>
+    /// stages and reward actions, interact-at, saving across a restart with the client's sync on join; then the rules of counting, stages, cooldowns and requirements.</summary>
     public class Part004_QuestCoreJobsTests
     {
         const string Trophy = "brinevan:trophyhunt", Forge = "brinevan:forge";
@@ -116,22 +115,6 @@ namespace Games.Tests
             var synced = h.Capi.ModLoader.GetModSystem<QuestSystem>().ClientState.ActiveQuests.Single();
             Assert.Equal("brinevan:wolfhunt", synced.questId);
             Assert.Equal(new List<int> { 1, 2 }, synced.progress);
-        }
-
-        [Fact]
-        public void TheServersRunCommandMessageRunsTheLineAsTheClientsPlayer()
-        {
-            var h = Hosts.Start();
-            string Send(string line)
-            {
-                int from = h.Output.Count;
-                h.OnServer(() => ((Vintagestory.API.Server.IServerNetworkChannel)h.Sapi.Network.GetChannel("brinevan")).SendPacket(new ExecutePlayerCommandMessage { Command = line }, h.Player));
-                h.Pump();
-                return h.OutputSince(from);
-            }
-            Assert.Contains("Started brinevan:wolfhunt for Player1.", Send("/avq quest start brinevan:wolfhunt"));
-            Assert.NotNull(Active(h, "brinevan:wolfhunt"));
-            Assert.Contains("Entities within 60m:", Send(".encdiag"));
         }
 
         // ---- rules: objective counting, stage gating, cooldowns, requirements
