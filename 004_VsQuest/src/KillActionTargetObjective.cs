@@ -7,8 +7,8 @@ using VsQuest.Systems.EncounterEngine;
 namespace VsQuest
 {
     /// <summary>
-    /// Counts kills of entities marked with a kill-action target id (encounter bosses carry
-    /// EncounterAttrKeys.KillActionTargetId) and of a matching code.
+    /// Counts kills of entities marked with a kill-action target id (a "questtarget" behavior's
+    /// targetId, or EncounterAttrKeys.KillActionTargetId that encounter bosses carry) and of a matching code.
     /// Args: killId, entityCode ("*" or a trailing "*" match widely), need.
     /// </summary>
     public class KillActionTargetObjective : ActionObjectiveBase
@@ -47,7 +47,7 @@ namespace VsQuest
             var attrs = byPlayer?.Entity?.WatchedAttributes;
             string code = killed?.Code?.ToString();
             if (attrs == null || code == null) return false;
-            string targetId = killed.WatchedAttributes?.GetString(EncounterAttrKeys.KillActionTargetId, null);
+            string targetId = killed.GetQuestTargetId();
             if (!string.Equals(targetId, killId, StringComparison.OrdinalIgnoreCase)) return false;
             if (!ItemCodeMatches(code, entityCode) && !ItemCodeMatches(killed.Code.Path, entityCode)) return false;
             string key = CountKey(killId, entityCode);

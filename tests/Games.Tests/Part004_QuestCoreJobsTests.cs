@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Games.Tests
 {
-    /// <summary>The quest core's jobs that the other 004 tests leave out: random kills, craft and smelt objectives,
+    /// <summary>The quest core's jobs that the other 004 tests leave out: random kills, kill-action targets, craft and smelt objectives,
     /// stages and reward actions, interact-at, saving across a restart with the client's sync on join; then the rules of counting, stages, cooldowns and requirements.</summary>
     public class Part004_QuestCoreJobsTests
     {
@@ -69,6 +69,17 @@ namespace Games.Tests
             TurnIn(h, Trophy);
             Assert.Null(Active(h, Trophy));
             Assert.Equal(1, Tokens(h));
+        }
+
+        [Fact]
+        public void KillingTheMarkedPackLeaderMeetsTheKillActionTargetAndAPlainWolfDoesNot()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:packleader");
+            Kill(h, "brinevan:wolf");
+            Assert.Equal(new List<int> { 0, 1 }, Progress(h, "brinevan:packleader"));
+            Kill(h, "brinevan:alphawolf");
+            Assert.Equal(new List<int> { 1, 1 }, Progress(h, "brinevan:packleader"));
         }
 
         [Fact]
