@@ -455,6 +455,7 @@ namespace VsQuest
             questApi.RunAfterComplete(player, quest);
             Services.QuestEvents.Publish(Events.QuestEventNames.QuestCompleted, new Events.QuestEvent { QuestId = quest.id, PlayerUid = player.PlayerUID, PlayerName = player.PlayerName });
             sapi.ModLoader.GetModSystem<SeasonPassSystem>()?.GrantXpFromQuest(player);
+            sapi.ModLoader.GetModSystem<VsQuest.Achievements.AchievementSystem>()?.Events?.OnQuestComplete(player, quest.id);
             QuestLog.Info("quests/quest-events", "[QuestSystem] {0} completed {1}", player.PlayerName, quest.id);
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
         }

@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using BrineVanWeb;
+using GameHost;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using VsQuest;
+using VsQuest.Achievements;
+using VsQuest.Gui.PlayerProfile;
+using VsQuest.Systems.Reputation;
+using Xunit;
+
+namespace Games.Tests
+{
+    /// <summary>004_VsQuest progression jobs joined late: achievements from quest events and backfill, the showcase sync,
+    /// the website's profile sync, the encounters' global records and the progressive difficulty counters.</summary>
+    public class Part004_ProgressionJobsTests
+    {
+        const string Ach = "brinevan:firstwarden";
+
+        static bool Unlocked(Host h, string id) => h.OnServer(() => h.Sapi.ModLoader.GetModSystem<AchievementSystem>().IsUnlocked(h.Player, id));
+
+        static Host StartWithBackend(WebBackend backend)
+        {
+            string data = Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "brinevan-db.json"), "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
+            return Host.Start(dataPath: data);
+        }
+
+        [Fact]
+        public void CompletingTheQuestUnlocksItsAchievementAndTheClientHearsOfIt()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:errand");
+            Assert.False(Unlocked(h, Ach));
+            h.Execute("/avq quest complete brinevan:errand");
+            Assert.True(Unlocked(h, Ach));
+            h.Execute("tick 2");
+            Assert.True(h.OnClient(() => h.Capi.ModLoader.GetModSystem<AchievementSystem>().ClientUnlocked.TryGetValue(Ach, out bool u) && u));
+        }
+
+        [Fact]
+        public void BackfillUnlocksTheAchievementsOfQuestsCompletedBefore()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:errand");
+            h.Execute("/avq quest complete brinevan:errand");
+            h.Execute("/avq ach reset " + Ach);
+            Assert.False(Unlocked(h, Ach));
+            string said = h.Execute("/avq backfill Player1");
+            Assert.Contains("Unlocked: 1", said);
+            Assert.Contains(Ach, said);
+            Assert.True(Unlocked(h, Ach));
+            Assert.Contains("Unlocked: 0", h.Execute("/avq backfill Player1"));
+        }
+
+        [Fact]
+        public void TheShowcaseKeepsOnlyUnlockedAchievementsAndTheClientGetsTheAcceptedList()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq ach unlock " + Ach);
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("vsquest:ach"))
+                .SendPacket(new ShowcaseUpdateMsg { showcase = new System.Collections.Generic.List<string> { "brinevan:timekeeper", Ach } }));
+            h.Pump();
+            h.Execute("tick 2");
+            var client = h.Capi.ModLoader.GetModSystem<AchievementSystem>();
+            Assert.Equal(new[] { Ach }, h.OnClient(() => client.ClientShowcase.ToArray()));
+        }
+
+        [Fact]
+        public void UnlocksReachTheWebsiteAndAnOfflineProfileIsFilledFromIt()
+        {
+            using var backend = WebBackend.Start();
+            var h = StartWithBackend(backend);
+            var sync = h.Sapi.ModLoader.GetModSystem<QuestSystem>().GetDbSyncService();
+            h.Execute("/avq ach unlock " + Ach);
+            Assert.True(sync.Flush().Result);
+            Assert.True(backend.GetPlayer(h.Player.PlayerUID).Achievements[Ach].Unlocked);
+
+            // A player this server never saw, whom the website knows from another server.
+            using (var http = new HttpClient())
+                Assert.True(http.PostAsync(backend.BaseUrl + "/api/sync", new StringContent(
+                    "{ \"changes\": [ { \"type\": \"achievement\", \"playerUid\": \"webuid\", \"playerName\": \"Wanderer\", \"achievementId\": \"" + Ach + "\", \"progress\": 1, \"unlocked\": true } ] }",
+                    Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
+            h.Execute("/profile webuid");
+            var handler = h.Capi.ModLoader.GetModSystem<PlayerProfileNetworkHandler>();
+            PlayerProfilePacket packet = null;
+            for (int i = 0; i < 100 && packet?.PlayerName != "Wanderer"; i++) { System.Threading.Thread.Sleep(20); h.Execute("tick 1"); packet = h.OnClient(() => handler.LastPacket); }
+            Assert.Equal("Wanderer", packet?.PlayerName);
+            Assert.Equal(1, packet.UnlockedAchievements);
+        }
+
+        static Entity WaveWolf(Host h) => h.OnServer(() => h.Sapi.World.LoadedEntities.Values.FirstOrDefault(e => e.Alive && e.Code?.ToString() == "brinevan:wolf"));
+
+        [Fact]
+        public void AFinishedEncounterEntersTheGlobalRecords()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq encounter start wolftrial normal");
+            Entity wolf = null;
+            for (int i = 0; i < 40 && (wolf = WaveWolf(h)) == null; i++) h.Execute("tick 1");
+            Assert.NotNull(wolf);
+            h.Execute("tick 20");
+            h.OnServer(() => wolf.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity, CauseEntity = h.Player.Entity }));
+            h.Execute("tick 30");
+            var progression = h.Sapi.ModLoader.GetModSystem<PlayerProgressionSystem>();
+            var record = Assert.Single(h.OnServer(() => progression.GetGlobalRecords("wolftrial:normal", "time", 5)));
+            Assert.Equal(h.Player.PlayerUID, record.playerUid);
+        }
+    }
+}
