@@ -63,6 +63,7 @@ namespace VsQuest
             RegistryService.RegisterAction("unlockachievement", new UnlockAchievementAction());
             RegistryService.RegisterAction("fireachievementevent", new FireAchievementEventAction());
             RegistryService.RegisterAction("showquiz", new ShowQuizAction());
+            RegistryService.RegisterAction("encounterchallengebonuses", new EncounterChallengeBonusesAction());
 
             var parsers = sapi.ChatCommands.Parsers;
             new PrivateShopChatCommandSubRegistry(PrivateShopSystem, PrivateShopNetworkHandler).Register(ChatCommands.Root, sapi);

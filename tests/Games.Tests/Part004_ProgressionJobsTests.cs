@@ -11,6 +11,7 @@ using Vintagestory.API.Common.Entities;
 using VsQuest;
 using VsQuest.Achievements;
 using VsQuest.Gui.PlayerProfile;
+using VsQuest.Systems.Progression;
 using VsQuest.Systems.Reputation;
 using Xunit;
 
@@ -111,6 +112,23 @@ namespace Games.Tests
             var progression = h.Sapi.ModLoader.GetModSystem<PlayerProgressionSystem>();
             var record = Assert.Single(h.OnServer(() => progression.GetGlobalRecords("wolftrial:normal", "time", 5)));
             Assert.Equal(h.Player.PlayerUID, record.playerUid);
+        }
+
+        [Fact]
+        public void EachPaidBossKillCountsAProgressiveAttemptAndTheFirstClearPaysOnce()
+        {
+            var h = Hosts.Start();
+            for (int i = 0; i < 2; i++)
+            {
+                h.Execute("/avq quest start brinevan:alphahunt");
+                h.Execute("/avq quest complete brinevan:alphahunt");
+                h.Execute("/avq quest forgive brinevan:alphahunt");
+            }
+            var progressive = h.Sapi.ModLoader.GetModSystem<ProgressiveDifficultySystem>();
+            Assert.Equal(2, h.OnServer(() => progressive.GetAttemptCount(h.Player.PlayerUID, "wolftrial-progressive")));
+            // 20 shards a kill, 30 more for the first clear.
+            Assert.Contains("Currency 'trialshards' for Player1: 70", h.Execute("/avq cur get Player1 trialshards"));
+            Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<PlayerProgressionSystem>().HasFirstClear(h.Player.PlayerUID, "wolftrial-alpha")));
         }
     }
 }
