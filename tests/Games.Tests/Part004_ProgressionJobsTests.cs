@@ -120,15 +120,36 @@ namespace Games.Tests
             var h = Hosts.Start();
             for (int i = 0; i < 2; i++)
             {
-                h.Execute("/avq quest start brinevan:alphahunt");
-                h.Execute("/avq quest complete brinevan:alphahunt");
-                h.Execute("/avq quest forgive brinevan:alphahunt");
+                h.Execute("/avq quest start brinevan:trialalpha");
+                h.Execute("/avq quest complete brinevan:trialalpha");
+                h.Execute("/avq quest forgive brinevan:trialalpha");
             }
             var progressive = h.Sapi.ModLoader.GetModSystem<ProgressiveDifficultySystem>();
             Assert.Equal(2, h.OnServer(() => progressive.GetAttemptCount(h.Player.PlayerUID, "wolftrial-progressive")));
             // 20 shards a kill, 30 more for the first clear.
             Assert.Contains("Currency 'trialshards' for Player1: 70", h.Execute("/avq cur get Player1 trialshards"));
             Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<PlayerProgressionSystem>().HasFirstClear(h.Player.PlayerUID, "wolftrial-alpha")));
+        }
+
+        static Entity Trader(Host h) => h.OnServer(() => h.Sapi.World.LoadedEntities.Values.FirstOrDefault(e => e.Alive && e.Code?.ToString() == "brinevan:festtrader"));
+
+        [Fact]
+        public void AnEventNpcWaitsInTheStashWhileItsEventIsOffAndComesBackWhenItIsOn()
+        {
+            var h = Hosts.Start();
+            h.Spawn("brinevan:festtrader", h.Player.Entity.Pos.XYZ.Add(3, 0, 3));
+            try
+            {
+                Assert.Contains("forced OFF, active=False", h.Execute("/avq event off harvestfest"));
+                h.Execute("tick 150");
+                Assert.Null(Trader(h));
+                Assert.Contains("brinevan:festtrader [harvestfest] at", h.Execute("/avq event npcs"));
+                Assert.Contains("forced ON, active=True", h.Execute("/avq event on harvestfest"));
+                Assert.NotNull(Trader(h));
+                Assert.Contains("No event NPCs are stashed.", h.Execute("/avq event npcs"));
+                Assert.Contains("Unknown event 'nope'.", h.Execute("/avq event on nope"));
+            }
+            finally { h.Execute("/avq event auto harvestfest"); }
         }
     }
 }
