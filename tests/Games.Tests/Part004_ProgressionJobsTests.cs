@@ -151,5 +151,30 @@ namespace Games.Tests
             }
             finally { h.Execute("/avq event auto harvestfest"); }
         }
+
+        [Fact]
+        public void PromoRewardsOfTheActionItemAndReputationTypesGiveTheQualityItemAndTheStanding()
+        {
+            var h = Hosts.Start();
+            var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
+            h.OnServer(() => promo.Config.codes.Add(new PromoCode
+            {
+                code = "WARDEN",
+                rewards =
+                {
+                    new PromoCodeReward { type = "actionitem", itemId = "brinevan:wardentoken", forceQuality = "high" },
+                    new PromoCodeReward { type = "reputation", reputationId = "trader", reputationAmount = 5 },
+                    new PromoCodeReward { type = "nosuchtype" }
+                }
+            }));
+            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)).SendPacket(new RedeemPromoCodeMessage { Code = "warden" }));
+            h.Pump();
+            h.Execute("tick 1");
+            var token = h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i)
+                .FirstOrDefault(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken")?.Itemstack);
+            Assert.Equal("masterwork", token?.Attributes.GetString("brinevan:qualityId"));
+            var rep = h.Sapi.ModLoader.GetModSystem<ReputationSystem>();
+            Assert.Equal(5, h.OnServer(() => rep.TryParseScope("npc", out var scope) ? rep.GetReputationValue(h.Player, scope, "trader") : -1));
+        }
     }
 }
