@@ -18,7 +18,8 @@ using Xunit;
 namespace Games.Tests
 {
     /// <summary>004_VsQuest progression jobs joined late: achievements from quest events and backfill, the showcase sync,
-    /// the website's profile sync, the encounters' global records and the progressive difficulty counters.</summary>
+    /// the website's profile sync, the encounters' global records, the progressive difficulty counters, seasonal event NPCs
+    /// and the promo codes' other reward types.</summary>
     public class Part004_ProgressionJobsTests
     {
         const string Ach = "brinevan:firstwarden";
