@@ -521,7 +521,7 @@ namespace VsQuest
             }
         }
 
-        /// <summary>Drops an active quest (admin "forgive"); returns true if one was removed.</summary>
+        /// <summary>Drops an active quest (admin "forgive") and the player attributes its actions recorded; returns true if one was removed.</summary>
         public bool AbandonQuest(IServerPlayer player, string questId)
         {
             var aq = FindActive(player, questId);
@@ -529,6 +529,7 @@ namespace VsQuest
             var list = GetPlayerQuests(player.PlayerUID);
             list.Remove(aq);
             SavePlayerQuests(player.PlayerUID, list);
+            QuestAttributeTracker.RemoveForQuest(player, aq.questId);
             return true;
         }
 

@@ -128,6 +128,17 @@ namespace Games.Tests
             Assert.Equal(new List<int> { 1, 2 }, synced.progress);
         }
 
+        [Fact]
+        public void ForgivingAnActiveQuestDropsItAndTheAttributesItsActionsSet()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start " + Trophy);
+            Assert.Equal("true", h.Player.Entity.WatchedAttributes.GetString("brinevan:trophyhunting"));
+            Assert.Contains("1 active, 0 completed quest(s) removed", h.Execute("/avq quest forgive " + Trophy));
+            Assert.Null(Active(h, Trophy));
+            Assert.False(h.Player.Entity.WatchedAttributes.HasAttribute("brinevan:trophyhunting"));
+        }
+
         // ---- rules: objective counting, stage gating, cooldowns, requirements
 
         [Fact]
