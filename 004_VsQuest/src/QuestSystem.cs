@@ -557,7 +557,7 @@ namespace VsQuest
             string code = entity.Code.ToString();
             bool changed = false;
             foreach (var aq in GetPlayerQuests(player.PlayerUID)) changed |= aq.OnEntityKilled(code, player);
-            if (changed) AfterProgress(player);
+            if (changed) AfterProgress(player); else FireCompletedObjectives(player);
         }
 
         private void OnBlockEvent(IServerPlayer player, BlockSelection sel, Func<ActiveQuest, string, bool> count, string code = null)
@@ -567,7 +567,7 @@ namespace VsQuest
             if (code == null) return;
             bool changed = false;
             foreach (var aq in GetPlayerQuests(player.PlayerUID)) changed |= count(aq, code);
-            if (changed) AfterProgress(player);
+            if (changed) AfterProgress(player); else FireCompletedObjectives(player);
         }
 
         /// <summary>A crafted or smelted stack counts its size against the craftitem / smeltitem objectives in force.</summary>
@@ -591,6 +591,22 @@ namespace VsQuest
         {
             SavePlayerQuests(player.PlayerUID, GetPlayerQuests(player.PlayerUID));
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
+            FireCompletedObjectives(player);
+        }
+
+        /// <summary>Fires the completion (onCompleteActions, once) of each objective in force that fires its own completion and is met now.</summary>
+        private void FireCompletedObjectives(IServerPlayer player)
+        {
+            foreach (var aq in GetPlayerQuests(player.PlayerUID).ToList())
+            {
+                if (aq?.questId == null || !QuestRegistry.TryGetValue(aq.questId, out var quest)) continue;
+                foreach (var objective in quest.GetActionObjectives(aq.currentStageIndex) ?? new List<ActionWithArgs>())
+                {
+                    if (objective?.id == null || !ActionObjectiveRegistry.TryGetValue(objective.id, out var impl) || !impl.FiresOwnCompletion) continue;
+                    if (impl.IsCompletable(player, objective.args ?? new string[0]))
+                        QuestActionObjectiveCompletionUtil.TryFireOnComplete(sapi, player, aq, objective, objective.objectiveId, true);
+                }
+            }
         }
 
         // ------------------------------------------------------------------ client side

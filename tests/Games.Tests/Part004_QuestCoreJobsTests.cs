@@ -57,7 +57,7 @@ namespace Games.Tests
         // ---- jobs
 
         [Fact]
-        public void ARandomKillQuestRollsItsTargetOnAcceptAndIsTurnedInOnceTheTargetIsKilled()
+        public void ARandomKillQuestRollsItsTargetOnAcceptFiresItsCompletionAndIsTurnedInOnceTheTargetIsKilled()
         {
             var h = Hosts.Start();
             h.Execute("/avq quest start " + Trophy);
@@ -66,6 +66,7 @@ namespace Games.Tests
             Kill(h, "brinevan:wolf");
             Kill(h, "brinevan:wolf");
             Assert.Equal(new List<int> { 2, 2 }, h.Capi.ModLoader.GetModSystem<QuestSystem>().ClientState.ActiveQuests.Single().progress);
+            Assert.Equal("brinevan:trophyhunt-desc-done", Active(h, Trophy).customDescriptionLangKey);
             TurnIn(h, Trophy);
             Assert.Null(Active(h, Trophy));
             Assert.Equal(1, Tokens(h));
