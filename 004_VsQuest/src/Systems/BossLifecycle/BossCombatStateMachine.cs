@@ -19,9 +19,10 @@ namespace VsQuest.Systems.BossLifecycle
             if (hours > 0) outOfCombatThresholdHours = hours;
         }
 
+        /// <summary>A fresh boss is not yet engaged: only a fight that went quiet (OutOfCombat) is soft-reset.</summary>
         public void OnSpawn(double nowHours)
         {
-            CurrentState = BossCombatState.OutOfCombat;
+            CurrentState = BossCombatState.Spawning;
             lastDamageHours = nowHours;
         }
 
