@@ -1,45 +1,186 @@
-using System;
 using System.Linq;
 using GameHost;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
+using Vintagestory.API.Util;
+using Vintagestory.Server;
 using VsQuest;
+using VsQuest.Systems.EncounterEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Games.Tests
 {
-    class Spy : Vintagestory.API.Common.Entities.EntityBehavior
-    {
-        ITestOutputHelper log;
-        public Spy(Entity e, ITestOutputHelper log) : base(e) { this.log = log; }
-        public override string PropertyName() => "spy";
-        public override void OnEntityDespawn(EntityDespawnData d) { log.WriteLine("DESPAWN " + entity.Code + " " + d?.Reason + "\n" + Environment.StackTrace); }
-    }
-
+    /// <summary>
+    /// 004_VsQuest encounters run end to end (assets: the encounter `wolftrial` with two waves, rewards,
+    /// boss phases, enrage, adds, loot and spectators; the altar, ambient anchor and region control blocks).
+    /// </summary>
     public class Part004_EncounterJobsTests
     {
-        readonly ITestOutputHelper log;
-        public Part004_EncounterJobsTests(ITestOutputHelper log) { this.log = log; }
+        static readonly Vec3d Home = new Vec3d(512000.5, 1, 512000.5);
 
-        [Fact]
-        public void Probe()
+        static Host StartAtHome()
         {
             var h = Hosts.Start();
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
-            h.OnServer(() => ((Vintagestory.API.Server.ICoreServerAPI)h.Sapi).Event.OnEntitySpawn += e => e.AddBehavior(new Spy(e, log)));
+            h.OnServer(() => h.Player.Entity.TeleportTo(Home));
+            return h;
+        }
+
+        static Entity[] AliveWolves(Host h) => h.OnServer(() => h.Sapi.World.LoadedEntities.Values.Where(e => e.Alive && e.Code?.ToString() == "brinevan:wolf").ToArray());
+
+        static void Kill(Host h, Entity e) => h.OnServer(() => e.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
+
+        static string Gold(Host h) => h.Execute("/avq cur get Player1 gold");
+
+        static int Tokens(Host h) => h.OnServer(() => h.Player.InventoryManager.GetOwnInventory("hotbar").Concat(h.Player.InventoryManager.GetOwnInventory("backpack"))
+            .Where(s => s.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize));
+
+        static EncounterRunner Runner(Host h) => h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner("wolftrial");
+
+        /// <summary>Kills the wolves of the running wave and waits for the next step.</summary>
+        static void ClearWave(Host h)
+        {
+            foreach (var wolf in AliveWolves(h)) Kill(h, wolf);
+            h.Tick(30);
+        }
+
+        [Fact]
+        public void AnEncounterRunsItsWavesAndEndsWithRewardsLeaderboardAndCooldown()
+        {
+            var h = StartAtHome();
+            h.Execute("/avq encounter start wolftrial normal");
+            h.Tick(2);
+            var first = Assert.Single(AliveWolves(h));
+            Assert.Equal(1.5f, first.WatchedAttributes.GetFloat("brinevan:encounter:damageMult"));
+
             int start = h.Output.Count;
+            ClearWave(h);
+            Assert.Single(AliveWolves(h));
+            Assert.Equal(1, Runner(h).State.currentWaveIndex);
+            ClearWave(h);
+
+            Assert.Contains("cleared", h.OutputSince(start));
+            Assert.Equal(EncounterStatus.Cooldown, Runner(h).Status);
+            Assert.Equal(2, Tokens(h));
+            Assert.Contains("10", Gold(h));
+            var best = h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().GetBestResult(h.Player.PlayerUID, "wolftrial:normal"));
+            Assert.NotNull(best);
+            Assert.Contains("Status: Cooldown", h.Execute("/avq encounter status wolftrial"));
+        }
+
+        [Fact]
+        public void LeavingTheZoneFailsTheRunWithHalfTheCurrencyForTheClearedWave()
+        {
+            var h = StartAtHome();
+            h.Execute("/avq encounter start wolftrial normal");
+            h.Tick(2);
+            ClearWave(h);
+            int start = h.Output.Count;
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512100.5, 1, 512000.5)));
+            h.Tick(60);
+
+            Assert.Contains("fell in", h.OutputSince(start));
+            Assert.Equal(EncounterStatus.Cooldown, Runner(h).Status);
+            Assert.Empty(AliveWolves(h));
+            Assert.Contains("5", Gold(h));
+            Assert.Equal(0, Tokens(h));
+        }
+
+        [Fact]
+        public void AltarStartLocksItsPlayersOutUntilTheLockoutEnds()
+        {
+            var h = StartAtHome();
+            var pos = new BlockPos(512004, 1, 512000);
+            h.Place("brinevan:encountercontrol", pos);
+            void PressStart() { h.OnClient(() => ((IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 5001,
+                SerializerUtil.Serialize(new EncounterAltarGuiData { encounterId = "wolftrial", difficultyId = "normal" }))); h.Pump(); h.Tick(2); }
+
+            PressStart();
+            Assert.True(Runner(h).IsActive);
+            var lockouts = h.Sapi.ModLoader.GetModSystem<EncounterLockoutStore>();
+            Assert.Equal(24, h.OnServer(() => lockouts.GetRemainingHours(h.Player.PlayerUID, "wolftrial", h.Sapi.World.Calendar.TotalHours)), 1);
+
+            h.Execute("/avq encounter stop wolftrial");
+            h.Execute("/avq encounter resetcooldown wolftrial");
+            int start = h.Output.Count;
+            PressStart();
+            Assert.Contains("You are locked out of this encounter for now.", h.OutputSince(start));
+            Assert.False(Runner(h).IsActive);
+        }
+
+        [Fact]
+        public void AmbientBossGoesThroughItsPhasesEnragesCallsAddsAndDropsItsLoot()
+        {
+            var h = StartAtHome();
             h.Place("brinevan:ambientcontrol", new BlockPos(512005, 1, 512000));
-            h.Tick(200);
-            var orch = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
-            var wolves = h.OnServer(() => orch.GetAliveTrackedBosses().Select(b => b.entity).ToList());
-            log.WriteLine("all " + string.Join(",", h.OnServer(() => h.Sapi.World.LoadedEntities.Values.Select(e => e.EntityId + ":" + e.Code + "@" + e.Pos.XYZ))));
-            log.WriteLine("wolves " + string.Join(",", wolves.Select(e => e.EntityId + ":" + e.Code + "@" + e.Pos.XYZ + " alive " + e.Alive + " state " + e.State)));
-            foreach (var w in wolves) h.OnServer(() => { w.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }); });
+            h.Tick(40);
+            var orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
+            var boss = h.OnServer(() => orchestrator.GetAliveTrackedBosses().Single().entity);
+            Assert.Equal(0, orchestrator.PhaseStateMachine.CurrentPhaseIndex);
+            Assert.False(orchestrator.EnrageSystem.IsEnraged);
+
             h.Tick(100);
-            log.WriteLine(h.OutputSince(start));
-            log.WriteLine(h.Execute("/avq ambient status wolftrial"));
+            Assert.True(boss.Alive);
+            Assert.Equal(1, orchestrator.PhaseStateMachine.CurrentPhaseIndex);
+            Assert.Equal(2, orchestrator.AddManager.LivingAddCount);
+            Assert.True(orchestrator.EnrageSystem.IsEnraged);
+            Assert.True(orchestrator.IsPlayerSpectator(h.Player.PlayerUID));
+
+            int start = h.Output.Count;
+            Kill(h, boss);
+            h.Tick(60);
+            Assert.Contains("[dialog opened] BossDefeatedOverlayGui", h.OutputSince(start));
+            Assert.Empty(AliveWolves(h));
+            var loot = h.OnServer(() => h.Sapi.World.LoadedEntities.Values.OfType<EntityItem>().Single());
+            Assert.Equal(("brinevan:questtoken", 3), (loot.Itemstack.Collectible.Code.ToString(), loot.Itemstack.StackSize));
+            Assert.Contains("State: DEAD (respawn in", h.Execute("/avq ambient status wolftrial"));
+        }
+
+        [Fact]
+        public void RegionControlBlocksSpawnsAndWarmsThePlayersInsideUntilItsConfigChanges()
+        {
+            var h = StartAtHome();
+            var pos = new BlockPos(512005, 1, 512000);
+            h.Place("brinevan:regioncontrol", pos);
+            h.Tick(20);
+            var watched = h.Player.Entity.WatchedAttributes;
+            Assert.True(h.OnServer(() => watched.GetBool("brinevan:encounter:temporalblocker")));
+            Assert.Equal(5f, h.OnServer(() => watched.GetFloat("brinevan:encounter:warmth")));
+
+            var events = (ServerEventManager)h.Sapi.EventNative;
+            bool MaySpawn(double x) => h.OnServer(() => { var props = h.Sapi.World.GetEntityType(new AssetLocation("brinevan:wolf"));
+                return events.TriggerTrySpawnEntity(h.Sapi.World.BlockAccessor, ref props, new Vec3d(x, 1, 512000.5), 0); });
+            Assert.False(MaySpawn(512008.5));
+            Assert.True(MaySpawn(512030.5));
+
+            int start = h.Output.Count;
+            h.Execute("keys shift");
+            h.Execute("use 512005 1 512000");
+            h.Execute("keys");
+            h.Tick(2);
+            Assert.Contains("[dialog opened] RegionControlConfigGui", h.OutputSince(start));
+
+            // The config dialog's save button sends this packet.
+            h.OnClient(() => ((IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 5201,
+                SerializerUtil.Serialize(new RegionControlConfigData { zoneRadius = 10 })));
+            h.Pump();
+            h.Tick(20);
+            Assert.True(MaySpawn(512008.5));
+            Assert.False(h.OnServer(() => watched.GetBool("brinevan:encounter:temporalblocker")));
+            Assert.Equal(0f, h.OnServer(() => watched.GetFloat("brinevan:encounter:warmth")));
+        }
+
+        [Fact]
+        public void EncounterDiagnosticsCountTheEntitiesAroundTheClient()
+        {
+            var h = Hosts.Start();
+            h.Spawn("brinevan:wolf", new Vec3d(512010, 110, 512000));
+            h.Spawn("brinevan:wolf", new Vec3d(512200, 110, 512000));
+            h.Tick(2);
+            string shown = h.Execute(".encdiag");
+            Assert.Contains("Entities within 60m: 2 (alive 2, dead 0)", shown);
+            Assert.Contains("brinevan:wolf x1", shown);
         }
     }
 }
