@@ -24,6 +24,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.OnServer(() => h.Player.Entity.TeleportTo(Home));
+            h.Tick(2);   // the world clock past its first moment, as in a running game
             return h;
         }
 
@@ -88,6 +89,27 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void WaveMobsAreLeashedToTheAnchorAndFallenPlayersRespawnThere()
+        {
+            var h = StartAtHome();
+            h.Execute("/avq encounter start wolftrial normal");
+            h.Tick(2);
+            var wolf = Assert.Single(AliveWolves(h));
+            h.OnServer(() => wolf.TeleportTo(new Vec3d(512030.5, 1, 512000.5)));
+            h.Tick(30);
+            Assert.True(h.OnServer(() => wolf.Pos.XYZ.DistanceTo(Home)) < 10);
+
+            // The game's player entity type carries the health behavior whose death the encounter hears of.
+            h.OnServer(() => h.Player.Entity.AddBehavior(new Vintagestory.GameContent.EntityBehaviorHealth(h.Player.Entity)));
+            h.OnServer(() => h.Player.Entity.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Entity, SourceEntity = wolf }));
+            h.Tick(2);
+            var spawn = h.OnServer(() => ((Vintagestory.API.Server.IServerPlayer)h.Player).GetSpawnPosition(false));
+            Assert.NotNull(spawn);
+            Assert.True(spawn.XYZ.DistanceTo(Home) <= 4);
+            Assert.Equal(1, Runner(h).State.participantDeaths[h.Player.PlayerUID]);
+        }
+
+        [Fact]
         public void AltarStartLocksItsPlayersOutUntilTheLockoutEnds()
         {
             var h = StartAtHome();
@@ -133,7 +155,7 @@ namespace Games.Tests
             Assert.Contains("[dialog opened] BossDefeatedOverlayGui", h.OutputSince(start));
             Assert.Empty(AliveWolves(h));
             var loot = h.OnServer(() => h.Sapi.World.LoadedEntities.Values.OfType<EntityItem>().Single());
-            Assert.Equal(("brinevan:questtoken", 3), (loot.Itemstack.Collectible.Code.ToString(), loot.Itemstack.StackSize));
+            Assert.Equal(("brinevan:ashstone", 3), (loot.Itemstack.Collectible.Code.ToString(), loot.Itemstack.StackSize));
             Assert.Contains("State: DEAD (respawn in", h.Execute("/avq ambient status wolftrial"));
         }
 
