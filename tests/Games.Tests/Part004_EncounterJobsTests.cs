@@ -107,6 +107,11 @@ namespace Games.Tests
             Assert.NotNull(spawn);
             Assert.True(spawn.XYZ.DistanceTo(Home) <= 4);
             Assert.Equal(1, Runner(h).State.participantDeaths[h.Player.PlayerUID]);
+
+            // With its only player dead the run fails.
+            h.Tick(20);
+            Assert.Equal(EncounterStatus.Cooldown, Runner(h).Status);
+            Assert.Empty(AliveWolves(h));
         }
 
         [Fact]
@@ -125,10 +130,15 @@ namespace Games.Tests
 
             h.Execute("/avq encounter stop wolftrial");
             h.Execute("/avq encounter resetcooldown wolftrial");
+            h.Tick(30);
             int start = h.Output.Count;
             PressStart();
             Assert.Contains("You are locked out of this encounter for now.", h.OutputSince(start));
-            Assert.False(Runner(h).IsActive);
+            Assert.Null(Runner(h));
+
+            ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 25;
+            PressStart();
+            Assert.True(Runner(h).IsActive);
         }
 
         [Fact]
@@ -157,6 +167,27 @@ namespace Games.Tests
             var loot = h.OnServer(() => h.Sapi.World.LoadedEntities.Values.OfType<EntityItem>().Single());
             Assert.Equal(("brinevan:ashstone", 3), (loot.Itemstack.Collectible.Code.ToString(), loot.Itemstack.StackSize));
             Assert.Contains("State: DEAD (respawn in", h.Execute("/avq ambient status wolftrial"));
+        }
+
+        [Fact]
+        public void AnAmbientBossIsResetOnlyAfterItsFightWentQuiet()
+        {
+            var h = StartAtHome();
+            h.Place("brinevan:ambientcontrol", new BlockPos(512005, 1, 512000));
+            h.Tick(40);
+            var orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
+            long Boss() => h.OnServer(() => orchestrator.GetAliveTrackedBosses().Single().entity.EntityId);
+            var calendar = (Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar;
+            long first = Boss();
+            calendar.StartTotalHours += 2;
+            h.Tick(60);
+            Assert.Equal(first, Boss());   // never fought: it stays
+
+            // A player's hit puts it in combat (what the combat module records), then the fight goes quiet.
+            h.OnServer(() => orchestrator.SpawnLifecycle.RecordDamage("wolftrial-alpha", calendar.TotalHours));
+            calendar.StartTotalHours += 2;
+            h.Tick(60);
+            Assert.NotEqual(first, Boss());
         }
 
         [Fact]

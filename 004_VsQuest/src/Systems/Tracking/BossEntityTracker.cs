@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VsQuest.Systems.BossLifecycle;
+using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
@@ -64,7 +65,8 @@ namespace VsQuest.Systems.Tracking
         public Entity GetTrackedEntityAny(string bossKey)
         {
             if (string.IsNullOrWhiteSpace(bossKey)) return null;
-            if (tracked.TryGetValue(bossKey, out var e) && e != null && e.Alive && BossEntityFinder.IsBoss(e, bossKey)) return e;
+            // A despawned entity (removed, soft-reset) is no longer in the world though it never died.
+            if (tracked.TryGetValue(bossKey, out var e) && e != null && e.Alive && e.State != EnumEntityState.Despawned && BossEntityFinder.IsBoss(e, bossKey)) return e;
             e = new BossEntityFinder(sapi, bossKey).Find();
             if (e != null) tracked[bossKey] = e; else tracked.Remove(bossKey);
             return e;
