@@ -27,6 +27,14 @@ namespace VsQuest
             targetId = attributes?["targetId"].AsString(null);
         }
 
+        /// <summary>A hit on the target is handed to the combat quest modules (boss fights and their challenges).</summary>
+        public override void OnEntityReceiveDamage(Vintagestory.API.Common.DamageSource damageSource, ref float damage)
+        {
+            if (!(entity?.Api is Vintagestory.API.Server.ICoreServerAPI sapi)) return;
+            foreach (var module in System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<VsQuest.Systems.Interfaces.ICombatQuestModule>(sapi.ModLoader.Systems)))
+                module.OnBossDamaged(entity, damageSource, damage);
+        }
+
         /// <summary>Records the block the entity was spawned from, so it can be led back there.</summary>
         public static void SetSpawnerAnchor(Entity entity, BlockPos pos)
         {

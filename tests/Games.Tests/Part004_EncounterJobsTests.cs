@@ -169,6 +169,40 @@ namespace Games.Tests
             Assert.Contains("State: DEAD (respawn in", h.Execute("/avq ambient status wolftrial"));
         }
 
+        /// <summary>Accepts the alpha's boss quest, hits the boss, waits the given ticks, kills it; returns its best result.</summary>
+        static VsQuest.Systems.Reputation.BestResult FightAlpha(Host h, int ticksBeforeKill, out string shown)
+        {
+            h.Place("brinevan:ambientcontrol", new BlockPos(512005, 1, 512000));
+            h.Tick(40);
+            var orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
+            var boss = h.OnServer(() => orchestrator.GetAliveTrackedBosses().Single().entity);
+            int start = h.Output.Count;
+            h.Execute("/avq quest start brinevan:trialalpha");
+            h.Execute("hit " + boss.EntityId);
+            h.Tick(ticksBeforeKill);
+            Kill(h, boss);
+            h.Tick(40);
+            shown = h.OutputSince(start);
+            return h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().GetBestResult(h.Player.PlayerUID, "wolftrial-alpha:1"));
+        }
+
+        [Fact]
+        public void BossQuestFightPassesItsChallengesAndRecordsThemWithTheKill()
+        {
+            var h = StartAtHome();
+            var best = FightAlpha(h, 100, out string shown);   // past its enrage (4 s)
+            Assert.Contains("[dialog opened] DeathRecapGui", shown);
+            Assert.Equal((2, 1), (best.bestChallengesCount, best.deathlessKills));
+        }
+
+        [Fact]
+        public void KillingTheBossBeforeItEnragesMissesTheEnrageChallenge()
+        {
+            var h = StartAtHome();
+            var best = FightAlpha(h, 10, out _);
+            Assert.Equal((1, 1), (best.bestChallengesCount, best.deathlessKills));
+        }
+
         [Fact]
         public void AnAmbientBossIsResetOnlyAfterItsFightWentQuiet()
         {

@@ -82,6 +82,9 @@ namespace VsQuest.Systems.BossLifecycle
             enraged = true;
 
             ApplyEnrageModifiers(entity);
+            // The boss carries its enrage, which the fight's challenges (enragebeat) read.
+            entity?.WatchedAttributes?.SetBool("brinevan:enrage:active", true);
+            entity?.WatchedAttributes?.MarkPathDirty("brinevan:enrage:active");
             PlayEnrageEffects(entity);
 
             OnEnraged?.Invoke(bossKey, entity);
