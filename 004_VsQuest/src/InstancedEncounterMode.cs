@@ -1434,8 +1434,9 @@ namespace VsQuest
             {
                 // The players who entered are locked out of this encounter for the altar's lockoutHours.
                 var lockoutStore = startConfig?.lockoutHours > 0 ? sapi.ModLoader.GetModSystem<EncounterLockoutStore>(true) : null;
-                foreach (var uid in lockoutStore != null ? listedPlayerUids : new List<string>())
-                    lockoutStore.SetLockout(uid, encounterId, startConfig.lockoutHours, sapi.World.Calendar.TotalHours);
+                if (lockoutStore != null)
+                    foreach (var uid in listedPlayerUids)
+                        lockoutStore.SetLockout(uid, encounterId, startConfig.lockoutHours, sapi.World.Calendar.TotalHours);
                 encounterActive = true;
                 host?.MarkDirty(true);
             }

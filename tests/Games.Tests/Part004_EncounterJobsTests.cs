@@ -13,8 +13,9 @@ using Xunit;
 namespace Games.Tests
 {
     /// <summary>
-    /// 004_VsQuest encounters run end to end (assets: the encounter `wolftrial` with two waves, rewards,
-    /// boss phases, enrage, adds, loot and spectators; the altar, ambient anchor and region control blocks).
+    /// 004_VsQuest encounters run end to end (assets: the encounter `wolfrun` with two waves, rewards, leash and
+    /// respawn; `wolftrial`'s ambient boss with phases, enrage, adds, loot, spectators and challenges; the altar,
+    /// ambient anchor and region control blocks).
     /// </summary>
     public class Part004_EncounterJobsTests
     {
@@ -37,7 +38,7 @@ namespace Games.Tests
         static int Tokens(Host h) => h.OnServer(() => h.Player.InventoryManager.GetOwnInventory("hotbar").Concat(h.Player.InventoryManager.GetOwnInventory("backpack"))
             .Where(s => s.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize));
 
-        static EncounterRunner Runner(Host h) => h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner("wolftrial");
+        static EncounterRunner Runner(Host h, string id = "wolfrun") => h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner(id);
 
         /// <summary>Kills the wolves of the running wave and waits for the next step.</summary>
         static void ClearWave(Host h)
@@ -50,7 +51,7 @@ namespace Games.Tests
         public void AnEncounterRunsItsWavesAndEndsWithRewardsLeaderboardAndCooldown()
         {
             var h = StartAtHome();
-            h.Execute("/avq encounter start wolftrial normal");
+            h.Execute("/avq encounter start wolfrun normal");
             h.Tick(2);
             var first = Assert.Single(AliveWolves(h));
             Assert.Equal(1.5f, first.WatchedAttributes.GetFloat("brinevan:encounter:damageMult"));
@@ -65,16 +66,16 @@ namespace Games.Tests
             Assert.Equal(EncounterStatus.Cooldown, Runner(h).Status);
             Assert.Equal(2, Tokens(h));
             Assert.Contains("10", Gold(h));
-            var best = h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().GetBestResult(h.Player.PlayerUID, "wolftrial:normal"));
+            var best = h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().GetBestResult(h.Player.PlayerUID, "wolfrun:normal"));
             Assert.NotNull(best);
-            Assert.Contains("Status: Cooldown", h.Execute("/avq encounter status wolftrial"));
+            Assert.Contains("Status: Cooldown", h.Execute("/avq encounter status wolfrun"));
         }
 
         [Fact]
         public void LeavingTheZoneFailsTheRunWithHalfTheCurrencyForTheClearedWave()
         {
             var h = StartAtHome();
-            h.Execute("/avq encounter start wolftrial normal");
+            h.Execute("/avq encounter start wolfrun normal");
             h.Tick(2);
             ClearWave(h);
             int start = h.Output.Count;
@@ -92,7 +93,7 @@ namespace Games.Tests
         public void WaveMobsAreLeashedToTheAnchorAndFallenPlayersRespawnThere()
         {
             var h = StartAtHome();
-            h.Execute("/avq encounter start wolftrial normal");
+            h.Execute("/avq encounter start wolfrun normal");
             h.Tick(2);
             var wolf = Assert.Single(AliveWolves(h));
             h.OnServer(() => wolf.TeleportTo(new Vec3d(512030.5, 1, 512000.5)));
@@ -124,7 +125,7 @@ namespace Games.Tests
                 SerializerUtil.Serialize(new EncounterAltarGuiData { encounterId = "wolftrial", difficultyId = "normal" }))); h.Pump(); h.Tick(2); }
 
             PressStart();
-            Assert.True(Runner(h).IsActive);
+            Assert.True(Runner(h, "wolftrial").IsActive);
             var lockouts = h.Sapi.ModLoader.GetModSystem<EncounterLockoutStore>();
             Assert.Equal(24, h.OnServer(() => lockouts.GetRemainingHours(h.Player.PlayerUID, "wolftrial", h.Sapi.World.Calendar.TotalHours)), 1);
 
@@ -134,11 +135,11 @@ namespace Games.Tests
             int start = h.Output.Count;
             PressStart();
             Assert.Contains("You are locked out of this encounter for now.", h.OutputSince(start));
-            Assert.Null(Runner(h));
+            Assert.Null(Runner(h, "wolftrial"));
 
             ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 25;
             PressStart();
-            Assert.True(Runner(h).IsActive);
+            Assert.True(Runner(h, "wolftrial").IsActive);
         }
 
         [Fact]
