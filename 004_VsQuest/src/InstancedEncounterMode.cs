@@ -1432,6 +1432,11 @@ namespace VsQuest
 
             if (started)
             {
+                // The players who entered are locked out of this encounter for the altar's lockoutHours.
+                var lockoutStore = startConfig?.lockoutHours > 0 ? sapi.ModLoader.GetModSystem<EncounterLockoutStore>(true) : null;
+                if (lockoutStore != null)
+                    foreach (var uid in listedPlayerUids)
+                        lockoutStore.SetLockout(uid, encounterId, startConfig.lockoutHours, sapi.World.Calendar.TotalHours);
                 encounterActive = true;
                 host?.MarkDirty(true);
             }

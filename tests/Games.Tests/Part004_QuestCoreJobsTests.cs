@@ -73,13 +73,13 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void KillingTheMarkedPackLeaderMeetsTheKillActionTargetAndAPlainWolfDoesNot()
+        public void KillingTheMarkedScarwolfMeetsTheKillActionTargetAndAPlainWolfDoesNot()
         {
             var h = Hosts.Start();
             h.Execute("/avq quest start brinevan:packleader");
             Kill(h, "brinevan:wolf");
             Assert.Equal(new List<int> { 0, 1 }, Progress(h, "brinevan:packleader"));
-            Kill(h, "brinevan:alphawolf");
+            Kill(h, "brinevan:scarwolf");
             Assert.Equal(new List<int> { 1, 1 }, Progress(h, "brinevan:packleader"));
         }
 
