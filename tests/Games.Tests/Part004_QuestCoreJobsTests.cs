@@ -13,8 +13,9 @@ using Xunit;
 
 namespace Games.Tests
 {
-    /// <summary>The quest core's jobs that the other 004 tests leave out: random kills, kill-action targets, craft and smelt objectives,
-    /// stages and reward actions, interact-at, saving across a restart with the client's sync on join; then the rules of counting, stages, cooldowns and requirements.</summary>
+    /// <summary>The quest core's jobs that the other 004 tests leave out: random kills, kill-action targets, craft and smelt
+    /// objectives, stages and reward actions, interact-at, forgive, saving across a restart with the client's sync on join;
+    /// then the rules of counting, stages, cooldowns and requirements.</summary>
     public class Part004_QuestCoreJobsTests
     {
         const string Trophy = "brinevan:trophyhunt", Forge = "brinevan:forge";
