@@ -95,8 +95,8 @@ internal static class CabinPickupDelivery
 
         try
         {
-            newEntity.GetBehavior<Vintagestory.GameContent.EntityBehaviorCollectEntities>()
-                ?.OnFoundCollectible(item);
+            if (newEntity.GetBehavior<Vintagestory.GameContent.EntityBehaviorCollectEntities>()
+                ?.OnFoundCollectible(item) == true) Collected(player, item.Itemstack);
         }
         catch (Exception error)
         {

@@ -39,9 +39,12 @@ namespace Games.Tests
             TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.Find(circuit.CircuitId).Cabins.Count == 0);
             Assert.Empty(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.Find(circuit.CircuitId).Cabins);
             Assert.Null(h.Server.GetEntityById(cabin.EntityId));
-            // The cabin comes back as its kit beside the player, stamped for pickup into a free backpack slot.
-            var kit = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntityItem>(), e => e.Itemstack.Collectible.Code.Path == "gondola-cabin-small");
-            Assert.Equal(h.Player.PlayerUID, kit.Itemstack.Attributes.GetTreeAttribute(CabinPickupDelivery.Attribute)?.GetString("player"));
+            // The cabin comes back as its kit, picked into a free backpack slot; the pickup stamp is gone and the tool paid the small cabin's 5.
+            Assert.DoesNotContain(h.Server.LoadedEntities.Values.OfType<EntityItem>(), e => e.Itemstack.Collectible.Code.Path == "gondola-cabin-small");
+            var bag = Assert.Single(SmallSpoolPayment.PlayerSlots(h.Player), s => s is ItemSlotBackpack && !s.Empty);
+            Assert.Equal("gondola-cabin-small", bag.Itemstack.Collectible.Code.Path);
+            Assert.Null(bag.Itemstack.Attributes.GetTreeAttribute(CabinPickupDelivery.Attribute));
+            Assert.Equal(200 - 5, CabinPickupDelivery.Remaining(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack));
         }
 
         [Fact]

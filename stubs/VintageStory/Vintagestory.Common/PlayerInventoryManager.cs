@@ -53,7 +53,9 @@ namespace Vintagestory.Common
             if (itemstack == null || itemstack.StackSize <= 0) return false;
             // One source slot for the whole loop: once the stack has moved whole into a slot, it is not put anywhere else.
             var source = new DummySlot(itemstack);
-            foreach (var slot in Hotbar.Take(10).Concat(Backpack))
+            // A stack carried as a bag (its collectible's attributes have "backpack") takes an empty bag slot first.
+            var bagSlots = itemstack.Collectible?.Attributes?["backpack"].Exists == true ? Backpack.OfType<ItemSlotBackpack>().Where(s => s.Empty) : Enumerable.Empty<ItemSlot>();
+            foreach (var slot in bagSlots.Concat(Hotbar.Take(10)).Concat(Backpack))
             {
                 if (source.Empty) break;
                 source.TryPutInto(Hotbar.Api?.World, slot, source.StackSize);

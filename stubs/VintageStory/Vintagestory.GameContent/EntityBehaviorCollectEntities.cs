@@ -24,8 +24,10 @@ namespace Vintagestory.GameContent
         {
             if (foundEntity is not EntityItem item || item.Itemstack == null || entity is not EntityAgent agent) return false;
             int before = item.Itemstack.StackSize;
-            if (!agent.TryGiveItemStack(item.Itemstack) && item.Itemstack.StackSize == before) return false;
-            if (item.Itemstack.StackSize <= 0) item.Die(EnumDespawnReason.PickedUp);
+            // Given whole, the stack itself may have moved into a slot: the item is gone either way.
+            bool whole = agent.TryGiveItemStack(item.Itemstack);
+            if (!whole && item.Itemstack.StackSize == before) return false;
+            if (whole || item.Itemstack.StackSize <= 0) item.Die(EnumDespawnReason.PickedUp);
             return true;
         }
     }

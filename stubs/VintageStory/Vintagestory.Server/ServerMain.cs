@@ -122,6 +122,8 @@ namespace Vintagestory.Server
             plr.InventoryManagerNative = new Vintagestory.Common.PlayerInventoryManager(uid, ServerApi);
             plr.Entity = new EntityPlayer { PlayerUID = uid, Properties = new EntityProperties { Code = new AssetLocation("player") } };
             plr.Entity.Pos.SetFrom(DefaultSpawnPosition); plr.Entity.ServerPos.SetFrom(DefaultSpawnPosition);
+            // A player picks up items (the player entity's "collectitems" behavior).
+            plr.Entity.AddBehavior(new Vintagestory.GameContent.EntityBehaviorCollectEntities(plr.Entity));
             Players.Add(plr);
             SpawnEntity(plr.Entity);
             EventManager.TriggerPlayerCreate(plr);
