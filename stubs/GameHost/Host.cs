@@ -210,6 +210,7 @@ namespace GameHost
                     obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
                     obj.Durability = (int?)json["durability"] ?? 0;
                     if (json["nutritionProps"] is JObject nutrition) obj.NutritionProps = nutrition.ToObject<FoodNutritionProperties>();
+                    if ((json["combustibleProps"] ?? ByType(json["combustiblePropsByType"] as JObject, code)) is JObject combustible) obj.CombustibleProps = Combustible(combustible, domain);
                     if (json["tool"] != null && Enum.TryParse<EnumTool>((string)json["tool"], true, out var tool)) obj.Tool = tool;
                     obj.ToolTier = (int?)json["tooltier"] ?? 0;
                     if (json["miningspeed"] is JObject speeds) obj.MiningSpeed = speeds.Properties().Where(p => Enum.TryParse<EnumBlockMaterial>(p.Name, true, out _)).ToDictionary(p => Enum.Parse<EnumBlockMaterial>(p.Name, true), p => (float)p.Value);
@@ -241,6 +242,24 @@ namespace GameHost
                     else { ((Item)obj).ItemId = world.Items.Count; world.Items.Add((Item)obj); }
                 }
             }
+        }
+
+        // The value of a "...ByType" object for the variant's code: the first key (a path, with * wildcards) that fits it.
+        static JToken ByType(JObject byType, AssetLocation code) =>
+            byType?.Properties().FirstOrDefault(p => new AssetLocation(code.Domain, p.Name).WildCardMatch(code) || p.Name == code.Path)?.Value;
+
+        // The combustible properties of a type: burn temperature and duration, melting point and duration, smelted stack and ratio.
+        static CombustibleProperties Combustible(JObject json, string domain)
+        {
+            var props = new CombustibleProperties
+            {
+                BurnTemperature = (int?)json["burnTemperature"] ?? 0, BurnDuration = (float?)json["burnDuration"] ?? 0,
+                MeltingPoint = (int?)json["meltingPoint"] ?? 0, MeltingDuration = (float?)json["meltingDuration"] ?? 0, SmeltedRatio = (int?)json["smeltedRatio"] ?? 1,
+            };
+            if (json["smeltedStack"] is JObject smelted)
+                props.SmeltedStack = new JsonItemStack { Type = string.Equals((string)smelted["type"], "block", StringComparison.OrdinalIgnoreCase) ? EnumItemClass.Block : EnumItemClass.Item,
+                    Code = AssetLocation.Create((string)smelted["code"], domain), StackSize = (int?)smelted["stacksize"] ?? (int?)smelted["stackSize"] ?? 1 };
+            return props;
         }
 
         static IEnumerable<(AssetLocation, System.Collections.Generic.OrderedDictionary<string, string>)> Variants(AssetLocation code, JArray groups)

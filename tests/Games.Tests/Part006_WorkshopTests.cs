@@ -10,11 +10,11 @@ namespace Games.Tests
     // 006's large-cabin workshops, through the host: furniture placed by the client's placement packet (7650) with shift held.
     public class Part006_WorkshopTests
     {
-        static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
+        internal static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
             (LargeHouseWorkshopRuntime)typeof(EntityLargeGondolaCabin).GetField("house", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cabin);
 
         // A large cabin with the player beside its first furnishable cell.
-        static (EntityLargeGondolaCabin Server, EntityLargeGondolaCabin Client, LargeHouseCell Cell) Cabin(Host h)
+        internal static (EntityLargeGondolaCabin Server, EntityLargeGondolaCabin Client, LargeHouseCell Cell) Cabin(Host h)
         {
             var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
             h.Pump();
@@ -28,7 +28,7 @@ namespace Games.Tests
         // Holds the item and sends the placement packet (7650) for the cell, as RequestWorkplacePlacement does with the layout
         // revision the client sees (the stand-in copies watched attributes to the client only at spawn, so the test quotes the
         // server's); returns the placed module, or null.
-        static LargeHouseModulePlacement? Place(Host h, EntityLargeGondolaCabin cabin, LargeHouseCell cell, string item, int n = 1, int rotation = 0)
+        internal static LargeHouseModulePlacement? Place(Host h, EntityLargeGondolaCabin cabin, LargeHouseCell cell, string item, int n = 1, int rotation = 0)
         {
             h.Execute($"hold {item} {n}");
             h.Execute("keys shift");
@@ -41,7 +41,7 @@ namespace Games.Tests
         }
 
         // The client's open request (7600); returns the output since.
-        static string Open(Host h, EntityLargeGondolaCabin client, System.Guid module)
+        internal static string Open(Host h, EntityLargeGondolaCabin client, System.Guid module)
         {
             int st = h.Output.Count;
             h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });

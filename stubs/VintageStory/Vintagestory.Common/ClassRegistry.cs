@@ -36,6 +36,7 @@ namespace Vintagestory.Common
             EntityClassToTypeMapping["EntityAgent"] = typeof(EntityAgent);
             EntityClassToTypeMapping["EntityPlayer"] = typeof(EntityPlayer);
             EntityClassToTypeMapping["EntityItem"] = typeof(EntityItem);
+            BlockBehaviorClassToTypeMapping["CanIgnite"] = typeof(Vintagestory.GameContent.BlockBehaviorCanIgnite);
             CollectibleBehaviorClassToTypeMapping["HeldBag"] = typeof(Vintagestory.GameContent.CollectibleBehaviorHeldBag);
             CollectibleBehaviorClassToTypeMapping["wearable"] = typeof(Vintagestory.GameContent.CollectibleBehaviorWearable);
             BlockEntityBehaviorClassToTypeMapping["Animatable"] = typeof(Vintagestory.GameContent.BEBehaviorAnimatable);

@@ -22,7 +22,9 @@ namespace Vintagestory.GameContent
         public ItemSlot FuelSlot => inventory[0];
         public ItemSlot WorkItemSlot => inventory[1];
         public ItemStack WorkItemStack => WorkItemSlot.Itemstack;
-        public float FuelLevel { get; set; }
+        /// <summary>The fuel left, in fuel items: the fuel slot's stack less the part of an item already burnt (unless set).</summary>
+        public float FuelLevel { get => fuelLevel ?? Math.Max(0, FuelSlot.StackSize - partialFuelConsumed); set => fuelLevel = value; }
+        float? fuelLevel;
         bool burning;
         double lastTickTotalHours;
         float partialFuelConsumed;
