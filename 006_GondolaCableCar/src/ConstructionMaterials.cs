@@ -154,6 +154,9 @@ namespace GondolaCableCar
                     ? rod == "copper" : rod.Length > 0 && (ingredient.Metals == ConstructionMetals.Any || rod == "iron" ||
                     ingredient.Metals == ConstructionMetals.Structural && rod is "tinbronze" or "bismuthbronze" or
                     "blackbronze" or "meteoriciron" or "steel")),
+                // The engineered parts are the mod's own items, coded as the material's name (as its lang key).
+                ConstructionMaterial.EngineeredMetalFitting or ConstructionMaterial.EngineeredRoofing or ConstructionMaterial.WrittenSteelProfile =>
+                    stack.Class == EnumItemClass.Item && code.Domain == "gondolacablecar" && code.Path == ingredient.Material.ToString().ToLowerInvariant(),
                 ConstructionMaterial.Ladder => stack.Class == EnumItemClass.Block &&
                     code.Domain == "game" && code.Path.StartsWith("ladder-wood-", StringComparison.Ordinal),
                 ConstructionMaterial.Wheel or ConstructionMaterial.TurnaroundWheel or
