@@ -206,7 +206,9 @@ internal enum StructurePlacementMode { Any, Floor, Ceiling }
 /// </summary>
 internal enum LargeSingleStructureKind {
     RoofedStation, Entry, Tower, HighTower,
-    Station = RoofedStation, Platform = RoofedStation, Floor = RoofedStation, Plain = RoofedStation,
+    // A structure without a roller (no cable attaches to it): a kind of its own.
+    Plain,
+    Station = RoofedStation, Platform = RoofedStation, Floor = RoofedStation,
     ServiceStation = RoofedStation, Standard = RoofedStation, StationEntry = Entry, StationExit = Entry,
     StructureHeavyA = Tower, StructureHeavyB = HighTower
 }
