@@ -29,6 +29,124 @@ namespace Games.Tests
             h.Execute("keys");
         }
 
+        // The hotbar stack of a material a large stage is paid with (oak, granite, iron; the engineered parts are the mod's items).
+        static string Code(ConstructionMaterial m) => m switch
+        {
+            ConstructionMaterial.CleanStone => "game:rock-granite", ConstructionMaterial.FloorBlock => "game:planks-oak-ud",
+            ConstructionMaterial.DebarkedLogs => "game:debarkedlog-oak-ud", ConstructionMaterial.Boards => "game:plank-oak",
+            ConstructionMaterial.Rod => "game:rod-iron", ConstructionMaterial.Wheel => "gondolacablecar:metalwheel",
+            ConstructionMaterial.Mortar => "game:mortar", _ => "gondolacablecar:" + m.ToString().ToLowerInvariant()
+        };
+
+        static ItemStack Stack(Host h, string code, int n)
+        {
+            var loc = new AssetLocation(code);
+            return new ItemStack((CollectibleObject)h.Server.GetItem(loc) ?? h.Server.GetBlock(loc), n);
+        }
+
+        // A large structure placed by the planner's placement packet (z blocks along the route), then each stage paid by a `use`
+        // on its site block with the stage's materials in the hotbar (the main one in hand); the last stage completes it.
+        static LargeSingleNode Build(Host h, string profile, int z, bool clearSelection)
+        {
+            if (clearSelection) h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + z)));
+            Part006_TransportTests.PlaceKit(h, "routeplanner", 0, 8, z, profile);
+            var site = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot().Last();
+            // The placeholder models put every stage's assembly point in the site block 5 east of the origin.
+            var at = new BlockPos(site.X + 5, site.Y, site.Z);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(at.X + 0.5, at.Y + 1, at.Z + 2.5)));
+            foreach (var stage in LargeSingleConstructionAssembly.For(site).Stages)
+            {
+                h.OnServer(() =>
+                {
+                    var hotbar = h.Player.InventoryManagerNative.Hotbar;
+                    for (int i = 0; i < 10; i++) hotbar[i].Itemstack = null;
+                    int slot = 0;
+                    foreach (var ingredient in stage.Ingredients)
+                        for (int left = ingredient.Quantity; left > 0; left -= 64) hotbar[slot++].Itemstack = Stack(h, Code(ingredient.Material), System.Math.Min(64, left));
+                    h.Player.InventoryManagerNative.ActiveHotbarSlotNumber = 0;
+                });
+                h.Execute($"use {at.X} {at.Y} {at.Z}");
+            }
+            return GondolaCableCarModSystem.For(h.Sapi).LargeWorld.Store.FindNode(site.SiteId)?.Nodes.Single(n => n.Id == site.SiteId);
+        }
+
+        // A spool click on the node's roller: its structure block, hit at the roller, the player standing below it.
+        static string ClickRoller(Host h, LargeSingleNode node)
+        {
+            var roller = LargeSingleCableInteraction.RollerCenter(node);
+            var pos = new BlockPos(node.X + 5, node.Y, node.Z);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(roller.X, roller.Y - 1.5, roller.Z + 1)));
+            int start = h.Output.Count;
+            h.OnServer(() =>
+            {
+                var slot = h.Player.InventoryManager.ActiveHotbarSlot;
+                var handling = EnumHandHandling.NotHandled;
+                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.Player.Entity, new BlockSelection { Position = pos, HitPosition = roller.SubCopy(pos.X, pos.Y, pos.Z) }, null, true, ref handling);
+            });
+            h.Pump();
+            return h.OutputSince(start);
+        }
+
+        static LargeSingleRouteRecord[] Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).LargeWorld.Store.Snapshot();
+
+        // Two roofed stations 60 blocks apart along z, each with its entry towards the other, the entries' rollers joined by the spool.
+        static (LargeSingleNode A, LargeSingleNode B) LargeRoute(Host h, System.Action<LargeSingleCablePreviewMessage> preview = null)
+        {
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            Build(h, "large-single-roofed-station", 0, true);
+            var a = Build(h, "large-single-entry", 15, false);
+            Build(h, "large-single-roofed-station", 60, true);
+            var b = Build(h, "large-single-entry", 45, false);
+            if (preview != null) h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).LargePlanningNetwork.PreviewReceived += preview);
+            h.Execute("hold gondolacablecar:cablespool 64");
+            Assert.Contains("First cable connector selected.", ClickRoller(h, a));
+            ClickRoller(h, b);
+            for (int i = 0; i < 400 && Routes(h).Length != 1; i++) { h.Tick(1); System.Threading.Thread.Sleep(5); }
+            return (a, b);
+        }
+
+        [Fact]
+        public void PaidLargeStationsAndEntriesAreJoinedByTheSpoolIntoOneRouteAfterTheServersPreview()
+        {
+            var h = Hosts.Start();
+            LargeSingleCablePreviewMessage preview = null;
+            var (a, b) = LargeRoute(h, m => preview ??= m);
+            var route = Assert.Single(Routes(h));
+            Assert.Equal(4, route.Nodes.Count);
+            Assert.Equal(3, route.Cables.Count);
+            Assert.Contains(route.Cables, c => c.Matches(a.Id, b.Id));
+            // The client had the server's preview of the cable between the two entries (its status and sag) first.
+            Assert.NotNull(preview);
+            Assert.Equal((a.Id, b.Id), (preview.First, preview.Second));
+            Assert.True(preview.Sag > 0);
+        }
+
+        [Fact]
+        public void TheRollerMountOfATowerIsPaidWithTheEngineeredFittingOnly()
+        {
+            var stage = LargeSingleConstructionAssembly.For(LargeSingleStructureKind.Tower).Stages.Single(s => s.Code == "roller-mount-0");
+            var fitting = new ItemStack(new Item { Code = new AssetLocation("gondolacablecar:engineeredmetalfitting") }, 2);
+            var rod = new ItemStack(new Item { Code = new AssetLocation("game:rod-iron") }, 2);
+            Assert.True(ConstructionMaterials.Matches(fitting, stage.Ingredients.Single(), null));
+            Assert.False(ConstructionMaterials.Matches(rod, stage.Ingredients.Single(), null));
+        }
+
+        [Fact]
+        public void ALargeCabinKitUsedOnACompletedStationPutsItsCabinOnTheRoute()
+        {
+            var h = Hosts.Start();
+            LargeRoute(h);
+            var station = Routes(h)[0].Nodes.First(n => n.Kind == LargeSingleStructureKind.RoofedStation);
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(station.X + 5.5, station.Y + 1, station.Z + 2.5)));
+            h.Execute("hold gondolacablecar:large-gondola-cabin");
+            h.Execute($"use {station.X + 5} {station.Y} {station.Z}");
+            for (int i = 0; i < 100 && !h.Server.LoadedEntities.Values.OfType<EntityLargeGondolaCabin>().Any(); i++) { h.Tick(1); System.Threading.Thread.Sleep(5); }
+            var cabin = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntityLargeGondolaCabin>());
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            Assert.Equal(cabin.EntityId, Routes(h)[0].Cabin.EntityId);
+        }
+
         [Fact]
         public void AForgeInTheCabinBurnsItsCharcoalLitByATorchAndHeatsTheIngot()
         {
