@@ -91,7 +91,8 @@ namespace Vintagestory.Client.NoObf
             Entity e;
             if (serverEntity is EntityPlayer sp) e = new EntityPlayer { PlayerUID = sp.PlayerUID };
             else if (serverEntity is EntityItem si) e = new EntityItem { Itemstack = si.Itemstack?.Clone() };
-            else e = CreateEntity(serverEntity.Properties);
+            // An entity restored from its saved form holds its type code only: the client makes it of the server entity's class.
+            else e = CreateEntity(serverEntity.Properties?.Class != null ? serverEntity.Properties : new EntityProperties { Code = serverEntity.Properties?.Code, Class = ClassRegistryNative.GetEntityClassName(serverEntity.GetType()) });
             e.EntityId = serverEntity.EntityId; e.Properties = serverEntity.Properties;
             e.Pos.SetFrom(serverEntity.ServerPos); e.ServerPos.SetFrom(serverEntity.ServerPos);
             e.WatchedAttributes = (SyncedTreeAttribute)CopyTree(serverEntity.WatchedAttributes, new SyncedTreeAttribute());
