@@ -132,17 +132,46 @@ namespace Games.Tests
             Assert.False(ConstructionMaterials.Matches(rod, stage.Ingredients.Single(), null));
         }
 
-        [Fact]
-        public void ALargeCabinKitUsedOnACompletedStationPutsItsCabinOnTheRoute()
+        // The large route with its cabin placed from the kit at the first station.
+        static EntityLargeGondolaCabin RouteWithCabin(Host h)
         {
-            var h = Hosts.Start();
             LargeRoute(h);
             var station = Routes(h)[0].Nodes.First(n => n.Kind == LargeSingleStructureKind.RoofedStation);
             h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(station.X + 5.5, station.Y + 1, station.Z + 2.5)));
             h.Execute("hold gondolacablecar:large-gondola-cabin");
             h.Execute($"use {station.X + 5} {station.Y} {station.Z}");
             for (int i = 0; i < 100 && !h.Server.LoadedEntities.Values.OfType<EntityLargeGondolaCabin>().Any(); i++) { h.Tick(1); System.Threading.Thread.Sleep(5); }
-            var cabin = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntityLargeGondolaCabin>());
+            var cabin = h.Server.LoadedEntities.Values.OfType<EntityLargeGondolaCabin>().FirstOrDefault();
+            // The placement's save runs on the chunk thread's clock; the cabin takes no interaction until it is confirmed.
+            for (int i = 0; i < 600 && cabin != null && VirtualTransportInteractionLocks.IsLocked(cabin); i++) { h.Tick(1); System.Threading.Thread.Sleep(10); }
+            return cabin;
+        }
+
+        [Fact]
+        public void TheCaptainsLeverOfACabinOnItsRouteSetsTheRoutesGear()
+        {
+            var h = Hosts.Start();
+            var cabin = RouteWithCabin(h);
+            Assert.Equal(GondolaGearDirection.Neutral, Routes(h)[0].Cabin.Direction);
+            // The player inside, 1.2 blocks from the captain's lever, pulls it (the client's control request).
+            var c = LargeCabinControlGeometry.Centre;
+            double len = System.Math.Sqrt(c.X * c.X + c.Z * c.Z);
+            var eye = LargeHousePicking.ToWorld(new Vec3d(c.X * (1 - 1.2 / len), c.Y + 0.3, c.Z * (1 - 1.2 / len)), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            int st = h.Output.Count;
+            h.OnClient(() => ((EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId)).RequestCabinControl());
+            h.Pump();
+            Assert.DoesNotContain("[error large-control]", h.OutputSince(st));
+            Assert.NotEqual(GondolaGearDirection.Neutral, Routes(h)[0].Cabin.Direction);
+        }
+
+        [Fact]
+        public void ALargeCabinKitUsedOnACompletedStationPutsItsCabinOnTheRoute()
+        {
+            var h = Hosts.Start();
+            var cabin = RouteWithCabin(h);
+            Assert.NotNull(cabin);
+            Assert.Single(h.Server.LoadedEntities.Values.OfType<EntityLargeGondolaCabin>());
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             Assert.Equal(cabin.EntityId, Routes(h)[0].Cabin.EntityId);
         }
