@@ -20,6 +20,8 @@ namespace VsQuest
         /// <summary>Mod domain whose musician activity collection the wand writes.</summary>
         public string QuestWandMusicianDomain { get; set; } = "melnevio";
         public SeasonPassCoreConfig SeasonPass { get; set; } = new SeasonPassCoreConfig();
+        /// <summary>Boss themes by URL: an entity code in UrlMap plays that URL when its music starts.</summary>
+        public BossMusicCoreConfig BossMusic { get; set; } = new BossMusicCoreConfig();
     }
 
     /// <summary>Boss combat settings of the core config.</summary>

@@ -328,6 +328,8 @@ namespace VsQuest
         /// Only one track at a time. A start packet that arrives while a track exists is ignored.
         /// </summary>
         private MusicTrack currentTrack;
+        /// <summary>The URL this boss plays through BossMusicUrlSystem when the core config's BossMusic.UrlMap names it.</summary>
+        private string currentUrl;
 
         public EntityBehaviorMusicPlayer(Entity entity) : base(entity) { }
 
@@ -371,8 +373,16 @@ namespace VsQuest
             // 201 starts the song and 202 stops it.
             if (packetid == 201)
             {
-                if (currentTrack != null)
+                if (currentTrack != null || currentUrl != null)
                 {
+                    return;
+                }
+
+                string url = null;
+                if (entity.Code != null && capi.ModLoader.GetModSystem<QuestSystem>()?.CoreConfig?.BossMusic?.UrlMap?.TryGetValue(entity.Code.ToString(), out url) == true
+                    && !string.IsNullOrWhiteSpace(url))
+                {
+                    if (capi.ModLoader.GetModSystem<BossMusicUrlSystem>()?.Start(url) == true) currentUrl = url;
                     return;
                 }
 
@@ -400,6 +410,7 @@ namespace VsQuest
             {
                 currentTrack?.Stop();
                 currentTrack = null;
+                StopUrl();
             }
         }
 
@@ -451,7 +462,15 @@ namespace VsQuest
             // Stopped before the base call so the song cannot outlive the entity.
             currentTrack?.Stop();
             currentTrack = null;
+            StopUrl();
             base.OnEntityDespawn(despawn);
+        }
+
+        private void StopUrl()
+        {
+            var music = (entity.Api as ICoreClientAPI)?.ModLoader.GetModSystem<BossMusicUrlSystem>();
+            if (currentUrl != null && music?.CurrentKey == currentUrl) music.Stop();
+            currentUrl = null;
         }
     }
 }

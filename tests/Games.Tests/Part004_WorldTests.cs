@@ -200,7 +200,7 @@ namespace Games.Tests
         // ------------------------------------------------------------------ ambient music by URL
 
         /// <summary>An MP3 of silent MPEG-1 layer III frames (mono, 128 kbit/s, 44.1 kHz; 417 bytes, about 26 ms each).</summary>
-        static byte[] SilentMp3(int frames)
+        internal static byte[] SilentMp3(int frames)
         {
             var data = new byte[frames * 417];
             for (int i = 0; i < frames; i++) { data[i * 417] = 0xFF; data[i * 417 + 1] = 0xFB; data[i * 417 + 2] = 0x90; data[i * 417 + 3] = 0xC4; }
@@ -208,7 +208,7 @@ namespace Games.Tests
         }
 
         /// <summary>A web server on 127.0.0.1 that serves one file under /track.mp3 and counts the requests.</summary>
-        sealed class TrackServer : IDisposable
+        internal sealed class TrackServer : IDisposable
         {
             readonly HttpListener listener = new HttpListener();
             public readonly string Url;
@@ -241,7 +241,7 @@ namespace Games.Tests
             public void Dispose() => listener.Close();
         }
 
-        static bool WaitFor(Func<bool> condition)
+        internal static bool WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
             return condition();

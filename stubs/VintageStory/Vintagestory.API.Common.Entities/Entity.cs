@@ -141,7 +141,11 @@ namespace Vintagestory.API.Common.Entities
         public virtual void OnTesselation(ref Shape entityShape, string shapePathForLogging) { }
         public virtual string GetInfoText() => GetName();
         public virtual void OnReceivedClientPacket(IServerPlayer player, int packetid, byte[] data) { }
-        public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
+        /// <summary>Handed on to the behaviours, in order, until one prevents the rest.</summary>
+        public virtual void OnReceivedServerPacket(int packetid, byte[] data)
+        {
+            foreach (var b in Behaviors.ToArray()) { EnumHandling h = EnumHandling.PassThrough; b.OnReceivedServerPacket(packetid, data, ref h); if (h == EnumHandling.PreventSubsequent) break; }
+        }
         /// <summary>The entity's saved form: id, type code, position and both attribute trees.</summary>
         const string GameVersionWritten = "1.21.0";
         public virtual void ToBytes(BinaryWriter writer, bool forClient)
