@@ -72,5 +72,20 @@ namespace Games.Tests
             Assert.False(music.IsPlaybackActive);
             Assert.Null(music.CurrentKey);
         }
+
+        // ------------------------------------------------------------------ temporary modifiers
+
+        [Fact]
+        public void AnAmbientAltarRollsItsModifierFromTheConfigAndAnnouncesTheRerollAfterItsInterval()
+        {
+            var h = Hosts.Start();
+            h.Execute("place brinevan:encounterambient " + X + " " + Y + " " + Z);
+            Assert.DoesNotContain("The Duat stirs", h.Execute("tick 40"));
+            // The altar rolls its modifier when it starts; the encounter module names it.
+            Assert.Equal("brinevan:modifier-bloodmoon", h.OnServer(() => ((VsQuest.Systems.Interfaces.ICombatQuestModule)h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>()).GetActiveModifierNameKey()));
+
+            h.OnServer(() => ((Vintagestory.Common.GameCalendar)h.Server.Calendar).StartTotalHours += 25);
+            Assert.Contains("The Duat stirs: Blood Moon", h.Execute("tick 40"));
+        }
     }
 }
