@@ -87,5 +87,115 @@ namespace Games.Tests
             h.OnServer(() => ((Vintagestory.Common.GameCalendar)h.Server.Calendar).StartTotalHours += 25);
             Assert.Contains("The Duat stirs: Blood Moon", h.Execute("tick 40"));
         }
+
+        // ------------------------------------------------------------------ Harmony patches
+
+        static ItemStack Token(Host h) => new ItemStack(h.Server.GetItem(new AssetLocation("brinevan:questtoken")));
+
+        [Fact]
+        public void ItemNamePatchNamesActionItemsAndQuestItemsInItalics()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() =>
+            {
+                var token = Token(h);
+                string plain = token.GetName();
+                Assert.DoesNotContain("<i>", plain);
+                token.Attributes.SetString(ItemAttributeUtils.ActionItemIdKey, "brinevan:wardentoken");
+                Assert.Equal("<i>Warden's token</i>", token.GetName());
+                token.Attributes.SetString("brinevan:questName", "Wolf hunt");
+                Assert.Equal("<i>Wolf hunt</i>", token.Collectible.GetHeldItemName(token));
+            });
+        }
+
+        [Fact]
+        public void AShieldThatBreaksAtZeroStaysInTheHandMarkedBroken()
+        {
+            var h = Hosts.Start();
+            h.Execute("hold brinevan:wardenshield");
+            var info = h.OnServer(() =>
+            {
+                var slot = h.Player.InventoryManager.ActiveHotbarSlot;
+                slot.Itemstack.Collectible.DamageItem(h.Server, h.Player.Entity, slot, 5, true);
+                Assert.False(slot.Empty);
+                Assert.Equal(0, slot.Itemstack.Collectible.GetRemainingDurability(slot.Itemstack));
+                Assert.True(ItemAttributeUtils.IsBroken(slot.Itemstack));
+                var dsc = new System.Text.StringBuilder();
+                slot.Itemstack.Collectible.GetHeldItemInfo(slot, dsc, h.Server, false);
+                return dsc.ToString();
+            });
+            Assert.Contains("Broken", info);
+        }
+
+        [Fact]
+        public void RightClickingAGearPouchSlotWithAnEmptyHandTakesOnePieceOut()
+        {
+            var h = Hosts.Start();
+            h.Execute("hold brinevan:gearpouch");
+            h.OnServer(() =>
+            {
+                var pouchSlot = h.Player.InventoryManager.ActiveHotbarSlot;
+                pouchSlot.Itemstack.Attributes.SetInt(ItemGearPouch.CountKey, 3);
+                var hand = new DummySlot();
+                var op = new ItemStackMoveOperation(h.Server, EnumMouseButton.Right, 0, EnumMergePriority.AutoMerge);
+                pouchSlot.ActivateSlotRightClick(hand, ref op);
+                Assert.Equal(1, op.MovedQuantity);
+                Assert.Equal(1, hand.StackSize);
+                Assert.Equal(2, ItemGearPouch.GetCount(pouchSlot.Itemstack));
+            });
+        }
+
+        [Fact]
+        public void QuestGiversNameTagComesFromTheLangFileOnTheClient()
+        {
+            var h = Hosts.Start();
+            var giver = h.Spawn("brinevan:questgiver", new Vec3d(X, Y, Z));
+            h.Execute("tick 1");
+            Assert.Equal("Ferryman", h.OnClient(() => h.Client.GetEntityById(giver.EntityId).GetBehavior<EntityBehaviorNameTag>().DisplayName));
+            Assert.Null(h.OnServer(() => giver.GetBehavior<EntityBehaviorNameTag>().DisplayName));
+        }
+
+        [Fact]
+        public void SneakPlacingAnItemBlockedFromGroundStorageIsRefused()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() =>
+            {
+                var token = Token(h);
+                var storable = new CollectibleBehaviorGroundStorable(token.Collectible);
+                var sel = new BlockSelection { Position = new BlockPos(X, Y, Z) };
+                EnumHandHandling Try()
+                {
+                    EnumHandHandling hand = EnumHandHandling.NotHandled; EnumHandling handling = EnumHandling.PassThrough;
+                    storable.Interact(new DummySlot(token), h.Player.Entity, sel, null, true, ref hand, ref handling);
+                    return hand;
+                }
+                h.Player.Entity.Controls.ShiftKey = true;
+                Assert.Equal(EnumHandHandling.NotHandled, Try());
+                token.Attributes.SetString(ItemAttributeUtils.ActionItemIdKey, "brinevan:wardentoken");
+                token.Attributes.SetBool(ItemAttributeUtils.BlockGroundStorageKey, true);
+                Assert.Equal(EnumHandHandling.PreventDefault, Try());
+                h.Player.Entity.Controls.ShiftKey = false;
+                Assert.Equal(EnumHandHandling.NotHandled, Try());
+            });
+        }
+
+        [Fact]
+        public void APlayerBarredFromItemsHasTheMouseButtonsReleasedEachTick()
+        {
+            var h = Hosts.Start();
+            // The flag a boss sets on the server, as the client's copy of the player's watched attributes holds it.
+            void Bar(bool barred) => h.OnClient(() => h.ClientPlayer.Entity.WatchedAttributes.SetBool("brinevan:canuseitems", !barred));
+            bool PressedAfterATick()
+            {
+                h.OnClient(() => h.ClientPlayer.Entity.Controls.Flags[(int)EnumEntityAction.RightMouseDown] = true);
+                h.Execute("tick 1");
+                return h.OnClient(() => h.ClientPlayer.Entity.Controls.Flags[(int)EnumEntityAction.RightMouseDown]);
+            }
+            Bar(true);
+            Assert.False(PressedAfterATick());
+            Bar(false);
+            Assert.True(PressedAfterATick());
+        }
     }
 }
