@@ -146,7 +146,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             const string Ach = "brinevan:firstwarden";
-            Assert.Contains("Achievements (2): brinevan:firstwarden", h.Execute("/avq ach list"));
+            Assert.Contains("Achievements (4): brinevan:firstwarden", h.Execute("/avq ach list"));
             Assert.Contains("Granted 'brinevan:firstwarden' to Player1.", h.Execute("/avq ach grant " + Ach));
             Assert.True(Unlocked(h, Ach));
 

@@ -197,5 +197,39 @@ namespace Games.Tests
             Bar(false);
             Assert.True(PressedAfterATick());
         }
+
+        static bool Unlocked(Host h, string id) => h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Achievements.AchievementSystem>().IsUnlocked(h.Player, id));
+
+        [Fact]
+        public void FullyRepairingATranslocatorCountsForTheInteractAchievement()
+        {
+            var h = Hosts.Start();
+            var translocator = new BlockEntityStaticTranslocator { Api = h.Sapi, Pos = new BlockPos(X, Y, Z) };
+            for (int step = 1; step < BlockEntityStaticTranslocator.RepairSteps; step++) h.OnServer(() => translocator.DoRepair(h.Player));
+            Assert.False(Unlocked(h, "brinevan:gatekeeper"));
+            h.OnServer(() => translocator.DoRepair(h.Player));
+            Assert.True(Unlocked(h, "brinevan:gatekeeper"));
+        }
+
+        [Fact]
+        public void FinishingADrinkOfSomethingIntoxicatingCountsForTheDrinkAchievement()
+        {
+            var h = Hosts.Start();
+            h.Execute("hold brinevan:duatwine 2");
+            h.Execute("use 512000 112 511990 0.5");
+            Assert.False(Unlocked(h, "brinevan:toast"));
+            h.Execute("use 512000 112 511990 1.2");
+            Assert.True(Unlocked(h, "brinevan:toast"));
+        }
+
+        [Fact]
+        public void TheCooldownPlaceholderCannotBeUsed()
+        {
+            var h = Hosts.Start();
+            h.Execute("place brinevan:cooldownplaceholder " + X + " " + Y + " " + Z);
+            Assert.False(h.OnServer(() => h.Server.GetBlock(new BlockPos(X, Y, Z)).OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = new BlockPos(X, Y, Z) })));
+            h.Execute("break " + X + " " + Y + " " + Z);
+            Assert.Equal(0, h.OnServer(() => h.Server.GetBlock(new BlockPos(X, Y, Z)).BlockId));
+        }
     }
 }
