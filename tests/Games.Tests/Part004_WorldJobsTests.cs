@@ -231,5 +231,22 @@ namespace Games.Tests
             h.Execute("break " + X + " " + Y + " " + Z);
             Assert.Equal(0, h.OnServer(() => h.Server.GetBlock(new BlockPos(X, Y, Z)).BlockId));
         }
+
+        [Fact]
+        public void ContainersOfTheMakersDomainsShowTheirTranslatedTitle()
+        {
+            var h = Hosts.Start();
+            string TitleShown(string blockCode) => h.OnClient(() =>
+            {
+                var chest = new BlockEntityGenericTypedContainer { Api = h.Capi, Block = new Block { Code = new AssetLocation(blockCode) }, dialogTitleLangCode = "brinevan:wardenchest-title" };
+                var data = new MemoryStream();
+                var writer = new BinaryWriter(data);
+                writer.Write("1"); writer.Write("chestcontents"); writer.Write(7);
+                chest.OnReceivedServerPacket(5000, data.ToArray());
+                return chest.ReceivedDialogTitle;
+            });
+            Assert.Equal("Warden's chest", TitleShown("cyterexvaults:vault"));
+            Assert.Equal("chestcontents", TitleShown("game:chest"));
+        }
     }
 }
