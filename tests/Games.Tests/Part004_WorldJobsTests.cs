@@ -248,5 +248,17 @@ namespace Games.Tests
             Assert.Equal("Warden's chest", TitleShown("cyterexvaults:vault"));
             Assert.Equal("chestcontents", TitleShown("game:chest"));
         }
+
+        // ------------------------------------------------------------------ items
+
+        [Fact]
+        public void AHeldCursedBowSlowsThePlayerLikeAnyHeldDebuff()
+        {
+            var h = Hosts.Start();
+            float normal = h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed"));
+            h.Execute("hold brinevan:cursedbow");
+            h.Execute("tick 2");
+            Assert.Equal(normal - 0.2f, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
+        }
     }
 }
