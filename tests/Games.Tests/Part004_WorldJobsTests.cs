@@ -249,6 +249,35 @@ namespace Games.Tests
             Assert.Equal("chestcontents", TitleShown("game:chest"));
         }
 
+        [Fact]
+        public void SneakInteractingAnotherPlayerOpensTheirProfile()
+        {
+            var h = Hosts.Start();
+            long other = h.OnServer(() => h.Server.JoinPlayer("player2uid", "Player2", "suplayer").Entity.EntityId);
+            h.Execute("tick 1");
+            Assert.DoesNotContain("[dialog opened] PlayerProfileGui", h.Execute("interact " + other));
+            h.Execute("keys shift");
+            Assert.Contains("[dialog opened] PlayerProfileGui", h.Execute("interact " + other));
+            Assert.True(h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<VsQuest.Gui.PlayerProfile.PlayerProfileGui>().Single().IsViewingOtherProfile));
+        }
+
+        [Fact]
+        public void APlayerBarredFromJumpingAndSneakingHasThoseInputsDroppedByThePhysics()
+        {
+            var h = Hosts.Start();
+            var (jump, sneak) = h.OnClient(() =>
+            {
+                var player = h.ClientPlayer.Entity;
+                player.WatchedAttributes.SetBool("brinevan:canjump", false);
+                player.WatchedAttributes.SetBool("brinevan:canshift", false);
+                player.Controls.Jump = player.Controls.Sneak = true;
+                new EntityBehaviorControlledPhysics(player).MotionAndCollision(player.Pos, player.Controls, 0.05f);
+                return (player.Controls.Jump, player.Controls.Sneak);
+            });
+            Assert.False(jump);
+            Assert.False(sneak);
+        }
+
         // ------------------------------------------------------------------ items
 
         [Fact]
