@@ -88,6 +88,26 @@ namespace Games.Tests
             Assert.Contains("The Duat stirs: Blood Moon", h.Execute("tick 40"));
         }
 
+        [Fact]
+        public void TheAltarsModifierMultipliesTheShardsItsBossQuestPays()
+        {
+            var h = Hosts.Start();
+            void CompleteBossQuest()
+            {
+                h.Execute("/avq quest start brinevan:duathunt");
+                h.Execute("/avq quest complete brinevan:duathunt");
+                h.Execute("/avq quest forgive brinevan:duathunt");
+            }
+            // No altar, no modifier: 20 shards for the kill and 30 for the first clear.
+            CompleteBossQuest();
+            Assert.Contains("Currency 'duatshards' for Player1: 50", h.Execute("/avq cur get Player1 duatshards"));
+            // Under the altar's blood moon the kill pays twice as many.
+            h.Execute("place brinevan:encounterambient " + X + " " + Y + " " + Z);
+            h.Execute("tick 40");
+            CompleteBossQuest();
+            Assert.Contains("Currency 'duatshards' for Player1: 90", h.Execute("/avq cur get Player1 duatshards"));
+        }
+
         // ------------------------------------------------------------------ Harmony patches
 
         static ItemStack Token(Host h) => new ItemStack(h.Server.GetItem(new AssetLocation("brinevan:questtoken")));
