@@ -94,9 +94,9 @@ namespace Games.Tests
             var h = Hosts.Start();
             void CompleteBossQuest()
             {
-                h.Execute("/avq quest start brinevan:duathunt");
-                h.Execute("/avq quest complete brinevan:duathunt");
-                h.Execute("/avq quest forgive brinevan:duathunt");
+                h.Execute("/avq quest start brinevan:guardianhunt");
+                h.Execute("/avq quest complete brinevan:guardianhunt");
+                h.Execute("/avq quest forgive brinevan:guardianhunt");
             }
             // No altar, no modifier: 20 shards for the kill and 30 for the first clear.
             CompleteBossQuest();
