@@ -17,8 +17,15 @@ namespace Vintagestory.API.Datastructures
     public class SyncedTreeAttribute : TreeAttribute
     {
         public List<TreeModifiedListener> OnModified = new List<TreeModifiedListener>();
-        /// <summary>Calls the listeners of the path (and those of no path).</summary>
-        public void MarkPathDirty(string path) { foreach (var l in OnModified.ToArray()) if (l.path == null || path == null || l.path == path) l.listener?.Invoke(); }
+        /// <summary>The paths marked dirty since the server last sent them to the client (all of the tree: allDirty).</summary>
+        internal readonly HashSet<string> dirtyPaths = new HashSet<string>();
+        internal bool allDirty;
+        /// <summary>Marks the path to be sent to the client on the next server tick, and calls the listeners of the path (and those of no path).</summary>
+        public void MarkPathDirty(string path)
+        {
+            if (path == null) allDirty = true; else dirtyPaths.Add(path);
+            foreach (var l in OnModified.ToArray()) if (l.path == null || path == null || l.path == path) l.listener?.Invoke();
+        }
         public void MarkAllDirty() => MarkPathDirty(null);
         public void RegisterModifiedListener(string path, Action listener) => OnModified.Add(new TreeModifiedListener { path = path, listener = listener });
         public void UnregisterListener(Action listener) => OnModified.RemoveAll(l => l.listener == listener);

@@ -70,6 +70,7 @@ namespace Vintagestory.Server
             lastTickMs = now;
             TickEntities(dt);
             SendEntityPositions();
+            SendEntityAttributes();
         }
         readonly Dictionary<long, EntityPos> sentPositions = new Dictionary<long, EntityPos>();
         /// <summary>As the game's position packets: each entity (not a player, who moves itself on its client) whose position changed since it was last sent goes to the client.</summary>
@@ -88,6 +89,19 @@ namespace Vintagestory.Server
             }
             foreach (var id in sentPositions.Keys.Where(id => !LoadedEntities.ContainsKey(id)).ToArray()) sentPositions.Remove(id);
             if (moved.Count > 0) Connection.SendToClient(() => Connection.Client?.ReceiveEntityPositions(moved));
+        }
+        /// <summary>As the game's attribute packets: each entity's watched attributes at the paths marked dirty (the whole tree after MarkAllDirty) go to the client, a copy per path (none where the path was deleted).</summary>
+        void SendEntityAttributes()
+        {
+            var changed = new List<(long, string, IAttribute)>();
+            foreach (var e in LoadedEntities.Values.ToArray())
+            {
+                var wa = e.WatchedAttributes;
+                if (wa.allDirty) changed.Add((e.EntityId, null, wa.Clone()));
+                else foreach (var path in wa.dirtyPaths) changed.Add((e.EntityId, path, wa.GetAttributeByPath(path)?.Clone()));
+                wa.allDirty = false; wa.dirtyPaths.Clear();
+            }
+            if (changed.Count > 0) Connection.SendToClient(() => Connection.Client?.ReceiveEntityAttributes(changed));
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void ProcessMain() => EventManager.RunMainThreadTasks();
