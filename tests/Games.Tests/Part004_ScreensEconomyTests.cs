@@ -52,8 +52,8 @@ namespace Games.Tests
         public void BlindedPlayerGetsTheBlindOverlayUntilTheFlagClears()
         {
             var h = Hosts.Start();
-            // The flag a boss's blind sets on the server, as the client's copy of the player's watched attributes holds it.
-            void Blind(bool on) => h.OnClient(() => ((IClientWorldAccessor)h.Capi.World).Player.Entity.WatchedAttributes.SetBool("brinevan:blinded", on));
+            // The flag a boss's blind sets on the player's watched attributes on the server.
+            void Blind(bool on) => h.OnServer(() => { h.Player.Entity.WatchedAttributes.SetBool("brinevan:blinded", on); h.Player.Entity.WatchedAttributes.MarkPathDirty("brinevan:blinded"); });
             Blind(true);
             Assert.Contains("[dialog opened] BlindScreenOverlay", h.Execute("tick 10"));
             Blind(false);
@@ -263,9 +263,6 @@ namespace Games.Tests
             h.Execute("tick 15");
             Assert.Equal(0, refreshed);
             h.Execute("/avq title equip veteran");
-            // The engine's sync of the player's watched attributes to the client.
-            var titles = h.OnServer(() => h.Player.Entity.WatchedAttributes.GetTreeAttribute("brinevan:titles").Clone());
-            h.OnClient(() => client.WatchedAttributes["brinevan:titles"] = titles);
             h.Execute("tick 15");
             Assert.Equal(1, refreshed);
             Assert.Equal("veteran", h.OnClient(() => h.Capi.ModLoader.GetModSystem<TitleSystem>().GetEquippedTitleIdFromEntity(client)));

@@ -25,17 +25,16 @@ namespace Games.Tests
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
         }
 
-        // Holds the item and sends the placement packet (7650) for the cell, as RequestWorkplacePlacement does with the layout
-        // revision the client sees (the stand-in copies watched attributes to the client only at spawn, so the test quotes the
-        // server's); returns the placed module, or null.
+        // Holds the item and has the client request the placement (7650) of the cell; a tick brings the new layout to the
+        // client's copy of the cabin; returns the placed module, or null.
         static LargeHouseModulePlacement? Place(Host h, EntityLargeGondolaCabin cabin, LargeHouseCell cell, string item, int n = 1, int rotation = 0)
         {
             h.Execute($"hold {item} {n}");
             h.Execute("keys shift");
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, 7650, LargeWorkplacePlacementWire.Encode(
-                new LargeWorkplacePlacementRequest(cabin.CabinIdentity, House(cabin).Furnishings.Revision, cell, rotation))));
+            h.OnClient(() => ((EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId)).RequestWorkplacePlacement(cell, rotation));
             h.Pump();
             h.Execute("keys");
+            h.Execute("tick");
             var placed = House(cabin).Furnishings.Placements.Where(p => p.Cell == cell).ToArray();
             return placed.Length == 0 ? null : placed.Last();
         }
@@ -86,13 +85,11 @@ namespace Games.Tests
             h.OnServer(() => h.Player.Entity.AddBehavior(tiredness));
             var point = cabin.WorkplacePosition(bed.Value.Cell);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, EntityLargeGondolaCabin.BedSleepPacket,
-                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, bed.Value.Id, House(cabin).Furnishings.Revision))));
+            h.OnClient(() => client.RequestBedSleep(bed.Value.Id));
             h.Pump();
             Assert.Null(h.Player.Entity.MountedOn);
             tiredness.Tiredness = 12;
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, EntityLargeGondolaCabin.BedSleepPacket,
-                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, bed.Value.Id, House(cabin).Furnishings.Revision))));
+            h.OnClient(() => client.RequestBedSleep(bed.Value.Id));
             h.Pump();
             Assert.IsType<LargeBedSeat>(h.Player.Entity.MountedOn);
         }
@@ -206,8 +203,7 @@ namespace Games.Tests
             Assert.Equal(LargeHouseModuleKind.Bellows, bellows.Value.Kind);
             Assert.Equal(3, bellows.Value.Rotation);
             h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, 7658,
-                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, bellows.Value.Id, House(cabin).Furnishings.Revision))));
+            h.OnClient(() => client.RequestBellows(bellows.Value.Id));
             h.Pump();
             Assert.True(House(cabin).Furnishings.TryGet(bellows.Value.Id, out var module));
             Assert.True(module.State.GetBool("bellowsPending"));
