@@ -233,6 +233,12 @@ namespace Games.Tests
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
         }
 
+        // The seat (7654) and pickup (7651) requests are the packets the client's clicks on a module send.
+        static void SendModulePacket(Host h, EntityLargeGondolaCabin cabin, int packet, System.Guid module) =>
+            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, packet,
+                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, module, House(cabin).Furnishings.Revision))));
+        static void SendSeatPacket(Host h, EntityLargeGondolaCabin cabin, System.Guid module) => SendModulePacket(h, cabin, EntityLargeGondolaCabin.HouseSeatPacket, module);
+
         [Fact]
         public void AChairPlacedInTheLargeCabinIsASeatThePlayerSitsOnAndTakesBack()
         {
@@ -246,14 +252,13 @@ namespace Games.Tests
             Assert.Equal(cell, seat.Cell);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             h.Execute("keys");
-            h.Execute("tick");   // the new layout reaches the client's copy of the cabin
-            h.OnClient(() => client.RequestHouseSeat(seat.Id));
+            SendSeatPacket(h, cabin, seat.Id);
             h.Pump();
             Assert.IsType<LargeFurnitureSeat>(h.Player.Entity.MountedOn);
             h.OnServer(() => h.Player.Entity.TryUnmount());
             // Shift with an empty hand takes the chair back into the hand.
             h.Execute("keys shift");
-            h.OnClient(() => client.RequestWorkplacePickup(seat.Id));
+            SendModulePacket(h, cabin, 7651, seat.Id);
             h.Pump();
             Assert.Empty(House(cabin).Furnishings.Placements);
             Assert.Equal("game:chair-plain", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
@@ -322,8 +327,7 @@ namespace Games.Tests
             h.Execute("keys shift");
             h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
             h.Pump();
-            h.Execute("tick");
-            h.OnClient(() => client.RequestHouseSeat(House(cabin).Furnishings.Placements.Single().Id));
+            SendSeatPacket(h, cabin, House(cabin).Furnishings.Placements.Single().Id);
             h.Pump();
             Assert.Null(h.Player.Entity.MountedOn);
         }
