@@ -73,10 +73,10 @@ internal static class LargeHouseLayoutView
             string? block=node.GetString("block",null);
             if(block!=null && !ValidBlockCode(kind,block))return false;
             string? item=node.GetString("item",null);
-            // An item code is allowed only on a bed with a valid seat code or on a tool rack with
+            // An item code is allowed only on a seat with a valid seat code or on a tool rack with
             // a valid rack code.
-            if(item!=null&&(kind!=LargeHouseModuleKind.Bed||!LargeSeatFurniture.ValidCode(item))&&(kind!=LargeHouseModuleKind.ToolRack||!LargeToolRackFurniture.ValidCode(item))) return false;
-            if(kind==LargeHouseModuleKind.Bed && (item==null||block!=null)) return false;
+            if(item!=null&&(kind!=LargeHouseModuleKind.Seat||!LargeSeatFurniture.ValidCode(item))&&(kind!=LargeHouseModuleKind.ToolRack||!LargeToolRackFurniture.ValidCode(item))) return false;
+            if(kind==LargeHouseModuleKind.Seat && (item==null||block!=null)) return false;
             string? containerType=node.GetString("type",null);
             // A container must have a block and a valid type; every other kind must have no type.
             if(kind is LargeHouseModuleKind.Container? block==null||!LargeContainerFurniture.ValidType(containerType):containerType!=null) return false;
@@ -114,7 +114,7 @@ internal static class LargeHouseLayoutView
             }
             else if(node.HasAttribute("rackTools")||node.HasAttribute("rackRevision"))return false;
             if(containerType!=null)attributes.SetString("containerType",containerType);
-            if(item!=null && kind==LargeHouseModuleKind.Bed)attributes["seat"]=LargeSeatFurniture.Descriptor(item);
+            if(item!=null && kind==LargeHouseModuleKind.Seat)attributes["seat"]=LargeSeatFurniture.Descriptor(item);
             if(block!=null){var workplace=new TreeAttribute();workplace.SetString("block",block);attributes["workplace"]=workplace;}
             // The legacy flag is read only from version 2 onward; version 1 trees never set it
             // from the node.

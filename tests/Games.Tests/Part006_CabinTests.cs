@@ -233,11 +233,12 @@ namespace Games.Tests
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
         }
 
-        // The seat (7654) and pickup (7651) requests are the packets the client's clicks on a module send.
-        static void SendModulePacket(Host h, EntityLargeGondolaCabin cabin, int packet, System.Guid module) =>
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, packet,
-                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, module, House(cabin).Furnishings.Revision))));
-        static void SendSeatPacket(Host h, EntityLargeGondolaCabin cabin, System.Guid module) => SendModulePacket(h, cabin, EntityLargeGondolaCabin.HouseSeatPacket, module);
+        // The client's clicks on a module: a tick brings the layout to the client's copy, which sends the seat (7654) request.
+        static void SendSeatPacket(Host h, EntityLargeGondolaCabin client, System.Guid module)
+        {
+            h.Execute("tick");
+            h.OnClient(() => client.RequestHouseSeat(module));
+        }
 
         [Fact]
         public void AChairPlacedInTheLargeCabinIsASeatThePlayerSitsOnAndTakesBack()
@@ -252,13 +253,13 @@ namespace Games.Tests
             Assert.Equal(cell, seat.Cell);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             h.Execute("keys");
-            SendSeatPacket(h, cabin, seat.Id);
+            SendSeatPacket(h, client, seat.Id);
             h.Pump();
             Assert.IsType<LargeFurnitureSeat>(h.Player.Entity.MountedOn);
             h.OnServer(() => h.Player.Entity.TryUnmount());
             // Shift with an empty hand takes the chair back into the hand.
             h.Execute("keys shift");
-            SendModulePacket(h, cabin, 7651, seat.Id);
+            h.OnClient(() => client.RequestWorkplacePickup(seat.Id));
             h.Pump();
             Assert.Empty(House(cabin).Furnishings.Placements);
             Assert.Equal("game:chair-plain", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
@@ -327,7 +328,7 @@ namespace Games.Tests
             h.Execute("keys shift");
             h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
             h.Pump();
-            SendSeatPacket(h, cabin, House(cabin).Furnishings.Placements.Single().Id);
+            SendSeatPacket(h, client, House(cabin).Furnishings.Placements.Single().Id);
             h.Pump();
             Assert.Null(h.Player.Entity.MountedOn);
         }

@@ -85,15 +85,11 @@ namespace Games.Tests
             h.OnServer(() => h.Player.Entity.AddBehavior(tiredness));
             var point = cabin.WorkplacePosition(bed.Value.Cell);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, EntityLargeGondolaCabin.BedSleepPacket,
-                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, bed.Value.Id, House(cabin).Furnishings.Revision))));
+            h.OnClient(() => client.RequestBedSleep(bed.Value.Id));
             h.Pump();
-            // (The packet quotes the server's layout revision: the client's RequestBedSleep finds no bed in the layout it is
-            // sent, as LargeHouseLayoutView.TryRead refuses a bed with a block and no item.)
             Assert.Null(h.Player.Entity.MountedOn);
             tiredness.Tiredness = 12;
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, EntityLargeGondolaCabin.BedSleepPacket,
-                LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(cabin.CabinIdentity, bed.Value.Id, House(cabin).Furnishings.Revision))));
+            h.OnClient(() => client.RequestBedSleep(bed.Value.Id));
             h.Pump();
             Assert.IsType<LargeBedSeat>(h.Player.Entity.MountedOn);
         }
