@@ -70,23 +70,7 @@ namespace VsQuest
 
         public static void Load(ICoreAPI api)
         {
-            var registry = new Dictionary<string, ItemQuality>(StringComparer.OrdinalIgnoreCase);
-            foreach (var asset in api.Assets.GetMany("config/itemquality.json").Where(a => a.Location.Path == "config/itemquality.json"))
-            {
-                try
-                {
-                    var qualities = JObject.Parse(asset.ToText())["qualities"]?.ToObject<List<ItemQuality>>() ?? new List<ItemQuality>();
-                    foreach (var quality in qualities)
-                    {
-                        if (quality == null || string.IsNullOrWhiteSpace(quality.id)) continue;
-                        registry[quality.id] = quality;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    api.Logger.Error("[vsquest] Could not read {0}: {1}", asset.Location, ex.Message);
-                }
-            }
+            var registry = ItemSystem.LoadConfigList<ItemQuality>(api, "itemquality", "qualities", quality => quality.id);
             var ordered = registry.Values.Where(q => q.tier >= MinTier && q.tier <= MaxTier).OrderBy(q => q.tier).ToList();
             var multipliers = new Dictionary<int, float>();
             foreach (var quality in ordered) multipliers[quality.tier] = quality.multiplier;

@@ -22,16 +22,28 @@ namespace VsQuest
 
         public override void AssetsLoaded(ICoreAPI api)
         {
-            var registry = new Dictionary<string, ActionItem>(StringComparer.OrdinalIgnoreCase);
-            foreach (var asset in api.Assets.GetMany("config/itemconfig.json").Where(a => a.Location.Path == "config/itemconfig.json"))
+            var registry = LoadConfigList<ActionItem>(api, "itemconfig", "actionItems", item => string.IsNullOrWhiteSpace(item.itemCode) ? null : item.id);
+            ActionItemRegistry = registry;
+            StaticActionItemRegistry = registry;
+            ItemQualityService.Load(api);
+        }
+
+        /// <summary>
+        /// Reads the list under <paramref name="key"/> of every mod's "config/&lt;file&gt;.json" into a registry keyed by
+        /// <paramref name="idOf"/> (entries without an id are skipped; a later mod's entry replaces an earlier one).
+        /// </summary>
+        internal static Dictionary<string, T> LoadConfigList<T>(ICoreAPI api, string file, string key, Func<T, string> idOf) where T : class
+        {
+            var path = "config/" + file + ".json";
+            var registry = new Dictionary<string, T>(StringComparer.OrdinalIgnoreCase);
+            foreach (var asset in api.Assets.GetMany(path).Where(a => a.Location.Path == path))
             {
                 try
                 {
-                    var items = JObject.Parse(asset.ToText())["actionItems"]?.ToObject<List<ActionItem>>() ?? new List<ActionItem>();
-                    foreach (var item in items)
+                    foreach (var entry in JObject.Parse(asset.ToText())[key]?.ToObject<List<T>>() ?? new List<T>())
                     {
-                        if (item == null || string.IsNullOrWhiteSpace(item.id) || string.IsNullOrWhiteSpace(item.itemCode)) continue;
-                        registry[item.id] = item;
+                        var id = entry == null ? null : idOf(entry);
+                        if (!string.IsNullOrWhiteSpace(id)) registry[id] = entry;
                     }
                 }
                 catch (Exception ex)
@@ -39,9 +51,7 @@ namespace VsQuest
                     api.Logger.Error("[vsquest] Could not read {0}: {1}", asset.Location, ex.Message);
                 }
             }
-            ActionItemRegistry = registry;
-            StaticActionItemRegistry = registry;
-            ItemQualityService.Load(api);
+            return registry;
         }
     }
 }
