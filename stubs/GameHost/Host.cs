@@ -195,8 +195,9 @@ namespace GameHost
                 try { json = JObject.Parse(asset.ToText()); } catch (Exception e) { api.Logger.Error("Bad type file {0}: {1}", asset.Location, e.Message); continue; }
                 if (isEntity)
                 {
-                    world.EntityTypes.Add(new EntityProperties { Code = AssetLocation.Create((string)json["code"], domain), Class = (string)json["class"], Attributes = new JsonObject(json["attributes"]),
-                        BehaviorsAsJsonObj = (json["behaviors"] as JArray)?.Select(b => new JsonObject(b)).ToList() ?? new List<JsonObject>() });
+                    foreach (var (code, variant) in Variants(AssetLocation.Create((string)json["code"], domain), json["variantgroups"] as JArray))
+                        world.EntityTypes.Add(new EntityProperties { Code = code, Class = (string)json["class"], Attributes = new JsonObject(json["attributes"]), Variant = new Dictionary<string, string>(variant),
+                            BehaviorsAsJsonObj = (json["behaviors"] as JArray)?.Select(b => new JsonObject(b)).ToList() ?? new List<JsonObject>() });
                     continue;
                 }
                 foreach (var (code, variant) in Variants(AssetLocation.Create((string)json["code"], domain), json["variantgroups"] as JArray))

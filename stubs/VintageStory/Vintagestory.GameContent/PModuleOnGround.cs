@@ -16,14 +16,18 @@ namespace Vintagestory.GameContent
 {
     public class PModuleOnGround
     {
-        /// <summary>When the entity last jumped (world milliseconds); the stand-in makes no jumps of its own.</summary>
+        /// <summary>When the entity last jumped (world milliseconds).</summary>
         private long lastJump;
-        /// <summary>Ground movement of one physics step: the walk vector moves the entity while it stands on ground.</summary>
+        /// <summary>Ground movement of one physics step: the walk vector moves the entity while it stands on ground; a held
+        /// jump lifts it by the base jump force, at most once every 500 ms.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void DoApply(float dt, Entity entity, EntityPos pos, EntityControls controls)
         {
             if (entity == null || pos == null || controls?.WalkVector == null || !entity.OnGround) return;
             pos.Motion.Add(controls.WalkVector.X, 0, controls.WalkVector.Z);
+            if (!controls.Jump || entity.World == null || entity.World.ElapsedMilliseconds - lastJump < 500) return;
+            lastJump = entity.World.ElapsedMilliseconds;
+            pos.Motion.Y = API.Config.GlobalConstants.BaseJumpForce / 60f;
         }
     }
 }

@@ -68,7 +68,7 @@ public class PetNetwork
 			.RegisterMessageType<PetRevealSeen>()
 			.SetMessageHandler<PetOpenWheel>(OnOpenWheel)
 			.SetMessageHandler<PetHearts>(p => PetHeartRenderer.Instance?.Burst(p.EntityId, p.Count))
-			.SetMessageHandler<PetSkinUnlocked>(p => PetRevealStore.MarkPending(p.Species, p.Skin));
+			.SetMessageHandler<PetSkinUnlocked>(p => { PetRevealStore.MarkPending(p.Species, p.Skin); new PetSkinRevealGui(capi, p.Species, p.Skin).TryOpen(); });
 		ClientInstance = this;
 	}
 

@@ -1,0 +1,366 @@
+using System.Linq;
+using ArcanumLib.Gui.Controls;
+using CyterexServerMods.Core;
+using GameHost;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Xunit;
+
+namespace Games.Tests
+{
+    /// <summary>The jobs of 001's second half that the first tests did not reach: pet and mount admin commands and
+    /// their client windows, the pet quest actions, the duel, encounter and POI holograms, the karma title and models.</summary>
+    public class Part001_ZenvonixJobsTests
+    {
+        static Host Start()
+        {
+            var h = Hosts.Start("admin");
+            h.Pump();
+            return h;
+        }
+
+        static string Run(Host h, string line) => string.Join("\n", h.Execute(line).Split('\n').Where(l => l.StartsWith("[chat] ")).Select(l => l.Substring(7)));
+
+        static Entity Owned(Host h, string attr) => h.Sapi.World.LoadedEntities.Values.Single(e => e.Alive && e.WatchedAttributes.GetString(attr) == "player1uid");
+
+        static T Opened<T>(Host h) => h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<T>().Single());
+
+        // ------------------------------------------------------------------ pets
+
+        [Fact]
+        public void PetAdminCommandsListTheCatalogUnlockEveryPetAndLockOne()
+        {
+            var h = Start();
+            Assert.Equal("pet-cat [cat/default, ground]\npet-cat-black [cat/black, ground]", Run(h, "/pet catalog"));
+            Assert.Equal("Player not found or not online.", Run(h, "/pet unlockall Nobody"));
+            Assert.Equal("You unlocked a new pet: Cat\nPlayer1: every pet unlocked", Run(h, "/pet unlockall Player1"));
+            Assert.Equal("Pet sounds off.", Run(h, "/pet sound off"));
+            Assert.True(h.Player.Entity.WatchedAttributes.GetBool("cyterexpet:soundoff"));
+            Assert.Equal("Pet equipped.", Run(h, "/pet equip cat"));
+            Assert.Equal("Player1: locked cat", Run(h, "/pet lock Player1 cat"));
+            Assert.Equal("You have no pets yet.", Run(h, "/pet list"));
+            Assert.DoesNotContain(h.Sapi.World.LoadedEntities.Values, e => e.Alive && e.WatchedAttributes.GetString("cyterexpet:owner") == "player1uid");
+        }
+
+        [Fact]
+        public void FriendshipLevelUnlocksASkinWhoseRevealPlaysOnTheClient()
+        {
+            var h = Start();
+            Assert.Equal("Failed: pet 'cat' unknown/not unlocked for Player1, or level < 1", Run(h, "/pet level Player1 cat 2"));
+            h.Execute("/pet unlock Player1 cat");
+            Assert.Equal("Unknown pet, not unlocked, or xp not above 0.", Run(h, "/pet petxp Player1 cat 0"));
+            string levelled = h.Execute("/pet level Player1 cat 2") + h.Execute("tick 1");
+            Assert.Contains("[chat] Cat (Default) reached friendship level 2!", levelled);
+            Assert.Contains("[chat] Player1: cat friendship level set to 2", levelled);
+            Assert.Contains("[dialog opened] PetSkinRevealGui", levelled);
+            Assert.True(zenvonix.Modules.Pets.Gui.PetRevealStore.IsPending("cat", "black"));
+
+            // The reel stops after about 4.75 s and the reveal counts as seen; the window closes 4.5 s later.
+            string shown = h.Execute("tick 100");
+            Assert.Contains("[chat] Cat (Default) has a new look: Black", shown);
+            Assert.False(zenvonix.Modules.Pets.Gui.PetRevealStore.IsPending("cat", "black"));
+            Assert.Contains("[dialog closed] PetSkinRevealGui", h.Execute("tick 95"));
+            Assert.EndsWith("Player1: cat gained 500 friendship", Run(h, "/pet petxp Player1 cat 500"));
+            Assert.Equal("Pet equipped.", Run(h, "/pet equip pet-cat-black"));
+            Assert.Equal("zenvonix:pet-cat-black", Owned(h, "cyterexpet:owner").Code.ToString());
+        }
+
+        [Fact]
+        public void AdminSkinUnlocksNeedAnUnlockedPetAndAKnownSkinAndShowNoReveal()
+        {
+            var h = Start();
+            Assert.Equal("Unknown pet or skin, or the player has not unlocked the pet.", Run(h, "/pet unlockskin Player1 cat black"));
+            h.Execute("/pet unlock Player1 cat");
+            Assert.Equal("Unknown pet or skin, or the player has not unlocked the pet.", Run(h, "/pet unlockskin Player1 cat white"));
+            Assert.Equal("No such pet.", Run(h, "/pet unlockallskins Player1 dragon"));
+            string granted = h.Execute("/pet unlockallskins Player1 cat") + h.Execute("tick 2");
+            Assert.Contains("[chat] Player1: 1 skins of cat unlocked", granted);
+            Assert.DoesNotContain("PetSkinRevealGui", granted);
+            Assert.True(h.OnServer(() => zenvonix.Modules.Pets.Server.PetService.Current.IsSkinUnlockedFor(h.Player, "cat", "black")));
+        }
+
+        [Fact]
+        public void PetHotkeyOpensTheCommandWheelWhoseStayKeepsThePetInPlace()
+        {
+            var h = Start();
+            h.Execute("key cyterexpetcommands");
+            Assert.DoesNotContain(h.Capi.Gui.OpenedGuis, g => g is ArcanumLib.Gui.RadialMenu.RadialMenuGui);
+            h.Execute("/pet unlock Player1 cat");
+            h.Execute("/pet equip cat");
+            h.Execute("tick 2");
+            Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key cyterexpetcommands"));
+            var wheel = Opened<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
+            Assert.Equal(new[] { "Stay", "Trick", "Send home" }, wheel.Items.Select(i => i.Label));
+            h.OnClient(() => wheel.Select(0));
+            Assert.Contains("[chat] Cat (Default) stays here.", h.Execute("tick 2"));
+            Assert.Equal("stay", Owned(h, "cyterexpet:owner").GetBehavior<zenvonix.Modules.Pets.Entity.EntityBehaviorCosmeticPet>().Mode);
+        }
+
+        [Fact]
+        public void FeedingThePetTakesOneFishThenWaitsForTheCooldown()
+        {
+            var h = Start();
+            h.Execute("/pet unlock Player1 cat");
+            h.Execute("/pet equip cat");
+            h.Execute("tick 2");
+            long id = Owned(h, "cyterexpet:owner").EntityId;
+            h.Execute("hold game:fish-raw 2");
+            h.Execute("interact " + id);
+            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Equal("*cat (default) 58", Run(h, "/pet list"));
+            Assert.Contains("[chat] Your pet is not hungry yet.", h.Execute("interact " + id) + h.Execute("tick 1"));
+            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+
+            // An empty hand pets it instead.
+            h.Player.InventoryManager.ActiveHotbarSlot.Itemstack = null;
+            h.Execute("interact " + id);
+            Assert.Equal("*cat (default) 59", Run(h, "/pet list"));
+        }
+
+        [Fact]
+        public void ProfileCosmeticsTabRenamesThePetAndSummonsTheMount()
+        {
+            var h = Start();
+            h.Execute("/pet unlock Player1 cat");
+            h.Execute("/pet equip cat");
+            h.Execute("/mount unlock Player1 scorpion");
+            h.Execute("tick 40");
+            h.Execute("/profile");
+            h.Execute("tick 2");
+            var packet = h.OnClient(() => h.Capi.ModLoader.GetModSystem<VsQuest.Gui.PlayerProfile.PlayerProfileNetworkHandler>().LastPacket);
+            Assert.Contains("\"cat\"", packet.CustomData["pets"]);
+            Assert.Contains("scorpion", packet.CustomData["mounts"]);
+
+            var gui = Opened<VsQuest.Gui.PlayerProfile.PlayerProfileGui>(h);
+            h.OnClient(() =>
+            {
+                gui.OpenToTab(gui.ResolveTabId("cosmetics"));
+                foreach (var c in gui.Composers.Values.ToList()) c.ReCompose();
+                gui.SingleComposer.GetCustomDraw("profile-content").Redraw();
+            });
+            // The tab's click targets in drawing order: the pet card's unequip and rename buttons first, the mount slot's
+            // summon button last.
+            var regions = (System.Collections.IList)typeof(zenvonix.Modules.Pets.Gui.PetsTabDrawing).GetField("regions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            void Click(object region)
+            {
+                double F(string name) => (double)region.GetType().GetField(name).GetValue(region);
+                double Origin(string name) => (double)typeof(zenvonix.Modules.Pets.Gui.PetsTabDrawing).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+                h.OnClient(() => zenvonix.Modules.Pets.Gui.PetsTabDrawing.OnMouseDown(F("X") - Origin("originX") + 1, F("Y") - Origin("originY") + 1, packet, gui));
+            }
+            object rename = regions[1], summon = regions[regions.Count - 1];
+            Click(rename);
+            Assert.Contains("[dialog opened] GuiDialogPetRename", h.Execute("tick 1"));
+            var dialog = Opened<zenvonix.Modules.Pets.Gui.GuiDialogPetRename>(h);
+            h.OnClient(() =>
+            {
+                dialog.SingleComposer.GetArcanumTextInput("petname").SetValue("Tom");
+                dialog.SingleComposer.ElementList.OfType<ArcanumLib.Gui.Controls.ArcanumButton>().Last().Click();
+            });
+            h.Execute("tick 2");
+            Assert.StartsWith("*cat \"Tom\"", Run(h, "/pet list"));
+
+            Click(summon);
+            Assert.Contains("[chat] Your mount has arrived.", h.Execute("tick 2"));
+        }
+
+        [Fact]
+        public void PetQuestActionsEquipAndSendHomeAndAPromoCodeUnlocksAPet()
+        {
+            var h = Start();
+            var actions = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().ActionRegistry;
+            h.OnServer(() => actions["cyterex:equippet"].Execute(h.Sapi, null, h.Player, new[] { "cat" }));
+            Assert.Equal("zenvonix:pet-cat", Owned(h, "cyterexpet:owner").Code.ToString());
+            h.OnServer(() => actions["cyterex:unequippet"].Execute(h.Sapi, null, h.Player, new string[0]));
+            Assert.Equal("cat (default) 50", Run(h, "/pet list"));
+
+            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.PromoCodeSystem>().Config.codes.Add(new VsQuest.PromoCode
+            {
+                code = "KITTEN",
+                rewards = { new VsQuest.PromoCodeReward { type = "pet", itemId = "pet-cat-black" }, new VsQuest.PromoCodeReward { type = "pet", itemId = " " } }
+            }));
+            h.OnClient(() => ((Vintagestory.API.Client.IClientNetworkChannel)h.Capi.Network.GetChannel(VsQuest.VsQuestNetworkRegistry.QuestChannel)).SendPacket(new VsQuest.RedeemPromoCodeMessage { Code = "KITTEN" }));
+            string redeemed = h.Execute("tick 2");
+            Assert.Contains("[chat] You unlocked a new pet: Cat", redeemed);
+            Assert.Contains("reward type 'pet' gave nothing", redeemed);
+            Assert.Equal("cat (default) 50", Run(h, "/pet list"));
+        }
+
+        // ------------------------------------------------------------------ mounts
+
+        [Fact]
+        public void MountAdminCommandsHandOutSkinsAndTheUniqueSkinOnce()
+        {
+            var h = Start();
+            Assert.Equal("Unknown mount", Run(h, "/mount unique wyvern"));
+            Assert.Equal("Player does not own it", Run(h, "/mount lock Player1 scorpion"));
+            Assert.Equal("Unique mount skin: Gold\nYou unlocked a new mount: Scorpion\nPlayer1: scorpion unlocked", Run(h, "/mount unlock Player1 scorpion unique"));
+            Assert.Equal("gold: Player1", Run(h, "/mount unique scorpion"));
+            Assert.Equal("Unknown/unique/already owned skin, or the player has no such mount", Run(h, "/mount skin Player1 scorpion gold"));
+            Assert.Equal("New mount skin: Obsidian\nok", Run(h, "/mount skin Player1 scorpion obsidian"));
+            Assert.Equal("Unknown/unique/already owned skin, or the player has no such mount", Run(h, "/mount skin Player1 scorpion obsidian"));
+            h.Execute("tick 40");
+            h.Execute("/mount summon");
+            Assert.Equal("zenvonix:mount-scorpion-gold", Owned(h, "cyterexmount:owner").Code.ToString());
+
+            Assert.Equal("ok", Run(h, "/mount lock Player1 scorpion"));
+            Assert.DoesNotContain(h.Sapi.World.LoadedEntities.Values, e => e.Alive && e.WatchedAttributes.GetString("cyterexmount:owner") == "player1uid");
+            Assert.Equal("gold: —", Run(h, "/mount unique scorpion"));
+        }
+
+        [Fact]
+        public void JournalRadialEntrySummonsTheMountAndASneakClickOpensItsBag()
+        {
+            var h = Start();
+            h.Execute("/mount unlock Player1 scorpion");
+            h.Execute("tick 40");
+            Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key " + VsQuest.QuestJournalHotkeyHandler.HotkeyCode));
+            var menu = Opened<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
+            int entry = menu.Items.FindLastIndex(i => i.Label == "Summon mount");
+            h.OnClient(() => menu.Select(entry));
+            Assert.Contains("[chat] Your mount has arrived.", h.Execute("tick 2"));
+
+            var mount = Owned(h, "cyterexmount:owner");
+            h.Execute("keys shift");
+            Assert.Contains("[dialog opened] MountBagDialog", h.Execute("interact " + mount.EntityId) + h.Execute("tick 2"));
+            h.Execute("keys");
+            Assert.Equal(6, h.ClientPlayer.InventoryManager.GetInventory("cyterexmountbag-player1uid").Count);
+        }
+
+        [Fact]
+        public void MountJumpsToItsConfiguredHeightWhileAPlayerJumpStaysPlain()
+        {
+            var h = Start();
+            h.Execute("/mount unlock Player1 scorpion");
+            h.Execute("tick 40");
+            h.Execute("/mount summon");
+            var mount = Owned(h, "cyterexmount:owner");
+            double Jump(Entity e) => h.OnServer(() =>
+            {
+                var controls = new EntityControls { Jump = true };
+                e.OnGround = true;
+                e.Pos.Motion.Set(0, 0, 0);
+                new Vintagestory.GameContent.PModuleOnGround().DoApply(0.05f, e, e.Pos, controls);
+                return e.Pos.Motion.Y;
+            });
+            double plain = Vintagestory.API.Config.GlobalConstants.BaseJumpForce / 60f;
+            Assert.Equal(plain * 2, Jump(mount), 4);
+            Assert.Equal(plain, Jump(h.Player.Entity), 4);
+        }
+
+        // ------------------------------------------------------------------ holograms
+
+        [Fact]
+        public void DuelHologramRanksTheDuelistsByOpponentsBeaten()
+        {
+            var h = Start();
+            var stats = ModServices.Get<CyterexServerMods.Modules.Duel.Services.DuelStatisticsService>();
+            stats.RecordDuel("player1uid", "Player1", "b", "Bob");
+            stats.RecordDuel("c", "", "b", "Bob");
+            h.Execute("place zenvonix:holoduel 5 100 5");
+            h.Execute("tick 2");
+            var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
+            Assert.Equal("Duelists\n1. Player1 — 1 wins (100%)\n2. Unknown warrior — 1 wins (100%)\n3. Bob — 0 wins (0%)", be.Text);
+        }
+
+        /// <summary>A POI mod as the POI hologram reaches it by name: it knows the POIs and writes the text of holograms tied to one.</summary>
+        public class PoiSystemStandIn : ModSystem
+        {
+            public class State { public System.Collections.Generic.Dictionary<string, object> Pois { get; } = new() { ["harbor"] = 1, ["mine"] = 2 }; }
+            public class Integration
+            {
+                public ICoreAPI Api;
+                public void RegisterHologram(string poiId, BlockPos pos) => ((zenvonix.Modules.Hologram.BlockEntityPoiHologram)Api.World.BlockAccessor.GetBlockEntity(pos)).SetPoiText("POI " + poiId);
+            }
+            public State WorldState { get; } = new State();
+            public Integration HologramIntegration { get; set; }
+        }
+
+        [Fact]
+        public void PoiHologramDialogTiesTheHologramToAPoiWhoseModWritesItsText()
+        {
+            var h = Start();
+            var poi = new cyterexpoi { HologramIntegration = new PoiSystemStandIn.Integration { Api = h.Sapi } };
+            ((Vintagestory.Common.ModLoader)h.Sapi.ModLoader).SystemList.Add(poi);
+            h.Execute("place zenvonix:holopoi 5 100 5");
+            Assert.Contains("[dialog opened] GuiDialogHologram", h.Execute("use 5 100 5") + h.Execute("tick 2"));
+            var dialog = Opened<zenvonix.Gui.GuiDialogHologram>(h);
+            h.OnClient(() =>
+            {
+                ((ArcanumLib.Gui.Controls.ArcanumDropdown)dialog.SingleComposer.GetElement("poiid")).Choose(1);
+                ((ArcanumLib.Gui.Controls.ArcanumButton)dialog.SingleComposer.GetElement("save")).Click();
+            });
+            h.Execute("tick 2");
+            var be = (zenvonix.Modules.Hologram.BlockEntityPoiHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
+            Assert.Equal("mine", be.PoiId);
+            Assert.Equal("POI mine", be.Text);
+        }
+
+        [Fact]
+        public void EncounterHologramListsTheFastestRunsFromTheSite()
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
+            using var site = Part001_ZenvonixTests.Site(new System.Collections.Generic.Dictionary<string, string>
+            {
+                ["/api/encounters/ashfall/leaderboard"] = "[{\"PlayerName\":\"Player1\",\"DurationSeconds\":83.5},{\"PlayerName\":\"\",\"DurationSeconds\":3725}]",
+            }, out string baseUrl);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "brinevan-db.json"), "{\"baseUrl\":\"" + baseUrl + "\",\"enableSync\":true}");
+            var h = Host.Start(dataPath: dir);
+            h.Execute("place zenvonix:holoencounter-ashfall 5 100 5");
+            var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
+            for (int i = 0; i < 100 && !be.Text.StartsWith("Fastest"); i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
+            Assert.Equal("Fastest runs\n1. Player1 — 01:23.50\n2. Unknown — 01:02:05.00", be.Text);
+        }
+
+        // ------------------------------------------------------------------ karma
+
+        [Fact]
+        public void CharacterDialogTitleCarriesThePlayersKarma()
+        {
+            var h = Start();
+            var entity = h.ClientPlayer.Entity;
+            string Title(int karma) => h.OnClient(() =>
+            {
+                entity.WatchedAttributes.SetInt("karmaPoints", karma);
+                var dialog = new Vintagestory.Client.NoObf.GuiDialogCharacter(h.Capi);
+                dialog.TryOpen();
+                string text = ((Vintagestory.API.Client.GuiElementDialogTitleBar)dialog.SingleComposer.GetElement("title")).Text;
+                dialog.TryClose();
+                return text;
+            });
+            Assert.EndsWith(" | Karma: 1.5k", Title(1500));
+            Assert.EndsWith(" | Karma: 999", Title(999));
+            Assert.EndsWith(" | Karma: -2k", Title(-2000));
+        }
+
+        [Fact]
+        public void KarmaMilestonesGrantThePlayerModelsOnceEach()
+        {
+            var h = Start();
+            var granted = new System.Collections.Generic.List<string>();
+            h.OnServer(() =>
+            {
+                ((Vintagestory.Common.ModLoader)h.Sapi.ModLoader).ModList.Add(new Mod { Info = new ModInfo { ModID = "playermodellib" } });
+                h.Sapi.ChatCommands.Create("player").WithArgs(h.Sapi.ChatCommands.Parsers.All("args")).HandleWith(a => { granted.Add((string)a[0]); return TextCommandResult.Success(); });
+            });
+            // PlayerModelLib's presence is looked up once; earlier hosts of this process ran without it.
+            typeof(zenvonix.Modules.KarmaPlayerModels.KarmaPlayerModelsService).GetField("playerModelLibAvailable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            void Play(int karma) => h.OnServer(() =>
+            {
+                h.Player.Entity.WatchedAttributes.SetInt("karmaPoints", karma);
+                ((Vintagestory.Server.ServerEventManager)h.Sapi.EventNative).TriggerPlayerNowPlaying(h.Player);
+            });
+            Play(399);
+            Assert.Empty(granted);
+            Play(650);
+            Assert.Equal(new[] { "Player1 enablePlayerModel racialequality:human", "Player1 enablePlayerModel racialequality:dwarf" }, granted);
+            Play(1000);
+            Play(1000);
+            Assert.Equal(new[] { "human", "dwarf", "ork", "goblin", "elf" }, granted.Select(g => g.Substring(g.LastIndexOf(':') + 1)));
+        }
+    }
+}
+
+/// <summary>The POI mod's system as the POI hologram finds it (by the full name "cyterexpoi").</summary>
+public class cyterexpoi : Games.Tests.Part001_ZenvonixJobsTests.PoiSystemStandIn { }
