@@ -26,13 +26,57 @@ namespace Games.Tests
 
         static T Opened<T>(Host h) => h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<T>().Single());
 
+        /// <summary>Hands the player's watched attribute to the client as the game's attribute sync does (the stand-in copies
+        /// watched attributes when an entity spawns only).</summary>
+        static void SyncToClient(Host h, string key) => h.OnClient(() =>
+        {
+            h.ClientPlayer.Entity.WatchedAttributes[key] = h.Player.Entity.WatchedAttributes[key].Clone();
+            h.ClientPlayer.Entity.WatchedAttributes.MarkPathDirty(key);
+        });
+
+        // ------------------------------------------------------------------ bounty board
+
+        [Fact]
+        public void AnAdminRetagsAFundedItemFromTheBoardsFundTab()
+        {
+            var h = Start();
+            h.Execute("tick 25");
+            var bounty = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.ProceduralBounty.BountySystem>();
+            h.OnServer(() =>
+            {
+                var gift = new InventoryGeneric(1, "donation-test", h.Sapi);
+                gift[0].Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("game:gear-rusty")), 5);
+                bounty.Fund.DonateInventory(bounty.Lifecycle.State, gift);
+            });
+            h.Execute("place zenvonix:bountyboard 5 100 5");
+            h.Execute("use 5 100 5");
+            h.Execute("tick 2");
+            var board = Opened<zenvonix.Modules.Bounty.BountyBoardGui>(h);
+            h.OnClient(() => ((ArcanumButton)board.SingleComposer.GetElement("tab-fund")).Click());
+            VsQuest.Gui.Theme.GuiElementQuestCardList Cards() => (VsQuest.Gui.Theme.GuiElementQuestCardList)typeof(zenvonix.Modules.Bounty.BountyBoardGui).GetField("_cardList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(board);
+            h.OnClient(() => Cards().SetSelected("fund-item-game:gear-rusty|", true));
+            var retag = Opened<zenvonix.Modules.Bounty.BountyFundRetagGui>(h);
+            var cards = Cards();
+            Assert.True(cards.HideItemIcons);
+            var rarity = (Vintagestory.API.Client.GuiElementDropDown)retag.SingleComposer.GetElement("rarityDropdown");
+            string tag = rarity.Values[1];
+            h.OnClient(() =>
+            {
+                rarity.SetSelectedIndex(1);
+                ((ArcanumButton)retag.SingleComposer.GetElement("applyBtn")).Click();
+            });
+            h.Execute("tick 2");
+            Assert.False(cards.HideItemIcons);
+            Assert.Equal(new[] { ("game:gear-rusty", 5, tag) }, h.OnServer(() => bounty.Fund.ListFundEntries(bounty.Lifecycle.State)).Select(e => (e.Code, e.Amount, e.RarityTag)));
+        }
+
         // ------------------------------------------------------------------ pets
 
         [Fact]
         public void PetAdminCommandsListTheCatalogUnlockEveryPetAndLockOne()
         {
             var h = Start();
-            Assert.Equal("pet-cat [cat/default, ground]\npet-cat-black [cat/black, ground]", Run(h, "/pet catalog"));
+            Assert.Contains("[chat] pet-cat [cat/default, ground]\npet-cat-black [cat/black, ground]", h.Execute("/pet catalog"));
             Assert.Equal("Player not found or not online.", Run(h, "/pet unlockall Nobody"));
             Assert.Equal("You unlocked a new pet: Cat\nPlayer1: every pet unlocked", Run(h, "/pet unlockall Player1"));
             Assert.Equal("Pet sounds off.", Run(h, "/pet sound off"));
@@ -91,7 +135,7 @@ namespace Games.Tests
             h.Execute("tick 2");
             Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key cyterexpetcommands"));
             var wheel = Opened<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
-            Assert.Equal(new[] { "Stay", "Trick", "Send home" }, wheel.Items.Select(i => i.Label));
+            Assert.Equal(new[] { "Stay", "Shoulder", "Head", "Trick", "Send home" }, wheel.Items.Select(i => i.Label));
             h.OnClient(() => wheel.Select(0));
             Assert.Contains("[chat] Cat (Default) stays here.", h.Execute("tick 2"));
             Assert.Equal("stay", Owned(h, "cyterexpet:owner").GetBehavior<zenvonix.Modules.Pets.Entity.EntityBehaviorCosmeticPet>().Mode);
@@ -126,6 +170,8 @@ namespace Games.Tests
             h.Execute("/pet equip cat");
             h.Execute("/mount unlock Player1 scorpion");
             h.Execute("tick 40");
+            SyncToClient(h, "cyterexpets");
+            SyncToClient(h, "cyterexmounts");
             h.Execute("/profile");
             h.Execute("tick 2");
             var packet = h.OnClient(() => h.Capi.ModLoader.GetModSystem<VsQuest.Gui.PlayerProfile.PlayerProfileNetworkHandler>().LastPacket);
@@ -165,25 +211,33 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void PetQuestActionsEquipAndSendHomeAndAPromoCodeUnlocksAPet()
+        public void APromoCodeUnlocksAPetAndQuestActionsUnlockEquipAndSendItHome()
         {
             var h = Start();
-            var actions = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().ActionRegistry;
-            h.OnServer(() => actions["cyterex:equippet"].Execute(h.Sapi, null, h.Player, new[] { "cat" }));
-            Assert.Equal("zenvonix:pet-cat", Owned(h, "cyterexpet:owner").Code.ToString());
-            h.OnServer(() => actions["cyterex:unequippet"].Execute(h.Sapi, null, h.Player, new string[0]));
-            Assert.Equal("cat (default) 50", Run(h, "/pet list"));
-
             h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.PromoCodeSystem>().Config.codes.Add(new VsQuest.PromoCode
             {
                 code = "KITTEN",
                 rewards = { new VsQuest.PromoCodeReward { type = "pet", itemId = "pet-cat-black" }, new VsQuest.PromoCodeReward { type = "pet", itemId = " " } }
             }));
+            int from = h.Output.Count;
             h.OnClient(() => ((Vintagestory.API.Client.IClientNetworkChannel)h.Capi.Network.GetChannel(VsQuest.VsQuestNetworkRegistry.QuestChannel)).SendPacket(new VsQuest.RedeemPromoCodeMessage { Code = "KITTEN" }));
-            string redeemed = h.Execute("tick 2");
+            h.Pump();
+            h.Execute("tick 2");
+            string redeemed = h.OutputSince(from);
             Assert.Contains("[chat] You unlocked a new pet: Cat", redeemed);
             Assert.Contains("reward type 'pet' gave nothing", redeemed);
             Assert.Equal("cat (default) 50", Run(h, "/pet list"));
+
+            var actions = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().ActionRegistry;
+            h.Execute("/pet lock Player1 cat");
+            h.OnServer(() => actions["cyterex:unlockpet"].Execute(h.Sapi, null, h.Player, new[] { "cat" }));
+            string listed = h.Execute("/pet list");
+            Assert.Contains("[chat] You unlocked a new pet: Cat", listed);
+            Assert.Contains("[chat] cat (default) 50", listed);
+            h.OnServer(() => actions["cyterex:equippet"].Execute(h.Sapi, null, h.Player, new[] { "pet-cat-black" }));
+            Assert.Equal("zenvonix:pet-cat-black", Owned(h, "cyterexpet:owner").Code.ToString());
+            h.OnServer(() => actions["cyterex:unequippet"].Execute(h.Sapi, null, h.Player, new string[0]));
+            Assert.EndsWith("\ncat (black) 50", Run(h, "/pet list"));
         }
 
         // ------------------------------------------------------------------ mounts
@@ -214,6 +268,7 @@ namespace Games.Tests
             var h = Start();
             h.Execute("/mount unlock Player1 scorpion");
             h.Execute("tick 40");
+            SyncToClient(h, "cyterexmounts");
             Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key " + VsQuest.QuestJournalHotkeyHandler.HotkeyCode));
             var menu = Opened<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
             int entry = menu.Items.FindLastIndex(i => i.Label == "Summon mount");
@@ -318,7 +373,10 @@ namespace Games.Tests
         [Fact]
         public void CharacterDialogTitleCarriesThePlayersKarma()
         {
-            var h = Start();
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterex-patches.json"), "{\"EnableKarmaCharacterTitle\": true}");
+            var h = Host.Start(dataPath: dir);
             var entity = h.ClientPlayer.Entity;
             string Title(int karma) => h.OnClient(() =>
             {

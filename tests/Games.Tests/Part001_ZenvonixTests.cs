@@ -519,7 +519,8 @@ namespace Games.Tests
             Assert.True(hud.ShouldReceiveRenderEvents());
             h.OnClient(() => hud.OnRenderGUI(0.5f));
             h.Capi.Input.KeyboardKeyState[(int)Vintagestory.API.Client.GlKeys.Tab] = false;
-            Assert.Equal("1 fake player removed", Run(h, "/fpclear"));
+            Assert.Equal("3 fake players added", Run(h, "/fpbulk 3"));
+            Assert.Equal("4 fake players removed", Run(h, "/fpclear"));
         }
 
         [Fact]
@@ -855,6 +856,12 @@ namespace Games.Tests
             Assert.Equal("#ffd48a", packet.CustomData["karmaColor"]);
             Assert.StartsWith("#fff0a8,#ffd48a,", packet.CustomData["karmaColors"]);
             Assert.Contains(h.OnClient(() => h.Capi.ModLoader.GetModSystem<VsQuest.Gui.PlayerProfile.ProfileTabRegistry>().Providers), p => p.TabId == "karma");
+            // The overview's karma card takes the place of the PvP card and leads to the Karma tab.
+            var gui = h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<VsQuest.Gui.PlayerProfile.PlayerProfileGui>().Single());
+            var cards = h.OnClient(() => ((System.Collections.IEnumerable)typeof(VsQuest.Gui.PlayerProfile.PlayerProfileGui).GetMethod("BuildOverviewCards", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(gui, null)).Cast<object>().ToList());
+            object Field(object card, string name) => card.GetType().GetField(name).GetValue(card);
+            var karmaCard = cards.Single(c => (string)Field(c, "Value") == "4200");
+            Assert.Equal(h.OnClient(() => gui.ResolveTabId("karma")), (int)Field(karmaCard, "TargetTab"));
         }
 
         [Fact]
