@@ -1,5 +1,5 @@
 // Stand-in of the BrineVan website backend: an HTTP server on 127.0.0.1 that stores the changes the
-// game server posts to /api/sync and answers the player data and leaderboard reads from what it stored.
+// game server posts to /api/sync and answers the player data, leaderboard and encounter leaderboard reads from what it stored.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -137,6 +137,27 @@ namespace BrineVanWeb
                         .OrderByDescending(e => e.Score).ThenBy(e => e.PlayerName, StringComparer.OrdinalIgnoreCase)
                         .Take(limit).ToList();
                     Reply(ctx, 200, entries);
+                }
+                return;
+            }
+
+            if (req.HttpMethod == "GET" && parts.Length == 4 && parts[0] == "api" && parts[1] == "encounters" && parts[3] == "leaderboard")
+            {
+                // Each player's best successful run of the encounter (and difficulty, when given): most waves, else fastest.
+                int limit = int.TryParse(req.QueryString["limit"], out int l) && l > 0 ? l : 100;
+                string difficulty = req.QueryString["difficulty"];
+                bool waves = req.QueryString["metric"] == "waves";
+                lock (players)
+                {
+                    var best = players.Values
+                        .Select(p => (p, runs: p.Encounters.Where(e => e.Success && e.EncounterId == parts[2] && (string.IsNullOrEmpty(difficulty) || e.DifficultyId == difficulty))))
+                        .Where(x => x.runs.Any())
+                        .Select(x => (x.p, run: waves ? x.runs.OrderByDescending(e => e.WaveCount).First() : x.runs.OrderBy(e => e.DurationSeconds).First()))
+                        .OrderBy(x => waves ? -x.run.WaveCount : x.run.DurationSeconds)
+                        .Take(limit)
+                        .Select(x => new { PlayerUID = x.p.PlayerUid, PlayerName = x.p.PlayerName, x.run.EncounterId, x.run.DifficultyId, x.run.Metric, x.run.DurationSeconds, x.run.WaveCount, x.run.Deaths, x.run.RecordedAt })
+                        .ToList();
+                    Reply(ctx, 200, best);
                 }
                 return;
             }

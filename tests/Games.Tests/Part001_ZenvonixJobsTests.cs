@@ -352,20 +352,23 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void EncounterHologramListsTheFastestRunsFromTheSite()
+        public void EncounterHologramListsEachPlayersFastestRunFromTheWebsite()
         {
+            using var backend = BrineVanWeb.WebBackend.Start();
             string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
-            using var site = Part001_ZenvonixTests.Site(new System.Collections.Generic.Dictionary<string, string>
-            {
-                ["/api/encounters/ashfall/leaderboard"] = "[{\"PlayerName\":\"Player1\",\"DurationSeconds\":83.5},{\"PlayerName\":\"\",\"DurationSeconds\":3725}]",
-            }, out string baseUrl);
-            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "brinevan-db.json"), "{\"baseUrl\":\"" + baseUrl + "\",\"enableSync\":true}");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "brinevan-db.json"), "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
             var h = Host.Start(dataPath: dir);
+            var sync = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().GetDbSyncService();
+            sync.QueueEncounterRecord("player1uid", "Player1", "ashfall", "normal", "time", 95, 3, 0, 600, true);
+            sync.QueueEncounterRecord("player1uid", "Player1", "ashfall", "normal", "time", 83.5, 3, 1, 600, true);
+            sync.QueueEncounterRecord("b", "Bob", "ashfall", "normal", "time", 3725, 3, 0, 7200, true);
+            sync.QueueEncounterRecord("c", "Cid", "ashfall", "hard", "time", 60, 3, 0, 600, true);
+            Assert.True(sync.Flush().Result);
             h.Execute("place zenvonix:holoencounter-ashfall 5 100 5");
             var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
             for (int i = 0; i < 100 && !be.Text.StartsWith("Fastest"); i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
-            Assert.Equal("Fastest runs\n1. Player1 — 01:23.50\n2. Unknown — 01:02:05.00", be.Text);
+            Assert.Equal("Fastest runs\n1. Player1 — 01:23.50\n2. Bob — 01:02:05.00", be.Text);
         }
 
         // ------------------------------------------------------------------ karma

@@ -737,7 +737,7 @@ namespace Games.Tests
         }
 
         /// <summary>A small site on 127.0.0.1 answering the site API's paths with the JSON given per path.</summary>
-        internal static System.Net.HttpListener Site(System.Collections.Generic.Dictionary<string, string> pages, out string baseUrl)
+        static System.Net.HttpListener Site(System.Collections.Generic.Dictionary<string, string> pages, out string baseUrl)
         {
             var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start();
