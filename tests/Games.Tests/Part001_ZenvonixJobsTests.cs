@@ -138,7 +138,14 @@ namespace Games.Tests
             Assert.Equal(new[] { "Stay", "Shoulder", "Head", "Trick", "Send home" }, wheel.Items.Select(i => i.Label));
             h.OnClient(() => wheel.Select(0));
             Assert.Contains("[chat] Cat (Default) stays here.", h.Execute("tick 2"));
-            Assert.Equal("stay", Owned(h, "cyterexpet:owner").GetBehavior<zenvonix.Modules.Pets.Entity.EntityBehaviorCosmeticPet>().Mode);
+            var pet = Owned(h, "cyterexpet:owner");
+            Assert.Equal("stay", pet.GetBehavior<zenvonix.Modules.Pets.Entity.EntityBehaviorCosmeticPet>().Mode);
+
+            // Ctrl+right-click on the pet opens the wheel too: on the client at once; the server's request to open it
+            // finds it open and opens no second one.
+            h.Execute("keys ctrl");
+            Assert.Single(h.Execute("interact " + pet.EntityId).Split('\n'), l => l == "[dialog opened] RadialMenuGui");
+            h.Execute("keys");
         }
 
         [Fact]

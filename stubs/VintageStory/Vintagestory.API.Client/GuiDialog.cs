@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.GuiDialog: a dialog: the stand-in records that it is open and tells the host.
+// Stand-in of the game's type Vintagestory.API.Client.GuiDialog: a dialog: opening it registers it with the loaded dialogs (closing unregisters it when UnregisterOnClose), the stand-in records that it is open and tells the host.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -44,6 +44,7 @@ namespace Vintagestory.API.Client
         {
             if (opened) return true;
             opened = true;
+            if (!capi.Gui.LoadedGuis.Contains(this)) capi.Gui.LoadedGuis.Add(this);
             if (!capi.Gui.OpenedGuis.Contains(this)) capi.Gui.OpenedGuis.Add(this);
             OnGuiOpened(); OnOpened?.Invoke(); OpenedOrClosed?.Invoke(this, true);
             return true;
@@ -53,6 +54,7 @@ namespace Vintagestory.API.Client
             if (!opened) return true;
             opened = false;
             capi.Gui.OpenedGuis.Remove(this);
+            if (UnregisterOnClose) capi.Gui.LoadedGuis.Remove(this);
             OnGuiClosed(); OnClosed?.Invoke(); OpenedOrClosed?.Invoke(this, false);
             return true;
         }
