@@ -125,6 +125,16 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void PetNamesOverTheLengthLimitOrOfAPetNotUnlockedAreRefused()
+        {
+            var h = Start();
+            Assert.Equal("That name is not allowed.", Run(h, "/pet name cat Tom"));
+            h.Execute("/pet unlock Player1 cat");
+            Assert.Equal("That name is not allowed.\nThat name is not allowed.", Run(h, "/pet name cat " + new string('x', 25)));
+            Assert.Equal("Pet renamed.", Run(h, "/pet name cat " + new string('x', 24)));
+        }
+
+        [Fact]
         public void PetHotkeyOpensTheCommandWheelWhoseStayKeepsThePetInPlace()
         {
             var h = Start();
@@ -287,6 +297,20 @@ namespace Games.Tests
             Assert.Contains("[dialog opened] MountBagDialog", h.Execute("interact " + mount.EntityId) + h.Execute("tick 2"));
             h.Execute("keys");
             Assert.Equal(6, h.ClientPlayer.InventoryManager.GetInventory("cyterexmountbag-player1uid").Count);
+        }
+
+        [Fact]
+        public void ASentBackMountComesAgainOnlyAfterItsCooldownAndTogglesAreSpacedOut()
+        {
+            var h = Start();
+            h.Execute("/mount unlock Player1 scorpion");
+            h.Execute("tick 40");
+            Assert.Equal("Your mount has arrived.", Run(h, "/mount summon"));
+            Assert.Equal("", Run(h, "/mount summon"));
+            h.Execute("tick 40");
+            Assert.Equal("Your mount was sent back.", Run(h, "/mount summon"));
+            h.Execute("tick 40");
+            Assert.Equal("Your mount is ready again in 2:58.", Run(h, "/mount summon"));
         }
 
         [Fact]
