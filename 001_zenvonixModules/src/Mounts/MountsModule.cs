@@ -28,6 +28,7 @@ public class MountsModule : IModule
     public string Name => "Mounts";
 
     private Server.MountService? service;
+    private Func<RadialMenuItem>? radialEntry;
 
     public void Initialize(Harmony harmony, ICoreAPI api)
     {
@@ -71,7 +72,7 @@ public class MountsModule : IModule
 
             // Returning null hides the radial entry. That happens when there is no player, no
             // active mount, or the active mount is no longer owned.
-            QuestJournalHotkeyHandler.ExtraItems.Add(() =>
+            QuestJournalHotkeyHandler.ExtraItems.Add(radialEntry = () =>
             {
                 var player = capi.World?.Player;
                 if (player == null) return null;
@@ -118,5 +119,8 @@ public class MountsModule : IModule
     {
         service?.Dispose();
         service = null;
+        // The radial entry leaves with the client it was made for.
+        if (radialEntry != null) QuestJournalHotkeyHandler.ExtraItems.Remove(radialEntry);
+        radialEntry = null;
     }
 }
