@@ -400,6 +400,9 @@ namespace Games.Tests
             var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
             for (int i = 0; i < 100 && !be.Text.StartsWith("Fastest"); i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
             Assert.Equal("Fastest runs\n1. Player1 — 01:23.50\n2. Bob — 01:02:05.00", be.Text);
+            // The Discord bot's pinned board of the same encounter reads the same runs.
+            var board = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.FetchAllAsync().Result.Single(b => b.Title == "⏱️ Fastest runs");
+            Assert.Equal(new[] { "Player1 — 1:23.50", "Bob — 1:02:05" }, board.Rows);
         }
 
         // ------------------------------------------------------------------ karma
