@@ -1,0 +1,274 @@
+using System.Linq;
+using GameHost;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Util;
+using Vintagestory.Server;
+using VsQuest;
+using VsQuest.Systems.EncounterEngine;
+using Xunit;
+
+namespace Games.Tests
+{
+    /// <summary>
+    /// 004_VsQuest encounters run end to end (assets: the encounter `wolfrun` with two waves, rewards, leash and
+    /// respawn; `wolftrial`'s ambient boss with phases, enrage, adds, loot, spectators and challenges; the altar,
+    /// ambient anchor and region control blocks).
+    /// </summary>
+    public class Part004_EncounterJobsTests
+    {
+        static readonly Vec3d Home = new Vec3d(512000.5, 1, 512000.5);
+
+        static Host StartAtHome()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => h.Player.Entity.TeleportTo(Home));
+            h.Tick(2);   // the world clock past its first moment, as in a running game
+            return h;
+        }
+
+        static Entity[] AliveWolves(Host h) => h.OnServer(() => h.Sapi.World.LoadedEntities.Values.Where(e => e.Alive && e.Code?.ToString() == "brinevan:wolf").ToArray());
+
+        static void Kill(Host h, Entity e) => h.OnServer(() => e.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
+
+        static string Gold(Host h) => h.Execute("/avq cur get Player1 gold");
+
+        static int Tokens(Host h) => h.OnServer(() => h.Player.InventoryManager.GetOwnInventory("hotbar").Concat(h.Player.InventoryManager.GetOwnInventory("backpack"))
+            .Where(s => s.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize));
+
+        static EncounterRunner Runner(Host h, string id = "wolfrun") => h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner(id);
+
+        /// <summary>Kills the wolves of the running wave and waits for the next step.</summary>
+        static void ClearWave(Host h)
+        {
+            foreach (var wolf in AliveWolves(h)) Kill(h, wolf);
+            h.Tick(30);
+        }
+
+        [Fact]
+        public void AnEncounterRunsItsWavesAndEndsWithRewardsLeaderboardAndCooldown()
+        {
+            var h = StartAtHome();
+            h.Execute("/avq encounter start wolfrun normal");
+            h.Tick(2);
+            var first = Assert.Single(AliveWolves(h));
+            Assert.Equal(1.5f, first.WatchedAttributes.GetFloat("brinevan:encounter:damageMult"));
+
+            int start = h.Output.Count;
+            ClearWave(h);
+            Assert.Single(AliveWolves(h));
+            Assert.Equal(1, Runner(h).State.currentWaveIndex);
+            ClearWave(h);
+
+            Assert.Contains("cleared", h.OutputSince(start));
+            Assert.Equal(EncounterStatus.Cooldown, Runner(h).Status);
+            Assert.Equal(2, Tokens(h));
+            Assert.Contains("10", Gold(h));
+            var best = h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().GetBestResult(h.Player.PlayerUID, "wolfrun:normal"));
+            Assert.NotNull(best);
+            Assert.Contains("Status: Cooldown", h.Execute("/avq encounter status wolfrun"));
+        }
+
+        [Fact]
+        public void LeavingTheZoneFailsTheRunWithHalfTheCurrencyForTheClearedWave()
+        {
+            var h = StartAtHome();
+            h.Execute("/avq encounter start wolfrun normal");
+            h.Tick(2);
+            ClearWave(h);
+            int start = h.Output.Count;
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512100.5, 1, 512000.5)));
+            h.Tick(60);
+
+            Assert.Contains("fell in", h.OutputSince(start));
+            Assert.Equal(EncounterStatus.Cooldown, Runner(h).Status);
+            Assert.Empty(AliveWolves(h));
+            Assert.Contains("5", Gold(h));
+            Assert.Equal(0, Tokens(h));
+        }
+
+        [Fact]
+        public void WaveMobsAreLeashedToTheAnchorAndFallenPlayersRespawnThere()
+        {
+            var h = StartAtHome();
+            h.Execute("/avq encounter start wolfrun normal");
+            h.Tick(2);
+            var wolf = Assert.Single(AliveWolves(h));
+            h.OnServer(() => wolf.TeleportTo(new Vec3d(512030.5, 1, 512000.5)));
+            h.Tick(30);
+            Assert.True(h.OnServer(() => wolf.Pos.XYZ.DistanceTo(Home)) < 10);
+
+            // The game's player entity type carries the health behavior whose death the encounter hears of.
+            h.OnServer(() => h.Player.Entity.AddBehavior(new Vintagestory.GameContent.EntityBehaviorHealth(h.Player.Entity)));
+            h.OnServer(() => h.Player.Entity.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Entity, SourceEntity = wolf }));
+            h.Tick(2);
+            var spawn = h.OnServer(() => ((Vintagestory.API.Server.IServerPlayer)h.Player).GetSpawnPosition(false));
+            Assert.NotNull(spawn);
+            Assert.True(spawn.XYZ.DistanceTo(Home) <= 4);
+            Assert.Equal(1, Runner(h).State.participantDeaths[h.Player.PlayerUID]);
+
+            // With its only player dead the run fails.
+            h.Tick(20);
+            Assert.Equal(EncounterStatus.Cooldown, Runner(h).Status);
+            Assert.Empty(AliveWolves(h));
+        }
+
+        [Fact]
+        public void AltarStartLocksItsPlayersOutUntilTheLockoutEnds()
+        {
+            var h = StartAtHome();
+            var pos = new BlockPos(512004, 1, 512000);
+            h.Place("brinevan:encountercontrol", pos);
+            void PressStart() { h.OnClient(() => ((IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 5001,
+                SerializerUtil.Serialize(new EncounterAltarGuiData { encounterId = "wolftrial", difficultyId = "normal" }))); h.Pump(); h.Tick(2); }
+
+            PressStart();
+            Assert.True(Runner(h, "wolftrial").IsActive);
+            var lockouts = h.Sapi.ModLoader.GetModSystem<EncounterLockoutStore>();
+            Assert.Equal(24, h.OnServer(() => lockouts.GetRemainingHours(h.Player.PlayerUID, "wolftrial", h.Sapi.World.Calendar.TotalHours)), 1);
+
+            h.Execute("/avq encounter stop wolftrial");
+            h.Execute("/avq encounter resetcooldown wolftrial");
+            h.Tick(30);
+            int start = h.Output.Count;
+            PressStart();
+            Assert.Contains("You are locked out of this encounter for now.", h.OutputSince(start));
+            Assert.Null(Runner(h, "wolftrial"));
+
+            ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 25;
+            PressStart();
+            Assert.True(Runner(h, "wolftrial").IsActive);
+        }
+
+        [Fact]
+        public void AmbientBossGoesThroughItsPhasesEnragesCallsAddsAndDropsItsLoot()
+        {
+            var h = StartAtHome();
+            h.Place("brinevan:ambientcontrol", new BlockPos(512005, 1, 512000));
+            h.Tick(40);
+            var orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
+            var boss = h.OnServer(() => orchestrator.GetAliveTrackedBosses().Single().entity);
+            Assert.Equal(0, orchestrator.PhaseStateMachine.CurrentPhaseIndex);
+            Assert.False(orchestrator.EnrageSystem.IsEnraged);
+
+            h.Tick(100);
+            Assert.True(boss.Alive);
+            Assert.Equal(1, orchestrator.PhaseStateMachine.CurrentPhaseIndex);
+            Assert.Equal(2, orchestrator.AddManager.LivingAddCount);
+            Assert.True(orchestrator.EnrageSystem.IsEnraged);
+            Assert.True(orchestrator.IsPlayerSpectator(h.Player.PlayerUID));
+
+            int start = h.Output.Count;
+            Kill(h, boss);
+            h.Tick(60);
+            Assert.Contains("[dialog opened] BossDefeatedOverlayGui", h.OutputSince(start));
+            Assert.Empty(AliveWolves(h));
+            var loot = h.OnServer(() => h.Sapi.World.LoadedEntities.Values.OfType<EntityItem>().Single());
+            Assert.Equal(("brinevan:ashstone", 3), (loot.Itemstack.Collectible.Code.ToString(), loot.Itemstack.StackSize));
+            Assert.Contains("State: DEAD (respawn in", h.Execute("/avq ambient status wolftrial"));
+        }
+
+        /// <summary>Accepts the alpha's boss quest, hits the boss, waits the given ticks, kills it; returns its best result.</summary>
+        static VsQuest.Systems.Reputation.BestResult FightAlpha(Host h, int ticksBeforeKill, out string shown)
+        {
+            h.Place("brinevan:ambientcontrol", new BlockPos(512005, 1, 512000));
+            h.Tick(40);
+            var orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
+            var boss = h.OnServer(() => orchestrator.GetAliveTrackedBosses().Single().entity);
+            int start = h.Output.Count;
+            h.Execute("/avq quest start brinevan:trialalpha");
+            h.Execute("hit " + boss.EntityId);
+            h.Tick(ticksBeforeKill);
+            Kill(h, boss);
+            h.Tick(40);
+            shown = h.OutputSince(start);
+            return h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().GetBestResult(h.Player.PlayerUID, "wolftrial-alpha:1"));
+        }
+
+        [Fact]
+        public void BossQuestFightPassesItsChallengesAndRecordsThemWithTheKill()
+        {
+            var h = StartAtHome();
+            var best = FightAlpha(h, 100, out string shown);   // past its enrage (4 s)
+            Assert.Contains("[dialog opened] DeathRecapGui", shown);
+            Assert.Equal((2, 1), (best.bestChallengesCount, best.deathlessKills));
+        }
+
+        [Fact]
+        public void KillingTheBossBeforeItEnragesMissesTheEnrageChallenge()
+        {
+            var h = StartAtHome();
+            var best = FightAlpha(h, 10, out _);
+            Assert.Equal((1, 1), (best.bestChallengesCount, best.deathlessKills));
+        }
+
+        [Fact]
+        public void AnAmbientBossIsResetOnlyAfterItsFightWentQuiet()
+        {
+            var h = StartAtHome();
+            h.Place("brinevan:ambientcontrol", new BlockPos(512005, 1, 512000));
+            h.Tick(40);
+            var orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
+            long Boss() => h.OnServer(() => orchestrator.GetAliveTrackedBosses().Single().entity.EntityId);
+            var calendar = (Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar;
+            long first = Boss();
+            calendar.StartTotalHours += 2;
+            h.Tick(60);
+            Assert.Equal(first, Boss());   // never fought: it stays
+
+            // A player's hit puts it in combat (what the combat module records), then the fight goes quiet.
+            h.OnServer(() => orchestrator.SpawnLifecycle.RecordDamage("wolftrial-alpha", calendar.TotalHours));
+            calendar.StartTotalHours += 2;
+            h.Tick(60);
+            Assert.NotEqual(first, Boss());
+        }
+
+        [Fact]
+        public void RegionControlBlocksSpawnsAndWarmsThePlayersInsideUntilItsConfigChanges()
+        {
+            var h = StartAtHome();
+            var pos = new BlockPos(512005, 1, 512000);
+            h.Place("brinevan:regioncontrol", pos);
+            h.Tick(20);
+            var watched = h.Player.Entity.WatchedAttributes;
+            Assert.True(h.OnServer(() => watched.GetBool("brinevan:encounter:temporalblocker")));
+            Assert.Equal(5f, h.OnServer(() => watched.GetFloat("brinevan:encounter:warmth")));
+
+            var events = (ServerEventManager)h.Sapi.EventNative;
+            bool MaySpawn(double x) => h.OnServer(() => { var props = h.Sapi.World.GetEntityType(new AssetLocation("brinevan:wolf"));
+                return events.TriggerTrySpawnEntity(h.Sapi.World.BlockAccessor, ref props, new Vec3d(x, 1, 512000.5), 0); });
+            Assert.False(MaySpawn(512008.5));
+            Assert.True(MaySpawn(512030.5));
+
+            int start = h.Output.Count;
+            h.Execute("keys shift");
+            h.Execute("use 512005 1 512000");
+            h.Execute("keys");
+            h.Tick(2);
+            Assert.Contains("[dialog opened] RegionControlConfigGui", h.OutputSince(start));
+
+            // The config dialog's save button sends this packet.
+            h.OnClient(() => ((IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 5201,
+                SerializerUtil.Serialize(new RegionControlConfigData { zoneRadius = 10 })));
+            h.Pump();
+            h.Tick(20);
+            Assert.True(MaySpawn(512008.5));
+            Assert.False(h.OnServer(() => watched.GetBool("brinevan:encounter:temporalblocker")));
+            Assert.Equal(0f, h.OnServer(() => watched.GetFloat("brinevan:encounter:warmth")));
+        }
+
+        [Fact]
+        public void EncounterDiagnosticsCountTheEntitiesAroundTheClient()
+        {
+            var h = Hosts.Start();
+            h.Spawn("brinevan:wolf", new Vec3d(512010, 110, 512000));
+            h.Spawn("brinevan:wolf", new Vec3d(512200, 110, 512000));
+            h.Tick(2);
+            string shown = h.Execute(".encdiag");
+            Assert.Contains("Entities within 60m: 2 (alive 2, dead 0)", shown);
+            Assert.Contains("brinevan:wolf x1", shown);
+        }
+    }
+}
