@@ -27,14 +27,6 @@ namespace Games.Tests
 
         static T Opened<T>(Host h) => h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<T>().Single());
 
-        /// <summary>Hands the player's watched attribute to the client as the game's attribute sync does (the stand-in copies
-        /// watched attributes when an entity spawns only).</summary>
-        static void SyncToClient(Host h, string key) => h.OnClient(() =>
-        {
-            h.ClientPlayer.Entity.WatchedAttributes[key] = h.Player.Entity.WatchedAttributes[key].Clone();
-            h.ClientPlayer.Entity.WatchedAttributes.MarkPathDirty(key);
-        });
-
         // ------------------------------------------------------------------ bounty board
 
         [Fact]
@@ -188,8 +180,6 @@ namespace Games.Tests
             h.Execute("/pet equip cat");
             h.Execute("/mount unlock Player1 scorpion");
             h.Execute("tick 40");
-            SyncToClient(h, "cyterexpets");
-            SyncToClient(h, "cyterexmounts");
             h.Execute("/profile");
             h.Execute("tick 2");
             var packet = h.OnClient(() => h.Capi.ModLoader.GetModSystem<VsQuest.Gui.PlayerProfile.PlayerProfileNetworkHandler>().LastPacket);
@@ -286,7 +276,6 @@ namespace Games.Tests
             var h = Start();
             h.Execute("/mount unlock Player1 scorpion");
             h.Execute("tick 40");
-            SyncToClient(h, "cyterexmounts");
             Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key " + VsQuest.QuestJournalHotkeyHandler.HotkeyCode));
             var menu = Opened<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
             int entry = menu.Items.FindLastIndex(i => i.Label == "Summon mount");
