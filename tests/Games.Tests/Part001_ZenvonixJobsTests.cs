@@ -149,6 +149,7 @@ namespace Games.Tests
             h.Execute("keys ctrl");
             Assert.Single(h.Execute("interact " + pet.EntityId).Split('\n'), l => l == "[dialog opened] RadialMenuGui");
             h.Execute("keys");
+            Assert.Equal("Follow", Opened<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h).Items[0].Label);
         }
 
         [Fact]
@@ -322,6 +323,29 @@ namespace Games.Tests
             double plain = Vintagestory.API.Config.GlobalConstants.BaseJumpForce / 60f;
             Assert.Equal(plain * 2, Jump(mount), 4);
             Assert.Equal(plain, Jump(h.Player.Entity), 4);
+        }
+
+        [Fact]
+        public void ARiddenMountJumpsOnTheRidersJumpThenWaitsOutItsCooldown()
+        {
+            var h = Start();
+            h.Execute("/mount unlock Player1 scorpion");
+            h.Execute("tick 40");
+            h.Execute("/mount summon");
+            var mount = Owned(h, "cyterexmount:owner");
+            h.Execute("interact " + mount.EntityId);
+            Assert.Same(mount, h.Player.Entity.MountedOn.Entity);
+            double Jump()
+            {
+                h.OnServer(() => { mount.OnGround = true; mount.Pos.Motion.Set(0, 0, 0); h.Player.Entity.Controls.Jump = true; });
+                h.Execute("tick 1");
+                return h.OnServer(() => { h.Player.Entity.Controls.Jump = false; return mount.Pos.Motion.Y; });
+            }
+            Assert.Equal(Vintagestory.API.Config.GlobalConstants.BaseJumpForce / 60f * 2, Jump(), 4);
+            h.Execute("tick 20");
+            Assert.Equal(0, Jump());
+            h.Execute("tick 10");
+            Assert.True(Jump() > 0);
         }
 
         // ------------------------------------------------------------------ holograms

@@ -41,6 +41,7 @@ namespace Vintagestory.Common
             CollectibleBehaviorClassToTypeMapping["wearable"] = typeof(Vintagestory.GameContent.CollectibleBehaviorWearable);
             BlockEntityBehaviorClassToTypeMapping["Animatable"] = typeof(Vintagestory.GameContent.BEBehaviorAnimatable);
             EntityBehaviorClassToTypeMapping["nametag"] = typeof(Vintagestory.GameContent.EntityBehaviorNameTag);
+            EntityBehaviorClassToTypeMapping["rideable"] = typeof(Vintagestory.GameContent.EntityBehaviorRideable);
             EntityBehaviorClassToTypeMapping["seraphinventory"] = typeof(Vintagestory.GameContent.EntityBehaviorSeraphInventory);
         }
         public string GetBlockEntityClass(Type type) => BlockEntityClassToTypeMapping.FirstOrDefault(kv => kv.Value == type).Key;

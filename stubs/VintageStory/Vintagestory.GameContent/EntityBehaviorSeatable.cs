@@ -26,5 +26,22 @@ namespace Vintagestory.GameContent
         public EntityControls ControllingControls => (Controller as EntityAgent)?.Controls;
         public EntityBehaviorSeatable(Entity entity) : base(entity) { }
         public override string PropertyName() => "seatable";
+
+        /// <summary>Makes one seat for each entry of the behaviour's "seats" list (none when the list is absent).</summary>
+        public override void Initialize(EntityProperties properties, JsonObject attributes)
+        {
+            base.Initialize(properties, attributes);
+            var configs = attributes?["seats"].AsObject<SeatConfig[]>();
+            if (configs == null) return;
+            Seats = configs.Select((c, i) => (IMountableSeat)new EntityRideableSeat(this, c.SeatId ?? "seat" + i, c)).ToArray();
+        }
+
+        /// <summary>A click on the entity seats the clicking entity on the first seat that takes it.</summary>
+        public override void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode, ref EnumHandling handled)
+        {
+            if (mode != EnumInteractMode.Interact || byEntity == null || byEntity.MountedOn?.MountSupplier == this) return;
+            var seat = Seats.FirstOrDefault(s => s != null && s.Passenger == null && s.CanMount(byEntity));
+            if (seat != null && byEntity.TryMount(seat)) handled = EnumHandling.PreventSubsequent;
+        }
     }
 }
