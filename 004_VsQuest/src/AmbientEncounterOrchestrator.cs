@@ -292,6 +292,10 @@ namespace VsQuest
                 OldPhaseIndex = oldIdx,
                 NewPhaseIndex = newIdx
             });
+
+            // A boss phase is the stage a checkpoint is tied to; the players in range are its participants.
+            var checkpoint = definition?.checkpoints?.checkpoints?.Find(c => c != null && c.stageIndex == newIdx);
+            if (checkpoint != null) checkpointSystem?.ReachCheckpoint(checkpoint.checkpointId, newIdx, GetPlayersInHudRange(fresh: true).ToList());
         }
 
         private void OnBossEnraged(string bossKey, Entity entity)
@@ -2848,6 +2852,9 @@ namespace VsQuest
             // Reward bricks are created before the others so loot and scoring exist for the whole
             // fight.
             InitializeRewardBricks();
+
+            // The boss's health scales with the group of players in range at its spawn.
+            entity.ScaleHealth(ComputeGroupScaling(sapi.World.AllOnlinePlayers.Count(p => IsPlayerInHudRange(p.PlayerUID))).bossHealthMult);
 
             var points = anchorStore?.GetOrderedPoints(EncounterId);
             // An index past the end of the points leaves the encounter bricks with a null anchor
