@@ -214,6 +214,7 @@ namespace GameHost
                     if ((json["combustibleProps"] ?? ByType(json["combustiblePropsByType"] as JObject, code)) is JObject combustible) obj.CombustibleProps = Combustible(combustible, domain);
                     if (json["tool"] != null && Enum.TryParse<EnumTool>((string)json["tool"], true, out var tool)) obj.Tool = tool;
                     obj.ToolTier = (int?)json["tooltier"] ?? 0;
+                    if ((json["lightHsv"] ?? ByType(json["lightHsvByType"] as JObject, code)) is JArray hsv) obj.LightHsv = hsv.Select(v => (byte)(int)v).ToArray();
                     if (json["miningspeed"] is JObject speeds) obj.MiningSpeed = speeds.Properties().Where(p => Enum.TryParse<EnumBlockMaterial>(p.Name, true, out _)).ToDictionary(p => Enum.Parse<EnumBlockMaterial>(p.Name, true), p => (float)p.Value);
                     if (json["damagedby"] is JArray damagedBy) obj.DamagedBy = damagedBy.Select(d => Enum.Parse<EnumItemDamageSource>((string)d, true)).ToArray();
                     var behaviors = new List<CollectibleBehavior>();
@@ -236,7 +237,6 @@ namespace GameHost
                         if (json["shape"]?["base"] != null) block.Shape = new CompositeShape { Base = AssetLocation.Create((string)json["shape"]["base"], domain) };
                         block.Replaceable = (int?)json["replaceable"] ?? 0;
                         block.RequiredMiningTier = (int?)json["requiredMiningTier"] ?? 0;
-                        if (json["lightHsv"] is JArray hsv) block.LightHsv = hsv.Select(v => (byte)(int)v).ToArray();
                         if (json["blockmaterial"] != null && Enum.TryParse<EnumBlockMaterial>((string)json["blockmaterial"], true, out var mat)) block.BlockMaterial = mat;
                         world.Blocks.Add(block);
                     }

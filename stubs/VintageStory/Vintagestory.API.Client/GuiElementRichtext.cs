@@ -42,6 +42,8 @@ namespace Vintagestory.API.Client
                 posX = nextX;
             }
             TotalHeight = bottom;
+            // The element's bounds take the height of the text, unscaled.
+            if (Bounds != null) Bounds.fixedHeight = TotalHeight / GuiScale;
         }
 
         public void RecomposeText()

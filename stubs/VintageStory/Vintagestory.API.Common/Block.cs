@@ -139,7 +139,7 @@ namespace Vintagestory.API.Common
         }
         public virtual BlockDropItemStack[] GetDropsForHandbook(ItemStack handbookStack, IPlayer forPlayer) => new[] { new BlockDropItemStack(handbookStack.Clone()) };
         public virtual BlockSounds GetSounds(IBlockAccessor blockAccessor, BlockSelection blockSel, ItemStack stack = null) => Sounds;
-        public override byte[] GetLightHsv(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => LightHsv;
+        public override byte[] GetLightHsv(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => base.GetLightHsv(blockAccessor, pos, stack);
         public virtual bool DoPartialSelection(IWorldAccessor world, BlockPos pos) => false;
         public virtual int GetRetention(BlockPos pos, BlockFacing facing, EnumRetentionType type) => 0;
         public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => true;

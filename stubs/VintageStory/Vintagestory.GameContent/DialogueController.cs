@@ -39,18 +39,28 @@ namespace Vintagestory.GameContent
 
         public void JumpTo(string code)
         {
+            waitingCmp = null;
             currentDialogueCmp = dialogue.FirstOrDefault(c => c?.Code == code);
             ContinueExecute();
         }
 
+        /// <summary>The step that was shown and waits for the player; continuing goes on to its own JumpTo.</summary>
+        protected DialogueComponent waitingCmp;
+
         /// <summary>Runs steps from the current one until a step waits (returns no next code).</summary>
         public void ContinueExecute()
         {
+            if (currentDialogueCmp != null && currentDialogueCmp == waitingCmp)
+            {
+                waitingCmp = null;
+                string jump = currentDialogueCmp.JumpTo;
+                currentDialogueCmp = jump == null ? null : dialogue.FirstOrDefault(c => c?.Code == jump);
+            }
             int guard = 0;
             while (currentDialogueCmp != null && guard++ < 100)
             {
                 string next = currentDialogueCmp.Execute();
-                if (next == null) return;
+                if (next == null) { waitingCmp = currentDialogueCmp; return; }
                 currentDialogueCmp = dialogue.FirstOrDefault(c => c?.Code == next);
             }
         }

@@ -47,6 +47,7 @@ namespace Vintagestory.GameContent
         /// <summary>Adds the components a dialogue step emitted below the text shown so far.</summary>
         public void EmitDialogue(RichTextComponentBase[] cmps)
         {
+            if (textElem != null) { allDialogue.Clear(); allDialogue.AddRange(textElem.Components); }
             allDialogue.AddRange(cmps ?? Array.Empty<RichTextComponentBase>());
             textElem?.SetNewText(allDialogue.ToArray());
             updateScrollbarBounds();

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.ModSystemWearableStats: the mod system that lets worn gear (armour, shields) take the damage a player receives; the stand-in passes the damage through its shield step.
+// Stand-in of the game's type Vintagestory.GameContent.ModSystemWearableStats: the mod system that lets worn gear (armour, shields) take the damage a player receives; the stand-in passes the damage through its shield step (a shield in hand takes part of the hit).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,6 +48,17 @@ namespace Vintagestory.GameContent
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public float applyShieldProtection(IPlayer player, float damage, DamageSource dmgSource)
         {
+            // Each shield in hand ("shield": { "protectionChance", "damageAbsorption" }) may take part of the hit and wears by one.
+            var entity = player?.Entity;
+            if (entity == null) return damage;
+            foreach (var slot in new[] { entity.LeftHandItemSlot, entity.RightHandItemSlot })
+            {
+                var shield = slot?.Itemstack?.ItemAttributes?["shield"];
+                if (shield == null || !shield.Exists || damage <= 0) continue;
+                if (entity.World.Rand.NextDouble() >= shield["protectionChance"].AsFloat(1)) continue;
+                damage = Math.Max(0, damage - shield["damageAbsorption"].AsFloat(0));
+                slot.Itemstack.Collectible.DamageItem(entity.World, entity, slot, 1, true);
+            }
             return damage;
         }
     }
