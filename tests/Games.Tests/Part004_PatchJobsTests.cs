@@ -105,6 +105,21 @@ namespace Games.Tests
             Assert.Equal(1, largest);
         }
 
+        [Fact]
+        public void ClickingAPlayerBotKeepsNpcControlsEditModeShutButSelectsTheBot()
+        {
+            var h = Hosts.Start();
+            var (handling, selected) = h.OnServer(() =>
+            {
+                var bot = new EntityPlayerBot { EntityId = 4711 };
+                var handled = EnumHandling.PassThrough;
+                ((Vintagestory.Server.ServerEventManager)h.Sapi.Event).TriggerPlayerInteractEntity(bot, h.Player, h.Player.InventoryManager.ActiveHotbarSlot, new Vec3d(), 1, ref handled);
+                return (handled, h.Sapi.ModLoader.GetModSystem<Vintagestory.ServerMods.NpcControl>().CurrentEntityId(h.Player.PlayerUID));
+            });
+            Assert.Equal(EnumHandling.Handled, handling);
+            Assert.Equal(4711, selected);
+        }
+
         // ------------------------------------------------------------------ dialogue
 
         static GuiDialogueDialog OpenDialogue(Host h, Entity giver) => h.OnClient(() =>
