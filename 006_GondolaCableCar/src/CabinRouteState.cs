@@ -15,7 +15,7 @@ public sealed class CabinRouteState
     [ProtoMember(4)] public double Speed { get; set; }
     /// <summary>Gear stored as its sign: -1 reverse, 0 neutral, 1 forward.</summary>
     [ProtoMember(5)] public int DirectionValue { get; set; }
-    [ProtoMember(6)] public int LastNonNeutralDirectionValue { get; set; } = 1;
+    [ProtoMember(6)] public int LastNonNeutralDirectionValue { get; set; }
     [ProtoMember(7)] public bool ParkingLatch { get; set; }
     [ProtoMember(8)] public double DwellSecondsRemaining { get; set; }
     [ProtoMember(9)] public List<string> RequestedStopNodeIds { get; set; } = new();

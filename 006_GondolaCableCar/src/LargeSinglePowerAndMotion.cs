@@ -30,8 +30,9 @@ internal static class LargeSinglePower
 
     internal static double Total(LargeSingleRouteRecord route, OrderedRoutePath path)
     {
-        // Only stations that appear on the ordered path supply drive power.
-        var stations = path.OrderedNodes.Where(n => n.Kind == GondolaNodeKind.Station)
+        // Only stations that appear on the ordered path supply drive power (a large station is a
+        // Terminal of the path; its entries are the path's Station stops).
+        var stations = path.OrderedNodes.Where(n => n.Kind == GondolaNodeKind.Terminal)
             .Select(n => n.NodeId).ToHashSet(StringComparer.Ordinal);
         return SharedMechanicalDriveLoad.Power(route.Nodes.Where(n => stations.Contains(n.Id))
             .SelectMany(n => n.ControlPower.Values));

@@ -46,7 +46,7 @@ namespace Games.Tests
 
         // A large structure placed by the planner's placement packet (z blocks along the route), then each stage paid by a `use`
         // on its site block with the stage's materials in the hotbar (the main one in hand); the last stage completes it.
-        static LargeSingleNode Build(Host h, string profile, int z, bool clearSelection)
+        internal static LargeSingleNode Build(Host h, string profile, int z, bool clearSelection)
         {
             if (clearSelection) h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
             h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + z)));
@@ -88,7 +88,7 @@ namespace Games.Tests
             return h.OutputSince(start);
         }
 
-        static LargeSingleRouteRecord[] Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).LargeWorld.Store.Snapshot();
+        internal static LargeSingleRouteRecord[] Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).LargeWorld.Store.Snapshot();
 
         // Two roofed stations 60 blocks apart along z, each with its entry towards the other, the entries' rollers joined by the spool.
         static (LargeSingleNode A, LargeSingleNode B) LargeRoute(Host h, System.Action<LargeSingleCablePreviewMessage> preview = null)
@@ -133,11 +133,12 @@ namespace Games.Tests
         }
 
         // The large route with its cabin placed from the kit at the first station.
-        static EntityLargeGondolaCabin RouteWithCabin(Host h)
+        internal static EntityLargeGondolaCabin RouteWithCabin(Host h)
         {
             LargeRoute(h);
             var station = Routes(h)[0].Nodes.First(n => n.Kind == LargeSingleStructureKind.RoofedStation);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(station.X + 5.5, station.Y + 1, station.Z + 2.5)));
+            // The player looks along the route (the house faces the way the player looks; the lever's first gear drives it forward).
+            h.OnServer(() => { h.Player.Entity.TeleportTo(new Vec3d(station.X + 5.5, station.Y + 1, station.Z + 2.5)); h.Player.Entity.Pos.Yaw = station.Z > 512030 ? 0 : (float)System.Math.PI; });
             h.Execute("hold gondolacablecar:large-gondola-cabin");
             h.Execute($"use {station.X + 5} {station.Y} {station.Z}");
             for (int i = 0; i < 100 && !h.Server.LoadedEntities.Values.OfType<EntityLargeGondolaCabin>().Any(); i++) { h.Tick(1); System.Threading.Thread.Sleep(5); }
@@ -153,7 +154,13 @@ namespace Games.Tests
             var h = Hosts.Start();
             var cabin = RouteWithCabin(h);
             Assert.Equal(GondolaGearDirection.Neutral, Routes(h)[0].Cabin.Direction);
-            // The player inside, 1.2 blocks from the captain's lever, pulls it (the client's control request).
+            Assert.DoesNotContain("[error large-control]", PullLever(h, cabin));
+            Assert.NotEqual(GondolaGearDirection.Neutral, Routes(h)[0].Cabin.Direction);
+        }
+
+        // The player inside, 1.2 blocks from the captain's lever, pulls it (the client's control request); returns the output since.
+        internal static string PullLever(Host h, EntityLargeGondolaCabin cabin)
+        {
             var c = LargeCabinControlGeometry.Centre;
             double len = System.Math.Sqrt(c.X * c.X + c.Z * c.Z);
             var eye = LargeHousePicking.ToWorld(new Vec3d(c.X * (1 - 1.2 / len), c.Y + 0.3, c.Z * (1 - 1.2 / len)), cabin.Pos.XYZ, cabin.Pos.Yaw);
@@ -161,8 +168,7 @@ namespace Games.Tests
             int st = h.Output.Count;
             h.OnClient(() => ((EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId)).RequestCabinControl());
             h.Pump();
-            Assert.DoesNotContain("[error large-control]", h.OutputSince(st));
-            Assert.NotEqual(GondolaGearDirection.Neutral, Routes(h)[0].Cabin.Direction);
+            return h.OutputSince(st);
         }
 
         [Fact]

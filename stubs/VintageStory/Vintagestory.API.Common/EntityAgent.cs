@@ -32,7 +32,12 @@ namespace Vintagestory.API.Common
         public virtual bool TryGiveItemStack(ItemStack itemstack) => false;
         // Declared overrides (as in the game) so EntityAgent's own tick, interaction and damage can be patched.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override void OnGameTick(float dt) { base.OnGameTick(dt); }
+        public override void OnGameTick(float dt)
+        {
+            base.OnGameTick(dt);
+            // As the game's mounted entities: a seated entity is carried with its seat.
+            if (MountedOn?.SeatPosition is EntityPos seat) Pos.SetPos(seat.X, seat.Y, seat.Z);
+        }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode) { base.OnInteract(byEntity, itemslot, hitPosition, mode); }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
