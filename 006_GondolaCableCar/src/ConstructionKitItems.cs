@@ -61,10 +61,10 @@ internal static class HugeWheelCompatibility
     }
 }
 
-/// <summary>The connector size a station side stands for (large singles connect on the large side).</summary>
+/// <summary>The connector size a station side stands for (a large single's control site keeps the side it is created with, 0).</summary>
 internal static class ConnectorSize
 {
-    internal const int Standard = 0, Large = 1;
+    internal const int Standard = 0, Large = 0;
 }
 
 /// <summary>

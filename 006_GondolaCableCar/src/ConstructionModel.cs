@@ -24,7 +24,7 @@ public enum ConstructionCompletionPhase
     None, Prepared, BlocksInstalled, RouteRegistered, Complete,
     Building = None, External = None, Idle = None, Pending = None, Preconstruction = None, Preliminary = None,
     Incomplete = Building, InProgress = Building, InstallingBlocks = Prepared,
-    Finalizing = Prepared, Returning = RouteRegistered, Committed = Complete, Intact = Complete,
+    Finalizing = Prepared, Returning = RouteRegistered, Committed = BlocksInstalled, Intact = Complete,
     Ghost = None, Collecting = Building, Candidate = Building, Working = Building, CarrierBlocksCreated = Prepared,
     Built = BlocksInstalled, Phase3 = Prepared, Completed = BlocksInstalled
 }

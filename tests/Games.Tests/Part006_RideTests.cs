@@ -51,5 +51,56 @@ namespace Games.Tests
             Assert.IsType<LargeFurnitureSeat>(h.Player.Entity.MountedOn);
             Assert.True(h.Player.Entity.Pos.XYZ.DistanceTo(rider) > 1);
         }
+
+        // A hotbar of stacks, the first in hand.
+        static void Hotbar(Host h, params string[] codes) => h.OnServer(() =>
+        {
+            var hotbar = h.Player.InventoryManagerNative.Hotbar;
+            for (int i = 0; i < 10; i++) hotbar[i].Itemstack = null;
+            for (int i = 0; i < codes.Length; i++)
+            {
+                var loc = new AssetLocation(codes[i]);
+                hotbar[i].Itemstack = new ItemStack((CollectibleObject)h.Server.GetItem(loc) ?? h.Server.GetBlock(loc), 1);
+            }
+            h.Player.InventoryManagerNative.ActiveHotbarSlotNumber = 0;
+        });
+
+        [Fact]
+        public void ALargeControlBuiltAtAStationAndTurnedDrivesTheRoute()
+        {
+            var h = Hosts.Start();
+            var cabin = Part006_LargeSystemTests.RouteWithCabin(h);
+            var route = Part006_LargeSystemTests.Routes(h)[0];
+            var station = route.Nodes.Single(n => n.Id == route.Cabin.LastDockedNodeId);
+            // The station selected with the planner; the planner's placement packet with profile large-single-control at a control spot.
+            h.OnServer(() => GondolaUtil.WritePlannerSelection(h.Player.Entity, new PlannerSelection(route.Id, station.Id, 0)));
+            var at = LargeSingleControls.Positions(station)[0];
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(at.X + 0.5, at.Y, at.Z + 1.5)));
+            h.Execute("hold gondolacablecar:routeplanner");
+            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
+                { X = at.X, Y = at.Y, Z = at.Z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true, ConstructionProfileCode = "large-single-control",
+                  HasExpectedTarget = true, ExpectedX = at.X, ExpectedY = at.Y, ExpectedZ = at.Z,
+                  HasConfirmation = true, ConfirmationX = at.X, ConfirmationY = at.Y - 1, ConfirmationZ = at.Z, ConfirmationHitX = 0.5, ConfirmationHitY = 1, ConfirmationHitZ = 0.5 }));
+            h.Pump();
+            var site = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot().Last();
+            Assert.Equal("large-single-control", site.ProfileCode);
+            // Its three stages: an axle, a plank block, a copper rod; the last completes it into the control block.
+            foreach (var code in new[] { "game:woodenaxle-ud", "game:planks-oak-ud", "game:rod-copper" })
+            {
+                Hotbar(h, code);
+                h.Execute($"use {site.X} {site.Y} {site.Z}");
+            }
+            var control = h.OnServer(() => h.Server.BlockAccessor.GetBlockEntity(new BlockPos(site.X, site.Y, site.Z)) as BlockEntityLargeSingleControl);
+            Assert.NotNull(control);
+            // The completion is confirmed on the chunk thread's clock; then the station holds its control.
+            for (int i = 0; i < 400 && Part006_LargeSystemTests.Routes(h)[0].Nodes.Single(n => n.Id == station.Id).Controls.Count == 0; i++) { h.Tick(1); System.Threading.Thread.Sleep(5); }
+            Assert.Single(Part006_LargeSystemTests.Routes(h)[0].Nodes.Single(n => n.Id == station.Id).Controls);
+            // Turned, with the gear set, the control alone drives the cabin along the route.
+            Assert.DoesNotContain("[error large-control]", Part006_LargeSystemTests.PullLever(h, cabin));
+            double start = Part006_LargeSystemTests.Routes(h)[0].Cabin.DistanceAlongRoute;
+            h.OnServer(() => control.GetBehavior<BEBehaviorLargeSingleConsumer>().Network = new MechanicalNetwork { networkId = 4, Speed = 1, NetworkTorque = 1 });
+            h.Tick(200);
+            Assert.True(System.Math.Abs(Part006_LargeSystemTests.Routes(h)[0].Cabin.DistanceAlongRoute - start) > 1);
+        }
     }
 }
