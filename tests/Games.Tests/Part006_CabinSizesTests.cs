@@ -12,7 +12,7 @@ namespace Games.Tests
     public class Part006_CabinSizesTests
     {
         // A right click on the entity with the held item (the held item's interaction with the entity selected).
-        static void UseHeldOn(Host h, Entity e) => h.OnServer(() =>
+        internal static void UseHeldOn(Host h, Entity e) => h.OnServer(() =>
         {
             var slot = h.Player.InventoryManager.ActiveHotbarSlot;
             var handling = EnumHandHandling.NotHandled;
@@ -20,7 +20,7 @@ namespace Games.Tests
         });
 
         // The virtual transport's saves run on the chunk thread's own clock (100 ms between attempts, 1 s between retries).
-        static void TickUntil(Host h, System.Func<bool> done)
+        internal static void TickUntil(Host h, System.Func<bool> done)
         {
             for (int i = 0; i < 600 && !done(); i++) { h.Tick(1); System.Threading.Thread.Sleep(10); }
         }

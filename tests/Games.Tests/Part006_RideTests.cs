@@ -102,5 +102,80 @@ namespace Games.Tests
             h.Tick(200);
             Assert.True(System.Math.Abs(Part006_LargeSystemTests.Routes(h)[0].Cabin.DistanceAlongRoute - start) > 1);
         }
+
+        [Fact]
+        public void ALargeCabinStoppedAtAnEntryIsLiftedOffItsRouteIntoTheInventory()
+        {
+            var h = Hosts.Start();
+            var cabin = Part006_LargeSystemTests.RouteWithCabin(h);
+            // At its station (a terminal of the route, not a boarding stop) the lifting tool is refused.
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(cabin.Pos.X, cabin.Pos.Y + 1, cabin.Pos.Z - 4));
+            h.Execute("hold gondolacablecar:liftingtool");
+            int st = h.Output.Count;
+            Part006_CabinSizesTests.UseHeldOn(h, cabin);
+            h.Pump();
+            Assert.Contains("gondola-lifting", h.OutputSince(st));
+            // Driven towards the far station, the gear is put in neutral at the first entry, where the cabin stops.
+            var route = Part006_LargeSystemTests.Routes(h)[0];
+            Assert.True(LargeSingleTopology.TryPath(route, GondolaCableCarModSystem.For(h.Sapi).Config, out var path, out _, out _));
+            double start = route.Cabin.DistanceAlongRoute;
+            TurnSidePorts(h, 1);
+            Part006_LargeSystemTests.PullLever(h, cabin);
+            h.Tick(20);
+            // The next entry ahead (a boarding stop: the path's Station kind).
+            int sign = System.Math.Sign(Part006_LargeSystemTests.Routes(h)[0].Cabin.DistanceAlongRoute - start);
+            double entry = Enumerable.Range(0, path.OrderedNodes.Count).Where(i => path.OrderedNodes[i].Kind == GondolaNodeKind.Station)
+                .Select(i => path.CumulativeNodeDistances[i]).OrderBy(d => sign * (d - start)).First(d => sign * (d - start) > 0);
+            for (int i = 0; i < 600; i++)
+            {
+                h.Tick(1);
+                var c = Part006_LargeSystemTests.Routes(h)[0].Cabin;
+                if (System.Math.Abs(entry - c.DistanceAlongRoute) <= 0.5) break;
+            }
+            var lever = Part006_LargeSystemTests.PullLever(h, cabin);
+            for (int i = 0; i < 400 && Part006_LargeSystemTests.Routes(h)[0].Cabin.Speed > 0; i++) h.Tick(1);
+            route = Part006_LargeSystemTests.Routes(h)[0];
+            Assert.True(GondolaGearDirection.Neutral == route.Cabin.Direction, lever + " " + route.Cabin.DistanceAlongRoute + " " + entry);
+            Assert.InRange(route.Cabin.DistanceAlongRoute, entry - GondolaLiftingRules.BoardingHalfLength, entry + GondolaLiftingRules.BoardingHalfLength);
+            // The player steps out beside the house and lifts it: the house leaves the route and comes back as its kit.
+            var beside = LargeHousePicking.ToWorld(new Vec3d(0, 0, -4.5), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            h.OnServer(() => h.Player.Entity.Pos.SetPos(beside.X, beside.Y, beside.Z));
+            h.Execute("hold gondolacablecar:liftingtool");
+            st = h.Output.Count;
+            Part006_CabinSizesTests.UseHeldOn(h, cabin);
+            h.Pump();
+            var lifted = h.OutputSince(st);
+            Assert.False(lifted.Contains("gondola-lifting"), lifted);
+            Part006_CabinSizesTests.TickUntil(h, () => !Part006_LargeSystemTests.Routes(h)[0].Cabin.Exists);
+            Assert.False(Part006_LargeSystemTests.Routes(h)[0].Cabin.Exists);
+            Assert.Null(h.Server.GetEntityById(cabin.EntityId));
+            Part006_CabinSizesTests.TickUntil(h, () => SmallSpoolPayment.PlayerSlots(h.Player).Any(s => s.Itemstack?.Collectible.Code.Path == "large-gondola-cabin"));
+            Assert.Contains(SmallSpoolPayment.PlayerSlots(h.Player), s => s.Itemstack?.Collectible.Code.Path == "large-gondola-cabin");
+        }
+
+        [Fact]
+        public void SmallCircuitsMediumLoopsLargeRoutesAndConstructionSitesAreSavedUnderTheirKeysAndReloaded()
+        {
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            var h = Host.Start(data);
+            Part006_CabinTests.SmallCircuit(h, false);
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Creative;
+            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512040.5)));
+            Part006_TransportTests.PlaceKit(h, "kit-medium-loop-tower", 0, 8, 40, "medium-loop-tower");
+            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            Part006_LargeSystemTests.Build(h, "large-single-roofed-station", 80, true);
+            var mod = GondolaCableCarModSystem.For(h.Sapi);
+            int small = mod.SmallCircuits.Records.Count(), medium = mod.MediumCircuits.Snapshot().Circuits.Count, sites = mod.ConstructionSites.Snapshot().Length;
+            Assert.True(small > 0 && medium > 0 && sites > 0);
+            h.Stop();
+            foreach (var key in new[] { "gondolacablecar:small-circuits", "gondolacablecar-medium-circuits-v1", "gondolacablecar:large-single-routes", "gondolacablecar:construction-sites-v1" })
+                Assert.True(h.Server.SaveGameNative.GetData(key) != null, key);
+            var again = GondolaCableCarModSystem.For(Host.Start(data).Sapi);
+            Assert.Equal(small, again.SmallCircuits.Records.Count());
+            Assert.Equal(medium, again.MediumCircuits.Snapshot().Circuits.Count);
+            Assert.Equal(sites, again.ConstructionSites.Snapshot().Length);
+            Assert.Single(again.LargeWorld.Store.Snapshot());
+        }
     }
 }

@@ -27,6 +27,13 @@ namespace Vintagestory.API.Datastructures
             foreach (var l in OnModified.ToArray()) if (l.path == null || path == null || l.path == path) l.listener?.Invoke();
         }
         public void MarkAllDirty() => MarkPathDirty(null);
+        // As the game's synced tree: a value set at a key goes to the client on the next server tick.
+        public override void SetInt(string key, int value) { base.SetInt(key, value); dirtyPaths.Add(key); }
+        public override void SetLong(string key, long value) { base.SetLong(key, value); dirtyPaths.Add(key); }
+        public override void SetFloat(string key, float value) { base.SetFloat(key, value); dirtyPaths.Add(key); }
+        public override void SetDouble(string key, double value) { base.SetDouble(key, value); dirtyPaths.Add(key); }
+        public override void SetBool(string key, bool value) { base.SetBool(key, value); dirtyPaths.Add(key); }
+        public override void SetString(string key, string value) { base.SetString(key, value); dirtyPaths.Add(key); }
         public void RegisterModifiedListener(string path, Action listener) => OnModified.Add(new TreeModifiedListener { path = path, listener = listener });
         public void UnregisterListener(Action listener) => OnModified.RemoveAll(l => l.listener == listener);
 

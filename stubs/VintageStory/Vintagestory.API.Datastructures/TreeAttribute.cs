@@ -51,26 +51,26 @@ namespace Vintagestory.API.Datastructures
         public void RemoveAttribute(string key) => attributes.Remove(key);
         T Get<T>(string key, T def) => attributes.TryGetValue(key, out var a) && a.GetValue() is T v ? v : def;
         T? TryGet<T>(string key) where T : struct => attributes.TryGetValue(key, out var a) && a.GetValue() is T v ? v : null;
-        public void SetInt(string key, int value) => attributes[key] = new IntAttribute(value);
+        public virtual void SetInt(string key, int value) => attributes[key] = new IntAttribute(value);
         public int GetInt(string key, int defaultValue = 0) => attributes.TryGetValue(key, out var a) ? a.GetValue() switch { int i => i, long l => (int)l, float f => (int)f, double d => (int)d, _ => defaultValue } : defaultValue;
         public int? TryGetInt(string key) => HasAttribute(key) ? GetInt(key) : null;
         /// <summary>Reads any numeric, boolean or numeric-text attribute as an int.</summary>
         public int GetAsInt(string key, int defaultValue = 0) => attributes.TryGetValue(key, out var a) ? a.GetValue() switch { int i => i, long l => (int)l, float f => (int)f, double d => (int)d, bool b => b ? 1 : 0, string s when int.TryParse(s, out int v) => v, _ => defaultValue } : defaultValue;
-        public void SetLong(string key, long value) => attributes[key] = new LongAttribute(value);
+        public virtual void SetLong(string key, long value) => attributes[key] = new LongAttribute(value);
         public long GetLong(string key, long defaultValue = 0) => attributes.TryGetValue(key, out var a) ? a.GetValue() switch { long l => l, int i => i, double d => (long)d, _ => defaultValue } : defaultValue;
         public long? TryGetLong(string key) => HasAttribute(key) ? GetLong(key) : null;
-        public void SetFloat(string key, float value) => attributes[key] = new FloatAttribute(value);
+        public virtual void SetFloat(string key, float value) => attributes[key] = new FloatAttribute(value);
         public float GetFloat(string key, float defaultValue = 0) => attributes.TryGetValue(key, out var a) ? a.GetValue() switch { float f => f, double d => (float)d, int i => i, long l => l, _ => defaultValue } : defaultValue;
         public float? TryGetFloat(string key) => HasAttribute(key) ? GetFloat(key) : null;
-        public void SetDouble(string key, double value) => attributes[key] = new DoubleAttribute(value);
+        public virtual void SetDouble(string key, double value) => attributes[key] = new DoubleAttribute(value);
         public double GetDouble(string key, double defaultValue = 0) => attributes.TryGetValue(key, out var a) ? a.GetValue() switch { double d => d, float f => f, int i => i, long l => l, _ => defaultValue } : defaultValue;
         public double? TryGetDouble(string key) => HasAttribute(key) ? GetDouble(key) : null;
-        public void SetBool(string key, bool value) => attributes[key] = new BoolAttribute(value);
+        public virtual void SetBool(string key, bool value) => attributes[key] = new BoolAttribute(value);
         public bool GetBool(string key, bool defaultValue = false) => Get(key, defaultValue);
         public bool? TryGetBool(string key) => TryGet<bool>(key);
         /// <summary>Reads a boolean, a non-zero number or the text "true" as true.</summary>
         public bool GetAsBool(string key, bool defaultValue = false) => attributes.TryGetValue(key, out var a) ? a.GetValue() switch { bool b => b, int i => i != 0, long l => l != 0, string s => s == "true" || s == "1", _ => defaultValue } : defaultValue;
-        public void SetString(string key, string value) => attributes[key] = new StringAttribute(value);
+        public virtual void SetString(string key, string value) => attributes[key] = new StringAttribute(value);
         public string GetString(string key, string defaultValue = null) => Get(key, defaultValue);
         public void SetBytes(string key, byte[] value) => attributes[key] = new ByteArrayAttribute(value);
         public byte[] GetBytes(string key, byte[] defaultValue = null) => Get(key, defaultValue);
