@@ -91,7 +91,7 @@ namespace Games.Tests
         internal static LargeSingleRouteRecord[] Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).LargeWorld.Store.Snapshot();
 
         // Two roofed stations 60 blocks apart along z, each with its entry towards the other, the entries' rollers joined by the spool.
-        static (LargeSingleNode A, LargeSingleNode B) LargeRoute(Host h, System.Action<LargeSingleCablePreviewMessage> preview = null)
+        internal static (LargeSingleNode A, LargeSingleNode B) LargeRoute(Host h, System.Action<LargeSingleCablePreviewMessage> preview = null)
         {
             h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
             Build(h, "large-single-roofed-station", 0, true);

@@ -177,5 +177,21 @@ namespace Games.Tests
             Assert.Equal(sites, again.ConstructionSites.Snapshot().Length);
             Assert.Single(again.LargeWorld.Store.Snapshot());
         }
+
+        [Fact]
+        public void BreakingACabledLargeStationDismantlesItWithItsEntry()
+        {
+            var h = Hosts.Start();
+            var (a, b) = Part006_LargeSystemTests.LargeRoute(h);
+            var route = Part006_LargeSystemTests.Routes(h)[0];
+            var station = route.Nodes.Single(n => n.Id == a.StationId);
+            // The player beside the station's structure block breaks it.
+            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(station.X + 5.5, station.Y + 1, station.Z + 2.5)));
+            h.Execute($"break {station.X + 5} {station.Y} {station.Z}");
+            Part006_CabinSizesTests.TickUntil(h, () => Part006_LargeSystemTests.Routes(h).SelectMany(r => r.Nodes).All(n => n.Id != station.Id));
+            var nodes = Part006_LargeSystemTests.Routes(h).SelectMany(r => r.Nodes).ToArray();
+            Assert.DoesNotContain(nodes, n => n.Id == station.Id || n.Id == a.Id);
+            Assert.Contains(nodes, n => n.Id == b.Id);
+        }
     }
 }
