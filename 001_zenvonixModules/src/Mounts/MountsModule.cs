@@ -119,7 +119,8 @@ public class MountsModule : IModule
     {
         service?.Dispose();
         service = null;
-        // The radial entry reads this client's world; it leaves with it.
+        // The radial entry leaves with the client it was made for.
         if (radialEntry != null) QuestJournalHotkeyHandler.ExtraItems.Remove(radialEntry);
+        radialEntry = null;
     }
 }
