@@ -63,7 +63,11 @@ namespace BrineVanWeb
                 try { ctx = listener.GetContext(); }
                 catch (Exception) { return; }
                 try { Handle(ctx); }
-                catch (Exception ex) { Reply(ctx, 500, new { error = ex.Message }); }
+                catch (Exception ex)
+                {
+                    // A listener stopped mid-answer has no response left to answer with.
+                    try { Reply(ctx, 500, new { error = ex.Message }); } catch (Exception) { return; }
+                }
             }
         }
 
