@@ -331,5 +331,16 @@ namespace Games.Tests
             h.Tick(5);
             Assert.False(GondolaCableCarModSystem.For(h.Sapi).RouteManager.GetRoute(route.RouteId).Cabin.Exists);
         }
+
+        [Fact]
+        public void TheToolModeKeyWithThePlannerInHandOpensOneConstructionMenu()
+        {
+            var h = Hosts.Start();
+            Assert.DoesNotContain("[dialog opened]", h.Execute("key toolmodeselect"));
+            h.Execute("hold gondolacablecar:routeplanner");
+            Assert.Contains("[dialog opened] GuiDialogConstructionRadial", h.Execute("key toolmodeselect"));
+            // A second press while the menu is open is consumed: no second menu.
+            Assert.DoesNotContain("[dialog opened]", h.Execute("key toolmodeselect"));
+        }
     }
 }

@@ -19,6 +19,8 @@ namespace Vintagestory.Client.NoObf
     {
         public ClientMain Main;
         public ClientNetworkAPI NetworkNative;
+        /// <summary>The game's own hotkeys that mods look up by code.</summary>
+        public ClientCoreAPI() { RegisterHotKey("toolmodeselect", "Select tool mode", GlKeys.F); }
         public static event Action<string> OnChatShown;
         public override EnumAppSide Side => EnumAppSide.Client;
         public override INetworkAPI Network => NetworkNative;

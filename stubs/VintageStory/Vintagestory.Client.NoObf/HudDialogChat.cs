@@ -21,6 +21,7 @@ namespace Vintagestory.Client.NoObf
         readonly CairoFont font = CairoFont.WhiteSmallText();
         public List<string> Lines = new List<string>();
         public override string ToggleKeyCombinationCode => "chatdialog";
+        public override EnumDialogType DialogType => EnumDialogType.HUD;
 
         public HudDialogChat(ICoreClientAPI capi) : base(capi)
         {
