@@ -197,7 +197,8 @@ namespace GameHost
                 {
                     foreach (var (code, variant) in Variants(AssetLocation.Create((string)json["code"], domain), json["variantgroups"] as JArray))
                         world.EntityTypes.Add(new EntityProperties { Code = code, Class = (string)json["class"], Attributes = new JsonObject(json["attributes"]), Variant = new Dictionary<string, string>(variant),
-                            BehaviorsAsJsonObj = (json["behaviors"] as JArray)?.Select(b => new JsonObject(b)).ToList() ?? new List<JsonObject>() });
+                            BehaviorsAsJsonObj = (json["behaviors"] as JArray)?.Select(b => new JsonObject(b)).ToList() ?? new List<JsonObject>(),
+                            Client = json["client"]?["shape"]?["base"] is JToken shapeBase ? new EntityClientProperties { Shape = new CompositeShape { Base = AssetLocation.Create((string)shapeBase, domain) } } : null });
                     continue;
                 }
                 foreach (var (code, variant) in Variants(AssetLocation.Create((string)json["code"], domain), json["variantgroups"] as JArray))

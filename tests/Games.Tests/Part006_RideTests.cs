@@ -2,6 +2,7 @@ using System.Linq;
 using GameHost;
 using GondolaCableCar;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent.Mechanics;
 using Xunit;
@@ -192,6 +193,32 @@ namespace Games.Tests
             var nodes = Part006_LargeSystemTests.Routes(h).SelectMany(r => r.Nodes).ToArray();
             Assert.DoesNotContain(nodes, n => n.Id == station.Id || n.Id == a.Id);
             Assert.Contains(nodes, n => n.Id == b.Id);
+        }
+
+        // A click on one of the universal cabin's selection boxes (its shape's attachment point of that code).
+        static void ClickBox(Host h, Entity cabin, string code)
+        {
+            int index = h.OnServer(() => System.Array.FindIndex(cabin.GetBehavior<EntityBehaviorGondolaSelectionBoxes>().selectionBoxes, b => b.AttachPoint?.Code == code)) + 1;
+            Assert.True(index > 0, code);
+            h.OnServer(() => h.Player.Entity.EntitySelection = new EntitySelection { Entity = cabin, Position = cabin.Pos.XYZ, SelectionBoxIndex = index });
+            h.Execute("interact " + cabin.EntityId);
+        }
+
+        [Fact]
+        public void AClickOnTheUniversalCabinsDoorBoxOpensAndClosesThatDoor()
+        {
+            var h = Hosts.Start();
+            var cabin = h.Spawn("gondolacablecar:cabin-universal", new Vec3d(512002.5, 110, 512002.5));
+            bool Open(string attribute) => h.OnServer(() => cabin.WatchedAttributes.GetBool(attribute, true));
+            Assert.True(Open(EntityGondolaCabin.LeftDoorOpenAttribute));
+            ClickBox(h, cabin, "leftDoorAP");
+            Assert.False(Open(EntityGondolaCabin.LeftDoorOpenAttribute));
+            Assert.True(Open(EntityGondolaCabin.RightDoorOpenAttribute));
+            ClickBox(h, cabin, "leftDoorAP");
+            Assert.True(Open(EntityGondolaCabin.LeftDoorOpenAttribute));
+            // The right door's box toggles the right door.
+            ClickBox(h, cabin, "rightDoorAP");
+            Assert.False(Open(EntityGondolaCabin.RightDoorOpenAttribute));
         }
     }
 }

@@ -32,6 +32,7 @@ namespace Vintagestory.API.Common
         public double[] From = new double[3];
         public double[] To = new double[3];
         public ShapeElement[] Children;
+        public AttachmentPoint[] AttachmentPoints;
         public ShapeElement ParentElement;
         public string StepParentName;
         public Dictionary<string, ShapeElementFace> Faces;

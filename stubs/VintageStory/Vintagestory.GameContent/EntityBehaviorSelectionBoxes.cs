@@ -20,5 +20,34 @@ namespace Vintagestory.GameContent
         public EntityBehaviorSelectionBoxes(Entity entity) : base(entity) { }
         public override string PropertyName() => "selectionboxes";
         public AttachmentPointAndPose[] selectionBoxes = Array.Empty<AttachmentPointAndPose>();
+        // The stand-in tesselates nothing: the boxes are the attachment points of the entity's shape (in element order),
+        // placed once when the behaviour is initialized.
+        public override void Initialize(EntityProperties properties, JsonObject attributes)
+        {
+            base.Initialize(properties, attributes);
+            OnTesselated();
+        }
+        public override void OnTesselated()
+        {
+            var client = entity.Properties?.Client;
+            var shape = client?.LoadedShapeForEntity ?? client?.LoadedShape
+                ?? (client?.Shape?.Base != null && entity.Api != null ? Shape.TryGet(entity.Api, client.Shape.Base) : null);
+            if (shape == null) return;
+            var boxes = new List<AttachmentPointAndPose>();
+            void Collect(ShapeElement[] elements)
+            {
+                foreach (var el in elements ?? Array.Empty<ShapeElement>())
+                {
+                    foreach (var ap in el.AttachmentPoints ?? Array.Empty<AttachmentPoint>())
+                    {
+                        ap.ParentElement = el;
+                        boxes.Add(new AttachmentPointAndPose { AttachPoint = ap });
+                    }
+                    Collect(el.Children);
+                }
+            }
+            Collect(shape.Elements);
+            selectionBoxes = boxes.ToArray();
+        }
     }
 }
