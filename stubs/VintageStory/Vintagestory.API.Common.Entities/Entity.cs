@@ -93,6 +93,8 @@ namespace Vintagestory.API.Common.Entities
                         Behaviors.Add(b);
                     }
         }
+        /// <summary>Runs once the entity is initialized and spawned in its world: each behaviour's AfterInitialized.</summary>
+        public virtual void AfterInitialized(bool onFirstSpawn) { foreach (var b in Behaviors.ToArray()) b.AfterInitialized(onFirstSpawn); }
         public virtual void OnGameTick(float dt) { foreach (var b in Behaviors.ToArray()) b.OnGameTick(dt); }
         public virtual void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode)
         {

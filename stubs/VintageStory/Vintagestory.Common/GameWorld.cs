@@ -73,6 +73,7 @@ namespace Vintagestory.Common
             entity.World = this; entity.Api = Api;
             if (entity.Properties?.Code != null && entity.Api != null) entity.Initialize(entity.Properties, Api, 0);
             LoadedEntities[entity.EntityId] = entity;
+            entity.AfterInitialized(true);
             entity.OnEntitySpawn();
         }
         public virtual Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
