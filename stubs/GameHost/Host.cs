@@ -150,6 +150,7 @@ namespace GameHost
                 foreach (var s in ordered) Try(() => s.StartPre(api), $"{s.GetType().Name}.StartPre");
                 foreach (var s in ordered) Try(() => s.Start(api), $"{s.GetType().Name}.Start");
                 LoadTypes(api);
+                LoadSmithingRecipes(api);
                 foreach (var s in ordered) Try(() => s.AssetsLoaded(api), $"{s.GetType().Name}.AssetsLoaded");
                 foreach (var s in ordered) Try(() => s.AssetsFinalize(api), $"{s.GetType().Name}.AssetsFinalize");
                 foreach (var c in api.WorldNative.Collectibles) Try(() => c.OnLoaded(api), $"{c.Code}.OnLoaded");
@@ -242,6 +243,37 @@ namespace GameHost
                     }
                     else { ((Item)obj).ItemId = world.Items.Count; world.Items.Add((Item)obj); }
                 }
+            }
+        }
+
+        // Smithing recipes from every part's recipes/smithing/*.json: the ingredient, the output and the pattern (layers bottom up, rows along z, characters along x, '#' a voxel).
+        void LoadSmithingRecipes(CoreAPIBase api)
+        {
+            var recipes = Vintagestory.GameContent.ApiAdditions.GetSmithingRecipes(api);
+            foreach (var asset in api.AssetsNative.AllAssets.Values.Where(a => a.Location.Path.StartsWith("recipes/smithing/") && a.Location.Path.EndsWith(".json")).OrderBy(a => a.Location.ToString()))
+            {
+                JObject json;
+                try { json = JObject.Parse(asset.ToText()); } catch (Exception e) { api.Logger.Error("Bad recipe file {0}: {1}", asset.Location, e.Message); continue; }
+                string domain = asset.Location.Domain;
+                EnumItemClass Kind(JToken t) => string.Equals((string)t?["type"], "block", StringComparison.OrdinalIgnoreCase) ? EnumItemClass.Block : EnumItemClass.Item;
+                var recipe = new Vintagestory.GameContent.SmithingRecipe
+                {
+                    RecipeId = recipes.Count, Name = AssetLocation.Create((string)json["name"] ?? asset.Location.Path, domain),
+                    Ingredient = new CraftingRecipeIngredient { Type = Kind(json["ingredient"]), Code = AssetLocation.Create((string)json["ingredient"]?["code"], domain) },
+                    Output = new JsonItemStack { Type = Kind(json["output"]), Code = AssetLocation.Create((string)json["output"]?["code"], domain), StackSize = (int?)json["output"]?["stacksize"] ?? (int?)json["output"]?["stackSize"] ?? 1 },
+                };
+                var layers = (json["pattern"] as JArray) ?? new JArray();
+                for (int y = 0; y < Math.Min(6, layers.Count); y++)
+                {
+                    var rows = (JArray)layers[y];
+                    for (int z = 0; z < Math.Min(16, rows.Count); z++)
+                    {
+                        string row = (string)rows[z];
+                        for (int x = 0; x < Math.Min(16, row.Length); x++) recipe.Voxels[x, y, z] = row[x] == '#';
+                    }
+                }
+                if (!recipe.Ingredient.Resolve(api.World, asset.Location.ToString()) | !recipe.Output.Resolve(api.World, asset.Location.ToString())) continue;
+                recipes.Add(recipe);
             }
         }
 

@@ -2,6 +2,8 @@ using System.Linq;
 using GameHost;
 using GondolaCableCar;
 using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
+using Vintagestory.GameContent;
 using Vintagestory.API.MathTools;
 using Xunit;
 
@@ -180,6 +182,35 @@ namespace Games.Tests
             Assert.True(inspect);
         }
     
+        [Fact]
+        public void AHotIngotOnTheCabinsAnvilIsHammeredIntoItsRecipesRod()
+        {
+            var h = Hosts.Start();
+            var (cabin, _, cell) = Cabin(h);
+            var anvil = Place(h, cabin, cell, "game:anvil-iron");
+            Assert.NotNull(anvil);
+            ITreeAttribute Native() { House(cabin).Furnishings.TryGet(anvil.Value.Id, out var m); return m.State.GetTreeAttribute("workplace").GetTreeAttribute("native"); }
+            bool Use(LargeAnvilAction action, int x = 0, int y = 0, int z = 0) => h.OnServer(() =>
+            {
+                House(cabin).Furnishings.TryGet(anvil.Value.Id, out var m);
+                return cabin.TryUseAnvil(h.Player, new LargeAnvilRequest(cabin.CabinIdentity, anvil.Value.Id, m.StateRevision, action, x, y, z));
+            });
+            h.Execute("hold game:ingot-iron");
+            // A cold ingot is not workable; heated past its working temperature it lies on the anvil, and the one recipe for it is chosen.
+            Assert.False(Use(LargeAnvilAction.Place));
+            h.OnServer(() => { var s = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack; s.Collectible.SetTemperature(h.Sapi.World, s, 900); });
+            Assert.True(Use(LargeAnvilAction.Place));
+            int rod = h.OnServer(() => h.Sapi.GetSmithingRecipes().Single(r => r.Output.Code.Path == "rod-iron").RecipeId);
+            Assert.Equal(rod, Native().GetInt("selectedRecipeId", -1));
+            // The rod is the ingot's bottom layer: each hammer hit on the top layer knocks one voxel off; the last one finishes the rod.
+            h.Execute("hold game:hammer-iron");
+            for (int x = 0; x < ItemIngot.SizeX; x++)
+                for (int z = 0; z < ItemIngot.SizeZ; z++)
+                    Assert.True(Use(LargeAnvilAction.Strike, x, 1, z));
+            Assert.Null(Native().GetItemstack("workItemStack"));
+            Assert.Contains(h.OnServer(() => h.Player.InventoryManager.Inventories.Values.SelectMany(i => i).ToList()), s => s.Itemstack?.Collectible.Code.Path == "rod-iron");
+        }
+
         [Fact]
         public void BellowsBesideAForgeFaceItAndAPumpBlowsIntoThatForge()
         {

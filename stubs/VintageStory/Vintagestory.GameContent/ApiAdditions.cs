@@ -17,8 +17,8 @@ namespace Vintagestory.GameContent
 {
     public static class ApiAdditions
     {
-        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ICoreAPI, List<SmithingRecipe>> recipes = new System.Runtime.CompilerServices.ConditionalWeakTable<ICoreAPI, List<SmithingRecipe>>();
-        /// <summary>The smithing recipes loaded in this API (none unless a mod adds them).</summary>
-        public static List<SmithingRecipe> GetSmithingRecipes(this ICoreAPI api) => recipes.GetValue(api, _ => new List<SmithingRecipe>());
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, List<SmithingRecipe>> recipes = new System.Runtime.CompilerServices.ConditionalWeakTable<object, List<SmithingRecipe>>();
+        /// <summary>The smithing recipes loaded in this API (the host loads recipes/smithing/*.json); held by the side's mod loader, as the game's recipe registry system is, so an API wrapping the same mod loader sees them too.</summary>
+        public static List<SmithingRecipe> GetSmithingRecipes(this ICoreAPI api) => recipes.GetValue((object)api.ModLoader ?? api, _ => new List<SmithingRecipe>());
     }
 }

@@ -18,6 +18,9 @@ namespace Vintagestory.GameContent
     public class SmithingRecipe
     {
         public int RecipeId;
+        public AssetLocation Name;
+        /// <summary>The workable item the recipe starts from (wildcards allowed).</summary>
+        public CraftingRecipeIngredient Ingredient;
         public JsonItemStack Output;
         public bool[,,] Voxels = new bool[16, 6, 16];
     }
