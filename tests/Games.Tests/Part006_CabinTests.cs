@@ -350,14 +350,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
             h.Pump();
-            var c = LargeCabinControlGeometry.Centre;
-            double len = System.Math.Sqrt(c.X * c.X + c.Z * c.Z);
-            var eye = LargeHousePicking.ToWorld(new Vec3d(c.X * (1 - 1.2 / len), c.Y + 0.3, c.Z * (1 - 1.2 / len)), cabin.Pos.XYZ, cabin.Pos.Yaw);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
-            int st = h.Output.Count;
-            h.OnClient(() => ((EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId)).RequestCabinControl());
-            h.Pump();
-            Assert.Contains("[error large-control] The Huge route owner is unavailable.", h.OutputSince(st));
+            Assert.Contains("[error large-control] The Huge route owner is unavailable.", Part006_LargeSystemTests.PullLever(h, cabin));
         }
 
         [Fact]
