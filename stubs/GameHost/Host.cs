@@ -256,12 +256,11 @@ namespace GameHost
                 JObject json;
                 try { json = JObject.Parse(asset.ToText()); } catch (Exception e) { api.Logger.Error("Bad recipe file {0}: {1}", asset.Location, e.Message); continue; }
                 string domain = asset.Location.Domain;
-                EnumItemClass Kind(JToken t) => string.Equals((string)t?["type"], "block", StringComparison.OrdinalIgnoreCase) ? EnumItemClass.Block : EnumItemClass.Item;
                 var recipe = new Vintagestory.GameContent.SmithingRecipe
                 {
                     RecipeId = recipes.Count, Name = AssetLocation.Create((string)json["name"] ?? asset.Location.Path, domain),
-                    Ingredient = new CraftingRecipeIngredient { Type = Kind(json["ingredient"]), Code = AssetLocation.Create((string)json["ingredient"]?["code"], domain) },
-                    Output = new JsonItemStack { Type = Kind(json["output"]), Code = AssetLocation.Create((string)json["output"]?["code"], domain), StackSize = (int?)json["output"]?["stacksize"] ?? (int?)json["output"]?["stackSize"] ?? 1 },
+                    Ingredient = new CraftingRecipeIngredient { Type = ItemClass(json["ingredient"]), Code = AssetLocation.Create((string)json["ingredient"]?["code"], domain) },
+                    Output = Stack(json["output"], domain),
                 };
                 var layers = (json["pattern"] as JArray) ?? new JArray();
                 for (int y = 0; y < Math.Min(6, layers.Count); y++)
@@ -290,11 +289,16 @@ namespace GameHost
                 BurnTemperature = (int?)json["burnTemperature"] ?? 0, BurnDuration = (float?)json["burnDuration"] ?? 0,
                 MeltingPoint = (int?)json["meltingPoint"] ?? 0, MeltingDuration = (float?)json["meltingDuration"] ?? 0, SmeltedRatio = (int?)json["smeltedRatio"] ?? 1,
             };
-            if (json["smeltedStack"] is JObject smelted)
-                props.SmeltedStack = new JsonItemStack { Type = string.Equals((string)smelted["type"], "block", StringComparison.OrdinalIgnoreCase) ? EnumItemClass.Block : EnumItemClass.Item,
-                    Code = AssetLocation.Create((string)smelted["code"], domain), StackSize = (int?)smelted["stacksize"] ?? (int?)smelted["stackSize"] ?? 1 };
+            if (json["smeltedStack"] is JObject smelted) props.SmeltedStack = Stack(smelted, domain);
             return props;
         }
+
+        // A stack named in a JSON file: its type (item unless "block"), code and stack size.
+        static JsonItemStack Stack(JToken json, string domain) => new JsonItemStack
+        {
+            Type = ItemClass(json), Code = AssetLocation.Create((string)json?["code"], domain), StackSize = (int?)json?["stacksize"] ?? (int?)json?["stackSize"] ?? 1
+        };
+        static EnumItemClass ItemClass(JToken json) => string.Equals((string)json?["type"], "block", StringComparison.OrdinalIgnoreCase) ? EnumItemClass.Block : EnumItemClass.Item;
 
         static IEnumerable<(AssetLocation, System.Collections.Generic.OrderedDictionary<string, string>)> Variants(AssetLocation code, JArray groups)
         {
