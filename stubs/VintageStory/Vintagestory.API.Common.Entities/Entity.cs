@@ -142,7 +142,11 @@ namespace Vintagestory.API.Common.Entities
         public virtual double FrustumSphereRadius => Math.Max(3, Math.Max(SelectionBox.X2 - SelectionBox.X1, SelectionBox.Y2 - SelectionBox.Y1));
         public virtual void OnTesselation(ref Shape entityShape, string shapePathForLogging) { }
         public virtual string GetInfoText() => GetName();
-        public virtual void OnReceivedClientPacket(IServerPlayer player, int packetid, byte[] data) { }
+        /// <summary>Handed on to the behaviours, in order, until one prevents the rest.</summary>
+        public virtual void OnReceivedClientPacket(IServerPlayer player, int packetid, byte[] data)
+        {
+            foreach (var b in Behaviors.ToArray()) { EnumHandling h = EnumHandling.PassThrough; b.OnReceivedClientPacket(player, packetid, data, ref h); if (h == EnumHandling.PreventSubsequent) break; }
+        }
         /// <summary>Handed on to the behaviours, in order, until one prevents the rest.</summary>
         public virtual void OnReceivedServerPacket(int packetid, byte[] data)
         {

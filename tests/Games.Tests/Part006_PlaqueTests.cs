@@ -1,0 +1,54 @@
+using System.Linq;
+using GameHost;
+using GondolaCableCar;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
+using Xunit;
+
+namespace Games.Tests
+{
+    // 006 through the host: writing on the universal cabin's front and rear plaques.
+    public class Part006_PlaqueTests
+    {
+        // A universal cabin with a plaque installed in its front-plaque slot (10), on the server before the client receives it.
+        static Entity CabinWithFrontPlaque(Host h) => h.OnServer(() =>
+        {
+            var cabin = h.Server.CreateEntity(h.Server.GetEntityType(new AssetLocation("gondolacablecar:cabin-universal")));
+            cabin.Pos.SetPos(512002.5, 110, 512002.5); cabin.ServerPos.SetPos(cabin.Pos);
+            h.Server.SpawnEntity(cabin);
+            var accessories = cabin.GetBehavior<EntityBehaviorGondolaAccessories>();
+            accessories.Inventory[GondolaCabinModules.FrontPlaqueSlotIndex].Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("gondolacablecar:metalwheel")));
+            accessories.storeInv();
+            return cabin;
+        });
+
+        // The player's selection (server and client) on the cabin's box of that attachment point.
+        static void Select(Host h, Entity cabin, string code)
+        {
+            int index = h.OnServer(() => System.Array.FindIndex(cabin.GetBehavior<EntityBehaviorGondolaSelectionBoxes>().selectionBoxes, b => b.AttachPoint?.Code == code)) + 1;
+            Assert.True(index > 0, code);
+            h.OnServer(() => h.Player.Entity.EntitySelection = new EntitySelection { Entity = cabin, Position = cabin.Pos.XYZ, SelectionBoxIndex = index });
+            h.OnClient(() => h.ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = h.Client.GetEntityById(cabin.EntityId), Position = cabin.Pos.XYZ, SelectionBoxIndex = index });
+        }
+
+        static string Text<T>(Entity e) where T : EntityBehaviorWritingSurface => e.GetBehavior<T>().Text;
+
+        [Fact]
+        public void AClickOnTheFrontPlaqueOpensItsEditorAndTheSavedTextReachesServerAndClient()
+        {
+            var h = Hosts.Start();
+            var cabin = CabinWithFrontPlaque(h);
+            h.Pump();
+            var client = h.Client.GetEntityById(cabin.EntityId);
+            Select(h, cabin, "front-plaque-ap");
+            Assert.Contains("[dialog opened] GuiDialogTextInput", h.Execute("interact " + cabin.EntityId));
+            h.OnClient(() => client.GetBehavior<EntityBehaviorGondolaFrontPlaqueWriting>().Editor.Save("Summit Express"));
+            h.Tick(2);
+            Assert.Equal("Summit Express", h.OnServer(() => Text<EntityBehaviorGondolaFrontPlaqueWriting>(cabin)));
+            Assert.Equal("Summit Express", h.OnClient(() => Text<EntityBehaviorGondolaFrontPlaqueWriting>(client)));
+            Assert.Null(h.OnServer(() => Text<EntityBehaviorGondolaRearPlaqueWriting>(cabin)));
+        }
+    }
+}
