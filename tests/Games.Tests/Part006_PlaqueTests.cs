@@ -49,6 +49,36 @@ namespace Games.Tests
             Assert.Equal("Summit Express", h.OnServer(() => Text<EntityBehaviorGondolaFrontPlaqueWriting>(cabin)));
             Assert.Equal("Summit Express", h.OnClient(() => Text<EntityBehaviorGondolaFrontPlaqueWriting>(client)));
             Assert.Null(h.OnServer(() => Text<EntityBehaviorGondolaRearPlaqueWriting>(cabin)));
+            // The client's tesselation (as its renderer's) writes the front text; the rear plaque, not installed, leaves the shape.
+            var shape = h.OnClient(() =>
+            {
+                var s = Shape.TryGet(client.Api, new AssetLocation("gondolacablecar:entity/cabin-universal"));
+                client.OnTesselation(ref s, "cabin-universal");
+                return s;
+            });
+            Assert.NotNull(shape.GetElementByName("GondolaFrontPlaqueText", System.StringComparison.Ordinal));
+            Assert.Null(shape.GetElementByName("GondolaRearPlaqueText", System.StringComparison.Ordinal));
+            Assert.NotNull(h.OnClient(() => client.GetBehavior<EntityBehaviorGondolaFrontPlaqueWriting>().TextTexture));
+        }
+
+        [Fact]
+        public void AnEmptyPlaqueSlotOpensNoEditorAndASaveWithoutAnOpenIsDropped()
+        {
+            var h = Hosts.Start();
+            var cabin = CabinWithFrontPlaque(h);
+            h.Pump();
+            var client = h.Client.GetEntityById(cabin.EntityId);
+            // The rear plaque's slot is empty: its box opens no editor.
+            Select(h, cabin, "rear-plaque-ap");
+            Assert.DoesNotContain("[dialog opened]", h.Execute("interact " + cabin.EntityId));
+            // A save is taken once per open: the client's second save packet (12312) is dropped.
+            Select(h, cabin, "front-plaque-ap");
+            h.Execute("interact " + cabin.EntityId);
+            h.OnClient(() => client.GetBehavior<EntityBehaviorGondolaFrontPlaqueWriting>().Editor.Save("Valley"));
+            h.OnClient(() => ((Vintagestory.API.Client.ICoreClientAPI)h.Capi).Network.SendEntityPacket(cabin.EntityId, 12312, System.Text.Encoding.UTF8.GetBytes("Forged")));
+            h.Tick(2);
+            Assert.Equal("Valley", h.OnServer(() => Text<EntityBehaviorGondolaFrontPlaqueWriting>(cabin)));
+            Assert.Null(h.OnServer(() => Text<EntityBehaviorGondolaRearPlaqueWriting>(cabin)));
         }
     }
 }

@@ -140,7 +140,17 @@ namespace Vintagestory.API.Common.Entities
         /// <summary>Plays one of the entity's sounds (no sound device here: nothing is heard).</summary>
         public virtual void PlayEntitySound(string type, IPlayer dualCallByPlayer = null) { }
         public virtual double FrustumSphereRadius => Math.Max(3, Math.Max(SelectionBox.X2 - SelectionBox.X1, SelectionBox.Y2 - SelectionBox.Y1));
-        public virtual void OnTesselation(ref Shape entityShape, string shapePathForLogging) { }
+        /// <summary>The renderer's tesselation: handed on to the behaviours, then the elements they named for deletion leave the shape (a clone, unless a behaviour cloned it already).</summary>
+        public virtual void OnTesselation(ref Shape entityShape, string shapePathForLogging)
+        {
+            bool cloned = false; string[] willDeleteElements = null;
+            foreach (var b in Behaviors.ToArray()) b.OnTesselation(ref entityShape, shapePathForLogging, ref cloned, ref willDeleteElements);
+            if (willDeleteElements == null || willDeleteElements.Length == 0 || entityShape == null) return;
+            if (!cloned) { entityShape = entityShape.Clone(); entityShape.Elements = entityShape.CloneElements(); }
+            var names = willDeleteElements;
+            ShapeElement[] Keep(ShapeElement[] elements) => elements?.Where(e => !names.Contains(e.Name)).Select(e => { e.Children = Keep(e.Children); return e; }).ToArray();
+            entityShape.Elements = Keep(entityShape.Elements);
+        }
         public virtual string GetInfoText() => GetName();
         /// <summary>Handed on to the behaviours, in order, until one prevents the rest.</summary>
         public virtual void OnReceivedClientPacket(IServerPlayer player, int packetid, byte[] data)
