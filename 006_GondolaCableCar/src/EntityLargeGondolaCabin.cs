@@ -586,7 +586,7 @@ namespace GondolaCableCar
             {
                 // The check is repeated at selection time because the hammer may have been swapped
                 // while the dialog was open.
-                if (SameHammer()) hammer.SetToolMode(held, client.World.Player, null, mode);
+                if (SameHammer()) { hammer.SetToolMode(held, client.World.Player, null, mode); SendAnvilAction(LargeAnvilAction.ToolMode, recipe: mode); }
             });
             anvilModeDialog = dialog;
             try

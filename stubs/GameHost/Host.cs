@@ -345,6 +345,7 @@ namespace GameHost
         public string Execute(string line)
         {
             int start = Output.Count;
+            SyncInventory();
             Try(() => Run(line.Trim()), "command '" + line + "'");
             SyncInventory();
             Pump();
@@ -601,6 +602,8 @@ namespace GameHost
             foreach (var (s, c) in new[] { (Player.InventoryManagerNative.Hotbar, ClientPlayer.InventoryManagerNative.Hotbar), (Player.InventoryManagerNative.Backpack, ClientPlayer.InventoryManagerNative.Backpack) })
                 for (int i = 0; i < s.Count; i++)
                 {
+                    // A client stack that already matches the server's stays the same object, as the game sends only changed slots.
+                    if (s[i].Itemstack != null && c[i].Itemstack != null && s[i].Itemstack.ToBytes().AsSpan().SequenceEqual(c[i].Itemstack.ToBytes())) continue;
                     var stack = s[i].Itemstack?.Clone();
                     if (stack != null && (stack.Collectible = stack.Class == EnumItemClass.Block ? (CollectibleObject)Client.GetBlock(stack.Collectible.Code) : Client.GetItem(stack.Collectible.Code)) == null) stack = null;
                     c[i].Itemstack = stack;

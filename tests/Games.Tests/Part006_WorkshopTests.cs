@@ -212,6 +212,40 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void TheHammersSplitModeCutsAVoxelOffAndItsUpsetModePushesOneTurnedByThePlayersYaw()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            var anvil = Place(h, cabin, cell, "game:anvil-iron");
+            byte[] Voxels() { House(cabin).Furnishings.TryGet(anvil.Value.Id, out var m); return m.State.GetTreeAttribute("workplace").GetTreeAttribute("native").GetBytes("voxels"); }
+            void Strike(int x, int y, int z) { Assert.True(h.OnClient(() => client.SendAnvilAction(LargeAnvilAction.Strike, x, y, z))); h.Pump(); }
+            // The mode key, with the anvil looked at, opens the hammer's modes; the one clicked goes to the server's hammer.
+            void Pick(int mode)
+            {
+                h.OnClient(() => h.ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = client, Position = client.Pos.XYZ, SelectionBoxIndex = LargeHousePicking.CellIndex(cell, 0) });
+                h.Execute("key toolmodeselect");
+                h.Pump();
+                h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<LargeAnvilModeDialog>().Single().SingleComposer.GetSkillItemGrid("modes").OnSlotClick(mode));
+                h.Pump();
+                Assert.Equal(mode, h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetInt("toolMode")));
+            }
+            h.Execute("hold game:ingot-iron");
+            h.OnServer(() => { var s = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack; s.Collectible.SetTemperature(h.Sapi.World, s, 900); });
+            Assert.True(h.OnServer(() => cabin.TryUseAnvil(h.Player, new LargeAnvilRequest(cabin.CabinIdentity, anvil.Value.Id, House(cabin).Furnishings.TryGet(anvil.Value.Id, out var m) ? m.StateRevision : -1, LargeAnvilAction.Place))));
+            h.Execute("hold game:hammer-iron");
+            // The strike's yaw is the player's plus the cabin's (the anvil is not turned): half a turn in all leaves the modes' faces as they are.
+            h.OnServer(() => h.Player.Entity.Pos.Yaw = (float)System.Math.PI - cabin.Pos.Yaw);
+            int At(int x, int y, int z) => (x * 6 + y) * 16 + z;
+            Pick(5);
+            Strike(0, 1, 0);
+            Assert.Equal(0, Voxels()[At(0, 1, 0)]);
+            // Mode 4 pushes west, into the cut cell.
+            Pick(4);
+            Strike(1, 1, 0);
+            Assert.Equal((1, 0), (Voxels()[At(0, 1, 0)], Voxels()[At(1, 1, 0)]));
+        }
+
+        [Fact]
         public void BellowsBesideAForgeFaceItAndAPumpBlowsIntoThatForge()
         {
             var h = Hosts.Start();

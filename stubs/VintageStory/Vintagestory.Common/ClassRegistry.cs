@@ -31,7 +31,7 @@ namespace Vintagestory.Common
             // The game's own block and item classes that the parts' assets name.
             foreach (var t in new[] { typeof(Vintagestory.GameContent.BlockFence), typeof(Vintagestory.GameContent.BlockWattleFence), typeof(Vintagestory.GameContent.BlockPlant), typeof(Vintagestory.GameContent.BlockMushroom), typeof(Vintagestory.GameContent.BlockFirepit), typeof(Vintagestory.GameContent.BlockPitkiln), typeof(Vintagestory.GameContent.BlockClayOven), typeof(Vintagestory.GameContent.BlockLabeledChest), typeof(Vintagestory.GameContent.BlockBed), typeof(Vintagestory.GameContent.BlockLantern), typeof(Vintagestory.GameContent.BlockForge), typeof(Vintagestory.GameContent.BlockAnvil), typeof(Vintagestory.GameContent.BlockBellows), typeof(Vintagestory.GameContent.BlockToolMold), typeof(Vintagestory.GameContent.BlockIngotMold), typeof(Vintagestory.GameContent.BlockMoldRack), typeof(Vintagestory.GameContent.BlockBloomery) })
                 BlockClassToTypeMapping[t.Name] = t;
-            foreach (var t in new[] { typeof(Vintagestory.GameContent.ItemChisel), typeof(Vintagestory.GameContent.ItemFirewood), typeof(Vintagestory.GameContent.ItemIngot) })
+            foreach (var t in new[] { typeof(Vintagestory.GameContent.ItemChisel), typeof(Vintagestory.GameContent.ItemFirewood), typeof(Vintagestory.GameContent.ItemIngot), typeof(Vintagestory.GameContent.ItemHammer) })
                 ItemClassToTypeMapping[t.Name] = t;
             EntityClassToTypeMapping["EntityAgent"] = typeof(EntityAgent);
             EntityClassToTypeMapping["EntityPlayer"] = typeof(EntityPlayer);

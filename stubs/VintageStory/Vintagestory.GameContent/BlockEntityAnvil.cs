@@ -35,8 +35,16 @@ namespace Vintagestory.GameContent
             bool[,,] recipe = recipeVoxels;
             if (recipe != null && Voxels[voxelPos.X, voxelPos.Y, voxelPos.Z] != 0 && !recipe[voxelPos.X, voxelPos.Y, voxelPos.Z]) Voxels[voxelPos.X, voxelPos.Y, voxelPos.Z] = 0;
         }
-        public void OnUpset(Vec3i voxelPos, BlockFacing towardsFace) { }
-        public void OnSplit(Vec3i voxelPos) { }
+        /// <summary>An upset pushes the struck voxel one step towards the given face, if that cell lies on the work area and is free.</summary>
+        public void OnUpset(Vec3i voxelPos, BlockFacing towardsFace)
+        {
+            int x = voxelPos.X + towardsFace.Normali.X, y = voxelPos.Y + towardsFace.Normali.Y, z = voxelPos.Z + towardsFace.Normali.Z;
+            if (Voxels[voxelPos.X, voxelPos.Y, voxelPos.Z] == 0 || (uint)x >= 16 || (uint)y >= 6 || (uint)z >= 16 || Voxels[x, y, z] != 0) return;
+            Voxels[x, y, z] = Voxels[voxelPos.X, voxelPos.Y, voxelPos.Z];
+            Voxels[voxelPos.X, voxelPos.Y, voxelPos.Z] = 0;
+        }
+        /// <summary>A split cuts the struck voxel off the work item.</summary>
+        public void OnSplit(Vec3i voxelPos) => Voxels[voxelPos.X, voxelPos.Y, voxelPos.Z] = 0;
         /// <summary>Once the metal stands exactly where the recipe's voxels are, the recipe's output drops at the anvil (or goes to the player) and the work space is cleared.</summary>
         public void CheckIfFinished(IPlayer byPlayer)
         {

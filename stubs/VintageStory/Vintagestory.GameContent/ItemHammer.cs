@@ -18,7 +18,18 @@ namespace Vintagestory.GameContent
     public class ItemHammer : Item
     {
         public string HeldTpHitAnimation => "smithing";
-        // The hammer's swing and anvil strike (the game's smithing runs on the anvil block entity; here the strike is a no-op).
+        /// <summary>The six strike modes on the anvil: a plain hit, an upset towards each side, and a split.</summary>
+        SkillItem[] toolModes;
+        public override void OnLoaded(ICoreAPI api)
+        {
+            base.OnLoaded(api);
+            toolModes = new[] { "hit", "upsetnorth", "upseteast", "upsetsouth", "upsetwest", "split" }.Select(code => new SkillItem { Code = new AssetLocation(code), Name = code }).ToArray();
+        }
+        public override SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel) => toolModes;
+        /// <summary>The chosen mode is kept on the hammer's stack.</summary>
+        public override int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection) => slot.Itemstack.Attributes.GetInt("toolMode");
+        public override void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode) => slot.Itemstack.Attributes.SetInt("toolMode", toolMode);
+        // The hammer's swing and anvil strike (the game's smithing runs on the anvil block entity; here the swing's strike is a no-op).
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual string GetHeldTpHitAnimation(ItemSlot slot, Entity byEntity) => HeldTpHitAnimation;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
