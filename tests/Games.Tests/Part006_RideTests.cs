@@ -196,7 +196,7 @@ namespace Games.Tests
         }
 
         // A click on one of the universal cabin's selection boxes (its shape's attachment point of that code).
-        static void ClickBox(Host h, Entity cabin, string code)
+        internal static void ClickBox(Host h, Entity cabin, string code)
         {
             int index = h.OnServer(() => System.Array.FindIndex(cabin.GetBehavior<EntityBehaviorGondolaSelectionBoxes>().selectionBoxes, b => b.AttachPoint?.Code == code)) + 1;
             Assert.True(index > 0, code);

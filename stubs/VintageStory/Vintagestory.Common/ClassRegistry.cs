@@ -42,6 +42,7 @@ namespace Vintagestory.Common
             BlockEntityBehaviorClassToTypeMapping["Animatable"] = typeof(Vintagestory.GameContent.BEBehaviorAnimatable);
             EntityBehaviorClassToTypeMapping["nametag"] = typeof(Vintagestory.GameContent.EntityBehaviorNameTag);
             EntityBehaviorClassToTypeMapping["rideable"] = typeof(Vintagestory.GameContent.EntityBehaviorRideable);
+            EntityBehaviorClassToTypeMapping["seatable"] = typeof(Vintagestory.GameContent.EntityBehaviorSeatable);
             EntityBehaviorClassToTypeMapping["seraphinventory"] = typeof(Vintagestory.GameContent.EntityBehaviorSeraphInventory);
         }
         public string GetBlockEntityClass(Type type) => BlockEntityClassToTypeMapping.FirstOrDefault(kv => kv.Value == type).Key;

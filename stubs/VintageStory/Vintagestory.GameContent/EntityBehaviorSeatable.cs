@@ -36,11 +36,31 @@ namespace Vintagestory.GameContent
             Seats = configs.Select((c, i) => (IMountableSeat)new EntityRideableSeat(this, c.SeatId ?? "seat" + i, c)).ToArray();
         }
 
-        /// <summary>A click on the entity seats the clicking entity on the first seat that takes it.</summary>
+        /// <summary>Writes the seats to the watched "seatdata" tree (s0, s1, ...: "seatid", "passenger"), which goes to the clients.</summary>
+        public void StoreSeatData()
+        {
+            var tree = new TreeAttribute();
+            for (int i = 0; i < Seats.Length; i++)
+            {
+                var seat = new TreeAttribute();
+                seat.SetString("seatid", Seats[i]?.SeatId);
+                seat.SetLong("passenger", Seats[i]?.Passenger?.EntityId ?? 0);
+                tree["s" + i] = seat;
+            }
+            entity.WatchedAttributes["seatdata"] = tree;
+            entity.WatchedAttributes.MarkPathDirty("seatdata");
+        }
+
+        /// <summary>A click on the entity seats the clicking entity on the first seat that takes it (a seat whose selection box
+        /// is the clicked one first).</summary>
         public override void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode, ref EnumHandling handled)
         {
             if (mode != EnumInteractMode.Interact || byEntity == null || byEntity.MountedOn?.MountSupplier == this) return;
-            var seat = Seats.FirstOrDefault(s => s != null && s.Passenger == null && s.CanMount(byEntity));
+            var boxes = entity.GetBehavior<EntityBehaviorSelectionBoxes>()?.selectionBoxes;
+            int box = ((byEntity as EntityPlayer)?.EntitySelection?.SelectionBoxIndex ?? 0) - 1;
+            string code = boxes != null && box >= 0 && box < boxes.Length ? boxes[box].AttachPoint?.Code : null;
+            var seat = Seats.OrderBy(s => code != null && s?.Config?.SelectionBox == code ? 0 : 1)
+                .FirstOrDefault(s => s != null && s.Passenger == null && s.CanMount(byEntity));
             if (seat != null && byEntity.TryMount(seat)) handled = EnumHandling.PreventSubsequent;
         }
     }
