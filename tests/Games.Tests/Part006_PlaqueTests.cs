@@ -12,17 +12,18 @@ namespace Games.Tests
     // 006 through the host: writing on the universal cabin's front and rear plaques.
     public class Part006_PlaqueTests
     {
-        // A universal cabin with a plaque installed in its front-plaque slot (10), on the server before the client receives it.
-        static Entity CabinWithFrontPlaque(Host h) => h.OnServer(() =>
+        // A universal cabin with a plaque put in its front-plaque slot (10) by a ctrl-click on that box (the slot names no category: any attachable item).
+        static Entity CabinWithFrontPlaque(Host h)
         {
-            var cabin = h.Server.CreateEntity(h.Server.GetEntityType(new AssetLocation("gondolacablecar:cabin-universal")));
-            cabin.Pos.SetPos(512002.5, 110, 512002.5); cabin.ServerPos.SetPos(cabin.Pos);
-            h.Server.SpawnEntity(cabin);
-            var accessories = cabin.GetBehavior<EntityBehaviorGondolaAccessories>();
-            accessories.Inventory[GondolaCabinModules.FrontPlaqueSlotIndex].Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("gondolacablecar:metalwheel")));
-            accessories.storeInv();
+            var cabin = h.Spawn("gondolacablecar:cabin-universal", new Vec3d(512002.5, 110, 512002.5));
+            h.Execute("hold game:hammer-iron");
+            h.Execute("keys ctrl");
+            Part006_RideTests.ClickBox(h, cabin, "front-plaque-ap");
+            h.Execute("keys");
+            h.Tick(1);
+            Assert.False(h.OnServer(() => cabin.GetBehavior<EntityBehaviorGondolaAccessories>().Inventory[GondolaCabinModules.FrontPlaqueSlotIndex].Empty));
             return cabin;
-        });
+        }
 
         // The player's selection (server and client) on the cabin's box of that attachment point.
         static void Select(Host h, Entity cabin, string code)
