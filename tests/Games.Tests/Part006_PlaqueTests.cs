@@ -15,12 +15,7 @@ namespace Games.Tests
         // A universal cabin with a plaque put in its front-plaque slot (10) by a ctrl-click on that box (the slot names no category: any attachable item).
         static Entity CabinWithFrontPlaque(Host h)
         {
-            var cabin = h.Spawn("gondolacablecar:cabin-universal", new Vec3d(512002.5, 110, 512002.5));
-            h.Execute("hold game:hammer-iron");
-            h.Execute("keys ctrl");
-            Part006_RideTests.ClickBox(h, cabin, "front-plaque-ap");
-            h.Execute("keys");
-            h.Tick(1);
+            var cabin = Part006_RideTests.CabinWith(h, "game:hammer-iron", "front-plaque-ap");
             Assert.False(h.OnServer(() => cabin.GetBehavior<EntityBehaviorGondolaAccessories>().Inventory[GondolaCabinModules.FrontPlaqueSlotIndex].Empty));
             return cabin;
         }

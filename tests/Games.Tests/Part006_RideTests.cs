@@ -195,6 +195,18 @@ namespace Games.Tests
             Assert.Contains(nodes, n => n.Id == b.Id);
         }
 
+        // A universal cabin with the held item put on an attachment point's box by a ctrl-click.
+        internal static Entity CabinWith(Host h, string item, string box)
+        {
+            var cabin = h.Spawn("gondolacablecar:cabin-universal", new Vec3d(512002.5, 110, 512002.5));
+            h.Execute("hold " + item);
+            h.Execute("keys ctrl");
+            ClickBox(h, cabin, box);
+            h.Execute("keys");
+            h.Tick(2);
+            return cabin;
+        }
+
         // A click on one of the universal cabin's selection boxes (its shape's attachment point of that code).
         internal static void ClickBox(Host h, Entity cabin, string code)
         {

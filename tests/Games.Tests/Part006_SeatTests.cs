@@ -13,16 +13,7 @@ namespace Games.Tests
     public class Part006_SeatTests
     {
         // A universal cabin with an oak seat put on its front-left bay (held seat, ctrl, a click on the bay's lower point).
-        static Entity CabinWithSeat(Host h)
-        {
-            var cabin = h.Spawn("gondolacablecar:cabin-universal", new Vec3d(512002.5, 110, 512002.5));
-            h.Execute("hold gondolacablecar:gondola-seat-oak");
-            h.Execute("keys ctrl");
-            Part006_RideTests.ClickBox(h, cabin, "front-left-lower-ap");
-            h.Execute("keys");
-            h.Tick(2);
-            return cabin;
-        }
+        static Entity CabinWithSeat(Host h) => Part006_RideTests.CabinWith(h, "gondolacablecar:gondola-seat-oak", "front-left-lower-ap");
 
         [Fact]
         public void ASeatPutOnAUniversalCabinsBayIsMountedFromItsSeatBox()
