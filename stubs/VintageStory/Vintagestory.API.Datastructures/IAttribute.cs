@@ -22,6 +22,8 @@ namespace Vintagestory.API.Datastructures
         int GetAttributeId();
         /// <summary>Reads the value from its byte form (after the type id).</summary>
         void FromBytes(BinaryReader reader);
+        /// <summary>Writes the value's byte form (without the type id).</summary>
+        void ToBytes(BinaryWriter writer);
         string ToJsonToken() => Newtonsoft.Json.JsonConvert.SerializeObject(GetValue());
     }
 }

@@ -42,7 +42,7 @@ namespace Vintagestory.API.Datastructures
         new ITreeAttribute Clone();
         void MergeTree(ITreeAttribute tree);
         byte[] ToBytes();
-        void ToBytes(System.IO.BinaryWriter writer) { var b = ToBytes(); writer.Write(b.Length); writer.Write(b); }
+        new void ToBytes(System.IO.BinaryWriter writer) { var b = ToBytes(); writer.Write(b.Length); writer.Write(b); }
         string ToJsonToken();
         /// <summary>True when every attribute of this tree is in the other tree with the same value.</summary>
         bool IsSubSetOf(IWorldAccessor worldForResolve, IAttribute other)

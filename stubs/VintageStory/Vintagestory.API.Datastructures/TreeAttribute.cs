@@ -24,7 +24,8 @@ namespace Vintagestory.API.Datastructures
         {
             { 1, typeof(IntAttribute) }, { 2, typeof(LongAttribute) }, { 3, typeof(DoubleAttribute) }, { 4, typeof(FloatAttribute) },
             { 5, typeof(StringAttribute) }, { 6, typeof(TreeAttribute) }, { 7, typeof(ItemstackAttribute) }, { 8, typeof(ByteArrayAttribute) },
-            { 9, typeof(BoolAttribute) }, { 10, typeof(StringArrayAttribute) }, { 11, typeof(IntArrayAttribute) }
+            { 9, typeof(BoolAttribute) }, { 10, typeof(StringArrayAttribute) }, { 11, typeof(IntArrayAttribute) }, { 12, typeof(FloatArrayAttribute) },
+            { 13, typeof(TreeArrayAttribute) }
         };
         public static int AttributeIdOf(Type type) => AttributeIdMapping.FirstOrDefault(kv => kv.Value == type).Key;
         public int GetAttributeId() => AttributeIdOf(typeof(TreeAttribute));
@@ -125,7 +126,7 @@ namespace Vintagestory.API.Datastructures
             foreach (var kv in attributes)
             {
                 if (kv.Value == null) continue;
-                object v = kv.Value is TreeAttribute t ? t.ToTyped() : kv.Value is ItemstackAttribute isa ? (object)(isa.value == null ? null : Convert.ToBase64String(isa.value.ToBytes())) : kv.Value.GetValue();
+                object v = kv.Value is TreeAttribute t ? t.ToTyped() : kv.Value is TreeArrayAttribute ta ? (object)ta.value?.Select(x => (x ?? new TreeAttribute()).ToTyped()).ToArray() : kv.Value is ItemstackAttribute isa ? (object)(isa.value == null ? null : Convert.ToBase64String(isa.value.ToBytes())) : kv.Value.GetValue();
                 o[kv.Key] = new Newtonsoft.Json.Linq.JArray(kv.Value.GetType().Name, v == null ? Newtonsoft.Json.Linq.JValue.CreateNull() : Newtonsoft.Json.Linq.JToken.FromObject(v));
             }
             return o;
@@ -144,6 +145,7 @@ namespace Vintagestory.API.Datastructures
                     nameof(StringArrayAttribute) => new StringArrayAttribute(v.ToObject<string[]>()),
                     nameof(IntArrayAttribute) => new IntArrayAttribute(v.ToObject<int[]>()),
                     nameof(FloatArrayAttribute) => new FloatArrayAttribute(v.ToObject<float[]>()),
+                    nameof(TreeArrayAttribute) => new TreeArrayAttribute(v.Type == Newtonsoft.Json.Linq.JTokenType.Null ? null : v.Select(x => SubTree((Newtonsoft.Json.Linq.JObject)x)).ToArray()),
                     nameof(ItemstackAttribute) => new ItemstackAttribute(v.Type == Newtonsoft.Json.Linq.JTokenType.Null ? null : ItemStack.FromBytes(Convert.FromBase64String((string)v))),
                     _ => SubTree((Newtonsoft.Json.Linq.JObject)v)
                 };

@@ -106,26 +106,28 @@ namespace Vintagestory.Client.NoObf
             foreach (var (id, pos) in moved)
                 if (GetEntityById(id) is Entity e) { e.ServerPos.SetFrom(pos); e.Pos.SetFrom(pos); }
         }
-        /// <summary>Changed watched attributes of server entities: the client copy takes each path's value (the whole tree where the path is null; a null value deletes the path), then the listeners of the path fire.</summary>
-        public void ReceiveEntityAttributes(List<(long Id, string Path, IAttribute Value)> changed)
+        /// <summary>Changed watched attributes of server entities: the client copy applies each path's bytes by PartialUpdate (null bytes delete the path), or reads the whole tree from its bytes where the path is null and then calls all listeners.</summary>
+        public void ReceiveEntityAttributes(List<(long Id, string Path, byte[] Data)> changed)
         {
-            foreach (var (id, path, value) in changed)
+            foreach (var (id, path, data) in changed)
             {
                 if (GetEntityById(id) is not Entity e) continue;
                 var wa = e.WatchedAttributes;
-                if (path == null) wa.attributes = ((TreeAttribute)value).attributes;
-                else
+                try
                 {
+                    if (path == null)
+                    {
+                        using (var reader = new BinaryReader(new MemoryStream(data))) wa.FromBytes(reader);
+                        wa.MarkAllDirty();
+                        continue;
+                    }
+                    // As the game's client, which holds a path's parent trees from earlier syncs: the missing ones are added first.
                     int i = path.LastIndexOf('/');
                     ITreeAttribute parent = wa;
-                    if (i >= 0) foreach (var key in path.Substring(0, i).Split('/')) parent = parent.GetOrAddTreeAttribute(key);
-                    string name = path.Substring(i + 1);
-                    // A tree already there takes the new contents, so whoever holds it on the client sees them.
-                    if (value == null) parent.RemoveAttribute(name);
-                    else if (parent[name] is TreeAttribute t && value is TreeAttribute nt) t.attributes = nt.attributes;
-                    else parent[name] = value;
+                    if (data != null && i >= 0) foreach (var key in path.Substring(0, i).Split('/')) parent = parent.GetOrAddTreeAttribute(key);
+                    wa.PartialUpdate(path, data);
                 }
-                try { wa.MarkPathDirty(path); } catch (Exception ex) { Logger?.Error("Exception in a watched attribute listener of {0}: {1}", path, ex); }
+                catch (Exception ex) { Logger?.Error("Exception in a watched attribute update of {0}: {1}", path, ex); }
             }
         }
         public void ReceiveEntityDespawn(long entityId, EntityDespawnData reason) { if (GetEntityById(entityId) is Entity e) base.DespawnEntity(e, reason); }

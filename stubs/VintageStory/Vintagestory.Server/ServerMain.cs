@@ -90,18 +90,24 @@ namespace Vintagestory.Server
             foreach (var id in sentPositions.Keys.Where(id => !LoadedEntities.ContainsKey(id)).ToArray()) sentPositions.Remove(id);
             if (moved.Count > 0) Connection.SendToClient(() => Connection.Client?.ReceiveEntityPositions(moved));
         }
-        /// <summary>As the game's attribute packets: each entity's watched attributes at the paths marked dirty (the whole tree after MarkAllDirty) go to the client, a copy per path (none where the path was deleted).</summary>
+        /// <summary>As the game's attribute packets: each entity's watched attributes at the paths marked dirty go to the client in the byte form of a partial update (type id, then value; none where the path was deleted), the whole tree after MarkAllDirty in the tree's byte form.</summary>
         void SendEntityAttributes()
         {
-            var changed = new List<(long, string, IAttribute)>();
+            var changed = new List<(long, string, byte[])>();
             foreach (var e in LoadedEntities.Values.ToArray())
             {
                 var wa = e.WatchedAttributes;
-                if (wa.allDirty) changed.Add((e.EntityId, null, wa.Clone()));
-                else foreach (var path in wa.dirtyPaths) changed.Add((e.EntityId, path, wa.GetAttributeByPath(path)?.Clone()));
+                if (wa.allDirty) changed.Add((e.EntityId, null, AttributeBytes(wa, false)));
+                else foreach (var path in wa.dirtyPaths) changed.Add((e.EntityId, path, wa.GetAttributeByPath(path) is IAttribute a ? AttributeBytes(a, true) : null));
                 wa.allDirty = false; wa.dirtyPaths.Clear();
             }
             if (changed.Count > 0) Connection.SendToClient(() => Connection.Client?.ReceiveEntityAttributes(changed));
+        }
+        static byte[] AttributeBytes(IAttribute attr, bool withTypeId)
+        {
+            using var ms = new MemoryStream();
+            using (var writer = new BinaryWriter(ms)) { if (withTypeId) writer.Write((byte)attr.GetAttributeId()); attr.ToBytes(writer); }
+            return ms.ToArray();
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void ProcessMain() => EventManager.RunMainThreadTasks();
