@@ -294,6 +294,23 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ServerTypeChangeOfAWatchedPathIsRecreatedOnTheClient()
+        {
+            var h = Start();
+            var client = h.ClientPlayer.Entity;
+            int heard = 0;
+            h.OnClient(() => client.WatchedAttributes.RegisterModifiedListener("rank", () => heard++));
+            h.OnServer(() => { h.Player.Entity.WatchedAttributes.GetOrAddTreeAttribute("rank").SetString("tier", "gold"); h.Player.Entity.WatchedAttributes.MarkPathDirty("rank/tier"); });
+            h.Execute("tick 1");
+            int from = h.Output.Count;
+            h.OnServer(() => { h.Player.Entity.WatchedAttributes.GetTreeAttribute("rank").SetInt("tier", 3); h.Player.Entity.WatchedAttributes.MarkPathDirty("rank/tier"); });
+            h.Execute("tick 1");
+            Assert.Equal(3, h.OnClient(() => client.WatchedAttributes.GetTreeAttribute("rank").GetInt("tier")));
+            Assert.Equal(2, heard);
+            Assert.Contains("'rank/tier': attribute type mismatch", h.OutputSince(from));
+        }
+
+        [Fact]
         public void MicroblockMaterialIndexesOutsideTheListDoNotMerge()
         {
             var h = Start();
