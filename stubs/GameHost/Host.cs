@@ -370,7 +370,7 @@ namespace GameHost
                 case "toolmode": ToolMode(w.Length > 1 ? I(1) : -1); break;
                 case "look": Look(new BlockPos(I(1), I(2), I(3))); break;
                 case "spawn": Spawn(w[1], new Vec3d(I(2), I(3), I(4))); break;
-                case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact); break;
+                case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1); break;
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Attack); break;
                 case "key": PressKey(w[1]); break;
                 case "tick": Tick(w.Length > 1 ? I(1) : 1); break;
@@ -576,11 +576,17 @@ namespace GameHost
             return e;
         }
 
-        public void InteractEntity(long id, EnumInteractMode mode)
+        /// <summary>A click on the entity; with a box (its selection box index, from 1) the player looks at that box first, on both sides.</summary>
+        public void InteractEntity(long id, EnumInteractMode mode, int box = -1)
         {
             var se = Server.GetEntityById(id); var ce = Client.GetEntityById(id);
             if (se == null) { Print("[host] no entity " + id); return; }
             var hit = se.Pos.XYZ;
+            if (box >= 0)
+            {
+                OnServer(() => Player.Entity.EntitySelection = new EntitySelection { Entity = se, Position = hit, SelectionBoxIndex = box });
+                OnClient(() => ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = ce, Position = hit, SelectionBoxIndex = box });
+            }
             OnClient(() => ce?.OnInteract(ClientPlayer.Entity, ClientPlayer.InventoryManager.ActiveHotbarSlot, hit, mode));
             Pump();
             OnServer(() => se.OnInteract(Player.Entity, Player.InventoryManager.ActiveHotbarSlot, hit, mode));

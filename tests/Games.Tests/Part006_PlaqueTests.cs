@@ -20,15 +20,6 @@ namespace Games.Tests
             return cabin;
         }
 
-        // The player's selection (server and client) on the cabin's box of that attachment point.
-        static void Select(Host h, Entity cabin, string code)
-        {
-            int index = h.OnServer(() => System.Array.FindIndex(cabin.GetBehavior<EntityBehaviorGondolaSelectionBoxes>().selectionBoxes, b => b.AttachPoint?.Code == code)) + 1;
-            Assert.True(index > 0, code);
-            h.OnServer(() => h.Player.Entity.EntitySelection = new EntitySelection { Entity = cabin, Position = cabin.Pos.XYZ, SelectionBoxIndex = index });
-            h.OnClient(() => h.ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = h.Client.GetEntityById(cabin.EntityId), Position = cabin.Pos.XYZ, SelectionBoxIndex = index });
-        }
-
         static string Text<T>(Entity e) where T : EntityBehaviorWritingSurface => e.GetBehavior<T>().Text;
 
         [Fact]
@@ -38,8 +29,7 @@ namespace Games.Tests
             var cabin = CabinWithFrontPlaque(h);
             h.Pump();
             var client = h.Client.GetEntityById(cabin.EntityId);
-            Select(h, cabin, "front-plaque-ap");
-            Assert.Contains("[dialog opened] GuiDialogTextInput", h.Execute("interact " + cabin.EntityId));
+            Assert.Contains("[dialog opened] GuiDialogTextInput", Part006_RideTests.ClickBox(h, cabin, "front-plaque-ap"));
             h.OnClient(() => client.GetBehavior<EntityBehaviorGondolaFrontPlaqueWriting>().Editor.Save("Summit Express"));
             h.Tick(2);
             Assert.Equal("Summit Express", h.OnServer(() => Text<EntityBehaviorGondolaFrontPlaqueWriting>(cabin)));
@@ -65,11 +55,9 @@ namespace Games.Tests
             h.Pump();
             var client = h.Client.GetEntityById(cabin.EntityId);
             // The rear plaque's slot is empty: its box opens no editor.
-            Select(h, cabin, "rear-plaque-ap");
-            Assert.DoesNotContain("[dialog opened]", h.Execute("interact " + cabin.EntityId));
+            Assert.DoesNotContain("[dialog opened]", Part006_RideTests.ClickBox(h, cabin, "rear-plaque-ap"));
             // A save is taken once per open: the client's second save packet (12312) is dropped.
-            Select(h, cabin, "front-plaque-ap");
-            h.Execute("interact " + cabin.EntityId);
+            Part006_RideTests.ClickBox(h, cabin, "front-plaque-ap");
             h.OnClient(() => client.GetBehavior<EntityBehaviorGondolaFrontPlaqueWriting>().Editor.Save("Valley"));
             h.OnClient(() => ((Vintagestory.API.Client.ICoreClientAPI)h.Capi).Network.SendEntityPacket(cabin.EntityId, 12312, System.Text.Encoding.UTF8.GetBytes("Forged")));
             h.Tick(2);

@@ -208,12 +208,11 @@ namespace Games.Tests
         }
 
         // A click on one of the universal cabin's selection boxes (its shape's attachment point of that code).
-        internal static void ClickBox(Host h, Entity cabin, string code)
+        internal static string ClickBox(Host h, Entity cabin, string code)
         {
             int index = h.OnServer(() => System.Array.FindIndex(cabin.GetBehavior<EntityBehaviorGondolaSelectionBoxes>().selectionBoxes, b => b.AttachPoint?.Code == code)) + 1;
             Assert.True(index > 0, code);
-            h.OnServer(() => h.Player.Entity.EntitySelection = new EntitySelection { Entity = cabin, Position = cabin.Pos.XYZ, SelectionBoxIndex = index });
-            h.Execute("interact " + cabin.EntityId);
+            return h.Execute($"interact {cabin.EntityId} {index}");
         }
 
         [Fact]
