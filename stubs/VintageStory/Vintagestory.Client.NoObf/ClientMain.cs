@@ -85,7 +85,7 @@ namespace Vintagestory.Client.NoObf
         }
         public void ReceiveClaims(List<LandClaim> claims) { All.Clear(); All.AddRange(claims); }
         public void ReceiveBlockEntityData(BlockPos pos, TreeAttribute tree) => GetBlockEntity(pos)?.FromTreeAttributes(tree, this);
-        public void ReceiveEntity(Entity serverEntity)
+        public void ReceiveEntity(Entity serverEntity, byte[] watchedAttributes)
         {
             if (LoadedEntities.ContainsKey(serverEntity.EntityId)) return;
             Entity e;
@@ -95,11 +95,10 @@ namespace Vintagestory.Client.NoObf
             else e = CreateEntity(serverEntity.Properties?.Class != null ? serverEntity.Properties : new EntityProperties { Code = serverEntity.Properties?.Code, Class = ClassRegistryNative.GetEntityClassName(serverEntity.GetType()) });
             e.EntityId = serverEntity.EntityId; e.Properties = serverEntity.Properties;
             e.Pos.SetFrom(serverEntity.ServerPos); e.ServerPos.SetFrom(serverEntity.ServerPos);
-            e.WatchedAttributes = (SyncedTreeAttribute)CopyTree(serverEntity.WatchedAttributes, new SyncedTreeAttribute());
+            e.WatchedAttributes = new SyncedTreeAttribute { attributes = TreeAttribute.CreateFromBytes(watchedAttributes).attributes };
             base.SpawnEntity(e);
             if (e is EntityPlayer ep && ep.PlayerUID == PlayerNative?.PlayerUID) { PlayerNative.Entity = ep; ((ClientEventManager)Api.EventNative).TriggerPlayerEntitySpawn(PlayerNative); }
         }
-        static TreeAttribute CopyTree(TreeAttribute from, TreeAttribute to) { var c = from.Clone(); to.attributes = c.attributes; return to; }
         /// <summary>Moved server entities: the client copy takes the server's position.</summary>
         public void ReceiveEntityPositions(List<(long Id, EntityPos Pos)> moved)
         {

@@ -199,7 +199,9 @@ namespace Vintagestory.Server
             base.SpawnEntity(entity);
             EventManager.TriggerEntitySpawn(entity);
             var e = entity;
-            Connection.SendToClient(() => Connection.Client?.ReceiveEntity(e));
+            // As the game's spawn packet: the watched attributes go in their byte form, as they are now.
+            byte[] watched = entity.WatchedAttributes.ToBytes();
+            Connection.SendToClient(() => Connection.Client?.ReceiveEntity(e, watched));
         }
         public override void DespawnEntity(Entity entity, EntityDespawnData reason)
         {
