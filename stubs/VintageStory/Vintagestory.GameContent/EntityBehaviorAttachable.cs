@@ -73,9 +73,7 @@ namespace Vintagestory.GameContent
         /// <summary>The slot whose attachment point is the selected box's (EntityBehaviorSelectionBoxes, counted from 1), or -1.</summary>
         protected int SlotIndexOfSelection(EntitySelection selection)
         {
-            var boxes = entity.GetBehavior<EntityBehaviorSelectionBoxes>()?.selectionBoxes;
-            int box = (selection?.SelectionBoxIndex ?? 0) - 1;
-            string code = boxes != null && box >= 0 && box < boxes.Length ? boxes[box].AttachPoint?.Code : null;
+            string code = entity.GetBehavior<EntityBehaviorSelectionBoxes>()?.AttachmentPointCodeAt(selection?.SelectionBoxIndex ?? 0);
             int slot = code == null ? -1 : Array.FindIndex(wearableSlots, s => s?.AttachmentPointCode == code);
             return slot < inv.Count ? slot : -1;
         }

@@ -56,9 +56,7 @@ namespace Vintagestory.GameContent
         public override void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode, ref EnumHandling handled)
         {
             if (mode != EnumInteractMode.Interact || byEntity == null || byEntity.MountedOn?.MountSupplier == this) return;
-            var boxes = entity.GetBehavior<EntityBehaviorSelectionBoxes>()?.selectionBoxes;
-            int box = ((byEntity as EntityPlayer)?.EntitySelection?.SelectionBoxIndex ?? 0) - 1;
-            string code = boxes != null && box >= 0 && box < boxes.Length ? boxes[box].AttachPoint?.Code : null;
+            string code = entity.GetBehavior<EntityBehaviorSelectionBoxes>()?.AttachmentPointCodeAt((byEntity as EntityPlayer)?.EntitySelection?.SelectionBoxIndex ?? 0);
             var seat = Seats.OrderBy(s => code != null && s?.Config?.SelectionBox == code ? 0 : 1)
                 .FirstOrDefault(s => s != null && s.Passenger == null && s.CanMount(byEntity));
             if (seat != null && byEntity.TryMount(seat)) handled = EnumHandling.PreventSubsequent;

@@ -49,5 +49,8 @@ namespace Vintagestory.GameContent
             Collect(shape.Elements);
             selectionBoxes = boxes.ToArray();
         }
+        /// <summary>The attachment point code of a selection box index (counted from 1, as in an EntitySelection), or null.</summary>
+        public string AttachmentPointCodeAt(int selectionBoxIndex)
+            => selectionBoxIndex >= 1 && selectionBoxIndex <= selectionBoxes.Length ? selectionBoxes[selectionBoxIndex - 1].AttachPoint?.Code : null;
     }
 }
