@@ -329,7 +329,8 @@ namespace GameHost
         /// <summary>The lines printed since the given index.</summary>
         public string OutputSince(int index) { lock (Output) return string.Join("\n", Output.Skip(index)); }
 
-        public void Pump() => Connection.Pump();
+        /// <summary>Delivers the queued packets; the client's copy of the player's inventories then follows the server's.</summary>
+        public void Pump() { Connection.Pump(); if (Player != null && ClientPlayer != null) SyncInventory(); }
 
         public void Tick(int n = 1)
         {
@@ -345,9 +346,7 @@ namespace GameHost
         public string Execute(string line)
         {
             int start = Output.Count;
-            SyncInventory();
             Try(() => Run(line.Trim()), "command '" + line + "'");
-            SyncInventory();
             Pump();
             return OutputSince(start);
         }
