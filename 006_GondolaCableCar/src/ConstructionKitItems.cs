@@ -10,13 +10,21 @@ namespace GondolaCableCar;
 
 /// <summary>
 /// A complete medium loop kit (Creative): its item code is "kit-" plus the medium loop profile it
-/// builds.
+/// builds. Placed as the other kits are: a first click pins the draft, a second one sends it.
 /// </summary>
 public sealed class ItemMediumLoopKit : Item
 {
     internal static ConstructionProfile? Profile(ItemStack? stack) =>
         stack?.Collectible is ItemMediumLoopKit && stack.Collectible.Code?.Path is { } path && path.StartsWith("kit-", StringComparison.Ordinal) &&
         MediumLoopConstructionProfiles.ByCode.TryGetValue(path[4..], out var profile) ? profile : null;
+
+    public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection? blockSel, EntitySelection? entitySel, bool firstEvent, ref EnumHandHandling handHandling)
+    {
+        if (blockSel == null) return;
+        handHandling = EnumHandHandling.PreventDefaultAction;
+        if (byEntity.World.Side != EnumAppSide.Client || !firstEvent) return;
+        GondolaCableCarModSystem.For(byEntity.World)?.ClickStructureDraft(slot, blockSel);
+    }
 }
 
 /// <summary>The package a Large house workplace travels in when it is picked up (LargeWorkplaceCarry).</summary>

@@ -309,7 +309,7 @@ internal sealed partial class GondolaClientSystem : IRenderer, IDisposable
         bool placeable = largeResolveValid && largePlacementScan.Clear
             && LargePlacementPreviewScan.WithinReach(largeDraftGeometry.ReservedCells,
                 previewOrigin, eye, player.WorldData.PickingRange);
-        UpdateDraftArea(largeDraftMin, largeDraftMax, placeable, Array.Empty<BlockPos>(), true, largePlacementScan.Obstacles);
+        UpdateDraftArea(largeDraftMin, largeDraftMax, placeable, Array.Empty<BlockPos>(), includeBoundary: true, largePlacementScan.Obstacles);
         int color = placeable ? ColorUtil.ToRgba(255, 32, 255, 32) : ColorUtil.ToRgba(255, 255, 24, 24);
         DrawStructureOutline(site.ProfileCode, previewOrigin, site.Heading * 45, color);
         if (largePitMin is not null && largePitMax is not null) DrawBox(largePitMin, largePitMax, color);

@@ -299,21 +299,21 @@ internal sealed partial class GondolaClientSystem : IRenderer, IDisposable
             // skipped, so bad records do not break the whole mesh.
             if (length < 1e-8 || length > config.MaxSpanBlocks || cable.Sag < 0 || cable.Sag > config.MaxSagBlocks || !double.IsFinite(cable.Sag)) continue;
             // Sample spacing is kept at least 0.45 blocks to limit the vertex count.
-            BuildCableMesh(CableGeometry.SampleSpan(pa, pb, cable.Sag, Math.Max(0.45, config.CableSampleSpacing)).ToArray(), ref result);
+            MeshCable(result, CableGeometry.SampleSpan(pa, pb, cable.Sag, Math.Max(0.45, config.CableSampleSpacing)).ToArray());
         }
         foreach (var structure in record.Structures) switch (structure.Kind)
         {
             case SmallStructureKind.DriveUnit:
-                BuildCableMesh(new[] { SmallStructureGeometry.Port(structure, "left-front"), SmallStructureGeometry.Port(structure, "left-rear") }, ref result);
-                BuildCableMesh(new[] { SmallStructureGeometry.Port(structure, "right-front"), SmallStructureGeometry.Port(structure, "right-rear") }, ref result);
+                MeshCable(result, new[] { SmallStructureGeometry.Port(structure, "left-front"), SmallStructureGeometry.Port(structure, "left-rear") });
+                MeshCable(result, new[] { SmallStructureGeometry.Port(structure, "right-front"), SmallStructureGeometry.Port(structure, "right-rear") });
                 break;
             // 65 samples over angles 0 to pi make a half circle of radius about 2; the radius
             // bulges by 0.035 at its middle, e.g. 2.035 at i = 32.
-            case SmallStructureKind.Turnaround: BuildCableMesh(Enumerable.Range(0, 65).Select(i => {
+            case SmallStructureKind.Turnaround: MeshCable(result, Enumerable.Range(0, 65).Select(i => {
                 double angle = Math.PI * i / 64, radius = 2 + 0.035 * Math.Sin(angle);
                 return SmallStructureGeometry.LocalToWorld(structure, -radius * Math.Cos(angle), SmallStructureGeometry.CableHeight(structure),
                     structure.StationSide * radius * Math.Sin(angle));
-            }).ToArray(), ref result); break;
+            }).ToArray()); break;
         }
         return result;
         }

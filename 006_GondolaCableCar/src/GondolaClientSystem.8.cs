@@ -11,21 +11,72 @@ namespace GondolaCableCar;
 internal sealed partial class GondolaClientSystem : IRenderer, IDisposable
 {
     /// <summary>
-    /// The frame's construction preview for what the player is about to place: a Large single or
-    /// medium loop structure chosen in the planner (or held as a medium loop kit), or a held small
-    /// structure kit.
+    /// The frame's construction preview for what the player is about to place, picked as the server
+    /// picks the placement: a cabin, utility, medium loop or Large single profile chosen in the
+    /// planner (or a held medium loop kit), else the kit held or standing for the planner's profile.
     /// </summary>
     private void DrawPlanningPreview()
     {
         IClientPlayer player = api.World.Player;
         if (player?.Entity is null) return;
-        ItemStack stack = player.InventoryManager.ActiveHotbarSlot?.Itemstack;
+        ItemStack stack = plannerPreviewStack ?? player.InventoryManager.ActiveHotbarSlot?.Itemstack;
         string profile = draftSelection is null ? plannerConstructionProfile : draftConstructionProfile;
-        if (profile is not null && LargeSingleConstructionAssembly.TryKind(profile, out _)) DrawLargeSingleConstructionPreview(player);
+        if (profile is not null && CabinConstructionProfiles.ByCode.ContainsKey(profile)) DrawCabinConstructionPreview(player);
+        else if (profile is not null && ConstructionUtilities.IsUtility(profile)) DrawUtilityConstructionPreview(player);
+        else if (profile is not null && LargeSingleConstructionAssembly.TryKind(profile, out _)) DrawLargeSingleConstructionPreview(player);
         else if (stack?.Collectible is ItemMediumLoopKit || profile is not null && MediumLoopConstructionProfiles.ByCode.ContainsKey(profile))
             DrawMediumLoopConstructionPreview(player);
         else if (stack?.Collectible is ItemSmallStructureKit) DrawSmallStructurePreview(stack, player);
+        else if (stack?.Collectible is ItemStructureKit) DrawStructureKitPreview(stack, player);
     }
+
+    /// <summary>
+    /// The draft of a station, tower or entry/exit support kit: the block beside the clicked face,
+    /// or, as the server snaps it, the selected station's free port for an entry/exit support (and
+    /// for an underground tower at a ceiling station); valid where the structure's volume is free.
+    /// </summary>
+    private void DrawStructureKitPreview(ItemStack stack, IClientPlayer player)
+    {
+        BlockSelection selection = draftSelection ?? player.CurrentBlockSelection;
+        if (selection is null) return;
+        string path = stack.Collectible.Code.Path;
+        GondolaNodeKind kind = path.Contains("stationguide", StringComparison.Ordinal) ? GondolaNodeKind.StationGuide
+            : path.Contains("tower", StringComparison.Ordinal) ? GondolaNodeKind.Tower : GondolaNodeKind.Station;
+        (GondolaStructureStyle style, int quarterTurns) = StructureProfile.PlacementForKit(path, draftSelection is null ? player.Entity.Pos.Yaw : draftYaw);
+        BlockPos target = DraftTarget(selection);
+        RouteNodeRecord attach = routes.FindNode(GondolaUtil.ReadPlannerSelection(player.Entity).NodeId ?? "")?.Node;
+        bool underground = kind == GondolaNodeKind.Tower && style == GondolaStructureStyle.Underground;
+        if (kind == GondolaNodeKind.StationGuide || underground && !string.IsNullOrEmpty(attach?.AttachedStationNodeId))
+        {
+            RouteNodeRecord station = StructurePlanningRules.StationAnchor(attach, id => routes.FindNode(id ?? "")?.Node);
+            if (station is not null && (kind == GondolaNodeKind.StationGuide || StructurePlanningRules.OfferCeilingStationSnap(station, target, config))) attach = station;
+        }
+        if (attach is not null && routes.FindNode(attach.NodeId) is { } found
+            && (kind == GondolaNodeKind.StationGuide && attach.Kind == GondolaNodeKind.Station || underground && StructureDefinition.IsCeilingStation(attach)))
+        {
+            int port = StructurePlanningRules.FreePort(found.Route, attach, target);
+            target = StructureDefinition.GetStationGuideSnapPosition(attach, port, config);
+            quarterTurns = StructureDefinition.GetStationGuideQuarterTurns(attach, port);
+        }
+        if (!KeepDraftTarget(target, quarterTurns * 90)) return;
+        BlockPos[] cells = StructureDefinition.GetReservedOffsets(kind, quarterTurns, config, 3, style).Select(o => GondolaUtil.AddOffset(target, o)).Append(target).ToArray();
+        bool valid = ItemStructureKit.ValidateVolume(api.World, player, target, kind, style, quarterTurns, config, out _);
+        Vec3d min = new(cells.Min(p => p.X), cells.Min(p => p.Y), cells.Min(p => p.Z));
+        Vec3d max = new(cells.Max(p => p.X) + 1, cells.Max(p => p.Y) + 1, cells.Max(p => p.Z) + 1);
+        UpdateDraftArea(min, max, valid, cells, true);
+        DrawBox(min, max, valid ? ColorUtil.ToRgba(255, 32, 255, 32) : ColorUtil.ToRgba(255, 255, 24, 24));
+    }
+
+    /// <summary>One cable tube through the points, added to the route's meshes.</summary>
+    private void MeshCable(CachedCableRoute result, Vec3d[] points) => BuildCableMesh(points, ref result);
+
+    /// <summary>
+    /// The draft area of a scanned placement (a Large single structure, a cabin), whose cells and
+    /// scan obstacles come as arrays; includeBoundary lets replaceable blocks inside the area pass,
+    /// as replaceableAllowed does in the other form.
+    /// </summary>
+    private void UpdateDraftArea(Vec3d min, Vec3d max, bool valid, BlockPos[] occupied, bool includeBoundary, BlockPos[] extraObstacles) =>
+        UpdateDraftArea(min, max, valid, (IEnumerable<BlockPos>)occupied, includeBoundary, extraObstacles);
 
     /// <summary>A preview line between two world points.</summary>
     private void DrawLine(Vec3d a, Vec3d b, int color)

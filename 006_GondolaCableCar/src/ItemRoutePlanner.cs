@@ -22,6 +22,12 @@ public sealed class ItemRoutePlanner : Item
     public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection? blockSel, EntitySelection? entitySel, bool firstEvent, ref EnumHandHandling handHandling)
     {
         if (!firstEvent) return;
+        // A construction chosen in the radial menu takes the click as its draft (on the client).
+        if (byEntity.World.Side == EnumAppSide.Client && GondolaCableCarModSystem.For(byEntity.World)?.ClickPlannerConstruction(slot, blockSel!) == true)
+        {
+            handHandling = EnumHandHandling.PreventDefaultAction;
+            return;
+        }
         if (byEntity.Controls.Sneak || blockSel is not null && HandleSelection(byEntity, blockSel.Position))
         {
             if (byEntity.Controls.Sneak) HandleSelection(byEntity, null);
