@@ -65,7 +65,8 @@ public enum MediumLoopStructureKind {
     // Kinds the files name beyond the first ten.
     EntrySwitch, ExitEndpoint, HighTower, Pillar, PillarCeiling,
     StationEndpoint, StationTurn, Tower, WallTurnaround,
-    // The roofed station and the station supports under the names the station checks read.
+    // The surface station and its supports under the names the station checks read: the entry and the
+    // double ceiling support are the supports opposite a station's turnaround.
     CoreStation = RoofedStation, Station = RoofedStation, SurfaceStation = RoofedStation,
     Support = Entry, CeilingSupport = DoubleCeilingSupport
 }
@@ -93,11 +94,12 @@ internal enum LargeHouseModuleKind {
     ToolMold,
     IngotMold,
     CableExtruder,
-    // Other names: the parlor seat is a seat; the mold workplaces that take hits and pours are also
-    // read as tongs (rack), hammer and bloomery mold (tool mold) and tuyere (ingot mold); the workplace
-    // range runs over every module, seats included (a seat is used and picked up through it).
-    ParlorSeat = Seat, Tongs = MoldRack, Hammer = ToolMold, Tuyere = IngotMold, BloomeryMold = ToolMold,
-    ForgeFirepitIron = Seat, ErdofenBrickLarge = CableExtruder
+    // Other names: the server's cushion transfer takes the seat that the client asks it for, so the
+    // parlor seat is the seat; the forge session's tongs, hammer and tuyere are the mold rack and the
+    // two floor molds, which it handles and gives the same sounds. The rest are kinds of their own;
+    // the workplace range starts before the first kind and ends after the last.
+    BloomeryMold, ErdofenBrickLarge, ForgeFirepitIron = -1,
+    ParlorSeat = Seat, Tongs = MoldRack, Hammer = ToolMold, Tuyere = IngotMold
 }
 /// <summary>
 /// The numbers are fixed explicitly rather than taken from enum order, so adding members elsewhere
@@ -157,7 +159,8 @@ internal enum LargeCabinModelPart {
     AtticRightForeSecond,
     AtticRightRearFirst,
     AtticRightRearSecond,
-    // Other names of the door leaves, the grip and the first attic leaf.
+    // Other names of the door leaves, the grip (the meshes have only the upright and the jaws, and the
+    // renderer stretches the pad beside the jaws) and the first attic leaf (14 in the door animation).
     DoorLeft0 = LeftDoor, DoorLeft1 = LeftDoorSecond, DoorRight0 = RightDoor, DoorRight1 = RightDoorSecond,
     GripPad = GripUpright, AtticUpstreamLeft = AtticLeftForeFirst
 }
@@ -187,7 +190,7 @@ internal enum StructurePartKind {
 
 internal enum LargeWorkshopOpenStatus {
     Opened, Unavailable, Denied, Preparing, UnsupportedState,
-    IncompatibleHouse = Unavailable
+    IncompatibleHouse
 }
 
 /// <summary>
@@ -201,17 +204,11 @@ internal enum LargePlacementCellState : byte {
 }
 
 internal enum StructurePlacementMode { Any, Floor, Ceiling }
-/// <summary>
-/// The later names are older names of the same four kinds, kept for the files that still use them.
-/// </summary>
-internal enum LargeSingleStructureKind {
-    RoofedStation, Entry, Tower, HighTower,
-    // A structure without a roller (no cable attaches to it): a kind of its own.
-    Plain,
-    Station = RoofedStation, Platform = RoofedStation, Floor = RoofedStation,
-    ServiceStation = RoofedStation, Standard = RoofedStation, StationEntry = Entry, StationExit = Entry,
-    StructureHeavyA = Tower, StructureHeavyB = HighTower
-}
+internal enum LargeSingleStructureKind { RoofedStation, Entry, Tower, HighTower,
+    // Other names: the station is the one station kind, the station entry and exit are the entry/exit
+    // support, and the heavy structures are the two towers. The rest are kinds of their own.
+    Station = RoofedStation, StationEntry = Entry, StationExit = Entry, StructureHeavyA = Tower, StructureHeavyB = HighTower,
+    Plain, Platform, Floor, ServiceStation, Standard }
 /// <summary>
 /// None is 0, so a default value reports no failure.
 /// </summary>
