@@ -51,11 +51,18 @@ internal static class LargeHouseLayout
         _ => LargeHouseCollision.RoofHeight(Math.Abs(Z(cell)) + .5) - .06 - 6.5
     };
 
-    /// <summary>No cell of this grid lies outside the walls.</summary>
-    internal static bool Terrace(LargeHouseCell cell) => false;
+    /// <summary>
+    /// The fore terrace: attic cells fore of the gable wall (the fore partition plane), under no roof.
+    /// </summary>
+    internal static bool Terrace(LargeHouseCell cell) =>
+        CompactCell(cell) && cell.Deck == 2 && X(cell) + .5 <= LargeHouseCollision.ForeHatchX2;
 
-    /// <summary>Cells that take only a seat: none in this grid.</summary>
-    internal static bool SeatOnly(LargeHouseCell cell) => false;
+    /// <summary>
+    /// The captain's cabin: upper-deck cells fore of the captain partition, which take only a seat
+    /// (turned toward the console).
+    /// </summary>
+    internal static bool SeatOnly(LargeHouseCell cell) =>
+        CompactCell(cell) && cell.Deck == 1 && X(cell) + .5 <= LargeHouseCollision.ForeHatchX2;
 
     /// <summary>A cell of the current grid whose floor area lies on its deck's surface.</summary>
     internal static bool CanFurnish(LargeHouseCell cell)
