@@ -416,11 +416,6 @@ internal sealed class GondolaRouteManager : IDisposable
             if (liveNodes.TryGetValue(node.NodeId, out BlockEntityCableNode? live) && live.RouteId != route.RouteId) live.ReassignRoute(route.RouteId);
     }
 
-    /// <summary>Construction-site work is resumed by the construction services; routes keep none.</summary>
-    internal void ResumeReturn(string siteId) { }
-
-    internal void ResumeCompletion(string siteId) { }
-
     /// <summary>
     /// A finished construction site becomes a node: it joins the route of its planned neighbour
     /// (or of its station, for a guide) or starts a new route.

@@ -217,10 +217,6 @@ internal sealed partial class SmallCabinPlacement : IDisposable
             SmallCabinLayout.ContainsPerson(cabin.Pos.XYZ, cabin.Pos.Yaw, p.Entity.Pos.XYZ));
 
     /// <summary>
-    /// Completes a lift or a redistribution; virtual fleets hand off to their own paths, loaded
-    /// fleets are edited here directly.
-    /// </summary>
-    /// <summary>
     /// Inserts the kit's cabin: every cabin moves to its new offset, the new cabin is spawned at its
     /// own with the kit's saved materials, and the circuit is committed against the revision read
     /// when the job began. Until the commit, every step is undone; the kit is taken last (never in
@@ -321,6 +317,10 @@ internal sealed partial class SmallCabinPlacement : IDisposable
         }
     }
 
+    /// <summary>
+    /// Completes a lift or a redistribution; virtual fleets hand off to their own paths, loaded
+    /// fleets are edited here directly.
+    /// </summary>
     private void CompleteLift(Pending job, SmallCircuitRecord current)
     {
         if (job.Maintenance != null && job.RepairDirection != 0)
