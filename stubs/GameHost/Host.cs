@@ -84,6 +84,7 @@ namespace GameHost
 
             var assets = new AssetManager();
             assets.AddFolder(Path.Combine(RepositoryRoot(), "stubs", "VintageStory", "assets"));
+            assets.AddFolder(Path.Combine(RepositoryRoot(), "stubs", "RPVoiceChat", "assets"));
             foreach (var part in Directory.GetDirectories(RepositoryRoot(), "0*_*").OrderBy(d => d)) assets.AddFolder(Path.Combine(part, "assets"));
             foreach (var a in assets.AllAssets.Values.Where(a => a.Location.Path == "lang/en.json")) Lang.Load(a.Location.Domain, a.ToText());
 

@@ -11,7 +11,8 @@ namespace Games.Tests
     // 006's boarding platforms, roller exchange and the large cabin, through the host (the player stands at 512000 110 512000).
     public class Part006_CabinTests
     {
-        // A kit click reaches the server as the placement packet the client's draft sends.
+        // A ceiling kit is placed against a block's underside, which the host's `use` (a block's top face) can't click: its
+        // placement packet, as the client's draft sends it.
         static void PlaceKit(Host h, string kit, int x, int y, int z, int face)
         {
             h.Execute("hold gondolacablecar:" + kit);
@@ -132,16 +133,14 @@ namespace Games.Tests
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId));
         }
 
-        // Two small stations 20 apart, each with its turnaround behind and its entry in front (complete kits, placed by the
-        // client's placement packet), then with the spool held each entry roller clicked and the facing one (left, right).
+        // Two small stations 20 apart, each with its turnaround behind and its entry in front (complete kits, placed by two
+        // clicks from beside each spot), then with the spool held each entry roller clicked and the facing one (left, right).
         internal static SmallCircuitRecord SmallCircuit(Host h, bool cables = true)
         {
             void Place(string kit, int z)
             {
-                h.Execute("hold gondolacablecar:" + kit);
-                h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                    { X = 512000, Y = 100, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true }));
-                h.Pump();
+                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512002.5, 101, z + 0.5)));
+                Part006_TransportTests.PlaceKit(h, kit, 0, 0, z - 512000);
             }
             Place("kit-small-station", 512000); Place("kit-small-turnaround", 511995); Place("kit-small-entry", 512005);
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));

@@ -91,19 +91,8 @@ namespace Games.Tests
             Assert.NotSame(cabin.RequestedStopNodeIds, cabin.DeepClone().RequestedStopNodeIds);
         }
 
-        // The jobs, through the host, near the player (spawned at 512000 110 512000). A kit click reaches the server as the placement packet the client's draft sends.
-        static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "")
-        {
-            h.Execute("hold gondolacablecar:" + kit);
-            int start = h.Output.Count;
-            x += 512000; y += 100; z += 512000;
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                { X = x, Y = y, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true, ConstructionProfileCode = profile,
-                  HasExpectedTarget = true, ExpectedX = x, ExpectedY = y, ExpectedZ = z,
-                  HasConfirmation = true, ConfirmationX = x, ConfirmationY = y - 1, ConfirmationZ = z, ConfirmationHitX = 0.5, ConfirmationHitY = 1, ConfirmationHitZ = 0.5 }));
-            h.Pump();
-            return h.OutputSince(start);
-        }
+        // The jobs, through the host, near the player (spawned at 512000 110 512000); kits placed by two clicks.
+        static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "") => Part006_TransportTests.PlaceKit(h, kit, x, y, z, profile);
 
         static GondolaRouteManager Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).RouteManager;
 

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Games.Tests
 {
-    // 006 through the host: the universal cabin's seats (a seat item attached to a bay's lower point, then mounted).
+    // 006 through the host: the universal cabin's seats (a seat item attached to a bay's lower point, then mounted) and radios.
     public class Part006_SeatTests
     {
         // A universal cabin with an oak seat put on its front-left bay (held seat, ctrl, a click on the bay's lower point).
@@ -45,6 +45,17 @@ namespace Games.Tests
             Assert.Equal("gondola-seat-oak", h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.Path));
             Assert.Null(h.OnServer(() => h.Player.Entity.MountedOn));
             Assert.Empty(h.OnServer(() => cabin.GetBehavior<EntityBehaviorSeatable>().Seats));
+        }
+    
+        [Fact]
+        public void ARadioPutInABayOpensItsTuningWindowWhenItsBoxIsClicked()
+        {
+            var h = Hosts.Start();
+            // The voice chat mod's receiver (its stand-in, mod id rpvoicechat) in the front-left bay's lower slot.
+            var cabin = Part006_RideTests.CabinWith(h, "rpvoicechat:radioreceiver-north", "front-left-lower-ap");
+            var state = h.OnServer(() => GondolaCabinModules.Inventory((EntityGondolaCabin)cabin)[0].Itemstack?.Attributes.GetTreeAttribute(GondolaRadioCompatibility.StateKey));
+            Assert.Equal("100.0", state?.GetString("frequency"));
+            Assert.Contains("[dialog opened] RadioReceiverDialog", Part006_RideTests.ClickBox(h, cabin, "front-left-lower-ap"));
         }
     }
 }

@@ -11,11 +11,27 @@ namespace Games.Tests
     // medium-loop cables and their dismantling, the extruder, station controls, construction undo and refunds.
     public class Part006_TransportTests
     {
+        // A kit placed as a player places it (the spot x y z from 512000 100 512000): held, a `use` on the top of the block
+        // under the spot (granite, if air), a tick for the client's draft to be drawn, and a second `use` to place it. The
+        // route planner's profile is chosen in its radial menu, which the host can't click yet: the planner sends the
+        // placement packet its draft would send.
         internal static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "")
         {
             h.Execute("hold gondolacablecar:" + kit);
             int start = h.Output.Count;
             x += 512000; y += 100; z += 512000;
+            if (kit != "routeplanner")
+            {
+                // The tests move the player on the server; the client's player stands there too (the host has no /tp yet).
+                var at = h.OnServer(() => h.Player.Entity.Pos.XYZ);
+                h.OnClient(() => h.ClientPlayer.Entity.Pos.SetPos(at));
+                h.Execute("tick");
+                if (h.OnServer(() => h.Server.GetBlock(new BlockPos(x, y - 1, z)).Id) == 0) h.Execute($"place game:rock-granite {x} {y - 1} {z}");
+                h.Execute($"use {x} {y - 1} {z}");
+                h.Execute("tick");
+                h.Execute($"use {x} {y - 1} {z}");
+                return h.OutputSince(start);
+            }
             h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
                 { X = x, Y = y, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true, ConstructionProfileCode = profile,
                   HasExpectedTarget = true, ExpectedX = x, ExpectedY = y, ExpectedZ = z,
