@@ -118,6 +118,7 @@ namespace GameHost
                 events.TriggerRunPhase(EnumServerRunPhase.GameReady);
                 events.TriggerRunPhase(EnumServerRunPhase.RunGame);
                 Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;
+                Server.LoadBlocks();
             });
             JoinPlayer("player1uid", "Player1", playerRole);
             Pump();

@@ -149,7 +149,8 @@ namespace Vintagestory.Common
             if (be == null) return;
             be.OnBlockPlaced(byItemStack);
         }
-        public BlockEntity CreateBlockEntityAt(string classname, BlockPos position)
+        /// <summary>Makes the block entity of the class at the position; a loaded one first reads its saved tree.</summary>
+        public BlockEntity CreateBlockEntityAt(string classname, BlockPos position, ITreeAttribute savedTree = null)
         {
             var be = ClassRegistryNative.CreateBlockEntity(classname);
             if (be == null) { Logger?.Warning("No block entity class {0}", classname); return null; }
@@ -161,6 +162,7 @@ namespace Vintagestory.Common
                 if (ClassRegistryNative.GetBlockEntityBehaviorClass(bt.Name) is Type t)
                 { var b = (BlockEntityBehavior)Activator.CreateInstance(t, be); b.properties = bt.properties; be.Behaviors.Add(b); }
             BlockEntities[be.Pos] = be;
+            if (savedTree != null) be.FromTreeAttributes(savedTree, this);
             be.Initialize(Api);
             return be;
         }

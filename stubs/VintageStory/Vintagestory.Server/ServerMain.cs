@@ -225,7 +225,26 @@ namespace Vintagestory.Server
         public void Save()
         {
             EventManager.TriggerGameWorldSave();
+            SaveGameNative.Blocks = BlockIds.Select(kv =>
+            {
+                var be = GetBlockEntity(kv.Key); var tree = new TreeAttribute(); be?.ToTreeAttributes(tree);
+                return new SaveGame.SavedBlock { X = kv.Key.X, Y = kv.Key.Y, Z = kv.Key.Z, Dimension = kv.Key.dimension, Code = GetBlock(kv.Value).Code.ToString(),
+                    EntityClass = be == null ? null : ClassRegistryNative.GetBlockEntityClass(be.GetType()), Tree = be == null ? null : tree.ToBytes() };
+            }).ToList();
             SaveGameNative.Save();
+        }
+        /// <summary>Places the save game's blocks back, as their chunks load: each block entity is made from its saved tree (FromTreeAttributes), then initialized; the client is sent each block.</summary>
+        public void LoadBlocks()
+        {
+            foreach (var b in SaveGameNative.Blocks)
+            {
+                var block = GetBlock(new AssetLocation(b.Code));
+                if (block == null) { Logger.Warning("Saved block {0} is no longer known", b.Code); continue; }
+                var pos = new BlockPos(b.X, b.Y, b.Z, b.Dimension);
+                BlockIds[pos] = block.BlockId;
+                if (b.EntityClass != null) CreateBlockEntityAt(b.EntityClass, pos, TreeAttribute.CreateFromBytes(b.Tree));
+                OnBlockChanged(pos);
+            }
         }
     }
 }
