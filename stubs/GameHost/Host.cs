@@ -215,6 +215,7 @@ namespace GameHost
                     obj.Durability = (int?)json["durability"] ?? 0;
                     if (json["nutritionProps"] is JObject nutrition) obj.NutritionProps = nutrition.ToObject<FoodNutritionProperties>();
                     if ((json["combustibleProps"] ?? ByType(json["combustiblePropsByType"] as JObject, code)) is JObject combustible) obj.CombustibleProps = Combustible(combustible, domain);
+                    if ((json["transitionableProps"] ?? ByType(json["transitionablePropsByType"] as JObject, code)) is JArray transitions) obj.TransitionableProps = transitions.Select(t => Transitionable((JObject)t, domain)).ToArray();
                     if (json["tool"] != null && Enum.TryParse<EnumTool>((string)json["tool"], true, out var tool)) obj.Tool = tool;
                     obj.ToolTier = (int?)json["tooltier"] ?? 0;
                     if ((json["lightHsv"] ?? ByType(json["lightHsvByType"] as JObject, code)) is JArray hsv) obj.LightHsv = hsv.Select(v => (byte)(int)v).ToArray();
@@ -291,6 +292,16 @@ namespace GameHost
                 MeltingPoint = (int?)json["meltingPoint"] ?? 0, MeltingDuration = (float?)json["meltingDuration"] ?? 0, SmeltedRatio = (int?)json["smeltedRatio"] ?? 1,
             };
             if (json["smeltedStack"] is JObject smelted) props.SmeltedStack = Stack(smelted, domain);
+            return props;
+        }
+
+        // A transition of a type: its type, fresh and transition hours (a number, or an object whose "avg" is taken), the transitioned stack and its ratio.
+        static TransitionableProperties Transitionable(JObject json, string domain)
+        {
+            var props = new TransitionableProperties { Type = Enum.Parse<EnumTransitionType>((string)json["type"], true), TransitionRatio = (float?)json["transitionRatio"] ?? 1 };
+            float Hours(JToken h, float missing) => (float?)(h is JObject o ? o["avg"] : h) ?? missing;
+            props.FreshHours = Hours(json["freshHours"], props.FreshHours); props.TransitionHours = Hours(json["transitionHours"], props.TransitionHours);
+            if (json["transitionedStack"] is JObject transitioned) props.TransitionedStack = Stack(transitioned, domain);
             return props;
         }
 
@@ -377,6 +388,8 @@ namespace GameHost
                 case "say": Say(line.Substring(3).Trim()); break;
                 case "craft": Make(w[1], w.Length > 2 ? I(2) : 1, false); break;
                 case "smelt": Make(w[1], w.Length > 2 ? I(2) : 1, true); break;
+                case "inv": ShowInventory(w.Skip(1).ToArray()); break;
+                case "put": case "take": ClickSlot(I(1), w.Length > 2 ? I(2) : 0); break;
                 default: Print("[host] unknown command: " + w[0]); break;
             }
         }
@@ -591,6 +604,59 @@ namespace GameHost
             Pump();
             OnServer(() => se.OnInteract(Player.Entity, Player.InventoryManager.ActiveHotbarSlot, hit, mode));
         }
+
+        InventoryBase shownInventory;
+
+        /// <summary>Prints the slots of the player's inventories ("player" or nothing), of the block entity at x y z or of the entity's
+        /// inventory, as the server holds them; the last one printed is the one that put and take click in.</summary>
+        public void ShowInventory(string[] args) => OnServer(() =>
+        {
+            IEnumerable<IInventory> invs;
+            if (args.Length == 0 || args[0] == "player") invs = Player.InventoryManager.Inventories.Values;
+            else if (args.Length >= 3) invs = new[] { InventoryOf(Server.GetBlockEntity(new BlockPos(int.Parse(args[0]), int.Parse(args[1]), int.Parse(args[2])))) };
+            else
+            {
+                var e = Server.GetEntityById(long.Parse(args[0]));
+                invs = new[] { (e as EntityAgent)?.GearInventory ?? e?.Behaviors.Select(InventoryOf).FirstOrDefault(i => i != null) };
+            }
+            shownInventory = null;
+            foreach (var inv in invs.OfType<InventoryBase>())
+            {
+                shownInventory = inv;
+                Print("[inv] " + inv.InventoryID + " (" + inv.Count + " slots)");
+                for (int i = 0; i < inv.Count; i++) if (!inv[i].Empty) Print("  " + i + ": " + SlotText(inv[i]));
+            }
+            if (shownInventory == null) Print("[host] no inventory there");
+        });
+
+        // The inventory that a block entity or an entity behaviour exposes as its public Inventory property.
+        static InventoryBase InventoryOf(object owner) => owner?.GetType().GetProperties().Where(p => p.Name == "Inventory" && typeof(IInventory).IsAssignableFrom(p.PropertyType) && p.GetIndexParameters().Length == 0)
+            .Select(p => p.GetValue(owner)).OfType<InventoryBase>().FirstOrDefault();
+
+        // A stack as the inventory shows it: code, count, its attributes (values of plain ones) and its transition states.
+        string SlotText(ItemSlot slot)
+        {
+            var states = slot.Itemstack?.Collectible.UpdateAndGetTransitionStates(Server, slot);
+            var stack = slot.Itemstack;
+            if (stack == null) return "empty";
+            var parts = stack.Attributes.Where(a => a.Key != "transitionstate").Select(a => a.Value is ITreeAttribute || a.Value is ItemstackAttribute ? a.Key : a.Key + "=" + a.Value.GetValue()).ToList();
+            foreach (var t in states ?? Array.Empty<TransitionState>())
+                parts.Add(t.Props.Type.ToString().ToLowerInvariant() + " " + t.TransitionedHours.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + "h of " + t.FreshHours + "h fresh" + (t.TransitionLevel > 0 ? ", " + (int)(t.TransitionLevel * 100) + "% done" : ""));
+            return stack.Collectible.Code + " x" + stack.StackSize + (parts.Count > 0 ? " {" + string.Join(", ", parts) + "}" : "");
+        }
+
+        /// <summary>A click with the held stack on a slot of the last shown inventory (the game's slot click, so the slot's own rules run):
+        /// puts the stack in (or adds it to the same stack), takes the slot's stack into an empty hand, or swaps; at most n items when n is given.</summary>
+        public void ClickSlot(int slotId, int quantity) => OnServer(() =>
+        {
+            var inv = shownInventory;
+            if (inv == null || slotId < 0 || slotId >= inv.Count) { Print("[host] no such slot: show an inventory with inv first"); return; }
+            var hand = Player.InventoryManager.ActiveHotbarSlot;
+            var op = new ItemStackMoveOperation(Server, EnumMouseButton.Left, 0, EnumMergePriority.DirectMerge, quantity) { ActingPlayer = Player };
+            inv.ActivateSlot(slotId, hand, ref op);
+            hand.MarkDirty();
+            Print("[inv] " + inv.InventoryID + " " + slotId + ": " + SlotText(inv[slotId]) + "; hand: " + SlotText(hand));
+        });
 
         public void PressKey(string code) => OnClient(() =>
         {

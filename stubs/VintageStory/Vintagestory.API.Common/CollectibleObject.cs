@@ -26,7 +26,42 @@ namespace Vintagestory.API.Common
         public virtual float GetMeltingPoint(IWorldAccessor world, ISlotProvider cookingSlotsProvider, ItemSlot inputSlot) => CombustibleProps?.MeltingPoint ?? 0;
         public virtual int GetMergableQuantity(ItemStack sinkStack, ItemStack sourceStack, EnumMergePriority priority) => Equals(sinkStack, sourceStack, "temperature") ? Math.Max(0, MaxStackSize - sinkStack.StackSize) : 0;
         public virtual void SetTemperature(IWorldAccessor world, ItemStack itemstack, float temperature, bool delayCooldown = true) { var t = itemstack.Attributes.GetOrAddTreeAttribute("temperature"); t.SetFloat("temperature", temperature); t.SetDouble("temperatureLastUpdate", world?.Calendar?.TotalHours ?? 0); t.SetFloat("cooldownSpeed", delayCooldown ? 0 : 1); }
-        public virtual TransitionState[] UpdateAndGetTransitionStates(IWorldAccessor world, ItemSlot inslot) => Array.Empty<TransitionState>();
+        /// <summary>Brings the stack's transitions (perishing, drying...) up to the world's hour and returns their states, null when it has none.
+        /// Each advances by the hours passed times its slot's inventory speed for that type; once one is complete the stack turns into its
+        /// transitioned stack, the ratio times as many. The stack keeps its fresh, transition and transitioned hours in "transitionstate".</summary>
+        public virtual TransitionState[] UpdateAndGetTransitionStates(IWorldAccessor world, ItemSlot inslot)
+        {
+            var stack = inslot.Itemstack;
+            var props = stack == null ? null : GetTransitionableProperties(world, stack, null);
+            if (props == null || props.Length == 0) return null;
+            double now = world.Calendar.TotalHours;
+            var tree = stack.Attributes.GetOrAddTreeAttribute("transitionstate");
+            float[] Hours(string key, Func<TransitionableProperties, float> initial)
+            {
+                if (!(tree[key] is FloatArrayAttribute a) || a.value.Length != props.Length) tree[key] = a = new FloatArrayAttribute(props.Select(initial).ToArray());
+                return a.value;
+            }
+            if (!tree.HasAttribute("createdTotalHours")) { tree.SetDouble("createdTotalHours", now); tree.SetDouble("lastUpdatedTotalHours", now); }
+            float[] fresh = Hours("freshHours", p => p.FreshHours), transition = Hours("transitionHours", p => p.TransitionHours), transitioned = Hours("transitionedHours", p => 0);
+            float passed = (float)Math.Max(0, now - tree.GetDouble("lastUpdatedTotalHours", now));
+            tree.SetDouble("lastUpdatedTotalHours", now);
+            var states = new TransitionState[props.Length];
+            for (int i = 0; i < props.Length; i++)
+            {
+                transitioned[i] += passed * (inslot.Inventory?.GetTransitionSpeedMul(props[i].Type, stack) ?? 1f);
+                states[i] = new TransitionState { Props = props[i], FreshHours = fresh[i], TransitionHours = transition[i], TransitionedHours = transitioned[i],
+                    FreshHoursLeft = Math.Max(0, fresh[i] - transitioned[i]), TransitionLevel = Math.Clamp((transitioned[i] - fresh[i]) / Math.Max(0.001f, transition[i]), 0, 1) };
+            }
+            var done = states.FirstOrDefault(t => t.TransitionLevel >= 1 && t.Props.TransitionedStack != null);
+            if (done != null && done.Props.TransitionedStack.Resolve(world, "transition of " + Code))
+            {
+                var result = done.Props.TransitionedStack.ResolvedItemstack.Clone();
+                result.StackSize = (int)(stack.StackSize * done.Props.TransitionRatio);
+                inslot.Itemstack = result.StackSize > 0 ? result : null;
+                inslot.MarkDirty();
+            }
+            return states;
+        }
         public ICoreAPI api;
         public JsonObject Attributes;
         public int MaxStackSize = 64;

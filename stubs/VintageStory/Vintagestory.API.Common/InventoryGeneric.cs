@@ -30,6 +30,15 @@ namespace Vintagestory.API.Common
         protected virtual ItemSlot NewSlot(int slotId) => new ItemSlot(this);
         public Dictionary<EnumFoodCategory, float> PerishableFactorByFoodCategory;
         public Dictionary<EnumTransitionType, float> TransitionableSpeedMulByType;
+        /// <summary>The speed of a transition in this inventory: the hooks' factor, times this inventory's factor for the type and, for perishing, for the food's category.</summary>
+        public override float GetTransitionSpeedMul(EnumTransitionType transType, ItemStack stack)
+        {
+            float mul = base.GetTransitionSpeedMul(transType, stack);
+            if (TransitionableSpeedMulByType != null && TransitionableSpeedMulByType.TryGetValue(transType, out float byType)) mul *= byType;
+            var nutrition = stack?.Collectible?.NutritionProps;
+            if (transType == EnumTransitionType.Perish && nutrition != null && PerishableFactorByFoodCategory != null && PerishableFactorByFoodCategory.TryGetValue(nutrition.FoodCategory, out float byFood)) mul *= byFood;
+            return mul;
+        }
         public InventoryGeneric(ICoreAPI api) : base((string)null, api) { slots = Array.Empty<ItemSlot>(); }
         public void Init(int quantitySlots, string className, string instanceId, NewSlotDelegate onNewSlot = null)
         {

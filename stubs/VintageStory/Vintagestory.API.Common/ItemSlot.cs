@@ -58,7 +58,8 @@ namespace Vintagestory.API.Common
             return moved;
         }
         public virtual void MarkDirty() { Inventory?.DidModifyItemSlot(this); }
-        /// <summary>A click on this slot with <paramref name="sourceSlot"/> (the mouse slot): take out, put in, or swap.</summary>
+        /// <summary>A click on this slot with <paramref name="sourceSlot"/> (the mouse slot): take out, put in or add to the same stack
+        /// (the whole stack, or the operation's requested quantity where one is given), or swap.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void ActivateSlot(ItemSlot sourceSlot, ref ItemStackMoveOperation op)
         {
@@ -67,15 +68,15 @@ namespace Vintagestory.API.Common
             if (sourceSlot.Empty)
             {
                 if (!CanTake()) return;
-                op.RequestedQuantity = StackSize;
+                op.RequestedQuantity = op.RequestedQuantity > 0 ? Math.Min(op.RequestedQuantity, StackSize) : StackSize;
                 TryPutInto(sourceSlot, ref op);
                 OnItemSlotModified(sourceSlot.Itemstack);
                 return;
             }
-            if (Empty)
+            if (Empty || Itemstack.Equals(op.World, sourceSlot.Itemstack))
             {
                 if (!CanHold(sourceSlot)) return;
-                op.RequestedQuantity = sourceSlot.StackSize;
+                op.RequestedQuantity = op.RequestedQuantity > 0 ? Math.Min(op.RequestedQuantity, sourceSlot.StackSize) : sourceSlot.StackSize;
                 sourceSlot.TryPutInto(this, ref op);
                 OnItemSlotModified(null);
                 return;

@@ -42,7 +42,22 @@ namespace Vintagestory.GameContent
         public bool HasFuel => !FuelSlot.Empty;
         public bool HasBakeables => inventory.Take(4).Any(s => !s.Empty);
         public bool TryIgnite() { if (IsBurning || !HasFuel) return false; IsBurning = true; MarkDirty(); return true; }
-        public bool OnInteract(IPlayer byPlayer, BlockSelection bs) => false;
+        /// <summary>A right click on the oven: an empty hand takes one item out of the last filled baking slot; a held stack puts one
+        /// item in, fuel (an item that burns) into the fuel slot, anything else into the first free baking slot. True when an item moved.</summary>
+        public bool OnInteract(IPlayer byPlayer, BlockSelection bs)
+        {
+            var hand = byPlayer.InventoryManager.ActiveHotbarSlot;
+            ItemSlot from, to;
+            if (hand.Empty) { from = inventory.Take(4).LastOrDefault(s => !s.Empty); to = hand; }
+            else
+            {
+                from = hand;
+                to = hand.Itemstack.Collectible.CombustibleProps?.BurnDuration > 0 ? FuelSlot : inventory.Take(4).FirstOrDefault(s => s.Empty);
+            }
+            if (from == null || to == null || from.TryPutInto(Api?.World, to, 1) == 0) return false;
+            MarkDirty();
+            return true;
+        }
         public void RenderParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking, AdvancedParticleProperties[] particles) { }
     }
 }
