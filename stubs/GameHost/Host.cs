@@ -118,9 +118,10 @@ namespace GameHost
                 events.TriggerRunPhase(EnumServerRunPhase.GameReady);
                 events.TriggerRunPhase(EnumServerRunPhase.RunGame);
                 Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;
-                Server.LoadBlocks();
             });
             JoinPlayer("player1uid", "Player1", playerRole);
+            // The saved blocks come back as the chunks around the joined player load.
+            OnServer(() => Server.LoadBlocks());
             Pump();
             // The level is final once the own player's entity has arrived, as in the game.
             OnClient(() => ((ClientEventManager)Capi.EventNative).TriggerLevelFinalize());

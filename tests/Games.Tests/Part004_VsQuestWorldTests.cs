@@ -101,12 +101,14 @@ namespace Games.Tests
             Assert.Contains("Hub: too close", h.Execute("/guidepoints check"));
         }
 
-        static void WearSunhood(Host h, float temperature) => h.OnServer(() =>
+        // The air at the temperature; the player puts the hood on (the character inventory is the last one inv lists, its slot 0 the head).
+        static void WearSunhood(Host h, float temperature)
         {
-            h.Server.Climate.Temperature = temperature;
-            var item = h.Sapi.World.GetItem(new AssetLocation("brinevan:sunhood"));
-            h.Player.InventoryManager.GetOwnInventory(GlobalConstants.characterInvClassName)[0].Itemstack = new ItemStack(item);
-        });
+            h.OnServer(() => h.Server.Climate.Temperature = temperature);
+            h.Execute("hold brinevan:sunhood");
+            Assert.EndsWith("[inv] character-player1uid (12 slots)", h.Execute("inv"));
+            Assert.Contains("character-player1uid 0: brinevan:sunhood x1; hand: empty", h.Execute("put 0"));
+        }
 
         [Fact]
         public void HeatGearLowersHungerRateInHotAirOnly()
@@ -126,9 +128,11 @@ namespace Games.Tests
             var h = Hosts.Start();
             WearSunhood(h, 32.5f);
             h.Execute("tick 110");
-            var inv = (InventoryBase)h.Player.InventoryManager.GetOwnInventory(GlobalConstants.hotBarInvClassName);
-            Assert.Equal(0.75f, inv.GetTransitionSpeedMul(EnumTransitionType.Perish, null), 3);
-            Assert.Equal(1f, inv.GetTransitionSpeedMul(EnumTransitionType.Dry, null), 3);
+            h.Execute("hold game:bread-spelt 4");
+            Assert.Contains("0: game:bread-spelt x4 {perish 0h of 48h fresh}", h.Execute("inv"));
+            // 10 s are 1/6 of a game hour, of which the bread perishes three quarters.
+            h.Execute("tick 200");
+            Assert.Contains("0: game:bread-spelt x4 {perish 0.125h of 48h fresh}", h.Execute("inv"));
         }
 
         static ServerPlayer JoinSecond(Host h) => h.OnServer(() => h.Server.JoinPlayer("uid-alt", "Alt", "suplayer"));

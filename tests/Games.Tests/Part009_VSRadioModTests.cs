@@ -102,9 +102,9 @@ namespace Games.Tests
             public void Dispose() => listener.Close();
         }
 
-        static (Host host, GuiDialogRadio dialog) OpenRadio()
+        static (Host host, GuiDialogRadio dialog) OpenRadio(string data = null)
         {
-            var host = Hosts.Start();
+            var host = Host.Start(data);
             host.Execute("place vsradiomod:radio " + At);
             host.Execute("use " + At);
             return (host, host.Capi.Gui.OpenedGuis.OfType<GuiDialogRadio>().Single());
@@ -269,19 +269,17 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void ARadioSavedAsPlayingKeepsItsSettingsAndPlaysWhenLoaded()
+        public void ARadioSavedAsPlayingKeepsItsSettingsAndPlaysOnTheNextStart()
         {
-            var (host, dialog) = OpenRadio();
+            string data = Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            var (host, dialog) = OpenRadio(data);
             using var station = new Station();
             Click(host, dialog, "volumeText", "+");
             Tune(host, dialog, station.Url + "/tone.mp3");
             Click(host, dialog, "Play");
             Assert.True(WaitFor(host, () => Queued(Source(host)) > 0));
 
-            var tree = new TreeAttribute();
-            Radio(host, client: false).ToTreeAttributes(tree);
-            host.Client.ReceiveBlock(RadioPos, host.Client.GetBlock(RadioPos).BlockId, "vsradiomod.BERadio", tree);
-
+            host = Host.Start(data);
             var loaded = Radio(host);
             Assert.Equal((11, station.Url + "/tone.mp3", true), (Get<int>(loaded, "Volume"), Get<string>(loaded, "StationUrl"), Get<bool>(loaded, "IsPlaying")));
             Assert.True(WaitFor(host, () => station.Count("/tone.mp3") == 2));

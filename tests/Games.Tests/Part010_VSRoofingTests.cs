@@ -294,16 +294,15 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void RoofStateSurvivesTheTreeRoundTrip()
+        public void ALockedThatchRoofIsReadBackOnTheNextStartOnTheSameDataFolder()
         {
-            var h = WithThatch();
-            h.Execute("hold game:hammer-iron");
-            h.Execute("use 0 101 0");
-            var tree = new TreeAttribute();
-            h.Server.GetBlockEntity(At).ToTreeAttributes(tree);
-            var copy = new AutoRoofEntity { Pos = At.Copy(), Block = h.Server.GetBlock(At) };
-            copy.FromTreeAttributes(TreeAttribute.CreateFromBytes(tree.ToBytes()), h.Server);
-            IAutoRoofEntity c = copy;
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            var h = Host.Start(data);
+            foreach (var line in new[] { "place game:rock-granite 0 100 0", "hold vsroofing:roofframe-oak 8", "offhand game:hammer-iron", "use 0 100 0",
+                "hold game:drygrass 10", "keys shift", "use 0 101 0", "keys", "hold game:hammer-iron", "use 0 101 0" }) h.Execute(line);
+            h = Host.Start(data);
+            Assert.Contains("[block] vsroofing:roof-bare-east \"Wooden Frame - Thatch Roof\" Standard roof (locked)", h.Execute("look 0 101 0"));
+            IAutoRoofEntity c = S(h);
             Assert.Equal("thatch", c.RoofVariant);
             Assert.True(c.HardLocked);
             Assert.Equal("drygrass", c.MaterialsReadOnly[0].Primary.Collectible.Code.Path);
