@@ -146,7 +146,7 @@ namespace Games.Tests
         }
     
         [Fact]
-        public void AClayOvenPlacedInTheCabinFacesNorthAndOpensAsAWorkshop()
+        public void AClayOvenPlacedInTheCabinFacesNorthOpensAsAWorkshopAndTakesTheHeldBreadInAndOut()
         {
             var h = Hosts.Start();
             var (cabin, client, cell) = Cabin(h);
@@ -159,6 +159,13 @@ namespace Games.Tests
             h.OnClient(() => client.RequestForge(oven.Value.Id));
             h.Pump();
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
+            // A right click on the oven (its interaction request) puts the held bread in; with an empty hand, one takes it out.
+            h.Execute("hold game:bread-spelt 1");
+            void Click() { h.OnClient(() => client.RequestForgeClick(oven.Value.Id, LargeForgeAction.Interact, h.ClientPlayer.InventoryManager.ActiveHotbarSlot)); h.Pump(); h.Pump(); }
+            Click();
+            Assert.DoesNotContain("bread", h.Execute("inv"));
+            Click();
+            Assert.Contains("0: game:bread-spelt x1", h.Execute("inv"));
         }
     
         [Fact]
