@@ -191,7 +191,9 @@ namespace Games.Tests
             Assert.NotNull(Open<DisenchantGui>(h));
 
             string inv = "disenchant-" + h.Player.PlayerUID;
-            PutIn(h, inv, 0, "brinevan:questtoken", 3);
+            h.Execute("hold brinevan:questtoken 3");
+            Assert.EndsWith("[inv] " + inv + " (6 slots)", h.Execute("inv"));
+            Assert.Contains(inv + " 0: brinevan:questtoken x3; hand: empty", h.Execute("put 0"));
             Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = inv });
             Assert.Contains("Currency 'gold' for Player1: 2", h.Execute("/avq cur get Player1 gold"));
             Assert.Null(Open<DisenchantGui>(h));
