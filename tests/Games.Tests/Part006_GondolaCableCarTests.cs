@@ -206,6 +206,10 @@ namespace Games.Tests
             var again = Host.Start(data);
             Assert.Contains("Loaded 1 cable route(s).", again.OutputSince(start));
             Assert.Equal(2, Assert.Single(Routes(again).Routes).Nodes.Count);
+            // The station's blocks come back with the save, and the planner selects the route's station again.
+            Assert.Contains("gondolacablecar:station-north", again.Execute("look 512000 100 512000"));
+            again.Execute("hold gondolacablecar:routeplanner");
+            Assert.Contains("Selected Station node", again.Execute("use 512000 100 512000"));
         }
 
         [Fact]
