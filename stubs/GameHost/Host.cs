@@ -362,7 +362,7 @@ namespace GameHost
             {
                 case "place": Place(w[1], new BlockPos(I(2), I(3), I(4))); break;
                 case "break": Break(new BlockPos(I(1), I(2), I(3))); break;
-                case "use": Use(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? float.Parse(w[4], System.Globalization.CultureInfo.InvariantCulture) : 0); break;
+                case "use": Use(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? float.Parse(w[4], System.Globalization.CultureInfo.InvariantCulture) : 0, w.Length > 5 ? I(5) : -1); break;
                 case "hold": Hold(w[1], w.Length > 2 ? I(2) : 1); break;
                 case "offhand": Offhand(w[1], w.Length > 2 ? I(2) : 1); break;
                 case "keys": Keys(w.Skip(1).ToArray()); break;
@@ -372,6 +372,10 @@ namespace GameHost
                 case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1); break;
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Attack); break;
                 case "key": PressKey(w[1]); break;
+                case "click": if (w.Length == 3 && int.TryParse(w[1], out int x) && int.TryParse(w[2], out int y)) ClickAt(x, y); else Click(w[1], w.Length > 2 ? string.Join(" ", w.Skip(2)) : null); break;
+                case "type": TypeText(w[1], string.Join(" ", w.Skip(2))); break;
+                case "wheel": Wheel(I(1)); break;
+                case "dialog": ShowDialogs(); break;
                 case "tick": Tick(w.Length > 1 ? I(1) : 1); break;
                 case "say": Say(line.Substring(3).Trim()); break;
                 case "craft": Make(w[1], w.Length > 2 ? I(2) : 1, false); break;
@@ -392,7 +396,7 @@ namespace GameHost
 
         static AssetLocation Code(string code) => new AssetLocation(code);
 
-        BlockSelection Selection(IWorldAccessor world, BlockPos pos) => new BlockSelection(pos.Copy(), BlockFacing.UP, world.BlockAccessor.GetBlock(pos)) { HitPosition = new Vec3d(0.5, 1, 0.5) };
+        BlockSelection Selection(IWorldAccessor world, BlockPos pos, int box = 0) => new BlockSelection(pos.Copy(), BlockFacing.UP, world.BlockAccessor.GetBlock(pos)) { HitPosition = new Vec3d(0.5, 1, 0.5), SelectionBoxIndex = box };
 
         /// <summary>The player writes a chat line: the server's chat event, then the line to every player unless a handler consumed it.</summary>
         public void Say(string text) => OnServer(() =>
@@ -434,10 +438,10 @@ namespace GameHost
             });
         }
 
-        /// <summary>Right-clicks a block: first the block's own interaction, else the held item's; held for the given seconds.</summary>
-        public void Use(BlockPos pos, float seconds)
+        /// <summary>Right-clicks a block: first the block's own interaction, else the held item's; held for the given seconds; with a box (its selection box index) the player looks at that box.</summary>
+        public void Use(BlockPos pos, float seconds, int box = -1)
         {
-            var csel = Selection(Client, pos); var ssel = Selection(Server, pos);
+            var csel = Selection(Client, pos, Math.Max(0, box)); var ssel = Selection(Server, pos, Math.Max(0, box));
             ClientPlayer.CurrentBlockSelection = csel; Player.CurrentBlockSelection = ssel;
             Block cblock = Client.GetBlock(pos), sblock = Server.GetBlock(pos);
             bool cHandled = OnClient(() => cblock.OnBlockInteractStart(Client, ClientPlayer, csel));
@@ -530,7 +534,7 @@ namespace GameHost
             });
         }
 
-        /// <summary>Holds the named modifier keys (ctrl, shift) down on both sides until the next "keys" line; "keys" alone lets go.</summary>
+        /// <summary>Holds the named keys (ctrl, shift, alt or any key such as tab) down until the next "keys" line; "keys" alone lets go. Ctrl and shift are also the player's controls on both sides.</summary>
         public void Keys(params string[] keys)
         {
             foreach (var e in new EntityPlayer[] { Player.Entity, ClientPlayer.Entity })
@@ -539,7 +543,113 @@ namespace GameHost
                 e.Controls.CtrlKey = keys.Contains("ctrl");
                 e.Controls.ShiftKey = e.Controls.Sneak = keys.Contains("shift");
             }
+            var state = Capi.Input.KeyboardKeyState;
+            Array.Clear(state);
+            foreach (var k in keys)
+                if (KeyCode(k) is int code) state[code] = true;
+                else Print("[host] no key " + k);
         }
+
+        // A key by its name: ctrl, shift, alt, or a key's own name (tab, enter, escape, f, ...).
+        static int? KeyCode(string name) => name switch
+        {
+            "ctrl" => (int)GlKeys.ControlLeft, "shift" => (int)GlKeys.ShiftLeft, "alt" => (int)GlKeys.AltLeft,
+            _ => Enum.TryParse<GlKeys>(name, true, out var key) ? (int)key : null,
+        };
+
+        // The open dialogs that are shown, the topmost (last opened) first.
+        List<GuiDialog> ShownDialogs() => Capi.Gui.OpenedGuis.Where(d => d.ShouldReceiveRenderEvents()).Reverse().ToList();
+
+        static IEnumerable<(string key, GuiElement element)> Elements(GuiDialog dialog) =>
+            dialog.Composers.Values.Where(c => c != null).SelectMany(c => c.ElementList.Select(el => (c.Elements.FirstOrDefault(p => p.Value == el).Key, el)));
+
+        // An element's text as shown: a button's, a label's or an input's.
+        static string Text(GuiElement el)
+        {
+            if (el is GuiElementEditableTextBase input) return input.GetText();
+            var t = el.GetType();
+            return (t.GetField("Text")?.GetValue(el) ?? t.GetProperty("Text")?.GetValue(el)) as string;
+        }
+
+        /// <summary>Lists the shown dialogs, the topmost first, with each element's key, kind, text and bounds on the screen.</summary>
+        public void ShowDialogs() => OnClient(() =>
+        {
+            foreach (var dialog in ShownDialogs())
+            {
+                Print("[dialog] " + dialog.GetType().Name);
+                foreach (var (key, el) in Elements(dialog))
+                {
+                    var b = el.Bounds;
+                    Print("  " + (key ?? "-") + " " + el.GetType().Name + (Text(el) is string text ? " \"" + text + "\"" : "") + (b == null ? "" : $" {(int)b.renderX},{(int)b.renderY} {(int)b.InnerWidth}x{(int)b.InnerHeight}"));
+                }
+            }
+        });
+
+        // The element of the topmost shown dialog with that key, else with that button text.
+        GuiElement FindElement(string name)
+        {
+            foreach (var dialog in ShownDialogs())
+                if (Elements(dialog).FirstOrDefault(e => e.key == name).element is GuiElement el) return el;
+            foreach (var dialog in ShownDialogs())
+                if (Elements(dialog).FirstOrDefault(e => e.element.GetType().Name.Contains("Button") && Text(e.element) == name).element is GuiElement el) return el;
+            Print("[host] no element " + name + " in the open dialogs");
+            return null;
+        }
+
+        /// <summary>Presses an element of the topmost open dialog that has it: the mouse goes down and up on its middle; a drop-down takes the entry named (its value or name).</summary>
+        public void Click(string name, string entry) => OnClient(() =>
+        {
+            var el = FindElement(name);
+            if (el == null) return;
+            if (el is GuiElementDropDown drop && entry != null)
+            {
+                int i = Array.FindIndex(drop.Values, v => v == entry);
+                drop.SetSelectedIndex(i >= 0 ? i : Array.FindIndex(drop.Names, n => n == entry));
+                return;
+            }
+            var b = el.Bounds;
+            b?.CalcWorldBounds();
+            int x = b == null ? 0 : (int)(b.renderX + b.InnerWidth / 2), y = b == null ? 0 : (int)(b.renderY + b.InnerHeight / 2);
+            Capi.MouseX = x; Capi.MouseY = y;
+            el.OnMouseDownOnElement(Capi, new MouseEvent(x, y, EnumMouseButton.Left));
+            el.OnMouseUpOnElement(Capi, new MouseEvent(x, y, EnumMouseButton.Left));
+        });
+
+        /// <summary>A mouse click at a screen position: the open dialogs that take the mouse, topmost first, get the press until one handles it, then the release.</summary>
+        public void ClickAt(int x, int y) => OnClient(() =>
+        {
+            Capi.MouseX = x; Capi.MouseY = y;
+            foreach (var up in new[] { false, true })
+            {
+                var ev = new MouseEvent(x, y, EnumMouseButton.Left);
+                foreach (var dialog in ShownDialogs().Where(d => d.ShouldReceiveMouseEvents()))
+                {
+                    if (up) dialog.OnMouseUp(ev); else dialog.OnMouseDown(ev);
+                    if (ev.Handled) break;
+                }
+            }
+        });
+
+        /// <summary>Types into a text or number input of the topmost open dialog: its text is set and its change handler runs.</summary>
+        public void TypeText(string name, string text) => OnClient(() =>
+        {
+            var el = FindElement(name);
+            if (el is GuiElementEditableTextBase input) input.SetValue(text);
+            else if (el?.GetType().GetMethod("SetValue", new[] { typeof(string) }) is MethodInfo set) set.Invoke(el, new object[] { text });
+            else if (el != null) Print("[host] " + name + " takes no text");
+        });
+
+        /// <summary>Turns the mouse wheel: the open dialogs that take the mouse get it first, then the client's wheel event; held keys stay held.</summary>
+        public void Wheel(int delta) => OnClient(() =>
+        {
+            var args = new MouseWheelEventArgs { delta = delta, deltaPrecise = delta };
+            foreach (var dialog in ShownDialogs().Where(d => d.ShouldReceiveMouseEvents()))
+            {
+                dialog.OnMouseWheel(args);
+                if (args.IsHandled) return;
+            }
+            ((ClientEventManager)Capi.EventNative).TriggerMouseWheel(args);
+        });
 
         /// <summary>Lists the held item's tool modes as the client offers them, or picks one (the client's choice, applied on the server).</summary>
         public void ToolMode(int mode)
@@ -591,14 +701,24 @@ namespace GameHost
             OnServer(() => se.OnInteract(Player.Entity, Player.InventoryManager.ActiveHotbarSlot, hit, mode));
         }
 
+        /// <summary>Presses a hotkey by its code, or a key by its name (enter, escape...): the open dialogs that take keys get it first, topmost first;
+        /// an unhandled Escape closes the topmost; then the client's key event and the hotkey's handler.</summary>
         public void PressKey(string code) => OnClient(() =>
         {
             var hk = Capi.GetHotKeyByCode(code);
-            if (hk == null) { Print("[host] no hotkey " + code); return; }
-            var map = hk.CurrentMapping;
-            var ev = new KeyEvent { KeyCode = map.KeyCode, CtrlPressed = map.Ctrl, ShiftPressed = map.Shift, AltPressed = map.Alt };
+            int? key = hk?.CurrentMapping.KeyCode ?? KeyCode(code.ToLowerInvariant());
+            if (key == null) { Print("[host] no hotkey " + code); return; }
+            var map = hk?.CurrentMapping;
+            var ev = new KeyEvent { KeyCode = key.Value, CtrlPressed = map?.Ctrl ?? false, ShiftPressed = map?.Shift ?? false, AltPressed = map?.Alt ?? false };
+            var dialogs = ShownDialogs().Where(d => d.ShouldReceiveKeyboardEvents() && d.DialogType == EnumDialogType.Dialog).ToList();
+            foreach (var dialog in dialogs)
+            {
+                dialog.OnKeyDown(ev);
+                if (ev.Handled) return;
+            }
+            if (key == (int)GlKeys.Escape && dialogs.Count > 0) { dialogs[0].OnEscapePressed(); return; }
             ((ClientEventManager)Capi.EventNative).TriggerKeyDown(ev);
-            if (!ev.Handled) hk.Handler?.Invoke(map);
+            if (!ev.Handled) hk?.Handler?.Invoke(map);
         });
 
         // The client's copy of the player's inventories follows the server's.

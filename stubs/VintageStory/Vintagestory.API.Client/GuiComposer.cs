@@ -82,6 +82,10 @@ namespace Vintagestory.API.Client
         public GuiElementRichtext GetRichtext(string key) => GetElement(key) as GuiElementRichtext;
         public GuiElement GetElement(string key) => key != null && Elements.TryGetValue(key, out var e) ? e as GuiElement : null;
         public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
+        /// <summary>A mouse press handed to the interactive elements until one handles it.</summary>
+        public void OnMouseDown(MouseEvent mouse) { foreach (var el in interactiveElements.Values.ToList()) { if (mouse.Handled) return; el.OnMouseDown(Api, mouse); } }
+        /// <summary>A mouse release handed to the interactive elements until one handles it.</summary>
+        public void OnMouseUp(MouseEvent mouse) { foreach (var el in interactiveElements.Values.ToList()) { if (mouse.Handled) return; el.OnMouseUp(Api, mouse); } }
         public void Dispose() { foreach (var el in ElementList) el.Dispose(); }
     }
 }

@@ -67,7 +67,8 @@ namespace Vintagestory.API.Client
         public virtual bool ShouldReceiveMouseEvents() => true;
         public virtual bool ShouldReceiveKeyboardEvents() => true;
         public virtual void OnOwnPlayerDataReceived() { }
-        public virtual void OnMouseDown(MouseEvent args) { }
+        /// <summary>A mouse press on the screen: each composer hands it to its elements until one handles it.</summary>
+        public virtual void OnMouseDown(MouseEvent args) { foreach (var c in Composers.Values.ToList()) { if (args.Handled) return; c?.OnMouseDown(args); } }
         public virtual void OnMouseMove(MouseEvent args) { }
         public string MouseOverCursor;
         // Screen spots taken by open block dialogs, per dialog group.
@@ -83,7 +84,8 @@ namespace Vintagestory.API.Client
         protected bool IsRight(EnumPosFlag flag) => (flag & (EnumPosFlag.RightMid | EnumPosFlag.RightTop | EnumPosFlag.RightBot)) != 0;
         protected float YOffsetMul(EnumPosFlag flag) => (flag & (EnumPosFlag.RightTop | EnumPosFlag.LeftTop)) != 0 ? -1 : (flag & (EnumPosFlag.RightBot | EnumPosFlag.LeftBot)) != 0 ? 1 : 0;
         protected float XOffsetMul(EnumPosFlag flag) => IsRight(flag) ? -1 : 1;
-        public virtual void OnMouseUp(MouseEvent args) { }
+        /// <summary>A mouse release on the screen: each composer hands it to its elements until one handles it.</summary>
+        public virtual void OnMouseUp(MouseEvent args) { foreach (var c in Composers.Values.ToList()) { if (args.Handled) return; c?.OnMouseUp(args); } }
         public virtual void OnMouseWheel(MouseWheelEventArgs args) { }
         public virtual void OnKeyUp(KeyEvent args) { }
         public virtual void OnFinalizeFrame(float dt) { }

@@ -52,7 +52,7 @@ namespace Vintagestory.API.Client
         public virtual bool IsPositionInside(int posX, int posY) => Bounds.PointInside(posX, posY);
         public virtual void OnMouseMove(ICoreClientAPI api, MouseEvent args) { }
         public virtual void OnMouseDown(ICoreClientAPI api, MouseEvent mouse) { if (IsPositionInside(mouse.X, mouse.Y)) OnMouseDownOnElement(api, mouse); }
-        public virtual void OnMouseUp(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void OnMouseUp(ICoreClientAPI api, MouseEvent args) { if (IsPositionInside(args.X, args.Y)) OnMouseUpOnElement(api, args); }
         public virtual void OnMouseWheel(ICoreClientAPI api, MouseWheelEventArgs args) { }
         public virtual void OnFocusGained() { HasFocus = true; }
         public virtual void OnFocusLost() { HasFocus = false; }
