@@ -563,12 +563,13 @@ namespace GameHost
         static IEnumerable<(string key, GuiElement element)> Elements(GuiDialog dialog) =>
             dialog.Composers.Values.Where(c => c != null).SelectMany(c => c.ElementList.Select(el => (c.Elements.FirstOrDefault(p => p.Value == el).Key, el)));
 
-        // An element's text as shown: a button's, a label's or an input's.
+        // An element's text as shown: a button's, a label's or an input's; a list's or a tab strip's entries.
         static string Text(GuiElement el)
         {
             if (el is GuiElementEditableTextBase input) return input.GetText();
             var t = el.GetType();
-            return (t.GetField("Text")?.GetValue(el) ?? t.GetProperty("Text")?.GetValue(el)) as string;
+            var text = t.GetField("Text")?.GetValue(el) ?? t.GetProperty("Text")?.GetValue(el) ?? t.GetField("Names")?.GetValue(el) ?? t.GetField("Tabs")?.GetValue(el);
+            return text is string[] entries ? string.Join(" | ", entries) : text as string;
         }
 
         /// <summary>Lists the shown dialogs, the topmost first, with each element's key, kind, text and bounds on the screen.</summary>
@@ -596,15 +597,19 @@ namespace GameHost
             return null;
         }
 
-        /// <summary>Presses an element of the topmost open dialog that has it: the mouse goes down and up on its middle; a drop-down takes the entry named (its value or name).</summary>
+        /// <summary>Presses an element of the topmost open dialog that has it: the mouse goes down and up on its middle; a drop-down or a tab strip takes the entry named (its value or name).</summary>
         public void Click(string name, string entry) => OnClient(() =>
         {
             var el = FindElement(name);
             if (el == null) return;
-            if (el is GuiElementDropDown drop && entry != null)
+            // A list's entry is taken as a click on it in the opened list takes it.
+            int Entry(string[] values, string[] names) => Array.IndexOf(values, entry) is int i && i >= 0 ? i : Array.IndexOf(names ?? values, entry);
+            if (entry != null)
             {
-                int i = Array.FindIndex(drop.Values, v => v == entry);
-                drop.SetSelectedIndex(i >= 0 ? i : Array.FindIndex(drop.Names, n => n == entry));
+                if (el is GuiElementDropDown drop) drop.SetSelectedIndex(Entry(drop.Values, drop.Names));
+                else if (el is ArcanumLib.Gui.Controls.ArcanumDropdown arcanumDrop) arcanumDrop.Choose(Entry(arcanumDrop.Values, arcanumDrop.Names));
+                else if (el is ArcanumLib.Gui.Controls.ArcanumTabStrip tabs) tabs.Select(Entry(tabs.Tabs, null));
+                else Print("[host] " + name + " has no entries");
                 return;
             }
             var b = el.Bounds;

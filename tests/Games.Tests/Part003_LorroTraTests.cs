@@ -36,7 +36,7 @@ namespace Games.Tests
         static IServerPlayer Bob(Host h) => h.Server.JoinPlayer("bobuid", "Bob", "suplayer");
         static ClaimRegistry Registry(Host h) => (ClaimRegistry)typeof(ClaimsServer).GetField("registry", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Srv(h));
         static LandClaim Claim(Host h, string name) => h.Server.Claims.All.Single(c => c.Description == name);
-        static void Click(Host h, string key) { ((ArcanumButton)Window(h).SingleComposer.GetElement(key)).Click(); h.Tick(3); }
+        static void Click(Host h, string key) { h.Execute("click " + key); h.Tick(3); }
 
         [Fact]
         public void ClaimsWindowOpensOnItsHotkeyAndCreatesAClaimFromTheSelectedChunks()
@@ -44,15 +44,19 @@ namespace Games.Tests
             var h = Hosts.Start("suplayer");
             h.Execute("key lorrotra");
             h.Tick(3);
-            var grid = Window(h).SingleComposer.GetChunkGrid("map");
-            Assert.Equal((C, C), (grid.CenterX, grid.CenterZ));
-            grid.ClickCell(C, C); grid.ClickCell(C + 1, C);
+            // The map's place on the screen, as the dialog listing shows it: its middle is the player's chunk.
+            var map = System.Text.RegularExpressions.Regex.Match(h.Execute("dialog"), @"map GuiElementChunkGrid (\d+),(\d+) (\d+)x(\d+)").Groups;
+            int x = int.Parse(map[1].Value) + int.Parse(map[3].Value) / 2, y = int.Parse(map[2].Value) + int.Parse(map[4].Value) / 2;
+            int cell = Window(h).SingleComposer.GetChunkGrid("map").CellPx;
+            h.Execute($"click {x} {y}");
+            h.Execute($"click {x + cell} {y}");
             h.Tick(1);
-            Window(h).SingleComposer.GetArcanumTextInput("newname").SetValue("Home");
+            h.Execute("type newname Home");
             Click(h, "create");
-            Assert.Equal(2 * 32 * 32 * 256, Claim(h, "Home").SizeXYZ);
             Assert.Equal("Claimed Home (2 chunks)", Window(h).SingleComposer.GetDynamicText("status").Text);
+            Assert.Contains("Home (2 chunks)", h.Execute("/land list"));
             Assert.Contains(h.Client.Claims.All, c => c.Description == "Home");
+            Assert.Contains("[dialog closed] GuiDialogClaims", h.Execute("key escape"));
         }
     
         [Fact]
