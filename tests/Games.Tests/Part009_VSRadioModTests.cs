@@ -116,32 +116,17 @@ namespace Games.Tests
 
         static string Shown(GuiDialog dialog, string key) => dialog.SingleComposer.GetDynamicText(key).Text;
 
-        /// <summary>Clicks the button with this text in the row of the named value text.</summary>
+        /// <summary>Clicks the button with this text in the row of the named value text, at its place on the screen.</summary>
         static void Click(Host host, GuiDialog dialog, string row, string button)
         {
             double y = dialog.SingleComposer.GetDynamicText(row).Bounds.fixedY;
-            dialog.SingleComposer.ElementList.OfType<GuiElementTextButton>().Single(b => b.Text == button && b.Bounds.fixedY == y)
-                .OnMouseUpOnElement(host.Capi, new MouseEvent(0, 0));
-            host.Pump();
+            var b = dialog.SingleComposer.ElementList.OfType<GuiElementTextButton>().Single(b => b.Text == button && b.Bounds.fixedY == y).Bounds;
+            host.Execute($"click {(int)(b.renderX + b.InnerWidth / 2)} {(int)(b.renderY + b.InnerHeight / 2)}");
         }
 
-        static void Click(Host host, GuiDialog dialog, string button)
-        {
-            dialog.SingleComposer.ElementList.OfType<GuiElementTextButton>().Single(b => b.Text == button).OnMouseUpOnElement(host.Capi, new MouseEvent(0, 0));
-            host.Pump();
-        }
-
-        static void Toggle(Host host, GuiDialog dialog, string key)
-        {
-            dialog.SingleComposer.GetSwitch(key).OnMouseDownOnElement(host.Capi, new MouseEvent(0, 0));
-            host.Pump();
-        }
-
-        static void Tune(Host host, GuiDialogRadio dialog, string url)
-        {
-            dialog.SingleComposer.GetTextInput("urlInput").SetValue(url);
-            host.Pump();
-        }
+        static void Click(Host host, GuiDialog dialog, string button) => host.Execute("click " + button);
+        static void Toggle(Host host, GuiDialog dialog, string key) => host.Execute("click " + key);
+        static void Tune(Host host, GuiDialogRadio dialog, string url) => host.Execute("type urlInput " + url);
 
         static void SendPacket(Host host, int id, byte[] data)
         {

@@ -49,7 +49,7 @@ namespace Vintagestory.API.Client
         public virtual void RenderInteractiveElements(float deltaTime) { }
         public virtual void OnKeyDown(ICoreClientAPI api, KeyEvent args) { }
         public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
-        public virtual bool IsPositionInside(int posX, int posY) => Bounds.PointInside(posX, posY);
+        public virtual bool IsPositionInside(int posX, int posY) => Bounds != null && Bounds.PointInside(posX, posY);
         public virtual void OnMouseMove(ICoreClientAPI api, MouseEvent args) { }
         public virtual void OnMouseDown(ICoreClientAPI api, MouseEvent mouse) { if (IsPositionInside(mouse.X, mouse.Y)) OnMouseDownOnElement(api, mouse); }
         public virtual void OnMouseUp(ICoreClientAPI api, MouseEvent args) { if (IsPositionInside(args.X, args.Y)) OnMouseUpOnElement(api, args); }
