@@ -367,7 +367,7 @@ namespace GameHost
                 case "offhand": Offhand(w[1], w.Length > 2 ? I(2) : 1); break;
                 case "keys": Keys(w.Skip(1).ToArray()); break;
                 case "toolmode": ToolMode(w.Length > 1 ? I(1) : -1); break;
-                case "look": Look(new BlockPos(I(1), I(2), I(3))); break;
+                case "look": Look(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? I(4) : -1); break;
                 case "spawn": Spawn(w[1], new Vec3d(I(2), I(3), I(4))); break;
                 case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1); break;
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Attack); break;
@@ -396,7 +396,18 @@ namespace GameHost
 
         static AssetLocation Code(string code) => new AssetLocation(code);
 
-        BlockSelection Selection(IWorldAccessor world, BlockPos pos, int box = 0) => new BlockSelection(pos.Copy(), BlockFacing.UP, world.BlockAccessor.GetBlock(pos)) { HitPosition = new Vec3d(0.5, 1, 0.5), SelectionBoxIndex = box };
+        // The block aimed at; with a box (its selection box index) that box, and the id it carries, as the engine's ray hands them on.
+        // The boxes are the ones the block entity reports where it does (GetSelectionBoxes), else the block's.
+        BlockSelection Selection(IWorldAccessor world, BlockPos pos, int box = -1)
+        {
+            var sel = new BlockSelection(pos.Copy(), BlockFacing.UP, world.BlockAccessor.GetBlock(pos)) { HitPosition = new Vec3d(0.5, 1, 0.5) };
+            if (box < 0) return sel;
+            var be = world.BlockAccessor.GetBlockEntity(pos);
+            var boxes = be?.GetType().GetMethod("GetSelectionBoxes", Type.EmptyTypes)?.Invoke(be, null) as Cuboidf[] ?? sel.Block.GetSelectionBoxes(world.BlockAccessor, pos);
+            sel.SelectionBoxIndex = box;
+            if (boxes != null && box < boxes.Length) sel.SelectionBoxId = boxes[box]?.GetType().GetField("Id")?.GetValue(boxes[box]) as string;
+            return sel;
+        }
 
         /// <summary>The player writes a chat line: the server's chat event, then the line to every player unless a handler consumed it.</summary>
         public void Say(string text) => OnServer(() =>
@@ -441,7 +452,7 @@ namespace GameHost
         /// <summary>Right-clicks a block: first the block's own interaction, else the held item's; held for the given seconds; with a box (its selection box index) the player looks at that box.</summary>
         public void Use(BlockPos pos, float seconds, int box = -1)
         {
-            var csel = Selection(Client, pos, Math.Max(0, box)); var ssel = Selection(Server, pos, Math.Max(0, box));
+            var csel = Selection(Client, pos, box); var ssel = Selection(Server, pos, box);
             ClientPlayer.CurrentBlockSelection = csel; Player.CurrentBlockSelection = ssel;
             Block cblock = Client.GetBlock(pos), sblock = Server.GetBlock(pos);
             bool cHandled = OnClient(() => cblock.OnBlockInteractStart(Client, ClientPlayer, csel));
@@ -514,9 +525,10 @@ namespace GameHost
             });
         }
 
-        /// <summary>What the player sees when looking at a block: its code, name and info text as the client shows them.</summary>
-        public void Look(BlockPos pos) => OnClient(() =>
+        /// <summary>What the player sees when looking at a block: its code, name and info text as the client shows them; with a box (its selection box index) the player keeps aiming at that box.</summary>
+        public void Look(BlockPos pos, int box = -1) => OnClient(() =>
         {
+            if (box >= 0) { ClientPlayer.CurrentBlockSelection = Selection(Client, pos, box); Player.CurrentBlockSelection = Selection(Server, pos, box); }
             var block = Client.GetBlock(pos);
             string info = block.GetPlacedBlockInfo(Client, pos, ClientPlayer);
             Print("[block] " + block.Code + " \"" + block.GetPlacedBlockName(Client, pos) + "\"" + (string.IsNullOrEmpty(info) ? "" : " " + info.Trim()));

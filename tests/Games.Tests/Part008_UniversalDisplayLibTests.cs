@@ -19,16 +19,11 @@ namespace Games.Tests
         static BEUniversalDisplay Server(Host h) => (BEUniversalDisplay)h.Server.GetBlockEntity(At);
         static BEUniversalDisplay Client(Host h) => (BEUniversalDisplay)h.Client.GetBlockEntity(At);
 
-        /// <summary>Right-clicks the display at the aimed box (a cell id such as "0-8-8", "pane0"...), on both sides.</summary>
-        static bool Click(Host h, string boxId)
+        /// <summary>Right-clicks (or with "look" aims at) the display's box with this id (a cell such as "0-8-8", "pane0"...) by its selection box index.</summary>
+        static void Click(Host h, string boxId, string verb = "use")
         {
-            var c = new BlockSelection(At.Copy(), BlockFacing.UP, h.Client.GetBlock(At)) { SelectionBoxId = boxId };
-            var s = new BlockSelection(At.Copy(), BlockFacing.UP, h.Server.GetBlock(At)) { SelectionBoxId = boxId };
-            h.ClientPlayer.CurrentBlockSelection = c; h.Player.CurrentBlockSelection = s;
-            h.Client.GetBlock(At).OnBlockInteractStart(h.Client, h.ClientPlayer, c);
-            bool done = h.Server.GetBlock(At).OnBlockInteractStart(h.Server, h.Player, s);
-            h.Pump();
-            return done;
+            int box = System.Array.FindIndex(Server(h).GetSelectionBoxes(), b => (b as CuboidfWithId)?.Id == boxId);
+            h.Execute(verb == "use" ? $"use {At.X} {At.Y} {At.Z} 0 {box}" : $"look {At.X} {At.Y} {At.Z} {box}");
         }
 
         static Host WithCase(string block = Case, string held = "universaldisplaylib:trinket", int n = 2)
@@ -44,7 +39,7 @@ namespace Games.Tests
         public void PutsAnItemOnASurfaceAndTakesItBack()
         {
             var h = WithCase();
-            Assert.True(Click(h, "0-8-8"));
+            Click(h, "0-8-8");
             Assert.Equal("trinket", Server(h).SlotById("0-8-8")?.Itemstack.Collectible.Code.Path);
             Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
 
@@ -80,7 +75,7 @@ namespace Games.Tests
         public void WindowPaneOpensAndClosesItselfAgain()
         {
             var h = WithCase(Window, held: null);
-            Assert.True(Click(h, "pane0"));
+            Click(h, "pane0");
             Assert.True(Server(h).paneStates[0]);
             Assert.Equal("windowdisplay-open", h.Server.GetBlock(At).Code.Path);   // an open sealing pane opens the room
             h.Tick(60);                              // auto-close after 2 s
@@ -93,16 +88,19 @@ namespace Games.Tests
         {
             var h = WithCase();
             Click(h, "0-8-8");
-            UniversalDisplayLibMod.ClientChannel.SendPacket(new RotateStoredItemPacket { X = At.X, Y = At.Y, Z = At.Z, SlotId = "0-8-8", StepDeg = 15 });
-            UniversalDisplayLibMod.ClientChannel.SendPacket(new AdjustStoredItemHeightPacket { X = At.X, Y = At.Y, Z = At.Z, SlotId = "0-8-8", StepVoxels = 0.5f });
-            h.Pump();
+            h.Player.InventoryManager.ActiveHotbarSlot.TakeOutWhole();   // an empty hand aims at the stored item, not at the surface
+            h.Tick(2);
+            Click(h, "p-0-8-8", "look");
+            h.Execute("keys ctrl");
+            h.Execute("wheel 1");
+            h.Execute("keys shift");
+            h.Execute("wheel 1");
             Assert.Equal(15f, Server(h).customRotationDegBySlot["0-8-8"]);
-            Assert.Equal(0.5f, Server(h).ChosenHeightVoxels("0-8-8"));
+            Assert.Equal(0.25f, Server(h).ChosenHeightVoxels("0-8-8"));
 
             h.Player.Entity.Pos.SetPos(At.X + 20, At.Y, At.Z);   // out of the 12 block reach: ignored
-            UniversalDisplayLibMod.ClientChannel.SendPacket(new AdjustStoredItemHeightPacket { X = At.X, Y = At.Y, Z = At.Z, SlotId = "0-8-8", StepVoxels = 0.5f });
-            h.Pump();
-            Assert.Equal(0.5f, Server(h).ChosenHeightVoxels("0-8-8"));
+            h.Execute("wheel 1");
+            Assert.Equal(0.25f, Server(h).ChosenHeightVoxels("0-8-8"));
         }
 
         [Fact]
