@@ -404,7 +404,7 @@ namespace Games.Tests
             var b = dialog.SingleComposer.Bounds;
             b.CalcWorldBounds();
             double cx = b.absX + b.InnerWidth / 2, cy = b.absY + 31 + (b.InnerHeight - 31 - 46) / 2;
-            h.OnClient(() => dialog.OnMouseDown(new Vintagestory.API.Client.MouseEvent((int)cx, (int)cy - 80, Vintagestory.API.Common.EnumMouseButton.Left)));
+            h.Execute($"click {(int)cx} {(int)cy - 80}");
             h.Execute("tick 2");
             var tree = new TreeAttribute();
             h.OnServer(() => h.Server.GetBlockEntity(pos).ToTreeAttributes(tree));
@@ -531,11 +531,11 @@ namespace Games.Tests
             Assert.Equal("admin", packet.Entries[0].Role);
             Assert.Equal("admin", h.Player.Entity.WatchedAttributes.GetTreeAttribute("zenvonix").GetString("rolecode"));
 
-            Assert.False(hud.ShouldReceiveRenderEvents());
-            h.Capi.Input.KeyboardKeyState[(int)Vintagestory.API.Client.GlKeys.Tab] = true;
-            Assert.True(hud.ShouldReceiveRenderEvents());
-            h.OnClient(() => hud.OnRenderGUI(0.5f));
-            h.Capi.Input.KeyboardKeyState[(int)Vintagestory.API.Client.GlKeys.Tab] = false;
+            Assert.DoesNotContain("[dialog] PlayerListTabHud", h.Execute("dialog"));
+            h.Execute("keys tab");
+            h.Execute("tick 10");
+            Assert.Contains("[dialog] PlayerListTabHud", h.Execute("dialog"));
+            h.Execute("keys");
             Assert.Equal("3 fake players added", Run(h, "/fpbulk 3"));
             Assert.Equal("4 fake players removed", Run(h, "/fpclear"));
         }
@@ -911,7 +911,7 @@ namespace Games.Tests
             var picker = new GuiDialogPlayerModelPicker(h.Capi);
             h.OnClient(() => picker.TryOpen());
             entity.WatchedAttributes.SetString("skinModel", "elf");
-            h.OnClient(() => { picker.OnKeyDown(new Vintagestory.API.Client.KeyEvent { KeyCode = (int)Vintagestory.API.Client.GlKeys.Escape }); picker.TryClose(); });
+            Assert.Contains("[dialog closed] GuiDialogPlayerModelPicker", h.Execute("key escape"));
             Assert.Equal("human", entity.WatchedAttributes.GetString("skinModel"));
 
             h.OnClient(() => picker.TryOpen());
