@@ -45,7 +45,7 @@ namespace Games.Tests
             h.Execute("use 5 100 5");
             h.Execute("tick 2");
             var board = Opened<zenvonix.Modules.Bounty.BountyBoardGui>(h);
-            h.OnClient(() => ((ArcanumButton)board.SingleComposer.GetElement("tab-fund")).Click());
+            h.Execute("click tab-fund");
             VsQuest.Gui.Theme.GuiElementQuestCardList Cards() => (VsQuest.Gui.Theme.GuiElementQuestCardList)typeof(zenvonix.Modules.Bounty.BountyBoardGui).GetField("_cardList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(board);
             h.OnClient(() => Cards().SetSelected("fund-item-game:gear-rusty|", true));
             var retag = Opened<zenvonix.Modules.Bounty.BountyFundRetagGui>(h);
@@ -53,11 +53,8 @@ namespace Games.Tests
             Assert.True(cards.HideItemIcons);
             var rarity = (Vintagestory.API.Client.GuiElementDropDown)retag.SingleComposer.GetElement("rarityDropdown");
             string tag = rarity.Values[1];
-            h.OnClient(() =>
-            {
-                rarity.SetSelectedIndex(1);
-                ((ArcanumButton)retag.SingleComposer.GetElement("applyBtn")).Click();
-            });
+            h.Execute("click rarityDropdown " + tag);
+            h.Execute("click applyBtn");
             h.Execute("tick 2");
             Assert.False(cards.HideItemIcons);
             Assert.Equal(new[] { ("game:gear-rusty", 5, tag) }, h.OnServer(() => bounty.Fund.ListFundEntries(bounty.Lifecycle.State)).Select(e => (e.Code, e.Amount, e.RarityTag)));
