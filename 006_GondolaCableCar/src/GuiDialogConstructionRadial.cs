@@ -10,7 +10,8 @@ namespace GondolaCableCar;
 
 /// <summary>
 /// The planner's construction menu: a ring of the construction profiles the planner offers, held
-/// open by the tool-mode key. Pointing at a sector selects its profile; releasing the key chooses it.
+/// open by the tool-mode key. Pointing at a sector selects its profile; releasing the key, or a click on
+/// the sector, chooses it.
 /// Closing without a selection reports null.
 /// </summary>
 internal sealed class GuiDialogConstructionRadial : GuiDialog
@@ -64,6 +65,16 @@ internal sealed class GuiDialogConstructionRadial : GuiDialog
         if (codes.Count == 0) return;
         selected = ((selected < 0 ? 0 : selected) + (args.delta > 0 ? codes.Count - 1 : 1)) % codes.Count;
         args.SetHandled(true);
+    }
+
+    /// <summary>A click chooses the sector under the pointer and closes the menu, as releasing the key does.</summary>
+    public override void OnMouseUp(MouseEvent args)
+    {
+        OnMouseMove(args);
+        if (Selected is null) return;
+        args.Handled = true;
+        Report(Selected);
+        TryClose();
     }
 
     /// <summary>Releasing the menu's key chooses the selected profile and closes the menu.</summary>

@@ -73,16 +73,11 @@ namespace Games.Tests
             var cabin = Part006_LargeSystemTests.RouteWithCabin(h);
             var route = Part006_LargeSystemTests.Routes(h)[0];
             var station = route.Nodes.Single(n => n.Id == route.Cabin.LastDockedNodeId);
-            // The station selected with the planner; the planner's placement packet with profile large-single-control at a control spot.
+            // The station selected with the planner; its profile large-single-control chosen in its menu and placed at a control spot.
             h.OnServer(() => GondolaUtil.WritePlannerSelection(h.Player.Entity, new PlannerSelection(route.Id, station.Id, 0)));
             var at = LargeSingleControls.Positions(station)[0];
             h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(at.X + 0.5, at.Y, at.Z + 1.5)));
-            h.Execute("hold gondolacablecar:routeplanner");
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                { X = at.X, Y = at.Y, Z = at.Z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true, ConstructionProfileCode = "large-single-control",
-                  HasExpectedTarget = true, ExpectedX = at.X, ExpectedY = at.Y, ExpectedZ = at.Z,
-                  HasConfirmation = true, ConfirmationX = at.X, ConfirmationY = at.Y - 1, ConfirmationZ = at.Z, ConfirmationHitX = 0.5, ConfirmationHitY = 1, ConfirmationHitZ = 0.5 }));
-            h.Pump();
+            Part006_TransportTests.PlaceKit(h, "routeplanner", at.X - 512000, at.Y - 100, at.Z - 512000, "large-single-control");
             var site = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot().Last();
             Assert.Equal("large-single-control", site.ProfileCode);
             // Its three stages: an axle, a plank block, a copper rod; the last completes it into the control block.

@@ -12,32 +12,32 @@ namespace Games.Tests
     public class Part006_TransportTests
     {
         // A kit placed as a player places it (the spot x y z from 512000 100 512000): held, a `use` on the top of the block
-        // under the spot (granite, if air), a tick for the client's draft to be drawn, and a second `use` to place it. The
-        // route planner's profile is chosen in its radial menu, which the host can't click yet: the planner sends the
-        // placement packet its draft would send.
+        // under the spot, ticks for the client's draft to be drawn, and a second `use` to place it. The
+        // route planner places the profile chosen in its radial menu the same way.
         internal static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "")
         {
             h.Execute("hold gondolacablecar:" + kit);
+            if (kit == "routeplanner") ChooseConstruction(h, profile);
             int start = h.Output.Count;
             x += 512000; y += 100; z += 512000;
-            if (kit != "routeplanner")
-            {
-                // The tests move the player on the server; the client's player stands there too (the host has no /tp yet).
-                var at = h.OnServer(() => h.Player.Entity.Pos.XYZ);
-                h.OnClient(() => h.ClientPlayer.Entity.Pos.SetPos(at));
-                h.Execute("tick");
-                if (h.OnServer(() => h.Server.GetBlock(new BlockPos(x, y - 1, z)).Id) == 0) h.Execute($"place game:rock-granite {x} {y - 1} {z}");
-                h.Execute($"use {x} {y - 1} {z}");
-                h.Execute("tick");
-                h.Execute($"use {x} {y - 1} {z}");
-                return h.OutputSince(start);
-            }
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                { X = x, Y = y, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true, ConstructionProfileCode = profile,
-                  HasExpectedTarget = true, ExpectedX = x, ExpectedY = y, ExpectedZ = z,
-                  HasConfirmation = true, ConfirmationX = x, ConfirmationY = y - 1, ConfirmationZ = z, ConfirmationHitX = 0.5, ConfirmationHitY = 1, ConfirmationHitZ = 0.5 }));
-            h.Pump();
+            // The tests move the player on the server; the client's player stands there too (as /tp moves both).
+            var at = h.OnServer(() => h.Player.Entity.Pos.XYZ);
+            h.OnClient(() => h.ClientPlayer.Entity.Pos.SetPos(at));
+            h.Execute("tick");
+            h.Execute($"use {x} {y - 1} {z}");
+            h.Execute("tick 3");
+            h.Execute($"use {x} {y - 1} {z}");
             return h.OutputSince(start);
+        }
+
+        // The held planner's radial menu (`key toolmodeselect`), and a click on the profile's sector: the sectors go clockwise
+        // from straight up around the middle of the 1920 x 1080 screen.
+        internal static string ChooseConstruction(Host h, string profile)
+        {
+            h.Execute("key toolmodeselect");
+            var codes = h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<GuiDialogConstructionRadial>().Single().Codes.ToList());
+            double angle = (codes.IndexOf(profile) + 0.5) * 2 * System.Math.PI / codes.Count;
+            return h.Execute($"click {960 + (int)System.Math.Round(300 * System.Math.Sin(angle))} {540 - (int)System.Math.Round(300 * System.Math.Cos(angle))}");
         }
 
         static GondolaRouteManager Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).RouteManager;
