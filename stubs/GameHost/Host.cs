@@ -94,6 +94,7 @@ namespace GameHost
             Server.ServerApi = Sapi; Server.Api = Sapi; Server.ClassRegistryNative = Sapi.ClassRegistryNative;
             Server.SaveGameNative = new SaveGame(Path.Combine(dataPath, "savegame.json"));
             new CmdLand(Server);
+            new CmdPlayerState(Server);
 
             Client = new ClientMain(Connection) { Logger = new LoggerBase("Client") };
             Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
@@ -212,6 +213,7 @@ namespace GameHost
                     obj.Attributes = new JsonObject(json["attributes"]);
                     obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
                     obj.Durability = (int?)json["durability"] ?? 0;
+                    obj.AttackPower = (float?)json["attackpower"] ?? 0.5f;
                     if (json["nutritionProps"] is JObject nutrition) obj.NutritionProps = nutrition.ToObject<FoodNutritionProperties>();
                     if ((json["combustibleProps"] ?? ByType(json["combustiblePropsByType"] as JObject, code)) is JObject combustible) obj.CombustibleProps = Combustible(combustible, domain);
                     if (json["tool"] != null && Enum.TryParse<EnumTool>((string)json["tool"], true, out var tool)) obj.Tool = tool;
@@ -371,6 +373,7 @@ namespace GameHost
                 case "spawn": Spawn(w[1], new Vec3d(I(2), I(3), I(4))); break;
                 case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1); break;
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Attack); break;
+                case "entity": ShowEntity(long.Parse(w[1])); break;
                 case "key": PressKey(w[1]); break;
                 case "tick": Tick(w.Length > 1 ? I(1) : 1); break;
                 case "say": Say(line.Substring(3).Trim()); break;
@@ -462,16 +465,17 @@ namespace GameHost
             UseHeld(csel, ssel, null, null, seconds);
         }
 
-        void UseHeld(BlockSelection csel, BlockSelection ssel, EntitySelection cesel, EntitySelection sesel, float seconds)
+        /// <summary>Right-click with the held item, held for the given seconds; true when the item prevents the default action.</summary>
+        bool UseHeld(BlockSelection csel, BlockSelection ssel, EntitySelection cesel, EntitySelection sesel, float seconds)
         {
             var cslot = ClientPlayer.InventoryManager.ActiveHotbarSlot; var sslot = Player.InventoryManager.ActiveHotbarSlot;
-            if (sslot.Empty) return;
+            if (sslot.Empty) return false;
             EnumHandHandling ch = EnumHandHandling.NotHandled, sh = EnumHandHandling.NotHandled;
             OnClient(() => cslot.Itemstack?.Collectible.OnHeldInteractStart(cslot, ClientPlayer.Entity, csel, cesel, true, ref ch));
             Pump();
             OnServer(() => sslot.Itemstack?.Collectible.OnHeldInteractStart(sslot, Player.Entity, ssel, sesel, true, ref sh));
             Pump();
-            if (ch == EnumHandHandling.NotHandled && sh == EnumHandHandling.NotHandled) return;
+            if (ch == EnumHandHandling.NotHandled && sh == EnumHandHandling.NotHandled) return false;
             float used = 0;
             while (used < seconds)
             {
@@ -482,6 +486,7 @@ namespace GameHost
             }
             OnClient(() => cslot.Itemstack?.Collectible.OnHeldInteractStop(used, cslot, ClientPlayer.Entity, csel, cesel));
             OnServer(() => sslot.Itemstack?.Collectible.OnHeldInteractStop(used, sslot, Player.Entity, ssel, sesel));
+            return Prevents(ch) || Prevents(sh);
         }
 
         public void Hold(string code, int quantity)
@@ -586,10 +591,39 @@ namespace GameHost
                 OnServer(() => Player.Entity.EntitySelection = new EntitySelection { Entity = se, Position = hit, SelectionBoxIndex = box });
                 OnClient(() => ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = ce, Position = hit, SelectionBoxIndex = box });
             }
+            // The held item gets the click first; one that prevents the default keeps it from the entity.
+            var cesel = new EntitySelection { Entity = ce, Position = hit, SelectionBoxIndex = Math.Max(box, 0) };
+            var sesel = new EntitySelection { Entity = se, Position = hit, SelectionBoxIndex = Math.Max(box, 0) };
+            if (mode == EnumInteractMode.Interact ? UseHeld(null, null, cesel, sesel, 0) : AttackHeld(cesel, sesel)) return;
             OnClient(() => ce?.OnInteract(ClientPlayer.Entity, ClientPlayer.InventoryManager.ActiveHotbarSlot, hit, mode));
             Pump();
             OnServer(() => se.OnInteract(Player.Entity, Player.InventoryManager.ActiveHotbarSlot, hit, mode));
         }
+
+        /// <summary>A left click with the held item on an entity, on both sides; true when the item prevents the default attack.</summary>
+        bool AttackHeld(EntitySelection cesel, EntitySelection sesel)
+        {
+            var cslot = ClientPlayer.InventoryManager.ActiveHotbarSlot; var sslot = Player.InventoryManager.ActiveHotbarSlot;
+            if (sslot.Empty) return false;
+            EnumHandHandling ch = EnumHandHandling.NotHandled, sh = EnumHandHandling.NotHandled;
+            OnClient(() => cslot.Itemstack?.Collectible.OnHeldAttackStart(cslot, ClientPlayer.Entity, null, cesel, ref ch));
+            Pump();
+            OnServer(() => sslot.Itemstack?.Collectible.OnHeldAttackStart(sslot, Player.Entity, null, sesel, ref sh));
+            Pump();
+            return Prevents(ch) || Prevents(sh);
+        }
+        static bool Prevents(EnumHandHandling h) => h == EnumHandHandling.PreventDefault || h == EnumHandHandling.PreventDefaultAction;
+
+        /// <summary>What the player can see of one entity: its code, position, health and watched attributes.</summary>
+        public void ShowEntity(long id) => OnServer(() =>
+        {
+            var e = Server.GetEntityById(id);
+            if (e == null) { Print("[host] no entity " + id); return; }
+            var health = e.WatchedAttributes.GetTreeAttribute("health");
+            Print($"[entity] {id} {e.Code} at {e.ServerPos.X:0.##} {e.ServerPos.Y:0.##} {e.ServerPos.Z:0.##}" + (e.Alive ? "" : " dead")
+                + (health == null ? "" : $" health {health.GetFloat("currenthealth"):0.##}/{health.GetFloat("maxhealth"):0.##}"));
+            foreach (var key in e.WatchedAttributes.Keys.OrderBy(k => k)) Print("  " + key + ": " + e.WatchedAttributes[key]?.ToJsonToken());
+        });
 
         public void PressKey(string code) => OnClient(() =>
         {

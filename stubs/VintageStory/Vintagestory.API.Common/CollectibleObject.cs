@@ -39,6 +39,9 @@ namespace Vintagestory.API.Common
         public RelaxedReadOnlyDictionary<string, string> VariantStrict => Variant;
         public virtual TransitionableProperties[] GetTransitionableProperties(IWorldAccessor world, ItemStack itemstack, Entity forEntity) => TransitionableProps;
         public virtual EnumTool? GetTool(ItemSlot slot) => Tool;
+        /// <summary>The damage a hit with this item deals (its type's "attackpower").</summary>
+        public float AttackPower = 0.5f;
+        public virtual float GetAttackPower(IItemStack withItemStack) => AttackPower;
         public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack)
         {
             var t = itemstack?.Attributes?.GetTreeAttribute("temperature");

@@ -40,6 +40,7 @@ namespace Vintagestory.Common
             CollectibleBehaviorClassToTypeMapping["HeldBag"] = typeof(Vintagestory.GameContent.CollectibleBehaviorHeldBag);
             CollectibleBehaviorClassToTypeMapping["wearable"] = typeof(Vintagestory.GameContent.CollectibleBehaviorWearable);
             BlockEntityBehaviorClassToTypeMapping["Animatable"] = typeof(Vintagestory.GameContent.BEBehaviorAnimatable);
+            EntityBehaviorClassToTypeMapping["health"] = typeof(Vintagestory.GameContent.EntityBehaviorHealth);
             EntityBehaviorClassToTypeMapping["nametag"] = typeof(Vintagestory.GameContent.EntityBehaviorNameTag);
             EntityBehaviorClassToTypeMapping["rideable"] = typeof(Vintagestory.GameContent.EntityBehaviorRideable);
             EntityBehaviorClassToTypeMapping["seatable"] = typeof(Vintagestory.GameContent.EntityBehaviorSeatable);

@@ -25,6 +25,12 @@ namespace Vintagestory.GameContent
             set { var t = entity.WatchedAttributes.GetOrAddTreeAttribute("health"); t.SetFloat("currenthealth", value); t.SetFloat("maxhealth", MaxHealth); }
         }
         public override string PropertyName() => "health";
+        /// <summary>Max health from the type's "maxhealth"; a new entity starts at its "currenthealth" (else full), a loaded one keeps its own.</summary>
+        public override void Initialize(EntityProperties properties, JsonObject attributes)
+        {
+            MaxHealth = attributes["maxhealth"].AsFloat(MaxHealth);
+            if (entity.WatchedAttributes.GetTreeAttribute("health") == null) Health = attributes["currenthealth"].AsFloat(MaxHealth);
+        }
 
         public delegate float OnDamagedDelegate(float damage, DamageSource dmgSource);
         /// <summary>Each handler may change the damage before it is taken.</summary>
