@@ -42,7 +42,8 @@ namespace Vintagestory.API.Common
         public Block() { LightHsv = new byte[3]; }
         public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
         public BlockEntityBehaviorType[] BlockEntityBehaviors = Array.Empty<BlockEntityBehaviorType>();
-        public bool IsLiquid() => false;
+        /// <summary>Whether the block is a liquid (water or lava): its material says so.</summary>
+        public bool IsLiquid() => BlockMaterial is EnumBlockMaterial.Liquid or EnumBlockMaterial.Lava;
         public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
         {
             BlockPos target = blockSel.Position;

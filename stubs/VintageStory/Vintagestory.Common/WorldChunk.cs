@@ -27,9 +27,11 @@ namespace Vintagestory.Common
         public WorldChunk(IBlockAccessor blockAccessor) { this.blockAccessor = blockAccessor; }
 
         // A chunk of a stand-in world: a view of the blocks and block entities inside its cube.
-        readonly GameWorld world;
-        readonly int cx, cy, cz;
-        public WorldChunk(GameWorld world, int cx, int cy, int cz) : this(world) { this.world = world; this.cx = cx; this.cy = cy; this.cz = cz; }
+        GameWorld world;
+        int cx, cy, cz;
+        public WorldChunk(GameWorld world, int cx, int cy, int cz) : this(world) => Place(world, cx, cy, cz);
+        /// <summary>Puts the chunk at its place in the world (a loaded chunk learns it when first asked for).</summary>
+        public void Place(GameWorld world, int cx, int cy, int cz) { this.world = world; this.cx = cx; this.cy = cy; this.cz = cz; }
         bool Inside(BlockPos p) => p.X >> 5 == cx && p.Y >> 5 == cy && p.Z >> 5 == cz && p.dimension == 0;
         public IChunkBlocks Data { get; private set; }
         public Dictionary<BlockPos, BlockEntity> BlockEntities => world == null ? new Dictionary<BlockPos, BlockEntity>() : world.BlockEntities.Where(kv => Inside(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);
@@ -41,6 +43,6 @@ namespace Vintagestory.Common
                 if (Inside(kv.Key)) ids[((kv.Key.Y & 31) * 32 + (kv.Key.Z & 31)) * 32 + (kv.Key.X & 31)] = kv.Value;
             Data = new ChunkData(ids);
         }
-        public BlockEntity GetLocalBlockEntityAtBlockPos(BlockPos pos) => blockAccessor.GetBlockEntity(pos);
+        public BlockEntity GetLocalBlockEntityAtBlockPos(BlockPos pos) => (blockAccessor ?? world).GetBlockEntity(pos);
     }
 }

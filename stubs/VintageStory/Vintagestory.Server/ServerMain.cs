@@ -17,9 +17,13 @@ namespace Vintagestory.Server
 {
     public class ServerMain : Vintagestory.Common.GameWorld, IServerWorldAccessor, IBlockAccessor
     {
-        /// <summary>The chunk at the position; none while its column is unloaded (the world map's unloaded columns).</summary>
+        /// <summary>The loaded chunk at the position, with its blocks, block entities and moddata; none while its column is unloaded (the world map's unloaded columns).</summary>
         public IWorldChunk GetChunkAtBlockPos(BlockPos pos)
-            => WorldMap.UnloadedColumns.Contains(WorldMap.MapChunkIndex2D((int)Math.Floor(pos.X / 32.0), (int)Math.Floor(pos.Z / 32.0))) ? null : new Vintagestory.Common.WorldChunk(this);
+        {
+            var chunk = WorldMap.GetServerChunk(WorldMap.ChunkIndex3D(pos.X >> 5, pos.Y >> 5, pos.Z >> 5, pos.dimension));
+            chunk?.Place(this, pos.X >> 5, pos.Y >> 5, pos.Z >> 5);
+            return chunk;
+        }
         /// <summary>2D indices of chunk columns the server keeps loaded regardless of players.</summary>
         internal readonly HashSet<long> forceLoadedChunkColumns = new HashSet<long>();
         internal readonly ChunkServerThread chunkThread = new ChunkServerThread();
