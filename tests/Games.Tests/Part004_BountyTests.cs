@@ -137,12 +137,7 @@ namespace Games.Tests
             var c = new BountyContract { Id = "wolves", Source = "server", Kind = "kill_entity", TargetCode = "brinevan:wolf", Demand = 2, State = "open", Rarity = "common" };
             h.OnServer(() => b.Lifecycle.State.Contracts.Add(c));
             Assert.Equal("ok:", client.Result(new BountyAcceptMessage { ContractId = "wolves" }));
-            void KillWolf() => h.OnServer(() =>
-            {
-                var wolf = h.Sapi.World.ClassRegistry.CreateEntity(h.Sapi.World.GetEntityType(new AssetLocation("brinevan:wolf")));
-                h.Sapi.World.SpawnEntity(wolf);
-                wolf.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity, CauseEntity = h.Player.Entity });
-            });
+            void KillWolf() => Hosts.Kill(h, h.Spawn("brinevan:wolf", new Vintagestory.API.MathTools.Vec3d(6, 100, 5)).EntityId);
             KillWolf();
             Assert.Equal("brinevan:bounty-error-not-completable", client.Result(new BountyTurnInMessage { ContractId = "wolves" }));
             KillWolf();

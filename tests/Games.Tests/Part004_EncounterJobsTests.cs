@@ -31,7 +31,7 @@ namespace Games.Tests
 
         static Entity[] AliveWolves(Host h) => h.OnServer(() => h.Sapi.World.LoadedEntities.Values.Where(e => e.Alive && e.Code?.ToString() == "brinevan:wolf").ToArray());
 
-        static void Kill(Host h, Entity e) => h.OnServer(() => e.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
+        static void Kill(Host h, Entity e) => Hosts.Kill(h, e.EntityId);
 
         static string Gold(Host h) => h.Execute("/avq cur get Player1 gold");
 

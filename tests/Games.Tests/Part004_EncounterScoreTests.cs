@@ -43,14 +43,6 @@ namespace Games.Tests
         public void TheBossHealthScalesWithThePlayersInRangeAtItsSpawn()
         {
             var h = Hosts.Start();
-            // The game's creature types carry the health behavior (20 hp here).
-            h.OnServer(() => ((Vintagestory.API.Server.ICoreServerAPI)h.Sapi).Event.OnEntitySpawn += e =>
-            {
-                if (e.Code?.Path != "alphawolf") return;
-                var health = new EntityBehaviorHealth(e);
-                e.AddBehavior(health);
-                health.Health = 20;
-            });
             var boss = Boss(h, PlaceAnchor(h));
             Assert.Equal(30f, h.OnServer(() => boss.WatchedAttributes.GetTreeAttribute("health").GetFloat("maxhealth")));
         }

@@ -108,7 +108,7 @@ namespace Games.Tests
             for (int i = 0; i < 40 && (wolf = WaveWolf(h)) == null; i++) h.Execute("tick 1");
             Assert.NotNull(wolf);
             h.Execute("tick 20");
-            h.OnServer(() => wolf.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity, CauseEntity = h.Player.Entity }));
+            Hosts.Kill(h, wolf.EntityId);
             h.Execute("tick 30");
             var progression = h.Sapi.ModLoader.GetModSystem<PlayerProgressionSystem>();
             var record = Assert.Single(h.OnServer(() => progression.GetGlobalRecords("wolftrial:normal", "time", 5)));

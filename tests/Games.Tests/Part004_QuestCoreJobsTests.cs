@@ -28,9 +28,7 @@ namespace Games.Tests
 
         static void Kill(Host h, string code)
         {
-            var e = h.Spawn(code, new Vec3d(6, 100, 5));
-            h.OnServer(() => e.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
-            h.Pump();
+            Hosts.Kill(h, h.Spawn(code, new Vec3d(6, 100, 5)).EntityId);
         }
 
         /// <summary>The client's turn-in packet, as the quest dialog's complete button sends it.</summary>
@@ -148,7 +146,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute("/avq quest start " + Trophy);
-            Kill(h, "brinevan:questgiver");
+            Kill(h, "brinevan:duatguardian");
             Assert.Equal(new List<int> { 0, 2 }, Progress(h, Trophy));
             for (int i = 0; i < 3; i++) Kill(h, "brinevan:wolf");
             Assert.Equal(new List<int> { 2, 2 }, Progress(h, Trophy));

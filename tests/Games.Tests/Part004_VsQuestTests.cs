@@ -27,9 +27,7 @@ namespace Games.Tests
 
         static void KillWolf(Host h)
         {
-            var wolf = h.Spawn("brinevan:wolf", new Vintagestory.API.MathTools.Vec3d(6, 100, 5));
-            h.OnServer(() => wolf.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
-            h.Pump();
+            Hosts.Kill(h, h.Spawn("brinevan:wolf", new Vintagestory.API.MathTools.Vec3d(6, 100, 5)).EntityId);
         }
 
         static int Tokens(Host h) => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()

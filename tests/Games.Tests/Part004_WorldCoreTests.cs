@@ -266,7 +266,7 @@ namespace Games.Tests
             h.Tick(60);
             Assert.Equal(2, Wolves(h));
 
-            h.OnServer(() => h.Sapi.World.GetEntitiesAround(new Vec3d(5, 1, 5), 20, 20, e => e.Alive && e.Code?.ToString() == "brinevan:wolf")[0].Die());
+            Hosts.Kill(h, h.OnServer(() => h.Sapi.World.GetEntitiesAround(new Vec3d(5, 1, 5), 20, 20, e => e.Alive && e.Code?.ToString() == "brinevan:wolf")[0].EntityId));
             Assert.Equal(1, Wolves(h));
             h.Tick(110);
             Assert.Equal(2, Wolves(h));

@@ -30,14 +30,13 @@ namespace Games.Tests
         static int[] DroppedTokens(Host h) => h.OnServer(() => h.Server.LoadedEntities.Values.OfType<EntityItem>()
             .Where(e => e.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Select(e => e.Itemstack.StackSize).ToArray());
 
-        static void Kill(Host h, Entity victim, Entity by) => h.OnServer(() =>
-            victim.Die(EnumDespawnReason.Death, new DamageSource { Source = by == null ? EnumDamageSource.Fall : EnumDamageSource.Player, SourceEntity = by, CauseEntity = by }));
+        static void Fall(Host h, Entity victim) => h.OnServer(() => victim.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Fall }));
 
         [Fact]
         public void APlayersKillOfAMatchingCreatureDropsTheRulesItems()
         {
             var h = Hosts.Start();
-            Kill(h, h.Spawn("brinevan:duatguardian", new Vec3d(X, Y, Z)), h.Player.Entity);
+            Hosts.Kill(h, h.Spawn("brinevan:duatguardian", new Vec3d(X, Y, Z)).EntityId);
             Assert.Equal(new[] { 2 }, DroppedTokens(h));
         }
 
@@ -45,8 +44,8 @@ namespace Games.Tests
         public void KillDropsNeedAPlayersKillAndAMatchingCode()
         {
             var h = Hosts.Start();
-            Kill(h, h.Spawn("brinevan:duatguardian", new Vec3d(X, Y, Z)), null);
-            Kill(h, h.Spawn("brinevan:wolf", new Vec3d(X, Y, Z)), h.Player.Entity);
+            Fall(h, h.Spawn("brinevan:duatguardian", new Vec3d(X, Y, Z)));
+            Hosts.Kill(h, h.Spawn("brinevan:wolf", new Vec3d(X, Y, Z)).EntityId);
             Assert.Empty(DroppedTokens(h));
         }
 

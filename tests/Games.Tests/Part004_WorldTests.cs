@@ -117,8 +117,7 @@ namespace Games.Tests
         public void AshSlingThrowsABoltThatBurstsOnTheFirstCreatureInItsPath()
         {
             var h = Hosts.Start();
-            var target = h.Spawn("brinevan:wolf", new Vec3d(512000, 110, 511995));
-            h.OnServer(() => target.AddBehavior(new EntityBehaviorHealth(target)));
+            var target = h.Spawn("brinevan:duatguardian", new Vec3d(512000, 110, 511995));   // 20 hp
             GiveAshstones(h, 3);
             h.Execute("hold brinevan:ashsling");
             h.Execute("use 512000 112 511990 1");
