@@ -427,9 +427,7 @@ namespace Games.Tests
         {
             var h = Start();
             var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
-            var near = new Vintagestory.API.MathTools.Vec3d(6.5, 100, 5.5);
-            h.OnServer(() => h.Player.Entity.TeleportTo(near));
-            h.OnClient(() => h.ClientPlayer.Entity.TeleportTo(near));
+            h.Execute("/tp 6.5 100 5.5");
             h.Execute("place zenvonix:ashenteleporter-north 5 100 5");
             var block = new zenvonix.Modules.Teleporter.BlockAshenTeleporter();
             ArcanumButton Button() => h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Teleporter.AshenTeleporterGui>().Single().SingleComposer.ElementList.OfType<ArcanumButton>().Single();

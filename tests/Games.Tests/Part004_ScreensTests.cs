@@ -143,7 +143,8 @@ namespace Games.Tests
         public void AdminRadialHotkeyOpensTheMenuAndItsActionsRunOnTheServer()
         {
             var h = Hosts.Start();
-            h.OnClient(() => h.ClientPlayer.WorldData.CurrentGameMode = EnumGameMode.Creative);
+            Assert.DoesNotContain("AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
+            h.Execute("/gamemode creative");
             Assert.Contains("[dialog opened] AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
             var menu = OpenDialog<AdminRadialMenuGui>(h);
 

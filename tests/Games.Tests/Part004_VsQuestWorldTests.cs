@@ -269,7 +269,7 @@ namespace Games.Tests
 
         static string PlaceTotemFrom(Host h, double z)
         {
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(6.5, 100, z)));
+            h.Execute(FormattableString.Invariant($"/tp 6.5 100 {z}"));
             h.Execute("place brinevan:totem-north 6 100 6");
             string code = h.OnServer(() => h.Server.GetBlock(new BlockPos(6, 100, 6)).Code.Path);
             h.OnServer(() => h.Server.SetBlock(0, new BlockPos(6, 100, 6)));
