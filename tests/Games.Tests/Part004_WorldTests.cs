@@ -96,14 +96,7 @@ namespace Games.Tests
             var wolf = h.Spawn("brinevan:wolf", new Vec3d(X, Y, Z));
             h.Execute("hold brinevan:debugtool");
             h.Execute("tick 1");
-            int start = h.Output.Count;
-            h.OnClient(() =>
-            {
-                var slot = h.ClientPlayer.InventoryManager.ActiveHotbarSlot;
-                EnumHandHandling handling = EnumHandHandling.NotHandled;
-                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.ClientPlayer.Entity, null, new EntitySelection { Entity = h.Client.GetEntityById(wolf.EntityId) }, true, ref handling);
-            });
-            Assert.Contains("Selected entity id: " + wolf.EntityId, h.OutputSince(start));
+            Assert.Contains("Selected entity id: " + wolf.EntityId, h.Execute("interact " + wolf.EntityId));
         }
 
         static void GiveAshstones(Host h, int n) => h.OnServer(() =>

@@ -11,13 +11,8 @@ namespace Games.Tests
     // 006's cabins of each size lifted, picked up and ridden, through the host (the player stands at 512000 110 512000).
     public class Part006_CabinSizesTests
     {
-        // A right click on the entity with the held item (the held item's interaction with the entity selected).
-        internal static void UseHeldOn(Host h, Entity e) => h.OnServer(() =>
-        {
-            var slot = h.Player.InventoryManager.ActiveHotbarSlot;
-            var handling = EnumHandHandling.NotHandled;
-            slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.Player.Entity, null, new EntitySelection { Entity = e, Position = e.Pos.XYZ }, true, ref handling);
-        });
+        // A right click on the entity with the held item, from the host (the held item gets the click first).
+        internal static void UseHeldOn(Host h, Entity e) => h.Execute("interact " + e.EntityId);
 
         // The virtual transport's saves run on the chunk thread's own clock (100 ms between attempts, 1 s between retries).
         internal static void TickUntil(Host h, System.Func<bool> done)
