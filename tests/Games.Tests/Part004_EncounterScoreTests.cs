@@ -44,7 +44,9 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var boss = Boss(h, PlaceAnchor(h));
-            Assert.Equal(30f, h.OnServer(() => boss.WatchedAttributes.GetTreeAttribute("health").GetFloat("maxhealth")));
+            string shown = h.Execute("entity " + boss.EntityId).Split('\n')[0];
+            Assert.StartsWith("[entity] " + boss.EntityId + " brinevan:alphawolf at ", shown);
+            Assert.EndsWith(" health 30/30", shown);
         }
 
         [Fact]

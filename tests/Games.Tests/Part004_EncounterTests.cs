@@ -164,7 +164,8 @@ namespace Games.Tests
             Assert.Contains("Active boss: wolftrial-alpha", h.Execute("/avq ambient status wolftrial"));
             Assert.Contains("Ambient 'wolftrial' rotated to 'wolftrial-wraith'", h.Execute("/avq ambient skip wolftrial"));
             Assert.Contains("Entity: brinevan:sandwraith", h.Execute("/avq ambient status wolftrial"));
-            Assert.Contains("anchors reloaded", h.Execute("/avq ambient reload wolftrial 32"));
+            h.Execute("place brinevan:ambientcontrol 512005 110 512000");   // an anchor beside the player, found again by its chunk
+            Assert.Contains("anchors reloaded. Scanned chunks: 27, re-registered: 1.", h.Execute("/avq ambient reload wolftrial 32"));
             Assert.Contains("No ambient orchestrator for 'nope'.", h.Execute("/avq ambient status nope"));
         }
 
