@@ -620,8 +620,8 @@ namespace GameHost
             var e = Server.GetEntityById(id);
             if (e == null) { Print("[host] no entity " + id); return; }
             var health = e.WatchedAttributes.GetTreeAttribute("health");
-            Print($"[entity] {id} {e.Code} at {e.ServerPos.X:0.##} {e.ServerPos.Y:0.##} {e.ServerPos.Z:0.##}" + (e.Alive ? "" : " dead")
-                + (health == null ? "" : $" health {health.GetFloat("currenthealth"):0.##}/{health.GetFloat("maxhealth"):0.##}"));
+            Print(FormattableString.Invariant($"[entity] {id} {e.Code} at {e.ServerPos.X:0.##} {e.ServerPos.Y:0.##} {e.ServerPos.Z:0.##}")
+                + (health == null ? "" : FormattableString.Invariant($" health {health.GetFloat("currenthealth"):0.##}/{health.GetFloat("maxhealth"):0.##}")));
             foreach (var key in e.WatchedAttributes.Keys.OrderBy(k => k)) Print("  " + key + ": " + e.WatchedAttributes[key]?.ToJsonToken());
         });
 
