@@ -638,6 +638,8 @@ namespace GameHost
             Print(FormattableString.Invariant($"[entity] {id} {e.Code} at {e.ServerPos.X:0.##} {e.ServerPos.Y:0.##} {e.ServerPos.Z:0.##}")
                 + (health == null ? "" : FormattableString.Invariant($" health {health.GetFloat("currenthealth"):0.##}/{health.GetFloat("maxhealth"):0.##}")));
             foreach (var key in e.WatchedAttributes.Keys.OrderBy(k => k)) Print("  " + key + ": " + e.WatchedAttributes[key]?.ToJsonToken());
+        });
+
         InventoryBase shownInventory;
 
         /// <summary>Prints the slots of the player's inventories ("player" or nothing), of the block entity at x y z or of the entity's
