@@ -70,15 +70,15 @@ namespace Games.Tests
         // the entries' rollers joined left to left and right to right.
         static MediumCircuitRecord MediumLoop(Host h)
         {
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             foreach (var (z, turn, entry) in new[] { (0, -13, 10), (40, 53, 30) })
             {
                 h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
-                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + z)));
+                Part006_TransportTests.Tp(h, 512000.5, 110, 512000.5 + z);
                 Part006_TransportTests.PlaceKit(h, "kit-medium-loop-station", 0, 8, z, "medium-loop-station");
                 foreach (var (kit, at) in new[] { ("turnaround", turn), ("entry", entry) })
                 {
-                    h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + at)));
+                    Part006_TransportTests.Tp(h, 512000.5, 110, 512000.5 + at);
                     Part006_TransportTests.PlaceKit(h, "kit-medium-loop-" + kit, 0, 8, at, "medium-loop-" + kit);
                 }
             }
@@ -101,7 +101,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             var loop = MediumLoop(h);
             var station = loop.Structures.First(s => MediumLoopGeometry.IsStation(s.Kind));
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(station.X + 0.5, station.Y + 1, station.Z + 2.5)));
+            Part006_TransportTests.Tp(h, station.X + 0.5, station.Y + 1, station.Z + 2.5);
             h.Execute("hold gondolacablecar:gondola-cabin");
             h.Execute($"use {station.X} {station.Y} {station.Z}");
             TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Find(loop.CircuitId).Cabins.Count > 0);

@@ -35,7 +35,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             CeilingStation(h);
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             h.Execute("hold gondolacablecar:kit-stationplatform");
             h.Execute("use 512003 100 512003");
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
@@ -87,7 +87,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (node, roller) = WornStation(h);
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             h.Execute("hold gondolacablecar:metalwheel 2");
             h.Execute($"use {roller.X} {roller.Y} {roller.Z}");
             Assert.Equal(1f, node.WheelWear.Parts[RollerWearCodec.PartCode(1)].Durability);
@@ -139,7 +139,7 @@ namespace Games.Tests
         {
             void Place(string kit, int z)
             {
-                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512002.5, 101, z + 0.5)));
+                Part006_TransportTests.Tp(h, 512002.5, 101, z + 0.5);
                 Part006_TransportTests.PlaceKit(h, kit, 0, 0, z - 512000);
             }
             Place("kit-small-station", 512000); Place("kit-small-turnaround", 511995); Place("kit-small-entry", 512005);
@@ -151,11 +151,11 @@ namespace Games.Tests
             BlockPos Roller(SmallStructureRecord e, string port) =>
                 Enumerable.Range(-3, 7).SelectMany(x => Enumerable.Range(0, 6).Select(y => new BlockPos(e.X + x, e.Y + y, e.Z)))
                     .First(p => h.Server.BlockAccessor.GetBlockEntity(p) is BlockEntitySmallStructure be && be.Structure?.Id == e.Id && SmallCircuitConnections.PickRoller(e, p.ToVec3d().Add(0.5, 1, 0.5)) == port);
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
             foreach (var lane in cables ? new[] { "left", "right" } : new string[0])
                 foreach (var p in new[] { Roller(entries[0], lane), Roller(entries[1], lane) }) { h.Execute($"use {p.X} {p.Y} {p.Z}"); h.Tick(30); }
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             h.OnServer(() => h.Player.Entity.Pos.SetPos(512000.5, 101, 512002.5));
             return store.FindStructure(entries[0].Id);
         }
@@ -227,7 +227,7 @@ namespace Games.Tests
             var cell = LargeHouseLayout.PlacementCells().First();
             var point = cabin.WorkplacePosition(cell);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             h.Execute("hold game:chair-plain");
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
         }
@@ -274,7 +274,7 @@ namespace Games.Tests
             double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
             var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.5, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             h.Execute("hold gondolacablecar:toolrack-gold");
             h.Execute("keys shift");
             h.OnClient(() => client.RequestWorkplacePlacement(LargeHouseWallFixtures.RackCell, 0));

@@ -252,7 +252,7 @@ namespace Games.Tests
             PlaceKit(h, "kit-station", 0, 0, 0);
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
             PlaceKit(h, "kit-station", 0, 0, 24);
-            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
             h.Execute("use 512000 100 512000");
             h.Execute("use 512000 100 512024");

@@ -49,12 +49,12 @@ namespace Games.Tests
         internal static LargeSingleNode Build(Host h, string profile, int z, bool clearSelection)
         {
             if (clearSelection) h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + z)));
+            Part006_TransportTests.Tp(h, 512000.5, 110, 512000.5 + z);
             Part006_TransportTests.PlaceKit(h, "routeplanner", 0, 8, z, profile);
             var site = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot().Last();
             // The placeholder models put every stage's assembly point in the site block 5 east of the origin.
             var at = new BlockPos(site.X + 5, site.Y, site.Z);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(at.X + 0.5, at.Y + 1, at.Z + 2.5)));
+            Part006_TransportTests.Tp(h, at.X + 0.5, at.Y + 1, at.Z + 2.5);
             foreach (var stage in LargeSingleConstructionAssembly.For(site).Stages)
             {
                 h.OnServer(() =>
@@ -76,7 +76,7 @@ namespace Games.Tests
         {
             var roller = LargeSingleCableInteraction.RollerCenter(node);
             var pos = new BlockPos(node.X + 5, node.Y, node.Z);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(roller.X, roller.Y - 1.5, roller.Z + 1)));
+            Part006_TransportTests.Tp(h, roller.X, roller.Y - 1.5, roller.Z + 1);
             int start = h.Output.Count;
             h.OnServer(() =>
             {
@@ -93,7 +93,7 @@ namespace Games.Tests
         // Two roofed stations 60 blocks apart along z, each with its entry towards the other, the entries' rollers joined by the spool.
         internal static (LargeSingleNode A, LargeSingleNode B) LargeRoute(Host h, System.Action<LargeSingleCablePreviewMessage> preview = null)
         {
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             Build(h, "large-single-roofed-station", 0, true);
             var a = Build(h, "large-single-entry", 15, false);
             Build(h, "large-single-roofed-station", 60, true);

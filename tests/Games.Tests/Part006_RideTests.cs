@@ -76,7 +76,7 @@ namespace Games.Tests
             // The station selected with the planner; its profile large-single-control chosen in its menu and placed at a control spot.
             h.OnServer(() => GondolaUtil.WritePlannerSelection(h.Player.Entity, new PlannerSelection(route.Id, station.Id, 0)));
             var at = LargeSingleControls.Positions(station)[0];
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(at.X + 0.5, at.Y, at.Z + 1.5)));
+            Part006_TransportTests.Tp(h, at.X + 0.5, at.Y, at.Z + 1.5);
             Part006_TransportTests.PlaceKit(h, "routeplanner", at.X - 512000, at.Y - 100, at.Z - 512000, "large-single-control");
             var site = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot().Last();
             Assert.Equal("large-single-control", site.ProfileCode);
@@ -155,11 +155,11 @@ namespace Games.Tests
             string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
             var h = Host.Start(data);
             Part006_CabinTests.SmallCircuit(h, false);
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512040.5)));
+            Part006_TransportTests.Tp(h, 512000.5, 110, 512040.5);
             Part006_TransportTests.PlaceKit(h, "kit-medium-loop-tower", 0, 8, 40, "medium-loop-tower");
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             Part006_LargeSystemTests.Build(h, "large-single-roofed-station", 80, true);
             var mod = GondolaCableCarModSystem.For(h.Sapi);
             int small = mod.SmallCircuits.Records.Count(), medium = mod.MediumCircuits.Snapshot().Circuits.Count, sites = mod.ConstructionSites.Snapshot().Length;
@@ -182,7 +182,7 @@ namespace Games.Tests
             var route = Part006_LargeSystemTests.Routes(h)[0];
             var station = route.Nodes.Single(n => n.Id == a.StationId);
             // The player beside the station's structure block breaks it.
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(station.X + 5.5, station.Y + 1, station.Z + 2.5)));
+            Part006_TransportTests.Tp(h, station.X + 5.5, station.Y + 1, station.Z + 2.5);
             h.Execute($"break {station.X + 5} {station.Y} {station.Z}");
             Part006_CabinSizesTests.TickUntil(h, () => Part006_LargeSystemTests.Routes(h).SelectMany(r => r.Nodes).All(n => n.Id != station.Id));
             var nodes = Part006_LargeSystemTests.Routes(h).SelectMany(r => r.Nodes).ToArray();

@@ -20,15 +20,15 @@ namespace Games.Tests
             if (kit == "routeplanner") ChooseConstruction(h, profile);
             int start = h.Output.Count;
             x += 512000; y += 100; z += 512000;
-            // The tests move the player on the server; the client's player stands there too (as /tp moves both).
-            var at = h.OnServer(() => h.Player.Entity.Pos.XYZ);
-            h.OnClient(() => h.ClientPlayer.Entity.Pos.SetPos(at));
             h.Execute("tick");
             h.Execute($"use {x} {y - 1} {z}");
             h.Execute("tick 3");
             h.Execute($"use {x} {y - 1} {z}");
             return h.OutputSince(start);
         }
+
+        // The player moved there with the game's /tp (on the server and the client).
+        internal static string Tp(Host h, double x, double y, double z) => h.Execute(System.FormattableString.Invariant($"/tp {x} {y} {z}"));
 
         // The held planner's radial menu (`key toolmodeselect`), and a click on the profile's sector: the sectors go clockwise
         // from straight up around the middle of the 1920 x 1080 screen.
@@ -48,7 +48,7 @@ namespace Games.Tests
             PlaceKit(h, "kit-station", 0, 0, 0);
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
             PlaceKit(h, "kit-station", 0, 0, 24);
-            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
             h.Execute("use 512000 100 512000");
             h.Execute("use 512000 100 512024");
@@ -209,10 +209,10 @@ namespace Games.Tests
         // Two medium-loop towers 20 blocks apart along their track, built at once from creative kits.
         static System.Collections.Generic.List<MediumLoopStructureRecord> MediumTowers(Host h)
         {
-            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             PlaceKit(h, "kit-medium-loop-tower", 0, 8, 0, "medium-loop-tower");
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512020.5)));
+            Tp(h, 512000.5, 110, 512020.5);
             PlaceKit(h, "kit-medium-loop-tower", 0, 8, 20, "medium-loop-tower");
             return GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.SelectMany(c => c.Structures).OrderBy(t => t.Z).ToList();
         }
@@ -222,7 +222,7 @@ namespace Games.Tests
         {
             var roller = MediumCableInteraction.RollerCenters(tower, port).First();
             var pos = new BlockPos(tower.X, tower.Y, tower.Z);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(roller.X, roller.Y - 1.5, roller.Z + 1)));
+            Tp(h, roller.X, roller.Y - 1.5, roller.Z + 1);
             int start = h.Output.Count;
             h.OnServer(() =>
             {
@@ -292,7 +292,7 @@ namespace Games.Tests
             ClickRoller(h, towers[0], "right");
             ClickRoller(h, towers[1], "right");
             TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count == 1);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512001.5)));
+            Tp(h, 512000.5, 110, 512001.5);
             int start = h.Output.Count;
             h.Execute("break 512000 108 512000");
             var sites = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
@@ -312,15 +312,15 @@ namespace Games.Tests
             var h = Hosts.Start();
             PlaceKit(h, "kit-station", 0, 0, 0);
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512048.5)));
+            Tp(h, 512000.5, 110, 512048.5);
             PlaceKit(h, "kit-station", 0, 0, 48);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
-            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            Tp(h, 512000.5, 110, 512000.5);
+            h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
             h.Execute("use 512000 100 512000");
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512048.5)));
+            Tp(h, 512000.5, 110, 512048.5);
             h.Execute("use 512000 100 512048");
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            Tp(h, 512000.5, 110, 512000.5);
             h.Execute("hold gondolacablecar:gondola-cabin");
             h.Execute("use 512000 100 512000");
             var route = Assert.Single(Routes(h).Routes);
@@ -351,19 +351,19 @@ namespace Games.Tests
             foreach (int z in new[] { 24, 48 })
             {
                 h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
-                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + z)));
+                Tp(h, 512000.5, 110, 512000.5 + z);
                 PlaceKit(h, "kit-station", 0, 0, z);
             }
-            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
             foreach (var (a, b) in new[] { (0, 24), (24, 48) })
             {
-                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + a)));
+                Tp(h, 512000.5, 110, 512000.5 + a);
                 h.Execute($"use 512000 100 {512000 + a}");
-                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + b)));
+                Tp(h, 512000.5, 110, 512000.5 + b);
                 h.Execute($"use 512000 100 {512000 + b}");
             }
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            Tp(h, 512000.5, 110, 512000.5);
             h.Execute("hold gondolacablecar:gondola-cabin");
             h.Execute("use 512000 100 512000");
             var route = Assert.Single(Routes(h).Routes);
