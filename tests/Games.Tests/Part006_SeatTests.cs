@@ -48,14 +48,23 @@ namespace Games.Tests
         }
     
         [Fact]
-        public void ARadioPutInABayOpensItsTuningWindowWhenItsBoxIsClicked()
+        public void ARadioPutInABayIsTunedInItsWindowAndHearsTheStationOnItsFrequency()
         {
-            var h = Hosts.Start();
+            // One station broadcasts on 101.5 (the voice chat mod's stand-in reads its stations from the server's mod config).
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(data, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(data, "ModConfig", "rpvoicechat-stations.json"), "{ \"101.5\": \"Gondola FM\" }");
+            var h = Host.Start(data);
             // The voice chat mod's receiver (its stand-in, mod id rpvoicechat) in the front-left bay's lower slot.
             var cabin = Part006_RideTests.CabinWith(h, "rpvoicechat:radioreceiver-north", "front-left-lower-ap");
-            var state = h.OnServer(() => GondolaCabinModules.Inventory((EntityGondolaCabin)cabin)[0].Itemstack?.Attributes.GetTreeAttribute(GondolaRadioCompatibility.StateKey));
-            Assert.Equal("100.0", state?.GetString("frequency"));
             Assert.Contains("[dialog opened] RadioReceiverDialog", Part006_RideTests.ClickBox(h, cabin, "front-left-lower-ap"));
+            h.Execute("type frequency 101.5");
+            h.Execute("click enabled");
+            h.Tick(3);
+            var state = h.OnServer(() => GondolaCabinModules.Inventory((EntityGondolaCabin)cabin)[0].Itemstack?.Attributes.GetTreeAttribute(GondolaRadioCompatibility.StateKey));
+            Assert.Equal(("101.5", true, "Gondola FM"), (state?.GetString("frequency"), state?.GetBool("enabled"), state?.GetString("station")));
+            // The window shows the station heard.
+            Assert.Contains("Gondola FM", h.Execute("dialog"));
         }
     }
 }
