@@ -30,7 +30,8 @@ namespace Games.Tests
             h.Pump();
             var client = h.Client.GetEntityById(cabin.EntityId);
             Assert.Contains("[dialog opened] GuiDialogTextInput", Part006_RideTests.ClickBox(h, cabin, "front-plaque-ap"));
-            h.OnClient(() => client.GetBehavior<EntityBehaviorGondolaFrontPlaqueWriting>().Editor.Save("Summit Express"));
+            h.Execute("type text Summit Express");
+            h.Execute("click save");
             h.Tick(2);
             Assert.Equal("Summit Express", h.OnServer(() => Text<EntityBehaviorGondolaFrontPlaqueWriting>(cabin)));
             Assert.Equal("Summit Express", h.OnClient(() => Text<EntityBehaviorGondolaFrontPlaqueWriting>(client)));
@@ -58,7 +59,8 @@ namespace Games.Tests
             Assert.DoesNotContain("[dialog opened]", Part006_RideTests.ClickBox(h, cabin, "rear-plaque-ap"));
             // A save is taken once per open: the client's second save packet (12312) is dropped.
             Part006_RideTests.ClickBox(h, cabin, "front-plaque-ap");
-            h.OnClient(() => client.GetBehavior<EntityBehaviorGondolaFrontPlaqueWriting>().Editor.Save("Valley"));
+            h.Execute("type text Valley");
+            h.Execute("click save");
             h.OnClient(() => ((Vintagestory.API.Client.ICoreClientAPI)h.Capi).Network.SendEntityPacket(cabin.EntityId, 12312, System.Text.Encoding.UTF8.GetBytes("Forged")));
             h.Tick(2);
             Assert.Equal("Valley", h.OnServer(() => Text<EntityBehaviorGondolaFrontPlaqueWriting>(cabin)));

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.GuiDialogTextInput: a small dialog with one text input; OnSave receives the text.
+// Stand-in of the game's type Vintagestory.GameContent.GuiDialogTextInput: a small dialog with one text area and its Save and Cancel buttons; OnSave receives the text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,7 +21,17 @@ namespace Vintagestory.GameContent
         public string Text;
         public TextAreaConfig Config;
         public Action<string> OnSave;
-        public GuiDialogTextInput(string DialogTitle, string text, ICoreClientAPI capi, TextAreaConfig config) : base(DialogTitle, capi) { Text = text; Config = config; }
+        /// <summary>The text area "text" holds the text; the "save" button saves it, "cancel" closes without saving.</summary>
+        public GuiDialogTextInput(string DialogTitle, string text, ICoreClientAPI capi, TextAreaConfig config) : base(DialogTitle, capi)
+        {
+            Text = text; Config = config;
+            SingleComposer = capi.Gui.CreateCompo("textinput", ElementBounds.Fixed(0, 0, 300, 150))
+                .AddTextArea(ElementBounds.Fixed(10, 10, 280, 90), t => Text = t, CairoFont.WhiteSmallText(), "text")
+                .AddButton(Lang.Get("Cancel"), () => TryClose(), ElementBounds.Fixed(10, 110, 100, 30), EnumButtonStyle.Normal, "cancel")
+                .AddButton(Lang.Get("Save"), () => { Save(Text); return true; }, ElementBounds.Fixed(190, 110, 100, 30), EnumButtonStyle.Normal, "save")
+                .Compose();
+            SingleComposer.GetTextArea("text").SetValue(text);
+        }
         public void Save(string text) { Text = text; OnSave?.Invoke(text); TryClose(); }
     }
 }
