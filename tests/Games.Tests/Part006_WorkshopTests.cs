@@ -232,8 +232,14 @@ namespace Games.Tests
                 h.OnClient(() => h.ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = client, Position = client.Pos.XYZ, SelectionBoxIndex = LargeHousePicking.CellIndex(cell, 0) });
                 h.Execute("key toolmodeselect");
                 h.Pump();
-                h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<LargeAnvilModeDialog>().Single().SingleComposer.GetSkillItemGrid("modes").OnSlotClick(mode));
-                h.Pump();
+                // The modes' grid as `dialog` lists it (position and size on the screen): a click on the mode's slot.
+                var (x, y, w, count) = h.OnClient(() =>
+                {
+                    var grid = h.Capi.Gui.OpenedGuis.OfType<LargeAnvilModeDialog>().Single().SingleComposer.GetSkillItemGrid("modes");
+                    grid.Bounds.CalcWorldBounds();
+                    return (grid.Bounds.renderX, grid.Bounds.renderY + grid.Bounds.InnerHeight / 2, grid.Bounds.InnerWidth, grid.skillItems.Count);
+                });
+                h.Execute($"click {(int)(x + (mode + 0.5) * w / count)} {(int)y}");
                 Assert.Equal(mode, h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetInt("toolMode")));
             }
             h.Execute("hold game:ingot-iron");
