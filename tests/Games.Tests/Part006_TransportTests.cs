@@ -28,7 +28,8 @@ namespace Games.Tests
         }
 
         // The player moved there with the game's /tp (on the server and the client).
-        internal static string Tp(Host h, double x, double y, double z) => h.Execute(System.FormattableString.Invariant($"/tp {x} {y} {z}"));
+        internal static string Tp(Host h, double x, double y, double z, double? yawDegrees = null) =>
+            h.Execute(System.FormattableString.Invariant($"/tp {x} {y} {z} {yawDegrees}").TrimEnd());
 
         // The held planner's radial menu (`key toolmodeselect`), and a click on the profile's sector: the sectors go clockwise
         // from straight up around the middle of the 1920 x 1080 screen.

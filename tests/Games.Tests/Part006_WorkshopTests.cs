@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Games.Tests
 {
-    // 006's large-cabin workshops, through the host: furniture placed by the client's placement packet (7650) with shift held.
+    // 006's large-cabin workshops, through the host: furniture placed by a shift-click on its cell (the placement request 7650).
     public class Part006_WorkshopTests
     {
         internal static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
@@ -27,17 +27,23 @@ namespace Games.Tests
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
         }
 
-        // Holds the item and has the client request the placement (7650) of the cell; a tick brings the new layout to the
-        // client's copy of the cabin; returns the placed module, or null.
+        // Holds the item and places it by a shift-click on the cell (the client's placement request 7650); a tick brings the
+        // new layout to the client's copy of the cabin; returns the placed module, or null.
         internal static LargeHouseModulePlacement? Place(Host h, EntityLargeGondolaCabin cabin, LargeHouseCell cell, string item, int n = 1, int rotation = 0)
         {
+            var before = House(cabin).Furnishings.Placements.Select(p => p.Id).ToHashSet();
             h.Execute($"hold {item} {n}");
+            // The player turns the way the module is to face from the cabin's (a forge, oven or bloomery base faces back to
+            // the player; a bed's head goes one quarter turn on, its foot on this cell), then shift and a click on the cell.
+            int facing = item.StartsWith("game:forge") || item.StartsWith("game:clayoven") || item.StartsWith("game:bloomerybase") ? rotation + 2
+                : item.StartsWith("game:bed-") ? rotation + 1 : rotation;
+            var at = h.OnServer(() => h.Player.Entity.Pos.XYZ);
+            Part006_TransportTests.Tp(h, at.X, at.Y, at.Z, (cabin.Pos.Yaw + facing * System.Math.PI / 2) * 180 / System.Math.PI);
             h.Execute("keys shift");
-            h.OnClient(() => ((EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId)).RequestWorkplacePlacement(cell, rotation));
-            h.Pump();
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             h.Execute("keys");
             h.Execute("tick");
-            var placed = House(cabin).Furnishings.Placements.Where(p => p.Cell == cell).ToArray();
+            var placed = House(cabin).Furnishings.Placements.Where(p => !before.Contains(p.Id)).ToArray();
             return placed.Length == 0 ? null : placed.Last();
         }
 
