@@ -144,9 +144,9 @@ namespace Games.Tests
             Assert.Equal(LargeHouseModuleKind.Forge, forge.Value.Kind);
             h.Execute("hold game:ingot-iron");
             h.Execute("keys shift");
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestForgeClick(forge.Value.Id, LargeForgeAction.Insert, h.ClientPlayer.InventoryManager.ActiveHotbarSlot));
-            h.Pump(); h.Pump();
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
+            h.Execute("keys");
+            h.Pump();
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
         }
