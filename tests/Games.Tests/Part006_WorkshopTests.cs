@@ -47,12 +47,12 @@ namespace Games.Tests
             return placed.Length == 0 ? null : placed.Last();
         }
 
-        // The client's open request (7600); returns the output since.
+        // A click on the module's cell (the client's open request, 7600); returns the output since.
         internal static string Open(Host h, EntityLargeGondolaCabin client, System.Guid module)
         {
             int st = h.Output.Count;
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestWorkplace(module));
+            House((EntityLargeGondolaCabin)h.Server.GetEntityById(client.EntityId)).Furnishings.TryGetPlacement(module, out var placed);
+            h.Execute($"interact {client.EntityId} {LargeHousePicking.CellIndex(placed.Cell, 0)}");
             h.Pump();
             return h.OutputSince(st);
         }
@@ -93,11 +93,11 @@ namespace Games.Tests
             h.OnServer(() => h.Player.Entity.AddBehavior(tiredness));
             var point = cabin.WorkplacePosition(bed.Value.Cell);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
-            h.OnClient(() => client.RequestBedSleep(bed.Value.Id));
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(bed.Value.Cell, 0)}");
             h.Pump();
             Assert.Null(h.Player.Entity.MountedOn);
             tiredness.Tiredness = 12;
-            h.OnClient(() => client.RequestBedSleep(bed.Value.Id));
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(bed.Value.Cell, 0)}");
             h.Pump();
             Assert.IsType<LargeBedSeat>(h.Player.Entity.MountedOn);
         }
@@ -286,8 +286,7 @@ namespace Games.Tests
             Assert.NotNull(bellows);
             Assert.Equal(LargeHouseModuleKind.Bellows, bellows.Value.Kind);
             Assert.Equal(3, bellows.Value.Rotation);
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestBellows(bellows.Value.Id));
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(bellowsCell, 0)}");
             h.Pump();
             Assert.True(House(cabin).Furnishings.TryGet(bellows.Value.Id, out var module));
             Assert.True(module.State.GetBool("bellowsPending"));
