@@ -192,26 +192,11 @@ namespace Games.Tests
         public void AQuernPlacedInTheLargeCabinOpensAsAWorkshopSession()
         {
             var h = Hosts.Start();
-            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
-            h.Pump();
-            var client = (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId);
-            var cell = LargeHouseLayout.PlacementCells().First();
-            var point = cabin.WorkplacePosition(cell);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
-            h.Execute("hold game:quern-granite");
-            h.Execute("keys shift");
-            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
-            h.Pump();
-            h.Execute("keys");
-            var quern = Assert.Single(House(cabin).Furnishings.Placements);
-            Assert.Equal(LargeHouseModuleKind.Quern, quern.Kind);
-            // The client's open request (7600) is answered with an open session on the quern's inventory.
-            int st = h.Output.Count;
-            // The player stands still: the client's position agrees with the server's.
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestWorkplace(quern.Id));
-            h.Pump();
-            Assert.Contains("[dialog opened] LargeContainerDialog", h.OutputSince(st));
+            var (cabin, client, cell) = Part006_WorkshopTests.Cabin(h);
+            var quern = Part006_WorkshopTests.Place(h, cabin, cell, "game:quern-granite");
+            Assert.Equal(LargeHouseModuleKind.Quern, quern?.Kind);
+            // A click on the quern (the client's open request, 7600) is answered with an open session on its inventory.
+            Assert.Contains("[dialog opened] LargeContainerDialog", Part006_WorkshopTests.Open(h, client, quern.Value.Id));
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
             Assert.Contains(h.Player.InventoryManager.Inventories.Keys, id => id.StartsWith("gccworkplace-"));
         }
@@ -243,23 +228,19 @@ namespace Games.Tests
         public void AChairPlacedInTheLargeCabinIsASeatThePlayerSitsOnAndTakesBack()
         {
             var h = Hosts.Start();
-            var (cabin, client, cell) = LargeCabinWithAChairInHand(h);
-            h.Execute("keys shift");
-            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
-            h.Pump();
-            var seat = Assert.Single(House(cabin).Furnishings.Placements);
-            Assert.Equal(LargeHouseModuleKind.Seat, seat.Kind);
-            Assert.Equal(cell, seat.Cell);
+            var (cabin, client, cell) = Part006_WorkshopTests.Cabin(h);
+            var seat = Part006_WorkshopTests.Place(h, cabin, cell, "game:chair-plain");
+            Assert.Equal(LargeHouseModuleKind.Seat, seat?.Kind);
+            Assert.Equal(cell, seat.Value.Cell);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
-            h.Execute("keys");
-            SendSeatPacket(h, client, seat.Id);
-            h.Pump();
+            // A click on the chair seats the player (7654).
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             Assert.IsType<LargeFurnitureSeat>(h.Player.Entity.MountedOn);
             h.OnServer(() => h.Player.Entity.TryUnmount());
-            // Shift with an empty hand takes the chair back into the hand.
+            // Shift with an empty hand takes the chair back into the hand (7651).
             h.Execute("keys shift");
-            h.OnClient(() => client.RequestWorkplacePickup(seat.Id));
-            h.Pump();
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
+            h.Execute("keys");
             Assert.Empty(House(cabin).Furnishings.Placements);
             Assert.Equal("game:chair-plain", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
         }
@@ -337,7 +318,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (cabin, client) = LargeCabinAtTheLeftDoor(h);
-            h.OnClient(() => client.RequestHouseDoor(LargeHouseDoor.Left));
+            h.Execute($"interact {cabin.EntityId} 400");
             h.Pump();
             Assert.True(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
             Assert.Equal(1, cabin.WatchedAttributes.GetLong("largeDoorRevision"));
@@ -357,13 +338,13 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (cabin, client) = LargeCabinAtTheLeftDoor(h, 6);
-            h.OnClient(() => client.RequestHouseDoor(LargeHouseDoor.Left));
+            h.Execute($"interact {cabin.EntityId} 400");
             h.Pump();
             Assert.False(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
             h = Hosts.Start();
             (cabin, client) = LargeCabinAtTheLeftDoor(h);
             h.OnServer(() => cabin.WatchedAttributes.SetLong("largeDoorRevision", 3));
-            h.OnClient(() => client.RequestHouseDoor(LargeHouseDoor.Left));
+            h.Execute($"interact {cabin.EntityId} 400");
             h.Pump();
             Assert.False(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
         }

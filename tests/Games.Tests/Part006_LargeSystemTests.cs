@@ -166,8 +166,7 @@ namespace Games.Tests
             var eye = LargeHousePicking.ToWorld(new Vec3d(c.X * (1 - 1.2 / len), c.Y + 0.3, c.Z * (1 - 1.2 / len)), cabin.Pos.XYZ, cabin.Pos.Yaw);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
             int st = h.Output.Count;
-            h.OnClient(() => ((EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId)).RequestCabinControl());
-            h.Pump();
+            h.Execute($"interact {cabin.EntityId} 410");
             return h.OutputSince(st);
         }
 

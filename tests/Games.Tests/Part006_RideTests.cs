@@ -116,6 +116,7 @@ namespace Games.Tests
             Assert.True(LargeSingleTopology.TryPath(route, GondolaCableCarModSystem.For(h.Sapi).Config, out var path, out _, out _));
             double start = route.Cabin.DistanceAlongRoute;
             TurnSidePorts(h, 1);
+            h.Execute("hold game:plank-oak");
             Part006_LargeSystemTests.PullLever(h, cabin);
             h.Tick(20);
             // The next entry ahead (a boarding stop: the path's Station kind).
