@@ -26,17 +26,15 @@ namespace Games.Tests
             var h = Hosts.Start();
             var cabin = Part006_LargeSystemTests.RouteWithCabin(h);
             var client = (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId);
-            // A chair placed in the cabin (the placement packet), the gear set by the captain's lever, then the player seated.
+            // A chair placed in the cabin (a shift-click on its cell), the gear set by the captain's lever, then the player seated.
             var cell = LargeHouseLayout.PlacementCells().First();
             var point = cabin.WorkplacePosition(cell);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
             var chair = Part006_WorkshopTests.Place(h, cabin, cell, "game:chair-plain");
             Assert.NotNull(chair);
             Assert.DoesNotContain("[error large-control]", Part006_LargeSystemTests.PullLever(h, cabin));
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestHouseSeat(chair.Value.Id));
-            h.Pump();
+            Part006_TransportTests.Tp(h, point.X + 1.2, point.Y + 0.01, point.Z);
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             Assert.IsType<LargeFurnitureSeat>(h.Player.Entity.MountedOn);
             var before = cabin.Pos.XYZ.Clone();
             var rider = h.Player.Entity.Pos.XYZ.Clone();
