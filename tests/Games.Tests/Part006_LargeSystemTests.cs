@@ -18,14 +18,14 @@ namespace Games.Tests
             return (BlockEntityForge)live.Owner.Native;
         });
 
-        // The client's forge click (shift held) with the held stack.
+        // A shift-click on the forge's cell with the held stack (the client's forge click).
         static void Insert(Host h, EntityLargeGondolaCabin client, System.Guid module, string item, int n = 1)
         {
             h.Execute($"hold {item} {n}");
             h.Execute("keys shift");
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestForgeClick(module, LargeForgeAction.Insert, h.ClientPlayer.InventoryManager.ActiveHotbarSlot));
-            h.Pump(); h.Pump();
+            Part006_WorkshopTests.House((EntityLargeGondolaCabin)h.Server.GetEntityById(client.EntityId)).Furnishings.TryGetPlacement(module, out var forge);
+            h.Execute($"interact {client.EntityId} {LargeHousePicking.CellIndex(forge.Cell, 0)}");
+            h.Pump();
             h.Execute("keys");
         }
 
