@@ -149,9 +149,12 @@ namespace GameHost
                 foreach (var s in ordered) systems.Add((s, side));
                 foreach (var s in ordered) Try(() => s.StartPre(api), $"{s.GetType().Name}.StartPre");
                 foreach (var s in ordered) Try(() => s.Start(api), $"{s.GetType().Name}.Start");
+                // Systems of a lower order than the game's content loaders see the assets before the patches and types.
+                foreach (var s in ordered.Where(s => s.ExecuteOrder() < ContentOrder)) Try(() => s.AssetsLoaded(api), $"{s.GetType().Name}.AssetsLoaded");
+                if (side == EnumAppSide.Server) ApplyPatches(api);   // the client gets the server's patched types
                 LoadTypes(api);
                 LoadSmithingRecipes(api);
-                foreach (var s in ordered) Try(() => s.AssetsLoaded(api), $"{s.GetType().Name}.AssetsLoaded");
+                foreach (var s in ordered.Where(s => s.ExecuteOrder() >= ContentOrder)) Try(() => s.AssetsLoaded(api), $"{s.GetType().Name}.AssetsLoaded");
                 foreach (var s in ordered) Try(() => s.AssetsFinalize(api), $"{s.GetType().Name}.AssetsFinalize");
                 foreach (var c in api.WorldNative.Collectibles) Try(() => c.OnLoaded(api), $"{c.Code}.OnLoaded");
                 if (side == EnumAppSide.Server) foreach (var s in ordered) Try(() => s.StartServerSide(Sapi), $"{s.GetType().Name}.StartServerSide");
@@ -182,6 +185,33 @@ namespace GameHost
             }
         }
         static IEnumerable<Type> SafeTypes(Assembly a) { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { LoggerBase.Output?.WriteLine("[host error] " + a.GetName().Name + ": " + e.LoaderExceptions.FirstOrDefault()?.Message); return e.Types.Where(t => t != null); } }
+
+        const double ContentOrder = 0.05;
+
+        // The mods' JSON patches (patches/*.json): each "add" or "addmerge" puts its value into the named asset at its path
+        // ("-" appends to an array; "addmerge" merges into an object already there).
+        void ApplyPatches(CoreAPIBase api)
+        {
+            foreach (var asset in api.AssetsNative.AllAssets.Values.Where(a => a.Location.Path.StartsWith("patches/") && a.Location.Path.EndsWith(".json")).OrderBy(a => a.Location.ToString()).ToList())
+            {
+                JArray ops;
+                try { ops = JArray.Parse(asset.ToText()); } catch (Exception e) { api.Logger.Error("Bad patch file {0}: {1}", asset.Location, e.Message); continue; }
+                foreach (var op in ops.OfType<JObject>())
+                {
+                    var target = api.AssetsNative.TryGet(AssetLocation.Create((string)op["file"], "game"));
+                    var keys = ((string)op["path"] ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries);
+                    JToken root = target == null ? null : JToken.Parse(target.ToText()), parent = root;
+                    foreach (var k in keys.SkipLast(1)) parent = parent is JArray pa && int.TryParse(k, out int i) ? pa.ElementAtOrDefault(i) : parent?[k];
+                    if (keys.Length == 0 || parent == null) { api.Logger.Warning("Patch {0}: {1} has no {2}", asset.Location, op["file"], op["path"]); continue; }
+                    string last = keys[^1]; var value = op["value"].DeepClone();
+                    if (parent is JArray array) { if (last == "-") array.Add(value); else array.Insert(int.Parse(last), value); }
+                    else if ((string)op["op"] == "addmerge" && parent[last] is JObject existing && value is JObject) existing.Merge(value);
+                    else parent[last] = value;
+                    target.Data = System.Text.Encoding.UTF8.GetBytes(root.ToString());
+                    target.IsPatched = true;
+                }
+            }
+        }
 
         // Block, item and entity types from every part's assets, one set of instances per side.
         void LoadTypes(CoreAPIBase api)

@@ -339,7 +339,12 @@ namespace Games.Tests
                 wares.Select(w => (string)w["code"]).OrderBy(c => c));
             var lux = JObject.Parse(h.Sapi.Assets.TryGet(new AssetLocation("game:config/tradelists/trader-luxuries.json")).ToText());
             Assert.Equal(new[] { "talvovex:clothes-upperbody-ashen-scribe-robe", "talvovex:pattern-ashen-scribe" }, ((JArray)lux["selling"]["list"]).Select(w => (string)w["code"]).OrderBy(c => c));
-            Assert.Contains("[Server Notification] [TalvoVex] loot vessels carrying our clothes/patterns: 0 of 0", h.Output);
+            Assert.Contains("[Server Notification] [TalvoVex] loot vessels carrying our clothes/patterns: 2 of 2", h.Output);
+
+            // The game's vessels drop the hat about 0.3 of the time (200 breaks: 60 expected, 30..90 is over 4 sigma).
+            for (int i = 0; i < 200; i++) { h.Execute("place game:lootvessel-food 5 100 5"); h.Execute("break 5 100 5"); }
+            int hats = h.Server.LoadedEntities.Values.Count(e => e is EntityItem d && d.Itemstack.Collectible.Code.Path == "clothes-head-buccaneer-hat");
+            Assert.InRange(hats, 30, 90);
         }
 
         [Fact]
