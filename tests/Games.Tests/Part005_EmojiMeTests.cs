@@ -178,10 +178,10 @@ namespace Games.Tests
             try
             {
                 host.Execute("say :party:");
-                var asset = host.Capi.Assets.TryGet(new AssetLocation(PartyPath));
-                byte[] pixels = new SvgLoader(host.Capi).rasterizeSvg(asset, 8, 8);
-                Assert.Equal(8 * 8 * 4, pixels.Length);
-                Assert.Equal(new byte[] { 100, 50, 25, 128 }, pixels.Skip(4 * 27).Take(4).ToArray());
+                host.Tick();
+                // The 4 px image fills the icon's box on the chat, at half its colour: alpha premultiplied.
+                Assert.True(Icons(host)[0].BoundsPerLine[0].Width > 4);
+                Assert.Equal(0x80193264u, IconPixel(host));
             }
             finally { host.Stop(); }
         }
