@@ -90,6 +90,8 @@ namespace GameHost
             Server = new ServerMain(Connection) { Logger = new LoggerBase("Server") };
             Sapi = new ServerCoreAPI { Main = Server, WorldNative = Server, Logger = Server.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
             Sapi.EventNative = new ServerEventManager(() => GameWorld.SharedClock) { Logger = Server.Logger };
+            // A stack dropped in the world is what the player sees fall.
+            ((ServerEventManager)Sapi.EventNative).OnEntitySpawn += e => { if (e is EntityItem d) Print($"[drop] {d.Itemstack?.Collectible?.Code} x{d.Itemstack?.StackSize} at {(int)d.Pos.X} {(int)d.Pos.Y} {(int)d.Pos.Z} (entity {d.EntityId})"); };
             Sapi.NetworkNative = new ServerNetworkAPI(Connection);
             Server.ServerApi = Sapi; Server.Api = Sapi; Server.ClassRegistryNative = Sapi.ClassRegistryNative;
             Server.SaveGameNative = new SaveGame(Path.Combine(dataPath, "savegame.json"));

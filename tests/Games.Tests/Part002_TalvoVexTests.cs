@@ -342,8 +342,8 @@ namespace Games.Tests
             Assert.Contains("[Server Notification] [TalvoVex] loot vessels carrying our clothes/patterns: 2 of 2", h.Output);
 
             // The game's vessels drop the hat about 0.3 of the time (200 breaks: 60 expected, 30..90 is over 4 sigma).
-            for (int i = 0; i < 200; i++) { h.Execute("place game:lootvessel-food 5 100 5"); h.Execute("break 5 100 5"); }
-            int hats = h.Server.LoadedEntities.Values.Count(e => e is EntityItem d && d.Itemstack.Collectible.Code.Path == "clothes-head-buccaneer-hat");
+            int hats = 0;
+            for (int i = 0; i < 200; i++) { h.Execute("place game:lootvessel-food 5 100 5"); if (h.Execute("break 5 100 5").Contains("[drop] talvovex:clothes-head-buccaneer-hat x1")) hats++; }
             Assert.InRange(hats, 30, 90);
         }
 

@@ -28,7 +28,7 @@ namespace Games.Tests
             Assert.Equal("Auto (1:1 middle)", Client(h, 10, 100, 10).EntityInfo());
             Assert.NotEmpty(Client(h, 10, 100, 10).GetCollisionBoxes());
 
-            h.Player.Entity.Controls.CtrlKey = true;
+            h.Execute("keys ctrl");
             h.Execute($"place {Roof} 20 100 10");
             Assert.Equal((int)OneRoofBlock.Type.Alternate, Tree(Server(h, 20, 100, 10)).GetInt("Type"));
             Assert.Equal("1,0,2,3", Tree(Server(h, 20, 100, 10)).GetString("Orientations"));
@@ -74,20 +74,18 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute($"place {Roof} 10 100 10");
-            h.Player.InventoryManager.OffhandHotbarSlot.Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("game:hammer-iron")));
+            h.Execute("offhand game:hammer-iron");
             h.Execute("hold game:plank-oak 4");
             h.Execute("use 10 100 10");
             int planks = h.Server.GetBlock(new AssetLocation("game:planks-oak-we")).BlockId;
             Assert.Equal(planks.ToString(), Tree(Server(h, 10, 100, 10)).GetString("Trim"));
             Assert.Equal(3, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
 
-            h.Player.InventoryManager.OffhandHotbarSlot.Itemstack = null;
             h.Execute("hold game:saw-iron");
-            h.Execute("use 10 100 10 1");
+            Assert.DoesNotContain("[drop]", h.Execute("use 10 100 10 1"));
             Assert.Equal(planks.ToString(), Tree(Server(h, 10, 100, 10)).GetString("Trim"));
-            h.Execute("use 10 100 10 3");
+            Assert.Contains("[drop] game:plank-oak x1 at 10 100 10", h.Execute("use 10 100 10 3"));
             Assert.Equal("none", Tree(Server(h, 10, 100, 10)).GetString("Trim"));
-            Assert.Contains(h.Server.LoadedEntities.Values, e => e is EntityItem item && item.Itemstack.Collectible.Code.Path == "plank-oak");
         }
 
         [Fact]
@@ -95,17 +93,16 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute($"place {Fill} 10 100 10");
-            h.Player.InventoryManager.OffhandHotbarSlot.Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("game:hammer-iron")));
+            h.Execute("offhand game:hammer-iron");
             h.Execute("hold game:rock-granite 2");
             h.Execute("use 10 100 10");
             int rock = h.Server.GetBlock(new AssetLocation("game:rock-granite")).BlockId;
             Assert.Equal(rock, Tree(Server(h, 10, 100, 10)).GetInt("FillOverrideID"));
             Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
 
-            h.Player.InventoryManager.OffhandHotbarSlot.Itemstack = null;
             h.Execute("hold game:hammer-iron");
-            h.Player.Entity.Controls.ShiftKey = true;
-            h.Execute("use 10 100 10");
+            h.Execute("keys shift");
+            Assert.Contains("[drop] game:rock-granite x1 at 10 100 10", h.Execute("use 10 100 10"));
             Assert.Equal(-1, Tree(Server(h, 10, 100, 10)).GetInt("FillOverrideID"));
             h.Execute("use 10 100 10");
             Assert.Equal(0, Tree(Server(h, 10, 100, 10)).GetInt("FillOverrideID"));
