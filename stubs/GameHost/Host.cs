@@ -423,6 +423,7 @@ namespace GameHost
                 case "smelt": Make(w[1], w.Length > 2 ? I(2) : 1, true); break;
                 case "inv": ShowInventory(w.Skip(1).ToArray()); break;
                 case "put": case "take": ClickSlot(I(1), w.Length > 2 ? I(2) : 0); break;
+                case "hover": Hover(I(1)); break;
                 default: Print("[host] unknown command: " + w[0]); break;
             }
         }
@@ -689,6 +690,16 @@ namespace GameHost
             inv.ActivateSlot(slotId, hand, ref op);
             hand.MarkDirty();
             Print("[inv] " + inv.InventoryID + " " + slotId + ": " + SlotText(inv[slotId]) + "; hand: " + SlotText(hand));
+        });
+
+        /// <summary>The tooltip the game shows while the mouse rests on a slot of the last shown inventory: the stack's name and info lines.</summary>
+        public void Hover(int slotId) => OnServer(() =>
+        {
+            var slot = shownInventory != null && slotId >= 0 && slotId < shownInventory.Count ? shownInventory[slotId] : null;
+            if (slot?.Itemstack == null) { Print("[host] no stack there: show an inventory with inv first"); return; }
+            var sb = new System.Text.StringBuilder();
+            slot.Itemstack.Collectible.GetHeldItemInfo(slot, sb, Server, false);
+            Print("[tooltip] " + slot.Itemstack.GetName() + (sb.Length > 0 ? "\n" + sb.ToString().TrimEnd() : ""));
         });
 
         public void PressKey(string code) => OnClient(() =>

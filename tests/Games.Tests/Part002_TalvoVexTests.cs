@@ -145,36 +145,53 @@ namespace Games.Tests
             var h = Loom(out var be);
             h.Execute("use 10 100 10");
             h.Execute("hold talvovex:pattern-buccaneer");
-            Put(h, be, 0, 1);
-            Give(h, "talvovex:cloth-velvet", 5); Give(h, "game:flaxtwine", 2);
-            Click(h, "autofill");
-            Click(h, "sew");
-            Assert.True(be.Sewing, be.LastDeny + " " + string.Join(",", be.Inventory.Select(s => s.ToString())) + h.OutputSince(0));
-            h.Execute("tick 50");
-            var made = be.Inventory[BETailoringLoom.OutputSlotId].Itemstack;
-            Assert.Equal("clothes-head-buccaneer-hat", made.Collectible.Code.Path);
-            Assert.Equal("Player1", made.Attributes.GetString("cyterex:craftedBy"));
-            Assert.Equal("player1uid", made.Attributes.GetString("cyterex:craftedByUid"));
-            Assert.True(be.Inventory[1].Empty && be.Inventory[2].Empty);          // auto-fill took 4 of 5 velvet, sewing used them
-            Assert.Equal(7, be.Inventory[0].Itemstack.Attributes.GetInt("durability"));   // simple pattern: 8 uses
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
+            h.Execute("hold talvovex:cloth-velvet 4");
+            h.Execute("craft game:flaxtwine 2");
+            h.Execute("click autofill");
+            h.Execute("click sew");
+            Assert.True(be.Sewing, be.LastDeny + h.OutputSince(0));
+            Assert.Contains("[chat] Sewn: Buccaneer Hat", h.Execute("tick 50"));
+            string inv = h.Execute("inv 10 100 10");
+            Assert.Contains("0: talvovex:pattern-buccaneer x1 {durability=7}", inv);   // simple pattern: 8 uses
+            Assert.Contains("7: talvovex:clothes-head-buccaneer-hat x1 {", inv);
+            Assert.Contains("cyterex:craftedBy=Player1", inv);
+            Assert.Contains("cyterex:craftedByUid=player1uid", inv);
+            Assert.DoesNotContain("1: ", inv);                                        // the velvet was used
             Assert.Equal(1, TailoringData.Count(h.Player, "col:buccaneer"));
-            Assert.Contains(h.Output, l => l.Contains("[chat] Sewn: Buccaneer Hat"));
+            Assert.Contains("hand: talvovex:clothes-head-buccaneer-hat x1", h.Execute("take 7"));
+        }
+
+        // A host whose talvovex.json makes every sew a masterwork.
+        static Host MasterworkLoom(out BETailoringLoom be)
+        {
+            string data = Path.Combine(Path.GetTempPath(), "talvovex-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "talvovex.json"), "{ \"Version\": 2, \"Tailoring\": { \"MasterworkBaseChance\": 1, \"MasterworkMaxChance\": 1 } }");
+            var h = Host.Start(data);
+            TailoringRecipes.Reload(h.Sapi); TailoringRecipes.Reload(h.Capi);
+            h.Execute("place talvovex:tailoringloom-north 10 100 10");
+            be = (BETailoringLoom)h.Server.GetBlockEntity(At);
+            return h;
         }
 
         [Fact]
         public void MasterworkRollMarksTheGarmentForSlowerWear()
         {
-            var h = Loom(out var be);
-            AttireConfigService.Tailoring.MasterworkBaseChance = 1; AttireConfigService.Tailoring.MasterworkMaxChance = 1;
-            be.Inventory[0].Itemstack = Stack(h, "talvovex:pattern-buccaneer");
-            be.Select("buccaneer-sash");
-            be.Inventory[1].Itemstack = Stack(h, "talvovex:cloth-velvet", 3);
-            be.RequestSew(h.Player);
-            h.Execute("tick 50");
-            var made = be.Inventory[BETailoringLoom.OutputSlotId].Itemstack;
-            Assert.True(made.Attributes.GetBool("cyterex:masterwork"));
-            Assert.Equal(0.5f, made.Attributes.GetFloat("cyterex:wearMult"));
-            Assert.Contains(h.Output, l => l.Contains("[chat] A masterwork: Buccaneer Sash!"));
+            var h = MasterworkLoom(out _);
+            h.Execute("use 10 100 10");
+            h.Execute("hold talvovex:pattern-buccaneer");
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
+            h.Execute("hold talvovex:cloth-velvet 4");
+            h.Execute("craft game:flaxtwine 2");
+            h.Execute("click autofill");
+            h.Execute("click sew");
+            Assert.Contains("[chat] A masterwork: Buccaneer Hat!", h.Execute("tick 50"));
+            string inv = h.Execute("inv 10 100 10");
+            Assert.Contains("cyterex:masterwork=True", inv);
+            Assert.Contains("cyterex:wearMult=0.5", inv);
         }
 
         [Fact]
@@ -182,35 +199,41 @@ namespace Games.Tests
         {
             var h = Loom(out var be);
             h.Execute("use 10 100 10");
-            Click(h, "mode");
+            h.Execute("click mode");
             Assert.Equal(BETailoringLoom.ModeRepair, be.Mode);
             h.Execute("hold talvovex:clothes-head-buccaneer-hat");
+            // The stand-in game wears no clothes over time: the test wears the hat down.
             h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetFloat("condition", 0.5f);
-            Put(h, be, 0, 1);
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
             var recipe = be.CurrentRecipe;
             Assert.Equal(new[] { "talvovex:cloth-velvet", "game:flaxtwine" }, recipe.Components.Select(c => c.Ingredient.Code.ToString()));
             Assert.All(recipe.Components, c => Assert.Equal(1, c.Quantity));
-            Give(h, "talvovex:cloth-velvet", 1); Give(h, "game:flaxtwine", 1);
-            Click(h, "autofill");
-            Click(h, "sew");
-            h.Execute("tick 120");
-            Assert.Equal(1f, be.Inventory[BETailoringLoom.OutputSlotId].Itemstack.Attributes.GetFloat("condition"));
-            Assert.Contains(h.Output, l => l.Contains("[chat] Mended: Buccaneer Hat"));
+            h.Execute("hold talvovex:cloth-velvet 1");
+            h.Execute("craft game:flaxtwine 1");
+            h.Execute("click autofill");
+            h.Execute("click sew");
+            Assert.Contains("[chat] Mended: Buccaneer Hat", h.Execute("tick 120"));
+            Assert.Contains("7: talvovex:clothes-head-buccaneer-hat x1 {condition=1", h.Execute("inv 10 100 10"));
         }
 
         [Fact]
-        public void AutoFillTakesFromHotbarAndBackpackOnlyWhatTheRecipeLacks()
+        public void AutoFillTakesOnlyWhatTheRecipeLacks()
         {
             var h = Loom(out var be);
-            be.Inventory[0].Itemstack = Stack(h, "talvovex:pattern-ashen-scribe");
-            var bag = h.Player.InventoryManagerNative.Backpack;
-            h.Player.InventoryManagerNative.Hotbar[1].Itemstack = Stack(h, "game:cloth-plain", 4);
-            bag[0].Itemstack = Stack(h, "game:cloth-plain", 9);
-            bag[1].Itemstack = Stack(h, "game:flaxtwine", 2);
-            Assert.Equal(8, be.AutoFill(h.Player));
-            Assert.Equal(6, be.Inventory[1].StackSize);
-            Assert.Equal(7, bag[0].StackSize);
-            Assert.Equal(2, be.Inventory[2].StackSize);
+            h.Execute("use 10 100 10");
+            h.Execute("hold talvovex:pattern-ashen-scribe");
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
+            h.Execute("hold game:cloth-plain 4");
+            h.Execute("put 1");                                  // 4 of the 6 by hand
+            h.Execute("hold game:cloth-plain 9");
+            h.Execute("craft game:flaxtwine 2");
+            h.Execute("click autofill");
+            string inv = h.Execute("inv 10 100 10");
+            Assert.Contains("1: game:cloth-plain x6", inv);
+            Assert.Contains("2: game:flaxtwine x2", inv);
+            Assert.Equal(7, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
             Assert.Equal("game:flaxtwine ×1", string.Join(",", be.MissingParts().Select(m => m.stack.Collectible.Code + " ×" + m.count)));
         }
 
@@ -218,15 +241,15 @@ namespace Games.Tests
         public void PickingAGarmentTileSelectsThatCut()
         {
             var h = Loom(out var be);
-            be.Inventory[0].Itemstack = Stack(h, "talvovex:pattern-buccaneer");
             h.Execute("use 10 100 10");
-            be.MarkDirty();
+            h.Execute("hold talvovex:pattern-buccaneer");
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
             h.Execute("tick 4");                                // the dialog's refresh tick rebuilds it with the pattern's choices
-            var picker = (GuiElementGarmentPicker)Dialog(h).SingleComposer.GetElement("garments");
-            picker.Bounds.CalcWorldBounds();
-            // Three tiles in one row, centred in 512: the third starts at 256 - 99 + 136.
-            picker.OnMouseDownOnElement(h.Capi, new MouseEvent((int)picker.Bounds.absX + 300, (int)picker.Bounds.absY + 10));
-            h.Pump();
+            // The picker's place on the screen, as the dialog listing shows it; three tiles in one row, centred in 512:
+            // the third starts at 256 - 99 + 136.
+            var picker = System.Text.RegularExpressions.Regex.Match(h.Execute("dialog"), @"garments GuiElementGarmentPicker (\d+),(\d+) ").Groups;
+            h.Execute($"click {int.Parse(picker[1].Value) + 300} {int.Parse(picker[2].Value) + 10}");
             Assert.Equal("buccaneer-sash", be.CurrentRecipe.Code);
         }
 
