@@ -177,24 +177,6 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void MasterworkRollMarksTheGarmentForSlowerWear()
-        {
-            var h = MasterworkLoom(out _);
-            h.Execute("use 10 100 10");
-            h.Execute("hold talvovex:pattern-buccaneer");
-            h.Execute("inv 10 100 10");
-            h.Execute("put 0");
-            h.Execute("hold talvovex:cloth-velvet 4");
-            h.Execute("craft game:flaxtwine 2");
-            h.Execute("click autofill");
-            h.Execute("click sew");
-            Assert.Contains("[chat] A masterwork: Buccaneer Hat!", h.Execute("tick 50"));
-            string inv = h.Execute("inv 10 100 10");
-            Assert.Contains("cyterex:masterwork=True", inv);
-            Assert.Contains("cyterex:wearMult=0.5", inv);
-        }
-
-        [Fact]
         public void RepairModeMendsAWornGarmentWithItsOwnFabric()
         {
             var h = Loom(out var be);
@@ -278,26 +260,33 @@ namespace Games.Tests
         // ---------- patches ----------
 
         [Fact]
-        public void TooltipNamesTheTailorAndMasterworkWearsSlower()
+        public void MasterworkGarmentNamesItsTailorAndWearsSlower()
         {
-            var h = Hosts.Start();
-            var st = Stack(h, "talvovex:clothes-waist-buccaneer-sash");
-            st.Attributes.SetString("cyterex:craftedBy", "Ada"); st.Attributes.SetInt("cyterex:craftedDay", 12);
-            st.Attributes.SetBool("cyterex:masterwork", true); st.Attributes.SetFloat("cyterex:wearMult", 0.5f);
-            var slot = new DummySlot(st);
-            var sb = new StringBuilder();
-            st.Collectible.GetHeldItemInfo(slot, sb, h.Server, false);
-            Assert.Equal("Masterwork\nSewn by Ada · Day 12\nWears out slower\n", sb.ToString().Replace("\r", ""));
+            var h = MasterworkLoom(out var be);
+            h.Execute("use 10 100 10");
+            h.Execute("hold talvovex:pattern-buccaneer");
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
+            h.Execute("hold talvovex:cloth-velvet 4");
+            h.Execute("craft game:flaxtwine 2");
+            h.Execute("click autofill");
+            h.Execute("click sew");
+            Assert.Contains("[chat] A masterwork: Buccaneer Hat!", h.Execute("tick 50"));
+            string inv = h.Execute("inv 10 100 10");
+            Assert.Contains("cyterex:masterwork=True", inv);
+            Assert.Contains("cyterex:wearMult=0.5", inv);
+            Assert.Contains("[tooltip] Buccaneer Hat\nMasterwork\nSewn by Player1 · Day 1\nWears out slower", h.Execute("hover 7"));
+            Assert.Contains("[tooltip] Buccaneer Pattern", h.Execute("hover 0"));
+            Assert.DoesNotContain("Sewn by", h.Execute("hover 0"));
 
-            var wear = st.Collectible.GetBehavior<CollectibleBehaviorWearable>();
+            // The stand-in game wears no clothes over time: the test wears them down.
+            var slot = be.Inventory[BETailoringLoom.OutputSlotId];
+            var wear = slot.Itemstack.Collectible.GetBehavior<CollectibleBehaviorWearable>();
             wear.ChangeCondition(slot, -0.2f);
-            Assert.Equal(0.9f, st.Attributes.GetFloat("condition"), 4);
+            Assert.Equal(0.9f, slot.Itemstack.Attributes.GetFloat("condition"), 4);
             wear.ChangeCondition(slot, 0.05f);                  // repairs are not scaled
-            Assert.Equal(0.95f, st.Attributes.GetFloat("condition"), 4);
-
+            Assert.Equal(0.95f, slot.Itemstack.Attributes.GetFloat("condition"), 4);
             var plain = new DummySlot(Stack(h, "talvovex:clothes-waist-buccaneer-sash"));
-            sb.Clear(); plain.Itemstack.Collectible.GetHeldItemInfo(plain, sb, h.Server, false);
-            Assert.Equal("", sb.ToString());
             wear.ChangeCondition(plain, -0.2f);
             Assert.Equal(0.8f, plain.Itemstack.Attributes.GetFloat("condition"), 4);
         }

@@ -36,7 +36,28 @@ namespace Games.Tests
         static IServerPlayer Bob(Host h) => h.Server.JoinPlayer("bobuid", "Bob", "suplayer");
         static ClaimRegistry Registry(Host h) => (ClaimRegistry)typeof(ClaimsServer).GetField("registry", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Srv(h));
         static LandClaim Claim(Host h, string name) => h.Server.Claims.All.Single(c => c.Description == name);
-        static void Click(Host h, string key) { ((ArcanumButton)Window(h).SingleComposer.GetElement(key)).Click(); h.Tick(3); }
+        static void Click(Host h, string key) { h.Execute("click " + key); h.Tick(3); }
+        static void Open(Host h) { h.Execute("key lorrotra"); h.Tick(3); }
+        static string Status(Host h) => Window(h).SingleComposer.GetDynamicText("status").Text;
+        // An element's place on the screen, as the dialog listing shows it: x, y, width, height.
+        static int[] Place(Host h, string key) => System.Text.RegularExpressions.Regex.Match(h.Execute("dialog"), "\n  " + key + @" \S+ (?:"".*"" )?(\d+),(\d+) (\d+)x(\d+)").Groups.Values.Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+        // Clicks the map cells dx, dz chunks from the player's, the map centred on the player first.
+        static void Select(Host h, params (int dx, int dz)[] cells)
+        {
+            Click(h, "home");
+            var map = Place(h, "map");
+            int cell = Window(h).SingleComposer.GetChunkGrid("map").CellPx;
+            foreach (var (dx, dz) in cells) h.Execute($"click {map[0] + map[2] / 2 + dx * cell} {map[1] + map[3] / 2 + dz * cell}");
+            h.Tick(1);
+        }
+        // A claim made in the window: its cells clicked, its name typed, create pressed.
+        static void Create(Host h, string name, params (int, int)[] cells) { Select(h, cells); h.Execute("type newname " + name); Click(h, "create"); }
+        // The claim picked in the window's claim list, on a tab.
+        static void Pick(Host h, string name, string tab) { Click(h, "claimpick " + Id(h, name)); Click(h, "tabs " + tab); }
+        // A destructive button acts on its second click.
+        static void Confirm(Host h, string key) { Click(h, key); Click(h, key); }
+        // The first row of a list in the window.
+        static void FirstRow(Host h, string key) { var list = Place(h, key); h.Execute($"click {list[0] + 10} {list[1] + 5}"); h.Tick(3); }
 
         [Fact]
         public void ClaimsWindowOpensOnItsHotkeyAndCreatesAClaimFromTheSelectedChunks()
@@ -82,6 +103,9 @@ namespace Games.Tests
             Assert.Contains("Admin mode on", h.Execute("/claimsadmin admin"));
             Assert.Equal("ok-renamed", Act(h, h.Player, ClaimActionKind.Rename, id, "Mine").LangKey);
             Assert.Contains("Admin mode off", h.Execute("/claimsadmin admin"));
+            Open(h);
+            Click(h, "adminmode");                               // the window's check box, for staff
+            Assert.Equal("Admin mode on", Status(h));
             // Only staff may switch it on from the window.
             var a = new ClaimAction { Kind = ClaimActionKind.AdminMode, Use = true };
             Assert.Equal("error-owneronly", Srv(h).Execute(bob, a, out _).LangKey);
@@ -138,34 +162,55 @@ namespace Games.Tests
         public void AddingMergesRegionsRemovingSplitsThemAndConvertWidensBlockClaims()
         {
             var h = Hosts.Start("suplayer");
-            Act(h, h.Player, ClaimActionKind.Create, text: "A", chunks: K(0, 0));
-            Act(h, h.Player, ClaimActionKind.Create, text: "B", chunks: K(2, 0));
-            var merged = Act(h, h.Player, ClaimActionKind.AddChunks, Id(h, "A"), chunks: K(1, 0));
-            Assert.Equal("Added 1 chunks, joining 2 claims", Vintagestory.API.Config.Lang.Get("lorrotra:" + merged.LangKey, merged.Args.ToArray()));
+            Open(h);
+            Create(h, "A", (0, 0));
+            Create(h, "B", (2, 0));
+            Pick(h, "A", "Area");
+            Select(h, (1, 0));
+            Click(h, "addchunks");
+            Assert.Equal("Added 1 chunks, joining 2 claims", Status(h));
             Assert.Equal(3, ChunkMath.ChunkCount(Claim(h, "A")));
-            Assert.Equal("ok-removed-split", Act(h, h.Player, ClaimActionKind.RemoveChunks, Id(h, "A"), chunks: K(1, 0)).LangKey);
+            Select(h, (1, 0));
+            Click(h, "remchunks");
+            Assert.Equal("Removed 1 chunks, split into 2 claims", Status(h));
             Assert.Equal(2, h.Server.Claims.All.Count);
-            Assert.Equal("ok-deleted", Act(h, h.Player, ClaimActionKind.Delete, Id(h, "A")).LangKey);
+            Pick(h, "A", "Settings");
+            h.Execute("type rename Home");
+            Click(h, "renamebtn");
+            Assert.Equal("Renamed to Home", Status(h));
+            Confirm(h, "delete");
+            Assert.Equal("Deleted Home", Status(h));
 
+            // The stand-in game has no claim tool: the test lays out a block claim.
             h.Server.Claims.Add(new LandClaim { OwnedByPlayerUid = h.Player.PlayerUID, Description = "Shed", Areas = { new Cuboidi((C + 4) * 32 + 4, 100, C * 32 + 4, (C + 4) * 32 + 20, 110, C * 32 + 20) } });
-            Assert.Equal("ok-converted", Act(h, h.Player, ClaimActionKind.ConvertToChunks, Id(h, "Shed")).LangKey);
+            Click(h, "home");
+            Pick(h, "Shed", "Area");
+            Confirm(h, "convert");
+            Assert.Equal("Converted to 1 chunks", Status(h));
             Assert.True(ChunkMath.IsAligned(Claim(h, "Shed"), 256));
         }
 
         [Fact]
         public void MembersGroupsAndTransferFollowTheHoldersCaps()
         {
+            // The host joins one player: Bob joins by the test, and his own actions are his packets.
             var h = Hosts.Start("suplayer");
             var bob = Bob(h);
-            Act(h, h.Player, ClaimActionKind.Create, text: "Home", chunks: K(0, 0));
+            Open(h);
+            Create(h, "Home", (0, 0));
             string id = Id(h, "Home");
-            var add = new ClaimAction { Kind = ClaimActionKind.SetMember, ClaimId = id, Text = "Bob", Access = AccessLevel.Use };
-            Assert.Equal("ok-memberadded", Srv(h).Execute(h.Player, add, out _).LangKey);
+            Pick(h, "Home", "Access");
+            Click(h, "addname Bob");
+            Click(h, "addmember");
+            Assert.Equal("Added Bob", Status(h));
             Assert.Equal(EnumBlockAccessFlags.Use | EnumBlockAccessFlags.Traverse, Claim(h, "Home").PermittedPlayerUids["bobuid"]);
             Assert.Equal("error-nocap-settings", Act(h, bob, ClaimActionKind.Rename, id, "Bobs").LangKey);
-            var caps = new ClaimAction { Kind = ClaimActionKind.SetMember, ClaimId = id, Uid = "bobuid", Access = AccessLevel.Use, Caps = ClaimCaps.Members };
-            Assert.Equal("ok-memberchanged", Srv(h).Execute(h.Player, caps, out _).LangKey);
-            caps.Caps = ClaimCaps.Members | ClaimCaps.Area;
+            FirstRow(h, "members");
+            Click(h, "role2");                                   // Manager: members and settings
+            Click(h, "savemember");
+            Assert.Equal("Changed Bob", Status(h));
+            Assert.Equal("ok-renamed", Act(h, bob, ClaimActionKind.Rename, id, "Home").LangKey);
+            var caps = new ClaimAction { Kind = ClaimActionKind.SetMember, ClaimId = id, Uid = "bobuid", Access = AccessLevel.All, Caps = ClaimCaps.Members | ClaimCaps.Area };
             Assert.Equal("error-nocap-delegate", Srv(h).Execute(bob, caps, out _).LangKey);
 
             h.Sapi.PlayerGroupsById[5] = new PlayerGroup { Uid = 5, Name = "Guild" };
@@ -175,7 +220,10 @@ namespace Games.Tests
             Assert.Equal("error-nogroup", Srv(h).Execute(bob, grp, out _).LangKey);
 
             Assert.Equal("ok-left", Act(h, bob, ClaimActionKind.RemoveMember, id, uid: "bobuid").LangKey);
-            Assert.Equal("ok-transferred", Act(h, h.Player, ClaimActionKind.Transfer, id, "Bob").LangKey);
+            Pick(h, "Home", "Settings");
+            Click(h, "transfer Bob");
+            Confirm(h, "transferbtn");
+            Assert.Equal("Handed to Bob", Status(h));
             Assert.Equal("bobuid", Claim(h, "Home").OwnedByPlayerUid);
             Assert.Equal("error-owneronly", Act(h, h.Player, ClaimActionKind.Delete, id).LangKey);
         }
@@ -185,19 +233,30 @@ namespace Games.Tests
         {
             var h = Hosts.Start("suplayer");
             Bob(h);
-            Act(h, h.Player, ClaimActionKind.Create, text: "City", chunks: new[] { K(0, 0), K(1, 0), K(2, 0) });
-            Assert.Equal("ok-plot-created", Act(h, h.Player, ClaimActionKind.CreatePlot, Id(h, "City"), "Shop", chunks: K(2, 0)).LangKey);
+            Open(h);
+            Create(h, "City", (0, 0), (1, 0), (2, 0));
+            Pick(h, "City", "Plots");
+            Select(h, (2, 0));
+            h.Execute("type plotname Shop");
+            Click(h, "carve");
+            Assert.Equal("Plot Shop made (1 chunks)", Status(h));
             Assert.Equal(2, ChunkMath.ChunkCount(Claim(h, "City")));
-            string plot = Id(h, "Shop");
-            Assert.Equal("error-notplot", Act(h, h.Player, ClaimActionKind.SetTenant, Id(h, "City"), "Bob", days: 2).LangKey);
-            Assert.Equal("ok-rented", Act(h, h.Player, ClaimActionKind.SetTenant, plot, "Bob", days: 2).LangKey);
+            FirstRow(h, "plots");
+            Click(h, "tenant Bob");
+            h.Execute("type days 2");
+            Click(h, "rent");
+            Assert.Equal("Rented to Bob for 2 days", Status(h));
             Assert.True(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));
-            Assert.Equal("ok-extended", Act(h, h.Player, ClaimActionKind.ExtendLease, plot, days: 3).LangKey);
-            Assert.Equal("ok-evicted", Act(h, h.Player, ClaimActionKind.Evict, plot).LangKey);
+            Click(h, "extend");
+            Assert.Equal("Lease of Shop extended by 2 days", Status(h));
+            Confirm(h, "evict");
+            Assert.Equal("Bob evicted", Status(h));
             Assert.False(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));
-            Act(h, h.Player, ClaimActionKind.SetTenant, plot, "Bob");
-            Assert.Equal("error-lease-open", Act(h, h.Player, ClaimActionKind.ExtendLease, plot, days: 3).LangKey);
-            Assert.Equal("ok-plot-dissolved", Act(h, h.Player, ClaimActionKind.DissolvePlot, plot).LangKey);
+            Assert.Equal("error-notplot", Act(h, h.Player, ClaimActionKind.SetTenant, Id(h, "City"), "Bob", days: 2).LangKey);
+            Act(h, h.Player, ClaimActionKind.SetTenant, Id(h, "Shop"), "Bob");
+            Assert.Equal("error-lease-open", Act(h, h.Player, ClaimActionKind.ExtendLease, Id(h, "Shop"), days: 3).LangKey);
+            Confirm(h, "dissolve");
+            Assert.Equal("Plot Shop dissolved", Status(h));
             Assert.Equal(3, ChunkMath.ChunkCount(Claim(h, "City")));
         }
 
@@ -206,9 +265,17 @@ namespace Games.Tests
         {
             var h = Hosts.Start("suplayer");
             Bob(h);
-            Act(h, h.Player, ClaimActionKind.Create, text: "City", chunks: new[] { K(0, 0), K(1, 0) });
-            Act(h, h.Player, ClaimActionKind.CreatePlot, Id(h, "City"), "Shop", chunks: K(1, 0));
-            Act(h, h.Player, ClaimActionKind.SetTenant, Id(h, "Shop"), "Bob", days: 1);
+            Open(h);
+            Create(h, "City", (0, 0), (1, 0));
+            Pick(h, "City", "Plots");
+            Select(h, (1, 0));
+            h.Execute("type plotname Shop");
+            Click(h, "carve");
+            FirstRow(h, "plots");
+            Click(h, "tenant Bob");
+            h.Execute("type days 1");
+            Click(h, "rent");
+            // A lease runs in days of real time: the test moves its end into the past.
             Registry(h).Get(Claim(h, "Shop")).Leases()["bobuid"].Until = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 1;
             Assert.Contains("Your lease of Shop has ended", h.Execute("tick 600"));
             Assert.False(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));
@@ -218,13 +285,15 @@ namespace Games.Tests
         public void MapBordersHotkeyTogglesTheLayerWhichNamesExploredClaims()
         {
             var h = Hosts.Start("suplayer");
-            Act(h, h.Player, ClaimActionKind.Create, text: "Home", chunks: K(0, 0));
-            h.Tick(1);
+            Open(h);
+            Create(h, "Home", (0, 0));
             var layer = ClaimsMapLayer.Find(h.Capi);
-            Assert.Contains("Claim borders hidden on the map", h.Execute("key lorrotra-mapborders"));
+            Click(h, "mapborders");                              // the window's check box
             Assert.False(layer.Shown);
-            h.Execute("key lorrotra-mapborders");
+            h.Execute("key escape");
+            Assert.Contains("Claim borders shown on the map", h.Execute("key lorrotra-mapborders"));
             Assert.True(layer.Shown);
+            // The game's world map is not in the stand-in: the test hovers the layer on a map element of its own.
 
             var map = new GuiElementMap(h.Capi, ElementBounds.Fixed(0, 0, 500, 500)) { CurrentBlockViewBounds = new Cuboidd(C * 32 - 100, 0, C * 32 - 100, C * 32 + 400, 256, C * 32 + 400) };
             string Hover() { var sb = new StringBuilder(); layer.OnMouseMoveClient(new MouseEvent(110, 110), map, sb); return sb.ToString().Trim(); }
@@ -234,33 +303,34 @@ namespace Games.Tests
             layer.Render(map, 0.05f);
         }
 
-        public class BlockBaseDoor : Block { }
-
         [Fact]
-        public void EveryoneFlagsOpenDoorsOfAClaimOnBothSides()
+        public void EveryoneFlagsOpenContainersOfAClaimOnBothSides()
         {
             var h = Hosts.Start("suplayer");
             var bob = Bob(h);
-            Act(h, h.Player, ClaimActionKind.Create, text: "Home", chunks: K(0, 0));
-            var door = new BlockPos(C * 32 + 5, 110, C * 32 + 5);
-            foreach (var world in new Vintagestory.Common.GameWorld[] { h.Server, h.Client })
-                world.Blocks.Add(new BlockBaseDoor { BlockId = world.Blocks.Count, Code = new AssetLocation("lorrotra:testdoor") });
-            h.Server.BlockAccessor.SetBlock(h.Server.Blocks.Count - 1, door);
+            Open(h);
+            Create(h, "Home", (0, 0));
+            var chest = new BlockPos(C * 32 + 5, 110, C * 32 + 5);
+            h.Execute($"place game:labeledchest-east {chest.X} {chest.Y} {chest.Z}");
             h.Tick(1);
-            Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Server.Claims.TestAccess(bob, door, EnumBlockAccessFlags.Use));
-            new TypedNetworkChannel(h.Capi, LorroTraMod.Channel).Send(new ClaimAction { Kind = ClaimActionKind.SetEveryone, ClaimId = Id(h, "Home"), Everyone = EveryoneFlags.Doors });
+            Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Server.Claims.TestAccess(bob, chest, EnumBlockAccessFlags.Use));
+            Pick(h, "Home", "Settings");
+            Click(h, "ev1");                                     // everyone may open containers
             h.Tick(2);
-            Assert.Equal(EnumWorldAccessResponse.Granted, h.Server.Claims.TestAccess(bob, door, EnumBlockAccessFlags.Use));
-            Assert.Equal(EnumWorldAccessResponse.Granted, h.Client.Claims.TestAccess(bob, door, EnumBlockAccessFlags.Use));
-            Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Server.Claims.TestAccess(bob, door, EnumBlockAccessFlags.BuildOrBreak));
-            Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Client.Claims.TestAccess(bob, door.UpCopy(), EnumBlockAccessFlags.Use));
+            // Bob is not at the host: his access is asked of both sides' claim rules.
+            Assert.Equal(EnumWorldAccessResponse.Granted, h.Server.Claims.TestAccess(bob, chest, EnumBlockAccessFlags.Use));
+            Assert.Equal(EnumWorldAccessResponse.Granted, h.Client.Claims.TestAccess(bob, chest, EnumBlockAccessFlags.Use));
+            Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Server.Claims.TestAccess(bob, chest, EnumBlockAccessFlags.BuildOrBreak));
+            Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Client.Claims.TestAccess(bob, chest.UpCopy(), EnumBlockAccessFlags.Use));
         }
 
         [Fact]
         public void LandListShowsChunkClaimsInChunks()
         {
             var h = Hosts.Start("suplayer");
-            Act(h, h.Player, ClaimActionKind.Create, text: "Home", chunks: new[] { K(0, 0), K(1, 0) });
+            Open(h);
+            Create(h, "Home", (0, 0), (1, 0));
+            // The stand-in game has no claim tool: the test lays out a block claim.
             h.Server.Claims.Add(new LandClaim { OwnedByPlayerUid = h.Player.PlayerUID, Description = "Shed", Areas = { new Cuboidi((C + 5) * 32, 100, C * 32, (C + 5) * 32 + 10, 110, C * 32 + 10) } });
             string output = h.Execute("/land list");
             Assert.Contains("Home (2 chunks)", output);
@@ -276,7 +346,8 @@ namespace Games.Tests
             var h = Host.Start(dir);
             Assert.Contains("0 of 7 chunks used", h.Execute("/claimsadmin info Player1"));
             h.Execute("/claimsadmin addchunks Player1 2");
-            Act(h, h.Player, ClaimActionKind.Create, text: "Home", chunks: K(0, 0));
+            Open(h);
+            Create(h, "Home", (0, 0));
             h.Stop();
             Assert.Contains("\"DefaultChunks\"", File.ReadAllText(Path.Combine(dir, "ModConfig", "lorrotra.json")));
             var saved = Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(h.Server.SaveGameNative.GetData("lorrotra:claims")));

@@ -29,5 +29,7 @@ namespace ArcanumLib.Gui.Controls
             Select(index);
             onClick?.Invoke(Items[index], index);
         }
+        /// <summary>A mouse press picks the row under it.</summary>
+        public override void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { args.Handled = true; Click((int)((args.Y - Bounds.renderY) / scaled(RowHeight))); }
     }
 }
