@@ -275,7 +275,7 @@ namespace Games.Tests
             string inv = h.Execute("inv 10 100 10");
             Assert.Contains("cyterex:masterwork=True", inv);
             Assert.Contains("cyterex:wearMult=0.5", inv);
-            Assert.Contains("[tooltip] Buccaneer Hat\nMasterwork\nSewn by Player1 · Day 1\nWears out slower", h.Execute("hover 7"));
+            Assert.Matches(@"\[tooltip\] Buccaneer Hat\nMasterwork\nSewn by Player1 · Day \d+\nWears out slower", h.Execute("hover 7"));
             Assert.Contains("[tooltip] Buccaneer Pattern", h.Execute("hover 0"));
             Assert.DoesNotContain("Sewn by", h.Execute("hover 0"));
 

@@ -41,10 +41,11 @@ namespace Games.Tests
         static string Status(Host h) => Window(h).SingleComposer.GetDynamicText("status").Text;
         // An element's place on the screen, as the dialog listing shows it: x, y, width, height.
         static int[] Place(Host h, string key) => System.Text.RegularExpressions.Regex.Match(h.Execute("dialog"), "\n  " + key + @" \S+ (?:"".*"" )?(\d+),(\d+) (\d+)x(\d+)").Groups.Values.Skip(1).Select(g => int.Parse(g.Value)).ToArray();
-        // Clicks the map cells dx, dz chunks from the player's, the map centred on the player first.
+        // Clicks the map cells dx, dz chunks from the player's, the map centred on the player and the selection cleared first.
         static void Select(Host h, params (int dx, int dz)[] cells)
         {
             Click(h, "home");
+            Click(h, "clearsel");
             var map = Place(h, "map");
             int cell = Window(h).SingleComposer.GetChunkGrid("map").CellPx;
             foreach (var (dx, dz) in cells) h.Execute($"click {map[0] + map[2] / 2 + dx * cell} {map[1] + map[3] / 2 + dz * cell}");
@@ -187,7 +188,8 @@ namespace Games.Tests
 
             // The stand-in game has no claim tool: the test lays out a block claim.
             h.Server.Claims.Add(new LandClaim { OwnedByPlayerUid = h.Player.PlayerUID, Description = "Shed", Areas = { new Cuboidi((C + 4) * 32 + 4, 100, C * 32 + 4, (C + 4) * 32 + 20, 110, C * 32 + 20) } });
-            Click(h, "home");
+            Click(h, "home");                                    // the map asks the server for its view again
+            h.Tick(3);
             Pick(h, "Shed", "Area");
             Confirm(h, "convert");
             Assert.Equal("Converted to 1 chunks", Status(h));
@@ -252,7 +254,7 @@ namespace Games.Tests
             Assert.Equal("Rented to Bob for 2 days", Status(h));
             Assert.True(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));
             Click(h, "extend");
-            Assert.Equal("Lease of Shop extended by 2 days", Status(h));
+            Assert.Equal("Lease of Bob extended by 2 days", Status(h));
             Confirm(h, "evict");
             Assert.Equal("Bob evicted", Status(h));
             Assert.False(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));

@@ -15,10 +15,11 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.GameContent
 {
-    public abstract class BlockEntityContainer : BlockEntity
+    public abstract class BlockEntityContainer : BlockEntity, IBlockEntityContainer
     {
         protected InWorldContainer container;
         public abstract InventoryBase Inventory { get; }
+        IInventory IBlockEntityContainer.Inventory => Inventory;
         public abstract string InventoryClassName { get; }
         public virtual string InventoryId => InventoryClassName + "-" + Pos?.X + "/" + Pos?.Y + "/" + Pos?.Z;
         protected BlockEntityContainer() { container = new InWorldContainer(() => Inventory); }

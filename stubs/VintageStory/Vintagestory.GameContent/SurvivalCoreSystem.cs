@@ -18,10 +18,11 @@ namespace Vintagestory.GameContent
     public class SurvivalCoreSystem : ModSystem
     {
         public IShaderProgram smithingWorkItemShader;
-        /// <summary>The survival mod registers its block classes under the names its block types use.</summary>
+        /// <summary>The survival mod registers its block and block entity classes under the names its block types use.</summary>
         public override void Start(ICoreAPI api)
         {
             api.RegisterBlockClass("Quern", typeof(BlockQuern));
+            api.RegisterBlockEntityClass("LabeledChest", typeof(BlockEntityLabeledChest));
         }
     }
 }
