@@ -32,13 +32,6 @@ namespace Games.Tests
             return h;
         }
         static ItemStack Stack(Host h, string code, int n = 1) => new ItemStack(h.Server.GetItem(new AssetLocation(code)), n);
-        static void Give(Host h, string code, int n) => h.Player.InventoryManager.TryGiveItemstack(Stack(h, code, n));
-        static GuiDialogTailoringLoom Dialog(Host h) => h.Capi.Gui.OpenedGuis.OfType<GuiDialogTailoringLoom>().Single();
-        static void Click(Host h, string key)
-        {
-            Dialog(h).SingleComposer.GetElement(key).OnMouseDownOnElement(h.Capi, new MouseEvent(0, 0));
-            h.Pump();
-        }
         // The engine's slot packet: moves n items from hotbar slot 0 into a loom slot.
         static void Put(Host h, BETailoringLoom be, int loomSlot, int n)
         {
@@ -46,7 +39,6 @@ namespace Games.Tests
                 InventoryNetworkUtil.MoveData(h.Player.InventoryManagerNative.Hotbar.InventoryID, 0, be.Inventory.InventoryID, loomSlot, n));
             h.Pump();
         }
-        static string Texts(Host h) => string.Join("|", Dialog(h).SingleComposer.ElementList.OfType<GuiElementStaticText>().Select(t => t.Text));
 
         // ---------- /alcloth ----------
 
@@ -121,7 +113,7 @@ namespace Games.Tests
             string o = h.Execute("use 10 100 10");
             Assert.Contains("[dialog opened] GuiDialogTailoringLoom", o);
             Assert.True(h.Player.InventoryManager.Inventories.ContainsKey(((BETailoringLoom)h.Server.GetBlockEntity(At)).Inventory.InventoryID));
-            Assert.Contains("Put a pattern in", Texts(h));
+            Assert.Contains("GuiElementStaticText \"Put a pattern in\"", h.Execute("dialog"));
         }
 
         [Fact]
@@ -416,26 +408,36 @@ namespace Games.Tests
         [Fact]
         public void InterruptedSewKeepsPartsAndTheLoomStateSurvivesASave()
         {
-            var h = Loom(out var be);
-            be.Inventory[0].Itemstack = Stack(h, "talvovex:pattern-buccaneer");
-            be.Select("buccaneer-sash");
-            be.Inventory[1].Itemstack = Stack(h, "talvovex:cloth-velvet", 3);
-            be.RequestSew(h.Player);
-            be.RequestSew(h.Player);
-            Assert.Equal("busy", be.LastDeny);
+            string data = Path.Combine(Path.GetTempPath(), "talvovex-" + System.Guid.NewGuid().ToString("N"));
+            var h = Host.Start(data);
+            TailoringRecipes.Reload(h.Sapi); TailoringRecipes.Reload(h.Capi);
+            h.Execute("place talvovex:tailoringloom-north 10 100 10");
+            h.Execute("use 10 100 10");
+            h.Execute("hold talvovex:pattern-buccaneer");
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
+            h.Execute("tick 4");
+            var picker = System.Text.RegularExpressions.Regex.Match(h.Execute("dialog"), @"garments GuiElementGarmentPicker (\d+),(\d+) ").Groups;
+            h.Execute($"click {int.Parse(picker[1].Value) + 300} {int.Parse(picker[2].Value) + 10}");   // the sash
+            h.Execute("hold talvovex:cloth-velvet 3");
+            h.Execute("put 1");
+            h.Execute("click sew");
+            h.Execute("click sew");
+            h.Execute("tick 4");
+            Assert.Contains("The loom is busy", h.Execute("dialog"));
+            h.Execute("take 1 1");
             h.Execute("tick 10");
-            be.Inventory[1].TakeOut(1);
-            h.Execute("tick 10");
-            Assert.Equal("interrupted", be.LastDeny);
-            Assert.Equal(2, be.Inventory[1].StackSize);
+            Assert.Contains("Sewing was interrupted", h.Execute("dialog"));
+            Assert.Contains("1: talvovex:cloth-velvet x2", h.Execute("inv 10 100 10"));
 
-            var tree = new TreeAttribute(); be.ToTreeAttributes(tree);
-            var copy = new BETailoringLoom { Pos = At.Copy() };
-            copy.FromTreeAttributes(tree, h.Server);
-            copy.Initialize(h.Sapi);
-            Assert.Equal("buccaneer-sash", copy.CurrentRecipe.Code);
-            Assert.Equal(2, copy.Inventory[1].StackSize);
-            Assert.Equal("talvovex:pattern-buccaneer", ((BETailoringLoom)h.Client.GetBlockEntity(At)).Inventory[0].Itemstack.Collectible.Code.ToString());
+            h.Stop();
+            var again = Host.Start(data);
+            TailoringRecipes.Reload(again.Sapi); TailoringRecipes.Reload(again.Capi);
+            string inv = again.Execute("inv 10 100 10");
+            Assert.Contains("0: talvovex:pattern-buccaneer x1", inv);
+            Assert.Contains("1: talvovex:cloth-velvet x2", inv);
+            Assert.Equal("buccaneer-sash", ((BETailoringLoom)again.Server.GetBlockEntity(At)).CurrentRecipe.Code);
+            Assert.Equal("talvovex:pattern-buccaneer", ((BETailoringLoom)again.Client.GetBlockEntity(At)).Inventory[0].Itemstack.Collectible.Code.ToString());
         }
     }
 }
