@@ -102,10 +102,10 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             // The variant is the opposite of the stand-in's suggested facing (east for a player south, north for one east).
-            h.Player.Entity.Pos.SetPos(10.5, 100, 20);
+            h.Execute("/tp 10.5 100 20");
             h.Execute("place talvovex:tailoringloom-north 10 100 10");
             Assert.Equal("tailoringloom-west", h.Server.GetBlock(At).Code.Path);
-            h.Player.Entity.Pos.SetPos(20, 100, 10.5);
+            h.Execute("/tp 20 100 10.5");
             h.Execute("place talvovex:tailoringloom-north 11 100 10");
             Assert.Equal("tailoringloom-south", h.Server.GetBlock(new BlockPos(11, 100, 10)).Code.Path);
             Assert.Equal("tailoringloom-north", h.Server.GetBlock(new BlockPos(11, 100, 10)).GetDrops(h.Server, At, h.Player).Single().Collectible.Code.Path);

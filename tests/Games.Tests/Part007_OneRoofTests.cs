@@ -52,7 +52,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute($"place {Roof} 50 100 10");
-            h.Player.Entity.Pos.SetPos(0, 100, 0);
+            h.Execute("/tp 0 100 0");
             h.Execute($"place {Roof} 51 100 10");
             Assert.Contains(Elements(Server(h, 50, 100, 10)), e => e.ToString() == "east/slope-3/roof/corner/cw/middle/*");
         }
