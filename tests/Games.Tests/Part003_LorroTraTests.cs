@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using ArcanumLib.Gui.Controls;
 using ArcanumLib.Gui.Map;
-using ArcanumLib.Network;
 using GameHost;
 using LorroTra;
 using LorroTra.Client;
@@ -154,13 +152,16 @@ namespace Games.Tests
         public void ActionsFasterThanTheThrottleAreRefused()
         {
             var h = Hosts.Start("suplayer");
-            var ch = new TypedNetworkChannel(h.Capi, LorroTraMod.Channel);
-            ch.Send(new ClaimAction { Kind = ClaimActionKind.Create, Text = "A", Chunks = { K(0, 0) } });
-            ch.Send(new ClaimAction { Kind = ClaimActionKind.Create, Text = "B", Chunks = { K(2, 0) } });
-            string output = h.Execute("tick 2");
-            Assert.Contains("Claimed A (1 chunks)", output);
-            Assert.Contains("Too fast, try again", output);
-            Assert.Single(h.Server.Claims.All);
+            Open(h);
+            Create(h, "Home", (0, 0));
+            Pick(h, "Home", "Settings");
+            h.Execute("type rename A");
+            h.Execute("click renamebtn");
+            h.Execute("type rename B");
+            h.Execute("click renamebtn");                       // no game time has passed
+            h.Tick(2);
+            Assert.Equal("Too fast, try again", Status(h));
+            Assert.Equal("A", Claim(h, "A").Description);
         }
 
         [Fact]
