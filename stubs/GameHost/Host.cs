@@ -590,14 +590,18 @@ namespace GameHost
         static IEnumerable<(string key, GuiElement element)> Elements(GuiDialog dialog) =>
             dialog.Composers.Values.Where(c => c != null).SelectMany(c => c.ElementList.Select(el => (c.Elements.FirstOrDefault(p => p.Value == el).Key, el)));
 
-        // An element's text as shown: a button's, a label's or an input's; a list's or a tab strip's entries.
+        // An element's text as shown: a button's, a label's or an input's; a list's or a tab strip's entries; a slot grid's slot ids and stacks.
         static string Text(GuiElement el)
         {
             if (el is GuiElementEditableTextBase input) return input.GetText();
+            if (el is GuiElementItemSlotGridBase grid) return "slots " + string.Join(" | ", ShownSlots(grid).Select(i => i + (grid.inventory[i].Empty ? "" : ": " + grid.inventory[i].Itemstack.Collectible.Code + " x" + grid.inventory[i].StackSize)));
             var t = el.GetType();
             var text = t.GetField("Text")?.GetValue(el) ?? t.GetProperty("Text")?.GetValue(el) ?? t.GetField("Names")?.GetValue(el) ?? t.GetField("Tabs")?.GetValue(el);
             return text is string[] entries ? string.Join(" | ", entries) : text as string;
         }
+
+        // The inventory slots that a slot grid shows: its chosen ones, else all.
+        static int[] ShownSlots(GuiElementItemSlotGridBase grid) => (grid as GuiElementItemSlotGrid)?.SelectiveSlots ?? Enumerable.Range(0, grid.inventory.Count).ToArray();
 
         /// <summary>Lists the shown dialogs, the topmost first, with each element's key, kind, text and bounds on the screen.</summary>
         public void ShowDialogs() => OnClient(() =>
@@ -624,7 +628,8 @@ namespace GameHost
             return null;
         }
 
-        /// <summary>Presses an element of the topmost open dialog that has it: the mouse goes down and up on its middle; a drop-down or a tab strip takes the entry named (its value or name).</summary>
+        /// <summary>Presses an element of the topmost open dialog that has it: the mouse goes down and up on its middle; a drop-down or a tab strip takes the entry named (its value or name),
+        /// a slot grid a click on the slot named (its slot id) with the held stack.</summary>
         public void Click(string name, string entry) => OnClient(() =>
         {
             var el = FindElement(name);
@@ -636,6 +641,11 @@ namespace GameHost
                 if (el is GuiElementDropDown drop) drop.SetSelectedIndex(Entry(drop.Values, drop.Names));
                 else if (el is ArcanumLib.Gui.Controls.ArcanumDropdown arcanumDrop) arcanumDrop.Choose(Entry(arcanumDrop.Values, arcanumDrop.Names));
                 else if (el is ArcanumLib.Gui.Controls.ArcanumTabStrip tabs) tabs.Select(Entry(tabs.Tabs, null));
+                else if (el is GuiElementItemSlotGridBase grid)
+                {
+                    if (int.TryParse(entry, out int slot) && ShownSlots(grid).Contains(slot)) grid.SlotClick(Capi, slot, EnumMouseButton.Left);
+                    else Print("[host] no slot " + entry + " in " + name);
+                }
                 else Print("[host] " + name + " has no entries");
                 return;
             }

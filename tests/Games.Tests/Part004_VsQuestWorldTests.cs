@@ -327,17 +327,15 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void PocketRiftOpensItsInventoryOnTheClientAndMovesWithADataTransfer()
+        public void PocketRiftOpensItsInventoryOnTheClientTakesAClickedStackAndMovesWithADataTransfer()
         {
             var h = Hosts.Start();
             h.OnServer(() => PocketRiftSystem.Server.Open(h.Player, 6));
             Assert.Contains("[dialog opened] PocketRiftDialog", h.Execute("tick 1"));
-            h.OnServer(() =>
-            {
-                var slot = h.Player.InventoryManager.GetInventory("cyterexpocketrift-" + h.Player.PlayerUID)[0];
-                slot.Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("brinevan:questtoken")), 3);
-                slot.MarkDirty();
-            });
+            h.Execute("hold brinevan:questtoken 3");
+            h.Execute("click slots 0");
+            Assert.Contains("slots GuiElementItemSlotGrid \"slots 0: brinevan:questtoken x3 | 1 | 2 | 3 | 4 | 5\"", h.Execute("dialog"));
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             JoinSecond(h);
             Assert.Contains("pocketrift: 1 stacks moved", h.Execute("/avq datatransfer Player1 Alt confirm"));
         }

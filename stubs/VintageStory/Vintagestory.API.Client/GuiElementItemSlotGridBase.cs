@@ -26,5 +26,13 @@ namespace Vintagestory.API.Client
             this.inventory = inventory; SendPacketHandler = sendPacket; cols = columns;
         }
         public virtual void OnGuiClosed(ICoreClientAPI api) { }
+        /// <summary>A click on a slot of the grid with the mouse slot (the held slot stands for it, the stand-in has no cursor slot): the click runs on the client's inventory and its packet goes to sendPacket.</summary>
+        public virtual void SlotClick(ICoreClientAPI api, int slotId, EnumMouseButton mouseButton)
+        {
+            var manager = api.World.Player.InventoryManager;
+            var op = new ItemStackMoveOperation(api.World, mouseButton, 0, EnumMergePriority.DirectMerge) { ActingPlayer = api.World.Player };
+            object packet = (inventory as InventoryBase)?.ActivateSlot(slotId, manager.MouseItemSlot ?? manager.ActiveHotbarSlot, ref op);
+            if (packet != null) SendPacketHandler?.Invoke(packet);
+        }
     }
 }

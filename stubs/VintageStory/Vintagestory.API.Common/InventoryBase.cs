@@ -46,12 +46,12 @@ namespace Vintagestory.API.Common
         public virtual void Clear() { foreach (var s in this) s.Itemstack = null; }
         public virtual void AfterBlocksLoaded(IWorldAccessor world) { var api = Api; if (world != null) foreach (var s in this) if (s.Itemstack != null && !s.Itemstack.ResolveBlockOrItem(world)) s.Itemstack = null; }
         public virtual void LateInitialize(string inventoryID, ICoreAPI api) { InventoryID = inventoryID; Api = api; InvNetworkUtil ??= new Vintagestory.Common.InventoryNetworkUtil(this); if (api?.World != null) ResolveBlocksOrItems(); }
-        /// <summary>A click on slot <paramref name="slotId"/> with the mouse slot.</summary>
+        /// <summary>A click on slot <paramref name="slotId"/> with the mouse slot; returns the click's packet (7) for the server.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual object ActivateSlot(int slotId, ItemSlot sourceSlot, ref ItemStackMoveOperation op)
         {
             this[slotId]?.ActivateSlot(sourceSlot, ref op);
-            return null;
+            return new Packet_Client { Id = 7, ActivateInventorySlot = new Packet_ActivateInventorySlot { MouseButton = (int)op.MouseButton, Modifiers = (int)op.Modifiers, TargetInventoryId = InventoryID, TargetSlot = slotId } };
         }
         public int GetSlotId(ItemSlot slot) { for (int i = 0; i < Count; i++) if (this[i] == slot) return i; return -1; }
         public virtual void DidModifyItemSlot(ItemSlot slot, ItemStack extractedStack = null) { OnItemSlotModified(slot); SlotModified?.Invoke(GetSlotId(slot)); }

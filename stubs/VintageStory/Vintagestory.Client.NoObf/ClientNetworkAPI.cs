@@ -33,6 +33,13 @@ namespace Vintagestory.Client.NoObf
             string uid = connection.Client.Player.PlayerUID;
             connection.SendToServer(() => connection.Server.ReceiveBlockEntityPacket(uid, pos, packetId, data));
         }
+        /// <summary>A slot packet of the engine's item slot elements (a Packet_Client) goes to the server in its bytes, from this client's player.</summary>
+        public void SendPacketClient(object packetClient)
+        {
+            byte[] data = Packet_ClientSerializer.SerializeToBytes((Packet_Client)packetClient);
+            string uid = connection.Client.Player.PlayerUID;
+            connection.SendToServer(() => connection.Server.ReceiveInventoryPacket(uid, Packet_ClientSerializer.DeserializeBuffer(data, data.Length, new Packet_Client())));
+        }
         /// <summary>The packet reaches the server's copy of the entity, from this client's player.</summary>
         public void SendEntityPacket(long entityid, int packetId, byte[] data = null)
         {

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Common.InventoryNetworkUtil: the handler of an inventory's slot packets. The stand-in knows one packet, MoveItemstack (id 8): source inventory id, source slot, target inventory id, target slot, quantity (BinaryWriter); both inventories must be open for the player.
+// Stand-in of the game's type Vintagestory.Common.InventoryNetworkUtil: the handler of an inventory's slot packets. In raw bytes the stand-in knows one packet, MoveItemstack (id 8): source inventory id, source slot, target inventory id, target slot, quantity (BinaryWriter); both inventories must be open for the player.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -43,11 +43,18 @@ namespace Vintagestory.Common
             if (packet.InventoryId1 == Inventory.InventoryID && packet.SlotId1 >= 0 && packet.SlotId1 < Inventory.Count) Inventory[packet.SlotId1].Itemstack = PacketStack(world, packet.ItemStack1);
             if (packet.InventoryId2 == Inventory.InventoryID && packet.SlotId2 >= 0 && packet.SlotId2 < Inventory.Count) Inventory[packet.SlotId2].Itemstack = PacketStack(world, packet.ItemStack2);
         }
-        /// <summary>Handles a decoded client packet: a move (8) or flip (9) between two of the player's open inventories. The stand-in has no mouse slot, so a slot click (7) changes nothing.</summary>
+        /// <summary>Handles a decoded client packet: a slot click (7) on this inventory with the player's mouse slot (the held slot stands for it, the stand-in has no cursor slot),
+        /// or a move (8) or flip (9) between two of the player's open inventories.</summary>
         public virtual object HandleClientPacket(IPlayer player, int packetId, Packet_Client packet)
         {
             var invs = player.InventoryManager.Inventories;
             var world = player.Entity?.World ?? Inventory.Api?.World;
+            if (packetId == 7 && packet.ActivateInventorySlot is { } click)
+            {
+                var op = new ItemStackMoveOperation(world, (EnumMouseButton)click.MouseButton, click.Modifiers, EnumMergePriority.DirectMerge) { ActingPlayer = player };
+                Inventory.ActivateSlot(click.TargetSlot, player.InventoryManager.MouseItemSlot ?? player.InventoryManager.ActiveHotbarSlot, ref op);
+                return op;
+            }
             if (packetId == 8 && packet.MoveItemstack is { } move)
             {
                 if (!invs.TryGetValue(move.SourceInventoryId, out var src) || !invs.TryGetValue(move.TargetInventoryId, out var dst)) return null;

@@ -112,12 +112,13 @@ namespace Vintagestory.Server
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void ProcessMain() => EventManager.RunMainThreadTasks();
 
-        /// <summary>Hands a client's packet to its channel handler or block entity.</summary>
+        /// <summary>Hands a client's packet to its channel handler, block entity or inventory (a slot click).</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void HandleClientPacket_mainthread(ReceivedClientPacket cpk)
         {
             var p = cpk.Packet;
             if (p.Id == Packet_Client.BlockEntityPacket) { GetBlockEntity(p.Pos)?.OnReceivedClientPacket(cpk.client, p.Index, p.Data); return; }
+            if (p.ActivateInventorySlot is { } click) { ((cpk.client.InventoryManager.GetInventory(click.TargetInventoryId) as InventoryBase)?.InvNetworkUtil as InventoryNetworkUtil)?.HandleClientPacket(cpk.client, p.Id, p); return; }
             var ch = ServerApi.NetworkNative.GetChannel(p.Channel) as Vintagestory.Common.NetworkChannel;
             if (ch == null) { Logger.Warning("Packet on unknown channel {0}", p.Channel); return; }
             ch.Receive(cpk.client, p.Index, p.Data);
@@ -165,6 +166,8 @@ namespace Vintagestory.Server
 
         public void ReceiveChannelPacket(string playerUid, string channel, int index, byte[] data)
             => HandleClientPacket_mainthread(new ReceivedClientPacket((ServerPlayer)PlayerByUid(playerUid), new Packet_Client { Id = Packet_Client.ChannelPacket, Channel = channel, Index = index, Data = data }));
+        public void ReceiveInventoryPacket(string playerUid, Packet_Client packet)
+            => HandleClientPacket_mainthread(new ReceivedClientPacket((ServerPlayer)PlayerByUid(playerUid), packet));
         public void ReceiveBlockEntityPacket(string playerUid, BlockPos pos, int packetId, byte[] data)
             => HandleClientPacket_mainthread(new ReceivedClientPacket((ServerPlayer)PlayerByUid(playerUid), new Packet_Client { Id = Packet_Client.BlockEntityPacket, Pos = pos, Index = packetId, Data = data }));
 
