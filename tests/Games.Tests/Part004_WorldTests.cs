@@ -96,14 +96,7 @@ namespace Games.Tests
             var wolf = h.Spawn("brinevan:wolf", new Vec3d(X, Y, Z));
             h.Execute("hold brinevan:debugtool");
             h.Execute("tick 1");
-            int start = h.Output.Count;
-            h.OnClient(() =>
-            {
-                var slot = h.ClientPlayer.InventoryManager.ActiveHotbarSlot;
-                EnumHandHandling handling = EnumHandHandling.NotHandled;
-                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.ClientPlayer.Entity, null, new EntitySelection { Entity = h.Client.GetEntityById(wolf.EntityId) }, true, ref handling);
-            });
-            Assert.Contains("Selected entity id: " + wolf.EntityId, h.OutputSince(start));
+            Assert.Contains("Selected entity id: " + wolf.EntityId, h.Execute("interact " + wolf.EntityId));
         }
 
         static void GiveAshstones(Host h, int n) => h.OnServer(() =>
@@ -117,8 +110,7 @@ namespace Games.Tests
         public void AshSlingThrowsABoltThatBurstsOnTheFirstCreatureInItsPath()
         {
             var h = Hosts.Start();
-            var target = h.Spawn("brinevan:wolf", new Vec3d(512000, 110, 511995));
-            h.OnServer(() => target.AddBehavior(new EntityBehaviorHealth(target)));
+            var target = h.Spawn("brinevan:duatguardian", new Vec3d(512000, 110, 511995));   // 20 hp
             GiveAshstones(h, 3);
             h.Execute("hold brinevan:ashsling");
             h.Execute("use 512000 112 511990 1");
