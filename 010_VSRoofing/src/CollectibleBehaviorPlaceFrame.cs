@@ -460,7 +460,7 @@ namespace VSRoofing
                     }
                     else if (roofMode == 7)
                     {
-                        slot.Itemstack.Attributes.SetInt("vsroofing.page", (int)ToolModePage.AdvancedFull);
+                        slot.Itemstack.Attributes.SetInt("vsroofing.page", (int)ToolModePage.AdvancedSlopes);
                         slot.Itemstack.Attributes.SetInt("vsroofing.roofType", (int)AutoRoofType.Eave);
                         byPlayer.Entity.World.Api.Event.PushEvent("keepopentoolmodedlg");
                     }

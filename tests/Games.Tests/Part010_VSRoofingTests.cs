@@ -341,6 +341,10 @@ namespace Games.Tests
             Assert.Equal(AutoSlopePlacement.Middle, S(h).Info.Placement);
             Assert.True(S(h).RoofData.Locked);
 
+            var e = WithFrame("toolmode 5", "toolmode 7", "toolmode 2");   // the eave's own page: slope 3, still left
+            Assert.Equal((AutoRoofType.Eave, 3, true), (S(e).RoofType, S(e).Info.Slope, S(e).RoofData.Locked));
+            Assert.Contains("Eave, left", e.Execute("look 0 101 0"));
+
             var f = Hosts.Start();
             f.Execute("hold vsroofing:roofframe-oak 8");
             f.Execute("offhand game:hammer-iron");
