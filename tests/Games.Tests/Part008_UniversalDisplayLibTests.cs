@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using GameHost;
 using UniversalDisplayLib;
 using UniversalDisplayLib.Materials;
@@ -138,6 +139,17 @@ namespace Games.Tests
             string said = h.Execute(".udedit");
             Assert.Contains("[dialog opened] GuiDialogItemTuner", said);
             Assert.Contains("4 x 4 x 4 voxels", said);
+
+            var tuner = h.Capi.Gui.OpenedGuis.OfType<GuiDialogItemTuner>().Single();
+            tuner.SingleComposer.GetNumberInput("size-0").SetValue("6");
+            tuner.SingleComposer.GetNumberInput("rotation-1").SetValue("90");
+            foreach (var button in new[] { "setsize", "settransform" })
+                tuner.SingleComposer.GetButton(button).OnMouseUpOnElement(h.Capi, new MouseEvent(0, 0));
+            h.Pump();
+            Assert.Contains(h.Output, l => l.StartsWith("[chat] Display entries written to"));
+            string written = File.ReadAllText(TuningFiles.LogPath);
+            Assert.Contains("\"width\": 6,", written);
+            Assert.Contains("\"rotation\": { \"x\": 0, \"y\": 90, \"z\": 0 }", written);
         }
 
         [Fact]
