@@ -2,14 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using GameHost;
 using OpenTK.Audio.OpenAL;
+using RadioStation;
 using VSRadioMod.BE;
 using VSRadioMod.Decoders;
 using VSRadioMod.Gui;
@@ -28,7 +27,7 @@ namespace Games.Tests
         const string At = "512000 110 512003";
         static readonly BlockPos RadioPos = new BlockPos(512000, 110, 512003);
 
-        static readonly byte[] Mp3 = File.ReadAllBytes(Path.Combine(Host.RepositoryRoot(), "tests/Games.Tests/Data/part009_tone.mp3"));
+        static readonly byte[] Mp3 = File.ReadAllBytes(Path.Combine(Host.RepositoryRoot(), "stubs/RadioStation/music/tone.mp3"));
 
         /// <summary>Half a second of a mono 16-bit WAV at 8000 Hz, in its RIFF form.</summary>
         static byte[] MonoWav()
@@ -43,63 +42,14 @@ namespace Games.Tests
             return ms.ToArray();
         }
 
-        /// <summary>A station on 127.0.0.1: each path gives its content type and body; /slow sends the MP3 in pieces over about a second.</summary>
-        sealed class Station : IDisposable
+        /// <summary>A station streaming the tone (by /tone.mp3, and by its mount /tone), a mono WAV (/mono) and a page that is no audio (/page).</summary>
+        static Station StartStation()
         {
-            readonly HttpListener listener = new HttpListener();
-            public readonly string Url;
-            public readonly List<string> Requests = new List<string>();
-            readonly Dictionary<string, (string type, byte[] body)> files = new Dictionary<string, (string, byte[])>
-            {
-                ["/tone.mp3"] = ("audio/mpeg", Mp3),
-                ["/slow"] = ("audio/mpeg", Mp3),
-                ["/live"] = ("audio/mpeg", Mp3),
-                ["/mono"] = ("audio/wav", MonoWav()),
-                ["/page"] = ("text/html", Encoding.UTF8.GetBytes("<html></html>")),
-            };
-
-            public Station()
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                Url = $"http://127.0.0.1:{port}";
-                listener.Prefixes.Add(Url + "/");
-                listener.Start();
-                Task.Run(Serve);
-            }
-
-            async Task Serve()
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = await listener.GetContextAsync(); } catch { return; }
-                    string path = ctx.Request.Url.AbsolutePath;
-                    lock (Requests) Requests.Add(path);
-                    _ = Task.Run(async () =>
-                    {
-                        try
-                        {
-                            if (!files.TryGetValue(path, out var file)) { ctx.Response.StatusCode = 404; ctx.Response.Close(); return; }
-                            ctx.Response.ContentType = file.type;
-                            int piece = path == "/slow" ? 400 : file.body.Length;
-                            for (int i = 0; i < file.body.Length; i += piece)
-                            {
-                                await ctx.Response.OutputStream.WriteAsync(file.body.AsMemory(i, Math.Min(piece, file.body.Length - i)));
-                                await ctx.Response.OutputStream.FlushAsync();
-                                if (piece < file.body.Length) await Task.Delay(100);
-                            }
-                            ctx.Response.Close();
-                        }
-                        catch { }
-                    });
-                }
-            }
-
-            public int Count(string path) { lock (Requests) return Requests.Count(p => p == path); }
-            public void Dispose() => listener.Close();
+            string folder = Directory.CreateTempSubdirectory("part009").FullName;
+            File.WriteAllBytes(Path.Combine(folder, "tone.mp3"), Mp3);
+            File.WriteAllBytes(Path.Combine(folder, "mono.wav"), MonoWav());
+            File.WriteAllText(Path.Combine(folder, "page.html"), "<html></html>");
+            return Station.Start(folder);
         }
 
         static (Host host, GuiDialogRadio dialog) OpenRadio()
@@ -181,25 +131,25 @@ namespace Games.Tests
         public void EachDialogSettingReachesTheServerAndIsSentBackToTheClient()
         {
             var (host, dialog) = OpenRadio();
-            using var station = new Station();
+            using var station = StartStation();
             Click(host, dialog, "volumeText", "+++");
             Click(host, dialog, "rolloffFactorText", "---");
             Click(host, dialog, "referenceDistanceText", "+");
             Click(host, dialog, "maxDistanceText", "--");
             Toggle(host, dialog, "forceStereoSwitch");
             Toggle(host, dialog, "autoReconnectSwitch");
-            Tune(host, dialog, station.Url + "/tone.mp3");
+            Tune(host, dialog, station.BaseUrl + "/tone.mp3");
             Click(host, dialog, "Play");
 
             var tree = new TreeAttribute();
             Radio(host, client: false).ToTreeAttributes(tree);
             Assert.Equal((20, 90, 4, 59), (tree.GetInt("Volume"), tree.GetInt("RolloffFactor"), tree.GetInt("ReferenceDistance"), tree.GetInt("MaxDistance")));
             Assert.True(tree.GetBool("ForceStereo") && tree.GetBool("AutoReconnect") && tree.GetBool("IsPlaying"));
-            Assert.Equal(station.Url + "/tone.mp3", tree.GetString("StationUrl"));
+            Assert.Equal(station.BaseUrl + "/tone.mp3", tree.GetString("StationUrl"));
 
             Assert.Equal(new[] { "20", "90", "4", "59" }, new[] { "volumeText", "rolloffFactorText", "referenceDistanceText", "maxDistanceText" }.Select(k => Shown(dialog, k)));
             Assert.Equal("Server: playing", Shown(dialog, "serverStatusText"));
-            Assert.Equal(station.Url + "/tone.mp3", Get<string>(Radio(host), "StationUrl"));
+            Assert.Equal(station.BaseUrl + "/tone.mp3", Get<string>(Radio(host), "StationUrl"));
             AL.GetSource(Source(host), ALSourcef.RolloffFactor, out float rolloff);
             Assert.Equal(0.9f, rolloff, 3);
 
@@ -212,8 +162,8 @@ namespace Games.Tests
         public void PlayStreamsTheStationIntoASoundSourceToItsEnd()
         {
             var (host, dialog) = OpenRadio();
-            using var station = new Station();
-            Tune(host, dialog, station.Url + "/tone.mp3");
+            using var station = StartStation();
+            Tune(host, dialog, station.BaseUrl + "/tone.mp3");
             Click(host, dialog, "Play");
 
             int source = Source(host);
@@ -230,8 +180,8 @@ namespace Games.Tests
         public void TheRadioPlaysAtItsVolumeTimesTheClientVolumeAndIsSilentBeyondItsMaxDistance()
         {
             var (host, dialog) = OpenRadio();
-            using var station = new Station();
-            Tune(host, dialog, station.Url + "/tone.mp3");
+            using var station = StartStation();
+            Tune(host, dialog, station.BaseUrl + "/tone.mp3");
             Click(host, dialog, "Play");
             int source = Source(host);
 
@@ -272,9 +222,9 @@ namespace Games.Tests
         public void ARadioSavedAsPlayingKeepsItsSettingsAndPlaysWhenLoaded()
         {
             var (host, dialog) = OpenRadio();
-            using var station = new Station();
+            using var station = StartStation();
             Click(host, dialog, "volumeText", "+");
-            Tune(host, dialog, station.Url + "/tone.mp3");
+            Tune(host, dialog, station.BaseUrl + "/tone.mp3");
             Click(host, dialog, "Play");
             Assert.True(WaitFor(host, () => Queued(Source(host)) > 0));
 
@@ -283,7 +233,7 @@ namespace Games.Tests
             host.Client.ReceiveBlock(RadioPos, host.Client.GetBlock(RadioPos).BlockId, "vsradiomod.BERadio", tree);
 
             var loaded = Radio(host);
-            Assert.Equal((11, station.Url + "/tone.mp3", true), (Get<int>(loaded, "Volume"), Get<string>(loaded, "StationUrl"), Get<bool>(loaded, "IsPlaying")));
+            Assert.Equal((11, station.BaseUrl + "/tone.mp3", true), (Get<int>(loaded, "Volume"), Get<string>(loaded, "StationUrl"), Get<bool>(loaded, "IsPlaying")));
             Assert.True(WaitFor(host, () => station.Count("/tone.mp3") == 2));
             loaded.OnBlockUnloaded();
         }
@@ -319,11 +269,11 @@ namespace Games.Tests
         [Fact]
         public void AStationWithoutExtensionIsDecodedByItsContentType()
         {
-            using var station = new Station();
-            foreach (var path in new[] { "/live", "/mono" })
+            using var station = StartStation();
+            foreach (var path in new[] { "/tone", "/mono" })
             {
                 var (host, dialog) = OpenRadio();
-                Tune(host, dialog, station.Url + path);
+                Tune(host, dialog, station.BaseUrl + path);
                 Click(host, dialog, "Play");
                 Assert.True(WaitFor(host, () => Get<Task>(Radio(host), "StreamerTask").IsCompleted), path);
                 Assert.False(Get<Task>(Radio(host), "StreamerTask").IsFaulted, path);
@@ -336,12 +286,12 @@ namespace Games.Tests
         public void AStationNoDecoderFitsIsTriedThreeTimesThenReported()
         {
             var (host, dialog) = OpenRadio();
-            using var station = new Station();
+            using var station = StartStation();
             RadioMod.Config.ShowExceptions = true;
-            Tune(host, dialog, station.Url + "/page");
+            Tune(host, dialog, station.BaseUrl + "/page");
             Click(host, dialog, "Play");
 
-            Assert.True(WaitFor(host, () => host.Output.Contains($"[chat] Radio exception: [Decoder] No suitable decoder found for: {station.Url}/page")));
+            Assert.True(WaitFor(host, () => host.Output.Contains($"[chat] Radio exception: [Decoder] No suitable decoder found for: {station.BaseUrl}/page")));
             Assert.Equal(3, station.Count("/page"));
             Assert.True(WaitFor(host, () => Shown(dialog, "clientStatusText") == "Client: error"));
             Click(host, dialog, "Pause");
@@ -351,8 +301,8 @@ namespace Games.Tests
         public void AutoReconnectStartsTheStationAgainAfterItEnds()
         {
             var (host, dialog) = OpenRadio();
-            using var station = new Station();
-            Tune(host, dialog, station.Url + "/tone.mp3");
+            using var station = StartStation();
+            Tune(host, dialog, station.BaseUrl + "/tone.mp3");
             Toggle(host, dialog, "autoReconnectSwitch");
             Click(host, dialog, "Play");
             Assert.True(WaitFor(host, () => station.Count("/tone.mp3") >= 2));
@@ -363,8 +313,8 @@ namespace Games.Tests
         public void SwitchingToStereoWhileStreamingQueuesOnANewSourceWithoutErrors()
         {
             var (host, dialog) = OpenRadio();
-            using var station = new Station();
-            Tune(host, dialog, station.Url + "/slow");
+            using var station = StartStation();
+            Tune(host, dialog, station.BaseUrl + "/tone.mp3");
             Click(host, dialog, "Play");
             int mono = Source(host);
             Assert.True(WaitFor(host, () => Queued(mono) > 0));
@@ -380,21 +330,21 @@ namespace Games.Tests
         [Fact]
         public void DecodersGivePcmInTheStreamsFormat()
         {
-            using var station = new Station();
+            using var station = StartStation();
             using var mp3 = new Mp3Decoder();
-            Assert.True(mp3.CheckFormat(station.Url + "/tone.MP3?x=1") && mp3.Init(station.Url + "/tone.mp3"));
+            Assert.True(mp3.CheckFormat(station.BaseUrl + "/tone.MP3?x=1") && mp3.Init(station.BaseUrl + "/tone.mp3"));
             Assert.Equal(2, mp3.WaveFormat.Channels);
             long bytes = 0;
             while (!mp3.StreamEnded) bytes += mp3.ReadFrame().Length;
             Assert.InRange(bytes / 4.0 / mp3.WaveFormat.SampleRate, 0.9, 1.2);
 
             using var wav = new WavDecoder();
-            Assert.True(wav.Init(station.Url + "/mono"));
+            Assert.True(wav.Init(station.BaseUrl + "/mono"));
             Assert.Equal((1, 8000), (wav.WaveFormat.Channels, wav.WaveFormat.SampleRate));
             Assert.Equal(2304, wav.ReadFrame().Length);
 
             using var wrong = new WavDecoder();
-            Assert.False(wrong.Init(station.Url + "/tone.mp3"));
+            Assert.False(wrong.Init(station.BaseUrl + "/tone.mp3"));
         }
 
         [Fact]
