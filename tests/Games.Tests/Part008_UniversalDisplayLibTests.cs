@@ -90,6 +90,17 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void CtrlAndAWrenchOnTheWindowSwapItForTheNextBlockOfItsLadder()
+        {
+            var h = WithCase(Window, held: "game:wrench-iron", n: 1);
+            h.Execute($"use {At.X} {At.Y} {At.Z}");
+            Assert.Equal("windowdisplay-open", h.Server.GetBlock(At).Code.Path);   // without ctrl the window opens
+            h.Execute("keys ctrl");
+            h.Execute($"use {At.X} {At.Y} {At.Z}");
+            Assert.Contains("[block] universaldisplaylib:displaycase", h.Execute($"look {At.X} {At.Y} {At.Z}"));
+        }
+
+        [Fact]
         public void WheelTurnsAndRaisesAStoredItemWithinReach()
         {
             var h = WithCase();
