@@ -162,14 +162,14 @@ namespace Games.Tests
         public void CtrlWithAWattleFenceFillsWithWattleAndDaubUpgradesIt()
         {
             var h = WithFrame();
-            h.Player.InventoryManagerNative.Backpack[0].Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("game:daubraw-red")), 8);
+            h.Execute("offhand game:daubraw-red 8");
             h.Execute("hold game:wattle-empty 2");
             h.Execute("keys ctrl");
             h.Execute("use 0 101 0");
             h.Execute("keys");
             var chiseled = Assert.IsType<AutoRoofEntityChiseled>(h.Server.GetBlockEntity(At));
             Assert.Equal("daub-red-wattle", h.Server.GetBlock(chiseled.BlockIds[0]).Code.Path);
-            Assert.Equal(2, h.Player.InventoryManagerNative.Backpack[0].StackSize);
+            Assert.Equal(2, h.Player.InventoryManager.OffhandHotbarSlot.StackSize);
 
             h.Execute("hold game:daubraw-red 1");
             h.Execute("use 0 101 0");
