@@ -68,8 +68,10 @@ namespace Games.Tests
             var h = WithCase(held: "universaldisplaylib:crate", n: 4);
             // The crate is 3 high on an 8 high surface: two fit on the floor cell, a third's base (6) is still inside, a fourth's (9) is not.
             for (int i = 0; i < 4; i++) Click(h, "0-8-8");
-            Assert.NotNull(Server(h).SlotById("0-8-8"));
-            Assert.Null(Server(h).SlotById("0-8-8-1"));
+            string stored = h.Execute($"inv {At.X} {At.Y} {At.Z}");
+            Assert.Contains("(3 slots)", stored);
+            Assert.Equal(3, stored.Split("universaldisplaylib:crate x1").Length - 1);
+            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
         }
 
         [Fact]
@@ -119,9 +121,12 @@ namespace Games.Tests
         public void PlacementRotationAndHeightFollowThePlayerAndAreKeptInRange()
         {
             var h = WithCase();
-            UniversalDisplayLibMod.ClientChannel.SendPacket(new PlacementRotationPacket { Deg = -15 });
-            UniversalDisplayLibMod.ClientChannel.SendPacket(new PlacementHeightPacket { Voxels = 9.5f });
-            h.Pump();
+            Click(h, "0-8-8", "look");
+            h.Execute("keys ctrl");
+            h.Execute("wheel -1");
+            h.Execute("keys shift");
+            for (int i = 0; i < 40; i++) h.Execute("wheel 1");   // 10 voxels up, held at the 8 voxel limit
+            h.Execute("keys");
             Assert.Equal(345, PlacementRotation.For(h.Sapi, h.Player));
             Assert.Equal(8f, PlacementHeight.For(h.Sapi, h.Player));
             Click(h, "0-8-8");                      // placing uses them, then resets them
@@ -149,13 +154,10 @@ namespace Games.Tests
             Assert.Contains("[dialog opened] GuiDialogItemTuner", said);
             Assert.Contains("4 x 4 x 4 voxels", said);
 
-            var tuner = h.Capi.Gui.OpenedGuis.OfType<GuiDialogItemTuner>().Single();
-            tuner.SingleComposer.GetNumberInput("size-0").SetValue("6");
-            tuner.SingleComposer.GetNumberInput("rotation-1").SetValue("90");
-            foreach (var button in new[] { "setsize", "settransform" })
-                tuner.SingleComposer.GetButton(button).OnMouseUpOnElement(h.Capi, new MouseEvent(0, 0));
-            h.Pump();
-            Assert.Contains(h.Output, l => l.StartsWith("[chat] Display entries written to"));
+            h.Execute("type size-0 6");
+            h.Execute("type rotation-1 90");
+            Assert.Contains("[chat] Display entries written to", h.Execute("click setsize"));
+            h.Execute("click settransform");
             string written = File.ReadAllText(TuningFiles.LogPath);
             Assert.Contains("\"width\": 6,", written);
             Assert.Contains("\"rotation\": { \"x\": 0, \"y\": 90, \"z\": 0 }", written);
