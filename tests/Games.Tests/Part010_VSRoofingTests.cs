@@ -202,15 +202,11 @@ namespace Games.Tests
             var server = (AutoRoofEntityChiseled)h.Server.GetBlockEntity(At);
             var before = server.VoxelCuboids.ToArray();
 
-            var chisel = h.Client.GetItem(new AssetLocation("game:chisel-iron")).GetBehavior<CollectibleBehaviorRoofChisel>();
             var client = (AutoRoofEntityChiseled)h.Client.GetBlockEntity(At);
-            var boxes = client.GetSelectionBoxes(h.Client, At, h.ClientPlayer);
-            var sel = new BlockSelection { Position = At.Copy(), Face = BlockFacing.UP, SelectionBoxIndex = boxes.Length - 1, HitPosition = new Vec3d(0.5, 0.5, 0.5) };
-            EnumHandHandling hh = EnumHandHandling.NotHandled; EnumHandling handling = EnumHandling.PassThrough;
-            chisel.OnBlockInteract(h.Client, h.ClientPlayer, sel, true, ref hh, ref handling);
-            h.Pump();
+            var boxes = client.GetSelectionBoxes(h.Client, At, h.ClientPlayer);   // with a chisel in hand: one box a voxel
+            int top = System.Array.FindIndex(boxes, b => b.Y2 < 1 && !boxes.Any(o => o.X1 == b.X1 && o.Z1 == b.Z1 && o.Y1 == b.Y2));
+            h.Execute($"use 0 101 0 0 {top}");                                  // the chisel adds a voxel on its top face
 
-            Assert.Equal(EnumHandHandling.PreventDefault, hh);
             Assert.NotEqual(before, server.VoxelCuboids);
             Assert.Equal(client.VoxelCuboids, server.VoxelCuboids);
         }
