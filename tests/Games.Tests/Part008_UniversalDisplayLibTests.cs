@@ -31,7 +31,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute($"place {block} {At.X} {At.Y} {At.Z}");
-            h.Player.Entity.Pos.SetPos(At.X, At.Y, At.Z + 2);
+            h.Execute($"/tp {At.X} {At.Y} {At.Z + 2}");
             if (held != null) h.Execute($"hold {held} {n}");
             return h;
         }
@@ -112,7 +112,7 @@ namespace Games.Tests
             Assert.Equal(15f, Server(h).customRotationDegBySlot["0-8-8"]);
             Assert.Equal(0.25f, Server(h).ChosenHeightVoxels("0-8-8"));
 
-            h.Player.Entity.Pos.SetPos(At.X + 20, At.Y, At.Z);   // out of the 12 block reach: ignored
+            h.Execute($"/tp {At.X + 20} {At.Y} {At.Z}");   // out of the 12 block reach: ignored
             h.Execute("wheel 1");
             Assert.Equal(0.25f, Server(h).ChosenHeightVoxels("0-8-8"));
         }
@@ -247,7 +247,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             var far = new BlockPos(5000, 110, 5000);   // the live windows list is process-wide: keep away from the other tests' windows
             h.Execute($"place {Window} {far.X} {far.Y} {far.Z}");
-            h.Player.Entity.Pos.SetPos(far.X, far.Y, far.Z + 2);
+            h.Execute($"/tp {far.X} {far.Y} {far.Z + 2}");
             int opened = 0;
             System.Action<BEUniversalDisplay, int, bool> seen = (be, pane, open) => { if (open && ReferenceEquals(be.Api, h.Sapi)) opened++; };
             BEUniversalDisplay.PaneChanged += seen;

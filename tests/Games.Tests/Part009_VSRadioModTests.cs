@@ -180,7 +180,7 @@ namespace Games.Tests
             Click(host, dialog, "volumeText", "+++");
             Assert.Equal(0.20f, Gain(source), 3);
 
-            host.ClientPlayer.Entity.Pos.Z += 70;
+            host.Execute("/tp 512000 110 512073");                // 70 blocks away, beyond the max distance of 64
             host.Tick(5);
             Assert.Equal(0f, Gain(source));
             Click(host, dialog, "Pause");
