@@ -162,14 +162,14 @@ namespace Games.Tests
         public void CtrlWithAWattleFenceFillsWithWattleAndDaubUpgradesIt()
         {
             var h = WithFrame();
-            h.Player.InventoryManagerNative.Backpack[0].Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("game:daubraw-red")), 8);
+            h.Execute("offhand game:daubraw-red 8");
             h.Execute("hold game:wattle-empty 2");
             h.Execute("keys ctrl");
             h.Execute("use 0 101 0");
             h.Execute("keys");
             var chiseled = Assert.IsType<AutoRoofEntityChiseled>(h.Server.GetBlockEntity(At));
             Assert.Equal("daub-red-wattle", h.Server.GetBlock(chiseled.BlockIds[0]).Code.Path);
-            Assert.Equal(2, h.Player.InventoryManagerNative.Backpack[0].StackSize);
+            Assert.Equal(2, h.Player.InventoryManager.OffhandHotbarSlot.StackSize);
 
             h.Execute("hold game:daubraw-red 1");
             h.Execute("use 0 101 0");
@@ -202,15 +202,11 @@ namespace Games.Tests
             var server = (AutoRoofEntityChiseled)h.Server.GetBlockEntity(At);
             var before = server.VoxelCuboids.ToArray();
 
-            var chisel = h.Client.GetItem(new AssetLocation("game:chisel-iron")).GetBehavior<CollectibleBehaviorRoofChisel>();
             var client = (AutoRoofEntityChiseled)h.Client.GetBlockEntity(At);
-            var boxes = client.GetSelectionBoxes(h.Client, At, h.ClientPlayer);
-            var sel = new BlockSelection { Position = At.Copy(), Face = BlockFacing.UP, SelectionBoxIndex = boxes.Length - 1, HitPosition = new Vec3d(0.5, 0.5, 0.5) };
-            EnumHandHandling hh = EnumHandHandling.NotHandled; EnumHandling handling = EnumHandling.PassThrough;
-            chisel.OnBlockInteract(h.Client, h.ClientPlayer, sel, true, ref hh, ref handling);
-            h.Pump();
+            var boxes = client.GetSelectionBoxes(h.Client, At, h.ClientPlayer);   // with a chisel in hand: one box a voxel
+            int top = System.Array.FindIndex(boxes, b => b.Y2 < 1 && !boxes.Any(o => o.X1 == b.X1 && o.Z1 == b.Z1 && o.Y1 == b.Y2));
+            h.Execute($"use 0 101 0 0 {top}");                                  // the chisel adds a voxel on its top face
 
-            Assert.Equal(EnumHandHandling.PreventDefault, hh);
             Assert.NotEqual(before, server.VoxelCuboids);
             Assert.Equal(client.VoxelCuboids, server.VoxelCuboids);
         }
@@ -339,6 +335,10 @@ namespace Games.Tests
             Assert.Equal(3, S(h).Info.Slope);
             Assert.Equal(AutoSlopePlacement.Middle, S(h).Info.Placement);
             Assert.True(S(h).RoofData.Locked);
+
+            var e = WithFrame("toolmode 5", "toolmode 7", "toolmode 2");   // the eave's own page: slope 3, still left
+            Assert.Equal((AutoRoofType.Eave, 3, true), (S(e).RoofType, S(e).Info.Slope, S(e).RoofData.Locked));
+            Assert.Contains("Eave, left", e.Execute("look 0 101 0"));
 
             var f = Hosts.Start();
             f.Execute("hold vsroofing:roofframe-oak 8");
