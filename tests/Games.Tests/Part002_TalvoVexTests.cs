@@ -32,13 +32,6 @@ namespace Games.Tests
             return h;
         }
         static ItemStack Stack(Host h, string code, int n = 1) => new ItemStack(h.Server.GetItem(new AssetLocation(code)), n);
-        static void Give(Host h, string code, int n) => h.Player.InventoryManager.TryGiveItemstack(Stack(h, code, n));
-        static GuiDialogTailoringLoom Dialog(Host h) => h.Capi.Gui.OpenedGuis.OfType<GuiDialogTailoringLoom>().Single();
-        static void Click(Host h, string key)
-        {
-            Dialog(h).SingleComposer.GetElement(key).OnMouseDownOnElement(h.Capi, new MouseEvent(0, 0));
-            h.Pump();
-        }
         // The engine's slot packet: moves n items from hotbar slot 0 into a loom slot.
         static void Put(Host h, BETailoringLoom be, int loomSlot, int n)
         {
@@ -46,7 +39,6 @@ namespace Games.Tests
                 InventoryNetworkUtil.MoveData(h.Player.InventoryManagerNative.Hotbar.InventoryID, 0, be.Inventory.InventoryID, loomSlot, n));
             h.Pump();
         }
-        static string Texts(Host h) => string.Join("|", Dialog(h).SingleComposer.ElementList.OfType<GuiElementStaticText>().Select(t => t.Text));
 
         // ---------- /alcloth ----------
 
@@ -110,10 +102,10 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             // The variant is the opposite of the stand-in's suggested facing (east for a player south, north for one east).
-            h.Player.Entity.Pos.SetPos(10.5, 100, 20);
+            h.Execute("/tp 10.5 100 20");
             h.Execute("place talvovex:tailoringloom-north 10 100 10");
             Assert.Equal("tailoringloom-west", h.Server.GetBlock(At).Code.Path);
-            h.Player.Entity.Pos.SetPos(20, 100, 10.5);
+            h.Execute("/tp 20 100 10.5");
             h.Execute("place talvovex:tailoringloom-north 11 100 10");
             Assert.Equal("tailoringloom-south", h.Server.GetBlock(new BlockPos(11, 100, 10)).Code.Path);
             Assert.Equal("tailoringloom-north", h.Server.GetBlock(new BlockPos(11, 100, 10)).GetDrops(h.Server, At, h.Player).Single().Collectible.Code.Path);
@@ -121,7 +113,7 @@ namespace Games.Tests
             string o = h.Execute("use 10 100 10");
             Assert.Contains("[dialog opened] GuiDialogTailoringLoom", o);
             Assert.True(h.Player.InventoryManager.Inventories.ContainsKey(((BETailoringLoom)h.Server.GetBlockEntity(At)).Inventory.InventoryID));
-            Assert.Contains("Put a pattern in", Texts(h));
+            Assert.Contains("GuiElementStaticText \"Put a pattern in\"", h.Execute("dialog"));
         }
 
         [Fact]
@@ -145,36 +137,35 @@ namespace Games.Tests
             var h = Loom(out var be);
             h.Execute("use 10 100 10");
             h.Execute("hold talvovex:pattern-buccaneer");
-            Put(h, be, 0, 1);
-            Give(h, "talvovex:cloth-velvet", 5); Give(h, "game:flaxtwine", 2);
-            Click(h, "autofill");
-            Click(h, "sew");
-            Assert.True(be.Sewing, be.LastDeny + " " + string.Join(",", be.Inventory.Select(s => s.ToString())) + h.OutputSince(0));
-            h.Execute("tick 50");
-            var made = be.Inventory[BETailoringLoom.OutputSlotId].Itemstack;
-            Assert.Equal("clothes-head-buccaneer-hat", made.Collectible.Code.Path);
-            Assert.Equal("Player1", made.Attributes.GetString("cyterex:craftedBy"));
-            Assert.Equal("player1uid", made.Attributes.GetString("cyterex:craftedByUid"));
-            Assert.True(be.Inventory[1].Empty && be.Inventory[2].Empty);          // auto-fill took 4 of 5 velvet, sewing used them
-            Assert.Equal(7, be.Inventory[0].Itemstack.Attributes.GetInt("durability"));   // simple pattern: 8 uses
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
+            h.Execute("hold talvovex:cloth-velvet 4");
+            h.Execute("craft game:flaxtwine 2");
+            h.Execute("click autofill");
+            h.Execute("click sew");
+            Assert.True(be.Sewing, be.LastDeny + h.OutputSince(0));
+            Assert.Contains("[chat] Sewn: Buccaneer Hat", h.Execute("tick 50"));
+            string inv = h.Execute("inv 10 100 10");
+            Assert.Contains("0: talvovex:pattern-buccaneer x1 {durability=7}", inv);   // simple pattern: 8 uses
+            Assert.Contains("7: talvovex:clothes-head-buccaneer-hat x1 {", inv);
+            Assert.Contains("cyterex:craftedBy=Player1", inv);
+            Assert.Contains("cyterex:craftedByUid=player1uid", inv);
+            Assert.DoesNotContain("1: ", inv);                                        // the velvet was used
             Assert.Equal(1, TailoringData.Count(h.Player, "col:buccaneer"));
-            Assert.Contains(h.Output, l => l.Contains("[chat] Sewn: Buccaneer Hat"));
+            Assert.Contains("hand: talvovex:clothes-head-buccaneer-hat x1", h.Execute("take 7"));
         }
 
-        [Fact]
-        public void MasterworkRollMarksTheGarmentForSlowerWear()
+        // A host whose talvovex.json makes every sew a masterwork.
+        static Host MasterworkLoom(out BETailoringLoom be)
         {
-            var h = Loom(out var be);
-            AttireConfigService.Tailoring.MasterworkBaseChance = 1; AttireConfigService.Tailoring.MasterworkMaxChance = 1;
-            be.Inventory[0].Itemstack = Stack(h, "talvovex:pattern-buccaneer");
-            be.Select("buccaneer-sash");
-            be.Inventory[1].Itemstack = Stack(h, "talvovex:cloth-velvet", 3);
-            be.RequestSew(h.Player);
-            h.Execute("tick 50");
-            var made = be.Inventory[BETailoringLoom.OutputSlotId].Itemstack;
-            Assert.True(made.Attributes.GetBool("cyterex:masterwork"));
-            Assert.Equal(0.5f, made.Attributes.GetFloat("cyterex:wearMult"));
-            Assert.Contains(h.Output, l => l.Contains("[chat] A masterwork: Buccaneer Sash!"));
+            string data = Path.Combine(Path.GetTempPath(), "talvovex-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "talvovex.json"), "{ \"Version\": 2, \"Tailoring\": { \"MasterworkBaseChance\": 1, \"MasterworkMaxChance\": 1 } }");
+            var h = Host.Start(data);
+            TailoringRecipes.Reload(h.Sapi); TailoringRecipes.Reload(h.Capi);
+            h.Execute("place talvovex:tailoringloom-north 10 100 10");
+            be = (BETailoringLoom)h.Server.GetBlockEntity(At);
+            return h;
         }
 
         [Fact]
@@ -182,35 +173,41 @@ namespace Games.Tests
         {
             var h = Loom(out var be);
             h.Execute("use 10 100 10");
-            Click(h, "mode");
+            h.Execute("click mode");
             Assert.Equal(BETailoringLoom.ModeRepair, be.Mode);
             h.Execute("hold talvovex:clothes-head-buccaneer-hat");
+            // The stand-in game wears no clothes over time: the test wears the hat down.
             h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetFloat("condition", 0.5f);
-            Put(h, be, 0, 1);
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
             var recipe = be.CurrentRecipe;
             Assert.Equal(new[] { "talvovex:cloth-velvet", "game:flaxtwine" }, recipe.Components.Select(c => c.Ingredient.Code.ToString()));
             Assert.All(recipe.Components, c => Assert.Equal(1, c.Quantity));
-            Give(h, "talvovex:cloth-velvet", 1); Give(h, "game:flaxtwine", 1);
-            Click(h, "autofill");
-            Click(h, "sew");
-            h.Execute("tick 120");
-            Assert.Equal(1f, be.Inventory[BETailoringLoom.OutputSlotId].Itemstack.Attributes.GetFloat("condition"));
-            Assert.Contains(h.Output, l => l.Contains("[chat] Mended: Buccaneer Hat"));
+            h.Execute("hold talvovex:cloth-velvet 1");
+            h.Execute("craft game:flaxtwine 1");
+            h.Execute("click autofill");
+            h.Execute("click sew");
+            Assert.Contains("[chat] Mended: Buccaneer Hat", h.Execute("tick 120"));
+            Assert.Contains("7: talvovex:clothes-head-buccaneer-hat x1 {condition=1", h.Execute("inv 10 100 10"));
         }
 
         [Fact]
-        public void AutoFillTakesFromHotbarAndBackpackOnlyWhatTheRecipeLacks()
+        public void AutoFillTakesOnlyWhatTheRecipeLacks()
         {
             var h = Loom(out var be);
-            be.Inventory[0].Itemstack = Stack(h, "talvovex:pattern-ashen-scribe");
-            var bag = h.Player.InventoryManagerNative.Backpack;
-            h.Player.InventoryManagerNative.Hotbar[1].Itemstack = Stack(h, "game:cloth-plain", 4);
-            bag[0].Itemstack = Stack(h, "game:cloth-plain", 9);
-            bag[1].Itemstack = Stack(h, "game:flaxtwine", 2);
-            Assert.Equal(8, be.AutoFill(h.Player));
-            Assert.Equal(6, be.Inventory[1].StackSize);
-            Assert.Equal(7, bag[0].StackSize);
-            Assert.Equal(2, be.Inventory[2].StackSize);
+            h.Execute("use 10 100 10");
+            h.Execute("hold talvovex:pattern-ashen-scribe");
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
+            h.Execute("hold game:cloth-plain 4");
+            h.Execute("put 1");                                  // 4 of the 6 by hand
+            h.Execute("hold game:cloth-plain 9");
+            h.Execute("craft game:flaxtwine 2");
+            h.Execute("click autofill");
+            string inv = h.Execute("inv 10 100 10");
+            Assert.Contains("1: game:cloth-plain x6", inv);
+            Assert.Contains("2: game:flaxtwine x2", inv);
+            Assert.Equal(7, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
             Assert.Equal("game:flaxtwine ×1", string.Join(",", be.MissingParts().Select(m => m.stack.Collectible.Code + " ×" + m.count)));
         }
 
@@ -218,15 +215,15 @@ namespace Games.Tests
         public void PickingAGarmentTileSelectsThatCut()
         {
             var h = Loom(out var be);
-            be.Inventory[0].Itemstack = Stack(h, "talvovex:pattern-buccaneer");
             h.Execute("use 10 100 10");
-            be.MarkDirty();
+            h.Execute("hold talvovex:pattern-buccaneer");
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
             h.Execute("tick 4");                                // the dialog's refresh tick rebuilds it with the pattern's choices
-            var picker = (GuiElementGarmentPicker)Dialog(h).SingleComposer.GetElement("garments");
-            picker.Bounds.CalcWorldBounds();
-            // Three tiles in one row, centred in 512: the third starts at 256 - 99 + 136.
-            picker.OnMouseDownOnElement(h.Capi, new MouseEvent((int)picker.Bounds.absX + 300, (int)picker.Bounds.absY + 10));
-            h.Pump();
+            // The picker's place on the screen, as the dialog listing shows it; three tiles in one row, centred in 512:
+            // the third starts at 256 - 99 + 136.
+            var picker = System.Text.RegularExpressions.Regex.Match(h.Execute("dialog"), @"garments GuiElementGarmentPicker (\d+),(\d+) ").Groups;
+            h.Execute($"click {int.Parse(picker[1].Value) + 300} {int.Parse(picker[2].Value) + 10}");
             Assert.Equal("buccaneer-sash", be.CurrentRecipe.Code);
         }
 
@@ -255,26 +252,33 @@ namespace Games.Tests
         // ---------- patches ----------
 
         [Fact]
-        public void TooltipNamesTheTailorAndMasterworkWearsSlower()
+        public void MasterworkGarmentNamesItsTailorAndWearsSlower()
         {
-            var h = Hosts.Start();
-            var st = Stack(h, "talvovex:clothes-waist-buccaneer-sash");
-            st.Attributes.SetString("cyterex:craftedBy", "Ada"); st.Attributes.SetInt("cyterex:craftedDay", 12);
-            st.Attributes.SetBool("cyterex:masterwork", true); st.Attributes.SetFloat("cyterex:wearMult", 0.5f);
-            var slot = new DummySlot(st);
-            var sb = new StringBuilder();
-            st.Collectible.GetHeldItemInfo(slot, sb, h.Server, false);
-            Assert.Equal("Masterwork\nSewn by Ada · Day 12\nWears out slower\n", sb.ToString().Replace("\r", ""));
+            var h = MasterworkLoom(out var be);
+            h.Execute("use 10 100 10");
+            h.Execute("hold talvovex:pattern-buccaneer");
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
+            h.Execute("hold talvovex:cloth-velvet 4");
+            h.Execute("craft game:flaxtwine 2");
+            h.Execute("click autofill");
+            h.Execute("click sew");
+            Assert.Contains("[chat] A masterwork: Buccaneer Hat!", h.Execute("tick 50"));
+            string inv = h.Execute("inv 10 100 10");
+            Assert.Contains("cyterex:masterwork=True", inv);
+            Assert.Contains("cyterex:wearMult=0.5", inv);
+            Assert.Matches(@"\[tooltip\] Buccaneer Hat\nMasterwork\nSewn by Player1 · Day \d+\nWears out slower", h.Execute("hover 7"));
+            Assert.Contains("[tooltip] Buccaneer Pattern", h.Execute("hover 0"));
+            Assert.DoesNotContain("Sewn by", h.Execute("hover 0"));
 
-            var wear = st.Collectible.GetBehavior<CollectibleBehaviorWearable>();
+            // The stand-in game wears no clothes over time: the test wears them down.
+            var slot = be.Inventory[BETailoringLoom.OutputSlotId];
+            var wear = slot.Itemstack.Collectible.GetBehavior<CollectibleBehaviorWearable>();
             wear.ChangeCondition(slot, -0.2f);
-            Assert.Equal(0.9f, st.Attributes.GetFloat("condition"), 4);
+            Assert.Equal(0.9f, slot.Itemstack.Attributes.GetFloat("condition"), 4);
             wear.ChangeCondition(slot, 0.05f);                  // repairs are not scaled
-            Assert.Equal(0.95f, st.Attributes.GetFloat("condition"), 4);
-
+            Assert.Equal(0.95f, slot.Itemstack.Attributes.GetFloat("condition"), 4);
             var plain = new DummySlot(Stack(h, "talvovex:clothes-waist-buccaneer-sash"));
-            sb.Clear(); plain.Itemstack.Collectible.GetHeldItemInfo(plain, sb, h.Server, false);
-            Assert.Equal("", sb.ToString());
             wear.ChangeCondition(plain, -0.2f);
             Assert.Equal(0.8f, plain.Itemstack.Attributes.GetFloat("condition"), 4);
         }
@@ -339,7 +343,12 @@ namespace Games.Tests
                 wares.Select(w => (string)w["code"]).OrderBy(c => c));
             var lux = JObject.Parse(h.Sapi.Assets.TryGet(new AssetLocation("game:config/tradelists/trader-luxuries.json")).ToText());
             Assert.Equal(new[] { "talvovex:clothes-upperbody-ashen-scribe-robe", "talvovex:pattern-ashen-scribe" }, ((JArray)lux["selling"]["list"]).Select(w => (string)w["code"]).OrderBy(c => c));
-            Assert.Contains("[Server Notification] [TalvoVex] loot vessels carrying our clothes/patterns: 0 of 0", h.Output);
+            Assert.Contains("[Server Notification] [TalvoVex] loot vessels carrying our clothes/patterns: 2 of 2", h.Output);
+
+            // The game's vessels drop the hat about 0.3 of the time (200 breaks: 60 expected, 30..90 is over 4 sigma).
+            int hats = 0;
+            for (int i = 0; i < 200; i++) { h.Execute("place game:lootvessel-food 5 100 5"); if (h.Execute("break 5 100 5").Contains("[drop] talvovex:clothes-head-buccaneer-hat x1")) hats++; }
+            Assert.InRange(hats, 30, 90);
         }
 
         [Fact]
@@ -399,26 +408,36 @@ namespace Games.Tests
         [Fact]
         public void InterruptedSewKeepsPartsAndTheLoomStateSurvivesASave()
         {
-            var h = Loom(out var be);
-            be.Inventory[0].Itemstack = Stack(h, "talvovex:pattern-buccaneer");
-            be.Select("buccaneer-sash");
-            be.Inventory[1].Itemstack = Stack(h, "talvovex:cloth-velvet", 3);
-            be.RequestSew(h.Player);
-            be.RequestSew(h.Player);
-            Assert.Equal("busy", be.LastDeny);
+            string data = Path.Combine(Path.GetTempPath(), "talvovex-" + System.Guid.NewGuid().ToString("N"));
+            var h = Host.Start(data);
+            TailoringRecipes.Reload(h.Sapi); TailoringRecipes.Reload(h.Capi);
+            h.Execute("place talvovex:tailoringloom-north 10 100 10");
+            h.Execute("use 10 100 10");
+            h.Execute("hold talvovex:pattern-buccaneer");
+            h.Execute("inv 10 100 10");
+            h.Execute("put 0");
+            h.Execute("tick 4");
+            var picker = System.Text.RegularExpressions.Regex.Match(h.Execute("dialog"), @"garments GuiElementGarmentPicker (\d+),(\d+) ").Groups;
+            h.Execute($"click {int.Parse(picker[1].Value) + 300} {int.Parse(picker[2].Value) + 10}");   // the sash
+            h.Execute("hold talvovex:cloth-velvet 3");
+            h.Execute("put 1");
+            h.Execute("click sew");
+            h.Execute("click sew");
+            h.Execute("tick 4");
+            Assert.Contains("The loom is busy", h.Execute("dialog"));
+            h.Execute("take 1 1");
             h.Execute("tick 10");
-            be.Inventory[1].TakeOut(1);
-            h.Execute("tick 10");
-            Assert.Equal("interrupted", be.LastDeny);
-            Assert.Equal(2, be.Inventory[1].StackSize);
+            Assert.Contains("Sewing was interrupted", h.Execute("dialog"));
+            Assert.Contains("1: talvovex:cloth-velvet x2", h.Execute("inv 10 100 10"));
 
-            var tree = new TreeAttribute(); be.ToTreeAttributes(tree);
-            var copy = new BETailoringLoom { Pos = At.Copy() };
-            copy.FromTreeAttributes(tree, h.Server);
-            copy.Initialize(h.Sapi);
-            Assert.Equal("buccaneer-sash", copy.CurrentRecipe.Code);
-            Assert.Equal(2, copy.Inventory[1].StackSize);
-            Assert.Equal("talvovex:pattern-buccaneer", ((BETailoringLoom)h.Client.GetBlockEntity(At)).Inventory[0].Itemstack.Collectible.Code.ToString());
+            h.Stop();
+            var again = Host.Start(data);
+            TailoringRecipes.Reload(again.Sapi); TailoringRecipes.Reload(again.Capi);
+            string inv = again.Execute("inv 10 100 10");
+            Assert.Contains("0: talvovex:pattern-buccaneer x1", inv);
+            Assert.Contains("1: talvovex:cloth-velvet x2", inv);
+            Assert.Equal("buccaneer-sash", ((BETailoringLoom)again.Server.GetBlockEntity(At)).CurrentRecipe.Code);
+            Assert.Equal("talvovex:pattern-buccaneer", ((BETailoringLoom)again.Client.GetBlockEntity(At)).Inventory[0].Itemstack.Collectible.Code.ToString());
         }
     }
 }
