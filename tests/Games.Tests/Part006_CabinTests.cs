@@ -199,6 +199,10 @@ namespace Games.Tests
             Assert.Contains("[dialog opened] LargeContainerDialog", Part006_WorkshopTests.Open(h, client, quern.Value.Id));
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
             Assert.Contains(h.Player.InventoryManager.Inventories.Keys, id => id.StartsWith("gccworkplace-"));
+            // A click on the window's input slot puts the held stack in through the session.
+            h.Execute("hold game:rock-granite 4");
+            h.Execute("click slots 0");
+            Assert.Contains("slots 0: game:rock-granite x4", h.Execute("dialog"));
         }
 
         static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using GameHost;
 using UniversalDisplayLib;
 using UniversalDisplayLib.Materials;
@@ -30,7 +31,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute($"place {block} {At.X} {At.Y} {At.Z}");
-            h.Player.Entity.Pos.SetPos(At.X, At.Y, At.Z + 2);
+            h.Execute($"/tp {At.X} {At.Y} {At.Z + 2}");
             if (held != null) h.Execute($"hold {held} {n}");
             return h;
         }
@@ -67,8 +68,10 @@ namespace Games.Tests
             var h = WithCase(held: "universaldisplaylib:crate", n: 4);
             // The crate is 3 high on an 8 high surface: two fit on the floor cell, a third's base (6) is still inside, a fourth's (9) is not.
             for (int i = 0; i < 4; i++) Click(h, "0-8-8");
-            Assert.NotNull(Server(h).SlotById("0-8-8"));
-            Assert.Null(Server(h).SlotById("0-8-8-1"));
+            string stored = h.Execute($"inv {At.X} {At.Y} {At.Z}");
+            Assert.Contains("(3 slots)", stored);
+            Assert.Equal(3, stored.Split("universaldisplaylib:crate x1").Length - 1);
+            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
         }
 
         [Fact]
@@ -81,6 +84,17 @@ namespace Games.Tests
             h.Tick(60);                              // auto-close after 2 s
             Assert.False(Server(h).paneStates[0]);
             Assert.Equal("windowdisplay-closed", h.Server.GetBlock(At).Code.Path);
+        }
+
+        [Fact]
+        public void CtrlAndAWrenchOnTheWindowSwapItForTheNextBlockOfItsLadder()
+        {
+            var h = WithCase(Window, held: "game:wrench-iron", n: 1);
+            h.Execute($"use {At.X} {At.Y} {At.Z}");
+            Assert.Equal("windowdisplay-open", h.Server.GetBlock(At).Code.Path);   // without ctrl the window opens
+            h.Execute("keys ctrl");
+            h.Execute($"use {At.X} {At.Y} {At.Z}");
+            Assert.Contains("[block] universaldisplaylib:displaycase", h.Execute($"look {At.X} {At.Y} {At.Z}"));
         }
 
         [Fact]
@@ -98,7 +112,7 @@ namespace Games.Tests
             Assert.Equal(15f, Server(h).customRotationDegBySlot["0-8-8"]);
             Assert.Equal(0.25f, Server(h).ChosenHeightVoxels("0-8-8"));
 
-            h.Player.Entity.Pos.SetPos(At.X + 20, At.Y, At.Z);   // out of the 12 block reach: ignored
+            h.Execute($"/tp {At.X + 20} {At.Y} {At.Z}");   // out of the 12 block reach: ignored
             h.Execute("wheel 1");
             Assert.Equal(0.25f, Server(h).ChosenHeightVoxels("0-8-8"));
         }
@@ -107,9 +121,12 @@ namespace Games.Tests
         public void PlacementRotationAndHeightFollowThePlayerAndAreKeptInRange()
         {
             var h = WithCase();
-            UniversalDisplayLibMod.ClientChannel.SendPacket(new PlacementRotationPacket { Deg = -15 });
-            UniversalDisplayLibMod.ClientChannel.SendPacket(new PlacementHeightPacket { Voxels = 9.5f });
-            h.Pump();
+            Click(h, "0-8-8", "look");
+            h.Execute("keys ctrl");
+            h.Execute("wheel -1");
+            h.Execute("keys shift");
+            for (int i = 0; i < 40; i++) h.Execute("wheel 1");   // 10 voxels up, held at the 8 voxel limit
+            h.Execute("keys");
             Assert.Equal(345, PlacementRotation.For(h.Sapi, h.Player));
             Assert.Equal(8f, PlacementHeight.For(h.Sapi, h.Player));
             Click(h, "0-8-8");                      // placing uses them, then resets them
@@ -136,6 +153,14 @@ namespace Games.Tests
             string said = h.Execute(".udedit");
             Assert.Contains("[dialog opened] GuiDialogItemTuner", said);
             Assert.Contains("4 x 4 x 4 voxels", said);
+
+            h.Execute("type size-0 6");
+            h.Execute("type rotation-1 90");
+            Assert.Contains("[chat] Display entries written to", h.Execute("click setsize"));
+            h.Execute("click settransform");
+            string written = File.ReadAllText(TuningFiles.LogPath);
+            Assert.Contains("\"width\": 6,", written);
+            Assert.Contains("\"rotation\": { \"x\": 0, \"y\": 90, \"z\": 0 }", written);
         }
 
         [Fact]
@@ -222,7 +247,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             var far = new BlockPos(5000, 110, 5000);   // the live windows list is process-wide: keep away from the other tests' windows
             h.Execute($"place {Window} {far.X} {far.Y} {far.Z}");
-            h.Player.Entity.Pos.SetPos(far.X, far.Y, far.Z + 2);
+            h.Execute($"/tp {far.X} {far.Y} {far.Z + 2}");
             int opened = 0;
             System.Action<BEUniversalDisplay, int, bool> seen = (be, pane, open) => { if (open && ReferenceEquals(be.Api, h.Sapi)) opened++; };
             BEUniversalDisplay.PaneChanged += seen;
