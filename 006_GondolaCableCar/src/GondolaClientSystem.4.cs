@@ -223,7 +223,7 @@ internal sealed partial class GondolaClientSystem : IRenderer
         var cache = GondolaCableCarModSystem.For(api)?.ClientMediumCircuits;
         var profile = draftSelection == null
             ? ItemMediumLoopKit.Profile(player.InventoryManager.ActiveHotbarSlot.Itemstack)?.Code ?? plannerConstructionProfile
-            : draftConstructionProfile ?? ItemMediumLoopKit.Profile(draftHeldStack)?.Code;
+            : draftConstructionProfile;
         if (selection == null || cache == null || profile == null) return;
         var selected = GondolaUtil.ReadPlannerSelection(player.Entity);
         // Falls back to an empty record when no loop or selected structure is found, so a first

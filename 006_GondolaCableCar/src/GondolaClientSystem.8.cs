@@ -13,12 +13,14 @@ internal sealed partial class GondolaClientSystem : IRenderer, IDisposable
     /// <summary>
     /// The frame's construction preview for what the player is about to place, picked as the server
     /// picks the placement: a cabin, utility, medium loop or Large single profile chosen in the
-    /// planner (or a held medium loop kit), else the kit held or standing for the planner's profile.
+    /// planner or held as a medium loop kit, else the kit held or standing for the planner's profile.
     /// </summary>
     private void DrawPlanningPreview()
     {
         IClientPlayer player = api.World.Player;
         if (player?.Entity is null) return;
+        // A held medium loop kit is the construction choice, as a profile chosen in the planner's menu is.
+        if (plannerPreviewStack is null) plannerConstructionProfile = ItemMediumLoopKit.Profile(player.InventoryManager.ActiveHotbarSlot?.Itemstack)?.Code;
         ItemStack stack = plannerPreviewStack ?? player.InventoryManager.ActiveHotbarSlot?.Itemstack;
         string profile = draftSelection is null ? plannerConstructionProfile : draftConstructionProfile;
         if (profile is not null && CabinConstructionProfiles.ByCode.ContainsKey(profile)) DrawCabinConstructionPreview(player);
