@@ -129,12 +129,6 @@ namespace Games.Tests
             Assert.Equal("small-station", site.ProfileCode);
         }
 
-        static void Give(Host h, int slot, string code, int quantity) => h.OnServer(() =>
-        {
-            var c = (Vintagestory.API.Common.CollectibleObject)h.Server.GetItem(new Vintagestory.API.Common.AssetLocation(code)) ?? h.Server.GetBlock(new Vintagestory.API.Common.AssetLocation(code));
-            h.Player.InventoryManagerNative.Hotbar[slot].Itemstack = new Vintagestory.API.Common.ItemStack(c, quantity);
-        });
-
         // Pays every stage of the small station site at 512000 108 512003 with the material it asks for.
         static void PayEveryStage(Host h, ConstructionSiteWorld sites)
         {
@@ -155,7 +149,7 @@ namespace Games.Tests
         static ConstructionSiteWorld SmallStationSite(Host h)
         {
             PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
-            Give(h, 1, "game:mortar", 64);
+            h.Execute("craft game:mortar 64");
             return GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
         }
 

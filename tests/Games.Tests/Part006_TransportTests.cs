@@ -165,7 +165,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
-            h.OnServer(() => h.Player.InventoryManagerNative.Hotbar[1].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:mortar")), 64));
+            h.Execute("craft game:mortar 64");
             h.Execute("hold game:rock-granite 64");
             h.Execute("use 512000 108 512003");
             Assert.Single(Site(h).Built);
@@ -191,7 +191,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
-            h.OnServer(() => h.Player.InventoryManagerNative.Hotbar[1].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:mortar")), 64));
+            h.Execute("craft game:mortar 64");
             h.Execute("hold game:rock-granite 64");
             h.Execute("use 512000 108 512003");
             h.Execute("hold game:rock-granite 64");
