@@ -38,14 +38,8 @@ namespace Games.Tests
             ConstructionMaterial.Mortar => "game:mortar", _ => "gondolacablecar:" + m.ToString().ToLowerInvariant()
         };
 
-        static ItemStack Stack(Host h, string code, int n)
-        {
-            var loc = new AssetLocation(code);
-            return new ItemStack((CollectibleObject)h.Server.GetItem(loc) ?? h.Server.GetBlock(loc), n);
-        }
-
         // A large structure placed by the planner's placement packet (z blocks along the route), then each stage paid by a `use`
-        // on its site block with the stage's materials in the hotbar (the main one in hand); the last stage completes it.
+        // on its site block with the stage's materials in the inventory (the main one in hand); the last stage completes it.
         internal static LargeSingleNode Build(Host h, string profile, int z, bool clearSelection)
         {
             if (clearSelection) h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
@@ -57,15 +51,14 @@ namespace Games.Tests
             Part006_TransportTests.Tp(h, at.X + 0.5, at.Y + 1, at.Z + 2.5);
             foreach (var stage in LargeSingleConstructionAssembly.For(site).Stages)
             {
-                h.OnServer(() =>
-                {
-                    var hotbar = h.Player.InventoryManagerNative.Hotbar;
-                    for (int i = 0; i < 10; i++) hotbar[i].Itemstack = null;
-                    int slot = 0;
-                    foreach (var ingredient in stage.Ingredients)
-                        for (int left = ingredient.Quantity; left > 0; left -= 64) hotbar[slot++].Itemstack = Stack(h, Code(ingredient.Material), System.Math.Min(64, left));
-                    h.Player.InventoryManagerNative.ActiveHotbarSlotNumber = 0;
-                });
+                // The main material held, the rest crafted into the inventory.
+                bool held = false;
+                foreach (var ingredient in stage.Ingredients)
+                    for (int left = ingredient.Quantity; left > 0; left -= 64)
+                    {
+                        h.Execute((held ? "craft " : "hold ") + Code(ingredient.Material) + " " + System.Math.Min(64, left));
+                        held = true;
+                    }
                 h.Execute($"use {at.X} {at.Y} {at.Z}");
             }
             return GondolaCableCarModSystem.For(h.Sapi).LargeWorld.Store.FindNode(site.SiteId)?.Nodes.Single(n => n.Id == site.SiteId);
