@@ -239,7 +239,7 @@ namespace BrineVanWeb
                     if (!p.Achievements.TryGetValue(id, out var a)) p.Achievements[id] = a = new AchievementRecord { AchievementId = id };
                     a.Progress = (int?)c["progress"] ?? a.Progress;
                     bool unlocked = (bool?)c["unlocked"] ?? false;
-                    if (unlocked && !a.Unlocked) a.UnlockedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                    if (unlocked && !a.Unlocked) a.UnlockedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                     a.Unlocked |= unlocked;
                     return true;
                 }
