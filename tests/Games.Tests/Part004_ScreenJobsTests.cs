@@ -46,7 +46,7 @@ namespace Games.Tests
             // From the hotbar the rift refuses to charge.
             h.Execute("hold brinevan:pocketrift");
             string refused = h.Execute("use 20 100 20 1");
-            Assert.Contains("[error pocketrift] brinevan:pocketrift-need-bagslot", refused);
+            Assert.Contains("[error pocketrift] Charge the pocket rift in a bag slot.", refused);
             Assert.DoesNotContain("PocketRiftHud", refused);
 
             h.OnServer(() =>

@@ -195,9 +195,9 @@ namespace Games.Tests
             Assert.Contains("[dialog opened] ServerInfoGui", h.Execute("tick 1"));
             var info = OpenDialog<ServerInfoGui>(h);
             Assert.Equal(new[] { "brinevan:serverinfo-tab-rules", "brinevan:serverinfo-tab-quests" }, ServerInfoGui.Tabs.Select(t => t.TabLangKey));
-            Assert.Equal("brinevan:serverinfo-rules", info.CurrentBodyText);
+            Assert.Equal("Be kind to each other.", info.CurrentBodyText);
             h.OnClient(() => info.SelectTab(7));
-            Assert.Equal("brinevan:serverinfo-quests", info.CurrentBodyText);
+            Assert.Equal("Talk to the ferryman for quests.", info.CurrentBodyText);
         }
     
         [Fact]

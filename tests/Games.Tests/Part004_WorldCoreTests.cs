@@ -148,7 +148,7 @@ namespace Games.Tests
 
         // ------------------------------------------------------------------ chat notify preferences
 
-        static int Broadcasts(string output) => output.Split('\n').Count(l => l.StartsWith("[chat]") && l.Contains("ach-broadcast"));
+        static int Broadcasts(string output) => output.Split('\n').Count(l => l.StartsWith("[chat]") && l.Contains("unlocked the achievement"));
 
         static Vintagestory.Server.ServerPlayer JoinSecond(Host h) => h.OnServer(() => h.Server.JoinPlayer("uid-alt", "Alt", "suplayer"));
 
