@@ -1,3 +1,4 @@
+using ArcanumLib.Discovery;
 using Vintagestory.API.Server;
 
 namespace VsQuest;

@@ -5,6 +5,7 @@ using ArcanumLib.Common;
 using ArcanumLib.Network;
 using ArcanumLib.Particles;
 using VsQuest;
+using VsQuest.Combat;
 using VsQuest.Services;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

@@ -1,4 +1,5 @@
 using System;
+using VsQuest.Harmony.Players;
 using ArcanumLib.Sounds;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;

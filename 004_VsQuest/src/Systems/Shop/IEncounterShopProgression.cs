@@ -11,6 +11,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.GameContent;
 using ArcanumLib.Progression;
+using ArcanumLib.Events.Payloads;
 using VsQuest.Events;
 
 namespace VsQuest.Systems.Shop

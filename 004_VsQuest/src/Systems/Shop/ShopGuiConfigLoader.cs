@@ -1,4 +1,5 @@
 using System;
+using ArcanumLib.Services;
 using Newtonsoft.Json;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;

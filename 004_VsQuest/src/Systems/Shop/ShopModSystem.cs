@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using ArcanumLib.Common;
+using ArcanumLib.Services;
 using Newtonsoft.Json;
 using ProtoBuf;
 using Vintagestory.API.Client;
