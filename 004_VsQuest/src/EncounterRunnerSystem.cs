@@ -689,7 +689,7 @@ namespace VsQuest
             return GetCurrencyFromDefinitions(playerUid);
         }
 
-        List<(string bossKey, string displayName, string difficulty, bool isBeaten)> ICombatQuestModule.GetBossProfileEntries()
+        List<(string EntityCode, string BossKey, string QuestId, bool HasTiers)> ICombatQuestModule.GetBossProfileEntries()
         {
             var result = new List<(string, string, string, bool)>();
             foreach (var def in definitions.Values)
@@ -756,11 +756,11 @@ namespace VsQuest
         /// Returns per-tier clear rankings for a player × boss pair.
         /// Each entry carries the player's stats plus the rank-1 entry and their own standing.
         /// </summary>
-        List<(int tier, int successCount, int failCount, double bestHours, int bestMask, string bestBarText, double bestWallClockSeconds)>
+        List<(int Tier, int LifetimeClears, int DeathlessClears, double BestTimeSeconds, int ServerRank, string RecordHolder, double RecordSeconds)>
             ICombatQuestModule.GetTierClears(string playerUid, string bossKey)
         {
             var result = new List<(int, int, int, double, int, string, double)>();
-            var progSys = sapi?.ModLoader?.GetModSystem<PlayerProgressionSystem>(true);
+            var progSys = sapi?.ModLoader?.GetModSystem<PlayerProgressionSystem>(isRequired: true);
             if (progSys == null || string.IsNullOrWhiteSpace(bossKey)) return result;
 
             var seenTiers = new HashSet<int>();

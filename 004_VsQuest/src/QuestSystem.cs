@@ -123,6 +123,7 @@ namespace VsQuest
 
         public override void StartClientSide(ICoreClientAPI capi)
         {
+            ClientQuestState.Current = ClientState;
             new QuestNetworkChannelRegistry(this).RegisterClient(capi);
             StartClientScreens(capi);
             StartEconomyClient(capi);
@@ -728,9 +729,10 @@ namespace VsQuest
         }
 
         public void SetFirstJoinMs(string playerUid, long unixMs) { if (playerUid != null) playtime.firstJoinMs[playerUid] = unixMs; }
-        public long GetFirstJoinMs(string playerUid) => playerUid != null ? playtime.firstJoinMs.GetValueOrDefault(playerUid) : 0;
-        public long GetLastOnlineMs(string playerUid)
-            => playerUid == null ? 0 : sessionStartMs.ContainsKey(playerUid) ? NowMs : playtime.lastOnlineMs.GetValueOrDefault(playerUid);
+        /// <summary>The player's first join (unix ms), null when none is known.</summary>
+        public long? GetFirstJoinMs(string playerUid) => playerUid != null && playtime.firstJoinMs.TryGetValue(playerUid, out long ms) ? ms : null;
+        public long? GetLastOnlineMs(string playerUid)
+            => playerUid == null ? null : sessionStartMs.ContainsKey(playerUid) ? NowMs : playtime.lastOnlineMs.TryGetValue(playerUid, out long ms) ? ms : null;
 
         /// <summary>Consecutive days, ending today or yesterday, on which the player logged in.</summary>
         public int GetLoginStreak(string playerUid)

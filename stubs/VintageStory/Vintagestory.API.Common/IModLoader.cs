@@ -18,7 +18,7 @@ namespace Vintagestory.API.Common
     {
         IEnumerable<Mod> Mods { get; }
         IEnumerable<ModSystem> Systems { get; }
-        T GetModSystem<T>(bool withInheritance = true) where T : ModSystem;
+        T GetModSystem<T>(bool isRequired = true) where T : ModSystem;
         ModSystem GetModSystem(string fullName);
         Mod GetMod(string modID);
         bool IsModEnabled(string modID);

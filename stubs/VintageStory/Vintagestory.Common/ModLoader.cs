@@ -20,8 +20,8 @@ namespace Vintagestory.Common
         public readonly List<ModSystem> SystemList = new List<ModSystem>();
         public IEnumerable<Mod> Mods => ModList;
         public IEnumerable<ModSystem> Systems => SystemList;
-        public T GetModSystem<T>(bool withInheritance = true) where T : ModSystem
-            => (T)SystemList.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));
+        public T GetModSystem<T>(bool isRequired = true) where T : ModSystem
+            => (T)SystemList.FirstOrDefault(s => isRequired ? s is T : s.GetType() == typeof(T));
         public ModSystem GetModSystem(string fullName) => SystemList.FirstOrDefault(s => s.GetType().FullName == fullName);
         public Mod GetMod(string modID) => ModList.FirstOrDefault(m => m.Info.ModID == modID);
         public bool IsModEnabled(string modID) => GetMod(modID) != null;

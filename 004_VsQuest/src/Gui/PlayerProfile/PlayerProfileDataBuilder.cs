@@ -273,10 +273,10 @@ namespace VsQuest.Gui.PlayerProfile
             {
                 // A missing or disabled date is sent as 0 rather than null.
                 packet.FirstJoinMs = (profileConfig?.ShowFirstJoinDate ?? true)
-                    ? qs.GetFirstJoinMs(uid)
+                    ? (qs.GetFirstJoinMs(uid) ?? 0L)
                     : 0L;
                 packet.LastOnlineMs = (profileConfig?.ShowLastOnlineDate ?? true)
-                    ? qs.GetLastOnlineMs(uid)
+                    ? (qs.GetLastOnlineMs(uid) ?? 0L)
                     : 0L;
                 // The login streak has no visibility option and is always sent when the quest
                 // system exists.
@@ -318,17 +318,16 @@ namespace VsQuest.Gui.PlayerProfile
                     // Tier breakdowns exist only for trial bosses. Every other boss gets an empty
                     // list.
                     var tiers = isTrial
-                        // The module's tuple: tier, clears, deathless clears, best seconds, rank, record holder, record seconds.
                         ? combatModuleForProfile.GetTierClears(uid, bossKey).Select(t =>
                             new PlayerProfileBossTierEntry
                             {
-                                Tier             = t.Item1,
-                                Clears           = t.Item2,
-                                DeathlessClears  = t.Item3,
-                                BestTimeSeconds  = t.Item4,
-                                ServerRank       = t.Item5,
-                                RecordHolder     = t.Item6,
-                                RecordSeconds    = t.Item7
+                                Tier             = t.Tier,
+                                Clears           = t.LifetimeClears,
+                                DeathlessClears  = t.DeathlessClears,
+                                BestTimeSeconds  = t.BestTimeSeconds,
+                                ServerRank       = t.ServerRank,
+                                RecordHolder     = t.RecordHolder,
+                                RecordSeconds    = t.RecordSeconds
                             }).ToList()
                         : new List<PlayerProfileBossTierEntry>();
 

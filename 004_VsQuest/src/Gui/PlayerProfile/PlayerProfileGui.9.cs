@@ -51,12 +51,7 @@ namespace VsQuest.Gui.PlayerProfile
             }
             else
             {
-                // The client's own quest state: the active quests the server last sent it.
-                activeQuests = capi.ModLoader.GetModSystem<QuestSystem>()?.ClientState.ActiveQuests
-                    .Where(d => !string.IsNullOrWhiteSpace(d?.questId))
-                    .Select(d => new ActiveQuest { questId = d.questId, questGiverId = d.questGiverId, currentStageIndex = d.currentStageIndex,
-                        ClientState = new ActiveQuestClientState { ProgressText = d.progressText ?? "", IsCompletableOnClient = d.isCompletable, IsCurrentStageCompleteOnClient = d.isCurrentStageComplete } })
-                    .ToList();
+                activeQuests = ClientQuestState.GetActiveQuests();
                 activeCount = activeQuests?.Count ?? 0;
             }
 

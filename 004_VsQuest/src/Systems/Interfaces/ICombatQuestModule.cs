@@ -93,7 +93,7 @@ namespace VsQuest.Systems.Interfaces
         /// Get boss profile entries for /cq pbp player-bested-bosses command.
         /// Returns boss keys (and optional metadata like name, difficulty, beaten status).
         /// </summary>
-        List<(string bossKey, string displayName, string difficulty, bool isBeaten)> GetBossProfileEntries();
+        List<(string EntityCode, string BossKey, string QuestId, bool HasTiers)> GetBossProfileEntries();
 
         /// <summary>
         /// Get the best result for a player against a specific boss.
@@ -107,7 +107,7 @@ namespace VsQuest.Systems.Interfaces
         /// and survive <c>/cq reset_quests</c>. <c>bestHours</c> is in-game hours (Calendar.TotalHours) — retained for
         /// backward compatibility; <c>bestWallClockSeconds</c> is the replacement (wall-clock).
         /// </summary>
-        List<(int tier, int successCount, int failCount, double bestHours, int bestMask, string bestBarText, double bestWallClockSeconds)> GetTierClears(string playerUid, string bossKey) => new();
+        List<(int Tier, int LifetimeClears, int DeathlessClears, double BestTimeSeconds, int ServerRank, string RecordHolder, double RecordSeconds)> GetTierClears(string playerUid, string bossKey) => new();
 
         /// <summary>
         /// The boss category (e.g. "dawnrot") a bossKey belongs to, or null for ungrouped bosses.
