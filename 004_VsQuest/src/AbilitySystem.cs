@@ -712,7 +712,7 @@ namespace VsQuest
                 // Periodic EveryTick trigger for player abilities
                 if (entity is EntityPlayer player)
                 {
-                    DispatchEvent(AbilityTrigger.OnTick, player, new AbilityContext
+                    DispatchEvent(AbilityTrigger.EveryTick, player, new AbilityContext
                     {
                         Sapi = sapi, Api = sapi,
                         Player = player.Player as IServerPlayer,

@@ -23,5 +23,6 @@ namespace VsQuest
         OnCastComplete = 15,
         OnStackThreshold = 16,
         OnChargeReady = 17,
+        EveryTick = 18,
     }
 }

@@ -274,6 +274,30 @@ namespace VsQuest
             }
         }
 
+        /// <summary>The warning in the devouring maw's and the dune vigil's terms: the fallback debuff id and name, warningId the ability code.</summary>
+        protected void RegisterBossAbilityWarning(float durationSeconds, double maxWarnDistance, string debuffNameKey, string fallbackDebuffId,
+            string fallbackDebuffName, string icon, string color, string warningId, Func<EntityPlayer, bool> playerFilter = null)
+            => RegisterBossAbilityWarning(durationSeconds, (float)maxWarnDistance, debuffNameKey, fallbackDebuffId, fallbackDebuffName, icon, color,
+                warningId, playerFilter, center: null);
+
+        /// <summary>The warning in the phalanx's terms: icon is the fallback code, icon2 the HUD icon, entryKey the ability code.</summary>
+        protected void RegisterBossAbilityWarning(float duration, float fullRangeSq, string debuffNameKey, string icon, string labelFallback,
+            string icon2, string accentColor, string entryKey, Func<EntityPlayer, bool> fullPressureShouldApply)
+            => RegisterBossAbilityWarning(duration, fullRangeSq, debuffNameKey, icon, labelFallback, icon2, accentColor, entryKey,
+                fullPressureShouldApply, center: null);
+
+        /// <summary>The warning in the solar judgment's and prism's terms: effect and abilityName are the fallbacks, debuffId the ability code; an optional behaviour's entity is the centre.</summary>
+        protected void RegisterBossAbilityWarning(float durationSec, double maxRange, string debuffNameKey, string effect, string abilityName,
+            string icon, string color, string debuffId, Func<EntityPlayer, bool> predicate, EntityBehavior optionalBehavior = null, BossAbilityStage stage = null)
+            => RegisterBossAbilityWarning(durationSec, (float)maxRange, debuffNameKey, effect, abilityName, icon, color, debuffId, predicate,
+                center: optionalBehavior?.entity?.Pos.XYZ, stage: stage);
+
+        /// <summary>The warning in the solar sweep's terms: a title key names it in place of debuffNameKey; boss abilities carry no description or detail.</summary>
+        protected void RegisterBossAbilityWarning(float durationSec, double range, string debuffNameKey, string fallbackCode, string fallbackName,
+            string fallbackIcon, string fallbackColor, string fallbackDescription, string titleKey, string detailKey, BossAbilityStage stage)
+            => RegisterBossAbilityWarning(durationSec, (float)range, titleKey ?? debuffNameKey, fallbackCode, fallbackName, fallbackIcon, fallbackColor,
+                center: null, stage: stage);
+
         /// <summary>Damages the alive players within radius of center; falloff scales by distance.</summary>
         protected void ApplyRadialDamage(Vec3d center, float radius, float damage, EnumDamageType type,
             Func<double, double> falloff = null, Action<EntityPlayer> onHit = null, Action<EntityPlayer> afterHit = null)

@@ -17,5 +17,6 @@ namespace VsQuest
         EncounterCompleted = 9,
         EncounterFailed = 10,
         SeasonalEvent = 11,
+        Case = 12,
     }
 }

@@ -208,7 +208,7 @@ namespace VsQuest
             string title = Lang.Get("brinevan:encounter-admin-title");
 
             SingleComposer = capi.Gui.CreateCompo("EncounterAltarConfig", dialog)
-                .AddArcanumDialogBackground(bg, true, true)
+                .AddArcanumDialogBackground(bg, withBorder: true, showTexture: true)
                 .AddDialogTitleBar(title, () => TryClose())
                 .BeginChildElements(bg)
                 .AddStaticText(Lang.Get("brinevan:encounter-admin-encounter-id"), label, encounterIdLabel)

@@ -339,7 +339,7 @@ namespace VsQuest
                 hitThisTick.Add(player.PlayerUID);
 
                 nearby.ReceiveDamage(
-                    DamageHelper.Create(entity, EnumDamageType.PiercingAttack, true),
+                    DamageHelper.Create(entity, EnumDamageType.PiercingAttack, isBoss: true),
                     damage);
 
                 if (activeStage.slowFactor > 0f)

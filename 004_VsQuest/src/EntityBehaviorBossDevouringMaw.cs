@@ -238,15 +238,15 @@ namespace VsQuest
             float durationSeconds = (stage.windupMs + stage.biteDelayMs) / 1000f;
 
             RegisterBossAbilityWarning(
-                durationSeconds,
-                64f,
-                stage.debuffNameKey,
-                "devouring-maw",
-                "Devouring Maw",
-                "☠",
-                "#9F1239",
-                $"{PropertyName()}",
-                pe => pe.Pos.SquareDistanceTo(entity.Pos.XYZ) <= 64.0 * 64.0
+                durationSeconds: durationSeconds,
+                maxWarnDistance: 64f,
+                debuffNameKey: stage.debuffNameKey,
+                fallbackDebuffId: "devouring-maw",
+                fallbackDebuffName: "Devouring Maw",
+                icon: "☠",
+                color: "#9F1239",
+                warningId: $"{PropertyName()}",
+                playerFilter: pe => pe.Pos.SquareDistanceTo(entity.Pos.XYZ) <= 64.0 * 64.0
             );
         }
 

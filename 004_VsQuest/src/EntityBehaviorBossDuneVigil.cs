@@ -389,14 +389,14 @@ namespace VsQuest
             float warningDurationSeconds = (stage.windupMs + (stage.durationSec * 1000f)) / 1000f;
 
             RegisterBossAbilityWarning(
-                warningDurationSeconds,
-                stage.maxTargetRange,
-                stage.debuffNameKey,
-                "dune-vigil",
-                "Dune Vigil",
-                "⚡",
-                "#D6D3D1",
-                PropertyName()
+                durationSeconds: warningDurationSeconds,
+                maxWarnDistance: stage.maxTargetRange,
+                debuffNameKey: stage.debuffNameKey,
+                fallbackDebuffId: "dune-vigil",
+                fallbackDebuffName: "Dune Vigil",
+                icon: "⚡",
+                color: "#D6D3D1",
+                warningId: PropertyName()
             );
         }
     }

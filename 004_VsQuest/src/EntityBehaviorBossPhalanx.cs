@@ -207,14 +207,14 @@ namespace VsQuest
             // "bossphalanx" entry in EndPhalanx and StopAbility.
             RegisterBossAbilityWarning(
                 duration,
-                64.0f,
-                stage.debuffNameKey,
-                "phalanx",
-                "Phalanx",
-                "⚔",
-                "#D4A44A",
-                "bossphalanx",
-                pe => pe.Pos.SquareDistanceTo(entity.Pos.XYZ) <= 4096
+                fullRangeSq: 64.0f,
+                debuffNameKey: stage.debuffNameKey,
+                icon: "phalanx",
+                labelFallback: "Phalanx",
+                icon2: "⚔",
+                accentColor: "#D4A44A",
+                entryKey: "bossphalanx",
+                fullPressureShouldApply: pe => pe.Pos.SquareDistanceTo(entity.Pos.XYZ) <= 4096
             );
         }
 

@@ -220,14 +220,14 @@ namespace VsQuest
             float warnDuration = (stage.windupMs + stage.beamTravelTimeMs) / 1000f;
             RegisterBossAbilityWarning(
                 warnDuration,
-                64f,
-                stage.debuffNameKey,
-                "solar-judgment",
-                "Solar Judgment",
-                "☀",
-                "#F59E0B",
-                "bosssolarjudgment",
-                pe => pe.Pos.SquareDistanceTo(entity.Pos.XYZ) <= 64.0 * 64.0,
+                maxRange: 64f,
+                debuffNameKey: stage.debuffNameKey,
+                effect: "solar-judgment",
+                abilityName: "Solar Judgment",
+                icon: "☀",
+                color: "#F59E0B",
+                debuffId: "bosssolarjudgment",
+                predicate: pe => pe.Pos.SquareDistanceTo(entity.Pos.XYZ) <= 64.0 * 64.0,
                 stage: stage);
         }
 

@@ -320,13 +320,13 @@ namespace VsQuest
                 endTimeSec,
                 stage.maxTargetRange,
                 stage.debuffNameKey,
-                "solar-prism",
-                "Solar Prism",
-                "☀",
-                "#60A5FA",
-                PropertyName(),
-                null,
-                null,
+                effect: "solar-prism",
+                abilityName: "Solar Prism",
+                icon: "☀",
+                color: "#60A5FA",
+                debuffId: PropertyName(),
+                predicate: null,
+                optionalBehavior: null,
                 stage);
         }
 

@@ -233,16 +233,16 @@ namespace VsQuest
         {
             float warningDurationSec = (stage.windupMs + stage.durationSec * 1000f) / 1000f;
             RegisterBossAbilityWarning(
-                warningDurationSec,
-                stage.maxTargetRange,
-                stage.debuffNameKey,
-                "solar-sweep",
-                "Solar Sweep",
-                "☀",
-                "#F97316",
-                null,
-                null,
-                null,
+                durationSec: warningDurationSec,
+                range: stage.maxTargetRange,
+                debuffNameKey: stage.debuffNameKey,
+                fallbackCode: "solar-sweep",
+                fallbackName: "Solar Sweep",
+                fallbackIcon: "☀",
+                fallbackColor: "#F97316",
+                fallbackDescription: null,
+                titleKey: null,
+                detailKey: null,
                 stage);
         }
 

@@ -782,7 +782,8 @@ namespace VsQuest
             string[] candidateRoots = new string[]
             {
                 Path.Combine(sapi.GetOrCreateDataPath(".."), "..", "cyterex quest framework", "quests"),
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "quests")
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "quests"),
+                @"C:\Users\devuser\Desktop\QuestProject\cyterex quest framework\quests"
             };
 
             foreach (string root in candidateRoots)

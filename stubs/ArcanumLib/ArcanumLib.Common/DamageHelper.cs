@@ -19,8 +19,9 @@ namespace ArcanumLib.Common
                 IgnoreInvFrames = ignoreInvFrames
             };
 
-        public static DamageSource Create(Entity source, EnumDamageType type, bool ignoreInvFrames = false)
-            => Make(EnumDamageSource.Entity, source, null, type, 0, 1f, ignoreInvFrames);
+        /// <summary>Damage from an entity; a boss's damage (isBoss) ignores the target's invulnerability frames.</summary>
+        public static DamageSource Create(Entity source, EnumDamageType type, bool isBoss = false)
+            => Make(EnumDamageSource.Entity, source, null, type, 0, 1f, isBoss);
         public static DamageSource Create(Entity source, EnumDamageType type, int tier, bool ignoreInvFrames = false)
             => Make(EnumDamageSource.Entity, source, null, type, tier, 1f, ignoreInvFrames);
         public static DamageSource Create(Entity source, Entity cause, EnumDamageType type, int tier, float knockback, bool ignoreInvFrames)

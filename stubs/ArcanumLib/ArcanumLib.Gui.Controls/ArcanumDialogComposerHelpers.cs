@@ -8,6 +8,13 @@ namespace ArcanumLib.Gui.Controls
     public static class ArcanumDialogComposerHelpers
     {
         public static GuiComposer AddArcanumDialogBackground(this GuiComposer composer, ElementBounds bounds, bool withTitleBar = true, bool withOrnaments = true, bool closeOnOutsideClick = false)
+            => Background(composer, bounds, withTitleBar, true, withOrnaments);
+
+        /// <summary>The background with or without its border (and corner ornaments) and its textured title strip.</summary>
+        public static GuiComposer AddArcanumDialogBackground(this GuiComposer composer, ElementBounds bounds, bool withBorder, bool showTexture)
+            => Background(composer, bounds, showTexture, withBorder, withBorder);
+
+        private static GuiComposer Background(GuiComposer composer, ElementBounds bounds, bool withTitleBar, bool withBorder, bool withOrnaments)
             => composer.AddStaticCustomDraw(bounds, (ctx, surface, b) =>
             {
                 b.CalcWorldBounds();
@@ -15,7 +22,8 @@ namespace ArcanumLib.Gui.Controls
                 ArcanumGuiTheme.FillRoundedRectVerticalGradient(ctx, x, y, w, h, r, ArcanumGuiTheme.SurfaceBase, ArcanumGuiTheme.SurfaceDeepest);
                 if (withTitleBar)
                     ArcanumGuiTheme.FillRoundedRect(ctx, x, y, w, GuiElement.scaled(31), r, ArcanumGuiTheme.SurfaceCard);
-                ArcanumGuiTheme.StrokeRoundedRect(ctx, x, y, w, h, r, ArcanumGuiTheme.BorderDefault, GuiElement.scaled(1.5));
+                if (withBorder)
+                    ArcanumGuiTheme.StrokeRoundedRect(ctx, x, y, w, h, r, ArcanumGuiTheme.BorderDefault, GuiElement.scaled(1.5));
                 if (withOrnaments)
                     foreach (var (cx, cy) in new[] { (x, y), (x + w, y), (x, y + h), (x + w, y + h) })
                         ArcanumGuiTheme.FillCircle(ctx, cx, cy, GuiElement.scaled(3), ArcanumGuiTheme.BorderSilver);

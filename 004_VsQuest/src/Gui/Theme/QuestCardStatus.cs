@@ -20,7 +20,6 @@ namespace VsQuest.Gui.Theme
         Completed,
         Locked,
         Cooldown,
-        Reserved,
-        Claimed, Ready
+        Reserved
     }
 }

@@ -1051,7 +1051,7 @@ namespace VsQuest.Systems.Shop
                         fullMessage.Replace("{0}", playerName).Replace("{1}", itemDisplay));
                 }, msg, EnumChatType.Notification,
                     string.IsNullOrWhiteSpace(reward.EventId)
-                        ? DiscordBroadcastKind.CaseReward
+                        ? DiscordBroadcastKind.Case
                         : DiscordBroadcastKind.SeasonalEvent,
                     new ChatNotifyScope("casereward").With(player.PlayerUID));
             }
