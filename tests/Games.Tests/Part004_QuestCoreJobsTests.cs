@@ -44,7 +44,7 @@ namespace Games.Tests
             .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize);
 
         static void SmithReputation(Host h, int value) =>
-            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<ReputationSystem>().SetReputationValue(h.Player, ReputationScope.Npc, "smith", value));
+            Assert.Contains($"Reputation 'smith' for Player1:", h.Execute($"/avq rep set Player1 smith {value}"));
 
         /// <summary>The forge's requirements met (the wolf hunt done, 5 reputation with the smith), then the forge started.</summary>
         static void StartForge(Host h)
