@@ -51,23 +51,16 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             SpawnShopkeeper(h);
-            h.Execute("/avq quest start brinevan:shopvisit");
-            var shop = Open<ShopGui>(h);
-            Assert.NotNull(shop);
-            Assert.Equal("brinevan:warden", shop.ShopId);
-
             h.Execute("/avq cur add Player1 gold 10");
-            Buy(h, "case:warden");
-            var reel = Open<CaseOpenAnimationGui>(h);
-            Assert.NotNull(reel);
+            Assert.Contains("[dialog opened] ShopGui", h.Execute("/avq quest start brinevan:shopvisit"));
+            Assert.Contains("case:warden — 5 cur", h.Execute("dialog"));
+            Assert.Contains("[dialog opened] CaseOpenAnimationGui", h.Execute("click buy-case:warden"));
             Assert.Contains("Currency 'gold' for Player1: 5", h.Execute("/avq cur get Player1 gold"));
 
-            h.Tick(12 * 20 + 80);
-            Assert.Null(Open<CaseOpenAnimationGui>(h));
-            var token = Find(h, "brinevan:questtoken");
-            Assert.NotNull(token);
-            Assert.Equal("brinevan:wardentoken", token.Attributes.GetString("brinevan:actionitemid"));
-            Assert.Equal("worn", token.Attributes.GetString("brinevan:qualityId"));
+            string landed = h.Execute("tick 320");
+            Assert.Contains("[dialog closed] CaseOpenAnimationGui", landed);
+            Assert.Contains("got <font color=\"#9CA3AF\"><i>Warden's token</i> [WORN]</font> from a case!", landed);
+            Assert.Contains("brinevan:questtoken x1 {brinevan:actionitemid=brinevan:wardentoken", h.Execute("inv"));
         }
 
         [Fact]
