@@ -81,24 +81,13 @@ namespace Games.Tests
         public void AltarOpensItsGuisAndStartsTheChosenEncounter()
         {
             var h = Hosts.Start();
-            var pos = new BlockPos(512004, 110, 512004);
-            h.Place("brinevan:encountercontrol", pos);
-            int start = h.Output.Count;
-            h.Execute("use 512004 110 512004");
-            h.Tick(2);
-            Assert.Contains("[dialog opened] EncounterAltarGui", h.OutputSince(start));
+            h.Execute("place brinevan:encountercontrol 512004 110 512004");
+            Assert.Contains("[dialog opened] EncounterAltarGui", h.Execute("use 512004 110 512004"));
+            Assert.Contains("[dialog closed] EncounterAltarGui", h.Execute("click startBtn"));
+            h.Execute("tick 10");
+            Assert.Contains("Status: Active", h.Execute("/avq encounter status wolftrial"));
             h.Execute("keys shift");
-            h.Execute("use 512004 110 512004");
-            h.Tick(2);
-            Assert.Contains("[dialog opened] EncounterAltarConfigGui", h.OutputSince(start));
-            h.Execute("keys");
-
-            // The altar GUI's start button sends this packet.
-            h.OnClient(() => ((IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 5001,
-                Vintagestory.API.Util.SerializerUtil.Serialize(new EncounterAltarGuiData { encounterId = "wolftrial", difficultyId = "normal" })));
-            h.Pump();
-            h.Tick(10);
-            Assert.True(h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner("wolftrial")?.IsActive);
+            Assert.Contains("[dialog opened] EncounterAltarConfigGui", h.Execute("use 512004 110 512004"));
         }
 
         [Fact]

@@ -441,8 +441,7 @@ namespace Games.Tests
             h.Execute("place brinevan:altar-temporal " + AtText);
             Assert.Contains("[dialog opened] TemporalAltarGui", h.Execute("use " + AtText));
             h.Execute("hold brinevan:temporalgear 3");
-            h.OnClient(() => AltarNetworkHandler.SendFuelRequest(h.Capi, At, 0));
-            Assert.Contains("Added 3 fuel for 21 days", h.Execute("tick 1"));
+            Assert.Contains("Added 3 fuel for 21 days", h.Execute("click Refuel"));
             var snapshot = ServerBe<BlockEntityAltarTemporal>(h).BuildSnapshot();
             Assert.True(snapshot.IsActive);
             Assert.Equal(21, snapshot.DaysRemaining, 3);
