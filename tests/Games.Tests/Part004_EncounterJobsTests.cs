@@ -242,17 +242,14 @@ namespace Games.Tests
             Assert.False(MaySpawn(512008.5));
             Assert.True(MaySpawn(512030.5));
 
-            int start = h.Output.Count;
             h.Execute("keys shift");
-            h.Execute("use 512005 1 512000");
+            Assert.Contains("[dialog opened] RegionControlConfigGui", h.Execute("use 512005 1 512000"));
             h.Execute("keys");
-            h.Tick(2);
-            Assert.Contains("[dialog opened] RegionControlConfigGui", h.OutputSince(start));
-
-            // The config dialog's save button sends this packet.
-            h.OnClient(() => ((IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 5201,
-                SerializerUtil.Serialize(new RegionControlConfigData { zoneRadius = 10 })));
-            h.Pump();
+            // Default spawns and the temporal hold switched off, no warmth, saved.
+            h.Execute("click disableDefaultMobSpawns");
+            h.Execute("click disableTemporalStabilityDrain");
+            h.Execute("type regionWarmth 0");
+            Assert.Contains("[dialog closed] RegionControlConfigGui", h.Execute("click saveBtn"));
             h.Tick(20);
             Assert.True(MaySpawn(512008.5));
             Assert.False(h.OnServer(() => watched.GetBool("brinevan:encounter:temporalblocker")));
