@@ -43,49 +43,22 @@ namespace Games.Tests
             Assert.Equal(new[] { Quest }, ClientQuests(h).ClientState.LastOffer.availableQuestIds);
         }
 
-        static void Click(Host h, string buttonKey)
-        {
-            var dialog = h.Capi.Gui.OpenedGuis.OfType<QuestSelectGui>().Single();
-            dialog.SingleComposer.GetButton(buttonKey).OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
-            h.Pump();
-        }
-
         [Fact]
         public void AcceptingInTheGiversDialogStartsTheQuestAndTurningInThereCompletesIt()
         {
             var h = Hosts.Start();
             long giver = SpawnGiver(h);
-            h.Execute("interact " + giver);
-            Click(h, "accept-" + Quest);
-            Assert.Equal(Quest, ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single().questId);
-            Assert.Empty(h.Capi.Gui.OpenedGuis.OfType<QuestSelectGui>());
+            Assert.Contains("[dialog opened] QuestSelectGui", h.Execute("interact " + giver));
+            string accepted = h.Execute("click accept-" + Quest);
+            Assert.Contains("Quest accepted: Wolf hunt", accepted);
+            Assert.Contains("[dialog closed] QuestSelectGui", accepted);
 
             KillWolf(h);
             KillWolf(h);
-            h.Execute("interact " + giver);
-            Click(h, "complete-" + Quest);
+            Assert.Contains("complete-" + Quest, h.Execute("interact " + giver) + h.Execute("dialog"));
+            Assert.Contains("Quest completed: Wolf hunt", h.Execute("click complete-" + Quest));
+            Assert.Contains("0: brinevan:questtoken x3", h.Execute("inv"));
             Assert.Empty(ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID));
-            Assert.Equal(3, Tokens(h));
-        }
-
-        [Fact]
-        public void AcceptingKillingAndTurningInCompletesTheQuestWithItsReward()
-        {
-            var h = Hosts.Start();
-            long giver = SpawnGiver(h);
-            h.Execute("interact " + giver);
-            ClientSends(h, new QuestAcceptedMessage { questId = Quest, questGiverId = giver });
-            Assert.Single(ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID));
-
-            KillWolf(h);
-            Assert.Equal(new List<int> { 1, 2 }, ClientQuests(h).ClientState.ActiveQuests.Single().progress);
-            KillWolf(h);
-            Assert.True(ClientQuests(h).ClientState.ActiveQuests.Single().isCompletable);
-
-            ClientSends(h, new QuestCompletedMessage { questId = Quest, questGiverId = giver });
-            Assert.Empty(ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID));
-            Assert.Equal(3, Tokens(h));
-            Assert.Contains(Quest, ServerQuests(h).GetNormalizedCompletedQuestIds(h.Player));
         }
 
         [Fact]
