@@ -58,7 +58,8 @@ namespace VsQuest
             {
                 string id = aq.questId;
                 composer.AddStaticText(Title(id) + " " + (aq.progressText ?? ""), CairoFont.WhiteSmallishText(), ElementBounds.Fixed(0, y, width - 110, 24), "active-" + id);
-                if (aq.isCompletable)
+                // A met stage is turned in here as the whole quest is.
+                if (aq.isCompletable || aq.isCurrentStageComplete)
                 {
                     composer.AddSmallButton(LocalizationUtils.GetSafe("brinevan:quest-complete"), () => Complete(id), ElementBounds.Fixed(width - 100, y, 100, 24), EnumButtonStyle.Normal, "complete-" + id);
                 }

@@ -86,19 +86,21 @@ namespace Games.Tests
         public void CraftingThenSmeltingCarriesTheForgeThroughItsStages()
         {
             var h = Hosts.Start();
-            StartForge(h);
-            int tokens = Tokens(h);
+            long giver = h.Spawn("brinevan:questgiver", new Vec3d(5, 100, 5)).EntityId;
+            h.Execute("/avq quest start brinevan:wolfhunt");
+            h.Execute("/avq quest complete brinevan:wolfhunt");
+            SmithReputation(h, 5);
+            Assert.Contains("Offered: Forge (brinevan:forge)", h.Execute("interact " + giver));
+            Assert.Contains("Quest accepted: Forge", h.Execute("click accept-" + Forge));
             h.Execute("craft brinevan:ashsling");
-            Assert.Equal(new List<int> { 1, 1 }, Progress(h, Forge));
-            TurnIn(h, Forge);
-            Assert.Equal(1, Active(h, Forge).currentStageIndex);
+            Assert.Contains("Active: Forge craftitem: 1/1", h.Execute("interact " + giver));
+            Assert.Contains("Forge: stage 1 done", h.Execute("click complete-" + Forge));
             Assert.Equal("brinevan:forge-desc-smelting", Active(h, Forge).customDescriptionLangKey);
             h.Execute("smelt brinevan:ashstone 2");
             h.Execute("smelt brinevan:ashstone 2");
-            Assert.Equal(new List<int> { 3, 3 }, Progress(h, Forge));
-            TurnIn(h, Forge);
-            Assert.Null(Active(h, Forge));
-            Assert.Equal(tokens + 2, Tokens(h));
+            Assert.Contains("Active: Forge smeltitem: 3/3", h.Execute("interact " + giver));
+            Assert.Contains("Quest completed: Forge", h.Execute("click complete-" + Forge));
+            Assert.Contains("brinevan:questtoken x5", h.Execute("inv"));
             Assert.Equal("true", h.Player.Entity.WatchedAttributes.GetString("brinevan:smith"));
         }
 
