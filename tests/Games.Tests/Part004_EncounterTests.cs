@@ -180,19 +180,14 @@ namespace Games.Tests
         public void NightSpawnsSurgeUpToTheDoubledCapOnlyAtNight()
         {
             var h = Hosts.Start();
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
-            h.Tick(60);
-            Assert.Equal(0, Wolves(h));   // the host starts at 8 in the morning
+            h.Execute("/tp 512000.5 1 512000.5");
+            h.Execute("tick 60");
+            Assert.DoesNotContain("brinevan:wolf", h.Execute(".encdiag"));   // the host starts at 8 in the morning
 
-            ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 13;
-            int start = h.Output.Count;
-            h.Tick(200);
-            Assert.Contains("The wolves are restless tonight.", h.OutputSince(start));
-            Assert.Equal(4, Wolves(h));
-
-            ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 12;
-            h.Tick(40);
-            Assert.Contains("The wolves settle down.", h.OutputSince(start));
+            // 8 to 20 o'clock, then the night's first seconds.
+            Assert.Contains("The wolves are restless tonight.", h.Execute("tick 16000"));
+            Assert.Contains("brinevan:wolf x4", h.Execute(".encdiag"));
+            Assert.Contains("The wolves settle down.", h.Execute("tick 12000"));
         }
 
         // ------------------------------------------------------------------ boss patches
