@@ -146,16 +146,13 @@ namespace Games.Tests
             Assert.DoesNotContain("AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
             h.Execute("/gamemode creative");
             Assert.Contains("[dialog opened] AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
-            var menu = OpenDialog<AdminRadialMenuGui>(h);
-
-            h.OnClient(() => menu.Select(ItemIndex(menu, "shield")));
-            Assert.Contains("[AdminRadial] God mode enabled", h.Execute("tick 1"));
+            // Twelve items around the screen centre (960, 540), clockwise from the top: the shield is the tenth.
+            Assert.Equal((9, 12), (ItemIndex(OpenDialog<AdminRadialMenuGui>(h), "shield"), OpenDialog<AdminRadialMenuGui>(h).Items.Count));
+            Assert.Contains("[AdminRadial] God mode enabled", h.Execute("click 815 501") + h.Execute("tick 1"));
             Assert.True(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("brinevan:godmode")));
 
             h.Execute("key brinevan:adminradial");
-            menu = OpenDialog<AdminRadialMenuGui>(h);
-            h.OnClient(() => menu.Select(ItemIndex(menu, "explosion")));
-            Assert.Contains("Debug damage enabled.", h.Execute("tick 1"));
+            Assert.Contains("Debug damage enabled.", h.Execute("click 815 579") + h.Execute("tick 1"));   // the ninth, debug damage
             Assert.Contains("player1uid", DebugDamageCommandHandler.EnabledPlayers);
             DebugDamageCommandHandler.EnabledPlayers.Clear();
         }

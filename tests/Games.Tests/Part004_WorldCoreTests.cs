@@ -50,10 +50,9 @@ namespace Games.Tests
             h.Execute("/avq rune level ashen-core 3");
             h.Tick(1);
             Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key runesability"));
-            var menu = OpenDialog<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
-            Assert.Equal(2, menu.Items.Count);
-            h.OnClient(() => menu.Select(1));
-            Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("tick 2"));
+            Assert.Equal(2, OpenDialog<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h).Items.Count);
+            // The second item: the left half of the ring around the screen centre.
+            Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("click 810 540") + h.Execute("tick 2"));
             Assert.Equal(0, Stacks(h, "emberbrand"));
             Assert.False(Jumps(h));
             h.Tick(30);

@@ -40,6 +40,17 @@ namespace ArcanumLib.Gui.RadialMenu
         /// <summary>Named look of the menu ("runic", "bone", "sand", "default").</summary>
         public void SetStyle(string styleName) => StyleName = styleName;
 
+        /// <summary>A click outside the inner ring picks the item whose slice holds the mouse: the items share the circle
+        /// around the screen centre, clockwise from the top.</summary>
+        public override void OnMouseDown(MouseEvent args)
+        {
+            double dx = args.X - capi.Render.FrameWidth / 2.0, dy = args.Y - capi.Render.FrameHeight / 2.0;
+            if (Items.Count == 0 || Math.Sqrt(dx * dx + dy * dy) < InnerRadius) return;
+            double angle = (Math.Atan2(dx, -dy) + 2 * Math.PI) % (2 * Math.PI);
+            Select((int)(angle / (2 * Math.PI / Items.Count)) % Items.Count);
+            args.Handled = true;
+        }
+
         /// <summary>Runs the item's action as a click would; a disabled item does nothing.</summary>
         public bool Select(int index)
         {
