@@ -95,6 +95,9 @@ namespace Games.Tests
             for (int i = 0; i < 100 && packet?.PlayerName != "Wanderer"; i++) { System.Threading.Thread.Sleep(20); h.Execute("tick 1"); packet = h.OnClient(() => handler.LastPacket); }
             Assert.Equal("Wanderer", packet?.PlayerName);
             Assert.Equal(1, packet.UnlockedAchievements);
+            // The website keeps the unlock time in seconds, as the profile reads it.
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            Assert.InRange(packet.AchievementUnlockedAt[Ach], now - 60, now + 1);
         }
 
         static Entity WaveWolf(Host h) => h.OnServer(() => h.Sapi.World.LoadedEntities.Values.FirstOrDefault(e => e.Alive && e.Code?.ToString() == "brinevan:wolf"));
