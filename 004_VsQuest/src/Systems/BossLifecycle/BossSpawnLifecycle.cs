@@ -318,7 +318,7 @@ namespace VsQuest.Systems.BossLifecycle
             // Compares squared distances to avoid a square root; the range is a sphere, so height
             // counts too.
             double rangeSq = range * range;
-            for (int i = 0; i < players.Length; i++)
+            for (int i = 0; i < players.Count; i++)
             {
                 var p = players[i];
                 if (p?.Entity?.Pos == null) continue;
