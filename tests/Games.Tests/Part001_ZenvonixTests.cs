@@ -71,11 +71,16 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void StormVoteNoKeepsTheStorm()
+        public void StormComingIntoTheWarningWindowOpensTheVoteAndNoKeepsIt()
         {
-            var h = Start();
+            // Storms every 0.1 days: the first storm ends after 0.1 days (2880 ticks), the next is then within the warning window.
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterex-patches.json"), "{\"TemporalStormBalance\": {\"FrequencyDays\": 0.1, \"FrequencyVariance\": 0}}");
+            var h = Host.Start(dataPath: dir);
             var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
-            h.Execute("/stormvote start 15");
+            string ticked = h.Execute("tick 2950");
+            Assert.True(ticked.Contains("[dialog opened] TemporalStormVoteHud"), ticked);
             double scheduled = stability.StormData.nextStormTotalDays;
             Assert.Contains("The storm comes (1 no, 0 yes)", Run(h, "/no"));
             Assert.Equal(scheduled, stability.StormData.nextStormTotalDays);

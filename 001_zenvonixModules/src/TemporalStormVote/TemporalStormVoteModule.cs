@@ -61,11 +61,6 @@ namespace zenvonix.Modules.TemporalStormVote
 
         public string Name => "TemporalStormVote";
 
-        public TemporalStormVoteModule()
-        {
-            Instance = this;
-        }
-
         public static TemporalStormVoteModule? Instance { get; private set; }
 
         public void Initialize(Harmony harmony, ICoreAPI api)
@@ -74,6 +69,7 @@ namespace zenvonix.Modules.TemporalStormVote
 
             if (api.Side == EnumAppSide.Server)
             {
+                Instance = this;
                 _sapi = (ICoreServerAPI)api;
                 ApplyPatch();
                 RegisterCommands();
