@@ -668,20 +668,40 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void DiscordImagesCommandSwitchesImagesAndChatShowsThem()
+        public void DiscordImagesCommandSwitchesImagesAndChatDrawsThem()
         {
             var h = Start();
             h.Execute(".discordimages off");
             Assert.False(zenvonix.ZenvoNix.Config.EnableDiscordImages);
             Assert.Contains("\"EnableDiscordImages\": false", System.IO.File.ReadAllText(System.IO.Path.Combine(h.Capi.GetOrCreateDataPath("ModConfig"), "cyterex-patches.json")));
             var font = Vintagestory.API.Client.CairoFont.WhiteSmallText();
-            string Shown(string vtml) => h.OnClient(() => string.Join("|", Vintagestory.API.Client.VtmlUtil.Richtextify(h.Capi, vtml, font).Select(c => c.GetType().Name + ":" + (c as Vintagestory.API.Client.RichTextComponent)?.DisplayText)));
+            Vintagestory.API.Client.RichTextComponentBase[] Parts(string vtml) => h.OnClient(() => Vintagestory.API.Client.VtmlUtil.Richtextify(h.Capi, vtml, font));
+            string Shown(string vtml) => string.Join("|", Parts(vtml).Select(c => c.GetType().Name + ":" + (c as Vintagestory.API.Client.RichTextComponent)?.DisplayText));
             Assert.Equal("RichTextComponent:[Вложение]", Shown("<img src=\"https://cdn.example/a/cat.png\"/>"));
             h.Execute(".dimg toggle");
             Assert.True(zenvonix.ZenvoNix.Config.EnableDiscordImages);
-            Assert.Equal("RichTextComponentImage:[cat.png]", Shown("<img src=\"https://cdn.example/a/cat.png?size=2\"/>"));
             Assert.StartsWith("LinkTextComponent:", Shown("<img src=\"https://cdn.example/clip.MP4#t=3\"/>"));
             Assert.Equal("", Shown("<img/>"));
+
+            // The chat line's image is fetched from its address and drawn: a placeholder first, then the red picture.
+            using var bmp = new SkiaSharp.SKBitmap(64, 64);
+            bmp.Erase(SkiaSharp.SKColors.Red);
+            using var site = Site(new System.Collections.Generic.Dictionary<string, object> { ["/a/cat.png"] = SkiaSharp.SKImage.FromBitmap(bmp).Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray() }, out string baseUrl);
+            var image = Assert.IsType<zenvonix.Modules.DiscordImages.RichTextComponentImage>(Assert.Single(Parts("<img src=\"" + baseUrl + "/a/cat.png?size=2\"/>")));
+            byte[] Drawn() => h.OnClient(() =>
+            {
+                using var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, 600, 400);
+                using var ctx = new Cairo.Context(surface);
+                image.CalcBounds(null, 0, 0, 0, out _);
+                image.ComposeElements(ctx, surface);
+                surface.Flush();
+                var b = image.BoundsPerLine[0];
+                int at = (int)(b.Y + b.Height / 2) * surface.Stride + (int)(b.X + b.Width / 2) * 4;
+                return surface.Data.Skip(at).Take(4).ToArray();
+            });
+            Assert.NotEqual(new byte[] { 0, 0, 255, 255 }, Drawn());
+            for (int i = 0; i < 100 && !Drawn().SequenceEqual(new byte[] { 0, 0, 255, 255 }); i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
+            Assert.Equal(new byte[] { 0, 0, 255, 255 }, Drawn());
             h.Execute(".discordimages");
             Assert.Contains("[dialog opened] GuiDialogDiscordImages", h.Execute("tick 1"));
         }
@@ -758,8 +778,8 @@ namespace Games.Tests
             Assert.Equal(new[] { "Website", "Discord" }, presence.Buttons.Select(b => b.Label));
         }
 
-        /// <summary>A small site on 127.0.0.1 answering the site API's paths with the JSON given per path.</summary>
-        static System.Net.HttpListener Site(System.Collections.Generic.Dictionary<string, string> pages, out string baseUrl)
+        /// <summary>A small site on 127.0.0.1 answering the site API's paths with the JSON (or the bytes) given per path.</summary>
+        static System.Net.HttpListener Site(System.Collections.Generic.Dictionary<string, object> pages, out string baseUrl)
         {
             var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start();
@@ -775,8 +795,8 @@ namespace Games.Tests
                 {
                     System.Net.HttpListenerContext ctx;
                     try { ctx = listener.GetContext(); } catch { return; }
-                    string body = pages.TryGetValue(ctx.Request.Url.AbsolutePath, out string b) ? b : "{\"ok\":false}";
-                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                    object body = pages.TryGetValue(ctx.Request.Url.AbsolutePath, out object b) ? b : "{\"ok\":false}";
+                    byte[] bytes = body as byte[] ?? System.Text.Encoding.UTF8.GetBytes((string)body);
                     ctx.Response.ContentType = "application/json";
                     ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     ctx.Response.Close();
@@ -789,7 +809,7 @@ namespace Games.Tests
         public void SiteReaderShowsAnArticleFromTheSiteAndSiteContentSwitchesItOff()
         {
             var h = Start();
-            var pages = new System.Collections.Generic.Dictionary<string, string>
+            var pages = new System.Collections.Generic.Dictionary<string, object>
             {
                 ["/articles/api/view"] = "{\"ok\":true,\"title\":\"Spring update\",\"contentHtml\":\"<h2>News</h2><p>Boats are <b>faster</b> &amp; safer.</p><p>See <a href=\\\"/wiki?c=rules&amp;p=pvp\\\">PvP rules</a>.</p><table><tr><th>Ship</th><th>Speed</th></tr><tr><td>Cog</td><td>12</td></tr></table>\"}",
                 ["/articles/api/list"] = "{\"ok\":true,\"articles\":[{\"id\":7,\"title\":\"Spring update\"}]}",
