@@ -463,27 +463,33 @@ namespace Games.Tests
             Assert.Equal("zenvonix-teleportarrive", h.Player.Entity.WatchedAttributes.GetTreeAttribute("brinevan:playeranim").GetString("start"));
         }
 
+        /// <summary>Writes a WorldEdit schematic file of the host's data folder: a box of one block type.</summary>
+        static void Schematic(Host h, string name, int sizeX, int sizeY, int sizeZ, string code)
+        {
+            var indices = new System.Collections.Generic.List<uint>();
+            for (uint x = 0; x < sizeX; x++) for (uint z = 0; z < sizeZ; z++) for (uint y = 0; y < sizeY; y++) indices.Add(x | z << 10 | y << 20);
+            var schem = new { SizeX = sizeX, SizeY = sizeY, SizeZ = sizeZ, BlockCodes = new System.Collections.Generic.Dictionary<int, string> { [0] = code }, Indices = indices, BlockIds = indices.Select(i => 0) };
+            System.IO.File.WriteAllText(System.IO.Path.Combine(h.Sapi.GetOrCreateDataPath("WorldEdit"), name + ".json"), Newtonsoft.Json.JsonConvert.SerializeObject(schem));
+        }
+
         [Fact]
         public void TerrainStitchBlendsAPastedPlateauAndUndoesIt()
         {
             var h = Start();
             Assert.Equal("No pasted schematic to stitch", Run(h, "/tms paste"));
             Assert.Equal("Nothing to undo", Run(h, "/tms undo"));
-            var ba = h.Server.BlockAccessor;
-            int rock = h.Server.GetBlock(new Vintagestory.API.Common.AssetLocation("game:rock-granite")).Id;
-            h.OnServer(() => { for (int x = 70; x < 150; x++) for (int z = 70; z < 150; z++) ba.SetBlock(rock, new Vintagestory.API.MathTools.BlockPos(x, 100, z)); });
-            // WorldEdit pastes an 8x8 plateau of rock, six blocks high, standing on the flat ground.
-            var schem = new Vintagestory.API.Common.BlockSchematic { SizeX = 8, SizeY = 6, SizeZ = 8 };
-            schem.BlockCodes[0] = new Vintagestory.API.Common.AssetLocation("game:rock-granite");
-            for (uint x = 0; x < 8; x++) for (uint z = 0; z < 8; z++) for (uint y = 0; y < 6; y++) { schem.Indices.Add(x | z << 10 | y << 20); schem.BlockIds.Add(0); }
-            var tool = new Vintagestory.ServerMods.WorldEdit.ImportTool { ba = ba, workspace = new Vintagestory.ServerMods.WorldEdit.WorldEditWorkspace { PlayerUID = h.Player.PlayerUID, PreviewBlockData = schem, PreviewPos = new Vintagestory.API.MathTools.BlockPos(106, 101, 106) } };
-            h.OnServer(() => tool.Commit());
-            h.Execute("tick 8");
+            // WorldEdit pastes flat ground, then an 8x8 plateau of rock, six blocks high, standing on it.
+            Schematic(h, "ground", 80, 1, 80, "game:rock-granite");
+            Schematic(h, "plateau", 8, 6, 8, "game:rock-granite");
+            // Each block change is a packet to the client, so the ground's message arrives a few ticks later.
+            Assert.Contains("[chat] 6400 blocks pasted", h.Execute("/we import ground 70 100 70") + h.Execute("tick 8"));
+            Assert.Equal("384 blocks pasted", Run(h, "/we import plateau 106 101 106"));
 
             Assert.Equal("Preview shown (width 8, inner 2)", Run(h, "/tms preview 8 2"));
             Assert.Equal("Stitching with width 8, inner 2...", Run(h, "/tms paste 8 2"));
             Assert.Equal("A stitch is still running", Run(h, "/tms undo"));
             Assert.Contains("[chat] Stitched ", h.Execute("tick 100"));
+            var ba = h.Server.BlockAccessor;
             int Top(int x, int z) => h.OnServer(() => ba.GetRainMapHeightAt(x, z));
             int raised = Top(104, 109);
             Assert.InRange(raised, 101, 106);
@@ -504,17 +510,9 @@ namespace Games.Tests
         public void TerrainStitcherToolStepsItsWidthAndTurnsAutoStitchOn()
         {
             var h = Start();
-            zenvonix.Modules.TerrainStitch.SchematicPasteTracker.Clear();  // no paste of an earlier test counts
-            var item = new zenvonix.Modules.TerrainStitch.ItemTerrainStitcher { Code = new Vintagestory.API.Common.AssetLocation("zenvonix:terrainstitcher") };
-            var slot = h.Player.InventoryManager.ActiveHotbarSlot;
-            slot.Itemstack = new Vintagestory.API.Common.ItemStack(item);
-            string Use(int mode)
-            {
-                item.SetToolMode(slot, h.Player, null, mode);
-                var handling = Vintagestory.API.Common.EnumHandHandling.NotHandled;
-                h.OnServer(() => item.OnHeldInteractStart(slot, h.Player.Entity, null, null, true, ref handling));
-                return h.Execute("tick 1");
-            }
+            h.Execute("hold zenvonix:terrainstitcher");
+            Assert.Contains("2:Width +", h.Execute("toolmode"));
+            string Use(int mode) => h.Execute("toolmode " + mode) + h.Execute("use 0 100 0") + h.Execute("tick 1");
             Assert.Contains("[chat] Width 20, inner 6", Use(zenvonix.Modules.TerrainStitch.ItemTerrainStitcher.ModeWidthUp));
             Assert.Contains("[chat] Width 20, inner 4", Use(zenvonix.Modules.TerrainStitch.ItemTerrainStitcher.ModeInnerDown));
             Assert.Contains("[chat] Auto-stitch on: each paste is stitched with width 20", Use(zenvonix.Modules.TerrainStitch.ItemTerrainStitcher.ModeAuto));
@@ -951,48 +949,6 @@ namespace Games.Tests
             var h = Start();
             Assert.Equal("You have no pets yet.", Run(h, "/pet list"));
             Assert.Equal("You have no mount in your slot.", Run(h, "/mount summon"));
-        }
-    }
-}
-
-namespace Alchemy
-{
-    /// <summary>The Alchemy mod's config as the zenvonix override reaches it by name; loaded later than zenvonix starts.</summary>
-    public class AlchemyConfig
-    {
-        public static AlchemyConfig Loaded { get; set; }
-        public float MediumPotionMultiplier { get; set; } = 1f;
-    }
-}
-
-namespace Vintagestory.ServerMods.WorldEdit
-{
-    /// <summary>WorldEdit's workspace as the terrain stitcher reads it by name (the WorldEdit mod is not here).</summary>
-    public class WorldEditWorkspace
-    {
-        public string PlayerUID;
-        public Vintagestory.API.Common.BlockSchematic PreviewBlockData { get; set; }
-        public Vintagestory.API.MathTools.BlockPos PreviewPos { get; set; }
-    }
-
-    public abstract class ToolBase
-    {
-        public WorldEditWorkspace workspace;
-        public Vintagestory.API.Common.IBlockAccessor ba;
-    }
-
-    /// <summary>WorldEdit's import tool: Commit places the previewed schematic at the preview position.</summary>
-    public class ImportTool : ToolBase
-    {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void Commit()
-        {
-            var s = workspace.PreviewBlockData;
-            for (int i = 0; i < s.Indices.Count; i++)
-            {
-                uint p = s.Indices[i];
-                ba.SetBlock(ba.GetBlock(s.BlockCodes[s.BlockIds[i]]).Id, workspace.PreviewPos.AddCopy((int)(p & 1023), (int)(p >> 20 & 1023), (int)(p >> 10 & 1023)));
-            }
         }
     }
 }
