@@ -363,25 +363,14 @@ namespace Games.Tests
             Assert.Equal("Duelists\n1. Player1 — 1 wins (100%)\n2. Unknown warrior — 1 wins (100%)\n3. Bob — 0 wins (0%)", be.Text);
         }
 
-        /// <summary>A POI mod as the POI hologram reaches it by name: it knows the POIs and writes the text of holograms tied to one.</summary>
-        public class PoiSystemStandIn : ModSystem
-        {
-            public class State { public System.Collections.Generic.Dictionary<string, object> Pois { get; } = new() { ["harbor"] = 1, ["mine"] = 2 }; }
-            public class Integration
-            {
-                public ICoreAPI Api;
-                public void RegisterHologram(string poiId, BlockPos pos) => ((zenvonix.Modules.Hologram.BlockEntityPoiHologram)Api.World.BlockAccessor.GetBlockEntity(pos)).SetPoiText("POI " + poiId);
-            }
-            public State WorldState { get; } = new State();
-            public Integration HologramIntegration { get; set; }
-        }
-
         [Fact]
         public void PoiHologramDialogTiesTheHologramToAPoiWhoseModWritesItsText()
         {
-            var h = Start();
-            var poi = new cyterexpoi { HologramIntegration = new PoiSystemStandIn.Integration { Api = h.Sapi } };
-            ((Vintagestory.Common.ModLoader)h.Sapi.ModLoader).SystemList.Add(poi);
+            // The POI mod reads its POIs from its config.
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterexpoi.json"), "{\"harbor\": \"Harbor\", \"mine\": \"Old mine\"}");
+            var h = Host.Start(dataPath: dir);
             h.Execute("place zenvonix:holopoi 5 100 5");
             Assert.Contains("[dialog opened] GuiDialogHologram", h.Execute("use 5 100 5") + h.Execute("tick 2"));
             var dialog = Opened<zenvonix.Gui.GuiDialogHologram>(h);
@@ -393,7 +382,7 @@ namespace Games.Tests
             h.Execute("tick 2");
             var be = (zenvonix.Modules.Hologram.BlockEntityPoiHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
             Assert.Equal("mine", be.PoiId);
-            Assert.Equal("POI mine", be.Text);
+            Assert.Equal("Old mine", be.Text);
         }
 
         [Fact]
@@ -470,6 +459,3 @@ namespace Games.Tests
         }
     }
 }
-
-/// <summary>The POI mod's system as the POI hologram finds it (by the full name "cyterexpoi").</summary>
-public class cyterexpoi : Games.Tests.Part001_ZenvonixJobsTests.PoiSystemStandIn { }
