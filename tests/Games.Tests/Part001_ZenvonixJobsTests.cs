@@ -237,16 +237,15 @@ namespace Games.Tests
             Assert.Contains("reward type 'pet' gave nothing", redeemed);
             Assert.Equal("cat (default) 50", Run(h, "/pet list"));
 
-            var actions = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().ActionRegistry;
+            // The quests zenvonix:petunlock, petequip and pethome run the pet actions as they are accepted.
             h.Execute("/pet lock Player1 cat");
-            h.OnServer(() => actions["cyterex:unlockpet"].Execute(h.Sapi, null, h.Player, new[] { "cat" }));
-            string listed = h.Execute("/pet list");
+            string listed = h.Execute("/avq quest start zenvonix:petunlock") + h.Execute("/pet list");
             Assert.Contains("[chat] You unlocked a new pet: Cat", listed);
             Assert.Contains("[chat] cat (default) 50", listed);
-            h.OnServer(() => actions["cyterex:equippet"].Execute(h.Sapi, null, h.Player, new[] { "pet-cat-black" }));
+            h.Execute("/avq quest start zenvonix:petequip");
             Assert.Equal("zenvonix:pet-cat-black", Owned(h, "cyterexpet:owner").Code.ToString());
-            h.OnServer(() => actions["cyterex:unequippet"].Execute(h.Sapi, null, h.Player, new string[0]));
-            Assert.EndsWith("\ncat (black) 50", Run(h, "/pet list"));
+            h.Execute("/avq quest start zenvonix:pethome");
+            Assert.Equal("cat (black) 50", Run(h, "/pet list"));
         }
 
         // ------------------------------------------------------------------ mounts

@@ -714,16 +714,12 @@ namespace Games.Tests
             var h = Host.Start(dataPath: dir);
             var karma = ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>();
             karma.SetPlayerKarmaPoints("player1uid", 100);
-            var action = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().ActionRegistry["cyterex:importkarma"];
-            int from = h.Output.Count;
-            h.OnServer(() => action.Execute(h.Sapi, null, h.Player, new string[0]));
-            Assert.Equal(350, karma.GetPlayerKarmaPoints("player1uid"));
-            h.OnServer(() => action.Execute(h.Sapi, null, h.Player, new string[0]));
-            h.Execute("tick 1");
+            // The quest zenvonix:karmaimport runs the action as it is accepted.
+            Assert.Contains("[chat] Karma imported: 100 now + 250 old = 350", h.Execute("/avq quest start zenvonix:karmaimport") + h.Execute("tick 1"));
+            h.Execute("/avq quest complete zenvonix:karmaimport");
+            Assert.Contains("[chat] You have already imported your old karma.", h.Execute("/avq quest start zenvonix:karmaimport") + h.Execute("tick 1"));
             Assert.Equal(350, karma.GetPlayerKarmaPoints("player1uid"));
             Assert.Equal(350, h.Player.Entity.WatchedAttributes.GetInt("karmaPoints"));
-            string chat = h.OutputSince(from);
-            Assert.True(chat.Contains("karma-import-success") || chat.Contains("350"), chat);
             Assert.True(h.Player.Entity.WatchedAttributes.GetBool("cyterex:karma-imported"));
         }
 
@@ -734,12 +730,7 @@ namespace Games.Tests
             var stats = ModServices.Get<CyterexServerMods.Modules.Duel.Services.DuelStatisticsService>();
             stats.RecordDuel("player1uid", "Player1", "b", "Bob");
             stats.RecordDuel("c", "Cid", "player1uid", "Player1");
-            var registry = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().ActionRegistry;
-            int from = h.Output.Count;
-            h.OnServer(() => registry["cyterex:showduelstats"].Execute(h.Sapi, null, h.Player, new string[0]));
-            h.OnServer(() => registry["cyterex:showduelleaderboard"].Execute(h.Sapi, null, h.Player, new string[0]));
-            h.Execute("tick 1");
-            string chat = h.OutputSince(from);
+            string chat = h.Execute("/avq quest start zenvonix:duelrecord") + h.Execute("tick 1");
             Assert.Contains("Duels: 1 won, 1 lost (50% win rate, 1 opponents beaten)", chat);
             Assert.Contains("Top duelists:\n1. Cid (1 opponents beaten, 1/0)\n2. Player1 (1 opponents beaten, 1/1)", chat);
         }
@@ -837,13 +828,16 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void TradeArenaQuestActionOpensTheBrokerWindowAndLeavesOtherActionsToVsQuest()
+        public void TradeArenaQuestActionsListTheRegionsAndOpenTheBrokerWindow()
         {
             var h = Start();
-            h.OnServer(() => VsQuest.ActionStringExecutor.Execute(h.Sapi, null, h.Player, "tradearena ui"));
-            Assert.Contains("[dialog opened] GuiDialogTradeArena", h.Execute("tick 2"));
-            string help = h.OnServer(() => { VsQuest.ActionStringExecutor.Execute(h.Sapi, null, h.Player, "tradearena help"); return ""; }) + h.Execute("tick 1");
-            Assert.Contains("[chat] ", help);
+            // The quest's objective is a use of the clock at 7 100 7; its completion runs "tradearena help;tradearena snapshot;tradearena ui".
+            h.Execute("/avq quest start zenvonix:tradearenavisit");
+            h.Execute("place zenvonix:clock-north 7 100 7");
+            string used = h.Execute("use 7 100 7") + h.Execute("tick 2");
+            Assert.Contains("[chat] <font color=\"#f2c94c\">[Trade Arena] tradearena ui | snapshot", used);
+            Assert.Contains("[Trade Arena] There are no regions.", used);
+            Assert.Contains("[dialog opened] GuiDialogTradeArena", used);
         }
 
         [Fact]
