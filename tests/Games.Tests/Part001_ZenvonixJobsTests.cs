@@ -416,16 +416,18 @@ namespace Games.Tests
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
             System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterex-patches.json"), "{\"EnableKarmaCharacterTitle\": true}");
             var h = Host.Start(dataPath: dir);
-            var entity = h.ClientPlayer.Entity;
-            string Title(int karma) => h.OnClient(() =>
+            var karma = ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>();
+            // The character dialog's key (C) opens it, composed with the player's karma as the server sent it; the key again closes it.
+            string Title(int points)
             {
-                entity.WatchedAttributes.SetInt("karmaPoints", karma);
-                var dialog = new Vintagestory.Client.NoObf.GuiDialogCharacter(h.Capi);
-                dialog.TryOpen();
+                karma.SetPlayerKarmaPoints("player1uid", points);
+                h.Execute("tick 2");
+                Assert.Contains("[dialog opened] GuiDialogCharacter", h.Execute("key characterdialog"));
+                var dialog = h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<Vintagestory.Client.NoObf.GuiDialogCharacter>().Single());
                 string text = ((Vintagestory.API.Client.GuiElementDialogTitleBar)dialog.SingleComposer.GetElement("title")).Text;
-                dialog.TryClose();
+                Assert.Contains("[dialog closed] GuiDialogCharacter", h.Execute("key characterdialog"));
                 return text;
-            });
+            }
             Assert.EndsWith(" | Karma: 1.5k", Title(1500));
             Assert.EndsWith(" | Karma: 999", Title(999));
             Assert.EndsWith(" | Karma: -2k", Title(-2000));

@@ -19,8 +19,14 @@ namespace Vintagestory.Client.NoObf
     {
         public ClientMain Main;
         public ClientNetworkAPI NetworkNative;
-        /// <summary>The game's own hotkeys that mods look up by code.</summary>
-        public ClientCoreAPI() { RegisterHotKey("toolmodeselect", "Select tool mode", GlKeys.F); }
+        /// <summary>The game's own hotkeys that mods look up by code; the character dialog's key opens and closes it.</summary>
+        public ClientCoreAPI()
+        {
+            RegisterHotKey("toolmodeselect", "Select tool mode", GlKeys.F);
+            RegisterHotKey("characterdialog", "Character dialog", GlKeys.C, HotkeyType.GUIOrOtherControls);
+            GuiDialogCharacter characterDialog = null;
+            SetHotKeyHandler("characterdialog", _ => { (characterDialog ??= new GuiDialogCharacter(this)).Toggle(); return true; });
+        }
         public static event Action<string> OnChatShown;
         public override EnumAppSide Side => EnumAppSide.Client;
         public override INetworkAPI Network => NetworkNative;
