@@ -597,6 +597,7 @@ namespace Games.Tests
             var h = Start();
             h.Execute("tick 25");
             h.Execute("place zenvonix:bountyboard 5 100 5");
+            Assert.Contains("[block] zenvonix:bountyboard \"Bounty board\"", h.Execute("look 5 100 5"));
             h.Execute("use 5 100 5");
             Assert.Contains("[dialog opened] BountyBoardGui", h.Execute("tick 2"));
             var board = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Bounty.BountyBoardGui>().Single();

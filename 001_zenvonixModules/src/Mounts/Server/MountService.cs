@@ -376,7 +376,6 @@ public class MountService
             Dismiss(e);
     }
 
-    /// <summary>Credit a rider's accumulated distance toward distance-based skin unlocks</summary>
     /// <summary>
     /// Once a second: a player riding their own mount has the distance since the last tick added
     /// to the ride (and credited to the mount at once); a player no longer riding has the ride
@@ -403,6 +402,7 @@ public class MountService
         }
     }
 
+    /// <summary>Credit a rider's accumulated distance toward distance-based skin unlocks</summary>
     void FlushDistance(IServerPlayer p, bool keepRiding = false)
     {
         if (!riding.TryGetValue(p.PlayerUID, out var rec)) return;
