@@ -369,12 +369,9 @@ namespace Games.Tests
             var h = Host.Start(dataPath: dir);
             h.Execute("place zenvonix:holopoi 5 100 5");
             Assert.Contains("[dialog opened] GuiDialogHologram", h.Execute("use 5 100 5") + h.Execute("tick 2"));
-            var dialog = Opened<zenvonix.Gui.GuiDialogHologram>(h);
-            h.OnClient(() =>
-            {
-                ((ArcanumLib.Gui.Controls.ArcanumDropdown)dialog.SingleComposer.GetElement("poiid")).Choose(1);
-                ((ArcanumLib.Gui.Controls.ArcanumButton)dialog.SingleComposer.GetElement("save")).Click();
-            });
+            Assert.Contains("poiid ArcanumDropdown \"harbor | mine\"", h.Execute("dialog"));
+            h.Execute("click poiid mine");
+            h.Execute("click save");
             h.Execute("tick 2");
             var be = (zenvonix.Modules.Hologram.BlockEntityPoiHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
             Assert.Equal("mine", be.PoiId);

@@ -380,36 +380,20 @@ namespace Games.Tests
             Assert.Equal("game:gear-rusty", clientBag[1].Itemstack.Collectible.Code.ToString());
         }
 
-        /// <summary>
-        /// Right-clicks a hologram block on both sides (its block class is registered by ZenvoNix,
-        /// which waits for the second half, so the block is called the way the game calls it).
-        /// </summary>
-        static string UseHologram(Host h, Vintagestory.API.MathTools.BlockPos pos)
-        {
-            int from = h.Output.Count;
-            var block = new zenvonix.Modules.Hologram.BlockHologram();
-            h.OnClient(() => block.OnBlockInteractStart(h.Client, h.ClientPlayer, new BlockSelection { Position = pos }));
-            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
-            h.Execute("tick 2");
-            return h.OutputSince(from);
-        }
-
         [Fact]
         public void ClockDialogClickSilencesAnHourOnTheServer()
         {
             var h = Start();
             var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
             h.Execute("place zenvonix:clock-north 5 100 5");
-            var block = new zenvonix.Modules.Clock.BlockClock();
-            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
-            Assert.Contains("[dialog opened] GuiDialogClock", h.Execute("tick 2"));
+            Assert.Contains("[dialog opened] GuiDialogClock", h.Execute("use 5 100 5") + h.Execute("tick 2"));
             var dialog = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Clock.GuiDialogClock>().Single();
 
             // Straight up from the face's centre lies hour 0.
             var b = dialog.SingleComposer.Bounds;
             b.CalcWorldBounds();
             double cx = b.absX + b.InnerWidth / 2, cy = b.absY + 31 + (b.InnerHeight - 31 - 46) / 2;
-            h.Execute($"click {(int)cx} {(int)cy - 80}");
+            h.Execute("click " + (int)cx + " " + ((int)cy - 80));
             h.Execute("tick 2");
             var tree = new TreeAttribute();
             h.OnServer(() => h.Server.GetBlockEntity(pos).ToTreeAttributes(tree));
@@ -436,20 +420,15 @@ namespace Games.Tests
             h.OnServer(() => h.Player.Entity.TeleportTo(near));
             h.OnClient(() => h.ClientPlayer.Entity.TeleportTo(near));
             h.Execute("place zenvonix:ashenteleporter-north 5 100 5");
-            var block = new zenvonix.Modules.Teleporter.BlockAshenTeleporter();
-            ArcanumButton Button() => h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Teleporter.AshenTeleporterGui>().Single().SingleComposer.ElementList.OfType<ArcanumButton>().Single();
-
-            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
-            Assert.Contains("[dialog opened] AshenTeleporterGui", h.Execute("tick 2"));
-            h.OnClient(() => Button().Click());
-            Assert.Contains("[chat] You need a temporal gear to use the teleporter.", h.Execute("tick 2"));
+            Assert.Contains("[dialog opened] AshenTeleporterGui", h.Execute("use 5 100 5") + h.Execute("tick 2"));
+            Assert.Contains("[chat] You need a temporal gear to use the teleporter.", h.Execute("click Teleport") + h.Execute("tick 2"));
 
             h.Execute("hold game:gear-temporal 2");
-            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
+            h.Execute("use 5 100 5");
             h.Execute("tick 2");
-            h.OnClient(() => Button().Click());
+            h.Execute("click Teleport");
             h.Execute("tick 10");
-            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: game:gear-temporal x1", h.Execute("inv"));
             Assert.Equal(6.5, h.Player.Entity.Pos.X, 1);
             Assert.Equal(0.5f, h.Player.Entity.Stats.GetBlended("walkspeed"), 3);
             // A second request while charging takes no second gear.
@@ -549,16 +528,17 @@ namespace Games.Tests
             var h = Start();
             var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
             h.Execute("place zenvonix:hologram 5 100 5");
-            Assert.Contains("[dialog opened] GuiDialogHologram", UseHologram(h, pos));
-            var dialog = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Gui.GuiDialogHologram>().Single();
-            h.OnClient(() =>
-            {
-                dialog.SingleComposer.GetArcanumTextInput("text").SetValue("Welcome to Ironvale");
-                dialog.SingleComposer.GetArcanumTextInput("color").SetValue("#FF0000");
-                dialog.SingleComposer.GetArcanumTextInput("renderradius").SetValue("0");
-                dialog.SingleComposer.ElementList.OfType<ArcanumLib.Gui.Controls.ArcanumButton>().Single().Click();
-            });
+            Assert.Contains("[dialog opened] GuiDialogHologram", h.Execute("use 5 100 5") + h.Execute("tick 2"));
+            h.Execute("type text Welcome to Ironvale");
+            h.Execute("type color #FF0000");
+            h.Execute("type renderradius 0");
+            h.Execute("click save");
             h.Execute("tick 2");
+            // Opened again, the dialog shows what the server kept: a range of 0 is taken as the default 64.
+            h.Execute("key escape");
+            string shown = h.Execute("use 5 100 5") + h.Execute("tick 2") + h.Execute("dialog");
+            Assert.Contains("text ArcanumTextInput \"Welcome to Ironvale\"", shown);
+            Assert.Contains("renderradius ArcanumTextInput \"64\"", shown);
             var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(pos);
             Assert.Equal("Welcome to Ironvale", be.GetHologramText());
             Assert.Equal(new double[] { 1, 0, 0, 1 }, be.GetHologramColor());
@@ -568,7 +548,7 @@ namespace Games.Tests
             var guest = Start("suplayer");
             guest.Execute("place zenvonix:hologram 5 100 5");
             guest.OnClient(() => ((Vintagestory.API.Client.ICoreClientAPI)guest.Capi).Network.SendBlockEntityPacket(pos, 5001, Vintagestory.API.Util.SerializerUtil.Serialize(new zenvonix.Modules.Hologram.HologramConfigData { Text = "hacked" })));
-            Assert.Contains("Only server admins can edit holograms.", UseHologram(guest, pos));
+            Assert.Contains("Only server admins can edit holograms.", guest.Execute("use 5 100 5") + guest.Execute("tick 2"));
             Assert.NotEqual("hacked", ((zenvonix.Modules.Hologram.BlockEntityHologram)guest.Server.GetBlockEntity(pos)).Text);
         }
 
