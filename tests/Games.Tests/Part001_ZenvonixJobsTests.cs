@@ -35,21 +35,26 @@ namespace Games.Tests
             var h = Start();
             h.Execute("tick 25");
             var bounty = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.ProceduralBounty.BountySystem>();
-            h.OnServer(() =>
-            {
-                var gift = new InventoryGeneric(1, "donation-test", h.Sapi);
-                gift[0].Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("game:gear-rusty")), 5);
-                bounty.Fund.DonateInventory(bounty.Lifecycle.State, gift);
-            });
+            // Five rusty gears go to the fund: the board's Fund tab, its donate button, the stack put into the fund window, donate.
             h.Execute("place zenvonix:bountyboard 5 100 5");
+            h.Execute("hold game:gear-rusty 5");
             h.Execute("use 5 100 5");
             h.Execute("tick 2");
-            var board = Opened<zenvonix.Modules.Bounty.BountyBoardGui>(h);
             h.Execute("click tab-fund");
-            VsQuest.Gui.Theme.GuiElementQuestCardList Cards() => (VsQuest.Gui.Theme.GuiElementQuestCardList)typeof(zenvonix.Modules.Bounty.BountyBoardGui).GetField("_cardList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(board);
-            h.OnClient(() => Cards().SetSelected("fund-item-game:gear-rusty|", true));
+            h.Execute("click donateBtn");
+            h.Execute("tick 2");
+            h.Execute("inv");
+            h.Execute("put 0");
+            Assert.Contains("[chat] brinevan:bounty-donated", h.Execute("click donateBtn") + h.Execute("tick 2"));
+
+            // On the board's Fund tab the admin clicks the funded item's card: the retag dialog opens.
+            h.Execute("use 5 100 5");
+            h.Execute("tick 2");
+            h.Execute("click tab-fund");
+            var board = Opened<zenvonix.Modules.Bounty.BountyBoardGui>(h);
+            var cards = (VsQuest.Gui.Theme.GuiElementQuestCardList)typeof(zenvonix.Modules.Bounty.BountyBoardGui).GetField("_cardList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(board);
+            Assert.Contains("[dialog opened] BountyFundRetagGui", h.Execute("click 100 190") + h.Execute("tick 2"));
             var retag = Opened<zenvonix.Modules.Bounty.BountyFundRetagGui>(h);
-            var cards = Cards();
             Assert.True(cards.HideItemIcons);
             var rarity = (Vintagestory.API.Client.GuiElementDropDown)retag.SingleComposer.GetElement("rarityDropdown");
             string tag = rarity.Values[1];

@@ -587,11 +587,13 @@ namespace Games.Tests
             Assert.NotEmpty(cards);
             Assert.All(cards, c => Assert.Contains(contracts, k => k.Id == c.Id));
 
-            h.OnClient(() => zenvonix.Modules.Bounty.BountyClientNetwork.Send(h.Capi, new VsQuest.Systems.ProceduralBounty.BountyOpenPostGuiMessage()));
-            Assert.Contains("[dialog opened] BountyPostGui", h.Execute("tick 2"));
-            h.OnClient(() => zenvonix.Modules.Bounty.BountyClientNetwork.Send(h.Capi, new VsQuest.Systems.ProceduralBounty.BountyOpenFundGuiMessage()));
-            Assert.Contains("[dialog opened] BountyFundGui", h.Execute("tick 2"));
-            h.OnClient(() => board.TryClose());
+            // The board's post button opens the post dialog; on its Fund tab, the donate button opens the fund dialog.
+            Assert.Contains("[dialog opened] BountyPostGui", h.Execute("click postBtn") + h.Execute("tick 2"));
+            h.Execute("key escape");
+            h.Execute("use 5 100 5");
+            h.Execute("tick 2");
+            h.Execute("click tab-fund");
+            Assert.Contains("[dialog opened] BountyFundGui", h.Execute("click donateBtn") + h.Execute("tick 2"));
         }
 
         [Fact]
