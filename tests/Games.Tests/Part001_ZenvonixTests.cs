@@ -587,9 +587,14 @@ namespace Games.Tests
             Assert.NotEmpty(cards);
             Assert.All(cards, c => Assert.Contains(contracts, k => k.Id == c.Id));
 
-            // The board's post button opens the post dialog; on its Fund tab, the donate button opens the fund dialog.
+            // The board's post button opens the post dialog, which posts a bounty with five rusty gears put in as its reward;
+            // on the board's Fund tab, the donate button opens the fund dialog.
             Assert.Contains("[dialog opened] BountyPostGui", h.Execute("click postBtn") + h.Execute("tick 2"));
-            h.Execute("key escape");
+            h.Execute("hold game:gear-rusty 5");
+            h.Execute("type titleInput Tokens wanted");
+            h.Execute("inv");
+            h.Execute("put 0");
+            Assert.Contains("[chat] brinevan:bounty-posted", h.Execute("click publishBtn") + h.Execute("tick 2"));
             h.Execute("use 5 100 5");
             h.Execute("tick 2");
             h.Execute("click tab-fund");
