@@ -139,10 +139,10 @@ namespace Games.Tests
             h.Execute("/pet equip cat");
             h.Execute("tick 2");
             Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key cyterexpetcommands"));
-            var wheel = Opened<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
-            Assert.Equal(new[] { "Stay", "Shoulder", "Head", "Trick", "Send home" }, wheel.Items.Select(i => i.Label));
-            h.OnClient(() => wheel.Select(0));
-            Assert.Contains("[chat] Cat (Default) stays here.", h.Execute("tick 2"));
+            string shown = h.Execute("dialog");
+            Assert.Contains("item-0 ArcanumButton \"Stay\"", shown);
+            Assert.Contains("item-4 ArcanumButton \"Send home\"", shown);
+            Assert.Contains("[chat] Cat (Default) stays here.", h.Execute("click item-0") + h.Execute("tick 2"));
             var pet = Owned(h, "cyterexpet:owner");
             Assert.Equal("stay", pet.GetBehavior<zenvonix.Modules.Pets.Entity.EntityBehaviorCosmeticPet>().Mode);
 
@@ -279,10 +279,8 @@ namespace Games.Tests
             h.Execute("/mount unlock Player1 scorpion");
             h.Execute("tick 40");
             Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key " + VsQuest.QuestJournalHotkeyHandler.HotkeyCode));
-            var menu = Opened<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
-            int entry = menu.Items.FindLastIndex(i => i.Label == "Summon mount");
-            h.OnClient(() => menu.Select(entry));
-            Assert.Contains("[chat] Your mount has arrived.", h.Execute("tick 2"));
+            Assert.Contains("item-1 ArcanumButton \"Summon mount\"", h.Execute("dialog"));
+            Assert.Contains("[chat] Your mount has arrived.", h.Execute("click item-1") + h.Execute("tick 2"));
 
             var mount = Owned(h, "cyterexmount:owner");
             h.Execute("keys shift");

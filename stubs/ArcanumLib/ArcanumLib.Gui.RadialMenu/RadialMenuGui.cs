@@ -1,4 +1,5 @@
 // Stand-in of the maker's library type ArcanumLib.Gui.RadialMenu.RadialMenuGui: a round menu of items opened while a key is held; clicking an item runs its action.
+// Each item is a button in a ring around the menu's centre, the first at the top, clockwise.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,6 +40,20 @@ namespace ArcanumLib.Gui.RadialMenu
 
         /// <summary>Named look of the menu ("runic", "bone", "sand", "default").</summary>
         public void SetStyle(string styleName) => StyleName = styleName;
+
+        /// <summary>Composes one button an item (key "item-&lt;index&gt;", its label as text) in the ring between the inner and the outer radius.</summary>
+        public override void OnGuiOpened()
+        {
+            var composer = capi.Gui.CreateCompo("radialmenu", ElementBounds.Fixed(0, 0, 2 * Radius, 2 * Radius));
+            double ring = (Radius + InnerRadius) / 2;
+            for (int i = 0; i < Items.Count; i++)
+            {
+                int index = i;
+                double angle = 2 * Math.PI * i / Items.Count;
+                ArcanumLib.Gui.Controls.ArcanumComposerExtensions.AddArcanumButton(composer, Items[i]?.Label ?? "", () => Select(index), ElementBounds.Fixed(Radius + Math.Sin(angle) * ring - 40, Radius - Math.Cos(angle) * ring - 12, 80, 24), ArcanumLib.Gui.Controls.ArcanumButtonStyle.Default, "item-" + i);
+            }
+            SingleComposer = composer.Compose();
+        }
 
         /// <summary>Runs the item's action as a click would; a disabled item does nothing.</summary>
         public bool Select(int index)
