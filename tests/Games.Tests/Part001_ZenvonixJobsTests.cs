@@ -189,36 +189,16 @@ namespace Games.Tests
             Assert.Contains("\"cat\"", packet.CustomData["pets"]);
             Assert.Contains("scorpion", packet.CustomData["mounts"]);
 
-            var gui = Opened<VsQuest.Gui.PlayerProfile.PlayerProfileGui>(h);
-            h.OnClient(() =>
-            {
-                gui.OpenToTab(gui.ResolveTabId("cosmetics"));
-                foreach (var c in gui.Composers.Values.ToList()) c.ReCompose();
-                gui.SingleComposer.GetCustomDraw("profile-content").Redraw();
-            });
-            // The tab's click targets in drawing order: the pet card's unequip and rename buttons first, the mount slot's
-            // summon button last.
-            var regions = (System.Collections.IList)typeof(zenvonix.Modules.Pets.Gui.PetsTabDrawing).GetField("regions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-            void Click(object region)
-            {
-                double F(string name) => (double)region.GetType().GetField(name).GetValue(region);
-                double Origin(string name) => (double)typeof(zenvonix.Modules.Pets.Gui.PetsTabDrawing).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-                h.OnClient(() => zenvonix.Modules.Pets.Gui.PetsTabDrawing.OnMouseDown(F("X") - Origin("originX") + 1, F("Y") - Origin("originY") + 1, packet, gui));
-            }
-            object rename = regions[1], summon = regions[regions.Count - 1];
-            Click(rename);
-            Assert.Contains("[dialog opened] GuiDialogPetRename", h.Execute("tick 1"));
-            var dialog = Opened<zenvonix.Modules.Pets.Gui.GuiDialogPetRename>(h);
-            h.OnClient(() =>
-            {
-                dialog.SingleComposer.GetArcanumTextInput("petname").SetValue("Tom");
-                dialog.SingleComposer.ElementList.OfType<ArcanumLib.Gui.Controls.ArcanumButton>().Last().Click();
-            });
+            // The sidebar's Cosmetics tab (drawn on the next frame), then the pet card's rename button and the mount slot's summon button.
+            h.Execute("click 105 390");
+            h.Execute("tick 2");
+            Assert.Contains("[dialog opened] GuiDialogPetRename", h.Execute("click 640 230") + h.Execute("tick 1"));
+            h.Execute("type petname Tom");
+            h.Execute("click OK");
             h.Execute("tick 2");
             Assert.StartsWith("*cat \"Tom\"", Run(h, "/pet list"));
 
-            Click(summon);
-            Assert.Contains("[chat] Your mount has arrived.", h.Execute("tick 2"));
+            Assert.Contains("[chat] Your mount has arrived.", h.Execute("click 640 520") + h.Execute("tick 2"));
         }
 
         [Fact]

@@ -793,7 +793,15 @@ namespace Games.Tests
             };
             using var site = Site(pages, out string baseUrl);
             zenvonix.ZenvoNix.Config.SiteBaseUrl = baseUrl;
-            h.OnClient(() => zenvonix.Modules.SiteContent.GuiDialogSiteReader.OpenArticle(h.Capi, 7));
+            // The profile's Chronicles tab lists the site's articles once loaded (drawn when the tab is clicked again);
+            // a click on the article's row opens it in the reader.
+            h.Execute("/profile");
+            h.Execute("tick 2");
+            h.Execute("click 105 346");
+            for (int i = 0; i < 100 && zenvonix.Modules.SiteContent.SiteTabDrawing.GetBadgeCount(null) == 0; i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
+            h.Execute("click 105 346");
+            h.Execute("tick 2");
+            Assert.Contains("[dialog opened] GuiDialogSiteReader", h.Execute("click 300 165") + h.Execute("tick 1"));
             string Content() => (string)typeof(zenvonix.Modules.SiteContent.GuiDialogSiteReader).GetField("contentVtml", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .GetValue(zenvonix.Modules.SiteContent.GuiDialogSiteReader.Current);
             for (int i = 0; i < 100 && Content() == null; i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }

@@ -25,6 +25,8 @@ namespace zenvonix.Modules.SiteContent
         private static double scroll;
 
         private const double RowH = 26;
+        // Where the content was last drawn: the rows keep drawing positions, a click comes relative to the content.
+        private static double originX, originY;
 
         /// <summary>Forgets the loaded lists, what was read and the scroll (the tab loads again when drawn).</summary>
         public static void Reset()
@@ -65,6 +67,7 @@ namespace zenvonix.Modules.SiteContent
         public static void DrawContent(Context ctx, double x, double y, double w, double h, object gui, object packet)
         {
             Load(gui);
+            originX = x; originY = y;
             var font = CairoFont.WhiteSmallText().WithFontSize(15);
             double cy = y - scroll;
             lock (news)
@@ -112,6 +115,7 @@ namespace zenvonix.Modules.SiteContent
             var capi = SiteContentModule.Capi;
             if (capi == null) return;
             Row hit;
+            mx += originX; my += originY;
             lock (news) hit = news.Concat(wiki).FirstOrDefault(r => mx >= r.X && mx < r.X + r.W && my >= r.Y && my < r.Y + r.H);
             if (hit == null) return;
             if (hit.WikiSlug != null) GuiDialogSiteReader.OpenWikiPage(capi, hit.WikiSlug, hit.Title);
