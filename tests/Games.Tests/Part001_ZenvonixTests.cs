@@ -416,9 +416,7 @@ namespace Games.Tests
         {
             var h = Start();
             var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
-            var near = new Vintagestory.API.MathTools.Vec3d(6.5, 100, 5.5);
-            h.OnServer(() => h.Player.Entity.TeleportTo(near));
-            h.OnClient(() => h.ClientPlayer.Entity.TeleportTo(near));
+            h.Execute("/tp 6.5 100 5.5");
             h.Execute("place zenvonix:ashenteleporter-north 5 100 5");
             Assert.Contains("[dialog opened] AshenTeleporterGui", h.Execute("use 5 100 5") + h.Execute("tick 2"));
             Assert.Contains("[chat] You need a temporal gear to use the teleporter.", h.Execute("click Teleport") + h.Execute("tick 2"));
