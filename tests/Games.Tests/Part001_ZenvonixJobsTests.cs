@@ -51,9 +51,9 @@ namespace Games.Tests
             h.Execute("use 5 100 5");
             h.Execute("tick 2");
             h.Execute("click tab-fund");
+            Assert.Contains("[dialog opened] BountyFundRetagGui", h.Execute("click 100 190") + h.Execute("tick 2"));
             var board = Opened<zenvonix.Modules.Bounty.BountyBoardGui>(h);
             var cards = (VsQuest.Gui.Theme.GuiElementQuestCardList)typeof(zenvonix.Modules.Bounty.BountyBoardGui).GetField("_cardList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(board);
-            Assert.Contains("[dialog opened] BountyFundRetagGui", h.Execute("click 100 190") + h.Execute("tick 2"));
             var retag = Opened<zenvonix.Modules.Bounty.BountyFundRetagGui>(h);
             Assert.True(cards.HideItemIcons);
             var rarity = (Vintagestory.API.Client.GuiElementDropDown)retag.SingleComposer.GetElement("rarityDropdown");
