@@ -190,29 +190,32 @@ namespace Games.Tests
         public void TradeArenaAnchorOpensAnAuctionAndTheBrokerWindowTakesABid()
         {
             var h = Start();
-            h.Sapi.World.Claims.Add(new LandClaim { Areas = { new Vintagestory.API.MathTools.Cuboidi(0, 0, 0, 20, 200, 20) }, Description = "Market", OwnedByPlayerUid = "player1uid" });
-            h.Execute("place tradearena:trade_arena 5 100 5");
+            // The claim "Market" of the player's chunk and the next, made in the claims window (its map's middle is the player's chunk).
+            h.Execute("key lorrotra");
+            h.Execute("tick 3");
+            h.Execute("click 308 322");
+            h.Execute("click 324 322");
+            h.Execute("tick 1");
+            h.Execute("type newname Market");
+            h.Execute("click create");
+            h.Execute("tick 3");
+            Assert.Contains("0: Market (2 chunks)", h.Execute("/land list"));
+            h.Execute("key escape");
+            h.Execute("place tradearena:trade_arena 512000 110 512000");
             var market = zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market");
             Assert.True(market.AuctionActive);
             Assert.Equal(10, market.StartPriceRustyGears);
 
-            h.Sapi.ModLoader.GetModSystem<TradeArena.TradeArenaNetworkSystem>().OpenFor(h.Player);
-            h.Execute("tick 2");
-            var dialog = h.Capi.Gui.OpenedGuis.OfType<TradeArena.GuiDialogTradeArena>().Single();
+            Assert.Contains("[dialog opened] GuiDialogTradeArena", h.Execute("use 512000 110 512000") + h.Execute("tick 2"));
             h.Execute("hold game:gear-rusty 15");
-            var bid = Vintagestory.API.Client.GuiElementTextInputHelper.GetNumberInput(dialog.SingleComposer, "bid");
-            var bidButton = dialog.SingleComposer.ElementList.OfType<Vintagestory.API.Client.GuiElementTextButton>().Single(b => b.Text == "Bid");
-
-            bid.SetValue("9");
-            bidButton.OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
-            Assert.Contains("The bid must be at least 10 rusty gears.", h.Execute("tick 2"));
-            bid.SetValue("12");
-            bidButton.OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
-            Assert.Contains("[error tradearena-ok] Done.", h.Execute("tick 2"));
+            h.Execute("type bid 9");
+            Assert.Contains("The bid must be at least 10 rusty gears.", h.Execute("click Bid") + h.Execute("tick 2"));
+            h.Execute("type bid 12");
+            Assert.Contains("[error tradearena-ok] Done.", h.Execute("click Bid") + h.Execute("tick 2"));
             Assert.Equal(12, zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market").TopBidRustyGears);
-            Assert.Equal(3, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: game:gear-rusty x3", h.Execute("inv"));
 
-            h.Execute("break 5 100 5");
+            h.Execute("break 512000 110 512000");
             Assert.Null(zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market"));
             h.Stop();
         }
