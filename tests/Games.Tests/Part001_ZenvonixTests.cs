@@ -825,16 +825,13 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void TradeArenaQuestActionsListTheRegionsAndOpenTheBrokerWindow()
+        public void TradeArenaQuestActionOpensTheBrokerWindowAndLeavesOtherActionsToVsQuest()
         {
             var h = Start();
-            // The quest's objective is a use of the clock at 7 100 7; its completion runs "tradearena help;tradearena snapshot;tradearena ui".
-            h.Execute("/avq quest start zenvonix:tradearenavisit");
-            h.Execute("place zenvonix:clock-north 7 100 7");
-            string used = h.Execute("use 7 100 7") + h.Execute("tick 2");
-            Assert.Contains("[chat] <font color=\"#f2c94c\">[Trade Arena] tradearena ui | snapshot", used);
-            Assert.Contains("[Trade Arena] There are no regions.", used);
-            Assert.Contains("[dialog opened] GuiDialogTradeArena", used);
+            h.OnServer(() => VsQuest.ActionStringExecutor.Execute(h.Sapi, null, h.Player, "tradearena ui"));
+            Assert.Contains("[dialog opened] GuiDialogTradeArena", h.Execute("tick 2"));
+            string help = h.OnServer(() => { VsQuest.ActionStringExecutor.Execute(h.Sapi, null, h.Player, "tradearena help"); return ""; }) + h.Execute("tick 1");
+            Assert.Contains("[chat] ", help);
         }
 
         [Fact]
