@@ -620,15 +620,19 @@ namespace Games.Tests
         [Fact]
         public void StormBalanceSetsTheNextStormsDayAndStrengthFromTheConfig()
         {
-            var h = Start();
+            // The first storm ends after 0.1 days (2880 ticks); the next is then scheduled by the config.
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterex-patches.json"), "{\"TemporalStormBalance\": {\"FrequencyDays\": 20, \"FrequencyVariance\": 0, \"Difficulty\": \"heavy\"}}");
+            var h = Host.Start(dataPath: dir);
             var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
-            var prepare = AccessTools.Method(typeof(SystemTemporalStability), "prepareNextStorm");
-            zenvonix.ZenvoNix.Config.TemporalStormBalance = new zenvonix.Modules.TemporalStormBalance.TemporalStormBalanceConfig { FrequencyDays = 20, FrequencyVariance = 0, Difficulty = "heavy" };
+            h.Execute("tick 2950");
             double now = h.Sapi.World.Calendar.TotalDays;
-            h.OnServer(() => prepare.Invoke(stability, null));
-            Assert.Equal(now + 20, stability.StormData.nextStormTotalDays, 3);
+            Assert.InRange(stability.StormData.nextStormTotalDays, now + 19.9, now + 20);
             Assert.Equal(EnumTempStormStrength.Heavy, stability.StormData.nextStormStrength);
 
+            // The other strengths and a switched-off balance, on the next schedule.
+            var prepare = AccessTools.Method(typeof(SystemTemporalStability), "prepareNextStorm");
             zenvonix.ZenvoNix.Config.TemporalStormBalance.Difficulty = "light";
             h.OnServer(() => prepare.Invoke(stability, null));
             Assert.Equal(EnumTempStormStrength.Light, stability.StormData.nextStormStrength);
