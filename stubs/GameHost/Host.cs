@@ -90,6 +90,8 @@ namespace GameHost
             Server = new ServerMain(Connection) { Logger = new LoggerBase("Server") };
             Sapi = new ServerCoreAPI { Main = Server, WorldNative = Server, Logger = Server.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
             Sapi.EventNative = new ServerEventManager(() => GameWorld.SharedClock) { Logger = Server.Logger };
+            // A stack dropped in the world is what the player sees fall.
+            ((ServerEventManager)Sapi.EventNative).OnEntitySpawn += e => { if (e is EntityItem d) Print($"[drop] {d.Itemstack?.Collectible?.Code} x{d.Itemstack?.StackSize} at {(int)d.Pos.X} {(int)d.Pos.Y} {(int)d.Pos.Z} (entity {d.EntityId})"); };
             Sapi.NetworkNative = new ServerNetworkAPI(Connection);
             Server.ServerApi = Sapi; Server.Api = Sapi; Server.ClassRegistryNative = Sapi.ClassRegistryNative;
             Server.SaveGameNative = new SaveGame(Path.Combine(dataPath, "savegame.json"));
@@ -152,9 +154,12 @@ namespace GameHost
                 foreach (var s in ordered) systems.Add((s, side));
                 foreach (var s in ordered) Try(() => s.StartPre(api), $"{s.GetType().Name}.StartPre");
                 foreach (var s in ordered) Try(() => s.Start(api), $"{s.GetType().Name}.Start");
+                // Systems of a lower order than the game's content loaders see the assets before the patches and types.
+                foreach (var s in ordered.Where(s => s.ExecuteOrder() < ContentOrder)) Try(() => s.AssetsLoaded(api), $"{s.GetType().Name}.AssetsLoaded");
+                if (side == EnumAppSide.Server) ApplyPatches(api);   // the client gets the server's patched types
                 LoadTypes(api);
                 LoadSmithingRecipes(api);
-                foreach (var s in ordered) Try(() => s.AssetsLoaded(api), $"{s.GetType().Name}.AssetsLoaded");
+                foreach (var s in ordered.Where(s => s.ExecuteOrder() >= ContentOrder)) Try(() => s.AssetsLoaded(api), $"{s.GetType().Name}.AssetsLoaded");
                 foreach (var s in ordered) Try(() => s.AssetsFinalize(api), $"{s.GetType().Name}.AssetsFinalize");
                 foreach (var c in api.WorldNative.Collectibles) Try(() => c.OnLoaded(api), $"{c.Code}.OnLoaded");
                 if (side == EnumAppSide.Server) foreach (var s in ordered) Try(() => s.StartServerSide(Sapi), $"{s.GetType().Name}.StartServerSide");
@@ -185,6 +190,33 @@ namespace GameHost
             }
         }
         static IEnumerable<Type> SafeTypes(Assembly a) { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { LoggerBase.Output?.WriteLine("[host error] " + a.GetName().Name + ": " + e.LoaderExceptions.FirstOrDefault()?.Message); return e.Types.Where(t => t != null); } }
+
+        const double ContentOrder = 0.05;
+
+        // The mods' JSON patches (patches/*.json): each "add" or "addmerge" puts its value into the named asset at its path
+        // ("-" appends to an array; "addmerge" merges into an object already there).
+        void ApplyPatches(CoreAPIBase api)
+        {
+            foreach (var asset in api.AssetsNative.AllAssets.Values.Where(a => a.Location.Path.StartsWith("patches/") && a.Location.Path.EndsWith(".json")).OrderBy(a => a.Location.ToString()).ToList())
+            {
+                JArray ops;
+                try { ops = JArray.Parse(asset.ToText()); } catch (Exception e) { api.Logger.Error("Bad patch file {0}: {1}", asset.Location, e.Message); continue; }
+                foreach (var op in ops.OfType<JObject>())
+                {
+                    var target = api.AssetsNative.TryGet(AssetLocation.Create((string)op["file"], "game"));
+                    var keys = ((string)op["path"] ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries);
+                    JToken root = target == null ? null : JToken.Parse(target.ToText()), parent = root;
+                    foreach (var k in keys.SkipLast(1)) parent = parent is JArray pa && int.TryParse(k, out int i) ? pa.ElementAtOrDefault(i) : parent?[k];
+                    if (keys.Length == 0 || parent == null) { api.Logger.Warning("Patch {0}: {1} has no {2}", asset.Location, op["file"], op["path"]); continue; }
+                    string last = keys[^1]; var value = op["value"].DeepClone();
+                    if (parent is JArray array) { if (last == "-") array.Add(value); else array.Insert(int.Parse(last), value); }
+                    else if ((string)op["op"] == "addmerge" && parent[last] is JObject existing && value is JObject) existing.Merge(value);
+                    else parent[last] = value;
+                    target.Data = System.Text.Encoding.UTF8.GetBytes(root.ToString());
+                    target.IsPatched = true;
+                }
+            }
+        }
 
         // Block, item and entity types from every part's assets, one set of instances per side.
         void LoadTypes(CoreAPIBase api)
@@ -398,6 +430,7 @@ namespace GameHost
                 case "smelt": Make(w[1], w.Length > 2 ? I(2) : 1, true); break;
                 case "inv": ShowInventory(w.Skip(1).ToArray()); break;
                 case "put": case "take": ClickSlot(I(1), w.Length > 2 ? I(2) : 0); break;
+                case "hover": Hover(I(1)); break;
                 default: Print("[host] unknown command: " + w[0]); break;
             }
         }
@@ -828,6 +861,16 @@ namespace GameHost
             inv.ActivateSlot(slotId, hand, ref op);
             hand.MarkDirty();
             Print("[inv] " + inv.InventoryID + " " + slotId + ": " + SlotText(inv[slotId]) + "; hand: " + SlotText(hand));
+        });
+
+        /// <summary>The tooltip the game shows while the mouse rests on a slot of the last shown inventory: the stack's name and info lines.</summary>
+        public void Hover(int slotId) => OnServer(() =>
+        {
+            var slot = shownInventory != null && slotId >= 0 && slotId < shownInventory.Count ? shownInventory[slotId] : null;
+            if (slot?.Itemstack == null) { Print("[host] no stack there: show an inventory with inv first"); return; }
+            var sb = new System.Text.StringBuilder();
+            slot.Itemstack.Collectible.GetHeldItemInfo(slot, sb, Server, false);
+            Print("[tooltip] " + slot.Itemstack.GetName() + (sb.Length > 0 ? "\n" + sb.ToString().TrimEnd() : ""));
         });
 
         /// <summary>Presses a hotkey by its code, or a key by its name (enter, escape...): the open dialogs that take keys get it first, topmost first;
