@@ -196,6 +196,8 @@ namespace Vintagestory.Server
         public override void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) => MarkBlockEntityDirty(pos);
         public override void SpawnEntity(Entity entity)
         {
+            // An entity placed by its position alone (Pos, as 001's pets and mounts are) stands there on the server too.
+            if (entity.ServerPos.X == 0 && entity.ServerPos.Y == 0 && entity.ServerPos.Z == 0) entity.ServerPos.SetFrom(entity.Pos);
             // The server takes new entity ids from the save game's counter, past every id in use.
             if (saveGame != null)
             {
