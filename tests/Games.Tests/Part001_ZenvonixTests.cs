@@ -71,11 +71,16 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void StormVoteNoKeepsTheStorm()
+        public void StormComingIntoTheWarningWindowOpensTheVoteAndNoKeepsIt()
         {
-            var h = Start();
+            // Storms every 0.1 days: the first storm ends after 0.1 days (2880 ticks), the next is then within the warning window.
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterex-patches.json"), "{\"TemporalStormBalance\": {\"FrequencyDays\": 0.1, \"FrequencyVariance\": 0}}");
+            var h = Host.Start(dataPath: dir);
             var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
-            h.Execute("/stormvote start 15");
+            string ticked = h.Execute("tick 2950");
+            Assert.True(ticked.Contains("[dialog opened] TemporalStormVoteHud"), ticked);
             double scheduled = stability.StormData.nextStormTotalDays;
             Assert.Contains("The storm comes (1 no, 0 yes)", Run(h, "/no"));
             Assert.Equal(scheduled, stability.StormData.nextStormTotalDays);
@@ -185,29 +190,32 @@ namespace Games.Tests
         public void TradeArenaAnchorOpensAnAuctionAndTheBrokerWindowTakesABid()
         {
             var h = Start();
-            h.Sapi.World.Claims.Add(new LandClaim { Areas = { new Vintagestory.API.MathTools.Cuboidi(0, 0, 0, 20, 200, 20) }, Description = "Market", OwnedByPlayerUid = "player1uid" });
-            h.Execute("place tradearena:trade_arena 5 100 5");
+            // The claim "Market" of the player's chunk and the next, made in the claims window (its map's middle is the player's chunk).
+            h.Execute("key lorrotra");
+            h.Execute("tick 3");
+            h.Execute("click 308 322");
+            h.Execute("click 324 322");
+            h.Execute("tick 1");
+            h.Execute("type newname Market");
+            h.Execute("click create");
+            h.Execute("tick 3");
+            Assert.Contains("0: Market (2 chunks)", h.Execute("/land list"));
+            h.Execute("key escape");
+            h.Execute("place tradearena:trade_arena 512000 110 512000");
             var market = zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market");
             Assert.True(market.AuctionActive);
             Assert.Equal(10, market.StartPriceRustyGears);
 
-            h.Sapi.ModLoader.GetModSystem<TradeArena.TradeArenaNetworkSystem>().OpenFor(h.Player);
-            h.Execute("tick 2");
-            var dialog = h.Capi.Gui.OpenedGuis.OfType<TradeArena.GuiDialogTradeArena>().Single();
+            Assert.Contains("[dialog opened] GuiDialogTradeArena", h.Execute("use 512000 110 512000") + h.Execute("tick 2"));
             h.Execute("hold game:gear-rusty 15");
-            var bid = Vintagestory.API.Client.GuiElementTextInputHelper.GetNumberInput(dialog.SingleComposer, "bid");
-            var bidButton = dialog.SingleComposer.ElementList.OfType<Vintagestory.API.Client.GuiElementTextButton>().Single(b => b.Text == "Bid");
-
-            bid.SetValue("9");
-            bidButton.OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
-            Assert.Contains("The bid must be at least 10 rusty gears.", h.Execute("tick 2"));
-            bid.SetValue("12");
-            bidButton.OnMouseUpOnElement(h.Capi, new Vintagestory.API.Client.MouseEvent(0, 0));
-            Assert.Contains("[error tradearena-ok] Done.", h.Execute("tick 2"));
+            h.Execute("type bid 9");
+            Assert.Contains("The bid must be at least 10 rusty gears.", h.Execute("click Bid") + h.Execute("tick 2"));
+            h.Execute("type bid 12");
+            Assert.Contains("[error tradearena-ok] Done.", h.Execute("click Bid") + h.Execute("tick 2"));
             Assert.Equal(12, zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market").TopBidRustyGears);
-            Assert.Equal(3, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: game:gear-rusty x3", h.Execute("inv"));
 
-            h.Execute("break 5 100 5");
+            h.Execute("break 512000 110 512000");
             Assert.Null(zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market"));
             h.Stop();
         }
@@ -375,36 +383,20 @@ namespace Games.Tests
             Assert.Equal("game:gear-rusty", clientBag[1].Itemstack.Collectible.Code.ToString());
         }
 
-        /// <summary>
-        /// Right-clicks a hologram block on both sides (its block class is registered by ZenvoNix,
-        /// which waits for the second half, so the block is called the way the game calls it).
-        /// </summary>
-        static string UseHologram(Host h, Vintagestory.API.MathTools.BlockPos pos)
-        {
-            int from = h.Output.Count;
-            var block = new zenvonix.Modules.Hologram.BlockHologram();
-            h.OnClient(() => block.OnBlockInteractStart(h.Client, h.ClientPlayer, new BlockSelection { Position = pos }));
-            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
-            h.Execute("tick 2");
-            return h.OutputSince(from);
-        }
-
         [Fact]
         public void ClockDialogClickSilencesAnHourOnTheServer()
         {
             var h = Start();
             var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
             h.Execute("place zenvonix:clock-north 5 100 5");
-            var block = new zenvonix.Modules.Clock.BlockClock();
-            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
-            Assert.Contains("[dialog opened] GuiDialogClock", h.Execute("tick 2"));
+            Assert.Contains("[dialog opened] GuiDialogClock", h.Execute("use 5 100 5") + h.Execute("tick 2"));
             var dialog = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Clock.GuiDialogClock>().Single();
 
             // Straight up from the face's centre lies hour 0.
             var b = dialog.SingleComposer.Bounds;
             b.CalcWorldBounds();
             double cx = b.absX + b.InnerWidth / 2, cy = b.absY + 31 + (b.InnerHeight - 31 - 46) / 2;
-            h.Execute($"click {(int)cx} {(int)cy - 80}");
+            h.Execute("click " + (int)cx + " " + ((int)cy - 80));
             h.Execute("tick 2");
             var tree = new TreeAttribute();
             h.OnServer(() => h.Server.GetBlockEntity(pos).ToTreeAttributes(tree));
@@ -429,20 +421,15 @@ namespace Games.Tests
             var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
             h.Execute("/tp 6.5 100 5.5");
             h.Execute("place zenvonix:ashenteleporter-north 5 100 5");
-            var block = new zenvonix.Modules.Teleporter.BlockAshenTeleporter();
-            ArcanumButton Button() => h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Teleporter.AshenTeleporterGui>().Single().SingleComposer.ElementList.OfType<ArcanumButton>().Single();
-
-            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
-            Assert.Contains("[dialog opened] AshenTeleporterGui", h.Execute("tick 2"));
-            h.OnClient(() => Button().Click());
-            Assert.Contains("[chat] You need a temporal gear to use the teleporter.", h.Execute("tick 2"));
+            Assert.Contains("[dialog opened] AshenTeleporterGui", h.Execute("use 5 100 5") + h.Execute("tick 2"));
+            Assert.Contains("[chat] You need a temporal gear to use the teleporter.", h.Execute("click Teleport") + h.Execute("tick 2"));
 
             h.Execute("hold game:gear-temporal 2");
-            h.OnServer(() => block.OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = pos }));
+            h.Execute("use 5 100 5");
             h.Execute("tick 2");
-            h.OnClient(() => Button().Click());
+            h.Execute("click Teleport");
             h.Execute("tick 10");
-            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: game:gear-temporal x1", h.Execute("inv"));
             Assert.Equal(6.5, h.Player.Entity.Pos.X, 1);
             Assert.Equal(0.5f, h.Player.Entity.Stats.GetBlended("walkspeed"), 3);
             // A second request while charging takes no second gear.
@@ -456,27 +443,33 @@ namespace Games.Tests
             Assert.Equal("zenvonix-teleportarrive", h.Player.Entity.WatchedAttributes.GetTreeAttribute("brinevan:playeranim").GetString("start"));
         }
 
+        /// <summary>Writes a WorldEdit schematic file of the host's data folder: a box of one block type.</summary>
+        static void Schematic(Host h, string name, int sizeX, int sizeY, int sizeZ, string code)
+        {
+            var indices = new System.Collections.Generic.List<uint>();
+            for (uint x = 0; x < sizeX; x++) for (uint z = 0; z < sizeZ; z++) for (uint y = 0; y < sizeY; y++) indices.Add(x | z << 10 | y << 20);
+            var schem = new { SizeX = sizeX, SizeY = sizeY, SizeZ = sizeZ, BlockCodes = new System.Collections.Generic.Dictionary<int, string> { [0] = code }, Indices = indices, BlockIds = indices.Select(i => 0) };
+            System.IO.File.WriteAllText(System.IO.Path.Combine(h.Sapi.GetOrCreateDataPath("WorldEdit"), name + ".json"), Newtonsoft.Json.JsonConvert.SerializeObject(schem));
+        }
+
         [Fact]
         public void TerrainStitchBlendsAPastedPlateauAndUndoesIt()
         {
             var h = Start();
             Assert.Equal("No pasted schematic to stitch", Run(h, "/tms paste"));
             Assert.Equal("Nothing to undo", Run(h, "/tms undo"));
-            var ba = h.Server.BlockAccessor;
-            int rock = h.Server.GetBlock(new Vintagestory.API.Common.AssetLocation("game:rock-granite")).Id;
-            h.OnServer(() => { for (int x = 70; x < 150; x++) for (int z = 70; z < 150; z++) ba.SetBlock(rock, new Vintagestory.API.MathTools.BlockPos(x, 100, z)); });
-            // WorldEdit pastes an 8x8 plateau of rock, six blocks high, standing on the flat ground.
-            var schem = new Vintagestory.API.Common.BlockSchematic { SizeX = 8, SizeY = 6, SizeZ = 8 };
-            schem.BlockCodes[0] = new Vintagestory.API.Common.AssetLocation("game:rock-granite");
-            for (uint x = 0; x < 8; x++) for (uint z = 0; z < 8; z++) for (uint y = 0; y < 6; y++) { schem.Indices.Add(x | z << 10 | y << 20); schem.BlockIds.Add(0); }
-            var tool = new Vintagestory.ServerMods.WorldEdit.ImportTool { ba = ba, workspace = new Vintagestory.ServerMods.WorldEdit.WorldEditWorkspace { PlayerUID = h.Player.PlayerUID, PreviewBlockData = schem, PreviewPos = new Vintagestory.API.MathTools.BlockPos(106, 101, 106) } };
-            h.OnServer(() => tool.Commit());
-            h.Execute("tick 8");
+            // WorldEdit pastes flat ground, then an 8x8 plateau of rock, six blocks high, standing on it.
+            Schematic(h, "ground", 80, 1, 80, "game:rock-granite");
+            Schematic(h, "plateau", 8, 6, 8, "game:rock-granite");
+            // Each block change is a packet to the client, so the ground's message arrives a few ticks later.
+            Assert.Contains("[chat] 6400 blocks pasted", h.Execute("/we import ground 70 100 70") + h.Execute("tick 8"));
+            Assert.Equal("384 blocks pasted", Run(h, "/we import plateau 106 101 106"));
 
             Assert.Equal("Preview shown (width 8, inner 2)", Run(h, "/tms preview 8 2"));
             Assert.Equal("Stitching with width 8, inner 2...", Run(h, "/tms paste 8 2"));
             Assert.Equal("A stitch is still running", Run(h, "/tms undo"));
             Assert.Contains("[chat] Stitched ", h.Execute("tick 100"));
+            var ba = h.Server.BlockAccessor;
             int Top(int x, int z) => h.OnServer(() => ba.GetRainMapHeightAt(x, z));
             int raised = Top(104, 109);
             Assert.InRange(raised, 101, 106);
@@ -497,17 +490,9 @@ namespace Games.Tests
         public void TerrainStitcherToolStepsItsWidthAndTurnsAutoStitchOn()
         {
             var h = Start();
-            zenvonix.Modules.TerrainStitch.SchematicPasteTracker.Clear();  // no paste of an earlier test counts
-            var item = new zenvonix.Modules.TerrainStitch.ItemTerrainStitcher { Code = new Vintagestory.API.Common.AssetLocation("zenvonix:terrainstitcher") };
-            var slot = h.Player.InventoryManager.ActiveHotbarSlot;
-            slot.Itemstack = new Vintagestory.API.Common.ItemStack(item);
-            string Use(int mode)
-            {
-                item.SetToolMode(slot, h.Player, null, mode);
-                var handling = Vintagestory.API.Common.EnumHandHandling.NotHandled;
-                h.OnServer(() => item.OnHeldInteractStart(slot, h.Player.Entity, null, null, true, ref handling));
-                return h.Execute("tick 1");
-            }
+            h.Execute("hold zenvonix:terrainstitcher");
+            Assert.Contains("2:Width +", h.Execute("toolmode"));
+            string Use(int mode) => h.Execute("toolmode " + mode) + h.Execute("use 0 100 0") + h.Execute("tick 1");
             Assert.Contains("[chat] Width 20, inner 6", Use(zenvonix.Modules.TerrainStitch.ItemTerrainStitcher.ModeWidthUp));
             Assert.Contains("[chat] Width 20, inner 4", Use(zenvonix.Modules.TerrainStitch.ItemTerrainStitcher.ModeInnerDown));
             Assert.Contains("[chat] Auto-stitch on: each paste is stitched with width 20", Use(zenvonix.Modules.TerrainStitch.ItemTerrainStitcher.ModeAuto));
@@ -544,16 +529,17 @@ namespace Games.Tests
             var h = Start();
             var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
             h.Execute("place zenvonix:hologram 5 100 5");
-            Assert.Contains("[dialog opened] GuiDialogHologram", UseHologram(h, pos));
-            var dialog = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Gui.GuiDialogHologram>().Single();
-            h.OnClient(() =>
-            {
-                dialog.SingleComposer.GetArcanumTextInput("text").SetValue("Welcome to Ironvale");
-                dialog.SingleComposer.GetArcanumTextInput("color").SetValue("#FF0000");
-                dialog.SingleComposer.GetArcanumTextInput("renderradius").SetValue("0");
-                dialog.SingleComposer.ElementList.OfType<ArcanumLib.Gui.Controls.ArcanumButton>().Single().Click();
-            });
+            Assert.Contains("[dialog opened] GuiDialogHologram", h.Execute("use 5 100 5") + h.Execute("tick 2"));
+            h.Execute("type text Welcome to Ironvale");
+            h.Execute("type color #FF0000");
+            h.Execute("type renderradius 0");
+            h.Execute("click save");
             h.Execute("tick 2");
+            // Opened again, the dialog shows what the server kept: a range of 0 is taken as the default 64.
+            h.Execute("key escape");
+            string shown = h.Execute("use 5 100 5") + h.Execute("tick 2") + h.Execute("dialog");
+            Assert.Contains("text ArcanumTextInput \"Welcome to Ironvale\"", shown);
+            Assert.Contains("renderradius ArcanumTextInput \"64\"", shown);
             var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(pos);
             Assert.Equal("Welcome to Ironvale", be.GetHologramText());
             Assert.Equal(new double[] { 1, 0, 0, 1 }, be.GetHologramColor());
@@ -563,7 +549,7 @@ namespace Games.Tests
             var guest = Start("suplayer");
             guest.Execute("place zenvonix:hologram 5 100 5");
             guest.OnClient(() => ((Vintagestory.API.Client.ICoreClientAPI)guest.Capi).Network.SendBlockEntityPacket(pos, 5001, Vintagestory.API.Util.SerializerUtil.Serialize(new zenvonix.Modules.Hologram.HologramConfigData { Text = "hacked" })));
-            Assert.Contains("Only server admins can edit holograms.", UseHologram(guest, pos));
+            Assert.Contains("Only server admins can edit holograms.", guest.Execute("use 5 100 5") + guest.Execute("tick 2"));
             Assert.NotEqual("hacked", ((zenvonix.Modules.Hologram.BlockEntityHologram)guest.Server.GetBlockEntity(pos)).Text);
         }
 
@@ -592,6 +578,7 @@ namespace Games.Tests
             var h = Start();
             h.Execute("tick 25");
             h.Execute("place zenvonix:bountyboard 5 100 5");
+            Assert.Contains("[block] zenvonix:bountyboard \"Bounty board\"", h.Execute("look 5 100 5"));
             h.Execute("use 5 100 5");
             Assert.Contains("[dialog opened] BountyBoardGui", h.Execute("tick 2"));
             var board = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Bounty.BountyBoardGui>().Single();
@@ -601,11 +588,18 @@ namespace Games.Tests
             Assert.NotEmpty(cards);
             Assert.All(cards, c => Assert.Contains(contracts, k => k.Id == c.Id));
 
-            h.OnClient(() => zenvonix.Modules.Bounty.BountyClientNetwork.Send(h.Capi, new VsQuest.Systems.ProceduralBounty.BountyOpenPostGuiMessage()));
-            Assert.Contains("[dialog opened] BountyPostGui", h.Execute("tick 2"));
-            h.OnClient(() => zenvonix.Modules.Bounty.BountyClientNetwork.Send(h.Capi, new VsQuest.Systems.ProceduralBounty.BountyOpenFundGuiMessage()));
-            Assert.Contains("[dialog opened] BountyFundGui", h.Execute("tick 2"));
-            h.OnClient(() => board.TryClose());
+            // The board's post button opens the post dialog, which posts a bounty with five rusty gears put in as its reward;
+            // on the board's Fund tab, the donate button opens the fund dialog.
+            Assert.Contains("[dialog opened] BountyPostGui", h.Execute("click postBtn") + h.Execute("tick 2"));
+            h.Execute("hold game:gear-rusty 5");
+            h.Execute("type titleInput Tokens wanted");
+            h.Execute("inv");
+            h.Execute("put 0");
+            Assert.Contains("[chat] brinevan:bounty-posted", h.Execute("click publishBtn") + h.Execute("tick 2"));
+            h.Execute("use 5 100 5");
+            h.Execute("tick 2");
+            h.Execute("click tab-fund");
+            Assert.Contains("[dialog opened] BountyFundGui", h.Execute("click donateBtn") + h.Execute("tick 2"));
         }
 
         [Fact]
@@ -626,15 +620,19 @@ namespace Games.Tests
         [Fact]
         public void StormBalanceSetsTheNextStormsDayAndStrengthFromTheConfig()
         {
-            var h = Start();
+            // The first storm ends after 0.1 days (2880 ticks); the next is then scheduled by the config.
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterex-patches.json"), "{\"TemporalStormBalance\": {\"FrequencyDays\": 20, \"FrequencyVariance\": 0, \"Difficulty\": \"heavy\"}}");
+            var h = Host.Start(dataPath: dir);
             var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
-            var prepare = AccessTools.Method(typeof(SystemTemporalStability), "prepareNextStorm");
-            zenvonix.ZenvoNix.Config.TemporalStormBalance = new zenvonix.Modules.TemporalStormBalance.TemporalStormBalanceConfig { FrequencyDays = 20, FrequencyVariance = 0, Difficulty = "heavy" };
+            h.Execute("tick 2950");
             double now = h.Sapi.World.Calendar.TotalDays;
-            h.OnServer(() => prepare.Invoke(stability, null));
-            Assert.Equal(now + 20, stability.StormData.nextStormTotalDays, 3);
+            Assert.InRange(stability.StormData.nextStormTotalDays, now + 19.9, now + 20);
             Assert.Equal(EnumTempStormStrength.Heavy, stability.StormData.nextStormStrength);
 
+            // The other strengths and a switched-off balance, on the next schedule.
+            var prepare = AccessTools.Method(typeof(SystemTemporalStability), "prepareNextStorm");
             zenvonix.ZenvoNix.Config.TemporalStormBalance.Difficulty = "light";
             h.OnServer(() => prepare.Invoke(stability, null));
             Assert.Equal(EnumTempStormStrength.Light, stability.StormData.nextStormStrength);
@@ -661,20 +659,40 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void DiscordImagesCommandSwitchesImagesAndChatShowsThem()
+        public void DiscordImagesCommandSwitchesImagesAndChatDrawsThem()
         {
             var h = Start();
             h.Execute(".discordimages off");
             Assert.False(zenvonix.ZenvoNix.Config.EnableDiscordImages);
             Assert.Contains("\"EnableDiscordImages\": false", System.IO.File.ReadAllText(System.IO.Path.Combine(h.Capi.GetOrCreateDataPath("ModConfig"), "cyterex-patches.json")));
             var font = Vintagestory.API.Client.CairoFont.WhiteSmallText();
-            string Shown(string vtml) => h.OnClient(() => string.Join("|", Vintagestory.API.Client.VtmlUtil.Richtextify(h.Capi, vtml, font).Select(c => c.GetType().Name + ":" + (c as Vintagestory.API.Client.RichTextComponent)?.DisplayText)));
+            Vintagestory.API.Client.RichTextComponentBase[] Parts(string vtml) => h.OnClient(() => Vintagestory.API.Client.VtmlUtil.Richtextify(h.Capi, vtml, font));
+            string Shown(string vtml) => string.Join("|", Parts(vtml).Select(c => c.GetType().Name + ":" + (c as Vintagestory.API.Client.RichTextComponent)?.DisplayText));
             Assert.Equal("RichTextComponent:[Вложение]", Shown("<img src=\"https://cdn.example/a/cat.png\"/>"));
             h.Execute(".dimg toggle");
             Assert.True(zenvonix.ZenvoNix.Config.EnableDiscordImages);
-            Assert.Equal("RichTextComponentImage:[cat.png]", Shown("<img src=\"https://cdn.example/a/cat.png?size=2\"/>"));
             Assert.StartsWith("LinkTextComponent:", Shown("<img src=\"https://cdn.example/clip.MP4#t=3\"/>"));
             Assert.Equal("", Shown("<img/>"));
+
+            // The chat line's image is fetched from its address and drawn: a placeholder first, then the red picture.
+            using var bmp = new SkiaSharp.SKBitmap(64, 64);
+            bmp.Erase(SkiaSharp.SKColors.Red);
+            using var site = Site(new System.Collections.Generic.Dictionary<string, object> { ["/a/cat.png"] = SkiaSharp.SKImage.FromBitmap(bmp).Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray() }, out string baseUrl);
+            var image = Assert.IsType<zenvonix.Modules.DiscordImages.RichTextComponentImage>(Assert.Single(Parts("<img src=\"" + baseUrl + "/a/cat.png?size=2\"/>")));
+            byte[] Drawn() => h.OnClient(() =>
+            {
+                using var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, 600, 400);
+                using var ctx = new Cairo.Context(surface);
+                image.CalcBounds(null, 0, 0, 0, out _);
+                image.ComposeElements(ctx, surface);
+                surface.Flush();
+                var b = image.BoundsPerLine[0];
+                int at = (int)(b.Y + b.Height / 2) * surface.Stride + (int)(b.X + b.Width / 2) * 4;
+                return surface.Data.Skip(at).Take(4).ToArray();
+            });
+            Assert.NotEqual(new byte[] { 0, 0, 255, 255 }, Drawn());
+            for (int i = 0; i < 100 && !Drawn().SequenceEqual(new byte[] { 0, 0, 255, 255 }); i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
+            Assert.Equal(new byte[] { 0, 0, 255, 255 }, Drawn());
             h.Execute(".discordimages");
             Assert.Contains("[dialog opened] GuiDialogDiscordImages", h.Execute("tick 1"));
         }
@@ -689,16 +707,12 @@ namespace Games.Tests
             var h = Host.Start(dataPath: dir);
             var karma = ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>();
             karma.SetPlayerKarmaPoints("player1uid", 100);
-            var action = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().ActionRegistry["cyterex:importkarma"];
-            int from = h.Output.Count;
-            h.OnServer(() => action.Execute(h.Sapi, null, h.Player, new string[0]));
-            Assert.Equal(350, karma.GetPlayerKarmaPoints("player1uid"));
-            h.OnServer(() => action.Execute(h.Sapi, null, h.Player, new string[0]));
-            h.Execute("tick 1");
+            // The quest zenvonix:karmaimport runs the action as it is accepted.
+            Assert.Contains("[chat] Karma imported: 100 now + 250 old = 350", h.Execute("/avq quest start zenvonix:karmaimport") + h.Execute("tick 1"));
+            h.Execute("/avq quest complete zenvonix:karmaimport");
+            Assert.Contains("[chat] You have already imported your old karma.", h.Execute("/avq quest start zenvonix:karmaimport") + h.Execute("tick 1"));
             Assert.Equal(350, karma.GetPlayerKarmaPoints("player1uid"));
             Assert.Equal(350, h.Player.Entity.WatchedAttributes.GetInt("karmaPoints"));
-            string chat = h.OutputSince(from);
-            Assert.True(chat.Contains("karma-import-success") || chat.Contains("350"), chat);
             Assert.True(h.Player.Entity.WatchedAttributes.GetBool("cyterex:karma-imported"));
         }
 
@@ -709,12 +723,7 @@ namespace Games.Tests
             var stats = ModServices.Get<CyterexServerMods.Modules.Duel.Services.DuelStatisticsService>();
             stats.RecordDuel("player1uid", "Player1", "b", "Bob");
             stats.RecordDuel("c", "Cid", "player1uid", "Player1");
-            var registry = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().ActionRegistry;
-            int from = h.Output.Count;
-            h.OnServer(() => registry["cyterex:showduelstats"].Execute(h.Sapi, null, h.Player, new string[0]));
-            h.OnServer(() => registry["cyterex:showduelleaderboard"].Execute(h.Sapi, null, h.Player, new string[0]));
-            h.Execute("tick 1");
-            string chat = h.OutputSince(from);
+            string chat = h.Execute("/avq quest start zenvonix:duelrecord") + h.Execute("tick 1");
             Assert.Contains("Duels: 1 won, 1 lost (50% win rate, 1 opponents beaten)", chat);
             Assert.Contains("Top duelists:\n1. Cid (1 opponents beaten, 1/0)\n2. Player1 (1 opponents beaten, 1/1)", chat);
         }
@@ -751,8 +760,8 @@ namespace Games.Tests
             Assert.Equal(new[] { "Website", "Discord" }, presence.Buttons.Select(b => b.Label));
         }
 
-        /// <summary>A small site on 127.0.0.1 answering the site API's paths with the JSON given per path.</summary>
-        static System.Net.HttpListener Site(System.Collections.Generic.Dictionary<string, string> pages, out string baseUrl)
+        /// <summary>A small site on 127.0.0.1 answering the site API's paths with the JSON (or the bytes) given per path.</summary>
+        static System.Net.HttpListener Site(System.Collections.Generic.Dictionary<string, object> pages, out string baseUrl)
         {
             var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start();
@@ -768,8 +777,8 @@ namespace Games.Tests
                 {
                     System.Net.HttpListenerContext ctx;
                     try { ctx = listener.GetContext(); } catch { return; }
-                    string body = pages.TryGetValue(ctx.Request.Url.AbsolutePath, out string b) ? b : "{\"ok\":false}";
-                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                    object body = pages.TryGetValue(ctx.Request.Url.AbsolutePath, out object b) ? b : "{\"ok\":false}";
+                    byte[] bytes = body as byte[] ?? System.Text.Encoding.UTF8.GetBytes((string)body);
                     ctx.Response.ContentType = "application/json";
                     ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     ctx.Response.Close();
@@ -782,14 +791,22 @@ namespace Games.Tests
         public void SiteReaderShowsAnArticleFromTheSiteAndSiteContentSwitchesItOff()
         {
             var h = Start();
-            var pages = new System.Collections.Generic.Dictionary<string, string>
+            var pages = new System.Collections.Generic.Dictionary<string, object>
             {
                 ["/articles/api/view"] = "{\"ok\":true,\"title\":\"Spring update\",\"contentHtml\":\"<h2>News</h2><p>Boats are <b>faster</b> &amp; safer.</p><p>See <a href=\\\"/wiki?c=rules&amp;p=pvp\\\">PvP rules</a>.</p><table><tr><th>Ship</th><th>Speed</th></tr><tr><td>Cog</td><td>12</td></tr></table>\"}",
                 ["/articles/api/list"] = "{\"ok\":true,\"articles\":[{\"id\":7,\"title\":\"Spring update\"}]}",
             };
             using var site = Site(pages, out string baseUrl);
             zenvonix.ZenvoNix.Config.SiteBaseUrl = baseUrl;
-            h.OnClient(() => zenvonix.Modules.SiteContent.GuiDialogSiteReader.OpenArticle(h.Capi, 7));
+            // The profile's Chronicles tab lists the site's articles once loaded (drawn when the tab is clicked again);
+            // a click on the article's row opens it in the reader.
+            h.Execute("/profile");
+            h.Execute("tick 2");
+            h.Execute("click 105 346");
+            for (int i = 0; i < 100 && zenvonix.Modules.SiteContent.SiteTabDrawing.GetBadgeCount(null) == 0; i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
+            h.Execute("click 105 346");
+            h.Execute("tick 2");
+            Assert.Contains("[dialog opened] GuiDialogSiteReader", h.Execute("click 300 165") + h.Execute("tick 1"));
             string Content() => (string)typeof(zenvonix.Modules.SiteContent.GuiDialogSiteReader).GetField("contentVtml", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .GetValue(zenvonix.Modules.SiteContent.GuiDialogSiteReader.Current);
             for (int i = 0; i < 100 && Content() == null; i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
@@ -924,48 +941,6 @@ namespace Games.Tests
             var h = Start();
             Assert.Equal("You have no pets yet.", Run(h, "/pet list"));
             Assert.Equal("You have no mount in your slot.", Run(h, "/mount summon"));
-        }
-    }
-}
-
-namespace Alchemy
-{
-    /// <summary>The Alchemy mod's config as the zenvonix override reaches it by name; loaded later than zenvonix starts.</summary>
-    public class AlchemyConfig
-    {
-        public static AlchemyConfig Loaded { get; set; }
-        public float MediumPotionMultiplier { get; set; } = 1f;
-    }
-}
-
-namespace Vintagestory.ServerMods.WorldEdit
-{
-    /// <summary>WorldEdit's workspace as the terrain stitcher reads it by name (the WorldEdit mod is not here).</summary>
-    public class WorldEditWorkspace
-    {
-        public string PlayerUID;
-        public Vintagestory.API.Common.BlockSchematic PreviewBlockData { get; set; }
-        public Vintagestory.API.MathTools.BlockPos PreviewPos { get; set; }
-    }
-
-    public abstract class ToolBase
-    {
-        public WorldEditWorkspace workspace;
-        public Vintagestory.API.Common.IBlockAccessor ba;
-    }
-
-    /// <summary>WorldEdit's import tool: Commit places the previewed schematic at the preview position.</summary>
-    public class ImportTool : ToolBase
-    {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void Commit()
-        {
-            var s = workspace.PreviewBlockData;
-            for (int i = 0; i < s.Indices.Count; i++)
-            {
-                uint p = s.Indices[i];
-                ba.SetBlock(ba.GetBlock(s.BlockCodes[s.BlockIds[i]]).Id, workspace.PreviewPos.AddCopy((int)(p & 1023), (int)(p >> 20 & 1023), (int)(p >> 10 & 1023)));
-            }
         }
     }
 }
