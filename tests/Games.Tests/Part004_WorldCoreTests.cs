@@ -51,8 +51,7 @@ namespace Games.Tests
             h.Tick(1);
             Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key runesability"));
             Assert.Equal(2, OpenDialog<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h).Items.Count);
-            // The second item: the left half of the ring around the screen centre.
-            Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("click 810 540") + h.Execute("tick 2"));
+            Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("click item-1") + h.Execute("tick 2"));
             Assert.Equal(0, Stacks(h, "emberbrand"));
             Assert.False(Jumps(h));
             h.Tick(30);
