@@ -50,10 +50,8 @@ namespace Games.Tests
             h.Execute("/avq rune level ashen-core 3");
             h.Tick(1);
             Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key runesability"));
-            var menu = OpenDialog<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
-            Assert.Equal(2, menu.Items.Count);
-            h.OnClient(() => menu.Select(1));
-            Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("tick 2"));
+            Assert.Equal(2, OpenDialog<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h).Items.Count);
+            Assert.Contains("[dialog opened] RuneCastBarHud", h.Execute("click item-1") + h.Execute("tick 2"));
             Assert.Equal(0, Stacks(h, "emberbrand"));
             Assert.False(Jumps(h));
             h.Tick(30);
@@ -148,7 +146,7 @@ namespace Games.Tests
 
         // ------------------------------------------------------------------ chat notify preferences
 
-        static int Broadcasts(string output) => output.Split('\n').Count(l => l.StartsWith("[chat]") && l.Contains("ach-broadcast"));
+        static int Broadcasts(string output) => output.Split('\n').Count(l => l.StartsWith("[chat]") && l.Contains("unlocked the achievement"));
 
         static Vintagestory.Server.ServerPlayer JoinSecond(Host h) => h.OnServer(() => h.Server.JoinPlayer("uid-alt", "Alt", "suplayer"));
 
