@@ -123,6 +123,7 @@ namespace VsQuest
 
         public override void StartClientSide(ICoreClientAPI capi)
         {
+            ClientQuestState.Current = ClientState;
             new QuestNetworkChannelRegistry(this).RegisterClient(capi);
             StartClientScreens(capi);
             StartEconomyClient(capi);
@@ -345,7 +346,10 @@ namespace VsQuest
             {
                 if (req == null || string.IsNullOrWhiteSpace(req.id)) continue;
                 if (!rep.TryParseScope(req.scope ?? "npc", out ReputationScope scope)) scope = ReputationScope.Npc;
-                if (rep.GetReputationValue(player, scope, req.id) < req.minValue) return "reputation";
+                // NPC reputation set by /avq rep (and encounter runs) stands in the progression store under the same id.
+                int value = rep.GetReputationValue(player, scope, req.id);
+                if (scope == ReputationScope.Npc) value = Math.Max(value, sapi.ModLoader.GetModSystem<Systems.Reputation.PlayerProgressionSystem>()?.GetReputation(player.PlayerUID, req.id) ?? 0);
+                if (value < req.minValue) return "reputation";
             }
             if (quest.perPlayer && completed.Contains(NormalizeQuestId(quest.id))) return "done";
             if (quest.cooldown > 0)
@@ -728,9 +732,10 @@ namespace VsQuest
         }
 
         public void SetFirstJoinMs(string playerUid, long unixMs) { if (playerUid != null) playtime.firstJoinMs[playerUid] = unixMs; }
-        public long GetFirstJoinMs(string playerUid) => playerUid != null ? playtime.firstJoinMs.GetValueOrDefault(playerUid) : 0;
-        public long GetLastOnlineMs(string playerUid)
-            => playerUid == null ? 0 : sessionStartMs.ContainsKey(playerUid) ? NowMs : playtime.lastOnlineMs.GetValueOrDefault(playerUid);
+        /// <summary>The player's first join (unix ms), null when none is known.</summary>
+        public long? GetFirstJoinMs(string playerUid) => playerUid != null && playtime.firstJoinMs.TryGetValue(playerUid, out long ms) ? ms : null;
+        public long? GetLastOnlineMs(string playerUid)
+            => playerUid == null ? null : sessionStartMs.ContainsKey(playerUid) ? NowMs : playtime.lastOnlineMs.TryGetValue(playerUid, out long ms) ? ms : null;
 
         /// <summary>Consecutive days, ending today or yesterday, on which the player logged in.</summary>
         public int GetLoginStreak(string playerUid)

@@ -35,21 +35,26 @@ namespace Games.Tests
             var h = Start();
             h.Execute("tick 25");
             var bounty = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.ProceduralBounty.BountySystem>();
-            h.OnServer(() =>
-            {
-                var gift = new InventoryGeneric(1, "donation-test", h.Sapi);
-                gift[0].Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("game:gear-rusty")), 5);
-                bounty.Fund.DonateInventory(bounty.Lifecycle.State, gift);
-            });
+            // Five rusty gears go to the fund: the board's Fund tab, its donate button, the stack put into the fund window, donate.
             h.Execute("place zenvonix:bountyboard 5 100 5");
+            h.Execute("hold game:gear-rusty 5");
             h.Execute("use 5 100 5");
             h.Execute("tick 2");
-            var board = Opened<zenvonix.Modules.Bounty.BountyBoardGui>(h);
             h.Execute("click tab-fund");
-            VsQuest.Gui.Theme.GuiElementQuestCardList Cards() => (VsQuest.Gui.Theme.GuiElementQuestCardList)typeof(zenvonix.Modules.Bounty.BountyBoardGui).GetField("_cardList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(board);
-            h.OnClient(() => Cards().SetSelected("fund-item-game:gear-rusty|", true));
+            h.Execute("click donateBtn");
+            h.Execute("tick 2");
+            h.Execute("inv");
+            h.Execute("put 0");
+            Assert.Contains("[chat] brinevan:bounty-donated", h.Execute("click donateBtn") + h.Execute("tick 2"));
+
+            // On the board's Fund tab the admin clicks the funded item's card: the retag dialog opens.
+            h.Execute("use 5 100 5");
+            h.Execute("tick 2");
+            h.Execute("click tab-fund");
+            Assert.Contains("[dialog opened] BountyFundRetagGui", h.Execute("click 100 190") + h.Execute("tick 2"));
+            var board = Opened<zenvonix.Modules.Bounty.BountyBoardGui>(h);
+            var cards = (VsQuest.Gui.Theme.GuiElementQuestCardList)typeof(zenvonix.Modules.Bounty.BountyBoardGui).GetField("_cardList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(board);
             var retag = Opened<zenvonix.Modules.Bounty.BountyFundRetagGui>(h);
-            var cards = Cards();
             Assert.True(cards.HideItemIcons);
             var rarity = (Vintagestory.API.Client.GuiElementDropDown)retag.SingleComposer.GetElement("rarityDropdown");
             string tag = rarity.Values[1];
@@ -134,10 +139,10 @@ namespace Games.Tests
             h.Execute("/pet equip cat");
             h.Execute("tick 2");
             Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key cyterexpetcommands"));
-            var wheel = Opened<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
-            Assert.Equal(new[] { "Stay", "Shoulder", "Head", "Trick", "Send home" }, wheel.Items.Select(i => i.Label));
-            h.OnClient(() => wheel.Select(0));
-            Assert.Contains("[chat] Cat (Default) stays here.", h.Execute("tick 2"));
+            string shown = h.Execute("dialog");
+            Assert.Contains("item-0 ArcanumButton \"Stay\"", shown);
+            Assert.Contains("item-4 ArcanumButton \"Send home\"", shown);
+            Assert.Contains("[chat] Cat (Default) stays here.", h.Execute("click item-0") + h.Execute("tick 2"));
             var pet = Owned(h, "cyterexpet:owner");
             Assert.Equal("stay", pet.GetBehavior<zenvonix.Modules.Pets.Entity.EntityBehaviorCosmeticPet>().Mode);
 
@@ -184,36 +189,16 @@ namespace Games.Tests
             Assert.Contains("\"cat\"", packet.CustomData["pets"]);
             Assert.Contains("scorpion", packet.CustomData["mounts"]);
 
-            var gui = Opened<VsQuest.Gui.PlayerProfile.PlayerProfileGui>(h);
-            h.OnClient(() =>
-            {
-                gui.OpenToTab(gui.ResolveTabId("cosmetics"));
-                foreach (var c in gui.Composers.Values.ToList()) c.ReCompose();
-                gui.SingleComposer.GetCustomDraw("profile-content").Redraw();
-            });
-            // The tab's click targets in drawing order: the pet card's unequip and rename buttons first, the mount slot's
-            // summon button last.
-            var regions = (System.Collections.IList)typeof(zenvonix.Modules.Pets.Gui.PetsTabDrawing).GetField("regions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-            void Click(object region)
-            {
-                double F(string name) => (double)region.GetType().GetField(name).GetValue(region);
-                double Origin(string name) => (double)typeof(zenvonix.Modules.Pets.Gui.PetsTabDrawing).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-                h.OnClient(() => zenvonix.Modules.Pets.Gui.PetsTabDrawing.OnMouseDown(F("X") - Origin("originX") + 1, F("Y") - Origin("originY") + 1, packet, gui));
-            }
-            object rename = regions[1], summon = regions[regions.Count - 1];
-            Click(rename);
-            Assert.Contains("[dialog opened] GuiDialogPetRename", h.Execute("tick 1"));
-            var dialog = Opened<zenvonix.Modules.Pets.Gui.GuiDialogPetRename>(h);
-            h.OnClient(() =>
-            {
-                dialog.SingleComposer.GetArcanumTextInput("petname").SetValue("Tom");
-                dialog.SingleComposer.ElementList.OfType<ArcanumLib.Gui.Controls.ArcanumButton>().Last().Click();
-            });
+            // The sidebar's Cosmetics tab (drawn on the next frame), then the pet card's rename button and the mount slot's summon button.
+            h.Execute("click 105 390");
+            h.Execute("tick 2");
+            Assert.Contains("[dialog opened] GuiDialogPetRename", h.Execute("click 640 230") + h.Execute("tick 1"));
+            h.Execute("type petname Tom");
+            h.Execute("click OK");
             h.Execute("tick 2");
             Assert.StartsWith("*cat \"Tom\"", Run(h, "/pet list"));
 
-            Click(summon);
-            Assert.Contains("[chat] Your mount has arrived.", h.Execute("tick 2"));
+            Assert.Contains("[chat] Your mount has arrived.", h.Execute("click 640 520") + h.Execute("tick 2"));
         }
 
         [Fact]
@@ -234,16 +219,15 @@ namespace Games.Tests
             Assert.Contains("reward type 'pet' gave nothing", redeemed);
             Assert.Equal("cat (default) 50", Run(h, "/pet list"));
 
-            var actions = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().ActionRegistry;
+            // The quests zenvonix:petunlock, petequip and pethome run the pet actions as they are accepted.
             h.Execute("/pet lock Player1 cat");
-            h.OnServer(() => actions["cyterex:unlockpet"].Execute(h.Sapi, null, h.Player, new[] { "cat" }));
-            string listed = h.Execute("/pet list");
+            string listed = h.Execute("/avq quest start zenvonix:petunlock") + h.Execute("/pet list");
             Assert.Contains("[chat] You unlocked a new pet: Cat", listed);
             Assert.Contains("[chat] cat (default) 50", listed);
-            h.OnServer(() => actions["cyterex:equippet"].Execute(h.Sapi, null, h.Player, new[] { "pet-cat-black" }));
+            h.Execute("/avq quest start zenvonix:petequip");
             Assert.Equal("zenvonix:pet-cat-black", Owned(h, "cyterexpet:owner").Code.ToString());
-            h.OnServer(() => actions["cyterex:unequippet"].Execute(h.Sapi, null, h.Player, new string[0]));
-            Assert.EndsWith("\ncat (black) 50", Run(h, "/pet list"));
+            h.Execute("/avq quest start zenvonix:pethome");
+            Assert.Equal("cat (black) 50", Run(h, "/pet list"));
         }
 
         // ------------------------------------------------------------------ mounts
@@ -275,10 +259,8 @@ namespace Games.Tests
             h.Execute("/mount unlock Player1 scorpion");
             h.Execute("tick 40");
             Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key " + VsQuest.QuestJournalHotkeyHandler.HotkeyCode));
-            var menu = Opened<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
-            int entry = menu.Items.FindLastIndex(i => i.Label == "Summon mount");
-            h.OnClient(() => menu.Select(entry));
-            Assert.Contains("[chat] Your mount has arrived.", h.Execute("tick 2"));
+            Assert.Contains("item-1 ArcanumButton \"Summon mount\"", h.Execute("dialog"));
+            Assert.Contains("[chat] Your mount has arrived.", h.Execute("click item-1") + h.Execute("tick 2"));
 
             var mount = Owned(h, "cyterexmount:owner");
             h.Execute("keys shift");
@@ -360,37 +342,23 @@ namespace Games.Tests
             Assert.Equal("Duelists\n1. Player1 — 1 wins (100%)\n2. Unknown warrior — 1 wins (100%)\n3. Bob — 0 wins (0%)", be.Text);
         }
 
-        /// <summary>A POI mod as the POI hologram reaches it by name: it knows the POIs and writes the text of holograms tied to one.</summary>
-        public class PoiSystemStandIn : ModSystem
-        {
-            public class State { public System.Collections.Generic.Dictionary<string, object> Pois { get; } = new() { ["harbor"] = 1, ["mine"] = 2 }; }
-            public class Integration
-            {
-                public ICoreAPI Api;
-                public void RegisterHologram(string poiId, BlockPos pos) => ((zenvonix.Modules.Hologram.BlockEntityPoiHologram)Api.World.BlockAccessor.GetBlockEntity(pos)).SetPoiText("POI " + poiId);
-            }
-            public State WorldState { get; } = new State();
-            public Integration HologramIntegration { get; set; }
-        }
-
         [Fact]
         public void PoiHologramDialogTiesTheHologramToAPoiWhoseModWritesItsText()
         {
-            var h = Start();
-            var poi = new cyterexpoi { HologramIntegration = new PoiSystemStandIn.Integration { Api = h.Sapi } };
-            ((Vintagestory.Common.ModLoader)h.Sapi.ModLoader).SystemList.Add(poi);
+            // The POI mod reads its POIs from its config.
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterexpoi.json"), "{\"harbor\": \"Harbor\", \"mine\": \"Old mine\"}");
+            var h = Host.Start(dataPath: dir);
             h.Execute("place zenvonix:holopoi 5 100 5");
             Assert.Contains("[dialog opened] GuiDialogHologram", h.Execute("use 5 100 5") + h.Execute("tick 2"));
-            var dialog = Opened<zenvonix.Gui.GuiDialogHologram>(h);
-            h.OnClient(() =>
-            {
-                ((ArcanumLib.Gui.Controls.ArcanumDropdown)dialog.SingleComposer.GetElement("poiid")).Choose(1);
-                ((ArcanumLib.Gui.Controls.ArcanumButton)dialog.SingleComposer.GetElement("save")).Click();
-            });
+            Assert.Contains("poiid ArcanumDropdown \"harbor | mine\"", h.Execute("dialog"));
+            h.Execute("click poiid mine");
+            h.Execute("click save");
             h.Execute("tick 2");
             var be = (zenvonix.Modules.Hologram.BlockEntityPoiHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
             Assert.Equal("mine", be.PoiId);
-            Assert.Equal("POI mine", be.Text);
+            Assert.Equal("Old mine", be.Text);
         }
 
         [Fact]
@@ -425,16 +393,18 @@ namespace Games.Tests
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
             System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterex-patches.json"), "{\"EnableKarmaCharacterTitle\": true}");
             var h = Host.Start(dataPath: dir);
-            var entity = h.ClientPlayer.Entity;
-            string Title(int karma) => h.OnClient(() =>
+            var karma = ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>();
+            // The character dialog's key (C) opens it, composed with the player's karma as the server sent it; the key again closes it.
+            string Title(int points)
             {
-                entity.WatchedAttributes.SetInt("karmaPoints", karma);
-                var dialog = new Vintagestory.Client.NoObf.GuiDialogCharacter(h.Capi);
-                dialog.TryOpen();
+                karma.SetPlayerKarmaPoints("player1uid", points);
+                h.Execute("tick 2");
+                Assert.Contains("[dialog opened] GuiDialogCharacter", h.Execute("key characterdialog"));
+                var dialog = h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<Vintagestory.Client.NoObf.GuiDialogCharacter>().Single());
                 string text = ((Vintagestory.API.Client.GuiElementDialogTitleBar)dialog.SingleComposer.GetElement("title")).Text;
-                dialog.TryClose();
+                Assert.Contains("[dialog closed] GuiDialogCharacter", h.Execute("key characterdialog"));
                 return text;
-            });
+            }
             Assert.EndsWith(" | Karma: 1.5k", Title(1500));
             Assert.EndsWith(" | Karma: 999", Title(999));
             Assert.EndsWith(" | Karma: -2k", Title(-2000));
@@ -467,6 +437,3 @@ namespace Games.Tests
         }
     }
 }
-
-/// <summary>The POI mod's system as the POI hologram finds it (by the full name "cyterexpoi").</summary>
-public class cyterexpoi : Games.Tests.Part001_ZenvonixJobsTests.PoiSystemStandIn { }

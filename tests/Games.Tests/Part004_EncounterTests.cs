@@ -81,24 +81,13 @@ namespace Games.Tests
         public void AltarOpensItsGuisAndStartsTheChosenEncounter()
         {
             var h = Hosts.Start();
-            var pos = new BlockPos(512004, 110, 512004);
-            h.Place("brinevan:encountercontrol", pos);
-            int start = h.Output.Count;
-            h.Execute("use 512004 110 512004");
-            h.Tick(2);
-            Assert.Contains("[dialog opened] EncounterAltarGui", h.OutputSince(start));
+            h.Execute("place brinevan:encountercontrol 512004 110 512004");
+            Assert.Contains("[dialog opened] EncounterAltarGui", h.Execute("use 512004 110 512004"));
+            Assert.Contains("[dialog closed] EncounterAltarGui", h.Execute("click startBtn"));
+            h.Execute("tick 10");
+            Assert.Contains("Status: Active", h.Execute("/avq encounter status wolftrial"));
             h.Execute("keys shift");
-            h.Execute("use 512004 110 512004");
-            h.Tick(2);
-            Assert.Contains("[dialog opened] EncounterAltarConfigGui", h.OutputSince(start));
-            h.Execute("keys");
-
-            // The altar GUI's start button sends this packet.
-            h.OnClient(() => ((IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 5001,
-                Vintagestory.API.Util.SerializerUtil.Serialize(new EncounterAltarGuiData { encounterId = "wolftrial", difficultyId = "normal" })));
-            h.Pump();
-            h.Tick(10);
-            Assert.True(h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner("wolftrial")?.IsActive);
+            Assert.Contains("[dialog opened] EncounterAltarConfigGui", h.Execute("use 512004 110 512004"));
         }
 
         [Fact]
@@ -191,19 +180,14 @@ namespace Games.Tests
         public void NightSpawnsSurgeUpToTheDoubledCapOnlyAtNight()
         {
             var h = Hosts.Start();
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
-            h.Tick(60);
-            Assert.Equal(0, Wolves(h));   // the host starts at 8 in the morning
+            h.Execute("/tp 512000.5 1 512000.5");
+            h.Execute("tick 60");
+            Assert.DoesNotContain("brinevan:wolf", h.Execute(".encdiag"));   // the host starts at 8 in the morning
 
-            ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 13;
-            int start = h.Output.Count;
-            h.Tick(200);
-            Assert.Contains("The wolves are restless tonight.", h.OutputSince(start));
-            Assert.Equal(4, Wolves(h));
-
-            ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 12;
-            h.Tick(40);
-            Assert.Contains("The wolves settle down.", h.OutputSince(start));
+            // 8 to 20 o'clock, then the night's first seconds.
+            Assert.Contains("The wolves are restless tonight.", h.Execute("tick 16000"));
+            Assert.Contains("brinevan:wolf x4", h.Execute(".encdiag"));
+            Assert.Contains("The wolves settle down.", h.Execute("tick 12000"));
         }
 
         // ------------------------------------------------------------------ boss patches

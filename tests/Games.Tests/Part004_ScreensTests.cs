@@ -146,16 +146,12 @@ namespace Games.Tests
             Assert.DoesNotContain("AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
             h.Execute("/gamemode creative");
             Assert.Contains("[dialog opened] AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
-            var menu = OpenDialog<AdminRadialMenuGui>(h);
-
-            h.OnClient(() => menu.Select(ItemIndex(menu, "shield")));
-            Assert.Contains("[AdminRadial] God mode enabled", h.Execute("tick 1"));
+            Assert.Equal(9, ItemIndex(OpenDialog<AdminRadialMenuGui>(h), "shield"));
+            Assert.Contains("[AdminRadial] God mode enabled", h.Execute("click item-9") + h.Execute("tick 1"));
             Assert.True(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("brinevan:godmode")));
 
             h.Execute("key brinevan:adminradial");
-            menu = OpenDialog<AdminRadialMenuGui>(h);
-            h.OnClient(() => menu.Select(ItemIndex(menu, "explosion")));
-            Assert.Contains("Debug damage enabled.", h.Execute("tick 1"));
+            Assert.Contains("Debug damage enabled.", h.Execute("click item-8") + h.Execute("tick 1"));
             Assert.Contains("player1uid", DebugDamageCommandHandler.EnabledPlayers);
             DebugDamageCommandHandler.EnabledPlayers.Clear();
         }
@@ -196,9 +192,9 @@ namespace Games.Tests
             Assert.Contains("[dialog opened] ServerInfoGui", h.Execute("tick 1"));
             var info = OpenDialog<ServerInfoGui>(h);
             Assert.Equal(new[] { "brinevan:serverinfo-tab-rules", "brinevan:serverinfo-tab-quests" }, ServerInfoGui.Tabs.Select(t => t.TabLangKey));
-            Assert.Equal("brinevan:serverinfo-rules", info.CurrentBodyText);
+            Assert.Equal("Be kind to each other.", info.CurrentBodyText);
             h.OnClient(() => info.SelectTab(7));
-            Assert.Equal("brinevan:serverinfo-quests", info.CurrentBodyText);
+            Assert.Equal("Talk to the ferryman for quests.", info.CurrentBodyText);
         }
     
         [Fact]
