@@ -84,6 +84,7 @@ namespace GameHost
 
             var assets = new AssetManager();
             assets.AddFolder(Path.Combine(RepositoryRoot(), "stubs", "VintageStory", "assets"));
+            assets.AddFolder(Path.Combine(RepositoryRoot(), "stubs", "RPVoiceChat", "assets"));
             foreach (var part in Directory.GetDirectories(RepositoryRoot(), "0*_*").OrderBy(d => d)) assets.AddFolder(Path.Combine(part, "assets"));
             foreach (var a in assets.AllAssets.Values.Where(a => a.Location.Path == "lang/en.json")) Lang.Load(a.Location.Domain, a.ToText());
 
@@ -773,12 +774,12 @@ namespace GameHost
             var hit = se.Pos.XYZ;
             if (box >= 0)
             {
-                OnServer(() => Player.Entity.EntitySelection = new EntitySelection { Entity = se, Position = hit, SelectionBoxIndex = box });
-                OnClient(() => ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = ce, Position = hit, SelectionBoxIndex = box });
+                OnServer(() => Player.Entity.EntitySelection = new EntitySelection { Entity = se, Position = hit, HitPosition = hit.Clone(), SelectionBoxIndex = box });
+                OnClient(() => ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = ce, Position = hit, HitPosition = hit.Clone(), SelectionBoxIndex = box });
             }
             // The held item gets the click first; one that prevents the default keeps it from the entity.
-            var cesel = new EntitySelection { Entity = ce, Position = hit, SelectionBoxIndex = Math.Max(box, 0) };
-            var sesel = new EntitySelection { Entity = se, Position = hit, SelectionBoxIndex = Math.Max(box, 0) };
+            var cesel = new EntitySelection { Entity = ce, Position = hit, HitPosition = hit.Clone(), SelectionBoxIndex = Math.Max(box, 0) };
+            var sesel = new EntitySelection { Entity = se, Position = hit, HitPosition = hit.Clone(), SelectionBoxIndex = Math.Max(box, 0) };
             if (mode == EnumInteractMode.Interact ? UseHeld(null, null, cesel, sesel, 0) : AttackHeld(cesel, sesel)) return;
             OnClient(() => ce?.OnInteract(ClientPlayer.Entity, ClientPlayer.InventoryManager.ActiveHotbarSlot, hit, mode));
             Pump();

@@ -11,7 +11,8 @@ namespace Games.Tests
     // 006's boarding platforms, roller exchange and the large cabin, through the host (the player stands at 512000 110 512000).
     public class Part006_CabinTests
     {
-        // A kit click reaches the server as the placement packet the client's draft sends.
+        // A ceiling kit is placed against a block's underside, which the host's `use` (a block's top face) can't click: its
+        // placement packet, as the client's draft sends it.
         static void PlaceKit(Host h, string kit, int x, int y, int z, int face)
         {
             h.Execute("hold gondolacablecar:" + kit);
@@ -34,7 +35,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             CeilingStation(h);
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             h.Execute("hold gondolacablecar:kit-stationplatform");
             h.Execute("use 512003 100 512003");
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
@@ -86,7 +87,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (node, roller) = WornStation(h);
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             h.Execute("hold gondolacablecar:metalwheel 2");
             h.Execute($"use {roller.X} {roller.Y} {roller.Z}");
             Assert.Equal(1f, node.WheelWear.Parts[RollerWearCodec.PartCode(1)].Durability);
@@ -132,16 +133,14 @@ namespace Games.Tests
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId));
         }
 
-        // Two small stations 20 apart, each with its turnaround behind and its entry in front (complete kits, placed by the
-        // client's placement packet), then with the spool held each entry roller clicked and the facing one (left, right).
+        // Two small stations 20 apart, each with its turnaround behind and its entry in front (complete kits, placed by two
+        // clicks from beside each spot), then with the spool held each entry roller clicked and the facing one (left, right).
         internal static SmallCircuitRecord SmallCircuit(Host h, bool cables = true)
         {
             void Place(string kit, int z)
             {
-                h.Execute("hold gondolacablecar:" + kit);
-                h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                    { X = 512000, Y = 100, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true }));
-                h.Pump();
+                Part006_TransportTests.Tp(h, 512002.5, 101, z + 0.5);
+                Part006_TransportTests.PlaceKit(h, kit, 0, 0, z - 512000);
             }
             Place("kit-small-station", 512000); Place("kit-small-turnaround", 511995); Place("kit-small-entry", 512005);
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
@@ -152,11 +151,11 @@ namespace Games.Tests
             BlockPos Roller(SmallStructureRecord e, string port) =>
                 Enumerable.Range(-3, 7).SelectMany(x => Enumerable.Range(0, 6).Select(y => new BlockPos(e.X + x, e.Y + y, e.Z)))
                     .First(p => h.Server.BlockAccessor.GetBlockEntity(p) is BlockEntitySmallStructure be && be.Structure?.Id == e.Id && SmallCircuitConnections.PickRoller(e, p.ToVec3d().Add(0.5, 1, 0.5)) == port);
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
             foreach (var lane in cables ? new[] { "left", "right" } : new string[0])
                 foreach (var p in new[] { Roller(entries[0], lane), Roller(entries[1], lane) }) { h.Execute($"use {p.X} {p.Y} {p.Z}"); h.Tick(30); }
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             h.OnServer(() => h.Player.Entity.Pos.SetPos(512000.5, 101, 512002.5));
             return store.FindStructure(entries[0].Id);
         }
@@ -193,28 +192,17 @@ namespace Games.Tests
         public void AQuernPlacedInTheLargeCabinOpensAsAWorkshopSession()
         {
             var h = Hosts.Start();
-            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
-            h.Pump();
-            var client = (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId);
-            var cell = LargeHouseLayout.PlacementCells().First();
-            var point = cabin.WorkplacePosition(cell);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
-            h.Execute("hold game:quern-granite");
-            h.Execute("keys shift");
-            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
-            h.Pump();
-            h.Execute("keys");
-            var quern = Assert.Single(House(cabin).Furnishings.Placements);
-            Assert.Equal(LargeHouseModuleKind.Quern, quern.Kind);
-            // The client's open request (7600) is answered with an open session on the quern's inventory.
-            int st = h.Output.Count;
-            // The player stands still: the client's position agrees with the server's.
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestWorkplace(quern.Id));
-            h.Pump();
-            Assert.Contains("[dialog opened] LargeContainerDialog", h.OutputSince(st));
+            var (cabin, client, cell) = Part006_WorkshopTests.Cabin(h);
+            var quern = Part006_WorkshopTests.Place(h, cabin, cell, "game:quern-granite");
+            Assert.Equal(LargeHouseModuleKind.Quern, quern?.Kind);
+            // A click on the quern (the client's open request, 7600) is answered with an open session on its inventory.
+            Assert.Contains("[dialog opened] LargeContainerDialog", Part006_WorkshopTests.Open(h, client, quern.Value.Id));
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
             Assert.Contains(h.Player.InventoryManager.Inventories.Keys, id => id.StartsWith("gccworkplace-"));
+            // A click on the window's input slot puts the held stack in through the session.
+            h.Execute("hold game:rock-granite 4");
+            h.Execute("click slots 0");
+            Assert.Contains("slots 0: game:rock-granite x4", h.Execute("dialog"));
         }
 
         static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
@@ -228,7 +216,7 @@ namespace Games.Tests
             var cell = LargeHouseLayout.PlacementCells().First();
             var point = cabin.WorkplacePosition(cell);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             h.Execute("hold game:chair-plain");
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
         }
@@ -244,23 +232,19 @@ namespace Games.Tests
         public void AChairPlacedInTheLargeCabinIsASeatThePlayerSitsOnAndTakesBack()
         {
             var h = Hosts.Start();
-            var (cabin, client, cell) = LargeCabinWithAChairInHand(h);
-            h.Execute("keys shift");
-            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
-            h.Pump();
-            var seat = Assert.Single(House(cabin).Furnishings.Placements);
-            Assert.Equal(LargeHouseModuleKind.Seat, seat.Kind);
-            Assert.Equal(cell, seat.Cell);
+            var (cabin, client, cell) = Part006_WorkshopTests.Cabin(h);
+            var seat = Part006_WorkshopTests.Place(h, cabin, cell, "game:chair-plain");
+            Assert.Equal(LargeHouseModuleKind.Seat, seat?.Kind);
+            Assert.Equal(cell, seat.Value.Cell);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
-            h.Execute("keys");
-            SendSeatPacket(h, client, seat.Id);
-            h.Pump();
+            // A click on the chair seats the player (7654).
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             Assert.IsType<LargeFurnitureSeat>(h.Player.Entity.MountedOn);
             h.OnServer(() => h.Player.Entity.TryUnmount());
-            // Shift with an empty hand takes the chair back into the hand.
+            // Shift with an empty hand takes the chair back into the hand (7651).
             h.Execute("keys shift");
-            h.OnClient(() => client.RequestWorkplacePickup(seat.Id));
-            h.Pump();
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
+            h.Execute("keys");
             Assert.Empty(House(cabin).Furnishings.Placements);
             Assert.Equal("game:chair-plain", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
         }
@@ -275,7 +259,7 @@ namespace Games.Tests
             double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
             var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.5, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             h.Execute("hold gondolacablecar:toolrack-gold");
             h.Execute("keys shift");
             h.OnClient(() => client.RequestWorkplacePlacement(LargeHouseWallFixtures.RackCell, 0));
@@ -338,7 +322,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (cabin, client) = LargeCabinAtTheLeftDoor(h);
-            h.OnClient(() => client.RequestHouseDoor(LargeHouseDoor.Left));
+            h.Execute($"interact {cabin.EntityId} 400");
             h.Pump();
             Assert.True(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
             Assert.Equal(1, cabin.WatchedAttributes.GetLong("largeDoorRevision"));
@@ -358,13 +342,13 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (cabin, client) = LargeCabinAtTheLeftDoor(h, 6);
-            h.OnClient(() => client.RequestHouseDoor(LargeHouseDoor.Left));
+            h.Execute($"interact {cabin.EntityId} 400");
             h.Pump();
             Assert.False(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
             h = Hosts.Start();
             (cabin, client) = LargeCabinAtTheLeftDoor(h);
             h.OnServer(() => cabin.WatchedAttributes.SetLong("largeDoorRevision", 3));
-            h.OnClient(() => client.RequestHouseDoor(LargeHouseDoor.Left));
+            h.Execute($"interact {cabin.EntityId} 400");
             h.Pump();
             Assert.False(cabin.WatchedAttributes.GetBool("largeLeftDoorOpen"));
         }

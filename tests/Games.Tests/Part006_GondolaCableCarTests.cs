@@ -91,19 +91,8 @@ namespace Games.Tests
             Assert.NotSame(cabin.RequestedStopNodeIds, cabin.DeepClone().RequestedStopNodeIds);
         }
 
-        // The jobs, through the host, near the player (spawned at 512000 110 512000). A kit click reaches the server as the placement packet the client's draft sends.
-        static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "")
-        {
-            h.Execute("hold gondolacablecar:" + kit);
-            int start = h.Output.Count;
-            x += 512000; y += 100; z += 512000;
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                { X = x, Y = y, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true, ConstructionProfileCode = profile,
-                  HasExpectedTarget = true, ExpectedX = x, ExpectedY = y, ExpectedZ = z,
-                  HasConfirmation = true, ConfirmationX = x, ConfirmationY = y - 1, ConfirmationZ = z, ConfirmationHitX = 0.5, ConfirmationHitY = 1, ConfirmationHitZ = 0.5 }));
-            h.Pump();
-            return h.OutputSince(start);
-        }
+        // The jobs, through the host, near the player (spawned at 512000 110 512000); kits placed by two clicks.
+        static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "") => Part006_TransportTests.PlaceKit(h, kit, x, y, z, profile);
 
         static GondolaRouteManager Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).RouteManager;
 
@@ -140,12 +129,6 @@ namespace Games.Tests
             Assert.Equal("small-station", site.ProfileCode);
         }
 
-        static void Give(Host h, int slot, string code, int quantity) => h.OnServer(() =>
-        {
-            var c = (Vintagestory.API.Common.CollectibleObject)h.Server.GetItem(new Vintagestory.API.Common.AssetLocation(code)) ?? h.Server.GetBlock(new Vintagestory.API.Common.AssetLocation(code));
-            h.Player.InventoryManagerNative.Hotbar[slot].Itemstack = new Vintagestory.API.Common.ItemStack(c, quantity);
-        });
-
         // Pays every stage of the small station site at 512000 108 512003 with the material it asks for.
         static void PayEveryStage(Host h, ConstructionSiteWorld sites)
         {
@@ -166,7 +149,7 @@ namespace Games.Tests
         static ConstructionSiteWorld SmallStationSite(Host h)
         {
             PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
-            Give(h, 1, "game:mortar", 64);
+            h.Execute("craft game:mortar 64");
             return GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
         }
 
@@ -217,6 +200,10 @@ namespace Games.Tests
             var again = Host.Start(data);
             Assert.Contains("Loaded 1 cable route(s).", again.OutputSince(start));
             Assert.Equal(2, Assert.Single(Routes(again).Routes).Nodes.Count);
+            // The station's blocks come back with the save, and the planner selects the route's station again.
+            Assert.Contains("gondolacablecar:station-north", again.Execute("look 512000 100 512000"));
+            again.Execute("hold gondolacablecar:routeplanner");
+            Assert.Contains("Selected Station node", again.Execute("use 512000 100 512000"));
         }
 
         [Fact]
@@ -259,7 +246,7 @@ namespace Games.Tests
             PlaceKit(h, "kit-station", 0, 0, 0);
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
             PlaceKit(h, "kit-station", 0, 0, 24);
-            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
             h.Execute("use 512000 100 512000");
             h.Execute("use 512000 100 512024");

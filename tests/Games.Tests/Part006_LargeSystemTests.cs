@@ -18,14 +18,14 @@ namespace Games.Tests
             return (BlockEntityForge)live.Owner.Native;
         });
 
-        // The client's forge click (shift held) with the held stack.
+        // A shift-click on the forge's cell with the held stack (the client's forge click).
         static void Insert(Host h, EntityLargeGondolaCabin client, System.Guid module, string item, int n = 1)
         {
             h.Execute($"hold {item} {n}");
             h.Execute("keys shift");
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestForgeClick(module, LargeForgeAction.Insert, h.ClientPlayer.InventoryManager.ActiveHotbarSlot));
-            h.Pump(); h.Pump();
+            Part006_WorkshopTests.House((EntityLargeGondolaCabin)h.Server.GetEntityById(client.EntityId)).Furnishings.TryGetPlacement(module, out var forge);
+            h.Execute($"interact {client.EntityId} {LargeHousePicking.CellIndex(forge.Cell, 0)}");
+            h.Pump();
             h.Execute("keys");
         }
 
@@ -38,34 +38,27 @@ namespace Games.Tests
             ConstructionMaterial.Mortar => "game:mortar", _ => "gondolacablecar:" + m.ToString().ToLowerInvariant()
         };
 
-        static ItemStack Stack(Host h, string code, int n)
-        {
-            var loc = new AssetLocation(code);
-            return new ItemStack((CollectibleObject)h.Server.GetItem(loc) ?? h.Server.GetBlock(loc), n);
-        }
-
         // A large structure placed by the planner's placement packet (z blocks along the route), then each stage paid by a `use`
-        // on its site block with the stage's materials in the hotbar (the main one in hand); the last stage completes it.
+        // on its site block with the stage's materials in the inventory (the main one in hand); the last stage completes it.
         internal static LargeSingleNode Build(Host h, string profile, int z, bool clearSelection)
         {
             if (clearSelection) h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + z)));
+            Part006_TransportTests.Tp(h, 512000.5, 110, 512000.5 + z);
             Part006_TransportTests.PlaceKit(h, "routeplanner", 0, 8, z, profile);
             var site = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot().Last();
             // The placeholder models put every stage's assembly point in the site block 5 east of the origin.
             var at = new BlockPos(site.X + 5, site.Y, site.Z);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(at.X + 0.5, at.Y + 1, at.Z + 2.5)));
+            Part006_TransportTests.Tp(h, at.X + 0.5, at.Y + 1, at.Z + 2.5);
             foreach (var stage in LargeSingleConstructionAssembly.For(site).Stages)
             {
-                h.OnServer(() =>
-                {
-                    var hotbar = h.Player.InventoryManagerNative.Hotbar;
-                    for (int i = 0; i < 10; i++) hotbar[i].Itemstack = null;
-                    int slot = 0;
-                    foreach (var ingredient in stage.Ingredients)
-                        for (int left = ingredient.Quantity; left > 0; left -= 64) hotbar[slot++].Itemstack = Stack(h, Code(ingredient.Material), System.Math.Min(64, left));
-                    h.Player.InventoryManagerNative.ActiveHotbarSlotNumber = 0;
-                });
+                // The main material held, the rest crafted into the inventory.
+                bool held = false;
+                foreach (var ingredient in stage.Ingredients)
+                    for (int left = ingredient.Quantity; left > 0; left -= 64)
+                    {
+                        h.Execute((held ? "craft " : "hold ") + Code(ingredient.Material) + " " + System.Math.Min(64, left));
+                        held = true;
+                    }
                 h.Execute($"use {at.X} {at.Y} {at.Z}");
             }
             return GondolaCableCarModSystem.For(h.Sapi).LargeWorld.Store.FindNode(site.SiteId)?.Nodes.Single(n => n.Id == site.SiteId);
@@ -76,7 +69,7 @@ namespace Games.Tests
         {
             var roller = LargeSingleCableInteraction.RollerCenter(node);
             var pos = new BlockPos(node.X + 5, node.Y, node.Z);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(roller.X, roller.Y - 1.5, roller.Z + 1)));
+            Part006_TransportTests.Tp(h, roller.X, roller.Y - 1.5, roller.Z + 1);
             int start = h.Output.Count;
             h.OnServer(() =>
             {
@@ -93,7 +86,7 @@ namespace Games.Tests
         // Two roofed stations 60 blocks apart along z, each with its entry towards the other, the entries' rollers joined by the spool.
         internal static (LargeSingleNode A, LargeSingleNode B) LargeRoute(Host h, System.Action<LargeSingleCablePreviewMessage> preview = null)
         {
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             Build(h, "large-single-roofed-station", 0, true);
             var a = Build(h, "large-single-entry", 15, false);
             Build(h, "large-single-roofed-station", 60, true);
@@ -166,8 +159,7 @@ namespace Games.Tests
             var eye = LargeHousePicking.ToWorld(new Vec3d(c.X * (1 - 1.2 / len), c.Y + 0.3, c.Z * (1 - 1.2 / len)), cabin.Pos.XYZ, cabin.Pos.Yaw);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
             int st = h.Output.Count;
-            h.OnClient(() => ((EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId)).RequestCabinControl());
-            h.Pump();
+            h.Execute($"interact {cabin.EntityId} 410");
             return h.OutputSince(st);
         }
 

@@ -26,17 +26,15 @@ namespace Games.Tests
             var h = Hosts.Start();
             var cabin = Part006_LargeSystemTests.RouteWithCabin(h);
             var client = (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId);
-            // A chair placed in the cabin (the placement packet), the gear set by the captain's lever, then the player seated.
+            // A chair placed in the cabin (a shift-click on its cell), the gear set by the captain's lever, then the player seated.
             var cell = LargeHouseLayout.PlacementCells().First();
             var point = cabin.WorkplacePosition(cell);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
             var chair = Part006_WorkshopTests.Place(h, cabin, cell, "game:chair-plain");
             Assert.NotNull(chair);
             Assert.DoesNotContain("[error large-control]", Part006_LargeSystemTests.PullLever(h, cabin));
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestHouseSeat(chair.Value.Id));
-            h.Pump();
+            Part006_TransportTests.Tp(h, point.X + 1.2, point.Y + 0.01, point.Z);
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             Assert.IsType<LargeFurnitureSeat>(h.Player.Entity.MountedOn);
             var before = cabin.Pos.XYZ.Clone();
             var rider = h.Player.Entity.Pos.XYZ.Clone();
@@ -73,16 +71,11 @@ namespace Games.Tests
             var cabin = Part006_LargeSystemTests.RouteWithCabin(h);
             var route = Part006_LargeSystemTests.Routes(h)[0];
             var station = route.Nodes.Single(n => n.Id == route.Cabin.LastDockedNodeId);
-            // The station selected with the planner; the planner's placement packet with profile large-single-control at a control spot.
+            // The station selected with the planner; its profile large-single-control chosen in its menu and placed at a control spot.
             h.OnServer(() => GondolaUtil.WritePlannerSelection(h.Player.Entity, new PlannerSelection(route.Id, station.Id, 0)));
             var at = LargeSingleControls.Positions(station)[0];
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(at.X + 0.5, at.Y, at.Z + 1.5)));
-            h.Execute("hold gondolacablecar:routeplanner");
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                { X = at.X, Y = at.Y, Z = at.Z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true, ConstructionProfileCode = "large-single-control",
-                  HasExpectedTarget = true, ExpectedX = at.X, ExpectedY = at.Y, ExpectedZ = at.Z,
-                  HasConfirmation = true, ConfirmationX = at.X, ConfirmationY = at.Y - 1, ConfirmationZ = at.Z, ConfirmationHitX = 0.5, ConfirmationHitY = 1, ConfirmationHitZ = 0.5 }));
-            h.Pump();
+            Part006_TransportTests.Tp(h, at.X + 0.5, at.Y, at.Z + 1.5);
+            Part006_TransportTests.PlaceKit(h, "routeplanner", at.X - 512000, at.Y - 100, at.Z - 512000, "large-single-control");
             var site = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot().Last();
             Assert.Equal("large-single-control", site.ProfileCode);
             // Its three stages: an axle, a plank block, a copper rod; the last completes it into the control block.
@@ -121,6 +114,7 @@ namespace Games.Tests
             Assert.True(LargeSingleTopology.TryPath(route, GondolaCableCarModSystem.For(h.Sapi).Config, out var path, out _, out _));
             double start = route.Cabin.DistanceAlongRoute;
             TurnSidePorts(h, 1);
+            h.Execute("hold game:plank-oak");
             Part006_LargeSystemTests.PullLever(h, cabin);
             h.Tick(20);
             // The next entry ahead (a boarding stop: the path's Station kind).
@@ -160,11 +154,11 @@ namespace Games.Tests
             string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
             var h = Host.Start(data);
             Part006_CabinTests.SmallCircuit(h, false);
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512040.5)));
+            Part006_TransportTests.Tp(h, 512000.5, 110, 512040.5);
             Part006_TransportTests.PlaceKit(h, "kit-medium-loop-tower", 0, 8, 40, "medium-loop-tower");
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             Part006_LargeSystemTests.Build(h, "large-single-roofed-station", 80, true);
             var mod = GondolaCableCarModSystem.For(h.Sapi);
             int small = mod.SmallCircuits.Records.Count(), medium = mod.MediumCircuits.Snapshot().Circuits.Count, sites = mod.ConstructionSites.Snapshot().Length;
@@ -187,7 +181,7 @@ namespace Games.Tests
             var route = Part006_LargeSystemTests.Routes(h)[0];
             var station = route.Nodes.Single(n => n.Id == a.StationId);
             // The player beside the station's structure block breaks it.
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(station.X + 5.5, station.Y + 1, station.Z + 2.5)));
+            Part006_TransportTests.Tp(h, station.X + 5.5, station.Y + 1, station.Z + 2.5);
             h.Execute($"break {station.X + 5} {station.Y} {station.Z}");
             Part006_CabinSizesTests.TickUntil(h, () => Part006_LargeSystemTests.Routes(h).SelectMany(r => r.Nodes).All(n => n.Id != station.Id));
             var nodes = Part006_LargeSystemTests.Routes(h).SelectMany(r => r.Nodes).ToArray();

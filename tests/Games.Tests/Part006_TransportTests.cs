@@ -11,17 +11,34 @@ namespace Games.Tests
     // medium-loop cables and their dismantling, the extruder, station controls, construction undo and refunds.
     public class Part006_TransportTests
     {
+        // A kit placed as a player places it (the spot x y z from 512000 100 512000): held, a `use` on the top of the block
+        // under the spot, ticks for the client's draft to be drawn, and a second `use` to place it. The
+        // route planner places the profile chosen in its radial menu the same way.
         internal static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "")
         {
             h.Execute("hold gondolacablecar:" + kit);
+            if (kit == "routeplanner") ChooseConstruction(h, profile);
             int start = h.Output.Count;
             x += 512000; y += 100; z += 512000;
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                { X = x, Y = y, Z = z, FaceIndex = BlockFacing.UP.Index, HasPlacementYaw = true, ConstructionProfileCode = profile,
-                  HasExpectedTarget = true, ExpectedX = x, ExpectedY = y, ExpectedZ = z,
-                  HasConfirmation = true, ConfirmationX = x, ConfirmationY = y - 1, ConfirmationZ = z, ConfirmationHitX = 0.5, ConfirmationHitY = 1, ConfirmationHitZ = 0.5 }));
-            h.Pump();
+            h.Execute("tick");
+            h.Execute($"use {x} {y - 1} {z}");
+            h.Execute("tick 3");
+            h.Execute($"use {x} {y - 1} {z}");
             return h.OutputSince(start);
+        }
+
+        // The player moved there with the game's /tp (on the server and the client).
+        internal static string Tp(Host h, double x, double y, double z, double? yawDegrees = null) =>
+            h.Execute(System.FormattableString.Invariant($"/tp {x} {y} {z} {yawDegrees}").TrimEnd());
+
+        // The held planner's radial menu (`key toolmodeselect`), and a click on the profile's sector: the sectors go clockwise
+        // from straight up around the middle of the 1920 x 1080 screen.
+        internal static string ChooseConstruction(Host h, string profile)
+        {
+            h.Execute("key toolmodeselect");
+            var codes = h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<GuiDialogConstructionRadial>().Single().Codes.ToList());
+            double angle = (codes.IndexOf(profile) + 0.5) * 2 * System.Math.PI / codes.Count;
+            return h.Execute($"click {960 + (int)System.Math.Round(300 * System.Math.Sin(angle))} {540 - (int)System.Math.Round(300 * System.Math.Cos(angle))}");
         }
 
         static GondolaRouteManager Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).RouteManager;
@@ -32,7 +49,7 @@ namespace Games.Tests
             PlaceKit(h, "kit-station", 0, 0, 0);
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
             PlaceKit(h, "kit-station", 0, 0, 24);
-            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
             h.Execute("use 512000 100 512000");
             h.Execute("use 512000 100 512024");
@@ -148,7 +165,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
-            h.OnServer(() => h.Player.InventoryManagerNative.Hotbar[1].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:mortar")), 64));
+            h.Execute("craft game:mortar 64");
             h.Execute("hold game:rock-granite 64");
             h.Execute("use 512000 108 512003");
             Assert.Single(Site(h).Built);
@@ -174,7 +191,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             PlaceKit(h, "routeplanner", 0, 8, 3, "small-station");
-            h.OnServer(() => h.Player.InventoryManagerNative.Hotbar[1].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:mortar")), 64));
+            h.Execute("craft game:mortar 64");
             h.Execute("hold game:rock-granite 64");
             h.Execute("use 512000 108 512003");
             h.Execute("hold game:rock-granite 64");
@@ -193,10 +210,10 @@ namespace Games.Tests
         // Two medium-loop towers 20 blocks apart along their track, built at once from creative kits.
         static System.Collections.Generic.List<MediumLoopStructureRecord> MediumTowers(Host h)
         {
-            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             PlaceKit(h, "kit-medium-loop-tower", 0, 8, 0, "medium-loop-tower");
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512020.5)));
+            Tp(h, 512000.5, 110, 512020.5);
             PlaceKit(h, "kit-medium-loop-tower", 0, 8, 20, "medium-loop-tower");
             return GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.SelectMany(c => c.Structures).OrderBy(t => t.Z).ToList();
         }
@@ -206,7 +223,7 @@ namespace Games.Tests
         {
             var roller = MediumCableInteraction.RollerCenters(tower, port).First();
             var pos = new BlockPos(tower.X, tower.Y, tower.Z);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(roller.X, roller.Y - 1.5, roller.Z + 1)));
+            Tp(h, roller.X, roller.Y - 1.5, roller.Z + 1);
             int start = h.Output.Count;
             h.OnServer(() =>
             {
@@ -276,7 +293,7 @@ namespace Games.Tests
             ClickRoller(h, towers[0], "right");
             ClickRoller(h, towers[1], "right");
             TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.Count == 1);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512001.5)));
+            Tp(h, 512000.5, 110, 512001.5);
             int start = h.Output.Count;
             h.Execute("break 512000 108 512000");
             var sites = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
@@ -296,15 +313,15 @@ namespace Games.Tests
             var h = Hosts.Start();
             PlaceKit(h, "kit-station", 0, 0, 0);
             h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512048.5)));
+            Tp(h, 512000.5, 110, 512048.5);
             PlaceKit(h, "kit-station", 0, 0, 48);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
-            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            Tp(h, 512000.5, 110, 512000.5);
+            h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
             h.Execute("use 512000 100 512000");
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512048.5)));
+            Tp(h, 512000.5, 110, 512048.5);
             h.Execute("use 512000 100 512048");
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            Tp(h, 512000.5, 110, 512000.5);
             h.Execute("hold gondolacablecar:gondola-cabin");
             h.Execute("use 512000 100 512000");
             var route = Assert.Single(Routes(h).Routes);
@@ -335,19 +352,19 @@ namespace Games.Tests
             foreach (int z in new[] { 24, 48 })
             {
                 h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
-                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + z)));
+                Tp(h, 512000.5, 110, 512000.5 + z);
                 PlaceKit(h, "kit-station", 0, 0, z);
             }
-            h.Player.WorldDataNative.CurrentGameMode = Vintagestory.API.Common.EnumGameMode.Creative;
+            h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
             foreach (var (a, b) in new[] { (0, 24), (24, 48) })
             {
-                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + a)));
+                Tp(h, 512000.5, 110, 512000.5 + a);
                 h.Execute($"use 512000 100 {512000 + a}");
-                h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5 + b)));
+                Tp(h, 512000.5, 110, 512000.5 + b);
                 h.Execute($"use 512000 100 {512000 + b}");
             }
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 110, 512000.5)));
+            Tp(h, 512000.5, 110, 512000.5);
             h.Execute("hold gondolacablecar:gondola-cabin");
             h.Execute("use 512000 100 512000");
             var route = Assert.Single(Routes(h).Routes);
