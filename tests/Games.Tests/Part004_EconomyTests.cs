@@ -221,28 +221,33 @@ namespace Games.Tests
             inv[slot].MarkDirty();
         });
 
+        /// <summary>The helm bought at the shop as an action item, then the tailor copies the hat's look onto it.</summary>
         static string Transmogged(Host h)
         {
+            SpawnShopkeeper(h);
+            h.Execute("/avq cur add Player1 gold 1");
+            h.Execute("/avq quest start brinevan:shopvisit");
+            h.Execute("click buy-brinevan:wardenhelm");
+            h.Execute("key escape");
             h.Execute("/avq quest start brinevan:tailorvisit");
-            h.Tick();
-            string inv = "transmog-" + h.Player.PlayerUID;
-            PutActionItem(h, inv, 0, "brinevan:wardenhelm");
-            PutIn(h, inv, 1, "brinevan:festivehat", 1);
-            Sends(h, "brinevan:transmog", new TransmogApplyMessage { InventoryId = inv });
-            return inv;
+            string opened = h.Execute("tick 1");
+            h.Execute("click sourceSlot 0");
+            h.Execute("hold brinevan:festivehat");
+            h.Execute("click targetSlot 1");
+            h.Execute("click applyBtn");
+            return opened + h.Execute("tick 220");
         }
 
         [Fact]
         public void TheTailorCopiesTheHatsLookOntoTheWardensHelm()
         {
             var h = Hosts.Start();
-            h.Execute("/avq quest start brinevan:tailorvisit");
-            h.Tick();
-            Assert.NotNull(Open<TransmogGui>(h));
-            Transmogged(h);
-            Assert.Equal("brinevan:festivehat", Find(h, "brinevan:wardenhelm").Attributes.GetString("brinevan:transmog"));
+            string shown = Transmogged(h);
+            Assert.Contains("[dialog opened] TransmogGui", shown);
+            Assert.Contains("[dialog closed] TransmogGui", shown);
+            Assert.Contains("brinevan:wardenhelm x1 {brinevan:actionitemid=brinevan:wardenhelm", h.Execute("inv"));
+            Assert.Contains("brinevan:transmog=brinevan:festivehat", h.Execute("inv"));
             Assert.Equal(0, Count(h, "brinevan:festivehat"));
-            Assert.Null(Open<TransmogGui>(h));
         }
 
         [Fact]
@@ -314,14 +319,18 @@ namespace Games.Tests
         public void RerollingTwoWardenItemsGivesTheOtherItemOfTheirGroup()
         {
             var h = Hosts.Start();
-            string inv = OpenReroll(h);
-            Assert.NotNull(Open<RerollGui>(h));
-            PutActionItem(h, inv, 0, "brinevan:wardenhelm");
-            PutActionItem(h, inv, 1, "brinevan:wardenhelm");
-            Sends(h, VsQuestNetworkRegistry.RerollChannel, new ExecuteRerollMessage { InventoryId = inv });
-            Assert.Equal("brinevan:wardenhood", Find(h, "brinevan:festivehat").Attributes.GetString(ItemAttributeUtils.ActionItemIdKey));
+            long keeper = SpawnShopkeeper(h);
+            h.Execute("/avq cur add Player1 gold 2");
+            h.Execute("interact " + keeper);
+            Assert.Contains("[dialog opened] RerollGui", h.Execute("click accept-brinevan:rerollvisit"));
+            h.Execute("/avq quest start brinevan:shopvisit");
+            h.Execute("click buy-brinevan:wardenhelm");
+            h.Execute("click rerollSource 0");
+            h.Execute("click buy-brinevan:wardenhelm");
+            h.Execute("click rerollTarget 1");
+            Assert.Contains("[dialog closed] RerollGui", h.Execute("click rerollBtn"));
+            Assert.Contains("brinevan:festivehat x1 {brinevan:actionitemid=brinevan:wardenhood", h.Execute("inv"));
             Assert.Equal(0, Count(h, "brinevan:wardenhelm"));
-            Assert.Null(Open<RerollGui>(h));
         }
 
         [Fact]

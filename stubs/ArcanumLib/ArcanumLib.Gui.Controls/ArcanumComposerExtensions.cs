@@ -36,12 +36,12 @@ namespace ArcanumLib.Gui.Controls
             => composer.AddStaticElement(new GuiElementPlaque(composer.Api, bounds), key);
         public static GuiComposer AddArcanumProgressBar(this GuiComposer composer, ElementBounds bounds, double value, string key = null)
             => composer.AddInteractiveElement(new ArcanumProgressBar(composer.Api, bounds, value), key);
-        /// <summary>One slot of the inventory as its own element.</summary>
+        /// <summary>One slot of the inventory as its own element; its clicks go to the server as the game's slot packets.</summary>
         public static GuiComposer AddItemSlot(this GuiComposer composer, IInventory inventory, ItemSlot slot, ElementBounds bounds, string key = null)
         {
             int id = -1;
             for (int i = 0; i < inventory.Count; i++) if (inventory[i] == slot) { id = i; break; }
-            return composer.AddInteractiveElement(new GuiElementItemSlotGrid(composer.Api, inventory, null, 1, new[] { id }, bounds), key);
+            return composer.AddInteractiveElement(new GuiElementItemSlotGrid(composer.Api, inventory, p => composer.Api.Network.SendPacketClient(p), 1, new[] { id }, bounds), key);
         }
         public static ArcanumProgressBar GetArcanumProgressBar(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumProgressBar;
         public static ArcanumList<T> GetArcanumList<T>(this GuiComposer composer, string key) => composer.GetElement(key) as ArcanumList<T>;
