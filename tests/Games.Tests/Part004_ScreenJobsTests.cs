@@ -79,42 +79,25 @@ namespace Games.Tests
             Assert.Contains("Reputation 'trader' for Player1: 0 -> 5 (+5)", h.Execute("tick 1"));
         }
 
-        /// <summary>Points the mouse at option <paramref name="index"/> of a selector and presses the button.</summary>
-        static void Pick(Host h, GuiElement selector, int index) => h.OnClient(() =>
-        {
-            var args = new object[5];
-            selector.GetType().GetMethod("GetCardLayout", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(selector, args);
-            double w = (double)args[0], ht = (double)args[1], gap = (double)args[2], x = (double)args[3], y = (double)args[4];
-            h.Capi.MouseX = (int)(selector.Bounds.absX + x + index * (w + gap) + w / 2);
-            h.Capi.MouseY = (int)(selector.Bounds.absY + y + ht / 2);
-            selector.OnMouseDownOnElement(h.Capi, new MouseEvent(h.Capi.MouseX, h.Capi.MouseY));
-        });
-
         [Fact]
         public void TheAltarsModeAndDifficultySelectorsChooseWhatItsStartButtonStarts()
         {
             var h = Hosts.Start();
-            h.Place("brinevan:encountercontrol-twin", new BlockPos(512004, 110, 512004));
+            h.Execute("place brinevan:encountercontrol-twin 512004 110 512004");
             h.Execute("use 512004 110 512004");
-            h.Tick(2);
-            var gui = Open<EncounterAltarGui>(h);
-            GuiElement Element(string key) => h.OnClient(() => gui.SingleComposer.GetElement(key));
-
-            Pick(h, Element("modeSelector"), 1);
-            var modes = (GuiElementModeSelector)Element("modeSelector");
-            var difficulties = (GuiElementDifficultySelector)Element("difficultySelector");
-            Assert.Equal("wolfgauntlet", modes.SelectedId);
+            h.Execute("tick 2");
+            h.Execute("click 290 229");
+            Assert.Contains("GuiElementDialogTitleBar \"wolfgauntlet\"", h.Execute("dialog"));
+            var difficulties = h.OnClient(() => (GuiElementDifficultySelector)Open<EncounterAltarGui>(h).SingleComposer.GetElement("difficultySelector"));
             Assert.Equal("normal", difficulties.SelectedId);
-            Pick(h, difficulties, 1);
+            h.Execute("click 275 382");
             Assert.Equal("hard", difficulties.SelectedId);
 
-            h.OnClient(() => ((ArcanumButton)Element("startBtn")).Click());
-            h.Pump();
-            h.Tick(10);
-            var runner = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner("wolfgauntlet");
-            Assert.True(runner?.IsActive);
-            Assert.Equal("hard", runner.State.difficultyId);
-            Assert.Null(h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner("wolftrial"));
+            h.Execute("click startBtn");
+            h.Execute("tick 10");
+            Assert.Contains("Status: Active", h.Execute("/avq encounter status wolfgauntlet"));
+            Assert.Equal("hard", h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetRunner("wolfgauntlet").State.difficultyId);
+            Assert.Contains("'wolftrial': Idle", h.Execute("/avq encounter status wolftrial"));
         }
 
         [Fact]

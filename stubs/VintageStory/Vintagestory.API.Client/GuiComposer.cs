@@ -31,7 +31,7 @@ namespace Vintagestory.API.Client
         {
             double w = 1, h = 1;
             foreach (var el in ElementList)
-                if (el.Bounds != null) { w = Math.Max(w, el.Bounds.drawX + el.Bounds.OuterWidth); h = Math.Max(h, el.Bounds.drawY + el.Bounds.OuterHeight); }
+                if (el.Bounds != null) { el.Bounds.CalcWorldBounds(); w = Math.Max(w, el.Bounds.drawX + el.Bounds.OuterWidth); h = Math.Max(h, el.Bounds.drawY + el.Bounds.OuterHeight); }
             using (var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, (int)Math.Ceiling(w), (int)Math.Ceiling(h)))
             using (var ctx = new Cairo.Context(surface))
                 foreach (var el in ElementList) el.ComposeElements(ctx, surface);
