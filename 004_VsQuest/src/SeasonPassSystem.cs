@@ -56,10 +56,7 @@ namespace VsQuest
             base.AssetsLoaded(api);
             if (!config.Enabled) return;
 
-            // Season loading is server-only — client doesn't need season
-            // definitions; it receives active season data via network updates.
-            if (!api.IsServer()) return;
-
+            // Both sides load the seasons: the client's season pass window draws them.
             LoadSeasonDefinitions(api);
             PickActiveSeason();
         }

@@ -424,18 +424,25 @@ namespace Games.Tests
         public void ACompletedQuestLevelsTheSeasonPassAndItsFreeRewardIsClaimedOnce()
         {
             var h = StartWithModConfig("brinevan-config.json", "{ \"SeasonPass\": { \"Enabled\": true } }");
-            h.Execute(".seasonpass");
-            Assert.NotNull(Open<VsQuest.Gui.SeasonPass.SeasonPassGui>(h));
-            ClaimSeasonReward(h, 1, false);
+            Assert.Contains("[dialog opened] SeasonPassGui", h.Execute(".seasonpass"));
+            h.Execute("tick 1");
+            h.Execute("click 440 316");
+            h.Execute("tick 1");
+            h.Execute("click 344 173");
             Assert.Equal(0, Count(h, "brinevan:questtoken"));
 
             h.Execute("/avq quest start brinevan:landvisit");
             h.Execute("/avq quest complete brinevan:landvisit");
-            Assert.Equal(1, h.OnClient(() => h.Capi.ModLoader.GetModSystem<SeasonPassSystem>().ClientState.Level));
+            h.Execute("key escape");
+            h.Execute("tick 1");
+            h.Execute("click 344 173");
+            h.Execute("tick 1");
+            h.Execute("click 344 173");
+            h.Execute("tick 1");
+            Assert.Contains("0: brinevan:questtoken x3", h.Execute("inv"));
             ClaimSeasonReward(h, 1, false);
-            ClaimSeasonReward(h, 1, false);
-            Assert.Equal(3, Count(h, "brinevan:questtoken"));
             ClaimSeasonReward(h, 1, true);
+            Assert.Equal(3, Count(h, "brinevan:questtoken"));
             Assert.Contains("Currency 'gold' for Player1: 0", h.Execute("/avq cur get Player1 gold"));
         }
 
