@@ -41,8 +41,14 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute("/avq rune unlock ashen-core");
-            h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>().RequestEquipRune("ashen-core", -1));
-            h.Tick(1);
+            h.Execute("/profile");
+            h.Execute("tick 2");
+            h.Execute("click 105 302");
+            h.Execute("tick 10");
+            h.Execute("click 605 208");
+            h.Execute("tick 2");
+            Assert.Contains("Set 1 equipped rune(s) to level 1", h.Execute("/avq rune levelequipped 1"));
+            h.Execute("key escape");
             h.Execute("key runesability");
             h.Tick(1);
             Assert.Equal(1, Stacks(h, "emberburst"));
