@@ -608,6 +608,8 @@ namespace GameHost
                 e.Controls.CtrlKey = keys.Contains("ctrl");
                 e.Controls.ShiftKey = e.Controls.Sneak = keys.Contains("shift");
             }
+            // A mounted player's sneak is an action of the seat's controls too.
+            OnServer(() => { var handled = EnumHandling.PassThrough; Player.Entity?.MountedOn?.Controls?.OnAction?.Invoke(EnumEntityAction.Sneak, keys.Contains("shift"), ref handled); });
             var state = Capi.Input.KeyboardKeyState;
             Array.Clear(state);
             foreach (var k in keys)
@@ -807,6 +809,7 @@ namespace GameHost
             var health = e.WatchedAttributes.GetTreeAttribute("health");
             Print(FormattableString.Invariant($"[entity] {id} {e.Code} at {e.ServerPos.X:0.##} {e.ServerPos.Y:0.##} {e.ServerPos.Z:0.##}")
                 + (health == null ? "" : FormattableString.Invariant($" health {health.GetFloat("currenthealth"):0.##}/{health.GetFloat("maxhealth"):0.##}")));
+            if ((e as EntityAgent)?.MountedOn is IMountableSeat seat) Print("  mounted on: " + seat.SeatId + (seat.Entity == null ? "" : " of entity " + seat.Entity.EntityId));
             foreach (var key in e.WatchedAttributes.Keys.OrderBy(k => k)) Print("  " + key + ": " + e.WatchedAttributes[key]?.ToJsonToken());
         });
 

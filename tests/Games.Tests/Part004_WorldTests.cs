@@ -54,8 +54,9 @@ namespace Games.Tests
             // Taken: a second sitter is refused.
             Assert.False(h.OnServer(() => h.Server.GetBlock(At).OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = At })));
 
-            h.OnServer(() => { EnumHandling handled = EnumHandling.PassThrough; seat.Controls.OnAction(EnumEntityAction.Sneak, true, ref handled); });
-            Assert.Null(h.OnServer(() => h.Player.Entity.MountedOn));
+            Assert.Contains("mounted on: poseseat-0", h.Execute("entity " + h.Player.Entity.EntityId));
+            h.Execute("keys shift");
+            Assert.DoesNotContain("mounted on", h.Execute("entity " + h.Player.Entity.EntityId));
         }
 
         [Fact]
