@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Games.Tests
 {
-    // 006's large-cabin workshops, through the host: furniture placed by the client's placement packet (7650) with shift held.
+    // 006's large-cabin workshops, through the host: furniture placed by a shift-click on its cell (the placement request 7650).
     public class Part006_WorkshopTests
     {
         internal static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
@@ -23,30 +23,36 @@ namespace Games.Tests
             var cell = LargeHouseLayout.PlacementCells().First();
             var point = cabin.WorkplacePosition(cell);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
-            h.Player.WorldDataNative.CurrentGameMode = EnumGameMode.Survival;
+            h.Execute("/gamemode survival");
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
         }
 
-        // Holds the item and has the client request the placement (7650) of the cell; a tick brings the new layout to the
-        // client's copy of the cabin; returns the placed module, or null.
+        // Holds the item and places it by a shift-click on the cell (the client's placement request 7650); a tick brings the
+        // new layout to the client's copy of the cabin; returns the placed module, or null.
         internal static LargeHouseModulePlacement? Place(Host h, EntityLargeGondolaCabin cabin, LargeHouseCell cell, string item, int n = 1, int rotation = 0)
         {
+            var before = House(cabin).Furnishings.Placements.Select(p => p.Id).ToHashSet();
             h.Execute($"hold {item} {n}");
+            // The player turns the way the module is to face from the cabin's (a forge, oven or bloomery base faces back to
+            // the player; a bed's head goes one quarter turn on, its foot on this cell), then shift and a click on the cell.
+            int facing = item.StartsWith("game:forge") || item.StartsWith("game:clayoven") || item.StartsWith("game:bloomerybase") ? rotation + 2
+                : item.StartsWith("game:bed-") ? rotation + 1 : rotation;
+            var at = h.OnServer(() => h.Player.Entity.Pos.XYZ);
+            Part006_TransportTests.Tp(h, at.X, at.Y, at.Z, (cabin.Pos.Yaw + facing * System.Math.PI / 2) * 180 / System.Math.PI);
             h.Execute("keys shift");
-            h.OnClient(() => ((EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId)).RequestWorkplacePlacement(cell, rotation));
-            h.Pump();
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             h.Execute("keys");
             h.Execute("tick");
-            var placed = House(cabin).Furnishings.Placements.Where(p => p.Cell == cell).ToArray();
+            var placed = House(cabin).Furnishings.Placements.Where(p => !before.Contains(p.Id)).ToArray();
             return placed.Length == 0 ? null : placed.Last();
         }
 
-        // The client's open request (7600); returns the output since.
+        // A click on the module's cell (the client's open request, 7600); returns the output since.
         internal static string Open(Host h, EntityLargeGondolaCabin client, System.Guid module)
         {
             int st = h.Output.Count;
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestWorkplace(module));
+            House((EntityLargeGondolaCabin)h.Server.GetEntityById(client.EntityId)).Furnishings.TryGetPlacement(module, out var placed);
+            h.Execute($"interact {client.EntityId} {LargeHousePicking.CellIndex(placed.Cell, 0)}");
             h.Pump();
             return h.OutputSince(st);
         }
@@ -87,11 +93,11 @@ namespace Games.Tests
             h.OnServer(() => h.Player.Entity.AddBehavior(tiredness));
             var point = cabin.WorkplacePosition(bed.Value.Cell);
             h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
-            h.OnClient(() => client.RequestBedSleep(bed.Value.Id));
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(bed.Value.Cell, 0)}");
             h.Pump();
             Assert.Null(h.Player.Entity.MountedOn);
             tiredness.Tiredness = 12;
-            h.OnClient(() => client.RequestBedSleep(bed.Value.Id));
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(bed.Value.Cell, 0)}");
             h.Pump();
             Assert.IsType<LargeBedSeat>(h.Player.Entity.MountedOn);
         }
@@ -138,9 +144,9 @@ namespace Games.Tests
             Assert.Equal(LargeHouseModuleKind.Forge, forge.Value.Kind);
             h.Execute("hold game:ingot-iron");
             h.Execute("keys shift");
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestForgeClick(forge.Value.Id, LargeForgeAction.Insert, h.ClientPlayer.InventoryManager.ActiveHotbarSlot));
-            h.Pump(); h.Pump();
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
+            h.Execute("keys");
+            h.Pump();
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
         }
@@ -232,8 +238,14 @@ namespace Games.Tests
                 h.OnClient(() => h.ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = client, Position = client.Pos.XYZ, SelectionBoxIndex = LargeHousePicking.CellIndex(cell, 0) });
                 h.Execute("key toolmodeselect");
                 h.Pump();
-                h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<LargeAnvilModeDialog>().Single().SingleComposer.GetSkillItemGrid("modes").OnSlotClick(mode));
-                h.Pump();
+                // The modes' grid as `dialog` lists it (position and size on the screen): a click on the mode's slot.
+                var (x, y, w, count) = h.OnClient(() =>
+                {
+                    var grid = h.Capi.Gui.OpenedGuis.OfType<LargeAnvilModeDialog>().Single().SingleComposer.GetSkillItemGrid("modes");
+                    grid.Bounds.CalcWorldBounds();
+                    return (grid.Bounds.renderX, grid.Bounds.renderY + grid.Bounds.InnerHeight / 2, grid.Bounds.InnerWidth, grid.skillItems.Count);
+                });
+                h.Execute($"click {(int)(x + (mode + 0.5) * w / count)} {(int)y}");
                 Assert.Equal(mode, h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetInt("toolMode")));
             }
             h.Execute("hold game:ingot-iron");
@@ -274,8 +286,7 @@ namespace Games.Tests
             Assert.NotNull(bellows);
             Assert.Equal(LargeHouseModuleKind.Bellows, bellows.Value.Kind);
             Assert.Equal(3, bellows.Value.Rotation);
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestBellows(bellows.Value.Id));
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(bellowsCell, 0)}");
             h.Pump();
             Assert.True(House(cabin).Furnishings.TryGet(bellows.Value.Id, out var module));
             Assert.True(module.State.GetBool("bellowsPending"));
