@@ -45,7 +45,7 @@ namespace Games.Tests
             h.Execute("tick 2");
             h.Execute("inv");
             h.Execute("put 0");
-            Assert.Contains("[chat] brinevan:bounty-donated", h.Execute("click donateBtn") + h.Execute("tick 2"));
+            Assert.Contains("[chat] Donated to the bounty fund.", h.Execute("click donateBtn") + h.Execute("tick 2"));
 
             // On the board's Fund tab the admin clicks the funded item's card: the retag dialog opens.
             h.Execute("use 5 100 5");

@@ -595,7 +595,7 @@ namespace Games.Tests
             h.Execute("type titleInput Tokens wanted");
             h.Execute("inv");
             h.Execute("put 0");
-            Assert.Contains("[chat] brinevan:bounty-posted", h.Execute("click publishBtn") + h.Execute("tick 2"));
+            Assert.Contains("[chat] Bounty posted.", h.Execute("click publishBtn") + h.Execute("tick 2"));
             h.Execute("use 5 100 5");
             h.Execute("tick 2");
             h.Execute("click tab-fund");
