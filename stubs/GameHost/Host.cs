@@ -816,13 +816,14 @@ namespace GameHost
 
         InventoryBase shownInventory;
 
-        /// <summary>Prints the slots of the player's inventories ("player" or nothing), of the block entity at x y z or of the entity's
+        /// <summary>Prints the slots of the player's inventories ("player" or nothing) or of one of them by class name ("hotbar", "backpack"), of the block entity at x y z or of the entity's
         /// inventory, as the server holds them; the last one printed is the one that put and take click in.</summary>
         public void ShowInventory(string[] args) => OnServer(() =>
         {
             IEnumerable<IInventory> invs;
             if (args.Length == 0 || args[0] == "player") invs = Player.InventoryManager.Inventories.Values;
             else if (args.Length >= 3) invs = new[] { InventoryOf(Server.GetBlockEntity(new BlockPos(int.Parse(args[0]), int.Parse(args[1]), int.Parse(args[2])))) };
+            else if (!long.TryParse(args[0], out _)) invs = new[] { Player.InventoryManager.GetOwnInventory(args[0]) };
             else
             {
                 var e = Server.GetEntityById(long.Parse(args[0]));

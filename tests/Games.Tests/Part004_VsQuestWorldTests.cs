@@ -345,7 +345,13 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute("hold brinevan:gearpouch");
-            h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetInt(ItemGearPouch.CountKey, 3));
+            h.Execute("inv hotbar");
+            h.Execute("put 1");
+            h.Execute("hold brinevan:questtoken 3");
+            h.Execute("put 1");
+            h.Execute("take 1");
+            Assert.Equal(3, ItemGearPouch.GetCount(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack));
+            Assert.Equal(0, Tokens(h));
             h.Execute("use 20 100 20");
             Assert.Equal(1, Tokens(h));
             Assert.Equal(2, ItemGearPouch.GetCount(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack));

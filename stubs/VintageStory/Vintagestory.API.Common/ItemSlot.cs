@@ -49,7 +49,16 @@ namespace Vintagestory.API.Common
                 int n = Math.Min(Math.Min(op.RequestedQuantity, itemstack.StackSize), max);
                 sinkSlot.Itemstack = TakeOut(n); sinkSlot.MarkDirty(); op.MovedQuantity = n; return n;
             }
-            if (!sinkSlot.Itemstack.Equals(op.World, itemstack)) return 0;
+            if (!sinkSlot.Itemstack.Equals(op.World, itemstack))
+            {
+                // A stack of another kind goes in only as far as the sink's collectible takes it at this priority (its own TryMergeStacks).
+                int mergable = sinkSlot.Itemstack.Collectible.GetMergableQuantity(sinkSlot.Itemstack, itemstack, op.CurrentPriority);
+                if (mergable <= 0) return 0;
+                var merge = new ItemStackMergeOperation(op.World, op.MouseButton, (int)op.Modifiers, op.CurrentPriority, Math.Min(mergable, op.RequestedQuantity)) { SourceSlot = this, SinkSlot = sinkSlot };
+                sinkSlot.Itemstack.Collectible.TryMergeStacks(merge);
+                if (merge.MovedQuantity > 0) { MarkDirty(); sinkSlot.MarkDirty(); }
+                return op.MovedQuantity = merge.MovedQuantity;
+            }
             int room = Math.Min(max, sinkSlot.Itemstack.Collectible.MaxStackSize) - sinkSlot.StackSize;
             int moved = Math.Max(0, Math.Min(room, Math.Min(op.RequestedQuantity, itemstack.StackSize)));
             sinkSlot.Itemstack.StackSize += moved; itemstack.StackSize -= moved;
@@ -59,7 +68,7 @@ namespace Vintagestory.API.Common
         }
         public virtual void MarkDirty() { Inventory?.DidModifyItemSlot(this); }
         /// <summary>A click on this slot with <paramref name="sourceSlot"/> (the mouse slot): take out, put in or add to the same stack
-        /// (the whole stack, or the operation's requested quantity where one is given), or swap.</summary>
+        /// or to a stack whose collectible merges it (the whole stack, or the operation's requested quantity where one is given), or swap.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void ActivateSlot(ItemSlot sourceSlot, ref ItemStackMoveOperation op)
         {
@@ -73,7 +82,7 @@ namespace Vintagestory.API.Common
                 OnItemSlotModified(sourceSlot.Itemstack);
                 return;
             }
-            if (Empty || Itemstack.Equals(op.World, sourceSlot.Itemstack))
+            if (Empty || Itemstack.Equals(op.World, sourceSlot.Itemstack) || Itemstack.Collectible.GetMergableQuantity(Itemstack, sourceSlot.Itemstack, op.CurrentPriority) > 0)
             {
                 if (!CanHold(sourceSlot)) return;
                 op.RequestedQuantity = op.RequestedQuantity > 0 ? Math.Min(op.RequestedQuantity, sourceSlot.StackSize) : sourceSlot.StackSize;
