@@ -101,13 +101,13 @@ namespace Games.Tests
         public void LoomIsPlacedFacingThePlayerDropsAsNorthAndOpensItsDialog()
         {
             var h = Hosts.Start();
-            // The variant is the opposite of the stand-in's suggested facing (east for a player south, north for one east).
+            // The variant is the opposite of the suggested facing (the player's look): south for a player south, east for one east.
             h.Execute("/tp 10.5 100 20");
             h.Execute("place talvovex:tailoringloom-north 10 100 10");
-            Assert.Equal("tailoringloom-west", h.Server.GetBlock(At).Code.Path);
+            Assert.Equal("tailoringloom-south", h.Server.GetBlock(At).Code.Path);
             h.Execute("/tp 20 100 10.5");
             h.Execute("place talvovex:tailoringloom-north 11 100 10");
-            Assert.Equal("tailoringloom-south", h.Server.GetBlock(new BlockPos(11, 100, 10)).Code.Path);
+            Assert.Equal("tailoringloom-east", h.Server.GetBlock(new BlockPos(11, 100, 10)).Code.Path);
             Assert.Equal("tailoringloom-north", h.Server.GetBlock(new BlockPos(11, 100, 10)).GetDrops(h.Server, At, h.Player).Single().Collectible.Code.Path);
 
             string o = h.Execute("use 10 100 10");

@@ -284,10 +284,8 @@ namespace Games.Tests
         public void FacePlayerBlockTurnsItsFrontToThePlacingPlayer()
         {
             var h = Hosts.Start();
-            var fromSouth = BlockFacing.FromCode(PlaceTotemFrom(h, 12).Substring("totem-".Length));
-            var fromNorth = BlockFacing.FromCode(PlaceTotemFrom(h, 1).Substring("totem-".Length));
-            Assert.Equal(Block.SuggestedHVOrientation(h.Player, new BlockSelection(new BlockPos(6, 100, 6), BlockFacing.UP, null) { HitPosition = new Vec3d(0.5, 1, 0.5) })[0].Opposite, fromNorth);
-            Assert.Equal(fromSouth.Opposite, fromNorth);
+            Assert.Equal("totem-south", PlaceTotemFrom(h, 12));
+            Assert.Equal("totem-north", PlaceTotemFrom(h, 1));
         }
 
         /// <summary>The icon the client shows over the entity: (type, count), or null for none.</summary>

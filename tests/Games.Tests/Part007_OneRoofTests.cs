@@ -23,6 +23,7 @@ namespace Games.Tests
         public void PlacedRoofPieceBuildsItsShapeAndReachesTheClient()
         {
             var h = Hosts.Start();
+            h.Execute("/tp 0 100 10.5");
             h.Execute($"place {Roof} 10 100 10");
             Assert.Equal("Auto (1:1 middle)", Server(h, 10, 100, 10).EntityInfo());
             Assert.Equal("Auto (1:1 middle)", Client(h, 10, 100, 10).EntityInfo());
@@ -38,6 +39,7 @@ namespace Games.Tests
         public void NeighboursChooseSlopeAndPlacement()
         {
             var h = Hosts.Start();
+            h.Execute("/tp 0 100 10.5");
             for (int x = 0; x < 3; x++) h.Execute($"place {Roof} {10 + x} 100 10");
             Assert.Equal(new[] { "Auto (3:1 lower)", "Auto (3:1 middle)", "Auto (3:1 upper)" }, new[] { Server(h, 10, 100, 10).EntityInfo(), Server(h, 11, 100, 10).EntityInfo(), Server(h, 12, 100, 10).EntityInfo() });
             for (int y = 0; y < 3; y++) h.Execute($"place {Roof} 30 {100 + y} 10");
@@ -51,8 +53,9 @@ namespace Games.Tests
         public void FacingNeighbourMakesACorner()
         {
             var h = Hosts.Start();
+            h.Execute("/tp 0 100 10.5");
             h.Execute($"place {Roof} 50 100 10");
-            h.Execute("/tp 0 100 0");
+            h.Execute("/tp 51.5 100 0");
             h.Execute($"place {Roof} 51 100 10");
             Assert.Contains(Elements(Server(h, 50, 100, 10)), e => e.ToString() == "east/slope-3/roof/corner/cw/middle/*");
         }
@@ -160,6 +163,7 @@ namespace Games.Tests
         public void SchematicRotationTurnsTheOrientations()
         {
             var h = Hosts.Start();
+            h.Execute("/tp 0 100 10.5");
             h.Execute($"place {Roof} 10 100 10");
             var tree = Tree(Server(h, 10, 100, 10));
             Assert.Equal("1", tree.GetString("Orientations"));

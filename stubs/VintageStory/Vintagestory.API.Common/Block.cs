@@ -50,7 +50,8 @@ namespace Vintagestory.API.Common
             var pos = byPlayer?.Entity?.Pos;
             double dx = pos == null ? 0 : pos.X - (target.X + blockSel.HitPosition.X);
             double dz = pos == null ? 1 : pos.Z - (target.Z + blockSel.HitPosition.Z);
-            float angle = (float)Math.Atan2(dx, dz);
+            // The player looks from their position toward the block: angle 0 is east, a quarter turn north (-z).
+            float angle = (float)Math.Atan2(dz, -dx);
             var hor = BlockFacing.HorizontalFromAngle(angle);
             var ver = blockSel.Face == BlockFacing.DOWN ? BlockFacing.DOWN : BlockFacing.UP;
             return new[] { hor, ver };
