@@ -22,6 +22,7 @@ namespace Games.Tests
         static Host WithFrame(params string[] before)
         {
             var h = Hosts.Start();
+            h.Execute("/tp -10 100 0.5");
             h.Execute("place game:rock-granite 0 100 0");
             h.Execute("hold vsroofing:roofframe-oak 8");
             h.Execute("offhand game:hammer-iron");
@@ -294,7 +295,7 @@ namespace Games.Tests
         {
             string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
             var h = Host.Start(data);
-            foreach (var line in new[] { "place game:rock-granite 0 100 0", "hold vsroofing:roofframe-oak 8", "offhand game:hammer-iron", "use 0 100 0",
+            foreach (var line in new[] { "/tp -10 100 0.5", "place game:rock-granite 0 100 0", "hold vsroofing:roofframe-oak 8", "offhand game:hammer-iron", "use 0 100 0",
                 "hold game:drygrass 10", "keys shift", "use 0 101 0", "keys", "hold game:hammer-iron", "use 0 101 0" }) h.Execute(line);
             h = Host.Start(data);
             Assert.Contains("[block] vsroofing:roof-bare-east \"Wooden Frame - Thatch Roof\" Standard roof (locked)", h.Execute("look 0 101 0"));
