@@ -284,10 +284,8 @@ namespace Games.Tests
         public void FacePlayerBlockTurnsItsFrontToThePlacingPlayer()
         {
             var h = Hosts.Start();
-            var fromSouth = BlockFacing.FromCode(PlaceTotemFrom(h, 12).Substring("totem-".Length));
-            var fromNorth = BlockFacing.FromCode(PlaceTotemFrom(h, 1).Substring("totem-".Length));
-            Assert.Equal(Block.SuggestedHVOrientation(h.Player, new BlockSelection(new BlockPos(6, 100, 6), BlockFacing.UP, null) { HitPosition = new Vec3d(0.5, 1, 0.5) })[0].Opposite, fromNorth);
-            Assert.Equal(fromSouth.Opposite, fromNorth);
+            Assert.Equal("totem-south", PlaceTotemFrom(h, 12));
+            Assert.Equal("totem-north", PlaceTotemFrom(h, 1));
         }
 
         /// <summary>The icon the client shows over the entity: (type, count), or null for none.</summary>
@@ -345,7 +343,13 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute("hold brinevan:gearpouch");
-            h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetInt(ItemGearPouch.CountKey, 3));
+            h.Execute("inv hotbar");
+            h.Execute("put 1");
+            h.Execute("hold brinevan:questtoken 3");
+            h.Execute("put 1");
+            h.Execute("take 1");
+            Assert.Equal(3, ItemGearPouch.GetCount(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack));
+            Assert.Equal(0, Tokens(h));
             h.Execute("use 20 100 20");
             Assert.Equal(1, Tokens(h));
             Assert.Equal(2, ItemGearPouch.GetCount(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack));
