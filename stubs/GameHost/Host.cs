@@ -774,14 +774,14 @@ namespace GameHost
             var se = Server.GetEntityById(id); var ce = Client.GetEntityById(id);
             if (se == null) { Print("[host] no entity " + id); return; }
             var hit = se.Pos.XYZ;
-            if (box >= 0)
-            {
-                OnServer(() => Player.Entity.EntitySelection = new EntitySelection { Entity = se, Position = hit, HitPosition = hit.Clone(), SelectionBoxIndex = box });
-                OnClient(() => ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = ce, Position = hit, HitPosition = hit.Clone(), SelectionBoxIndex = box });
-            }
-            // The held item gets the click first; one that prevents the default keeps it from the entity.
             var cesel = new EntitySelection { Entity = ce, Position = hit, HitPosition = hit.Clone(), SelectionBoxIndex = Math.Max(box, 0) };
             var sesel = new EntitySelection { Entity = se, Position = hit, HitPosition = hit.Clone(), SelectionBoxIndex = Math.Max(box, 0) };
+            if (box >= 0)
+            {
+                OnServer(() => Player.Entity.EntitySelection = sesel);
+                OnClient(() => ClientPlayer.Entity.EntitySelection = cesel);
+            }
+            // The held item gets the click first; one that prevents the default keeps it from the entity.
             if (mode == EnumInteractMode.Interact ? UseHeld(null, null, cesel, sesel, 0) : AttackHeld(cesel, sesel)) return;
             OnClient(() => ce?.OnInteract(ClientPlayer.Entity, ClientPlayer.InventoryManager.ActiveHotbarSlot, hit, mode));
             Pump();
