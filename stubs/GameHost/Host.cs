@@ -80,6 +80,7 @@ namespace GameHost
             Directory.CreateDirectory(dataPath);
             LoggerBase.Output = new OutputWriter(this);
             ClientCoreAPI.OnChatShown += msg => { if (ReferenceEquals(Capi?.Main, Client)) Print("[chat] " + msg); };
+            Connection.ShowToPlayerWithoutClient = (name, text) => Print("[to " + name + "] " + text);
             GuiDialog.OpenedOrClosed += (dlg, open) => Print("[dialog " + (open ? "opened" : "closed") + "] " + dlg.GetType().Name);
 
             var assets = new AssetManager();
@@ -176,6 +177,40 @@ namespace GameHost
             Client.PlayerNative = ClientPlayer;
             Player = OnServer(() => Server.JoinPlayer(uid, name, role));
             OnClient(() => ((ClientEventManager)Capi.EventNative).TriggerPlayerJoin(uid));
+        }
+
+        /// <summary>Another player joins on the server alone, with no client of its own (uid: the name in lower case and "uid"); what it is sent is printed as "[to name] text".</summary>
+        public void JoinOther(string name, string role)
+        {
+            if (Server.Players.Any(p => p.PlayerName == name)) { Print("[host] " + name + " is already online"); return; }
+            if (!Server.Roles.ContainsKey(role)) { Print("[host] no role " + role + ": " + string.Join(", ", Server.Roles.Keys)); return; }
+            var player = OnServer(() => Server.JoinPlayer(name.ToLowerInvariant() + "uid", name, role));
+            Print("[host] " + name + " joined as entity " + player.Entity.EntityId);
+        }
+
+        /// <summary>A line typed as a player joined by "join", who has no client: a server command "/...", "use x y z" (the block's use on the server,
+        /// once the server grants the player use of it where it is claimed) or "hit &lt;entityid&gt;" (with the held item, on the server).</summary>
+        public void RunAs(string name, string line)
+        {
+            var player = Server.Players.FirstOrDefault(p => p.PlayerName == name && p != Player);
+            if (player == null) { Print("[host] " + name + " has not joined: join " + name); return; }
+            var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (line.StartsWith('/')) OnServer(() => RunCommand(Sapi, player, line.Substring(1), r => player.SendMessage(0, r, EnumChatType.CommandSuccess)));
+            else if (w.Length == 4 && w[0] == "use") OnServer(() =>
+            {
+                var pos = new BlockPos(int.Parse(w[1]), int.Parse(w[2]), int.Parse(w[3]));
+                var block = Server.GetBlock(pos); var sel = Selection(Server, pos);
+                if (!Server.Claims.TryAccess(player, pos, EnumBlockAccessFlags.Use)) { Print("[host] " + name + " cannot use " + block.Code + ": claimed"); return; }
+                player.CurrentBlockSelection = sel;
+                if (block.OnBlockInteractStart(Server, player, sel)) ((ServerEventManager)Sapi.EventNative).TriggerDidUseBlock(player, sel);
+                Print("[host] " + name + " used " + block.Code);
+            });
+            else if (w.Length == 2 && w[0] == "hit" && long.TryParse(w[1], out long id)) OnServer(() =>
+            {
+                if (Server.GetEntityById(id) is Entity e) e.OnInteract(player.Entity, player.InventoryManager.ActiveHotbarSlot, e.Pos.XYZ, EnumInteractMode.Attack);
+                else Print("[host] no entity " + id);
+            });
+            else Print("[host] a player without a client types /cmd, use x y z or hit <entityid>");
         }
 
         static IEnumerable<Assembly> ModAssemblies()
@@ -432,6 +467,8 @@ namespace GameHost
                 case "inv": ShowInventory(w.Skip(1).ToArray()); break;
                 case "put": case "take": ClickSlot(I(1), w.Length > 2 ? I(2) : 0); break;
                 case "hover": Hover(I(1)); break;
+                case "join": JoinOther(w[1], w.Length > 2 ? w[2] : "suplayer"); break;
+                case "as": RunAs(w[1], line.Substring(line.IndexOf(w[1], 2, StringComparison.Ordinal) + w[1].Length).Trim()); break;
                 default: Print("[host] unknown command: " + w[0]); break;
             }
         }

@@ -9,7 +9,7 @@ namespace GameHost
         {
             string data = args.Length > 1 && args[0] == "--data" ? args[1] : null;
             var host = Host.Start(data, Console.Out);
-            host.Print("[host] ready: /cmd, .cmd, place, break, use, hold, spawn, interact, hit, entity, key, keys, tick, say, inv, put, take, hover, dialog, click, type, wheel, quit");
+            host.Print("[host] ready: /cmd, .cmd, place, break, use, hold, spawn, interact, hit, entity, key, keys, tick, say, inv, put, take, hover, dialog, click, type, wheel, join, as, quit");
             string line;
             while ((line = Console.ReadLine()) != null)
             {

@@ -52,6 +52,23 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void HitsBetweenPlayersLandOnlyWhenBothTakePartInCombat()
+        {
+            var h = Start();
+            string other = System.Text.RegularExpressions.Regex.Match(h.Execute("join Player2"), @"\[host\] Player2 joined as entity (\d+)").Groups[1].Value;
+            long own = h.Player.Entity.EntityId;
+            h.Execute("/combat yes");
+            Assert.Contains("[to Player2] You joined political combat.", h.Execute("as Player2 /combat yes"));
+            h.Execute("hit " + other);
+            Assert.Contains("health 19.5/20", h.Execute("entity " + other));
+            h.Execute("/combat admin Player2 off");
+            Assert.Equal("<font color=\"#E74C3C\">This player does not take part in combat.</font>", Run(h, "hit " + other));
+            Assert.Contains("[to Player2] <font color=\"#E74C3C\">You do not take part in combat (/combat).</font>", h.Execute("as Player2 hit " + own));
+            Assert.Contains("health 19.5/20", h.Execute("entity " + other));
+            Assert.Contains("health 20/20", h.Execute("entity " + own));
+        }
+
+        [Fact]
         public void StormVoteYesSkipsTheStormEarly()
         {
             var h = Start();

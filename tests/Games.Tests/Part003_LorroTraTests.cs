@@ -31,7 +31,8 @@ namespace Games.Tests
             return Srv(h).Execute(p, a, out _);
         }
         static string Id(Host h, string name) => Srv(h).View(h.Player, new ClaimViewRequest { CenterX = C, CenterZ = C, Radius = 8 }).Claims.First(c => c.Name == name).Id;
-        static IServerPlayer Bob(Host h) => h.Server.JoinPlayer("bobuid", "Bob", "suplayer");
+        // Bob joins from the host, with no client of his own: his claim window's actions are sent by the test.
+        static IServerPlayer Bob(Host h) { h.Execute("join Bob"); return (IServerPlayer)h.Server.PlayerByUid("bobuid"); }
         static ClaimRegistry Registry(Host h) => (ClaimRegistry)typeof(ClaimsServer).GetField("registry", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Srv(h));
         static LandClaim Claim(Host h, string name) => h.Server.Claims.All.Single(c => c.Description == name);
         static void Click(Host h, string key) { h.Execute("click " + key); h.Tick(3); }
@@ -200,16 +201,18 @@ namespace Games.Tests
         [Fact]
         public void MembersGroupsAndTransferFollowTheHoldersCaps()
         {
-            // The host joins one player: Bob joins by the test, and his own actions are his packets.
             var h = Hosts.Start("suplayer");
             var bob = Bob(h);
             Open(h);
             Create(h, "Home", (0, 0));
             string id = Id(h, "Home");
+            h.Execute($"place game:labeledchest-east {C * 32 + 5} 110 {C * 32 + 5}");
+            Assert.Contains("[host] Bob cannot use game:labeledchest-east: claimed", h.Execute($"as Bob use {C * 32 + 5} 110 {C * 32 + 5}"));
             Pick(h, "Home", "Access");
             Click(h, "addname Bob");
             Click(h, "addmember");
             Assert.Equal("Added Bob", Status(h));
+            Assert.Contains("[host] Bob used game:labeledchest-east", h.Execute($"as Bob use {C * 32 + 5} 110 {C * 32 + 5}"));
             Assert.Equal(EnumBlockAccessFlags.Use | EnumBlockAccessFlags.Traverse, Claim(h, "Home").PermittedPlayerUids["bobuid"]);
             Assert.Equal("error-nocap-settings", Act(h, bob, ClaimActionKind.Rename, id, "Bobs").LangKey);
             FirstRow(h, "members");
@@ -231,7 +234,7 @@ namespace Games.Tests
             Click(h, "transfer Bob");
             Confirm(h, "transferbtn");
             Assert.Equal("Handed to Bob", Status(h));
-            Assert.Equal("bobuid", Claim(h, "Home").OwnedByPlayerUid);
+            Assert.Contains("[to Bob] Your claims:\n0: Home (1 chunks)", h.Execute("as Bob /land list"));
             Assert.Equal("error-owneronly", Act(h, h.Player, ClaimActionKind.Delete, id).LangKey);
         }
 
@@ -251,7 +254,8 @@ namespace Games.Tests
             FirstRow(h, "plots");
             Click(h, "tenant Bob");
             h.Execute("type days 2");
-            Click(h, "rent");
+            Assert.Contains("[to Bob] You now rent the plot Shop in City", h.Execute("click rent"));
+            h.Tick(3);
             Assert.Equal("Rented to Bob for 2 days", Status(h));
             Assert.True(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));
             Click(h, "extend");
@@ -284,7 +288,7 @@ namespace Games.Tests
             Click(h, "rent");
             // A lease runs in days of real time: the test moves its end into the past.
             Registry(h).Get(Claim(h, "Shop")).Leases()["bobuid"].Until = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 1;
-            Assert.Contains("Your lease of Shop has ended", h.Execute("tick 600"));
+            Assert.Contains("[to Bob] Your lease of Shop has ended", h.Execute("tick 600"));
             Assert.False(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));
         }
 
@@ -320,12 +324,12 @@ namespace Games.Tests
             var chest = new BlockPos(C * 32 + 5, 110, C * 32 + 5);
             h.Execute($"place game:labeledchest-east {chest.X} {chest.Y} {chest.Z}");
             h.Tick(1);
-            Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Server.Claims.TestAccess(bob, chest, EnumBlockAccessFlags.Use));
+            Assert.Contains("[host] Bob cannot use game:labeledchest-east: claimed", h.Execute($"as Bob use {chest.X} {chest.Y} {chest.Z}"));
             Pick(h, "Home", "Settings");
             Click(h, "ev1");                                     // everyone may open containers
             h.Tick(2);
-            // Bob is not at the host: his access is asked of both sides' claim rules.
-            Assert.Equal(EnumWorldAccessResponse.Granted, h.Server.Claims.TestAccess(bob, chest, EnumBlockAccessFlags.Use));
+            Assert.Contains("[host] Bob used game:labeledchest-east", h.Execute($"as Bob use {chest.X} {chest.Y} {chest.Z}"));
+            // Bob has no client: the client's rules (from the flags packet) are asked for him.
             Assert.Equal(EnumWorldAccessResponse.Granted, h.Client.Claims.TestAccess(bob, chest, EnumBlockAccessFlags.Use));
             Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Server.Claims.TestAccess(bob, chest, EnumBlockAccessFlags.BuildOrBreak));
             Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Client.Claims.TestAccess(bob, chest.UpCopy(), EnumBlockAccessFlags.Use));

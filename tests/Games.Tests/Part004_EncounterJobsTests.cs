@@ -100,8 +100,6 @@ namespace Games.Tests
             h.Tick(30);
             Assert.True(h.OnServer(() => wolf.Pos.XYZ.DistanceTo(Home)) < 10);
 
-            // The game's player entity type carries the health behavior whose death the encounter hears of.
-            h.OnServer(() => h.Player.Entity.AddBehavior(new Vintagestory.GameContent.EntityBehaviorHealth(h.Player.Entity)));
             h.OnServer(() => h.Player.Entity.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Entity, SourceEntity = wolf }));
             h.Tick(2);
             var spawn = h.OnServer(() => ((Vintagestory.API.Server.IServerPlayer)h.Player).GetSpawnPosition(false));

@@ -193,7 +193,6 @@ namespace Games.Tests
                 var charm = new ItemStack(h.Server.GetItem(new AssetLocation("brinevan:questtoken")));
                 charm.Attributes.SetFloat(SecondChanceHelper.ChargesAttr, 1);
                 h.Player.InventoryManager.ActiveHotbarSlot.Itemstack = charm;
-                h.Player.Entity.AddBehavior(new EntityBehaviorHealth(h.Player.Entity));
             });
             Assert.True(Hit());
             Assert.Equal(2, h.OnServer(() => h.Player.Entity.GetBehavior<EntityBehaviorHealth>().Health), 3);

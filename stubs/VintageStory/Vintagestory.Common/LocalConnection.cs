@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Common.LocalConnection: the link between the server and the client in one process: each packet goes through protobuf-net and waits in a queue until the host pumps it.
+// Stand-in of the game's type Vintagestory.Common.LocalConnection: the link between the server and the client in one process: each packet goes through protobuf-net and waits in a queue until the host pumps it; a player joined without a client has no link.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,6 +24,15 @@ namespace Vintagestory.Common
         readonly Queue<Action> toServer = new Queue<Action>();
         public void SendToClient(Action deliver) { lock (toClient) toClient.Enqueue(deliver); }
         public void SendToServer(Action deliver) { lock (toServer) toServer.Enqueue(deliver); }
+        /// <summary>Where the text sent to a player joined without a client of its own goes (player name, text): the host prints it.</summary>
+        public Action<string, string> ShowToPlayerWithoutClient = (name, text) => { };
+        /// <summary>Sends to one player: to the client when it is the client's player (or no player is named); a player without a client
+        /// is shown the text (a chat line or an error), and a packet for it, with no text, goes nowhere.</summary>
+        public void SendToPlayer(IPlayer player, Action deliver, string text = null)
+        {
+            if (player == null || player.PlayerUID == Client?.Player?.PlayerUID) SendToClient(deliver);
+            else if (text != null) ShowToPlayerWithoutClient(player.PlayerName, text);
+        }
         /// <summary>Delivers every waiting packet, both ways, until none is left.</summary>
         public void Pump()
         {

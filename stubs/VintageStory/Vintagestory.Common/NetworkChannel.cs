@@ -51,7 +51,8 @@ namespace Vintagestory.Common
         public void SendPacket<T>(T message, params IServerPlayer[] players)
         {
             var data = Encode(message, out int index);
-            connection.SendToClient(() => connection.Client?.ReceiveChannelPacket(ChannelName, index, data));
+            // No player named: the client's.
+            foreach (var player in (players ?? Array.Empty<IServerPlayer>()).DefaultIfEmpty()) connection.SendToPlayer(player, () => connection.Client?.ReceiveChannelPacket(ChannelName, index, data));
         }
         public void BroadcastPacket<T>(T message, params IServerPlayer[] exceptPlayers)
         {

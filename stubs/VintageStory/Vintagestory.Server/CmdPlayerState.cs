@@ -34,7 +34,7 @@ namespace Vintagestory.Server
             if (string.IsNullOrEmpty(mode)) return TextCommandResult.Success("Your game mode is " + player.WorldData.CurrentGameMode);
             var value = mode == "creative" ? EnumGameMode.Creative : EnumGameMode.Survival;
             player.WorldData.CurrentGameMode = value;
-            server.Connection.SendToClient(() => { if (server.Connection.Client?.Player is IPlayer p) p.WorldData.CurrentGameMode = value; });
+            server.Connection.SendToPlayer(player, () => { if (server.Connection.Client?.Player is IPlayer p) p.WorldData.CurrentGameMode = value; });
             return TextCommandResult.Success("Game mode set to " + value);
         }
 
@@ -47,7 +47,7 @@ namespace Vintagestory.Server
                 if (!float.IsNaN(yawDeg)) e.Pos.Yaw = e.ServerPos.Yaw = yawDeg * GameMath.DEG2RAD;
             }
             Move(player.Entity);
-            server.Connection.SendToClient(() => { if (server.Connection.Client?.Player?.Entity is { } e) Move(e); });
+            server.Connection.SendToPlayer(player, () => { if (server.Connection.Client?.Player?.Entity is { } e) Move(e); });
             return TextCommandResult.Success(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Teleported to {0:0.##} {1:0.##} {2:0.##}", pos.X, pos.Y, pos.Z));
         }
     }

@@ -147,8 +147,11 @@ namespace Vintagestory.Server
             plr.InventoryManagerNative = new Vintagestory.Common.PlayerInventoryManager(uid, ServerApi);
             plr.Entity = new EntityPlayer { PlayerUID = uid, Properties = new EntityProperties { Code = new AssetLocation("player") } };
             plr.Entity.Pos.SetFrom(DefaultSpawnPosition); plr.Entity.ServerPos.SetFrom(DefaultSpawnPosition);
-            // A player picks up items (the player entity's "collectitems" behavior).
+            // A player picks up items and takes damage (the player entity's "collectitems" and "health" behaviors).
             plr.Entity.AddBehavior(new Vintagestory.GameContent.EntityBehaviorCollectEntities(plr.Entity));
+            var health = new Vintagestory.GameContent.EntityBehaviorHealth(plr.Entity);
+            health.Initialize(plr.Entity.Properties, new JsonObject(null));
+            plr.Entity.AddBehavior(health);
             Players.Add(plr);
             SpawnEntity(plr.Entity);
             EventManager.TriggerPlayerCreate(plr);
@@ -164,9 +167,9 @@ namespace Vintagestory.Server
             if (plr.Entity != null) DespawnEntity(plr.Entity, new EntityDespawnData { Reason = EnumDespawnReason.Disconnect });
         }
         public void SendToClient(ServerPlayer plr, int groupId, string message, EnumChatType chatType, string data)
-            => Connection.SendToClient(() => Connection.Client?.ReceiveChatLine(groupId, message, chatType, data));
+            => Connection.SendToPlayer(plr, () => Connection.Client?.ReceiveChatLine(groupId, message, chatType, data), message);
         public void SendIngameErrorToClient(ServerPlayer plr, string code, string message)
-            => Connection.SendToClient(() => Connection.Client?.Api.TriggerIngameError(this, code, message));
+            => Connection.SendToPlayer(plr, () => Connection.Client?.Api.TriggerIngameError(this, code, message), "[error " + code + "] " + message);
 
         public void ReceiveChannelPacket(string playerUid, string channel, int index, byte[] data)
             => HandleClientPacket_mainthread(new ReceivedClientPacket((ServerPlayer)PlayerByUid(playerUid), new Packet_Client { Id = Packet_Client.ChannelPacket, Channel = channel, Index = index, Data = data }));

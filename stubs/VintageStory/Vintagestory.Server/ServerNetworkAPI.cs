@@ -21,7 +21,7 @@ namespace Vintagestory.Server
         public ServerNetworkAPI(Vintagestory.Common.LocalConnection connection) { this.connection = connection; }
         public void SendArbitraryPacket(Packet_Server packet, params IServerPlayer[] players)
         {
-            foreach (var p in players) connection.SendToClient(() => connection.Client?.ReceiveServerPacket(packet));
+            foreach (var p in players) connection.SendToPlayer(p, () => connection.Client?.ReceiveServerPacket(packet));
         }
         public IServerNetworkChannel RegisterChannel(string channelName)
         {
@@ -34,11 +34,11 @@ namespace Vintagestory.Server
         public void SendBlockEntityPacket(IServerPlayer player, BlockPos pos, int packetId, byte[] data = null)
         {
             pos = pos.Copy();
-            connection.SendToClient(() => connection.Client?.GetBlockEntity(pos)?.OnReceivedServerPacket(packetId, data));
+            connection.SendToPlayer(player, () => connection.Client?.GetBlockEntity(pos)?.OnReceivedServerPacket(packetId, data));
         }
-        /// <summary>Entity packets reach the client's copy of the entity (one client: the player's).</summary>
+        /// <summary>Entity packets reach the player's client's copy of the entity.</summary>
         public void SendEntityPacket(IServerPlayer player, long entityid, int packetId, byte[] data = null)
-            => connection.SendToClient(() => connection.Client?.GetEntityById(entityid)?.OnReceivedServerPacket(packetId, data));
+            => connection.SendToPlayer(player, () => connection.Client?.GetEntityById(entityid)?.OnReceivedServerPacket(packetId, data));
         public void BroadcastEntityPacket(long entityid, int packetId, byte[] data = null) => SendEntityPacket(null, entityid, packetId, data);
         public void BroadcastBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null, params IServerPlayer[] skipPlayers)
         {

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Server.ServerPlayer: a player on the server; what it is sent goes to the client.
+// Stand-in of the game's type Vintagestory.Server.ServerPlayer: a player on the server; what it is sent goes to its client.
 using System;
 using System.Collections.Generic;
 using System.IO;
