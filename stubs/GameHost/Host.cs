@@ -189,7 +189,7 @@ namespace GameHost
         }
 
         /// <summary>A line typed as a player joined by "join", who has no client: a server command "/...", "use x y z" (the block's use on the server,
-        /// once the server grants the player use of it where it is claimed) or "hit &lt;entityid&gt;" (with the held item, on the server).</summary>
+        /// once the server grants the player use of it where it is claimed) or "hit &lt;entityid&gt;" (the player's hit, on the server).</summary>
         public void RunAs(string name, string line)
         {
             var player = Server.Players.FirstOrDefault(p => p.PlayerName == name && p != Player);
