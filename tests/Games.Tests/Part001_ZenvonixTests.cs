@@ -829,13 +829,15 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void TradeArenaQuestActionOpensTheBrokerWindowAndLeavesOtherActionsToVsQuest()
+        public void TradeArenaDeskQuestRunsTheTradeArenaActionStrings()
         {
             var h = Start();
-            h.OnServer(() => VsQuest.ActionStringExecutor.Execute(h.Sapi, null, h.Player, "tradearena ui"));
-            Assert.Contains("[dialog opened] GuiDialogTradeArena", h.Execute("tick 2"));
-            string help = h.OnServer(() => { VsQuest.ActionStringExecutor.Execute(h.Sapi, null, h.Player, "tradearena help"); return ""; }) + h.Execute("tick 1");
-            Assert.Contains("[chat] ", help);
+            h.Execute("/avq quest start zenvonix:tradearena");
+            foreach (int x in new[] { 5, 6, 7 }) h.Execute($"place brinevan:brazier-unlit {x} 100 5");
+            Assert.Contains("tradearena ui | snapshot", h.Execute("use 5 100 5") + h.Execute("tick 1"));
+            Assert.Contains("There are no regions.", h.Execute("use 6 100 5") + h.Execute("tick 1"));
+            Assert.Contains("[dialog opened] GuiDialogTradeArena", h.Execute("use 7 100 5") + h.Execute("tick 2"));
+            Assert.Contains("Pack validation: 0 error(s)", h.Execute("/avq validatepack"));
         }
 
         [Fact]

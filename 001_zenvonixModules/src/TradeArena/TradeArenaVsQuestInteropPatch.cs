@@ -192,7 +192,7 @@ namespace zenvonix.Modules.TradeArena
         /// args[0] is the subcommand; bid, term and extend need a region and an invariant-culture
         /// integer, otherwise help is shown.
         /// </summary>
-        private static void HandleTradeArenaAction(ICoreServerAPI sapi, IServerPlayer player, string[] args)
+        internal static void HandleTradeArenaAction(ICoreServerAPI sapi, IServerPlayer player, string[] args)
         {
             if (args == null || args.Length == 0)
             {

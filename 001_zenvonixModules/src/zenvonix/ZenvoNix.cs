@@ -133,6 +133,9 @@ namespace zenvonix
             // Register actions for karma
             zenvonix.Systems.Actions.Karma.KarmaActionRegistrar.RegisterKarmaActions(sapi);
 
+            // Register the trade arena's action
+            zenvonix.Modules.TradeArena.TradeArenaQuestAction.Register(sapi);
+
             // Initialize and register OldKarmaCache
             var oldKarmaCache = new zenvonix.Systems.Actions.Karma.OldKarmaCache();
             oldKarmaCache.Load(sapi);
