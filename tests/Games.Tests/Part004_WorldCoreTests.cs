@@ -152,7 +152,9 @@ namespace Games.Tests
 
         // ------------------------------------------------------------------ chat notify preferences
 
-        static int Broadcasts(string output) => output.Split('\n').Count(l => l.StartsWith("[chat]") && l.Contains("unlocked the achievement"));
+        // The announcements shown to the host's player and to Alt (who has no client).
+        static (int, int) Broadcasts(string output) => (Announcements(output, "[chat]"), Announcements(output, "[to Alt]"));
+        static int Announcements(string output, string to) => output.Split('\n').Count(l => l.StartsWith(to) && l.Contains("unlocked the achievement"));
 
         static Vintagestory.Server.ServerPlayer JoinSecond(Host h) => h.OnServer(() => h.Server.JoinPlayer("uid-alt", "Alt", "suplayer"));
 
@@ -165,14 +167,13 @@ namespace Games.Tests
             h.OnClient(() => prefs.SetMode(ChatNotifyPrefs.Find("achievements"), ChatNotifyMode.Off));
             h.Tick(1);
             Assert.Equal((int)ChatNotifyMode.Off, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("brinevan:chatnotify:achievements")));
-            // The host's one client shows the chat of every player, so each delivery is one line.
-            Assert.Equal(1, Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden Alt")));
-            Assert.Equal(2, Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden")));
+            Assert.Equal((0, 1), Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden Alt")));
+            Assert.Equal((1, 1), Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden")));
 
             h.OnClient(() => prefs.SetMode(ChatNotifyPrefs.Find("achievements"), ChatNotifyMode.All));
             h.Tick(1);
             h.Execute("/avq ach reset brinevan:firstwarden Alt");
-            Assert.Equal(2, Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden Alt")));
+            Assert.Equal((1, 1), Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden Alt")));
         }
 
         // ------------------------------------------------------------------ Discord account pairing
