@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using gondolacablecar.backend.support;
 using ProtoBuf;
 using Vintagestory.API.Common;
 

@@ -1,3 +1,4 @@
+using gondolacablecar.backend.support;
 using System;
 using System.Collections.Generic;
 using System.IO;

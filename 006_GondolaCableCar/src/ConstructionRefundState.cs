@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using ProtoBuf;
+using gondolacablecar.backend.support;
 
 namespace GondolaCableCar
 {

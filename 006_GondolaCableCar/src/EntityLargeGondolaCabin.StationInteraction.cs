@@ -1,3 +1,4 @@
+using Gondola.RadioGui;
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;

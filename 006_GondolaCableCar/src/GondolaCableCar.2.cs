@@ -209,15 +209,15 @@ internal static class LargeCabinSway
     /// Tilt is applied about a pivot raised pivot units above the cabin origin, so the cabin swings
     /// from its suspension point instead of its base.
     /// </summary>
-    internal static Vintagestory.API.MathTools.Matrixf Start(
-        Vintagestory.API.MathTools.Matrixf matrix, float dx, float dy, float dz,
+    internal static Vintagestory.API.Client.Matrixf Start(
+        Vintagestory.API.Client.Matrixf matrix, float dx, float dy, float dz,
         float yaw, Angle angle = default, double pivot = 11.75) =>
         matrix.Identity().Translate(dx, dy, dz).RotateY(-yaw)
             .Translate(0, pivot, 0).RotateX((float)angle.X).RotateZ((float)angle.Z)
             .Translate(0, -pivot, 0);
 
-    internal static Vintagestory.API.MathTools.Matrixf Start(
-        Vintagestory.API.MathTools.Matrixf matrix, EntityLargeGondolaCabin? cabin,
+    internal static Vintagestory.API.Client.Matrixf Start(
+        Vintagestory.API.Client.Matrixf matrix, EntityLargeGondolaCabin? cabin,
         float dx, float dy, float dz, float yaw) => Start(
             matrix, dx, dy, dz, yaw,
             cabin?.RenderSwing ?? default,

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using ProtoBuf;
+using Vintagestory.API.ChatCommands;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

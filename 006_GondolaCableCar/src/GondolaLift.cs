@@ -11,6 +11,7 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Util;
+using Vintagestory.API.Common.CommandAbbr;
 using Vintagestory.GameContent;
 using Vintagestory.Server;
 

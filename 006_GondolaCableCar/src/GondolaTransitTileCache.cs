@@ -13,7 +13,7 @@ using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.GameContent;
-
+using Range = Vintagestory.API.MathTools.Range;
 using Path = System.IO.Path;
 
 namespace GondolaCableCar;

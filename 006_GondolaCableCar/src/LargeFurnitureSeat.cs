@@ -71,7 +71,7 @@ internal sealed class LargeFurnitureSeat(EntityLargeGondolaCabin cabin, LargeHou
             return position;
         }
     }
-    public override Vintagestory.API.MathTools.Matrixf? RenderTransform => null;
+    public override Vintagestory.API.Client.Matrixf? RenderTransform => null;
     public override EnumMountAngleMode AngleMode => EnumMountAngleMode.FixateYaw;
     public override float FpHandPitchFollow => 1;
     public override AnimationMetaData SuggestedAnimation =>

@@ -11,6 +11,7 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
+using Vintagestory.ServerMods.NoObf;
 
 namespace GondolaCableCar {
     // Captured native inventory bag, typed crate inventory, and native label. Inventories are views of the owner-bound ItemStack.

@@ -2,7 +2,7 @@ namespace GondolaCableCar;
 
 using System.Buffers.Binary; using System.IO; using System.Linq;
 using System.Text; using Vintagestory.API.Common.Entities; using Vintagestory.API.Datastructures;
-using Vintagestory.API.Common; using Vintagestory.API.Config; using Vintagestory.API.Server; using Vintagestory.API.Util; using Vintagestory.Server;
+using Vintagestory.API.Common; using Vintagestory.API.Config; using Vintagestory.API.Server; using Vintagestory.API.Util;
 
 static class NativeTransportMigration {
     internal static VirtualCabinSnapshot ReadGroup(

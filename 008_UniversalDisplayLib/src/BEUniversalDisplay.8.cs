@@ -1,3 +1,4 @@
+using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
 
 namespace UniversalDisplayLib

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.MathTools.Matrixf: a 4x4 column-major float matrix with chained transforms.
+// Stand-in of the game's type Vintagestory.API.Client.Matrixf: a 4x4 column-major float matrix with chained transforms.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,7 +13,7 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 
-namespace Vintagestory.API.MathTools
+namespace Vintagestory.API.Client
 {
     public class Matrixf
     {
