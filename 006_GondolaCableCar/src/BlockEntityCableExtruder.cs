@@ -27,7 +27,7 @@ public class BlockEntityCableExtruder : BlockEntityOpenableContainer
     /// Resolved lazily, so calls made before Initialize still work; stays null if the spool item is
     /// missing.
     /// </summary>
-    ItemStack? Product => product ??= Api?.World?.GetItem(new AssetLocation("gondolacablecar", "cablespool")) is { } item
+    ItemStack? Product => product ??= Api?.World?.GetItem(new("gondolacablecar", "cablespool")) is { } item
         ? new(item) : null;
     /// <summary>
     /// The server reads the live config, while the client uses the maximum the server synced, so

@@ -83,7 +83,7 @@ public class BlockEntityMediumLoopStructure:BlockEntity
         // Renderers are built only on the client and only by the master block, for the whole
         // structure.
         if(!IsMaster||Api is not ICoreClientAPI client||Structure?.Construction is not {} site)return;
-        Block sourceBlock=client.World.GetBlock(new AssetLocation("gondolacablecar","medium-loop-structure"))??throw new InvalidOperationException("Missing medium loop texture source.");
+        Block sourceBlock=client.World.GetBlock(new("gondolacablecar","medium-loop-structure"))??throw new InvalidOperationException("Missing medium loop texture source.");
         BlockPos blockPosition=new(site.X,site.Y,site.Z,site.Dimension);
         try
         {
@@ -143,7 +143,7 @@ public class BlockEntityMediumLoopStructure:BlockEntity
         // drawn.
         int direction=clientCircuits?.FindStructure(Structure.Id)?.Direction??0;if(leverDirection==direction&&lever is not null)return;
         Shape shape=MediumLoopControl.LeverShape(direction,name=>Shape.TryGet(client,new("gondolacablecar","shapes/block/"+name+".json"))??throw new InvalidOperationException("Missing standard control shape."));
-        Block texture=client.World.GetBlock(new AssetLocation("gondolacablecar","ceilingstationcontrol-north-neutral"))??throw new InvalidOperationException("Missing standard control textures.");
+        Block texture=client.World.GetBlock(new("gondolacablecar","ceilingstationcontrol-north-neutral"))??throw new InvalidOperationException("Missing standard control textures.");
         lever?.Dispose();lever=new(client,Pos,Pos,"medium-loop-lever-"+Structure.Id,-Structure.Heading*45,null,null,false,shape,texture,null);leverDirection=direction;
     }
     public override void ToTreeAttributes(ITreeAttribute tree){base.ToTreeAttributes(tree);WriteOwnership(tree);}

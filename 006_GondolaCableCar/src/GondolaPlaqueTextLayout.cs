@@ -11,15 +11,9 @@ namespace GondolaCableCar;
 
 internal static class GondolaPlaqueTextLayout
 {
-    internal static void Install(Harmony harmony)
-    {
-        var original = AccessTools.Method(typeof(EntityBehaviorWritingSurface), "OnTesselation");
-        // A client started again in the same process without Dispose (several worlds in one
-        // process) finds the transpiler already applied; applying it twice would find no call left
-        // to swap.
-        if (Harmony.GetPatchInfo(original)?.Transpilers.Any(p => p.PatchMethod.DeclaringType == typeof(GondolaPlaqueTextLayout)) == true) return;
-        harmony.Patch(original, transpiler: new HarmonyMethod(typeof(GondolaPlaqueTextLayout), nameof(Transpile)));
-    }
+    internal static void Install(Harmony harmony) => harmony.Patch(
+        AccessTools.Method(typeof(EntityBehaviorWritingSurface), "OnTesselation"),
+        transpiler: new HarmonyMethod(typeof(GondolaPlaqueTextLayout), nameof(Transpile)));
 
     /// <summary>
     /// Swaps the single seven-argument GenTextTexture call for Generate, passing the behavior

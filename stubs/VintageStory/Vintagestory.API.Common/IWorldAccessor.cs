@@ -76,8 +76,12 @@ namespace Vintagestory.API.Common
         IBlockAccessorRevertable GetBlockAccessorRevertable(bool synchronize, bool relight, bool debug = false) => new Vintagestory.Common.BlockAccessorRevertable(BlockAccessor);
         IPlayer PlayerByUid(string playerUid);
         Block GetBlock(int blockId);
+        /// <summary>The block of this code; a call with a target-typed new("domain", "path") takes this overload, not the id's.</summary>
+        [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
         Block GetBlock(AssetLocation code);
         Item GetItem(int itemId);
+        /// <summary>The item of this code; a call with a target-typed new("domain", "path") takes this overload, not the id's.</summary>
+        [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
         Item GetItem(AssetLocation code);
         CollectibleObject GetCollectible(AssetLocation code) => (CollectibleObject)GetBlock(code) ?? GetItem(code);
         EntityProperties GetEntityType(AssetLocation code);
