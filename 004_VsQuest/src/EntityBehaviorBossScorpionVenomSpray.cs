@@ -171,7 +171,7 @@ namespace VsQuest
                 if (p.Pos.Dimension != entity.Pos.Dimension) continue;
                 if (!IsInCone(p.Pos.XYZ, coneOrigin, coneDirection, stage.sprayRange, halfAngle)) continue;
 
-                p.ReceiveDamage(DamageHelper.Create(entity, EnumDamageType.PiercingAttack, true), dmg);
+                p.ReceiveDamage(DamageHelper.Create(entity, EnumDamageType.PiercingAttack, affectArmor: true), dmg);
 
                 if (stage.poisonDurationSec > 0f && stage.poisonPerSecond > 0f)
                 {

@@ -1,4 +1,4 @@
-﻿using ArcanumLib.Common;
+using ArcanumLib.Common;
 using ArcanumLib.Data;
 using ArcanumLib.Particles;
 using System;

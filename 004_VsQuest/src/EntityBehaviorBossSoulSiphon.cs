@@ -116,7 +116,7 @@ namespace VsQuest
                 lastDrainMs = now;
                 float tickDmg = ApplyDamageMultiplier(activeStage.dps * (activeStage.drainInterval / 1000f));
                 targetPlayer.ReceiveDamage(
-                    ArcanumLib.Common.DamageHelper.Create(entity, EnumDamageType.PiercingAttack, true),
+                    ArcanumLib.Common.DamageHelper.Create(entity, EnumDamageType.PiercingAttack, piercing: true),
                     tickDmg);
 
                 float healAmount = tickDmg * activeStage.healRatio;

@@ -373,10 +373,11 @@ namespace VsQuest
             // 201 starts the song and 202 stops it.
             if (packetid == 201)
             {
-                if (currentTrack != null || currentUrl != null)
+                if (currentTrack != null)
                 {
                     return;
                 }
+                if (currentUrl != null) return;
 
                 string url = null;
                 if (entity.Code != null && capi.ModLoader.GetModSystem<QuestSystem>()?.CoreConfig?.BossMusic?.UrlMap?.TryGetValue(entity.Code.ToString(), out url) == true

@@ -19,9 +19,9 @@ namespace ArcanumLib.Common
                 IgnoreInvFrames = ignoreInvFrames
             };
 
-        /// <summary>Damage from an entity; a boss's damage (isBoss) ignores the target's invulnerability frames.</summary>
-        public static DamageSource Create(Entity source, EnumDamageType type, bool isBoss = false)
-            => Make(EnumDamageSource.Entity, source, null, type, 0, 1f, isBoss);
+        /// <summary>Damage from an entity; a boss's (isBoss), armor-reaching (affectArmor) or piercing damage ignores the target's invulnerability frames.</summary>
+        public static DamageSource Create(Entity source, EnumDamageType type, bool isBoss = false, bool affectArmor = false, bool piercing = false)
+            => Make(EnumDamageSource.Entity, source, null, type, 0, 1f, isBoss || affectArmor || piercing);
         public static DamageSource Create(Entity source, EnumDamageType type, int tier, bool ignoreInvFrames = false)
             => Make(EnumDamageSource.Entity, source, null, type, tier, 1f, ignoreInvFrames);
         public static DamageSource Create(Entity source, Entity cause, EnumDamageType type, int tier, float knockback, bool ignoreInvFrames)

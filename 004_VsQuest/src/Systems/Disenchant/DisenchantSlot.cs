@@ -61,7 +61,7 @@ namespace VsQuest.Systems.Disenchant
             // While locked, a click does nothing.
             if (IsLocked(Inventory?.InventoryID)) return;
             // Shift-clicks are ignored entirely.
-            if ((op.Modifiers & EnumModifierBit.Shift) != 0) return;
+            if ((op.Modifiers & EnumModifierKey.SHIFT) != 0) return;
             base.ActivateSlot(sourceSlot, ref op);
         }
     }

@@ -315,7 +315,7 @@ namespace VsQuest.Systems.Transmog
             if (TransmogGui.IsInteractionLocked(Inventory?.InventoryID)) return;
             // Shift-click transfers are refused, so items reach these slots only through a direct
             // click or a drag.
-            if ((op.Modifiers & EnumModifierBit.Shift) != 0) return;
+            if ((op.Modifiers & EnumModifierKey.SHIFT) != 0) return;
             base.ActivateSlot(sourceSlot, ref op);
         }
 
@@ -364,7 +364,7 @@ namespace VsQuest.Systems.Transmog
         public override void ActivateSlot(ItemSlot sourceSlot, ref ItemStackMoveOperation op)
         {
             if (TransmogGui.IsInteractionLocked(Inventory?.InventoryID)) return;
-            if ((op.Modifiers & EnumModifierBit.Shift) != 0) return;
+            if ((op.Modifiers & EnumModifierKey.SHIFT) != 0) return;
             base.ActivateSlot(sourceSlot, ref op);
         }
 
