@@ -4,6 +4,7 @@ using ArcanumLib.Network;
 using ArcanumLib.Particles;
 using VsQuest;
 using VsQuest.Combat;
+using VsQuest.Network;
 using VsQuest.Services;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

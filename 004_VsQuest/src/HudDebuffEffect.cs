@@ -2,6 +2,7 @@ using System;
 using ArcanumLib.Core;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
+using VsQuest.Helpers;
 
 namespace VsQuest
 {

@@ -12,6 +12,7 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
+using ArcanumLib.Gui.Audio;
 using ArcanumLib.Gui.Icons;
 using ArcanumLib.Gui.Theme;
 

@@ -6,6 +6,8 @@ using Vintagestory.API.Server;
 using VsQuest;
 using VsQuest.Api;
 using VsQuest.Services;
+using VsQuest.Systems.Actions;
+using VsQuest.Systems.Core;
 
 namespace VsQuest.Api
 {

@@ -7,6 +7,8 @@ using VsQuest.Services;
 using VsQuest.Systems.Combat;
 using VsQuest.Systems.Interfaces;
 using VsQuest.Systems.Reputation;
+using VsQuest.Systems.Rewards;
+using VsQuest.Systems.Runes;
 using VsQuest.Systems.Titles;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using ArcanumLib.Gui.Theme;
 using System.Text;
 using System.Linq;
+using VsQuest.Alchemy;
 using Cairo;
 using Newtonsoft.Json;
 using VsQuest;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
+using TheArcanium.Runtime;
 
 namespace VsQuest.Gui.PlayerProfile
 {

@@ -10,6 +10,8 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Datastructures;
+using VsQuest.Gui.Components.Store;
+using VsQuest.Gui.Util;
 using VsQuest.Achievements;
 using Vintagestory.GameContent;
 using VintagestoryMath = Vintagestory.API.MathTools;

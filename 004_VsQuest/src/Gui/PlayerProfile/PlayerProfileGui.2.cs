@@ -8,6 +8,7 @@ using Vintagestory.API;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using VsQuest.Gui.Icons.Glyphs;
+using VsQuest.Gui.Minimap;
 using static Vintagestory.API.Client.GuiElement;
 
 namespace VsQuest.Gui.PlayerProfile

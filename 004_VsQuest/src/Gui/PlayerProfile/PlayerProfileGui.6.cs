@@ -7,6 +7,8 @@ using Vintagestory.API.Common;
 using VsQuest;
 using VsQuest.Gui.PlayerProfile;
 using ArcanumLib.Gui.Theme;
+using ArcanumLib.Gui.Animations;
+using ArcanumLib.Gui.Overlays;
 using ArcanumLib.Gui.Icons;
 using VsQuest.Gui.Icons.Glyphs;
 

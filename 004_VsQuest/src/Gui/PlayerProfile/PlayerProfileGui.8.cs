@@ -5,13 +5,17 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 using VsQuest;
+using VsQuest.Quests;
 using VsQuest.Achievements;
+using VsQuest.Unlock;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Linq;
 using System.Text.RegularExpressions;
 using VsQuest.Gui.Icons.Glyphs;
+using VsQuest.Unlock.Rewards;
+using VsQuest.Core;
 using ArcanumLib.Gui.Theme;
 
 namespace VsQuest.Gui.PlayerProfile

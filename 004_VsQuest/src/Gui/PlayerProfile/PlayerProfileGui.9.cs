@@ -10,6 +10,9 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.Client.NoObf;
+using VsQuest.Gui.Shared;
+using VsQuest.Gui.State;
+using VsQuest.Systems.Client;
 
 namespace VsQuest.Gui.PlayerProfile
 {

@@ -2,6 +2,7 @@ using Cairo;
 using System;
 using System.Linq;
 using System.Text;
+using ArcanumLib.Config;
 using ArcanumLib.Gui.Icons;
 using ArcanumLib.Gui.Theme;
 using Vintagestory.API.Client;
@@ -9,6 +10,8 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
 using VsQuest.Achievements;
+using VsQuest.NetworkMessages;
+using VsQuest.Properties;
 
 namespace VsQuest.Gui.PlayerProfile
 {

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ArcanumLib.Gui.Components;
 using ArcanumLib.Gui.Theme;
 using Cairo;
 using VsQuest.Achievements;
 using VsQuest.Gui.Icons;
 using VsQuest.Gui.Icons.Glyphs;
+using VsQuest.Quests;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;

@@ -3,6 +3,7 @@ using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using ArcanumLib.Gui.RadialMenu;
+using ArcanumLib.Gui.RadialMenu.Config;
 
 namespace VsQuest.Gui.RadialMenu
 {

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ArcanumLib.Gui.Components;
 using ArcanumLib.Gui.Controls;
 using ArcanumLib.Gui.Icons;
+using ArcanumLib.Gui.Modals;
 using ArcanumLib.Gui.Theme;
 using Cairo;
 using Vintagestory.API.Client;

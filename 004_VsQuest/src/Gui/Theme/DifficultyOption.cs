@@ -5,6 +5,7 @@ using VsQuest.Gui.Theme;
 using Vintagestory.API.Client;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
+using VsQuest.Config;
 
 namespace VsQuest.Gui.Theme
 {

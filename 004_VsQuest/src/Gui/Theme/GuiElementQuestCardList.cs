@@ -15,12 +15,18 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.API.Common.Entities;
+using ArcanumLib.Utils.System;
+using VsQuest.Notes;
 using VsQuest.Utils;
 using VsQuest.Utils.UI;
-using VsQuest.Utils.Items;
+using VsQuest.Gui.Widgets;
 using VsQuest.Gui.Theme;
 using VsQuest.Gui.Journal;
+using VsQuest.Gui.Screen;
+using VsQuest.Gui.Assets;
+using VsQuest.AI.Companion;
 using System.Text.Json;
+using VsQuest.Utils.Items;
 
 namespace VsQuest.Gui.Theme {
     /// <summary>

@@ -8,7 +8,9 @@ using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
+using VsQuest.Client.Gui;
 using VsQuest.Utils;
+using VsQuest.Utils.Systems.Trace;
 using VsQuest.Utils.UI;
 
 namespace VsQuest.Systems.PrivateShop

@@ -7,6 +7,7 @@ using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
 using Vintagestory.API.Client;
+using ArcanumLib.Localization;
 
 namespace VsQuest.Systems.PrivateShop
 {

@@ -1,5 +1,6 @@
 using ProtoBuf;
 using System.Collections.Generic;
+using VsQuest.Systems.Bounty;
 
 namespace VsQuest.Systems.ProceduralBounty
 {

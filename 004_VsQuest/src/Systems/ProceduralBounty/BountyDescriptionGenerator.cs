@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Vintagestory.API.Config;
+using VsQuest.Quests.Defs;
 
 namespace VsQuest.Systems.ProceduralBounty
 {

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using Vintagestory.API.Config;
 using Vintagestory.API.Common;
+using VsQuest.Systems.Bounty;
 using VsQuest.Systems.EncounterEngine;
 
 namespace VsQuest.Systems.ProceduralBounty

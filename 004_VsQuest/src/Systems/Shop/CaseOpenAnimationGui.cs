@@ -4,6 +4,7 @@ using System.Linq;
 using ArcanumLib.Gui.Controls;
 using ArcanumLib.Particles;
 using VsQuest;
+using VsQuest.Items;
 using VsQuest.Systems.Combat;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;

@@ -10,6 +10,8 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
 using VsQuest.Achievements;
+using VsQuest.Entities.Behavior;
+using VsQuest.Hud;
 using VsQuest.Services;
 using VsQuest.Systems.Combat;
 using VsQuest.Systems.Modifiers;
