@@ -1,42 +1,42 @@
 // Namespaces of this mod that its files name in a using and whose types are not in this repository:
-// each holds a marker, so those using lines stand.
-namespace VSQuest { internal static class NamespaceMarker { } }
-namespace VSQuest.Gui.FactionReputation { internal static class NamespaceMarker { } }
-namespace VsQuest.AI.Companion { internal static class NamespaceMarker { } }
-namespace VsQuest.Alchemy { internal static class NamespaceMarker { } }
-namespace VsQuest.Client.Gui { internal static class NamespaceMarker { } }
-namespace VsQuest.Config { internal static class NamespaceMarker { } }
-namespace VsQuest.Core { internal static class NamespaceMarker { } }
-namespace VsQuest.Entities.Behavior { internal static class NamespaceMarker { } }
-namespace VsQuest.Game { internal static class NamespaceMarker { } }
-namespace VsQuest.Gui.Assets { internal static class NamespaceMarker { } }
-namespace VsQuest.Gui.Components.Store { internal static class NamespaceMarker { } }
-namespace VsQuest.Gui.Minimap { internal static class NamespaceMarker { } }
-namespace VsQuest.Gui.PlayerProfile.Overview { internal static class NamespaceMarker { } }
-namespace VsQuest.Gui.ProgressionParts { internal static class NamespaceMarker { } }
-namespace VsQuest.Gui.Screen { internal static class NamespaceMarker { } }
-namespace VsQuest.Gui.Shared { internal static class NamespaceMarker { } }
-namespace VsQuest.Gui.State { internal static class NamespaceMarker { } }
-namespace VsQuest.Gui.Util { internal static class NamespaceMarker { } }
-namespace VsQuest.Gui.Widgets { internal static class NamespaceMarker { } }
-namespace VsQuest.Helpers { internal static class NamespaceMarker { } }
-namespace VsQuest.Hud { internal static class NamespaceMarker { } }
-namespace VsQuest.Items { internal static class NamespaceMarker { } }
-namespace VsQuest.Network { internal static class NamespaceMarker { } }
-namespace VsQuest.NetworkMessages { internal static class NamespaceMarker { } }
-namespace VsQuest.Notes { internal static class NamespaceMarker { } }
-namespace VsQuest.Properties { internal static class NamespaceMarker { } }
-namespace VsQuest.Quests { internal static class NamespaceMarker { } }
-namespace VsQuest.Quests.Defs { internal static class NamespaceMarker { } }
-namespace VsQuest.Systems.Actions { internal static class NamespaceMarker { } }
-namespace VsQuest.Systems.Bounty { internal static class NamespaceMarker { } }
-namespace VsQuest.Systems.Client { internal static class NamespaceMarker { } }
-namespace VsQuest.Systems.Core { internal static class NamespaceMarker { } }
-namespace VsQuest.Systems.Currencies { internal static class NamespaceMarker { } }
-namespace VsQuest.Systems.Immersion { internal static class NamespaceMarker { } }
-namespace VsQuest.Systems.PlayerSettings { internal static class NamespaceMarker { } }
-namespace VsQuest.Systems.Rewards { internal static class NamespaceMarker { } }
-namespace VsQuest.Systems.Runes { internal static class NamespaceMarker { } }
-namespace VsQuest.Unlock { internal static class NamespaceMarker { } }
-namespace VsQuest.Unlock.Rewards { internal static class NamespaceMarker { } }
-namespace VsQuest.Utils.Systems.Trace { internal static class NamespaceMarker { } }
+// each is declared here, so those using lines stand.
+namespace VSQuest { }
+namespace VSQuest.Gui.FactionReputation { }
+namespace VsQuest.AI.Companion { }
+namespace VsQuest.Alchemy { }
+namespace VsQuest.Client.Gui { }
+namespace VsQuest.Config { }
+namespace VsQuest.Core { }
+namespace VsQuest.Entities.Behavior { }
+namespace VsQuest.Game { }
+namespace VsQuest.Gui.Assets { }
+namespace VsQuest.Gui.Components.Store { }
+namespace VsQuest.Gui.Minimap { }
+namespace VsQuest.Gui.PlayerProfile.Overview { }
+namespace VsQuest.Gui.ProgressionParts { }
+namespace VsQuest.Gui.Screen { }
+namespace VsQuest.Gui.Shared { }
+namespace VsQuest.Gui.State { }
+namespace VsQuest.Gui.Util { }
+namespace VsQuest.Gui.Widgets { }
+namespace VsQuest.Helpers { }
+namespace VsQuest.Hud { }
+namespace VsQuest.Items { }
+namespace VsQuest.Network { }
+namespace VsQuest.NetworkMessages { }
+namespace VsQuest.Notes { }
+namespace VsQuest.Properties { }
+namespace VsQuest.Quests { }
+namespace VsQuest.Quests.Defs { }
+namespace VsQuest.Systems.Actions { }
+namespace VsQuest.Systems.Bounty { }
+namespace VsQuest.Systems.Client { }
+namespace VsQuest.Systems.Core { }
+namespace VsQuest.Systems.Currencies { }
+namespace VsQuest.Systems.Immersion { }
+namespace VsQuest.Systems.PlayerSettings { }
+namespace VsQuest.Systems.Rewards { }
+namespace VsQuest.Systems.Runes { }
+namespace VsQuest.Unlock { }
+namespace VsQuest.Unlock.Rewards { }
+namespace VsQuest.Utils.Systems.Trace { }

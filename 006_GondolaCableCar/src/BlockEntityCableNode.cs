@@ -340,7 +340,7 @@ public sealed class BlockEntityCableNode : BlockEntity
         // With no route registered, the lever is built in the Stop position.
         GondolaGearDirection direction = (GondolaGearDirection?)
             ModSystem?.RouteManager?.GetRoute(routeId)?.Cabin.Direction
-            ?? GondolaGearDirection.Stop;
+            ?? GondolaGearDirection.Neutral;
         BlockPos lever = GondolaUtil.AddOffset(StructureOrigin,
             StructureDefinition.GetStationControlLeverOffset(quarterTurns, structureStyle));
         // These are other places a lever may occupy. Any lever found here is reset to a reserved
@@ -542,7 +542,7 @@ public sealed class BlockEntityCableNode : BlockEntity
         // used.
         bool hauling = route?.Cabin.Exists == true
             && route.Validity == GondolaRouteValidity.Valid
-            && route.Cabin.Direction != GondolaGearDirection.Stop
+            && route.Cabin.Direction != GondolaGearDirection.Neutral
             && !route.Cabin.ParkingLatch;
         // Resistance is written onto the consumer before the power is read, so the returned value
         // and the network's load both use this tick's state.

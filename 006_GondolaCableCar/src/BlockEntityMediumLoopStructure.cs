@@ -64,7 +64,7 @@ public class BlockEntityMediumLoopStructure:BlockEntity
     /// completed construction site, that site has reached at least Phase3, and it has a completion
     /// operation id.
     /// </summary>
-    internal static bool Valid(MediumLoopStructureRecord? record)=>record?.Construction is {} site&&CompletedConstructionData.Valid(site)&&MediumLoopConstructionProfiles.TryKind(site.ProfileCode,out MediumLoopStructureKind kind)&&record.Kind==kind&&record.Id==site.SiteId&&record.X==site.X&&record.Y==site.Y&&record.Z==site.Z&&record.Dimension==site.Dimension&&record.Heading==site.Heading&&(int)site.Phase>=(int)ConstructionSitePhase.Phase3&&!string.IsNullOrEmpty(site.CompletionOperationId);
+    internal static bool Valid(MediumLoopStructureRecord? record)=>record?.Construction is {} site&&CompletedConstructionData.Valid(site)&&MediumLoopConstructionProfiles.TryKind(site.ProfileCode,out MediumLoopStructureKind kind)&&record.Kind==kind&&record.Id==site.SiteId&&record.X==site.X&&record.Y==site.Y&&record.Z==site.Z&&record.Dimension==site.Dimension&&record.Heading==site.Heading&&(int)site.Phase>=(int)ConstructionCompletionPhase.Phase3&&!string.IsNullOrEmpty(site.CompletionOperationId);
     /// <summary>
     /// Boxes are looked up by this block's offset from the site origin; a cell without an entry
     /// gets no collision.

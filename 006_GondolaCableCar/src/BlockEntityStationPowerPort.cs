@@ -115,7 +115,7 @@ namespace GondolaCableCar
             var config = ModSystem?.Config ?? new GondolaCableCarConfig();
             var route = ModSystem?.RouteManager?.GetRoute(routeId);
             bool available = route?.Cabin.Exists == true && route.Validity == GondolaRouteValidity.Valid
-                && route.Cabin.Direction != GondolaTravelDirection.Stopped && !route.Cabin.ParkingLatch;
+                && route.Cabin.Direction != GondolaGearDirection.Neutral && !route.Cabin.ParkingLatch;
             consumer.Resistance = GondolaPower.StationResistance(config, route?.Cabin.Variant, available);
             // A consumer with no network reports not connected, not fully loaded and network id 0.
             return cache.SampleDrivePort(key, consumer.Network != null, consumer.Network?.fullyLoaded ?? false,

@@ -20,7 +20,7 @@ internal sealed class CabinBuildRecord
     {
         // Pickup is refused while a refund is pending, outside the building phase, or while any
         // stage is still unbuilt.
-        if(!ConstructionSiteRegistry.ValidSite(site)||site.Refund!=null||site.Phase!=ConstructionPhase.Building ||
+        if(!ConstructionSiteRegistry.ValidSite(site)||site.Refund!=null||site.Phase!=ConstructionCompletionPhase.Building ||
             !CabinConstructionProfiles.ByCode.TryGetValue(site.ProfileCode,out var profile)||site.NextStage()!=null)
             throw new InvalidDataException("Cabin assembly is not ready for pickup.");
         var record=new CabinBuildRecord{

@@ -50,13 +50,11 @@ public sealed class CabinRouteState
 
     /// <summary>
     /// Without materials the copy carries no construction record: clients are sent routes that way.
-    /// Without movement intent it stands in neutral with no stop requested.
     /// </summary>
-    internal CabinRouteState DeepClone(bool includeCabinMaterials = true, bool includeMovementIntent = true)
+    internal CabinRouteState DeepClone(bool includeCabinMaterials = true)
     {
         var copy = (CabinRouteState)MemberwiseClone();
-        copy.RequestedStopNodeIds = includeMovementIntent ? new List<string>(RequestedStopNodeIds) : new();
-        if (!includeMovementIntent) copy.DirectionValue = 0;
+        copy.RequestedStopNodeIds = new List<string>(RequestedStopNodeIds);
         copy.StoppedLocation = StoppedLocation?.Copy();
         copy.ConstructionMaterials = includeCabinMaterials ? (byte[]?)ConstructionMaterials?.Clone() : null;
         return copy;

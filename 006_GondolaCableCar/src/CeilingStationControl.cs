@@ -11,7 +11,7 @@ internal static class CeilingStationControl
     internal const string KitCode = "kit-stationcontrol";
     internal static bool Supports(RouteNodeRecord? station) =>
         station != null &&
-        station.Kind == RouteNodeKind.Station &&
+        station.Kind == GondolaNodeKind.Station &&
         station.StructureStyle == GondolaStructureStyle.Ceiling;
 
     internal static IEnumerable<BlockPos> Positions(BlockPos origin, int turns)

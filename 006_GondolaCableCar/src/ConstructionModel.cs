@@ -1,9 +1,3 @@
-// Other names the files read the completion phase and the planner's cable system under.
-global using ConstructionPhase = GondolaCableCar.ConstructionCompletionPhase;
-global using ConstructionSitePhase = GondolaCableCar.ConstructionCompletionPhase;
-global using ConstructionSystem = GondolaCableCar.PlannerSystem;
-global using ConstructionCableSystemKind = GondolaCableCar.PlannerSystem;
-
 namespace GondolaCableCar;
 
 /// <summary>
@@ -87,5 +81,5 @@ internal static class CableCarStructureConstants
 /// </summary>
 internal static class PlannerSystem
 {
-    internal const int Route = 0, Small = 1, Medium = 2, Large = 3, LargeSingle = Large;
+    internal const int Route = 0, Small = 1, Medium = 2, Large = 3;
 }

@@ -39,7 +39,7 @@ internal sealed class ConstructionPaymentCheckpoint {
             !Guid.TryParseExact(v.OperationId, "N", out _) || v.Key != key ||
             string.IsNullOrWhiteSpace(v.PlayerUid) || v.PlayerUid.Length > 128 ||
             !ConstructionSiteRegistry.ValidSite(v.Before) || !ConstructionSiteRegistry.ValidSite(v.After) ||
-            v.Before.Phase != ConstructionPhase.Collecting || v.After.Phase != ConstructionPhase.Collecting ||
+            v.Before.Phase != ConstructionCompletionPhase.Collecting || v.After.Phase != ConstructionCompletionPhase.Collecting ||
             v.Before.Refund != null || v.After.Refund != null || v.Before.SiteId != v.After.SiteId)
             throw new System.IO.InvalidDataException("Invalid construction payment identity or stage.");
         if (v.Undo) {

@@ -49,7 +49,7 @@ internal static class ConstructionPlacementInstaller
         // Nothing is placed once a refund exists, outside the working phase, or when the player is
         // in another dimension than the site.
         if (site.Placement == null || !ConstructionSiteRegistry.ValidSite(site) || site.Refund != null ||
-            site.Phase != ConstructionSitePhase.Working || player.Entity.Pos.Dimension != site.Dimension)
+            site.Phase != ConstructionCompletionPhase.Working || player.Entity.Pos.Dimension != site.Dimension)
         {
             rejected?.Invoke("placement: invalid state, journal or player dimension");
             return false;

@@ -10,7 +10,7 @@ internal static class ConstructionRegistration
         !ConstructionUtilities.IsUtility(site.ProfileCode)&&
         !MediumLoopConstructionProfiles.ByCode.ContainsKey(site.ProfileCode)&&
         CompletedConstructionData.Valid(site)&&
-        !ConstructionProfiles.All[site.ProfileCode].Small&&site.Phase>=ConstructionSitePhase.CarrierBlocksCreated&&
+        !ConstructionProfiles.All[site.ProfileCode].Small&&site.Phase>=ConstructionCompletionPhase.CarrierBlocksCreated&&
         !string.IsNullOrEmpty(site.CompletionOperationId)&&
         ConstructionSiteGeometry.MediumKind(site)==kind&&site.MediumStyleValue==(int)style&&
         ConstructionSiteGeometry.Origin(site).Equals(origin)&&float.IsFinite(yaw) &&

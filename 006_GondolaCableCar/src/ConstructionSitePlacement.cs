@@ -28,7 +28,7 @@ internal static class ConstructionSitePlacement
         // Only a fresh, unsaved ghost owned by this player, whose records are all prepaid and in
         // the player's dimension, may be placed; any mismatch refuses without side effects.
         if (!sites.Writable || !ConstructionSiteRegistry.ValidSite(site) || sites.Find(site.SiteId) != null ||
-            site.Revision != 0 || site.OwnerUid != player.PlayerUID || site.Phase != ConstructionPhase.Ghost ||
+            site.Revision != 0 || site.OwnerUid != player.PlayerUID || site.Phase != ConstructionCompletionPhase.Ghost ||
             site.Built.Any(r => !r.Prepaid) || confirmation?.HitPosition == null ||
             confirmation.Position.dimension != site.Dimension || player.Entity.Pos.Dimension != site.Dimension) return false;
         // HitPosition is relative to the selected block, so adding the block position gives the

@@ -317,7 +317,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         }
         // Any travel direction other than stopped, or any positive speed, counts as moving and
         // reserves the house for a start.
-        if (route.Cabin.Direction != LargeCabinTravelDirection.Stopped || route.Cabin.Speed > 0d)
+        if (route.Cabin.Direction != GondolaGearDirection.Neutral || route.Cabin.Speed > 0d)
         {
             HouseUse.TryReserveStart();
         }

@@ -69,7 +69,7 @@ internal static class LargeSinglePlanning
             }
             view.Cables.AddRange(live.Cables.Select(cable => cable.DeepClone()));
         }
-        foreach (ConstructionSiteState site in sites.Where(s => ConstructionPlanning.Available(s) && ConstructionPlanning.SystemOf(s) == ConstructionSystem.LargeSingle))
+        foreach (ConstructionSiteState site in sites.Where(s => ConstructionPlanning.Available(s) && ConstructionPlanning.SystemOf(s) == PlannerSystem.Large))
         {
             if (site.Phase != ConstructionCompletionPhase.Complete && !view.Nodes.ContainsKey(site.SiteId)) view.Nodes.Add(site.SiteId, Node(site));
             // A site's planned predecessor overrides the live one for any node present in the

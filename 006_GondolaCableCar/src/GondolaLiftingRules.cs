@@ -27,7 +27,7 @@ internal static class GondolaLiftingRules
         // A NaN or infinite distance can't match any stop, so it returns null right away.
         if (!double.IsFinite(distance)) return null;
         for (int index = 0; index < path.OrderedNodes.Count; index++)
-            if (path.OrderedNodes[index].Kind == RouteNodeKind.Station &&
+            if (path.OrderedNodes[index].Kind == GondolaNodeKind.Station &&
                 Math.Abs(path.CumulativeNodeDistances[index] - distance) <= BoardingHalfLength)
                 return path.OrderedNodes[index];
         return null;

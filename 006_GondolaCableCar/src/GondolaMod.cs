@@ -293,7 +293,7 @@ public sealed class BlockStationControlLever : BlockGondolaStructure
         }
         if (world.BlockAccessor.GetBlockEntity(blockSel.Position)
             is not BlockEntityStructurePart { MasterPosition: var masterPos }
-            || world.BlockAccessor.GetBlockEntity(masterPos) is not BlockEntityCableNode { Kind: CableNodeKind.Bay } controller)
+            || world.BlockAccessor.GetBlockEntity(masterPos) is not BlockEntityCableNode { Kind: GondolaNodeKind.Station } controller)
         {
             return false;
         }

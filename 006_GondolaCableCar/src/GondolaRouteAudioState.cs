@@ -144,7 +144,7 @@ internal sealed class GondolaRouteAudioState
          {
             var node = path.OrderedNodes[i];
             double point = path.CumulativeNodeDistances[i];
-            if (node.Kind == RouteNodeKind.Station)
+            if (node.Kind == GondolaNodeKind.Station)
             {
                // The entry cue fires a fixed lead distance before the station node.
                double brakingStart = Math.Max(0, point - StationEntryLeadDistance);
@@ -165,7 +165,7 @@ internal sealed class GondolaRouteAudioState
          {
             var node = path.OrderedNodes[i];
             double point = path.CumulativeNodeDistances[i];
-            if (node.Kind == RouteNodeKind.Station)
+            if (node.Kind == GondolaNodeKind.Station)
             {
                // Example: a station at 100 travelling in reverse cues at 106.5, capped at
                // TotalLength.

@@ -44,7 +44,7 @@ public sealed class ItemCabinKit : ItemConstructedCabin
         var route = node is not null && mod is not null
             ? mod.RouteManager?.GetRoute(node.RouteId)
             : null;
-        if (node is null || node.Kind != CableNodeKind.Station || route is null)
+        if (node is null || node.Kind != GondolaNodeKind.Station || route is null)
         {
             GondolaUtil.Notify(entityPlayer.Player, "The cabin must be built at a gondola station.");
             return;

@@ -13,7 +13,7 @@ internal sealed class LargeSingleAudioSupports
     {
         // Anchor nodes are skipped, but each marker keeps the cumulative distance at its original
         // node index.
-        Markers = path.OrderedNodes.Select((node, index) => (node, index)).Where(p => p.node.Kind != RouteNodeKind.Anchor)
+        Markers = path.OrderedNodes.Select((node, index) => (node, index)).Where(p => p.node.Kind != GondolaNodeKind.Terminal)
             .Select(p => new Marker(path.CumulativeNodeDistances[p.index], LargeWorldCoordinates.Internal(p.node.AnchorPosition, p.node.Dimension))).ToArray();
         // This array stays sorted only if the cumulative path distances never decrease, which
         // BinarySearch depends on.

@@ -22,7 +22,7 @@ internal static class LargeSingleConstructionPlacement
         var selected = ConstructionPlanning.Selected(player.Entity);
         // A selection from another cable system is refused before any Huge lookup, so systems of
         // different sizes never share one chain.
-        if (selected is not null && ConstructionPlanning.SystemOf(selected) != ConstructionCableSystemKind.Large)
+        if (selected is not null && ConstructionPlanning.SystemOf(selected) != PlannerSystem.Large)
         {
             return Reject("Huge, Medium and Small cable systems cannot be combined.");
         }

@@ -39,7 +39,7 @@ internal sealed class LargeSingleNativeCompletion : IConstructionCompletionEffec
         // Checks run on a copy so beginning completion here never changes the live site.
         candidate = Serializer.DeepClone(site);
         // A candidate copy must be able to begin completion before the checks below.
-        if (candidate.Phase == ConstructionPhase.Candidate && !candidate.TryBeginCompletion(candidate.Revision, candidate.SiteId + ":completion")) return false;
+        if (candidate.Phase == ConstructionCompletionPhase.Candidate && !candidate.TryBeginCompletion(candidate.Revision, candidate.SiteId + ":completion")) return false;
         return world.CanRegister(candidate, routeId, wear) && blocks.CanInstall(candidate, routeId, player);
     }
     /// <summary>

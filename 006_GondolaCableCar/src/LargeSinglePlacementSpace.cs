@@ -30,7 +30,7 @@ internal static class LargeSinglePlacementSpace
     /// <summary>True only for an unstarted roofed candidate.</summary>
     internal static bool NeedsExcavation(ConstructionSiteState site)
         => site.ProfileCode == "large-single-roofed-station"
-        && site.Phase == ConstructionPhase.Candidate && site.Refund is null && site.Built.Count == 0;
+        && site.Phase == ConstructionCompletionPhase.Candidate && site.Refund is null && site.Built.Count == 0;
 
     // Maps a world position into the unrotated station frame and tests it against the excavation design.
     internal static bool IsPitCell(ConstructionSiteState site, BlockPos position)

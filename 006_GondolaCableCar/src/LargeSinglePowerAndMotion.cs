@@ -323,7 +323,7 @@ internal sealed class LargeSingleInsertionCheckpoint
         var expected = c.After.Copy();
         expected.Revision = c.Before.Revision;
         expected.CabinIdentity = c.Before.CabinIdentity;
-        expected.Cabin = c.Before.Cabin.DeepClone(includeMovementIntent: true);
+        expected.Cabin = c.Before.Cabin.DeepClone();
         expected.HouseFacingReversed = c.Before.HouseFacingReversed;
         expected.CabinSuspensionDatum = c.Before.CabinSuspensionDatum;
         if (!SerializerUtil.Serialize(expected).AsSpan()

@@ -240,7 +240,7 @@ namespace GondolaCableCar
         /// </summary>
         private bool ValidHouse() => !Source.Cabin.Exists
             ? Source.Cabin.EntityId == 0 && !ReturnHouse
-            : Source.Cabin.EntityId > 0 && Source.Cabin.Speed == 0 && Source.Cabin.Direction == GondolaMovementDirection.Stopped && Source.Cabin.MotionPaused &&
+            : Source.Cabin.EntityId > 0 && Source.Cabin.Speed == 0 && Source.Cabin.Direction == GondolaGearDirection.Neutral && Source.Cabin.MotionPaused &&
               Source.Revision < long.MaxValue - 1 && Source.ControlRevision < long.MaxValue &&
               LargeSingleCabinLocation.SupportedBy(Source, Source.Cabin.StoppedLocation) &&
               ReturnHouse == CarriesHouse();

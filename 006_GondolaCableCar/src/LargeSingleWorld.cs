@@ -59,7 +59,7 @@ sealed class LargeSingleWorld : IDisposable
         // A house can only be lifted when its cabin is stationary and the stored direction is
         // Stopped. A slow cabin still marked as moving is refused.
         if (!GondolaLiftingRules.Stationary(route.Cabin.Speed)
-            || route.Cabin.Direction != LargeSingleMotionDirection.Stopped)
+            || route.Cabin.Direction != GondolaGearDirection.Neutral)
         { error = "gondolacablecar:lifting-stop"; return false; }
         if (!LargeSingleTopology.TryPath(route, config, out var path, out _, out _))
             return false;

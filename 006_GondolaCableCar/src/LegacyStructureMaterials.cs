@@ -81,7 +81,7 @@ namespace GondolaCableCar
                 case GondolaNodeKind.Station:
                     return style == GondolaStructureStyle.Ceiling ? "station-ceiling" : style == GondolaStructureStyle.Underground ? "station-underground" : "station";
                 case GondolaNodeKind.StationGuide: return style == GondolaStructureStyle.Underground ? "stationguide-underground" : "stationguide";
-                case GondolaNodeKind.Tower: return style == GondolaStructureStyle.TowerCeilingNorthSouth || style == GondolaStructureStyle.TowerCeilingEastWest ? "tower-ceiling" : "tower";
+                case GondolaNodeKind.Tower: return style == GondolaStructureStyle.Underground ? "tower-ceiling" : "tower";
                 default: throw new InvalidDataException("Unknown legacy structure type.");
             }
         }

@@ -39,7 +39,7 @@ internal static class LegacyUtilityReturns
     {
         // Only service stations in ground-upper or ceiling style have medium add-ons; any other
         // node yields an empty sequence.
-        if (station.Kind != CableNodeKind.ServiceStation || station.StructureStyle is not (GondolaStructureStyle.GroundUpper or GondolaStructureStyle.Ceiling))
+        if (station.Kind != GondolaNodeKind.Station || station.StructureStyle is not (GondolaStructureStyle.Surface or GondolaStructureStyle.Ceiling))
             yield break;
         // The platform counts only when it belongs to this station's node, so a neighbouring
         // station's platform is not returned twice.

@@ -189,7 +189,7 @@ internal sealed class MediumCircuitStore
   // the store dirty.
   bool changed=GondolaRollerWear.BrokenMask(station.RollerWear)!=GondolaRollerWear.BrokenMask(wear);station.RollerWear=wear.DeepClone();runtimeDirty=true;if(changed)PowerChanged?.Invoke(ownerId);return true;}
  internal bool TryRegisterConstruction(ConstructionSiteState site,RollerWearState wear,out string circuitId,out string reason)
- {circuitId=string.Empty;reason="Construction is not ready for medium loop registration.";if(!Writable||!MediumLoopConstructionProfiles.TryKind(site.ProfileCode,out var kind)||!CompletedConstructionData.Valid(site)||site.Refund!=null||site.Phase<ConstructionPhase.Completed||string.IsNullOrWhiteSpace(site.CompletionOperationId))return false;
+ {circuitId=string.Empty;reason="Construction is not ready for medium loop registration.";if(!Writable||!MediumLoopConstructionProfiles.TryKind(site.ProfileCode,out var kind)||!CompletedConstructionData.Valid(site)||site.Refund!=null||site.Phase<ConstructionCompletionPhase.Completed||string.IsNullOrWhiteSpace(site.CompletionOperationId))return false;
   var structure=MediumLoopSiteGeometry.Record(site);var existing=FindStructure(site.SiteId);
   // Re-registration is idempotent when the completion operation and placement match. Any mismatch
   // is refused.

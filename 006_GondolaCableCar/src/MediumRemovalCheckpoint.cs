@@ -139,11 +139,11 @@ internal sealed class MediumSingleCorridorProtection
 internal static class MediumSingleSupportAdoption
 {
     internal static bool Ceiling(RouteNodeRecord node)
-        => node.Kind == GondolaNodeKind.Tower && node.StructureStyle is GondolaStructureStyle.Ceiling or GondolaStructureStyle.HorizontalCeiling;
+        => node.Kind == GondolaNodeKind.Tower && node.StructureStyle is GondolaStructureStyle.Ceiling or GondolaStructureStyle.Underground;
     internal static bool Eligible(RouteNodeRecord node)
     {
-        // Plain towers are the styles from A through Diagonal in enum order.
-        bool plain = node.Kind == GondolaNodeKind.Tower && node.StructureStyle is >= GondolaStructureStyle.A and <= GondolaStructureStyle.Diagonal;
+        // Plain towers are the styles from Surface through Diagonal in enum order.
+        bool plain = node.Kind == GondolaNodeKind.Tower && node.StructureStyle is >= GondolaStructureStyle.Surface and <= GondolaStructureStyle.Diagonal;
         bool ceiling = Ceiling(node);
         // Anchor must sit above the base and less than 128 blocks higher.
         double height = node.CableAnchorY - node.Y;

@@ -15,32 +15,18 @@ internal enum GondolaRouteValidity { Incomplete, Valid, Invalid }
 /// </summary>
 internal enum GondolaNodeKind { Station, Tower, StationGuide, Terminal }
 
-/// <summary>Other names the files read node kinds under: a bay and a service station are stations, an anchor a terminal.</summary>
-internal static class RouteNodeKind { internal const GondolaNodeKind Station = GondolaNodeKind.Station, Anchor = GondolaNodeKind.Terminal; }
-internal static class CableNodeKind { internal const GondolaNodeKind Station = GondolaNodeKind.Station, Bay = GondolaNodeKind.Station, ServiceStation = GondolaNodeKind.Station; }
-
 /// <summary>
 /// Build style of a station or support. Stored as a raw int; Surface is 0, the default of older
 /// saves. Plain towers are Surface and Diagonal (45° turned); Underground is also the ceiling-hung
 /// tower kit.
 /// </summary>
-internal enum GondolaStructureStyle { Surface, Diagonal, Underground, Ceiling,
-    // Other names the files read the styles under: the slim (A, ground-upper) station is the surface
-    // one, and the ceiling-hung tower (either axis, horizontal ceiling) the underground style.
-    Slim = Surface, A = Surface, GroundUpper = Surface,
-    HorizontalCeiling = Underground, TowerCeilingNorthSouth = Underground, TowerCeilingEastWest = Underground }
+internal enum GondolaStructureStyle { Surface, Diagonal, Underground, Ceiling }
 
 /// <summary>
 /// Gear of a route cabin. The number is the travel sign along the ordered path (forward +1,
 /// reverse -1), and neutral, 0, is the stopped gear.
 /// </summary>
-internal enum GondolaGearDirection { Reverse = -1, Neutral = 0, Forward = 1, Stop = Neutral }
-
-/// <summary>Other names the files read the gear under, each with the stopped (neutral) gear.</summary>
-internal static class GondolaTravelDirection { internal const GondolaGearDirection Stopped = GondolaGearDirection.Neutral; }
-internal static class GondolaMovementDirection { internal const GondolaGearDirection Stopped = GondolaGearDirection.Neutral; }
-internal static class LargeCabinTravelDirection { internal const GondolaGearDirection Stopped = GondolaGearDirection.Neutral; }
-internal static class LargeSingleMotionDirection { internal const GondolaGearDirection Stopped = GondolaGearDirection.Neutral; }
+internal enum GondolaGearDirection { Reverse = -1, Neutral = 0, Forward = 1 }
 
 /// <summary>
 /// Status of a cable preview, sent as a raw number. The later names stand for the same states as

@@ -373,7 +373,7 @@ internal static class SmallConstructionRegistration
         // operation id, are never registered.
         if (site.Refund != null || ConstructionUtilities.IsUtility(site.ProfileCode) ||
             !CompletedConstructionData.Valid(site) || !ConstructionProfiles.All[site.ProfileCode].Small ||
-            site.Phase < ConstructionPhase.Built || string.IsNullOrEmpty(site.CompletionOperationId)) return false;
+            site.Phase < ConstructionCompletionPhase.Built || string.IsNullOrEmpty(site.CompletionOperationId)) return false;
         SmallStructureRecord? already = current?.Structures.FirstOrDefault(s => s.Id == site.SiteId);
         if (already != null)
         {

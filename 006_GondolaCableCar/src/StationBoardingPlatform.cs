@@ -21,7 +21,7 @@ internal static class StationBoardingPlatform
     internal static bool Supports(RouteNodeRecord? station) =>
         station?.Kind == GondolaNodeKind.Station &&
         station.StructureStyle is
-            GondolaStructureStyle.Slim or GondolaStructureStyle.Ceiling;
+            GondolaStructureStyle.Surface or GondolaStructureStyle.Ceiling;
 
     /// <summary>
     /// Ceiling stations hang overhead, so the platform base sits 6 blocks below the station
@@ -183,7 +183,7 @@ internal static class StationBoardingPlatform
         if (world.Side != EnumAppSide.Server ||
             station.Kind != GondolaNodeKind.Station ||
             station.StructureStyle is
-                not (GondolaStructureStyle.Slim or GondolaStructureStyle.Ceiling))
+                not (GondolaStructureStyle.Surface or GondolaStructureStyle.Ceiling))
         {
             return;
         }

@@ -13,8 +13,6 @@ namespace VsQuest.Systems.Combat
         /// </summary>
         OnTrack,
         Failed,
-        /// <summary>Failed under the name the health handler returns: one status, as only 0 to 3 are stored.</summary>
-        Fail = Failed,
         PendingEnd,
         Passed
     }

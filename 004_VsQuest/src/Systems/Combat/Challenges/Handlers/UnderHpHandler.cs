@@ -35,7 +35,7 @@ namespace VsQuest.Systems.Combat.Challenges.Handlers
             if (ev.Type != CombatEventType.HealthStatus || ev.PlayerUid != playerUid) return null;
             var prm = (Params)p;
             // Health exactly at the threshold still counts as under it.
-            if (ev.Value > prm.Threshold) return ChallengeStatus.Fail;
+            if (ev.Value > prm.Threshold) return ChallengeStatus.Failed;
             return null;
         }
 
@@ -47,7 +47,7 @@ namespace VsQuest.Systems.Combat.Challenges.Handlers
             {
                 if (h > prm.Threshold)
                 {
-                    return ChallengeStatus.Fail;
+                    return ChallengeStatus.Failed;
                 }
             }
             return null;
