@@ -233,8 +233,8 @@ namespace Games.Tests
         public void PvPBountyPaysTheHunterWhoKillsItsTarget()
         {
             var (h, b, client) = Board();
-            var rival = h.OnServer(() => h.Server.JoinPlayer("rivaluid", "Rival", "admin"));
-            var hunter = h.OnServer(() => h.Server.JoinPlayer("hunteruid", "Hunter", "admin"));
+            h.Execute("join Rival admin"); var rival = (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("rivaluid");
+            h.Execute("join Hunter admin"); var hunter = (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("hunteruid");
             // 001's bounty module looks PvP targets up in the CyterexDb profiles: the players have one.
             var profiles = new CyterexDbLib.Modules.ProfileModule();
             foreach (var p in new[] { "player1uid", "rivaluid", "hunteruid" }) profiles.Set(new CyterexDbLib.Modules.PlayerProfileSnapshot { PlayerUid = p });

@@ -334,7 +334,7 @@ namespace Games.Tests
             var h = StartWithCoreConfig(ArenaOn);
             var pos = new BlockPos(5, 1, 5);
             h.Place("brinevan:chaosarenaanchor", pos);
-            var rival = h.OnServer(() => h.Server.JoinPlayer("rivaluid", "Rival", "admin"));
+            h.Execute("join Rival admin"); var rival = (ServerPlayer)h.Server.PlayerByUid("rivaluid");
 
             string joined = h.Execute("use 5 1 5");
             Assert.Contains("You joined the arena. Mode: Rounds", joined);

@@ -130,7 +130,7 @@ namespace Games.Tests
         public void ProfileOfAnotherPlayerOpensOnThatPlayer()
         {
             var h = Hosts.Start();
-            h.OnServer(() => h.Server.JoinPlayer("player2uid", "Player2", "suplayer"));
+            h.Execute("join Player2");
             h.Execute("/profile player2uid");
             h.Execute("tick 2");
             Assert.True(h.OnClient(() => OpenDialog<PlayerProfileGui>(h)?.IsViewingOtherProfile ?? false));

@@ -135,7 +135,7 @@ namespace Games.Tests
             Assert.Contains("0: game:bread-spelt x4 {perish 0.125h of 48h fresh}", h.Execute("inv"));
         }
 
-        static ServerPlayer JoinSecond(Host h) => h.OnServer(() => h.Server.JoinPlayer("uid-alt", "Alt", "suplayer"));
+        static ServerPlayer JoinSecond(Host h) { h.Execute("join Alt"); return (ServerPlayer)h.Server.PlayerByUid("altuid"); }
 
         [Fact]
         public void DatatransferMergesProgressIntoTheTargetAndMovesTheWebsiteStats()
@@ -167,7 +167,7 @@ namespace Games.Tests
             string reply = "";
             for (int i = 0; i < 100 && !reply.Contains("Website DB:"); i++) { Thread.Sleep(20); reply += h.Execute("tick 1"); }
             Assert.Contains("Website DB: transferred.", reply);
-            Assert.Equal(7000, backend.GetPlayer("uid-alt").PlaytimeMs);
+            Assert.Equal(7000, backend.GetPlayer("altuid").PlaytimeMs);
         }
 
         [Fact]

@@ -156,7 +156,7 @@ namespace Games.Tests
         static (int, int) Broadcasts(string output) => (Announcements(output, "[chat]"), Announcements(output, "[to Alt]"));
         static int Announcements(string output, string to) => output.Split('\n').Count(l => l.StartsWith(to) && l.Contains("unlocked the achievement"));
 
-        static Vintagestory.Server.ServerPlayer JoinSecond(Host h) => h.OnServer(() => h.Server.JoinPlayer("uid-alt", "Alt", "suplayer"));
+        static Vintagestory.Server.ServerPlayer JoinSecond(Host h) { h.Execute("join Alt"); return (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("altuid"); }
 
         [Fact]
         public void AChatNotifyCategorySetOffOnTheClientKeepsOthersAnnouncementsAwayButNotOnesOwn()
@@ -264,7 +264,7 @@ namespace Games.Tests
             var h = StartWithCoreConfig("{ \"ChaosArena\": { \"Enabled\": true, \"CountdownSeconds\": 1, \"MutatorsEnabled\": false, \"BotConfig\": { \"EntityCode\": \"brinevan:wolf\", \"Count\": 2 } } }");
             var pos = new BlockPos(5, 1, 5);
             h.Place("brinevan:chaosarenaanchor", pos);
-            var rival = h.OnServer(() => h.Server.JoinPlayer("rivaluid", "Rival", "admin"));
+            h.Execute("join Rival admin"); var rival = (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("rivaluid");
             h.Execute("use 5 1 5");
             h.OnServer(() => h.Server.BlockAccessor.GetBlock(pos).OnBlockInteractStart(h.Server, rival, new BlockSelection { Position = pos }));
             Assert.Equal(0, Wolves(h));

@@ -272,7 +272,7 @@ namespace Games.Tests
         public void SneakInteractingAnotherPlayerOpensTheirProfile()
         {
             var h = Hosts.Start();
-            long other = h.OnServer(() => h.Server.JoinPlayer("player2uid", "Player2", "suplayer").Entity.EntityId);
+            string other = System.Text.RegularExpressions.Regex.Match(h.Execute("join Player2"), @"joined as entity (\d+)").Groups[1].Value;
             h.Execute("tick 1");
             Assert.DoesNotContain("[dialog opened] PlayerProfileGui", h.Execute("interact " + other));
             h.Execute("keys shift");
