@@ -266,7 +266,7 @@ namespace Games.Tests
             h.Place("brinevan:chaosarenaanchor", pos);
             h.Execute("join Rival admin"); var rival = (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("rivaluid");
             h.Execute("use 5 1 5");
-            h.OnServer(() => h.Server.BlockAccessor.GetBlock(pos).OnBlockInteractStart(h.Server, rival, new BlockSelection { Position = pos }));
+            h.Execute("as Rival use 5 1 5");
             Assert.Equal(0, Wolves(h));
             h.Tick(60);
             Assert.Equal(2, Wolves(h));
