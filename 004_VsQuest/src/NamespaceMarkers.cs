@@ -16,7 +16,6 @@ namespace VsQuest.Gui.PlayerProfile.Overview { }
 namespace VsQuest.Gui.ProgressionParts { }
 namespace VsQuest.Gui.Screen { }
 namespace VsQuest.Gui.Shared { }
-namespace VsQuest.Gui.State { }
 namespace VsQuest.Gui.Util { }
 namespace VsQuest.Gui.Widgets { }
 namespace VsQuest.Helpers { }
@@ -40,3 +39,7 @@ namespace VsQuest.Systems.Runes { }
 namespace VsQuest.Unlock { }
 namespace VsQuest.Unlock.Rewards { }
 namespace VsQuest.Utils.Systems.Trace { }
+// Named in 001's using lines too: a marker type carries each into the assembly, where another part sees it.
+namespace VsQuest.Gui.Common { internal static class NamespaceMarker { } }
+namespace VsQuest.Gui.Data { internal static class NamespaceMarker { } }
+namespace VsQuest.Gui.State { internal static class NamespaceMarker { } }

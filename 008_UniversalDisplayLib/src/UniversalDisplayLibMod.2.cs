@@ -8,6 +8,7 @@ using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Client;
 using Vintagestory.API.Server;
 using Vintagestory.API.Config;
+using Vintagestory.ServerMods.NoObf;
 using Vintagestory.Client.NoObf;
 using Vintagestory.API.MathTools;
 using HarmonyLib;

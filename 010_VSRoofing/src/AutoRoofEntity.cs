@@ -8,6 +8,7 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 using Vintagestory.Common;
+using Vintagestory.ServerMods;
 using Vec3i = Vintagestory.API.MathTools.Vec3i;
 using Vec3f = Vintagestory.API.MathTools.Vec3f;
 using Vintagestory.API.Config;

@@ -6,6 +6,7 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Util;
 using Vintagestory.API.Client;
 using Vintagestory.GameContent;
+using Vintagestory.GameContent.Mechanics;
 
 namespace VSRoofing
 {

@@ -11,6 +11,7 @@ using ArcanumLib.Gui.Theme;
 using Cairo;
 using HarmonyLib;
 using VsQuest;
+using VsQuest.Gui.Data;
 using VsQuest.Gui.Icons.Glyphs;
 using VsQuest.Gui.PlayerProfile;
 using Vintagestory.API.Client;

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using zenvonix.Core;
+using zenvonix.Modules.PlayerListTab.Nametag;
 using CyterexServerMods.Core;
 using CyterexServerMods.Modules.Chat.PoliticalChat;
 using CyterexServerMods.Modules.CityTags;

@@ -1,3 +1,4 @@
+using zenvonix.Modules.WorldBorder;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 

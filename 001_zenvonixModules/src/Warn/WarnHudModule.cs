@@ -1,4 +1,5 @@
 using zenvonix.Core;
+using zenvonix.Modules.StartContent;
 using HarmonyLib;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;

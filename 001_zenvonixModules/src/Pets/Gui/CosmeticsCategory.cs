@@ -4,6 +4,8 @@ using System.Linq;
 using Cairo;
 using VsQuest.Gui.PlayerProfile;
 using ArcanumLib.Gui.Theme;
+using VsQuest.Gui.Common;
+using VsQuest.Gui.State;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
+using ArcanumLib.PlayerData;
 using ArcanumLib.PlayerTransfer;
 using zenvonix.Modules.Pets.Data;
 using zenvonix.Modules.Pets.Entity;
