@@ -125,8 +125,9 @@ namespace GameHost
                 Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;
             });
             JoinPlayer("player1uid", "Player1", playerRole);
-            // The saved blocks come back as the chunks around the joined player load.
+            // The saved blocks come back as the chunks around the joined player load, and the entities stored in the columns in its view.
             OnServer(() => Server.LoadBlocks());
+            OnServer(() => Server.UpdateLoadedColumns());
             Pump();
             // The level is final once the own player's entity has arrived, as in the game.
             OnClient(() => ((ClientEventManager)Capi.EventNative).TriggerLevelFinalize());

@@ -7,7 +7,11 @@ namespace GameHost
     {
         public static int Main(string[] args)
         {
-            string data = args.Length > 1 && args[0] == "--data" ? args[1] : null;
+            int at = Array.IndexOf(args, "--data");
+            string data = at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
+            // The server's view distance in blocks: chunk columns (32 blocks) farther than this from every player unload.
+            at = Array.IndexOf(args, "--viewdistance");
+            if (at >= 0 && at + 1 < args.Length) Vintagestory.Server.ServerConfig.Shared.MaxChunkRadius = Math.Max(1, int.Parse(args[at + 1]) / 32);
             var host = Host.Start(data, Console.Out);
             host.Print("[host] ready: /cmd, .cmd, place, break, use, hold, spawn, interact, hit, entity, key, keys, tick, say, inv, put, take, hover, dialog, click, type, wheel, join, as, quit");
             string line;

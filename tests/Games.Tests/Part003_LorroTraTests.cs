@@ -359,13 +359,21 @@ namespace Games.Tests
             h.Execute("/claimsadmin addchunks Player1 2");
             Open(h);
             Create(h, "Home", (0, 0));
+            Pick(h, "Home", "Settings");
+            Click(h, "ev1");                                     // everyone may open containers
             h.Stop();
             Assert.Contains("\"DefaultChunks\"", File.ReadAllText(Path.Combine(dir, "ModConfig", "lorrotra.json")));
             var saved = Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(h.Server.SaveGameNative.GetData("lorrotra:claims")));
             Assert.Equal(h.Player.PlayerUID, (string)saved["Data"]["Records"][0]["OwnerUid"]);
 
+            // The claim is kept in the save game, and its record (the everyone flag) with it.
             var again = Host.Start(dir);
-            Assert.Contains("0 of 9 chunks used (2 bonus)", again.Execute("/claimsadmin info Player1"));
+            Assert.Contains("1 of 9 chunks used (2 bonus)", again.Execute("/claimsadmin info Player1"));
+            Assert.Contains("0: Home (1 chunks)", again.Execute("/land list"));
+            again.Execute("join Bob");
+            var chest = new BlockPos(C * 32 + 5, 110, C * 32 + 5);
+            again.Execute($"place game:labeledchest-east {chest.X} {chest.Y} {chest.Z}");
+            Assert.Contains("[host] Bob used game:labeledchest-east", again.Execute($"as Bob use {chest.X} {chest.Y} {chest.Z}"));
         }
     }
 }

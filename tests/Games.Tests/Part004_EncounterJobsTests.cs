@@ -212,6 +212,12 @@ namespace Games.Tests
             long Boss() => h.OnServer(() => orchestrator.GetAliveTrackedBosses().Single().entity.EntityId);
             var calendar = (Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar;
             long first = Boss();
+            // The boss is kept over a restart on the same data folder: it comes back with its column, and its orchestrator knows it again.
+            h = Host.Start(h.Sapi.DataBasePath);
+            h.Tick(120);
+            orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
+            calendar = (Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar;
+            Assert.Equal(first, Boss());
             calendar.StartTotalHours += 2;
             h.Tick(60);
             Assert.Equal(first, Boss());   // never fought: it stays

@@ -77,8 +77,11 @@ namespace Games.Tests
         [Fact]
         public void TurnedPowerPortsDriveTheCabinAlongTheRoute()
         {
-            var h = Hosts.Start();
-            var route = RouteWithCabin(h);
+            var first = Hosts.Start();
+            var route = RouteWithCabin(first);
+            // The route and its cabin are kept over a restart on the same data folder.
+            var h = Host.Start(first.Sapi.DataBasePath);
+            route = Routes(h).GetRoute(route.RouteId);
             double start = route.Cabin.DistanceAlongRoute;
             var cabin = h.Server.GetEntityById(route.Cabin.EntityId);
             var before = cabin.Pos.XYZ.Clone();
@@ -326,8 +329,10 @@ namespace Games.Tests
             h.Execute("use 512000 100 512000");
             var route = Assert.Single(Routes(h).Routes);
             long cabin = route.Cabin.EntityId;
-            // The chunk column of the far half of the route (z 512032..512063) unloads.
-            h.Server.WorldMap.UnloadedColumns.Add(h.Server.WorldMap.MapChunkIndex2D(16000, 16001));
+            // The player steps back out of view (2 chunks) of the far half of the route (column z 512032..512063): it unloads.
+            Tp(h, 512000.5, 110, 511950.5);
+            h.Tick(1);
+            Assert.Null(h.Server.GetChunkAtBlockPos(new BlockPos(512000, 100, 512048)));
             TurnPorts(h, 1);
             GearAway(h, route);
             TickUntil(h, () => h.Server.GetEntityById(cabin) == null);
@@ -337,7 +342,8 @@ namespace Games.Tests
             TickUntil(h, () => System.Math.Abs(Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute - left) > 5);
             Assert.True(System.Math.Abs(Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute - left) > 5);
             Assert.Null(h.Server.GetEntityById(cabin));
-            h.OnServer(() => h.Sapi.WorldManager.LoadChunkColumnPriority(16000, 16001));
+            // The player comes near the far station: its column loads and the cabin is back.
+            Tp(h, 512000.5, 110, 512048.5);
             TickUntil(h, () => h.Server.GetEntityById(cabin) != null);
             Assert.NotNull(h.Server.GetEntityById(cabin));
             TickUntil(h, () => Routes(h).GetRoute(route.RouteId).Cabin.Direction == GondolaGearDirection.Neutral);

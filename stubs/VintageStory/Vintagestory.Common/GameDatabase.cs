@@ -1,5 +1,5 @@
 // Stand-in of the game's type Vintagestory.Common.GameDatabase: the world's save database; the stand-in keeps chunks and player data in memory
-// and reads the save game from its file, a fresh copy each time.
+// (the chunks come from the save game it is opened on and go back into it when the world is saved) and reads the save game from its file, a fresh copy each time.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,7 +28,28 @@ namespace Vintagestory.Common
         }
         public byte[] GetPlayerData(string playeruid) { lock (players) return players.TryGetValue(playeruid, out var data) ? data : null; }
         public void SetPlayerData(string playeruid, byte[] data) { lock (players) { if (data == null) players.Remove(playeruid); else players[playeruid] = data; } }
-        public void Open(Vintagestory.Server.SaveGame savegame) => saveGame = savegame;
+        /// <summary>The stored chunks of one chunk column (all heights and dimensions).</summary>
+        internal List<Vintagestory.Common.Database.DbChunk> ColumnChunks(int chunkX, int chunkZ)
+        {
+            lock (chunks) return chunks.Where(c => c.Key.Item1 == chunkX && c.Key.Item3 == chunkZ)
+                .Select(c => new Vintagestory.Common.Database.DbChunk { Position = new Vintagestory.Common.Database.ChunkPos { X = c.Key.Item1, Y = c.Key.Item2, Z = c.Key.Item3, Dimension = c.Key.Item4 }, Data = c.Value }).ToList();
+        }
+        /// <summary>Drops the stored chunks of one chunk column.</summary>
+        internal void RemoveColumn(int chunkX, int chunkZ)
+        {
+            lock (chunks) foreach (var key in chunks.Keys.Where(k => k.Item1 == chunkX && k.Item3 == chunkZ).ToList()) chunks.Remove(key);
+        }
+        /// <summary>Every stored chunk, as the save game keeps them.</summary>
+        internal List<Vintagestory.Common.Database.DbChunk> AllChunks()
+        {
+            lock (chunks) return chunks.Select(c => new Vintagestory.Common.Database.DbChunk { Position = new Vintagestory.Common.Database.ChunkPos { X = c.Key.Item1, Y = c.Key.Item2, Z = c.Key.Item3, Dimension = c.Key.Item4 }, Data = c.Value }).ToList();
+        }
+        /// <summary>Opens the database on the save game: its saved chunks are the stored ones.</summary>
+        public void Open(Vintagestory.Server.SaveGame savegame)
+        {
+            saveGame = savegame;
+            lock (chunks) { chunks.Clear(); foreach (var c in savegame?.Chunks ?? new List<Vintagestory.Common.Database.DbChunk>()) chunks[(c.Position.X, c.Position.Y, c.Position.Z, c.Position.Dimension)] = c.Data; }
+        }
         public Vintagestory.Server.SaveGame GetSaveGame() => saveGame == null ? null : new Vintagestory.Server.SaveGame(saveGame.FilePath);
         public void StoreSaveGame(Vintagestory.Server.SaveGame savegame) { saveGame = savegame; savegame?.Save(); }
     }

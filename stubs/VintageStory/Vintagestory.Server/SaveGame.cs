@@ -1,4 +1,5 @@
-// Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, entity id counter and placed blocks (with their block entities' trees), kept in a file of the data folder.
+// Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, entity id counter, land claims, placed blocks (with their block entities' trees)
+// and the world database's chunks (their entities), kept in a file of the data folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,6 +20,10 @@ namespace Vintagestory.Server
         public long LastEntityId;
         /// <summary>The placed blocks as last saved: position, block code, block entity class and tree bytes.</summary>
         public List<SavedBlock> Blocks;
+        /// <summary>The server's land claims as last saved.</summary>
+        public List<LandClaim> LandClaims;
+        /// <summary>The world database's chunks as last saved (each its entities' records).</summary>
+        public List<Vintagestory.Common.Database.DbChunk> Chunks;
         readonly string path;
         IDictionary<string, byte[]> data;
         public string FilePath => path;
@@ -31,14 +36,16 @@ namespace Vintagestory.Server
             var saved = File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Saved>(File.ReadAllText(path)) : new Saved();
             LastEntityId = saved.LastEntityId;
             Blocks = saved.Blocks ?? new List<SavedBlock>();
+            LandClaims = saved.LandClaims ?? new List<LandClaim>();
+            Chunks = saved.Chunks ?? new List<Vintagestory.Common.Database.DbChunk>();
             data = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>(saved.ModData ?? new Dictionary<string, byte[]>());
         }
         public void StoreData(string name, byte[] value) { lock (data) { if (value == null) data.Remove(name); else data[name] = value; } }
         public IDictionary<string, byte[]> ModData { get => data; set => data = value; }
         public byte[] GetData(string name) { lock (data) return data.TryGetValue(name, out var d) ? d : null; }
-        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, Blocks = Blocks, ModData = new Dictionary<string, byte[]>(data) }));
-        /// <summary>The file's form: the entity id counter, the placed blocks and the mod data.</summary>
-        class Saved { public long LastEntityId; public List<SavedBlock> Blocks; public Dictionary<string, byte[]> ModData; }
+        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, ModData = new Dictionary<string, byte[]>(data) }));
+        /// <summary>The file's form: the entity id counter, the placed blocks, the claims, the chunks and the mod data.</summary>
+        class Saved { public long LastEntityId; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> ModData; }
         /// <summary>One placed block: its position, code, and its block entity's class and tree (in the tree's byte form), if it has one.</summary>
         public class SavedBlock { public int X, Y, Z, Dimension; public string Code, EntityClass; public byte[] Tree; }
     }

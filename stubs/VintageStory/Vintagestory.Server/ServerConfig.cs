@@ -20,5 +20,7 @@ namespace Vintagestory.Server
         /// <summary>The one server config of the process.</summary>
         public static readonly ServerConfig Shared = new ServerConfig();
         public int MaxClients { get; set; } = 16;
+        /// <summary>The server's view distance in chunks: chunk columns farther than this from every player are unloaded (the host's --viewdistance, in blocks / 32).</summary>
+        public int MaxChunkRadius { get; set; } = 2;
     }
 }

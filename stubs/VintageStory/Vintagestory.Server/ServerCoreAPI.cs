@@ -54,11 +54,11 @@ namespace Vintagestory.Server
         public int[] DefaultSpawnPosition => new[] { (int)Main.DefaultSpawnPosition.X, (int)Main.DefaultSpawnPosition.Y, (int)Main.DefaultSpawnPosition.Z };
         public int MapSizeX => Main.MapSizeX; public int MapSizeY => Main.MapSizeY; public int MapSizeZ => Main.MapSizeZ;
         public ISaveGame SaveGame => Main.SaveGameNative;
-        /// <summary>Loads an unloaded column back (its load event fires), then calls the caller's handler.</summary>
+        /// <summary>Loads an unloaded column back (its entities come back, its load event fires), then calls the caller's handler.</summary>
         public void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null)
         {
-            if (Main.WorldMap.UnloadedColumns.Remove(Main.WorldMap.MapChunkIndex2D(chunkX, chunkZ)))
-                ((ServerEventManager)EventNative).TriggerChunkColumnLoaded(new Vec2i(chunkX, chunkZ), Array.Empty<IWorldChunk>());
+            long column = Main.WorldMap.MapChunkIndex2D(chunkX, chunkZ);
+            if (Main.WorldMap.UnloadedColumns.Contains(column)) Main.LoadColumn(column);
             options?.OnLoaded?.Invoke();
         }
     }

@@ -50,7 +50,18 @@ namespace Vintagestory.Server
         public readonly Dictionary<string, IPlayerRole> Roles = new Dictionary<string, IPlayerRole>();
         SaveGame saveGame;
         /// <summary>The world's save game; setting it opens the world's database on it.</summary>
-        public SaveGame SaveGameNative { get => saveGame; set { saveGame = value; chunkThread.gameDatabase.Open(value); } }
+        /// <summary>The world's save game; setting it opens the world's database on it, puts its land claims back and leaves the columns of its stored chunks unloaded until a player comes near.</summary>
+        public SaveGame SaveGameNative
+        {
+            get => saveGame;
+            set
+            {
+                saveGame = value; chunkThread.gameDatabase.Open(value);
+                foreach (var claim in value.LandClaims) base.Add(claim);
+                if (value.LandClaims.Count > 0) SendClaims();
+                foreach (var c in value.Chunks) WorldMap.UnloadedColumns.Add(WorldMap.MapChunkIndex2D(c.Position.X, c.Position.Z));
+            }
+        }
         public override EnumAppSide Side => EnumAppSide.Server;
         public override IPlayer[] AllOnlinePlayers => Players.Where(p => p.ConnectionState == EnumClientState.Playing).ToArray<IPlayer>();
         public override IPlayer[] AllPlayers => Players.ToArray<IPlayer>();
@@ -68,6 +79,7 @@ namespace Vintagestory.Server
             // The chunk thread's systems (saving, unloading) take their turn once a tick.
             chunkThread.loadsavegame.OnSeparateThreadTick();
             chunkThread.unloadChunks.OnSeparateThreadTick();
+            UpdateLoadedColumns();
             foreach (var s in Systems) s.OnServerTick(dt);
             long now = SharedClock;
             EventManager.TriggerGameTick(now - lastTickMs, this);
@@ -178,8 +190,11 @@ namespace Vintagestory.Server
         public void ReceiveBlockEntityPacket(string playerUid, BlockPos pos, int packetId, byte[] data)
             => HandleClientPacket_mainthread(new ReceivedClientPacket((ServerPlayer)PlayerByUid(playerUid), new Packet_Client { Id = Packet_Client.BlockEntityPacket, Pos = pos, Index = packetId, Data = data }));
 
+        /// <summary>The chunk columns that have held a block (they are loaded until no player is near).</summary>
+        readonly HashSet<long> blockColumns = new HashSet<long>();
         protected override void OnBlockChanged(BlockPos pos)
         {
+            blockColumns.Add(WorldMap.MapChunkIndex2D(pos.X >> 5, pos.Z >> 5));
             int id = BlockIds.TryGetValue(pos, out var v) ? v : 0;
             var be = GetBlockEntity(pos);
             TreeAttribute tree = null;
@@ -243,7 +258,113 @@ namespace Vintagestory.Server
                 return new SaveGame.SavedBlock { X = kv.Key.X, Y = kv.Key.Y, Z = kv.Key.Z, Dimension = kv.Key.dimension, Code = GetBlock(kv.Value).Code.ToString(),
                     EntityClass = be == null ? null : ClassRegistryNative.GetBlockEntityClass(be.GetType()), Tree = be == null ? null : tree.ToBytes() };
             }).ToList();
+            // The entities are stored in their columns' chunks in the world database (an unloaded column's are there already).
+            var columns = LoadedEntities.Values.Where(StoredWithChunk).Select(e => ColumnOf(e.Pos))
+                .Concat(chunkThread.gameDatabase.AllChunks().Select(c => WorldMap.MapChunkIndex2D(c.Position.X, c.Position.Z))).Distinct().ToList();
+            foreach (long column in columns)
+            {
+                bool unloaded = WorldMap.UnloadedColumns.Contains(column);
+                if (!unloaded || LoadedEntities.Values.Any(e => StoredWithChunk(e) && ColumnOf(e.Pos) == column)) StoreEntities(column, unloaded);
+            }
+            SaveGameNative.Chunks = chunkThread.gameDatabase.AllChunks();
+            SaveGameNative.LandClaims = All.Select(c => c.Clone()).ToList();
             SaveGameNative.Save();
+        }
+
+        static bool StoredWithChunk(Entity e) => !(e is EntityPlayer) && e.StoreWithChunk;
+        // The server moves entities by their Pos: it is where an entity is stored.
+        long ColumnOf(EntityPos pos) => WorldMap.MapChunkIndex2D((int)Math.Floor(pos.X / ServerWorldMap.ChunkSize), (int)Math.Floor(pos.Z / ServerWorldMap.ChunkSize));
+        static (int x, int z) ColumnXZ(long column) => ((int)(column % ServerWorldMap.ChunkMapSizeX), (int)(column / ServerWorldMap.ChunkMapSizeX));
+
+        /// <summary>As the game's chunk thread: chunk columns that no player is within the view distance of (ServerConfig.MaxChunkRadius chunks) are unloaded, save those the server keeps loaded;
+        /// unloaded columns that a player comes near load again.</summary>
+        public void UpdateLoadedColumns()
+        {
+            int r = ServerConfig.Shared.MaxChunkRadius;
+            var inView = new HashSet<long>();
+            foreach (var p in Players)
+            {
+                int cx = (int)Math.Floor(p.Entity.Pos.X / ServerWorldMap.ChunkSize), cz = (int)Math.Floor(p.Entity.Pos.Z / ServerWorldMap.ChunkSize);
+                for (int dx = -r; dx <= r; dx++) for (int dz = -r; dz <= r; dz++) inView.Add(WorldMap.MapChunkIndex2D(cx + dx, cz + dz));
+            }
+            foreach (long column in WorldMap.UnloadedColumns.Where(inView.Contains).ToList()) LoadColumn(column);
+            // Loaded columns out of view, and unloaded ones that an entity has entered since.
+            var entityColumns = LoadedEntities.Values.Where(StoredWithChunk).Select(e => ColumnOf(e.Pos)).ToList();
+            var known = WorldMap.LoadedChunks.Keys.Select(i => WorldMap.ChunkPosFromChunkIndex3D(i)).Select(p => WorldMap.MapChunkIndex2D(p.X, p.Z)).Concat(blockColumns).Concat(entityColumns)
+                .Where(c => !inView.Contains(c) && (!WorldMap.UnloadedColumns.Contains(c) || entityColumns.Contains(c))).Distinct().ToList();
+            if (known.Count == 0) return;
+            var unload = chunkThread.unloadChunks;
+            unload.UnloadChunkColumns(this, unload.FindUnloadableChunkColumnCandidates(this, known));
+        }
+
+        /// <summary>Unloads one chunk column: its entities are stored in its chunks in the world database (with those stored there already, if it was unloaded) and leave the world
+        /// (despawn reason Unload); its chunks go. Returns the number of chunks unloaded.</summary>
+        internal int UnloadColumn(long column)
+        {
+            var entities = StoreEntities(column, WorldMap.UnloadedColumns.Contains(column));
+            foreach (var e in entities) DespawnEntity(e, new EntityDespawnData { Reason = EnumDespawnReason.Unload });
+            int unloaded = 0;
+            foreach (long index3d in WorldMap.LoadedChunks.Keys.ToList())
+            {
+                var pos = WorldMap.ChunkPosFromChunkIndex3D(index3d);
+                if (WorldMap.MapChunkIndex2D(pos.X, pos.Z) != column) continue;
+                WorldMap.LoadedChunks.Remove(index3d);
+                unloaded++;
+            }
+            WorldMap.UnloadedColumns.Add(column);
+            return unloaded;
+        }
+
+        /// <summary>Writes the column's chunks to the world database, each with the records (ServerChunk.ToBytes) of the entities in it now; with keepStored, after the records
+        /// stored there before. Returns the entities written.</summary>
+        List<Entity> StoreEntities(long column, bool keepStored)
+        {
+            var (cx, cz) = ColumnXZ(column);
+            var db = chunkThread.gameDatabase;
+            var entities = LoadedEntities.Values.Where(e => StoredWithChunk(e) && ColumnOf(e.Pos) == column).ToList();
+            var chunks = new Dictionary<(int y, int dim), (ServerChunk chunk, List<byte[]> stored)>();
+            if (keepStored)
+                foreach (var c in db.ColumnChunks(cx, cz))
+                    chunks[(c.Position.Y, c.Position.Dimension)] = (new ServerChunk(), ProtoBuf.Serializer.Deserialize<ServerChunk>(new MemoryStream(c.Data)).EntitiesSerialized ?? new List<byte[]>());
+            db.RemoveColumn(cx, cz);
+            foreach (var e in entities)
+            {
+                e.ServerPos.SetFrom(e.Pos);
+                var pos = WorldMap.ChunkPosFromChunkIndex3D(WorldMap.ChunkIndex3D(e.Pos));
+                if (!chunks.TryGetValue((pos.Y, pos.Dimension), out var c)) chunks[(pos.Y, pos.Dimension)] = c = (new ServerChunk(), new List<byte[]>());
+                c.chunk.AddEntity(e);
+            }
+            using var ms = new FastMemoryStream();
+            db.SetChunks(chunks.Select(kv =>
+            {
+                kv.Value.chunk.ToBytes(ms);
+                kv.Value.chunk.EntitiesSerialized.InsertRange(0, kv.Value.stored);
+                ms.SetLength(0); ProtoBuf.Serializer.Serialize(ms, kv.Value.chunk);
+                return new Vintagestory.Common.Database.DbChunk { Position = new Vintagestory.Common.Database.ChunkPos { X = cx, Y = kv.Key.y, Z = cz, Dimension = kv.Key.dim }, Data = ms.ToArray() };
+            }).ToList());
+            return entities;
+        }
+
+        /// <summary>Loads one chunk column: each entity stored in its chunks is made by its class, read back (FromBytes) and loaded into the world (LoadEntity, then the entity loaded event);
+        /// then the column's load event fires.</summary>
+        internal void LoadColumn(long column)
+        {
+            WorldMap.UnloadedColumns.Remove(column);
+            var (cx, cz) = ColumnXZ(column);
+            foreach (var stored in chunkThread.gameDatabase.ColumnChunks(cx, cz))
+                foreach (var record in ProtoBuf.Serializer.Deserialize<ServerChunk>(new MemoryStream(stored.Data)).EntitiesSerialized ?? new List<byte[]>())
+                {
+                    using var reader = new BinaryReader(new MemoryStream(record));
+                    string className = reader.ReadString();
+                    var entity = ClassRegistryNative.CreateEntity(className);
+                    if (entity == null) { Logger.Warning("Stored entity class {0} is no longer known", className); continue; }
+                    entity.FromBytes(reader, false, RemappedEntities);
+                    var type = GetEntityType(entity.Code);
+                    if (type == null) { Logger.Warning("Stored entity type {0} is no longer known", entity.Code); continue; }
+                    entity.Properties = type;
+                    if (GetEntityById(entity.EntityId) == null && LoadEntity(entity, WorldMap.ChunkIndex3D(entity.Pos))) EventManager.TriggerEntityLoaded(entity);
+                }
+            EventManager.TriggerChunkColumnLoaded(new Vec2i(cx, cz), Array.Empty<IWorldChunk>());
         }
         /// <summary>Places the save game's blocks back, as their chunks load: each block entity is made from its saved tree (FromTreeAttributes), then initialized; the client is sent each block.</summary>
         public void LoadBlocks()

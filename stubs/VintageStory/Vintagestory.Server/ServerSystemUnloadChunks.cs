@@ -39,22 +39,15 @@ namespace Vintagestory.Server
             return result;
         }
 
-        /// <summary>Unloads every loaded chunk of the candidate columns that are not force-loaded; returns the number of chunks unloaded.</summary>
+        /// <summary>Unloads the candidate columns that are not force-loaded (their entities stored, their chunks gone); returns the number of chunks unloaded.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual int UnloadChunkColumns(ServerMain server, List<long> candidates)
         {
             int unloaded = 0;
-            var map = server.WorldMap;
             foreach (long column in candidates)
             {
                 if (server.forceLoadedChunkColumns.Contains(column)) continue;
-                foreach (long index3d in map.LoadedChunks.Keys.ToList())
-                {
-                    var pos = map.ChunkPosFromChunkIndex3D(index3d);
-                    if (map.MapChunkIndex2D(pos.X, pos.Z) != column) continue;
-                    map.LoadedChunks.Remove(index3d);
-                    unloaded++;
-                }
+                unloaded += server.UnloadColumn(column);
             }
             return unloaded;
         }
