@@ -116,17 +116,20 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var leases = Routes(h).SharedChunkLeases;
-            var column = OperationalChunkWindow.AtBlock(512000, 512064);
-            long index = h.Server.WorldMap.MapChunkIndex2D(column.X, column.Z);
-            var unloader = new Vintagestory.Server.ServerSystemUnloadChunks(null);
+            // A column out of the player's view (two columns): the server unloads it unless it is leased.
+            var at = new BlockPos(512000, 100, 512200);
+            var column = OperationalChunkWindow.AtBlock(at.X, at.Z);
             h.OnServer(() => leases.SetOwnerChunks("cable:test", new[] { column }));
             h.Tick(1);
             Assert.True(leases.IsOwnerReady("cable:test"));
-            Assert.Empty(unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+            Assert.NotNull(h.Server.GetChunkAtBlockPos(at));
+            h.Tick(1);
+            Assert.NotNull(h.Server.GetChunkAtBlockPos(at));
             h.OnServer(() => leases.ReleaseOwner("cable:test", 200));
-            Assert.Empty(unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+            h.Tick(1);
+            Assert.NotNull(h.Server.GetChunkAtBlockPos(at));
             h.Tick(6);
-            Assert.Equal(new[] { index }, unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+            Assert.Null(h.Server.GetChunkAtBlockPos(at));
             Assert.Equal(0, leases.GetReferenceCount(column));
         }
 
