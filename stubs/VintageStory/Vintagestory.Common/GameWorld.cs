@@ -73,9 +73,11 @@ namespace Vintagestory.Common
             entity.World = this; entity.Api = Api;
             if (entity.Properties?.Code != null && entity.Api != null) entity.Initialize(entity.Properties, Api, 0);
             LoadedEntities[entity.EntityId] = entity;
-            entity.AfterInitialized(true);
-            entity.OnEntitySpawn();
+            entity.AfterInitialized(!LoadingFromChunk);
+            if (!LoadingFromChunk) entity.OnEntitySpawn();
         }
+        /// <summary>While set, entities entering the world are loaded from their chunk, not spawned for the first time.</summary>
+        protected bool LoadingFromChunk;
         public virtual Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
         {
             if (itemstack == null) return null;

@@ -224,7 +224,7 @@ namespace Vintagestory.Server
                 NextEntityId = Math.Max(NextEntityId, entity.EntityId + 1);
             }
             base.SpawnEntity(entity);
-            EventManager.TriggerEntitySpawn(entity);
+            if (LoadingFromChunk) EventManager.TriggerEntityLoaded(entity); else EventManager.TriggerEntitySpawn(entity);
             var e = entity;
             // As the game's spawn packet: the watched attributes go in their byte form, as they are now.
             byte[] watched = entity.WatchedAttributes.ToBytes();
@@ -345,7 +345,7 @@ namespace Vintagestory.Server
             return entities;
         }
 
-        /// <summary>Loads one chunk column: each entity stored in its chunks is made by its class, read back (FromBytes) and loaded into the world (LoadEntity, then the entity loaded event);
+        /// <summary>Loads one chunk column: each entity stored in its chunks is made by its class, read back (FromBytes) and loaded into the world (LoadEntity, as loaded: the entity loaded event, not the spawn's);
         /// then the column's load event fires.</summary>
         internal void LoadColumn(long column)
         {
@@ -362,7 +362,9 @@ namespace Vintagestory.Server
                     var type = GetEntityType(entity.Code);
                     if (type == null) { Logger.Warning("Stored entity type {0} is no longer known", entity.Code); continue; }
                     entity.Properties = type;
-                    if (GetEntityById(entity.EntityId) == null && LoadEntity(entity, WorldMap.ChunkIndex3D(entity.Pos))) EventManager.TriggerEntityLoaded(entity);
+                    if (GetEntityById(entity.EntityId) != null) continue;
+                    LoadingFromChunk = true;
+                    try { LoadEntity(entity, WorldMap.ChunkIndex3D(entity.Pos)); } finally { LoadingFromChunk = false; }
                 }
             EventManager.TriggerChunkColumnLoaded(new Vec2i(cx, cz), Array.Empty<IWorldChunk>());
         }
