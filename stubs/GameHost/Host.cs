@@ -441,18 +441,19 @@ namespace GameHost
             if (line[0] == '.') { OnClient(() => RunCommand(Capi, ClientPlayer, line.Substring(1), r => Capi.ShowChatMessage(r))); return; }
             var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             int I(int i) => int.Parse(w[i]);
+            var (face, hit) = w[0] == "use" || w[0] == "interact" ? AimPoint(ref w) : (null, null);
             switch (w[0])
             {
                 case "place": Place(w[1], new BlockPos(I(2), I(3), I(4))); break;
                 case "break": Break(new BlockPos(I(1), I(2), I(3))); break;
-                case "use": Use(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? float.Parse(w[4], System.Globalization.CultureInfo.InvariantCulture) : 0, w.Length > 5 ? I(5) : -1); break;
+                case "use": Use(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? float.Parse(w[4], System.Globalization.CultureInfo.InvariantCulture) : 0, w.Length > 5 ? I(5) : -1, face, hit); break;
                 case "hold": Hold(w[1], w.Length > 2 ? I(2) : 1); break;
                 case "offhand": Offhand(w[1], w.Length > 2 ? I(2) : 1); break;
                 case "keys": Keys(w.Skip(1).ToArray()); break;
                 case "toolmode": ToolMode(w.Length > 1 ? I(1) : -1); break;
                 case "look": Look(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? I(4) : -1); break;
                 case "spawn": Spawn(w[1], new Vec3d(I(2), I(3), I(4))); break;
-                case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1); break;
+                case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1, hit); break;
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Attack); break;
                 case "entity": ShowEntity(long.Parse(w[1])); break;
                 case "key": PressKey(w[1]); break;
@@ -485,11 +486,25 @@ namespace GameHost
 
         static AssetLocation Code(string code) => new AssetLocation(code);
 
+        // A trailing "at [face] hx hy hz" of a line: the face aimed at (for a block) and the hit point, within the block or from the entity's position;
+        // the words before it stay the line.
+        static (BlockFacing face, Vec3d hit) AimPoint(ref string[] w)
+        {
+            int at = Array.IndexOf(w, "at");
+            if (at < 0) return (null, null);
+            var v = w.Skip(at + 1).ToArray(); var face = BlockFacing.FromCode(v.FirstOrDefault());
+            double D(int i) => double.Parse(v[i + (face == null ? 0 : 1)], System.Globalization.CultureInfo.InvariantCulture);
+            var hit = new Vec3d(D(0), D(1), D(2));
+            w = w.Take(at).ToArray();
+            return (face, hit);
+        }
+
         // The block aimed at; with a box (its selection box index) that box, and the id it carries, as the engine's ray hands them on.
         // The boxes are the ones the block entity reports where it does (GetSelectionBoxes), else the block's.
-        BlockSelection Selection(IWorldAccessor world, BlockPos pos, int box = -1)
+        // With a face and a hit point, the player aims at that point of that face (the top's centre when none is given).
+        BlockSelection Selection(IWorldAccessor world, BlockPos pos, int box = -1, BlockFacing face = null, Vec3d hit = null)
         {
-            var sel = new BlockSelection(pos.Copy(), BlockFacing.UP, world.BlockAccessor.GetBlock(pos)) { HitPosition = new Vec3d(0.5, 1, 0.5) };
+            var sel = new BlockSelection(pos.Copy(), face ?? BlockFacing.UP, world.BlockAccessor.GetBlock(pos)) { HitPosition = hit?.Clone() ?? new Vec3d(0.5, 1, 0.5) };
             if (box < 0) return sel;
             var be = world.BlockAccessor.GetBlockEntity(pos);
             var boxes = be?.GetType().GetMethod("GetSelectionBoxes", Type.EmptyTypes)?.Invoke(be, null) as Cuboidf[] ?? sel.Block.GetSelectionBoxes(world.BlockAccessor, pos);
@@ -538,10 +553,11 @@ namespace GameHost
             });
         }
 
-        /// <summary>Right-clicks a block: first the block's own interaction, else the held item's; held for the given seconds; with a box (its selection box index) the player looks at that box.</summary>
-        public void Use(BlockPos pos, float seconds, int box = -1)
+        /// <summary>Right-clicks a block: first the block's own interaction, else the held item's; held for the given seconds; with a box (its selection box index) the player looks at that box,
+        /// with a face and a hit point (within the block) at that point.</summary>
+        public void Use(BlockPos pos, float seconds, int box = -1, BlockFacing face = null, Vec3d hit = null)
         {
-            var csel = Selection(Client, pos, box); var ssel = Selection(Server, pos, box);
+            var csel = Selection(Client, pos, box, face, hit); var ssel = Selection(Server, pos, box, face, hit);
             ClientPlayer.CurrentBlockSelection = csel; Player.CurrentBlockSelection = ssel;
             Block cblock = Client.GetBlock(pos), sblock = Server.GetBlock(pos);
             bool cHandled = OnClient(() => cblock.OnBlockInteractStart(Client, ClientPlayer, csel));
@@ -805,15 +821,16 @@ namespace GameHost
             return e;
         }
 
-        /// <summary>A click on the entity; with a box (its selection box index, from 1) the player looks at that box first, on both sides.</summary>
-        public void InteractEntity(long id, EnumInteractMode mode, int box = -1)
+        /// <summary>A click on the entity; with a box (its selection box index, from 1) the player looks at that box first, on both sides.
+        /// With a hit point (from the entity's position) the player aims at that point, which the selection and the click carry.</summary>
+        public void InteractEntity(long id, EnumInteractMode mode, int box = -1, Vec3d aim = null)
         {
             var se = Server.GetEntityById(id); var ce = Client.GetEntityById(id);
             if (se == null) { Print("[host] no entity " + id); return; }
-            var hit = se.Pos.XYZ;
-            var cesel = new EntitySelection { Entity = ce, Position = hit, HitPosition = hit.Clone(), SelectionBoxIndex = Math.Max(box, 0) };
-            var sesel = new EntitySelection { Entity = se, Position = hit, HitPosition = hit.Clone(), SelectionBoxIndex = Math.Max(box, 0) };
-            if (box >= 0)
+            var hit = aim ?? se.Pos.XYZ;
+            var cesel = new EntitySelection { Entity = ce, Position = se.Pos.XYZ, HitPosition = hit.Clone(), SelectionBoxIndex = Math.Max(box, 0) };
+            var sesel = new EntitySelection { Entity = se, Position = se.Pos.XYZ, HitPosition = hit.Clone(), SelectionBoxIndex = Math.Max(box, 0) };
+            if (box >= 0 || aim != null)
             {
                 OnServer(() => Player.Entity.EntitySelection = sesel);
                 OnClient(() => ClientPlayer.Entity.EntitySelection = cesel);
@@ -839,13 +856,13 @@ namespace GameHost
         }
         static bool Prevents(EnumHandHandling h) => h == EnumHandHandling.PreventDefault || h == EnumHandHandling.PreventDefaultAction;
 
-        /// <summary>What the player can see of one entity: its code, position, health and watched attributes.</summary>
+        /// <summary>What the player can see of one entity: its code, position (as the clients are sent it), health and watched attributes.</summary>
         public void ShowEntity(long id) => OnServer(() =>
         {
             var e = Server.GetEntityById(id);
             if (e == null) { Print("[host] no entity " + id); return; }
             var health = e.WatchedAttributes.GetTreeAttribute("health");
-            Print(FormattableString.Invariant($"[entity] {id} {e.Code} at {e.ServerPos.X:0.##} {e.ServerPos.Y:0.##} {e.ServerPos.Z:0.##}")
+            Print(FormattableString.Invariant($"[entity] {id} {e.Code} at {e.Pos.X:0.##} {e.Pos.Y:0.##} {e.Pos.Z:0.##}")
                 + (health == null ? "" : FormattableString.Invariant($" health {health.GetFloat("currenthealth"):0.##}/{health.GetFloat("maxhealth"):0.##}")));
             if ((e as EntityAgent)?.MountedOn is IMountableSeat seat) Print("  mounted on: " + seat.SeatId + (seat.Entity == null ? "" : " of entity " + seat.Entity.EntityId));
             foreach (var key in e.WatchedAttributes.Keys.OrderBy(k => k)) Print("  " + key + ": " + e.WatchedAttributes[key]?.ToJsonToken());

@@ -57,7 +57,7 @@ namespace Games.Tests
             Step();
             var start = cabin.Pos.XYZ;
             var offset = rider.Pos.XYZ.SubCopy(start);
-            Part006_TransportTests.TurnPorts(h, 1);
+            Part006_TransportTests.TurnPorts(h);
             Part006_TransportTests.GearAway(h, route);
             for (int i = 0; i < 30; i++) { h.Tick(); Step(); }
             // The client's cabin follows the server's along the route; the rider keeps his place on its floor.

@@ -11,21 +11,11 @@ namespace Games.Tests
     // 006's boarding platforms, roller exchange and the large cabin, through the host (the player stands at 512000 110 512000).
     public class Part006_CabinTests
     {
-        // A ceiling kit is placed against a block's underside, which the host's `use` (a block's top face) can't click: its
-        // placement packet, as the client's draft sends it.
-        static void PlaceKit(Host h, string kit, int x, int y, int z, int face)
-        {
-            h.Execute("hold gondolacablecar:" + kit);
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                { X = x, Y = y, Z = z, FaceIndex = face, HasPlacementYaw = true, HasExpectedTarget = true, ExpectedX = x, ExpectedY = y, ExpectedZ = z }));
-            h.Pump();
-        }
-
         // A ceiling station hung under a granite roof at y 107; its boarding position is 6 blocks below, at 512000 100 512000.
         static void CeilingStation(Host h)
         {
             for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) h.Execute($"place game:rock-granite {512000 + x} 107 {512000 + z}");
-            PlaceKit(h, "kit-station-ceiling", 512000, 106, 512000, BlockFacing.DOWN.Index);
+            Part006_TransportTests.PlaceCeilingStation(h);
         }
 
         static string[] PlatformCells(Host h) => Enumerable.Range(-2, 5).SelectMany(x => Enumerable.Range(-1, 3).Select(z => h.Server.GetBlock(new BlockPos(512000 + x, 100, 512000 + z)).Code?.Path ?? "air")).ToArray();
@@ -66,7 +56,7 @@ namespace Games.Tests
         // A station with its middle roller worn to a quarter; returns the block whose top the player clicks to reach that roller.
         static (BlockEntityCableNode Node, BlockPos Roller) WornStation(Host h)
         {
-            PlaceKit(h, "kit-station", 512000, 100, 512000, BlockFacing.UP.Index);
+            Part006_TransportTests.PlaceKit(h, "kit-station", 0, 0, 0);
             var node = (BlockEntityCableNode)h.Server.BlockAccessor.GetBlockEntity(new BlockPos(512000, 100, 512000));
             var middle = GondolaRollerWear.Locations(node)[1].Center;
             var roller = new BlockPos(512000 + (int)middle.X, 100 + (int)System.Math.Round(middle.Y) - 1, 512000 + (int)middle.Z);

@@ -13,12 +13,12 @@ namespace Games.Tests
     // the saved state, anvil smithing in the large cabin.
     public class Part006_RideTests
     {
-        // The large stations' side power ports, turned by a mechanical network.
-        static void TurnSidePorts(Host h, float speed) => h.OnServer(() =>
+        // The first large station side power port, turned by a windmill rotor beside it.
+        static void TurnSidePorts(Host h)
         {
-            foreach (var port in h.Server.BlockEntities.Values.OfType<BlockEntityLargeSingleSidePower>().ToList())
-                port.GetBehavior<BEBehaviorLargeSingleSideConsumer>().Network = new MechanicalNetwork { networkId = 3, Speed = speed, NetworkTorque = 1 };
-        });
+            var port = h.OnServer(() => h.Server.BlockEntities.Values.OfType<BlockEntityLargeSingleSidePower>().First());
+            Part006_TransportTests.Rotor(h, port.Pos, BlockFacing.FromCode(port.Block.Variant["port"]));
+        }
 
         [Fact]
         public void TurnedSidePortsAndTheCaptainsLeverCarryALargeCabinWithItsSeatedRider()
@@ -42,7 +42,7 @@ namespace Games.Tests
             // Without power the cabin stays; the turned side ports drive it along the route.
             h.Tick(20);
             Assert.Equal(start, Part006_LargeSystemTests.Routes(h)[0].Cabin.DistanceAlongRoute);
-            TurnSidePorts(h, 1);
+            TurnSidePorts(h);
             h.Tick(200);
             double moved = Part006_LargeSystemTests.Routes(h)[0].Cabin.DistanceAlongRoute;
             Assert.True(System.Math.Abs(moved - start) > 1);
@@ -92,7 +92,7 @@ namespace Games.Tests
             // Turned, with the gear set, the control alone drives the cabin along the route.
             Assert.DoesNotContain("[error large-control]", Part006_LargeSystemTests.PullLever(h, cabin));
             double start = Part006_LargeSystemTests.Routes(h)[0].Cabin.DistanceAlongRoute;
-            h.OnServer(() => control.GetBehavior<BEBehaviorLargeSingleConsumer>().Network = new MechanicalNetwork { networkId = 4, Speed = 1, NetworkTorque = 1 });
+            Part006_TransportTests.Rotor(h, control.Pos, BlockFacing.DOWN);
             h.Tick(200);
             Assert.True(System.Math.Abs(Part006_LargeSystemTests.Routes(h)[0].Cabin.DistanceAlongRoute - start) > 1);
         }
@@ -113,7 +113,7 @@ namespace Games.Tests
             var route = Part006_LargeSystemTests.Routes(h)[0];
             Assert.True(LargeSingleTopology.TryPath(route, GondolaCableCarModSystem.For(h.Sapi).Config, out var path, out _, out _));
             double start = route.Cabin.DistanceAlongRoute;
-            TurnSidePorts(h, 1);
+            TurnSidePorts(h);
             h.Execute("hold game:plank-oak");
             Part006_LargeSystemTests.PullLever(h, cabin);
             h.Tick(20);

@@ -58,15 +58,29 @@ namespace Games.Tests
             return Assert.Single(Routes(h).Routes);
         }
 
-        // The station's power ports, turned by a mechanical network (the shaft of a windmill or a treadmill).
-        internal static void TurnPorts(Host h, float speed) => h.OnServer(() =>
+        // A windmill rotor turning the power block at pos from its face: beside it for a side face, or through angled gears above
+        // or below it, the rotor north of the gears.
+        internal static void Rotor(Host h, BlockPos pos, BlockFacing face)
         {
-            foreach (var port in h.Server.BlockEntities.Values.OfType<BlockEntityStationPowerPort>().ToList())
-                port.GetBehavior<BEBehaviorMPConsumer>().Network = new MechanicalNetwork { networkId = 1, Speed = speed, NetworkTorque = 1 };
-        });
+            var at = pos.AddCopy(face);
+            if (face.IsHorizontal) { h.Execute($"place game:windmillrotor-{face.Code} {at.X} {at.Y} {at.Z}"); return; }
+            h.Execute($"place game:angledgears-n{face.Opposite.Code[0]} {at.X} {at.Y} {at.Z}");
+            h.Execute($"place game:windmillrotor-north {at.X} {at.Y} {at.Z - 1}");
+        }
 
-        // Sends the gear that leads away from the cabin's end station (the path's order follows the route's ids).
-        internal static void GearAway(Host h, RouteRecord route) => Control(h, route, route.Cabin.DistanceAlongRoute < 1 ? RouteControlCommand.GearForward : RouteControlCommand.GearReverse);
+        // The first station's top power port (7 above its origin) turned by a windmill rotor.
+        internal static void TurnPorts(Host h) => Rotor(h, new BlockPos(512000, 107, 512000), BlockFacing.UP);
+
+        // The station's lever (3 east, 3 north of its origin) pulled until the cabin is in gear: from neutral it gives the gear
+        // after the last one, and the gear that leads into the end station the cabin stands at falls back to neutral.
+        internal static void GearAway(Host h, RouteRecord route)
+        {
+            for (int i = 0; i < 2 && Routes(h).GetRoute(route.RouteId).Cabin.Direction == GondolaGearDirection.Neutral; i++)
+            {
+                h.Execute("use 512003 100 511997");
+                h.Tick(2);
+            }
+        }
 
         static void Control(Host h, RouteRecord route, RouteControlCommand command)
         {
@@ -82,7 +96,7 @@ namespace Games.Tests
             double start = route.Cabin.DistanceAlongRoute;
             var cabin = h.Server.GetEntityById(route.Cabin.EntityId);
             var before = cabin.Pos.XYZ.Clone();
-            TurnPorts(h, 1);
+            TurnPorts(h);
             GearAway(h, route);
             h.Tick(40);
             route = Routes(h).GetRoute(route.RouteId);
@@ -98,7 +112,7 @@ namespace Games.Tests
             var route = RouteWithCabin(h);
             var heard = new System.Collections.Generic.List<RouteAudioEventType>();
             h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.AudioEventReceivedClient += m => heard.Add(m.EventType));
-            TurnPorts(h, 1);
+            TurnPorts(h);
             GearAway(h, route);
             h.Tick(400);
             Assert.Equal(RouteAudioEventType.LeverDetent, heard[0]);
@@ -138,8 +152,9 @@ namespace Games.Tests
             h.OnServer(() => extruder.Inventory[0].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:ingot-iron")), 3));
             h.Tick(20);
             Assert.True(extruder.Inventory[1].Empty);
-            h.OnServer(() => extruder.GetBehavior<BEBehaviorCableExtruderConsumer>().Network = new MechanicalNetwork { networkId = 2, Speed = 10, NetworkTorque = 1 });
-            h.Tick(100);
+            // A windmill rotor at one end of its drive axis (east or west of it, across the way it faces).
+            Rotor(h, extruder.Pos, BlockCableExtruder.DriveSide(extruder.Block));
+            h.Tick(700);
             Assert.Equal("gondolacablecar:cablespool", extruder.Inventory[1].Itemstack?.Collectible.Code.ToString());
             Assert.Equal(1, extruder.Inventory[1].StackSize);
             // One ingot is left: too few for the next spool, so the extruder waits for input.
@@ -328,7 +343,7 @@ namespace Games.Tests
             long cabin = route.Cabin.EntityId;
             // The chunk column of the far half of the route (z 512032..512063) unloads.
             h.Server.WorldMap.UnloadedColumns.Add(h.Server.WorldMap.MapChunkIndex2D(16000, 16001));
-            TurnPorts(h, 1);
+            TurnPorts(h);
             GearAway(h, route);
             TickUntil(h, () => h.Server.GetEntityById(cabin) == null);
             double left = Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute;
@@ -370,7 +385,7 @@ namespace Games.Tests
             var route = Assert.Single(Routes(h).Routes);
             Assert.Equal(GondolaRouteValidity.Valid, route.Validity);
             var middle = route.Nodes.Single(n => n.Z == 512024);
-            TurnPorts(h, 1);
+            TurnPorts(h);
             h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendControl(new RouteControlMessage { RouteId = route.RouteId, NodeId = middle.NodeId, Command = (int)RouteControlCommand.RequestNextStop }));
             h.Pump();
             GearAway(h, route);
@@ -385,24 +400,31 @@ namespace Games.Tests
             Assert.NotEqual(middle.NodeId, Routes(h).GetRoute(route.RouteId).Cabin.LastDockedNodeId);
         }
 
+        // A ceiling station (its kit's two clicks) against the underside of the granite at 512000 107 512000.
+        internal static void PlaceCeilingStation(Host h)
+        {
+            h.Execute("hold gondolacablecar:kit-station-ceiling");
+            h.Execute("tick");
+            h.Execute("use 512000 107 512000 at down 0.5 0 0.5");
+            h.Execute("tick 3");
+            h.Execute("use 512000 107 512000 at down 0.5 0 0.5");
+        }
+
         [Fact]
         public void ACeilingStationControlIsAPowerPortOfItsStation()
         {
             var h = Hosts.Start();
             for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) h.Execute($"place game:rock-granite {512000 + x} 107 {512000 + z}");
-            h.Execute("hold gondolacablecar:kit-station-ceiling");
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                { X = 512000, Y = 106, Z = 512000, FaceIndex = BlockFacing.DOWN.Index, HasPlacementYaw = true, HasExpectedTarget = true, ExpectedX = 512000, ExpectedY = 106, ExpectedZ = 512000 }));
-            h.Pump();
+            PlaceCeilingStation(h);
             var station = Assert.Single(Assert.Single(Routes(h).Routes).Nodes);
             string output = PlaceKit(h, "kit-stationcontrol", 3, 4, 0);
             Assert.DoesNotContain("Error", output);
             var control = Assert.Single(h.Server.BlockEntities.Values.OfType<BlockEntityCeilingStationControl>().ToList());
             Assert.Equal(station.NodeId, control.NodeId);
-            TurnPorts(h, 1);
-            h.Tick(2);
+            Rotor(h, control.Pos, BlockFacing.DOWN);
+            h.Tick(4);
             var sample = Assert.Single(Routes(h).GetNode(control.RouteId, station.NodeId).Power.PortSamples, p => p.Key == control.Pos.ToString());
-            Assert.Equal(1, sample.NetworkId);
+            Assert.Equal(control.GetBehavior<BEBehaviorMPConsumer>().Network.networkId, sample.NetworkId);
         }
 
         // Rules the transport jobs rest on.

@@ -26,6 +26,14 @@ namespace Vintagestory.GameContent.Mechanics
         public virtual float TrueSpeed => Network == null ? 0 : Math.Abs(Network.Speed);
         public virtual float AngleRad => Network?.AngleRad ?? 0;
         public abstract float GetResistance();
+        /// <summary>The device joins its side's mechanical power mod, which puts it in the network of the blocks it connects to.</summary>
+        public override void Initialize(ICoreAPI api, JsonObject properties)
+        {
+            base.Initialize(api, properties);
+            api.ModLoader.GetModSystem<MechanicalPowerMod>(false)?.Join(this);
+        }
+        public override void OnBlockRemoved() { base.OnBlockRemoved(); Api?.ModLoader.GetModSystem<MechanicalPowerMod>(false)?.Leave(this); }
+        public override void OnBlockUnloaded() { base.OnBlockUnloaded(); Api?.ModLoader.GetModSystem<MechanicalPowerMod>(false)?.Leave(this); }
         protected virtual CompositeShape GetShape() => Block?.Shape;
     }
 }

@@ -19,7 +19,7 @@ namespace Vintagestory.GameContent.Mechanics
     {
         public abstract bool HasMechPowerConnectorAt(IWorldAccessor world, BlockPos pos, BlockFacing face, BlockMPBase forBlock);
         public abstract void DidConnectAt(IWorldAccessor world, BlockPos pos, BlockFacing face);
-        /// <summary>Called when the block was placed: the network discovery of the game runs here (none in the stand-in).</summary>
+        /// <summary>Called when the block was placed: the stand-in's networks are found by MechanicalPowerMod on its tick.</summary>
         public virtual void WasPlaced(IWorldAccessor world, BlockPos ownPos, BlockFacing connectedOnFacing) { }
         public virtual bool tryConnect(IWorldAccessor world, IPlayer byPlayer, BlockPos pos, BlockFacing face) => false;
     }
