@@ -68,17 +68,8 @@ namespace Games.Tests
         static string ClickRoller(Host h, LargeSingleNode node)
         {
             var roller = LargeSingleCableInteraction.RollerCenter(node);
-            var pos = new BlockPos(node.X + 5, node.Y, node.Z);
             Part006_TransportTests.Tp(h, roller.X, roller.Y - 1.5, roller.Z + 1);
-            int start = h.Output.Count;
-            h.OnServer(() =>
-            {
-                var slot = h.Player.InventoryManager.ActiveHotbarSlot;
-                var handling = EnumHandHandling.NotHandled;
-                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.Player.Entity, new BlockSelection { Position = pos, HitPosition = roller.SubCopy(pos.X, pos.Y, pos.Z) }, null, true, ref handling);
-            });
-            h.Pump();
-            return h.OutputSince(start);
+            return Part006_TransportTests.Aim(h, new BlockPos(node.X + 5, node.Y, node.Z), roller);
         }
 
         internal static LargeSingleRouteRecord[] Routes(Host h) => GondolaCableCarModSystem.For(h.Sapi).LargeWorld.Store.Snapshot();

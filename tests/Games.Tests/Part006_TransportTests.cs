@@ -237,19 +237,13 @@ namespace Games.Tests
         internal static string ClickRoller(Host h, MediumLoopStructureRecord tower, string port)
         {
             var roller = MediumCableInteraction.RollerCenters(tower, port).First();
-            var pos = new BlockPos(tower.X, tower.Y, tower.Z);
             Tp(h, roller.X, roller.Y - 1.5, roller.Z + 1);
-            int start = h.Output.Count;
-            h.OnServer(() =>
-            {
-                var slot = h.Player.InventoryManager.ActiveHotbarSlot;
-                var handling = Vintagestory.API.Common.EnumHandHandling.NotHandled;
-                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.Player.Entity,
-                    new Vintagestory.API.Common.BlockSelection { Position = pos, HitPosition = roller.SubCopy(pos.X, pos.Y, pos.Z) }, null, true, ref handling);
-            });
-            h.Pump();
-            return h.OutputSince(start);
+            return Aim(h, new BlockPos(tower.X, tower.Y, tower.Z), roller);
         }
+
+        // A `use` of the block at pos aimed at a point (its south face, where the player stands), the hit given from the block.
+        internal static string Aim(Host h, BlockPos pos, Vec3d point) =>
+            h.Execute(System.FormattableString.Invariant($"use {pos.X} {pos.Y} {pos.Z} at south {point.X - pos.X} {point.Y - pos.Y} {point.Z - pos.Z}"));
 
         [Fact]
         public void ASpoolJoinsTheRollersOfTwoMediumTowersIntoOneLoop()

@@ -110,8 +110,7 @@ namespace Games.Tests
         {
             var h = WithFrame();
             h.Execute("hold game:saw-iron");
-            var sel = new BlockSelection { Position = At.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0.5, 0) };
-            Assert.True(h.Server.GetBlock(At).OnBlockInteractStart(h.Server, h.Player, sel));
+            h.Execute("use 0 101 0 at north 0.5 0.5 0");
             Assert.Single(S(h).HiddenBeams);
 
             h.Execute("keys shift");
