@@ -244,7 +244,6 @@ namespace Games.Tests
         {
             var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
             h.Pump();
-            var client = (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId);
             var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(LargeHouseWallFixtures.RackCell), cabin.Pos.XYZ, cabin.Pos.Yaw);
             double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
             var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.5, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
@@ -252,20 +251,18 @@ namespace Games.Tests
             h.Execute("/gamemode survival");
             h.Execute("hold gondolacablecar:toolrack-gold");
             h.Execute("keys shift");
-            h.OnClient(() => client.RequestWorkplacePlacement(LargeHouseWallFixtures.RackCell, 0));
-            h.Pump();
+            h.Execute($"interact {cabin.EntityId} {LargeHouseWallFixtures.Index(LargeHouseWallFixtures.RackCell)}");
             h.Execute("keys");
+            h.Execute("tick");
             return (cabin, Assert.Single(House(cabin).Furnishings.Placements, p => p.Kind == LargeHouseModuleKind.ToolRack).Id);
         }
 
-        // The client's click on a rack slot (7657); slot -1 is the first free one.
+        // A click on a rack slot's box (the client's rack request, 7657); returns the tool the slot shown then holds.
         static ItemStack RackTool(Host h, EntityLargeGondolaCabin cabin, System.Guid rack, int slot, int show)
         {
-            Assert.True(House(cabin).Furnishings.TryGet(rack, out var module));
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, LargeToolRackWire.Transfer,
-                LargeToolRackWire.Encode(new LargeToolRackRequest(cabin.CabinIdentity, rack, House(cabin).Furnishings.Revision, module.StateRevision, slot))));
-            h.Pump();
-            House(cabin).Furnishings.TryGet(rack, out module);
+            h.Execute($"interact {cabin.EntityId} {LargeToolRackFurniture.ToolIndex(LargeHouseWallFixtures.RackCell, slot)}");
+            h.Execute("tick");
+            House(cabin).Furnishings.TryGet(rack, out var module);
             return LargeToolRackFurniture.GetTool(module.State, show, h.Server);
         }
 
@@ -275,7 +272,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             var (cabin, rack) = LargeCabinWithAToolRack(h);
             h.Execute("hold game:hammer-iron");
-            Assert.Equal("game:hammer-iron", RackTool(h, cabin, rack, -1, 0)?.Collectible.Code.ToString());
+            Assert.Equal("game:hammer-iron", RackTool(h, cabin, rack, 0, 0)?.Collectible.Code.ToString());
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             Assert.Null(RackTool(h, cabin, rack, 0, 0));
             Assert.Equal("game:hammer-iron", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
@@ -287,7 +284,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             var (cabin, rack) = LargeCabinWithAToolRack(h);
             h.Execute("hold game:plank-oak");
-            Assert.Null(RackTool(h, cabin, rack, -1, 0));
+            Assert.Null(RackTool(h, cabin, rack, 0, 0));
             Assert.False(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
         }
 

@@ -307,8 +307,9 @@ namespace Games.Tests
             Assert.NotNull(mold);
             Assert.Equal(kind, (int)mold.Value.Kind);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestForge(mold.Value.Id));
+            // A click aimed at the mold's near half (its cell's middle, a quarter block across, from the cabin's position).
+            var half = cabin.WorkplacePosition(cell).Add(-0.25, 0.2, 0).Sub(cabin.Pos.XYZ);
+            h.Execute(System.FormattableString.Invariant($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)} at {half.X} {half.Y} {half.Z}"));
             h.Pump();
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
         }

@@ -20,5 +20,7 @@ namespace Vintagestory.GameContent
         /// <summary>The rack's own block.</summary>
         Block block;
         public InventoryGeneric Inventory { get; } = new InventoryGeneric(5, "moldrack-0", null);
+        /// <summary>Where each slot's mold shows: a move (a 4x4 matrix, column-major) to its fifth of the rack, left to right.</summary>
+        float[][] genTransformationMatrices() => Enumerable.Range(0, Inventory.Count).Select(i => new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, (i + 0.5f) / 5, 0.5f, 0.5f, 1 }).ToArray();
     }
 }

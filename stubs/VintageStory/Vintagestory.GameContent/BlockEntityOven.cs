@@ -23,6 +23,9 @@ namespace Vintagestory.GameContent
         public ItemSlot FuelSlot => inventory[4];
         public bool IsBurning { get; set; }
         int rotationDeg;
+        OvenItemData[] bakingData = { new OvenItemData(), new OvenItemData(), new OvenItemData(), new OvenItemData() };
+        /// <summary>Where each baking slot's item shows: a move (a 4x4 matrix, column-major) to its quarter of the oven's floor.</summary>
+        float[][] genTransformationMatrices() => Enumerable.Range(0, 4).Select(i => new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0.25f + (i % 2) * 0.5f, 0.1f, 0.25f + (i / 2) * 0.5f, 1 }).ToArray();
         float ovenTemperature = 20;
         float fuelBurnTime;
         /// <summary>One burn turn: a lit oven burns its fuel (the next piece when one is used up, else it goes out) and heats
