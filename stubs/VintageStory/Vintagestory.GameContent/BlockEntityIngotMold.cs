@@ -34,5 +34,37 @@ namespace Vintagestory.GameContent
             MarkDirty();
         }
         public void OnPourOver() { }
+        /// <summary>The full ingot of the half hit (the right one where two molds stand and the hit is at x 0.5 or more) goes to the player.</summary>
+        bool TryTakeIngot(IPlayer byPlayer, Vec3d hitPosition)
+        {
+            bool right = QuantityMolds > 1 && hitPosition.X >= 0.5;
+            var contents = right ? ContentsRight : ContentsLeft;
+            if (contents == null || (right ? FillLevelRight : FillLevelLeft) < 100) return false;
+            var ingot = contents.Clone(); ingot.StackSize = 1;
+            byPlayer.InventoryManager.TryGiveItemstack(ingot);
+            if (right) { ContentsRight = null; FillLevelRight = 0; } else { ContentsLeft = null; FillLevelLeft = 0; }
+            MarkDirty();
+            return true;
+        }
+        /// <summary>A second ingot mold from the player's hand goes beside the first.</summary>
+        bool TryPutMold(IPlayer byPlayer)
+        {
+            var slot = byPlayer.InventoryManager.ActiveHotbarSlot;
+            if (QuantityMolds > 1 || slot.Itemstack?.Block is not BlockIngotMold) return false;
+            MoldRight = slot.TakeOut(1); QuantityMolds = 2;
+            slot.MarkDirty(); MarkDirty();
+            return true;
+        }
+        /// <summary>Where two molds stand, the empty one of the half hit goes to the player; the other stays as the one mold.</summary>
+        bool TryTakeMold(IPlayer byPlayer, Vec3d hitPosition)
+        {
+            bool right = hitPosition.X >= 0.5;
+            if (QuantityMolds < 2 || (right ? FillLevelRight : FillLevelLeft) > 0) return false;
+            byPlayer.InventoryManager.TryGiveItemstack((right ? MoldRight : MoldLeft)?.Clone() ?? new ItemStack(Block));
+            if (!right) { MoldLeft = MoldRight; ContentsLeft = ContentsRight; FillLevelLeft = FillLevelRight; ShatteredLeft = ShatteredRight; }
+            MoldRight = null; ContentsRight = null; FillLevelRight = 0; ShatteredRight = false; QuantityMolds = 1;
+            MarkDirty();
+            return true;
+        }
     }
 }

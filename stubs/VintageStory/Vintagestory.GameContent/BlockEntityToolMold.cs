@@ -40,5 +40,17 @@ namespace Vintagestory.GameContent
             MarkDirty();
         }
         public void OnPourOver() { }
+        /// <summary>A full, hardened mold gives the player its cast: the block's "drop" (its {metal} the metal's last code part); the mold is empty then.</summary>
+        bool TryTakeContents(IPlayer byPlayer)
+        {
+            if (!IsFull || !IsHardened || MetalContent == null) return false;
+            var code = Block?.Attributes?["drop"]["code"].AsString()?.Replace("{metal}", MetalContent.Collectible.LastCodePart());
+            var cast = code == null ? null : (CollectibleObject)Api.World.GetItem(new AssetLocation(code)) ?? Api.World.GetBlock(new AssetLocation(code));
+            if (cast == null) return false;
+            byPlayer.InventoryManager.TryGiveItemstack(new ItemStack(cast));
+            MetalContent = null; FillLevel = 0;
+            MarkDirty();
+            return true;
+        }
     }
 }
