@@ -42,9 +42,13 @@ public sealed class CabinRouteState
         }
     }
 
+    /// <summary>
+    /// A cabin never driven reads as last driven in reverse, as the lever's own record does when it
+    /// is missing, so its lever's first gear is forward.
+    /// </summary>
     [ProtoIgnore] internal GondolaGearDirection LastNonNeutralDirection
     {
-        get => LastNonNeutralDirectionValue < 0 ? GondolaGearDirection.Reverse : GondolaGearDirection.Forward;
+        get => LastNonNeutralDirectionValue <= 0 ? GondolaGearDirection.Reverse : GondolaGearDirection.Forward;
         set => LastNonNeutralDirectionValue = value == GondolaGearDirection.Reverse ? -1 : 1;
     }
 

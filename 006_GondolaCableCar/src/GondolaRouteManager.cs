@@ -1,4 +1,5 @@
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.API.Util;
@@ -378,14 +379,22 @@ internal sealed class GondolaRouteManager : IDisposable
         return true;
     }
 
-    /// <summary>A cabin can be lifted off only at rest; it leaves its route.</summary>
+    /// <summary>
+    /// A cabin can be lifted off only at rest and emptied of its modules; it leaves its route and the
+    /// world, and its kit, with the cabin's materials, goes to the player.
+    /// </summary>
     internal bool TryLiftCabin(IServerPlayer player, EntityGondolaCabin cabin, out string message)
     {
         RouteRecord? route = GetRoute(cabin.RouteId);
-        if (route is null || !route.Cabin.Exists || route.Cabin.EntityId != cabin.EntityId) { message = "This gondola is not on a route."; return false; }
-        if (route.Cabin.Speed > 0) { message = "Stop the gondola before lifting it."; return false; }
+        Item? kit = api.World.GetItem(GondolaConstants.RecoveredCabinItemCode(cabin.CabinVariant));
+        if (route is null || !route.Cabin.Exists || route.Cabin.EntityId != cabin.EntityId || kit is null) { message = "gondolacablecar:lifting-unavailable"; return false; }
+        if (!CabinLiftingContents.Empty(cabin)) { message = CabinLiftingContents.Error; return false; }
+        if (route.Cabin.Speed > 0) { message = "gondolacablecar:lifting-stop"; return false; }
+        ItemStack stack = CabinBuildCodec.RecoveredItem(kit, cabin.WatchedAttributes);
         route.Cabin = new CabinRouteState();
         CommitRouteMutation(route);
+        cabin.Die(EnumDespawnReason.Removed);
+        if (!player.InventoryManager.TryGiveItemstack(stack, true)) api.World.SpawnItemEntity(stack, player.Entity.Pos.XYZ);
         message = string.Empty;
         return true;
     }
