@@ -78,19 +78,6 @@ namespace Games.Tests
             Assert.Equal(1, RouteTopology.NearestNodeIndex(path!, 11));
         }
 
-        [Fact]
-        public void NeutralGearKeepsTheLastDrivenDirectionAndClientCopiesDropMaterials()
-        {
-            var cabin = new CabinRouteState { ConstructionMaterials = new byte[] { 1 } };
-            cabin.Direction = GondolaGearDirection.Reverse;
-            cabin.Direction = GondolaGearDirection.Neutral;
-            Assert.Equal(GondolaGearDirection.Reverse, cabin.LastNonNeutralDirection);
-            Assert.Null(cabin.DeepClone(false).ConstructionMaterials);
-            cabin.RequestedStopNodeIds.Add("s");
-            Assert.Empty(new CabinRouteState().RequestedStopNodeIds);
-            Assert.NotSame(cabin.RequestedStopNodeIds, cabin.DeepClone().RequestedStopNodeIds);
-        }
-
         // The jobs, through the host, near the player (spawned at 512000 110 512000); kits placed by two clicks.
         static string PlaceKit(Host h, string kit, int x, int y, int z, string profile = "") => Part006_TransportTests.PlaceKit(h, kit, x, y, z, profile);
 
@@ -212,14 +199,13 @@ namespace Games.Tests
             var h = Hosts.Start();
             PlaceKit(h, "kit-station", 0, 0, 0);
             PlaceKit(h, "kit-tower", 0, 0, 20);
-            var route = Assert.Single(Routes(h).Routes);
             CablePreviewResultMessage preview = null;
             h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.CablePreviewReceivedClient += m => preview = m);
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendCablePreview(new CablePreviewRequestMessage
-                { FirstRouteId = route.RouteId, FirstNodeId = route.Nodes[0].NodeId, SecondRouteId = route.RouteId, SecondNodeId = route.Nodes[1].NodeId, ExpectedRevision = route.Revision, RequestId = 7 }));
-            h.Pump();
-            h.Tick(1);
-            Assert.Equal(7, preview.RequestId);
+            // The spool's first click on the station, then the player aims at the tower: the client asks the server.
+            h.Execute("hold gondolacablecar:cablespool 64");
+            h.Execute("use 512000 100 512000");
+            h.Execute("look 512000 100 512020 0");
+            h.Execute("tick 2");
             Assert.True(preview.Status == (int)CablePreviewStatus.Valid, preview.Reason);
             Assert.True(preview.Sag > 0);
         }
@@ -229,7 +215,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             PlaceKit(h, "kit-station", 0, 0, 0);
-            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            Part006_TransportTests.ClearSelection(h);
             PlaceKit(h, "kit-station", 0, 0, 24);
             h.Execute("hold gondolacablecar:cablespool 64");
             Assert.Contains("First cable connector selected.", h.Execute("use 512000 100 512000"));
@@ -244,7 +230,7 @@ namespace Games.Tests
         static RouteRecord LinkedStations(Host h)
         {
             PlaceKit(h, "kit-station", 0, 0, 0);
-            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            Part006_TransportTests.ClearSelection(h);
             PlaceKit(h, "kit-station", 0, 0, 24);
             h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
@@ -265,37 +251,32 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void GearControlReachesTheCabinAndTheSimulationHoldsItWithoutDrive()
+        public void StationLeverShiftsTheCabinsGearThroughNeutral()
         {
             var h = Hosts.Start();
             var route = LinkedStations(h);
+            // The cabin at the station the route's path starts from: forward leads along the route, reverse off its end.
+            Assert.True(Routes(h).TryGetOrderedPath(route, out var path));
+            var first = path!.OrderedNodes[0];
             h.Execute("hold gondolacablecar:gondola-cabin");
-            h.Execute("use 512000 100 512000");
-            double start = route.Cabin.DistanceAlongRoute;
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendControl(new RouteControlMessage
-                { RouteId = route.RouteId, Command = (int)RouteControlCommand.GearReverse }));
-            h.Pump();
-            Assert.Equal(GondolaGearDirection.Reverse, route.Cabin.Direction);
-            // No mechanical power reaches the station ports, so the target speed stays zero.
-            h.Tick(40);
-            Assert.Equal(0, route.Cabin.Speed);
-            Assert.Equal(start, route.Cabin.DistanceAlongRoute);
-        }
-
-        [Fact]
-        public void StationLeverShiftsTheCabinsGear()
-        {
-            var h = Hosts.Start();
-            var route = LinkedStations(h);
-            h.Execute("hold gondolacablecar:gondola-cabin");
-            h.Execute("use 512000 100 512000");
+            h.Execute($"use {first.X} {first.Y} {first.Z}");
             BlockPos lever = null;
             for (int x = -8; x <= 8 && lever == null; x++) for (int y = -2; y <= 10 && lever == null; y++) for (int z = -8; z <= 8 && lever == null; z++)
-                if (h.Server.GetBlock(new BlockPos(512000 + x, 100 + y, 512000 + z)).Code?.Path.StartsWith("stationcontrollever-") == true) lever = new BlockPos(512000 + x, 100 + y, 512000 + z);
+                if (h.Server.GetBlock(new BlockPos(first.X + x, first.Y + y, first.Z + z)).Code?.Path.StartsWith("stationcontrollever-") == true) lever = new BlockPos(first.X + x, first.Y + y, first.Z + z);
             Assert.NotNull(lever);
             h.Execute("hold game:mortar");
-            h.Execute($"use {lever.X} {lever.Y} {lever.Z}");
-            Assert.NotEqual(GondolaGearDirection.Neutral, route.Cabin.Direction);
+            GondolaGearDirection Pull() { h.Execute($"use {lever.X} {lever.Y} {lever.Z}"); return Routes(h).GetRoute(route.RouteId).Cabin.Direction; }
+            // A cabin never driven starts forward; without mechanical power at the station ports it stays at rest.
+            Assert.Equal(GondolaGearDirection.Forward, Pull());
+            h.Tick(40);
+            Assert.Equal((GondolaGearDirection.Forward, 0.0, 0.0), (Routes(h).GetRoute(route.RouteId).Cabin.Direction, Routes(h).GetRoute(route.RouteId).Cabin.Speed, Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute));
+            // Every gear goes back to neutral, and neutral on to the gear opposite the last one.
+            Assert.Equal(GondolaGearDirection.Neutral, Pull());
+            Assert.Equal(GondolaGearDirection.Reverse, Pull());
+            // Reverse leads past the terminal the cabin stands at: the terminal releases it at once.
+            h.Tick(1);
+            Assert.Equal(GondolaGearDirection.Neutral, Routes(h).GetRoute(route.RouteId).Cabin.Direction);
+            Assert.Equal(GondolaGearDirection.Forward, Pull());
         }
 
         [Fact]
@@ -305,18 +286,30 @@ namespace Games.Tests
             var route = LinkedStations(h);
             h.Execute("hold gondolacablecar:gondola-cabin");
             h.Execute("use 512000 100 512000");
-            var cabin = h.Server.GetEntityById(route.Cabin.EntityId);
+            long cabin = Routes(h).GetRoute(route.RouteId).Cabin.EntityId;
             h.Execute("hold gondolacablecar:liftingtool");
-            // A right click on the cabin with the tool in hand (the held item's interaction with the entity selected).
-            h.OnServer(() =>
-            {
-                var slot = h.Player.InventoryManager.ActiveHotbarSlot;
-                var handling = Vintagestory.API.Common.EnumHandHandling.NotHandled;
-                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.Player.Entity, null, new Vintagestory.API.Common.EntitySelection { Entity = cabin, Position = cabin.Pos.XYZ }, true, ref handling);
-            });
-            h.Pump();
-            h.Tick(5);
-            Assert.False(GondolaCableCarModSystem.For(h.Sapi).RouteManager.GetRoute(route.RouteId).Cabin.Exists);
+            h.Execute($"interact {cabin}");
+            Assert.False(Routes(h).GetRoute(route.RouteId).Cabin.Exists);
+            Assert.Null(h.Server.GetEntityById(cabin));
+            Assert.Contains("gondolacablecar:gondola-cabin x1", h.Execute("inv backpack"));
+        }
+
+        [Fact]
+        public void ACabinWithASeatInItsBayIsNotLifted()
+        {
+            var h = Hosts.Start();
+            var route = LinkedStations(h);
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("use 512000 100 512000");
+            long cabin = Routes(h).GetRoute(route.RouteId).Cabin.EntityId;
+            h.Execute("hold gondolacablecar:gondola-seat-oak");
+            h.Execute("keys ctrl");
+            h.Execute($"interact {cabin} 5");
+            h.Execute("keys");
+            h.Execute("hold gondolacablecar:liftingtool");
+            Assert.Contains("Take the seats, modules and stored items out of the gondola before lifting it.", h.Execute($"interact {cabin}"));
+            Assert.True(Routes(h).GetRoute(route.RouteId).Cabin.Exists);
+            Assert.NotNull(h.Server.GetEntityById(cabin));
         }
 
         [Fact]

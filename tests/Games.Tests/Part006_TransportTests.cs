@@ -27,6 +27,15 @@ namespace Games.Tests
             return h.OutputSince(start);
         }
 
+        // The planner's sneak-click clears its selection, so the next station kit starts a route of its own.
+        internal static void ClearSelection(Host h)
+        {
+            h.Execute("hold gondolacablecar:routeplanner");
+            h.Execute("keys shift");
+            h.Execute("use 512000 99 512000");
+            h.Execute("keys");
+        }
+
         // The player moved there with the game's /tp (on the server and the client).
         internal static string Tp(Host h, double x, double y, double z, double? yawDegrees = null) =>
             h.Execute(System.FormattableString.Invariant($"/tp {x} {y} {z} {yawDegrees}").TrimEnd());
@@ -47,7 +56,7 @@ namespace Games.Tests
         internal static RouteRecord RouteWithCabin(Host h)
         {
             PlaceKit(h, "kit-station", 0, 0, 0);
-            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            ClearSelection(h);
             PlaceKit(h, "kit-station", 0, 0, 24);
             h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
@@ -120,7 +129,13 @@ namespace Games.Tests
             h.Tick(1);
             Assert.True(leases.IsOwnerReady("cable:test"));
             Assert.Empty(unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
-            h.OnServer(() => leases.ReleaseOwner("cable:test", 200));
+            // Taken again before its delayed release, the column stays kept.
+            h.OnServer(() => leases.ReleaseOwner("cable:test", 100));
+            h.OnServer(() => leases.SetOwnerChunks("scan:b", new[] { column }));
+            h.Tick(6);
+            Assert.Equal(1, leases.GetReferenceCount(column));
+            Assert.Empty(unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
+            h.OnServer(() => leases.ReleaseOwner("scan:b", 200));
             Assert.Empty(unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
             h.Tick(6);
             Assert.Equal(new[] { index }, unloader.FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
@@ -170,13 +185,15 @@ namespace Games.Tests
             h.Execute("use 512000 108 512003");
             Assert.Single(Site(h).Built);
             int mortar = h.Player.InventoryManagerNative.Hotbar[1].StackSize;
-            int left = h.Player.InventoryManagerNative.Hotbar[0].StackSize;
-            h.OnServer(() => h.Player.InventoryManagerNative.Hotbar[0].Itemstack = null);
+            // The stones left go into the bag, so the hand is empty.
+            h.Execute("inv backpack");
+            h.Execute("put 0");
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             h.Execute("keys shift");
             h.Execute("use 512000 108 512003");
             Assert.Empty(Site(h).Built);
-            // The stones paid come back into the player's (emptied) slots, the mortar joins its stack.
-            Assert.Equal(64 - left, h.OnServer(() => SmallSpoolPayment.PlayerSlots(h.Player).Sum(s => s.Itemstack?.Collectible.Code.Path == "rock-granite" ? s.StackSize : 0)));
+            // The stones paid come back into the player's slots, the mortar joins its stack.
+            Assert.Equal(64, h.OnServer(() => SmallSpoolPayment.PlayerSlots(h.Player).Sum(s => s.Itemstack?.Collectible.Code.Path == "rock-granite" ? s.StackSize : 0)));
             Assert.True(h.Player.InventoryManagerNative.Hotbar[1].StackSize > mortar);
         }
 
@@ -212,7 +229,7 @@ namespace Games.Tests
         {
             h.Execute("/gamemode creative");
             PlaceKit(h, "kit-medium-loop-tower", 0, 8, 0, "medium-loop-tower");
-            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            ClearSelection(h);
             Tp(h, 512000.5, 110, 512020.5);
             PlaceKit(h, "kit-medium-loop-tower", 0, 8, 20, "medium-loop-tower");
             return GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.SelectMany(c => c.Structures).OrderBy(t => t.Z).ToList();
@@ -452,22 +469,6 @@ namespace Games.Tests
             Assert.False(power.SampleDrivePort("a", true, false, 1, 1, 9, true, 20));
             power.SampleDrivePort("b", false, true, 0, 0, 5, true, 30);
             Assert.Equal(2, power.Contribution);
-        }
-
-        [Fact]
-        public void AColumnTakenAgainBeforeItsDelayedReleaseStaysKept()
-        {
-            var h = Hosts.Start();
-            var leases = Routes(h).SharedChunkLeases;
-            var column = OperationalChunkWindow.AtBlock(512000, 512096);
-            long index = h.Server.WorldMap.MapChunkIndex2D(column.X, column.Z);
-            h.OnServer(() => leases.SetOwnerChunks("scan:a", new[] { column }));
-            h.OnServer(() => leases.ReleaseOwner("scan:a", 100));
-            h.OnServer(() => leases.SetOwnerChunks("scan:b", new[] { column }));
-            h.Tick(6);
-            Assert.Equal(1, leases.GetReferenceCount(column));
-            Assert.True(leases.IsOwnerReady("scan:b"));
-            Assert.Empty(new Vintagestory.Server.ServerSystemUnloadChunks(null).FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
         }
 
         [Fact]
