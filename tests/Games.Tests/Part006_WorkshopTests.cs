@@ -15,6 +15,10 @@ namespace Games.Tests
         internal static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
             (LargeHouseWorkshopRuntime)typeof(EntityLargeGondolaCabin).GetField("house", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cabin);
 
+        // The workshop session the client holds open (its forge, oven, bloomery or mold), or null.
+        static object ClientForge(EntityLargeGondolaCabin client) =>
+            typeof(EntityLargeGondolaCabin).GetField("clientForge", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(client);
+
         // A large cabin with the player beside its first furnishable cell.
         internal static (EntityLargeGondolaCabin Server, EntityLargeGondolaCabin Client, LargeHouseCell Cell) Cabin(Host h)
         {
@@ -22,7 +26,7 @@ namespace Games.Tests
             h.Pump();
             var cell = LargeHouseLayout.PlacementCells().First();
             var point = cabin.WorkplacePosition(cell);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            Part006_TransportTests.Tp(h, point.X + 1.2, point.Y + 0.01, point.Z);
             h.Execute("/gamemode survival");
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
         }
@@ -68,10 +72,13 @@ namespace Games.Tests
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             Assert.Contains("[dialog opened]", Open(h, client, chest.Value.Id));
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
-            // The label packet (7663) with a pigment in hand writes the label in the pigment's colour.
+            // A shift-click with a pigment in hand opens the label's window; saved, the label is written in the pigment's colour.
             h.Execute("hold game:pigment-ochre 2");
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, LargeChestLabelWire.Edit,
-                LargeChestLabelWire.Encode(new LargeChestLabelCommand(cabin.CabinIdentity, chest.Value.Id, 0, "Tools", 20f))));
+            h.Execute("keys shift");
+            Assert.Contains("[dialog opened] GuiDialogTextInput", h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}"));
+            h.Execute("keys");
+            h.Execute("type text Tools");
+            h.Execute("click save");
             h.Pump();
             Assert.True(House(cabin).Furnishings.TryGetPlacement(chest.Value.Id, out var labeled));
             Assert.Equal("Tools", labeled.LabelText);
@@ -92,7 +99,7 @@ namespace Games.Tests
             var tiredness = new Vintagestory.GameContent.EntityBehaviorTiredness(h.Player.Entity) { Tiredness = 4 };
             h.OnServer(() => h.Player.Entity.AddBehavior(tiredness));
             var point = cabin.WorkplacePosition(bed.Value.Cell);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            Part006_TransportTests.Tp(h, point.X + 1.2, point.Y + 0.01, point.Z);
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(bed.Value.Cell, 0)}");
             h.Pump();
             Assert.Null(h.Player.Entity.MountedOn);
@@ -111,7 +118,7 @@ namespace Games.Tests
             var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(mount), cabin.Pos.XYZ, cabin.Pos.Yaw);
             double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
             var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            Part006_TransportTests.Tp(h, eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z);
             var lamp = Place(h, cabin, mount, "game:lantern-small-up");
             Assert.NotNull(lamp);
             Assert.Equal(LargeHouseModuleKind.Lamp, lamp.Value.Kind);
@@ -274,14 +281,14 @@ namespace Games.Tests
             var (forgeCell, bellowsCell) = cells.SelectMany(f => cells.Where(b => b.Deck == f.Deck && System.Math.Abs(LargeHouseLayout.X(b) - LargeHouseLayout.X(f) - 1) < 1e-7
                 && System.Math.Abs(LargeHouseLayout.Z(b) - LargeHouseLayout.Z(f)) < 1e-7).Select(b => (f, b))).First();
             var point = cabin.WorkplacePosition(forgeCell);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            Part006_TransportTests.Tp(h, point.X + 1.2, point.Y + 0.01, point.Z);
             var forge = Place(h, cabin, forgeCell, "game:forge", rotation: 1);
             Assert.NotNull(forge);
             // The player steps 1.2 blocks from the bellows cell towards the cabin's middle.
             var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(bellowsCell), cabin.Pos.XYZ, cabin.Pos.Yaw);
             double inward = 1 - 1.2 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
             var near = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.01, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(near.X, near.Y, near.Z));
+            Part006_TransportTests.Tp(h, near.X, near.Y, near.Z);
             var bellows = Place(h, cabin, bellowsCell, "game:bellows-small-east");
             Assert.NotNull(bellows);
             Assert.Equal(LargeHouseModuleKind.Bellows, bellows.Value.Kind);
@@ -320,14 +327,16 @@ namespace Games.Tests
             var (cabin, client, _) = Cabin(h);
             var cell = LargeHouseLayout.PlacementCells().First(c => LargeHouseLayout.CanFurnish(c) && LargeHouseLayout.Clearance(c) >= 1.625);
             var point = cabin.WorkplacePosition(cell);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            Part006_TransportTests.Tp(h, point.X + 1.2, point.Y + 0.01, point.Z);
             var bloomery = Place(h, cabin, cell, "game:bloomerybase-east");
             Assert.NotNull(bloomery);
             Assert.Equal(LargeHouseModuleKind.Bloomery, bloomery.Value.Kind);
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestForge(bloomery.Value.Id));
+            Assert.Null(ClientForge(client));
+            // A click on its cell with an empty hand opens its session.
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             h.Pump();
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
+            Assert.NotNull(ClientForge(client));
         }
     }
 }

@@ -50,6 +50,23 @@ namespace Vintagestory.GameContent
             return false;
         }
         public bool IsBurning { get; set; }
+        /// <summary>The slots go at the top level of the tree (not under "inventory"), with the burn's days.</summary>
+        public override void ToTreeAttributes(ITreeAttribute tree)
+        {
+            base.ToTreeAttributes(tree);
+            inventory.ToTreeAttributes(tree);
+            tree.SetBool("burning", IsBurning);
+            tree.SetDouble("burningStartTotalDays", burningStartTotalDays);
+            tree.SetDouble("burningUntilTotalDays", burningUntilTotalDays);
+        }
+        public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
+        {
+            base.FromTreeAttributes(tree, worldForResolving);
+            inventory.FromTreeAttributes(tree);
+            IsBurning = tree.GetBool("burning");
+            burningStartTotalDays = tree.GetDouble("burningStartTotalDays");
+            burningUntilTotalDays = tree.GetDouble("burningUntilTotalDays");
+        }
         public bool TryIgnite()
         {
             if (IsBurning) return false;
