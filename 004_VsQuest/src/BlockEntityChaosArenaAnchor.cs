@@ -41,6 +41,9 @@ namespace VsQuest
             // anchors register again after a restart.
             if (api?.IsServer() == true)
             {
+                // At placement this runs before OnBlockPlaced reads the block's attributes, so the
+                // arena key is taken from them here; a saved key was already read.
+                arenaKey ??= Block?.Attributes?["arenaKey"].AsString(null);
                 TryRegisterArena();
                 // This listener is registered through Api.Event rather than the block entity
                 // helper, so it has to be unregistered by hand in OnRemovedServerSide.

@@ -66,6 +66,7 @@ namespace VsQuest
         /// Zero matches gives 0 rather than dividing by zero. For example, 3 wins in 4 matches
         /// gives 0.75.
         /// </summary>
+        [ProtoIgnore]
         public double WinRate => TotalMatchesPlayed > 0 ? (double)TotalWins / TotalMatchesPlayed : 0;
     }
 

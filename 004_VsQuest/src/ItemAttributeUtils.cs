@@ -23,6 +23,8 @@ namespace VsQuest
             if (actionItem.blockEquip) attrs.SetBool(BlockEquipKey, true);
             if (actionItem.blockGroundStorage) attrs.SetBool(BlockGroundStorageKey, true);
             if (actionItem.attributes == null) return;
+            // The reroll window reads an item's reroll group under its own key.
+            if (actionItem.attributes.TryGetValue("rerollGroup", out var rerollGroup)) attrs.SetString("brinevan:rerollGroup", rerollGroup?.ToString());
             foreach (var kv in actionItem.attributes)
             {
                 if (string.IsNullOrWhiteSpace(kv.Key) || kv.Value == null) continue;

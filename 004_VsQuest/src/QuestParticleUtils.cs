@@ -370,15 +370,15 @@ namespace VsQuest
             ParticleUtils.SpawnAuraRing(sapi, center, radius * 0.6f, ParticleUtils.Colors.ShadowDeep, 16, 0.3f);
         }
 
-        /// <summary>
-        /// Dispatches themed death particles based on boss entity type.
-        /// </summary>
         /// <summary>What an ability effect shows: a debuff pulse is light, an area-denial zone heavier.</summary>
         public enum EffectStyle { Debuff = 1, AreaDenial = 2 }
 
         public static void SpawnThemedExplosion(ICoreServerAPI sapi, Entity entity, Vec3d center, float radius, EffectStyle style)
             => SpawnThemedExplosion(sapi, entity, center, radius, (int)style);
 
+        /// <summary>
+        /// Dispatches themed death particles based on boss entity type.
+        /// </summary>
         public static void SpawnThemedExplosion(ICoreServerAPI sapi, Entity entity, Vec3d center, float radius, int intensity = 1)
         {
             if (sapi == null) return;

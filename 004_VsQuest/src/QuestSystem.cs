@@ -346,9 +346,7 @@ namespace VsQuest
             {
                 if (req == null || string.IsNullOrWhiteSpace(req.id)) continue;
                 if (!rep.TryParseScope(req.scope ?? "npc", out ReputationScope scope)) scope = ReputationScope.Npc;
-                // NPC reputation set by /avq rep (and encounter runs) stands in the progression store under the same id.
                 int value = rep.GetReputationValue(player, scope, req.id);
-                if (scope == ReputationScope.Npc) value = Math.Max(value, sapi.ModLoader.GetModSystem<Systems.Reputation.PlayerProgressionSystem>()?.GetReputation(player.PlayerUID, req.id) ?? 0);
                 if (value < req.minValue) return "reputation";
             }
             if (quest.perPlayer && completed.Contains(NormalizeQuestId(quest.id))) return "done";

@@ -15,7 +15,7 @@ namespace VsQuest
     /// </summary>
     public class RerollGui : GuiDialog
     {
-        private const string NetworkChannel = VsQuestNetworkRegistry.RerollChannel;
+        private const string NetworkChannel = "brinevan:reroll";
 
         private InventoryGeneric rerollInv;
         private bool _rerollApplied;
@@ -170,8 +170,8 @@ namespace VsQuest
             var target = rerollInv[1]?.Itemstack;
             if (source == null || target == null) return false;
 
-            string sGroup = RerollSlotResolver.ResolveGroup(source);
-            string tGroup = RerollSlotResolver.ResolveGroup(target);
+            string sGroup = source.Attributes?.GetString("brinevan:rerollGroup");
+            string tGroup = target.Attributes?.GetString("brinevan:rerollGroup");
             // A blank source group always fails. The target must carry the same group, compared
             // case-insensitively.
             if (string.IsNullOrWhiteSpace(sGroup) || !string.Equals(sGroup, tGroup, StringComparison.OrdinalIgnoreCase))

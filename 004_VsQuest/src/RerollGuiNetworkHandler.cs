@@ -14,7 +14,8 @@ public class RerollGuiNetworkHandler {
 
         sapi.Event.PlayerLeave += OnPlayerLeave;
         sapi.Network.GetChannel(VsQuestNetworkRegistry.RerollChannel)
-            .SetMessageHandler<OpenRerollGuiMessage>(OnOpenGuiMessage)
+            .SetMessageHandler<OpenRerollGuiMessage>(OnOpenGuiMessage);
+        sapi.Network.GetChannel(VsQuestNetworkRegistry.RerollGuiChannel)
             .SetMessageHandler<RerollCloseMessage>(OnCloseMessage)
             .SetMessageHandler<ExecuteRerollMessage>(OnExecuteMessage);
     }

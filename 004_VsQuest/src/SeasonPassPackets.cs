@@ -17,6 +17,8 @@ namespace VsQuest
         [ProtoMember(6)] public string[] ClaimedFree { get; set; }
         [ProtoMember(7)] public string[] ClaimedPremium { get; set; }
         [ProtoMember(8)] public bool LeveledUp { get; set; }
+        /// <summary>The active season's definition (JSON) the client's window draws; null when none is active.</summary>
+        [ProtoMember(9)] public string SeasonJson { get; set; }
     }
 
     [ProtoContract]

@@ -56,7 +56,10 @@ namespace VsQuest
             base.AssetsLoaded(api);
             if (!config.Enabled) return;
 
-            // Both sides load the seasons: the client's season pass window draws them.
+            // Season loading is server-only — client doesn't need season
+            // definitions; it receives active season data via network updates.
+            if (!api.IsServer()) return;
+
             LoadSeasonDefinitions(api);
             PickActiveSeason();
         }
@@ -72,6 +75,8 @@ namespace VsQuest
                 .RegisterMessageType<SeasonPassSyncMessage>()
                 .RegisterMessageType<SeasonPassClaimMessage>()
                 .SetMessageHandler<SeasonPassClaimMessage>(OnClaimRequest);
+            // A joining player's client gets the active season and its own progress.
+            sapi.Event.PlayerJoin += player => SyncToClient(player, GetPlayerState(player));
         }
 
         public override void StartClientSide(ICoreClientAPI capi)
@@ -393,6 +398,7 @@ namespace VsQuest
                 HasPremium = state.HasPremium,
                 ClaimedFree = state.ClaimedFreeRewards.ToArray(),
                 ClaimedPremium = state.ClaimedPremiumRewards.ToArray(),
+                SeasonJson = activeSeason == null ? null : Newtonsoft.Json.JsonConvert.SerializeObject(activeSeason),
                 LeveledUp = false
             }, player);
         }
@@ -412,6 +418,12 @@ namespace VsQuest
                 ClaimedPremiumRewards = msg.ClaimedPremium?.ToHashSet() ?? new HashSet<string>(),
                 JustLeveledUp = msg.LeveledUp
             };
+            // The season the window draws comes with the full sync (the level-up packet has none).
+            if (msg.SeasonJson != null)
+            {
+                activeSeason = Newtonsoft.Json.JsonConvert.DeserializeObject<SeasonPassSeasonConfig>(msg.SeasonJson);
+                seasons = new List<SeasonPassSeasonConfig> { activeSeason };
+            }
             // Listeners read ClientState after this fires.
             ClientStateUpdated?.Invoke();
         }

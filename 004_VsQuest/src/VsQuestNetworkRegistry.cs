@@ -5,13 +5,15 @@ namespace VsQuest
 {
     /// <summary>
     /// Registers the framework's network channels and their message types: "brinevan" (quests and
-    /// the dialogs quest actions open), "brinevan-reroll", "brinevan:combat" and the ambient music
+    /// the dialogs quest actions open), "brinevan-reroll" (the server's side of the reroll window),
+    /// "brinevan:reroll" (what the reroll window sends), "brinevan:combat" and the ambient music
     /// channel. The same message types are registered in the same order on both sides.
     /// </summary>
     public static class VsQuestNetworkRegistry
     {
         public const string QuestChannel = "brinevan";
         public const string RerollChannel = "brinevan-reroll";
+        public const string RerollGuiChannel = "brinevan:reroll";
         public const string CombatChannel = "brinevan:combat";
         public const string AmbientMusicChannel = "brinevanmusic";
 
@@ -60,8 +62,9 @@ namespace VsQuest
             sapi.Network.RegisterChannel(RerollChannel)
                 .RegisterMessageType(typeof(OpenRerollGuiMessage))
                 .RegisterMessageType(typeof(OpenRerollGuiPacket))
+                .RegisterMessageType(typeof(RerollResultMessage));
+            sapi.Network.RegisterChannel(RerollGuiChannel)
                 .RegisterMessageType(typeof(RerollCloseMessage))
-                .RegisterMessageType(typeof(RerollResultMessage))
                 .RegisterMessageType(typeof(ExecuteRerollMessage));
         }
 
@@ -70,8 +73,9 @@ namespace VsQuest
             capi.Network.RegisterChannel(RerollChannel)
                 .RegisterMessageType(typeof(OpenRerollGuiMessage))
                 .RegisterMessageType(typeof(OpenRerollGuiPacket))
+                .RegisterMessageType(typeof(RerollResultMessage));
+            capi.Network.RegisterChannel(RerollGuiChannel)
                 .RegisterMessageType(typeof(RerollCloseMessage))
-                .RegisterMessageType(typeof(RerollResultMessage))
                 .RegisterMessageType(typeof(ExecuteRerollMessage));
         }
 

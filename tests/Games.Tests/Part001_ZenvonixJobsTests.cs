@@ -211,8 +211,10 @@ namespace Games.Tests
                 rewards = { new VsQuest.PromoCodeReward { type = "pet", itemId = "pet-cat-black" }, new VsQuest.PromoCodeReward { type = "pet", itemId = " " } }
             }));
             int from = h.Output.Count;
-            h.OnClient(() => ((Vintagestory.API.Client.IClientNetworkChannel)h.Capi.Network.GetChannel(VsQuest.VsQuestNetworkRegistry.QuestChannel)).SendPacket(new VsQuest.RedeemPromoCodeMessage { Code = "KITTEN" }));
-            h.Pump();
+            h.Execute("/avq promo");
+            h.Execute("tick 1");
+            h.Execute("type code KITTEN");
+            h.Execute("click redeem");
             h.Execute("tick 2");
             string redeemed = h.OutputSince(from);
             Assert.Contains("[chat] You unlocked a new pet: Cat", redeemed);

@@ -598,6 +598,10 @@ namespace Games.Tests
             Assert.Contains("[block] zenvonix:bountyboard \"Bounty board\"", h.Execute("look 5 100 5"));
             h.Execute("use 5 100 5");
             Assert.Contains("[dialog opened] BountyBoardGui", h.Execute("tick 2"));
+            // The windows show their texts from 004's lang file, no raw keys.
+            string shown = h.Execute("dialog");
+            Assert.Contains("GuiElementStaticText \"Search\"", shown);
+            Assert.DoesNotContain("brinevan:", shown);
             var board = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Bounty.BountyBoardGui>().Single();
             var cards = (System.Collections.Generic.List<VsQuest.Gui.Theme.QuestCardData>)typeof(zenvonix.Modules.Bounty.BountyBoardGui)
                 .GetField("_currentCards", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(board);
@@ -608,6 +612,7 @@ namespace Games.Tests
             // The board's post button opens the post dialog, which posts a bounty with five rusty gears put in as its reward;
             // on the board's Fund tab, the donate button opens the fund dialog.
             Assert.Contains("[dialog opened] BountyPostGui", h.Execute("click postBtn") + h.Execute("tick 2"));
+            Assert.DoesNotContain("brinevan:", h.Execute("dialog"));
             h.Execute("hold game:gear-rusty 5");
             h.Execute("type titleInput Tokens wanted");
             h.Execute("inv");
@@ -617,6 +622,7 @@ namespace Games.Tests
             h.Execute("tick 2");
             h.Execute("click tab-fund");
             Assert.Contains("[dialog opened] BountyFundGui", h.Execute("click donateBtn") + h.Execute("tick 2"));
+            Assert.DoesNotContain("brinevan:", h.Execute("dialog"));
         }
 
         [Fact]

@@ -340,7 +340,7 @@ namespace Games.Tests
             string inv = OpenReroll(h);
             PutActionItem(h, inv, 0, "brinevan:wardenhelm");
             PutActionItem(h, inv, 1, "brinevan:wardentoken");
-            Sends(h, VsQuestNetworkRegistry.RerollChannel, new ExecuteRerollMessage { InventoryId = inv });
+            Sends(h, VsQuestNetworkRegistry.RerollGuiChannel, new ExecuteRerollMessage { InventoryId = inv });
             Assert.NotNull(Open<RerollGui>(h));
             Assert.Equal(0, Count(h, "brinevan:festivehat"));
 

@@ -51,7 +51,8 @@ namespace Games.Tests
         public void AnEncounterRunsItsWavesAndEndsWithRewardsLeaderboardAndCooldown()
         {
             var h = StartAtHome();
-            h.Execute("/avq encounter start wolfrun normal");
+            // Without a difficulty the run takes the definition's first, normal.
+            h.Execute("/avq encounter start wolfrun");
             h.Tick(2);
             var first = Assert.Single(AliveWolves(h));
             Assert.Equal(1.5f, first.WatchedAttributes.GetFloat("brinevan:encounter:damageMult"));

@@ -341,14 +341,19 @@ namespace Games.Tests
             h.OnServer(() => h.Server.BlockAccessor.GetBlock(pos).OnBlockInteractStart(h.Server, rival, new BlockSelection { Position = pos }));
             int start = h.Output.Count;
             h.Tick(60);
-            Assert.Contains("MATCH STARTED!", h.OutputSince(start));
+            // The anchor's arena is the pack's pit.json: one round, a quest token for the winner.
+            Assert.Contains("MATCH STARTED! | Round 1/1", h.OutputSince(start));
             Assert.Contains("[dialog opened] ChaosArenaHud", h.OutputSince(start));
 
             h.OnServer(() => rival.Entity.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
             h.Pump();
+            Assert.Contains("brinevan:questtoken x1", h.Execute("inv"));
             string stats = h.Execute("/chaosarena stats");
             Assert.Contains("Matches: 1 | Wins: 1 | Losses: 0", stats);
             Assert.Contains("Kills: 1 | Deaths: 0", stats);
+            // The board is kept with the world: a host started again on the same data has it.
+            h.Stop();
+            h = Host.Start(h.Sapi.DataBasePath);
             string board = h.Execute("/chaosarena leaderboard");
             Assert.True(board.IndexOf("Player1") < board.IndexOf("Rival"));
             Assert.Contains("Leaderboard reset.", h.Execute("/chaosarena resetleaderboard"));

@@ -171,14 +171,15 @@ namespace Games.Tests
                     new PromoCodeReward { type = "nosuchtype" }
                 }
             }));
-            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)).SendPacket(new RedeemPromoCodeMessage { Code = "warden" }));
-            h.Pump();
+            h.Execute("/avq promo");
+            h.Execute("tick 1");
+            h.Execute("type code warden");
+            h.Execute("click redeem");
             h.Execute("tick 1");
             var token = h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i)
                 .FirstOrDefault(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken")?.Itemstack);
             Assert.Equal("masterwork", token?.Attributes.GetString("brinevan:qualityId"));
-            var rep = h.Sapi.ModLoader.GetModSystem<ReputationSystem>();
-            Assert.Equal(5, h.OnServer(() => rep.TryParseScope("npc", out var scope) ? rep.GetReputationValue(h.Player, scope, "trader") : -1));
+            Assert.Contains("Reputation 'trader' for Player1: 5", h.Execute("/avq rep get Player1 trader"));
         }
     }
 }

@@ -106,13 +106,15 @@ namespace Games.Tests
             Assert.Equal(new[] { 100f, 0f, 0f }, h.OnServer(() => cps.GetEffectiveChances("other", "brinevan:warden", 1, new[] { 100, 0, 0 }, cfg)));
         }
 
+        /// <summary>The code typed into the window /avq promo opens and redeemed; the window's elements after the answer.</summary>
         static string Redeem(Host h, string code)
         {
-            int mark = h.Output.Count;
-            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)).SendPacket(new RedeemPromoCodeMessage { Code = code }));
-            h.Pump();
+            h.Execute("/avq promo");
             h.Execute("tick 1");
-            return h.OutputSince(mark);
+            h.Execute("type code " + code);
+            h.Execute("click redeem");
+            h.Execute("tick 1");
+            return h.Execute("dialog");
         }
 
         static PromoCodeSystem Promo(Host h, params PromoCode[] codes)
@@ -131,23 +133,13 @@ namespace Games.Tests
                 code = "SPRING",
                 rewards = { new PromoCodeReward { type = "item", itemCode = "brinevan:questtoken", amount = 3 }, new PromoCodeReward { type = "quest", questId = "brinevan:errand" } }
             });
-            // The window the server's ShowPromoCodeGuiMessage opens sends the code.
-            h.OnServer(() => ((Vintagestory.API.Server.IServerNetworkChannel)h.Sapi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)).SendPacket(new ShowPromoCodeGuiMessage(), h.Player));
-            Assert.Contains("[dialog opened] PromoCodeGui", h.Execute("tick 1"));
-            var gui = Open<PromoCodeGui>(h);
-            h.OnClient(() =>
-            {
-                gui.SingleComposer.GetTextInput("code").SetValue("spring");
-                gui.SingleComposer.GetButton("redeem").OnMouseUpOnElement(h.Capi, new MouseEvent(0, 0));
-            });
-            h.Pump();
-            h.Execute("tick 1");
-            Assert.Equal("Code SPRING redeemed.", h.OnClient(() => gui.Status));
+            // /avq promo opens the window (the server's ShowPromoCodeGuiMessage), which sends the code typed.
+            Assert.Contains("[dialog opened] PromoCodeGui", h.Execute("/avq promo") + h.Execute("tick 1"));
+            Assert.Contains("\"Code SPRING redeemed.\"", Redeem(h, "spring"));
             Assert.Equal(3, h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()
                 .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize)));
             Assert.Contains("brinevan:errand", h.Execute("/avq quest check"));
-            Redeem(h, "SPRING");
-            Assert.Equal("You have already redeemed this code.", h.OnClient(() => gui.Status));
+            Assert.Contains("You have already redeemed this code.", Redeem(h, "SPRING"));
         }
 
         [Fact]
@@ -156,7 +148,12 @@ namespace Games.Tests
             var h = Hosts.Start();
             var promo = Promo(h,
                 new PromoCode { code = "VETERAN", conditions = { requiredQuests = { "brinevan:wolfhunt" } } },
-                new PromoCode { code = "OLD", conditions = { validUntil = "2001-01-01" } });
+                new PromoCode { code = "OLD", conditions = { validUntil = "2001-01-01" } },
+                new PromoCode { code = "ONCE", maxUses = 1 });
+            // A player without a window redeems with the code on the command; its one use is then gone.
+            h.Execute("join Player2");
+            Assert.Contains("Code ONCE redeemed.", h.Execute("as Player2 /avq promo ONCE"));
+            Assert.Contains("This code has been used up.", Redeem(h, "ONCE"));
             Assert.Contains("This code needs a quest you have not completed.", Redeem(h, "VETERAN"));
             Assert.Contains("This code has expired.", Redeem(h, "OLD"));
             h.OnServer(() => promo.Config.settings.lockoutThreshold = 3);

@@ -366,17 +366,17 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute("/avq quest start brinevan:wolfhunt");
+            var talk = new DlgTalkComponent { Code = "ask", Owner = "npc" };
             h.OnServer(() =>
             {
-                var talk = new DlgTalkComponent { Code = "ask", Owner = "npc" };
                 new DialogueController(h.Sapi, h.Player.Entity, null, new DialogueComponent[] { talk });
                 Assert.True(talk.IsConditionMet("questactive.brinevan:wolfhunt", null, false));
                 Assert.False(talk.IsConditionMet("questcompleted.brinevan:wolfhunt", null, false));
                 Assert.True(talk.IsConditionMet("questcompleted.brinevan:wolfhunt", null, true));
                 Assert.False(talk.IsConditionMet("reputation.npc.ferryman", "10", false));
-                h.Player.Entity.WatchedAttributes.SetInt("brinevan:rep:npc:ferryman", 12);
-                Assert.True(talk.IsConditionMet("reputation.npc.ferryman", "10", false));
             });
+            h.Execute("/avq rep set Player1 ferryman 12");
+            Assert.True(h.OnServer(() => talk.IsConditionMet("reputation.npc.ferryman", "10", false)));
         }
 
         [Fact]

@@ -461,6 +461,9 @@ public class EncounterRunner : IDisposable
             return StartEndless(difficultyId, participantUids);
         }
 
+        // An omitted difficulty ("") is the definition's first, the one the altar preselects.
+        if (string.IsNullOrEmpty(difficultyId)) difficultyId = definition.difficulties?.Keys.FirstOrDefault() ?? "";
+
         if (definition.difficulties == null || !definition.difficulties.TryGetValue(difficultyId, out var diff))
         {
             QuestLog.Warning(QuestLog.Category.EncounterCombat, "[EncounterRunner] Difficulty '{0}' not found for encounter '{1}'.", difficultyId, definition.encounterId);

@@ -6,6 +6,7 @@ using ArcanumLib.Assets;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.Server;
+using VsQuest.Systems.Reputation;
 
 namespace VsQuest
 {
@@ -36,14 +37,12 @@ namespace VsQuest
     }
 
     /// <summary>
-    /// Per-player NPC and faction reputation. Values live in the player's watched attributes under
-    /// "brinevan:rep:npc:&lt;id&gt;" and "brinevan:rep:faction:&lt;id&gt;" (the keys the dialogue
-    /// condition patch and the player transfer setup read).
+    /// Per-player NPC and faction reputation, read and written through the player's reputations
+    /// in <see cref="PlayerProgressionSystem"/> under the id (the values /avq rep shows).
     /// </summary>
     public class ReputationSystem : ModSystem
     {
-        private const string NpcPrefix = "brinevan:rep:npc:";
-        private const string FactionPrefix = "brinevan:rep:faction:";
+        private ICoreAPI api;
 
         private readonly Dictionary<string, ReputationDefinition> npcDefs = new Dictionary<string, ReputationDefinition>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, ReputationDefinition> factionDefs = new Dictionary<string, ReputationDefinition>(StringComparer.OrdinalIgnoreCase);
@@ -53,6 +52,7 @@ namespace VsQuest
 
         public override void AssetsLoaded(ICoreAPI api)
         {
+            this.api = api;
             npcDefs.Clear();
             factionDefs.Clear();
             foreach (var file in ModAssetLoader.LoadAll<ReputationConfigFile>(api, "config/reputation"))
@@ -88,22 +88,19 @@ namespace VsQuest
             return def?.ranks?.Where(r => r != null && value >= r.min).OrderByDescending(r => r.min).FirstOrDefault()?.rankLangKey;
         }
 
-        private static string AttrKey(ReputationScope scope, string id)
-            => (scope == ReputationScope.Faction ? FactionPrefix : NpcPrefix) + id;
+        private PlayerProgressionSystem Progression => api?.ModLoader.GetModSystem<PlayerProgressionSystem>();
 
         public int GetReputationValue(IPlayer player, ReputationScope scope, string id)
         {
-            if (string.IsNullOrWhiteSpace(id)) return 0;
-            return player?.Entity?.WatchedAttributes?.GetInt(AttrKey(scope, id), 0) ?? 0;
+            if (player == null || string.IsNullOrWhiteSpace(id)) return 0;
+            return Progression?.GetReputation(player.PlayerUID, id) ?? 0;
         }
 
         /// <summary>Stores the value without notifying anyone.</summary>
         public void SetReputationValue(IPlayer player, ReputationScope scope, string id, int value)
         {
-            var attrs = player?.Entity?.WatchedAttributes;
-            if (attrs == null || string.IsNullOrWhiteSpace(id)) return;
-            attrs.SetInt(AttrKey(scope, id), value);
-            attrs.MarkPathDirty(AttrKey(scope, id));
+            if (player == null || string.IsNullOrWhiteSpace(id)) return;
+            Progression?.ForceSetReputation(player.PlayerUID, id, value);
         }
 
         /// <summary>
