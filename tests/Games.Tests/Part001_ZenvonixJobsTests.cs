@@ -211,7 +211,7 @@ namespace Games.Tests
                 rewards = { new VsQuest.PromoCodeReward { type = "pet", itemId = "pet-cat-black" }, new VsQuest.PromoCodeReward { type = "pet", itemId = " " } }
             }));
             int from = h.Output.Count;
-            h.Execute("/avq promo");
+            h.Execute("/promo");
             h.Execute("tick 1");
             h.Execute("type code KITTEN");
             h.Execute("click redeem");

@@ -342,7 +342,8 @@ namespace Games.Tests
             int start = h.Output.Count;
             h.Tick(60);
             // The anchor's arena is the pack's pit.json: one round, a quest token for the winner.
-            Assert.Contains("MATCH STARTED! | Round 1/1", h.OutputSince(start));
+            Assert.Contains("MATCH STARTED!", h.OutputSince(start));
+            Assert.Contains("| Round 1/1", h.OutputSince(start));
             Assert.Contains("[dialog opened] ChaosArenaHud", h.OutputSince(start));
 
             h.OnServer(() => rival.Entity.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));

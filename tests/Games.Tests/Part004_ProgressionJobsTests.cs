@@ -132,6 +132,8 @@ namespace Games.Tests
             Assert.Equal(2, h.OnServer(() => progressive.GetAttemptCount(h.Player.PlayerUID, "wolftrial-progressive")));
             // 20 shards a kill, 30 more for the first clear.
             Assert.Contains("Currency 'trialshards' for Player1: 70", h.Execute("/avq cur get Player1 trialshards"));
+            // The kills' reputation (62, then 25) is the one /avq rep reads.
+            Assert.Contains("Reputation 'wolftrial' for Player1: 87", h.Execute("/avq rep get Player1 wolftrial"));
             Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<PlayerProgressionSystem>().HasFirstClear(h.Player.PlayerUID, "wolftrial-alpha")));
         }
 
@@ -171,7 +173,7 @@ namespace Games.Tests
                     new PromoCodeReward { type = "nosuchtype" }
                 }
             }));
-            h.Execute("/avq promo");
+            h.Execute("/promo");
             h.Execute("tick 1");
             h.Execute("type code warden");
             h.Execute("click redeem");

@@ -106,10 +106,10 @@ namespace Games.Tests
             Assert.Equal(new[] { 100f, 0f, 0f }, h.OnServer(() => cps.GetEffectiveChances("other", "brinevan:warden", 1, new[] { 100, 0, 0 }, cfg)));
         }
 
-        /// <summary>The code typed into the window /avq promo opens and redeemed; the window's elements after the answer.</summary>
+        /// <summary>The code typed into the window /promo opens and redeemed; the window's elements after the answer.</summary>
         static string Redeem(Host h, string code)
         {
-            h.Execute("/avq promo");
+            h.Execute("/promo");
             h.Execute("tick 1");
             h.Execute("type code " + code);
             h.Execute("click redeem");
@@ -133,8 +133,8 @@ namespace Games.Tests
                 code = "SPRING",
                 rewards = { new PromoCodeReward { type = "item", itemCode = "brinevan:questtoken", amount = 3 }, new PromoCodeReward { type = "quest", questId = "brinevan:errand" } }
             });
-            // /avq promo opens the window (the server's ShowPromoCodeGuiMessage), which sends the code typed.
-            Assert.Contains("[dialog opened] PromoCodeGui", h.Execute("/avq promo") + h.Execute("tick 1"));
+            // /promo opens the window (the server's ShowPromoCodeGuiMessage), which sends the code typed.
+            Assert.Contains("[dialog opened] PromoCodeGui", h.Execute("/promo") + h.Execute("tick 1"));
             Assert.Contains("\"Code SPRING redeemed.\"", Redeem(h, "spring"));
             Assert.Equal(3, h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()
                 .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize)));
@@ -152,7 +152,7 @@ namespace Games.Tests
                 new PromoCode { code = "ONCE", maxUses = 1 });
             // A player without a window redeems with the code on the command; its one use is then gone.
             h.Execute("join Player2");
-            Assert.Contains("Code ONCE redeemed.", h.Execute("as Player2 /avq promo ONCE"));
+            Assert.Contains("Code ONCE redeemed.", h.Execute("as Player2 /promo ONCE"));
             Assert.Contains("This code has been used up.", Redeem(h, "ONCE"));
             Assert.Contains("This code needs a quest you have not completed.", Redeem(h, "VETERAN"));
             Assert.Contains("This code has expired.", Redeem(h, "OLD"));
