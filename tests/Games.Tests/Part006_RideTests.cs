@@ -4,7 +4,6 @@ using GondolaCableCar;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
-using Vintagestory.GameContent.Mechanics;
 using Xunit;
 
 namespace Games.Tests
