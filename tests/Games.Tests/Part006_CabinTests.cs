@@ -11,21 +11,11 @@ namespace Games.Tests
     // 006's boarding platforms, roller exchange and the large cabin, through the host (the player stands at 512000 110 512000).
     public class Part006_CabinTests
     {
-        // A ceiling kit is placed against a block's underside, which the host's `use` (a block's top face) can't click: its
-        // placement packet, as the client's draft sends it.
-        static void PlaceKit(Host h, string kit, int x, int y, int z, int face)
-        {
-            h.Execute("hold gondolacablecar:" + kit);
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                { X = x, Y = y, Z = z, FaceIndex = face, HasPlacementYaw = true, HasExpectedTarget = true, ExpectedX = x, ExpectedY = y, ExpectedZ = z }));
-            h.Pump();
-        }
-
         // A ceiling station hung under a granite roof at y 107; its boarding position is 6 blocks below, at 512000 100 512000.
         static void CeilingStation(Host h)
         {
             for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) h.Execute($"place game:rock-granite {512000 + x} 107 {512000 + z}");
-            PlaceKit(h, "kit-station-ceiling", 512000, 106, 512000, BlockFacing.DOWN.Index);
+            Part006_TransportTests.PlaceCeilingStation(h);
         }
 
         static string[] PlatformCells(Host h) => Enumerable.Range(-2, 5).SelectMany(x => Enumerable.Range(-1, 3).Select(z => h.Server.GetBlock(new BlockPos(512000 + x, 100, 512000 + z)).Code?.Path ?? "air")).ToArray();
@@ -66,7 +56,7 @@ namespace Games.Tests
         // A station with its middle roller worn to a quarter; returns the block whose top the player clicks to reach that roller.
         static (BlockEntityCableNode Node, BlockPos Roller) WornStation(Host h)
         {
-            PlaceKit(h, "kit-station", 512000, 100, 512000, BlockFacing.UP.Index);
+            Part006_TransportTests.PlaceKit(h, "kit-station", 0, 0, 0);
             var node = (BlockEntityCableNode)h.Server.BlockAccessor.GetBlockEntity(new BlockPos(512000, 100, 512000));
             var middle = GondolaRollerWear.Locations(node)[1].Center;
             var roller = new BlockPos(512000 + (int)middle.X, 100 + (int)System.Math.Round(middle.Y) - 1, 512000 + (int)middle.Z);
@@ -254,7 +244,6 @@ namespace Games.Tests
         {
             var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
             h.Pump();
-            var client = (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId);
             var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(LargeHouseWallFixtures.RackCell), cabin.Pos.XYZ, cabin.Pos.Yaw);
             double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
             var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.5, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
@@ -262,20 +251,18 @@ namespace Games.Tests
             h.Execute("/gamemode survival");
             h.Execute("hold gondolacablecar:toolrack-gold");
             h.Execute("keys shift");
-            h.OnClient(() => client.RequestWorkplacePlacement(LargeHouseWallFixtures.RackCell, 0));
-            h.Pump();
+            h.Execute($"interact {cabin.EntityId} {LargeHouseWallFixtures.Index(LargeHouseWallFixtures.RackCell)}");
             h.Execute("keys");
+            h.Execute("tick");
             return (cabin, Assert.Single(House(cabin).Furnishings.Placements, p => p.Kind == LargeHouseModuleKind.ToolRack).Id);
         }
 
-        // The client's click on a rack slot (7657); slot -1 is the first free one.
+        // A click on a rack slot's box (the client's rack request, 7657); returns the tool the slot shown then holds.
         static ItemStack RackTool(Host h, EntityLargeGondolaCabin cabin, System.Guid rack, int slot, int show)
         {
-            Assert.True(House(cabin).Furnishings.TryGet(rack, out var module));
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, LargeToolRackWire.Transfer,
-                LargeToolRackWire.Encode(new LargeToolRackRequest(cabin.CabinIdentity, rack, House(cabin).Furnishings.Revision, module.StateRevision, slot))));
-            h.Pump();
-            House(cabin).Furnishings.TryGet(rack, out module);
+            h.Execute($"interact {cabin.EntityId} {LargeToolRackFurniture.ToolIndex(LargeHouseWallFixtures.RackCell, slot)}");
+            h.Execute("tick");
+            House(cabin).Furnishings.TryGet(rack, out var module);
             return LargeToolRackFurniture.GetTool(module.State, show, h.Server);
         }
 
@@ -285,7 +272,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             var (cabin, rack) = LargeCabinWithAToolRack(h);
             h.Execute("hold game:hammer-iron");
-            Assert.Equal("game:hammer-iron", RackTool(h, cabin, rack, -1, 0)?.Collectible.Code.ToString());
+            Assert.Equal("game:hammer-iron", RackTool(h, cabin, rack, 0, 0)?.Collectible.Code.ToString());
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             Assert.Null(RackTool(h, cabin, rack, 0, 0));
             Assert.Equal("game:hammer-iron", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
@@ -297,7 +284,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             var (cabin, rack) = LargeCabinWithAToolRack(h);
             h.Execute("hold game:plank-oak");
-            Assert.Null(RackTool(h, cabin, rack, -1, 0));
+            Assert.Null(RackTool(h, cabin, rack, 0, 0));
             Assert.False(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
         }
 

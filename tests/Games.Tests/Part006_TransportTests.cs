@@ -27,6 +27,15 @@ namespace Games.Tests
             return h.OutputSince(start);
         }
 
+        // The planner's sneak-click clears its selection, so the next station kit starts a route of its own.
+        internal static void ClearSelection(Host h)
+        {
+            h.Execute("hold gondolacablecar:routeplanner");
+            h.Execute("keys shift");
+            h.Execute("use 512000 99 512000");
+            h.Execute("keys");
+        }
+
         // The player moved there with the game's /tp (on the server and the client).
         internal static string Tp(Host h, double x, double y, double z, double? yawDegrees = null) =>
             h.Execute(System.FormattableString.Invariant($"/tp {x} {y} {z} {yawDegrees}").TrimEnd());
@@ -47,7 +56,7 @@ namespace Games.Tests
         internal static RouteRecord RouteWithCabin(Host h)
         {
             PlaceKit(h, "kit-station", 0, 0, 0);
-            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            ClearSelection(h);
             PlaceKit(h, "kit-station", 0, 0, 24);
             h.Execute("/gamemode creative");
             h.Execute("hold gondolacablecar:cablespool");
@@ -58,15 +67,29 @@ namespace Games.Tests
             return Assert.Single(Routes(h).Routes);
         }
 
-        // The station's power ports, turned by a mechanical network (the shaft of a windmill or a treadmill).
-        internal static void TurnPorts(Host h, float speed) => h.OnServer(() =>
+        // A windmill rotor turning the power block at pos from its face: beside it for a side face, or through angled gears above
+        // or below it, the rotor north of the gears.
+        internal static void Rotor(Host h, BlockPos pos, BlockFacing face)
         {
-            foreach (var port in h.Server.BlockEntities.Values.OfType<BlockEntityStationPowerPort>().ToList())
-                port.GetBehavior<BEBehaviorMPConsumer>().Network = new MechanicalNetwork { networkId = 1, Speed = speed, NetworkTorque = 1 };
-        });
+            var at = pos.AddCopy(face);
+            if (face.IsHorizontal) { h.Execute($"place game:windmillrotor-{face.Code} {at.X} {at.Y} {at.Z}"); return; }
+            h.Execute($"place game:angledgears-n{face.Opposite.Code[0]} {at.X} {at.Y} {at.Z}");
+            h.Execute($"place game:windmillrotor-north {at.X} {at.Y} {at.Z - 1}");
+        }
 
-        // Sends the gear that leads away from the cabin's end station (the path's order follows the route's ids).
-        internal static void GearAway(Host h, RouteRecord route) => Control(h, route, route.Cabin.DistanceAlongRoute < 1 ? RouteControlCommand.GearForward : RouteControlCommand.GearReverse);
+        // The first station's top power port (7 above its origin) turned by a windmill rotor.
+        internal static void TurnPorts(Host h) => Rotor(h, new BlockPos(512000, 107, 512000), BlockFacing.UP);
+
+        // The station's lever (3 east, 3 north of its origin) pulled until the cabin is in gear: from neutral it gives the gear
+        // after the last one, and the gear that leads into the end station the cabin stands at falls back to neutral.
+        internal static void GearAway(Host h, RouteRecord route)
+        {
+            for (int i = 0; i < 2 && Routes(h).GetRoute(route.RouteId).Cabin.Direction == GondolaGearDirection.Neutral; i++)
+            {
+                h.Execute("use 512003 100 511997");
+                h.Tick(2);
+            }
+        }
 
         static void Control(Host h, RouteRecord route, RouteControlCommand command)
         {
@@ -85,7 +108,7 @@ namespace Games.Tests
             double start = route.Cabin.DistanceAlongRoute;
             var cabin = h.Server.GetEntityById(route.Cabin.EntityId);
             var before = cabin.Pos.XYZ.Clone();
-            TurnPorts(h, 1);
+            TurnPorts(h);
             GearAway(h, route);
             h.Tick(40);
             route = Routes(h).GetRoute(route.RouteId);
@@ -101,7 +124,7 @@ namespace Games.Tests
             var route = RouteWithCabin(h);
             var heard = new System.Collections.Generic.List<RouteAudioEventType>();
             h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.AudioEventReceivedClient += m => heard.Add(m.EventType));
-            TurnPorts(h, 1);
+            TurnPorts(h);
             GearAway(h, route);
             h.Tick(400);
             Assert.Equal(RouteAudioEventType.LeverDetent, heard[0]);
@@ -125,7 +148,13 @@ namespace Games.Tests
             Assert.NotNull(h.Server.GetChunkAtBlockPos(at));
             h.Tick(1);
             Assert.NotNull(h.Server.GetChunkAtBlockPos(at));
-            h.OnServer(() => leases.ReleaseOwner("cable:test", 200));
+            // Taken again before its delayed release, the column stays kept.
+            h.OnServer(() => leases.ReleaseOwner("cable:test", 100));
+            h.OnServer(() => leases.SetOwnerChunks("scan:b", new[] { column }));
+            h.Tick(6);
+            Assert.Equal(1, leases.GetReferenceCount(column));
+            Assert.NotNull(h.Server.GetChunkAtBlockPos(at));
+            h.OnServer(() => leases.ReleaseOwner("scan:b", 200));
             h.Tick(1);
             Assert.NotNull(h.Server.GetChunkAtBlockPos(at));
             h.Tick(6);
@@ -144,8 +173,9 @@ namespace Games.Tests
             h.OnServer(() => extruder.Inventory[0].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:ingot-iron")), 3));
             h.Tick(20);
             Assert.True(extruder.Inventory[1].Empty);
-            h.OnServer(() => extruder.GetBehavior<BEBehaviorCableExtruderConsumer>().Network = new MechanicalNetwork { networkId = 2, Speed = 10, NetworkTorque = 1 });
-            h.Tick(100);
+            // A windmill rotor at one end of its drive axis (east or west of it, across the way it faces).
+            Rotor(h, extruder.Pos, BlockCableExtruder.DriveSide(extruder.Block));
+            h.Tick(700);
             Assert.Equal("gondolacablecar:cablespool", extruder.Inventory[1].Itemstack?.Collectible.Code.ToString());
             Assert.Equal(1, extruder.Inventory[1].StackSize);
             // One ingot is left: too few for the next spool, so the extruder waits for input.
@@ -176,13 +206,15 @@ namespace Games.Tests
             h.Execute("use 512000 108 512003");
             Assert.Single(Site(h).Built);
             int mortar = h.Player.InventoryManagerNative.Hotbar[1].StackSize;
-            int left = h.Player.InventoryManagerNative.Hotbar[0].StackSize;
-            h.OnServer(() => h.Player.InventoryManagerNative.Hotbar[0].Itemstack = null);
+            // The stones left go into the bag, so the hand is empty.
+            h.Execute("inv backpack");
+            h.Execute("put 0");
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             h.Execute("keys shift");
             h.Execute("use 512000 108 512003");
             Assert.Empty(Site(h).Built);
-            // The stones paid come back into the player's (emptied) slots, the mortar joins its stack.
-            Assert.Equal(64 - left, h.OnServer(() => SmallSpoolPayment.PlayerSlots(h.Player).Sum(s => s.Itemstack?.Collectible.Code.Path == "rock-granite" ? s.StackSize : 0)));
+            // The stones paid come back into the player's slots, the mortar joins its stack.
+            Assert.Equal(64, h.OnServer(() => SmallSpoolPayment.PlayerSlots(h.Player).Sum(s => s.Itemstack?.Collectible.Code.Path == "rock-granite" ? s.StackSize : 0)));
             Assert.True(h.Player.InventoryManagerNative.Hotbar[1].StackSize > mortar);
         }
 
@@ -218,7 +250,7 @@ namespace Games.Tests
         {
             h.Execute("/gamemode creative");
             PlaceKit(h, "kit-medium-loop-tower", 0, 8, 0, "medium-loop-tower");
-            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            ClearSelection(h);
             Tp(h, 512000.5, 110, 512020.5);
             PlaceKit(h, "kit-medium-loop-tower", 0, 8, 20, "medium-loop-tower");
             return GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Snapshot().Circuits.SelectMany(c => c.Structures).OrderBy(t => t.Z).ToList();
@@ -228,19 +260,13 @@ namespace Games.Tests
         internal static string ClickRoller(Host h, MediumLoopStructureRecord tower, string port)
         {
             var roller = MediumCableInteraction.RollerCenters(tower, port).First();
-            var pos = new BlockPos(tower.X, tower.Y, tower.Z);
             Tp(h, roller.X, roller.Y - 1.5, roller.Z + 1);
-            int start = h.Output.Count;
-            h.OnServer(() =>
-            {
-                var slot = h.Player.InventoryManager.ActiveHotbarSlot;
-                var handling = Vintagestory.API.Common.EnumHandHandling.NotHandled;
-                slot.Itemstack.Collectible.OnHeldInteractStart(slot, h.Player.Entity,
-                    new Vintagestory.API.Common.BlockSelection { Position = pos, HitPosition = roller.SubCopy(pos.X, pos.Y, pos.Z) }, null, true, ref handling);
-            });
-            h.Pump();
-            return h.OutputSince(start);
+            return Aim(h, new BlockPos(tower.X, tower.Y, tower.Z), roller);
         }
+
+        // A `use` of the block at pos aimed at a point (its south face, where the player stands), the hit given from the block.
+        internal static string Aim(Host h, BlockPos pos, Vec3d point) =>
+            h.Execute(System.FormattableString.Invariant($"use {pos.X} {pos.Y} {pos.Z} at south {point.X - pos.X} {point.Y - pos.Y} {point.Z - pos.Z}"));
 
         [Fact]
         public void ASpoolJoinsTheRollersOfTwoMediumTowersIntoOneLoop()
@@ -336,7 +362,7 @@ namespace Games.Tests
             Tp(h, 512000.5, 110, 511950.5);
             h.Tick(1);
             Assert.Null(h.Server.GetChunkAtBlockPos(new BlockPos(512000, 100, 512048)));
-            TurnPorts(h, 1);
+            TurnPorts(h);
             GearAway(h, route);
             TickUntil(h, () => h.Server.GetEntityById(cabin) == null);
             double left = Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute;
@@ -379,7 +405,7 @@ namespace Games.Tests
             var route = Assert.Single(Routes(h).Routes);
             Assert.Equal(GondolaRouteValidity.Valid, route.Validity);
             var middle = route.Nodes.Single(n => n.Z == 512024);
-            TurnPorts(h, 1);
+            TurnPorts(h);
             h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendControl(new RouteControlMessage { RouteId = route.RouteId, NodeId = middle.NodeId, Command = (int)RouteControlCommand.RequestNextStop }));
             h.Pump();
             GearAway(h, route);
@@ -394,24 +420,31 @@ namespace Games.Tests
             Assert.NotEqual(middle.NodeId, Routes(h).GetRoute(route.RouteId).Cabin.LastDockedNodeId);
         }
 
+        // A ceiling station (its kit's two clicks) against the underside of the granite at 512000 107 512000.
+        internal static void PlaceCeilingStation(Host h)
+        {
+            h.Execute("hold gondolacablecar:kit-station-ceiling");
+            h.Execute("tick");
+            h.Execute("use 512000 107 512000 at down 0.5 0 0.5");
+            h.Execute("tick 3");
+            h.Execute("use 512000 107 512000 at down 0.5 0 0.5");
+        }
+
         [Fact]
         public void ACeilingStationControlIsAPowerPortOfItsStation()
         {
             var h = Hosts.Start();
             for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) h.Execute($"place game:rock-granite {512000 + x} 107 {512000 + z}");
-            h.Execute("hold gondolacablecar:kit-station-ceiling");
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendStructurePlacement(new StructurePlacementRequestMessage
-                { X = 512000, Y = 106, Z = 512000, FaceIndex = BlockFacing.DOWN.Index, HasPlacementYaw = true, HasExpectedTarget = true, ExpectedX = 512000, ExpectedY = 106, ExpectedZ = 512000 }));
-            h.Pump();
+            PlaceCeilingStation(h);
             var station = Assert.Single(Assert.Single(Routes(h).Routes).Nodes);
             string output = PlaceKit(h, "kit-stationcontrol", 3, 4, 0);
             Assert.DoesNotContain("Error", output);
             var control = Assert.Single(h.Server.BlockEntities.Values.OfType<BlockEntityCeilingStationControl>().ToList());
             Assert.Equal(station.NodeId, control.NodeId);
-            TurnPorts(h, 1);
-            h.Tick(2);
+            Rotor(h, control.Pos, BlockFacing.DOWN);
+            h.Tick(4);
             var sample = Assert.Single(Routes(h).GetNode(control.RouteId, station.NodeId).Power.PortSamples, p => p.Key == control.Pos.ToString());
-            Assert.Equal(1, sample.NetworkId);
+            Assert.Equal(control.GetBehavior<BEBehaviorMPConsumer>().Network.networkId, sample.NetworkId);
         }
 
         // Rules the transport jobs rest on.
@@ -461,22 +494,6 @@ namespace Games.Tests
             Assert.False(power.SampleDrivePort("a", true, false, 1, 1, 9, true, 20));
             power.SampleDrivePort("b", false, true, 0, 0, 5, true, 30);
             Assert.Equal(2, power.Contribution);
-        }
-
-        [Fact]
-        public void AColumnTakenAgainBeforeItsDelayedReleaseStaysKept()
-        {
-            var h = Hosts.Start();
-            var leases = Routes(h).SharedChunkLeases;
-            var column = OperationalChunkWindow.AtBlock(512000, 512096);
-            long index = h.Server.WorldMap.MapChunkIndex2D(column.X, column.Z);
-            h.OnServer(() => leases.SetOwnerChunks("scan:a", new[] { column }));
-            h.OnServer(() => leases.ReleaseOwner("scan:a", 100));
-            h.OnServer(() => leases.SetOwnerChunks("scan:b", new[] { column }));
-            h.Tick(6);
-            Assert.Equal(1, leases.GetReferenceCount(column));
-            Assert.True(leases.IsOwnerReady("scan:b"));
-            Assert.Empty(new Vintagestory.Server.ServerSystemUnloadChunks(null).FindUnloadableChunkColumnCandidates(h.Server, new[] { index }));
         }
 
         [Fact]
