@@ -244,6 +244,8 @@ namespace Games.Tests
         {
             var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
             h.Pump();
+            // The part places the rack's cell 500 blocks along the cabin (WorkplacePosition takes its virtual X): Player2 stays by the cabin so its column stays loaded.
+            h.Execute("join Player2");
             var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(LargeHouseWallFixtures.RackCell), cabin.Pos.XYZ, cabin.Pos.Yaw);
             double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
             var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.5, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);

@@ -49,7 +49,6 @@ namespace Vintagestory.Server
         public readonly Dictionary<string, ServerPlayerData> KnownPlayerData = new Dictionary<string, ServerPlayerData>();
         public readonly Dictionary<string, IPlayerRole> Roles = new Dictionary<string, IPlayerRole>();
         SaveGame saveGame;
-        /// <summary>The world's save game; setting it opens the world's database on it.</summary>
         /// <summary>The world's save game; setting it opens the world's database on it, puts its land claims back and leaves the columns of its stored chunks unloaded until a player comes near.</summary>
         public SaveGame SaveGameNative
         {
@@ -289,7 +288,7 @@ namespace Vintagestory.Server
             }
             foreach (long column in WorldMap.UnloadedColumns.Where(inView.Contains).ToList()) LoadColumn(column);
             // Loaded columns out of view, and unloaded ones that an entity has entered since.
-            var entityColumns = LoadedEntities.Values.Where(StoredWithChunk).Select(e => ColumnOf(e.Pos)).ToList();
+            var entityColumns = LoadedEntities.Values.Where(StoredWithChunk).Select(e => ColumnOf(e.Pos)).ToHashSet();
             var known = WorldMap.LoadedChunks.Keys.Select(i => WorldMap.ChunkPosFromChunkIndex3D(i)).Select(p => WorldMap.MapChunkIndex2D(p.X, p.Z)).Concat(blockColumns).Concat(entityColumns)
                 .Where(c => !inView.Contains(c) && (!WorldMap.UnloadedColumns.Contains(c) || entityColumns.Contains(c))).Distinct().ToList();
             if (known.Count == 0) return;
