@@ -668,20 +668,31 @@ namespace GameHost
         static IEnumerable<(string key, GuiElement element)> Elements(GuiDialog dialog) =>
             dialog.Composers.Values.Where(c => c != null).SelectMany(c => c.ElementList.Select(el => (c.Elements.FirstOrDefault(p => p.Value == el).Key, el)));
 
-        // An element's text as shown: a button's, a label's or an input's; a list's or a tab strip's entries; a slot grid's slot ids and stacks.
+        // An element's text as shown: a button's, a label's, an input's or a rich text's; a list's or a tab strip's entries; a slot grid's slot ids and stacks.
         static string Text(GuiElement el)
         {
             if (el is GuiElementEditableTextBase input) return input.GetText();
+            if (el is GuiElementRichtext rich) return string.Concat(rich.Components.OfType<RichTextComponent>().Select(c => c.DisplayText));
             if (el is GuiElementItemSlotGridBase grid) return "slots " + string.Join(" | ", ShownSlots(grid).Select(i => i + (grid.inventory[i].Empty ? "" : ": " + grid.inventory[i].Itemstack.Collectible.Code + " x" + grid.inventory[i].StackSize)));
             var t = el.GetType();
             var text = t.GetField("Text")?.GetValue(el) ?? t.GetProperty("Text")?.GetValue(el) ?? t.GetField("Names")?.GetValue(el) ?? t.GetField("Tabs")?.GetValue(el);
             return text is string[] entries ? string.Join(" | ", entries) : text as string;
         }
 
+        // A rich text's component as laid out: a text's words, an icon's image; each with its size.
+        static string Component(RichTextComponentBase comp)
+        {
+            var b = comp.BoundsPerLine.FirstOrDefault();
+            string size = b == null ? "" : $" {(int)b.Width}x{(int)b.Height}";
+            if (comp is RichTextComponent words) return "text \"" + words.DisplayText + "\"" + size;
+            if (comp is IconComponent) return "icon " + typeof(IconComponent).GetField("iconPath", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(comp) + size;
+            return comp.GetType().Name + size;
+        }
+
         // The inventory slots that a slot grid shows: its chosen ones, else all.
         static int[] ShownSlots(GuiElementItemSlotGridBase grid) => (grid as GuiElementItemSlotGrid)?.SelectiveSlots ?? Enumerable.Range(0, grid.inventory.Count).ToArray();
 
-        /// <summary>Lists the shown dialogs, the topmost first, with each element's key, kind, text and bounds on the screen.</summary>
+        /// <summary>Lists the shown dialogs, the topmost first, with each element's key, kind, text and bounds on the screen, and a rich text's components.</summary>
         public void ShowDialogs() => OnClient(() =>
         {
             foreach (var dialog in ShownDialogs())
@@ -691,6 +702,7 @@ namespace GameHost
                 {
                     var b = el.Bounds;
                     Print("  " + (key ?? "-") + " " + el.GetType().Name + (Text(el) is string text ? " \"" + text + "\"" : "") + (b == null ? "" : $" {(int)b.renderX},{(int)b.renderY} {(int)b.InnerWidth}x{(int)b.InnerHeight}"));
+                    if (el is GuiElementRichtext rich) foreach (var comp in rich.Components) Print("    " + Component(comp));
                 }
             }
         });

@@ -10,7 +10,7 @@ namespace ArcanumLib.Inventory
         {
             if (player?.Entity == null || stack == null || stack.StackSize <= 0) return false;
             bool given = player.InventoryManager.TryGiveItemstack(stack, true);
-            if (given && stack.StackSize <= 0) return true;
+            if (given) return true; // the stack may have moved whole into a slot, keeping its size
             if (stack.StackSize > 0) player.Entity.World.SpawnItemEntity(stack, player.Entity.Pos.XYZ);
             return false;
         }
@@ -20,7 +20,7 @@ namespace ArcanumLib.Inventory
         {
             if (player?.InventoryManager == null || stack == null || stack.StackSize <= 0) return false;
             bool given = player.InventoryManager.TryGiveItemstack(stack, true);
-            if (given && stack.StackSize <= 0) return true;
+            if (given) return true; // the stack may have moved whole into a slot, keeping its size
             if (stack.StackSize > 0) world?.SpawnItemEntity(stack, dropPos ?? player.Entity?.Pos.XYZ);
             return false;
         }

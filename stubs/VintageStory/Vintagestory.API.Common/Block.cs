@@ -89,8 +89,10 @@ namespace Vintagestory.API.Common
         {
             if (EntityClass != null) world.BlockAccessor.SpawnBlockEntity(EntityClass, blockPos, byItemStack);
         }
+        /// <summary>The block entity is told first (a container drops its contents), then the block's drops fall and the block goes.</summary>
         public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
         {
+            if (EntityClass != null) world.BlockAccessor.GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
             if (world.Side == EnumAppSide.Server && byPlayer?.WorldData.CurrentGameMode != EnumGameMode.Creative)
                 foreach (var drop in GetDrops(world, pos, byPlayer, dropQuantityMultiplier) ?? Array.Empty<ItemStack>())
                     world.SpawnItemEntity(drop, pos.ToVec3d().Add(0.5, 0.5, 0.5));

@@ -27,7 +27,16 @@ namespace Vintagestory.GameContent
         public SmithingRecipe SelectedRecipe => SelectedRecipeId < 0 ? null : Api?.GetSmithingRecipes().Find(r => r.RecipeId == SelectedRecipeId);
         public byte[,,] Voxels = new byte[16, 6, 16];
         public bool[,,] recipeVoxels => SelectedRecipe?.Voxels;
-        public int OwnMetalTier => 0;
+        /// <summary>The tier of the anvil's own metal (its block's "metal" variant) in the game's metal list, worldproperties/block/metal.json.</summary>
+        public int OwnMetalTier
+        {
+            get
+            {
+                string metal = Block?.Variant["metal"];
+                var metals = metal == null ? null : Api?.Assets.TryGet("game:worldproperties/block/metal.json")?.ToObject<Newtonsoft.Json.Linq.JObject>();
+                return (int?)(metals?["variants"] as Newtonsoft.Json.Linq.JArray)?.FirstOrDefault(v => (string)v["code"] == metal)?["tier"] ?? 0;
+            }
+        }
         public bool CanWorkCurrent => WorkItemStack != null && SelectedRecipe != null;
         /// <summary>A hit on metal the recipe has no place for knocks it off.</summary>
         public void OnHit(Vec3i voxelPos)

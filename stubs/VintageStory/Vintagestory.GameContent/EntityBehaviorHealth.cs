@@ -18,35 +18,39 @@ namespace Vintagestory.GameContent
     public class EntityBehaviorHealth : EntityBehavior
     {
         public EntityBehaviorHealth(Entity entity) : base(entity) { }
-        public float MaxHealth = 20;
+        private float maxHealth = 20;
+        /// <summary>Kept in the health tree's "maxhealth", so what the mods write there is read back.</summary>
+        public float MaxHealth
+        {
+            get => entity.WatchedAttributes.GetTreeAttribute("health")?.GetFloat("maxhealth", maxHealth) ?? maxHealth;
+            set { maxHealth = value; entity.WatchedAttributes.GetOrAddTreeAttribute("health").SetFloat("maxhealth", value); }
+        }
         public float Health
         {
             get => entity.WatchedAttributes.GetTreeAttribute("health")?.GetFloat("currenthealth", MaxHealth) ?? MaxHealth;
-            set { var t = entity.WatchedAttributes.GetOrAddTreeAttribute("health"); t.SetFloat("currenthealth", value); t.SetFloat("maxhealth", MaxHealth); }
+            set { var t = entity.WatchedAttributes.GetOrAddTreeAttribute("health"); if (!t.HasAttribute("maxhealth")) t.SetFloat("maxhealth", MaxHealth); t.SetFloat("currenthealth", value); }
         }
         public override string PropertyName() => "health";
         /// <summary>Max health from the type's "maxhealth"; a new entity starts at its "currenthealth" (else full), a loaded one keeps its own.</summary>
         public override void Initialize(EntityProperties properties, JsonObject attributes)
         {
-            MaxHealth = attributes["maxhealth"].AsFloat(MaxHealth);
-            if (entity.WatchedAttributes.GetTreeAttribute("health") == null) Health = attributes["currenthealth"].AsFloat(MaxHealth);
+            maxHealth = attributes["maxhealth"].AsFloat(maxHealth);
+            if (entity.WatchedAttributes.GetTreeAttribute("health") == null) { MaxHealth = maxHealth; Health = attributes["currenthealth"].AsFloat(maxHealth); }
         }
 
         public delegate float OnDamagedDelegate(float damage, DamageSource dmgSource);
         /// <summary>Each handler may change the damage before it is taken.</summary>
         public event OnDamagedDelegate onDamaged;
 
-        private float? baseMaxHealth;
         private readonly Dictionary<string, float> maxHealthModifiers = new Dictionary<string, float>();
 
-        /// <summary>Sets the named bonus to max health; max health is the base plus all bonuses.</summary>
+        /// <summary>Sets the named bonus to max health; max health is the base (the tree's "basemaxhealth") plus all bonuses.</summary>
         public void SetMaxHealthModifiers(string key, float value)
         {
-            baseMaxHealth ??= MaxHealth;
-            maxHealthModifiers[key] = value;
-            MaxHealth = baseMaxHealth.Value + maxHealthModifiers.Values.Sum();
             var t = entity.WatchedAttributes.GetOrAddTreeAttribute("health");
-            t.SetFloat("maxhealth", MaxHealth);
+            if (!t.HasAttribute("basemaxhealth")) t.SetFloat("basemaxhealth", MaxHealth);
+            maxHealthModifiers[key] = value;
+            MaxHealth = t.GetFloat("basemaxhealth") + maxHealthModifiers.Values.Sum();
             if (Health > MaxHealth) Health = MaxHealth;
         }
 

@@ -22,6 +22,7 @@ namespace Vintagestory.GameContent
         public int GetRequiredAnvilTier(ItemStack stack) => Attributes?["requiresAnvilTier"].AsInt(0) ?? 0;
         public List<SmithingRecipe> GetMatchingRecipes(ItemStack stack) => api?.GetSmithingRecipes().ToList() ?? new List<SmithingRecipe>();
         public ItemStack TryPlaceOn(ItemStack stack, BlockEntityAnvil beAnvil) => beAnvil.WorkItemStack == null ? stack.Clone() : null;
-        public int VoxelCountForHandbook(ItemStack stack) => 0;
+        /// <summary>A work item is worked from ingots: one of it counts an ingot's voxels.</summary>
+        public int VoxelCountForHandbook(ItemStack stack) => ItemIngot.SizeX * ItemIngot.SizeY * ItemIngot.SizeZ;
     }
 }
