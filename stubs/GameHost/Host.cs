@@ -672,7 +672,7 @@ namespace GameHost
         static string Text(GuiElement el)
         {
             if (el is GuiElementEditableTextBase input) return input.GetText();
-            if (el is GuiElementRichtext rich) return string.Concat(rich.Components.OfType<RichTextComponent>().Select(c => c.DisplayText));
+            if (el is GuiElementRichtext rich) return string.Concat(rich.Components.OfType<RichTextComponent>().Select(c => c.DisplayText)).Replace("\n", "\\n");
             if (el is GuiElementItemSlotGridBase grid) return "slots " + string.Join(" | ", ShownSlots(grid).Select(i => i + (grid.inventory[i].Empty ? "" : ": " + grid.inventory[i].Itemstack.Collectible.Code + " x" + grid.inventory[i].StackSize)));
             var t = el.GetType();
             var text = t.GetField("Text")?.GetValue(el) ?? t.GetProperty("Text")?.GetValue(el) ?? t.GetField("Names")?.GetValue(el) ?? t.GetField("Tabs")?.GetValue(el);
@@ -684,7 +684,7 @@ namespace GameHost
         {
             var b = comp.BoundsPerLine.FirstOrDefault();
             string size = b == null ? "" : $" {(int)b.Width}x{(int)b.Height}";
-            if (comp is RichTextComponent words) return "text \"" + words.DisplayText + "\"" + size;
+            if (comp is RichTextComponent words) return "text \"" + words.DisplayText.Replace("\n", "\\n") + "\"" + size;
             if (comp is IconComponent) return "icon " + typeof(IconComponent).GetField("iconPath", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(comp) + size;
             return comp.GetType().Name + size;
         }

@@ -205,20 +205,25 @@ namespace Games.Tests
         [Fact]
         public void EmojiTakeThePackSizeOrTheConfiguredSize()
         {
-            var host = Start("{\"EmojiSize\": 500}", "{\"prefix\":\"tp\",\"maxSize\":24,\"emojis\":{\"party\":\"party.png\"}}", ("party.png", Png(64, SKColors.Red)));
+            var host = Start("{\"EmojiSize\": 500}", "{\"prefix\":\"tp\",\"maxSize\":24,\"emojis\":{\"party\":\"party.png\",\"dot\":\"dot.png\"}}", ("party.png", Png(64, SKColors.Red)), ("dot.png", Png(16, SKColors.Red)));
             try
             {
-                host.Execute("say :smile: :party:");
-                host.Tick();
-                // The configured size is capped at 128; a pack image at its pack's max size.
-                Assert.Equal(new double[] { 128, 24 }, Icons(host).Select(i => Math.Round(i.BoundsPerLine[0].Width, 6)));
+                // The first line fetches the pack images; the chat, composed again for the next line, sizes them.
+                host.Execute("say :smile: :party: :dot:");
+                host.Execute("say :dot:");
+                string shown = host.Execute("dialog");
+                // The configured size is capped at 128; a pack image takes its own size, at most its pack's max size.
+                Assert.Contains("icon emojime:emojis/1f604.svg 128x128", shown);
+                Assert.Contains("icon emojime:emojis/pack/tp/party.svg 24x24", shown);
+                Assert.Contains("icon emojime:emojis/pack/tp/dot.svg 16x16", shown);
             }
             finally { host.Stop(); }
             var plain = Start();
             try
             {
                 plain.Execute("say :smile:");
-                Assert.Equal(CairoFont.WhiteSmallText().UnscaledFontsize, Icons(plain)[0].BoundsPerLine[0].Width);
+                int line = (int)CairoFont.WhiteSmallText().UnscaledFontsize;
+                Assert.Contains($"icon emojime:emojis/1f604.svg {line}x{line}", plain.Execute("dialog"));
             }
             finally { plain.Stop(); }
         }

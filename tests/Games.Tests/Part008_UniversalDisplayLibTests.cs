@@ -149,10 +149,10 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             Assert.DoesNotContain("[dialog opened] GuiDialogItemTuner", h.Execute(".udedit"));
-            h.Execute("hold universaldisplaylib:trinket 1");
+            h.Execute("hold game:plank-oak 1");
             string said = h.Execute(".udedit");
             Assert.Contains("[dialog opened] GuiDialogItemTuner", said);
-            Assert.Contains("4 x 4 x 4 voxels", said);
+            Assert.Contains("8 x 2 x 8 voxels", said);
 
             h.Execute("type size-0 6");
             h.Execute("type rotation-1 90");
@@ -161,6 +161,8 @@ namespace Games.Tests
             string written = File.ReadAllText(TuningFiles.LogPath);
             Assert.Contains("\"width\": 6,", written);
             Assert.Contains("\"rotation\": { \"x\": 0, \"y\": 90, \"z\": 0 }", written);
+            h.Execute("key escape");
+            Assert.Contains("6 x 2 x 8 voxels", h.Execute(".udedit"));
         }
 
         [Fact]
