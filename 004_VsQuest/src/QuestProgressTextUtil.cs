@@ -15,7 +15,8 @@ namespace VsQuest
             var qs = QuestSystemCache.Get(sapi);
             Quest quest = null;
             qs?.QuestRegistry?.TryGetValue(activeQuest.questId ?? "", out quest);
-            if (quest == null) return "";
+            // The client registers no quests: it shows the progress text the server sent.
+            if (quest == null) return activeQuest.ClientState?.ProgressText ?? "";
 
             activeQuest.EnsureInitialized(player);
             var stage = ActiveQuest.CurrentObjectives(quest, activeQuest.currentStageIndex);

@@ -185,8 +185,9 @@ namespace Games.Tests
             Assert.Contains("[dialog opened] QuestJournalGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
             var journal = Open<QuestJournalGui>(h);
             Assert.Equal(new[] { "active-brinevan:errand" }, h.OnClient(() => journal.List.Elements.Select(p => p.PageCode).ToArray()));
-            h.OnClient(() => journal.List.onLeftClick(0));
+            h.Execute("click 50 115");
             Assert.Equal("active-brinevan:errand", h.OnClient(() => journal.CurrentPage?.PageCode));
+            Assert.Contains("richtext GuiElementRichtext \"walkdistance: 0/10\\ninteractwithentity: 0/1", h.Execute("dialog"));
             h.OnClient(() => journal.SelectTab("achievements"));
             Assert.Null(h.OnClient(() => journal.List));
             Assert.Contains("[dialog closed] QuestJournalGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
