@@ -333,13 +333,18 @@ namespace Games.Tests
         public void DuelHologramRanksTheDuelistsByOpponentsBeaten()
         {
             var h = Start();
-            var stats = ModServices.Get<CyterexServerMods.Modules.Duel.Services.DuelStatisticsService>();
-            stats.RecordDuel("player1uid", "Player1", "b", "Bob");
-            stats.RecordDuel("c", "", "b", "Bob");
+            h.Execute("tick 30");
             h.Execute("place zenvonix:holoduel 5 100 5");
+            long player2 = long.Parse(System.Text.RegularExpressions.Regex.Match(h.Execute("join Player2"), @"joined as entity (\d+)").Groups[1].Value);
+            h.Execute("/combat yes");
+            h.Execute("as Player2 /combat yes");
+            // Two duels, each to the death: Player1 beats Player2, then Player2 beats Player1.
+            Hosts.Kill(h, player2);
+            for (int i = 0; i < 200 && h.OnServer(() => h.Player.Entity.Alive); i++) h.Execute("as Player2 hit " + h.Player.Entity.EntityId);
             h.Execute("tick 2");
             var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
-            Assert.Equal("Duelists\n1. Player1 — 1 wins (100%)\n2. Unknown warrior — 1 wins (100%)\n3. Bob — 0 wins (0%)", be.Text);
+            Assert.Equal("Duelists\n1. Player1 — 1 wins (50%)\n2. Player2 — 1 wins (50%)", be.Text);
+            Assert.Contains("Duels: 1 won, 1 lost (50% win rate, 1 opponents beaten)", h.Execute("/avq quest start zenvonix:duelrecord") + h.Execute("tick 1"));
         }
 
         [Fact]

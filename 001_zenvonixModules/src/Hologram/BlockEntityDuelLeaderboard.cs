@@ -251,13 +251,12 @@ namespace zenvonix.Modules.Hologram
                     {
                         count++;
                         var dt = duelist.GetType();
-                        // Fields are looked up by name on each entry type, else by their place in the
-                        // service's tuple (uid, name, unique wins, win rate, ...); a missing field
-                        // yields the default value instead of throwing.
-                        var pnameField = AccessTools.Field(dt, "PlayerName") ?? AccessTools.Field(dt, "Item2");
-                        var uwField = AccessTools.Field(dt, "UniqueWins") ?? AccessTools.Field(dt, "Item3");
-                        var wrField = AccessTools.Field(dt, "WinRate") ?? AccessTools.Field(dt, "Item4");
-                        var uidField = AccessTools.Field(dt, "PlayerUid") ?? AccessTools.Field(dt, "Item1");
+                        // Fields are looked up by name on each entry type; a missing field yields
+                        // the default value instead of throwing.
+                        var pnameField = AccessTools.Field(dt, "PlayerName");
+                        var uwField = AccessTools.Field(dt, "UniqueWins");
+                        var wrField = AccessTools.Field(dt, "WinRate");
+                        var uidField = AccessTools.Field(dt, "PlayerUid");
 
                         string playerName = (string)(pnameField?.GetValue(duelist) ?? "");
                         // The unboxing cast requires the field to be exactly int, and WinRate

@@ -1,4 +1,4 @@
-// Stand-in of the maker's server mod start: registers its services (Discord bot, PvP control, warnings) and the political chat.
+// Stand-in of the maker's server mod start: registers its services (Discord bot, PvP control, warnings, duel statistics) and the political chat, and starts the duel module.
 using CyterexServerMods.Modules.Chat.PoliticalChat;
 using CyterexServerMods.Modules.Discord.Bot;
 using CyterexServerMods.Modules.PvP;
@@ -21,7 +21,9 @@ namespace CyterexServerMods.Core
             ModServices.Register<IWarnClientNotifications>(new WarnClientNotifications());
             PoliticalApi.Initialize(new PoliticalChatSystem());
             DefaultSpawnOverrideModule.Instance = new DefaultSpawnOverrideModule();
-            ModServices.Register(new Modules.Duel.Services.DuelStatisticsService());
+            var duelStats = new Modules.Duel.Services.DuelStatisticsService(sapi);
+            ModServices.Register(duelStats);
+            global::CyterexServerMods.CyterexServerMods.SetModule("duel", new Modules.Duel.DuelModule(new Modules.Duel.DuelSystem(sapi, duelStats)));
             ModServices.Register(new Modules.CityTags.CityTagManager());
             ModServices.Register(new Modules.Karma.KarmaManager(sapi));
         }

@@ -17,7 +17,7 @@ namespace CyterexServerMods.Modules.Duel.Actions
             if (stats == null || player == null) return;
             var sb = new StringBuilder("Top duelists:");
             int rank = 1;
-            foreach (var t in stats.GetTopDuelists(10)) sb.Append($"\n{rank++}. {t.Item2} ({t.Item3} opponents beaten, {t.Item5}/{t.Item6})");
+            foreach (var d in stats.GetTopDuelists(10)) sb.Append($"\n{rank++}. {d.PlayerName} ({d.UniqueWins} opponents beaten, {d.Wins}/{d.Losses})");
             player.SendMessage(GlobalConstants.GeneralChatGroup, sb.ToString(), EnumChatType.Notification);
         }
     }

@@ -14,10 +14,10 @@ namespace CyterexServerMods.Modules.Duel.Actions
         {
             var stats = ModServices.Get<DuelStatisticsService>();
             if (stats == null || player == null) return;
-            var row = stats.GetTopDuelists(int.MaxValue).Find(t => t.Item1 == player.PlayerUID);
-            string text = row.Item1 == null
+            var row = stats.GetTopDuelists(int.MaxValue).Find(d => d.PlayerUid == player.PlayerUID);
+            string text = row == null
                 ? "You have not fought a duel yet."
-                : $"Duels: {row.Item5} won, {row.Item6} lost ({row.Item4:0}% win rate, {row.Item3} opponents beaten)";
+                : $"Duels: {row.Wins} won, {row.Losses} lost ({row.WinRate:0}% win rate, {row.UniqueWins} opponents beaten)";
             player.SendMessage(GlobalConstants.GeneralChatGroup, text, EnumChatType.Notification);
         }
     }

@@ -1,11 +1,16 @@
-// Stand-in of the maker's type CyterexServerMods.Modules.Duel.Services.DuelStatisticsService: duel results and the top duelists.
+// Stand-in of the maker's type CyterexServerMods.Modules.Duel.Services.DuelStatisticsService: duel results and the top duelists,
+// kept as the duel module's data in the save game.
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
+using Vintagestory.API.Server;
 
 namespace CyterexServerMods.Modules.Duel.Services
 {
     public class DuelStatisticsService
     {
+        private const string SaveKey = "cyterex-duelstatistics";
+
         private class Stats
         {
             public string Name;
@@ -15,6 +20,22 @@ namespace CyterexServerMods.Modules.Duel.Services
         }
 
         private readonly Dictionary<string, Stats> stats = new Dictionary<string, Stats>();
+
+        /// <summary>Loads the records with the save game and stores them when the world is saved.</summary>
+        public DuelStatisticsService(ICoreServerAPI sapi)
+        {
+            sapi.Event.SaveGameLoaded += () =>
+            {
+                byte[] data = sapi.WorldManager.SaveGame.GetData(SaveKey);
+                if (data == null) return;
+                lock (stats)
+                    foreach (var kv in JsonConvert.DeserializeObject<Dictionary<string, Stats>>(System.Text.Encoding.UTF8.GetString(data))) stats[kv.Key] = kv.Value;
+            };
+            sapi.Event.GameWorldSave += () =>
+            {
+                lock (stats) sapi.WorldManager.SaveGame.StoreData(SaveKey, System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(stats)));
+            };
+        }
 
         public void RecordDuel(string winnerUid, string winnerName, string loserUid, string loserName)
         {
@@ -35,19 +56,21 @@ namespace CyterexServerMods.Modules.Duel.Services
         }
 
         /// <summary>
-        /// (uid, name, wins over distinct opponents, win rate in percent, wins, losses), best first.
+        /// The duelists by distinct opponents beaten, then win rate in percent, best first.
         /// </summary>
-        public List<(string, string, int, double, int, int)> GetTopDuelists(int count)
+        public TopDuelists GetTopDuelists(int count)
         {
             lock (stats)
             {
-                return stats
-                    .Select(kv => (kv.Key, kv.Value.Name, kv.Value.BeatenOpponents.Count,
-                        kv.Value.Wins + kv.Value.Losses == 0 ? 0.0 : 100.0 * kv.Value.Wins / (kv.Value.Wins + kv.Value.Losses),
-                        kv.Value.Wins, kv.Value.Losses))
-                    .OrderByDescending(t => t.Item3).ThenByDescending(t => t.Item4)
-                    .Take(count)
-                    .ToList();
+                return new TopDuelists(stats
+                    .Select(kv => new DuelistStats
+                    {
+                        PlayerUid = kv.Key, PlayerName = kv.Value.Name, UniqueWins = kv.Value.BeatenOpponents.Count,
+                        WinRate = kv.Value.Wins + kv.Value.Losses == 0 ? 0.0 : 100.0 * kv.Value.Wins / (kv.Value.Wins + kv.Value.Losses),
+                        Wins = kv.Value.Wins, Losses = kv.Value.Losses
+                    })
+                    .OrderByDescending(d => d.UniqueWins).ThenByDescending(d => d.WinRate)
+                    .Take(count));
             }
         }
     }
