@@ -346,6 +346,7 @@ namespace Games.Tests
             string output = h.Execute("/land list");
             Assert.Contains("Home (2 chunks)", output);
             Assert.Contains("Shed (1000 m³)", output);
+            Assert.Contains("Ok, claim Home (2 chunks) removed", h.Execute("/land free 0"));
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace Vintagestory.Server
                 .BeginSubCommand("free")
                     .WithDescription("Give up one of your land claims")
                     .WithArgs(parsers.Int("claim index"))
-                    .HandleWith(args => freeLand((IServerPlayer)args.Caller.Player, (int)args[0]))
+                    .HandleWith(args => Free((IServerPlayer)args.Caller.Player, (int)args[0]))
                 .EndSubCommand();
         }
 
@@ -49,13 +49,21 @@ namespace Vintagestory.Server
             return TextCommandResult.Success("Your claims:\n" + string.Join("\n", lines));
         }
 
+        /// <summary>The answer (freeLand, which mods patch) is made while the claim still stands; then the claim goes.</summary>
+        TextCommandResult Free(IServerPlayer player, int claimIndex)
+        {
+            var claims = OwnClaims(player);
+            var result = freeLand(player, claimIndex);
+            if (result.Status == EnumCommandStatus.Success) server.Claims.Remove(claims[claimIndex]);
+            return result;
+        }
+
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private TextCommandResult freeLand(IServerPlayer player, int claimIndex)
         {
             var claims = OwnClaims(player);
             if (claimIndex < 0 || claimIndex >= claims.Count) return TextCommandResult.Error("Incorrect claim number, use /land list");
             var claim = claims[claimIndex];
-            server.Claims.Remove(claim);
             return TextCommandResult.Success(string.Format("Ok, claim {0} ({1} m³) removed", claim.Description, claim.SizeXYZ));
         }
     }
