@@ -132,6 +132,8 @@ namespace Games.Tests
             Assert.Equal(2, h.OnServer(() => progressive.GetAttemptCount(h.Player.PlayerUID, "wolftrial-progressive")));
             // 20 shards a kill, 30 more for the first clear.
             Assert.Contains("Currency 'trialshards' for Player1: 70", h.Execute("/avq cur get Player1 trialshards"));
+            // The kills' reputation (62, then 25) is the one /avq rep reads.
+            Assert.Contains("Reputation 'wolftrial' for Player1: 87", h.Execute("/avq rep get Player1 wolftrial"));
             Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<PlayerProgressionSystem>().HasFirstClear(h.Player.PlayerUID, "wolftrial-alpha")));
         }
 
@@ -171,14 +173,15 @@ namespace Games.Tests
                     new PromoCodeReward { type = "nosuchtype" }
                 }
             }));
-            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel)).SendPacket(new RedeemPromoCodeMessage { Code = "warden" }));
-            h.Pump();
+            h.Execute("/promo");
+            h.Execute("tick 1");
+            h.Execute("type code warden");
+            h.Execute("click redeem");
             h.Execute("tick 1");
             var token = h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i)
                 .FirstOrDefault(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken")?.Itemstack);
             Assert.Equal("masterwork", token?.Attributes.GetString("brinevan:qualityId"));
-            var rep = h.Sapi.ModLoader.GetModSystem<ReputationSystem>();
-            Assert.Equal(5, h.OnServer(() => rep.TryParseScope("npc", out var scope) ? rep.GetReputationValue(h.Player, scope, "trader") : -1));
+            Assert.Contains("Reputation 'trader' for Player1: 5", h.Execute("/avq rep get Player1 trader"));
         }
     }
 }
