@@ -34,11 +34,15 @@ internal sealed class LargeLoadedWorkshops : IDisposable
         packages = new LargeHouseWorkshops(api, cabin, furnishings);
     }
 
-    /// <summary>Only modules that hold a native workplace package can be loaded.</summary>
+    /// <summary>
+    /// Only modules that hold a native workplace package can be loaded; an anvil never is, as its
+    /// requests work on the package and refuse a live module.
+    /// </summary>
     internal void QueueLoad(Guid id)
     {
         if (disposed || loaded.ContainsKey(id) || queued.Contains(id) || !furnishings.TryGet(id, out var module) ||
-            module!.State.GetTreeAttribute(LargeHouseWorkshops.StateKey) is null) return;
+            module!.Kind == LargeHouseModuleKind.Anvil ||
+            module.State.GetTreeAttribute(LargeHouseWorkshops.StateKey) is null) return;
         queued.Add(id);
     }
 

@@ -207,7 +207,7 @@ namespace GameHost
             });
             else if (w.Length == 2 && w[0] == "hit" && long.TryParse(w[1], out long id)) OnServer(() =>
             {
-                if (Server.GetEntityById(id) is Entity e) e.OnInteract(player.Entity, player.InventoryManager.ActiveHotbarSlot, e.Pos.XYZ, EnumInteractMode.Attack);
+                if (Server.GetEntityById(id) is Entity e) e.OnInteract(player.Entity, player.InventoryManager.ActiveHotbarSlot, e.Pos.XYZ, EnumInteractMode.Hurt);
                 else Print("[host] no entity " + id);
             });
             else Print("[host] a player without a client types /cmd, use x y z or hit <entityid>");
@@ -441,7 +441,7 @@ namespace GameHost
             if (line[0] == '.') { OnClient(() => RunCommand(Capi, ClientPlayer, line.Substring(1), r => Capi.ShowChatMessage(r))); return; }
             var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             int I(int i) => int.Parse(w[i]);
-            var (face, hit) = w[0] == "use" || w[0] == "interact" ? AimPoint(ref w) : (null, null);
+            var (face, hit) = w[0] == "use" || w[0] == "interact" || w[0] == "hit" ? AimPoint(ref w) : (null, null);
             switch (w[0])
             {
                 case "place": Place(w[1], new BlockPos(I(2), I(3), I(4))); break;
@@ -454,7 +454,7 @@ namespace GameHost
                 case "look": Look(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? I(4) : -1); break;
                 case "spawn": Spawn(w[1], new Vec3d(I(2), I(3), I(4))); break;
                 case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1, hit); break;
-                case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Attack); break;
+                case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Hurt, w.Length > 2 ? I(2) : -1, hit); break;
                 case "entity": ShowEntity(long.Parse(w[1])); break;
                 case "key": PressKey(w[1]); break;
                 case "click": if (w.Length == 3 && int.TryParse(w[1], out int x) && int.TryParse(w[2], out int y)) ClickAt(x, y); else Click(w[1], w.Length > 2 ? string.Join(" ", w.Skip(2)) : null); break;
@@ -861,6 +861,8 @@ namespace GameHost
             if (sslot.Empty) return false;
             EnumHandHandling ch = EnumHandHandling.NotHandled, sh = EnumHandHandling.NotHandled;
             OnClient(() => cslot.Itemstack?.Collectible.OnHeldAttackStart(cslot, ClientPlayer.Entity, null, cesel, ref ch));
+            // A hammer's handled swing plays its attack animation, whose start the item hears.
+            if (ch != EnumHandHandling.NotHandled) OnClient(() => (cslot.Itemstack?.Collectible as Vintagestory.GameContent.ItemHammer)?.OnHeldActionAnimStart(cslot, ClientPlayer.Entity, EnumHandInteract.HeldItemAttack));
             Pump();
             OnServer(() => sslot.Itemstack?.Collectible.OnHeldAttackStart(sslot, Player.Entity, null, sesel, ref sh));
             Pump();

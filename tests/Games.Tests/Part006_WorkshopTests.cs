@@ -210,23 +210,24 @@ namespace Games.Tests
             var anvil = Place(h, cabin, cell, "game:anvil-iron");
             Assert.NotNull(anvil);
             ITreeAttribute Native() { House(cabin).Furnishings.TryGet(anvil.Value.Id, out var m); return m.State.GetTreeAttribute("workplace").GetTreeAttribute("native"); }
-            bool Use(LargeAnvilAction action, int x = 0, int y = 0, int z = 0) => h.OnServer(() =>
-            {
-                House(cabin).Furnishings.TryGet(anvil.Value.Id, out var m);
-                return cabin.TryUseAnvil(h.Player, new LargeAnvilRequest(cabin.CabinIdentity, anvil.Value.Id, m.StateRevision, action, x, y, z));
-            });
+            void Use() { h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}"); h.Execute("tick 5"); }
             h.Execute("hold game:ingot-iron");
             // A cold ingot is not workable; heated past its working temperature it lies on the anvil, and the one recipe for it is chosen.
-            Assert.False(Use(LargeAnvilAction.Place));
+            Use();
+            Assert.Null(Native().GetItemstack("workItemStack"));
             h.OnServer(() => { var s = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack; s.Collectible.SetTemperature(h.Sapi.World, s, 900); });
-            Assert.True(Use(LargeAnvilAction.Place));
+            Use();
+            Assert.NotNull(Native().GetItemstack("workItemStack"));
             int rod = h.OnServer(() => h.Sapi.GetSmithingRecipes().Single(r => r.Output.Code.Path == "rod-iron").RecipeId);
             Assert.Equal(rod, Native().GetInt("selectedRecipeId", -1));
             // The rod is the ingot's bottom layer: each hammer hit on the top layer knocks one voxel off; the last one finishes the rod.
             h.Execute("hold game:hammer-iron");
+            // Aimed at the anvil with the hammer, the client asks for its voxels, then each voxel is a box to strike.
+            h.Execute($"hit {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
+            h.Execute("tick 5");
             for (int x = 0; x < ItemIngot.SizeX; x++)
                 for (int z = 0; z < ItemIngot.SizeZ; z++)
-                    Assert.True(Use(LargeAnvilAction.Strike, x, 1, z));
+                    h.Execute($"hit {cabin.EntityId} {LargeAnvilVisual.VoxelIndex(x, 1, z)}");
             Assert.Null(Native().GetItemstack("workItemStack"));
             Assert.Contains(h.OnServer(() => h.Player.InventoryManager.Inventories.Values.SelectMany(i => i).ToList()), s => s.Itemstack?.Collectible.Code.Path == "rod-iron");
         }
@@ -237,8 +238,9 @@ namespace Games.Tests
             var h = Hosts.Start();
             var (cabin, client, cell) = Cabin(h);
             var anvil = Place(h, cabin, cell, "game:anvil-iron");
-            byte[] Voxels() { House(cabin).Furnishings.TryGet(anvil.Value.Id, out var m); return m.State.GetTreeAttribute("workplace").GetTreeAttribute("native").GetBytes("voxels"); }
-            void Strike(int x, int y, int z) { Assert.True(h.OnClient(() => client.SendAnvilAction(LargeAnvilAction.Strike, x, y, z))); h.Pump(); }
+            byte[,,] Voxels() => h.OnClient(() => client.AnvilVisual.Voxels);
+            // A hammer's left click on the voxel's box (LargeAnvilVisual.VoxelIndex) strikes it.
+            void Strike(int x, int y, int z) { h.Execute("tick 5"); h.Execute($"hit {cabin.EntityId} {LargeAnvilVisual.VoxelIndex(x, y, z)}"); h.Execute("tick 5"); }
             // The mode key, with the anvil looked at, opens the hammer's modes; the one clicked goes to the server's hammer.
             void Pick(int mode)
             {
@@ -257,18 +259,17 @@ namespace Games.Tests
             }
             h.Execute("hold game:ingot-iron");
             h.OnServer(() => { var s = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack; s.Collectible.SetTemperature(h.Sapi.World, s, 900); });
-            Assert.True(h.OnServer(() => cabin.TryUseAnvil(h.Player, new LargeAnvilRequest(cabin.CabinIdentity, anvil.Value.Id, House(cabin).Furnishings.TryGet(anvil.Value.Id, out var m) ? m.StateRevision : -1, LargeAnvilAction.Place))));
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             h.Execute("hold game:hammer-iron");
             // The strike's yaw is the player's plus the cabin's (the anvil is not turned): half a turn in all leaves the modes' faces as they are.
             h.OnServer(() => h.Player.Entity.Pos.Yaw = (float)System.Math.PI - cabin.Pos.Yaw);
-            int At(int x, int y, int z) => (x * 6 + y) * 16 + z;
             Pick(5);
             Strike(0, 1, 0);
-            Assert.Equal(0, Voxels()[At(0, 1, 0)]);
+            Assert.Equal(0, Voxels()[0, 1, 0]);
             // Mode 4 pushes west, into the cut cell.
             Pick(4);
             Strike(1, 1, 0);
-            Assert.Equal((1, 0), (Voxels()[At(0, 1, 0)], Voxels()[At(1, 1, 0)]));
+            Assert.Equal((1, 0), (Voxels()[0, 1, 0], Voxels()[1, 1, 0]));
         }
 
         [Fact]

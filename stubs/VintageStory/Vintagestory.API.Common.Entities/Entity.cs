@@ -99,7 +99,7 @@ namespace Vintagestory.API.Common.Entities
         public virtual void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode)
         {
             // A hit deals the held item's attack power (half a point bare-handed), on the server, where health is kept.
-            if (mode == EnumInteractMode.Attack && World?.Side == EnumAppSide.Server)
+            if (mode == EnumInteractMode.Hurt && World?.Side == EnumAppSide.Server)
                 ReceiveDamage(new DamageSource { Source = byEntity is EntityPlayer ? EnumDamageSource.Player : EnumDamageSource.Entity, SourceEntity = byEntity, Type = EnumDamageType.BluntAttack },
                     itemslot?.Itemstack?.Collectible.GetAttackPower(itemslot.Itemstack) ?? 0.5f);
             foreach (var b in Behaviors.ToArray()) { EnumHandling h = EnumHandling.PassThrough; b.OnInteract(byEntity, itemslot, hitPosition, mode, ref h); if (h == EnumHandling.PreventSubsequent) break; }

@@ -13,5 +13,5 @@ using Vintagestory.API.Util;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumInteractMode { Attack, Interact, Hurt }
+    public enum EnumInteractMode { Interact, Hurt }
 }

@@ -37,6 +37,14 @@ namespace Vintagestory.GameContent
                 return (int?)(metals?["variants"] as Newtonsoft.Json.Linq.JArray)?.FirstOrDefault(v => (string)v["code"] == metal)?["tier"] ?? 0;
             }
         }
+        /// <summary>The anvil's own box, then one box a filled voxel (x, then y, then z), each a sixteenth of a block above the anvil's top.</summary>
+        public Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos)
+        {
+            var boxes = new List<Cuboidf> { new Cuboidf(0, 0, 0, 1, 10 / 16f, 1) };
+            for (int x = 0; x < 16; x++) for (int y = 0; y < 6; y++) for (int z = 0; z < 16; z++)
+                if (Voxels[x, y, z] != 0) boxes.Add(new Cuboidf(x / 16f, (10 + y) / 16f, z / 16f, (x + 1) / 16f, (11 + y) / 16f, (z + 1) / 16f));
+            return boxes.ToArray();
+        }
         public bool CanWorkCurrent => WorkItemStack != null && SelectedRecipe != null;
         /// <summary>A hit on metal the recipe has no place for knocks it off.</summary>
         public void OnHit(Vec3i voxelPos)
@@ -85,8 +93,9 @@ namespace Vintagestory.GameContent
             if (workItemStack != null) tree.SetItemstack("workItemStack", workItemStack); else tree.RemoveAttribute("workItemStack");
             tree.SetInt("selectedRecipeId", SelectedRecipeId);
             tree.SetInt("rotation", rotation);
-            var bytes = new byte[16 * 6 * 16];
-            Buffer.BlockCopy(Voxels, 0, bytes, 0, bytes.Length);
+            // Each voxel (0 empty, 1 metal, 2 slag) takes two bits: four a byte, x, then y, then z.
+            var bytes = new byte[16 * 6 * 16 / 4];
+            for (int i = 0; i < 16 * 6 * 16; i++) bytes[i / 4] |= (byte)((Voxels[i / 96, i / 16 % 6, i % 16] & 3) << (i % 4 * 2));
             tree.SetBytes("voxels", bytes);
         }
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
@@ -98,7 +107,8 @@ namespace Vintagestory.GameContent
             rotation = tree.GetInt("rotation");
             byte[] bytes = tree.GetBytes("voxels");
             Voxels = new byte[16, 6, 16];
-            if (bytes?.Length == 16 * 6 * 16) Buffer.BlockCopy(bytes, 0, Voxels, 0, bytes.Length);
+            if (bytes?.Length == 16 * 6 * 16 / 4)
+                for (int i = 0; i < 16 * 6 * 16; i++) Voxels[i / 96, i / 16 % 6, i % 16] = (byte)(bytes[i / 4] >> (i % 4 * 2) & 3);
         }
     }
 }

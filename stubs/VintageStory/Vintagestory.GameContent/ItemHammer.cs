@@ -44,6 +44,12 @@ namespace Vintagestory.GameContent
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void strikeAnvilSound(EntityAgent byEntity, ItemStack strikingItem) { }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        protected void startHitAction(ItemSlot slot, EntityAgent byEntity, bool merge) { }
+        /// <summary>The swing reaches its hit frame: the held stack, marked as an anvil action, strikes.</summary>
+        protected void startHitAction(ItemSlot slot, EntityAgent byEntity, bool merge)
+        {
+            if (slot?.Itemstack == null) return;
+            slot.Itemstack.TempAttributes.SetBool("isAnvilAction", true);
+            strikeAnvil(byEntity, slot, slot.Itemstack);
+        }
     }
 }
