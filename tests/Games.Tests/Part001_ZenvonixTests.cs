@@ -929,29 +929,20 @@ namespace Games.Tests
             Assert.StartsWith("Player1", boards.Single(b => b.Title == "🤺 Duelists").Rows.First());
         }
 
-        /// <summary>A player model picker as a mod would open it (its name marks it as a model dialog).</summary>
-        public class GuiDialogPlayerModelPicker : Vintagestory.API.Client.GuiDialog
-        {
-            public GuiDialogPlayerModelPicker(Vintagestory.API.Client.ICoreClientAPI capi) : base(capi) { }
-            public override string ToggleKeyCombinationCode => null;
-        }
-
         [Fact]
         public void ModelDialogClosedWithEscapeRestoresThePlayersLookButNotWhenConfirmed()
         {
             var h = Start();
-            var entity = ((Vintagestory.API.Client.ICoreClientAPI)h.Capi).World.Player.Entity;
-            entity.WatchedAttributes.SetString("skinModel", "human");
-            var picker = new GuiDialogPlayerModelPicker(h.Capi);
-            h.OnClient(() => picker.TryOpen());
-            entity.WatchedAttributes.SetString("skinModel", "elf");
+            string Model() { h.Execute(".playermodel"); string shown = h.Execute("dialog"); h.Execute("key escape"); return shown; }
+            foreach (var line in new[] { ".playermodel", "type model human", "click confirm" }) h.Execute(line);
+            Assert.Contains("model GuiElementTextInput \"human\"", Model());
+            h.Execute(".playermodel");
+            h.Execute("type model elf");
             Assert.Contains("[dialog closed] GuiDialogPlayerModelPicker", h.Execute("key escape"));
-            Assert.Equal("human", entity.WatchedAttributes.GetString("skinModel"));
+            Assert.Contains("\"human\"", Model());
 
-            h.OnClient(() => picker.TryOpen());
-            entity.WatchedAttributes.SetString("skinModel", "dwarf");
-            h.OnClient(() => picker.TryClose());
-            Assert.Equal("dwarf", entity.WatchedAttributes.GetString("skinModel"));
+            foreach (var line in new[] { ".playermodel", "type model dwarf", "click confirm" }) h.Execute(line);
+            Assert.Contains("\"dwarf\"", Model());
         }
 
         [Fact]

@@ -178,48 +178,36 @@ namespace Games.Tests
 
         // ------------------------------------------------------------------ Discord account pairing
 
-        /// <summary>The link backend a Discord bridge mod hands in through DiscordLinkSystem.Provider.</summary>
-        class LinkBackend : IDiscordLinkProvider
-        {
-            public bool Linked;
-            public Task<(bool linked, string status, string link)> GetStatusAsync(string playerUid)
-                => Task.FromResult((Linked, Linked ? "disco#1" : null, Linked ? "2026-12-13" : null));
-            public (string code, int ttl) NewCode(IServerPlayer player) => ("K7Q2", 60);
-            public Task<bool> UnlinkAsync(string playerUid) { bool was = Linked; Linked = false; return Task.FromResult(was); }
-        }
-
         [Fact]
         public void DiscordPairingGivesACodeShowsTheLinkAndUnlinksAndSaysWhenNoBackendIsThere()
         {
             var h = Hosts.Start();
             var link = h.OnClient(() => h.Capi.ModLoader.GetModSystem<DiscordLinkSystem>());
+            // The profile's gear, its Discord page, then the page's "Get code".
+            foreach (var line in new[] { "/profile", "tick 2", "click 50 65", "tick 2", "click 105 312", "tick 4" }) h.Execute(line);
+            Assert.Equal((true, false), (link.State.Available, link.State.Linked));
+            string said = h.Execute("click 670 207") + h.Execute("tick 4");
+            string code = System.Text.RegularExpressions.Regex.Match(said, @"pairing code (\w+) for Player1").Groups[1].Value;
+            Assert.Equal((code, false), (link.State.Code, link.Waiting));
+            Assert.Equal(300, h.OnClient(() => link.CodeSecondsLeft));
+
+            Assert.Contains("disco#1 is linked to Player1.", h.Execute("/discordbot disco#1 /link code:" + code));
+            h.Tick(2);
+            Assert.Equal((true, "disco#1", null), (link.State.Linked, link.State.DiscordName, link.State.Code));
+
+            // Unlink, then "Really unlink?".
+            foreach (var line in new[] { "click 670 207", "tick 2", "click 517 207" }) h.Execute(line);
+            for (int i = 0; i < 20 && (link.Waiting || link.State.Linked); i++) { Thread.Sleep(20); h.Tick(1); }
+            Assert.Equal((false, null), (link.State.Linked, link.State.ErrorKey));
+            h.OnClient(() => link.Request("unlink"));
+            for (int i = 0; i < 20 && link.Waiting; i++) { Thread.Sleep(20); h.Tick(1); }
+            Assert.Equal("brinevan:discordlink-error-unlink", link.State.ErrorKey);
+
+            // Without a bridge mod there is no backend.
             DiscordLinkSystem.Provider = null;
             h.OnClient(() => link.Request("code"));
             h.Tick(2);
             Assert.False(link.State.Available);
-
-            var backend = new LinkBackend();
-            DiscordLinkSystem.Provider = backend;
-            try
-            {
-                h.OnClient(() => link.Request("code"));
-                h.Tick(2);
-                Assert.Equal(("K7Q2", false), (link.State.Code, link.Waiting));
-                Assert.Equal(60, h.OnClient(() => link.CodeSecondsLeft));
-
-                backend.Linked = true;
-                h.OnServer(() => DiscordLinkSystem.NotifyLinked(h.Sapi, h.Player.PlayerUID));
-                h.Tick(2);
-                Assert.Equal((true, "disco#1", null), (link.State.Linked, link.State.DiscordName, link.State.Code));
-
-                h.OnClient(() => link.Request("unlink"));
-                for (int i = 0; i < 20 && link.Waiting; i++) { Thread.Sleep(20); h.Tick(1); }
-                Assert.Equal((false, null), (link.State.Linked, link.State.ErrorKey));
-                h.OnClient(() => link.Request("unlink"));
-                for (int i = 0; i < 20 && link.Waiting; i++) { Thread.Sleep(20); h.Tick(1); }
-                Assert.Equal("brinevan:discordlink-error-unlink", link.State.ErrorKey);
-            }
-            finally { DiscordLinkSystem.Provider = null; }
         }
 
         // ------------------------------------------------------------------ player animations

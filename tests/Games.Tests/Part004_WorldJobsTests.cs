@@ -54,8 +54,9 @@ namespace Games.Tests
         [Fact]
         public void ABossNamedInTheUrlMapPlaysItsThemeFromTheUrlUntilTheSongStops()
         {
-            using var server = new Part004_WorldTests.TrackServer(Part004_WorldTests.SilentMp3(200));
-            var h = StartWithConfig("{ \"BossMusic\": { \"UrlMap\": { \"brinevan:duatguardian\": \"" + server.Url + "\" } } }");
+            var (server, url, _) = Part004_WorldTests.MusicStation();
+            using var station = server;
+            var h = StartWithConfig("{ \"BossMusic\": { \"UrlMap\": { \"brinevan:duatguardian\": \"" + url + "\" } } }");
             var boss = h.Spawn("brinevan:duatguardian", new Vec3d(X, Y, Z));
             h.Execute("tick 1");
             var music = h.OnClient(() => h.Capi.ModLoader.GetModSystem<BossMusicUrlSystem>());
@@ -63,8 +64,8 @@ namespace Games.Tests
             h.OnServer(() => ((Vintagestory.API.Server.IServerNetworkAPI)h.Sapi.Network).BroadcastEntityPacket(boss.EntityId, 201, song));
             h.Execute("tick 1");
             Assert.True(Part004_WorldTests.WaitFor(() => music.IsPlaybackActive));
-            Assert.Equal(server.Url, music.CurrentKey);
-            Assert.True(File.Exists(MusicCache.GetCachePathForUrl(server.Url)));
+            Assert.Equal(url, music.CurrentKey);
+            Assert.True(File.Exists(MusicCache.GetCachePathForUrl(url)));
 
             h.OnServer(() => ((Vintagestory.API.Server.IServerNetworkAPI)h.Sapi.Network).BroadcastEntityPacket(boss.EntityId, 202, null));
             h.Execute("tick 1");

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using GameHost;
 using MelneVio.BlockEntities.Altars;
@@ -192,46 +190,13 @@ namespace Games.Tests
 
         // ------------------------------------------------------------------ ambient music by URL
 
-        /// <summary>An MP3 of silent MPEG-1 layer III frames (mono, 128 kbit/s, 44.1 kHz; 417 bytes, about 26 ms each).</summary>
-        internal static byte[] SilentMp3(int frames)
+        /// <summary>A station (stubs/RadioStation) serving its tone under a name of its own, which no earlier game's music cache holds.</summary>
+        internal static (RadioStation.Station station, string url, string path) MusicStation()
         {
-            var data = new byte[frames * 417];
-            for (int i = 0; i < frames; i++) { data[i * 417] = 0xFF; data[i * 417 + 1] = 0xFB; data[i * 417 + 2] = 0x90; data[i * 417 + 3] = 0xC4; }
-            return data;
-        }
-
-        /// <summary>A web server on 127.0.0.1 that serves one file under /track.mp3 and counts the requests.</summary>
-        internal sealed class TrackServer : IDisposable
-        {
-            readonly HttpListener listener = new HttpListener();
-            public readonly string Url;
-            public int Requests;
-            public TrackServer(byte[] track)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-                Url = "http://127.0.0.1:" + port + "/" + Guid.NewGuid().ToString("N") + "/track.mp3";
-                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                listener.Start();
-                new Thread(() =>
-                {
-                    while (listener.IsListening)
-                    {
-                        HttpListenerContext ctx;
-                        try { ctx = listener.GetContext(); } catch { return; }
-                        Interlocked.Increment(ref Requests);
-                        try
-                        {
-                            bool found = ctx.Request.Url.AbsolutePath.EndsWith("/track.mp3");
-                            ctx.Response.StatusCode = found ? 200 : 404;
-                            if (found) ctx.Response.OutputStream.Write(track, 0, track.Length);
-                            ctx.Response.Close();
-                        }
-                        catch (Exception) { } // the client went away (a stopped game)
-                    }
-                }) { IsBackground = true }.Start();
-            }
-            public void Dispose() => listener.Close();
+            string folder = Directory.CreateTempSubdirectory("part004").FullName, name = Guid.NewGuid().ToString("N") + ".mp3";
+            File.Copy(Path.Combine(Host.RepositoryRoot(), "stubs/RadioStation/music/tone.mp3"), Path.Combine(folder, name));
+            var station = RadioStation.Station.Start(folder);
+            return (station, station.BaseUrl + "/" + name, "/" + name);
         }
 
         internal static bool WaitFor(Func<bool> condition)
@@ -243,14 +208,15 @@ namespace Games.Tests
         [Fact]
         public void StartAmbientMusicDownloadsTheTrackFromItsUrlAndPlaysItUntilStopped()
         {
-            using var server = new TrackServer(SilentMp3(200));
+            var (server, url, path) = MusicStation();
+            using var _ = server;
             var h = Hosts.Start();
             var music = h.OnClient(() => h.Capi.ModLoader.GetModSystem<AmbientMusicUrlSystem>());
-            h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, null, h.Player, "startambientmusic " + server.Url));
+            h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, null, h.Player, "startambientmusic " + url));
             h.Execute("tick 1");
             Assert.True(WaitFor(() => music.IsPlaybackActive));
-            Assert.Equal(server.Url, music.CurrentKey);
-            Assert.True(File.Exists(MusicCache.GetCachePathForUrl(server.Url)));
+            Assert.Equal(url, music.CurrentKey);
+            Assert.True(File.Exists(MusicCache.GetCachePathForUrl(url)));
 
             h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, null, h.Player, "stopambientmusic"));
             h.Execute("tick 1");
@@ -258,26 +224,27 @@ namespace Games.Tests
             Assert.Null(music.CurrentKey);
 
             // Played again, the track comes from the cache: the server is asked once.
-            h.OnClient(() => music.Start(server.Url));
+            h.OnClient(() => music.Start(url));
             Assert.True(WaitFor(() => music.IsPlaybackActive));
-            Assert.Equal(1, server.Requests);
+            Assert.Equal(1, server.Count(path));
         }
 
         [Fact]
         public void AmbientMusicThatCannotBeFetchedNeverPlaysAndAMutedPlayerStartsNothing()
         {
-            using var server = new TrackServer(SilentMp3(10));
+            var (server, url, path) = MusicStation();
+            using var _ = server;
             var h = Hosts.Start();
             var music = h.OnClient(() => h.Capi.ModLoader.GetModSystem<AmbientMusicUrlSystem>());
-            string missing = server.Url.Replace("track.mp3", "missing.mp3");
+            string missing = server.BaseUrl + "/missing.mp3";
             h.OnClient(() => music.Start(missing));
             Assert.True(WaitFor(() => music.LastError != null));
             Assert.False(music.IsPlaybackActive);
             Assert.False(File.Exists(MusicCache.GetCachePathForUrl(missing)));
 
             h.OnClient(() => music.SetUserMuted(true));
-            Assert.False(h.OnClient(() => music.Start(server.Url)));
-            Assert.Equal(1, server.Requests);
+            Assert.False(h.OnClient(() => music.Start(url)));
+            Assert.Equal((1, 0), (server.Count("/missing.mp3"), server.Count(path)));
         }
 
 
