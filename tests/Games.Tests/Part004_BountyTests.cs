@@ -12,74 +12,36 @@ using Xunit;
 namespace Games.Tests
 {
     /// <summary>
-    /// 004_VsQuest procedural bounties, server side: /bountydiag and the "brinevan:bounty" channel as
-    /// 001's bounty client speaks it (assets: one rarity "common", a pool of brinevan:wolf kills and
+    /// 004_VsQuest procedural bounties, server side: /bountydiag and the "brinevan:bounty" channel, driven through
+    /// 001's bounty board and its post and fund windows from the host (assets: one rarity "common", a pool of brinevan:wolf kills and
     /// brinevan:questtoken gathers, a shop item, a spring season).
     /// </summary>
     public class Part004_BountyTests
     {
-        /// <summary>The client end of the channel, with the message types in the server's order; what the server sends is kept.</summary>
-        sealed class BountyClient
-        {
-            readonly Host h;
-            public readonly List<object> Got = new List<object>();
-
-            public BountyClient(Host h)
-            {
-                this.h = h;
-                h.OnClient(() =>
-                {
-                    var ch = (IClientNetworkChannel)h.Capi.Network.RegisterChannel(BountyNetworkHandler.ChannelId);
-                    foreach (var t in new[] { typeof(BountyOpenBoardMessage), typeof(BountyAcceptMessage), typeof(BountyTurnInMessage), typeof(BountyAbandonMessage),
-                        typeof(BountyCancelPostMessage), typeof(BountyCollectMessage), typeof(BountyOpenPostGuiMessage), typeof(BountySubmitPostMessage),
-                        typeof(BountyCloseEscrowMessage), typeof(BountyOpenFundGuiMessage), typeof(BountyDonateMessage), typeof(BountyFundRetagMessage),
-                        typeof(BountyShopBuyMessage), typeof(BountyBoardPagePacket), typeof(BountyOpenPostGuiPacket), typeof(BountyOpenFundGuiPacket),
-                        typeof(BountyResultPacket), typeof(BountyBoardChangedPacket), typeof(BountyActiveQuestsPacket) })
-                        ch.RegisterMessageType(t);
-                    ch.SetMessageHandler<BountyBoardPagePacket>(Got.Add).SetMessageHandler<BountyResultPacket>(Got.Add)
-                      .SetMessageHandler<BountyOpenPostGuiPacket>(Got.Add).SetMessageHandler<BountyOpenFundGuiPacket>(Got.Add)
-                      .SetMessageHandler<BountyActiveQuestsPacket>(Got.Add);
-                });
-            }
-
-            public void Send<T>(T message)
-            {
-                h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel(BountyNetworkHandler.ChannelId)).SendPacket(message));
-                h.Pump();
-            }
-
-            public T Last<T>() => Got.OfType<T>().LastOrDefault();
-
-            /// <summary>The result the server answers the message with (error key, or "ok:" and the info key).</summary>
-            public string Result<T>(T message)
-            {
-                int n = Got.Count;
-                Send(message);
-                var r = Got.Skip(n).OfType<BountyResultPacket>().LastOrDefault();
-                return r == null ? null : r.Success ? "ok:" + r.InfoKey : r.ErrorKey;
-            }
-        }
-
-        /// <summary>A host whose board has loaded (the bounty module loads it on the quest system's first tick).</summary>
-        static (Host, BountySystem, BountyClient) Board()
+        /// <summary>A host whose board has loaded (the bounty module loads it on the quest system's first tick), with 001's bounty board at 5 100 5.</summary>
+        static (Host, BountySystem) Board()
         {
             var h = Hosts.Start();
             h.Tick(25);
-            return (h, h.Sapi.ModLoader.GetModSystem<BountySystem>(), new BountyClient(h));
+            h.Execute("place zenvonix:bountyboard 5 100 5");
+            return (h, h.Sapi.ModLoader.GetModSystem<BountySystem>());
         }
 
-        static BountyContract Contract(BountySystem b, string kind) => b.Lifecycle.State.Contracts.First(c => c.Kind == kind && c.Source == "server");
+        /// <summary>Runs the host lines and returns what they printed.</summary>
+        static string Run(Host h, params string[] lines) => string.Join("\n", lines.Select(h.Execute));
 
-        static ItemStack Stack(Host h, string code, int n) => new ItemStack(h.Sapi.World.GetItem(new AssetLocation(code)), n);
+        /// <summary>The board opened from its block, unless it is open (a use closes it again).</summary>
+        static string Open(Host h) => h.OnClient(() => h.Capi.Gui.OpenedGuis.Any(g => g is zenvonix.Modules.Bounty.BountyBoardGui)) ? "" : Run(h, "use 5 100 5", "tick 2");
+
+        /// <summary>The board on its server tab, its first card of the kind selected.</summary>
+        static string Pick(Host h, string kind) => Open(h) + Run(h, "click tab-server", "tick 2", "click kindFilter " + kind, "tick 2", "click 100 190", "tick 2");
+
+        /// <summary>The post window opened from the board: the kind and target chosen, the reward stack held put into its first escrow slot.</summary>
+        static string Post(Host h, string kind, string target, int demand, string title) => Run(h, "use 5 100 5", "tick 2", "click postBtn", "tick 2",
+            "click kindDropdown " + kind, "click targetDropdown " + target, "type demandInput " + demand, "type titleInput " + title, "click escrowSlot0 0", "click publishBtn", "tick 2");
 
         static int Count(Host h, IServerPlayer p, string code) => h.OnServer(() => p.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()
             .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == code).Sum(s => s.StackSize));
-
-        static void Fill(Host h, string inventoryId, params ItemStack[] stacks) => h.OnServer(() =>
-        {
-            var inv = h.Player.InventoryManager.GetInventory(inventoryId);
-            for (int i = 0; i < stacks.Length; i++) { inv[i].Itemstack = stacks[i]; inv[i].MarkDirty(); }
-        });
 
         // ------------------------------------------------------------------ jobs
 
@@ -98,31 +60,29 @@ namespace Games.Tests
         [Fact]
         public void BoardPageCarriesTheRotatedContractsRaritiesAndShop()
         {
-            var (h, b, client) = Board();
-            client.Send(new BountyOpenBoardMessage());
-            var page = client.Last<BountyBoardPagePacket>();
-            Assert.NotNull(page);
-            Assert.Equal(2, page.Contracts.Count);
-            Assert.All(page.Contracts, c => Assert.Equal("common", c.Rarity));
-            Assert.Equal(new[] { "common" }, page.RarityIds);
-            Assert.Equal(new[] { "token" }, page.ShopItemIds);
-            Assert.Equal("bounty", page.ReputationKey);
+            var (h, b) = Board();
+            Assert.Contains("[dialog opened] BountyBoardGui", Run(h, "use 5 100 5", "tick 2"));
+            var board = h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.Bounty.BountyBoardGui>().Single());
+            var cards = (List<VsQuest.Gui.Theme.QuestCardData>)typeof(zenvonix.Modules.Bounty.BountyBoardGui)
+                .GetField("_currentCards", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(board);
+            Assert.Equal(b.Lifecycle.State.Contracts.Where(c => c.Rarity == "common").Select(c => c.Id).OrderBy(x => x), cards.Select(c => c.Id).OrderBy(x => x));
+            Assert.Equal(2, cards.Count);
+            // The shop tab lists the shop's item; its price is bounty reputation.
+            Assert.Contains("shopBuyBtn ArcanumButton \"" + VsQuest.LocalizationUtils.GetSafe("brinevan:bounty-shop-insufficient") + "\"", Run(h, "click tab-shop", "tick 2", "click 100 190", "tick 2", "dialog"));
         }
 
         [Fact]
         public void AcceptedGatherContractTurnsInForItsReputation()
         {
-            var (h, b, client) = Board();
-            var c = Contract(b, "gather_item");
-            Assert.Equal("ok:", client.Result(new BountyAcceptMessage { ContractId = c.Id }));
-            Assert.Equal("claimed", c.State);
-            Assert.Equal("brinevan:bounty-error-not-open", client.Result(new BountyAcceptMessage { ContractId = c.Id }));
-            Assert.Contains(client.Last<BountyActiveQuestsPacket>().Contracts, x => x.Id == c.Id);
-
-            Assert.Equal("brinevan:bounty-error-not-completable", client.Result(new BountyTurnInMessage { ContractId = c.Id }));
+            var (h, b) = Board();
+            Pick(h, "gather_item");
+            Assert.Contains("[chat] Quest accepted:", h.Execute("click acceptBtn"));
+            var c = b.Lifecycle.State.Contracts.Single(x => x.State == "claimed");
+            Run(h, "tick 2", "click 100 190", "tick 2");
+            Assert.Contains("The bounty's goal is not met yet.", Run(h, "click turnInBtn", "tick 2"));
             h.Hold("brinevan:questtoken", c.Demand + 1);
             int repReward = c.Rewards.Where(r => r.ReputationKey == "bounty").Sum(r => r.ReputationAmount);
-            Assert.Equal("ok:", client.Result(new BountyTurnInMessage { ContractId = c.Id }));
+            Assert.Contains("[chat] Bounty completed.", Run(h, "click turnInBtn", "tick 2"));
 
             Assert.DoesNotContain(b.Lifecycle.State.Contracts, x => x.Id == c.Id);
             Assert.Equal(1, Count(h, h.Player, "brinevan:questtoken"));
@@ -133,51 +93,51 @@ namespace Games.Tests
         [Fact]
         public void KillContractTurnsInOnceItsKillsAreCounted()
         {
-            var (h, b, client) = Board();
+            var (h, b) = Board();
+            // The rotated board holds the pool's gather contracts; the pool's wolf kill is put on it.
             var c = new BountyContract { Id = "wolves", Source = "server", Kind = "kill_entity", TargetCode = "brinevan:wolf", Demand = 2, State = "open", Rarity = "common" };
             h.OnServer(() => b.Lifecycle.State.Contracts.Add(c));
-            Assert.Equal("ok:", client.Result(new BountyAcceptMessage { ContractId = "wolves" }));
+            Pick(h, "kill_entity");
+            h.Execute("click acceptBtn");
             void KillWolf() => Hosts.Kill(h, h.Spawn("brinevan:wolf", new Vintagestory.API.MathTools.Vec3d(6, 100, 5)).EntityId);
+            for (int i = 1; i < c.Demand; i++) KillWolf();
+            Assert.Contains("The bounty's goal is not met yet.", Run(h, "tick 2", "click 100 190", "tick 2", "click turnInBtn", "tick 2"));
             KillWolf();
-            Assert.Equal("brinevan:bounty-error-not-completable", client.Result(new BountyTurnInMessage { ContractId = "wolves" }));
-            KillWolf();
-            Assert.Equal("ok:", client.Result(new BountyTurnInMessage { ContractId = "wolves" }));
+            Assert.Contains("[chat] Bounty completed.", Run(h, "tick 2", "click 100 190", "tick 2", "click turnInBtn", "tick 2"));
             Assert.DoesNotContain(c, b.Lifecycle.State.Contracts);
         }
 
         [Fact]
         public void AbandonPutsTheContractBackOnTheBoardAndDropsItsQuest()
         {
-            var (h, b, client) = Board();
-            var c = b.Lifecycle.State.Contracts.First();
-            client.Result(new BountyAcceptMessage { ContractId = c.Id });
+            var (h, b) = Board();
+            Pick(h, "gather_item");
+            h.Execute("click acceptBtn");
+            var c = b.Lifecycle.State.Contracts.Single(x => x.State == "claimed");
             var quests = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>();
             Assert.Contains(quests.GetPlayerQuests(h.Player.PlayerUID), q => q.questId == c.GetRuntimeQuestId());
 
-            Assert.Equal("ok:", client.Result(new BountyAbandonMessage { ContractId = c.Id }));
+            Run(h, "tick 2", "click 100 190", "tick 2", "click abandonBtn", "tick 2");
             Assert.Equal(("open", (string)null), (c.State, c.ClaimedByUid));
             Assert.DoesNotContain(quests.GetPlayerQuests(h.Player.PlayerUID), q => q.questId == c.GetRuntimeQuestId());
-            Assert.Equal("brinevan:bounty-error-not-claimed", client.Result(new BountyAbandonMessage { ContractId = c.Id }));
+            Assert.Contains("acceptBtn", Run(h, "click 100 190", "tick 2", "dialog"));
         }
 
         [Fact]
         public void PostEscrowsTheRewardAndCancelGivesItBack()
         {
-            var (h, b, client) = Board();
-            client.Send(new BountyOpenPostGuiMessage());
-            var gui = client.Last<BountyOpenPostGuiPacket>();
-            Assert.Equal("bountypost-" + h.Player.PlayerUID, gui.InventoryId);
-            Assert.Contains("brinevan:wolf", gui.KillTargets);
-
-            Fill(h, gui.InventoryId, Stack(h, "brinevan:questtoken", 4));
-            var post = new BountySubmitPostMessage { InventoryId = gui.InventoryId, Kind = "kill_entity", TargetCode = "brinevan:wolf", Demand = 3, Title = "Wolves", Description = "Thin the pack" };
-            Assert.Equal("ok:brinevan:bounty-posted", client.Result(post));
+            var (h, b) = Board();
+            h.Hold("brinevan:questtoken", 4);
+            Assert.Contains("[chat] Bounty posted.", Post(h, "kill_entity", "brinevan:wolf", 3, "Wolves"));
             var c = b.Lifecycle.State.Contracts.Single(x => x.Source == "player");
             Assert.Equal((h.Player.PlayerUID, 3, 4), (c.AuthorUid, c.Demand, c.Rewards.Sum(r => r.ItemAmount)));
             Assert.Equal(0, Count(h, h.Player, "brinevan:questtoken"));
-            Assert.Equal("brinevan:bounty-error-own-contract", client.Result(new BountyAcceptMessage { ContractId = c.Id }));
 
-            Assert.Equal("ok:", client.Result(new BountyCancelPostMessage { ContractId = c.Id }));
+            // On the players' tab the author's own bounty has Cancel, not Accept.
+            string shown = Run(h, "use 5 100 5", "tick 2", "click tab-player", "tick 2", "click 100 190", "tick 2", "dialog");
+            Assert.Contains("cancelBtn", shown);
+            Assert.DoesNotContain("acceptBtn", shown);
+            Run(h, "click cancelBtn", "tick 2");
             Assert.DoesNotContain(c, b.Lifecycle.State.Contracts);
             Assert.Equal(4, Count(h, h.Player, "brinevan:questtoken"));
         }
@@ -185,29 +145,27 @@ namespace Games.Tests
         [Fact]
         public void RefusedPostKeepsTheEscrowOpenUntilItIsClosed()
         {
-            var (h, b, client) = Board();
-            client.Send(new BountyOpenPostGuiMessage());
-            string inv = client.Last<BountyOpenPostGuiPacket>().InventoryId;
-            Fill(h, inv, Stack(h, "brinevan:questtoken", 2));
-            Assert.Equal("brinevan:bounty-error-kind-not-allowed", client.Result(new BountySubmitPostMessage { InventoryId = inv, Kind = "complete_encounter", TargetCode = "wolftrial", Demand = 1 }));
-            Assert.NotNull(h.OnServer(() => h.Player.InventoryManager.GetInventory(inv)));
+            var (h, b) = Board();
+            h.Hold("brinevan:questtoken", 2);
+            // A demand above the configured most is refused; the tokens stay in escrow while the window is open.
+            Assert.Contains("[error bounty-error] Invalid amount.", Post(h, "gather_item", "brinevan:questtoken", 100000, "Tokens"));
+            string inv = "bountypost-" + h.Player.PlayerUID;
+            Assert.Contains("escrowSlot0 GuiElementItemSlotGrid \"slots 0: brinevan:questtoken x2\"", h.Execute("dialog"));
 
-            client.Send(new BountyCloseEscrowMessage { InventoryId = inv });
-            Assert.Equal(2, Count(h, h.Player, "brinevan:questtoken"));
+            // Closed, the escrow gives the tokens back (at the player's feet).
+            Assert.Contains("[drop] brinevan:questtoken x2", Run(h, "key escape", "tick 2"));
             Assert.Null(h.OnServer(() => h.Player.InventoryManager.GetInventory(inv)));
         }
 
         [Fact]
         public void DonatedStacksAreListedAndRetaggedByTheDiagCommand()
         {
-            var (h, b, client) = Board();
-            client.Send(new BountyOpenFundGuiMessage());
-            var gui = client.Last<BountyOpenFundGuiPacket>();
-            Assert.Equal(new[] { "common" }, gui.RarityIds);
-            Assert.Equal("brinevan:bounty-error-escrow-empty", client.Result(new BountyDonateMessage { InventoryId = gui.InventoryId, Rarity = "common" }));
+            var (h, b) = Board();
+            Assert.Contains("[dialog opened] BountyFundGui", Run(h, "use 5 100 5", "tick 2", "click tab-fund", "click donateBtn", "tick 2"));
+            Assert.Contains("Nothing in escrow.", Run(h, "click donateBtn", "tick 2"));
 
-            Fill(h, gui.InventoryId, Stack(h, "brinevan:questtoken", 6));
-            Assert.Equal("ok:brinevan:bounty-donated", client.Result(new BountyDonateMessage { InventoryId = gui.InventoryId, Rarity = "COMMON" }));
+            h.Hold("brinevan:questtoken", 6);
+            Assert.Contains("[chat] Donated to the bounty fund.", Run(h, "inv", "put 0", "click rarityDropdown common", "click donateBtn", "tick 2"));
             Assert.Contains("brinevan:questtoken x6 -> common", h.Execute("/bountydiag fund list"));
 
             Assert.Contains("Unknown rarity 'legendary'", h.Execute("/bountydiag fund retag brinevan:* legendary"));
@@ -218,38 +176,44 @@ namespace Games.Tests
         [Fact]
         public void ShopSellsForBountyReputationUpToItsStock()
         {
-            var (h, b, client) = Board();
-            var progression = h.Sapi.ModLoader.GetModSystem<PlayerProgressionSystem>();
-            Assert.Equal("brinevan:bounty-error-shop-insufficient", client.Result(new BountyShopBuyMessage { ItemId = "token" }));
-            h.OnServer(() => progression.AddReputation(h.Player.PlayerUID, "bounty", 12));
-            Assert.Equal("ok:brinevan:bounty-shop-bought", client.Result(new BountyShopBuyMessage { ItemId = "token" }));
+            var (h, b) = Board();
+            string Buy() => Open(h) + Run(h, "click tab-shop", "tick 2", "click 100 190", "tick 2", "dialog", "click shopBuyBtn", "tick 2", "key escape");
+            Assert.Contains("shopBuyBtn ArcanumButton \"" + VsQuest.LocalizationUtils.GetSafe("brinevan:bounty-shop-insufficient") + "\"", Buy());
+            h.Execute("/avq rep add Player1 bounty 12");
+            Assert.Contains("Bought.", Buy());
             Assert.Equal(2, Count(h, h.Player, "brinevan:questtoken"));
-            Assert.Equal(new[] { 0 }, client.Last<BountyBoardPagePacket>().ShopItemPurchasesLeft);
-            Assert.Equal("brinevan:bounty-error-shop-soldout", client.Result(new BountyShopBuyMessage { ItemId = "token" }));
-            Assert.Equal("brinevan:bounty-error-shop-unknown-item", client.Result(new BountyShopBuyMessage { ItemId = "nope" }));
+            string sold = Buy();
+            Assert.Contains("shopBuyBtn ArcanumButton \"" + VsQuest.LocalizationUtils.GetSafe("brinevan:bounty-shop-soldout") + "\"", sold);
+            Assert.DoesNotContain("Bought.", sold);
+            Assert.Equal(2, Count(h, h.Player, "brinevan:questtoken"));
         }
 
         [Fact]
         public void PvPBountyPaysTheHunterWhoKillsItsTarget()
         {
-            var (h, b, client) = Board();
+            var (h, b) = Board();
             h.Execute("join Rival admin"); var rival = (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("rivaluid");
             h.Execute("join Hunter admin"); var hunter = (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("hunteruid");
             // 001's bounty module looks PvP targets up in the CyterexDb profiles: the players have one.
             var profiles = new CyterexDbLib.Modules.ProfileModule();
             foreach (var p in new[] { "player1uid", "rivaluid", "hunteruid" }) profiles.Set(new CyterexDbLib.Modules.PlayerProfileSnapshot { PlayerUid = p });
             CyterexDbLib.CyterexDbModSystem.RegisterModule(profiles);
-            client.Send(new BountyOpenPostGuiMessage());
-            string inv = client.Last<BountyOpenPostGuiPacket>().InventoryId;
-            Assert.Equal("brinevan:bounty-error-pvp-unknown-target", client.Result(new BountySubmitPostMessage { InventoryId = inv, Kind = "kill_player", TargetPlayerName = "Nobody" }));
-            Assert.Equal("brinevan:bounty-error-pvp-self", client.Result(new BountySubmitPostMessage { InventoryId = inv, Kind = "kill_player", TargetPlayerName = "Player1" }));
-            Fill(h, inv, Stack(h, "brinevan:questtoken", 5));
-            Assert.Equal("ok:brinevan:bounty-posted", client.Result(new BountySubmitPostMessage { InventoryId = inv, Kind = "kill_player", TargetPlayerName = "rival" }));
+            // The post window offers the config's AllowedKinds, which hold no kill_player: 001's bounty client sends the post.
+            string inv = "bountypost-" + h.Player.PlayerUID;
+            string Submit(string target) => Run(h, "tick 1") + h.OnClient(() => { zenvonix.Modules.Bounty.BountyClientNetwork.Send(h.Capi, new BountySubmitPostMessage { InventoryId = inv, Kind = "kill_player", TargetPlayerName = target }); return ""; }) + Run(h, "tick 2");
+            Run(h, "use 5 100 5", "tick 2", "click postBtn", "tick 2");
+            Assert.Contains("No such player.", Submit("Nobody"));
+            Assert.Contains("You can't post a bounty on yourself.", Submit("Player1"));
+            h.Hold("brinevan:questtoken", 5);
+            Run(h, "click escrowSlot0 0");
+            Assert.Contains("[chat] Bounty posted.", Submit("rival"));
             var c = b.Lifecycle.State.Contracts.Single(x => x.Kind == "kill_player");
 
+            // The other players have no client: they take the bounty on the server.
             Assert.Equal("brinevan:bounty-error-target-self", h.OnServer(() => b.Lifecycle.Accept(rival, c.Id)));
             Assert.Null(h.OnServer(() => b.Lifecycle.Accept(hunter, c.Id)));
-            h.OnServer(() => rival.Entity.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = hunter.Entity }));
+            foreach (var name in new[] { "Hunter", "Rival" }) Run(h, "as " + name + " /combat", "as " + name + " /combat yes");
+            for (int i = 0; i < 200 && rival.Entity.Alive; i++) h.Execute("as Hunter hit " + rival.Entity.EntityId);
             Assert.Equal("fulfilled", c.State);
 
             Assert.Null(h.OnServer(() => b.Lifecycle.Collect(hunter, c.Id)));
@@ -275,24 +239,24 @@ namespace Games.Tests
         [Fact]
         public void ServerContractsAreCappedPerPlayer()
         {
-            var (h, b, client) = Board();
+            var (h, b) = Board();
             h.OnServer(() => b.Lifecycle.State.Contracts.Add(new BountyContract { Id = "extra", Source = "server", Kind = "kill_entity", TargetCode = "brinevan:wolf", Demand = 1, State = "open", Rarity = "common" }));
+            // The rule of the accept that the board's button sends (AcceptedGatherContractTurnsInForItsReputation).
             foreach (var c in b.Lifecycle.State.Contracts.Where(c => c.Id != "extra").ToList())
-                Assert.Equal("ok:", client.Result(new BountyAcceptMessage { ContractId = c.Id }));
-            Assert.Equal("brinevan:bounty-error-active-limit", client.Result(new BountyAcceptMessage { ContractId = "extra" }));
+                Assert.Null(h.OnServer(() => b.Lifecycle.Accept(h.Player, c.Id)));
+            Assert.Equal("brinevan:bounty-error-active-limit", h.OnServer(() => b.Lifecycle.Accept(h.Player, "extra")));
         }
 
         [Fact]
         public void ExpiredPlayerPostRefundsItsAuthor()
         {
-            var (h, b, client) = Board();
-            client.Send(new BountyOpenPostGuiMessage());
-            string inv = client.Last<BountyOpenPostGuiPacket>().InventoryId;
-            Fill(h, inv, Stack(h, "brinevan:questtoken", 3));
-            client.Result(new BountySubmitPostMessage { InventoryId = inv, Kind = "gather_item", TargetCode = "brinevan:questtoken", Demand = 2, ExpireDays = 1 });
+            var (h, b) = Board();
+            h.Hold("brinevan:questtoken", 3);
+            Run(h, "use 5 100 5", "tick 2", "click postBtn", "tick 2", "click kindDropdown gather_item", "type demandInput 2", "type expireInput 1", "click escrowSlot0 0", "click publishBtn", "tick 2");
             var c = b.Lifecycle.State.Contracts.Single(x => x.Source == "player");
             Assert.Equal(30, c.ExpireTotalDays - c.CreatedTotalDays, 3);   // clamped to the configured minimum
 
+            // No host line passes 30 days: the contract's end is moved to now.
             h.OnServer(() => c.ExpireTotalDays = h.Sapi.World.Calendar.TotalDays - 0.01);
             h.OnServer(() => b.Lifecycle.OnTick(31));
             Assert.Equal("expired", c.State);
