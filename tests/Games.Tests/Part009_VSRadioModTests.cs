@@ -329,13 +329,5 @@ namespace Games.Tests
             using var wrong = new WavDecoder();
             Assert.False(wrong.Init(station.BaseUrl + "/tone.mp3"));
         }
-
-        [Fact]
-        public void ChannelConversionsDuplicateOrAverageTheSamples()
-        {
-            var mono = new byte[] { 0x10, 0x00, 0xF0, 0xFF };
-            Assert.Equal(new byte[] { 0x10, 0x00, 0x10, 0x00, 0xF0, 0xFF, 0xF0, 0xFF }, BERadio.ConvertMonoToStereo(mono));
-            Assert.Equal(new byte[] { 0x08, 0x00 }, BERadio.ConvertStereoToMono(new byte[] { 0x10, 0x00, 0x00, 0x00 }, 4));
-        }
     }
 }

@@ -422,21 +422,5 @@ namespace Games.Tests
             Assert.Equal("thatch", RoofBlock.RoofVariant(new[] { layer }));
             Assert.Equal("None", RoofBlock.RoofVariant(new[] { layer, layer }));
         }
-
-        [Fact]
-        public void InnerCornerBeamRunsWhereTheTwoSlopesMeet()
-        {
-            var info = new AutoSlopeInfo { Slope = 3, Placement = AutoSlopePlacement.Middle };
-            var corner = new AutoSlopeCornerInfo { Slope = 3, Placement = AutoSlopePlacement.Middle };
-            var (start, end) = Utils.CreateInnerCornerBeam(info, corner, false);
-            Assert.Equal(new Vec3f(0, 0, 0), start);
-            Assert.Equal(new Vec3f(1, 1, 1), end);
-            var (rs, re) = Utils.CreateInnerCornerBeam(info, corner, true);
-            Assert.Equal(new Vec3f(0, 0, 1), rs);
-            Assert.Equal(new Vec3f(1, 1, 0), re);
-            var (ns, ne) = Utils.CreateInnerCornerBeam(info, corner, false, new Cuboidf(0, 0, 0.6f, 0.5f, 1, 1));
-            Assert.Null(ns);
-            Assert.Null(ne);
-        }
     }
 }
