@@ -935,10 +935,11 @@ namespace GameHost
             if (!ev.Handled) hk?.Handler?.Invoke(map);
         });
 
-        // The client's copy of the player's inventories follows the server's.
+        // The client's copy of the player's inventories (hotbar, backpack, worn clothes) follows the server's.
         void SyncInventory()
         {
-            foreach (var (s, c) in new[] { (Player.InventoryManagerNative.Hotbar, ClientPlayer.InventoryManagerNative.Hotbar), (Player.InventoryManagerNative.Backpack, ClientPlayer.InventoryManagerNative.Backpack) })
+            InventoryBase Worn(IPlayer p) => (InventoryBase)p.InventoryManager.GetOwnInventory(GlobalConstants.characterInvClassName);
+            foreach (var (s, c) in new (InventoryBase, InventoryBase)[] { (Player.InventoryManagerNative.Hotbar, ClientPlayer.InventoryManagerNative.Hotbar), (Player.InventoryManagerNative.Backpack, ClientPlayer.InventoryManagerNative.Backpack), (Worn(Player), Worn(ClientPlayer)) })
                 for (int i = 0; i < s.Count; i++)
                 {
                     // A client stack that already matches the server's stays the same object, as the game sends only changed slots.

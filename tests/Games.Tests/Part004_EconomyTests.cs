@@ -272,14 +272,6 @@ namespace Games.Tests
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
         }
 
-        class Skin : EntityBehaviorTexturedClothing
-        {
-            readonly InventoryBase inventory;
-            public Skin(Vintagestory.API.Common.Entities.Entity entity, InventoryBase inventory) : base(entity) { this.inventory = inventory; }
-            public override InventoryBase Inventory => inventory;
-            public override string PropertyName() => "skin";
-        }
-
         [Fact]
         public void RenderPatchesShowTheTransmoggedLookInIconsWornShapesAndSkins()
         {
@@ -291,14 +283,11 @@ namespace Games.Tests
             var renderer = new InventoryItemRenderer(h.Client);
             Assert.Equal("brinevan:festivehat", Look(() => { renderer.RenderItemstackToGui(new DummySlot(helm), 0, 0, 0, 32, -1, 0); return renderer.LastRenderedStack; }));
             Assert.Equal("brinevan:festivehat", Look(() => { InventoryItemRenderer.GetItemStackRenderInfo(h.Client, new DummySlot(helm), EnumItemRenderTarget.Gui, 0); return InventoryItemRenderer.LastRenderInfoStack; }));
-            Assert.Equal("brinevan:festivehat", Look(() =>
-            {
-                var inv = new InventoryGeneric(1, "skin-test", h.Capi);
-                inv[0].Itemstack = helm;
-                var skin = new Skin(h.ClientPlayer.Entity, inv);
-                skin.reloadSkin();
-                return skin.SkinStacks.Single();
-            }));
+            // Worn (the helm put into the head slot of the character inventory), the player's skin shows the hat.
+            string where = h.Execute("inv");
+            int slot = int.Parse(System.Text.RegularExpressions.Regex.Match(where, @"hotbar-player1uid[^\[]*?\n  (\d+): brinevan:wardenhelm").Groups[1].Value);
+            foreach (var line in new[] { "inv hotbar", "take " + slot, "inv character", "put 0", "tick 1" }) h.Execute(line);
+            Assert.Equal("brinevan:festivehat", Look(() => h.ClientPlayer.Entity.GetBehavior<EntityBehaviorTexturedClothing>().SkinStacks.Single()));
 
             h.OnServer(() =>
             {

@@ -243,14 +243,14 @@ namespace Games.Tests
             h.Execute("hold game:saw-iron");
             var renderer = VSRoofingModSystem.BeamHighlightRenderer;
             var key = typeof(AutoRoofBeamHighlightRenderer).GetField("activeBeamKey", BindingFlags.NonPublic | BindingFlags.Instance);
-            // The chunk tesselator draws the roof first, which builds its beam meshes.
-            ((BlockEntity)C(h)).OnTesselation(new Mesher(), h.Capi.Tesselator);
+            // The client's chunk tesselator drew the roof as it arrived, which built its beam meshes; the host aims at the block's
+            // top middle, far from every beam, so the cursor's point is set on a beam; each tick renders a frame.
             h.ClientPlayer.CurrentBlockSelection = new BlockSelection { Position = At.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0.5, 0) };
-            renderer.OnRenderFrame(0.05f, EnumRenderStage.Opaque);
+            h.Execute("tick 1");
             Assert.Equal(new Beam { Start = new Vec3f(0, 0, 0), End = new Vec3f(1, 1, 0) }.Key(), key.GetValue(renderer));
 
             h.Execute("hold game:hammer-iron");
-            renderer.OnRenderFrame(0.05f, EnumRenderStage.Opaque);
+            h.Execute("tick 1");
             Assert.Null(key.GetValue(renderer));
         }
 
@@ -305,8 +305,6 @@ namespace Games.Tests
             Assert.Equal("drygrass", c.MaterialsReadOnly[0].Primary.Collectible.Code.Path);
             Assert.Equal(2, c.MaterialsReadOnly[0].Primary.StackSize);
         }
-
-        class Mesher : ITerrainMeshPool { public void AddMeshData(MeshData data, int lodlevel = 1) { } }
 
         // ---- rules and error paths ----
 

@@ -25,6 +25,8 @@ namespace Vintagestory.Client.NoObf
         /// <summary>The client API as the engine's field (read by reflection); the host sets it with Api.</summary>
         public ClientCoreAPI api;
         public IClientPlayer Player => PlayerNative;
+        /// <summary>The mesh pool the chunk tesselator hands the block entities it draws.</summary>
+        public readonly ChunkMeshPool MeshPool = new ChunkMeshPool();
         public override EnumAppSide Side => EnumAppSide.Client;
         public override IPlayer[] AllOnlinePlayers => PlayerNative == null ? Array.Empty<IPlayer>() : new IPlayer[] { PlayerNative };
         public override IPlayer[] AllPlayers => AllOnlinePlayers;
@@ -81,10 +83,23 @@ namespace Vintagestory.Client.NoObf
                 BlockEntities[be.Pos] = be;
                 be.FromTreeAttributes(tree, this);
                 be.Initialize(Api);
+                Tesselate(be);
             }
         }
+        /// <summary>The chunk tesselator draws the block entity again (its OnTesselation into the mesh pool), as the game does when its chunk is redrawn.</summary>
+        void Tesselate(BlockEntity be)
+        {
+            try { be?.OnTesselation(MeshPool, Api.Tesselator); }
+            catch (Exception e) { Logger?.Error("Exception in the tesselation of {0}: {1}", be.GetType().Name, e); }
+        }
         public void ReceiveClaims(List<LandClaim> claims) { All.Clear(); All.AddRange(claims); }
-        public void ReceiveBlockEntityData(BlockPos pos, TreeAttribute tree) => GetBlockEntity(pos)?.FromTreeAttributes(tree, this);
+        public void ReceiveBlockEntityData(BlockPos pos, TreeAttribute tree)
+        {
+            var be = GetBlockEntity(pos);
+            if (be == null) return;
+            be.FromTreeAttributes(tree, this);
+            Tesselate(be);
+        }
         public void ReceiveEntity(Entity serverEntity, byte[] watchedAttributes)
         {
             if (LoadedEntities.ContainsKey(serverEntity.EntityId)) return;
@@ -97,7 +112,8 @@ namespace Vintagestory.Client.NoObf
             e.Pos.SetFrom(serverEntity.ServerPos); e.ServerPos.SetFrom(serverEntity.ServerPos);
             e.WatchedAttributes = new SyncedTreeAttribute { attributes = TreeAttribute.CreateFromBytes(watchedAttributes).attributes };
             base.SpawnEntity(e);
-            if (e is EntityPlayer ep && ep.PlayerUID == PlayerNative?.PlayerUID) { PlayerNative.Entity = ep; ((ClientEventManager)Api.EventNative).TriggerPlayerEntitySpawn(PlayerNative); }
+            // The own player's skin is drawn over the clothes it wears.
+            if (e is EntityPlayer ep && ep.PlayerUID == PlayerNative?.PlayerUID) { ep.AddBehavior(new Vintagestory.GameContent.EntityBehaviorExtraSkinnable(ep)); PlayerNative.Entity = ep; ((ClientEventManager)Api.EventNative).TriggerPlayerEntitySpawn(PlayerNative); }
         }
         /// <summary>Moved server entities: the client copy takes the server's position.</summary>
         public void ReceiveEntityPositions(List<(long Id, EntityPos Pos)> moved)
