@@ -179,14 +179,13 @@ namespace Games.Tests
             var h = Hosts.Start();
             long keeper = SpawnShopkeeper(h);
             h.Execute("interact " + keeper);
-            h.OnClient(() => Open<QuestSelectGui>(h).SingleComposer.GetButton("disenchant").OnMouseUpOnElement(h.Capi, new MouseEvent(0, 0)));
-            h.Tick();
-            Assert.NotNull(Open<DisenchantGui>(h));
+            Assert.Contains("[dialog opened] DisenchantGui", h.Execute("click disenchant") + h.Execute("tick 1"));
 
             string inv = "disenchant-" + h.Player.PlayerUID;
             h.Execute("hold brinevan:questtoken 3");
             Assert.EndsWith("[inv] " + inv + " (6 slots)", h.Execute("inv"));
             Assert.Contains(inv + " 0: brinevan:questtoken x3; hand: empty", h.Execute("put 0"));
+            // The window's button checks the client's copy of the slots, which the host does not fill: its request is sent.
             Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = inv });
             Assert.Contains("Currency 'gold' for Player1: 2", h.Execute("/avq cur get Player1 gold"));
             Assert.Null(Open<DisenchantGui>(h));
@@ -197,16 +196,12 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             long keeper = SpawnShopkeeper(h);
-            h.Execute("interact " + keeper);
-            Sends(h, "brinevan:disenchant", new OpenDisenchantGuiMessage { ShopId = "brinevan:warden" });
-            string inv = "disenchant-" + h.Player.PlayerUID;
-            PutIn(h, inv, 0, "brinevan:sunhood", 1);
-            PutIn(h, inv, 1, "brinevan:questtoken", 1);
-            Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = inv });
+            foreach (var line in new[] { "interact " + keeper, "click disenchant", "tick 1", "hold brinevan:sunhood", "click disenchantSlot0 0", "hold brinevan:questtoken", "click disenchantSlot1 1" }) h.Execute(line);
+            Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = "disenchant-" + h.Player.PlayerUID });
             Assert.Contains("Currency 'gold' for Player1: 0", h.Execute("/avq cur get Player1 gold"));
             Assert.NotNull(Open<DisenchantGui>(h));
 
-            Sends(h, "brinevan:disenchant", new DisenchantCloseMessage { InventoryId = inv });
+            Assert.Contains("[dialog closed] DisenchantGui", h.Execute("key escape") + h.Execute("tick 1"));
             Assert.Equal(1, Count(h, "brinevan:sunhood"));
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
         }
@@ -299,8 +294,8 @@ namespace Games.Tests
 
         static string OpenReroll(Host h)
         {
-            long keeper = SpawnShopkeeper(h);
-            Sends(h, "brinevan", new QuestAcceptedMessage { questId = "brinevan:rerollvisit", questGiverId = keeper });
+            h.Execute("interact " + SpawnShopkeeper(h));
+            h.Execute("click accept-brinevan:rerollvisit");
             return "reroll-" + h.Player.PlayerUID;
         }
 
@@ -481,12 +476,18 @@ namespace Games.Tests
             var h = Hosts.Start();
             SpawnShopkeeper(h);
             h.Execute("/avq cur add Player1 gold 10");
+            // The shop shows no Buy for an item whose reputation is lacking; the server refuses the buy all the same.
+            Assert.Contains("brinevan:sunhood — 1 cur Rep: 0/5", h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("dialog"));
+            Assert.Contains("no element buy-brinevan:sunhood", h.Execute("click buy-brinevan:sunhood"));
             BuyPacket(h, "brinevan:sunhood");
             Assert.Contains("You lack experience.", h.OutputSince(0));
             Assert.Equal(0, Count(h, "brinevan:sunhood"));
 
             h.Execute("/avq rep add Player1 warden 5");
-            BuyPacket(h, "brinevan:sunhood");
+            h.Execute("key escape");
+            h.Execute("/avq quest forgive brinevan:shopvisit");
+            h.Execute("/avq quest start brinevan:shopvisit");
+            h.Execute("click buy-brinevan:sunhood");
             BuyPacket(h, "brinevan:sunhood");
             Assert.Equal(1, Count(h, "brinevan:sunhood"));
             Assert.Contains("Currency 'gold' for Player1: 9", h.Execute("/avq cur get Player1 gold"));
