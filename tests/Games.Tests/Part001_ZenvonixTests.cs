@@ -424,8 +424,7 @@ namespace Games.Tests
         public void WelcomeBannerOpensOnJoinAndMarksThePlayerAsReturning()
         {
             var h = Start();
-            var events = (Vintagestory.Server.ServerEventManager)h.Sapi.EventNative;
-            h.OnServer(() => events.TriggerPlayerNowPlaying(h.Player));
+            // The host's join: the banner comes on the client's first ticks.
             string log = h.Execute("tick 20");
             Assert.Contains("[dialog opened] WelcomeHudOverlay", log);
             Assert.True(h.Player.Entity.WatchedAttributes.GetBool("zenvonix:welcomed"));

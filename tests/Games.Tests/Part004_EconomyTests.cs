@@ -84,12 +84,6 @@ namespace Games.Tests
             Assert.Equal(new[] { "masterwork", "worn", "worn" }, qualities.OrderBy(q => q));
         }
 
-        static void PrivateShopSends<T>(Host h, T message)
-        {
-            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan:privateshop")).SendPacket(message));
-            h.Pump();
-        }
-
         [Fact]
         public void PrivateShopCommandsListShowAndReloadTheConfiguredShops()
         {
@@ -104,24 +98,20 @@ namespace Games.Tests
         public void ThePrivateShopAsksForTheSurveyFirstThenSellsThePlotForTokens()
         {
             var h = Hosts.Start();
-            long keeper = SpawnShopkeeper(h);
-            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan")).SendPacket(new QuestAcceptedMessage { questId = "brinevan:landvisit", questGiverId = keeper }));
-            h.Pump();
-            Assert.NotNull(Open<PrivateShopGui>(h));
+            SpawnShopkeeper(h);
+            Assert.Contains("[dialog opened] PrivateShopGui", h.Execute("/avq quest start brinevan:landvisit"));
             h.Execute("hold brinevan:questtoken 3");
-
-            PrivateShopSends(h, new BuyPrivateShopItemMessage { ShopkeeperEntityId = keeper, ItemId = "plot", Quantity = 1 });
-            Assert.Contains("Take the survey first.", h.OutputSince(0));
-
-            PrivateShopSends(h, new StartPrivateShopSurveyMessage { ShopkeeperEntityId = keeper });
-            var quiz = Open<QuizDialogGui>(h);
-            Assert.Equal("brinevan:landsurvey", quiz.Message.QuizId);
-            h.OnClient(() => quiz.Send(1, false));
-            h.Pump();
+            // Before the survey the window offers the survey; the plot's row takes no click.
+            h.Execute("click 380 150");
+            Assert.Equal(3, Count(h, "brinevan:questtoken"));
+            Assert.Contains("[dialog opened] QuizDialogGui", h.Execute("click 190 251"));
+            Assert.Equal("brinevan:landsurvey", Open<QuizDialogGui>(h).Message.QuizId);
+            Assert.Contains("\"Done: 1/1\"", h.Execute("click option-1") + h.Execute("dialog"));
             Assert.True(Open<QuizDialogGui>(h).Message.Passed);
             Assert.Equal(50, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("landclaimallowance")));
 
-            PrivateShopSends(h, new BuyPrivateShopItemMessage { ShopkeeperEntityId = keeper, ItemId = "plot", Quantity = 1 });
+            foreach (var line in new[] { "key escape", "/avq quest forgive brinevan:landvisit", "/avq quest start brinevan:landvisit", "tick 2" }) h.Execute(line);
+            Assert.Contains("[chat] Purchased.", h.Execute("click 380 135"));
             Assert.Equal(150, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("landclaimallowance")));
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
         }
