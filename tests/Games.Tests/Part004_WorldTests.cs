@@ -81,7 +81,8 @@ namespace Games.Tests
             h.Execute("hold brinevan:cursedidol");
             h.Execute("tick 2");
             Assert.Equal(normal - 0.3f, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
-            h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack = null);
+            h.Execute("inv backpack");
+            Assert.Contains("backpack-player1uid 0: brinevan:cursedidol x1; hand: empty", h.Execute("put 0"));
             h.Execute("tick 5");
             Assert.Equal(normal - 0.3f, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
             h.Execute("tick 30");
