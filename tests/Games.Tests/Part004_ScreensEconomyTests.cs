@@ -44,7 +44,8 @@ namespace Games.Tests
             var h = Hosts.Start();
             h.Execute("hold brinevan:cursedidol");
             Assert.Contains("[dialog opened] StatusEffectHud", h.Execute("tick 20"));
-            h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack = null);
+            h.Execute("inv backpack");
+            h.Execute("put 0");
             Assert.Contains("[dialog closed] StatusEffectHud", h.Execute("tick 80"));
         }
 
