@@ -152,8 +152,9 @@ namespace Games.Tests
             string inv = "bountypost-" + h.Player.PlayerUID;
             Assert.Contains("escrowSlot0 GuiElementItemSlotGrid \"slots 0: brinevan:questtoken x2\"", h.Execute("dialog"));
 
-            // Closed, the escrow gives the tokens back (at the player's feet).
-            Assert.Contains("[drop] brinevan:questtoken x2", Run(h, "key escape", "tick 2"));
+            // Closed, the escrow gives the tokens back.
+            Assert.Contains("[dialog closed] BountyPostGui", Run(h, "key escape", "tick 2"));
+            Assert.Equal(2, Count(h, h.Player, "brinevan:questtoken"));
             Assert.Null(h.OnServer(() => h.Player.InventoryManager.GetInventory(inv)));
         }
 
@@ -180,11 +181,11 @@ namespace Games.Tests
             string Buy() => Open(h) + Run(h, "click tab-shop", "tick 2", "click 100 190", "tick 2", "dialog", "click shopBuyBtn", "tick 2", "key escape");
             Assert.Contains("shopBuyBtn ArcanumButton \"" + VsQuest.LocalizationUtils.GetSafe("brinevan:bounty-shop-insufficient") + "\"", Buy());
             h.Execute("/avq rep add Player1 bounty 12");
-            Assert.Contains("Bought.", Buy());
+            Assert.Contains("[chat] Bought.", Buy());
             Assert.Equal(2, Count(h, h.Player, "brinevan:questtoken"));
             string sold = Buy();
             Assert.Contains("shopBuyBtn ArcanumButton \"" + VsQuest.LocalizationUtils.GetSafe("brinevan:bounty-shop-soldout") + "\"", sold);
-            Assert.DoesNotContain("Bought.", sold);
+            Assert.DoesNotContain("[chat] Bought.", sold);
             Assert.Equal(2, Count(h, h.Player, "brinevan:questtoken"));
         }
 
