@@ -84,12 +84,6 @@ namespace Games.Tests
             Assert.Equal(new[] { "masterwork", "worn", "worn" }, qualities.OrderBy(q => q));
         }
 
-        static void PrivateShopSends<T>(Host h, T message)
-        {
-            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan:privateshop")).SendPacket(message));
-            h.Pump();
-        }
-
         [Fact]
         public void PrivateShopCommandsListShowAndReloadTheConfiguredShops()
         {
@@ -104,24 +98,20 @@ namespace Games.Tests
         public void ThePrivateShopAsksForTheSurveyFirstThenSellsThePlotForTokens()
         {
             var h = Hosts.Start();
-            long keeper = SpawnShopkeeper(h);
-            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan")).SendPacket(new QuestAcceptedMessage { questId = "brinevan:landvisit", questGiverId = keeper }));
-            h.Pump();
-            Assert.NotNull(Open<PrivateShopGui>(h));
+            SpawnShopkeeper(h);
+            Assert.Contains("[dialog opened] PrivateShopGui", h.Execute("/avq quest start brinevan:landvisit"));
             h.Execute("hold brinevan:questtoken 3");
-
-            PrivateShopSends(h, new BuyPrivateShopItemMessage { ShopkeeperEntityId = keeper, ItemId = "plot", Quantity = 1 });
-            Assert.Contains("Take the survey first.", h.OutputSince(0));
-
-            PrivateShopSends(h, new StartPrivateShopSurveyMessage { ShopkeeperEntityId = keeper });
-            var quiz = Open<QuizDialogGui>(h);
-            Assert.Equal("brinevan:landsurvey", quiz.Message.QuizId);
-            h.OnClient(() => quiz.Send(1, false));
-            h.Pump();
+            // Before the survey the window offers the survey; the plot's row takes no click.
+            h.Execute("click 380 150");
+            Assert.Equal(3, Count(h, "brinevan:questtoken"));
+            Assert.Contains("[dialog opened] QuizDialogGui", h.Execute("click 190 251"));
+            Assert.Equal("brinevan:landsurvey", Open<QuizDialogGui>(h).Message.QuizId);
+            Assert.Contains("\"Done: 1/1\"", h.Execute("click option-1") + h.Execute("dialog"));
             Assert.True(Open<QuizDialogGui>(h).Message.Passed);
             Assert.Equal(50, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("landclaimallowance")));
 
-            PrivateShopSends(h, new BuyPrivateShopItemMessage { ShopkeeperEntityId = keeper, ItemId = "plot", Quantity = 1 });
+            foreach (var line in new[] { "key escape", "/avq quest forgive brinevan:landvisit", "/avq quest start brinevan:landvisit", "tick 2" }) h.Execute(line);
+            Assert.Contains("[chat] Purchased.", h.Execute("click 380 135"));
             Assert.Equal(150, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("landclaimallowance")));
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
         }
@@ -179,14 +169,13 @@ namespace Games.Tests
             var h = Hosts.Start();
             long keeper = SpawnShopkeeper(h);
             h.Execute("interact " + keeper);
-            h.OnClient(() => Open<QuestSelectGui>(h).SingleComposer.GetButton("disenchant").OnMouseUpOnElement(h.Capi, new MouseEvent(0, 0)));
-            h.Tick();
-            Assert.NotNull(Open<DisenchantGui>(h));
+            Assert.Contains("[dialog opened] DisenchantGui", h.Execute("click disenchant") + h.Execute("tick 1"));
 
             string inv = "disenchant-" + h.Player.PlayerUID;
             h.Execute("hold brinevan:questtoken 3");
             Assert.EndsWith("[inv] " + inv + " (6 slots)", h.Execute("inv"));
             Assert.Contains(inv + " 0: brinevan:questtoken x3; hand: empty", h.Execute("put 0"));
+            // The window's button checks the client's copy of the slots, which the host does not fill: its request is sent.
             Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = inv });
             Assert.Contains("Currency 'gold' for Player1: 2", h.Execute("/avq cur get Player1 gold"));
             Assert.Null(Open<DisenchantGui>(h));
@@ -197,16 +186,12 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             long keeper = SpawnShopkeeper(h);
-            h.Execute("interact " + keeper);
-            Sends(h, "brinevan:disenchant", new OpenDisenchantGuiMessage { ShopId = "brinevan:warden" });
-            string inv = "disenchant-" + h.Player.PlayerUID;
-            PutIn(h, inv, 0, "brinevan:sunhood", 1);
-            PutIn(h, inv, 1, "brinevan:questtoken", 1);
-            Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = inv });
+            foreach (var line in new[] { "interact " + keeper, "click disenchant", "tick 1", "hold brinevan:sunhood", "click disenchantSlot0 0", "hold brinevan:questtoken", "click disenchantSlot1 1" }) h.Execute(line);
+            Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = "disenchant-" + h.Player.PlayerUID });
             Assert.Contains("Currency 'gold' for Player1: 0", h.Execute("/avq cur get Player1 gold"));
             Assert.NotNull(Open<DisenchantGui>(h));
 
-            Sends(h, "brinevan:disenchant", new DisenchantCloseMessage { InventoryId = inv });
+            Assert.Contains("[dialog closed] DisenchantGui", h.Execute("key escape") + h.Execute("tick 1"));
             Assert.Equal(1, Count(h, "brinevan:sunhood"));
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
         }
@@ -272,14 +257,6 @@ namespace Games.Tests
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
         }
 
-        class Skin : EntityBehaviorTexturedClothing
-        {
-            readonly InventoryBase inventory;
-            public Skin(Vintagestory.API.Common.Entities.Entity entity, InventoryBase inventory) : base(entity) { this.inventory = inventory; }
-            public override InventoryBase Inventory => inventory;
-            public override string PropertyName() => "skin";
-        }
-
         [Fact]
         public void RenderPatchesShowTheTransmoggedLookInIconsWornShapesAndSkins()
         {
@@ -291,14 +268,11 @@ namespace Games.Tests
             var renderer = new InventoryItemRenderer(h.Client);
             Assert.Equal("brinevan:festivehat", Look(() => { renderer.RenderItemstackToGui(new DummySlot(helm), 0, 0, 0, 32, -1, 0); return renderer.LastRenderedStack; }));
             Assert.Equal("brinevan:festivehat", Look(() => { InventoryItemRenderer.GetItemStackRenderInfo(h.Client, new DummySlot(helm), EnumItemRenderTarget.Gui, 0); return InventoryItemRenderer.LastRenderInfoStack; }));
-            Assert.Equal("brinevan:festivehat", Look(() =>
-            {
-                var inv = new InventoryGeneric(1, "skin-test", h.Capi);
-                inv[0].Itemstack = helm;
-                var skin = new Skin(h.ClientPlayer.Entity, inv);
-                skin.reloadSkin();
-                return skin.SkinStacks.Single();
-            }));
+            // Worn (the helm put into the head slot of the character inventory), the player's skin shows the hat.
+            string where = h.Execute("inv");
+            int slot = int.Parse(System.Text.RegularExpressions.Regex.Match(where, @"hotbar-player1uid[^\[]*?\n  (\d+): brinevan:wardenhelm").Groups[1].Value);
+            foreach (var line in new[] { "inv hotbar", "take " + slot, "inv character", "put 0", "tick 1" }) h.Execute(line);
+            Assert.Equal("brinevan:festivehat", Look(() => h.ClientPlayer.Entity.GetBehavior<EntityBehaviorTexturedClothing>().SkinStacks.Single()));
 
             h.OnServer(() =>
             {
@@ -310,8 +284,8 @@ namespace Games.Tests
 
         static string OpenReroll(Host h)
         {
-            long keeper = SpawnShopkeeper(h);
-            Sends(h, "brinevan", new QuestAcceptedMessage { questId = "brinevan:rerollvisit", questGiverId = keeper });
+            h.Execute("interact " + SpawnShopkeeper(h));
+            h.Execute("click accept-brinevan:rerollvisit");
             return "reroll-" + h.Player.PlayerUID;
         }
 
@@ -492,12 +466,18 @@ namespace Games.Tests
             var h = Hosts.Start();
             SpawnShopkeeper(h);
             h.Execute("/avq cur add Player1 gold 10");
+            // The shop shows no Buy for an item whose reputation is lacking; the server refuses the buy all the same.
+            Assert.Contains("brinevan:sunhood — 1 cur Rep: 0/5", h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("dialog"));
+            Assert.Contains("no element buy-brinevan:sunhood", h.Execute("click buy-brinevan:sunhood"));
             BuyPacket(h, "brinevan:sunhood");
             Assert.Contains("You lack experience.", h.OutputSince(0));
             Assert.Equal(0, Count(h, "brinevan:sunhood"));
 
             h.Execute("/avq rep add Player1 warden 5");
-            BuyPacket(h, "brinevan:sunhood");
+            h.Execute("key escape");
+            h.Execute("/avq quest forgive brinevan:shopvisit");
+            h.Execute("/avq quest start brinevan:shopvisit");
+            h.Execute("click buy-brinevan:sunhood");
             BuyPacket(h, "brinevan:sunhood");
             Assert.Equal(1, Count(h, "brinevan:sunhood"));
             Assert.Contains("Currency 'gold' for Player1: 9", h.Execute("/avq cur get Player1 gold"));

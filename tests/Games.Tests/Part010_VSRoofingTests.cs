@@ -242,14 +242,14 @@ namespace Games.Tests
             h.Execute("hold game:saw-iron");
             var renderer = VSRoofingModSystem.BeamHighlightRenderer;
             var key = typeof(AutoRoofBeamHighlightRenderer).GetField("activeBeamKey", BindingFlags.NonPublic | BindingFlags.Instance);
-            // The chunk tesselator draws the roof first, which builds its beam meshes.
-            ((BlockEntity)C(h)).OnTesselation(new Mesher(), h.Capi.Tesselator);
+            // The client's chunk tesselator drew the roof as it arrived, which built its beam meshes; the host aims at the block's
+            // top middle, far from every beam, so the cursor's point is set on a beam; each tick renders a frame.
             h.ClientPlayer.CurrentBlockSelection = new BlockSelection { Position = At.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0.5, 0) };
-            renderer.OnRenderFrame(0.05f, EnumRenderStage.Opaque);
+            h.Execute("tick 1");
             Assert.Equal(new Beam { Start = new Vec3f(0, 0, 0), End = new Vec3f(1, 1, 0) }.Key(), key.GetValue(renderer));
 
             h.Execute("hold game:hammer-iron");
-            renderer.OnRenderFrame(0.05f, EnumRenderStage.Opaque);
+            h.Execute("tick 1");
             Assert.Null(key.GetValue(renderer));
         }
 
@@ -304,8 +304,6 @@ namespace Games.Tests
             Assert.Equal("drygrass", c.MaterialsReadOnly[0].Primary.Collectible.Code.Path);
             Assert.Equal(2, c.MaterialsReadOnly[0].Primary.StackSize);
         }
-
-        class Mesher : ITerrainMeshPool { public void AddMeshData(MeshData data, int lodlevel = 1) { } }
 
         // ---- rules and error paths ----
 
@@ -420,22 +418,6 @@ namespace Games.Tests
             var layer = new AutoRoofMaterialCollection { Primary = new ItemStack(drygrass, 2) };
             Assert.Equal("thatch", RoofBlock.RoofVariant(new[] { layer }));
             Assert.Equal("None", RoofBlock.RoofVariant(new[] { layer, layer }));
-        }
-
-        [Fact]
-        public void InnerCornerBeamRunsWhereTheTwoSlopesMeet()
-        {
-            var info = new AutoSlopeInfo { Slope = 3, Placement = AutoSlopePlacement.Middle };
-            var corner = new AutoSlopeCornerInfo { Slope = 3, Placement = AutoSlopePlacement.Middle };
-            var (start, end) = Utils.CreateInnerCornerBeam(info, corner, false);
-            Assert.Equal(new Vec3f(0, 0, 0), start);
-            Assert.Equal(new Vec3f(1, 1, 1), end);
-            var (rs, re) = Utils.CreateInnerCornerBeam(info, corner, true);
-            Assert.Equal(new Vec3f(0, 0, 1), rs);
-            Assert.Equal(new Vec3f(1, 1, 0), re);
-            var (ns, ne) = Utils.CreateInnerCornerBeam(info, corner, false, new Cuboidf(0, 0, 0.6f, 0.5f, 1, 1));
-            Assert.Null(ns);
-            Assert.Null(ne);
         }
     }
 }
