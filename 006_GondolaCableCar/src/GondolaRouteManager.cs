@@ -73,12 +73,14 @@ internal sealed class GondolaRouteManager : IDisposable
 
     /// <summary>
     /// Stores a changed route: its revision goes up by one, it is validated again, its nodes are
-    /// indexed to it and the clients get the new record.
+    /// indexed to it, their loaded blocks point at it (a merged route's absorbed nodes too) and the
+    /// clients get the new record.
     /// </summary>
     internal void CommitRouteMutation(RouteRecord route)
     {
         route.Revision++;
         Store(route);
+        ReconcileRouteStructures(route);
         network.BroadcastRoute(route);
     }
 
