@@ -59,7 +59,7 @@ namespace Games.Tests
 
             string landed = h.Execute("tick 320");
             Assert.Contains("[dialog closed] CaseOpenAnimationGui", landed);
-            Assert.Contains("got <font color=\"#9CA3AF\"><i>Warden's token</i> [WORN]</font> from a case!", landed);
+            Assert.Contains("got <font color=\"#9CA3AF\">Quest token [WORN]</font> from a case!", landed);
             Assert.Contains("brinevan:questtoken x1 {brinevan:actionitemid=brinevan:wardentoken", h.Execute("inv"));
         }
 
