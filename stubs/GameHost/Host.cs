@@ -862,8 +862,8 @@ namespace GameHost
             if (sslot.Empty) return false;
             EnumHandHandling ch = EnumHandHandling.NotHandled, sh = EnumHandHandling.NotHandled;
             OnClient(() => cslot.Itemstack?.Collectible.OnHeldAttackStart(cslot, ClientPlayer.Entity, null, cesel, ref ch));
-            // A hammer's handled swing plays its attack animation, whose start the item hears.
-            if (ch != EnumHandHandling.NotHandled) OnClient(() => (cslot.Itemstack?.Collectible as Vintagestory.GameContent.ItemHammer)?.OnHeldActionAnimStart(cslot, ClientPlayer.Entity, EnumHandInteract.HeldItemAttack));
+            // A handled attack start plays the item's attack animation, whose start the item hears.
+            if (ch != EnumHandHandling.NotHandled) OnClient(() => cslot.Itemstack?.Collectible.OnHeldActionAnimStart(cslot, ClientPlayer.Entity, EnumHandInteract.HeldItemAttack));
             Pump();
             OnServer(() => sslot.Itemstack?.Collectible.OnHeldAttackStart(sslot, Player.Entity, null, sesel, ref sh));
             Pump();

@@ -198,6 +198,8 @@ namespace Vintagestory.API.Common
             slot.TakeOut(1);
             slot.MarkDirty();
         }
+        /// <summary>The held item's attack animation has started (after a handled attack start, on the client).</summary>
+        public virtual void OnHeldActionAnimStart(ItemSlot slot, EntityAgent byEntity, EnumHandInteract type) { }
         public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling)
         {
             foreach (var b in CollectibleBehaviors)
