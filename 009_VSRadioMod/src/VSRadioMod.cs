@@ -23,6 +23,8 @@ public class VSRadioMod : ModSystem
     public override void StartClientSide(ICoreClientAPI api)
     {
         Config = ConfigPOCO.Load(api);
+        // The settings window of an earlier world (the field outlives it) belongs to that world's client: this one makes its own.
+        dialogConfig = null;
 
         api.Input.RegisterHotKey("VSRadioModConfigGui",
             Lang.Get("vsradiomod:Hotkey.Config-Gui"),

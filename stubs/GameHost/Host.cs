@@ -442,7 +442,7 @@ namespace GameHost
             if (line[0] == '.') { OnClient(() => RunCommand(Capi, ClientPlayer, line.Substring(1), r => Capi.ShowChatMessage(r))); return; }
             var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             int I(int i) => int.Parse(w[i]);
-            var (face, hit) = w[0] == "use" || w[0] == "interact" || w[0] == "hit" ? AimPoint(ref w) : (null, null);
+            var (face, hit) = w[0] == "use" || w[0] == "look" || w[0] == "interact" || w[0] == "hit" ? AimPoint(ref w) : (null, null);
             switch (w[0])
             {
                 case "place": Place(w[1], new BlockPos(I(2), I(3), I(4))); break;
@@ -452,7 +452,7 @@ namespace GameHost
                 case "offhand": Offhand(w[1], w.Length > 2 ? I(2) : 1); break;
                 case "keys": Keys(w.Skip(1).ToArray()); break;
                 case "toolmode": ToolMode(w.Length > 1 ? I(1) : -1); break;
-                case "look": Look(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? I(4) : -1); break;
+                case "look": Look(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? I(4) : -1, face, hit); break;
                 case "spawn": Spawn(w[1], new Vec3d(I(2), I(3), I(4))); break;
                 case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1, hit); break;
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Hurt, w.Length > 2 ? I(2) : -1, hit); break;
@@ -633,10 +633,11 @@ namespace GameHost
             });
         }
 
-        /// <summary>What the player sees when looking at a block: its code, name and info text as the client shows them; with a box (its selection box index) the player keeps aiming at that box.</summary>
-        public void Look(BlockPos pos, int box = -1) => OnClient(() =>
+        /// <summary>What the player sees when looking at a block: its code, name and info text as the client shows them; with a box (its selection box index),
+        /// or a face and a hit point, the player keeps aiming at that box or point.</summary>
+        public void Look(BlockPos pos, int box = -1, BlockFacing face = null, Vec3d hit = null) => OnClient(() =>
         {
-            if (box >= 0) { ClientPlayer.CurrentBlockSelection = Selection(Client, pos, box); Player.CurrentBlockSelection = Selection(Server, pos, box); }
+            if (box >= 0 || hit != null) { ClientPlayer.CurrentBlockSelection = Selection(Client, pos, box, face, hit); Player.CurrentBlockSelection = Selection(Server, pos, box, face, hit); }
             var block = Client.GetBlock(pos);
             string info = block.GetPlacedBlockInfo(Client, pos, ClientPlayer);
             Print("[block] " + block.Code + " \"" + block.GetPlacedBlockName(Client, pos) + "\"" + (string.IsNullOrEmpty(info) ? "" : " " + info.Trim()));

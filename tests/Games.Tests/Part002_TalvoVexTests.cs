@@ -69,12 +69,10 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             TailoringRecipes.Reload(h.Sapi);
-            var gear = h.Player.InventoryManager.GetOwnInventory("character");
-            var head = gear.First(s => ((ItemSlotCharacter)s).Category == "head");
-            head.Itemstack = Stack(h, "talvovex:clothes-head-smith-bandana");
+            Assert.Contains("Player1 wears 1 of 1 piece(s) of Loose pieces: Head", h.Execute("/alcloth equip 3"));
             Assert.Contains("Player1 wears 3 of 3 piece(s) of Buccaneer Pattern", h.Execute("/alcloth equip 2"));
-            Assert.Equal("clothes-head-buccaneer-hat", head.Itemstack.Collectible.Code.Path);
-            Assert.Equal("clothes-head-smith-bandana", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Collectible.Code.Path);
+            Assert.Contains("0: talvovex:clothes-head-buccaneer-hat x1", h.Execute("inv character"));
+            Assert.Contains("0: talvovex:clothes-head-smith-bandana x1", h.Execute("inv hotbar"));
         }
 
         [Fact]
@@ -232,6 +230,7 @@ namespace Games.Tests
         {
             var h = Loom(out var be, "suplayer");
             h.Execute("hold talvovex:pattern-buccaneer");
+            // A cheating client's slot packets (the loom's window sends moves only while it is open, and whole ones).
             Put(h, be, 0, 1);                                   // not opened yet: refused
             Assert.True(be.Inventory[0].Empty);
             h.Execute("use 10 100 10");
@@ -239,15 +238,21 @@ namespace Games.Tests
             h.Pump();                                           // malformed: refused by the guard
             Put(h, be, 0, 1);
             Assert.False(be.Inventory[0].Empty);
+            h.Execute("key escape");
 
-            var claim = new LandClaim { OwnedByPlayerUid = "someoneelse", LastKnownOwnerName = "Someone" };
-            claim.Areas.Add(new Cuboidi(0, 0, 0, 20, 200, 20));
-            h.Server.Claims.Add(claim);
-            ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(At, BETailoringLoom.PacketSetMode, SerializerUtilBytes(1));
-            h.Pump();
-            Assert.Equal(BETailoringLoom.ModeSew, be.Mode);
+            // The station packets need the block's use: the loom's buttons are refused once its claim is someone else's.
+            h.Execute("join Bob");
+            h.Execute("place talvovex:tailoringloom-north 512005 110 512005");
+            h.Execute("use 512005 110 512005");
+            // With the loom's window open, the player claims his chunk in the claims window and hands the claim to Bob.
+            foreach (var line in new[] { "key lorrotra", "click 308 322", "type newname Home", "click create", "click claimpick ★ Home (1)",
+                "click tabs Settings", "click transfer Bob", "click transferbtn", "click transferbtn" }) { h.Execute(line); h.Tick(3); }
+            Assert.Contains("status GuiElementDynamicText \"Handed to Bob\"", h.Execute("dialog"));
+            h.Execute("key escape");
+            h.Execute("click mode");
+            h.Tick(3);
+            Assert.Equal(BETailoringLoom.ModeSew, ((BETailoringLoom)h.Server.GetBlockEntity(new BlockPos(512005, 110, 512005))).Mode);
         }
-        static byte[] SerializerUtilBytes(int v) => Vintagestory.API.Util.SerializerUtil.Serialize(v);
 
         // ---------- patches ----------
 

@@ -25,8 +25,8 @@ namespace Games.Tests
             var h = Hosts.Start();
             h.Execute("/tp 0 100 10.5");
             h.Execute($"place {Roof} 10 100 10");
+            Assert.Contains("[block] oneroof:roof-thatch-none-free \"Thatch roof\" Auto (1:1 middle)", h.Execute("look 10 100 10"));
             Assert.Equal("Auto (1:1 middle)", Server(h, 10, 100, 10).EntityInfo());
-            Assert.Equal("Auto (1:1 middle)", Client(h, 10, 100, 10).EntityInfo());
             Assert.NotEmpty(Client(h, 10, 100, 10).GetCollisionBoxes());
 
             h.Execute("keys ctrl");
@@ -41,12 +41,14 @@ namespace Games.Tests
             var h = Hosts.Start();
             h.Execute("/tp 0 100 10.5");
             for (int x = 0; x < 3; x++) h.Execute($"place {Roof} {10 + x} 100 10");
-            Assert.Equal(new[] { "Auto (3:1 lower)", "Auto (3:1 middle)", "Auto (3:1 upper)" }, new[] { Server(h, 10, 100, 10).EntityInfo(), Server(h, 11, 100, 10).EntityInfo(), Server(h, 12, 100, 10).EntityInfo() });
+            Assert.Contains("Auto (3:1 lower)", h.Execute("look 10 100 10"));
+            Assert.Contains("Auto (3:1 middle)", h.Execute("look 11 100 10"));
+            Assert.Contains("Auto (3:1 upper)", h.Execute("look 12 100 10"));
             for (int y = 0; y < 3; y++) h.Execute($"place {Roof} 30 {100 + y} 10");
-            Assert.Equal("Auto (1:3 middle)", Server(h, 30, 101, 10).EntityInfo());
+            Assert.Contains("Auto (1:3 middle)", h.Execute("look 30 101 10"));
             h.Execute($"break 31 100 10");
             h.Execute($"break 30 102 10");
-            Assert.Equal("Auto (1:3 lower)", Server(h, 30, 100, 10).EntityInfo());
+            Assert.Contains("Auto (1:3 lower)", h.Execute("look 30 100 10"));
         }
 
         [Fact]
@@ -67,9 +69,9 @@ namespace Games.Tests
             h.Execute($"place {Roof} 10 100 10");
             h.Execute("hold game:hammer-iron");
             h.Execute("use 10 100 10 1.2");
-            Assert.Equal("Fixed (3:1 middle)", Server(h, 10, 100, 10).EntityInfo());
+            Assert.Contains("Fixed (3:1 middle)", h.Execute("look 10 100 10"));
             h.Execute("use 10 100 10");
-            Assert.Equal("Fixed (3:1 middle right)", Server(h, 10, 100, 10).EntityInfo());
+            Assert.Contains("Fixed (3:1 middle right)", h.Execute("look 10 100 10"));
         }
 
         [Fact]
@@ -82,7 +84,7 @@ namespace Games.Tests
             h.Execute("use 10 100 10");
             int planks = h.Server.GetBlock(new AssetLocation("game:planks-oak-we")).BlockId;
             Assert.Equal(planks.ToString(), Tree(Server(h, 10, 100, 10)).GetString("Trim"));
-            Assert.Equal(3, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: game:plank-oak x3", h.Execute("inv hotbar"));
 
             h.Execute("hold game:saw-iron");
             Assert.DoesNotContain("[drop]", h.Execute("use 10 100 10 1"));
@@ -101,7 +103,7 @@ namespace Games.Tests
             h.Execute("use 10 100 10");
             int rock = h.Server.GetBlock(new AssetLocation("game:rock-granite")).BlockId;
             Assert.Equal(rock, Tree(Server(h, 10, 100, 10)).GetInt("FillOverrideID"));
-            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: game:rock-granite x1", h.Execute("inv hotbar"));
 
             h.Execute("hold game:hammer-iron");
             h.Execute("keys shift");
@@ -139,11 +141,13 @@ namespace Games.Tests
             var h = Hosts.Start();
             h.Execute($"place {Roof} 10 100 10");
             var be = Server(h, 10, 100, 10);
-            be.OnReceivedClientPacket(h.Player, 1000, new byte[] { 12, 0 });
-            be.OnReceivedClientPacket(h.Player, 1000, new byte[] { 1, 3 });
-            be.OnReceivedClientPacket(h.Player, 1000, new byte[] { 1 });
+            // A cheating client's packets (the hatchet sends a shape within range and a corner of 0..2); a last valid one gets through.
+            foreach (var data in new[] { new byte[] { 12, 0 }, new byte[] { 1, 3 }, new byte[] { 1 } })
+                ((Vintagestory.API.Client.ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(new BlockPos(10, 100, 10), 1000, data);
+            h.Pump();
             Assert.Equal(0, Tree(be).GetInt("Override"));
-            be.OnReceivedClientPacket(h.Player, 1000, new byte[] { 1, 0 });
+            ((Vintagestory.API.Client.ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(new BlockPos(10, 100, 10), 1000, new byte[] { 1, 0 });
+            h.Pump();
             Assert.Equal(1, Tree(be).GetInt("Override"));
         }
 

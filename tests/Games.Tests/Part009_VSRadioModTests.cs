@@ -17,7 +17,6 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Xunit;
-using RadioMod = VSRadioMod.VSRadioMod;
 
 namespace Games.Tests
 {
@@ -64,7 +63,16 @@ namespace Games.Tests
         static T Get<T>(BERadio radio, string field) => (T)typeof(BERadio).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(radio);
         static int Source(Host host) => Get<int>(Radio(host), "SoundSourceId");
 
-        static string Shown(GuiDialog dialog, string key) => dialog.SingleComposer.GetDynamicText(key).Text;
+        /// <summary>The text of the dialog element with this key, as the host's dialog listing prints it.</summary>
+        static string Shown(Host host, string key) => System.Text.RegularExpressions.Regex.Match(host.Execute("dialog"), "\n  " + key + @" \S+ ""(.*?)"" ").Groups[1].Value;
+
+        /// <summary>The client's settings window, opened on its hotkey: the lines typed in it, then closed again.</summary>
+        static void ClientSettings(Host host, params string[] lines)
+        {
+            host.Execute("key VSRadioModConfigGui");
+            foreach (var line in lines) host.Execute(line);
+            host.Execute("key escape");
+        }
 
         /// <summary>Clicks the button with this text in the row of the named value text, at its place on the screen.</summary>
         static void Click(Host host, GuiDialog dialog, string row, string button)
@@ -108,8 +116,8 @@ namespace Games.Tests
         {
             var (host, dialog) = OpenRadio();
             Assert.Contains("[dialog opened] GuiDialogRadio", host.Output);
-            Assert.Equal(new[] { "10", "100", "3", "64" }, new[] { "volumeText", "rolloffFactorText", "referenceDistanceText", "maxDistanceText" }.Select(k => Shown(dialog, k)));
-            Assert.Equal("Server: stopped", Shown(dialog, "serverStatusText"));
+            Assert.Equal(new[] { "10", "100", "3", "64" }, new[] { "volumeText", "rolloffFactorText", "referenceDistanceText", "maxDistanceText" }.Select(k => Shown(host, k)));
+            Assert.Equal("Server: stopped", Shown(host, "serverStatusText"));
         }
 
         [Fact]
@@ -132,14 +140,14 @@ namespace Games.Tests
             Assert.True(tree.GetBool("ForceStereo") && tree.GetBool("AutoReconnect") && tree.GetBool("IsPlaying"));
             Assert.Equal(station.BaseUrl + "/tone.mp3", tree.GetString("StationUrl"));
 
-            Assert.Equal(new[] { "20", "90", "4", "59" }, new[] { "volumeText", "rolloffFactorText", "referenceDistanceText", "maxDistanceText" }.Select(k => Shown(dialog, k)));
-            Assert.Equal("Server: playing", Shown(dialog, "serverStatusText"));
+            Assert.Equal(new[] { "20", "90", "4", "59" }, new[] { "volumeText", "rolloffFactorText", "referenceDistanceText", "maxDistanceText" }.Select(k => Shown(host, k)));
+            Assert.Equal("Server: playing", Shown(host, "serverStatusText"));
             Assert.Equal(station.BaseUrl + "/tone.mp3", Get<string>(Radio(host), "StationUrl"));
             AL.GetSource(Source(host), ALSourcef.RolloffFactor, out float rolloff);
             Assert.Equal(0.9f, rolloff, 3);
 
             Click(host, dialog, "Pause");
-            Assert.Equal("Server: stopped", Shown(dialog, "serverStatusText"));
+            Assert.Equal("Server: stopped", Shown(host, "serverStatusText"));
             Assert.Equal(-100, Source(host));
         }
 
@@ -157,7 +165,7 @@ namespace Games.Tests
             Assert.False(Get<Task>(Radio(host), "StreamerTask").IsFaulted);
             Assert.Equal(Queued(source), Processed(source));
             Assert.Equal(1, station.Count("/tone.mp3"));
-            Assert.Equal("Client: ok", Shown(dialog, "clientStatusText"));
+            Assert.Equal("Client: ok", Shown(host, "clientStatusText"));
             Click(host, dialog, "Pause");
         }
 
@@ -172,7 +180,7 @@ namespace Games.Tests
 
             host.Tick(5);
             Assert.Equal(0.10f, Gain(source), 3);
-            RadioMod.Config.Volume = 50;
+            ClientSettings(host, "click ---", "click ---", "click ---", "click ---", "click ---");   // the client's volume 100 -> 50
             host.Tick(5);
             Assert.Equal(0.05f, Gain(source), 3);
             Click(host, dialog, "volumeText", "+++");
@@ -195,7 +203,7 @@ namespace Games.Tests
             Click(host, dialog, "volumeText", "---");
             Toggle(host, dialog, "showExceptionsSwitch");
 
-            Assert.Equal("90", Shown(dialog, "volumeText"));
+            Assert.Equal("90", Shown(host, "volumeText"));
             var saved = host.Capi.LoadModConfig<global::VSRadioMod.ConfigPOCO>("VSRadioMod.json");
             Assert.Equal((90, true), (saved.Volume, saved.ShowExceptions));
 
@@ -215,10 +223,11 @@ namespace Games.Tests
             Assert.True(WaitFor(host, () => Queued(Source(host)) > 0));
 
             host = Host.Start(data);
-            var loaded = Radio(host);
-            Assert.Equal((11, station.BaseUrl + "/tone.mp3", true), (Get<int>(loaded, "Volume"), Get<string>(loaded, "StationUrl"), Get<bool>(loaded, "IsPlaying")));
-            Assert.True(WaitFor(host, () => station.Count("/tone.mp3") == 2));
-            loaded.OnBlockUnloaded();
+            Assert.True(WaitFor(host, () => station.Count("/tone.mp3") == 2));   // read back playing: the client tunes in again
+            host.Execute("use " + At);
+            Assert.Equal(("11", station.BaseUrl + "/tone.mp3", "Server: playing"), (Shown(host, "volumeText"), Shown(host, "urlInput"), Shown(host, "serverStatusText")));
+            host.Execute("click Pause");
+            Assert.Equal("Server: stopped", Shown(host, "serverStatusText"));
         }
 
         // Rules and error paths
@@ -230,12 +239,12 @@ namespace Games.Tests
             SendPacket(host, RadioModPacketsIds.ClientSetValume, BitConverter.GetBytes(150));
             SendPacket(host, RadioModPacketsIds.ClientSetRolloffFactor, BitConverter.GetBytes(-3));
             SendPacket(host, RadioModPacketsIds.ClientSetReferenceDistance, BitConverter.GetBytes(100));
-            Assert.Equal(new[] { "100", "0", "64" }, new[] { "volumeText", "rolloffFactorText", "referenceDistanceText" }.Select(k => Shown(dialog, k)));
+            Assert.Equal(new[] { "100", "0", "64" }, new[] { "volumeText", "rolloffFactorText", "referenceDistanceText" }.Select(k => Shown(host, k)));
 
             SendPacket(host, RadioModPacketsIds.ClientSetMaxDistance, BitConverter.GetBytes(500));
-            Assert.Equal("128", Shown(dialog, "maxDistanceText"));
+            Assert.Equal("128", Shown(host, "maxDistanceText"));
             SendPacket(host, RadioModPacketsIds.ClientSetMaxDistance, BitConverter.GetBytes(10));
-            Assert.Equal(("10", "10"), (Shown(dialog, "maxDistanceText"), Shown(dialog, "referenceDistanceText")));
+            Assert.Equal(("10", "10"), (Shown(host, "maxDistanceText"), Shown(host, "referenceDistanceText")));
             Assert.Equal(10, Get<int>(Radio(host, client: false), "ReferenceDistance"));
         }
 
@@ -246,7 +255,7 @@ namespace Games.Tests
             Tune(host, dialog, " ");
             Click(host, dialog, "Play");
             Assert.False(Get<bool>(Radio(host, client: false), "IsPlaying"));
-            Assert.Equal("Server: stopped", Shown(dialog, "serverStatusText"));
+            Assert.Equal("Server: stopped", Shown(host, "serverStatusText"));
         }
 
         [Fact]
@@ -270,13 +279,13 @@ namespace Games.Tests
         {
             var (host, dialog) = OpenRadio();
             using var station = StartStation();
-            RadioMod.Config.ShowExceptions = true;
+            ClientSettings(host, "click showExceptionsSwitch");
             Tune(host, dialog, station.BaseUrl + "/page");
             Click(host, dialog, "Play");
 
             Assert.True(WaitFor(host, () => host.Output.Contains($"[chat] Radio exception: [Decoder] No suitable decoder found for: {station.BaseUrl}/page")));
             Assert.Equal(3, station.Count("/page"));
-            Assert.True(WaitFor(host, () => Shown(dialog, "clientStatusText") == "Client: error"));
+            Assert.True(WaitFor(host, () => Shown(host, "clientStatusText") == "Client: error"));
             Click(host, dialog, "Pause");
         }
 

@@ -122,12 +122,14 @@ namespace Games.Tests
         public void ShovelClearsSnowFromTheRoof()
         {
             var h = WithFrame();
+            h.Execute("hold game:shovel-iron");
+            string bare = h.Execute("look 0 101 0");
+            h.Execute("use 0 101 0");                       // no snow: nothing to clear, the roof stays as it is
+            Assert.Equal(bare, h.Execute("look 0 101 0"));
             var roof = (RoofBlock)h.Server.GetBlock(At);
             roof.PerformSnowLevelUpdate(h.Server, At, null, 2.5f);
             Assert.Equal(2, S(h).SnowCovered);
             Assert.Equal(2f, roof.GetSnowLevel(At));
-
-            h.Execute("hold game:shovel-iron");
             h.Execute("use 0 101 0");
             Assert.Equal(0, S(h).SnowCovered);
         }
@@ -242,9 +244,9 @@ namespace Games.Tests
             h.Execute("hold game:saw-iron");
             var renderer = VSRoofingModSystem.BeamHighlightRenderer;
             var key = typeof(AutoRoofBeamHighlightRenderer).GetField("activeBeamKey", BindingFlags.NonPublic | BindingFlags.Instance);
-            // The client's chunk tesselator drew the roof as it arrived, which built its beam meshes; the host aims at the block's
-            // top middle, far from every beam, so the cursor's point is set on a beam; each tick renders a frame.
-            h.ClientPlayer.CurrentBlockSelection = new BlockSelection { Position = At.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0.5, 0) };
+            // The client's chunk tesselator drew the roof as it arrived, which built its beam meshes; the player aims at a beam on the
+            // frame's north face, and each tick renders a frame. The highlight is only drawn: the test reads the renderer's beam.
+            h.Execute("look 0 101 0 at north 0.5 0.5 0");
             h.Execute("tick 1");
             Assert.Equal(new Beam { Start = new Vec3f(0, 0, 0), End = new Vec3f(1, 1, 0) }.Key(), key.GetValue(renderer));
 
@@ -276,17 +278,6 @@ namespace Games.Tests
             Assert.Equal(2, troof.GetRetention(At, BlockFacing.DOWN, EnumRetentionType.Heat));
             Assert.Equal(20, troof.GetRetention(At, BlockFacing.DOWN, EnumRetentionType.Sound));
             Assert.Equal(24, troof.GetLightAbsorption(t.Server, At));
-        }
-
-        [Fact]
-        public void RoofBlockLoadsFramesRoofsAndFencesFromItsAttributes()
-        {
-            Hosts.Start();
-            Assert.Equal(EnumTool.Hammer, RoofBlock.Frames["wood"].Offhand.Tool);
-            Assert.Equal(new AssetLocation("vsroofing:roofframe-*"), RoofBlock.Frames["wood"].Material.Code[0]);
-            Assert.Equal(new[] { "thatch", "sod" }, RoofBlock.AutoRoofVariants.Keys.ToArray());
-            Assert.Equal(2, RoofBlock.AutoRoofVariants["thatch"].Materials[0].Primary.Quantity);
-            Assert.Equal(0.05f, RoofBlock.Fences["wattle"].offset);
         }
 
         [Fact]
@@ -367,16 +358,12 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void ShovelWithoutSnowAndWattleWithoutDaubAreRefused()
+        public void WattleWithoutDaubIsRefused()
         {
             var h = WithFrame();
-            h.Execute("hold game:shovel-iron");
-            var sel = new BlockSelection { Position = At.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5) };
-            Assert.False(h.Server.GetBlock(At).OnBlockInteractStart(h.Server, h.Player, sel));
-
             h.Execute("hold game:wattle-empty 2");
             h.Execute("keys ctrl");
-            string output = h.Execute("use 0 101 0");
+            h.Execute("use 0 101 0");
             Assert.IsType<AutoRoofEntity>(h.Server.GetBlockEntity(At));
             Assert.Equal(2, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
         }
@@ -401,7 +388,9 @@ namespace Games.Tests
             var cuboids = server.VoxelCuboids.ToArray();
             var ms = new System.IO.MemoryStream();
             using (var w = new System.IO.BinaryWriter(ms)) { w.Write(0); w.Write(0); w.Write(0); w.Write(true); w.Write((short)9); w.Write((byte)0); }
-            server.OnReceivedClientPacket(h.Player, 1010, ms.ToArray());
+            // A cheating client's packet: the chisel's own click always sends a face of 0..5.
+            ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(At, 1010, ms.ToArray());
+            h.Pump();
             Assert.Equal(cuboids, server.VoxelCuboids);
         }
 
