@@ -101,16 +101,23 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var bob = Bob(h);
-            Act(h, bob, ClaimActionKind.Create, text: "Bobs", chunks: K(0, 5));
+            Open(h);
+            Create(h, "Bobs", (0, 5));
+            Pick(h, "Bobs", "Settings");
+            Click(h, "transfer Bob");
+            Confirm(h, "transferbtn");
+            Assert.Equal("Handed to Bob", Status(h));
             string id = Id(h, "Bobs");
+            // The window offers no settings of a claim the player holds no rights on: only a cheating client asks.
             Assert.Equal("error-nocap-settings", Act(h, h.Player, ClaimActionKind.Rename, id, "Mine").LangKey);
             Assert.Contains("Admin mode on", h.Execute("/claimsadmin admin"));
-            Assert.Equal("ok-renamed", Act(h, h.Player, ClaimActionKind.Rename, id, "Mine").LangKey);
-            Assert.Contains("Admin mode off", h.Execute("/claimsadmin admin"));
-            Open(h);
+            Pick(h, "Bobs", "Settings");
+            h.Execute("type rename Mine");
+            Click(h, "renamebtn");
+            Assert.Equal("Renamed to Mine", Status(h));
             Click(h, "adminmode");                               // the window's check box, for staff
-            Assert.Equal("Admin mode on", Status(h));
-            // Only staff may switch it on from the window.
+            Assert.Equal("Admin mode off", Status(h));
+            // Only staff may switch it on from the window (Bob has no client: his request is sent by the test).
             var a = new ClaimAction { Kind = ClaimActionKind.AdminMode, Use = true };
             Assert.Equal("error-owneronly", Srv(h).Execute(bob, a, out _).LangKey);
         }
@@ -137,15 +144,25 @@ namespace Games.Tests
         public void NewChunksAreHeldToBudgetDistanceGapsAndClaimCount()
         {
             var h = Hosts.Start("suplayer");
-            var bob = Bob(h);
-            Assert.Equal("error-budget", Act(h, h.Player, ClaimActionKind.Create, chunks: Enumerable.Range(0, 11).Select(i => K(i, 0)).ToArray()).LangKey);
-            Assert.Equal("error-toofar", Act(h, h.Player, ClaimActionKind.Create, chunks: K(17, 0)).LangKey);
-            Act(h, bob, ClaimActionKind.Create, text: "Bobs", chunks: K(0, 5));
+            Bob(h);
+            Open(h);
+            Create(h, "Big", Enumerable.Range(0, 11).Select(i => (i, 0)).ToArray());
+            Assert.Equal("11 more chunks would pass your limit (0 of 10 used)", Status(h));
+            Create(h, "Far", (17, 0));
+            Assert.Equal("Too far away (at most 16 chunks)", Status(h));
+            Create(h, "Bobs", (0, 5));
+            Pick(h, "Bobs", "Settings");
+            Click(h, "transfer Bob");
+            Confirm(h, "transferbtn");
+            Click(h, "tabs Area");
+            // The map selects no cell on or near another's claim: only a cheating client asks for them.
             var near = Act(h, h.Player, ClaimActionKind.Create, chunks: K(3, 5));
             Assert.Equal(("error-tooclose", Id(h, "Bobs")), (near.LangKey, near.BlockerId));
             Assert.Equal("error-overlap", Act(h, h.Player, ClaimActionKind.Create, chunks: K(0, 5)).LangKey);
-            for (int i = 0; i < 3; i++) Assert.True(Act(h, h.Player, ClaimActionKind.Create, chunks: K(2 * i, -5)).Ok);
-            Assert.Equal("error-maxclaims", Act(h, h.Player, ClaimActionKind.Create, chunks: K(6, -5)).LangKey);
+            for (int i = 0; i < 3; i++) Create(h, "C" + i, (2 * i, -5));
+            Create(h, "C3", (6, -5));
+            Assert.Equal("You may have at most 3 claims", Status(h));
+            // The window selects at most the cells of its map: only a cheating client asks for more than 4096 chunks.
             Assert.Equal("error-toomanychunks", Act(h, h.Player, ClaimActionKind.AddChunks, chunks: Enumerable.Range(0, 4097).Select(i => K(i % 64, i / 64)).ToArray()).LangKey);
         }
 
@@ -263,6 +280,7 @@ namespace Games.Tests
             Confirm(h, "evict");
             Assert.Equal("Bob evicted", Status(h));
             Assert.False(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));
+            // The window rents only plots and extends only timed leases: a cheating client's requests.
             Assert.Equal("error-notplot", Act(h, h.Player, ClaimActionKind.SetTenant, Id(h, "City"), "Bob", days: 2).LangKey);
             Act(h, h.Player, ClaimActionKind.SetTenant, Id(h, "Shop"), "Bob");
             Assert.Equal("error-lease-open", Act(h, h.Player, ClaimActionKind.ExtendLease, Id(h, "Shop"), days: 3).LangKey);
