@@ -23,9 +23,12 @@ namespace Games.Tests
         /// <summary>Right-clicks (or with "look" aims at) the display's box with this id (a cell such as "0-8-8", "pane0"...) by its selection box index.</summary>
         static void Click(Host h, string boxId, string verb = "use")
         {
-            int box = System.Array.FindIndex(Server(h).GetSelectionBoxes(), b => (b as CuboidfWithId)?.Id == boxId);
+            int box = System.Array.FindIndex((verb == "use" ? Server(h) : Client(h)).GetSelectionBoxes(), b => (b as CuboidfWithId)?.Id == boxId);
             h.Execute(verb == "use" ? $"use {At.X} {At.Y} {At.Z} 0 {box}" : $"look {At.X} {At.Y} {At.Z} {box}");
         }
+
+        /// <summary>The held stack put away in hotbar slot 5, so the hand is empty.</summary>
+        static void EmptyHand(Host h) { h.Execute("inv hotbar"); h.Execute("put 5"); }
 
         static Host WithCase(string block = Case, string held = "universaldisplaylib:trinket", int n = 2)
         {
@@ -41,13 +44,14 @@ namespace Games.Tests
         {
             var h = WithCase();
             Click(h, "0-8-8");
+            Assert.Contains("\nTrinket", h.Execute($"look {At.X} {At.Y} {At.Z}"));
             Assert.Equal("trinket", Server(h).SlotById("0-8-8")?.Itemstack.Collectible.Code.Path);
-            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: universaldisplaylib:trinket x1", h.Execute("inv hotbar"));
 
-            h.Player.InventoryManager.ActiveHotbarSlot.TakeOutWhole();
+            EmptyHand(h);
             Click(h, "p-0-8-8");
-            Assert.Null(Server(h).SlotById("0-8-8"));
-            Assert.Equal("trinket", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.Path);
+            Assert.DoesNotContain("Trinket", h.Execute($"look {At.X} {At.Y} {At.Z}"));
+            Assert.Contains("0: universaldisplaylib:trinket x1", h.Execute("inv hotbar"));
         }
 
         [Fact]
@@ -102,7 +106,7 @@ namespace Games.Tests
         {
             var h = WithCase();
             Click(h, "0-8-8");
-            h.Player.InventoryManager.ActiveHotbarSlot.TakeOutWhole();   // an empty hand aims at the stored item, not at the surface
+            EmptyHand(h);                            // an empty hand aims at the stored item, not at the surface
             h.Tick(2);
             Click(h, "p-0-8-8", "look");
             h.Execute("keys ctrl");
@@ -138,9 +142,9 @@ namespace Games.Tests
         public void HotkeyTogglesThePlacementOutline()
         {
             var h = Hosts.Start();
-            h.Execute("key windowdisplaybox");
+            Assert.Contains("[chat] [error windowdisplaybox] Placement outline shown", h.Execute("key windowdisplaybox"));
             Assert.True(BlockBehaviorDisplaySurfaces.ForceFootprintBox);
-            h.Execute("key windowdisplaybox");
+            Assert.Contains("[chat] [error windowdisplaybox] Placement outline hidden", h.Execute("key windowdisplaybox"));
             Assert.False(BlockBehaviorDisplaySurfaces.ForceFootprintBox);
         }
 
@@ -170,7 +174,8 @@ namespace Games.Tests
         {
             var h = WithCase();
             Click(h, "0-4-4");
-            h.ClientPlayer.CurrentBlockSelection = new BlockSelection(At.Copy(), BlockFacing.UP, h.Client.GetBlock(At)) { SelectionBoxId = "0-8-8" };
+            Click(h, "0-8-8", "look");
+            // The ghost is drawn on the render frame, which the stand-in's renderer leaves empty: the test renders one.
             var ghost = new PlacementGhostRenderer(h.Capi);
             ghost.OnRenderFrame(0.05f, EnumRenderStage.Opaque);
             Assert.Equal("0-8-8", ghost.LastSlotId);
@@ -184,7 +189,9 @@ namespace Games.Tests
             Assert.Equal(8f, PlacementHeight.ServerLimit);
             Assert.True(ServerRules.Precise);
 
-            h.Sapi.StoreModConfig(new UniversalDisplayLibConfig { HeightLimitVoxels = 4, PrecisePlacement = false }, UniversalDisplayLibConfig.FileName);
+            // The config edited on disk, then the event a config mod pushes (the stand-in game has no such mod): the test pushes it.
+            string file = Path.Combine(h.Sapi.GetOrCreateDataPath("ModConfig"), UniversalDisplayLibConfig.FileName);
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\"HeightLimitVoxels\": 8.0", "\"HeightLimitVoxels\": 4.0").Replace("\"PrecisePlacement\": true", "\"PrecisePlacement\": false"));
             h.Sapi.Event.PushEvent("imm.universaldisplaylib", new TreeAttribute());
             h.Tick(3);
             Assert.Equal(4f, PlacementHeight.ServerLimit);
