@@ -118,13 +118,10 @@ namespace Games.Tests
         public void BreakingAMultiblockPartBreaksTheLoom()
         {
             var h = Loom(out _);
-            var part = new BlockMultiblock { Code = new AssetLocation("game:multiblock-monolithic-0-n1-0"), BlockId = h.Server.Blocks.Count };
-            part.Variant["dx"] = "0"; part.Variant["dy"] = "1"; part.Variant["dz"] = "0";
-            h.Server.Blocks.Add(part); part.OnLoaded(h.Sapi);
-            h.Server.SetBlock(part.BlockId, At.UpCopy());
-            h.Execute("break 10 101 10");
-            Assert.Equal(0, h.Server.GetBlock(At).BlockId);
-            Assert.Contains(h.Server.LoadedEntities.Values, e => e is EntityItem i && i.Itemstack.Collectible.Code.Path == "tailoringloom-north");
+            // The loom's asset declares no multiblock: the game's filler part (1 above its core) is placed by hand, as world edit places it.
+            h.Execute("place game:multiblock-monolithic-0-1-0 10 101 10");
+            Assert.Contains("[drop] talvovex:tailoringloom-north x1 at 10 100 10", h.Execute("break 10 101 10"));
+            Assert.Contains("[block] game:air", h.Execute("look 10 100 10"));
         }
 
         // ---------- sewing ----------

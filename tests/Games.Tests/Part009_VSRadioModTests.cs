@@ -86,12 +86,6 @@ namespace Games.Tests
         static void Toggle(Host host, GuiDialog dialog, string key) => host.Execute("click " + key);
         static void Tune(Host host, GuiDialogRadio dialog, string url) => host.Execute("type urlInput " + url);
 
-        static void SendPacket(Host host, int id, byte[] data)
-        {
-            ((ICoreClientAPI)host.Capi).Network.SendBlockEntityPacket(RadioPos, id, data);
-            host.Pump();
-        }
-
         /// <summary>Runs the game until the condition holds, for at most the given seconds.</summary>
         static bool WaitFor(Host host, Func<bool> condition, int seconds = 10)
         {
@@ -236,16 +230,18 @@ namespace Games.Tests
         public void TheServerClampsEachValueAndKeepsTheReferenceDistanceWithinTheMaxDistance()
         {
             var (host, dialog) = OpenRadio();
-            SendPacket(host, RadioModPacketsIds.ClientSetValume, BitConverter.GetBytes(150));
-            SendPacket(host, RadioModPacketsIds.ClientSetRolloffFactor, BitConverter.GetBytes(-3));
-            SendPacket(host, RadioModPacketsIds.ClientSetReferenceDistance, BitConverter.GetBytes(100));
+            // The dialog sends the shown value plus the step, unchecked: the server clamps it.
+            void Press(string row, string button, int times) { for (int i = 0; i < times; i++) Click(host, dialog, row, button); }
+            Press("volumeText", "+++", 10);                       // 10 -> 100, then 110 sent
+            Press("rolloffFactorText", "---", 11);                // 100 -> 0, then -10 sent
+            Press("referenceDistanceText", "+++", 7);             // 3 -> 63, then 73 sent: at most the max distance
             Assert.Equal(new[] { "100", "0", "64" }, new[] { "volumeText", "rolloffFactorText", "referenceDistanceText" }.Select(k => Shown(host, k)));
 
-            SendPacket(host, RadioModPacketsIds.ClientSetMaxDistance, BitConverter.GetBytes(500));
+            Press("maxDistanceText", "+++", 7);                   // 64 -> 124, then 134 sent
             Assert.Equal("128", Shown(host, "maxDistanceText"));
-            SendPacket(host, RadioModPacketsIds.ClientSetMaxDistance, BitConverter.GetBytes(10));
-            Assert.Equal(("10", "10"), (Shown(host, "maxDistanceText"), Shown(host, "referenceDistanceText")));
-            Assert.Equal(10, Get<int>(Radio(host, client: false), "ReferenceDistance"));
+            Press("maxDistanceText", "---", 7);                   // 128 -> 58: the reference distance follows it down
+            Assert.Equal(("58", "58"), (Shown(host, "maxDistanceText"), Shown(host, "referenceDistanceText")));
+            Assert.Equal(58, Get<int>(Radio(host, client: false), "ReferenceDistance"));
         }
 
         [Fact]
