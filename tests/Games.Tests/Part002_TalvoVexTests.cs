@@ -57,9 +57,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             TailoringRecipes.Reload(h.Sapi);
             Assert.Contains("Gave 3 piece(s) of Buccaneer Pattern to Player1", h.Execute("/alcloth get 2 player1"));
-            var given = h.Player.InventoryManagerNative.Hotbar.Where(s => s.Itemstack?.Collectible.Code.Domain == "talvovex").Select(s => s.Itemstack).ToList();
-            Assert.Equal(3, given.Count);
-            Assert.All(given, s => Assert.Equal(1f, s.Attributes.GetFloat("condition")));
+            Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(h.Execute("inv hotbar"), @"\d: talvovex:clothes-\S+ x1 \{condition=1\}").Count);
             Assert.Contains("Pick a group from 1 to 3", h.Execute("/alcloth get 4"));
             Assert.Contains("No such player online", h.Execute("/alcloth get 1 nobody"));
         }
@@ -81,16 +79,22 @@ namespace Games.Tests
             var h = Hosts.Start();
             TailoringRecipes.Reload(h.Sapi);
             Assert.Contains("Set out 2 mannequin(s)", h.Execute("/alcloth row 2 3"));
-            var figures = h.Server.LoadedEntities.Values.Where(e => e.Code?.Path == "clothmannequin").OrderBy(e => e.EntityId).ToList();
-            Assert.Equal(new[] { "2. Buccaneer Pattern", "3. Loose pieces: Head" }, figures.Select(e => e.GetBehavior<EntityBehaviorNameTag>().DisplayName));
-            Assert.Equal(2, figures[0].Pos.DistanceTo(figures[1].Pos), 3);
-            Assert.True(figures[0].WatchedAttributes.GetBool("alClothMannequin"));
-            Assert.Equal(3, figures[0].GetBehavior<EntityBehaviorSeraphInventory>().Inventory.Count(s => !s.Empty));
-            Assert.NotNull(figures[0].WatchedAttributes.GetTreeAttribute("wearablesInv"));
+            // The mannequins' ids (the host prints none on a spawn), then what the host shows of them: two blocks apart.
+            var ids = h.Server.LoadedEntities.Values.Where(e => e.Code?.Path == "clothmannequin").Select(e => e.EntityId).OrderBy(i => i).ToList();
+            string first = h.Execute("entity " + ids[0]), second = h.Execute("entity " + ids[1]);
+            Assert.Contains($"[entity] {ids[0]} talvovex:clothmannequin at 511999 110 511997", first);
+            Assert.Contains($"[entity] {ids[1]} talvovex:clothmannequin at 512001 110 511997", second);
+            Assert.Contains("nametag: {\"name\":\"2. Buccaneer Pattern\"}", first);
+            Assert.Contains("nametag: {\"name\":\"3. Loose pieces: Head\"}", second);
+            Assert.Contains("alClothMannequin: true", first);
+            Assert.Contains("wearablesInv: {", first);
+            string worn = h.Execute("inv " + ids[0]);
+            Assert.Contains("0: talvovex:clothes-head-buccaneer-hat x1", worn);
+            Assert.Contains("7: talvovex:clothes-waist-buccaneer-sash x1", worn);
             Assert.Contains("Pick a group from 1 to 3", h.Execute("/alcloth row 3 2"));
 
             Assert.Contains("Removed 2 mannequin(s)", h.Execute("/alcloth rowclear"));
-            Assert.DoesNotContain(h.Server.LoadedEntities.Values, e => e.Code?.Path == "clothmannequin");
+            Assert.Contains("no entity " + ids[0], h.Execute("entity " + ids[0]));
         }
 
         // ---------- the loom block ----------
@@ -102,11 +106,11 @@ namespace Games.Tests
             // The variant is the opposite of the suggested facing (the player's look): south for a player south, east for one east.
             h.Execute("/tp 10.5 100 20");
             h.Execute("place talvovex:tailoringloom-north 10 100 10");
-            Assert.Equal("tailoringloom-south", h.Server.GetBlock(At).Code.Path);
+            Assert.Contains("[block] talvovex:tailoringloom-south", h.Execute("look 10 100 10"));
             h.Execute("/tp 20 100 10.5");
             h.Execute("place talvovex:tailoringloom-north 11 100 10");
-            Assert.Equal("tailoringloom-east", h.Server.GetBlock(new BlockPos(11, 100, 10)).Code.Path);
-            Assert.Equal("tailoringloom-north", h.Server.GetBlock(new BlockPos(11, 100, 10)).GetDrops(h.Server, At, h.Player).Single().Collectible.Code.Path);
+            Assert.Contains("[block] talvovex:tailoringloom-east", h.Execute("look 11 100 10"));
+            Assert.Contains("[drop] talvovex:tailoringloom-north x1 at 11 100 10", h.Execute("break 11 100 10"));
 
             string o = h.Execute("use 10 100 10");
             Assert.Contains("[dialog opened] GuiDialogTailoringLoom", o);
@@ -166,21 +170,22 @@ namespace Games.Tests
         [Fact]
         public void RepairModeMendsAWornGarmentWithItsOwnFabric()
         {
-            var h = Loom(out var be);
+            var h = Loom(out _);
             h.Execute("use 10 100 10");
             h.Execute("click mode");
-            Assert.Equal(BETailoringLoom.ModeRepair, be.Mode);
+            h.Execute("tick 4");                                // the dialog's refresh tick redraws it
+            Assert.Contains("mode ArcanumButton \"Mode: repair\"", h.Execute("dialog"));
             h.Execute("hold talvovex:clothes-head-buccaneer-hat");
             // The stand-in game wears no clothes over time: the test wears the hat down.
             h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetFloat("condition", 0.5f);
             h.Execute("inv 10 100 10");
             h.Execute("put 0");
-            var recipe = be.CurrentRecipe;
-            Assert.Equal(new[] { "talvovex:cloth-velvet", "game:flaxtwine" }, recipe.Components.Select(c => c.Ingredient.Code.ToString()));
-            Assert.All(recipe.Components, c => Assert.Equal(1, c.Quantity));
-            h.Execute("hold talvovex:cloth-velvet 1");
-            h.Execute("craft game:flaxtwine 1");
-            h.Execute("click autofill");
+            h.Execute("hold talvovex:cloth-velvet 4");
+            h.Execute("craft game:flaxtwine 2");
+            h.Execute("click autofill");                      // a half worn hat takes one of each of its own fabrics
+            string parts = h.Execute("inv 10 100 10");
+            Assert.Contains("1: talvovex:cloth-velvet x1", parts);
+            Assert.Contains("2: game:flaxtwine x1", parts);
             h.Execute("click sew");
             Assert.Contains("[chat] Mended: Buccaneer Hat", h.Execute("tick 120"));
             Assert.Contains("7: talvovex:clothes-head-buccaneer-hat x1 {condition=1", h.Execute("inv 10 100 10"));
