@@ -194,7 +194,7 @@ namespace Games.Tests
         [Fact]
         public void AutoFillTakesOnlyWhatTheRecipeLacks()
         {
-            var h = Loom(out var be);
+            var h = Loom(out _);
             h.Execute("use 10 100 10");
             h.Execute("hold talvovex:pattern-ashen-scribe");
             h.Execute("inv 10 100 10");
@@ -207,14 +207,15 @@ namespace Games.Tests
             string inv = h.Execute("inv 10 100 10");
             Assert.Contains("1: game:cloth-plain x6", inv);
             Assert.Contains("2: game:flaxtwine x2", inv);
-            Assert.Equal(7, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
-            Assert.Equal("game:flaxtwine ×1", string.Join(",", be.MissingParts().Select(m => m.stack.Collectible.Code + " ×" + m.count)));
+            Assert.Contains("0: game:cloth-plain x7", h.Execute("inv hotbar"));
+            h.Execute("tick 4");
+            Assert.Matches(@"""Missing: [^,""]*flaxtwine ×1""", h.Execute("dialog"));
         }
 
         [Fact]
         public void PickingAGarmentTileSelectsThatCut()
         {
-            var h = Loom(out var be);
+            var h = Loom(out _);
             h.Execute("use 10 100 10");
             h.Execute("hold talvovex:pattern-buccaneer");
             h.Execute("inv 10 100 10");
@@ -224,7 +225,8 @@ namespace Games.Tests
             // the third starts at 256 - 99 + 136.
             var picker = System.Text.RegularExpressions.Regex.Match(h.Execute("dialog"), @"garments GuiElementGarmentPicker (\d+),(\d+) ").Groups;
             h.Execute($"click {int.Parse(picker[1].Value) + 300} {int.Parse(picker[2].Value) + 10}");
-            Assert.Equal("buccaneer-sash", be.CurrentRecipe.Code);
+            h.Execute("tick 4");
+            Assert.Contains("GuiElementStaticText \"Buccaneer Sash\"", h.Execute("dialog"));
         }
 
         [Fact]
@@ -443,8 +445,9 @@ namespace Games.Tests
             string inv = again.Execute("inv 10 100 10");
             Assert.Contains("0: talvovex:pattern-buccaneer x1", inv);
             Assert.Contains("1: talvovex:cloth-velvet x2", inv);
-            Assert.Equal("buccaneer-sash", ((BETailoringLoom)again.Server.GetBlockEntity(At)).CurrentRecipe.Code);
-            Assert.Equal("talvovex:pattern-buccaneer", ((BETailoringLoom)again.Client.GetBlockEntity(At)).Inventory[0].Itemstack.Collectible.Code.ToString());
+            again.Execute("use 10 100 10");                     // the client's loom has its pattern and cut back too
+            again.Execute("tick 4");
+            Assert.Contains("GuiElementStaticText \"Buccaneer Sash\"", again.Execute("dialog"));
         }
     }
 }
