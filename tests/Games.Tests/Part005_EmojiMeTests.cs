@@ -79,7 +79,7 @@ namespace Games.Tests
             {
                 string output = host.Execute("say hi :) :smile: \U0001F44D");
                 Assert.Contains("[Client Chat] Player1: hi <icon path=\"emojime:emojis/1f642.svg\"></icon> <icon path=\"emojime:emojis/1f604.svg\"></icon> <icon path=\"emojime:emojis/1f44d.svg\"></icon>", output);
-                Assert.Equal(3, Icons(host).Length);
+                Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(host.Execute("dialog"), @"\n    icon emojime:emojis/").Count);
             }
             finally { host.Stop(); }
         }
@@ -107,7 +107,7 @@ namespace Games.Tests
                 // Unknown shortcode, a smiley running into a word, a shortcode inside a tag, no emoji at all.
                 Assert.Contains("[Client Chat] Player1: :nope: :Doc <a href=\":smile:\">x</a>", host.Execute("say :nope: :Doc <a href=\":smile:\">x</a>"));
                 Assert.Contains("[Client Chat] Player1: plain text", host.Execute("say plain text"));
-                Assert.Empty(Icons(host));
+                Assert.DoesNotContain("    icon ", host.Execute("dialog"));
                 // Shortcodes and smileys match whatever their case.
                 Assert.Contains("Player1: <icon path=\"emojime:emojis/1f604.svg\"></icon> <icon path=\"emojime:emojis/1f603.svg\"></icon>", host.Execute("say :SMILE: :d"));
             }
@@ -160,6 +160,7 @@ namespace Games.Tests
             var host = Start();
             try
             {
+                // The client asks only for the images of the packs the server sent: the test asks the client's assets for another.
                 var location = new AssetLocation("emojime:textures/emojis/pack/zz/none.svg");
                 Assert.Null(host.Capi.Assets.TryGet(location));
                 Assert.Null(host.Capi.Assets.TryGet(location));
