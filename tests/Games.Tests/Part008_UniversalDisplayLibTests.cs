@@ -21,10 +21,10 @@ namespace Games.Tests
         static BEUniversalDisplay Client(Host h) => (BEUniversalDisplay)h.Client.GetBlockEntity(At);
 
         /// <summary>Right-clicks (or with "look" aims at) the display's box with this id (a cell such as "0-8-8", "pane0"...) by its selection box index.</summary>
-        static void Click(Host h, string boxId, string verb = "use")
+        static string Click(Host h, string boxId, string verb = "use")
         {
             int box = System.Array.FindIndex((verb == "use" ? Server(h) : Client(h)).GetSelectionBoxes(), b => (b as CuboidfWithId)?.Id == boxId);
-            h.Execute(verb == "use" ? $"use {At.X} {At.Y} {At.Z} 0 {box}" : $"look {At.X} {At.Y} {At.Z} {box}");
+            return h.Execute(verb == "use" ? $"use {At.X} {At.Y} {At.Z} 0 {box}" : $"look {At.X} {At.Y} {At.Z} {box}");
         }
 
         /// <summary>The held stack put away in hotbar slot 5, so the hand is empty.</summary>
@@ -58,12 +58,13 @@ namespace Games.Tests
         public void PlacementRefusesCellsOutsideTheSurfaceAndOverlaps()
         {
             var h = WithCase(n: 3);
-            Click(h, "0-1-8");                       // a 4-wide item centred at x=1 would hang over the edge
+            // A 4-wide item centred at x=1 would hang over the edge.
+            Assert.Contains("[error outofbounds] The item would stick out past the edge of the display.", Click(h, "0-1-8"));
             Assert.Null(Server(h).SlotById("0-1-8"));
             Click(h, "0-8-8");
-            Click(h, "0-9-8");                       // overlaps the first one
+            Assert.Contains("[error shelffull] There is no room left here for this item.", Click(h, "0-9-8"));   // overlaps the first one
             Assert.Null(Server(h).SlotById("0-9-8"));
-            Assert.Equal(2, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: universaldisplaylib:trinket x2", h.Execute("inv hotbar"));
         }
 
         [Fact]
@@ -75,7 +76,7 @@ namespace Games.Tests
             string stored = h.Execute($"inv {At.X} {At.Y} {At.Z}");
             Assert.Contains("(3 slots)", stored);
             Assert.Equal(3, stored.Split("universaldisplaylib:crate x1").Length - 1);
-            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: universaldisplaylib:crate x1", h.Execute("inv hotbar"));
         }
 
         [Fact]
@@ -84,10 +85,10 @@ namespace Games.Tests
             var h = WithCase(Window, held: null);
             Click(h, "pane0");
             Assert.True(Server(h).paneStates[0]);
-            Assert.Equal("windowdisplay-open", h.Server.GetBlock(At).Code.Path);   // an open sealing pane opens the room
+            Assert.Contains("[block] universaldisplaylib:windowdisplay-open", h.Execute($"look {At.X} {At.Y} {At.Z}"));   // an open sealing pane opens the room
             h.Tick(60);                              // auto-close after 2 s
             Assert.False(Server(h).paneStates[0]);
-            Assert.Equal("windowdisplay-closed", h.Server.GetBlock(At).Code.Path);
+            Assert.Contains("[block] universaldisplaylib:windowdisplay-closed", h.Execute($"look {At.X} {At.Y} {At.Z}"));
         }
 
         [Fact]
@@ -95,7 +96,7 @@ namespace Games.Tests
         {
             var h = WithCase(Window, held: "game:wrench-iron", n: 1);
             h.Execute($"use {At.X} {At.Y} {At.Z}");
-            Assert.Equal("windowdisplay-open", h.Server.GetBlock(At).Code.Path);   // without ctrl the window opens
+            Assert.Contains("[block] universaldisplaylib:windowdisplay-open", h.Execute($"look {At.X} {At.Y} {At.Z}"));   // without ctrl the window opens
             h.Execute("keys ctrl");
             h.Execute($"use {At.X} {At.Y} {At.Z}");
             Assert.Contains("[block] universaldisplaylib:displaycase", h.Execute($"look {At.X} {At.Y} {At.Z}"));
@@ -127,9 +128,11 @@ namespace Games.Tests
             var h = WithCase();
             Click(h, "0-8-8", "look");
             h.Execute("keys ctrl");
-            h.Execute("wheel -1");
+            Assert.Contains("[error windowdisplayrotate] Placement rotation: 345°", h.Execute("wheel -1"));
             h.Execute("keys shift");
-            for (int i = 0; i < 40; i++) h.Execute("wheel 1");   // 10 voxels up, held at the 8 voxel limit
+            string raised = "";
+            for (int i = 0; i < 40; i++) raised = h.Execute("wheel 1");   // 10 voxels up, held at the 8 voxel limit
+            Assert.Contains("Placement height: 8 voxels", raised);
             h.Execute("keys");
             Assert.Equal(345, PlacementRotation.For(h.Sapi, h.Player));
             Assert.Equal(8f, PlacementHeight.For(h.Sapi, h.Player));
