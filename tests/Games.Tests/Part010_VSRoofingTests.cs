@@ -60,8 +60,8 @@ namespace Games.Tests
             Assert.IsType<RoofBlock>(h.Server.GetBlock(At));
             Assert.Equal("wood", S(h).FrameVariant);
             Assert.Equal("wood", C(h).FrameVariant);
-            Assert.Equal(7, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
-            Assert.Contains("\"Wooden Frame\" Standard roof", h.Execute("look 0 101 0"));
+            Assert.Contains("0: vsroofing:roofframe-oak x7", h.Execute("inv hotbar"));
+            Assert.Contains("[block] vsroofing:roof-bare-east \"Wooden Frame\" Standard roof", h.Execute("look 0 101 0"));
         }
 
         [Fact]
@@ -85,12 +85,12 @@ namespace Games.Tests
             var h = WithThatch();
             Assert.Equal("thatch", S(h).RoofVariant);
             Assert.Equal("thatch", C(h).RoofVariant);
-            Assert.Equal(8, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: game:drygrass x8", h.Execute("inv hotbar"));
+            Assert.Contains("\"Wooden Frame - Thatch Roof\"", h.Execute("look 0 101 0"));
 
-            h.Execute("break 0 101 0");
+            Assert.Contains("[drop] game:drygrass x2", h.Execute("break 0 101 0"));
             Assert.Equal("None", S(h).RoofVariant);
-            Assert.IsType<RoofBlock>(h.Server.GetBlock(At));
-            Assert.Contains(h.Server.LoadedEntities.Values.OfType<EntityItem>(), e => e.Itemstack.Collectible.Code.Path == "drygrass" && e.Itemstack.StackSize == 2);
+            Assert.Contains("[block] vsroofing:roof-bare-east \"Wooden Frame\"", h.Execute("look 0 101 0"));
         }
 
         [Fact]
@@ -99,10 +99,9 @@ namespace Games.Tests
             var h = WithFrame();
             h.Execute("hold game:hammer-iron");
             h.Execute("use 0 101 0");
-            Assert.True(S(h).HardLocked);
-            Assert.Contains("(locked)", h.Execute("look 0 101 0"));
+            Assert.Contains("Standard roof (locked)", h.Execute("look 0 101 0"));
             h.Execute("use 0 101 0");
-            Assert.False(S(h).HardLocked);
+            Assert.DoesNotContain("(locked)", h.Execute("look 0 101 0"));
         }
 
         [Fact]
@@ -232,9 +231,9 @@ namespace Games.Tests
             h.Execute("hold game:firewood 4");
             h.Execute("keys shift");
             h.Execute("use 5 100 5");
-            Assert.Equal(0, h.Server.GetBlock(new BlockPos(5, 101, 5)).BlockId);
+            Assert.Contains("[block] game:air", h.Execute("look 5 101 5"));
             h.Execute("use 8 100 5");
-            Assert.Equal("firewoodpile", h.Server.GetBlock(new BlockPos(8, 101, 5)).Code.Path);
+            Assert.Contains("[block] game:firewoodpile", h.Execute("look 8 101 5"));
         }
 
         [Fact]
