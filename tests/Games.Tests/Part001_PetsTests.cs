@@ -47,7 +47,7 @@ namespace Games.Tests
     
 
         [Fact]
-        public void MountUnlockedIsSummonedAndSentBack()
+        public void MountUnlockedIsSummonedAndSentBackThenComesAgainOnlyAfterItsCooldown()
         {
             var h = Start();
             Assert.Equal("You have no mount in your slot.", Run(h, "/mount summon"));
@@ -56,9 +56,13 @@ namespace Games.Tests
             Assert.Equal("Your mount has arrived.", Run(h, "/mount summon"));
             var mount = h.Sapi.World.LoadedEntities.Values.Single(e => e.WatchedAttributes.GetString("cyterexmount:owner") == "player1uid");
             Assert.Equal("zenvonix:mount-scorpion-sand", mount.Code.ToString());
+            // Toggles are spaced out: a second summon at once does nothing.
+            Assert.Equal("", Run(h, "/mount summon"));
             h.Tick(40);
             Assert.Equal("Your mount was sent back.", Run(h, "/mount summon"));
             Assert.False(mount.Alive);
+            h.Tick(40);
+            Assert.Equal("Your mount is ready again in 2:58.", Run(h, "/mount summon"));
         }
     }
 }

@@ -21,6 +21,15 @@ namespace Games.Tests
             return h;
         }
 
+        /// <summary>A host whose data folder holds the given mod config file.</summary>
+        static Host StartWith(string configFile, string json)
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", configFile), json);
+            return Host.Start(dataPath: dir);
+        }
+
         static string Run(Host h, string line) => string.Join("\n", h.Execute(line).Split('\n').Where(l => l.StartsWith("[chat] ")).Select(l => l.Substring(7)));
 
         static Entity Owned(Host h, string attr) => h.Sapi.World.LoadedEntities.Values.Single(e => e.Alive && e.WatchedAttributes.GetString(attr) == "player1uid");
@@ -164,13 +173,13 @@ namespace Games.Tests
             long id = Owned(h, "cyterexpet:owner").EntityId;
             h.Execute("hold game:fish-raw 2");
             h.Execute("interact " + id);
-            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: game:fish-raw x1", h.Execute("inv hotbar"));
             Assert.Equal("*cat (default) 58", Run(h, "/pet list"));
             Assert.Contains("[chat] Your pet is not hungry yet.", h.Execute("interact " + id) + h.Execute("tick 1"));
-            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: game:fish-raw x1", h.Execute("inv hotbar"));
 
-            // An empty hand pets it instead.
-            h.Player.InventoryManager.ActiveHotbarSlot.Itemstack = null;
+            // An empty hand (the fish put into the next hotbar slot) pets it instead.
+            h.Execute("put 1");
             h.Execute("interact " + id);
             Assert.Equal("*cat (default) 59", Run(h, "/pet list"));
         }
@@ -204,12 +213,7 @@ namespace Games.Tests
         [Fact]
         public void APromoCodeUnlocksAPetAndQuestActionsUnlockEquipAndSendItHome()
         {
-            var h = Start();
-            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.PromoCodeSystem>().Config.codes.Add(new VsQuest.PromoCode
-            {
-                code = "KITTEN",
-                rewards = { new VsQuest.PromoCodeReward { type = "pet", itemId = "pet-cat-black" }, new VsQuest.PromoCodeReward { type = "pet", itemId = " " } }
-            }));
+            var h = StartWith("brinevan-promocodes.json", "{\"codes\": [{\"code\": \"KITTEN\", \"rewards\": [{\"type\": \"pet\", \"itemId\": \"pet-cat-black\"}, {\"type\": \"pet\", \"itemId\": \" \"}]}]}");
             int from = h.Output.Count;
             h.Execute("/promo");
             h.Execute("tick 1");
@@ -272,20 +276,6 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void ASentBackMountComesAgainOnlyAfterItsCooldownAndTogglesAreSpacedOut()
-        {
-            var h = Start();
-            h.Execute("/mount unlock Player1 scorpion");
-            h.Execute("tick 40");
-            Assert.Equal("Your mount has arrived.", Run(h, "/mount summon"));
-            Assert.Equal("", Run(h, "/mount summon"));
-            h.Execute("tick 40");
-            Assert.Equal("Your mount was sent back.", Run(h, "/mount summon"));
-            h.Execute("tick 40");
-            Assert.Equal("Your mount is ready again in 2:58.", Run(h, "/mount summon"));
-        }
-
-        [Fact]
         public void MountJumpsToItsConfiguredHeightWhileAPlayerJumpStaysPlain()
         {
             var h = Start();
@@ -337,6 +327,8 @@ namespace Games.Tests
             var h = Start();
             h.Execute("tick 30");
             h.Execute("place zenvonix:holoduel 5 100 5");
+            Assert.Contains("[chat] You have not fought a duel yet.", h.Execute("/avq quest start zenvonix:duelrecord") + h.Execute("tick 1"));
+            h.Execute("/avq quest complete zenvonix:duelrecord");
             long player2 = long.Parse(System.Text.RegularExpressions.Regex.Match(h.Execute("join Player2"), @"joined as entity (\d+)").Groups[1].Value);
             h.Execute("/combat yes");
             h.Execute("as Player2 /combat yes");
@@ -346,17 +338,16 @@ namespace Games.Tests
             h.Execute("tick 2");
             var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
             Assert.Equal("Duelists\n1. Player1 — 1 wins (50%)\n2. Player2 — 1 wins (50%)", be.Text);
-            Assert.Contains("Duels: 1 won, 1 lost (50% win rate, 1 opponents beaten)", h.Execute("/avq quest start zenvonix:duelrecord") + h.Execute("tick 1"));
+            string chat = h.Execute("/avq quest start zenvonix:duelrecord") + h.Execute("tick 1");
+            Assert.Contains("Duels: 1 won, 1 lost (50% win rate, 1 opponents beaten)", chat);
+            Assert.Contains("Top duelists:\n1. Player1 (1 opponents beaten, 1/1)\n2. Player2 (1 opponents beaten, 1/1)", chat);
         }
 
         [Fact]
         public void PoiHologramDialogTiesTheHologramToAPoiWhoseModWritesItsText()
         {
             // The POI mod reads its POIs from its config.
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterexpoi.json"), "{\"harbor\": \"Harbor\", \"mine\": \"Old mine\"}");
-            var h = Host.Start(dataPath: dir);
+            var h = StartWith("cyterexpoi.json", "{\"harbor\": \"Harbor\", \"mine\": \"Old mine\"}");
             h.Execute("place zenvonix:holopoi 5 100 5");
             Assert.Contains("[dialog opened] GuiDialogHologram", h.Execute("use 5 100 5") + h.Execute("tick 2"));
             Assert.Contains("poiid ArcanumDropdown \"harbor | mine\"", h.Execute("dialog"));
@@ -372,10 +363,7 @@ namespace Games.Tests
         public void EncounterHologramListsEachPlayersFastestRunFromTheWebsite()
         {
             using var backend = BrineVanWeb.WebBackend.Start();
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "brinevan-db.json"), "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
-            var h = Host.Start(dataPath: dir);
+            var h = StartWith("brinevan-db.json", "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
             var sync = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().GetDbSyncService();
             sync.QueueEncounterRecord("player1uid", "Player1", "ashfall", "normal", "time", 95, 3, 0, 600, true);
             sync.QueueEncounterRecord("player1uid", "Player1", "ashfall", "normal", "time", 83.5, 3, 1, 600, true);
@@ -396,10 +384,7 @@ namespace Games.Tests
         [Fact]
         public void CharacterDialogTitleCarriesThePlayersKarma()
         {
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterex-patches.json"), "{\"EnableKarmaCharacterTitle\": true}");
-            var h = Host.Start(dataPath: dir);
+            var h = StartWith("cyterex-patches.json", "{\"EnableKarmaCharacterTitle\": true}");
             var karma = ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>();
             // The character dialog's key (C) opens it, composed with the player's karma as the server sent it; the key again closes it.
             string Title(int points)
@@ -418,29 +403,18 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void KarmaMilestonesGrantThePlayerModelsOnceEach()
+        public void KarmaMilestonesGrantThePlayerModelsOnceEachOnJoin()
         {
             var h = Start();
-            var granted = new System.Collections.Generic.List<string>();
-            h.OnServer(() =>
-            {
-                ((Vintagestory.Common.ModLoader)h.Sapi.ModLoader).ModList.Add(new Mod { Info = new ModInfo { ModID = "playermodellib" } });
-                h.Sapi.ChatCommands.Create("player").WithArgs(h.Sapi.ChatCommands.Parsers.All("args")).HandleWith(a => { granted.Add((string)a[0]); return TextCommandResult.Success(); });
-            });
-            // PlayerModelLib's presence is looked up once; earlier hosts of this process ran without it.
-            typeof(zenvonix.Modules.KarmaPlayerModels.KarmaPlayerModelsService).GetField("playerModelLibAvailable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-            void Play(int karma) => h.OnServer(() =>
-            {
-                h.Player.Entity.WatchedAttributes.SetInt("karmaPoints", karma);
-                ((Vintagestory.Server.ServerEventManager)h.Sapi.EventNative).TriggerPlayerNowPlaying(h.Player);
-            });
-            Play(399);
-            Assert.Empty(granted);
-            Play(650);
-            Assert.Equal(new[] { "Player1 enablePlayerModel racialequality:human", "Player1 enablePlayerModel racialequality:dwarf" }, granted);
-            Play(1000);
-            Play(1000);
-            Assert.Equal(new[] { "human", "dwarf", "ork", "goblin", "elf" }, granted.Select(g => g.Substring(g.LastIndexOf(':') + 1)));
+            var karma = ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>();
+            karma.SetPlayerKarmaPoints("player2uid", 399);
+            karma.SetPlayerKarmaPoints("player3uid", 650);
+            karma.SetPlayerKarmaPoints("player4uid", 1000);
+            // PlayerModelLib's /player <name> enablePlayerModel <model> logs each grant; the join and the start of play each check the karma.
+            string[] Granted(string name) => System.Text.RegularExpressions.Regex.Matches(h.Execute("join " + name) + h.Execute("tick 1"), name + " may now choose the model racialequality:(\\w+)").Select(m => m.Groups[1].Value).ToArray();
+            Assert.Empty(Granted("Player2"));
+            Assert.Equal(new[] { "human", "dwarf" }, Granted("Player3"));
+            Assert.Equal(new[] { "human", "dwarf", "ork", "goblin", "elf" }, Granted("Player4"));
         }
     }
 }

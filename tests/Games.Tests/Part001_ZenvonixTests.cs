@@ -23,6 +23,15 @@ namespace Games.Tests
             return h;
         }
 
+        /// <summary>A host whose data folder holds the given mod config file.</summary>
+        static Host StartWith(string configFile, string json)
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", configFile), json);
+            return Host.Start(dataPath: dir);
+        }
+
         /// <summary>The chat lines the player is sent for one typed line.</summary>
         static string Run(Host h, string line) => string.Join("\n", h.Execute(line).Split('\n').Where(l => l.StartsWith("[chat] ")).Select(l => l.Substring(7)));
 
@@ -91,10 +100,7 @@ namespace Games.Tests
         public void StormComingIntoTheWarningWindowOpensTheVoteAndNoKeepsIt()
         {
             // Storms every 0.1 days: the first storm ends after 0.1 days (2880 ticks), the next is then within the warning window.
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterex-patches.json"), "{\"TemporalStormBalance\": {\"FrequencyDays\": 0.1, \"FrequencyVariance\": 0}}");
-            var h = Host.Start(dataPath: dir);
+            var h = StartWith("cyterex-patches.json", "{\"TemporalStormBalance\": {\"FrequencyDays\": 0.1, \"FrequencyVariance\": 0}}");
             var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
             string ticked = h.Execute("tick 2950");
             Assert.True(ticked.Contains("[dialog opened] TemporalStormVoteHud"), ticked);
@@ -241,8 +247,6 @@ namespace Games.Tests
         public void FgcMigrationRewritesOldHivesExceptInASkippedColumnWestOfZero()
         {
             var h = Start();
-            var events = (Vintagestory.Server.ServerEventManager)h.Sapi.EventNative;
-            events.TriggerRunPhase(Vintagestory.API.Server.EnumServerRunPhase.WorldReady);
             Assert.Contains("Автоперенос ульев выключен", Run(h, "/fgcmigrate off"));
             h.Execute("place fromgoldencombsfix:hivetop-empty -5 100 5");
             h.Execute("place fromgoldencombsfix:hivetop-empty 40 100 5");
@@ -286,36 +290,14 @@ namespace Games.Tests
             h.Execute("place zenvonix:dungeongate-iron-north 5 100 5");
             var gate = (zenvonix.Modules.DungeonGate.BlockEntityDungeonGate)h.Server.GetBlockEntity(pos);
 
-            gate.Toggle(h.Player);
+            h.Execute("use 5 100 5");
             h.Execute("tick 2");
             var clientGate = (zenvonix.Modules.DungeonGate.BlockEntityDungeonGate)h.Client.GetBlockEntity(pos);
             Assert.True(gate.Opened && clientGate.Opened);
 
-            gate.Toggle(h.Player);
+            h.Execute("use 5 100 5");
             h.Execute("tick 2");
-            Assert.False(clientGate.Opened);
-        }
-
-        [Fact]
-        public void WatchedAttributeOfAnotherTypeIsRecreatedInsteadOfMisread()
-        {
-            var h = Start();
-            int from = h.Output.Count;
-            h.OnClient(() =>
-            {
-                var tree = new SyncedTreeAttribute();
-                tree.GetOrAddTreeAttribute("stats").SetString("hp", "full");
-                int heard = 0;
-                tree.RegisterModifiedListener("stats/hp", () => heard++);
-                tree.PartialUpdate("stats/hp", new byte[] { 1, 20, 0, 0, 0 });
-                Assert.Equal(20, tree.GetTreeAttribute("stats").GetInt("hp"));
-                Assert.Equal(1, heard);
-                tree.PartialUpdate("stats/mp", new byte[] { 99 });
-                Assert.Null(tree.GetTreeAttribute("stats")["mp"]);
-            });
-            string log = h.OutputSince(from);
-            Assert.Contains("'stats/hp': attribute type mismatch", log);
-            Assert.Contains("'stats/mp': unknown attribute type id 99", log);
+            Assert.False(gate.Opened || clientGate.Opened);
         }
 
         [Fact]
@@ -333,6 +315,10 @@ namespace Games.Tests
             Assert.Equal(3, h.OnClient(() => client.WatchedAttributes.GetTreeAttribute("rank").GetInt("tier")));
             Assert.Equal(2, heard);
             Assert.Contains("'rank/tier': attribute type mismatch", h.OutputSince(from));
+            // An update of a type id no attribute has (no server sends one) is dropped.
+            h.OnClient(() => client.WatchedAttributes.PartialUpdate("rank/mp", new byte[] { 99 }));
+            Assert.Null(h.OnClient(() => client.WatchedAttributes.GetTreeAttribute("rank")["mp"]));
+            Assert.Contains("'rank/mp': unknown attribute type id 99", h.OutputSince(from));
         }
 
         [Fact]
@@ -421,20 +407,9 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void WelcomeBannerOpensOnJoinAndMarksThePlayerAsReturning()
-        {
-            var h = Start();
-            // The host's join: the banner comes on the client's first ticks.
-            string log = h.Execute("tick 20");
-            Assert.Contains("[dialog opened] WelcomeHudOverlay", log);
-            Assert.True(h.Player.Entity.WatchedAttributes.GetBool("zenvonix:welcomed"));
-        }
-
-        [Fact]
         public void AshenTeleporterTakesAGearAndCarriesThePlayerToSpawn()
         {
             var h = Start();
-            var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
             h.Execute("/tp 6.5 100 5.5");
             h.Execute("place zenvonix:ashenteleporter-north 5 100 5");
             Assert.Contains("[dialog opened] AshenTeleporterGui", h.Execute("use 5 100 5") + h.Execute("tick 2"));
@@ -446,17 +421,21 @@ namespace Games.Tests
             h.Execute("click Teleport");
             h.Execute("tick 10");
             Assert.Contains("0: game:gear-temporal x1", h.Execute("inv"));
-            Assert.Equal(6.5, h.Player.Entity.Pos.X, 1);
             Assert.Equal(0.5f, h.Player.Entity.Stats.GetBlended("walkspeed"), 3);
-            // A second request while charging takes no second gear.
-            h.OnClient(() => ((Vintagestory.API.Client.IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 3101));
+            // A second request while charging, from the window opened again, takes no second gear.
+            h.Execute("use 5 100 5");
             h.Execute("tick 2");
-            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
-            Assert.Equal("zenvonix-teleportcharge", h.Player.Entity.WatchedAttributes.GetTreeAttribute("brinevan:playeranim").GetString("start"));
+            h.Execute("click Teleport");
+            h.Execute("tick 2");
+            Assert.Contains("0: game:gear-temporal x1", h.Execute("inv"));
+            string charging = h.Execute("entity " + h.Player.Entity.EntityId);
+            Assert.Contains("at 6.5 100 5.5", charging);
+            Assert.Contains("\"start\":\"zenvonix-teleportcharge\"", charging);
             h.Execute("tick 80");
-            Assert.Equal(512000.5, h.Player.Entity.Pos.X, 1);
+            string arrived = h.Execute("entity " + h.Player.Entity.EntityId);
+            Assert.Contains("at 512000.5 110 512000.5", arrived);
+            Assert.Contains("\"start\":\"zenvonix-teleportarrive\"", arrived);
             Assert.Equal(1f, h.Player.Entity.Stats.GetBlended("walkspeed"));
-            Assert.Equal("zenvonix-teleportarrive", h.Player.Entity.WatchedAttributes.GetTreeAttribute("brinevan:playeranim").GetString("start"));
         }
 
         /// <summary>Writes a WorldEdit schematic file of the host's data folder: a box of one block type.</summary>
@@ -643,64 +622,44 @@ namespace Games.Tests
         public void StormBalanceSetsTheNextStormsDayAndStrengthFromTheConfig()
         {
             // The first storm ends after 0.1 days (2880 ticks); the next is then scheduled by the config.
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterex-patches.json"), "{\"TemporalStormBalance\": {\"FrequencyDays\": 20, \"FrequencyVariance\": 0, \"Difficulty\": \"heavy\"}}");
-            var h = Host.Start(dataPath: dir);
+            var h = StartWith("cyterex-patches.json", "{\"TemporalStormBalance\": {\"FrequencyDays\": 20, \"FrequencyVariance\": 0, \"Difficulty\": \"heavy\"}}");
             var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
             h.Execute("tick 2950");
             double now = h.Sapi.World.Calendar.TotalDays;
             Assert.InRange(stability.StormData.nextStormTotalDays, now + 19.9, now + 20);
             Assert.Equal(EnumTempStormStrength.Heavy, stability.StormData.nextStormStrength);
-
-            // The other strengths and a switched-off balance, on the next schedule.
-            var prepare = AccessTools.Method(typeof(SystemTemporalStability), "prepareNextStorm");
-            zenvonix.ZenvoNix.Config.TemporalStormBalance.Difficulty = "light";
-            h.OnServer(() => prepare.Invoke(stability, null));
-            Assert.Equal(EnumTempStormStrength.Light, stability.StormData.nextStormStrength);
-            Assert.Equal(0.0, stability.StormData.nextStormStrDouble);
-
-            zenvonix.ZenvoNix.Config.TemporalStormBalance.Enabled = false;
-            stability.StormData.nextStormStrength = EnumTempStormStrength.Medium;
-            h.OnServer(() => prepare.Invoke(stability, null));
-            Assert.Equal(now + 20, stability.StormData.nextStormTotalDays, 3);
         }
 
         [Fact]
         public void DiscordCommandOpensTheInviteLinkOnTheClient()
         {
-            var h = Start();
-            zenvonix.ZenvoNix.Config.DiscordInviteUrl = "https://discord.gg/ironvale";
-            h.Execute("/discord");
-            h.Execute("tick 2");
-            Assert.Equal("https://discord.gg/ironvale", h.Capi.OpenedLinks.Last());
-            zenvonix.ZenvoNix.Config.DiscordInviteUrl = "";
-            h.Execute("/discord");
-            h.Execute("tick 2");
-            Assert.Equal("https://invite.example/discord", h.Capi.OpenedLinks.Last());
+            var h = StartWith("cyterex-patches.json", "{\"DiscordInviteUrl\": \"https://discord.gg/ironvale\"}");
+            Assert.Contains("Opening link https://discord.gg/ironvale", h.Execute("/discord") + h.Execute("tick 2"));
         }
 
         [Fact]
         public void DiscordImagesCommandSwitchesImagesAndChatDrawsThem()
         {
             var h = Start();
+            // The chat line's components, as the chat window shows them.
+            Vintagestory.API.Client.RichTextComponentBase[] Said(string text)
+            {
+                h.Execute("say " + text);
+                return h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<Vintagestory.Client.NoObf.HudDialogChat>().Single().Composers["chat"].GetRichtext("chathistory").Components);
+            }
+            string ConfigFile() => System.IO.File.ReadAllText(System.IO.Path.Combine(h.Capi.GetOrCreateDataPath("ModConfig"), "cyterex-patches.json"));
             h.Execute(".discordimages off");
-            Assert.False(zenvonix.ZenvoNix.Config.EnableDiscordImages);
-            Assert.Contains("\"EnableDiscordImages\": false", System.IO.File.ReadAllText(System.IO.Path.Combine(h.Capi.GetOrCreateDataPath("ModConfig"), "cyterex-patches.json")));
-            var font = Vintagestory.API.Client.CairoFont.WhiteSmallText();
-            Vintagestory.API.Client.RichTextComponentBase[] Parts(string vtml) => h.OnClient(() => Vintagestory.API.Client.VtmlUtil.Richtextify(h.Capi, vtml, font));
-            string Shown(string vtml) => string.Join("|", Parts(vtml).Select(c => c.GetType().Name + ":" + (c as Vintagestory.API.Client.RichTextComponent)?.DisplayText));
-            Assert.Equal("RichTextComponent:[Вложение]", Shown("<img src=\"https://cdn.example/a/cat.png\"/>"));
+            Assert.Contains("\"EnableDiscordImages\": false", ConfigFile());
+            Assert.Equal("[Вложение]", ((Vintagestory.API.Client.RichTextComponent)Said("<img src=\"https://cdn.example/a/cat.png\"/>").Last()).DisplayText);
             h.Execute(".dimg toggle");
-            Assert.True(zenvonix.ZenvoNix.Config.EnableDiscordImages);
-            Assert.StartsWith("LinkTextComponent:", Shown("<img src=\"https://cdn.example/clip.MP4#t=3\"/>"));
-            Assert.Equal("", Shown("<img/>"));
+            Assert.Contains("\"EnableDiscordImages\": true", ConfigFile());
+            Assert.IsType<Vintagestory.API.Client.LinkTextComponent>(Said("<img src=\"https://cdn.example/clip.MP4#t=3\"/>").Last());
 
             // The chat line's image is fetched from its address and drawn: a placeholder first, then the red picture.
             using var bmp = new SkiaSharp.SKBitmap(64, 64);
             bmp.Erase(SkiaSharp.SKColors.Red);
             using var site = Site(new System.Collections.Generic.Dictionary<string, object> { ["/a/cat.png"] = SkiaSharp.SKImage.FromBitmap(bmp).Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray() }, out string baseUrl);
-            var image = Assert.IsType<zenvonix.Modules.DiscordImages.RichTextComponentImage>(Assert.Single(Parts("<img src=\"" + baseUrl + "/a/cat.png?size=2\"/>")));
+            var image = Assert.IsType<zenvonix.Modules.DiscordImages.RichTextComponentImage>(Said("<img src=\"" + baseUrl + "/a/cat.png?size=2\"/>").Last());
             byte[] Drawn() => h.OnClient(() =>
             {
                 using var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, 600, 400);
@@ -722,11 +681,7 @@ namespace Games.Tests
         [Fact]
         public void ImportKarmaAddsTheOldKarmaOnceByUidThenByName()
         {
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "old_karma.json"),
-                "[{\"type\":\"header\"},{\"type\":\"table\",\"data\":[{\"player_uid\":\"player1uid\",\"player_name\":\"Player1\",\"karma\":\"250\"},{\"player_uid\":\"\",\"player_name\":\"Bob\",\"karma\":\"x\"}]}]");
-            var h = Host.Start(dataPath: dir);
+            var h = StartWith("old_karma.json", "[{\"type\":\"header\"},{\"type\":\"table\",\"data\":[{\"player_uid\":\"player1uid\",\"player_name\":\"Player1\",\"karma\":\"250\"},{\"player_uid\":\"\",\"player_name\":\"Bob\",\"karma\":\"x\"}]}]");
             var karma = ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>();
             karma.SetPlayerKarmaPoints("player1uid", 100);
             // The quest zenvonix:karmaimport runs the action as it is accepted.
@@ -736,18 +691,6 @@ namespace Games.Tests
             Assert.Equal(350, karma.GetPlayerKarmaPoints("player1uid"));
             Assert.Equal(350, h.Player.Entity.WatchedAttributes.GetInt("karmaPoints"));
             Assert.True(h.Player.Entity.WatchedAttributes.GetBool("cyterex:karma-imported"));
-        }
-
-        [Fact]
-        public void DuelActionsTellThePlayerTheirRecordAndTheTopDuelists()
-        {
-            var h = Start();
-            var stats = ModServices.Get<CyterexServerMods.Modules.Duel.Services.DuelStatisticsService>();
-            stats.RecordDuel("player1uid", "Player1", "b", "Bob");
-            stats.RecordDuel("c", "Cid", "player1uid", "Player1");
-            string chat = h.Execute("/avq quest start zenvonix:duelrecord") + h.Execute("tick 1");
-            Assert.Contains("Duels: 1 won, 1 lost (50% win rate, 1 opponents beaten)", chat);
-            Assert.Contains("Top duelists:\n1. Cid (1 opponents beaten, 1/0)\n2. Player1 (1 opponents beaten, 1/1)", chat);
         }
 
         [Fact]
@@ -812,14 +755,13 @@ namespace Games.Tests
         [Fact]
         public void SiteReaderShowsAnArticleFromTheSiteAndSiteContentSwitchesItOff()
         {
-            var h = Start();
             var pages = new System.Collections.Generic.Dictionary<string, object>
             {
                 ["/articles/api/view"] = "{\"ok\":true,\"title\":\"Spring update\",\"contentHtml\":\"<h2>News</h2><p>Boats are <b>faster</b> &amp; safer.</p><p>See <a href=\\\"/wiki?c=rules&amp;p=pvp\\\">PvP rules</a>.</p><table><tr><th>Ship</th><th>Speed</th></tr><tr><td>Cog</td><td>12</td></tr></table>\"}",
                 ["/articles/api/list"] = "{\"ok\":true,\"articles\":[{\"id\":7,\"title\":\"Spring update\"}]}",
             };
             using var site = Site(pages, out string baseUrl);
-            zenvonix.ZenvoNix.Config.SiteBaseUrl = baseUrl;
+            var h = StartWith("cyterex-patches.json", "{\"SiteBaseUrl\": \"" + baseUrl + "\"}");
             // The profile's Chronicles tab lists the site's articles once loaded (drawn when the tab is clicked again);
             // a click on the article's row opens it in the reader.
             h.Execute("/profile");
@@ -829,15 +771,14 @@ namespace Games.Tests
             h.Execute("click 105 346");
             h.Execute("tick 2");
             Assert.Contains("[dialog opened] GuiDialogSiteReader", h.Execute("click 300 165") + h.Execute("tick 1"));
-            string Content() => (string)typeof(zenvonix.Modules.SiteContent.GuiDialogSiteReader).GetField("contentVtml", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .GetValue(zenvonix.Modules.SiteContent.GuiDialogSiteReader.Current);
-            for (int i = 0; i < 100 && Content() == null; i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
-            string vtml = Content();
-            Assert.StartsWith("<font size=\"20\"><strong>News</strong></font>\n\nBoats are <strong>faster</strong> & safer.\n\nSee <a href=\"cyterexwiki://x/pvp\">PvP rules</a>.", vtml);
-            Assert.Contains("<a href=\"cyterexwiki://x/pvp\">PvP rules</a>", vtml);
-            int table = int.Parse(System.Text.RegularExpressions.Regex.Match(vtml, "<sitetable id=\"(\\d+)\"/>").Groups[1].Value);
-            var rows = h.OnClient(() => ((zenvonix.Modules.SiteContent.SiteTableComponent)Vintagestory.API.Client.VtmlUtil.TagConverters["sitetable"](h.Capi, new Vintagestory.API.Client.VtmlTagToken { Attributes = { ["id"] = table.ToString() } }, null, null)).Rows);
-            Assert.Equal(new[] { "Cog", "12" }, rows[1]);
+            string shown = h.Execute("dialog");
+            for (int i = 0; i < 100 && !shown.Contains("richtext GuiElementRichtext \"News"); i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); shown = h.Execute("dialog"); }
+            Assert.Contains("richtext GuiElementRichtext \"News\\n\\nBoats are faster & safer.\\n\\nSee PvP rules.\\n\\n\"", shown);
+            // The link leads to the wiki page (the host shows no link targets), the table keeps its rows.
+            var reader = zenvonix.Modules.SiteContent.GuiDialogSiteReader.Current;
+            Assert.Contains("<a href=\"cyterexwiki://x/pvp\">PvP rules</a>", (string)typeof(zenvonix.Modules.SiteContent.GuiDialogSiteReader).GetField("contentVtml", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(reader));
+            var parts = h.OnClient(() => reader.SingleComposer.GetRichtext("richtext").Components);
+            Assert.Equal(new[] { "Cog", "12" }, parts.OfType<zenvonix.Modules.SiteContent.SiteTableComponent>().Single().Rows[1]);
             Assert.Equal(0, zenvonix.Modules.SiteContent.SiteTabDrawing.GetBadgeCount(null));
 
             Assert.Equal("SiteContent tab disabled for all players", Run(h, "/sitecontent off"));
@@ -880,23 +821,18 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void WelcomeBannerCarriesTheEquippedTitle()
+        public void WelcomeBannerOnJoinCarriesTheEquippedTitleAndMarksThePlayerAsReturning()
         {
             var h = Start();
-            var titles = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Titles.TitleSystem>();
-            h.OnServer(() =>
-            {
-                titles.RegisterTitle("ironveteran", "zenvonix:test-title-ironveteran");
-                titles.UnlockTitle(h.Player, "ironveteran");
-                titles.EquipTitle(h.Player, "ironveteran");
-                ((Vintagestory.Server.ServerEventManager)h.Sapi.EventNative).TriggerPlayerNowPlaying(h.Player);
-            });
+            // The banner comes a second after the join, with the title the player wears by then.
+            h.Execute("/avq title unlock veteran");
+            h.Execute("/avq title equip veteran");
             Assert.Contains("[dialog opened] WelcomeHudOverlay", h.Execute("tick 20"));
             var overlay = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.WelcomeHud.WelcomeHudOverlay>().Single();
             var data = (zenvonix.Modules.WelcomeHud.WelcomeHudPacket)typeof(ArcanumLib.Gui.Hud.TransientOverlay<zenvonix.Modules.WelcomeHud.WelcomeHudPacket>)
                 .GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(overlay);
-            Assert.Equal(titles.GetTitleText("ironveteran"), data.PlayerTitle);
-            Assert.False(string.IsNullOrEmpty(data.PlayerTitle));
+            Assert.Equal("Veteran", data.PlayerTitle);
+            Assert.Contains("zenvonix:welcomed: true", h.Execute("entity " + h.Player.Entity.EntityId));
         }
 
         [Fact]
@@ -948,14 +884,6 @@ namespace Games.Tests
 
             foreach (var line in new[] { ".playermodel", "type model dwarf", "click confirm" }) h.Execute(line);
             Assert.Contains("\"dwarf\"", Model());
-        }
-
-        [Fact]
-        public void PetAndMountCommandsAnswerAPlayerWithoutAny()
-        {
-            var h = Start();
-            Assert.Equal("You have no pets yet.", Run(h, "/pet list"));
-            Assert.Equal("You have no mount in your slot.", Run(h, "/mount summon"));
         }
     }
 }

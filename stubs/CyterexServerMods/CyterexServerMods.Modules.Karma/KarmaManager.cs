@@ -1,5 +1,6 @@
 // Stand-in of the maker's type CyterexServerMods.Modules.Karma.KarmaManager: each player's karma points, their level and its colour.
-// The points are mirrored into the player entity's watched attributes "karmaPoints" and "karmaLevel", where the parts read them.
+// The points are mirrored into the player entity's watched attributes "karmaPoints" and "karmaLevel", where the parts read them,
+// also when the player joins.
 using System.Collections.Generic;
 using CyterexServerMods.Modules.Karma.Data;
 using Vintagestory.API.Server;
@@ -23,7 +24,17 @@ namespace CyterexServerMods.Modules.Karma
         private readonly ICoreServerAPI sapi;
         private readonly Dictionary<string, int> points = new Dictionary<string, int>();
 
-        public KarmaManager(ICoreServerAPI sapi) { this.sapi = sapi; }
+        /// <summary>Keeps the points; a joining player's points are put on the entity before the mods' join handlers read them.</summary>
+        public KarmaManager(ICoreServerAPI sapi)
+        {
+            this.sapi = sapi;
+            if (sapi != null) sapi.Event.PlayerJoin += player =>
+            {
+                int value;
+                lock (points) { if (!points.TryGetValue(player.PlayerUID, out value)) return; }
+                SetPlayerKarmaPoints(player.PlayerUID, value);
+            };
+        }
 
         public int GetPlayerKarmaPoints(string playerUid)
         {
