@@ -341,6 +341,9 @@ namespace Games.Tests
             string chat = h.Execute("/avq quest start zenvonix:duelrecord") + h.Execute("tick 1");
             Assert.Contains("Duels: 1 won, 1 lost (50% win rate, 1 opponents beaten)", chat);
             Assert.Contains("Top duelists:\n1. Player1 (1 opponents beaten, 1/1)\n2. Player2 (1 opponents beaten, 1/1)", chat);
+            // The Discord bot pins the same duelists.
+            var boards = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.FetchAllAsync().Result;
+            Assert.StartsWith("Player1", boards.Single(b => b.Title == "🤺 Duelists").Rows.First());
         }
 
         [Fact]

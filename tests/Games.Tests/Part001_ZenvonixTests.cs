@@ -111,13 +111,17 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void ModulesLoadOnBothSidesWithoutError()
+        public void ModulesLoadOnBothSidesWithoutErrorAndQuitRemovesTheirPatches()
         {
             var h = Hosts.Start();
             string log = h.OutputSince(0);
             Assert.True(!log.Contains("Failed to load module") && !log.Contains("[ZenvoNix] CRITICAL") && !log.Contains("Failed to register"), log);
             Assert.Contains("[ModuleLoader] Loaded module: TemporalStormVote", log);
             Assert.Contains("[ZenvoNix] Registered BlockBountyBoard + BlockEntityBountyBoard", log);
+            var method = AccessTools.Method(typeof(EntityBehaviorHealth), "OnEntityReceiveDamage");
+            Assert.Contains(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
+            h.Stop();   // the host's quit
+            Assert.DoesNotContain(Harmony.GetPatchInfo(method)?.Prefixes ?? new System.Collections.ObjectModel.ReadOnlyCollection<Patch>(new Patch[0]), p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
         }
 
         [Fact]
@@ -257,19 +261,6 @@ namespace Games.Tests
             Assert.Equal("fromgoldencombsfix:hivetop-empty", h.Server.GetBlock(new Vintagestory.API.MathTools.BlockPos(-5, 100, 5)).Code.ToString());
             Assert.Equal("fromgoldencombs:hivetop-fire-fired", h.Server.GetBlock(new Vintagestory.API.MathTools.BlockPos(40, 100, 5)).Code.ToString());
             Assert.Contains("Перенесено: блоков 1", Run(h, "/fgcmigrate status"));
-        }
-
-        [Fact]
-        public void PoliticalPvpModuleRemovesItsDamagePatchOnUnload()
-        {
-            var h = Hosts.Start();
-            var harmony = new Harmony("zenvonix");
-            var loader = new ModuleLoader();
-            loader.LoadAll(harmony, h.Sapi);
-            var method = AccessTools.Method(typeof(EntityBehaviorHealth), "OnEntityReceiveDamage");
-            Assert.Contains(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
-            loader.UnloadAll(harmony);
-            Assert.DoesNotContain(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
         }
 
         [Fact]
@@ -804,20 +795,27 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void BossLeaderboardRanksTheOssuaryHuntersByKills()
+        public void BossLeaderboardRanksTheOssuaryHuntersByKillsAndTheDiscordBotPinsTheBoards()
         {
             var h = Start();
-            var progression = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>();
-            h.OnServer(() =>
-            {
-                progression.SetKillCount("player1uid", "melnevio:bosshunt:ossuarywarden", 2);
-                progression.SetKillCount("player1uid", "melnevio:bosshunt:bonecolossus", 1);
-                progression.SetKillCount("player1uid", "melnevio:trial:void-weaver", 5);
-            });
+            // The kill counts come from VsQuest's import of a file in ModData/imports.
+            string imports = System.IO.Path.Combine(h.Sapi.GetOrCreateDataPath("ModData"), "imports");
+            System.IO.Directory.CreateDirectory(imports);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(imports, "bosskills_import.json"), "[" + string.Join(",",
+                new[] { ("melnevio:bosshunt:ossuarywarden", 2), ("melnevio:bosshunt:bonecolossus", 1), ("melnevio:trial:void-weaver", 5), ("melnevio:duat:anubis", 4) }
+                .Select(k => "{\"player_uid\": \"player1uid\", \"boss_key\": \"" + k.Item1 + "\", \"kill_count\": " + k.Item2 + "}")) + "]");
+            h.Execute("/avq importbosskills");
             h.Execute("place zenvonix:holoboss-ossuary 5 100 5");
             h.Execute("tick 2");
             var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new Vintagestory.API.MathTools.BlockPos(5, 100, 5));
             Assert.Equal("Ossuary hunters\n1. Player1 — 3 kills", be.Text);
+
+            // The Discord bot's pinned leaderboards: the boss hunters before the duelists.
+            var keys = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.Keys.ToList();
+            Assert.True(keys.IndexOf("bosskills:ossuary") < keys.IndexOf("duels"));
+            var boards = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.FetchAllAsync().Result;
+            Assert.Equal(new[] { "Player1 — 4" }, boards.Single(b => b.Title == "⚔️ Duat hunters").Rows);
+            Assert.Equal(new[] { "Player1 — 3" }, boards.Single(b => b.Title == "⚔️ Ossuary hunters").Rows);
         }
 
         [Fact]
@@ -848,26 +846,11 @@ namespace Games.Tests
             Assert.Equal("#ffd48a", packet.CustomData["karmaColor"]);
             Assert.StartsWith("#fff0a8,#ffd48a,", packet.CustomData["karmaColors"]);
             Assert.Contains(h.OnClient(() => h.Capi.ModLoader.GetModSystem<VsQuest.Gui.PlayerProfile.ProfileTabRegistry>().Providers), p => p.TabId == "karma");
-            // The overview's karma card takes the place of the PvP card and leads to the Karma tab.
+            // The overview's karma card takes the place of the PvP card, the last of its six, and a click on it opens the Karma tab.
+            h.Execute("click 669 219");
+            h.Execute("tick 2");
             var gui = h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<VsQuest.Gui.PlayerProfile.PlayerProfileGui>().Single());
-            var cards = h.OnClient(() => ((System.Collections.IEnumerable)typeof(VsQuest.Gui.PlayerProfile.PlayerProfileGui).GetMethod("BuildOverviewCards", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(gui, null)).Cast<object>().ToList());
-            object Field(object card, string name) => card.GetType().GetField(name).GetValue(card);
-            var karmaCard = cards.Single(c => (string)Field(c, "Value") == "4200");
-            Assert.Equal(h.OnClient(() => gui.ResolveTabId("karma")), (int)Field(karmaCard, "TargetTab"));
-        }
-
-        [Fact]
-        public void DiscordPinnedLeaderboardsListTheBossHuntersAndDuelists()
-        {
-            var h = Start();
-            var keys = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.Keys;
-            Assert.True(keys.ToList().IndexOf("bosskills:ossuary") < keys.ToList().IndexOf("duels"));
-            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().SetKillCount("player1uid", "melnevio:duat:anubis", 4));
-            ModServices.Get<CyterexServerMods.Modules.Duel.Services.DuelStatisticsService>().RecordDuel("player1uid", "Player1", "b", "Bob");
-            var boards = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.FetchAllAsync().Result;
-            Assert.Equal(new[] { "Player1 — 4" }, boards.Single(b => b.Title == "⚔️ Duat hunters").Rows);
-            Assert.Empty(boards.Single(b => b.Title == "⚔️ Ossuary hunters").Rows);
-            Assert.StartsWith("Player1", boards.Single(b => b.Title == "🤺 Duelists").Rows.First());
+            Assert.Equal(h.OnClient(() => gui.ResolveTabId("karma")), typeof(VsQuest.Gui.PlayerProfile.PlayerProfileGui).GetField("curTab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(gui));
         }
 
         [Fact]
