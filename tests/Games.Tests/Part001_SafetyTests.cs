@@ -9,7 +9,6 @@ using Vintagestory.GameContent;
 using Vintagestory.Client.NoObf;
 using Vintagestory.GameContent.Mechanics;
 using Xunit;
-using zenvonix.Modules.ClientSignature;
 
 namespace Games.Tests
 {
@@ -104,19 +103,19 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Pump();
-            var reports = new List<string[]>();
-            h.OnServer(() => ((Vintagestory.API.Server.IServerNetworkChannel)h.Sapi.Network.RegisterChannel("CyterexClientSignature")).RegisterMessageType<ClientSignatureReportPacket>()
-                .SetMessageHandler<ClientSignatureReportPacket>((player, packet) => reports.Add(packet.Findings)));
+            int from = h.Output.Count;
+            // A mod menu of the client, which patches under its Harmony id.
             var menu = new HarmonyLib.Harmony("com.sampledev.modmenu");
             menu.Patch(typeof(Part001_SafetyTests).GetMethod(nameof(Menu)), postfix: new HarmonyLib.HarmonyMethod(typeof(Part001_SafetyTests), nameof(MenuPostfix)));
             try
             {
                 h.Tick(300);
-                Assert.Empty(reports);       // the first scan waits 20 s after the world loads
+                Assert.DoesNotContain("[ClientSignature]", h.OutputSince(from));       // the first scan waits 20 s after the world loads
                 h.Tick(200);
             }
             finally { menu.UnpatchAll("com.sampledev.modmenu"); }
-            Assert.Equal("harmony:com.sampledev.modmenu x1 on Part001_SafetyTests.Menu", Assert.Single(Assert.Single(reports)));
+            // The maker's server mod logs the report.
+            Assert.Single(h.OutputSince(from).Split('\n'), l => l.EndsWith("[ClientSignature] Player1 reported: harmony:com.sampledev.modmenu x1 on Part001_SafetyTests.Menu"));
         }
     }
 }

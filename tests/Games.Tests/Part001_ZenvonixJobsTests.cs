@@ -395,8 +395,7 @@ namespace Games.Tests
                 karma.SetPlayerKarmaPoints("player1uid", points);
                 h.Execute("tick 2");
                 Assert.Contains("[dialog opened] GuiDialogCharacter", h.Execute("key characterdialog"));
-                var dialog = h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<Vintagestory.Client.NoObf.GuiDialogCharacter>().Single());
-                string text = ((Vintagestory.API.Client.GuiElementDialogTitleBar)dialog.SingleComposer.GetElement("title")).Text;
+                string text = System.Text.RegularExpressions.Regex.Match(h.Execute("dialog"), "GuiElementDialogTitleBar \"([^\"]*)\"").Groups[1].Value;
                 Assert.Contains("[dialog closed] GuiDialogCharacter", h.Execute("key characterdialog"));
                 return text;
             }

@@ -41,7 +41,7 @@ namespace Games.Tests
             var h = Start();
             Assert.Equal("Player1's size is 1", Run(h, "/playersize Player1"));
             Assert.Equal("Player1's size set to 2.5 (no player model mod to show it)", Run(h, "/playersize Player1 2.5"));
-            Assert.Equal(2.5f, h.Player.Entity.WatchedAttributes.GetFloat("entitySize"));
+            Assert.Contains("entitySize: 2.5", h.Execute("entity " + h.Player.Entity.EntityId));
             Assert.Equal("Size must be between 0.1 and 5", Run(h, "/playersize Player1 5.1"));
             Assert.Equal("Player Nobody is not online", Run(h, "/playersize Nobody 2"));
         }

@@ -1,4 +1,5 @@
-// Stand-in of the maker's server mod start: registers its services (Discord bot, PvP control, warnings, duel statistics) and the political chat, and starts the duel module.
+// Stand-in of the maker's server mod start: registers its services (Discord bot, PvP control, warnings, duel statistics) and the political chat,
+// starts the duel module and listens for the clients' signature reports.
 using CyterexServerMods.Modules.Chat.PoliticalChat;
 using CyterexServerMods.Modules.Discord.Bot;
 using CyterexServerMods.Modules.PvP;
@@ -26,6 +27,7 @@ namespace CyterexServerMods.Core
             global::CyterexServerMods.CyterexServerMods.SetModule("duel", new Modules.Duel.DuelModule(new Modules.Duel.DuelSystem(sapi, duelStats)));
             ModServices.Register(new Modules.CityTags.CityTagManager());
             ModServices.Register(new Modules.Karma.KarmaManager(sapi));
+            new Modules.ClientSignature.ClientSignatureReceiver(sapi);
         }
     }
 }
