@@ -7,7 +7,6 @@ using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using Vintagestory.Client.NoObf;
-using Vintagestory.GameContent.Mechanics;
 using Xunit;
 using zenvonix.Modules.ClientSignature;
 
@@ -15,25 +14,25 @@ namespace Games.Tests
 {
     public class Part001_SafetyTests
     {
-        class Device : IMechanicalPowerRenderable
-        {
-            public bool Broken;
-            public float AngleRad => Broken ? throw new NullReferenceException("network gone") : 1.5f;
-        }
-
         [Fact]
         public void MechRenderDropsOnlyTheBrokenDeviceAndTheFrameCompletes()
         {
             var h = Hosts.Start();
-            h.Pump();
-            var renderer = new MechBlockRenderer();
-            renderer.AddDevice(new BlockPos(1, 2, 3), new Device());
-            renderer.AddDevice(new BlockPos(4, 5, 6), new Device { Broken = true });
+            // Two cable extruders, each turned by a rotor at its back: the client's mechanical renderer draws both.
+            foreach (int x in new[] { 512006, 512010 })
+            {
+                h.Execute($"place gondolacablecar:cableextruder-north {x} 100 512006");
+                h.Execute($"place game:windmillrotor-south {x} 100 512007");
+            }
+            h.Execute("tick 4");
+            // The broken rotor leaves its extruder in the renderer with no network: its angle throws, the others' frame goes on.
             int from = h.Output.Count;
-            renderer.UpdateCustomFloatBuffer();
-            Assert.Equal(new BlockPos(1, 2, 3), Assert.Single(renderer.renderedDevices).Key);
-            Assert.Equal(1, renderer.quantityBlocks);
-            Assert.Contains("[MechRenderSafety] Removed broken mechanical render device at", h.OutputSince(from));
+            h.Execute("break 512010 100 512007");
+            h.Execute("tick 4");
+            string output = h.OutputSince(from);
+            Assert.Contains("[MechRenderSafety] Removed broken mechanical render device at 512010, 100, 512006", output);
+            Assert.DoesNotContain("512006, 100, 512006", output);
+            Assert.DoesNotContain("Exception in a renderer", output);
         }
 
         [Fact]

@@ -15,7 +15,7 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.GameContent.Mechanics
 {
-    public abstract class BEBehaviorMPBase : BlockEntityBehavior
+    public abstract class BEBehaviorMPBase : BlockEntityBehavior, IMechanicalPowerRenderable
     {
         protected BEBehaviorMPBase(BlockEntity blockentity) : base(blockentity) { }
         public MechanicalNetwork Network { get; set; }
@@ -25,6 +25,8 @@ namespace Vintagestory.GameContent.Mechanics
         /// <summary>Speed of the network in the turn sense of this block (no network: 0).</summary>
         public virtual float TrueSpeed => Network == null ? 0 : Math.Abs(Network.Speed);
         public virtual float AngleRad => Network?.AngleRad ?? 0;
+        /// <summary>The angle as the renderer reads it each frame: its network's, which a device left in the renderer after its network went has not (it throws).</summary>
+        float IMechanicalPowerRenderable.AngleRad => Network.AngleRad;
         public abstract float GetResistance();
         /// <summary>The device joins its side's mechanical power mod, which puts it in the network of the blocks it connects to.</summary>
         public override void Initialize(ICoreAPI api, JsonObject properties)
@@ -34,6 +36,7 @@ namespace Vintagestory.GameContent.Mechanics
         }
         public override void OnBlockRemoved() { base.OnBlockRemoved(); Api?.ModLoader.GetModSystem<MechanicalPowerMod>(false)?.Leave(this); }
         public override void OnBlockUnloaded() { base.OnBlockUnloaded(); Api?.ModLoader.GetModSystem<MechanicalPowerMod>(false)?.Leave(this); }
-        protected virtual CompositeShape GetShape() => Block?.Shape;
+        /// <summary>The shape the game's renderer draws the device with; one renderer a shape.</summary>
+        protected internal virtual CompositeShape GetShape() => Block?.Shape;
     }
 }

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
@@ -12,6 +13,7 @@ namespace Vintagestory.GameContent.Mechanics
         ICoreAPI api;
         readonly HashSet<BEBehaviorMPBase> devices = new HashSet<BEBehaviorMPBase>();
         long nextNetworkId = 1;
+        MechNetworkRenderer renderer;
 
         /// <summary>Registers the game's power blocks and turns the networks every 100 ms, on each side from its own world.</summary>
         public override void Start(ICoreAPI api)
@@ -23,8 +25,11 @@ namespace Vintagestory.GameContent.Mechanics
             api.Event.RegisterGameTickListener(OnTick, 100);
         }
 
+        /// <summary>The client draws the devices that turn with a network (the stand-in's renderer only fills their angles).</summary>
+        public override void StartClientSide(ICoreClientAPI api) => api.Event.RegisterRenderer(renderer = new MechNetworkRenderer(), EnumRenderStage.Opaque, "mechnetwork");
+
         internal void Join(BEBehaviorMPBase device) => devices.Add(device);
-        internal void Leave(BEBehaviorMPBase device) { devices.Remove(device); device.Network = null; }
+        internal void Leave(BEBehaviorMPBase device) { devices.Remove(device); device.Network = null; renderer?.RemoveDevice(device); }
 
         // Each set of blocks joined face to face by connectors on both sides is one network; one with a rotor in it turns, and every
         // device in it shares its network. The speed eases toward the rotors' speed, slowed where the devices' resistance outweighs their torque.
@@ -41,7 +46,7 @@ namespace Vintagestory.GameContent.Mechanics
                 if (rotors.Count == 0) { foreach (var m in members) m.Network = null; continue; }
                 var network = members.Select(m => m.Network).FirstOrDefault(n => n != null && claimed.Add(n)) ?? new MechanicalNetwork { networkId = nextNetworkId++ };
                 claimed.Add(network);
-                foreach (var m in members) m.Network = network;
+                foreach (var m in members) { m.Network = network; renderer?.AddDevice(m); }
                 float torque = rotors.Sum(r => r.Torque), resistance = members.Sum(m => m.GetResistance());
                 float target = rotors.Max(r => r.SteadySpeed) * Math.Min(1, torque / Math.Max(resistance, 1e-6f));
                 network.NetworkTorque = torque; network.NetworkResistance = resistance;
