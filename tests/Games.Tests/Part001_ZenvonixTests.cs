@@ -688,17 +688,22 @@ namespace Games.Tests
         public void NameTagShowsTheStaffRoleAboveAnAdminsName()
         {
             var h = Start();
+            string other = System.Text.RegularExpressions.Regex.Match(h.Execute("join Player2"), @"joined as entity (\d+)").Groups[1].Value;
+            h.Execute("tick 70");   // the player list's pass puts each player's role on the entity
+            Assert.Contains("zenvonix: {\"rolecode\":\"suplayer\"}", h.Execute("entity " + other));
             var registry = new EntityNameTagRendererRegistry();
             var renderer = h.OnClient(() => registry.GetNameTagRenderer(h.ClientPlayer.Entity ?? h.Player.Entity));
             Assert.NotSame(EntityNameTagRendererRegistry.DefaultNameTagRenderer, renderer);
-            var entity = h.Player.Entity;
-            entity.AddBehavior(new EntityBehaviorNameTag(entity));
-            entity.WatchedAttributes.GetOrAddTreeAttribute("nametag").SetString("name", "Player1");
-            var tex = h.OnClient(() => renderer(h.Capi, entity));
+            // The host draws no name tags: the tags are drawn here, for the admin and for the plain player.
+            Entity Tagged(Entity entity, string name)
+            {
+                entity.AddBehavior(new EntityBehaviorNameTag(entity));
+                entity.WatchedAttributes.GetOrAddTreeAttribute("nametag").SetString("name", name);
+                return entity;
+            }
+            var tex = h.OnClient(() => renderer(h.Capi, Tagged(h.Player.Entity, "Player1")));
             Assert.True(tex.Width > 8 && tex.Height > 40, tex.Width + "x" + tex.Height);
-
-            entity.WatchedAttributes.GetOrAddTreeAttribute("zenvonix").SetString("rolecode", "suplayer");
-            Assert.Equal(0, h.OnClient(() => renderer(h.Capi, entity)).Width);
+            Assert.Equal(0, h.OnClient(() => renderer(h.Capi, Tagged(h.Server.GetEntityById(long.Parse(other)), "Player2"))).Width);
             var wolf = h.OnServer(() => h.Sapi.World.ClassRegistry.CreateEntity(new EntityProperties { Code = new AssetLocation("game:wolf") }));
             Assert.Same(EntityNameTagRendererRegistry.DefaultNameTagRenderer, h.OnClient(() => registry.GetNameTagRenderer(wolf)));
         }
