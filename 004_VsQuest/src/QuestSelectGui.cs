@@ -109,7 +109,11 @@ namespace VsQuest
         public void OnDisenchantInventoryReady(VsQuest.Systems.Disenchant.OpenDisenchantGuiPacket packet)
         {
             VsQuest.Systems.Disenchant.DisenchantGui.ActiveGui?.CloseSupersededByOpen(packet.InventoryId);
-            new VsQuest.Systems.Disenchant.DisenchantGui(capi, null, packet.InventoryId, packet.CurrencyNameKey, packet.CurrencyColor, packet.CurrencyAmount).TryOpen();
+            // The client's slots take what the server's take: the codes the shop refunds.
+            var allowed = new System.Collections.Generic.HashSet<string>(packet.AllowedItemCodes ?? new System.Collections.Generic.List<string>(), System.StringComparer.OrdinalIgnoreCase);
+            var inv = new Vintagestory.API.Common.InventoryGeneric(6, packet.InventoryId ?? "disenchant-" + capi.World.Player.PlayerUID, capi,
+                (id, owner) => new VsQuest.Systems.Disenchant.DisenchantSlot(owner) { AllowedItemCodes = allowed });
+            new VsQuest.Systems.Disenchant.DisenchantGui(capi, inv, packet.InventoryId, packet.CurrencyNameKey, packet.CurrencyColor, packet.CurrencyAmount).TryOpen();
         }
 
         public void OnDisenchantResult(VsQuest.Systems.Disenchant.DisenchantResultPacket packet)

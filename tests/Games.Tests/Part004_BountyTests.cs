@@ -80,7 +80,7 @@ namespace Games.Tests
             var c = b.Lifecycle.State.Contracts.Single(x => x.State == "claimed");
             Run(h, "tick 2", "click 100 190", "tick 2");
             Assert.Contains("The bounty's goal is not met yet.", Run(h, "click turnInBtn", "tick 2"));
-            h.Hold("brinevan:questtoken", c.Demand + 1);
+            h.Execute("hold brinevan:questtoken " + (c.Demand + 1));
             int repReward = c.Rewards.Where(r => r.ReputationKey == "bounty").Sum(r => r.ReputationAmount);
             Assert.Contains("[chat] Bounty completed.", Run(h, "click turnInBtn", "tick 2"));
 
@@ -127,7 +127,7 @@ namespace Games.Tests
         public void PostEscrowsTheRewardAndCancelGivesItBack()
         {
             var (h, b) = Board();
-            h.Hold("brinevan:questtoken", 4);
+            h.Execute("hold brinevan:questtoken 4");
             Assert.Contains("[chat] Bounty posted.", Post(h, "kill_entity", "brinevan:wolf", 3, "Wolves"));
             var c = b.Lifecycle.State.Contracts.Single(x => x.Source == "player");
             Assert.Equal((h.Player.PlayerUID, 3, 4), (c.AuthorUid, c.Demand, c.Rewards.Sum(r => r.ItemAmount)));
@@ -146,7 +146,7 @@ namespace Games.Tests
         public void RefusedPostKeepsTheEscrowOpenUntilItIsClosed()
         {
             var (h, b) = Board();
-            h.Hold("brinevan:questtoken", 2);
+            h.Execute("hold brinevan:questtoken 2");
             // A demand above the configured most is refused; the tokens stay in escrow while the window is open.
             Assert.Contains("[error bounty-error] Invalid amount.", Post(h, "gather_item", "brinevan:questtoken", 100000, "Tokens"));
             string inv = "bountypost-" + h.Player.PlayerUID;
@@ -165,7 +165,7 @@ namespace Games.Tests
             Assert.Contains("[dialog opened] BountyFundGui", Run(h, "use 5 100 5", "tick 2", "click tab-fund", "click donateBtn", "tick 2"));
             Assert.Contains("Nothing in escrow.", Run(h, "click donateBtn", "tick 2"));
 
-            h.Hold("brinevan:questtoken", 6);
+            h.Execute("hold brinevan:questtoken 6");
             Assert.Contains("[chat] Donated to the bounty fund.", Run(h, "inv", "put 0", "click rarityDropdown common", "click donateBtn", "tick 2"));
             Assert.Contains("brinevan:questtoken x6 -> common", h.Execute("/bountydiag fund list"));
 
@@ -205,7 +205,7 @@ namespace Games.Tests
             Run(h, "use 5 100 5", "tick 2", "click postBtn", "tick 2");
             Assert.Contains("No such player.", Submit("Nobody"));
             Assert.Contains("You can't post a bounty on yourself.", Submit("Player1"));
-            h.Hold("brinevan:questtoken", 5);
+            h.Execute("hold brinevan:questtoken 5");
             Run(h, "click escrowSlot0 0");
             Assert.Contains("[chat] Bounty posted.", Submit("rival"));
             var c = b.Lifecycle.State.Contracts.Single(x => x.Kind == "kill_player");
@@ -252,7 +252,7 @@ namespace Games.Tests
         public void ExpiredPlayerPostRefundsItsAuthor()
         {
             var (h, b) = Board();
-            h.Hold("brinevan:questtoken", 3);
+            h.Execute("hold brinevan:questtoken 3");
             Run(h, "use 5 100 5", "tick 2", "click postBtn", "tick 2", "click kindDropdown gather_item", "type demandInput 2", "type expireInput 1", "click escrowSlot0 0", "click publishBtn", "tick 2");
             var c = b.Lifecycle.State.Contracts.Single(x => x.Source == "player");
             Assert.Equal(30, c.ExpireTotalDays - c.CreatedTotalDays, 3);   // clamped to the configured minimum

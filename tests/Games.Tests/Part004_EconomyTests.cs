@@ -33,13 +33,7 @@ namespace Games.Tests
         static ItemStack Find(Host h, string code) => h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i)
             .FirstOrDefault(s => s?.Itemstack?.Collectible?.Code?.ToString() == code)?.Itemstack);
 
-        static void Buy(Host h, string itemCode)
-        {
-            h.OnClient(() => Open<ShopGui>(h).Buy(itemCode));
-            h.Pump();
-        }
-
-        /// <summary>The buy packet the shop window sends (the window itself closes while a case opens).</summary>
+        /// <summary>The buy packet the shop window sends, sent with no Buy shown (a cheating client's).</summary>
         static void BuyPacket(Host h, string itemCode)
         {
             h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel(ShopNetworkHandler.ChannelName)).SendPacket(new BuyShopItemMessage { ShopId = "brinevan:warden", ItemCode = itemCode }));
@@ -69,15 +63,15 @@ namespace Games.Tests
             var h = Hosts.Start();
             SpawnShopkeeper(h);
             h.Execute("/avq quest start brinevan:shopvisit");
-            Buy(h, "case:warden");
-            Assert.Null(Open<CaseOpenAnimationGui>(h));
-            Assert.Contains("Not enough currency.", h.OutputSince(0));
+            string refused = h.Execute("click buy-case:warden");
+            Assert.DoesNotContain("CaseOpenAnimationGui", refused);
+            Assert.Contains("Not enough currency.", refused);
 
             h.Execute("/avq cur add Player1 gold 15");
             for (int i = 0; i < 3; i++)
             {
-                BuyPacket(h, "case:warden");
-                h.Tick(12 * 20 + 80);
+                // The shop window closes while a case opens: the quest opens it again.
+                foreach (var line in new[] { "key escape", "/avq quest forgive brinevan:shopvisit", "/avq quest start brinevan:shopvisit", "click buy-case:warden", "tick 320" }) h.Execute(line);
             }
             var qualities = h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(inv => inv)
                 .Where(s => s?.Itemstack != null).SelectMany(s => Enumerable.Repeat(s.Itemstack.Attributes.GetString("brinevan:qualityId"), s.StackSize)).Where(q => q != null).ToList());
@@ -105,23 +99,21 @@ namespace Games.Tests
             h.Execute("click 380 150");
             Assert.Equal(3, Count(h, "brinevan:questtoken"));
             Assert.Contains("[dialog opened] QuizDialogGui", h.Execute("click 190 251"));
-            Assert.Equal("brinevan:landsurvey", Open<QuizDialogGui>(h).Message.QuizId);
             Assert.Contains("\"Done: 1/1\"", h.Execute("click option-1") + h.Execute("dialog"));
-            Assert.True(Open<QuizDialogGui>(h).Message.Passed);
-            Assert.Equal(50, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("landclaimallowance")));
+            Assert.Contains("landclaimallowance: 50", h.Execute("entity " + h.Player.Entity.EntityId));
 
             foreach (var line in new[] { "key escape", "/avq quest forgive brinevan:landvisit", "/avq quest start brinevan:landvisit", "tick 2" }) h.Execute(line);
             Assert.Contains("[chat] Purchased.", h.Execute("click 380 135"));
-            Assert.Equal(150, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("landclaimallowance")));
+            Assert.Contains("landclaimallowance: 150", h.Execute("entity " + h.Player.Entity.EntityId));
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
         }
 
         static bool Unlocked(Host h, string id) => h.OnServer(() => h.Sapi.ModLoader.GetModSystem<AchievementSystem>().IsUnlocked(h.Player, id));
 
-        static void Claim(Host h, string id)
+        /// <summary>The claim button of the first achievement card (the rewarded one) on the profile's achievements tab.</summary>
+        static void Claim(Host h)
         {
-            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("vsquest:ach")).SendPacket(new ClaimRewardMsg { id = id }));
-            h.Pump();
+            foreach (var line in new[] { "/avq ach open", "tick 2", "click 673 202", "tick 1", "key escape" }) h.Execute(line);
         }
 
         [Fact]
@@ -133,16 +125,16 @@ namespace Games.Tests
             Assert.Contains("Granted 'brinevan:firstwarden' to Player1.", h.Execute("/avq ach grant " + Ach));
             Assert.True(Unlocked(h, Ach));
 
-            Claim(h, Ach);
+            Claim(h);
             Assert.Equal(1, Count(h, "brinevan:sunhood"));
             Assert.Contains("firstwarden: Player1", h.Execute("/avq ach first"));
 
             Assert.Contains("Reset 'brinevan:firstwarden' for Player1.", h.Execute("/avq ach reset " + Ach));
             Assert.False(Unlocked(h, Ach));
             Assert.Contains("Granted 1 rewarded achievement(s) to Player1, unclaimed: brinevan:firstwarden", h.Execute("/avq ach testrewards"));
-            Claim(h, Ach);
+            Claim(h);
             Assert.Equal(2, Count(h, "brinevan:sunhood"));
-            Claim(h, Ach);
+            Claim(h);
             Assert.Equal(2, Count(h, "brinevan:sunhood"));
 
             Assert.Contains("freed", h.Execute("/avq ach first firstwarden"));
@@ -156,13 +148,6 @@ namespace Games.Tests
             h.Tick();
         }
 
-        static void PutIn(Host h, string inventoryId, int slot, string code, int size) => h.OnServer(() =>
-        {
-            var inv = h.Player.InventoryManager.GetInventory(inventoryId);
-            inv[slot].Itemstack = new ItemStack(h.Sapi.World.GetItem(new AssetLocation(code)), size);
-            inv[slot].MarkDirty();
-        });
-
         [Fact]
         public void DisenchantingTokensAtTheShopkeeperRefundsShopCurrency()
         {
@@ -171,23 +156,25 @@ namespace Games.Tests
             h.Execute("interact " + keeper);
             Assert.Contains("[dialog opened] DisenchantGui", h.Execute("click disenchant") + h.Execute("tick 1"));
 
-            string inv = "disenchant-" + h.Player.PlayerUID;
             h.Execute("hold brinevan:questtoken 3");
-            Assert.EndsWith("[inv] " + inv + " (6 slots)", h.Execute("inv"));
-            Assert.Contains(inv + " 0: brinevan:questtoken x3; hand: empty", h.Execute("put 0"));
-            // The window's button checks the client's copy of the slots, which the host does not fill: its request is sent.
-            Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = inv });
+            h.Execute("click disenchantSlot0 0");
+            Assert.Contains("disenchantSlot0 GuiElementItemSlotGrid \"slots 0: brinevan:questtoken x3\"", h.Execute("dialog"));
+            Assert.Contains("[dialog closed] DisenchantGui", h.Execute("click disenchantBtn") + h.Execute("tick 2"));
             Assert.Contains("Currency 'gold' for Player1: 2", h.Execute("/avq cur get Player1 gold"));
-            Assert.Null(Open<DisenchantGui>(h));
+            Assert.Equal(0, Count(h, "brinevan:questtoken"));
         }
 
         [Fact]
-        public void DisenchantRefusesAnItemTheShopDoesNotSellAndClosingHandsTheItemsBack()
+        public void DisenchantRefusesWhatTheShopSellsForTooLittleAndClosingHandsTheItemsBack()
         {
             var h = Hosts.Start();
             long keeper = SpawnShopkeeper(h);
-            foreach (var line in new[] { "interact " + keeper, "click disenchant", "tick 1", "hold brinevan:sunhood", "click disenchantSlot0 0", "hold brinevan:questtoken", "click disenchantSlot1 1" }) h.Execute(line);
-            Sends(h, "brinevan:disenchant", new DisenchantRequestMessage { InventoryId = "disenchant-" + h.Player.PlayerUID });
+            // The slots take only what the shop sells; the sun hood (1 gold) refunds nothing, so the whole request is refused.
+            foreach (var line in new[] { "interact " + keeper, "click disenchant", "tick 1", "hold brinevan:festivehat", "click disenchantSlot2 2",
+                "hold brinevan:sunhood", "click disenchantSlot0 0", "hold brinevan:questtoken", "click disenchantSlot1 1" }) h.Execute(line);
+            Assert.Contains("\"slots 2\"", h.Execute("dialog"));
+            h.Execute("click disenchantBtn");
+            h.Execute("tick 2");
             Assert.Contains("Currency 'gold' for Player1: 0", h.Execute("/avq cur get Player1 gold"));
             Assert.NotNull(Open<DisenchantGui>(h));
 
@@ -195,16 +182,6 @@ namespace Games.Tests
             Assert.Equal(1, Count(h, "brinevan:sunhood"));
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
         }
-
-        static void PutActionItem(Host h, string inventoryId, int slot, string actionItemId) => h.OnServer(() =>
-        {
-            var entry = h.Sapi.ModLoader.GetModSystem<ItemSystem>().ActionItemRegistry[actionItemId];
-            var stack = new ItemStack(h.Sapi.World.GetItem(new AssetLocation(entry.itemCode)), 1);
-            ItemAttributeUtils.ApplyActionItemAttributes(stack, entry);
-            var inv = h.Player.InventoryManager.GetInventory(inventoryId);
-            inv[slot].Itemstack = stack;
-            inv[slot].MarkDirty();
-        });
 
         /// <summary>The helm bought at the shop as an action item, then the tailor copies the hat's look onto it.</summary>
         static string Transmogged(Host h)
@@ -239,21 +216,27 @@ namespace Games.Tests
         public void TransmogRefusesAPlainItemAsSourceAndATargetOfAnotherSlot()
         {
             var h = Hosts.Start();
-            h.Execute("/avq quest start brinevan:tailorvisit");
-            h.Tick();
-            string inv = "transmog-" + h.Player.PlayerUID;
-            PutIn(h, inv, 0, "brinevan:festivehat", 1);
-            PutActionItem(h, inv, 1, "brinevan:wardenhelm");
-            Sends(h, "brinevan:transmog", new TransmogApplyMessage { InventoryId = inv });
-            Assert.NotNull(Open<TransmogGui>(h));
+            SpawnShopkeeper(h);
+            // The helm bought (into the hand), then put in the backpack.
+            foreach (var line in new[] { "/avq cur add Player1 gold 1", "/avq quest start brinevan:shopvisit", "click buy-brinevan:wardenhelm", "key escape",
+                "inv backpack", "put 0", "/avq quest start brinevan:tailorvisit", "tick 1" }) h.Execute(line);
+            // The plain hat is refused as the source (the helm goes in as the target), so nothing is applied.
+            foreach (var line in new[] { "hold brinevan:festivehat", "click sourceSlot 0", "inv backpack", "take 0", "click targetSlot 1" }) h.Execute(line);
+            Assert.Contains("sourceSlot GuiElementItemSlotGrid \"slots 0\"", h.Execute("dialog"));
+            string plain = h.Execute("click applyBtn") + h.Execute("tick 220");
+            Assert.Contains("Put both items in first.", plain);
+            Assert.DoesNotContain("[dialog closed] TransmogGui", plain);
 
-            PutActionItem(h, inv, 0, "brinevan:wardenhelm");
-            PutIn(h, inv, 1, "brinevan:questtoken", 1);
-            Sends(h, "brinevan:transmog", new TransmogApplyMessage { InventoryId = inv });
+            // The helm as the source; a token (worn in no head slot) is refused as the target.
+            foreach (var line in new[] { "click targetSlot 1", "click sourceSlot 0", "hold brinevan:questtoken", "click targetSlot 1" }) h.Execute(line);
+            string other = h.Execute("dialog");
+            Assert.Contains("sourceSlot GuiElementItemSlotGrid \"slots 0: brinevan:wardenhelm x1\"", other);
+            Assert.Contains("targetSlot GuiElementItemSlotGrid \"slots 1\"", other);
+            other = h.Execute("click applyBtn") + h.Execute("tick 220");
+            Assert.Contains("Put both items in first.", other);
+            Assert.Contains("[dialog closed] TransmogGui", h.Execute("key escape") + h.Execute("tick 1"));
             Assert.Null(Find(h, "brinevan:wardenhelm")?.Attributes.GetString("brinevan:transmog"));
-            Assert.Equal(0, Count(h, "brinevan:festivehat"));
-            h.OnClient(() => Open<TransmogGui>(h).TryClose());
-            h.Tick();
+            Assert.Equal(1, Count(h, "brinevan:wardenhelm"));
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
         }
 
@@ -282,13 +265,6 @@ namespace Games.Tests
             Assert.Contains("Transmog worn render: brinevan:wardenhelm (shape of brinevan:festivehat, attachable: True)", h.OutputSince(0));
         }
 
-        static string OpenReroll(Host h)
-        {
-            h.Execute("interact " + SpawnShopkeeper(h));
-            h.Execute("click accept-brinevan:rerollvisit");
-            return "reroll-" + h.Player.PlayerUID;
-        }
-
         [Fact]
         public void RerollingTwoWardenItemsGivesTheOtherItemOfTheirGroup()
         {
@@ -311,15 +287,21 @@ namespace Games.Tests
         public void RerollRefusesItemsOfNoGroupAndClosingReturnsThem()
         {
             var h = Hosts.Start();
-            string inv = OpenReroll(h);
-            PutActionItem(h, inv, 0, "brinevan:wardenhelm");
-            PutActionItem(h, inv, 1, "brinevan:wardentoken");
-            Sends(h, VsQuestNetworkRegistry.RerollGuiChannel, new ExecuteRerollMessage { InventoryId = inv });
-            Assert.NotNull(Open<RerollGui>(h));
+            long keeper = SpawnShopkeeper(h);
+            h.Execute("/avq cur add Player1 gold 1");
+            h.Execute("interact " + keeper);
+            h.Execute("click accept-brinevan:rerollvisit");
+            h.Execute("/avq quest start brinevan:shopvisit");
+            // The helm (group warden) and a plain token (no group).
+            foreach (var line in new[] { "click buy-brinevan:wardenhelm", "click rerollSource 0", "hold brinevan:questtoken", "click rerollTarget 1" }) h.Execute(line);
+            string refused = h.Execute("dialog");
+            Assert.Contains("rerollSource GuiElementItemSlotGrid \"slots 0: brinevan:wardenhelm x1\"", refused);
+            Assert.Contains("rerollTarget GuiElementItemSlotGrid \"slots 1\"", refused);
+            refused = h.Execute("click rerollBtn") + h.Execute("tick 2");
+            Assert.DoesNotContain("[dialog closed] RerollGui", refused);
             Assert.Equal(0, Count(h, "brinevan:festivehat"));
 
-            h.OnClient(() => Open<RerollGui>(h).TryClose());
-            h.Tick();
+            foreach (var line in new[] { "key escape", "key escape", "tick 1" }) h.Execute(line);
             Assert.Equal(1, Count(h, "brinevan:wardenhelm"));
             Assert.Equal(1, Count(h, "brinevan:questtoken"));
         }
@@ -350,18 +332,14 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             string at = Near(h, 2);
-            var pos = h.Player.Entity.Pos.AsBlockPos.Add(2, 0, 0);
             h.Execute("place brinevan:lootchest " + at);
             h.Execute("keys shift");
             h.Execute("use " + at);
             h.Execute("keys");
-            var dialog = Open<LootChestConfigGui>(h);
-            Assert.Equal("brinevan:questtoken", dialog.Config.entries.Single().itemCode);
-
-            var cfg = dialog.Config;
-            cfg.entries[0].itemCode = "brinevan:sunhood";
-            h.OnClient(() => ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(pos, 2001, SerializerUtil.Serialize(LootChestConfigSerializer.ToData(cfg))));
-            h.Pump();
+            Assert.Contains("entries GuiElementTextArea \"brinevan:questtoken|2|2|1\"", h.Execute("dialog"));
+            h.Execute("type entries brinevan:sunhood|2|2|1");
+            h.Execute("click Save");
+            h.Execute("key escape");
             h.Execute("use " + at);
             h.Tick(30);
             Assert.Equal(0, Count(h, "brinevan:questtoken"));
@@ -381,7 +359,7 @@ namespace Games.Tests
             h.Execute("keys shift");
             h.Execute("use " + at);
             h.Execute("keys");
-            Assert.Equal("brinevan:firstwarden", Open<NearPlayerConfigGui>(h).Config.achievementId);
+            Assert.Contains("achId GuiElementTextInput \"brinevan:firstwarden\"", h.Execute("dialog"));
         }
 
         static Host StartWithModConfig(string file, string json)

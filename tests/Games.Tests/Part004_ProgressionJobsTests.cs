@@ -65,12 +65,12 @@ namespace Games.Tests
         public void TheShowcaseKeepsOnlyUnlockedAchievementsAndTheClientGetsTheAcceptedList()
         {
             var h = Hosts.Start();
-            h.Execute("/avq ach unlock " + Ach);
-            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("vsquest:ach"))
-                .SendPacket(new ShowcaseUpdateMsg { showcase = new System.Collections.Generic.List<string> { "brinevan:timekeeper", Ach } }));
-            h.Pump();
-            h.Execute("tick 2");
+            // The star of the first card on the profile's achievements tab (the unlocked one) adds it to the showcase.
+            foreach (var line in new[] { "/avq ach unlock " + Ach, "/avq ach open", "tick 2", "click 714 202", "tick 2" }) h.Execute(line);
             var client = h.Capi.ModLoader.GetModSystem<AchievementSystem>();
+            Assert.Equal(new[] { Ach }, h.OnClient(() => client.ClientShowcase.ToArray()));
+            // A locked achievement's star adds nothing.
+            foreach (var line in new[] { "click 714 268", "tick 2" }) h.Execute(line);
             Assert.Equal(new[] { Ach }, h.OnClient(() => client.ClientShowcase.ToArray()));
         }
 
@@ -79,9 +79,10 @@ namespace Games.Tests
         {
             using var backend = WebBackend.Start();
             var h = StartWithBackend(backend);
-            var sync = h.Sapi.ModLoader.GetModSystem<QuestSystem>().GetDbSyncService();
             h.Execute("/avq ach unlock " + Ach);
-            Assert.True(sync.Flush().Result);
+            // The queued unlock is posted with the next flush, every debounceSeconds (30).
+            h.Execute("tick 620");
+            for (int i = 0; i < 100 && backend.GetPlayer(h.Player.PlayerUID)?.Achievements.ContainsKey(Ach) != true; i++) System.Threading.Thread.Sleep(20);
             Assert.True(backend.GetPlayer(h.Player.PlayerUID).Achievements[Ach].Unlocked);
 
             // A player this server never saw, whom the website knows from another server.
@@ -161,18 +162,8 @@ namespace Games.Tests
         [Fact]
         public void PromoRewardsOfTheActionItemAndReputationTypesGiveTheQualityItemAndTheStanding()
         {
-            var h = Hosts.Start();
-            var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
-            h.OnServer(() => promo.Config.codes.Add(new PromoCode
-            {
-                code = "WARDEN",
-                rewards =
-                {
-                    new PromoCodeReward { type = "actionitem", itemId = "brinevan:wardentoken", forceQuality = "high" },
-                    new PromoCodeReward { type = "reputation", reputationId = "trader", reputationAmount = 5 },
-                    new PromoCodeReward { type = "nosuchtype" }
-                }
-            }));
+            var h = Part004_ScreensEconomyTests.WithPromoCodes("{ \"codes\": [ { \"code\": \"WARDEN\", \"rewards\": [ { \"type\": \"actionitem\", \"itemId\": \"brinevan:wardentoken\", \"forceQuality\": \"high\" }, "
+                + "{ \"type\": \"reputation\", \"reputationId\": \"trader\", \"reputationAmount\": 5 }, { \"type\": \"nosuchtype\" } ] } ] }");
             h.Execute("/promo");
             h.Execute("tick 1");
             h.Execute("type code warden");

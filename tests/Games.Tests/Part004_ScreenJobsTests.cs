@@ -49,10 +49,9 @@ namespace Games.Tests
             Assert.Contains("[error pocketrift] Charge the pocket rift in a bag slot.", refused);
             Assert.DoesNotContain("PocketRiftHud", refused);
 
-            h.OnServer(() =>
-            {
-                h.Player.InventoryManagerNative.Backpack[0].Itemstack = h.Player.InventoryManager.ActiveHotbarSlot.TakeOutWhole();
-            });
+            // Into the first bag slot (the backpack's slot 0).
+            h.Execute("inv backpack");
+            Assert.Contains("backpack-player1uid 0: brinevan:pocketrift x1", h.Execute("put 0"));
             int start = h.Output.Count;
             h.Execute("tick 1");   // the client's copy of the bag follows
             ChargeFromBagSlot(h, 3);
@@ -113,7 +112,7 @@ namespace Games.Tests
             var list = List();
             string first = list.SelectedCardId;
             // The board lists its contracts four a row: a click in the second column picks the second card.
-            h.OnClient(() => list.OnMouseUpOnElement(h.Capi, new MouseEvent((int)(list.Bounds.absX + list.Bounds.InnerWidth * 3 / 8), (int)(list.Bounds.absY + 20))));
+            h.Execute("click 260 190");
             var cards = (System.Collections.Generic.List<QuestCardData>)typeof(zenvonix.Modules.Bounty.BountyBoardGui)
                 .GetField("_currentCards", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(board);
             Assert.Equal(cards[0].Id, first);
@@ -124,21 +123,15 @@ namespace Games.Tests
         public void WidgetsOtherPartsRegisterShowOnTheProfileOverviewInPlaceOfTheCardTheyReplace()
         {
             var h = Hosts.Start();
-            var registry = h.Capi.ModLoader.GetModSystem<OverviewWidgetRegistry>();
-            h.OnClient(() =>
-            {
-                registry.Register(new OverviewWidgetProvider { WidgetId = "rank", FallbackLabel = "Rank", ReplacesWidgetId = "deaths", TargetTabId = "leaders",
-                    GetValue = new System.Func<PlayerProfilePacket, string>(p => p.PlayerName) });
-                registry.Register(new OverviewWidgetProvider { WidgetId = "hidden", FallbackLabel = "Hidden", IsVisible = new System.Func<PlayerProfilePacket, bool>(p => false) });
-            });
+            // 001's karma widget replaces the pvp card and leads to its karma tab.
             h.Execute("/profile");
             h.Execute("tick 2");
             var gui = Open<PlayerProfileGui>(h);
             var cards = h.OnClient(() => ((System.Collections.IEnumerable)typeof(PlayerProfileGui)
                 .GetMethod("BuildOverviewCards", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(gui, null))
                 .Cast<object>().Select(c => ((string)Field(c, "Label"), (string)Field(c, "Value"), (int)Field(c, "TargetTab"))).ToList());
-            Assert.Contains(("Rank", "Player1", 6), cards);
-            Assert.DoesNotContain(cards, c => c.Item1 == "Hidden" || c.Item1 == LocalizationUtils.GetSafe("brinevan:profile-overview-deaths"));
+            Assert.Contains(("Karma", "0", 9), cards);
+            Assert.DoesNotContain(cards, c => c.Item1 == LocalizationUtils.GetSafe("brinevan:profile-overview-pvp"));
             Assert.Contains(cards, c => c.Item1 == LocalizationUtils.GetSafe("brinevan:profile-overview-bosses"));
         }
 

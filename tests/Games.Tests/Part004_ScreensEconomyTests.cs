@@ -19,19 +19,16 @@ namespace Games.Tests
     {
         static T Open<T>(Host h) where T : GuiDialog => h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<T>().FirstOrDefault());
 
-        static void RunAction(Host h, string actions) =>
-            h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, new QuestAcceptedMessage { questId = "brinevan:errand" }, h.Player, actions));
-
         [Fact]
         public void RuneAwakeningOpensFromItsActionAndItsCaseSpendsTheCurrencyForTheReward()
         {
             var h = Hosts.Start();
             var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
-            h.OnServer(() => { runes.UnlockRune(h.Player, "ashen-core"); runes.AddRuneCurrency(h.Player, "ashen-core", 2); });
-            RunAction(h, "openruneawakening");
-            Assert.Contains("[dialog opened] RuneAwakeningMenuGui", h.Execute("tick 1"));
-            var menu = Open<RuneAwakeningMenuGui>(h);
-            h.OnClient(() => menu.SingleComposer.ElementList.OfType<ArcanumButton>().Single().Click());
+            h.Execute("/avq rune unlock ashen-core");
+            h.Execute("/avq rune currency ashen-core 2");
+            // The quest brinevan:runevisit runs the action as it is accepted.
+            Assert.Contains("[dialog opened] RuneAwakeningMenuGui", h.Execute("/avq quest start brinevan:runevisit") + h.Execute("tick 1"));
+            h.Execute("click open-case-btn");
             h.Execute("tick 2");
             Assert.True(h.OnServer(() => runes.GetPlayerState(h.Player).Unlocked.IsOwned("ember-shard")));
             Assert.Equal(0, h.OnServer(() => runes.GetPlayerState(h.Player).Unlocked.GetCurrency("ashen-core")));
@@ -94,10 +91,9 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Spawn("brinevan:shopkeeper", h.Player.Entity.Pos.XYZ.Add(2, 0, 2));
-            h.Execute("/avq quest start brinevan:shopvisit");
             h.Execute("/avq cur add Player1 gold 10");
-            h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<VsQuest.Systems.Shop.ShopGui>().Single().Buy("case:warden"));
-            h.Pump();
+            h.Execute("/avq quest start brinevan:shopvisit");
+            h.Execute("click buy-case:warden");
             var cps = h.Sapi.ModLoader.GetModSystem<CaseProgressionSystem>();
             string uid = h.Player.PlayerUID;
             Assert.Equal(1, h.OnServer(() => cps.GetOpenCount(uid, "brinevan:warden", 1)));
@@ -118,22 +114,19 @@ namespace Games.Tests
             return h.Execute("dialog");
         }
 
-        static PromoCodeSystem Promo(Host h, params PromoCode[] codes)
+        /// <summary>A host whose ModConfig/brinevan-promocodes.json holds the codes given (JSON).</summary>
+        internal static Host WithPromoCodes(string json)
         {
-            var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
-            h.OnServer(() => promo.Config.codes.AddRange(codes));
-            return promo;
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(data, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(data, "ModConfig", PromoCodeSystem.ConfigFile), json);
+            return Host.Start(dataPath: data);
         }
 
         [Fact]
         public void RedeemingAPromoCodeGivesItsItemAndQuestRewardsOncePerPlayer()
         {
-            var h = Hosts.Start();
-            Promo(h, new PromoCode
-            {
-                code = "SPRING",
-                rewards = { new PromoCodeReward { type = "item", itemCode = "brinevan:questtoken", amount = 3 }, new PromoCodeReward { type = "quest", questId = "brinevan:errand" } }
-            });
+            var h = WithPromoCodes("{ \"codes\": [ { \"code\": \"SPRING\", \"rewards\": [ { \"type\": \"item\", \"itemCode\": \"brinevan:questtoken\", \"amount\": 3 }, { \"type\": \"quest\", \"questId\": \"brinevan:errand\" } ] } ] }");
             // /promo opens the window (the server's ShowPromoCodeGuiMessage), which sends the code typed.
             Assert.Contains("[dialog opened] PromoCodeGui", h.Execute("/promo") + h.Execute("tick 1"));
             Assert.Contains("\"Code SPRING redeemed.\"", Redeem(h, "spring"));
@@ -146,18 +139,14 @@ namespace Games.Tests
         [Fact]
         public void PromoCodesHonourTheirConditionsAndWrongCodesLeadToALockout()
         {
-            var h = Hosts.Start();
-            var promo = Promo(h,
-                new PromoCode { code = "VETERAN", conditions = { requiredQuests = { "brinevan:wolfhunt" } } },
-                new PromoCode { code = "OLD", conditions = { validUntil = "2001-01-01" } },
-                new PromoCode { code = "ONCE", maxUses = 1 });
+            var h = WithPromoCodes("{ \"settings\": { \"lockoutThreshold\": 4 }, \"codes\": [ { \"code\": \"VETERAN\", \"conditions\": { \"requiredQuests\": [ \"brinevan:wolfhunt\" ] } }, "
+                + "{ \"code\": \"OLD\", \"conditions\": { \"validUntil\": \"2001-01-01\" } }, { \"code\": \"ONCE\", \"maxUses\": 1 } ] }");
             // A player without a window redeems with the code on the command; its one use is then gone.
             h.Execute("join Player2");
             Assert.Contains("Code ONCE redeemed.", h.Execute("as Player2 /promo ONCE"));
             Assert.Contains("This code has been used up.", Redeem(h, "ONCE"));
             Assert.Contains("This code needs a quest you have not completed.", Redeem(h, "VETERAN"));
             Assert.Contains("This code has expired.", Redeem(h, "OLD"));
-            h.OnServer(() => promo.Config.settings.lockoutThreshold = 3);
             Assert.Contains("Unknown promo code.", Redeem(h, "NOPE"));
             Assert.Contains("Too many wrong codes", Redeem(h, "VETERAN"));
         }
@@ -166,9 +155,10 @@ namespace Games.Tests
         public void AnEquippedCoresAbilityShowsInTheAbilityHudAndGoesOnCooldownWhenCast()
         {
             var h = Hosts.Start();
-            var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
-            Assert.True(h.OnServer(() => runes.UnlockRune(h.Player, "ashen-core") && runes.EquipRune(h.Player, "ashen-core", -1)));
-            Assert.Contains("[dialog opened] AbilityHud", h.Execute("tick 30"));
+            // Equipped on the profile's rune tab (the ashen-core card).
+            string shown = "";
+            foreach (var line in new[] { "/avq rune unlock ashen-core", "/profile", "tick 2", "click 105 302", "tick 10", "click 605 208", "key escape", "tick 30" }) shown += h.Execute(line);
+            Assert.Contains("[dialog opened] AbilityHud", shown);
             h.Execute("key runesability");
             h.Tick(1);
             Assert.True(h.OnServer(() => h.Sapi.ModLoader.GetModSystem<AbilitySystem>().GetState(h.Player.Entity, "emberburst", null)?.IsOnCooldown == true));
@@ -186,7 +176,7 @@ namespace Games.Tests
             h.Execute("click 50 115");
             Assert.Equal("active-brinevan:errand", h.OnClient(() => journal.CurrentPage?.PageCode));
             Assert.Contains("richtext GuiElementRichtext \"walkdistance: 0/10\\ninteractwithentity: 0/1", h.Execute("dialog"));
-            h.OnClient(() => journal.SelectTab("achievements"));
+            h.Execute("click tab-achievements");
             Assert.Null(h.OnClient(() => journal.List));
             Assert.Contains("[dialog closed] QuestJournalGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
         }
@@ -207,11 +197,10 @@ namespace Games.Tests
                 Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
                 var menu = Open<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
                 Assert.Equal(new[] { "book", "mount" }, menu.Items.Select(i => i.Icon));
-                h.OnClient(() => menu.Select(1));
+                h.Execute("click item-1");
                 Assert.True(summoned);
                 h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode);
-                menu = Open<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
-                h.OnClient(() => menu.Select(0));
+                h.Execute("click item-0");
                 Assert.NotNull(Open<QuestJournalGui>(h));
             }
             finally { QuestJournalHotkeyHandler.ExtraItems.Clear(); }
@@ -221,7 +210,6 @@ namespace Games.Tests
         public void RefreshLeadersAwardsTheChampionAchievementToTheFirstOfTwoOrMore()
         {
             var h = Hosts.Start();
-            var quests = h.Sapi.ModLoader.GetModSystem<QuestSystem>();
             var ach = h.Sapi.ModLoader.GetModSystem<AchievementSystem>();
             // The check asks the website backend (none here) off the main thread first, then ranks on the main thread.
             bool Champion()
@@ -229,10 +217,11 @@ namespace Games.Tests
                 for (int i = 0; i < 40 && !h.OnServer(() => ach.IsUnlocked(h.Player, "brinevan:timekeeper")); i++) { System.Threading.Thread.Sleep(25); h.Execute("tick 1"); }
                 return h.OnServer(() => ach.IsUnlocked(h.Player, "brinevan:timekeeper"));
             }
-            h.OnServer(() => quests.SetPlaytimeMs(h.Player.PlayerUID, 1200L * 3600000));
+            h.Execute("/avq setplaytime Player1 1200");
             Assert.Contains("champion check triggered", h.Execute("/avq refreshleaders"));
             Assert.False(Champion());   // no rival yet
-            h.OnServer(() => quests.SetPlaytimeMs("rivaluid", 1100L * 3600000));
+            h.Execute("join Rival");
+            h.Execute("/avq setplaytime Rival 1100");
             h.Execute("/avq refreshleaders");
             Assert.True(Champion());
         }
@@ -245,7 +234,7 @@ namespace Games.Tests
             h.Execute("/avq ach unlock brinevan:firstwarden");
             int points = h.OnServer(() => ach.GetPoints(h.Player));
             Assert.True(points > 0);
-            h.OnServer(() => ach.AdminReset(h.Player, "brinevan:firstwarden"));
+            h.Execute("/avq ach reset brinevan:firstwarden");
             // The seal the unlock completed keeps its 50 bonus points.
             Assert.Contains($"Player1: points {h.OnServer(() => ach.GetPoints(h.Player))} -> 50.", h.Execute("/avq recalc Player1"));
             Assert.Contains("Recalculated achievement points for 1 online players.", h.Execute("/avq recalc"));

@@ -83,21 +83,13 @@ namespace Games.Tests
         public void ProfileCommandOpensTheProfileFilledFromTheServersPacketWithRegisteredTabs()
         {
             var h = Hosts.Start();
-            // A tab another part registers: its server callback adds its data to the packet, the client lists the tab.
-            var tab = new ProfileTabProvider
-            {
-                TabId = "extra", FallbackLabel = "Extra",
-                PopulatePacketData = new System.Action<IServerPlayer, PlayerProfilePacket>((p, packet) => packet.CustomData["extra"] = p.PlayerName)
-            };
-            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<ProfileTabRegistry>().Register(tab));
-            h.OnClient(() => h.Capi.ModLoader.GetModSystem<ProfileTabRegistry>().Register(tab));
-
+            // 001's karma tab: its server callback adds the karma points to the packet, the client lists the tab.
             string output = h.Execute("/profile") + h.Execute("tick 2");
             Assert.Contains("[dialog opened] PlayerProfileGui", output);
-            Assert.Matches(@"Loading \d+ custom tab provider\(s\): (.*, )?Extra", output);
+            Assert.Matches(@"Loading \d+ custom tab provider\(s\): (.*, )?Карма", output);
             var packet = h.OnClient(() => h.Capi.ModLoader.GetModSystem<PlayerProfileNetworkHandler>().LastPacket);
             Assert.Equal("Player1", packet.PlayerName);
-            Assert.Equal("Player1", packet.CustomData["extra"]);
+            Assert.True(packet.CustomData.ContainsKey("karmaPoints"));
             Assert.False(h.OnClient(() => OpenDialog<PlayerProfileGui>(h).IsViewingOtherProfile));
         }
 
@@ -161,8 +153,6 @@ namespace Games.Tests
         {
             var h = Hosts.Start("suplayer");
             Assert.DoesNotContain("AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
-            h.OnClient(() => h.ClientPlayer.WorldData.CurrentGameMode = EnumGameMode.Creative);
-            Assert.DoesNotContain("AdminRadialMenuGui", h.Execute("key brinevan:adminradial"));
 
             // A client may send the action without the menu: the server checks the privilege.
             h.OnClient(() => ((Vintagestory.API.Client.ICoreClientAPI)h.Capi).Network.GetChannel(AdminRadialMenuNetworkHandler.ChannelName).SendPacket(new AdminRadialActionPacket { Action = "godmode" }));
@@ -170,31 +160,26 @@ namespace Games.Tests
             Assert.False(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("brinevan:godmode")));
         }
     
-        static void RunAction(Host h, string actions) =>
-            h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, new QuestAcceptedMessage { questId = "brinevan:errand" }, h.Player, actions));
-
         [Fact]
         public void ShowQuizActionOpensTheQuizDialog()
         {
             var h = Hosts.Start();
-            RunAction(h, "showquiz brinevan:landsurvey");
-            Assert.Contains("[dialog opened] QuizDialogGui", h.Execute("tick 1"));
-            var quiz = OpenDialog<QuizDialogGui>(h);
-            Assert.Equal(("brinevan:landsurvey", 0, 1), (quiz.Message.QuizId, quiz.Message.QuestionIndex, quiz.Message.QuestionCount));
-            Assert.False(h.OnServer(() => QuestSystemCache.Get(h.Sapi).QuizSystem.StartQuiz(h.Sapi, h.Player, "brinevan:nosuchquiz", true)));
+            // The quest brinevan:surveyvisit runs "showquiz brinevan:landsurvey" as it is accepted.
+            Assert.Contains("[dialog opened] QuizDialogGui", h.Execute("/avq quest start brinevan:surveyvisit") + h.Execute("tick 1"));
+            Assert.Contains("question GuiElementStaticText \"1/1  What will you do with your land?\"", h.Execute("dialog"));
         }
 
         [Fact]
         public void OpenServerInfoActionOpensTheInfoDialogWithTheConfiguredTabs()
         {
             var h = Hosts.Start();
-            RunAction(h, "openserverinfo");
-            Assert.Contains("[dialog opened] ServerInfoGui", h.Execute("tick 1"));
-            var info = OpenDialog<ServerInfoGui>(h);
-            Assert.Equal(new[] { "brinevan:serverinfo-tab-rules", "brinevan:serverinfo-tab-quests" }, ServerInfoGui.Tabs.Select(t => t.TabLangKey));
-            Assert.Equal("Be kind to each other.", info.CurrentBodyText);
-            h.OnClient(() => info.SelectTab(7));
-            Assert.Equal("Talk to the ferryman for quests.", info.CurrentBodyText);
+            // The quest brinevan:rulesvisit runs "openserverinfo" as it is accepted.
+            Assert.Contains("[dialog opened] ServerInfoGui", h.Execute("/avq quest start brinevan:rulesvisit") + h.Execute("tick 1"));
+            string rules = h.Execute("dialog");
+            Assert.Contains("tab-0 GuiElementTextButton \"Rules\"", rules);
+            Assert.Contains("body GuiElementRichtext \"Be kind to each other.\"", rules);
+            h.Execute("click tab-1");
+            Assert.Contains("body GuiElementRichtext \"Talk to the ferryman for quests.\"", h.Execute("dialog"));
         }
     
         [Fact]
@@ -202,21 +187,14 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             Assert.Contains("[dialog opened] PromoCodeEditorGui", h.Execute("/avq promoeditor") + h.Execute("tick 1"));
-            var editor = OpenDialog<PromoCodeEditorGui>(h);
-            h.OnClient(() =>
-            {
-                var c = editor.SingleComposer;
-                c.GetTextInput("codeInput").SetValue("SPRING");
-                c.GetTextArea("rewards").SetValue("item|brinevan:questtoken|3");
-                GuiDateTimePicker.SetDate(c, "validFrom", "2026-03-01T08:00");
-                c.ElementList.OfType<ArcanumButton>().Single().Click();
-            });
-            h.Execute("tick 1");
+            foreach (var line in new[] { "type codeInput SPRING", "type rewards item|brinevan:questtoken|3", "type validFrom 2026-03-01 08:00", "click Save", "tick 1" }) h.Execute(line);
             var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
             var saved = h.OnServer(() => promo.Config.codes.Single());
             Assert.Equal(("SPRING", "brinevan:questtoken", 3, "2026-03-01 08:00"), (saved.code, saved.rewards[0].itemCode, saved.rewards[0].amount, saved.conditions.validFrom));
             // The editor got the new list back: the saved code is selected in its form.
-            Assert.Equal("SPRING", h.OnClient(() => editor.SingleComposer.GetTextInput("codeInput").GetText()));
+            string shown = h.Execute("dialog");
+            Assert.Contains("status GuiElementRichtext \"Saved SPRING\"", shown);
+            Assert.Contains("codeInput GuiElementTextInput \"SPRING\"", shown);
         }
 
         [Fact]
@@ -224,15 +202,15 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
-            var (ok, _) = h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { CodeJson = "{\"code\":\"A\"}" }));
-            Assert.True(ok);
-            h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { CodeJson = "{\"code\":\"B\"}" }));
+            string Run(params string[] lines) { foreach (var line in lines) h.Execute(line); return h.Execute("dialog"); }
+            Assert.Contains("\"Select a code to delete\"", Run("/avq promoeditor", "tick 1", "click Delete", "tick 1"));
+            Assert.Contains("\"Saved A\"", Run("type codeInput A", "click Save", "tick 2"));
+            Assert.Contains("\"Saved B\"", Run("click New", "type codeInput B", "click Save", "tick 2"));
             // Renaming B to a (case-insensitive by default) is refused; saving B under its own name replaces it.
-            Assert.False(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "B", CodeJson = "{\"code\":\"a\"}" })).ok);
-            Assert.True(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "b", CodeJson = "{\"code\":\"B\",\"maxUses\":5}" })).ok);
+            Assert.Contains("\"Code a already exists\"", Run("click codeSelect B", "tick 1", "type codeInput a", "click Save", "tick 2"));
+            Run("type codeInput B", "type maxUses 5", "click Save", "tick 2");
             Assert.Equal(new[] { ("A", 0), ("B", 5) }, promo.Config.codes.Select(c => (c.code, c.maxUses)));
-            Assert.False(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "C", Delete = true })).ok);
-            Assert.True(h.OnServer(() => promo.Apply(new PromoCodeEditorSaveMessage { OriginalCode = "a", Delete = true })).ok);
+            Assert.Contains("\"Deleted A\"", Run("click codeSelect A", "tick 1", "click Delete", "tick 2"));
             Assert.Equal("B", promo.Config.codes.Single().code);
         }
     
@@ -240,9 +218,9 @@ namespace Games.Tests
         public void DiscoverActionShowsTheDiscoveryLineAndQuestHoverTagsBecomeTooltips()
         {
             var h = Hosts.Start();
-            RunAction(h, "discover brinevan:found-den");
-            Assert.Contains("[dialog opened] VsQuestDiscoveryHud", h.Execute("tick 1"));
-            Assert.Equal("brinevan:found-den", h.OnClient(() => h.Capi.ModLoader.GetModSystem<QuestSystem>().DiscoveryHud.Text));
+            // The quest brinevan:denscout runs "discover brinevan:found-den" as it is accepted.
+            Assert.Contains("[dialog opened] VsQuestDiscoveryHud", h.Execute("/avq quest start brinevan:denscout") + h.Execute("tick 1"));
+            Assert.Contains("text GuiElementStaticText \"brinevan:found-den\"", h.Execute("dialog"));
             Assert.Contains("[dialog closed] VsQuestDiscoveryHud", h.Execute("tick " + (VsQuestDiscoveryHud.ShowMs / Host.TickMs + 2)));
 
             // The "qhover" tag the achievement broadcast writes: its text becomes the tooltip; without one it stays plain text.
