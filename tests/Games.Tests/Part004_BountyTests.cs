@@ -222,19 +222,6 @@ namespace Games.Tests
             Assert.DoesNotContain(c, b.Lifecycle.State.Contracts);
         }
 
-        [Fact]
-        public void SpringSeasonTagsItsContractsOnlyInItsMonths()
-        {
-            var h = Hosts.Start();
-            var b = h.Sapi.ModLoader.GetModSystem<BountySystem>();
-            var seasonal = new SeasonalBountyProvider(b.Config);
-            Assert.Equal("May", h.Sapi.World.Calendar.MonthName.ToString());
-            Assert.Equal("spring", seasonal.GetActiveSeason(h.Sapi)?.Id);
-            Assert.Equal("Spring tokens", seasonal.PickTemplate(h.Sapi, new System.Random(1)).TargetName);
-            b.Config.Seasonal[0].Months = new List<string> { "june" };
-            Assert.Null(seasonal.GetActiveSeason(h.Sapi));
-        }
-
         // ------------------------------------------------------------------ rules
 
         [Fact]

@@ -410,10 +410,12 @@ namespace Games.Tests
         {
             using var backend = WebBackend.Start();
             var h = StartWithModConfig("brinevan-db.json", "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
-            var sync = h.Sapi.ModLoader.GetModSystem<QuestSystem>().GetDbSyncService();
-            sync.QueueEncounterRecord(h.Player.PlayerUID, "Player1", "wolftrial", "normal", "time", 90, 3, 0, 600, true);
-            sync.QueueEncounterRecord(h.Player.PlayerUID, "Player1", "wolftrial", "normal", "time", 80, 3, 0, 600, true);
-            Assert.True(sync.Flush().Result);
+            // Two boss runs the website holds from another server.
+            string Run(int seconds) => "{ \"type\": \"encounter\", \"playerUid\": \"player1uid\", \"playerName\": \"Player1\", \"encounterKey\": \"wolftrial\", \"difficultyId\": \"normal\", "
+                + "\"leaderboardKind\": \"time\", \"durationSeconds\": " + seconds + ", \"wavesCompleted\": 3, \"deaths\": 0, \"timeoutSeconds\": 600, \"success\": true }";
+            using (var http = new System.Net.Http.HttpClient())
+                Assert.True(http.PostAsync(backend.BaseUrl + "/api/sync", new System.Net.Http.StringContent("{ \"changes\": [ " + Run(90) + ", " + Run(80) + " ] }",
+                    System.Text.Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
 
             string said = h.Execute("/avq quest start brinevan:importvisit");
             Assert.Contains("Profile imported: 1 boss kill record(s), 0 quest(s).", said + WaitFor(h, "Profile imported"));

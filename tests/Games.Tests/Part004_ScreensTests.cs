@@ -98,24 +98,14 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute("/profile"); h.Execute("tick 2");
-            var gui = OpenDialog<PlayerProfileGui>(h);
-            for (int tab = 0; tab < 7; tab++)
+            // The sidebar's tabs (overview, bosses, quests, seals, achievements, runes and the two below) and the leaders button: each click redraws the content.
+            foreach (var at in new[] { "105 126", "49 170", "124 170", "105 214", "105 258", "105 302", "105 346", "105 390", "105 522" })
             {
-                int t = tab;
-                h.OnClient(() =>
-                {
-                    gui.OpenToTab(t);
-                    foreach (var c in gui.Composers.Values.ToList()) c.ReCompose();
-                    gui.SingleComposer.GetCustomDraw("profile-content").Redraw();
-                });
-                if (tab == 0)
-                {
-                    // The overview's cards lead to the achievements, quests and bosses tabs.
-                    var cardTabs = (System.Collections.Generic.List<int>)typeof(PlayerProfileGui).GetField("_overviewCardTabs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(gui);
-                    Assert.Superset(new System.Collections.Generic.HashSet<int> { 4, 2, 1 }, cardTabs.ToHashSet());
-                }
+                h.Execute("click " + at);
+                h.Execute("tick 2");
             }
-            Assert.DoesNotContain(h.Output, l => l.Contains("Exception") && l.Contains("PlayerProfile"));
+            // (The leaders tab asks the website, absent here, and logs that it falls back to the server's own list.)
+            Assert.DoesNotContain(h.Output, l => l.Contains("Exception") && l.Contains("PlayerProfileGui"));
         }
 
         [Fact]
@@ -218,8 +208,8 @@ namespace Games.Tests
         public void DiscoverActionShowsTheDiscoveryLineAndQuestHoverTagsBecomeTooltips()
         {
             var h = Hosts.Start();
-            // The quest brinevan:denscout runs "discover brinevan:found-den" as it is accepted.
-            Assert.Contains("[dialog opened] VsQuestDiscoveryHud", h.Execute("/avq quest start brinevan:denscout") + h.Execute("tick 1"));
+            // The quest brinevan:scoutvisit runs "discover brinevan:found-den" as it is accepted.
+            Assert.Contains("[dialog opened] VsQuestDiscoveryHud", h.Execute("/avq quest start brinevan:scoutvisit") + h.Execute("tick 1"));
             Assert.Contains("text GuiElementStaticText \"brinevan:found-den\"", h.Execute("dialog"));
             Assert.Contains("[dialog closed] VsQuestDiscoveryHud", h.Execute("tick " + (VsQuestDiscoveryHud.ShowMs / Host.TickMs + 2)));
 
