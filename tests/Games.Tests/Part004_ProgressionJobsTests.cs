@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Text;
 using BrineVanWeb;
 using GameHost;
-using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using VsQuest;

@@ -1,5 +1,4 @@
 using System.Linq;
-using ArcanumLib.Gui.Controls;
 using GameHost;
 using Vintagestory.API.Client;
 using VsQuest;
@@ -7,7 +6,6 @@ using VsQuest.Achievements;
 using VsQuest.Gui.Journal;
 using VsQuest.Gui.Overlays;
 using VsQuest.Gui.PlayerProfile;
-using VsQuest.Gui.Runes;
 using VsQuest.Systems.Progression;
 using VsQuest.Systems.Titles;
 using Xunit;

@@ -3,14 +3,11 @@ using ArcanumLib.Gui.Icons;
 using ArcanumLib.Gui.Theme;
 using Cairo;
 using GameHost;
-using Vintagestory.API.Common;
-using Vintagestory.API.Server;
 using Vintagestory.GameContent;
 using VsQuest;
 using VsQuest.Gui;
 using VsQuest.Gui.PlayerProfile;
 using VsQuest.Gui.RadialMenu;
-using ArcanumLib.Gui.Controls;
 using Vintagestory.API.Client;
 using Xunit;
 
