@@ -7,33 +7,31 @@ using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using Vintagestory.Client.NoObf;
-using Vintagestory.GameContent.Mechanics;
 using Xunit;
-using zenvonix.Modules.ClientSignature;
 
 namespace Games.Tests
 {
     public class Part001_SafetyTests
     {
-        class Device : IMechanicalPowerRenderable
-        {
-            public bool Broken;
-            public float AngleRad => Broken ? throw new NullReferenceException("network gone") : 1.5f;
-        }
-
         [Fact]
         public void MechRenderDropsOnlyTheBrokenDeviceAndTheFrameCompletes()
         {
             var h = Hosts.Start();
-            h.Pump();
-            var renderer = new MechBlockRenderer();
-            renderer.AddDevice(new BlockPos(1, 2, 3), new Device());
-            renderer.AddDevice(new BlockPos(4, 5, 6), new Device { Broken = true });
+            // Two cable extruders, each turned by a rotor at its back: the client's mechanical renderer draws both.
+            foreach (int x in new[] { 512006, 512010 })
+            {
+                h.Execute($"place gondolacablecar:cableextruder-north {x} 100 512006");
+                h.Execute($"place game:windmillrotor-south {x} 100 512007");
+            }
+            h.Execute("tick 4");
+            // The broken rotor leaves its extruder in the renderer with no network: its angle throws, the others' frame goes on.
             int from = h.Output.Count;
-            renderer.UpdateCustomFloatBuffer();
-            Assert.Equal(new BlockPos(1, 2, 3), Assert.Single(renderer.renderedDevices).Key);
-            Assert.Equal(1, renderer.quantityBlocks);
-            Assert.Contains("[MechRenderSafety] Removed broken mechanical render device at", h.OutputSince(from));
+            h.Execute("break 512010 100 512007");
+            h.Execute("tick 4");
+            string output = h.OutputSince(from);
+            Assert.Contains("[MechRenderSafety] Removed broken mechanical render device at 512010, 100, 512006", output);
+            Assert.DoesNotContain("512006, 100, 512006", output);
+            Assert.DoesNotContain("Exception in a renderer", output);
         }
 
         [Fact]
@@ -104,19 +102,19 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Pump();
-            var reports = new List<string[]>();
-            h.OnServer(() => ((Vintagestory.API.Server.IServerNetworkChannel)h.Sapi.Network.RegisterChannel("CyterexClientSignature")).RegisterMessageType<ClientSignatureReportPacket>()
-                .SetMessageHandler<ClientSignatureReportPacket>((player, packet) => reports.Add(packet.Findings)));
+            int from = h.Output.Count;
+            // A mod menu of the client, which patches under its Harmony id.
             var menu = new HarmonyLib.Harmony("com.sampledev.modmenu");
             menu.Patch(typeof(Part001_SafetyTests).GetMethod(nameof(Menu)), postfix: new HarmonyLib.HarmonyMethod(typeof(Part001_SafetyTests), nameof(MenuPostfix)));
             try
             {
                 h.Tick(300);
-                Assert.Empty(reports);       // the first scan waits 20 s after the world loads
+                Assert.DoesNotContain("[ClientSignature]", h.OutputSince(from));       // the first scan waits 20 s after the world loads
                 h.Tick(200);
             }
             finally { menu.UnpatchAll("com.sampledev.modmenu"); }
-            Assert.Equal("harmony:com.sampledev.modmenu x1 on Part001_SafetyTests.Menu", Assert.Single(Assert.Single(reports)));
+            // The maker's server mod logs the report.
+            Assert.Single(h.OutputSince(from).Split('\n'), l => l.EndsWith("[ClientSignature] Player1 reported: harmony:com.sampledev.modmenu x1 on Part001_SafetyTests.Menu"));
         }
     }
 }

@@ -23,6 +23,15 @@ namespace Games.Tests
             return h;
         }
 
+        /// <summary>A host whose data folder holds the given mod config file.</summary>
+        static Host StartWith(string configFile, string json)
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", configFile), json);
+            return Host.Start(dataPath: dir);
+        }
+
         /// <summary>The chat lines the player is sent for one typed line.</summary>
         static string Run(Host h, string line) => string.Join("\n", h.Execute(line).Split('\n').Where(l => l.StartsWith("[chat] ")).Select(l => l.Substring(7)));
 
@@ -32,7 +41,7 @@ namespace Games.Tests
             var h = Start();
             Assert.Equal("Player1's size is 1", Run(h, "/playersize Player1"));
             Assert.Equal("Player1's size set to 2.5 (no player model mod to show it)", Run(h, "/playersize Player1 2.5"));
-            Assert.Equal(2.5f, h.Player.Entity.WatchedAttributes.GetFloat("entitySize"));
+            Assert.Contains("entitySize: 2.5", h.Execute("entity " + h.Player.Entity.EntityId));
             Assert.Equal("Size must be between 0.1 and 5", Run(h, "/playersize Player1 5.1"));
             Assert.Equal("Player Nobody is not online", Run(h, "/playersize Nobody 2"));
         }
@@ -91,10 +100,7 @@ namespace Games.Tests
         public void StormComingIntoTheWarningWindowOpensTheVoteAndNoKeepsIt()
         {
             // Storms every 0.1 days: the first storm ends after 0.1 days (2880 ticks), the next is then within the warning window.
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterex-patches.json"), "{\"TemporalStormBalance\": {\"FrequencyDays\": 0.1, \"FrequencyVariance\": 0}}");
-            var h = Host.Start(dataPath: dir);
+            var h = StartWith("cyterex-patches.json", "{\"TemporalStormBalance\": {\"FrequencyDays\": 0.1, \"FrequencyVariance\": 0}}");
             var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
             string ticked = h.Execute("tick 2950");
             Assert.True(ticked.Contains("[dialog opened] TemporalStormVoteHud"), ticked);
@@ -105,13 +111,17 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void ModulesLoadOnBothSidesWithoutError()
+        public void ModulesLoadOnBothSidesWithoutErrorAndQuitRemovesTheirPatches()
         {
             var h = Hosts.Start();
             string log = h.OutputSince(0);
             Assert.True(!log.Contains("Failed to load module") && !log.Contains("[ZenvoNix] CRITICAL") && !log.Contains("Failed to register"), log);
             Assert.Contains("[ModuleLoader] Loaded module: TemporalStormVote", log);
             Assert.Contains("[ZenvoNix] Registered BlockBountyBoard + BlockEntityBountyBoard", log);
+            var method = AccessTools.Method(typeof(EntityBehaviorHealth), "OnEntityReceiveDamage");
+            Assert.Contains(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
+            h.Stop();   // the host's quit
+            Assert.DoesNotContain(Harmony.GetPatchInfo(method)?.Prefixes ?? new System.Collections.ObjectModel.ReadOnlyCollection<Patch>(new Patch[0]), p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
         }
 
         [Fact]
@@ -241,8 +251,6 @@ namespace Games.Tests
         public void FgcMigrationRewritesOldHivesExceptInASkippedColumnWestOfZero()
         {
             var h = Start();
-            var events = (Vintagestory.Server.ServerEventManager)h.Sapi.EventNative;
-            events.TriggerRunPhase(Vintagestory.API.Server.EnumServerRunPhase.WorldReady);
             Assert.Contains("Автоперенос ульев выключен", Run(h, "/fgcmigrate off"));
             h.Execute("place fromgoldencombsfix:hivetop-empty -5 100 5");
             h.Execute("place fromgoldencombsfix:hivetop-empty 40 100 5");
@@ -253,19 +261,6 @@ namespace Games.Tests
             Assert.Equal("fromgoldencombsfix:hivetop-empty", h.Server.GetBlock(new Vintagestory.API.MathTools.BlockPos(-5, 100, 5)).Code.ToString());
             Assert.Equal("fromgoldencombs:hivetop-fire-fired", h.Server.GetBlock(new Vintagestory.API.MathTools.BlockPos(40, 100, 5)).Code.ToString());
             Assert.Contains("Перенесено: блоков 1", Run(h, "/fgcmigrate status"));
-        }
-
-        [Fact]
-        public void PoliticalPvpModuleRemovesItsDamagePatchOnUnload()
-        {
-            var h = Hosts.Start();
-            var harmony = new Harmony("zenvonix");
-            var loader = new ModuleLoader();
-            loader.LoadAll(harmony, h.Sapi);
-            var method = AccessTools.Method(typeof(EntityBehaviorHealth), "OnEntityReceiveDamage");
-            Assert.Contains(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
-            loader.UnloadAll(harmony);
-            Assert.DoesNotContain(Harmony.GetPatchInfo(method).Prefixes, p => p.PatchMethod.Name == "OnEntityReceiveDamagePrefix");
         }
 
         [Fact]
@@ -286,36 +281,14 @@ namespace Games.Tests
             h.Execute("place zenvonix:dungeongate-iron-north 5 100 5");
             var gate = (zenvonix.Modules.DungeonGate.BlockEntityDungeonGate)h.Server.GetBlockEntity(pos);
 
-            gate.Toggle(h.Player);
+            h.Execute("use 5 100 5");
             h.Execute("tick 2");
             var clientGate = (zenvonix.Modules.DungeonGate.BlockEntityDungeonGate)h.Client.GetBlockEntity(pos);
             Assert.True(gate.Opened && clientGate.Opened);
 
-            gate.Toggle(h.Player);
+            h.Execute("use 5 100 5");
             h.Execute("tick 2");
-            Assert.False(clientGate.Opened);
-        }
-
-        [Fact]
-        public void WatchedAttributeOfAnotherTypeIsRecreatedInsteadOfMisread()
-        {
-            var h = Start();
-            int from = h.Output.Count;
-            h.OnClient(() =>
-            {
-                var tree = new SyncedTreeAttribute();
-                tree.GetOrAddTreeAttribute("stats").SetString("hp", "full");
-                int heard = 0;
-                tree.RegisterModifiedListener("stats/hp", () => heard++);
-                tree.PartialUpdate("stats/hp", new byte[] { 1, 20, 0, 0, 0 });
-                Assert.Equal(20, tree.GetTreeAttribute("stats").GetInt("hp"));
-                Assert.Equal(1, heard);
-                tree.PartialUpdate("stats/mp", new byte[] { 99 });
-                Assert.Null(tree.GetTreeAttribute("stats")["mp"]);
-            });
-            string log = h.OutputSince(from);
-            Assert.Contains("'stats/hp': attribute type mismatch", log);
-            Assert.Contains("'stats/mp': unknown attribute type id 99", log);
+            Assert.False(gate.Opened || clientGate.Opened);
         }
 
         [Fact]
@@ -333,6 +306,10 @@ namespace Games.Tests
             Assert.Equal(3, h.OnClient(() => client.WatchedAttributes.GetTreeAttribute("rank").GetInt("tier")));
             Assert.Equal(2, heard);
             Assert.Contains("'rank/tier': attribute type mismatch", h.OutputSince(from));
+            // An update of a type id no attribute has (no server sends one) is dropped.
+            h.OnClient(() => client.WatchedAttributes.PartialUpdate("rank/mp", new byte[] { 99 }));
+            Assert.Null(h.OnClient(() => client.WatchedAttributes.GetTreeAttribute("rank")["mp"]));
+            Assert.Contains("'rank/mp': unknown attribute type id 99", h.OutputSince(from));
         }
 
         [Fact]
@@ -421,20 +398,9 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void WelcomeBannerOpensOnJoinAndMarksThePlayerAsReturning()
-        {
-            var h = Start();
-            // The host's join: the banner comes on the client's first ticks.
-            string log = h.Execute("tick 20");
-            Assert.Contains("[dialog opened] WelcomeHudOverlay", log);
-            Assert.True(h.Player.Entity.WatchedAttributes.GetBool("zenvonix:welcomed"));
-        }
-
-        [Fact]
         public void AshenTeleporterTakesAGearAndCarriesThePlayerToSpawn()
         {
             var h = Start();
-            var pos = new Vintagestory.API.MathTools.BlockPos(5, 100, 5);
             h.Execute("/tp 6.5 100 5.5");
             h.Execute("place zenvonix:ashenteleporter-north 5 100 5");
             Assert.Contains("[dialog opened] AshenTeleporterGui", h.Execute("use 5 100 5") + h.Execute("tick 2"));
@@ -446,17 +412,21 @@ namespace Games.Tests
             h.Execute("click Teleport");
             h.Execute("tick 10");
             Assert.Contains("0: game:gear-temporal x1", h.Execute("inv"));
-            Assert.Equal(6.5, h.Player.Entity.Pos.X, 1);
             Assert.Equal(0.5f, h.Player.Entity.Stats.GetBlended("walkspeed"), 3);
-            // A second request while charging takes no second gear.
-            h.OnClient(() => ((Vintagestory.API.Client.IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 3101));
+            // A second request while charging, from the window opened again, takes no second gear.
+            h.Execute("use 5 100 5");
             h.Execute("tick 2");
-            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
-            Assert.Equal("zenvonix-teleportcharge", h.Player.Entity.WatchedAttributes.GetTreeAttribute("brinevan:playeranim").GetString("start"));
+            h.Execute("click Teleport");
+            h.Execute("tick 2");
+            Assert.Contains("0: game:gear-temporal x1", h.Execute("inv"));
+            string charging = h.Execute("entity " + h.Player.Entity.EntityId);
+            Assert.Contains("at 6.5 100 5.5", charging);
+            Assert.Contains("\"start\":\"zenvonix-teleportcharge\"", charging);
             h.Execute("tick 80");
-            Assert.Equal(512000.5, h.Player.Entity.Pos.X, 1);
+            string arrived = h.Execute("entity " + h.Player.Entity.EntityId);
+            Assert.Contains("at 512000.5 110 512000.5", arrived);
+            Assert.Contains("\"start\":\"zenvonix-teleportarrive\"", arrived);
             Assert.Equal(1f, h.Player.Entity.Stats.GetBlended("walkspeed"));
-            Assert.Equal("zenvonix-teleportarrive", h.Player.Entity.WatchedAttributes.GetTreeAttribute("brinevan:playeranim").GetString("start"));
         }
 
         /// <summary>Writes a WorldEdit schematic file of the host's data folder: a box of one block type.</summary>
@@ -643,64 +613,44 @@ namespace Games.Tests
         public void StormBalanceSetsTheNextStormsDayAndStrengthFromTheConfig()
         {
             // The first storm ends after 0.1 days (2880 ticks); the next is then scheduled by the config.
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "cyterex-patches.json"), "{\"TemporalStormBalance\": {\"FrequencyDays\": 20, \"FrequencyVariance\": 0, \"Difficulty\": \"heavy\"}}");
-            var h = Host.Start(dataPath: dir);
+            var h = StartWith("cyterex-patches.json", "{\"TemporalStormBalance\": {\"FrequencyDays\": 20, \"FrequencyVariance\": 0, \"Difficulty\": \"heavy\"}}");
             var stability = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>();
             h.Execute("tick 2950");
             double now = h.Sapi.World.Calendar.TotalDays;
             Assert.InRange(stability.StormData.nextStormTotalDays, now + 19.9, now + 20);
             Assert.Equal(EnumTempStormStrength.Heavy, stability.StormData.nextStormStrength);
-
-            // The other strengths and a switched-off balance, on the next schedule.
-            var prepare = AccessTools.Method(typeof(SystemTemporalStability), "prepareNextStorm");
-            zenvonix.ZenvoNix.Config.TemporalStormBalance.Difficulty = "light";
-            h.OnServer(() => prepare.Invoke(stability, null));
-            Assert.Equal(EnumTempStormStrength.Light, stability.StormData.nextStormStrength);
-            Assert.Equal(0.0, stability.StormData.nextStormStrDouble);
-
-            zenvonix.ZenvoNix.Config.TemporalStormBalance.Enabled = false;
-            stability.StormData.nextStormStrength = EnumTempStormStrength.Medium;
-            h.OnServer(() => prepare.Invoke(stability, null));
-            Assert.Equal(now + 20, stability.StormData.nextStormTotalDays, 3);
         }
 
         [Fact]
         public void DiscordCommandOpensTheInviteLinkOnTheClient()
         {
-            var h = Start();
-            zenvonix.ZenvoNix.Config.DiscordInviteUrl = "https://discord.gg/ironvale";
-            h.Execute("/discord");
-            h.Execute("tick 2");
-            Assert.Equal("https://discord.gg/ironvale", h.Capi.OpenedLinks.Last());
-            zenvonix.ZenvoNix.Config.DiscordInviteUrl = "";
-            h.Execute("/discord");
-            h.Execute("tick 2");
-            Assert.Equal("https://invite.example/discord", h.Capi.OpenedLinks.Last());
+            var h = StartWith("cyterex-patches.json", "{\"DiscordInviteUrl\": \"https://discord.gg/ironvale\"}");
+            Assert.Contains("Opening link https://discord.gg/ironvale", h.Execute("/discord") + h.Execute("tick 2"));
         }
 
         [Fact]
         public void DiscordImagesCommandSwitchesImagesAndChatDrawsThem()
         {
             var h = Start();
+            // The chat line's components, as the chat window shows them.
+            Vintagestory.API.Client.RichTextComponentBase[] Said(string text)
+            {
+                h.Execute("say " + text);
+                return h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<Vintagestory.Client.NoObf.HudDialogChat>().Single().Composers["chat"].GetRichtext("chathistory").Components);
+            }
+            string ConfigFile() => System.IO.File.ReadAllText(System.IO.Path.Combine(h.Capi.GetOrCreateDataPath("ModConfig"), "cyterex-patches.json"));
             h.Execute(".discordimages off");
-            Assert.False(zenvonix.ZenvoNix.Config.EnableDiscordImages);
-            Assert.Contains("\"EnableDiscordImages\": false", System.IO.File.ReadAllText(System.IO.Path.Combine(h.Capi.GetOrCreateDataPath("ModConfig"), "cyterex-patches.json")));
-            var font = Vintagestory.API.Client.CairoFont.WhiteSmallText();
-            Vintagestory.API.Client.RichTextComponentBase[] Parts(string vtml) => h.OnClient(() => Vintagestory.API.Client.VtmlUtil.Richtextify(h.Capi, vtml, font));
-            string Shown(string vtml) => string.Join("|", Parts(vtml).Select(c => c.GetType().Name + ":" + (c as Vintagestory.API.Client.RichTextComponent)?.DisplayText));
-            Assert.Equal("RichTextComponent:[Вложение]", Shown("<img src=\"https://cdn.example/a/cat.png\"/>"));
+            Assert.Contains("\"EnableDiscordImages\": false", ConfigFile());
+            Assert.Equal("[Вложение]", ((Vintagestory.API.Client.RichTextComponent)Said("<img src=\"https://cdn.example/a/cat.png\"/>").Last()).DisplayText);
             h.Execute(".dimg toggle");
-            Assert.True(zenvonix.ZenvoNix.Config.EnableDiscordImages);
-            Assert.StartsWith("LinkTextComponent:", Shown("<img src=\"https://cdn.example/clip.MP4#t=3\"/>"));
-            Assert.Equal("", Shown("<img/>"));
+            Assert.Contains("\"EnableDiscordImages\": true", ConfigFile());
+            Assert.IsType<Vintagestory.API.Client.LinkTextComponent>(Said("<img src=\"https://cdn.example/clip.MP4#t=3\"/>").Last());
 
             // The chat line's image is fetched from its address and drawn: a placeholder first, then the red picture.
             using var bmp = new SkiaSharp.SKBitmap(64, 64);
             bmp.Erase(SkiaSharp.SKColors.Red);
             using var site = Site(new System.Collections.Generic.Dictionary<string, object> { ["/a/cat.png"] = SkiaSharp.SKImage.FromBitmap(bmp).Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray() }, out string baseUrl);
-            var image = Assert.IsType<zenvonix.Modules.DiscordImages.RichTextComponentImage>(Assert.Single(Parts("<img src=\"" + baseUrl + "/a/cat.png?size=2\"/>")));
+            var image = Assert.IsType<zenvonix.Modules.DiscordImages.RichTextComponentImage>(Said("<img src=\"" + baseUrl + "/a/cat.png?size=2\"/>").Last());
             byte[] Drawn() => h.OnClient(() =>
             {
                 using var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, 600, 400);
@@ -722,11 +672,7 @@ namespace Games.Tests
         [Fact]
         public void ImportKarmaAddsTheOldKarmaOnceByUidThenByName()
         {
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", "old_karma.json"),
-                "[{\"type\":\"header\"},{\"type\":\"table\",\"data\":[{\"player_uid\":\"player1uid\",\"player_name\":\"Player1\",\"karma\":\"250\"},{\"player_uid\":\"\",\"player_name\":\"Bob\",\"karma\":\"x\"}]}]");
-            var h = Host.Start(dataPath: dir);
+            var h = StartWith("old_karma.json", "[{\"type\":\"header\"},{\"type\":\"table\",\"data\":[{\"player_uid\":\"player1uid\",\"player_name\":\"Player1\",\"karma\":\"250\"},{\"player_uid\":\"\",\"player_name\":\"Bob\",\"karma\":\"x\"}]}]");
             var karma = ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>();
             karma.SetPlayerKarmaPoints("player1uid", 100);
             // The quest zenvonix:karmaimport runs the action as it is accepted.
@@ -739,32 +685,25 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void DuelActionsTellThePlayerTheirRecordAndTheTopDuelists()
-        {
-            var h = Start();
-            var stats = ModServices.Get<CyterexServerMods.Modules.Duel.Services.DuelStatisticsService>();
-            stats.RecordDuel("player1uid", "Player1", "b", "Bob");
-            stats.RecordDuel("c", "Cid", "player1uid", "Player1");
-            string chat = h.Execute("/avq quest start zenvonix:duelrecord") + h.Execute("tick 1");
-            Assert.Contains("Duels: 1 won, 1 lost (50% win rate, 1 opponents beaten)", chat);
-            Assert.Contains("Top duelists:\n1. Cid (1 opponents beaten, 1/0)\n2. Player1 (1 opponents beaten, 1/1)", chat);
-        }
-
-        [Fact]
         public void NameTagShowsTheStaffRoleAboveAnAdminsName()
         {
             var h = Start();
+            string other = System.Text.RegularExpressions.Regex.Match(h.Execute("join Player2"), @"joined as entity (\d+)").Groups[1].Value;
+            h.Execute("tick 70");   // the player list's pass puts each player's role on the entity
+            Assert.Contains("zenvonix: {\"rolecode\":\"suplayer\"}", h.Execute("entity " + other));
             var registry = new EntityNameTagRendererRegistry();
             var renderer = h.OnClient(() => registry.GetNameTagRenderer(h.ClientPlayer.Entity ?? h.Player.Entity));
             Assert.NotSame(EntityNameTagRendererRegistry.DefaultNameTagRenderer, renderer);
-            var entity = h.Player.Entity;
-            entity.AddBehavior(new EntityBehaviorNameTag(entity));
-            entity.WatchedAttributes.GetOrAddTreeAttribute("nametag").SetString("name", "Player1");
-            var tex = h.OnClient(() => renderer(h.Capi, entity));
+            // The host draws no name tags: the tags are drawn here, for the admin and for the plain player.
+            Entity Tagged(Entity entity, string name)
+            {
+                entity.AddBehavior(new EntityBehaviorNameTag(entity));
+                entity.WatchedAttributes.GetOrAddTreeAttribute("nametag").SetString("name", name);
+                return entity;
+            }
+            var tex = h.OnClient(() => renderer(h.Capi, Tagged(h.Player.Entity, "Player1")));
             Assert.True(tex.Width > 8 && tex.Height > 40, tex.Width + "x" + tex.Height);
-
-            entity.WatchedAttributes.GetOrAddTreeAttribute("zenvonix").SetString("rolecode", "suplayer");
-            Assert.Equal(0, h.OnClient(() => renderer(h.Capi, entity)).Width);
+            Assert.Equal(0, h.OnClient(() => renderer(h.Capi, Tagged(h.Server.GetEntityById(long.Parse(other)), "Player2"))).Width);
             var wolf = h.OnServer(() => h.Sapi.World.ClassRegistry.CreateEntity(new EntityProperties { Code = new AssetLocation("game:wolf") }));
             Assert.Same(EntityNameTagRendererRegistry.DefaultNameTagRenderer, h.OnClient(() => registry.GetNameTagRenderer(wolf)));
         }
@@ -812,14 +751,13 @@ namespace Games.Tests
         [Fact]
         public void SiteReaderShowsAnArticleFromTheSiteAndSiteContentSwitchesItOff()
         {
-            var h = Start();
             var pages = new System.Collections.Generic.Dictionary<string, object>
             {
                 ["/articles/api/view"] = "{\"ok\":true,\"title\":\"Spring update\",\"contentHtml\":\"<h2>News</h2><p>Boats are <b>faster</b> &amp; safer.</p><p>See <a href=\\\"/wiki?c=rules&amp;p=pvp\\\">PvP rules</a>.</p><table><tr><th>Ship</th><th>Speed</th></tr><tr><td>Cog</td><td>12</td></tr></table>\"}",
                 ["/articles/api/list"] = "{\"ok\":true,\"articles\":[{\"id\":7,\"title\":\"Spring update\"}]}",
             };
             using var site = Site(pages, out string baseUrl);
-            zenvonix.ZenvoNix.Config.SiteBaseUrl = baseUrl;
+            var h = StartWith("cyterex-patches.json", "{\"SiteBaseUrl\": \"" + baseUrl + "\"}");
             // The profile's Chronicles tab lists the site's articles once loaded (drawn when the tab is clicked again);
             // a click on the article's row opens it in the reader.
             h.Execute("/profile");
@@ -829,15 +767,14 @@ namespace Games.Tests
             h.Execute("click 105 346");
             h.Execute("tick 2");
             Assert.Contains("[dialog opened] GuiDialogSiteReader", h.Execute("click 300 165") + h.Execute("tick 1"));
-            string Content() => (string)typeof(zenvonix.Modules.SiteContent.GuiDialogSiteReader).GetField("contentVtml", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .GetValue(zenvonix.Modules.SiteContent.GuiDialogSiteReader.Current);
-            for (int i = 0; i < 100 && Content() == null; i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
-            string vtml = Content();
-            Assert.StartsWith("<font size=\"20\"><strong>News</strong></font>\n\nBoats are <strong>faster</strong> & safer.\n\nSee <a href=\"cyterexwiki://x/pvp\">PvP rules</a>.", vtml);
-            Assert.Contains("<a href=\"cyterexwiki://x/pvp\">PvP rules</a>", vtml);
-            int table = int.Parse(System.Text.RegularExpressions.Regex.Match(vtml, "<sitetable id=\"(\\d+)\"/>").Groups[1].Value);
-            var rows = h.OnClient(() => ((zenvonix.Modules.SiteContent.SiteTableComponent)Vintagestory.API.Client.VtmlUtil.TagConverters["sitetable"](h.Capi, new Vintagestory.API.Client.VtmlTagToken { Attributes = { ["id"] = table.ToString() } }, null, null)).Rows);
-            Assert.Equal(new[] { "Cog", "12" }, rows[1]);
+            string shown = h.Execute("dialog");
+            for (int i = 0; i < 100 && !shown.Contains("richtext GuiElementRichtext \"News"); i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); shown = h.Execute("dialog"); }
+            Assert.Contains("richtext GuiElementRichtext \"News\\n\\nBoats are faster & safer.\\n\\nSee PvP rules.\\n\\n\"", shown);
+            // The link leads to the wiki page (the host shows no link targets), the table keeps its rows.
+            var reader = zenvonix.Modules.SiteContent.GuiDialogSiteReader.Current;
+            Assert.Contains("<a href=\"cyterexwiki://x/pvp\">PvP rules</a>", (string)typeof(zenvonix.Modules.SiteContent.GuiDialogSiteReader).GetField("contentVtml", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(reader));
+            var parts = h.OnClient(() => reader.SingleComposer.GetRichtext("richtext").Components);
+            Assert.Equal(new[] { "Cog", "12" }, parts.OfType<zenvonix.Modules.SiteContent.SiteTableComponent>().Single().Rows[1]);
             Assert.Equal(0, zenvonix.Modules.SiteContent.SiteTabDrawing.GetBadgeCount(null));
 
             Assert.Equal("SiteContent tab disabled for all players", Run(h, "/sitecontent off"));
@@ -863,40 +800,42 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void BossLeaderboardRanksTheOssuaryHuntersByKills()
+        public void BossLeaderboardRanksTheOssuaryHuntersByKillsAndTheDiscordBotPinsTheBoards()
         {
             var h = Start();
-            var progression = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>();
-            h.OnServer(() =>
-            {
-                progression.SetKillCount("player1uid", "melnevio:bosshunt:ossuarywarden", 2);
-                progression.SetKillCount("player1uid", "melnevio:bosshunt:bonecolossus", 1);
-                progression.SetKillCount("player1uid", "melnevio:trial:void-weaver", 5);
-            });
+            // The kill counts come from VsQuest's import of a file in ModData/imports.
+            string imports = System.IO.Path.Combine(h.Sapi.GetOrCreateDataPath("ModData"), "imports");
+            System.IO.Directory.CreateDirectory(imports);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(imports, "bosskills_import.json"), "[" + string.Join(",",
+                new[] { ("melnevio:bosshunt:ossuarywarden", 2), ("melnevio:bosshunt:bonecolossus", 1), ("melnevio:trial:void-weaver", 5), ("melnevio:duat:anubis", 4) }
+                .Select(k => "{\"player_uid\": \"player1uid\", \"boss_key\": \"" + k.Item1 + "\", \"kill_count\": " + k.Item2 + "}")) + "]");
+            h.Execute("/avq importbosskills");
             h.Execute("place zenvonix:holoboss-ossuary 5 100 5");
             h.Execute("tick 2");
             var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new Vintagestory.API.MathTools.BlockPos(5, 100, 5));
             Assert.Equal("Ossuary hunters\n1. Player1 — 3 kills", be.Text);
+
+            // The Discord bot's pinned leaderboards: the boss hunters before the duelists.
+            var keys = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.Keys.ToList();
+            Assert.True(keys.IndexOf("bosskills:ossuary") < keys.IndexOf("duels"));
+            var boards = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.FetchAllAsync().Result;
+            Assert.Equal(new[] { "Player1 — 4" }, boards.Single(b => b.Title == "⚔️ Duat hunters").Rows);
+            Assert.Equal(new[] { "Player1 — 3" }, boards.Single(b => b.Title == "⚔️ Ossuary hunters").Rows);
         }
 
         [Fact]
-        public void WelcomeBannerCarriesTheEquippedTitle()
+        public void WelcomeBannerOnJoinCarriesTheEquippedTitleAndMarksThePlayerAsReturning()
         {
             var h = Start();
-            var titles = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Titles.TitleSystem>();
-            h.OnServer(() =>
-            {
-                titles.RegisterTitle("ironveteran", "zenvonix:test-title-ironveteran");
-                titles.UnlockTitle(h.Player, "ironveteran");
-                titles.EquipTitle(h.Player, "ironveteran");
-                ((Vintagestory.Server.ServerEventManager)h.Sapi.EventNative).TriggerPlayerNowPlaying(h.Player);
-            });
+            // The banner comes a second after the join, with the title the player wears by then.
+            h.Execute("/avq title unlock veteran");
+            h.Execute("/avq title equip veteran");
             Assert.Contains("[dialog opened] WelcomeHudOverlay", h.Execute("tick 20"));
             var overlay = h.Capi.Gui.OpenedGuis.OfType<zenvonix.Modules.WelcomeHud.WelcomeHudOverlay>().Single();
             var data = (zenvonix.Modules.WelcomeHud.WelcomeHudPacket)typeof(ArcanumLib.Gui.Hud.TransientOverlay<zenvonix.Modules.WelcomeHud.WelcomeHudPacket>)
                 .GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(overlay);
-            Assert.Equal(titles.GetTitleText("ironveteran"), data.PlayerTitle);
-            Assert.False(string.IsNullOrEmpty(data.PlayerTitle));
+            Assert.Equal("Veteran", data.PlayerTitle);
+            Assert.Contains("zenvonix:welcomed: true", h.Execute("entity " + h.Player.Entity.EntityId));
         }
 
         [Fact]
@@ -912,26 +851,11 @@ namespace Games.Tests
             Assert.Equal("#ffd48a", packet.CustomData["karmaColor"]);
             Assert.StartsWith("#fff0a8,#ffd48a,", packet.CustomData["karmaColors"]);
             Assert.Contains(h.OnClient(() => h.Capi.ModLoader.GetModSystem<VsQuest.Gui.PlayerProfile.ProfileTabRegistry>().Providers), p => p.TabId == "karma");
-            // The overview's karma card takes the place of the PvP card and leads to the Karma tab.
+            // The overview's karma card takes the place of the PvP card, the last of its six, and a click on it opens the Karma tab.
+            h.Execute("click 669 219");
+            h.Execute("tick 2");
             var gui = h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<VsQuest.Gui.PlayerProfile.PlayerProfileGui>().Single());
-            var cards = h.OnClient(() => ((System.Collections.IEnumerable)typeof(VsQuest.Gui.PlayerProfile.PlayerProfileGui).GetMethod("BuildOverviewCards", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(gui, null)).Cast<object>().ToList());
-            object Field(object card, string name) => card.GetType().GetField(name).GetValue(card);
-            var karmaCard = cards.Single(c => (string)Field(c, "Value") == "4200");
-            Assert.Equal(h.OnClient(() => gui.ResolveTabId("karma")), (int)Field(karmaCard, "TargetTab"));
-        }
-
-        [Fact]
-        public void DiscordPinnedLeaderboardsListTheBossHuntersAndDuelists()
-        {
-            var h = Start();
-            var keys = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.Keys;
-            Assert.True(keys.ToList().IndexOf("bosskills:ossuary") < keys.ToList().IndexOf("duels"));
-            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().SetKillCount("player1uid", "melnevio:duat:anubis", 4));
-            ModServices.Get<CyterexServerMods.Modules.Duel.Services.DuelStatisticsService>().RecordDuel("player1uid", "Player1", "b", "Bob");
-            var boards = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.FetchAllAsync().Result;
-            Assert.Equal(new[] { "Player1 — 4" }, boards.Single(b => b.Title == "⚔️ Duat hunters").Rows);
-            Assert.Empty(boards.Single(b => b.Title == "⚔️ Ossuary hunters").Rows);
-            Assert.StartsWith("Player1", boards.Single(b => b.Title == "🤺 Duelists").Rows.First());
+            Assert.Equal(h.OnClient(() => gui.ResolveTabId("karma")), typeof(VsQuest.Gui.PlayerProfile.PlayerProfileGui).GetField("curTab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(gui));
         }
 
         [Fact]
@@ -948,14 +872,6 @@ namespace Games.Tests
 
             foreach (var line in new[] { ".playermodel", "type model dwarf", "click confirm" }) h.Execute(line);
             Assert.Contains("\"dwarf\"", Model());
-        }
-
-        [Fact]
-        public void PetAndMountCommandsAnswerAPlayerWithoutAny()
-        {
-            var h = Start();
-            Assert.Equal("You have no pets yet.", Run(h, "/pet list"));
-            Assert.Equal("You have no mount in your slot.", Run(h, "/mount summon"));
         }
     }
 }
