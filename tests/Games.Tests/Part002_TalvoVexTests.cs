@@ -123,7 +123,7 @@ namespace Games.Tests
         {
             var h = Loom(out _);
             // The loom's asset declares no multiblock: the game's filler part (1 above its core) is placed by hand, as world edit places it.
-            h.Execute("place game:multiblock-monolithic-0-1-0 10 101 10");
+            h.Execute("place game:multiblock-monolithic-0-p1-0 10 101 10");
             Assert.Contains("[drop] talvovex:tailoringloom-north x1 at 10 100 10", h.Execute("break 10 101 10"));
             Assert.Contains("[block] game:air", h.Execute("look 10 100 10"));
         }

@@ -19,12 +19,12 @@ namespace Vintagestory.GameContent
     {
         /// <summary>Offset from this part to the core block.</summary>
         public Vec3i OffsetInv = new Vec3i(0, 0, 0);
-        // The variants dx/dy/dz (n for minus) give this part's offset from the core block.
+        // The variants dx/dy/dz (n for minus, p for plus) give this part's offset from the core block.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void OnLoaded(ICoreAPI api)
         {
             base.OnLoaded(api);
-            int V(string k) => Variant.TryGetValue(k, out var s) ? int.Parse(s.Replace("n", "-")) : 0;
+            int V(string k) => Variant.TryGetValue(k, out var s) ? int.Parse(s.Replace("n", "-").Replace("p", "")) : 0;
             if (Variant.ContainsKey("dx") || Variant.ContainsKey("dy") || Variant.ContainsKey("dz")) OffsetInv = new Vec3i(-V("dx"), -V("dy"), -V("dz"));
         }
         // Breaking a part is forwarded to a core block that takes multiblock breaking.
