@@ -24,7 +24,7 @@ namespace Games.Tests
         static Host StartAtHome()
         {
             var h = Hosts.Start();
-            h.OnServer(() => h.Player.Entity.TeleportTo(Home));
+            h.Execute("/tp 512000.5 1 512000.5");
             h.Tick(2);   // the world clock past its first moment, as in a running game
             return h;
         }
@@ -80,7 +80,7 @@ namespace Games.Tests
             h.Tick(2);
             ClearWave(h);
             int start = h.Output.Count;
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512100.5, 1, 512000.5)));
+            h.Execute("/tp 512100.5 1 512000.5");
             h.Tick(60);
 
             Assert.Contains("fell in", h.OutputSince(start));
@@ -118,10 +118,9 @@ namespace Games.Tests
         public void AltarStartLocksItsPlayersOutUntilTheLockoutEnds()
         {
             var h = StartAtHome();
-            var pos = new BlockPos(512004, 1, 512000);
-            h.Place("brinevan:encountercontrol", pos);
-            void PressStart() { h.OnClient(() => ((IClientNetworkAPI)h.Capi.Network).SendBlockEntityPacket(pos, 5001,
-                SerializerUtil.Serialize(new EncounterAltarGuiData { encounterId = "wolftrial", difficultyId = "normal" }))); h.Pump(); h.Tick(2); }
+            h.Execute("place brinevan:encountercontrol 512004 1 512000");
+            // The altar's window and its start button.
+            void PressStart() { h.Execute("use 512004 1 512000"); h.Execute("click startBtn"); h.Tick(2); }
 
             PressStart();
             Assert.True(Runner(h, "wolftrial").IsActive);
@@ -223,8 +222,10 @@ namespace Games.Tests
             h.Tick(60);
             Assert.Equal(first, Boss());   // never fought: it stays
 
-            // A player's hit puts it in combat (what the combat module records), then the fight goes quiet.
-            h.OnServer(() => orchestrator.SpawnLifecycle.RecordDamage("wolftrial-alpha", calendar.TotalHours));
+            // A player's hit in the boss quest puts it in combat (what the combat module records), then the fight goes quiet.
+            h.Execute("/avq quest start brinevan:trialalpha");
+            h.Execute("hit " + first);
+            Assert.Contains("health 29.5/30", h.Execute("entity " + first));
             calendar.StartTotalHours += 2;
             h.Tick(60);
             Assert.NotEqual(first, Boss());

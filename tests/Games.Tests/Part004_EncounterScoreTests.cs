@@ -19,8 +19,8 @@ namespace Games.Tests
     {
         static AmbientEncounterOrchestrator PlaceAnchor(Host h)
         {
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
-            h.Place("brinevan:ambientcontrol", new BlockPos(512005, 1, 512000));
+            h.Execute("/tp 512000.5 1 512000.5");
+            h.Execute("place brinevan:ambientcontrol 512005 1 512000");
             h.Tick(40);
             return h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
         }
@@ -57,6 +57,7 @@ namespace Games.Tests
             var boss = Boss(h, o);
             h.Execute("/avq quest start brinevan:trialalpha");
             h.Execute("hit " + boss.EntityId);
+            // No host line makes a creature strike: the boss's hit is dealt on the server as its attack deals it.
             h.OnServer(() => h.Player.Entity.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Entity, SourceEntity = boss, Type = EnumDamageType.BluntAttack }, 3));
             var fight = h.OnServer(() => o.GetActiveFightInstances().Cast<EncounterFightInstance>().Single());
             Assert.Equal(3f, fight.Session.DamageTakenByPlayer[h.Player.PlayerUID]);

@@ -24,15 +24,24 @@ namespace Games.Tests
 
         static ActiveQuest Active(Host h, string questId) => ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).SingleOrDefault(a => a.questId == questId);
 
-        static List<int> Progress(Host h, string questId) => h.OnServer(() => Active(h, questId).GetProgress(h.Player));
+        static string Check(Host h) => h.Execute("/avq quest check");
 
         static void Kill(Host h, string code)
         {
             Hosts.Kill(h, h.Spawn(code, new Vec3d(6, 100, 5)).EntityId);
         }
 
-        /// <summary>The client's turn-in packet, as the quest dialog's complete button sends it.</summary>
-        static void TurnIn(Host h, string questId)
+        static long SpawnGiver(Host h) => h.Spawn("brinevan:questgiver", new Vec3d(5, 100, 5)).EntityId;
+
+        /// <summary>The turn-in at the giver: its window's complete button.</summary>
+        static string TurnIn(Host h, long giver, string questId)
+        {
+            h.Execute("interact " + giver);
+            return h.Execute("click complete-" + questId);
+        }
+
+        /// <summary>A forged turn-in (a cheating client's packet): the giver's window offers no complete button for an unmet stage.</summary>
+        static void ForgedTurnIn(Host h, string questId)
         {
             h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan")).SendPacket(new QuestCompletedMessage { questId = questId }));
             h.Pump();
@@ -44,30 +53,31 @@ namespace Games.Tests
         static void SmithReputation(Host h, int value) =>
             Assert.Contains($"Reputation 'smith' for Player1:", h.Execute($"/avq rep set Player1 smith {value}"));
 
-        /// <summary>The forge's requirements met (the wolf hunt done, 5 reputation with the smith), then the forge started.</summary>
-        static void StartForge(Host h)
+        /// <summary>The forge's requirements met (the wolf hunt done, 5 reputation with the smith), then the forge accepted at the giver.</summary>
+        static void StartForge(Host h, long giver)
         {
             h.Execute("/avq quest start brinevan:wolfhunt");
             h.Execute("/avq quest complete brinevan:wolfhunt");
             SmithReputation(h, 5);
-            Assert.Contains("Started brinevan:forge", h.Execute("/avq quest start " + Forge));
+            h.Execute("interact " + giver);
+            Assert.Contains("Quest accepted: Forge", h.Execute("click accept-" + Forge));
         }
 
         // ---- jobs
 
         [Fact]
-        public void ARandomKillQuestRollsItsTargetOnAcceptFiresItsCompletionAndIsTurnedInOnceTheTargetIsKilled()
+        public void ARandomKillQuestRollsItsTargetOnAcceptAndFiresItsCompletionOnceTheTargetIsKilled()
         {
             var h = Hosts.Start();
             h.Execute("/avq quest start " + Trophy);
             Assert.Equal("brinevan:wolf", h.Player.Entity.WatchedAttributes.GetString(RandomKillQuestUtils.SlotCodeKey(Trophy, 0)));
-            Assert.Equal(new List<int> { 0, 2 }, Progress(h, Trophy));
+            Assert.Contains("Active: brinevan:trophyhunt [0/2]", Check(h));
             Kill(h, "brinevan:wolf");
             Kill(h, "brinevan:wolf");
             Assert.Equal(new List<int> { 2, 2 }, h.Capi.ModLoader.GetModSystem<QuestSystem>().ClientState.ActiveQuests.Single().progress);
             Assert.Equal("brinevan:trophyhunt-desc-done", Active(h, Trophy).customDescriptionLangKey);
-            TurnIn(h, Trophy);
-            Assert.Null(Active(h, Trophy));
+            // No giver offers the trophy hunt: the admin's line turns it in.
+            Assert.Contains("Completed brinevan:trophyhunt", h.Execute("/avq quest complete " + Trophy));
             Assert.Equal(1, Tokens(h));
         }
 
@@ -77,16 +87,16 @@ namespace Games.Tests
             var h = Hosts.Start();
             h.Execute("/avq quest start brinevan:packleader");
             Kill(h, "brinevan:wolf");
-            Assert.Equal(new List<int> { 0, 1 }, Progress(h, "brinevan:packleader"));
+            Assert.Contains("Active: brinevan:packleader [0/1]", Check(h));
             Kill(h, "brinevan:scarwolf");
-            Assert.Equal(new List<int> { 1, 1 }, Progress(h, "brinevan:packleader"));
+            Assert.Contains("Active: brinevan:packleader [1/1]", Check(h));
         }
 
         [Fact]
         public void CraftingThenSmeltingCarriesTheForgeThroughItsStages()
         {
             var h = Hosts.Start();
-            long giver = h.Spawn("brinevan:questgiver", new Vec3d(5, 100, 5)).EntityId;
+            long giver = SpawnGiver(h);
             h.Execute("/avq quest start brinevan:wolfhunt");
             h.Execute("/avq quest complete brinevan:wolfhunt");
             SmithReputation(h, 5);
@@ -110,9 +120,9 @@ namespace Games.Tests
             var h = Hosts.Start();
             h.Execute("/avq quest start brinevan:errand");
             h.Execute("place brinevan:brazier-unlit 3 100 3");
-            Assert.Equal(new List<int> { 0, 1 }, Progress(h, "brinevan:errand").Skip(4).ToList());
+            Assert.Contains("Active: brinevan:errand [0/10 0/1 0/1]", Check(h));
             h.Execute("use 3 100 3");
-            Assert.Equal(new List<int> { 1, 1 }, Progress(h, "brinevan:errand").Skip(4).ToList());
+            Assert.Contains("Active: brinevan:errand [0/10 0/1 1/1]", Check(h));
         }
 
         [Fact]
@@ -124,7 +134,7 @@ namespace Games.Tests
             Kill(h, "brinevan:wolf");
 
             h = Host.Start(dataPath: data);
-            Assert.Equal(new List<int> { 1 }, Active(h, "brinevan:wolfhunt").killTrackers);
+            Assert.Contains("Active: brinevan:wolfhunt [1/2]", Check(h));
             var synced = h.Capi.ModLoader.GetModSystem<QuestSystem>().ClientState.ActiveQuests.Single();
             Assert.Equal("brinevan:wolfhunt", synced.questId);
             Assert.Equal(new List<int> { 1, 2 }, synced.progress);
@@ -137,7 +147,7 @@ namespace Games.Tests
             h.Execute("/avq quest start " + Trophy);
             Assert.Equal("true", h.Player.Entity.WatchedAttributes.GetString("brinevan:trophyhunting"));
             Assert.Contains("1 active, 0 completed quest(s) removed", h.Execute("/avq quest forgive " + Trophy));
-            Assert.Null(Active(h, Trophy));
+            Assert.Contains("Active: none", Check(h));
             Assert.False(h.Player.Entity.WatchedAttributes.HasAttribute("brinevan:trophyhunting"));
         }
 
@@ -149,9 +159,9 @@ namespace Games.Tests
             var h = Hosts.Start();
             h.Execute("/avq quest start " + Trophy);
             Kill(h, "brinevan:duatguardian");
-            Assert.Equal(new List<int> { 0, 2 }, Progress(h, Trophy));
+            Assert.Contains("Active: brinevan:trophyhunt [0/2]", Check(h));
             for (int i = 0; i < 3; i++) Kill(h, "brinevan:wolf");
-            Assert.Equal(new List<int> { 2, 2 }, Progress(h, Trophy));
+            Assert.Contains("Active: brinevan:trophyhunt [2/2]", Check(h));
         }
 
         [Fact]
@@ -161,12 +171,12 @@ namespace Games.Tests
             h.Execute("/avq quest start " + Trophy);
             Kill(h, "brinevan:wolf");
             Kill(h, "brinevan:wolf");
-            TurnIn(h, Trophy);
+            h.Execute("/avq quest complete " + Trophy);
             Assert.Contains("Could not start brinevan:trophyhunt for Player1: cooldown:1.", h.Execute("/avq quest start " + Trophy));
             GameWorld.SharedClock += 24 * 60 * 1000;   // one game day at 60x
             h.Tick();
             Assert.Contains("Started brinevan:trophyhunt", h.Execute("/avq quest start " + Trophy));
-            Assert.Equal(new List<int> { 0, 2 }, Progress(h, Trophy));
+            Assert.Contains("Active: brinevan:trophyhunt [0/2]", Check(h));
         }
 
         [Fact]
@@ -186,16 +196,18 @@ namespace Games.Tests
         public void AStageIsTurnedInOnlyWhenMetAndCountsOnlyItsOwnObjectives()
         {
             var h = Hosts.Start();
-            StartForge(h);
+            long giver = SpawnGiver(h);
+            StartForge(h, giver);
             h.Execute("smelt brinevan:ashstone 3");
             h.Execute("craft brinevan:ashstone");
-            TurnIn(h, Forge);
-            Assert.Equal(0, Active(h, Forge).currentStageIndex);
-            Assert.Equal(new List<int> { 0, 1 }, Progress(h, Forge));
+            Assert.DoesNotContain("complete-" + Forge, h.Execute("interact " + giver) + h.Execute("dialog"));
+            h.Execute("key escape");
+            ForgedTurnIn(h, Forge);
+            Assert.Contains("Active: brinevan:forge [0/1]", Check(h));
 
             h.Execute("craft brinevan:ashsling");
-            TurnIn(h, Forge);
-            Assert.Equal(new List<int> { 0, 3 }, Progress(h, Forge));
+            Assert.Contains("Forge: stage 1 done", TurnIn(h, giver, Forge));
+            Assert.Contains("Active: brinevan:forge [0/3]", Check(h));
         }
     }
 }

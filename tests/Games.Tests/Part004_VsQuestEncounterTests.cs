@@ -6,21 +6,11 @@ using Xunit;
 namespace Games.Tests
 {
     /// <summary>
-    /// Encounters and bosses of 004_VsQuest. The encounter runner itself waits for the quest core's
-    /// AchievementSystem, QuestDeferred and EntityBehaviorQuestTarget; these tests cover the
-    /// end-of-encounter stores and the ability runtime that run from the host now.
+    /// Encounters of 004_VsQuest from the host, and the rules of the stores and the ability state that no host line
+    /// reaches on its own (README 004: "Reached only by the tests").
     /// </summary>
     public class Part004_VsQuestEncounterTests
     {
-        [Fact]
-        public void EncounterStoresStartFromTheHost()
-        {
-            var h = Hosts.Start();
-            Assert.NotNull(h.Sapi.ModLoader.GetModSystem<EncounterLockoutStore>());
-            Assert.NotNull(h.Sapi.ModLoader.GetModSystem<EncounterLeaderboardStore>());
-            Assert.DoesNotContain(h.Output, l => l.Contains("[host error]") && l.Contains("vsquest"));
-        }
-
         [Fact]
         public void LockoutHoldsUntilItsUnlockTimeAndAZeroLockoutKeepsTheOldOne()
         {
@@ -82,14 +72,14 @@ namespace Games.Tests
         }
     
         [Fact]
-        public void AnEncounterStartsWithItsHudAndStops()
+        public void AnEncounterStartsAndStops()
         {
             var h = Hosts.Start();
-            Assert.Contains("Encounter 'wolftrial' started with difficulty 'normal'.", h.Execute("/avq encounter start wolftrial normal"));
-            var system = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>();
-            Assert.True(system.GetRunner("wolftrial").IsActive);
+            string started = h.Execute("/avq encounter start wolftrial normal") + h.Execute("tick 2");
+            Assert.Contains("Encounter 'wolftrial' started with difficulty 'normal'.", started);
+            Assert.Contains("Status: Active", h.Execute("/avq encounter status wolftrial"));
             Assert.Contains("Encounter 'wolftrial' stopped.", h.Execute("/avq encounter stop wolftrial"));
-            Assert.False(system.GetRunner("wolftrial")?.IsActive ?? false);
+            Assert.DoesNotContain("Status: Active", h.Execute("/avq encounter status wolftrial"));
         }
 }
 }

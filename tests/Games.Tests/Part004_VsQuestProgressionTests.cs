@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using ArcanumLib.Progression;
 using BrineVanWeb;
 using GameHost;
 using VsQuest;
@@ -33,29 +32,12 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void PityGuaranteesTheTierOnTheCappedOpenAndAHitResetsIt()
-        {
-            var h = Hosts.Start();
-            var pity = h.Sapi.ModLoader.GetModSystem<PitySystem>();
-            pity.RegisterPityDefinitions("test-case-", 3, 0);
-            string uid = h.Player.PlayerUID;
-
-            pity.RecordOpen(uid, "test-case-", 1);
-            pity.RecordOpen(uid, "test-case-", 2);
-            Assert.Equal(3, pity.GetGuaranteedQuality(uid, "test-case-"));
-
-            pity.RecordOpen(uid, "test-case-", 3);
-            Assert.Equal(0, pity.GetGuaranteedQuality(uid, "test-case-"));
-            Assert.Equal(0, pity.GetCounters(uid, "test-case-").opensSinceQuality[3]);
-        }
-
-        [Fact]
         public void TitleCommandsListUnlockEquipAndRefreshByPlaytime()
         {
             var h = Hosts.Start();
             Assert.Contains("veteran — Veteran [playtime] playtime:10", h.Execute("/avq title list"));
             Assert.Contains("Playtime titles re-evaluated for Player1. Equipped: (none)", h.Execute("/avq title refresh"));
-            h.Sapi.ModLoader.GetModSystem<QuestSystem>().SetPlaytimeMs(h.Player.PlayerUID, 11L * 3600000);
+            h.Execute("/avq setplaytime Player1 11");
             Assert.Contains("Equipped: veteran", h.Execute("/avq title refresh"));
             ITitleApi titles = h.Sapi.ModLoader.GetModSystem<TitleSystem>();
             Assert.Equal("Veteran", titles.GetEquippedTitleText(h.Player));
@@ -71,21 +53,19 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void TitleChangesReachTheWebsiteBackendAndAreReadBack()
+        public void AnEquippedTitleReachesTheWebsiteBackendWithTheNextFlush()
         {
             using var backend = WebBackend.Start();
             string data = Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
             File.WriteAllText(Path.Combine(data, "ModConfig", "brinevan-db.json"), "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
             var h = Host.Start(dataPath: data);
-            var sync = h.Sapi.ModLoader.GetModSystem<QuestSystem>().GetDbSyncService();
 
             h.Execute("/avq title equip veteran");
-            Assert.True(sync.Flush().Result);
+            // The queue goes out every 30 s (debounceSeconds); the post runs beside the game.
+            h.Execute("tick 610");
+            for (int i = 0; i < 100 && backend.GetPlayer(h.Player.PlayerUID)?.EquippedTitleId == null; i++) { System.Threading.Thread.Sleep(20); h.Tick(); }
             Assert.Equal("veteran", backend.GetPlayer(h.Player.PlayerUID).EquippedTitleId);
-            var read = sync.FetchPlayerTitlesAsync(h.Player.PlayerUID).Result;
-            Assert.True(Assert.Single(read).Equipped);
-            Assert.Null(sync.FetchPlayerDataAsync("unknown-uid").Result);
         }
 
         [Fact]

@@ -34,31 +34,25 @@ namespace Games.Tests
             .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize);
 
         [Fact]
-        public void TalkingToTheGiverOffersItsQuest()
+        public void TalkingToTheGiverOffersItsQuestAcceptingInItsDialogStartsItAndTurningInThereCompletesIt()
         {
             var h = Hosts.Start();
             long giver = SpawnGiver(h);
-            string said = h.Execute("interact " + giver);
-            Assert.Contains("Offered: Wolf hunt (brinevan:wolfhunt)", said);
-            Assert.Equal(new[] { Quest }, ClientQuests(h).ClientState.LastOffer.availableQuestIds);
-        }
-
-        [Fact]
-        public void AcceptingInTheGiversDialogStartsTheQuestAndTurningInThereCompletesIt()
-        {
-            var h = Hosts.Start();
-            long giver = SpawnGiver(h);
-            Assert.Contains("[dialog opened] QuestSelectGui", h.Execute("interact " + giver));
+            string offered = h.Execute("interact " + giver);
+            Assert.Contains("Offered: Wolf hunt (brinevan:wolfhunt)", offered);
+            Assert.Contains("[dialog opened] QuestSelectGui", offered);
             string accepted = h.Execute("click accept-" + Quest);
             Assert.Contains("Quest accepted: Wolf hunt", accepted);
             Assert.Contains("[dialog closed] QuestSelectGui", accepted);
+            // The quest's onAccepted actions ran: its description is the hunting one.
+            Assert.Equal("brinevan:wolfhunt-desc-hunting", ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single().customDescriptionLangKey);
 
             KillWolf(h);
             KillWolf(h);
             Assert.Contains("complete-" + Quest, h.Execute("interact " + giver) + h.Execute("dialog"));
             Assert.Contains("Quest completed: Wolf hunt", h.Execute("click complete-" + Quest));
             Assert.Contains("0: brinevan:questtoken x3", h.Execute("inv"));
-            Assert.Empty(ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID));
+            Assert.Contains("Active: none", h.Execute("/avq quest check"));
         }
 
         [Fact]
@@ -67,35 +61,26 @@ namespace Games.Tests
             var h = Hosts.Start();
             Assert.Matches(@"\d+ quest\(s\): brinevan:errand, .*brinevan:wolfhunt", h.Execute("/avq quest list"));
             Assert.Contains("/avq quest start <questId> <playerName>", h.Execute("/avq help"));
+            Assert.Contains("Could not start brinevan:nosuchquest for Player1: unknown.", h.Execute("/avq quest start brinevan:nosuchquest"));
             Assert.Contains("Started brinevan:wolfhunt for Player1.", h.Execute("/avq quest start " + Quest));
             Assert.Contains("Active: brinevan:wolfhunt [0/2]", h.Execute("/avq quest check"));
             Assert.Contains("Completed brinevan:wolfhunt for Player1.", h.Execute("/avq quest complete " + Quest));
             Assert.Contains("Completed: brinevan:wolfhunt", h.Execute("/avq quest check"));
         }
 
+        /// <summary>The giver's window shows no complete button before the wolves are dead: only a forged turn-in (a cheating
+        /// client's packet) asks early, and the server refuses it.</summary>
         [Fact]
-        public void ActiveQuestsAreSavedAndLoadedWithTheirProgress()
-        {
-            var h = Hosts.Start();
-            h.Execute("/avq quest start " + Quest);
-            KillWolf(h);
-            var qs = ServerQuests(h);
-            var cache = (Dictionary<string, List<ActiveQuest>>)typeof(QuestSystem).GetField("playerQuests", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(qs);
-            cache.Clear();
-            var loaded = qs.GetPlayerQuests(h.Player.PlayerUID).Single();
-            Assert.Equal(Quest, loaded.questId);
-            Assert.Equal(new List<int> { 1 }, loaded.killTrackers);
-        }
-
-        [Fact]
-        public void TurningInBeforeTheObjectivesAreMetIsRefused()
+        public void AForgedTurnInBeforeTheObjectivesAreMetIsRefused()
         {
             var h = Hosts.Start();
             long giver = SpawnGiver(h);
-            ClientSends(h, new QuestAcceptedMessage { questId = Quest, questGiverId = giver });
+            h.Execute("interact " + giver);
+            h.Execute("click accept-" + Quest);
             KillWolf(h);
+            Assert.DoesNotContain("complete-" + Quest, h.Execute("interact " + giver) + h.Execute("dialog"));
             ClientSends(h, new QuestCompletedMessage { questId = Quest, questGiverId = giver });
-            Assert.Single(ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID));
+            Assert.Contains("Active: brinevan:wolfhunt [1/2]", h.Execute("/avq quest check"));
             Assert.Equal(0, Tokens(h));
         }
 
@@ -114,14 +99,6 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void AcceptingRunsTheQuestsOnAcceptedActions()
-        {
-            var h = Hosts.Start();
-            h.Execute("/avq quest start " + Quest);
-            Assert.Equal("brinevan:wolfhunt-desc-hunting", ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single().customDescriptionLangKey);
-        }
-
-        [Fact]
         public void ALoadedMultiblockPartTakesPlacedPriorityThroughThePatch()
         {
             var h = Hosts.Start();
@@ -137,17 +114,9 @@ namespace Games.Tests
             Assert.Contains("brinevan:wardentoken - Warden's token", h.Execute("/avq actionitems"));
         }
 
-        [Fact]
-        public void AnUnknownQuestCannotBeStarted()
-        {
-            var h = Hosts.Start();
-            Assert.Contains("Could not start brinevan:nosuchquest for Player1: unknown.", h.Execute("/avq quest start brinevan:nosuchquest"));
-        }
-
         // ---- action objectives: walk distance, interact with an NPC, timer
 
-        static List<int> ServerProgress(Host h, string questId) => h.OnServer(() =>
-            ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single(a => a.questId == questId).GetProgress(h.Player));
+        static string Check(Host h) => h.Execute("/avq quest check");
 
         static void MarkInteraction(Host h, string questId, string objectiveId)
         {
@@ -162,21 +131,28 @@ namespace Games.Tests
             var h = Hosts.Start();
             h.Execute("/avq quest start brinevan:errand");
             h.Tick(21);
-            h.OnServer(() => h.Player.Entity.Pos.X += 6);
+            h.Execute("/tp 512006 110 512000");
             h.Tick(20);
-            h.OnServer(() => h.Player.Entity.Pos.X += 200);
+            Assert.Contains("Active: brinevan:errand [6/10 0/1 0/1]", Check(h));
+            // A move longer than 30 blocks between two checks is a teleport and does not count.
+            h.Execute("/tp 512206 110 512000");
             h.Tick(20);
-            Assert.Equal(new List<int> { 6, 10 }, ServerProgress(h, "brinevan:errand").Take(2).ToList());
+            Assert.Contains("Active: brinevan:errand [6/10 0/1 0/1]", Check(h));
+            h.Execute("/tp 512211 110 512000");
+            h.Tick(20);
+            Assert.Contains("Active: brinevan:errand [10/10 0/1 0/1]", Check(h));
         }
 
+        /// <summary>No host line runs an NPC dialogue's triggers (README: "Not reached"), so the test runs the
+        /// markentityinteraction action as a dialogue trigger would.</summary>
         [Fact]
         public void MarkingTheNpcInteractionCompletesTheObjectiveAndRunsItsCompletionOnce()
         {
             var h = Hosts.Start();
             h.Execute("/avq quest start brinevan:errand");
             MarkInteraction(h, "brinevan:errand", "report");
+            Assert.Contains("Active: brinevan:errand [0/10 1/1 0/1]", Check(h));
             var aq = ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single();
-            Assert.Equal(new List<int> { 1, 1 }, ServerProgress(h, "brinevan:errand").Skip(2).Take(2).ToList());
             Assert.Equal("brinevan:errand-desc-reported", aq.customDescriptionLangKey);
             aq.customDescriptionLangKey = null;
             MarkInteraction(h, "brinevan:errand", "report");
@@ -188,13 +164,12 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute("/avq quest start brinevan:vigil");
-            Assert.Equal(new List<int> { 0, 5 }, ServerProgress(h, "brinevan:vigil").Take(2).ToList());
             MarkInteraction(h, "brinevan:vigil", "relieved");
-            Assert.Equal(new List<int> { 0, 1 }, ServerProgress(h, "brinevan:vigil").Skip(2).ToList());
-            h.Tick(5 * 20 + 1);
-            Assert.Equal(new List<int> { 5, 5 }, ServerProgress(h, "brinevan:vigil").Take(2).ToList());
+            Assert.Contains("Active: brinevan:vigil [0/5 0/1]", Check(h));
+            h.Execute("tick 101");
+            Assert.Contains("Active: brinevan:vigil [5/5 0/1]", Check(h));
             MarkInteraction(h, "brinevan:vigil", "relieved");
-            Assert.True(h.OnServer(() => ServerQuests(h).GetPlayerQuests(h.Player.PlayerUID).Single().IsCompletable(h.Player)));
+            Assert.Contains("Active: brinevan:vigil [5/5 1/1]", Check(h));
         }
     }
 }

@@ -19,8 +19,6 @@ namespace Games.Tests
     /// <summary>004_VsQuest world features: playtime commands, migrations, block-break spawns, guide, altars...</summary>
     public class Part004_VsQuestWorldTests
     {
-        static void Rejoin(Host h) => h.OnServer(() => ((ServerEventManager)h.Sapi.EventNative).TriggerPlayerJoin(h.Player));
-
         [Fact]
         public void SetPlaytimeIsReportedByPlaytime()
         {
@@ -42,6 +40,9 @@ namespace Games.Tests
 
         static int Tokens(Host h) => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()
             .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize);
+
+        /// <summary>The player's next join: the stand-in keeps no player's completed quests over a restart, and no line joins the player again.</summary>
+        static void Rejoin(Host h) => h.OnServer(() => ((ServerEventManager)h.Sapi.EventNative).TriggerPlayerJoin(h.Player));
 
         [Fact]
         public void MigrationRunsOncePerPlayerAfterTheQuestIsDone()
@@ -91,20 +92,21 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void GuidepointsCheckHonoursQuestGatesAndDistanceForPlainPlayers()
+        public void GuidepointsCheckHonoursQuestGatesForPlainPlayersAndTheDistance()
         {
-            var h = Hosts.Start("suplayer");
-            string check = h.Execute("/guidepoints check");
-            Assert.Contains("Hub: available", check);
+            var h = Hosts.Start();
+            h.Execute("join Walker");
+            string check = h.Execute("as Walker /guidepoints check");
+            Assert.Contains("[to Walker] Hub: available", check);
             Assert.Contains("Den: needs a quest", check);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(210, 100, 210)));
+            h.Execute("/tp 210 100 210");
             Assert.Contains("Hub: too close", h.Execute("/guidepoints check"));
         }
 
         // The air at the temperature; the player puts the hood on (the character inventory is the last one inv lists, its slot 0 the head).
         static void WearSunhood(Host h, float temperature)
         {
-            h.OnServer(() => h.Server.Climate.Temperature = temperature);
+            h.Execute(FormattableString.Invariant($"climate {temperature}"));
             h.Execute("hold brinevan:sunhood");
             Assert.EndsWith("[inv] character-player1uid (12 slots)", h.Execute("inv"));
             Assert.Contains("character-player1uid 0: brinevan:sunhood x1; hand: empty", h.Execute("put 0"));
@@ -117,7 +119,7 @@ namespace Games.Tests
             WearSunhood(h, 40);
             h.Execute("tick 110");
             Assert.Equal(0.5f, h.Player.Entity.Stats.GetBlended("hungerrate"), 3);
-            h.OnServer(() => h.Server.Climate.Temperature = 20);
+            h.Execute("climate 20");
             h.Execute("tick 110");
             Assert.Equal(1f, h.Player.Entity.Stats.GetBlended("hungerrate"), 3);
         }
@@ -212,7 +214,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             StoneFloor(h);
-            h.OnServer(() => h.Player.Entity.Controls.Sneak = true);
+            h.Execute("keys shift");
             h.Execute("break 10 100 10");
             Assert.Equal(24, Stones(h));
         }
@@ -275,8 +277,8 @@ namespace Games.Tests
         {
             h.Execute(FormattableString.Invariant($"/tp 6.5 100 {z}"));
             h.Execute("place brinevan:totem-north 6 100 6");
-            string code = h.OnServer(() => h.Server.GetBlock(new BlockPos(6, 100, 6)).Code.Path);
-            h.OnServer(() => h.Server.SetBlock(0, new BlockPos(6, 100, 6)));
+            string code = System.Text.RegularExpressions.Regex.Match(h.Execute("look 6 100 6"), @"\[block\] brinevan:(\S+)").Groups[1].Value;
+            h.Execute("break 6 100 6");
             return code;
         }
 
@@ -304,11 +306,12 @@ namespace Games.Tests
             Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
             File.WriteAllText(Path.Combine(data, "ModConfig", "brinevan-config.json"), "{ \"Client\": { \"NpcQuestIcons\": { \"Enabled\": true } } }");
             var h = Host.Start(dataPath: data);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(5, 100, 9)));
+            h.Execute("/tp 5 100 9");
             long giver = h.Spawn("brinevan:questgiver", new Vec3d(5, 100, 5)).EntityId;
             h.Execute("tick 45");
             Assert.Equal((QuestGiverIconType.QuestAvailable, 1), IconOver(h, giver));
-            h.OnClient(() => ((IClientNetworkChannel)h.Capi.Network.GetChannel("brinevan")).SendPacket(new QuestAcceptedMessage { questId = "brinevan:wolfhunt", questGiverId = giver }));
+            h.Execute("interact " + giver);
+            Assert.Contains("Quest accepted", h.Execute("click accept-brinevan:wolfhunt"));
             Thread.Sleep(1100); // the server answers a player at most once a second of real time
             h.Execute("tick 45");
             Assert.Equal((QuestGiverIconType.QuestActive, 1), IconOver(h, giver));
@@ -318,7 +321,7 @@ namespace Games.Tests
         public void QuestGiverIconsStayOffWithoutTheClientSetting()
         {
             var h = Hosts.Start();
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(5, 100, 9)));
+            h.Execute("/tp 5 100 9");
             long giver = h.Spawn("brinevan:questgiver", new Vec3d(5, 100, 5)).EntityId;
             h.Execute("tick 45");
             Assert.Null(IconOver(h, giver));
@@ -328,6 +331,7 @@ namespace Games.Tests
         public void PocketRiftOpensItsInventoryOnTheClientTakesAClickedStackAndMovesWithADataTransfer()
         {
             var h = Hosts.Start();
+            // What the pocket rift item calls once charged in a bag slot (no host line holds right click on a bag slot: Part004_ScreenJobsTests).
             h.OnServer(() => PocketRiftSystem.Server.Open(h.Player, 6));
             Assert.Contains("[dialog opened] PocketRiftDialog", h.Execute("tick 1"));
             h.Execute("hold brinevan:questtoken 3");
@@ -346,17 +350,17 @@ namespace Games.Tests
             h.Execute("inv hotbar");
             h.Execute("put 1");
             h.Execute("hold brinevan:questtoken 3");
-            h.Execute("put 1");
+            Assert.Contains("[inv] hotbar-player1uid 1: brinevan:gearpouch x1 {brinevan:pouchcount=3}; hand: empty", h.Execute("put 1"));
             h.Execute("take 1");
-            Assert.Equal(3, ItemGearPouch.GetCount(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack));
-            Assert.Equal(0, Tokens(h));
             h.Execute("use 20 100 20");
-            Assert.Equal(1, Tokens(h));
-            Assert.Equal(2, ItemGearPouch.GetCount(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack));
+            string one = h.Execute("inv hotbar");
+            Assert.Contains("0: brinevan:gearpouch x1 {brinevan:pouchcount=2}", one);
+            Assert.Contains("1: brinevan:questtoken x1", one);
             h.Execute("keys shift");
             h.Execute("use 20 100 20");
-            Assert.Equal(3, Tokens(h));
-            Assert.Equal(0, ItemGearPouch.GetCount(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack));
+            string all = h.Execute("inv hotbar");
+            Assert.Contains("0: brinevan:gearpouch x1\n", all.Replace("\r", ""));
+            Assert.Contains("1: brinevan:questtoken x3", all);
         }
     }
 }

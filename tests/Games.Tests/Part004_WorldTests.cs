@@ -11,7 +11,6 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using VsQuest;
-using VsQuest.Altars.Network;
 using Xunit;
 
 namespace Games.Tests
@@ -26,6 +25,7 @@ namespace Games.Tests
 
         static T ServerBe<T>(Host h) where T : BlockEntity => h.OnServer(() => h.Server.BlockAccessor.GetBlockEntity(At) as T);
 
+        /// <summary>The player hurt (no host line makes a creature strike the player).</summary>
         static void SetHealth(Host h, float current, float max = 20) => h.OnServer(() =>
         {
             var tree = h.Player.Entity.WatchedAttributes.GetOrAddTreeAttribute("health");
@@ -50,7 +50,9 @@ namespace Games.Tests
             Assert.Same(seat, h.OnServer(() => h.Player.Entity.MountedOn));
             Assert.Equal(new Vec3d(X + 0.5, Y + 0.4, Z + 0.5), h.OnServer(() => seat.SeatPosition.XYZ));
             // Taken: a second sitter is refused.
-            Assert.False(h.OnServer(() => h.Server.GetBlock(At).OnBlockInteractStart(h.Server, h.Player, new BlockSelection { Position = At })));
+            string rival = System.Text.RegularExpressions.Regex.Match(h.Execute("join Rival"), @"joined as entity (\d+)").Groups[1].Value;
+            h.Execute("as Rival use " + AtText);
+            Assert.DoesNotContain("mounted on", h.Execute("entity " + rival));
 
             Assert.Contains("mounted on: poseseat-0", h.Execute("entity " + h.Player.Entity.EntityId));
             h.Execute("keys shift");
@@ -63,12 +65,12 @@ namespace Games.Tests
             var h = Hosts.Start();
             h.Execute("place brinevan:brazier-unlit " + AtText);
             h.Execute("use " + AtText);
-            Assert.Equal("brinevan:brazier-lit", h.OnServer(() => h.Server.GetBlock(At).Code.ToString()));
+            Assert.Contains("[block] brinevan:brazier-lit", h.Execute("look " + AtText));
             h.Execute("tick 120");
-            Assert.Equal("brinevan:brazier-lit", h.OnServer(() => h.Server.GetBlock(At).Code.ToString()));
-            h.OnServer(() => ((Vintagestory.Common.GameCalendar)h.Server.Calendar).StartTotalHours += 3);
+            Assert.Contains("[block] brinevan:brazier-lit", h.Execute("look " + AtText));
+            h.OnServer(() => ((Vintagestory.Common.GameCalendar)h.Server.Calendar).StartTotalHours += 3);   // the world's clock 3 game hours on
             h.Execute("tick 120");
-            Assert.Equal("brinevan:brazier-unlit", h.OnServer(() => h.Server.GetBlock(At).Code.ToString()));
+            Assert.Contains("[block] brinevan:brazier-unlit", h.Execute("look " + AtText));
         }
 
         // ------------------------------------------------------------------ items
@@ -99,12 +101,13 @@ namespace Games.Tests
             Assert.Contains("Selected entity id: " + wolf.EntityId, h.Execute("interact " + wolf.EntityId));
         }
 
-        static void GiveAshstones(Host h, int n) => h.OnServer(() =>
+        /// <summary>The stones put into hotbar slot 1 (what was there comes back to the hand and is dropped with the next hold).</summary>
+        static void GiveAshstones(Host h, int n)
         {
-            var slot = h.Player.InventoryManager.GetHotbarInventory()[1];
-            slot.Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("brinevan:ashstone")), n);
-            slot.MarkDirty();
-        });
+            h.Execute("hold brinevan:ashstone " + n);
+            h.Execute("inv hotbar");
+            h.Execute("put 1");
+        }
 
         [Fact]
         public void AshSlingThrowsABoltThatBurstsOnTheFirstCreatureInItsPath()
@@ -114,10 +117,10 @@ namespace Games.Tests
             GiveAshstones(h, 3);
             h.Execute("hold brinevan:ashsling");
             h.Execute("use 512000 112 511990 1");
-            Assert.Equal(1, h.OnServer(() => h.Player.InventoryManager.GetHotbarInventory()[1].StackSize));
+            Assert.Contains("1: brinevan:ashstone x1", h.Execute("inv hotbar"));
             h.Execute("tick 10");
             // 2 from the bolt itself, 6 from its burst.
-            Assert.Equal(12, h.OnServer(() => target.GetBehavior<EntityBehaviorHealth>().Health), 3);
+            Assert.Contains("health 12/20", h.Execute("entity " + target.EntityId));
             Assert.DoesNotContain(h.Sapi.World.LoadedEntities.Values, e => e is EntityAshBolt && e.Alive);
         }
 
@@ -128,10 +131,12 @@ namespace Games.Tests
             GiveAshstones(h, 1);
             h.Execute("hold brinevan:ashsling");
             h.Execute("use 512000 112 511990 1");
-            Assert.Equal(1, h.OnServer(() => h.Player.InventoryManager.GetHotbarInventory()[1].StackSize));
+            Assert.Contains("1: brinevan:ashstone x1", h.Execute("inv hotbar"));
+            h.Execute("take 1");
             GiveAshstones(h, 5);
+            h.Execute("hold brinevan:ashsling");
             h.Execute("use 512000 112 511990 0.2");
-            Assert.Equal(5, h.OnServer(() => h.Player.InventoryManager.GetHotbarInventory()[1].StackSize));
+            Assert.Contains("1: brinevan:ashstone x5", h.Execute("inv hotbar"));
             Assert.DoesNotContain(h.Sapi.World.LoadedEntities.Values, e => e is EntityAshBolt);
         }
 
@@ -299,14 +304,14 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var wolf = h.Spawn("brinevan:wolf", new Vec3d(X, Y, Z));
-            void Hit() => h.OnServer(() => wolf.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Player, Type = EnumDamageType.BluntAttack, CauseEntity = h.Player.Entity }, 3));
-            Hit();
-            Assert.DoesNotContain("[damage]", h.Execute("tick 1"));
-            DebugDamageCommandHandler.EnabledPlayers.Add(h.Player.PlayerUID);
+            Assert.DoesNotContain("[damage]", h.Execute("hit " + wolf.EntityId) + h.Execute("tick 1"));
             try
             {
-                Hit();
-                Assert.Contains("[damage] brinevan:wolf took 3 (BluntAttack)", h.Execute("tick 1"));
+                // The admin radial menu's debug damage item turns it on.
+                h.Execute("/gamemode creative");
+                h.Execute("key brinevan:adminradial");
+                Assert.Contains("Debug damage enabled.", h.Execute("click item-8"));
+                Assert.Contains("[damage] brinevan:wolf took 0.5 (BluntAttack)", h.Execute("hit " + wolf.EntityId) + h.Execute("tick 1"));
             }
             finally { DebugDamageCommandHandler.EnabledPlayers.Clear(); }
         }
@@ -416,28 +421,26 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute("place brinevan:altar-temporal " + AtText);
-            h.OnClient(() => AltarNetworkHandler.SendToggle(h.Capi, At, true));
-            Assert.Contains("The altar has no fuel.", h.Execute("tick 1"));
-            h.OnClient(() => AltarNetworkHandler.SendFuelRequest(h.Capi, At, 1));
-            Assert.Contains("You carry no fuel for this altar.", h.Execute("tick 1"));
+            h.Execute("use " + AtText);
+            Assert.Contains("The altar has no fuel.", h.Execute("click Activate") + h.Execute("tick 1"));
+            Assert.Contains("You carry no fuel for this altar.", h.Execute("click Refuel") + h.Execute("tick 1"));
 
             h.Execute("hold brinevan:temporalgear 20");
-            h.OnClient(() => AltarNetworkHandler.SendFuelRequest(h.Capi, At, 0));
+            h.Execute("type fuelAmount 0");
+            h.Execute("click Refuel");
             h.Execute("tick 1");
             // 70 days at most, 7 a gear: ten gears fill it and the rest stay in the hand.
-            Assert.Equal(10, h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.StackSize));
-            h.OnClient(() => AltarNetworkHandler.SendFuelRequest(h.Capi, At, 0));
-            Assert.Contains("The altar is full (70 days).", h.Execute("tick 1"));
+            Assert.Contains("0: brinevan:temporalgear x10", h.Execute("inv hotbar"));
+            Assert.Contains("The altar is full (70 days).", h.Execute("click Refuel") + h.Execute("tick 1"));
 
             h.Execute("tick 60");
             Assert.True(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("vsquest:temporalblocker")));
-            h.OnClient(() => AltarNetworkHandler.SendToggle(h.Capi, At, false));
+            h.Execute("click Deactivate");
             Assert.Contains("The altar is now inactive.", h.Execute("tick 60"));
             Assert.False(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("vsquest:temporalblocker")));
 
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(X + 40, Y, Z)));
-            h.OnClient(() => AltarNetworkHandler.SendToggle(h.Capi, At, true));
-            Assert.Contains("You are too far from the altar.", h.Execute("tick 1"));
+            h.Execute("/tp " + (X + 40) + " " + Y + " " + Z);
+            Assert.Contains("You are too far from the altar.", h.Execute("click Activate") + h.Execute("tick 1"));
         }
 
         [Fact]
