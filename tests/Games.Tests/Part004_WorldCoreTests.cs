@@ -24,6 +24,21 @@ namespace Games.Tests
 
         // ------------------------------------------------------------------ runes
 
+        /// <summary>The profile's Runes tab; its cards list the core first, then the shard.</summary>
+        static void OpenRuneTab(Host h)
+        {
+            foreach (var line in new[] { "/profile", "tick 2", "click 105 302", "tick 10" }) h.Execute(line);
+        }
+
+        const string CoreCard = "605 208", ShardCard = "605 266";
+
+        /// <summary>A click on a rune card equips it, or takes it off when equipped (the tab ignores a second click within 0.4 s).</summary>
+        static void ClickCard(Host h, string card)
+        {
+            h.Execute("click " + card);
+            h.Execute("tick 10");
+        }
+
         static int Stacks(Host h, string ability) => h.OnServer(() =>
             h.Sapi.ModLoader.GetModSystem<AbilitySystem>().TryGetState(h.Player.Entity, ability)?.GetStacks() ?? 0);
 
@@ -88,23 +103,22 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void EquipRequestsFromTheClientEquipCoreThenShardAndTheClientGetsTheState()
+        public void TheRuneTabEquipsTheCoreThenTheShardAndTheClientGetsTheState()
         {
             var h = Hosts.Start();
             h.Execute("/avq rune unlockall");
-            var client = h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>());
-            h.OnClient(() => client.RequestEquipRune("ember-shard", 0));
-            h.Tick(1);
-            Assert.Null(Runes(h).EquippedShards[0]);
-            h.OnClient(() => client.RequestEquipRune("ashen-core", -1));
-            h.OnClient(() => client.RequestEquipRune("ember-shard", 0));
-            h.Tick(1);
+            OpenRuneTab(h);
+            ClickCard(h, ShardCard);   // no core yet: no slot for a shard
+            Assert.Contains("Player1 has no equipped runes.", h.Execute("/avq rune levelequipped 2"));
+            ClickCard(h, CoreCard);
+            ClickCard(h, ShardCard);
             Assert.Equal(("ashen-core", "ember-shard"), (Runes(h).EquippedCore, Runes(h).EquippedShards[0]));
-            Assert.Equal("ember-shard", h.OnClient(() => client.ClientState.EquippedShards[0]));
+            Assert.Equal("ember-shard", h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>().ClientState.EquippedShards[0]));
             Assert.Contains("Set 2 equipped rune(s) to level 2", h.Execute("/avq rune levelequipped 2"));
-            h.OnClient(() => client.RequestUnequipRune(-1));
-            h.Tick(1);
-            Assert.Equal((null, null), (Runes(h).EquippedCore, Runes(h).EquippedShards[0]));
+            ClickCard(h, ShardCard);
+            Assert.Contains("Set 1 equipped rune(s) to level 3", h.Execute("/avq rune levelequipped 3"));
+            ClickCard(h, CoreCard);
+            Assert.Contains("Player1 has no equipped runes.", h.Execute("/avq rune levelequipped 3"));
         }
 
         [Fact]
@@ -122,8 +136,8 @@ namespace Games.Tests
             float walk = h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed"));
             Assert.Equal(8f, Hit(), 3);
             h.Execute("/avq rune unlock ashen-core");
-            h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>().RequestEquipRune("ashen-core", -1));
-            h.Tick(1);
+            OpenRuneTab(h);
+            ClickCard(h, CoreCard);
             Assert.Equal(4f, Hit(), 3);
             Assert.Equal(walk + 0.1f, h.OnServer(() => h.Player.Entity.Stats.GetBlended("walkspeed")), 3);
             // The first hit procced the core's shield for 3 s; its 30 s cooldown keeps it from coming back.
@@ -141,11 +155,12 @@ namespace Games.Tests
             float WolfSpeed() => h.OnServer(() => wolf.Stats.GetBlended("walkspeed"));
             float speed = WolfSpeed();
             h.Execute("/avq rune unlockall");
-            var runes = h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>());
-            h.OnClient(() => { runes.RequestEquipRune("ashen-core", -1); runes.RequestEquipRune("ember-shard", 0); });
+            OpenRuneTab(h);
+            ClickCard(h, CoreCard);
+            ClickCard(h, ShardCard);
             h.Tick(25);
             Assert.Equal(speed - 0.5f, WolfSpeed(), 3);
-            h.OnClient(() => runes.RequestUnequipRune(0));
+            ClickCard(h, ShardCard);
             h.Tick(50);
             Assert.Equal(speed, WolfSpeed(), 3);
         }
@@ -163,14 +178,14 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             JoinSecond(h);
-            var prefs = h.OnClient(() => h.Capi.ModLoader.GetModSystem<ChatNotifyPrefs>());
-            h.OnClient(() => prefs.SetMode(ChatNotifyPrefs.Find("achievements"), ChatNotifyMode.Off));
+            // The profile's settings (the gear) open on the chat notify page: the achievements row's All and Off.
+            foreach (var line in new[] { "/profile", "tick 2", "click 50 65", "tick 2", "click 692 207" }) h.Execute(line);
             h.Tick(1);
             Assert.Equal((int)ChatNotifyMode.Off, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetInt("brinevan:chatnotify:achievements")));
             Assert.Equal((0, 1), Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden Alt")));
             Assert.Equal((1, 1), Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden")));
 
-            h.OnClient(() => prefs.SetMode(ChatNotifyPrefs.Find("achievements"), ChatNotifyMode.All));
+            h.Execute("click 492 207");
             h.Tick(1);
             h.Execute("/avq ach reset brinevan:firstwarden Alt");
             Assert.Equal((1, 1), Broadcasts(h.Execute("/avq ach grant brinevan:firstwarden Alt")));
@@ -218,15 +233,18 @@ namespace Games.Tests
             var h = Hosts.Start();
             h.Execute("/avq rune unlock ashen-core");
             h.Execute("/avq rune level ashen-core 3");
-            h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>().RequestEquipRune("ashen-core", -1));
-            h.Tick(1);
+            OpenRuneTab(h);
+            ClickCard(h, CoreCard);
+            h.Execute("key escape");
             var anims = h.OnClient(() => h.ClientPlayer.Entity.AnimManager);
-            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<RuneAbilitySystem>().CastAbility(h.Player, "emberbrand"));
+            h.Execute("key runesability");
+            h.Execute("click item-1");   // the radial menu's second ability, emberbrand
             h.Tick(2);
             Assert.True(h.OnClient(() => anims.IsAnimationActive("emberchannel")));
             h.Tick(30);
             Assert.Equal((false, true), h.OnClient(() => (anims.IsAnimationActive("emberchannel"), anims.IsAnimationActive("emberrelease"))));
 
+            // No file of the part plays a local animation: the call other mods make.
             var system = h.OnClient(() => h.Capi.ModLoader.GetModSystem<PlayerAnimationSystem>());
             h.OnClient(() => system.PlayLocal("emberchannel", "emberrelease", "nope"));
             h.Tick(1);
@@ -252,7 +270,7 @@ namespace Games.Tests
             var h = StartWithCoreConfig("{ \"ChaosArena\": { \"Enabled\": true, \"CountdownSeconds\": 1, \"MutatorsEnabled\": false, \"BotConfig\": { \"EntityCode\": \"brinevan:wolf\", \"Count\": 2 } } }");
             var pos = new BlockPos(5, 1, 5);
             h.Place("brinevan:chaosarenaanchor", pos);
-            h.Execute("join Rival admin"); var rival = (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("rivaluid");
+            h.Execute("join Rival admin");
             h.Execute("use 5 1 5");
             h.Execute("as Rival use 5 1 5");
             Assert.Equal(0, Wolves(h));
@@ -264,13 +282,14 @@ namespace Games.Tests
             h.Tick(110);
             Assert.Equal(2, Wolves(h));
 
-            h.OnServer(() => rival.Entity.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
-            h.Tick(2);
+            h.Execute("as Rival /chaosarena leave");
+            h.Tick(5);
             Assert.Equal(0, Wolves(h));
         }
 
         // ------------------------------------------------------------------ quest actions
 
+        /// <summary>The actions as a quest runs them: no quest of the part's assets runs these (README 004: reached only by the tests).</summary>
         static void RunAction(Host h, string actions) =>
             h.OnServer(() => ActionStringExecutor.Execute(h.Sapi, new QuestAcceptedMessage { questId = "brinevan:errand" }, h.Player, actions));
 
@@ -330,7 +349,7 @@ namespace Games.Tests
 
         static float PlaceDecorFrom(Host h, double x, double z)
         {
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(x, 100, z)));
+            h.Execute(FormattableString.Invariant($"/tp {x} 100 {z}"));
             h.Execute("place brinevan:angleddecor-south 6 100 6");
             float angle = h.OnServer(() => ((BlockEntityAngledDecor)h.Server.BlockAccessor.GetBlockEntity(new BlockPos(6, 100, 6))).AngleOffset);
             h.Execute("break 6 100 6");

@@ -435,8 +435,7 @@ namespace Games.Tests
 
             h.Execute("tick 60");
             Assert.True(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("vsquest:temporalblocker")));
-            h.Execute("click Deactivate");
-            Assert.Contains("The altar is now inactive.", h.Execute("tick 60"));
+            Assert.Contains("The altar is now inactive.", h.Execute("click Deactivate") + h.Execute("tick 60"));
             Assert.False(h.OnServer(() => h.Player.Entity.WatchedAttributes.GetBool("vsquest:temporalblocker")));
 
             h.Execute("/tp " + (X + 40) + " " + Y + " " + Z);
