@@ -97,11 +97,15 @@ namespace Games.Tests
             h.Execute("/avq encounter start wolfrun normal");
             h.Tick(2);
             var wolf = Assert.Single(AliveWolves(h));
-            h.OnServer(() => wolf.TeleportTo(new Vec3d(512030.5, 1, 512000.5)));
+            h.OnServer(() => wolf.TeleportTo(new Vec3d(512030.5, 1, 512000.5)));   // no host line moves a creature
             h.Tick(30);
             Assert.True(h.OnServer(() => wolf.Pos.XYZ.DistanceTo(Home)) < 10);
 
-            h.OnServer(() => h.Player.Entity.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Entity, SourceEntity = wolf }));
+            // A rival outside the run strikes the player down (both take part in combat: 001's /combat).
+            h.Execute("join Rival admin");
+            h.Execute("/combat yes");
+            h.Execute("as Rival /combat yes");
+            for (int i = 0; i < 60 && h.OnServer(() => h.Player.Entity.Alive); i++) h.Execute("as Rival hit " + h.Player.Entity.EntityId);
             h.Tick(2);
             var spawn = h.OnServer(() => ((Vintagestory.API.Server.IServerPlayer)h.Player).GetSpawnPosition(false));
             Assert.NotNull(spawn);

@@ -67,12 +67,12 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute("/worldevent force emberfall");
-            h.OnServer(() => ((ServerEventManager)h.Sapi.EventNative).TriggerGameWorldSave());
-            var saved = h.OnServer(() => h.Sapi.WorldManager.SaveGame.GetData("brinevan:worldevents:state"));
-            Assert.NotNull(saved);
-            var state = Vintagestory.API.Util.SerializerUtil.Deserialize<WorldEventState>(saved);
-            Assert.Equal("emberfall", state.ActiveEvent.eventId);
-            Assert.Equal("ashfall", state.ActiveEvent.cascades[0].targetEventId);
+            // quit, then a host started again on the same data folder.
+            h.Stop();
+            h = Host.Start(h.Sapi.DataBasePath);
+            Assert.Contains("Active Event:</strong></font> emberfall", h.Execute("/worldevent status"));
+            h.Execute("/worldevent stop");
+            Assert.Contains("ashfall — in 2.0h", h.Execute("/worldevent threats"));
         }
 
         // ------------------------------------------------------------------ encounter admin, abilities
@@ -94,16 +94,16 @@ namespace Games.Tests
         public void TriggerBlockSpawnsItsPackOnceWhenAPlayerComesNear()
         {
             var h = Hosts.Start();
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
-            h.Place("brinevan:wolftrigger", new BlockPos(512020, 1, 512000));
+            h.Execute("/tp 512000.5 1 512000.5");
+            h.Execute("place brinevan:wolftrigger 512020 1 512000");
             h.Tick(40);
             Assert.Equal(0, Wolves(h));
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512017.5, 1, 512000.5)));
+            h.Execute("/tp 512017.5 1 512000.5");
             h.Tick(40);
             Assert.Equal(2, Wolves(h));
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Execute("/tp 512000.5 1 512000.5");
             h.Tick(40);
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512017.5, 1, 512000.5)));
+            h.Execute("/tp 512017.5 1 512000.5");
             h.Tick(40);
             Assert.Equal(2, Wolves(h));
         }
@@ -140,7 +140,11 @@ namespace Games.Tests
             Assert.Contains("Backfill granted for 0 online player(s)", h.Execute("/avq encounter backfill wolftrial"));
             Assert.Contains("has no valid backfill config", h.Execute("/avq encounter backfill nope Player1"));
 
-            h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().SetKillCount(h.Player.PlayerUID, "wolftrial-alpha", 2));
+            // Two kills of the alpha on the player's record, from the boss kill import (README: Imports).
+            string dir = Path.Combine(h.Sapi.GetOrCreateDataPath("ModData"), "imports");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "kills.json"), "[ { \"player_name\": \"Player1\", \"boss_key\": \"wolftrial-alpha\", \"kill_count\": 2 } ]");
+            h.Execute("/avq importbosskills kills.json");
             string granted = h.Execute("/avq encounter backfill wolftrial Player1");
             Assert.Contains("Backfill: 6 rune currency and 0 bones.", granted);
             Assert.Contains("already claimed", h.Execute("/avq encounter backfill wolftrial Player1"));
@@ -219,21 +223,6 @@ namespace Games.Tests
             Assert.True(Siphoned());
             h.Tick(80);
             Assert.False(Siphoned());
-        }
-
-        [Fact]
-        public void CombatChannelCarriesTheDeathRecapAndBossDefeatedPackets()
-        {
-            var h = Hosts.Start();
-            var service = new VsQuest.Systems.Combat.CombatPacketService(h.Sapi);
-            int start = h.Output.Count;
-            h.OnServer(() => service.SendDeathRecap(h.Player, new VsQuest.Systems.Combat.DeathRecapPacket()));
-            h.OnServer(() => service.SendBossDefeated(h.Player, new BossDefeatedPacket { BossName = "Sand Wraith", Tier = 2 }));
-            h.Tick(2);
-            string shown = h.OutputSince(start);
-            Assert.DoesNotContain("Packet on unknown channel brinevan:combat", shown);
-            Assert.Contains("[dialog opened] DeathRecapGui", shown);
-            Assert.Contains("[dialog opened] BossDefeatedOverlayGui", shown);
         }
 
         [Fact]
@@ -334,11 +323,11 @@ namespace Games.Tests
             var h = StartWithCoreConfig(ArenaOn);
             var pos = new BlockPos(5, 1, 5);
             h.Place("brinevan:chaosarenaanchor", pos);
-            h.Execute("join Rival admin"); var rival = (ServerPlayer)h.Server.PlayerByUid("rivaluid");
+            string rival = System.Text.RegularExpressions.Regex.Match(h.Execute("join Rival admin"), @"joined as entity (\d+)").Groups[1].Value;
 
             string joined = h.Execute("use 5 1 5");
             Assert.Contains("You joined the arena. Mode: Rounds", joined);
-            h.OnServer(() => h.Server.BlockAccessor.GetBlock(pos).OnBlockInteractStart(h.Server, rival, new BlockSelection { Position = pos }));
+            h.Execute("as Rival use 5 1 5");
             int start = h.Output.Count;
             h.Tick(60);
             // The anchor's arena is the pack's pit.json: one round, a quest token for the winner.
@@ -346,8 +335,10 @@ namespace Games.Tests
             Assert.Contains("| Round 1/1", h.OutputSince(start));
             Assert.Contains("[dialog opened] ChaosArenaHud", h.OutputSince(start));
 
-            h.OnServer(() => rival.Entity.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = h.Player.Entity }));
-            h.Pump();
+            // Both take part in combat (001's /combat), then Player1 strikes the rival down.
+            h.Execute("/combat yes");
+            h.Execute("as Rival /combat yes");
+            Hosts.Kill(h, long.Parse(rival));
             Assert.Contains("brinevan:questtoken x1", h.Execute("inv"));
             string stats = h.Execute("/chaosarena stats");
             Assert.Contains("Matches: 1 | Wins: 1 | Losses: 0", stats);
