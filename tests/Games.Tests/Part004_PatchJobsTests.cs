@@ -41,8 +41,9 @@ namespace Games.Tests
             var h = Hosts.Start();
             byte[] Light() => h.OnServer(() => h.Player.Entity.LightHsv);
             Assert.True(Light() == null || Light()[2] == 0);
-            h.OnServer(() => h.Player.InventoryManager.GetOwnInventory(GlobalConstants.characterInvClassName)[0].Itemstack =
-                new ItemStack(h.Server.GetItem(new AssetLocation("brinevan:glowhood"))));
+            h.Execute("hold brinevan:glowhood");
+            Assert.EndsWith("[inv] character-player1uid (12 slots)", h.Execute("inv"));
+            Assert.Contains("character-player1uid 0: brinevan:glowhood x1; hand: empty", h.Execute("put 0"));
             Assert.Equal(new byte[] { 7, 4, 10 }, Light());
         }
 

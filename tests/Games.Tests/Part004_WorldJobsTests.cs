@@ -116,13 +116,21 @@ namespace Games.Tests
         public void ItemNamePatchNamesActionItemsAndQuestItemsInItalics()
         {
             var h = Hosts.Start();
+            h.Execute("hold brinevan:questtoken");
+            h.Execute("inv hotbar");
+            Assert.Contains("[tooltip] Quest token", h.Execute("hover 0"));
+            // An action item from the warden's shop.
+            h.Execute("spawn brinevan:shopkeeper 512002 110 512002");
+            h.Execute("/avq cur add Player1 gold 1");
+            h.Execute("/avq quest start brinevan:shopvisit");
+            h.Execute("click buy-brinevan:wardenhelm");
+            h.Execute("key escape");
+            h.Execute("inv hotbar");
+            Assert.Contains("[tooltip] <i>Warden's helm</i>", h.Execute("hover 1"));
+            // A stack named after its quest: no quest of the part's assets names its rewards so.
             h.OnServer(() =>
             {
                 var token = Token(h);
-                string plain = token.GetName();
-                Assert.DoesNotContain("<i>", plain);
-                token.Attributes.SetString(ItemAttributeUtils.ActionItemIdKey, "brinevan:wardentoken");
-                Assert.Equal("<i>Warden's token</i>", token.GetName());
                 token.Attributes.SetString("brinevan:questName", "Wolf hunt");
                 Assert.Equal("<i>Wolf hunt</i>", token.Collectible.GetHeldItemName(token));
             });

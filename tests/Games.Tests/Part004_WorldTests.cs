@@ -25,13 +25,12 @@ namespace Games.Tests
 
         static T ServerBe<T>(Host h) where T : BlockEntity => h.OnServer(() => h.Server.BlockAccessor.GetBlockEntity(At) as T);
 
-        /// <summary>The player hurt (no host line makes a creature strike the player).</summary>
-        static void SetHealth(Host h, float current, float max = 20) => h.OnServer(() =>
+        /// <summary>A rival's bare-handed hits (0.5 each) on the player; both take part in combat (001's /combat).</summary>
+        static void Hurt(Host h, int hits)
         {
-            var tree = h.Player.Entity.WatchedAttributes.GetOrAddTreeAttribute("health");
-            tree.SetFloat("currenthealth", current);
-            tree.SetFloat("maxhealth", max);
-        });
+            if (!h.Execute("join Rival").Contains("already online")) { h.Execute("/combat yes"); h.Execute("as Rival /combat yes"); }
+            for (int i = 0; i < hits; i++) h.Execute("as Rival hit " + h.Player.Entity.EntityId);
+        }
 
         static float Health(Host h) => h.OnServer(() => h.Player.Entity.WatchedAttributes.GetTreeAttribute("health").GetFloat("currenthealth"));
 
@@ -447,14 +446,14 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             h.Execute("place brinevan:altar-healing " + AtText);
-            SetHealth(h, 10);
+            Hurt(h, 20);
             h.Execute("tick 60");
             Assert.Equal(12, Health(h));
             h.Execute("tick 400");
             Assert.Equal(20, Health(h));
 
             Assert.Contains("Healing altar: radius 8, heals 2, inactive", h.Execute("use " + AtText));
-            SetHealth(h, 10);
+            Hurt(h, 20);
             h.Execute("tick 120");
             Assert.Equal(10, Health(h));
         }
