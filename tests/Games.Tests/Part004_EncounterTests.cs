@@ -202,7 +202,7 @@ namespace Games.Tests
         public void BossWhirlwindSlowsThePlayersInItsRadiusUntilItEnds()
         {
             var h = Hosts.Start();
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Execute("/tp 512000.5 1 512000.5");
             var boss = h.Spawn("brinevan:sandwraith", new Vec3d(512002.5, 1, 512000.5));
             float Slow() => h.OnServer(() => h.Player.Entity.Stats["walkspeed"].ValuesByKey.TryGetValue("brinevan:bosswhirlwind:stat", out var s) ? s.Value : 0f);
             h.Tick(30);
@@ -216,7 +216,7 @@ namespace Games.Tests
         public void BossSoulSiphonReleasesItsTargetWhenItsTimeIsUp()
         {
             var h = Hosts.Start();
-            h.OnServer(() => h.Player.Entity.TeleportTo(new Vec3d(512000.5, 1, 512000.5)));
+            h.Execute("/tp 512000.5 1 512000.5");
             h.Spawn("brinevan:sandwraith", new Vec3d(512002.5, 1, 512000.5));
             bool Siphoned() => h.OnServer(() => h.Player.Entity.Stats["walkspeed"].ValuesByKey.ContainsKey("brinevan:bosssoulsiphon"));
             h.Tick(22);
