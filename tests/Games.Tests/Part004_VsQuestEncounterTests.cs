@@ -72,11 +72,12 @@ namespace Games.Tests
         }
     
         [Fact]
-        public void AnEncounterStartsAndStops()
+        public void AnEncounterStartsWithItsHudAndStops()
         {
             var h = Hosts.Start();
-            string started = h.Execute("/avq encounter start wolftrial normal") + h.Execute("tick 2");
+            string started = h.Execute("/avq encounter start wolftrial normal") + h.Execute("tick 30");
             Assert.Contains("Encounter 'wolftrial' started with difficulty 'normal'.", started);
+            Assert.Contains("[dialog opened] EncounterHud", started);
             Assert.Contains("Status: Active", h.Execute("/avq encounter status wolftrial"));
             Assert.Contains("Encounter 'wolftrial' stopped.", h.Execute("/avq encounter stop wolftrial"));
             Assert.DoesNotContain("Status: Active", h.Execute("/avq encounter status wolftrial"));
