@@ -454,7 +454,7 @@ namespace GameHost
                 case "toolmode": ToolMode(w.Length > 1 ? I(1) : -1); break;
                 case "look": Look(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? I(4) : -1); break;
                 case "spawn": Spawn(w[1], new Vec3d(I(2), I(3), I(4))); break;
-                case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1, hit); break;
+                case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1, hit, w.Length > 3 ? float.Parse(w[3], System.Globalization.CultureInfo.InvariantCulture) : 0); break;
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Hurt, w.Length > 2 ? I(2) : -1, hit); break;
                 case "entity": ShowEntity(long.Parse(w[1])); break;
                 case "key": PressKey(w[1]); break;
@@ -835,8 +835,8 @@ namespace GameHost
         }
 
         /// <summary>A click on the entity; with a box (its selection box index, from 1) the player looks at that box first, on both sides.
-        /// With a hit point (from the entity's position) the player aims at that point, which the selection and the click carry.</summary>
-        public void InteractEntity(long id, EnumInteractMode mode, int box = -1, Vec3d aim = null)
+        /// With a hit point (from the entity's position) the player aims at that point, which the selection and the click carry; with seconds the right button stays down that long.</summary>
+        public void InteractEntity(long id, EnumInteractMode mode, int box = -1, Vec3d aim = null, float seconds = 0)
         {
             var se = Server.GetEntityById(id); var ce = Client.GetEntityById(id);
             if (se == null) { Print("[host] no entity " + id); return; }
@@ -853,6 +853,15 @@ namespace GameHost
             OnClient(() => ce?.OnInteract(ClientPlayer.Entity, ClientPlayer.InventoryManager.ActiveHotbarSlot, hit, mode));
             Pump();
             OnServer(() => se.OnInteract(Player.Entity, Player.InventoryManager.ActiveHotbarSlot, hit, mode));
+            if (seconds <= 0) return;
+            // The button held: the client's entity reads it from the player's controls each tick, then it is let go.
+            foreach (bool down in new[] { true, false })
+            {
+                OnClient(() => ClientPlayer.Entity.Controls.RightMouseDown = down);
+                OnServer(() => Player.Entity.Controls.RightMouseDown = down);
+                for (float used = 0; down && used < seconds; used += TickMs / 1000f) Tick();
+            }
+            Tick();
         }
 
         /// <summary>A left click with the held item on an entity, on both sides; true when the item prevents the default attack.</summary>

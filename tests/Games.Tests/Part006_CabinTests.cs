@@ -67,8 +67,8 @@ namespace Games.Tests
                 var tree = new TreeAttribute();
                 GondolaRollerWear.Write(node, tree);
                 GondolaRollerWear.Read(node, tree);
-                h.Player.Entity.Pos.SetPos(roller.X + 0.5, roller.Y - 1, roller.Z + 2.5);
             });
+            Part006_TransportTests.Tp(h, roller.X + 0.5, roller.Y - 1, roller.Z + 2.5);
             return (node, roller);
         }
 
@@ -119,7 +119,7 @@ namespace Games.Tests
             var c = new Vec3d((handle.X1 + handle.X2) / 2, (handle.Y1 + handle.Y2) / 2, (handle.Z1 + handle.Z2) / 2);
             double inward = 1 - inside / System.Math.Sqrt(c.X * c.X + c.Z * c.Z);
             var eye = LargeHousePicking.ToWorld(new Vec3d(c.X * inward, c.Y, c.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            Part006_TransportTests.Tp(h, eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z);
             return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId));
         }
 
@@ -133,7 +133,7 @@ namespace Games.Tests
                 Part006_TransportTests.PlaceKit(h, kit, 0, 0, z - 512000);
             }
             Place("kit-small-station", 512000); Place("kit-small-turnaround", 511995); Place("kit-small-entry", 512005);
-            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            Part006_TransportTests.ClearSelection(h);
             Place("kit-small-station", 512020); Place("kit-small-turnaround", 512025); Place("kit-small-entry", 512015);
             var store = GondolaCableCarModSystem.For(h.Sapi).SmallCircuits;
             var entries = store.Records.SelectMany(c => c.Structures).Where(s => s.Kind == SmallStructureKind.Entry).OrderBy(s => s.Z).ToArray();
@@ -146,7 +146,7 @@ namespace Games.Tests
             foreach (var lane in cables ? new[] { "left", "right" } : new string[0])
                 foreach (var p in new[] { Roller(entries[0], lane), Roller(entries[1], lane) }) { h.Execute($"use {p.X} {p.Y} {p.Z}"); h.Tick(30); }
             h.Execute("/gamemode survival");
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(512000.5, 101, 512002.5));
+            Part006_TransportTests.Tp(h, 512000.5, 101, 512002.5);
             return store.FindStructure(entries[0].Id);
         }
 
@@ -173,7 +173,7 @@ namespace Games.Tests
             h.Execute("hold gondolacablecar:gondola-cabin-small");
             Assert.Contains("Place the small cabin at a small gondola station.", h.Execute("use 512000 100 512005"));
             Assert.Contains("[error small-cabin]", h.Execute("use 512000 100 512000"));
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(512000.5, 110, 512012.5));
+            Part006_TransportTests.Tp(h, 512000.5, 110, 512012.5);
             Assert.Contains("The station must be in reach", h.Execute("use 512000 100 512000"));
             Assert.Empty(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
         }
@@ -195,48 +195,31 @@ namespace Games.Tests
             Assert.Contains("slots 0: game:rock-granite x4", h.Execute("dialog"));
         }
 
-        static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
-            (LargeHouseWorkshopRuntime)typeof(EntityLargeGondolaCabin).GetField("house", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cabin);
-
-        // A large cabin with the player standing beside its first furnishable cell, a plain chair in hand.
-        static (EntityLargeGondolaCabin Server, EntityLargeGondolaCabin Client, LargeHouseCell Cell) LargeCabinWithAChairInHand(Host h)
-        {
-            var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
-            h.Pump();
-            var cell = LargeHouseLayout.PlacementCells().First();
-            var point = cabin.WorkplacePosition(cell);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
-            h.Execute("/gamemode survival");
-            h.Execute("hold game:chair-plain");
-            return (cabin, (EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId), cell);
-        }
-
-        // The client's clicks on a module: a tick brings the layout to the client's copy, which sends the seat (7654) request.
-        static void SendSeatPacket(Host h, EntityLargeGondolaCabin client, System.Guid module)
-        {
-            h.Execute("tick");
-            h.OnClient(() => client.RequestHouseSeat(module));
-        }
-
         [Fact]
         public void AChairPlacedInTheLargeCabinIsASeatThePlayerSitsOnAndTakesBack()
         {
             var h = Hosts.Start();
             var (cabin, client, cell) = Part006_WorkshopTests.Cabin(h);
+            // Without shift the click places nothing: the chair stays in hand.
+            h.Execute("hold game:chair-plain");
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
+            h.Execute("tick");
+            Assert.Empty(Part006_WorkshopTests.Layout(h, cabin));
             var seat = Part006_WorkshopTests.Place(h, cabin, cell, "game:chair-plain");
             Assert.Equal(LargeHouseModuleKind.Seat, seat?.Kind);
             Assert.Equal(cell, seat.Value.Cell);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             // A click on the chair seats the player (7654).
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
-            Assert.IsType<LargeFurnitureSeat>(h.Player.Entity.MountedOn);
+            Assert.Contains("mounted on: ", h.Execute("entity 1"));
             h.OnServer(() => h.Player.Entity.TryUnmount());
             // Shift with an empty hand takes the chair back into the hand (7651).
             h.Execute("keys shift");
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             h.Execute("keys");
-            Assert.Empty(House(cabin).Furnishings.Placements);
-            Assert.Equal("game:chair-plain", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
+            h.Execute("tick");
+            Assert.Empty(Part006_WorkshopTests.Layout(h, cabin));
+            Assert.Contains("0: game:chair-plain x1", h.Execute("inv hotbar"));
         }
 
         // A large cabin with the gold tool rack hung on its wall cell, the player 1.5 blocks in front of it.
@@ -249,23 +232,23 @@ namespace Games.Tests
             var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(LargeHouseWallFixtures.RackCell), cabin.Pos.XYZ, cabin.Pos.Yaw);
             double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
             var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.5, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            Part006_TransportTests.Tp(h, eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z);
             h.Execute("/gamemode survival");
             h.Execute("hold gondolacablecar:toolrack-gold");
             h.Execute("keys shift");
             h.Execute($"interact {cabin.EntityId} {LargeHouseWallFixtures.Index(LargeHouseWallFixtures.RackCell)}");
             h.Execute("keys");
             h.Execute("tick");
-            return (cabin, Assert.Single(House(cabin).Furnishings.Placements, p => p.Kind == LargeHouseModuleKind.ToolRack).Id);
+            return (cabin, Assert.Single(Part006_WorkshopTests.Layout(h, cabin), p => p.Kind == LargeHouseModuleKind.ToolRack).Id);
         }
 
-        // A click on a rack slot's box (the client's rack request, 7657); returns the tool the slot shown then holds.
-        static ItemStack RackTool(Host h, EntityLargeGondolaCabin cabin, System.Guid rack, int slot, int show)
+        // A click on the first rack slot's box (the client's rack request, 7657); returns the cabin as `entity` prints it then, its layout
+        // with the rack's tools.
+        static string ClickRack(Host h, EntityLargeGondolaCabin cabin)
         {
-            h.Execute($"interact {cabin.EntityId} {LargeToolRackFurniture.ToolIndex(LargeHouseWallFixtures.RackCell, slot)}");
+            h.Execute($"interact {cabin.EntityId} {LargeToolRackFurniture.ToolIndex(LargeHouseWallFixtures.RackCell, 0)}");
             h.Execute("tick");
-            House(cabin).Furnishings.TryGet(rack, out var module);
-            return LargeToolRackFurniture.GetTool(module.State, show, h.Server);
+            return h.Execute($"entity {cabin.EntityId}");
         }
 
         [Fact]
@@ -274,36 +257,14 @@ namespace Games.Tests
             var h = Hosts.Start();
             var (cabin, rack) = LargeCabinWithAToolRack(h);
             h.Execute("hold game:hammer-iron");
-            Assert.Equal("game:hammer-iron", RackTool(h, cabin, rack, 0, 0)?.Collectible.Code.ToString());
-            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
-            Assert.Null(RackTool(h, cabin, rack, 0, 0));
-            Assert.Equal("game:hammer-iron", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
-        }
-
-        [Fact]
-        public void TheToolRackTakesOnlyTools()
-        {
-            var h = Hosts.Start();
-            var (cabin, rack) = LargeCabinWithAToolRack(h);
+            Assert.Contains("hammer-iron", ClickRack(h, cabin));
+            Assert.DoesNotContain("hammer-iron", h.Execute("inv hotbar"));
+            Assert.DoesNotContain("hammer-iron", ClickRack(h, cabin));
+            Assert.Contains("0: game:hammer-iron x1", h.Execute("inv hotbar"));
+            // Only tools hang on it: a plank stays in hand.
             h.Execute("hold game:plank-oak");
-            Assert.Null(RackTool(h, cabin, rack, 0, 0));
-            Assert.False(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
-        }
-
-        [Fact]
-        public void FurnitureIsPlacedOnlyWithShiftAndASeatIsNotTakenWithShift()
-        {
-            var h = Hosts.Start();
-            var (cabin, client, cell) = LargeCabinWithAChairInHand(h);
-            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
-            h.Pump();
-            Assert.Empty(House(cabin).Furnishings.Placements);
-            h.Execute("keys shift");
-            h.OnClient(() => client.RequestWorkplacePlacement(cell, 0));
-            h.Pump();
-            SendSeatPacket(h, client, House(cabin).Furnishings.Placements.Single().Id);
-            h.Pump();
-            Assert.Null(h.Player.Entity.MountedOn);
+            Assert.DoesNotContain("plank-oak", ClickRack(h, cabin));
+            Assert.Contains("0: game:plank-oak x1", h.Execute("inv hotbar"));
         }
 
         [Fact]

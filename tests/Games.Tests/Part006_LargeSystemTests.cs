@@ -11,19 +11,12 @@ namespace Games.Tests
     // 006's large system through the host: the large cabin's workshops burning, and the returned cabin kit picked up.
     public class Part006_LargeSystemTests
     {
-        // The forge of the cabin (placed by the placement packet) as the server runs it.
-        static BlockEntityForge Forge(Host h, EntityLargeGondolaCabin cabin, System.Guid module) => h.OnServer(() =>
-        {
-            Assert.True(Part006_WorkshopTests.House(cabin).Workplaces.TryLoad(module, out var live));
-            return (BlockEntityForge)live.Owner.Native;
-        });
-
         // A shift-click on the forge's cell with the held stack (the client's forge click).
         static void Insert(Host h, EntityLargeGondolaCabin client, System.Guid module, string item, int n = 1)
         {
             h.Execute($"hold {item} {n}");
             h.Execute("keys shift");
-            Part006_WorkshopTests.House((EntityLargeGondolaCabin)h.Server.GetEntityById(client.EntityId)).Furnishings.TryGetPlacement(module, out var forge);
+            var forge = Part006_WorkshopTests.Layout(h, client).Single(p => p.Id == module);
             h.Execute($"interact {client.EntityId} {LargeHousePicking.CellIndex(forge.Cell, 0)}");
             h.Pump();
             h.Execute("keys");
@@ -42,7 +35,7 @@ namespace Games.Tests
         // on its site block with the stage's materials in the inventory (the main one in hand); the last stage completes it.
         internal static LargeSingleNode Build(Host h, string profile, int z, bool clearSelection)
         {
-            if (clearSelection) h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            if (clearSelection) Part006_TransportTests.ClearSelection(h);
             Part006_TransportTests.Tp(h, 512000.5, 110, 512000.5 + z);
             Part006_TransportTests.PlaceKit(h, "routeplanner", 0, 8, z, profile);
             var site = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot().Last();
@@ -122,7 +115,7 @@ namespace Games.Tests
             LargeRoute(h);
             var station = Routes(h)[0].Nodes.First(n => n.Kind == LargeSingleStructureKind.RoofedStation);
             // The player looks along the route (the house faces the way the player looks; the lever's first gear drives it forward).
-            h.OnServer(() => { h.Player.Entity.TeleportTo(new Vec3d(station.X + 5.5, station.Y + 1, station.Z + 2.5)); h.Player.Entity.Pos.Yaw = station.Z > 512030 ? 0 : (float)System.Math.PI; });
+            Part006_TransportTests.Tp(h, station.X + 5.5, station.Y + 1, station.Z + 2.5, station.Z > 512030 ? 0 : 180);
             h.Execute("hold gondolacablecar:large-gondola-cabin");
             h.Execute($"use {station.X + 5} {station.Y} {station.Z}");
             for (int i = 0; i < 100 && !h.Server.LoadedEntities.Values.OfType<EntityLargeGondolaCabin>().Any(); i++) { h.Tick(1); System.Threading.Thread.Sleep(5); }
@@ -148,7 +141,7 @@ namespace Games.Tests
             var c = LargeCabinControlGeometry.Centre;
             double len = System.Math.Sqrt(c.X * c.X + c.Z * c.Z);
             var eye = LargeHousePicking.ToWorld(new Vec3d(c.X * (1 - 1.2 / len), c.Y + 0.3, c.Z * (1 - 1.2 / len)), cabin.Pos.XYZ, cabin.Pos.Yaw);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z));
+            Part006_TransportTests.Tp(h, eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z);
             int st = h.Output.Count;
             h.Execute($"interact {cabin.EntityId} 410");
             return h.OutputSince(st);
@@ -177,21 +170,20 @@ namespace Games.Tests
             Insert(h, client, module, "game:charcoal", 4);
             Assert.Equal(3, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
             Insert(h, client, module, "game:ingot-iron");
-            Assert.Equal(1, Forge(h, cabin, module).FuelSlot.StackSize);
-            Assert.Equal("ingot-iron", Forge(h, cabin, module).WorkItemStack?.Collectible.Code.Path);
-            // Lit by a torch held for two seconds: the client's ignition begin and finish packets (7640, 7641), as its hold on the
-            // forge sends them (the host has no mouse to hold).
+            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
+            Assert.Contains("\"fuelCode\":\"game:charcoal\"", h.Execute($"entity {cabin.EntityId}"));
+            // Lit by a torch held on it for two seconds (the client's ignition begin and finish packets, 7640 and 7641).
             h.Execute("hold game:torch-basic-lit-up");
-            var address = LargeWorkshopWire.EncodeClose(new LargeWorkshopClientAddress(cabin.CabinIdentity, module, System.Guid.NewGuid()));
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, 7640, address));
-            h.Pump();
-            h.Tick(40);
-            h.OnClient(() => h.Capi.NetworkNative.SendEntityPacket(cabin.EntityId, 7641, address));
-            h.Pump();
-            Assert.True(Forge(h, cabin, module).IsBurning);
-            // 200 ticks are 10 s, a sixth of a game hour: the forge heats the ingot by 1500 degrees an hour.
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)} 2");
+            Assert.Contains("\"burning\":true", h.Execute($"entity {cabin.EntityId}"));
+            // 200 ticks are 10 s, a sixth of a game hour: the forge heats the ingot by 1500 degrees an hour. An empty hand takes it back.
             h.Tick(200);
-            float temperature = h.OnServer(() => { var f = Forge(h, cabin, module); return f.WorkItemStack.Collectible.GetTemperature(h.Server, f.WorkItemStack); });
+            h.Execute("inv backpack");
+            h.Execute("put 0");
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
+            h.Execute("tick 2");
+            Assert.Contains("0: game:ingot-iron x1", h.Execute("inv hotbar"));
+            float temperature = h.OnServer(() => { var s = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack; return s.Collectible.GetTemperature(h.Server, s); });
             Assert.InRange(temperature, 150, 1100);
         }
     }

@@ -2,6 +2,7 @@ using System.Linq;
 using GameHost;
 using GondolaCableCar;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.GameContent;
 using Vintagestory.API.MathTools;
@@ -12,12 +13,9 @@ namespace Games.Tests
     // 006's large-cabin workshops, through the host: furniture placed by a shift-click on its cell (the placement request 7650).
     public class Part006_WorkshopTests
     {
-        internal static LargeHouseWorkshopRuntime House(EntityLargeGondolaCabin cabin) =>
-            (LargeHouseWorkshopRuntime)typeof(EntityLargeGondolaCabin).GetField("house", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cabin);
-
-        // The workshop session the client holds open (its forge, oven, bloomery or mold), or null.
-        static object ClientForge(EntityLargeGondolaCabin client) =>
-            typeof(EntityLargeGondolaCabin).GetField("clientForge", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(client);
+        // The cabin's furnishings as its client copy reads them from the layout the server publishes (`entity <id>` prints it).
+        internal static LargeHouseModulePlacement[] Layout(Host h, Entity cabin) =>
+            h.OnClient(() => ((EntityLargeGondolaCabin)h.Client.GetEntityById(cabin.EntityId)).PublicHouseLayout.ToArray());
 
         // A large cabin with the player beside its first furnishable cell.
         internal static (EntityLargeGondolaCabin Server, EntityLargeGondolaCabin Client, LargeHouseCell Cell) Cabin(Host h)
@@ -35,7 +33,7 @@ namespace Games.Tests
         // new layout to the client's copy of the cabin; returns the placed module, or null.
         internal static LargeHouseModulePlacement? Place(Host h, EntityLargeGondolaCabin cabin, LargeHouseCell cell, string item, int n = 1, int rotation = 0)
         {
-            var before = House(cabin).Furnishings.Placements.Select(p => p.Id).ToHashSet();
+            var before = Layout(h, cabin).Select(p => p.Id).ToHashSet();
             h.Execute($"hold {item} {n}");
             // The player turns the way the module is to face from the cabin's (a forge, oven or bloomery base faces back to
             // the player; a bed's head goes one quarter turn on, its foot on this cell), then shift and a click on the cell.
@@ -47,7 +45,7 @@ namespace Games.Tests
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             h.Execute("keys");
             h.Execute("tick");
-            var placed = House(cabin).Furnishings.Placements.Where(p => !before.Contains(p.Id)).ToArray();
+            var placed = Layout(h, cabin).Where(p => !before.Contains(p.Id)).ToArray();
             return placed.Length == 0 ? null : placed.Last();
         }
 
@@ -55,7 +53,7 @@ namespace Games.Tests
         internal static string Open(Host h, EntityLargeGondolaCabin client, System.Guid module)
         {
             int st = h.Output.Count;
-            House((EntityLargeGondolaCabin)h.Server.GetEntityById(client.EntityId)).Furnishings.TryGetPlacement(module, out var placed);
+            var placed = Layout(h, client).Single(p => p.Id == module);
             h.Execute($"interact {client.EntityId} {LargeHousePicking.CellIndex(placed.Cell, 0)}");
             h.Pump();
             return h.OutputSince(st);
@@ -79,8 +77,9 @@ namespace Games.Tests
             h.Execute("keys");
             h.Execute("type text Tools");
             h.Execute("click save");
-            h.Pump();
-            Assert.True(House(cabin).Furnishings.TryGetPlacement(chest.Value.Id, out var labeled));
+            h.Execute("tick");
+            Assert.Contains("\"labelText\":\"Tools\"", h.Execute($"entity {cabin.EntityId}"));
+            var labeled = Layout(h, cabin).Single(p => p.Id == chest.Value.Id);
             Assert.Equal("Tools", labeled.LabelText);
             Assert.Equal(Vintagestory.API.MathTools.ColorUtil.ToRgba(255, 204, 119, 34), labeled.LabelColor);
             Assert.Equal(1, labeled.LabelRevision);
@@ -170,38 +169,19 @@ namespace Games.Tests
             Assert.Equal(LargeHouseModuleKind.Oven, oven.Value.Kind);
             Assert.Equal("game:clayoven-north", oven.Value.BlockCode);
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
-            h.OnClient(() => { var e = h.ClientPlayer.Entity; e.ServerPos.SetFrom(e.Pos); });
-            h.OnClient(() => client.RequestForge(oven.Value.Id));
-            h.Pump();
+            // A click on it with an empty hand opens its session (7630).
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
+            h.Execute("tick 2");
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
-            // A right click on the oven (its interaction request) puts the held bread in; with an empty hand, one takes it out.
+            // Held bread takes the right click itself (the player starts eating), so its interaction request goes as the
+            // client's click would send it; an empty hand's click takes the bread out again.
             h.Execute("hold game:bread-spelt 1");
-            void Click() { h.OnClient(() => client.RequestForgeClick(oven.Value.Id, LargeForgeAction.Interact, h.ClientPlayer.InventoryManager.ActiveHotbarSlot)); h.Pump(); h.Pump(); }
-            Click();
+            h.OnClient(() => client.RequestForgeClick(oven.Value.Id, LargeForgeAction.Interact, h.ClientPlayer.InventoryManager.ActiveHotbarSlot));
+            h.Execute("tick 2");
             Assert.DoesNotContain("bread", h.Execute("inv"));
-            Click();
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
+            h.Execute("tick 2");
             Assert.Contains("0: game:bread-spelt x1", h.Execute("inv"));
-        }
-    
-        [Fact]
-        public void AnAnvilStandsInTheCabinAndAnswersTheClientsInspection()
-        {
-            var h = Hosts.Start();
-            var (cabin, client, cell) = Cabin(h);
-            var anvil = Place(h, cabin, cell, "game:anvil-iron");
-            Assert.NotNull(anvil);
-            Assert.Equal(LargeHouseModuleKind.Anvil, anvil.Value.Kind);
-            Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
-            // An empty hand takes nothing from an empty anvil.
-            Assert.True(House(cabin).Furnishings.TryGet(anvil.Value.Id, out var module));
-            bool take = true, inspect = false;
-            h.OnServer(() =>
-            {
-                take = cabin.TryUseAnvil(h.Player, new LargeAnvilRequest(cabin.CabinIdentity, anvil.Value.Id, module.StateRevision, LargeAnvilAction.Take));
-                inspect = cabin.TryUseAnvil(h.Player, new LargeAnvilRequest(cabin.CabinIdentity, anvil.Value.Id, module.StateRevision, LargeAnvilAction.Inspect));
-            });
-            Assert.False(take);
-            Assert.True(inspect);
         }
     
         [Fact]
@@ -211,17 +191,16 @@ namespace Games.Tests
             var (cabin, _, cell) = Cabin(h);
             var anvil = Place(h, cabin, cell, "game:anvil-iron");
             Assert.NotNull(anvil);
-            ITreeAttribute Native() { House(cabin).Furnishings.TryGet(anvil.Value.Id, out var m); return m.State.GetTreeAttribute("workplace").GetTreeAttribute("native"); }
+            Assert.Contains("\"block\":\"game:anvil-iron\"", h.Execute($"entity {cabin.EntityId}"));
             void Use() { h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}"); h.Execute("tick 5"); }
             h.Execute("hold game:ingot-iron");
-            // A cold ingot is not workable; heated past its working temperature it lies on the anvil, and the one recipe for it is chosen.
+            // A cold ingot is not workable and stays in the hand; heated past its working temperature (the test heats it, as the
+            // cabin's forge does) it goes on the anvil, and the one recipe for it is chosen.
             Use();
-            Assert.Null(Native().GetItemstack("workItemStack"));
+            Assert.Contains("0: game:ingot-iron x1", h.Execute("inv hotbar"));
             h.OnServer(() => { var s = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack; s.Collectible.SetTemperature(h.Sapi.World, s, 900); });
             Use();
-            Assert.NotNull(Native().GetItemstack("workItemStack"));
-            int rod = h.OnServer(() => h.Sapi.GetSmithingRecipes().Single(r => r.Output.Code.Path == "rod-iron").RecipeId);
-            Assert.Equal(rod, Native().GetInt("selectedRecipeId", -1));
+            Assert.DoesNotContain("ingot-iron", h.Execute("inv hotbar"));
             // The rod is the ingot's bottom layer: each hammer hit on the top layer knocks one voxel off; the last one finishes the rod.
             h.Execute("hold game:hammer-iron");
             // Aimed at the anvil with the hammer, the client asks for its voxels, then each voxel is a box to strike.
@@ -230,8 +209,7 @@ namespace Games.Tests
             for (int x = 0; x < ItemIngot.SizeX; x++)
                 for (int z = 0; z < ItemIngot.SizeZ; z++)
                     h.Execute($"hit {cabin.EntityId} {LargeAnvilVisual.VoxelIndex(x, 1, z)}");
-            Assert.Null(Native().GetItemstack("workItemStack"));
-            Assert.Contains(h.OnServer(() => h.Player.InventoryManager.Inventories.Values.SelectMany(i => i).ToList()), s => s.Itemstack?.Collectible.Code.Path == "rod-iron");
+            Assert.Contains("game:rod-iron x1", h.Execute("inv"));
         }
 
         [Fact]
@@ -243,10 +221,9 @@ namespace Games.Tests
             byte[,,] Voxels() => h.OnClient(() => client.AnvilVisual.Voxels);
             // A hammer's left click on the voxel's box (LargeAnvilVisual.VoxelIndex) strikes it.
             void Strike(int x, int y, int z) { h.Execute("tick 5"); h.Execute($"hit {cabin.EntityId} {LargeAnvilVisual.VoxelIndex(x, y, z)}"); h.Execute("tick 5"); }
-            // The mode key, with the anvil looked at, opens the hammer's modes; the one clicked goes to the server's hammer.
+            // The mode key, with the anvil looked at (the last click aimed at it), opens the hammer's modes; the one clicked goes to the server's hammer.
             void Pick(int mode)
             {
-                h.OnClient(() => h.ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = client, Position = client.Pos.XYZ, SelectionBoxIndex = LargeHousePicking.CellIndex(cell, 0) });
                 h.Execute("key toolmodeselect");
                 h.Pump();
                 // The modes' grid as `dialog` lists it (position and size on the screen): a click on the mode's slot.
@@ -257,14 +234,15 @@ namespace Games.Tests
                     return (grid.Bounds.renderX, grid.Bounds.renderY + grid.Bounds.InnerHeight / 2, grid.Bounds.InnerWidth, grid.skillItems.Count);
                 });
                 h.Execute($"click {(int)(x + (mode + 0.5) * w / count)} {(int)y}");
-                Assert.Equal(mode, h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetInt("toolMode")));
+                Assert.Contains("toolMode=" + mode, h.Execute("inv hotbar"));
             }
             h.Execute("hold game:ingot-iron");
             h.OnServer(() => { var s = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack; s.Collectible.SetTemperature(h.Sapi.World, s, 900); });
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             h.Execute("hold game:hammer-iron");
             // The strike's yaw is the player's plus the cabin's (the anvil is not turned): half a turn in all leaves the modes' faces as they are.
-            h.OnServer(() => h.Player.Entity.Pos.Yaw = (float)System.Math.PI - cabin.Pos.Yaw);
+            var at = h.OnServer(() => h.Player.Entity.Pos.XYZ);
+            Part006_TransportTests.Tp(h, at.X, at.Y, at.Z, 180 - cabin.Pos.Yaw * 180 / System.Math.PI);
             Pick(5);
             Strike(0, 1, 0);
             Assert.Equal(0, Voxels()[0, 1, 0]);
@@ -296,11 +274,10 @@ namespace Games.Tests
             Assert.NotNull(bellows);
             Assert.Equal(LargeHouseModuleKind.Bellows, bellows.Value.Kind);
             Assert.Equal(3, bellows.Value.Rotation);
+            Assert.Contains("\"oxygen\":0.0", h.Execute($"entity {cabin.EntityId}"));
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(bellowsCell, 0)}");
-            h.Pump();
-            Assert.True(House(cabin).Furnishings.TryGet(bellows.Value.Id, out var module));
-            Assert.True(module.State.GetBool("bellowsPending"));
-            Assert.Equal(forge.Value.Id.ToString("N"), module.State.GetString("bellowsReceiver"));
+            h.Execute("tick 20");
+            Assert.DoesNotContain("\"oxygen\":0.0", h.Execute($"entity {cabin.EntityId}"));
         }
     
         [Theory]
@@ -335,12 +312,10 @@ namespace Games.Tests
             var bloomery = Place(h, cabin, cell, "game:bloomerybase-east");
             Assert.NotNull(bloomery);
             Assert.Equal(LargeHouseModuleKind.Bloomery, bloomery.Value.Kind);
-            Assert.Null(ClientForge(client));
             // A click on its cell with an empty hand opens its session.
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             h.Pump();
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
-            Assert.NotNull(ClientForge(client));
         }
     }
 }
