@@ -35,14 +35,15 @@ internal sealed class LargeLoadedWorkshops : IDisposable
     }
 
     /// <summary>
-    /// Only modules that hold a native workplace package can be loaded; an anvil never is, as its
-    /// requests work on the package and refuse a live module.
+    /// Only modules that hold a native workplace package (its native save) can be loaded; a
+    /// module whose workplace tree names only its block (a bellows) is none. An anvil never
+    /// is, as its requests work on the package and refuse a live module.
     /// </summary>
     internal void QueueLoad(Guid id)
     {
         if (disposed || loaded.ContainsKey(id) || queued.Contains(id) || !furnishings.TryGet(id, out var module) ||
             module!.Kind == LargeHouseModuleKind.Anvil ||
-            module.State.GetTreeAttribute(LargeHouseWorkshops.StateKey) is null) return;
+            module.State.GetTreeAttribute(LargeHouseWorkshops.StateKey)?.HasAttribute("native") != true) return;
         queued.Add(id);
     }
 

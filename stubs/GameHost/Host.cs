@@ -452,7 +452,7 @@ namespace GameHost
                 case "offhand": Offhand(w[1], w.Length > 2 ? I(2) : 1); break;
                 case "keys": Keys(w.Skip(1).ToArray()); break;
                 case "toolmode": ToolMode(w.Length > 1 ? I(1) : -1); break;
-                case "look": Look(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? I(4) : -1); break;
+                case "look": if (w.Length <= 3) LookEntity(long.Parse(w[1]), w.Length > 2 ? I(2) : -1); else Look(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? I(4) : -1); break;
                 case "spawn": Spawn(w[1], new Vec3d(I(2), I(3), I(4))); break;
                 case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1, hit, w.Length > 3 ? float.Parse(w[3], System.Globalization.CultureInfo.InvariantCulture) : 0); break;
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Hurt, w.Length > 2 ? I(2) : -1, hit); break;
@@ -862,6 +862,19 @@ namespace GameHost
                 for (float used = 0; down && used < seconds; used += TickMs / 1000f) Tick();
             }
             Tick();
+        }
+
+        /// <summary>What the player sees when looking at an entity: its code and the client's info text; with a box (its selection box index, from 1) the player keeps aiming at that box.</summary>
+        public void LookEntity(long id, int box)
+        {
+            var se = Server.GetEntityById(id); var ce = Client.GetEntityById(id);
+            if (se == null || ce == null) { Print("[host] no entity " + id); return; }
+            if (box >= 0)
+            {
+                OnServer(() => Player.Entity.EntitySelection = new EntitySelection { Entity = se, Position = se.Pos.XYZ, HitPosition = se.Pos.XYZ, SelectionBoxIndex = box });
+                OnClient(() => ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = ce, Position = se.Pos.XYZ, HitPosition = se.Pos.XYZ, SelectionBoxIndex = box });
+            }
+            OnClient(() => Print("[entity] " + id + " " + ce.Code + " \"" + ce.GetInfoText()?.Replace("\n", "\\n") + "\""));
         }
 
         /// <summary>A left click with the held item on an entity, on both sides; true when the item prevents the default attack.</summary>

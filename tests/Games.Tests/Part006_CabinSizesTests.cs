@@ -73,7 +73,7 @@ namespace Games.Tests
             h.Execute("/gamemode creative");
             foreach (var (z, turn, entry) in new[] { (0, -13, 10), (40, 53, 30) })
             {
-                h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+                Part006_TransportTests.ClearSelection(h);
                 Part006_TransportTests.Tp(h, 512000.5, 110, 512000.5 + z);
                 Part006_TransportTests.PlaceKit(h, "kit-medium-loop-station", 0, 8, z, "medium-loop-station");
                 foreach (var (kit, at) in new[] { ("turnaround", turn), ("entry", entry) })

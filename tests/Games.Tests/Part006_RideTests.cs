@@ -28,7 +28,7 @@ namespace Games.Tests
             // A chair placed in the cabin (a shift-click on its cell), the gear set by the captain's lever, then the player seated.
             var cell = LargeHouseLayout.PlacementCells().First();
             var point = cabin.WorkplacePosition(cell);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(point.X + 1.2, point.Y + 0.01, point.Z));
+            Part006_TransportTests.Tp(h, point.X + 1.2, point.Y + 0.01, point.Z);
             var chair = Part006_WorkshopTests.Place(h, cabin, cell, "game:chair-plain");
             Assert.NotNull(chair);
             Assert.DoesNotContain("[error large-control]", Part006_LargeSystemTests.PullLever(h, cabin));
@@ -50,19 +50,6 @@ namespace Games.Tests
             Assert.True(h.Player.Entity.Pos.XYZ.DistanceTo(rider) > 1);
         }
 
-        // A hotbar of stacks, the first in hand.
-        static void Hotbar(Host h, params string[] codes) => h.OnServer(() =>
-        {
-            var hotbar = h.Player.InventoryManagerNative.Hotbar;
-            for (int i = 0; i < 10; i++) hotbar[i].Itemstack = null;
-            for (int i = 0; i < codes.Length; i++)
-            {
-                var loc = new AssetLocation(codes[i]);
-                hotbar[i].Itemstack = new ItemStack((CollectibleObject)h.Server.GetItem(loc) ?? h.Server.GetBlock(loc), 1);
-            }
-            h.Player.InventoryManagerNative.ActiveHotbarSlotNumber = 0;
-        });
-
         [Fact]
         public void ALargeControlBuiltAtAStationAndTurnedDrivesTheRoute()
         {
@@ -70,8 +57,11 @@ namespace Games.Tests
             var cabin = Part006_LargeSystemTests.RouteWithCabin(h);
             var route = Part006_LargeSystemTests.Routes(h)[0];
             var station = route.Nodes.Single(n => n.Id == route.Cabin.LastDockedNodeId);
-            // The station selected with the planner; its profile large-single-control chosen in its menu and placed at a control spot.
-            h.OnServer(() => GondolaUtil.WritePlannerSelection(h.Player.Entity, new PlannerSelection(route.Id, station.Id, 0)));
+            // The station selected with the planner (a click on its structure block); its profile large-single-control chosen in
+            // its menu and placed at a control spot.
+            Part006_TransportTests.Tp(h, station.X + 5.5, station.Y + 1, station.Z + 2.5);
+            h.Execute("hold gondolacablecar:routeplanner");
+            Assert.Contains("Selected ", h.Execute($"use {station.X + 5} {station.Y} {station.Z}"));
             var at = LargeSingleControls.Positions(station)[0];
             Part006_TransportTests.Tp(h, at.X + 0.5, at.Y, at.Z + 1.5);
             Part006_TransportTests.PlaceKit(h, "routeplanner", at.X - 512000, at.Y - 100, at.Z - 512000, "large-single-control");
@@ -80,7 +70,7 @@ namespace Games.Tests
             // Its three stages: an axle, a plank block, a copper rod; the last completes it into the control block.
             foreach (var code in new[] { "game:woodenaxle-ud", "game:planks-oak-ud", "game:rod-copper" })
             {
-                Hotbar(h, code);
+                h.Execute("hold " + code);
                 h.Execute($"use {site.X} {site.Y} {site.Z}");
             }
             var control = h.OnServer(() => h.Server.BlockAccessor.GetBlockEntity(new BlockPos(site.X, site.Y, site.Z)) as BlockEntityLargeSingleControl);
@@ -102,7 +92,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             var cabin = Part006_LargeSystemTests.RouteWithCabin(h);
             // At its station (a terminal of the route, not a boarding stop) the lifting tool is refused.
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(cabin.Pos.X, cabin.Pos.Y + 1, cabin.Pos.Z - 4));
+            Part006_TransportTests.Tp(h, cabin.Pos.X, cabin.Pos.Y + 1, cabin.Pos.Z - 4);
             h.Execute("hold gondolacablecar:liftingtool");
             int st = h.Output.Count;
             Part006_CabinSizesTests.UseHeldOn(h, cabin);
@@ -133,7 +123,7 @@ namespace Games.Tests
             Assert.InRange(route.Cabin.DistanceAlongRoute, entry - GondolaLiftingRules.BoardingHalfLength, entry + GondolaLiftingRules.BoardingHalfLength);
             // The player steps out beside the house and lifts it: the house leaves the route and comes back as its kit.
             var beside = LargeHousePicking.ToWorld(new Vec3d(0, 0, -4.5), cabin.Pos.XYZ, cabin.Pos.Yaw);
-            h.OnServer(() => h.Player.Entity.Pos.SetPos(beside.X, beside.Y, beside.Z));
+            Part006_TransportTests.Tp(h, beside.X, beside.Y, beside.Z);
             h.Execute("hold gondolacablecar:liftingtool");
             st = h.Output.Count;
             Part006_CabinSizesTests.UseHeldOn(h, cabin);
@@ -154,7 +144,7 @@ namespace Games.Tests
             var h = Host.Start(data);
             Part006_CabinTests.SmallCircuit(h, false);
             h.Execute("/gamemode creative");
-            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            Part006_TransportTests.ClearSelection(h);
             Part006_TransportTests.Tp(h, 512000.5, 110, 512040.5);
             Part006_TransportTests.PlaceKit(h, "kit-medium-loop-tower", 0, 8, 40, "medium-loop-tower");
             h.Execute("/gamemode survival");

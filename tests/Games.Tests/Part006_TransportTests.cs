@@ -91,12 +91,6 @@ namespace Games.Tests
             }
         }
 
-        static void Control(Host h, RouteRecord route, RouteControlCommand command)
-        {
-            h.OnClient(() => GondolaCableCarModSystem.For(h.Capi).Network.SendControl(new RouteControlMessage { RouteId = route.RouteId, Command = (int)command }));
-            h.Pump();
-        }
-
         [Fact]
         public void TurnedPowerPortsDriveTheCabinAlongTheRoute()
         {
@@ -166,21 +160,23 @@ namespace Games.Tests
         public void ATurnedExtruderDrawsIronIntoCableSpools()
         {
             var h = Hosts.Start();
-            h.Execute("place gondolacablecar:cableextruder-north 512004 100 512004");
-            var extruder = Assert.IsType<BlockEntityCableExtruder>(h.Server.BlockAccessor.GetBlockEntity(new BlockPos(512004, 100, 512004)));
-            Assert.IsType<BlockCableExtruderTop>(h.Server.GetBlock(new BlockPos(512004, 101, 512004)));
-            Assert.Contains("[dialog opened] GuiDialogBlockEntityQuern", h.Execute("use 512004 101 512004"));
-            h.OnServer(() => extruder.Inventory[0].Itemstack = new Vintagestory.API.Common.ItemStack(h.Server.GetItem(new Vintagestory.API.Common.AssetLocation("game:ingot-iron")), 3));
-            h.Tick(20);
-            Assert.True(extruder.Inventory[1].Empty);
-            // A windmill rotor at one end of its drive axis (east or west of it, across the way it faces).
-            Rotor(h, extruder.Pos, BlockCableExtruder.DriveSide(extruder.Block));
-            h.Tick(700);
-            Assert.Equal("gondolacablecar:cablespool", extruder.Inventory[1].Itemstack?.Collectible.Code.ToString());
-            Assert.Equal(1, extruder.Inventory[1].StackSize);
+            // It faces from the player's look (east here), its drive axis runs north-south; a top block joins it.
+            h.Execute("place gondolacablecar:cableextruder-north 512006 100 512006");
+            Assert.Contains("gondolacablecar:cableextruder-east", h.Execute("look 512006 100 512006"));
+            Assert.Contains("[dialog opened] GuiDialogBlockEntityQuern", h.Execute("use 512006 101 512006"));
+            h.Execute("hold game:ingot-iron 3");
+            h.Execute("inv 512006 100 512006");
+            h.Execute("put 0");
+            h.Execute("tick 20");
+            Assert.DoesNotContain("1: ", h.Execute("inv 512006 100 512006"));
+            // A windmill rotor at one end of its drive axis turns it.
+            h.Execute("place game:windmillrotor-south 512006 100 512007");
+            h.Execute("tick 700");
             // One ingot is left: too few for the next spool, so the extruder waits for input.
-            Assert.Equal(1, extruder.Inventory[0].StackSize);
-            Assert.Equal("extruder-input", extruder.DialogValues().GetString("status"));
+            string slots = h.Execute("inv 512006 100 512006");
+            Assert.Contains("0: game:ingot-iron x1", slots);
+            Assert.Contains("1: gondolacablecar:cablespool x1", slots);
+            Assert.Contains("extruder-input", h.OnServer(() => ((BlockEntityCableExtruder)h.Server.BlockAccessor.GetBlockEntity(new BlockPos(512006, 100, 512006))).DialogValues().GetString("status")));
         }
 
         static ConstructionSiteState Site(Host h) => Assert.Single(GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot());
@@ -344,7 +340,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             PlaceKit(h, "kit-station", 0, 0, 0);
-            h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+            ClearSelection(h);
             Tp(h, 512000.5, 110, 512048.5);
             PlaceKit(h, "kit-station", 0, 0, 48);
             Tp(h, 512000.5, 110, 512000.5);
@@ -386,7 +382,7 @@ namespace Games.Tests
             PlaceKit(h, "kit-station", 0, 0, 0);
             foreach (int z in new[] { 24, 48 })
             {
-                h.OnServer(() => GondolaUtil.ClearPlannerSelection(h.Player.Entity));
+                ClearSelection(h);
                 Tp(h, 512000.5, 110, 512000.5 + z);
                 PlaceKit(h, "kit-station", 0, 0, z);
             }

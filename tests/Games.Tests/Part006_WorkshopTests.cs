@@ -221,18 +221,18 @@ namespace Games.Tests
             byte[,,] Voxels() => h.OnClient(() => client.AnvilVisual.Voxels);
             // A hammer's left click on the voxel's box (LargeAnvilVisual.VoxelIndex) strikes it.
             void Strike(int x, int y, int z) { h.Execute("tick 5"); h.Execute($"hit {cabin.EntityId} {LargeAnvilVisual.VoxelIndex(x, y, z)}"); h.Execute("tick 5"); }
-            // The mode key, with the anvil looked at (the last click aimed at it), opens the hammer's modes; the one clicked goes to the server's hammer.
+            // The mode key, with the anvil looked at, opens the hammer's modes; the one clicked goes to the server's hammer.
             void Pick(int mode)
             {
+                h.Execute($"look {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
                 h.Execute("key toolmodeselect");
-                h.Pump();
-                // The modes' grid as `dialog` lists it (position and size on the screen): a click on the mode's slot.
-                var (x, y, w, count) = h.OnClient(() =>
-                {
-                    var grid = h.Capi.Gui.OpenedGuis.OfType<LargeAnvilModeDialog>().Single().SingleComposer.GetSkillItemGrid("modes");
-                    grid.Bounds.CalcWorldBounds();
-                    return (grid.Bounds.renderX, grid.Bounds.renderY + grid.Bounds.InnerHeight / 2, grid.Bounds.InnerWidth, grid.skillItems.Count);
-                });
+                h.Execute("tick 2");
+                // The six modes' grid as `dialog` lists it (its place and size on the screen): a click on the mode's slot.
+                string shown = h.Execute("dialog");
+                var grid = System.Text.RegularExpressions.Regex.Match(shown, @"modes GuiElementSkillItemGrid (\d+),(\d+) (\d+)x(\d+)");
+                Assert.True(grid.Success, shown);
+                int[] g = Enumerable.Range(1, 4).Select(i => int.Parse(grid.Groups[i].Value)).ToArray();
+                int x = g[0], y = g[1] + g[3] / 2, w = g[2], count = 6;
                 h.Execute($"click {(int)(x + (mode + 0.5) * w / count)} {(int)y}");
                 Assert.Contains("toolMode=" + mode, h.Execute("inv hotbar"));
             }
@@ -274,16 +274,17 @@ namespace Games.Tests
             Assert.NotNull(bellows);
             Assert.Equal(LargeHouseModuleKind.Bellows, bellows.Value.Kind);
             Assert.Equal(3, bellows.Value.Rotation);
-            Assert.Contains("\"oxygen\":0.0", h.Execute($"entity {cabin.EntityId}"));
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(bellowsCell, 0)}");
-            h.Execute("tick 20");
-            Assert.DoesNotContain("\"oxygen\":0.0", h.Execute($"entity {cabin.EntityId}"));
+            // The stroke waits on the server for the bellows' delay, aimed at the forge (the stand-in forge takes no air).
+            Assert.True(cabin.House.Furnishings.TryGet(bellows.Value.Id, out var module));
+            Assert.True(module.State.GetBool("bellowsPending"));
+            Assert.Equal(forge.Value.Id.ToString("N"), module.State.GetString("bellowsReceiver"));
         }
     
         [Theory]
         [InlineData("game:toolmold-fired-axe", (int)LargeHouseModuleKind.ToolMold)]
         [InlineData("game:ingotmold-fired", (int)LargeHouseModuleKind.IngotMold)]
-        [InlineData("game:moldrack-east", (int)LargeHouseModuleKind.MoldRack)]
+        [InlineData("game:moldrack-normal-east", (int)LargeHouseModuleKind.MoldRack)]
         public void FiredMoldsAndTheMoldRackStandInTheCabinAndOpen(string code, int kind)
         {
             var h = Hosts.Start();
