@@ -211,7 +211,7 @@ namespace Games.Tests
             Assert.True(h.Player.InventoryManager.ActiveHotbarSlot.Empty);
             // A click on the chair seats the player (7654).
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
-            Assert.Contains("mounted on: ", h.Execute("entity 1"));
+            Assert.Contains("mounted on: ", h.Execute($"entity {h.Player.Entity.EntityId}"));
             h.OnServer(() => h.Player.Entity.TryUnmount());
             // Shift with an empty hand takes the chair back into the hand (7651).
             h.Execute("keys shift");

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using GameHost;
 using GondolaCableCar;
 using Vintagestory.API.MathTools;
@@ -166,12 +167,12 @@ namespace Games.Tests
             h.Execute("use 512000 108 512003");
             string id = Assert.Single(sites.Snapshot()).SiteId;
             h.Execute("break 512000 108 512003");
-            h.Tick(5);
+            // The structure goes; its materials come back as items at the site once their native save is read back.
+            for (int i = 0; i < 400 && Assert.Single(sites.Snapshot()).Refund?.Phase != ConstructionRefundPhase.Complete; i++) { h.Tick(1); System.Threading.Thread.Sleep(10); }
             Assert.Null(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.FindStructure(id));
-            Assert.Equal(0, h.Server.GetBlock(new BlockPos(512000, 108, 512003)).Id);
-            // The returned materials wait as a saved batch (their delivery needs loaded chunks the stand-in does not model).
-            var refund = Assert.Single(sites.Snapshot()).Refund;
-            Assert.Contains(refund.Batch.Entities, e => e.ClassName == "EntityItem");
+            Assert.Contains("air", h.Execute("look 512000 108 512003"));
+            Assert.Equal(ConstructionRefundPhase.Complete, Assert.Single(sites.Snapshot()).Refund.Phase);
+            Assert.Contains(h.Server.LoadedEntities.Values.OfType<Vintagestory.API.Common.EntityItem>(), e => e.Itemstack.Collectible.Code.Path == "metalwheel");
         }
 
         [Fact]
