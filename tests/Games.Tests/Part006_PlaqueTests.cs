@@ -33,7 +33,7 @@ namespace Games.Tests
             h.Execute("type text Summit Express");
             h.Execute("click save");
             h.Tick(2);
-            Assert.Equal("Summit Express", h.OnServer(() => Text<EntityBehaviorGondolaFrontPlaqueWriting>(cabin)));
+            Assert.Contains("gondolafrontplaqueText: \"Summit Express\"", h.Execute($"entity {cabin.EntityId}"));
             Assert.Equal("Summit Express", h.OnClient(() => Text<EntityBehaviorGondolaFrontPlaqueWriting>(client)));
             Assert.Null(h.OnServer(() => Text<EntityBehaviorGondolaRearPlaqueWriting>(cabin)));
             // The client's tesselation (as its renderer's) writes the front text; the rear plaque, not installed, leaves the shape.
@@ -57,13 +57,13 @@ namespace Games.Tests
             var client = h.Client.GetEntityById(cabin.EntityId);
             // The rear plaque's slot is empty: its box opens no editor.
             Assert.DoesNotContain("[dialog opened]", Part006_RideTests.ClickBox(h, cabin, "rear-plaque-ap"));
-            // A save is taken once per open: the client's second save packet (12312) is dropped.
+            // A save is taken once per open: a second save packet (12312) without an open, which only a cheating client sends, is dropped.
             Part006_RideTests.ClickBox(h, cabin, "front-plaque-ap");
             h.Execute("type text Valley");
             h.Execute("click save");
             h.OnClient(() => ((Vintagestory.API.Client.ICoreClientAPI)h.Capi).Network.SendEntityPacket(cabin.EntityId, 12312, System.Text.Encoding.UTF8.GetBytes("Forged")));
             h.Tick(2);
-            Assert.Equal("Valley", h.OnServer(() => Text<EntityBehaviorGondolaFrontPlaqueWriting>(cabin)));
+            Assert.Contains("gondolafrontplaqueText: \"Valley\"", h.Execute($"entity {cabin.EntityId}"));
             Assert.Null(h.OnServer(() => Text<EntityBehaviorGondolaRearPlaqueWriting>(cabin)));
         }
     }

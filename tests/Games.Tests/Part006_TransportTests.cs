@@ -362,15 +362,15 @@ namespace Games.Tests
             GearAway(h, route);
             TickUntil(h, () => h.Server.GetEntityById(cabin) == null);
             double left = Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute;
-            Assert.Null(h.Server.GetEntityById(cabin));
+            Assert.Contains($"[host] no entity {cabin}", h.Execute($"entity {cabin}"));
             // Without its entity the cabin still travels along the route.
             TickUntil(h, () => System.Math.Abs(Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute - left) > 5);
             Assert.True(System.Math.Abs(Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute - left) > 5);
-            Assert.Null(h.Server.GetEntityById(cabin));
+            Assert.Contains($"[host] no entity {cabin}", h.Execute($"entity {cabin}"));
             // The player comes near the far station: its column loads and the cabin is back.
             Tp(h, 512000.5, 110, 512048.5);
             TickUntil(h, () => h.Server.GetEntityById(cabin) != null);
-            Assert.NotNull(h.Server.GetEntityById(cabin));
+            Assert.Contains("gondolacablecar:cabin-universal at ", h.Execute($"entity {cabin}"));
             TickUntil(h, () => Routes(h).GetRoute(route.RouteId).Cabin.Direction == GondolaGearDirection.Neutral);
             Assert.Equal(0, Routes(h).GetRoute(route.RouteId).Cabin.Speed);
         }
