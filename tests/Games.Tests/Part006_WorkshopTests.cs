@@ -194,11 +194,34 @@ namespace Games.Tests
             Assert.Contains("\"block\":\"game:anvil-iron\"", h.Execute($"entity {cabin.EntityId}"));
             void Use() { h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}"); h.Execute("tick 5"); }
             h.Execute("hold game:ingot-iron");
-            // A cold ingot is not workable and stays in the hand; heated past its working temperature (the test heats it, as the
-            // cabin's forge does) it goes on the anvil, and the one recipe for it is chosen.
+            // A cold ingot is not workable and stays in the hand.
             Use();
             Assert.Contains("0: game:ingot-iron x1", h.Execute("inv hotbar"));
-            h.OnServer(() => { var s = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack; s.Collectible.SetTemperature(h.Sapi.World, s, 900); });
+            // The cabin's forge on another cell heats it: charcoal and the ingot put in with shift, lit by a torch held on it, half a
+            // game hour (600 ticks) at 1500 degrees an hour; an empty hand takes it back.
+            var forgeCell = LargeHouseLayout.PlacementCells().Where(LargeHouseLayout.CanFurnish).First(c => c != cell && c.Deck == cell.Deck);
+            var near = cabin.WorkplacePosition(forgeCell);
+            Part006_TransportTests.Tp(h, near.X + 1.2, near.Y + 0.01, near.Z);
+            Assert.NotNull(Place(h, cabin, forgeCell, "game:forge"));
+            string forge = $"interact {cabin.EntityId} {LargeHousePicking.CellIndex(forgeCell, 0)}";
+            foreach (var item in new[] { "game:charcoal 4", "game:ingot-iron" })
+            {
+                h.Execute("hold " + item);
+                h.Execute("keys shift");
+                h.Execute(forge);
+                h.Execute("keys");
+            }
+            h.Execute("hold game:torch-basic-lit-up");
+            h.Execute(forge + " 2");
+            h.Execute("tick 600");
+            h.Execute("inv backpack");
+            h.Execute("put 0");
+            h.Execute(forge);
+            h.Execute("tick 2");
+            Assert.Contains("0: game:ingot-iron x1", h.Execute("inv hotbar"));
+            // Heated past its working temperature, it goes on the anvil, and the one recipe for it is chosen.
+            var back = cabin.WorkplacePosition(cell);
+            Part006_TransportTests.Tp(h, back.X + 1.2, back.Y + 0.01, back.Z);
             Use();
             Assert.DoesNotContain("ingot-iron", h.Execute("inv hotbar"));
             // The rod is the ingot's bottom layer: each hammer hit on the top layer knocks one voxel off; the last one finishes the rod.
