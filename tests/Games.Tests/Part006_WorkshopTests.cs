@@ -184,22 +184,12 @@ namespace Games.Tests
             Assert.Contains("0: game:bread-spelt x1", h.Execute("inv"));
         }
     
-        [Fact]
-        public void AHotIngotOnTheCabinsAnvilIsHammeredIntoItsRecipesRod()
+        // An iron ingot heated in the cabin's forge on another cell than the anvil's: charcoal and the ingot put in with shift, lit by
+        // a torch held on it, half a game hour (600 ticks) at 1500 degrees an hour; an empty hand takes it back, and the player
+        // steps back to the anvil's cell.
+        static void HotIngot(Host h, EntityLargeGondolaCabin cabin, LargeHouseCell anvil)
         {
-            var h = Hosts.Start();
-            var (cabin, _, cell) = Cabin(h);
-            var anvil = Place(h, cabin, cell, "game:anvil-iron");
-            Assert.NotNull(anvil);
-            Assert.Contains("\"block\":\"game:anvil-iron\"", h.Execute($"entity {cabin.EntityId}"));
-            void Use() { h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}"); h.Execute("tick 5"); }
-            h.Execute("hold game:ingot-iron");
-            // A cold ingot is not workable and stays in the hand.
-            Use();
-            Assert.Contains("0: game:ingot-iron x1", h.Execute("inv hotbar"));
-            // The cabin's forge on another cell heats it: charcoal and the ingot put in with shift, lit by a torch held on it, half a
-            // game hour (600 ticks) at 1500 degrees an hour; an empty hand takes it back.
-            var forgeCell = LargeHouseLayout.PlacementCells().Where(LargeHouseLayout.CanFurnish).First(c => c != cell && c.Deck == cell.Deck);
+            var forgeCell = LargeHouseLayout.PlacementCells().Where(LargeHouseLayout.CanFurnish).First(c => c != anvil && c.Deck == anvil.Deck);
             var near = cabin.WorkplacePosition(forgeCell);
             Part006_TransportTests.Tp(h, near.X + 1.2, near.Y + 0.01, near.Z);
             Assert.NotNull(Place(h, cabin, forgeCell, "game:forge"));
@@ -219,9 +209,25 @@ namespace Games.Tests
             h.Execute(forge);
             h.Execute("tick 2");
             Assert.Contains("0: game:ingot-iron x1", h.Execute("inv hotbar"));
-            // Heated past its working temperature, it goes on the anvil, and the one recipe for it is chosen.
-            var back = cabin.WorkplacePosition(cell);
+            var back = cabin.WorkplacePosition(anvil);
             Part006_TransportTests.Tp(h, back.X + 1.2, back.Y + 0.01, back.Z);
+        }
+
+        [Fact]
+        public void AHotIngotOnTheCabinsAnvilIsHammeredIntoItsRecipesRod()
+        {
+            var h = Hosts.Start();
+            var (cabin, _, cell) = Cabin(h);
+            var anvil = Place(h, cabin, cell, "game:anvil-iron");
+            Assert.NotNull(anvil);
+            Assert.Contains("\"block\":\"game:anvil-iron\"", h.Execute($"entity {cabin.EntityId}"));
+            void Use() { h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}"); h.Execute("tick 5"); }
+            h.Execute("hold game:ingot-iron");
+            // A cold ingot is not workable and stays in the hand.
+            Use();
+            Assert.Contains("0: game:ingot-iron x1", h.Execute("inv hotbar"));
+            HotIngot(h, cabin, cell);
+            // Heated past its working temperature, it goes on the anvil, and the one recipe for it is chosen.
             Use();
             Assert.DoesNotContain("ingot-iron", h.Execute("inv hotbar"));
             // The rod is the ingot's bottom layer: each hammer hit on the top layer knocks one voxel off; the last one finishes the rod.
@@ -259,8 +265,7 @@ namespace Games.Tests
                 h.Execute($"click {(int)(x + (mode + 0.5) * w / count)} {(int)y}");
                 Assert.Contains("toolMode=" + mode, h.Execute("inv hotbar"));
             }
-            h.Execute("hold game:ingot-iron");
-            h.OnServer(() => { var s = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack; s.Collectible.SetTemperature(h.Sapi.World, s, 900); });
+            HotIngot(h, cabin, cell);
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             h.Execute("hold game:hammer-iron");
             // The strike's yaw is the player's plus the cabin's (the anvil is not turned): half a turn in all leaves the modes' faces as they are.
