@@ -57,9 +57,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             TailoringRecipes.Reload(h.Sapi);
             Assert.Contains("Gave 3 piece(s) of Buccaneer Pattern to Player1", h.Execute("/alcloth get 2 player1"));
-            var given = h.Player.InventoryManagerNative.Hotbar.Where(s => s.Itemstack?.Collectible.Code.Domain == "talvovex").Select(s => s.Itemstack).ToList();
-            Assert.Equal(3, given.Count);
-            Assert.All(given, s => Assert.Equal(1f, s.Attributes.GetFloat("condition")));
+            Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(h.Execute("inv hotbar"), @"\d: talvovex:clothes-\S+ x1 \{condition=1\}").Count);
             Assert.Contains("Pick a group from 1 to 3", h.Execute("/alcloth get 4"));
             Assert.Contains("No such player online", h.Execute("/alcloth get 1 nobody"));
         }
@@ -69,12 +67,10 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             TailoringRecipes.Reload(h.Sapi);
-            var gear = h.Player.InventoryManager.GetOwnInventory("character");
-            var head = gear.First(s => ((ItemSlotCharacter)s).Category == "head");
-            head.Itemstack = Stack(h, "talvovex:clothes-head-smith-bandana");
+            Assert.Contains("Player1 wears 1 of 1 piece(s) of Loose pieces: Head", h.Execute("/alcloth equip 3"));
             Assert.Contains("Player1 wears 3 of 3 piece(s) of Buccaneer Pattern", h.Execute("/alcloth equip 2"));
-            Assert.Equal("clothes-head-buccaneer-hat", head.Itemstack.Collectible.Code.Path);
-            Assert.Equal("clothes-head-smith-bandana", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Collectible.Code.Path);
+            Assert.Contains("0: talvovex:clothes-head-buccaneer-hat x1", h.Execute("inv character"));
+            Assert.Contains("0: talvovex:clothes-head-smith-bandana x1", h.Execute("inv hotbar"));
         }
 
         [Fact]
@@ -83,16 +79,22 @@ namespace Games.Tests
             var h = Hosts.Start();
             TailoringRecipes.Reload(h.Sapi);
             Assert.Contains("Set out 2 mannequin(s)", h.Execute("/alcloth row 2 3"));
-            var figures = h.Server.LoadedEntities.Values.Where(e => e.Code?.Path == "clothmannequin").OrderBy(e => e.EntityId).ToList();
-            Assert.Equal(new[] { "2. Buccaneer Pattern", "3. Loose pieces: Head" }, figures.Select(e => e.GetBehavior<EntityBehaviorNameTag>().DisplayName));
-            Assert.Equal(2, figures[0].Pos.DistanceTo(figures[1].Pos), 3);
-            Assert.True(figures[0].WatchedAttributes.GetBool("alClothMannequin"));
-            Assert.Equal(3, figures[0].GetBehavior<EntityBehaviorSeraphInventory>().Inventory.Count(s => !s.Empty));
-            Assert.NotNull(figures[0].WatchedAttributes.GetTreeAttribute("wearablesInv"));
+            // The mannequins' ids (the host prints none on a spawn), then what the host shows of them: two blocks apart.
+            var ids = h.Server.LoadedEntities.Values.Where(e => e.Code?.Path == "clothmannequin").Select(e => e.EntityId).OrderBy(i => i).ToList();
+            string first = h.Execute("entity " + ids[0]), second = h.Execute("entity " + ids[1]);
+            Assert.Contains($"[entity] {ids[0]} talvovex:clothmannequin at 511999 110 511997", first);
+            Assert.Contains($"[entity] {ids[1]} talvovex:clothmannequin at 512001 110 511997", second);
+            Assert.Contains("nametag: {\"name\":\"2. Buccaneer Pattern\"}", first);
+            Assert.Contains("nametag: {\"name\":\"3. Loose pieces: Head\"}", second);
+            Assert.Contains("alClothMannequin: true", first);
+            Assert.Contains("wearablesInv: {", first);
+            string worn = h.Execute("inv " + ids[0]);
+            Assert.Contains("0: talvovex:clothes-head-buccaneer-hat x1", worn);
+            Assert.Contains("7: talvovex:clothes-waist-buccaneer-sash x1", worn);
             Assert.Contains("Pick a group from 1 to 3", h.Execute("/alcloth row 3 2"));
 
             Assert.Contains("Removed 2 mannequin(s)", h.Execute("/alcloth rowclear"));
-            Assert.DoesNotContain(h.Server.LoadedEntities.Values, e => e.Code?.Path == "clothmannequin");
+            Assert.Contains("no entity " + ids[0], h.Execute("entity " + ids[0]));
         }
 
         // ---------- the loom block ----------
@@ -104,11 +106,11 @@ namespace Games.Tests
             // The variant is the opposite of the suggested facing (the player's look): south for a player south, east for one east.
             h.Execute("/tp 10.5 100 20");
             h.Execute("place talvovex:tailoringloom-north 10 100 10");
-            Assert.Equal("tailoringloom-south", h.Server.GetBlock(At).Code.Path);
+            Assert.Contains("[block] talvovex:tailoringloom-south", h.Execute("look 10 100 10"));
             h.Execute("/tp 20 100 10.5");
             h.Execute("place talvovex:tailoringloom-north 11 100 10");
-            Assert.Equal("tailoringloom-east", h.Server.GetBlock(new BlockPos(11, 100, 10)).Code.Path);
-            Assert.Equal("tailoringloom-north", h.Server.GetBlock(new BlockPos(11, 100, 10)).GetDrops(h.Server, At, h.Player).Single().Collectible.Code.Path);
+            Assert.Contains("[block] talvovex:tailoringloom-east", h.Execute("look 11 100 10"));
+            Assert.Contains("[drop] talvovex:tailoringloom-north x1 at 11 100 10", h.Execute("break 11 100 10"));
 
             string o = h.Execute("use 10 100 10");
             Assert.Contains("[dialog opened] GuiDialogTailoringLoom", o);
@@ -120,13 +122,10 @@ namespace Games.Tests
         public void BreakingAMultiblockPartBreaksTheLoom()
         {
             var h = Loom(out _);
-            var part = new BlockMultiblock { Code = new AssetLocation("game:multiblock-monolithic-0-n1-0"), BlockId = h.Server.Blocks.Count };
-            part.Variant["dx"] = "0"; part.Variant["dy"] = "1"; part.Variant["dz"] = "0";
-            h.Server.Blocks.Add(part); part.OnLoaded(h.Sapi);
-            h.Server.SetBlock(part.BlockId, At.UpCopy());
-            h.Execute("break 10 101 10");
-            Assert.Equal(0, h.Server.GetBlock(At).BlockId);
-            Assert.Contains(h.Server.LoadedEntities.Values, e => e is EntityItem i && i.Itemstack.Collectible.Code.Path == "tailoringloom-north");
+            // The loom's asset declares no multiblock: the game's filler part (1 above its core) is placed by hand, as world edit places it.
+            h.Execute("place game:multiblock-monolithic-0-p1-0 10 101 10");
+            Assert.Contains("[drop] talvovex:tailoringloom-north x1 at 10 100 10", h.Execute("break 10 101 10"));
+            Assert.Contains("[block] game:air", h.Execute("look 10 100 10"));
         }
 
         // ---------- sewing ----------
@@ -171,21 +170,22 @@ namespace Games.Tests
         [Fact]
         public void RepairModeMendsAWornGarmentWithItsOwnFabric()
         {
-            var h = Loom(out var be);
+            var h = Loom(out _);
             h.Execute("use 10 100 10");
             h.Execute("click mode");
-            Assert.Equal(BETailoringLoom.ModeRepair, be.Mode);
+            h.Execute("tick 4");                                // the dialog's refresh tick redraws it
+            Assert.Contains("mode ArcanumButton \"Mode: repair\"", h.Execute("dialog"));
             h.Execute("hold talvovex:clothes-head-buccaneer-hat");
             // The stand-in game wears no clothes over time: the test wears the hat down.
             h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetFloat("condition", 0.5f);
             h.Execute("inv 10 100 10");
             h.Execute("put 0");
-            var recipe = be.CurrentRecipe;
-            Assert.Equal(new[] { "talvovex:cloth-velvet", "game:flaxtwine" }, recipe.Components.Select(c => c.Ingredient.Code.ToString()));
-            Assert.All(recipe.Components, c => Assert.Equal(1, c.Quantity));
-            h.Execute("hold talvovex:cloth-velvet 1");
-            h.Execute("craft game:flaxtwine 1");
-            h.Execute("click autofill");
+            h.Execute("hold talvovex:cloth-velvet 4");
+            h.Execute("craft game:flaxtwine 2");
+            h.Execute("click autofill");                      // a half worn hat takes one of each of its own fabrics
+            string parts = h.Execute("inv 10 100 10");
+            Assert.Contains("1: talvovex:cloth-velvet x1", parts);
+            Assert.Contains("2: game:flaxtwine x1", parts);
             h.Execute("click sew");
             Assert.Contains("[chat] Mended: Buccaneer Hat", h.Execute("tick 120"));
             Assert.Contains("7: talvovex:clothes-head-buccaneer-hat x1 {condition=1", h.Execute("inv 10 100 10"));
@@ -194,7 +194,7 @@ namespace Games.Tests
         [Fact]
         public void AutoFillTakesOnlyWhatTheRecipeLacks()
         {
-            var h = Loom(out var be);
+            var h = Loom(out _);
             h.Execute("use 10 100 10");
             h.Execute("hold talvovex:pattern-ashen-scribe");
             h.Execute("inv 10 100 10");
@@ -207,14 +207,15 @@ namespace Games.Tests
             string inv = h.Execute("inv 10 100 10");
             Assert.Contains("1: game:cloth-plain x6", inv);
             Assert.Contains("2: game:flaxtwine x2", inv);
-            Assert.Equal(7, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
-            Assert.Equal("game:flaxtwine ×1", string.Join(",", be.MissingParts().Select(m => m.stack.Collectible.Code + " ×" + m.count)));
+            Assert.Contains("0: game:cloth-plain x7", h.Execute("inv hotbar"));
+            h.Execute("tick 4");
+            Assert.Matches(@"""Missing: [^,""]*flaxtwine ×1""", h.Execute("dialog"));
         }
 
         [Fact]
         public void PickingAGarmentTileSelectsThatCut()
         {
-            var h = Loom(out var be);
+            var h = Loom(out _);
             h.Execute("use 10 100 10");
             h.Execute("hold talvovex:pattern-buccaneer");
             h.Execute("inv 10 100 10");
@@ -224,7 +225,8 @@ namespace Games.Tests
             // the third starts at 256 - 99 + 136.
             var picker = System.Text.RegularExpressions.Regex.Match(h.Execute("dialog"), @"garments GuiElementGarmentPicker (\d+),(\d+) ").Groups;
             h.Execute($"click {int.Parse(picker[1].Value) + 300} {int.Parse(picker[2].Value) + 10}");
-            Assert.Equal("buccaneer-sash", be.CurrentRecipe.Code);
+            h.Execute("tick 4");
+            Assert.Contains("GuiElementStaticText \"Buccaneer Sash\"", h.Execute("dialog"));
         }
 
         [Fact]
@@ -232,6 +234,7 @@ namespace Games.Tests
         {
             var h = Loom(out var be, "suplayer");
             h.Execute("hold talvovex:pattern-buccaneer");
+            // A cheating client's slot packets (the loom's window sends moves only while it is open, and whole ones).
             Put(h, be, 0, 1);                                   // not opened yet: refused
             Assert.True(be.Inventory[0].Empty);
             h.Execute("use 10 100 10");
@@ -239,15 +242,21 @@ namespace Games.Tests
             h.Pump();                                           // malformed: refused by the guard
             Put(h, be, 0, 1);
             Assert.False(be.Inventory[0].Empty);
+            h.Execute("key escape");
 
-            var claim = new LandClaim { OwnedByPlayerUid = "someoneelse", LastKnownOwnerName = "Someone" };
-            claim.Areas.Add(new Cuboidi(0, 0, 0, 20, 200, 20));
-            h.Server.Claims.Add(claim);
-            ((ICoreClientAPI)h.Capi).Network.SendBlockEntityPacket(At, BETailoringLoom.PacketSetMode, SerializerUtilBytes(1));
-            h.Pump();
-            Assert.Equal(BETailoringLoom.ModeSew, be.Mode);
+            // The station packets need the block's use: the loom's buttons are refused once its claim is someone else's.
+            h.Execute("join Bob");
+            h.Execute("place talvovex:tailoringloom-north 512005 110 512005");
+            h.Execute("use 512005 110 512005");
+            // With the loom's window open, the player claims his chunk in the claims window and hands the claim to Bob.
+            foreach (var line in new[] { "key lorrotra", "click 308 322", "type newname Home", "click create", "click claimpick ★ Home (1)",
+                "click tabs Settings", "click transfer Bob", "click transferbtn", "click transferbtn" }) { h.Execute(line); h.Tick(3); }
+            Assert.Contains("status GuiElementDynamicText \"Handed to Bob\"", h.Execute("dialog"));
+            h.Execute("key escape");
+            h.Execute("click mode");
+            h.Tick(3);
+            Assert.Equal(BETailoringLoom.ModeSew, ((BETailoringLoom)h.Server.GetBlockEntity(new BlockPos(512005, 110, 512005))).Mode);
         }
-        static byte[] SerializerUtilBytes(int v) => Vintagestory.API.Util.SerializerUtil.Serialize(v);
 
         // ---------- patches ----------
 
@@ -436,8 +445,9 @@ namespace Games.Tests
             string inv = again.Execute("inv 10 100 10");
             Assert.Contains("0: talvovex:pattern-buccaneer x1", inv);
             Assert.Contains("1: talvovex:cloth-velvet x2", inv);
-            Assert.Equal("buccaneer-sash", ((BETailoringLoom)again.Server.GetBlockEntity(At)).CurrentRecipe.Code);
-            Assert.Equal("talvovex:pattern-buccaneer", ((BETailoringLoom)again.Client.GetBlockEntity(At)).Inventory[0].Itemstack.Collectible.Code.ToString());
+            again.Execute("use 10 100 10");                     // the client's loom has its pattern and cut back too
+            again.Execute("tick 4");
+            Assert.Contains("GuiElementStaticText \"Buccaneer Sash\"", again.Execute("dialog"));
         }
     }
 }

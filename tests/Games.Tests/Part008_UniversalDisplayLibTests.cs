@@ -21,11 +21,14 @@ namespace Games.Tests
         static BEUniversalDisplay Client(Host h) => (BEUniversalDisplay)h.Client.GetBlockEntity(At);
 
         /// <summary>Right-clicks (or with "look" aims at) the display's box with this id (a cell such as "0-8-8", "pane0"...) by its selection box index.</summary>
-        static void Click(Host h, string boxId, string verb = "use")
+        static string Click(Host h, string boxId, string verb = "use")
         {
-            int box = System.Array.FindIndex(Server(h).GetSelectionBoxes(), b => (b as CuboidfWithId)?.Id == boxId);
-            h.Execute(verb == "use" ? $"use {At.X} {At.Y} {At.Z} 0 {box}" : $"look {At.X} {At.Y} {At.Z} {box}");
+            int box = System.Array.FindIndex((verb == "use" ? Server(h) : Client(h)).GetSelectionBoxes(), b => (b as CuboidfWithId)?.Id == boxId);
+            return h.Execute(verb == "use" ? $"use {At.X} {At.Y} {At.Z} 0 {box}" : $"look {At.X} {At.Y} {At.Z} {box}");
         }
+
+        /// <summary>The held stack put away in hotbar slot 5, so the hand is empty.</summary>
+        static void EmptyHand(Host h) { h.Execute("inv hotbar"); h.Execute("put 5"); }
 
         static Host WithCase(string block = Case, string held = "universaldisplaylib:trinket", int n = 2)
         {
@@ -41,25 +44,27 @@ namespace Games.Tests
         {
             var h = WithCase();
             Click(h, "0-8-8");
+            Assert.Contains("\nTrinket", h.Execute($"look {At.X} {At.Y} {At.Z}"));
             Assert.Equal("trinket", Server(h).SlotById("0-8-8")?.Itemstack.Collectible.Code.Path);
-            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: universaldisplaylib:trinket x1", h.Execute("inv hotbar"));
 
-            h.Player.InventoryManager.ActiveHotbarSlot.TakeOutWhole();
+            EmptyHand(h);
             Click(h, "p-0-8-8");
-            Assert.Null(Server(h).SlotById("0-8-8"));
-            Assert.Equal("trinket", h.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.Path);
+            Assert.DoesNotContain("Trinket", h.Execute($"look {At.X} {At.Y} {At.Z}"));
+            Assert.Contains("0: universaldisplaylib:trinket x1", h.Execute("inv hotbar"));
         }
 
         [Fact]
         public void PlacementRefusesCellsOutsideTheSurfaceAndOverlaps()
         {
             var h = WithCase(n: 3);
-            Click(h, "0-1-8");                       // a 4-wide item centred at x=1 would hang over the edge
+            // A 4-wide item centred at x=1 would hang over the edge.
+            Assert.Contains("[error outofbounds] The item would stick out past the edge of the display.", Click(h, "0-1-8"));
             Assert.Null(Server(h).SlotById("0-1-8"));
             Click(h, "0-8-8");
-            Click(h, "0-9-8");                       // overlaps the first one
+            Assert.Contains("[error shelffull] There is no room left here for this item.", Click(h, "0-9-8"));   // overlaps the first one
             Assert.Null(Server(h).SlotById("0-9-8"));
-            Assert.Equal(2, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: universaldisplaylib:trinket x2", h.Execute("inv hotbar"));
         }
 
         [Fact]
@@ -71,7 +76,7 @@ namespace Games.Tests
             string stored = h.Execute($"inv {At.X} {At.Y} {At.Z}");
             Assert.Contains("(3 slots)", stored);
             Assert.Equal(3, stored.Split("universaldisplaylib:crate x1").Length - 1);
-            Assert.Equal(1, h.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+            Assert.Contains("0: universaldisplaylib:crate x1", h.Execute("inv hotbar"));
         }
 
         [Fact]
@@ -80,10 +85,10 @@ namespace Games.Tests
             var h = WithCase(Window, held: null);
             Click(h, "pane0");
             Assert.True(Server(h).paneStates[0]);
-            Assert.Equal("windowdisplay-open", h.Server.GetBlock(At).Code.Path);   // an open sealing pane opens the room
+            Assert.Contains("[block] universaldisplaylib:windowdisplay-open", h.Execute($"look {At.X} {At.Y} {At.Z}"));   // an open sealing pane opens the room
             h.Tick(60);                              // auto-close after 2 s
             Assert.False(Server(h).paneStates[0]);
-            Assert.Equal("windowdisplay-closed", h.Server.GetBlock(At).Code.Path);
+            Assert.Contains("[block] universaldisplaylib:windowdisplay-closed", h.Execute($"look {At.X} {At.Y} {At.Z}"));
         }
 
         [Fact]
@@ -91,7 +96,7 @@ namespace Games.Tests
         {
             var h = WithCase(Window, held: "game:wrench-iron", n: 1);
             h.Execute($"use {At.X} {At.Y} {At.Z}");
-            Assert.Equal("windowdisplay-open", h.Server.GetBlock(At).Code.Path);   // without ctrl the window opens
+            Assert.Contains("[block] universaldisplaylib:windowdisplay-open", h.Execute($"look {At.X} {At.Y} {At.Z}"));   // without ctrl the window opens
             h.Execute("keys ctrl");
             h.Execute($"use {At.X} {At.Y} {At.Z}");
             Assert.Contains("[block] universaldisplaylib:displaycase", h.Execute($"look {At.X} {At.Y} {At.Z}"));
@@ -102,7 +107,7 @@ namespace Games.Tests
         {
             var h = WithCase();
             Click(h, "0-8-8");
-            h.Player.InventoryManager.ActiveHotbarSlot.TakeOutWhole();   // an empty hand aims at the stored item, not at the surface
+            EmptyHand(h);                            // an empty hand aims at the stored item, not at the surface
             h.Tick(2);
             Click(h, "p-0-8-8", "look");
             h.Execute("keys ctrl");
@@ -123,9 +128,11 @@ namespace Games.Tests
             var h = WithCase();
             Click(h, "0-8-8", "look");
             h.Execute("keys ctrl");
-            h.Execute("wheel -1");
+            Assert.Contains("[error windowdisplayrotate] Placement rotation: 345°", h.Execute("wheel -1"));
             h.Execute("keys shift");
-            for (int i = 0; i < 40; i++) h.Execute("wheel 1");   // 10 voxels up, held at the 8 voxel limit
+            string raised = "";
+            for (int i = 0; i < 40; i++) raised = h.Execute("wheel 1");   // 10 voxels up, held at the 8 voxel limit
+            Assert.Contains("Placement height: 8 voxels", raised);
             h.Execute("keys");
             Assert.Equal(345, PlacementRotation.For(h.Sapi, h.Player));
             Assert.Equal(8f, PlacementHeight.For(h.Sapi, h.Player));
@@ -138,9 +145,9 @@ namespace Games.Tests
         public void HotkeyTogglesThePlacementOutline()
         {
             var h = Hosts.Start();
-            h.Execute("key windowdisplaybox");
+            Assert.Contains("[chat] [error windowdisplaybox] Placement outline shown", h.Execute("key windowdisplaybox"));
             Assert.True(BlockBehaviorDisplaySurfaces.ForceFootprintBox);
-            h.Execute("key windowdisplaybox");
+            Assert.Contains("[chat] [error windowdisplaybox] Placement outline hidden", h.Execute("key windowdisplaybox"));
             Assert.False(BlockBehaviorDisplaySurfaces.ForceFootprintBox);
         }
 
@@ -170,7 +177,8 @@ namespace Games.Tests
         {
             var h = WithCase();
             Click(h, "0-4-4");
-            h.ClientPlayer.CurrentBlockSelection = new BlockSelection(At.Copy(), BlockFacing.UP, h.Client.GetBlock(At)) { SelectionBoxId = "0-8-8" };
+            Click(h, "0-8-8", "look");
+            // The ghost is drawn on the render frame, which the stand-in's renderer leaves empty: the test renders one.
             var ghost = new PlacementGhostRenderer(h.Capi);
             ghost.OnRenderFrame(0.05f, EnumRenderStage.Opaque);
             Assert.Equal("0-8-8", ghost.LastSlotId);
@@ -184,7 +192,9 @@ namespace Games.Tests
             Assert.Equal(8f, PlacementHeight.ServerLimit);
             Assert.True(ServerRules.Precise);
 
-            h.Sapi.StoreModConfig(new UniversalDisplayLibConfig { HeightLimitVoxels = 4, PrecisePlacement = false }, UniversalDisplayLibConfig.FileName);
+            // The config edited on disk, then the event a config mod pushes (the stand-in game has no such mod): the test pushes it.
+            string file = Path.Combine(h.Sapi.GetOrCreateDataPath("ModConfig"), UniversalDisplayLibConfig.FileName);
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\"HeightLimitVoxels\": 8.0", "\"HeightLimitVoxels\": 4.0").Replace("\"PrecisePlacement\": true", "\"PrecisePlacement\": false"));
             h.Sapi.Event.PushEvent("imm.universaldisplaylib", new TreeAttribute());
             h.Tick(3);
             Assert.Equal(4f, PlacementHeight.ServerLimit);
