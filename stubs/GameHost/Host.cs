@@ -452,9 +452,9 @@ namespace GameHost
                 case "offhand": Offhand(w[1], w.Length > 2 ? I(2) : 1); break;
                 case "keys": Keys(w.Skip(1).ToArray()); break;
                 case "toolmode": ToolMode(w.Length > 1 ? I(1) : -1); break;
-                case "look": Look(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? I(4) : -1, face, hit); break;
+                case "look": if (w.Length <= 3) LookEntity(long.Parse(w[1]), w.Length > 2 ? I(2) : -1); else Look(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? I(4) : -1, face, hit); break;
                 case "spawn": Spawn(w[1], new Vec3d(I(2), I(3), I(4))); break;
-                case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1, hit); break;
+                case "interact": InteractEntity(long.Parse(w[1]), EnumInteractMode.Interact, w.Length > 2 ? I(2) : -1, hit, w.Length > 3 ? float.Parse(w[3], System.Globalization.CultureInfo.InvariantCulture) : 0); break;
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Hurt, w.Length > 2 ? I(2) : -1, hit); break;
                 case "entity": ShowEntity(long.Parse(w[1])); break;
                 case "key": PressKey(w[1]); break;
@@ -837,8 +837,8 @@ namespace GameHost
         }
 
         /// <summary>A click on the entity; with a box (its selection box index, from 1) the player looks at that box first, on both sides.
-        /// With a hit point (from the entity's position) the player aims at that point, which the selection and the click carry.</summary>
-        public void InteractEntity(long id, EnumInteractMode mode, int box = -1, Vec3d aim = null)
+        /// With a hit point (from the entity's position) the player aims at that point, which the selection and the click carry; with seconds the right button stays down that long.</summary>
+        public void InteractEntity(long id, EnumInteractMode mode, int box = -1, Vec3d aim = null, float seconds = 0)
         {
             var se = Server.GetEntityById(id); var ce = Client.GetEntityById(id);
             if (se == null) { Print("[host] no entity " + id); return; }
@@ -855,6 +855,28 @@ namespace GameHost
             OnClient(() => ce?.OnInteract(ClientPlayer.Entity, ClientPlayer.InventoryManager.ActiveHotbarSlot, hit, mode));
             Pump();
             OnServer(() => se.OnInteract(Player.Entity, Player.InventoryManager.ActiveHotbarSlot, hit, mode));
+            if (seconds <= 0) return;
+            // The button held: the client's entity reads it from the player's controls each tick, then it is let go.
+            foreach (bool down in new[] { true, false })
+            {
+                OnClient(() => ClientPlayer.Entity.Controls.RightMouseDown = down);
+                OnServer(() => Player.Entity.Controls.RightMouseDown = down);
+                for (float used = 0; down && used < seconds; used += TickMs / 1000f) Tick();
+            }
+            Tick();
+        }
+
+        /// <summary>What the player sees when looking at an entity: its code and the client's info text; with a box (its selection box index, from 1) the player keeps aiming at that box.</summary>
+        public void LookEntity(long id, int box)
+        {
+            var se = Server.GetEntityById(id); var ce = Client.GetEntityById(id);
+            if (se == null || ce == null) { Print("[host] no entity " + id); return; }
+            if (box >= 0)
+            {
+                OnServer(() => Player.Entity.EntitySelection = new EntitySelection { Entity = se, Position = se.Pos.XYZ, HitPosition = se.Pos.XYZ, SelectionBoxIndex = box });
+                OnClient(() => ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = ce, Position = se.Pos.XYZ, HitPosition = se.Pos.XYZ, SelectionBoxIndex = box });
+            }
+            OnClient(() => Print("[entity] " + id + " " + ce.Code + " \"" + ce.GetInfoText()?.Replace("\n", "\\n") + "\""));
         }
 
         /// <summary>A left click with the held item on an entity, on both sides; true when the item prevents the default attack.</summary>
