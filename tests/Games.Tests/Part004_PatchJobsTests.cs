@@ -24,14 +24,8 @@ namespace Games.Tests
             var h = Hosts.Start();
             var core = new BlockPos(X, Y, Z);
             h.Execute("place brinevan:brazier-lit " + X + " " + Y + " " + Z);
-            byte[] light = h.OnServer(() =>
-            {
-                var part = new BlockMultiblock { Code = new AssetLocation("game:multiblock-monolithic-0-p1-0"), BlockId = h.Server.Blocks.Count };
-                part.Variant["dy"] = "1";
-                h.Server.Blocks.Add(part); part.OnLoaded(h.Sapi);
-                h.Server.SetBlock(part.BlockId, core.UpCopy());
-                return h.Server.GetBlock(core.UpCopy()).GetLightHsv(h.Server.BlockAccessor, core.UpCopy());
-            });
+            h.Execute("place game:multiblock-monolithic-0-p1-0 " + X + " " + (Y + 1) + " " + Z);
+            byte[] light = h.OnServer(() => h.Server.GetBlock(core.UpCopy()).GetLightHsv(h.Server.BlockAccessor, core.UpCopy()));
             Assert.Equal(new byte[] { 4, 2, 14 }, light);
         }
 

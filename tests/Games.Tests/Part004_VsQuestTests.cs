@@ -102,9 +102,7 @@ namespace Games.Tests
         public void ALoadedMultiblockPartTakesPlacedPriorityThroughThePatch()
         {
             var h = Hosts.Start();
-            var part = new Vintagestory.GameContent.BlockMultiblock { Code = new AssetLocation("game:multiblock-monolithic-p1-0-0") };
-            part.OnLoaded(h.Sapi);
-            Assert.True(part.PlacedPriorityInteract);
+            Assert.True(h.OnServer(() => h.Server.GetBlock(new AssetLocation("game:multiblock-monolithic-p1-0-0")).PlacedPriorityInteract));
         }
 
         [Fact]
