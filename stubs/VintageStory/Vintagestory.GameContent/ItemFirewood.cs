@@ -25,6 +25,8 @@ namespace Vintagestory.GameContent
                 if (byEntity.World.BlockAccessor.GetBlock(pos).BlockId == 0)
                 {
                     byEntity.World.BlockAccessor.SetBlock(pile.BlockId, pos);
+                    // The pile is stacked from the held firewood.
+                    if (byEntity.World.Side == EnumAppSide.Server) { slot.TakeOut(1); slot.MarkDirty(); }
                     handling = EnumHandHandling.PreventDefault;
                     return;
                 }
