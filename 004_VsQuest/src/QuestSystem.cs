@@ -393,7 +393,7 @@ namespace VsQuest
             questApi.RunAfterAccept(player, quest);
             Services.QuestEvents.Publish(Events.QuestEventNames.QuestAccepted, new Events.QuestEvent { QuestId = quest.id, PlayerUid = player.PlayerUID, PlayerName = player.PlayerName });
             QuestLog.Info("quests/quest-events", "[QuestSystem] {0} accepted {1}", player.PlayerName, quest.id);
-            player.SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-accepted", Lang.Get(quest.id + "-title")), EnumChatType.Notification);
+            player.SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-accepted", LocalizationUtils.GetSafe(quest.id + "-title")), EnumChatType.Notification);
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
             return null;
         }
@@ -440,7 +440,7 @@ namespace VsQuest
             aq.EnsureInitialized(player);
             RandomKillQuestUtils.AssignSlots(player, quest.GetActionObjectives(aq.currentStageIndex), sapi.World.Rand);
             SavePlayerQuests(player.PlayerUID, GetPlayerQuests(player.PlayerUID));
-            player.SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-stage-completed", Lang.Get(quest.id + "-title"), aq.currentStageIndex), EnumChatType.Notification);
+            player.SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-stage-completed", LocalizationUtils.GetSafe(quest.id + "-title"), aq.currentStageIndex), EnumChatType.Notification);
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
         }
 
@@ -461,7 +461,7 @@ namespace VsQuest
             RunActions(sapi, player, message, quest.actionRewards);
             MarkCompleted(player, quest);
 
-            string title = Lang.Get(quest.id + "-title");
+            string title = LocalizationUtils.GetSafe(quest.id + "-title");
             player.SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-completed", title), EnumChatType.Notification);
             if (quest.notifyOnComplete && CoreConfig.broadcastQuestCompletion)
                 sapi.SendMessageToGroup(GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:quest-completed-broadcast", player.PlayerName, title), EnumChatType.Notification);
@@ -618,8 +618,8 @@ namespace VsQuest
             ClientState.Apply(message);
             if (message == null || message.silentUpdate) return;
             var lines = new List<string>();
-            foreach (var id in message.availableQuestIds) lines.Add(Lang.Get("brinevan:quest-offered", Lang.Get(id + "-title"), id));
-            foreach (var aq in message.activeQuests) lines.Add(Lang.Get("brinevan:quest-active", Lang.Get(aq.questId + "-title"), aq.progressText));
+            foreach (var id in message.availableQuestIds) lines.Add(Lang.Get("brinevan:quest-offered", LocalizationUtils.GetSafe(id + "-title"), id));
+            foreach (var aq in message.activeQuests) lines.Add(Lang.Get("brinevan:quest-active", LocalizationUtils.GetSafe(aq.questId + "-title"), aq.progressText));
             if (lines.Count == 0) lines.Add(Lang.Get("brinevan:quest-none-offered"));
             foreach (var line in lines) capi.ShowChatMessage(line);
             foreach (var open in capi.Gui.OpenedGuis.OfType<QuestSelectGui>().ToList()) open.TryClose();
