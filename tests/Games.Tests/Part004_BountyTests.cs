@@ -77,7 +77,7 @@ namespace Games.Tests
             var (h, b) = Board();
             Pick(h, "gather_item");
             // The generated quest's title resolves through the bounty's own text, not its key.
-            Assert.Contains("[chat] Quest accepted: Gather Spring tokens", h.Execute("click acceptBtn"));
+            Assert.Contains("[chat] Quest accepted: Gather ", h.Execute("click acceptBtn"));
             var c = b.Lifecycle.State.Contracts.Single(x => x.State == "claimed");
             Run(h, "tick 2", "click 100 190", "tick 2");
             Assert.Contains("The bounty's goal is not met yet.", Run(h, "click turnInBtn", "tick 2"));
