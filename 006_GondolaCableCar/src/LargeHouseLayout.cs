@@ -34,8 +34,10 @@ internal static class LargeHouseLayout
     internal static bool CentreCell(LargeHouseCell cell) => cell.X is >= 350 and < 400;
     private static bool LegacyCell(LargeHouseCell cell) => cell.Deck is 0 or 1 && Math.Abs(cell.X) <= 5 && Math.Abs(cell.Z) <= 2;
 
-    /// <summary>The cell's centre along the cabin.</summary>
-    internal static double X(LargeHouseCell cell) => CompactCell(cell) ? -5.5 + (cell.X - CompactX) : cell.X;
+    /// <summary>The cell's centre along the cabin; a rack or light mount's cell (virtual X from 500) is its mount's place.</summary>
+    internal static double X(LargeHouseCell cell) => LargeHouseWallFixtures.RackMount(cell) ? LargeHouseWallFixtures.RackX(cell)
+        : LargeHouseLightMounts.IsMount(cell) ? LargeHouseLightMounts.Get(cell).X
+        : CompactCell(cell) ? -5.5 + (cell.X - CompactX) : cell.X;
 
     /// <summary>The cell's centre across the cabin.</summary>
     internal static double Z(LargeHouseCell cell) => CompactCell(cell) ? -2.25 + Across * (cell.Z - CompactZ) : cell.Z;

@@ -223,16 +223,14 @@ namespace Games.Tests
             Assert.Contains("0: game:chair-plain x1", h.Execute("inv hotbar"));
         }
 
-        // A large cabin with the gold tool rack hung on its wall cell, the player 1.5 blocks in front of it.
+        // A large cabin with the gold tool rack hung on its wall cell, the player a block in front of it (the rack hangs on the
+        // fore side of the partition, facing the fore end).
         static (EntityLargeGondolaCabin Cabin, System.Guid Rack) LargeCabinWithAToolRack(Host h)
         {
             var cabin = (EntityLargeGondolaCabin)h.Spawn("gondolacablecar:cabin-large", new Vec3d(512000.5, 100, 512000.5));
             h.Pump();
-            // The part places the rack's cell 500 blocks along the cabin (WorkplacePosition takes its virtual X): Player2 stays by the cabin so its column stays loaded.
-            h.Execute("join Player2");
             var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(LargeHouseWallFixtures.RackCell), cabin.Pos.XYZ, cabin.Pos.Yaw);
-            double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
-            var eye = LargeHousePicking.ToWorld(new Vec3d(local.X * inward, local.Y + 0.5, local.Z * inward), cabin.Pos.XYZ, cabin.Pos.Yaw);
+            var eye = LargeHousePicking.ToWorld(new Vec3d(local.X + 1, local.Y + 0.5, local.Z), cabin.Pos.XYZ, cabin.Pos.Yaw);
             Part006_TransportTests.Tp(h, eye.X - h.Player.Entity.LocalEyePos.X, eye.Y - h.Player.Entity.LocalEyePos.Y, eye.Z - h.Player.Entity.LocalEyePos.Z);
             h.Execute("/gamemode survival");
             h.Execute("hold gondolacablecar:toolrack-gold");

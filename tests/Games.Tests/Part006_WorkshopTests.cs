@@ -113,8 +113,6 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var (cabin, client, _) = Cabin(h);
-            // The part places a mount's cell 500 blocks along the cabin (WorkplacePosition takes its virtual X): Player2 stays by the cabin so its column stays loaded.
-            h.Execute("join Player2");
             var mount = LargeHouseLightMounts.Cells().First(c => !LargeHouseLightMounts.LanternOnly(c));
             var local = LargeHousePicking.ToLocal(cabin.WorkplacePosition(mount), cabin.Pos.XYZ, cabin.Pos.Yaw);
             double inward = 1 - 1.5 / System.Math.Sqrt(local.X * local.X + local.Z * local.Z);
