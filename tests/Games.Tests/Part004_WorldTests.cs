@@ -310,7 +310,7 @@ namespace Games.Tests
                 h.Execute("/gamemode creative");
                 h.Execute("key brinevan:adminradial");
                 Assert.Contains("Debug damage enabled.", h.Execute("click item-8"));
-                Assert.Contains("[damage] brinevan:wolf took 0.5 (BluntAttack)", h.Execute("hit " + wolf.EntityId) + h.Execute("tick 1"));
+                Assert.Contains("[damage] Wolf took 0.5 (BluntAttack)", h.Execute("hit " + wolf.EntityId) + h.Execute("tick 1"));
             }
             finally { DebugDamageCommandHandler.EnabledPlayers.Clear(); }
         }
