@@ -843,13 +843,7 @@ namespace GameHost
             var se = Server.GetEntityById(id); var ce = Client.GetEntityById(id);
             if (se == null) { Print("[host] no entity " + id); return; }
             var hit = aim ?? se.Pos.XYZ;
-            var cesel = new EntitySelection { Entity = ce, Position = se.Pos.XYZ, HitPosition = hit.Clone(), SelectionBoxIndex = Math.Max(box, 0) };
-            var sesel = new EntitySelection { Entity = se, Position = se.Pos.XYZ, HitPosition = hit.Clone(), SelectionBoxIndex = Math.Max(box, 0) };
-            if (box >= 0 || aim != null)
-            {
-                OnServer(() => Player.Entity.EntitySelection = sesel);
-                OnClient(() => ClientPlayer.Entity.EntitySelection = cesel);
-            }
+            var (cesel, sesel) = AimAt(se, ce, box, aim);
             // The held item gets the click first; one that prevents the default keeps it from the entity.
             if (mode == EnumInteractMode.Interact ? UseHeld(null, null, cesel, sesel, 0) : AttackHeld(cesel, sesel)) return;
             OnClient(() => ce?.OnInteract(ClientPlayer.Entity, ClientPlayer.InventoryManager.ActiveHotbarSlot, hit, mode));
@@ -857,13 +851,26 @@ namespace GameHost
             OnServer(() => se.OnInteract(Player.Entity, Player.InventoryManager.ActiveHotbarSlot, hit, mode));
             if (seconds <= 0) return;
             // The button held: the client's entity reads it from the player's controls each tick, then it is let go.
-            foreach (bool down in new[] { true, false })
-            {
-                OnClient(() => ClientPlayer.Entity.Controls.RightMouseDown = down);
-                OnServer(() => Player.Entity.Controls.RightMouseDown = down);
-                for (float used = 0; down && used < seconds; used += TickMs / 1000f) Tick();
-            }
+            void RightMouse(bool down) { OnClient(() => ClientPlayer.Entity.Controls.RightMouseDown = down); OnServer(() => Player.Entity.Controls.RightMouseDown = down); }
+            RightMouse(true);
+            for (float used = 0; used < seconds; used += TickMs / 1000f) Tick();
+            RightMouse(false);
             Tick();
+        }
+
+        /// <summary>The player's selection of the entity on both sides (a box counted from 1, a hit point from the entity's position); with a box or a point
+        /// the player keeps aiming at it.</summary>
+        (EntitySelection client, EntitySelection server) AimAt(Entity se, Entity ce, int box, Vec3d aim)
+        {
+            var hit = aim ?? se.Pos.XYZ;
+            var cesel = new EntitySelection { Entity = ce, Position = se.Pos.XYZ, HitPosition = hit.Clone(), SelectionBoxIndex = Math.Max(box, 0) };
+            var sesel = new EntitySelection { Entity = se, Position = se.Pos.XYZ, HitPosition = hit.Clone(), SelectionBoxIndex = Math.Max(box, 0) };
+            if (box >= 0 || aim != null)
+            {
+                OnServer(() => Player.Entity.EntitySelection = sesel);
+                OnClient(() => ClientPlayer.Entity.EntitySelection = cesel);
+            }
+            return (cesel, sesel);
         }
 
         /// <summary>What the player sees when looking at an entity: its code and the client's info text; with a box (its selection box index, from 1) the player keeps aiming at that box.</summary>
@@ -871,11 +878,7 @@ namespace GameHost
         {
             var se = Server.GetEntityById(id); var ce = Client.GetEntityById(id);
             if (se == null || ce == null) { Print("[host] no entity " + id); return; }
-            if (box >= 0)
-            {
-                OnServer(() => Player.Entity.EntitySelection = new EntitySelection { Entity = se, Position = se.Pos.XYZ, HitPosition = se.Pos.XYZ, SelectionBoxIndex = box });
-                OnClient(() => ClientPlayer.Entity.EntitySelection = new EntitySelection { Entity = ce, Position = se.Pos.XYZ, HitPosition = se.Pos.XYZ, SelectionBoxIndex = box });
-            }
+            AimAt(se, ce, box, null);
             OnClient(() => Print("[entity] " + id + " " + ce.Code + " \"" + ce.GetInfoText()?.Replace("\n", "\\n") + "\""));
         }
 

@@ -30,10 +30,7 @@ namespace Vintagestory.Common
         public void SetPlayerData(string playeruid, byte[] data) { lock (players) { if (data == null) players.Remove(playeruid); else players[playeruid] = data; } }
         /// <summary>The stored chunks of one chunk column (all heights and dimensions).</summary>
         internal List<Vintagestory.Common.Database.DbChunk> ColumnChunks(int chunkX, int chunkZ)
-        {
-            lock (chunks) return chunks.Where(c => c.Key.Item1 == chunkX && c.Key.Item3 == chunkZ)
-                .Select(c => new Vintagestory.Common.Database.DbChunk { Position = new Vintagestory.Common.Database.ChunkPos { X = c.Key.Item1, Y = c.Key.Item2, Z = c.Key.Item3, Dimension = c.Key.Item4 }, Data = c.Value }).ToList();
-        }
+            => AllChunks().Where(c => c.Position.X == chunkX && c.Position.Z == chunkZ).ToList();
         /// <summary>Drops the stored chunks of one chunk column.</summary>
         internal void RemoveColumn(int chunkX, int chunkZ)
         {
