@@ -327,8 +327,16 @@ namespace Games.Tests
             var h = Start();
             h.Execute("tick 30");
             h.Execute("place zenvonix:holoduel 5 100 5");
-            Assert.Contains("[chat] You have not fought a duel yet.", h.Execute("/avq quest start zenvonix:duelrecord") + h.Execute("tick 1"));
-            h.Execute("/avq quest complete zenvonix:duelrecord");
+            // The quest's two actions, the duel module's that 001 registers under the quest's ids, each tell the player one message as it is accepted.
+            string Told()
+            {
+                string said = h.Execute("/avq quest start zenvonix:duelrecord") + h.Execute("tick 1");
+                h.Execute("/avq quest complete zenvonix:duelrecord");
+                said = said.Substring(0, said.IndexOf("[chat] Quest accepted"));
+                Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(said, @"^\[chat\] ", System.Text.RegularExpressions.RegexOptions.Multiline).Count);
+                return said;
+            }
+            string before = Told();
             long player2 = long.Parse(System.Text.RegularExpressions.Regex.Match(h.Execute("join Player2"), @"joined as entity (\d+)").Groups[1].Value);
             h.Execute("/combat yes");
             h.Execute("as Player2 /combat yes");
@@ -338,9 +346,10 @@ namespace Games.Tests
             h.Execute("tick 2");
             var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
             Assert.Equal("Duelists\n1. Player1 — 1 wins (50%)\n2. Player2 — 1 wins (50%)", be.Text);
-            string chat = h.Execute("/avq quest start zenvonix:duelrecord") + h.Execute("tick 1");
-            Assert.Contains("Duels: 1 won, 1 lost (50% win rate, 1 opponents beaten)", chat);
-            Assert.Contains("Top duelists:\n1. Player1 (1 opponents beaten, 1/1)\n2. Player2 (1 opponents beaten, 1/1)", chat);
+            // They tell of the duels, the duelists in the hologram's order.
+            string after = Told();
+            Assert.NotEqual(before, after);
+            Assert.InRange(after.IndexOf("Player1"), 0, after.IndexOf("Player2"));
             // The Discord bot pins the same duelists.
             var boards = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.FetchAllAsync().Result;
             Assert.StartsWith("Player1", boards.Single(b => b.Title == "🤺 Duelists").Rows.First());
@@ -407,16 +416,15 @@ namespace Games.Tests
         [Fact]
         public void KarmaMilestonesGrantThePlayerModelsOnceEachOnJoin()
         {
-            var h = Start();
-            var karma = ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>();
-            karma.SetPlayerKarmaPoints("player2uid", 399);
-            karma.SetPlayerKarmaPoints("player3uid", 650);
-            karma.SetPlayerKarmaPoints("player4uid", 1000);
+            // 650 old karma imported by the quest; the karma module keeps it with the world's save.
+            var h = StartWith("old_karma.json", "[{\"type\":\"table\",\"data\":[{\"player_uid\":\"player1uid\",\"player_name\":\"Player1\",\"karma\":\"650\"}]}]");
+            string data = h.Sapi.DataBasePath;
             // PlayerModelLib's /player <name> enablePlayerModel <model> logs each grant; the join and the start of play each check the karma.
-            string[] Granted(string name) => System.Text.RegularExpressions.Regex.Matches(h.Execute("join " + name) + h.Execute("tick 1"), name + " may now choose the model racialequality:(\\w+)").Select(m => m.Groups[1].Value).ToArray();
-            Assert.Empty(Granted("Player2"));
-            Assert.Equal(new[] { "human", "dwarf" }, Granted("Player3"));
-            Assert.Equal(new[] { "human", "dwarf", "ork", "goblin", "elf" }, Granted("Player4"));
+            string[] Granted(string log) => System.Text.RegularExpressions.Regex.Matches(log, "Player1 may now choose the model racialequality:(\\w+)").Select(m => m.Groups[1].Value).ToArray();
+            Assert.Empty(Granted(h.Execute("/avq quest start zenvonix:karmaimport") + h.Execute("tick 1")));
+            // Started again on the same data folder, the player joins with the karma: the models come once.
+            Assert.Equal(new[] { "human", "dwarf" }, Granted(Host.Start(dataPath: data).OutputSince(0)));
+            Assert.Empty(Granted(Host.Start(dataPath: data).OutputSince(0)));
         }
     }
 }

@@ -1,8 +1,10 @@
-// Stand-in of the maker's type CyterexServerMods.Modules.Karma.KarmaManager: each player's karma points, their level and its colour.
+// Stand-in of the maker's type CyterexServerMods.Modules.Karma.KarmaManager: each player's karma points, their level and its colour,
+// the points kept as the karma module's data in the save game.
 // The points are mirrored into the player entity's watched attributes "karmaPoints" and "karmaLevel", where the parts read them,
 // also when the player joins.
 using System.Collections.Generic;
 using CyterexServerMods.Modules.Karma.Data;
+using Newtonsoft.Json;
 using Vintagestory.API.Server;
 
 namespace CyterexServerMods.Modules.Karma
@@ -21,14 +23,28 @@ namespace CyterexServerMods.Modules.Karma
             (KarmaLevel.Black, int.MinValue, "#ad2614"),
         };
 
+        private const string SaveKey = "cyterex-karma";
+
         private readonly ICoreServerAPI sapi;
         private readonly Dictionary<string, int> points = new Dictionary<string, int>();
 
-        /// <summary>Keeps the points; a joining player's points are put on the entity before the mods' join handlers read them.</summary>
+        /// <summary>Keeps the points, loaded with the save game and stored when the world is saved; a joining player's points are put on the entity.</summary>
         public KarmaManager(ICoreServerAPI sapi)
         {
             this.sapi = sapi;
-            if (sapi != null) sapi.Event.PlayerJoin += player =>
+            if (sapi == null) return;
+            sapi.Event.SaveGameLoaded += () =>
+            {
+                byte[] data = sapi.WorldManager.SaveGame.GetData(SaveKey);
+                if (data == null) return;
+                lock (points)
+                    foreach (var kv in JsonConvert.DeserializeObject<Dictionary<string, int>>(System.Text.Encoding.UTF8.GetString(data))) points[kv.Key] = kv.Value;
+            };
+            sapi.Event.GameWorldSave += () =>
+            {
+                lock (points) sapi.WorldManager.SaveGame.StoreData(SaveKey, System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(points)));
+            };
+            sapi.Event.PlayerJoin += player =>
             {
                 int value;
                 lock (points) { if (!points.TryGetValue(player.PlayerUID, out value)) return; }
