@@ -14,8 +14,7 @@ namespace VsQuest
     /// The promo code list (mod config brinevan-promocodes.json) and its editor: "/avq promoeditor"
     /// sends an admin the code list on the promo channel, which opens PromoCodeEditorGui; the
     /// editor's save and delete come back here, change the list, store it and answer with the
-    /// new list. "/promo" sends a player the ShowPromoCodeGuiMessage that opens PromoCodeGui
-    /// ("/promo &lt;code&gt;" redeems the code without the window).
+    /// new list. "/promo" sends a player the ShowPromoCodeGuiMessage that opens PromoCodeGui.
     /// A RedeemPromoCodeMessage on the quest channel redeems a code: its conditions are
     /// checked, its rewards handed out by their type's handler (RewardTypes) and the player
     /// answered with a PromoCodeResultMessage.
@@ -60,20 +59,13 @@ namespace VsQuest
                 .EndSubCommand();
 
             api.ChatCommands.Create("promo")
-                .WithDescription("Open the promo code window, or redeem the code given")
+                .WithDescription("Open the promo code window")
                 .RequiresPrivilege(Privilege.chat)
                 .RequiresPlayer()
-                .WithArgs(api.ChatCommands.Parsers.OptionalWord("code"))
                 .HandleWith(args =>
                 {
-                    var player = (IServerPlayer)args.Caller.Player;
-                    if (args[0] is not string code)
-                    {
-                        sapi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel).SendPacket(new ShowPromoCodeGuiMessage(), player);
-                        return TextCommandResult.Success();
-                    }
-                    var (ok, text) = Redeem(player, code);
-                    return ok ? TextCommandResult.Success(text) : TextCommandResult.Error(text);
+                    sapi.Network.GetChannel(VsQuestNetworkRegistry.QuestChannel).SendPacket(new ShowPromoCodeGuiMessage(), (IServerPlayer)args.Caller.Player);
+                    return TextCommandResult.Success();
                 });
         }
 

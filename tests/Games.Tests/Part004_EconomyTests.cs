@@ -441,7 +441,7 @@ namespace Games.Tests
             SpawnShopkeeper(h);
             h.Execute("/avq cur add Player1 gold 10");
             // The shop shows no Buy for an item whose reputation is lacking; the server refuses the buy all the same.
-            Assert.Contains("brinevan:sunhood — 1 cur Rep: 0/5", h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("dialog"));
+            Assert.Contains("Sun hood — 1 cur Rep: 0/5", h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("dialog"));
             Assert.Contains("no element buy-brinevan:sunhood", h.Execute("click buy-brinevan:sunhood"));
             BuyPacket(h, "brinevan:sunhood");
             Assert.Contains("You lack experience.", h.OutputSince(0));
@@ -451,8 +451,11 @@ namespace Games.Tests
             h.Execute("key escape");
             h.Execute("/avq quest forgive brinevan:shopvisit");
             h.Execute("/avq quest start brinevan:shopvisit");
+            // The window asks for its fresh contents after the buy; a second Buy of the capped item is refused.
+            string bought = h.Execute("click buy-brinevan:sunhood") + h.Execute("dialog");
+            Assert.Contains("\"Currency: 9\"", bought);
+            Assert.Contains("\"Sun hood — 1 cur [Purchased]\"", bought);
             h.Execute("click buy-brinevan:sunhood");
-            BuyPacket(h, "brinevan:sunhood");
             Assert.Equal(1, Count(h, "brinevan:sunhood"));
             Assert.Contains("Currency 'gold' for Player1: 9", h.Execute("/avq cur get Player1 gold"));
         }
@@ -461,8 +464,11 @@ namespace Games.Tests
         public void AShopBuyIsRefusedAwayFromTheShopkeeper()
         {
             var h = Hosts.Start();
+            SpawnShopkeeper(h);
             h.Execute("/avq cur add Player1 gold 10");
-            BuyPacket(h, "brinevan:questtoken");
+            h.Execute("/avq quest start brinevan:shopvisit");
+            h.Execute("/tp 512100 110 512100");
+            Assert.Contains("no vendor for this shop in range", h.Execute("click buy-brinevan:questtoken"));
             Assert.Equal(0, Count(h, "brinevan:questtoken"));
             Assert.Contains("Currency 'gold' for Player1: 10", h.Execute("/avq cur get Player1 gold"));
         }

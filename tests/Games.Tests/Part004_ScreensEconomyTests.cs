@@ -139,9 +139,10 @@ namespace Games.Tests
         {
             var h = WithPromoCodes("{ \"settings\": { \"lockoutThreshold\": 4 }, \"codes\": [ { \"code\": \"VETERAN\", \"conditions\": { \"requiredQuests\": [ \"brinevan:wolfhunt\" ] } }, "
                 + "{ \"code\": \"OLD\", \"conditions\": { \"validUntil\": \"2001-01-01\" } }, { \"code\": \"ONCE\", \"maxUses\": 1 } ] }");
-            // A player without a window redeems with the code on the command; its one use is then gone.
+            // Another player's redeem, as his window sends it (a player joined by join has no client); its one use is then gone.
             h.Execute("join Player2");
-            Assert.Contains("Code ONCE redeemed.", h.Execute("as Player2 /promo ONCE"));
+            var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
+            Assert.True(h.OnServer(() => promo.Redeem(h.Server.Players.Single(p => p.PlayerName == "Player2"), "ONCE").ok));
             Assert.Contains("This code has been used up.", Redeem(h, "ONCE"));
             Assert.Contains("This code needs a quest you have not completed.", Redeem(h, "VETERAN"));
             Assert.Contains("This code has expired.", Redeem(h, "OLD"));
@@ -182,26 +183,15 @@ namespace Games.Tests
         [Fact]
         public void RadialEntriesOtherModsAddShowBesideTheJournalUnlessTheyHideThemselves()
         {
-            var h = Hosts.Start();
-            bool summoned = false;
-            System.Func<ArcanumLib.Gui.RadialMenu.RadialMenuItem> hidden = () => null;
-            System.Func<ArcanumLib.Gui.RadialMenu.RadialMenuItem> mount = () => new ArcanumLib.Gui.RadialMenu.RadialMenuItem { Label = "Summon", Icon = "mount", Action = () => summoned = true };
-            QuestJournalHotkeyHandler.ExtraItems.Add(hidden);
-            try
-            {
-                Assert.Contains("[dialog opened] QuestJournalGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
-                h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode);
-                QuestJournalHotkeyHandler.ExtraItems.Add(mount);
-                Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
-                var menu = Open<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h);
-                Assert.Equal(new[] { "book", "mount" }, menu.Items.Select(i => i.Icon));
-                h.Execute("click item-1");
-                Assert.True(summoned);
-                h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode);
-                h.Execute("click item-0");
-                Assert.NotNull(Open<QuestJournalGui>(h));
-            }
-            finally { QuestJournalHotkeyHandler.ExtraItems.Clear(); }
+            var h = Hosts.Start("admin");
+            // 001's mount entry hides itself while the player has no mount: the key opens the journal.
+            Assert.Contains("[dialog opened] QuestJournalGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
+            h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode);
+            h.Execute("/mount unlock Player1 scorpion");
+            h.Execute("tick 2");
+            Assert.Contains("[dialog opened] RadialMenuGui", h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode));
+            Assert.Equal(new[] { "book", "mount" }, Open<ArcanumLib.Gui.RadialMenu.RadialMenuGui>(h).Items.Select(i => i.Icon));
+            Assert.Contains("[dialog opened] QuestJournalGui", h.Execute("click item-0"));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using ArcanumLib.Helpers;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 
@@ -8,8 +9,9 @@ namespace VsQuest.Systems.Shop
     /// <summary>
     /// Client shop window opened by <see cref="OpenShopMessage"/>: the player's reputation and
     /// currencies, then one row per item (name, cost, lock/purchase state) with a buy button that
-    /// sends <see cref="BuyShopItemMessage"/> on the shop channel. The server answers a purchase
-    /// with a fresh OpenShopMessage, which recomposes the open window.
+    /// sends <see cref="BuyShopItemMessage"/> on the shop channel. After a buy the window asks
+    /// for its fresh contents with a buy message that names no item, which the server answers with
+    /// an OpenShopMessage that recomposes the open window.
     /// </summary>
     public class ShopGui : GuiDialog
     {
@@ -54,10 +56,11 @@ namespace VsQuest.Systems.Shop
                 $"{L(i < names.Length && !string.IsNullOrWhiteSpace(names[i]) ? names[i] : k)}: {(i < amounts.Length ? amounts[i] : 0)}"));
         }
 
-        /// <summary>The row text of one item: name, cost, and its lock or purchase state.</summary>
-        public static string RowText(ShopItemData item)
+        /// <summary>The row text of one item: name (the item's own where the shop gives none), cost, and its lock or purchase state.</summary>
+        public string RowText(ShopItemData item)
         {
-            string name = L(!string.IsNullOrWhiteSpace(item.DisplayName) ? item.DisplayName : !string.IsNullOrWhiteSpace(item.NameKey) ? item.NameKey : item.ItemCode);
+            string name = !string.IsNullOrWhiteSpace(item.DisplayName) ? L(item.DisplayName) : !string.IsNullOrWhiteSpace(item.NameKey) ? L(item.NameKey)
+                : CollectibleNameResolver.GetDisplayName(capi, item.ItemCode) ?? item.ItemCode;
             string cost = item.Cost > 0 ? $"{item.Cost} {L(item.CostCurrency ?? Localization.currencyShort)}" : L(Localization.itemFree);
             string state = item.IsLocked
                 ? (item.RequiredReputation > 0 ? L(Localization.itemRepLocked, 0, item.RequiredReputation) : L(Localization.itemLocked))
@@ -95,12 +98,14 @@ namespace VsQuest.Systems.Shop
             SingleComposer = composer.EndChildElements().Compose();
         }
 
-        /// <summary>Asks the server to buy the item; the answer is a case animation, a chat line or a refreshed shop.</summary>
+        /// <summary>Asks the server to buy the item (the answer is a case animation or a chat line), then for the shop's fresh contents;
+        /// a case's animation closes this window, so a case buy asks for none.</summary>
         public bool Buy(string itemCode)
         {
             var item = message.ShopItems?.FirstOrDefault(i => i?.ItemCode == itemCode);
-            capi.Network.GetChannel(ShopNetworkHandler.ChannelName)
-                .SendPacket(new BuyShopItemMessage { ShopId = message.ShopId, ItemCode = itemCode, Cost = item?.Cost ?? 0 });
+            var channel = capi.Network.GetChannel(ShopNetworkHandler.ChannelName);
+            channel.SendPacket(new BuyShopItemMessage { ShopId = message.ShopId, ItemCode = itemCode, Cost = item?.Cost ?? 0 });
+            if (item?.CasePoolNames == null || item.CasePoolNames.Length == 0) channel.SendPacket(new BuyShopItemMessage { ShopId = message.ShopId });
             return true;
         }
     }
