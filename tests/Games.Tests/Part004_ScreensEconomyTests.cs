@@ -139,7 +139,7 @@ namespace Games.Tests
         {
             var h = WithPromoCodes("{ \"settings\": { \"lockoutThreshold\": 4 }, \"codes\": [ { \"code\": \"VETERAN\", \"conditions\": { \"requiredQuests\": [ \"brinevan:wolfhunt\" ] } }, "
                 + "{ \"code\": \"OLD\", \"conditions\": { \"validUntil\": \"2001-01-01\" } }, { \"code\": \"ONCE\", \"maxUses\": 1 } ] }");
-            // Another player's redeem, as his window sends it (a player joined by join has no client); its one use is then gone.
+            // Another player's redeem: a player joined by join has no client, so the test runs what his window's message runs; its one use is then gone.
             h.Execute("join Player2");
             var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
             Assert.True(h.OnServer(() => promo.Redeem(h.Server.Players.Single(p => p.PlayerName == "Player2"), "ONCE").ok));
