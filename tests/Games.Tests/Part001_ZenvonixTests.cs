@@ -678,6 +678,9 @@ namespace Games.Tests
             // The quest zenvonix:karmaimport runs the action as it is accepted.
             Assert.Contains("[chat] Karma imported: 100 now + 250 old = 350", h.Execute("/avq quest start zenvonix:karmaimport") + h.Execute("tick 1"));
             h.Execute("/avq quest complete zenvonix:karmaimport");
+            // Started again on the same data folder, the player's entity comes back with the flag: the import is refused.
+            h = Host.Start(dataPath: h.Sapi.DataBasePath);
+            karma = ModServices.Get<CyterexServerMods.Modules.Karma.KarmaManager>();
             Assert.Contains("[chat] You have already imported your old karma.", h.Execute("/avq quest start zenvonix:karmaimport") + h.Execute("tick 1"));
             Assert.Equal(350, karma.GetPlayerKarmaPoints("player1uid"));
             Assert.Equal(350, h.Player.Entity.WatchedAttributes.GetInt("karmaPoints"));

@@ -1,5 +1,5 @@
 // Stand-in of the game's type Vintagestory.Common.GameDatabase: the world's save database; the stand-in keeps chunks and player data in memory
-// (the chunks come from the save game it is opened on and go back into it when the world is saved) and reads the save game from its file, a fresh copy each time.
+// (they come from the save game it is opened on and go back into it when the world is saved) and reads the save game from its file, a fresh copy each time.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -41,11 +41,14 @@ namespace Vintagestory.Common
         {
             lock (chunks) return chunks.Select(c => new Vintagestory.Common.Database.DbChunk { Position = new Vintagestory.Common.Database.ChunkPos { X = c.Key.Item1, Y = c.Key.Item2, Z = c.Key.Item3, Dimension = c.Key.Item4 }, Data = c.Value }).ToList();
         }
-        /// <summary>Opens the database on the save game: its saved chunks are the stored ones.</summary>
+        /// <summary>Every stored player's data by uid, as the save game keeps them.</summary>
+        internal Dictionary<string, byte[]> AllPlayers() { lock (players) return new Dictionary<string, byte[]>(players); }
+        /// <summary>Opens the database on the save game: its saved chunks and players' data are the stored ones.</summary>
         public void Open(Vintagestory.Server.SaveGame savegame)
         {
             saveGame = savegame;
             lock (chunks) { chunks.Clear(); foreach (var c in savegame?.Chunks ?? new List<Vintagestory.Common.Database.DbChunk>()) chunks[(c.Position.X, c.Position.Y, c.Position.Z, c.Position.Dimension)] = c.Data; }
+            lock (players) { players.Clear(); foreach (var p in savegame?.Players ?? new Dictionary<string, byte[]>()) players[p.Key] = p.Value; }
         }
         public Vintagestory.Server.SaveGame GetSaveGame() => saveGame == null ? null : new Vintagestory.Server.SaveGame(saveGame.FilePath);
         public void StoreSaveGame(Vintagestory.Server.SaveGame savegame) { saveGame = savegame; savegame?.Save(); }

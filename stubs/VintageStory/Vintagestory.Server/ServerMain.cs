@@ -153,11 +153,20 @@ namespace Vintagestory.Server
             plr.ServerDataNative = KnownPlayerData.TryGetValue(uid, out var known) ? known : new ServerPlayerData { PlayerUID = uid };
             plr.ServerDataNative.LastKnownPlayername = name; plr.ServerDataNative.RoleCode = roleCode;
             KnownPlayerData[uid] = plr.ServerDataNative;
-            plr.WorldDataNative = new ServerWorldPlayerData { PlayerUID = uid };
+            // A player who was here before gets back the world data the world database keeps: mod data, game mode, entity and inventories.
+            var stored = chunkThread.gameDatabase.GetPlayerData(uid);
+            var worldData = stored == null ? new ServerWorldPlayerData { PlayerUID = uid } : SerializerUtil.Deserialize<ServerWorldPlayerData>(stored);
+            plr.WorldDataNative = worldData;
             plr.WorldDataNative.PlayerUID = uid;
             plr.InventoryManagerNative = new Vintagestory.Common.PlayerInventoryManager(uid, ServerApi);
             plr.Entity = new EntityPlayer { PlayerUID = uid, Properties = new EntityProperties { Code = new AssetLocation("player") } };
             plr.Entity.Pos.SetFrom(DefaultSpawnPosition); plr.Entity.ServerPos.SetFrom(DefaultSpawnPosition);
+            if (worldData.EntityPlayerSerialized != null) using (var reader = new BinaryReader(new MemoryStream(worldData.EntityPlayerSerialized))) plr.Entity.FromBytes(reader, false);
+            foreach (var inv in plr.InventoryManagerNative.Inventories.Values.OfType<InventoryBase>())
+                if (worldData.InventoriesSerialized.TryGetValue(inv.InventoryID, out var invBytes)) inv.FromTreeAttributes(TreeAttribute.CreateFromBytes(invBytes));
+            worldData.EntityPlayer = plr.Entity; worldData.inventories = plr.InventoryManagerNative.Inventories;
+            var mode = worldData.CurrentGameMode;
+            Connection.SendToPlayer(plr, () => { if (Connection.Client?.Player is IPlayer p) p.WorldData.CurrentGameMode = mode; });
             // A player picks up items and takes damage (the player entity's "collectitems" and "health" behaviors).
             plr.Entity.AddBehavior(new Vintagestory.GameContent.EntityBehaviorCollectEntities(plr.Entity));
             var health = new Vintagestory.GameContent.EntityBehaviorHealth(plr.Entity);
@@ -174,6 +183,7 @@ namespace Vintagestory.Server
         {
             plr.ConnectionState = EnumClientState.Offline;
             EventManager.TriggerPlayerLeave(plr);
+            StorePlayerData(plr);
             Players.Remove(plr);
             if (plr.Entity != null) DespawnEntity(plr.Entity, new EntityDespawnData { Reason = EnumDespawnReason.Disconnect });
         }
@@ -248,9 +258,18 @@ namespace Vintagestory.Server
             var copies = All.Select(c => c.Clone()).ToList();
             Connection.SendToClient(() => Connection.Client?.ReceiveClaims(copies));
         }
+        /// <summary>Writes the player's world data, its entity and inventories as they are now, to the world database.</summary>
+        void StorePlayerData(ServerPlayer plr)
+        {
+            var data = (ServerWorldPlayerData)plr.WorldDataNative;
+            data.BeforeSerialization();
+            chunkThread.gameDatabase.SetPlayerData(plr.PlayerUID, SerializerUtil.Serialize(data));
+        }
         public void Save()
         {
             EventManager.TriggerGameWorldSave();
+            foreach (var plr in Players) StorePlayerData(plr);
+            SaveGameNative.Players = chunkThread.gameDatabase.AllPlayers();
             SaveGameNative.Blocks = BlockIds.Select(kv =>
             {
                 var be = GetBlockEntity(kv.Key); var tree = new TreeAttribute(); be?.ToTreeAttributes(tree);

@@ -24,11 +24,11 @@ namespace Vintagestory.Server
         public string LanguageCode => "en";
         public ServerPlayerData ServerDataNative;
         public IServerPlayerData ServerData => ServerDataNative;
-        readonly Dictionary<string, byte[]> moddata = new Dictionary<string, byte[]>();
         public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => Server.SendToClient(this, groupId, message, chatType, data);
         public void SendIngameError(string code, string message = null, params object[] langparams) => Server.SendIngameErrorToClient(this, code, message ?? Lang.Get("ingameerror-" + code, langparams));
         public void Disconnect(string message = null) => Server.Disconnect(this, message);
-        public void SetModdata(string key, byte[] data) { if (data == null) moddata.Remove(key); else moddata[key] = data; }
-        public byte[] GetModdata(string key) => moddata.TryGetValue(key, out var d) ? d : null;
+        // The player's mod data is kept in its world data, saved with the world.
+        public void SetModdata(string key, byte[] data) { var wd = (ServerWorldPlayerData)WorldDataNative; if (data == null) wd.RemoveModdata(key); else wd.SetModdata(key, data); }
+        public byte[] GetModdata(string key) => ((ServerWorldPlayerData)WorldDataNative).GetModdata(key);
     }
 }
