@@ -41,22 +41,19 @@ namespace Games.Tests
         static int Tokens(Host h) => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i).Distinct()
             .Where(s => s?.Itemstack?.Collectible?.Code?.ToString() == "brinevan:questtoken").Sum(s => s.StackSize);
 
-        /// <summary>The player's next join: the stand-in keeps no player's completed quests over a restart, and no line joins the player again.</summary>
-        static void Rejoin(Host h) => h.OnServer(() => ((ServerEventManager)h.Sapi.EventNative).TriggerPlayerJoin(h.Player));
-
         [Fact]
         public void MigrationRunsOncePerPlayerAfterTheQuestIsDone()
         {
             var h = Hosts.Start();
-            Rejoin(h);
             Assert.Equal(0, Tokens(h));
             h.Execute("/avq quest start brinevan:wolfhunt");
             h.Execute("/avq quest complete brinevan:wolfhunt");
             int rewarded = Tokens(h);
-            Rejoin(h);
+            // The next join: the host started again on the same data folder.
+            h = Host.Start(dataPath: h.Sapi.DataBasePath);
             Assert.Equal(rewarded + 5, Tokens(h));
             Assert.True(h.Player.Entity.WatchedAttributes.GetBool("brinevan:quest-migration:wolfhunt-badge"));
-            Rejoin(h);
+            h = Host.Start(dataPath: h.Sapi.DataBasePath);
             Assert.Equal(rewarded + 5, Tokens(h));
         }
 
