@@ -87,6 +87,9 @@ namespace GameHost
             assets.AddFolder(Path.Combine(RepositoryRoot(), "stubs", "VintageStory", "assets"));
             assets.AddFolder(Path.Combine(RepositoryRoot(), "stubs", "RPVoiceChat", "assets"));
             foreach (var part in Directory.GetDirectories(RepositoryRoot(), "0*_*").OrderBy(d => d)) assets.AddFolder(Path.Combine(part, "assets"));
+            // The content mods in the data folder's Mods folder (each its assets), as the game loads a data folder's mods.
+            string userMods = Path.Combine(dataPath, "Mods");
+            if (Directory.Exists(userMods)) foreach (var mod in Directory.GetDirectories(userMods).OrderBy(d => d)) assets.AddFolder(Path.Combine(mod, "assets"));
             foreach (var a in assets.AllAssets.Values.Where(a => a.Location.Path == "lang/en.json")) Lang.Load(a.Location.Domain, a.ToText());
 
             Server = new ServerMain(Connection) { Logger = new LoggerBase("Server") };
@@ -118,6 +121,7 @@ namespace GameHost
             {
                 var events = (ServerEventManager)Sapi.EventNative;
                 Sapi.CurrentRunPhase = EnumServerRunPhase.GameReady;
+                Server.LoadItemCodes();
                 events.TriggerSaveGameLoaded();
                 events.TriggerRunPhase(EnumServerRunPhase.WorldReady);
                 events.TriggerRunPhase(EnumServerRunPhase.GameReady);

@@ -135,12 +135,14 @@ namespace Games.Tests
         {
             var h = Loom(out var be);
             h.Execute("use 10 100 10");
+            // The pattern and the parts go in through the window's slots: the game's slot click with the held stack.
             h.Execute("hold talvovex:pattern-buccaneer");
-            h.Execute("inv 10 100 10");
-            h.Execute("put 0");
+            h.Execute("click slotpat");
+            h.Execute("tick 4");                                // the window's refresh tick adds the recipe's material slots
             h.Execute("hold talvovex:cloth-velvet 4");
-            h.Execute("craft game:flaxtwine 2");
-            h.Execute("click autofill");
+            h.Execute("click slot0");
+            h.Execute("hold game:flaxtwine 2");
+            h.Execute("click slot1");
             h.Execute("click sew");
             Assert.True(be.Sewing, be.LastDeny + h.OutputSince(0));
             Assert.Contains("[chat] Sewn: Buccaneer Hat", h.Execute("tick 50"));
@@ -295,21 +297,28 @@ namespace Games.Tests
         [Fact]
         public void StacksOfMovedCodesResolveToTheNewItems()
         {
-            var h = Hosts.Start();
-            // The world keeps items of codes that no mod registers any more, as the game does for old saves.
-            foreach (var old in new[] { "cyterexcontraptions:pattern-buccaneer", "talvovex:clothes-head-tricorn", "cyterexcontraptions:cloth-velvet" })
-                h.Server.Items.Add(new Item { Code = new AssetLocation(old), ItemId = h.Server.Items.Count, IsMissing = true });
-            ItemStack Load(string code)
-            {
-                var st = new ItemStack(h.Server.GetItem(new AssetLocation(code)));
-                st = new ItemStack(st.ToBytes());
-                st.ResolveBlockOrItem(h.Server);
-                return st;
-            }
-            Assert.Equal("talvovex:pattern-buccaneer", Load("cyterexcontraptions:pattern-buccaneer").Collectible.Code.ToString());
-            Assert.Equal("talvovex:clothes-head-buccaneer-hat", Load("talvovex:clothes-head-tricorn").Collectible.Code.ToString());
-            Assert.Equal(h.Server.GetItem(new AssetLocation("talvovex:clothes-head-buccaneer-hat")).Id, Load("talvovex:clothes-head-tricorn").Id);
-            Assert.Equal("cyterexcontraptions:cloth-velvet", Load("cyterexcontraptions:cloth-velvet").Collectible.Code.ToString());
+            // The old mod, a content mod in the data folder's Mods, had the pattern in its own domain; the world is saved with one in a loom.
+            string data = Path.Combine(Path.GetTempPath(), "talvovex-" + System.Guid.NewGuid().ToString("N"));
+            string oldMod = Path.Combine(data, "Mods", "cyterexcontraptions");
+            Directory.CreateDirectory(Path.Combine(oldMod, "assets", "cyterexcontraptions", "itemtypes"));
+            File.WriteAllText(Path.Combine(oldMod, "assets", "cyterexcontraptions", "itemtypes", "pattern.json"), "{ \"code\": \"pattern-buccaneer\", \"maxstacksize\": 1 }");
+            var h = Host.Start(data);
+            TailoringRecipes.Reload(h.Sapi); TailoringRecipes.Reload(h.Capi);
+            h.Execute("place talvovex:tailoringloom-north 10 100 10");
+            h.Execute("use 10 100 10");
+            h.Execute("hold cyterexcontraptions:pattern-buccaneer");
+            h.Execute("click slotpat");
+            Assert.Contains("0: cyterexcontraptions:pattern-buccaneer x1", h.Execute("inv 10 100 10"));
+            h.Stop();
+
+            // Without the old mod, the saved code has no item: the world keeps the stack, and the loom loads holding the new pattern.
+            Directory.Delete(oldMod, true);
+            var again = Host.Start(data);
+            TailoringRecipes.Reload(again.Sapi); TailoringRecipes.Reload(again.Capi);
+            Assert.Contains("0: talvovex:pattern-buccaneer x1", again.Execute("inv 10 100 10"));
+            again.Execute("use 10 100 10");                     // the client's loom has it too
+            again.Execute("tick 4");
+            Assert.Contains("GuiElementStaticText \"Buccaneer Hat\"", again.Execute("dialog"));
         }
 
         // ---------- config, loot and trade ----------

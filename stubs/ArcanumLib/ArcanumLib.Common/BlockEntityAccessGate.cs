@@ -22,7 +22,7 @@ namespace ArcanumLib.Common
         }
 
         /// <summary>Packet ids below 1000 that are inventory slot packets of the engine.</summary>
-        public static bool IsInventoryPacket(int packetId) => packetId == InventoryNetworkUtil.MoveItemstack;
+        public static bool IsInventoryPacket(int packetId) => packetId == InventoryNetworkUtil.ActivateInventorySlot || packetId == InventoryNetworkUtil.MoveItemstack;
 
         /// <summary>The player may use the inventory when they have access to the block and have opened it.</summary>
         public static bool CanUseInventory(ICoreServerAPI sapi, IServerPlayer player, BlockPos pos, IInventory inventory, string modid)

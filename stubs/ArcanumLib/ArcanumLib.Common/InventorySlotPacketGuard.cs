@@ -7,11 +7,15 @@ namespace ArcanumLib.Common
 {
     public static class InventorySlotPacketGuard
     {
-        /// <summary>A move must read whole, name slots that exist, move a positive quantity, and run between the given
-        /// inventory and one of the player's own inventories (or within the given inventory).</summary>
+        /// <summary>A slot click must read whole and name a slot of the given inventory; a move must read whole, name slots
+        /// that exist, move a positive quantity, and run between the given inventory and one of the player's own inventories
+        /// (or within the given inventory).</summary>
         public static bool IsValid(IPlayer player, IInventory inventory, int packetId, byte[] data)
         {
             if (player?.InventoryManager == null || inventory == null) return false;
+            if (packetId == InventoryNetworkUtil.ActivateInventorySlot)
+                return InventoryNetworkUtil.TryReadClick(data, out var click) && click.TargetInventoryId == inventory.InventoryID
+                    && click.TargetSlot >= 0 && click.TargetSlot < inventory.Count;
             if (packetId != InventoryNetworkUtil.MoveItemstack) return false;
             if (!InventoryNetworkUtil.TryReadMove(data, out var si, out int ss, out var ti, out int ts, out int q) || q <= 0) return false;
             if (si != inventory.InventoryID && ti != inventory.InventoryID) return false;

@@ -22,8 +22,8 @@ namespace Vintagestory.API.Client
         void SendBlockEntityPacket(int x, int y, int z, int packetId, byte[] data = null) => SendBlockEntityPacket(new BlockPos(x, y, z), packetId, data);
         void SendBlockEntityPacket<T>(BlockPos pos, int packetId, T data) => SendBlockEntityPacket(pos, packetId, SerializerUtil.Serialize(data));
         void SendEntityPacket(long entityid, int packetId, byte[] data = null);
-        // Slot packets of the engine's item slot elements: the client's network hands SendPacketClient's to the server; a block entity's slot packet is sent nowhere.
-        void SendBlockEntityPacket(int x, int y, int z, object packet) { }
+        // Slot packets of the engine's item slot elements: the client's network hands SendPacketClient's to the server; a block entity's slot packet goes to the block entity as its packet id and bytes.
+        void SendBlockEntityPacket(int x, int y, int z, object packet) => SendBlockEntityPacket(new BlockPos(x, y, z), ((Packet_Client)packet).Id, Packet_ClientSerializer.SerializeToBytes((Packet_Client)packet));
         void SendPacketClient(object packetClient) { }
     }
 }

@@ -53,7 +53,8 @@ namespace Vintagestory.API.Common
                 ? (Class == EnumItemClass.Block ? resolver.GetBlock(new AssetLocation(CodeForResolve)) : resolver.GetItem(new AssetLocation(CodeForResolve)))
                 : (Class == EnumItemClass.Block ? resolver.GetBlock(Id) : resolver.GetItem(Id));
             if (c == null) return false;
-            Collectible = c; Id = c.Id;
+            // Resolved, the stack goes by its id from here on, as in the game (a patch may re-point it).
+            Collectible = c; Id = c.Id; CodeForResolve = null;
             return true;
         }
         public ItemStack Clone()

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Common.InventoryNetworkUtil: the handler of an inventory's slot packets. In raw bytes the stand-in knows one packet, MoveItemstack (id 8): source inventory id, source slot, target inventory id, target slot, quantity (BinaryWriter); both inventories must be open for the player.
+// Stand-in of the game's type Vintagestory.Common.InventoryNetworkUtil: the handler of an inventory's slot packets. In raw bytes the stand-in knows two packets: a slot click, ActivateInventorySlot (id 7), in the game's form (its Packet_Client's bytes), and MoveItemstack (id 8): source inventory id, source slot, target inventory id, target slot, quantity (BinaryWriter); both inventories must be open for the player.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,7 @@ namespace Vintagestory.Common
 {
     public class InventoryNetworkUtil : IInventoryNetworkUtil
     {
+        public const int ActivateInventorySlot = 7;
         public const int MoveItemstack = 8;
         public readonly InventoryBase Inventory;
         public InventoryNetworkUtil(InventoryBase inventory) { Inventory = inventory; }
@@ -94,8 +95,18 @@ namespace Vintagestory.Common
             catch (EndOfStreamException) { return false; }
         }
 
+        /// <summary>Reads a slot click from its bytes (the game's Packet_Client); false when they hold none.</summary>
+        public static bool TryReadClick(byte[] data, out Packet_ActivateInventorySlot click)
+        {
+            click = null;
+            try { click = Packet_ClientSerializer.DeserializeBuffer(data ?? Array.Empty<byte>(), data?.Length ?? 0, new Packet_Client()).ActivateInventorySlot; }
+            catch (ProtoBuf.ProtoException) { }
+            return click != null;
+        }
+
         public object HandleClientPacket(IPlayer player, int packetId, byte[] data)
         {
+            if (packetId == ActivateInventorySlot) return TryReadClick(data, out var click) ? HandleClientPacket(player, packetId, new Packet_Client { Id = packetId, ActivateInventorySlot = click }) : null;
             if (packetId != MoveItemstack || !TryReadMove(data, out var si, out int ss, out var ti, out int ts, out int q)) return null;
             var invs = player.InventoryManager.Inventories;
             if (!invs.TryGetValue(si, out var src) || !invs.TryGetValue(ti, out var dst)) return null;

@@ -1,5 +1,5 @@
-// Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, entity id counter, land claims, placed blocks (with their block entities' trees)
-// and the world database's chunks (their entities), kept in a file of the data folder.
+// Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, entity id counter, item codes, land claims, placed blocks (with their block
+// entities' trees) and the world database's chunks (their entities), kept in a file of the data folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +18,8 @@ namespace Vintagestory.Server
     public class SaveGame : ISaveGame
     {
         public long LastEntityId;
+        /// <summary>The world's item codes as last saved (the game keeps them as its item id mapping).</summary>
+        public List<string> ItemCodes;
         /// <summary>The placed blocks as last saved: position, block code, block entity class and tree bytes.</summary>
         public List<SavedBlock> Blocks;
         /// <summary>The server's land claims as last saved.</summary>
@@ -35,6 +37,7 @@ namespace Vintagestory.Server
             this.path = path;
             var saved = File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Saved>(File.ReadAllText(path)) : new Saved();
             LastEntityId = saved.LastEntityId;
+            ItemCodes = saved.ItemCodes ?? new List<string>();
             Blocks = saved.Blocks ?? new List<SavedBlock>();
             LandClaims = saved.LandClaims ?? new List<LandClaim>();
             Chunks = saved.Chunks ?? new List<Vintagestory.Common.Database.DbChunk>();
@@ -43,9 +46,9 @@ namespace Vintagestory.Server
         public void StoreData(string name, byte[] value) { lock (data) { if (value == null) data.Remove(name); else data[name] = value; } }
         public IDictionary<string, byte[]> ModData { get => data; set => data = value; }
         public byte[] GetData(string name) { lock (data) return data.TryGetValue(name, out var d) ? d : null; }
-        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, ModData = new Dictionary<string, byte[]>(data) }));
-        /// <summary>The file's form: the entity id counter, the placed blocks, the claims, the chunks and the mod data.</summary>
-        class Saved { public long LastEntityId; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> ModData; }
+        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, ItemCodes = ItemCodes, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, ModData = new Dictionary<string, byte[]>(data) }));
+        /// <summary>The file's form: the entity id counter, the item codes, the placed blocks, the claims, the chunks and the mod data.</summary>
+        class Saved { public long LastEntityId; public List<string> ItemCodes; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> ModData; }
         /// <summary>One placed block: its position, code, and its block entity's class and tree (in the tree's byte form), if it has one.</summary>
         public class SavedBlock { public int X, Y, Z, Dimension; public string Code, EntityClass; public byte[] Tree; }
     }

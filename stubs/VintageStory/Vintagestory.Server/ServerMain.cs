@@ -267,6 +267,7 @@ namespace Vintagestory.Server
             }
             SaveGameNative.Chunks = chunkThread.gameDatabase.AllChunks();
             SaveGameNative.LandClaims = All.Select(c => c.Clone()).ToList();
+            SaveGameNative.ItemCodes = Items.Where(i => i != null).Select(i => i.Code.ToString()).ToList();
             SaveGameNative.Save();
         }
 
@@ -366,6 +367,13 @@ namespace Vintagestory.Server
                     try { LoadEntity(entity, WorldMap.ChunkIndex3D(entity.Pos)); } finally { LoadingFromChunk = false; }
                 }
             EventManager.TriggerChunkColumnLoaded(new Vec2i(cx, cz), Array.Empty<IWorldChunk>());
+        }
+        /// <summary>As the game does with an old save's item mapping: an item code the saved world had that no mod registers any more gets a missing item
+        /// (IsMissing), so the saved stacks of it load.</summary>
+        public void LoadItemCodes()
+        {
+            foreach (var code in SaveGameNative.ItemCodes)
+                if (GetItem(new AssetLocation(code)) == null) Items.Add(new Item { Code = new AssetLocation(code), ItemId = Items.Count, IsMissing = true });
         }
         /// <summary>Places the save game's blocks back, as their chunks load: each block entity is made from its saved tree (FromTreeAttributes), then initialized; the client is sent each block.</summary>
         public void LoadBlocks()
