@@ -708,10 +708,28 @@ namespace GameHost
             return comp.GetType().Name + size;
         }
 
+        // An element's state after its place: a checkbox's or switch's on/off, a disabled control's "disabled".
+        static string State(GuiElement el)
+        {
+            var t = el.GetType();
+            return (t.GetField("On")?.GetValue(el) is bool on ? (on ? " on" : " off") : "") + (t.GetField("Enabled")?.GetValue(el) is false ? " disabled" : "");
+        }
+
+        // A list's rows as shown, each its label and place, the picked one marked.
+        static IEnumerable<string> Rows(GuiElement el)
+        {
+            var t = el.GetType();
+            if (!t.IsGenericType || t.GetGenericTypeDefinition() != typeof(ArcanumLib.Gui.Controls.ArcanumList<>)) yield break;
+            var items = (System.Collections.IList)t.GetField("Items").GetValue(el);
+            int height = (int)GuiElement.scaled((int)t.GetField("RowHeight").GetValue(el)), picked = (int)t.GetField("SelectedIndex").GetValue(el);
+            for (int i = 0; i < (items?.Count ?? 0); i++)
+                yield return "row " + i + " \"" + t.GetMethod("Label").Invoke(el, new object[] { i }) + "\" " + (int)el.Bounds.renderX + "," + (int)(el.Bounds.renderY + i * height) + " " + (int)el.Bounds.InnerWidth + "x" + height + (i == picked ? " picked" : "");
+        }
+
         // The inventory slots that a slot grid shows: its chosen ones, else all.
         static int[] ShownSlots(GuiElementItemSlotGridBase grid) => (grid as GuiElementItemSlotGrid)?.SelectiveSlots ?? Enumerable.Range(0, grid.inventory.Count).ToArray();
 
-        /// <summary>Lists the shown dialogs, the topmost first, with each element's key, kind, text and bounds on the screen, and a rich text's components.</summary>
+        /// <summary>Lists the shown dialogs, the topmost first, with each element's key, kind, text, bounds on the screen and state, and a rich text's components or a list's rows.</summary>
         public void ShowDialogs() => OnClient(() =>
         {
             foreach (var dialog in ShownDialogs())
@@ -720,8 +738,9 @@ namespace GameHost
                 foreach (var (key, el) in Elements(dialog))
                 {
                     var b = el.Bounds;
-                    Print("  " + (key ?? "-") + " " + el.GetType().Name + (Text(el) is string text ? " \"" + text + "\"" : "") + (b == null ? "" : $" {(int)b.renderX},{(int)b.renderY} {(int)b.InnerWidth}x{(int)b.InnerHeight}"));
+                    Print("  " + (key ?? "-") + " " + el.GetType().Name + (Text(el) is string text ? " \"" + text + "\"" : "") + (b == null ? "" : $" {(int)b.renderX},{(int)b.renderY} {(int)b.InnerWidth}x{(int)b.InnerHeight}") + State(el));
                     if (el is GuiElementRichtext rich) foreach (var comp in rich.Components) Print("    " + Component(comp));
+                    foreach (var row in Rows(el)) Print("    " + row);
                 }
             }
         });

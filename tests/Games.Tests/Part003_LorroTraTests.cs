@@ -146,6 +146,10 @@ namespace Games.Tests
             var h = Hosts.Start("suplayer");
             Bob(h);
             Open(h);
+            // The window sends every cell clicked, 4 pixels a chunk zoomed out: the server refuses more than 4096 at once.
+            for (int i = 0; i < 4; i++) Click(h, "zoomout");
+            Create(h, "Huge", Enumerable.Range(0, 4097).Select(i => (i % 65 - 32, i / 65 - 32)).ToArray());
+            Assert.Equal("At most 4096 chunks at once", Status(h));
             Create(h, "Big", Enumerable.Range(0, 11).Select(i => (i, 0)).ToArray());
             Assert.Equal("11 more chunks would pass your limit (0 of 10 used)", Status(h));
             Create(h, "Far", (17, 0));
@@ -162,8 +166,6 @@ namespace Games.Tests
             for (int i = 0; i < 3; i++) Create(h, "C" + i, (2 * i, -5));
             Create(h, "C3", (6, -5));
             Assert.Equal("You may have at most 3 claims", Status(h));
-            // The window selects at most the cells of its map: only a cheating client asks for more than 4096 chunks.
-            Assert.Equal("error-toomanychunks", Act(h, h.Player, ClaimActionKind.AddChunks, chunks: Enumerable.Range(0, 4097).Select(i => K(i % 64, i / 64)).ToArray()).LangKey);
         }
 
         [Fact]
@@ -277,6 +279,7 @@ namespace Games.Tests
             Assert.True(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));
             Click(h, "extend");
             Assert.Equal("Lease of Bob extended by 2 days", Status(h));
+            Assert.Contains("row 0 \"Bob, 4 days left\"", h.Execute("dialog"));     // the tenants list
             Confirm(h, "evict");
             Assert.Equal("Bob evicted", Status(h));
             Assert.False(Claim(h, "Shop").PermittedPlayerUids.ContainsKey("bobuid"));
