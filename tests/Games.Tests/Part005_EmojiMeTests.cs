@@ -160,11 +160,10 @@ namespace Games.Tests
             var host = Start();
             try
             {
-                // The client asks only for the images of the packs the server sent: the test asks the client's assets for another.
-                var location = new AssetLocation("emojime:textures/emojis/pack/zz/none.svg");
-                Assert.Null(host.Capi.Assets.TryGet(location));
-                Assert.Null(host.Capi.Assets.TryGet(location));
-                host.Pump();
+                // A raw icon tag in chat names a pack image the server has not got: the chat asks for it as it draws the icon.
+                host.Execute("say <icon path=\"emojime:emojis/pack/zz/none.svg\"></icon>");
+                host.Execute("say <icon path=\"emojime:emojis/pack/zz/none.svg\"></icon>");
+                host.Tick(2);
                 Assert.Single(host.Output, l => l == "[Server Warning] [EmojiMe] Player1 asked for unknown emoji textures/emojis/pack/zz/none.svg");
                 // Other emojime assets are looked up as usual.
                 Assert.NotNull(host.Capi.Assets.TryGet(new AssetLocation("emojime:config/smileys.json")));
