@@ -30,9 +30,9 @@ namespace Games.Tests
         /// <summary>The held stack put away in hotbar slot 5, so the hand is empty.</summary>
         static void EmptyHand(Host h) { h.Execute("inv hotbar"); h.Execute("put 5"); }
 
-        static Host WithCase(string block = Case, string held = "universaldisplaylib:trinket", int n = 2)
+        static Host WithCase(string block = Case, string held = "universaldisplaylib:trinket", int n = 2, string data = null)
         {
-            var h = Hosts.Start();
+            var h = Host.Start(data);
             h.Execute($"place {block} {At.X} {At.Y} {At.Z}");
             h.Execute($"/tp {At.X} {At.Y} {At.Z + 2}");
             if (held != null) h.Execute($"hold {held} {n}");
@@ -175,12 +175,18 @@ namespace Games.Tests
         [Fact]
         public void PlacementGhostFollowsTheAimedCell()
         {
-            var h = WithCase();
+            string dir = Path.Combine(Path.GetTempPath(), "udl-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "ModConfig"));
+            File.WriteAllText(Path.Combine(dir, "ModConfig", UniversalDisplayLibConfig.FileName), "{\"PlacementGhost\": true}");
+            var h = WithCase(data: dir);
             Click(h, "0-4-4");
             Click(h, "0-8-8", "look");
-            // The ghost is drawn on the render frame, which the stand-in's renderer leaves empty: the test renders one.
-            var ghost = new PlacementGhostRenderer(h.Capi);
-            ghost.OnRenderFrame(0.05f, EnumRenderStage.Opaque);
+            h.Execute("keys ctrl");
+            Assert.DoesNotContain("Placement rotation", h.Execute("wheel -1"));   // the ghost shows it
+            h.Execute("keys");
+            h.Tick(1);
+            // The mod registers the ghost and each frame renders it; its pose is not printed: the test reads the registered renderer.
+            var ghost = ((Vintagestory.Client.NoObf.ClientEventManager)h.Capi.Event).Renderers.Select(r => r.renderer).OfType<PlacementGhostRenderer>().Single();
             Assert.Equal("0-8-8", ghost.LastSlotId);
             Assert.NotNull(ghost.LastMatrix);
         }
