@@ -1,5 +1,7 @@
 // Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, entity id counter, land claims, placed blocks (with their block entities' trees)
 // and the world database's chunks (their entities) and players' world data, kept in a file of the data folder.
+// Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, entity id counter, item codes, land claims, placed blocks (with their block
+// entities' trees) and the world database's chunks (their entities), kept in a file of the data folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +20,8 @@ namespace Vintagestory.Server
     public class SaveGame : ISaveGame
     {
         public long LastEntityId;
+        /// <summary>The world's item codes as last saved (the game keeps them as its item id mapping).</summary>
+        public List<string> ItemCodes;
         /// <summary>The placed blocks as last saved: position, block code, block entity class and tree bytes.</summary>
         public List<SavedBlock> Blocks;
         /// <summary>The server's land claims as last saved.</summary>
@@ -37,6 +41,7 @@ namespace Vintagestory.Server
             this.path = path;
             var saved = File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Saved>(File.ReadAllText(path)) : new Saved();
             LastEntityId = saved.LastEntityId;
+            ItemCodes = saved.ItemCodes ?? new List<string>();
             Blocks = saved.Blocks ?? new List<SavedBlock>();
             LandClaims = saved.LandClaims ?? new List<LandClaim>();
             Chunks = saved.Chunks ?? new List<Vintagestory.Common.Database.DbChunk>();
@@ -49,6 +54,9 @@ namespace Vintagestory.Server
         public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, Players = Players, ModData = new Dictionary<string, byte[]>(data) }));
         /// <summary>The file's form: the entity id counter, the placed blocks, the claims, the chunks, the players' data and the mod data.</summary>
         class Saved { public long LastEntityId; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> Players; public Dictionary<string, byte[]> ModData; }
+        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, ItemCodes = ItemCodes, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, ModData = new Dictionary<string, byte[]>(data) }));
+        /// <summary>The file's form: the entity id counter, the item codes, the placed blocks, the claims, the chunks and the mod data.</summary>
+        class Saved { public long LastEntityId; public List<string> ItemCodes; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> ModData; }
         /// <summary>One placed block: its position, code, and its block entity's class and tree (in the tree's byte form), if it has one.</summary>
         public class SavedBlock { public int X, Y, Z, Dimension; public string Code, EntityClass; public byte[] Tree; }
     }
