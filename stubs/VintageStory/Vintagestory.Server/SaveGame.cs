@@ -1,7 +1,5 @@
-// Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, entity id counter, land claims, placed blocks (with their block entities' trees)
-// and the world database's chunks (their entities) and players' world data, kept in a file of the data folder.
 // Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, entity id counter, item codes, land claims, placed blocks (with their block
-// entities' trees) and the world database's chunks (their entities), kept in a file of the data folder.
+// entities' trees) and the world database's chunks (their entities) and players' world data, kept in a file of the data folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -51,12 +49,9 @@ namespace Vintagestory.Server
         public void StoreData(string name, byte[] value) { lock (data) { if (value == null) data.Remove(name); else data[name] = value; } }
         public IDictionary<string, byte[]> ModData { get => data; set => data = value; }
         public byte[] GetData(string name) { lock (data) return data.TryGetValue(name, out var d) ? d : null; }
-        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, Players = Players, ModData = new Dictionary<string, byte[]>(data) }));
-        /// <summary>The file's form: the entity id counter, the placed blocks, the claims, the chunks, the players' data and the mod data.</summary>
-        class Saved { public long LastEntityId; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> Players; public Dictionary<string, byte[]> ModData; }
-        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, ItemCodes = ItemCodes, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, ModData = new Dictionary<string, byte[]>(data) }));
-        /// <summary>The file's form: the entity id counter, the item codes, the placed blocks, the claims, the chunks and the mod data.</summary>
-        class Saved { public long LastEntityId; public List<string> ItemCodes; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> ModData; }
+        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, ItemCodes = ItemCodes, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, Players = Players, ModData = new Dictionary<string, byte[]>(data) }));
+        /// <summary>The file's form: the entity id counter, the item codes, the placed blocks, the claims, the chunks, the players' data and the mod data.</summary>
+        class Saved { public long LastEntityId; public List<string> ItemCodes; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> Players; public Dictionary<string, byte[]> ModData; }
         /// <summary>One placed block: its position, code, and its block entity's class and tree (in the tree's byte form), if it has one.</summary>
         public class SavedBlock { public int X, Y, Z, Dimension; public string Code, EntityClass; public byte[] Tree; }
     }
