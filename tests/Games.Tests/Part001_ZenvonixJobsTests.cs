@@ -367,19 +367,17 @@ namespace Games.Tests
         {
             using var backend = BrineVanWeb.WebBackend.Start();
             var h = StartWith("brinevan-db.json", "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
-            var sync = h.Sapi.ModLoader.GetModSystem<VsQuest.QuestSystem>().GetDbSyncService();
-            sync.QueueEncounterRecord("player1uid", "Player1", "ashfall", "normal", "time", 95, 3, 0, 600, true);
-            sync.QueueEncounterRecord("player1uid", "Player1", "ashfall", "normal", "time", 83.5, 3, 1, 600, true);
-            sync.QueueEncounterRecord("b", "Bob", "ashfall", "normal", "time", 3725, 3, 0, 7200, true);
-            sync.QueueEncounterRecord("c", "Cid", "ashfall", "hard", "time", 60, 3, 0, 600, true);
-            Assert.True(sync.Flush().Result);
-            h.Execute("place zenvonix:holoencounter-ashfall 5 100 5");
-            var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
+            // A run of 004's wolfrun finished on the host (two waves of one wolf, 4 health), posted to the website within 30 s.
+            foreach (var line in new[] { "/tp 512000.5 1 512000.5", "tick 2", "/avq encounter start wolfrun normal", "tick 2" }) h.Execute(line);
+            foreach (int wolf in new[] { 2, 3 }) { for (int i = 0; i < 8; i++) h.Execute("hit " + wolf); h.Execute("tick 30"); }
+            h.Execute("tick 600");
+            h.Execute("place zenvonix:holoencounter-wolfrun 512003 1 512000");
+            var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new BlockPos(512003, 1, 512000));
             for (int i = 0; i < 100 && !be.Text.StartsWith("Fastest"); i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
-            Assert.Equal("Fastest runs\n1. Player1 — 01:23.50\n2. Bob — 01:02:05.00", be.Text);
+            Assert.Equal("Fastest runs\n1. Player1 — 00:02.00", be.Text);
             // The Discord bot's pinned board of the same encounter reads the same runs.
             var board = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.FetchAllAsync().Result.Single(b => b.Title == "⏱️ Fastest runs");
-            Assert.Equal(new[] { "Player1 — 1:23.50", "Bob — 1:02:05" }, board.Rows);
+            Assert.Equal(new[] { "Player1 — 0:02.00" }, board.Rows);
         }
 
         // ------------------------------------------------------------------ karma

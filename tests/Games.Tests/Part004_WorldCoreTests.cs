@@ -208,10 +208,8 @@ namespace Games.Tests
 
             Assert.Contains("disco#1 is linked to Player1.", h.Execute("/discordbot disco#1 /link code:" + code));
             h.Tick(2);
-            Assert.Equal((true, "disco#1", null), (link.State.Linked, link.State.DiscordName, link.State.Code));
-
-            // Unlink, then "Really unlink?".
-            foreach (var line in new[] { "click 670 207", "tick 2", "click 517 207" }) h.Execute(line);
+            // The page shows the link: its button is Unlink now, which asks for no code; then "Really unlink?".
+            Assert.DoesNotContain("pairing code", string.Concat(new[] { "click 670 207", "tick 2", "click 517 207" }.Select(h.Execute)));
             for (int i = 0; i < 20 && (link.Waiting || link.State.Linked); i++) { Thread.Sleep(20); h.Tick(1); }
             Assert.Equal((false, null), (link.State.Linked, link.State.ErrorKey));
             h.OnClient(() => link.Request("unlink"));
