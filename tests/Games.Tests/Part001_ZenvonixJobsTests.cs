@@ -380,6 +380,7 @@ namespace Games.Tests
             foreach (var line in new[] { "/tp 512000.5 1 512000.5", "tick 2", "/avq encounter start wolfrun normal", "tick 2" }) h.Execute(line);
             foreach (int wolf in new[] { 2, 3 }) { for (int i = 0; i < 8; i++) h.Execute("hit " + wolf); h.Execute("tick 30"); }
             h.Execute("tick 600");
+            for (int i = 0; i < 100 && backend.SyncCount == 0; i++) System.Threading.Thread.Sleep(30);
             h.Execute("place zenvonix:holoencounter-wolfrun 512003 1 512000");
             var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new BlockPos(512003, 1, 512000));
             for (int i = 0; i < 100 && !be.Text.StartsWith("Fastest"); i++) { System.Threading.Thread.Sleep(30); h.Execute("tick 1"); }
