@@ -378,7 +378,11 @@ namespace Games.Tests
             var h = StartWith("brinevan-db.json", "{ \"baseUrl\": \"" + backend.BaseUrl + "\" }");
             // A run of 004's wolfrun finished on the host (two waves of one wolf, 4 health), posted to the website within 30 s.
             foreach (var line in new[] { "/tp 512000.5 1 512000.5", "tick 2", "/avq encounter start wolfrun normal", "tick 2" }) h.Execute(line);
-            foreach (int wolf in new[] { 2, 3 }) { for (int i = 0; i < 8; i++) h.Execute("hit " + wolf); h.Execute("tick 30"); }
+            for (int wave = 0; wave < 2; wave++)
+            {
+                Hosts.Kill(h, h.OnServer(() => h.Sapi.World.LoadedEntities.Values.Single(e => e.Alive && e.Code.ToString() == "brinevan:wolf").EntityId));
+                h.Execute("tick 30");
+            }
             h.Execute("tick 600");
             for (int i = 0; i < 100 && backend.SyncCount == 0; i++) System.Threading.Thread.Sleep(30);
             h.Execute("place zenvonix:holoencounter-wolfrun 512003 1 512000");
