@@ -212,10 +212,9 @@ namespace Games.Tests
             // A click on the chair seats the player (7654).
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             Assert.Contains("mounted on: ", h.Execute($"entity {h.Player.Entity.EntityId}"));
-            // The player gets off (the stand-in seat has no sneak of its own to let him off); shift with an empty hand takes the
-            // chair back into the hand (7651).
-            h.OnServer(() => h.Player.Entity.TryUnmount());
+            // Sneak gets the player off the chair; shift with an empty hand then takes the chair back into the hand (7651).
             h.Execute("keys shift");
+            Assert.DoesNotContain("mounted on: ", h.Execute($"entity {h.Player.Entity.EntityId}"));
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
             h.Execute("keys");
             h.Execute("tick");

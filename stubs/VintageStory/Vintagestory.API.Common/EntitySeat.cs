@@ -25,8 +25,8 @@ namespace Vintagestory.API.Common
         public bool DoTeleportOnUnmount { get; set; } = true;
         public EntityControls controls = new EntityControls();
 
-        protected EntitySeat() { }
-        protected EntitySeat(IMountable mountablEntity, string seatId, SeatConfig config)
+        protected EntitySeat() { controls.OnAction = onControls; }
+        protected EntitySeat(IMountable mountablEntity, string seatId, SeatConfig config) : this()
         {
             mountedEntity = mountablEntity; SeatId = seatId; this.config = config;
         }
@@ -56,6 +56,13 @@ namespace Vintagestory.API.Common
         {
             if (Passenger == entityAgent) Passenger = null;
             (Entity as IMountableListener)?.DidUnmount(entityAgent);
+        }
+        /// <summary>The seat's controls: as in the game, sneak lets the passenger off (the seat's unmount places him).</summary>
+        protected virtual void onControls(EnumEntityAction action, bool on, ref EnumHandling handled)
+        {
+            if (action != EnumEntityAction.Sneak || !on) return;
+            (Passenger as EntityAgent)?.TryUnmount();
+            controls.StopAllMovement();
         }
         public virtual void MountableToTreeAttributes(TreeAttribute tree)
         {

@@ -37,8 +37,8 @@ namespace Vintagestory.GameContent
         }
         public override void DidUnmount(EntityAgent entityAgent)
         {
-            base.DidUnmount(entityAgent);
             if (DoTeleportOnUnmount) tryTeleportToFreeLocation();
+            base.DidUnmount(entityAgent);
         }
         /// <summary>Puts the leaving passenger next to the seat (the game searches a free spot around it).</summary>
         protected virtual void tryTeleportToFreeLocation()
