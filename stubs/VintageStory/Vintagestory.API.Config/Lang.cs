@@ -38,10 +38,21 @@ namespace Vintagestory.API.Config
         public static string GetL(string langcode, string key, params object[] args) => Get(key, args);
         public static string GetMatchingL(string langcode, string key, params object[] args) => Get(key, args);
         public static string GetIfExists(string key, params object[] args) => Lookup(key, out var v) ? Format(v, args) : null;
-        public static string GetMatching(string key, params object[] args) => Get(key, args);
-        public static string GetMatchingIfExists(string key, params object[] args) => GetIfExists(key, args);
+        /// <summary>As Get, and where no entry has the key, an entry whose key has a * standing for any text matches it (e.g. "block-tower-*").</summary>
+        public static string GetMatching(string key, params object[] args) => Format(LookupMatching(key, out var v) ? v : key, args);
+        /// <summary>As GetMatching, null where no entry matches.</summary>
+        public static string GetMatchingIfExists(string key, params object[] args) => LookupMatching(key, out var v) ? Format(v, args) : null;
+        static bool LookupMatching(string key, out string value)
+        {
+            if (Lookup(key, out value)) return true;
+            if (key == null) return false;
+            string full = key.Contains(':') ? key : "game:" + key;
+            foreach (var kv in Entries)
+                if (kv.Key.Contains('*') && Vintagestory.API.Util.WildcardUtil.Match(kv.Key, full)) { value = kv.Value; return true; }
+            return false;
+        }
         public static bool HasTranslation(string key) => Lookup(key, out _);
-        public static bool HasTranslation(string key, bool findWildcarded) => Lookup(key, out _);
-        public static bool HasTranslation(string key, bool findWildcarded, bool logErrors) => Lookup(key, out _);
+        public static bool HasTranslation(string key, bool findWildcarded) => findWildcarded ? LookupMatching(key, out _) : Lookup(key, out _);
+        public static bool HasTranslation(string key, bool findWildcarded, bool logErrors) => HasTranslation(key, findWildcarded);
     }
 }
