@@ -1,4 +1,4 @@
-// Start of the website backend stand-in: `dotnet run --project stubs/BrineVanWeb [port]` serves on 127.0.0.1 until Enter.
+// Start of the website backend stand-in: `dotnet run --project stubs/BrineVanWeb [port]` serves on 127.0.0.1 and localhost until Enter.
 using System;
 
 namespace BrineVanWeb

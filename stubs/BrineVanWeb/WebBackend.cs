@@ -1,4 +1,4 @@
-// Stand-in of the BrineVan website backend: an HTTP server on 127.0.0.1 that stores the changes the
+// Stand-in of the BrineVan website backend: an HTTP server on this machine (127.0.0.1 and localhost) that stores the changes the
 // game server posts to /api/sync and answers the player data, leaderboard and encounter leaderboard reads from what it stored.
 using System;
 using System.Collections.Generic;
@@ -30,6 +30,7 @@ namespace BrineVanWeb
             Port = port > 0 ? port : FreePort();
             this.apiKey = apiKey;
             listener.Prefixes.Add(BaseUrl + "/");
+            listener.Prefixes.Add("http://localhost:" + Port + "/");
         }
 
         public static WebBackend Start(int port = 0, string apiKey = null)
