@@ -211,7 +211,7 @@ namespace Games.Tests
             Assert.Contains("2: game:flaxtwine x2", inv);
             Assert.Contains("0: game:cloth-plain x7", h.Execute("inv hotbar"));
             h.Execute("tick 4");
-            Assert.Matches(@"""Missing: [^,""]*flaxtwine ×1""", h.Execute("dialog"));
+            Assert.Contains("\"Missing: Flax twine ×1\"", h.Execute("dialog"));
         }
 
         [Fact]
