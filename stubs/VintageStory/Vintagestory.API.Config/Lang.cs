@@ -36,7 +36,7 @@ namespace Vintagestory.API.Config
         }
         public static string Get(string key, params object[] args) => Format(Lookup(key, out var v) ? v : key, args);
         public static string GetL(string langcode, string key, params object[] args) => Get(key, args);
-        public static string GetMatchingL(string langcode, string key, params object[] args) => Get(key, args);
+        public static string GetMatchingL(string langcode, string key, params object[] args) => GetMatching(key, args);
         public static string GetIfExists(string key, params object[] args) => Lookup(key, out var v) ? Format(v, args) : null;
         /// <summary>As Get, and where no entry has the key, an entry whose key has a * standing for any text matches it (e.g. "block-tower-*").</summary>
         public static string GetMatching(string key, params object[] args) => Format(LookupMatching(key, out var v) ? v : key, args);
