@@ -31,13 +31,13 @@ internal sealed class LargeSingleWheelMotion
         return (float)(unsigned * orientation / Radius);
     }
 
-    /// <summary>Three entry wheel axles, or the single wheel centre of other structures.</summary>
+    /// <summary>Three station wheel axles, or the single wheel centre of other structures.</summary>
     internal static Vec3f Pivot(LargeSingleStructureKind kind, int wheel,
         int revision = -1)
     {
-        // Entry structures carry three axles 10 blocks apart along Z (-10, 0, 10); others have one
+        // Station structures carry three axles 10 blocks apart along Z (-10, 0, 10); others have one
         // centred wheel.
-        int wheels = kind == LargeSingleStructureKind.Entry ? 3 : 1;
+        int wheels = kind == LargeSingleStructureKind.Station ? 3 : 1;
         if (wheel < 0 || wheel >= wheels) throw new ArgumentOutOfRangeException(nameof(wheel));
         LargeSingleStructureDesign design = LargeSingleStructureDesign.For(kind, revision);
         // The axle sits one radius below cable height so the cable rests on the wheel top.
