@@ -14,13 +14,13 @@ namespace VsQuest
     {
         public static string StartKey(string questId, string timerId) => $"vsquest:timer:{questId}:{timerId}:start";
 
-        /// <summary>Starts (or starts again) the timer from the world's current time.</summary>
+        /// <summary>Starts (or starts again) the timer from the world's calendar, which goes on over a restart.</summary>
         public static void StartTimer(IPlayer player, string timerId, string questId, ICoreAPI api)
         {
             var attrs = player?.Entity?.WatchedAttributes;
             if (attrs == null || api?.World == null) return;
             string key = StartKey(questId, timerId);
-            attrs.SetLong(key, api.World.ElapsedMilliseconds);
+            attrs.SetDouble(key, api.World.Calendar.TotalHours);
             attrs.MarkPathDirty(key);
         }
 
@@ -35,7 +35,7 @@ namespace VsQuest
             return !string.IsNullOrWhiteSpace(timerId) && !string.IsNullOrWhiteSpace(questId);
         }
 
-        /// <summary>Seconds passed since the start; a timer never started starts now.</summary>
+        /// <summary>Seconds passed since the start, at the calendar's speed of time; a timer never started starts now.</summary>
         private static long ElapsedSeconds(IPlayer player, string timerId, string questId)
         {
             var attrs = player?.Entity?.WatchedAttributes;
@@ -48,7 +48,7 @@ namespace VsQuest
                 StartTimer(player, timerId, questId, world.Api);
                 return 0;
             }
-            return Math.Max(0, (world.ElapsedMilliseconds - attrs.GetLong(key)) / 1000);
+            return Math.Max(0, (long)Math.Round((world.Calendar.TotalHours - attrs.GetDouble(key)) * 3_600_000 / world.Calendar.SpeedOfTime) / 1000);
         }
 
         public override bool IsCompletable(IPlayer byPlayer, params string[] args)

@@ -65,7 +65,7 @@ namespace GameHost
         public static Host Start(string dataPath = null, TextWriter console = null, string playerRole = "admin")
         {
             current?.Stop();
-            GameWorld.SharedClock = 0;   // each game starts on its first morning
+            GameWorld.SharedClock = 0;   // the engine's milliseconds start again; the calendar goes on from the save
             var host = new Host(dataPath ?? Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N")), console);
             host.Connection.RunOnServer = host.OnServer;
             host.Connection.RunOnClient = host.OnClient;
@@ -102,12 +102,14 @@ namespace GameHost
             Server.SaveGameNative = new SaveGame(Path.Combine(dataPath, "savegame.json"));
             new CmdLand(Server);
             new CmdPlayerState(Server);
+            new CmdTime(Server);
 
             Client = new ClientMain(Connection) { Logger = new LoggerBase("Client") };
             Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
             Capi.EventNative = new ClientEventManager(() => GameWorld.SharedClock) { Logger = Client.Logger };
             Capi.NetworkNative = new ClientNetworkAPI(Connection);
             ((GameWorld)Client).Api = Capi; Client.api = Capi; Client.ClassRegistryNative = Capi.ClassRegistryNative;
+            Client.Calendar = Server.Calendar;
             new HudDialogChat(Capi);
         }
 

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Common.GameCalendar: the world's calendar, driven by the host's clock.
+// Stand-in of the game's type Vintagestory.Common.GameCalendar: the world's calendar, driven by the host's clock from the hours the save left it at.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -34,7 +34,8 @@ namespace Vintagestory.Common
         public List<GridRecipe> GridRecipes { get; } = new List<GridRecipe>();
         public Random Rand { get; } = new Random(1);
         public long ElapsedMilliseconds => SharedClock;
-        public IGameCalendar Calendar { get; } = new GameCalendar(() => SharedClock);
+        /// <summary>The world's calendar; the host gives the client the server's, as the game keeps the client's calendar on the server's.</summary>
+        public IGameCalendar Calendar { get; set; } = new GameCalendar(() => SharedClock);
         public ILandClaimAPI Claims => this;
         public List<LandClaim> All { get; } = new List<LandClaim>();
         public EntityPos DefaultSpawnPosition { get; set; } = new EntityPos(512000, 110, 512000);

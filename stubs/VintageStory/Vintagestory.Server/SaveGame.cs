@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, entity id counter, item codes, land claims, placed blocks (with their block
+// Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, calendar, entity id counter, item codes, land claims, placed blocks (with their block
 // entities' trees) and the world database's chunks (their entities) and players' world data, kept in a file of the data folder.
 using System;
 using System.Collections.Generic;
@@ -18,6 +18,8 @@ namespace Vintagestory.Server
     public class SaveGame : ISaveGame
     {
         public long LastEntityId;
+        /// <summary>The world calendar's total hours as last saved (0 in a new world).</summary>
+        public double TotalHours;
         /// <summary>The world's item codes as last saved (the game keeps them as its item id mapping).</summary>
         public List<string> ItemCodes;
         /// <summary>The placed blocks as last saved: position, block code, block entity class and tree bytes.</summary>
@@ -39,6 +41,7 @@ namespace Vintagestory.Server
             this.path = path;
             var saved = File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Saved>(File.ReadAllText(path)) : new Saved();
             LastEntityId = saved.LastEntityId;
+            TotalHours = saved.TotalHours;
             ItemCodes = saved.ItemCodes ?? new List<string>();
             Blocks = saved.Blocks ?? new List<SavedBlock>();
             LandClaims = saved.LandClaims ?? new List<LandClaim>();
@@ -49,9 +52,9 @@ namespace Vintagestory.Server
         public void StoreData(string name, byte[] value) { lock (data) { if (value == null) data.Remove(name); else data[name] = value; } }
         public IDictionary<string, byte[]> ModData { get => data; set => data = value; }
         public byte[] GetData(string name) { lock (data) return data.TryGetValue(name, out var d) ? d : null; }
-        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, ItemCodes = ItemCodes, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, Players = Players, ModData = new Dictionary<string, byte[]>(data) }));
-        /// <summary>The file's form: the entity id counter, the item codes, the placed blocks, the claims, the chunks, the players' data and the mod data.</summary>
-        class Saved { public long LastEntityId; public List<string> ItemCodes; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> Players; public Dictionary<string, byte[]> ModData; }
+        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, TotalHours = TotalHours, ItemCodes = ItemCodes, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, Players = Players, ModData = new Dictionary<string, byte[]>(data) }));
+        /// <summary>The file's form: the entity id counter, the calendar's hours, the item codes, the placed blocks, the claims, the chunks, the players' data and the mod data.</summary>
+        class Saved { public long LastEntityId; public double TotalHours; public List<string> ItemCodes; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> Players; public Dictionary<string, byte[]> ModData; }
         /// <summary>One placed block: its position, code, and its block entity's class and tree (in the tree's byte form), if it has one.</summary>
         public class SavedBlock { public int X, Y, Z, Dimension; public string Code, EntityClass; public byte[] Tree; }
     }

@@ -49,13 +49,14 @@ namespace Vintagestory.Server
         public readonly Dictionary<string, ServerPlayerData> KnownPlayerData = new Dictionary<string, ServerPlayerData>();
         public readonly Dictionary<string, IPlayerRole> Roles = new Dictionary<string, IPlayerRole>();
         SaveGame saveGame;
-        /// <summary>The world's save game; setting it opens the world's database on it, puts its land claims back and leaves the columns of its stored chunks unloaded until a player comes near.</summary>
+        /// <summary>The world's save game; setting it opens the world's database on it, sets the calendar on from the hours it was saved at, puts its land claims back and leaves the columns of its stored chunks unloaded until a player comes near.</summary>
         public SaveGame SaveGameNative
         {
             get => saveGame;
             set
             {
                 saveGame = value; chunkThread.gameDatabase.Open(value);
+                if (value.TotalHours > 0) ((GameCalendar)Calendar).StartTotalHours += value.TotalHours - Calendar.TotalHours;
                 foreach (var claim in value.LandClaims) base.Add(claim);
                 if (value.LandClaims.Count > 0) SendClaims();
                 foreach (var c in value.Chunks) WorldMap.UnloadedColumns.Add(WorldMap.MapChunkIndex2D(c.Position.X, c.Position.Z));
@@ -287,6 +288,7 @@ namespace Vintagestory.Server
             SaveGameNative.Chunks = chunkThread.gameDatabase.AllChunks();
             SaveGameNative.LandClaims = All.Select(c => c.Clone()).ToList();
             SaveGameNative.ItemCodes = Items.Where(i => i != null).Select(i => i.Code.ToString()).ToList();
+            SaveGameNative.TotalHours = Calendar.TotalHours;
             SaveGameNative.Save();
         }
 
