@@ -103,6 +103,7 @@ namespace GameHost
             new CmdLand(Server);
             new CmdPlayerState(Server);
             new CmdTime(Server);
+            new CmdGiveItem(Server);
 
             Client = new ClientMain(Connection) { Logger = new LoggerBase("Client") };
             Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
@@ -196,7 +197,7 @@ namespace GameHost
         }
 
         /// <summary>A line typed as a player joined by "join", who has no client: a server command "/...", "use x y z" (the block's use on the server,
-        /// once the server grants the player use of it where it is claimed) or "hit &lt;entityid&gt;" (the player's hit, on the server).</summary>
+        /// once the server grants the player use of it where it is claimed), "hit &lt;entityid&gt;" (the player's hit, on the server) or "inv" (the stacks he carries).</summary>
         public void RunAs(string name, string line)
         {
             var player = Server.Players.FirstOrDefault(p => p.PlayerName == name && p != Player);
@@ -217,7 +218,12 @@ namespace GameHost
                 if (Server.GetEntityById(id) is Entity e) e.OnInteract(player.Entity, player.InventoryManager.ActiveHotbarSlot, e.Pos.XYZ, EnumInteractMode.Hurt);
                 else Print("[host] no entity " + id);
             });
-            else Print("[host] a player without a client types /cmd, use x y z or hit <entityid>");
+            else if (line == "inv") OnServer(() =>
+            {
+                foreach (var inv in player.InventoryManager.Inventories.Values.OfType<InventoryBase>())
+                    for (int i = 0; i < inv.Count; i++) if (!inv[i].Empty) Print("[to " + name + "] " + inv.InventoryID + " " + i + ": " + SlotText(inv[i]));
+            });
+            else Print("[host] a player without a client types /cmd, use x y z, hit <entityid> or inv");
         }
 
         static IEnumerable<Assembly> ModAssemblies()
