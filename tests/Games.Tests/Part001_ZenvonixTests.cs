@@ -213,22 +213,21 @@ namespace Games.Tests
             Assert.Contains("Caught exception in EntityEidolon.GetDrops", h.OutputSince(from));
         }
 
-        [Fact]
-        public void TradeArenaAnchorOpensAnAuctionAndTheBrokerWindowTakesABid()
+        /// <summary>The claim "Market" of the player's chunk and the next, made in the claims window (its map's middle is the player's chunk),
+        /// and the trade arena's anchor placed in it.</summary>
+        static Host Market(Host h)
         {
-            var h = Start();
-            // The claim "Market" of the player's chunk and the next, made in the claims window (its map's middle is the player's chunk).
-            h.Execute("key lorrotra");
-            h.Execute("tick 3");
-            h.Execute("click 308 322");
-            h.Execute("click 324 322");
-            h.Execute("tick 1");
-            h.Execute("type newname Market");
-            h.Execute("click create");
-            h.Execute("tick 3");
+            foreach (var line in new[] { "key lorrotra", "tick 3", "click 308 322", "click 324 322", "tick 1", "type newname Market", "click create", "tick 3" }) h.Execute(line);
             Assert.Contains("0: Market (2 chunks)", h.Execute("/land list"));
             h.Execute("key escape");
             h.Execute("place tradearena:trade_arena 512000 110 512000");
+            return h;
+        }
+
+        [Fact]
+        public void TradeArenaAnchorOpensAnAuctionAndTheBrokerWindowTakesABid()
+        {
+            var h = Market(Start());
             var market = zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market");
             Assert.True(market.AuctionActive);
             Assert.Equal(10, market.StartPriceRustyGears);
@@ -245,6 +244,46 @@ namespace Games.Tests
             h.Execute("break 512000 110 512000");
             Assert.Null(zenvonix.Modules.TradeArena.TradeArenaService.GetRegionInfo("Market"));
             h.Stop();
+        }
+
+        [Fact]
+        public void TradeArenaAuctionEndsAfterItsGameDaysAndTheRentWarnsBeforeItRunsOut()
+        {
+            var h = Market(Start());
+            h.Execute("/avq quest start zenvonix:tradearena");
+            h.Execute("place brinevan:brazier-unlit 8 100 5");
+            h.Execute("hold game:gear-rusty 12");
+            Assert.Contains("Bid accepted.", h.Execute("use 8 100 5") + h.Execute("tick 1"));
+            // The auction runs a game month (9 days): the game's time command moves the calendar on, the 5 s scan sees it.
+            Assert.DoesNotContain("You won", h.Execute("/time add 200") + h.Execute("tick 100"));
+            Assert.Contains("You won the auction for Market", h.Execute("/time add 16") + h.Execute("tick 100"));
+            // The win rents it for a year (108 days); the warnings begin two game months (18 days) before the end.
+            Assert.DoesNotContain("Your rent of Market ends", h.Execute("/time add 2100") + h.Execute("tick 100"));
+            Assert.Contains("Your rent of Market ends in 18 days.", h.Execute("/time add 60") + h.Execute("tick 100"));
+            h.Execute("/time add 432");
+            h.Execute("tick 100");
+            // The end of the rent is told at the tenant's next login.
+            Assert.Contains("Your rent of Market has expired.", Host.Start(dataPath: h.Sapi.DataBasePath).OutputSince(0));
+        }
+
+        [Fact]
+        public void TradeArenaPaysAnOutbidOfflineBiddersGearsOnHisNextLogin()
+        {
+            var h = Market(Start());
+            h.Execute("join Player2");
+            h.Execute("/giveitem game:gear-rusty 12 Player2");
+            h.Execute("/avq quest start zenvonix:tradearena Player2");
+            h.Execute("place brinevan:brazier-unlit 8 100 5");
+            Assert.Contains("[to Player2] <font color=\"#f2c94c\">[Trade Arena] Bid accepted.", h.Execute("as Player2 use 8 100 5"));
+            Assert.DoesNotContain("gear-rusty", h.Execute("as Player2 inv"));
+            h = Host.Start(dataPath: h.Sapi.DataBasePath);
+            h.Execute("use 512000 110 512000");
+            h.Execute("tick 2");
+            h.Execute("hold game:gear-rusty 15");
+            h.Execute("type bid 13");
+            Assert.Contains("[error tradearena-ok] Done.", h.Execute("click Bid") + h.Execute("tick 2"));
+            h.Execute("join Player2");
+            Assert.Contains("[to Player2] hotbar-player2uid 0: game:gear-rusty x12", h.Execute("as Player2 inv"));
         }
 
         [Fact]

@@ -139,7 +139,7 @@ namespace Games.Tests
             Assert.Contains("You are locked out of this encounter for now.", h.OutputSince(start));
             Assert.Null(Runner(h, "wolftrial"));
 
-            ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 25;
+            h.Execute("/time add 25");
             PressStart();
             Assert.True(Runner(h, "wolftrial").IsActive);
         }
@@ -214,15 +214,13 @@ namespace Games.Tests
             h.Tick(40);
             var orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
             long Boss() => h.OnServer(() => orchestrator.GetAliveTrackedBosses().Single().entity.EntityId);
-            var calendar = (Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar;
             long first = Boss();
             // The boss is kept over a restart on the same data folder: it comes back with its column, and its orchestrator knows it again.
             h = Host.Start(h.Sapi.DataBasePath);
             h.Tick(120);
             orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
-            calendar = (Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar;
             Assert.Equal(first, Boss());
-            calendar.StartTotalHours += 2;
+            h.Execute("/time add 2");
             h.Tick(60);
             Assert.Equal(first, Boss());   // never fought: it stays
 
@@ -230,7 +228,7 @@ namespace Games.Tests
             h.Execute("/avq quest start brinevan:trialalpha");
             h.Execute("hit " + first);
             Assert.Contains("health 29.5/30", h.Execute("entity " + first));
-            calendar.StartTotalHours += 2;
+            h.Execute("/time add 2");
             h.Tick(60);
             Assert.NotEqual(first, Boss());
         }

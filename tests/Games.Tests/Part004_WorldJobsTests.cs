@@ -84,7 +84,7 @@ namespace Games.Tests
             // The altar rolls its modifier when it starts; the encounter module names it.
             Assert.Equal("brinevan:modifier-bloodmoon", h.OnServer(() => ((VsQuest.Systems.Interfaces.ICombatQuestModule)h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>()).GetActiveModifierNameKey()));
 
-            h.OnServer(() => ((Vintagestory.Common.GameCalendar)h.Server.Calendar).StartTotalHours += 25);
+            h.Execute("/time add 25");
             Assert.Contains("The Duat stirs: Blood Moon", h.Execute("tick 40"));
         }
 

@@ -67,7 +67,7 @@ namespace Games.Tests
             Assert.Contains("[block] brinevan:brazier-lit", h.Execute("look " + AtText));
             h.Execute("tick 120");
             Assert.Contains("[block] brinevan:brazier-lit", h.Execute("look " + AtText));
-            h.OnServer(() => ((Vintagestory.Common.GameCalendar)h.Server.Calendar).StartTotalHours += 3);   // the world's clock 3 game hours on
+            h.Execute("/time add 3");   // the world's clock 3 game hours on
             h.Execute("tick 120");
             Assert.Contains("[block] brinevan:brazier-unlit", h.Execute("look " + AtText));
         }
