@@ -164,7 +164,11 @@ namespace Games.Tests
             h.Execute("/avq quest start brinevan:vigil");
             MarkInteraction(h, "brinevan:vigil", "relieved");
             Assert.Contains("Active: brinevan:vigil [0/5 0/1]", Check(h));
-            h.Execute("tick 101");
+            h.Execute("tick 60");
+            // The timer's start is on the world's calendar, which goes on over a restart on the same data folder.
+            h = Host.Start(dataPath: h.Sapi.DataBasePath);
+            Assert.Contains("Active: brinevan:vigil [3/5 0/1]", Check(h));
+            h.Execute("tick 41");
             Assert.Contains("Active: brinevan:vigil [5/5 0/1]", Check(h));
             MarkInteraction(h, "brinevan:vigil", "relieved");
             Assert.Contains("Active: brinevan:vigil [5/5 1/1]", Check(h));
