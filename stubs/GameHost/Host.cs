@@ -220,7 +220,7 @@ namespace GameHost
 
         static IEnumerable<Assembly> ModAssemblies()
         {
-            var skip = new[] { "VintagestoryAPI", "GameHost", "CyterexDbLib" };
+            var skip = new[] { "VintagestoryAPI", "GameHost" };
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
             {
                 string name = Path.GetFileNameWithoutExtension(file);

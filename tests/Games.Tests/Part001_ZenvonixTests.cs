@@ -23,12 +23,15 @@ namespace Games.Tests
             return h;
         }
 
-        /// <summary>A host whose data folder holds the given mod config file.</summary>
-        static Host StartWith(string configFile, string json)
+        /// <summary>A host whose data folder holds the given mod config file, and the other files given (path in the data folder, text).</summary>
+        static Host StartWith(string configFile, string json, params (string path, string text)[] files)
         {
             string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "ModConfig"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "ModConfig", configFile), json);
+            foreach (var (path, text) in files.Prepend((System.IO.Path.Combine("ModConfig", configFile), json)))
+            {
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.Combine(dir, path)));
+                System.IO.File.WriteAllText(System.IO.Path.Combine(dir, path), text);
+            }
             return Host.Start(dataPath: dir);
         }
 
@@ -145,14 +148,10 @@ namespace Games.Tests
         [Fact]
         public void WarningShowsTheWarnCardsOnTheWarnedPlayersClient()
         {
-            var h = Start();
-            h.Execute("tick 30");
-            var warn = (CyterexServerMods.Modules.Warn.WarnClientNotifications)ModServices.Get<CyterexServerMods.Modules.Warn.IWarnClientNotifications>();
-            int from = h.Output.Count;
-            warn.Issue(new CyterexServerMods.Modules.Warn.WarningIssuedData { TargetPlayerUid = "nobody", Action = "mute", DurationMinutes = 5 });
-            warn.Issue(new CyterexServerMods.Modules.Warn.WarningIssuedData { TargetPlayerUid = "player1uid", Action = "mute", DurationMinutes = 90, EffectiveHeat = 4, Reason = "spam" });
-            h.Execute("tick 2");
-            string log = h.OutputSince(from);
+            // The warnings the maker's server library holds come from its config; it issues them once the warn HUD listens.
+            var h = StartWith("cyterexservermods.json", "{\"Warnings\": [{\"TargetPlayerUid\": \"nobody\", \"Action\": \"mute\", \"DurationMinutes\": 5}, "
+                + "{\"TargetPlayerUid\": \"player1uid\", \"Action\": \"mute\", \"DurationMinutes\": 90, \"EffectiveHeat\": 4, \"Reason\": \"spam\"}]}");
+            string log = h.Execute("tick 30");
             Assert.Contains("[dialog opened] WarnImageOverlay", log);
             Assert.Single(log.Split('\n'), l => l == "[dialog opened] WarnHudOverlay");
             var card = (zenvonix.Modules.Warn.WarnHudOverlay)h.Capi.Gui.OpenedGuis.Single(g => g is zenvonix.Modules.Warn.WarnHudOverlay);
@@ -488,8 +487,7 @@ namespace Games.Tests
         [Fact]
         public void PlayerListShowsCityTagsAndFakePlayersWhileTabIsHeld()
         {
-            var h = Start();
-            ModServices.Get<CyterexServerMods.Modules.CityTags.CityTagManager>().SetPlayerTag("player1uid", new CyterexServerMods.Modules.CityTags.PlayerCityTag { CityName = "Ashford", TagColor = "#ff8800" });
+            var h = StartWith("cyterexservermods.json", "{\"CityTags\": {\"player1uid\": {\"CityName\": \"Ashford\", \"TagColor\": \"#ff8800\"}}}");
             Assert.Equal("Fake player Bob added", Run(h, "/fp Bob"));
             Assert.Equal("The count must be from 1 to 100", Run(h, "/fpbulk 101"));
             h.Execute("tick 2");
@@ -542,12 +540,8 @@ namespace Games.Tests
         [Fact]
         public void CityLeaderboardsRankCitiesFromTheCitiesTable()
         {
-            var h = Start();
-            var cities = new CyterexDbLib.Modules.CitiesModule();
-            cities.Set("Ashford", new CyterexDbLib.Modules.CityEntry { IsPolitical = true, PoliticalPoints = 40, Players = { "a" } });
-            cities.Set("Brill", new CyterexDbLib.Modules.CityEntry { IsPolitical = false, PoliticalPoints = 90, Players = { "b", "c" } });
-            cities.Set("Corvel", new CyterexDbLib.Modules.CityEntry { IsPolitical = true, PoliticalPoints = 70 });
-            CyterexDbLib.CyterexDbModSystem.RegisterModule(cities);
+            var h = StartWith("cyterexdb.json", "{\"Cities\": {\"Ashford\": {\"IsPolitical\": true, \"PoliticalPoints\": 40, \"Players\": [\"a\"]}, "
+                + "\"Brill\": {\"IsPolitical\": false, \"PoliticalPoints\": 90, \"Players\": [\"b\", \"c\"]}, \"Corvel\": {\"IsPolitical\": true, \"PoliticalPoints\": 70}}}");
             h.Execute("place zenvonix:holopolitical 5 100 5");
             h.Execute("place zenvonix:holopopulation 7 100 5");
             h.Execute("tick 2");
@@ -597,16 +591,19 @@ namespace Games.Tests
         [Fact]
         public void PvPBountyTargetsNeedAProfileInTheDatabase()
         {
-            var h = Start();
-            h.Execute("tick 2");
-            var lookup = h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.ProceduralBounty.BountySystem>().PvP.ProfileLookup;
-            Assert.IsType<zenvonix.Modules.Bounty.MelnevioProfileAdapter>(lookup);
-            var profiles = new CyterexDbLib.Modules.ProfileModule();
-            CyterexDbLib.CyterexDbModSystem.RegisterModule(profiles);
-            Assert.Null(lookup.ResolveUidByName("Player1"));
-            profiles.Set(new CyterexDbLib.Modules.PlayerProfileSnapshot { PlayerUid = "player1uid" });
-            Assert.Equal("player1uid", lookup.ResolveUidByName("player1"));
-            Assert.Null(lookup.ResolveUidByName("Nobody"));
+            // The profiles come from the database library's config; a content mod's player tasks let the post window offer kill_player.
+            var h = StartWith("cyterexdb.json", "{\"Profiles\": [{\"PlayerUid\": \"player1uid\"}, {\"PlayerUid\": \"rivaluid\"}]}",
+                ("Mods/pvpbounty/assets/vsquest/config/bounty/player-tasks.json", "{\"AllowedKinds\": [\"gather_item\", \"kill_player\"]}"));
+            h.Execute("join Rival");
+            h.Execute("join Hunter");
+            h.Execute("tick 25");
+            h.Execute("place zenvonix:bountyboard 5 100 5");
+            foreach (var line in new[] { "use 5 100 5", "tick 2", "click postBtn", "tick 2", "click kindDropdown kill_player" }) h.Execute(line);
+            string Post(string target) => string.Join("\n", new[] { "click targetDropdown " + target, "click escrowSlot0 0", "click publishBtn", "tick 2" }.Select(h.Execute));
+            Assert.Contains("No such player.", Post("Hunter"));
+            h.Execute("hold brinevan:questtoken 5");
+            Assert.Contains("[chat] Bounty posted.", Post("Rival"));
+            Assert.Equal("rivaluid", h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.ProceduralBounty.BountySystem>().Lifecycle.State.Contracts.Single(c => c.Kind == "kill_player").TargetPlayerUid);
         }
 
         [Fact]

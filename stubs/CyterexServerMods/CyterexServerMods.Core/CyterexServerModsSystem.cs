@@ -1,5 +1,9 @@
 // Stand-in of the maker's server mod start: registers its services (Discord bot, PvP control, warnings, duel statistics) and the political chat,
-// starts the duel module and listens for the clients' signature reports.
+// starts the duel module and listens for the clients' signature reports. The data its database holds is read from
+// ModConfig/cyterexservermods.json: "CityTags" (player uid → city tag) and "Warnings" (the moderators' warnings, issued once the
+// warn module has a listener).
+using System.Collections.Generic;
+using CyterexServerMods.Modules.CityTags;
 using CyterexServerMods.Modules.Chat.PoliticalChat;
 using CyterexServerMods.Modules.Discord.Bot;
 using CyterexServerMods.Modules.PvP;
@@ -19,13 +23,19 @@ namespace CyterexServerMods.Core
         {
             ModServices.Register<IDiscordService>(new DiscordBotService(sapi.Logger));
             ModServices.Register(new PvPControlSystem());
-            ModServices.Register<IWarnClientNotifications>(new WarnClientNotifications());
+            var warn = new WarnClientNotifications();
+            ModServices.Register<IWarnClientNotifications>(warn);
+            var data = sapi.LoadModConfig("cyterexservermods.json");
+            var warnings = data?["Warnings"].AsObject<List<WarningIssuedData>>() ?? new List<WarningIssuedData>();
+            sapi.Event.RegisterGameTickListener(_ => warnings.RemoveAll(w => warn.Issue(w)), 1000);
             PoliticalApi.Initialize(new PoliticalChatSystem());
             DefaultSpawnOverrideModule.Instance = new DefaultSpawnOverrideModule();
             var duelStats = new Modules.Duel.Services.DuelStatisticsService(sapi);
             ModServices.Register(duelStats);
             global::CyterexServerMods.CyterexServerMods.SetModule("duel", new Modules.Duel.DuelModule(new Modules.Duel.DuelSystem(sapi, duelStats)));
-            ModServices.Register(new Modules.CityTags.CityTagManager());
+            var cityTags = new CityTagManager();
+            foreach (var tag in data?["CityTags"].AsObject<Dictionary<string, PlayerCityTag>>() ?? new Dictionary<string, PlayerCityTag>()) cityTags.SetPlayerTag(tag.Key, tag.Value);
+            ModServices.Register(cityTags);
             ModServices.Register(new Modules.Karma.KarmaManager(sapi));
             new Modules.ClientSignature.ClientSignatureReceiver(sapi);
         }

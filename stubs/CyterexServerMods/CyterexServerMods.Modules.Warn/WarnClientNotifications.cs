@@ -6,6 +6,13 @@ namespace CyterexServerMods.Modules.Warn
     public class WarnClientNotifications : IWarnClientNotifications
     {
         public event Action<WarningIssuedData> WarningIssued;
-        public void Issue(WarningIssuedData data) => WarningIssued?.Invoke(data);
+
+        /// <summary>Raises WarningIssued with the warning; false while nobody listens.</summary>
+        public bool Issue(WarningIssuedData data)
+        {
+            var listeners = WarningIssued;
+            listeners?.Invoke(data);
+            return listeners != null;
+        }
     }
 }
