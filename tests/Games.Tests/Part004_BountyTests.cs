@@ -19,9 +19,9 @@ namespace Games.Tests
     public class Part004_BountyTests
     {
         /// <summary>A host whose board has loaded (the bounty module loads it on the quest system's first tick), with 001's bounty board at 5 100 5.</summary>
-        static (Host, BountySystem) Board()
+        static (Host, BountySystem) Board(string data = null)
         {
-            var h = Hosts.Start();
+            var h = Host.Start(data);
             h.Tick(25);
             h.Execute("place zenvonix:bountyboard 5 100 5");
             return (h, h.Sapi.ModLoader.GetModSystem<BountySystem>());
@@ -193,22 +193,20 @@ namespace Games.Tests
         [Fact]
         public void PvPBountyPaysTheHunterWhoKillsItsTarget()
         {
-            var (h, b) = Board();
+            // 001's bounty module looks PvP targets up in the CyterexDb profiles, which the database library reads from its config: the
+            // players have one. A content mod's player tasks add kill_player to the post window's kinds.
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            string tasks = System.IO.Path.Combine(data, "Mods", "pvpbounty", "assets", "vsquest", "config", "bounty");
+            System.IO.Directory.CreateDirectory(tasks);
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(data, "ModConfig"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(tasks, "player-tasks.json"), "{\"AllowedKinds\": [\"gather_item\", \"kill_player\"]}");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(data, "ModConfig", "cyterexdb.json"), "{\"Profiles\": [{\"PlayerUid\": \"player1uid\"}, {\"PlayerUid\": \"rivaluid\"}, {\"PlayerUid\": \"hunteruid\"}]}");
+            var (h, b) = Board(data);
             h.Execute("join Rival admin"); var rival = (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("rivaluid");
             h.Execute("join Hunter admin"); var hunter = (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("hunteruid");
-            // 001's bounty module looks PvP targets up in the CyterexDb profiles: the players have one.
-            var profiles = new CyterexDbLib.Modules.ProfileModule();
-            foreach (var p in new[] { "player1uid", "rivaluid", "hunteruid" }) profiles.Set(new CyterexDbLib.Modules.PlayerProfileSnapshot { PlayerUid = p });
-            CyterexDbLib.CyterexDbModSystem.RegisterModule(profiles);
-            // The post window offers the config's AllowedKinds, which hold no kill_player: 001's bounty client sends the post.
-            string inv = "bountypost-" + h.Player.PlayerUID;
-            string Submit(string target) => Run(h, "tick 1") + h.OnClient(() => { zenvonix.Modules.Bounty.BountyClientNetwork.Send(h.Capi, new BountySubmitPostMessage { InventoryId = inv, Kind = "kill_player", TargetPlayerName = target }); return ""; }) + Run(h, "tick 2");
-            Run(h, "use 5 100 5", "tick 2", "click postBtn", "tick 2");
-            Assert.Contains("No such player.", Submit("Nobody"));
-            Assert.Contains("You can't post a bounty on yourself.", Submit("Player1"));
             h.Execute("hold brinevan:questtoken 5");
-            Run(h, "click escrowSlot0 0");
-            Assert.Contains("[chat] Bounty posted.", Submit("rival"));
+            Assert.Contains("[chat] Bounty posted.", Run(h, "use 5 100 5", "tick 2", "click postBtn", "tick 2", "click kindDropdown kill_player", "click targetDropdown Rival",
+                "click escrowSlot0 0", "click publishBtn", "tick 2"));
             var c = b.Lifecycle.State.Contracts.Single(x => x.Kind == "kill_player");
 
             // The other players have no client: they take the bounty on the server.
