@@ -337,19 +337,21 @@ namespace Games.Tests
                 return said;
             }
             string before = Told();
-            long player2 = long.Parse(System.Text.RegularExpressions.Regex.Match(h.Execute("join Player2"), @"joined as entity (\d+)").Groups[1].Value);
-            h.Execute("/combat yes");
-            h.Execute("as Player2 /combat yes");
-            // Two duels, each to the death: Player1 beats Player2, then Player2 beats Player1.
+            long Join(string name) => long.Parse(System.Text.RegularExpressions.Regex.Match(h.Execute("join " + name), @"joined as entity (\d+)").Groups[1].Value);
+            long player2 = Join("Player2"), player3 = Join("Player3");
+            foreach (var line in new[] { "/combat yes", "as Player2 /combat yes", "as Player3 /combat yes" }) h.Execute(line);
+            // Three duels, each to the death: Player1 beats Player2 and Player3, then Player3 beats Player1. The ranking (opponents
+            // beaten) is Player1, Player3, Player2, not the order in which they first fought.
             Hosts.Kill(h, player2);
-            for (int i = 0; i < 200 && h.OnServer(() => h.Player.Entity.Alive); i++) h.Execute("as Player2 hit " + h.Player.Entity.EntityId);
+            Hosts.Kill(h, player3);
+            for (int i = 0; i < 200 && h.OnServer(() => h.Player.Entity.Alive); i++) h.Execute("as Player3 hit " + h.Player.Entity.EntityId);
             h.Execute("tick 2");
             var be = (zenvonix.Modules.Hologram.BlockEntityHologram)h.Server.GetBlockEntity(new BlockPos(5, 100, 5));
-            Assert.Equal("Duelists\n1. Player1 — 1 wins (50%)\n2. Player2 — 1 wins (50%)", be.Text);
+            Assert.Equal("Duelists\n1. Player1 — 2 wins (67%)\n2. Player3 — 1 wins (50%)\n3. Player2 — 0 wins (0%)", be.Text);
             // They tell of the duels, the duelists in the hologram's order.
             string after = Told();
             Assert.NotEqual(before, after);
-            Assert.InRange(after.IndexOf("Player1"), 0, after.IndexOf("Player2"));
+            Assert.True(after.IndexOf("Player1") < after.IndexOf("Player3") && after.IndexOf("Player3") < after.IndexOf("Player2"), after);
             // The Discord bot pins the same duelists.
             var boards = CyterexServerMods.Modules.Discord.Bot.DiscordInfoSources.FetchAllAsync().Result;
             Assert.StartsWith("Player1", boards.Single(b => b.Title == "🤺 Duelists").Rows.First());
