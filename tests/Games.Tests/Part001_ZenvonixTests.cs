@@ -593,7 +593,7 @@ namespace Games.Tests
         {
             // The profiles come from the database library's config; a content mod's player tasks let the post window offer kill_player.
             var h = StartWith("cyterexdb.json", "{\"Profiles\": [{\"PlayerUid\": \"player1uid\"}, {\"PlayerUid\": \"rivaluid\"}]}",
-                ("Mods/pvpbounty/assets/vsquest/config/bounty/player-tasks.json", "{\"AllowedKinds\": [\"gather_item\", \"kill_player\"]}"));
+                ("Mods/pvpbounty/assets/vsquest/config/bounty/player-tasks.json", "{\"AllowedKinds\": [\"kill_player\"]}"));
             h.Execute("join Rival");
             h.Execute("join Hunter");
             h.Execute("tick 25");

@@ -199,7 +199,7 @@ namespace Games.Tests
             string tasks = System.IO.Path.Combine(data, "Mods", "pvpbounty", "assets", "vsquest", "config", "bounty");
             System.IO.Directory.CreateDirectory(tasks);
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(data, "ModConfig"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(tasks, "player-tasks.json"), "{\"AllowedKinds\": [\"gather_item\", \"kill_player\"]}");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(tasks, "player-tasks.json"), "{\"AllowedKinds\": [\"kill_player\"]}");
             System.IO.File.WriteAllText(System.IO.Path.Combine(data, "ModConfig", "cyterexdb.json"), "{\"Profiles\": [{\"PlayerUid\": \"player1uid\"}, {\"PlayerUid\": \"rivaluid\"}, {\"PlayerUid\": \"hunteruid\"}]}");
             var (h, b) = Board(data);
             h.Execute("join Rival admin"); var rival = (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("rivaluid");
