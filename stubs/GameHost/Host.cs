@@ -102,6 +102,7 @@ namespace GameHost
             Server.SaveGameNative = new SaveGame(Path.Combine(dataPath, "savegame.json"));
             new CmdLand(Server);
             new CmdPlayerState(Server);
+            new CmdPlayerGroups(Server);
 
             Client = new ClientMain(Connection) { Logger = new LoggerBase("Client") };
             Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };

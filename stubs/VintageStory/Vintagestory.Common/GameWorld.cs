@@ -189,6 +189,7 @@ namespace Vintagestory.Common
             string claimant = null;
             if (claim != null && player != null && claim.OwnedByPlayerUid != player.PlayerUID
                 && !(claim.PermittedPlayerUids.TryGetValue(player.PlayerUID, out var f) && (f & accessFlag) != 0)
+                && !(player.Groups.Any(g => claim.PermittedPlayerGroupIds.TryGetValue(g.GroupUid, out var gf) && (gf & accessFlag) != 0))
                 && !(accessFlag == EnumBlockAccessFlags.Use && claim.AllowUseEveryone))
             { resp = EnumWorldAccessResponse.LandClaimed; claimant = claim.LastKnownOwnerName; }
             return Events.TriggerTestBlockAccess(player, new BlockSelection { Position = pos }, accessFlag, ref claimant, claim, resp);
