@@ -207,8 +207,7 @@ namespace Games.Tests
             Confirm(h, "delete");
             Assert.Equal("Deleted Home", Status(h));
 
-            // The stand-in game has no claim tool: the test lays out a block claim.
-            h.Server.Claims.Add(new LandClaim { OwnedByPlayerUid = h.Player.PlayerUID, Description = "Shed", Areas = { new Cuboidi((C + 4) * 32 + 4, 100, C * 32 + 4, (C + 4) * 32 + 20, 110, C * 32 + 20) } });
+            foreach (var line in new[] { "new", "start", "end", "add", "save Shed" }) h.Execute("/land claim " + line);   // a block claim of the block the player stands in
             Click(h, "home");                                    // the map asks the server for its view again
             h.Tick(3);
             Pick(h, "Shed", "Area");
@@ -242,13 +241,19 @@ namespace Games.Tests
             var caps = new ClaimAction { Kind = ClaimActionKind.SetMember, ClaimId = id, Uid = "bobuid", Access = AccessLevel.All, Caps = ClaimCaps.Members | ClaimCaps.Area };
             Assert.Equal("error-nocap-delegate", Srv(h).Execute(bob, caps, out _).LangKey);
 
-            h.Sapi.PlayerGroupsById[5] = new PlayerGroup { Uid = 5, Name = "Guild" };
             var grp = new ClaimAction { Kind = ClaimActionKind.SetGroup, ClaimId = id, Text = "Guild", Access = AccessLevel.Use };
-            Assert.Equal("ok-groupset", Srv(h).Execute(bob, grp, out _).LangKey);
-            grp.Text = "Nobody";
             Assert.Equal("error-nogroup", Srv(h).Execute(bob, grp, out _).LangKey);
+            h.Execute("/gcreate Guild");
+            h.Execute("/ginvite Guild Bob");
+            Assert.Contains("[to Bob] You joined Guild", h.Execute("as Bob /gjoin Guild"));
+            Pick(h, "Home", "Settings");
+            Click(h, "grouppick Guild");
+            Click(h, "groupaccess Use");
+            Click(h, "groupset");
+            Assert.Equal("Group Guild set", Status(h));
 
             Assert.Equal("ok-left", Act(h, bob, ClaimActionKind.RemoveMember, id, uid: "bobuid").LangKey);
+            Assert.Contains("[host] Bob used game:labeledchest-east", h.Execute($"as Bob use {C * 32 + 5} 110 {C * 32 + 5}"));   // as one of the group
             Pick(h, "Home", "Settings");
             Click(h, "transfer Bob");
             Confirm(h, "transferbtn");
@@ -336,7 +341,7 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void EveryoneFlagsOpenContainersOfAClaimOnBothSides()
+        public void EveryoneFlagsOpenDoorsAndContainersOfAClaimOnBothSides()
         {
             var h = Hosts.Start("suplayer");
             var bob = Bob(h);
@@ -345,8 +350,13 @@ namespace Games.Tests
             var chest = new BlockPos(C * 32 + 5, 110, C * 32 + 5);
             h.Execute($"place game:labeledchest-east {chest.X} {chest.Y} {chest.Z}");
             h.Tick(1);
+            h.Execute($"place game:door-closed {chest.X + 1} {chest.Y} {chest.Z}");
             Assert.Contains("[host] Bob cannot use game:labeledchest-east: claimed", h.Execute($"as Bob use {chest.X} {chest.Y} {chest.Z}"));
+            Assert.Contains("[host] Bob cannot use game:door-closed: claimed", h.Execute($"as Bob use {chest.X + 1} {chest.Y} {chest.Z}"));
             Pick(h, "Home", "Settings");
+            Click(h, "ev0");                                     // everyone may open doors
+            Assert.Contains("[host] Bob used game:door-closed", h.Execute($"as Bob use {chest.X + 1} {chest.Y} {chest.Z}"));
+            Assert.Contains("[host] Bob cannot use game:labeledchest-east: claimed", h.Execute($"as Bob use {chest.X} {chest.Y} {chest.Z}"));
             Click(h, "ev1");                                     // everyone may open containers
             h.Tick(2);
             Assert.Contains("[host] Bob used game:labeledchest-east", h.Execute($"as Bob use {chest.X} {chest.Y} {chest.Z}"));
@@ -359,11 +369,16 @@ namespace Games.Tests
         [Fact]
         public void LandListShowsChunkClaimsInChunks()
         {
-            var h = Hosts.Start("suplayer");
+            var h = Hosts.Start();
             Open(h);
             Create(h, "Home", (0, 0), (1, 0));
-            // The stand-in game has no claim tool: the test lays out a block claim.
-            h.Server.Claims.Add(new LandClaim { OwnedByPlayerUid = h.Player.PlayerUID, Description = "Shed", Areas = { new Cuboidi((C + 5) * 32, 100, C * 32, (C + 5) * 32 + 10, 110, C * 32 + 10) } });
+            h.Execute($"/tp {(C + 5) * 32} 100 {C * 32}");
+            h.Execute("/land claim new");
+            h.Execute("/land claim start");
+            h.Execute($"/tp {(C + 5) * 32 + 9} 109 {C * 32 + 9}");
+            h.Execute("/land claim end");
+            h.Execute("/land claim add");
+            Assert.Contains("Claim Shed saved (1000 m³)", h.Execute("/land claim save Shed"));
             string output = h.Execute("/land list");
             Assert.Contains("Home (2 chunks)", output);
             Assert.Contains("Shed (1000 m³)", output);
