@@ -104,6 +104,7 @@ namespace GameHost
             new CmdPlayerState(Server);
             new CmdTime(Server);
             new CmdGiveItem(Server);
+            new CmdPlayerGroups(Server);
 
             Client = new ClientMain(Connection) { Logger = new LoggerBase("Client") };
             Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
@@ -228,7 +229,7 @@ namespace GameHost
 
         static IEnumerable<Assembly> ModAssemblies()
         {
-            var skip = new[] { "VintagestoryAPI", "GameHost", "CyterexDbLib" };
+            var skip = new[] { "VintagestoryAPI", "GameHost" };
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
             {
                 string name = Path.GetFileNameWithoutExtension(file);
