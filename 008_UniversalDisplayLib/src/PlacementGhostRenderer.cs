@@ -13,6 +13,7 @@ namespace UniversalDisplayLib
     {
         private static volatile bool stale = true;
         private readonly ICoreClientAPI capi;
+        private (string, int, float, ItemStack) lastPose;
 
         public string LastSlotId { get; private set; }
         public float[] LastMatrix { get; private set; }
@@ -39,12 +40,13 @@ namespace UniversalDisplayLib
                 return;
             }
             string slotId = sid.Encoded;
-            if (!stale && slotId == LastSlotId && LastMatrix != null) return;
+            var pose = (slotId, PlacementRotation.For(capi, player), PlacementHeight.For(capi, player), held.Itemstack);
+            if (!stale && pose == lastPose && LastMatrix != null) return;
             var dattr = BlockBehaviorDisplaySurfaces.GetDisplayableAttributes(held, be.SurfaceBehavior.GetDisplayCategory(sid.SurfaceIndex));
-            if (dattr == null) return;
+            if (dattr == null) { LastSlotId = null; LastMatrix = null; LastMesh = null; return; }
             stale = false;
-            LastSlotId = slotId;
-            be.TryBuildGhost(slotId, held, dattr, PlacementRotation.For(capi, player), out MeshData mesh, out float[] matrix);
+            LastSlotId = slotId; lastPose = pose;
+            be.TryBuildGhost(slotId, held, dattr, pose.Item2, out MeshData mesh, out float[] matrix);
             LastMesh = mesh;
             LastMatrix = matrix;
         }

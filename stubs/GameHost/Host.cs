@@ -473,6 +473,7 @@ namespace GameHost
                 case "inv": ShowInventory(w.Skip(1).ToArray()); break;
                 case "put": case "take": ClickSlot(I(1), w.Length > 2 ? I(2) : 0); break;
                 case "hover": Hover(I(1)); break;
+                case "respawn": OnServer(() => { if (Player.Entity.Alive) Print("[host] " + Player.PlayerName + " is alive"); else Server.Respawn(Player); }); break;
                 case "climate": float t = float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture); OnServer(() => Server.Climate.Temperature = t); OnClient(() => Client.Climate.Temperature = t); break;
                 case "join": JoinOther(w[1], w.Length > 2 ? w[2] : "suplayer"); break;
                 case "as": RunAs(w[1], line.Substring(line.IndexOf(w[1], 2, StringComparison.Ordinal) + w[1].Length).Trim()); break;

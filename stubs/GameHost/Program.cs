@@ -13,7 +13,7 @@ namespace GameHost
             at = Array.IndexOf(args, "--viewdistance");
             if (at >= 0 && at + 1 < args.Length) Vintagestory.Server.ServerConfig.Shared.MaxChunkRadius = Math.Max(1, int.Parse(args[at + 1]) / 32);
             var host = Host.Start(data, Console.Out);
-            host.Print("[host] ready: /cmd, .cmd, place, break, use, hold, spawn, interact, hit, entity, key, keys, tick, climate, say, inv, put, take, hover, dialog, click, type, wheel, join, as, quit");
+            host.Print("[host] ready: /cmd, .cmd, place, break, use, hold, spawn, interact, hit, entity, key, keys, tick, climate, say, inv, put, take, hover, dialog, click, type, wheel, join, as, respawn, quit");
             string line;
             while ((line = Console.ReadLine()) != null)
             {

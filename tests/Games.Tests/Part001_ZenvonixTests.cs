@@ -49,10 +49,12 @@ namespace Games.Tests
         [Fact]
         public void CombatJoinsForGoodAndAdminRemoves()
         {
-            var h = Start();
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            var h = Host.Start(dataPath: data);
             Assert.StartsWith("Joining political combat", Run(h, "/combat"));
             Assert.Equal("You joined political combat.", Run(h, "/combat yes"));
             Assert.True(PoliticalApi.IsPoliticalParticipant("player1uid") && PoliticalApi.IsPlayerPolitical("player1uid"));
+            h = Host.Start(dataPath: data);   // kept with the world's save
             Assert.Equal("You joined for good and cannot leave political combat.", Run(h, "/combat"));
             Assert.Equal("You already take part in political combat.", Run(h, "/combat yes"));
             Assert.Equal("Player1 removed from political combat", Run(h, "/combat admin Player1 off"));

@@ -201,8 +201,11 @@ namespace Games.Tests
             h.Execute("hold talvovex:pattern-ashen-scribe");
             h.Execute("inv 10 100 10");
             h.Execute("put 0");
+            h.Execute("tick 4");
             h.Execute("hold game:cloth-plain 4");
             h.Execute("put 1");                                  // 4 of the 6 by hand
+            h.Execute("tick 4");
+            Assert.Contains("\"Missing: Plain cloth ×2, Flax twine ×3\"", h.Execute("dialog"));
             h.Execute("hold game:cloth-plain 9");
             h.Execute("craft game:flaxtwine 2");
             h.Execute("click autofill");

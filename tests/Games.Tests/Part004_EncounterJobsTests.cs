@@ -107,15 +107,17 @@ namespace Games.Tests
             h.Execute("as Rival /combat yes");
             for (int i = 0; i < 60 && h.OnServer(() => h.Player.Entity.Alive); i++) h.Execute("as Rival hit " + h.Player.Entity.EntityId);
             h.Tick(2);
-            var spawn = h.OnServer(() => ((Vintagestory.API.Server.IServerPlayer)h.Player).GetSpawnPosition(false));
-            Assert.NotNull(spawn);
-            Assert.True(spawn.XYZ.DistanceTo(Home) <= 4);
             Assert.Equal(1, Runner(h).State.participantDeaths[h.Player.PlayerUID]);
 
             // With its only player dead the run fails.
             h.Tick(20);
             Assert.Equal(EncounterStatus.Cooldown, Runner(h).Status);
             Assert.Empty(AliveWolves(h));
+
+            // The death screen's Respawn puts him next to the anchor; his own spawn (none) is back.
+            h.Execute("respawn");
+            Assert.True(h.OnServer(() => h.Player.Entity.Alive && h.Player.Entity.Pos.XYZ.DistanceTo(Home) <= 6));
+            Assert.Null(h.OnServer(() => ((Vintagestory.API.Server.IServerPlayer)h.Player).GetSpawnPosition(false)));
         }
 
         [Fact]

@@ -173,7 +173,7 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void PlacementGhostFollowsTheAimedCell()
+        public void PlacementGhostFollowsTheAimedCellAndTheWheel()
         {
             string dir = Path.Combine(Path.GetTempPath(), "udl-" + System.Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "ModConfig"));
@@ -181,14 +181,16 @@ namespace Games.Tests
             var h = WithCase(data: dir);
             Click(h, "0-4-4");
             Click(h, "0-8-8", "look");
+            h.Tick(1);
+            // The mod registers the ghost and each frame renders it; its pose is not printed: the test reads the registered renderer.
+            var ghost = ((Vintagestory.Client.NoObf.ClientEventManager)h.Capi.Event).Renderers.Select(r => r.renderer).OfType<PlacementGhostRenderer>().Single();
+            var before = ghost.LastMatrix;
             h.Execute("keys ctrl");
             Assert.DoesNotContain("Placement rotation", h.Execute("wheel -1"));   // the ghost shows it
             h.Execute("keys");
             h.Tick(1);
-            // The mod registers the ghost and each frame renders it; its pose is not printed: the test reads the registered renderer.
-            var ghost = ((Vintagestory.Client.NoObf.ClientEventManager)h.Capi.Event).Renderers.Select(r => r.renderer).OfType<PlacementGhostRenderer>().Single();
             Assert.Equal("0-8-8", ghost.LastSlotId);
-            Assert.NotNull(ghost.LastMatrix);
+            Assert.NotEqual(before, ghost.LastMatrix);   // the same cell at the new rotation
         }
 
         [Fact]

@@ -70,7 +70,7 @@ public class GuiDialogTailoringLoom : BrassDialog
     /// by SetValue inside the tick.</summary>
     private string LayoutKey(BETailoringLoom be) =>
         string.Concat(be?.CurrentRecipe?.Code ?? "-", "|", be?.PatternUsesLeft ?? 0, "|",
-            be?.Sewing ?? false, "|", be?.MissingParts().Count ?? 0, "|", be?.LastDeny,
+            be?.Sewing ?? false, "|", string.Join(",", be?.MissingParts().Select(m => m.count) ?? Enumerable.Empty<int>()), "|", be?.LastDeny,
             "|", be?.Mode ?? 0, "|", _sessionInv[0]?.Itemstack?.Collectible?.Code?.ToString() ?? "-");
 
     private void RefreshTick()

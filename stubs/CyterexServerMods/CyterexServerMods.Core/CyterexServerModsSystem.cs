@@ -20,7 +20,7 @@ namespace CyterexServerMods.Core
             ModServices.Register<IDiscordService>(new DiscordBotService(sapi.Logger));
             ModServices.Register(new PvPControlSystem());
             ModServices.Register<IWarnClientNotifications>(new WarnClientNotifications());
-            PoliticalApi.Initialize(new PoliticalChatSystem());
+            PoliticalApi.Initialize(new PoliticalChatSystem(), sapi);
             DefaultSpawnOverrideModule.Instance = new DefaultSpawnOverrideModule();
             var duelStats = new Modules.Duel.Services.DuelStatisticsService(sapi);
             ModServices.Register(duelStats);

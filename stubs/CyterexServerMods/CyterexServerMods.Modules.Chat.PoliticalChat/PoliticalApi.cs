@@ -1,6 +1,8 @@
 // Stand-in of the maker's type CyterexServerMods.Modules.Chat.PoliticalChat.PoliticalApi: who takes part in political (PvP) play,
-// kept in memory; the political chat group has a fixed id.
+// kept as the political module's data in the save game; the political chat group has a fixed id.
 using System.Collections.Generic;
+using Newtonsoft.Json;
+using Vintagestory.API.Server;
 
 namespace CyterexServerMods.Modules.Chat.PoliticalChat
 {
@@ -10,13 +12,27 @@ namespace CyterexServerMods.Modules.Chat.PoliticalChat
         private static readonly HashSet<string> political = new HashSet<string>();
         private static readonly HashSet<string> permanentSet = new HashSet<string>();
         private static PoliticalChatSystem chatSystem;
+        private const string SaveKey = "cyterex-political";
 
         public static bool IsInitialized => chatSystem != null;
 
-        public static void Initialize(PoliticalChatSystem system)
+        /// <summary>Starts on a world: its sets are loaded with the save game and stored when the world is saved.</summary>
+        public static void Initialize(PoliticalChatSystem system, ICoreServerAPI sapi)
         {
             lock (participants) { participants.Clear(); political.Clear(); permanentSet.Clear(); }
             chatSystem = system;
+            var sets = new[] { participants, political, permanentSet };
+            sapi.Event.SaveGameLoaded += () =>
+            {
+                byte[] data = sapi.WorldManager.SaveGame.GetData(SaveKey);
+                if (data == null) return;
+                var saved = JsonConvert.DeserializeObject<string[][]>(System.Text.Encoding.UTF8.GetString(data));
+                lock (participants) for (int i = 0; i < sets.Length; i++) sets[i].UnionWith(saved[i]);
+            };
+            sapi.Event.GameWorldSave += () =>
+            {
+                lock (participants) sapi.WorldManager.SaveGame.StoreData(SaveKey, System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(sets)));
+            };
         }
 
         public static PoliticalChatSystem GetChatSystem() => chatSystem;

@@ -122,8 +122,8 @@ namespace Vintagestory.API.Common.Entities
             foreach (var b in Behaviors.ToArray()) b.OnEntityDeath(damageSourceForDeath);
             World?.DespawnEntity(this, new EntityDespawnData { Reason = reason, DamageSourceForDeath = damageSourceForDeath });
         }
-        /// <summary>Brings a dead entity back to life.</summary>
-        public virtual void Revive() { Alive = true; }
+        /// <summary>Brings a dead entity back to life, healed in full.</summary>
+        public virtual void Revive() { Alive = true; ReceiveDamage(new DamageSource { Source = EnumDamageSource.Revive, Type = EnumDamageType.Heal }, 9999); }
         public virtual void OnEntitySpawn() { foreach (var b in Behaviors.ToArray()) b.OnEntitySpawn(); }
         public virtual void OnEntityDespawn(EntityDespawnData despawn) { foreach (var b in Behaviors.ToArray()) b.OnEntityDespawn(despawn); }
         public virtual void TeleportTo(Vec3d position) { Pos.SetPos(position); ServerPos.SetPos(position); }

@@ -34,12 +34,14 @@ namespace Vintagestory.API.Server
         /// <summary>Sets the player's own spawn point (kept in the player's world data); Clear drops it.</summary>
         void SetSpawnPosition(PlayerSpawnPos pos) { if (WorldData is Vintagestory.Common.PlayerWorldData d) d.SpawnPosition = pos; }
         void ClearSpawnPosition() => SetSpawnPosition(null);
-        /// <summary>The player's own spawn point as an entity position, or null when none is set.</summary>
+        /// <summary>The player's own spawn point as an entity position, or null when none is set; consumeSpawn takes one of its uses, if counted (the last drops it).</summary>
         FuzzyEntityPos GetSpawnPosition(bool consumeSpawn)
         {
             PlayerSpawnPos sp = (WorldData as Vintagestory.Common.PlayerWorldData)?.SpawnPosition;
             if (sp == null) return null;
-            return new FuzzyEntityPos(sp.x + 0.5, sp.y, sp.z + 0.5) { Yaw = sp.yaw ?? 0, Pitch = sp.pitch ?? 0, UsesLeft = sp.RemainingUses };
+            var pos = new FuzzyEntityPos(sp.x + 0.5, sp.y, sp.z + 0.5) { Yaw = sp.yaw ?? 0, Pitch = sp.pitch ?? 0, UsesLeft = sp.RemainingUses };
+            if (consumeSpawn && sp.RemainingUses > 0 && --sp.RemainingUses == 0) ClearSpawnPosition();
+            return pos;
         }
     }
 }

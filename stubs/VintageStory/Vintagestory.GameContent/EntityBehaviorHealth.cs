@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.EntityBehaviorHealth: an entity's health; damage received lowers it.
+// Stand-in of the game's type Vintagestory.GameContent.EntityBehaviorHealth: an entity's health; damage received lowers it, a heal raises it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -83,6 +83,7 @@ namespace Vintagestory.GameContent
             if (onDamaged != null)
                 foreach (OnDamagedDelegate handler in onDamaged.GetInvocationList()) damage = handler(damage, damageSource);
             if (damage <= 0) return;
+            if (damageSource.Type == EnumDamageType.Heal) { Health = Math.Min(MaxHealth, Health + damage); return; }
             Health = Math.Max(0, Health - damage);
             if (Health <= 0) entity.Die(EnumDespawnReason.Death, damageSource);
         }

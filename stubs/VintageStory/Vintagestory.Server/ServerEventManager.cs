@@ -65,6 +65,7 @@ namespace Vintagestory.Server
         public void TriggerPlayerNowPlaying(IServerPlayer p) => PlayerNowPlaying?.Invoke(p);
         public void TriggerPlayerLeave(IServerPlayer p) { PlayerLeave?.Invoke(p); PlayerDisconnect?.Invoke(p); }
         public void TriggerPlayerDeath(IServerPlayer p, DamageSource s) => PlayerDeath?.Invoke(p, s);
+        public void TriggerPlayerRespawn(IServerPlayer p) => PlayerRespawn?.Invoke(p);
         public void TriggerGameWorldSave() => GameWorldSave?.Invoke();
         public void TriggerSaveGameLoaded() => SaveGameLoaded?.Invoke();
         public void TriggerEntityDeath(Entity e, DamageSource s) => OnEntityDeath?.Invoke(e, s);

@@ -187,6 +187,15 @@ namespace Vintagestory.Server
             Players.Remove(plr);
             if (plr.Entity != null) DespawnEntity(plr.Entity, new EntityDespawnData { Reason = EnumDespawnReason.Disconnect });
         }
+        /// <summary>The death screen's Respawn: a dead player comes back at its own spawn point (one use of it taken), else at the world's,
+        /// revived and in the world again; then the respawn event.</summary>
+        public void Respawn(ServerPlayer plr)
+        {
+            plr.Entity.TeleportTo(((IServerPlayer)plr).GetSpawnPosition(true) ?? DefaultSpawnPosition);
+            plr.Entity.Revive();
+            SpawnEntity(plr.Entity);
+            EventManager.TriggerPlayerRespawn(plr);
+        }
         public void SendToClient(ServerPlayer plr, int groupId, string message, EnumChatType chatType, string data)
             => Connection.SendToPlayer(plr, () => Connection.Client?.ReceiveChatLine(groupId, message, chatType, data), message);
         public void SendIngameErrorToClient(ServerPlayer plr, string code, string message)
