@@ -12,12 +12,10 @@ namespace GameHost
             // The server's view distance in blocks: chunk columns (32 blocks) farther than this from every player unload.
             at = Array.IndexOf(args, "--viewdistance");
             if (at >= 0 && at + 1 < args.Length) Vintagestory.Server.ServerConfig.Shared.MaxChunkRadius = Math.Max(1, int.Parse(args[at + 1]) / 32);
-            var host = Host.Start(data, Console.Out);
-            host.Print("[host] ready: /cmd, .cmd, place, break, use, hold, spawn, interact, hit, entity, key, keys, tick, climate, say, inv, put, take, hover, dialog, click, type, wheel, join, as, respawn, quit");
             // The joined player's role (admin by default), e.g. suplayer for a survival player who is not staff.
             at = Array.IndexOf(args, "--role");
             var host = Host.Start(data, Console.Out, at >= 0 && at + 1 < args.Length ? args[at + 1] : "admin");
-            host.Print("[host] ready: /cmd, .cmd, place, break, use, hold, spawn, interact, hit, entity, key, keys, tick, climate, say, inv, put, take, hover, dialog, click, type, wheel, join, as, quit");
+            host.Print("[host] ready: /cmd, .cmd, place, break, use, hold, spawn, interact, hit, entity, key, keys, tick, climate, say, inv, put, take, hover, dialog, click, type, wheel, join, as, respawn, quit");
             string line;
             while ((line = Console.ReadLine()) != null)
             {
