@@ -28,7 +28,7 @@ namespace CyterexServerMods.Core
             var data = sapi.LoadModConfig("cyterexservermods.json");
             var warnings = data?["Warnings"].AsObject<List<WarningIssuedData>>() ?? new List<WarningIssuedData>();
             sapi.Event.RegisterGameTickListener(_ => warnings.RemoveAll(w => warn.Issue(w)), 1000);
-            PoliticalApi.Initialize(new PoliticalChatSystem());
+            PoliticalApi.Initialize(new PoliticalChatSystem(), sapi);
             DefaultSpawnOverrideModule.Instance = new DefaultSpawnOverrideModule();
             var duelStats = new Modules.Duel.Services.DuelStatisticsService(sapi);
             ModServices.Register(duelStats);
