@@ -28,7 +28,9 @@ namespace VsQuest.Systems.EncounterEngine
         {
             this.sapi = api;
             LoadData();
-            api.Event.GameWorldSave += OnWorldSave;
+            // Subscribed once every system has started, so the states the later systems hand over at the
+            // world save (the encounter runners', 0.55) are in what it writes.
+            api.Event.SaveGameLoaded += () => api.Event.GameWorldSave += OnWorldSave;
         }
 
         public override void Dispose()
