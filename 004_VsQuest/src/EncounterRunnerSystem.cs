@@ -2013,6 +2013,9 @@ namespace VsQuest
                     "[EncounterRunnerSystem.State] Discarded non-resumable encounter '{0}' status={1} after restart.",
                     def.encounterId, state.status);
                 DespawnSavedEncounterMobs(state);
+                // At the start they have not loaded yet (they load with their chunks): each goes once it has.
+                var savedMobs = new HashSet<long>(state.aliveMobEntityIds.Concat(state.corpseEntityIds)) { state.bossEntityId, state.secondaryBossEntityId };
+                sapi.Event.OnEntityLoaded += e => { if (savedMobs.Contains(e.EntityId)) sapi.Event.RegisterCallback(_ => DespawnSavedEncounterMobs(state), 0); };
                 return;
             }
 
