@@ -51,6 +51,13 @@ namespace Games.Tests
         public void AnEncounterRunsItsWavesAndEndsWithRewardsLeaderboardAndCooldown()
         {
             var h = StartAtHome();
+            // A run cut by quit is discarded at the next start, its wolf with it.
+            h.Execute("/avq encounter start wolfrun");
+            h.Tick(2);
+            h.Stop();
+            h = Host.Start(h.Sapi.DataBasePath);
+            h.Tick(1);
+            Assert.Empty(AliveWolves(h));
             // Without a difficulty the run takes the definition's first, normal.
             h.Execute("/avq encounter start wolfrun");
             h.Tick(2);
@@ -69,6 +76,10 @@ namespace Games.Tests
             Assert.Contains("10", Gold(h));
             var best = h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().GetBestResult(h.Player.PlayerUID, "wolfrun:normal"));
             Assert.NotNull(best);
+            Assert.Contains("Status: Cooldown", h.Execute("/avq encounter status wolfrun"));
+            // The cooldown stands over a restart.
+            h.Stop();
+            h = Host.Start(h.Sapi.DataBasePath);
             Assert.Contains("Status: Cooldown", h.Execute("/avq encounter status wolfrun"));
         }
 
