@@ -41,7 +41,7 @@ namespace Games.Tests
             SpawnShopkeeper(h);
             h.Execute("/avq cur add Player1 gold 10");
             Assert.Contains("[dialog opened] ShopGui", h.Execute("/avq quest start brinevan:shopvisit"));
-            Assert.Contains("case:warden — 5 cur", h.Execute("dialog"));
+            Assert.Contains("Warden's case — 5 cur", h.Execute("dialog"));
             Assert.Contains("[dialog opened] CaseOpenAnimationGui", h.Execute("click buy-case:warden"));
             Assert.Contains("Currency 'gold' for Player1: 5", h.Execute("/avq cur get Player1 gold"));
 
