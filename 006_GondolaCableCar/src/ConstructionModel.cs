@@ -55,12 +55,14 @@ internal enum ConstructionMaterial
 {
     Boards, Planks, PlankStairs, Slab, Logs, DebarkedLogs, LogOrStone, CleanStone, Masonry, Mortar,
     FloorBlock, WallBlock, RoofBlock, WoodenFence, Ladder,
-    Rod, Plate, IronIngot, IronBar, IronRail, Hinges, Lock, Axle,
+    Rod, Plate, IronIngot, Axle,
     CabinGlass, CabinPlate, CabinRod, CabinCloth, CabinLadder, LuxuryPlate, LuxuryRod,
     Wheel, HeavyWheel, TurnaroundWheel, BigTurnaroundWheel, SpurGear, LargeGear,
     EngineeredMetalFitting, EngineeredRoofing, IronFence, WrittenSteelProfile,
     // A roller stage's wheel, under the name the profiles give it.
-    WheelPart = Wheel, TurnaroundWheelPart = TurnaroundWheel
+    WheelPart = Wheel, TurnaroundWheelPart = TurnaroundWheel,
+    // The cabin metals under the names CabinConstructionMaterials.Metal gives them: any metal, or silver and gold.
+    IronBar = CabinPlate, IronRail = CabinRod, Hinges = LuxuryPlate, Lock = LuxuryRod
 }
 
 /// <summary>

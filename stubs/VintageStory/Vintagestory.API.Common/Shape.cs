@@ -38,7 +38,8 @@ namespace Vintagestory.API.Common
         public Dictionary<int, AnimationJoint> JointsById = new Dictionary<int, AnimationJoint>();
         public ShapeElement[] CloneElements() => Elements?.Select(e => e.Clone()).ToArray();
         public Animation[] CloneAnimations() => (Animation[])Animations?.Clone();
-        public Shape Clone() => (Shape)MemberwiseClone();
+        /// <summary>A copy with its own elements (faces and children cloned), as the game's clone gives.</summary>
+        public Shape Clone() { var shape = (Shape)MemberwiseClone(); shape.Elements = CloneElements(); return shape; }
         public static Shape TryGet(ICoreAPI api, AssetLocation shapePath)
         {
             var asset = api.Assets.TryGet(shapePath.Clone().WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json"));

@@ -37,6 +37,14 @@ namespace Vintagestory.API.Common
         public string StepParentName;
         public Dictionary<string, ShapeElementFace> Faces;
         public ShapeElementFace[] FacesResolved;
+        /// <summary>After loading, the faces by name ("north", ...) go into FacesResolved by the facing's index, as the game does.</summary>
+        [System.Runtime.Serialization.OnDeserialized]
+        internal void ResolveFaces(System.Runtime.Serialization.StreamingContext context)
+        {
+            if (Faces == null) return;
+            FacesResolved = new ShapeElementFace[6];
+            foreach (var face in Faces) if (BlockFacing.FromFirstLetter(face.Key) is { } facing) FacesResolved[facing.Index] = face.Value;
+        }
         public ShapeElement Clone()
         {
             var e = (ShapeElement)MemberwiseClone();
