@@ -166,6 +166,27 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void APlannerSmallCabinSiteIsPaidStageByStageIntoAFinishedCabinTheLiftingToolTakes()
+        {
+            var h = Hosts.Start();
+            h.Execute("place game:rock-granite 512000 107 512003");
+            Part006_TransportTests.PlaceKit(h, "routeplanner", 0, 8, 3, "cabin-build-small");
+            var sites = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
+            foreach (var held in new[] { "game:plank-oak 12", "game:plank-oak 16", "game:debarkedlog-oak-ud 6", "game:plank-oak 12", "game:glass-plain 8", "game:plank-oak 12", "game:rod-iron 4" })
+            {
+                h.Execute("hold " + held);
+                if (held == "game:rod-iron 4") h.Execute("craft game:metalplate-iron");
+                h.Execute("use 512000 108 512003");
+            }
+            Assert.Null(Assert.Single(sites.Snapshot()).NextStage());
+            Assert.Contains("The cabin is finished", h.Execute("look 512000 108 512003 at up 0.5 1 0.5"));
+            h.Execute("hold gondolacablecar:liftingtool");
+            h.Execute("use 512000 108 512003");
+            h.Tick(20);
+            Assert.Contains(h.Server.LoadedEntities.Values.OfType<EntityItem>(), e => e.Itemstack.Collectible.Code.Path == "gondola-cabin-small");
+        }
+
+        [Fact]
         public void ASmallCabinNeedsAStationOfAClosedCircuitInReach()
         {
             var h = Hosts.Start();
