@@ -102,6 +102,7 @@ namespace GameHost
             Server.SaveGameNative = new SaveGame(Path.Combine(dataPath, "savegame.json"));
             new CmdLand(Server);
             new CmdPlayerState(Server);
+            new CmdPlayerGroups(Server);
 
             Client = new ClientMain(Connection) { Logger = new LoggerBase("Client") };
             Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
@@ -220,7 +221,7 @@ namespace GameHost
 
         static IEnumerable<Assembly> ModAssemblies()
         {
-            var skip = new[] { "VintagestoryAPI", "GameHost", "CyterexDbLib" };
+            var skip = new[] { "VintagestoryAPI", "GameHost" };
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
             {
                 string name = Path.GetFileNameWithoutExtension(file);
@@ -473,6 +474,7 @@ namespace GameHost
                 case "inv": ShowInventory(w.Skip(1).ToArray()); break;
                 case "put": case "take": ClickSlot(I(1), w.Length > 2 ? I(2) : 0); break;
                 case "hover": Hover(I(1)); break;
+                case "respawn": OnServer(() => { if (Player.Entity.Alive) Print("[host] " + Player.PlayerName + " is alive"); else Server.Respawn(Player); }); break;
                 case "climate": float t = float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture); OnServer(() => Server.Climate.Temperature = t); OnClient(() => Client.Climate.Temperature = t); break;
                 case "join": JoinOther(w[1], w.Length > 2 ? w[2] : "suplayer"); break;
                 case "as": RunAs(w[1], line.Substring(line.IndexOf(w[1], 2, StringComparison.Ordinal) + w[1].Length).Trim()); break;
