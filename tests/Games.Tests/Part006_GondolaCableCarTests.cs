@@ -158,6 +158,38 @@ namespace Games.Tests
             Assert.NotNull(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.FindStructure(Assert.Single(sites.Snapshot()).SiteId));
         }
 
+        // A medium loop entry is planned from the selected medium station: its site snaps 10 blocks out along the
+        // station, and each use with the stage's material held pays the next stage until the entry stands.
+        [Fact]
+        public void MediumEntrySiteBesideTheSelectedStationIsPaidToTheEnd()
+        {
+            var h = Hosts.Start();
+            h.Execute("/gamemode creative");
+            PlaceKit(h, "kit-medium-loop-station", 0, 8, 3);
+            h.Execute("/gamemode survival");
+            h.Execute("hold gondolacablecar:routeplanner");
+            h.Execute("use 512000 108 512003");
+            h.Tick(3);
+            Part006_TransportTests.Tp(h, 512000.5, 109, 512011.5);
+            PlaceKit(h, "routeplanner", 0, 8, 13, "medium-loop-entry");
+            var sites = GondolaCableCarModSystem.For(h.Sapi).ConstructionSites;
+            ConstructionSiteState Entry() => sites.Snapshot().Single(s => s.ProfileCode == "medium-loop-entry");
+            Assert.Equal((512000, 108, 512013), (Entry().X, Entry().Y, Entry().Z));
+            for (var stage = Entry().NextStage(); stage != null; stage = Entry().NextStage())
+            {
+                h.Execute("hold " + stage.MainMaterial switch
+                {
+                    ConstructionMaterial.DebarkedLogs => "game:debarkedlog-oak-ud", ConstructionMaterial.Planks => "game:planks-oak-ud",
+                    ConstructionMaterial.Rod => "game:rod-iron", _ => "gondolacablecar:metalwheel"
+                } + " " + stage.Ingredients[0].Quantity);
+                h.Execute("use 512000 108 512013");
+                Assert.NotEqual(stage.Code, Entry().NextStage()?.Code);
+            }
+            h.Tick(5);
+            Assert.Equal(ConstructionCompletionPhase.Complete, Entry().Phase);
+            Assert.Contains("medium-loop-structure \"Medium loop entry\"", h.Execute("look 512000 108 512013"));
+        }
+
         [Fact]
         public void BrokenSmallStationIsRefunded()
         {
