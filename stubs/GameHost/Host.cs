@@ -65,7 +65,7 @@ namespace GameHost
         public static Host Start(string dataPath = null, TextWriter console = null, string playerRole = "admin")
         {
             current?.Stop();
-            GameWorld.SharedClock = 0;   // each game starts on its first morning
+            GameWorld.SharedClock = 0;   // the engine's milliseconds start again; the calendar goes on from the save
             var host = new Host(dataPath ?? Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N")), console);
             host.Connection.RunOnServer = host.OnServer;
             host.Connection.RunOnClient = host.OnClient;
@@ -102,12 +102,16 @@ namespace GameHost
             Server.SaveGameNative = new SaveGame(Path.Combine(dataPath, "savegame.json"));
             new CmdLand(Server);
             new CmdPlayerState(Server);
+            new CmdTime(Server);
+            new CmdGiveItem(Server);
+            new CmdPlayerGroups(Server);
 
             Client = new ClientMain(Connection) { Logger = new LoggerBase("Client") };
             Capi = new ClientCoreAPI { Main = Client, WorldNative = Client, Logger = Client.Logger, AssetsNative = assets, DataBasePath = dataPath, ClassRegistryNative = new ClassRegistry() };
             Capi.EventNative = new ClientEventManager(() => GameWorld.SharedClock) { Logger = Client.Logger };
             Capi.NetworkNative = new ClientNetworkAPI(Connection);
             ((GameWorld)Client).Api = Capi; Client.api = Capi; Client.ClassRegistryNative = Capi.ClassRegistryNative;
+            Client.Calendar = Server.Calendar;
             new HudDialogChat(Capi);
         }
 
@@ -194,7 +198,7 @@ namespace GameHost
         }
 
         /// <summary>A line typed as a player joined by "join", who has no client: a server command "/...", "use x y z" (the block's use on the server,
-        /// once the server grants the player use of it where it is claimed) or "hit &lt;entityid&gt;" (the player's hit, on the server).</summary>
+        /// once the server grants the player use of it where it is claimed), "hit &lt;entityid&gt;" (the player's hit, on the server) or "inv" (the stacks he carries).</summary>
         public void RunAs(string name, string line)
         {
             var player = Server.Players.FirstOrDefault(p => p.PlayerName == name && p != Player);
@@ -215,12 +219,17 @@ namespace GameHost
                 if (Server.GetEntityById(id) is Entity e) e.OnInteract(player.Entity, player.InventoryManager.ActiveHotbarSlot, e.Pos.XYZ, EnumInteractMode.Hurt);
                 else Print("[host] no entity " + id);
             });
-            else Print("[host] a player without a client types /cmd, use x y z or hit <entityid>");
+            else if (line == "inv") OnServer(() =>
+            {
+                foreach (var inv in player.InventoryManager.Inventories.Values.OfType<InventoryBase>())
+                    for (int i = 0; i < inv.Count; i++) if (!inv[i].Empty) Print("[to " + name + "] " + inv.InventoryID + " " + i + ": " + SlotText(inv[i]));
+            });
+            else Print("[host] a player without a client types /cmd, use x y z, hit <entityid> or inv");
         }
 
         static IEnumerable<Assembly> ModAssemblies()
         {
-            var skip = new[] { "VintagestoryAPI", "GameHost", "CyterexDbLib" };
+            var skip = new[] { "VintagestoryAPI", "GameHost" };
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
             {
                 string name = Path.GetFileNameWithoutExtension(file);
@@ -473,6 +482,7 @@ namespace GameHost
                 case "inv": ShowInventory(w.Skip(1).ToArray()); break;
                 case "put": case "take": ClickSlot(I(1), w.Length > 2 ? I(2) : 0); break;
                 case "hover": Hover(I(1)); break;
+                case "respawn": OnServer(() => { if (Player.Entity.Alive) Print("[host] " + Player.PlayerName + " is alive"); else Server.Respawn(Player); }); break;
                 case "climate": float t = float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture); OnServer(() => Server.Climate.Temperature = t); OnClient(() => Client.Climate.Temperature = t); break;
                 case "join": JoinOther(w[1], w.Length > 2 ? w[2] : "suplayer"); break;
                 case "as": RunAs(w[1], line.Substring(line.IndexOf(w[1], 2, StringComparison.Ordinal) + w[1].Length).Trim()); break;

@@ -51,6 +51,13 @@ namespace Games.Tests
         public void AnEncounterRunsItsWavesAndEndsWithRewardsLeaderboardAndCooldown()
         {
             var h = StartAtHome();
+            // A run cut by quit is discarded at the next start, its wolf with it.
+            h.Execute("/avq encounter start wolfrun");
+            h.Tick(2);
+            h.Stop();
+            h = Host.Start(h.Sapi.DataBasePath);
+            h.Tick(1);
+            Assert.Empty(AliveWolves(h));
             // Without a difficulty the run takes the definition's first, normal.
             h.Execute("/avq encounter start wolfrun");
             h.Tick(2);
@@ -69,6 +76,10 @@ namespace Games.Tests
             Assert.Contains("10", Gold(h));
             var best = h.OnServer(() => h.Sapi.ModLoader.GetModSystem<VsQuest.Systems.Reputation.PlayerProgressionSystem>().GetBestResult(h.Player.PlayerUID, "wolfrun:normal"));
             Assert.NotNull(best);
+            Assert.Contains("Status: Cooldown", h.Execute("/avq encounter status wolfrun"));
+            // The cooldown stands over a restart.
+            h.Stop();
+            h = Host.Start(h.Sapi.DataBasePath);
             Assert.Contains("Status: Cooldown", h.Execute("/avq encounter status wolfrun"));
         }
 
@@ -107,15 +118,17 @@ namespace Games.Tests
             h.Execute("as Rival /combat yes");
             for (int i = 0; i < 60 && h.OnServer(() => h.Player.Entity.Alive); i++) h.Execute("as Rival hit " + h.Player.Entity.EntityId);
             h.Tick(2);
-            var spawn = h.OnServer(() => ((Vintagestory.API.Server.IServerPlayer)h.Player).GetSpawnPosition(false));
-            Assert.NotNull(spawn);
-            Assert.True(spawn.XYZ.DistanceTo(Home) <= 4);
             Assert.Equal(1, Runner(h).State.participantDeaths[h.Player.PlayerUID]);
 
             // With its only player dead the run fails.
             h.Tick(20);
             Assert.Equal(EncounterStatus.Cooldown, Runner(h).Status);
             Assert.Empty(AliveWolves(h));
+
+            // The death screen's Respawn puts him next to the anchor; his own spawn (none) is back.
+            h.Execute("respawn");
+            Assert.True(h.OnServer(() => h.Player.Entity.Alive && h.Player.Entity.Pos.XYZ.DistanceTo(Home) <= 6));
+            Assert.Null(h.OnServer(() => ((Vintagestory.API.Server.IServerPlayer)h.Player).GetSpawnPosition(false)));
         }
 
         [Fact]
@@ -139,7 +152,7 @@ namespace Games.Tests
             Assert.Contains("You are locked out of this encounter for now.", h.OutputSince(start));
             Assert.Null(Runner(h, "wolftrial"));
 
-            ((Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar).StartTotalHours += 25;
+            h.Execute("/time add 25");
             PressStart();
             Assert.True(Runner(h, "wolftrial").IsActive);
         }
@@ -214,15 +227,13 @@ namespace Games.Tests
             h.Tick(40);
             var orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
             long Boss() => h.OnServer(() => orchestrator.GetAliveTrackedBosses().Single().entity.EntityId);
-            var calendar = (Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar;
             long first = Boss();
             // The boss is kept over a restart on the same data folder: it comes back with its column, and its orchestrator knows it again.
             h = Host.Start(h.Sapi.DataBasePath);
             h.Tick(120);
             orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
-            calendar = (Vintagestory.Common.GameCalendar)h.Sapi.World.Calendar;
             Assert.Equal(first, Boss());
-            calendar.StartTotalHours += 2;
+            h.Execute("/time add 2");
             h.Tick(60);
             Assert.Equal(first, Boss());   // never fought: it stays
 
@@ -230,7 +241,7 @@ namespace Games.Tests
             h.Execute("/avq quest start brinevan:trialalpha");
             h.Execute("hit " + first);
             Assert.Contains("health 29.5/30", h.Execute("entity " + first));
-            calendar.StartTotalHours += 2;
+            h.Execute("/time add 2");
             h.Tick(60);
             Assert.NotEqual(first, Boss());
         }
