@@ -243,9 +243,7 @@ namespace Games.Tests
             var c = b.Lifecycle.State.Contracts.Single(x => x.Source == "player");
             Assert.Equal(30, c.ExpireTotalDays - c.CreatedTotalDays, 3);   // clamped to the configured minimum
 
-            // No host line passes 30 days: the contract's end is moved to now.
-            h.OnServer(() => c.ExpireTotalDays = h.Sapi.World.Calendar.TotalDays - 0.01);
-            h.OnServer(() => b.Lifecycle.OnTick(31));
+            Run(h, "/time add 720", "tick 600");   // the game's time command passes the 30 days; the board looks every 30 s
             Assert.Equal("expired", c.State);
             Assert.Equal(3, Count(h, h.Player, "brinevan:questtoken"));
         }
