@@ -173,8 +173,7 @@ namespace Games.Tests
             Kill(h, "brinevan:wolf");
             h.Execute("/avq quest complete " + Trophy);
             Assert.Contains("Could not start brinevan:trophyhunt for Player1: cooldown:1.", h.Execute("/avq quest start " + Trophy));
-            GameWorld.SharedClock += 24 * 60 * 1000;   // one game day at 60x
-            h.Tick();
+            h.Execute("/time add 24");   // one game day on, with the game's time command
             Assert.Contains("Started brinevan:trophyhunt", h.Execute("/avq quest start " + Trophy));
             Assert.Contains("Active: brinevan:trophyhunt [0/2]", Check(h));
         }
