@@ -38,7 +38,6 @@ namespace Vintagestory.API.Common
         public Dictionary<int, AnimationJoint> JointsById = new Dictionary<int, AnimationJoint>();
         public ShapeElement[] CloneElements() => Elements?.Select(e => e.Clone()).ToArray();
         public Animation[] CloneAnimations() => (Animation[])Animations?.Clone();
-        /// <summary>A copy with its own elements (cloned with their children), so changing the copy's elements leaves this shape as it is.</summary>
         /// <summary>A copy with its own elements (faces and children cloned), as the game's clone gives.</summary>
         public Shape Clone() { var shape = (Shape)MemberwiseClone(); shape.Elements = CloneElements(); return shape; }
         public static Shape TryGet(ICoreAPI api, AssetLocation shapePath)
