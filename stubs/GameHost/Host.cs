@@ -61,8 +61,9 @@ namespace GameHost
         bool stopped;
 
         /// <summary>Starts the server and the client with every part loaded, and joins one player.
-        /// One game runs in a process at a time: a host still running is stopped first, as leaving a world does.</summary>
-        public static Host Start(string dataPath = null, TextWriter console = null, string playerRole = "admin")
+        /// One game runs in a process at a time: a host still running is stopped first, as leaving a world does.
+        /// The client plays the named player (uid: the name in lower case and "uid", as "join" gives it).</summary>
+        public static Host Start(string dataPath = null, TextWriter console = null, string playerRole = "admin", string playerName = "Player1")
         {
             current?.Stop();
             GameWorld.SharedClock = 0;   // the engine's milliseconds start again; the calendar goes on from the save
@@ -70,7 +71,7 @@ namespace GameHost
             host.Connection.RunOnServer = host.OnServer;
             host.Connection.RunOnClient = host.OnClient;
             current = host;
-            host.Boot(playerRole);
+            host.Boot(playerRole, playerName);
             return host;
         }
 
@@ -115,7 +116,7 @@ namespace GameHost
             new HudDialogChat(Capi);
         }
 
-        void Boot(string playerRole)
+        void Boot(string playerRole, string playerName)
         {
             // The game's own content mod systems (the world map...) load as the game's mods do.
             var types = ModAssemblies().Prepend(typeof(ServerMain).Assembly).SelectMany(SafeTypes).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
@@ -132,7 +133,7 @@ namespace GameHost
                 events.TriggerRunPhase(EnumServerRunPhase.RunGame);
                 Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;
             });
-            JoinPlayer("player1uid", "Player1", playerRole);
+            JoinPlayer(playerName.ToLowerInvariant() + "uid", playerName, playerRole);
             // The saved blocks come back as the chunks around the joined player load, and the entities stored in the columns in its view.
             OnServer(() => Server.LoadBlocks());
             OnServer(() => Server.UpdateLoadedColumns());
