@@ -133,6 +133,8 @@ namespace GameHost
                 events.TriggerRunPhase(EnumServerRunPhase.RunGame);
                 Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;
             });
+            // The game's server runs before a client can finish joining: a second of server ticks.
+            for (int i = 0; i < 1000 / TickMs; i++) { GameWorld.SharedClock += TickMs; OnServer(() => Server.Tick(TickMs / 1000f)); Pump(); }
             JoinPlayer(playerName.ToLowerInvariant() + "uid", playerName, playerRole);
             // The saved blocks come back as the chunks around the joined player load, and the entities stored in the columns in its view.
             OnServer(() => Server.LoadBlocks());

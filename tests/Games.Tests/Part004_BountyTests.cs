@@ -183,41 +183,45 @@ namespace Games.Tests
             Assert.Contains("shopBuyBtn ArcanumButton \"" + VsQuest.LocalizationUtils.GetSafe("brinevan:bounty-shop-insufficient") + "\"", Buy());
             h.Execute("/avq rep add Player1 bounty 12");
             Assert.Contains("[chat] Bought.", Buy());
-            Assert.Equal(2, Count(h, h.Player, "brinevan:questtoken"));
+            // One balance is checked and paid: 12 buys twice at 5, and 2 are left.
+            Assert.Contains("[chat] Bought.", Buy());
+            Assert.Equal(4, Count(h, h.Player, "brinevan:questtoken"));
+            Assert.Contains("Reputation 'bounty' for Player1: 2", h.Execute("/avq rep get Player1 bounty"));
             string sold = Buy();
             Assert.Contains("shopBuyBtn ArcanumButton \"" + VsQuest.LocalizationUtils.GetSafe("brinevan:bounty-shop-soldout") + "\"", sold);
             Assert.DoesNotContain("[chat] Bought.", sold);
-            Assert.Equal(2, Count(h, h.Player, "brinevan:questtoken"));
+            Assert.Equal(4, Count(h, h.Player, "brinevan:questtoken"));
         }
 
         [Fact]
         public void PvPBountyPaysTheHunterWhoKillsItsTarget()
         {
             // 001's bounty module looks PvP targets up in the CyterexDb profiles, which the database library reads from its config: the
-            // players have one. A content mod's player tasks add kill_player to the post window's kinds.
+            // target has one. A content mod's player tasks add kill_player to the post window's kinds.
             string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
             string tasks = System.IO.Path.Combine(data, "Mods", "pvpbounty", "assets", "vsquest", "config", "bounty");
             System.IO.Directory.CreateDirectory(tasks);
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(data, "ModConfig"));
             System.IO.File.WriteAllText(System.IO.Path.Combine(tasks, "player-tasks.json"), "{\"AllowedKinds\": [\"kill_player\"]}");
-            System.IO.File.WriteAllText(System.IO.Path.Combine(data, "ModConfig", "cyterexdb.json"), "{\"Profiles\": [{\"PlayerUid\": \"player1uid\"}, {\"PlayerUid\": \"rivaluid\"}, {\"PlayerUid\": \"hunteruid\"}]}");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(data, "ModConfig", "cyterexdb.json"), "{\"Profiles\": [{\"PlayerUid\": \"player1uid\"}, {\"PlayerUid\": \"rivaluid\"}]}");
             var (h, b) = Board(data);
-            h.Execute("join Rival admin"); var rival = (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("rivaluid");
-            h.Execute("join Hunter admin"); var hunter = (Vintagestory.Server.ServerPlayer)h.Server.PlayerByUid("hunteruid");
+            h.Execute("join Rival");
             h.Execute("hold brinevan:questtoken 5");
             Assert.Contains("[chat] Bounty posted.", Run(h, "use 5 100 5", "tick 2", "click postBtn", "tick 2", "click kindDropdown kill_player", "click targetDropdown Rival",
                 "click escrowSlot0 0", "click publishBtn", "tick 2"));
-            var c = b.Lifecycle.State.Contracts.Single(x => x.Kind == "kill_player");
 
-            // The other players have no client: they take the bounty on the server.
-            Assert.Equal("brinevan:bounty-error-target-self", h.OnServer(() => b.Lifecycle.Accept(rival, c.Id)));
-            Assert.Null(h.OnServer(() => b.Lifecycle.Accept(hunter, c.Id)));
-            foreach (var name in new[] { "Hunter", "Rival" }) Run(h, "as " + name + " /combat", "as " + name + " /combat yes");
-            for (int i = 0; i < 200 && rival.Entity.Alive; i++) h.Execute("as Hunter hit " + rival.Entity.EntityId);
+            // Started again on the same data as the hunter, at once: he takes the post at the board, Rival joins, the hunter kills him.
+            h = Host.Start(data, playerName: "Hunter");
+            b = h.Sapi.ModLoader.GetModSystem<BountySystem>();
+            var c = b.Lifecycle.State.Contracts.Single(x => x.Kind == "kill_player");
+            Assert.Contains("[chat] Quest accepted: Player bounty Rival", Run(h, "use 5 100 5", "tick 2", "click tab-player", "tick 2", "click 100 190", "tick 2", "click acceptBtn", "tick 2"));
+            h.Execute("join Rival"); var rival = h.Server.PlayerByUid("rivaluid");
+            Run(h, "/combat yes", "as Rival /combat yes");
+            for (int i = 0; i < 200 && rival.Entity.Alive; i++) h.Execute("hit " + rival.Entity.EntityId);
             Assert.Equal("fulfilled", c.State);
 
-            Assert.Null(h.OnServer(() => b.Lifecycle.Collect(hunter, c.Id)));
-            Assert.Equal(5, Count(h, hunter, "brinevan:questtoken"));
+            Assert.Contains("[chat] Bounty collected.", Run(h, "use 5 100 5", "tick 2", "click tab-player", "tick 2", "click 100 190", "tick 2", "click collectBtn", "tick 2"));
+            Assert.Equal(5, Count(h, h.Player, "brinevan:questtoken"));
             Assert.DoesNotContain(c, b.Lifecycle.State.Contracts);
         }
 

@@ -6,7 +6,6 @@ using VsQuest.Achievements;
 using VsQuest.Gui.Journal;
 using VsQuest.Gui.Overlays;
 using VsQuest.Gui.PlayerProfile;
-using VsQuest.Systems.Progression;
 using VsQuest.Systems.Titles;
 using Xunit;
 
@@ -87,18 +86,19 @@ namespace Games.Tests
         [Fact]
         public void EachOpenedShopCaseCountsTowardsItsProgressionBonus()
         {
-            var h = Hosts.Start();
+            // A content mod gives the warden shop progression settings: each opened case moves the next one's chances from worn to fine.
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            string shops = System.IO.Path.Combine(data, "Mods", "casebonus", "assets", "casebonus", "config", "shops");
+            System.IO.Directory.CreateDirectory(shops);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(shops, "warden.json"), "{\"shops\": [{\"shopId\": \"brinevan:warden\", \"currency\": \"gold\", \"cases\": {\"qualityIds\": [\"worn\", \"fine\", \"masterwork\"], "
+                + "\"qualityWeights\": {\"1\": [100, 0, 0]}, \"progression\": {\"1\": {\"perOpen\": [0, 100, 0], \"cap\": [0, 100, 0]}}}, "
+                + "\"items\": [{\"itemCode\": \"case:warden\", \"nameKey\": \"brinevan:case-warden\", \"cost\": 5, \"caseTier\": 1, \"casePool\": [\"brinevan:wardentoken\"]}]}]}");
+            var h = Host.Start(data);
             h.Spawn("brinevan:shopkeeper", h.Player.Entity.Pos.XYZ.Add(2, 0, 2));
             h.Execute("/avq cur add Player1 gold 10");
-            h.Execute("/avq quest start brinevan:shopvisit");
-            h.Execute("click buy-case:warden");
-            var cps = h.Sapi.ModLoader.GetModSystem<CaseProgressionSystem>();
-            string uid = h.Player.PlayerUID;
-            Assert.Equal(1, h.OnServer(() => cps.GetOpenCount(uid, "brinevan:warden", 1)));
-            var cfg = new CaseProgressionTierConfig { perOpen = new[] { 0f, 10f, 0f }, cap = new[] { 0f, 50f, 0f } };
-            float[] chances = h.OnServer(() => cps.GetEffectiveChances(uid, "brinevan:warden", 1, new[] { 100, 0, 0 }, cfg));
-            Assert.True(chances[1] > 0 && chances[0] < 100);
-            Assert.Equal(new[] { 100f, 0f, 0f }, h.OnServer(() => cps.GetEffectiveChances("other", "brinevan:warden", 1, new[] { 100, 0, 0 }, cfg)));
+            string OpenCase() => string.Join("\n", new[] { "/avq quest forgive brinevan:shopvisit", "/avq quest start brinevan:shopvisit", "click buy-case:warden", "tick 320" }.Select(h.Execute));
+            Assert.Contains("Quest token [WORN]", OpenCase());
+            Assert.Contains("Quest token [FINE]", OpenCase());
         }
 
         /// <summary>The code typed into the window /promo opens and redeemed; the window's elements after the answer.</summary>

@@ -165,9 +165,9 @@ namespace Games.Tests
             MarkInteraction(h, "brinevan:vigil", "relieved");
             Assert.Contains("Active: brinevan:vigil [0/5 0/1]", Check(h));
             h.Execute("tick 60");
-            // The timer's start is on the world's calendar, which goes on over a restart on the same data folder.
+            // The timer's start is on the world's calendar, which goes on over a restart on the same data folder (and the server's first second).
             h = Host.Start(dataPath: h.Sapi.DataBasePath);
-            Assert.Contains("Active: brinevan:vigil [3/5 0/1]", Check(h));
+            Assert.Contains("Active: brinevan:vigil [4/5 0/1]", Check(h));
             h.Execute("tick 41");
             Assert.Contains("Active: brinevan:vigil [5/5 0/1]", Check(h));
             MarkInteraction(h, "brinevan:vigil", "relieved");

@@ -100,7 +100,7 @@ namespace VsQuest.Systems.ProceduralBounty
             }
 
             int cost = Math.Max(0, item.Cost);
-            // Early check only; SpendCurrency below is the deduction that actually decides.
+            // The one balance, the reputation read above: checked here, paid below.
             if (cost > 0 && currency < cost) return "brinevan:bounty-error-shop-insufficient";
 
             AssetLocation loc = AssetLocation.CreateOrNull(item.ItemCode);
@@ -111,10 +111,8 @@ namespace VsQuest.Systems.ProceduralBounty
             // never costs the player.
             if (resolvedItem == null && resolvedBlock == null) return "brinevan:bounty-error-shop-unknown-item";
 
-            // Spending happens after all validation and before the stack is given, so a failed
-            // spend gives nothing.
-            if (cost > 0 && !progSys.SpendCurrency(player.PlayerUID, currencyKey, cost))
-                return "brinevan:bounty-error-shop-insufficient";
+            // Spending happens after all validation and before the stack is given.
+            if (cost > 0) progSys.ForceSetReputation(player.PlayerUID, currencyKey, currency - cost);
 
             PlayPurchaseSound(player);
 
