@@ -1,8 +1,9 @@
 // Stand-in of the maker's server mod start: registers its services (Discord bot, PvP control, warnings, duel statistics) and the political chat,
 // starts the duel module and listens for the clients' signature reports. The data its database holds is read from
-// ModConfig/cyterexservermods.json: "CityTags" (player uid → city tag) and "Warnings" (the moderators' warnings, issued once the
-// warn module has a listener).
+// ModConfig/cyterexservermods.json: "CityTags" (player uid → city tag) and "Warnings" (the moderators' warnings, each issued once the
+// warn module has a listener and its player is online).
 using System.Collections.Generic;
+using System.Linq;
 using CyterexServerMods.Modules.CityTags;
 using CyterexServerMods.Modules.Chat.PoliticalChat;
 using CyterexServerMods.Modules.Discord.Bot;
@@ -27,7 +28,7 @@ namespace CyterexServerMods.Core
             ModServices.Register<IWarnClientNotifications>(warn);
             var data = sapi.LoadModConfig("cyterexservermods.json");
             var warnings = data?["Warnings"].AsObject<List<WarningIssuedData>>() ?? new List<WarningIssuedData>();
-            sapi.Event.RegisterGameTickListener(_ => warnings.RemoveAll(w => warn.Issue(w)), 1000);
+            sapi.Event.RegisterGameTickListener(_ => warnings.RemoveAll(w => sapi.World.AllOnlinePlayers.Any(p => p.PlayerUID == w.TargetPlayerUid) && warn.Issue(w)), 1000);
             PoliticalApi.Initialize(new PoliticalChatSystem(), sapi);
             DefaultSpawnOverrideModule.Instance = new DefaultSpawnOverrideModule();
             var duelStats = new Modules.Duel.Services.DuelStatisticsService(sapi);
