@@ -98,13 +98,15 @@ namespace Games.Tests
             var route = RouteWithCabin(first);
             // The route and its cabin are kept over a restart on the same data folder.
             var h = Host.Start(first.Sapi.DataBasePath);
+            // The server ran before the join with the cabin's column unloaded: the cabin travelled virtually and comes back.
+            TickUntil(h, () => h.Server.GetEntityById(Routes(h).GetRoute(route.RouteId).Cabin.EntityId) != null);
             route = Routes(h).GetRoute(route.RouteId);
             double start = route.Cabin.DistanceAlongRoute;
             var cabin = h.Server.GetEntityById(route.Cabin.EntityId);
             var before = cabin.Pos.XYZ.Clone();
             TurnPorts(h);
-            GearAway(h, route);
-            h.Tick(40);
+            // Its motion waits until the cabin is handed back from its virtual travel: the lever is pulled again while it stands.
+            TickUntil(h, () => { GearAway(h, route); return System.Math.Abs(Routes(h).GetRoute(route.RouteId).Cabin.DistanceAlongRoute - start) > 1; });
             route = Routes(h).GetRoute(route.RouteId);
             Assert.True(route.Cabin.Speed > 0);
             Assert.True(System.Math.Abs(route.Cabin.DistanceAlongRoute - start) > 1);
