@@ -556,6 +556,7 @@ namespace GameHost
 
         public void Break(BlockPos pos)
         {
+            if (!Granted(pos, EnumBlockAccessFlags.BuildOrBreak)) { Print("[host] " + Player.PlayerName + " cannot break " + Server.GetBlock(pos).Code + ": claimed"); return; }
             OnServer(() =>
             {
                 var block = Server.GetBlock(pos);
@@ -577,8 +578,11 @@ namespace GameHost
             var csel = Selection(Client, pos, box, face, hit); var ssel = Selection(Server, pos, box, face, hit);
             ClientPlayer.CurrentBlockSelection = csel; Player.CurrentBlockSelection = ssel;
             Block cblock = Client.GetBlock(pos), sblock = Server.GetBlock(pos);
-            bool cHandled = OnClient(() => cblock.OnBlockInteractStart(Client, ClientPlayer, csel));
-            bool sHandled = OnServer(() => sblock.OnBlockInteractStart(Server, Player, ssel));
+            // A block the claim rules keep the player from using is not used; his held item still is.
+            bool granted = Granted(pos, EnumBlockAccessFlags.Use);
+            if (!granted) Print("[host] " + Player.PlayerName + " cannot use " + sblock.Code + ": claimed");
+            bool cHandled = granted && OnClient(() => cblock.OnBlockInteractStart(Client, ClientPlayer, csel));
+            bool sHandled = granted && OnServer(() => sblock.OnBlockInteractStart(Server, Player, ssel));
             if (cHandled || sHandled)
             {
                 OnServer(() => ((ServerEventManager)Sapi.EventNative).TriggerDidUseBlock(Player, ssel));
@@ -598,6 +602,9 @@ namespace GameHost
             }
             UseHeld(csel, ssel, null, null, seconds);
         }
+
+        /// <summary>The claim rules grant the player that access to the block: his client's rules first, then the server's, as the game asks both.</summary>
+        bool Granted(BlockPos pos, EnumBlockAccessFlags flag) => OnClient(() => Client.Claims.TryAccess(ClientPlayer, pos, flag)) && OnServer(() => Server.Claims.TryAccess(Player, pos, flag));
 
         /// <summary>Right-click with the held item, held for the given seconds; true when the item prevents the default action.</summary>
         bool UseHeld(BlockSelection csel, BlockSelection ssel, EntitySelection cesel, EntitySelection sesel, float seconds)

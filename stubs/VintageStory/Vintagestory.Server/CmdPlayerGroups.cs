@@ -1,5 +1,5 @@
 // Stand-in of the game's player group commands: /gcreate makes a group (its maker the owner and first member), /ginvite invites an online player
-// to it, /gjoin takes up an invitation. The groups are kept in the server's group list (sapi.Groups) and in each member's IPlayer.Groups.
+// to it, /gjoin takes up an invitation. The groups are kept in the server's group list (sapi.Groups) and in each member's data (IPlayer.Groups), both kept with the save game.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -50,7 +50,7 @@ namespace Vintagestory.Server
         {
             var groups = server.ServerApi.Groups;
             if (groups.GetPlayerGroupByName(name) != null) return TextCommandResult.Error("This group name already exists");
-            var group = new PlayerGroup { Uid = groups.PlayerGroupsById.Keys.DefaultIfEmpty(0).Max() + 1, Name = name, OwnerUID = player.PlayerUID };
+            var group = new PlayerGroup { Uid = ++server.SaveGameNative.LastPlayerGroupUid, Name = name, OwnerUID = player.PlayerUID };
             groups.PlayerGroupsById[group.Uid] = group;
             AddMember(player, group, EnumPlayerGroupMemberShip.Owner);
             return TextCommandResult.Success("Group " + name + " created");
@@ -79,7 +79,10 @@ namespace Vintagestory.Server
         }
 
         /// <summary>The player becomes a member of the group at that level.</summary>
-        static void AddMember(IServerPlayer player, PlayerGroup group, EnumPlayerGroupMemberShip level) =>
-            ((ServerPlayer)player).Groups = player.Groups.Append(new PlayerGroupMembership { GroupUid = group.Uid, GroupName = group.Name, Level = level }).ToArray();
+        void AddMember(IServerPlayer player, PlayerGroup group, EnumPlayerGroupMemberShip level)
+        {
+            ((ServerPlayer)player).ServerDataNative.PlayerGroupMemberships[group.Uid] = new PlayerGroupMembership { GroupUid = group.Uid, GroupName = group.Name, Level = level };
+            server.SetGroups((ServerPlayer)player);
+        }
     }
 }

@@ -49,7 +49,7 @@ namespace Vintagestory.Server
         public readonly Dictionary<string, ServerPlayerData> KnownPlayerData = new Dictionary<string, ServerPlayerData>();
         public readonly Dictionary<string, IPlayerRole> Roles = new Dictionary<string, IPlayerRole>();
         SaveGame saveGame;
-        /// <summary>The world's save game; setting it opens the world's database on it, sets the calendar on from the hours it was saved at, puts its known players' data and land claims back and leaves the columns of its stored chunks unloaded until a player comes near.</summary>
+        /// <summary>The world's save game; setting it opens the world's database on it, sets the calendar on from the hours it was saved at, puts its known players' data, player groups and land claims back and leaves the columns of its stored chunks unloaded until a player comes near.</summary>
         public SaveGame SaveGameNative
         {
             get => saveGame;
@@ -58,6 +58,7 @@ namespace Vintagestory.Server
                 saveGame = value; chunkThread.gameDatabase.Open(value);
                 if (value.TotalHours > 0) ((GameCalendar)Calendar).StartTotalHours += value.TotalHours - Calendar.TotalHours;
                 foreach (var known in value.PlayerData) KnownPlayerData[known.PlayerUID] = known;
+                foreach (var group in value.PlayerGroups) ServerApi.PlayerGroupsById[group.Uid] = group;
                 foreach (var claim in value.LandClaims) base.Add(claim);
                 if (value.LandClaims.Count > 0) SendClaims();
                 foreach (var c in value.Chunks) WorldMap.UnloadedColumns.Add(WorldMap.MapChunkIndex2D(c.Position.X, c.Position.Z));
@@ -169,6 +170,7 @@ namespace Vintagestory.Server
             worldData.EntityPlayer = plr.Entity; worldData.inventories = plr.InventoryManagerNative.Inventories;
             var mode = worldData.CurrentGameMode;
             Connection.SendToPlayer(plr, () => { if (Connection.Client?.Player is IPlayer p) p.WorldData.CurrentGameMode = mode; });
+            SetGroups(plr);
             // A player picks up items and takes damage (the player entity's "collectitems" and "health" behaviors).
             plr.Entity.AddBehavior(new Vintagestory.GameContent.EntityBehaviorCollectEntities(plr.Entity));
             var health = new Vintagestory.GameContent.EntityBehaviorHealth(plr.Entity);
@@ -180,6 +182,12 @@ namespace Vintagestory.Server
             EventManager.TriggerPlayerJoin(plr);
             EventManager.TriggerPlayerNowPlaying(plr);
             return plr;
+        }
+        /// <summary>The player's groups are those of his memberships, on the server and on his client.</summary>
+        public void SetGroups(ServerPlayer plr)
+        {
+            var groups = plr.Groups = plr.ServerDataNative.PlayerGroupMemberships.Values.ToArray();
+            Connection.SendToPlayer(plr, () => { if (Connection.Client?.Player is Vintagestory.Common.PlayerBase p) p.Groups = groups; });
         }
         public void Disconnect(ServerPlayer plr, string message)
         {
@@ -298,6 +306,7 @@ namespace Vintagestory.Server
             SaveGameNative.Chunks = chunkThread.gameDatabase.AllChunks();
             SaveGameNative.LandClaims = All.Select(c => c.Clone()).ToList();
             SaveGameNative.PlayerData = KnownPlayerData.Values.ToList();
+            SaveGameNative.PlayerGroups = ServerApi.PlayerGroupsById.Values.ToList();
             SaveGameNative.ItemCodes = Items.Where(i => i != null).Select(i => i.Code.ToString()).ToList();
             SaveGameNative.TotalHours = Calendar.TotalHours;
             SaveGameNative.Save();

@@ -23,5 +23,7 @@ namespace Vintagestory.Server
         public int ExtraLandClaimAllowance { get; set; }
         public int ExtraLandClaimAreas { get; set; }
         public HashSet<string> PermaPrivileges { get; } = new HashSet<string>();
+        /// <summary>The player's memberships of player groups, by group id.</summary>
+        public Dictionary<int, PlayerGroupMembership> PlayerGroupMemberships { get; } = new Dictionary<int, PlayerGroupMembership>();
     }
 }
