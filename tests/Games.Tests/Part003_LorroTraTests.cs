@@ -21,7 +21,6 @@ namespace Games.Tests
     {
         // The player joins at block 512000, chunk 16000 on both axes.
         const int C = 16000;
-        static long K(int dx, int dz) => ChunkMath.Key(C + dx, C + dz);
         static ClaimsServer Srv(Host h) => h.Sapi.ModLoader.GetModSystem<LorroTraMod>().Server;
         static GuiDialogClaims Window(Host h) => h.Capi.Gui.OpenedGuis.OfType<GuiDialogClaims>().SingleOrDefault();
         static ClaimActionResult Act(Host h, IServerPlayer p, ClaimActionKind kind, string claimId = null, string text = null, string uid = null, int days = 0, params long[] chunks)
@@ -31,7 +30,7 @@ namespace Games.Tests
             return Srv(h).Execute(p, a, out _);
         }
         static string Id(Host h, string name) => Srv(h).View(h.Player, new ClaimViewRequest { CenterX = C, CenterZ = C, Radius = 8 }).Claims.First(c => c.Name == name).Id;
-        // Bob joins from the host, with no client of his own: his claim window's actions are sent by the test.
+        // Bob joins from the host, with no client of his own (his own window is a start as Bob on the same data).
         static IServerPlayer Bob(Host h) { h.Execute("join Bob"); return (IServerPlayer)h.Server.PlayerByUid("bobuid"); }
         static ClaimRegistry Registry(Host h) => (ClaimRegistry)typeof(ClaimsServer).GetField("registry", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Srv(h));
         static LandClaim Claim(Host h, string name) => h.Server.Claims.All.Single(c => c.Description == name);
@@ -56,8 +55,10 @@ namespace Games.Tests
         static void Pick(Host h, string name, string tab) { Click(h, "claimpick " + Id(h, name)); Click(h, "tabs " + tab); }
         // A destructive button acts on its second click.
         static void Confirm(Host h, string key) { Click(h, key); Click(h, key); }
-        // The first row of a list in the window.
-        static void FirstRow(Host h, string key) { var list = Place(h, key); h.Execute($"click {list[0] + 10} {list[1] + 5}"); h.Tick(3); }
+        // A row of a list in the window (the first by default).
+        static void FirstRow(Host h, string key, int row = 0) { var list = Place(h, key); h.Execute($"click {list[0] + 10} {list[1] + 5 + 24 * row}"); h.Tick(3); }
+        // A data folder for a host started again on it (as another player).
+        static string Dir() { string dir = Path.Combine(Path.GetTempPath(), "lorrotra-" + System.Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir); return dir; }
 
         [Fact]
         public void ClaimsWindowOpensOnItsHotkeyAndCreatesAClaimFromTheSelectedChunks()
@@ -154,15 +155,23 @@ namespace Games.Tests
             Assert.Equal("11 more chunks would pass your limit (0 of 10 used)", Status(h));
             Create(h, "Far", (17, 0));
             Assert.Equal("Too far away (at most 16 chunks)", Status(h));
+            // The server holds the gaps to a claim Bob makes (the block he stands in, Player1's chunk) after the cell is picked.
+            string Near(int dx)
+            {
+                Select(h, (dx, 0));
+                foreach (var line in new[] { "new", "start", "end", "add", "save Hut" }) h.Execute("as Bob /land claim " + line);
+                h.Execute("type newname Near");
+                Click(h, "create");
+                h.Execute("as Bob /land free 0");
+                return Status(h);
+            }
+            Assert.Equal("Too close to Bob's claim (keep 5 chunks)", Near(3));
+            Assert.Equal("Overlaps Bob's claim", Near(0));
             Create(h, "Bobs", (0, 5));
             Pick(h, "Bobs", "Settings");
             Click(h, "transfer Bob");
             Confirm(h, "transferbtn");
             Click(h, "tabs Area");
-            // The map selects no cell on or near another's claim: only a cheating client asks for them.
-            var near = Act(h, h.Player, ClaimActionKind.Create, chunks: K(3, 5));
-            Assert.Equal(("error-tooclose", Id(h, "Bobs")), (near.LangKey, near.BlockerId));
-            Assert.Equal("error-overlap", Act(h, h.Player, ClaimActionKind.Create, chunks: K(0, 5)).LangKey);
             for (int i = 0; i < 3; i++) Create(h, "C" + i, (2 * i, -5));
             Create(h, "C3", (6, -5));
             Assert.Equal("You may have at most 3 claims", Status(h));
@@ -219,28 +228,27 @@ namespace Games.Tests
         [Fact]
         public void MembersGroupsAndTransferFollowTheHoldersCaps()
         {
-            var h = Hosts.Start("suplayer");
+            string dir = Dir();
+            var h = Host.Start(dir, playerRole: "suplayer");
             var bob = Bob(h);
             Open(h);
             Create(h, "Home", (0, 0));
             string id = Id(h, "Home");
-            h.Execute($"place game:labeledchest-east {C * 32 + 5} 110 {C * 32 + 5}");
-            Assert.Contains("[host] Bob cannot use game:labeledchest-east: claimed", h.Execute($"as Bob use {C * 32 + 5} 110 {C * 32 + 5}"));
+            var chest = new BlockPos(C * 32 + 5, 110, C * 32 + 5);
+            h.Execute($"place game:labeledchest-east {chest.X} {chest.Y} {chest.Z}");
+            h.Execute($"place game:door-closed {chest.X - 1} {chest.Y} {chest.Z}");
+            Assert.Contains("[host] Bob cannot use game:labeledchest-east: claimed", h.Execute($"as Bob use {chest.X} {chest.Y} {chest.Z}"));
             Pick(h, "Home", "Access");
             Click(h, "addname Bob");
             Click(h, "addmember");
             Assert.Equal("Added Bob", Status(h));
-            Assert.Contains("[host] Bob used game:labeledchest-east", h.Execute($"as Bob use {C * 32 + 5} 110 {C * 32 + 5}"));
+            Assert.Contains("[host] Bob used game:labeledchest-east", h.Execute($"as Bob use {chest.X} {chest.Y} {chest.Z}"));
             Assert.Equal(EnumBlockAccessFlags.Use | EnumBlockAccessFlags.Traverse, Claim(h, "Home").PermittedPlayerUids["bobuid"]);
             Assert.Equal("error-nocap-settings", Act(h, bob, ClaimActionKind.Rename, id, "Bobs").LangKey);
             FirstRow(h, "members");
             Click(h, "role2");                                   // Manager: members and settings
             Click(h, "savemember");
             Assert.Equal("Changed Bob", Status(h));
-            Assert.Equal("ok-renamed", Act(h, bob, ClaimActionKind.Rename, id, "Home").LangKey);
-            var caps = new ClaimAction { Kind = ClaimActionKind.SetMember, ClaimId = id, Uid = "bobuid", Access = AccessLevel.All, Caps = ClaimCaps.Members | ClaimCaps.Area };
-            Assert.Equal("error-nocap-delegate", Srv(h).Execute(bob, caps, out _).LangKey);
-
             var grp = new ClaimAction { Kind = ClaimActionKind.SetGroup, ClaimId = id, Text = "Guild", Access = AccessLevel.Use };
             Assert.Equal("error-nogroup", Srv(h).Execute(bob, grp, out _).LangKey);
             h.Execute("/gcreate Guild");
@@ -251,15 +259,38 @@ namespace Games.Tests
             Click(h, "groupaccess Use");
             Click(h, "groupset");
             Assert.Equal("Group Guild set", Status(h));
-
-            Assert.Equal("ok-left", Act(h, bob, ClaimActionKind.RemoveMember, id, uid: "bobuid").LangKey);
-            Assert.Contains("[host] Bob used game:labeledchest-east", h.Execute($"as Bob use {C * 32 + 5} 110 {C * 32 + 5}"));   // as one of the group
-            Pick(h, "Home", "Settings");
+            Click(h, "tabs Area");
+            Create(h, "Gift", (0, 5));
+            Pick(h, "Gift", "Settings");
             Click(h, "transfer Bob");
             Confirm(h, "transferbtn");
             Assert.Equal("Handed to Bob", Status(h));
-            Assert.Contains("[to Bob] Your claims:\n0: Home (1 chunks)", h.Execute("as Bob /land list"));
-            Assert.Equal("error-owneronly", Act(h, h.Player, ClaimActionKind.Delete, id).LangKey);
+            Assert.Contains("[to Bob] Your claims:\n0: Gift (1 chunks)", h.Execute("as Bob /land list"));
+            Assert.Equal("error-owneronly", Act(h, h.Player, ClaimActionKind.Delete, Id(h, "Gift")).LangKey);
+            h.Stop();
+
+            // Bob's own window: the host started again on the same data as Bob.
+            h = Host.Start(dir, playerRole: "suplayer", playerName: "Bob");
+            h.Execute("join Carl");
+            Open(h);
+            Pick(h, "Home", "Settings");
+            h.Execute("type rename Hall");
+            Click(h, "renamebtn");
+            Assert.Equal("Renamed to Hall", Status(h));
+            Pick(h, "Hall", "Access");
+            Click(h, "addname Carl");
+            Click(h, "addmember");
+            Assert.Equal("Added Carl", Status(h));
+            FirstRow(h, "members", 1);
+            Assert.Matches("role2 ArcanumButton \"Manager\" \\S+ \\S+ disabled", h.Execute("dialog"));   // a manager gives no rights
+            var caps = new ClaimAction { Kind = ClaimActionKind.SetMember, ClaimId = id, Uid = "bobuid", Access = AccessLevel.All, Caps = ClaimCaps.Members | ClaimCaps.Area };
+            Assert.Equal("error-nocap-delegate", Srv(h).Execute(h.Player, caps, out _).LangKey);
+            Pick(h, "Hall", "Settings");
+            Confirm(h, "leave");
+            Assert.Equal("You left the claim", Status(h));
+            h.Execute("key escape");
+            h.Execute($"use {chest.X - 1} {chest.Y} {chest.Z}");
+            Assert.Contains("game:door-opened", h.Execute($"look {chest.X - 1} {chest.Y} {chest.Z}"));   // as one of the group
         }
 
         [Fact]
@@ -343,8 +374,9 @@ namespace Games.Tests
         [Fact]
         public void EveryoneFlagsOpenDoorsAndContainersOfAClaimOnBothSides()
         {
-            var h = Hosts.Start("suplayer");
-            var bob = Bob(h);
+            string dir = Dir();
+            var h = Host.Start(dir, playerRole: "suplayer");
+            Bob(h);
             Open(h);
             Create(h, "Home", (0, 0));
             var chest = new BlockPos(C * 32 + 5, 110, C * 32 + 5);
@@ -360,10 +392,12 @@ namespace Games.Tests
             Click(h, "ev1");                                     // everyone may open containers
             h.Tick(2);
             Assert.Contains("[host] Bob used game:labeledchest-east", h.Execute($"as Bob use {chest.X} {chest.Y} {chest.Z}"));
-            // Bob has no client: the client's rules (from the flags packet) are asked for him.
-            Assert.Equal(EnumWorldAccessResponse.Granted, h.Client.Claims.TestAccess(bob, chest, EnumBlockAccessFlags.Use));
-            Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Server.Claims.TestAccess(bob, chest, EnumBlockAccessFlags.BuildOrBreak));
-            Assert.Equal(EnumWorldAccessResponse.LandClaimed, h.Client.Claims.TestAccess(bob, chest.UpCopy(), EnumBlockAccessFlags.Use));
+            h.Stop();
+            // On Bob's own client (the host started again as him) his use asks his client's rules, from the flags packet, then the server's.
+            h = Host.Start(dir, playerRole: "suplayer", playerName: "Bob");
+            Assert.DoesNotContain("cannot", h.Execute($"use {chest.X} {chest.Y} {chest.Z}"));
+            Assert.Contains("[host] Bob cannot use game:air: claimed", h.Execute($"use {chest.X} {chest.Y + 1} {chest.Z}"));
+            Assert.Contains("[host] Bob cannot break game:labeledchest-east: claimed", h.Execute($"break {chest.X} {chest.Y} {chest.Z}"));
         }
 
         [Fact]
@@ -394,10 +428,17 @@ namespace Games.Tests
             var h = Host.Start(dir);
             Assert.Contains("0 of 7 chunks used", h.Execute("/claimsadmin info Player1"));
             h.Execute("/claimsadmin addchunks Player1 2");
+            h.Execute("join Bob");
+            h.Execute("/gcreate Guild");
+            h.Execute("/ginvite Guild Bob");
+            h.Execute("as Bob /gjoin Guild");
             Open(h);
             Create(h, "Home", (0, 0));
             Pick(h, "Home", "Settings");
             Click(h, "ev1");                                     // everyone may open containers
+            Click(h, "grouppick Guild");
+            Click(h, "groupaccess Use");
+            Click(h, "groupset");
             h.Stop();
             Assert.Contains("\"DefaultChunks\"", File.ReadAllText(Path.Combine(dir, "ModConfig", "lorrotra.json")));
             var saved = Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(h.Server.SaveGameNative.GetData("lorrotra:claims")));
@@ -411,6 +452,11 @@ namespace Games.Tests
             var chest = new BlockPos(C * 32 + 5, 110, C * 32 + 5);
             again.Execute($"place game:labeledchest-east {chest.X} {chest.Y} {chest.Z}");
             Assert.Contains("[host] Bob used game:labeledchest-east", again.Execute($"as Bob use {chest.X} {chest.Y} {chest.Z}"));
+            // The groups are kept with the save: Bob uses the door as one of Guild, and a group made now takes none of its rights.
+            again.Execute($"place game:door-closed {chest.X - 1} {chest.Y} {chest.Z}");
+            Assert.Contains("[host] Bob used game:door-closed", again.Execute($"as Bob use {chest.X - 1} {chest.Y} {chest.Z}"));
+            foreach (var line in new[] { "/gcreate Crew", "join Carl", "/ginvite Crew Carl", "as Carl /gjoin Crew" }) again.Execute(line);
+            Assert.Contains("[host] Carl cannot use game:door-opened: claimed", again.Execute($"as Carl use {chest.X - 1} {chest.Y} {chest.Z}"));
         }
     }
 }
