@@ -1,5 +1,5 @@
 // Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, calendar, entity id counter, item codes, land claims, placed blocks (with their block
-// entities' trees) and the world database's chunks (their entities) and players' world data, kept in a file of the data folder.
+// entities' trees), the server's player data (uid, last known name, role) and the world database's chunks (their entities) and players' world data, kept in a file of the data folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,6 +30,8 @@ namespace Vintagestory.Server
         public List<Vintagestory.Common.Database.DbChunk> Chunks;
         /// <summary>The world database's player data as last saved (each player's ServerWorldPlayerData bytes, by uid).</summary>
         public Dictionary<string, byte[]> Players;
+        /// <summary>The server's data of every player who has joined (uid, last known name, role...), as last saved.</summary>
+        public List<ServerPlayerData> PlayerData;
         readonly string path;
         IDictionary<string, byte[]> data;
         public string FilePath => path;
@@ -47,14 +49,15 @@ namespace Vintagestory.Server
             LandClaims = saved.LandClaims ?? new List<LandClaim>();
             Chunks = saved.Chunks ?? new List<Vintagestory.Common.Database.DbChunk>();
             Players = saved.Players ?? new Dictionary<string, byte[]>();
+            PlayerData = saved.PlayerData ?? new List<ServerPlayerData>();
             data = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>(saved.ModData ?? new Dictionary<string, byte[]>());
         }
         public void StoreData(string name, byte[] value) { lock (data) { if (value == null) data.Remove(name); else data[name] = value; } }
         public IDictionary<string, byte[]> ModData { get => data; set => data = value; }
         public byte[] GetData(string name) { lock (data) return data.TryGetValue(name, out var d) ? d : null; }
-        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, TotalHours = TotalHours, ItemCodes = ItemCodes, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, Players = Players, ModData = new Dictionary<string, byte[]>(data) }));
-        /// <summary>The file's form: the entity id counter, the calendar's hours, the item codes, the placed blocks, the claims, the chunks, the players' data and the mod data.</summary>
-        class Saved { public long LastEntityId; public double TotalHours; public List<string> ItemCodes; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> Players; public Dictionary<string, byte[]> ModData; }
+        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, TotalHours = TotalHours, ItemCodes = ItemCodes, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, Players = Players, PlayerData = PlayerData, ModData = new Dictionary<string, byte[]>(data) }));
+        /// <summary>The file's form: the entity id counter, the calendar's hours, the item codes, the placed blocks, the claims, the chunks, the players' data, the server's player data and the mod data.</summary>
+        class Saved { public long LastEntityId; public double TotalHours; public List<string> ItemCodes; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> Players; public List<ServerPlayerData> PlayerData; public Dictionary<string, byte[]> ModData; }
         /// <summary>One placed block: its position, code, and its block entity's class and tree (in the tree's byte form), if it has one.</summary>
         public class SavedBlock { public int X, Y, Z, Dimension; public string Code, EntityClass; public byte[] Tree; }
     }

@@ -45,11 +45,11 @@ namespace Vintagestory.Server
         public ServerCoreAPI ServerApi;
         public Vintagestory.Common.LocalConnection Connection;
         public readonly List<ServerPlayer> Players = new List<ServerPlayer>();
-        /// <summary>The data of every player who has joined, online or not.</summary>
+        /// <summary>The data of every player who has joined, online or not, kept with the save game.</summary>
         public readonly Dictionary<string, ServerPlayerData> KnownPlayerData = new Dictionary<string, ServerPlayerData>();
         public readonly Dictionary<string, IPlayerRole> Roles = new Dictionary<string, IPlayerRole>();
         SaveGame saveGame;
-        /// <summary>The world's save game; setting it opens the world's database on it, sets the calendar on from the hours it was saved at, puts its land claims back and leaves the columns of its stored chunks unloaded until a player comes near.</summary>
+        /// <summary>The world's save game; setting it opens the world's database on it, sets the calendar on from the hours it was saved at, puts its known players' data and land claims back and leaves the columns of its stored chunks unloaded until a player comes near.</summary>
         public SaveGame SaveGameNative
         {
             get => saveGame;
@@ -57,6 +57,7 @@ namespace Vintagestory.Server
             {
                 saveGame = value; chunkThread.gameDatabase.Open(value);
                 if (value.TotalHours > 0) ((GameCalendar)Calendar).StartTotalHours += value.TotalHours - Calendar.TotalHours;
+                foreach (var known in value.PlayerData) KnownPlayerData[known.PlayerUID] = known;
                 foreach (var claim in value.LandClaims) base.Add(claim);
                 if (value.LandClaims.Count > 0) SendClaims();
                 foreach (var c in value.Chunks) WorldMap.UnloadedColumns.Add(WorldMap.MapChunkIndex2D(c.Position.X, c.Position.Z));
@@ -296,6 +297,7 @@ namespace Vintagestory.Server
             }
             SaveGameNative.Chunks = chunkThread.gameDatabase.AllChunks();
             SaveGameNative.LandClaims = All.Select(c => c.Clone()).ToList();
+            SaveGameNative.PlayerData = KnownPlayerData.Values.ToList();
             SaveGameNative.ItemCodes = Items.Where(i => i != null).Select(i => i.Code.ToString()).ToList();
             SaveGameNative.TotalHours = Calendar.TotalHours;
             SaveGameNative.Save();
