@@ -268,6 +268,23 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void TradeArenaWinnerSetsTheRentTermAndExtendsItByTheDeskQuestsActionStrings()
+        {
+            var h = Market(Start());
+            h.Execute("/avq quest start zenvonix:tradearena");
+            foreach (int x in new[] { 6, 8, 9, 10, 11 }) h.Execute($"place brinevan:brazier-unlit {x} 100 5");
+            h.Execute("hold game:gear-rusty 32");
+            h.Execute("use 8 100 5");
+            Assert.Contains("You won the auction for Market", h.Execute("/time add 216") + h.Execute("tick 100"));
+            // A term is 1 to 5 years; each year past the won one costs the start price (10).
+            Assert.Contains("The rent term could not be set.", h.Execute("use 10 100 5") + h.Execute("tick 1"));
+            Assert.Contains("You rent Market for 2 year(s).", h.Execute("use 9 100 5") + h.Execute("tick 1"));
+            Assert.Contains("Rent extended.", h.Execute("use 11 100 5") + h.Execute("tick 1"));
+            Assert.Contains("Market: rented by Player1, 324 days left, 3 years paid", h.Execute("use 6 100 5") + h.Execute("tick 1"));
+            Assert.DoesNotContain("gear-rusty", h.Execute("inv"));
+        }
+
+        [Fact]
         public void TradeArenaPaysAnOutbidOfflineBiddersGearsOnHisNextLogin()
         {
             var h = Market(Start());
