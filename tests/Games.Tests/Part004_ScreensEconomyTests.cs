@@ -139,10 +139,10 @@ namespace Games.Tests
         {
             var h = WithPromoCodes("{ \"settings\": { \"lockoutThreshold\": 4 }, \"codes\": [ { \"code\": \"VETERAN\", \"conditions\": { \"requiredQuests\": [ \"brinevan:wolfhunt\" ] } }, "
                 + "{ \"code\": \"OLD\", \"conditions\": { \"validUntil\": \"2001-01-01\" } }, { \"code\": \"ONCE\", \"maxUses\": 1 } ] }");
-            // Another player's redeem: a player joined by join has no client, so the test runs what his window's message runs; its one use is then gone.
-            h.Execute("join Player2");
-            var promo = h.Sapi.ModLoader.GetModSystem<PromoCodeSystem>();
-            Assert.True(h.OnServer(() => promo.Redeem(h.Server.Players.Single(p => p.PlayerName == "Player2"), "ONCE").ok));
+            // Another player's redeem: started again on the same data as Player2, his window takes the code's one use.
+            h = Host.Start(dataPath: h.Sapi.DataBasePath, playerName: "Player2");
+            Assert.Contains("Code ONCE redeemed.", Redeem(h, "ONCE"));
+            h = Host.Start(dataPath: h.Sapi.DataBasePath);
             Assert.Contains("This code has been used up.", Redeem(h, "ONCE"));
             Assert.Contains("This code needs a quest you have not completed.", Redeem(h, "VETERAN"));
             Assert.Contains("This code has expired.", Redeem(h, "OLD"));
