@@ -1,6 +1,5 @@
 // Stand-in of the game's type Vintagestory.Server.SaveGame: the save game's mod data, calendar, entity id counter, item codes, land claims, placed blocks (with their block
 // entities' trees), the server's player data (uid, last known name, role, group memberships), the player groups and the world database's chunks (their entities) and players' world data, kept in a file of the data folder.
-// entities' trees), the server's player data (uid, last known name, role) and the world database's chunks (their entities) and players' world data, kept in a file of the data folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -64,9 +63,6 @@ namespace Vintagestory.Server
         public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, TotalHours = TotalHours, ItemCodes = ItemCodes, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, Players = Players, PlayerData = PlayerData, PlayerGroups = PlayerGroups, LastPlayerGroupUid = LastPlayerGroupUid, ModData = new Dictionary<string, byte[]>(data) }));
         /// <summary>The file's form: the entity id counter, the calendar's hours, the item codes, the placed blocks, the claims, the chunks, the players' data, the server's player data, the player groups and the mod data.</summary>
         class Saved { public long LastEntityId; public double TotalHours; public List<string> ItemCodes; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> Players; public List<ServerPlayerData> PlayerData; public List<PlayerGroup> PlayerGroups; public int LastPlayerGroupUid; public Dictionary<string, byte[]> ModData; }
-        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, TotalHours = TotalHours, ItemCodes = ItemCodes, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, Players = Players, PlayerData = PlayerData, ModData = new Dictionary<string, byte[]>(data) }));
-        /// <summary>The file's form: the entity id counter, the calendar's hours, the item codes, the placed blocks, the claims, the chunks, the players' data, the server's player data and the mod data.</summary>
-        class Saved { public long LastEntityId; public double TotalHours; public List<string> ItemCodes; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> Players; public List<ServerPlayerData> PlayerData; public Dictionary<string, byte[]> ModData; }
         /// <summary>One placed block: its position, code, and its block entity's class and tree (in the tree's byte form), if it has one.</summary>
         public class SavedBlock { public int X, Y, Z, Dimension; public string Code, EntityClass; public byte[] Tree; }
     }

@@ -50,7 +50,6 @@ namespace Vintagestory.Server
         public readonly Dictionary<string, IPlayerRole> Roles = new Dictionary<string, IPlayerRole>();
         SaveGame saveGame;
         /// <summary>The world's save game; setting it opens the world's database on it, sets the calendar on from the hours it was saved at, puts its known players' data, player groups and land claims back and leaves the columns of its stored chunks unloaded until a player comes near.</summary>
-        /// <summary>The world's save game; setting it opens the world's database on it, sets the calendar on from the hours it was saved at, puts its known players' data and land claims back and leaves the columns of its stored chunks unloaded until a player comes near.</summary>
         public SaveGame SaveGameNative
         {
             get => saveGame;
