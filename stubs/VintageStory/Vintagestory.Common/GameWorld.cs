@@ -47,7 +47,7 @@ namespace Vintagestory.Common
         public readonly Dictionary<BlockPos, BlockEntity> BlockEntities = new Dictionary<BlockPos, BlockEntity>();
         public static long NextEntityId = 1;
 
-        protected GameWorld() { Blocks.Add(new Block { Code = new AssetLocation("game", "air"), BlockId = 0, BlockMaterial = EnumBlockMaterial.Air, Replaceable = 9999, CollisionBoxes = null, SelectionBoxes = null }); Items.Add(null); }
+        protected GameWorld() { Blocks.Add(new Block { Code = new AssetLocation("game", "air"), BlockId = 0, BlockMaterial = EnumBlockMaterial.Air, Replaceable = 9999, CollisionBoxes = null, SelectionBoxes = null, SideSolid = new SmallBoolArray(0) }); Items.Add(null); }
         protected EventManagerBase Events => (EventManagerBase)Api.Event;
         public IPlayer PlayerByUid(string playerUid) => AllPlayers.FirstOrDefault(p => p.PlayerUID == playerUid);
 
