@@ -25,19 +25,20 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var circuit = Part006_CabinTests.SmallCircuit(h);
-            h.Execute("hold gondolacablecar:gondola-cabin-small");
+            h.Execute("hold gondolacablecar:gondola-cabin-small-rustic");
             h.Execute("use 512000 100 512000");
             h.Tick(20);
             var cabin = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
+            Assert.Equal("cabin-small-rustic", cabin.Code.Path);
             h.Execute("hold gondolacablecar:liftingtool");
             UseHeldOn(h, cabin);
             TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.Find(circuit.CircuitId).Cabins.Count == 0);
             Assert.Empty(GondolaCableCarModSystem.For(h.Sapi).SmallCircuits.Find(circuit.CircuitId).Cabins);
             Assert.Null(h.Server.GetEntityById(cabin.EntityId));
             // The cabin comes back as its kit, picked into a free backpack slot; the pickup stamp is gone and the tool paid the small cabin's 5.
-            Assert.DoesNotContain(h.Server.LoadedEntities.Values.OfType<EntityItem>(), e => e.Itemstack.Collectible.Code.Path == "gondola-cabin-small");
+            Assert.DoesNotContain(h.Server.LoadedEntities.Values.OfType<EntityItem>(), e => e.Itemstack.Collectible.Code.Path == "gondola-cabin-small-rustic");
             var bag = Assert.Single(SmallSpoolPayment.PlayerSlots(h.Player), s => s is ItemSlotBackpack && !s.Empty);
-            Assert.Equal("gondola-cabin-small", bag.Itemstack.Collectible.Code.Path);
+            Assert.Equal("gondola-cabin-small-rustic", bag.Itemstack.Collectible.Code.Path);
             Assert.Null(bag.Itemstack.Attributes.GetTreeAttribute(CabinPickupDelivery.Attribute));
             Assert.Equal(200 - 5, CabinPickupDelivery.Remaining(h.Player.InventoryManager.ActiveHotbarSlot.Itemstack));
         }
@@ -102,10 +103,10 @@ namespace Games.Tests
             var loop = MediumLoop(h);
             var station = loop.Structures.First(s => MediumLoopGeometry.IsStation(s.Kind));
             Part006_TransportTests.Tp(h, station.X + 0.5, station.Y + 1, station.Z + 2.5);
-            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute("hold gondolacablecar:gondola-cabin-luxury");
             h.Execute($"use {station.X} {station.Y} {station.Z}");
             TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Find(loop.CircuitId).Cabins.Count > 0);
-            Assert.Single(GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Find(loop.CircuitId).Cabins);
+            Assert.Equal("luxury", Assert.Single(GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Find(loop.CircuitId).Cabins).Variant);
         }
     }
 }

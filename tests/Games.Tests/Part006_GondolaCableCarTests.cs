@@ -317,14 +317,16 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             var route = LinkedStations(h);
-            h.Execute("hold gondolacablecar:gondola-cabin");
+            // A route kit of its own kind installs its own cabin, and lifting gives that kit back.
+            h.Execute("hold gondolacablecar:gondola-cabin-viking");
             h.Execute("use 512000 100 512000");
             long cabin = Routes(h).GetRoute(route.RouteId).Cabin.EntityId;
+            Assert.Equal("cabin-viking", h.Server.GetEntityById(cabin).Code.Path);
             h.Execute("hold gondolacablecar:liftingtool");
             h.Execute($"interact {cabin}");
             Assert.False(Routes(h).GetRoute(route.RouteId).Cabin.Exists);
             Assert.Null(h.Server.GetEntityById(cabin));
-            Assert.Contains("gondolacablecar:gondola-cabin x1", h.Execute("inv backpack"));
+            Assert.Contains("gondolacablecar:gondola-cabin-viking x1", h.Execute("inv backpack"));
         }
 
         [Fact]
