@@ -47,10 +47,10 @@ namespace Vintagestory.API.Client
         public EnumDialogArea Alignment;
         public ElementBounds ParentBounds;
         public List<ElementBounds> ChildBounds = new List<ElementBounds>();
-        // A set absolute position overrides the one computed from the parents.
+        // A set absolute position overrides the one computed from the parents; the fixed offset moves the bounds and its children.
         double? absFixedXSet, absFixedYSet;
-        public double absFixedX { get => absFixedXSet ?? (ParentBounds?.absFixedX ?? 0) + (ParentBounds?.fixedPaddingX ?? 0) + fixedX; set => absFixedXSet = value; }
-        public double absFixedY { get => absFixedYSet ?? (ParentBounds?.absFixedY ?? 0) + (ParentBounds?.fixedPaddingY ?? 0) + fixedY; set => absFixedYSet = value; }
+        public double absFixedX { get => absFixedXSet ?? (ParentBounds?.absFixedX ?? 0) + (ParentBounds?.fixedPaddingX ?? 0) + fixedX + fixedOffsetX; set => absFixedXSet = value; }
+        public double absFixedY { get => absFixedYSet ?? (ParentBounds?.absFixedY ?? 0) + (ParentBounds?.fixedPaddingY ?? 0) + fixedY + fixedOffsetY; set => absFixedYSet = value; }
         public double drawX => GuiElement.scaled(absFixedX);
         public double drawY => GuiElement.scaled(absFixedY);
         public double renderX => drawX;
@@ -88,7 +88,7 @@ namespace Vintagestory.API.Client
         {
             var root = this;
             while (root.ParentBounds != null) root = root.ParentBounds;
-            absX = drawX + GuiElement.scaled(fixedOffsetX); absY = drawY + GuiElement.scaled(fixedOffsetY);
+            absX = drawX; absY = drawY;
             bgDrawX = absX - root.drawX; bgDrawY = absY - root.drawY;
         }
     }
