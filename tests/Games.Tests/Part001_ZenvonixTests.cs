@@ -268,6 +268,18 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void TradeArenaWindowExtendsTheWonRentByAYearAtTheStartPrice()
+        {
+            var h = Market(Start());
+            foreach (var line in new[] { "use 512000 110 512000", "tick 2", "hold game:gear-rusty 12", "type bid 12", "click Bid", "tick 2", "/time add 216" }) h.Execute(line);
+            Assert.Contains("You won the auction for Market", h.Execute("tick 100"));
+            foreach (var line in new[] { "hold game:gear-rusty 10", "use 512000 110 512000", "tick 2", "click 337 65" }) h.Execute(line);
+            Assert.Contains("[error tradearena-ok] Done.", h.Execute("click Extend") + h.Execute("tick 2"));
+            Assert.Contains("Market: rented, 216 days left, 2 years paid", h.Execute("dialog"));
+            Assert.DoesNotContain("gear-rusty", h.Execute("inv"));
+        }
+
+        [Fact]
         public void TradeArenaPaysAnOutbidOfflineBiddersGearsOnHisNextLogin()
         {
             var h = Market(Start());
