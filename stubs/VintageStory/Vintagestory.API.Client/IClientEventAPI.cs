@@ -17,7 +17,7 @@ namespace Vintagestory.API.Client
     public interface IClientEventAPI : IEventAPI
     {
         event Action LevelFinalize;
-        event BlockChangedDelegate BlockChanged { add { } remove { } }
+        event BlockChangedDelegate BlockChanged;
         event Action LeaveWorld;
         event Action BlockTexturesLoaded;
         event Action<string> PlayerJoin;

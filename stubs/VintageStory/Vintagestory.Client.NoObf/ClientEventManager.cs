@@ -18,6 +18,7 @@ namespace Vintagestory.Client.NoObf
     {
         public ClientEventManager(Func<long> clock) : base(clock) { }
         public event Action LevelFinalize;
+        public event BlockChangedDelegate BlockChanged;
         public event Action LeaveWorld;
         public event Action BlockTexturesLoaded;
         public event Action<string> PlayerJoin;
@@ -41,6 +42,8 @@ namespace Vintagestory.Client.NoObf
         public void TriggerRenderFrame(float dt) { foreach (var (r, stage) in Renderers.OrderBy(r => r.stage).ThenBy(r => r.renderer.RenderOrder).ToList()) { try { r.OnRenderFrame(dt, stage); } catch (Exception e) { Logger?.Error("Exception in a renderer: {0}", e); } } }
         public void TriggerLevelFinalize() { BlockTexturesLoaded?.Invoke(); LevelFinalize?.Invoke(); }
         public void TriggerLeaveWorld() => LeaveWorld?.Invoke();
+        /// <summary>A block the client was sent changed (the old block given): the game's BlockChanged event.</summary>
+        public void TriggerBlockChanged(BlockPos pos, Block oldBlock) => BlockChanged?.Invoke(pos, oldBlock);
         public void TriggerPlayerJoin(string uid) => PlayerJoin?.Invoke(uid);
         public void TriggerChatMessage(int groupId, string message, EnumChatType type, string data) => ChatMessage?.Invoke(groupId, message, type, data);
         public void TriggerKeyDown(KeyEvent e) => KeyDown?.Invoke(e);

@@ -69,6 +69,7 @@ namespace Vintagestory.Client.NoObf
         }
         public void ReceiveBlock(BlockPos pos, int blockId, string beClass, TreeAttribute tree)
         {
+            var oldBlock = GetBlock(pos);
             GetBlockEntity(pos)?.OnBlockRemoved();
             RemoveBlockEntity(pos);
             if (blockId == 0) BlockIds.Remove(pos); else BlockIds[pos] = blockId;
@@ -85,6 +86,7 @@ namespace Vintagestory.Client.NoObf
                 be.Initialize(Api);
                 Tesselate(be);
             }
+            ((ClientEventManager)Api.EventNative).TriggerBlockChanged(pos, oldBlock);
         }
         /// <summary>The chunk tesselator draws the block entity again (its OnTesselation into the mesh pool), as the game does when its chunk is redrawn.</summary>
         void Tesselate(BlockEntity be)
