@@ -18,6 +18,12 @@ namespace ArcanumLib.Core
             lock (services) services.Remove((typeof(T), scope));
         }
 
+        /// <summary>Drops every service of the scope (the server's end with the server that registered them).</summary>
+        public static void Clear(ArcanumServiceScope scope)
+        {
+            lock (services) foreach (var key in new List<(Type, ArcanumServiceScope)>(services.Keys)) if (key.Item2 == scope) services.Remove(key);
+        }
+
         public static T Get<T>(ArcanumServiceScope scope = ArcanumServiceScope.Shared) where T : class
         {
             lock (services) return services.TryGetValue((typeof(T), scope), out object s) ? s as T : null;
