@@ -48,6 +48,50 @@ namespace Games.Tests
         }
     
         [Fact]
+        public void AUniversalCabinsOtherBayTakesASeatAndItsLanternPointALantern()
+        {
+            var h = Hosts.Start();
+            var cabin = Part006_RideTests.CabinWith(h, "gondolacablecar:gondola-seat-oak", "front-right-lower-ap");
+            Part006_RideTests.ClickBox(h, cabin, "front-right-seat-ap");
+            Assert.Equal("attachableseat-2", h.OnServer(() => h.Player.Entity.MountedOn?.SeatId));
+            h.Execute("keys shift");
+            h.Tick(1);
+            h.Execute("keys");
+            h.Execute("hold game:lantern-small-up");
+            h.Execute("keys ctrl");
+            Part006_RideTests.ClickBox(h, cabin, GondolaCabinModules.LanternAttachmentPoint);
+            h.Execute("keys");
+            Assert.Equal("lantern-small-up", h.OnServer(() => GondolaCabinModules.Inventory((EntityGondolaCabin)cabin)[GondolaCabinModules.LanternSlotIndex].Itemstack?.Collectible.Code.Path));
+        }
+
+        [Fact]
+        public void CabinsOfTheirOwnKindToggleADoorAndSeatARiderInTheirBays()
+        {
+            var h = Hosts.Start();
+            // The viking cabin's first bay is its viking-front-left, slot 29; the derelict has no doors (they count as open).
+            foreach (var (kind, bay, slot) in new[] { ("luxury", "front-left", 0), ("steampunk", "front-left", 0), ("viking", "viking-front-left", 29), ("derelict", "front-left", 0) })
+            {
+                var cabin = h.Spawn("gondolacablecar:cabin-" + kind, new Vec3d(512002.5, 110, 512002.5));
+                h.Tick(2);
+                Part006_RideTests.ClickBox(h, cabin, "leftDoorAP");
+                Assert.Equal(kind == "derelict", h.OnServer(() => cabin.WatchedAttributes.GetBool(EntityGondolaCabin.LeftDoorOpenAttribute, true)));
+                h.Execute("hold gondolacablecar:gondola-seat-oak 2");
+                h.Execute("keys ctrl");
+                // The derelict cabin takes nothing in its bay 2 (rear-left).
+                if (kind == "derelict") Part006_RideTests.ClickBox(h, cabin, "rear-left-lower-ap");
+                Part006_RideTests.ClickBox(h, cabin, bay + "-lower-ap");
+                h.Execute("keys");
+                h.Tick(2);
+                Assert.Equal(1, h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.StackSize));
+                Part006_RideTests.ClickBox(h, cabin, bay + "-seat-ap");
+                Assert.Equal("attachableseat-" + slot, h.OnServer(() => h.Player.Entity.MountedOn?.SeatId));
+                h.Execute("keys shift");
+                h.Tick(1);
+                h.Execute("keys");
+            }
+        }
+
+        [Fact]
         public void ARadioPutInABayIsTunedInItsWindowAndHearsTheStationOnItsFrequency()
         {
             // One station broadcasts on 101.5 (the voice chat mod's stand-in reads its stations from the server's mod config).
