@@ -46,7 +46,36 @@ namespace Games.Tests
             Assert.Null(h.OnServer(() => h.Player.Entity.MountedOn));
             Assert.Empty(h.OnServer(() => cabin.GetBehavior<EntityBehaviorSeatable>().Seats));
         }
-    
+
+        [Fact]
+        public void ARouteCabinBackFromARestartTakesASeatAndARiderAndKeepsTheSeatOverTheNextStart()
+        {
+            var first = Hosts.Start();
+            long id = Part006_TransportTests.RouteWithCabin(first).Cabin.EntityId;
+            // Before the join the cabin's column is unloaded: it travels virtually, is loaded back into the world on the join and
+            // takes clicks once its handover is confirmed on the chunk thread's clock.
+            var h = Host.Start(first.Sapi.DataBasePath);
+            Part006_CabinSizesTests.TickUntil(h, () => h.OnServer(() => h.Server.GetEntityById(id) is Entity e && !VirtualTransportInteractionLocks.IsLocked(e)));
+            var cabin = h.OnServer(() => h.Server.GetEntityById(id));
+            h.Execute("hold gondolacablecar:gondola-seat-oak");
+            h.Execute("keys ctrl");
+            Part006_RideTests.ClickBox(h, cabin, "front-left-lower-ap");
+            h.Execute("keys");
+            h.Tick(2);
+            Part006_RideTests.ClickBox(h, cabin, "front-left-seat-ap");
+            Assert.Equal("attachableseat-0", h.OnServer(() => h.Player.Entity.MountedOn?.SeatId));
+            h.Execute("keys shift");
+            h.Tick(1);
+            h.Execute("keys");
+            Assert.Null(h.OnServer(() => h.Player.Entity.MountedOn));
+            // The next start: the player, let off in the cabin, is moved out of its space before it comes back, with its seat.
+            h = Host.Start(first.Sapi.DataBasePath);
+            Part006_TransportTests.Tp(h, 512000.5, 110, 511990.5);
+            Part006_CabinSizesTests.TickUntil(h, () => h.OnServer(() => h.Server.GetEntityById(id)) != null);
+            cabin = h.OnServer(() => h.Server.GetEntityById(id));
+            Assert.Equal("gondola-seat-oak", h.OnServer(() => GondolaCabinModules.Inventory((EntityGondolaCabin)cabin)[0].Itemstack?.Collectible.Code.Path));
+        }
+
         [Fact]
         public void ARadioPutInABayIsTunedInItsWindowAndHearsTheStationOnItsFrequency()
         {

@@ -32,9 +32,10 @@ namespace Vintagestory.Server
         internal readonly Dictionary<long, ServerChunk> loadedChunks;
         public List<System.Threading.Thread> Serverthreads = new List<System.Threading.Thread>();
         public Dictionary<string, string> RemappedEntities { get; } = new Dictionary<string, string>();
-        /// <summary>Adds the entity to the chunk at the index and to the world's loaded entities.</summary>
+        /// <summary>Gives the entity its registered type (its behaviours are made from it) and adds it to the chunk at the index and to the world's loaded entities.</summary>
         public bool LoadEntity(Entity entity, long fromChunkIndex3d)
         {
+            entity.Properties = GetEntityType(entity.Code) ?? entity.Properties;
             // An entity placed into its chunk before it is loaded stays there once.
             var chunk = WorldMap.GetServerChunk(fromChunkIndex3d);
             if (chunk != null && !chunk.Entities.Take(chunk.EntitiesCount).Contains(entity)) chunk.AddEntity(entity);
