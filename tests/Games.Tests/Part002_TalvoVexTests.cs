@@ -298,6 +298,32 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ATailorSeesAndGetsHisBonusChance()
+        {
+            // A content mod's quest makes the player a tailor; the chances are 0 but for the tailor's bonus.
+            string data = Path.Combine(Path.GetTempPath(), "talvovex-" + System.Guid.NewGuid().ToString("N"));
+            string quests = Path.Combine(data, "Mods", "tailorclass", "assets", "tailorclass", "config", "quests");
+            Directory.CreateDirectory(quests);
+            File.WriteAllText(Path.Combine(quests, "tailor.json"), "{ \"id\": \"tailorclass:tailor\", \"onAcceptedActions\": [ { \"id\": \"addplayerattribute\", \"args\": [ \"characterClass\", \"tailor\" ] } ] }");
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "talvovex.json"), "{ \"Version\": 2, \"Tailoring\": { \"MasterworkBaseChance\": 0, \"MasterworkMaxChance\": 0, \"TailorBonus\": 1 } }");
+            var h = Host.Start(data);
+            TailoringRecipes.Reload(h.Sapi); TailoringRecipes.Reload(h.Capi);
+            h.Execute("/avq quest start tailorclass:tailor");
+            h.Execute("place talvovex:tailoringloom-north 10 100 10");
+            h.Execute("use 10 100 10");
+            h.Execute("hold talvovex:pattern-buccaneer");
+            h.Execute("click slotpat");
+            h.Execute("tick 4");
+            Assert.Contains("\"Masterwork chance: 100%", h.Execute("dialog"));
+            h.Execute("hold talvovex:cloth-velvet 4");
+            h.Execute("craft game:flaxtwine 2");
+            h.Execute("click autofill");
+            h.Execute("click sew");
+            Assert.Contains("[chat] A masterwork: Buccaneer Hat!", h.Execute("tick 50"));
+        }
+
+        [Fact]
         public void StacksOfMovedCodesResolveToTheNewItems()
         {
             // The old mod, a content mod in the data folder's Mods, had the pattern in its own domain; the world is saved with one in a loom.

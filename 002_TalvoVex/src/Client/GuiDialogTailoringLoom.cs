@@ -125,11 +125,10 @@ public class GuiDialogTailoringLoom : BrassDialog
 
         if (recipe != null && !repairing)
         {
-            // The chance is worked out from the player's own count for this recipe's count key,
-            // then scaled to a percentage. The uses-left note is added only while the pattern has
-            // uses remaining.
-            double pct = TailoringData.Chance(TailoringData.Count(capi.World.Player,
-                             TailoringRecipes.CountKey(recipe))) * 100.0;
+            // The chance is the loom's own for the player (his count for this recipe's count key and
+            // a tailor's bonus), scaled to a percentage. The uses-left note is added only while the
+            // pattern has uses remaining.
+            double pct = be.ChanceFor(capi.World.Player) * 100.0;
             string stats = Lang.Get("talvovex:gui-tailoringloom-chance", pct.ToString("0"));
             if (be != null && be.PatternUsesLeft > 0)
                 stats += "   ·   " + Lang.Get("talvovex:gui-tailoringloom-uses", be.PatternUsesLeft);
