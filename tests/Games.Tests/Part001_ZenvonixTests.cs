@@ -779,16 +779,32 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void RichPresenceShowsThePlayersAchievementsAndPlaytimeFromTheServer()
+        public void RichPresenceShowsTheTitleAndTheEncounterInTheDiscordApp()
         {
-            var h = Start();
-            h.Execute("tick 130");
-            var client = (DiscordRPC.DiscordRpcClient)typeof(zenvonix.Modules.DiscordRichPresence.DiscordRichPresenceClient)
-                .GetField("client", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-            var presence = client.CurrentPresence;
-            Assert.Equal("0 achievements | 0.0 h played", presence.Details);
-            Assert.Equal("Exploring the world", presence.State);
-            Assert.Equal(new[] { "Website", "Discord" }, presence.Buttons.Select(b => b.Label));
+            // The Discord app (stubs/DiscordApp) listens where the DiscordRPC package looks first, $XDG_RUNTIME_DIR/discord-ipc-0.
+            string before = System.Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR");
+            System.Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "discord-" + System.Guid.NewGuid().ToString("N")));
+            try
+            {
+                using var app = DiscordApp.IpcApp.Start();
+                // The RPC client is static, kept over the games of one process: a host a user starts is a process with none yet.
+                var field = typeof(zenvonix.Modules.DiscordRichPresence.DiscordRichPresenceClient).GetField("client", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                ((DiscordRPC.DiscordRpcClient)field.GetValue(null))?.Dispose();
+                field.SetValue(null, null);
+                var h = StartWith("cyterex-patches.json", "{\"DiscordRichPresence\": {\"ApplicationId\": \"123456789012345678\"}}");
+                void Shown(string line)
+                {
+                    for (int i = 0; i < 300 && !app.Lines().Contains(line); i++) { h.Execute("tick 5"); System.Threading.Thread.Sleep(20); }
+                    Assert.Contains(line, app.Lines());
+                }
+                Shown("handshake: application 123456789012345678");
+                h.Execute("/avq title unlock veteran");
+                h.Execute("/avq title equip veteran");
+                Shown("presence: details \"Veteran | 0 achievements | 0.0 h played\", state \"Exploring the world\"");
+                foreach (var line in new[] { "/tp 512000.5 1 512000.5", "tick 2", "/avq encounter start wolfrun normal" }) h.Execute(line);
+                Shown("presence: details \"Veteran | 0 achievements | 0.0 h played\", state \"wolfrun: Wave 1/2 • Difficulty: normal\"");
+            }
+            finally { System.Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", before); }
         }
 
         /// <summary>A small site on 127.0.0.1 answering the site API's paths with the JSON (or the bytes) given per path.</summary>
