@@ -150,8 +150,8 @@ namespace Games.Tests
         [Fact]
         public void WarningShowsTheWarnCardsOnTheWarnedPlayersClient()
         {
-            // The warnings the maker's server library holds come from its config; it issues them once the warn HUD listens.
-            var h = StartWith("cyterexservermods.json", "{\"Warnings\": [{\"TargetPlayerUid\": \"nobody\", \"Action\": \"mute\", \"DurationMinutes\": 5}, "
+            // The warnings the maker's server library holds come from its config; it issues each once the warn HUD listens and its player is online.
+            var h = StartWith("cyterexservermods.json", "{\"Warnings\": ["
                 + "{\"TargetPlayerUid\": \"player1uid\", \"Action\": \"mute\", \"DurationMinutes\": 90, \"EffectiveHeat\": 4, \"Reason\": \"spam\"}]}");
             string log = h.Execute("tick 30");
             Assert.Contains("[dialog opened] WarnImageOverlay", log);
@@ -162,6 +162,10 @@ namespace Games.Tests
             Assert.Equal("#FF9F43", packet.AccentColorHex);
             h.Execute("tick 240");
             Assert.DoesNotContain(h.Capi.Gui.OpenedGuis, g => g is zenvonix.Modules.Warn.WarnHudOverlay);
+            // A warning of a player who is offline (the file's wait for theirs, so the library's notifier issues it) reaches nobody.
+            var notifier = (CyterexServerMods.Modules.Warn.WarnClientNotifications)ModServices.Get<CyterexServerMods.Modules.Warn.IWarnClientNotifications>();
+            h.OnServer(() => notifier.Issue(new CyterexServerMods.Modules.Warn.WarningIssuedData { TargetPlayerUid = "player2uid", Action = "mute", DurationMinutes = 5 }));
+            Assert.DoesNotContain("WarnHudOverlay", h.Execute("tick 30"));
         }
 
         [Fact]
