@@ -689,8 +689,9 @@ namespace GameHost
                 e.Controls.CtrlKey = keys.Contains("ctrl");
                 e.Controls.ShiftKey = e.Controls.Sneak = keys.Contains("shift");
             }
-            // A mounted player's sneak is an action of the seat's controls too.
+            // A mounted player's sneak is an action of the seat's controls too, on both sides.
             OnServer(() => { var handled = EnumHandling.PassThrough; Player.Entity?.MountedOn?.Controls?.OnAction?.Invoke(EnumEntityAction.Sneak, keys.Contains("shift"), ref handled); });
+            OnClient(() => { var handled = EnumHandling.PassThrough; ClientPlayer.Entity?.MountedOn?.Controls?.OnAction?.Invoke(EnumEntityAction.Sneak, keys.Contains("shift"), ref handled); });
             var state = Capi.Input.KeyboardKeyState;
             Array.Clear(state);
             foreach (var k in keys)

@@ -94,6 +94,24 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ARiderLetOffOneSeatIsSeatedOnTheSecondSeatWhoseBoxHeClicks()
+        {
+            var h = Hosts.Start();
+            var cabin = CabinWithSeat(h);
+            Part006_RideTests.ClickBox(h, cabin, "front-left-seat-ap");
+            h.Execute("keys shift");
+            h.Tick(1);
+            h.Execute("hold gondolacablecar:gondola-seat-oak");
+            h.Execute("keys ctrl");
+            Part006_RideTests.ClickBox(h, cabin, "front-right-lower-ap");
+            h.Execute("keys");
+            h.Tick(2);
+            // The client picks the seat of the clicked box (its seats carry the bays' configs) and asks the server for it.
+            Part006_RideTests.ClickBox(h, cabin, "front-right-seat-ap");
+            Assert.Equal("attachableseat-2", h.OnServer(() => h.Player.Entity.MountedOn?.SeatId));
+        }
+
+        [Fact]
         public void CabinsOfTheirOwnKindToggleADoorAndSeatARiderInTheirBays()
         {
             var h = Hosts.Start();
