@@ -7,6 +7,7 @@ namespace DiscordApp
 {
     public static class Program
     {
+        /// <summary>Starts the app on the folder given (else the package's), prints what it is sent, stops at Enter.</summary>
         public static void Main(string[] args)
         {
             using var app = IpcApp.Start(args.Length > 0 ? args[0] : null);
