@@ -172,14 +172,19 @@ namespace Games.Tests
         [Fact]
         public void RepairModeMendsAWornGarmentWithItsOwnFabric()
         {
-            var h = Loom(out _);
+            // The stand-in game wears no clothes over time: a content mod's quest gives a half worn hat.
+            string data = Path.Combine(Path.GetTempPath(), "talvovex-" + System.Guid.NewGuid().ToString("N"));
+            string quests = Path.Combine(data, "Mods", "worn", "assets", "worn", "config", "quests");
+            Directory.CreateDirectory(quests);
+            File.WriteAllText(Path.Combine(quests, "hat.json"), "{ \"id\": \"worn:hat\", \"onAcceptedActions\": [ { \"id\": \"giveitemattr\", \"args\": [ \"talvovex:clothes-head-buccaneer-hat\", \"1\", \"condition=0.5\" ] } ] }");
+            var h = Host.Start(data);
+            TailoringRecipes.Reload(h.Sapi); TailoringRecipes.Reload(h.Capi);
+            h.Execute("place talvovex:tailoringloom-north 10 100 10");
             h.Execute("use 10 100 10");
             h.Execute("click mode");
             h.Execute("tick 4");                                // the dialog's refresh tick redraws it
             Assert.Contains("mode ArcanumButton \"Mode: repair\"", h.Execute("dialog"));
-            h.Execute("hold talvovex:clothes-head-buccaneer-hat");
-            // The stand-in game wears no clothes over time: the test wears the hat down.
-            h.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetFloat("condition", 0.5f);
+            h.Execute("/avq quest start worn:hat");
             h.Execute("inv 10 100 10");
             h.Execute("put 0");
             h.Execute("hold talvovex:cloth-velvet 4");
