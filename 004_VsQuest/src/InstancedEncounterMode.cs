@@ -724,6 +724,7 @@ namespace VsQuest
             this.host = host;
             if (string.IsNullOrWhiteSpace(nameKey))
                 nameKey = Block?.Attributes?["nameKey"].AsString(null);
+            startConfig = EncounterStartConfig.FromBlock(Block);
             InitializePassiveHud();
             InitializeMobPull();
             TryRegisterArenaAnchor();

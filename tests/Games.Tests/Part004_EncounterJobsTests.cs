@@ -132,7 +132,7 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void AltarStartLocksItsPlayersOutUntilTheLockoutEnds()
+        public void AltarStartLocksItsPlayersOutUntilTheLockoutEndsOverARestart()
         {
             var h = StartAtHome();
             h.Execute("place brinevan:encountercontrol 512004 1 512000");
@@ -151,6 +151,14 @@ namespace Games.Tests
             PressStart();
             Assert.Contains("You are locked out of this encounter for now.", h.OutputSince(start));
             Assert.Null(Runner(h, "wolftrial"));
+
+            // The altar placed before a restart checks as before.
+            h.Stop();
+            h = Host.Start(h.Sapi.DataBasePath);
+            h.Tick(2);
+            start = h.Output.Count;
+            PressStart();
+            Assert.Contains("You are locked out of this encounter for now.", h.OutputSince(start));
 
             h.Execute("/time add 25");
             PressStart();
