@@ -155,6 +155,19 @@ namespace VsQuest
             // Modules registered before the server side started (in StartPre) are started now.
             foreach (var m in modules.Values.ToList()) m.Start(sapi);
 
+            // A character's data moving to another uid takes its active quests; a quest the target already has stays his.
+            ArcanumLib.PlayerTransfer.PlayerDataTransfer.Register("activequests", ctx =>
+            {
+                var from = GetPlayerQuests(ctx.FromUid);
+                if (from.Count == 0) return;
+                var to = GetPlayerQuests(ctx.ToUid);
+                var moved = from.Where(a => !to.Any(t => string.Equals(t.questId, a.questId, StringComparison.OrdinalIgnoreCase))).ToList();
+                to.AddRange(moved);
+                SavePlayerQuests(ctx.ToUid, to);
+                SavePlayerQuests(ctx.FromUid, new List<ActiveQuest>());
+                ctx.Note("activequests", $"{moved.Count} quests moved");
+            });
+
             sapi.Event.SaveGameLoaded += LoadPlaytime;
             sapi.Event.GameWorldSave += SaveAll;
             sapi.Event.PlayerJoin += OnPlayerJoin;
