@@ -176,7 +176,7 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void ShopSellsForBountyReputationUpToItsStock()
+        public void ShopSellsForBountyReputationUpToItsStockAndACurrencyCallKeepsIt()
         {
             var (h, b) = Board();
             string Buy() => Open(h) + Run(h, "click tab-shop", "tick 2", "click 100 190", "tick 2", "dialog", "click shopBuyBtn", "tick 2", "key escape");
@@ -191,6 +191,9 @@ namespace Games.Tests
             Assert.Contains("shopBuyBtn ArcanumButton \"" + VsQuest.LocalizationUtils.GetSafe("brinevan:bounty-shop-soldout") + "\"", sold);
             Assert.DoesNotContain("[chat] Bought.", sold);
             Assert.Equal(4, Count(h, h.Player, "brinevan:questtoken"));
+            // The key is a configured reputation, so a currency call on it leaves the reputation where it is.
+            Assert.Contains("Currency 'bounty' for Player1: 0", h.Execute("/avq cur get Player1 bounty"));
+            Assert.Contains("Reputation 'bounty' for Player1: 2 -> 7", h.Execute("/avq rep add Player1 bounty 5"));
         }
 
         [Fact]
