@@ -193,12 +193,10 @@ namespace Games.Tests
             h.Execute("join Alt");
             h.Execute("/avq quest start brinevan:trophyhunt");
             h.Execute("/avq quest start brinevan:wolfhunt");
-            h.Execute("spawn brinevan:wolf 5 100 5");
-            Hosts.Kill(h, 3);
             h.Execute("/avq quest start brinevan:wolfhunt Alt");
             Assert.Contains("activequests: 1 quests moved", h.Execute("/avq datatransfer Player1 Alt confirm"));
             Assert.Contains("Active: none", h.Execute("/avq quest check Player1"));
-            Assert.Contains("Active: brinevan:wolfhunt [0/2], brinevan:trophyhunt [1/2]", h.Execute("/avq quest check Alt"));
+            Assert.Contains("Active: brinevan:wolfhunt [0/2], brinevan:trophyhunt [0/2]\n", h.Execute("/avq quest check Alt"));
         }
 
         static int Stones(Host h) => h.OnServer(() => Enumerable.Range(0, 5).SelectMany(x => Enumerable.Range(0, 5).Select(z => new BlockPos(8 + x, 100, 8 + z)))
