@@ -46,7 +46,80 @@ namespace Games.Tests
             Assert.Null(h.OnServer(() => h.Player.Entity.MountedOn));
             Assert.Empty(h.OnServer(() => cabin.GetBehavior<EntityBehaviorSeatable>().Seats));
         }
-    
+
+        [Fact]
+        public void ARouteCabinBackFromARestartTakesASeatAndARiderAndKeepsTheSeatOverTheNextStart()
+        {
+            var first = Hosts.Start();
+            long id = Part006_TransportTests.RouteWithCabin(first).Cabin.EntityId;
+            // Before the join the cabin's column is unloaded: it travels virtually, is loaded back into the world on the join and
+            // takes clicks once its handover is confirmed on the chunk thread's clock.
+            var h = Host.Start(first.Sapi.DataBasePath);
+            Part006_CabinSizesTests.TickUntil(h, () => h.OnServer(() => h.Server.GetEntityById(id) is Entity e && !VirtualTransportInteractionLocks.IsLocked(e)));
+            var cabin = h.OnServer(() => h.Server.GetEntityById(id));
+            h.Execute("hold gondolacablecar:gondola-seat-oak");
+            h.Execute("keys ctrl");
+            Part006_RideTests.ClickBox(h, cabin, "front-left-lower-ap");
+            h.Execute("keys");
+            h.Tick(2);
+            Part006_RideTests.ClickBox(h, cabin, "front-left-seat-ap");
+            Assert.Equal("attachableseat-0", h.OnServer(() => h.Player.Entity.MountedOn?.SeatId));
+            h.Execute("keys shift");
+            h.Tick(1);
+            h.Execute("keys");
+            Assert.Null(h.OnServer(() => h.Player.Entity.MountedOn));
+            // The next start: the player, let off in the cabin, is moved out of its space before it comes back, with its seat.
+            h = Host.Start(first.Sapi.DataBasePath);
+            Part006_TransportTests.Tp(h, 512000.5, 110, 511990.5);
+            Part006_CabinSizesTests.TickUntil(h, () => h.OnServer(() => h.Server.GetEntityById(id)) != null);
+            cabin = h.OnServer(() => h.Server.GetEntityById(id));
+            Assert.Equal("gondola-seat-oak", h.OnServer(() => GondolaCabinModules.Inventory((EntityGondolaCabin)cabin)[0].Itemstack?.Collectible.Code.Path));
+        }
+
+        [Fact]
+        public void AUniversalCabinsOtherBayTakesASeatAndItsLanternPointALantern()
+        {
+            var h = Hosts.Start();
+            var cabin = Part006_RideTests.CabinWith(h, "gondolacablecar:gondola-seat-oak", "front-right-lower-ap");
+            Part006_RideTests.ClickBox(h, cabin, "front-right-seat-ap");
+            Assert.Equal("attachableseat-2", h.OnServer(() => h.Player.Entity.MountedOn?.SeatId));
+            h.Execute("keys shift");
+            h.Tick(1);
+            h.Execute("keys");
+            h.Execute("hold game:lantern-small-up");
+            h.Execute("keys ctrl");
+            Part006_RideTests.ClickBox(h, cabin, GondolaCabinModules.LanternAttachmentPoint);
+            h.Execute("keys");
+            Assert.Equal("lantern-small-up", h.OnServer(() => GondolaCabinModules.Inventory((EntityGondolaCabin)cabin)[GondolaCabinModules.LanternSlotIndex].Itemstack?.Collectible.Code.Path));
+        }
+
+        [Fact]
+        public void CabinsOfTheirOwnKindToggleADoorAndSeatARiderInTheirBays()
+        {
+            var h = Hosts.Start();
+            // The viking cabin's first bay is its viking-front-left, slot 29; the derelict has no doors (they count as open).
+            foreach (var (kind, bay, slot) in new[] { ("luxury", "front-left", 0), ("steampunk", "front-left", 0), ("viking", "viking-front-left", 29), ("derelict", "front-left", 0) })
+            {
+                var cabin = h.Spawn("gondolacablecar:cabin-" + kind, new Vec3d(512002.5, 110, 512002.5));
+                h.Tick(2);
+                Part006_RideTests.ClickBox(h, cabin, "leftDoorAP");
+                Assert.Equal(kind == "derelict", h.OnServer(() => cabin.WatchedAttributes.GetBool(EntityGondolaCabin.LeftDoorOpenAttribute, true)));
+                h.Execute("hold gondolacablecar:gondola-seat-oak 2");
+                h.Execute("keys ctrl");
+                // The derelict cabin takes nothing in its bay 2 (rear-left).
+                if (kind == "derelict") Part006_RideTests.ClickBox(h, cabin, "rear-left-lower-ap");
+                Part006_RideTests.ClickBox(h, cabin, bay + "-lower-ap");
+                h.Execute("keys");
+                h.Tick(2);
+                Assert.Equal(1, h.OnServer(() => h.Player.InventoryManager.ActiveHotbarSlot.StackSize));
+                Part006_RideTests.ClickBox(h, cabin, bay + "-seat-ap");
+                Assert.Equal("attachableseat-" + slot, h.OnServer(() => h.Player.Entity.MountedOn?.SeatId));
+                h.Execute("keys shift");
+                h.Tick(1);
+                h.Execute("keys");
+            }
+        }
+
         [Fact]
         public void ARadioPutInABayIsTunedInItsWindowAndHearsTheStationOnItsFrequency()
         {
