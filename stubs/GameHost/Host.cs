@@ -67,6 +67,7 @@ namespace GameHost
         {
             current?.Stop();
             GameWorld.SharedClock = 0;   // the engine's milliseconds start again; the calendar goes on from the save
+            GameWorld.NextEntityId = 1;  // entity ids start again too, as in a new process; the save's counter goes on
             var host = new Host(dataPath ?? Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N")), console);
             host.Connection.RunOnServer = host.OnServer;
             host.Connection.RunOnClient = host.OnClient;
