@@ -304,6 +304,7 @@ namespace GameHost
                     obj.AttackPower = (float?)json["attackpower"] ?? 0.5f;
                     if (json["nutritionProps"] is JObject nutrition) obj.NutritionProps = nutrition.ToObject<FoodNutritionProperties>();
                     if ((json["combustibleProps"] ?? ByType(json["combustiblePropsByType"] as JObject, code)) is JObject combustible) obj.CombustibleProps = Combustible(combustible, domain);
+                    if (json["grindingProps"] is JObject grinding) obj.GrindingProps = new GrindingProperties { GroundStack = Stack(grinding["groundStack"], domain) };
                     if ((json["transitionableProps"] ?? ByType(json["transitionablePropsByType"] as JObject, code)) is JArray transitions) obj.TransitionableProps = transitions.Select(t => Transitionable((JObject)t, domain)).ToArray();
                     if (json["tool"] != null && Enum.TryParse<EnumTool>((string)json["tool"], true, out var tool)) obj.Tool = tool;
                     obj.ToolTier = (int?)json["tooltier"] ?? 0;
@@ -336,6 +337,8 @@ namespace GameHost
                     else { ((Item)obj).ItemId = world.Items.Count; world.Items.Add((Item)obj); }
                 }
             }
+            // Ground stacks resolve once every type is known, as the game resolves them on load.
+            foreach (var c in world.Collectibles) c.GrindingProps?.GroundStack?.Resolve(world, "grinding of " + c.Code);
         }
 
         // Smithing recipes from every part's recipes/smithing/*.json: the ingredient, the output and the pattern (layers bottom up, rows along z, characters along x, '#' a voxel).
@@ -896,7 +899,7 @@ namespace GameHost
             OnServer(() => se.OnInteract(Player.Entity, Player.InventoryManager.ActiveHotbarSlot, hit, mode));
             if (seconds <= 0) return;
             // The button held: the client's entity reads it from the player's controls each tick, then it is let go.
-            void RightMouse(bool down) { OnClient(() => ClientPlayer.Entity.Controls.RightMouseDown = down); OnServer(() => Player.Entity.Controls.RightMouseDown = down); }
+            void RightMouse(bool down) { OnClient(() => ClientPlayer.Entity.Controls.RightMouseDown = Capi.Input.MouseButton.Right = down); OnServer(() => Player.Entity.Controls.RightMouseDown = down); }
             RightMouse(true);
             for (float used = 0; used < seconds; used += TickMs / 1000f) Tick();
             RightMouse(false);

@@ -211,9 +211,13 @@ namespace Games.Tests
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
             Assert.Contains(h.Player.InventoryManager.Inventories.Keys, id => id.StartsWith("gccworkplace-"));
             // A click on the window's input slot puts the held stack in through the session.
-            h.Execute("hold game:rock-granite 4");
+            h.Execute("hold game:grain-spelt 4");
             h.Execute("click slots 0");
-            Assert.Contains("slots 0: game:rock-granite x4", h.Execute("dialog"));
+            Assert.Contains("slots 0: game:grain-spelt x4", h.Execute("dialog"));
+            // With its window open, the right button held on the quern turns it (7664 while held): 4 s grind one grain.
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)} 5");
+            h.Pump();
+            Assert.Contains("slots 1: game:flour-spelt x1", h.Execute("dialog"));
         }
 
         [Fact]

@@ -89,6 +89,8 @@ namespace Vintagestory.Client.NoObf
         /// <summary>Where the mouse points on the screen (a test moves it before a click).</summary>
         public int MouseX { get; set; }
         public int MouseY { get; set; }
+        /// <summary>The mouse buttons held down (the host holds the right one while a click is held).</summary>
+        public MouseButtonState MouseButton { get; } = new MouseButtonState();
         // ISettings
         public ISettingsClass<bool> Bool { get; } = new ClientSettingsClass<bool>();
         public ISettingsClass<int> Int { get; } = new ClientSettingsClass<int>();

@@ -27,7 +27,23 @@ namespace Vintagestory.GameContent
         public GrindingProperties InputGrindProps => InputSlot.Itemstack?.Collectible?.GrindingProps;
         public float GrindSpeed => quantityPlayersGrinding > 0 ? 1 : 0;
         public bool CanGrind() => InputGrindProps != null;
-        void Every100ms(float dt) { if (CanGrind() && GrindSpeed > 0) inputGrindTime += dt; }
+        void Every100ms(float dt)
+        {
+            if (!CanGrind() || GrindSpeed <= 0) return;
+            inputGrindTime += dt;
+            if (inputGrindTime >= maxGrindingTime()) { grindInput(); inputGrindTime = 0; }
+        }
+        /// <summary>Grinds one input item into its ground stack in the output slot, unless the output holds another stack.</summary>
+        void grindInput()
+        {
+            ItemStack ground = InputGrindProps.GroundStack.ResolvedItemstack.Clone();
+            if (OutputSlot.Empty) OutputSlot.Itemstack = ground;
+            else if (OutputSlot.Itemstack.Collectible.GetMergableQuantity(OutputSlot.Itemstack, ground, EnumMergePriority.AutoMerge) > 0) OutputSlot.Itemstack.StackSize += ground.StackSize;
+            else return;
+            InputSlot.TakeOut(1);
+            InputSlot.MarkDirty();
+            OutputSlot.MarkDirty();
+        }
         float maxGrindingTime() => 4;
     }
 }
