@@ -138,6 +138,13 @@ namespace Games.Tests
             var o = Open(h, client, pit.Value.Id);
             Assert.Contains("[dialog opened]", o);
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastWorkplaceOpenStatus);
+            // Its firewood is its fuel: a lit torch held on it over 3 s (ignition 7640, then 7641) lights it, and it heats up.
+            h.Execute("key escape");
+            h.Execute("hold game:torch-basic-lit-up");
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)} 4");
+            h.Execute("tick 200");
+            var fire = System.Text.RegularExpressions.Regex.Match(h.Execute($"entity {cabin.EntityId}"), "\"temperature\":(\\d+)");
+            Assert.True(int.Parse(fire.Groups[1].Value) > 100);
         }
     
         [Fact]

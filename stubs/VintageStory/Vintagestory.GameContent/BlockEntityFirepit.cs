@@ -36,6 +36,8 @@ namespace Vintagestory.GameContent
         float emptyFirepitBurnTimeMulBonus = 4f;
         int maxTemperature;
         bool canIgniteFuel;
+        // The calendar hour the fire was last lit or went out (the part stamps it when it lights a pit).
+        double extinguishedTotalHours;
         CombustibleProperties FuelProps => fuelSlot.Itemstack?.Collectible.CombustibleProps;
         bool canSmelt() => FuelProps is { BurnTemperature: > 0, BurnDuration: > 0 };
         bool canHeatInput() => inputStack != null && inputStack.Collectible.CombustibleProps?.MeltingPoint > 0;
