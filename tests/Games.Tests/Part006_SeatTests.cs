@@ -32,6 +32,17 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void AClickOnADoorOfACabinWithASeatTogglesTheDoorAndSeatsNobody()
+        {
+            var h = Hosts.Start();
+            var cabin = CabinWithSeat(h);
+            Part006_RideTests.ClickBox(h, cabin, "leftDoorAP");
+            Assert.False(h.OnServer(() => cabin.WatchedAttributes.GetBool(EntityGondolaCabin.LeftDoorOpenAttribute, true)));
+            Assert.Null(h.OnClient(() => h.ClientPlayer.Entity.MountedOn));
+            Assert.Null(h.OnServer(() => h.Player.Entity.MountedOn));
+        }
+
+        [Fact]
         public void WithCtrlAndAnEmptyHandTheSeatBoxTakesTheSeatOffAndLetsItsRiderOff()
         {
             var h = Hosts.Start();

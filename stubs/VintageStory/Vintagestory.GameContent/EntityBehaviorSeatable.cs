@@ -54,14 +54,13 @@ namespace Vintagestory.GameContent
         /// <summary>The client's mount request: the seat it chose, by its id.</summary>
         public const int MountPacketId = 1600;
 
-        /// <summary>A click on the entity seats the clicking entity on the first seat that takes it (a seat whose selection box
-        /// is the clicked one first); a client sends the server the seat it chose.</summary>
+        /// <summary>A click on the entity seats the clicking entity on the seat whose selection box is the clicked one, or, on no
+        /// named box, on the first seat that takes it; a client sends the server the seat it chose.</summary>
         public override void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode, ref EnumHandling handled)
         {
             if (mode != EnumInteractMode.Interact || byEntity == null || byEntity.MountedOn?.MountSupplier == this) return;
             string code = entity.GetBehavior<EntityBehaviorSelectionBoxes>()?.AttachmentPointCodeAt((byEntity as EntityPlayer)?.EntitySelection?.SelectionBoxIndex ?? 0);
-            var seat = Seats.OrderBy(s => code != null && s?.Config?.SelectionBox == code ? 0 : 1)
-                .FirstOrDefault(s => s != null && s.Passenger == null && s.CanMount(byEntity));
+            var seat = Seats.FirstOrDefault(s => s != null && (code == null || s.Config?.SelectionBox == code) && s.Passenger == null && s.CanMount(byEntity));
             if (seat == null || !byEntity.TryMount(seat)) return;
             handled = EnumHandling.PreventSubsequent;
             (entity.Api as ICoreClientAPI)?.Network.SendEntityPacket(entity.EntityId, MountPacketId, System.Text.Encoding.UTF8.GetBytes(seat.SeatId));
