@@ -44,6 +44,28 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ASmallCabinsDoorTogglesAndASeatInItsLowerSlotSeatsTheRider()
+        {
+            var h = Hosts.Start();
+            Part006_CabinTests.SmallCircuit(h);
+            h.Execute("hold gondolacablecar:gondola-cabin-small");
+            h.Execute("use 512000 100 512000");
+            h.Tick(20);
+            var cabin = Assert.Single(h.Server.LoadedEntities.Values.OfType<EntitySmallGondolaCabin>());
+            // Its boxes are its shape's points: 1 small-lower-ap, 2 small-upper-ap, 3 small-seat-ap, 4 and 5 the doors.
+            h.Execute($"interact {cabin.EntityId} 4");
+            h.Tick(2);
+            Assert.False(h.OnServer(() => cabin.WatchedAttributes.GetBool("smallLeftDoorOpen", true)));
+            h.Execute("hold gondolacablecar:gondola-seat-oak");
+            h.Execute("keys ctrl");
+            h.Execute($"interact {cabin.EntityId} 1");
+            h.Execute("keys");
+            h.Tick(2);
+            h.Execute($"interact {cabin.EntityId} 3");
+            Assert.Equal("attachableseat-0", h.OnServer(() => h.Player.Entity.MountedOn?.SeatId));
+        }
+
+        [Fact]
         public void ARiderStandingOnTheRouteCabinsFloorIsCarriedAlongAsItMoves()
         {
             var h = Hosts.Start();
