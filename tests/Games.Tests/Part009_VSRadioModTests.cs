@@ -276,13 +276,16 @@ namespace Games.Tests
             var (host, dialog) = OpenRadio();
             using var station = StartStation();
             ClientSettings(host, "click showExceptionsSwitch");
-            Tune(host, dialog, station.BaseUrl + "/page");
-            Click(host, dialog, "Play");
+            foreach (var path in new[] { "/page", "/nosuch" })   // no audio; a mount the station lacks (404)
+            {
+                Tune(host, dialog, station.BaseUrl + path);
+                Click(host, dialog, "Play");
 
-            Assert.True(WaitFor(host, () => host.Output.Contains($"[chat] Radio exception: [Decoder] No suitable decoder found for: {station.BaseUrl}/page")));
-            Assert.Equal(3, station.Count("/page"));
-            Assert.True(WaitFor(host, () => Shown(host, "clientStatusText") == "Client: error"));
-            Click(host, dialog, "Pause");
+                Assert.True(WaitFor(host, () => host.Output.Contains($"[chat] Radio exception: [Decoder] No suitable decoder found for: {station.BaseUrl}{path}")), path);
+                Assert.Equal(3, station.Count(path));
+                Assert.True(WaitFor(host, () => Shown(host, "clientStatusText") == "Client: error"));
+                Click(host, dialog, "Pause");
+            }
         }
 
         [Fact]

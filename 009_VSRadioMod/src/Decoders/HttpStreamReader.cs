@@ -29,11 +29,15 @@ public class HttpStreamReader : Stream
         return response;
     }
 
-    /// <summary>The media type the server gives for the address, or "" if it gives none.</summary>
+    /// <summary>The media type the server gives for the address, or "" if it gives none (or doesn't answer: the radio tries again).</summary>
     public static string GetContentType(string url)
     {
-        using var response = Get(url);
-        return response.Content.Headers.ContentType?.MediaType ?? string.Empty;
+        try
+        {
+            using var response = Get(url);
+            return response.Content.Headers.ContentType?.MediaType ?? string.Empty;
+        }
+        catch (Exception) { return string.Empty; }
     }
 
     public override int Read(byte[] buffer, int offset, int count)
