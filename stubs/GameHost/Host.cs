@@ -847,7 +847,7 @@ namespace GameHost
             ((ClientEventManager)Capi.EventNative).TriggerMouseWheel(args);
         });
 
-        /// <summary>Lists the held item's tool modes as the client offers them, or picks one (the client's choice, applied on the server).</summary>
+        /// <summary>Lists the held item's tool modes as the client offers them, or picks one of them (the client's choice, applied on the server).</summary>
         public void ToolMode(int mode)
         {
             SyncInventory();
@@ -859,6 +859,8 @@ namespace GameHost
                 Print("[toolmodes] " + (modes == null ? "none" : string.Join(" | ", modes.Select((m, i) => i + ":" + m.Name))));
                 return;
             }
+            // The game's tool mode dialog offers only the listed modes.
+            if (modes != null && mode >= modes.Length) { Print("[host] no tool mode " + mode + ": " + modes.Length + " listed"); return; }
             var sslot = Player.InventoryManager.ActiveHotbarSlot;
             OnServer(() =>
             {
