@@ -20,7 +20,7 @@ namespace Games.Tests
         static BEUniversalDisplay Server(Host h) => (BEUniversalDisplay)h.Server.GetBlockEntity(At);
         static BEUniversalDisplay Client(Host h) => (BEUniversalDisplay)h.Client.GetBlockEntity(At);
 
-        /// <summary>Right-clicks (or with "look" aims at) the display's box with this id (a cell such as "0-8-8", "pane0"...) by its selection box index.</summary>
+        /// <summary>Right-clicks (or with "look" aims at) the display's box with this id (a cell such as "0-8-8" or "p-0-8-8") by its selection box index.</summary>
         static string Click(Host h, string boxId, string verb = "use")
         {
             int box = System.Array.FindIndex((verb == "use" ? Server(h) : Client(h)).GetSelectionBoxes(), b => (b as CuboidfWithId)?.Id == boxId);
@@ -83,7 +83,7 @@ namespace Games.Tests
         public void WindowPaneOpensAndClosesItselfAgain()
         {
             var h = WithCase(Window, held: null);
-            Click(h, "pane0");
+            h.Execute($"use {At.X} {At.Y} {At.Z}");      // no shape, so no pane box: a plain use is pane 0
             Assert.True(Server(h).paneStates[0]);
             Assert.Contains("[block] universaldisplaylib:windowdisplay-open", h.Execute($"look {At.X} {At.Y} {At.Z}"));   // an open sealing pane opens the room
             h.Tick(60);                              // auto-close after 2 s
