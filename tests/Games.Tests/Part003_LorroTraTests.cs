@@ -448,6 +448,7 @@ namespace Games.Tests
             var again = Host.Start(dir);
             Assert.Contains("1 of 9 chunks used (2 bonus)", again.Execute("/claimsadmin info Player1"));
             Assert.Contains("0: Home (1 chunks)", again.Execute("/land list"));
+            Assert.Contains("Bob: 0 of 10 chunks used", again.Execute("/claimsadmin info Bob"));   // Bob offline, known from the save
             again.Execute("join Bob");
             var chest = new BlockPos(C * 32 + 5, 110, C * 32 + 5);
             again.Execute($"place game:labeledchest-east {chest.X} {chest.Y} {chest.Z}");

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Common.PlayersArgParser: a players argument: one name, a comma list of names, or a uid, resolved among the known players.
+// Stand-in of the game's type Vintagestory.API.Common.PlayersArgParser: a players argument: one name, a comma list of names, or a uid, resolved among the world's players, else the server's player data (players offline).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,8 +33,10 @@ namespace Vintagestory.API.Common
             {
                 var plr = players.FirstOrDefault(p => p.PlayerUID == name)
                     ?? players.FirstOrDefault(p => string.Equals(p.PlayerName, name, StringComparison.OrdinalIgnoreCase));
-                if (plr == null) { lastErrorMessage = "No player with name or uid '" + name + "' found"; return EnumParseResult.Bad; }
-                found.Add(new PlayerUidName(plr.PlayerUID, plr.PlayerName));
+                // A player offline is found in the server's player data, by uid or last known name.
+                var known = plr == null && world?.Api is ICoreServerAPI sapi ? sapi.PlayerData.GetPlayerDataByUid(name) ?? sapi.PlayerData.GetPlayerDataByLastKnownName(name) : null;
+                if (plr == null && known == null) { lastErrorMessage = "No player with name or uid '" + name + "' found"; return EnumParseResult.Bad; }
+                found.Add(plr != null ? new PlayerUidName(plr.PlayerUID, plr.PlayerName) : new PlayerUidName(known.PlayerUID, known.LastKnownPlayername));
             }
             value = found.ToArray();
             return EnumParseResult.Good;
