@@ -620,6 +620,19 @@ namespace GameHost
             OnServer(() => sslot.Itemstack?.Collectible.OnHeldInteractStart(sslot, Player.Entity, ssel, sesel, true, ref sh));
             Pump();
             if (ch == EnumHandHandling.NotHandled && sh == EnumHandHandling.NotHandled) return false;
+            // Handled without preventing the default action: the game starts the interaction again each second the button is held.
+            if (!Prevents(ch) && !Prevents(sh))
+            {
+                for (int second = 1; second <= seconds; second++)
+                {
+                    Tick(1000 / TickMs);
+                    OnClient(() => cslot.Itemstack?.Collectible.OnHeldInteractStart(cslot, ClientPlayer.Entity, csel, cesel, false, ref ch));
+                    Pump();
+                    OnServer(() => sslot.Itemstack?.Collectible.OnHeldInteractStart(sslot, Player.Entity, ssel, sesel, false, ref sh));
+                    Pump();
+                }
+                return false;
+            }
             float used = 0;
             while (used < seconds)
             {

@@ -133,6 +133,8 @@ namespace Games.Tests
             h.Execute("hold oneroof:hatchet");
             Assert.DoesNotContain("host error", h.Execute("use 10 100 10"));
             Assert.Equal((int)OneRoofElement.CornerOrientation.cw, Tree(Server(h, 10, 100, 10)).GetInt("OverrideCorner"));
+            h.Execute("use 10 100 10 3");
+            Assert.Contains("Fixed (3:1 lower)", h.Execute("look 10 100 10"));
         }
 
         [Fact]
