@@ -466,6 +466,7 @@ namespace GameHost
                 case "break": Break(new BlockPos(I(1), I(2), I(3))); break;
                 case "use": Use(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? float.Parse(w[4], System.Globalization.CultureInfo.InvariantCulture) : 0, w.Length > 5 ? I(5) : -1, face, hit); break;
                 case "hold": Hold(w[1], w.Length > 2 ? I(2) : 1); break;
+                case "pick": Pick(new BlockPos(I(1), I(2), I(3))); break;
                 case "offhand": Offhand(w[1], w.Length > 2 ? I(2) : 1); break;
                 case "keys": Keys(w.Skip(1).ToArray()); break;
                 case "toolmode": ToolMode(w.Length > 1 ? I(1) : -1); break;
@@ -656,6 +657,17 @@ namespace GameHost
                 Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
             });
         }
+
+        /// <summary>The game's pick block (a middle click): the block's pick stack, which in creative mode goes to the active hotbar slot.</summary>
+        public void Pick(BlockPos pos) => OnServer(() =>
+        {
+            var block = Server.GetBlock(pos);
+            var stack = block.Id == 0 ? null : block.OnPickBlock(Server, pos);   // air is never aimed at
+            Print("[host] pick block: " + (stack?.Collectible.Code.ToString() ?? "nothing"));
+            if (stack == null || Player.WorldData.CurrentGameMode != EnumGameMode.Creative) return;
+            Player.InventoryManager.ActiveHotbarSlot.Itemstack = stack;
+            Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
+        });
 
         /// <summary>The player crafts (or smelts) a stack: the server's craft (smelt) event fires and the stack goes to the player.</summary>
         public void Make(string code, int quantity, bool smelt)

@@ -116,6 +116,10 @@ namespace Games.Tests
             Assert.Contains("[dialog opened] GuiDialogTailoringLoom", o);
             Assert.True(h.Player.InventoryManager.Inventories.ContainsKey(((BETailoringLoom)h.Server.GetBlockEntity(At)).Inventory.InventoryID));
             Assert.Contains("GuiElementStaticText \"Put a pattern in\"", h.Execute("dialog"));
+            // Pick block (creative's middle click) gives the north variant too, into the active hotbar slot.
+            h.Execute("/gamemode creative");
+            Assert.Contains("[host] pick block: talvovex:tailoringloom-north", h.Execute("pick 10 100 10"));
+            Assert.Contains("0: talvovex:tailoringloom-north x1", h.Execute("inv hotbar"));
         }
 
         [Fact]
