@@ -58,7 +58,8 @@ namespace Games.Tests
             Assert.Equal("zenvonix:mount-scorpion-sand", mount.Code.ToString());
             // Toggles are spaced out: a second summon at once does nothing.
             Assert.Equal("", Run(h, "/mount summon"));
-            h.Tick(40);
+            // It stays by its owner past its keeper's checks (every 5 s), which find the ownership the summon claimed.
+            h.Tick(200);
             Assert.Equal("Your mount was sent back.", Run(h, "/mount summon"));
             Assert.False(mount.Alive);
             h.Tick(40);

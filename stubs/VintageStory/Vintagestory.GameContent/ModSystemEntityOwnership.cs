@@ -17,11 +17,15 @@ namespace Vintagestory.GameContent
 {
     public class ModSystemEntityOwnership : ModSystem
     {
-        public Dictionary<long, string> OwnerUidByEntityId = new Dictionary<long, string>();
+        /// <summary>The player becomes the entity's owner: its watched "ownedby" tree (uid, name), which the clients are sent.</summary>
         public void ClaimOwnership(Entity toEntity, EntityAgent byEntity)
         {
             if (toEntity == null || byEntity is not EntityPlayer player) return;
-            OwnerUidByEntityId[toEntity.EntityId] = player.PlayerUID;
+            var tree = new TreeAttribute();
+            tree.SetString("uid", player.PlayerUID);
+            tree.SetString("name", player.Player?.PlayerName);
+            toEntity.WatchedAttributes["ownedby"] = tree;
+            toEntity.WatchedAttributes.MarkPathDirty("ownedby");
         }
     }
 }
