@@ -116,6 +116,18 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void StormScheduledByTheVoteStaysOverARestartWhoseVoteOpensAgain()
+        {
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            var h = Host.Start(dataPath: data);
+            h.Execute("/stormvote start 5");
+            double scheduled = h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>().StormData.nextStormTotalDays;
+            h = Host.Start(dataPath: data);   // the schedule is kept with the world's save
+            Assert.Contains("[dialog opened] TemporalStormVoteHud", h.Execute("tick 100"));
+            Assert.Equal(scheduled, h.Sapi.ModLoader.GetModSystem<SystemTemporalStability>().StormData.nextStormTotalDays);
+        }
+
+        [Fact]
         public void ModulesLoadOnBothSidesWithoutErrorAndQuitRemovesTheirPatches()
         {
             var h = Hosts.Start();

@@ -28,6 +28,9 @@ namespace Vintagestory.GameContent
         {
             api = sapi;
             sapi.Event.RegisterGameTickListener(onTempStormTick, 2000);
+            // The storm schedule is kept with the world's save, as the game keeps it.
+            sapi.Event.SaveGameLoaded += () => data = sapi.WorldManager.SaveGame.GetData<TemporalStormRunTimeData>("temporalStormData") ?? data;
+            sapi.Event.GameWorldSave += () => sapi.WorldManager.SaveGame.StoreData("temporalStormData", data);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -15,6 +15,7 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.GameContent
 {
+    [ProtoBuf.ProtoContract(ImplicitFields = ProtoBuf.ImplicitFields.AllPublic)]
     public class TemporalStormRunTimeData
     {
         public bool nowStormActive;
