@@ -397,6 +397,7 @@ namespace VsQuest
             };
             aq.EnsureInitialized(player);
             RandomKillQuestUtils.AssignSlots(player, quest.GetActionObjectives(0), sapi.World.Rand);
+            QuestObjectiveCleanupUtil.ClearKillActionTargetProgressOnAccept(player, quest);
             var list = GetPlayerQuests(player.PlayerUID);
             list.Add(aq);
             player.Entity.WatchedAttributes.SetDouble(QuestGiverConstants.LastAcceptedKey(quest.id), sapi.World.Calendar.TotalDays);

@@ -52,9 +52,10 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void ShopPityGuaranteesTheMasterworkOnTheThirdCaseAndTheCaseCostIsRefusedWithoutGold()
+        public void ShopPityGuaranteesTheMasterworkOnTheThirdCaseOverARestartAndTheCaseCostIsRefusedWithoutGold()
         {
-            var h = Hosts.Start();
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            var h = Host.Start(dataPath: data);
             SpawnShopkeeper(h);
             h.Execute("/avq quest start brinevan:shopvisit");
             string refused = h.Execute("click buy-case:warden");
@@ -64,6 +65,8 @@ namespace Games.Tests
             h.Execute("/avq cur add Player1 gold 15");
             for (int i = 0; i < 3; i++)
             {
+                // The pity counts are kept with the world: a restart after the first case.
+                if (i == 1) h = Host.Start(dataPath: data);
                 // The shop window closes while a case opens: the quest opens it again.
                 foreach (var line in new[] { "key escape", "/avq quest forgive brinevan:shopvisit", "/avq quest start brinevan:shopvisit", "click buy-case:warden", "tick 320" }) h.Execute(line);
             }

@@ -82,7 +82,7 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void KillingTheMarkedScarwolfMeetsTheKillActionTargetAndAPlainWolfDoesNot()
+        public void KillingTheMarkedScarwolfMeetsTheKillActionTargetAndAPlainWolfDoesNotAndARepeatStartsAt0()
         {
             var h = Hosts.Start();
             h.Execute("/avq quest start brinevan:packleader");
@@ -90,6 +90,10 @@ namespace Games.Tests
             Assert.Contains("Active: brinevan:packleader [0/1]", Check(h));
             Kill(h, "brinevan:scarwolf");
             Assert.Contains("Active: brinevan:packleader [1/1]", Check(h));
+            // Taken again, the kill counts from 0 (QuestObjectiveCleanupUtil on accept).
+            h.Execute("/avq quest complete brinevan:packleader");
+            h.Execute("/avq quest start brinevan:packleader");
+            Assert.Contains("Active: brinevan:packleader [0/1]", Check(h));
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in of the maker's type ArcanumLib.Progression.PityTracker: per player and definition, counts opens since each quality tier and guarantees a tier once its rule's count is reached; saved in the world save.
+// Stand-in of the maker's type ArcanumLib.Progression.PityTracker: per player and definition, counts opens since each quality tier and guarantees a tier once its rule's count is reached; saved with the world.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,6 +39,7 @@ namespace ArcanumLib.Progression
         {
             if (initialized) return;
             initialized = true;
+            if (sapi != null) sapi.Event.GameWorldSave += Save;
             var save = sapi?.WorldManager?.SaveGame;
             if (save == null) return;
             foreach (var key in new[] { saveKey }.Concat(fallbackKeys))
