@@ -187,6 +187,24 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ATransferWaitingForItsTargetOutlastsARestart()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            var h = Host.Start(dataPath: data);
+            h.Execute("join Carol");
+            h = Host.Start(dataPath: data);
+            h.Execute("join Bob");
+            h.Execute("/avq title unlock veteran Bob");
+            Assert.Contains("attributes taken, waiting for Carol to join", h.Execute("/avq datatransfer Bob Carol confirm"));
+
+            h = Host.Start(dataPath: data);
+            Assert.Contains("Bob -> Carol: waiting for Carol to join", h.Execute("/avq datatransfer status"));
+            h.Execute("join Carol");
+            Assert.Contains("No transfers are waiting.", h.Execute("/avq datatransfer status"));
+            Assert.Contains("veteran", h.Execute("entity 2"));
+        }
+
+        [Fact]
         public void DatatransferMovesTheActiveQuestsAndTheTargetKeepsHisOwn()
         {
             var h = Hosts.Start();

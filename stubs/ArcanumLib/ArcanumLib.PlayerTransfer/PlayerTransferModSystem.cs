@@ -1,6 +1,6 @@
 // Stand-in of the maker's type ArcanumLib.PlayerTransfer.PlayerTransferModSystem: runs an account merge: the registered
 // handlers, the custom player data, and the watched entity attributes (taken from the source and merged into the target,
-// each as soon as that player is online).
+// each as soon as that player is online; the waiting ones kept with the world).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,6 +24,35 @@ namespace ArcanumLib.PlayerTransfer
         {
             sapi = api;
             api.Event.PlayerJoin += OnPlayerJoin;
+            api.Event.GameWorldSave += SavePending;
+            var saved = api.WorldManager.SaveGame.GetData(SaveKey);
+            if (saved == null) return;
+            var all = TreeAttribute.CreateFromBytes(saved);
+            foreach (var kv in all)
+            {
+                var t = (ITreeAttribute)kv.Value;
+                pending.Add(new PendingTransfer { FromUid = t.GetString("from"), FromName = t.GetString("fromName"), ToUid = t.GetString("to"), ToName = t.GetString("toName"),
+                    Extracted = t.GetBool("extracted"), Attributes = t.GetTreeAttribute("attributes") as TreeAttribute, FillOnly = t.GetTreeAttribute("fillonly") as TreeAttribute });
+            }
+        }
+
+        private const string SaveKey = "arcanumlib:playertransfer:pending";
+
+        /// <summary>The waiting transfers are kept with the world, so a restart before the player joins loses none of the taken data.</summary>
+        private void SavePending()
+        {
+            var all = new TreeAttribute();
+            for (int i = 0; i < pending.Count; i++)
+            {
+                var t = pending[i];
+                var tree = new TreeAttribute();
+                tree.SetString("from", t.FromUid); tree.SetString("fromName", t.FromName); tree.SetString("to", t.ToUid); tree.SetString("toName", t.ToName);
+                tree.SetBool("extracted", t.Extracted);
+                if (t.Attributes != null) tree["attributes"] = t.Attributes;
+                if (t.FillOnly != null) tree["fillonly"] = t.FillOnly;
+                all[i.ToString()] = tree;
+            }
+            sapi.WorldManager.SaveGame.StoreData(SaveKey, all.ToBytes());
         }
 
         public PlayerTransferContext Execute(string fromUid, string toUid, string fromName, string toName)
