@@ -469,6 +469,7 @@ namespace GameHost
                 case "break": Break(new BlockPos(I(1), I(2), I(3))); break;
                 case "use": Use(new BlockPos(I(1), I(2), I(3)), w.Length > 4 ? float.Parse(w[4], System.Globalization.CultureInfo.InvariantCulture) : 0, w.Length > 5 ? I(5) : -1, face, hit); break;
                 case "hold": Hold(w[1], w.Length > 2 ? I(2) : 1); break;
+                case "pick": Pick(new BlockPos(I(1), I(2), I(3))); break;
                 case "offhand": Offhand(w[1], w.Length > 2 ? I(2) : 1); break;
                 case "keys": Keys(w.Skip(1).ToArray()); break;
                 case "toolmode": ToolMode(w.Length > 1 ? I(1) : -1); break;
@@ -623,6 +624,19 @@ namespace GameHost
             OnServer(() => sslot.Itemstack?.Collectible.OnHeldInteractStart(sslot, Player.Entity, ssel, sesel, true, ref sh));
             Pump();
             if (ch == EnumHandHandling.NotHandled && sh == EnumHandHandling.NotHandled) return false;
+            // Handled without preventing the default action: the game starts the interaction again each second the button is held.
+            if (!Prevents(ch) && !Prevents(sh))
+            {
+                for (int second = 1; second <= seconds; second++)
+                {
+                    Tick(1000 / TickMs);
+                    OnClient(() => cslot.Itemstack?.Collectible.OnHeldInteractStart(cslot, ClientPlayer.Entity, csel, cesel, false, ref ch));
+                    Pump();
+                    OnServer(() => sslot.Itemstack?.Collectible.OnHeldInteractStart(sslot, Player.Entity, ssel, sesel, false, ref sh));
+                    Pump();
+                }
+                return false;
+            }
             float used = 0;
             while (used < seconds)
             {
@@ -646,6 +660,17 @@ namespace GameHost
                 Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
             });
         }
+
+        /// <summary>The game's pick block (a middle click): the block's pick stack, which in creative mode goes to the active hotbar slot.</summary>
+        public void Pick(BlockPos pos) => OnServer(() =>
+        {
+            var block = Server.GetBlock(pos);
+            var stack = block.Id == 0 ? null : block.OnPickBlock(Server, pos);   // air is never aimed at
+            Print("[host] pick block: " + (stack?.Collectible.Code.ToString() ?? "nothing"));
+            if (stack == null || Player.WorldData.CurrentGameMode != EnumGameMode.Creative) return;
+            Player.InventoryManager.ActiveHotbarSlot.Itemstack = stack;
+            Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
+        });
 
         /// <summary>The player crafts (or smelts) a stack: the server's craft (smelt) event fires and the stack goes to the player.</summary>
         public void Make(string code, int quantity, bool smelt)
@@ -850,7 +875,7 @@ namespace GameHost
             ((ClientEventManager)Capi.EventNative).TriggerMouseWheel(args);
         });
 
-        /// <summary>Lists the held item's tool modes as the client offers them, or picks one (the client's choice, applied on the server).</summary>
+        /// <summary>Lists the held item's tool modes as the client offers them, or picks one of them (the client's choice, applied on the server).</summary>
         public void ToolMode(int mode)
         {
             SyncInventory();
@@ -862,6 +887,8 @@ namespace GameHost
                 Print("[toolmodes] " + (modes == null ? "none" : string.Join(" | ", modes.Select((m, i) => i + ":" + m.Name))));
                 return;
             }
+            // The game's tool mode dialog offers only the listed modes.
+            if (modes != null && mode >= modes.Length) { Print("[host] no tool mode " + mode + ": " + modes.Length + " listed"); return; }
             var sslot = Player.InventoryManager.ActiveHotbarSlot;
             OnServer(() =>
             {
