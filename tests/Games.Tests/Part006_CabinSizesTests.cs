@@ -130,5 +130,31 @@ namespace Games.Tests
             TickUntil(h, () => GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Find(loop.CircuitId).Cabins.Count > 0);
             Assert.Equal("luxury", Assert.Single(GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Find(loop.CircuitId).Cabins).Variant);
         }
+
+        [Fact]
+        public void AMediumLoopTurnedAtItsStationsSidePortsRunsItsCabinFromTheCabinsLever()
+        {
+            var h = Hosts.Start();
+            var loop = MediumLoop(h);
+            var station = loop.Structures.First(s => MediumLoopGeometry.IsStation(s.Kind));
+            Part006_TransportTests.Tp(h, station.X + 0.5, station.Y + 1, station.Z + 2.5);
+            h.Execute("hold gondolacablecar:gondola-cabin");
+            h.Execute($"use {station.X} {station.Y} {station.Z}");
+            TickUntil(h, () => h.Server.LoadedEntities.Values.OfType<EntityGondolaCabin>().FirstOrDefault() is { } c && !VirtualTransportInteractionLocks.IsLocked(c));
+            var cabin = h.Server.LoadedEntities.Values.OfType<EntityGondolaCabin>().First();
+            // Each station's power ports stand 8 blocks out along the track; a rotor against each turns them.
+            Assert.Contains("medium-loop-power-north", h.Execute("look 512000 108 511992"));
+            foreach (var z in new[] { 511991, 512031 }) h.Execute($"place game:windmillrotor-north 512000 108 {z}");
+            foreach (var z in new[] { 512009, 512049 }) h.Execute($"place game:windmillrotor-south 512000 108 {z}");
+            h.Tick(20);
+            var start = cabin.Pos.XYZ;
+            Part006_TransportTests.Tp(h, cabin.Pos.X + 1.5, cabin.Pos.Y, cabin.Pos.Z);
+            Part006_RideTests.ClickBox(h, cabin, "leverAP");
+            h.Tick(100);
+            Assert.True(cabin.Pos.XYZ.DistanceTo(start) > 3);
+            Part006_RideTests.ClickBox(h, cabin, "leverAP");
+            h.Tick(100);
+            Assert.Equal(0, GondolaCableCarModSystem.For(h.Sapi).MediumCircuits.Find(loop.CircuitId).Speed);
+        }
     }
 }
