@@ -743,6 +743,7 @@ namespace GameHost
         {
             if (el is GuiElementEditableTextBase input) return input.GetText();
             if (el is GuiElementRichtext rich) return string.Concat(rich.Components.OfType<RichTextComponent>().Select(c => c.DisplayText)).Replace("\n", "\\n");
+            if (el is GuiElementHorizontalTabs strip) return string.Join(" | ", strip.tabs.Select(g => g.Name));
             if (el is GuiElementItemSlotGridBase grid) return "slots " + string.Join(" | ", ShownSlots(grid).Select(i => i + (grid.inventory[i].Empty ? "" : ": " + grid.inventory[i].Itemstack.Collectible.Code + " x" + grid.inventory[i].StackSize)));
             var t = el.GetType();
             var text = t.GetField("Text")?.GetValue(el) ?? t.GetProperty("Text")?.GetValue(el) ?? t.GetField("Names")?.GetValue(el) ?? t.GetField("Tabs")?.GetValue(el);

@@ -66,6 +66,15 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void CombatChatTabComesRightAfterGeneralChat()
+        {
+            var h = Start();
+            h.Execute("/gcreate Crew");
+            h.Execute("/combat yes");
+            Assert.Contains("tabs GuiElementHorizontalTabs \"General | Politics | Crew\"", h.Execute("dialog"));
+        }
+
+        [Fact]
         public void HitsBetweenPlayersLandOnlyWhenBothTakePartInCombat()
         {
             var h = Start();

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.API.Client.GuiTab: declared from its callers (kind, arity and base types they show); members come with the part issues.
+// Stand-in of the game's type Vintagestory.API.Client.GuiTab: a tab of a tab strip, its number and name.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,5 +17,7 @@ namespace Vintagestory.API.Client
 {
     public class GuiTab
     {
+        public int DataInt;
+        public string Name;
     }
 }

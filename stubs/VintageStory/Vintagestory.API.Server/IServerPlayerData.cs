@@ -23,5 +23,6 @@ namespace Vintagestory.API.Server
         int ExtraLandClaimAllowance { get; set; }
         int ExtraLandClaimAreas { get; set; }
         HashSet<string> PermaPrivileges { get; }
+        Dictionary<int, PlayerGroupMembership> PlayerGroupMemberships { get; }
     }
 }

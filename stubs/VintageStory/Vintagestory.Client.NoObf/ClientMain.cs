@@ -25,6 +25,8 @@ namespace Vintagestory.Client.NoObf
         /// <summary>The client API as the engine's field (read by reflection); the host sets it with Api.</summary>
         public ClientCoreAPI api;
         public IClientPlayer Player => PlayerNative;
+        /// <summary>The own player's chat groups by id, the chat window's tabs in this order.</summary>
+        public Dictionary<int, PlayerGroup> OwnPlayerGroupsById = new Dictionary<int, PlayerGroup>();
         /// <summary>The mesh pool the chunk tesselator hands the block entities it draws.</summary>
         public readonly ChunkMeshPool MeshPool = new ChunkMeshPool();
         public override EnumAppSide Side => EnumAppSide.Client;
@@ -45,6 +47,15 @@ namespace Vintagestory.Client.NoObf
         public void ReceiveChatLine(int groupId, string message, EnumChatType chatType, string data)
         {
             Api.ShowChatMessage(message);
+        }
+        /// <summary>The own player's group memberships from the server: his groups are general chat, then these in their order; the chat window composes its tabs again.</summary>
+        public void ReceivePlayerGroups(PlayerGroupMembership[] memberships)
+        {
+            PlayerNative.Groups = memberships;
+            OwnPlayerGroupsById.Clear();
+            OwnPlayerGroupsById[GlobalConstants.GeneralChatGroup] = new PlayerGroup { Uid = GlobalConstants.GeneralChatGroup, Name = "General" };
+            foreach (var m in memberships) OwnPlayerGroupsById[m.GroupUid] = new PlayerGroup { Uid = m.GroupUid, Name = m.GroupName };
+            foreach (var chat in Api.Gui.OpenedGuis.OfType<HudDialogChat>()) chat.ComposeChatGuis();
         }
         /// <summary>A raw engine packet, handled by the network system.</summary>
         public void ReceiveServerPacket(Packet_Server packet) => NetworkProcess.ProcessInBackground(packet);

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.Client.NoObf.HudDialogChat: the chat window: a HUD that is always open; it adds each chat line the client gets to its rich text and to the chat log.
+// Stand-in of the game's type Vintagestory.Client.NoObf.HudDialogChat: the chat window: a HUD that is always open, a tab for each of the own player's chat groups over the chat history; it adds each chat line the client gets to its rich text and to the chat log.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,7 @@ namespace Vintagestory.Client.NoObf
 {
     public class HudDialogChat : GuiDialog
     {
+        readonly ClientMain game;
         readonly GuiElementRichtext chatText;
         readonly CairoFont font = CairoFont.WhiteSmallText();
         public List<string> Lines = new List<string>();
@@ -25,11 +26,20 @@ namespace Vintagestory.Client.NoObf
 
         public HudDialogChat(ICoreClientAPI capi) : base(capi)
         {
+            game = (ClientMain)capi.World;
             capi.Event.ChatMessage += OnNewServerToClientChatLine;
             chatText = new GuiElementRichtext(capi, Array.Empty<RichTextComponentBase>());
-            Composers["chat"] = new GuiComposer(capi, "chat").AddInteractiveElement(chatText, "chathistory").Compose();
+            ComposeChatGuis();
             opened = true;
             capi.Gui.OpenedGuis.Add(this);
+        }
+
+        /// <summary>Composes the window: a tab for each of the own player's groups, in the order of the client's groups by id, over the chat history.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void ComposeChatGuis()
+        {
+            var tabs = game.OwnPlayerGroupsById.Values.Select(g => new GuiTab { DataInt = g.Uid, Name = g.Name }).ToArray();
+            Composers["chat"] = new GuiComposer(capi, "chat").AddInteractiveElement(new GuiElementHorizontalTabs(capi, tabs, null), "tabs").AddInteractiveElement(chatText, "chathistory").Compose();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -188,7 +188,7 @@ namespace Vintagestory.Server
         public void SetGroups(ServerPlayer plr)
         {
             var groups = plr.Groups = plr.ServerDataNative.PlayerGroupMemberships.Values.ToArray();
-            Connection.SendToPlayer(plr, () => { if (Connection.Client?.Player is Vintagestory.Common.PlayerBase p) p.Groups = groups; });
+            Connection.SendToPlayer(plr, () => Connection.Client.ReceivePlayerGroups(groups));
         }
         public void Disconnect(ServerPlayer plr, string message)
         {

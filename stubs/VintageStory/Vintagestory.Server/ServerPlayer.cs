@@ -27,6 +27,8 @@ namespace Vintagestory.Server
         public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => Server.SendToClient(this, groupId, message, chatType, data);
         public void SendIngameError(string code, string message = null, params object[] langparams) => Server.SendIngameErrorToClient(this, code, message ?? Lang.Get("ingameerror-" + code, langparams));
         public void Disconnect(string message = null) => Server.Disconnect(this, message);
+        /// <summary>Sends the player's data that his client keeps, his groups, again.</summary>
+        public void BroadcastPlayerData(bool sendInventory = false) => Server.SetGroups(this);
         // The player's mod data is kept in its world data, saved with the world.
         public void SetModdata(string key, byte[] data) { var wd = (ServerWorldPlayerData)WorldDataNative; if (data == null) wd.RemoveModdata(key); else wd.SetModdata(key, data); }
         public byte[] GetModdata(string key) => ((ServerWorldPlayerData)WorldDataNative).GetModdata(key);
