@@ -26,7 +26,7 @@ namespace VsQuest
 
         /// <summary>
         /// The giver's quests the player may accept now: known, not active, predecessors done, and
-        /// per-player quests not done before; the player's active quests with fresh progress.
+        /// per-player quests not done before; those on cooldown or locked by reputation; the player's active quests with fresh progress.
         /// </summary>
         public static QuestInfoMessage Build(ICoreServerAPI sapi, QuestSystem qs, IServerPlayer player, long questGiverId, IEnumerable<string> giverQuestIds, int questListId)
         {
@@ -41,6 +41,7 @@ namespace VsQuest
                 string reason = qs.GetAcceptBlocker(player, quest, completed);
                 if (reason == null) message.availableQuestIds.Add(quest.id);
                 else if (reason.StartsWith("cooldown:")) message.cooldownQuests.Add(new CooldownQuestInfo { questId = quest.id, daysLeft = int.Parse(reason.Substring(9)) });
+                else if (reason == "reputation") message.lockedQuests.Add(new LockedQuestInfo { questId = quest.id });
             }
 
             foreach (var aq in active)

@@ -191,6 +191,11 @@ namespace Games.Tests
             h.Execute("/avq quest complete brinevan:wolfhunt");
             SmithReputation(h, 4);
             Assert.Contains("Could not start brinevan:forge for Player1: reputation.", h.Execute("/avq quest start " + Forge));
+            // The giver's window lists it as locked, with no accept button.
+            h.Execute("interact " + SpawnGiver(h));
+            string window = h.Execute("dialog");
+            Assert.Contains("locked-" + Forge, window);
+            Assert.DoesNotContain("accept-" + Forge, window);
             SmithReputation(h, 5);
             Assert.Contains("Started brinevan:forge", h.Execute("/avq quest start " + Forge));
         }
