@@ -189,6 +189,33 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void APlayingRadioLeftOutOfViewStopsItsStreamAndIsThereAgainWhenThePlayerComesBack()
+        {
+            var (host, dialog) = OpenRadio();
+            using var station = StartStation();
+            Tune(host, dialog, station.BaseUrl + "/tone.mp3");
+            Toggle(host, dialog, "autoReconnectSwitch");          // it streams until stopped
+            Click(host, dialog, "Play");
+            var radio = Radio(host);
+            Assert.True(WaitFor(host, () => Queued(Source(host)) > 0));
+
+            host.Execute("/tp 512500 110 512000");                // the radio's column leaves the view: the client unloads it
+            host.Tick(5);
+            Assert.True(Get<Task>(radio, "StreamerTask").IsCompleted);
+            Assert.Equal(-100, Get<int>(radio, "SoundSourceId"));
+            Assert.Contains("[dialog closed] GuiDialogRadio", host.Output);
+            Assert.Null(Radio(host));
+            int requests = station.Count("/tone.mp3");
+
+            host.Execute("/tp 512000 110 512000");
+            host.Tick(5);
+            Assert.NotSame(radio, Radio(host));
+            Assert.True(WaitFor(host, () => station.Count("/tone.mp3") > requests));   // sent again as playing: it tunes in again
+            host.Execute("use " + At);
+            host.Execute("click Pause");
+        }
+
+        [Fact]
         public void TheConfigHotkeyOpensTheClientSettingsAndSavesEachChange()
         {
             var host = Hosts.Start();

@@ -45,7 +45,7 @@ namespace Vintagestory.API.Common
         public virtual void OnBlockRemoved() { foreach (var id in TickHandlers.ToArray()) UnregisterGameTickListener(id); foreach (var id in CallbackHandlers.ToArray()) UnregisterDelayedCallback(id); foreach (var b in Behaviors) b.OnBlockRemoved(); }
         public virtual void OnBlockPlaced(ItemStack byItemStack = null) { foreach (var b in Behaviors) b.OnBlockPlaced(byItemStack); }
         public virtual void OnBlockBroken(IPlayer byPlayer = null) { }
-        public virtual void OnBlockUnloaded() { foreach (var b in Behaviors) b.OnBlockUnloaded(); }
+        public virtual void OnBlockUnloaded() { foreach (var id in TickHandlers.ToArray()) UnregisterGameTickListener(id); foreach (var id in CallbackHandlers.ToArray()) UnregisterDelayedCallback(id); foreach (var b in Behaviors) b.OnBlockUnloaded(); }
         public virtual void OnExchanged(Block block) { Block = block; }
         public virtual void ToTreeAttributes(ITreeAttribute tree)
         {

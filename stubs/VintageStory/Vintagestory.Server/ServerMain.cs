@@ -221,9 +221,15 @@ namespace Vintagestory.Server
 
         /// <summary>The chunk columns that have held a block (they are loaded until no player is near).</summary>
         readonly HashSet<long> blockColumns = new HashSet<long>();
+        /// <summary>The chunk columns (x, z) in the client's player's view at the last tick; those his client dropped since; the entities it dropped with them, not sent again yet.</summary>
+        HashSet<(int, int)> clientView = new HashSet<(int, int)>();
+        readonly HashSet<(int, int)> clientDropped = new HashSet<(int, int)>();
+        readonly HashSet<long> droppedEntities = new HashSet<long>();
+        static (int, int) ColumnXZ(EntityPos pos) => ((int)Math.Floor(pos.X / ServerWorldMap.ChunkSize), (int)Math.Floor(pos.Z / ServerWorldMap.ChunkSize));
         protected override void OnBlockChanged(BlockPos pos)
         {
             blockColumns.Add(WorldMap.MapChunkIndex2D(pos.X >> 5, pos.Z >> 5));
+            if (clientDropped.Contains((pos.X >> 5, pos.Z >> 5))) return;
             int id = BlockIds.TryGetValue(pos, out var v) ? v : 0;
             var be = GetBlockEntity(pos);
             TreeAttribute tree = null;
@@ -254,6 +260,10 @@ namespace Vintagestory.Server
             }
             base.SpawnEntity(entity);
             if (LoadingFromChunk) EventManager.TriggerEntityLoaded(entity); else EventManager.TriggerEntitySpawn(entity);
+            SendEntity(entity);
+        }
+        void SendEntity(Entity entity)
+        {
             var e = entity;
             // As the game's spawn packet: the watched attributes go in their byte form, as they are now.
             byte[] watched = entity.WatchedAttributes.ToBytes();
@@ -324,12 +334,32 @@ namespace Vintagestory.Server
         {
             int r = ServerConfig.Shared.MaxChunkRadius;
             var inView = new HashSet<long>();
+            var view = new HashSet<(int, int)>();
             foreach (var p in Players)
             {
                 int cx = (int)Math.Floor(p.Entity.Pos.X / ServerWorldMap.ChunkSize), cz = (int)Math.Floor(p.Entity.Pos.Z / ServerWorldMap.ChunkSize);
-                for (int dx = -r; dx <= r; dx++) for (int dz = -r; dz <= r; dz++) inView.Add(WorldMap.MapChunkIndex2D(cx + dx, cz + dz));
+                for (int dx = -r; dx <= r; dx++) for (int dz = -r; dz <= r; dz++)
+                {
+                    inView.Add(WorldMap.MapChunkIndex2D(cx + dx, cz + dz));
+                    if (p.PlayerUID == Connection.Client?.Player?.PlayerUID) view.Add((cx + dx, cz + dz));
+                }
             }
             foreach (long column in WorldMap.UnloadedColumns.Where(inView.Contains).ToList()) LoadColumn(column);
+            // As the game sends chunks: the client drops each column that leaves its player's view (its block entities unloaded, its entities gone)
+            // and is sent it again, blocks and entities, once it is back in view; meanwhile its block changes are not sent.
+            foreach (var (x, z) in clientView.Where(c => !view.Contains(c)))
+            {
+                clientDropped.Add((x, z));
+                droppedEntities.UnionWith(LoadedEntities.Values.Where(e => !(e is EntityPlayer) && ColumnXZ(e.Pos) == (x, z)).Select(e => e.EntityId));
+                Connection.SendToClient(() => Connection.Client?.UnloadChunks.HandleChunkUnload(x, z));
+            }
+            clientView = view;
+            foreach (var (x, z) in clientDropped.Where(view.Contains).ToList())
+            {
+                clientDropped.Remove((x, z));
+                foreach (var pos in BlockIds.Keys.Where(p => (p.X >> 5, p.Z >> 5) == (x, z)).ToList()) OnBlockChanged(pos);
+            }
+            foreach (var e in droppedEntities.Select(GetEntityById).Where(e => e != null && view.Contains(ColumnXZ(e.Pos))).ToList()) { droppedEntities.Remove(e.EntityId); SendEntity(e); }
             // Loaded columns out of view, and unloaded ones that an entity has entered since.
             var entityColumns = LoadedEntities.Values.Where(StoredWithChunk).Select(e => ColumnOf(e.Pos)).ToHashSet();
             var known = WorldMap.LoadedChunks.Keys.Select(i => WorldMap.ChunkPosFromChunkIndex3D(i)).Select(p => WorldMap.MapChunkIndex2D(p.X, p.Z)).Concat(blockColumns).Concat(entityColumns)
