@@ -479,7 +479,7 @@ namespace GameHost
                 case "hit": InteractEntity(long.Parse(w[1]), EnumInteractMode.Hurt, w.Length > 2 ? I(2) : -1, hit); break;
                 case "entity": ShowEntity(long.Parse(w[1])); break;
                 case "key": PressKey(w[1]); break;
-                case "click": if (w.Length == 3 && int.TryParse(w[1], out int x) && int.TryParse(w[2], out int y)) ClickAt(x, y); else Click(w[1], w.Length > 2 ? string.Join(" ", w.Skip(2)) : null); break;
+                case "click": if ((w.Length == 3 || w.Length == 4 && w[3] == "right") && int.TryParse(w[1], out int x) && int.TryParse(w[2], out int y)) ClickAt(x, y, w.Length == 4 ? EnumMouseButton.Right : EnumMouseButton.Left); else Click(w[1], w.Length > 2 ? string.Join(" ", w.Skip(2)) : null); break;
                 case "type": TypeText(w[1], string.Join(" ", w.Skip(2))); break;
                 case "wheel": Wheel(I(1)); break;
                 case "dialog": ShowDialogs(); break;
@@ -840,13 +840,13 @@ namespace GameHost
             el.OnMouseUpOnElement(Capi, new MouseEvent(x, y, EnumMouseButton.Left));
         });
 
-        /// <summary>A mouse click at a screen position: the open dialogs that take the mouse, topmost first, get the press until one handles it, then the release.</summary>
-        public void ClickAt(int x, int y) => OnClient(() =>
+        /// <summary>A mouse click (the left button, or the right) at a screen position: the open dialogs that take the mouse, topmost first, get the press until one handles it, then the release.</summary>
+        public void ClickAt(int x, int y, EnumMouseButton button = EnumMouseButton.Left) => OnClient(() =>
         {
             Capi.MouseX = x; Capi.MouseY = y;
             foreach (var up in new[] { false, true })
             {
-                var ev = new MouseEvent(x, y, EnumMouseButton.Left);
+                var ev = new MouseEvent(x, y, button);
                 foreach (var dialog in ShownDialogs().Where(d => d.ShouldReceiveMouseEvents()))
                 {
                     if (up) dialog.OnMouseUp(ev); else dialog.OnMouseDown(ev);

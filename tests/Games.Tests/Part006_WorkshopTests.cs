@@ -351,5 +351,64 @@ namespace Games.Tests
             h.Pump();
             Assert.Equal(LargeWorkshopOpenStatus.Opened, client.LastForgeStatus);
         }
+
+        [Fact]
+        public void ACrucibleOfMoltenMetalPoursIntoAnIngotMold()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            Assert.NotNull(Place(h, cabin, cell, "game:ingotmold-fired"));
+            // The stand-in game smelts no ore in a crucible, so the player is handed one of molten copper (100 units, 1200°).
+            h.OnServer(() =>
+            {
+                var crucible = new ItemStack(h.Server.GetBlock(new AssetLocation("game:crucible-smelted")));
+                crucible.Attributes.SetItemstack("output", new ItemStack(h.Server.GetItem(new AssetLocation("game:ingot-copper"))));
+                crucible.Attributes.SetInt("units", 100);
+                crucible.Collectible.SetTemperature(h.Server, crucible, 1200);
+                h.Player.InventoryManager.ActiveHotbarSlot.Itemstack = crucible;
+                h.Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
+            });
+            h.Pump();
+            // The right button held 3 s on the mold: the pour starts after half a second and runs until the crucible is empty.
+            var half = cabin.WorkplacePosition(cell).Add(-0.25, 0.2, 0).Sub(cabin.Pos.XYZ);
+            h.Execute(System.FormattableString.Invariant($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)} 3 at {half.X} {half.Y} {half.Z}"));
+            Assert.Contains("0: game:crucible-burned x1", h.Execute("inv hotbar"));
+            Assert.Contains("\"fill0\":100", h.Execute($"entity {cabin.EntityId}"));
+        }
+
+        [Fact]
+        public void ACrateInTheCabinTakesTheHeldStackAndGivesItBack()
+        {
+            var h = Hosts.Start();
+            var (cabin, _, cell) = Cabin(h);
+            Assert.NotNull(Place(h, cabin, cell, "game:crate"));
+            // Shift and a click with a stack put it in; a plain click takes it out.
+            int box = LargeHousePicking.CellIndex(cell, 0);
+            foreach (var line in new[] { "hold game:charcoal 10", "keys shift", $"interact {cabin.EntityId} {box}", "keys", "tick 3" }) h.Execute(line);
+            Assert.Contains("\"crateCount\":10,\"crateCode\":\"game:charcoal\"", h.Execute($"entity {cabin.EntityId}"));
+            Assert.DoesNotContain("0: ", h.Execute("inv hotbar"));
+            h.Execute($"interact {cabin.EntityId} {box}");
+            h.Execute("tick 3");
+            Assert.Contains("0: game:charcoal x10", h.Execute("inv hotbar"));
+        }
+
+        [Fact]
+        public void ARightClickBesideAnOpenWorkshopWindowReachesTheCabinUnderTheMouse()
+        {
+            var h = Hosts.Start();
+            h.Execute("spawn gondolacablecar:cabin-large 512000 100 512000");
+            foreach (var line in new[] { "tick 2", "/tp 511995.7 100.51 511997.75 0", "/gamemode survival",
+                "hold game:crate", "keys shift", "interact 2 8192", "keys", "tick", "hold game:charcoal 10", "keys shift", "interact 2 8192", "keys", "tick 3",
+                "hold game:labeledchest-east", "keys shift", "interact 2 8194", "keys", "tick 3" })
+                h.Execute(line);
+            Assert.Contains("[dialog opened] LargeContainerDialog", h.Execute("interact 2 8194"));
+            h.Execute("/tp 511995.5 100.51 512001.5 0");
+            h.Execute("tick");
+            // The crate is under the mouse at 700 800, beside the chest's window: the right click takes its charcoal, the window stays open.
+            h.Execute("click 700 800 right");
+            h.Execute("tick 3");
+            Assert.Contains("0: game:charcoal x10", h.Execute("inv hotbar"));
+            Assert.Contains("[dialog] LargeContainerDialog", h.Execute("dialog"));
+        }
     }
 }

@@ -25,6 +25,8 @@ namespace Vintagestory.Client.NoObf
         /// <summary>The client API as the engine's field (read by reflection); the host sets it with Api.</summary>
         public ClientCoreAPI api;
         public IClientPlayer Player => PlayerNative;
+        /// <summary>The engine's picking ray helper (read by reflection).</summary>
+        public PickingRayUtil pickingRayUtil = new PickingRayUtil();
         /// <summary>The own player's chat groups by id, the chat window's tabs in this order.</summary>
         public Dictionary<int, PlayerGroup> OwnPlayerGroupsById = new Dictionary<int, PlayerGroup>();
         /// <summary>The mesh pool the chunk tesselator hands the block entities it draws.</summary>

@@ -45,6 +45,8 @@ namespace Vintagestory.Common
             return player == null ? null : (inventory as InventoryBase)?.Close(player);
         }
         public ItemSlot ActiveHotbarSlot => Hotbar[ActiveHotbarSlotNumber];
+        /// <summary>The mouse cursor's slot: the host lets the held stack stand for the cursor, so it is the active hotbar slot.</summary>
+        public ItemSlot MouseItemSlot => ActiveHotbarSlot;
         public ItemSlot OffhandHotbarSlot => Hotbar[10];
         public IInventory GetOwnInventory(string className) => Inventories.Values.FirstOrDefault(i => i.InventoryID.StartsWith(className + "-"));
         public IInventory GetHotbarInventory() => Hotbar;

@@ -23,7 +23,7 @@ namespace Vintagestory.GameContent
             var hand = byPlayer?.InventoryManager?.ActiveHotbarSlot;
             var world = Api?.World;
             var first = Inventory.FirstNonEmptySlot?.Itemstack;
-            if (hand != null && !hand.Empty && !Inventory.PutLocked && (first == null || first.Equals(world, hand.Itemstack, GlobalConstants.IgnoredStackAttributes)))
+            if (hand != null && !hand.Empty && !retrieveOnly && !Inventory.PutLocked && (first == null || first.Equals(world, hand.Itemstack, GlobalConstants.IgnoredStackAttributes)))
             {
                 int moved = 0;
                 foreach (var slot in Inventory) { if (hand.Empty) break; moved += hand.TryPutInto(world, slot, hand.StackSize); }
@@ -42,6 +42,7 @@ namespace Vintagestory.GameContent
         BlockCrate ownBlock;
         string type = "wood-aged";
         int quantitySlots = 16;
+        bool retrieveOnly;
         public override InventoryBase Inventory => inventory ??= new InventoryGeneric(quantitySlots, "crate-0", null);
         public override string InventoryClassName => "crate";
     }

@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.BlockSmeltedContainer: a block class of the game.
+// Stand-in of the game's type Vintagestory.GameContent.BlockSmeltedContainer: a crucible of molten metal, its contents (a stack and its units) in the stack's attributes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,5 +23,15 @@ namespace Vintagestory.GameContent
         {
             base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
         }
+        /// <summary>The molten metal the crucible holds, as the stack of its metal ("output") and its units ("units", 100 an ingot).</summary>
+        internal KeyValuePair<ItemStack, int> GetContents(IWorldAccessor world, ItemStack stack)
+        {
+            var output = stack.Attributes.GetItemstack("output");
+            output?.ResolveBlockOrItem(world);
+            return new KeyValuePair<ItemStack, int>(output, stack.Attributes.GetInt("units"));
+        }
+        /// <summary>True once the crucible has cooled below its metal's melting point.</summary>
+        internal bool HasSolidifed(ItemStack ownStack, ItemStack contentstack, IWorldAccessor world)
+            => contentstack != null && ownStack.Collectible.GetTemperature(world, ownStack) < contentstack.Collectible.GetMeltingPoint(world, null, new DummySlot(contentstack));
     }
 }

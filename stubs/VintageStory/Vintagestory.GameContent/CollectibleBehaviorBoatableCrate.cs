@@ -1,4 +1,4 @@
-// Stand-in of the game's type Vintagestory.GameContent.CollectibleBehaviorBoatableCrate: a crate behavior that can ride on a boat.
+// Stand-in of the game's type Vintagestory.GameContent.CollectibleBehaviorBoatableCrate: a crate behavior that can ride on a boat: a held bag of the crate's slots.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +15,7 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.GameContent
 {
-    public class CollectibleBehaviorBoatableCrate : CollectibleBehavior
+    public class CollectibleBehaviorBoatableCrate : CollectibleBehaviorHeldBag
     {
         public CollectibleBehaviorBoatableCrate(CollectibleObject collObj) : base(collObj) { }
     }
