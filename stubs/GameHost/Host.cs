@@ -889,7 +889,7 @@ namespace GameHost
                 return;
             }
             // The game's tool mode dialog offers only the listed modes.
-            if (modes != null && mode >= modes.Length) { Print("[host] no tool mode " + mode + ": " + modes.Length + " listed"); return; }
+            if (mode >= (modes?.Length ?? 0)) { Print("[host] no tool mode " + mode + ": " + (modes?.Length ?? 0) + " listed"); return; }
             var sslot = Player.InventoryManager.ActiveHotbarSlot;
             OnServer(() =>
             {

@@ -18,7 +18,7 @@ namespace GameHost
             // The client's player (Player1 by default): a start on the same data as another name plays that player, his uid as "join" gives it.
             at = Array.IndexOf(args, "--player");
             var host = Host.Start(data, Console.Out, role, at >= 0 && at + 1 < args.Length ? args[at + 1] : "Player1");
-            host.Print("[host] ready: /cmd, .cmd, place, break, use, hold, pick, spawn, interact, hit, entity, key, keys, tick, climate, say, inv, put, take, hover, dialog, click, type, wheel, join, as, respawn, quit");
+            host.Print("[host] ready: /cmd, .cmd, place, break, use, hold, offhand, pick, toolmode, look, spawn, interact, hit, entity, key, keys, tick, climate, say, craft, smelt, inv, put, take, hover, dialog, click, type, wheel, join, as, respawn, quit");
             string line;
             while ((line = Console.ReadLine()) != null)
             {

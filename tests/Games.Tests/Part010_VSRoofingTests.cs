@@ -70,6 +70,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             h.Execute("hold vsroofing:roofframe-oak 8");
             Assert.Contains("[toolmodes] none", h.Execute("toolmode"));
+            Assert.Contains("[host] no tool mode 5: 0 listed", h.Execute("toolmode 5"));
             h.Execute("offhand game:hammer-iron");
             Assert.Contains("5:Eave, left", h.Execute("toolmode"));
 
