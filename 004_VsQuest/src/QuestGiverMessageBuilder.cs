@@ -26,7 +26,8 @@ namespace VsQuest
 
         /// <summary>
         /// The giver's quests the player may accept now: known, not active, predecessors done, and
-        /// per-player quests not done before; those on cooldown or locked by reputation; the player's active quests with fresh progress.
+        /// per-player quests not done before; those on cooldown or locked by reputation; the player's active
+        /// quests with fresh progress.
         /// </summary>
         public static QuestInfoMessage Build(ICoreServerAPI sapi, QuestSystem qs, IServerPlayer player, long questGiverId, IEnumerable<string> giverQuestIds, int questListId)
         {

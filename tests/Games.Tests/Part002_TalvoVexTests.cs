@@ -31,6 +31,19 @@ namespace Games.Tests
             be = (BETailoringLoom)h.Server.GetBlockEntity(At);
             return h;
         }
+        // The same in a world whose data folder holds a content mod with this one quest (and, given, the part's config).
+        static Host LoomWithQuest(string mod, string quest, string config = null)
+        {
+            string data = Path.Combine(Path.GetTempPath(), "talvovex-" + System.Guid.NewGuid().ToString("N"));
+            string quests = Path.Combine(data, "Mods", mod, "assets", mod, "config", "quests");
+            Directory.CreateDirectory(quests);
+            File.WriteAllText(Path.Combine(quests, "quest.json"), quest);
+            if (config != null) { Directory.CreateDirectory(Path.Combine(data, "ModConfig")); File.WriteAllText(Path.Combine(data, "ModConfig", "talvovex.json"), config); }
+            var h = Host.Start(data);
+            TailoringRecipes.Reload(h.Sapi); TailoringRecipes.Reload(h.Capi);
+            h.Execute("place talvovex:tailoringloom-north 10 100 10");
+            return h;
+        }
         static ItemStack Stack(Host h, string code, int n = 1) => new ItemStack(h.Server.GetItem(new AssetLocation(code)), n);
         // The engine's slot packet: moves n items from hotbar slot 0 into a loom slot.
         static void Put(Host h, BETailoringLoom be, int loomSlot, int n)
@@ -177,13 +190,7 @@ namespace Games.Tests
         public void RepairModeMendsAWornGarmentWithItsOwnFabric()
         {
             // The stand-in game wears no clothes over time: a content mod's quest gives a half worn hat.
-            string data = Path.Combine(Path.GetTempPath(), "talvovex-" + System.Guid.NewGuid().ToString("N"));
-            string quests = Path.Combine(data, "Mods", "worn", "assets", "worn", "config", "quests");
-            Directory.CreateDirectory(quests);
-            File.WriteAllText(Path.Combine(quests, "hat.json"), "{ \"id\": \"worn:hat\", \"onAcceptedActions\": [ { \"id\": \"giveitemattr\", \"args\": [ \"talvovex:clothes-head-buccaneer-hat\", \"1\", \"condition=0.5\" ] } ] }");
-            var h = Host.Start(data);
-            TailoringRecipes.Reload(h.Sapi); TailoringRecipes.Reload(h.Capi);
-            h.Execute("place talvovex:tailoringloom-north 10 100 10");
+            var h = LoomWithQuest("worn", "{ \"id\": \"worn:hat\", \"onAcceptedActions\": [ { \"id\": \"giveitemattr\", \"args\": [ \"talvovex:clothes-head-buccaneer-hat\", \"1\", \"condition=0.5\" ] } ] }");
             h.Execute("use 10 100 10");
             h.Execute("click mode");
             h.Execute("tick 4");                                // the dialog's refresh tick redraws it
@@ -310,16 +317,9 @@ namespace Games.Tests
         public void ATailorSeesAndGetsHisBonusChance()
         {
             // A content mod's quest makes the player a tailor; the chances are 0 but for the tailor's bonus.
-            string data = Path.Combine(Path.GetTempPath(), "talvovex-" + System.Guid.NewGuid().ToString("N"));
-            string quests = Path.Combine(data, "Mods", "tailorclass", "assets", "tailorclass", "config", "quests");
-            Directory.CreateDirectory(quests);
-            File.WriteAllText(Path.Combine(quests, "tailor.json"), "{ \"id\": \"tailorclass:tailor\", \"onAcceptedActions\": [ { \"id\": \"addplayerattribute\", \"args\": [ \"characterClass\", \"tailor\" ] } ] }");
-            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
-            File.WriteAllText(Path.Combine(data, "ModConfig", "talvovex.json"), "{ \"Version\": 2, \"Tailoring\": { \"MasterworkBaseChance\": 0, \"MasterworkMaxChance\": 0, \"TailorBonus\": 1 } }");
-            var h = Host.Start(data);
-            TailoringRecipes.Reload(h.Sapi); TailoringRecipes.Reload(h.Capi);
+            var h = LoomWithQuest("tailorclass", "{ \"id\": \"tailorclass:tailor\", \"onAcceptedActions\": [ { \"id\": \"addplayerattribute\", \"args\": [ \"characterClass\", \"tailor\" ] } ] }",
+                "{ \"Version\": 2, \"Tailoring\": { \"MasterworkBaseChance\": 0, \"MasterworkMaxChance\": 0, \"TailorBonus\": 1 } }");
             h.Execute("/avq quest start tailorclass:tailor");
-            h.Execute("place talvovex:tailoringloom-north 10 100 10");
             h.Execute("use 10 100 10");
             h.Execute("hold talvovex:pattern-buccaneer");
             h.Execute("click slotpat");

@@ -182,12 +182,18 @@ namespace Games.Tests
         internal static Entity CabinWith(Host h, string item, string box)
         {
             var cabin = h.Spawn("gondolacablecar:cabin-universal", new Vec3d(512002.5, 110, 512002.5));
+            Attach(h, cabin, item, box);
+            return cabin;
+        }
+
+        // The item held put on the cabin's box (ctrl and a click on it).
+        internal static void Attach(Host h, Entity cabin, string item, string box)
+        {
             h.Execute("hold " + item);
             h.Execute("keys ctrl");
             ClickBox(h, cabin, box);
             h.Execute("keys");
             h.Tick(2);
-            return cabin;
         }
 
         // A click on one of the universal cabin's selection boxes (its shape's attachment point of that code).

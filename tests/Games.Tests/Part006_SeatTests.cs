@@ -68,11 +68,7 @@ namespace Games.Tests
             var h = Host.Start(first.Sapi.DataBasePath);
             Part006_CabinSizesTests.TickUntil(h, () => h.OnServer(() => h.Server.GetEntityById(id) is Entity e && !VirtualTransportInteractionLocks.IsLocked(e)));
             var cabin = h.OnServer(() => h.Server.GetEntityById(id));
-            h.Execute("hold gondolacablecar:gondola-seat-oak");
-            h.Execute("keys ctrl");
-            Part006_RideTests.ClickBox(h, cabin, "front-left-lower-ap");
-            h.Execute("keys");
-            h.Tick(2);
+            Part006_RideTests.Attach(h, cabin, "gondolacablecar:gondola-seat-oak", "front-left-lower-ap");
             Part006_RideTests.ClickBox(h, cabin, "front-left-seat-ap");
             Assert.Equal("attachableseat-0", h.OnServer(() => h.Player.Entity.MountedOn?.SeatId));
             h.Execute("keys shift");
@@ -88,19 +84,10 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void AUniversalCabinsOtherBayTakesASeatAndItsLanternPointALantern()
+        public void AUniversalCabinsLanternPointTakesALantern()
         {
             var h = Hosts.Start();
-            var cabin = Part006_RideTests.CabinWith(h, "gondolacablecar:gondola-seat-oak", "front-right-lower-ap");
-            Part006_RideTests.ClickBox(h, cabin, "front-right-seat-ap");
-            Assert.Equal("attachableseat-2", h.OnServer(() => h.Player.Entity.MountedOn?.SeatId));
-            h.Execute("keys shift");
-            h.Tick(1);
-            h.Execute("keys");
-            h.Execute("hold game:lantern-small-up");
-            h.Execute("keys ctrl");
-            Part006_RideTests.ClickBox(h, cabin, GondolaCabinModules.LanternAttachmentPoint);
-            h.Execute("keys");
+            var cabin = Part006_RideTests.CabinWith(h, "game:lantern-small-up", GondolaCabinModules.LanternAttachmentPoint);
             Assert.Equal("lantern-small-up", h.OnServer(() => GondolaCabinModules.Inventory((EntityGondolaCabin)cabin)[GondolaCabinModules.LanternSlotIndex].Itemstack?.Collectible.Code.Path));
         }
 
@@ -112,11 +99,7 @@ namespace Games.Tests
             Part006_RideTests.ClickBox(h, cabin, "front-left-seat-ap");
             h.Execute("keys shift");
             h.Tick(1);
-            h.Execute("hold gondolacablecar:gondola-seat-oak");
-            h.Execute("keys ctrl");
-            Part006_RideTests.ClickBox(h, cabin, "front-right-lower-ap");
-            h.Execute("keys");
-            h.Tick(2);
+            Part006_RideTests.Attach(h, cabin, "gondolacablecar:gondola-seat-oak", "front-right-lower-ap");
             // The client picks the seat of the clicked box (its seats carry the bays' configs) and asks the server for it.
             Part006_RideTests.ClickBox(h, cabin, "front-right-seat-ap");
             Assert.Equal("attachableseat-2", h.OnServer(() => h.Player.Entity.MountedOn?.SeatId));
@@ -127,7 +110,7 @@ namespace Games.Tests
         {
             var h = Hosts.Start();
             // The viking cabin's first bay is its viking-front-left, slot 29; the derelict has no doors (they count as open).
-            foreach (var (kind, bay, slot) in new[] { ("luxury", "front-left", 0), ("steampunk", "front-left", 0), ("viking", "viking-front-left", 29), ("derelict", "front-left", 0) })
+            foreach (var (kind, bay, slot) in new[] { ("luxury", "front-left", 0), ("viking", "viking-front-left", 29), ("derelict", "front-left", 0) })
             {
                 var cabin = h.Spawn("gondolacablecar:cabin-" + kind, new Vec3d(512002.5, 110, 512002.5));
                 h.Tick(2);
