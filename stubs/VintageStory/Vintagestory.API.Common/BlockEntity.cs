@@ -42,10 +42,12 @@ namespace Vintagestory.API.Common
             CallbackHandlers.Add(id); return id;
         }
         public virtual void UnregisterDelayedCallback(long listenerId) { Api.Event.UnregisterCallback(listenerId); CallbackHandlers.Remove(listenerId); }
-        public virtual void OnBlockRemoved() { foreach (var id in TickHandlers.ToArray()) UnregisterGameTickListener(id); foreach (var id in CallbackHandlers.ToArray()) UnregisterDelayedCallback(id); foreach (var b in Behaviors) b.OnBlockRemoved(); }
+        public virtual void OnBlockRemoved() { UnregisterAllListeners(); foreach (var b in Behaviors) b.OnBlockRemoved(); }
         public virtual void OnBlockPlaced(ItemStack byItemStack = null) { foreach (var b in Behaviors) b.OnBlockPlaced(byItemStack); }
         public virtual void OnBlockBroken(IPlayer byPlayer = null) { }
-        public virtual void OnBlockUnloaded() { foreach (var id in TickHandlers.ToArray()) UnregisterGameTickListener(id); foreach (var id in CallbackHandlers.ToArray()) UnregisterDelayedCallback(id); foreach (var b in Behaviors) b.OnBlockUnloaded(); }
+        public virtual void OnBlockUnloaded() { UnregisterAllListeners(); foreach (var b in Behaviors) b.OnBlockUnloaded(); }
+        /// <summary>Ends the block entity's tick listeners and delayed callbacks (it is removed or unloaded).</summary>
+        void UnregisterAllListeners() { foreach (var id in TickHandlers.ToArray()) UnregisterGameTickListener(id); foreach (var id in CallbackHandlers.ToArray()) UnregisterDelayedCallback(id); }
         public virtual void OnExchanged(Block block) { Block = block; }
         public virtual void ToTreeAttributes(ITreeAttribute tree)
         {

@@ -325,7 +325,7 @@ namespace Vintagestory.Server
 
         static bool StoredWithChunk(Entity e) => !(e is EntityPlayer) && e.StoreWithChunk;
         // The server moves entities by their Pos: it is where an entity is stored.
-        long ColumnOf(EntityPos pos) => WorldMap.MapChunkIndex2D((int)Math.Floor(pos.X / ServerWorldMap.ChunkSize), (int)Math.Floor(pos.Z / ServerWorldMap.ChunkSize));
+        long ColumnOf(EntityPos pos) { var (x, z) = ColumnXZ(pos); return WorldMap.MapChunkIndex2D(x, z); }
         static (int x, int z) ColumnXZ(long column) => ((int)(column % ServerWorldMap.ChunkMapSizeX), (int)(column / ServerWorldMap.ChunkMapSizeX));
 
         /// <summary>As the game's chunk thread: chunk columns that no player is within the view distance of (ServerConfig.MaxChunkRadius chunks) are unloaded, save those the server keeps loaded;
@@ -337,11 +337,12 @@ namespace Vintagestory.Server
             var view = new HashSet<(int, int)>();
             foreach (var p in Players)
             {
-                int cx = (int)Math.Floor(p.Entity.Pos.X / ServerWorldMap.ChunkSize), cz = (int)Math.Floor(p.Entity.Pos.Z / ServerWorldMap.ChunkSize);
+                var (cx, cz) = ColumnXZ(p.Entity.Pos);
+                bool clientsPlayer = p.PlayerUID == Connection.Client?.Player?.PlayerUID;
                 for (int dx = -r; dx <= r; dx++) for (int dz = -r; dz <= r; dz++)
                 {
                     inView.Add(WorldMap.MapChunkIndex2D(cx + dx, cz + dz));
-                    if (p.PlayerUID == Connection.Client?.Player?.PlayerUID) view.Add((cx + dx, cz + dz));
+                    if (clientsPlayer) view.Add((cx + dx, cz + dz));
                 }
             }
             foreach (long column in WorldMap.UnloadedColumns.Where(inView.Contains).ToList()) LoadColumn(column);
