@@ -741,11 +741,12 @@ namespace GameHost
         static IEnumerable<(string key, GuiElement element)> Elements(GuiDialog dialog) =>
             dialog.Composers.Values.Where(c => c != null).SelectMany(c => c.ElementList.Select(el => (c.Elements.FirstOrDefault(p => p.Value == el).Key, el)));
 
-        // An element's text as shown: a button's, a label's, an input's or a rich text's; a list's or a tab strip's entries; a slot grid's slot ids and stacks.
+        // An element's text as shown: a button's, a label's, an input's, a rich text's or a hover text's (its lines as a rich text's); a list's or a tab strip's entries; a slot grid's slot ids and stacks.
         static string Text(GuiElement el)
         {
             if (el is GuiElementEditableTextBase input) return input.GetText();
             if (el is GuiElementRichtext rich) return string.Concat(rich.Components.OfType<RichTextComponent>().Select(c => c.DisplayText)).Replace("\n", "\\n");
+            if (el is GuiElementHoverText hover) return hover.Text?.Replace("\n", "\\n");
             if (el is GuiElementHorizontalTabs strip) return string.Join(" | ", strip.tabs.Select(g => g.Name));
             if (el is GuiElementItemSlotGridBase grid) return "slots " + string.Join(" | ", ShownSlots(grid).Select(i => i + (grid.inventory[i].Empty ? "" : ": " + grid.inventory[i].Itemstack.Collectible.Code + " x" + grid.inventory[i].StackSize)));
             var t = el.GetType();

@@ -42,7 +42,7 @@ namespace Games.Tests
             h.Execute("/avq cur add Player1 gold 10");
             Assert.Contains("[dialog opened] ShopGui", h.Execute("/avq quest start brinevan:shopvisit"));
             Assert.Contains("Warden's case — 5 cur", h.Execute("dialog"));
-            Assert.Contains("[dialog opened] CaseOpenAnimationGui", h.Execute("click buy-case:warden"));
+            Assert.Contains("[dialog opened] CaseOpenAnimationGui", h.Execute("click buy-case:warden") + h.Execute("click confirm-buy"));
             Assert.Contains("Currency 'gold' for Player1: 5", h.Execute("/avq cur get Player1 gold"));
 
             string landed = h.Execute("tick 320");
@@ -58,7 +58,7 @@ namespace Games.Tests
             var h = Host.Start(dataPath: data);
             SpawnShopkeeper(h);
             h.Execute("/avq quest start brinevan:shopvisit");
-            string refused = h.Execute("click buy-case:warden");
+            string refused = h.Execute("click buy-case:warden") + h.Execute("click confirm-buy");
             Assert.DoesNotContain("CaseOpenAnimationGui", refused);
             Assert.Contains("Not enough currency.", refused);
 
@@ -68,7 +68,7 @@ namespace Games.Tests
                 // The pity counts are kept with the world: a restart after the first case.
                 if (i == 1) h = Host.Start(dataPath: data);
                 // The shop window closes while a case opens: the quest opens it again.
-                foreach (var line in new[] { "key escape", "/avq quest forgive brinevan:shopvisit", "/avq quest start brinevan:shopvisit", "click buy-case:warden", "tick 320" }) h.Execute(line);
+                foreach (var line in new[] { "key escape", "/avq quest forgive brinevan:shopvisit", "/avq quest start brinevan:shopvisit", "click buy-case:warden", "click confirm-buy", "tick 320" }) h.Execute(line);
             }
             var qualities = h.OnServer(() => h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(inv => inv)
                 .Where(s => s?.Itemstack != null).SelectMany(s => Enumerable.Repeat(s.Itemstack.Attributes.GetString("brinevan:qualityId"), s.StackSize)).Where(q => q != null).ToList());
@@ -187,6 +187,7 @@ namespace Games.Tests
             h.Execute("/avq cur add Player1 gold 1");
             h.Execute("/avq quest start brinevan:shopvisit");
             h.Execute("click buy-brinevan:wardenhelm");
+            h.Execute("click confirm-buy");
             h.Execute("key escape");
             h.Execute("/avq quest start brinevan:tailorvisit");
             string opened = h.Execute("tick 1");
@@ -215,7 +216,7 @@ namespace Games.Tests
             var h = Hosts.Start();
             SpawnShopkeeper(h);
             // The helm bought (into the hand), then put in the backpack.
-            foreach (var line in new[] { "/avq cur add Player1 gold 1", "/avq quest start brinevan:shopvisit", "click buy-brinevan:wardenhelm", "key escape",
+            foreach (var line in new[] { "/avq cur add Player1 gold 1", "/avq quest start brinevan:shopvisit", "click buy-brinevan:wardenhelm", "click confirm-buy", "key escape",
                 "inv backpack", "put 0", "/avq quest start brinevan:tailorvisit", "tick 1" }) h.Execute(line);
             // The plain hat is refused as the source (the helm goes in as the target), so nothing is applied.
             foreach (var line in new[] { "hold brinevan:festivehat", "click sourceSlot 0", "inv backpack", "take 0", "click targetSlot 1" }) h.Execute(line);
@@ -272,8 +273,10 @@ namespace Games.Tests
             Assert.Contains("[dialog opened] RerollGui", h.Execute("click accept-brinevan:rerollvisit"));
             h.Execute("/avq quest start brinevan:shopvisit");
             h.Execute("click buy-brinevan:wardenhelm");
+            h.Execute("click confirm-buy");
             h.Execute("click rerollSource 0");
             h.Execute("click buy-brinevan:wardenhelm");
+            h.Execute("click confirm-buy");
             h.Execute("click rerollTarget 1");
             Assert.Contains("[dialog closed] RerollGui", h.Execute("click rerollBtn"));
             Assert.Contains("brinevan:festivehat x1 {brinevan:actionitemid=brinevan:wardenhood", h.Execute("inv"));
@@ -290,7 +293,7 @@ namespace Games.Tests
             h.Execute("click accept-brinevan:rerollvisit");
             h.Execute("/avq quest start brinevan:shopvisit");
             // The helm (group warden) and a plain token (no group).
-            foreach (var line in new[] { "click buy-brinevan:wardenhelm", "click rerollSource 0", "hold brinevan:questtoken", "click rerollTarget 1" }) h.Execute(line);
+            foreach (var line in new[] { "click buy-brinevan:wardenhelm", "click confirm-buy", "click rerollSource 0", "hold brinevan:questtoken", "click rerollTarget 1" }) h.Execute(line);
             string refused = h.Execute("dialog");
             Assert.Contains("rerollSource GuiElementItemSlotGrid \"slots 0: brinevan:wardenhelm x1\"", refused);
             Assert.Contains("rerollTarget GuiElementItemSlotGrid \"slots 1\"", refused);
@@ -455,10 +458,11 @@ namespace Games.Tests
             h.Execute("/avq quest forgive brinevan:shopvisit");
             h.Execute("/avq quest start brinevan:shopvisit");
             // The window asks for its fresh contents after the buy; a second Buy of the capped item is refused.
-            string bought = h.Execute("click buy-brinevan:sunhood") + h.Execute("dialog");
+            string bought = h.Execute("click buy-brinevan:sunhood") + h.Execute("click confirm-buy") + h.Execute("dialog");
             Assert.Contains("\"Currency: 9\"", bought);
-            Assert.Contains("\"Sun hood — 1 cur [Purchased]\"", bought);
+            Assert.Contains("\"Sun hood — 1 cur [Purchased] (Already purchased)\"", bought);
             h.Execute("click buy-brinevan:sunhood");
+            h.Execute("click confirm-buy");
             Assert.Equal(1, Count(h, "brinevan:sunhood"));
             Assert.Contains("Currency 'gold' for Player1: 9", h.Execute("/avq cur get Player1 gold"));
         }
@@ -471,9 +475,60 @@ namespace Games.Tests
             h.Execute("/avq cur add Player1 gold 10");
             h.Execute("/avq quest start brinevan:shopvisit");
             h.Execute("/tp 512100 110 512100");
-            Assert.Contains("no vendor for this shop in range", h.Execute("click buy-brinevan:questtoken"));
+            Assert.Contains("no vendor for this shop in range", h.Execute("click buy-brinevan:questtoken") + h.Execute("click confirm-buy"));
             Assert.Equal(0, Count(h, "brinevan:questtoken"));
             Assert.Contains("Currency 'gold' for Player1: 10", h.Execute("/avq cur get Player1 gold"));
+        }
+
+        [Fact]
+        public void TheShopWindowShowsTheRankTheLockReasonAndTheCasesLines()
+        {
+            var h = Hosts.Start();
+            SpawnShopkeeper(h);
+            h.Execute("/avq rep add Player1 warden 3");
+            string shown = h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("dialog");
+            Assert.Contains("rank GuiElementStaticText \"Stranger\"", shown);
+            Assert.Contains("\"To Trusted: 3/5\"", shown);
+            Assert.Contains("\"Sun hood — 1 cur Rep: 3/5 (Needs reputation)\"", shown);
+            Assert.Contains("tip-case:warden GuiElementHoverText \"Contents: brinevan:wardentoken\\nOpened: 0\\nGuarantee: Radiant 0/15, Abyssal 0/50\"", shown);
+        }
+
+        [Fact]
+        public void AShopBuyAsksFirstAndCancellingBuysNothing()
+        {
+            var h = Hosts.Start();
+            SpawnShopkeeper(h);
+            h.Execute("/avq cur add Player1 gold 10");
+            h.Execute("/avq quest start brinevan:shopvisit");
+            Assert.Contains("\"Buy Quest token for 2 cur?\"", h.Execute("click buy-brinevan:questtoken") + h.Execute("dialog"));
+            Assert.Contains("\"Currency: 10\"", h.Execute("click confirm-cancel") + h.Execute("dialog"));
+            Assert.Equal(0, Count(h, "brinevan:questtoken"));
+        }
+
+        [Fact]
+        public void TheStatsTabOfAShopWithoutAnEncounterSaysItHasNoData()
+        {
+            var h = Hosts.Start();
+            SpawnShopkeeper(h);
+            h.Execute("/avq quest start brinevan:shopvisit");
+            Assert.Contains("stats-empty GuiElementStaticText \"No data. Kill a boss to see stats.\"", h.Execute("click tab-stats") + h.Execute("dialog"));
+        }
+
+        [Fact]
+        public void AnEncounterShopsStatsTabShowsTheGuardiansKillAndRecord()
+        {
+            // A content mod's shop names the encounter duatwatch; its altar's guardian is killed with the boss quest running.
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            string shops = System.IO.Path.Combine(data, "Mods", "duatshop", "assets", "duatshop", "config", "shops");
+            System.IO.Directory.CreateDirectory(shops);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(shops, "warden.json"), "{\"shops\": [{\"shopId\": \"brinevan:warden\", \"currency\": \"gold\", \"encounterId\": \"duatwatch\", "
+                + "\"items\": [{\"itemCode\": \"brinevan:questtoken\", \"cost\": 2}]}]}");
+            var h = Host.Start(data);
+            foreach (var line in new[] { "spawn brinevan:shopkeeper 512002 110 512002", "place brinevan:encounterambient 512005 110 512000", "tick 40", "/avq quest start brinevan:guardianhunt" }) h.Execute(line);
+            for (int i = 0; i < 40; i++) h.Execute("hit 3");
+            string stats = h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("click tab-stats") + h.Execute("dialog");
+            Assert.Contains("\"duatwatch-guardian T1: 0 kills, best 0.0m\"", stats);
+            Assert.Contains("\"duatwatch-guardian T1: Player1 0.0m\"", stats);
         }
     }
 }

@@ -96,7 +96,7 @@ namespace Games.Tests
             var h = Host.Start(data);
             h.Spawn("brinevan:shopkeeper", h.Player.Entity.Pos.XYZ.Add(2, 0, 2));
             h.Execute("/avq cur add Player1 gold 10");
-            string OpenCase() => string.Join("\n", new[] { "/avq quest forgive brinevan:shopvisit", "/avq quest start brinevan:shopvisit", "click buy-case:warden", "tick 320" }.Select(h.Execute));
+            string OpenCase() => string.Join("\n", new[] { "/avq quest forgive brinevan:shopvisit", "/avq quest start brinevan:shopvisit", "click buy-case:warden", "click confirm-buy", "tick 320" }.Select(h.Execute));
             Assert.Contains("Quest token [WORN]", OpenCase());
             Assert.Contains("Quest token [FINE]", OpenCase());
         }

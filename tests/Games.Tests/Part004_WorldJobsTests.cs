@@ -124,6 +124,7 @@ namespace Games.Tests
             h.Execute("/avq cur add Player1 gold 1");
             h.Execute("/avq quest start brinevan:shopvisit");
             h.Execute("click buy-brinevan:wardenhelm");
+            h.Execute("click confirm-buy");
             h.Execute("key escape");
             h.Execute("inv hotbar");
             Assert.Contains("[tooltip] <i>Warden's helm</i>", h.Execute("hover 1"));
