@@ -567,6 +567,12 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void TerrainStitchRefusesAnActionNotAmongItsWords()
+        {
+            Assert.Equal("action must be one of: paste, preview, auto, undo, redo", Run(Start(), "/tms bogus"));
+        }
+
+        [Fact]
         public void TerrainStitcherToolStepsItsWidthAndTurnsAutoStitchOn()
         {
             var h = Start();

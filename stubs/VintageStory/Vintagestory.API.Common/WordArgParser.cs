@@ -26,6 +26,7 @@ namespace Vintagestory.API.Common
         {
             value = args.RawArgs.PopWord();
             if (value == null) { lastErrorMessage = "Missing argument " + ArgName; return EnumParseResult.Bad; }
+            if (suggestions != null && !suggestions.Contains(value)) { lastErrorMessage = ArgName + " must be one of: " + string.Join(", ", suggestions); return EnumParseResult.Bad; }
             return EnumParseResult.Good;
         }
     }
