@@ -42,7 +42,7 @@ namespace VsQuest
                 string reason = qs.GetAcceptBlocker(player, quest, completed);
                 if (reason == null) message.availableQuestIds.Add(quest.id);
                 else if (reason.StartsWith("cooldown:")) message.cooldownQuests.Add(new CooldownQuestInfo { questId = quest.id, daysLeft = int.Parse(reason.Substring(9)) });
-                else if (reason == "reputation") message.lockedQuests.Add(new LockedQuestInfo { questId = quest.id });
+                else if (reason == "reputation") message.lockedQuests.Add(new LockedQuestInfo { questId = quest.id, requiredReputation = qs.UnmetReputationRequirement(player, quest)?.minValue ?? 0, lockReasonLangKey = "brinevan:quest-locked-reputation" });
             }
 
             foreach (var aq in active)

@@ -37,8 +37,10 @@ namespace VsQuest
 
             var active = message.activeQuests?.Where(q => q != null && q.questGiverId == message.questGiverId).ToList() ?? new List<ActiveQuestDto>();
             var offered = message.availableQuestIds ?? new List<string>();
+            var lockedQuests = message.lockedQuests?.Where(q => q?.questId != null).ToList() ?? new List<LockedQuestInfo>();
+            var cooldownQuests = message.cooldownQuests?.Where(q => q?.questId != null).ToList() ?? new List<CooldownQuestInfo>();
 
-            if (offered.Count == 0 && active.Count == 0)
+            if (offered.Count == 0 && active.Count == 0 && lockedQuests.Count == 0 && cooldownQuests.Count == 0)
             {
                 composer.AddStaticText(LocalizationUtils.GetSafe("brinevan:quest-none-offered"), CairoFont.WhiteSmallText(), ElementBounds.Fixed(0, y, width, 24), "none");
                 y += 30;
@@ -66,17 +68,16 @@ namespace VsQuest
                 y += 30;
             }
 
-            foreach (var locked in message.lockedQuests ?? new List<LockedQuestInfo>())
+            // A locked row says why (the reason's text with the reputation needed), a cooldown row when it is offered again.
+            foreach (var locked in lockedQuests)
             {
-                if (locked?.questId == null) continue;
-                composer.AddStaticText(Title(locked.questId), CairoFont.WhiteDetailText(), ElementBounds.Fixed(0, y, width, 20), "locked-" + locked.questId);
+                composer.AddStaticText(Title(locked.questId) + " — " + LocalizationUtils.GetSafe(locked.lockReasonLangKey, locked.requiredReputation), CairoFont.WhiteDetailText(), ElementBounds.Fixed(0, y, width, 20), "locked-" + locked.questId);
                 y += 24;
             }
 
-            foreach (var cooldown in message.cooldownQuests ?? new List<CooldownQuestInfo>())
+            foreach (var cooldown in cooldownQuests)
             {
-                if (cooldown?.questId == null) continue;
-                composer.AddStaticText(Title(cooldown.questId), CairoFont.WhiteDetailText(), ElementBounds.Fixed(0, y, width, 20), "cooldown-" + cooldown.questId);
+                composer.AddStaticText(Title(cooldown.questId) + " — " + LocalizationUtils.GetSafe("brinevan:quest-cooldown", cooldown.daysLeft), CairoFont.WhiteDetailText(), ElementBounds.Fixed(0, y, width, 20), "cooldown-" + cooldown.questId);
                 y += 24;
             }
 

@@ -166,6 +166,12 @@ namespace VsQuest
                 SavePlayerQuests(ctx.ToUid, to);
                 SavePlayerQuests(ctx.FromUid, new List<ActiveQuest>());
                 ctx.Note("activequests", $"{moved.Count} quests moved");
+                // The two players online learn their quests at once: the source has none left (SendUpdate sends no empty list).
+                foreach (var p in sapi.World.AllOnlinePlayers.OfType<IServerPlayer>())
+                {
+                    if (p.PlayerUID == ctx.FromUid) sapi.Network.GetChannel("brinevan").SendPacket(new QuestInfoMessage { questGiverId = -1, silentUpdate = true }, p);
+                    if (p.PlayerUID == ctx.ToUid) QuestActiveQuestUpdateUtil.SendUpdate(p, sapi);
+                }
             });
 
             sapi.Event.SaveGameLoaded += LoadPlaytime;
@@ -354,20 +360,26 @@ namespace VsQuest
             var preds = new List<string>(quest.predecessors ?? new List<string>());
             if (!string.IsNullOrWhiteSpace(quest.predecessor)) preds.Add(quest.predecessor);
             if (preds.Any(p => !completed.Contains(NormalizeQuestId(p)))) return "predecessor";
-            var rep = sapi.ModLoader.GetModSystem<ReputationSystem>();
-            foreach (var req in rep == null ? new List<QuestReputationRequirement>() : quest.reputationRequirements ?? new List<QuestReputationRequirement>())
-            {
-                if (req == null || string.IsNullOrWhiteSpace(req.id)) continue;
-                if (!rep.TryParseScope(req.scope ?? "npc", out ReputationScope scope)) scope = ReputationScope.Npc;
-                int value = rep.GetReputationValue(player, scope, req.id);
-                if (value < req.minValue) return "reputation";
-            }
+            if (UnmetReputationRequirement(player, quest) != null) return "reputation";
             if (quest.perPlayer && completed.Contains(NormalizeQuestId(quest.id))) return "done";
             if (quest.cooldown > 0)
             {
                 double last = player.Entity.WatchedAttributes.GetDouble(QuestGiverConstants.LastAcceptedKey(quest.id), double.NaN);
                 double now = sapi.World.Calendar.TotalDays;
                 if (!double.IsNaN(last) && now - last < quest.cooldown) return "cooldown:" + (int)Math.Ceiling(quest.cooldown - (now - last));
+            }
+            return null;
+        }
+
+        /// <summary>The first of the quest's reputation requirements the player does not meet, or null.</summary>
+        public QuestReputationRequirement UnmetReputationRequirement(IServerPlayer player, Quest quest)
+        {
+            var rep = sapi.ModLoader.GetModSystem<ReputationSystem>();
+            foreach (var req in rep == null ? new List<QuestReputationRequirement>() : quest.reputationRequirements ?? new List<QuestReputationRequirement>())
+            {
+                if (req == null || string.IsNullOrWhiteSpace(req.id)) continue;
+                if (!rep.TryParseScope(req.scope ?? "npc", out ReputationScope scope)) scope = ReputationScope.Npc;
+                if (rep.GetReputationValue(player, scope, req.id) < req.minValue) return req;
             }
             return null;
         }

@@ -119,6 +119,20 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void AtSmith4TheGiversWindowListsTheForgeLockedWithTheReputationItNeeds()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:wolfhunt");
+            h.Execute("/avq quest complete brinevan:wolfhunt");
+            SmithReputation(h, 4);
+            h.Execute("interact " + SpawnGiver(h));
+            string window = h.Execute("dialog");
+            Assert.Contains("locked-brinevan:forge GuiElementStaticText \"Forge — Needs 5 reputation\"", window);
+            Assert.DoesNotContain("accept-" + Forge, window);
+            Assert.DoesNotContain("none GuiElementStaticText", window);
+        }
+
+        [Fact]
         public void UsingTheBlockAtTheObjectivesCoordinateMeetsTheInteractAtObjective()
         {
             var h = Hosts.Start();
@@ -191,11 +205,6 @@ namespace Games.Tests
             h.Execute("/avq quest complete brinevan:wolfhunt");
             SmithReputation(h, 4);
             Assert.Contains("Could not start brinevan:forge for Player1: reputation.", h.Execute("/avq quest start " + Forge));
-            // The giver's window lists it as locked, with no accept button.
-            h.Execute("interact " + SpawnGiver(h));
-            string window = h.Execute("dialog");
-            Assert.Contains("locked-" + Forge, window);
-            Assert.DoesNotContain("accept-" + Forge, window);
             SmithReputation(h, 5);
             Assert.Contains("Started brinevan:forge", h.Execute("/avq quest start " + Forge));
         }

@@ -217,6 +217,23 @@ namespace Games.Tests
             Assert.Contains("Active: brinevan:wolfhunt [0/2], brinevan:trophyhunt [0/2]\n", h.Execute("/avq quest check Alt"));
         }
 
+        [Fact]
+        public void AfterATransferTheJournalShowsTheQuestsAtOnce()
+        {
+            var h = Hosts.Start();
+            h.Execute("join Alt");
+            h.Execute("/avq quest start brinevan:errand Alt");
+            h.Execute("/avq datatransfer Alt Player1 confirm");
+            h.Execute("key brinevan:questjournal");
+            h.Execute("click 50 115");
+            Assert.Contains("richtext GuiElementRichtext \"walkdistance: 0/10", h.Execute("dialog"));
+            h.Execute("key escape");
+            h.Execute("/avq datatransfer Player1 Alt confirm");
+            h.Execute("key brinevan:questjournal");
+            h.Execute("click 50 115");
+            Assert.DoesNotContain("richtext GuiElementRichtext", h.Execute("dialog"));
+        }
+
         static int Stones(Host h) => h.OnServer(() => Enumerable.Range(0, 5).SelectMany(x => Enumerable.Range(0, 5).Select(z => new BlockPos(8 + x, 100, 8 + z)))
             .Count(p => h.Server.GetBlock(p).Code?.Path == "duatstone"));
 
