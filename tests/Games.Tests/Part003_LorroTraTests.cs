@@ -226,6 +226,18 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void APieceSplitOffTakesTheNextNumberOfTheClaimsName()
+        {
+            var h = Hosts.Start("suplayer");
+            Open(h);
+            Create(h, "Home", (0, 0), (1, 0), (2, 0));
+            Pick(h, "Home", "Area");
+            Select(h, (1, 0));
+            Click(h, "remchunks");
+            Assert.Contains(": Home 2 (1 chunks)", h.Execute("/land list"));
+        }
+
+        [Fact]
         public void MembersGroupsAndTransferFollowTheHoldersCaps()
         {
             string dir = Dir();

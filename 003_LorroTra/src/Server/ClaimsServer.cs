@@ -607,7 +607,7 @@ public class ClaimsServer
 	}
 
 	private int NextNumber(LandClaim c)
-		=> 1 + OwnedBy(c.OwnedByPlayerUid ?? "")
+		=> OwnedBy(c.OwnedByPlayerUid ?? "")
 				.Count(o => (o.Description ?? "").StartsWith(c.Description ?? "", StringComparison.Ordinal));
 
 	/// <summary>Adds whole chunks to an existing region, merging any other region of the owner the selection
