@@ -484,7 +484,15 @@ namespace VsQuest
             sapi.ModLoader.GetModSystem<SeasonPassSystem>()?.GrantXpFromQuest(player);
             sapi.ModLoader.GetModSystem<VsQuest.Achievements.AchievementSystem>()?.Events?.OnQuestComplete(player, quest.id);
             QuestLog.Info("quests/quest-events", "[QuestSystem] {0} completed {1}", player.PlayerName, quest.id);
+            SendQuestUpdate(player);
+        }
+
+        /// <summary>Sends the player's active quests; with none left (which the update util skips) an empty silent update, so the client drops the last one.</summary>
+        private void SendQuestUpdate(IServerPlayer player)
+        {
             QuestActiveQuestUpdateUtil.SendUpdate(player, sapi);
+            if (GetPlayerQuests(player.PlayerUID).Count == 0)
+                sapi.Network.GetChannel("brinevan").SendPacket(new QuestInfoMessage { questGiverId = -1, silentUpdate = true, activeQuests = new List<ActiveQuestDto>() }, player);
         }
 
         private static void TakeItems(IServerPlayer player, Objective gather)
@@ -546,6 +554,7 @@ namespace VsQuest
             list.Remove(aq);
             SavePlayerQuests(player.PlayerUID, list);
             QuestAttributeTracker.RemoveForQuest(player, aq.questId);
+            SendQuestUpdate(player);
             return true;
         }
 

@@ -181,6 +181,23 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void TheJournalDropsAQuestForgivenOrCompletedEvenTheLast()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq quest start brinevan:errand");
+            h.Execute("/avq quest start brinevan:wolfhunt");
+            h.Execute("/avq quest forgive brinevan:errand");
+            h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode);
+            var journal = Open<QuestJournalGui>(h);
+            Assert.Equal(new[] { "active-brinevan:wolfhunt" }, h.OnClient(() => journal.List.Elements.Select(p => p.PageCode).ToArray()));
+            h.Execute("key escape");
+            h.Execute("/avq quest complete brinevan:wolfhunt");
+            h.Execute("key " + QuestJournalHotkeyHandler.HotkeyCode);
+            journal = Open<QuestJournalGui>(h);
+            Assert.Empty(h.OnClient(() => journal.List.Elements.Select(p => p.PageCode).ToArray()));
+        }
+
+        [Fact]
         public void RadialEntriesOtherModsAddShowBesideTheJournalUnlessTheyHideThemselves()
         {
             var h = Hosts.Start("admin");
