@@ -286,6 +286,23 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void TheAmbientAnchorShowsItsBossesToPlayersAndItsConfigToAdminsWhoPickTheActiveBoss()
+        {
+            var h = StartAtHome();
+            h.Execute("place brinevan:ambientcontrol 512005 1 512000");
+            h.Tick(40);
+            Assert.Contains("[dialog opened] AmbientEncounterInfoGui", h.Execute("use 512005 1 512000"));
+            Assert.Contains("\"Alpha wolf — Active\"", h.Execute("dialog"));
+            h.Execute("key escape");
+            h.Execute("keys shift");
+            Assert.Contains("[dialog opened] AmbientEncounterControlGui", h.Execute("use 512005 1 512000"));
+            h.Execute("keys");
+            h.Execute("click activeBossDropdown wolftrial-wraith");
+            h.Execute("click Save");
+            Assert.Contains("Active boss: Sand wraith [wolftrial-wraith]", h.Execute("/avq ambient status wolftrial"));
+        }
+
+        [Fact]
         public void EncounterDiagnosticsCountTheEntitiesAroundTheClient()
         {
             var h = Hosts.Start();

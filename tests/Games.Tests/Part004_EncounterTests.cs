@@ -154,7 +154,7 @@ namespace Games.Tests
         public void AmbientRotationSkipsToTheNextBoss()
         {
             var h = Hosts.Start();
-            Assert.Contains("Active boss: wolftrial-alpha", h.Execute("/avq ambient status wolftrial"));
+            Assert.Contains("Active boss: Alpha wolf [wolftrial-alpha]", h.Execute("/avq ambient status wolftrial"));
             Assert.Contains("Ambient 'wolftrial' rotated to 'wolftrial-wraith'", h.Execute("/avq ambient skip wolftrial"));
             Assert.Contains("Entity: brinevan:sandwraith", h.Execute("/avq ambient status wolftrial"));
             h.Execute("place brinevan:ambientcontrol 512005 110 512000");   // an anchor beside the player, found again by its chunk
