@@ -225,6 +225,10 @@ namespace Games.Tests
             var h = StartAtHome();
             var best = FightAlpha(h, 10, out _);
             Assert.Equal((1, 1), (best.bestChallengesCount, best.deathlessKills));
+            // The recap shows each challenge the server sent with it.
+            string recap = h.Execute("dialog");
+            Assert.Contains("\"deathless — passed\"", recap);
+            Assert.Contains("\"enragebeat — failed\"", recap);
         }
 
         [Fact]
