@@ -225,6 +225,10 @@ namespace Games.Tests
             var h = StartAtHome();
             var best = FightAlpha(h, 10, out _);
             Assert.Equal((1, 1), (best.bestChallengesCount, best.deathlessKills));
+            // The recap shows each challenge the server sent with it.
+            string recap = h.Execute("dialog");
+            Assert.Contains("\"deathless — passed\"", recap);
+            Assert.Contains("\"enragebeat — failed\"", recap);
         }
 
         [Fact]
@@ -283,6 +287,23 @@ namespace Games.Tests
             Assert.True(MaySpawn(512008.5));
             Assert.False(h.OnServer(() => watched.GetBool("brinevan:encounter:temporalblocker")));
             Assert.Equal(0f, h.OnServer(() => watched.GetFloat("brinevan:encounter:warmth")));
+        }
+
+        [Fact]
+        public void TheAmbientAnchorShowsItsBossesToPlayersAndItsConfigToAdminsWhoPickTheActiveBoss()
+        {
+            var h = StartAtHome();
+            h.Execute("place brinevan:ambientcontrol 512005 1 512000");
+            h.Tick(40);
+            Assert.Contains("[dialog opened] AmbientEncounterInfoGui", h.Execute("use 512005 1 512000"));
+            Assert.Contains("\"Alpha wolf — Active\"", h.Execute("dialog"));
+            h.Execute("key escape");
+            h.Execute("keys shift");
+            Assert.Contains("[dialog opened] AmbientEncounterControlGui", h.Execute("use 512005 1 512000"));
+            h.Execute("keys");
+            h.Execute("click activeBossDropdown wolftrial-wraith");
+            h.Execute("click Save");
+            Assert.Contains("Active boss: Sand wraith [wolftrial-wraith]", h.Execute("/avq ambient status wolftrial"));
         }
 
         [Fact]
