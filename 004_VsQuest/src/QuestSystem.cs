@@ -166,12 +166,9 @@ namespace VsQuest
                 SavePlayerQuests(ctx.ToUid, to);
                 SavePlayerQuests(ctx.FromUid, new List<ActiveQuest>());
                 ctx.Note("activequests", $"{moved.Count} quests moved");
-                // The two players online learn their quests at once: the source has none left (SendUpdate sends no empty list).
-                foreach (var p in sapi.World.AllOnlinePlayers.OfType<IServerPlayer>())
-                {
-                    if (p.PlayerUID == ctx.FromUid) sapi.Network.GetChannel("brinevan").SendPacket(new QuestInfoMessage { questGiverId = -1, silentUpdate = true }, p);
-                    if (p.PlayerUID == ctx.ToUid) QuestActiveQuestUpdateUtil.SendUpdate(p, sapi);
-                }
+                // The two players online learn their quests at once.
+                foreach (var p in sapi.World.AllOnlinePlayers.OfType<IServerPlayer>().Where(p => p.PlayerUID == ctx.FromUid || p.PlayerUID == ctx.ToUid))
+                    SendQuestUpdate(p);
             });
 
             sapi.Event.SaveGameLoaded += LoadPlaytime;
