@@ -181,6 +181,19 @@ namespace Games.Tests
             Assert.Contains("extruder-input", h.OnServer(() => ((BlockEntityCableExtruder)h.Server.BlockAccessor.GetBlockEntity(new BlockPos(512006, 100, 512006))).DialogValues().GetString("status")));
         }
 
+        [Fact]
+        public void TheExtrudersWindowTakesIronIntoItsInputSlot()
+        {
+            var h = Hosts.Start();
+            h.Execute("place gondolacablecar:cableextruder-north 512006 100 512006");
+            h.Execute("use 512006 100 512006");
+            h.Execute("hold game:ingot-iron 3");
+            h.Execute("click inputSlot 0");
+            h.Execute("tick 2");
+            Assert.Contains("0: game:ingot-iron x3", h.Execute("inv 512006 100 512006"));
+            Assert.Contains("inputSlot GuiElementItemSlotGrid \"slots 0: game:ingot-iron x3\"", h.Execute("dialog"));
+        }
+
         static ConstructionSiteState Site(Host h) => Assert.Single(GondolaCableCarModSystem.For(h.Sapi).ConstructionSites.Snapshot());
 
         [Fact]

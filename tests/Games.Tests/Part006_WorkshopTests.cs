@@ -148,6 +148,22 @@ namespace Games.Tests
         }
     
         [Fact]
+        public void TheFirepitWindowsFuelSlotTakesTheHeldFirewood()
+        {
+            var h = Hosts.Start();
+            var (cabin, client, cell) = Cabin(h);
+            var pit = Place(h, cabin, cell, "game:firewood", 4);
+            Open(h, client, pit!.Value.Id);
+            Assert.Contains("fuelslot GuiElementItemSlotGrid \"slots 0: game:firewood x4\"", h.Execute("dialog"));
+            h.Execute("hold game:firewood 3");
+            h.Execute("click fuelslot 0");
+            h.Execute("tick 2");
+            h.Execute("key escape");
+            Open(h, client, pit.Value.Id);
+            Assert.Contains("\"slots 0: game:firewood x7\"", h.Execute("dialog"));
+        }
+
+        [Fact]
         public void AForgeInTheCabinTakesTheHeldIngotOnShiftClick()
         {
             var h = Hosts.Start();

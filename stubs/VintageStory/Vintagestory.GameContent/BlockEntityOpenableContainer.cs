@@ -32,6 +32,12 @@ namespace Vintagestory.GameContent
             }
             base.OnReceivedServerPacket(packetid, data);
         }
+        /// <summary>A packet below 1000 is a slot click or move of its inventory's window, handled by the inventory's network util.</summary>
+        public override void OnReceivedClientPacket(IPlayer fromPlayer, int packetid, byte[] data)
+        {
+            if (packetid < 1000) { Inventory.InvNetworkUtil.HandleClientPacket(fromPlayer, packetid, data); MarkDirty(); return; }
+            base.OnReceivedClientPacket(fromPlayer, packetid, data);
+        }
         public virtual bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel) => false;
         /// <summary>Drops the whole inventory at the position.</summary>
         public virtual void DropContents(Vec3d atPos) => Inventory.DropAll(atPos);

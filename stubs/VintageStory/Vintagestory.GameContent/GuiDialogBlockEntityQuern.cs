@@ -18,7 +18,15 @@ namespace Vintagestory.GameContent
     public class GuiDialogBlockEntityQuern : GuiDialogBlockEntity
     {
         public float InputGrindTime, MaxGrindTime;
-        public GuiDialogBlockEntityQuern(string dialogTitle, InventoryBase inventory, BlockPos blockEntityPos, ICoreClientAPI capi) : base(dialogTitle, inventory, blockEntityPos, capi) { }
+        /// <summary>Composes the quern window: its input (slot 0) and output (slot 1) slots, whose clicks go to the block entity as packets.</summary>
+        public GuiDialogBlockEntityQuern(string dialogTitle, InventoryBase inventory, BlockPos blockEntityPos, ICoreClientAPI capi) : base(dialogTitle, inventory, blockEntityPos, capi)
+        {
+            Action<object> send = p => capi.Network.SendBlockEntityPacket(blockEntityPos.X, blockEntityPos.Y, blockEntityPos.Z, p);
+            SingleComposer = capi.Gui.CreateCompo("blockentitymillstone" + blockEntityPos, ElementStdBounds.AutosizedMainDialog)
+                .AddShadedDialogBG(ElementBounds.Fill).AddDialogTitleBar(dialogTitle, () => TryClose())
+                .AddItemSlotGrid(inventory, send, 1, new[] { 0 }, ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 30, 1, 1), "inputSlot")
+                .AddItemSlotGrid(inventory, send, 1, new[] { 1 }, ElementStdBounds.SlotGrid(EnumDialogArea.None, 153, 30, 1, 1), "outputslot").Compose();
+        }
         public void Update(float inputGrindTime, float maxGrindTime) { InputGrindTime = inputGrindTime; MaxGrindTime = maxGrindTime; }
     }
 }
