@@ -567,6 +567,7 @@ namespace GameHost
             OnServer(() =>
             {
                 var block = Server.GetBlock(pos);
+                if (block.BlockId == 0) return; // air: the game's player aims at no block there, so nothing breaks
                 var sel = Selection(Server, pos);
                 float dropMul = 1f; var handling = EnumHandling.PassThrough;
                 ((ServerEventManager)Sapi.EventNative).TriggerBreakBlock(Player, sel, ref dropMul, ref handling);

@@ -178,6 +178,8 @@ namespace Games.Tests
             Assert.Contains("\"burning\":true", h.Execute($"entity {cabin.EntityId}"));
             // 200 ticks are 10 s, a sixth of a game hour: the forge heats the ingot by 1500 degrees an hour. An empty hand takes it back.
             h.Tick(200);
+            // The client draws the burning forge (its coals' shape named by the forge's coalshapeloc) with the cabin's workplaces.
+            Assert.DoesNotContain("workplace renderer stopped", h.OutputSince(0));
             h.Execute("inv backpack");
             h.Execute("put 0");
             h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
@@ -185,6 +187,24 @@ namespace Games.Tests
             Assert.Contains("0: game:ingot-iron x1", h.Execute("inv hotbar"));
             float temperature = h.OnServer(() => { var s = h.Player.InventoryManager.ActiveHotbarSlot.Itemstack; return s.Collectible.GetTemperature(h.Server, s); });
             Assert.InRange(temperature, 150, 1100);
+        }
+
+        [Fact]
+        public void TheCabinForgesCharcoalStaysInItOverARestart()
+        {
+            var first = Hosts.Start();
+            var (cabin, client, cell) = Part006_WorkshopTests.Cabin(first);
+            Insert(first, client, Part006_WorkshopTests.Place(first, cabin, cell, "game:forge").Value.Id, "game:charcoal", 4);
+            // The next start on the same data folder: an empty hand's click loads the forge, which still has its charcoal.
+            var h = Host.Start(first.Sapi.DataBasePath);
+            Part006_CabinSizesTests.TickUntil(h, () => h.OnServer(() => h.Server.GetEntityById(cabin.EntityId)) != null);
+            var point = cabin.WorkplacePosition(cell);
+            Part006_TransportTests.Tp(h, point.X + 1.2, point.Y + 0.01, point.Z);
+            h.Execute("inv backpack");
+            h.Execute("put 0");
+            h.Execute($"interact {cabin.EntityId} {LargeHousePicking.CellIndex(cell, 0)}");
+            h.Execute("tick 5");
+            Assert.Contains("\"fuelCode\":\"game:charcoal\"", h.Execute($"entity {cabin.EntityId}"));
         }
     }
 }

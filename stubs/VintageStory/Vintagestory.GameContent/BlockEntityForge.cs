@@ -56,5 +56,24 @@ namespace Vintagestory.GameContent
         public int MaxTemperature => 1100;
         public float MaxExtraHeatRate => 1f;
         public void TryIgnite() { if (CanIgnite) { IsBurning = true; MarkDirty(); } }
+        /// <summary>The slots go at the top level of the tree, with the fire (an int, 1 while burning), the hour of the last turn and the part of a fuel item burnt.</summary>
+        public override void ToTreeAttributes(ITreeAttribute tree)
+        {
+            base.ToTreeAttributes(tree);
+            inventory.ToTreeAttributes(tree);
+            tree.SetInt("burning", burning ? 1 : 0);
+            tree.SetDouble("lastTickTotalHours", lastTickTotalHours);
+            tree.SetFloat("partialFuelConsumed", partialFuelConsumed);
+        }
+        /// <summary>Reads back what ToTreeAttributes wrote, the slots' stacks resolved in the world given.</summary>
+        public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
+        {
+            base.FromTreeAttributes(tree, worldForResolving);
+            inventory.FromTreeAttributes(tree);
+            foreach (var slot in inventory) slot.Itemstack?.ResolveBlockOrItem(worldForResolving);
+            burning = tree.GetInt("burning") != 0;
+            lastTickTotalHours = tree.GetDouble("lastTickTotalHours");
+            partialFuelConsumed = tree.GetFloat("partialFuelConsumed");
+        }
     }
 }
