@@ -352,6 +352,22 @@ namespace Games.Tests
         }
     
         [Fact]
+        public void BothIngotMoldsOfACellStayOverARestart()
+        {
+            var first = Hosts.Start();
+            foreach (var line in new[] { "spawn gondolacablecar:cabin-large 512000 100 512000", "tick 2", "/tp 511995.7 100.51 511997.75 0", "/gamemode survival",
+                "hold game:ingotmold-fired 2", "keys shift", "interact 2 8192", "keys", "tick", "keys shift", "interact 2 8192 at -5.5 0.7 -2.25", "keys", "tick 2" })
+                first.Execute(line);
+            // The next start: the half aimed at still holds its mold, which an empty hand takes back.
+            var h = Host.Start(first.Sapi.DataBasePath);
+            Part006_CabinSizesTests.TickUntil(h, () => h.OnServer(() => h.Server.GetEntityById(2)) != null);
+            h.Execute("/tp 511995.7 100.51 511997.75 0");
+            h.Execute("interact 2 8192 at -5.25 0.7 -2.25");
+            h.Execute("tick 2");
+            Assert.Contains("0: game:ingotmold-fired x1", h.Execute("inv hotbar"));
+        }
+
+        [Fact]
         public void ABloomeryStandsInAHighEnoughCellAndOpens()
         {
             var h = Hosts.Start();

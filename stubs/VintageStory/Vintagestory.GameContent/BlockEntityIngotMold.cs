@@ -23,6 +23,27 @@ namespace Vintagestory.GameContent
         public bool ShatteredLeft, ShatteredRight;
         public int QuantityMolds = 1;
         public bool IsRightSideSelected;
+        /// <summary>Saves both halves: the molds, their metal and fill, whether shattered, and how many molds stand here.</summary>
+        public override void ToTreeAttributes(ITreeAttribute tree)
+        {
+            base.ToTreeAttributes(tree);
+            tree.SetItemstack("moldLeft", MoldLeft); tree.SetItemstack("moldRight", MoldRight);
+            tree.SetItemstack("contentsLeft", ContentsLeft); tree.SetItemstack("contentsRight", ContentsRight);
+            tree.SetInt("fillLevelLeft", FillLevelLeft); tree.SetInt("fillLevelRight", FillLevelRight);
+            tree.SetBool("shatteredLeft", ShatteredLeft); tree.SetBool("shatteredRight", ShatteredRight);
+            tree.SetInt("quantityMolds", QuantityMolds);
+        }
+        /// <summary>Reads back what ToTreeAttributes wrote, the stacks resolved in the world given.</summary>
+        public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
+        {
+            base.FromTreeAttributes(tree, worldForResolving);
+            ItemStack Read(string key) { var stack = tree.GetItemstack(key); stack?.ResolveBlockOrItem(worldForResolving); return stack; }
+            MoldLeft = Read("moldLeft"); MoldRight = Read("moldRight");
+            ContentsLeft = Read("contentsLeft"); ContentsRight = Read("contentsRight");
+            FillLevelLeft = tree.GetInt("fillLevelLeft"); FillLevelRight = tree.GetInt("fillLevelRight");
+            ShatteredLeft = tree.GetBool("shatteredLeft"); ShatteredRight = tree.GetBool("shatteredRight");
+            QuantityMolds = tree.GetInt("quantityMolds", 1);
+        }
         public bool CanReceiveAny => !ShatteredLeft && FillLevelLeft < 100 || QuantityMolds > 1 && !ShatteredRight && FillLevelRight < 100;
         public bool CanReceive(ItemStack metal) => IsRightSideSelected ? ContentsRight == null || ContentsRight.Collectible == metal?.Collectible : ContentsLeft == null || ContentsLeft.Collectible == metal?.Collectible;
         public void BeginFill(Vec3d hitPosition) { IsRightSideSelected = QuantityMolds > 1 && hitPosition.X >= 0.5; }
