@@ -530,5 +530,38 @@ namespace Games.Tests
             Assert.Contains("\"duatwatch-guardian T1: 0 kills, best 0.0m\"", stats);
             Assert.Contains("\"duatwatch-guardian T1: Player1 0.0m\"", stats);
         }
+
+        static Host StartWithModAsset(string path, string json)
+        {
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            string file = System.IO.Path.Combine(data, "Mods", "extrashop", "assets", path);
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+            System.IO.File.WriteAllText(file, json);
+            return Host.Start(data);
+        }
+
+        [Fact]
+        public void AShopRowSaysWhenItIsAvailableAgainAndACasesHoverTextGivesItsBonusDropChance()
+        {
+            var h = StartWithModAsset("extrashop/config/shops/warden.json", "{\"shops\": [{\"shopId\": \"brinevan:warden\", \"currency\": \"gold\", \"items\": ["
+                + "{\"itemCode\": \"brinevan:questtoken\", \"cost\": 1, \"weeklyCooldownHours\": 24}, {\"itemCode\": \"case:warden\", \"cost\": 5, \"caseTier\": 1, \"casePool\": [\"brinevan:wardentoken\"], "
+                + "\"bonusDrop\": {\"baseChance\": 0.1, \"maxChance\": 0.5, \"pools\": [{\"items\": [\"brinevan:sunhood\"]}]}}]}]}");
+            SpawnShopkeeper(h);
+            h.Execute("/avq cur add Player1 gold 10");
+            Assert.Contains("Bonus drop chance: 10% (up to 50%)", h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("dialog"));
+            Assert.Matches("\"Quest token — 1 cur \\[Locked\\] \\(Available again in (23h 59m|1d)\\)\"", h.Execute("click buy-brinevan:questtoken") + h.Execute("click confirm-buy") + h.Execute("dialog"));
+        }
+
+        [Fact]
+        public void AContentModsShopJsonRenamesTheShopWindowsTexts()
+        {
+            var h = StartWithModAsset("vsquest/config/gui/shop.json", "{\"tabStats\": \"Records\"}");
+            try
+            {
+                SpawnShopkeeper(h);
+                Assert.Contains("tab-stats GuiElementTextButton \"Records\"", h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("dialog"));
+            }
+            finally { ShopGui.Localization = new ShopLocalizationConfig(); }
+        }
     }
 }
