@@ -518,12 +518,8 @@ namespace Games.Tests
         public void AnEncounterShopsStatsTabShowsTheGuardiansKillAndRecord()
         {
             // A content mod's shop names the encounter duatwatch; its altar's guardian is killed with the boss quest running.
-            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
-            string shops = System.IO.Path.Combine(data, "Mods", "duatshop", "assets", "duatshop", "config", "shops");
-            System.IO.Directory.CreateDirectory(shops);
-            System.IO.File.WriteAllText(System.IO.Path.Combine(shops, "warden.json"), "{\"shops\": [{\"shopId\": \"brinevan:warden\", \"currency\": \"gold\", \"encounterId\": \"duatwatch\", "
+            var h = StartWithModAsset("duatshop/config/shops/warden.json", "{\"shops\": [{\"shopId\": \"brinevan:warden\", \"currency\": \"gold\", \"encounterId\": \"duatwatch\", "
                 + "\"items\": [{\"itemCode\": \"brinevan:questtoken\", \"cost\": 2}]}]}");
-            var h = Host.Start(data);
             foreach (var line in new[] { "spawn brinevan:shopkeeper 512002 110 512002", "place brinevan:encounterambient 512005 110 512000", "tick 40", "/avq quest start brinevan:guardianhunt" }) h.Execute(line);
             for (int i = 0; i < 40; i++) h.Execute("hit 3");
             string stats = h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("click tab-stats") + h.Execute("dialog");
