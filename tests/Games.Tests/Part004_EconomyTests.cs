@@ -527,7 +527,7 @@ namespace Games.Tests
             Assert.Contains("\"duatwatch-guardian T1: Player1 0.0m\"", stats);
         }
 
-        static Host StartWithModAsset(string path, string json)
+        internal static Host StartWithModAsset(string path, string json)
         {
             string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
             string file = System.IO.Path.Combine(data, "Mods", "extrashop", "assets", path);

@@ -58,7 +58,8 @@ namespace Games.Tests
         [Fact]
         public void CustomIconsConfigBuildsIconsFromTemplatesAndSkipsUnknownTemplates()
         {
-            var h = Hosts.Start();
+            var h = Part004_EconomyTests.StartWithModAsset("vsquest/config/customicons.json", "{\"customIcons\": [{\"key\": \"vsquest:crystal-amethyst\", \"template\": \"crystal\"},"
+                + " {\"key\": \"vsquest:broken\", \"template\": \"nosuchtemplate\"}]}");
             Assert.Contains(h.Output, l => l.Contains("Registered 'vsquest:crystal-amethyst' (crystal)"));
             Assert.Contains(h.Output, l => l.Contains("Unknown template 'nosuchtemplate' for icon 'vsquest:broken'"));
             Assert.False(CustomIconRegistry.TryGet("vsquest:broken", out _));
