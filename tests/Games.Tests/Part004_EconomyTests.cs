@@ -517,13 +517,14 @@ namespace Games.Tests
         [Fact]
         public void AnEncounterShopsStatsTabShowsTheGuardiansKillAndRecord()
         {
-            // A content mod's shop names the encounter duatwatch; its altar's guardian is killed with the boss quest running.
+            // A content mod's shop names the encounter duatwatch; its altar's guardian is killed with the boss quest running, whose reward counts the kill.
             var h = StartWithModAsset("duatshop/config/shops/warden.json", "{\"shops\": [{\"shopId\": \"brinevan:warden\", \"currency\": \"gold\", \"encounterId\": \"duatwatch\", "
                 + "\"items\": [{\"itemCode\": \"brinevan:questtoken\", \"cost\": 2}]}]}");
             foreach (var line in new[] { "spawn brinevan:shopkeeper 512002 110 512002", "place brinevan:encounterambient 512005 110 512000", "tick 40", "/avq quest start brinevan:guardianhunt" }) h.Execute(line);
             for (int i = 0; i < 40; i++) h.Execute("hit 3");
-            string stats = h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("click tab-stats") + h.Execute("dialog");
-            Assert.Contains("\"duatwatch-guardian T1: 0 kills, best 0.0m\"", stats);
+            string stats = h.Execute("/avq quest complete brinevan:guardianhunt") + h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("click tab-stats") + h.Execute("dialog");
+            Assert.Contains("\"Mastery: 1 kills\"", stats);
+            Assert.Contains("\"duatwatch-guardian T1: 1 kills, best 0.0m\"", stats);
             Assert.Contains("\"duatwatch-guardian T1: Player1 0.0m\"", stats);
         }
 

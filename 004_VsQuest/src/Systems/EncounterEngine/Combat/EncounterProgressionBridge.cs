@@ -92,6 +92,7 @@ namespace VsQuest.Systems.EncounterEngine.Combat
             // 9 by 0.9, and fewer than 5 leave it unchanged. The count is read before this kill is
             // applied anywhere in this method.
             float repMultiKillBonus = killCount >= 10 ? 0.75f : killCount >= 5 ? 0.9f : 1f;
+            progressionSystem.IncrementKillCount(playerUid, bossKey);
 
             // Total reputation is the sum of each reward step times the combined reputation multiplier.
             int repReward = 0;
