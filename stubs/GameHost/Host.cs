@@ -164,6 +164,14 @@ namespace GameHost
                     if (!Try(() => sys.ShouldLoad(api), $"{t.Name}.ShouldLoad", false)) continue;
                     api.ModLoaderNative.SystemList.Add(sys);
                 }
+                // The data folder's content mods are mods too, with no systems: the id their modinfo.json gives, else the folder's name.
+                string userMods = Path.Combine(api.DataBasePath, "Mods");
+                if (Directory.Exists(userMods)) foreach (var dir in Directory.GetDirectories(userMods).OrderBy(d => d))
+                {
+                    string info = Path.Combine(dir, "modinfo.json");
+                    string id = ((File.Exists(info) ? (string)JObject.Parse(File.ReadAllText(info)).GetValue("modid", StringComparison.OrdinalIgnoreCase) : null) ?? Path.GetFileName(dir)).ToLowerInvariant();
+                    api.ModLoaderNative.ModList.Add(new Mod { Info = new ModInfo { ModID = id, Name = id }, Logger = new LoggerBase(side + " " + id) });
+                }
                 foreach (var mod in api.ModLoaderNative.ModList) mod.Systems = api.ModLoaderNative.SystemList.Where(s => s.Mod == mod).ToArray();
                 var ordered = api.ModLoaderNative.SystemList.OrderBy(s => s.ExecuteOrder()).ToList();
                 foreach (var s in ordered) systems.Add((s, side));

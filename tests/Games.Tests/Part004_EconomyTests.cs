@@ -551,7 +551,7 @@ namespace Games.Tests
         [Fact]
         public void AContentModsShopJsonRenamesTheShopWindowsTexts()
         {
-            var h = StartWithModAsset("vsquest/config/gui/shop.json", "{\"tabStats\": \"Records\"}");
+            var h = StartWithModAsset("extrashop/config/gui/shop.json", "{\"tabStats\": \"Records\"}");
             try
             {
                 SpawnShopkeeper(h);
