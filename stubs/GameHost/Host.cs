@@ -33,6 +33,8 @@ namespace GameHost
         public readonly List<string> Output = new List<string>();
         readonly TextWriter console;
         readonly List<(ModSystem system, EnumAppSide side)> systems = new List<(ModSystem, EnumAppSide)>();
+        /// <summary>The ids of the data folder's content mods, read once with their asset folders.</summary>
+        readonly List<string> contentModIds = new List<string>();
         readonly SideThread serverThread = new SideThread("Server"), clientThread = new SideThread("Client");
 
         /// <summary>Runs work on the server's thread and waits for it.</summary>
@@ -91,7 +93,13 @@ namespace GameHost
             foreach (var part in Directory.GetDirectories(RepositoryRoot(), "0*_*").OrderBy(d => d)) assets.AddFolder(Path.Combine(part, "assets"));
             // The content mods in the data folder's Mods folder (each its assets), as the game loads a data folder's mods.
             string userMods = Path.Combine(dataPath, "Mods");
-            if (Directory.Exists(userMods)) foreach (var mod in Directory.GetDirectories(userMods).OrderBy(d => d)) assets.AddFolder(Path.Combine(mod, "assets"));
+            if (Directory.Exists(userMods)) foreach (var mod in Directory.GetDirectories(userMods).OrderBy(d => d))
+            {
+                assets.AddFolder(Path.Combine(mod, "assets"));
+                // Each is a mod too, with no systems: the id its modinfo.json gives, else the folder's name.
+                string info = Path.Combine(mod, "modinfo.json");
+                contentModIds.Add(((File.Exists(info) ? (string)JObject.Parse(File.ReadAllText(info)).GetValue("modid", StringComparison.OrdinalIgnoreCase) : null) ?? Path.GetFileName(mod)).ToLowerInvariant());
+            }
             foreach (var a in assets.AllAssets.Values.Where(a => a.Location.Path == "lang/en.json")) Lang.Load(a.Location.Domain, a.ToText());
 
             Server = new ServerMain(Connection) { Logger = new LoggerBase("Server") };
@@ -164,14 +172,7 @@ namespace GameHost
                     if (!Try(() => sys.ShouldLoad(api), $"{t.Name}.ShouldLoad", false)) continue;
                     api.ModLoaderNative.SystemList.Add(sys);
                 }
-                // The data folder's content mods are mods too, with no systems: the id their modinfo.json gives, else the folder's name.
-                string userMods = Path.Combine(api.DataBasePath, "Mods");
-                if (Directory.Exists(userMods)) foreach (var dir in Directory.GetDirectories(userMods).OrderBy(d => d))
-                {
-                    string info = Path.Combine(dir, "modinfo.json");
-                    string id = ((File.Exists(info) ? (string)JObject.Parse(File.ReadAllText(info)).GetValue("modid", StringComparison.OrdinalIgnoreCase) : null) ?? Path.GetFileName(dir)).ToLowerInvariant();
-                    api.ModLoaderNative.ModList.Add(new Mod { Info = new ModInfo { ModID = id, Name = id }, Logger = new LoggerBase(side + " " + id) });
-                }
+                foreach (string id in contentModIds) api.ModLoaderNative.ModList.Add(new Mod { Info = new ModInfo { ModID = id, Name = id }, Logger = new LoggerBase(side + " " + id) });
                 foreach (var mod in api.ModLoaderNative.ModList) mod.Systems = api.ModLoaderNative.SystemList.Where(s => s.Mod == mod).ToArray();
                 var ordered = api.ModLoaderNative.SystemList.OrderBy(s => s.ExecuteOrder()).ToList();
                 foreach (var s in ordered) systems.Add((s, side));
