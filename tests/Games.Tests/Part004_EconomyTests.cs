@@ -524,8 +524,9 @@ namespace Games.Tests
             for (int i = 0; i < 40; i++) h.Execute("hit 3");
             string stats = h.Execute("/avq quest complete brinevan:guardianhunt") + h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("click tab-stats") + h.Execute("dialog");
             Assert.Contains("\"Mastery: 1 kills\"", stats);
-            Assert.Contains("\"duatwatch-guardian T1: 1 kills, best 0.0m\"", stats);
-            Assert.Contains("\"duatwatch-guardian T1: Player1 0.0m\"", stats);
+            // The fight's minutes are the wall clock's: 40 hits on a loaded machine may pass 3 seconds (0.1m).
+            Assert.Matches("\"duatwatch-guardian T1: 1 kills, best \\d+\\.\\dm\"", stats);
+            Assert.Matches("\"duatwatch-guardian T1: Player1 \\d+\\.\\dm\"", stats);
         }
 
         internal static Host StartWithModAsset(string path, string json)
