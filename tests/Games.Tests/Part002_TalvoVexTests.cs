@@ -62,6 +62,9 @@ namespace Games.Tests
             TailoringRecipes.Reload(h.Sapi);
             string o = h.Execute("/alcloth list");
             Assert.Contains("1. Ashen Scribe Pattern (1)\n2. Buccaneer Pattern (3)\n3. Loose pieces: Head (1)", o);
+            // A content mod's garment with no slot variant is listed last, as Other.
+            var m = Part004_EconomyTests.StartWithModAsset("talvovex/itemtypes/sash.json", "{ \"code\": \"clothes-sash\" }");
+            Assert.Contains("3. Loose pieces: Head (1)\n4. Loose pieces: Other (1)", m.Execute("/alcloth list"));
         }
 
         [Fact]

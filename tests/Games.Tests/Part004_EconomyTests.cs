@@ -525,7 +525,7 @@ namespace Games.Tests
             string stats = h.Execute("/avq quest complete brinevan:guardianhunt") + h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("click tab-stats") + h.Execute("dialog");
             Assert.Contains("\"Mastery: 1 kills\"", stats);
             // The fight's minutes are the wall clock's: 40 hits on a loaded machine may pass 3 seconds (0.1m).
-            Assert.Matches("\"duatwatch-guardian T1: 1 kills, best \\d+\\.\\dm\"", stats);
+            Assert.Matches("\"duatwatch-guardian T1: 1 kills, best \\d\\.\\dm\"", stats);
             Assert.Matches("\"duatwatch-guardian T1: Player1 \\d+\\.\\dm\"", stats);
         }
 

@@ -103,7 +103,7 @@ private long _startRealTimeMs = 0;public Dictionary<string, float> DamageByPlaye
             EndGameHours = nowHours;
             // A resumed or started timer wins; otherwise the last saved duration is kept, and a
             // zero duration becomes 1 ms so a finished fight never reports zero time.
-            if (_startRealTimeMs > 0) DurationMs = (int)(Environment.TickCount64 - _startRealTimeMs);
+            if (_startRealTimeMs > 0) DurationMs = Math.Max(1, (int)(Environment.TickCount64 - _startRealTimeMs));
             else if (DurationMs <= 0) DurationMs = 1;
         }
 
