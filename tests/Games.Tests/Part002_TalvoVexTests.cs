@@ -340,6 +340,8 @@ namespace Games.Tests
             string oldMod = Path.Combine(data, "Mods", "cyterexcontraptions");
             Directory.CreateDirectory(Path.Combine(oldMod, "assets", "cyterexcontraptions", "itemtypes"));
             File.WriteAllText(Path.Combine(oldMod, "assets", "cyterexcontraptions", "itemtypes", "pattern.json"), "{ \"code\": \"pattern-buccaneer\", \"maxstacksize\": 1 }");
+            Directory.CreateDirectory(Path.Combine(oldMod, "assets", "cyterexcontraptions", "blocktypes"));
+            File.WriteAllText(Path.Combine(oldMod, "assets", "cyterexcontraptions", "blocktypes", "loom.json"), "{ \"code\": \"tailoringloom-north\" }");
             var h = Host.Start(data);
             TailoringRecipes.Reload(h.Sapi); TailoringRecipes.Reload(h.Capi);
             h.Execute("place talvovex:tailoringloom-north 10 100 10");
@@ -347,13 +349,15 @@ namespace Games.Tests
             h.Execute("hold cyterexcontraptions:pattern-buccaneer");
             h.Execute("click slotpat");
             Assert.Contains("0: cyterexcontraptions:pattern-buccaneer x1", h.Execute("inv 10 100 10"));
+            h.Execute("hold cyterexcontraptions:tailoringloom-north");     // and the player holds the old loom
             h.Stop();
 
-            // Without the old mod, the saved code has no item: the world keeps the stack, and the loom loads holding the new pattern.
+            // Without the old mod, the saved codes have no item or block: the world keeps the stacks, the loom loads holding the new pattern and the player the new loom.
             Directory.Delete(oldMod, true);
             var again = Host.Start(data);
             TailoringRecipes.Reload(again.Sapi); TailoringRecipes.Reload(again.Capi);
             Assert.Contains("0: talvovex:pattern-buccaneer x1", again.Execute("inv 10 100 10"));
+            Assert.Contains("0: talvovex:tailoringloom-north x1", again.Execute("inv"));
             again.Execute("use 10 100 10");                     // the client's loom has it too
             again.Execute("tick 4");
             Assert.Contains("GuiElementStaticText \"Buccaneer Hat\"", again.Execute("dialog"));

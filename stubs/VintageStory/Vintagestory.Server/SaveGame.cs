@@ -22,6 +22,8 @@ namespace Vintagestory.Server
         public double TotalHours;
         /// <summary>The world's item codes as last saved (the game keeps them as its item id mapping).</summary>
         public List<string> ItemCodes;
+        /// <summary>The world's block codes as last saved (its block id mapping).</summary>
+        public List<string> BlockCodes;
         /// <summary>The placed blocks as last saved: position, block code, block entity class and tree bytes.</summary>
         public List<SavedBlock> Blocks;
         /// <summary>The server's land claims as last saved.</summary>
@@ -48,6 +50,7 @@ namespace Vintagestory.Server
             LastEntityId = saved.LastEntityId;
             TotalHours = saved.TotalHours;
             ItemCodes = saved.ItemCodes ?? new List<string>();
+            BlockCodes = saved.BlockCodes ?? new List<string>();
             Blocks = saved.Blocks ?? new List<SavedBlock>();
             LandClaims = saved.LandClaims ?? new List<LandClaim>();
             Chunks = saved.Chunks ?? new List<Vintagestory.Common.Database.DbChunk>();
@@ -60,9 +63,9 @@ namespace Vintagestory.Server
         public void StoreData(string name, byte[] value) { lock (data) { if (value == null) data.Remove(name); else data[name] = value; } }
         public IDictionary<string, byte[]> ModData { get => data; set => data = value; }
         public byte[] GetData(string name) { lock (data) return data.TryGetValue(name, out var d) ? d : null; }
-        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, TotalHours = TotalHours, ItemCodes = ItemCodes, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, Players = Players, PlayerData = PlayerData, PlayerGroups = PlayerGroups, LastPlayerGroupUid = LastPlayerGroupUid, ModData = new Dictionary<string, byte[]>(data) }));
+        public void Save() => File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Saved { LastEntityId = LastEntityId, TotalHours = TotalHours, ItemCodes = ItemCodes, BlockCodes = BlockCodes, Blocks = Blocks, LandClaims = LandClaims, Chunks = Chunks, Players = Players, PlayerData = PlayerData, PlayerGroups = PlayerGroups, LastPlayerGroupUid = LastPlayerGroupUid, ModData = new Dictionary<string, byte[]>(data) }));
         /// <summary>The file's form: the entity id counter, the calendar's hours, the item codes, the placed blocks, the claims, the chunks, the players' data, the server's player data, the player groups and the mod data.</summary>
-        class Saved { public long LastEntityId; public double TotalHours; public List<string> ItemCodes; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> Players; public List<ServerPlayerData> PlayerData; public List<PlayerGroup> PlayerGroups; public int LastPlayerGroupUid; public Dictionary<string, byte[]> ModData; }
+        class Saved { public long LastEntityId; public double TotalHours; public List<string> ItemCodes, BlockCodes; public List<SavedBlock> Blocks; public List<LandClaim> LandClaims; public List<Vintagestory.Common.Database.DbChunk> Chunks; public Dictionary<string, byte[]> Players; public List<ServerPlayerData> PlayerData; public List<PlayerGroup> PlayerGroups; public int LastPlayerGroupUid; public Dictionary<string, byte[]> ModData; }
         /// <summary>One placed block: its position, code, and its block entity's class and tree (in the tree's byte form), if it has one.</summary>
         public class SavedBlock { public int X, Y, Z, Dimension; public string Code, EntityClass; public byte[] Tree; }
     }

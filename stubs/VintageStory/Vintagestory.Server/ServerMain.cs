@@ -319,6 +319,7 @@ namespace Vintagestory.Server
             SaveGameNative.PlayerData = KnownPlayerData.Values.ToList();
             SaveGameNative.PlayerGroups = ServerApi.PlayerGroupsById.Values.ToList();
             SaveGameNative.ItemCodes = Items.Where(i => i != null).Select(i => i.Code.ToString()).ToList();
+            SaveGameNative.BlockCodes = Blocks.Select(b => b.Code.ToString()).ToList();
             SaveGameNative.TotalHours = Calendar.TotalHours;
             SaveGameNative.Save();
         }
@@ -441,12 +442,14 @@ namespace Vintagestory.Server
                 }
             EventManager.TriggerChunkColumnLoaded(new Vec2i(cx, cz), Array.Empty<IWorldChunk>());
         }
-        /// <summary>As the game does with an old save's item mapping: an item code the saved world had that no mod registers any more gets a missing item
-        /// (IsMissing), so the saved stacks of it load.</summary>
+        /// <summary>As the game does with an old save's item and block mappings: an item or block code the saved world had that no mod registers any more
+        /// gets a missing item or block (IsMissing, keeping the code), so the saved stacks of it load.</summary>
         public void LoadItemCodes()
         {
             foreach (var code in SaveGameNative.ItemCodes)
                 if (GetItem(new AssetLocation(code)) == null) Items.Add(new Item { Code = new AssetLocation(code), ItemId = Items.Count, IsMissing = true });
+            foreach (var code in SaveGameNative.BlockCodes)
+                if (GetBlock(new AssetLocation(code)) == null) Blocks.Add(new Block { Code = new AssetLocation(code), BlockId = Blocks.Count, IsMissing = true });
         }
         /// <summary>Places the save game's blocks back, as their chunks load: each block entity is made from its saved tree (FromTreeAttributes), then initialized; the client is sent each block.</summary>
         public void LoadBlocks()
