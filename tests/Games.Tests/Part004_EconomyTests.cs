@@ -490,7 +490,7 @@ namespace Games.Tests
             Assert.Contains("rank GuiElementStaticText \"Stranger\"", shown);
             Assert.Contains("\"To Trusted: 3/5\"", shown);
             Assert.Contains("\"Sun hood — 1 cur Rep: 3/5 (Needs reputation)\"", shown);
-            Assert.Contains("tip-case:warden GuiElementHoverText \"Contents: brinevan:wardentoken\\nOpened: 0\\nGuarantee: Radiant 0/15, Abyssal 0/50\"", shown);
+            Assert.Contains("tip-case:warden GuiElementHoverText \"Contents: Warden's token\\nOpened: 0\\nGuarantee: Radiant 0/15, Abyssal 0/50\"", shown);
         }
 
         [Fact]
@@ -539,14 +539,17 @@ namespace Games.Tests
         }
 
         [Fact]
-        public void AShopRowSaysWhenItIsAvailableAgainAndACasesHoverTextGivesItsBonusDropChance()
+        public void AShopRowSaysWhenItIsAvailableAgainAndACasesHoverTextGivesItsLoreLinesAndBonusDropChance()
         {
             var h = StartWithModAsset("extrashop/config/shops/warden.json", "{\"shops\": [{\"shopId\": \"brinevan:warden\", \"currency\": \"gold\", \"items\": ["
                 + "{\"itemCode\": \"brinevan:questtoken\", \"cost\": 1, \"weeklyCooldownHours\": 24}, {\"itemCode\": \"case:warden\", \"cost\": 5, \"caseTier\": 1, \"casePool\": [\"brinevan:wardentoken\"], "
-                + "\"bonusDrop\": {\"baseChance\": 0.1, \"maxChance\": 0.5, \"pools\": [{\"items\": [\"brinevan:sunhood\"]}]}}]}]}");
+                + "\"weeklyCooldownHours\": 24, \"randomCaseTiers\": [{\"caseTier\": 1, \"weight\": 1}], \"bonusDrop\": {\"baseChance\": 0.1, \"maxChance\": 0.5, \"pools\": [{\"items\": [\"brinevan:sunhood\"]}]}}]}]}");
             SpawnShopkeeper(h);
             h.Execute("/avq cur add Player1 gold 10");
-            Assert.Contains("Bonus drop chance: 10% (up to 50%)", h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("dialog"));
+            string shown = h.Execute("/avq quest start brinevan:shopvisit") + h.Execute("dialog");
+            // The case's lore parts (the server joins them with <br>) stand on lines of their own.
+            Assert.Contains("\"Contents: Warden's token 100%\\nReady\\nRandom tier: T1: 100%\\n", shown);
+            Assert.Contains("Bonus drop chance: 10% (up to 50%)", shown);
             Assert.Matches("\"Quest token — 1 cur \\[Locked\\] \\(Available again in (23h 59m|1d)\\)\"", h.Execute("click buy-brinevan:questtoken") + h.Execute("click confirm-buy") + h.Execute("dialog"));
         }
 

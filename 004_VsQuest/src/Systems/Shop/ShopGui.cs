@@ -83,15 +83,19 @@ namespace VsQuest.Systems.Shop
             return cost == "" ? L(Localization.itemFree) : cost;
         }
 
-        /// <summary>The hover lines of an item: a case's contents and chances, lore, effective chances, opens, progression bonuses, pity; a bonus drop.</summary>
+        /// <summary>A case item's name: an action item's of itemconfig, a collectible's own, else the server's text (a rune case's).</summary>
+        private string PoolName(string code) => capi.ModLoader.GetModSystem<ItemSystem>(true)?.ActionItemRegistry.TryGetValue(code, out var action) == true && !string.IsNullOrWhiteSpace(action?.name)
+            ? L(action.name) : CollectibleNameResolver.GetDisplayName(capi, code) ?? L(code);
+
+        /// <summary>The hover lines of an item: a case's contents (named) and chances, lore (a line each part), effective chances, opens, progression bonuses, pity; a bonus drop.</summary>
         public string TooltipText(ShopItemData item)
         {
             var lines = new System.Collections.Generic.List<string>();
             var names = item.CasePoolNames ?? Array.Empty<string>();
             var chances = item.CasePoolChances ?? Array.Empty<float>();
             if (names.Length > 0)
-                lines.Add(L(Localization.tooltipContents, string.Join(", ", names.Select((n, i) => L(n) + (i < chances.Length ? $" {chances[i]:0.#}%" : "")))));
-            if (!string.IsNullOrWhiteSpace(item.CaseLoreDescription)) lines.Add(item.CaseLoreDescription);
+                lines.Add(L(Localization.tooltipContents, string.Join(", ", names.Select((n, i) => PoolName(n) + (i < chances.Length ? $" {chances[i]:0.#}%" : "")))));
+            if (!string.IsNullOrWhiteSpace(item.CaseLoreDescription)) lines.AddRange(item.CaseLoreDescription.Split("<br>"));
             if (!string.IsNullOrWhiteSpace(item.EffectiveChancesText)) lines.Add(L(Localization.tooltipChances, item.EffectiveChancesText));
             if (names.Length > 0) lines.Add(L(Localization.tooltipOpened, item.CaseOpens));
             if (item.ProgressionShimmeringCap > 0) lines.Add(L(Localization.tooltipShimmering, item.ProgressionShimmeringBonus, item.ProgressionShimmeringCap));
