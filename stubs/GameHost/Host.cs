@@ -142,6 +142,8 @@ namespace GameHost
                 events.TriggerRunPhase(EnumServerRunPhase.RunGame);
                 Sapi.CurrentRunPhase = EnumServerRunPhase.RunGame;
             });
+            // The client gets the server's block mapping with its missing blocks, as the game sends it on join.
+            OnClient(() => { foreach (var b in Server.Blocks.Skip(Client.Blocks.Count)) Client.Blocks.Add(new Block { Code = b.Code, BlockId = b.BlockId, IsMissing = true }); });
             // The game's server runs before a client can finish joining: a second of server ticks.
             for (int i = 0; i < 1000 / TickMs; i++) { GameWorld.SharedClock += TickMs; OnServer(() => Server.Tick(TickMs / 1000f)); Pump(); }
             JoinPlayer(playerName.ToLowerInvariant() + "uid", playerName, playerRole);
