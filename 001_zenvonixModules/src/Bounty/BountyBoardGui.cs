@@ -245,6 +245,7 @@ namespace zenvonix.Modules.Bounty
             }
             else
             {
+                _cardList = null;
                 composer.AddStaticText(
                     LocalizationUtils.GetSafe(_tab == "shop" ? "brinevan:bounty-shop-empty" : "brinevan:bounty-list-empty"),
                     CairoFont.WhiteSmallText(),
@@ -475,6 +476,11 @@ namespace zenvonix.Modules.Bounty
         private void RefreshCardList()
         {
             _currentCards = BuildAndFilterCards();
+            if (_cardList == null && _currentCards.Count > 0)
+            {
+                Rebuild();
+                return;
+            }
             if (_cardList != null)
             {
                 _cardList.Columns = IsContractTab ? 4 : (_tab == "shop" ? 2 : (_tab == "fund" ? 6 : 1));
