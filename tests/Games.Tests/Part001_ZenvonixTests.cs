@@ -708,6 +708,17 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void APostLimitOfZeroLetsThePostWindowPublish()
+        {
+            // A content mod's player tasks set the active post limit to 0, which is no limit.
+            var h = StartWith("cyterexdb.json", "{}", ("Mods/nolimit/assets/vsquest/config/bounty/player-tasks.json", "{\"MaxActivePostsPerPlayer\": 0}"));
+            h.Execute("tick 25");
+            h.Execute("place zenvonix:bountyboard 5 100 5");
+            foreach (var line in new[] { "use 5 100 5", "tick 2", "click postBtn", "tick 2", "hold game:gear-rusty 5", "type titleInput Tokens wanted", "inv", "put 0" }) h.Execute(line);
+            Assert.Contains("[chat] Bounty posted.", h.Execute("click publishBtn") + h.Execute("tick 2"));
+        }
+
+        [Fact]
         public void StormBalanceSetsTheNextStormsDayAndStrengthFromTheConfig()
         {
             // The first storm ends after 0.1 days (2880 ticks); the next is then scheduled by the config.

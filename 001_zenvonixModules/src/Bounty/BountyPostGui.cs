@@ -950,7 +950,7 @@ namespace zenvonix.Modules.Bounty
         {
             if (_packet == null) return "";
             
-            if (_packet.ActivePosts >= _packet.MaxActivePosts)
+            if (_packet.MaxActivePosts > 0 && _packet.ActivePosts >= _packet.MaxActivePosts)
             {
                 return "<font color=\"#ff9999\">" + LocalizationUtils.GetSafe("brinevan:bounty-error-max-posts", "Max active contracts reached") + "</font>";
             }
@@ -992,7 +992,7 @@ namespace zenvonix.Modules.Bounty
         private bool CanPost()
         {
             if (_packet == null) return false;
-            if (_packet.ActivePosts >= _packet.MaxActivePosts) return false;
+            if (_packet.MaxActivePosts > 0 && _packet.ActivePosts >= _packet.MaxActivePosts) return false;
             double hoursLeft = (_cooldownEndDays - capi.World.Calendar.TotalDays) * 24;
             if (hoursLeft > 0) return false;
             
