@@ -803,7 +803,7 @@ namespace zenvonix.Modules.Bounty
                 name = CollectibleNameResolver.ResolveNameFromLangKey(code, prefix)
                     ?? ResolveTargetNameByPrefix(prefix, kind)
                     ?? ResolveTargetNameByPrefixWithFallback(prefix, kind)
-                    ?? prefix.TargetCode();
+                    ?? prefix.TargetCode() ?? code;
                 _targetNameCache[cacheKey] = name;
                 return name;
             }
@@ -827,7 +827,7 @@ namespace zenvonix.Modules.Bounty
                 ?? ResolveTargetNameByPrefix(pluralLookupValue, kind)
                 ?? ResolveTargetNameByPrefixWithFallback(code, kind)
                 ?? ResolveTargetNameByPrefixWithFallback(pluralLookupValue, kind)
-                ?? code.TargetCode();
+                ?? code.TargetCode() ?? code;
             _targetNameCache[cacheKey] = name;
             return name;
         }

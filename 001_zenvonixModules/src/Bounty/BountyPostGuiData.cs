@@ -173,7 +173,7 @@ namespace zenvonix.Modules.Bounty
             if (matches.Count == 0) return (Array.Empty<string>(), Array.Empty<string>());
 
             var values = matches.ToArray();
-            var names = matches.Select(Pretty.TargetCode).ToArray();
+            var names = matches.Select(c => Pretty.TargetCode(c) ?? c).ToArray();
             return (values, names);
         }
 
