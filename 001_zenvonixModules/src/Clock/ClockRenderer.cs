@@ -176,8 +176,8 @@ public sealed class ClockRenderer : IRenderer
                 .Scale(scale, scale, scale)
                 .Translate(offsets[index].X, offsets[index].Y, 0)
                 .Scale(0.9f, 0.9f, 0.9f)
-                .Translate(-0.5f, -0.5f, -0.5f)
-                .RotateZ(spin);
+                .RotateZ(spin)
+                .Translate(-0.5f, -0.5f, -0.5f);
             RenderMesh(gearMesh);
         }
     }
