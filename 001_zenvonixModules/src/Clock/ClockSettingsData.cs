@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using ProtoBuf;
 
 namespace zenvonix.Modules.Clock;
@@ -8,5 +9,6 @@ public class ClockSettingsData
     /// <summary>
     /// Must stay equal to DefaultEnabledHours so missing data means all hours.
     /// </summary>
+    [DefaultValue(0xFFFFFF)]
     public int EnabledHours { get; set; } = 0xFFFFFF;
 }
