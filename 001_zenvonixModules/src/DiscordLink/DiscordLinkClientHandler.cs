@@ -1,3 +1,4 @@
+using System;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Cairo;
@@ -23,6 +24,10 @@ namespace zenvonix.Modules.DiscordLink
         {
             // Packets with a blank URL are ignored and open nothing.
             if (string.IsNullOrWhiteSpace(packet.Url)) return;
+
+            // Only absolute web links are opened.
+            if (!Uri.TryCreate(packet.Url, UriKind.Absolute, out var uri)
+                || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)) return;
 
             // The packet handler may run off the main thread, so opening the link is queued onto
             // it.
