@@ -133,9 +133,9 @@ namespace zenvonix.Modules.DiscordRichPresence
             if (!string.IsNullOrWhiteSpace(config.Details))
                 return config.Details;
 
-            // The first online player is taken as the local one; with no players the mode is null
+            // The local client player is used; without one the mode is null
             // and falls through to the generic "playing" key.
-            var mode = capi?.World?.AllOnlinePlayers?.FirstOrDefault()?.WorldData.CurrentGameMode;
+            var mode = capi?.World?.Player?.WorldData?.CurrentGameMode;
             string modeKey = mode switch
             {
                 EnumGameMode.Creative => "discordrp-mode-creative",
@@ -168,10 +168,10 @@ namespace zenvonix.Modules.DiscordRichPresence
             if (!string.IsNullOrWhiteSpace(config.SmallImageText))
                 return config.SmallImageText;
 
-            var player = capi?.World?.AllOnlinePlayers?.FirstOrDefault();
+            var player = capi?.World?.Player;
             if (player == null) return null;
 
-            // Without a configured text the small image tooltip shows the first online player's
+            // Without a configured text the small image tooltip shows the local player's
             // death count.
             return L("discordrp-small-deaths", player.WorldData.Deaths);
         }
