@@ -174,6 +174,15 @@ public class BlockEntityBossLeaderboard : BlockEntityHologram
         }
     }
 
+    public override void OnBlockUnloaded()
+    {
+        base.OnBlockUnloaded();
+        if (Api is ICoreServerAPI sapi)
+        {
+            sapi.Event.UnregisterGameTickListener(_listenerId);
+        }
+    }
+
     public override void OnBlockBroken(IPlayer? byPlayer = null)
     {
         base.OnBlockBroken(byPlayer);
