@@ -337,6 +337,16 @@ namespace zenvonix.Modules.Hologram
             }
         }
 
+        public override void OnBlockUnloaded()
+        {
+            base.OnBlockUnloaded();
+            if (Api is ICoreServerAPI sapi)
+            {
+                sapi.Event.UnregisterGameTickListener(_listenerId);
+                UnsubscribeFromDuelEvents();
+            }
+        }
+
         private void UnsubscribeFromDuelEvents()
         {
             if (!_eventSubscribed || Api is not ICoreServerAPI) return;
