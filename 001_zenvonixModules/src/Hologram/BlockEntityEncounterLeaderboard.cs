@@ -179,5 +179,12 @@ namespace zenvonix.Modules.Hologram
             if (Api is ICoreServerAPI sapi)
                 sapi.Event.UnregisterGameTickListener(_listenerId);
         }
+
+        public override void OnBlockUnloaded()
+        {
+            base.OnBlockUnloaded();
+            if (Api is ICoreServerAPI sapi)
+                sapi.Event.UnregisterGameTickListener(_listenerId);
+        }
     }
 }
