@@ -95,6 +95,11 @@ namespace zenvonix.Modules.Hologram
                 // depending on the sync service.
                 var records = await sync.FetchEncounterLeaderboardAsync(encounterId, difficultyId, metric, topCount);
 
+                // Resume on the main thread before touching block state.
+                var mainThread = new TaskCompletionSource<bool>();
+                Api.Event.EnqueueMainThreadTask(() => mainThread.SetResult(true), "zenvonix-encounterleaderboard");
+                await mainThread.Task;
+
                 var title = Lang.Get(TitleKey);
                 if (records == null || records.Count == 0)
                 {

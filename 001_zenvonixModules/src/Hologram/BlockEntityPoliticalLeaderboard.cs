@@ -173,6 +173,11 @@ public class BlockEntityPoliticalLeaderboard : BlockEntityHologram
             // by reflection after completion.
             await task; // Wait for async operation
 
+            // Resume on the main thread before touching block state.
+            var mainThread = new TaskCompletionSource<bool>();
+            Api!.Event.EnqueueMainThreadTask(() => mainThread.SetResult(true), "zenvonix-politicalleaderboard");
+            await mainThread.Task;
+
             // Get result from completed task
             var resultProperty = AccessTools.Property(task.GetType(), "Result");
             var cities = resultProperty?.GetValue(task);
@@ -287,10 +292,16 @@ public class BlockEntityPoliticalLeaderboard : BlockEntityHologram
 
     public override void OnBlockRemoved()
     {
-        // Unregisters the tick before the base removal disposes the renderer; unload does not
-        // unregister.
+        // Unregisters the tick before the base removal disposes the renderer; unload also
+        // unregisters.
         OnRemovedServerSide();
         base.OnBlockRemoved();
+    }
+
+    public override void OnBlockUnloaded()
+    {
+        OnRemovedServerSide();
+        base.OnBlockUnloaded();
     }
 
     protected override void OpenGuiWithConfig(ICoreClientAPI capi, HologramConfigData data)

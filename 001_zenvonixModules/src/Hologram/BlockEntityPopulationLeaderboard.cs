@@ -73,6 +73,12 @@ public class BlockEntityPopulationLeaderboard : BlockEntityHologram
         try
         {
             Dictionary<string, CityEntry> all = await cities.GetAllAsync();
+
+            // Resume on the main thread before touching block state.
+            var mainThread = new TaskCompletionSource<bool>();
+            Api!.Event.EnqueueMainThreadTask(() => mainThread.SetResult(true), "zenvonix-populationleaderboard");
+            await mainThread.Task;
+
             // An empty or failed fetch leaves the current text unchanged.
             if (all == null || all.Count == 0) return;
 
@@ -119,6 +125,12 @@ public class BlockEntityPopulationLeaderboard : BlockEntityHologram
     {
         OnRemovedServerSide();
         base.OnBlockRemoved();
+    }
+
+    public override void OnBlockUnloaded()
+    {
+        OnRemovedServerSide();
+        base.OnBlockUnloaded();
     }
 
     protected override void OpenGuiWithConfig(ICoreClientAPI capi, HologramConfigData data)
