@@ -29,5 +29,5 @@ public class HologramConfigData
     [ProtoMember(9)]  public string PoiId { get; set; } = "";
     [ProtoMember(10)] public string[] KnownPoiIds { get; set; } = Array.Empty<string>();
     [ProtoMember(11)] public float RenderRadius { get; set; } = 64f;
-    [ProtoMember(12)] public bool SeeThroughWalls { get; set; } = true;
+    [ProtoMember(12, IsRequired = true)] public bool SeeThroughWalls { get; set; } = true;
 }
