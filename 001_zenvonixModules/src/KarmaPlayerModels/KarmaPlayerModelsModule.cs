@@ -207,9 +207,15 @@ namespace zenvonix.Modules.KarmaPlayerModels
                     },
                     RawArgs = new CmdArgs($"{player.PlayerName} enablePlayerModel {modelCode}")
                 };
-                // Success means the callback ran without throwing; the command's own result is
-                // discarded.
-                playerCommand.Execute(args, _ => { });
+                // Success means the command reported a Success status; any other result counts as
+                // a failed grant.
+                TextCommandResult result = null;
+                playerCommand.Execute(args, r => result = r);
+                if (result?.Status != EnumCommandStatus.Success)
+                {
+                    sapi.Logger.Warning("[KarmaPlayerModels] Failed to grant model '{0}' to '{1}': {2}", modelCode, player?.PlayerName, result?.StatusMessage);
+                    return false;
+                }
                 return true;
             }
             catch (Exception ex)
