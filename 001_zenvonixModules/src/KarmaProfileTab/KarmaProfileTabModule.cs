@@ -95,7 +95,10 @@ namespace zenvonix.Modules.KarmaProfileTab
                 {
                     // The previous resolver is kept so keys this alias does not handle still reach
                     // it.
-                    _previousResolver = LocalizationUtils.DynamicResolver;
+                    if (!Equals(LocalizationUtils.DynamicResolver, (LocalizationUtils.DynamicLocalizationResolver)ResolveKarmaAlias))
+                    {
+                        _previousResolver = LocalizationUtils.DynamicResolver;
+                    }
                     LocalizationUtils.DynamicResolver = ResolveKarmaAlias;
                 }
             }
