@@ -457,6 +457,8 @@ public class MountService
         // rebuilt from saved data, which drops the cached instance and any changes not yet saved
         // to it.
         if (openBags.TryGetValue(uid, out var inv) && inv.Count >= slots) return inv;
+        var holder = sapi.World.PlayerByUid(uid) as IServerPlayer;
+        if (inv != null && holder != null && holder.InventoryManager.Inventories.TryGetValue(inv.InventoryID, out var held) && held == inv) holder.InventoryManager.CloseInventory(inv);
 
         var tree = LoadBagTree(uid);
         // The size is the larger of the request and the saved slot count, so a mount with a
@@ -504,18 +506,19 @@ public class MountService
         {
             if (slot.Empty) continue;
             var free = dst.FirstOrDefault(s => s.Empty);
-            // Stacks that find no free slot are logged and skipped, but the source bag is still
-            // cleared below, so those items are gone after the transfer.
+            // Stacks that find no free slot are logged and skipped; they stay in the source bag.
             if (free == null) { sapi.Logger.Warning("[Mounts] transfer {0}→{1}: no free bag slot for {2}", fromUid, toUid, slot.Itemstack.Collectible.Code); continue; }
             free.Itemstack = slot.Itemstack.Clone();
+            slot.Itemstack = null;
             free.MarkDirty();
             moved++;
         }
         SaveBag(toUid, dst);
-        // The source bag is emptied by storing zero bytes; LoadBagTree reads an empty record as no
-        // bag.
-        sapi.WorldManager.SaveGame.StoreData(BagKeyPrefix + fromUid, Array.Empty<byte>());
-        // Drops any cached copy of the source bag so a later open reloads the now empty saved
+        // When every stack moved, the source bag is emptied by storing zero bytes; LoadBagTree reads
+        // an empty record as no bag. Otherwise the leftover stacks are saved back to it.
+        if (src.Any(s => !s.Empty)) SaveBag(fromUid, src);
+        else sapi.WorldManager.SaveGame.StoreData(BagKeyPrefix + fromUid, Array.Empty<byte>());
+        // Drops any cached copy of the source bag so a later open reloads the saved
         // data.
         openBags.Remove(fromUid);
         return moved;
