@@ -49,10 +49,10 @@ namespace zenvonix.Modules.Pets.Gui
                 ctx.Save();
                 // The lid hinges at the back top edge of the base; a rotation of -0.9 rad tilts it
                 // open.
-                ctx.Translate(cx, by + lidH);
+                ctx.Translate(bx, by + lidH);
                 ctx.Rotate(-0.9);
-                ArcanumGuiTheme.FillRoundedRect(ctx, -w / 2, -lidH * 0.85, w, lidH * 0.85, r, gold);
-                ArcanumGuiTheme.StrokeRoundedRect(ctx, -w / 2 + 0.5, -lidH * 0.85 + 0.5,
+                ArcanumGuiTheme.FillRoundedRect(ctx, 0, -lidH * 0.85, w, lidH * 0.85, r, gold);
+                ArcanumGuiTheme.StrokeRoundedRect(ctx, 0.5, -lidH * 0.85 + 0.5,
                     w - 1, lidH * 0.85 - 1, r, trim, GuiElement.scaled(1));
                 ctx.Restore();
             }
