@@ -123,7 +123,8 @@ public static class PetsProfileTab
             string preferred = VsQuest.LocalizationUtils.GetSafe("zenvonix:profile-tab-cosmetics");
             // GetSafe hands back the key itself when it is unresolved, and only then is the alias
             // resolver hooked in.
-            if (preferred == "zenvonix:profile-tab-cosmetics")
+            if (preferred == "zenvonix:profile-tab-cosmetics"
+                && !Equals(VsQuest.LocalizationUtils.DynamicResolver, new VsQuest.LocalizationUtils.DynamicLocalizationResolver(ResolvePetsAlias)))
             {
                 // The previous resolver is kept, and every other key is passed on to it.
                 _previousResolver = VsQuest.LocalizationUtils.DynamicResolver;
