@@ -225,6 +225,7 @@ public class SiteCardComponent : RichTextComponentBase
             yTop += S(3);
         }
 
+        if (data.QuizNum.Length == 0)
         foreach (var (k, v) in data.Rows)
         {
             double os = S(11.5);
@@ -267,8 +268,8 @@ public class SiteCardComponent : RichTextComponentBase
 
         if (data.QuizNum.Length > 0)
         {
-            // Quiz items reuse data.Rows as option letter and answer text, so a quiz card that
-            // also has rows lists them twice: once as key/value rows above and once here.
+            // Quiz items reuse data.Rows as option letter and answer text, so quiz cards skip the
+            // key/value rows above and list them only here.
             foreach (var (k, v) in data.Rows)
             {
                 double os = S(11.5), olh = S(18);
