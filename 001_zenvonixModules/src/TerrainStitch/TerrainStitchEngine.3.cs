@@ -275,7 +275,7 @@ namespace zenvonix.Modules.TerrainStitch
             foreach (int n in Neighbours4(g, c)) if (g.Band[n] && g.Tgt[n] > 0) low = Math.Min(low, g.Tgt[n]);
             // Fills down to 4 below the lowest band target, but never more than 64 blocks under
             // the column's top.
-            int bottom = Math.Max(1, Math.Min(low - 4, g.Cur[c] - 64));
+            int bottom = Math.Max(1, Math.Max(low - 4, g.Cur[c] - 64));
             for (int y = g.Cur[c] - 1; y >= bottom; y--)
             {
                 pos.Set(x, y, z);
