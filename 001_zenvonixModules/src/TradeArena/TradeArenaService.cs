@@ -332,8 +332,8 @@ namespace zenvonix.Modules.TradeArena
                     {
                         var pos = UnpackPos(packed);
                         // This reads the block at the unpacked position. If the chunk there is not
-                        // loaded, the block found may not be the arena block, and the anchor is
-                        // then treated as gone.
+                        // loaded, the anchor is kept until it can be checked.
+                        if (sapi.World.BlockAccessor.GetChunkAtBlockPos(pos) == null) continue;
                         var block = sapi.World.BlockAccessor.GetBlock(pos);
                         if (block?.Code == null || !string.Equals(block.Code.ToString(), "tradearena:trade_arena", StringComparison.OrdinalIgnoreCase))
                         {
@@ -711,6 +711,7 @@ namespace zenvonix.Modules.TradeArena
 
                 if (r.Rented) return false;
 
+                RefundTopBid(r);
                 StartAuctionInternal(regionName, r);
                 Save();
                 return true;
@@ -728,6 +729,11 @@ namespace zenvonix.Modules.TradeArena
             try
             {
                 EnsureLoaded();
+                if (state.Regions.TryGetValue(regionName, out var r) && r is not null)
+                {
+                    if (r.Rented) TryRevokeTenantAll(regionName, r.TenantPlayerUid);
+                    RefundTopBid(r);
+                }
                 if (state.Regions.Remove(regionName))
                 {
                     Save();
@@ -944,6 +950,16 @@ namespace zenvonix.Modules.TradeArena
                     wp.SendMessage(GlobalConstants.GeneralChatGroup, FormatNotice(L("tradearena:msg-rent-expiring", r.RegionName, hoursLeft)), EnumChatType.OthersMessage);
                 }
             }
+        }
+
+        private static void RefundTopBid(TradeArenaRegionState r)
+        {
+            if (string.IsNullOrWhiteSpace(r.TopBidPlayerUid) || r.TopBidRustyGears <= 0) return;
+            var prevPlayer = ArcanumServices.Get<OnlinePlayerCache>().GetByUid(r.TopBidPlayerUid);
+            if (prevPlayer is null || !TryGiveRustyGearsToPlayer(prevPlayer, r.TopBidRustyGears))
+                AddEscrow(r.TopBidPlayerUid, r.TopBidRustyGears);
+            r.TopBidPlayerUid = null;
+            r.TopBidRustyGears = 0;
         }
 
         private static void AddEscrow(string playerUid, int amount)
@@ -1296,8 +1312,14 @@ namespace zenvonix.Modules.TradeArena
                 if (entity is not null)
                 {
                     // If the stack does not fit, false is returned and callers fall back to
-                    // escrow. A partial give is not tracked here.
-                    return entity.TryGiveItemStack(stack);
+                    // escrow. On a partial give the remainder is dropped at the player.
+                    bool given = entity.TryGiveItemStack(stack);
+                    if (stack.StackSize > 0 && stack.StackSize < amount)
+                    {
+                        sapi.World.SpawnItemEntity(stack, entity.Pos.XYZ);
+                        return true;
+                    }
+                    return given;
                 }
             }
             catch
