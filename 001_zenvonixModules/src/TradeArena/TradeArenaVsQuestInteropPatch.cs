@@ -57,7 +57,7 @@ namespace zenvonix.Modules.TradeArena
         /// Returning false blocks VsQuest's own Execute; any exception falls back to true so the
         /// original still runs.
         /// </summary>
-        private static bool Prefix(ICoreServerAPI sapi, object message, IServerPlayer player, string actionString)
+        private static bool Prefix(ICoreServerAPI sapi, object message, IServerPlayer player, ref string actionString)
         {
             if (sapi == null || player == null || string.IsNullOrWhiteSpace(actionString))
             {
@@ -70,6 +70,7 @@ namespace zenvonix.Modules.TradeArena
                 // quest actions.
                 var parts = actionString.Split(';').Select(s => s.Trim());
                 bool handled = false;
+                var rest = new List<string>();
 
                 foreach (var part in parts)
                 {
@@ -84,6 +85,7 @@ namespace zenvonix.Modules.TradeArena
                     var matches = Regex.Matches(part, @"(?:'([^']*)')|([^\s]+)");
                     if (matches.Count == 0)
                     {
+                        rest.Add(part);
                         continue;
                     }
 
@@ -92,6 +94,7 @@ namespace zenvonix.Modules.TradeArena
                     var action = matches[0].Value;
                     if (!string.Equals(action, "tradearena", StringComparison.OrdinalIgnoreCase))
                     {
+                        rest.Add(part);
                         continue;
                     }
 
@@ -109,13 +112,24 @@ namespace zenvonix.Modules.TradeArena
                         .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value)
                         .ToArray();
 
-                    // If the string has any tradearena part, the whole string is withheld from
-                    // VsQuest, including non-tradearena parts, which are then never run.
+                    // Tradearena parts are withheld from VsQuest; the other parts are passed on
+                    // to it below.
                     HandleTradeArenaAction(sapi, player, args);
                 }
 
-                // If this was our command, prevent default vsquest execution.
-                return !handled;
+                // If this was our command, let vsquest run only the remaining parts.
+                if (!handled)
+                {
+                    return true;
+                }
+
+                if (rest.Count == 0)
+                {
+                    return false;
+                }
+
+                actionString = string.Join(";", rest);
+                return true;
             }
             catch
             {
