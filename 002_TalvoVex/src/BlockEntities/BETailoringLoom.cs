@@ -159,9 +159,9 @@ public class BETailoringLoom : BlockEntity, IBlockEntityContainer
 
             // Repair recipes are cached per garment code plus damage truncated to whole percent,
             // so a garment at damage 0.437 and one at 0.431 share key "code|43" and reuse one
-            // built recipe. An empty slot gives key "", which matches the value SetMode and
-            // FromTreeAttributes reset to, so an empty slot can keep returning the last cached
-            // recipe until the key changes.
+            // built recipe. An empty slot gives no recipe, since its key "" would match the value
+            // SetMode and FromTreeAttributes reset to.
+            if (pattern == null) return null;
             var key = pattern == null
                 ? ""
                 : $"{pattern.Collectible.Code}|{(int) (TailoringRepair.Damage(pattern) * 100f)}";
