@@ -46,10 +46,10 @@ public class GuiElementGarmentPicker : GuiElement
         // example, width 200 gives (200 + 6) / 68 = 3 columns, and never fewer than one.
         int cols = Math.Max(1, (int)((width + Gap) / (TileW + 6)));
         // Fewest rows that column count needs: 5 garments in 3 columns take 2 rows.
-        int rows = (count + cols - 1) / cols;
+        int rows = Math.Max(1, (count + cols - 1) / cols);
         // Spread the set evenly over those rows. 5 garments in 2 rows gives 3 per row (3 + 2), and
         // 4 garments in 2 rows gives 2 + 2 rather than 3 + 1.
-        return (count + rows - 1) / rows;
+        return Math.Max(1, (count + rows - 1) / rows);
     }
 
     /// <summary>Laid-out height of the slot-for-slot garment row — the dialog sizes the
@@ -61,7 +61,7 @@ public class GuiElementGarmentPicker : GuiElement
         int perRow = PerRow(count, width);
         int rows = (count + perRow - 1) / perRow;
         // Gaps sit only between rows. For example, 2 rows give 2 * 72 + 6 = 150.
-        return rows * TileH + (rows - 1) * Gap;
+        return Math.Max(0, rows * TileH + (rows - 1) * Gap);
     }
 
     public GuiElementGarmentPicker(ICoreClientAPI capi, ElementBounds bounds,
