@@ -52,7 +52,7 @@ public static class MovedItemFix
             // are left as they were.
             if (!code.Path.StartsWith("pattern-")
                 && !code.Path.StartsWith("tailoringloom")) return;
-            mapped = new AssetLocation("talvovex", code.Path);
+            mapped = new AssetLocation("talvovex", Renamed.TryGetValue(code.Path, out string renamedPath) ? renamedPath : code.Path);
         }
         else if (code.Domain == "talvovex" && Renamed.TryGetValue(code.Path, out string newPath))
         {
