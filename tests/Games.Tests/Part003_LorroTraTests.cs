@@ -229,12 +229,21 @@ namespace Games.Tests
         public void APieceSplitOffTakesTheNextNumberOfTheClaimsName()
         {
             var h = Hosts.Start("suplayer");
+            Bob(h);
             Open(h);
             Create(h, "Home", (0, 0), (1, 0), (2, 0));
+            Pick(h, "Home", "Settings");
+            Click(h, "ev0");                                     // everyone may open doors
             Pick(h, "Home", "Area");
             Select(h, (1, 0));
             Click(h, "remchunks");
             Assert.Contains(": Home 2 (1 chunks)", h.Execute("/land list"));
+            // Both pieces keep the everyone flags: Bob opens a door on either.
+            foreach (int dx in new[] { 0, 2 })
+            {
+                h.Execute($"place game:door-closed {(C + dx) * 32 + 5} 110 {C * 32 + 5}");
+                Assert.Contains("[host] Bob used game:door-closed", h.Execute($"as Bob use {(C + dx) * 32 + 5} 110 {C * 32 + 5}"));
+            }
         }
 
         [Fact]

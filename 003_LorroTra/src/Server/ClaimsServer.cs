@@ -555,6 +555,12 @@ public class ClaimsServer
 			if (uid != into.OwnedByPlayerUid)
 				caps[uid] = (caps.TryGetValue(uid, out var c) ? c : 0) | bits;
 
+		ClaimRecord intoRec = registry.Get(into);
+		foreach (string uid in registry.Get(from).Trusted)
+			if (uid != into.OwnedByPlayerUid && !intoRec.Trusted.Contains(uid))
+				intoRec.Trusted.Add(uid);
+		intoRec.Everyone |= registry.Get(from).Everyone;
+
 		registry.MarkDirty();
 	}
 
@@ -600,6 +606,9 @@ public class ClaimsServer
 		// The split piece copies the caps from the source claim's record, so every manager keeps
 		// their rights on both pieces.
 		foreach ((string uid, ClaimCaps bits) in caps) rec.Caps[uid] = bits;
+		foreach (string uid in registry.Get(from).Trusted)
+			if (!rec.Trusted.Contains(uid)) rec.Trusted.Add(uid);
+		rec.Everyone = registry.Get(from).Everyone;
 
 		registry.Touch(c);
 		registry.MarkDirty();
