@@ -80,6 +80,7 @@ namespace VsQuest
         public bool Evaluate(AbilityContext ctx, AbilityState state, AbilityCondition condition)
         {
             if (condition == null) return true;
+            if (condition.Type == null) return false;
             // Lookup falls back to Default when this registry lacks the type; the ReferenceEquals
             // check stops Default from consulting itself a second time.
             if (!handlers.TryGetValue(condition.Type, out var handler)
