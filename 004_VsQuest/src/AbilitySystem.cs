@@ -639,6 +639,21 @@ namespace VsQuest
         {
             UpdateHuds();
 
+            // EveryTick abilities need a state entry for each online player so the loop below
+            // reaches them.
+            var onlineForTick = QuestOnlinePlayers.All;
+            if (onlineForTick != null)
+            {
+                foreach (var online in onlineForTick)
+                {
+                    if (online?.Entity == null) continue;
+                    foreach (var tickDef in definitions.Values.ToArray())
+                    {
+                        if (tickDef.HasTrigger(AbilityTrigger.EveryTick)) GetState(online.Entity, tickDef.Id, tickDef);
+                    }
+                }
+            }
+
             if (entityStates.Count == 0) return;
             // Snapshots with ToArray so that abilities run here (which can create or remove states
             // through GetState or RemoveState) do not modify the collections being enumerated.
@@ -799,6 +814,11 @@ namespace VsQuest
         {
             if (player?.Entity == null || inv == null || slotIndex < 0 || slotIndex >= inv.Count) return;
             if (!lastEquippedStacks.TryGetValue(player.PlayerUID, out var equippedByInv) || !equippedByInv.TryGetValue(invCode, out var oldStacks)) return;
+            if (slotIndex >= oldStacks.Length)
+            {
+                Array.Resize(ref oldStacks, inv.Count);
+                equippedByInv[invCode] = oldStacks;
+            }
             var newStack = inv[slotIndex]?.Itemstack;
             var oldStack = oldStacks[slotIndex];
             var oldCode = oldStack?.Collectible?.Code?.ToString();
