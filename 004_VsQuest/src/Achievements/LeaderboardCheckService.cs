@@ -96,8 +96,8 @@ namespace VsQuest.Achievements
 
         private void OnPlayerJoin(IServerPlayer player)
         {
-            // Entries stay in the map after they fire, so the event fires again on every later
-            // join until RunCheck removes or replaces the entry.
+            // Entries are removed from the map once they fire, so each pending award fires only once.
+            List<string> fired = new List<string>();
             foreach (KeyValuePair<string, string> kv in pendingForOffline)
             {
                 if (string.Equals(kv.Value, player.PlayerUID, StringComparison.OrdinalIgnoreCase))
@@ -108,7 +108,12 @@ namespace VsQuest.Achievements
                         Code = kv.Key,
                         Quantity = 1
                     });
+                    fired.Add(kv.Key);
                 }
+            }
+            foreach (string category in fired)
+            {
+                pendingForOffline.Remove(category);
             }
         }
 
