@@ -256,12 +256,12 @@ public sealed class TemporalStabilitySuppressionStrategy : IAltarEffectStrategy
     public void Apply(IServerPlayer player)
     {
         // The stat entry is keyed by EffectId, so Remove clears only this strategy's modifier.
-        player.Entity.Stats.Set(EffectId, "temporalstabilitymult", StabilityMultiplier, true);
+        player.Entity.Stats.Set("temporalstabilitymult", EffectId, StabilityMultiplier, true);
     }
 
     public void Remove(IServerPlayer player)
     {
-        player.Entity.Stats.Remove(EffectId, "temporalstabilitymult");
+        player.Entity.Stats.Remove("temporalstabilitymult", EffectId);
     }
 
     public bool CanApplyTo(IServerPlayer player) => true;
