@@ -68,7 +68,7 @@ namespace VsQuest.Altars.Network
 
         /// <summary>True when this altar requires fuel — false for altars that work
         /// without fuel. The GUI hides the burn-rate row when false.</summary>
-        [ProtoMember(11)] public bool HasFuelSystem { get; set; } = true;
+        [ProtoMember(11, IsRequired = true)] public bool HasFuelSystem { get; set; } = true;
 
         /// <summary>Edge soft-shutoff: percent drain reduction applied at the
         /// coverage boundary (peak HP).</summary>
