@@ -330,7 +330,7 @@ namespace VsQuest
             {
                 (SingleComposer.GetNumberInput("yOffset"))?.SetValue(data.yOffset);
 
-                if (data.bossKeys != null)
+                if (data.bossKeys != null && data.bossKeys.Length > 0)
                 {
                     for (int i = 0; i < data.bossKeys.Length; i++)
                     {
@@ -354,8 +354,8 @@ namespace VsQuest
 
                     string[] dropKeys = data.bossKeys;
                     // activeIndex is 0 when nothing matches, so bossKeys must hold at least one
-                    // entry. An empty array would throw here, and the catch would skip the arena
-                    // fields.
+                    // entry. The guard above skips this block for an empty array, so the arena
+                    // fields are still filled.
                     string activeValue = dropKeys[activeIndex];
 
                     // Tier dropdown mirror from server data (no-op if the tier row was hidden because hasTiers is false).
