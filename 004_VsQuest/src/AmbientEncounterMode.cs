@@ -2800,6 +2800,10 @@ namespace VsQuest
                 // FromTreeAttributes sets arenaAnchorLoaded, so admin edits survive reloads.
                 if (!arenaAnchorLoaded)
                     LoadArenaDefaultsFromDefinition();
+                else
+                    // preserveDiet is not saved and has no admin field, so it always comes from
+                    // the definition.
+                    arenaPreserveDiet = host?.GetEncounterDefinition()?.mode?.arenaAnchor?.preserveDiet ?? arenaPreserveDiet;
                 ApplyLeashOverridesToConfig();
                 TryRegisterAnchor();
                 TryRegisterArenaAnchor();
