@@ -715,8 +715,10 @@ namespace VsQuest
             lastActiveKeys = new List<string>(activeKeys);
 
             // Prime entity tracker with activity state
+            if (modeConfig.bosses != null)
             foreach (var boss in modeConfig.bosses)
             {
+                if (boss == null) continue;
                 bool isActive = spawnStrategy.IsSummonMode
                              || activeKeys.Any(k => string.Equals(k, boss.bossKey, StringComparison.OrdinalIgnoreCase));
                 entityTracker.SetActive(boss.bossKey, isActive);
@@ -725,9 +727,9 @@ namespace VsQuest
             // Register game tick listener
             tickListenerId = sapi.Event.RegisterGameTickListener(OnTick, 2000, 0);
 
-            // Called even if RegisterMode already built the HUD; that path only runs when hudSync
-            // is null, but this call does not check.
-            InitializeAmbientHud();
+            // Skipped when RegisterMode already built the HUD.
+            if (hudSync == null)
+                InitializeAmbientHud();
         }
         /// <summary>
         /// Returns the currently active boss entry based on rotation.
@@ -1487,6 +1489,8 @@ namespace VsQuest
             // Both despawn and defeat end the fight; the flag makes whichever arrives second a
             // no-op.
             if (!bossSpawnedForHud) return; // guard against double calls
+            // Chunk unloads keep the boss alive, so the fight continues.
+            if (data != null && data.Reason == EnumDespawnReason.Unload) return;
             EndFightAndStartHold();
         }
 
@@ -2850,7 +2854,9 @@ namespace VsQuest
             isSpawned = true;
 
             // Reward bricks are created before the others so loot and scoring exist for the whole
-            // fight.
+            // fight. Systems from an earlier spawn are released first.
+            CleanupBossBricks();
+            CleanupEncounterBricks();
             InitializeRewardBricks();
 
             // The boss's health scales with the group of players in range at its spawn.
