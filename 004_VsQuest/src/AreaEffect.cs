@@ -47,7 +47,7 @@ namespace VsQuest
                     // Only agents can be dead; other entities are always kept.
                     if (entity is EntityAgent living && !living.Alive) continue;
                     if (!includeSelf && entity == ctx.Source) continue;
-                    if (filter != null && filter.Count > 0 && !MatchesFilter(entity, filter)) continue;
+                    if (filter != null && filter.Count > 0 && !MatchesFilter(entity, filter, ctx.Source)) continue;
                     // Checked after the filters, so skipped entities do not count toward
                     // maxTargets.
                     if (maxTargets > 0 && applied >= maxTargets) break;
@@ -93,12 +93,12 @@ namespace VsQuest
                 StringComparer.OrdinalIgnoreCase);
         }
 
-        private static bool MatchesFilter(Entity e, HashSet<string> filter)
+        private static bool MatchesFilter(Entity e, HashSet<string> filter, Entity source)
         {
             if (e == null) return false;
             // Tokens are combined with OR: an entity matches if any listed category applies.
             if (filter.Contains("any")) return true;
-            if (filter.Contains("self") && e is EntityAgent) return true;
+            if (filter.Contains("self") && e == source) return true;
             if (filter.Contains("player") && e is EntityPlayer) return true;
             if (filter.Contains("creature") && e is EntityAgent && !(e is EntityPlayer)) return true;
             if (filter.Contains("boss") && e.GetBehavior<EntityBehaviorBoss>() != null) return true;
