@@ -384,6 +384,10 @@ namespace VsQuest
                 string result = Lang.Get(keyOrFallback);
                 if (result != keyOrFallback)
                     return result;
+                string nameVariantKey = keyOrFallback + "-name";
+                string nameResult = Lang.Get(nameVariantKey);
+                if (nameResult != nameVariantKey)
+                    return nameResult;
             }
 
             return keyOrFallback;
