@@ -46,8 +46,19 @@ namespace VsQuest
                 arenaKey ??= Block?.Attributes?["arenaKey"].AsString(null);
                 TryRegisterArena();
                 // This listener is registered through Api.Event rather than the block entity
-                // helper, so it has to be unregistered by hand in OnRemovedServerSide.
+                // helper, so it has to be unregistered by hand in OnRemovedServerSide and OnBlockUnloaded.
                 tickListenerId = api.Event.RegisterGameTickListener(OnBoundaryTick, 2000);
+            }
+        }
+
+        public override void OnBlockUnloaded()
+        {
+            base.OnBlockUnloaded();
+
+            if (tickListenerId != 0)
+            {
+                Api?.Event.UnregisterGameTickListener(tickListenerId);
+                tickListenerId = 0;
             }
         }
 
