@@ -25,7 +25,7 @@ namespace VsQuest
             base.Initialize(api);
             // The id from block attributes is replaced by the saved one if FromTreeAttributes runs
             // later.
-            EncounterId = Block?.Attributes?["encounterId"].AsString(null);
+            if (string.IsNullOrWhiteSpace(EncounterId)) EncounterId = Block?.Attributes?["encounterId"].AsString(null);
 
             // Instantiate the mode handler and let it initialize logic-level state.
             var modeId = Block?.Attributes?["mode"].AsString("instanced");
