@@ -158,6 +158,9 @@ namespace VsQuest
                 // Inclusive comparison: a player exactly on the boundary counts as near.
                 if (distSq <= rSq)
                 {
+                    // Players lacking the required quest cannot fire it and do not count as an entry.
+                    if (!CheckQuestRequirement(sapi, player)) continue;
+
                     actualPlayer = true;
 
                     // On entry (transition), fire immediately
