@@ -74,6 +74,7 @@ namespace VsQuest
     /// Hazard pool for weighted random selection. Different arenas can have
     /// different hazard pools.
     /// </summary>
+    [ProtoContract(ImplicitFields = ProtoBuf.ImplicitFields.AllPublic)]
     public class ChaosArenaHazardPool
     {
         public ChaosArenaHazardType[] EnabledHazards;
@@ -83,15 +84,19 @@ namespace VsQuest
     /// <summary>
     /// Reward definition for match completion.
     /// </summary>
+    [ProtoContract(ImplicitFields = ProtoBuf.ImplicitFields.AllPublic)]
     public class ChaosArenaReward
     {
         public string ItemCode;
+        [System.ComponentModel.DefaultValue(1)]
         public int Quantity = 1;
         /// <summary>
         /// With the default of 1, only the first-placed player receives this reward. A value of 3
         /// covers places 1 to 3.
         /// </summary>
+        [System.ComponentModel.DefaultValue(1)]
         public int MaxPlacement = 1;   // only grant if player placed <= this rank
+        [System.ComponentModel.DefaultValue(100)]
         public int ScoreReward = 100;   // bonus leaderboard points
     }
 
@@ -222,7 +227,9 @@ namespace VsQuest
         /// <summary>
         /// -1 is used as the sentinel here because 0 already means "no respawn" in the core config.
         /// </summary>
+        [System.ComponentModel.DefaultValue(-1)]
         public int respawnDelayMs = -1;     // override (-1 = use default)
+        [System.ComponentModel.DefaultValue(-1)]
         public int maxRespawns = -1;        // override (-1 = use default)
 
         /// <summary>
