@@ -51,7 +51,10 @@ namespace VsQuest
             = new Dictionary<string, ChaosArenaLeaderboardEntry>(StringComparer.Ordinal);
 
         // --- KotH tick ---
-        private long kothTickId;
+        private readonly Dictionary<BlockPos, long> kothTickIds = new Dictionary<BlockPos, long>();
+
+        // --- Arenas with a running countdown ---
+        private readonly HashSet<ChaosArenaInstance> countdownArenas = new HashSet<ChaosArenaInstance>();
 
         // --- Start system ---
 
@@ -356,6 +359,7 @@ namespace VsQuest
 
             arena.PlayerUids.Remove(playerUid);
             IServerPlayer player = QuestOnlinePlayers.GetByUid(playerUid);
+            ResetMutatorStats(player?.Entity);
             player?.SendMessage(GlobalConstants.GeneralChatGroup,
                 "<font color=\"#90EE90\">[Chaos Arena] You left the arena.</font>", EnumChatType.Notification);
 
@@ -489,7 +493,15 @@ namespace VsQuest
         private void OnPlayerDisconnect(IServerPlayer player)
         {
             if (player == null) return;
+            if (playerArenaMap.ContainsKey(player.PlayerUID)) ResetMutatorStats(player.Entity);
             LeaveArena(player.PlayerUID, "disconnect");
+        }
+
+        private static void ResetMutatorStats(EntityPlayer entity)
+        {
+            if (entity == null) return;
+            entity.Stats.Set("walkspeed", "chaosarena-mutator", 0f, true);
+            entity.Stats.Set("maxhealthExtraPoints", "chaosarena-mutator", 0f, true);
         }
 
         private void OnGameWorldSave()
@@ -903,7 +915,7 @@ namespace VsQuest
                 player.Entity?.WatchedAttributes.SetFloat("intoxication", Math.Min(1f, player.Entity.WatchedAttributes.GetFloat("intoxication", 0f) + 0.6f));
             }
 
-            RegisterHazardCallback(arena, _ =>
+            QuestDeferred.Schedule($"chaos-undo-{arena.BlockPos}-{Guid.NewGuid():N}", () =>
             {
                 foreach (string uid in arena.PlayerUids)
                 {
@@ -966,11 +978,11 @@ namespace VsQuest
             IServerPlayer target = players[sapi.World.Rand.Next(players.Count)];
             string targetUid = target.PlayerUID;
 
-            target.Entity.Stats.Set("walkspeed", "chaosarena-freeze", -1f, true);
+            target.Entity.Stats.Set("walkspeed", "chaosarena-freeze", -1f, false);
             ParticleUtils.SpawnEntityAura(sapi, target.Entity, ParticleUtils.Colors.LightningBlue, 20, 0.8f, 1f);
             target.SendMessage(GlobalConstants.GeneralChatGroup, "<font color=\"#00BFFF\">❄️ You are FROZEN!</font>", EnumChatType.Notification);
 
-            RegisterHazardCallback(arena, _ =>
+            QuestDeferred.Schedule($"chaos-undo-{arena.BlockPos}-{Guid.NewGuid():N}", () =>
             {
                 IServerPlayer p = QuestOnlinePlayers.GetByUid(targetUid);
                 // The freeze is undone by UID lookup, so it also works if the player object
@@ -1107,12 +1119,12 @@ namespace VsQuest
         {
             // Give speed boost to a random player — faster but also a bigger target.
             IServerPlayer lucky = players[sapi.World.Rand.Next(players.Count)];
-            lucky.Entity.Stats.Set("walkspeed", "chaosarena-boost", 0.4f, true);
+            lucky.Entity.Stats.Set("walkspeed", "chaosarena-boost", 0.4f, false);
             ParticleUtils.SpawnEntityAura(sapi, lucky.Entity, ParticleUtils.Colors.Lightning, 12, 0.5f, 0.8f);
 
             // This captures the player object, not the UID, so it only resets the entity that
             // player held when the boost was given.
-            RegisterHazardCallback(arena, _ => lucky?.Entity?.Stats.Set("walkspeed", "chaosarena-boost", 0f, true), 5000);
+            QuestDeferred.Schedule($"chaos-undo-{arena.BlockPos}-{Guid.NewGuid():N}", () => lucky?.Entity?.Stats.Set("walkspeed", "chaosarena-boost", 0f, true), 5000);
         }
 
         private void TickHazards(ChaosArenaInstance arena, List<IServerPlayer> players, float dtSeconds)
@@ -1222,6 +1234,8 @@ namespace VsQuest
             if (arena.IsActive) return;
             if (arena.PlayerUids.Count < coreConfig.MinPlayersToStart) return;
 
+            if (!countdownArenas.Add(arena)) return;
+
             int countdown = coreConfig.CountdownSeconds;
             BroadcastToArena(arena, $"<font color=\"#FFD700\"><strong>[Chaos Arena]</strong> Match starting in {countdown} seconds! Mode: {arena.Mode}</font>");
 
@@ -1234,6 +1248,7 @@ namespace VsQuest
             // the match at once, with no further callback.
             if (secondsLeft <= 0)
             {
+                countdownArenas.Remove(arena);
                 BeginMatch(arena);
                 return;
             }
@@ -1251,6 +1266,7 @@ namespace VsQuest
                 if (arena.PlayerUids.Count < coreConfig.MinPlayersToStart)
                 {
                     BroadcastToArena(arena, "<font color=\"#FF6347\">[Chaos Arena] Not enough players. Countdown cancelled.</font>");
+                    countdownArenas.Remove(arena);
                     return;
                 }
                 RunCountdown(arena, secondsLeft - 1);
@@ -1451,21 +1467,23 @@ namespace VsQuest
 
         private void StartKothTick(ChaosArenaInstance arena)
         {
-            // Only one KotH listener id is kept for the whole system. While one is registered,
+            // One KotH listener id is kept per arena. While one is registered for this arena,
             // further calls do nothing.
-            if (kothTickId != 0) return;
-            kothTickId = sapi.Event.RegisterGameTickListener(_ =>
+            if (kothTickIds.ContainsKey(arena.BlockPos)) return;
+            long tickId = 0;
+            tickId = sapi.Event.RegisterGameTickListener(_ =>
             {
-                // The listener removes itself once the match ends or the mode changes, and resets
+                // The listener removes itself once the match ends or the mode changes, and drops
                 // the id so a later match can register again.
                 if (!arena.IsActive || arena.Mode != ChaosArenaMatchMode.KingOfTheHill)
                 {
-                    sapi.Event.UnregisterGameTickListener(kothTickId);
-                    kothTickId = 0;
+                    sapi.Event.UnregisterGameTickListener(tickId);
+                    kothTickIds.Remove(arena.BlockPos);
                     return;
                 }
                 ProcessKoth(arena);
             }, 1000);
+            kothTickIds[arena.BlockPos] = tickId;
         }
 
         private void ProcessKoth(ChaosArenaInstance arena)
@@ -1766,9 +1784,9 @@ namespace VsQuest
             // Team assignment for TDM (alternate red/blue)
             if (arena.Mode == ChaosArenaMatchMode.TeamDeathmatch)
             {
-                int redCount = arena.PlayerStats.Values.Count(s => s.Team == ChaosArenaTeam.Red);
-                int blueCount = arena.PlayerStats.Values.Count(s => s.Team == ChaosArenaTeam.Blue);
-                // Ties go to Red. Red, Blue, Red, Blue alternate, counting only the players
+                int redCount = arena.PlayerStats.Values.Count(s => s.Team == ChaosArenaTeam.Red && s.PlayerUID != player.PlayerUID);
+                int blueCount = arena.PlayerStats.Values.Count(s => s.Team == ChaosArenaTeam.Blue && s.PlayerUID != player.PlayerUID);
+                // Ties go to Red. Red, Blue, Red, Blue alternate, counting only the other players
                 // already in PlayerStats.
                 stats.Team = redCount <= blueCount ? ChaosArenaTeam.Red : ChaosArenaTeam.Blue;
             }

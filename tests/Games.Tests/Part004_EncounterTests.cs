@@ -369,6 +369,22 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ArenaMatchStartsOnceWhenAThirdPlayerJoinsDuringTheCountdown()
+        {
+            var h = StartWithCoreConfig(ArenaOn);
+            h.Place("brinevan:chaosarenaanchor", new BlockPos(5, 1, 5));
+            h.Execute("join Rival admin");
+            h.Execute("join Third admin");
+            h.Execute("use 5 1 5");
+            h.Execute("as Rival use 5 1 5");
+            h.Execute("as Third use 5 1 5");
+            int start = h.Output.Count;
+            h.Tick(60);
+            // One countdown runs, so the match starts once.
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(h.OutputSince(start), @"\[to Rival\].*MATCH STARTED!"));
+        }
+
+        [Fact]
         public void ArenaIsOffUnlessTheCoreConfigTurnsItOn()
         {
             var h = Hosts.Start();
