@@ -299,7 +299,7 @@ namespace VsQuest
             if (entity == null || slowMult >= 1f || durationSec <= 0f) return;
 
             // walkspeed stats are additive offsets, so a multiplier of 0.4 is stored as -0.6.
-            entity.Stats.Set("walkspeed", DashWallSlowStatCode, slowMult - 1f, persistent: true);
+            entity.Stats.Set("walkspeed", DashWallSlowStatCode, slowMult - 1f, persistent: false);
 
             // Keyed per entity and coalesced, so repeated wall hits share one removal timer
             // instead of stacking separate ones.
