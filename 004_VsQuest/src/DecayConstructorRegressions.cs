@@ -391,9 +391,9 @@ public static class EscortObjectiveTracker
         // attributes, keyed per quest and objective.
         long startMs = attrs.GetLongSafe(timeKey, 0);
 
-        if (startMs == 0)
+        if (startMs == 0 || startMs > nowMs)
         {
-            // First time seeing this objective — record start time
+            // First time seeing this objective, or the clock was reset by a restart — record start time
             attrs.SetLong(timeKey, nowMs);
             attrs.MarkPathDirty(timeKey);
             return false;
