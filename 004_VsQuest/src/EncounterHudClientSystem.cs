@@ -143,7 +143,7 @@ namespace VsQuest
 
         /// <summary>
         /// Order matters here. Passive transitions on the same altar, and snapshots with no
-        /// encounter id, only reach the altars and leave the HUD state untouched.
+        /// encounter id, only reach the altars and leave the HUD itself untouched.
         /// </summary>
         protected override void OnSnapshotReceived(EncounterHudSnapshot snapshot)
         {
@@ -187,6 +187,7 @@ namespace VsQuest
 
             if (passiveTransition)
             {
+                _lastSnapshot = snapshot;
                 NotifyAltarsOfSnapshot(snapshot);
                 return;
             }
