@@ -64,6 +64,7 @@ namespace VsQuest
         private const string LastBoneSpikesKey = "brinevan:bossbonespikes:lastMs";
         private List<SpikesStage> stages = new List<SpikesStage>();
         private List<RingState> ringStates = new List<RingState>();
+        private readonly HashSet<string> slowedPlayerUids = new HashSet<string>();
 
         private SpikesStage activeStage;
         private long activeStartMs;
@@ -285,7 +286,8 @@ namespace VsQuest
                     // The slow is written under a fixed key, so repeated hits replace it rather
                     // than stack. walkSpeed is refreshed from the blended stat so the change
                     // applies at once.
-                    plr.Stats.Set("walkspeed", "brinevan:bonespikes", -activeStage.slowFactor, true);
+                    plr.Stats.Set("walkspeed", "brinevan:bonespikes", -activeStage.slowFactor, false);
+                    slowedPlayerUids.Add(splr.PlayerUID);
                     plr.walkSpeed = plr.Stats.GetBlended("walkspeed");
                 }
 
@@ -318,8 +320,8 @@ namespace VsQuest
         {
             if (Sapi != null)
             {
-                // The slow is removed only from players within 64 blocks of the boss at the moment
-                // the ability stops.
+                // Status effects are removed from players within 64 blocks of the boss at the moment
+                // the ability stops; the slow is also removed from every player it was applied to.
                 var nearbyPlayers = BossBehaviorUtils.GetOnlinePlayersAround(Sapi, entity.Pos.XYZ, 64f, 64f);
                 foreach (var splayer in nearbyPlayers)
                 {
@@ -332,7 +334,16 @@ namespace VsQuest
                         eplr.walkSpeed = eplr.Stats.GetBlended("walkspeed");
                     }
                 }
+
+                foreach (var uid in slowedPlayerUids)
+                {
+                    var slowed = Sapi.World.PlayerByUid(uid)?.Entity;
+                    if (slowed?.Stats == null) continue;
+                    slowed.Stats.Remove("walkspeed", "brinevan:bonespikes");
+                    slowed.walkSpeed = slowed.Stats.GetBlended("walkspeed");
+                }
             }
+            slowedPlayerUids.Clear();
 
             activeStage = null;
             isWindingUp = false;
