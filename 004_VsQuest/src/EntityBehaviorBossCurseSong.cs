@@ -98,6 +98,7 @@ namespace VsQuest
 
         private System.Collections.Generic.List<SongStage> stages = new System.Collections.Generic.List<SongStage>();
         private readonly List<CurseNote> notes = new List<CurseNote>();
+        private readonly HashSet<string> slowedPlayerUids = new HashSet<string>();
 
         private SongStage? activeStage;
         private long activeStartMs;
@@ -347,7 +348,8 @@ namespace VsQuest
                     // The stat modifier is keyed by one code, so repeated hits overwrite the slow
                     // instead of stacking. StopAbility removes it by the same key. Default 0.3
                     // sets a -0.3 walkspeed modifier.
-                    nearby.Stats.Set("walkspeed", "brinevan:cursesong", -activeStage.slowFactor, true);
+                    nearby.Stats.Set("walkspeed", "brinevan:cursesong", -activeStage.slowFactor, false);
+                    slowedPlayerUids.Add(player.PlayerUID);
                     nearby.walkSpeed = nearby.Stats.GetBlended("walkspeed");
                 }
             }
@@ -364,8 +366,8 @@ namespace VsQuest
         {
             if (Sapi != null)
             {
-                // The slow and status effect are cleared only for players inside this 64/64 search
-                // around the boss when the ability stops.
+                // The status effect is cleared only for players inside this 64/64 search around
+                // the boss when the ability stops; the slow is also cleared for every slowed player.
                 IServerPlayer[] playersAround = BossBehaviorUtils.GetOnlinePlayersAround(Sapi, entity.Pos.XYZ, 64, 64);
                 foreach (var player in playersAround)
                 {
@@ -383,7 +385,18 @@ namespace VsQuest
                         nearby.walkSpeed = nearby.Stats.GetBlended("walkspeed");
                     }
                 }
+
+                foreach (var uid in slowedPlayerUids)
+                {
+                    var slowed = Sapi.World.PlayerByUid(uid)?.Entity;
+                    if (slowed?.Stats != null)
+                    {
+                        slowed.Stats.Remove("walkspeed", "brinevan:cursesong");
+                        slowed.walkSpeed = slowed.Stats.GetBlended("walkspeed");
+                    }
+                }
             }
+            slowedPlayerUids.Clear();
 
             // Unexploded notes are dropped without detonating.
             activeStage = null;
