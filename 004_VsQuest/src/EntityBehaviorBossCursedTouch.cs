@@ -88,9 +88,9 @@ namespace VsQuest
                 // Defaults at 2 stacks give 1 - 0.2 * 2 = 0.6, which is stored as a -0.4 offset.
                 // The clamp keeps at least 10% damage.
                 float damageMult = GameMath.Clamp(1f - damageBoostOnVictim * stacks, 0.1f, 1f);
-                plr.Stats.Set("meleeWeaponsDamage", "bosscursedtouch", damageMult - 1f, true);
-                plr.Stats.Set("rangedWeaponsDamage", "bosscursedtouch", damageMult - 1f, true);
-                plr.Stats.Set("walkspeed", "bosscursedtouch", GameMath.Clamp(slowFactor * stacks, 0f, 1f) - 1f, true);
+                plr.Stats.Set("meleeWeaponsDamage", "bosscursedtouch", damageMult - 1f, false);
+                plr.Stats.Set("rangedWeaponsDamage", "bosscursedtouch", damageMult - 1f, false);
+                plr.Stats.Set("walkspeed", "bosscursedtouch", -GameMath.Clamp(slowFactor * stacks, 0f, 1f), false);
                 // Copying the blended stat into walkSpeed makes the change apply right away.
                 plr.walkSpeed = plr.Stats.GetBlended("walkspeed");
 
