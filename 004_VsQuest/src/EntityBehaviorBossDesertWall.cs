@@ -55,6 +55,7 @@ namespace VsQuest
         }
 
         private const string LastDesertWallKey = "brinevan:bossdesertwall:lastMs";
+        private readonly HashSet<string> slowedPlayerUids = new HashSet<string>();
         private List<WallStage> stages = new List<WallStage>();
         private WallStage activeStage;
         private long activeStartMs;
@@ -227,7 +228,8 @@ namespace VsQuest
                         // The slow is a negative walkspeed modifier under a fixed code. Setting it
                         // again replaces the old value, so it does not stack, and it is only
                         // removed when the ability stops.
-                        plrEnt.Stats.Set("walkspeed", "brinevan:desertwall", -activeStage.slowFactor, true);
+                        plrEnt.Stats.Set("walkspeed", "brinevan:desertwall", -activeStage.slowFactor, false);
+                        slowedPlayerUids.Add(player.PlayerUID);
                         plrEnt.walkSpeed = plrEnt.Stats.GetBlended("walkspeed");
                     }
                     
@@ -288,8 +290,8 @@ namespace VsQuest
         {
             if (Sapi != null)
             {
-                // Cleanup reaches players within 64 blocks of the boss. Players farther away keep
-                // the walkspeed modifier.
+                // Cleanup reaches players within 64 blocks of the boss, and every player the wall
+                // slowed has the walkspeed modifier removed.
                 IServerPlayer[] players = BossBehaviorUtils.GetOnlinePlayersAround(Sapi, entity.Pos.XYZ, 64f, 64f);
                 foreach (var p in players)
                 {
@@ -302,6 +304,16 @@ namespace VsQuest
                         plr.walkSpeed = plr.Stats.GetBlended("walkspeed");
                     }
                 }
+                foreach (string uid in slowedPlayerUids)
+                {
+                    EntityPlayer slowed = Sapi.World.PlayerByUid(uid)?.Entity;
+                    if (slowed?.Stats != null)
+                    {
+                        slowed.Stats.Remove("walkspeed", "brinevan:desertwall");
+                        slowed.walkSpeed = slowed.Stats.GetBlended("walkspeed");
+                    }
+                }
+                slowedPlayerUids.Clear();
             }
             activeStage = null;
             isWindingUp = false;
