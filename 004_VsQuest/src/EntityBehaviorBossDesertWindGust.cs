@@ -59,6 +59,7 @@ namespace VsQuest
         private long windupEndMs = 0;
         private long slowEndMs = 0;
         private bool gustReleased = false;
+        private readonly List<EntityPlayer> slowedPlayers = new List<EntityPlayer>();
 
         protected override string CooldownKey => LastGustKey;
 
@@ -155,6 +156,8 @@ namespace VsQuest
             }
 
             // End ability and clear status
+            ClearSlowedPlayers();
+
             IServerPlayer[] players = BossBehaviorUtils.GetOnlinePlayersAround(Sapi, entity.Pos.XYZ, activeStage.maxTargetRange, activeStage.maxTargetRange);
             foreach (var p in players)
             {
@@ -215,8 +218,9 @@ namespace VsQuest
 
                 if (plr.Stats != null)
                 {
-                    plr.Stats.Set("walkspeed", SlowStatCode, stage.slowFactor, true);
+                    plr.Stats.Set("walkspeed", SlowStatCode, stage.slowFactor, false);
                     plr.walkSpeed = plr.Stats.GetBlended("walkspeed");
+                    if (!slowedPlayers.Contains(plr)) slowedPlayers.Add(plr);
                 }
 
                 // Register debuff HUD
@@ -253,8 +257,23 @@ namespace VsQuest
 
                 StatusEffectHelper.RemoveByAbility(Sapi, p.PlayerUID, "bossdesertwindgust");
             }
+            ClearSlowedPlayers();
             SetAbilityActive(false);
             activeStage = null;
+        }
+
+        /// <summary>
+        /// Removes the slow from every player the gust hit, wherever they are now.
+        /// </summary>
+        private void ClearSlowedPlayers()
+        {
+            foreach (var slowed in slowedPlayers)
+            {
+                if (slowed?.Stats == null) continue;
+                slowed.Stats.Remove("walkspeed", SlowStatCode);
+                slowed.walkSpeed = slowed.Stats.GetBlended("walkspeed");
+            }
+            slowedPlayers.Clear();
         }
 
         public override void OnEntityReceiveDamage(DamageSource damageSource, ref float damage)
