@@ -108,6 +108,7 @@ namespace VsQuest
         // Aesthetic "ring of hot sand coming at you" chain spawned during active ability
         // These are purely visual/aesthetic and do NOT inflict damage - only blast rings do
         private List<SandRing> rings = new List<SandRing>();
+        private HashSet<string> debuffedPlayerUids = new HashSet<string>();
         private class SandRing
         {
             public int Index;
@@ -299,6 +300,7 @@ namespace VsQuest
 
                 if (hitThisTick.Contains(player.PlayerUID)) continue; // limit to one hit per ring
                 hitThisTick.Add(player.PlayerUID);
+                debuffedPlayerUids.Add(player.PlayerUID);
 
                 pe.ReceiveDamage(DamageHelper.Create(entity, EnumDamageType.BluntAttack, true), effectiveDamage);
 
@@ -307,7 +309,7 @@ namespace VsQuest
                 {
                     // Each stat uses a fixed modifier code, so repeated hits overwrite the
                     // modifier rather than stacking it.
-                    pe.Stats.Set("walkspeed", "brinevan:dunevigil", -activeStage.slowFactor, true);
+                    pe.Stats.Set("walkspeed", "brinevan:dunevigil", -activeStage.slowFactor, false);
                     // walkSpeed is copied from the blended stat so the change takes effect at
                     // once.
                     pe.walkSpeed = pe.Stats.GetBlended("walkspeed");
@@ -317,8 +319,8 @@ namespace VsQuest
                 if (activeStage.blindDurationSec > 0f && pe is EntityPlayer blindPe)
                 {
                     // blindDurationSec acts only as an on/off switch here.
-                    blindPe.Stats.Set("sightrange", "brinevan:dunevigil", -0.4f, true);
-                    blindPe.Stats.Set("walkspeed", "brinevan:dunevigil-blind", -0.15f, true);
+                    blindPe.Stats.Set("sightrange", "brinevan:dunevigil", -0.4f, false);
+                    blindPe.Stats.Set("walkspeed", "brinevan:dunevigil-blind", -0.15f, false);
                     blindPe.walkSpeed = blindPe.Stats.GetBlended("walkspeed");
                 }
 
@@ -349,7 +351,7 @@ namespace VsQuest
             // Clean up debuffs from players currently within range.
             if (Sapi != null)
             {
-                // Modifiers are removed only from players within 64 blocks when the ability stops.
+                // Status effects are removed only from players within 64 blocks when the ability stops.
                 var players = BossBehaviorUtils.GetOnlinePlayersAround(Sapi, entity.Pos.XYZ, 64f, 64f);
                 foreach (var player in players)
                 {
@@ -364,7 +366,19 @@ namespace VsQuest
                         pe.walkSpeed = pe.Stats.GetBlended("walkspeed");
                     }
                 }
+
+                // Players hit by a blast lose the modifiers too, wherever they are now.
+                foreach (string uid in debuffedPlayerUids)
+                {
+                    EntityPlayer hitPe = Sapi.World.PlayerByUid(uid)?.Entity;
+                    if (hitPe?.Stats == null) continue;
+                    hitPe.Stats.Remove("walkspeed", "brinevan:dunevigil");
+                    hitPe.Stats.Remove("sightrange", "brinevan:dunevigil");
+                    hitPe.Stats.Remove("walkspeed", "brinevan:dunevigil-blind");
+                    hitPe.walkSpeed = hitPe.Stats.GetBlended("walkspeed");
+                }
             }
+            debuffedPlayerUids.Clear();
 
             activeStage = null;
             isWindingUp = false;
