@@ -29,6 +29,7 @@ namespace VsQuest
         private float tickAccum;
         private List<FogRing> rings = new List<FogRing>();
         private long lastWindupFxMs;
+        private HashSet<string> affectedPlayerUids = new HashSet<string>();
 
         public EntityBehaviorBossEmbalmingFog(Entity entity) : base(entity)
         {
@@ -198,10 +199,9 @@ namespace VsQuest
                 foreach (var player in players)
                 {
                     if (player == null) continue;
-                    // The UID is recorded before the band test, so at most one ring handles a
+                    // The UID is recorded after the band test, so at most one ring damages a
                     // given player in each pulse.
                     if (damagedThisTick.Contains(player.PlayerUID)) continue;
-                    damagedThisTick.Add(player.PlayerUID);
 
                     var entityPlayer = player.Entity;
                     if (entityPlayer == null || !entityPlayer.Alive) continue;
@@ -211,6 +211,8 @@ namespace VsQuest
                     delta.Y = 0;
                     double dist = delta.Length();
                     if (dist < inner || dist > outer) continue;
+                    damagedThisTick.Add(player.PlayerUID);
+                    affectedPlayerUids.Add(player.PlayerUID);
 
                     entityPlayer.ReceiveDamage(DamageHelper.Create(entity, EnumDamageType.Poison, true), ringDamage);
 
@@ -220,13 +222,13 @@ namespace VsQuest
                         // the two places must stay in step. walkSpeed is refreshed so the blended
                         // value takes effect.
                         entityPlayer.Stats.Set("walkspeed", "brinevan:embalmingfog",
-                            -activeStage.slowFactor, true);
+                            -activeStage.slowFactor, false);
                         entityPlayer.walkSpeed = entityPlayer.Stats.GetBlended("walkspeed");
                     }
 
                     if (activeStage.poisonDurationSec > 0f)
                     {
-                        entityPlayer.Stats.Set("health", "brinevan:embalmingfog-dot", -0.05f, true);
+                        entityPlayer.Stats.Set("health", "brinevan:embalmingfog-dot", -0.05f, false);
                     }
                 }
             }
@@ -238,7 +240,7 @@ namespace VsQuest
         {
             if (Sapi != null)
             {
-                // Only players within 64 blocks of the boss have the fog effects cleared.
+                // Players within 64 blocks of the boss, and every player the fog touched, have the fog effects cleared.
                 var players = BossBehaviorUtils.GetOnlinePlayersAround(Sapi, entity.Pos.XYZ, 64f, 64f);
                 foreach (var player in players)
                 {
@@ -251,6 +253,17 @@ namespace VsQuest
                         entityPlayer.Stats.Remove("health", "brinevan:embalmingfog-dot");
                         entityPlayer.walkSpeed = entityPlayer.Stats.GetBlended("walkspeed");
                     }
+                }
+
+                foreach (var uid in new List<string>(affectedPlayerUids))
+                {
+                    var trackedEntity = Sapi.World.PlayerByUid(uid)?.Entity;
+                    if (trackedEntity?.Stats == null) continue;
+                    StatusEffectHelper.Remove(Sapi, uid, PropertyName());
+                    trackedEntity.Stats.Remove("walkspeed", "brinevan:embalmingfog");
+                    trackedEntity.Stats.Remove("health", "brinevan:embalmingfog-dot");
+                    trackedEntity.walkSpeed = trackedEntity.Stats.GetBlended("walkspeed");
+                    affectedPlayerUids.Remove(uid);
                 }
             }
 
