@@ -38,6 +38,7 @@ namespace VsQuest
         long lastParticleMs;
         string markedUid;
         bool triggered;
+        readonly HashSet<EntityAgent> pulledMobs = new HashSet<EntityAgent>();
 
         ICoreServerAPI sapi;
 
@@ -177,6 +178,7 @@ namespace VsQuest
                 // The modifier is keyed by the ability name, so repeated pulls overwrite it rather
                 // than stack, and ClearMark removes exactly this entry.
                 mob.Stats?.Set("walkspeed", "bosshornofgatherer", speedBoost, true);
+                pulledMobs.Add(mob);
             }
         }
 
@@ -193,10 +195,12 @@ namespace VsQuest
             if (!string.IsNullOrEmpty(markedUid))
                 StatusEffectHelper.RemoveByAbility(sapi, markedUid, "bosshornofgatherer");
 
-            // Resets knockback and speed for matching mobs within callRadius of the boss.
+            // Resets knockback and speed for matching mobs within callRadius of the boss and for
+            // every mob pulled during the mark.
             var mobs = sapi.World.GetEntitiesAround(entity.Pos.XYZ, callRadius, callRadius)
                 .OfType<EntityAgent>()
                 .Where(MatchesMobCode)
+                .Union(pulledMobs)
                 .ToList();
             foreach (var mob in mobs)
             {
@@ -207,7 +211,9 @@ namespace VsQuest
                 mob.Stats?.Remove("walkspeed", "bosshornofgatherer");
             }
 
+            pulledMobs.Clear();
             markedUid = null;
+            triggered = false;
             // With the 22000 default, the boss cannot act again for 22 s.
             cooldownEndMs = now + (long)cooldownMs;
         }
