@@ -125,8 +125,8 @@ namespace VsQuest
             if (Sapi == null || activeStage == null) return false;
 
             long now = Sapi.World.ElapsedMilliseconds;
-            // Past the linger, the ability ends whether or not a buff is still running.
-            if (now > verdictEndMs) return false;
+            // Past the linger, the ability ends once no timed buff is still running.
+            if (now > verdictEndMs && buffEndMs == 0) return false;
 
             // A target that dies or changes dimension ends the ability before any verdict.
             if (targetPlayer == null || !targetPlayer.Alive || targetPlayer.Pos?.Dimension != entity.Pos.Dimension)
@@ -167,7 +167,7 @@ namespace VsQuest
             {
                 // After the verdict, embers mark the player during the linger, throttled to one
                 // burst per 150 ms.
-                if (now - lastScaleMs >= 150)
+                if (now <= verdictEndMs && now - lastScaleMs >= 150)
                 {
                     lastScaleMs = now;
                     int color = isGuilty ? ParticleUtils.Colors.Fire : ParticleUtils.Colors.HolyGold;
@@ -176,7 +176,7 @@ namespace VsQuest
             }
 
             // buffEndMs of 0 means no timed modifier is active. This cleanup only runs on ticks
-            // that reach here, before verdictEndMs.
+            // that reach here, which continue past verdictEndMs while a buff is running.
             if (buffEndMs > 0 && now >= buffEndMs)
             {
                 targetPlayer.Stats?.Remove("walkspeed", StatCode);
