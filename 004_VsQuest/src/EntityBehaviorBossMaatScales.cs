@@ -191,7 +191,7 @@ namespace VsQuest
                     lastDamageTickMs = now;
                     // Damage is scaled to the tick length, so the per-second rate holds whatever
                     // the tick interval is. 20 per second with a 500 ms tick gives 10 per tick.
-                    float dmg = activeStage.damagePerSecond * (activeStage.damageTickMs / 1000f);
+                    float dmg = ApplyDamageMultiplier(activeStage.damagePerSecond * (activeStage.damageTickMs / 1000f));
                     targetPlayer.ReceiveDamage(DamageHelper.Create(entity, EnumDamageType.Fire, true), dmg);
                     // Setting the modifier under the same StatCode replaces it on every tick, so
                     // the slow never stacks. A slowFactor of 0.4 writes -0.6, and RemoveSlow
