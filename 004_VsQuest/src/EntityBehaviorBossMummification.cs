@@ -290,8 +290,14 @@ namespace VsQuest
         private void CompleteMummification(MummyStage stage)
         {
             // If the target has died between the range check and completion, nothing is applied
-            // and the channel is not ended here; the next tick ends it via the liveness check.
-            if (targetPlayer == null || !targetPlayer.Alive) return;
+            // and the channel is ended here as an incomplete channel, so its effects are undone.
+            if (targetPlayer == null || !targetPlayer.Alive)
+            {
+                completed = false;
+                EndChannel(false);
+                completed = true;
+                return;
+            }
 
             TryPlaySound(stage.completeSound, stage.soundRange, 0, stage.soundVolume);
             TryPlayAnimation("attack");
