@@ -79,6 +79,8 @@ namespace VsQuest
 
         private List<Spearman> spearmen = new List<Spearman>();
 
+        private HashSet<EntityPlayer> slowedPlayers = new HashSet<EntityPlayer>();
+
         private PhalanxStage activeStage;
         private long activeStartMs;
         private long windupEndMs;
@@ -339,6 +341,7 @@ namespace VsQuest
                                     // overwrite the slow instead of stacking. StopAbility removes
                                     // the same key.
                                     e.Stats.Set("walkspeed", "brinevan:nekharphalanx", -activeStage.slowFactor, true);
+                                    slowedPlayers.Add(e);
                                     // The blended stat is copied into walkSpeed so the new value
                                     // takes effect.
                                     e.walkSpeed = e.Stats.GetBlended("walkspeed");
@@ -386,7 +389,7 @@ namespace VsQuest
             if (Sapi != null)
             {
                 // Clears the slow from every player within 64 blocks, whether or not they were
-                // hit. Players who moved farther away are not cleared here.
+                // hit. Players who were hit and moved farther away are cleared below.
                 IServerPlayer[] players = BossBehaviorUtils.GetOnlinePlayersAround(Sapi, entity.Pos.XYZ, 64, 64);
                 foreach (var p in players)
                 {
@@ -400,6 +403,13 @@ namespace VsQuest
                     }
                 }
             }
+            foreach (var e in slowedPlayers)
+            {
+                if (e == null || e.Stats == null) continue;
+                e.Stats.Remove("walkspeed", "brinevan:nekharphalanx");
+                e.walkSpeed = e.Stats.GetBlended("walkspeed");
+            }
+            slowedPlayers.Clear();
             // Clearing activeStage makes IsDealingDamage false and stops any further tick work.
             activeStage = null;
             isWindingUp = false;
