@@ -40,6 +40,8 @@ namespace VsQuest
         private readonly Dictionary<string, Dictionary<string, float>> nerfedStats = new Dictionary<string, Dictionary<string, float>>();
         // Track when each player last received the debuff
         private readonly Dictionary<string, long> suppressionExpiry = new Dictionary<string, long>();
+        // Shared across bosses: uid → entity id of the boss currently suppressing that player
+        private static readonly Dictionary<string, long> suppressionOwners = new Dictionary<string, long>();
 
         public EntityBehaviorBossPotionSuppression(Entity entity) : base(entity) { }
 
@@ -150,6 +152,10 @@ namespace VsQuest
         private void SuppressPlayer(EntityPlayer player)
         {
             string uid = player.PlayerUID;
+            // Only one boss suppresses a given player at a time, so two auras never treat each
+            // other's written value as a fresh baseline.
+            if (suppressionOwners.TryGetValue(uid, out long ownerId) && ownerId != entity.EntityId) return;
+            suppressionOwners[uid] = entity.EntityId;
             if (!originalStats.ContainsKey(uid))
             {
                 originalStats[uid] = new Dictionary<string, float>();
@@ -209,6 +215,8 @@ namespace VsQuest
 
         private void RestorePlayer(string uid)
         {
+            if (suppressionOwners.TryGetValue(uid, out long ownerId) && ownerId == entity.EntityId)
+                suppressionOwners.Remove(uid);
             if (!nerfedStats.TryGetValue(uid, out var nerfStored)) return;
             if (!originalStats.TryGetValue(uid, out var origStored)) return;
 
