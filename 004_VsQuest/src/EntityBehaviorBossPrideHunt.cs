@@ -186,7 +186,7 @@ namespace VsQuest
                     // This modifier key must match the one removed in ClearMark. walkSpeed is
                     // refreshed from the blended stat because changing Stats alone does not update
                     // it.
-                    newMarked.Entity.Stats.Set("walkspeed", "brinevan:pridehunt", slowFactor, true);
+                    newMarked.Entity.Stats.Set("walkspeed", "brinevan:pridehunt", slowFactor, false);
                     newMarked.Entity.walkSpeed = newMarked.Entity.Stats.GetBlended("walkspeed");
                 }
             }
@@ -264,7 +264,7 @@ namespace VsQuest
             SetMark(chosen.PlayerUID, now);
             if (chosen.Entity?.Stats != null)
             {
-                chosen.Entity.Stats.Set("walkspeed", "brinevan:pridehunt", slowFactor, true);
+                chosen.Entity.Stats.Set("walkspeed", "brinevan:pridehunt", slowFactor, false);
                 chosen.Entity.walkSpeed = chosen.Entity.Stats.GetBlended("walkspeed");
             }
             string localizedName = StatusEffectHelper.ResolveDebuffKey(debuffNameKey, "pride-hunt", "Pride Hunt");
