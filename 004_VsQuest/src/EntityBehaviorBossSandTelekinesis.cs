@@ -74,8 +74,8 @@ namespace VsQuest
             // start = now+800 and end = now+3800.
             telekinesisStartMs = now + (long)stage.windupMs;
             telekinesisEndMs = now + (long)stage.windupMs + (long)stage.durationMs;
-            // Setting lastLineMs to 0 draws the tether on the first tick. Setting lastPos to now
-            // starts the first stuck check windup ms in.
+            // Setting lastLineMs to 0 draws the tether on the first tick. The stuck reference is
+            // set again when the push starts.
             lastLineMs = 0; lastPos = target.Pos.XYZ.Clone(); lastPosMs = now;
             impactApplied = false; pushSoundPlayed = false;
             if (target.Stats != null)
@@ -123,7 +123,7 @@ namespace VsQuest
 
             // During the windup only the visuals run. No push or stuck check happens yet.
             if (now < telekinesisStartMs) return true;
-            if (!pushSoundPlayed) { pushSoundPlayed = true; TryPlaySound(activeStage.sound, activeStage.soundRange, 0, activeStage.soundVolume); TriggerScreenShake(activeStage.screenShake, activeStage.screenShakeRange, 0); }
+            if (!pushSoundPlayed) { pushSoundPlayed = true; lastPos = targetPlayer.Pos.XYZ.Clone(); lastPosMs = now; TryPlaySound(activeStage.sound, activeStage.soundRange, 0, activeStage.soundVolume); TriggerScreenShake(activeStage.screenShake, activeStage.screenShakeRange, 0); }
 
             var pushDir = targetPlayer.Pos.XYZ.Sub(entity.Pos.XYZ);
             // The guard avoids normalizing a near-zero vector when the target is on the boss. In
