@@ -69,7 +69,7 @@ namespace VsQuest
         private List<VenomStage> stages = new List<VenomStage>();
 
         /// <summary>
-        /// True from activation until EndSpray. OnAbilityTick returns it to keep the ability
+        /// True from activation until the spray or EndSpray. OnAbilityTick returns it to keep the ability
         /// running through the windup.
         /// </summary>
         private bool sprayActive;
@@ -142,7 +142,8 @@ namespace VsQuest
                 }
 
                 ExecuteSpray(stage);
-                EndSpray();
+                sprayActive = false;
+                SetAbilityActive(false);
             }, (int)stage.windupMs);
         }
 
@@ -279,6 +280,20 @@ namespace VsQuest
         protected override void StopAbility()
         {
             EndSpray();
+        }
+
+        // The debuffs outlast the spray, so a boss that dies or despawns before their timed
+        // removal strips them here.
+        public override void OnEntityDeath(DamageSource damageSourceForDeath)
+        {
+            EndSpray();
+            base.OnEntityDeath(damageSourceForDeath);
+        }
+
+        public override void OnEntityDespawn(EntityDespawnData despawn)
+        {
+            EndSpray();
+            base.OnEntityDespawn(despawn);
         }
 
         private void EndSpray()
