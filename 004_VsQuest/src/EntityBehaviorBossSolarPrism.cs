@@ -37,6 +37,9 @@ namespace VsQuest
         private long lastDamageTickMs;
         private long lastBeamFxMs;
 
+        // Players that received the slow modifier, so it can be removed even out of range.
+        private readonly HashSet<string> slowedPlayerUids = new HashSet<string>();
+
         // Positional looping sound driver for continuous buzz during beam up-time.
         private readonly BossBehaviorUtils.LoopSound loopSoundPlayer = new BossBehaviorUtils.LoopSound();
 
@@ -257,8 +260,9 @@ namespace VsQuest
                             {
                                 // The slow is a named stat modifier, so applying it again
                                 // overwrites rather than stacks. It is removed only in
-                                // StopAbility.
-                                pe.Stats.Set("walkspeed", StatCode, -stage.slowFactor, true);
+                                // StopAbility, and is not saved with a player who logs out.
+                                pe.Stats.Set("walkspeed", StatCode, -stage.slowFactor, false);
+                                slowedPlayerUids.Add(pe.PlayerUID);
                                 pe.walkSpeed = pe.Stats.GetBlended("walkspeed");
                             }
                         });
@@ -294,6 +298,15 @@ namespace VsQuest
                         pe.walkSpeed = pe.Stats.GetBlended("walkspeed");
                     }
                 }
+
+                foreach (string uid in slowedPlayerUids)
+                {
+                    var pe = Sapi.World.PlayerByUid(uid)?.Entity;
+                    if (pe?.Stats == null) continue;
+                    pe.Stats.Remove("walkspeed", StatCode);
+                    pe.walkSpeed = pe.Stats.GetBlended("walkspeed");
+                }
+                slowedPlayerUids.Clear();
             }
 
             activeStage = null;
