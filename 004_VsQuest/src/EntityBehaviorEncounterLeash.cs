@@ -133,12 +133,11 @@ namespace VsQuest
 
             float dynamicLeash = leashRange;
             float oocLeash = wa.GetFloat(OutOfCombatLeashRangeKey, 0f);
-            // A missing key reads as 1. Because outOfCombat requires a value above 1, a mob that
-            // has never recorded damage never counts as out of combat and is returned only by
-            // forced recall.
+            // A missing key reads as 1. A mob that has never recorded damage counts as out of
+            // combat, so it is returned once it leaves the leash range.
             long lastDamageMs = wa.GetLongSafe(LastDamageMsKey, 1);
             long graceMs = wa.GetLongSafe(DamageGraceMsKey, 8000);
-            bool outOfCombat = lastDamageMs > 1 && (now - lastDamageMs) >= graceMs;
+            bool outOfCombat = lastDamageMs <= 1 || (now - lastDamageMs) >= graceMs;
             if (outOfCombat && oocLeash > 1f)
             {
                 // The out-of-combat range can only tighten the leash. For example, a range of 40
