@@ -55,10 +55,10 @@ namespace VsQuest
 
                 foreach (JsonObject part in skin)
                 {
-                    string partCode = part.AsString(null);
+                    string partCode = part["code"].AsString(null);
                     if (string.IsNullOrWhiteSpace(partCode)) continue;
 
-                    string variantCode = part.AsString(null);
+                    string variantCode = part["variant"].AsString(null);
                     if (string.IsNullOrWhiteSpace(variantCode)) continue;
 
                     applied[partCode] = new StringAttribute(variantCode);
