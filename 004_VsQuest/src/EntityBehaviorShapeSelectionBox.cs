@@ -219,8 +219,8 @@ namespace VsQuest
 
         private void ApplyTouchDistance()
         {
-            // Dead creatures keep whatever touch distance they last had.
-            if (!entity.Alive) return;
+            // Dead creatures, or those without a computed distance, keep whatever touch distance they last had.
+            if (!entity.Alive || cachedMaxTouchDistance <= 0) return;
 
             entity.touchDistance = cachedMaxTouchDistance;
             entity.touchDistanceSq = cachedMaxTouchDistance * cachedMaxTouchDistance;
