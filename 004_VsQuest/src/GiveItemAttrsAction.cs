@@ -45,10 +45,11 @@ namespace VsQuest
             ApplyStackAttributes(stack, args);
 
             RewardLog.Received(player, "Quest action", RewardLog.Stack(stack), string.IsNullOrEmpty(QuestId) ? null : "quest " + QuestId);
-            // Unlike givecontainer, a stack that does not fit is not spawned. The player only gets
-            // the notice.
+            // Whatever does not fit is dropped at the player's position, and the player gets the
+            // notice.
             if (!player.InventoryManager.TryGiveItemstack(stack))
             {
+                sapi.World.SpawnItemEntity(stack, player.Entity.Pos.XYZ);
                 sapi.SendMessage(player, GlobalConstants.GeneralChatGroup, Lang.Get("brinevan:inventory-full-free-slots", 1), EnumChatType.Notification);
             }
         }

@@ -169,6 +169,23 @@ namespace Games.Tests
             Assert.False(h.Player.Entity.WatchedAttributes.HasAttribute("brinevan:trophyhunting"));
         }
 
+        [Fact]
+        public void GiveItemAttrDropsTheRewardThatDoesNotFitAtThePlayer()
+        {
+            var h = Part004_EconomyTests.StartWithModAsset("extrashop/config/quests/gift.json",
+                "{ \"id\": \"extrashop:gift\", \"onAcceptedActions\": [ { \"id\": \"giveitemattr\", \"args\": [ \"brinevan:ashstone\", \"2\" ] } ] }");
+            h.OnServer(() =>
+            {
+                var token = h.Server.GetItem(new AssetLocation("brinevan:questtoken"));
+                foreach (var slot in h.Player.InventoryManager.Inventories.Values.Distinct().SelectMany(i => i))
+                    if (slot.Empty) slot.Itemstack = new ItemStack(token, 1);   // every slot full
+            });
+            h.Execute("/avq quest start extrashop:gift");
+            h.Tick(1);
+            Assert.Contains(h.OnServer(() => h.Server.LoadedEntities.Values.OfType<EntityItem>().Select(e => e.Itemstack.Collectible.Code.ToString()).ToList()),
+                c => c == "brinevan:ashstone");
+        }
+
         // ---- rules: objective counting, stage gating, cooldowns, requirements
 
         [Fact]
