@@ -138,13 +138,13 @@ namespace VsQuest
                 foreach (var t in activeTargets)
                     if (t.Alive) { anyAlive = true; break; }
 
-                // Ending when all targets die or the caster dies also removes the slow from any
-                // survivors; dead targets keep no cleanup.
+                // Ending when all targets die or the caster dies also removes the slow from every
+                // target, living or dead.
                 if (nowMs >= endMs || !player.Alive || !anyAlive)
                 {
                     sapi.Event.UnregisterGameTickListener(tickId);
                     foreach (var t in activeTargets)
-                        if (t.Alive) t.Stats.Remove("walkspeed", "vsquest:rune-grab");
+                        t.Stats.Remove("walkspeed", "vsquest:rune-grab");
                     return;
                 }
 
