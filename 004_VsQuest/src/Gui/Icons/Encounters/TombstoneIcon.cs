@@ -26,7 +26,7 @@ namespace VsQuest.Gui.Icons.Encounters
             ctx.NewSubPath();
             // The arc has radius w around (cx, top) and ends at (cx + w, top), where the right
             // side begins. ClosePath returns to the arc's start at (cx − w, top).
-            ctx.ArcNegative(cx, top, w, System.Math.PI, 0);
+            ctx.Arc(cx, top, w, System.Math.PI, 2 * System.Math.PI);
             ctx.LineTo(cx + w, bot);
             ctx.LineTo(cx - w, bot);
             ctx.ClosePath();
