@@ -207,12 +207,11 @@ namespace VsQuest.Gui.Icons.Glyphs
             c.NewSubPath();
             c.MoveTo(x1 + nx, y1 + ny);
             c.LineTo(x2 + nx, y2 + ny);
-            // This is the end cap, a half-circle turning from one side to the other. Adding 2π
-            // keeps the end angle above the start, because Arc turns only in the positive
-            // direction.
-            c.Arc(x2, y2, w / 2, a + Math.PI / 2, a - Math.PI / 2 + Math.PI * 2);
+            // This is the end cap, a half-circle turning from one side to the other. ArcNegative
+            // turns in the negative direction, so each cap passes round the outer end of the bar.
+            c.ArcNegative(x2, y2, w / 2, a + Math.PI / 2, a - Math.PI / 2);
             c.LineTo(x1 - nx, y1 - ny);
-            c.Arc(x1, y1, w / 2, a - Math.PI / 2, a + Math.PI / 2);
+            c.ArcNegative(x1, y1, w / 2, a - Math.PI / 2, a + Math.PI / 2 - Math.PI * 2);
             c.ClosePath();
         }
 
