@@ -224,9 +224,9 @@ internal sealed class ProfileOathSealIcon : VectorIconBase
         ctx.CurveTo(cx, bottom, cx - w, cy + sz * 0.42, cx - w, cy + sz * 0.05);
         ctx.LineTo(cx - w, top + sz * 0.12);
         ctx.ClosePath();
-        // FillPreserve is not used, so Fill consumes the path. The Stroke below therefore has no
-        // path, and the outline colour and width set before it have no visible effect as written.
-        ctx.Fill();
+        // FillPreserve keeps the path, so the Stroke below draws the outline along the same shield
+        // path in the darker colour and width set before it.
+        ctx.FillPreserve();
 
         ctx.SetSourceRGBA(color.R * 0.75, color.G * 0.75, color.B * 0.75, color.A);
         ctx.LineWidth = sz * 0.07;
