@@ -144,7 +144,7 @@ namespace VsQuest.Gui.Overlays
             if (data?.Icon?.ToLowerInvariant() == "star")
             {
                 CustomIconRegistry.TryDraw("vsquest:star", ctx,
-                    iconX, iconCY, iconSize,
+                    iconX + iconSize / 2f, iconCY, iconSize,
                     ArcanumGuiTheme.AccentBright.WithAlpha(alpha));
             }
             else
