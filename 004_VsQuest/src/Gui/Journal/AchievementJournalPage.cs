@@ -162,7 +162,7 @@ namespace VsQuest.Gui.Journal
             // ---------- Achievement entries for selected category ----------
 
             var filtered = sortedAchievements
-                .Where(a => a.category == selectedCategory || selectedCategory == null)
+                .Where(a => (a.category ?? "uncategorized") == selectedCategory || selectedCategory == null)
                 .ToList();
 
             int offset = scrollOffset;
@@ -279,7 +279,13 @@ namespace VsQuest.Gui.Journal
                         if (fraction > 0.01)
                         {
                             var fillBounds = ElementBounds.Fixed(textX + 1, barY + 1, (barW - 2) * fraction, ProgressBarHeight - 2);
-                            composer.AddDynamicText("", CairoFont.WhiteSmallishText(), fillBounds);
+                            composer.AddStaticCustomDraw(fillBounds, (ctx, surface, currentBounds) =>
+                            {
+                                var fillColor = ColorUtil.Hex2Doubles("#88AAFF");
+                                ctx.SetSourceRGBA(fillColor[0], fillColor[1], fillColor[2], fillColor[3]);
+                                ctx.Rectangle(currentBounds.drawX, currentBounds.drawY, currentBounds.OuterWidth, currentBounds.OuterHeight);
+                                ctx.Fill();
+                            });
                         }
                     }
 
