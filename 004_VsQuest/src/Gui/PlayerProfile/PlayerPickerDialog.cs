@@ -101,9 +101,10 @@ namespace VsQuest.Gui.PlayerProfile
 
             // Hit testing repeats the drawing layout by hand, so any change to padding, titleH or
             // rowH in Compose or DrawPlayerList must be mirrored here.
-            double dx = bounds.drawX + GuiStyle.ElementToDialogPadding;
-            double py = bounds.drawY + GuiStyle.ElementToDialogPadding + titleH + GuiElement.scaled(4);
-            double dw = bounds.InnerWidth - GuiStyle.ElementToDialogPadding * 2;
+            double pad = GuiElement.scaled(GuiStyle.ElementToDialogPadding);
+            double dx = bounds.drawX + pad;
+            double py = bounds.drawY + pad + titleH;
+            double dw = bounds.InnerWidth - pad * 2;
 
             for (int i = 0; i < _players.Count; i++)
             {
