@@ -143,7 +143,7 @@ namespace VsQuest.Gui.PlayerProfile
                 packet.TrialReputation = Math.Max(packet.TrialReputation, dbProfile.TrialReputation);
 
                 // Playtime: DB-Wert bevorzugen wenn fuer Social-Profil noch 0
-                if (packet.PlaytimeHours <= 0f && dbProfile.PlaytimeMs > 0L)
+                if (packet.PlaytimeHours == 0f && dbProfile.PlaytimeMs > 0L)
                     packet.PlaytimeHours = dbProfile.PlaytimeMs / 3600000f;
 
                 // Showcase-IDs aus DB haben Vorrang
@@ -267,8 +267,7 @@ namespace VsQuest.Gui.PlayerProfile
                 || (profileConfig?.ShowPlaytimeInHeader ?? true);
 
             // -1 marks playtime as hidden, whereas 0 means it is visible but unknown or failed.
-            // The DB merge only fills in values at or below 0, so it can replace a hidden -1 as
-            // well.
+            // The DB merge only fills in a value of exactly 0, so a hidden -1 stays hidden.
             packet.PlaytimeHours = showPlaytime ? TryGetPlaytimeHours(uid, sapi) : -1f;
 
             if (qs != null)
@@ -458,9 +457,9 @@ namespace VsQuest.Gui.PlayerProfile
             // The showcase and points are readable by UID. Unlock state, progress and tiers
             // require a live player, so they are skipped while the player is offline.
             packet.ShowcaseAchievementIds = achievementSystem.GetShowcase(uid);
+            packet.AchievementPoints = achievementSystem.GetPoints(uid);
             if (online == null)
             {
-                packet.AchievementPoints = achievementSystem.GetPoints(uid);
                 return;
             }
 
