@@ -203,9 +203,9 @@ namespace VsQuest.Gui.PlayerProfile
         public void UpdateFromPacket(PlayerProfilePacket packet)
         {
             _serverPacket = packet;
-            // ??= keeps the first answer for the life of the dialog, so later packets, including
-            // one for another player, never change whether the bosses tab counts as having data.
-            _hasBossData ??= (packet?.BossEntries is { Count: > 0 });
+            // A positive answer is kept for the life of the dialog; a negative one is replaced
+            // once a later packet carries boss entries.
+            _hasBossData = _hasBossData == true || (packet?.BossEntries is { Count: > 0 });
             ResetProfileDisplayState();
             EnsureValidDefaultTab();
             RequestFrameRedraw(); RequestRedraw();
