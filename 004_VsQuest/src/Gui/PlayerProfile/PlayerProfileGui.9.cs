@@ -31,8 +31,8 @@ namespace VsQuest.Gui.PlayerProfile
             List<ActiveQuest>? activeQuests;
             int activeCount;
             // A non-empty server quest list takes precedence over local client state; an empty or
-            // missing list falls through to ClientQuestState, so an empty server list never hides
-            // local quests.
+            // missing list falls through to ClientQuestState on the viewer's own profile, so an
+            // empty server list never hides local quests; another player's profile shows none.
             if (_serverPacket?.ActiveQuestsList is not null && _serverPacket.ActiveQuestsList.Count > 0)
             {
                 activeQuests = new List<ActiveQuest>();
@@ -54,7 +54,7 @@ namespace VsQuest.Gui.PlayerProfile
             }
             else
             {
-                activeQuests = ClientQuestState.GetActiveQuests();
+                activeQuests = IsViewingOtherProfile ? new List<ActiveQuest>() : ClientQuestState.GetActiveQuests();
                 activeCount = activeQuests?.Count ?? 0;
             }
 
