@@ -115,6 +115,8 @@ namespace Games.Tests
             h.Execute("tick 2");
             Assert.True(h.OnClient(() => OpenDialog<PlayerProfileGui>(h)?.IsViewingOtherProfile ?? false));
             Assert.Equal("Player2", h.OnClient(() => h.Capi.ModLoader.GetModSystem<PlayerProfileNetworkHandler>().LastPacket.PlayerName));
+            // The packet's false reaches the client (it is not read as the default, true).
+            Assert.False(h.OnClient(() => h.Capi.ModLoader.GetModSystem<PlayerProfileNetworkHandler>().LastPacket.IsOwnProfile));
         }
     
         static int ItemIndex(AdminRadialMenuGui menu, string icon) => menu.Items.FindIndex(i => i.Icon == icon);

@@ -165,10 +165,10 @@ namespace VsQuest.Gui.PlayerProfile {
         public bool IsOnline { get; set; }
 
         /// <summary>
-        /// Defaults to true, and protobuf-net skips writing a value equal to its default, so a
-        /// receiver relies on this initializer when the sender leaves the field unset.
+        /// Defaults to true; marked required so protobuf-net always writes it, false included,
+        /// and a receiver relies on this initializer only when the sender leaves the field unset.
         /// </summary>
-        [ProtoMember(24)]
+        [ProtoMember(24, IsRequired = true)]
         public bool IsOwnProfile { get; set; } = true;
 
         [ProtoMember(27)]
