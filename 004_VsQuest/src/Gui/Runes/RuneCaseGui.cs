@@ -169,6 +169,7 @@ namespace VsQuest.Gui.Runes
                 errorMessage = msg.Error;
                 UnregisterTick();
                 StopLoopSound();
+                SingleComposer?.ReCompose();
                 return;
             }
 
@@ -184,6 +185,7 @@ namespace VsQuest.Gui.Runes
                 resultVisible = true;
                 UnregisterTick();
                 StopLoopSound();
+                SingleComposer?.ReCompose();
             }
         }
 
