@@ -493,6 +493,7 @@ namespace VsQuest.Gui.Theme
             EnsureBounds();
             // Translate mouse Y from screen space back down through scroll offset
             // to figure out which row is actually under the cursor.
+            if (mouseY - _absY < ListAreaTop) return null;
             double localY = mouseY - _absY - ListAreaTop + scrollY - scaled(4);
             if (localY < 0) return null;
             double pitch = RowHeight + RowSpacing;
