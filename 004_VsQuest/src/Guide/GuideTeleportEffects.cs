@@ -69,8 +69,8 @@ namespace VsQuest.Guide
             {
                 var alive = GetPlayer(sapi, playerUid);
                 // A player who died or left during the hold gets no teleport; the slow modifier is
-                // not removed on this path.
-                if (alive?.Entity == null || !alive.Entity.Alive) return;
+                // still removed on this path when the player can be resolved.
+                if (alive?.Entity == null || !alive.Entity.Alive) { RemoveSlow(alive); return; }
                 DoTeleportAndArrive(sapi, alive, point, target);
             }, ChargeDelayMs);
         }
