@@ -51,12 +51,15 @@ namespace VsQuest.Harmony.Items
             if (targetPlayer == null) return;
 
             float intoxication;
+            // A liquid container's drink is its liquid, not the container.
+            ItemStack drunk = consumedStack;
 
             // Liquid containers report intoxication per litre of their contents. Only whether it
             // is above zero matters here.
-            if (collectible is BlockLiquidContainerBase)
+            if (collectible is BlockLiquidContainerBase container)
             {
-                var props = BlockLiquidContainerBase.GetContainableProps(consumedStack);
+                drunk = container.GetContent(consumedStack);
+                var props = drunk == null ? null : BlockLiquidContainerBase.GetContainableProps(drunk);
                 intoxication = props?.NutritionPropsPerLitre?.Intoxication ?? 0f;
             }
             else
@@ -67,7 +70,7 @@ namespace VsQuest.Harmony.Items
 
             if (intoxication <= 0f) return;
 
-            var drinkCode = consumedStack.Collectible?.Code?.ToString() ?? "alcohol";
+            var drinkCode = drunk.Collectible?.Code?.ToString() ?? "alcohol";
 
             var drinkSys = serverApi.ModLoader.GetModSystem<VsQuest.Achievements.AchievementSystem>();
             // Counts one drink per finished use, regardless of the amount.
