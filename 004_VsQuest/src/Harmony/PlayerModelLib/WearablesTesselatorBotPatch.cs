@@ -37,7 +37,7 @@ namespace VsQuest.Harmony.PlayerModelLib
         private static ProcessInventoryRefDelegate? processInventoryDelegate;
 
         /// <summary>
-        /// One entry per entity. All three fields are read and written only under a lock on the
+        /// One entry per entity. All fields are read and written only under a lock on the
         /// entry, so a hit never pairs one inventory's shape with another inventory's hash.
         /// </summary>
         private class CachedWearableShape
@@ -45,6 +45,8 @@ namespace VsQuest.Harmony.PlayerModelLib
             public Shape? Shape;
             public string[]? WillDeleteElements;
             public long Hash;
+            public Shape? BaseShape;
+            public string[]? BaseWillDeleteElements;
         }
 
         /// <summary>
@@ -363,16 +365,18 @@ namespace VsQuest.Harmony.PlayerModelLib
             // reads and writes.
             lock (cached)
             {
-                if (cached.Hash == invHash)
+                if (cached.Hash == invHash && ReferenceEquals(cached.BaseShape, entityShape)
+                    && cached.BaseWillDeleteElements != null && cached.BaseWillDeleteElements.SequenceEqual(willDeleteElements))
                 {
-                    // The cached shape is returned as is, flagged as cloned just like the miss
+                    // A copy of the cached shape is returned, flagged as cloned just like the miss
                     // path below.
-                    entityShape = cached.Shape!;
+                    entityShape = CloneShape(cached.Shape!);
                     willDeleteElements = cached.WillDeleteElements;
                     shapeIsCloned = true;
                     return false;
                 }
 
+                var inputShape = entityShape;
                 // Cloned first so the caller's base shape is never modified.
                 if (!shapeIsCloned)
                 {
@@ -414,9 +418,11 @@ namespace VsQuest.Harmony.PlayerModelLib
                     willDeleteElements = originalWillDelete ?? Array.Empty<string>();
                 }
 
-                cached.Shape = entityShape;
+                cached.Shape = CloneShape(entityShape);
                 cached.WillDeleteElements = willDeleteElements;
                 cached.Hash = invHash;
+                cached.BaseShape = inputShape;
+                cached.BaseWillDeleteElements = originalWillDelete;
             }
 
             return false;
