@@ -1,5 +1,6 @@
 using ArcanumLib.Common;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
@@ -27,6 +28,9 @@ namespace VsQuest
         /// <summary>WatchedAttributes key для момента окончания очистки эффекта.</summary>
         internal const string RegisteredUntilKey = "helddebuff:registereduntil";
 
+        // Entities whose removal callback was scheduled in the current server session.
+        private static readonly ConditionalWeakTable<EntityPlayer, object> ScheduledEntities = new ConditionalWeakTable<EntityPlayer, object>();
+
         /// <summary>
         /// Ленивая проверка истечения debuff'а: сравнение ElapsedMilliseconds
         /// с записанным «registereduntil» и снятие записей из EntityStats.
@@ -41,7 +45,7 @@ namespace VsQuest
             long until = playerEntity.WatchedAttributes.GetLongSafe(RegisteredUntilKey);
             if (until <= 0) return; // ничего не зарегистрировано — ничего чистить
             long now = playerEntity.World.ElapsedMilliseconds;
-            if (now < until) return; // ещё действует, ничего не пересчитываем
+            if (now < until && (playerEntity.World.Side != EnumAppSide.Server || ScheduledEntities.TryGetValue(playerEntity, out _))) return; // ещё действует, ничего не пересчитываем
 
             // This removes every known category rather than only the applied ones, because the
             // applied list is not stored on the player; a category missing from
@@ -185,19 +189,20 @@ namespace VsQuest
             // away. For example, with until at 10000 and now at 9500, 10500 is greater than 10000,
             // so it reschedules. While the item is held, the deadline keeps moving forward,
             // roughly every linger minus one second.
-            if (nowMs + 1000 > currentUntil)
+            if (nowMs + 1000 > currentUntil || !ScheduledEntities.TryGetValue(playerEntity, out _))
             {
+                ScheduledEntities.GetValue(playerEntity, _ => new object());
                 // The key is per entity and per StatKey, so a later call for the same player uses
                 // the same key as the earlier callback.
                 QuestDeferred.ScheduleCallback(
                     $"effect:{playerEntity.EntityId}:{StatKey}",
                     () =>
                     {
-                        // The lambda captures this call's debuffs list, so it removes only those
-                        // categories. Any other categories are left for TryClearExpired.
-                        foreach (var d in debuffs)
+                        // The callback removes every known category, since a later call may
+                        // have applied categories other than this call's debuffs list.
+                        foreach (string cat in KnownStatCategories)
                         {
-                            playerEntity.Stats.Remove(d.StatCategory, StatKey);
+                            playerEntity.Stats.Remove(cat, StatKey);
                         }
                         string uid = (playerEntity.Player as IServerPlayer)?.PlayerUID;
                         if (!string.IsNullOrEmpty(uid))
