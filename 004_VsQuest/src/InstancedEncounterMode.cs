@@ -727,6 +727,9 @@ namespace VsQuest
             startConfig = EncounterStartConfig.FromBlock(Block);
             InitializePassiveHud();
             InitializeMobPull();
+            // preserveDiet is not saved and has no admin field, so it always comes from the
+            // definition.
+            arenaPreserveDiet = host?.GetEncounterDefinition()?.mode?.arenaAnchor?.preserveDiet ?? arenaPreserveDiet;
             TryRegisterArenaAnchor();
         }
 
@@ -1238,9 +1241,9 @@ namespace VsQuest
                 {
                     data.isActive = runner.IsActive;
                     data.isOnCooldown = runner.IsOnCooldown;
-                    // The runner is assumed to have state here; a null State would throw.
-                    data.currentWave = runner.State!.currentWaveIndex;
-                    data.totalWaves = runner.State!.totalWaves;
+                    // A runner without state reports zero waves.
+                    data.currentWave = runner.State?.currentWaveIndex ?? 0;
+                    data.totalWaves = runner.State?.totalWaves ?? 0;
                 }
             }
 
