@@ -500,12 +500,14 @@ namespace VsQuest
             }
 
             long now = NowMs();
+            long prevDecayMs = node.GetLongSafe("decayMs", 0L);
+            bool expired = prevDecayMs > 0 && now - node.GetLongSafe("last", 0L) > prevDecayMs;
             node.SetLong("last", now);
             // Each add replaces the decay window with the latest caller's value and restarts the
             // decay timer for every stack held.
             node.SetLong("decayMs", decayMs);
 
-            int current = node.GetInt("count", 0);
+            int current = expired ? 0 : node.GetInt("count", 0);
             // No clamping: a negative amount can take the count below zero.
             int newCount = current + amount;
             node.SetInt("count", newCount);
