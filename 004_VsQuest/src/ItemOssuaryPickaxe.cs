@@ -242,6 +242,8 @@ namespace VsQuest
                 // through.
                 if (itemslot.Itemstack?.Collectible != this || IsBlunt(itemslot.Itemstack)) break;
 
+                if (!CanBreakExtra(world, player, pos)) continue;
+
                 // Each extra block costs its own charge; once charge runs out mid-sweep, the
                 // remaining blocks drop normally.
                 bool spent = turbo && TrySpendCharge(itemslot, player);
@@ -288,21 +290,24 @@ namespace VsQuest
             return positions;
         }
 
-        private void TryBreakExtra(IWorldAccessor world, Entity byEntity, IPlayer player, ItemSlot itemslot, BlockPos pos, float dropMul)
+        private bool CanBreakExtra(IWorldAccessor world, IPlayer player, BlockPos pos)
         {
             Block block = world.BlockAccessor.GetBlock(pos);
             // Skips air and highly replaceable blocks such as plants or liquids.
-            if (block == null || block.Id == 0 || block.Replaceable >= 6000) return;
+            if (block == null || block.Id == 0 || block.Replaceable >= 6000) return false;
             // Blocks with a block entity are never area-broken, which keeps containers and
             // machines out of the sweep.
-            if (world.BlockAccessor.GetBlockEntity(pos) != null) return;
+            if (world.BlockAccessor.GetBlockEntity(pos) != null) return false;
             // Only materials this tool has a mining speed for, and tiers it meets, are broken as
             // extras.
-            if (MiningSpeed == null || !MiningSpeed.ContainsKey(block.BlockMaterial)) return;
-            if (block.RequiredMiningTier > ToolTier) return;
+            if (MiningSpeed == null || !MiningSpeed.ContainsKey(block.BlockMaterial)) return false;
+            if (block.RequiredMiningTier > ToolTier) return false;
             // Land claims are respected per extra block.
-            if (!world.Claims.TryAccess(player, pos, EnumBlockAccessFlags.BuildOrBreak)) return;
+            return world.Claims.TryAccess(player, pos, EnumBlockAccessFlags.BuildOrBreak);
+        }
 
+        private void TryBreakExtra(IWorldAccessor world, Entity byEntity, IPlayer player, ItemSlot itemslot, BlockPos pos, float dropMul)
+        {
             world.BlockAccessor.BreakBlock(pos, player, dropMul);
             DamageItem(world, byEntity, itemslot, 1, true);
         }
