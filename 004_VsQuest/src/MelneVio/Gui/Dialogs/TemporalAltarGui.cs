@@ -18,7 +18,7 @@ namespace MelneVio.Gui.Dialogs
 {
     /// <summary>
     /// Panel for the temporal altar. It holds the latest AltarGuiSnapshot and rebuilds the whole
-    /// layout only when the active state flips. It closes itself once the player is more than 10
+    /// layout only when the active state, fuel system or localization domain changes. It closes itself once the player is more than 10
     /// blocks from the block centre.
     /// </summary>
     public class TemporalAltarGui : GuiDialogGeneric
@@ -86,12 +86,16 @@ namespace MelneVio.Gui.Dialogs
             // Read the old state before replacing _data, because that comparison decides whether
             // the layout is rebuilt.
             bool wasActive = _data?.IsActive ?? false;
+            bool hadFuel = _data?.HasFuelSystem ?? false;
+            var oldDomain = _data?.LocalizationDomain;
             _data = data;
             // While hidden, only store the data; Compose runs on the next open anyway.
             if (!IsOpened()) return;
-            // A full recompose is needed only when the toggle button label depends on IsActive.
+            // A full recompose is needed only when IsActive, HasFuelSystem or the localization
+            // domain changes, since the layout and labels depend on them.
             // All other values are read live by the dynamic draw callbacks.
-            if (wasActive != _data.IsActive) Compose();
+            if (wasActive != _data.IsActive || hadFuel != _data.HasFuelSystem
+                || !Equals(oldDomain, _data.LocalizationDomain)) Compose();
         }
 
         public override void OnGuiOpened()
