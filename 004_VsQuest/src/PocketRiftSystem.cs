@@ -84,8 +84,11 @@ namespace VsQuest
             var inv = Get(player.PlayerUID, System.Math.Max(1, slots));
             // The server inventory is opened for a player only once. Later opens just resend the
             // contents.
-            if (!player.InventoryManager.Inventories.ContainsKey(inv.InventoryID))
+            if (!player.InventoryManager.Inventories.TryGetValue(inv.InventoryID, out var cur) || cur != inv)
+            {
+                if (cur != null) player.InventoryManager.CloseInventory(cur);
                 player.InventoryManager.OpenInventory(inv);
+            }
 
             // The full contents go out on every open, so the client mirror is replaced rather than
             // patched.
@@ -154,12 +157,14 @@ namespace VsQuest
                 // inventory.
                 free.Itemstack = s.Itemstack.Clone();
                 free.MarkDirty();
+                s.Itemstack = null;
                 placed++;
             }
             Save(toUid, to);
-            // The source is cleared with empty bytes, so a second transfer from the same uid moves
-            // nothing.
-            sapi.WorldManager.SaveGame.StoreData(KeyPrefix + fromUid, System.Array.Empty<byte>());
+            // Stacks that were not placed stay in the source. Otherwise the source is cleared with
+            // empty bytes, so a second transfer from the same uid moves nothing.
+            if (from.Any(x => !x.Empty)) Save(fromUid, from);
+            else sapi.WorldManager.SaveGame.StoreData(KeyPrefix + fromUid, System.Array.Empty<byte>());
             // Dropping the source's live inventory keeps Get from handing out the old contents.
             open.Remove(fromUid);
             return placed;

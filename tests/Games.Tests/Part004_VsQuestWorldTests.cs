@@ -388,6 +388,28 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ADataTransferLeavesTheRiftStacksTheTargetHasNoRoomForInTheSourceRift()
+        {
+            var h = Hosts.Start();
+            h.OnServer(() => PocketRiftSystem.Server.Open(h.Player, 1));
+            h.Execute("tick 1");
+            h.Execute("hold brinevan:questtoken 3");
+            h.Execute("click slots 0");
+            var alt = JoinSecond(h);
+            h.OnServer(() =>
+            {
+                PocketRiftSystem.Server.Open(alt, 1);
+                var slot = alt.InventoryManager.Inventories["cyterexpocketrift-altuid"][0];
+                slot.Itemstack = new ItemStack(h.Server.GetItem(new AssetLocation("brinevan:questtoken")), 1);
+                slot.MarkDirty();
+            });
+            Assert.Contains("pocketrift: 0 stacks moved", h.Execute("/avq datatransfer Player1 Alt confirm"));
+            h.OnServer(() => PocketRiftSystem.Server.Open(h.Player, 1));
+            h.Execute("tick 1");
+            Assert.Contains("slots GuiElementItemSlotGrid \"slots 0: brinevan:questtoken x3\"", h.Execute("dialog"));
+        }
+
+        [Fact]
         public void GearPouchGivesOnePieceAndEmptiesWithShift()
         {
             var h = Hosts.Start();
