@@ -181,11 +181,11 @@ namespace VsQuest
 
     /// <summary>
     /// Multiplies a numeric player attribute by a constant, with optional max/min clamp.
-    /// Works on top-level attributes (Health, Hunger, MoveSpeed, ...) and on nested paths —
+    /// Works on numeric top-level attributes and on nested paths (e.g. "Health.currenthealth") —
     /// touches ONLY the attribute itself, never base max values.
     ///
     /// Args: stat, multiplier, [max], [min]
-    /// - stat       : attribute key. Top-level ("Health") or nested with dots
+    /// - stat       : attribute key of a number. Top-level or nested with dots
     ///                ("Health.currenthealth").
     /// - multiplier : float, culture-invariant (use "." as decimal separator in InvariantCulture).
     /// - max        : optional ceiling applied after multiplying.
@@ -224,7 +224,7 @@ namespace VsQuest
 
             string[] parts = path.Split('.');
 
-            // Top-level: "Health", "Hunger", "MoveSpeed", "Immunity", ...
+            // Top-level: a numeric key directly under the watched attributes.
             if (parts.Length == 1)
             {
                 MultiplyFloat(root, root, parts[0], multiplier, max, min, path);
@@ -255,6 +255,13 @@ namespace VsQuest
 
         private void MultiplyFloat(SyncedTreeAttribute rootTree, TreeAttribute leafTree, string key, float multiplier, float? max, float? min, string originalPath)
         {
+            // A key holding a subtree is not a number; leave the stored data untouched.
+            if (leafTree[key] is ITreeAttribute)
+            {
+                QuestLog.Warning("quests/quest-events", "[MultiplyPlayerStatAction] Stat path '{0}' is a subtree, not a number.", originalPath);
+                return;
+            }
+
             // A missing key reads as 0, so the product is 0 and only a min can lift it.
             float current = leafTree.GetFloat(key, 0f);
             float result = current * multiplier;
