@@ -146,7 +146,7 @@ namespace VsQuest
                             string bossKey = bossProp.Name;
                             // Counts that are not numbers become 0 and are ignored by the check
                             // below.
-                            int killCount = bossProp.Value.ValueKind == JsonValueKind.Number ? bossProp.Value.GetInt32() : 0;
+                            int killCount = bossProp.Value.ValueKind == JsonValueKind.Number && bossProp.Value.TryGetInt32(out var parsedCount) ? parsedCount : 0;
 
                             if (killCount <= 0) continue;
 
@@ -210,8 +210,8 @@ namespace VsQuest
         /// </summary>
         private static int GetIntProp(JsonElement obj, string name)
         {
-            if (obj.TryGetProperty(name, out var prop) && prop.ValueKind == JsonValueKind.Number)
-                return prop.GetInt32();
+            if (obj.TryGetProperty(name, out var prop) && prop.ValueKind == JsonValueKind.Number && prop.TryGetInt32(out var value))
+                return value;
             return 0;
         }
 
