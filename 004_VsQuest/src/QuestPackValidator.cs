@@ -142,7 +142,7 @@ namespace VsQuest
                     // The quest is kept for the second pass before the id check, so
                     // ValidateQuestObject sees it too and returns early on the empty id.
                     parsedQuests.Add((q, file));
-                    if (string.IsNullOrWhiteSpace(q.id))
+                    if (string.IsNullOrWhiteSpace(q?.id))
                     {
                         issues.Add(Issue(file, QuestPackSeverity.Error, "Q002", "Quest is missing 'id'"));
                         continue;
@@ -786,13 +786,17 @@ namespace VsQuest
         {
             // Non-numeric values would make Value<double?> throw; missing or null fields are
             // skipped.
-            var v = obj.Value<double?>(field);
+            double? v;
+            try { v = obj.Value<double?>(field); }
+            catch (Exception) { issues.Add(Issue(file, QuestPackSeverity.Warning, "E040", $"Encounter {where}: '{field}' should be a number > 0 (was {obj[field]})")); return; }
             if (v.HasValue && v.Value <= 0) issues.Add(Issue(file, QuestPackSeverity.Warning, "E040", $"Encounter {where}: '{field}' should be > 0 (was {v.Value})"));
         }
 
         static void CheckNonNegative(JObject obj, string field, string file, string where, List<QuestPackIssue> issues)
         {
-            var v = obj.Value<double?>(field);
+            double? v;
+            try { v = obj.Value<double?>(field); }
+            catch (Exception) { issues.Add(Issue(file, QuestPackSeverity.Warning, "E041", $"Encounter {where}: '{field}' should be a number >= 0 (was {obj[field]})")); return; }
             if (v.HasValue && v.Value < 0) issues.Add(Issue(file, QuestPackSeverity.Warning, "E041", $"Encounter {where}: '{field}' should be >= 0 (was {v.Value})"));
         }
 
