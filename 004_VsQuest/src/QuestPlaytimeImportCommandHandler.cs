@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using Vintagestory.API.Common;
@@ -124,7 +125,7 @@ namespace VsQuest
                     }
                     else if (prop.Value.ValueKind == JsonValueKind.String)
                     {
-                        if (double.TryParse(prop.Value.GetString(), out double hoursDouble))
+                        if (double.TryParse(prop.Value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double hoursDouble))
                             ms = (long)(hoursDouble * 3600000.0);
                     }
 
