@@ -128,7 +128,7 @@ namespace VsQuest
                     AbilityCode = resolved.AbilityType,
                     NameLangKey = resolved.NameLangKey,
                     DescriptionLangKey = resolved.DescriptionLangKey,
-                    CooldownSeconds = resolved.CooldownSeconds,
+                    CooldownSeconds = ResolveEffectiveCooldown(resolved.CooldownSeconds, cdMult),
                     CastTimeSeconds = resolved.CastTimeSec,
                     MaxCharges = resolved.Charges,
                     InitialCharges = resolved.Charges,
