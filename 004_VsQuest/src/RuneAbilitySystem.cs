@@ -431,6 +431,8 @@ namespace VsQuest
                 var p = kvp.Value;
                 if (p.Player?.Entity?.Alive != true)
                 {
+                    bool jumpDuringDead = p.Resolved != null && p.Resolved.Params.GetValueOrDefault("allowJumpDuringCast", 0f) > 0.5f;
+                    BroadcastCastEffect(p.PlayerUID, p.AbilityId, p.AbilityType, p.ParticleColor, "cancel", p.CastTimeSec, nameLangKey: p.NameLangKey, castStyle: p.CastStyle, allowJumpDuringCast: jumpDuringDead, iconAsset: p.Resolved?.IconAsset, resolved: p.Resolved);
                     completed.Add(kvp.Key);
                     continue;
                 }
