@@ -1933,7 +1933,7 @@ namespace VsQuest
 
         /// <summary>
         /// Server-side: player opens a rune case.
-        /// Deducts case-rune currency, picks a random reward and unlocks it; refunds if it was already owned.
+        /// Deducts case-rune currency, picks a random reward and unlocks or levels it; refunds if nothing was gained.
         /// Returns the result so the client can animate.
         /// </summary>
         public RuneCaseResult OpenCase(IServerPlayer player, string caseRuneId)
@@ -1981,7 +1981,8 @@ namespace VsQuest
             var rewardDef = GetDef(rewardId);
 
             // Award the reward
-            bool rewarded = !state.Unlocked.IsOwned(rewardId) && state.Unlock(rewardId);
+            bool rewardWasOwned = state.Unlocked.IsOwned(rewardId);
+            bool rewarded = state.AddLevel(rewardId, rewardDef);
 
             SetPlayerState(player, state);
             SyncToClient(player, state);
@@ -1990,7 +1991,7 @@ namespace VsQuest
             // second time.
             if (!rewarded)
             {
-                // Full refund — reward already owned, nothing gained
+                // Full refund — nothing gained
                 state.Unlocked.AddCurrency(caseRuneId, cost);
                 SetPlayerState(player, state);
                 SyncToClient(player, state);
@@ -2005,7 +2006,10 @@ namespace VsQuest
                 };
             }
 
-            FireRuneUnlocked(player, rewardDef);
+            if (rewardWasOwned)
+                FireRuneLeveled(player, rewardDef, state.GetLevel(rewardId));
+            else
+                FireRuneUnlocked(player, rewardDef);
 
             // Recalculate stats and refresh auras
             if (state.IsEquipped(rewardId))

@@ -33,6 +33,21 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void TheRuneCaseLevelsARewardShardThePlayerAlreadyOwns()
+        {
+            var h = Hosts.Start();
+            var runes = h.Sapi.ModLoader.GetModSystem<RuneSystem>();
+            h.Execute("/avq rune unlock ashen-core");
+            h.Execute("/avq rune unlock ember-shard");
+            h.Execute("/avq rune currency ashen-core 2");
+            h.Execute("/avq quest start brinevan:runevisit");
+            h.Execute("tick 1");
+            h.Execute("click open-case-btn");
+            h.Execute("tick 2");
+            Assert.Equal((2, 0), h.OnServer(() => (runes.GetPlayerState(h.Player).GetLevel("ember-shard"), runes.GetPlayerState(h.Player).Unlocked.GetCurrency("ashen-core"))));
+        }
+
+        [Fact]
         public void HeldDebuffShowsInTheStatusEffectHudUntilItLapses()
         {
             var h = Hosts.Start();
