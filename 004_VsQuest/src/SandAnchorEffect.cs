@@ -189,7 +189,7 @@ namespace VsQuest
                 // 1. Anchor Trap (DOT and Slow at anchor)
                 if (anchorTrapDps > 0f && anchorTrapRadius > 0f)
                 {
-                    float trapDmg = anchorTrapDps * (dt / 1000f);
+                    float trapDmg = anchorTrapDps * dt;
                     foreach (var entity in entities)
                     {
                         if (entity == player) continue;
@@ -497,7 +497,7 @@ namespace VsQuest
 
                 // Damage is scaled by the tick interval, so the total damage follows the
                 // configured damage per second.
-                float trailDmg = dps * (dt / 1000f);
+                float trailDmg = dps * dt;
                 foreach (var entity in sapi.World.GetEntitiesAround(pos, 2.5f, 2.5f))
                 {
                     // The caster is excluded by reference, so the trail never hurts the player who
