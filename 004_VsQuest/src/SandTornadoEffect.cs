@@ -69,9 +69,9 @@ namespace VsQuest
                     return;
                 }
 
-                // dt is treated as milliseconds here; at 3 blocks/s and a 100 ms tick the funnel
+                // dt is in seconds here; at 3 blocks/s and a 100 ms tick the funnel
                 // moves 0.3 blocks per tick.
-                double step = travelSpeed * dt / 1000.0;
+                double step = travelSpeed * dt;
                 double nx = pos.X + dir.X * step, nz = pos.Z + dir.Z * step;
                 var block = sapi.World.BlockAccessor.GetBlock(new BlockPos((int)nx, (int)(pos.Y + 0.5), (int)nz, player.Pos.Dimension));
                 bool blocked = block != null && block.BlockId != 0 && block.CollisionBoxes != null && block.CollisionBoxes.Length > 0;
