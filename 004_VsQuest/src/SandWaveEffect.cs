@@ -383,11 +383,11 @@ namespace VsQuest
                         var trailNearby = sapi.World.GetEntitiesAround(trailCenter, trailRadius, 2f);
                         foreach (var e in trailNearby)
                         {
+                            if (e == player) continue;
                             if (e is not EntityAgent ag || !ag.Alive) continue;
                             if (IsNpc(ag)) continue;
-                            // The trail filter does not exclude the caster, so a caster standing
-                            // in the trail is slowed as well; only the damage below checks for the
-                            // caster.
+                            // The trail filter excludes the caster, so a caster standing in the
+                            // trail is neither slowed nor damaged.
                             ApplySnare(sapi, ag, slowMult, slowDurationSec);
                             if (waveTrailDps > 0f && ag != player)
                             {
