@@ -109,9 +109,9 @@ namespace VsQuest
                 if (dist > 0.3)
                 {
                     dir.Normalize();
-                    // dt is in ms here, so speed is in blocks per second; clamping to dist
+                    // dt is in seconds here, so speed is in blocks per second; clamping to dist
                     // prevents overshoot.
-                    double step = Math.Min(spd * dt / 1000.0, dist);
+                    double step = Math.Min(spd * dt, dist);
                     pos.Add(dir.X * step, dir.Y * step, dir.Z * step);
                 }
                 StaffFx.Puff(sapi, pos, cloudRadius * 0.45, 0.8, color, Math.Max(2, (int)(5 * pi)), 0.28f, 0f, 0.04f);
