@@ -360,7 +360,7 @@ namespace VsQuest
             Vec3d casterPos = entity.Pos.XYZ;
             // Scales per-second damage by the tick's elapsed time, e.g. 10 dps over a 50 ms tick
             // deals 0.5.
-            float tickDamage = orbitAuraDps * (dt / 1000f);
+            float tickDamage = orbitAuraDps * dt;
             BossTargetingSystem.ForEachAgentAround(entity, orbitAuraRadius, agent =>
             {
                 if (agent == entity) return;
@@ -479,7 +479,7 @@ namespace VsQuest
                 }
 
                 // Damage tick
-                float tickDamage = dps * (dt / 1000f);
+                float tickDamage = dps * dt;
                 // The box scan is square; the distance check below trims it to a sphere.
                 var nearby = sapi.World.GetEntitiesAround(pos, radius, radius);
                 foreach (var e in nearby)
