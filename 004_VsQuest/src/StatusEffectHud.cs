@@ -591,7 +591,7 @@ namespace VsQuest
         {
             if (entry == null) return 1f;
             if (!entry.IsFadingOut) return 1f;
-            if (_fadeTimers.TryGetValue(entry.Id, out float remaining))
+            if (entry.Id != null && _fadeTimers.TryGetValue(entry.Id, out float remaining))
             {
                 return Math.Max(0f, Math.Min(1f, remaining / FadeOutSeconds));
             }
