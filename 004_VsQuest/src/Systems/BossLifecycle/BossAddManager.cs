@@ -267,7 +267,7 @@ namespace VsQuest.Systems.BossLifecycle
 
                 // The dimension is folded into Y. For example, dimension 1 at Y 110 gives 32878.
                 entity.Pos.SetPosWithDimension(new Vec3d(pos.X, pos.Y + dim * 32768.0, pos.Z));
-                entity.Pos.SetFrom(entity.Pos);
+                entity.ServerPos.SetFrom(entity.Pos);
 
                 sapi.World.SpawnEntity(entity);
 
