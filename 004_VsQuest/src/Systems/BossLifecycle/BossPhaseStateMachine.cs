@@ -168,7 +168,7 @@ namespace VsQuest.Systems.BossLifecycle
         public void Reset()
         {
             currentPhaseIndex = 0;
-            phaseStartMs = 0;
+            phaseStartMs = sapi?.World?.ElapsedMilliseconds ?? 0;
         }
 
         public void Dispose()
