@@ -98,7 +98,7 @@ namespace VsQuest.Systems.BossLifecycle
                 // Dimensions are stacked vertically, 32768 blocks each, so dimension 2 places Y at
                 // point.Y + 65536.
                 entity.Pos.SetPosWithDimension(new Vec3d(point.X, point.Y + dim * 32768.0, point.Z));
-                entity.Pos.SetFrom(entity.Pos);
+                entity.ServerPos.SetFrom(entity.Pos);
 
                 // Runs before SpawnEntity so the callback can set state the entity needs when it
                 // joins the world.
@@ -281,10 +281,12 @@ namespace VsQuest.Systems.BossLifecycle
             var qkey = purpose + "-" + bossKey;
             _activeKeys.Add(qkey);
 
-            // Converts the in-game total-hours delta to milliseconds at 3,600,000 ms per hour, so
-            // half an hour gives a 1,800,000 ms delay; the value is cast to int.
+            // Converts the in-game total-hours delta to real milliseconds using the calendar's
+            // speed of time; the value is capped to the int range.
             double delta = atHours - sapi.World.Calendar.TotalHours;
-            int delayMs = (int)(delta * 3600.0 * 1000.0);
+            double gameSecondsPerRealSecond = sapi.World.Calendar.SpeedOfTime * sapi.World.Calendar.CalendarSpeedMul;
+            double ms = delta * 3600.0 * 1000.0 / gameSecondsPerRealSecond;
+            int delayMs = ms >= int.MaxValue ? int.MaxValue : (ms > 0 ? (int)ms : 0);
             // Phases whose time has already passed run on the next deferred tick instead of being
             // dropped.
             if (delayMs < 0) delayMs = 0;
