@@ -153,8 +153,9 @@ private long _startRealTimeMs = 0;public Dictionary<string, float> DamageByPlaye
             CopyDictionary(other.InitialSaturationByPlayer, InitialSaturationByPlayer);
             CopyDictionary(other.LastKnownSaturationByPlayer, LastKnownSaturationByPlayer);
             CopyDictionary(other.LastDeathTimeByPlayer, LastDeathTimeByPlayer);
-            // LastPotionCountByPlayer is not copied here, so the target keeps its old values for
-            // it.
+            // LastPotionCountByPlayer is copied here as well, so the target does not keep its old
+            // values for it.
+            CopyDictionary(other.LastPotionCountByPlayer, LastPotionCountByPlayer);
             CopyDictionary(other.FinalResults, FinalResults);
 
             AbilityDamageByPlayer.Clear();
