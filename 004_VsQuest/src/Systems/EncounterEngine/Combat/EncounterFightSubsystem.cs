@@ -217,6 +217,14 @@ namespace VsQuest.Systems.EncounterEngine.Combat
                                         instance.Restore(persisted.session, persisted.rolledChallenges,
                                                          persisted.softResetted, persisted.challengeStatuses);
 
+                                        IEncounterBossEntry bossEntry = modeConfig.FindBoss(bossInfo.Value.bossKey);
+                                        challengeManager?.ConfigureInstance(instance, bossEntry, bossInfo.Value.variant);
+                                        challengeManager?.RegisterParticipant(instance, player.PlayerUID);
+                                        // Persisted statuses are imported after ConfigureInstance
+                                        // and RegisterParticipant, presumably so configuration
+                                        // does not overwrite them with defaults.
+                                        instance.StatusBoard.ImportFrom(persisted.challengeStatuses);
+
                                         // A fight restored as running whose boss is gone is
                                         // reconciled right away: either completed as a kill or
                                         // soft-reset.
@@ -227,14 +235,6 @@ namespace VsQuest.Systems.EncounterEngine.Combat
                                                         ReconcileStaleFightInstance(instance);
                                                 }
                                         }
-
-                                        IEncounterBossEntry bossEntry = modeConfig.FindBoss(bossInfo.Value.bossKey);
-                                        challengeManager?.ConfigureInstance(instance, bossEntry, bossInfo.Value.variant);
-                                        challengeManager?.RegisterParticipant(instance, player.PlayerUID);
-                                        // Persisted statuses are imported after ConfigureInstance
-                                        // and RegisterParticipant, presumably so configuration
-                                        // does not overwrite them with defaults.
-                                        instance.StatusBoard.ImportFrom(persisted.challengeStatuses);
                                 }
                         }
                         catch (Exception ex)
@@ -747,6 +747,13 @@ namespace VsQuest.Systems.EncounterEngine.Combat
                         }
                 }
 
+                private readonly HashSet<string> healingModifiedPlayers =
+                        new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                // The stat is saved with the player, so one left from before a restart is removed
+                // the first time this subsystem sees the player.
+                private readonly HashSet<string> healingSeenPlayers =
+                        new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
                 private void ApplyHealingModifier()
                 {
                         if (sapi == null) return;
@@ -773,9 +780,13 @@ namespace VsQuest.Systems.EncounterEngine.Combat
                         {
                                 if (player?.Entity == null) continue;
                                 if (mult < 0.999f && participantUids.Contains(player.PlayerUID))
+                                {
                                         player.Entity.Stats.Set("healingeffectiveness", "trialmod", mult - 1f, true);
-                                else
+                                        healingModifiedPlayers.Add(player.PlayerUID);
+                                }
+                                else if (healingModifiedPlayers.Remove(player.PlayerUID) || !healingSeenPlayers.Contains(player.PlayerUID))
                                         player.Entity.Stats.Remove("healingeffectiveness", "trialmod");
+                                healingSeenPlayers.Add(player.PlayerUID);
                         }
                 }
 
@@ -832,6 +843,11 @@ namespace VsQuest.Systems.EncounterEngine.Combat
 
                 public void Dispose()
                 {
+                        foreach (var player in QuestOnlinePlayers.All)
+                        {
+                                if (player?.Entity != null && healingModifiedPlayers.Remove(player.PlayerUID))
+                                        player.Entity.Stats.Remove("healingeffectiveness", "trialmod");
+                        }
                         DisposeQuestLifecycleBridge();
                         DisposeHud();
                         challengeManager = null;
