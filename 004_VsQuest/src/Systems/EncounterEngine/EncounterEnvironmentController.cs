@@ -83,6 +83,7 @@ namespace VsQuest.Systems.EncounterEngine
         private long particleTickId;
         private long ambientSoundCallbackId;
         private string previousWeatherPattern;
+        private bool weatherOverridden;
         private bool active;
         private bool disposed;
         private readonly ParticleEffectBuilder particleBuilder = new ParticleEffectBuilder();
@@ -119,9 +120,10 @@ namespace VsQuest.Systems.EncounterEngine
                 try
                 {
                     // Saves the current pattern so Stop can put it back. If the world has no
-                    // pattern set, there is nothing to restore.
+                    // pattern set, Stop removes the key again.
                     previousWeatherPattern = sapi.World.Config.GetString("weatherPattern", null);
                     sapi.World.Config.SetString("weatherPattern", config.weatherPatternCode);
+                    weatherOverridden = true;
                 }
                 catch (Exception ex)
                 {
@@ -153,11 +155,14 @@ namespace VsQuest.Systems.EncounterEngine
             active = false;
 
             // Restore weather
-            if (config?.restoreWeatherOnEnd == true && !string.IsNullOrWhiteSpace(previousWeatherPattern))
+            if (config?.restoreWeatherOnEnd == true && weatherOverridden)
             {
                 try
                 {
-                    sapi.World.Config.SetString("weatherPattern", previousWeatherPattern);
+                    if (previousWeatherPattern == null)
+                        sapi.World.Config.RemoveAttribute("weatherPattern");
+                    else
+                        sapi.World.Config.SetString("weatherPattern", previousWeatherPattern);
                 }
                 catch (Exception ex)
                 {
@@ -165,6 +170,7 @@ namespace VsQuest.Systems.EncounterEngine
                 }
 
                 previousWeatherPattern = null;
+                weatherOverridden = false;
             }
 
             // Stop particles
