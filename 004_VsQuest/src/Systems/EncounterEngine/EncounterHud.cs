@@ -96,9 +96,9 @@ public class EncounterHud : HudDialog<EncounterHudSnapshot, EncounterDefinition,
         capi.World.PlaySoundAt(
             new Vintagestory.API.Common.AssetLocation("game:sounds/tick.ogg"),
             capi.World.Player.Entity,
-            null, false,
-            0.6f,
-            intensity
+            null,
+            intensity,
+            volume: 0.6f
         );
     }
 
