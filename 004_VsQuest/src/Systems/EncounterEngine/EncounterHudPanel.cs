@@ -420,7 +420,7 @@ namespace VsQuest.Systems.EncounterEngine
             var plPos = hudDef?.playerBoardPosition?.ToLowerInvariant();
             // plPos is already lowercase, so the case-insensitive compare only guards against
             // culture differences.
-            bool isSideBySide = hasPlayers && string.Equals(plPos, "right", StringComparison.OrdinalIgnoreCase);
+            bool isSideBySide = hasPlayers && elements != null && elements.Count > 0 && string.Equals(plPos, "right", StringComparison.OrdinalIgnoreCase);
 
             double finalW = panelW;
             double finalH = pad + hdrH + elemH + pad;
@@ -445,9 +445,11 @@ namespace VsQuest.Systems.EncounterEngine
                         // 150: totalW 378, spare 222, one extra, so 2 columns and width 528.
                         int maxExtraCols = (int)(remainingW / Math.Max(1, colW));
                         int playerCols = Math.Min(playerCount, 1 + maxExtraCols);
+                        playerCols = Math.Min(playerCols, Math.Max(1, layout.playerBoardMaxColumns ?? 2));
                         playerCols = Math.Max(1, playerCols);
                         playerBlockW = playerCols * colW;
                         finalW = Math.Max(panelW, pad * 2 + playerMinW + gap + playerBlockW);
+                        playerCols = Math.Min(playerCols, Math.Max(1, (int)((finalW - pad * 2) * 0.45 / Math.Max(1, colW))));
                         int plRows = (int)Math.Ceiling(playerCount / (double)playerCols);
                         double playerBlockH = plRows * plRowH;
                         // Height takes the taller of the element column and the player block, with
