@@ -2016,7 +2016,7 @@ public class EncounterRunner : IDisposable
         MarkStarters();
 
         // Sync cached references
-        if (!string.IsNullOrWhiteSpace(state.difficultyId) && definition.difficulties.TryGetValue(state.difficultyId, out var diff))
+        if (!string.IsNullOrWhiteSpace(state.difficultyId) && definition.difficulties != null && definition.difficulties.TryGetValue(state.difficultyId, out var diff))
         {
             currentDifficulty = diff;
         }
@@ -2950,11 +2950,11 @@ public class EncounterRunner : IDisposable
 
         // Steps one chunk (32 blocks) at a time across the cube around the anchor; points are then
         // filtered by true 3D distance.
-        for (int cx = anchorPos.X - chunkScanRadius; cx <= anchorPos.X + chunkScanRadius; cx += chunkSize)
+        for (int cx = (anchorPos.X - chunkScanRadius) & ~(chunkSize - 1); cx <= anchorPos.X + chunkScanRadius; cx += chunkSize)
         {
-            for (int cy = anchorPos.Y - chunkScanRadius; cy <= anchorPos.Y + chunkScanRadius; cy += chunkSize)
+            for (int cy = (anchorPos.Y - chunkScanRadius) & ~(chunkSize - 1); cy <= anchorPos.Y + chunkScanRadius; cy += chunkSize)
             {
-                for (int cz = anchorPos.Z - chunkScanRadius; cz <= anchorPos.Z + chunkScanRadius; cz += chunkSize)
+                for (int cz = (anchorPos.Z - chunkScanRadius) & ~(chunkSize - 1); cz <= anchorPos.Z + chunkScanRadius; cz += chunkSize)
                 {
                     var chunk = ba.GetChunkAtBlockPos(new BlockPos(cx, cy, cz, dim));
                     if (chunk == null) continue;
@@ -3123,9 +3123,9 @@ public class EncounterRunner : IDisposable
             if (reward == null || string.IsNullOrWhiteSpace(reward.itemCode)) continue;
 
             var stack = ResolveItemStack(reward.itemCode, reward.amount);
-            if (stack != null)
+            if (stack != null && !player.Entity.TryGiveItemStack(stack))
             {
-                player.Entity.TryGiveItemStack(stack);
+                sapi.World.SpawnItemEntity(stack, player.Entity.Pos.XYZ);
             }
         }
     }
