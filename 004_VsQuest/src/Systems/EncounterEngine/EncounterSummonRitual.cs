@@ -292,6 +292,13 @@ namespace VsQuest.Systems.EncounterEngine
 
         private void CompleteRitual()
         {
+            // The cost is checked again at completion, so items moved away while channeling cancel it.
+            var ritualPlayer = QuestOnlinePlayers.GetByUid(channelingPlayerUid);
+            if (ritualPlayer != null ? !HasRequiredItems(ritualPlayer) : config.requiredItems?.Count > 0)
+            {
+                Cancel("missing_items");
+                return;
+            }
             // Cleared first so ForceComplete or a further tick cannot complete the ritual twice.
             active = false;
 
