@@ -2548,7 +2548,7 @@ public class EncounterRunner : IDisposable
                 pos.Y + dim * 32768,
                 pos.Z
             ));
-            entity.Pos.SetFrom(entity.Pos);
+            entity.ServerPos.SetFrom(entity.Pos);
             if (ignoreForWaveClear && entity.WatchedAttributes != null)
                 entity.SetAndMarkDirty(IgnoreWaveClearKey, true);
 
@@ -2649,7 +2649,7 @@ public class EncounterRunner : IDisposable
                 pos.Y + dim * 32768,
                 pos.Z
             ));
-            entity.Pos.SetFrom(entity.Pos);
+            entity.ServerPos.SetFrom(entity.Pos);
 
             sapi.World.SpawnEntity(entity);
             EncounterAttrWriter.SetKillActionTargetId(entity, bossEntry.bossKey);
@@ -2735,7 +2735,7 @@ public class EncounterRunner : IDisposable
                 pos.Y + dim * 32768,
                 pos.Z
             ));
-            entity.Pos.SetFrom(entity.Pos);
+            entity.ServerPos.SetFrom(entity.Pos);
 
             sapi.World.SpawnEntity(entity);
             EncounterAttrWriter.SetKillActionTargetId(entity, bossEntry.bossKey);

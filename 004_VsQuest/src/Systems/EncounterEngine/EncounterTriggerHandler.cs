@@ -383,9 +383,9 @@ namespace VsQuest.Systems.EncounterEngine
 
                 // The dimension is encoded in Y as dim * 32768. For example, dim 1 at y 65 gives
                 // 32833.
-                entity.Pos.SetPosWithDimension(new Vec3d(pos.X, pos.Y + (dim * 32768d), pos.Z));
-                // Copies Pos onto itself.
-                entity.Pos.SetFrom(entity.Pos);
+                entity.ServerPos.SetPosWithDimension(new Vec3d(pos.X, pos.Y + (dim * 32768d), pos.Z));
+                // Copies the server position onto Pos.
+                entity.Pos.SetFrom(entity.ServerPos);
                 sapi.World.SpawnEntity(entity);
 
                 if (entity.WatchedAttributes != null)
@@ -429,8 +429,8 @@ namespace VsQuest.Systems.EncounterEngine
                 var bossEntity = sapi.World.ClassRegistry.CreateEntity(entityType);
                 if (bossEntity == null) return;
 
-                bossEntity.Pos.SetPosWithDimension(new Vec3d(pos.X, pos.Y + (dim * 32768d), pos.Z));
-                bossEntity.Pos.SetFrom(bossEntity.Pos);
+                bossEntity.ServerPos.SetPosWithDimension(new Vec3d(pos.X, pos.Y + (dim * 32768d), pos.Z));
+                bossEntity.Pos.SetFrom(bossEntity.ServerPos);
                 sapi.World.SpawnEntity(bossEntity);
 
                 if (bossEntity.WatchedAttributes != null)
