@@ -328,6 +328,19 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void TwoPlayersOpeningTheLootChestDuringItsEffectBothGetTheirLoot()
+        {
+            var h = Hosts.Start();
+            string at = Near(h, 2);
+            h.Execute("place brinevan:lootchest " + at);
+            h.Execute("join Rival");
+            h.Execute("use " + at);
+            h.Execute("as Rival use " + at);
+            h.Tick(30);
+            Assert.Equal(2, Count(h, "brinevan:questtoken"));
+        }
+
+        [Fact]
         public void AnAdminSneakUseOpensTheLootChestConfigAndASavedConfigChangesTheLoot()
         {
             var h = Hosts.Start();

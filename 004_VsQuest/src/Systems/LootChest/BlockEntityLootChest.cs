@@ -363,9 +363,9 @@ namespace VsQuest.Systems.LootChest
             base.Initialize(api);
             InitializeAnimation(api);
 
-            // The tick listener is registered only if the config already holds a positive effect
+            // The tick listener is registered here only if the config already holds a positive effect
             // duration when the entity initializes. The delayed loot path in TryOpen depends on
-            // this listener to run.
+            // this listener to run, so TryOpen registers it when it is missing.
             if (api.IsServer() && config.effect?.durationSeconds > 0)
             {
                 effectTickId = RegisterGameTickListener(OnEffectTick, 100, 0);
@@ -826,11 +826,13 @@ namespace VsQuest.Systems.LootChest
             // granted later from OnEffectTick. Only the opening player receives the effect packet.
             if (config.effect != null && config.effect.durationSeconds > 0)
             {
-                // This holds a single pending player. A second open during the effect replaces the
-                // first player, and the timer restarts from zero.
+                // This holds a single pending player. A second open during the effect grants the
+                // first player's loot at once, then replaces them, and the timer restarts from zero.
+                if (pendingLootPlayer != null) GrantLoot(pendingLootPlayer);
                 pendingLootPlayer = byPlayer;
                 effectElapsed = 0f;
                 effectDuration = config.effect.durationSeconds;
+                if (effectTickId == 0) effectTickId = RegisterGameTickListener(OnEffectTick, 100, 0);
                 sapi.Network.SendBlockEntityPacket(sp, Pos, PacketOpenEffect, Array.Empty<byte>());
             }
             else
