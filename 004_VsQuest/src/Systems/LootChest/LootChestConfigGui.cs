@@ -254,9 +254,11 @@ namespace VsQuest.Systems.LootChest
 
         public void UpdateFromServer(LootChestConfig cfg)
         {
-            // Before Compose has run there are no controls to fill. Config is then left unchanged,
+            // Before Compose has run there are no controls to fill. Config is then only stored,
             // and Compose later applies it from its last line.
-            if (cfg == null || SingleComposer == null) return;
+            if (cfg == null) return;
+            Config = cfg;
+            if (SingleComposer == null) return;
             // This stays true only for the synchronous body below. Control callbacks fired by
             // SetValue see it set and do not act.
             updating = true;
