@@ -79,11 +79,15 @@ namespace VsQuest.Systems.Migration
                 if (player.Entity.WatchedAttributes.GetBool(flagKey, false)) continue;
 
                 // The flag is set only when every action succeeded, so a migration with any
-                // failing or unregistered action runs all its actions again on the next join,
-                // including those that already worked.
+                // failing or unregistered action runs again on the next join; each action that
+                // worked is marked by its own flag and is not run again.
                 bool allOk = true;
+                int actionIndex = -1;
                 foreach (var a in m.actions)
                 {
+                    actionIndex++;
+                    string actionFlagKey = flagKey + ":action:" + actionIndex;
+                    if (player.Entity.WatchedAttributes.GetBool(actionFlagKey, false)) continue;
                     if (string.IsNullOrWhiteSpace(a.id)) { allOk = false; continue; }
                     if (!registry.TryGetValue(a.id, out var action))
                     {
@@ -95,6 +99,8 @@ namespace VsQuest.Systems.Migration
                     {
                         // A null quest is passed because the action runs outside any active quest.
                         action.Execute(sapi, null, player, a.args ?? System.Array.Empty<string>());
+                        player.Entity.WatchedAttributes.SetBool(actionFlagKey, true);
+                        player.Entity.WatchedAttributes.MarkPathDirty(actionFlagKey);
                         QuestLog.Important("players/player-rewards","[QuestMigrationService] Executed action '{0}' for {1} (migration '{2}' for quest {3})", a.id, player.PlayerName, m.id, m.questId);
                     }
                     catch (Exception ex)
