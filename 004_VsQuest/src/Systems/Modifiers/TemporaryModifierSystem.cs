@@ -148,6 +148,9 @@ public class TemporaryModifierSystem
 
         if (byKey.ContainsKey(def.Key))
         {
+            var index = definitions.IndexOf(byKey[def.Key]);
+            if (index >= 0) definitions[index] = def;
+            else definitions.Add(def);
             byKey[def.Key] = def;
         }
         else
