@@ -81,9 +81,9 @@ namespace VsQuest.Systems.ProceduralBounty
 
             // Try to resolve the longest known encounter key prefix first.
             var parts = encounterKey.Split(':');
-            // A key with no colon returns here, before the fallback below, even if it names a
-            // known encounter.
-            if (parts.Length < 2) return false;
+            // A key with no colon returns here unless it names a known encounter, which the
+            // fallback below resolves.
+            if (parts.Length < 2 && runner.GetDefinition(encounterKey) == null) return false;
 
             // For "a:b:hard", this first tries encounter "a:b" with difficulty "hard". It then
             // tries "a" with difficulty "b", dropping "hard".
