@@ -249,8 +249,8 @@ public class BountyGeneratorService
 
                 contract.Kind = kind;
                 contract.Demand = RollDemand(demandRange, rarity, kind, target, validationTarget);
-                // A TargetCode already set on the contract is kept instead of finalTag.
-                contract.TargetCode = contract.TargetCode ?? finalTag;
+                // The validated pool target replaces any TargetCode already set on the contract.
+                contract.TargetCode = finalTag;
                 contract.TargetName = target.TargetName;
                 contract.TargetTag = finalTagName;
                 contract.RewardMultiplier = Math.Max(0.1, target.RewardMultiplier);
