@@ -381,7 +381,7 @@ public class BountySystem : ModSystem, IQuestModule
         encounterTracker?.Dispose();
         questCompletedSub?.Dispose();
         questCompletedSub = null;
-        lifecycleService?.Save();
+        if (!firstTick) lifecycleService?.Save();
         base.Dispose();
     }
 }
