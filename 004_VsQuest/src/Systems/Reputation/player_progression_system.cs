@@ -512,13 +512,13 @@ namespace VsQuest.Systems.Reputation
         private static void DeduplicateGlobalRecords(List<GlobalRecord> list)
         {
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            // Walks backwards so RemoveAt never shifts entries not yet visited. The first
+            // Walks forwards and steps the index back after each RemoveAt so no entry is skipped. The first
             // (best-sorted) entry per uid survives, because later duplicates of a uid already seen
             // are removed.
-            for (int i = list.Count - 1; i >= 0; i--)
+            for (int i = 0; i < list.Count; i++)
             {
                 if (!seen.Add(list[i].playerUid))
-                    list.RemoveAt(i);
+                    list.RemoveAt(i--);
             }
         }
 
