@@ -180,7 +180,10 @@ namespace VsQuest.Systems.SeasonalEvents
                 windowState.TryGetValue(ev.id, out var wasOpen);
                 if (wasOpen && !nowOpen)
                 {
-                    FinishEvent(ev);
+                    // An event already finished by hand while its window was open is not
+                    // wrapped up again at the close.
+                    if (!windowState.Remove(ev.id + "|finished"))
+                        FinishEvent(ev);
 
                     // An event that was forced on goes back to following the calendar once its
                     // window has closed.
@@ -582,8 +585,10 @@ namespace VsQuest.Systems.SeasonalEvents
                         {
                             var ev = SeasonalEventCalendar.Get((string)args[0]);
                             if (ev == null) return TextCommandResult.Error("Unknown event.");
-                            // windowState is left as it is, so if the window is still open, its
-                            // calendar close later runs the wrap-up a second time.
+                            // If the window is still open, a marker in windowState keeps its
+                            // calendar close from running the wrap-up a second time.
+                            if (SeasonalEventCalendar.IsInCalendarWindow(ev.id))
+                                windowState[ev.id + "|finished"] = true;
                             FinishEvent(ev);
                             return TextCommandResult.Success("'" + ev.id + "' finished: prizes queued, currencies converted/reset.");
                         })
