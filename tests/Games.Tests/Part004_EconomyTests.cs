@@ -76,6 +76,21 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ACaseLeftOpeningAtQuitGivesItsItemAtTheNextLogin()
+        {
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+            var h = Host.Start(dataPath: data);
+            SpawnShopkeeper(h);
+            h.Execute("/avq cur add Player1 gold 10");
+            h.Execute("/avq quest start brinevan:shopvisit");
+            Assert.Contains("[dialog opened] CaseOpenAnimationGui", h.Execute("click buy-case:warden") + h.Execute("click confirm-buy"));
+            h.Stop();
+            h = Host.Start(dataPath: data);
+            h.Tick(5);
+            Assert.Equal(1, Count(h, "brinevan:questtoken"));
+        }
+
+        [Fact]
         public void PrivateShopCommandsListShowAndReloadTheConfiguredShops()
         {
             var h = Hosts.Start();

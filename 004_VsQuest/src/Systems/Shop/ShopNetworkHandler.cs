@@ -1230,7 +1230,10 @@ namespace VsQuest.Systems.Shop
                     };
                     int len = reader.ReadInt32();
                     if (len >= 0)
+                    {
                         reward.Stack = new ItemStack(reader.ReadBytes(len));
+                        reward.Stack.ResolveBlockOrItem(sapi!.World);
+                    }
                     rewards.Add(reward);
                 }
             }
