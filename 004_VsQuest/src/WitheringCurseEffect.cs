@@ -66,7 +66,7 @@ namespace VsQuest
                 {
                     var c = kvp.Value;
                     if (c.Agent == null || !c.Agent.Alive) { dead.Add(c); continue; }
-                    if (n >= c.EndMs) { expired.Add(kvp.Key); continue; }
+                    if (n >= c.EndMs) { c.Agent.Stats?.Remove("walkspeed", "vsquest:witheringslow"); expired.Add(kvp.Key); continue; }
                     // damage is applied per 500 ms tick regardless of dt, so 1.2 means 2.4 per
                     // second.
                     AbilityDamage.Hit(c.Agent, DamageHelper.CreatePlayer(player, EnumDamageType.PiercingAttack, true), damage);
