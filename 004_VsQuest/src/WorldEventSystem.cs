@@ -259,11 +259,13 @@ namespace VsQuest
         private void StartCascadeEvent(WorldEventDefinition def, string sourceEventId, double nowHours)
         {
             // This path sets state directly instead of calling StartEvent. It does not mark
-            // schedules, start phases, run onStart quest hooks or publish the started hook. Phased
-            // cascade targets therefore run with currentPhaseIndex -1.
+            // schedules, run onStart quest hooks or publish the started hook.
             state.ActiveEvent = def;
             state.ActiveEventStartHours = nowHours;
             stateDirty = true;
+
+            // Initialize phases if this event has them
+            StartPhases(nowHours);
 
             // Safe to call when a listener is already registered; StartEffectTick returns early in
             // that case.
@@ -342,7 +344,7 @@ namespace VsQuest
             if (!state.PreventionProgress.ContainsKey(questId))
                 state.PreventionProgress[questId] = 0;
             // Every call counts, including repeat completions by the same player. The counter is
-            // global per quest id and is never reset except by the reset command.
+            // global per quest id and is reset when it prevents an event end or by the reset command.
             state.PreventionProgress[questId]++;
             stateDirty = true;
 
@@ -1215,7 +1217,7 @@ namespace VsQuest
 
             // Remove the world flag
             var flagsToRemove = state.WorldFlags.Keys
-                .Where(k => k.Contains(consequence.target))
+                .Where(k => k == consequence.target || k.EndsWith(":" + consequence.target))
                 .ToList();
             foreach (var key in flagsToRemove)
                 state.WorldFlags.Remove(key);
@@ -1683,8 +1685,7 @@ namespace VsQuest
             bool wasPrevented = false;
             string preventedByQuestId = null;
             // The first preventable quest whose global counter reached the threshold marks the
-            // event as prevented. The counter is never reset, so this stays true on every later
-            // end of the event.
+            // event as prevented. That counter is then reset, so later ends need new progress.
             if (def.preventableByQuests != null)
             {
                 foreach (var questId in def.preventableByQuests)
@@ -1694,6 +1695,7 @@ namespace VsQuest
                     {
                         wasPrevented = true;
                         preventedByQuestId = questId;
+                        state.PreventionProgress[questId] = 0;
                         break;
                     }
                 }
@@ -1885,13 +1887,12 @@ namespace VsQuest
             // Format: spawnmobs:<entityCode>:<min>:<max>
             if (parts.Length < 4) return;
 
-            // Only parts[1] is read, so a domain-qualified code like "game:shiver-corrupt" splits
-            // into two parts. With the built-in string, parts[1] is "game" and the counts come
-            // from parts[2] and parts[3].
-            string entityCode = parts[1];
+            // The last two parts are the counts and everything between is the entity code, so a
+            // domain-qualified code like "game:shiver-corrupt" is rejoined.
+            string entityCode = string.Join(":", parts, 1, parts.Length - 3);
             // Unparsable counts fall back to 1, and max falls back to min.
-            if (!int.TryParse(parts[2], out int min)) min = 1;
-            if (!int.TryParse(parts[3], out int max)) max = min;
+            if (!int.TryParse(parts[parts.Length - 2], out int min)) min = 1;
+            if (!int.TryParse(parts[parts.Length - 1], out int max)) max = min;
 
             // Only spawn occasionally (throttle to avoid entity flood)
             if (sapi.World.Rand.NextDouble() > 0.3) return;
@@ -2303,10 +2304,10 @@ namespace VsQuest
                     var successDef = eventDefinitions.FirstOrDefault(e => e.eventId == tracker.SuccessEventId);
                     if (successDef != null)
                     {
+                        // An active event is ended through its normal end path first. Depth
+                        // resets because this starts a new chain.
+                        if (state.ActiveEvent != null) EndActiveEvent();
                         currentCascadeDepth = 0;
-                        // The success event starts even if another event is active, replacing it
-                        // without running its end path. Depth resets because this starts a new
-                        // chain.
                         StartEvent(successDef, sapi.World.Calendar.TotalHours);
                     }
                 }
@@ -2349,9 +2350,10 @@ namespace VsQuest
                     var failureDef = eventDefinitions.FirstOrDefault(e => e.eventId == tracker.FailureEventId);
                     if (failureDef != null)
                     {
-                        // The failure event is started directly as a new chain, without ending an
-                        // active event. Pending cascades are left as they are and may still fire
+                        // The failure event is started as a new chain after ending any active
+                        // event. Pending cascades are left as they are and may still fire
                         // later.
+                        if (state.ActiveEvent != null) EndActiveEvent();
                         currentCascadeDepth = 0;
                         StartEvent(failureDef, sapi.World.Calendar.TotalHours);
                     }
@@ -2729,9 +2731,20 @@ namespace VsQuest
         /// </summary>
         private void TickPhases(double nowHours)
         {
-            // A negative index, for example after a restart or on cascade events started without
-            // StartPhases, means phases never advance, so the event cannot end by time.
-            if (!HasActivePhases || currentPhaseIndex < 0) return;
+            if (!HasActivePhases) return;
+            // A negative index, for example after a restart, resumes from the first phase, timed
+            // from the event start; phases already over are passed without entering them again.
+            if (currentPhaseIndex < 0)
+            {
+                currentPhaseIndex = 0;
+                currentPhaseStartHours = state.ActiveEventStartHours;
+                while (currentPhaseIndex < state.ActiveEvent.phases.Length - 1 && state.ActiveEvent.phases[currentPhaseIndex] is { } over
+                       && (nowHours - currentPhaseStartHours) * 60.0 >= over.durationMinutes)
+                {
+                    currentPhaseStartHours += over.durationMinutes / 60.0;
+                    currentPhaseIndex++;
+                }
+            }
 
             var phase = state.ActiveEvent.phases[currentPhaseIndex];
             // A null phase entry stops the timer for good; the event stays on that index.
