@@ -141,7 +141,9 @@ public class BlockEntityCableExtruder : BlockEntityOpenableContainer
             throw new InvalidOperationException("Invalid cable extruder work setting.");
         displayMaximum = maximum;
         var work = tree.GetDouble("extruderWork");
-        var localMaximum = Maximum;
+        var localMaximum = world.Side != EnumAppSide.Client
+            ? world.Api?.ModLoader?.GetModSystem<GondolaCableCarModSystem>()?.Config.CableExtruderWorkPerSpool ?? 30
+            : maximum;
         // Rescale the saved work when the local work setting differs.
         Process.Restore(
             localMaximum == maximum ? work : work / maximum * localMaximum,
