@@ -229,10 +229,17 @@ internal static class CabinAssemblyShape
 
     private static void Translate(ShapeElement element, double x, double y, double z)
     {
-        // Groups pass the shift down to their leaves only. A group's own box and pivot stay where
-        // they are, so only the leaves' positions change.
+        // Groups pass the shift down to their leaves and move their own pivot with them. A group's
+        // own box stays where it is.
         if (element.Children is { Length: > 0 })
         {
+            if (element.RotationOrigin != null)
+            {
+                for (int i = 0; i < 3; ++i)
+                {
+                    element.RotationOrigin[i] += i == 0 ? x : i == 1 ? y : z;
+                }
+            }
             foreach (ShapeElement child in element.Children)
             {
                 Translate(child, x, y, z);
