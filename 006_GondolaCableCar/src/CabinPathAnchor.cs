@@ -59,7 +59,7 @@ internal readonly record struct CabinPathAnchor(string From, string To, double F
         if (!route.Cabin.Exists) return false;
         // The exact stop is copied back before the path check, so it survives even when the path
         // cannot be rebuilt.
-        if (Location.SupportedBy(route)) route.Cabin.StoppedLocation = Location.Copy();
+        if (Location?.SupportedBy(route) == true) route.Cabin.StoppedLocation = Location.Copy();
         if (!RouteTopology.TryBuildOrderedPath(route, config,
             out var path, out _, out _) || path == null)
         {
