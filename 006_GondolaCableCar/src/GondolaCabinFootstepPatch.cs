@@ -7,9 +7,9 @@ using Vintagestory.API.MathTools;
 namespace GondolaCableCar;
 
 /// <summary>
-/// Runs after every player tick on both sides; the body decides whether a cabin footstep is due.
+/// Runs after every player step sound on both sides; the body decides whether a cabin footstep is due.
 /// </summary>
-[HarmonyPatch(typeof(EntityPlayer), nameof(EntityPlayer.OnGameTick))]
+[HarmonyPatch(typeof(EntityPlayer), nameof(EntityPlayer.PlayStepSound))]
 internal static class GondolaCabinFootstepPatch
 {
     internal static void Postfix(EntityPlayer __instance, IPlayer player, bool playingInsideSound)

@@ -29,6 +29,9 @@ namespace Vintagestory.API.Common
             var slot = Player?.InventoryManager?.ActiveHotbarSlot;
             if (Controls.HandUse == EnumHandInteract.None && slot?.Itemstack != null) slot.Itemstack.Collectible?.OnHeldIdle(slot, this);
         }
+        /// <summary>Plays the step sound of the block under the player (a Harmony target; the stand-in plays none).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void PlayStepSound(IPlayer player, bool playingInsideSound) { }
         public override byte[] LightHsv
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
