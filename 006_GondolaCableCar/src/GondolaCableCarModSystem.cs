@@ -497,6 +497,7 @@ namespace GondolaCableCar
         private static GondolaCableCarConfig LoadConfig(ICoreAPI api)
         {
             GondolaCableCarConfig loaded;
+            bool loadFailed = false;
             try
             {
                 // A null result means no file exists, which is different from a parse error
@@ -509,6 +510,7 @@ namespace GondolaCableCar
             {
                 api.Logger.Warning("[GondolaCableCar] Could not load config, using defaults: {0}", exception.Message);
                 loaded = new GondolaCableCarConfig();
+                loadFailed = true;
             }
 
             // Version-1 files get these fields reset to the newer defaults, even ones the user
@@ -534,7 +536,7 @@ namespace GondolaCableCar
             loaded.Normalize();
             // Only the server writes back, under the current file name, so the older file name is
             // never written again.
-            if (api.Side == EnumAppSide.Server)
+            if (api.Side == EnumAppSide.Server && !loadFailed)
             {
                 try
                 {

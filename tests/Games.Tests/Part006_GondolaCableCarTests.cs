@@ -227,6 +227,20 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void AConfigFileThatDoesNotParseIsLeftAsTheUserWroteIt()
+        {
+            // The user's file lacks a comma: the part starts on its defaults and does not write them over the file.
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + System.Guid.NewGuid().ToString("N"));
+            string file = System.IO.Path.Combine(data, "ModConfig", "GondolaCableCarConfig.json");
+            const string text = "{ \"ConfigVersion\": 3, \"TowerHeight\": 20 \"MaxCurveDegrees\": 10 }";
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+            System.IO.File.WriteAllText(file, text);
+            var h = Host.Start(data);
+            Assert.Contains("Could not load config, using defaults", h.OutputSince(0));
+            Assert.Equal(text, System.IO.File.ReadAllText(file));
+        }
+
+        [Fact]
         public void ServerPreviewsACableBetweenStationAndTower()
         {
             var h = Hosts.Start();
