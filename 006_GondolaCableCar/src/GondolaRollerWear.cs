@@ -274,25 +274,30 @@ internal sealed class GondolaRollerWear
         if (state?.LastDecayUpdate is { } last) devices.SetDouble("LastDecayUpdate", last);
         binding.Parts[^1].FromTreeAttributes(devices, api.World);
     }
-    private void Capture(BlockEntity owner)
+    private bool Frozen(BlockEntity owner)
     {
         if (owner is BlockEntityCableNode node)
         {
             var circuit = GondolaCableCarModSystem.For(api)?.MediumCircuits?.AdoptedOwner(node.NodeId);
             // Locked routes are not captured, so wear is not written while the route is in use by
             // a transport interaction.
-            if (circuit is not null && VirtualTransportInteractionLocks.IsRouteLocked(api.World, false, circuit)) return;
+            if (circuit is not null && VirtualTransportInteractionLocks.IsRouteLocked(api.World, false, circuit)) return true;
         }
         if (owner is BlockEntityMediumLoopStructure medium)
         {
             var circuit = GondolaCableCarModSystem.For(api)?.MediumCircuits?.OwningCircuitId(medium.Structure.Id) ?? medium.CircuitId;
-            if (VirtualTransportInteractionLocks.IsRouteLocked(api.World, false, circuit)) return;
+            if (VirtualTransportInteractionLocks.IsRouteLocked(api.World, false, circuit)) return true;
         }
         // During a refund the site's wear is frozen so the refunded kit keeps the state that was
         // last captured.
-        if (owner is BlockEntityConstructionSite site && site.State?.Refund is not null) return;
+        if (owner is BlockEntityConstructionSite site && site.State?.Refund is not null) return true;
         if (owner is BlockEntityLargeSingleStructure { Owner: { } held }
-            && GondolaCableCarModSystem.For(api)?.ConstructionSites?.Find(held.SiteId)?.Refund is not null) return;
+            && GondolaCableCarModSystem.For(api)?.ConstructionSites?.Find(held.SiteId)?.Refund is not null) return true;
+        return false;
+    }
+    private void Capture(BlockEntity owner)
+    {
+        if (Frozen(owner)) return;
         if (!bindings.TryGetValue(owner, out var binding)) return;
         try
         {
@@ -362,6 +367,8 @@ internal sealed class GondolaRollerWear
             || HugeWheelCompatibility.CanonicalPath(code.Path) != expected) return false;
         var wheel = api.World.GetItem(new AssetLocation("gondolacablecar", expected));
         if (wheel is null || slot!.Itemstack!.StackSize < 1) return false;
+        // Wheels cannot be swapped while wear is frozen, since the swap could not be captured.
+        if (Frozen(owner)) return false;
         var devices = binding.Parts[^1];
         var previous = State(owner)?.LastDecayUpdate ?? api.World.Calendar.TotalDays;
         // Pending decay is applied and captured first so the removed wheel carries its wear up to
@@ -369,8 +376,10 @@ internal sealed class GondolaRollerWear
         devices.GetType().GetMethod("UpdateDecay")!.Invoke(devices, [Math.Max(0, api.World.Calendar.TotalDays - previous), true]);
         Capture(owner);
         // The capture above fills every part code, so the indexed part exists unless capture
-        // returned early on a locked route or refund.
-        var worn = State(owner)!.Parts[RollerWearCodec.PartCode(index)].DeepClone();
+        // failed.
+        var captured = State(owner)?.Parts;
+        if (captured is null || !captured.TryGetValue(RollerWearCodec.PartCode(index), out var current) || current is null) return false;
+        var worn = current.DeepClone();
         var installed = RollerWearCodec.ReadItem(stack);
         var returned = new ItemStack(wheel);
         RollerWearCodec.WriteItem(returned, worn);
