@@ -194,9 +194,10 @@ internal static class LargeBloomeryFurniture
 
     internal static bool TryTakeOutput(LargeNativeWorkplace owner, ItemSlot target)
     {
-        if (owner.Native is not BlockEntityBloomery native || native.IsBurning || target.Inventory?.PutLocked == true) return false;
+        if (owner.Native is not BlockEntityBloomery native || target.Inventory?.PutLocked == true) return false;
         // A burn may finish here, which is why output is read only afterwards.
         Advance(owner);
+        if (native.IsBurning) return false;
         var slot = Inventory(native)[2];
         if (slot.Itemstack is not { StackSize: > 0 } output) return false;
         var take = output.Clone();
