@@ -75,7 +75,7 @@ internal sealed class LargeCabinDoorAnimation
             matrix.Translate(-3.25f, 3.5f, -2.95f).RotateY(-o * (float)Math.PI / 2).Translate(3.25f, -3.5f, 2.95f);
         else if (part == LargeCabinModelPart.BalconyDoor)
             matrix.Translate(4.25f, 3.5f, 1.9f).RotateY(o * (float)Math.PI / 2).Translate(-4.25f, -3.5f, -1.9f);
-        else if (part == LargeCabinModelPart.HatchLeft)
+        else if (part is LargeCabinModelPart.HatchLeft or LargeCabinModelPart.HatchRight)
             matrix.Translate(4.1875f, 6.5f, 0).RotateZ(-o * (float)Math.PI / 2).Translate(-4.1875f, -6.5f, 0);
         else if (part == LargeCabinModelPart.ForeBalconyDoor)
             matrix.Translate(-3.25f, 0, -.65f).RotateY(o * (float)Math.PI / 2).Translate(3.25f, 0, .65f);
