@@ -179,7 +179,7 @@ internal sealed class LargeFirepitClientView : IDisposable
                 .CreateDelegate<Action<InventorySmelting, ItemStack?>>();
         private static readonly Action<InventoryBase, ItemSlot?, ItemStack?> NotifyNative =
             AccessTools.MethodDelegate<Action<InventoryBase, ItemSlot?, ItemStack?>>(
-                AccessTools.Method(typeof(InventoryBase), nameof(DidModifyItemSlot), null, null));
+                AccessTools.Method(typeof(InventoryBase), nameof(DidModifyItemSlot), null, null), virtualCall: false);
         /// <summary>
         /// loading suppresses slot notifications during FromTreeAttributes. receiving routes them
         /// to the base InventoryBase hook instead of the smelting override.
