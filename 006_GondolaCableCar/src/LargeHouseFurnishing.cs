@@ -314,7 +314,10 @@ internal sealed class LargeHouseFurnishing
         // The live state becomes stored state on release, with the stored chest label kept.
         var state = Capture(module).State;
         // The revision bump makes callers holding the old StateRevision retry.
-        modules[id] = module with { State = state, StateRevision = module.StateRevision + 1 };
+        var updated = module with { State = state, StateRevision = module.StateRevision + 1 };
+        var state_visual = Placement(updated) != Placement(module);
+        modules[id] = updated;
+        if (state_visual) { placementRevision = -1; if (VisualRevision != long.MaxValue) VisualRevision++; }
         liveOwners.Remove(id);
         return true;
     }
