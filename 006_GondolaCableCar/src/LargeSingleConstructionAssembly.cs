@@ -45,7 +45,7 @@ internal static class LargeSingleConstructionAssembly
         : revision == 1 && kind is LargeSingleStructureKind.Entry or LargeSingleStructureKind.Platform ? PreviousProfiles[kind]
         : revision == 2 && kind == LargeSingleStructureKind.Station ? StationRevision2Profile
         : revision == 3 && kind == LargeSingleStructureKind.Station || revision == 1 && kind == LargeSingleStructureKind.Entry ? BeforeHouseProfiles[kind]
-        : revision == 2 && kind is LargeSingleStructureKind.Entry or LargeSingleStructureKind.Platform ? BeforeHouseProfiles[kind]
+        : revision == 2 && kind == LargeSingleStructureKind.Platform ? BeforeHouseProfiles[kind]
         : revision == 3 && kind is LargeSingleStructureKind.Entry or LargeSingleStructureKind.Platform ? BeforeAccessProfiles[kind]
         : revision == 4 && kind is LargeSingleStructureKind.Entry or LargeSingleStructureKind.Platform ? PreviousAccessProfiles[kind]
         : revision == 5 && kind is LargeSingleStructureKind.Entry or LargeSingleStructureKind.Platform ? LadderBypassProfiles[kind]
