@@ -158,7 +158,7 @@ internal static class LargeSingleSidePower
             {
                 // The port faces inward from this guard.
                 CollisionCell inward = LargeSingleSiteGeometry.Rotate(
-                    new CollisionCell(Math.Sign(post), 0, 0), site.Heading);
+                    new CollisionCell(-Math.Sign(post), 0, 0), site.Heading);
                 BlockFacing port = inward.X > .5 ? BlockFacing.EAST
                                    : inward.X < -.5 ? BlockFacing.WEST
                                    : inward.Z > .5 ? BlockFacing.SOUTH : BlockFacing.NORTH;
