@@ -43,7 +43,7 @@ internal sealed class LargeSingleSiteGeometry
   /// </summary>
   private readonly ConcurrentDictionary<(int, int), IReadOnlyDictionary<CollisionCell, Cuboidf[]>> gateBodies = new();
   /// <summary>
-  /// Plain dictionary, read and written without cacheSync.
+  /// Plain dictionary, read and written only inside cacheSync.
   /// </summary>
   private readonly Dictionary<(int, int), IReadOnlyDictionary<CollisionCell, Cuboidf[]>> gateTargets = [];
   private readonly ConcurrentDictionary<(int, int), IReadOnlyDictionary<CollisionCell, Cuboidf[]>> gateSelections = new();
@@ -229,12 +229,15 @@ internal sealed class LargeSingleSiteGeometry
     // Only this gate's own bit in the mask changes its selection, so the other gate's state is
     // left out of the key.
     var key = (gate, mask & 1 << gate);
-    if (!this.gateTargets.TryGetValue(key, out IReadOnlyDictionary<CollisionCell, Cuboidf[]>? target))
+    lock (this.cacheSync)
     {
-      target = this.Map(LargeStationGates.Selections(gate, mask, this.revision is not 0));
-      this.gateTargets.Add(key, target);
+      if (!this.gateTargets.TryGetValue(key, out IReadOnlyDictionary<CollisionCell, Cuboidf[]>? target))
+      {
+        target = this.Map(LargeStationGates.Selections(gate, mask, this.revision is not 0));
+        this.gateTargets.Add(key, target);
+      }
+      return target;
     }
-    return target;
   }
 
   internal IReadOnlyList<CollisionCell> GateCells => this.design.Kind is not LargeSingleStructureKind.Station ? Array.Empty<CollisionCell>()
