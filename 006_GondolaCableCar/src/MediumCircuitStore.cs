@@ -33,7 +33,7 @@ internal sealed class MediumCircuitStore
   // A split only goes ahead when every cabin sits on a section that starts in the other part. If
   // any cabin is unplaced or rides the detached part, the method returns true with nothing
   // changed.
-  foreach(var cabin in owner.Cabins)if(!sections.TryGetValue(cabin.SegmentId,out var segment)||!connected.Contains(segment.A.StructureId))return true;
+  foreach(var cabin in owner.Cabins)if(!sections.TryGetValue(cabin.SegmentId,out var segment)||connected.Contains(segment.A.StructureId))return true;
   // The reached component becomes a new circuit. Cables are kept by StructureA alone, which is
   // enough because every link used by the search stays inside the component.
   var separated=new MediumCircuitRecord{CircuitId="medium-loop-"+Guid.NewGuid().ToString("N"),OwnerUid=owner.OwnerUid,Structures=owner.Structures.Where(s=>connected.Contains(s.Id)).ToList(),Cables=owner.Cables.Where(c=>connected.Contains(c.StructureA)).ToList()};
