@@ -393,6 +393,7 @@ namespace GondolaCableCar
                 // Position is compared by exact equality, so any drift in the saved coordinates
                 // fails the match.
                 if (!NativeTransportGeneration.Matches(restored, token.Id, token.Epoch)
+                    || !NativeTransportGeneration.Matches(original, token.Id, token.Epoch)
                     || restored.Code != original.Code || restored.Pos.Dimension != original.Pos.Dimension
                     || restored.Pos.X != original.Pos.X || restored.Pos.Y != original.Pos.Y
                     || restored.Pos.Z != original.Pos.Z) return false;
