@@ -286,7 +286,7 @@ namespace GondolaCableCar
 
         internal static void Query(Cuboidf box, Vec3d pos, ref bool result)
         {
-            if (result || Current is not { } contact) return;
+            if (result || Current is not { } contact || contact.Cabin == null) return;
             Vec3d local = GondolaCabinPlatformPhysics.ToLocalPoint(contact.Pose,
                 SmallCabinLayout.CollisionYaw(contact.Yaw), pos);
             // The query box is tested from its bottom edge, so the local point is raised by the
