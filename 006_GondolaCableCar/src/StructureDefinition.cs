@@ -67,8 +67,8 @@ namespace GondolaCableCar
             int quarterTurns, GondolaStructureStyle style = GondolaStructureStyle.Surface)
         {
             string[] sides = style == GondolaStructureStyle.Underground
-                ? new[] { "east", "north", "west", "south" }
-                : new[] { "north", "west", "south", "east" };
+                ? new[] { "east", "south", "west", "north" }
+                : new[] { "north", "east", "south", "west" };
             return sides[GameMath.Mod(quarterTurns, 4)];
         }
 
