@@ -641,16 +641,14 @@ namespace VsQuest
 
             // EveryTick abilities need a state entry for each online player so the loop below
             // reaches them.
+            var everyTickDefs = definitions.Values.Where(d => d.HasTrigger(AbilityTrigger.EveryTick)).ToArray();
             var onlineForTick = QuestOnlinePlayers.All;
-            if (onlineForTick != null)
+            if (onlineForTick != null && everyTickDefs.Length > 0)
             {
                 foreach (var online in onlineForTick)
                 {
                     if (online?.Entity == null) continue;
-                    foreach (var tickDef in definitions.Values.ToArray())
-                    {
-                        if (tickDef.HasTrigger(AbilityTrigger.EveryTick)) GetState(online.Entity, tickDef.Id, tickDef);
-                    }
+                    foreach (var tickDef in everyTickDefs) GetState(online.Entity, tickDef.Id, tickDef);
                 }
             }
 

@@ -389,6 +389,22 @@ namespace VsQuest
             }, damage);
         }
 
+        /// <summary>
+        /// Removes a walkspeed modifier from every listed player, wherever they are now, and
+        /// empties the list.
+        /// </summary>
+        protected void RemoveWalkspeedFrom(HashSet<string> playerUids, string statCode)
+        {
+            foreach (string uid in playerUids)
+            {
+                var slowed = Sapi?.World.PlayerByUid(uid)?.Entity;
+                if (slowed?.Stats == null) continue;
+                slowed.Stats.Remove("walkspeed", statCode);
+                slowed.walkSpeed = slowed.Stats.GetBlended("walkspeed");
+            }
+            playerUids.Clear();
+        }
+
         private void StopAndClear()
         {
             if (IsAbilityActive || ticking)

@@ -334,16 +334,8 @@ namespace VsQuest
                         eplr.walkSpeed = eplr.Stats.GetBlended("walkspeed");
                     }
                 }
-
-                foreach (var uid in slowedPlayerUids)
-                {
-                    var slowed = Sapi.World.PlayerByUid(uid)?.Entity;
-                    if (slowed?.Stats == null) continue;
-                    slowed.Stats.Remove("walkspeed", "brinevan:bonespikes");
-                    slowed.walkSpeed = slowed.Stats.GetBlended("walkspeed");
-                }
             }
-            slowedPlayerUids.Clear();
+            RemoveWalkspeedFrom(slowedPlayerUids, "brinevan:bonespikes");
 
             activeStage = null;
             isWindingUp = false;

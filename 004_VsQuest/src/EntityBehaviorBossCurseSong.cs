@@ -385,18 +385,8 @@ namespace VsQuest
                         nearby.walkSpeed = nearby.Stats.GetBlended("walkspeed");
                     }
                 }
-
-                foreach (var uid in slowedPlayerUids)
-                {
-                    var slowed = Sapi.World.PlayerByUid(uid)?.Entity;
-                    if (slowed?.Stats != null)
-                    {
-                        slowed.Stats.Remove("walkspeed", "brinevan:cursesong");
-                        slowed.walkSpeed = slowed.Stats.GetBlended("walkspeed");
-                    }
-                }
             }
-            slowedPlayerUids.Clear();
+            RemoveWalkspeedFrom(slowedPlayerUids, "brinevan:cursesong");
 
             // Unexploded notes are dropped without detonating.
             activeStage = null;

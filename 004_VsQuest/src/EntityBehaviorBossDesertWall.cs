@@ -304,17 +304,8 @@ namespace VsQuest
                         plr.walkSpeed = plr.Stats.GetBlended("walkspeed");
                     }
                 }
-                foreach (string uid in slowedPlayerUids)
-                {
-                    EntityPlayer slowed = Sapi.World.PlayerByUid(uid)?.Entity;
-                    if (slowed?.Stats != null)
-                    {
-                        slowed.Stats.Remove("walkspeed", "brinevan:desertwall");
-                        slowed.walkSpeed = slowed.Stats.GetBlended("walkspeed");
-                    }
-                }
-                slowedPlayerUids.Clear();
             }
+            RemoveWalkspeedFrom(slowedPlayerUids, "brinevan:desertwall");
             activeStage = null;
             isWindingUp = false;
 

@@ -298,16 +298,8 @@ namespace VsQuest
                         pe.walkSpeed = pe.Stats.GetBlended("walkspeed");
                     }
                 }
-
-                foreach (string uid in slowedPlayerUids)
-                {
-                    var pe = Sapi.World.PlayerByUid(uid)?.Entity;
-                    if (pe?.Stats == null) continue;
-                    pe.Stats.Remove("walkspeed", StatCode);
-                    pe.walkSpeed = pe.Stats.GetBlended("walkspeed");
-                }
-                slowedPlayerUids.Clear();
             }
+            RemoveWalkspeedFrom(slowedPlayerUids, StatCode);
 
             activeStage = null;
             isWindingUp = false;

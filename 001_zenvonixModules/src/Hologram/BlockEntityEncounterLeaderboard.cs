@@ -96,9 +96,7 @@ namespace zenvonix.Modules.Hologram
                 var records = await sync.FetchEncounterLeaderboardAsync(encounterId, difficultyId, metric, topCount);
 
                 // Resume on the main thread before touching block state.
-                var mainThread = new TaskCompletionSource<bool>();
-                Api.Event.EnqueueMainThreadTask(() => mainThread.SetResult(true), "zenvonix-encounterleaderboard");
-                await mainThread.Task;
+                await ResumeOnMainThread("zenvonix-encounterleaderboard");
 
                 var title = Lang.Get(TitleKey);
                 if (records == null || records.Count == 0)

@@ -240,6 +240,17 @@ public class BlockEntityHologram : BlockEntity, IHologramTextSource
     }
 
     /// <summary>
+    /// Completes on the main thread, so an awaiting caller resumes there before it touches
+    /// block state.
+    /// </summary>
+    protected System.Threading.Tasks.Task ResumeOnMainThread(string code)
+    {
+        var mainThread = new System.Threading.Tasks.TaskCompletionSource<bool>();
+        Api.Event.EnqueueMainThreadTask(() => mainThread.SetResult(true), code);
+        return mainThread.Task;
+    }
+
+    /// <summary>
     /// The base hologram opens the dialog in text mode; subclasses override this to open it with
     /// isText false.
     /// </summary>

@@ -174,9 +174,7 @@ public class BlockEntityPoliticalLeaderboard : BlockEntityHologram
             await task; // Wait for async operation
 
             // Resume on the main thread before touching block state.
-            var mainThread = new TaskCompletionSource<bool>();
-            Api!.Event.EnqueueMainThreadTask(() => mainThread.SetResult(true), "zenvonix-politicalleaderboard");
-            await mainThread.Task;
+            await ResumeOnMainThread("zenvonix-politicalleaderboard");
 
             // Get result from completed task
             var resultProperty = AccessTools.Property(task.GetType(), "Result");

@@ -75,9 +75,7 @@ public class BlockEntityPopulationLeaderboard : BlockEntityHologram
             Dictionary<string, CityEntry> all = await cities.GetAllAsync();
 
             // Resume on the main thread before touching block state.
-            var mainThread = new TaskCompletionSource<bool>();
-            Api!.Event.EnqueueMainThreadTask(() => mainThread.SetResult(true), "zenvonix-populationleaderboard");
-            await mainThread.Task;
+            await ResumeOnMainThread("zenvonix-populationleaderboard");
 
             // An empty or failed fetch leaves the current text unchanged.
             if (all == null || all.Count == 0) return;

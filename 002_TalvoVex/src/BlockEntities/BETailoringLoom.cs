@@ -162,9 +162,7 @@ public class BETailoringLoom : BlockEntity, IBlockEntityContainer
             // built recipe. An empty slot gives no recipe, since its key "" would match the value
             // SetMode and FromTreeAttributes reset to.
             if (pattern == null) return null;
-            var key = pattern == null
-                ? ""
-                : $"{pattern.Collectible.Code}|{(int) (TailoringRepair.Damage(pattern) * 100f)}";
+            var key = $"{pattern.Collectible.Code}|{(int) (TailoringRepair.Damage(pattern) * 100f)}";
             if (key != _repairKey)
             {
                 _repairKey    = key;
