@@ -1025,7 +1025,7 @@ namespace oneroof.src
             if (highSlope)
             {
                 if (StandardAdjacentEntity(BlockFacing.UP.Index) == null && AdjacentEntity(orientation, BlockFacing.UP) == null ||
-                    !StandardAdjacentEntity(orientation, BlockFacing.UP).Identity.SecondaryOrientations.Contains(orientation))
+                    StandardAdjacentEntity(orientation, BlockFacing.UP)?.Identity.SecondaryOrientations.Contains(orientation) != true)
                 {
                     return true;
                 }
@@ -1033,7 +1033,7 @@ namespace oneroof.src
             if (!highSlope && AdjacentEntity(orientation, BlockFacing.UP) == null)
             {
                 if (AdjacentEntity(orientation) == null ||
-                    !StandardAdjacentEntity(orientation).Identity.SecondaryOrientations.Contains(orientation))
+                    StandardAdjacentEntity(orientation)?.Identity.SecondaryOrientations.Contains(orientation) != true)
                 {
                     return true;
                 }
@@ -1710,7 +1710,7 @@ namespace oneroof.src
         /// <summary>
         /// Rotates or mirrors the stored orientations for schematic placement. Elements are cleared
         /// so that the next load triggers a full rebuild, and the result is written back into the
-        /// tree. With no rotation and no flip, both lists end up empty.
+        /// tree. With no rotation and no flip, both lists are kept as they were.
         /// </summary>
         public void OnTransformed(IWorldAccessor worldAccessor, ITreeAttribute tree, int degreeRotation, Dictionary<int, AssetLocation> oldBlockIdMapping, Dictionary<int, AssetLocation> oldItemIdMapping, EnumAxis? flipAxis)
         {
@@ -1732,13 +1732,20 @@ namespace oneroof.src
             {
                 foreach (int orientation in _orientations)
                 {
-                    // A flip turns each orientation to its opposite.
-                    rotatedList.Add(BlockFacing.ALLFACES[orientation].Opposite.Index);
+                    // A flip turns each orientation along the flip axis to its opposite.
+                    BlockFacing face = BlockFacing.ALLFACES[orientation];
+                    rotatedList.Add(face.Axis == flipAxis ? face.Opposite.Index : face.Index);
                 }
                 foreach (int PerpendicularOrientations in _PerpendicularOrientations)
                 {
-                    rotatedList2.Add(BlockFacing.ALLFACES[PerpendicularOrientations].Opposite.Index);
+                    BlockFacing face = BlockFacing.ALLFACES[PerpendicularOrientations];
+                    rotatedList2.Add(face.Axis == flipAxis ? face.Opposite.Index : face.Index);
                 }
+            }
+            else
+            {
+                rotatedList.AddRange(_orientations);
+                rotatedList2.AddRange(_PerpendicularOrientations);
             }
             _orientations = rotatedList;
             _PerpendicularOrientations = rotatedList2;

@@ -178,6 +178,10 @@ namespace Games.Tests
             Assert.NotEqual("1", tree.GetString("Orientations"));
             copy.OnTransformed(h.Server, tree, 270, null, null, null);
             Assert.Equal("1", tree.GetString("Orientations"));
+            copy.OnTransformed(h.Server, tree, 0, null, null, null);
+            Assert.Equal("1", tree.GetString("Orientations"));
+            copy.OnTransformed(h.Server, tree, 0, null, null, EnumAxis.Z);
+            Assert.Equal("1", tree.GetString("Orientations"));
         }
     }
 }
