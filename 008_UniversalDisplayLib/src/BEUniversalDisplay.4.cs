@@ -74,9 +74,11 @@ namespace UniversalDisplayLib
             var matBh = Block.GetBehavior<BlockBehaviorMaterials>();
             // And the material row's own textures.
             if (matBE != null && matBh != null && !matBh.TexturesReady(capi, matBE.Types, Pos)) return;
-            // Tesselation can fail transiently, so a failed build is retried next frame instead of giving up.
+            // Tesselation can fail transiently, so a failed build leaves meshesGenerated false and is
+            // retried at the next tesselation instead of giving up; the items are still rebuilt.
+            blockMeshRetry = false;
             try { blockMesh = BuildBlockMesh(); }
-            catch (Exception e) { Api?.Logger.Warning("[UniversalDisplayLib] Block mesh build failed at {0}, retrying next frame: {1}", Pos, e.Message); blockMesh = null; }
+            catch (Exception e) { Api?.Logger.Warning("[UniversalDisplayLib] Block mesh build failed at {0}, retrying next frame: {1}", Pos, e.Message); blockMesh = null; blockMeshRetry = true; }
 
             // Cleared before the rebuild so removed items lose their matrices instead of being
             // drawn from stale ones.
@@ -97,8 +99,11 @@ namespace UniversalDisplayLib
                 TfMatrices[kv.Key] = tfMatrix;
             }
 
-            meshesGenerated = true;
+            meshesGenerated = !blockMeshRetry;
         }
+
+        // Set when the block mesh build threw or its textures were still waiting, so the caller retries.
+        private bool blockMeshRetry;
 
         private MeshData BuildBlockMesh()
         {
@@ -126,13 +131,14 @@ namespace UniversalDisplayLib
                 var blockTexSource = new MaterialTextureSource(capi, Block, blockMatBh, blockMatBE.Types, blockShape, Pos);
                 capi.Tesselator.TesselateShape(new TesselationMetaData { TexSource = blockTexSource, IgnoreElements = ignoreElements }, blockShape, out MeshData bmMesh);
                 // Placeholder fallback (atlas not ready): don't cache, regenerate later.
-                if (blockTexSource.Waiting) return null;
+                if (blockTexSource.Waiting) { blockMeshRetry = true; return null; }
                 sharedCache[bmKey] = bmMesh;
                 return bmMesh.Clone();
             }
 
             // The plain path is rebuilt on every call and is not cached.
-            var shape = capi.TesselatorManager.GetCachedShape(Block.Shape.Base);
+            var shape = capi.TesselatorManager.GetCachedShape(shapeLoc.Base)
+                ?? Shape.TryGet(capi, shapeLoc.Base.Clone().WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json"));
             if (shape == null) return null;
 
             capi.Tesselator.TesselateShape(new TesselationMetaData { TexSource = capi.Tesselator.GetTextureSource(Block), IgnoreElements = ignoreElements }, shape, out MeshData mesh);
