@@ -129,15 +129,15 @@ namespace UniversalDisplayLib
             // A universal display's hidden part: the interaction is consumed here.
             if (BEUniversalDisplay.IsHiddenPartBox(aimed?.SelectionBoxId)) return true;
             var owner = AimedOwner(world.BlockAccessor, blockSel.Position, blockSel.SelectionBoxIndex);
-            return owner != null && world.BlockAccessor.GetBlock(owner).OnBlockInteractStart(world, byPlayer, Forwarded(blockSel, owner));
+            return owner != null && world.BlockAccessor.GetBlock(owner).OnBlockInteractStart(world, byPlayer, aimed);
         }
         public override bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) {
             var owner = AimedOwner(world.BlockAccessor, blockSel.Position, blockSel.SelectionBoxIndex);
-            return owner != null && world.BlockAccessor.GetBlock(owner).OnBlockInteractStep(secondsUsed, world, byPlayer, Forwarded(blockSel, owner));
+            return owner != null && world.BlockAccessor.GetBlock(owner).OnBlockInteractStep(secondsUsed, world, byPlayer, ToOwner(world.BlockAccessor, blockSel));
         }
         public override void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) {
             var owner = AimedOwner(world.BlockAccessor, blockSel.Position, blockSel.SelectionBoxIndex);
-            if (owner != null) world.BlockAccessor.GetBlock(owner).OnBlockInteractStop(secondsUsed, world, byPlayer, Forwarded(blockSel, owner));
+            if (owner != null) world.BlockAccessor.GetBlock(owner).OnBlockInteractStop(secondsUsed, world, byPlayer, ToOwner(world.BlockAccessor, blockSel));
         }
 
         public override void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) {
@@ -208,7 +208,7 @@ namespace UniversalDisplayLib
         public override WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer) {
             if (BEUniversalDisplay.IsHiddenPartBox(ToOwner(world.BlockAccessor, selection)?.SelectionBoxId)) return Array.Empty<WorldInteraction>(); // A universal display's hidden part: no help here.
             var owner = AimedOwner(world.BlockAccessor, selection.Position, selection.SelectionBoxIndex);
-            return owner != null ? world.BlockAccessor.GetBlock(owner).GetPlacedBlockInteractionHelp(world, Forwarded(selection, owner), forPlayer) : Array.Empty<WorldInteraction>();
+            return owner != null ? world.BlockAccessor.GetBlock(owner).GetPlacedBlockInteractionHelp(world, ToOwner(world.BlockAccessor, selection), forPlayer) : Array.Empty<WorldInteraction>();
         }
     }
 }
