@@ -304,7 +304,10 @@ namespace UniversalDisplayLib.Materials
             var refs = ObjectCacheUtil.GetOrCreate(capi, MeshRefsKey, () => new Dictionary<(int, string), MultiTextureMeshRef>());
             if (!refs.TryGetValue((block.Id, key), out var mesh))
             {
-                var meshdata = InventoryMesh(capi, TypesOf(itemstack.Attributes));
+                var types = TypesOf(itemstack.Attributes);
+                // Until the textures are loaded the default model is used and nothing is cached.
+                if (!TexturesReady(capi, types, null)) return;
+                var meshdata = InventoryMesh(capi, types);
                 // A failed build is cached as null so it is not retried every frame; the default
                 // model is then used.
                 refs[(block.Id, key)] = mesh = meshdata == null ? null : capi.Render.UploadMultiTextureMesh(meshdata);
