@@ -132,7 +132,8 @@ public static class MaterialTextures
             return Positions.TryGetValue(key, out position);
         }
 
-        ConcurrentBag<BlockPos> waiting = Waiting.GetOrAdd(key, _ => new ConcurrentBag<BlockPos>());
+        ConcurrentBag<BlockPos> mine = new();
+        ConcurrentBag<BlockPos> waiting = Waiting.GetOrAdd(key, mine);
 
         if (redrawAt != null)
         {
@@ -142,7 +143,7 @@ public static class MaterialTextures
 
         // Only the first waiter for a key queues the insert; later callers just add where to
         // redraw.
-        if (waiting.Count > 1)
+        if (waiting != mine)
         {
             return false;
         }
