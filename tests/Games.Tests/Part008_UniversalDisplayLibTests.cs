@@ -354,6 +354,20 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void HandbookSlideshowLeavesTheGameRecipeItShowsUnchanged()
+        {
+            var h = Hosts.Start();
+            var recipe = new GridRecipe { Name = new AssetLocation("universaldisplaylib:bench"), IngredientPattern = "BP", Width = 2, Height = 1, CopyAttributesFrom = "B",
+                Output = new CraftingRecipeIngredient { Type = EnumItemClass.Block, Code = new AssetLocation("universaldisplaylib:bench") } };
+            recipe.Ingredients["B"] = new CraftingRecipeIngredient { Type = EnumItemClass.Block, Code = new AssetLocation("universaldisplaylib:bench"),
+                Attributes = new JsonObject(Newtonsoft.Json.Linq.JToken.Parse("{ \"types\": { \"wood\": \"oak\" } }")) };
+            recipe.Ingredients["P"] = new CraftingRecipeIngredient { Type = EnumItemClass.Item, Code = new AssetLocation("game:plank-*") };
+            var shown = h.OnClient(() => { recipe.ResolveIngredients(h.Client); return new SlideshowGridRecipeTextComponent(h.Capi, new[] { recipe }, 40, EnumFloat.Inline).GridRecipesAndUnnamedIngredients; });
+            Assert.Equal("game:plank-oak", shown[0].Recipe.ResolvedIngredients[1].Code.ToString());
+            Assert.Equal("game:plank-*", recipe.ResolvedIngredients[1].Code.ToString());   // crafting still takes any plank
+        }
+
+        [Fact]
         public void HandbookGroupsMergeARegisteredBlocksPagesAndOpenTheGroupFromAnOldLink()
         {
             var h = Hosts.Start();

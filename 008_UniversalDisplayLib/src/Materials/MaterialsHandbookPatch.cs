@@ -41,6 +41,7 @@ public static class MaterialsHandbookPatch
         foreach (GridRecipe recipe in gridRecipes)
         {
             bool keep = true;
+            GridRecipe shown = recipe;
 
             try
             {
@@ -74,10 +75,14 @@ public static class MaterialsHandbookPatch
 
                 // Ingredients must share the copied materials before the slot check, since
                 // OnlyTheBlocksMaterials reads the types of the first copied ingredient.
-                SpreadCopiedMaterials(recipe);
+                // Works on a clone so the shared game recipe keeps its own ingredient codes.
+                GridRecipe copy = recipe.CopyAttributesFrom != null && UsesMaterials(recipe) ? recipe.Clone() : recipe;
+                if (copy != recipe) copy.Attributes = recipe.Attributes;
+                SpreadCopiedMaterials(copy);
                 // If anything above throws, keep stays true and the original recipe is shown
                 // unchanged.
-                keep = OnlyTheBlocksMaterials(api, recipe);
+                keep = OnlyTheBlocksMaterials(api, copy);
+                shown = copy;
             }
             catch
             {
@@ -86,7 +91,8 @@ public static class MaterialsHandbookPatch
 
             if (keep)
             {
-                expanded.Add(recipe);
+                expanded.Add(shown);
+                changed |= shown != recipe;
             }
             else
             {
