@@ -132,12 +132,9 @@ public sealed class PaneBoxes {
     var end = new Dictionary<string, double[]>();
     // The last key frame means the one with the highest frame number, not the last one listed.
     var last = anim?.KeyFrames?.Where(k => k != null).OrderBy(k => k.Frame).LastOrDefault();
-    if(last?.Elements == null) return end;
-    foreach(var (name, el) in last.Elements)
-      if(el != null) end[name] = new[] {
-        el.RotationX ?? 0,el.RotationY ?? 0,el.RotationZ ?? 0,
-        el.OffsetX ?? 0,el.OffsetY ?? 0,el.OffsetZ ?? 0 };
-    return end;
+    if(last == null) return end;
+    // Each element holds its own last keyed pose, even when the final key frame does not list it.
+    return PoseAt(anim, last.Frame);
   }
 
   /// <summary>Every element's pose at a sampled frame, interpolated linearly between its key frames - each element its own timeline, a pose holding once passed.</summary>
