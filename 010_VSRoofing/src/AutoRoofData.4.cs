@@ -236,7 +236,7 @@ namespace VSRoofing {
                 }
 
                 //rotate plant so that it faces the proper side
-                mesh.Rotate(0, RoofBlock.GetBaseRotation(Owner.Block.Variant["side"]) * GameMath.DEG2RAD, 0);
+                mesh.Rotate(new Vec3f(0.5f, 0f, 0.5f), 0, RoofBlock.GetBaseRotation(Owner.Block.Variant["side"]) * GameMath.DEG2RAD, 0);
             }
             return mesh;
         }
