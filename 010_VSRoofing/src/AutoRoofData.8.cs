@@ -364,6 +364,7 @@ namespace VSRoofing
                                 foundMaterial = true;
                                 return false;
                             }
+                            foundMaterial = false;
                         }
                         return true;
                     });
