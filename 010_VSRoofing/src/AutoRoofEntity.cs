@@ -149,8 +149,8 @@ namespace VSRoofing
 
         public override bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator)
         {
-            // Returning true keeps the default block mesh even when no roof frame exists yet.
-            if (RoofData.Frame == null || Block is not RoofBlock) return true;
+            // Returning false keeps the default block mesh when no roof frame exists yet.
+            if (RoofData.Frame == null || Block is not RoofBlock) return false;
             RoofData.AddRoofMeshes(mesher, tessThreadTesselator);
             return true;
         }
