@@ -433,7 +433,7 @@ namespace VSRoofing
 
 			RebuildCuboidList();
 			RoofData.MarkLightAbsorptionChanged(prevLA);
-			selectionBoxesVoxels = Array.Empty<Cuboidf>();
+			selectionBoxesVoxels = null;
 
 			if (Api.Side == EnumAppSide.Client)
 			{

@@ -214,6 +214,20 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ChiselStillSelectsVoxelsAfterANeighbourReshapesTheFilledRoof()
+        {
+            var h = WithFill();
+            h.Execute("place game:rock-granite 1 100 0");
+            h.Execute("hold vsroofing:roofframe-oak 8");
+            h.Execute("use 1 100 0");
+            h.Execute("tick 2");
+            h.Execute("hold game:chisel-iron");
+            var client = (AutoRoofEntityChiseled)h.Client.GetBlockEntity(At);
+            Assert.Equal("2-Lower", client.RoofData.Info.ToString());
+            Assert.NotEmpty(client.GetSelectionBoxes(h.Client, At, h.ClientPlayer));
+        }
+
+        [Fact]
         public void OffhandBehaviourAddsTheOffhandStorageFlag()
         {
             var h = Hosts.Start();
