@@ -209,7 +209,7 @@ namespace VSRoofing
 
             // Baking is needed before the baked variant count below can be read.
             texture.Bake(capi.Assets);
-            if (texture.Alternates == null)
+            if (texture.Alternates == null || pos == null)
             {
                 return texture;
             }
@@ -251,7 +251,7 @@ namespace VSRoofing
                 {
                     // Reads the number after "snow" plus one separator character, so "snow-2"
                     // gives level 2, and a code without a number gives 0.
-                    int level = textureCode.Substring(5).ToInt(0);
+                    int level = textureCode.Length > 5 ? textureCode.Substring(5).ToInt(0) : 0;
                     // Snow layers at or below the current snow level show snow; higher layers are
                     // transparent.
                     if (snow >= level)
@@ -373,7 +373,7 @@ namespace VSRoofing
             {
                 if (snow > 0)
                 {
-                    int level = textureCode.Substring(5).ToInt(0);
+                    int level = textureCode.Length > 5 ? textureCode.Substring(5).ToInt(0) : 0;
                     if (snow >= level)
                     {
                         result = CompositeTextureUtil.snowNormalTexture;
