@@ -1016,9 +1016,9 @@ namespace VSRoofing
             // materials reaches this line with an index of -1.
             var material = entity.MaterialsReadOnly[entity.MaterialsReadOnly.Count - 1];
 
-            // Items drop only on the server, in survival, and only for variants that return their
-            // materials; sound, particles and removal below run on both sides.
-            if (world.Side == EnumAppSide.Server && byPlayer.WorldData.CurrentGameMode == EnumGameMode.Survival && variant.ReturnMaterials)
+            // Items drop only on the server, in survival or with no player, and only for variants
+            // that return their materials; sound, particles and removal below run on both sides.
+            if (world.Side == EnumAppSide.Server && (byPlayer == null || byPlayer.WorldData.CurrentGameMode == EnumGameMode.Survival) && variant.ReturnMaterials)
             {
                 world.SpawnItemEntity(material.Primary, pos.ToVec3d());
                 if (material.Additional != null)
