@@ -260,8 +260,9 @@ public struct OneRoofElement
     }
 
     /// <summary>
-    /// The fill used inside this method is the field, not the parameter. Placement must not be
-    /// none, because none gives column -1 in OffsetLookUp.
+    /// The fill used inside this method is the parameter, not the field: the roof passes true, the
+    /// fill entity whether the block below is solid. Placement must not be none, because none gives
+    /// column -1 in OffsetLookUp.
     /// </summary>
     public List<Cuboidf> CollisionBoxes(bool fill = false)
     {
