@@ -44,7 +44,7 @@ public class GuiElementGarmentPicker : GuiElement
     {
         // Column count is how many tile pitches fit once a trailing gap is allowed for. For
         // example, width 200 gives (200 + 6) / 68 = 3 columns, and never fewer than one.
-        int cols = Math.Max(1, (int)((width + Gap) / (TileW + 6)));
+        int cols = Math.Max(1, (int)((width + Gap) / (TileW + Gap)));
         // Fewest rows that column count needs: 5 garments in 3 columns take 2 rows.
         int rows = Math.Max(1, (count + cols - 1) / cols);
         // Spread the set evenly over those rows. 5 garments in 2 rows gives 3 per row (3 + 2), and
@@ -91,7 +91,7 @@ public class GuiElementGarmentPicker : GuiElement
         double rowW = inRow * TileW + (inRow - 1) * Gap;
         // Centring uses each row's own width. With 5 garments at 3 per row, the 2-tile second row
         // is centred on its own.
-        double x0 = (Bounds.fixedWidth - rowW) / 2.0 + (i % _perRow) * (TileW + 6);
+        double x0 = (Bounds.fixedWidth - rowW) / 2.0 + (i % _perRow) * (TileW + Gap);
         // Positions are logical pixels; callers scale them and add the element origin.
         return (x0, row * (TileH + Gap));
     }
