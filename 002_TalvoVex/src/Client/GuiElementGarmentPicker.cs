@@ -11,11 +11,10 @@ namespace TalvoVex.Client;
 
 /// <summary>
 /// The loom's slot-for-slot garment selector — the design's "inventory-style slot-for-slot
-/// panel" / "Selected: <name>" of §3 (aa_concept_v2_tailoring.html .slots / .slot):
+/// panel" / "Selected: <name>":
 /// a wrapping row of recessed well tiles, each carrying one selectable garment — the
 /// well paints the piece name beneath its item and rings itself in brass when it is
-/// the current choice. The full catalogue is laid out at once (never a scrollbox),
-/// same doctrine as the other §3 tailoring surfaces.
+/// the current choice. The full catalogue is laid out at once (never a scrollbox).
 /// </summary>
 public class GuiElementGarmentPicker : GuiElement
 {
