@@ -45,7 +45,7 @@ public class GuiDialogTailoringLoom : BrassDialog
     {
         var pkt = capi.World.Player.InventoryManager.OpenInventory(_sessionInv);
         if (pkt != null) capi.Network.SendPacketClient(pkt);
-        capi.Network.SendBlockEntityPacket(_pos, 1000);
+        capi.Network.SendBlockEntityPacket(_pos, (int)EnumBlockEntityPacketId.Open);
         Recompose();
         _refreshId = capi.Event.RegisterGameTickListener(_ => RefreshTick(), 150);
     }
@@ -62,7 +62,7 @@ public class GuiDialogTailoringLoom : BrassDialog
         // The session inventory opened in OnGuiOpened is closed here, so opening and closing stay
         // paired.
         capi.World.Player.InventoryManager.CloseInventoryAndSync(_sessionInv);
-        capi.Network.SendBlockEntityPacket(_pos, 1001);
+        capi.Network.SendBlockEntityPacket(_pos, (int)EnumBlockEntityPacketId.Close);
         base.OnGuiClosed();
     }
 
@@ -255,13 +255,13 @@ public class GuiDialogTailoringLoom : BrassDialog
     {
         // The selection is sent to the server, and the picker only updates once the synced recipe
         // changes the layout key.
-        capi.Network.SendBlockEntityPacket(_pos, 1104, SerializerUtil.Serialize(code));
+        capi.Network.SendBlockEntityPacket(_pos, BETailoringLoom.PacketSelect, SerializerUtil.Serialize(code));
         return true;
     }
 
     private bool OnAutoFill()
     {
-        capi.Network.SendBlockEntityPacket(_pos, 1102);
+        capi.Network.SendBlockEntityPacket(_pos, BETailoringLoom.PacketAutoFill);
         return true;
     }
 
@@ -270,14 +270,14 @@ public class GuiDialogTailoringLoom : BrassDialog
         var be = Be();
         // The mode cannot be switched while sewing; the click is still reported as handled.
         if (be == null || be.Sewing) return true;
-        capi.Network.SendBlockEntityPacket(_pos, 1103,
+        capi.Network.SendBlockEntityPacket(_pos, BETailoringLoom.PacketSetMode,
             SerializerUtil.Serialize(be.Mode == 1 ? 0 : 1));
         return true;
     }
 
     private bool OnSew()
     {
-        capi.Network.SendBlockEntityPacket(_pos, 1100);
+        capi.Network.SendBlockEntityPacket(_pos, BETailoringLoom.PacketSew);
         return true;
     }
 
