@@ -103,7 +103,7 @@ public class GuiDialogTailoringLoom : BrassDialog
         ElementBounds componentRow = ElementBounds.Fixed(24, 164, 512, 18);
         ElementBounds statsLine = ElementBounds.Fixed(24, 186, 512, 16);
         ElementBounds autoBtn = null, sewBtn = null, progressBar = null, statusText = null, modeBtn = null;
-        bool repairing = be?.Mode == 1;
+        bool repairing = be?.Mode == BETailoringLoom.ModeRepair;
         CairoFont outlineLabel = CairoFont.WhiteDetailText().WithFontSize(8).WithOrientation(EnumTextOrientation.Center);
 
         var c = BeginBrassDialog(compo, T("tailoringloom-title"), out _)
@@ -220,8 +220,8 @@ public class GuiDialogTailoringLoom : BrassDialog
         // A server denial takes priority over every other status, so it stays visible until the
         // server clears it.
         if (be.LastDeny.Length > 0) return T("tailoring-deny-" + be.LastDeny);
-        if (be.Sewing) return T(be.Mode == 1 ? "tailoringloom-working-repair" : "tailoringloom-working");
-        if (recipe == null) return be.Mode == 1
+        if (be.Sewing) return T(be.Mode == BETailoringLoom.ModeRepair ? "tailoringloom-working-repair" : "tailoringloom-working");
+        if (recipe == null) return be.Mode == BETailoringLoom.ModeRepair
             ? (_sessionInv[0]?.Itemstack == null ? T("tailoringloom-pickgarment") : T("tailoring-deny-nowear"))
             : T("tailoringloom-pickpattern");
         var missing = be.MissingParts();
@@ -234,7 +234,7 @@ public class GuiDialogTailoringLoom : BrassDialog
             if (missing.Count > 3) list += " …";
             return Lang.Get("talvovex:gui-tailoringloom-missing", list);
         }
-        return T(be.Mode == 1 ? "tailoringloom-ready-repair" : "tailoringloom-ready");
+        return T(be.Mode == BETailoringLoom.ModeRepair ? "tailoringloom-ready-repair" : "tailoringloom-ready");
     }
 
     /// <summary>"Body 2", "Sleeves 2" — only when the category offers a choice.</summary>
@@ -271,7 +271,7 @@ public class GuiDialogTailoringLoom : BrassDialog
         // The mode cannot be switched while sewing; the click is still reported as handled.
         if (be == null || be.Sewing) return true;
         capi.Network.SendBlockEntityPacket(_pos, BETailoringLoom.PacketSetMode,
-            SerializerUtil.Serialize(be.Mode == 1 ? 0 : 1));
+            SerializerUtil.Serialize(be.Mode == BETailoringLoom.ModeRepair ? BETailoringLoom.ModeSew : BETailoringLoom.ModeRepair));
         return true;
     }
 
