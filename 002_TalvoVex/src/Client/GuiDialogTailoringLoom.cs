@@ -71,7 +71,7 @@ public class GuiDialogTailoringLoom : BrassDialog
     private string LayoutKey(BETailoringLoom be) =>
         string.Concat(be?.CurrentRecipe?.Code ?? "-", "|", be?.PatternUsesLeft ?? 0, "|",
             be?.Sewing ?? false, "|", string.Join(",", be?.MissingParts().Select(m => m.count) ?? Enumerable.Empty<int>()), "|", be?.LastDeny,
-            "|", be?.Mode ?? 0, "|", _sessionInv[0]?.Itemstack?.Collectible?.Code?.ToString() ?? "-");
+            "|", be?.Mode ?? 0, "|", _sessionInv[BETailoringLoom.PatternSlotId]?.Itemstack?.Collectible?.Code?.ToString() ?? "-");
 
     private void RefreshTick()
     {
@@ -112,12 +112,12 @@ public class GuiDialogTailoringLoom : BrassDialog
                 content.FlatCopy().WithFixedOffset(16, 7))
             .AddStaticElement(new GuiElementSlotWell(capi, slotPattern))
             .AddInteractiveElement(new GuiElementFittedSlot(capi, slotPattern, _sessionInv,
-                    0, DoSendSlotPacket, null, 0.62), "slotpat")
+                    BETailoringLoom.PatternSlotId, DoSendSlotPacket, null, 0.62), "slotpat")
             .AddTooltip(slotPattern, Tip("tailoringloom-slot-pattern"))
             .AddStaticText(T(repairing ? "tailoringloom-garment" : "tailoringloom-pattern"), outlineLabel, labelPattern)
             .AddStaticElement(new GuiElementSlotWell(capi, slotOut))
             .AddInteractiveElement(new GuiElementFittedSlot(capi, slotOut, _sessionInv,
-                    7, DoSendSlotPacket, null, 0.62), "slotout")
+                    BETailoringLoom.OutputSlotId, DoSendSlotPacket, null, 0.62), "slotout")
             .AddTooltip(slotOut, Tip("tailoringloom-slot-out"))
             .AddStaticText(T("tailoringloom-out"), outlineLabel, labelOut)
             .AddStaticText(InfoLine(be, recipe, repairing), CairoFont.WhiteSmallText(), componentRow)
@@ -175,13 +175,13 @@ public class GuiDialogTailoringLoom : BrassDialog
         // At most six slots are drawn, matching inventory slots 1 to 6 between the pattern slot 0
         // and the output slot 7. The centring still counts every component, so with more than six
         // the row is no longer centred.
-        for (int i = 0; i < n && i < 6; i++)
+        for (int i = 0; i < n && i < BETailoringLoom.MaterialSlotCount; i++)
         {
             var comp = recipe!.Components[i];
             var bound = ElementBounds.Fixed(rowStartX + i * 62, 74, 56, 58);
             c.AddStaticElement(new GuiElementSlotWell(capi, bound))
                 .AddInteractiveElement(new GuiElementFittedSlot(capi, bound, _sessionInv,
-                        1 + i, DoSendSlotPacket,
+                        BETailoringLoom.FirstMaterialSlot + i, DoSendSlotPacket,
                         comp.Ingredient.ResolvedItemStack, 0.62),
                     $"slot{i}");
             if (comp.Ingredient.ResolvedItemStack != null)
@@ -208,7 +208,7 @@ public class GuiDialogTailoringLoom : BrassDialog
     private string InfoLine(BETailoringLoom be, TailoringRecipe recipe, bool repair)
     {
         if (!repair) return recipe?.OutputStack?.GetName() ?? T("tailoringloom-pickpattern");
-        ItemStack worn = _sessionInv[0]?.Itemstack;
+        ItemStack worn = _sessionInv[BETailoringLoom.PatternSlotId]?.Itemstack;
         if (worn == null) return T("tailoringloom-pickgarment");
         return Lang.Get("talvovex:gui-tailoringloom-wear",
             worn.GetName(), (int)(TailoringRepair.Damage(worn) * 100f));
@@ -222,7 +222,7 @@ public class GuiDialogTailoringLoom : BrassDialog
         if (be.LastDeny.Length > 0) return T("tailoring-deny-" + be.LastDeny);
         if (be.Sewing) return T(be.Mode == BETailoringLoom.ModeRepair ? "tailoringloom-working-repair" : "tailoringloom-working");
         if (recipe == null) return be.Mode == BETailoringLoom.ModeRepair
-            ? (_sessionInv[0]?.Itemstack == null ? T("tailoringloom-pickgarment") : T("tailoring-deny-nowear"))
+            ? (_sessionInv[BETailoringLoom.PatternSlotId]?.Itemstack == null ? T("tailoringloom-pickgarment") : T("tailoring-deny-nowear"))
             : T("tailoringloom-pickpattern");
         var missing = be.MissingParts();
         if (missing.Count > 0)
