@@ -70,15 +70,15 @@ public static class TailoringRepair
             comps.Add(Make("flaxtwine", Cost(3, damage)));
         }
 
-        var r2 = new TailoringRecipe
+        var repair = new TailoringRecipe
         {
             Code = "repair:" + garment.Collectible.Code.Path,
             Seconds = Seconds(pattern?.Seconds ?? 30f, damage),
             Components = comps.ToArray()
         };
         // Ingredients must be resolved before use because they are built only from codes.
-        foreach (var c in r2.Components) c.Ingredient.Resolve(api.World, "tailoring repair");
-        return r2;
+        foreach (var c in repair.Components) c.Ingredient.Resolve(api.World, "tailoring repair");
+        return repair;
     }
 
     private static AssemblyComponent Make(string path, int qty, string domain = "game") => new()
