@@ -126,13 +126,13 @@ public class EmojiModSystem : ModSystem
         if (string.IsNullOrEmpty(msg.AssetPath) || msg.CompressedData.Length == 0) return;
         if (PackAssetStore.TryGet(msg.AssetPath) != null) return;
 
-        byte[] svgData = Decompress(msg.CompressedData);
+        byte[] imageData = Decompress(msg.CompressedData);
 
-        PackAssetStore.Register(msg.AssetPath, svgData, msg.Width, msg.Height);
+        PackAssetStore.Register(msg.AssetPath, imageData, msg.Width, msg.Height);
         if (msg.MaxSize != 128)
             PackAssetStore.SetMaxSize(msg.AssetPath, msg.MaxSize);
 
-        if (IsAnimatedImage(svgData))
+        if (IsAnimatedImage(imageData))
         {
             PackAssetStore.MarkAnimated(msg.AssetPath);
             if (Config.PreloadAnimations)
