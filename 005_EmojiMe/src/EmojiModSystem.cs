@@ -42,9 +42,8 @@ public class EmojiModSystem : ModSystem
 
     public override void StartServerSide(ICoreServerAPI sapi)
     {
-        string packsDir = GetPacksDir();
         _serverPacks = PackLoader.LoadPacks(
-            packsDir,
+            GetPacksDir(),
             msg => sapi.Logger.Notification("[EmojiMe] " + msg),
             msg => sapi.Logger.Warning("[EmojiMe] " + msg)
         );
@@ -59,8 +58,7 @@ public class EmojiModSystem : ModSystem
     {
         _capi = api;
 
-        var config = api.LoadModConfig<ModConfig>("emojime.json");
-        Config = config ?? new ModConfig();
+        Config = api.LoadModConfig<ModConfig>("emojime.json") ?? new ModConfig();
         api.StoreModConfig(Config, "emojime.json");
 
         var shortcodeSources = new List<AssetLocation>
