@@ -345,7 +345,7 @@ public class ClaimsServer
 				if (x < bx - gap || x > bX + gap || z < bz - gap || z > bZ + gap) continue;
 				// Each chunk is grown by the gap on every side, in blocks. Example: chunk (2,5)
 				// with gap 1 tests the blocks from (32,128) up to (128,224).
-				if (other.Intersects2d(new HorRectanglei((x - gap) * 32, (z - gap) * 32, (x + 1 + gap) * 32, (z + 1 + gap) * 32)))
+				if (other.Intersects2d(new HorRectanglei((x - gap) * ChunkMath.Size, (z - gap) * ChunkMath.Size, (x + 1 + gap) * ChunkMath.Size, (z + 1 + gap) * ChunkMath.Size)))
 					return other;
 			}
 		}
@@ -912,7 +912,7 @@ public class ClaimsServer
 
 		int minX = req.CenterX - pad, maxX = req.CenterX + pad;
 		int minZ = req.CenterZ - pad, maxZ = req.CenterZ + pad;
-		HorRectanglei window = new(minX * 32, minZ * 32, (maxX + 1) * 32, (maxZ + 1) * 32);
+		HorRectanglei window = new(minX * ChunkMath.Size, minZ * ChunkMath.Size, (maxX + 1) * ChunkMath.Size, (maxZ + 1) * ChunkMath.Size);
 
 		bool admin = IsAdmin(p);
 		bool staff = IsStaff(p);
@@ -956,7 +956,7 @@ public class ClaimsServer
 				Id = registry.Get(c).Id, Name = c.Description ?? "", OwnerName = OwnerName(c),
 				Relation = c.OwnedByPlayerUid == p.PlayerUID ? ClaimRelation.Owner
 						 : stake ? ClaimRelation.Member : ClaimRelation.Manager,
-				CenterX = (int)Math.Floor(cen.X / 32d), CenterZ = (int)Math.Floor(cen.Z / 32d),
+				CenterX = (int)Math.Floor(cen.X / (double)ChunkMath.Size), CenterZ = (int)Math.Floor(cen.Z / (double)ChunkMath.Size),
 				Chunks = ChunkMath.ChunkCount(c),
 			});
 		}
@@ -1020,8 +1020,8 @@ public class ClaimsServer
 				view.ChunkAligned = true;
 				HashSet<long> seen = new();
 				foreach (Cuboidi r in c.Areas)
-					for (int x = Math.Max(minX, r.MinX / 32); x <= Math.Min(maxX, r.MaxX / 32 - 1); x++)
-						for (int z = Math.Max(minZ, r.MinZ / 32); z <= Math.Min(maxZ, r.MaxZ / 32 - 1); z++)
+					for (int x = Math.Max(minX, r.MinX / ChunkMath.Size); x <= Math.Min(maxX, r.MaxX / ChunkMath.Size - 1); x++)
+						for (int z = Math.Max(minZ, r.MinZ / ChunkMath.Size); z <= Math.Min(maxZ, r.MaxZ / ChunkMath.Size - 1); z++)
 							if (seen.Add(ChunkMath.Key(x, z))) view.Chunks.Add(ChunkMath.Key(x, z));
 			}
 			else
@@ -1042,7 +1042,7 @@ public class ClaimsServer
 							long key = ChunkMath.Key(x, z);
 							// Full coverage is tested per rectangle. A chunk that only several
 							// rectangles cover together is still marked partial.
-							bool full = r.MinX <= x * 32 && r.MaxX >= x * 32 + 32 && r.MinZ <= z * 32 && r.MaxZ >= z * 32 + 32;
+							bool full = r.MinX <= x * ChunkMath.Size && r.MaxX >= x * ChunkMath.Size + ChunkMath.Size && r.MinZ <= z * ChunkMath.Size && r.MaxZ >= z * ChunkMath.Size + ChunkMath.Size;
 							if (full)
 							{
 								if (!view.Chunks.Contains(key)) view.Chunks.Add(key);
@@ -1461,7 +1461,7 @@ public class ClaimsServer
 	private int UsedChunks(string uid) => OwnedBy(uid).Sum(c => ChunkMath.ChunkCount(c));
 
 	private static (int, int) PlayerChunk(IServerPlayer p)
-		=> ((int)Math.Floor(p.Entity.Pos.X / 32d), (int)Math.Floor(p.Entity.Pos.Z / 32d));
+		=> ((int)Math.Floor(p.Entity.Pos.X / ChunkMath.Size), (int)Math.Floor(p.Entity.Pos.Z / ChunkMath.Size));
 
 	/// <summary>Whether the player owns, is listed in, has caps on or is trusted by this claim, or is online
 	/// in one of its permitted groups.</summary>
@@ -1511,5 +1511,5 @@ public class ClaimsServer
 	/// Floor division, so negative block coordinates land in the right chunk. Example: -1 maps to
 	/// chunk -1, not 0.
 	/// </summary>
-	private static int FloorDiv(int v) => (int)Math.Floor(v / 32d);
+	private static int FloorDiv(int v) => (int)Math.Floor(v / (double)ChunkMath.Size);
 }
