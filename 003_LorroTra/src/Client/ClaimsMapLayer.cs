@@ -66,8 +66,8 @@ public class ClaimsMapLayer : MapLayer
         var pos = capi.World.Player.Entity?.Pos;
         // Positions map to 32-block chunks; Floor keeps negatives right, e.g. x = -1 gives chunk
         // -1, not 0.
-        int pcx = pos == null ? 0 : (int)Math.Floor(pos.X / 32.0);
-        int pcz = pos == null ? 0 : (int)Math.Floor(pos.Z / 32.0);
+        int pcx = pos == null ? 0 : (int)Math.Floor(pos.X / ChunkMath.Size);
+        int pcz = pos == null ? 0 : (int)Math.Floor(pos.Z / ChunkMath.Size);
         return ClaimMapRules.Visible(claim, Pol, capi.World, uid,
             claim.PermittedPlayerUids.ContainsKey(uid), pcx, pcz);
     }
@@ -94,7 +94,7 @@ public class ClaimsMapLayer : MapLayer
     }
 
     private bool ExploredAt(double x, double z)
-        => Explored((int)Math.Floor(x / 32.0), (int)Math.Floor(z / 32.0));
+        => Explored((int)Math.Floor(x / ChunkMath.Size), (int)Math.Floor(z / ChunkMath.Size));
 
     // The vanilla terrain layer; it holds the loaded-map dictionary.
     private ChunkMapLayer FindTerrain()
@@ -218,13 +218,13 @@ public class ClaimsMapLayer : MapLayer
             foreach (long k in cells) // an edge only where the neighbouring chunk is outside the claim
             {
                 int cx = ChunkMath.X(k), cz = ChunkMath.Z(k);
-                int x = cx * 32, z = cz * 32;
+                int x = cx * ChunkMath.Size, z = cz * ChunkMath.Size;
                 // Each test adds one side of a 32-block square only where the neighbour chunk is
                 // not in the set, giving the outline.
-                if (!cells.Contains(ChunkMath.Key(cx, cz - 1))) shape.Edges.Add(((x, z, x + 32, z), cx, cz));
-                if (!cells.Contains(ChunkMath.Key(cx, cz + 1))) shape.Edges.Add(((x, z + 32, x + 32, z + 32), cx, cz));
-                if (!cells.Contains(ChunkMath.Key(cx - 1, cz))) shape.Edges.Add(((x, z, x, z + 32), cx, cz));
-                if (!cells.Contains(ChunkMath.Key(cx + 1, cz))) shape.Edges.Add(((x + 32, z, x + 32, z + 32), cx, cz));
+                if (!cells.Contains(ChunkMath.Key(cx, cz - 1))) shape.Edges.Add(((x, z, x + ChunkMath.Size, z), cx, cz));
+                if (!cells.Contains(ChunkMath.Key(cx, cz + 1))) shape.Edges.Add(((x, z + ChunkMath.Size, x + ChunkMath.Size, z + ChunkMath.Size), cx, cz));
+                if (!cells.Contains(ChunkMath.Key(cx - 1, cz))) shape.Edges.Add(((x, z, x, z + ChunkMath.Size), cx, cz));
+                if (!cells.Contains(ChunkMath.Key(cx + 1, cz))) shape.Edges.Add(((x + ChunkMath.Size, z, x + ChunkMath.Size, z + ChunkMath.Size), cx, cz));
             }
         }
         else

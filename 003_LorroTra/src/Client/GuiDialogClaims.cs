@@ -144,7 +144,7 @@ public partial class GuiDialogClaims : BrassDialog
         var p = capi.World.Player.Entity.Pos;
         // The map centres on the player only on the first open; after that the last camera
         // position is kept across openings.
-        if (!centered) { centerX = (int)Math.Floor(p.X / 32); centerZ = (int)Math.Floor(p.Z / 32); centered = true; }
+        if (!centered) { centerX = (int)Math.Floor(p.X / ChunkMath.Size); centerZ = (int)Math.Floor(p.Z / ChunkMath.Size); centered = true; }
         Recompose();
         RequestView();
     }
@@ -357,7 +357,7 @@ public partial class GuiDialogClaims : BrassDialog
     bool OnHome()
     {
         var p = capi.World.Player.Entity.Pos;
-        centerX = (int)Math.Floor(p.X / 32); centerZ = (int)Math.Floor(p.Z / 32);
+        centerX = (int)Math.Floor(p.X / ChunkMath.Size); centerZ = (int)Math.Floor(p.Z / ChunkMath.Size);
         Grid?.CenterOn(centerX, centerZ);
         RequestViewSoon();
         return true;
@@ -1081,7 +1081,7 @@ public partial class GuiDialogClaims : BrassDialog
         if (spawn == null) return;
         // The limit square centres on the player's current chunk, covering r chunks on each side.
         // The +1 reaches the far edge of the last cell.
-        int cx0 = (int)Math.Floor(spawn.X / 32), cz0 = (int)Math.Floor(spawn.Z / 32);
+        int cx0 = (int)Math.Floor(spawn.X / ChunkMath.Size), cz0 = (int)Math.Floor(spawn.Z / ChunkMath.Size);
         int r = view.MaxDistance;
         double lx = g.X(cx0 - r), ly = g.Y(cz0 - r), hx = g.X(cx0 + r + 1), hy = g.Y(cz0 + r + 1);
         ctx.SetSourceRGBA(ColLimit.R, ColLimit.G, ColLimit.B, .7);
@@ -1147,7 +1147,7 @@ public partial class GuiDialogClaims : BrassDialog
             var spawn = capi.World.DefaultSpawnPosition;
             // The offset is measured from the chunk's centre (+16 of its 32 blocks) to the default
             // spawn, or to the origin if there is no spawn.
-            int dx = cell.X * 32 + 16 - (int)(spawn?.X ?? 0), dz = cell.Y * 32 + 16 - (int)(spawn?.Z ?? 0);
+            int dx = cell.X * ChunkMath.Size + 16 - (int)(spawn?.X ?? 0), dz = cell.Y * ChunkMath.Size + 16 - (int)(spawn?.Z ?? 0);
             string txt = T("hover-pos", dx, dz);
             if (ownerOf.TryGetValue(ChunkMath.Key(cell.X, cell.Y), out var c)) txt += "\n" + T("hover-claim", c.Name, c.OwnerName);
             else if (keepAway.TryGetValue(ChunkMath.Key(cell.X, cell.Y), out blocker))
