@@ -55,9 +55,8 @@ public sealed class ClaimsClient : IDisposable
     // Esc closes an open dropdown popup first, then the dialog itself.
     private void OnRawKeyDown(KeyEvent e)
     {
-        // Key code 50 is checked only while our dialog is open; otherwise Esc passes through
-        // untouched.
-        if (e.KeyCode != 50 /*GlKeys.Escape*/ || dialog?.IsOpened() != true) return;
+        // Esc is checked only while our dialog is open; otherwise it passes through untouched.
+        if (e.KeyCode != (int)GlKeys.Escape || dialog?.IsOpened() != true) return;
         e.Handled = true; // always while our dialog is open: vanilla opens the escape menu
         if (ArcanumLib.Gui.Controls.GuiDialogArcanumDropdown.CloseCurrent()) return;
         dialog.TryClose();
