@@ -1234,14 +1234,14 @@ public class ClaimsServer
 		(string uid, string name)? who = ResolvePlayer(a.Text ?? "", a.Uid);
 		if (who == null) return Fail("error-noplayer", a.Text ?? "");
 
-		var (uid2, name2) = who.Value;
-		if (uid2 == claim.OwnedByPlayerUid) return Fail("error-isowner", name2);
+		var (memberUid, memberName) = who.Value;
+		if (memberUid == claim.OwnedByPlayerUid) return Fail("error-isowner", memberName);
 
 		ClaimRecord rec = registry.Get(claim);
 		bool admin = IsOwnerOrAdmin(p, claim);
-		ClaimCaps oldCaps = rec.Caps.TryGetValue(uid2, out ClaimCaps c) ? c : 0;   // absent from the dict means no caps at all
+		ClaimCaps oldCaps = rec.Caps.TryGetValue(memberUid, out ClaimCaps c) ? c : 0;   // absent from the dict means no caps at all
 		ClaimCaps newCaps = a.Caps & ClaimCaps.All;   // nonsense bits from the client are dropped, not stored
-		EnumBlockAccessFlags oldAccess = claim.PermittedPlayerUids.TryGetValue(uid2, out EnumBlockAccessFlags f) ? f : 0;
+		EnumBlockAccessFlags oldAccess = claim.PermittedPlayerUids.TryGetValue(memberUid, out EnumBlockAccessFlags f) ? f : 0;
 		EnumBlockAccessFlags newAccess = Access.ToFlags(a.Access);
 
 		if (!admin)
@@ -1254,7 +1254,7 @@ public class ClaimsServer
 
 			// A delegate can be edited only by the owner, or by that delegate acting on
 			// themselves.
-			if (oldCaps.HasFlag(ClaimCaps.Delegate) && uid2 != p.PlayerUID) return Fail("error-owneronly");
+			if (oldCaps.HasFlag(ClaimCaps.Delegate) && memberUid != p.PlayerUID) return Fail("error-owneronly");
 
 			if (newCaps != oldCaps)
 			{
@@ -1268,31 +1268,31 @@ public class ClaimsServer
 				if ((newCaps & ~oldCaps & ~actorCaps) != 0) return Fail("error-capsabove");   // never grant what you do not hold
 			}
 
-			if ((newAccess != oldAccess || a.Trusted != rec.Trusted.Contains(uid2)) && !actorCaps.HasFlag(ClaimCaps.Members))
+			if ((newAccess != oldAccess || a.Trusted != rec.Trusted.Contains(memberUid)) && !actorCaps.HasFlag(ClaimCaps.Members))
 				return Fail("error-nocap-members");
 		}
 
-		bool wasTrusted = rec.Trusted.Contains(uid2);
+		bool wasTrusted = rec.Trusted.Contains(memberUid);
 
 		// A request that clears everything becomes a removal, so lease and name entries are
 		// cleaned up as well.
 		if (newAccess == EnumBlockAccessFlags.None && newCaps == ClaimCaps.None && !a.Trusted)
-			return RemoveMember(p, claim, actorCaps, uid2);
+			return RemoveMember(p, claim, actorCaps, memberUid);
 
-		rec.Trusted.Remove(uid2);
-		if (a.Trusted) rec.Trusted.Add(uid2);
+		rec.Trusted.Remove(memberUid);
+		if (a.Trusted) rec.Trusted.Add(memberUid);
 
-		if (newAccess == EnumBlockAccessFlags.None) claim.PermittedPlayerUids.Remove(uid2);
-		else claim.PermittedPlayerUids[uid2] = newAccess;
-		claim.PermittedPlayerLastKnownPlayerName[uid2] = name2;
+		if (newAccess == EnumBlockAccessFlags.None) claim.PermittedPlayerUids.Remove(memberUid);
+		else claim.PermittedPlayerUids[memberUid] = newAccess;
+		claim.PermittedPlayerLastKnownPlayerName[memberUid] = memberName;
 
-		if (newCaps == ClaimCaps.None) rec.Caps.Remove(uid2);
-		else rec.Caps[uid2] = newCaps;
+		if (newCaps == ClaimCaps.None) rec.Caps.Remove(memberUid);
+		else rec.Caps[memberUid] = newCaps;
 		registry.MarkDirty();
 		Commit(claim);
 
 		bool fresh = oldAccess == EnumBlockAccessFlags.None && oldCaps == ClaimCaps.None && !wasTrusted;
-		return Ok(fresh ? "ok-memberadded" : "ok-memberchanged", name2);
+		return Ok(fresh ? "ok-memberadded" : "ok-memberchanged", memberName);
 	}
 
 	/// <summary>Ends someone's membership: access, caps, trust and any lease. A member may always remove themselves.</summary>
