@@ -691,10 +691,10 @@ public partial class GuiDialogClaims : BrassDialog
         }
         bool isOwner = a.Relation == ClaimRelation.Owner || view?.IsAdmin == true;
         // A member holding any capability is treated here as a manager-level target.
-        bool isSelf = sm.Caps != ClaimCaps.None;
+        bool targetIsManager = sm.Caps != ClaimCaps.None;
         // Owners and admins can edit anyone. Others can never edit a Delegate holder, and can edit
         // a manager only if they hold Delegate themselves.
-        bool canEditTarget = isOwner || !sm.Caps.HasFlag(ClaimCaps.Delegate) && (!isSelf || canDelegate);
+        bool canEditTarget = isOwner || !sm.Caps.HasFlag(ClaimCaps.Delegate) && (!targetIsManager || canDelegate);
         AddWrapText(c, T("member-title", sm.Name), ElementBounds.Fixed(PanelX, y, PanelW, 18),
             12, BrassTheme.Palette.TextPrimary);
         y += 22;
