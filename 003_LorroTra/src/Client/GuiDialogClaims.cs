@@ -989,12 +989,12 @@ public partial class GuiDialogClaims : BrassDialog
         if (sel >= 0) c.GetArcanumList<ClaimView>("plots")?.Select(sel);
         y += 90;
 
-        ClaimView? pl2 = plots.FirstOrDefault(x => x.Id == selPlotId);
-        if (pl2 == null) { AddWrapText(c, T("pick-plot"), ElementBounds.Fixed(PanelX, y, PanelW, 30), 11, BrassTheme.Palette.TextSecondary); return; }
-        string pid = pl2.Id;
+        ClaimView? plot = plots.FirstOrDefault(x => x.Id == selPlotId);
+        if (plot == null) { AddWrapText(c, T("pick-plot"), ElementBounds.Fixed(PanelX, y, PanelW, 30), 11, BrassTheme.Palette.TextSecondary); return; }
+        string pid = plot.Id;
 
         // tenant list (several allowed; the selected one is edited)
-        if (pl2.Tenants.Count == 0)
+        if (plot.Tenants.Count == 0)
         {
             AddWrapText(c, T("lease-none"), ElementBounds.Fixed(PanelX, y, PanelW, 20), 11, BrassTheme.Palette.TextSecondary);
             y += 24;
@@ -1003,10 +1003,10 @@ public partial class GuiDialogClaims : BrassDialog
         {
             // A tenant selection that no longer exists is dropped. A lone tenant is picked
             // automatically, while with several nobody is picked until a click.
-            if (pl2.Tenants.All(t => t.Uid != selTenantUid)) selTenantUid = pl2.Tenants.Count == 1 ? pl2.Tenants[0].Uid : null;
-            c.AddArcanumList(pl2.Tenants, ElementBounds.Fixed(PanelX, y, PanelW, 64), TenantLabel, 21,
+            if (plot.Tenants.All(t => t.Uid != selTenantUid)) selTenantUid = plot.Tenants.Count == 1 ? plot.Tenants[0].Uid : null;
+            c.AddArcanumList(plot.Tenants, ElementBounds.Fixed(PanelX, y, PanelW, 64), TenantLabel, 21,
                     (t, _) => { selTenantUid = t.Uid; RequestRecompose(); }, fontIn, "tenants");
-            int ts = pl2.Tenants.FindIndex(t => t.Uid == selTenantUid);
+            int ts = plot.Tenants.FindIndex(t => t.Uid == selTenantUid);
             if (ts >= 0) c.GetArcanumList<TenantView>("tenants")?.Select(ts);
             y += 70;
         }
@@ -1017,7 +1017,7 @@ public partial class GuiDialogClaims : BrassDialog
 
         AddPlayerPicker(c, ElementBounds.Fixed(PanelX, y, 170, 26), "tenant",
             tenantName, v => tenantName = v,
-            exclude: pl2.Tenants.Select(t => t.Name).Append(pl2.OwnerName));
+            exclude: plot.Tenants.Select(t => t.Name).Append(plot.OwnerName));
         var daysBounds = ElementBounds.Fixed(PanelX + 176, y, 70, 26);
         c.AddArcanumTextInput(daysBounds,
                 s2 => daysText = s2, fontIn, "days", 4).AddTooltip(daysBounds, T("tip-days"));
@@ -1027,7 +1027,7 @@ public partial class GuiDialogClaims : BrassDialog
         y += 32;
 
         int bw = 125;
-        var who = pl2.Tenants.FirstOrDefault(t => t.Uid == selTenantUid);
+        var who = plot.Tenants.FirstOrDefault(t => t.Uid == selTenantUid);
         var rentBounds = ElementBounds.Fixed(PanelX, y, bw, 28);
         c.AddArcanumButton(T("btn-rent-add"), () =>
             Send(ClaimActionKind.SetTenant, tenantName.Trim(), claimId: pid,
