@@ -606,7 +606,7 @@ public partial class GuiDialogClaims : BrassDialog
             {
                 var nameBounds = ElementBounds.Fixed(PanelX, y, PanelW, 28);
                 c.AddArcanumTextInput(nameBounds,
-                        s2 => newName = s2, CairoFont.WhiteSmallText(), "newname", 40).AddTooltip(nameBounds, T("newname-label"));
+                        s => newName = s, CairoFont.WhiteSmallText(), "newname", 40).AddTooltip(nameBounds, T("newname-label"));
                 y += 32;
                 var createBounds = ElementBounds.Fixed(PanelX, y, PanelW, 32);
                 c.AddArcanumButton(T("btn-create-n", over), OnCreate, createBounds, ArcanumButtonStyle.Primary, "create").AddTooltip(createBounds, T("tip-create"));
@@ -964,7 +964,7 @@ public partial class GuiDialogClaims : BrassDialog
         y += Top;
 
         // carve from the selection
-        c.AddArcanumTextInput(ElementBounds.Fixed(PanelX, y, 220, 28), s2 => plotName = s2, fontIn, "plotname", 40);
+        c.AddArcanumTextInput(ElementBounds.Fixed(PanelX, y, 220, 28), s => plotName = s, fontIn, "plotname", 40);
         var carveBtn = ElementBounds.Fixed(PanelX + 226, y, PanelW - 226, 28);
         c.AddArcanumButton(T("btn-carve"), () =>
         {
@@ -1020,10 +1020,10 @@ public partial class GuiDialogClaims : BrassDialog
             exclude: plot.Tenants.Select(t => t.Name).Append(plot.OwnerName));
         var daysBounds = ElementBounds.Fixed(PanelX + 176, y, 70, 26);
         c.AddArcanumTextInput(daysBounds,
-                s2 => daysText = s2, fontIn, "days", 4).AddTooltip(daysBounds, T("tip-days"));
+                s => daysText = s, fontIn, "days", 4).AddTooltip(daysBounds, T("tip-days"));
         var priceBounds = ElementBounds.Fixed(PanelX + 252, y, PanelW - 252, 26);
         c.AddArcanumTextInput(priceBounds,
-                s2 => priceText = s2, fontIn, "price", 60).AddTooltip(priceBounds, T("tip-price"));
+                s => priceText = s, fontIn, "price", 60).AddTooltip(priceBounds, T("tip-price"));
         y += 32;
 
         int bw = 125;
