@@ -1077,11 +1077,11 @@ public partial class GuiDialogClaims : BrassDialog
     void PaintLimits(Context ctx, ChunkGridGeometry g)
     {
         if (view == null || view.MaxDistance <= 0) return;
-        var spawn = capi.World.Player?.Entity?.Pos;
-        if (spawn == null) return;
+        var pos = capi.World.Player?.Entity?.Pos;
+        if (pos == null) return;
         // The limit square centres on the player's current chunk, covering r chunks on each side.
         // The +1 reaches the far edge of the last cell.
-        int cx0 = (int)Math.Floor(spawn.X / ChunkMath.Size), cz0 = (int)Math.Floor(spawn.Z / ChunkMath.Size);
+        int cx0 = (int)Math.Floor(pos.X / ChunkMath.Size), cz0 = (int)Math.Floor(pos.Z / ChunkMath.Size);
         int r = view.MaxDistance;
         double lx = g.X(cx0 - r), ly = g.Y(cz0 - r), hx = g.X(cx0 + r + 1), hy = g.Y(cz0 + r + 1);
         ctx.SetSourceRGBA(ColLimit.R, ColLimit.G, ColLimit.B, .7);
