@@ -145,9 +145,9 @@ public class ClaimsMapLayer : MapLayer
         foreach (var claim in capi.World.Claims.All)
         {
             if (!Drawable(claim) || !Visible(claim, view)) continue;
-            int rim2 = Colors(claim).edge;
+            int edgeC = Colors(claim).edge;
             foreach (var (key, cx, cz) in shapes.GetValue(claim, BuildShape).Edges)
-                if (Explored(cx, cz)) segs[key] = rim2;
+                if (Explored(cx, cz)) segs[key] = edgeC;
         }
         // Pass 0 draws the wide dark underlay at depth 50, pass 1 the coloured line at 51 on top.
         for (int pass = 0; pass < 2; pass++)
@@ -156,7 +156,7 @@ public class ClaimsMapLayer : MapLayer
             {
                 var (x1, z1, x2, z2) = key;
                 if (!ToView(mapElem, x1, z1, x2, z2, out float ex, out float ey, out float ew, out float eh)) continue;
-                float thick2 = pass == 0 ? rim : thick;
+                float stroke = pass == 0 ? rim : thick;
                 // Edges are axis-aligned, so the longer screen side tells direction; the stroke is
                 // padded by its width at both ends to close corners.
                 bool horizontal = ew > eh; // east–west edge: long in x, thin in y
@@ -165,8 +165,8 @@ public class ClaimsMapLayer : MapLayer
                 tint.Set(ColorUtil.ColorR(lineC) / 255f, ColorUtil.ColorG(lineC) / 255f,
                          ColorUtil.ColorB(lineC) / 255f, ColorUtil.ColorA(lineC) / 255f);
                 capi.Render.Render2DTexture(White().TextureId,
-                    (float)rb.renderX + ex - thick2 / 2f, (float)rb.renderY + ey - thick2 / 2f,
-                    horizontal ? ew + thick2 : thick2, horizontal ? thick2 : eh + thick2, 50 + pass, tint);
+                    (float)rb.renderX + ex - stroke / 2f, (float)rb.renderY + ey - stroke / 2f,
+                    horizontal ? ew + stroke : stroke, horizontal ? stroke : eh + stroke, 50 + pass, tint);
             }
         }
 
