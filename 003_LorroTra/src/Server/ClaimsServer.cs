@@ -485,8 +485,8 @@ public class ClaimsServer
 					c = SplitOff(main, piece, ++n);
 				else
 				{
-					c = LandClaim.CreateClaim((IPlayer)actor, ((IPlayer)actor).Role.PrivilegeLevel);
-					if (ownerUid != ((IPlayer)actor).PlayerUID) c.OwnedByPlayerUid = ownerUid;
+					c = LandClaim.CreateClaim(actor, actor.Role.PrivilegeLevel);
+					if (ownerUid != actor.PlayerUID) c.OwnedByPlayerUid = ownerUid;
 					// When one selection makes several separate claims, the second and later ones
 					// get numbered names.
 					c.Description = claimed == 0 ? newName : Numbered(newName, claimed + 1);
