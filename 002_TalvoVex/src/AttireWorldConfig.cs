@@ -17,7 +17,7 @@ public class AttireWorldConfig : ModSystem
     const string Channel = "talvovex";
     static readonly AssetLocation PatchAsset = new("talvovex", "patches/loot-and-trade.json");
     static readonly AssetLocation CatalogAsset = new("talvovex", "config/catalog/loot-items.json");
-    IServerNetworkChannel _server;
+    IServerNetworkChannel _serverChannel;
 
     /// <summary>
     /// Low order, so this system's hooks run before systems with a higher value.
@@ -57,12 +57,12 @@ public class AttireWorldConfig : ModSystem
 
     public override void StartServerSide(ICoreServerAPI sapi)
     {
-        _server = sapi.Network.GetChannel(Channel);
+        _serverChannel = sapi.Network.GetChannel(Channel);
         sapi.Event.PlayerJoin += p =>
         {
             // Sent to each player as they join, so the client uses the server's values instead of
             // its own defaults.
-            _server.SendPacket(new AttireConfigPacket { Json = JsonConvert.SerializeObject(AttireConfigService.Current.Tailoring) }, p);
+            _serverChannel.SendPacket(new AttireConfigPacket { Json = JsonConvert.SerializeObject(AttireConfigService.Current.Tailoring) }, p);
         };
     }
 
