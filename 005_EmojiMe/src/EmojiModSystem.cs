@@ -42,9 +42,8 @@ public class EmojiModSystem : ModSystem
 
     public override void StartServerSide(ICoreServerAPI sapi)
     {
-        string packsDir = GetPacksDir();
         _serverPacks = PackLoader.LoadPacks(
-            packsDir,
+            GetPacksDir(),
             msg => sapi.Logger.Notification("[EmojiMe] " + msg),
             msg => sapi.Logger.Warning("[EmojiMe] " + msg)
         );
@@ -59,8 +58,7 @@ public class EmojiModSystem : ModSystem
     {
         _capi = api;
 
-        var config = api.LoadModConfig<ModConfig>("emojime.json");
-        Config = config ?? new ModConfig();
+        Config = api.LoadModConfig<ModConfig>("emojime.json") ?? new ModConfig();
         api.StoreModConfig(Config, "emojime.json");
 
         var shortcodeSources = new List<AssetLocation>
@@ -126,13 +124,13 @@ public class EmojiModSystem : ModSystem
         if (string.IsNullOrEmpty(msg.AssetPath) || msg.CompressedData.Length == 0) return;
         if (PackAssetStore.TryGet(msg.AssetPath) != null) return;
 
-        byte[] svgData = Decompress(msg.CompressedData);
+        byte[] imageData = Decompress(msg.CompressedData);
 
-        PackAssetStore.Register(msg.AssetPath, svgData, msg.Width, msg.Height);
+        PackAssetStore.Register(msg.AssetPath, imageData, msg.Width, msg.Height);
         if (msg.MaxSize != 128)
             PackAssetStore.SetMaxSize(msg.AssetPath, msg.MaxSize);
 
-        if (IsAnimatedImage(svgData))
+        if (IsAnimatedImage(imageData))
         {
             PackAssetStore.MarkAnimated(msg.AssetPath);
             if (Config.PreloadAnimations)

@@ -45,7 +45,7 @@ public class GuiDialogTailoringLoom : BrassDialog
     {
         var pkt = capi.World.Player.InventoryManager.OpenInventory(_sessionInv);
         if (pkt != null) capi.Network.SendPacketClient(pkt);
-        capi.Network.SendBlockEntityPacket(_pos, 1000);
+        capi.Network.SendBlockEntityPacket(_pos, (int)EnumBlockEntityPacketId.Open);
         Recompose();
         _refreshId = capi.Event.RegisterGameTickListener(_ => RefreshTick(), 150);
     }
@@ -62,7 +62,7 @@ public class GuiDialogTailoringLoom : BrassDialog
         // The session inventory opened in OnGuiOpened is closed here, so opening and closing stay
         // paired.
         capi.World.Player.InventoryManager.CloseInventoryAndSync(_sessionInv);
-        capi.Network.SendBlockEntityPacket(_pos, 1001);
+        capi.Network.SendBlockEntityPacket(_pos, (int)EnumBlockEntityPacketId.Close);
         base.OnGuiClosed();
     }
 
@@ -71,7 +71,7 @@ public class GuiDialogTailoringLoom : BrassDialog
     private string LayoutKey(BETailoringLoom be) =>
         string.Concat(be?.CurrentRecipe?.Code ?? "-", "|", be?.PatternUsesLeft ?? 0, "|",
             be?.Sewing ?? false, "|", string.Join(",", be?.MissingParts().Select(m => m.count) ?? Enumerable.Empty<int>()), "|", be?.LastDeny,
-            "|", be?.Mode ?? 0, "|", _sessionInv[0]?.Itemstack?.Collectible?.Code?.ToString() ?? "-");
+            "|", be?.Mode ?? 0, "|", _sessionInv[BETailoringLoom.PatternSlotId]?.Itemstack?.Collectible?.Code?.ToString() ?? "-");
 
     private void RefreshTick()
     {
@@ -103,7 +103,7 @@ public class GuiDialogTailoringLoom : BrassDialog
         ElementBounds componentRow = ElementBounds.Fixed(24, 164, 512, 18);
         ElementBounds statsLine = ElementBounds.Fixed(24, 186, 512, 16);
         ElementBounds autoBtn = null, sewBtn = null, progressBar = null, statusText = null, modeBtn = null;
-        bool repairing = be?.Mode == 1;
+        bool repairing = be?.Mode == BETailoringLoom.ModeRepair;
         CairoFont outlineLabel = CairoFont.WhiteDetailText().WithFontSize(8).WithOrientation(EnumTextOrientation.Center);
 
         var c = BeginBrassDialog(compo, T("tailoringloom-title"), out _)
@@ -112,12 +112,12 @@ public class GuiDialogTailoringLoom : BrassDialog
                 content.FlatCopy().WithFixedOffset(16, 7))
             .AddStaticElement(new GuiElementSlotWell(capi, slotPattern))
             .AddInteractiveElement(new GuiElementFittedSlot(capi, slotPattern, _sessionInv,
-                    0, DoSendSlotPacket, null, 0.62), "slotpat")
+                    BETailoringLoom.PatternSlotId, DoSendSlotPacket, null, 0.62), "slotpat")
             .AddTooltip(slotPattern, Tip("tailoringloom-slot-pattern"))
             .AddStaticText(T(repairing ? "tailoringloom-garment" : "tailoringloom-pattern"), outlineLabel, labelPattern)
             .AddStaticElement(new GuiElementSlotWell(capi, slotOut))
             .AddInteractiveElement(new GuiElementFittedSlot(capi, slotOut, _sessionInv,
-                    7, DoSendSlotPacket, null, 0.62), "slotout")
+                    BETailoringLoom.OutputSlotId, DoSendSlotPacket, null, 0.62), "slotout")
             .AddTooltip(slotOut, Tip("tailoringloom-slot-out"))
             .AddStaticText(T("tailoringloom-out"), outlineLabel, labelOut)
             .AddStaticText(InfoLine(be, recipe, repairing), CairoFont.WhiteSmallText(), componentRow)
@@ -175,13 +175,13 @@ public class GuiDialogTailoringLoom : BrassDialog
         // At most six slots are drawn, matching inventory slots 1 to 6 between the pattern slot 0
         // and the output slot 7. The centring still counts every component, so with more than six
         // the row is no longer centred.
-        for (int i = 0; i < n && i < 6; i++)
+        for (int i = 0; i < n && i < BETailoringLoom.MaterialSlotCount; i++)
         {
             var comp = recipe!.Components[i];
             var bound = ElementBounds.Fixed(rowStartX + i * 62, 74, 56, 58);
             c.AddStaticElement(new GuiElementSlotWell(capi, bound))
                 .AddInteractiveElement(new GuiElementFittedSlot(capi, bound, _sessionInv,
-                        1 + i, DoSendSlotPacket,
+                        BETailoringLoom.FirstMaterialSlot + i, DoSendSlotPacket,
                         comp.Ingredient.ResolvedItemStack, 0.62),
                     $"slot{i}");
             if (comp.Ingredient.ResolvedItemStack != null)
@@ -208,7 +208,7 @@ public class GuiDialogTailoringLoom : BrassDialog
     private string InfoLine(BETailoringLoom be, TailoringRecipe recipe, bool repair)
     {
         if (!repair) return recipe?.OutputStack?.GetName() ?? T("tailoringloom-pickpattern");
-        ItemStack worn = _sessionInv[0]?.Itemstack;
+        ItemStack worn = _sessionInv[BETailoringLoom.PatternSlotId]?.Itemstack;
         if (worn == null) return T("tailoringloom-pickgarment");
         return Lang.Get("talvovex:gui-tailoringloom-wear",
             worn.GetName(), (int)(TailoringRepair.Damage(worn) * 100f));
@@ -220,9 +220,9 @@ public class GuiDialogTailoringLoom : BrassDialog
         // A server denial takes priority over every other status, so it stays visible until the
         // server clears it.
         if (be.LastDeny.Length > 0) return T("tailoring-deny-" + be.LastDeny);
-        if (be.Sewing) return T(be.Mode == 1 ? "tailoringloom-working-repair" : "tailoringloom-working");
-        if (recipe == null) return be.Mode == 1
-            ? (_sessionInv[0]?.Itemstack == null ? T("tailoringloom-pickgarment") : T("tailoring-deny-nowear"))
+        if (be.Sewing) return T(be.Mode == BETailoringLoom.ModeRepair ? "tailoringloom-working-repair" : "tailoringloom-working");
+        if (recipe == null) return be.Mode == BETailoringLoom.ModeRepair
+            ? (_sessionInv[BETailoringLoom.PatternSlotId]?.Itemstack == null ? T("tailoringloom-pickgarment") : T("tailoring-deny-nowear"))
             : T("tailoringloom-pickpattern");
         var missing = be.MissingParts();
         if (missing.Count > 0)
@@ -234,7 +234,7 @@ public class GuiDialogTailoringLoom : BrassDialog
             if (missing.Count > 3) list += " …";
             return Lang.Get("talvovex:gui-tailoringloom-missing", list);
         }
-        return T(be.Mode == 1 ? "tailoringloom-ready-repair" : "tailoringloom-ready");
+        return T(be.Mode == BETailoringLoom.ModeRepair ? "tailoringloom-ready-repair" : "tailoringloom-ready");
     }
 
     /// <summary>"Body 2", "Sleeves 2" — only when the category offers a choice.</summary>
@@ -255,13 +255,13 @@ public class GuiDialogTailoringLoom : BrassDialog
     {
         // The selection is sent to the server, and the picker only updates once the synced recipe
         // changes the layout key.
-        capi.Network.SendBlockEntityPacket(_pos, 1104, SerializerUtil.Serialize(code));
+        capi.Network.SendBlockEntityPacket(_pos, BETailoringLoom.PacketSelect, SerializerUtil.Serialize(code));
         return true;
     }
 
     private bool OnAutoFill()
     {
-        capi.Network.SendBlockEntityPacket(_pos, 1102);
+        capi.Network.SendBlockEntityPacket(_pos, BETailoringLoom.PacketAutoFill);
         return true;
     }
 
@@ -270,14 +270,14 @@ public class GuiDialogTailoringLoom : BrassDialog
         var be = Be();
         // The mode cannot be switched while sewing; the click is still reported as handled.
         if (be == null || be.Sewing) return true;
-        capi.Network.SendBlockEntityPacket(_pos, 1103,
-            SerializerUtil.Serialize(be.Mode == 1 ? 0 : 1));
+        capi.Network.SendBlockEntityPacket(_pos, BETailoringLoom.PacketSetMode,
+            SerializerUtil.Serialize(be.Mode == BETailoringLoom.ModeRepair ? BETailoringLoom.ModeSew : BETailoringLoom.ModeRepair));
         return true;
     }
 
     private bool OnSew()
     {
-        capi.Network.SendBlockEntityPacket(_pos, 1100);
+        capi.Network.SendBlockEntityPacket(_pos, BETailoringLoom.PacketSew);
         return true;
     }
 

@@ -11,11 +11,10 @@ namespace TalvoVex.Client;
 
 /// <summary>
 /// The loom's slot-for-slot garment selector — the design's "inventory-style slot-for-slot
-/// panel" / "Selected: <name>" of §3 (aa_concept_v2_tailoring.html .slots / .slot):
+/// panel" / "Selected: <name>":
 /// a wrapping row of recessed well tiles, each carrying one selectable garment — the
 /// well paints the piece name beneath its item and rings itself in brass when it is
-/// the current choice. The full catalogue is laid out at once (never a scrollbox),
-/// same doctrine as the other §3 tailoring surfaces.
+/// the current choice. The full catalogue is laid out at once (never a scrollbox).
 /// </summary>
 public class GuiElementGarmentPicker : GuiElement
 {
@@ -44,7 +43,7 @@ public class GuiElementGarmentPicker : GuiElement
     {
         // Column count is how many tile pitches fit once a trailing gap is allowed for. For
         // example, width 200 gives (200 + 6) / 68 = 3 columns, and never fewer than one.
-        int cols = Math.Max(1, (int)((width + Gap) / (TileW + 6)));
+        int cols = Math.Max(1, (int)((width + Gap) / (TileW + Gap)));
         // Fewest rows that column count needs: 5 garments in 3 columns take 2 rows.
         int rows = Math.Max(1, (count + cols - 1) / cols);
         // Spread the set evenly over those rows. 5 garments in 2 rows gives 3 per row (3 + 2), and
@@ -91,7 +90,7 @@ public class GuiElementGarmentPicker : GuiElement
         double rowW = inRow * TileW + (inRow - 1) * Gap;
         // Centring uses each row's own width. With 5 garments at 3 per row, the 2-tile second row
         // is centred on its own.
-        double x0 = (Bounds.fixedWidth - rowW) / 2.0 + (i % _perRow) * (TileW + 6);
+        double x0 = (Bounds.fixedWidth - rowW) / 2.0 + (i % _perRow) * (TileW + Gap);
         // Positions are logical pixels; callers scale them and add the element origin.
         return (x0, row * (TileH + Gap));
     }

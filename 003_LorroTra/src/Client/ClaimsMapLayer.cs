@@ -66,8 +66,8 @@ public class ClaimsMapLayer : MapLayer
         var pos = capi.World.Player.Entity?.Pos;
         // Positions map to 32-block chunks; Floor keeps negatives right, e.g. x = -1 gives chunk
         // -1, not 0.
-        int pcx = pos == null ? 0 : (int)Math.Floor(pos.X / 32.0);
-        int pcz = pos == null ? 0 : (int)Math.Floor(pos.Z / 32.0);
+        int pcx = pos == null ? 0 : (int)Math.Floor(pos.X / ChunkMath.Size);
+        int pcz = pos == null ? 0 : (int)Math.Floor(pos.Z / ChunkMath.Size);
         return ClaimMapRules.Visible(claim, Pol, capi.World, uid,
             claim.PermittedPlayerUids.ContainsKey(uid), pcx, pcz);
     }
@@ -94,7 +94,7 @@ public class ClaimsMapLayer : MapLayer
     }
 
     private bool ExploredAt(double x, double z)
-        => Explored((int)Math.Floor(x / 32.0), (int)Math.Floor(z / 32.0));
+        => Explored((int)Math.Floor(x / ChunkMath.Size), (int)Math.Floor(z / ChunkMath.Size));
 
     // The vanilla terrain layer; it holds the loaded-map dictionary.
     private ChunkMapLayer FindTerrain()
@@ -145,9 +145,9 @@ public class ClaimsMapLayer : MapLayer
         foreach (var claim in capi.World.Claims.All)
         {
             if (!Drawable(claim) || !Visible(claim, view)) continue;
-            int rim2 = Colors(claim).edge;
+            int edgeC = Colors(claim).edge;
             foreach (var (key, cx, cz) in shapes.GetValue(claim, BuildShape).Edges)
-                if (Explored(cx, cz)) segs[key] = rim2;
+                if (Explored(cx, cz)) segs[key] = edgeC;
         }
         // Pass 0 draws the wide dark underlay at depth 50, pass 1 the coloured line at 51 on top.
         for (int pass = 0; pass < 2; pass++)
@@ -156,7 +156,7 @@ public class ClaimsMapLayer : MapLayer
             {
                 var (x1, z1, x2, z2) = key;
                 if (!ToView(mapElem, x1, z1, x2, z2, out float ex, out float ey, out float ew, out float eh)) continue;
-                float thick2 = pass == 0 ? rim : thick;
+                float stroke = pass == 0 ? rim : thick;
                 // Edges are axis-aligned, so the longer screen side tells direction; the stroke is
                 // padded by its width at both ends to close corners.
                 bool horizontal = ew > eh; // east–west edge: long in x, thin in y
@@ -165,8 +165,8 @@ public class ClaimsMapLayer : MapLayer
                 tint.Set(ColorUtil.ColorR(lineC) / 255f, ColorUtil.ColorG(lineC) / 255f,
                          ColorUtil.ColorB(lineC) / 255f, ColorUtil.ColorA(lineC) / 255f);
                 capi.Render.Render2DTexture(White().TextureId,
-                    (float)rb.renderX + ex - thick2 / 2f, (float)rb.renderY + ey - thick2 / 2f,
-                    horizontal ? ew + thick2 : thick2, horizontal ? thick2 : eh + thick2, 50 + pass, tint);
+                    (float)rb.renderX + ex - stroke / 2f, (float)rb.renderY + ey - stroke / 2f,
+                    horizontal ? ew + stroke : stroke, horizontal ? stroke : eh + stroke, 50 + pass, tint);
             }
         }
 
@@ -218,13 +218,13 @@ public class ClaimsMapLayer : MapLayer
             foreach (long k in cells) // an edge only where the neighbouring chunk is outside the claim
             {
                 int cx = ChunkMath.X(k), cz = ChunkMath.Z(k);
-                int x = cx * 32, z = cz * 32;
+                int x = cx * ChunkMath.Size, z = cz * ChunkMath.Size;
                 // Each test adds one side of a 32-block square only where the neighbour chunk is
                 // not in the set, giving the outline.
-                if (!cells.Contains(ChunkMath.Key(cx, cz - 1))) shape.Edges.Add(((x, z, x + 32, z), cx, cz));
-                if (!cells.Contains(ChunkMath.Key(cx, cz + 1))) shape.Edges.Add(((x, z + 32, x + 32, z + 32), cx, cz));
-                if (!cells.Contains(ChunkMath.Key(cx - 1, cz))) shape.Edges.Add(((x, z, x, z + 32), cx, cz));
-                if (!cells.Contains(ChunkMath.Key(cx + 1, cz))) shape.Edges.Add(((x + 32, z, x + 32, z + 32), cx, cz));
+                if (!cells.Contains(ChunkMath.Key(cx, cz - 1))) shape.Edges.Add(((x, z, x + ChunkMath.Size, z), cx, cz));
+                if (!cells.Contains(ChunkMath.Key(cx, cz + 1))) shape.Edges.Add(((x, z + ChunkMath.Size, x + ChunkMath.Size, z + ChunkMath.Size), cx, cz));
+                if (!cells.Contains(ChunkMath.Key(cx - 1, cz))) shape.Edges.Add(((x, z, x, z + ChunkMath.Size), cx, cz));
+                if (!cells.Contains(ChunkMath.Key(cx + 1, cz))) shape.Edges.Add(((x + ChunkMath.Size, z, x + ChunkMath.Size, z + ChunkMath.Size), cx, cz));
             }
         }
         else

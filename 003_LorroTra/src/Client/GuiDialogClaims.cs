@@ -144,7 +144,7 @@ public partial class GuiDialogClaims : BrassDialog
         var p = capi.World.Player.Entity.Pos;
         // The map centres on the player only on the first open; after that the last camera
         // position is kept across openings.
-        if (!centered) { centerX = (int)Math.Floor(p.X / 32); centerZ = (int)Math.Floor(p.Z / 32); centered = true; }
+        if (!centered) { centerX = (int)Math.Floor(p.X / ChunkMath.Size); centerZ = (int)Math.Floor(p.Z / ChunkMath.Size); centered = true; }
         Recompose();
         RequestView();
     }
@@ -357,7 +357,7 @@ public partial class GuiDialogClaims : BrassDialog
     bool OnHome()
     {
         var p = capi.World.Player.Entity.Pos;
-        centerX = (int)Math.Floor(p.X / 32); centerZ = (int)Math.Floor(p.Z / 32);
+        centerX = (int)Math.Floor(p.X / ChunkMath.Size); centerZ = (int)Math.Floor(p.Z / ChunkMath.Size);
         Grid?.CenterOn(centerX, centerZ);
         RequestViewSoon();
         return true;
@@ -606,7 +606,7 @@ public partial class GuiDialogClaims : BrassDialog
             {
                 var nameBounds = ElementBounds.Fixed(PanelX, y, PanelW, 28);
                 c.AddArcanumTextInput(nameBounds,
-                        s2 => newName = s2, CairoFont.WhiteSmallText(), "newname", 40).AddTooltip(nameBounds, T("newname-label"));
+                        s => newName = s, CairoFont.WhiteSmallText(), "newname", 40).AddTooltip(nameBounds, T("newname-label"));
                 y += 32;
                 var createBounds = ElementBounds.Fixed(PanelX, y, PanelW, 32);
                 c.AddArcanumButton(T("btn-create-n", over), OnCreate, createBounds, ArcanumButtonStyle.Primary, "create").AddTooltip(createBounds, T("tip-create"));
@@ -691,10 +691,10 @@ public partial class GuiDialogClaims : BrassDialog
         }
         bool isOwner = a.Relation == ClaimRelation.Owner || view?.IsAdmin == true;
         // A member holding any capability is treated here as a manager-level target.
-        bool isSelf = sm.Caps != ClaimCaps.None;
+        bool targetIsManager = sm.Caps != ClaimCaps.None;
         // Owners and admins can edit anyone. Others can never edit a Delegate holder, and can edit
         // a manager only if they hold Delegate themselves.
-        bool canEditTarget = isOwner || !sm.Caps.HasFlag(ClaimCaps.Delegate) && (!isSelf || canDelegate);
+        bool canEditTarget = isOwner || !sm.Caps.HasFlag(ClaimCaps.Delegate) && (!targetIsManager || canDelegate);
         AddWrapText(c, T("member-title", sm.Name), ElementBounds.Fixed(PanelX, y, PanelW, 18),
             12, BrassTheme.Palette.TextPrimary);
         y += 22;
@@ -964,7 +964,7 @@ public partial class GuiDialogClaims : BrassDialog
         y += Top;
 
         // carve from the selection
-        c.AddArcanumTextInput(ElementBounds.Fixed(PanelX, y, 220, 28), s2 => plotName = s2, fontIn, "plotname", 40);
+        c.AddArcanumTextInput(ElementBounds.Fixed(PanelX, y, 220, 28), s => plotName = s, fontIn, "plotname", 40);
         var carveBtn = ElementBounds.Fixed(PanelX + 226, y, PanelW - 226, 28);
         c.AddArcanumButton(T("btn-carve"), () =>
         {
@@ -989,12 +989,12 @@ public partial class GuiDialogClaims : BrassDialog
         if (sel >= 0) c.GetArcanumList<ClaimView>("plots")?.Select(sel);
         y += 90;
 
-        ClaimView? pl2 = plots.FirstOrDefault(x => x.Id == selPlotId);
-        if (pl2 == null) { AddWrapText(c, T("pick-plot"), ElementBounds.Fixed(PanelX, y, PanelW, 30), 11, BrassTheme.Palette.TextSecondary); return; }
-        string pid = pl2.Id;
+        ClaimView? plot = plots.FirstOrDefault(x => x.Id == selPlotId);
+        if (plot == null) { AddWrapText(c, T("pick-plot"), ElementBounds.Fixed(PanelX, y, PanelW, 30), 11, BrassTheme.Palette.TextSecondary); return; }
+        string pid = plot.Id;
 
         // tenant list (several allowed; the selected one is edited)
-        if (pl2.Tenants.Count == 0)
+        if (plot.Tenants.Count == 0)
         {
             AddWrapText(c, T("lease-none"), ElementBounds.Fixed(PanelX, y, PanelW, 20), 11, BrassTheme.Palette.TextSecondary);
             y += 24;
@@ -1003,10 +1003,10 @@ public partial class GuiDialogClaims : BrassDialog
         {
             // A tenant selection that no longer exists is dropped. A lone tenant is picked
             // automatically, while with several nobody is picked until a click.
-            if (pl2.Tenants.All(t => t.Uid != selTenantUid)) selTenantUid = pl2.Tenants.Count == 1 ? pl2.Tenants[0].Uid : null;
-            c.AddArcanumList(pl2.Tenants, ElementBounds.Fixed(PanelX, y, PanelW, 64), TenantLabel, 21,
+            if (plot.Tenants.All(t => t.Uid != selTenantUid)) selTenantUid = plot.Tenants.Count == 1 ? plot.Tenants[0].Uid : null;
+            c.AddArcanumList(plot.Tenants, ElementBounds.Fixed(PanelX, y, PanelW, 64), TenantLabel, 21,
                     (t, _) => { selTenantUid = t.Uid; RequestRecompose(); }, fontIn, "tenants");
-            int ts = pl2.Tenants.FindIndex(t => t.Uid == selTenantUid);
+            int ts = plot.Tenants.FindIndex(t => t.Uid == selTenantUid);
             if (ts >= 0) c.GetArcanumList<TenantView>("tenants")?.Select(ts);
             y += 70;
         }
@@ -1017,17 +1017,17 @@ public partial class GuiDialogClaims : BrassDialog
 
         AddPlayerPicker(c, ElementBounds.Fixed(PanelX, y, 170, 26), "tenant",
             tenantName, v => tenantName = v,
-            exclude: pl2.Tenants.Select(t => t.Name).Append(pl2.OwnerName));
+            exclude: plot.Tenants.Select(t => t.Name).Append(plot.OwnerName));
         var daysBounds = ElementBounds.Fixed(PanelX + 176, y, 70, 26);
         c.AddArcanumTextInput(daysBounds,
-                s2 => daysText = s2, fontIn, "days", 4).AddTooltip(daysBounds, T("tip-days"));
+                s => daysText = s, fontIn, "days", 4).AddTooltip(daysBounds, T("tip-days"));
         var priceBounds = ElementBounds.Fixed(PanelX + 252, y, PanelW - 252, 26);
         c.AddArcanumTextInput(priceBounds,
-                s2 => priceText = s2, fontIn, "price", 60).AddTooltip(priceBounds, T("tip-price"));
+                s => priceText = s, fontIn, "price", 60).AddTooltip(priceBounds, T("tip-price"));
         y += 32;
 
         int bw = 125;
-        var who = pl2.Tenants.FirstOrDefault(t => t.Uid == selTenantUid);
+        var who = plot.Tenants.FirstOrDefault(t => t.Uid == selTenantUid);
         var rentBounds = ElementBounds.Fixed(PanelX, y, bw, 28);
         c.AddArcanumButton(T("btn-rent-add"), () =>
             Send(ClaimActionKind.SetTenant, tenantName.Trim(), claimId: pid,
@@ -1077,11 +1077,11 @@ public partial class GuiDialogClaims : BrassDialog
     void PaintLimits(Context ctx, ChunkGridGeometry g)
     {
         if (view == null || view.MaxDistance <= 0) return;
-        var spawn = capi.World.Player?.Entity?.Pos;
-        if (spawn == null) return;
+        var pos = capi.World.Player?.Entity?.Pos;
+        if (pos == null) return;
         // The limit square centres on the player's current chunk, covering r chunks on each side.
         // The +1 reaches the far edge of the last cell.
-        int cx0 = (int)Math.Floor(spawn.X / 32), cz0 = (int)Math.Floor(spawn.Z / 32);
+        int cx0 = (int)Math.Floor(pos.X / ChunkMath.Size), cz0 = (int)Math.Floor(pos.Z / ChunkMath.Size);
         int r = view.MaxDistance;
         double lx = g.X(cx0 - r), ly = g.Y(cz0 - r), hx = g.X(cx0 + r + 1), hy = g.Y(cz0 + r + 1);
         ctx.SetSourceRGBA(ColLimit.R, ColLimit.G, ColLimit.B, .7);
@@ -1147,7 +1147,7 @@ public partial class GuiDialogClaims : BrassDialog
             var spawn = capi.World.DefaultSpawnPosition;
             // The offset is measured from the chunk's centre (+16 of its 32 blocks) to the default
             // spawn, or to the origin if there is no spawn.
-            int dx = cell.X * 32 + 16 - (int)(spawn?.X ?? 0), dz = cell.Y * 32 + 16 - (int)(spawn?.Z ?? 0);
+            int dx = cell.X * ChunkMath.Size + 16 - (int)(spawn?.X ?? 0), dz = cell.Y * ChunkMath.Size + 16 - (int)(spawn?.Z ?? 0);
             string txt = T("hover-pos", dx, dz);
             if (ownerOf.TryGetValue(ChunkMath.Key(cell.X, cell.Y), out var c)) txt += "\n" + T("hover-claim", c.Name, c.OwnerName);
             else if (keepAway.TryGetValue(ChunkMath.Key(cell.X, cell.Y), out blocker))

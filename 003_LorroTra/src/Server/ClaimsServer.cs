@@ -345,7 +345,7 @@ public class ClaimsServer
 				if (x < bx - gap || x > bX + gap || z < bz - gap || z > bZ + gap) continue;
 				// Each chunk is grown by the gap on every side, in blocks. Example: chunk (2,5)
 				// with gap 1 tests the blocks from (32,128) up to (128,224).
-				if (other.Intersects2d(new HorRectanglei((x - gap) * 32, (z - gap) * 32, (x + 1 + gap) * 32, (z + 1 + gap) * 32)))
+				if (other.Intersects2d(new HorRectanglei((x - gap) * ChunkMath.Size, (z - gap) * ChunkMath.Size, (x + 1 + gap) * ChunkMath.Size, (z + 1 + gap) * ChunkMath.Size)))
 					return other;
 			}
 		}
@@ -485,8 +485,8 @@ public class ClaimsServer
 					c = SplitOff(main, piece, ++n);
 				else
 				{
-					c = LandClaim.CreateClaim((IPlayer)actor, ((IPlayer)actor).Role.PrivilegeLevel);
-					if (ownerUid != ((IPlayer)actor).PlayerUID) c.OwnedByPlayerUid = ownerUid;
+					c = LandClaim.CreateClaim(actor, actor.Role.PrivilegeLevel);
+					if (ownerUid != actor.PlayerUID) c.OwnedByPlayerUid = ownerUid;
 					// When one selection makes several separate claims, the second and later ones
 					// get numbered names.
 					c.Description = claimed == 0 ? newName : Numbered(newName, claimed + 1);
@@ -912,7 +912,7 @@ public class ClaimsServer
 
 		int minX = req.CenterX - pad, maxX = req.CenterX + pad;
 		int minZ = req.CenterZ - pad, maxZ = req.CenterZ + pad;
-		HorRectanglei window = new(minX * 32, minZ * 32, (maxX + 1) * 32, (maxZ + 1) * 32);
+		HorRectanglei window = new(minX * ChunkMath.Size, minZ * ChunkMath.Size, (maxX + 1) * ChunkMath.Size, (maxZ + 1) * ChunkMath.Size);
 
 		bool admin = IsAdmin(p);
 		bool staff = IsStaff(p);
@@ -956,7 +956,7 @@ public class ClaimsServer
 				Id = registry.Get(c).Id, Name = c.Description ?? "", OwnerName = OwnerName(c),
 				Relation = c.OwnedByPlayerUid == p.PlayerUID ? ClaimRelation.Owner
 						 : stake ? ClaimRelation.Member : ClaimRelation.Manager,
-				CenterX = (int)Math.Floor(cen.X / 32d), CenterZ = (int)Math.Floor(cen.Z / 32d),
+				CenterX = (int)Math.Floor(cen.X / (double)ChunkMath.Size), CenterZ = (int)Math.Floor(cen.Z / (double)ChunkMath.Size),
 				Chunks = ChunkMath.ChunkCount(c),
 			});
 		}
@@ -1020,8 +1020,8 @@ public class ClaimsServer
 				view.ChunkAligned = true;
 				HashSet<long> seen = new();
 				foreach (Cuboidi r in c.Areas)
-					for (int x = Math.Max(minX, r.MinX / 32); x <= Math.Min(maxX, r.MaxX / 32 - 1); x++)
-						for (int z = Math.Max(minZ, r.MinZ / 32); z <= Math.Min(maxZ, r.MaxZ / 32 - 1); z++)
+					for (int x = Math.Max(minX, r.MinX / ChunkMath.Size); x <= Math.Min(maxX, r.MaxX / ChunkMath.Size - 1); x++)
+						for (int z = Math.Max(minZ, r.MinZ / ChunkMath.Size); z <= Math.Min(maxZ, r.MaxZ / ChunkMath.Size - 1); z++)
 							if (seen.Add(ChunkMath.Key(x, z))) view.Chunks.Add(ChunkMath.Key(x, z));
 			}
 			else
@@ -1042,7 +1042,7 @@ public class ClaimsServer
 							long key = ChunkMath.Key(x, z);
 							// Full coverage is tested per rectangle. A chunk that only several
 							// rectangles cover together is still marked partial.
-							bool full = r.MinX <= x * 32 && r.MaxX >= x * 32 + 32 && r.MinZ <= z * 32 && r.MaxZ >= z * 32 + 32;
+							bool full = r.MinX <= x * ChunkMath.Size && r.MaxX >= x * ChunkMath.Size + ChunkMath.Size && r.MinZ <= z * ChunkMath.Size && r.MaxZ >= z * ChunkMath.Size + ChunkMath.Size;
 							if (full)
 							{
 								if (!view.Chunks.Contains(key)) view.Chunks.Add(key);
@@ -1234,14 +1234,14 @@ public class ClaimsServer
 		(string uid, string name)? who = ResolvePlayer(a.Text ?? "", a.Uid);
 		if (who == null) return Fail("error-noplayer", a.Text ?? "");
 
-		var (uid2, name2) = who.Value;
-		if (uid2 == claim.OwnedByPlayerUid) return Fail("error-isowner", name2);
+		var (memberUid, memberName) = who.Value;
+		if (memberUid == claim.OwnedByPlayerUid) return Fail("error-isowner", memberName);
 
 		ClaimRecord rec = registry.Get(claim);
 		bool admin = IsOwnerOrAdmin(p, claim);
-		ClaimCaps oldCaps = rec.Caps.TryGetValue(uid2, out ClaimCaps c) ? c : 0;   // absent from the dict means no caps at all
+		ClaimCaps oldCaps = rec.Caps.TryGetValue(memberUid, out ClaimCaps c) ? c : 0;   // absent from the dict means no caps at all
 		ClaimCaps newCaps = a.Caps & ClaimCaps.All;   // nonsense bits from the client are dropped, not stored
-		EnumBlockAccessFlags oldAccess = claim.PermittedPlayerUids.TryGetValue(uid2, out EnumBlockAccessFlags f) ? f : 0;
+		EnumBlockAccessFlags oldAccess = claim.PermittedPlayerUids.TryGetValue(memberUid, out EnumBlockAccessFlags f) ? f : 0;
 		EnumBlockAccessFlags newAccess = Access.ToFlags(a.Access);
 
 		if (!admin)
@@ -1254,7 +1254,7 @@ public class ClaimsServer
 
 			// A delegate can be edited only by the owner, or by that delegate acting on
 			// themselves.
-			if (oldCaps.HasFlag(ClaimCaps.Delegate) && uid2 != p.PlayerUID) return Fail("error-owneronly");
+			if (oldCaps.HasFlag(ClaimCaps.Delegate) && memberUid != p.PlayerUID) return Fail("error-owneronly");
 
 			if (newCaps != oldCaps)
 			{
@@ -1268,31 +1268,31 @@ public class ClaimsServer
 				if ((newCaps & ~oldCaps & ~actorCaps) != 0) return Fail("error-capsabove");   // never grant what you do not hold
 			}
 
-			if ((newAccess != oldAccess || a.Trusted != rec.Trusted.Contains(uid2)) && !actorCaps.HasFlag(ClaimCaps.Members))
+			if ((newAccess != oldAccess || a.Trusted != rec.Trusted.Contains(memberUid)) && !actorCaps.HasFlag(ClaimCaps.Members))
 				return Fail("error-nocap-members");
 		}
 
-		bool wasTrusted = rec.Trusted.Contains(uid2);
+		bool wasTrusted = rec.Trusted.Contains(memberUid);
 
 		// A request that clears everything becomes a removal, so lease and name entries are
 		// cleaned up as well.
 		if (newAccess == EnumBlockAccessFlags.None && newCaps == ClaimCaps.None && !a.Trusted)
-			return RemoveMember(p, claim, actorCaps, uid2);
+			return RemoveMember(p, claim, actorCaps, memberUid);
 
-		rec.Trusted.Remove(uid2);
-		if (a.Trusted) rec.Trusted.Add(uid2);
+		rec.Trusted.Remove(memberUid);
+		if (a.Trusted) rec.Trusted.Add(memberUid);
 
-		if (newAccess == EnumBlockAccessFlags.None) claim.PermittedPlayerUids.Remove(uid2);
-		else claim.PermittedPlayerUids[uid2] = newAccess;
-		claim.PermittedPlayerLastKnownPlayerName[uid2] = name2;
+		if (newAccess == EnumBlockAccessFlags.None) claim.PermittedPlayerUids.Remove(memberUid);
+		else claim.PermittedPlayerUids[memberUid] = newAccess;
+		claim.PermittedPlayerLastKnownPlayerName[memberUid] = memberName;
 
-		if (newCaps == ClaimCaps.None) rec.Caps.Remove(uid2);
-		else rec.Caps[uid2] = newCaps;
+		if (newCaps == ClaimCaps.None) rec.Caps.Remove(memberUid);
+		else rec.Caps[memberUid] = newCaps;
 		registry.MarkDirty();
 		Commit(claim);
 
 		bool fresh = oldAccess == EnumBlockAccessFlags.None && oldCaps == ClaimCaps.None && !wasTrusted;
-		return Ok(fresh ? "ok-memberadded" : "ok-memberchanged", name2);
+		return Ok(fresh ? "ok-memberadded" : "ok-memberchanged", memberName);
 	}
 
 	/// <summary>Ends someone's membership: access, caps, trust and any lease. A member may always remove themselves.</summary>
@@ -1461,7 +1461,7 @@ public class ClaimsServer
 	private int UsedChunks(string uid) => OwnedBy(uid).Sum(c => ChunkMath.ChunkCount(c));
 
 	private static (int, int) PlayerChunk(IServerPlayer p)
-		=> ((int)Math.Floor(p.Entity.Pos.X / 32d), (int)Math.Floor(p.Entity.Pos.Z / 32d));
+		=> ((int)Math.Floor(p.Entity.Pos.X / ChunkMath.Size), (int)Math.Floor(p.Entity.Pos.Z / ChunkMath.Size));
 
 	/// <summary>Whether the player owns, is listed in, has caps on or is trusted by this claim, or is online
 	/// in one of its permitted groups.</summary>
@@ -1511,5 +1511,5 @@ public class ClaimsServer
 	/// Floor division, so negative block coordinates land in the right chunk. Example: -1 maps to
 	/// chunk -1, not 0.
 	/// </summary>
-	private static int FloorDiv(int v) => (int)Math.Floor(v / 32d);
+	private static int FloorDiv(int v) => (int)Math.Floor(v / (double)ChunkMath.Size);
 }
