@@ -20,27 +20,27 @@ namespace VSRoofing
                     // For slopes 1 and 2 this factor is 1/(4 - Slope), so 1/3 or 1/2. For slope 3
                     // and above it is 0, which drops the depth correction. Slope must be at least
                     // 1 because Slope - 1 indexes the offset tables.
-                    float num = Info.Slope < 3 ? 1f / (4 - Info.Slope) : 0;
-                    float num2 = Info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[Info.Slope - 1, (int)Info.Placement] : 0;
-                    float y3 = ROOF_CONNECT_HEIGHT_OFFSET[Info.Slope - 1];
-                    y3 += num * num2;
+                    float slopeOffsetMult = Info.Slope < 3 ? 1f / (4 - Info.Slope) : 0;
+                    float gap = Info.Slope < 3 ? HEIGHT_DEPTH_OFFSET[Info.Slope - 1, (int)Info.Placement] : 0;
+                    float yOffset = ROOF_CONNECT_HEIGHT_OFFSET[Info.Slope - 1];
+                    yOffset += slopeOffsetMult * gap;
 
 
                     if (RoofCornerType == AutoSlopeCornerType.None || HasEaveInnerCorner)
                     {
-                        float num8 = 0f;
-                        float num9 = 1f;
+                        float startZ = 0f;
+                        float endZ = 1f;
                         if (SideEaveVariant == EaveVariant.Left)
                         {
                             // A side eave gets only half a beam, on the side matching the eave.
-                            num9 = 0.5f;
+                            endZ = 0.5f;
                         }
                         else if (SideEaveVariant == EaveVariant.Right)
                         {
-                            num8 = 0.5f;
+                            startZ = 0.5f;
                         }
 
-                        var beam = new Beam() { Start = new Vec3f(0.5f, y3, num8), End = new Vec3f(0.5f, y3, num9) };
+                        var beam = new Beam() { Start = new Vec3f(0.5f, yOffset, startZ), End = new Vec3f(0.5f, yOffset, endZ) };
                         beam.Start = Utils.RotateAboutCenter(beam.Start, RoofBlock.GetBaseRotation(Owner.Block.Variant["side"]));
                         beam.End = Utils.RotateAboutCenter(beam.End, RoofBlock.GetBaseRotation(Owner.Block.Variant["side"]));
 
@@ -49,16 +49,16 @@ namespace VSRoofing
                     else if (RoofCornerType == AutoSlopeCornerType.Outer)
                     {
                         BlockFacing other = BlockFacing.FromCode(Owner.Block.Variant["side"]).GetCCW();
-                        // flag is true when the corner lies on the counter-clockwise side. The two
+                        // cornerIsCcw is true when the corner lies on the counter-clockwise side. The two
                         // half beams then swap which half of the edge each one spans.
-                        bool flag = other == BlockFacing.FromCode(CornerInfo?.Direction);
+                        bool cornerIsCcw = other == BlockFacing.FromCode(CornerInfo?.Direction);
 
-                        Beam beam = new Beam() { Start = new Vec3f(0.5f, y3, flag ? 0f : 0.5f), End = new Vec3f(0.5f, y3, flag ? 0.5f : 1f) };
+                        Beam beam = new Beam() { Start = new Vec3f(0.5f, yOffset, cornerIsCcw ? 0f : 0.5f), End = new Vec3f(0.5f, yOffset, cornerIsCcw ? 0.5f : 1f) };
                         beam.Start = Utils.RotateAboutCenter(beam.Start, RoofBlock.GetBaseRotation(Owner.Block.Variant["side"]));
                         beam.End = Utils.RotateAboutCenter(beam.End, RoofBlock.GetBaseRotation(Owner.Block.Variant["side"]));
                         beams.Add(beam);
 
-                        beam = new Beam() { Start = new Vec3f(0.5f, y3, !flag ? 0f : 0.5f), End = new Vec3f(0.5f, y3, !flag ? 0.5f : 1f) };
+                        beam = new Beam() { Start = new Vec3f(0.5f, yOffset, !cornerIsCcw ? 0f : 0.5f), End = new Vec3f(0.5f, yOffset, !cornerIsCcw ? 0.5f : 1f) };
                         beam.Start = Utils.RotateAboutCenter(beam.Start, RoofBlock.GetBaseRotation(CornerInfo?.Direction));
                         beam.End = Utils.RotateAboutCenter(beam.End, RoofBlock.GetBaseRotation(CornerInfo?.Direction));
                         beams.Add(beam);
@@ -79,27 +79,26 @@ namespace VSRoofing
         /// <summary>
         /// Applying snow coverage, baking the roof beam
         /// </summary>
-        MeshData GenerateBeamMesh(ITesselatorAPI tesselator, string type, string beamType, Beam beam, int i, int snowCovered)
+        MeshData GenerateBeamMesh(ITesselatorAPI tesselator, string type, string beamType, Beam beam, int beamIndex, int snowCovered)
         {
             MeshData[] mds = (Owner.Block as RoofBlock).GetOrCreateBeamMesh(tesselator, type, beamType, Frame, snowCovered);
-            return BuildBeamMesh(mds, beam, i);
+            return BuildBeamMesh(mds, beam, beamIndex);
         }
 
-        MeshData BuildBeamMesh(MeshData[] meshDatas, Beam beam, int i)
+        MeshData BuildBeamMesh(MeshData[] meshDatas, Beam beam, int beamIndex)
         {
             // The beam mesh is generated 0.125 blocks below the beam line.
-            float num = -0.125f;
-            MeshData meshData = generateMesh(beam.Start, beam.End, BlockFacing.ALLFACES[0], meshDatas, num, 0f);
+            float yOffset = -0.125f;
+            MeshData meshData = generateMesh(beam.Start, beam.End, BlockFacing.ALLFACES[0], meshDatas, yOffset, 0f);
 
-            int num2 = i;
             // A small position-based jitter per beam. MurmurHash3Mod gives 0..499, and dividing by
-            // 500000 keeps each axis shift under 0.001 blocks. Mixing in the beam index i gives
+            // 500000 keeps each axis shift under 0.001 blocks. Mixing in the beam index gives
             // each beam of one block its own shift. Being hashed from the position, the shift
             // stays the same on every rebuild.
-            float num3 = (float)GameMath.MurmurHash3Mod(-Owner.Pos.X * 100, (Owner.Pos.Y + num2) * 100, Owner.Pos.Z * 100, 500) / 500000f;
-            float num4 = (float)GameMath.MurmurHash3Mod((Owner.Pos.Y - num2) * 100, -Owner.Pos.Y * 100, Owner.Pos.Z * 100, 500) / 500000f;
-            float num5 = (float)GameMath.MurmurHash3Mod(Owner.Pos.X * 100, (Owner.Pos.Y + num2) * 100, -Owner.Pos.Z * 100, 500) / 500000f;
-            meshData.Translate(num3, num4, num5);
+            float jitterX = (float)GameMath.MurmurHash3Mod(-Owner.Pos.X * 100, (Owner.Pos.Y + beamIndex) * 100, Owner.Pos.Z * 100, 500) / 500000f;
+            float jitterY = (float)GameMath.MurmurHash3Mod((Owner.Pos.Y - beamIndex) * 100, -Owner.Pos.Y * 100, Owner.Pos.Z * 100, 500) / 500000f;
+            float jitterZ = (float)GameMath.MurmurHash3Mod(Owner.Pos.X * 100, (Owner.Pos.Y + beamIndex) * 100, -Owner.Pos.Z * 100, 500) / 500000f;
+            meshData.Translate(jitterX, jitterY, jitterZ);
             return meshData;
         }
 
@@ -120,18 +119,18 @@ namespace VSRoofing
             tesselator.TesselateShape("vsroofing", shape, out MeshData data, texSource, new Vec3f(0f, RoofBlock.GetBaseRotation(direction), 0f), GetGlowLevel(), 0, 0, null, selectiveElements);
             if (applyShapeTranslation)
             {
-                Vec3f val = RoofBlock.GetShapeTranslation(direction);
-                if (val != (Vec3f)null)
+                Vec3f shapeTranslation = RoofBlock.GetShapeTranslation(direction);
+                if (shapeTranslation != (Vec3f)null)
                 {
-                    data.Translate(val);
+                    data.Translate(shapeTranslation);
                 }
             }
 
             // A zero offset is skipped, which avoids an extra translate.
             if (variant.Shape.Offset.Length() != 0f)
             {
-                Vec3f val2 = variant.Shape.Offset.RotatedCopy(RoofBlock.GetBaseRotation(direction));
-                data.Translate(val2);
+                Vec3f offset = variant.Shape.Offset.RotatedCopy(RoofBlock.GetBaseRotation(direction));
+                data.Translate(offset);
             }
 
             return data;
@@ -158,18 +157,18 @@ namespace VSRoofing
             List<AutoRoofMaterialCollection> collection = MaterialsReadOnly.ToList();
             // Returns null when there are no materials, no registered variant or no slope support,
             // so callers must handle null.
-            if (collection.Count > 0 && RoofBlock.AutoRoofVariants.TryGetValue(_roofVariant, out AutoRoofVariant value) && HasSlopeSupport(_roofVariant))
+            if (collection.Count > 0 && RoofBlock.AutoRoofVariants.TryGetValue(_roofVariant, out AutoRoofVariant variant) && HasSlopeSupport(_roofVariant))
             {
                 ICoreClientAPI api = Owner.Api as ICoreClientAPI;
-                ITexPositionSource texSource = new MaterialsTextureSource(api, collection, value, Owner.Pos, SnowCovered);
+                ITexPositionSource texSource = new MaterialsTextureSource(api, collection, variant, Owner.Pos, SnowCovered);
 
-                bool flag = RoofCornerType != AutoSlopeCornerType.None || SideEaveVariant != EaveVariant.None;
+                bool cornerOrSideEave = RoofCornerType != AutoSlopeCornerType.None || SideEaveVariant != EaveVariant.None;
 
                 //  Main Pieces
-                Shape shape = GetOrCreateRoofShape(api, value, Info, flag, SnowCovered);
+                Shape shape = GetOrCreateRoofShape(api, variant, Info, cornerOrSideEave, SnowCovered);
                 // The main piece uses no shape translation, while corner and ridge pieces pass
                 // true.
-                MeshData accumulated = TesselateRoofShape(tesselator, texSource, shape, Owner.Block.Variant["side"], RoofType == AutoRoofType.Standard ? GenerateStandardSelectiveElements() : GenerateEaveSelectiveElements(), value, applyShapeTranslation: false);
+                MeshData accumulated = TesselateRoofShape(tesselator, texSource, shape, Owner.Block.Variant["side"], RoofType == AutoRoofType.Standard ? GenerateStandardSelectiveElements() : GenerateEaveSelectiveElements(), variant, applyShapeTranslation: false);
 
 
                 if (RoofCornerType == AutoSlopeCornerType.Outer || RoofCornerType == AutoSlopeCornerType.Inner)
@@ -179,9 +178,9 @@ namespace VSRoofing
                     AutoSlopeCornerInfo cornerInfo = CornerInfo.Value;
                     // Inner corners build a shape from the corner slope with the attachment
                     // offset. Outer corners reuse the main shape.
-                    Shape shape2 = (RoofCornerType == AutoSlopeCornerType.Inner) ? GetOrCreateRoofShape(api, value, (AutoSlopeInfo)cornerInfo, attachmentPointOffset: true, SnowCovered) : shape;
+                    Shape cornerShape = (RoofCornerType == AutoSlopeCornerType.Inner) ? GetOrCreateRoofShape(api, variant, (AutoSlopeInfo)cornerInfo, attachmentPointOffset: true, SnowCovered) : shape;
 
-                    MeshData piece = TesselateRoofShape(tesselator, texSource, shape2, cornerInfo.Direction, RoofType == AutoRoofType.Standard ? GenerateCornerSelectiveElements() : GenerateEaveCornerSelectiveElements(), value, applyShapeTranslation: false);
+                    MeshData piece = TesselateRoofShape(tesselator, texSource, cornerShape, cornerInfo.Direction, RoofType == AutoRoofType.Standard ? GenerateCornerSelectiveElements() : GenerateEaveCornerSelectiveElements(), variant, applyShapeTranslation: false);
                     accumulated.AddMeshData(piece);
                     piece.Dispose();
                 }
@@ -191,15 +190,15 @@ namespace VSRoofing
 
                     for (int j = 0; j < 2; j++)
                     {
-                        if ((j == 0 ? RidgeCornerInfo?.Item1 : RidgeCornerInfo?.Item2) is AutoSlopeCornerInfo cornerInfo2)
+                        if ((j == 0 ? RidgeCornerInfo?.Item1 : RidgeCornerInfo?.Item2) is AutoSlopeCornerInfo ridgeCornerInfo)
                         {
-                            Shape shape3 = GetOrCreateRoofShape(api, value, (AutoSlopeInfo)cornerInfo2, attachmentPointOffset: true, SnowCovered);
+                            Shape ridgeCornerShape = GetOrCreateRoofShape(api, variant, (AutoSlopeInfo)ridgeCornerInfo, attachmentPointOffset: true, SnowCovered);
                             BlockFacing dir = BlockFacing.FromCode(Owner.Block.Variant["side"]);
                             // The first ridge corner is placed clockwise of the block side and the
                             // second counter-clockwise.
                             string direction = j == 0 ? dir.GetCW().Code : dir.GetCCW().Code;
 
-                            MeshData partialCorner = TesselateRoofShape(tesselator, texSource, shape3, direction, GenerateCornerInnerRidgeSelectiveElements(cornerInfo2), value, applyShapeTranslation: true);
+                            MeshData partialCorner = TesselateRoofShape(tesselator, texSource, ridgeCornerShape, direction, GenerateCornerInnerRidgeSelectiveElements(ridgeCornerInfo), variant, applyShapeTranslation: true);
                             accumulated.AddMeshData(partialCorner);
                             partialCorner.Dispose();
                         }
@@ -214,12 +213,12 @@ namespace VSRoofing
         MeshData GenerateRidgeMainMeshData(ITesselatorAPI tesselator)
         {
             List<AutoRoofMaterialCollection> collection = MaterialsReadOnly.ToList();
-            if (collection.Count > 0 && RoofBlock.AutoRoofVariants.TryGetValue(_roofVariant, out AutoRoofVariant value) && HasSlopeSupport(_roofVariant))
+            if (collection.Count > 0 && RoofBlock.AutoRoofVariants.TryGetValue(_roofVariant, out AutoRoofVariant variant) && HasSlopeSupport(_roofVariant))
             {
                 MeshData accumulated = null;
 
                 ICoreClientAPI api = Owner.Api as ICoreClientAPI;
-                ITexPositionSource texSource = new MaterialsTextureSource(api, collection, value, Owner.Pos, SnowCovered);
+                ITexPositionSource texSource = new MaterialsTextureSource(api, collection, variant, Owner.Pos, SnowCovered);
 
                 for (int i = 0; i < 4; i++)
                 {
@@ -229,15 +228,15 @@ namespace VSRoofing
                         AutoSlopeInfo? cCW = RidgeInfo[BlockFacing.ALLFACES[i].GetCCW().Index];
                         AutoSlopeInfo? cW = RidgeInfo[BlockFacing.ALLFACES[i].GetCW().Index];
                         // A ridge side counts as a ridge end when a perpendicular ridge side
-                        // exists, or when the eave value lies strictly between None and Both. This
+                        // exists, or when the eave variant lies strictly between None and Both. This
                         // relies on the enum order of EaveVariant.
                         bool ridgeEnd = cCW.HasValue || cW.HasValue || RidgeRoofInfo[i] > EaveVariant.None && RidgeRoofInfo[i] < EaveVariant.Both;
-                        Shape shape = GetOrCreateRoofShape(api, value, item, attachmentPointOffset: ridgeEnd, SnowCovered);
+                        Shape shape = GetOrCreateRoofShape(api, variant, item, attachmentPointOffset: ridgeEnd, SnowCovered);
 
                         // Each ridge slope is rotated to face away from its side.
                         string rotpoint = BlockFacing.ALLFACES[i].Opposite.Code;
 
-                        MeshData piece = TesselateRoofShape(tesselator, texSource, shape, rotpoint, GenerateRidgeSelectiveElements(item, cCW, cW, RidgeRoofInfo[i]), value, applyShapeTranslation: true);
+                        MeshData piece = TesselateRoofShape(tesselator, texSource, shape, rotpoint, GenerateRidgeSelectiveElements(item, cCW, cW, RidgeRoofInfo[i]), variant, applyShapeTranslation: true);
 
                         AddPiece(ref accumulated, piece);
                     }
@@ -253,18 +252,18 @@ namespace VSRoofing
                             // branch below reads Item1 and passes reversed: true.
                             AutoSlopeInfo? cCW = RidgeConnectInfo[BlockFacing.FromCode(first.Value.Direction).Index].Item2 is AutoSlopeCornerInfo connected ? (AutoSlopeInfo)connected : null;
                             string rotpoint = BlockFacing.FromCode(first.Value.Direction).Opposite.Code;
-                            Shape shape = GetOrCreateRoofShape(api, value, (AutoSlopeInfo)first.Value, attachmentPointOffset: true, SnowCovered);
+                            Shape shape = GetOrCreateRoofShape(api, variant, (AutoSlopeInfo)first.Value, attachmentPointOffset: true, SnowCovered);
 
-                            MeshData piece = TesselateRoofShape(tesselator, texSource, shape, rotpoint, GenerateRidgeInnerSelectiveElements((AutoSlopeInfo)first.Value, cCW), value, applyShapeTranslation: true);
+                            MeshData piece = TesselateRoofShape(tesselator, texSource, shape, rotpoint, GenerateRidgeInnerSelectiveElements((AutoSlopeInfo)first.Value, cCW), variant, applyShapeTranslation: true);
                             AddPiece(ref accumulated, piece);
                         }
                         if (second.HasValue && RidgeInfo[BlockFacing.FromCode(second.Value.Direction).Index] is null)
                         {
                             AutoSlopeInfo? cCW = RidgeConnectInfo[BlockFacing.FromCode(second.Value.Direction).Index].Item1 is AutoSlopeCornerInfo connected ? (AutoSlopeInfo)connected : null;
                             string rotpoint = BlockFacing.FromCode(second.Value.Direction).Opposite.Code;
-                            Shape shape = GetOrCreateRoofShape(api, value, (AutoSlopeInfo)second.Value, attachmentPointOffset: true, SnowCovered);
+                            Shape shape = GetOrCreateRoofShape(api, variant, (AutoSlopeInfo)second.Value, attachmentPointOffset: true, SnowCovered);
 
-                            MeshData piece = TesselateRoofShape(tesselator, texSource, shape, rotpoint, GenerateRidgeInnerSelectiveElements((AutoSlopeInfo)second.Value, cCW, alternate: true), value, applyShapeTranslation: true);
+                            MeshData piece = TesselateRoofShape(tesselator, texSource, shape, rotpoint, GenerateRidgeInnerSelectiveElements((AutoSlopeInfo)second.Value, cCW, alternate: true), variant, applyShapeTranslation: true);
                             AddPiece(ref accumulated, piece);
                         }
                     }
