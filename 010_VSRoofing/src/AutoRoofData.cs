@@ -24,14 +24,14 @@ public partial class AutoRoofData : IRotatable
     public EaveVariant SideEaveVariant;
     public AutoSlopeCornerInfo? CornerInfo { get; protected set; }
     public (AutoSlopeCornerInfo? cw, AutoSlopeCornerInfo? ccw)? RidgeCornerInfo { get; protected set; }
-    private ItemStack u;
+    private ItemStack _frameStack;
     public Item Frame => FrameStack?.Item;
     public ItemStack FrameStack
     {
-        get => u;
+        get => _frameStack;
         set
         {
-            u = value;
+            _frameStack = value;
             UpdateFrameVariant();
         }
     }
