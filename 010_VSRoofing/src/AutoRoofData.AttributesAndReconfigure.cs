@@ -62,16 +62,16 @@ namespace VSRoofing
                     tree.SetBytes("CornerInfo", SerializerUtil.Serialize(CornerInfo));
                     break;
                 case AutoSlopeCornerType.InnerRidge:
-                    Dictionary<string, AutoSlopeCornerInfo> iinfo = new Dictionary<string, AutoSlopeCornerInfo>();
+                    Dictionary<string, AutoSlopeCornerInfo> cornerInfos = new Dictionary<string, AutoSlopeCornerInfo>();
                     // A missing cw or ccw half is simply omitted from the dictionary.
                     if (RidgeCornerInfo.HasValue && RidgeCornerInfo.Value.cw.HasValue) { 
-                        iinfo["cw"] = RidgeCornerInfo.Value.cw.Value;
+                        cornerInfos["cw"] = RidgeCornerInfo.Value.cw.Value;
                     }
                     if (RidgeCornerInfo.HasValue && RidgeCornerInfo.Value.ccw.HasValue)
                     {
-                        iinfo["ccw"] = RidgeCornerInfo.Value.ccw.Value;
+                        cornerInfos["ccw"] = RidgeCornerInfo.Value.ccw.Value;
                     }
-                    tree.SetBytes("CornerInfo", SerializerUtil.Serialize(iinfo));
+                    tree.SetBytes("CornerInfo", SerializerUtil.Serialize(cornerInfos));
                     break;
             }
             tree.SetInt("Frame", FrameStack.Id);
@@ -483,8 +483,8 @@ namespace VSRoofing
                     // Standard roofs touch all six neighbours, including the ones above and below.
                     for (int i = 0; i < 6; i++)
                     {
-                        var np = Owner.Pos.AddCopy(BlockFacing.ALLFACES[i]);
-                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(np) as IAutoRoofEntity) is IAutoRoofEntity are)
+                        var neighbourPos = Owner.Pos.AddCopy(BlockFacing.ALLFACES[i]);
+                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(neighbourPos) as IAutoRoofEntity) is IAutoRoofEntity are)
                         {
                             _ = are.ReconfigureEntity();
                         }
@@ -492,18 +492,18 @@ namespace VSRoofing
                     // Also reaches the block one step down and opposite the facing side, which is
                     // the next piece down the slope.
                     var forwardDown = Owner.Pos.AddCopy(BlockFacing.FromCode(((RoofBlock)Owner.Block).Variant["side"]).Opposite).AddCopy(BlockFacing.DOWN);
-                    if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(forwardDown) as IAutoRoofEntity) is IAutoRoofEntity are2)
+                    if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(forwardDown) as IAutoRoofEntity) is IAutoRoofEntity forwardDownEntity)
                     {
-                        _ = are2.ReconfigureEntity();
+                        _ = forwardDownEntity.ReconfigureEntity();
                     }
                     if (RoofCornerType == AutoSlopeCornerType.Outer)
                     {
                         // An outer corner also slopes along its corner direction, so the piece
                         // below on that side is refreshed too.
                         var forwardCwDown = Owner.Pos.AddCopy(BlockFacing.FromCode(CornerInfo?.Direction).Opposite).AddCopy(BlockFacing.DOWN);
-                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(forwardCwDown) as IAutoRoofEntity) is IAutoRoofEntity are3)
+                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(forwardCwDown) as IAutoRoofEntity) is IAutoRoofEntity forwardCwDownEntity)
                         {
-                            _ = are3.ReconfigureEntity();
+                            _ = forwardCwDownEntity.ReconfigureEntity();
                         }
                     }
                     ReconfigureForwardUpNeighbours();
@@ -513,15 +513,15 @@ namespace VSRoofing
                     // each of them.
                     for(int i = 0; i < 4; i++)
                     {
-                        var np = Owner.Pos.AddCopy(BlockFacing.ALLFACES[i]);
-                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(np) as IAutoRoofEntity) is IAutoRoofEntity are)
+                        var neighbourPos = Owner.Pos.AddCopy(BlockFacing.ALLFACES[i]);
+                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(neighbourPos) as IAutoRoofEntity) is IAutoRoofEntity are)
                         {
                             _ = are.ReconfigureEntity();
                         }
-                        var ndownp = Owner.Pos.AddCopy(BlockFacing.ALLFACES[i]).AddCopy(BlockFacing.DOWN);
-                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(ndownp) as IAutoRoofEntity) is IAutoRoofEntity are4)
+                        var neighbourBelowPos = Owner.Pos.AddCopy(BlockFacing.ALLFACES[i]).AddCopy(BlockFacing.DOWN);
+                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(neighbourBelowPos) as IAutoRoofEntity) is IAutoRoofEntity neighbourBelowEntity)
                         {
-                            _ = are4.ReconfigureEntity();
+                            _ = neighbourBelowEntity.ReconfigureEntity();
                         }
                     }
                     break;
@@ -529,8 +529,8 @@ namespace VSRoofing
                     // Eaves refresh only the four horizontal neighbours, plus the pieces above.
                     for (int i = 0; i < 4; i++)
                     {
-                        var np = Owner.Pos.AddCopy(BlockFacing.ALLFACES[i]);
-                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(np) as IAutoRoofEntity) is IAutoRoofEntity are)
+                        var neighbourPos = Owner.Pos.AddCopy(BlockFacing.ALLFACES[i]);
+                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(neighbourPos) as IAutoRoofEntity) is IAutoRoofEntity are)
                         {
                             _ = are.ReconfigureEntity();
                         }
@@ -556,8 +556,8 @@ namespace VSRoofing
         {
             // A corner without a direction has no second neighbour to refresh.
             if(direction == null) { return; }
-            var fu = Owner.Pos.AddCopy(BlockFacing.FromCode(direction)).AddCopy(BlockFacing.UP);
-            if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(fu) as IAutoRoofEntity) is IAutoRoofEntity are)
+            var forwardUpPos = Owner.Pos.AddCopy(BlockFacing.FromCode(direction)).AddCopy(BlockFacing.UP);
+            if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(forwardUpPos) as IAutoRoofEntity) is IAutoRoofEntity are)
             {
                 _ = are.ReconfigureEntity();
             }

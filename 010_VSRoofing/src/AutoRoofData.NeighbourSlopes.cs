@@ -92,8 +92,8 @@ namespace VSRoofing
             AutoSlopeInfo? upForwardCcwInfo = GetMatchingAutoSlopeInfo(upForwardCcwPos, sideFacing.GetCCW().Code);
             // Unlike the standard context, this uses Owner.Api without a null check, so it needs a
             // loaded API. The entity is fetched only when a matching slope was found.
-            EaveVariant upForwardCwSideEaveVariant = (!upForwardCwInfo.HasValue) ? EaveVariant.None : ((Owner.Api.World.BlockAccessor.GetBlockEntity(upForwardCwPos) is IAutoRoofEntity aut) ? aut.SideEaveVariant : EaveVariant.None);
-            EaveVariant upForwardCcwSideEaveVariant = (!upForwardCcwInfo.HasValue) ? EaveVariant.None : ((Owner.Api.World.BlockAccessor.GetBlockEntity(upForwardCcwPos) is IAutoRoofEntity aut2) ? aut2.SideEaveVariant : EaveVariant.None);
+            EaveVariant upForwardCwSideEaveVariant = (!upForwardCwInfo.HasValue) ? EaveVariant.None : ((Owner.Api.World.BlockAccessor.GetBlockEntity(upForwardCwPos) is IAutoRoofEntity upForwardCwEntity) ? upForwardCwEntity.SideEaveVariant : EaveVariant.None);
+            EaveVariant upForwardCcwSideEaveVariant = (!upForwardCcwInfo.HasValue) ? EaveVariant.None : ((Owner.Api.World.BlockAccessor.GetBlockEntity(upForwardCcwPos) is IAutoRoofEntity upForwardCcwEntity) ? upForwardCcwEntity.SideEaveVariant : EaveVariant.None);
             return new EaveContext
             {
                 UpForwardInfo = upForwardInfo,

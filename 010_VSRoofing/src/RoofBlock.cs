@@ -643,21 +643,21 @@ namespace VSRoofing
 
         public Vec4f GetSelectionColorRoof(ICoreClientAPI capi, BlockPos pos)
         {
-            var rme = api.World.BlockAccessor.GetBlockEntity(pos) as IAutoRoofEntity;
+            var roofEntity = api.World.BlockAccessor.GetBlockEntity(pos) as IAutoRoofEntity;
             // With this option on, an empty roof in building mode shows a solid white box instead
             // of the colour that hints whether materials can be added.
             if (VSRoofingModSystem.Config.SimpleSelectionBoxesWhileBuilding
-                    && rme != null
-                    && rme.MaterialsReadOnly.Count == 0 && rme.BuildingMode)
+                    && roofEntity != null
+                    && roofEntity.MaterialsReadOnly.Count == 0 && roofEntity.BuildingMode)
             {
                 return new Vec4f(1, 1, 1, 1.0f);
             }
 
-            var leftHandItem = capi.World.Player?.InventoryManager?.ActiveHotbarSlot?.Itemstack?.Collectible;
-            var rightHandItem = capi.World.Player?.InventoryManager?.OffhandHotbarSlot?.Itemstack?.Collectible;
+            var heldItem = capi.World.Player?.InventoryManager?.ActiveHotbarSlot?.Itemstack?.Collectible;
+            var offhandItem = capi.World.Player?.InventoryManager?.OffhandHotbarSlot?.Itemstack?.Collectible;
             // Half-transparent white means the held items can be added here, and black means they
             // cannot.
-            return rme != null && rme.CanAddMaterial(leftHandItem, rightHandItem) ? new Vec4f(1, 1, 1, 0.5f) : new Vec4f(0, 0, 0, 0.5f);
+            return roofEntity != null && roofEntity.CanAddMaterial(heldItem, offhandItem) ? new Vec4f(1, 1, 1, 0.5f) : new Vec4f(0, 0, 0, 0.5f);
         }
 
         public override Vec4f GetSelectionColor(ICoreClientAPI capi, BlockPos pos)
@@ -900,7 +900,7 @@ namespace VSRoofing
         {
             base.OnBlockPlaced(world, blockPos, byItemStack);
             var entity = world.BlockAccessor.GetBlockEntity(blockPos);
-            if (entity is IAutoRoofEntity roofme && byItemStack != null)
+            if (entity is IAutoRoofEntity roofEntity && byItemStack != null)
             {
                 // Only picked stacks, marked "PickBlock", restore a full roof. Position keys are
                 // rewritten to the new spot before the entity reads the tree, so it does not keep
@@ -912,7 +912,7 @@ namespace VSRoofing
                     attrs.SetInt("posy", blockPos.InternalY);
                     attrs.SetInt("posz", blockPos.Z);
                     entity.FromTreeAttributes(attrs, world);
-                    roofme.ReconfigureEntity(true, false);
+                    roofEntity.ReconfigureEntity(true, false);
 
                     // A stored fill turns the entity into a chiseled one and fills it with the
                     // same blocks.
@@ -921,11 +921,11 @@ namespace VSRoofing
                         Block[] blocks = new Block[intArrayAttr.value.Length];
                         for (int i = 0; i < intArrayAttr.value.Length; i++)
                             blocks[i] = world.GetBlock(intArrayAttr.value[i]);
-                        var roofme_chiseled = AutoRoofEntity.UpgradeToChiseled(world, blockPos);
-                        roofme_chiseled.EnableChisel(blocks);
+                        var chiseledEntity = AutoRoofEntity.UpgradeToChiseled(world, blockPos);
+                        chiseledEntity.EnableChisel(blocks);
                     }
 
-                    roofme.SyncTypeVariant();
+                    roofEntity.SyncTypeVariant();
                 }
             }
         }
