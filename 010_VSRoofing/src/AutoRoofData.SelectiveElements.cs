@@ -13,7 +13,6 @@ public partial class AutoRoofData : IRotatable
     private string[] GenerateEaveSelectiveElements()
     {
         List<string> result = new();
-        _ = MaterialsReadOnly.ToList();
 
         // An unknown variant yields an empty list rather than throwing, so callers always get an
         // array.
@@ -210,7 +209,6 @@ public partial class AutoRoofData : IRotatable
     private string[] GenerateStandardCornerSelectiveElements()
     {
         List<string> result = new();
-        _ = MaterialsReadOnly.ToList();
 
         if (!RoofBlock.AutoRoofVariants.TryGetValue(_roofVariant, out AutoRoofVariant roofVariant))
         {
@@ -332,7 +330,6 @@ public partial class AutoRoofData : IRotatable
     private string[] GenerateEaveCornerSelectiveElements()
     {
         List<string> result = new();
-        _ = MaterialsReadOnly.ToList();
 
         if (!RoofBlock.AutoRoofVariants.TryGetValue(_roofVariant, out AutoRoofVariant roofVariant))
         {
@@ -477,7 +474,6 @@ public partial class AutoRoofData : IRotatable
     private string[] GenerateRidgeSelectiveElements(AutoSlopeInfo info, AutoSlopeInfo? cw, AutoSlopeInfo? ccw, EaveVariant sideVariant)
     {
         List<string> result = new();
-        _ = MaterialsReadOnly.ToList();
 
         if (!RoofBlock.AutoRoofVariants.TryGetValue(_roofVariant, out AutoRoofVariant roofVariant))
         {
@@ -549,7 +545,6 @@ public partial class AutoRoofData : IRotatable
     private string[] GenerateRidgeInnerSelectiveElements(AutoSlopeInfo info, AutoSlopeInfo? secondary, bool alternate = false)
     {
         List<string> result = new();
-        _ = MaterialsReadOnly.ToList();
 
         if (!RoofBlock.AutoRoofVariants.TryGetValue(_roofVariant, out AutoRoofVariant roofVariant))
         {
@@ -598,7 +593,6 @@ public partial class AutoRoofData : IRotatable
     private string[] GenerateCornerInnerRidgeSelectiveElements(AutoSlopeCornerInfo cornerInfo)
     {
         List<string> result = new();
-        _ = MaterialsReadOnly.ToList();
 
         if (!RoofBlock.AutoRoofVariants.TryGetValue(_roofVariant, out AutoRoofVariant roofVariant))
         {
