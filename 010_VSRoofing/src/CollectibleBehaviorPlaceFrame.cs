@@ -407,7 +407,7 @@ namespace VSRoofing
 
             capi.Event.EnqueueMainThreadTask(() =>
             {
-                capi.Network.GetChannel("vsroofing").SendPacket(check);
+                capi.Network.GetChannel(VSRoofingModSystem.ChannelName).SendPacket(check);
             }, "vsroofing.frameplacementcheck");
         }
 
