@@ -130,10 +130,10 @@ public partial class AutoRoofData : IRotatable
                 // The argument order is Info first here; the standard and eave corner paths pass
                 // the corner info first.
                 var bounds = CalculateCornerBounds(Info, (AutoSlopeInfo)cornerInfo, Rows, Columns);
-                float bound1 = bounds.Item1;
-                float bound2 = bounds.Item2; // multiplier for width
-                float minus = bounds.Item3; // how many rows to skip
-                float extra = bounds.Item4;
+                float blockRowFactor = bounds.Item1;
+                float scale = bounds.Item2; // multiplier for width
+                float verticalOffset = bounds.Item3; // how many rows to skip
+                float horizontalOffset = bounds.Item4;
                         
                 int halfColumns = Columns / 2;
 
@@ -162,23 +162,23 @@ public partial class AutoRoofData : IRotatable
                 
                 for (int j = 0; j < rows; j++)
                 {
-                    // Width shrinks as j rises; bound2 scales it and minus shifts which row
+                    // Width shrinks as j rises; scale stretches it and verticalOffset shifts which row
                     // reaches zero. A negative width selects nothing on the left side.
-                    float width = bound2 * (bound1 - j - minus);
+                    float width = scale * (blockRowFactor - j - verticalOffset);
 
                     for (int i = startX; i < limitX; i++)
                     {
                         if (rotateCW)
                         {
-                            // Rotated corners fill from the right edge, offset inward by extra.
-                            if (i >= Columns - width + extra)
+                            // Rotated corners fill from the right edge, offset inward by horizontalOffset.
+                            if (i >= Columns - width + horizontalOffset)
                             {
                                 result.Add($"main/{Info.Placement.ToString().ToLower()}/{j}/{i}/*");
                             }
                         }
                         else
                         {
-                            if (i < width - extra)
+                            if (i < width - horizontalOffset)
                             {
                                 result.Add($"main/{Info.Placement.ToString().ToLower()}/{j}/{i}/*");
                             }
@@ -290,10 +290,10 @@ public partial class AutoRoofData : IRotatable
                              BlockFacing.FromCode(cornerInfo.Direction));
             
             var bounds = CalculateCornerBounds((AutoSlopeInfo)cornerInfo, Info, Rows, Columns);
-            float bound1 = bounds.Item1;
-            float bound2 = bounds.Item2;
-            float minus = bounds.Item3;
-            float extra = bounds.Item4;
+            float blockRowFactor = bounds.Item1;
+            float scale = bounds.Item2;
+            float verticalOffset = bounds.Item3;
+            float horizontalOffset = bounds.Item4;
             
             // With an eave inner corner only the eave rows are walked.
             int rows = HasEaveInnerCorner ? EaveRowCount(Rows) : Rows;
@@ -304,7 +304,7 @@ public partial class AutoRoofData : IRotatable
                 // The width is rounded once per row. A zero or negative width adds nothing on the
                 // left side, while on the rotated side a negative width makes the loop start at or
                 // past Columns.
-                int width = (int)Math.Round(bound2 * (bound1 - j - minus) - extra, 0);
+                int width = (int)Math.Round(scale * (blockRowFactor - j - verticalOffset) - horizontalOffset, 0);
             
                 if (rotateCW)
                 {
@@ -409,10 +409,10 @@ public partial class AutoRoofData : IRotatable
                              BlockFacing.FromCode(cornerInfo.Direction));
             
             var bounds = CalculateCornerBounds((AutoSlopeInfo)cornerInfo, Info, (int)Rows, (int)Columns);
-            float bound1 = bounds.Item1;
-            float bound2 = bounds.Item2;
-            float minus = bounds.Item3;
-            float extra = bounds.Item4;
+            float blockRowFactor = bounds.Item1;
+            float scale = bounds.Item2;
+            float verticalOffset = bounds.Item3;
+            float horizontalOffset = bounds.Item4;
             
             int halfColumns = (int)Columns / 2;
 
@@ -443,7 +443,7 @@ public partial class AutoRoofData : IRotatable
 
             for (int j = 0; j < rows; j++)
             {
-                float width = bound2 * (bound1 - j - minus);
+                float width = scale * (blockRowFactor - j - verticalOffset);
                 
                 for (int i = startX; i < limitX; i++)
                 {
@@ -451,14 +451,14 @@ public partial class AutoRoofData : IRotatable
                     {
                         // Both thresholds are truncated to int. The left side uses <=, so it
                         // includes one more column than the matching eave path above.
-                        if (i >= (int)(Columns - width + extra))
+                        if (i >= (int)(Columns - width + horizontalOffset))
                         {
                             result.Add($"main/{cornerInfo.Placement.ToString().ToLower()}/{j}/{i}/*");
                         }
                     }
                     else
                     {
-                        if (i <= (int)(width - extra))
+                        if (i <= (int)(width - horizontalOffset))
                         {
                             result.Add($"main/{cornerInfo.Placement.ToString().ToLower()}/{j}/{i}/*");
                         }
@@ -610,14 +610,14 @@ public partial class AutoRoofData : IRotatable
         bool rotateCW = BlockFacing.FromCode(Owner.Block.Variant["side"]).GetCCW() == BlockFacing.FromCode(cornerInfo.Direction);
         
         var bounds = CalculateCornerBounds((AutoSlopeInfo)cornerInfo, Info, Rows, Columns);
-        float bound1 = bounds.Item1;
-        float bound2 = bounds.Item2;
-        float minus = bounds.Item3;
-        float extra = bounds.Item4;
+        float blockRowFactor = bounds.Item1;
+        float scale = bounds.Item2;
+        float verticalOffset = bounds.Item3;
+        float horizontalOffset = bounds.Item4;
 
         for (int j = startRow; j < Rows; j++)
         {
-            int width = (int)Math.Round(bound2 * (bound1 - j - minus) - extra, 0);
+            int width = (int)Math.Round(scale * (blockRowFactor - j - verticalOffset) - horizontalOffset, 0);
             
             if (rotateCW)
             {
