@@ -446,13 +446,13 @@ namespace VSRoofing
                         int columns = roofVariant.Shape.Columns;
 
                         bool isCW = BlockFacing.FromCode(other.Direction).GetCW() == BlockFacing.FromCode(Owner.Block.Variant["side"]);
-                        (float blockRows, float scale, float voffset, float hoffset) = CalculateCornerBounds(Info, (AutoSlopeInfo)other, rows, columns);
+                        (float blockRowFactor, float scale, float voffset, float hoffset) = CalculateCornerBounds(Info, (AutoSlopeInfo)other, rows, columns);
 
                         for (int r = 0; r < rows; r++)
                         {
                             // Covered tiles are clamped to 0..columns. Clockwise corners fill from
                             // the right edge and others from the left.
-                            int covered = Math.Clamp((int)Math.Round(scale * (blockRows - r - voffset) - hoffset, 0), 0, columns);
+                            int covered = Math.Clamp((int)Math.Round(scale * (blockRowFactor - r - voffset) - hoffset, 0), 0, columns);
                             int start = isCW ? columns - covered : 0;
                             for (int c = start; c < start + covered; c++)
                             {
@@ -465,8 +465,8 @@ namespace VSRoofing
                 case AutoSlopeCornerType.InnerRidge:
                     for (int i = 0; i < 2; i++)
                     {
-                        AutoSlopeCornerInfo? info3 = i == 0 ? RidgeCornerInfo?.Item1 : RidgeCornerInfo?.Item2;
-                        if (info3 is AutoSlopeCornerInfo other2)
+                        AutoSlopeCornerInfo? ridgeCornerInfo = i == 0 ? RidgeCornerInfo?.Item1 : RidgeCornerInfo?.Item2;
+                        if (ridgeCornerInfo is AutoSlopeCornerInfo ridgeCorner)
                         {
                             int rows = roofVariant.Shape.Rows[Info.Slope - 1];
                             int columns = roofVariant.Shape.Columns;
@@ -474,11 +474,11 @@ namespace VSRoofing
                             // The second ridge corner is treated as the clockwise one, matching
                             // the order used when its mesh is built.
                             bool cw = i == 1;
-                            (float blockRows, float scale, float voffset, float hoffset) = CalculateCornerBounds(Info, (AutoSlopeInfo)other2, rows, columns);
+                            (float blockRowFactor, float scale, float voffset, float hoffset) = CalculateCornerBounds(Info, (AutoSlopeInfo)ridgeCorner, rows, columns);
 
                             for (int r = 0; r < rows; r++)
                             {
-                                int covered = (int)Math.Round(scale * (blockRows - r - voffset) - hoffset, 0);
+                                int covered = (int)Math.Round(scale * (blockRowFactor - r - voffset) - hoffset, 0);
                                 if (cw)
                                 {
                                     for (int c = columns - covered; c < columns; c++)
