@@ -29,17 +29,17 @@ namespace VSRoofing
                     float ridgeSelF = 1;
                     for (int i = 0; i < 4; i++)
                     {
-                        AutoSlopeInfo? iSlopeInfo = RidgeInfo[i];
-                        (AutoSlopeCornerInfo? jSlopeCornerInfo, AutoSlopeCornerInfo? kSlopeCornerInfo) = RidgeConnectInfo[i];
+                        AutoSlopeInfo? ridgeSlope = RidgeInfo[i];
+                        (AutoSlopeCornerInfo? cwConnect, AutoSlopeCornerInfo? ccwConnect) = RidgeConnectInfo[i];
 
                         // The ridge's own slope on this side wins. Otherwise the first, then the
                         // second, connecting corner supplies it.
-                        AutoSlopeInfo? lSlopeInfo = iSlopeInfo ?? jSlopeCornerInfo;
-                        lSlopeInfo ??= kSlopeCornerInfo;
+                        AutoSlopeInfo? sideSlope = ridgeSlope ?? cwConnect;
+                        sideSlope ??= ccwConnect;
 
-                        if (lSlopeInfo != null)
+                        if (sideSlope != null)
                         {
-                            AutoSlopeInfo roofSegment = lSlopeInfo.Value;
+                            AutoSlopeInfo roofSegment = sideSlope.Value;
                             // Step is the height of one slope unit. Slope 1 gives 1/3, slope 2
                             // gives 1/2, and slope 3 or above gives 1. Shallow slopes are halved
                             // again below, so slope 1 ends up at 1/6.
