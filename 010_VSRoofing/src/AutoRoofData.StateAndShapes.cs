@@ -43,7 +43,7 @@ namespace VSRoofing
 
         public (AutoSlopeCornerInfo? cw, AutoSlopeCornerInfo? ccw)[] RidgeConnectInfo { get; protected set; } = EmptyRidgeConnectInfo;
 
-        private static readonly (AutoSlopeCornerInfo? info1, AutoSlopeCornerInfo? info2)[] EmptyRidgeConnectInfo = new (AutoSlopeCornerInfo? info1, AutoSlopeCornerInfo? info2)[]
+        private static readonly (AutoSlopeCornerInfo? cw, AutoSlopeCornerInfo? ccw)[] EmptyRidgeConnectInfo = new (AutoSlopeCornerInfo? cw, AutoSlopeCornerInfo? ccw)[]
         {
             (null, null),
             (null, null),
