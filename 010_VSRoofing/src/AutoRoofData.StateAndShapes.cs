@@ -242,12 +242,11 @@ namespace VSRoofing
 			double xDiff = end.X - start.X;
 			double yDiff = end.Y - start.Y;
 			double zDiff = end.Z - start.Z;
-			// Despite the name, this is the straight-line length itself, not its square.
-			double lenSqrd = Math.Sqrt(zDiff * zDiff + yDiff * yDiff + xDiff * xDiff);
+			double totalLength = Math.Sqrt(zDiff * zDiff + yDiff * yDiff + xDiff * xDiff);
 			double xzLen = Math.Sqrt(zDiff * zDiff + xDiff * xDiff);
 			// Divides by at least 1, so for spans shorter than a block, multiplier is the raw
 			// difference rather than a unit vector.
-			double vertLineLen = 1 / Math.Max(1, lenSqrd);
+			double vertLineLen = 1 / Math.Max(1, totalLength);
 			Vec3f multiplier = new Vec3f((float)(xDiff * vertLineLen), (float)(yDiff * vertLineLen), (float)(zDiff * vertLineLen));
 
 			float angleHor = (float)Math.Atan2(-xDiff, -zDiff) + GameMath.PIHALF;
@@ -261,14 +260,14 @@ namespace VSRoofing
 			// at 45°, where 0.5 * 4/16 = 0.125 of a block is added.
 			float fudge = (1f / BlocksPerTile) * maxCosSin * 4;
 
-			lenSqrd += fudge;
+			totalLength += fudge;
 
 			// Starts at -fudge and runs to the extended length, so the pieces overlap slightly at
 			// both ends instead of leaving gaps on diagonals. Each pass lays down at most one
 			// block of length.
-			for (float i = -fudge; i < lenSqrd; i++)
+			for (float i = -fudge; i < totalLength; i++)
 			{
-				double length = Math.Min(1.0, lenSqrd - i);
+				double length = Math.Min(1.0, totalLength - i);
 
 				if (length < 0.01f)
                 {
@@ -280,9 +279,9 @@ namespace VSRoofing
 
 				// With several source meshes and a short span, the whole extended length is drawn
 				// as one piece. Bumping i ends the loop after this pass.
-				if (origMeshes.Length > 1 && lenSqrd < 1.125)
+				if (origMeshes.Length > 1 && totalLength < 1.125)
 				{
-					length = lenSqrd;
+					length = totalLength;
 					i += 1; // skip another iteration, because we cover here extended section as one.
 				}
 
