@@ -100,14 +100,13 @@ namespace VSRoofing
                         }
                         else if (RoofCornerType == AutoSlopeCornerType.Outer)
                         {
-                            // The variable is named cw, but GetCCW is what sets it. The value is
-                            // compared with the corner's direction to pick which side of the piece
+                            // Compared with the corner's direction to pick which side of the piece
                             // the corner lies on.
-                            BlockFacing cwFacing = BlockFacing.FromCode(Owner.Block.Variant["side"]).GetCCW();
+                            BlockFacing ccwFacing = BlockFacing.FromCode(Owner.Block.Variant["side"]).GetCCW();
                             // When CornerInfo is null, the FromCode result is compared as is. In
                             // that case the flag is set only if that result also equals the CCW
                             // facing.
-                            bool useRightInsteadOfLeft = cwFacing == BlockFacing.FromCode(CornerInfo?.Direction);
+                            bool useRightInsteadOfLeft = ccwFacing == BlockFacing.FromCode(CornerInfo?.Direction);
                             float startX = pieceDepth * offsetX;
                             float endX = pieceDepth * offsetX + pieceDepth;
                             float startY = offsetY * pieceWidth;
@@ -599,8 +598,8 @@ namespace VSRoofing
                         }
                         else if (RoofCornerType == AutoSlopeCornerType.Outer)
                         {
-                            BlockFacing cwFacing = BlockFacing.FromCode(Owner.Block.Variant["side"]).GetCCW();
-                            bool useRightInsteadOfLeft = cwFacing == BlockFacing.FromCode(CornerInfo?.Direction);
+                            BlockFacing ccwFacing = BlockFacing.FromCode(Owner.Block.Variant["side"]).GetCCW();
+                            bool useRightInsteadOfLeft = ccwFacing == BlockFacing.FromCode(CornerInfo?.Direction);
                             float startX = pieceDepth * offsetX + pieceDepth / 2f;
                             float endX = pieceDepth * offsetX + pieceDepth;
                             float startY = offsetY * pieceWidth + pieceWidth / 2f;
