@@ -236,14 +236,14 @@ namespace VSRoofing
             // An empty or null material list counts as zero layers, so only one-layer recipes can
             // match.
             int count = materials != null ? materials.Count : 0;
-            foreach (var (text, autoRoofVariant) in RoofBlock.AutoRoofVariants)
+            foreach (var (variantCode, autoRoofVariant) in RoofBlock.AutoRoofVariants)
             {
                 if (autoRoofVariant.Materials == null
                     || autoRoofVariant.Materials.Length != count + 1
                     || !RoofBlock.MatchesHistoryUpTo(autoRoofVariant, materials, count)
                     || !RoofBlock.MatchesPrimaryAt(autoRoofVariant, collectible, count, offhand))
                     continue;
-                return text;
+                return variantCode;
             }
 
             return "none";
