@@ -528,13 +528,13 @@ namespace VSRoofing
             }
             // The block's "type" variant must match the fill state. The block is swapped only when
             // they differ, which avoids needless exchanges.
-            string v = IsFilled ? "filled" : "bare";
-            if (Owner.Block.Variant["type"] == v)
+            string fillType = IsFilled ? "filled" : "bare";
+            if (Owner.Block.Variant["type"] == fillType)
             {
                 return;
             }
 
-            Block replacementBlock = Owner.Api?.World.GetBlock(Owner.Block.CodeWithVariant("type", v));
+            Block replacementBlock = Owner.Api?.World.GetBlock(Owner.Block.CodeWithVariant("type", fillType));
             if (replacementBlock != null)
             {
                 // The old block is kept before the exchange, so its rain permeability can still be

@@ -222,10 +222,10 @@ namespace VSRoofing {
                     float offsetForShapeAndPlacement = Info.Slope < 3 ? 0 : -1f / 16;
                     // Height of the sod at the plant's shifted centre, used as the base the
                     // mushroom stands on.
-                    float h = SodSurfaceHeightAt(0.5f + offsetForShapeAndPlacement);
+                    float plantBaseHeight = SodSurfaceHeightAt(0.5f + offsetForShapeAndPlacement);
 
                     //sits on top of the sod (see FLAT_FACE_LIFT)
-                    mesh.Translate(new Vec3f(offsetForShapeAndPlacement, h + FLAT_FACE_LIFT[Info.Slope - 1], 0f));
+                    mesh.Translate(new Vec3f(offsetForShapeAndPlacement, plantBaseHeight + FLAT_FACE_LIFT[Info.Slope - 1], 0f));
                 } else {
                     //shapes 3 and up are shifted 1/16 sideways
                     float offsetForShapeAndPlacement = Info.Slope < 3 ? 0 : -1f / 16;
