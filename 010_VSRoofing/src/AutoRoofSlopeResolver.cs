@@ -25,8 +25,8 @@ namespace VSRoofing
             {
                 slopeInfo.Slope = 1;
                 slopeInfo.Placement = AutoSlopePlacement.Middle;
-                var (bcType, bc, bc2) = ResolveBackwardCorner(ctx);
-                return (slopeInfo, bcType, (bc, bc2));
+                var (cornerType, corner, secondaryCorner) = ResolveBackwardCorner(ctx);
+                return (slopeInfo, cornerType, (corner, secondaryCorner));
             }
 
             if (ctx.ForwardInfo != null)
@@ -35,8 +35,8 @@ namespace VSRoofing
                 // one it steps to 2, so adjacent steps line up.
                 slopeInfo.Slope = ctx.ForwardInfo.Value.Placement == AutoSlopePlacement.Middle ? 1 : 2;
                 slopeInfo.Placement = AutoSlopePlacement.Lower;
-                var (itype, ic, ic2) = ResolveBackwardInnerCorner(ctx);
-                return (slopeInfo, itype, (ic, ic2));
+                var (cornerType, corner, secondaryCorner) = ResolveBackwardInnerCorner(ctx);
+                return (slopeInfo, cornerType, (corner, secondaryCorner));
             }
 
             // Only reached when there is no forward neighbour, and only for panels without a side
@@ -62,8 +62,8 @@ namespace VSRoofing
                 {
                     slopeInfo.Slope = ctx.BackwardInfo.Value.Placement == AutoSlopePlacement.Middle ? 1 : 2;
                     slopeInfo.Placement = AutoSlopePlacement.Upper;
-                    var (cType, cInfo, cInfo2) = ResolveBackwardCorner(ctx);
-                    return (slopeInfo, cType, (cInfo, cInfo2));
+                    var (cornerType, corner, secondaryCorner) = ResolveBackwardCorner(ctx);
+                    return (slopeInfo, cornerType, (corner, secondaryCorner));
                 }
                 slopeInfo = fp;
                 return (slopeInfo, AutoSlopeCornerType.None, (null, null));
@@ -74,8 +74,8 @@ namespace VSRoofing
                 slopeInfo.Slope = ctx.BackwardInfo.Value.Placement == AutoSlopePlacement.Middle ? 1 : 2;
                 slopeInfo.Placement = AutoSlopePlacement.Upper;
                 {
-                    var (cType, cInfo, cInfo2) = ResolveBackwardCorner(ctx);
-                    return (slopeInfo, cType, (cInfo, cInfo2));
+                    var (cornerType, corner, secondaryCorner) = ResolveBackwardCorner(ctx);
+                    return (slopeInfo, cornerType, (corner, secondaryCorner));
                 }
             }
 
@@ -110,8 +110,8 @@ namespace VSRoofing
             {
                 // All remaining cases fall through to the inner-corner check, which may return
                 // None.
-                var (cType, cInfo, cInfo2) = ResolveBackwardInnerCorner(ctx);
-                return (slopeInfo, cType, (cInfo, cInfo2));
+                var (cornerType, corner, secondaryCorner) = ResolveBackwardInnerCorner(ctx);
+                return (slopeInfo, cornerType, (corner, secondaryCorner));
             }
         }
 
