@@ -51,7 +51,7 @@ namespace Games.Tests
             return h;
         }
 
-        // ---- one test a job ----
+        // ---- one test a feature ----
 
         [Fact]
         public void FrameToolPlacesAFrameAboveTheClickedBlock()
