@@ -685,15 +685,15 @@ namespace VSRoofing
             {
                 if (first != null)
                 {
-                    var autoSlopeInfo = (AutoSlopeInfo)first.Value;
-                    maxSlope = Math.Max(maxSlope, autoSlopeInfo.Slope);
-                    minSlope = Math.Min(minSlope, autoSlopeInfo.Slope);
+                    var firstSlope = (AutoSlopeInfo)first.Value;
+                    maxSlope = Math.Max(maxSlope, firstSlope.Slope);
+                    minSlope = Math.Min(minSlope, firstSlope.Slope);
                 }
                 if (second != null)
                 {
-                    var autoSlopeInfo2 = (AutoSlopeInfo)second.Value;
-                    maxSlope = Math.Max(maxSlope, autoSlopeInfo2.Slope);
-                    minSlope = Math.Min(minSlope, autoSlopeInfo2.Slope);
+                    var secondSlope = (AutoSlopeInfo)second.Value;
+                    maxSlope = Math.Max(maxSlope, secondSlope.Slope);
+                    minSlope = Math.Min(minSlope, secondSlope.Slope);
                 }
             }
             return RoofBlock.AutoRoofVariants[variant].SlopeMax >= maxSlope && RoofBlock.AutoRoofVariants[variant].SlopeMin <= minSlope;
