@@ -386,9 +386,9 @@ namespace VSRoofing
                 changed = true;
                 // The chisel shape is only rebuilt when the owner is chiseled and has voxels.
                 // Callers can pass reconfigureChisel false to skip it.
-                if (reconfigureChisel && Owner is AutoRoofEntityChiseled are && are.VoxelCuboids.Count > 0)
+                if (reconfigureChisel && Owner is AutoRoofEntityChiseled chiseledEntity && chiseledEntity.VoxelCuboids.Count > 0)
                 {
-                    are.ReconfigureChisel();
+                    chiseledEntity.ReconfigureChisel();
                 }
             }
 
@@ -484,9 +484,9 @@ namespace VSRoofing
                     for (int i = 0; i < 6; i++)
                     {
                         var neighbourPos = Owner.Pos.AddCopy(BlockFacing.ALLFACES[i]);
-                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(neighbourPos) as IAutoRoofEntity) is IAutoRoofEntity are)
+                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(neighbourPos) as IAutoRoofEntity) is IAutoRoofEntity neighbourEntity)
                         {
-                            _ = are.ReconfigureEntity();
+                            _ = neighbourEntity.ReconfigureEntity();
                         }
                     }
                     // Also reaches the block one step down and opposite the facing side, which is
@@ -514,9 +514,9 @@ namespace VSRoofing
                     for(int i = 0; i < 4; i++)
                     {
                         var neighbourPos = Owner.Pos.AddCopy(BlockFacing.ALLFACES[i]);
-                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(neighbourPos) as IAutoRoofEntity) is IAutoRoofEntity are)
+                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(neighbourPos) as IAutoRoofEntity) is IAutoRoofEntity neighbourEntity)
                         {
-                            _ = are.ReconfigureEntity();
+                            _ = neighbourEntity.ReconfigureEntity();
                         }
                         var neighbourBelowPos = Owner.Pos.AddCopy(BlockFacing.ALLFACES[i]).AddCopy(BlockFacing.DOWN);
                         if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(neighbourBelowPos) as IAutoRoofEntity) is IAutoRoofEntity neighbourBelowEntity)
@@ -530,9 +530,9 @@ namespace VSRoofing
                     for (int i = 0; i < 4; i++)
                     {
                         var neighbourPos = Owner.Pos.AddCopy(BlockFacing.ALLFACES[i]);
-                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(neighbourPos) as IAutoRoofEntity) is IAutoRoofEntity are)
+                        if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(neighbourPos) as IAutoRoofEntity) is IAutoRoofEntity neighbourEntity)
                         {
-                            _ = are.ReconfigureEntity();
+                            _ = neighbourEntity.ReconfigureEntity();
                         }
                     }
                     ReconfigureForwardUpNeighbours();
@@ -557,9 +557,9 @@ namespace VSRoofing
             // A corner without a direction has no second neighbour to refresh.
             if(direction == null) { return; }
             var forwardUpPos = Owner.Pos.AddCopy(BlockFacing.FromCode(direction)).AddCopy(BlockFacing.UP);
-            if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(forwardUpPos) as IAutoRoofEntity) is IAutoRoofEntity are)
+            if ((Owner.Api?.World.BlockAccessor.GetBlockEntity(forwardUpPos) as IAutoRoofEntity) is IAutoRoofEntity neighbourEntity)
             {
-                _ = are.ReconfigureEntity();
+                _ = neighbourEntity.ReconfigureEntity();
             }
         }
     }

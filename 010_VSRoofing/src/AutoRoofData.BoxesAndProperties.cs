@@ -155,8 +155,8 @@ namespace VSRoofing
                             // clockwise of "side" decides which half this first box keeps.
                             if (RoofCornerType == AutoSlopeCornerType.Outer)
                             {
-                                BlockFacing bFacing = BlockFacing.FromCode(Owner.Block.Variant["side"]).GetCW();
-                                if (bFacing == BlockFacing.FromCode(CornerInfo?.Direction))
+                                BlockFacing cwFacing = BlockFacing.FromCode(Owner.Block.Variant["side"]).GetCW();
+                                if (cwFacing == BlockFacing.FromCode(CornerInfo?.Direction))
                                 {
                                     offsetX = offsetA;
                                 }
@@ -187,15 +187,15 @@ namespace VSRoofing
                     {
                         // An inner corner is expected to always carry CornerInfo. The
                         // null-forgiving operator throws if it does not.
-                        AutoSlopeCornerInfo oob = CornerInfo!.Value;
-                        BlockFacing bFacing = BlockFacing.FromCode(Owner.Block.Variant["side"]).GetCCW();
+                        AutoSlopeCornerInfo cornerInfo = CornerInfo!.Value;
+                        BlockFacing ccwFacing = BlockFacing.FromCode(Owner.Block.Variant["side"]).GetCCW();
                         // The two sides of an inner corner can have different slopes. Which side
                         // is the counter-clockwise neighbour decides which box runs the full width
                         // and which stops where the other begins.
-                        bool steeper = bFacing == BlockFacing.FromCode(oob.Direction);
+                        bool steeper = ccwFacing == BlockFacing.FromCode(cornerInfo.Direction);
                         (float xStep, float zStep) = (1f / Math.Max(4 - Info.Slope, 1), 1f / Math.Max(Info.Slope - 2, 1));
                         (float xOcc, float zOcc) = (xStep / 2, zStep / 2);
-                        (float xxStep, float zzStep) = (1f / Math.Max(4 - oob.Slope, 1), 1f / Math.Max(oob.Slope - 2, 1));
+                        (float xxStep, float zzStep) = (1f / Math.Max(4 - cornerInfo.Slope, 1), 1f / Math.Max(cornerInfo.Slope - 2, 1));
                         (float xxcStep, float zzcStep) = (xxStep / 2, zzStep / 2);
                         for (int i = RoofType == AutoRoofType.Full ? 0 : 1; i < 2; i++)
                         {
@@ -206,8 +206,8 @@ namespace VSRoofing
 
                             float xxcOffsetStep = xxcStep * i;
                             float zzcOffsetStep = zzcStep * i;
-                            float transformedPosAA = oob.Slope < 3 ? HEIGHT_DEPTH_OFFSET[oob.Slope - 1, (int)oob.Placement] : 0; //'-1' because array is 0-indexed
-                            float transformedPosAB = oob.Slope > 3 ? HEIGHT_DEPTH_OFFSET[5 - oob.Slope, (int)oob.Placement] : 0; //'5' because 5-5=0, 5-4=1
+                            float transformedPosAA = cornerInfo.Slope < 3 ? HEIGHT_DEPTH_OFFSET[cornerInfo.Slope - 1, (int)cornerInfo.Placement] : 0; //'-1' because array is 0-indexed
+                            float transformedPosAB = cornerInfo.Slope > 3 ? HEIGHT_DEPTH_OFFSET[5 - cornerInfo.Slope, (int)cornerInfo.Placement] : 0; //'5' because 5-5=0, 5-4=1
 
                             float offsetA = zOccStep + transformedPosB * zStep;
                             float offsetB = xOccStep + transformedPosA * xStep;
@@ -233,7 +233,7 @@ namespace VSRoofing
                             // The second box uses the corner's slope and placement and is turned
                             // to the corner's direction.
                             boxes.Add(new Cuboidf(offsetE, offsetF, offsetZ, offsetG, offsetH, offsetW)
-                                .RotatedCopy(0, RoofBlock.GetBaseRotation(oob.Direction), 0, new Vec3d(0.5, 0.5, 0.5)));
+                                .RotatedCopy(0, RoofBlock.GetBaseRotation(cornerInfo.Direction), 0, new Vec3d(0.5, 0.5, 0.5)));
                         }
                         break;
                     }
