@@ -236,14 +236,14 @@ namespace VSRoofing
             // An empty or null material list counts as zero layers, so only one-layer recipes can
             // match.
             int count = materials != null ? materials.Count : 0;
-            foreach (var (text, autoRoofVariant) in RoofBlock.AutoRoofVariants)
+            foreach (var (variantCode, autoRoofVariant) in RoofBlock.AutoRoofVariants)
             {
                 if (autoRoofVariant.Materials == null
                     || autoRoofVariant.Materials.Length != count + 1
                     || !RoofBlock.MatchesHistoryUpTo(autoRoofVariant, materials, count)
                     || !RoofBlock.MatchesPrimaryAt(autoRoofVariant, collectible, count, offhand))
                     continue;
-                return text;
+                return variantCode;
             }
 
             return "none";
@@ -685,15 +685,15 @@ namespace VSRoofing
             {
                 if (first != null)
                 {
-                    var autoSlopeInfo = (AutoSlopeInfo)first.Value;
-                    maxSlope = Math.Max(maxSlope, autoSlopeInfo.Slope);
-                    minSlope = Math.Min(minSlope, autoSlopeInfo.Slope);
+                    var firstSlope = (AutoSlopeInfo)first.Value;
+                    maxSlope = Math.Max(maxSlope, firstSlope.Slope);
+                    minSlope = Math.Min(minSlope, firstSlope.Slope);
                 }
                 if (second != null)
                 {
-                    var autoSlopeInfo2 = (AutoSlopeInfo)second.Value;
-                    maxSlope = Math.Max(maxSlope, autoSlopeInfo2.Slope);
-                    minSlope = Math.Min(minSlope, autoSlopeInfo2.Slope);
+                    var secondSlope = (AutoSlopeInfo)second.Value;
+                    maxSlope = Math.Max(maxSlope, secondSlope.Slope);
+                    minSlope = Math.Min(minSlope, secondSlope.Slope);
                 }
             }
             return RoofBlock.AutoRoofVariants[variant].SlopeMax >= maxSlope && RoofBlock.AutoRoofVariants[variant].SlopeMin <= minSlope;
