@@ -293,10 +293,10 @@ namespace oneroof.src
             {
                 elementStrings.Add(e.ToString());
             }
-            Block overrideBlock = Api.World.BlockAccessor.GetBlock(trim.ToInt(0));
-            BlockTextureSource blockMCTextureSource = new BlockTextureSource(Api as ICoreClientAPI, Block, null, overrideBlock, "oneroof", Pos);
+            Block trimBlock = Api.World.BlockAccessor.GetBlock(trim.ToInt(0));
+            BlockTextureSource textureSource = new BlockTextureSource(Api as ICoreClientAPI, Block, null, trimBlock, "oneroof", Pos);
 
-            mesh = (Block as OneRoofBlock)?.GenerateMesh(blockMCTextureSource, elementStrings.ToArray());
+            mesh = (Block as OneRoofBlock)?.GenerateMesh(textureSource, elementStrings.ToArray());
         }
         private List<string> GetElementStrings()
         {

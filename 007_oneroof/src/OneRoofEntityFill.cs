@@ -26,8 +26,8 @@ namespace oneroof.src
             }
 
             // The trim field is parsed as a block id and falls back to 0 when it does not parse.
-            Block fillBlock = Api.World.BlockAccessor.GetBlock(StringUtil.ToInt(trim, 0));
-            BlockTextureSource tex = new BlockTextureSource(Api as ICoreClientAPI, Block, GetAdjacentBlockForTexture(), fillBlock, "oneroof", Pos);
+            Block trimBlock = Api.World.BlockAccessor.GetBlock(StringUtil.ToInt(trim, 0));
+            BlockTextureSource tex = new BlockTextureSource(Api as ICoreClientAPI, Block, GetAdjacentBlockForTexture(), trimBlock, "oneroof", Pos);
 
             mesh = (Block as OneRoofBlock)?.GenerateMesh(tex, ShapeCodes.ToArray());
 
