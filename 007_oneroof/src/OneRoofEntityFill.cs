@@ -61,22 +61,22 @@ namespace oneroof.src
                 return Api.World.BlockAccessor.GetBlock(overrideFillBlockID);
             }
 
-            // The scan walks downward from this block despite the variable name, skipping stacked
+            // The scan walks downward from this block, skipping stacked
             // roof pieces until it reaches the first block that is not a roof piece.
-            BlockPos above = Pos.Copy();
+            BlockPos below = Pos.Copy();
             OneRoofBlock ore;
             do
             {
-                above.Add(BlockFacing.DOWN);
-                ore = Api?.World.BlockAccessor.GetBlock(above) as OneRoofBlock;
+                below.Add(BlockFacing.DOWN);
+                ore = Api?.World.BlockAccessor.GetBlock(below) as OneRoofBlock;
             } while (ore != null);
 
-            Block solid = Api?.World.BlockAccessor.GetBlock(above);
+            Block solid = Api?.World.BlockAccessor.GetBlock(below);
             // For a chiseled block, the first material in its block id list is used, or block 0 if
             // the list is empty.
             if (solid is BlockMicroBlock)
             {
-                BlockEntityMicroBlock ent = Api?.World.BlockAccessor.GetBlockEntity<BlockEntityMicroBlock>(above);
+                BlockEntityMicroBlock ent = Api?.World.BlockAccessor.GetBlockEntity<BlockEntityMicroBlock>(below);
                 if (ent != null && ent.BlockIds?.Count() > 0)
                 {
                     return Api?.World.BlockAccessor.GetBlock(ent.BlockIds[0]);
