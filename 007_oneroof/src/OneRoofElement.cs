@@ -297,10 +297,10 @@ public struct OneRoofElement
                 break;
         }
 
-        // x is the number of steps per block. Slopes 1 and 5 give 6, slopes 2 and 4 give 4, and
+        // stepsPerBlock is the number of steps per block. Slopes 1 and 5 give 6, slopes 2 and 4 give 4, and
         // slope 3 gives 2. flowScale is therefore 1/6, 1/4 or 1/2.
-        int x = Math.Abs(3 - slope) * 2 + 2;
-        float flowScale = (1.0f / x);
+        int stepsPerBlock = Math.Abs(3 - slope) * 2 + 2;
+        float flowScale = (1.0f / stepsPerBlock);
 
         float offset = OffsetLookUp[Math.Abs(3 - slope), (int)placement - 1] * flowScale;
 
@@ -315,7 +315,7 @@ public struct OneRoofElement
                         // from x = i * 0.5 to 1, and is one flowScale tall, stacked above offset.
                         if (slope < 3)
                         {
-                            float right = (i * flowScale) + offset;
+                            float bottom = (i * flowScale) + offset;
                             float left = i * 0.5f;
 
                             float top = offset + flowScale + (i * flowScale);
@@ -333,11 +333,11 @@ public struct OneRoofElement
                             {
                                 // For a fill, the lower box reaches down to the block floor, so no
                                 // gap shows under the step.
-                                right = 0f;
+                                bottom = 0f;
                             }
 
                             cuboid = new Cuboidf(
-                                left, right, front, 1f, top, back);
+                                left, bottom, front, 1f, top, back);
                         }
                         else
                         {
@@ -345,8 +345,8 @@ public struct OneRoofElement
                             // and box i is 0.5 + i * 0.5 tall.
                             float left = offset + (i * flowScale);
                             float bottom = 0f;
-                            float right = (i * 0.5f) + 0.5f;
-                            float top = left + flowScale;
+                            float top = (i * 0.5f) + 0.5f;
+                            float right = left + flowScale;
 
                             float front = 0f;
                             float back = 1f;
@@ -359,11 +359,11 @@ public struct OneRoofElement
                             if (fill && i == 1)
                             {
                                 // For a fill, the upper box reaches the far x face of the block.
-                                top = 1f;
+                                right = 1f;
                             }
 
                             cuboid = new Cuboidf(
-                               left, bottom, front, top, right, back
+                               left, bottom, front, right, top, back
                             );
                         }
 
@@ -382,7 +382,7 @@ public struct OneRoofElement
                         // Top Tile
                         int i = 0;
                         // With i fixed at 0, the ridge uses only the first step of the roof shape.
-                        float right = (i * flowScale) + offset;
+                        float bottom = (i * flowScale) + offset;
                         float left = i * 0.5f;
 
                         float top = offset + flowScale + (i * flowScale);
@@ -390,11 +390,11 @@ public struct OneRoofElement
                         float back = 1f;
                         if (fill && i == 0)
                         {
-                            right = 0f;
+                            bottom = 0f;
                         }
 
                         Cuboidf cuboid = new Cuboidf(
-                            left, right, front, 1f, top, back);
+                            left, bottom, front, 1f, top, back);
 
                         boxes.Add(cuboid.RotatedCopy(0, angle, 0, new Vec3d(0.5, 0.5, 0.5)));
                     }
@@ -408,8 +408,8 @@ public struct OneRoofElement
 
                             float left = offset + (i * flowScale);
                             float bottom = 0f;
-                            float right = (i * 0.5f) + 0.5f;
-                            float top = left + flowScale;
+                            float top = (i * 0.5f) + 0.5f;
+                            float right = left + flowScale;
 
                             float front = 0f;
                             float back = 1f;
@@ -427,8 +427,8 @@ public struct OneRoofElement
                                 if (i == 1 || flowScale == 0.5f)
                                     continue;
 
-                                right = 1f;
                                 top = 1f;
+                                right = 1f;
 
                                 // The box spans from one step in to the far x face and to the full
                                 // height, inset by one flowScale on each z side. At slope 2, x
@@ -441,11 +441,11 @@ public struct OneRoofElement
                             {
                                 // Ridge fill caps the upper box at half the block along x, whereas
                                 // the roof fill extends it to 1.
-                                top = 0.5f;
+                                right = 0.5f;
                             }
 
                             Cuboidf cuboid = new Cuboidf(
-                               left, bottom, front, top, right, back
+                               left, bottom, front, right, top, back
                             );
                             boxes.Add(cuboid.RotatedCopy(0, angle, 0, new Vec3d(0.5, 0.5, 0.5)));
                         }
