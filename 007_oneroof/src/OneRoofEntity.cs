@@ -653,7 +653,7 @@ namespace oneroof.src
         protected virtual void ConstructElementsStandard()
         {
             int match = 0;
-            int cornerOrientationHelper = -1;
+            int perpendicularOrientation = -1;
             OneRoofElement.CornerOrientation cornerOrientation = OneRoofElement.CornerOrientation.none;
             OneRoofEntity? fwdAdjacent = null;
             OneRoofEntity? backAdjacent = null;
@@ -700,13 +700,13 @@ namespace oneroof.src
                     AdjacentEntity(cornerFaceSearchFcw.Opposite.Index).Identity.Orientations.First() != Identity.Orientations.First())
                 {
                     match |= RoofMatch.CORNER;
-                    cornerOrientationHelper = cornerFaceSearchFcw.Index;
+                    perpendicularOrientation = cornerFaceSearchFcw.Index;
                     // Whether the corner is cw or ccw depends on which side the perpendicular
                     // neighbour turns towards. The neighbour's orientation is added as a second
                     // entry, so the Orientations count becomes 2 for corners.
                     cornerOrientation = cornerFaceSearchFcw == orientationFacing.GetCCW() ?
                         OneRoofElement.CornerOrientation.ccw : OneRoofElement.CornerOrientation.cw;
-                    Identity.Orientations.Add(cornerOrientationHelper);
+                    Identity.Orientations.Add(perpendicularOrientation);
                     fwdAdjacent = AdjacentEntity(orientationFacing.Index);
                     Identity.Corner = true;
                     Identity.CornerSegment = fwdAdjacent.Identity.CornerSegment;
@@ -864,8 +864,8 @@ namespace oneroof.src
                     elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1], cornerOrientation, true));
                     // The perpendicular part of a corner is mirrored, so its corner orientation is
                     // the opposite of the primary one.
-                    OneRoofElement.CornerOrientation cornerOrientationHelper2 = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
-                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[cornerOrientationHelper].Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1], cornerOrientationHelper2));
+                    OneRoofElement.CornerOrientation perpendicularCornerOrientation = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
+                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1], perpendicularCornerOrientation));
                     if (trim != "none")
                     {
                         elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner, Identity.Placement[1], cornerOrientation));
@@ -873,13 +873,13 @@ namespace oneroof.src
                         // Standard neighbour there, or when a neighbour facing the same way has a
                         // different primary slope or placement. Without this, trim would be drawn
                         // between pieces that join flush.
-                        if (StandardAdjacentEntity(cornerOrientationHelper) == null ||
-                                            StandardAdjacentEntity(cornerOrientationHelper).Identity.Orientations.First() == Identity.Orientations.First() &&
-                                            (StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
-                                            || StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
+                        if (StandardAdjacentEntity(perpendicularOrientation) == null ||
+                                            StandardAdjacentEntity(perpendicularOrientation).Identity.Orientations.First() == Identity.Orientations.First() &&
+                                            (StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
+                                            || StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
                         {
-                            OneRoofElement.Side cornerOrientationHelper3 = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
-                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[1], cornerOrientationHelper3));
+                            OneRoofElement.Side openSide = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
+                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[1], openSide));
                         }
                     }
                 }
@@ -904,18 +904,18 @@ namespace oneroof.src
                 {
                     elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0], cornerOrientation));
                     elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0], cornerOrientation, true));
-                    OneRoofElement.CornerOrientation cornerOrientationHelper2 = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
-                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[cornerOrientationHelper].Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0], cornerOrientationHelper2));
+                    OneRoofElement.CornerOrientation perpendicularCornerOrientation = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
+                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0], perpendicularCornerOrientation));
                     if (trim != "none")
                     {
                         elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner, Identity.Placement[0], cornerOrientation));
-                        if (StandardAdjacentEntity(cornerOrientationHelper) == null ||
-                                            StandardAdjacentEntity(cornerOrientationHelper).Identity.Orientations.First() == Identity.Orientations.First() &&
-                                            (StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
-                                            || StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
+                        if (StandardAdjacentEntity(perpendicularOrientation) == null ||
+                                            StandardAdjacentEntity(perpendicularOrientation).Identity.Orientations.First() == Identity.Orientations.First() &&
+                                            (StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
+                                            || StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
                         {
-                            OneRoofElement.Side cornerOrientationHelper3 = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
-                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[0], cornerOrientationHelper3));
+                            OneRoofElement.Side openSide = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
+                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[0], openSide));
                         }
                     }
                 }
@@ -940,18 +940,18 @@ namespace oneroof.src
                 {
                     elements.Add(new OneRoofElement(blockFacing.Code, 3, OneRoofElement.Type.roof, tier, OneRoofElement.Placement.middle, cornerOrientation));
                     elements.Add(new OneRoofElement(blockFacing.Code, 3, OneRoofElement.Type.roof, tier, OneRoofElement.Placement.middle, cornerOrientation, true));
-                    OneRoofElement.CornerOrientation cornerOrientationHelper2 = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
-                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[cornerOrientationHelper].Code, 3, OneRoofElement.Type.roof, tier, OneRoofElement.Placement.middle, cornerOrientationHelper2));
+                    OneRoofElement.CornerOrientation perpendicularCornerOrientation = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
+                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, 3, OneRoofElement.Type.roof, tier, OneRoofElement.Placement.middle, perpendicularCornerOrientation));
                     if (trim != "none")
                     {
                         elements.Add(new OneRoofElement(blockFacing.Code, 3, OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner, OneRoofElement.Placement.middle, cornerOrientation));
-                        if (StandardAdjacentEntity(cornerOrientationHelper) == null ||
-                                            StandardAdjacentEntity(cornerOrientationHelper).Identity.Orientations.First() == Identity.Orientations.First() &&
-                                            (StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
-                                            || StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
+                        if (StandardAdjacentEntity(perpendicularOrientation) == null ||
+                                            StandardAdjacentEntity(perpendicularOrientation).Identity.Orientations.First() == Identity.Orientations.First() &&
+                                            (StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
+                                            || StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
                         {
-                            OneRoofElement.Side cornerOrientationHelper3 = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
-                            elements.Add(new OneRoofElement(blockFacing.Code, 3, OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, OneRoofElement.Placement.middle, cornerOrientationHelper3));
+                            OneRoofElement.Side openSide = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
+                            elements.Add(new OneRoofElement(blockFacing.Code, 3, OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, OneRoofElement.Placement.middle, openSide));
                         }
                     }
                 }
@@ -1520,9 +1520,9 @@ namespace oneroof.src
                     // A manual corner adds the perpendicular orientation, just as an automatic
                     // corner does. Neighbours therefore see a count of 2 and treat the block as a
                     // corner.
-                    int cornerOrientationHelper = OverrideCorner == OneRoofElement.CornerOrientation.ccw ?
+                    int perpendicularOrientation = OverrideCorner == OneRoofElement.CornerOrientation.ccw ?
                         orientationFacing.GetCCW().Index : orientationFacing.GetCW().Index;
-                    Identity.Orientations.Add(cornerOrientationHelper);
+                    Identity.Orientations.Add(perpendicularOrientation);
                     Identity.Corner = true;
 
                     elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope,
@@ -1531,25 +1531,25 @@ namespace oneroof.src
                     elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope,
                         OneRoofElement.Type.roof, OneRoofElement.Variant.corner, 
                         adjacentPlacement, OverrideCorner, true));
-                    OneRoofElement.CornerOrientation cornerOrientationHelper2 = 
+                    OneRoofElement.CornerOrientation perpendicularCornerOrientation = 
                         OverrideCorner == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw :  
                         OneRoofElement.CornerOrientation.ccw;
-                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[cornerOrientationHelper].Code, adjacentSlope,
+                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, adjacentSlope,
                         OneRoofElement.Type.roof, OneRoofElement.Variant.corner, 
-                        adjacentPlacement,cornerOrientationHelper2));
+                        adjacentPlacement,perpendicularCornerOrientation));
                     if (trim != "none")
                     {
                         elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope, 
                             OneRoofElement.Type.roof, OneRoofElement.Variant.trim, 
                             OneRoofElement.Variant.corner, adjacentPlacement, OverrideCorner));
-                        if (StandardAdjacentEntity(cornerOrientationHelper) == null ||
-                           StandardAdjacentEntity(cornerOrientationHelper).Identity.Orientations.First() == Identity.Orientations.First() &&
-                           (StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
-                           || StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
+                        if (StandardAdjacentEntity(perpendicularOrientation) == null ||
+                           StandardAdjacentEntity(perpendicularOrientation).Identity.Orientations.First() == Identity.Orientations.First() &&
+                           (StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
+                           || StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
                         {
-                            OneRoofElement.Side cornerOrientationHelper3 = OverrideCorner == OneRoofElement.CornerOrientation.ccw ?
+                            OneRoofElement.Side openSide = OverrideCorner == OneRoofElement.CornerOrientation.ccw ?
                                 OneRoofElement.Side.right : OneRoofElement.Side.left;
-                            elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope, OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, adjacentPlacement, cornerOrientationHelper3));
+                            elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope, OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, adjacentPlacement, openSide));
                         }
                     }
 
