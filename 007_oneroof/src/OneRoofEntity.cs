@@ -1473,45 +1473,45 @@ namespace oneroof.src
             {
                 return;
             }
-            int tier = Overrides[this.Override].Item1;
-            OneRoofElement.Placement p = Overrides[this.Override].Item2;
-            if (Support.Slopes.Contains(tier))
+            int slope = Overrides[this.Override].Item1;
+            OneRoofElement.Placement placement = Overrides[this.Override].Item2;
+            if (Support.Slopes.Contains(slope))
             {
                 elements.Clear();
                 // An override slope above 3 goes to the vertical index and one below 3 to the
                 // horizontal index. An override of slope 3 leaves both at their defaults.
-                if (tier > 3)
+                if (slope > 3)
                 {
-                    Identity.Slope[1] = tier;
-                    Identity.Placement[1] = p;
+                    Identity.Slope[1] = slope;
+                    Identity.Placement[1] = placement;
                 }
-                else if (tier < 3)
+                else if (slope < 3)
                 {
-                    Identity.Slope[0] = tier;
-                    Identity.Placement[0] = p;
+                    Identity.Slope[0] = slope;
+                    Identity.Placement[0] = placement;
                 }
-                int adjacentSlope = (Identity.Slope[1] == 3) ? Identity.Slope[0] : Identity.Slope[1];
-                OneRoofElement.Placement adjacentPlacement = (Identity.Placement[1] == OneRoofElement.Placement.middle) ?
+                int primarySlope = (Identity.Slope[1] == 3) ? Identity.Slope[0] : Identity.Slope[1];
+                OneRoofElement.Placement primaryPlacement = (Identity.Placement[1] == OneRoofElement.Placement.middle) ?
                     Identity.Placement[0] : Identity.Placement[1];
 
                 if (OverrideCorner == OneRoofElement.CornerOrientation.none)
                 {
-                    elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope,
-                    OneRoofElement.Type.roof, OneRoofElement.Variant.main, adjacentPlacement));
-                    elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope,
-                        OneRoofElement.Type.roof, OneRoofElement.Variant.main, adjacentPlacement, true));
+                    elements.Add(new OneRoofElement(orientationFacing.Code, primarySlope,
+                    OneRoofElement.Type.roof, OneRoofElement.Variant.main, primaryPlacement));
+                    elements.Add(new OneRoofElement(orientationFacing.Code, primarySlope,
+                        OneRoofElement.Type.roof, OneRoofElement.Variant.main, primaryPlacement, true));
 
                     if (trim != "none")
                     {
-                        elements.Add(new OneRoofElement(BlockFacing.ALLFACES[Identity.Orientations.First()].Code, adjacentSlope,
+                        elements.Add(new OneRoofElement(BlockFacing.ALLFACES[Identity.Orientations.First()].Code, primarySlope,
                                         OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main,
-                                        adjacentPlacement, OneRoofElement.Side.support));
-                        List<OneRoofElement.Side> trimSides = ConstructStandardTrimSides(Identity, adjacentSlope > 3);
+                                        primaryPlacement, OneRoofElement.Side.support));
+                        List<OneRoofElement.Side> trimSides = ConstructStandardTrimSides(Identity, primarySlope > 3);
                         foreach (var trimSide in trimSides)
                         {
-                            elements.Add(new OneRoofElement(BlockFacing.ALLFACES[Identity.Orientations.First()].Code, adjacentSlope,
+                            elements.Add(new OneRoofElement(BlockFacing.ALLFACES[Identity.Orientations.First()].Code, primarySlope,
                                             OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main,
-                                            adjacentPlacement, trimSide));
+                                            primaryPlacement, trimSide));
                         }
                     }
                 }
@@ -1525,23 +1525,23 @@ namespace oneroof.src
                     Identity.Orientations.Add(perpendicularOrientation);
                     Identity.Corner = true;
 
-                    elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope,
+                    elements.Add(new OneRoofElement(orientationFacing.Code, primarySlope,
                         OneRoofElement.Type.roof, OneRoofElement.Variant.corner, 
-                        adjacentPlacement, OverrideCorner));
-                    elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope,
+                        primaryPlacement, OverrideCorner));
+                    elements.Add(new OneRoofElement(orientationFacing.Code, primarySlope,
                         OneRoofElement.Type.roof, OneRoofElement.Variant.corner, 
-                        adjacentPlacement, OverrideCorner, true));
+                        primaryPlacement, OverrideCorner, true));
                     OneRoofElement.CornerOrientation perpendicularCornerOrientation = 
                         OverrideCorner == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw :  
                         OneRoofElement.CornerOrientation.ccw;
-                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, adjacentSlope,
+                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, primarySlope,
                         OneRoofElement.Type.roof, OneRoofElement.Variant.corner, 
-                        adjacentPlacement,perpendicularCornerOrientation));
+                        primaryPlacement,perpendicularCornerOrientation));
                     if (trim != "none")
                     {
-                        elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope, 
+                        elements.Add(new OneRoofElement(orientationFacing.Code, primarySlope, 
                             OneRoofElement.Type.roof, OneRoofElement.Variant.trim, 
-                            OneRoofElement.Variant.corner, adjacentPlacement, OverrideCorner));
+                            OneRoofElement.Variant.corner, primaryPlacement, OverrideCorner));
                         if (StandardAdjacentEntity(perpendicularOrientation) == null ||
                            StandardAdjacentEntity(perpendicularOrientation).Identity.Orientations.First() == Identity.Orientations.First() &&
                            (StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
@@ -1549,7 +1549,7 @@ namespace oneroof.src
                         {
                             OneRoofElement.Side openSide = OverrideCorner == OneRoofElement.CornerOrientation.ccw ?
                                 OneRoofElement.Side.right : OneRoofElement.Side.left;
-                            elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope, OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, adjacentPlacement, openSide));
+                            elements.Add(new OneRoofElement(orientationFacing.Code, primarySlope, OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, primaryPlacement, openSide));
                         }
                     }
 
