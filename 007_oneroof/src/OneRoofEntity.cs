@@ -1581,16 +1581,16 @@ namespace oneroof.src
             Override = tree.GetAsInt("Override");
             OverrideCorner = (OneRoofElement.CornerOrientation)tree.GetAsInt("OverrideCorner");
 
-            byte[] data = tree.GetBytes("Elements");
+            byte[] elementsData = tree.GetBytes("Elements");
 
-            if (data != null)
+            if (elementsData != null)
             {
-                elements = SerializerUtil.Deserialize<List<OneRoofElement>>(data);
+                elements = SerializerUtil.Deserialize<List<OneRoofElement>>(elementsData);
             }
-            byte[] data2 = tree.GetBytes("SecondaryElements");
-            if (data2 != null)
+            byte[] secondaryElementsData = tree.GetBytes("SecondaryElements");
+            if (secondaryElementsData != null)
             {
-                secondaryElements = SerializerUtil.Deserialize<List<OneRoofElement>>(data2);
+                secondaryElements = SerializerUtil.Deserialize<List<OneRoofElement>>(secondaryElementsData);
             }
             buildVersion = tree.GetAsString("BuildVersion", "");
             trim = tree.GetAsString("Trim", "none");
