@@ -1715,17 +1715,17 @@ namespace oneroof.src
         public void OnTransformed(IWorldAccessor worldAccessor, ITreeAttribute tree, int degreeRotation, Dictionary<int, AssetLocation> oldBlockIdMapping, Dictionary<int, AssetLocation> oldItemIdMapping, EnumAxis? flipAxis)
         {
             FromTreeAttributes(tree, worldAccessor);
-            List<int> rotatedList = new();
-            List<int> rotatedList2 = new();
+            List<int> rotatedOrientations = new();
+            List<int> rotatedPerpendicularOrientations = new();
             if (degreeRotation != 0)
             {
                 foreach (int orientation in _orientations)
                 {
-                    rotatedList.Add(BlockFacing.ALLFACES[orientation].GetHorizontalRotated(degreeRotation).Index);
+                    rotatedOrientations.Add(BlockFacing.ALLFACES[orientation].GetHorizontalRotated(degreeRotation).Index);
                 }
-                foreach (int PerpendicularOrientations in _PerpendicularOrientations)
+                foreach (int perpendicularOrientation in _PerpendicularOrientations)
                 {
-                    rotatedList2.Add(BlockFacing.ALLFACES[PerpendicularOrientations].GetHorizontalRotated(degreeRotation).Index);
+                    rotatedPerpendicularOrientations.Add(BlockFacing.ALLFACES[perpendicularOrientation].GetHorizontalRotated(degreeRotation).Index);
                 }
             }
             else if (flipAxis != null)
@@ -1734,21 +1734,21 @@ namespace oneroof.src
                 {
                     // A flip turns each orientation along the flip axis to its opposite.
                     BlockFacing face = BlockFacing.ALLFACES[orientation];
-                    rotatedList.Add(face.Axis == flipAxis ? face.Opposite.Index : face.Index);
+                    rotatedOrientations.Add(face.Axis == flipAxis ? face.Opposite.Index : face.Index);
                 }
-                foreach (int PerpendicularOrientations in _PerpendicularOrientations)
+                foreach (int perpendicularOrientation in _PerpendicularOrientations)
                 {
-                    BlockFacing face = BlockFacing.ALLFACES[PerpendicularOrientations];
-                    rotatedList2.Add(face.Axis == flipAxis ? face.Opposite.Index : face.Index);
+                    BlockFacing face = BlockFacing.ALLFACES[perpendicularOrientation];
+                    rotatedPerpendicularOrientations.Add(face.Axis == flipAxis ? face.Opposite.Index : face.Index);
                 }
             }
             else
             {
-                rotatedList.AddRange(_orientations);
-                rotatedList2.AddRange(_PerpendicularOrientations);
+                rotatedOrientations.AddRange(_orientations);
+                rotatedPerpendicularOrientations.AddRange(_PerpendicularOrientations);
             }
-            _orientations = rotatedList;
-            _PerpendicularOrientations = rotatedList2;
+            _orientations = rotatedOrientations;
+            _PerpendicularOrientations = rotatedPerpendicularOrientations;
             elements = new List<OneRoofElement>();
             ToTreeAttributes(tree);
         }
