@@ -1835,7 +1835,7 @@ namespace oneroof.src
         /// </summary>
         public void BuildNextOverride(bool firstEvent)
         {
-            int stop = Support.Slopes.Max();
+            int maxSlope = Support.Slopes.Max();
 
             if (!firstEvent)
             {
@@ -1850,7 +1850,7 @@ namespace oneroof.src
                     }
                     // This wraps back to automatic when the next entry needs a slope steeper than
                     // the block supports.
-                    if (Overrides[Override].Item1 > stop)
+                    if (Overrides[Override].Item1 > maxSlope)
                     {
                         Override = 0;
                     }
@@ -1902,14 +1902,14 @@ namespace oneroof.src
             {
                 world.PlaySoundAt(new AssetLocation("game:sounds/tool/reinforce"), Pos.X, Pos.Y, Pos.Z, byPlayer, true, 32);
                 OverrideSeconds = secondsUsed;
-                int stop = Support.Slopes.Max();
+                int maxSlope = Support.Slopes.Max();
                 OverrideCorner = OneRoofElement.CornerOrientation.none;
                 Override++;
                 if (Override >= Overrides.Count())
                 {
                     Override = 0;
                 }
-                if (Overrides[Override].Item1 > stop)
+                if (Overrides[Override].Item1 > maxSlope)
                 {
                     Override = 0;
                 }
