@@ -1959,12 +1959,12 @@ namespace oneroof.src
                 {
                     return;
                 }
-                int val = data[0];
-                OneRoofElement.CornerOrientation or = (OneRoofElement.CornerOrientation)data[1];
-                if (val < Overrides.Count() && (int)or <= 2)
+                int overrideIndex = data[0];
+                OneRoofElement.CornerOrientation corner = (OneRoofElement.CornerOrientation)data[1];
+                if (overrideIndex < Overrides.Count() && (int)corner <= 2)
                 {
-                    Override = val;
-                    OverrideCorner = or;
+                    Override = overrideIndex;
+                    OverrideCorner = corner;
                     EnqueueRebuild();
                 }
             }
