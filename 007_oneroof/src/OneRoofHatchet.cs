@@ -22,10 +22,10 @@ namespace OneRoof
                 return;
             }
 
-            BlockEntity ent = api.World.BlockAccessor.GetBlockEntity<OneRoofEntity>(blockSel.Position);
+            OneRoofEntity ent = api.World.BlockAccessor.GetBlockEntity<OneRoofEntity>(blockSel.Position);
             if (ent != null && api.Side == EnumAppSide.Client)
             {
-                ((OneRoofEntity)(ent)).BuildNextOverride(firstEvent);
+                ent.BuildNextOverride(firstEvent);
             }
             // Handling is marked Handled even when the target is not a roof piece, which stops the
             // default interaction on any block.
