@@ -76,8 +76,8 @@ namespace oneroof.src
             {
                 Orientations.Clear();
                 PerpendicularOrientations.Clear();
-                Placement[0] = Placement[1] = Placement[2] = OneRoofElement.Placement.middle;
-                Slope[0] = Slope[1] = Slope[2] = 3;
+                Placement[INDEX_HOR] = Placement[INDEX_VER] = Placement[INDEX_SEC] = OneRoofElement.Placement.middle;
+                Slope[INDEX_HOR] = Slope[INDEX_VER] = Slope[INDEX_SEC] = 3;
                 Corner = false;
                 CornerSegment = false;
             }
@@ -99,13 +99,13 @@ namespace oneroof.src
                 // Slope index 1 is the steep, vertical-run slope, and 3 means it is unused. In
                 // that case the horizontal slope at index 0 is the one that counts. For example,
                 // Slope {2,3,3} gives 2, and Slope {3,4,3} gives 4.
-                return Slope[1] != 3 ? Slope[1] : Slope[0];
+                return Slope[INDEX_VER] != 3 ? Slope[INDEX_VER] : Slope[INDEX_HOR];
             }
 
             public OneRoofElement.Placement GetPrimaryPlacement()
             {
                 // This mirrors GetPrimarySlope. The vertical placement wins unless it is middle.
-                return Placement[1] != OneRoofElement.Placement.middle ? Placement[1] : Placement[0];
+                return Placement[INDEX_VER] != OneRoofElement.Placement.middle ? Placement[INDEX_VER] : Placement[INDEX_HOR];
             }
 
             /// <summary>
@@ -121,8 +121,8 @@ namespace oneroof.src
                 other.SecondaryOrientations = new List<int>(SecondaryOrientations);
                 other.EaveOrientations = new List<int>(EaveOrientations);
                 other.RidgeOrientations = new List<int>(RidgeOrientations);
-                other.Placement = new OneRoofElement.Placement[] { Placement[0], Placement[1], Placement[2] };
-                other.Slope = new int[] { Slope[0], Slope[1], Slope[2] };
+                other.Placement = new OneRoofElement.Placement[] { Placement[INDEX_HOR], Placement[INDEX_VER], Placement[INDEX_SEC] };
+                other.Slope = new int[] { Slope[INDEX_HOR], Slope[INDEX_VER], Slope[INDEX_SEC] };
                 return other;
             }
 
@@ -499,7 +499,7 @@ namespace oneroof.src
                     OneRoofEntity orientedAdjacent = StandardAdjacentEntity(Identity.Orientations.First());
 
                     if (orientedAdjacent?.Identity.Orientations.First() == Identity.Orientations.First() &&
-                        Identity.Placement[0] != OneRoofElement.Placement.upper)
+                        Identity.Placement[INDEX_HOR] != OneRoofElement.Placement.upper)
                     {
                         StandardAdjacentEntity(Identity.Orientations.First())?.CompleteSecondary();
                     }
@@ -730,8 +730,8 @@ namespace oneroof.src
 
             #region determine_vert_slopes_and_placement
 
-            Identity.Placement[1] = OneRoofElement.Placement.middle;
-            Identity.Slope[1] = 3;
+            Identity.Placement[INDEX_VER] = OneRoofElement.Placement.middle;
+            Identity.Slope[INDEX_VER] = 3;
 
             // The steep vertical run uses slope 5 when supported and slope 4 otherwise. A block
             // between an upper and a lower match is an intermediate 5. At an end of the run, the
@@ -740,26 +740,26 @@ namespace oneroof.src
             {
                 if ((match & (RoofMatch.UP | RoofMatch.DOWN)) == (RoofMatch.UP | RoofMatch.DOWN))
                 {//intermediate
-                    Identity.Slope[1] = 5;
+                    Identity.Slope[INDEX_VER] = 5;
                 }
                 else if ((match & RoofMatch.UP) == RoofMatch.UP)
                 {
                     // upAdjacent is set only when UP is set, so this dereference is guarded by the
                     // branch condition.
-                    Identity.Slope[1] = upAdjacent.Identity.Placement[1] == OneRoofElement.Placement.middle ? 5 : 4;
-                    Identity.Placement[1] = OneRoofElement.Placement.lower;
+                    Identity.Slope[INDEX_VER] = upAdjacent.Identity.Placement[INDEX_VER] == OneRoofElement.Placement.middle ? 5 : 4;
+                    Identity.Placement[INDEX_VER] = OneRoofElement.Placement.lower;
                 }
                 else if ((match & RoofMatch.DOWN) == RoofMatch.DOWN)
                 {
                     if ((match & RoofMatch.SECONDARY) == RoofMatch.SECONDARY)
                     {
-                        Identity.Slope[1] = downAdjacent.Identity.Placement[2] == OneRoofElement.Placement.middle ? 5 : 4;
-                        Identity.Placement[1] = OneRoofElement.Placement.upper;
+                        Identity.Slope[INDEX_VER] = downAdjacent.Identity.Placement[INDEX_SEC] == OneRoofElement.Placement.middle ? 5 : 4;
+                        Identity.Placement[INDEX_VER] = OneRoofElement.Placement.upper;
                     }
                     else
                     {
-                        Identity.Slope[1] = downAdjacent.Identity.Placement[1] == OneRoofElement.Placement.middle ? 5 : 4;
-                        Identity.Placement[1] = OneRoofElement.Placement.upper;
+                        Identity.Slope[INDEX_VER] = downAdjacent.Identity.Placement[INDEX_VER] == OneRoofElement.Placement.middle ? 5 : 4;
+                        Identity.Placement[INDEX_VER] = OneRoofElement.Placement.upper;
                     }
                 }
             }
@@ -767,21 +767,21 @@ namespace oneroof.src
             {
                 if ((match & RoofMatch.UP) == RoofMatch.UP)
                 {
-                    Identity.Slope[1] = 4;
-                    Identity.Placement[1] = OneRoofElement.Placement.lower;
+                    Identity.Slope[INDEX_VER] = 4;
+                    Identity.Placement[INDEX_VER] = OneRoofElement.Placement.lower;
                 }
                 else if ((match & RoofMatch.DOWN) == RoofMatch.DOWN)
                 {
-                    Identity.Slope[1] = 4;
-                    Identity.Placement[1] = OneRoofElement.Placement.upper;
+                    Identity.Slope[INDEX_VER] = 4;
+                    Identity.Placement[INDEX_VER] = OneRoofElement.Placement.upper;
                 }
             }
             #endregion
 
             #region determine_hor_slopes_and_placement
 
-            Identity.Placement[0] = OneRoofElement.Placement.middle;
-            Identity.Slope[0] = 3;
+            Identity.Placement[INDEX_HOR] = OneRoofElement.Placement.middle;
+            Identity.Slope[INDEX_HOR] = 3;
 
             // Shallow runs use slope 1 when supported and slope 2 otherwise. The lower numbers
             // mean a flatter slope, the mirror image of the vertical case.
@@ -789,42 +789,42 @@ namespace oneroof.src
             {
                 if ((match & (RoofMatch.FWD | RoofMatch.BACK)) == (RoofMatch.FWD | RoofMatch.BACK))
                 {//intermediate
-                    Identity.Slope[0] = 1;
+                    Identity.Slope[INDEX_HOR] = 1;
                 }
                 else if ((match & RoofMatch.FWD) == RoofMatch.FWD)
                 {
-                    Identity.Slope[0] = fwdAdjacent.Identity.Placement[0] == OneRoofElement.Placement.middle ? 1 : 2;
-                    Identity.Placement[0] = OneRoofElement.Placement.lower;
+                    Identity.Slope[INDEX_HOR] = fwdAdjacent.Identity.Placement[INDEX_HOR] == OneRoofElement.Placement.middle ? 1 : 2;
+                    Identity.Placement[INDEX_HOR] = OneRoofElement.Placement.lower;
                 }
                 else if ((match & RoofMatch.CORNER) == RoofMatch.CORNER && Identity.CornerSegment/*external*/)
                 {
-                    Identity.Slope[0] = fwdAdjacent.Identity.Slope[0];
-                    Identity.Placement[0] = fwdAdjacent.Identity.Placement[0];
+                    Identity.Slope[INDEX_HOR] = fwdAdjacent.Identity.Slope[INDEX_HOR];
+                    Identity.Placement[INDEX_HOR] = fwdAdjacent.Identity.Placement[INDEX_HOR];
 
                 }
                 else if ((match & RoofMatch.BACK) == RoofMatch.BACK)
                 {
-                    Identity.Slope[0] = backAdjacent.Identity.Placement[0] == OneRoofElement.Placement.middle ? 1 : 2;
-                    Identity.Placement[0] = OneRoofElement.Placement.upper;
+                    Identity.Slope[INDEX_HOR] = backAdjacent.Identity.Placement[INDEX_HOR] == OneRoofElement.Placement.middle ? 1 : 2;
+                    Identity.Placement[INDEX_HOR] = OneRoofElement.Placement.upper;
                 }
             }
             else if (Support.Slopes.Min() < 3) //2 slope is supported
             {
                 if ((match & RoofMatch.FWD) == RoofMatch.FWD)
                 {
-                    Identity.Slope[0] = 2;
-                    Identity.Placement[0] = OneRoofElement.Placement.lower;
+                    Identity.Slope[INDEX_HOR] = 2;
+                    Identity.Placement[INDEX_HOR] = OneRoofElement.Placement.lower;
                 }
                 else if ((match & RoofMatch.CORNER) == RoofMatch.CORNER && Identity.CornerSegment/*external*/)
                 {
-                    Identity.Slope[0] = fwdAdjacent.Identity.Slope[0];
-                    Identity.Placement[0] = fwdAdjacent.Identity.Placement[0];
+                    Identity.Slope[INDEX_HOR] = fwdAdjacent.Identity.Slope[INDEX_HOR];
+                    Identity.Placement[INDEX_HOR] = fwdAdjacent.Identity.Placement[INDEX_HOR];
 
                 }
                 else if ((match & RoofMatch.BACK) == RoofMatch.BACK)
                 {
-                    Identity.Slope[0] = 2;
-                    Identity.Placement[0] = OneRoofElement.Placement.upper;
+                    Identity.Slope[INDEX_HOR] = 2;
+                    Identity.Placement[INDEX_HOR] = OneRoofElement.Placement.upper;
                 }
             }
             #endregion
@@ -841,34 +841,34 @@ namespace oneroof.src
             // Vertical elements are built only for a slope above 3, and horizontal ones only for a
             // slope below 3. If neither applies, the plain slope-3 fallback below fills an empty
             // list.
-            if (Identity.Slope[1] > 3)
+            if (Identity.Slope[INDEX_VER] > 3)
             {
                 if (tier == OneRoofElement.Variant.main)
                 {
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1]));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_VER]));
                     // Each roof shape is added twice; the second call has the extra true flag.
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1], true));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_VER], true));
                     if (trim != "none")
                     {
-                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[1], OneRoofElement.Side.support));
+                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[INDEX_VER], OneRoofElement.Side.support));
                         List<OneRoofElement.Side> trimSides = ConstructStandardTrimSides(Identity, true);
                         foreach (var trimSide in trimSides)
                         {
-                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[1], trimSide));
+                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[INDEX_VER], trimSide));
                         }
                     }
                 }
                 else if (tier == OneRoofElement.Variant.corner)
                 {
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1], cornerOrientation));
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1], cornerOrientation, true));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_VER], cornerOrientation));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_VER], cornerOrientation, true));
                     // The perpendicular part of a corner is mirrored, so its corner orientation is
                     // the opposite of the primary one.
                     OneRoofElement.CornerOrientation perpendicularCornerOrientation = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
-                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1], perpendicularCornerOrientation));
+                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_VER], perpendicularCornerOrientation));
                     if (trim != "none")
                     {
-                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner, Identity.Placement[1], cornerOrientation));
+                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner, Identity.Placement[INDEX_VER], cornerOrientation));
                         // Side trim goes on the open side of a corner only when there is no
                         // Standard neighbour there, or when a neighbour facing the same way has a
                         // different primary slope or placement. Without this, trim would be drawn
@@ -879,43 +879,43 @@ namespace oneroof.src
                                             || StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
                         {
                             OneRoofElement.Side openSide = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
-                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[1], openSide));
+                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[INDEX_VER], openSide));
                         }
                     }
                 }
             }
-            if (Identity.Slope[0] < 3)
+            if (Identity.Slope[INDEX_HOR] < 3)
             {
                 if (tier == OneRoofElement.Variant.main)
                 {
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0]));
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0], true));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_HOR]));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_HOR], true));
                     if (trim != "none")
                     {
-                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[0], OneRoofElement.Side.support));
+                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[INDEX_HOR], OneRoofElement.Side.support));
                         List<OneRoofElement.Side> trimSides = ConstructStandardTrimSides(Identity);
                         foreach (var trimSide in trimSides)
                         {
-                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[0], trimSide));
+                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[INDEX_HOR], trimSide));
                         }
                     }
                 }
                 else if (tier == OneRoofElement.Variant.corner)
                 {
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0], cornerOrientation));
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0], cornerOrientation, true));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_HOR], cornerOrientation));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_HOR], cornerOrientation, true));
                     OneRoofElement.CornerOrientation perpendicularCornerOrientation = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
-                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0], perpendicularCornerOrientation));
+                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_HOR], perpendicularCornerOrientation));
                     if (trim != "none")
                     {
-                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner, Identity.Placement[0], cornerOrientation));
+                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner, Identity.Placement[INDEX_HOR], cornerOrientation));
                         if (StandardAdjacentEntity(perpendicularOrientation) == null ||
                                             StandardAdjacentEntity(perpendicularOrientation).Identity.Orientations.First() == Identity.Orientations.First() &&
                                             (StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
                                             || StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
                         {
                             OneRoofElement.Side openSide = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
-                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[0], openSide));
+                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[INDEX_HOR], openSide));
                         }
                     }
                 }
@@ -1059,18 +1059,18 @@ namespace oneroof.src
 
                 // The secondary slope and placement take the neighbour's primary values,
                 // preferring its vertical run just as GetPrimarySlope does.
-                Identity.Slope[2] = adjacentIdentity.Slope[1] == 3 ? adjacentIdentity.Slope[0] : adjacentIdentity.Slope[1];
-                Identity.Placement[2] = adjacentIdentity.Placement[1] == OneRoofElement.Placement.middle ? adjacentIdentity.Placement[0] : adjacentIdentity.Placement[1];
+                Identity.Slope[INDEX_SEC] = adjacentIdentity.Slope[INDEX_VER] == 3 ? adjacentIdentity.Slope[INDEX_HOR] : adjacentIdentity.Slope[INDEX_VER];
+                Identity.Placement[INDEX_SEC] = adjacentIdentity.Placement[INDEX_VER] == OneRoofElement.Placement.middle ? adjacentIdentity.Placement[INDEX_HOR] : adjacentIdentity.Placement[INDEX_VER];
 
                 secondaryElements.Add(new OneRoofElement(
-                    BlockFacing.ALLFACES[adjacentIdentity.Orientations.First()].Code, Identity.Slope[2],
-                    OneRoofElement.Type.roof, OneRoofElement.Variant.main, Identity.Placement[2]));
+                    BlockFacing.ALLFACES[adjacentIdentity.Orientations.First()].Code, Identity.Slope[INDEX_SEC],
+                    OneRoofElement.Type.roof, OneRoofElement.Variant.main, Identity.Placement[INDEX_SEC]));
 
-                if (ConstructSecondaryTrim(adjacentIdentity.Orientations.First(), Identity.Slope[2] > 3))
+                if (ConstructSecondaryTrim(adjacentIdentity.Orientations.First(), Identity.Slope[INDEX_SEC] > 3))
                 {
                     secondaryElements.Add(new OneRoofElement(BlockFacing.ALLFACES[adjacentIdentity.Orientations.First()].Code,
-                                                            Identity.Slope[2], OneRoofElement.Type.roof, OneRoofElement.Variant.trim,
-                                                            OneRoofElement.Variant.main, Identity.Placement[2], OneRoofElement.Side.top));
+                                                            Identity.Slope[INDEX_SEC], OneRoofElement.Type.roof, OneRoofElement.Variant.trim,
+                                                            OneRoofElement.Variant.main, Identity.Placement[INDEX_SEC], OneRoofElement.Side.top));
                 }
                 Identity.secondary = true;
                 Identity.SecondaryOrientations.Add(adjacentIdentity.Orientations.First());
@@ -1087,19 +1087,19 @@ namespace oneroof.src
                     var secondaryElement = StandardAdjacentEntity(orientationFacing.Opposite.Index).SecondaryElement();
                     if (secondaryElement != null)
                     {
-                        Identity.Slope[2] = StandardAdjacentEntity(orientationFacing.Opposite.Index).Identity.Slope[2];
-                        Identity.Placement[2] = StandardAdjacentEntity(orientationFacing.Opposite.Index).Identity.Placement[2];
+                        Identity.Slope[INDEX_SEC] = StandardAdjacentEntity(orientationFacing.Opposite.Index).Identity.Slope[INDEX_SEC];
+                        Identity.Placement[INDEX_SEC] = StandardAdjacentEntity(orientationFacing.Opposite.Index).Identity.Placement[INDEX_SEC];
 
                         secondaryElements.Add(secondaryElement.Value.ShallowCopy());
 
                         Identity.secondary = true;
                         Identity.SecondaryOrientations.Add(
                             StandardAdjacentEntity(orientationFacing.Opposite.Index).Identity.SecondaryOrientations.First());
-                        if (ConstructSecondaryTrim(Identity.SecondaryOrientations.First(), Identity.Slope[2] > 3))
+                        if (ConstructSecondaryTrim(Identity.SecondaryOrientations.First(), Identity.Slope[INDEX_SEC] > 3))
                         {
                             secondaryElements.Add(new OneRoofElement(BlockFacing.ALLFACES[Identity.SecondaryOrientations.First()].Code,
-                                Identity.Slope[2], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main,
-                                Identity.Placement[2], OneRoofElement.Side.top));
+                                Identity.Slope[INDEX_SEC], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main,
+                                Identity.Placement[INDEX_SEC], OneRoofElement.Side.top));
                         }
 
                     }
@@ -1168,8 +1168,8 @@ namespace oneroof.src
                     BlockFacing.ALLFACES[i].Opposite.Index &&
                     !(StandardAdjacentEntity(i, BlockFacing.DOWN)?.Identity.Corner == true))
                 {
-                    if (StandardAdjacentEntity(i, BlockFacing.DOWN)?.Identity.Slope[0] >= 3 ||
-                        StandardAdjacentEntity(i, BlockFacing.DOWN)?.Identity.Placement[0] == OneRoofElement.Placement.upper)
+                    if (StandardAdjacentEntity(i, BlockFacing.DOWN)?.Identity.Slope[INDEX_HOR] >= 3 ||
+                        StandardAdjacentEntity(i, BlockFacing.DOWN)?.Identity.Placement[INDEX_HOR] == OneRoofElement.Placement.upper)
                     {
                         adjacentEntities.Add((StandardAdjacentEntity(i, BlockFacing.DOWN), false, 5));
                     }
@@ -1214,8 +1214,8 @@ namespace oneroof.src
                 {
                     // Each segment takes its slope from the vertical run if one is set and from
                     // the horizontal run otherwise. slopeSource records which index was used.
-                    int adjacentSlope = (segment.Item1.Identity.Slope[1] == 3) ? segment.Item1.Identity.Slope[0] : segment.Item1.Identity.Slope[1];
-                    int slopeSource = (segment.Item1.Identity.Slope[1] == 3) ? 0 : 1;
+                    int adjacentSlope = (segment.Item1.Identity.Slope[INDEX_VER] == 3) ? segment.Item1.Identity.Slope[INDEX_HOR] : segment.Item1.Identity.Slope[INDEX_VER];
+                    int slopeSource = (segment.Item1.Identity.Slope[INDEX_VER] == 3) ? INDEX_HOR : INDEX_VER;
                     OneRoofElement.Placement adjacentPlacement;
                     // For shallow slopes, placement comes from height: a roof below meets the
                     // ridge at its lower edge, and a roof beside it at the upper edge. Otherwise
@@ -1239,8 +1239,8 @@ namespace oneroof.src
                     }
                     // Identity is overwritten by each segment in turn, so the values from the last
                     // adjacent roof are the ones that remain.
-                    Identity.Slope[1] = Identity.Slope[0] = adjacentSlope;
-                    Identity.Placement[1] = Identity.Placement[0] = adjacentPlacement;
+                    Identity.Slope[INDEX_VER] = Identity.Slope[INDEX_HOR] = adjacentSlope;
+                    Identity.Placement[INDEX_VER] = Identity.Placement[INDEX_HOR] = adjacentPlacement;
 
                     // Exactly two roofs facing opposite ways form a straight ridge. Each segment
                     // adds its own half. Any other arrangement is built as hip pieces.
@@ -1315,14 +1315,14 @@ namespace oneroof.src
                         }
                         else
                         {
-                            elements.Add(new OneRoofElement(BlockFacing.ALLFACES[i].Opposite.Code, Identity.Slope[0],
-                                            OneRoofElement.Type.ridge, OneRoofElement.Variant.connect, Identity.Placement[1], true));
-                            elements.Add(new OneRoofElement(BlockFacing.ALLFACES[i].Opposite.Code, Identity.Slope[0],
-                                            OneRoofElement.Type.ridge, OneRoofElement.Variant.connect, Identity.Placement[1]));
+                            elements.Add(new OneRoofElement(BlockFacing.ALLFACES[i].Opposite.Code, Identity.Slope[INDEX_HOR],
+                                            OneRoofElement.Type.ridge, OneRoofElement.Variant.connect, Identity.Placement[INDEX_VER], true));
+                            elements.Add(new OneRoofElement(BlockFacing.ALLFACES[i].Opposite.Code, Identity.Slope[INDEX_HOR],
+                                            OneRoofElement.Type.ridge, OneRoofElement.Variant.connect, Identity.Placement[INDEX_VER]));
                             if (trim != "none")
                             {
-                                elements.Add(new OneRoofElement(BlockFacing.ALLFACES[i].Opposite.Code, Identity.Slope[0],
-                                OneRoofElement.Type.ridge,OneRoofElement.Variant.trim, OneRoofElement.Variant.connect, Identity.Placement[1], OneRoofElement.Side.none));
+                                elements.Add(new OneRoofElement(BlockFacing.ALLFACES[i].Opposite.Code, Identity.Slope[INDEX_HOR],
+                                OneRoofElement.Type.ridge,OneRoofElement.Variant.trim, OneRoofElement.Variant.connect, Identity.Placement[INDEX_VER], OneRoofElement.Side.none));
                             }
                         }
                     }
@@ -1333,8 +1333,8 @@ namespace oneroof.src
             {
                 foreach (var segment in ridgeReceiveSegments)
                 {
-                    int adjacentSlope = (segment.Item1.Identity.Slope[1] == 3) ? segment.Item1.Identity.Slope[0] : segment.Item1.Identity.Slope[1];
-                    int slopeSource = (segment.Item1.Identity.Slope[1] == 3) ? 0 : 1;
+                    int adjacentSlope = (segment.Item1.Identity.Slope[INDEX_VER] == 3) ? segment.Item1.Identity.Slope[INDEX_HOR] : segment.Item1.Identity.Slope[INDEX_VER];
+                    int slopeSource = (segment.Item1.Identity.Slope[INDEX_VER] == 3) ? INDEX_HOR : INDEX_VER;
                     OneRoofElement.Placement adjacentPlacement = segment.Item1.Identity.Placement[slopeSource];
                     elements.Add(new OneRoofElement(BlockFacing.ALLFACES[segment.Item2].Opposite.Code, adjacentSlope,
                         OneRoofElement.Type.ridge, OneRoofElement.Variant.connect, adjacentPlacement, true));
@@ -1354,8 +1354,8 @@ namespace oneroof.src
             {
                 foreach (var segment in adjacentPerpendicular)
                 {
-                    int adjacentSlope = (segment.Item1.Identity.Slope[1] == 3) ? segment.Item1.Identity.Slope[0] : segment.Item1.Identity.Slope[1];
-                    int slopeSource = (segment.Item1.Identity.Slope[1] == 3) ? 0 : 1;
+                    int adjacentSlope = (segment.Item1.Identity.Slope[INDEX_VER] == 3) ? segment.Item1.Identity.Slope[INDEX_HOR] : segment.Item1.Identity.Slope[INDEX_VER];
+                    int slopeSource = (segment.Item1.Identity.Slope[INDEX_VER] == 3) ? INDEX_HOR : INDEX_VER;
                     OneRoofElement.Placement adjacentPlacement = segment.Item1.Identity.Placement[slopeSource];
                     // An eave is added only where the roof above ends at its lower edge or runs at
                     // slope 3. Its placement and slope are also written into Identity, so that
@@ -1372,8 +1372,8 @@ namespace oneroof.src
                                             OneRoofElement.Type.eave, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, OneRoofElement.Placement.upper, trimSide));
                         }
                         Identity.EaveOrientations.Add(segment.Item2);
-                        Identity.Placement[1] = Identity.Placement[0] = adjacentPlacement;
-                        Identity.Slope[1] = Identity.Slope[0] = adjacentSlope;
+                        Identity.Placement[INDEX_VER] = Identity.Placement[INDEX_HOR] = adjacentPlacement;
+                        Identity.Slope[INDEX_VER] = Identity.Slope[INDEX_HOR] = adjacentSlope;
 
                     }
                 }
@@ -1385,11 +1385,11 @@ namespace oneroof.src
                     OneRoofElement.CornerOrientation cornerOrientation = BlockFacing.ALLFACES[segment.Item4] == BlockFacing.ALLFACES[segment.Item3].GetCCW() ?
                         OneRoofElement.CornerOrientation.ccw : OneRoofElement.CornerOrientation.cw;
                     elements.Add(new OneRoofElement(BlockFacing.ALLFACES[segment.Item3].Code,
-                                                    segment.Item1.Identity.Slope[0],
+                                                    segment.Item1.Identity.Slope[INDEX_HOR],
                                                     OneRoofElement.Type.eave, OneRoofElement.Variant.corner,
                                                     OneRoofElement.Placement.upper, cornerOrientation));
                     elements.Add(new OneRoofElement(BlockFacing.ALLFACES[segment.Item4].Code,
-                                                    segment.Item2.Identity.Slope[0],
+                                                    segment.Item2.Identity.Slope[INDEX_HOR],
                                                     OneRoofElement.Type.eave, OneRoofElement.Variant.corner,
                                                     OneRoofElement.Placement.upper,
                                                     cornerOrientation == OneRoofElement.CornerOrientation.ccw ?
@@ -1398,7 +1398,7 @@ namespace oneroof.src
                     {
 
                         elements.Add(new OneRoofElement(BlockFacing.ALLFACES[segment.Item3].Code,
-                                                        segment.Item1.Identity.Slope[0],
+                                                        segment.Item1.Identity.Slope[INDEX_HOR],
                                                         OneRoofElement.Type.eave, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner,
                                                         OneRoofElement.Placement.upper, cornerOrientation));
 
@@ -1482,17 +1482,17 @@ namespace oneroof.src
                 // horizontal index. An override of slope 3 leaves both at their defaults.
                 if (slope > 3)
                 {
-                    Identity.Slope[1] = slope;
-                    Identity.Placement[1] = placement;
+                    Identity.Slope[INDEX_VER] = slope;
+                    Identity.Placement[INDEX_VER] = placement;
                 }
                 else if (slope < 3)
                 {
-                    Identity.Slope[0] = slope;
-                    Identity.Placement[0] = placement;
+                    Identity.Slope[INDEX_HOR] = slope;
+                    Identity.Placement[INDEX_HOR] = placement;
                 }
-                int primarySlope = (Identity.Slope[1] == 3) ? Identity.Slope[0] : Identity.Slope[1];
-                OneRoofElement.Placement primaryPlacement = (Identity.Placement[1] == OneRoofElement.Placement.middle) ?
-                    Identity.Placement[0] : Identity.Placement[1];
+                int primarySlope = (Identity.Slope[INDEX_VER] == 3) ? Identity.Slope[INDEX_HOR] : Identity.Slope[INDEX_VER];
+                OneRoofElement.Placement primaryPlacement = (Identity.Placement[INDEX_VER] == OneRoofElement.Placement.middle) ?
+                    Identity.Placement[INDEX_HOR] : Identity.Placement[INDEX_VER];
 
                 if (OverrideCorner == OneRoofElement.CornerOrientation.none)
                 {
