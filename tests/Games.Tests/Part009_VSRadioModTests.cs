@@ -103,7 +103,7 @@ namespace Games.Tests
         static int Processed(int source) { AL.GetSource(source, ALGetSourcei.BuffersProcessed, out int n); return n; }
         static float Gain(int source) { AL.GetSource(source, ALSourcef.Gain, out float g); return g; }
 
-        // Jobs
+        // What the radio does
 
         [Fact]
         public void UsingTheRadioOpensItsDialogWithItsSettings()
