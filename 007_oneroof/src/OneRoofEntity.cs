@@ -1867,8 +1867,7 @@ namespace oneroof.src
             }
             // Both values fit in a byte, because the table has 12 entries and the corner is 2 or
             // less. OnReceivedClientPacket checks both bounds before applying them.
-            byte[] data = new byte[] { (byte)Override, (byte)OverrideCorner };
-            (Api as ICoreClientAPI).Network.SendBlockEntityPacket(Pos, PacketIdOverride, data);
+            (Api as ICoreClientAPI).Network.SendBlockEntityPacket(Pos, PacketIdOverride, new byte[] { (byte)Override, (byte)OverrideCorner });
         }
 
         /// <summary>

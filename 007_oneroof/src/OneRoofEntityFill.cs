@@ -122,8 +122,7 @@ namespace oneroof.src
                 {
                     // This drop happens whatever the game mode, unlike the drops in the set and
                     // break paths.
-                    ItemStack drop = new ItemStack(fillBlock, 1);
-                    Api.World.SpawnItemEntity(drop, Pos.ToVec3d());
+                    Api.World.SpawnItemEntity(new ItemStack(fillBlock, 1), Pos.ToVec3d());
                 }
                 overrideFillBlockID = -1;
             }
@@ -183,8 +182,7 @@ namespace oneroof.src
                         }
                         else
                         {
-                            ItemStack drop = new ItemStack(fillBlock, 1);
-                            Api.World.SpawnItemEntity(drop, Pos.ToVec3d());
+                            Api.World.SpawnItemEntity(new ItemStack(fillBlock, 1), Pos.ToVec3d());
                         }
                     }
                 }
@@ -218,8 +216,7 @@ namespace oneroof.src
                         Api?.Logger.Warning($"Oneroof: Failed to resolve fill block for drop at {Pos}.");
                         return;
                     }
-                    ItemStack drop = new ItemStack(fillBlock, 1);
-                    Api.World.SpawnItemEntity(drop, Pos.ToVec3d());
+                    Api.World.SpawnItemEntity(new ItemStack(fillBlock, 1), Pos.ToVec3d());
                 }
             }
         }
