@@ -76,8 +76,8 @@ namespace oneroof.src
             {
                 Orientations.Clear();
                 PerpendicularOrientations.Clear();
-                Placement[0] = Placement[1] = Placement[2] = OneRoofElement.Placement.middle;
-                Slope[0] = Slope[1] = Slope[2] = 3;
+                Placement[INDEX_HOR] = Placement[INDEX_VER] = Placement[INDEX_SEC] = OneRoofElement.Placement.middle;
+                Slope[INDEX_HOR] = Slope[INDEX_VER] = Slope[INDEX_SEC] = 3;
                 Corner = false;
                 CornerSegment = false;
             }
@@ -99,13 +99,13 @@ namespace oneroof.src
                 // Slope index 1 is the steep, vertical-run slope, and 3 means it is unused. In
                 // that case the horizontal slope at index 0 is the one that counts. For example,
                 // Slope {2,3,3} gives 2, and Slope {3,4,3} gives 4.
-                return Slope[1] != 3 ? Slope[1] : Slope[0];
+                return Slope[INDEX_VER] != 3 ? Slope[INDEX_VER] : Slope[INDEX_HOR];
             }
 
             public OneRoofElement.Placement GetPrimaryPlacement()
             {
                 // This mirrors GetPrimarySlope. The vertical placement wins unless it is middle.
-                return Placement[1] != OneRoofElement.Placement.middle ? Placement[1] : Placement[0];
+                return Placement[INDEX_VER] != OneRoofElement.Placement.middle ? Placement[INDEX_VER] : Placement[INDEX_HOR];
             }
 
             /// <summary>
@@ -121,8 +121,8 @@ namespace oneroof.src
                 other.SecondaryOrientations = new List<int>(SecondaryOrientations);
                 other.EaveOrientations = new List<int>(EaveOrientations);
                 other.RidgeOrientations = new List<int>(RidgeOrientations);
-                other.Placement = new OneRoofElement.Placement[] { Placement[0], Placement[1], Placement[2] };
-                other.Slope = new int[] { Slope[0], Slope[1], Slope[2] };
+                other.Placement = new OneRoofElement.Placement[] { Placement[INDEX_HOR], Placement[INDEX_VER], Placement[INDEX_SEC] };
+                other.Slope = new int[] { Slope[INDEX_HOR], Slope[INDEX_VER], Slope[INDEX_SEC] };
                 return other;
             }
 
@@ -293,10 +293,10 @@ namespace oneroof.src
             {
                 elementStrings.Add(e.ToString());
             }
-            Block overrideBlock = Api.World.BlockAccessor.GetBlock(trim.ToInt(0));
-            BlockTextureSource blockMCTextureSource = new BlockTextureSource(Api as ICoreClientAPI, Block, null, overrideBlock, "oneroof", Pos);
+            Block trimBlock = Api.World.BlockAccessor.GetBlock(trim.ToInt(0));
+            BlockTextureSource textureSource = new BlockTextureSource(Api as ICoreClientAPI, Block, null, trimBlock, "oneroof", Pos);
 
-            mesh = (Block as OneRoofBlock)?.GenerateMesh(blockMCTextureSource, elementStrings.ToArray());
+            mesh = (Block as OneRoofBlock)?.GenerateMesh(textureSource, elementStrings.ToArray());
         }
         private List<string> GetElementStrings()
         {
@@ -499,7 +499,7 @@ namespace oneroof.src
                     OneRoofEntity orientedAdjacent = StandardAdjacentEntity(Identity.Orientations.First());
 
                     if (orientedAdjacent?.Identity.Orientations.First() == Identity.Orientations.First() &&
-                        Identity.Placement[0] != OneRoofElement.Placement.upper)
+                        Identity.Placement[INDEX_HOR] != OneRoofElement.Placement.upper)
                     {
                         StandardAdjacentEntity(Identity.Orientations.First())?.CompleteSecondary();
                     }
@@ -653,7 +653,7 @@ namespace oneroof.src
         protected virtual void ConstructElementsStandard()
         {
             int match = 0;
-            int cornerOrientationHelper = -1;
+            int perpendicularOrientation = -1;
             OneRoofElement.CornerOrientation cornerOrientation = OneRoofElement.CornerOrientation.none;
             OneRoofEntity? fwdAdjacent = null;
             OneRoofEntity? backAdjacent = null;
@@ -700,13 +700,13 @@ namespace oneroof.src
                     AdjacentEntity(cornerFaceSearchFcw.Opposite.Index).Identity.Orientations.First() != Identity.Orientations.First())
                 {
                     match |= RoofMatch.CORNER;
-                    cornerOrientationHelper = cornerFaceSearchFcw.Index;
+                    perpendicularOrientation = cornerFaceSearchFcw.Index;
                     // Whether the corner is cw or ccw depends on which side the perpendicular
                     // neighbour turns towards. The neighbour's orientation is added as a second
                     // entry, so the Orientations count becomes 2 for corners.
                     cornerOrientation = cornerFaceSearchFcw == orientationFacing.GetCCW() ?
                         OneRoofElement.CornerOrientation.ccw : OneRoofElement.CornerOrientation.cw;
-                    Identity.Orientations.Add(cornerOrientationHelper);
+                    Identity.Orientations.Add(perpendicularOrientation);
                     fwdAdjacent = AdjacentEntity(orientationFacing.Index);
                     Identity.Corner = true;
                     Identity.CornerSegment = fwdAdjacent.Identity.CornerSegment;
@@ -730,8 +730,8 @@ namespace oneroof.src
 
             #region determine_vert_slopes_and_placement
 
-            Identity.Placement[1] = OneRoofElement.Placement.middle;
-            Identity.Slope[1] = 3;
+            Identity.Placement[INDEX_VER] = OneRoofElement.Placement.middle;
+            Identity.Slope[INDEX_VER] = 3;
 
             // The steep vertical run uses slope 5 when supported and slope 4 otherwise. A block
             // between an upper and a lower match is an intermediate 5. At an end of the run, the
@@ -740,26 +740,26 @@ namespace oneroof.src
             {
                 if ((match & (RoofMatch.UP | RoofMatch.DOWN)) == (RoofMatch.UP | RoofMatch.DOWN))
                 {//intermediate
-                    Identity.Slope[1] = 5;
+                    Identity.Slope[INDEX_VER] = 5;
                 }
                 else if ((match & RoofMatch.UP) == RoofMatch.UP)
                 {
                     // upAdjacent is set only when UP is set, so this dereference is guarded by the
                     // branch condition.
-                    Identity.Slope[1] = upAdjacent.Identity.Placement[1] == OneRoofElement.Placement.middle ? 5 : 4;
-                    Identity.Placement[1] = OneRoofElement.Placement.lower;
+                    Identity.Slope[INDEX_VER] = upAdjacent.Identity.Placement[INDEX_VER] == OneRoofElement.Placement.middle ? 5 : 4;
+                    Identity.Placement[INDEX_VER] = OneRoofElement.Placement.lower;
                 }
                 else if ((match & RoofMatch.DOWN) == RoofMatch.DOWN)
                 {
                     if ((match & RoofMatch.SECONDARY) == RoofMatch.SECONDARY)
                     {
-                        Identity.Slope[1] = downAdjacent.Identity.Placement[2] == OneRoofElement.Placement.middle ? 5 : 4;
-                        Identity.Placement[1] = OneRoofElement.Placement.upper;
+                        Identity.Slope[INDEX_VER] = downAdjacent.Identity.Placement[INDEX_SEC] == OneRoofElement.Placement.middle ? 5 : 4;
+                        Identity.Placement[INDEX_VER] = OneRoofElement.Placement.upper;
                     }
                     else
                     {
-                        Identity.Slope[1] = downAdjacent.Identity.Placement[1] == OneRoofElement.Placement.middle ? 5 : 4;
-                        Identity.Placement[1] = OneRoofElement.Placement.upper;
+                        Identity.Slope[INDEX_VER] = downAdjacent.Identity.Placement[INDEX_VER] == OneRoofElement.Placement.middle ? 5 : 4;
+                        Identity.Placement[INDEX_VER] = OneRoofElement.Placement.upper;
                     }
                 }
             }
@@ -767,21 +767,21 @@ namespace oneroof.src
             {
                 if ((match & RoofMatch.UP) == RoofMatch.UP)
                 {
-                    Identity.Slope[1] = 4;
-                    Identity.Placement[1] = OneRoofElement.Placement.lower;
+                    Identity.Slope[INDEX_VER] = 4;
+                    Identity.Placement[INDEX_VER] = OneRoofElement.Placement.lower;
                 }
                 else if ((match & RoofMatch.DOWN) == RoofMatch.DOWN)
                 {
-                    Identity.Slope[1] = 4;
-                    Identity.Placement[1] = OneRoofElement.Placement.upper;
+                    Identity.Slope[INDEX_VER] = 4;
+                    Identity.Placement[INDEX_VER] = OneRoofElement.Placement.upper;
                 }
             }
             #endregion
 
             #region determine_hor_slopes_and_placement
 
-            Identity.Placement[0] = OneRoofElement.Placement.middle;
-            Identity.Slope[0] = 3;
+            Identity.Placement[INDEX_HOR] = OneRoofElement.Placement.middle;
+            Identity.Slope[INDEX_HOR] = 3;
 
             // Shallow runs use slope 1 when supported and slope 2 otherwise. The lower numbers
             // mean a flatter slope, the mirror image of the vertical case.
@@ -789,42 +789,42 @@ namespace oneroof.src
             {
                 if ((match & (RoofMatch.FWD | RoofMatch.BACK)) == (RoofMatch.FWD | RoofMatch.BACK))
                 {//intermediate
-                    Identity.Slope[0] = 1;
+                    Identity.Slope[INDEX_HOR] = 1;
                 }
                 else if ((match & RoofMatch.FWD) == RoofMatch.FWD)
                 {
-                    Identity.Slope[0] = fwdAdjacent.Identity.Placement[0] == OneRoofElement.Placement.middle ? 1 : 2;
-                    Identity.Placement[0] = OneRoofElement.Placement.lower;
+                    Identity.Slope[INDEX_HOR] = fwdAdjacent.Identity.Placement[INDEX_HOR] == OneRoofElement.Placement.middle ? 1 : 2;
+                    Identity.Placement[INDEX_HOR] = OneRoofElement.Placement.lower;
                 }
                 else if ((match & RoofMatch.CORNER) == RoofMatch.CORNER && Identity.CornerSegment/*external*/)
                 {
-                    Identity.Slope[0] = fwdAdjacent.Identity.Slope[0];
-                    Identity.Placement[0] = fwdAdjacent.Identity.Placement[0];
+                    Identity.Slope[INDEX_HOR] = fwdAdjacent.Identity.Slope[INDEX_HOR];
+                    Identity.Placement[INDEX_HOR] = fwdAdjacent.Identity.Placement[INDEX_HOR];
 
                 }
                 else if ((match & RoofMatch.BACK) == RoofMatch.BACK)
                 {
-                    Identity.Slope[0] = backAdjacent.Identity.Placement[0] == OneRoofElement.Placement.middle ? 1 : 2;
-                    Identity.Placement[0] = OneRoofElement.Placement.upper;
+                    Identity.Slope[INDEX_HOR] = backAdjacent.Identity.Placement[INDEX_HOR] == OneRoofElement.Placement.middle ? 1 : 2;
+                    Identity.Placement[INDEX_HOR] = OneRoofElement.Placement.upper;
                 }
             }
             else if (Support.Slopes.Min() < 3) //2 slope is supported
             {
                 if ((match & RoofMatch.FWD) == RoofMatch.FWD)
                 {
-                    Identity.Slope[0] = 2;
-                    Identity.Placement[0] = OneRoofElement.Placement.lower;
+                    Identity.Slope[INDEX_HOR] = 2;
+                    Identity.Placement[INDEX_HOR] = OneRoofElement.Placement.lower;
                 }
                 else if ((match & RoofMatch.CORNER) == RoofMatch.CORNER && Identity.CornerSegment/*external*/)
                 {
-                    Identity.Slope[0] = fwdAdjacent.Identity.Slope[0];
-                    Identity.Placement[0] = fwdAdjacent.Identity.Placement[0];
+                    Identity.Slope[INDEX_HOR] = fwdAdjacent.Identity.Slope[INDEX_HOR];
+                    Identity.Placement[INDEX_HOR] = fwdAdjacent.Identity.Placement[INDEX_HOR];
 
                 }
                 else if ((match & RoofMatch.BACK) == RoofMatch.BACK)
                 {
-                    Identity.Slope[0] = 2;
-                    Identity.Placement[0] = OneRoofElement.Placement.upper;
+                    Identity.Slope[INDEX_HOR] = 2;
+                    Identity.Placement[INDEX_HOR] = OneRoofElement.Placement.upper;
                 }
             }
             #endregion
@@ -841,81 +841,81 @@ namespace oneroof.src
             // Vertical elements are built only for a slope above 3, and horizontal ones only for a
             // slope below 3. If neither applies, the plain slope-3 fallback below fills an empty
             // list.
-            if (Identity.Slope[1] > 3)
+            if (Identity.Slope[INDEX_VER] > 3)
             {
                 if (tier == OneRoofElement.Variant.main)
                 {
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1]));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_VER]));
                     // Each roof shape is added twice; the second call has the extra true flag.
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1], true));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_VER], true));
                     if (trim != "none")
                     {
-                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[1], OneRoofElement.Side.support));
+                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[INDEX_VER], OneRoofElement.Side.support));
                         List<OneRoofElement.Side> trimSides = ConstructStandardTrimSides(Identity, true);
                         foreach (var trimSide in trimSides)
                         {
-                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[1], trimSide));
+                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[INDEX_VER], trimSide));
                         }
                     }
                 }
                 else if (tier == OneRoofElement.Variant.corner)
                 {
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1], cornerOrientation));
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1], cornerOrientation, true));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_VER], cornerOrientation));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_VER], cornerOrientation, true));
                     // The perpendicular part of a corner is mirrored, so its corner orientation is
                     // the opposite of the primary one.
-                    OneRoofElement.CornerOrientation cornerOrientationHelper2 = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
-                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[cornerOrientationHelper].Code, Identity.Slope[1], OneRoofElement.Type.roof, tier, Identity.Placement[1], cornerOrientationHelper2));
+                    OneRoofElement.CornerOrientation perpendicularCornerOrientation = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
+                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_VER], perpendicularCornerOrientation));
                     if (trim != "none")
                     {
-                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner, Identity.Placement[1], cornerOrientation));
+                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner, Identity.Placement[INDEX_VER], cornerOrientation));
                         // Side trim goes on the open side of a corner only when there is no
                         // Standard neighbour there, or when a neighbour facing the same way has a
                         // different primary slope or placement. Without this, trim would be drawn
                         // between pieces that join flush.
-                        if (StandardAdjacentEntity(cornerOrientationHelper) == null ||
-                                            StandardAdjacentEntity(cornerOrientationHelper).Identity.Orientations.First() == Identity.Orientations.First() &&
-                                            (StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
-                                            || StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
+                        if (StandardAdjacentEntity(perpendicularOrientation) == null ||
+                                            StandardAdjacentEntity(perpendicularOrientation).Identity.Orientations.First() == Identity.Orientations.First() &&
+                                            (StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
+                                            || StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
                         {
-                            OneRoofElement.Side cornerOrientationHelper3 = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
-                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[1], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[1], cornerOrientationHelper3));
+                            OneRoofElement.Side openSide = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
+                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_VER], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[INDEX_VER], openSide));
                         }
                     }
                 }
             }
-            if (Identity.Slope[0] < 3)
+            if (Identity.Slope[INDEX_HOR] < 3)
             {
                 if (tier == OneRoofElement.Variant.main)
                 {
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0]));
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0], true));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_HOR]));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_HOR], true));
                     if (trim != "none")
                     {
-                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[0], OneRoofElement.Side.support));
+                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[INDEX_HOR], OneRoofElement.Side.support));
                         List<OneRoofElement.Side> trimSides = ConstructStandardTrimSides(Identity);
                         foreach (var trimSide in trimSides)
                         {
-                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[0], trimSide));
+                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[INDEX_HOR], trimSide));
                         }
                     }
                 }
                 else if (tier == OneRoofElement.Variant.corner)
                 {
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0], cornerOrientation));
-                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0], cornerOrientation, true));
-                    OneRoofElement.CornerOrientation cornerOrientationHelper2 = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
-                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[cornerOrientationHelper].Code, Identity.Slope[0], OneRoofElement.Type.roof, tier, Identity.Placement[0], cornerOrientationHelper2));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_HOR], cornerOrientation));
+                    elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_HOR], cornerOrientation, true));
+                    OneRoofElement.CornerOrientation perpendicularCornerOrientation = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
+                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, tier, Identity.Placement[INDEX_HOR], perpendicularCornerOrientation));
                     if (trim != "none")
                     {
-                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner, Identity.Placement[0], cornerOrientation));
-                        if (StandardAdjacentEntity(cornerOrientationHelper) == null ||
-                                            StandardAdjacentEntity(cornerOrientationHelper).Identity.Orientations.First() == Identity.Orientations.First() &&
-                                            (StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
-                                            || StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
+                        elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner, Identity.Placement[INDEX_HOR], cornerOrientation));
+                        if (StandardAdjacentEntity(perpendicularOrientation) == null ||
+                                            StandardAdjacentEntity(perpendicularOrientation).Identity.Orientations.First() == Identity.Orientations.First() &&
+                                            (StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
+                                            || StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
                         {
-                            OneRoofElement.Side cornerOrientationHelper3 = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
-                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[0], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[0], cornerOrientationHelper3));
+                            OneRoofElement.Side openSide = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
+                            elements.Add(new OneRoofElement(blockFacing.Code, Identity.Slope[INDEX_HOR], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, Identity.Placement[INDEX_HOR], openSide));
                         }
                     }
                 }
@@ -940,18 +940,18 @@ namespace oneroof.src
                 {
                     elements.Add(new OneRoofElement(blockFacing.Code, 3, OneRoofElement.Type.roof, tier, OneRoofElement.Placement.middle, cornerOrientation));
                     elements.Add(new OneRoofElement(blockFacing.Code, 3, OneRoofElement.Type.roof, tier, OneRoofElement.Placement.middle, cornerOrientation, true));
-                    OneRoofElement.CornerOrientation cornerOrientationHelper2 = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
-                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[cornerOrientationHelper].Code, 3, OneRoofElement.Type.roof, tier, OneRoofElement.Placement.middle, cornerOrientationHelper2));
+                    OneRoofElement.CornerOrientation perpendicularCornerOrientation = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw : OneRoofElement.CornerOrientation.ccw;
+                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, 3, OneRoofElement.Type.roof, tier, OneRoofElement.Placement.middle, perpendicularCornerOrientation));
                     if (trim != "none")
                     {
                         elements.Add(new OneRoofElement(blockFacing.Code, 3, OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner, OneRoofElement.Placement.middle, cornerOrientation));
-                        if (StandardAdjacentEntity(cornerOrientationHelper) == null ||
-                                            StandardAdjacentEntity(cornerOrientationHelper).Identity.Orientations.First() == Identity.Orientations.First() &&
-                                            (StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
-                                            || StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
+                        if (StandardAdjacentEntity(perpendicularOrientation) == null ||
+                                            StandardAdjacentEntity(perpendicularOrientation).Identity.Orientations.First() == Identity.Orientations.First() &&
+                                            (StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
+                                            || StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
                         {
-                            OneRoofElement.Side cornerOrientationHelper3 = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
-                            elements.Add(new OneRoofElement(blockFacing.Code, 3, OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, OneRoofElement.Placement.middle, cornerOrientationHelper3));
+                            OneRoofElement.Side openSide = cornerOrientation == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.Side.right : OneRoofElement.Side.left;
+                            elements.Add(new OneRoofElement(blockFacing.Code, 3, OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, OneRoofElement.Placement.middle, openSide));
                         }
                     }
                 }
@@ -1059,18 +1059,18 @@ namespace oneroof.src
 
                 // The secondary slope and placement take the neighbour's primary values,
                 // preferring its vertical run just as GetPrimarySlope does.
-                Identity.Slope[2] = adjacentIdentity.Slope[1] == 3 ? adjacentIdentity.Slope[0] : adjacentIdentity.Slope[1];
-                Identity.Placement[2] = adjacentIdentity.Placement[1] == OneRoofElement.Placement.middle ? adjacentIdentity.Placement[0] : adjacentIdentity.Placement[1];
+                Identity.Slope[INDEX_SEC] = adjacentIdentity.Slope[INDEX_VER] == 3 ? adjacentIdentity.Slope[INDEX_HOR] : adjacentIdentity.Slope[INDEX_VER];
+                Identity.Placement[INDEX_SEC] = adjacentIdentity.Placement[INDEX_VER] == OneRoofElement.Placement.middle ? adjacentIdentity.Placement[INDEX_HOR] : adjacentIdentity.Placement[INDEX_VER];
 
                 secondaryElements.Add(new OneRoofElement(
-                    BlockFacing.ALLFACES[adjacentIdentity.Orientations.First()].Code, Identity.Slope[2],
-                    OneRoofElement.Type.roof, OneRoofElement.Variant.main, Identity.Placement[2]));
+                    BlockFacing.ALLFACES[adjacentIdentity.Orientations.First()].Code, Identity.Slope[INDEX_SEC],
+                    OneRoofElement.Type.roof, OneRoofElement.Variant.main, Identity.Placement[INDEX_SEC]));
 
-                if (ConstructSecondaryTrim(adjacentIdentity.Orientations.First(), Identity.Slope[2] > 3))
+                if (ConstructSecondaryTrim(adjacentIdentity.Orientations.First(), Identity.Slope[INDEX_SEC] > 3))
                 {
                     secondaryElements.Add(new OneRoofElement(BlockFacing.ALLFACES[adjacentIdentity.Orientations.First()].Code,
-                                                            Identity.Slope[2], OneRoofElement.Type.roof, OneRoofElement.Variant.trim,
-                                                            OneRoofElement.Variant.main, Identity.Placement[2], OneRoofElement.Side.top));
+                                                            Identity.Slope[INDEX_SEC], OneRoofElement.Type.roof, OneRoofElement.Variant.trim,
+                                                            OneRoofElement.Variant.main, Identity.Placement[INDEX_SEC], OneRoofElement.Side.top));
                 }
                 Identity.secondary = true;
                 Identity.SecondaryOrientations.Add(adjacentIdentity.Orientations.First());
@@ -1087,19 +1087,19 @@ namespace oneroof.src
                     var secondaryElement = StandardAdjacentEntity(orientationFacing.Opposite.Index).SecondaryElement();
                     if (secondaryElement != null)
                     {
-                        Identity.Slope[2] = StandardAdjacentEntity(orientationFacing.Opposite.Index).Identity.Slope[2];
-                        Identity.Placement[2] = StandardAdjacentEntity(orientationFacing.Opposite.Index).Identity.Placement[2];
+                        Identity.Slope[INDEX_SEC] = StandardAdjacentEntity(orientationFacing.Opposite.Index).Identity.Slope[INDEX_SEC];
+                        Identity.Placement[INDEX_SEC] = StandardAdjacentEntity(orientationFacing.Opposite.Index).Identity.Placement[INDEX_SEC];
 
                         secondaryElements.Add(secondaryElement.Value.ShallowCopy());
 
                         Identity.secondary = true;
                         Identity.SecondaryOrientations.Add(
                             StandardAdjacentEntity(orientationFacing.Opposite.Index).Identity.SecondaryOrientations.First());
-                        if (ConstructSecondaryTrim(Identity.SecondaryOrientations.First(), Identity.Slope[2] > 3))
+                        if (ConstructSecondaryTrim(Identity.SecondaryOrientations.First(), Identity.Slope[INDEX_SEC] > 3))
                         {
                             secondaryElements.Add(new OneRoofElement(BlockFacing.ALLFACES[Identity.SecondaryOrientations.First()].Code,
-                                Identity.Slope[2], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main,
-                                Identity.Placement[2], OneRoofElement.Side.top));
+                                Identity.Slope[INDEX_SEC], OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main,
+                                Identity.Placement[INDEX_SEC], OneRoofElement.Side.top));
                         }
 
                     }
@@ -1168,8 +1168,8 @@ namespace oneroof.src
                     BlockFacing.ALLFACES[i].Opposite.Index &&
                     !(StandardAdjacentEntity(i, BlockFacing.DOWN)?.Identity.Corner == true))
                 {
-                    if (StandardAdjacentEntity(i, BlockFacing.DOWN)?.Identity.Slope[0] >= 3 ||
-                        StandardAdjacentEntity(i, BlockFacing.DOWN)?.Identity.Placement[0] == OneRoofElement.Placement.upper)
+                    if (StandardAdjacentEntity(i, BlockFacing.DOWN)?.Identity.Slope[INDEX_HOR] >= 3 ||
+                        StandardAdjacentEntity(i, BlockFacing.DOWN)?.Identity.Placement[INDEX_HOR] == OneRoofElement.Placement.upper)
                     {
                         adjacentEntities.Add((StandardAdjacentEntity(i, BlockFacing.DOWN), false, 5));
                     }
@@ -1214,8 +1214,8 @@ namespace oneroof.src
                 {
                     // Each segment takes its slope from the vertical run if one is set and from
                     // the horizontal run otherwise. slopeSource records which index was used.
-                    int adjacentSlope = (segment.Item1.Identity.Slope[1] == 3) ? segment.Item1.Identity.Slope[0] : segment.Item1.Identity.Slope[1];
-                    int slopeSource = (segment.Item1.Identity.Slope[1] == 3) ? 0 : 1;
+                    int adjacentSlope = (segment.Item1.Identity.Slope[INDEX_VER] == 3) ? segment.Item1.Identity.Slope[INDEX_HOR] : segment.Item1.Identity.Slope[INDEX_VER];
+                    int slopeSource = (segment.Item1.Identity.Slope[INDEX_VER] == 3) ? INDEX_HOR : INDEX_VER;
                     OneRoofElement.Placement adjacentPlacement;
                     // For shallow slopes, placement comes from height: a roof below meets the
                     // ridge at its lower edge, and a roof beside it at the upper edge. Otherwise
@@ -1239,8 +1239,8 @@ namespace oneroof.src
                     }
                     // Identity is overwritten by each segment in turn, so the values from the last
                     // adjacent roof are the ones that remain.
-                    Identity.Slope[1] = Identity.Slope[0] = adjacentSlope;
-                    Identity.Placement[1] = Identity.Placement[0] = adjacentPlacement;
+                    Identity.Slope[INDEX_VER] = Identity.Slope[INDEX_HOR] = adjacentSlope;
+                    Identity.Placement[INDEX_VER] = Identity.Placement[INDEX_HOR] = adjacentPlacement;
 
                     // Exactly two roofs facing opposite ways form a straight ridge. Each segment
                     // adds its own half. Any other arrangement is built as hip pieces.
@@ -1315,14 +1315,14 @@ namespace oneroof.src
                         }
                         else
                         {
-                            elements.Add(new OneRoofElement(BlockFacing.ALLFACES[i].Opposite.Code, Identity.Slope[0],
-                                            OneRoofElement.Type.ridge, OneRoofElement.Variant.connect, Identity.Placement[1], true));
-                            elements.Add(new OneRoofElement(BlockFacing.ALLFACES[i].Opposite.Code, Identity.Slope[0],
-                                            OneRoofElement.Type.ridge, OneRoofElement.Variant.connect, Identity.Placement[1]));
+                            elements.Add(new OneRoofElement(BlockFacing.ALLFACES[i].Opposite.Code, Identity.Slope[INDEX_HOR],
+                                            OneRoofElement.Type.ridge, OneRoofElement.Variant.connect, Identity.Placement[INDEX_VER], true));
+                            elements.Add(new OneRoofElement(BlockFacing.ALLFACES[i].Opposite.Code, Identity.Slope[INDEX_HOR],
+                                            OneRoofElement.Type.ridge, OneRoofElement.Variant.connect, Identity.Placement[INDEX_VER]));
                             if (trim != "none")
                             {
-                                elements.Add(new OneRoofElement(BlockFacing.ALLFACES[i].Opposite.Code, Identity.Slope[0],
-                                OneRoofElement.Type.ridge,OneRoofElement.Variant.trim, OneRoofElement.Variant.connect, Identity.Placement[1], OneRoofElement.Side.none));
+                                elements.Add(new OneRoofElement(BlockFacing.ALLFACES[i].Opposite.Code, Identity.Slope[INDEX_HOR],
+                                OneRoofElement.Type.ridge,OneRoofElement.Variant.trim, OneRoofElement.Variant.connect, Identity.Placement[INDEX_VER], OneRoofElement.Side.none));
                             }
                         }
                     }
@@ -1333,8 +1333,8 @@ namespace oneroof.src
             {
                 foreach (var segment in ridgeReceiveSegments)
                 {
-                    int adjacentSlope = (segment.Item1.Identity.Slope[1] == 3) ? segment.Item1.Identity.Slope[0] : segment.Item1.Identity.Slope[1];
-                    int slopeSource = (segment.Item1.Identity.Slope[1] == 3) ? 0 : 1;
+                    int adjacentSlope = (segment.Item1.Identity.Slope[INDEX_VER] == 3) ? segment.Item1.Identity.Slope[INDEX_HOR] : segment.Item1.Identity.Slope[INDEX_VER];
+                    int slopeSource = (segment.Item1.Identity.Slope[INDEX_VER] == 3) ? INDEX_HOR : INDEX_VER;
                     OneRoofElement.Placement adjacentPlacement = segment.Item1.Identity.Placement[slopeSource];
                     elements.Add(new OneRoofElement(BlockFacing.ALLFACES[segment.Item2].Opposite.Code, adjacentSlope,
                         OneRoofElement.Type.ridge, OneRoofElement.Variant.connect, adjacentPlacement, true));
@@ -1354,8 +1354,8 @@ namespace oneroof.src
             {
                 foreach (var segment in adjacentPerpendicular)
                 {
-                    int adjacentSlope = (segment.Item1.Identity.Slope[1] == 3) ? segment.Item1.Identity.Slope[0] : segment.Item1.Identity.Slope[1];
-                    int slopeSource = (segment.Item1.Identity.Slope[1] == 3) ? 0 : 1;
+                    int adjacentSlope = (segment.Item1.Identity.Slope[INDEX_VER] == 3) ? segment.Item1.Identity.Slope[INDEX_HOR] : segment.Item1.Identity.Slope[INDEX_VER];
+                    int slopeSource = (segment.Item1.Identity.Slope[INDEX_VER] == 3) ? INDEX_HOR : INDEX_VER;
                     OneRoofElement.Placement adjacentPlacement = segment.Item1.Identity.Placement[slopeSource];
                     // An eave is added only where the roof above ends at its lower edge or runs at
                     // slope 3. Its placement and slope are also written into Identity, so that
@@ -1372,8 +1372,8 @@ namespace oneroof.src
                                             OneRoofElement.Type.eave, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, OneRoofElement.Placement.upper, trimSide));
                         }
                         Identity.EaveOrientations.Add(segment.Item2);
-                        Identity.Placement[1] = Identity.Placement[0] = adjacentPlacement;
-                        Identity.Slope[1] = Identity.Slope[0] = adjacentSlope;
+                        Identity.Placement[INDEX_VER] = Identity.Placement[INDEX_HOR] = adjacentPlacement;
+                        Identity.Slope[INDEX_VER] = Identity.Slope[INDEX_HOR] = adjacentSlope;
 
                     }
                 }
@@ -1385,11 +1385,11 @@ namespace oneroof.src
                     OneRoofElement.CornerOrientation cornerOrientation = BlockFacing.ALLFACES[segment.Item4] == BlockFacing.ALLFACES[segment.Item3].GetCCW() ?
                         OneRoofElement.CornerOrientation.ccw : OneRoofElement.CornerOrientation.cw;
                     elements.Add(new OneRoofElement(BlockFacing.ALLFACES[segment.Item3].Code,
-                                                    segment.Item1.Identity.Slope[0],
+                                                    segment.Item1.Identity.Slope[INDEX_HOR],
                                                     OneRoofElement.Type.eave, OneRoofElement.Variant.corner,
                                                     OneRoofElement.Placement.upper, cornerOrientation));
                     elements.Add(new OneRoofElement(BlockFacing.ALLFACES[segment.Item4].Code,
-                                                    segment.Item2.Identity.Slope[0],
+                                                    segment.Item2.Identity.Slope[INDEX_HOR],
                                                     OneRoofElement.Type.eave, OneRoofElement.Variant.corner,
                                                     OneRoofElement.Placement.upper,
                                                     cornerOrientation == OneRoofElement.CornerOrientation.ccw ?
@@ -1398,7 +1398,7 @@ namespace oneroof.src
                     {
 
                         elements.Add(new OneRoofElement(BlockFacing.ALLFACES[segment.Item3].Code,
-                                                        segment.Item1.Identity.Slope[0],
+                                                        segment.Item1.Identity.Slope[INDEX_HOR],
                                                         OneRoofElement.Type.eave, OneRoofElement.Variant.trim, OneRoofElement.Variant.corner,
                                                         OneRoofElement.Placement.upper, cornerOrientation));
 
@@ -1473,45 +1473,45 @@ namespace oneroof.src
             {
                 return;
             }
-            int tier = Overrides[this.Override].Item1;
-            OneRoofElement.Placement p = Overrides[this.Override].Item2;
-            if (Support.Slopes.Contains(tier))
+            int slope = Overrides[this.Override].Item1;
+            OneRoofElement.Placement placement = Overrides[this.Override].Item2;
+            if (Support.Slopes.Contains(slope))
             {
                 elements.Clear();
                 // An override slope above 3 goes to the vertical index and one below 3 to the
                 // horizontal index. An override of slope 3 leaves both at their defaults.
-                if (tier > 3)
+                if (slope > 3)
                 {
-                    Identity.Slope[1] = tier;
-                    Identity.Placement[1] = p;
+                    Identity.Slope[INDEX_VER] = slope;
+                    Identity.Placement[INDEX_VER] = placement;
                 }
-                else if (tier < 3)
+                else if (slope < 3)
                 {
-                    Identity.Slope[0] = tier;
-                    Identity.Placement[0] = p;
+                    Identity.Slope[INDEX_HOR] = slope;
+                    Identity.Placement[INDEX_HOR] = placement;
                 }
-                int adjacentSlope = (Identity.Slope[1] == 3) ? Identity.Slope[0] : Identity.Slope[1];
-                OneRoofElement.Placement adjacentPlacement = (Identity.Placement[1] == OneRoofElement.Placement.middle) ?
-                    Identity.Placement[0] : Identity.Placement[1];
+                int primarySlope = (Identity.Slope[INDEX_VER] == 3) ? Identity.Slope[INDEX_HOR] : Identity.Slope[INDEX_VER];
+                OneRoofElement.Placement primaryPlacement = (Identity.Placement[INDEX_VER] == OneRoofElement.Placement.middle) ?
+                    Identity.Placement[INDEX_HOR] : Identity.Placement[INDEX_VER];
 
                 if (OverrideCorner == OneRoofElement.CornerOrientation.none)
                 {
-                    elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope,
-                    OneRoofElement.Type.roof, OneRoofElement.Variant.main, adjacentPlacement));
-                    elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope,
-                        OneRoofElement.Type.roof, OneRoofElement.Variant.main, adjacentPlacement, true));
+                    elements.Add(new OneRoofElement(orientationFacing.Code, primarySlope,
+                    OneRoofElement.Type.roof, OneRoofElement.Variant.main, primaryPlacement));
+                    elements.Add(new OneRoofElement(orientationFacing.Code, primarySlope,
+                        OneRoofElement.Type.roof, OneRoofElement.Variant.main, primaryPlacement, true));
 
                     if (trim != "none")
                     {
-                        elements.Add(new OneRoofElement(BlockFacing.ALLFACES[Identity.Orientations.First()].Code, adjacentSlope,
+                        elements.Add(new OneRoofElement(BlockFacing.ALLFACES[Identity.Orientations.First()].Code, primarySlope,
                                         OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main,
-                                        adjacentPlacement, OneRoofElement.Side.support));
-                        List<OneRoofElement.Side> trimSides = ConstructStandardTrimSides(Identity, adjacentSlope > 3);
+                                        primaryPlacement, OneRoofElement.Side.support));
+                        List<OneRoofElement.Side> trimSides = ConstructStandardTrimSides(Identity, primarySlope > 3);
                         foreach (var trimSide in trimSides)
                         {
-                            elements.Add(new OneRoofElement(BlockFacing.ALLFACES[Identity.Orientations.First()].Code, adjacentSlope,
+                            elements.Add(new OneRoofElement(BlockFacing.ALLFACES[Identity.Orientations.First()].Code, primarySlope,
                                             OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main,
-                                            adjacentPlacement, trimSide));
+                                            primaryPlacement, trimSide));
                         }
                     }
                 }
@@ -1520,36 +1520,36 @@ namespace oneroof.src
                     // A manual corner adds the perpendicular orientation, just as an automatic
                     // corner does. Neighbours therefore see a count of 2 and treat the block as a
                     // corner.
-                    int cornerOrientationHelper = OverrideCorner == OneRoofElement.CornerOrientation.ccw ?
+                    int perpendicularOrientation = OverrideCorner == OneRoofElement.CornerOrientation.ccw ?
                         orientationFacing.GetCCW().Index : orientationFacing.GetCW().Index;
-                    Identity.Orientations.Add(cornerOrientationHelper);
+                    Identity.Orientations.Add(perpendicularOrientation);
                     Identity.Corner = true;
 
-                    elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope,
+                    elements.Add(new OneRoofElement(orientationFacing.Code, primarySlope,
                         OneRoofElement.Type.roof, OneRoofElement.Variant.corner, 
-                        adjacentPlacement, OverrideCorner));
-                    elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope,
+                        primaryPlacement, OverrideCorner));
+                    elements.Add(new OneRoofElement(orientationFacing.Code, primarySlope,
                         OneRoofElement.Type.roof, OneRoofElement.Variant.corner, 
-                        adjacentPlacement, OverrideCorner, true));
-                    OneRoofElement.CornerOrientation cornerOrientationHelper2 = 
+                        primaryPlacement, OverrideCorner, true));
+                    OneRoofElement.CornerOrientation perpendicularCornerOrientation = 
                         OverrideCorner == OneRoofElement.CornerOrientation.ccw ? OneRoofElement.CornerOrientation.cw :  
                         OneRoofElement.CornerOrientation.ccw;
-                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[cornerOrientationHelper].Code, adjacentSlope,
+                    elements.Add(new OneRoofElement(BlockFacing.ALLFACES[perpendicularOrientation].Code, primarySlope,
                         OneRoofElement.Type.roof, OneRoofElement.Variant.corner, 
-                        adjacentPlacement,cornerOrientationHelper2));
+                        primaryPlacement,perpendicularCornerOrientation));
                     if (trim != "none")
                     {
-                        elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope, 
+                        elements.Add(new OneRoofElement(orientationFacing.Code, primarySlope, 
                             OneRoofElement.Type.roof, OneRoofElement.Variant.trim, 
-                            OneRoofElement.Variant.corner, adjacentPlacement, OverrideCorner));
-                        if (StandardAdjacentEntity(cornerOrientationHelper) == null ||
-                           StandardAdjacentEntity(cornerOrientationHelper).Identity.Orientations.First() == Identity.Orientations.First() &&
-                           (StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
-                           || StandardAdjacentEntity(cornerOrientationHelper).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
+                            OneRoofElement.Variant.corner, primaryPlacement, OverrideCorner));
+                        if (StandardAdjacentEntity(perpendicularOrientation) == null ||
+                           StandardAdjacentEntity(perpendicularOrientation).Identity.Orientations.First() == Identity.Orientations.First() &&
+                           (StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimarySlope() != Identity.GetPrimarySlope()
+                           || StandardAdjacentEntity(perpendicularOrientation).Identity.GetPrimaryPlacement() != Identity.GetPrimaryPlacement()))
                         {
-                            OneRoofElement.Side cornerOrientationHelper3 = OverrideCorner == OneRoofElement.CornerOrientation.ccw ?
+                            OneRoofElement.Side openSide = OverrideCorner == OneRoofElement.CornerOrientation.ccw ?
                                 OneRoofElement.Side.right : OneRoofElement.Side.left;
-                            elements.Add(new OneRoofElement(orientationFacing.Code, adjacentSlope, OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, adjacentPlacement, cornerOrientationHelper3));
+                            elements.Add(new OneRoofElement(orientationFacing.Code, primarySlope, OneRoofElement.Type.roof, OneRoofElement.Variant.trim, OneRoofElement.Variant.main, primaryPlacement, openSide));
                         }
                     }
 
@@ -1581,16 +1581,16 @@ namespace oneroof.src
             Override = tree.GetAsInt("Override");
             OverrideCorner = (OneRoofElement.CornerOrientation)tree.GetAsInt("OverrideCorner");
 
-            byte[] data = tree.GetBytes("Elements");
+            byte[] elementsData = tree.GetBytes("Elements");
 
-            if (data != null)
+            if (elementsData != null)
             {
-                elements = SerializerUtil.Deserialize<List<OneRoofElement>>(data);
+                elements = SerializerUtil.Deserialize<List<OneRoofElement>>(elementsData);
             }
-            byte[] data2 = tree.GetBytes("SecondaryElements");
-            if (data2 != null)
+            byte[] secondaryElementsData = tree.GetBytes("SecondaryElements");
+            if (secondaryElementsData != null)
             {
-                secondaryElements = SerializerUtil.Deserialize<List<OneRoofElement>>(data2);
+                secondaryElements = SerializerUtil.Deserialize<List<OneRoofElement>>(secondaryElementsData);
             }
             buildVersion = tree.GetAsString("BuildVersion", "");
             trim = tree.GetAsString("Trim", "none");
@@ -1715,17 +1715,17 @@ namespace oneroof.src
         public void OnTransformed(IWorldAccessor worldAccessor, ITreeAttribute tree, int degreeRotation, Dictionary<int, AssetLocation> oldBlockIdMapping, Dictionary<int, AssetLocation> oldItemIdMapping, EnumAxis? flipAxis)
         {
             FromTreeAttributes(tree, worldAccessor);
-            List<int> rotatedList = new();
-            List<int> rotatedList2 = new();
+            List<int> rotatedOrientations = new();
+            List<int> rotatedPerpendicularOrientations = new();
             if (degreeRotation != 0)
             {
                 foreach (int orientation in _orientations)
                 {
-                    rotatedList.Add(BlockFacing.ALLFACES[orientation].GetHorizontalRotated(degreeRotation).Index);
+                    rotatedOrientations.Add(BlockFacing.ALLFACES[orientation].GetHorizontalRotated(degreeRotation).Index);
                 }
-                foreach (int PerpendicularOrientations in _PerpendicularOrientations)
+                foreach (int perpendicularOrientation in _PerpendicularOrientations)
                 {
-                    rotatedList2.Add(BlockFacing.ALLFACES[PerpendicularOrientations].GetHorizontalRotated(degreeRotation).Index);
+                    rotatedPerpendicularOrientations.Add(BlockFacing.ALLFACES[perpendicularOrientation].GetHorizontalRotated(degreeRotation).Index);
                 }
             }
             else if (flipAxis != null)
@@ -1734,21 +1734,21 @@ namespace oneroof.src
                 {
                     // A flip turns each orientation along the flip axis to its opposite.
                     BlockFacing face = BlockFacing.ALLFACES[orientation];
-                    rotatedList.Add(face.Axis == flipAxis ? face.Opposite.Index : face.Index);
+                    rotatedOrientations.Add(face.Axis == flipAxis ? face.Opposite.Index : face.Index);
                 }
-                foreach (int PerpendicularOrientations in _PerpendicularOrientations)
+                foreach (int perpendicularOrientation in _PerpendicularOrientations)
                 {
-                    BlockFacing face = BlockFacing.ALLFACES[PerpendicularOrientations];
-                    rotatedList2.Add(face.Axis == flipAxis ? face.Opposite.Index : face.Index);
+                    BlockFacing face = BlockFacing.ALLFACES[perpendicularOrientation];
+                    rotatedPerpendicularOrientations.Add(face.Axis == flipAxis ? face.Opposite.Index : face.Index);
                 }
             }
             else
             {
-                rotatedList.AddRange(_orientations);
-                rotatedList2.AddRange(_PerpendicularOrientations);
+                rotatedOrientations.AddRange(_orientations);
+                rotatedPerpendicularOrientations.AddRange(_PerpendicularOrientations);
             }
-            _orientations = rotatedList;
-            _PerpendicularOrientations = rotatedList2;
+            _orientations = rotatedOrientations;
+            _PerpendicularOrientations = rotatedPerpendicularOrientations;
             elements = new List<OneRoofElement>();
             ToTreeAttributes(tree);
         }
@@ -1835,7 +1835,7 @@ namespace oneroof.src
         /// </summary>
         public void BuildNextOverride(bool firstEvent)
         {
-            int stop = Support.Slopes.Max();
+            int maxSlope = Support.Slopes.Max();
 
             if (!firstEvent)
             {
@@ -1850,7 +1850,7 @@ namespace oneroof.src
                     }
                     // This wraps back to automatic when the next entry needs a slope steeper than
                     // the block supports.
-                    if (Overrides[Override].Item1 > stop)
+                    if (Overrides[Override].Item1 > maxSlope)
                     {
                         Override = 0;
                     }
@@ -1867,8 +1867,7 @@ namespace oneroof.src
             }
             // Both values fit in a byte, because the table has 12 entries and the corner is 2 or
             // less. OnReceivedClientPacket checks both bounds before applying them.
-            byte[] data = new byte[] { (byte)Override, (byte)OverrideCorner };
-            (Api as ICoreClientAPI).Network.SendBlockEntityPacket(Pos, PacketIdOverride, data);
+            (Api as ICoreClientAPI).Network.SendBlockEntityPacket(Pos, PacketIdOverride, new byte[] { (byte)Override, (byte)OverrideCorner });
         }
 
         /// <summary>
@@ -1902,14 +1901,14 @@ namespace oneroof.src
             {
                 world.PlaySoundAt(new AssetLocation("game:sounds/tool/reinforce"), Pos.X, Pos.Y, Pos.Z, byPlayer, true, 32);
                 OverrideSeconds = secondsUsed;
-                int stop = Support.Slopes.Max();
+                int maxSlope = Support.Slopes.Max();
                 OverrideCorner = OneRoofElement.CornerOrientation.none;
                 Override++;
                 if (Override >= Overrides.Count())
                 {
                     Override = 0;
                 }
-                if (Overrides[Override].Item1 > stop)
+                if (Overrides[Override].Item1 > maxSlope)
                 {
                     Override = 0;
                 }
@@ -1959,12 +1958,12 @@ namespace oneroof.src
                 {
                     return;
                 }
-                int val = data[0];
-                OneRoofElement.CornerOrientation or = (OneRoofElement.CornerOrientation)data[1];
-                if (val < Overrides.Count() && (int)or <= 2)
+                int overrideIndex = data[0];
+                OneRoofElement.CornerOrientation corner = (OneRoofElement.CornerOrientation)data[1];
+                if (overrideIndex < Overrides.Count() && (int)corner <= 2)
                 {
-                    Override = val;
-                    OverrideCorner = or;
+                    Override = overrideIndex;
+                    OverrideCorner = corner;
                     EnqueueRebuild();
                 }
             }

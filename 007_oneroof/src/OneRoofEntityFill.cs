@@ -26,8 +26,8 @@ namespace oneroof.src
             }
 
             // The trim field is parsed as a block id and falls back to 0 when it does not parse.
-            Block fillBlock = Api.World.BlockAccessor.GetBlock(StringUtil.ToInt(trim, 0));
-            BlockTextureSource tex = new BlockTextureSource(Api as ICoreClientAPI, Block, GetAdjacentBlockForTexture(), fillBlock, "oneroof", Pos);
+            Block trimBlock = Api.World.BlockAccessor.GetBlock(StringUtil.ToInt(trim, 0));
+            BlockTextureSource tex = new BlockTextureSource(Api as ICoreClientAPI, Block, GetAdjacentBlockForTexture(), trimBlock, "oneroof", Pos);
 
             mesh = (Block as OneRoofBlock)?.GenerateMesh(tex, ShapeCodes.ToArray());
 
@@ -61,22 +61,22 @@ namespace oneroof.src
                 return Api.World.BlockAccessor.GetBlock(overrideFillBlockID);
             }
 
-            // The scan walks downward from this block despite the variable name, skipping stacked
+            // The scan walks downward from this block, skipping stacked
             // roof pieces until it reaches the first block that is not a roof piece.
-            BlockPos above = Pos.Copy();
+            BlockPos below = Pos.Copy();
             OneRoofBlock ore;
             do
             {
-                above.Add(BlockFacing.DOWN);
-                ore = Api?.World.BlockAccessor.GetBlock(above) as OneRoofBlock;
+                below.Add(BlockFacing.DOWN);
+                ore = Api?.World.BlockAccessor.GetBlock(below) as OneRoofBlock;
             } while (ore != null);
 
-            Block solid = Api?.World.BlockAccessor.GetBlock(above);
+            Block solid = Api?.World.BlockAccessor.GetBlock(below);
             // For a chiseled block, the first material in its block id list is used, or block 0 if
             // the list is empty.
             if (solid is BlockMicroBlock)
             {
-                BlockEntityMicroBlock ent = Api?.World.BlockAccessor.GetBlockEntity<BlockEntityMicroBlock>(above);
+                BlockEntityMicroBlock ent = Api?.World.BlockAccessor.GetBlockEntity<BlockEntityMicroBlock>(below);
                 if (ent != null && ent.BlockIds?.Count() > 0)
                 {
                     return Api?.World.BlockAccessor.GetBlock(ent.BlockIds[0]);
@@ -122,8 +122,7 @@ namespace oneroof.src
                 {
                     // This drop happens whatever the game mode, unlike the drops in the set and
                     // break paths.
-                    ItemStack drop = new ItemStack(fillBlock, 1);
-                    Api.World.SpawnItemEntity(drop, Pos.ToVec3d());
+                    Api.World.SpawnItemEntity(new ItemStack(fillBlock, 1), Pos.ToVec3d());
                 }
                 overrideFillBlockID = -1;
             }
@@ -183,8 +182,7 @@ namespace oneroof.src
                         }
                         else
                         {
-                            ItemStack drop = new ItemStack(fillBlock, 1);
-                            Api.World.SpawnItemEntity(drop, Pos.ToVec3d());
+                            Api.World.SpawnItemEntity(new ItemStack(fillBlock, 1), Pos.ToVec3d());
                         }
                     }
                 }
@@ -218,8 +216,7 @@ namespace oneroof.src
                         Api?.Logger.Warning($"Oneroof: Failed to resolve fill block for drop at {Pos}.");
                         return;
                     }
-                    ItemStack drop = new ItemStack(fillBlock, 1);
-                    Api.World.SpawnItemEntity(drop, Pos.ToVec3d());
+                    Api.World.SpawnItemEntity(new ItemStack(fillBlock, 1), Pos.ToVec3d());
                 }
             }
         }
