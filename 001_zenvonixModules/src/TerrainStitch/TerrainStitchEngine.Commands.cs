@@ -10,7 +10,7 @@ using Vintagestory.API.Server;
 namespace zenvonix.Modules.TerrainStitch
 {
     // Commands, preview and job setup of the hole stitcher. TerrainStitchEngine.cs holds the fields and the
-    // grid; TerrainStitchApply.cs holds the tick-driven pipeline and everything that reads or writes blocks.
+    // grid; TerrainStitchEngine.Pipeline.cs holds the tick-driven pipeline and everything that reads or writes blocks.
     //
     // The paste pipeline is a state machine driven by a game tick listener; each tick does at most
     // TickBudgetMs of work:
