@@ -147,7 +147,7 @@ public static class BountyClientNetwork
                 object? errOwner = (object?)BountyPostGui.ActiveGui
                     ?? (object?)BountyBoardGui.ActiveGui
                     ?? capi.World.Player;
-                capi.TriggerIngameError((object)errOwner, "bounty-error", msg);
+                capi.TriggerIngameError(errOwner, "bounty-error", msg);
             }
         }
         catch (Exception e)

@@ -161,7 +161,7 @@ namespace zenvonix.Modules.CharacterDialogs
             int karma;
             try
             {
-                karma = ((TreeAttribute)capi!.World.Player.Entity.WatchedAttributes).GetInt("karmaPoints", 0);
+                karma = capi!.World.Player.Entity.WatchedAttributes.GetInt("karmaPoints", 0);
             }
             catch
             {

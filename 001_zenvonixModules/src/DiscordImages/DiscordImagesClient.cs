@@ -24,7 +24,7 @@ namespace zenvonix.Modules.DiscordImages
         {
             try
             {
-                VtmlUtilApiAdditions.RegisterVtmlTagConverter(capi as ICoreAPI, "img", OnImageTag);
+                VtmlUtilApiAdditions.RegisterVtmlTagConverter(capi, "img", OnImageTag);
                 RegisterCommands();
                 capi.Logger.Notification("[ZenvoNix] DiscordImages VTML converter registered. Enabled={0}",
                     ZenvoNix.Config?.EnableDiscordImages ?? true);

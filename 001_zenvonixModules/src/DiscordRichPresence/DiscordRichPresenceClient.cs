@@ -463,7 +463,7 @@ public class DiscordRichPresenceClient : IModule
                     // A block counts as nearby only within the largest of 8, its definition's
                     // activationRange and its HologramRange, so the radius is never below 8
                     // blocks.
-                    float range = Math.Max(8f, Math.Max(def?.activationRange ?? 8f, (float)encounterControl.HologramRange));
+                    float range = Math.Max(8f, Math.Max(def?.activationRange ?? 8f, encounterControl.HologramRange));
                     // Squared distances are compared, so no square root is taken.
                     if (distSq > range * range) continue;
 

@@ -55,10 +55,10 @@ namespace zenvonix.Modules.EidolonFix
             {
                 // The entity API can be null, so logging is skipped in that case. The empty result
                 // is still set.
-                var api = ((Entity)__instance).Api;
+                var api = __instance.Api;
                 if (api != null)
                 {
-                    api.Logger.Warning("[zenvonix] Caught exception in EntityEidolon.GetDrops: {0}", (object)__exception.Message);
+                    api.Logger.Warning("[zenvonix] Caught exception in EntityEidolon.GetDrops: {0}", __exception.Message);
                 }
                 __result = new ItemStack[0];
                 return null;

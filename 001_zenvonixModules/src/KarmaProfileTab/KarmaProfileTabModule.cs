@@ -84,7 +84,7 @@ namespace zenvonix.Modules.KarmaProfileTab
                 // stale misses.
                 LocalizationUtils.SetNestedLocalizationDomains(list);
                 LocalizationUtils.InvalidateCaches();
-                LocalizationUtils.LoadNestedLanguageFiles((ICoreClientAPI)capi);
+                LocalizationUtils.LoadNestedLanguageFiles(capi);
 
                 // If keys still don't resolve under zenvonix, fallback to zenvonix.
                 string probeTab = LocalizationUtils.GetSafe("zenvonix:profile-tab-karma");

@@ -68,7 +68,7 @@ public class MountsModule : IModule
             new MountNetwork(capi);
             MountsTabDrawing.Capi = capi;
             PetsTabDrawing.ExtraSection =
-                (Func<Context, double, double, double, object, PlayerProfileGui, bool, double, double, double>)MountsTabDrawing.DrawSection;
+                MountsTabDrawing.DrawSection;
 
             // Returning null hides the radial entry. That happens when there is no player, no
             // active mount, or the active mount is no longer owned.

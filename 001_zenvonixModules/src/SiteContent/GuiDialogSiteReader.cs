@@ -515,7 +515,7 @@ namespace zenvonix.Modules.SiteContent
 				// A scroll position kept from before a recompose is clamped to the new text
 				// height.
 				scrollPos = Math.Clamp(scrollPos, 0, Math.Max(0, contentTotal - contentVisible));
-				if (scrollbar != null) { scrollbar.SetHeights(contentVisible, contentTotal); scrollbar.SetScrollbarPosition((float)(int)scrollPos); }
+				if (scrollbar != null) { scrollbar.SetHeights(contentVisible, contentTotal); scrollbar.SetScrollbarPosition((int)scrollPos); }
 				OnScrollbarValue(scrollPos);
 			}
 
@@ -539,7 +539,7 @@ namespace zenvonix.Modules.SiteContent
 		public override void OnMouseWheel(MouseWheelEventArgs args)
 		{
 			// Kursor nad panelem bocznym → przewija panel; nad resztą okna → treść.
-			int mx = (int)capi.Input.MouseX, my = (int)capi.Input.MouseY;
+			int mx = capi.Input.MouseX, my = capi.Input.MouseY;
 			// The fine wheel delta is preferred when present; each unit scrolls 48, and a positive
 			// delta moves the text up.
 			float step = 48f * (args.deltaPrecise != 0 ? args.deltaPrecise : args.delta);
@@ -554,7 +554,7 @@ namespace zenvonix.Modules.SiteContent
 			else if (SingleComposer?.Bounds is { } b && Inside(b, mx, my))
 			{
 				float v = Math.Clamp(scrollPos - step, 0, Math.Max(0, contentTotal - contentVisible));
-				(SingleComposer?.GetElement("scrollbar") as ArcanumScrollbar)?.SetScrollbarPosition((float)(int)v);
+				(SingleComposer?.GetElement("scrollbar") as ArcanumScrollbar)?.SetScrollbarPosition((int)v);
 				OnScrollbarValue(v);
 			}
 			else { base.OnMouseWheel(args); return; }

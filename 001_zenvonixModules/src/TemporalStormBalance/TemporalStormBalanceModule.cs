@@ -149,9 +149,9 @@ namespace zenvonix.Modules.TemporalStormBalance
                 {
                     // Random strength for any other setting
                     var r = rand.NextDouble() * 3;
-                    var clampedR = Math.Max(0, Math.Min((double)(Enum.GetValues(typeof(EnumTempStormStrength)).Length - 1), r));
+                    var clampedR = Math.Max(0, Math.Min(Enum.GetValues(typeof(EnumTempStormStrength)).Length - 1, r));
                     data.nextStormStrDouble = clampedR;
-                    data.nextStormStrength = (EnumTempStormStrength)Math.Min((int)(Enum.GetValues(typeof(EnumTempStormStrength)).Length - 1), (int)r);
+                    data.nextStormStrength = (EnumTempStormStrength)Math.Min(Enum.GetValues(typeof(EnumTempStormStrength)).Length - 1, (int)r);
                 }
             }
         }

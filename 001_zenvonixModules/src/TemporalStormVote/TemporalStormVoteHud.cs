@@ -181,7 +181,7 @@ namespace zenvonix.Modules.TemporalStormVote
 
                 // ── Progress bar ──
                 double total = System.Math.Max(1, data.Yes + data.No);
-                double yesPct = (double)data.Yes / total;
+                double yesPct = data.Yes / total;
 
                 double barY = instrY + scaled(26);
                 double barH = scaled(14);
@@ -192,7 +192,7 @@ namespace zenvonix.Modules.TemporalStormVote
                 // Yes fills from the left and No from the right, so the gap between them is the
                 // share of the bar not yet covered. With 3 yes and 1 no they meet: 75% green and
                 // 25% red.
-                double noW = contentW * ((double)data.No / total);
+                double noW = contentW * (data.No / total);
                 if (data.Yes + data.No > 0)
                 {
                     if (yesW > 0)

@@ -151,9 +151,9 @@ namespace zenvonix.Modules.TradeArena
         private static long PackPos(BlockPos pos)
         {
             // Packs X (26 bits), Z (26 bits), Y (12 bits) into a long.
-            long x = (long)(pos.X & 0x3FFFFFF);
-            long z = (long)(pos.Z & 0x3FFFFFF);
-            long y = (long)(pos.Y & 0xFFF);
+            long x = pos.X & 0x3FFFFFF;
+            long z = pos.Z & 0x3FFFFFF;
+            long y = pos.Y & 0xFFF;
             // Packs X into bits 38-63, Z into bits 12-37 and Y into bits 0-11. Each value is
             // masked first so a negative coordinate keeps its two's-complement low bits, and one
             // field never spills into the next. For example, X=1, Z=2, Y=3 packs to

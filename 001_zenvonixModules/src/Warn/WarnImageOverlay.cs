@@ -208,8 +208,8 @@ namespace zenvonix.Modules.Warn
             float maxH = screenH * coverage;
 
             // Cover the coverage box while preserving aspect ratio
-            float scaleX = maxW / (float)imgW;
-            float scaleY = maxH / (float)imgH;
+            float scaleX = maxW / imgW;
+            float scaleY = maxH / imgH;
             // Taking the larger scale fills both axes. For example, a 100×50 image for a 800×800
             // box gives scale 16, so it is drawn 1600×800.
             float scale = Math.Max(scaleX, scaleY);

@@ -127,7 +127,7 @@ public static class PetStateStore
     public static void Write(IPlayer player, PetPlayerState state)
     {
         // The cast throws if WatchedAttributes is not a SyncedTreeAttribute.
-        SyncedTreeAttribute watched = (SyncedTreeAttribute)player.Entity.WatchedAttributes;
+        SyncedTreeAttribute watched = player.Entity.WatchedAttributes;
         ITreeAttribute treeRoot = watched.GetOrAddTreeAttribute(RootKey);
 
         treeRoot["unlocked"] = new StringArrayAttribute(state.Unlocked.ToArray());
@@ -162,7 +162,7 @@ public static class PetStateStore
     /// <summary>Write one pet's entry and mark only its path dirty.</summary>
     public static void WritePetEntry(IPlayer player, string species, PetEntry entry)
     {
-        SyncedTreeAttribute watched = (SyncedTreeAttribute)player.Entity.WatchedAttributes;
+        SyncedTreeAttribute watched = player.Entity.WatchedAttributes;
         ITreeAttribute pets = watched.GetOrAddTreeAttribute(RootKey).GetOrAddTreeAttribute("pets");
         WriteEntry(pets, species, entry);
         // The species is used as a path segment, so a species containing "/" would mark the wrong

@@ -192,7 +192,7 @@ public static class CosmeticsCategories
 				ctx.Fill();
 			}
 			object iconColor = isActive
-				? (object)ArcanumGuiTheme.Accent
+				? ArcanumGuiTheme.Accent
 				: hover ? ArcanumGuiTheme.TextPrimary : ArcanumGuiTheme.TextSecondary;
 			if (cat.DrawIcon != null) cat.DrawIcon(ctx, cx, cyIcon, icon, iconColor);
 			else PetsTabDrawing.DrawIcon(ctx, cx, cyIcon, icon, iconColor);

@@ -253,7 +253,7 @@ public class PetCommands
         var player = FindOnline(args.Parsers[0].GetValue() as string);
         string petId = args.Parsers[1].GetValue() as string ?? "";
         // A missing or non-int parser value becomes 0 xp.
-        int xp = (int)(args.Parsers[2].GetValue() as int? ?? 0);
+        int xp = args.Parsers[2].GetValue() as int? ?? 0;
         if (player == null) return TextCommandResult.Error(Lang.Get("zenvonix:pets-player-not-found"));
         if (!service.GrantFriendship(player, petId, xp))
             return TextCommandResult.Error(Lang.Get("zenvonix:pets-msg-petxp-fail"));
@@ -265,7 +265,7 @@ public class PetCommands
         var player = FindOnline(args.Parsers[0].GetValue() as string);
         string petId = args.Parsers[1].GetValue() as string ?? "";
         // A missing value becomes 0, which the service rejects as below 1.
-        int level = (int)(args.Parsers[2].GetValue() as int? ?? 0);
+        int level = args.Parsers[2].GetValue() as int? ?? 0;
         if (player == null) return TextCommandResult.Error(Lang.Get("zenvonix:pets-player-not-found"));
         if (!service.SetFriendshipLevel(player, petId, level))
             return TextCommandResult.Error($"Failed: pet '{petId}' unknown/not unlocked for {player.PlayerName}, or level < 1");

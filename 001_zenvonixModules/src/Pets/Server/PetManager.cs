@@ -195,7 +195,7 @@ namespace zenvonix.Modules.Pets.Server
             // Remove runs before the checks, so if the pet has no species or the entry is missing,
             // the pending seconds are dropped and not retried.
             if (!pendingTogetherSec.Remove(p.PlayerUID, out double secs) || secs <= 0) return;
-            string species = (pet as Entity)?.GetBehavior<EntityBehaviorCosmeticPet>()?.SpeciesId;
+            string species = pet?.GetBehavior<EntityBehaviorCosmeticPet>()?.SpeciesId;
             if (string.IsNullOrEmpty(species) || p.Entity == null) return;
             PetPlayerState state = PetStateStore.Read(p, catalog.ResolveSpeciesId);
             if (!state.Pets.TryGetValue(species, out PetEntry entry)) return;

@@ -589,7 +589,7 @@ public class PetService
                 var anchor = e.Pos.XYZ;
                 // Fliers hold at the owner's height.
                 if (def?.Movement == PetMovement.Fly && p.Entity != null)
-                    anchor.Y = ((Entity)p.Entity).Pos.Y;
+                    anchor.Y = p.Entity.Pos.Y;
                 beh.StayAnchor = anchor;
                 beh.SetMode("stay");
                 Notify(p, "pets-msg-stay", PetName(e, beh, def, p));

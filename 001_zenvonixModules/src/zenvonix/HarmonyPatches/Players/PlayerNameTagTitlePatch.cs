@@ -166,7 +166,7 @@ namespace zenvonix.HarmonyPatches.Players
             if (code.Contains("crmod")) return new double[] { 0.2, 0.55, 0.92, 1 };
             // Reached only for builder or creative codes that came from the local role; components
             // are scaled from 0–255 to 0–1.
-            if (role != null) return new double[] { (double)role.Color.R / 255.0, (double)role.Color.G / 255.0, (double)role.Color.B / 255.0, 1.0 };
+            if (role != null) return new double[] { role.Color.R / 255.0, role.Color.G / 255.0, role.Color.B / 255.0, 1.0 };
             return ColorUtil.WhiteArgbDouble;
         }
 
