@@ -486,18 +486,18 @@ namespace zenvonix.Modules.TerrainStitch
             // Shares the edge step between the outside band and the relaxed inner strip. Width 10
             // with inner 10 gives 0.5, so each side takes half. With inner 0 the outside band
             // takes all of it.
-            float daempin = j.Inner <= 0 ? 1 : (float)j.Width / (j.Width + j.Inner);
+            float outsideShare = j.Inner <= 0 ? 1 : (float)j.Width / (j.Width + j.Inner);
             foreach (int c in g.BandList)
             {
                 if (g.Core[c])
                 {
                     int nn = g.NearOut[c];
                     float ex = nn >= 0 ? g.Cur[nn] - g.Cur[c] : 0;
-                    // Initial guess only. At the paste edge (T 0) it is ex * (1 - daempin); at
+                    // Initial guess only. At the paste edge (T 0) it is ex * (1 - outsideShare); at
                     // full depth (T -0.35) it is 0. SOR refines it.
-                    g.O[c] = ex * (1 - daempin) * (1 + g.T[c] / 0.35f);
+                    g.O[c] = ex * (1 - outsideShare) * (1 + g.T[c] / 0.35f);
                 }
-                else g.O[c] = (FixedHeight(g, g.Near[c]) - g.Cur[c]) * daempin * (1 - g.T[c]);
+                else g.O[c] = (FixedHeight(g, g.Near[c]) - g.Cur[c]) * outsideShare * (1 - g.T[c]);
             }
             // Sweep limit. Example: width 16, inner 8 gives 60 + 6 * 24 = 204 sweeps.
             j.MaxIter = 60 + 6 * (j.Width + j.Inner);
