@@ -351,8 +351,7 @@ namespace zenvonix.Modules.KarmaProfileTab
             list.Sort((a, b) => Convert.ToInt32(a.Key).CompareTo(Convert.ToInt32(b.Key)));
             var vals = new List<string>(list.Count);
             foreach (var kv in list) vals.Add(kv.Value);
-            var result = string.Join(",", vals);
-            return result;
+            return string.Join(",", vals);
         }
     }
 }
