@@ -80,7 +80,7 @@ namespace zenvonix.Modules.TerrainStitch
         {
             bool on = !autoStitch.ContainsKey(player.PlayerUID);
             // Stores the clamped values. The message shows the width as given.
-            if (on) autoStitch[player.PlayerUID] = (Math.Clamp(width, 4, 64), Math.Clamp(inner, 0, 64));
+            if (on) autoStitch[player.PlayerUID] = (Math.Clamp(width, ItemTerrainStitcher.MinWidth, ItemTerrainStitcher.MaxWidth), Math.Clamp(inner, 0, ItemTerrainStitcher.MaxInner));
             else autoStitch.Remove(player.PlayerUID);
             Notify(player, Lang.Get(on ? "zenvonix:tms-auto-on" : "zenvonix:tms-auto-off", width));
             return on;
@@ -103,7 +103,7 @@ namespace zenvonix.Modules.TerrainStitch
 
         public void ShowPreview(IServerPlayer player, int width, int inner)
         {
-            width = Math.Clamp(width, 4, 64); inner = Math.Clamp(inner, 0, 64);
+            width = Math.Clamp(width, ItemTerrainStitcher.MinWidth, ItemTerrainStitcher.MaxWidth); inner = Math.Clamp(inner, 0, ItemTerrainStitcher.MaxInner);
             var fp = SchematicPasteTracker.Get(player.PlayerUID);
             if (fp == null) { Notify(player, Lang.Get("zenvonix:tms-no-paste")); return; }
             if (!CheckPaste(player, fp, width)) return;
@@ -178,7 +178,7 @@ namespace zenvonix.Modules.TerrainStitch
 
         public void StitchPaste(IServerPlayer player, int width, int inner)
         {
-            width = Math.Clamp(width, 4, 64); inner = Math.Clamp(inner, 0, 64);
+            width = Math.Clamp(width, ItemTerrainStitcher.MinWidth, ItemTerrainStitcher.MaxWidth); inner = Math.Clamp(inner, 0, ItemTerrainStitcher.MaxInner);
             var fp = SchematicPasteTracker.Get(player.PlayerUID);
             if (fp == null) { Notify(player, Lang.Get("zenvonix:tms-no-paste")); return; }
             if (Busy) { Notify(player, Lang.Get("zenvonix:tms-busy")); return; }

@@ -58,8 +58,8 @@ namespace zenvonix.Modules.TerrainStitch
                 .RequiresPlayer()
                 .WithArgs(
                     sapi.ChatCommands.Parsers.Word("action", new string[] { "paste", "preview", "auto", "undo", "redo" }),
-                    sapi.ChatCommands.Parsers.OptionalInt("width", 16),
-                    sapi.ChatCommands.Parsers.OptionalInt("inner", 6))
+                    sapi.ChatCommands.Parsers.OptionalInt("width", ItemTerrainStitcher.DefaultWidth),
+                    sapi.ChatCommands.Parsers.OptionalInt("inner", ItemTerrainStitcher.DefaultInner))
                 .HandleWith(args =>
                 {
                     if (args.Caller.Player is not IServerPlayer player)
@@ -73,8 +73,8 @@ namespace zenvonix.Modules.TerrainStitch
 
                     // Fallbacks match the parser defaults, so width is 16 and inner is 6 whether
                     // or not the arguments were typed.
-                    int width = (args[1] is int w) ? w : 16;
-                    int inner = (args[2] is int i) ? i : 6;
+                    int width = (args[1] is int w) ? w : ItemTerrainStitcher.DefaultWidth;
+                    int inner = (args[2] is int i) ? i : ItemTerrainStitcher.DefaultInner;
 
                     // The parser only accepts the five listed words; "paste" is the one left for
                     // the default branch.
