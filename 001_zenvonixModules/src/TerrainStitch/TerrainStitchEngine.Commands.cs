@@ -26,7 +26,7 @@ namespace zenvonix.Modules.TerrainStitch
         /// always treated as unloaded.
         /// </summary>
         bool IsColumnLoaded(int x, int z)
-            => x >= 0 && z >= 0 && sapi.WorldManager.GetMapChunk(x / 32, z / 32) != null;
+            => x >= 0 && z >= 0 && sapi.WorldManager.GetMapChunk(x / GlobalConstants.ChunkSize, z / GlobalConstants.ChunkSize) != null;
 
         public void Undo(IServerPlayer player)
         {
