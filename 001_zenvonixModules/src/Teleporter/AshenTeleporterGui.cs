@@ -153,7 +153,7 @@ public class AshenTeleporterGui : GuiDialogGeneric
     {
         // The packet id has to match the id the block entity handles on the server; the packet
         // carries no payload.
-        capi.Network.SendBlockEntityPacket(bePos, 3101);
+        capi.Network.SendBlockEntityPacket(bePos, BlockEntityAshenTeleporter.PacketTeleport);
         TryClose();
     }
 }
