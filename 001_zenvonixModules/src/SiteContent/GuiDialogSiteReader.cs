@@ -208,7 +208,7 @@ namespace zenvonix.Modules.SiteContent
 					? (string)json["url"] ?? ""
 					: "/wiki?c=" + (string)json["catSlug"] + "&p=" + (string)json["slug"];
 				// pagina pod ramkę
-				pages = SitePages.Split(HtmlToVtml.Convert((string)json["contentHtml"]), 9000);
+				pages = SitePages.Split(HtmlToVtml.Convert((string)json["contentHtml"]), SitePages.PageBudget);
 				page = 0;
 				if (!doc.IsArticle)
 				{
