@@ -36,12 +36,12 @@ public class BlockEntityHologram : BlockEntity, IHologramTextSource
     private const string AttrSeeThroughWalls = "zenvonix:hologram:seethroughwalls";
 
     // Network packet IDs
-    private const int PacketOpenGui = 5000;
+    protected const int PacketOpenGui = 5000;
     /// <summary>
     /// Client-to-server save request; the server answers with PacketOpenGui carrying the applied
-    /// state, so both IDs must match the subclasses' literal 5000 and 5001.
+    /// state. BlockEntityPoiHologram uses both IDs too.
     /// </summary>
-    private const int PacketSave = 5001;
+    protected const int PacketSave = 5001;
 
     // Lang key prefix for lazy display values
     private const string LangPrefix = "zenvonix:";

@@ -129,9 +129,7 @@ public class BlockEntityPoiHologram : BlockEntityHologram
     public override void OnReceivedClientPacket(IPlayer fromPlayer, int packetid, byte[] bytes)
     {
         if (fromPlayer is not IServerPlayer sp || !sp.HasPrivilege(Privilege.controlserver)) return;
-        // Literal 5001 and 5000 mirror the base class's private PacketSave and PacketOpenGui and
-        // must stay in step with them.
-        if (packetid != 5001) return;
+        if (packetid != PacketSave) return;
         var data = Vintagestory.API.Util.SerializerUtil.Deserialize<HologramConfigData>(bytes);
         // Re-registers only when a non-empty, different POI ID arrives, so saving unchanged
         // settings does not register the hologram twice.
@@ -165,14 +163,14 @@ public class BlockEntityPoiHologram : BlockEntityHologram
         // echoes current state.
         ApplyConfigData(data, markDirty: true);
         var configData = BuildConfigData();
-        (Api as ICoreServerAPI)?.Network.SendBlockEntityPacket(sp, Pos, 5000, Vintagestory.API.Util.SerializerUtil.Serialize(configData));
+        (Api as ICoreServerAPI)?.Network.SendBlockEntityPacket(sp, Pos, PacketOpenGui, Vintagestory.API.Util.SerializerUtil.Serialize(configData));
     }
 
     public override void OnReceivedServerPacket(int packetid, byte[] bytes)
     {
         // Same flow as the base class, but routed through OpenGuiWithConfig so the dialog opens in
         // POI mode.
-        if (packetid != 5000) return;
+        if (packetid != PacketOpenGui) return;
         var data = Vintagestory.API.Util.SerializerUtil.Deserialize<HologramConfigData>(bytes);
         if (_dlg == null || !_dlg.IsOpened())
         {
