@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Games.Tests
 {
-    /// <summary>The jobs of 001's second half that the first tests did not reach: the bounty fund's retag dialog, the pet
+    /// <summary>More of 001's jobs: the bounty fund's retag dialog, the pet
     /// and mount admin commands and their client windows, the pet quest actions and promo reward, the duel, encounter and
     /// POI holograms, the karma character title and player models.</summary>
     public class Part001_ZenvonixJobsTests

@@ -651,7 +651,7 @@ namespace Games.Tests
             Assert.Equal("Largest cities\n1. Brill — 2 residents\n2. Ashford — 1 residents", Text(7));
         }
 
-        // ------------------------------------------------------------------ second half: the modules that join VsQuest
+        // ------------------------------------------------------------------ the modules that join VsQuest
 
         [Fact]
         public void BountyBoardOpensTheServersContractsThenThePostAndFundDialogs()
