@@ -32,7 +32,7 @@ namespace zenvonix.Modules.TerrainStitch
         {
             foreach (var b in bes)
             {
-                pos.Set(x, newTop + 1 + b.k, z);
+                pos.Set(x, newTop + 1 + b.Offset, z);
                 // Restores only where the same block id landed. A block that was dropped, such as
                 // a plant put under water, loses its entity data.
                 if (ba.GetBlock(pos, BlockLayersAccess.Solid)?.Id != b.BlockId) continue;

@@ -149,18 +149,18 @@ namespace zenvonix.Modules.TerrainStitch
             public readonly List<(int Outlet, int Start, int Level)> RiverStarts = new List<(int, int, int)>();
         }
 
-        // A block entity lifted off a column before it is rewritten; k = its offset above the old top.
+        // A block entity lifted off a column before it is rewritten; Offset = its offset above the old top.
         readonly struct BeRecord
         {
             /// <summary>
-            /// k counts from 0 at the block directly above the old top.
+            /// Offset counts from 0 at the block directly above the old top.
             /// </summary>
-            public readonly int k, BlockId;
+            public readonly int Offset, BlockId;
             public readonly ITreeAttribute Tree;
 
-            public BeRecord(int k, int blockId, ITreeAttribute tree)
+            public BeRecord(int offset, int blockId, ITreeAttribute tree)
             {
-                this.k = k;
+                Offset = offset;
                 BlockId = blockId;
                 Tree = tree;
             }
