@@ -19,8 +19,8 @@ namespace zenvonix.Modules.Mounts.Entity
 
         public static void Apply(Harmony harmony)
         {
-            var dorange = AccessTools.Method(typeof(PModuleOnGround), "DoApply");
-            harmony.Patch(dorange,
+            var doApply = AccessTools.Method(typeof(PModuleOnGround), "DoApply");
+            harmony.Patch(doApply,
                 prefix: new HarmonyMethod(typeof(MountJumpPatch), nameof(Prefix)),
                 postfix: new HarmonyMethod(typeof(MountJumpPatch), nameof(Postfix)));
 
