@@ -84,7 +84,7 @@ namespace zenvonix.Modules.KarmaProfileTab
                 // stale misses.
                 LocalizationUtils.SetNestedLocalizationDomains(list);
                 LocalizationUtils.InvalidateCaches();
-                LocalizationUtils.LoadNestedLanguageFiles((ICoreClientAPI)capi);
+                LocalizationUtils.LoadNestedLanguageFiles(capi);
 
                 // If keys still don't resolve under zenvonix, fallback to zenvonix.
                 string probeTab = LocalizationUtils.GetSafe("zenvonix:profile-tab-karma");
@@ -351,8 +351,7 @@ namespace zenvonix.Modules.KarmaProfileTab
             list.Sort((a, b) => Convert.ToInt32(a.Key).CompareTo(Convert.ToInt32(b.Key)));
             var vals = new List<string>(list.Count);
             foreach (var kv in list) vals.Add(kv.Value);
-            var result = string.Join(",", vals);
-            return result;
+            return string.Join(",", vals);
         }
     }
 }

@@ -10,7 +10,7 @@ using Vintagestory.API.Server;
 namespace zenvonix.Modules.TerrainStitch
 {
     // Commands, preview and job setup of the hole stitcher. TerrainStitchEngine.cs holds the fields and the
-    // grid; TerrainStitchApply.cs holds the tick-driven pipeline and everything that reads or writes blocks.
+    // grid; TerrainStitchEngine.Pipeline.cs holds the tick-driven pipeline and everything that reads or writes blocks.
     //
     // The paste pipeline is a state machine driven by a game tick listener; each tick does at most
     // TickBudgetMs of work:
@@ -26,7 +26,7 @@ namespace zenvonix.Modules.TerrainStitch
         /// always treated as unloaded.
         /// </summary>
         bool IsColumnLoaded(int x, int z)
-            => x >= 0 && z >= 0 && sapi.WorldManager.GetMapChunk(x / 32, z / 32) != null;
+            => x >= 0 && z >= 0 && sapi.WorldManager.GetMapChunk(x / GlobalConstants.ChunkSize, z / GlobalConstants.ChunkSize) != null;
 
         public void Undo(IServerPlayer player)
         {
@@ -80,7 +80,7 @@ namespace zenvonix.Modules.TerrainStitch
         {
             bool on = !autoStitch.ContainsKey(player.PlayerUID);
             // Stores the clamped values. The message shows the width as given.
-            if (on) autoStitch[player.PlayerUID] = (Math.Clamp(width, 4, 64), Math.Clamp(inner, 0, 64));
+            if (on) autoStitch[player.PlayerUID] = (Math.Clamp(width, ItemTerrainStitcher.MinWidth, ItemTerrainStitcher.MaxWidth), Math.Clamp(inner, 0, ItemTerrainStitcher.MaxInner));
             else autoStitch.Remove(player.PlayerUID);
             Notify(player, Lang.Get(on ? "zenvonix:tms-auto-on" : "zenvonix:tms-auto-off", width));
             return on;
@@ -103,7 +103,7 @@ namespace zenvonix.Modules.TerrainStitch
 
         public void ShowPreview(IServerPlayer player, int width, int inner)
         {
-            width = Math.Clamp(width, 4, 64); inner = Math.Clamp(inner, 0, 64);
+            width = Math.Clamp(width, ItemTerrainStitcher.MinWidth, ItemTerrainStitcher.MaxWidth); inner = Math.Clamp(inner, 0, ItemTerrainStitcher.MaxInner);
             var fp = SchematicPasteTracker.Get(player.PlayerUID);
             if (fp == null) { Notify(player, Lang.Get("zenvonix:tms-no-paste")); return; }
             if (!CheckPaste(player, fp, width)) return;
@@ -178,7 +178,7 @@ namespace zenvonix.Modules.TerrainStitch
 
         public void StitchPaste(IServerPlayer player, int width, int inner)
         {
-            width = Math.Clamp(width, 4, 64); inner = Math.Clamp(inner, 0, 64);
+            width = Math.Clamp(width, ItemTerrainStitcher.MinWidth, ItemTerrainStitcher.MaxWidth); inner = Math.Clamp(inner, 0, ItemTerrainStitcher.MaxInner);
             var fp = SchematicPasteTracker.Get(player.PlayerUID);
             if (fp == null) { Notify(player, Lang.Get("zenvonix:tms-no-paste")); return; }
             if (Busy) { Notify(player, Lang.Get("zenvonix:tms-busy")); return; }
