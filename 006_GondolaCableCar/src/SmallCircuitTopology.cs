@@ -1,139 +1,239 @@
-using ProtoBuf;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Util;
 
 namespace GondolaCableCar;
 
-[ProtoContract]
-public sealed class SmallCircuitTopologyMessage
+/// <summary>
+/// Validation and construction of the small system's physical graph.
+/// </summary>
+internal static class SmallCircuitTopology
 {
-    [ProtoMember(1)] public bool Snapshot { get; set; }
-    [ProtoMember(2)] public List<string> Removed { get; set; } = new();
-    [ProtoMember(3)] public List<SmallCircuitRecord> Circuits { get; set; } = new();
-}
-
-internal sealed class ClientSmallCircuitCache : IDisposable
-{
-    private readonly Dictionary<string, SmallCircuitRecord> circuits = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, string> owners = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (long Revision, int Direction)> visualDirections = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (long Revision, SmallCircuitPath Path)> visualPaths = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, long> motionSequences = new(StringComparer.Ordinal);
-    private GondolaNetwork? network;
-    internal event Action? Changed;
-    internal event Action<string>? DirectionChanged;
-    internal IEnumerable<SmallCircuitRecord> Records => circuits.Values;
-    internal IReadOnlyDictionary<string, SmallCircuitRecord> Circuits => circuits;
-    internal SmallCircuitRecord? FindStructure(string id) => owners.TryGetValue(id, out string? circuitId) ? circuits.GetValueOrDefault(circuitId) : null;
-
-    internal SmallCircuitPath VisualPath(SmallCircuitRecord circuit)
+    /// <summary>
+    /// Builds one canonical closed route from a saved circuit.
+    /// </summary>
+    internal static bool TryBuild(SmallCircuitRecord circuit, out SmallCircuitPath? path, out string reason, GondolaCableCarConfig? config = null)
     {
-        // Paths are rebuilt only when the circuit revision changes.
-        if (visualPaths.TryGetValue(circuit.CircuitId, out var cached) && cached.Revision == circuit.Revision) return cached.Path;
-        // The build result is ignored, so the cached path may be null and callers must allow for
-        // that.
-        SmallCircuitTopology.TryBuild(circuit, out SmallCircuitPath path, out _);
-        visualPaths[circuit.CircuitId] = (circuit.Revision, path);
-        return path;
-    }
-    internal int VisualDirection(SmallCircuitRecord circuit)
-    {
-        if (visualDirections.TryGetValue(circuit.CircuitId, out var cached) && cached.Revision == circuit.Revision) return cached.Direction;
-        int direction = VisualPath(circuit)?.RightHandDirection ?? 1;
-        visualDirections[circuit.CircuitId] = (circuit.Revision, direction);
-        return direction;
-    }
-
-    internal void Attach(GondolaNetwork source)
-    {
-        if (ReferenceEquals(network, source)) return;
-        if (network is not null) { network.SmallTopologyReceivedClient -= Receive; network.SmallMotionReceived -= ReceiveMotion; }
-        network = source; network.SmallTopologyReceivedClient += Receive; network.SmallMotionReceived += ReceiveMotion;
-    }
-    private void ReceiveMotion(SmallCircuitMotionBatch message) => ApplyMotion(message);
-    internal bool ApplyMotion(SmallCircuitMotionBatch message)
-    {
-        // The whole batch is checked before any state changes, so one bad entry rejects every
-        // update in it.
-        if (message.States == null) return false;
-        var seen = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var m in message.States)
+        // Every failure path leaves path null and sets a non-empty reason; success sets reason to
+        // empty.
+        path = null;
+        config ??= new GondolaCableCarConfig();
+        // Cable count is capped at four per allowed structure; the multiply is done in long so a
+        // large limit cannot overflow int.
+        if (circuit.Structures.Count > config.MaxNodesPerRoute || circuit.Cables.Count > config.MaxNodesPerRoute * 4L)
         {
-            if (m == null || string.IsNullOrEmpty(m.CircuitId) || !seen.Add(m.CircuitId) || !double.IsFinite(m.Progress) || m.Progress < 0 ||
-                !double.IsFinite(m.Speed) || Math.Abs(m.Speed) > 6.001 || Math.Abs(m.Direction) > 1 ||
-                !double.IsFinite(m.SwayAngle) || !double.IsFinite(m.SwayVelocity) || !double.IsFinite(m.SwayAtHours) || m.Sequence <= 0 || m.Revision < 0)
-                return false;
-        }
-        // Updates for unknown circuits, older revisions or repeated sequence numbers are skipped
-        // without failing the batch.
-        foreach (var m in message.States)
-            if (circuits.TryGetValue(m.CircuitId, out var r) && m.Revision == r.Revision && m.Sequence > motionSequences.GetValueOrDefault(m.CircuitId))
-            {
-                bool directionChanged = r.Direction != m.Direction;
-                r.Progress = m.Progress; r.Speed = m.Speed; r.Direction = m.Direction; r.MotionPaused = m.MotionPaused;
-                r.SwayAngle = m.SwayAngle; r.SwayVelocity = m.SwayVelocity; r.SwayAtHours = m.SwayAtHours; motionSequences[m.CircuitId] = m.Sequence;
-                if (directionChanged) DirectionChanged?.Invoke(m.CircuitId);
-            }
-        return true;
-    }
-    private void Receive(SmallCircuitTopologyMessage message) => Apply(message);
-    internal bool Apply(SmallCircuitTopologyMessage message)
-    {
-        if (message.Removed == null || message.Circuits == null) return false;
-        // A snapshot replaces everything; otherwise changes are built on a copy so a rejected
-        // message leaves the cache untouched.
-        var proposed = message.Snapshot ? new Dictionary<string, SmallCircuitRecord>(StringComparer.Ordinal) : new Dictionary<string, SmallCircuitRecord>(circuits, StringComparer.Ordinal);
-        foreach (string id in message.Removed)
-        {
-            if (id == null)
-            {
-                return false;
-            }
-            proposed.Remove(id);
-        }
-
-        var incomingIds = new HashSet<string>(StringComparer.Ordinal);
-        foreach (SmallCircuitRecord r in message.Circuits)
-        {
-            if (r == null || string.IsNullOrEmpty(r.CircuitId) || !incomingIds.Add(r.CircuitId))
-            {
-                return false;
-            }
-            // An incoming record replaces an existing one only with a higher revision; equal or
-            // older ones are ignored.
-            if (!proposed.TryGetValue(r.CircuitId, out SmallCircuitRecord existing) || existing.Revision < r.Revision)
-            {
-                proposed[r.CircuitId] = r;
-            }
-        }
-
-        // The full resulting set is validated, not just the incoming records, so cross-circuit
-        // conflicts are caught.
-        if (!SmallCircuitStore.Validate(new SmallCircuitWorldSave { Circuits = proposed.Values.ToList() }, out _))
-        {
+            reason = "Circuit exceeds the structure limit.";
             return false;
         }
 
-        bool changed = proposed.Count != circuits.Count || proposed.Any(p => !circuits.TryGetValue(p.Key, out SmallCircuitRecord old) || !ReferenceEquals(old, p.Value));
-        if (!changed)
+        if (circuit.Structures.Count == 0)
         {
-            return true;
+            reason = "No structures.";
+            return false;
         }
-        // The serialize-deserialize round trip gives the cache its own copies, detached from the
-        // message objects.
-        SmallCircuitWorldSave normalized = SerializerUtil.Deserialize<SmallCircuitWorldSave>(SerializerUtil.Serialize(new SmallCircuitWorldSave { Circuits = proposed.Values.ToList() }));
-        // Derived caches are dropped because their records were replaced.
-        circuits.Clear(); owners.Clear(); visualDirections.Clear(); visualPaths.Clear();
-        // Sequence counters are kept for surviving circuits so older motion updates stay rejected.
-        if (message.Snapshot) motionSequences.Clear(); else foreach (var id in message.Removed) motionSequences.Remove(id);
-        // owners.Add throws if two circuits claim the same structure id.
-        foreach (SmallCircuitRecord r in normalized.Circuits) { circuits.Add(r.CircuitId, r); foreach (SmallStructureRecord s in r.Structures) owners.Add(s.Id, r.CircuitId); }
-        Changed?.Invoke();
+
+        var structures = new Dictionary<string, SmallStructureRecord>(StringComparer.Ordinal);
+        foreach (var structure in circuit.Structures)
+        {
+            // Heading is one of eight steps (0 to 7); odd values are diagonal, which the next
+            // check forbids for snapped kinds.
+            if (string.IsNullOrWhiteSpace(structure.Id) || !structures.TryAdd(structure.Id, structure) || !Enum.IsDefined(structure.Kind) || structure.Heading is < 0 or > 7)
+            {
+                reason = "Invalid or duplicate structure.";
+                return false;
+            }
+
+            if ((structure.Kind is SmallStructureKind.Station or SmallStructureKind.LongSupport or SmallStructureKind.Turnaround) && structure.Heading % 2 != 0)
+            {
+                reason = "Stations and snapped supports require a cardinal foundation.";
+                return false;
+            }
+        }
+
+        // A route cannot cross dimensions, so all structures must share exactly one.
+        if (structures.Values.Select(s => s.Dimension).Distinct().Count() != 1)
+        {
+            reason = "Different dimensions.";
+            return false;
+        }
+
+        var turnarounds = structures.Values.Where(s => s.Kind == SmallStructureKind.Turnaround).ToArray();
+        // Exactly two turnarounds, each tied to a different station, so the two terminals are
+        // distinct.
+        if (turnarounds.Length != 2 || turnarounds.Select(t => t.StationId).Distinct().Count() != 2)
+        {
+            reason = "A circuit requires two terminal stations and two turnaround supports.";
+            return false;
+        }
+
+        foreach (var turn in turnarounds)
+        {
+            if (!structures.TryGetValue(turn.StationId, out var station) || station.Kind != SmallStructureKind.Station ||
+                turn.StationSide is not -1 and not 1 || turn.Heading != station.Heading || turn.CeilingMounted != station.CeilingMounted)
+            {
+                reason = "Turnaround has no matching terminal station.";
+                return false;
+            }
+
+            // The snap point lies five blocks along the station axis on the chosen side; the
+            // turnaround's block corner sits half a block off that centre.
+            var anchor = SmallStructureGeometry.LocalToWorld(station, 0, 0, turn.StationSide * 5);
+            if (Math.Abs(anchor.X - turn.X - 0.5) > 0.001 || Math.Abs(anchor.Z - turn.Z - 0.5) > 0.001 || turn.Y != station.Y)
+            {
+                reason = "Turnaround is not at its station snap point.";
+                return false;
+            }
+
+            foreach (var lane in new[] { "left", "right" })
+            {
+                // A turnaround on side +1 meets the front ports and one on side -1 meets the rear
+                // ports, for both lanes.
+                var stationPort = turn.StationSide == 1 ? $"{lane}-front" : $"{lane}-rear";
+                if (!circuit.Cables.Any(c =>
+                    (c.StructureA == turn.Id && c.PortA == lane && c.StructureB == station.Id && c.PortB == stationPort) ||
+                    (c.StructureB == turn.Id && c.PortB == lane && c.StructureA == station.Id && c.PortA == stationPort)))
+                {
+                    reason = "Each turnaround roller must connect to its matching terminal lane.";
+                    return false;
+                }
+            }
+        }
+
+        var edges = new List<SmallPathSegment>();
+        var endpoints = new HashSet<SmallPortId>();
+        var cableIds = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var cable in circuit.Cables)
+        {
+            if (string.IsNullOrWhiteSpace(cable.Id) || !cableIds.Add(cable.Id) || !structures.TryGetValue(cable.StructureA, out var a) || !structures.TryGetValue(cable.StructureB, out var b) ||
+                a.Id == b.Id || !SmallStructureGeometry.Ports(a.Kind).Contains(cable.PortA) || !SmallStructureGeometry.Ports(b.Kind).Contains(cable.PortB) ||
+                !double.IsFinite(cable.Sag) || cable.Sag < 0)
+            {
+                reason = "Invalid cable endpoint.";
+                return false;
+            }
+
+            // Clearance is checked after endpoints so a cable that names a missing structure
+            // reports as an invalid endpoint first.
+            if (!cable.ClearanceValid)
+            {
+                reason = "An external span is not cleared.";
+                return false;
+            }
+
+            var portA = new SmallPortId(a.Id, cable.PortA);
+            var portB = new SmallPortId(b.Id, cable.PortB);
+            var start = SmallStructureGeometry.Port(a, cable.PortA);
+            var end = SmallStructureGeometry.Port(b, cable.PortB);
+            if (start.DistanceTo(end) < 0.001)
+            {
+                reason = "Coincident rollers.";
+                return false;
+            }
+
+            var horizontalDx = end.X - start.X;
+            var horizontalDz = end.Z - start.Z;
+            // Span length is measured horizontally only, so height difference does not count
+            // toward MaxSpanBlocks; sag may use at most half of MaxSagBlocks.
+            if (Math.Sqrt(horizontalDx * horizontalDx + horizontalDz * horizontalDz) > config.MaxSpanBlocks || cable.Sag > config.MaxSagBlocks * 0.5)
+            {
+                reason = "External span exceeds configured small-system limits.";
+                return false;
+            }
+
+            var points = CableGeometry.SampleSpan(start, end, cable.Sag, 0.25);
+            edges.Add(new SmallPathSegment($"cable:{cable.Id}", portA, portB, points, false, false));
+            endpoints.Add(portA);
+            endpoints.Add(portB);
+        }
+
+        foreach (var station in structures.Values.Where(s => s.Kind == SmallStructureKind.Station))
+        {
+            foreach (var lane in new[] { "left", "right" })
+            {
+                var front = new SmallPortId(station.Id, $"{lane}-front");
+                var rear = new SmallPortId(station.Id, $"{lane}-rear");
+                // A lane through a station is added only when a cable reaches one of its ends, so
+                // unused lanes do not become dangling nodes.
+                if (endpoints.Contains(front) || endpoints.Contains(rear))
+                {
+                    edges.Add(new SmallPathSegment($"station:{station.Id}:{lane}", front, rear, [SmallStructureGeometry.Port(station, front.Code), SmallStructureGeometry.Port(station, rear.Code)], true, true));
+                }
+            }
+        }
+
+        foreach (var turn in turnarounds)
+        {
+            var curve = new List<Vec3d>();
+            const int Steps = 64;
+            for (var i = 0; i <= Steps; i++)
+            {
+                // Theta sweeps 0 to pi in 64 steps, giving a half circle of radius 2 from local x
+                // = -2 to x = +2, bulging toward the station side.
+                var theta = Math.PI * i / Steps;
+                curve.Add(SmallStructureGeometry.LocalToWorld(
+                    turn,
+                    -2 * Math.Cos(theta),
+                    SmallStructureGeometry.CableHeight(turn),
+                    turn.StationSide * 2 * Math.Sin(theta)));
+            }
+
+            edges.Add(new SmallPathSegment($"turn:{turn.Id}", new SmallPortId(turn.Id, "left"), new SmallPortId(turn.Id, "right"), curve, true, false));
+        }
+
+        var nodes = new Dictionary<SmallPortId, List<SmallPathSegment>>();
+        foreach (var edge in edges)
+        {
+            foreach (var point in new[] { edge.A, edge.B })
+            {
+                if (!nodes.TryGetValue(point, out var incident))
+                {
+                    nodes[point] = incident = [];
+                }
+
+                incident.Add(edge);
+            }
+        }
+
+        // Every port that any segment touches must have exactly two segments, so each node is a
+        // pass-through on one loop; an end or a branch fails here.
+        if (nodes.Values.Any(edges => edges.Count != 2))
+        {
+            reason = "Used rollers must form an unbranched closed circuit.";
+            return false;
+        }
+
+        // Starting from the ordinally smallest port and choosing by segment id makes the walk, and
+        // so the route, the same for the same record.
+        var first = nodes.Keys.OrderBy(p => p.StructureId, StringComparer.Ordinal).ThenBy(p => p.Code, StringComparer.Ordinal).First();
+        var current = first;
+        SmallPathSegment? previous = null;
+        var used = new HashSet<string>(StringComparer.Ordinal);
+        var ordered = new List<(SmallPathSegment Edge, bool Reversed)>();
+        do
+        {
+            // Excluding only the previous segment relies on each node having exactly two incident
+            // segments.
+            var edge = nodes[current].Where(s => !ReferenceEquals(s, previous)).OrderBy(s => s.Id, StringComparer.Ordinal).First();
+            if (!used.Add(edge.Id))
+            {
+                reason = "Repeated cable segment.";
+                return false;
+            }
+
+            // Reversed marks a segment walked from B to A.
+            ordered.Add((edge, edge.B == current));
+            current = edge.Other(current);
+            previous = edge;
+        }
+        while (!current.Equals(first));
+
+        // Reject independent subcircuits.
+        if (used.Count != edges.Count)
+        {
+            reason = "Separate cable subcircuits are not allowed.";
+            return false;
+        }
+
+        path = new SmallCircuitPath(ordered, 2.5);
+        reason = string.Empty;
         return true;
     }
-    public void Dispose() { if (network is not null) { network.SmallTopologyReceivedClient -= Receive; network.SmallMotionReceived -= ReceiveMotion; } network = null; circuits.Clear(); owners.Clear(); motionSequences.Clear(); visualDirections.Clear(); visualPaths.Clear(); Changed = null; DirectionChanged = null; }
 }

@@ -1,292 +1,451 @@
 using System;
-using System.IO;
-using System.Collections.Generic;
 using System.Linq;
-using ProtoBuf;
+using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 
 namespace GondolaCableCar;
 
-/// <summary>One complete durable checkpoint with its route.</summary>
-[ProtoContract]
-internal sealed class VirtualTransportCheckpoint
+/// <summary>Coordinates a ledger-owned live handover over the staged save fence.</summary>
+internal sealed class VirtualTransportHandover : IDisposable
 {
-    [ProtoMember(1)] public int Schema { get; set; } = 1;
-    [ProtoMember(2)] public string WorldId { get; set; } = "";
-    [ProtoMember(3)] public string CommitId { get; set; } = Guid.NewGuid().ToString("N");
-    [ProtoMember(4)] public byte[] Ledger { get; set; } = Array.Empty<byte>();
-    [ProtoMember(5)] public RouteRecord? LargeRoute { get; set; }
-    [ProtoMember(6)] public SmallCircuitRecord? SmallCircuit { get; set; }
-    [ProtoMember(7)] public MediumCircuitRecord? MediumCircuit { get; set; }
-    [ProtoMember(8)] public LargeSingleRouteRecord? HouseRoute { get; set; }
-    internal byte[] Encode()
-    {
-        Validate();
-        var data = SerializerUtil.Serialize(this);
-        // The same size cap is applied on Decode, so a checkpoint that encodes will also decode.
-        if (data.Length > 71303168)
-            throw new InvalidDataException("Transport checkpoint exceeds its read safety limit.");
-        return data;
-    }
-    internal static VirtualTransportCheckpoint Decode(byte[] data, string worldId)
-    {
-        // Size is checked before deserializing so that empty or oversized input never reaches
-        // protobuf.
-        if (data == null || data.Length == 0 || data.Length > 71303168)
-            throw new InvalidDataException("Invalid transport checkpoint size.");
-        var checkpoint = SerializerUtil.Deserialize<VirtualTransportCheckpoint>(data);
-        checkpoint.Validate();
-        // The world check comes after Validate, so malformed data is reported as invalid rather
-        // than as belonging to another world.
-        if (checkpoint.WorldId != worldId) throw new InvalidDataException("Transport checkpoint belongs to another world.");
-        return checkpoint;
-    }
-    private void Validate()
-    {
-        // Exactly one of the four route kinds may be set. With zero or two set, the record cannot
-        // say which route owns the cabin.
-        if (Schema != 1 || string.IsNullOrWhiteSpace(WorldId) ||
-            !Guid.TryParseExact(CommitId, "N", out _) ||
-            (LargeRoute != null ? 1 : 0) + (SmallCircuit != null ? 1 : 0) +
-            (MediumCircuit != null ? 1 : 0) + (HouseRoute != null ? 1 : 0) != 1)
-            throw new InvalidDataException("Invalid transport checkpoint context.");
-        var ledger = VirtualTransportLedger.Load(Ledger);
-        // The ledger is read twice: Load gives the transport count, and the raw save gives the
-        // entry fields checked below. Both must agree on a single entry.
-        var save = SerializerUtil.Deserialize<VirtualTransportLedgerSave>(Ledger);
-        if (ledger.Count != 1) throw new InvalidDataException("A handover checkpoint must contain exactly one transport.");
-        var entry = save.Entries[0];
-        // A retired transport no longer carries a cabin snapshot, so it must prove its return
-        // through a recorded return transaction.
-        if (entry.Phase == VirtualTransportPhase.Retired &&
-            entry.Returns == null) throw new InvalidDataException("Retirement requires a confirmed return transaction.");
-        var cabin = entry.EntityIds[0];
-        if (HouseRoute != null)
-        {
-            if (!LargeSingleTopology.ValidRecord(HouseRoute) ||
-                !HouseRoute.Cabin.Exists ||
-                HouseRoute.Cabin.EntityId != cabin)
-                throw new InvalidDataException("Large house checkpoint has no matching Large route owner.");
-            if (entry.Returns != null)
-            {
-                var intent = entry.Returns.Intent ?? throw new InvalidDataException(
-                    "Large house return has no exact cleanup identity.");
-                intent.Validate(cabin);
-                // A house return is tied to this exact route, revision and cabin identity. A
-                // return written against an older revision or another cabin is rejected.
-                if (!intent.House || intent.RouteId != HouseRoute.Id ||
-                    intent.SourceRevision != HouseRoute.Revision ||
-                    intent.CabinId != HouseRoute.CabinIdentity.ToString("N"))
-                    throw new InvalidDataException(
-                        "Large house return and original owner disagree.");
-            }
-            // The snapshot is only decoded while the transport is live; once retired, the snapshot
-            // is not needed.
-            if (entry.Phase != VirtualTransportPhase.Retired)
-            {
-                var snapshot = VirtualCabinSnapshotCodec.Decode(entry.Snapshot);
-                LargeSingleTransportIdentity.Validate(snapshot, HouseRoute);
-            }
-        }
-        else
-        {
-            var intent = entry.Returns?.Intent;
-            if (intent != null)
-            {
-                intent.Validate(cabin);
-                // The intent's kind flags, route id, revision and cabin id must all describe the
-                // same route record this checkpoint carries.
-                if (intent.House || intent.Small != (SmallCircuit != null) ||
-                    intent.Medium != (MediumCircuit != null) ||
-                    intent.RouteId != (SmallCircuit?.CircuitId ??
-                    MediumCircuit?.CircuitId ?? LargeRoute!.RouteId) ||
-                    intent.SourceRevision != (SmallCircuit?.Revision ??
-                    MediumCircuit?.Revision ?? LargeRoute!.Revision) ||
-                    (intent.Small && SmallCircuit!.Cabins.SingleOrDefault(
-                        c => c.EntityId == cabin)?.CabinId != intent.CabinId) ||
-                    (intent.Medium && MediumCircuit!.Cabins.SingleOrDefault(
-                        c => c.EntityId == cabin)?.CabinId != intent.CabinId))
-                    throw new InvalidDataException(
-                        "Return intent and original route checkpoint disagree.");
-                // A fleet layout is only checked against SmallCircuit, so a layout on a Medium or
-                // Large intent would dereference a null circuit here.
-                intent.FleetLayout?.ValidateSource(SmallCircuit!, cabin);
-            }
-            if (LargeRoute != null)
-            {
-                if (string.IsNullOrWhiteSpace(LargeRoute.RouteId) ||
-                    LargeRoute.Revision < 0 || LargeRoute.Cabin == null ||
-                    !LargeRoute.Cabin.Exists ||
-                    LargeRoute.Cabin.EntityId != cabin ||
-                    !double.IsFinite(LargeRoute.Cabin.DistanceAlongRoute) ||
-                    !double.IsFinite(LargeRoute.Cabin.Speed))
-                    throw new InvalidDataException("Large route does not match its native cabin checkpoint.");
-            }
-            else if (MediumCircuit != null)
-            {
-                if (!MediumCircuitStore.Validate(
-                        new MediumCircuitWorldSave { Circuits = { MediumCircuit } },
-                        out _) || MediumCircuit.Cabins.Count(c => c.EntityId == cabin) != 1)
-                    throw new InvalidDataException("Medium circuit does not match its native cabin checkpoint.");
-                // A Medium return must carry an intent marked Medium; a bare return with no intent
-                // is refused.
-                if (entry.Returns != null &&
-                    entry.Returns.Intent?.Medium != true)
-                    throw new InvalidDataException("Medium return requires its explicit cleanup identity.");
-            }
-            else if (string.IsNullOrWhiteSpace(SmallCircuit!.CircuitId) ||
-                SmallCircuit.Revision < 0 || SmallCircuit.Cabins == null ||
-                SmallCircuit.Cabins.Count(c => c.EntityId == cabin) != 1 ||
-                !double.IsFinite(SmallCircuit.Progress) ||
-                !double.IsFinite(SmallCircuit.Speed) ||
-                SmallCircuit.Cabins.Any(c =>
-                    !double.IsFinite(c.Offset) || !double.IsFinite(c.SegmentDistance)))
-                throw new InvalidDataException("Small circuit does not match its native cabin checkpoint.");
-        }
-    }
-}
+    private readonly IVirtualTransportHandoverWorld world;
+    private readonly VirtualTransportSaveFence fence;
+    private readonly Action<string, byte[]> stageData;
+    private readonly Action afterThaw;
+    private readonly Action<VirtualTransportCheckpoint> acceptConfirmed;
+    // Handover revalidates authoritative journeys -- including preserved extras that the world adapter does not return.
+    private readonly Action<byte[]> validateAuthority;
+    private VirtualTransportLedger ledger = new();
+    private bool disposed;
+    private VirtualTransportCheckpoint context;
+    private readonly string expectedTransportId;
+    private readonly Func<long> reserveGeneration;
+    private string id;
+    private byte[] pendingBytes;
+    private Action pendingWorldWork;
+    private Action afterConfirmation;
+    private bool frozen;
+    private bool pendingRegistered;
+    private long pendingFenceToken;
 
-/// <summary>Handover operations for a frozen native gameplay entity.</summary>
-internal interface IVirtualTransportHandoverWorld
-{
-    void Freeze();
-    VirtualCabinSnapshot Capture();
-    void Remove(VirtualCabinSnapshot snapshot);
-    void Restore(VirtualCabinSnapshot snapshot, VirtualTransportCheckpoint context);
-    bool RestoredNativeDataIsSaved(VirtualCabinSnapshot snapshot);
-    void RemoveFailedRestore(VirtualCabinSnapshot snapshot);
-    void Thaw();
-    public void ReleaseForShutdown()
+    internal VirtualTransportHandover(IVirtualTransportHandoverWorld world, VirtualTransportSaveFence fence, Action<string, byte[]> stageData, Action afterThaw = null, Action<VirtualTransportCheckpoint> acceptConfirmed = null, string expectedTransportId = null, Func<long> reserveGeneration = null, Action<byte[]> validateAuthority = null)
     {
+        this.world = world;
+        this.fence = fence;
+        this.stageData = stageData;
+        this.afterThaw = afterThaw;
+        this.acceptConfirmed = acceptConfirmed;
+        this.expectedTransportId = expectedTransportId;
+        this.reserveGeneration = reserveGeneration;
+        this.validateAuthority = validateAuthority;
     }
-}
 
-/// <summary>Persisted fleet layout applied to the surviving cabins on return.</summary>
-[ProtoContract]
-internal sealed class VirtualTransportFleetReturnLayout
-{
-    [ProtoContract]
-    internal sealed class Target
+    internal VirtualTransportPhase? Phase => id == null ? null : ledger.Phase(id);
+    internal bool Busy => pendingBytes != null || pendingWorldWork != null;
+    internal long CurrentGeneration => id == null ? 0 : ledger.Epoch(id);
+    internal long NextGeneration => checked(CurrentGeneration + 1);
+    internal bool OwnsDurably(long entityId) => ledger.OwnerOf(entityId) != null;
+    internal long[] DurableMembers => id == null ? Array.Empty<long>() : ledger.Members(id);
+    internal string Key => "gondolacablecar:virtual-transport-" + (id ?? throw new InvalidOperationException("No transport selected."));
+
+    internal VirtualTransportRecoveryPlan PrepareRecovery(IWorldAccessor resolvingWorld, Func<string, Entity> create, bool creative, System.Collections.Generic.Dictionary<string, string> codeRemaps = null, ICoreAPI houseApi = null)
     {
-        [ProtoMember(1)] public string CabinId { get; set; } = "";
-        [ProtoMember(2)] public long EntityId { get; set; }
-        [ProtoMember(3)] public double Offset { get; set; }
-        [ProtoMember(4)] public string SegmentId { get; set; } = "";
-        [ProtoMember(5)] public double SegmentDistance { get; set; }
-        internal Target Copy() => new()
+        ObjectDisposedException.ThrowIf(disposed, this);
+        if (Busy || Phase != VirtualTransportPhase.Dormant)
+            throw new InvalidOperationException("Only a settled dormant handover can prepare its contents for return.");
+        return VirtualTransportRecoveryPlan.PrepareDormant(ledger.Export(), resolvingWorld, create, creative, codeRemaps, houseApi);
+    }
+
+    internal void Detach(RouteRecord route, SmallCircuitRecord circuit, MediumCircuitRecord medium = null) =>
+        DetachCore(route, circuit, medium, null);
+    internal void DetachHouse(LargeSingleRouteRecord route) => DetachCore(null, null, null, route);
+    private void DetachCore(RouteRecord route, SmallCircuitRecord circuit, MediumCircuitRecord medium, LargeSingleRouteRecord house)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        // Detach starts only from no transport yet or a confirmed native-live one, and never while
+        // a save or world step is pending.
+        if (Busy || Phase is not (null or VirtualTransportPhase.NativeLive)) throw new InvalidOperationException("Transport cannot detach now.");
+        world.Freeze();
+        frozen = true;
+        VirtualCabinSnapshot snapshot;
+        VirtualTransportLedger next;
+        VirtualTransportCheckpoint checkpoint;
+        VirtualTransportToken token;
+        try
         {
-            CabinId = CabinId, EntityId = EntityId, Offset = Offset,
-            SegmentId = SegmentId, SegmentDistance = SegmentDistance
+            snapshot = world.Capture();
+            if (expectedTransportId != null && snapshot.TransportId != expectedTransportId)
+                throw new InvalidOperationException("Captured transport does not belong to this session entry.");
+            if (id != null && snapshot.TransportId != id)
+                throw new InvalidOperationException("Transport identity changed.");
+            // Works on a reloaded copy of the ledger, so a throw anywhere before the checkpoint is
+            // confirmed leaves the live ledger and id untouched.
+            next = VirtualTransportLedger.Load(ledger.Export());
+            token = next.PrepareDetach(snapshot, _ => { });
+            checkpoint = Make(next, route, circuit, medium, house);
+            // Encoding here makes a serialization failure surface inside the try, so the world is
+            // thawed instead of left frozen.
+            checkpoint.Encode();
+            validateAuthority?.Invoke(checkpoint.Ledger);
+            // The id is set only after every check passes; an unconfirmed detach of a new
+            // transport still leaves it selected.
+            id = snapshot.TransportId;
+        }
+        catch { FinishAndThaw(); throw; }
+        Persist(checkpoint, () =>
+        {
+            // World work happens only after this detaching checkpoint is accepted durable.
+            pendingWorldWork = () =>
+            {
+                // Runs only after the detaching checkpoint is confirmed; if removal throws
+                // occupied, the step stays queued and the detaching phase is what a restart
+                // recovers.
+                world.Remove(Snapshot());
+                var finished = VirtualTransportLedger.Load(ledger.Export());
+                finished.FinishDetach(token, _ => { });
+                pendingWorldWork = null;
+                Persist(Make(finished, context.LargeRoute, context.SmallCircuit, context.MediumCircuit, context.HouseRoute), FinishAndThaw);
+            };
+            RetryWorldWork();
+        });
+    }
+    internal void Restore(RouteRecord route, SmallCircuitRecord circuit, MediumCircuitRecord medium = null) =>
+        RestoreCore(route, circuit, medium, null);
+    internal void RestoreHouse(LargeSingleRouteRecord route) => RestoreCore(null, null, null, route);
+    private void RestoreCore(RouteRecord route, SmallCircuitRecord circuit, MediumCircuitRecord medium, LargeSingleRouteRecord house)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        if (Busy || Phase != VirtualTransportPhase.Dormant) throw new InvalidOperationException("Transport cannot restore now.");
+        world.Freeze();
+        frozen = true;
+        VirtualTransportToken token;
+        VirtualTransportCheckpoint checkpoint;
+        try
+        {
+            var next = VirtualTransportLedger.Load(ledger.Export());
+            // Reserves a generation before the restoring checkpoint is built, so a retried restore
+            // reuses the recorded value rather than drawing a new one.
+            token = next.BeginRestore(Token(), _ => { }, reserveGeneration?.Invoke());
+            checkpoint = Make(next, route, circuit, medium, house);
+            checkpoint.Encode();
+            validateAuthority?.Invoke(checkpoint.Ledger);
+        }
+        catch { FinishAndThaw(); throw; }
+        Persist(checkpoint, () =>
+        {
+            pendingWorldWork = () =>
+            {
+                var restoredSnapshot = Snapshot();
+                // The restoring checkpoint is already durable here, so a crash during
+                // world.Restore is recovered from the saved phase.
+                try { world.Restore(restoredSnapshot, context); }
+                catch (NativeTransportOccupiedException)
+                {
+                    // Wait for the exterior cabin to clear; the durable restoring phase remains recoverable.
+                    return;
+                }
+                catch
+                {
+                    // A non-occupied failure must roll the entire ride back rather than stalling forever.
+                    pendingWorldWork = () =>
+                    {
+                        world.RemoveFailedRestore(Snapshot());
+                        var cancelled = VirtualTransportLedger.Load(ledger.Export());
+                        cancelled.CancelRestore(token, _ => { });
+                        pendingWorldWork = null;
+                        Persist(Make(cancelled, context.LargeRoute, context.SmallCircuit, context.MediumCircuit, context.HouseRoute), FinishAndThaw);
+                    };
+                    RetryWorldWork();
+                    // Rethrows after queueing the rollback, so the caller still sees the original
+                    // failure while the next retry runs the cancel.
+                    throw;
+                }
+                // Queue booleans/fuel are part of authoritative route records; hold the latch
+                // until the server save path actually writes/flushes the exact restored state.
+                pendingWorldWork = () =>
+                {
+                    // Returns without clearing the step, so each later retry polls again until the
+                    // restored route data is saved.
+                    if (!world.RestoredNativeDataIsSaved(restoredSnapshot)) return;
+                    var finished = VirtualTransportLedger.Load(ledger.Export());
+                    finished.FinishRestore(token, _ => { });
+                    pendingWorldWork = null;
+                    Persist(Make(finished, context.LargeRoute, context.SmallCircuit, context.MediumCircuit, context.HouseRoute), FinishAndThaw);
+                };
+                RetryWorldWork();
+            };
+            RetryWorldWork();
+        });
+    }
+    internal void RetryWorldWork()
+    {
+        // Once disposed, queued world work is dropped; recovery then relies on the last confirmed
+        // checkpoint.
+        if (disposed) return;
+        try { pendingWorldWork?.Invoke(); }
+        catch (NativeTransportOccupiedException)
+        {
+            // Leave the durable latch in place for the next known-safe sequenced tick.
+        }
+    }
+
+    internal void RetrySave()
+    {
+        if (disposed || pendingBytes == null) return;
+        // Registers with the fence once per pending checkpoint; later retries only restage the
+        // same bytes.
+        if (!pendingRegistered) RegisterPending();
+        // A copy is staged, so whatever the stager does with the array cannot alter the bytes that
+        // the confirmation decodes.
+        stageData(Key, (byte[])pendingBytes.Clone());
+    }
+    private VirtualTransportCheckpoint Make(VirtualTransportLedger state, RouteRecord route, SmallCircuitRecord circuit, MediumCircuitRecord medium = null, LargeSingleRouteRecord house = null)
+    {
+        // Once a context is confirmed, every later checkpoint must name the same kind of gondola
+        // system; switching between route, circuit, medium or house kinds throws.
+        if (context is not null && ((context.LargeRoute != null) != (route != null) ||
+                                    (context.SmallCircuit != null) != (circuit != null) ||
+                                    (context.MediumCircuit != null) != (medium != null) ||
+                                    (context.HouseRoute != null) != (house != null)))
+            throw new InvalidOperationException("Transport handover cannot change gondola systems.");
+        return new() { WorldId = fence.WorldId, Ledger = state.Export(), LargeRoute = route, SmallCircuit = circuit, MediumCircuit = medium, HouseRoute = house };
+    }
+    private VirtualCabinSnapshot Snapshot() => VirtualCabinSnapshotCodec.Decode(ledger.Snapshot(id));
+    private VirtualTransportToken Token() => new(id ?? throw new InvalidOperationException("No transport selected."), ledger.Epoch(id));
+    /// <summary>
+    /// Thaw is idempotent, so several finish paths may call it without unbalancing Freeze.
+    /// </summary>
+    private void Thaw() { if (!frozen) return; world.Thaw(); frozen = false; }
+    private void FinishAndThaw()
+    {
+        // Thawing is queued as world work so an occupied failure leaves it for the next retry
+        // instead of losing it.
+        pendingWorldWork = () =>
+        {
+            Thaw();
+            afterThaw?.Invoke();
+            pendingWorldWork = null;
         };
-        internal bool SameAs(Target other) => CabinId == other.CabinId &&
-            EntityId == other.EntityId && Offset == other.Offset &&
-            SegmentId == other.SegmentId && SegmentDistance == other.SegmentDistance;
+        RetryWorldWork();
     }
-    [ProtoMember(1)] public List<Target> Targets { get; set; } = new();
-    [ProtoMember(2)] public int ResumeDirection { get; set; }
-    /// <summary>
-    /// Deep copy; a Target is mutable, so sharing instances would let one layout change another.
-    /// </summary>
-    internal VirtualTransportFleetReturnLayout Copy() => new()
+    private void Persist(VirtualTransportCheckpoint next, Action confirmed)
     {
-        Targets = Targets.Select(t => t.Copy()).ToList(),
-        ResumeDirection = ResumeDirection
-    };
-    /// <summary>
-    /// Comparison depends on order: the same targets in a different order are not the same layout.
-    /// </summary>
-    internal bool SameAs(VirtualTransportFleetReturnLayout other) =>
-        ResumeDirection == other.ResumeDirection &&
-        Targets.Count == other.Targets.Count &&
-        Targets.Zip(other.Targets).All(p => p.First.SameAs(p.Second));
-    internal void Validate()
-    {
-        // ResumeDirection is -1, 0 or 1, where 0 keeps the circuit's current direction when the
-        // layout is applied. Entity and cabin ids must be unique, because Matches and Apply key
-        // dictionaries on them.
-        if (ResumeDirection is < -1 or > 1 || Targets == null ||
-            Targets.Count > 4096 || Targets.Any(t => t == null ||
-            t.EntityId <= 0 || string.IsNullOrWhiteSpace(t.CabinId) ||
-            t.CabinId.Length > 256 || string.IsNullOrWhiteSpace(t.SegmentId) ||
-            t.SegmentId.Length > 1024 || !double.IsFinite(t.Offset) ||
-            t.Offset < 0 || !double.IsFinite(t.SegmentDistance) ||
-            t.SegmentDistance < 0) ||
-            Targets.Select(t => t.EntityId).Distinct().Count() != Targets.Count ||
-            Targets.Select(t => t.CabinId).Distinct(StringComparer.Ordinal).Count() != Targets.Count)
-            throw new InvalidDataException("Invalid returned fleet layout.");
+        // Checks authority again on the exact ledger about to be saved, since the finish steps
+        // skip the earlier check.
+        validateAuthority?.Invoke(next.Ledger);
+        var bytes = next.Encode();
+        pendingBytes = bytes;
+        afterConfirmation = confirmed;
+        // A new checkpoint replaces any earlier one, so the fence must receive the new bytes
+        // rather than a stale registration.
+        pendingRegistered = false;
+        RetrySave();
     }
-    internal void ValidateSource(SmallCircuitRecord source, long removed)
+
+    private void RegisterPending()
     {
-        Validate();
-        var survivors = source.Cabins.Where(c => c.EntityId != removed).ToArray();
-        // The removed cabin must appear exactly once in the source, and the remaining cabins must
-        // match the targets one for one.
-        if (source.Cabins.Count(c => c.EntityId == removed) != 1 ||
-            !Matches(survivors))
-            throw new InvalidDataException("Return layout must preserve every surviving cabin identity.");
-    }
-    internal bool Matches(IEnumerable<SmallCabinRecord> survivors)
-    {
-        var values = survivors.ToArray();
-        // ToDictionary throws on a duplicate EntityId. Validate rules that out before this is
-        // reached through ValidateSource.
-        var identities = Targets.ToDictionary(t => t.EntityId, t => t.CabinId);
-        return values.Length == Targets.Count &&
-            values.Select(c => c.EntityId).Distinct().Count() == values.Length &&
-            values.All(c => identities.TryGetValue(c.EntityId, out var id) && id == c.CabinId);
-    }
-    internal static VirtualTransportFleetReturnLayout Prepare(
-        SmallCircuitRecord source, long removed, SmallCircuitPath path, SmallFleetLayout layout)
-    {
-        var prepared = new VirtualTransportFleetReturnLayout();
-        foreach (var cabin in source.Cabins.Where(c => c.EntityId != removed))
+        var bytes = pendingBytes!;
+        // Only the confirmation callback promotes the staged bytes to ledger and context; until
+        // then the live state is the previous confirmed one.
+        pendingFenceToken = fence.Stage(Key, bytes, () =>
         {
-            // Every surviving cabin must have an entry in layout.Offsets; a missing cabin id
-            // throws KeyNotFoundException here, before ValidateSource runs.
-            var offset = layout.Offsets[cabin.CabinId];
-            // The circuit position is the shared progress plus this cabin's offset, wrapped to the
-            // path length. Example: progress 95 plus offset 10 on a path of length 100 lands at
-            // about 5, assuming Wrap reduces modulo the length.
-            var progress = SmallCircuitRules.Wrap(source.Progress + offset, path.Length);
-            var segment = path.At(progress);
-            prepared.Targets.Add(new Target
+            if (disposed) return;
+            // The fenced save confirms this exact staged generation.
+            pendingFenceToken = 0;
+            var decoded = VirtualTransportCheckpoint.Decode(bytes, fence.WorldId);
+            try { acceptConfirmed?.Invoke(decoded); }
+            catch { pendingRegistered = false; throw; }
+            context = decoded;
+            ledger = VirtualTransportLedger.Load(decoded.Ledger);
+            pendingBytes = null;
+            pendingRegistered = false;
+            // The continuation is cleared before it runs because it may call Persist and install a
+            // new one.
+            var confirmed = afterConfirmation;
+            afterConfirmation = null;
+            confirmed?.Invoke();
+        });
+        pendingRegistered = true;
+    }
+
+    internal void ResumeDormant(byte[] saved)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        if (id != null || Busy) throw new InvalidOperationException("Coordinator already owns a transport.");
+        var checkpoint = VirtualTransportCheckpoint.Decode(saved, fence.WorldId);
+        // Single throws unless the saved ledger holds exactly one entry, so a checkpoint is tied
+        // to one transport.
+        var entry = SerializerUtil.Deserialize<VirtualTransportLedgerSave>(checkpoint.Ledger).Entries.Single();
+        if (entry.Phase != VirtualTransportPhase.Dormant) throw new InvalidOperationException("Checkpoint is not dormant.");
+        acceptConfirmed?.Invoke(checkpoint);
+        ledger = VirtualTransportLedger.Load(checkpoint.Ledger);
+        context = checkpoint;
+        id = entry.Id;
+    }
+
+    internal void ResumeLiveNative(byte[] saved)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        if (id != null || Busy) throw new InvalidOperationException("Coordinator already owns a transport.");
+        var checkpoint = VirtualTransportCheckpoint.Decode(saved, fence.WorldId);
+        var entry = SerializerUtil.Deserialize<VirtualTransportLedgerSave>(checkpoint.Ledger).Entries.Single();
+        if (entry.Phase != VirtualTransportPhase.NativeLive) throw new InvalidOperationException("Checkpoint is not native-live.");
+        acceptConfirmed?.Invoke(checkpoint);
+        ledger = VirtualTransportLedger.Load(checkpoint.Ledger);
+        context = checkpoint;
+        id = entry.Id;
+    }
+
+    /// <summary>Claim a durably unaccounted detaching/restoring checkpoint and keep reconciling its world work.</summary>
+    internal void RecoverInterrupted(byte[] saved)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        if (id != null || Busy) throw new InvalidOperationException("Coordinator already owns a transport.");
+        var checkpoint = VirtualTransportCheckpoint.Decode(saved, fence.WorldId);
+        var recoveredLedger = VirtualTransportLedger.Load(checkpoint.Ledger);
+        var entries = SerializerUtil.Deserialize<VirtualTransportLedgerSave>(checkpoint.Ledger).Entries;
+        var entry = entries.Single();
+        if (entry.Phase != VirtualTransportPhase.Detaching && entry.Phase != VirtualTransportPhase.Restoring)
+            throw new InvalidOperationException("Checkpoint is not an interrupted handover.");
+        acceptConfirmed?.Invoke(checkpoint);
+        context = checkpoint;
+        ledger = recoveredLedger;
+        id = entry.Id;
+        // Recovery redoes the world removal of the interrupted phase; both removals must tolerate
+        // running again after a partial earlier attempt.
+        pendingWorldWork = () =>
+        {
+            if (!frozen)
             {
-                CabinId = cabin.CabinId,
-                EntityId = cabin.EntityId,
-                Offset = offset,
-                SegmentId = segment.Segment.Id,
-                SegmentDistance = segment.Reversed
-                    ? segment.Segment.Length - (progress - segment.Start)
-                    : progress - segment.Start
-            });
-        }
-        // Checks the freshly built layout against its own source before it is persisted.
-        prepared.ValidateSource(source, removed);
-        return prepared;
+                world.Freeze();
+                frozen = true;
+            }
+            if (entry.Phase == VirtualTransportPhase.Detaching) world.Remove(Snapshot());
+            else world.RemoveFailedRestore(Snapshot());
+            var completed = VirtualTransportLedger.Load(ledger.Export());
+            // Uses the saved epoch, so recovery completes only the handover that was recorded, not
+            // a newer one.
+            completed.RecoverInterruptedHandover(new(entry.Id, entry.Epoch), _ => { });
+            pendingWorldWork = null;
+            Persist(Make(completed, context.LargeRoute, context.SmallCircuit, context.MediumCircuit, context.HouseRoute), FinishAndThaw);
+        };
+        RetryWorldWork();
     }
-    internal void Apply(SmallCircuitRecord result)
+
+    public void Dispose()
     {
-        // Identity is checked again at apply time, because the live circuit can have gained or
-        // lost cabins since the layout was prepared.
-        if (!Matches(result.Cabins))
-            throw new InvalidDataException("Fleet identities changed before layout application.");
-        var byId = Targets.ToDictionary(t => t.EntityId);
-        foreach (var cabin in result.Cabins)
+        if (disposed) return;
+        disposed = true;
+        // Withdraws the staged save so a late fence confirmation cannot resurrect a disposed
+        // coordinator's checkpoint.
+        if (id != null && pendingFenceToken != 0) fence.Cancel(Key, pendingFenceToken);
+        pendingBytes = null;
+        pendingWorldWork = null;
+        afterConfirmation = null;
+        try { world.ReleaseForShutdown(); }
+        finally { frozen = false; context = null; ledger = new(); }
+    }
+
+    internal void ReturnDormant(RouteRecord route, SmallCircuitRecord circuit, VirtualTransportFleetReturnLayout fleetLayout = null, MediumCircuitRecord medium = null, LargeSingleRouteRecord house = null)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        // Exactly one route owner is required; for example a route and a house together give a
+        // count of 2 and throw.
+        if ((route != null ? 1 : 0) + (circuit != null ? 1 : 0) + (medium != null ? 1 : 0) + (house != null ? 1 : 0) != 1) throw new InvalidOperationException("Return requires one explicit route owner.");
+        if (Busy || Phase != VirtualTransportPhase.Dormant || world is not IVirtualTransportReturnWorld safe) throw new InvalidOperationException("No settled dormant transport with a safe return adapter.");
+        if (fleetLayout != null && circuit == null) throw new InvalidOperationException("Fleet return requires a small circuit.");
+        world.Freeze();
+        frozen = true;
+        VirtualTransportCheckpoint checkpoint;
+        try
         {
-            var target = byId[cabin.EntityId];
-            cabin.Offset = target.Offset;
-            cabin.SegmentId = target.SegmentId;
-            cabin.SegmentDistance = target.SegmentDistance;
+            // Reserve id space once; retries resend this exact same delivery batch,
+            // so synchronized freeze gameticks cannot allocate a colliding one.
+            var generation = reserveGeneration?.Invoke() ?? NextGeneration;
+            var batch = safe.PrepareReturn(Snapshot(), generation);
+            // The first snapshot entity is taken as the cabin; an empty snapshot throws here and
+            // the world is thawed.
+            if (route != null) batch.Intent = new() { RouteId = route.RouteId, SourceRevision = route.Revision, CabinEntityId = Snapshot().Entities[0].EntityId };
+            else if (circuit != null)
+            {
+                var cabin = circuit.Cabins.Single(c => c.EntityId == Snapshot().Entities[0].EntityId);
+                batch.Intent = new() { Small = true, RouteId = circuit.CircuitId, SourceRevision = circuit.Revision, CabinEntityId = cabin.EntityId, CabinId = cabin.CabinId, FleetLayout = fleetLayout?.Copy() };
+            }
+            else if (medium != null)
+            {
+                var cabin = medium.Cabins.Single(c => c.EntityId == Snapshot().Entities[0].EntityId);
+                batch.Intent = new() { Medium = true, RouteId = medium.CircuitId, SourceRevision = medium.Revision, CabinEntityId = cabin.EntityId, CabinId = cabin.CabinId };
+            }
+            else if (house != null)
+            {
+                // Capture the exact shared the source owns now. The adapter checks it at
+                // publish, and restart recovery may use it only as one content component.
+                batch.Intent = new() { House = true, RouteId = house.Id, SourceRevision = house.Revision,
+                    CabinEntityId = house.Cabin.EntityId, CabinId = house.CabinIdentity.ToString("N") };
+            }
+            var next = VirtualTransportLedger.Load(ledger.Export());
+            next.BeginReturn(Token(), generation, batch, _ => { });
+            checkpoint = Make(next, route, circuit, medium, house);
+            checkpoint.Encode();
+            validateAuthority?.Invoke(checkpoint.Ledger);
         }
-        // The explicit positions replace any pending even respacing, which would otherwise
-        // overwrite them.
-        result.NeedsRedistribution = false;
-        if (ResumeDirection != 0)
+        catch { FinishAndThaw(); throw; }
+        Persist(checkpoint, ContinueReturn);
+    }
+
+    private void ContinueReturn()
+    {
+        var delivery = (IVirtualTransportReturnWorld)world;
+        pendingWorldWork = () =>
         {
-            result.Direction = ResumeDirection;
-            result.LastNonNeutralDirection = ResumeDirection;
-        }
+            if (!frozen) { world.Freeze(); frozen = true; }
+            var token = Token();
+            var batch = ledger.Returns(token.Id);
+            // Publishing may report not yet; the step stays queued and the same batch from the
+            // ledger is resent next tick.
+            if (!delivery.PublishReturn(token, batch)) return;
+            pendingWorldWork = () =>
+            {
+                if (!delivery.ReturnedNativeDataIsSaved(token, batch)) return;
+                var finished = VirtualTransportLedger.Load(ledger.Export());
+                finished.FinishReturn(token, _ => { });
+                pendingWorldWork = null;
+                // Finish is persisted before CompleteReturn, so a restart in the retired phase
+                // skips straight to completion.
+                Persist(Make(finished, context.LargeRoute, context.SmallCircuit,
+                    context.MediumCircuit, context.HouseRoute), CompleteReturn);
+            };
+            RetryWorldWork();
+        };
+        RetryWorldWork();
+    }
+    private void CompleteReturn()
+    {
+        pendingWorldWork = () =>
+        {
+            var token = Token();
+            ((IVirtualTransportReturnWorld)world).CompleteReturn(token, ledger.Returns(token.Id));
+            Thaw();
+            pendingWorldWork = null;
+        };
+        RetryWorldWork();
+    }
+
+    internal void ResumeReturn(byte[] saved)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        if (id != null || Busy || world is not IVirtualTransportReturnWorld) throw new InvalidOperationException("Return recovery requires an unused safe return adapter.");
+        var checkpoint = VirtualTransportCheckpoint.Decode(saved, fence.WorldId);
+        var entry = SerializerUtil.Deserialize<VirtualTransportLedgerSave>(checkpoint.Ledger).Entries.Single();
+        if (entry.Returns is null || entry.Phase is not (VirtualTransportPhase.Returning or VirtualTransportPhase.Retired)) throw new InvalidOperationException("Checkpoint is not a return transaction.");
+        acceptConfirmed?.Invoke(checkpoint);
+        context = checkpoint;
+        ledger = VirtualTransportLedger.Load(checkpoint.Ledger);
+        id = entry.Id;
+        // A retired checkpoint already has its delivery saved, so only the final completion and
+        // thaw remain.
+        if (entry.Phase == VirtualTransportPhase.Retired) CompleteReturn();
+        else ContinueReturn();
     }
 }
