@@ -260,7 +260,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         }
         // Packet id 7658 is shared: the client sends pump requests on it, and the server
         // broadcasts bellows strokes on it with a sequence in the revision field.
-        client.Network.SendEntityPacket(EntityId, 7658,
+        client.Network.SendEntityPacket(EntityId, LargeBellowsWire.Pump,
             LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(CabinIdentity, module, revision)));
     }
     void HandleBellowsPump(IServerPlayer player, byte[] data)
@@ -330,7 +330,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
     {
         if (Api is ICoreClientAPI client && CabinIdentity != Guid.Empty)
         {
-            client.Network.SendEntityPacket(EntityId, 7656,
+            client.Network.SendEntityPacket(EntityId, LargeCabinControlWire.Toggle,
                 LargeCabinControlWire.Encode(new LargeCabinControlRequest(
                     CabinIdentity, WatchedAttributes.GetLong(RouteControlRevisionKey, 0L))));
         }
@@ -410,7 +410,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         // here.
         if (Api is ICoreClientAPI client && CabinIdentity != Guid.Empty && (byte)door <= 10)
         {
-            client.Network.SendEntityPacket(EntityId, 7653,
+            client.Network.SendEntityPacket(EntityId, LargeHouseDoorWire.Toggle,
                 LargeHouseDoorWire.Encode(new LargeHouseDoorRequest(
                     CabinIdentity, door, WatchedAttributes.GetLong("largeDoorRevision", 0L))));
         }
@@ -491,7 +491,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
             // server can reject an edit made on an outdated label.
             if (LargeLabeledChest.Valid(text, dialog.FontSize, module.LabelRevision))
             {
-                client.Network.SendEntityPacket(EntityId, 7663,
+                client.Network.SendEntityPacket(EntityId, LargeChestLabelWire.Edit,
                     LargeChestLabelWire.Encode(new LargeChestLabelCommand(
                         CabinIdentity, module.Id, module.LabelRevision, text, dialog.FontSize)));
             }
@@ -588,7 +588,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         // the last one they played.
         var sequence = WatchedAttributes.GetLong("largeBellowsSequence", 0L) + 1L;
         WatchedAttributes.SetLong("largeBellowsSequence", sequence);
-        server.Network.BroadcastEntityPacket(EntityId, 7658,
+        server.Network.BroadcastEntityPacket(EntityId, LargeBellowsWire.Pump,
             LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(CabinIdentity, module, sequence)));
     }
     void PlayBellowsBreak(LargeHouseCell cell)

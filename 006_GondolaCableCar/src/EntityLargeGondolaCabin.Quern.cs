@@ -66,7 +66,7 @@ public sealed partial class EntityLargeGondolaCabin
             var selection = player.Entity.EntitySelection;
             if (!client.Input.MouseButton.Right)
             {
-                SendQuern(client, 7665, clientQuern);
+                SendQuern(client, LargeQuernWire.Stop, clientQuern);
                 clientQuern = Guid.Empty;
                 return;
             }
@@ -76,14 +76,14 @@ public sealed partial class EntityLargeGondolaCabin
                 !Picking.TryTarget(selection.SelectionBoxIndex, out var module, out _, out _) ||
                 module != clientQuern)
             {
-                SendQuern(client, 7665, clientQuern);
+                SendQuern(client, LargeQuernWire.Stop, clientQuern);
                 clientQuern = Guid.Empty;
                 return;
             }
             if (client.World.ElapsedMilliseconds < nextQuernRequest) return;
             nextQuernRequest = client.World.ElapsedMilliseconds + 200L;
             clientQuernAt = client.World.ElapsedMilliseconds;
-            SendQuern(client, 7664, clientQuern);
+            SendQuern(client, LargeQuernWire.Grind, clientQuern);
             return;
         }
         if (house is null || Api is not ICoreServerAPI || !float.IsFinite(dt) || dt <= 0f ||

@@ -85,7 +85,7 @@ public sealed partial class EntityLargeGondolaCabin
         long revision = layout?.GetLong("revision", -1) ?? -1;
         long visual = layout?.GetLong("visualRevision", 0) ?? 0;
         if (revision >= 0)
-            client.Network.SendEntityPacket(EntityId, 7655,
+            client.Network.SendEntityPacket(EntityId, LargeSeatCushionWire.Change,
                 LargeSeatCushionWire.Encode(new LargeSeatCushionRequest(
                     CabinIdentity, module, revision, visual)));
     }

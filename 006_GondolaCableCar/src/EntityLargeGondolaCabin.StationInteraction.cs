@@ -716,14 +716,14 @@ LargeSingleControlCommandsState.Name(WatchedAttributes.GetInt(RouteDirectionKey)
         // started.
         if (clientQuern != Guid.Empty)
         {
-            SendQuern(client, 7665, clientQuern);
+            SendQuern(client, LargeQuernWire.Stop, clientQuern);
         }
 
         clientQuern = module;
         clientQuernAt = client.World.ElapsedMilliseconds;
         // The next repeat request is due 200 ms after the start.
         nextQuernRequest = clientQuernAt + 200;
-        SendQuern(client, 7664, module);
+        SendQuern(client, LargeQuernWire.Grind, module);
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ public sealed partial class EntityLargeGondolaCabin
         long revision = WatchedAttributes.GetTreeAttribute(PublicLayoutKey)
             ?.GetLong("revision", -1) ?? -1;
         if (revision < 0) return;
-        client.Network.SendEntityPacket(EntityId, 7659,
+        client.Network.SendEntityPacket(EntityId, LargeTableWire.Transfer,
             LargeToolRackWire.Encode(new LargeToolRackRequest(CabinIdentity, module.Id,
                 revision, module.RackRevision, index)));
     }
@@ -72,7 +72,7 @@ public sealed partial class EntityLargeGondolaCabin
         long revision = WatchedAttributes.GetTreeAttribute(PublicLayoutKey)
             ?.GetLong("revision", -1) ?? -1;
         if (revision < 0) return;
-        client.Network.SendEntityPacket(EntityId, 7657,
+        client.Network.SendEntityPacket(EntityId, LargeToolRackWire.Transfer,
             LargeToolRackWire.Encode(new LargeToolRackRequest(CabinIdentity, module.Id,
                 revision, module.RackRevision, slot)));
     }

@@ -16,7 +16,7 @@ public sealed partial class EntityLargeGondolaCabin
         long revision = WatchedAttributes.GetTreeAttribute(PublicLayoutKey)
             ?.GetLong("revision", -1) ?? -1;
         if (revision < 0 || CabinIdentity == Guid.Empty) return;
-        client.Network.SendEntityPacket(EntityId, 7650,
+        client.Network.SendEntityPacket(EntityId, LargeWorkplacePlacementWire.Place,
             LargeWorkplacePlacementWire.Encode(new LargeWorkplacePlacementRequest(
                 CabinIdentity, revision, cell, rotation, upper)));
     }

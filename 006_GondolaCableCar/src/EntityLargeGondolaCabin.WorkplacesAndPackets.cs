@@ -80,7 +80,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         // published.
         long revision = WatchedAttributes.GetTreeAttribute(PublicLayoutKey)?.GetLong("revision", -1L) ?? -1L;
         if (revision < 0) return;
-        client.Network.SendEntityPacket(EntityId, 7651, LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(CabinIdentity, module, revision)));
+        client.Network.SendEntityPacket(EntityId, LargeWorkplacePickupWire.Take, LargeWorkplacePickupWire.Encode(new LargeWorkplacePickupRequest(CabinIdentity, module, revision)));
     }
 
     private void HandleWorkplacePickup(IServerPlayer? player, byte[] data)
@@ -170,7 +170,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         // A fresh view replaces any previous one, so replies meant for an older view fail to
         // apply.
         clientAnvil = new(CabinIdentity, module);
-        client.Network.SendEntityPacket(EntityId, 7620, LargeAnvilWire.Encode(clientAnvil.Inspect()));
+        client.Network.SendEntityPacket(EntityId, LargeAnvilWire.Command, LargeAnvilWire.Encode(clientAnvil.Inspect()));
     }
 
     /// <summary>Uses matching applied revision immediately, or first refreshes the inspected anvil revision.</summary>
@@ -193,7 +193,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         if (Api is not ICoreClientAPI client || clientAnvil is not { } view || !view.TryCommand(action, out LargeAnvilRequest request, x, y, z, recipe)) return false;
         // Only a Take sets this flag; any other action clears it.
         awaitingAnvilTakeReturn = action == LargeAnvilAction.Take;
-        client.Network.SendEntityPacket(EntityId, 7620, LargeAnvilWire.Encode(request));
+        client.Network.SendEntityPacket(EntityId, LargeAnvilWire.Command, LargeAnvilWire.Encode(request));
         return true;
     }
 
@@ -251,7 +251,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         if (pendingWorkplaceRequests.ContainsValue(module)) return;
         Guid request = Guid.NewGuid();
         pendingWorkplaceRequests.Add(request, module);
-        client.Network.SendEntityPacket(EntityId, 7600, LargeWorkshopWire.EncodeOpen(new LargeWorkshopOpenRequest(CabinIdentity, module, request)));
+        client.Network.SendEntityPacket(EntityId, LargeWorkshopWire.Open, LargeWorkshopWire.EncodeOpen(new LargeWorkshopOpenRequest(CabinIdentity, module, request)));
     }
 
     internal bool InteractMouse(EntitySelection selection)
@@ -275,27 +275,27 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         // A locked transport ignores every client packet, including ones meant for the base
         // entity.
         if (VirtualTransportInteractionLocks.IsLocked(this)) return;
-        if (packetid == 7656)
+        if (packetid == LargeCabinControlWire.Toggle)
         {
             HandleCabinControl(player, data);
             return;
         }
-        if (packetid == 7650)
+        if (packetid == LargeWorkplacePlacementWire.Place)
         {
             HandleWorkplacePlacement(player, data);
             return;
         }
-        if (packetid == 7651)
+        if (packetid == LargeWorkplacePickupWire.Take)
         {
             HandleWorkplacePickup(player, data);
             return;
         }
-        if (packetid == 7658)
+        if (packetid == LargeBellowsWire.Pump)
         {
             HandleBellowsPump(player, data);
             return;
         }
-        if (packetid == 7657)
+        if (packetid == LargeToolRackWire.Transfer)
         {
             HandleRackTool(player, data);
             return;
@@ -305,22 +305,22 @@ public sealed partial class EntityLargeGondolaCabin : Entity
             HandleTorchHolder(player, data);
             return;
         }
-        if (packetid == 7663)
+        if (packetid == LargeChestLabelWire.Edit)
         {
             HandleChestLabel(player, data);
             return;
         }
-        if (packetid == 7659)
+        if (packetid == LargeTableWire.Transfer)
         {
             HandleTableItem(player, data);
             return;
         }
-        if (packetid == 7664)
+        if (packetid == LargeQuernWire.Grind)
         {
             HandleQuern(player, data);
             return;
         }
-        if (packetid == 7665)
+        if (packetid == LargeQuernWire.Stop)
         {
             StopQuern(player, data);
             return;
@@ -335,19 +335,19 @@ public sealed partial class EntityLargeGondolaCabin : Entity
             HandleHouseSeat(player, data);
             return;
         }
-        if (packetid == 7655)
+        if (packetid == LargeSeatCushionWire.Change)
         {
             HandleSeatCushion(player, data);
             return;
         }
-        if (packetid == 7653)
+        if (packetid == LargeHouseDoorWire.Toggle)
         {
             HandleHouseDoor(player, data);
             return;
         }
         // Ranged ids are checked after all exact ids, and only 7600–7602 reach the switch below;
         // anything else goes to the base class.
-        if (packetid is >= IgnitionBegin and <= 7642)
+        if (packetid is >= IgnitionBegin and <= IgnitionCancel)
         {
             HandleIgnitionPacket(player, packetid, data);
             return;
@@ -357,12 +357,12 @@ public sealed partial class EntityLargeGondolaCabin : Entity
             HandleForgePacket(player, packetid, data);
             return;
         }
-        if (packetid == 7620)
+        if (packetid == LargeAnvilWire.Command)
         {
             HandleAnvilPacket(player, data);
             return;
         }
-        if (packetid is < 7600 or > 7602)
+        if (packetid is < LargeWorkshopWire.Open or > LargeWorkshopWire.Close)
         {
             base.OnReceivedClientPacket(player, packetid, data);
             return;
@@ -370,7 +370,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         if (Api is not ICoreServerAPI api || house is null || player is null) return;
         switch (packetid)
         {
-            case 7600:
+            case LargeWorkshopWire.Open:
                 if (!LargeWorkshopWire.TryOpen(data, out LargeWorkshopOpenRequest request) || request.Cabin != CabinIdentity) return;
                 var key = (player.PlayerUID, request.Module);
                 if (workshopViewers.TryGetValue(key, out WorkshopViewer existing))
@@ -390,7 +390,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
                 // rethrowing, so no acquisition is left without a viewer entry.
                 try
                 {
-                    api.Network.SendEntityPacket(player, EntityId, 7610, LargeWorkshopWire.EncodeReply(new(request.Request, status, snapshot, cell)));
+                    api.Network.SendEntityPacket(player, EntityId, LargeWorkshopWire.Opened, LargeWorkshopWire.EncodeReply(new(request.Request, status, snapshot, cell)));
                     if (snapshot is not null) workshopViewers.Add(key, new(player, request.Request, request.Module, snapshot.Session));
                 }
                 catch
@@ -400,7 +400,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
                 }
 
                 break;
-            case 7601:
+            case LargeWorkshopWire.Command:
                 if (!LargeWorkshopWire.TryCommand(data, out LargeWorkshopClientCommand command) || command.Address.Cabin != CabinIdentity) return;
                 // Returns and updates are sent only when the command was handled and a viewer
                 // entry exists for this player and module.
@@ -413,7 +413,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
                 }
 
                 break;
-            case 7602:
+            case LargeWorkshopWire.Close:
                 if (!LargeWorkshopWire.TryClose(data, out LargeWorkshopClientAddress address) || address.Cabin != CabinIdentity) return;
                 house.Sessions.Close(CabinIdentity, address.Module, player, address.Session);
                 // The viewer entry is removed only when it belongs to this player instance and the
@@ -443,7 +443,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
             {
                 house.Sessions.Close(CabinIdentity, viewer.Module, viewer.Player, viewer.Session);
                 workshopViewers.Remove((viewer.Player.PlayerUID, viewer.Module));
-                if (api.World.PlayerByUid(viewer.Player.PlayerUID) == viewer.Player) api.Network.SendEntityPacket(viewer.Player, EntityId, 7602, LargeWorkshopWire.EncodeClose(new(CabinIdentity, viewer.Module, viewer.Session)));
+                if (api.World.PlayerByUid(viewer.Player.PlayerUID) == viewer.Player) api.Network.SendEntityPacket(viewer.Player, EntityId, LargeWorkshopWire.Close, LargeWorkshopWire.EncodeClose(new(CabinIdentity, viewer.Module, viewer.Session)));
                 continue;
             }
             SendWorkshopUpdates(api, viewer);
@@ -457,12 +457,12 @@ public sealed partial class EntityLargeGondolaCabin : Entity
         // the stored revision advances only after a send.
         if (house.Sessions.TryReadInventory(CabinIdentity, viewer.Module, viewer.Player, viewer.Session, viewer.Items, out LargeWorkshopInventorySnapshot items))
         {
-            api.Network.SendEntityPacket(viewer.Player, EntityId, 7611, LargeWorkshopWire.EncodeInventory(items));
+            api.Network.SendEntityPacket(viewer.Player, EntityId, LargeWorkshopWire.Inventory, LargeWorkshopWire.EncodeInventory(items));
             viewer.Items = items.Revision;
         }
         if (house.Sessions.TryReadDialogValues(CabinIdentity, viewer.Module, viewer.Player, viewer.Session, viewer.Progress, out long revision, out TreeAttribute progress))
         {
-            api.Network.SendEntityPacket(viewer.Player, EntityId, 7612, LargeWorkshopWire.EncodeProgress(new(new(CabinIdentity, viewer.Module, viewer.Session), revision, progress)));
+            api.Network.SendEntityPacket(viewer.Player, EntityId, LargeWorkshopWire.Progress, LargeWorkshopWire.EncodeProgress(new(new(CabinIdentity, viewer.Module, viewer.Session), revision, progress)));
             viewer.Progress = revision;
         }
     }
@@ -476,7 +476,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Reliability", "CA2000:Dispose objects before losing scope", Justification = "Owned by the elastic manager.")]
     public override void OnReceivedServerPacket(int packetid, byte[] data)
     {
-        if (packetid == 7658)
+        if (packetid == LargeBellowsWire.Pump)
         {
             ReadBellowsStroke(data);
             return;
@@ -486,7 +486,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
             ReadForgeState(data);
             return;
         }
-        if (packetid == 7621)
+        if (packetid == LargeAnvilWire.State)
         {
             // The reply is ignored unless it applies to the current view; pending state is
             // consumed only after a successful apply.
@@ -519,11 +519,11 @@ public sealed partial class EntityLargeGondolaCabin : Entity
             RefreshAnvilRecipes(clientAnvilApi);
             return;
         }
-        if (packetid is 7602 or >= 7610 and <= 7612)
+        if (packetid is LargeWorkshopWire.Close or >= LargeWorkshopWire.Opened and <= LargeWorkshopWire.Progress)
         {
             ICoreAPI api = Api!;
             if (api is not ICoreClientAPI client) return;
-            if (packetid == 7602)
+            if (packetid == LargeWorkshopWire.Close)
             {
                 if (LargeWorkshopWire.TryClose(data, out LargeWorkshopClientAddress closeAddress) && clientWorkplaces.TryGetValue(closeAddress.Module, out ILargeInventoryClientSession? closed) && closed.Address == closeAddress)
                 {
@@ -532,12 +532,12 @@ public sealed partial class EntityLargeGondolaCabin : Entity
                 }
                 return;
             }
-            if (packetid == 7611)
+            if (packetid == LargeWorkshopWire.Inventory)
             {
                 if (LargeWorkshopWire.TryInventory(data, out LargeWorkshopInventorySnapshot inventory) && clientWorkplaces.TryGetValue(inventory.Address.Module, out ILargeInventoryClientSession? open)) open.ApplyInventory(inventory);
                 return;
             }
-            if (packetid == 7612)
+            if (packetid == LargeWorkshopWire.Progress)
             {
                 if (LargeWorkshopWire.TryProgress(data, out LargeWorkshopProgress progress) && clientWorkplaces.TryGetValue(progress.Address.Module, out ILargeInventoryClientSession? open)) open.ApplyProgress(progress.Address, progress.Revision, progress.Values);
                 return;
@@ -591,11 +591,11 @@ public sealed partial class EntityLargeGondolaCabin : Entity
 
     private void SendWorkshop(LargeWorkshopClientCommand command)
     {
-        if (Api is ICoreClientAPI client) client.Network.SendEntityPacket(EntityId, 7601, LargeWorkshopWire.EncodeCommand(command));
+        if (Api is ICoreClientAPI client) client.Network.SendEntityPacket(EntityId, LargeWorkshopWire.Command, LargeWorkshopWire.EncodeCommand(command));
     }
 
     private void SendClose(LargeWorkshopClientAddress address)
     {
-        if (Api is ICoreClientAPI client) client.Network.SendEntityPacket(EntityId, 7602, LargeWorkshopWire.EncodeClose(address));
+        if (Api is ICoreClientAPI client) client.Network.SendEntityPacket(EntityId, LargeWorkshopWire.Close, LargeWorkshopWire.EncodeClose(address));
     }
 }

@@ -438,7 +438,7 @@ namespace GondolaCableCar
             // A reply carrying the authoritative revision and state is sent even for rejected
             // actions, so the client can resynchronise.
             if (house.Furnishings.TryGet(request.Module, out LargeHouseModule module))
-                server.Network.SendEntityPacket(player, EntityId, 7621,
+                server.Network.SendEntityPacket(player, EntityId, LargeAnvilWire.State,
                     LargeAnvilWire.EncodeReply(new LargeAnvilReply(CabinIdentity, module.Id,
                         module.StateRevision, accepted, module.State)));
         }
