@@ -117,7 +117,7 @@ internal static class ConstructionPlanning
             var state = GondolaCableCarModSystem.For(actor.World)?.ConstructionSites?.Find(selection.NodeId);
             return Available(state) ? state : null;
         }
-        var site = Read(((TreeAttribute)actor.WatchedAttributes).GetTreeAttribute("gondolacablecarPlanner")?.GetTreeAttribute(SnapshotKey));
+        var site = Read(actor.WatchedAttributes.GetTreeAttribute("gondolacablecarPlanner")?.GetTreeAttribute(SnapshotKey));
         // A snapshot left from an earlier selection is ignored if its id differs.
         return site?.SiteId == selection.NodeId ? site : null;
     }
@@ -148,7 +148,7 @@ internal static class ConstructionPlanning
             return Neighborhood(selected, GondolaCableCarModSystem.For(actor.World).ConstructionSites.Snapshot())
                 .Prepend(selected).ToArray();
         }
-        var tree = ((TreeAttribute)actor.WatchedAttributes).GetTreeAttribute("gondolacablecarPlanner")?.GetTreeAttribute(ContextKey);
+        var tree = actor.WatchedAttributes.GetTreeAttribute("gondolacablecarPlanner")?.GetTreeAttribute(ContextKey);
         var sites = new System.Collections.Generic.List<ConstructionSiteState>();
         // Matches the 16 context slots written by WriteSelection; missing or invalid slots are
         // skipped.
@@ -201,7 +201,7 @@ internal static class ConstructionPlanning
     internal static void WriteSelection(EntityAgent actor, ConstructionSiteState site)
     {
         GondolaUtil.WritePlannerSelection(actor, new PlannerSelection(RoutePrefix + site.SiteId, site.SiteId, site.Revision));
-        var attributes = ((TreeAttribute)actor.WatchedAttributes).GetTreeAttribute("gondolacablecarPlanner");
+        var attributes = actor.WatchedAttributes.GetTreeAttribute("gondolacablecarPlanner");
         attributes[SnapshotKey] = Write(site);
         if (actor.World.Side == EnumAppSide.Server)
         {
@@ -244,7 +244,7 @@ internal sealed class ConstructionPlanningPreview
     {
         var selection = GondolaUtil.ReadPlannerSelection(actor);
         var tree = ConstructionPlanning.IsSite(selection)
-            ? ((TreeAttribute)actor.WatchedAttributes).GetTreeAttribute("gondolacablecarPlanner") : null;
+            ? actor.WatchedAttributes.GetTreeAttribute("gondolacablecarPlanner") : null;
         return RefreshSelection(tree, selection, () => ConstructionPlanning.Context(actor));
     }
 

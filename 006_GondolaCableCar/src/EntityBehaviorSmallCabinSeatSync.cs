@@ -29,7 +29,7 @@ public sealed class EntityBehaviorSmallCabinSeatSync : EntityBehavior
     private void Align()
     {
         if (entity is not EntitySmallGondolaCabin cabin || entity.GetBehavior<EntityBehaviorSeatable>() is not { } seatable ||
-            ((TreeAttribute)entity.WatchedAttributes).GetTreeAttribute("seatdata") is not { } seatdata) return;
+            entity.WatchedAttributes.GetTreeAttribute("seatdata") is not { } seatdata) return;
         // No seat data means no seats at all.
         if (seatdata.Count == 0) seatable.Seats = Array.Empty<IMountableSeat>();
         else if (seatdata.Count != 1 || seatdata.GetTreeAttribute("s0")?.GetString("seatid") != "attachableseat-0") return;

@@ -20,7 +20,7 @@ namespace GondolaCableCar
             // The layout is compared by reference: a new placements list counts as a layout change
             // and rebuilds the published tree, dropping the modules of pieces that are gone.
             bool renew = !ReferenceEquals(placements, publishedFirepitLayout);
-            var tree = ((TreeAttribute)WatchedAttributes).GetTreeAttribute(PublicFirepitsKey);
+            var tree = WatchedAttributes.GetTreeAttribute(PublicFirepitsKey);
             if (renew)
             {
                 bool wanted = false;
@@ -90,7 +90,7 @@ namespace GondolaCableCar
             get
             {
                 var placements = PublicHouseLayout;
-                var tree = ((TreeAttribute)WatchedAttributes).GetTreeAttribute(PublicFirepitsKey);
+                var tree = WatchedAttributes.GetTreeAttribute(PublicFirepitsKey);
                 long revision = tree?.GetLong("revision", -1L) ?? -1L;
                 if (ReferenceEquals(readFirepitLayout, placements) &&
                     ReferenceEquals(readFirepitTree, tree) &&
@@ -144,13 +144,13 @@ namespace GondolaCableCar
 
         internal IReadOnlyList<LargeBloomeryVisual> DisplayedBloomeries
             => (displayedBloomeries ??= new LargeBloomeryDisplayView())
-                .Read(PublicHouseLayout, ((TreeAttribute)WatchedAttributes).GetTreeAttribute(PublicForgesKey));
+                .Read(PublicHouseLayout, WatchedAttributes.GetTreeAttribute(PublicForgesKey));
 
         internal IEnumerable<(LargeHouseModulePlacement Placement, ITreeAttribute Body)> DisplayedUtilities
         {
             get
             {
-                var modules = ((TreeAttribute)WatchedAttributes).GetTreeAttribute(PublicForgesKey)?
+                var modules = WatchedAttributes.GetTreeAttribute(PublicForgesKey)?
                     .GetTreeAttribute("modules");
                 if (modules is null)
                     yield break;
@@ -166,7 +166,7 @@ namespace GondolaCableCar
 
         private IReadOnlyList<ItemStack> BloomeryContents(Guid id)
         {
-            var modules = ((TreeAttribute)WatchedAttributes).GetTreeAttribute(PublicForgesKey)?
+            var modules = WatchedAttributes.GetTreeAttribute(PublicForgesKey)?
                 .GetTreeAttribute("modules");
             var body = modules?.GetTreeAttribute(id.ToString("N"));
             long revision = body?.GetLong("revision", -1L) ?? -1L;
@@ -189,7 +189,7 @@ namespace GondolaCableCar
         internal IReadOnlyList<LargeForgeVisual> DisplayedForges
             => (displayedForges ??= new LargeForgeDisplayView())
                 .Read(Api, PublicHouseLayout,
-                    ((TreeAttribute)WatchedAttributes).GetTreeAttribute(PublicForgesKey));
+                    WatchedAttributes.GetTreeAttribute(PublicForgesKey));
 
         private void AdvanceForgeDisplay(float seconds)
         {
@@ -213,7 +213,7 @@ namespace GondolaCableCar
             PublishFirepitDisplay();
             var placements = house.Furnishings.Placements;
             bool renew = !ReferenceEquals(placements, publishedForgeLayout);
-            var tree = ((TreeAttribute)WatchedAttributes).GetTreeAttribute(PublicForgesKey);
+            var tree = WatchedAttributes.GetTreeAttribute(PublicForgesKey);
             // Unlike firepits, the forge tree is always created, even with no forge-type module,
             // because utility and crate displays are also published here.
             if (renew || tree is null)

@@ -15,7 +15,7 @@ public sealed partial class EntityLargeGondolaCabin
     /// Pivot ranges from 10.75 to 11.75; an extension of 0.4 gives 11.15.
     /// </summary>
     internal double RenderSuspensionPivot =>
-        10.75 + Math.Clamp(((TreeAttribute)WatchedAttributes)
+        10.75 + Math.Clamp(WatchedAttributes
             .GetDouble("largeGripExtension"), 0d, 1d);
 
     internal LargeCabinSway.Angle RenderSwing

@@ -173,13 +173,13 @@ internal static class GondolaCabinModules
     internal static void MigrateWinterHolders(EntityGondolaCabin cabin)
     {
         if (cabin.Api.Side != EnumAppSide.Server || !IsUniversal(cabin) ||
-            ((TreeAttribute)cabin.WatchedAttributes).GetBool("gondolaWinterHoldersMigrated")) return;
+            cabin.WatchedAttributes.GetBool("gondolaWinterHoldersMigrated")) return;
         var inv = Inventory(cabin);
         // Older inventories that are too small have no holder slots to fill.
         if (inv is null || inv.Count < SlotCodes.Length) return;
         if (!GrantLegacyWinterHolders(inv, i => cabin.Api.World.GetItem(new AssetLocation("gondolacablecar", WinterHolderItems[i] + "-iron")) is { } item ? new ItemStack(item) : null,
                 slot => slot.MarkDirty())) return;
-        ((TreeAttribute)cabin.WatchedAttributes).SetBool("gondolaWinterHoldersMigrated", true);
+        cabin.WatchedAttributes.SetBool("gondolaWinterHoldersMigrated", true);
         cabin.WatchedAttributes.MarkPathDirty("gondolaWinterHoldersMigrated");
     }
 
@@ -762,7 +762,7 @@ internal static class GondolaCabinModules
             slot.MarkDirty();
         }
 
-        ((TreeAttribute)cabin.WatchedAttributes).SetInt(SchemaAttribute, SchemaVersion);
+        cabin.WatchedAttributes.SetInt(SchemaAttribute, SchemaVersion);
         cabin.WatchedAttributes.MarkPathDirty(SchemaAttribute);
         reason = string.Empty;
         return true;

@@ -79,7 +79,7 @@ internal sealed class LargeCabinWorkplaceRenderer : IRenderer
     private void UpdateUtilities()
     {
         IReadOnlyList<LargeHouseModulePlacement> layout = cabin.PublicHouseLayout;
-        ITreeAttribute display = ((TreeAttribute)cabin.WatchedAttributes).GetTreeAttribute("largeForgeDisplay");
+        ITreeAttribute display = cabin.WatchedAttributes.GetTreeAttribute("largeForgeDisplay");
         long revision = display?.GetLong("revision", -1) ?? -1;
         // Layout and display tree are compared by reference and the revision by value, so a change
         // to values inside the same tree is only picked up when the revision number changes.

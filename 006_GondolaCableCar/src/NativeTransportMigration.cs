@@ -41,7 +41,7 @@ static class NativeTransportMigration {
         // uniqueness check.
         var ids = new HashSet<long> { cabinId };
         var supportedSeats = new HashSet<string>(StringComparer.Ordinal);
-        var seats = ((TreeAttribute)cabin.WatchedAttributes).GetTreeAttribute("seatdata");
+        var seats = cabin.WatchedAttributes.GetTreeAttribute("seatdata");
         // Large cabins are accepted only with an identity and with every seat empty; any occupied
         // seat or malformed seat entry rejects the whole cabin.
         if (cabin is EntityLargeGondolaCabin large && (large.CabinIdentity == Guid.Empty ||
@@ -67,7 +67,7 @@ static class NativeTransportMigration {
                 animal is EntityPlayer || !GondolaAnimalTransport.IsSupportedAnimalCode(animal.Code) ||
                 animal.Pos.Dimension != snapshot.Dimension) throw new InvalidDataException(
                 "Saved passenger is not a supported animal in the cabin dimension.");
-            var mount = ((TreeAttribute)animal.WatchedAttributes).GetTreeAttribute("mountedOn");
+            var mount = animal.WatchedAttributes.GetTreeAttribute("mountedOn");
             // Both directions must agree: the animal's mountedOn must name this cabin and this
             // exact post, otherwise native data is kept untouched.
             if (!(mount?["entityIdMount"] is LongAttribute mounted &&

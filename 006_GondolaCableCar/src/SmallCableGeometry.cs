@@ -95,7 +95,7 @@ internal static class SmallCableInteraction
         var world = player.World;
         var blockEntity = world.BlockAccessor.GetBlockEntity(pos) as BlockEntitySmallStructure;
         var selection = GondolaUtil.ReadSpoolSelection(player);
-        var selectedMarker = ((TreeAttribute)player.WatchedAttributes).GetTreeAttribute("gondolacablecarSpool");
+        var selectedMarker = player.WatchedAttributes.GetTreeAttribute("gondolacablecarSpool");
         // A selection counts as small only when the spool marker has system set to 1.
         bool selectedSmall = selection.IsSet && selectedMarker?.GetInt("system", 0) == 1;
         // Returning false lets other handling take clicks that involve neither a small structure
@@ -124,7 +124,7 @@ internal static class SmallCableInteraction
                 new CableSpoolSelection(circuit?.CircuitId ?? blockEntity.CircuitId, blockEntity.Structure.Id, circuit?.Revision ?? 0));
             // WriteSpoolSelection is expected to have created this tree; the port and system flag
             // go on top and are synced with MarkPathDirty.
-            var marker = ((TreeAttribute)player.WatchedAttributes).GetTreeAttribute("gondolacablecarSpool")!;
+            var marker = player.WatchedAttributes.GetTreeAttribute("gondolacablecarSpool")!;
             marker.SetInt("system", 1);
             marker.SetString("port", port);
             player.WatchedAttributes.MarkPathDirty("gondolacablecarSpool");

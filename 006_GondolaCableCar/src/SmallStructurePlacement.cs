@@ -24,7 +24,7 @@ internal static class SmallStructurePlacement
     internal static void Select(EntityAgent actor, string circuitId, string nodeId,
         SmallStructureRecord structure = null) {
         GondolaUtil.WritePlannerSelection(actor, new PlannerSelection(circuitId, nodeId, 0));
-        ITreeAttribute attributes = ((TreeAttribute)actor.WatchedAttributes).GetTreeAttribute("gondolacablecarPlanner");
+        ITreeAttribute attributes = actor.WatchedAttributes.GetTreeAttribute("gondolacablecarPlanner");
         attributes.SetInt("system", 1);
         if (structure != null) {
             attributes.SetInt("x", structure.X);

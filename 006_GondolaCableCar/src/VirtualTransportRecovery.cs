@@ -59,7 +59,7 @@ internal sealed class VirtualTransportRecoveryPlan {
             return PrepareHouse(source, house, world, houseApi, creative);
         bool small = entity is EntitySmallGondolaCabin; if (!small && entity is not EntityGondolaCabin) throw new InvalidDataException("Saved recovery source is not a gondola.");
         string finish = Variant(entity.Code, small);
-        InventoryGeneric modules = ReadInventory(((TreeAttribute)entity.WatchedAttributes).GetTreeAttribute("wearablesInv"), world);
+        InventoryGeneric modules = ReadInventory(entity.WatchedAttributes.GetTreeAttribute("wearablesInv"), world);
         var drops = new List<ItemStack>();
         if (!creative) {
             // Resolving the cabin item before collecting any module means an unavailable item
