@@ -338,7 +338,7 @@ public sealed class BlockEntityCableNode : BlockEntity
         if (kind != GondolaNodeKind.Station || Api?.Side != EnumAppSide.Server ||
             structureStyle == GondolaStructureStyle.Ceiling) return;
         // With no route registered, the lever is built in the Stop position.
-        GondolaGearDirection direction = (GondolaGearDirection?)
+        GondolaGearDirection direction =
             ModSystem?.RouteManager?.GetRoute(routeId)?.Cabin.Direction
             ?? GondolaGearDirection.Neutral;
         BlockPos lever = GondolaUtil.AddOffset(StructureOrigin,

@@ -293,7 +293,7 @@ public sealed class BlockSmallStructure : BlockGondolaStructure
             // the server starts placement.
             return true;
         }
-        return ItemCableSpool.IsHeldBy(player) && ItemCableSpool.HandleSelection((EntityAgent)player.Entity, selection.Position, selection);
+        return ItemCableSpool.IsHeldBy(player) && ItemCableSpool.HandleSelection(player.Entity, selection.Position, selection);
     }
     public override void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
     {

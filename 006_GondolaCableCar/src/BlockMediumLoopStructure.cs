@@ -11,7 +11,7 @@ public sealed class BlockMediumLoopStructure:BlockGondolaStructure
     {
         // While the route planner is held, interaction is left to that item; a held cable spool
         // handles the selection itself.
-        if(ItemRoutePlanner.IsHeldBy(player))return false;if(ItemCableSpool.IsHeldBy(player))return ItemCableSpool.HandleSelection((EntityAgent)player.Entity,selection.Position,selection);
+        if(ItemRoutePlanner.IsHeldBy(player))return false;if(ItemCableSpool.IsHeldBy(player))return ItemCableSpool.HandleSelection(player.Entity,selection.Position,selection);
         return RollerInteraction.TryExchange(world,player,selection)||MediumLoopControl.Interact(world,player,selection);
     }
     public override string GetPlacedBlockInfo(IWorldAccessor world,BlockPos pos,IPlayer player)=>base.GetPlacedBlockInfo(world,pos,player)+RollerInteraction.Info(world,pos,player);

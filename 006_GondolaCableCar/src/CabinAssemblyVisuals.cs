@@ -35,10 +35,10 @@ internal sealed class CabinAssemblyVisuals : IDisposable
                 Shape completed = Pass(shape, textures.Glass, true);
                 if (persistent.Elements.Length > 0)
                     Add(new LargeStructureRenderer(api, anchor, anchor, "cabin-assembly-" + site.SiteId,
-                        (float)(-site.Heading * 45), null, null, false, persistent, block, textures));
+                        -site.Heading * 45, null, null, false, persistent, block, textures));
                 if (completed.Elements.Length > 0)
                     Add(new LargeStructureRenderer(api, anchor, anchor, "cabin-assembly-glass-" + site.SiteId,
-                        (float)(-site.Heading * 45), null, null, false, completed, block, textures, true));
+                        -site.Heading * 45, null, null, false, completed, block, textures, true));
             }
             // The marker and outline are shown only while there is no refund.
             if (site.Refund == null)

@@ -138,7 +138,7 @@ internal sealed class CableExtruderRenderer : IRenderer {
         var drumAngle = pose.Drum;
         var guideOffset = pose.Guide;
         var fillStage = CableExtruderMotion.FillStage(fill);
-        var hasIron = CableExtruderProcess.IsIron(((BlockEntityContainer)owner).Inventory[0].Itemstack);
+        var hasIron = CableExtruderProcess.IsIron(owner.Inventory[0].Itemstack);
         for (var part = 0; part < meshes.Parts.Length; ++part) {
             // Each part begins again from the block placement; the following branches add its
             // local motion about its own axis.
@@ -157,7 +157,7 @@ internal sealed class CableExtruderRenderer : IRenderer {
             } else if (part == 7) {
                 if (!hasIron) continue;
                 // Draws at most two ingots, one per ingot the cycle consumes.
-                for (var index = 0; index < Math.Min(2, ((BlockEntityContainer)owner).Inventory[0].StackSize); ++index) {
+                for (var index = 0; index < Math.Min(2, owner.Inventory[0].StackSize); ++index) {
                     var ingot = CableExtruderMotion.Ingot(progress, index);
                     if (ingot.height <= .0001f) continue;
                     PlacementMatrix(matrix, (float)distanceX, (float)distanceY, (float)distanceZ, turn)

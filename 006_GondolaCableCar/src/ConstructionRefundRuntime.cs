@@ -374,9 +374,9 @@ namespace GondolaCableCar
                 const int Size = 32;
                 NativeTransportChunkAddress[] addresses = entities
                     .Select(e => new NativeTransportChunkAddress(
-                        (int)Math.Floor(e.Pos.X / (double)Size),
-                        (int)Math.Floor(e.Pos.Y / (double)Size),
-                        (int)Math.Floor(e.Pos.Z / (double)Size),
+                        (int)Math.Floor(e.Pos.X / Size),
+                        (int)Math.Floor(e.Pos.Y / Size),
+                        (int)Math.Floor(e.Pos.Z / Size),
                         e.Pos.Dimension))
                     .Distinct().ToArray();
                 VirtualTransportReturnBatch batch = site.Refund.Batch;

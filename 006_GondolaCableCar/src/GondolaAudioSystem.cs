@@ -1131,7 +1131,7 @@ namespace GondolaCableCar
             }
             var listener = api.World.Player.Entity.Pos;
             var center = CellFor(listener.XYZ, listener.Dimension);
-            int radius = (int)Math.Ceiling((double)StationRange / CabinRange);
+            int radius = (int)Math.Ceiling(StationRange / CabinRange);
             var visualPaths = new Dictionary<string, Vec3d[]>(StringComparer.Ordinal);
             for (int x = center.X - radius; x <= center.X + radius; x++)
                 for (int z = center.Z - radius; z <= center.Z + radius; z++)
@@ -1311,7 +1311,7 @@ namespace GondolaCableCar
             }
             var listener = api.World.Player.Entity.Pos;
             var center = CellFor(listener.XYZ, listener.Dimension);
-            int radius = (int)Math.Ceiling((double)StationRange / CabinRange);
+            int radius = (int)Math.Ceiling(StationRange / CabinRange);
             for (int x = center.X - radius; x <= center.X + radius; x++)
                 for (int z = center.Z - radius; z <= center.Z + radius; z++)
                     if (!smallAudioCells.TryGetValue(

@@ -43,7 +43,7 @@ public sealed class BlockCableNode : BlockGondolaStructure
         }
         if (ItemCableSpool.IsHeldBy(byPlayer))
             return ItemCableSpool.HandleSelection(
-                (EntityAgent)byPlayer.Entity, blockSel.Position, blockSel
+                byPlayer.Entity, blockSel.Position, blockSel
             );
         // The return value is discarded, and the click always reports unhandled here.
         GondolaUtil.ResolveCableNode(world, blockSel.Position);
@@ -117,7 +117,7 @@ public sealed class BlockStationPowerPort : BlockGondolaPower
         if (ItemCableSpool.IsHeldBy(byPlayer))
         {
             return ItemCableSpool.HandleSelection(
-                (EntityAgent)byPlayer.Entity, blockSel.Position, blockSel);
+                byPlayer.Entity, blockSel.Position, blockSel);
         }
         return world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityStationPowerPort;
     }
@@ -169,7 +169,7 @@ public sealed class BlockTowerNode : BlockGondolaStructure
             return false;
         }
         return ItemCableSpool.IsHeldBy(byPlayer) && ItemCableSpool.HandleSelection(
-            (EntityAgent)byPlayer.Entity, blockSel.Position, blockSel);
+            byPlayer.Entity, blockSel.Position, blockSel);
     }
 
     public override void OnBlockBroken(
@@ -289,7 +289,7 @@ public sealed class BlockStationControlLever : BlockGondolaStructure
         if (ItemCableSpool.IsHeldBy(byPlayer))
         {
             return ItemCableSpool.HandleSelection(
-                (EntityAgent)byPlayer.Entity, blockSel.Position, blockSel);
+                byPlayer.Entity, blockSel.Position, blockSel);
         }
         if (world.BlockAccessor.GetBlockEntity(blockSel.Position)
             is not BlockEntityStructurePart { MasterPosition: var masterPos }
@@ -425,7 +425,7 @@ public class BlockStructurePart : BlockGondolaStructure
             return false;
         }
         return ItemCableSpool.IsHeldBy(byPlayer) && ItemCableSpool.HandleSelection(
-            (EntityAgent)byPlayer.Entity, blockSel.Position, blockSel);
+            byPlayer.Entity, blockSel.Position, blockSel);
     }
 
     public override void OnBlockBroken(

@@ -24,7 +24,7 @@ internal sealed class LargeSingleNativeCompletion : IConstructionCompletionEffec
         // Fails before any route lookup unless the world is writable, the profile is a large
         // station, the site data is valid, no refund is pending and the player is in the site's
         // dimension.
-        if (world?.Writable != true || !LargeSingleConstructionAssembly.TryKind(site.ProfileCode, out LargeSingleStructureKind kind) || !CompletedConstructionData.Valid(site) || site.Refund is not null || ((Entity)player.Entity).Pos.Dimension != site.Dimension) return false;
+        if (world?.Writable != true || !LargeSingleConstructionAssembly.TryKind(site.ProfileCode, out LargeSingleStructureKind kind) || !CompletedConstructionData.Valid(site) || site.Refund is not null || player.Entity.Pos.Dimension != site.Dimension) return false;
         routeId = world.RouteFor(site);
         ConstructionSiteState candidate;
         // A missing persisted owner never mints a new route.

@@ -239,7 +239,7 @@ namespace GondolaCableCar
             if (Selection(owner, structure.Id) is not { } selected)
                 return true;
             GondolaUtil.WritePlannerSelection(actor, selected);
-            actor.WatchedAttributes.GetTreeAttribute("gondolacablecarPlanner")?.SetInt("system", (int)PlannerSystem.Medium);
+            actor.WatchedAttributes.GetTreeAttribute("gondolacablecarPlanner")?.SetInt("system", PlannerSystem.Medium);
             actor.WatchedAttributes.MarkPathDirty("gondolacablecarPlanner");
             RoutePlannerDurability.ChargeSelection(actor, structure.Id);
             // Only the first eight characters of the id are shown, or the whole id if shorter.

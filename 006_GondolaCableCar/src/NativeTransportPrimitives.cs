@@ -407,7 +407,7 @@ namespace GondolaCableCar
                 // Every non-item must be an unmounted, non-player agent; anything else fails the
                 // match.
                 if (restored is not EntityAgent restoredAgent || restoredAgent is EntityPlayer
-                    || (restoredAgent as EntityAgent)?.MountedOn is not null
+                    || restoredAgent.MountedOn is not null
                     || restoredAgent.WatchedAttributes.HasAttribute("mountedOn")) return false;
             }
             // An empty batch matches vacuously.

@@ -108,7 +108,7 @@ internal static class StructureBreakDecal
 		// faces back at their place relative to the broken block.
 		result.Translate(origin.X - pos.X, origin.Y - pos.Y, origin.Z - pos.Z);
 		model = result.Clone();
-		var uv = ((ITextureAtlasAPI)api.BlockTextureAtlas).UnknownTexturePosition;
+		var uv = api.BlockTextureAtlas.UnknownTexturePosition;
 		// The model copy points every vertex at the centre of the unknown texture, so it carries
 		// shape only and no visible texture detail.
 		for (var i = 0; i < model.VerticesCount; i++) { model.Uv[i * 2] = (uv.x1 + uv.x2) * .5f; model.Uv[i * 2 + 1] = (uv.y1 + uv.y2) * .5f; }

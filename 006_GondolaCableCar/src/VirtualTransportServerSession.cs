@@ -410,7 +410,7 @@ internal sealed class VirtualTransportServerSession : IDisposable, IVirtualTrans
         var probe = new NativeTransportPersistenceProbe(
             (chunks, callback) => Reader.Read(chunks, callback), Reader.Cancel,
             name => api.World.ClassRegistry.CreateEntity(name),
-            error => ((ICoreAPI)api).Logger.Error("[GondolaCableCar] Native transport proof {0}: {1}", id, error),
+            error => api.Logger.Error("[GondolaCableCar] Native transport proof {0}: {1}", id, error),
             api.World.RemappedEntities);
         NativeTransportHandoverWorld? adapter = null;
         // While Live or unphased, membership is the cabin plus its seated passengers. If the cabin
