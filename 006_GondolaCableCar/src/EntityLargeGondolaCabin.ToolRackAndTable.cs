@@ -32,14 +32,14 @@ public sealed partial class EntityLargeGondolaCabin
         var position = WorkplacePosition(placement.Cell, false);
         if (!Api.World.Claims.TryAccess(player, LargeWorldCoordinates.Block(position, Pos.Dimension),
             EnumBlockAccessFlags.BuildOrBreak)) return;
-        bool sold = false;
+        bool changed = false;
         try
         {
             house.Tables.TryTransfer(request.Module, request.Layout, request.Revision,
                 request.Slot, player.InventoryManager.ActiveHotbarSlot,
-                player.WorldData.CurrentGameMode == EnumGameMode.Creative, out sold);
+                player.WorldData.CurrentGameMode == EnumGameMode.Creative, out changed);
         }
-        finally { if (sold) PublishHouseLayout(); }
+        finally { if (changed) PublishHouseLayout(); }
     }
 
     internal bool RackSelection(int index)
@@ -89,13 +89,13 @@ public sealed partial class EntityLargeGondolaCabin
         var position = WorkplacePosition(placement.Cell, false);
         if (!Api.World.Claims.TryAccess(player, LargeWorldCoordinates.Block(position, Pos.Dimension),
             EnumBlockAccessFlags.BuildOrBreak)) return;
-        bool sold = false;
+        bool changed = false;
         try
         {
             house.Racks.TryTransfer(request.Module, request.Layout, request.Revision,
                 request.Slot, player.InventoryManager.ActiveHotbarSlot,
-                player.WorldData.CurrentGameMode == EnumGameMode.Creative, out sold);
+                player.WorldData.CurrentGameMode == EnumGameMode.Creative, out changed);
         }
-        finally { if (sold) PublishHouseLayout(); }
+        finally { if (changed) PublishHouseLayout(); }
     }
 }
