@@ -361,8 +361,7 @@ public class BlockStructurePart : BlockGondolaStructure
         IWorldAccessor world, BlockPos pos, IPlayer player
     )
     {
-        var result = base.GetPlacedBlockInfo(world, pos, player);
-        return result + RollerInteraction.Info(world, pos, player);
+        return base.GetPlacedBlockInfo(world, pos, player) + RollerInteraction.Info(world, pos, player);
     }
 
     internal static bool DeferVirtualBreak(

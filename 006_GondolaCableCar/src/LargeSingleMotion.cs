@@ -191,8 +191,7 @@ internal sealed class ClientLargeSingleMotionCache : IDisposable
         double limit = Path(route)?.TotalLength ?? value.State.Distance;
         // Extrapolates at most 0.25 s past the last update and clamps to the path length; for
         // example distance 10, speed 2 forward, 1 s since receipt gives 10.5.
-        double theoretical = Math.Clamp(value.State.Distance + SignedSpeed(route) * Math.Clamp((clock() - value.ReceivedMs) / 1000d, 0, 0.25), 0, limit);
-        return theoretical;
+        return Math.Clamp(value.State.Distance + SignedSpeed(route) * Math.Clamp((clock() - value.ReceivedMs) / 1000d, 0, 0.25), 0, limit);
     }
     internal string RouteForNode(string node) => plans.OwnerOf(node);
     public void Dispose()
