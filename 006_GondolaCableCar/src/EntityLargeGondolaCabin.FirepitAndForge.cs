@@ -317,7 +317,7 @@ namespace GondolaCableCar
             forgeRequest = Guid.NewGuid();
             clientForge = null;
             forgeSequence = 0L;
-            capi.Network.SendEntityPacket(EntityId, 7630,
+            capi.Network.SendEntityPacket(EntityId, LargeForgeWire.Open,
                 LargeWorkshopWire.EncodeOpen(new LargeWorkshopOpenRequest(
                     CabinIdentity, module, forgeRequest)));
         }
@@ -348,7 +348,7 @@ namespace GondolaCableCar
                 return false;
             var address = new LargeWorkshopClientAddress(
                 clientForge.Cabin, clientForge.Module, clientForge.Session);
-            capi.Network.SendEntityPacket(EntityId, 7631,
+            capi.Network.SendEntityPacket(EntityId, LargeForgeWire.Command,
                 LargeForgeWire.Encode(new LargeForgeCommand(address, forgeSequence++, action,
                     (float)forgeHit.X, (float)forgeHit.Y, (float)forgeHit.Z)));
             return true;
@@ -371,7 +371,7 @@ namespace GondolaCableCar
         {
             if (Api is not ICoreServerAPI server || house is null || player is null)
                 return;
-            if (packet == 7630)
+            if (packet == LargeForgeWire.Open)
             {
                 if (!LargeWorkshopWire.TryOpen(data, out var open) || open.Cabin != CabinIdentity)
                     return;
@@ -584,7 +584,7 @@ namespace GondolaCableCar
 
         private void SendForgeFailure(ICoreServerAPI api, IServerPlayer player, Guid request,
             LargeWorkshopOpenStatus status)
-            => api.Network.SendEntityPacket(player, EntityId, 7632,
+            => api.Network.SendEntityPacket(player, EntityId, LargeForgeWire.State,
                 LargeWorkshopWire.EncodeReply(new LargeWorkshopOpenReply(
                     request, status, null, default)));
 
@@ -603,7 +603,7 @@ namespace GondolaCableCar
                 workplace.Save(), meta);
             // The reply echoes the player's request id and carries the sequence last accepted, so
             // the client can match it to its own open request.
-            api.Network.SendEntityPacket(session.Player, EntityId, 7632,
+            api.Network.SendEntityPacket(session.Player, EntityId, LargeForgeWire.State,
                 LargeWorkshopWire.EncodeReply(new LargeWorkshopOpenReply(
                     session.Request, LargeWorkshopOpenStatus.Opened, snapshot, placement.Cell)));
         }

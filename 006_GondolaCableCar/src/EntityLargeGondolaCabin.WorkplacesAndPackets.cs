@@ -352,7 +352,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
             HandleIgnitionPacket(player, packetid, data);
             return;
         }
-        if (packetid is >= 7630 and <= 7631)
+        if (packetid is >= LargeForgeWire.Open and <= LargeForgeWire.Command)
         {
             HandleForgePacket(player, packetid, data);
             return;
@@ -481,7 +481,7 @@ public sealed partial class EntityLargeGondolaCabin : Entity
             ReadBellowsStroke(data);
             return;
         }
-        if (packetid == 7632)
+        if (packetid == LargeForgeWire.State)
         {
             ReadForgeState(data);
             return;
