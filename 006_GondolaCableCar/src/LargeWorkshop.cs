@@ -166,7 +166,7 @@ internal static class LargeRadioDialogBoundary
         {
             // The only network call passed through is the block-entity packet with operation 1001
             // and no payload, at this radio's position. It is swallowed, not sent.
-            if (method.Name == "SendBlockEntityPacket" && !method.IsGenericMethod && args.Length == 3 && args[0] == (object)position && args[1] is int operation && operation == 1001 && args[2] is null) return null;
+            if (method.Name == "SendBlockEntityPacket" && !method.IsGenericMethod && args.Length == 3 && args[0] == (object)position && args[1] is int operation && operation == (int)EnumBlockEntityPacketId.Close && args[2] is null) return null;
             throw new InvalidOperationException("Unsupported mobile radio menu network operation: " + method.Name);
         });
         return Make<ICoreClientAPI>((method, args) =>

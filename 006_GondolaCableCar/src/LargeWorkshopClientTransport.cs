@@ -88,7 +88,7 @@ internal sealed class LargeWorkshopClientTransport:IDisposable{
         }else throw Denied(method);
         // Packet 1001 with no payload is treated as the dialog closing and ends the session
         // instead of being sent.
-        if(packet==1001&&payload is null){
+        if(packet==(int)EnumBlockEntityPacketId.Close&&payload is null){
             Dispose();
             return null!;
         }
