@@ -94,12 +94,12 @@ internal sealed record LargeSingleStructureDesign(LargeSingleStructureKind Kind,
         bool raised = !(legacy | previous | stationPrevious | stationRevision2 | beforeHouseRework);
         LargeSingleStructureDesign Tower(bool high)
         {
-            var s = new List<LargeBuildStep>();
+            var steps = new List<LargeBuildStep>();
             int stages = high ? 4 : 3;
-            Add(s, "post", 4, LargeBuildMaterial.DebarkedLog, high ? 36 : 24);
+            Add(steps, "post", 4, LargeBuildMaterial.DebarkedLog, high ? 36 : 24);
             if (legacy)
             {
-                for (int i = 0; i < stages; i++) { s.Add(Step($"bracing-{i}", LargeBuildMaterial.DebarkedLog, 8)); s.Add(Step($"ladder-{i}", LargeBuildMaterial.WoodenLadder, high ? 9 : 8)); }
+                for (int i = 0; i < stages; i++) { steps.Add(Step($"bracing-{i}", LargeBuildMaterial.DebarkedLog, 8)); steps.Add(Step($"ladder-{i}", LargeBuildMaterial.WoodenLadder, high ? 9 : 8)); }
             }
             else
             {
@@ -109,19 +109,19 @@ internal sealed record LargeSingleStructureDesign(LargeSingleStructureKind Kind,
                         var ladder = Step($"ladder-{side}-{i}", LargeBuildMaterial.WoodenLadder, high ? 9 : 8);
                         // For the previous revision each ladder step comes before its bracing
                         // step; in the other non-legacy revisions bracing comes first.
-                        s.Add(previous ? ladder : bracing);
-                        s.Add(previous ? bracing : ladder);
+                        steps.Add(previous ? ladder : bracing);
+                        steps.Add(previous ? bracing : ladder);
                     }
             }
             // Only the unraised later revisions (station revision 2 and before-house-rework) use 6
             // logs here; every other revision uses 14.
-            Add(s, "cross-frame", 2, LargeBuildMaterial.DebarkedLog, legacy || previous || raised ? 14 : 6);
-            if (!legacy) { Add(s, "upper-frame", 2, LargeBuildMaterial.DebarkedLog, previous ? 14 : 6); Add(s, "bearing-frame", 2, LargeBuildMaterial.DebarkedLog, previous ? 8 : 4); }
-            s.Add(Step("roller-mount-0", legacy || previous ? LargeBuildMaterial.IronRod : LargeBuildMaterial.EngineeredMetalFitting, 2));
-            s.Add(Step("wheel-0", LargeBuildMaterial.Wheel, 1));
+            Add(steps, "cross-frame", 2, LargeBuildMaterial.DebarkedLog, legacy || previous || raised ? 14 : 6);
+            if (!legacy) { Add(steps, "upper-frame", 2, LargeBuildMaterial.DebarkedLog, previous ? 14 : 6); Add(steps, "bearing-frame", 2, LargeBuildMaterial.DebarkedLog, previous ? 8 : 4); }
+            steps.Add(Step("roller-mount-0", legacy || previous ? LargeBuildMaterial.IronRod : LargeBuildMaterial.EngineeredMetalFitting, 2));
+            steps.Add(Step("wheel-0", LargeBuildMaterial.Wheel, 1));
             // Tower width comes from EntrySnapDistance (15) outside legacy, and stays 13 for
             // legacy.
-            return new(high ? LargeSingleStructureKind.HighTower : LargeSingleStructureKind.Tower, high ? "large-single-high-tower" : "large-single-tower", legacy ? 13 : EntrySnapDistance, 7, (high ? 36 : 24) + (raised ? 1 : 0), (high ? 34.75 : 22.75) + (raised ? 1 : 0), 8, Array.AsReadOnly(s.ToArray()), Array.AsReadOnly(new[] { new Vec3d(0, (high ? 34.75 : 22.75) + (raised ? 1 : 0), 0) }));
+            return new(high ? LargeSingleStructureKind.HighTower : LargeSingleStructureKind.Tower, high ? "large-single-high-tower" : "large-single-tower", legacy ? 13 : EntrySnapDistance, 7, (high ? 36 : 24) + (raised ? 1 : 0), (high ? 34.75 : 22.75) + (raised ? 1 : 0), 8, Array.AsReadOnly(steps.ToArray()), Array.AsReadOnly(new[] { new Vec3d(0, (high ? 34.75 : 22.75) + (raised ? 1 : 0), 0) }));
         }
         double platformY = raised ? 9 : 8;
         var roofed = new List<LargeBuildStep>();
