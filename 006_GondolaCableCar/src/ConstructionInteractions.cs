@@ -70,7 +70,7 @@ internal static class ConstructionKitPlacement
         // or the planner attribute says so; without the parentheses && binds tighter than ||,
         // which is the intended grouping here.
         if (previousSite is not null && ConstructionPlanning.SystemOf(previousSite) is 2 or 3 ||
-            player.Entity.WatchedAttributes.GetTreeAttribute("gondolacablecarPlanner")?.GetInt("system") == 3)
+            player.Entity.WatchedAttributes.GetTreeAttribute("gondolacablecarPlanner")?.GetInt("system") == PlannerSystem.Large)
             return Id("Medium loop and back-and-forth/small construction cannot be combined.");
         // A selection that points at a site which no longer resolves is dropped and reread, so
         // later steps see an empty selection instead of a stale one.

@@ -34,8 +34,8 @@ internal static class ConstructionPlanning
     /// Checks run largest first, so a code known as large wins over the medium and small tables; 3
     /// is large, 2 medium loop, 1 small, 0 the route system.
     /// </summary>
-    internal static int SystemOf(ConstructionSiteState site) => LargeSingleConstructionAssembly.TryKind(site.ProfileCode, out _) ? 3 :
-        MediumLoopConstructionProfiles.ByCode.ContainsKey(site.ProfileCode) ? 2 : ConstructionProfiles.All[site.ProfileCode].Small ? 1 : 0;
+    internal static int SystemOf(ConstructionSiteState site) => LargeSingleConstructionAssembly.TryKind(site.ProfileCode, out _) ? PlannerSystem.Large :
+        MediumLoopConstructionProfiles.ByCode.ContainsKey(site.ProfileCode) ? PlannerSystem.Medium : ConstructionProfiles.All[site.ProfileCode].Small ? PlannerSystem.Small : PlannerSystem.Route;
 
     internal static TreeAttribute Write(ConstructionSiteState site)
     {
@@ -160,7 +160,7 @@ internal static class ConstructionPlanning
     {
         // Works on a copy so the live route in the cache is never changed by the preview.
         var view = live?.DeepClone(true) ?? new RouteRecord();
-        foreach (var site in sites.Where(s => Available(s) && s.Phase != ConstructionCompletionPhase.Complete && SystemOf(s) == 0))
+        foreach (var site in sites.Where(s => Available(s) && s.Phase != ConstructionCompletionPhase.Complete && SystemOf(s) == PlannerSystem.Route))
             if (view.FindNode(site.SiteId) == null) view.Nodes.Add(MediumNode(site, config));
         return view;
     }
@@ -168,7 +168,7 @@ internal static class ConstructionPlanning
     internal static SmallCircuitRecord SmallView(SmallCircuitRecord live, System.Collections.Generic.IEnumerable<ConstructionSiteState> sites)
     {
         var view = live == null ? new SmallCircuitRecord() : ProtoBuf.Serializer.DeepClone(live);
-        foreach (var site in sites.Where(s => Available(s) && s.Phase != ConstructionCompletionPhase.Complete && SystemOf(s) == 1))
+        foreach (var site in sites.Where(s => Available(s) && s.Phase != ConstructionCompletionPhase.Complete && SystemOf(s) == PlannerSystem.Small))
             if (!view.Structures.Any(s => s.Id == site.SiteId)) view.Structures.Add(ConstructionSiteGeometry.SmallRecord(site));
         return view;
     }
@@ -176,7 +176,7 @@ internal static class ConstructionPlanning
     internal static MediumCircuitRecord MediumLoopView(MediumCircuitRecord live, System.Collections.Generic.IEnumerable<ConstructionSiteState> sites)
     {
         var view = live == null ? new MediumCircuitRecord() : ProtoBuf.Serializer.DeepClone(live);
-        foreach (var site in sites.Where(s => Available(s) && s.Phase != ConstructionCompletionPhase.Complete && SystemOf(s) == 2))
+        foreach (var site in sites.Where(s => Available(s) && s.Phase != ConstructionCompletionPhase.Complete && SystemOf(s) == PlannerSystem.Medium))
             if (!view.Structures.Any(s => s.Id == site.SiteId)) view.Structures.Add(MediumLoopSiteGeometry.Record(site));
         return view;
     }
@@ -211,12 +211,12 @@ internal static class ConstructionPlanning
             attributes[ContextKey] = context;
         }
         // Small sites also publish kind, position and ceiling mount flat in the planner tree.
-        if (SystemOf(site) == 3) attributes.SetInt("system", 3);
-        else if (SystemOf(site) == 2) attributes.SetInt("system", 2);
-        else if (SystemOf(site) == 1)
+        if (SystemOf(site) == PlannerSystem.Large) attributes.SetInt("system", PlannerSystem.Large);
+        else if (SystemOf(site) == PlannerSystem.Medium) attributes.SetInt("system", PlannerSystem.Medium);
+        else if (SystemOf(site) == PlannerSystem.Small)
         {
             var small = ConstructionSiteGeometry.SmallRecord(site);
-            attributes.SetInt("system", 1); attributes.SetInt("kind", (int)small.Kind); attributes.SetInt("x", site.X); attributes.SetInt("y", site.Y);
+            attributes.SetInt("system", PlannerSystem.Small); attributes.SetInt("kind", (int)small.Kind); attributes.SetInt("x", site.X); attributes.SetInt("y", site.Y);
             attributes.SetInt("z", site.Z); attributes.SetInt("dimension", site.Dimension); attributes.SetInt("heading", site.Heading); attributes.SetBool("ceiling", small.CeilingMounted);
         }
         // Without marking the path dirty the changed snapshot is not sent to the client.
@@ -265,7 +265,7 @@ internal sealed class ConstructionPlanningPreview
 
     internal RouteRecord Medium(EntityAgent actor, ClientRouteCache cache, GondolaCableCarConfig config)
     {
-        if (!Refresh(actor) || ConstructionPlanning.SystemOf(sites[0]) != 0) return null;
+        if (!Refresh(actor) || ConstructionPlanning.SystemOf(sites[0]) != PlannerSystem.Route) return null;
         // The first cached node found for any site, its station or its previous site supplies the
         // live route to merge into.
         var source = sites.SelectMany(s => new[] { s.SiteId, s.StationId, s.PlannedPreviousId }).Select(id => cache.FindNode(id) is var found && found.HasValue ? found.Value.Item1 : null).FirstOrDefault(r => r != null);
@@ -278,7 +278,7 @@ internal sealed class ConstructionPlanningPreview
 
     internal SmallCircuitRecord Small(EntityAgent actor, ClientSmallCircuitCache cache)
     {
-        if (!Refresh(actor) || ConstructionPlanning.SystemOf(sites[0]) != 1) return null;
+        if (!Refresh(actor) || ConstructionPlanning.SystemOf(sites[0]) != PlannerSystem.Small) return null;
         var source = sites.SelectMany(s => new[] { s.SiteId, s.StationId, s.PlannedPreviousId }).Select(cache.FindStructure).FirstOrDefault(r => r != null);
         if (smallView == null || source != smallSource || smallRevision != (source?.Revision ?? -1))
         { smallSource = source; smallRevision = source?.Revision ?? -1; smallView = ConstructionPlanning.SmallView(source, sites); }
@@ -287,7 +287,7 @@ internal sealed class ConstructionPlanningPreview
 
     internal MediumCircuitRecord Loop(EntityAgent actor, ClientMediumCircuitCache cache)
     {
-        if (!Refresh(actor) || ConstructionPlanning.SystemOf(sites[0]) != 2) return null;
+        if (!Refresh(actor) || ConstructionPlanning.SystemOf(sites[0]) != PlannerSystem.Medium) return null;
         var source = sites.SelectMany(s => new[] { s.SiteId, s.StationId, s.PlannedPreviousId }).Select(cache.FindStructure).FirstOrDefault(r => r != null);
         if (loopView == null || source != loopSource || loopRevision != (source?.Revision ?? -1))
         {

@@ -26,7 +26,7 @@ internal sealed partial class GondolaClientSystem : IRenderer, IDisposable
         // mounts and one block up otherwise.
         var anchor = new SmallStructureRecord { Kind = kind, X = selection.Position.X, Y = selection.Position.Y + (selection.DidOffset ? 0 : ceiling ? -1 : 1), Z = selection.Position.Z, Dimension = selection.Position.dimension, Heading = heading, CeilingMounted = ceiling };
         var selected = player.Entity.WatchedAttributes.GetTreeAttribute("gondolacablecarPlanner");
-        SmallStructureRecord? previewAnchor = selected?.GetInt("system") == 1 ? new SmallStructureRecord
+        SmallStructureRecord? previewAnchor = selected?.GetInt("system") == PlannerSystem.Small ? new SmallStructureRecord
         {
             Id = selected.GetString("nodeId"),
             X = selected.GetInt("x"),

@@ -23,7 +23,7 @@ internal static class MediumConstructionPlacementHandler
         ConstructionSiteState? selected = ConstructionPlanning.Selected(player.Entity);
         // Medium loop sites are system 2; a site selected from another system cannot be extended
         // here.
-        if (selected != null && ConstructionPlanning.SystemOf(selected) != 2)
+        if (selected != null && ConstructionPlanning.SystemOf(selected) != PlannerSystem.Medium)
             return Rejected("Medium loop, back-and-forth and small construction cannot be combined.");
         MediumCircuitRecord? previous = store.FindStructure(selection.NodeId ?? "");
         if (selection.IsSet && selected == null && previous == null) return Rejected("Select a medium loop planning point, or clear the previous selection.");

@@ -25,7 +25,7 @@ internal static class SmallStructurePlacement
         SmallStructureRecord structure = null) {
         GondolaUtil.WritePlannerSelection(actor, new PlannerSelection(circuitId, nodeId, 0));
         ITreeAttribute attributes = actor.WatchedAttributes.GetTreeAttribute("gondolacablecarPlanner");
-        attributes.SetInt("system", 1);
+        attributes.SetInt("system", PlannerSystem.Small);
         if (structure != null) {
             attributes.SetInt("x", structure.X);
             attributes.SetInt("y", structure.Y);
