@@ -22,7 +22,7 @@ internal sealed partial class GondolaClientSystem : IRenderer, IDisposable
         // The large-cable preview applies only while the spool attribute tree records system 3 and
         // a spool selection is set. Anything else clears both the preview and its obstacles and
         // returns false so other previews can draw.
-        if (!stored.IsSet || tree?.GetInt("system", 0) != 3)
+        if (!stored.IsSet || tree?.GetInt("system", 0) != LargeSingleCableInteraction.SystemCode)
         {
             if (largeCablePreview != null || largeCableAim != null) ClearObstaclePreview();
             ClearLargeCablePreview();

@@ -105,7 +105,7 @@ internal sealed partial class GondolaClientSystem : IRenderer, IDisposable
         // A reply counts only while the spool still holds its start node in large-cable mode.
         var player = api.World.Player?.Entity;
         ITreeAttribute tree = player?.WatchedAttributes.GetTreeAttribute("gondolacablecarSpool");
-        if (player is null || tree?.GetInt("system", 0) != 3 || GondolaUtil.ReadSpoolSelection(player).NodeId != message.First) return;
+        if (player is null || tree?.GetInt("system", 0) != LargeSingleCableInteraction.SystemCode || GondolaUtil.ReadSpoolSelection(player).NodeId != message.First) return;
         largeCablePreview = message;
         largeCableAim = null;
         largeCableAimKey = string.Empty;
