@@ -345,7 +345,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         double x = Pos.X + .5, y = Pos.Y + .5, z = Pos.Z + .5;
         // The slam sound waits until the close animation at speed 5 finishes, capped at one
         // second.
-        int slamSeconds = (int)System.Math.Clamp(AnimSeconds(CloseAnimFor(pane), 5f) * 1000, 0, 1000);
+        int slamSeconds = (int)System.Math.Clamp(AnimSeconds(CloseAnimFor(pane), SlamSpeedFactor) * 1000, 0, 1000);
         RegisterDelayedCallback(_ => PlaySlam(Api.World, x, y, z, SlamSound, SlamSnap, bodyPitch: SlamBodyPitch, bodyCopies: 4, snapCopies: 2), slamSeconds);
         if (Block?.Variant["state"] == "open" && !IsAnySealingPaneOpen) SyncStateVariant();
     }
@@ -419,7 +419,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         });
         if (sound == null) return;
         sound.Start();
-        float speed = (UniversalDisplayLibConfig.Current?.AnimationSpeedValue ?? 1f) * 5f;
+        float speed = (UniversalDisplayLibConfig.Current?.AnimationSpeedValue ?? 1f) * SlamSpeedFactor;
         // The fade starts at least 60 ms and at most one second after the sound begins, even if
         // the animation length is odd or missing.
         int stopMs = (int)System.Math.Clamp(AnimSeconds(CloseAnimFor(pane), speed) * 1000, 60, 1000);

@@ -374,7 +374,7 @@ namespace UniversalDisplayLib
                 if (materials.Types.Count > 0) return true;
                 // Without material types the animator waits a few ticks, then builds anyway so
                 // panes are not left unanimated.
-                return _variantWaitTicks > 8;
+                return _variantWaitTicks > MaxVariantWaitTicks;
             }
         }
 
@@ -480,7 +480,7 @@ namespace UniversalDisplayLib
                 if (!animUtil.activeAnimationsByAnimCode.ContainsKey(wantAnim))
                 {
                     // Rattling and slamming shut play five times as fast; haunted opening plays slowed.
-                    float animSpeed = !snap && (_rattle || (_slamFast && !paneStates[i])) ? speed * 5f : speed;
+                    float animSpeed = !snap && (_rattle || (_slamFast && !paneStates[i])) ? speed * SlamSpeedFactor : speed;
                     if (!snap && !_rattle && _hauntOpenSeen == i && paneStates[i])
                         animSpeed = speed * HauntOpenSpeedFactor;
                     if (!snap && group.AnimSpeed > 0f && group.AnimSpeed != 1f)
