@@ -374,10 +374,10 @@ namespace UniversalDisplayLib
             // closed. With RoomSafeOpening set, only the room's exits count. Otherwise an open
             // pane that seals the room also counts as opening it, so a cabinet left ajar spoils
             // its contents twice as fast.
-            bool sealed_ = ServerRules.RoomSafeOpening
+            bool roomOpen = ServerRules.RoomSafeOpening
                 ? room != null && room.ExitCount > 0
                 : IsAnySealingPaneOpen || (room != null && room.ExitCount > 0);
-            return baseMul * (sealed_ ? 2f : 0.5f);
+            return baseMul * (roomOpen ? 2f : 0.5f);
         }
 
         public void OnContentsChanged()
