@@ -51,14 +51,14 @@ namespace UniversalDisplayLib
             // about its own centre, then moved to its footprint centre. For example, a
             // 4-voxel-wide item gets -0.5 + 4/2/16 = -0.375. Last come the voxel anchor, the
             // block's mesh angle, the shape rotation and the move back from the block centre.
-            // 0.017453292 is pi/180, so 90 degrees becomes about 1.5708 radians.
+            // GameMath.DEG2RAD is pi/180, so 90 degrees becomes about 1.5708 radians.
             return new Matrixf()
                 .Translate(0.5f, 0, 0.5f)
                 .RotateYDeg(Block.Shape?.rotateY ?? 0)
                 .RotateY(MeshAngleRad)
                 .Translate((anchor.X + id.X + widthOffset.X) / 16f, (anchor.Y + restY) / 16f, (anchor.Z + id.Z + widthOffset.Z) / 16f)
                 .Translate(-0.5f + dattr.Size.Width / 2f / 16f, 0, -0.5f + dattr.Size.Length / 2f / 16f)
-                .RotateY(0.017453292f * modelRotationDeg)
+                .RotateY(GameMath.DEG2RAD * modelRotationDeg)
                 .Translate(-0.5f, 0, -0.5f)
                 .Values;
         }

@@ -624,7 +624,7 @@ namespace UniversalDisplayLib
                 .RotateYDeg(Block.Shape?.rotateY ?? 0)
                 .RotateY(MeshAngleRad)
                 .Translate(surfPos.X / 16f + loc.X / 16f - 0.5f, surfPos.Y / 16f + yOff / 16f + attr.Size.Height / 16f, surfPos.Z / 16f + loc.Z / 16f - 0.5f)
-                .RotateY(0.017453292f * rotDeg)
+                .RotateY(GameMath.DEG2RAD * rotDeg)
                 .TransformVector(new Vec4f((xyz?.X ?? 0) / 16f, (xyz?.Y ?? 0) / 16f, (xyz?.Z ?? 0) / 16f, 1f))
                 .XYZ;
 
