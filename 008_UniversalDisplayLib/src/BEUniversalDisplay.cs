@@ -619,7 +619,7 @@ namespace UniversalDisplayLib
             // the mesh rotation. Next it moves to the surface plus slot cell, lifted to the item's
             // rest height plus its own height, so particles come from its top. Finally it turns by
             // the item rotation and applies the offset in voxels, where 16 voxels make 1 block.
-            var position = new Matrixf()
+            return new Matrixf()
                 .Translate(0.5f, 0f, 0.5f)
                 .RotateYDeg(Block.Shape?.rotateY ?? 0)
                 .RotateY(MeshAngleRad)
@@ -627,8 +627,6 @@ namespace UniversalDisplayLib
                 .RotateY(GameMath.DEG2RAD * rotDeg)
                 .TransformVector(new Vec4f((xyz?.X ?? 0) / 16f, (xyz?.Y ?? 0) / 16f, (xyz?.Z ?? 0) / 16f, 1f))
                 .XYZ;
-
-            return position;
         }
 
         /// <summary>
