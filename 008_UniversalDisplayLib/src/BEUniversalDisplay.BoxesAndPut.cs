@@ -294,22 +294,22 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// <summary>Own collision boxes plus those of every resting guest except the one at the asking position.</summary>
     Cuboidf[] CollisionExcept(BlockPos asker)
     {
-        IEnumerable<Cuboidf> spoken = OwnCollisionBoxes();
+        IEnumerable<Cuboidf> boxes = OwnCollisionBoxes();
         foreach (var g in Guests())
         {
             if (g._removed || g.Pos.Equals(asker)) continue;
-            spoken = spoken.Concat(g.AutoCollisionAt(Pos));
+            boxes = boxes.Concat(g.AutoCollisionAt(Pos));
         }
-        return spoken.ToArray();
+        return boxes.ToArray();
     }
 
     /// <summary>Own collision boxes, never any guest's, unlike GetCollisionBoxes.</summary>
     Cuboidf[] OwnCollisionBoxes()
     {
-        var invertOwner = AutoCollisionAt(Pos);
+        var autoCollision = AutoCollisionAt(Pos);
         // Auto-placed collision at this position replaces the group and block boxes entirely, and
         // it is not cached.
-        if (invertOwner.Length != 0) return invertOwner;
+        if (autoCollision.Length != 0) return autoCollision;
 
         if (_collisionBoxes != null) return _collisionBoxes;
 
@@ -459,10 +459,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             }
             else if (box != null && box.StartsWith("frame", StringComparison.Ordinal))
             {
-                int close = box.IndexOf('-');
+                int dash = box.IndexOf('-');
                 // For a "frame<n>-…" id, only the digits between "frame" and the first dash are
                 // parsed; with no dash, everything after the prefix is used.
-                int.TryParse(close > 5 ? box.Substring(5, close - 5) : box.Substring(5), out paneIndex);
+                int.TryParse(dash > 5 ? box.Substring(5, dash - 5) : box.Substring(5), out paneIndex);
             }
 
             // Toggling happens only on the server, whose state is then synced; the client returns
@@ -512,12 +512,12 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         // The item's footprint, rotated as placed, must fit within the surface.
         var surfaceSize = surface.Size;
         int rotDeg = PlacementRotation.For(Api, byPlayer);
-        if (at.IsPlacedItem && inv.SlotsByslotId.TryGetValue(at.Encoded, out var placedTemp) && !placedTemp.Empty)
+        if (at.IsPlacedItem && inv.SlotsByslotId.TryGetValue(at.Encoded, out var placedSlot) && !placedSlot.Empty)
         {
-            var temppDattr = BlockBehaviorDisplaySurfaces.GetDisplayableAttributes(placedTemp, category);
+            var placedDattr = BlockBehaviorDisplaySurfaces.GetDisplayableAttributes(placedSlot, category);
             // Aiming at an existing item reuses that item's chosen rotation in place of the
             // player's placement rotation.
-            if (temppDattr != null)  rotDeg = (int)Math.Round(ChosenRotationDeg(at.Encoded));
+            if (placedDattr != null)  rotDeg = (int)Math.Round(ChosenRotationDeg(at.Encoded));
         }
         var roted = BlockBehaviorDisplaySurfaces.RotatedFootprint(dattr.Size, rotDeg + SurfaceFacingDeg(surface));
         if (surfaceSize.Width < roted.Width || surfaceSize.Height < roted.Height || surfaceSize.Length < roted.Length)
@@ -528,10 +528,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             return true;
         }
         // The placement stands only on cells inside the surface.
-        var cOffri = BlockBehaviorDisplaySurfaces.GetCentreOffset(roted);
+        var centreOffset = BlockBehaviorDisplaySurfaces.GetCentreOffset(roted);
         // The centred footprint must start at 0 or more and end within the surface. For example,
-        // with Width 16 and roted.Width 4, at.X + cOffri.X must be 0 to 12.
-        if (at.X + cOffri.X < 0 || at.Z + cOffri.Z < 0 || at.X + cOffri.X > surfaceSize.Width - roted.Width || at.Z + cOffri.Z > surfaceSize.Length - roted.Length)
+        // with Width 16 and roted.Width 4, at.X + centreOffset.X must be 0 to 12.
+        if (at.X + centreOffset.X < 0 || at.Z + centreOffset.Z < 0 || at.X + centreOffset.X > surfaceSize.Width - roted.Width || at.Z + centreOffset.Z > surfaceSize.Length - roted.Length)
         {
             (Api as ICoreClientAPI)?.TriggerIngameError(this, "outofbounds", Lang.Get("shelfhelp-outofbounds-error"));
             return true;
