@@ -49,12 +49,12 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     while (id != null && id.StartsWith(GuestBoxPrefix, StringComparison.Ordinal)) {
       // A guest id has the form prefix, owner code, colon, inner id; the search starts past the
       // prefix so a colon inside the prefix is not taken as the separator.
-      int code = id.IndexOf(':', GuestBoxPrefix.Length);
+      int colon = id.IndexOf(':', GuestBoxPrefix.Length);
       // A guest prefix with no colon after it has no inner id, so it cannot be a hidden part.
-      if (code < 0) return false;
+      if (colon < 0) return false;
       // Strips one guest layer per pass, so nested guest ids are unwrapped until the real id is
       // reached.
-      id = id[(code + 1)..];
+      id = id[(colon + 1)..];
     }
     return id != null && id.StartsWith(HiddenPartBoxPrefix, StringComparison.Ordinal);
   }
