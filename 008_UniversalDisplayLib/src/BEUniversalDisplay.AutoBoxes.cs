@@ -175,10 +175,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     // the set holds no open-pane cells.
     PaneBoxes pb = PaneBoxes.For(api, measured?.Shape,
       frames.Select(g => g.AnimOpen ?? "").ToArray());
-    IEnumerable<Cuboidf> shut_ = pb != null
+    IEnumerable<Cuboidf> shutSpans = pb != null
       ? pb.Fixed.Concat(pb.Solid).Concat(pb.Shut)
       : new[] {AutoBoxesMeasure.FromModel(api, measured, false)};
-    foreach (Cuboidf span in shut_ ?? Enumerable.Empty<Cuboidf>())
+    foreach (Cuboidf span in shutSpans ?? Enumerable.Empty<Cuboidf>())
       if (span != null)
         foreach (var cell in AutoBoxes.Cut(TurnedBy(span, angle)).Keys)
           shut.Add(cell);
@@ -216,15 +216,15 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
   public Cuboidf[] AutoBoxesAt(BlockPos cell) {
     var key = (cell.X - Pos.X, cell.Y - Pos.Y, cell.Z - Pos.Z);
     // The own cell gets only the layout's boxes; other cells add the items'.
-    Cuboidf[] sets = autoLayout.Selection.TryGetValue(key, out var setBoxes)
-      ? setBoxes : Array.Empty<Cuboidf>();
+    Cuboidf[] layoutBoxes = autoLayout.Selection.TryGetValue(key, out var found)
+      ? found : Array.Empty<Cuboidf>();
     // Item boxes are never added in the anchor cell, because the display's own boxes already cover
     // it there.
-    if (key == (0, 0, 0)) return sets;
+    if (key == (0, 0, 0)) return layoutBoxes;
     var itemCells = ItemBoxesIn(key);
-    return itemCells.Length == 0 ? sets
-      : sets.Length == 0 ? itemCells
-      : sets.Concat(itemCells).ToArray();
+    return itemCells.Length == 0 ? layoutBoxes
+      : layoutBoxes.Length == 0 ? itemCells
+      : layoutBoxes.Concat(itemCells).ToArray();
   }
 
   /// The item boxes in the cell at `key`, rebuilding them first when possible.
@@ -250,7 +250,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
   /// cells changed, and schedules a filler check when the occupied cells change.
   /// The dictionary is swapped whole, never edited in place.
   private void SetItemCells(List<(Cuboidf Ordered, Cuboidf Box)> items) {
-    var sits = new Dictionary<(int, int, int), List<Cuboidf>>();
+    var boxesByCell = new Dictionary<(int, int, int), List<Cuboidf>>();
     foreach (var entry in items) {
       // An id on the drawn box wins over one on the ordered box, so either one can carry it.
       string id = (entry.Box as CuboidfWithId)?.Id ?? (entry.Item1 as CuboidfWithId)?.Id;
@@ -258,13 +258,13 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
       foreach (var cell in AutoBoxes.Cut(Ordered(entry.Item1)).Keys) {
         if (cell == (0, 0, 0))
           continue; // the display's own cell
-        if (!sits.TryGetValue(cell, out var boxes))
-          sits[cell] = boxes = new List<Cuboidf>();
+        if (!boxesByCell.TryGetValue(cell, out var boxes))
+          boxesByCell[cell] = boxes = new List<Cuboidf>();
         boxes.Add(new CuboidfWithId(AutoBoxes.Whole(box, cell)) { Id = id });
       }
     }
     var previous = _itemCells;
-    var built = sits.ToDictionary(kv => kv.Key, kv => kv.Value.ToArray());
+    var built = boxesByCell.ToDictionary(kv => kv.Key, kv => kv.Value.ToArray());
     _itemCells = built;
 
     // Only a change in which cells are used needs a filler check; boxes moving within the same
