@@ -265,7 +265,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 
         if (dattr.Behavior == EnumDisplayableBehavior.DoublestackCube)
         {
-            var phantom = new Cuboidf((ISize3)dattr.Size);
+            var phantom = new Cuboidf(dattr.Size);
             // A doublestack cube aimed at an occupied spot will stack rather than place, so the
             // pads are not shown in place of the item boxes.
             if (GetCollidingSlotId(sid, phantom) != null) return false;
@@ -538,7 +538,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         }
 
         // Overlap with existing content means the click is a stack or a refusal.
-        var placeBox = new Cuboidf((ISize3)roted);
+        var placeBox = new Cuboidf(roted);
         string collidingSlotId = GetCollidingSlotId(at, placeBox);
 
         if (collidingSlotId != null)
@@ -615,7 +615,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         PlacementHeight.ResetAfterPlacing(Api, byPlayer);
         OnContentsChanged();
 
-        Api.World.PlaySoundAt(target.Itemstack?.Block?.Sounds?.Place ?? GlobalConstants.DefaultBuildSound, (Entity)byPlayer.Entity, byPlayer);
+        Api.World.PlaySoundAt(target.Itemstack?.Block?.Sounds?.Place ?? GlobalConstants.DefaultBuildSound, byPlayer.Entity, byPlayer);
         Api.World.Logger.Audit("{0} put 1x{1} into window storage at {2}, slot {3}.",
             byPlayer.PlayerName, target.Itemstack?.Collectible?.Code, Pos, targetSlotId);
 
