@@ -323,7 +323,7 @@ namespace UniversalDisplayLib
             else if (slot.Itemstack.Class == EnumItemClass.Item && (slot.Itemstack.Item.Shape == null || slot.Itemstack.Item.Shape.VoxelizeTexture))
             {
                 // non voxelized item meshes don't need any transformation to be flat like this.
-                itemMesh.Rotate(1.5707964f, 0f, 0f);
+                itemMesh.Rotate(GameMath.PIHALF, 0f, 0f);
                 itemMesh.Scale(0.33f, 0.33f, 0.33f);
                 itemMesh.Translate(0f, -0.46875f, 0f);
             }
