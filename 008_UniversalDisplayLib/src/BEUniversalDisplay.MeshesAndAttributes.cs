@@ -342,13 +342,13 @@ namespace UniversalDisplayLib
             // then override the shape's, and potted textures override both.
             var textures = new Dictionary<string, AssetLocation>(shape.Textures);
 
-            var tmp = slot.Itemstack.Class == EnumItemClass.Block
+            var ownTextures = slot.Itemstack.Class == EnumItemClass.Block
                 ? slot.Itemstack.Block.Textures
                 : slot.Itemstack.Item.Textures;
 
-            if (tmp != null)
+            if (ownTextures != null)
             {
-                foreach (var val in tmp)
+                foreach (var val in ownTextures)
                 {
                     textures[val.Key] = val.Value.Base;
                 }
