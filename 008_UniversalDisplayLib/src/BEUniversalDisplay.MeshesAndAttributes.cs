@@ -410,23 +410,23 @@ namespace UniversalDisplayLib
             bool wasSlam = _slamFast;
             _slamFast = tree.GetBool("hauntSlam");
             _rattle = tree.GetBool("hauntRattle");
-            string slide = tree.GetString("hauntFloat");
+            string floatSlots = tree.GetString("hauntFloat");
             int floatSeq = tree.GetInt("hauntFloatSeq");
             int floatMs = tree.GetInt("hauntFloatMs");
             // A float is started only for a sequence number not seen before, so resending the same
             // tree does not replay it.
-            if (capi != null && slide != null && floatSeq != _floatSeqSeen && floatMs > 0)
+            if (capi != null && floatSlots != null && floatSeq != _floatSeqSeen && floatMs > 0)
             {
                 // Each part starts once, staggered. The staggered callbacks carry the seq that armed them,
                 // so a late one can tell a newer arming apart from its own.
-                string[] parts = slide.Split('|');
+                string[] parts = floatSlots.Split('|');
                 for (int k = 0; k < parts.Length; k++)
                 {
-                    string one = parts[k];
+                    string slotId = parts[k];
                     // Each part is delayed by k * FloatStaggerMs, so part 0 starts at once and
                     // part 2 two steps later.
                     int seq = floatSeq;
-                    capi.Event.RegisterCallback(_ => StartFloat(one, floatMs, seq), k * FloatStaggerMs);
+                    capi.Event.RegisterCallback(_ => StartFloat(slotId, floatMs, seq), k * FloatStaggerMs);
                 }
             }
             // The seen sequence is updated on both sides, even when nothing was started.
@@ -597,10 +597,10 @@ namespace UniversalDisplayLib
 
             // Without the ghost the placement rotation is shown here as info instead...
             // ...but only while the hotbar actually holds something to place.
-            if (UniversalDisplayLibConfig.Current?.PlacementGhost != true && PlacementRotation.For(Api, forPlayer) is int locked && locked != 0
+            if (UniversalDisplayLibConfig.Current?.PlacementGhost != true && PlacementRotation.For(Api, forPlayer) is int rotDeg && rotDeg != 0
                 && forPlayer?.InventoryManager?.ActiveHotbarSlot?.Empty == false)
             {
-                dsc.AppendLine(Lang.Get("universaldisplaylib:placement-rotation", locked));
+                dsc.AppendLine(Lang.Get("universaldisplaylib:placement-rotation", rotDeg));
             }
 
             // Item details appear only while the player's selection is on this block and points at
