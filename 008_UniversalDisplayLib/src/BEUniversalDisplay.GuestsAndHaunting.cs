@@ -77,10 +77,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         if (Api?.Side != EnumAppSide.Server) return;
         foreach (BEUniversalDisplay guest in Guests())
         {
-            BEUniversalDisplay self = guest;
             // The delay lets the host finish its own change before the guests re-cut. The removal
             // check runs again when the callback fires, since the guest may be gone by then.
-            if (!guest._removed) guest.RegisterDelayedCallback(_ => { if (!self._removed) self.AutoBoxesAngleChanged(); }, 50);
+            if (!guest._removed) guest.RegisterDelayedCallback(_ => { if (!guest._removed) guest.AutoBoxesAngleChanged(); }, 50);
         }
     }
 
