@@ -117,13 +117,12 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         var ba = Api.World.BlockAccessor;
 
         foreach (var portion in portions)
-            foreach (var (xyz, bbox) in AutoBoxes.Cut(Turned(portion)))
+            foreach (var (cell, box) in AutoBoxes.Cut(Turned(portion)))
             {
-                var o = xyz; var box = bbox;
                 // The block's own cell is skipped, since the pane is mounted there.
-                if (o == (0,0,0)) continue; // 足元はパネルの下地
+                if (cell == (0,0,0)) continue; // 足元はパネルの下地
 
-                var np = Pos.AddCopy(o.Item1, o.Item2, o.Item3);
+                var np = Pos.AddCopy(cell.Item1, cell.Item2, cell.Item3);
 
                 // Every cell the pane enters must be buildable by the opening player; with no
                 // player, the claim check is skipped.
@@ -180,10 +179,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     {
         // The smallest of the three axis overlaps decides, so boxes touching on a face or
         // overlapping only up to RoomOverlap on any axis do not collide.
-        var x = new[] { Math.Min(a.X2, b.X2) - Math.Max(a.X1, b.X1),
+        return new[] { Math.Min(a.X2, b.X2) - Math.Max(a.X1, b.X1),
                         Math.Min(a.Y2, b.Y2) - Math.Max(a.Y1, b.Y1),
-                        Math.Min(a.Z2, b.Z2) - Math.Max(a.Z1, b.Z1) }.Min();
-        return x > RoomOverlap;
+                        Math.Min(a.Z2, b.Z2) - Math.Max(a.Z1, b.Z1) }.Min() > RoomOverlap;
     }
 
     private static Cuboidf[] OccupiedIn(IBlockAccessor ba, BlockPos at, Block block, BlockPos asker)
