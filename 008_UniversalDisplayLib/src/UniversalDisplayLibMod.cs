@@ -33,7 +33,7 @@ namespace UniversalDisplayLib
             // A zero delta carries no direction, and before StartClientSide runs there is no
             // client API to act through.
             if (args.delta == 0 || capi == null) return;
-            var controls = (capi.World.Player as IClientPlayer)?.Entity?.Controls;
+            var controls = capi.World.Player?.Entity?.Controls;
             if (controls == null) return;
 
             bool handled;
