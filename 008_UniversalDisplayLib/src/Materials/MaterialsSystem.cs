@@ -232,7 +232,7 @@ public sealed class MaterialsSystem : ModSystem
                     break;
                 }
             }
-            // Null is cached as well, and line 181 turns it back into false.
+            // Null is cached as well, and the cache lookup above turns it back into false.
             ofKind[key] = code;
         }
         return code != null;
