@@ -518,10 +518,10 @@ public sealed class MaterialsSystem : ModSystem
             foreach (var kind in kinds)
             {
                 var source = SourceOf(kind, startCombo[kind], domain);
-                var led = codes[kind].Where(c => SourceOf(kind, c, domain) == source).ToList();
+                var sameSource = codes[kind].Where(c => SourceOf(kind, c, domain) == source).ToList();
                 // If no code shares the start's source, the full list is kept so the slot still
                 // has choices.
-                if (led.Count > 0) codes[kind] = led;
+                if (sameSource.Count > 0) codes[kind] = sameSource;
             }
         // Only a start whose slots hold different materials leads to the mixed-combination walk.
         var differs = startCombo != null && startCombo.Values.Distinct().Count() > 1;
@@ -561,10 +561,10 @@ public sealed class MaterialsSystem : ModSystem
             // One kind, or a block that takes one material for every slot:
             // each cycle starts at the block's own material.
             var all = codes[kinds[0]].Concat(codes.Values.SelectMany(l => l)).Distinct().ToList();
-            var start0 = startCombo != null ? Math.Max(0, all.IndexOf(startCombo[kinds[0]])) : 0;
+            var startIndex = startCombo != null ? Math.Max(0, all.IndexOf(startCombo[kinds[0]])) : 0;
             for (int step = 0; step < all.Count && combos.Count < max; step++)
             {
-                var position = (start0 + step) % all.Count;
+                var position = (startIndex + step) % all.Count;
                 var code = all[position];
                 var combo = new Dictionary<string, string>();
                 // A kind that lacks the current code takes the code at the same position, wrapped
@@ -707,36 +707,36 @@ public sealed class MaterialsSystem : ModSystem
 
     // The creative and handbook stacks of a block or item, one per material
     // combination its show rules pick from what is installed.
-    private int MakeStacks(ICoreAPI api, CollectibleObject block)
+    private int MakeStacks(ICoreAPI api, CollectibleObject collectible)
     {
         var made = 0;
-        var behavior = (block as Block)?.GetBehavior<BlockBehaviorMaterials>();
-        var item = block as Item;
+        var behavior = (collectible as Block)?.GetBehavior<BlockBehaviorMaterials>();
+        var item = collectible as Item;
         var itemBehavior = item?.GetCollectibleBehavior<CollectibleBehaviorMaterials>(true);
         if (behavior?.CompactHandbook == true)
-            Handbook.HandbookGroups.Register(block, null, null, null);
+            Handbook.HandbookGroups.Register(collectible, null, null, null);
         else if (itemBehavior?.CompactHandbook == true)
         {
             var titleKey = itemBehavior.HandbookTitle;
-            Handbook.HandbookGroups.Register(block, null, titleKey == null ? null : _ => Lang.Get(titleKey), null);
+            Handbook.HandbookGroups.Register(collectible, null, titleKey == null ? null : _ => Lang.Get(titleKey), null);
         }
         // Items need ShowSet, and collectibles without creative stacks are left alone. Handbook
         // grouping above still applies to them.
-        if ((behavior == null && itemBehavior?.ShowSet != true) || block.CreativeInventoryStacks == null) return 0;
+        if ((behavior == null && itemBehavior?.ShowSet != true) || collectible.CreativeInventoryStacks == null) return 0;
 
         var shows = behavior != null ? behavior.CreativeShow : itemBehavior.CreativeShow;
         var handbookShows = behavior != null ? behavior.HandbookShow : itemBehavior.HandbookShow;
         var only = behavior != null ? behavior.ShowMaterials : itemBehavior.ShowMaterials;
         var slots = behavior != null ? behavior.Slots : itemBehavior.Slots;
         var extras = new List<JsonItemStack>();
-        foreach (var sources in block.CreativeInventoryStacks)
+        foreach (var sources in collectible.CreativeInventoryStacks)
         {
             if (sources?.Stacks == null || sources.Stacks.Length == 0) continue;
             var template = sources.Stacks[0];
             // Only lists whose first stack names its materials are replaced.
             if (template.Attributes?.Token?["types"] is not JObject) continue;
             var written = sources.Stacks.Select(TypesOfJson).Where(t => t.Count > 0).ToList();
-            var axes = AxesFor(api, block, slots, written, only);
+            var axes = AxesFor(api, collectible, slots, written, only);
             if (axes.Count == 0) continue;
             var combos = Combos(axes, written, shows);
             var keys = new HashSet<string>(combos.Select(c => BlockBehaviorMaterials.KeyOf(c)));
@@ -753,7 +753,7 @@ public sealed class MaterialsSystem : ModSystem
         }
         // The handbook's extra stacks go in a list with no creative tab.
         if (extras.Count > 0)
-            block.CreativeInventoryStacks = block.CreativeInventoryStacks.Append(new CreativeTabAndStackList
+            collectible.CreativeInventoryStacks = collectible.CreativeInventoryStacks.Append(new CreativeTabAndStackList
             {
                 Tabs = Array.Empty<string>(),
                 Stacks = extras.ToArray()
@@ -763,17 +763,17 @@ public sealed class MaterialsSystem : ModSystem
 
     // One axis per kind the stacks name, with its installed materials split
     // into vanilla and per-source modded lists.
-    private List<Axis> AxesFor(ICoreAPI api, CollectibleObject block, Dictionary<string, Dictionary<string, string>> slots,
+    private List<Axis> AxesFor(ICoreAPI api, CollectibleObject collectible, Dictionary<string, Dictionary<string, string>> slots,
         List<Dictionary<string, string>> written, IReadOnlyDictionary<string, string[]> only)
     {
-        var domain = block.Code?.Domain;
+        var domain = collectible.Code?.Domain;
         var list = new List<Axis>();
         foreach (var kind in slots.Keys)
         {
             if (!written.Any(w => w.ContainsKey(kind))) continue;
             var axis = new Axis { Kind = kind };
             // Case-insensitive material codes or sources to show.
-            var only2 = only != null && only.TryGetValue(kind, out var names) && names is { Length: > 0 }
+            var allowed = only != null && only.TryGetValue(kind, out var names) && names is { Length: > 0 }
                 ? new HashSet<string>(names.Where(n => !string.IsNullOrWhiteSpace(n)).Select(n => n.Trim().ToLowerInvariant()))
                 : null;
             foreach (var code in ListFor(kind, domain))
@@ -784,7 +784,7 @@ public sealed class MaterialsSystem : ModSystem
                 var source = SourceOf(kind, code, domain);
                 // The filter accepts a material code or its source. The game's own source is
                 // written as "vanilla", and all entries are lowercased.
-                if (only2 != null && !only2.Contains(code.ToLowerInvariant()) && !only2.Contains(source == "game" ? "vanilla" : source.ToLowerInvariant())) continue;
+                if (allowed != null && !allowed.Contains(code.ToLowerInvariant()) && !allowed.Contains(source == "game" ? "vanilla" : source.ToLowerInvariant())) continue;
                 if (source != "game" && !string.IsNullOrEmpty(def.Item))
                 {
                     var location = new AssetLocation(def.Item);
@@ -792,15 +792,15 @@ public sealed class MaterialsSystem : ModSystem
                 }
                 // With a filter, every allowed material goes on the vanilla list so the vanilla
                 // rule shows it, whatever its source.
-                if (source == "game" || only2 != null) axis.Vanilla.Add(code);
+                if (source == "game" || allowed != null) axis.Vanilla.Add(code);
                 else
                 {
-                    if (!axis.Modded.TryGetValue(source, out var list2)) axis.Modded[source] = list2 = new();
-                    list2.Add(code);
+                    if (!axis.Modded.TryGetValue(source, out var sourceCodes)) axis.Modded[source] = sourceCodes = new();
+                    sourceCodes.Add(code);
                 }
             }
             // The stacks' own materials stay available.
-            if (only2 == null || axis.Vanilla.Count == 0)
+            if (allowed == null || axis.Vanilla.Count == 0)
                 foreach (var w in written) if (w.TryGetValue(kind, out var c) && !axis.Vanilla.Contains(c) && !axis.AllModded.Contains(c)) axis.Vanilla.Add(c);
             list.Add(axis);
         }
@@ -889,8 +889,8 @@ public sealed class MaterialsSystem : ModSystem
                                 (acc, l) => acc == null ? l : acc.Intersect(l))?.FirstOrDefault() : null;
                             var c = new Dictionary<string, string>(w);
                             var n = 0;
-                            foreach (var (kind, list2) in coherent)
-                                c[kind] = shared ?? list2[Math.Min(sameModded ? 0 : n++, list2.Count - 1)];
+                            foreach (var (kind, codes) in coherent)
+                                c[kind] = shared ?? codes[Math.Min(sameModded ? 0 : n++, codes.Count - 1)];
                             // Written combinations of a source that no axis lists are skipped.
                             if (coherent.Count > 0) Add(c);
                         }
