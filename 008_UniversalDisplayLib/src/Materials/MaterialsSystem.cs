@@ -334,7 +334,7 @@ public sealed class MaterialsSystem : ModSystem
                 // A texture bound to a known slot is composed once per material listed for it.
                 // Otherwise it is composed once with no slot material.
                 var contexts = slot != null && kinds.ContainsKey(slot)
-                    ? ListFor(slot, block.Code?.Domain).Cast<string>().ToList()
+                    ? ListFor(slot, block.Code?.Domain).ToList()
                     : new List<string> { null };
                 foreach (var context in contexts)
                 {
@@ -468,7 +468,7 @@ public sealed class MaterialsSystem : ModSystem
 
     // The grid recipe that makes a collectible from material letters.
     public GridRecipe MaterialRecipeFor(IWorldAccessor world, CollectibleObject collectible)
-        => collectible != null && (object)world != null
+        => collectible != null && world != null
             && world.GridRecipes?.FirstOrDefault(r => r?.Output?.ResolvedItemStack?.Collectible == collectible
                 && MaterialRecipes.LettersOf(r).Count > 0) is GridRecipe recipe
             ? recipe : null;
@@ -1085,7 +1085,7 @@ public sealed class MaterialsSystem : ModSystem
             foreach (var current in pending)
                 foreach (var (otherDomain, codes) in fromDomains)
                 {
-                    var copy = (JObject)((JToken)current).DeepClone();
+                    var copy = (JObject)current.DeepClone();
                     var ingredient = (JObject)copy["ingredients"][slot.Name];
                     // The pattern's path is kept and only its domain changes.
                     ingredient["code"] = otherDomain + ":" + pattern.Path;
