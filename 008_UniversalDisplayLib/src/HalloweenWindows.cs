@@ -129,17 +129,16 @@ namespace UniversalDisplayLib
                     // rattle` just the table, `.udhaunt window` a window, `.udhaunt gust` a gust at
                     // one, `.udhaunt float` one of their things, `.udhaunt floatmany` all of theirs,
                     // and with none, whatever the clock would have picked.
-                    string what2 = args[0] as string;
                     // Commands search up to 99 displays, and the timed ones only 6, so a test
                     // nearly always finds something if anything is in range.
                     bool did =
-                        what2 == "creak" ? TryNear(args.Caller.Player, 99, be => be.HauntCreak(rnd)) :
-                        what2 == "big" ? Big(args.Caller.Player) :
-                        what2 == "rattle" ? Rattle(args.Caller.Player) :
-                        what2 == "window" ? HauntWindow(args.Caller.Player, 99, gust: false) :
-                        what2 == "gust" ? HauntWindow(args.Caller.Player, 99, gust: true) :
-                        what2 == "float" ? HauntItem(args.Caller.Player, 99, several: false) :
-                        what2 == "floatmany" ? HauntItem(args.Caller.Player, 99, several: true) :
+                        what == "creak" ? TryNear(args.Caller.Player, 99, be => be.HauntCreak(rnd)) :
+                        what == "big" ? Big(args.Caller.Player) :
+                        what == "rattle" ? Rattle(args.Caller.Player) :
+                        what == "window" ? HauntWindow(args.Caller.Player, 99, gust: false) :
+                        what == "gust" ? HauntWindow(args.Caller.Player, 99, gust: true) :
+                        what == "float" ? HauntItem(args.Caller.Player, 99, several: false) :
+                        what == "floatmany" ? HauntItem(args.Caller.Player, 99, several: true) :
                         HauntSomething(args.Caller.Player, 99);
                     return TextCommandResult.Success(did ? "Boo." : "Nothing near you can be haunted.");
                 });
