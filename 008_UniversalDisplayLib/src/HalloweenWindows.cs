@@ -300,9 +300,9 @@ namespace UniversalDisplayLib
                 if (p?.Entity == null) return false;
                 var near = BEUniversalDisplay.ServerWindowsNear(p.Entity.Pos.AsBlockPos, RangeBlocks);
                 // The big room lifts from 3 to 5 displays, an ordinary one from 2 to 4.
-                int mine = severalEach ? 3 + rnd.Next(3) : 2 + rnd.Next(3);
+                int count = severalEach ? 3 + rnd.Next(3) : 2 + rnd.Next(3);
                 int done = 0, step = 0;
-                while (near.Count > 0 && done < mine)
+                while (near.Count > 0 && done < count)
                 {
                     int i = rnd.Next(near.Count);
                     var be = near[i];
