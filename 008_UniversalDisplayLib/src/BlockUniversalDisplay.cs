@@ -78,8 +78,7 @@ public class BlockUniversalDisplay : BlockGeneric
         // Atan2(dx, dz) is 0 when the player stands toward +Z. For dx=2, dz=1: 1.107 / 1.571 =
         // 0.70, which rounds to 1 and gives π/2. Math.Round rounds halves to even, so dx=dz=1
         // gives 0.5, which rounds to 0.
-        float a = (float)Math.Atan2(dx, dz);
-        return (float)Math.Round(a / GameMath.PIHALF) * GameMath.PIHALF;
+        return (float)Math.Round((float)Math.Atan2(dx, dz) / GameMath.PIHALF) * GameMath.PIHALF;
     }
 
     /// <summary>
