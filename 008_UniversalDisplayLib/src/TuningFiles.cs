@@ -160,10 +160,10 @@ namespace UniversalDisplayLib
         // Appended after the family blocks. These entries belong to a block's TypedDisplayableProps
         // behaviour, keyed by the stack's type, rather than to /attributes/displayable.
         static void WriteTypedEntries(StringBuilder sb) {
-            var kinds = new List<KeyValuePair<(CollectibleObject, string, string), Entry>>();
+            var typed = new List<KeyValuePair<(CollectibleObject, string, string), Entry>>();
             foreach (var kv in entries)
-                if (kv.Value.Type != null && (kv.Value.Size != null || kv.Value.Transform != null)) kinds.Add(kv);
-            if (kinds.Count == 0) return;
+                if (kv.Value.Type != null && (kv.Value.Size != null || kv.Value.Transform != null)) typed.Add(kv);
+            if (typed.Count == 0) return;
 
             sb.Append(NL);
             sb.Append("# TYPE-KEYED ITEMS (clutter and the like)").Append(NL);
@@ -177,7 +177,7 @@ namespace UniversalDisplayLib
             sb.Append("#   \"file\": \"<domain>:blocktypes/<block>\"").Append(NL);
             sb.Append("# <n> is the index of TypedDisplayableProps in that block's behaviors array.").Append(NL);
 
-            foreach (var kv in kinds) {
+            foreach (var kv in typed) {
                 var e = kv.Value;
                 bool hasT = e.Transform != null;
                 sb.Append(NL).Append((string)kv.Key.Item1.Code).Append("   type: ").Append(e.Type).Append(NL);
