@@ -90,10 +90,10 @@ public sealed class PaneBoxes {
     var allMoving = new HashSet<string>(moved.SelectMany(m => m));
     // The parts that no animation moves.
     var others = shut.Where(p => !p.chain.Any(allMoving.Contains)).ToList();
-    var card = StaticGroups(others);
+    var staticGroups = StaticGroups(others);
     // Static-named groups become the fixed boxes; the rest of the unmoving parts the solid ones.
     return new PaneBoxes {
-      Fixed = card ?? Array.Empty<Cuboidf>(),
+      Fixed = staticGroups ?? Array.Empty<Cuboidf>(),
       Solid = Joined(Distinct(others.Where(p => !p.chain.Any(IsStatic)).Select(p => Bounds(new[] { p })!))),
       Shut  = shutP.ToArray()!, Open = open.ToArray()!, Sweep = sweep, OpenParts = parts,
     };
