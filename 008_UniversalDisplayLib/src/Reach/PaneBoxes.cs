@@ -81,7 +81,7 @@ public sealed class PaneBoxes {
       // Steps run from 1 to SweepSteps, so frame 0 is never sampled and the last sample lands on
       // the final key frame. With a period of 24 the frames are 2, 4 and so on up to 24.
       for(int n = 1; n <= SweepSteps; n++)
-        foreach(var p in Parts(model, PoseAt(anim, period * n / (double)SweepSteps), skip)
+        foreach(var p in Parts(model, PoseAt(anim, period * n / SweepSteps), skip)
                   .Where(p => p.chain.Any(roots.Contains)))
           swept.Add(Bounds(new[] { p })!);
       sweep[i] = swept.Where(b => b != null!).ToArray();
