@@ -339,15 +339,15 @@ public sealed class HandbookGroupPage : GuiHandbookItemStackPage
         // Show the next variant every second.
         Select(Variants[(int)(api.ElapsedMilliseconds / 1000 % Variants.Count)]);
 
-        float f = (float)GuiElement.scaled(25.0);
-        float num = (float)GuiElement.scaled(10.0);
-        api.Render.RenderItemstackToGui(dummySlot, x + (double)num + f / 2f, y + f / 2f, 100.0, f, -1, shading: true, rotate: false, showStackSize: false);
+        float size = (float)GuiElement.scaled(25.0);
+        float pad = (float)GuiElement.scaled(10.0);
+        api.Render.RenderItemstackToGui(dummySlot, x + (double)pad + size / 2f, y + size / 2f, 100.0, size, -1, shading: true, rotate: false, showStackSize: false);
         // The title texture is made once and reused on every frame after that.
         if (Texture == null)
         {
             Texture = new TextTextureUtil(api).GenTextTexture(title, CairoFont.WhiteSmallText());
         }
 
-        api.Render.Render2DTexturePremultipliedAlpha(Texture.TextureId, x + (double)f + GuiElement.scaled(25.0), y + (double)(f / 4f) - GuiElement.scaled(3.0), Texture.Width, Texture.Height);
+        api.Render.Render2DTexturePremultipliedAlpha(Texture.TextureId, x + (double)size + GuiElement.scaled(25.0), y + (double)(size / 4f) - GuiElement.scaled(3.0), Texture.Width, Texture.Height);
     }
 }
