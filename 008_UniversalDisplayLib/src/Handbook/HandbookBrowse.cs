@@ -341,13 +341,13 @@ public sealed class HandbookGroupPage : GuiHandbookItemStackPage
 
         float size = (float)GuiElement.scaled(25.0);
         float pad = (float)GuiElement.scaled(10.0);
-        api.Render.RenderItemstackToGui(dummySlot, x + (double)pad + size / 2f, y + size / 2f, 100.0, size, -1, shading: true, rotate: false, showStackSize: false);
+        api.Render.RenderItemstackToGui(dummySlot, x + pad + size / 2f, y + size / 2f, 100.0, size, -1, shading: true, rotate: false, showStackSize: false);
         // The title texture is made once and reused on every frame after that.
         if (Texture == null)
         {
             Texture = new TextTextureUtil(api).GenTextTexture(title, CairoFont.WhiteSmallText());
         }
 
-        api.Render.Render2DTexturePremultipliedAlpha(Texture.TextureId, x + (double)size + GuiElement.scaled(25.0), y + (double)(size / 4f) - GuiElement.scaled(3.0), Texture.Width, Texture.Height);
+        api.Render.Render2DTexturePremultipliedAlpha(Texture.TextureId, x + size + GuiElement.scaled(25.0), y + size / 4f - GuiElement.scaled(3.0), Texture.Width, Texture.Height);
     }
 }
