@@ -304,8 +304,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         SetHauntedPane(pane, true);
         // The wait is measured from the open animation at haunt speed, then openMs is added, so
         // the slam comes only after the door has fully swung open and stayed open.
-        int openSeconds = (int)(AnimSeconds(OpenAnimFor(pane), HauntOpenSpeedFactor) * 1000);
-        RegisterDelayedCallback(_ => HauntSlam(pane, 0), openSeconds + openMs);
+        int openAnimMs = (int)(AnimSeconds(OpenAnimFor(pane), HauntOpenSpeedFactor) * 1000);
+        RegisterDelayedCallback(_ => HauntSlam(pane, 0), openAnimMs + openMs);
         return true;
     }
 
@@ -344,8 +344,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         double x = Pos.X + .5, y = Pos.Y + .5, z = Pos.Z + .5;
         // The slam sound waits until the close animation at speed 5 finishes, capped at one
         // second.
-        int slamSeconds = (int)System.Math.Clamp(AnimSeconds(CloseAnimFor(pane), SlamSpeedFactor) * 1000, 0, 1000);
-        RegisterDelayedCallback(_ => PlaySlam(Api.World, x, y, z, SlamSound, SlamSnap, bodyPitch: SlamBodyPitch, bodyCopies: 4, snapCopies: 2), slamSeconds);
+        int slamMs = (int)System.Math.Clamp(AnimSeconds(CloseAnimFor(pane), SlamSpeedFactor) * 1000, 0, 1000);
+        RegisterDelayedCallback(_ => PlaySlam(Api.World, x, y, z, SlamSound, SlamSnap, bodyPitch: SlamBodyPitch, bodyCopies: 4, snapCopies: 2), slamMs);
         if (Block?.Variant["state"] == "open" && !IsAnySealingPaneOpen) SyncStateVariant();
     }
 
