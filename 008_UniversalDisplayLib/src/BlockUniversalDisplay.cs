@@ -290,7 +290,7 @@ public class BlockUniversalDisplay : BlockGeneric
             {
                 // A grouped block with a material recipe lists every combination
                 // its kinds cycle through.
-                var cycle = materials.CycleCombos(world, materials.KindsFor(world, b), c.Code?.Domain, types, 1);
+                var cycle = materials.CycleCombos(world, materials.KindsFor(world, b), c.Code?.Domain, types, MaterialsSystem.MaxHandbookCycle);
                 // The cycle replaces the default only when it yields more than one combination.
                 if (cycle.Count > 1) combos = cycle.Select(c => (IReadOnlyDictionary<string, string>)c).ToList();
             }
