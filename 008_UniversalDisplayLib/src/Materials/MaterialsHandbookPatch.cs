@@ -167,7 +167,7 @@ public static class MaterialsHandbookPatch
 
             GridRecipeAndUnnamedIngredients[] sorted = rows
                 .Select((r, i) => (Row: r, Index: i))
-                .OrderBy(x => x.Row?.Recipe != null && Order.TryGetValue(x.Row.Recipe, out StrongBox<int> category) ? category.Value : int.MaxValue)
+                .OrderBy(x => x.Row?.Recipe != null && Order.TryGetValue(x.Row.Recipe, out StrongBox<int> position) ? position.Value : int.MaxValue)
                 .ThenBy(x => x.Index)
                 .Select(x => x.Row)
                 .ToArray();
@@ -299,10 +299,10 @@ public static class MaterialsHandbookPatch
             if (slot.MatchingType == EnumRecipeMatchType.Exact)
             {
                 if (materials.TryMaterialOfItem(slot.Code,
-                        out string box,
+                        out string kind,
                         out string current,
                         domain)
-                    && wanted.TryGetValue(box, out string demanded) && demanded != current)
+                    && wanted.TryGetValue(kind, out string demanded) && demanded != current)
                 {
                     // An exact item belonging to a different material of a demanded type cannot
                     // craft the block as shown.
