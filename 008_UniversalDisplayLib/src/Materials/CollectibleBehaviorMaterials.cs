@@ -206,13 +206,13 @@ public sealed class CollectibleBehaviorMaterials : CollectibleBehavior, IContain
         var file = Shape.TryGet(capi, shape.Base.Clone().WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json"));
         if (file == null) return null;
 
-        var tesselator = new ItemTextures(capi, this, BlockBehaviorMaterials.TypesOf(stack.Attributes), file, redrawAt);
+        var textures = new ItemTextures(capi, this, BlockBehaviorMaterials.TypesOf(stack.Attributes), file, redrawAt);
         capi.Tesselator.TesselateShape(
-            new TesselationMetaData { TexSource = tesselator, TypeForLogging = $"materials kit {collObj.Code}", Rotation = new Vec3f(shape.rotateX, shape.rotateY, shape.rotateZ) },
+            new TesselationMetaData { TexSource = textures, TypeForLogging = $"materials kit {collObj.Code}", Rotation = new Vec3f(shape.rotateX, shape.rotateY, shape.rotateZ) },
             file, out var built);
         // A texture that has not finished loading still tessellates, with a placeholder in its
         // place — so the mesh is not cached and the next render gets the real material.
-        if (tesselator.Waiting) return null;
+        if (textures.Waiting) return null;
         // Indexer assignment, not TryAdd: a concurrent build of the same key just overwrites with
         // an equal mesh.
         meshes[key] = built;
