@@ -374,10 +374,10 @@ namespace UniversalDisplayLib
             // closed. With RoomSafeOpening set, only the room's exits count. Otherwise an open
             // pane that seals the room also counts as opening it, so a cabinet left ajar spoils
             // its contents twice as fast.
-            bool sealed_ = ServerRules.RoomSafeOpening
+            bool roomOpen = ServerRules.RoomSafeOpening
                 ? room != null && room.ExitCount > 0
                 : IsAnySealingPaneOpen || (room != null && room.ExitCount > 0);
-            return baseMul * (sealed_ ? 2f : 0.5f);
+            return baseMul * (roomOpen ? 2f : 0.5f);
         }
 
         public void OnContentsChanged()
@@ -619,16 +619,14 @@ namespace UniversalDisplayLib
             // the mesh rotation. Next it moves to the surface plus slot cell, lifted to the item's
             // rest height plus its own height, so particles come from its top. Finally it turns by
             // the item rotation and applies the offset in voxels, where 16 voxels make 1 block.
-            var position = new Matrixf()
+            return new Matrixf()
                 .Translate(0.5f, 0f, 0.5f)
                 .RotateYDeg(Block.Shape?.rotateY ?? 0)
                 .RotateY(MeshAngleRad)
                 .Translate(surfPos.X / 16f + loc.X / 16f - 0.5f, surfPos.Y / 16f + yOff / 16f + attr.Size.Height / 16f, surfPos.Z / 16f + loc.Z / 16f - 0.5f)
-                .RotateY(0.017453292f * rotDeg)
+                .RotateY(GameMath.DEG2RAD * rotDeg)
                 .TransformVector(new Vec4f((xyz?.X ?? 0) / 16f, (xyz?.Y ?? 0) / 16f, (xyz?.Z ?? 0) / 16f, 1f))
                 .XYZ;
-
-            return position;
         }
 
         /// <summary>

@@ -51,14 +51,14 @@ namespace UniversalDisplayLib
             // about its own centre, then moved to its footprint centre. For example, a
             // 4-voxel-wide item gets -0.5 + 4/2/16 = -0.375. Last come the voxel anchor, the
             // block's mesh angle, the shape rotation and the move back from the block centre.
-            // 0.017453292 is pi/180, so 90 degrees becomes about 1.5708 radians.
+            // GameMath.DEG2RAD is pi/180, so 90 degrees becomes about 1.5708 radians.
             return new Matrixf()
                 .Translate(0.5f, 0, 0.5f)
                 .RotateYDeg(Block.Shape?.rotateY ?? 0)
                 .RotateY(MeshAngleRad)
                 .Translate((anchor.X + id.X + widthOffset.X) / 16f, (anchor.Y + restY) / 16f, (anchor.Z + id.Z + widthOffset.Z) / 16f)
                 .Translate(-0.5f + dattr.Size.Width / 2f / 16f, 0, -0.5f + dattr.Size.Length / 2f / 16f)
-                .RotateY(0.017453292f * modelRotationDeg)
+                .RotateY(GameMath.DEG2RAD * modelRotationDeg)
                 .Translate(-0.5f, 0, -0.5f)
                 .Values;
         }
@@ -323,7 +323,7 @@ namespace UniversalDisplayLib
             else if (slot.Itemstack.Class == EnumItemClass.Item && (slot.Itemstack.Item.Shape == null || slot.Itemstack.Item.Shape.VoxelizeTexture))
             {
                 // non voxelized item meshes don't need any transformation to be flat like this.
-                itemMesh.Rotate(1.5707964f, 0f, 0f);
+                itemMesh.Rotate(GameMath.PIHALF, 0f, 0f);
                 itemMesh.Scale(0.33f, 0.33f, 0.33f);
                 itemMesh.Translate(0f, -0.46875f, 0f);
             }
@@ -342,13 +342,13 @@ namespace UniversalDisplayLib
             // then override the shape's, and potted textures override both.
             var textures = new Dictionary<string, AssetLocation>(shape.Textures);
 
-            var tmp = slot.Itemstack.Class == EnumItemClass.Block
+            var ownTextures = slot.Itemstack.Class == EnumItemClass.Block
                 ? slot.Itemstack.Block.Textures
                 : slot.Itemstack.Item.Textures;
 
-            if (tmp != null)
+            if (ownTextures != null)
             {
-                foreach (var val in tmp)
+                foreach (var val in ownTextures)
                 {
                     textures[val.Key] = val.Value.Base;
                 }
@@ -410,23 +410,23 @@ namespace UniversalDisplayLib
             bool wasSlam = _slamFast;
             _slamFast = tree.GetBool("hauntSlam");
             _rattle = tree.GetBool("hauntRattle");
-            string slide = tree.GetString("hauntFloat");
+            string floatSlots = tree.GetString("hauntFloat");
             int floatSeq = tree.GetInt("hauntFloatSeq");
             int floatMs = tree.GetInt("hauntFloatMs");
             // A float is started only for a sequence number not seen before, so resending the same
             // tree does not replay it.
-            if (capi != null && slide != null && floatSeq != _floatSeqSeen && floatMs > 0)
+            if (capi != null && floatSlots != null && floatSeq != _floatSeqSeen && floatMs > 0)
             {
                 // Each part starts once, staggered. The staggered callbacks carry the seq that armed them,
                 // so a late one can tell a newer arming apart from its own.
-                string[] parts = slide.Split('|');
+                string[] parts = floatSlots.Split('|');
                 for (int k = 0; k < parts.Length; k++)
                 {
-                    string one = parts[k];
+                    string slotId = parts[k];
                     // Each part is delayed by k * FloatStaggerMs, so part 0 starts at once and
                     // part 2 two steps later.
                     int seq = floatSeq;
-                    capi.Event.RegisterCallback(_ => StartFloat(one, floatMs, seq), k * FloatStaggerMs);
+                    capi.Event.RegisterCallback(_ => StartFloat(slotId, floatMs, seq), k * FloatStaggerMs);
                 }
             }
             // The seen sequence is updated on both sides, even when nothing was started.
@@ -597,10 +597,10 @@ namespace UniversalDisplayLib
 
             // Without the ghost the placement rotation is shown here as info instead...
             // ...but only while the hotbar actually holds something to place.
-            if (UniversalDisplayLibConfig.Current?.PlacementGhost != true && PlacementRotation.For(Api, forPlayer) is int locked && locked != 0
+            if (UniversalDisplayLibConfig.Current?.PlacementGhost != true && PlacementRotation.For(Api, forPlayer) is int rotDeg && rotDeg != 0
                 && forPlayer?.InventoryManager?.ActiveHotbarSlot?.Empty == false)
             {
-                dsc.AppendLine(Lang.Get("universaldisplaylib:placement-rotation", locked));
+                dsc.AppendLine(Lang.Get("universaldisplaylib:placement-rotation", rotDeg));
             }
 
             // Item details appear only while the player's selection is on this block and points at

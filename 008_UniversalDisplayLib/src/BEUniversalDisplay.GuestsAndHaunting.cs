@@ -77,10 +77,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         if (Api?.Side != EnumAppSide.Server) return;
         foreach (BEUniversalDisplay guest in Guests())
         {
-            BEUniversalDisplay self = guest;
             // The delay lets the host finish its own change before the guests re-cut. The removal
             // check runs again when the callback fires, since the guest may be gone by then.
-            if (!guest._removed) guest.RegisterDelayedCallback(_ => { if (!self._removed) self.AutoBoxesAngleChanged(); }, 50);
+            if (!guest._removed) guest.RegisterDelayedCallback(_ => { if (!guest._removed) guest.AutoBoxesAngleChanged(); }, 50);
         }
     }
 
@@ -305,8 +304,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         SetHauntedPane(pane, true);
         // The wait is measured from the open animation at haunt speed, then openMs is added, so
         // the slam comes only after the door has fully swung open and stayed open.
-        int openSeconds = (int)(AnimSeconds(OpenAnimFor(pane), HauntOpenSpeedFactor) * 1000);
-        RegisterDelayedCallback(_ => HauntSlam(pane, 0), openSeconds + openMs);
+        int openAnimMs = (int)(AnimSeconds(OpenAnimFor(pane), HauntOpenSpeedFactor) * 1000);
+        RegisterDelayedCallback(_ => HauntSlam(pane, 0), openAnimMs + openMs);
         return true;
     }
 
@@ -345,8 +344,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         double x = Pos.X + .5, y = Pos.Y + .5, z = Pos.Z + .5;
         // The slam sound waits until the close animation at speed 5 finishes, capped at one
         // second.
-        int slamSeconds = (int)System.Math.Clamp(AnimSeconds(CloseAnimFor(pane), 5f) * 1000, 0, 1000);
-        RegisterDelayedCallback(_ => PlaySlam(Api.World, x, y, z, SlamSound, SlamSnap, bodyPitch: SlamBodyPitch, bodyCopies: 4, snapCopies: 2), slamSeconds);
+        int slamMs = (int)System.Math.Clamp(AnimSeconds(CloseAnimFor(pane), SlamSpeedFactor) * 1000, 0, 1000);
+        RegisterDelayedCallback(_ => PlaySlam(Api.World, x, y, z, SlamSound, SlamSnap, bodyPitch: SlamBodyPitch, bodyCopies: 4, snapCopies: 2), slamMs);
         if (Block?.Variant["state"] == "open" && !IsAnySealingPaneOpen) SyncStateVariant();
     }
 
@@ -419,7 +418,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         });
         if (sound == null) return;
         sound.Start();
-        float speed = (UniversalDisplayLibConfig.Current?.AnimationSpeedValue ?? 1f) * 5f;
+        float speed = (UniversalDisplayLibConfig.Current?.AnimationSpeedValue ?? 1f) * SlamSpeedFactor;
         // The fade starts at least 60 ms and at most one second after the sound begins, even if
         // the animation length is odd or missing.
         int stopMs = (int)System.Math.Clamp(AnimSeconds(CloseAnimFor(pane), speed) * 1000, 60, 1000);
