@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Games.Tests
 {
-    /// <summary>004_VsQuest progression jobs joined late: achievements from quest events and backfill, the showcase sync,
+    /// <summary>004_VsQuest progression jobs: achievements from quest events and backfill, the showcase sync,
     /// the website's profile sync, the encounters' global records, the progressive difficulty counters, seasonal event NPCs
     /// and the promo codes' other reward types.</summary>
     public class Part004_ProgressionJobsTests

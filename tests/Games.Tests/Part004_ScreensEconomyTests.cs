@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Games.Tests
 {
-    /// <summary>004_VsQuest screens and economy jobs joined late: rune awakening and its case, status and blind overlays, achievement notifications and admin commands, case counters.</summary>
+    /// <summary>004_VsQuest screens and economy jobs: rune awakening and its case, status and blind overlays, achievement notifications and admin commands, case counters.</summary>
     public class Part004_ScreensEconomyTests
     {
         static T Open<T>(Host h) where T : GuiDialog => h.OnClient(() => h.Capi.Gui.OpenedGuis.OfType<T>().FirstOrDefault());
