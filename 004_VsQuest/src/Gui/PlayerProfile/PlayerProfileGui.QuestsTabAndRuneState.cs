@@ -576,13 +576,13 @@ namespace VsQuest.Gui.PlayerProfile
         private int GetActualRuneEquipCooldown()
         {
             var rs = GetRuneSystem();
-            int button = rs?.ClientEquipCooldownRemaining ?? 0;
+            int syncedCooldown = rs?.ClientEquipCooldownRemaining ?? 0;
             long syncMs = rs?.ClientSyncMs ?? 0;
             // A sync time of zero or less means no sync has been received yet, and it is treated
             // as no cooldown.
-            if (button <= 0 || syncMs <= 0 || capi == null) return 0;
+            if (syncedCooldown <= 0 || syncMs <= 0 || capi == null) return 0;
             long elapsedMs = capi.World.ElapsedMilliseconds - syncMs;
-            int current = Math.Max(0, button - (int)(elapsedMs / 1000));
+            int current = Math.Max(0, syncedCooldown - (int)(elapsedMs / 1000));
             return current;
         }
 

@@ -1002,9 +1002,9 @@ namespace VsQuest.Gui.Theme {
 
             // Custom image icon, else the 2D kind glyph when no item is set.
             if (string.IsNullOrWhiteSpace(card.IconItemCode) && !string.IsNullOrWhiteSpace(card.CustomIconPath)) {
-                double customIconSize2 = iconSize / 2;
+                double customIconSize = iconSize / 2;
                 ArcanumLib.Gui.Icons.ImageIconCache.TryDrawIcon(ctx, card.CustomIconPath, iconCx, iconCy,
-                    customIconSize2, RGBA.From(255, 255, 255), ArcanumLib.Gui.Icons.IconFit.Contain, false);
+                    customIconSize, RGBA.From(255, 255, 255), ArcanumLib.Gui.Icons.IconFit.Contain, false);
             } else if (string.IsNullOrWhiteSpace(card.IconItemCode) && !string.IsNullOrWhiteSpace(card.KindGlyph)) {
                 DrawKindGlyphLookup(ctx, card.KindGlyph, iconCx, iconCy,
                     scaled(17.0), RGBA.ParseHexColor(card.AccentColorHex) ?? ArcanumGuiTheme.AccentBright, cardAlpha);

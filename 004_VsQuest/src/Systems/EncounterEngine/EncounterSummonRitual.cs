@@ -506,11 +506,11 @@ namespace VsQuest.Systems.EncounterEngine
                 {
                     // Each particle gets a random horizontal spot within the radius and a random
                     // height between the anchor and stage.height.
-                    var offsetPos2 = PositionUtils.GetRandomHorizontalOffset(anchorPos, 0, stage.radius, sapi.World.Rand);
+                    var randomSpot = PositionUtils.GetRandomHorizontalOffset(anchorPos, 0, stage.radius, sapi.World.Rand);
                     var spawnPos = new Vec3d(
-                        offsetPos2.X,
+                        randomSpot.X,
                         anchorPos.Y + sapi.World.Rand.NextDouble() * stage.height,
-                        offsetPos2.Z
+                        randomSpot.Z
                     );
 
                     sapi.World.SpawnParticles(

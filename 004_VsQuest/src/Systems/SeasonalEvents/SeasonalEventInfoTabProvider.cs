@@ -91,10 +91,10 @@ namespace VsQuest.Systems.SeasonalEvents
                 // The full ranking is searched, not only the top N, so a player below the board
                 // still sees their place. A missing ranking gives -1, which shows the "none" text.
                 int myIndex = ranking?.FindIndex(r => string.Equals(r.playerUid, player.PlayerUID, StringComparison.OrdinalIgnoreCase)) ?? -1;
-                string mine2 = myIndex >= 0 ? Tr("my-place", myIndex + 1, ranking[myIndex].amount) : Tr("my-place-none");
+                string myPlace = myIndex >= 0 ? Tr("my-place", myIndex + 1, ranking[myIndex].amount) : Tr("my-place-none");
 
                 sections.Add(new CustomTabSection { titleKey = Tr("leaderboard-title"), introKey = Has("leaderboard-intro") ? Tr("leaderboard-intro") : null, entries = rows });
-                sections.Add(new CustomTabSection { entries = new List<CustomTabEntry> { new CustomTabEntry { descKey = "<font color=\"#86EFAC\">" + mine2 + "</font>" } } });
+                sections.Add(new CustomTabSection { entries = new List<CustomTabEntry> { new CustomTabEntry { descKey = "<font color=\"#86EFAC\">" + myPlace + "</font>" } } });
             }
 
             // Local functions can be called before their declaration, so the earlier sections use

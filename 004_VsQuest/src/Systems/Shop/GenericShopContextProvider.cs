@@ -201,8 +201,8 @@ namespace VsQuest.Systems.Shop
             var encRank = enc?.GetNextRankInfo(rep);
             if (encRank.HasValue) return encRank;
 
-            var rep2 = reputationSystem?.GetNpcDefinition(shop?.reputationKey);
-            if (rep2?.ranks == null || rep2.ranks.Count == 0)
+            var npcRepDef = reputationSystem?.GetNpcDefinition(shop?.reputationKey);
+            if (npcRepDef?.ranks == null || npcRepDef.ranks.Count == 0)
             {
                 return null;
             }
@@ -210,7 +210,7 @@ namespace VsQuest.Systems.Shop
             // Ranks are sorted by minimum, so the first rank above the current value is the
             // nearest one. For example, with minimums 0, 100 and 300 and a reputation of 150, this
             // returns the rank at 300.
-            foreach (var rank in System.Linq.Enumerable.OrderBy(rep2.ranks, r => r.min))
+            foreach (var rank in System.Linq.Enumerable.OrderBy(npcRepDef.ranks, r => r.min))
             {
                 if (rank == null) continue;
                 if (rep < rank.min)

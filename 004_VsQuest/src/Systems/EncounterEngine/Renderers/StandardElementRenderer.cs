@@ -35,9 +35,9 @@ namespace VsQuest.Systems.EncounterEngine.Renderers
             // difficulty-badge draws its own background pill
             if (type == "difficulty-badge")
             {
-                var text0 = EncounterHudTextResolver.ResolveElementText(el, snap, def);
-                if (!string.IsNullOrEmpty(text0))
-                    DrawDifficultyBadge(args, text0);
+                var badgeText = EncounterHudTextResolver.ResolveElementText(el, snap, def);
+                if (!string.IsNullOrEmpty(badgeText))
+                    DrawDifficultyBadge(args, badgeText);
                 return GuiElement.scaled(args.Layout.lineHeight ?? 20) * el.fontScale;
             }
 
