@@ -582,8 +582,7 @@ namespace VsQuest.Gui.PlayerProfile
             // as no cooldown.
             if (syncedCooldown <= 0 || syncMs <= 0 || capi == null) return 0;
             long elapsedMs = capi.World.ElapsedMilliseconds - syncMs;
-            int current = Math.Max(0, syncedCooldown - (int)(elapsedMs / 1000));
-            return current;
+            return Math.Max(0, syncedCooldown - (int)(elapsedMs / 1000));
         }
 
         private bool IsRuneEquipped(RuneState state, RuneDef def)

@@ -512,8 +512,7 @@ namespace VsQuest.Gui.Runes
 
             // Shards already at max level can no longer drop and are left out. Unknown levels
             // count as 0, and the result is sorted by id for a stable order.
-            var aspectDefs = aspects.Where(d => (runeSystem?.ClientState?.GetLevel(d.Id) ?? 0) < d.MaxLevel).OrderBy(d => d.Id).ToList();
-            return aspectDefs;
+            return aspects.Where(d => (runeSystem?.ClientState?.GetLevel(d.Id) ?? 0) < d.MaxLevel).OrderBy(d => d.Id).ToList();
         }
 
         /// <summary>

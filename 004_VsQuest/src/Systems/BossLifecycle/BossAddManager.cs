@@ -247,8 +247,7 @@ namespace VsQuest.Systems.BossLifecycle
         private Vec3d ComputeSpawnPosition(Vec3d bossPos, float radius)
         {
             // Use geometry utility for random position within the radius
-            var offset = PositionUtils.GetRandomHorizontalOffset(bossPos, 0, radius, rng);
-            return offset;
+            return PositionUtils.GetRandomHorizontalOffset(bossPos, 0, radius, rng);
         }
 
         private Entity SpawnAdd(BossAddEntry entry, Vec3d pos, int dim)
