@@ -27,7 +27,7 @@ public partial class PlayerProfileGui : GuiDialog
     /// </summary>
     ChatNotifyMode CurrentNotifyMode(ChatNotifyCategoryDef def)
     {
-        var confirmed = ChatNotifyPrefs.GetMode((capi.World.Player as IPlayer)?.Entity, def);
+        var confirmed = ChatNotifyPrefs.GetMode(capi.World.Player?.Entity, def);
         if (_notifyPending.TryGetValue(def.code, out var pending))
         {
             // Drop the pending choice once the confirmed value matches it

@@ -89,7 +89,7 @@ namespace VsQuest.Systems.KillDrops
                 // Items are looked up before blocks, so a code that names both resolves to the
                 // item.
                 var itemObj = (CollectibleObject)sapi.World.GetItem(itemCode)
-                           ?? (CollectibleObject)sapi.World.GetBlock(itemCode);
+                           ?? sapi.World.GetBlock(itemCode);
                 if (itemObj == null)
                 {
                     // A bad code logs on every kill that reaches it and skips only this rule;

@@ -282,7 +282,7 @@ namespace VsQuest.Systems.Shop
         // The code is tried as an item first and then as a block. Any exception during lookup
         // yields null rather than failing the reveal.
         var obj = (CollectibleObject)capi.World.GetItem(loc)
-                  ?? (CollectibleObject)capi.World.GetBlock(loc);
+                  ?? capi.World.GetBlock(loc);
         return obj?.Code != null ? obj.GetHeldItemName(new ItemStack(obj, 1)) : null;
       }
       catch { return null; }
