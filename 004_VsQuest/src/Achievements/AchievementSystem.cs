@@ -1474,7 +1474,7 @@ namespace VsQuest.Achievements
             }, player);
             serverCh.SendPacket(new CatalogMsg
             {
-                defs = registry.Values.Select(d => (AchievementDefDto)new AchievementDefDto
+                defs = registry.Values.Select(d => new AchievementDefDto
                 {
                     id = d.id,
                     title = d.title,

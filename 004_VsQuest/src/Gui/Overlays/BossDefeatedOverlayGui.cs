@@ -286,12 +286,12 @@ namespace VsQuest.Gui.Overlays
             {
                 capi.World.PlaySoundAt(new AssetLocation("game:sounds/player/coin1"), capi.World.Player.Entity, null, false, 16f, 1f);
             }
-            catch (Exception ex) { QuestLog.Warning("system/errors", "[BossDefeatedOverlayGui] non-critical GUI operation failed: {0}", new object[] { (object)ex }); }
+            catch (Exception ex) { QuestLog.Warning("system/errors", "[BossDefeatedOverlayGui] non-critical GUI operation failed: {0}", new object[] { ex }); }
             try
             {
                 capi.World.PlaySoundAt(new AssetLocation("game:sounds/effect/hammer-hit1"), capi.World.Player.Entity, null, false, 16f, 1f);
             }
-            catch (Exception ex) { QuestLog.Warning("system/errors", "[BossDefeatedOverlayGui] non-critical GUI operation failed: {0}", new object[] { (object)ex }); }
+            catch (Exception ex) { QuestLog.Warning("system/errors", "[BossDefeatedOverlayGui] non-critical GUI operation failed: {0}", new object[] { ex }); }
             if (!string.IsNullOrWhiteSpace(BossDefeatedSound))
             {
                 try
@@ -299,7 +299,7 @@ namespace VsQuest.Gui.Overlays
                     // The optional custom sound has a wider range (32) and half volume.
                     capi.World.PlaySoundAt(new AssetLocation(BossDefeatedSound), capi.World.Player.Entity, null, false, 32f, 0.5f);
                 }
-                catch (Exception ex) { QuestLog.Warning("system/errors", "[BossDefeatedOverlayGui] non-critical GUI operation failed: {0}", new object[] { (object)ex }); }
+                catch (Exception ex) { QuestLog.Warning("system/errors", "[BossDefeatedOverlayGui] non-critical GUI operation failed: {0}", new object[] { ex }); }
             }
         }
 
@@ -313,7 +313,7 @@ namespace VsQuest.Gui.Overlays
                 existing?.TryClose();
 
                 QuestLog.Important("quests/quest-events", "[BossDefeatedOverlay] Show: {0} players, boss={1}, duration={2:F1}min",
-                    new object[] { (object)(packet.Players?.Count ?? 0), (object)packet.BossName, (object)packet.FightDurationMinutes });
+                    new object[] { packet.Players?.Count ?? 0, packet.BossName, packet.FightDurationMinutes });
 
                 var overlay = new BossDefeatedOverlayGui(capi);
                 overlay.Show(packet);

@@ -101,7 +101,7 @@ namespace VsQuest.Gui.PlayerProfile
             // Count echte Registry-Groesse fuer den Summary-Header.
             // AppendOfflineAchievementData skippt den Block wenn der Spieler offline ist;
             // ohne diese Zeile landet TotalAchievements bei 0.
-            var asSysEarly = ((ICoreAPI)sapi).ModLoader.GetModSystem<AchievementSystem>(true);
+            var asSysEarly = sapi.ModLoader.GetModSystem<AchievementSystem>(true);
             // If the achievement system is not loaded, TotalAchievements stays as BuildOffline
             // left it, which is zero when the player is offline.
             if (asSysEarly != null)
@@ -206,7 +206,7 @@ namespace VsQuest.Gui.PlayerProfile
             }
 
             // --- Titles aus DB ---
-            var titleSys = ((ICoreAPI)sapi).ModLoader.GetModSystem<TitleSystem>(true);
+            var titleSys = sapi.ModLoader.GetModSystem<TitleSystem>(true);
             // The title list is rebuilt whenever either source exists. With a title system loaded
             // but no DB rows, every title comes out as locked.
             if (dbTitles != null || titleSys != null)
@@ -287,7 +287,7 @@ namespace VsQuest.Gui.PlayerProfile
 
         private static void AppendTrialData(PlayerProfilePacket packet, string uid, ICoreServerAPI sapi)
         {
-            var playerProgressionSystem = ((ICoreAPI)sapi).ModLoader.GetModSystem<PlayerProgressionSystem>(true);
+            var playerProgressionSystem = sapi.ModLoader.GetModSystem<PlayerProgressionSystem>(true);
             var combatModuleForProfile = CombatModuleRegistry.GetFirst();
             if (combatModuleForProfile != null)
             {
@@ -414,7 +414,7 @@ namespace VsQuest.Gui.PlayerProfile
 
         private static void AppendAchievementData(PlayerProfilePacket packet, IServerPlayer player, ICoreServerAPI sapi)
         {
-            var achievementSystem = ((ICoreAPI)sapi).ModLoader.GetModSystem<AchievementSystem>(true);
+            var achievementSystem = sapi.ModLoader.GetModSystem<AchievementSystem>(true);
             if (achievementSystem == null) return;
 
             packet.AchievementPoints = achievementSystem.GetPoints(player);
@@ -450,7 +450,7 @@ namespace VsQuest.Gui.PlayerProfile
         /// </summary>
         private static void AppendOfflineAchievementData(PlayerProfilePacket packet, string uid, ICoreServerAPI sapi)
         {
-            var achievementSystem = ((ICoreAPI)sapi).ModLoader.GetModSystem<AchievementSystem>(true);
+            var achievementSystem = sapi.ModLoader.GetModSystem<AchievementSystem>(true);
             if (achievementSystem == null) return;
 
             var online = QuestOnlinePlayers.GetByUid(uid);
@@ -518,7 +518,7 @@ namespace VsQuest.Gui.PlayerProfile
         /// <summary>TitleSystem-Daten inkl. freigeschalteter Titel fuer den Titel-Tab lesen.</summary>
         private static void AppendTitleData(PlayerProfilePacket packet, IServerPlayer player, ICoreServerAPI sapi)
         {
-            var titleSys = ((ICoreAPI)sapi).ModLoader.GetModSystem<TitleSystem>(true);
+            var titleSys = sapi.ModLoader.GetModSystem<TitleSystem>(true);
             if (titleSys == null) return;
 
             var equippedId = titleSys.GetEquippedTitleId(player);
@@ -554,7 +554,7 @@ namespace VsQuest.Gui.PlayerProfile
         /// <summary>Offline: Titel-Daten aus Attributes lesen, sofern der Spieler online ist.</summary>
         private static void AppendOfflineTitleData(PlayerProfilePacket packet, string uid, ICoreServerAPI sapi)
         {
-            var titleSys = ((ICoreAPI)sapi).ModLoader.GetModSystem<TitleSystem>(true);
+            var titleSys = sapi.ModLoader.GetModSystem<TitleSystem>(true);
             if (titleSys == null) return;
 
             // Spieler-Entity aus playeruid — falls Spieler online, lesen aus Attributes
@@ -598,7 +598,7 @@ namespace VsQuest.Gui.PlayerProfile
 
         private static void AppendRuneState(PlayerProfilePacket packet, IServerPlayer player, ICoreServerAPI sapi)
         {
-            var runeSys = ((ICoreAPI)sapi).ModLoader.GetModSystem<RuneSystem>(true);
+            var runeSys = sapi.ModLoader.GetModSystem<RuneSystem>(true);
             if (runeSys == null) return;
             var state = runeSys.GetPlayerState(player);
             if (state == null) return;
@@ -619,7 +619,7 @@ namespace VsQuest.Gui.PlayerProfile
         /// <summary>Offline: Runen-Zustand lesen, sofern der Spieler online ist; sonst leerer Zustand.</summary>
         private static void AppendOfflineRuneState(PlayerProfilePacket packet, string uid, ICoreServerAPI sapi)
         {
-            var runeSys = ((ICoreAPI)sapi).ModLoader.GetModSystem<RuneSystem>(true);
+            var runeSys = sapi.ModLoader.GetModSystem<RuneSystem>(true);
             if (runeSys == null) return;
 
             var online = QuestOnlinePlayers.GetByUid(uid);
@@ -667,7 +667,7 @@ namespace VsQuest.Gui.PlayerProfile
         private static void AppendCustomTabData(
             PlayerProfilePacket packet, IServerPlayer player, ICoreServerAPI sapi)
         {
-            var tabReg = ((ICoreAPI)sapi).ModLoader
+            var tabReg = sapi.ModLoader
                 .GetModSystem<ProfileTabRegistry>(true);
             // The registry fills custom tab data last, so it can see and overwrite anything set
             // before it. If the registry is not loaded, nothing happens.
@@ -677,7 +677,7 @@ namespace VsQuest.Gui.PlayerProfile
         private static void AppendOfflineCustomTabData(
             PlayerProfilePacket packet, string uid, ICoreServerAPI sapi)
         {
-            var tabReg = ((ICoreAPI)sapi).ModLoader
+            var tabReg = sapi.ModLoader
                 .GetModSystem<ProfileTabRegistry>(true);
             tabReg?.PopulateOfflinePacketData(uid, sapi, packet);
         }

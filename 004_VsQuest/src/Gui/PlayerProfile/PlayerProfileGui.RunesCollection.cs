@@ -302,7 +302,7 @@ namespace VsQuest.Gui.PlayerProfile
             // Only the rows that fall inside the viewport are drawn. For example, with itemH at 58
             // and a scroll offset of 120, the first visible row is 2. That row starts at listX +
             // 116 - 120, so it sits 4 units above the clip and is partly cut off.
-            int firstVisible = Math.Max(0, (int)Math.Floor((double)scrollOffset / itemH));
+            int firstVisible = Math.Max(0, (int)Math.Floor(scrollOffset / itemH));
             // Clamped to Count - 1. With an empty list this is -1, so the loop below never runs
             // and no card bounds are recorded.
             int lastVisible = Math.Min(displayedRunes.Count - 1, (int)Math.Floor((double)(scrollOffset + viewH) / itemH));

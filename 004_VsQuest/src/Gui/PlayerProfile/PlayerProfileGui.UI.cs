@@ -302,7 +302,7 @@ namespace VsQuest.Gui.PlayerProfile
                 // the track start.
                 double thumbX = trackX
                     + (maxOffsetItems > 0
-                        ? ((double)_sealScrollOffset / maxOffsetItems * (trackW - thumbW))
+                        ? (_sealScrollOffset / maxOffsetItems * (trackW - thumbW))
                         : 0);
                 bool hover = IsHovering(trackX, bPosY, trackW, bh);
                 PlayerProfileDrawing.DrawScrollbarVisual(ctx, trackX, bPosY, trackW, bh,

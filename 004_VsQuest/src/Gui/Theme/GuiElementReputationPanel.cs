@@ -679,7 +679,7 @@ namespace VsQuest.Gui.Theme
 
             ctx.Save();
             // Clip to the scrollable lower area only — the header card stays put.
-            ctx.Rectangle(0, ListAreaTop, (float)width, Math.Max(0, height - ListAreaTop));
+            ctx.Rectangle(0, ListAreaTop, width, Math.Max(0, height - ListAreaTop));
             ctx.Clip();
 
             // Apply vertical scroll by offsetting each row's Y position.

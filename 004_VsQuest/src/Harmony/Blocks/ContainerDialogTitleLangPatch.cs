@@ -30,10 +30,10 @@ namespace VsQuest.Harmony.Blocks
             var tgc = __instance as BlockEntityGenericTypedContainer;
             if (tgc == null) return;
 
-            var api = ((Vintagestory.API.Common.BlockEntity)__instance).Api;
+            var api = __instance.Api;
             if (api == null || api.Side != EnumAppSide.Client) return;
 
-            string domain = ((Vintagestory.API.Common.RegistryObject)((Vintagestory.API.Common.BlockEntity)__instance).Block)?.Code?.Domain;
+            string domain = __instance.Block?.Code?.Domain;
             // This applies only to blocks whose code domain starts with "cyterex". Other mods'
             // containers keep their titles.
             if (domain == null || !domain.StartsWith("cyterex")) return;

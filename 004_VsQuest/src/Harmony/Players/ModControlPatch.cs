@@ -153,7 +153,7 @@ namespace VsQuest.Harmony.Players
     {
         public static bool Prefix(EntityBehaviorRepulseAgents __instance)
         {
-            Entity entity = (Entity)((EntityBehavior)__instance).entity;
+            Entity entity = __instance.entity;
             // A null entity lets the original method run. Only a known dead entity skips it.
             return entity?.Alive ?? true;
         }
@@ -167,7 +167,7 @@ namespace VsQuest.Harmony.Players
     {
         public static bool Prefix(EntityBehaviorRepulseAgents __instance)
         {
-            Entity entity = (Entity)((EntityBehavior)__instance).entity;
+            Entity entity = __instance.entity;
             return entity?.Alive ?? true;
         }
     }
@@ -181,7 +181,7 @@ namespace VsQuest.Harmony.Players
     {
         public static bool Prefix(EntityBehaviorRepulseAgents __instance, Entity e, ref bool __result)
         {
-            Entity entity = (Entity)((EntityBehavior)__instance).entity;
+            Entity entity = __instance.entity;
             if (entity?.Alive == false || e?.Alive == false)
             {
                 // skip walking if either entity is dead
@@ -221,7 +221,7 @@ namespace VsQuest.Harmony.Players
     {
         public static bool Prefix(EntityBehaviorEllipsoidalRepulseAgents __instance, ref bool __result)
         {
-            Entity entity = __instance.entity as Entity;
+            Entity entity = __instance.entity;
             if (entity?.Alive == false)
             {
                 // The skipped Repulse reports true, the same as in the WalkEntity patch.

@@ -248,7 +248,7 @@ namespace VsQuest.Systems.EncounterEngine
                 CollectibleObject item = sapi.World.GetItem(new AssetLocation(itemCode));
                 if (item == null)
                 {
-                    item = sapi.World.GetBlock(new AssetLocation(itemCode)) as CollectibleObject;
+                    item = sapi.World.GetBlock(new AssetLocation(itemCode));
                     if (item == null)
                     {
                         QuestLog.Warning("encounter/combat",

@@ -206,7 +206,7 @@ namespace VsQuest.Systems.EncounterEngine
         {
             // orbitPeriodMs is floored at 1 to avoid dividing by zero; it sets milliseconds per
             // radian, not per full turn.
-            double angle = (world.ElapsedMilliseconds / Math.Max(1.0, (double)style.orbitPeriodMs)) % (Math.PI * 2);
+            double angle = (world.ElapsedMilliseconds / Math.Max(1.0, style.orbitPeriodMs)) % (Math.PI * 2);
             double px = cx + Math.Cos(angle) * style.orbitRadius;
             double pz = cz + Math.Sin(angle) * style.orbitRadius;
             int color = style.ResolveOrbitColor(Constants.Colors.AmbientReadySpark);

@@ -45,7 +45,7 @@ namespace VsQuest.Systems.EncounterEngine
                         byte r = System.Convert.ToByte(trimmed.Substring(3, 2), 16);
                         byte g = System.Convert.ToByte(trimmed.Substring(5, 2), 16);
                         byte b = System.Convert.ToByte(trimmed.Substring(7, 2), 16);
-                        return ColorUtil.ToRgba((int)a, (int)r, (int)g, (int)b);
+                        return ColorUtil.ToRgba(a, r, g, b);
                     }
 
                     // Try CSS6 (#RRGGBB)
@@ -54,7 +54,7 @@ namespace VsQuest.Systems.EncounterEngine
                         byte r = System.Convert.ToByte(trimmed.Substring(1, 2), 16);
                         byte g = System.Convert.ToByte(trimmed.Substring(3, 2), 16);
                         byte b = System.Convert.ToByte(trimmed.Substring(5, 2), 16);
-                        return ColorUtil.ToRgba(255, (int)r, (int)g, (int)b);
+                        return ColorUtil.ToRgba(255, r, g, b);
                     }
 
                     // Any other #-length goes to Hex2Int; a parse exception falls back to the
@@ -84,7 +84,7 @@ namespace VsQuest.Systems.EncounterEngine
                         {
                             a = 255;
                         }
-                        return ColorUtil.ToRgba((int)a, (int)r, (int)g, (int)b);
+                        return ColorUtil.ToRgba(a, r, g, b);
                     }
                 }
 

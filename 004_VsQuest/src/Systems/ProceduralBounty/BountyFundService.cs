@@ -321,7 +321,7 @@ public class BountyFundService
         if (picked == null) return;
         var code = AssetLocation.CreateOrNull(picked.ItemCode);
         if (code == null) return;
-        var collectible = (CollectibleObject?)(sapi.World.GetItem(code) as CollectibleObject) ?? sapi.World.GetBlock(code);
+        var collectible = (sapi.World.GetItem(code) as CollectibleObject) ?? sapi.World.GetBlock(code);
         if (collectible?.Code == null) return;
 
         int[]? range = null;

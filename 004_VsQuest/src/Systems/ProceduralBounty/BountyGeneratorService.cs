@@ -729,7 +729,7 @@ public class BountyGeneratorService
         contract.TargetDifficulty = difficultyId;
 
         // Look up the encounter runner system to resolve display names
-        var runner = ((ICoreAPI)sapi).ModLoader.GetModSystem<EncounterRunnerSystem>(true);
+        var runner = sapi.ModLoader.GetModSystem<EncounterRunnerSystem>(true);
         var def = runner?.GetDefinition(encounterId);
         if (def == null)
         {

@@ -29,7 +29,7 @@ namespace VsQuest.Systems.ProceduralBounty
             contractsByQuestId.Clear();
             // Hooks this class into the shared resolver; every localisation lookup then passes
             // through TryResolve first.
-            LocalizationUtils.DynamicResolver = (LocalizationUtils.DynamicLocalizationResolver)TryResolve;
+            LocalizationUtils.DynamicResolver = TryResolve;
         }
 
         public static void RegisterContract(BountyContract contract)

@@ -233,7 +233,7 @@ public class BountySystem : ModSystem, IQuestModule
     /// </summary>
     private TextCommandResult CmdBountyDiagGenerate(TextCommandCallingArgs args)
     {
-        int count = (int)(args[0] as int? ?? 0);
+        int count = args[0] as int? ?? 0;
         if (count <= 0)
         {
             return TextCommandResult.Error("Count must be > 0.");

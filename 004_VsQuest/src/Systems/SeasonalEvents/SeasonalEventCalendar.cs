@@ -111,7 +111,7 @@ namespace VsQuest.Systems.SeasonalEvents
         /// <summary>The active admin forcing for one event, or null when real dates decide it.</summary>
         public static bool? GetOverride(string eventId)
         {
-            return string.IsNullOrWhiteSpace(eventId) || !overrides.TryGetValue(eventId, out var forced) ? (bool?)null : forced;
+            return string.IsNullOrWhiteSpace(eventId) || !overrides.TryGetValue(eventId, out var forced) ? null : forced;
         }
 
         /// <summary>Whether a stashed mob may wake: always for a blank id, otherwise when the event is active.</summary>

@@ -50,9 +50,9 @@ namespace VsQuest.Systems.Transmog
                     // reaches it.
                     return id switch
                     {
-                        0 => (ItemSlot)new TransmogSourceSlot(inventory),
-                        1 => (ItemSlot)new TransmogTargetSlot(inventory),
-                        _ => (ItemSlot)new TransmogPreviewSlot(inventory)
+                        0 => new TransmogSourceSlot(inventory),
+                        1 => new TransmogTargetSlot(inventory),
+                        _ => new TransmogPreviewSlot(inventory)
                     };
                 });
 

@@ -343,7 +343,7 @@ namespace VsQuest.Systems.Transmog
                 return false;
 
             // Get the source slot to determine required slot type
-            var sourceSlot = Inventory[0] as ItemSlot;
+            var sourceSlot = Inventory[0];
             if (sourceSlot?.Itemstack == null) return false;
 
             var requiredSlot = TransmogService.GetSlotType(sourceSlot.Itemstack);

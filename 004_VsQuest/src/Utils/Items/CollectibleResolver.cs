@@ -25,7 +25,7 @@ namespace VsQuest.Utils.Items
             if (loc == null) return null;
 
             // Items are tried before blocks, so a code that names both resolves to the item.
-            CollectibleObject result = world.GetItem(loc) as CollectibleObject ?? world.GetBlock(loc) as CollectibleObject;
+            CollectibleObject result = world.GetItem(loc) as CollectibleObject ?? world.GetBlock(loc);
             if (result != null) return result;
 
             // Fallback: look for a variant whose path starts with the given prefix

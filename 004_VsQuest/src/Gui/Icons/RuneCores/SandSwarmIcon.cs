@@ -79,7 +79,7 @@ namespace VsQuest.Gui.Icons.RuneCores
                 double armOffset = j * Math.PI * 2 / arms;
                 for (int s = 0; s <= steps; s++)
                 {
-                    double t = (double)s / (double)steps;
+                    double t = (double)s / steps;
                     // Each arm sweeps 2.8π (504°) while the radius grows from 0.08r to 0.60r. Arms
                     // are 120° apart.
                     double angle = armOffset + t * Math.PI * 2.8;

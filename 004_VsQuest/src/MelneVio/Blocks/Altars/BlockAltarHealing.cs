@@ -21,7 +21,7 @@ namespace MelneVio.Blocks.Altars
                 return new byte[] { 0, 0, 0 };
 
             // Active altars use the configured light colour.
-            return (byte[])LightHsv;
+            return LightHsv;
         }
     }
 }

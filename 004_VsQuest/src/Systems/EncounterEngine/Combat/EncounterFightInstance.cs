@@ -23,7 +23,7 @@ public class EncounterFightInstance
     public bool Started => Session?.Started ?? false;
     public bool Finished => Session?.Finished ?? false;
     public bool SoftResetted { get; private set; }
-    public double? StartGameHours => Session?.Started == true ? Session.StartGameHours : (double?)null;
+    public double? StartGameHours => Session?.Started == true ? Session.StartGameHours : null;
 
     private readonly ICoreServerAPI sapi;
 

@@ -303,7 +303,7 @@ namespace VsQuest.Systems.EncounterEngine.Combat
                                                 // Statuses are stored as ints through a byte cast.
                                                 // LoadFightInstanceState accepts only 0..3, so any
                                                 // enum value above 3 is silently dropped on reload.
-                                                tree.SetInt(key, (int)(byte)kvp.Value);
+                                                tree.SetInt(key, (byte)kvp.Value);
                                         }
                                         string statusAttrKey = attrPrefix + ":" + ChallengeStatusesAttrKey + ":" + instance.QuestId;
                                         player.Entity.WatchedAttributes.SetAttribute(statusAttrKey, tree);
@@ -428,7 +428,7 @@ namespace VsQuest.Systems.EncounterEngine.Combat
                         // example after a restore, so restored progress is not reset.
                         if (!hasActiveKeys)
                         {
-                                challengeManager.ConfigureInstance(instance, (IEncounterBossEntry)bossEntry, variant);
+                                challengeManager.ConfigureInstance(instance, bossEntry, variant);
                                 challengeManager.RegisterParticipant(instance, playerUid);
                         }
 
