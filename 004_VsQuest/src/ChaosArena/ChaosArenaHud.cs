@@ -162,14 +162,14 @@ public class ChaosArenaHud : HudElement
         ctx.ShowText(timeStr);
 
         // Alive count — same line, right side of timer
-        string aliveCount = $"Alive: {_lastPacket.AliveCount}/{_lastPacket.TotalPlayers}";
+        string aliveText = $"Alive: {_lastPacket.AliveCount}/{_lastPacket.TotalPlayers}";
         Color aliveColor = GuiThemeConfig.HexToColor(Theme.TextSecondary, 0.9);
         ctx.SetSourceRGBA(aliveColor.R, aliveColor.G, aliveColor.B, aliveColor.A);
         TextExtents timeExts = ctx.TextExtents(timeStr);
         // Places the alive count one LineHeight gap after the measured timer text, so it never
         // overlaps the timer.
         ctx.MoveTo(x + (float)timeExts.Width + LineHeight, y);
-        ctx.ShowText(aliveCount);
+        ctx.ShowText(aliveText);
         y += LineHeight;
 
         // Active mutator

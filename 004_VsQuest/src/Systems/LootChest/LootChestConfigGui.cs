@@ -66,10 +66,10 @@ namespace VsQuest.Systems.LootChest
             var saveBounds = ElementBounds.FixedSize(0, 0).WithAlignment(EnumDialogArea.RightFixed).WithFixedPadding(20, 4);
             contentBounds.WithChildren(closeBounds, saveBounds);
 
-            var bg = capi.Gui.CreateCompo("brinevan-lootchest-config", dialogBounds);
-            ArcanumDialogComposerHelpers.AddArcanumDialogBackground(bg, contentBounds, true, true);
-            GuiComposerHelpers.AddDialogTitleBar(bg, DialogTitle, OnTitleBarClose);
-            SingleComposer = bg.BeginChildElements(contentBounds);
+            var composer = capi.Gui.CreateCompo("brinevan-lootchest-config", dialogBounds);
+            ArcanumDialogComposerHelpers.AddArcanumDialogBackground(composer, contentBounds, true, true);
+            GuiComposerHelpers.AddDialogTitleBar(composer, DialogTitle, OnTitleBarClose);
+            SingleComposer = composer.BeginChildElements(contentBounds);
 
             // Each row is a 20px label, 22px below it a 29px control, then a 61px step to the next
             // row. The entries block steps 112 to clear its 80px text area and button.
