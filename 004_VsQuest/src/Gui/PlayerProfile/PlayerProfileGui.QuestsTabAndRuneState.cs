@@ -354,8 +354,8 @@ namespace VsQuest.Gui.PlayerProfile
                 if (totalH > listH)
                 {
                     double sbX = x + w - pad - sbW;
-                    var eb = IsHovering(sbX, listY, sbW, listH);
-                    DrawScrollbar(ctx, sbX, listY, sbW, listH, _questScrollOffset, totalH, listH, eb, 64.0, "quest");
+                    var isHover = IsHovering(sbX, listY, sbW, listH);
+                    DrawScrollbar(ctx, sbX, listY, sbW, listH, _questScrollOffset, totalH, listH, isHover, 64.0, "quest");
                 }
             }
         }

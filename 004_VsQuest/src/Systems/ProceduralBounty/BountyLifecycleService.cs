@@ -449,8 +449,8 @@ namespace VsQuest.Systems.ProceduralBounty
                     // This is a counter per author UID. Several fulfilments while the author is
                     // offline are summed and fired as a single event with Quantity equal to the
                     // count.
-                    var q = state.PendingFulfilledByAuthor ??= new Dictionary<string, int>();
-                    q[contract.AuthorUid] = q.GetValueOrDefault(contract.AuthorUid) + 1;
+                    var pendingByAuthor = state.PendingFulfilledByAuthor ??= new Dictionary<string, int>();
+                    pendingByAuthor[contract.AuthorUid] = pendingByAuthor.GetValueOrDefault(contract.AuthorUid) + 1;
                     var authorOnline = QuestOnlinePlayers.GetByUid(contract.AuthorUid);
                     if (authorOnline != null) FlushPendingFulfilled(authorOnline);
                 }

@@ -101,11 +101,11 @@ namespace VsQuest.Systems.SeasonalEvents
         /// </summary>
         private static string KeyOf(Entity entity)
         {
-            var w = entity.GetBehavior<EntityBehaviorSeasonalPresence>();
+            var presence = entity.GetBehavior<EntityBehaviorSeasonalPresence>();
             // Non-unique NPCs get no key, so they are not tracked in current and may have several
             // stash entries.
-            return w != null && w.Unique && !string.IsNullOrWhiteSpace(w.EventId)
-                ? KeyOf(w.EventId, entity.Code.ToString())
+            return presence != null && presence.Unique && !string.IsNullOrWhiteSpace(presence.EventId)
+                ? KeyOf(presence.EventId, entity.Code.ToString())
                 : null;
         }
 
