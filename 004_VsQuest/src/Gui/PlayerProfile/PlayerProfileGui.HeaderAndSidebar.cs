@@ -57,7 +57,7 @@ public partial class PlayerProfileGui : GuiDialog
         double sidebarW = SidebarW;
         double headerH = HeaderH;
         double pad = ContentPad;
-        double r = DialogTopMargin;
+        double topMargin = DialogTopMargin;
         double dialogW = 760;
         // With dialogW fixed at 760, contentW is what remains after the sidebar and padding on
         // both sides of the content area.
@@ -66,23 +66,23 @@ public partial class PlayerProfileGui : GuiDialog
         var dialogBounds = ElementStdBounds.AutosizedMainDialog.WithAlignment(EnumDialogArea.CenterMiddle);
         var bodyBg = ElementBounds.Fixed(0, 0, dialogW, 540).WithFixedPadding(GuiStyle.ElementToDialogPadding);
         var sidebarBounds = ElementBounds.Fixed(0, headerH, sidebarW, 540 - headerH).WithParent(bodyBg);
-        var headerTitleBg = ElementBounds.Fixed(0, r, sidebarW, headerH - r).WithParent(bodyBg);
-        var headerContentBg = ElementBounds.Fixed(sidebarW + pad, r, contentW, headerH).WithParent(bodyBg);
+        var headerTitleBg = ElementBounds.Fixed(0, topMargin, sidebarW, headerH - topMargin).WithParent(bodyBg);
+        var headerContentBg = ElementBounds.Fixed(sidebarW + pad, topMargin, contentW, headerH).WithParent(bodyBg);
         // Content starts below the header, the top margin and one padding step; its height uses
         // the same terms subtracted from the fixed body height of 540.
-        var contentBg = ElementBounds.Fixed(sidebarW + pad, headerH + r + pad, contentW, 540 - headerH - r - pad).WithParent(bodyBg);
+        var contentBg = ElementBounds.Fixed(sidebarW + pad, headerH + topMargin + pad, contentW, 540 - headerH - topMargin - pad).WithParent(bodyBg);
 
         // Stores the content origin in unscaled units, matching the Fixed bounds above, so other
         // code can map into content coordinates.
         _contentOffsetX = sidebarW + pad;
-        _contentOffsetY = headerH + r + pad;
+        _contentOffsetY = headerH + topMargin + pad;
 
         // Each hover layer gets its own bounds object covering the full content area, so every
         // layer can be redrawn independently by key without repainting the content layer.
         var overviewSubTabRects = new ElementBounds[3];
         for (int i = 0; i < overviewSubTabRects.Length; i++)
         {
-            overviewSubTabRects[i] = ElementBounds.Fixed(sidebarW + pad, headerH + r + pad, contentW, 540 - headerH - r - pad);
+            overviewSubTabRects[i] = ElementBounds.Fixed(sidebarW + pad, headerH + topMargin + pad, contentW, 540 - headerH - topMargin - pad);
             overviewSubTabRects[i].WithParent(bodyBg);
         }
 
@@ -91,7 +91,7 @@ public partial class PlayerProfileGui : GuiDialog
         var runesSubTabRects = new ElementBounds[6];
         for (int i = 0; i < runesSubTabRects.Length; i++)
         {
-            runesSubTabRects[i] = ElementBounds.Fixed(sidebarW + pad, headerH + r + pad, contentW, 540 - headerH - r - pad);
+            runesSubTabRects[i] = ElementBounds.Fixed(sidebarW + pad, headerH + topMargin + pad, contentW, 540 - headerH - topMargin - pad);
             runesSubTabRects[i].WithParent(bodyBg);
         }
 
