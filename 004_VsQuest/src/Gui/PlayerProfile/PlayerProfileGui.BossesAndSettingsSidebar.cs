@@ -48,7 +48,7 @@ namespace VsQuest.Gui.PlayerProfile
             // back.
             if (bosses == null || bosses.Count == 0) return;  // filters matched nothing
 
-            const double rowH = 64;
+            const double rowH = BossCardH;
             // At least one row is always shown. For example, innerH 300 gives 300 / 64 = 4 rows.
             int visibleRows = Math.Max(1, (int)(innerH / rowH));
             if (_bossScrollOffset < 0) _bossScrollOffset = 0;

@@ -80,7 +80,7 @@ namespace VsQuest.Gui.PlayerProfile
             }
             else if (curTab == 2)
             {
-                _questScrollOffset += args.delta > 0 ? -64 : 64;
+                _questScrollOffset += args.delta > 0 ? -QuestCardH : QuestCardH;
             }
             else if (curTab == 3)
             {

@@ -153,7 +153,7 @@ namespace VsQuest.Gui.PlayerProfile
                 for (int ci = 0; ci < items.Count; ci++)
                 {
                     if (items[ci].isActive) _questCardHeightsCache[ci] = MeasureExpandedQuestHeight(items[ci].active!);
-                    else _questCardHeightsCache[ci] = 64;
+                    else _questCardHeightsCache[ci] = QuestCardH;
                     th += _questCardHeightsCache[ci];
                 }
                 _questTotalHCache = th;
@@ -355,7 +355,7 @@ namespace VsQuest.Gui.PlayerProfile
                 {
                     double sbX = x + w - pad - sbW;
                     var isHover = IsHovering(sbX, listY, sbW, listH);
-                    DrawScrollbar(ctx, sbX, listY, sbW, listH, _questScrollOffset, totalH, listH, isHover, 64.0, "quest");
+                    DrawScrollbar(ctx, sbX, listY, sbW, listH, _questScrollOffset, totalH, listH, isHover, QuestCardH, "quest");
                 }
             }
         }
