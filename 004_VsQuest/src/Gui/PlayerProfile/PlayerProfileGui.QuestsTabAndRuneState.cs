@@ -153,7 +153,7 @@ namespace VsQuest.Gui.PlayerProfile
                 for (int ci = 0; ci < items.Count; ci++)
                 {
                     if (items[ci].isActive) _questCardHeightsCache[ci] = MeasureExpandedQuestHeight(items[ci].active!);
-                    else _questCardHeightsCache[ci] = 64;
+                    else _questCardHeightsCache[ci] = QuestCardH;
                     th += _questCardHeightsCache[ci];
                 }
                 _questTotalHCache = th;
@@ -354,8 +354,8 @@ namespace VsQuest.Gui.PlayerProfile
                 if (totalH > listH)
                 {
                     double sbX = x + w - pad - sbW;
-                    var eb = IsHovering(sbX, listY, sbW, listH);
-                    DrawScrollbar(ctx, sbX, listY, sbW, listH, _questScrollOffset, totalH, listH, eb, 64.0, "quest");
+                    var isHover = IsHovering(sbX, listY, sbW, listH);
+                    DrawScrollbar(ctx, sbX, listY, sbW, listH, _questScrollOffset, totalH, listH, isHover, QuestCardH, "quest");
                 }
             }
         }
@@ -576,14 +576,13 @@ namespace VsQuest.Gui.PlayerProfile
         private int GetActualRuneEquipCooldown()
         {
             var rs = GetRuneSystem();
-            int button = rs?.ClientEquipCooldownRemaining ?? 0;
+            int syncedCooldown = rs?.ClientEquipCooldownRemaining ?? 0;
             long syncMs = rs?.ClientSyncMs ?? 0;
             // A sync time of zero or less means no sync has been received yet, and it is treated
             // as no cooldown.
-            if (button <= 0 || syncMs <= 0 || capi == null) return 0;
+            if (syncedCooldown <= 0 || syncMs <= 0 || capi == null) return 0;
             long elapsedMs = capi.World.ElapsedMilliseconds - syncMs;
-            int current = Math.Max(0, button - (int)(elapsedMs / 1000));
-            return current;
+            return Math.Max(0, syncedCooldown - (int)(elapsedMs / 1000));
         }
 
         private bool IsRuneEquipped(RuneState state, RuneDef def)
