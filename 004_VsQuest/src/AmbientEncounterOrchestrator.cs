@@ -2541,7 +2541,7 @@ namespace VsQuest
             return bossKey;
         }
 
-        // ---- Phase 2: Admin / Operator Tooling ----
+        // ---- Admin / Operator Tooling ----
 
         /// <summary>
         /// Forces rotation to the next configured boss immediately.
@@ -2768,7 +2768,7 @@ namespace VsQuest
                 outOfCombatLeashRange: outOfCombatLeashRange);
         }
 
-        // ---- Phase 3: Admin controls (despawn / respawn) ----
+        // ---- Admin controls (despawn / respawn) ----
 
         /// <summary>
         /// Despawns the currently active tracked boss entity (if alive).
@@ -2966,7 +2966,7 @@ namespace VsQuest
             QuestLog.Important("encounter/combat", "[AmbientEncounterOrchestrator] Admin force-respawn for encounter '{0}'", EncounterId);
         }
 
-        // ---- Phase 4: Spawn animation (cosmetic) ----
+        // ---- Spawn animation (cosmetic) ----
 
         public bool IsSpawnAnimationPlaying => spawnAnimState == SpawnAnimState.Playing;
 
