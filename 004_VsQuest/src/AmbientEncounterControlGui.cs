@@ -291,14 +291,14 @@ namespace VsQuest
                 bossEnabled = Data?.bossEnabled,
                 bossLeashRanges = bossKeys != null && bossKeys.Length > 0 ? leashRanges : null,
                 bossOutOfCombatLeashRanges = bossKeys != null && bossKeys.Length > 0 ? oocLeashRanges : null,
-                yOffset = (float)(SingleComposer.GetNumberInput("yOffset")?.GetValue() ?? 0f),
+                yOffset = (SingleComposer.GetNumberInput("yOffset")?.GetValue() ?? 0f),
                 activeBossKey = Data?.activeBossKey,
                 tier = Data?.tier ?? 1,
                 arenaEnabled = Data?.arenaEnabled ?? false,
                 arenaKeepInventory = Data?.arenaKeepInventory ?? false,
                 arenaPvpDisabled = Data?.arenaPvpDisabled ?? false,
-                arenaYOffset = (float)(SingleComposer.GetNumberInput("arenaYOffset")?.GetValue() ?? 0f),
-                arenaRespawnRadius = (float)(SingleComposer.GetNumberInput("arenaRespawnRadius")?.GetValue() ?? 5f),
+                arenaYOffset = (SingleComposer.GetNumberInput("arenaYOffset")?.GetValue() ?? 0f),
+                arenaRespawnRadius = (SingleComposer.GetNumberInput("arenaRespawnRadius")?.GetValue() ?? 5f),
                 arenaSpawnDelayMs = (int)(SingleComposer.GetNumberInput("arenaSpawnDelayMs")?.GetValue() ?? 500),
             };
 

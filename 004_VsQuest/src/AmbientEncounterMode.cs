@@ -1603,7 +1603,7 @@ namespace VsQuest
                 : LocalizationUtils.GetL(Lang.CurrentLocale, nameKey, defaultModifierName) ?? defaultModifierName;
 
             string discordText = !string.IsNullOrWhiteSpace(discordKey)
-                ? LocalizationUtils.GetL(Lang.CurrentLocale, discordKey, (object)modifierName)
+                ? LocalizationUtils.GetL(Lang.CurrentLocale, discordKey, modifierName)
                 : null;
 
             try
@@ -1616,7 +1616,7 @@ namespace VsQuest
                         string modifierNameForPlayer = string.IsNullOrWhiteSpace(nameKey)
                             ? defaultModifierName
                             : LocalizationUtils.GetL(sp.LanguageCode, nameKey, defaultModifierName) ?? defaultModifierName;
-                        string text = LocalizationUtils.GetL(sp.LanguageCode, chatKey, (object)modifierNameForPlayer);
+                        string text = LocalizationUtils.GetL(sp.LanguageCode, chatKey, modifierNameForPlayer);
                         // Players whose locale has no translation get no chat line. Returning null
                         // skips them.
                         if (string.IsNullOrWhiteSpace(text) || text == chatKey) return null;

@@ -72,7 +72,7 @@ namespace VsQuest
             particleCount = json["particleCount"].AsInt(12);
             particleIntensity = json["particleIntensity"].AsFloat(1f);
 
-            sound = json["sound"].AsString((string)null);
+            sound = json["sound"].AsString(null);
             soundRange = json["soundRange"].AsFloat(24f);
             soundStartMs = json["soundStartMs"].AsInt(0);
             // An explicit damageTier wins. Otherwise the tier is the highest among any named

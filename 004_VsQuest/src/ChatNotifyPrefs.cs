@@ -232,7 +232,7 @@ namespace VsQuest
                 // Unknown categories and out-of-range modes are ignored without a reply; 0 is
                 // accepted and clears the choice.
                 if (def == null || packet.Mode < 0 || packet.Mode > 3) return;
-                var tree = (player as IServerPlayer)?.Entity?.WatchedAttributes;
+                var tree = player?.Entity?.WatchedAttributes;
                 if (tree == null) return;
                 string path = AttrPrefix + def.code;
                 tree.SetInt(path, packet.Mode);

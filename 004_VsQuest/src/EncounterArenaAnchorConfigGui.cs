@@ -131,9 +131,9 @@ namespace VsQuest
 
             var cfg = new EncounterArenaAnchorConfigData
             {
-                yOffset = (float)SingleComposer.GetNumberInput(KeyYOffset).GetValue(),
+                yOffset = SingleComposer.GetNumberInput(KeyYOffset).GetValue(),
                 keepInventory = SingleComposer.GetDropDown(KeyKeepInventory).SelectedValue == "true",
-                respawnRadius = (float)SingleComposer.GetNumberInput(KeyRespawnRadius).GetValue(),
+                respawnRadius = SingleComposer.GetNumberInput(KeyRespawnRadius).GetValue(),
                 spawnDelayMs = (int)SingleComposer.GetNumberInput(KeySpawnDelayMs).GetValue(),
                 linkedEncounterId = SingleComposer.GetTextInput(KeyLinkedEncounterId).GetText(),
                 pvpDisabled = SingleComposer.GetDropDown(KeyPvpDisabled).SelectedValue == "true"

@@ -221,7 +221,7 @@ namespace VsQuest
             if (distToTarget > 0.1)
             {
                 // Rising phase
-                double newVelY = Math.Min((double)stage.riseSpeed, distToTarget * 0.25);
+                double newVelY = Math.Min(stage.riseSpeed, distToTarget * 0.25);
                 // The 0.01 floor keeps the rise from stalling before it reaches the dead band.
                 entity.Pos.Motion.Y = Math.Max(newVelY, 0.01);
             }

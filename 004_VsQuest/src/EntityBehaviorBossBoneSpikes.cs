@@ -198,7 +198,7 @@ namespace VsQuest
                 if (ring.IsWarning)
                 {
                     long warnElapsed = now - ring.WarningStartMs;
-                    float warnProg = warnElapsed / (float)activeStage.spikeWarningMs;
+                    float warnProg = warnElapsed / activeStage.spikeWarningMs;
                     // The colour turns from bone to blood halfway through the warning, and the
                     // particle size grows from 0.5 to 1.0.
                     int warnColor = warnProg < 0.5f ? ParticleUtils.Colors.BoneWhite : ParticleUtils.Colors.Blood;

@@ -146,7 +146,7 @@ namespace VsQuest
             {
                 // Goes from 0 to 1 over the windup, so the warning line grows to full maxRange
                 // just as the wall is released.
-                float progress = (now - activeStartMs) / (float)activeStage.windupMs;
+                float progress = (now - activeStartMs) / activeStage.windupMs;
                 
                 // The preview is redrawn at most every 150 ms to limit particle spam.
                 if (now - lastPreviewMs >= 150)

@@ -131,7 +131,7 @@ namespace VsQuest
                     int color2 = QuestParticleUtils.GetThemedColorSecondary(entity);
                     // The windup start is rebuilt as windupEndMs − windupMs. The aura grows from
                     // 35% to 75% of maxTargetRange.
-                    float windupProgress = Math.Min(1f, (now - (windupEndMs - activeStage.windupMs)) / (float)activeStage.windupMs);
+                    float windupProgress = Math.Min(1f, (now - (windupEndMs - activeStage.windupMs)) / activeStage.windupMs);
                     float auraRange = activeStage.maxTargetRange * (0.35f + 0.4f * windupProgress);
                     QuestParticleUtils.SpawnThemedAuraRing(Sapi, entity, entity.Pos.XYZ, auraRange, 16, 0.4f);
                     ParticleUtils.SpawnSpiral(Sapi, entity.Pos.XYZ, auraRange * 0.7f, 2.5f, color2, 10, 0.3f);

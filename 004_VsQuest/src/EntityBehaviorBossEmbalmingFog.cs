@@ -118,7 +118,7 @@ namespace VsQuest
                 // Only reached while now < windupEndMs, so windupMs is above zero here and
                 // progress runs from 0 to 1. With windupMs 0, windupEndMs equals activeStartMs and
                 // this branch never runs.
-                float progress = (now - activeStartMs) / (float)activeStage.windupMs;
+                float progress = (now - activeStartMs) / activeStage.windupMs;
                 float windRadius = progress * activeStage.maxRingRadius;
                 if (now - lastWindupFxMs >= 150)
                 {

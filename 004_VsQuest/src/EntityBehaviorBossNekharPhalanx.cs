@@ -199,7 +199,7 @@ namespace VsQuest
                 // Grows the ring from the boss outward over the windup. This branch is only
                 // reached when windupMs is above 0, because a windup of 0 makes windupEndMs equal
                 // activeStartMs, so the division cannot be by zero.
-                float progress = (float)(now - activeStartMs) / activeStage.windupMs;
+                float progress = (now - activeStartMs) / activeStage.windupMs;
                 float currentRadius = activeStage.phalanxRadius * Math.Min(1f, progress);
                 DrawSpearmen(bossPos, currentRadius, now, true);
                 return true;

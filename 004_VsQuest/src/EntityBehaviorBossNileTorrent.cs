@@ -190,7 +190,7 @@ namespace VsQuest
                     // windupProgress runs from 0 to 1, so the ring grows from waveWidth to 1.6
                     // times waveWidth. A windupMs of zero would divide by zero here, but in that
                     // case the wind-up branch ends on its first tick anyway.
-                    float windupProgress = Math.Min(1f, (now - activateTimeMs) / (float)activeStage.windupMs);
+                    float windupProgress = Math.Min(1f, (now - activateTimeMs) / activeStage.windupMs);
                     float ringRadius = activeStage.waveWidth * (1f + 0.6f * windupProgress);
                     QuestParticleUtils.SpawnThemedAuraRing(Sapi, entity, waveOrigin, ringRadius, 16, 0.35f);
                     ParticleUtils.SpawnSpiral(Sapi, waveOrigin, ringRadius * 0.65f, 2f, ParticleUtils.Colors.NileBright, 10, 0.28f);

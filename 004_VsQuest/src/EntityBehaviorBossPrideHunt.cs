@@ -325,7 +325,7 @@ namespace VsQuest
                 pb.Entity?.WatchedAttributes?.SetFloat("bsscreenShkStrength", shake);
                 // Incrementing the counter gives each shake a new synced value even when the
                 // strength is unchanged.
-                pb.Entity?.WatchedAttributes?.SetInt("onHurtCounter", ((TreeAttribute)pb.Entity.WatchedAttributes).GetInt("onHurtCounter", 0) + 1);
+                pb.Entity?.WatchedAttributes?.SetInt("onHurtCounter", pb.Entity.WatchedAttributes.GetInt("onHurtCounter", 0) + 1);
                 pb.Entity?.WatchedAttributes?.MarkPathDirty("bsscreenShkStrength");
                 pb.Entity?.WatchedAttributes?.MarkPathDirty("onHurtCounter");
             }

@@ -145,7 +145,7 @@ namespace VsQuest
             if (now > collapseAtMs) return false;
 
             // Progress runs from 0 to 1 over windup plus duration and is clamped at 1.
-            float t = Math.Min(1f, (float)(now - startMs) / (activeStage.windupMs + activeStage.durationMs));
+            float t = Math.Min(1f, (now - startMs) / (activeStage.windupMs + activeStage.durationMs));
             // The spiral radius shrinks to 65% by the end: a radius of 6 goes down to 3.9.
             float shrink = activeStage.radius * (1f - 0.35f * t);
 

@@ -55,7 +55,7 @@ namespace VsQuest
             // amount. For example, 3 grants 3 of each.
             int value = Math.Max(1, attrs?["wispValue"].AsInt(1) ?? 1);
 
-            var progression = ((ICoreAPI)sapi).ModLoader.GetModSystem<PlayerProgressionSystem>(true);
+            var progression = sapi.ModLoader.GetModSystem<PlayerProgressionSystem>(true);
             if (progression != null)
             {
                 RewardLog.Received(player, "Wisp catch", $"{value} {currency}" + (string.IsNullOrWhiteSpace(pointsCurrency) ? "" : $" + {value} {pointsCurrency}"));
@@ -86,7 +86,7 @@ namespace VsQuest
             if (!string.IsNullOrWhiteSpace(messageKey))
                 player.SendMessage(GlobalConstants.GeneralChatGroup, Lang.GetL(player.LanguageCode, messageKey, value), EnumChatType.Notification);
 
-            ((ICoreAPI)sapi).ModLoader.GetModSystem<AchievementSystem>(true)?.Events?.OnInteract(player, entity.Code?.ToString());
+            sapi.ModLoader.GetModSystem<AchievementSystem>(true)?.Events?.OnInteract(player, entity.Code?.ToString());
 
             // Removal comes last because the sound, particles and achievement all read this
             // entity's position or code.

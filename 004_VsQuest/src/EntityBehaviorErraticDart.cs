@@ -81,7 +81,7 @@ namespace VsQuest
             // Flip downward darts back up over solid ground.
             Vintagestory.API.Common.Entities.EntityPos pos = entity.Pos;
             // Samples the block minGroundGap below the entity's feet.
-            var block = entity.World.BlockAccessor.GetBlock(new BlockPos((int)System.Math.Floor(pos.X), (int)System.Math.Floor(pos.Y - minGroundGap), (int)System.Math.Floor(pos.Z), (int)pos.Dimension));
+            var block = entity.World.BlockAccessor.GetBlock(new BlockPos((int)System.Math.Floor(pos.X), (int)System.Math.Floor(pos.Y - minGroundGap), (int)System.Math.Floor(pos.Z), pos.Dimension));
             // The flip persists in dir, so the rest of this dart stays upward.
             if (dir.Y < 0 && block != null && block.SideSolid.Any) dir.Y = -dir.Y;
 

@@ -50,7 +50,7 @@ namespace VsQuest
             {
                 // The existing skinConfig and appliedParts are reused if present, so parts not
                 // listed here keep their current values.
-                ITreeAttribute skinConfig = ((TreeAttribute)entity.WatchedAttributes).GetTreeAttribute("skinConfig") ?? new TreeAttribute();
+                ITreeAttribute skinConfig = entity.WatchedAttributes.GetTreeAttribute("skinConfig") ?? new TreeAttribute();
                 ITreeAttribute applied = skinConfig.GetTreeAttribute("appliedParts") ?? new TreeAttribute();
 
                 foreach (JsonObject part in skin)

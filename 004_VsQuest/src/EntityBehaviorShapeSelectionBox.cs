@@ -135,7 +135,7 @@ namespace VsQuest
         private Cuboidf GetYawAlignedFallbackBox()
         {
             // World rotation angle in radians (counterclockwise positive)
-            double angleRad = 90.0f * (float)GameMath.DEG2RAD + entity.Pos.Yaw;
+            double angleRad = 90.0f * GameMath.DEG2RAD + entity.Pos.Yaw;
             double cos = Math.Cos(angleRad);
             double sin = Math.Sin(angleRad);
 

@@ -33,7 +33,7 @@ namespace VsQuest
             var asset = new AssetLocation(itemCode);
             // Items are tried before blocks.
             var itemObject = sapi.World.GetItem(asset) as CollectibleObject
-                ?? sapi.World.GetBlock(asset) as CollectibleObject;
+                ?? sapi.World.GetBlock(asset);
 
             if (itemObject == null)
             {

@@ -214,7 +214,7 @@ namespace VsQuest
                         playerEntity.UpdatePlayerWalkSpeed(0.001f);
                         playerEntity.WatchedAttributes.SetLong(RegisteredUntilKey, 0L);
                     },
-                    (int)lingerMs);
+                    lingerMs);
                 // The deadline is written after the callback is scheduled. TryClearExpired
                 // compares against this same value.
                 playerEntity.WatchedAttributes.SetLong(RegisteredUntilKey, nowMs + lingerMs);

@@ -78,7 +78,7 @@ namespace VsQuest
             {
                 // Pitch is dropped, so the cone test compares horizontal directions only and
                 // ignores height differences.
-                var playerFacing2D = new Vec3d((double)viewVector.X, 0, (double)viewVector.Z);
+                var playerFacing2D = new Vec3d(viewVector.X, 0, viewVector.Z);
                 if (playerFacing2D.Length() > 0.001)
                     playerFacing2D.Normalize();
                 var entities = world.GetEntitiesAround(player.Pos.XYZ, maxRange, maxRange, null);

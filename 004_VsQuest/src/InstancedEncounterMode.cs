@@ -1886,7 +1886,7 @@ namespace VsQuest
                     {
                         // Charge progress from 0 at crouch start to 1 at 5 s; the strongest
                         // charging player drives the effects, clamped below.
-                        float intensity = (float)(nowElapsed - cs) / 5000f;
+                        float intensity = (nowElapsed - cs) / 5000f;
                         if (intensity > maxIntensity) maxIntensity = intensity;
                     }
                 }

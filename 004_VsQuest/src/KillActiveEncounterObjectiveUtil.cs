@@ -311,7 +311,7 @@ namespace VsQuest
                     // The item lookup comes first; a code that names both an item and a block
                     // resolves to the item.
                     CollectibleObject itemOrBlock = (CollectibleObject)sapi.World.GetItem(new AssetLocation(drop.code))
-                                                    ?? (CollectibleObject)sapi.World.GetBlock(new AssetLocation(drop.code));
+                                                    ?? sapi.World.GetBlock(new AssetLocation(drop.code));
 
                     if (itemOrBlock == null)
                     {

@@ -590,7 +590,7 @@ namespace VsQuest
             string color = success ? "#9FCB6E" : "#CD665C";
             // The message is placed inside rich-text markup as is. Green marks success, red marks
             // failure.
-            richtext.SetNewText((string)$"<font color=\"{color}\">{message}</font>", CairoFont.WhiteDetailText());
+            richtext.SetNewText($"<font color=\"{color}\">{message}</font>", CairoFont.WhiteDetailText());
         }
 
         private bool OnClose()

@@ -97,7 +97,7 @@ namespace VsQuest
             return true;
         }
 
-        private IClientNetworkChannel Channel => capi.Network.GetChannel("brinevan") as IClientNetworkChannel;
+        private IClientNetworkChannel Channel => capi.Network.GetChannel("brinevan");
 
         private bool Accept(string questId)
         {

@@ -783,7 +783,7 @@ namespace VsQuest
                         // remaining gives a start 6000 ms ago.
                         int total = Math.Max(1, entry.CooldownSeconds);
                         int elapsed = Math.Max(0, total - entry.CooldownRemainingSec);
-                        long start = nowMs - (long)elapsed * 1000L;
+                        long start = nowMs - elapsed * 1000L;
                         _clientCdTracker[entry.AbilityId] = (total, start);
                     }
                 }
@@ -1362,7 +1362,7 @@ namespace VsQuest
                 }
 
                 // ── Update dynamic cooldown/charge state ──────────────────
-                long signature = (long)(packet.CooldownsDisabled ? 17 : 13);
+                long signature = (packet.CooldownsDisabled ? 17 : 13);
                 for (int j = 0; j < build.Abilities.Count; j++)
                 {
                     var a = build.Abilities[j];

@@ -89,7 +89,7 @@ namespace VsQuest
         public override void StartServerSide(ICoreServerAPI sapi)
         {
             this.sapi = sapi;
-            achievementSystem = ((ICoreAPI)sapi).ModLoader.GetModSystem<AchievementSystem>(true);
+            achievementSystem = sapi.ModLoader.GetModSystem<AchievementSystem>(true);
             serverCh = sapi.Network
                 .RegisterChannel(StorageKey)
                 .RegisterMessageType<RuneSyncMessage>()
@@ -259,7 +259,7 @@ namespace VsQuest
 
         private void ValidateDefinitions()
         {
-            var abilitySystem = ((ICoreAPI)sapi).ModLoader.GetModSystem<AbilitySystem>(true);
+            var abilitySystem = sapi.ModLoader.GetModSystem<AbilitySystem>(true);
             if (abilitySystem == null)
             {
                 QuestLog.Warning("system/errors","[RuneSystem] AbilitySystem not available; skipping rune definition validation.");

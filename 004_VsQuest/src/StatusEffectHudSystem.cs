@@ -439,31 +439,31 @@ public class StatusEffectHudSystem : ModSystem
             AttributeClear("helddebuff:registereduntil");
 
             // Zero a leftover knockback direction and mark it dirty so the client picks it up.
-            bool kbDirty = ((TreeAttribute)wa).GetDouble("kbdirX", 0d) != 0 || 
-                           ((TreeAttribute)wa).GetDouble("kbdirY", 0d) != 0 || 
-                           ((TreeAttribute)wa).GetDouble("kbdirZ", 0d) != 0;
+            bool kbDirty = wa.GetDouble("kbdirX", 0d) != 0 || 
+                           wa.GetDouble("kbdirY", 0d) != 0 || 
+                           wa.GetDouble("kbdirZ", 0d) != 0;
             if (kbDirty)
             {
-                ((TreeAttribute)wa).SetDouble("kbdirX", 0);
-                ((TreeAttribute)wa).SetDouble("kbdirY", 0);
-                ((TreeAttribute)wa).SetDouble("kbdirZ", 0);
+                wa.SetDouble("kbdirX", 0);
+                wa.SetDouble("kbdirY", 0);
+                wa.SetDouble("kbdirZ", 0);
                 wa.MarkPathDirty("kbdirX");
                 wa.MarkPathDirty("kbdirY");
                 wa.MarkPathDirty("kbdirZ");
             }
             
             // Reset a leftover hurt value.
-            bool hurtDirty = ((TreeAttribute)wa).GetFloat("onHurt", 0f) != 0f;
+            bool hurtDirty = wa.GetFloat("onHurt", 0f) != 0f;
             if (hurtDirty)
             {
-                ((TreeAttribute)wa).SetFloat("onHurt", 0f);
+                wa.SetFloat("onHurt", 0f);
                 wa.MarkPathDirty("onHurt");
             }
 
             // Reset a leftover ash-floor walk speed multiplier.
-            if (((TreeAttribute)wa).GetFloat("brinevan:ashfloor:walkspeedmult", 1f) != 1f)
+            if (wa.GetFloat("brinevan:ashfloor:walkspeedmult", 1f) != 1f)
             {
-                ((TreeAttribute)wa).SetFloat("brinevan:ashfloor:walkspeedmult", 1f);
+                wa.SetFloat("brinevan:ashfloor:walkspeedmult", 1f);
                 wa.MarkPathDirty("brinevan:ashfloor:walkspeedmult");
             }
         }
@@ -600,15 +600,15 @@ public class StatusEffectHudSystem : ModSystem
 
     private static void ResetLong(SyncedTreeAttribute wa, string key, long value)
     {
-        ((TreeAttribute)wa).RemoveAttribute(key);
-        ((TreeAttribute)wa).SetLong(key, value);
+        wa.RemoveAttribute(key);
+        wa.SetLong(key, value);
         wa.MarkPathDirty(key);
     }
 
     private static void ResetFloat(SyncedTreeAttribute wa, string key, float value)
     {
-        ((TreeAttribute)wa).RemoveAttribute(key);
-        ((TreeAttribute)wa).SetFloat(key, value);
+        wa.RemoveAttribute(key);
+        wa.SetFloat(key, value);
         wa.MarkPathDirty(key);
     }
 }

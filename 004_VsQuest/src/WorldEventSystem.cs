@@ -3190,7 +3190,7 @@ namespace VsQuest
         private bool IsFixedDateDue(WorldEventDefinition def, EventSchedule schedule, double nowHours)
         {
             // dayOfYear is 1-based and must be within the calendar year.
-            if (schedule.dayOfYear <= 0 || schedule.dayOfYear > (int)sapi.World.Calendar.DaysPerYear)
+            if (schedule.dayOfYear <= 0 || schedule.dayOfYear > sapi.World.Calendar.DaysPerYear)
                 return false;
 
             // Check if current day matches
