@@ -1071,15 +1071,15 @@ namespace VsQuest
             {
                 double angle = capi.World.Rand.NextDouble() * Math.PI * 2;
                 float radius = 0.4f + (float)capi.World.Rand.NextDouble() * 0.3f;
-                float t = (float)Math.Cos(angle) * radius;
-                float b = (float)Math.Sin(angle) * radius;
+                float offsetX = (float)Math.Cos(angle) * radius;
+                float offsetZ = (float)Math.Sin(angle) * radius;
                 var sparklePos = playerPos.AddCopy(0, 0.8 + capi.World.Rand.NextDouble() * 0.4, 0);
 
                 capi.World.SpawnParticles(new ParticleEffectBuilder()
                     .Count(1, 1)
                     .Color(color)
                     .Position(sparklePos.AddCopy(-0.1, -0.1, -0.1), sparklePos.AddCopy(0.1, 0.1, 0.1))
-                    .Velocity(new Vec3f(t * 0.5f, 0.02f, b * 0.5f), new Vec3f(t, 0.1f, b))
+                    .Velocity(new Vec3f(offsetX * 0.5f, 0.02f, offsetZ * 0.5f), new Vec3f(offsetX, 0.1f, offsetZ))
                     .Life(0.3f)
                     .Gravity(0.05f)
                     .Size(0.2f, 0.1f)
