@@ -252,7 +252,7 @@ namespace VsQuest
             state.EquippedCore = null;
             // Shard slots are reset to five empty entries rather than null, keeping the slot count
             // fixed.
-            state.EquippedShards = new string[5];
+            state.EquippedShards = new string[RuneSystem.MaxShardSlots];
             // Saved builds are cleared too, so a reset leaves no shard setup that could be
             // restored.
             state.SavedShardBuilds.Clear();

@@ -14,7 +14,7 @@ namespace VsQuest
         /// <summary>
         /// Five shard slots, index 0 to 4. Core equip and unequip use slot -1.
         /// </summary>
-        public string[] EquippedShards { get; set; } = new string[5];
+        public string[] EquippedShards { get; set; } = new string[RuneSystem.MaxShardSlots];
 
         public Dictionary<string, RuneProgress> Unlocked { get; set; } = new Dictionary<string, RuneProgress>(StringComparer.OrdinalIgnoreCase);
 
@@ -23,7 +23,7 @@ namespace VsQuest
 
         public RuneState()
         {
-            EquippedShards = new string[5];
+            EquippedShards = new string[RuneSystem.MaxShardSlots];
         }
 
         public int GetLevel(string runeId)

@@ -436,7 +436,7 @@ namespace VsQuest
             var state = new RuneState
             {
                 EquippedCore = attrs.GetString("core"),
-                EquippedShards = new string[5]
+                EquippedShards = new string[MaxShardSlots]
             };
             for (int i = 0; i < MaxShardSlots; i++)
                 state.EquippedShards[i] = attrs.GetString("shard" + i);
@@ -2080,8 +2080,8 @@ namespace VsQuest
         public void SyncToClient(IServerPlayer player, RuneState state)
         {
             if (serverCh == null) return;
-            var shards = new string[5];
-            for (int i = 0; i < 5; i++)
+            var shards = new string[MaxShardSlots];
+            for (int i = 0; i < MaxShardSlots; i++)
                 shards[i] = state.EquippedShards == null || i >= state.EquippedShards.Length ? "" : state.EquippedShards[i] ?? "";
             var sync = new RuneSyncMessage
             {
@@ -2097,9 +2097,9 @@ namespace VsQuest
 
         private void OnClientSync(RuneSyncMessage msg)
         {
-            var shards = new string[5];
+            var shards = new string[MaxShardSlots];
             if (msg.Shards != null)
-                for (int i = 0; i < 5 && i < msg.Shards.Length; i++)
+                for (int i = 0; i < MaxShardSlots && i < msg.Shards.Length; i++)
                     shards[i] = string.IsNullOrWhiteSpace(msg.Shards[i]) ? null : msg.Shards[i];
 
             _clientState = new RuneState
