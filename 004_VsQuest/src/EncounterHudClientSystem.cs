@@ -366,11 +366,10 @@ namespace VsQuest
                 return;
             }
 
-            // Despite its name, this holds the seconds remaining, not the seconds elapsed. With 1
-            // s left, fade is 0.5.
-            double elapsed = (_spawnAnimShakeUntilMs - now) / 1000.0;
+            // With 1 s left, fade is 0.5.
+            double remainingSec = (_spawnAnimShakeUntilMs - now) / 1000.0;
             // Ease-out: fade over last 2 seconds
-            double fade = Math.Min(elapsed / 2.0, 1.0);
+            double fade = Math.Min(remainingSec / 2.0, 1.0);
             float intensity = (float)(_spawnAnimShakeIntensity * fade);
 
             var player = _capi.World.Player?.Entity;

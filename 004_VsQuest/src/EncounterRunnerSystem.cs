@@ -624,7 +624,7 @@ namespace VsQuest
 
         double ICombatQuestModule.GetHoursUntilRotation()
         {
-            double? minSeconds = null;
+            double? minHours = null;
             foreach (var kvp in ambientOrchestrators)
             {
                 var orch = kvp.Value;
@@ -632,14 +632,13 @@ namespace VsQuest
                 double nextTime = orch.RotationSystem.GetNextRotationTime();
                 double now = sapi?.World?.Calendar?.TotalHours ?? 0;
                 // Remaining time is clamped at 0 when the rotation time has already passed.
-                // Despite the name, minSeconds holds in-game hours.
                 double remaining = nextTime > now ? nextTime - now : 0;
-                if (!minSeconds.HasValue || remaining < minSeconds.Value)
-                    minSeconds = remaining;
+                if (!minHours.HasValue || remaining < minHours.Value)
+                    minHours = remaining;
             }
             // The smallest remaining time across all orchestrators is returned, or 0 when there
             // are none.
-            return minSeconds ?? 0;
+            return minHours ?? 0;
         }
 
         string ICombatQuestModule.GetRankName(string playerUid)
