@@ -222,8 +222,7 @@ namespace zenvonix.Modules.CpuProfile
         {
             // 100% equals one core over the window: 45 CPU seconds over 30 s prints "150.0%".
             string Pc(double cpuSeconds) => $"{cpuSeconds / secs * 100:0.0}%";
-            // Despite its name this returns milliseconds: ticks × 1000 / Frequency.
-            static double ns(long ticks) => ticks * 1000.0 / Stopwatch.Frequency;
+            static double ms(long ticks) => ticks * 1000.0 / Stopwatch.Frequency;
 
             var sb = new StringBuilder();
             // Process CPU is summed across all cores, so on a multi-core host it can exceed 100%.
@@ -255,26 +254,26 @@ namespace zenvonix.Modules.CpuProfile
                       $"server GC {GCSettings.IsServerGC}");
 
             // 3) Главный тик сервера
-            sb.Append($"\n  Main thread: server ticks {serverTick.Calls}, busy {Pc(ns(serverTick.Ticks) / 1000.0)} of wall time");
+            sb.Append($"\n  Main thread: server ticks {serverTick.Calls}, busy {Pc(ms(serverTick.Ticks) / 1000.0)} of wall time");
             // Listener time lies inside the event tick, so the difference is the event tick's own
             // work outside listeners.
-            sb.Append($"\n    event tick total {ns(eventTick.Ticks):0} ms, listeners {ns(listeners.Values.Sum(a => a.Ticks)):0} ms, delayed callbacks and the rest {ns(eventTick.Ticks - listeners.Values.Sum(a => a.Ticks)):0} ms");
-            sb.Append($"\n    ProcessMain (packets, main thread tasks) {ns(processMain.Ticks):0} ms");
+            sb.Append($"\n    event tick total {ms(eventTick.Ticks):0} ms, listeners {ms(listeners.Values.Sum(a => a.Ticks)):0} ms, delayed callbacks and the rest {ms(eventTick.Ticks - listeners.Values.Sum(a => a.Ticks)):0} ms");
+            sb.Append($"\n    ProcessMain (packets, main thread tasks) {ms(processMain.Ticks):0} ms");
 
             // 4) Системы
             sb.Append("\n  Server systems (ms, calls):");
             foreach (var kv in systems.OrderByDescending(kv => kv.Value.Ticks).Take(15))
-                sb.Append($"\n    {ns(kv.Value.Ticks),8:0}  {kv.Key.FullName} x{kv.Value.Calls}");
+                sb.Append($"\n    {ms(kv.Value.Ticks),8:0}  {kv.Key.FullName} x{kv.Value.Calls}");
 
             // 5) Обработчики игровых тиков (большей частью — моды)
             sb.Append("\n  Tick listeners (ms, calls):");
             foreach (var kv in listeners.OrderByDescending(kv => kv.Value.Ticks).Take(25))
-                sb.Append($"\n    {ns(kv.Value.Ticks),8:0}  {kv.Key.DeclaringType?.FullName}.{kv.Key.Name} x{kv.Value.Calls}");
+                sb.Append($"\n    {ms(kv.Value.Ticks),8:0}  {kv.Key.DeclaringType?.FullName}.{kv.Key.Name} x{kv.Value.Calls}");
 
             // 6) Пакеты клиентов
             sb.Append("\n  Client packets (ms, calls):");
             foreach (var kv in packets.OrderByDescending(kv => kv.Value.Ticks).Take(10))
-                sb.Append($"\n    {ns(kv.Value.Ticks),8:0}  id {kv.Key} x{kv.Value.Calls}");
+                sb.Append($"\n    {ms(kv.Value.Ticks),8:0}  id {kv.Key} x{kv.Value.Calls}");
 
             sapi.Logger.Notification(sb.ToString());
         }
