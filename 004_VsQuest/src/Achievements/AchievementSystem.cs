@@ -957,7 +957,7 @@ namespace VsQuest.Achievements
             {
                 try
                 {
-                    var achiementTitle = LocalizationUtils.GetSafe(def.title ?? def.id);
+                    var achievementTitle = LocalizationUtils.GetSafe(def.title ?? def.id);
                     var achievementDesc = LocalizationUtils.GetSafe(def.description);
                     // Use the first *non-blank* line of the description, since some descriptions
                     // open with one or more blank lines.
@@ -976,22 +976,22 @@ namespace VsQuest.Achievements
 
                     var rarityColor = GetRarityColor(def.rarity);
                     var achTitle = achievementDesc != null
-                        ? $"<font color=\"{rarityColor}\"><qhover text=\"{achievementDesc}\">{achiementTitle}</qhover></font>"
-                        : $"<font color=\"{rarityColor}\">{achiementTitle}</font>";
+                        ? $"<font color=\"{rarityColor}\"><qhover text=\"{achievementDesc}\">{achievementTitle}</qhover></font>"
+                        : $"<font color=\"{rarityColor}\">{achievementTitle}</font>";
                     var playerName = ChatFormatUtil.Font(player.PlayerName, "#ffd75e");
 
-                    var discordTemplate = LocalizationUtils.GetSafe("brinevan:discord-ach-unlocked", player.PlayerName, achiementTitle);
+                    var discordTemplate = LocalizationUtils.GetSafe("brinevan:discord-ach-unlocked", player.PlayerName, achievementTitle);
                     // An unresolved Discord template comes back as its own key. In that case the
                     // ordinary broadcast string is used instead.
                     if (string.IsNullOrWhiteSpace(discordTemplate) || discordTemplate.Equals("brinevan:discord-ach-unlocked", StringComparison.OrdinalIgnoreCase))
-                        discordTemplate = Lang.Get("brinevan:ach-broadcast", player.PlayerName, achiementTitle);
+                        discordTemplate = Lang.Get("brinevan:ach-broadcast", player.PlayerName, achievementTitle);
                     else
-                        discordTemplate = discordTemplate.Replace("{0}", player.PlayerName).Replace("{1}", achiementTitle);
+                        discordTemplate = discordTemplate.Replace("{0}", player.PlayerName).Replace("{1}", achievementTitle);
 
                     var info = new DiscordAchievementInfo
                     {
                         PlayerName  = player.PlayerName,
-                        Title       = achiementTitle,
+                        Title       = achievementTitle,
                         Description = achievementDesc?.Replace("&quot;", "\""),
                         RarityName  = LocalizationUtils.GetSafe($"brinevan:ach-rarity-{def.rarity.ToString().ToLowerInvariant()}"),
                         ColorRgb    = Convert.ToInt32(rarityColor.TrimStart('#'), 16),

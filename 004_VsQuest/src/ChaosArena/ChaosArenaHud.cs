@@ -156,8 +156,8 @@ public class ChaosArenaHud : HudElement
 
         // Timer
         string timeStr = FormatTime(_lastPacket.ElapsedSeconds);
-        Color ctrimeColor = GuiThemeConfig.HexToColor(Theme.TextPrimary, 0.95);
-        ctx.SetSourceRGBA(ctrimeColor.R, ctrimeColor.G, ctrimeColor.B, ctrimeColor.A);
+        Color timeColor = GuiThemeConfig.HexToColor(Theme.TextPrimary, 0.95);
+        ctx.SetSourceRGBA(timeColor.R, timeColor.G, timeColor.B, timeColor.A);
         ctx.MoveTo(x, y);
         ctx.ShowText(timeStr);
 

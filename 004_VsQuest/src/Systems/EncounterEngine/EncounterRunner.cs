@@ -2414,7 +2414,7 @@ public class EncounterRunner : IDisposable
             entry.Count++;
             rawEntries[entryIndex] = entry;
         }
-        var clountingMobs = rawEntries.Select(candidate => (candidate.Entry, candidate.Count)).ToList();
+        var mobCounts = rawEntries.Select(candidate => (candidate.Entry, candidate.Count)).ToList();
 
         // Cap handling: if regular mobs alone reach the cap, every entry shrinks by the same
         // ratio; otherwise regular mobs are kept and only ignore-for-clear entries shrink to fit
@@ -2425,12 +2425,12 @@ public class EncounterRunner : IDisposable
         {
             int nonIgnoreRaw = 0;
             int ignoreRaw = 0;
-            for (int i = 0; i < clountingMobs.Count; i++)
+            for (int i = 0; i < mobCounts.Count; i++)
             {
-                if (clountingMobs[i].Entry.ignoreForWaveClear)
-                    ignoreRaw += clountingMobs[i].Count;
+                if (mobCounts[i].Entry.ignoreForWaveClear)
+                    ignoreRaw += mobCounts[i].Count;
                 else
-                    nonIgnoreRaw += clountingMobs[i].Count;
+                    nonIgnoreRaw += mobCounts[i].Count;
             }
 
             int desiredTotal = nonIgnoreRaw + ignoreRaw;
@@ -2441,25 +2441,25 @@ public class EncounterRunner : IDisposable
                     // Example: 30 desired with a cap of 20 gives a ratio of 0.667, so an entry of
                     // 9 becomes round(6.0)=6.
                     float ratio = (float)wavemax / Math.Max(1, desiredTotal);
-                    for (int i = 0; i < clountingMobs.Count; i++)
-                        clountingMobs[i] = (clountingMobs[i].Entry, Math.Max(1, (int)Math.Round(clountingMobs[i].Count * ratio)));
+                    for (int i = 0; i < mobCounts.Count; i++)
+                        mobCounts[i] = (mobCounts[i].Entry, Math.Max(1, (int)Math.Round(mobCounts[i].Count * ratio)));
                 }
                 else
                 {
                     int ignoreRemaining = Math.Max(0, wavemax - nonIgnoreRaw);
                     float ratio = (float)ignoreRemaining / Math.Max(1, ignoreRaw);
-                    for (int i = 0; i < clountingMobs.Count; i++)
+                    for (int i = 0; i < mobCounts.Count; i++)
                     {
-                        if (clountingMobs[i].Entry.ignoreForWaveClear)
-                            clountingMobs[i] = (clountingMobs[i].Entry, Math.Max(1, (int)Math.Round(clountingMobs[i].Count * ratio)));
+                        if (mobCounts[i].Entry.ignoreForWaveClear)
+                            mobCounts[i] = (mobCounts[i].Entry, Math.Max(1, (int)Math.Round(mobCounts[i].Count * ratio)));
                     }
                 }
             }
         }
 
-        for (int m = 0; m < clountingMobs.Count; m++)
+        for (int m = 0; m < mobCounts.Count; m++)
         {
-            var (mobEntry, count) = clountingMobs[m];
+            var (mobEntry, count) = mobCounts[m];
             for (int i = 0; i < count; i++)
             {
                 spawnList.Add((mobEntry.entityCode, mobEntry.spawnPattern,
