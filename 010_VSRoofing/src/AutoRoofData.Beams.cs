@@ -261,7 +261,7 @@ namespace VSRoofing
                                             PrimaryBeams.Add(beam);
                                         }
                                     }
-                                    else if (Info.Placement == AutoSlopePlacement.Upper || (Info.Placement == AutoSlopePlacement.Middle && (int)cornerInfo.Placement == (int)AutoSlopePlacement.Lower))
+                                    else if (Info.Placement == AutoSlopePlacement.Upper || (Info.Placement == AutoSlopePlacement.Middle && cornerInfo.Placement == AutoSlopePlacement.Lower))
                                     {
                                         Beam beam = new Beam();
                                         beam.Start = new Vec3f(pieceDepth * offsetX, offsetY * pieceWidth, nearZ);

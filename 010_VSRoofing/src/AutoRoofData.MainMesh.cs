@@ -95,9 +95,9 @@ namespace VSRoofing
             // 500000 keeps each axis shift under 0.001 blocks. Mixing in the beam index gives
             // each beam of one block its own shift. Being hashed from the position, the shift
             // stays the same on every rebuild.
-            float jitterX = (float)GameMath.MurmurHash3Mod(-Owner.Pos.X * 100, (Owner.Pos.Y + beamIndex) * 100, Owner.Pos.Z * 100, 500) / 500000f;
-            float jitterY = (float)GameMath.MurmurHash3Mod((Owner.Pos.Y - beamIndex) * 100, -Owner.Pos.Y * 100, Owner.Pos.Z * 100, 500) / 500000f;
-            float jitterZ = (float)GameMath.MurmurHash3Mod(Owner.Pos.X * 100, (Owner.Pos.Y + beamIndex) * 100, -Owner.Pos.Z * 100, 500) / 500000f;
+            float jitterX = GameMath.MurmurHash3Mod(-Owner.Pos.X * 100, (Owner.Pos.Y + beamIndex) * 100, Owner.Pos.Z * 100, 500) / 500000f;
+            float jitterY = GameMath.MurmurHash3Mod((Owner.Pos.Y - beamIndex) * 100, -Owner.Pos.Y * 100, Owner.Pos.Z * 100, 500) / 500000f;
+            float jitterZ = GameMath.MurmurHash3Mod(Owner.Pos.X * 100, (Owner.Pos.Y + beamIndex) * 100, -Owner.Pos.Z * 100, 500) / 500000f;
             meshData.Translate(jitterX, jitterY, jitterZ);
             return meshData;
         }

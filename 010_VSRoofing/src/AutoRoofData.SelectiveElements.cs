@@ -372,7 +372,7 @@ public partial class AutoRoofData : IRotatable
             }
             else
             {
-                float multiplier = Columns / ((float)rows * (Info.Slope - 2.0f));
+                float multiplier = Columns / (rows * (Info.Slope - 2.0f));
 
                 for (int j = 0; j < rows; j++)
                 {

@@ -66,7 +66,7 @@ namespace VSRoofing
                         // Textures must be baked before they go into the block atlas; the sub-id
                         // and position it returns are not used here.
                         texture.Bake(api.Assets);
-                        ((api as ICoreClientAPI).BlockTextureAtlas as ITextureAtlasAPI).GetOrInsertTexture(texture, out int textureSubId, out TextureAtlasPosition textPos);
+                        (api as ICoreClientAPI).BlockTextureAtlas.GetOrInsertTexture(texture, out int textureSubId, out TextureAtlasPosition textPos);
                     }
                     variant.Key = variantKey;
                 }
@@ -704,7 +704,7 @@ namespace VSRoofing
             if (pos != null)
             {
                 // A non-chiseled roof gives the block's own light values.
-                return (blockAccessor.GetBlockEntity(pos) as AutoRoofEntityChiseled)?.GetLightHsv(blockAccessor) ?? LightHsv as byte[];
+                return (blockAccessor.GetBlockEntity(pos) as AutoRoofEntityChiseled)?.GetLightHsv(blockAccessor) ?? LightHsv;
             }
 
             // server side pos is null
@@ -850,7 +850,7 @@ namespace VSRoofing
         {
             // Integer division drops any angle that is not a multiple of 90, and the index is
             // wrapped into 0..3. Example: east is index 0, so an angle of 90 gives Mod(-1, 4) = 3.
-            int index = (int)GameMath.Mod(facing.HorizontalAngleIndex - angle / 90, 4);
+            int index = GameMath.Mod(facing.HorizontalAngleIndex - angle / 90, 4);
 
             // rotate backwards because we are turning the model
             return BlockFacing.HORIZONTALS_ANGLEORDER[index];
