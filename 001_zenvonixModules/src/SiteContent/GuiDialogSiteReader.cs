@@ -623,11 +623,11 @@ namespace zenvonix.Modules.SiteContent
 			double x = b.drawX + pad, y = b.drawY, w = b.InnerWidth - pad * 2;
 			ctx.SelectFontFace("sans-serif", FontSlant.Normal, FontWeight.Bold);
 			ctx.SetFontSize(GuiElement.scaled(20));
-			string title2 = title;
-			while (title2.Length > 1 && ctx.TextExtents(title2).Width > w) title2 = title2.Substring(0, title2.Length - 2) + "…";
+			string fittedTitle = title;
+			while (fittedTitle.Length > 1 && ctx.TextExtents(fittedTitle).Width > w) fittedTitle = fittedTitle.Substring(0, fittedTitle.Length - 2) + "…";
 			ctx.SetSourceRGBA(0.96, 0.92, 0.84, 1);
 			ctx.MoveTo(x, y + GuiElement.scaled(26));
-			ctx.ShowText(title2);
+			ctx.ShowText(fittedTitle);
 			if (!string.IsNullOrEmpty(meta))
 			{
 				ctx.SelectFontFace("sans-serif", FontSlant.Normal, FontWeight.Normal);
