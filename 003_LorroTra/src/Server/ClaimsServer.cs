@@ -956,7 +956,7 @@ public class ClaimsServer
 				Id = registry.Get(c).Id, Name = c.Description ?? "", OwnerName = OwnerName(c),
 				Relation = c.OwnedByPlayerUid == p.PlayerUID ? ClaimRelation.Owner
 						 : stake ? ClaimRelation.Member : ClaimRelation.Manager,
-				CenterX = (int)Math.Floor(cen.X / (double)ChunkMath.Size), CenterZ = (int)Math.Floor(cen.Z / (double)ChunkMath.Size),
+				CenterX = FloorDiv(cen.X), CenterZ = FloorDiv(cen.Z),
 				Chunks = ChunkMath.ChunkCount(c),
 			});
 		}
