@@ -30,27 +30,6 @@ namespace VSRoofing
                 }
             }
 
-            // Re-runs the collectible behaviors here before the base call, because the early
-            // return above must be able to skip them too.
-            CollectibleBehavior[] behaviors = CollectibleBehaviors;
-            EnumHandHandling firstHandling = EnumHandHandling.NotHandled;
-            foreach (CollectibleBehavior behavior in behaviors)
-            {
-                EnumHandling behaviorHandling = EnumHandling.PassThrough;
-                behavior.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref firstHandling, ref behaviorHandling);
-                // Only a behavior that did something may overwrite the caller's handling; a
-                // pass-through leaves it as it was.
-                if (behaviorHandling != EnumHandling.PassThrough)
-                {
-                    handling = firstHandling;
-                }
-
-                if (behaviorHandling == EnumHandling.PreventSubsequent)
-                {
-                    return;
-                }
-            }
-
             base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
         }
     }

@@ -3,6 +3,7 @@ using System.Reflection;
 using GameHost;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
@@ -249,6 +250,25 @@ namespace Games.Tests
             Assert.Contains("[block] game:air", h.Execute("look 5 101 5"));
             h.Execute("use 8 100 5");
             Assert.Contains("[block] game:firewoodpile", h.Execute("look 8 101 5"));
+        }
+
+        class CountingBehavior(CollectibleObject collObj) : CollectibleBehavior(collObj)
+        {
+            public int Starts;
+            public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling) => Starts++;
+        }
+
+        [Fact]
+        public void FirewoodRunsEachOfItsBehavioursOnceAUse()
+        {
+            var h = Hosts.Start();
+            var firewood = h.Server.GetItem(new AssetLocation("game:firewood"));
+            var counter = new CountingBehavior(firewood);
+            firewood.CollectibleBehaviors = firewood.CollectibleBehaviors.Append(counter).ToArray();
+            h.Execute("place game:rock-granite 8 100 5");
+            h.Execute("hold game:firewood 4");
+            h.Execute("use 8 100 5");
+            Assert.Equal(1, counter.Starts);
         }
 
         [Fact]
