@@ -193,6 +193,25 @@ namespace Games.Tests
             Assert.Contains("State: DEAD (respawn in", h.Execute("/avq ambient status wolftrial"));
         }
 
+        [Fact]
+        public void AnAmbientBossWithAnHpEnrageEnragesOnceItsHealthFallsBelowTheThresholdFraction()
+        {
+            var h = StartAtHome();
+            h.Place("brinevan:ambientcontrol", new BlockPos(512005, 1, 512000));
+            h.Tick(40);
+            var orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
+            var boss = h.OnServer(() => orchestrator.GetAliveTrackedBosses().Single().entity);
+            // The encounter's enrage as a config with an HP threshold (0-1) and no time limit gives it.
+            h.OnServer(() => { orchestrator.Definition.bossEnrage.timeLimitSeconds = 0; orchestrator.Definition.bossEnrage.hpThreshold = 0.3f; });
+            h.Tick(100);
+            Assert.False(orchestrator.EnrageSystem.IsEnraged);
+
+            for (int i = 0; i < 45; i++) h.Execute("hit " + boss.EntityId);   // 30 health to 7.5, a quarter
+            Assert.Contains("health 7.5/30", h.Execute("entity " + boss.EntityId));
+            h.Tick(20);
+            Assert.True(orchestrator.EnrageSystem.IsEnraged);
+        }
+
         /// <summary>Accepts the alpha's boss quest, hits the boss, waits the given ticks, kills it; returns its best result.</summary>
         static VsQuest.Systems.Reputation.BestResult FightAlpha(Host h, int ticksBeforeKill, out string shown)
         {

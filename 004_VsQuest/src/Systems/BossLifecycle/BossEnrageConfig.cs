@@ -68,8 +68,8 @@ namespace VsQuest.Systems.BossLifecycle
         {
             if (!HasEnrage) return false;
 
-            // HP-based enrage
-            if (hpThreshold > 0f && hpPercent <= hpThreshold)
+            // HP-based enrage: hpPercent runs 0-100, the threshold 0-1
+            if (hpThreshold > 0f && hpPercent <= hpThreshold * 100f)
                 return true;
 
             // Time-based enrage
