@@ -332,6 +332,20 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void AMovedGuideAnchorKeepsItsNewPositionWhenTheOldOneIsBroken()
+        {
+            var h = Hosts.Start();
+            h.Place("brinevan:guideanchor", new BlockPos(30, 100, 30));
+            h.Place("brinevan:guideanchor", new BlockPos(40, 100, 40));
+            h.Execute("break 30 100 30");
+            h.Execute("/guidepoints tp shrine");
+            h.Tick(80);
+            Assert.True(h.Player.Entity.Pos.XYZ.DistanceTo(new Vec3d(40.5, 100, 40.5)) < 1.5);
+            h.Execute("break 40 100 40");
+            Assert.Contains("That guide point has no position yet.", h.Execute("/guidepoints tp shrine"));
+        }
+
+        [Fact]
         public void TheGuideTeleportFogsTheScreenDuringTheChargeAndClearsOnArrival()
         {
             var h = Hosts.Start();

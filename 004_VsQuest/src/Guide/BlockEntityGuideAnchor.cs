@@ -54,10 +54,11 @@ namespace VsQuest.Guide
             base.OnBlockRemoved();
             // anchorCode comes from Initialize or OnBlockPlaced; if neither set it, nothing is
             // unregistered.
-            if (Api?.Side == EnumAppSide.Server && !string.IsNullOrWhiteSpace(anchorCode))
+            // Only the anchor at the stored position clears it; a block of the same code elsewhere
+            // (the old spot of a moved anchor) leaves the newer position in place.
+            if (Api?.Side == EnumAppSide.Server && !string.IsNullOrWhiteSpace(anchorCode)
+                && GuideAnchorManager.TryGetPosition(anchorCode, out var stored) && stored.Equals(Pos))
             {
-                // Unregister goes by code alone, so removing any block with that code clears the
-                // stored position, even if it was a different one.
                 GuideAnchorManager.Unregister(anchorCode);
 
                 var sapi = Api as ICoreServerAPI;
