@@ -18,10 +18,12 @@ namespace VsQuest
     {
         /// <summary>
         /// Packet ids shared by both sides: 5200 goes server to client (open or refresh the admin
-        /// GUI), 5201 goes client to server (save). Changing either breaks the handshake.
+        /// GUI), 5201 goes client to server (save), 5202 server to client (the save's echo, which
+        /// only refreshes an open GUI). Changing any breaks the handshake.
         /// </summary>
         private const int PacketOpenAdminGui = 5200;
         private const int PacketSaveAdminConfig = 5201;
+        private const int PacketRefreshAdminGui = 5202;
 
         /// <summary>
         /// Tree keys for saved block data. Renaming one makes existing blocks load the field
@@ -97,7 +99,7 @@ namespace VsQuest
         /// </summary>
         public void OnReceivedServerPacket(int packetid, byte[] bytes)
         {
-            if (packetid == PacketOpenAdminGui)
+            if (packetid == PacketOpenAdminGui || packetid == PacketRefreshAdminGui)
             {
                 var data = SerializerUtil.Deserialize<RegionControlConfigData>(bytes);
                 if (!(api is ICoreClientAPI capi)) return;
@@ -105,6 +107,8 @@ namespace VsQuest
                 // after a save updates the window the admin is using.
                 if (RegionControlConfigGui.CurrentDialog == null || !RegionControlConfigGui.CurrentDialog.IsOpened())
                 {
+                    // The echo of a save that closed the dialog opens no new one.
+                    if (packetid == PacketRefreshAdminGui) return;
                     var gui = new RegionControlConfigGui(Pos, capi);
                     gui.Data = data;
                     gui.TryOpen();
@@ -138,7 +142,7 @@ namespace VsQuest
 
                 // Echo the applied values back so the client GUI refreshes.
                 var refreshData = BuildConfigData();
-                (api as ICoreServerAPI).Network.SendBlockEntityPacket(serverPlayer, Pos, PacketOpenAdminGui,
+                (api as ICoreServerAPI).Network.SendBlockEntityPacket(serverPlayer, Pos, PacketRefreshAdminGui,
                     SerializerUtil.Serialize(refreshData));
             }
         }

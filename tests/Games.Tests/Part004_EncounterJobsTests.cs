@@ -309,6 +309,25 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void SavingTheRegionControlConfigClosesItsDialogForGood()
+        {
+            var h = StartAtHome();
+            h.Place("brinevan:regioncontrol", new BlockPos(512005, 1, 512000));
+            h.Tick(20);
+            h.Execute("keys shift");
+            Assert.Contains("[dialog opened] RegionControlConfigGui", h.Execute("use 512005 1 512000"));
+            h.Execute("keys");
+            h.Execute("type regionWarmth 3");
+            int start = h.Output.Count;
+            h.Execute("click saveBtn");
+            h.Tick(20);
+            Assert.Equal(3f, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetFloat("brinevan:encounter:warmth")));
+            Assert.Contains("[dialog closed] RegionControlConfigGui", h.OutputSince(start));
+            Assert.DoesNotContain("[dialog opened] RegionControlConfigGui", h.OutputSince(start));
+            Assert.DoesNotContain("[dialog] RegionControlConfigGui", h.Execute("dialog"));
+        }
+
+        [Fact]
         public void TheAmbientAnchorShowsItsBossesToPlayersAndItsConfigToAdminsWhoPickTheActiveBoss()
         {
             var h = StartAtHome();
