@@ -193,6 +193,25 @@ namespace Games.Tests
             Assert.Contains("State: DEAD (respawn in", h.Execute("/avq ambient status wolftrial"));
         }
 
+        [Fact]
+        public void AnAmbientBossWithAnHpEnrageEnragesOnceItsHealthFallsBelowTheThresholdFraction()
+        {
+            var h = StartAtHome();
+            h.Place("brinevan:ambientcontrol", new BlockPos(512005, 1, 512000));
+            h.Tick(40);
+            var orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
+            var boss = h.OnServer(() => orchestrator.GetAliveTrackedBosses().Single().entity);
+            // The encounter's enrage as a config with an HP threshold (0-1) and no time limit gives it.
+            h.OnServer(() => { orchestrator.Definition.bossEnrage.timeLimitSeconds = 0; orchestrator.Definition.bossEnrage.hpThreshold = 0.3f; });
+            h.Tick(100);
+            Assert.False(orchestrator.EnrageSystem.IsEnraged);
+
+            for (int i = 0; i < 45; i++) h.Execute("hit " + boss.EntityId);   // 30 health to 7.5, a quarter
+            Assert.Contains("health 7.5/30", h.Execute("entity " + boss.EntityId));
+            h.Tick(20);
+            Assert.True(orchestrator.EnrageSystem.IsEnraged);
+        }
+
         /// <summary>Accepts the alpha's boss quest, hits the boss, waits the given ticks, kills it; returns its best result.</summary>
         static VsQuest.Systems.Reputation.BestResult FightAlpha(Host h, int ticksBeforeKill, out string shown)
         {
@@ -287,6 +306,25 @@ namespace Games.Tests
             Assert.True(MaySpawn(512008.5));
             Assert.False(h.OnServer(() => watched.GetBool("brinevan:encounter:temporalblocker")));
             Assert.Equal(0f, h.OnServer(() => watched.GetFloat("brinevan:encounter:warmth")));
+        }
+
+        [Fact]
+        public void SavingTheRegionControlConfigClosesItsDialogForGood()
+        {
+            var h = StartAtHome();
+            h.Place("brinevan:regioncontrol", new BlockPos(512005, 1, 512000));
+            h.Tick(20);
+            h.Execute("keys shift");
+            Assert.Contains("[dialog opened] RegionControlConfigGui", h.Execute("use 512005 1 512000"));
+            h.Execute("keys");
+            h.Execute("type regionWarmth 3");
+            int start = h.Output.Count;
+            h.Execute("click saveBtn");
+            h.Tick(20);
+            Assert.Equal(3f, h.OnServer(() => h.Player.Entity.WatchedAttributes.GetFloat("brinevan:encounter:warmth")));
+            Assert.Contains("[dialog closed] RegionControlConfigGui", h.OutputSince(start));
+            Assert.DoesNotContain("[dialog opened] RegionControlConfigGui", h.OutputSince(start));
+            Assert.DoesNotContain("[dialog] RegionControlConfigGui", h.Execute("dialog"));
         }
 
         [Fact]
