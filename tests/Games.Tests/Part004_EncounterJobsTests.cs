@@ -193,6 +193,22 @@ namespace Games.Tests
             Assert.Contains("State: DEAD (respawn in", h.Execute("/avq ambient status wolftrial"));
         }
 
+        [Fact]
+        public void AmbientBossAddsCarryTheirEntrysDamageMultiplier()
+        {
+            var h = StartAtHome();
+            h.Place("brinevan:ambientcontrol", new BlockPos(512005, 1, 512000));
+            h.Tick(40);
+            var orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
+            // The second phase's add entry, as a definition with "damageMult": 1.5 has it.
+            h.OnServer(() => orchestrator.Definition.bossAdds.phaseAdds[0].adds[0].damageMult = 1.5f);
+
+            h.Tick(100);
+            var adds = AliveWolves(h);
+            Assert.Equal(2, adds.Length);
+            Assert.All(adds, add => Assert.Equal(1.5f, add.WatchedAttributes.GetFloat("brinevan:encounter:damageMult", 1f)));
+        }
+
         /// <summary>Accepts the alpha's boss quest, hits the boss, waits the given ticks, kills it; returns its best result.</summary>
         static VsQuest.Systems.Reputation.BestResult FightAlpha(Host h, int ticksBeforeKill, out string shown)
         {

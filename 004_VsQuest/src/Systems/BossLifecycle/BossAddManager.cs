@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ArcanumLib.Common;
+using ArcanumLib.Data;
 using ArcanumLib.Geometry;
 using VsQuest.Services;
 using Vintagestory.API.Common;
@@ -270,10 +271,14 @@ namespace VsQuest.Systems.BossLifecycle
 
                 sapi.World.SpawnEntity(entity);
 
-                // Apply health multiplier if configured
+                // Apply health and damage multipliers if configured
                 if (entry.healthMult != 1f)
                 {
                     entity.ScaleHealth(entry.healthMult);
+                }
+                if (entry.damageMult != 1f)
+                {
+                    entity.SetAndMarkDirty("brinevan:encounter:damageMult", entry.damageMult);
                 }
 
                 return entity;
