@@ -375,6 +375,26 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void OpeningALootChestFiresItsConfiguredAchievementTrigger()
+        {
+            var h = Hosts.Start();
+            string at = Near(h, 2);
+            h.Execute("place brinevan:lootchest " + at);
+            h.Execute("keys shift");
+            h.Execute("use " + at);
+            h.Execute("keys");
+            // brinevan:gatekeeper unlocks on the interact event of code "translocator".
+            h.Execute("type achTrigger translocator");
+            h.Execute("click Save");
+            h.Execute("key escape");
+            Assert.False(Unlocked(h, "brinevan:gatekeeper"));
+            h.Execute("use " + at);
+            h.Tick(30);
+            Assert.Equal(2, Count(h, "brinevan:questtoken"));
+            Assert.True(Unlocked(h, "brinevan:gatekeeper"));
+        }
+
+        [Fact]
         public void WalkingUpToTheNearPlayerBlockUnlocksItsAchievementAndSneakUseOpensItsConfig()
         {
             var h = Hosts.Start();

@@ -1097,9 +1097,10 @@ namespace VsQuest.Systems.LootChest
                 // already been given.
                 try
                 {
-                    var achSys = sapi.ModLoader.GetModSystem<QuestSystem>(true);
-                    // The trigger code only gates this call; the published event carries only the
-                    // player, not the code.
+                    // The trigger code reaches the achievements as an interact event; the
+                    // published event carries only the player, not the code.
+                    var achSys = sapi.ModLoader.GetModSystem<Achievements.AchievementSystem>(true);
+                    achSys?.Events?.OnInteract(sp, config.achievementTriggerCode);
                     Services.QuestEvents.Publish("lootchest", new Events.PlayerEvent
                     {
                         PlayerUid = sp.PlayerUID,
