@@ -84,6 +84,24 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ARunRestoredAfterARestartKeepsTheTimeSinceItsStart()
+        {
+            var h = StartAtHome();
+            h.Execute("/avq encounter start wolfrun normal");
+            h.Tick(2);
+            ClearWave(h);
+            ClearWave(h);
+            Assert.Equal(EncounterStatus.Cooldown, Runner(h).Status);
+            double ran = h.OnServer(() => h.Sapi.World.ElapsedMilliseconds - Runner(h).EncounterStartMs);
+            Assert.True(ran > 1000);
+            // Started again, the server's elapsed milliseconds begin anew from zero.
+            h.Stop();
+            h = Host.Start(h.Sapi.DataBasePath);
+            double since = h.OnServer(() => h.Sapi.World.ElapsedMilliseconds - Runner(h).EncounterStartMs);
+            Assert.InRange(since, ran, ran + 3000);
+        }
+
+        [Fact]
         public void LeavingTheZoneFailsTheRunWithHalfTheCurrencyForTheClearedWave()
         {
             var h = StartAtHome();

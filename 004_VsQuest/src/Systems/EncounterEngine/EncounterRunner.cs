@@ -2064,15 +2064,19 @@ public class EncounterRunner : IDisposable
             currentWave = null;
         }
 
-        // Restore the encounter start time from the saved state.
-        if (state.encounterStartMs > 0)
-        {
-            encounterStartMs = state.encounterStartMs;
-        }
-        else if (state.startTotalHours > 1.0 && sapi.World.Calendar != null)
+        // Restore the encounter start time from the saved state. Elapsed milliseconds start again
+        // from zero with the server, so the start is taken from the calendar, its game hours
+        // turned into real milliseconds at the calendar's speed; the saved milliseconds only
+        // without a calendar start.
+        if (state.startTotalHours > 1.0 && sapi.World.Calendar != null)
         {
             double restoredElapsedHours = sapi.World.Calendar.TotalHours - state.startTotalHours;
-            encounterStartMs = sapi.World.ElapsedMilliseconds - (restoredElapsedHours * 3600.0 * 1000.0);
+            encounterStartMs = sapi.World.ElapsedMilliseconds - (restoredElapsedHours * 3600.0 * 1000.0
+                / Math.Max(0.001, sapi.World.Calendar.SpeedOfTime * sapi.World.Calendar.CalendarSpeedMul));
+        }
+        else if (state.encounterStartMs > 0)
+        {
+            encounterStartMs = state.encounterStartMs;
         }
 
         if (currentDifficulty != null && currentDifficulty.timeLimitMinutes > 0)
