@@ -48,6 +48,28 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ClosingTheRuneCaseWindowDuringItsSpinReleasesItsTickSoundAndEvents()
+        {
+            var h = Hosts.Start();
+            h.Execute("/avq rune unlock ashen-core");
+            h.Execute("/avq rune currency ashen-core 2");
+            h.Execute("tick 2");
+            var runes = h.OnClient(() => h.Capi.ModLoader.GetModSystem<RuneSystem>());
+            var gui = h.OnClient(() => new VsQuest.Gui.Runes.RuneCaseGui(h.Capi, runes, "ashen-core"));
+            h.OnClient(() => gui.TryOpen());
+            object Field(object on, string name) => h.OnClient(() => on.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(on));
+            h.Execute("click Open");
+            Assert.NotEqual(0L, (long)Field(gui, "tickId"));
+            Assert.NotNull(Field(gui, "loopSound"));
+            // The window is closed while the case still spins (one second).
+            Assert.Contains("[dialog closed] RuneCaseGui", h.Execute("key escape"));
+            Assert.Equal(0L, (long)Field(gui, "tickId"));
+            Assert.Null(Field(gui, "loopSound"));
+            var handlers = (System.Delegate)Field(runes, "ClientCaseResultReceived");
+            Assert.DoesNotContain(gui, handlers?.GetInvocationList().Select(d => d.Target) ?? Enumerable.Empty<object>());
+        }
+
+        [Fact]
         public void HeldDebuffShowsInTheStatusEffectHudUntilItLapses()
         {
             var h = Hosts.Start();

@@ -130,8 +130,8 @@ namespace VsQuest.Gui.Runes
 
         private void OnTick(float dt)
         {
-            // Ticks while the dialog is closed do not advance the timer, so the spin pauses rather
-            // than finishing unseen.
+            // Closing removes this listener (OnGuiClosed); a tick that is already due on a closed
+            // dialog does not advance the timer, so the spin never finishes unseen.
             if (!IsOpened()) return;
 
             elapsed += dt;
@@ -237,6 +237,14 @@ namespace VsQuest.Gui.Runes
             {
                 QuestLog.Warning("system/errors", "[RuneCaseGui] non-critical GUI operation failed: {0}", ex);
             }
+        }
+
+        public override void OnGuiClosed()
+        {
+            base.OnGuiClosed();
+            // Closing, also during the spin, releases the tick listener, the looping sound and
+            // the rune system's events: the game keeps a closed dialog without disposing it.
+            Dispose();
         }
 
         public override void Dispose()
