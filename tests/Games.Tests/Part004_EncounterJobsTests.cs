@@ -84,6 +84,24 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void ARunRestoredAfterARestartKeepsTheTimeSinceItsStart()
+        {
+            var h = StartAtHome();
+            h.Execute("/avq encounter start wolfrun normal");
+            h.Tick(2);
+            ClearWave(h);
+            ClearWave(h);
+            Assert.Equal(EncounterStatus.Cooldown, Runner(h).Status);
+            double ran = h.OnServer(() => h.Sapi.World.ElapsedMilliseconds - Runner(h).EncounterStartMs);
+            Assert.True(ran > 1000);
+            // Started again, the server's elapsed milliseconds begin anew from zero.
+            h.Stop();
+            h = Host.Start(h.Sapi.DataBasePath);
+            double since = h.OnServer(() => h.Sapi.World.ElapsedMilliseconds - Runner(h).EncounterStartMs);
+            Assert.InRange(since, ran, ran + 3000);
+        }
+
+        [Fact]
         public void LeavingTheZoneFailsTheRunWithHalfTheCurrencyForTheClearedWave()
         {
             var h = StartAtHome();
@@ -210,6 +228,22 @@ namespace Games.Tests
             Assert.Contains("health 7.5/30", h.Execute("entity " + boss.EntityId));
             h.Tick(20);
             Assert.True(orchestrator.EnrageSystem.IsEnraged);
+        }
+
+        [Fact]
+        public void AmbientBossAddsCarryTheirEntrysDamageMultiplier()
+        {
+            var h = StartAtHome();
+            h.Place("brinevan:ambientcontrol", new BlockPos(512005, 1, 512000));
+            h.Tick(40);
+            var orchestrator = h.Sapi.ModLoader.GetModSystem<EncounterRunnerSystem>().GetAmbientOrchestrator("wolftrial");
+            // The second phase's add entry, as a definition with "damageMult": 1.5 has it.
+            h.OnServer(() => orchestrator.Definition.bossAdds.phaseAdds[0].adds[0].damageMult = 1.5f);
+
+            h.Tick(100);
+            var adds = AliveWolves(h);
+            Assert.Equal(2, adds.Length);
+            Assert.All(adds, add => Assert.Equal(1.5f, add.WatchedAttributes.GetFloat("brinevan:encounter:damageMult", 1f)));
         }
 
         /// <summary>Accepts the alpha's boss quest, hits the boss, waits the given ticks, kills it; returns its best result.</summary>
